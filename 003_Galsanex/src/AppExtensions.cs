@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using DorneBex.Core;
+using DorneBex.Mvvm;
+
+namespace Galsanex
+{
+	public static class AppExtensions
+	{
+		/// <summary>
+		/// Does nothing when no IAnalytics is registered or the container is null.
+		/// </summary>
+		public static void TrackEvent(this IApplication app, [Localizable(false)] string name, IDictionary<string, string> properties = null)
+		{
+			app.GetAnalytics()?.TrackEvent(name, properties);
+		}
+		
+		public static IAnalytics GetAnalytics(this IApplication app)
+		{
+			return app.Ioc?.Get<IAnalytics>();
+		}
+	}
+}

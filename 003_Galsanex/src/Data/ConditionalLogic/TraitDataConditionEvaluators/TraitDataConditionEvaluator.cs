@@ -1,0 +1,97 @@
+using System;
+using System.Linq;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData;
+
+namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
+{
+    /// <summary>
+    /// Holds the trait, its data and a logger for the typed subclasses; the trait passed in is the
+    /// data's own Trait.
+    /// </summary>
+    public abstract class TraitDataConditionEvaluator<T> : TraitDataConditionEvaluator where T : ITraitData
+    {
+        protected Trait _trait;
+        protected T _traitData;
+        protected LorroMex.Logging.ILogger _logger;
+        public TraitDataConditionEvaluator(Trait trait, T traitData, LorroMex.Logging.ILogger logger)
+        {
+            _trait = trait;
+            _traitData = traitData;
+            _logger = logger;
+        }
+    }
+
+    public abstract class TraitDataConditionEvaluator
+    {
+        protected abstract string GetDisplayValue();
+
+        public virtual bool? InternalEvaluateCondition(TraitFilter filter)
+        {
+            var value = GetDisplayValue();
+
+            switch(filter.Comparison)
+            {
+                case Comparison.EqualTo:
+                    // When both sides are null, EqualTo is true.
+                    return value?.ToLower() == (filter.GetCompareValue())?.ToString().ToLower();
+                case Comparison.GreaterThan:
+                    // An empty or null value is treated as failing the comparison rather than as
+                    // zero.
+                    if (string.IsNullOrEmpty(value))
+                    {
+                        return false;
+                    }
+                    var greaterThanVal = Convert.ToDouble(value);
+                    var comparisonVal = Convert.ToDouble(filter.GetCompareValue());
+                    return greaterThanVal > comparisonVal;
+                case Comparison.LessThan:
+                    if (string.IsNullOrEmpty(value))
+                    {
+                        return false;
+                    }
+                    var lessThanVal = Convert.ToDouble(value);
+                    var comparisonVal2 = Convert.ToDouble(filter.GetCompareValue());
+                    return lessThanVal < comparisonVal2;
+                case Comparison.GreaterThanOrEqualTo:
+                    if (string.IsNullOrEmpty(value))
+                    {
+                        return false;
+                    }
+                    var geThanVal = Convert.ToDouble(value);
+                    var comparisonVal3 = Convert.ToDouble(filter.GetCompareValue());
+                    return geThanVal >= comparisonVal3;
+                case Comparison.LessThanOrEqualTo:
+                    if (string.IsNullOrEmpty(value))
+                    {
+                        return false;
+                    }
+                    var leThanVal = Convert.ToDouble(value);
+                    var comparisonVal4= Convert.ToDouble(filter.GetCompareValue());
+                    return leThanVal <= comparisonVal4;
+                case Comparison.Like:
+                    // A null compare value becomes an empty string, so any non-null value matches
+                    // Like.
+                    return value?.ToLower().Contains((filter.GetCompareValue())?.ToString().ToLower() ?? string.Empty) ?? false;
+                case Comparison.NotLike:
+                    // A null value always counts as NotLike.
+                    return value == null || !value.ToLower().Contains((filter.GetCompareValue())?.ToString().ToLower() ?? string.Empty);
+                case Comparison.Default:
+                    // A value that is only whitespace counts as not set.
+                    return !string.IsNullOrWhiteSpace(value);
+                case Comparison.NotDefault:
+                    return string.IsNullOrWhiteSpace(value);
+                case Comparison.NotEqualTo:
+                    return value?.ToLower() != (filter.GetCompareValue())?.ToString().ToLower();
+                case Comparison.Between:
+                    // Between has no generic meaning on display strings, and no subclass shown
+                    // handles it.
+                    throw new NotSupportedException("Default between comparison is not supported");
+            }
+
+            return null;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+using DorneBex.DataSync.Model;
+using DorneBex.Gis.Geometry;
+
+namespace Galsanex.Data.Export.Dxf
+{
+    /// <summary>
+    /// Input parameters for creating DXF entities from geometry data.
+    /// </summary>
+    public record DxfEntityCreationInput(
+        Record Record,
+        List<IGeometry> Geometries,
+        string FormattedRecordFieldsData,
+        List<(string Attribute, string Value)> TraitAttributes,
+        string? DxfLayerOverride = null);
+}

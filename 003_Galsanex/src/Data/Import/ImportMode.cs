@@ -1,0 +1,8 @@
+namespace Galsanex.Data.Import
+{
+    public enum ImportMode
+    {
+        Create,
+        Mapped
+    }
+}

@@ -1,0 +1,25 @@
+using DorneBex.Gis.CoordinateSystems;
+using ProjNet.CoordinateSystems;
+
+namespace Galsanex.Data;
+
+public static class SpatialReferenceDirectoryExtensions
+{
+    /// <summary>
+    /// Looks up srid under the given authority, or EpsgOrg when none is passed, and returns the
+    /// result as a CoordinateSystemInfo.
+    /// </summary>
+    public static async Task<DorneBex.Gis.CoordinateSystems.CoordinateSystemInfo> LookupCoordinateSystemInfo(this ISpatialReferenceDirectory directory, int srid, SpatialReferenceAuthority authority = SpatialReferenceAuthority.EpsgOrg)
+    {
+        var result = await directory.LookupCoordinateSystem(srid, authority);
+        var provider = result;
+        // AuthorityCode is cast to int, and Name fills both the second and fourth arguments.
+        return new DorneBex.Gis.CoordinateSystems.CoordinateSystemInfo(
+            (int)provider.AuthorityCode,
+            provider.Name,
+            provider.Authority,
+            provider.Name,
+            provider.WKT
+            );
+    }
+}

@@ -1,0 +1,10 @@
+namespace Galsanex.Data
+{
+    internal enum SyncFailureUserResponse
+    {
+        NotSet,
+        DiscardAll,
+        RetryAll,
+        Abort
+    }
+}

@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using DorneBex.Mvvm;
+using Galsanex.Model;
+
+namespace DorneBex.DataSync.Model
+{
+	public static partial class RecordTypeTraitExtensions
+	{
+		public static void SortRecordTypeTraits(this List<RecordTypeTrait> recordTypeTraits)
+		{
+			// CompareTo is defined in another part of this partial class; List.Sort is unstable,
+			// so equal items may change order.
+			recordTypeTraits.Sort((t1, t2) => CompareTo(t1, t2));
+		}
+
+		public static AppIcon? GetIcon(this RecordTypeTrait recordTrait)
+		{
+			// The record-type trait's own icon wins; the trait's icon is used only when the
+			// record-type trait has none.
+			int? icon = recordTrait?.MetaData?.Icon ?? recordTrait?.Trait.MetaData?.Icon;
+			if (icon == null)
+			{
+				return null;
+			}
+
+			return (AppIcon)icon;
+		}
+	}
+}

@@ -1,0 +1,19 @@
+using DorneBex.Gis.Devices;
+using DorneBex.Gis.Positioning;
+
+namespace DorneBex.Gis.Devices
+{
+	public static class GeolocationManagerExtensions
+	{
+		public static bool IsUsableFix(this GnssPosition position)
+		{
+			if (position == null)
+				return false;
+			else
+				return position.FixQuality != FixQuality.None || position.PositionSourceType == PositionSourceType.External;
+		}
+
+		public static bool HasUsableQuickCaptureFix(this IGeolocationManager manager) =>
+			manager != null && manager.IsListening && manager.LastReceivedPosition.IsUsableFix();
+	}
+}

@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using Galsanex;
+using Galsanex.Model;
+using Galsanex.Properties;
+
+namespace DorneBex.Gis.Geometry
+{
+	public static class GisExtensions
+	{
+		public static (string DisplayValue, string VertexOrPointCountDisplayValue)
+			GetLineDisplayValue(this IReadOnlyList<Point2D> line, IAppSettings appSettings,
+				IGeometryMeasurements geometryMeasurements = null)
+		{
+			if (line is null)
+			{
+				return (null, null);
+			}
+
+			// A two-point line whose ends are equal is shown as one vertex with no distance.
+			if (line.Count == 2 && line[0] == line[1])
+			{
+				return (string.Format(StringResources.GisExtensions_VertexFormat, 1), string.Empty);
+			}
+
+			Line2D tempLine = new Line2D(line);
+			// A supplied measurement service takes priority over the plain planar distance of the
+			// line.
+			string distance = (geometryMeasurements?.GetLength(tempLine) ?? tempLine.Distance)
+				.GetDistanceDisplayValue(appSettings, "distance: ");
+			string vertexCount = string.Format(StringResources.GisExtensions_VerticesFormat, line.Count);
+
+			return (distance, vertexCount);
+		}
+	}
+}

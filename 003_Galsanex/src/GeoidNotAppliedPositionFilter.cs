@@ -1,0 +1,57 @@
+using System;
+using Galsanex.Services;
+using DorneBex.DataSync.Template;
+using DorneBex.Gis.Positioning;
+
+namespace Galsanex;
+
+public class GeoidNotAppliedPositionFilter : IGnssPositionFilter
+{
+    private readonly IProjectManager _projectManager;
+
+    public GeoidNotAppliedPositionFilter(IProjectManager projectManager)
+    {
+        _projectManager = projectManager;
+    }
+
+    public GnssPositionFilterResult Filter(GnssPosition position)
+    {
+        var storage = _projectManager?.ActiveStorage;
+        
+        // Only a local vertical datum requires the geoid check; no active project accepts
+        // everything.
+        if (storage == null || storage.ProjectVerticalDatum != VerticalDatum.Local)
+        {
+            return GnssPositionFilterResult.Accepted;
+        }
+
+        var geoidModel = storage.ProjectGeoidModel;
+        // Without an identified geoid model there is nothing to require, so positions pass.
+        if (geoidModel == null || string.IsNullOrEmpty(geoidModel.Id))
+        {
+            return GnssPositionFilterResult.Accepted;
+        }
+
+        // A match needs a non-empty DisplayName compared case-insensitively with the receiver's
+        // model name; a null position, or a model with only an Id, always falls through to
+        // rejection.
+        if (position != null && 
+            !string.IsNullOrEmpty(geoidModel.DisplayName) &&
+            string.Equals(position.GeoidModelName, geoidModel.DisplayName, StringComparison.OrdinalIgnoreCase))
+        {
+            return GnssPositionFilterResult.Accepted;
+        }
+
+        // The warning names the model by DisplayName, falling back to Id, which the earlier check
+        // guarantees is non-empty.
+        var geoidModelName = string.IsNullOrEmpty(geoidModel.DisplayName) 
+            ? geoidModel.Id 
+            : geoidModel.DisplayName;
+        
+        var message = string.Format(
+            Properties.StringResources.VerticalDatum_GeoidNotAppliedWarningFormat,
+            geoidModelName);
+
+        return GnssPositionFilterResult.Reject(message);
+    }
+}

@@ -1,0 +1,14 @@
+namespace Galsanex;
+
+/// <summary>
+/// Handler-set flag for the synchronous event path; the async variant below carries the same flag.
+/// </summary>
+public class HandledEventArgs : DorneBex.DataSync.SimpleAsyncEventArgs
+{
+    public bool Handled { get; set; }
+}
+
+public class HandledAsyncEventArgs : AsyncEventArgs
+{
+    public bool Handled { get; set; }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+
+namespace Galsanex.Ioc
+{
+    public class CompassReadingChangedEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Stores the reading by value, so later changes by the sensor never alter an already
+        /// raised event.
+        /// </summary>
+        public CompassReadingChangedEventArgs(CompassReadingData reading) =>
+            Reading = reading;
+
+        /// <summary>
+        /// Gets the updated sensor's reading data. This does include the reading type.
+        /// </summary>
+        public CompassReadingData Reading { get; }
+    }
+
+    /// <summary>
+    /// Properties have no setters or constructor, so every instance holds defaults: heading 0, no
+    /// true-north value, and a null Data.
+    /// </summary>
+    public readonly struct CompassReadingData
+    {
+        /// <summary>
+        /// Gets a value representing the heading in degrees according to the magnetic north reference frame.
+        /// </summary>
+        public double HeadingMagneticNorth { get; }
+
+        /// <summary>
+        /// Gets a value rerpesenting the heading in degrees according to the true north reference frame.
+        /// </summary>
+        public double? HeadingTrueNorth { get; }
+
+        /// <summary>
+        /// Gets a value containing the accurrency of the sensor reading.
+        /// </summary>
+        public SensorReadingAccuracy Accuracy { get; }
+
+        /// <summary>
+        /// Gets a value containing the timestamp in UTC of when the reading occurred.
+        /// </summary>
+        public DateTimeOffset Timestamp { get; }
+
+        /// <summary>
+        /// Gets the raw reading data, this data will vary between platforms.
+        /// </summary>
+        public IReadOnlyDictionary<string, object> Data { get; }
+    }
+}

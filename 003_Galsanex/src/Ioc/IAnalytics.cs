@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Galsanex.Ioc
+{
+    public interface IAnalytics
+    {
+        void TrackEvent(string name, IDictionary<string, string> properties = null);
+    }
+}

@@ -1,0 +1,98 @@
+using System.Windows.Input;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel;
+
+namespace Galsanex.Ioc;
+
+/// <summary>
+/// This is used to wrap calls from a view to the view host
+/// </summary>
+public class ViewHostWrapper : IViewHost, IViewNavigation
+{
+	/// <summary>
+	/// Gets or sets the wrapped view host.
+	/// </summary>
+	public IViewHost ViewHost { get; set; } = default!;
+
+	/// <inheritdoc />
+	public event EventHandler? Closing
+	{
+		// Every event accessor and member forwards to ViewHost, so ViewHost must be set before any
+		// view subscribes or calls in; until then these throw NullReferenceException.
+		add => ViewHost.Closing += value;
+		remove => ViewHost.Closing -= value;
+	}
+
+	/// <inheritdoc />
+	public event EventHandler? InvalidateTitle
+	{
+		add => ViewHost.InvalidateTitle += value;
+		remove => ViewHost.InvalidateTitle -= value;
+	}
+
+	/// <inheritdoc />
+	public event EventHandler? ScreenChanged
+	{
+		// Navigation members cast ViewHost to IViewNavigation, so the assigned host must implement
+		// both interfaces or the cast throws InvalidCastException.
+		add => ((IViewNavigation)ViewHost).ScreenChanged += value;
+		remove => ((IViewNavigation)ViewHost).ScreenChanged -= value;
+	}
+
+	/// <inheritdoc />
+	public ScreenChangeMessage CurrentScreen => ((IViewNavigation)ViewHost).CurrentScreen;
+
+	/// <inheritdoc />
+	public bool HasView => ViewHost.HasView;
+
+	/// <inheritdoc />
+	public bool IsNavigatingHome => ((IViewNavigation)ViewHost).IsNavigatingHome;
+
+	/// <inheritdoc />
+	public bool IsNotificationVisible => ViewHost.IsNotificationVisible;
+
+	/// <inheritdoc />
+	public ICommand NavigateBackCommand => ((IViewNavigation)ViewHost).NavigateBackCommand;
+
+	/// <inheritdoc />
+	public IReadOnlyList<ScreenChangeMessage> Stack => ((IViewNavigation)ViewHost).Stack;
+
+	/// <inheritdoc />
+	public int ViewStackCount => ViewHost.ViewStackCount;
+
+	/// <inheritdoc />
+	public bool CanNavigateBack() => ((IViewNavigation)ViewHost).CanNavigateBack();
+
+	/// <inheritdoc />
+	public Task HideView(ScreenRequest request) => ((IViewNavigation)ViewHost).HideView(request);
+
+	/// <inheritdoc />
+	public Task<bool> NavigateHome() => ((IViewNavigation)ViewHost).NavigateHome();
+
+	/// <inheritdoc />
+	public Task ShowView(ScreenRequest request) => ((IViewNavigation)ViewHost).ShowView(request);
+
+	/// <inheritdoc />
+	public void NotifyClosing() => ViewHost.NotifyClosing();
+
+	/// <inheritdoc />
+	public void RaiseInvalidateTitle() => ViewHost.RaiseInvalidateTitle();
+
+	/// <inheritdoc />
+	public void Register<TViewModel, TView>()
+		where TViewModel : ViewModelBase
+		where TView : IView => ViewHost.Register<TViewModel, TView>();
+
+	/// <inheritdoc />
+	public bool TryGetViewTitle(out string? title)
+	{
+		// Only this member checks for an unset host, reporting no title instead of throwing.
+		if (ViewHost != null)
+		{
+			return ViewHost.TryGetViewTitle(out title);
+		}
+
+		title = null;
+		return false;
+	}
+}

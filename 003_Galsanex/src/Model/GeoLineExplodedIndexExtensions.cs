@@ -1,0 +1,16 @@
+using DorneBex.DataSync.Model;
+
+namespace Galsanex.Model;
+
+public static class GeoLineExplodedIndexExtensions
+{
+    /// <summary>
+    /// Distance is numeric and the WKT geometry is text. Any other value throws.
+    /// </summary>
+    public static DataType GetDataType(this GeoLineExplodedIndexes type) => type switch
+    {
+        GeoLineExplodedIndexes.Distance => DataType.Number,
+        GeoLineExplodedIndexes.WKT => DataType.Text,
+        _ => throw new ArgumentOutOfRangeException()
+    };//GetDataType()
+}//GeoLineExplodedIndexExtensions()

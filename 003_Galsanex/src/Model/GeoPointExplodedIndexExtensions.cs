@@ -1,0 +1,53 @@
+using DorneBex.DataSync.Model;
+
+namespace Galsanex.Model;
+
+public static class GeoPointExplodedIndexExtensions
+{
+    /// <summary>
+    /// Gives the column type for each exploded point attribute. Counts, the station id and the SRID
+    /// are Integer, and the timestamp is DateTime. Fix, provider and geoid model descriptors are
+    /// Text, and measurements and dilution values are Number. Any other value throws, so a new enum
+    /// member needs a case here.
+    /// </summary>
+    public static DataType GetDataType(this GeoPointExplodedIndexes type) => type switch
+    {
+        GeoPointExplodedIndexes.Latitude => DataType.Number,
+        GeoPointExplodedIndexes.Longitude => DataType.Number,
+        GeoPointExplodedIndexes.Altitude => DataType.Number,
+        GeoPointExplodedIndexes.Ehe => DataType.Number,
+        GeoPointExplodedIndexes.Speed => DataType.Number,
+        GeoPointExplodedIndexes.Heading => DataType.Number,
+        GeoPointExplodedIndexes.MagneticHeading => DataType.Number,
+
+        GeoPointExplodedIndexes.VerticalAccuracy => DataType.Number,
+        GeoPointExplodedIndexes.CorrectionAge => DataType.Number,
+        GeoPointExplodedIndexes.Timestamp => DataType.DateTime,
+        GeoPointExplodedIndexes.FixType => DataType.Text,
+
+        GeoPointExplodedIndexes.FixQuality => DataType.Text,
+        GeoPointExplodedIndexes.NumberOfSatellites => DataType.Integer,
+        GeoPointExplodedIndexes.PDop => DataType.Number,
+        GeoPointExplodedIndexes.HDop => DataType.Number,
+        GeoPointExplodedIndexes.VDop => DataType.Number,
+
+        GeoPointExplodedIndexes.AveragedPositions => DataType.Integer,
+        GeoPointExplodedIndexes.GeoidHeight => DataType.Number,
+        GeoPointExplodedIndexes.AntennaHeight => DataType.Number,
+        GeoPointExplodedIndexes.ProviderName => DataType.Text,
+        GeoPointExplodedIndexes.ProviderType => DataType.Text,
+
+        GeoPointExplodedIndexes.EllipsoidalHeight => DataType.Number,
+        GeoPointExplodedIndexes.GeoidModelName => DataType.Text,
+        GeoPointExplodedIndexes.DifferentialStationId => DataType.Integer,
+        GeoPointExplodedIndexes.CorrectionSource => DataType.Text,
+        GeoPointExplodedIndexes.Srid => DataType.Integer,
+
+        GeoPointExplodedIndexes.RawX => DataType.Number,
+        GeoPointExplodedIndexes.RawY => DataType.Number,
+        GeoPointExplodedIndexes.RawZ => DataType.Number,
+
+        GeoPointExplodedIndexes.AverageTimeSeconds => DataType.Number,
+        _ => throw new ArgumentOutOfRangeException()
+    };//GetDataType()
+}//GeoPointExplodedIndexExtensions()

@@ -1,0 +1,17 @@
+using DorneBex.DataSync.Model;
+
+namespace Galsanex.Model;
+
+public static class GeoPolygonExplodedIndexExtensions
+{
+    /// <summary>
+    /// Area and perimeter are numeric and the WKT geometry is text. Unmapped values throw.
+    /// </summary>
+    public static DataType GetDataType(this GeoPolygonExplodedIndexes type) => type switch
+    {
+        GeoPolygonExplodedIndexes.Area => DataType.Number,
+        GeoPolygonExplodedIndexes.Perimeter => DataType.Number,
+        GeoPolygonExplodedIndexes.WKT => DataType.Text,
+        _ => throw new ArgumentOutOfRangeException()
+    };//GetDataType()
+}//GeoPolygonExplodedIndexExtensions()

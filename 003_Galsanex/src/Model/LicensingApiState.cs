@@ -1,0 +1,14 @@
+namespace Galsanex.Model
+{
+    /// <summary>
+    /// Healthy is the zero value and is what an unset state reports.
+    /// </summary>
+    public enum LicensingApiState
+    {
+        Healthy,
+
+        Degraded,
+
+        Unhealthy
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using DorneBex.DataSync;
+using DorneBex.Licensing.Subscription.Interfaces;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.Notification;
+using DorneBex.WebApi.Shared.Models.Enums;
+using Microsoft.Extensions.Logging;
+using Galsanex.Auth;
+using Galsanex.Properties;
+
+namespace Galsanex.Model;
+
+public class ProjectStorage : SynchronizableDataStorage, IProjectStorage, ISynchronizableDataStorage, IDataStorage, DorneBex.DataSync.Template.ITemplateStorage, ITransactionalStorage
+{
+	private readonly IAccountManager _accountManager;
+
+	private Notification _licenseNotification;
+
+	public IApplication App { get; }
+
+	public ILogger Logger { get; }
+
+	public IBlobStorageClient BlobStorageClient => this;
+
+	public ProjectStorage(IApplication app, IAccountManager accountManager, ILogger logger)
+		: base(logger)
+	{
+		_accountManager = accountManager;
+		App = app;
+		Logger = logger;
+	}
+
+	/// <summary>
+	/// Sync runs only after a license check; otherwise the call returns without syncing.
+	/// </summary>
+	protected override async Task SynchronizeAsync(bool push, bool pull, bool pullTemplates, bool pushAttachments = true, CancellationToken? token = default(CancellationToken?))
+	{
+		// While a license warning is still showing, sync requests are dropped without rechecking,
+		// so the warning is not raised again.
+		if (_licenseNotification == null || _licenseNotification.IsDismissed)
+		{
+			Notification notification = await LicenseRequiredNotification.DetermineAndShow(_accountManager, StringResources.ProjectStorage_CloudSyncPreventedNoLicense, NotificationType.Warning, LicenseScope.DataCapture);
+			// A returned notification means no active license; keeping it suppresses further
+			// checks, and sync is skipped.
+			if (notification != null)
+			{
+				_licenseNotification = notification;
+				Logger.LogWarning("Cloud sync prevented because active license not found");
+			}
+			else
+			{
+				await base.SynchronizeAsync(push, pull, pullTemplates, pushAttachments, token);
+			}
+		}
+	}
+
+	IGeodatabaseConversionClient IProjectStorage.GeodatabaseConversionClient => GeodatabaseConversionClient;
+
+	Task IProjectStorage.SyncUserTable(CancellationToken token)
+	{
+		return SyncUserTable(token);
+	}
+}

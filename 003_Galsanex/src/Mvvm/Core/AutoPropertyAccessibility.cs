@@ -1,0 +1,9 @@
+namespace Mvvm.Core
+{
+    internal enum AutoPropertyAccessibility
+    {
+        Public,
+        Private,
+        Protected,
+    }
+}

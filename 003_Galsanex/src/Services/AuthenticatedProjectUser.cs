@@ -1,0 +1,37 @@
+using DorneBex.DataSync;
+using DorneBex.DataSync.Model;
+using DorneBex.Licensing.Model;
+
+namespace Galsanex.Services
+{
+    /// <summary>
+    /// A project user who is also a licensed user.
+    /// </summary>
+    public class AuthenticatedProjectUser : IProjectUser, IGalsanexData
+    {
+        public UserAccount UserAccount { get; }
+
+        public AuthenticatedProjectUser(UserAccount userAccount, Role role)
+        {
+            UserAccount = userAccount;
+            Role = role;
+        }
+
+        /// <summary>
+        /// Id, Email and Name are read from UserAccount on each access, so they always reflect the
+        /// current account values rather than copies taken at construction.
+        /// </summary>
+        public string Id => UserAccount.UserAccountId;
+
+        /// <summary>
+        /// Always User, so synchronized field data treats this member as a user record.
+        /// </summary>
+        public GalsanexDataType EntityType => GalsanexDataType.User;
+
+        public string Email => UserAccount.Email;
+
+        public string Name => UserAccount.FullName;
+
+        public Role Role { get; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Galsanex.Services;
+
+/// <summary>
+/// The enum has long as its underlying type.
+/// </summary>
+public enum BluetoothDiscoveryResultError : long
+{
+    AlreadyConnected,
+    NotFound,
+    Cancelled,
+    Failed,
+    BluetoothDisabled
+}

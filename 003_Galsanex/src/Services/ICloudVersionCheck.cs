@@ -1,0 +1,18 @@
+using System.Threading.Tasks;
+using DorneBex.DataSync;
+using Microsoft.Extensions.Logging;
+using Azure.Storage.Blobs;
+using Azure.Storage.Blobs.Specialized;
+using Microsoft.Datasync.Client;
+using DorneBex.Licensing.Exceptions;
+using System.Net.Http;
+
+namespace Galsanex.Services;
+
+/// <summary>
+/// Checks the cloud version; force bypasses any result the implementation has cached.
+/// </summary>
+public interface ICloudVersionCheck
+{
+    Task<bool> CheckCloudVersionAsync(bool force = false);
+}

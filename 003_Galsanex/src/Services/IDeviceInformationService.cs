@@ -1,0 +1,11 @@
+namespace Galsanex.Services;
+
+/// <summary>
+/// Device details used for diagnostics.
+/// </summary>
+public interface IDeviceInformationService
+{
+    string GetDeviceModel();
+    string GetDeviceOemName();
+    string GetOsVersion();
+}

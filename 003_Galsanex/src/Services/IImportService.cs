@@ -1,0 +1,17 @@
+using DorneBex.Core.IO;
+using DorneBex.DataSync.IO;
+using Nito.Collections;
+using Galsanex.Data.IO.Imports;
+using Galsanex.Model;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.Projects;
+
+namespace Galsanex.Services;
+
+/// <summary>
+/// Import factory that also chooses the import flow.
+/// </summary>
+public interface IImportService : IImportFactory
+{
+    IImportFlowSelector FlowSelector { get; }
+}

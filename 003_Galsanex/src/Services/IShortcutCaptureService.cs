@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using DorneBex.DataSync.Model;
+
+namespace Galsanex.Services;
+
+/// <summary>
+/// Captures or renames shortcut records; a null result means nothing was produced.
+/// </summary>
+public interface IShortcutCaptureService
+{
+    Task<Record?> CaptureAsync(RecordType recordType, Record? origin = null);
+    Task<Record?> RenameAsync(Record record, string updatedName);
+}

@@ -1,0 +1,15 @@
+using System.Threading.Tasks;
+using DorneBex.DataSync.Template;
+using DorneBex.Licensing.Subscription.Interfaces;
+using Galsanex.Model;
+
+namespace Galsanex.Services;
+
+/// <summary>
+/// Per-project shortcut persistence; storage may be null.
+/// </summary>
+public interface IShortcutStore
+{
+    Task<Shortcuts> LoadAsync(string projectId, ITemplateStorage? storage);
+    Task SaveAsync(string projectId, Shortcuts shortcuts);
+}

@@ -1,0 +1,12 @@
+using System;
+using Galsanex.ViewModel.Map;
+
+namespace Galsanex.Services;
+
+public class OfflineLayerEventArgs : EventArgs
+{
+    /// <summary>
+    /// This is settable with no default, so handlers must allow a null layer.
+    /// </summary>
+    public OfflineLayer? OfflineLayer { get; set; }
+}

@@ -1,0 +1,25 @@
+using DorneBex.Core;
+using DorneBex.DataSync;
+using System;
+
+namespace Galsanex.Services;
+
+/// <summary>
+/// These types get confusing fast because we have both old and new representations of platform types.
+/// </summary>
+public static class PlatformTypeExtensions
+{
+    public static PlatformType ToPlatformType(this ApplicationPlatform platform)
+    {
+        // Every ApplicationPlatform value needs a case here. Any other value throws, which fails
+        // every uncached cloud version check.
+        return platform switch
+        {
+            ApplicationPlatform.Android => PlatformType.Android,
+            ApplicationPlatform.iOS => PlatformType.iOS,
+            ApplicationPlatform.Windows => PlatformType.Windows,
+            ApplicationPlatform.MacOS => PlatformType.MacOS,
+            _ => throw new ArgumentOutOfRangeException(nameof(platform), platform, null)
+        };
+    }
+}

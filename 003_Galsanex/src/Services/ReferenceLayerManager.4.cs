@@ -1,0 +1,179 @@
+using System.Collections.Concurrent;
+using DorneBex.DataSync;
+using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Georeferencing;
+using DorneBex.DataSync.Migration;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm.ViewModel;
+using Microsoft.Extensions.Logging;
+using Galsanex.Utility;
+using Galsanex.Services.Georeferencing;
+using Galsanex.Properties;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.Georeferencing;
+using Galsanex.ViewModel.Map;
+using DorneBex.Core.IO;
+using DorneBex.Gis;
+using System.Drawing;
+
+namespace Galsanex.Services;
+
+public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
+{
+    private async Task<GeoreferencedImport?> TryGeoreferenceImageAsync(FilePath imageFile, GeoImageMetaData imageMetaData, ISelectableLayerMapViewModel map,
+        IReadOnlyList<GroundControlPoint>? seedGcps)
+    {
+        try
+        {
+            GeoreferenceImageMessage georeferenceMessage = new(imageFile, imageMetaData, map)
+            {
+                SeedGcps = seedGcps
+            };
+            TaskCompletionSource<bool> hiddenCompletion = new();
+            void OnGeoreferenceMessageHidden(object? sender, AsyncEventArgs e)
+            {
+                hiddenCompletion.TrySetResult(georeferenceMessage.WasSuccessful);
+            }
+            georeferenceMessage.Hidden += OnGeoreferenceMessageHidden;
+
+            // Show can return before the dialog closes, so the result is taken from the Hidden
+            // event through the completion source.
+            await georeferenceMessage.Show();
+            _ = await hiddenCompletion.Task;
+
+            if (!georeferenceMessage.WasSuccessful || georeferenceMessage.ResultTransform is null || georeferenceMessage.ResultGcps is null)
+            {
+                return null;
+            }
+
+            ProgressMessage progressMessage = await ProgressMessage.ShowAsync(StringResources.GcpApplyingGeoreference);
+            try
+            {
+                IReadOnlyList<GroundControlPoint> wgs84Points = ToWgs84(georeferenceMessage.ResultGcps);
+                // With a non-identity map projection the dialog's transform is in map coordinates,
+                // so it is recalculated from the WGS84 points to match what the writer receives.
+                AffineTransformParameters transform = _mapCoordinateProjector.IsIdentity
+                    ? georeferenceMessage.ResultTransform
+                    : AffineTransformCalculator.Calculate(wgs84Points);
+                GeoreferencedImageResult image = await _georeferencedImageWriter.WriteAsync(imageFile, transform, wgs84Points);
+                // A different output path means the writer produced a new file, from a TIFF
+                // converted to PNG; the source file and the output's directory are then reported
+                // for cleanup.
+                bool tiffWasConvertedToPng = image.OutputImage.FullPath != imageFile.FullPath;
+                GeoreferencedImport result = new(image.OutputImage, georeferenceMessage.ResultGcps,
+                    SourceTiffToDelete: tiffWasConvertedToPng ? imageFile : null,
+                    TemporaryDirectoriesToCleanup: tiffWasConvertedToPng ? [Path.GetDirectoryName(image.OutputImage.FullPath)!] : null,
+                    CoverageExtent: image.Extent);
+                return result;
+            }
+            finally
+            {
+                await progressMessage.Hide();
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to georeference {Image}", imageFile.Name);
+            await ToastNotification.ShowError(StringResources.GcpGeoreferencingFailed);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Rebuilds the cached layer list from project settings only when the cache is marked for
+    /// invalidation; otherwise the current cached items are returned without touching storage.
+    /// </summary>
+    private async Task<IReadOnlyList<OfflineReferenceLayerMetaData>> UpdateCachedReferenceLayerMetaData()
+    {
+        if (!_cacheRequiresInvalidation)
+        {
+            return _cachedReferenceLayerMetaData.Items;
+        }
+
+        // The flag is checked before the semaphore, so two callers can both pass it; the second
+        // then rebuilds again under the lock rather than reading a half-built list.
+        await _cacheUpdateSemaphore.WaitAsync().ConfigureAwait(false);
+
+        try
+        {
+            IReadOnlyCollection<Setting> referenceLayerSettings = await ProjectStorage.GetSettings("reference-layers");
+            
+            Dictionary<string, Setting> settingsBySecondaryKey = [];
+
+            foreach (Setting setting in referenceLayerSettings)
+            {
+                if (setting.SecondaryKey == null)
+                {
+                    _logger.LogWarning("Missing reference layer name");
+                    continue;
+                }
+
+                if (setting.Type != SettingType.Data)
+                {
+                    continue;
+                }
+
+                // Check for duplicate settings, if we find it, keep the one that was updated most recently. Shouldn't happen but it could due to a bug
+                // the lead to a crash in older versions
+                if (settingsBySecondaryKey.TryAdd(setting.SecondaryKey, setting) == false)
+                {
+                    _logger.LogWarning("Failed to add reference layer metadata. Duplicate setting may exist");
+
+                    // The incoming setting replaces the stored one unless the stored one is
+                    // strictly newer, so on equal LocalUpdated values the later setting in
+                    // enumeration order wins.
+                    if (!settingsBySecondaryKey.TryGetValue(setting.SecondaryKey, out Setting? settingInCollection) || !(settingInCollection.LocalUpdated > setting.LocalUpdated))
+                    {
+                        settingsBySecondaryKey[setting.SecondaryKey] = setting;
+                    }
+                }
+            }
+
+            List<OfflineReferenceLayerMetaData> referenceLayerMetaData = [];
+            
+            foreach (Setting setting in settingsBySecondaryKey.Values)
+            {
+                ProjectReferenceLayerMetaData metaData = setting.GetValue<ProjectReferenceLayerMetaData>();
+
+                ReferenceLayerSyncStateFile syncStateFile = await ReferenceLayerSyncStateFile.Get(metaData, _locations);
+                
+                referenceLayerMetaData.Add(new OfflineReferenceLayerMetaData(metaData, syncStateFile));
+            }
+
+            _logger.LogDebug($"Updating reference layer metadata cache from {_cachedReferenceLayerMetaData.Count} to {referenceLayerMetaData.Count}");
+            
+            // Applying a diff instead of clearing and re-adding means subscribers only see the
+            // items that actually changed, compared by equality.
+            _cachedReferenceLayerMetaData.EditDiff(referenceLayerMetaData, (o1, o2) => o1 == o2);
+            // Cleared only after the diff is applied, so a failure while reading settings or sync
+            // state leaves the cache marked stale for the next call.
+            _cacheRequiresInvalidation = false;
+
+            // Sync up the offline layers if they exist in the current map. Not new from sync was these will be different instances
+            foreach (OfflineLayer layer in MapLayerService.OfflineLayers.Items.ToList())
+            {
+                if (layer.MetaData is not null)
+                {
+                    OfflineReferenceLayerMetaData? updated = referenceLayerMetaData.FirstOrDefault(r => r.FileName == layer.MetaData.FileName);
+                    if (updated is not null)
+                    {
+                        layer.LoadMetaData(updated);
+                    }
+                }
+            }
+            
+            return _cachedReferenceLayerMetaData.Items;
+        }
+        finally
+        {
+            _cacheUpdateSemaphore.Release();
+        }
+    }
+
+    /// <summary>
+    /// SourceTiffToDelete and TemporaryDirectoriesToCleanup are null when the image was written in
+    /// place.
+    /// </summary>
+    public record GeoreferencedImport(FilePath File, IReadOnlyList<GroundControlPoint> Gcps, FilePath? SourceTiffToDelete = null, IReadOnlyList<string>? TemporaryDirectoriesToCleanup = null, Extent? CoverageExtent = null);
+}

@@ -1,0 +1,142 @@
+using DorneBex.DataSync;
+using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Template;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.Model;
+using Microsoft.Extensions.Logging;
+using Galsanex.Model;
+using Galsanex.Properties;
+using Galsanex.ViewModel;
+
+namespace Galsanex.Services;
+
+public class TemplateLoader : ITemplateLoader
+{
+    private readonly IApplication _app;
+    private readonly ILocations _locations;
+    private readonly ILogger _logger;
+    private readonly IProjectRegistry _projectRegistry;
+
+    public TemplateLoader(IApplication app, IProjectRegistry projectRegistry, ILocations locations, ILogger logger)
+    {
+        _app = app;
+        _projectRegistry = projectRegistry;
+        _locations = locations;
+        _logger = logger;
+    }
+
+    public async Task<List<TemplateOption>> GetTemplates(bool isForNewProject = false)
+    {
+        _logger.LogDebug("Loading templates...");
+
+        // Only files in the templates directory are always listed; the others below are added only
+        // when creating a new project.
+        var templates = await GetFileTemplates();
+
+        if (isForNewProject)
+        {
+            // Existing project databases come before the built-in samples, so the list order is
+            // files, projects, then samples.
+            var databases = await GetProjectDatabaseTemplateOptions().ConfigureAwait(false);
+            templates.AddRange(databases);
+
+            templates.Add(new PredefinedTemplate(ReservedTemplates.GetBasicTemplate()));
+            templates.Add(new PredefinedTemplate(GetUtilitySample()));
+            templates.Add(new PredefinedTemplate(GetIrrigationSample()));
+            templates.Add(new PredefinedTemplate(GetWaterUtilitiesSample()));
+            templates.Add(new PredefinedTemplate(GetTreeSample()));
+            templates.Add(new PredefinedTemplate(ReservedTemplates.GetBasicRelationshipTemplate()));
+            // The extra sample template is offered only while advanced form features are switched
+            // on.
+            if (TemplateDesignerViewModel.AllowAdvancedFormFeatures)
+            {
+                templates.Add(new PredefinedTemplate(IxriVanHelpers.CreateIxriVanTemplate()));
+            }
+        }
+
+        _logger.LogDebug($"Found {templates.Count} existing template sources");
+        return templates;
+    }
+
+    public async Task<List<TemplateOption>> GetProjectDatabaseTemplateOptions()
+    {
+        // Each stored project becomes a template option; an empty registry adds nothing.
+        var databases = await _projectRegistry.GetAvailableProjectsStorageInfo(false, false);
+
+        var options = new List<TemplateOption>();
+        foreach (var database in databases)
+        {
+            var databaseTemplate = new DatabaseTemplate(database, _app);
+            options.Add(databaseTemplate);
+        }
+
+        return options;
+    }
+
+    public static DorneBex.DataSync.Template.ProjectTemplate GetUtilitySample()
+    {
+        var sample = DeserializeTemplate(Resources.Utilities_Standard);
+        return sample;
+    }
+
+    public static DorneBex.DataSync.Template.ProjectTemplate GetIrrigationSample()
+    {
+        var sample = DeserializeTemplate(Resources.Irrigation_Standard);
+        return sample;
+    }
+
+    public static DorneBex.DataSync.Template.ProjectTemplate GetTreeSample()
+    {
+        var sample = DeserializeTemplate(Resources.Tree_Survey_example);
+        return sample;
+    }
+
+    public static DorneBex.DataSync.Template.ProjectTemplate GetWaterUtilitiesSample()
+    {
+        var sample = DeserializeTemplate(Resources.Water_Utilities_example);
+        return sample;
+    }
+
+    /// <summary>
+    /// Built-in samples are embedded as UTF-8 JSON bytes and are parsed again on every call, so
+    /// each caller gets its own template object.
+    /// </summary>
+    private static DorneBex.DataSync.Template.ProjectTemplate DeserializeTemplate(byte[] templateBytes)
+    {
+        var json = System.Text.Encoding.UTF8.GetString(templateBytes);
+        var template = DorneBex.DataSync.Template.ProjectTemplate.Deserialize(json);
+        return template;
+    }
+
+    private async Task<List<TemplateOption>> GetFileTemplates()
+    {
+        var templates = new List<TemplateOption>();
+
+        var templatesDir = _locations.TemplatesDirectory;
+        // A missing templates directory is not an error; it simply yields no file templates.
+        if (!Directory.Exists(templatesDir))
+        {
+            return templates;
+        }
+
+        // Only the top level is searched and only .json files are considered.
+        var files = Directory.GetFiles(templatesDir, "*.json");
+        foreach (var file in files)
+        {
+            try
+            {
+                // A file that fails to load is logged and skipped, so one bad template never hides
+                // the rest.
+                var template = new FileTemplate(file);
+                await template.Load().ConfigureAwait(false);
+                templates.Add(template);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, ex.Message);
+            }
+        }
+
+        return templates;
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Galsanex.Model;
+using Galsanex.Shared;
+
+namespace Galsanex.Subscription
+{
+    /// <summary>
+    /// Raises its events with async event args so handlers can do async work before the raise
+    /// completes.
+    /// </summary>
+    public interface IAccountManager
+    {
+        UserAccount ActiveAccount { get; }
+
+        event EventHandler<AsyncEventArgs> ActiveAccountChanged;
+        event EventHandler<AsyncEventArgs> SelectedLicenseChanged;
+        event EventHandler<AsyncEventArgs> LicenseAssignmentsUpdated;
+        event EventHandler<AsyncEventArgs> AuthenticationSucceeded;
+
+        /// <summary>
+        /// Device-limit, license, trial, offline and token-refresh results come back as events
+        /// rather than return values, so callers must subscribe before starting those flows.
+        /// </summary>
+        event EventHandler<DeviceLimitReachedEventArgs> DeviceLimitReached;
+        event EventHandler<AcquireLicenseEventArgs> AcquireLicenseCompleted;
+        event EventHandler<ActivateSubscriptionTrialEventArgs> ActivateSubscriptionTrialCompleted;
+        event EventHandler<DeviceOfflineDetectedEventArgs> DeviceOfflineDetected;
+        event EventHandler<TokenRefreshFailedEventArgs> TokenRefreshFailed;
+        Task<bool> AuthenticateUserAsync();
+
+        Task SetActiveUserAccountAsync(string userId);
+
+        Task<UserAccount> RefreshActiveUserAccount();
+
+        Task<UserAccount> GetUserAccountByUserAccountIdAsync(string userAccountId);
+
+        Task<IReadOnlyList<UserAccount>> GetUserAccountsAsync();
+
+        /// <summary>
+        /// Logout reports how far it got: remote and local, local only, or Failed, which is the
+        /// zero value.
+        /// </summary>
+        Task<LogoutLevel> LogoutUserAsync(string userId);
+
+        Task<LogoutLevel> LogoutActiveUserAsync();
+
+        Task FetchLicenseAssignmentsAsync(string userAccountId);
+
+        Task<IReadOnlyList<LicenseAssignment>> GetLicenseAssignmentsByUserIdAsync(string userAccountId);
+        Task<IEnumerable<LicenseAssignment>> GetValidLicenseAssignmentsByUserIdAsync(string userAccountId);
+
+        // Needs to take both the userId and the assignmentId
+        Task SetSelectedLicenseAssignmentAsync(string userId, string licenseAssignmentId);
+
+        Task StartTrialSubscriptionAsync(string userAccountId);
+
+        Task<IReadOnlyList<SubscriptionInformation>> GetSubscriptionsByUserAccountAsync(string userAccountId);
+
+        Task AcquireLicenseTokenAsync(string userAccountId, string assignmentId);
+
+        /// <summary>
+        /// Both ids are optional, and the retry options may be null.
+        /// </summary>
+        Task<string> GetValidLicenseToken(string userAccountId = null, string licenseAssignmentId = null,
+            PollyRetryPolicyOptions options = null);
+
+        /// <summary>
+        /// The device id is optional.
+        /// </summary>
+        Task DeactivateLicenseAsync(string userId, string licenseAssignmentId, string deviceId = null);
+        Task<IEnumerable<DeviceDetails>> FetchDevicesAsync(string userAccountId, string licenseAssignment);
+
+        Task<bool> ActiveUserHasAccessTo(Scopes scope);
+
+        Task<bool> UserAccountExistsAsync();
+
+        Task<bool> CurrentUserHasValidLicenseSelectedAsync();
+
+        Task<bool> HasValidRefreshTokenAsync(string userAccountId, string licenseAssignmentId);
+
+        Task<bool> IsOnline();
+    }
+}

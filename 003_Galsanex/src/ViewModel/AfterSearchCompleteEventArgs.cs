@@ -1,0 +1,19 @@
+using Microsoft.Extensions.Logging;
+using DorneBex.Mvvm.Messaging;
+using DorneBex.Mvvm.Navigation;
+using DorneBex.Mvvm.ViewModel;
+using Galsanex.Model;
+using Galsanex.Shared;
+
+namespace Galsanex.ViewModel
+{
+    /// <summary>
+    /// Search-completion notice raised after a search finishes; carries only the results and the
+    /// limit flag from the base class.
+    /// </summary>
+    public class AfterSearchCompleteEventArgs : SearchCompleteEventArgs
+    {
+        public AfterSearchCompleteEventArgs(IReadOnlyList<RecordViewModel> searchResults, bool searchLimitHit)
+            : base(searchResults, searchLimitHit) { }
+    }
+}

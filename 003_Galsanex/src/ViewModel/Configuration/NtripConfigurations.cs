@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+using System.Linq;
+using DorneBex.Gis.Devices;
+using DorneBex.Gis.Devices.Configurations;
+using DorneBex.Gis.Ntrip;
+using Galsanex.Properties;
+using Galsanex.ViewModel.Configuration.Parameters;
+
+namespace Galsanex.ViewModel.Configuration
+{
+    public class NtripConfigurations
+    {
+        /// <summary>
+        /// Fixed ids used to look up the receiver's NTRIP settings; a different receiver result for
+        /// these ids makes the casts below throw.
+        /// </summary>
+        private const int NtripConfigurationId = -2147483647;
+
+        private const int NtripStartConfigId = -2147483643;
+
+        public NtripConfigurations(
+            IConfigurationsPageNavigator configurationsNavigator,
+            IGnssReceiver receiver)
+        {
+            ConfigurationsNavigator = configurationsNavigator;
+            Receiver = receiver;
+            NtripConfiguration = (NtripConfiguration)receiver.GetConfiguration(NtripConfigurationId);
+            NtripStartConfig = (NtripStartConfig)receiver.GetConfiguration(NtripStartConfigId);
+            NtripProfileConfiguration = new NtripProfileConfiguration();
+            NtripDiagnosticsConfiguration = new NtripDiagnosticsConfiguration();
+
+            // Order here sets the page order: profile, then start, then diagnostics.
+            ViewModels = new ReceiverConfiguration[] { NtripProfileConfiguration, NtripStartConfig, NtripDiagnosticsConfiguration }
+                .Select(c => new ReceiverConfigurationViewModel(Receiver, c, ConfigurationsNavigator)).ToList();
+
+            // Throws if the profile view model exposes no pick list parameter; only the first pick
+            // list is used.
+            NtripProfilePickList = ViewModels
+                .First(v => v.Configuration is NtripProfileConfiguration)
+                .ParametersSource.Items.OfType<PickListParameterViewModel>()
+                .First();
+        }
+
+        public PickListParameterViewModel NtripProfilePickList { get; }
+
+        public IConfigurationsPageNavigator ConfigurationsNavigator { get; }
+
+        public IGnssReceiver Receiver { get; }
+
+        public NtripConfiguration NtripConfiguration { get; }
+
+        public NtripStartConfig NtripStartConfig { get; }
+
+        public NtripProfileConfiguration NtripProfileConfiguration { get; }
+
+        public NtripDiagnosticsConfiguration NtripDiagnosticsConfiguration { get; }
+
+        public IReadOnlyList<ReceiverConfigurationViewModel> ViewModels { get; }
+    }
+}

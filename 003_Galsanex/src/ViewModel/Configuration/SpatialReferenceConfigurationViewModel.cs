@@ -1,0 +1,211 @@
+using DorneBex.Gis;
+using DorneBex.Gis.CoordinateSystems;
+using DorneBex.Gis.Devices.Configurations;
+using ProjNet.CoordinateSystems;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+using Galsanex.Model;
+using Galsanex.Properties;
+using Galsanex.ViewModel.Configuration.Parameters;
+
+namespace Galsanex.ViewModel.Configuration
+{
+    /// <summary>
+    /// Settings page for the map's coordinate reference system and the angle display format; its
+    /// changes only reach AppSettings when SaveAsync runs.
+    /// </summary>
+    public class SpatialReferenceConfigurationViewModel : ConfigurationViewModel
+    {
+        public SpatialReferenceConfigurationViewModel(IConfigurationsPageNavigator configurationsNavigator) : base(configurationsNavigator)
+        {
+            CoordinateSystemsCache = configurationsNavigator.Application.Ioc.Get<ICoordinateSystemsCache>();
+
+            // The coordinate system parameter must exist before the angular format's visibility is
+            // set, because DisplayCoordinateSystem reads its selected item.
+            CoordinateSystemParameter = CreateCoordinateSystemParameter();
+            CoordinateSystemParameter.SelectedItemChanged += OnCoordinateSystemChanged;
+
+            AngularCoordinateParameter = CreateCoordinateDisplayFormatParameter();
+            // Initial visibility follows only the system type; the SRID lookup in
+            // InvalidateAngularCoordinateParameterVisibility is asynchronous and is not awaited
+            // here.
+            AngularCoordinateParameter.Parameter.IsVisible = DisplayCoordinateSystem is CoordinateSystemType.Geographic or CoordinateSystemType.Projected;
+            AngularCoordinateParameter.SelectedItemChanged += OnAngularFormatChanged;
+
+            Application.TrackEvent("Coordinate Systems");
+        }
+
+        private void OnAngularFormatChanged(object sender, EventArgs e)
+        {
+            InvalidateState();
+        }
+
+
+        /// <summary>
+        /// A projected selection shows the angle format only when its SRID resolves to a geographic
+        /// system; a non-positive SRID has nothing to look up, so the format stays visible.
+        /// </summary>
+        private async Task InvalidateAngularCoordinateParameterVisibility()
+        {
+            if (GeographicOnly)
+            {
+                AngularCoordinateParameter.Parameter.IsVisible = false;
+                return;
+            }
+            if (CoordinateSystemParameter.SelectedItem != null && DisplayCoordinateSystem == CoordinateSystemType.Projected)
+            {
+                var srid = SelectedCoordinateSystem.Item.Srid;
+                if (srid <= 0)
+                    AngularCoordinateParameter.Parameter.IsVisible = true;
+                else
+                {
+                    // ConfigureAwait(false) means the visibility setter below may run off the UI
+                    // thread.
+                    var cs = await CoordinateSystemsCache.Lookup(srid).ConfigureAwait(false);
+                    AngularCoordinateParameter.Parameter.IsVisible = cs is GeographicCoordinateSystem;
+                }
+            }
+            else
+            {
+                AngularCoordinateParameter.Parameter.IsVisible = DisplayCoordinateSystem is CoordinateSystemType.Geographic or CoordinateSystemType.Projected;
+            }
+        }
+
+        /// <summary>
+        /// Falls back to the enum's default value when nothing is selected or the item is not a
+        /// GeographicPositionFormat pick.
+        /// </summary>
+        public GeographicPositionFormat AngularCoordinateFormat => ((PickListItem<GeographicPositionFormat>)AngularCoordinateParameter.SelectedItem)?.Item ?? default(GeographicPositionFormat);
+        public PickListParameterViewModel AngularCoordinateParameter { get; }
+
+        public CoordinateSystemPickListViewModel CoordinateSystemParameter { get; }
+
+        /// <summary>
+        /// Writes AppSettings immediately, without going through SaveAsync or HasChanges.
+        /// </summary>
+        public void ApplyExportDefault(int? projectSrid, string projectName, bool geographicOnly)
+        {
+            CoordinateSystemParameter.ApplyExportDefault(projectSrid, projectName, geographicOnly);
+
+            // Geographic-only forces 4326 "WGS84" stored as Projected; a project SRID of null or 0
+            // or below falls back to plain Geographic with no SRID or name.
+            AppSettings.CoordinateSystemSettings = geographicOnly
+                ? new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Projected, 4326, "WGS84")
+                : projectSrid is > 0
+                    ? new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Projected, projectSrid, projectName)
+                    : new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Geographic, null, null);
+        }
+
+        public bool GeographicOnly
+        {
+            get => CoordinateSystemParameter.GeographicOnly;
+            set
+            {
+                // Equal values return early so InvalidateState does not run for a no-op
+                // assignment.
+                if (CoordinateSystemParameter.GeographicOnly == value)
+                    return;
+                CoordinateSystemParameter.GeographicOnly = value;
+                InvalidateState();
+            }
+        }
+
+        public override string Description { get; }
+
+        /// <summary>
+        /// With nothing selected, Auto stands in, so SelectedCoordinateSystem is never null here.
+        /// </summary>
+        public CoordinateSystemPickListItem SelectedCoordinateSystem => CoordinateSystemParameter.SelectedItem ?? CoordinateSystemPickListItem.Auto;
+        public CoordinateSystemType DisplayCoordinateSystem => SelectedCoordinateSystem?.Type ?? CoordinateSystemType.Geographic;
+        public override string DisplayName => StringResources.Config_CoordinateReferenceSystems;
+
+        protected ICoordinateSystemsCache CoordinateSystemsCache { get; }
+
+        public override async Task SaveAsync()
+        {
+            if (!HasChanges)
+            {
+                Logger.LogDebug("No settings with changes to save");
+                return;
+            }
+
+            Logger.LogDebug("Saving spatial reference configurations");
+            // Parameters are committed before the settings object is built so that
+            // AngularCoordinateFormat and the selection reflect the committed values.
+            foreach (var parameter in Parameters.Where(parameter => parameter.HasChanges))
+            {
+                Logger.LogDebug("Saving {ParameterDisplayName}", parameter.DisplayName);
+                parameter.CommitChanges();
+            }
+
+            var srid = SelectedCoordinateSystem.Item.Srid;
+            var csName = SelectedCoordinateSystem.Item.Name;
+            Logger.LogDebug("Selected coordinate system. Srid={Srid}, Name={Name}", srid, csName);
+            // SRID 0 is stored as null for both the id and the name; a negative SRID is passed
+            // through as it is.
+            AppSettings.CoordinateSystemSettings = new CoordinateSystemSettings(
+                AngularCoordinateFormat,
+                DisplayCoordinateSystem,
+                srid == 0 ? null : (int)srid,
+                srid == 0 ? null : csName);
+            Logger.LogDebug("Set CoordinateSystemSettings. {DisplayCoordinateSystem}, {DisplaySrid}", AppSettings.CoordinateSystemSettings!.DisplayCoordinateSystem, AppSettings.CoordinateSystemSettings!.DisplaySrid);
+            await AppSettings.Save();
+            // Parameters that still report changes after the save are refreshed.
+            if (HasChanges)
+            {
+                Logger.LogDebug("Refreshing changes after save");
+                foreach (var p in Parameters.Where(p => p.HasChanges))
+                {
+                    Logger.LogDebug("Refreshing " + p.DisplayName);
+                    p.Refresh();
+                }
+            }
+            Application.TrackEvent("Save Spatial Settings", new Dictionary<string, string>
+            {
+                {"AngularCoordinateFormat", AngularCoordinateFormat.ToString()},
+                {"srid", srid.ToString()},
+                {"sridName", csName},
+                {"DisplayCoordinateSystem", DisplayCoordinateSystem.ToString()},
+            });
+        }
+
+        public (int Srid, string Name) SelectedSridInfo => (SelectedCoordinateSystem.Srid, SelectedCoordinateSystem.Name);
+
+        public async Task Load()
+        {
+            await CoordinateSystemParameter.LoadRecentSridOptions();
+        }
+
+        public CoordinateSystemPickListViewModel CreateCoordinateSystemParameter()
+        {
+            var viewModel = new CoordinateSystemPickListViewModel(AppSettings, CoordinateSystemsCache, Logger);
+            AddParameter(viewModel);
+            return viewModel;
+        }
+
+        private PickListParameterViewModel CreateCoordinateDisplayFormatParameter()
+        {
+            var options = Enum.GetValues(typeof(GeographicPositionFormat)).Cast<GeographicPositionFormat>()
+                .Select(f => new PickListItem<GeographicPositionFormat>(f, PositionFormats.ToDisplayName(f))).ToList();
+            // A stored format with no matching option, or no stored settings, selects the first
+            // enum value.
+            var selectedItem = options.FirstOrDefault(o => o.Item == AppSettings.CoordinateSystemSettings?.AngularCoordinateFormat)
+                               ?? options.First();
+            var viewModel = FromConfigurationParameter(new PickListConfigurationParameter(selectedItem, options)
+            {
+                DisplayName = StringResources.CoordinateDisplayFormat,
+                Description = StringResources.AngularCoordinateFormatDescription
+            }) as PickListParameterViewModel;
+            AddParameter(viewModel);
+            return viewModel;
+        }
+
+        private void OnCoordinateSystemChanged(object sender, EventArgs e)
+        {
+            InvalidateState();
+        }
+    }
+}

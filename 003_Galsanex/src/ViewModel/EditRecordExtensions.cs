@@ -1,0 +1,14 @@
+using DorneBex.DataSync.Model.Mutable;
+
+namespace Galsanex.ViewModel;
+
+public static class EditRecordExtensions
+{
+    /// <summary>
+    /// Completing a task archives the record, and passing false unarchives it.
+    /// </summary>
+    public static void CompleteTask(this MutableRecord record, bool isComplete)
+    {
+        record.Archived = isComplete;
+    }
+}

@@ -1,0 +1,203 @@
+using AsyncAwaitBestPractices;
+
+using DorneBex.DataSync;
+using DorneBex.DataSync.Model;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm.ViewModel;
+
+using Microsoft.Extensions.Logging;
+
+using Galsanex.Auth;
+using Galsanex.ViewModel.TraitDataValues;
+using Galsanex.ViewModel.TraitDataValues.Editors;
+
+using AppStrings = Galsanex.Properties.StringResources;
+
+#nullable enable
+
+namespace Galsanex.ViewModel;
+
+public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, IRecordEditor
+{
+    private async Task SaveWithCompletionPrompt()
+    {
+        if (!ValidateTraits())
+        {
+            Logger.LogWarning($"Failed to save {FinalRecordType.Name}");
+            return;
+        }
+
+        // The prompt appears only for an incomplete task form that has a state field whose current
+        // state is completable; otherwise saving goes ahead with no question.
+        if (!IsComplete && IsTaskForm && RecordTraits.Any(rva => rva is StateTraitDataEditor {CurrentState.Completable: true}))
+        {
+            UserNotification.ShowSuccess(AppStrings.EditRecord_MarkTaskCompletedPrompt,
+                    AppStrings.EditRecord_CompleteTaskQuestion,
+                    NotificationAction.ForAction(() =>
+                        {
+                            Record.CompleteTask(true);
+                            SaveAndCloseAsync().SafeFireAndForget(Logger);
+                        }, AppStrings.EditRecord_Complete, true),
+                    NotificationAction.ForAction(() => SaveAndCloseAsync().SafeFireAndForget(Logger), AppStrings.EditRecord_DontComplete, true),
+                    NotificationAction.NoOp(AppStrings.Cancel))
+                .SafeFireAndForget();
+            // The notification actions run the save themselves, so returning here avoids a second
+            // save. Cancel leaves the record unsaved and the screen open.
+            return;
+        }
+
+        await SaveAndCloseAsync().ConfigureAwait(false);
+    }
+
+    private async Task SaveAndClose()
+    {
+        if (await PermissionsAccessNotification.CheckPermissionsAndNotifyIfNecessary(Storage.CurrentUser, Permissions.Write, AppStrings.EditRecord_NoWritePermission) is not null)
+        {
+            Logger.LogWarning($" {Storage.CurrentUser?.Role} role cannot save record");
+            return;
+        }
+
+        var shouldHide = false;
+
+        try
+        {
+            // The progress message is disposed when this block ends, which is before the finally
+            // hides the screen.
+            await using var progress = await ProgressMessage.ShowAsync().ConfigureAwait(false);
+            Logger.LogInformation($"User is saving record: {Record.Id}");
+
+            _savingTask = Save();
+            var saved = await _savingTask.ConfigureAwait(false);
+
+            if (saved)
+            {
+                _savingTask = null;
+                shouldHide = true;
+            }
+            else
+            {
+                Logger.LogWarning("Save failed, cannot close");
+            }
+        }
+        catch (Exception ex)
+        {
+            Logger.LogError(ex, ex.Message);
+            await UserNotification.ShowError(ex.Message, AppStrings.EditRecord_FailedToSave);
+        }
+        finally
+        {
+            // Cleared on every path, including failure and exceptions, so a later Back can start a
+            // new save rather than wait on a finished task.
+            _savingTask = null;
+
+            // The screen hides only after a successful save; after a failure it stays open so the
+            // entries are kept.
+            if (shouldHide)
+            {
+                await FindRootParent().Hide().ConfigureAwait(false);
+            }
+        }
+    }
+
+    private async Task Back()
+    {
+        if (!FindRootParent().Message.IsActive())
+        {
+            Logger.LogWarning("Cannot save record, screen is no longer active");
+            return;
+        }
+
+        // Copied to a local so the null check and the await see the same task even if SaveAndClose
+        // clears the field meanwhile.
+        var savingTask = _savingTask;
+        // A tap while a save is running waits for that save instead of starting another, so one
+        // record is never written twice.
+        if (savingTask != null)
+        {
+            Logger.LogWarning("Record save and close was already in process");
+            await savingTask;
+            return;
+        }
+
+        await Task.Run(SaveAndClose);
+    }
+
+    private async Task SaveTraitData(IRecordValueEditor? selected)
+    {
+        if (selected == null)
+        {
+            Selected = null;
+            return;
+        }
+
+        if (RecordTraits == null)
+        {
+            return;
+        }
+
+        Logger.LogDebug("Selecting field '{SelectedText}'", selected.Text);
+
+        RecordValueEditor? trait = null;
+        foreach (var traitValueEditor in RecordTraits)
+        {
+            // Every editor except the chosen one is deselected, leaving at most one selected.
+            if (!ReferenceEquals(traitValueEditor, selected))
+            {
+                traitValueEditor.IsSelected = false;
+            }
+            else
+            {
+                trait = traitValueEditor;
+            }
+        }
+
+        if (trait == null)
+        {
+            Logger.LogError("Failed to find trait matching {RecordValueEditor}", selected);
+            return;
+        }
+
+        // Reselecting the current field is a no-op, so OnSelected is not run again.
+        if (ReferenceEquals(Selected, trait) && trait.IsSelected)
+        {
+            Logger.LogDebug("field already selected");
+            return;
+        }
+
+        // Subsection headers are marked selected but never become the current field.
+        if (!trait.Trait.IsSubsection())
+        {
+            Selected = trait;
+        }
+
+        trait.IsSelected = true;
+        if (selected.Trait.DataType == DataType.Scrollpane
+            && selected.Trait.ValueType is 2 or 3)
+        {
+            // If we are navigating to a tab, we don't want to select the underlining record trait
+            Selected = null;
+            ShowTab(trait).SafeFireAndForget(Logger);
+        }
+        else if (selected.TraitData != null)
+        {
+            Logger.LogInformation("Selected field '{SelectedText}'", selected.Text);
+            await selected.TraitData.OnSelected();
+        }
+    }
+
+    private async Task ReShow(bool isEdit)
+    {
+        Logger.LogInformation($"Re-showing {Name} {(isEdit ? "for edit" : "recordType")}");
+        if (_invalidateFieldsOnReload)
+        {
+            var records = await GetRecordTypeTraitViewModels(FinalRecordType);
+            await FinishLoadRecordTypeTraits(records);
+            // Reset only after the reload has finished, so if loading throws, the next ReShow
+            // tries again.
+            _invalidateFieldsOnReload = false;
+        }
+
+        await LoadHistoricalData();
+    }
+}

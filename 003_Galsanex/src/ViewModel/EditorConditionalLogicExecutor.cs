@@ -1,0 +1,343 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Threading.Tasks;
+using AsyncAwaitBestPractices;
+using CommunityToolkit.Mvvm.ComponentModel;
+using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model.Logic;
+using DorneBex.DataSync.Model.MetaData;
+using DorneBex.DataSync.Model.Query;
+using DorneBex.Mvvm.Notification;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using Galsanex.Properties;
+using Galsanex.ViewModel.TraitDataValues.Editors;
+
+namespace Galsanex.ViewModel;
+
+public partial class EditorConditionalLogicExecutor : IDisposable
+{
+    private List<ConditionMonitor>? _conditionMonitors;
+    private bool? _conditionsRequirementMet;
+    private StyleMetaData? _setStyle;
+
+    /// <summary>
+    /// Evaluation waits until the editor has loaded, because the fields to watch are only known
+    /// then.
+    /// </summary>
+    public EditorConditionalLogicExecutor(IRecordEditor recordEditor, RecordTypeTrait conditionalRecordTypeTrait)
+    {
+        RecordEditor = recordEditor;
+        Logger = RecordEditor.Logger;
+        ConditionalRecordTypeTrait = conditionalRecordTypeTrait;
+        ConditionData = conditionalRecordTypeTrait.MetaData.ConditionalLogic;
+
+        if (RecordEditor.Loaded)
+        {
+            StartConditionalLogicEvaluation();
+        }
+        else
+        {
+            RecordEditor.LoadComplete += OnRecordEditorLoaded;
+        }
+    }
+
+    public bool? ConditionsRequirementMet
+    {
+        get => _conditionsRequirementMet;
+        // Only a change from one known value to another fires the actions, so repeated evaluations
+        // with the same result do nothing.
+        private set
+        {
+            if (_conditionsRequirementMet == value)
+            {
+                return;
+            }
+
+            _conditionsRequirementMet = value;
+            if (value != null)
+            {
+                OnAllConditionsMetChanged(value.Value).SafeFireAndForget();
+            }
+        }
+    }
+
+    public IRecordEditor RecordEditor { get; }
+
+    public RecordTypeTrait ConditionalRecordTypeTrait { get; }
+
+    public ILogger? Logger { get; set; }
+
+    public ConditionalActionMetaData? ConditionData { get; }
+
+    private bool IsAny { get; set; }
+
+    public void Dispose()
+    {
+        RecordEditor.PropertyChanged -= OnRecordEditorPropertyChanged;
+        RecordEditor.LoadComplete -= OnRecordEditorLoaded;
+    }
+
+    /// <summary>
+    /// Resetting the style clears this rule's style, then runs every other rule whose style action
+    /// currently applies again, so a style set by another rule is restored.
+    /// </summary>
+    private async Task ExecuteStyleAction(ConditionalAction action)
+    {
+        if (action.Type == ConditionalActionType.ResetStyle)
+        {
+            if (_setStyle != null)
+            {
+                Logger.LogInformation("Resetting conditional record style");
+                RecordEditor.Record!.Style = null;
+                RecordEditor.Invalidate();
+
+                if (RecordEditor.Conditions?.Count > 0)
+                {
+                    foreach (var condition in RecordEditor.Conditions)
+                    {
+                        if (condition == this)
+                        {
+                            continue;
+                        }
+
+                        var conditionData = condition.ConditionData;
+                        if (conditionData?.ThenActions?.Length > 0 && conditionData.ThenActions.Any(a => a.Type == ConditionalActionType.SetStyle) &&
+                            condition.ConditionsRequirementMet == true)
+                        {
+                            await condition.OnAllConditionsMetChanged(true);
+                        }
+
+                        if (condition.ConditionData?.ElseActions?.Length > 0 && condition.ConditionData.ElseActions.Any(a => a.Type == ConditionalActionType.SetStyle) &&
+                            condition.ConditionsRequirementMet == false)
+                        {
+                            await condition.OnAllConditionsMetChanged(false);
+                        }
+                    }
+                }
+            }
+
+            return;
+        }
+
+        StyleMetaData? style;
+        if (action.Data is StyleMetaData data)
+        {
+            style = data;
+        }
+        else if (action.Data is JObject jObject)
+        {
+            // A style this rule has already parsed is reused, so the data is read into a style
+            // only once.
+            style = _setStyle ?? jObject.ToObject<StyleMetaData>();
+        }
+        else
+        {
+            Logger.LogWarning($"Unable to extract style from {action.Data}");
+            Logger.LogError("Failed to extract style from conditional action meta data");
+            return;
+        }
+
+        _setStyle = style;
+        Logger.LogInformation("Setting conditional record style");
+        RecordEditor.Record!.Style = style;
+        RecordEditor.Invalidate();
+    }
+
+    /// <summary>
+    /// A failed set-value action is logged and shown to the user as a message rather than passed up
+    /// to the caller.
+    /// </summary>
+    private async Task SetValue(TraitDataEditor traitDataEditor, object actionData)
+    {
+        try
+        {
+            await traitDataEditor.ExecuteConditionalSetValueAction(this, actionData);
+        }
+        catch (Exception e)
+        {
+            Logger.LogError(e, "Failed to set conditional value");
+            await ToastNotification.ShowError(string.Format(StringResources.ConditionalLogic_SetValueFailedFormat, actionData, traitDataEditor.TraitName));
+        }
+    }
+
+    /// <summary>
+    /// Drops the old monitors and builds new ones, because the field editors they watch were
+    /// replaced.
+    /// </summary>
+    private void InvalidateConditionMonitors()
+    {
+        if (_conditionMonitors != null)
+        {
+            foreach (var monitor in _conditionMonitors)
+            {
+                monitor.Dispose();
+            }
+
+            _conditionMonitors = null;
+        }
+
+        if (ConditionData?.ConditionFilters == null)
+        {
+            Logger.LogWarning("No condition filters found to monitor");
+            return;
+        }
+
+        foreach (var condition in ConditionData.ConditionFilters)
+        {
+            MonitorConditionMet(condition);
+        }
+    }
+
+    private void OnRecordEditorLoaded(object? sender, EventArgs e)
+    {
+        // This is a one-time setup, so the handler is removed before evaluation starts.
+        RecordEditor.LoadComplete -= OnRecordEditorLoaded;
+        StartConditionalLogicEvaluation();
+    }
+
+    private void OnRecordEditorPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName!.Equals(nameof(IRecordEditor.RecordTraits)))
+        {
+            InvalidateConditionMonitors();
+        }
+    }
+
+    private void MonitorConditionMet(TraitFilter condition)
+    {
+        if (condition?.TraitId == null)
+        {
+            Logger.LogError("Cannot monitor conditional logic on null trait ID");
+            return;
+        }
+
+        if (RecordEditor.RecordTraits != null)
+        {
+            var editors = RecordEditor.RecordTraits.Where(t => t.Trait.Id == condition.TraitId).ToArray();
+            // A condition is watched only when exactly one field matches its trait; none or
+            // several is reported as a warning.
+            if (editors.Length != 1)
+            {
+                Logger.LogWarning("Failed to find field on recordType that matches condition: '" + condition.DisplayName + "'");
+                ToastNotification.ShowWarning(string.Format(StringResources.ConditionalLogic_EvaluationFailedFormat, condition.DisplayName)).SafeFireAndForget();
+                return;
+            }
+
+            // The chain operator of the last filter is skipped when there are several, because it
+            // has nothing after it to join, so the flag follows the last filter that does join.
+            if (ConditionData!.ConditionFilters?.Length is not > 1 || ConditionData.ConditionFilters!.LastOrDefault() != condition)
+            {
+                IsAny = condition.ChainLogic == LogicOperator.OR;
+            }
+
+            // Created lazily, so it stays null when no condition can be monitored.
+            _conditionMonitors ??= [];
+            var monitor = new ConditionMonitor(this, editors[0], condition);
+            _conditionMonitors.Add(monitor);
+            monitor.StartMonitoring();
+        }
+    }
+
+    private partial class ConditionMonitor : IDisposable
+    {
+        private bool? _isMet;
+
+        public ConditionMonitor(EditorConditionalLogicExecutor parent, RecordValueEditor traitViewModel, TraitFilter filter)
+        {
+            Parent = parent;
+            TraitViewModel = traitViewModel;
+            Filter = filter;
+        }
+
+        private EditorConditionalLogicExecutor Parent { get; }
+
+        private ILogger? Logger => Parent.Logger;
+
+        private RecordValueEditor TraitViewModel { get; }
+
+        private TraitFilter Filter { get; }
+
+        private TraitDataEditor? TraitData { get; set; }
+
+        public bool? IsMet
+        {
+            get => _isMet;
+            set
+            {
+                if (_isMet == value)
+                {
+                    return;
+                }
+
+                _isMet = value;
+                if (value != null)
+                {
+                    Parent.OnIndividualConditionMetChanged(value.Value);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            if (TraitData != null)
+            {
+                TraitData.PropertyChanged -= OnTraitDataPropertyChanged;
+            }
+
+            TraitViewModel.PropertyChanged -= OnTraitPropertyChanged;
+        }
+
+        /// <summary>
+        /// The field editor can swap its value editor, so the swap is watched as well as the
+        /// current value.
+        /// </summary>
+        public void StartMonitoring()
+        {
+            TraitViewModel.PropertyChanged += OnTraitPropertyChanged;
+            if (TraitViewModel.TraitData != null)
+            {
+                MonitorTraitDataForCondition(TraitViewModel.TraitData);
+            }
+        }
+
+        private void OnTraitPropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName!.Equals(nameof(TraitViewModel.TraitData)) && TraitViewModel.TraitData != null && TraitViewModel.TraitData != TraitData)
+            {
+                MonitorTraitDataForCondition(TraitViewModel.TraitData);
+            }
+        }
+
+        private void MonitorTraitDataForCondition(TraitDataEditor traitData)
+        {
+            // The handler is moved from the old value editor to the new one, so an old editor can
+            // no longer trigger evaluation.
+            if (TraitData != null)
+            {
+                TraitData.PropertyChanged -= OnTraitDataPropertyChanged;
+            }
+
+            TraitData = traitData;
+
+            if (TraitData != null)
+            {
+                TraitData.PropertyChanged += OnTraitDataPropertyChanged;
+            }
+            
+            // Evaluates right away, so the result reflects the current value before any change
+            // comes in.
+            EvaluateCondition();
+        }
+
+        private void OnTraitDataPropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName!.Equals(nameof(TraitData.DisplayValue)))
+            {
+                EvaluateCondition();
+            }
+        }
+    }
+}

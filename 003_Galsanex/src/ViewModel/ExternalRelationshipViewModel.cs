@@ -1,0 +1,19 @@
+using DorneBex.DataSync.Model;
+
+namespace Galsanex.ViewModel
+{
+	public class ExternalRelationshipViewModel : RecordTypeTraitItemViewModel
+	{
+        public ExternalRelationshipViewModel(EditRecordTypeViewModel parent, RecordTypeTrait recordTypeTrait) : base(parent, recordTypeTrait, recordTypeTrait.RecordType)
+		{
+			// Label comes from the linked record type's name.
+			Name = recordTypeTrait.RecordType.Name;
+		}
+
+		/// <summary>
+		/// Prefix is prepended to the base data type name, so the external marker always appears
+		/// first.
+		/// </summary>
+		public override string DataTypeName => Properties.StringResources.RecordTypeTrait_ExternalPrefix + base.DataTypeName;
+	}
+}

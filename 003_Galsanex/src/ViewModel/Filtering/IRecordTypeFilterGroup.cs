@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using DorneBex.DataSync.Model;
+
+namespace Galsanex.ViewModel.Filtering;
+
+/// <summary>
+/// Field filters for one record type.
+/// </summary>
+public interface IRecordTypeFilterGroup
+{
+    RecordType RecordType { get; }
+
+    IEnumerable<IEditableTraitFilter> TraitFilterOptions { get; }
+
+    IList<IAppliedTraitFilter> GetAppliedTraitFilters();
+}

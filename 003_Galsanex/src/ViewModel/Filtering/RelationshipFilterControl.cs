@@ -1,0 +1,148 @@
+using System.Threading.Tasks;
+using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model.Mutable;
+using DorneBex.DataSync.Model.Query;
+using Galsanex.Model;
+using Galsanex.ViewModel.TraitDataValues.Editors;
+
+namespace Galsanex.ViewModel.Filtering;
+
+/// <summary>
+/// Filters records by the records a link trait points to; the chosen links are held by ArrayEditor
+/// and restored from an existing filter on Load.
+/// </summary>
+public class RelationshipFilterControl : TraitFilterControlViewModel
+{
+    public const string RecordIdKey = "id";
+
+    private bool _isRelationshipSelectorVisible = true;
+
+    public RelationshipFilterControl(
+        IProjectStorage storage,
+        RecordTypeTrait recordTypeTrait,
+        TraitFilter existingFilter) : base(storage, recordTypeTrait, existingFilter)
+    {
+        // The empty-id record only gives the value editor a record of the right type to edit
+        // against; it is never looked up in storage here.
+        MutableRecord record = new MutableRecord(string.Empty, recordTypeTrait.RecordType);
+
+        RecordValueEditor editor = new RecordValueEditor(RecordTypeTrait, record, storage, storage.App.Ioc.Get<IAppSettings>(), storage.Logger);
+
+        MutableLinkTraitData value = new MutableLinkTraitData(recordTypeTrait.Trait);
+
+        ArrayEditor = new RelationshipListEditor(editor, value);
+
+        // Starts valid because IsNull and IsNotNull need no chosen link.
+        IsValid = true;
+    }
+
+    public bool IsRelationshipSelectorVisible
+    {
+        get => _isRelationshipSelectorVisible;
+        set => SetProperty(ref _isRelationshipSelectorVisible, value);
+    }
+
+    public RelationshipListEditor ArrayEditor { get; }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+
+        if (disposing)
+        {
+            ArrayEditor.Dispose();
+        }
+    }
+
+    protected override void SetSelectedComparison(ComparisonTypeViewModel value)
+    {
+        base.SetSelectedComparison(value);
+
+        // Null checks compare against nothing, so the link picker is hidden for them and shown for
+        // every other comparison.
+        IsRelationshipSelectorVisible = value.Comparison != Comparison.IsNull
+            && value.Comparison != Comparison.IsNotNull;
+    }
+
+    /// <summary>
+    /// Only equality and null checks apply to links; ordering, prefix and range comparisons are
+    /// turned away, and unlisted values fall back to the base rule.
+    /// </summary>
+    protected override bool IsSupportedComparison(Comparison comparison)
+    {
+        switch (comparison)
+        {
+            case Comparison.Equal:
+            case Comparison.NotEqual:
+                return true;
+            case Comparison.GreaterThan:
+            case Comparison.GreaterThanEqual:
+            case Comparison.LessThan:
+            case Comparison.LessThanEqual:
+            case Comparison.StartsWith:
+            case Comparison.StartsWithIgnoreCase:
+                return false;
+            case Comparison.IsNull:
+            case Comparison.IsNotNull:
+                return true;
+            case Comparison.Between:
+                return false;
+            default:
+                return base.IsSupportedComparison(comparison);
+        }
+    }
+
+    public override async Task Load()
+    {
+        await base.Load();
+
+        await ArrayEditor.LoadAsync();
+        // Set after LoadAsync so loading cannot reset it.
+        ArrayEditor.Search.IsSearchAlwaysVisible = true;
+
+        if (ExistingFilter != null)
+        {
+            // Selecting the saved comparison first keeps the picker's visibility in step with it
+            // before links are added.
+            SelectComparison(ExistingFilter.Comparison);
+
+            // If the top filter has no record id token or its record cannot be found, nested
+            // filters are skipped too, since they are only read after the first link.
+            if (await GetRelationshipFilterValue(ExistingFilter) is not { } existingRelationship)
+            {
+                return;
+            }
+
+            await ArrayEditor.AddLink(existingRelationship.ToViewModel(Storage!));
+
+            // Nested filters each carry one more linked record; those without a resolvable id are
+            // skipped rather than ending the load.
+            if (ExistingFilter.NestedFilters?.Count > 0)
+            {
+                foreach (TraitFilter filter in ExistingFilter.NestedFilters)
+                {
+                    if (await GetRelationshipFilterValue(filter) is { } nestedRelationship)
+                    {
+                        await ArrayEditor.AddLink(RecordViewModel.Create(nestedRelationship, Storage!));
+                    }
+                }
+            }
+        }
+        else
+        {
+            SelectComparison(Comparison.Equal);
+        }
+    }
+
+    private async Task<Record?> GetRelationshipFilterValue(TraitFilter existingFilter)
+    {
+        // A missing "id" token means there is no record to look up, so null is returned without
+        // touching storage.
+        string? value = await GetFilterToken(existingFilter, RecordIdKey).ConfigureAwait(false);
+
+        return value is null
+            ? null
+            : await Storage!.PersistentApp.Records.GetRecord(value, RecordTypeTrait.RecordType)
+                .ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,11 @@
+using DorneBex.DataSync.IO;
+
+namespace Galsanex.ViewModel;
+
+/// <summary>
+/// Items indexed by a geographic bounding box, for example in a spatial quad tree.
+/// </summary>
+public interface IQuadItem
+{
+    GeographicBoundingBox Box { get; }
+}

@@ -1,0 +1,9 @@
+using DorneBex.Gis.Geometry;
+
+namespace Galsanex.ViewModel.Map;
+
+/// <summary>
+/// The click position is scaled, not raw screen pixels.
+/// </summary>
+public record TileClickInformation(TileCoordinates Coordinates,
+                                   Point2D ScaledClickPosition);

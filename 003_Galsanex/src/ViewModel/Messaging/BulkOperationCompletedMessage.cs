@@ -1,0 +1,10 @@
+using DorneBex.Mvvm.Notification;
+
+namespace Galsanex.ViewModel.Messaging;
+
+/// <summary>
+/// Marker message with no payload; receivers only learn that a bulk operation finished.
+/// </summary>
+public class BulkOperationCompletedMessage : AsyncMessage
+{
+}

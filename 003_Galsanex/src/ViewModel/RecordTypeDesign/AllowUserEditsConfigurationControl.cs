@@ -1,0 +1,54 @@
+using CommunityToolkit.Mvvm.Input;
+using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Properties;
+
+namespace Galsanex.ViewModel.RecordTypeDesign;
+
+public class AllowUserEditsConfigurationControl : EditControlViewModel
+{
+    private bool _userCanAdd;
+    private bool _userCanDelete;
+
+    public AllowUserEditsConfigurationControl(ITraitConfiguration trait)
+        : base(trait, StringResources.Config_UserEditable)
+    {
+        // Only UserCanAdd is read from the stored options.
+        var data = Trait.MetaData?.SelectListOptions;
+        if (data != null)
+        {
+            if (data.UserCanAdd.HasValue)
+                UserCanAdd = data.UserCanAdd.Value;
+        }
+    }
+
+    public bool UserCanAdd
+    {
+        get => _userCanAdd;
+        set => SetProperty(ref _userCanAdd, value);
+    }
+
+    public bool UserCanDelete
+    {
+        get => _userCanDelete;
+        set => SetProperty(ref _userCanDelete, value);
+    }
+
+    public override bool HasChanges
+    {
+        // Missing list options always count as a change. A null UserCanDelete compares as false.
+        get => RecordTypeTrait.Trait.MetaData?.SelectListOptions is not { } listMetaData
+               || listMetaData.UserCanAdd != UserCanAdd
+               || (listMetaData.UserCanDelete ?? false) != UserCanDelete;
+    }
+
+    public override async Task CommitChanges()
+    {
+        await DetermineEditMode(commitImmediately: true);
+
+        // Only UserCanAdd is replaced; other option fields carry over through the record copy.
+        var traitMetaData = Trait.MetaData?.SelectListOptions ?? new SelectListOptions();
+        traitMetaData = traitMetaData with {UserCanAdd = UserCanAdd};
+
+        Trait.MetaData = (Trait.MetaData ?? new TraitMetaData()) with {SelectListOptions = traitMetaData};
+    }
+}

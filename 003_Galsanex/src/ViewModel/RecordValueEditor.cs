@@ -1,0 +1,306 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model.Mutable;
+using DorneBex.DataSync.Model.TraitData;
+using Microsoft.Extensions.Logging;
+using Galsanex.Model;
+using Galsanex.Properties;
+using Galsanex.ViewModel.TraitDataValues.Editors;
+
+namespace Galsanex.ViewModel;
+
+/// <summary>
+/// Standard implementation of a form field, containing a trait. 
+/// </summary>
+public partial class RecordValueEditor : MenuItem<RecordTypeTrait>, IRecordValueEditor, IRecordTypeTab
+{
+    private bool _required;
+    private TraitDataEditor _traitData;
+    /// <summary>
+    /// Determines if this form field is conditionally showing. 
+    /// </summary>
+    private bool _isShowing;
+
+    public RecordType RecordType => RecordTypeTrait.RecordType;
+    public IAppSettings AppSettings { get; }
+
+    public AppIcon TraitIcon
+    {
+        get => Icon;
+        set
+        {
+            Icon = value;
+            OnPropertyChanged();
+        }
+    }
+
+    /// <summary>
+    /// Position among visible fields only, so hidden fields do not break the alternating stripes;
+    /// the second, fourth, and later visible fields get the alternate background. This is false
+    /// when there is no record editor or the field is not visible.
+    /// </summary>
+    public bool AlternateBackground => RecordEditor?.RecordTraits?.Where(t => t.IsVisible).ToList().IndexOf(this) % 2 == 1;
+
+    /// <summary>
+    /// Flags that this field should be showing. This is determined by the FieldRequirement(s) for this field.
+    /// </summary>
+    public bool IsShowing
+    {
+        // A field shows only when its requirement allows it and it is visible at all.
+        get => _isShowing && IsVisible;
+        set
+        {
+            if (SetProperty(ref _isShowing, value))
+            {
+                OnPropertyChanged(nameof(IsConditionallyHidden));
+            }
+        }
+    }
+
+    /// <summary>
+    /// Shortcut to flag this field as hidden - not showing but is otherwise visible. Contradicts
+    /// IsShowing, which flags a field as always visible. 
+    /// </summary>
+    public bool IsConditionallyHidden => !_isShowing && IsVisible;
+    public IRecordEditor RecordEditor { get; }
+    public string TabBarColor => (RecordEditor as EditRecordViewModel)?.Color;
+    public Trait Trait => RecordTypeTrait.Trait;
+
+    /// <summary>
+    /// Determines if this form field is required. 
+    /// </summary>
+    public bool Required
+    {
+        get => _required;
+        set => SetProperty(ref _required, value);
+    }
+
+    /// <summary>
+    /// UI for the trait data - may be null before LoadProperties()
+    /// </summary>
+    public TraitDataEditor TraitData
+    {
+        get => _traitData;
+        private set => SetProperty(ref _traitData, value);
+    }
+
+    /// <summary>
+    /// In the RTE screen, this is temporary storage as the RTE screen has no data attached
+    /// </summary>
+    public IProjectStorage Storage { get; }
+
+    public RecordTypeTrait RecordTypeTrait => Key;
+    public MutableRecord Record { get; }
+    /// <summary>
+    /// While loading, navigation is swallowed by a command that only logs, so the user cannot leave
+    /// a field whose editor is half built. A new command is created on every read.
+    /// </summary>
+    public ICommand NextCommand => IsLoading ? new RelayCommand(PreventNav) : RecordEditor?.NextCommand;
+    public ICommand PreviousCommand => IsLoading ? new RelayCommand(PreventNav) : RecordEditor?.PreviousCommand;
+
+    public bool IsLoading { get; private set; }
+
+    public virtual bool SupportsDataEntry => true;
+
+    public bool LoadDisplayTextOnly { get; set; }
+
+    public IAppServiceContainer Services => RecordEditor.App.Ioc;
+
+    public IApplication App => RecordEditor?.App ?? Storage.App;
+
+    public override bool IsSelected
+    {
+        get => base.IsSelected;
+        set
+        {
+            if (base.IsSelected != value)
+            {
+                // Dropping focus on deselect keeps a hidden field's editor from still claiming
+                // input focus.
+                if (!value)
+                {
+                    if (TraitData != null && TraitData.IsFocused)
+                    {
+                        TraitData.IsFocused = false;
+                    }
+                }
+                if (value)
+                {
+                    // Only start a selection when the editor is not already on this field and the
+                    // field is one of its visible form fields, so a selection made by the record
+                    // editor does not trigger another request back to it.
+                    if (RecordEditor?.Selected != this && RecordEditor != null && RecordEditor.VisibleFormFields.Contains(this))
+                    {
+                        // Selection runs without being awaited, so base.IsSelected is set below
+                        // before the record editor has finished selecting this field; failures are
+                        // logged rather than thrown from the setter.
+                        Select().SafeFireAndForget(Logger);
+                    }
+                }
+                base.IsSelected = value;
+                OnPropertyChanged(nameof(Abbreviation));
+            }
+        }
+    }
+
+    /// <summary>
+    /// Sets <see cref="MenuItem{T}.IsSelected"/> to true on this instance. 
+    /// </summary>
+    /// <returns>A task object that completes when this instance has been sucessfully selected</returns>
+    protected override async Task Select()
+    {
+        if (RecordEditor != null)
+        {
+            await RecordEditor.Select(this);
+            if (!IsSelected)
+            {
+                Logger.LogWarning("Field '{text}' was not selected after request", Text);
+            }
+        }
+    }
+
+    private void PreventNav()
+    {
+        Logger.LogDebug("Navigation is being prevented while view models are loading");
+    }
+
+    /// <summary>
+    /// Load the appropriate Property Editor
+    /// </summary>
+    /// <param name="existing">If a <paramref name="existing"/> value is provided, the editor initializes with the value of <paramref name="existing"/> as the <see cref="TraitString.DisplayText">DisplayText</see></param>
+    /// <returns></returns>
+    public async Task Load(TraitDataBase existing = null)
+    {
+        // Set the icon before loading so the field has one even if the editor fails to load; the
+        // editor's own icon replaces it afterwards.
+        TraitIcon = RecordTypeTrait.GetIcon() ?? Trait?.GetIcon() ?? default;
+        // IsLoading raises no change notification, so bindings see it only when they next read
+        // NextCommand or PreviousCommand.
+        IsLoading = true;
+        try
+        {
+            LoadRecordTypeTrait();
+            await LoadTraitDataEditor(existing);
+        }
+        finally
+        {
+            // Cleared in finally so a failed load never leaves navigation blocked.
+            IsLoading = false;
+        }
+    }
+
+    /// <summary>
+    /// If a property change occurs that could cause the underlying 
+    /// </summary>
+    /// <returns>A task that completes when the reload is complete</returns>
+    public async Task Reload()
+    {
+        LoadRecordTypeTrait();
+        // Assumes Load has already run; TraitData is null before that.
+        await TraitData.LoadAsync();
+    }
+
+    private async Task LoadTraitDataEditor(TraitDataBase existing)
+    {
+        TraitDataEditor traitDataEditor = TraitDataEditor.Create(this, existing);
+        await SetTraitDataViewModel(traitDataEditor);
+        // AppIcon.none means the editor has no icon of its own, so the icon from the record type
+        // trait or trait is kept.
+        if (TraitData != null && TraitData.TraitIcon != AppIcon.none)
+        {
+            TraitIcon = TraitData.TraitIcon;
+            Color = TraitData.TraitIconColor;
+        }
+    }
+
+    private async Task SetTraitDataViewModel(TraitDataEditor traitData)
+    {
+        Stopwatch sw = Stopwatch.StartNew();
+        var old = TraitData;
+        // Unsubscribe the old editor before replacing it so it can no longer raise change events
+        // on this field.
+        UnsubscribeTraitData(old);
+        TraitData = traitData;
+        if (!TraitData.IsLoaded)
+        {
+            await TraitData.LoadAsync();
+        }
+        else
+        {
+            Logger.LogDebug($"Traitdata {traitData.TraitName} was already loaded previously");
+        }
+
+        // Subscribe only after loading, so changes raised during the load are not forwarded.
+        TraitData.PropertyChanged += OnTraitDataPropertyChanged;
+        if (sw.ElapsedMilliseconds > 10)
+        {
+            Logger.LogDebug($"Loaded {Text} after {sw.ElapsedMilliseconds} ms");
+        }
+    }
+
+    private void OnTraitDataPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // Only DisplayValue changes are passed on, as a change of TraitData, so bindings reading
+        // through TraitData refresh.
+        if (e.PropertyName.Equals(nameof(TraitData.DisplayValue)))
+        {
+            OnPropertyChanged(nameof(TraitData));
+        }
+    }
+
+    /// <summary>
+    /// Attempts to save the edited value into the <see cref="Record"/>'s value for the <see cref="RecordTypeTrait"/>
+    /// </summary>
+    /// <returns>A task that completes when the value has been committed or the error has been shown</returns>
+    public async Task Commit()
+    {
+        if (TraitData != null)
+        {
+            await TraitData.Commit();
+        }
+        else
+        {
+            Logger.LogError("Trait data was not loaded when save was called");
+            // With no editor there is nothing to commit; the user is told the save failed for this
+            // trait instead of an exception being thrown.
+            await ToastNotification.ShowError(string.Format(StringResources.RecordValueEditor_ErrorSaving,
+                RecordTypeTrait?.Trait.Name));
+        }
+    }
+
+    public bool CanSave(out string reason)
+    {
+        // A null editor means Load has not finished, so saving is refused with a still-loading
+        // reason.
+        if (TraitData == null)
+        {
+            reason = StringResources.RecordValueEditor_FormStillLoading;
+            return false;
+        }
+        return TraitData.CanSave(out reason);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+
+        if (disposing)
+        {
+            // Unsubscribe before disposing the editor so no event reaches a field that is being
+            // torn down.
+            UnsubscribeTraitData(TraitData);
+            TraitData?.Dispose();
+            RecordTypeTrait.Updated -= OnRecordTypeTraitUpdated;
+        }
+    }
+
+    ILogger IRecordValueEditor.Logger => Logger;
+}

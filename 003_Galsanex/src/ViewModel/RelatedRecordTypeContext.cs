@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using DorneBex.DataSync.Model;
+
+namespace Galsanex.ViewModel;
+
+/// <summary>
+/// Holds the origin record and its subsection traits together with the external related record type
+/// and its relationship traits.
+/// </summary>
+public record RelatedRecordTypeContext(Record Origin, ICollection<RecordTypeTrait> OriginSubsectionTraits, RecordType ExternalRelatedRecordType, ICollection<RecordTypeTrait> ExternalRelationshipTraits);

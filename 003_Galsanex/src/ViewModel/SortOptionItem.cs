@@ -1,0 +1,41 @@
+using DorneBex.DataSync;
+using DorneBex.Mvvm.ViewModel;
+using System;
+using System.Threading.Tasks;
+using Galsanex.Properties;
+
+namespace Galsanex.ViewModel;
+
+/// <summary>
+/// A toggle button for a sort option.
+/// </summary>
+public class SortOptionItem : SelectableToggleButton<SortOption>
+{
+	/// <summary>
+	/// Initializes a new instance of the <see cref="SortOptionItem"/> class.
+	/// </summary>
+	public SortOptionItem(Action<MenuItem<SortOption>> action, SortOption key) : base(action, GetSortOptionName(key), key)
+	{
+	}
+
+	/// <summary>
+	/// Initializes a new instance of the <see cref="SortOptionItem"/> class.
+	/// </summary>
+	public SortOptionItem(Func<MenuItem<SortOption>, Task> action, SortOption key) : base(action, GetSortOptionName(key), key)
+	{
+	}
+	
+	private static string GetSortOptionName(SortOption key)
+	{
+		// Every SortOption value needs a case here; a value without one throws when the item is
+		// constructed.
+		return key switch
+		{
+			SortOption.Name => StringResources.SortOption_Name,
+			SortOption.Created => StringResources.SortOption_Created,
+			SortOption.Updated => StringResources.SortOption_Updated,
+			SortOption.RecordDate => StringResources.SortOption_RecordDate,
+			_ => throw new ArgumentOutOfRangeException(nameof(key), key, null)
+		};
+	}
+}

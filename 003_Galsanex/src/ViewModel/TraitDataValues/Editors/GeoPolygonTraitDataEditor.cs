@@ -1,0 +1,161 @@
+using System.Collections.Generic;
+using System.Linq;
+using DorneBex.DataSync.IO;
+using DorneBex.DataSync.Model.Mutable;
+using DorneBex.DataSync.Model.TraitData;
+using DorneBex.Gis;
+using DorneBex.Gis.Geometry;
+using DorneBex.Gis.Positioning;
+using Newtonsoft.Json.Linq;
+using NetTopologySuite.Geometries;
+
+using Polygon = NetTopologySuite.Geometries.Polygon;
+
+namespace Galsanex.ViewModel.TraitDataValues.Editors;
+
+public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
+{
+    #region Members
+
+    private DorneBex.Gis.Geometry.Polygon3D _geometry;
+    private GnssPosition[] _points;
+    private Polygon _polygon;
+
+    #endregion
+
+    #region Object Model
+
+    public GeoPolygonTraitDataEditor(IRecordValueEditor host, MutableGeospatialTraitData traitData)
+        : base(host, traitData)
+    {
+        Initialize(traitData.Value);
+    }
+
+    public GeoPolygonTraitDataEditor(GeoSpatialTraitDataArrayEditor parent, GeospatialValue value)
+        : base(parent, value)
+    {
+        Initialize(value);
+    }
+
+    protected override void Initialize(GeospatialValue value)
+    {
+        // Only the first ring is loaded as editable positions; other rings are dropped, and a
+        // missing first ring sets the points to null.
+        if (value.DeserializePolygon() is { Rings: not null } poly)
+        {
+            var points = poly.Rings.FirstOrDefault();
+            SetPoints(points == null
+                          ? null
+                          : points.Select(m => new GnssPosition(m.X, m.Y, m.Z)).ToArray());
+        }
+    }
+
+    #endregion
+
+    #region Public Properties
+
+    public Polygon Polygon
+    {
+        get => _polygon;
+        private set => SetProperty(ref _polygon, value, nameof(Polygon));
+    }
+
+    public GnssPosition[] Points
+    {
+        get => _points;
+        set
+        {
+            // When SetPoints reports no change, no notifications are raised, so bindings on Points
+            // and Geometry stay as they are.
+            if (!SetPoints(value))
+            {
+                return;
+            }
+            OnPropertyChanged();
+            OnPropertyChanged(nameof(Geometry));
+        }
+    }
+
+    public override IGeometry Geometry
+    {
+        // Built lazily from Points on first read and cached; returns null while there are no
+        // points.
+        get => _geometry ??= CreatePolygonGeometry();
+        set
+        {
+            if (Equals(value, _geometry))
+            {
+                return;
+            }
+            if (value is DorneBex.Gis.Geometry.Polygon3D poly)
+            {
+                _geometry = poly;
+            }
+            else if (value is DorneBex.Gis.Geometry.Polygon2D poly2)
+            {
+                // A 2D polygon is lifted to 3D, keeping points that are already Point3D and giving
+                // the rest a Z of 0.
+                _geometry = new DorneBex.Gis.Geometry.Polygon3D(poly2.Rings.Select(
+                                                                                r => r.Select(
+                                                                                          p => p as Point3D
+                                                                                              ?? new Point3D(p.X, p.Y, 0))
+                                                                                      .ToList() as IList<Point3D>)
+                                                                            .ToList() as IList<IList<Point3D>>);
+            }
+            else
+            {
+                // Any geometry other than a 2D or 3D polygon is rejected rather than ignored.
+                throw new System.InvalidOperationException("Geometry must be a polygon type");
+            }
+            OnPropertyChanged();
+        }
+    }
+
+    #endregion
+
+    #region Methods
+
+    protected internal override bool CommitToTraitData()
+    {
+        // Without a polygon or any points the stored trait value is left untouched and false
+        // reports no change.
+        if (Polygon is null)
+        {
+            //No geometry, so nothing has changed
+            return false;
+        }
+        if (Points == null || Points.Length == 0)
+        {
+            return false;
+        }
+        // The bounding box is taken from the positions, with longitude as X and latitude as Y, in
+        // min-X, min-Y, max-X, max-Y order.
+        var value = new DorneBex.DataSync.Model.TraitData.GeospatialValue(
+            Polygon.ToGeoJson(),
+            JArray.FromObject(Points),
+            Points.Min(m => m.Longitude),Points.Min(m => m.Latitude),
+            Points.Max(m => m.Longitude),Points.Max(m => m.Latitude));
+        TraitData.Value = value;
+        return true;
+    }
+
+    private DorneBex.Gis.Geometry.Polygon3D CreatePolygonGeometry()
+    {
+        GnssPosition[] points = Points;
+        if (points == null || points.Length == 0)
+        {
+            return null;
+        }
+
+        // Closing the ring repeats the first position, so three open positions A, B, C become A,
+        // B, C, A.
+        if (points.FirstOrDefault() != points.LastOrDefault())
+        {
+            //close the poly so FirstOrDefault = LastOrDefault
+            points = points.Append(points.FirstOrDefault()).ToArray();
+        }
+        return new DorneBex.Gis.Geometry.Polygon3D(new List<Point3D>(points));
+    }
+
+    #endregion
+}

@@ -1,0 +1,59 @@
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using DorneBex.DataSync.Model.Mutable;
+using DorneBex.DataSync.Model.TraitData;
+
+namespace Galsanex.ViewModel.TraitDataValues.Editors;
+
+/// <summary>
+/// Non-generic view of an array editor, so callers need no type arguments.
+/// </summary>
+public interface ITraitDataArrayEditor : ITraitDataEditor
+{
+    bool PreventAdd { get; }
+    bool PreventRemove { get; }
+    INotifyCollectionChanged Values { get; }
+}
+
+/// <summary>
+/// The constraints make TMutable the mutable form of TImmutable, with both holding a TValue.
+/// </summary>
+public interface ITraitDataArrayEditor<TMutable, TImmutable, TValue> :
+    ITraitDataEditor<TMutable>, ITraitDataArrayEditor
+    where TMutable : MutableTraitData<TImmutable, TValue>
+    where TImmutable : TraitData<TValue>
+{
+    /// <summary>
+    /// Hides the base Values of type INotifyCollectionChanged with a typed read-only collection.
+    /// </summary>
+    new ReadOnlyObservableCollection<TraitDataArrayItemEditor<TMutable, TImmutable, TValue>> Values { get; }
+
+    /// <summary>
+    /// Removes the specified item from the list of values
+    /// </summary>
+    /// <param name="toRemove">The item that should be removed</param>
+    /// <returns>A task indicating if the item was able to be removed</returns>
+    Task<bool> TryRemove(
+        TraitDataArrayItemEditor<TMutable, TImmutable, TValue> toRemove);
+
+    /// <summary>
+    /// Adds a value to the end of the list of values
+    /// </summary>
+    /// <param name="addAfter">The item that the value should be added after</param>
+    /// <param name="value"></param>
+    /// <returns>A task representing the new value</returns>
+    Task<TraitDataArrayItemEditor<TMutable, TImmutable, TValue>> Add(
+        TraitDataArrayItemEditor<TMutable, TImmutable, TValue> addAfter,
+        TValue? value = default);
+
+    /// <summary>
+    /// Position of the item within Values.
+    /// </summary>
+    int IndexOf(TraitDataArrayItemEditor<TMutable, TImmutable, TValue> value);
+
+    /// <summary>
+    /// Executes the full GoNext orchestration for this array (move to next item or exit array).
+    /// </summary>
+    /// <param name="focusedItem"></param>
+    Task<bool> OnGoNext(TraitDataArrayItemEditor<TMutable, TImmutable, TValue> focusedItem);
+}

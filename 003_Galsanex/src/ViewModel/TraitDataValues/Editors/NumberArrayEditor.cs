@@ -1,0 +1,62 @@
+using System.Security.Cryptography;
+using Galsanex.ViewModel.Attachments;
+using CommunityToolkit.Mvvm.Input;
+using DorneBex.DataSync.Model.Attachments;
+using DorneBex.DataSync.Model.Mutable;
+using DynamicData;
+using DorneBex.DataSync.Model.TraitData;
+using System.Text.Json;
+using Galsanex.ViewModel.Services;
+using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model.MetaData;
+
+namespace Galsanex.ViewModel.TraitDataValues.Editors;
+
+public class NumberArrayEditor : TraitDataArrayEditor<MutableNumberTraitData, NumberTraitData, long>
+{
+	public NumberArrayEditor(IRecordValueEditor host, MutableNumberTraitData traitData) 
+		: base(host, traitData)
+	{
+		InitializeNegateKey();
+	}
+	
+	private void InitializeNegateKey()
+	{
+		// The sign key is added only on Windows, and only when no custom keys are set yet, so
+		// existing keys are never replaced.
+		if (App.Platform != DorneBex.Core.ApplicationPlatform.Windows
+			|| CustomKeys?.Length > 0)
+		{
+			return;
+		}
+
+		LoadCustomKeys([NumberTraitDataEditor.NegateKey]);
+
+		NumericTraitMetaData? numeric = GetNumericMetaData();
+		// A minimum of zero or more rules out negatives, so the sign key stays visible but
+		// disabled. A missing minimum leaves it enabled.
+		if (numeric?.MinValue >= 0)
+		{
+			DisabledKeys.Add(NumPadKey.Custom1);
+		}
+	}
+	
+	/// <summary>
+	/// Uses the first number editor's Length; 0 when there is none.
+	/// </summary>
+	public int MaxLength => ValuesSource.Items.OfType<NumberTraitDataEditor>().FirstOrDefault()?.Length ?? 0;
+
+	#region ArrayEditor overrides
+
+	public override bool HasDefaultEmptyEditor => true;
+
+	protected override TraitDataArrayItemEditor<MutableNumberTraitData, NumberTraitData, long> 
+		CreateEditor(long value, bool isNew)
+	{
+		// A new item holding 0 starts with no value, so an added row shows empty instead of 0.
+		return new NumberTraitDataEditor(this, isNew && value == default ? null : value);
+	}
+
+	#endregion
+
+}

@@ -1,0 +1,67 @@
+using DorneBex.DataSync.IO;
+using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model.TraitData;
+using DorneBex.Gis.Geometry;
+using DorneBex.Gis.Positioning;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.Notification;
+using Microsoft.Extensions.Logging;
+using Galsanex.Model;
+using Galsanex.ViewModel.TraitDataValues.Editors;
+
+namespace Galsanex.ViewModel.TraitDataValues.Renderers;
+
+public partial class GeoPointTraitDataRenderer(RecordData<GeoSpatialTraitData> recordData, IProjectStorage storage, ILogger logger, int index = 0) : 
+    GeoSpatialTraitDataRenderer(recordData, storage, logger, index)
+{
+    /// <summary>
+    /// Cache of the deserialized point and the time it was taken. It starts with a null point.
+    /// </summary>
+    private (GnssPosition, DateTimeOffset) _cachedPoint = (default!, default);
+
+    public override string DisplayValue
+    {
+        get
+        {
+            // Easting/northing, latitude, longitude and altitude are requested together. Which
+            // parts actually appear is decided by GetDisplayValue.
+            var display = GeometryMeasurements.GetDisplayValue(Position, GeometryDisplayOptions.EastingNorthing | GeometryDisplayOptions.Latitude | GeometryDisplayOptions.Longitude | GeometryDisplayOptions.Altitude);
+            // Fallback order: formatted display, then the position's own text, then the base
+            // renderer's value.
+            return !string.IsNullOrWhiteSpace(display) ? display : Position?.ToString() ?? base.DisplayValue;
+        }
+    }
+
+    /// <summary>
+    /// True once a point has been cached, since the initial cached point is null.
+    /// </summary>
+    public bool IsDeserialized => _cachedPoint.Item1 != null;
+
+    protected override Task OnViewDetails()
+    {
+        // Without a position there is nothing to edit, so the base details behaviour is used.
+        if (Position == null)
+        {
+            return base.OnViewDetails();
+        }
+
+        var message = new ManualCoordinateMessage(Position);
+        // The record is updated only after the coordinate dialog closes, using the value entered
+        // there. If no mutable record is loaded, an error toast is shown instead.
+        message.AfterHidden(async m =>
+        {
+            StandaloneRecordTraitEditor? editor = null;
+            if (await editor.LoadAsync(RecordData.Record) is DorneBex.DataSync.Model.Mutable.MutableRecord record)
+            {
+                await RecordDataColumnHeader.UpdateRecordAsync(record, Trait!, m.Value, toast: true);
+            }
+            else
+            {
+                await new ToastNotification("Error", "Failed to update record with coordinate data").Show();
+            }
+        });
+        return message.Show();
+    }
+
+    public override IGeometry? Geometry => Position;
+}

@@ -1,0 +1,24 @@
+using DorneBex.DataSync.IO;
+using DorneBex.DataSync.Model.TraitData;
+
+using Microsoft.Extensions.Logging;
+
+using System.Globalization;
+
+namespace Galsanex.ViewModel.TraitDataValues.Renderers;
+
+/// <summary>
+/// Shows a list of whole numbers, one entry per value.
+/// </summary>
+public class NumberListTraitDataRenderer : TraitDataArrayRenderer<NumberTraitData, long>
+{
+   public NumberListTraitDataRenderer(RecordData<NumberTraitData> recordData, IProjectStorage storage, ILogger logger)
+      : base(recordData, storage, logger)
+   { }
+
+   protected override string GetDisplayValue(long value, int index)
+   {
+      // Formatting follows the current culture, so group and sign symbols vary by device setting.
+      return value.ToString(CultureInfo.CurrentCulture);
+   }
+}

@@ -1,0 +1,63 @@
+using DorneBex.DataSync.IO;
+using DorneBex.DataSync.MetaData.Values;
+using DorneBex.DataSync.Model.MetaData;
+using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.Model.TraitValueTypes;
+
+using Microsoft.Extensions.Logging;
+
+using System.Globalization;
+using System.Threading.Tasks;
+
+namespace Galsanex.ViewModel.TraitDataValues.Renderers;
+
+public class NumberTraitDataRenderer : TraitDataRenderer<NumberTraitData>
+{
+   private NumericTraitMetaData? _numberMetaData;
+
+   public NumberTraitDataRenderer(RecordData<NumberTraitData> traitData, IProjectStorage storage, ILogger logger)
+      : base(traitData, storage, logger)
+   { }
+
+   /// <summary>
+   /// Cached after the first read; record-type-trait metadata takes precedence over the trait's
+   /// own.
+   /// </summary>
+   public NumericTraitMetaData? NumericMetaData => _numberMetaData ?? (_numberMetaData = RecordTypeTrait?.MetaData?.NumericMetaData ?? Trait.MetaData?.NumericMetaData);
+
+   public override string DisplayValue => TraitData.GetDisplayText(CultureInfo.CurrentCulture);
+
+   public static TraitDataRenderer Create(RecordData<NumberTraitData> recordData, IProjectStorage storage, ILogger logger)
+   {
+      // Every single-value numeric type shares this renderer; only IntegerList gets the list
+      // renderer.
+      switch (recordData.TraitData.ValueType)
+      {
+         case NumberValueTypes.Integer:
+         case NumberValueTypes.LongNumber:
+         case NumberValueTypes.Decimal:
+         case NumberValueTypes.DecimalSigFig:
+         case NumberValueTypes.Currency:
+            return new NumberTraitDataRenderer(recordData, storage, logger);
+         case NumberValueTypes.IntegerList:
+            return new NumberListTraitDataRenderer(recordData, storage, logger);
+      }
+
+      // An unknown type is logged and still given the single-value renderer rather than failing.
+      logger.LogError($"Unexpected number renderer value type {recordData.TraitData.ValueType}");
+      return new NumberTraitDataRenderer(recordData, storage, logger);
+   }
+
+   public override object? GetRawValue()
+   {
+      return TraitData.Value;
+   }
+
+   /// <summary>
+   /// Nothing needs loading, so this completes at once.
+   /// </summary>
+   protected override Task OnLoad()
+   {
+      return Task.CompletedTask;
+   }
+}

@@ -1,0 +1,73 @@
+using DorneBex.DataSync.Model.TraitValueTypes;
+using DorneBex.DataSync.Model.TraitData;
+using Galsanex.Model;
+
+namespace Galsanex.ViewModel.TraitDataValues.Renderers;
+
+public class StringTraitDataRenderer : TraitDataRenderer<StringTraitData>
+{
+	public StringTraitDataRenderer(
+		RecordData<StringTraitData> recordData,
+		IProjectStorage storage,
+		ILogger logger) : base(recordData, storage, logger)
+	{
+	}
+
+	/// <summary>
+	/// Chooses a renderer by the value type of the trait data, not the trait.
+	/// </summary>
+	public static TraitDataRenderer Create(
+		RecordData<StringTraitData> recordData,
+		IProjectStorage storage,
+		ILogger logger)
+	{
+		switch (recordData.TraitData.ValueType)
+		{
+			case StringValueTypes.Undefined:
+			case StringValueTypes.Inherit:
+				// Plain single values render as one string.
+				return new StringTraitDataRenderer(recordData, storage, logger);
+
+			//list values
+			case StringValueTypes.Regex:
+			case StringValueTypes.AutoNumbering:
+			case StringValueTypes.FieldSync3Source:
+			case StringValueTypes.FieldSync3Destination:
+			case StringValueTypes.MultiSelect:
+				// These types may hold several values, so each is rendered as a list entry.
+				return new StringListTraitDataRenderer(recordData, storage, logger);
+
+			//string values
+			case StringValueTypes.Memo:
+				return new StringTraitDataRenderer(recordData, storage, logger);
+
+
+			//select lists
+			case StringValueTypes.SelectList:
+				return new SelectListRenderer(recordData, storage, logger);
+
+			//link traits
+			case StringValueTypes.RecordLink:
+			case StringValueTypes.RelatedRecordType:
+				return new StringListTraitDataRenderer(recordData, storage, logger);
+
+			case StringValueTypes.Session:
+			case StringValueTypes.MagicValue:
+				return new StringListTraitDataRenderer(recordData, storage, logger);
+
+			default:
+				// Unknown types are logged and still shown as plain text rather than failing.
+				logger.LogError($"Unexpected string renderer value type {recordData.Trait.ValueType}");
+				return new StringTraitDataRenderer(recordData, storage, logger);
+		}
+	}
+
+	public override string DisplayValue => TraitData.GetDisplayText();
+
+	/// <summary>
+	/// Returns the stored value rather than its display text.
+	/// </summary>
+	public override object GetRawValue() => TraitData.Value;
+
+	protected override Task OnLoad() => Task.CompletedTask;
+}

@@ -1,0 +1,63 @@
+using System.Diagnostics.CodeAnalysis;
+using CommunityToolkit.Mvvm.Input;
+using DorneBex.Licensing.Subscription;
+using DorneBex.Licensing.Subscription.Interfaces;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel;
+using DorneBex.WebApi.Shared.Models.Enums;
+using DorneBex.WebApi.Shared.Models.License;
+using Galsanex.Properties;
+
+namespace Galsanex.ViewModel;
+
+public partial class TrialActivationViewModel : ScreenViewModel<TrialActivationMessage>
+{
+    public TrialActivationViewModel(
+        ITrialManager trialManager,
+        IAccountManager accountManager)
+    {
+        _trialManager = trialManager;
+        _accountManager = accountManager;
+    }
+
+    private readonly ITrialManager _trialManager;
+    private readonly IAccountManager _accountManager;
+
+    private AsyncRelayCommand? _closeCommand;
+    private AsyncRelayCommand? _redeemTrial;
+
+    public AsyncRelayCommand CloseCommand => _closeCommand ??= new AsyncRelayCommand(CloseAsync);
+    /// <summary>
+    /// Redeeming is only possible after the terms are accepted; changing the acceptance
+    /// re-evaluates the command.
+    /// </summary>
+    public AsyncRelayCommand RedeemTrial => _redeemTrial ??= new AsyncRelayCommand(TryRedeemTrialAsync, () => AcceptedTerms);
+
+    private bool _acceptedTerms;
+
+    public bool AcceptedTerms
+    {
+        get => _acceptedTerms;
+        set
+        {
+            if (SetProperty(ref _acceptedTerms, value))
+            {
+                RedeemTrial.NotifyCanExecuteChanged();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Empty rather than null when nobody is signed in, so bindings show blank text.
+    /// </summary>
+    public string UserDisplayName =>
+        _accountManager.ActiveAccount?.FullName ?? string.Empty;
+
+    public string UserEmail =>
+        _accountManager.ActiveAccount?.Email ?? string.Empty;
+
+    private async Task CloseAsync()
+    {
+        await Message.TryHide();
+    }
+}

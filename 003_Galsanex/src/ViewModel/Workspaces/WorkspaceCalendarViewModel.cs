@@ -1,0 +1,42 @@
+namespace Galsanex.ViewModel.Workspaces;
+
+using DorneBex.DataSync;
+using DorneBex.DataSync.Model.MetaData;
+using DorneBex.Mvvm;
+using Microsoft.Extensions.Logging;
+
+public class WorkspaceCalendarViewModel : WorkspaceSearchViewModel
+{
+    /// <summary>
+    /// Calendar results are always sorted by the custom date range, so the sort toolbar button is
+    /// removed.
+    /// </summary>
+    public WorkspaceCalendarViewModel(IWorkspaceHost host, ILogger logger)
+        : base(Calendar, host, logger, true, sort: SortOption.CustomDateRange)
+    {
+        ToolbarItems.Remove(WorkspaceToolbarItems.Sort);
+    }
+
+    private bool _isDayVisible;
+    public bool IsDayVisible
+    {
+        get => _isDayVisible;
+        set => SetProperty(ref _isDayVisible, value);
+    }
+    
+    /// <summary>
+    /// Back navigation only closes an open day view; otherwise it is left to the host.
+    /// </summary>
+    public override bool CanNavigateBack() => IsDayVisible;
+
+    public override Task OnNavigateBack(BackNavigationArgs args)
+    {
+        if (IsDayVisible)
+        {
+            args.Handled = true;
+            IsDayVisible = false;
+        }
+        
+        return Task.CompletedTask;
+    }
+}

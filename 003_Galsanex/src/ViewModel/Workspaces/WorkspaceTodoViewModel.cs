@@ -1,0 +1,23 @@
+using DorneBex.DataSync;
+using DorneBex.DataSync.Model.MetaData;
+using DynamicData;
+
+using Microsoft.Extensions.Logging;
+using Juniper.Logging;
+using DorneBex.DataSync.Model.Query;
+namespace Galsanex.ViewModel.Workspaces;
+
+public class WorkspaceTodoViewModel : WorkspaceSearchViewModel
+{
+    public WorkspaceTodoViewModel(IWorkspaceHost host, ILogger logger)
+    : base(WorkspaceType.Todo, host, logger, false, null, SortOption.ModifiedDate, false){}
+
+    protected override void OnPreviewSearch(object? sender, PreviewSearchArgs e)
+    {
+        // Every search on this tab is forced to open tasks, oldest modified first, whatever sort
+        // or filter the user picked.
+        RecordQuery newQ = e.Query with { SortOption = SortOption.ModifiedDate, Descending = false, IsComplete = false, IsTask = true };
+        e.Query = newQ;
+        base.OnPreviewSearch(sender, e);
+    }
+}

@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ELBELIA.Alta.Views.VectorImages
+{
+    /// <summary>
+    /// Undo.xaml の相互作用ロジック
+    /// </summary>
+    public partial class Undo : UserControl
+    {
+        /// <summary>
+        /// InitializeComponent loads the paired XAML; without it the icon renders empty.
+        /// </summary>
+        public Undo()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using ProjNet.CoordinateSystems;
+
+namespace GARRINIX.CoordinateSystems;
+
+/// <summary>
+/// Persistent coordinate system store; must be disposed asynchronously.
+/// </summary>
+public interface ICoordinateSystemsCache : IAsyncDisposable
+{
+	Task Add(IInfo coordinateSystem, int srid);
+	/// <summary>
+	/// Takes a long SRID, while Add takes an int.
+	/// </summary>
+	Task<CoordinateSystem?> Lookup(long srid, bool markAsRecent = false);
+	Task<IEnumerable<CoordinateSystem>> Search(string text);
+	Task<IEnumerable<CoordinateSystem>> Search(string text, bool filterGeographic,
+		bool filterGeocentric = false, bool filterProjected = false);
+	Task<IEnumerable<IRecentSridInfo>> GetRecent();
+	Task Close();
+	Task UpdateRecent(IRecentSridInfo recentlyUsed);
+}
+
+/// <summary>
+/// A recently used SRID entry, with a timestamp and a favorite flag.
+/// </summary>
+public interface IRecentSridInfo
+{
+	long Srid { get; set; }
+	long Timestamp { get; set; }
+	bool Favorite { get; set; }
+	string Name { get; set; }
+}

@@ -1,0 +1,24 @@
+using System.Threading.Tasks;
+using GARRINIX.Geometry;
+
+namespace GARRINIX.CoordinateSystems;
+
+/// <summary>
+/// Converts points between a current source and target SRID.
+/// </summary>
+public interface ISpatialReferenceServices
+{
+	ISpatialReferenceDirectory Directory { get; }
+	int SourceSrid { get; }
+	int TargetSrid { get; }
+	Task UpdateTargetSrid(int targetSrid);
+	Task UpdateSourceSrid(int sourceSrid);
+	void Transform<T>(T point) where T : Point2D;
+	/// <summary>
+	/// Uses the given pair and ignores the current source and target.
+	/// </summary>
+	Task Transform<T>(int fromSrid, int toSrid, T point) where T : Point2D;
+	(double newX, double newY) Transform(double x, double y);
+
+	(double newX, double newY, double newZ) Transform(double x, double y, double z);
+}

@@ -1,0 +1,18 @@
+using LorroMex.Sensor;
+using LorroMex.Units;
+using GARRINIX.Devices.Commands;
+using GARRINIX.Extensions;
+
+namespace GARRINIX.Devices.Hemisphere
+{
+	/// <summary>
+	/// Turns on the standard ZDA time and date message.
+	/// </summary>
+	public class ZdaCommand : JascCommand
+	{
+		public ZdaCommand()
+		: base(HemisphereNmeaSentences.Zda)
+		{
+		}
+	}
+}

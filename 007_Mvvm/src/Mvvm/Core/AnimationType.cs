@@ -1,0 +1,14 @@
+namespace Mvvm.Core
+{
+	/// <summary>
+	/// Transition styles a view can be shown with.
+	/// </summary>
+	public enum AnimationType
+	{
+		Auto,
+		None,
+		SlideIn,
+		SlideUp,
+		FadeIn
+	}
+}

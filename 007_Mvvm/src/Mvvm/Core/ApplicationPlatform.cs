@@ -1,0 +1,15 @@
+namespace Mvvm.Core
+{
+    /// <summary>
+    /// Platform the app runs on. Unspecified is the default value, zero.
+    /// </summary>
+    public enum ApplicationPlatform
+    {
+        Unspecified,
+
+        Wpf,
+
+        Android,
+        AppleIos
+    }
+}

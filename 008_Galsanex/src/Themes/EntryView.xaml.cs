@@ -1,0 +1,20 @@
+using NLog;
+
+using Xamarin.CommunityToolkit.Extensions;
+using Xamarin.CommunityToolkit.UI.Views;
+
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Shapes;
+
+namespace Galsanex.Themes
+{
+    /// <summary>
+    /// Compiled XAML reports markup errors at build time, not at runtime.
+    /// </summary>
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public class EntryView : ResourceDictionary
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Galsanex.Views;
+
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+[XamlCompilation(XamlCompilationOptions.Compile)]
+public partial class CascadingSelectionItemView : ContentView
+{
+}

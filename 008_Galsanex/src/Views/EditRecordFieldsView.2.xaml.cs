@@ -1,0 +1,306 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Galsanex.Model;
+using Galsanex.ViewModel;
+using Galsanex.Views.Behaviors;
+using Galsanex.Views.Controls;
+using Galsanex.Views.Converters;
+using Galsanex.Views.Effects;
+using Galsanex.Views.Pages;
+using Xamarin.CommunityToolkit.Converters;
+using Xamarin.CommunityToolkit.Helpers;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Xaml;
+using Xamarin.Forms.Xaml.Internals;
+
+namespace Galsanex.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class EditRecordFieldsView : ContentView
+    {
+        public EditRecordFieldsView()
+        {
+            InitializeComponent();
+        }
+
+        private void InitializeComponent()
+        {
+            Resources.Add("ContrastColorConverter", new ContrastColorConverter());
+            Resources.Add("AlternateContrastConverter", new ContrastColorConverter { ContrastColor = ContrastColor.Alternate });
+            Resources.Add("FileExtensionToAppIconConverter", new FileExtensionToAppIconConverter());
+            Resources.Add("AllTrueConverter", new VariableMultiValueConverter { ConditionType = MultiBindingCondition.All });
+            Resources.Add("InvertedBoolConverter", new InvertedBoolConverter());
+            Resources.Add("TabBarHeight", new TabBarHeightConverter());
+
+            var helpTextLabelStyle = new Style(typeof(Label)) { Class = "HelpTextLabel" };
+            helpTextLabelStyle.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 12d });
+            helpTextLabelStyle.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Italic });
+            helpTextLabelStyle.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = ThemeResource("LightOnSurfaceAlternateColor", "DarkOnSurfaceAlternateColor") });
+            helpTextLabelStyle.Setters.Add(new Setter { Property = Label.LineBreakModeProperty, Value = LineBreakMode.WordWrap });
+            Resources.Add(helpTextLabelStyle);
+
+            var iconButtonStyle = new Style(typeof(IconButton));
+            iconButtonStyle.BasedOn = (Style)ProvideValue(new ImplicitResourceExtension { KeyOrType = typeof(IconButton) }, typeof(Style).GetRuntimeProperty(nameof(Style.BasedOn)), iconButtonStyle, this);
+            iconButtonStyle.Setters.Add(new Setter { Property = TouchButton.BackgroundColorProperty, Value = ThemeResource("LightSurfaceAlternateColor", "DarkSurfaceAlternateColor") });
+            iconButtonStyle.Setters.Add(new Setter { Property = LabelButton.LabelTextColorProperty, Value = ThemeResource("LightOnSurfaceColor", "DarkOnSurfaceColor") });
+            iconButtonStyle.Setters.Add(new Setter { Property = TouchButton.BorderColorProperty, Value = ThemeResource("LightSurfaceAlternateColor", "DarkSurfaceAlternateColor") });
+            iconButtonStyle.Setters.Add(new Setter { Property = IconButton.IconColorProperty, Value = ThemeResource("LightIconOnSurfaceColor", "DarkIconOnSurfaceColor") });
+            Resources.Add(iconButtonStyle);
+
+            var topButtons = new ControlTemplate();
+            ((IDataTemplate)topButtons).LoadTemplate = new TopButtonsTemplateLoader { parentValues = new object[] { topButtons, this }, root = this }.LoadDataTemplate;
+            Resources.Add("TopButtons", topButtons);
+
+            var circularTraitButtonStyle = new Style(typeof(LabelButton));
+            var cornerRadiusSetter = new Setter { Property = TouchButton.CornerRadiusProperty };
+            cornerRadiusSetter.Value = ProvideValue(new OnPlatformExtension { Android = "20", iOS = "16" }, typeof(Setter).GetRuntimeProperty(nameof(Setter.Value)), cornerRadiusSetter, circularTraitButtonStyle, this);
+            circularTraitButtonStyle.Setters.Add(cornerRadiusSetter);
+            circularTraitButtonStyle.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(2) });
+            circularTraitButtonStyle.Setters.Add(new Setter { Property = TouchButton.PaddingProperty, Value = new Thickness(16, 6) });
+            circularTraitButtonStyle.Setters.Add(new Setter { Property = VisualElement.HeightRequestProperty, Value = 30d });
+            circularTraitButtonStyle.Setters.Add(new Setter { Property = TouchButton.BackgroundColorProperty, Value = ThemeResource("LightSurfaceAlternateColor", "DarkSurfaceAlternateColor") });
+            circularTraitButtonStyle.Setters.Add(new Setter { Property = TouchButton.BorderColorProperty, Value = ThemeResource("LightSurfaceAlternateColor", "DarkSurfaceAlternateColor") });
+            Resources.Add("CircularTraitButton", circularTraitButtonStyle);
+
+            var traitDataList = new ControlTemplate();
+            ((IDataTemplate)traitDataList).LoadTemplate = new TraitDataListTemplateLoader { parentValues = new object[] { traitDataList, this }, root = this }.LoadDataTemplate;
+            Resources.Add("TraitDataList", traitDataList);
+
+            var fieldTemplateSelector = new FieldTemplateSelector();
+
+            var defaultTemplate = new DataTemplate();
+            ((IDataTemplate)defaultTemplate).LoadTemplate = new DefaultFieldTemplateLoader { parentValues = new object[] { defaultTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.DefaultTemplate = defaultTemplate;
+
+            var attachmentTemplate = new DataTemplate();
+            ((IDataTemplate)attachmentTemplate).LoadTemplate = new AttachmentFieldTemplateLoader { parentValues = new object[] { attachmentTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.AttachmentTemplate = attachmentTemplate;
+
+            var textTemplate = new DataTemplate();
+            ((IDataTemplate)textTemplate).LoadTemplate = new TextFieldTemplateLoader { parentValues = new object[] { textTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.TextTemplate = textTemplate;
+
+            var decimalListTemplate = new DataTemplate();
+            ((IDataTemplate)decimalListTemplate).LoadTemplate = new DecimalListFieldTemplateLoader { parentValues = new object[] { decimalListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.DecimalListTemplate = decimalListTemplate;
+
+            var stringListTemplate = new DataTemplate();
+            ((IDataTemplate)stringListTemplate).LoadTemplate = new StringListFieldTemplateLoader { parentValues = new object[] { stringListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.StringListTemplate = stringListTemplate;
+
+            var ratingTemplate = new DataTemplate();
+            ((IDataTemplate)ratingTemplate).LoadTemplate = new RatingFieldTemplateLoader { parentValues = new object[] { ratingTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.RatingTemplate = ratingTemplate;
+
+            var numberTemplate = new DataTemplate();
+            ((IDataTemplate)numberTemplate).LoadTemplate = new NumberFieldTemplateLoader { parentValues = new object[] { numberTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.NumberTemplate = numberTemplate;
+
+            var numberListTemplate = new DataTemplate();
+            ((IDataTemplate)numberListTemplate).LoadTemplate = new NumberListFieldTemplateLoader { parentValues = new object[] { numberListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.NumberListTemplate = numberListTemplate;
+
+            var decimalTemplate = new DataTemplate();
+            ((IDataTemplate)decimalTemplate).LoadTemplate = new DecimalFieldTemplateLoader { parentValues = new object[] { decimalTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.DecimalTemplate = decimalTemplate;
+
+            var editorTemplate = new DataTemplate();
+            ((IDataTemplate)editorTemplate).LoadTemplate = new EditorFieldTemplateLoader { parentValues = new object[] { editorTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.EditorTemplate = editorTemplate;
+
+            var pickListTemplate = new DataTemplate();
+            ((IDataTemplate)pickListTemplate).LoadTemplate = new PickListFieldTemplateLoader { parentValues = new object[] { pickListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.PickListTemplate = pickListTemplate;
+
+            var multiSelectTemplate = new DataTemplate();
+            ((IDataTemplate)multiSelectTemplate).LoadTemplate = new MultiSelectFieldTemplateLoader { parentValues = new object[] { multiSelectTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.MultiSelectTemplate = multiSelectTemplate;
+
+            var selectListTemplate = new DataTemplate();
+            ((IDataTemplate)selectListTemplate).LoadTemplate = new SelectListFieldTemplateLoader { parentValues = new object[] { selectListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.SelectListTemplate = selectListTemplate;
+
+            var boolTemplate = new DataTemplate();
+            ((IDataTemplate)boolTemplate).LoadTemplate = new BoolFieldTemplateLoader { parentValues = new object[] { boolTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.BoolTemplate = boolTemplate;
+
+            var dateTemplate = new DataTemplate();
+            ((IDataTemplate)dateTemplate).LoadTemplate = new DateFieldTemplateLoader { parentValues = new object[] { dateTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.DateTemplate = dateTemplate;
+
+            var dateTimeTemplate = new DataTemplate();
+            ((IDataTemplate)dateTimeTemplate).LoadTemplate = new DateTimeFieldTemplateLoader { parentValues = new object[] { dateTimeTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.DateTimeTemplate = dateTimeTemplate;
+
+            var dateRangeTemplate = new DataTemplate();
+            ((IDataTemplate)dateRangeTemplate).LoadTemplate = new DateRangeFieldTemplateLoader { parentValues = new object[] { dateRangeTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.DateRangeTemplate = dateRangeTemplate;
+
+            var geoSpatialTemplate = new DataTemplate();
+            ((IDataTemplate)geoSpatialTemplate).LoadTemplate = new GeoSpatialFieldTemplateLoader { parentValues = new object[] { geoSpatialTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.GeoSpatialTemplate = geoSpatialTemplate;
+
+            var geoSpatialArrayTemplate = new DataTemplate();
+            ((IDataTemplate)geoSpatialArrayTemplate).LoadTemplate = new GeoSpatialArrayFieldTemplateLoader { parentValues = new object[] { geoSpatialArrayTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.GeoSpatialArrayTemplate = geoSpatialArrayTemplate;
+
+            var geoPointTemplate = new DataTemplate();
+            ((IDataTemplate)geoPointTemplate).LoadTemplate = new GeoPointFieldTemplateLoader { parentValues = new object[] { geoPointTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.GeoPointTemplate = geoPointTemplate;
+
+            var relationshipTemplate = new DataTemplate();
+            ((IDataTemplate)relationshipTemplate).LoadTemplate = new RelationshipFieldTemplateLoader { parentValues = new object[] { relationshipTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.RelationshipTemplate = relationshipTemplate;
+
+            var relationshipListTemplate = new DataTemplate();
+            ((IDataTemplate)relationshipListTemplate).LoadTemplate = new RelationshipListFieldTemplateLoader { parentValues = new object[] { relationshipListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            fieldTemplateSelector.RelationshipListTemplate = relationshipListTemplate;
+
+            Resources.Add("FieldTemplateSelector", fieldTemplateSelector);
+
+            var tabTemplateSelector = new EditRecordTabTemplateSelector();
+
+            var fieldDataTemplate = new DataTemplate();
+            ((IDataTemplate)fieldDataTemplate).LoadTemplate = new FieldDataTabTemplateLoader { parentValues = new object[] { fieldDataTemplate, tabTemplateSelector, this }, root = this }.LoadDataTemplate;
+            tabTemplateSelector.FieldDataTemplate = fieldDataTemplate;
+
+            var relatedTableTemplate = new DataTemplate();
+            ((IDataTemplate)relatedTableTemplate).LoadTemplate = new RelatedTableTabTemplateLoader { parentValues = new object[] { relatedTableTemplate, tabTemplateSelector, this }, root = this }.LoadDataTemplate;
+            tabTemplateSelector.RelatedTableTemplate = relatedTableTemplate;
+
+            Resources.Add("SelectedTabTemplate", tabTemplateSelector);
+
+            var rootGrid = new Grid { RowSpacing = 0 };
+            var tabBarRow = new RowDefinition();
+            tabBarRow.SetBinding(RowDefinition.HeightProperty, new Binding("ShowTabBar", converter: (IValueConverter)FindResource("TabBarHeight")));
+            rootGrid.RowDefinitions.Add(tabBarRow);
+            rootGrid.RowDefinitions.Add(new RowDefinition());
+
+            var tabBarFrame = new Frame { Padding = 0 };
+            tabBarFrame.SetBinding(VisualElement.BackgroundColorProperty, new Binding("Color"));
+            tabBarFrame.VerticalOptions = LayoutOptions.CenterAndExpand;
+            tabBarFrame.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowTabBar"));
+            tabBarFrame.Margin = 0;
+            tabBarFrame.HasShadow = false;
+            tabBarFrame.CornerRadius = 0;
+
+            var tabsScroll = new ScrollView
+            {
+                Orientation = ScrollOrientation.Horizontal,
+                Padding = new Thickness(12, 0),
+                HorizontalOptions = LayoutOptions.CenterAndExpand,
+                VerticalOptions = LayoutOptions.CenterAndExpand,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Never
+            };
+
+            var tabsLayout = new StackLayout();
+            tabsLayout.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("Tabs"));
+            tabsLayout.Orientation = StackOrientation.Horizontal;
+            tabsLayout.VerticalOptions = LayoutOptions.Center;
+
+            var tabTemplate = new DataTemplate();
+            ((IDataTemplate)tabTemplate).LoadTemplate = new TabItemTemplateLoader { parentValues = new object[] { tabTemplate, tabsLayout, tabsScroll, tabBarFrame, rootGrid, this }, root = this }.LoadDataTemplate;
+            BindableLayout.SetItemTemplate(tabsLayout, tabTemplate);
+
+            tabsScroll.Content = tabsLayout;
+            tabBarFrame.Content = tabsScroll;
+            rootGrid.Children.Add(tabBarFrame);
+
+            var contentGrid = new Grid { VerticalOptions = LayoutOptions.FillAndExpand };
+            Grid.SetRow(contentGrid, 1);
+
+            var selectedTabView = new DataTemplateView();
+            selectedTabView.SetBinding(DataTemplateView.ContentSourceProperty, new Binding("CurrentSubsectionTab"));
+            selectedTabView.ContentTemplate = (DataTemplate)FindResource("SelectedTabTemplate");
+            contentGrid.Children.Add(selectedTabView);
+
+            var mainScroll = new ScrollView();
+            Grid.SetRow(mainScroll, 0);
+            mainScroll.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsMainSelected"));
+            mainScroll.SetBinding(VisualElement.BackgroundColorProperty, ThemeResource("LightSurfaceAlternateColor", "DarkSurfaceAlternateColor"));
+
+            var mainLayout = new StackLayout { Padding = new Thickness(0, 0, 0, 90), Spacing = 0 };
+            mainLayout.SetValue(PositionAwareSafeAreaEffect.SafeAreaProperty, new SafeAreaTypeConverter().ConvertFromInvariantString("True,False"));
+
+            var contextRecordGrid = new Grid { Margin = new Thickness(0, 0, 0, 6) };
+            contextRecordGrid.SetBinding(VisualElement.IsVisibleProperty, new MultiBinding
+            {
+                Converter = (IMultiValueConverter)FindResource("AllTrueConverter"),
+                Bindings =
+                {
+                    new Binding("HasContextRecord"),
+                    new Binding("PresentAsSubsection", converter: (IValueConverter)FindResource("InverseBool"))
+                }
+            });
+
+            var contextRecordTapBehavior = new InteractionBehavior();
+            contextRecordTapBehavior.SetBinding(InteractionBehavior.TappedCommandProperty, new Binding("ShowContextRecordCommand"));
+            contextRecordGrid.Behaviors.Add(contextRecordTapBehavior);
+
+            var contextRecordButton = new IconButton();
+            contextRecordButton.SetValue(TouchButton.PaddingProperty, new Thickness(16, 8));
+            contextRecordButton.SetBinding(TouchButton.CommandProperty, new Binding("ShowContextRecordCommand"));
+            contextRecordButton.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Start);
+            contextRecordButton.SetBinding(IconButton.IconProperty, new Binding("ContextRecord.Icon"));
+            contextRecordButton.SetBinding(IconButton.IconColorProperty, new Binding("ContextRecord.Color"));
+            contextRecordButton.SetValue(IconButton.IconSizeProperty, 14d);
+            contextRecordButton.SetValue(LabelButton.LabelFontSizeProperty, Device.GetNamedSize(NamedSize.Small, typeof(IconButton)));
+            contextRecordButton.SetBinding(LabelButton.LabelTextProperty, new Binding("ContextCaption"));
+            contextRecordButton.SetValue(TouchButton.ShowBorderProperty, false);
+            contextRecordGrid.Children.Add(contextRecordButton);
+            mainLayout.Children.Add(contextRecordGrid);
+
+            var topButtonsView = new ContentView { ControlTemplate = (ControlTemplate)FindResource("TopButtons") };
+            topButtonsView.SetBinding(VisualElement.IsVisibleProperty, new Binding("PresentAsSubsection", converter: (IValueConverter)FindResource("InverseBool")));
+            mainLayout.Children.Add(topButtonsView);
+
+            var fieldsLayout = new StackLayout { Margin = new Thickness(6, 0) };
+            fieldsLayout.SetValue(BindableLayout.ItemTemplateSelectorProperty, FindResource("FieldTemplateSelector"));
+            fieldsLayout.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("VisibleFormFields"));
+            mainLayout.Children.Add(fieldsLayout);
+
+            mainScroll.Content = mainLayout;
+            contentGrid.Children.Add(mainScroll);
+            rootGrid.Children.Add(contentGrid);
+
+            MainScroll = mainScroll;
+            FieldsLayout = fieldsLayout;
+
+            Content = rootGrid;
+        }
+
+        /// <summary>
+        /// Looks in this view's resources first, then the application's. A key missing from both
+        /// throws, so every resource must be added before anything that looks it up.
+        /// </summary>
+        private object FindResource(string key)
+        {
+            if (Resources.TryGetValue(key, out var value))
+                return value;
+            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+                return value;
+            throw new KeyNotFoundException($"StaticResource not found for key {key}");
+        }
+
+        private BindingBase ThemeResource(string lightKey, string darkKey)
+        {
+            // Both keys are resolved once, when the binding is built.
+            var themeBinding = new AppThemeBindingExtension { Light = FindResource(lightKey), Dark = FindResource(darkKey) };
+            return ((IMarkupExtension<BindingBase>)themeBinding).ProvideValue(null);
+        }
+
+        /// <summary>
+        /// Builds the minimal service provider a markup extension needs outside a XAML parse: the
+        /// value target and its parent chain, outermost last. The name scope is null, so extensions
+        /// that resolve names cannot be used here.
+        /// </summary>
+        private object ProvideValue(IMarkupExtension extension, object targetProperty, params object[] targetAndParents)
+        {
+            var serviceProvider = new XamlServiceProvider();
+            serviceProvider.Add(typeof(IProvideValueTarget), new SimpleValueTargetProvider(targetAndParents, targetProperty, (INameScope)null));
+            return extension.ProvideValue(serviceProvider);
+        }
+    }
+}

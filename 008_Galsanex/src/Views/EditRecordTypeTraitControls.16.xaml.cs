@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+using Xamarin.Forms.Xaml;
+
+namespace Galsanex.Views
+{
+	public partial class EditRecordTypeTraitControls
+	{
+	}
+}

@@ -1,0 +1,23 @@
+using Rg.Plugins.Popup.Pages;
+using Xamarin.Essentials;
+using Galsanex.ViewModel;
+using Xamarin.CommunityToolkit.Extensions;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Galsanex.Model;
+
+namespace Galsanex.Views.Licensing
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SelectDevicePage : PopupPage
+    {
+        /// <summary>
+        /// Sets no BindingContext; bindings are compiled against SelectDeviceViewModel, so the
+        /// caller must assign one.
+        /// </summary>
+        public SelectDevicePage()
+        {
+            InitializeComponent();
+        }
+    }
+}

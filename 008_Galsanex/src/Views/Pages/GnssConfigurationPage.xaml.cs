@@ -1,0 +1,28 @@
+using Microsoft.AppCenter.Crashes;
+using Rg.Plugins.Popup.Extensions;
+using Rg.Plugins.Popup.Pages;
+using Galsanex.Core.Data.Configuration;
+using Galsanex.Core.Data.Types;
+using Galsanex.Core.Tasks;
+using Galsanex.ViewModels;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Galsanex.Views.Pages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class GnssConfigurationPage : PopupPage
+    {
+        /// <summary>
+        /// Popup page for GNSS setup; its layout, including the location source picker, is defined
+        /// in the paired XAML markup.
+        /// </summary>
+        public GnssConfigurationPage()
+        {
+            // Must run first, since the named controls from the markup are null until
+            // InitializeComponent builds them.
+            InitializeComponent();
+        }        
+    }
+}

@@ -1,0 +1,10 @@
+using Galsanex.ViewModel.Models;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Galsanex.Views.Popup
+{
+	public partial class PageView : ContentView
+    {
+    }
+}

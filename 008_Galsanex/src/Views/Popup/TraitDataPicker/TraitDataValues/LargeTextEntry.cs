@@ -1,0 +1,19 @@
+using Mvvm;
+using Mvvm.Views;
+using Galsanex.ViewModel.Models;
+using Xamarin.Forms;
+using Xamarin.Forms.Markup;
+
+namespace Galsanex.Views.Popup.TraitDataPicker.TraitDataValues
+{
+    public partial class LargeTextEntry : ViewCell, IView<LargeTextEntryViewModel>
+    {
+        /// <summary>
+        /// The setter only replaces BindingContext; no other field keeps the view model.
+        /// </summary>
+        public LargeTextEntryViewModel ViewModel
+        {
+            set => BindingContext = value;
+        }
+    }
+}

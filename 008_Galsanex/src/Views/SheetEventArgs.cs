@@ -1,0 +1,17 @@
+using Galsanex.Views;
+
+namespace Galsanex.Views
+{
+    public class SheetEventArgs : AsyncEventArgs
+    {
+        /// <summary>
+        /// Stores the shown sheet as passed; null is not rejected.
+        /// </summary>
+        public SheetEventArgs(SheetPage sheet)
+        {
+            Sheet = sheet;
+        }
+
+        public SheetPage Sheet { get; }
+    }
+}

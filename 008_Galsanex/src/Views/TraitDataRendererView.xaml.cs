@@ -1,0 +1,21 @@
+using Galsanex.Model;
+using Galsanex.Resx;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.TraitDataValues;
+using Galsanex.Views.Renderers;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Galsanex.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TraitDataRendererView : ContentView
+    {
+        public TraitDataRendererView()
+        {
+            // Builds the two labels from the XAML, whose compiled bindings expect an
+            // ITraitDataRenderer BindingContext.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using DorneBex.Core;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.Infrastructure;
+using DorneBex.Mvvm.ViewModel;
+using DorneBex.Wpf;
+using DorneBex.Wpf.Services;
+using Galsanex.ViewModel;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Galsanex.Wpf.Views.Import
+{
+    public partial class ImportSourceMappingConfigurationView : UserControl
+    {
+
+        /// <summary>
+        /// Builds the XAML content. The DataContext is inherited from the containing view.
+        /// </summary>
+        public ImportSourceMappingConfigurationView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using DorneBex.Gis.Geometry;
+using Galsanex.ViewModel.Map;
+
+namespace Galsanex.Wpf.Views.MapViews;
+
+public static class ScreenGeometryViewTypeExtensions
+{
+    public static ScreenGeometryViewType ToGeometryViewType(this ScreenGeometryViewModel viewModel)
+    {
+        // A null view model makes the switch value null and falls through to the final check,
+        // which returns Unknown.
+        switch (viewModel?.GeometryType)
+        {
+            case GeometryType.Point or GeometryType.MultiPoint:
+                return viewModel is ClusterMarkerViewModel
+                    ? ScreenGeometryViewType.Cluster
+                    : ScreenGeometryViewType.Point;
+
+            case GeometryType.LineString or GeometryType.MultiLineString:
+                return ScreenGeometryViewType.Line;
+
+            case GeometryType.Polygon or GeometryType.MultiPolygon:
+                return ScreenGeometryViewType.Polygon;
+        }
+
+        // Reached for a null or unlisted geometry type; a cluster view model still maps to Cluster
+        // here.
+        return viewModel is ClusterMarkerViewModel
+            ? ScreenGeometryViewType.Cluster
+            : ScreenGeometryViewType.Unknown;
+    }
+}

@@ -1,0 +1,39 @@
+using System.Windows;
+using System.Windows.Controls;
+using DorneBex.Core;
+using DorneBex.Core.Collections;
+using DorneBex.Core.Geometry;
+using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.Views;
+using DorneBex.Wpf.Views;
+using DorneBex.WebApi.Shared.Json;
+using DorneBex.WebApi.Shared.Model;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Galsanex.Model;
+using Galsanex.ViewModel;
+using Galsanex.Wpf.Properties;
+using ILogger = DorneBex.Core.ILogger;
+
+namespace Galsanex.Wpf.Views
+{
+    /// <summary>
+    /// Interaction logic for NewDatabaseSetupView.xaml
+    /// </summary>
+    [AutoView(typeof(NewDatabaseSetupViewModel))]
+    public partial class NewDatabaseSetupView : UserControl
+    {
+        public NewDatabaseSetupView()
+        {
+            InitializeComponent();
+        }
+        /// <summary>
+        /// Opens the template list directly, so the templates show without the user having to find
+        /// and click the combo box arrow.
+        /// </summary>
+        private void OnShowTemplatesClick(object sender, RoutedEventArgs e)
+        {
+            TemplateComboBox.IsDropDownOpen = true;
+        }
+    }
+}

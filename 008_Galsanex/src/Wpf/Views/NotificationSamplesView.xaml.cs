@@ -1,0 +1,30 @@
+namespace Galsanex.Wpf.Views
+{
+	#region Namespaces
+
+	using System.Windows.Controls;
+
+	using DorneBex.Core;
+	using DorneBex.Mvvm;
+	using DorneBex.Mvvm.ViewModel;
+	using DorneBex.Wpf;
+
+	#endregion
+
+
+	#region NotificationSamplesView class
+
+	[AutoView(typeof(ViewModel.NotificationSamplesViewModel))]
+	public partial class NotificationSamplesView : UserControl, IView<ViewModel.NotificationSamplesViewModel>
+	{
+		/// <summary>
+		/// The constructor only loads the XAML; AutoView names the view model type.
+		/// </summary>
+		public NotificationSamplesView()
+		{
+			InitializeComponent();
+		}
+	}
+
+	#endregion
+}

@@ -1,0 +1,21 @@
+using System.Windows;
+using System.Windows.Controls;
+using DevExpress.Xpf.Charts;
+using DevExpress.Xpf.Grid;
+using DorneBex.Wpf;
+using Galsanex.ViewModel.Data;
+
+namespace Galsanex.Wpf.Views;
+
+public partial class RatingTraitDataView : UserControl
+{
+    /// <summary>
+    /// Has no view model binding code of its own, so its DataContext comes from the XAML or the
+    /// parent element.
+    /// </summary>
+    public RatingTraitDataView()
+    {
+        InitializeComponent();
+    }
+
+}

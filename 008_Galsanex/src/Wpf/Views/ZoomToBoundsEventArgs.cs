@@ -1,0 +1,11 @@
+using MapControl;
+
+namespace Galsanex.Wpf.Views;
+
+/// <summary>
+/// Handled lets a listener mark the zoom request as already dealt with.
+/// </summary>
+public class ZoomToBoundsEventArgs(BoundingBox bounds) : HandledEventArgs
+{
+    public BoundingBox Bounds { get; } = bounds;
+}

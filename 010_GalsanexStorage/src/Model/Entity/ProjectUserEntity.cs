@@ -1,0 +1,55 @@
+using Microsoft.Datasync.Client;
+using Galsanex.Shared;
+
+namespace Galsanex.Storage.Model.Entity;
+
+/// <summary>
+/// Stored Role stays raw text. The enum view below is derived on every read, so unrecognised values
+/// are kept rather than lost.
+/// </summary>
+[DataTable("galsanex_user")]
+record class ProjectUserEntity : GalsanexEntityBase, IProjectUser
+{
+    public ProjectUserEntity(string Id, string Name, string Email, string Role = null)
+       : base(GalsanexDataType.ProjectUser, Id)
+    {
+        this.Name = Name;
+        this.Email = Email;
+        this.Role = Role;
+    }
+
+    public string Name { get; init; }
+
+    public string Email { get; init; }
+
+    public string Role { get; init; }
+
+    #region Private constructors and methods
+
+    // The default constructor is used for deserialization.
+    internal ProjectUserEntity() : this(string.Empty, string.Empty, string.Empty) { }
+
+    Galsanex.Shared.Role IProjectUser.Role => ConvertToEnum(Role);
+
+    private static Role ConvertToEnum(string role)
+    {
+        // Exact enum names and numeric strings are handled here first.
+        if (role is not null && Enum.TryParse(role, out Role r))
+        {
+            return r;
+        }
+
+        // The fallback ignores case and surrounding spaces. Null and unknown text both map to
+        // Unassigned.
+        return role?.ToLowerInvariant().Trim() switch
+        {
+            "admin" or "1" => Galsanex.Shared.Role.Admin,
+            "owner" or "2" => Galsanex.Shared.Role.Owner,
+            "editor" => Galsanex.Shared.Role.Editor,
+            "viewer" => Galsanex.Shared.Role.Viewer,
+            "writer" => Galsanex.Shared.Role.Writer,
+            _ => Galsanex.Shared.Role.Unassigned
+        };
+    }
+    #endregion
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Galsanex.Storage.Model.TraitValueTypes
+{
+    /// <summary>
+    /// Enum for attachment value types
+    /// </summary>
+    public enum AttachmentValueTypes
+    {
+        /// <summary>
+        /// Attachments traits
+        /// </summary>
+        Attachments = 0
+    }
+}

@@ -1,0 +1,13 @@
+namespace Galsanex.Storage.Model.TraitValueTypes
+{
+    /// <summary>
+    /// Value types for boolean traits
+    /// </summary>
+    public enum BoolValueTypes
+    {
+        /// <summary>
+        /// Yes/No boolean traits
+        /// </summary>
+        Default = 0
+    }
+}

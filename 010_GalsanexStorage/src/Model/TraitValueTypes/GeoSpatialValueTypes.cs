@@ -1,0 +1,33 @@
+namespace Galsanex.Storage.Model.TraitValueTypes
+{
+    /// <summary>
+    /// Value Types for GeoSpatial Traits
+    /// </summary>
+    public enum GeoSpatialValueTypes
+    {
+        /// <summary>
+        /// Indicates a generic GeoSpatial value which supports any geometry
+        /// </summary>
+        Default = 0,
+
+        /// <summary>
+        /// Indicates a Point value
+        /// </summary>
+        Point = 1,
+
+        /// <summary>
+        /// Indicates a LineString value
+        /// </summary>
+        Line = 2,
+
+        /// <summary>
+        /// Indicates a Polygon value
+        /// </summary>
+        Polygon = 3,
+
+        /// <summary>
+        /// Indicates a MultiGeometry value
+        /// </summary>
+        MultiGeometry = 4
+    }
+}

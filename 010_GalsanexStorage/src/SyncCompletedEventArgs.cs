@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+
+namespace Galsanex.Storage;
+
+public class SyncCompletedEventArgs : EventArgs
+{
+    /// <summary>
+    /// TableChanges maps each table name to an int count. Error is null when the sync finished
+    /// without an exception.
+    /// </summary>
+    public SyncCompletedEventArgs(IReadOnlyDictionary<string, int> tableChanges, Exception? error = null)
+    {
+        TableChanges = tableChanges;
+        Error = error;
+    }
+
+    public IReadOnlyDictionary<string, int> TableChanges { get; }
+    public Exception? Error { get; }
+}

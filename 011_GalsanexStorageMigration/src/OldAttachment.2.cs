@@ -1,0 +1,22 @@
+using SQLite;
+
+namespace Galsanex.Storage.Migration;
+
+[Table("attachment")]
+public partial class OldAttachment : OldModel
+{
+    /// <summary>
+    /// Plain path column, read separately from the "path" column mapped to EncryptFilePath.
+    /// </summary>
+    [Column("file_path")]
+    public string FilePath { get; set; }
+
+    [Column("path")]
+    public string EncryptFilePath { get; set; }
+
+    [Column("data")]
+    public byte[] ByteData { get; set; }
+
+    [Column("file_type")]
+    public AttachmentFileType FileType { get; set; }
+}
