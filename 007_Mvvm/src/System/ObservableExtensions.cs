@@ -2,10 +2,13 @@ using System.Reactive.Linq;
 
 namespace System
 {
-    /// <summary>
-    /// A static class with no members; it adds no extension methods.
-    /// </summary>
     public static class ObservableExtensions
     {
+        /// <summary>
+        /// Exposes the latest value of the source as a property of <paramref name="owner"/>.
+        /// </summary>
+        public static global::Mvvm.Core.ViewModel.ReadOnlyObservableProperty<T> AsReadOnlyObservableProperty<T>(
+            this IObservable<T> source, DorneBex.Mvvm.ViewModel.ViewModelBase owner, string propertyName) =>
+            new(source, owner, propertyName);
     }
 }

@@ -10,6 +10,23 @@ namespace Mvvm.Core
         Wpf,
 
         Android,
-        AppleIos
+        AppleIos,
+        Desktop,
+        GalsanexMobile,
+        Ios,
+        Juno,
+        Mac,
+        MacOS,
+        MapImportApp,
+        Maui,
+        Mobile,
+        MobileAndroid,
+        ScaleDevice,
+        Tcp,
+        Web,
+        WinDesktop,
+        Windows,
+        iOS,
+        mobile,
     }
 }

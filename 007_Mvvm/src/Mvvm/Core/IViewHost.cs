@@ -20,7 +20,7 @@ namespace Mvvm.Core
         /// </summary>
         void NotifyClosing();
         event EventHandler? Closing;
-        void Register<TViewModel, TView>() where TViewModel : GalaSoft.MvvmLight.ViewModelBase where TView : IView;
+        void Register<TViewModel, TView>() where TViewModel : DorneBex.Mvvm.ViewModel.ViewModelBase where TView : IView;
         /// <summary>
         /// Returns false when no title is available. Check the result before using title.
         /// </summary>

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using GalaSoft.MvvmLight.Command;
 
 namespace Mvvm.Core
@@ -10,11 +10,11 @@ namespace Mvvm.Core
 	/// </summary>
 	public interface IViewNavigationControl
 	{
-        ViewModelBase ViewModel { get; set; }
-		Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow);
-		Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow);
+        IViewModel ViewModel { get; set; }
+		Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow);
+		Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow);
 		Task OnDisappeared(IViewNavigation viewHost);
-        Task OnDisappearing(IViewNavigation viewNavigation, ViewModelBase viewModel, bool isReshow, System.ComponentModel.CancelEventArgs cancelEventArgs);
+        Task OnDisappearing(IViewNavigation viewNavigation, IViewModel viewModel, bool isReshow, System.ComponentModel.CancelEventArgs cancelEventArgs);
 
     }
 }

@@ -67,7 +67,7 @@ namespace Mvvm.Core
         /// <param name="progress">Progress information</param>
         private void UpdateProgress(int id, Progress progress)
         {
-            Interlocked.Exchange(ref _allowSplit, 0);
+            Interlocked.Exchange(ref _allowSplit, 1);
             _progresses.AddOrUpdate(id, progress, (_, __) => progress);
             // Weighted mean of all operations. With weights 1 and 3 at 50% and 100%, the sum is
             // 50*0.25 + 100*0.75 = 87.5.

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 
 namespace Mvvm.Core
 {
@@ -47,7 +47,7 @@ namespace Mvvm.Core
             protected set => ((IViewNavigationControl)this).ViewModel = value;
         }
 
-        public override ViewModelBase GetViewModel() => ((IViewNavigationControl)this).ViewModel;
+        public override IViewModel GetViewModel() => ((IViewNavigationControl)this).ViewModel;
 
         public override System.Type GetViewModelType() => typeof(T);
 
@@ -55,7 +55,7 @@ namespace Mvvm.Core
         /// The base records the request before the host's view model is adopted. The setter ignores
         /// the instance already stored by the interface call.
         /// </summary>
-        protected internal override async Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        protected internal override async Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
         {
             await base.OnAppearing(viewHost, viewModel, isReshow).ConfigureAwait(false);
             // The cast throws if the host passes a view model that is not a T.
@@ -79,7 +79,7 @@ namespace Mvvm.Core
         /// Sealed so subclasses override the typed OnSetViewModel instead. A null value casts to a
         /// null T.
         /// </summary>
-        protected sealed override void OnNavigationSetViewModel(ViewModelBase value)
+        protected sealed override void OnNavigationSetViewModel(IViewModel value)
         {
            base.OnNavigationSetViewModel(value);
            OnSetViewModel((T)value);

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Web;
 using Mvvm.Core.Notification;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 
 namespace Mvvm.Core
 {
@@ -12,12 +12,12 @@ namespace Mvvm.Core
     /// Base screen request. It tracks the show and hide lifecycle reported by the view host and
     /// forwards show and hide requests to ScreenChangerHub.
     /// </summary>
-    public abstract class ScreenChangeMessage : IViewNavigationControl
+    public abstract class ScreenChangeMessage : IViewNavigationControl, Galsanex.Messaging.IScreenChangeMessage
     {
         private bool _isShowing;
-        private ViewModelBase _viewModel;
+        private IViewModel _viewModel;
 
-        public abstract ViewModelBase GetViewModel();
+        public abstract IViewModel GetViewModel();
         public abstract System.Type GetViewModelType();
 
         public AnimationType Animation { get; set; }
@@ -58,7 +58,7 @@ namespace Mvvm.Core
         public ScreenRequestType Type { get; set; }
 
         public ViewContext ViewContext { get; set; }
-        ViewModelBase IViewNavigationControl.ViewModel
+        IViewModel IViewNavigationControl.ViewModel
         {
             get => _viewModel;
             set
@@ -142,7 +142,7 @@ namespace Mvvm.Core
             return result;
         }
 
-        Task IViewNavigationControl.OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        Task IViewNavigationControl.OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
         {
             // The view model is stored before the virtual OnAppearing runs, so overrides already
             // see it through the interface.
@@ -151,15 +151,15 @@ namespace Mvvm.Core
             return OnAppearing(viewHost, viewModel, isReshow);
         }
 
-        Task IViewNavigationControl.OnDisappearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow, CancelEventArgs cancelEventArgs) =>
+        Task IViewNavigationControl.OnDisappearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow, CancelEventArgs cancelEventArgs) =>
             OnDisappearing(viewHost, viewModel, IsReshow, cancelEventArgs);
 
-        Task IViewNavigationControl.OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow) =>
+        Task IViewNavigationControl.OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow) =>
             OnAppeared(viewHost, viewModel, isReshow);
 
         Task IViewNavigationControl.OnDisappeared(IViewNavigation viewHost) => OnDisappeared(viewHost);
 
-        protected internal virtual async Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        protected internal virtual async Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
         {
             try
             {
@@ -175,7 +175,7 @@ namespace Mvvm.Core
             }
         }
 
-        protected internal virtual Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        protected internal virtual Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
         {
             IsReshow = isReshow;
             IsShowRequested = true;
@@ -241,7 +241,7 @@ namespace Mvvm.Core
             await HideScreen().ConfigureAwait(false);
         }
 
-        protected internal virtual Task OnDisappearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
+        protected internal virtual Task OnDisappearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
         {
             // Marks the hide as pending as soon as the host starts removing the screen, so Hide
             // calls made meanwhile are skipped.
@@ -267,7 +267,7 @@ namespace Mvvm.Core
 
         protected virtual Task HideScreen() => ScreenChangerHub.SendHideScreenRequest(this);
 
-        protected virtual void OnNavigationSetViewModel(ViewModelBase value)
+        protected virtual void OnNavigationSetViewModel(IViewModel value)
         {
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 
 namespace Mvvm.Core
@@ -27,6 +28,12 @@ namespace Mvvm.Core
         /// Raised when the screen should be hidden, preview so the event args has the Handled boolean
         /// </summary>
         public static event EventHandler<PreviewScreenRequestEventArgs> PreviewHideScreenRequested;
+
+        /// <summary>
+        /// Raised when a screen could not be shown. While someone listens, the failure is reported
+        /// here instead of being thrown to the caller of Show.
+        /// </summary>
+        public static event EventHandler<ScreenRequestFailedEventArgs> ScreenRequestFailed;
 
         /// <summary>
         /// Allow overriding invoking on the UI thread for the screen change messages
@@ -61,7 +68,14 @@ namespace Mvvm.Core
             if (args.Handled)
                 return;
 
-            await RaiseShowScreenRequest(request).ConfigureAwait(false);
+            try
+            {
+                await RaiseShowScreenRequest(request).ConfigureAwait(false);
+            }
+            catch (Exception e) when (ScreenRequestFailed != null)
+            {
+                ScreenRequestFailed(null, new ScreenRequestFailedEventArgs(request, ExceptionDispatchInfo.Capture(e)));
+            }
         }
 
         internal static async Task SendHideScreenRequest(ScreenChangeMessage screenMessage)

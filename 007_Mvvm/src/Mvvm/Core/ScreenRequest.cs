@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 
 namespace Mvvm.Core
 {
@@ -33,18 +33,18 @@ namespace Mvvm.Core
             return Equals(Message, other.Message);
         }
 
-        public Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow) =>
+        public Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow = false) =>
             Control.OnAppeared(viewHost, viewModel, isReshow);
 
         public Task OnDisappeared(IViewNavigation viewHost) => Control.OnDisappeared(viewHost);
 
-        public Task OnDisappearing(IViewNavigation viewNavigation, ViewModelBase viewModel, bool isReshow,
+        public Task OnDisappearing(IViewNavigation viewNavigation, IViewModel viewModel, bool isReshow,
             CancelEventArgs cancelEventArgs) => Control.OnDisappearing(viewNavigation, viewModel, isReshow, cancelEventArgs);
 
-        public Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow) =>
+        public Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow = false) =>
             Control.OnAppearing(viewHost, viewModel, isReshow);
 
-        public ViewModelBase ViewModel
+        public IViewModel ViewModel
         {
             get => Message.GetViewModel();
             set => Control.ViewModel = value;

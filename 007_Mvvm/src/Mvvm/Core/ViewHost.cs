@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using AsyncAwaitBestPractices.MVVM;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using Mvvm.Core.Notification;
 using Mvvm.Core.ViewModel;
 
@@ -57,13 +57,19 @@ namespace Mvvm.Core
             // missing key would throw KeyNotFoundException.
             _messages = new Dictionary<NotificationPriority, List<ScreenRequest>>
             {
+                {NotificationPriority.Critical, new List<ScreenRequest>()},
+                {NotificationPriority.Required, new List<ScreenRequest>()},
                 {NotificationPriority.High, new List<ScreenRequest>()},
+                {NotificationPriority.Medium, new List<ScreenRequest>()},
                 {NotificationPriority.Normal, new List<ScreenRequest>()},
                 {NotificationPriority.Low, new List<ScreenRequest>()}
             };
             _dialogMessages = new Dictionary<NotificationPriority, List<ScreenRequest>>
             {
+                {NotificationPriority.Critical, new List<ScreenRequest>()},
+                {NotificationPriority.Required, new List<ScreenRequest>()},
                 {NotificationPriority.High, new List<ScreenRequest>()},
+                {NotificationPriority.Medium, new List<ScreenRequest>()},
                 {NotificationPriority.Normal, new List<ScreenRequest>()},
                 {NotificationPriority.Low, new List<ScreenRequest>()}
             };
@@ -561,14 +567,20 @@ namespace Mvvm.Core
 
         private ScreenRequest GetNextMessage()
         {
-            return GetNextMessage(NotificationPriority.High) ??
+            return GetNextMessage(NotificationPriority.Critical) ??
+                   GetNextMessage(NotificationPriority.Required) ??
+                   GetNextMessage(NotificationPriority.High) ??
+                   GetNextMessage(NotificationPriority.Medium) ??
                    GetNextMessage(NotificationPriority.Normal) ??
                    GetNextMessage(NotificationPriority.Low);
         }
 
         private ScreenRequest GetNextDialogMessage()
         {
-            return GetNextDialogMessage(NotificationPriority.High) ??
+            return GetNextDialogMessage(NotificationPriority.Critical) ??
+                   GetNextDialogMessage(NotificationPriority.Required) ??
+                   GetNextDialogMessage(NotificationPriority.High) ??
+                   GetNextDialogMessage(NotificationPriority.Medium) ??
                    GetNextDialogMessage(NotificationPriority.Normal) ??
                    GetNextDialogMessage(NotificationPriority.Low);
         }

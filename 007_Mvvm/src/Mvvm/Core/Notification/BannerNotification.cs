@@ -12,6 +12,20 @@ namespace Mvvm.Core.Notification
 
         public NotificationAction Action2 { get; }
 
+        public BannerNotification(
+            string message,
+            NotificationSeverity severity,
+            NotificationAction action,
+            NotificationAction action2 = null,
+            NotificationPriority priority = NotificationPriority.Normal)
+            : base(message, null, severity, action, null, priority)
+        {
+            Action2 = action2;
+
+            if (action2 != null)
+                action2.Notification = this;
+        }
+
         public static async Task<BannerNotification> Show(
             string message,
             NotificationSeverity severity,

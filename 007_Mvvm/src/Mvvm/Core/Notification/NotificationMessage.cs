@@ -8,19 +8,32 @@ namespace Mvvm.Core.Notification
         Success,
         Normal,
         Warning,
-        Error
+        Error,
+        Critical,
+        Info,
+        Information,
+        Notice,
+        Ok,
+        Question
     }
 
     public enum NotificationType
     {
         Toast,
         User,
-        Banner
+        Banner,
+        Ask,
+        System,
+        UserAction
     }
 
+    /// <remarks>A lower value is a higher priority; High stays the default (0).</remarks>
     public enum NotificationPriority
     {
+        Critical = -2,
+        Required = -1,
         High,
+        Medium,
         Normal,
         Low
     }

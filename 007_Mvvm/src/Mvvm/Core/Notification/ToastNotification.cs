@@ -61,6 +61,26 @@ namespace Mvvm.Core.Notification
             NotificationAction notificationAction = null,
             TimeSpan? timeout = null) => Show(message, caption, NotificationSeverity.Warning, notificationAction, timeout);
 
+        /// <summary>
+        /// Shows a toast with an "Ok" action: true when the user takes it, false when the toast is
+        /// dismissed otherwise.
+        /// </summary>
+        public static async Task<bool> ShowConfirmation(string message, string caption = null)
+        {
+            var answer = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            ToastNotification notification = null;
+            // Not auto-dismissed: the answer is set before the dismissal that would answer false.
+            var confirm = NotificationAction.ForAction(() =>
+            {
+                answer.TrySetResult(true);
+                notification.Dismiss();
+            }, "Ok", false);
+            notification = new ToastNotification(message, caption, NotificationSeverity.Normal, confirm);
+            notification.DismissRequested += (_, _) => answer.TrySetResult(false);
+            await notification.Show();
+            return await answer.Task.ConfigureAwait(false);
+        }
+
         public override NotificationType NotificationType => NotificationType.Toast;
 
         /// <summary>

@@ -95,6 +95,19 @@ namespace Mvvm.Core.Notification
             return notification;
         }
 
+        /// <summary>
+        /// Asks the user to acknowledge the message: true for "Ok", false for "Cancel".
+        /// </summary>
+        public static async Task<bool> ShowAcknowledge(string message, string caption)
+        {
+            var acknowledged = false;
+            var notification = await BlockingUserNotification.ShowNormal(message, caption,
+                NotificationAction.ForAction(() => acknowledged = true, "Ok"),
+                NotificationAction.NoOp("Cancel"));
+            await notification;
+            return acknowledged;
+        }
+
         public static Task<UserNotification> ShowError(string message, string caption, params NotificationAction[] actions)
         {
             return Show(message, caption, NotificationSeverity.Error, NotificationPriority.Normal, actions);

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Immutable;
 using AsyncAwaitBestPractices;
+using DorneBex.Mvvm.ViewModel;
 
 namespace Mvvm.Core.ViewModel
 {
@@ -109,7 +110,7 @@ namespace Mvvm.Core.ViewModel
             }
         }
 
-        private void DetachProgressMessage(ProgressMessage progressMessage)
+        public void DetachProgressMessage(ProgressMessage progressMessage)
         {
             progressMessage.Hidden -= WhenHidden;
             ImmutableInterlocked.Update(ref _messages, messages => messages.Remove(progressMessage));

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using AsyncAwaitBestPractices.MVVM;
+using DorneBex.Mvvm.ViewModel;
 
 namespace Mvvm.Core.ViewModel
 {

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading.Tasks;

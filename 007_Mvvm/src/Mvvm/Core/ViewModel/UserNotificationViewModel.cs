@@ -56,7 +56,10 @@ namespace Mvvm.Core.ViewModel
 
             _notifications = new Dictionary<NotificationPriority, List<UserNotification>>
             {
+                { NotificationPriority.Critical, new List<UserNotification>() },
+                { NotificationPriority.Required, new List<UserNotification>() },
                 { NotificationPriority.High, new List<UserNotification>() },
+                { NotificationPriority.Medium, new List<UserNotification>() },
                 { NotificationPriority.Normal, new List<UserNotification>() },
                 { NotificationPriority.Low, new List<UserNotification>() }
             };
@@ -368,7 +371,10 @@ namespace Mvvm.Core.ViewModel
         /// </summary>
         private UserNotification GetNextMessage()
         {
-            return GetNextMessage(NotificationPriority.High) ??
+            return GetNextMessage(NotificationPriority.Critical) ??
+                GetNextMessage(NotificationPriority.Required) ??
+                GetNextMessage(NotificationPriority.High) ??
+                GetNextMessage(NotificationPriority.Medium) ??
                 GetNextMessage(NotificationPriority.Normal) ??
                 GetNextMessage(NotificationPriority.Low);
         }

@@ -1,6 +1,6 @@
 using AsyncAwaitBestPractices;
 using AsyncAwaitBestPractices.MVVM;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -194,7 +194,7 @@ namespace Mvvm.Core.ViewModel
             _disposables.Add(disposable);
         }
 
-        protected virtual void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {

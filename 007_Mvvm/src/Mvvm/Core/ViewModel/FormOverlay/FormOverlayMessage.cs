@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 
 namespace Mvvm.Core.ViewModel.FormOverlay
 {
@@ -24,14 +24,14 @@ namespace Mvvm.Core.ViewModel.FormOverlay
         /// <summary>
         /// The base runs first so ViewModel is ready before the overlay's own hook runs.
         /// </summary>
-        internal protected override async Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel,
+        internal protected override async Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel,
             bool isReshow)
         {
             await base.OnAppearing(viewHost, viewModel, isReshow).ConfigureAwait(false);
             await ViewModel.OnAppearing(this).ConfigureAwait(false);
         }
 
-        internal protected override async Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel,
+        internal protected override async Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel,
             bool isReshow)
         {
             await base.OnAppeared(viewHost, viewModel, isReshow).ConfigureAwait(false);
@@ -41,7 +41,7 @@ namespace Mvvm.Core.ViewModel.FormOverlay
         /// <summary>
         /// The view model may veto closing; if it does, the base step is skipped.
         /// </summary>
-        internal protected override async Task OnDisappearing(IViewNavigation viewHost, ViewModelBase viewModel,
+        internal protected override async Task OnDisappearing(IViewNavigation viewHost, IViewModel viewModel,
             bool isReshow, CancelEventArgs cancelEventArgs)
         {
             if (ViewModel != null)

@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace DorneBex.Mvvm.ViewModel
+{
+    /// <summary>
+    /// Root of the view models: property change notification (SetProperty, OnPropertyChanged),
+    /// attribute validation (ValidateProperty, ValidateAllProperties) and disposal.
+    /// </summary>
+    public abstract class ViewModelBase : ObservableValidator, IViewModel, IDisposable
+    {
+        /// <summary>
+        /// Messenger used for broadcasts; the application-wide weak-reference messenger by default.
+        /// </summary>
+        protected IMessenger MessengerInstance { get; set; } = WeakReferenceMessenger.Default;
+
+        /// <summary>
+        /// Raises PropertyChanged for the given property (the calling member when omitted).
+        /// </summary>
+        public virtual void RaisePropertyChanged([CallerMemberName] string propertyName = null) => OnPropertyChanged(propertyName);
+
+        /// <summary>
+        /// Sets the field and raises PropertyChanged when the value changed. With broadcast, a
+        /// PropertyChangedMessage carrying the old and new value is sent on MessengerInstance.
+        /// </summary>
+        protected bool Set<T>(ref T field, T newValue = default, bool broadcast = false, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, newValue))
+                return false;
+
+            var oldValue = field;
+            field = newValue;
+            RaisePropertyChanged(propertyName);
+
+            if (broadcast)
+                MessengerInstance.Send(new PropertyChangedMessage<T>(this, propertyName, oldValue, newValue));
+
+            return true;
+        }
+
+        /// <summary>
+        /// Unregisters this instance from MessengerInstance.
+        /// </summary>
+        public virtual void Cleanup() => MessengerInstance.UnregisterAll(this);
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+                MessengerInstance.UnregisterAll(this);
+        }
+    }
+}
