@@ -1,4 +1,5 @@
 using LorroMex;
+using Galsanex.Model;
 
 namespace GARRINIX;
 
@@ -337,8 +338,8 @@ public class GeodeFirmwareUpdateHost : IDisposable
 
             while (stream.Position < stream.Length)
             {
-                await stream.ReadAsync(data, 0, 1024);
-                var packet = BuildPacket(block, data);
+                var read = await stream.ReadAsync(data, 0, 1024);
+                var packet = BuildPacket(block, data.Take(read).ToArray());
                 await SendPacket(packet);
 
                 // Progress is capped at the file size; a 2500-byte file reports 1024, 2048 and

@@ -28,7 +28,7 @@ public static class BatteryReportRateExtensions
     /// frequency so the strings from AsHzString map back to the same rate. For example, ".2" passes
     /// 0.1999 and gives FiveSecond. Zero, negative and NaN fall through to Disabled.
     /// </summary>
-    public static BatteryReportRate FromHz(double hz)
+    public static BatteryReportRate FromHz(this double hz)
     {
         if (hz > 0.9999) return BatteryReportRate.OneSecond;
         if (hz > 0.4999) return BatteryReportRate.TwoSecond;

@@ -211,5 +211,11 @@ public partial class CommandHandler : IDisposable
         {
             return this;
         }
+
+        public bool IsCompleted => _awaiter.IsCompleted;
+
+        public DeviceCommandResult GetResult() => _awaiter.GetResult();
+
+        public void OnCompleted(Action continuation) => _awaiter.OnCompleted(continuation);
     }
 }

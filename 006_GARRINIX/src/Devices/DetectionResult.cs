@@ -9,5 +9,8 @@ public enum DetectionResult
 	ReceiverReplyFailed,
 	ErrorOut,
 	Success,
-	NoData
+	NoData,
+	Invalid,
+	TooManyErrors,
+	Error
 }

@@ -8,7 +8,7 @@ namespace GARRINIX.Devices
         /// <summary>
         /// Initializes a new instance of the <see cref="GnssDeviceErrorEventArgs"/> class.
         /// </summary>
-        public GnssDeviceErrorEventArgs(Exception exception, bool fatal)
+        public GnssDeviceErrorEventArgs(Exception exception, bool fatal = false)
         {
             Exception = exception;
             Fatal = fatal;

@@ -534,7 +534,6 @@ namespace GARRINIX.Devices
         #region IDetectionSetting
 
         public ReceiverConfiguration GetConfiguration(int key) => _configurations.GetConfiguration(key);
-
         #endregion
 
         #region IGnssPositionProcessor
@@ -1075,7 +1074,7 @@ namespace GARRINIX.Devices
                  */
                 position.PositionProviderName ??= (ReceiverName ?? GetType().Name);
                 
-                if (position.PositionSourceType == PositionSourceType.Internal)
+                if (position.PositionSourceType == PositionSourceType.Unknown)
                 {
                     position.PositionSourceType = PositionSourceType.ExternalGnssReceiver;
                 }

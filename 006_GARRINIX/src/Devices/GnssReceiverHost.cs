@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using LorroMex;
 using LorroMex.Logging;
 using GARRINIX.Devices.Commands;
-using GARRINIX.Devices.Common;
 using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Devices.Ublox;
 
 namespace GARRINIX.Devices
 {
@@ -22,6 +23,7 @@ namespace GARRINIX.Devices
         private IGnssDataProvider _dataProvider;
 
         private readonly List<Type> _registeredReceivers = new List<Type>();
+        private readonly Dictionary<Type, Regex> _deviceNameHints = new Dictionary<Type, Regex>();
 
         private readonly Dictionary<string, IList<DetectionResult>> _lastDetectionResults =
             new Dictionary<string, IList<DetectionResult>>();
@@ -32,15 +34,18 @@ namespace GARRINIX.Devices
             _logger = logger;
 
             RegisterReceiver<HemisphereReceiver>();
+            RegisterReceiver<UbloxReceiver>(true);
+            RegisterReceiver<NmeaGnssReceiver>(true);
         }
 
         /// <summary>
         /// New types go to the front so later registrations are probed before earlier ones; a type
         /// already present keeps its position.
         /// </summary>
-        public void RegisterReceiver<T>() where T : GnssReceiver
+        public void RegisterReceiver<T>(string deviceNameHintRegex = null) where T : GnssReceiver
         {
             var receiver = typeof(T);
+            RegisterDeviceNameHint(receiver, deviceNameHintRegex);
             if (_registeredReceivers.Contains(receiver)) return;
             if (_registeredReceivers.Any(registered => registered == receiver)) return;
 
@@ -54,15 +59,16 @@ namespace GARRINIX.Devices
         /// <summary>
         /// With appendToEnd the type is probed after all existing ones, for example as a fallback.
         /// </summary>
-        public void RegisterReceiver<T>(bool appendToEnd) where T : GnssReceiver
+        public void RegisterReceiver<T>(bool appendToEnd, string deviceNameHintRegex = null) where T : GnssReceiver
         {
             if (!appendToEnd)
             {
-                RegisterReceiver<T>();
+                RegisterReceiver<T>(deviceNameHintRegex);
                 return;
             }
 
             var receiver = typeof(T);
+            RegisterDeviceNameHint(receiver, deviceNameHintRegex);
             if (_registeredReceivers.Contains(receiver)) return;
             if (_registeredReceivers.Any(registered => registered == receiver)) return;
 
@@ -71,6 +77,15 @@ namespace GARRINIX.Devices
 
             _registeredReceivers.Add(receiver);
             _logger.DebugFormatted("Registered receiver: '{0}' appended", receiver);
+        }
+
+        /// <summary>
+        /// A device name that matches the pattern puts the receiver type first at detection.
+        /// </summary>
+        private void RegisterDeviceNameHint(Type receiver, string deviceNameHintRegex)
+        {
+            if (deviceNameHintRegex != null)
+                _deviceNameHints[receiver] = new Regex(deviceNameHintRegex, RegexOptions.IgnoreCase);
         }
 
         public async Task<bool> Connect<T>(IGnssDataProvider provider) where T : IGnssReceiver
@@ -158,6 +173,7 @@ namespace GARRINIX.Devices
             {
                 // Sort registered receivers by using the hint.  Hint may be the device name in Location Services
                 // or GNSS provider.  Also remove the common device name '-' and space
+                var hintedReceivers = _deviceNameHints.Where(h => h.Value.IsMatch(receiverTypeHint)).Select(h => h.Key).ToList();
                 receiverTypeHint = receiverTypeHint.Replace("-", string.Empty).Replace(" ", string.Empty);
                 receiverTypeHint = receiverTypeHint.ToLowerInvariant();
                 _logger.DebugFormatted("Detection hint: {0}", receiverTypeHint);
@@ -168,7 +184,7 @@ namespace GARRINIX.Devices
                 registeredReceivers.Sort(
                     delegate(Type type, Type type2)
                     {
-                        if (type.Name.ToLowerInvariant().Contains(receiverTypeHint) ||
+                        if (type.Name.ToLowerInvariant().Contains(receiverTypeHint) || hintedReceivers.Contains(type) ||
                             receiverTypeHint.Contains("com5") && type == typeof(Ublox.UbloxReceiver))
                             return -1;
 
@@ -178,7 +194,7 @@ namespace GARRINIX.Devices
                             return 1;
                         }
 
-                        if (type2.Name.ToLowerInvariant().Contains(receiverTypeHint))
+                        if (type2.Name.ToLowerInvariant().Contains(receiverTypeHint) || hintedReceivers.Contains(type2))
                             return 1;
 
                         var receiverIndex1 = registeredReceivers.IndexOf(type);

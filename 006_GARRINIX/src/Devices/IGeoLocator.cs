@@ -1,5 +1,3 @@
-using LorroMex.Diagnostics;
-using LorroMex.Utilities;
 using GARRINIX.Positioning;
 using System;
 using System.Dynamic;

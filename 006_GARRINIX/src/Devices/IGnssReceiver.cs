@@ -1,4 +1,3 @@
-using LorroMex.Utilities;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Ntrip;
 using GARRINIX.Nmea;
@@ -34,8 +33,8 @@ namespace GARRINIX.Devices
         /// Registration order matters: the appendToEnd overload controls whether the receiver goes
         /// at the end of the list.
         /// </summary>
-        void RegisterReceiver<T>() where T : GnssReceiver;
-		void RegisterReceiver<T>(bool appendToEnd) where T : GnssReceiver;
+        void RegisterReceiver<T>(string deviceNameHintRegex = null) where T : GnssReceiver;
+		void RegisterReceiver<T>(bool appendToEnd, string deviceNameHintRegex = null) where T : GnssReceiver;
         /// <summary>
         /// This replaces the data source that later detection and connection use.
         /// </summary>

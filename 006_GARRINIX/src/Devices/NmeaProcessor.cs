@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LorroMex;
+using Galsanex;
 using LorroMex.Logging;
 using GARRINIX.Nmea;
 using GARRINIX.Positioning;
@@ -571,7 +572,7 @@ public class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IAsyncDispo
     protected virtual GnssPosition? ProcessStringSet(NmeaStringSet stringSet)
     {
         // compute receiver update rate
-        if (EstimatedUpdateRate == ReceiverUpdateRates.None || LastTimeStamp is null)
+        if (EstimatedUpdateRate == ReceiverUpdateRates.Zero || LastTimeStamp is null)
         {
             //last time stamp is oldest stamp
             if (stringSet.ReceiveTime is not null && stringSet.ReceiveTime != _lastStringSet.ReceiveTime)

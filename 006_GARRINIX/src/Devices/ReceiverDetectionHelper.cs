@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using GARRINIX.Positioning;
 
 namespace GARRINIX.Devices;
 

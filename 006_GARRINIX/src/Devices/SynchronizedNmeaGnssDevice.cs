@@ -438,7 +438,7 @@ namespace GARRINIX.Devices
 
         protected void RaiseInformationalLog(string message)
         {
-            using (var e = new NmeaEventArgs(DateTime.UtcNow) { Message = message })
+            using (var e = new NmeaEventArgs((RawNmeaString)null, DateTime.UtcNow) { Message = message })
             {
                 RaiseInformationalLog(e);
             }

@@ -148,7 +148,7 @@ namespace GARRINIX.Devices
             {
                 FixType = FixType.NotAvailable,
                 FixQuality = FixQuality.Invalid,
-                Accuracy = new GnssPositionAccuracy(null, null) { EstimatedHorizontalError = null }
+                Accuracy = new GnssPositionAccuracy(null, null, null) { EstimatedHorizontalError = null }
             });
             // Stores the invalid copy as LastReceivedPosition, so repeated timeouts re-raise an
             // invalid fix.

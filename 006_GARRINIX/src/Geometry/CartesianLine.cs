@@ -1,6 +1,6 @@
 using System;
 using GARRINIX.Positioning;
-using GARRINIX.Units;
+using DorneBex.Gis.Units;
 using Newtonsoft.Json;
 using static GARRINIX.Geometry.GeoMath;
 using static GARRINIX.Geometry.MathExtensions;
@@ -286,7 +286,7 @@ namespace GARRINIX.Geometry
                 TimeStamp = DateTime.UtcNow,
                 Latitude = newPoint2D.Y,
                 Longitude = newPoint2D.X
-            } : new GnssPosition(DateTime.UtcNow, newPoint2D.Y, newPoint2D.X);
+            } : new GnssPosition(DateTime.UtcNow, newPoint2D.Y, newPoint2D.X, double.NaN);
         }
 
         public static GeoDistance GetGeoDistance(Point2D a, Point2D b)

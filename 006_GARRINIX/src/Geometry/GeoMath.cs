@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using GARRINIX.Geometry.Geodesy;
 using GARRINIX.Positioning;
-using GARRINIX.Units;
+using DorneBex.Gis.Units;
 using static GARRINIX.Geometry.MathExtensions;
 
 namespace GARRINIX.Geometry;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GARRINIX.Units;
+using DorneBex.Gis.Units;
 
 namespace GARRINIX.Geometry
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using GARRINIX.Units;
+using DorneBex.Gis.Units;
 
 namespace GARRINIX.Geometry
 {

@@ -1,6 +1,6 @@
 using System;
 using Newtonsoft.Json;
-using GARRINIX.Units;
+using DorneBex.Gis.Units;
 
 namespace GARRINIX.Geometry
 {

@@ -1,4 +1,4 @@
-using LorroMex.Units;
+using DorneBex.Core.Units;
 
 namespace GARRINIX.Nmea
 {

@@ -353,7 +353,7 @@ namespace GARRINIX.Ntrip
             try
             {
                 // Fetched without SSL no matter how the stream itself connects.
-                var sourceTable = await NtripSourceTable.Fetch(hostAddress, port, _socketProvider, Logger, ssl: false);
+                var sourceTable = await NtripSourceTable.Fetch(hostAddress, port, _socketProvider, Logger);
 
                 if (sourceTable != null)
                 {
@@ -398,7 +398,7 @@ namespace GARRINIX.Ntrip
         {
             // Losing the position device ends the session with a user-style Disconnect, which also
             // blocks reconnects.
-            if (e.Status == GnssPositionStatus.NoGps)
+            if (e.Status == GnssPositionStatus.NoData)
             {
                 if (Connected)
                 {
@@ -423,7 +423,7 @@ namespace GARRINIX.Ntrip
                 {
                     State = NtripState.CorrectionsApplied;
                 }
-                else if (e.GgaString.FixQuality == FixQuality.NoFix || e.GgaString.FixQuality == FixQuality.GPS)
+                else if (e.GgaString.FixQuality == FixQuality.Invalid || e.GgaString.FixQuality == FixQuality.GPS)
                 {
                     State = NtripState.Connecting;
                 }

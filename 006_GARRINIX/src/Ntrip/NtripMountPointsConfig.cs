@@ -35,7 +35,7 @@ namespace GARRINIX.Ntrip
             DownloadMountPointsButton = new ButtonConfigurationParameter(Resources.DownloadMountPoints, ButtonConfigurationParameter.New(OnDownloadClicked, Resources.Download));
             // The item list starts empty and is filled only by a successful download. A value with
             // no text fails validation.
-            MountPointComboBox = new ComboBoxConfigurationParameter(Resources.MountPoint, new(), ValidateMountPoint, true, true);
+            MountPointComboBox = new ComboBoxConfigurationParameter(Resources.MountPoint, new List<string>(), ValidateMountPoint, true, true);
             
             Parameters.Add(DownloadMountPointsButton);
             Parameters.Add(MountPointComboBox);

@@ -86,7 +86,7 @@ namespace GARRINIX.Ntrip
         private void OnGgaStringReceived(object sender, NmeaGgaStringEventArgs e)
         {
             // 0 indicates invalid
-            if (e.GgaString.FixQuality != GpsFixQualities.Invalid)
+            if (e.GgaString.FixQuality != Positioning.FixQuality.Invalid)
                 _lastGga = e.GgaString;
         }
 
@@ -151,6 +151,12 @@ namespace GARRINIX.Ntrip
                 while (_socket.Connected)
                 {
                     var bytesRead = await _socket.ReceiveAsync(_recieveBuffer);
+                    // Zero bytes means the caster closed the connection.
+                    if (bytesRead == 0)
+                    {
+                        break;
+                    }
+
                     byteCounter += bytesRead;
 
                     var rtcmData = new byte[bytesRead];

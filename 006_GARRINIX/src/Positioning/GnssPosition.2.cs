@@ -1,6 +1,3 @@
-using LorroMex.Utilities;
-using GARRINIX.Datum;
-using SELVEREN.Numerics;
 using GARRINIX.Geometry;
 
 namespace GARRINIX.Positioning

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GARRINIX.Devices;
 using GARRINIX.Properties;
-using GARRINIX.Units;
+using DorneBex.Gis.Units;
 
 namespace GARRINIX.Positioning
 {

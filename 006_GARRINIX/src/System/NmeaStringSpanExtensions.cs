@@ -26,6 +26,16 @@ public static class NmeaStringSpanExtensions
     private const string _fix3D = "3";
 
     /// <summary>
+    /// Splits a field list at each separator, keeping empty fields (see StringSpanSplitter).
+    /// </summary>
+    public static StringSpanSplitter Split(this ReadOnlySpan<char> span, char separator) => new StringSpanSplitter(span, separator);
+
+    /// <summary>
+    /// True only when the field is exactly the one character.
+    /// </summary>
+    public static bool Matches(this ReadOnlySpan<char> field, char value) => field.Length == 1 && field[0] == value;
+
+    /// <summary>
     /// Missing or unparsable text becomes 0; Enum.ToObject keeps numbers outside FixQuality as they
     /// are rather than rejecting them.
     /// </summary>

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using GARRINIX.Devices.Commands;
 using Polly;
 
-namespace GARRINIX.Devices.Common
+namespace GARRINIX.Devices
 {
     public static class GnssReceiverExtensions
     {

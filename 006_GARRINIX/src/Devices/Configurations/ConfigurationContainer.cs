@@ -32,6 +32,8 @@ namespace GARRINIX.Devices.Configurations
 
         public int TotalConfigurations => _configurations.Count;
 
+        public IEnumerable<ReceiverConfiguration> AllConfigurations => _configurations.Keys;
+
         public ConfigurationContainer Container => this;
 
         public ReceiverConfiguration GetConfiguration(int key)

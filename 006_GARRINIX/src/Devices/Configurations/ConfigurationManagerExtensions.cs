@@ -14,9 +14,14 @@ namespace GARRINIX.Devices.Configurations
             manager.Container.RegisterConfigurationGroup(groupKey, displayName, parentKey, sortOrder);
         }
 
-        public static void Register(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey)
+        public static void Register(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey = ConfigurationContainer.RootGroup)
         {
             manager.Container.Register(configuration, groupKey);
+        }
+
+        public static ReceiverConfiguration GetConfiguration(this IConfigurationManager manager, ConfigurationType type)
+        {
+            return manager.GetConfiguration((int)type);
         }
 
         public static bool HasConfigurationGroup(this IConfigurationManager manager, int groupKey)
@@ -24,7 +29,7 @@ namespace GARRINIX.Devices.Configurations
             return manager.Container.HasConfigurationGroup(groupKey);
         }
 
-        public static bool RemoveConfiguration(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey)
+        public static bool RemoveConfiguration(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey = ConfigurationContainer.RootGroup)
         {
             return manager.Container.RemoveConfiguration(configuration, groupKey);
         }

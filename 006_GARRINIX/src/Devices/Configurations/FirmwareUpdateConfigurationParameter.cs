@@ -1,5 +1,6 @@
 using System;
 using LorroMex;
+using Galsanex.Model;
 
 namespace GARRINIX.Devices.Configurations
 {

@@ -17,6 +17,10 @@ namespace GARRINIX.Devices.Configurations
         {
         }
 
+        protected ReceiverConfiguration(ConfigurationType type) : this((int)type)
+        {
+        }
+
         protected ReceiverConfiguration(int key, params ReceiverCommand[] commands) : this(key, null, commands)
         {
         }

@@ -1,5 +1,5 @@
 using System;
-using LorroMex.Units;
+using DorneBex.Core.Units;
 
 namespace GARRINIX.Devices.Configurations
 {

@@ -58,7 +58,7 @@ namespace GARRINIX.Devices.Hemisphere
             // instead of returning -1.
             await receiver
                 .SendCommandWithRetry(command, 2,
-                    exceptionMapper: (c, e) =>
+                    exceptionBuilder: (c, e) =>
                         new ReceiverCommandFailedException("Failed to fetch battery report rate.", e, c)).ConfigureAwait(false);
 
             // The reply value is parsed as a frequency in hertz, for example "1" gives 1.0.

@@ -14,7 +14,8 @@ namespace GARRINIX.Devices.Hemisphere
     {
         public HemisphereReceiver HemisphereReceiver { get; }
 
-        public CorrectionConfiguration(HemisphereReceiver hemisphereReceiver) : base(CommandId._8)
+        // Its own key: 8 is SBAS, and keys must stay unique (HemisphereConfigurations).
+        public CorrectionConfiguration(HemisphereReceiver hemisphereReceiver) : base(16)
         {
             HemisphereReceiver = hemisphereReceiver;
             DisplayName        = "Correction Source";

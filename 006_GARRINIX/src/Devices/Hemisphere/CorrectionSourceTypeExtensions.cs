@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GARRINIX.Devices.Helpers;
 
 namespace GARRINIX.Devices.Hemisphere
 {

@@ -2,14 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using LorroMex.Units;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
-using GARRINIX.Devices.Extensions;
-using GARRINIX.Devices.Hemisphere.Jsc.Commands;
-using GARRINIX.Devices.Hemisphere.Net;
-using GARRINIX.Extensions;
-using GARRINIX.Logging;
 using GARRINIX.Properties;
 
 namespace GARRINIX.Devices.Hemisphere

@@ -2,18 +2,13 @@ using System;
 using System.IO;
 using System.Resources;
 using System.Threading.Tasks;
-using SELVEREN.Android;
 using LorroMex;
+using Galsanex.Model;
 using LorroMex.IO;
-using LorroMex.Units;
+using DorneBex.Core.Units;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
-using GARRINIX.Devices.Extensions;
-using GARRINIX.Devices.Hemisphere.Geode;
 using GARRINIX.Devices.Hemisphere.PELNERO;
-using GARRINIX.Devices.Hemisphere.PELNERO.Commands;
-using GARRINIX.Extensions;
-using GARRINIX.Logging;
 
 namespace GARRINIX.Devices.Hemisphere
 {

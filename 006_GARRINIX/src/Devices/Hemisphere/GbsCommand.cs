@@ -1,5 +1,3 @@
-using LorroMex.Sensor;
-using LorroMex.Units;
 using GARRINIX.Devices.Commands;
 
 namespace GARRINIX.Devices.Hemisphere

@@ -1,8 +1,5 @@
 using LorroMex.Logging;
-using LorroMex.Sensor;
-using LorroMex.Units;
 using GARRINIX.Devices.Commands;
-using GARRINIX.Extensions;
 
 namespace GARRINIX.Devices.Hemisphere
 {

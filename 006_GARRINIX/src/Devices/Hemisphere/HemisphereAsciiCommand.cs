@@ -1,8 +1,8 @@
 using System;
 using System.Text;
+using System.Threading.Tasks;
 using GARRINIX.Devices.Commands;
 using LorroMex.Logging;
-using LorroMex.Properties;
 using GARRINIX.Devices.Hemisphere;
 
 namespace GARRINIX.Devices.Hemisphere
@@ -86,6 +86,19 @@ namespace GARRINIX.Devices.Hemisphere
         protected void ResetFieldIndex()
         {
             _fieldIndex = 0;
+        }
+
+        /// <summary>
+        /// A command instance sent again (the cached subscription query is) parses its new reply
+        /// from the start.
+        /// </summary>
+        protected internal override Task OnSend(IGnssReceiver receiver, bool originatesAtConfiguration)
+        {
+            State = ParseState.None;
+            ResetFieldIndex();
+            ResponseData.Clear();
+            ResponseIndex = 0;
+            return base.OnSend(receiver, originatesAtConfiguration);
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace GARRINIX.Devices.Hemisphere
     }
 
     /// <summary>
-    /// 0x80 and 0x200 are unused. The composite members below are masks meant for testing with
+    /// 0x200 is unused; 0x80 is RtkCorrections, a synthetic subscription every receiver has. The composite members below are masks meant for testing with
     /// HasFlag or bitwise AND.
     /// </summary>
     [Flags]
@@ -102,6 +102,7 @@ namespace GARRINIX.Devices.Hemisphere
         RawOut = 0x10,          //only support for MBs
         MultiFrequency = 0x20,  //Application Dependent, only R2 supports this today.
         MultiConstellation = 0x40,
+        RtkCorrections = 0x80,
         
         Heading = 0x100,
         

@@ -1,10 +1,10 @@
 using LorroMex.IO;
 using LorroMex.Logging;
+using Galsanex;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Devices.Hemisphere.PELNERO;
-using GARRINIX.Devices.Nmea.Configurations;
 using GARRINIX.Geometry;
 using GARRINIX.Ntrip;
 using GARRINIX.Positioning;
@@ -16,7 +16,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using LorroMex.Logging.Loggers;
 using GARRINIX.Nmea;
 
 namespace GARRINIX.Devices.Hemisphere
@@ -98,7 +97,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// </summary>
         public async Task ConfigureSbasCorrectionMode(SBAS correctionMode)
         {
-            JWaasPrnCommand cmd = this.HemisphereCommands.JWaasPrn;
+            JWaasPrnCommand cmd = HemisphereCommands.JWaasPrn;
             cmd.Mode = correctionMode;
 
             try
@@ -174,7 +173,7 @@ namespace GARRINIX.Devices.Hemisphere
                 return _activeConfiguration;
             }
 
-            var command = this.HemisphereCommands.Jshow;
+            var command = HemisphereCommands.Jshow;
             try
             {
                 var result = await this.SendCommand(command).ConfigureAwait(false);
@@ -356,7 +355,7 @@ namespace GARRINIX.Devices.Hemisphere
             this.Logger.Debug("RetrieveJkShowSubscriptionInfo: beginning retrieve");
             // Reuses the cached subscription command so a refresh updates the same object that
             // ActiveSubscription exposes.
-            var command = this._activeSubscription ?? this.HemisphereCommands.JkShowCommand("");
+            var command = this._activeSubscription ?? HemisphereCommands.JkShowCommand("");
             try
             {
                 var result = await this.SendCommand(command)
@@ -391,7 +390,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         public async Task RetrieveReceiverInfo()
         {
-            var command = this._receiverInfo ?? this.HemisphereCommands.ReceiverInfo;
+            var command = this._receiverInfo ?? HemisphereCommands.ReceiverInfo;
 
             try
             {
@@ -420,7 +419,7 @@ namespace GARRINIX.Devices.Hemisphere
 
             if (this.SaveCommandsSent > 0)
             {
-                JSaveCommand cmd = this.HemisphereCommands.JSave;
+                JSaveCommand cmd = HemisphereCommands.JSave;
                 try
                 {
                     var result = await this.SendCommand(cmd);
@@ -560,7 +559,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// </summary>
         public async Task UpdateBaudRate(BaudRate newRate)
         {
-            await SendCommand(this.HemisphereCommands.JBaud.AtRate(newRate)).ConfigureAwait(false);
+            await SendCommand(HemisphereCommands.JBaud.AtRate(newRate)).ConfigureAwait(false);
             await Disable().ConfigureAwait(false);
 
             if (this.DataProvider != null)
@@ -793,7 +792,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         private async Task GetReceiverInfo()
         {
-            JtCommand infoCommand = this.HemisphereCommands.JtCommand;
+            JtCommand infoCommand = HemisphereCommands.JtCommand;
             // The engine type decides which configurations are registered, so this query gets a
             // longer timeout than usual.
             infoCommand.Timeout = TimeSpan.FromMilliseconds(4000);
@@ -851,7 +850,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         protected override void RaiseGnssPositionReceived(GnssPositionReceivedEventArgs e)
         {
-            if (e?.Position != null && ActiveCorrectionSource != CorrectionSourceType.NONE)
+            if (e?.Position != null && ActiveCorrectionSource != CorrectionSourceType.None)
             {
                 var position = e.Position;
                 // Only fills a missing source; a value already set by other code is kept.
@@ -991,7 +990,7 @@ namespace GARRINIX.Devices.Hemisphere
         {
             try
             {
-                var cmd = this.HemisphereCommands.JAtlasLimit("");
+                var cmd = HemisphereCommands.JAtlasLimit("");
                 cmd.FailSilently = true;
                 await Task.Delay(100).ConfigureAwait(false);
 
@@ -1197,7 +1196,7 @@ namespace GARRINIX.Devices.Hemisphere
         {
             try
             {
-                JWaasPrnCommand cmd = this.HemisphereCommands.JWaasPrn;
+                JWaasPrnCommand cmd = HemisphereCommands.JWaasPrn;
                 var result = await this.SendCommand(cmd)
                     .ConfigureAwait(false);
 
@@ -1216,7 +1215,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// </summary>
         public async Task UpdateCorrectionSource(CancellationToken cancellationToken = default)
         {
-            var diffCommand = this.HemisphereCommands.JDiffCommand;
+            var diffCommand = HemisphereCommands.JDiffCommand;
             diffCommand.FailSilently = true;
             var hasCommands = this.CommandList.FindMatchingHandlers(x => x.CommandId != "JBIN0" && x.CommandId != "JI").Any();
             if (hasCommands)

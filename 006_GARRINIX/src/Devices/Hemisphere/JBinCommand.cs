@@ -3,7 +3,6 @@ using System.Buffers;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using LorroMex.Extensions;
 using LorroMex.Logging;
 using GARRINIX.Devices.Commands;
 
@@ -56,9 +55,9 @@ namespace GARRINIX.Devices.Hemisphere
         {
             Rate = rate;
             Message = message;
-            // With None, no request is sent. The instance only decodes incoming binary frames, so
+            // With Handler, no request is sent. The instance only decodes incoming binary frames, so
             // no reply timeout is set.
-            if (message == HemisphereBinaryMessages.None)
+            if (message == HemisphereBinaryMessages.Handler)
             {
                 Timeout = TimeSpan.Zero;
             }
@@ -82,7 +81,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         protected internal override async Task OnSend(IGnssReceiver receiver, bool originatesAtConfiguration)
         {
-            if (Message == HemisphereBinaryMessages.None)
+            if (Message == HemisphereBinaryMessages.Handler)
             {
                 receiver.Logger.Info("Configured hemisphere binary handler");
                 _receiver = (HemisphereReceiver) receiver;
@@ -95,7 +94,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         public override ParseResult TryParse(ReceiverReplyArgs args)
         {
-            if (Message != HemisphereBinaryMessages.None)
+            if (Message != HemisphereBinaryMessages.Handler)
             {
                 return base.TryParse(args);
             }
@@ -136,7 +135,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         protected override ParseResult ProcessChar(char ch, ReceiverReplyArgs args)
         {
-            if (Message != HemisphereBinaryMessages.None)
+            if (Message != HemisphereBinaryMessages.Handler)
             {
                 return base.ProcessChar(ch, args);
             }

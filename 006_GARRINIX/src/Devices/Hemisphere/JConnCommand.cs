@@ -1,6 +1,5 @@
 using LorroMex.Logging;
 using GARRINIX.Devices.Commands;
-using GARRINIX.Devices.Hemisphere.Models;
 
 namespace GARRINIX.Devices.Hemisphere
 {

@@ -1,6 +1,5 @@
 using LorroMex.Logging;
 using GARRINIX.Devices.Commands;
-using GARRINIX.Devices.Hemisphere.Models;
 using System;
 
 namespace GARRINIX.Devices.Hemisphere

@@ -1,5 +1,4 @@
 using GARRINIX.Devices.Commands;
-using GARRINIX.Devices.Hemisphere.Models;
 using System;
 
 namespace GARRINIX.Devices.Hemisphere

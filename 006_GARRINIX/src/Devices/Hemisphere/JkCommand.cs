@@ -1,8 +1,6 @@
 using System;
 using System.Text;
-using LorroMex.Extensions;
 using LorroMex.Logging;
-using GARRINIX.Devices.Hemisphere.V400;
 
 namespace GARRINIX.Devices.Hemisphere
 {

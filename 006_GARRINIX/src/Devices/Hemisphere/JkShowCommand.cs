@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using LorroMex.Extensions;
 using LorroMex.Logging;
-using GARRINIX.Devices.Hemisphere.V400;
 
 namespace GARRINIX.Devices.Hemisphere
 {

@@ -6,9 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using LorroMex.Logging;
-using LorroMex.Exceptions;
-using GARRINIX.Devices.Hemisphere.Models;
-using GARRINIX.Devices.Hemisphere.Extensions;
 
 namespace GARRINIX.Devices.Hemisphere
 {

@@ -1,5 +1,4 @@
 using System;
-using LorroMex.Extensions;
 using LorroMex.Logging;
 
 namespace GARRINIX.Devices.Hemisphere

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using GARRINIX.Properties;
-using LorroMex.Units;
+using DorneBex.Core.Units;
 using GARRINIX.Devices.Configurations;
 
 namespace GARRINIX.Devices.Hemisphere

@@ -48,13 +48,13 @@ namespace GARRINIX.Devices.Hemisphere
 				{
 					// HEHDT is sent via a JASC D1 command at 1 Hz and always counted as
 					// talker-enabled, then also as GP below.
-					case GARRINIX.Nmea.HemisphereNmeaSentences.Hehdt:
+					case HemisphereNmeaSentences.D1:
 						var jd1Command = new JascD1Command(ReceiverUpdateRates.One);
 						await InvalidateString(jd1Command, hemisphere, item, enabled, talkerEnabled: true).ConfigureAwait(false);
 						continue;
 
 					//If GPGSV is checked this means GSV should be enabled for all talkers
-					case GARRINIX.Nmea.HemisphereNmeaSentences.Gsv:
+					case HemisphereNmeaSentences.Gsv:
 						// GSV is configured for each non-GPS talker separately, since it has no
 						// combined GN form here.
 						var talkers = new[] { "GL", "GA", "GB", "GQ" };
@@ -135,8 +135,8 @@ namespace GARRINIX.Devices.Hemisphere
 		public override async Task Refresh(IGnssReceiver receiver)
 		{
 			var hemisphere = (HemisphereReceiver)receiver;
-			// All banks are loaded here so the later per-port lookup sees every JASC entry.
-			var configuration = await hemisphere.GetValidActiveConfiguration(getAllBanks: true);
+			// Null when the active configuration could not be read.
+			var configuration = await hemisphere.GetValidActiveConfiguration(returnNullIfFailed: true);
 
 			if (configuration == null)
 			{
@@ -184,7 +184,7 @@ namespace GARRINIX.Devices.Hemisphere
 						})
 						.Where(a => a.a.updateRate > 0 && a.isSelectedPort)
 						.Select(a => a.a.reply.Data[0])
-						.Select(activeString => $"${activeString},".AsSpan().GetMessage().ToString())
+						.Select(activeString => NmeaString.GetMessage($"${activeString},".AsSpan()).ToString())
 						.SelectMany(message => _values, (message, sentence) => new { message, sentence })
 						.Where(a => a.message.ToUpperInvariant() == a.sentence.ToString().ToUpperInvariant())
 						.Select(a => Parameters.OfType<HemisphereNmeaSentenceParameter>().FirstOrDefault(p => p.Message == a.sentence)));

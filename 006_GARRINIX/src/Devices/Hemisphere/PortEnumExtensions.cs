@@ -26,7 +26,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// Lines for the connected port carry at most two fields; lines for another port carry the
         /// port name in field 2, which must equal selectedPort.
         /// </summary>
-        public static bool IsJshowDataFromSelectedPort(HemisphereReceiver hemisphere, JshowResponse reply, string selectedPort)
+        public static bool IsJshowDataFromSelectedPort(this HemisphereReceiver hemisphere, JshowResponse reply, string selectedPort)
         {
             if (!hemisphere.IsConfiguringConnectedPort)
             {

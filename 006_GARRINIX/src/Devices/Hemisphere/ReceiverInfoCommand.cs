@@ -5,7 +5,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
-using LorroMex.CoreFramework;
 using LorroMex.Logging;
 
 namespace GARRINIX.Devices.Hemisphere

@@ -1,11 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using LorroMex.Android.AwaitExtensions.TimeoutAfterThrow;
+using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
-using GARRINIX.Devices.Constants;
-using GARRINIX.GGA;
-using GARRINIX.GPGSV;
 using GARRINIX.Properties;
 
 namespace GARRINIX.Devices.Hemisphere

@@ -1,7 +1,4 @@
-using LorroMex.Sensor;
-using LorroMex.Units;
 using GARRINIX.Devices.Commands;
-using GARRINIX.Extensions;
 
 namespace GARRINIX.Devices.Hemisphere
 {

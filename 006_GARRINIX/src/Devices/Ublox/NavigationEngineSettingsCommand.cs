@@ -133,7 +133,7 @@ namespace GARRINIX.Devices.Ublox
 				// zero is not applied.
 				Array.Copy(EndianAwareBitConverter.GetBytes(value ?? 0, Endianness.LittleEndian), 0, payload, 14, 2);
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.FixAndDop : Mask | Nav5Bitfield.FixAndDop;
+				Mask = value == null ? Mask & ~Nav5Bitfield.PosMask : Mask | Nav5Bitfield.PosMask;
 			}
 		}
 
@@ -154,7 +154,7 @@ namespace GARRINIX.Devices.Ublox
 				UpdatePayload(payload);
 				// Clearing either TDop or TAcc to null clears TimeAccuracy even while the other
 				// still has a value.
-				Mask = value == null ? Mask & ~Nav5Bitfield.TimeAccuracy : Mask | Nav5Bitfield.TimeAccuracy;
+				Mask = value == null ? Mask & ~Nav5Bitfield.TimeMask : Mask | Nav5Bitfield.TimeMask;
 			}
 		}
 
@@ -173,7 +173,7 @@ namespace GARRINIX.Devices.Ublox
 				Array.Copy(EndianAwareBitConverter.GetBytes(value ?? 0, Endianness.LittleEndian), 0, payload, 18, 2);
 				UpdatePayload(payload);
 				// PAcc goes to bytes 18-19 under the PinpointAccuracy bit.
-				Mask = value == null ? Mask & ~Nav5Bitfield.PinpointAccuracy : Mask | Nav5Bitfield.PinpointAccuracy;
+				Mask = value == null ? Mask & ~Nav5Bitfield.PosMask : Mask | Nav5Bitfield.PosMask;
 			}
 		}
 
@@ -192,7 +192,7 @@ namespace GARRINIX.Devices.Ublox
 				// TAcc goes to bytes 20-21.
 				Array.Copy(EndianAwareBitConverter.GetBytes(value ?? 0, Endianness.LittleEndian), 0, payload, 20, 2);
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.TimeAccuracy : Mask | Nav5Bitfield.TimeAccuracy;
+				Mask = value == null ? Mask & ~Nav5Bitfield.TimeMask : Mask | Nav5Bitfield.TimeMask;
 			}
 		}
 
@@ -215,7 +215,7 @@ namespace GARRINIX.Devices.Ublox
 				// low byte of the timeout.
 				Array.Copy(EndianAwareBitConverter.GetBytes((short)(value ?? 0), Endianness.LittleEndian), 0, payload, 23, 1);
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.DgpsTimeout : Mask | Nav5Bitfield.DgpsTimeout;
+				Mask = value == null ? Mask & ~Nav5Bitfield.DgpsMask : Mask | Nav5Bitfield.DgpsMask;
 			}
 		}
 
@@ -240,7 +240,7 @@ namespace GARRINIX.Devices.Ublox
 				// CnoThreshold at byte 25; setting either one to null clears the bit for both.
 				Array.Copy(EndianAwareBitConverter.GetBytes((short)(value ?? 0), Endianness.LittleEndian), 0, payload, 24, 1);
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.Cno : Mask | Nav5Bitfield.Cno;
+				Mask = value == null ? Mask & ~Nav5Bitfield.CnoThreshold : Mask | Nav5Bitfield.CnoThreshold;
 			}
 		}
 
@@ -263,7 +263,7 @@ namespace GARRINIX.Devices.Ublox
 				var payload = GetPayload();
 				Array.Copy(EndianAwareBitConverter.GetBytes((short)(value ?? 0), Endianness.LittleEndian), 0, payload, 25, 1);
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.Cno : Mask | Nav5Bitfield.Cno;
+				Mask = value == null ? Mask & ~Nav5Bitfield.CnoThreshold : Mask | Nav5Bitfield.CnoThreshold;
 			}
 		}
 
@@ -286,7 +286,7 @@ namespace GARRINIX.Devices.Ublox
 				// with StaticHoldDistance.
 				payload[22] = (byte)(value ?? 0);
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.StaticHold : Mask | Nav5Bitfield.StaticHold;
+				Mask = value == null ? Mask & ~Nav5Bitfield.StaticHoldMask : Mask | Nav5Bitfield.StaticHoldMask;
 			}
 		}
 
@@ -316,7 +316,7 @@ namespace GARRINIX.Devices.Ublox
 				UpdatePayload(payload);
 				// Setting either static hold value to null clears StaticHold even if the other
 				// still holds a value.
-				Mask = value == null ? Mask & ~Nav5Bitfield.StaticHold : Mask | Nav5Bitfield.StaticHold;
+				Mask = value == null ? Mask & ~Nav5Bitfield.StaticHoldMask : Mask | Nav5Bitfield.StaticHoldMask;
 			}
 		}
 
@@ -335,7 +335,7 @@ namespace GARRINIX.Devices.Ublox
 				// Only the low byte of the UTC standard is copied, into byte 30.
 				Array.Copy(EndianAwareBitConverter.GetBytes((short)(value ?? 0), Endianness.LittleEndian), 0, payload, 30, 1);
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.UtcStandard : Mask | Nav5Bitfield.UtcStandard;
+				Mask = value == null ? Mask & ~Nav5Bitfield.Utc : Mask | Nav5Bitfield.Utc;
 			}
 		}
 
@@ -357,7 +357,7 @@ namespace GARRINIX.Devices.Ublox
 				UpdatePayload(payload);
 				// Clearing any one of FixMode, FixedAltitude or FixedAltitudeVariation clears the
 				// FixMode bit that all three rely on.
-				Mask = value == null ? Mask & ~Nav5Bitfield.FixMode : Mask | Nav5Bitfield.FixMode;
+				Mask = value == null ? Mask & ~Nav5Bitfield.PosFixMode : Mask | Nav5Bitfield.PosFixMode;
 			}
 		}
 
@@ -376,7 +376,7 @@ namespace GARRINIX.Devices.Ublox
 				// FixedAltitudeVariation takes bytes 8-11.
 				Array.Copy(EndianAwareBitConverter.GetBytes(value ?? 0, Endianness.LittleEndian), 0, payload, 8, 4);
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.FixMode : Mask | Nav5Bitfield.FixMode;
+				Mask = value == null ? Mask & ~Nav5Bitfield.PosFixMode : Mask | Nav5Bitfield.PosFixMode;
 			}
 		}
 
@@ -395,7 +395,7 @@ namespace GARRINIX.Devices.Ublox
 				// DynModel is written as its enum value cast to one byte at offset 2.
 				payload[2] = value == null ? (byte)0 : (byte)value.Value;
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.Dynamic : Mask | Nav5Bitfield.Dynamic;
+				Mask = value == null ? Mask & ~Nav5Bitfield.DynModel : Mask | Nav5Bitfield.DynModel;
 			}
 		}
 
@@ -414,7 +414,7 @@ namespace GARRINIX.Devices.Ublox
 				// FixMode is a single byte at offset 3.
 				payload[3] = value == null ? (byte)0 : (byte)value.Value;
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.FixMode : Mask | Nav5Bitfield.FixMode;
+				Mask = value == null ? Mask & ~Nav5Bitfield.PosFixMode : Mask | Nav5Bitfield.PosFixMode;
 			}
 		}
 
@@ -436,7 +436,7 @@ namespace GARRINIX.Devices.Ublox
 				// The signed elevation is stored as its raw byte at offset 12, so -5 becomes 0xFB.
 				payload[12] = value == null ? (byte)0 : (byte)value.Value;
 				UpdatePayload(payload);
-				Mask = value == null ? Mask & ~Nav5Bitfield.MinElevation : Mask | Nav5Bitfield.MinElevation;
+				Mask = value == null ? Mask & ~Nav5Bitfield.MinEl : Mask | Nav5Bitfield.MinEl;
 			}
 		}
 	}

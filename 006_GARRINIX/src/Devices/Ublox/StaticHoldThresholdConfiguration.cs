@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using LorroMex.Units;
+using DorneBex.Core.Units;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Properties;

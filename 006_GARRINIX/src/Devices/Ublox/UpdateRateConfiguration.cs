@@ -9,7 +9,7 @@ namespace GARRINIX.Devices.Ublox
     /// Configuration group for the receiver's position update rate, exposed as a single pick-list
     /// parameter.
     /// </summary>
-    class UpdateRateConfiguration : ReceiverConfiguration
+    public class UpdateRateConfiguration : ReceiverConfiguration
     {
         public UpdateRateConfiguration() : base(1)
         {
@@ -20,6 +20,8 @@ namespace GARRINIX.Devices.Ublox
         }
 
         public ReceiverUpdateRates? MaximumRate { get; set; }
+
+        public PickListConfigurationParameter Parameter => (PickListConfigurationParameter)Parameters.First();
 
         public override async Task Refresh(IGnssReceiver receiver)
         {
@@ -54,7 +56,7 @@ namespace GARRINIX.Devices.Ublox
             await receiver.SendCommandWithSilentFailure(cmd).ConfigureAwait(false);
         }
     
-        internal class ReceiverUpdateRateParameter : EnumPickListConfigurationParameter<ReceiverUpdateRates>
+        public class ReceiverUpdateRateParameter : EnumPickListConfigurationParameter<ReceiverUpdateRates>
         {
             private readonly UpdateRateConfiguration _updateRateConfig;
             public ReceiverUpdateRateParameter(UpdateRateConfiguration parent) : base(parent)

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using LorroMex;
 using LorroMex.IO.Ports;
 using LorroMex.Logging;
-using LorroMex.Reactive;
 using LorroMex.Windows.IO;
 using GARRINIX.Devices;
 using GARRINIX.Positioning;

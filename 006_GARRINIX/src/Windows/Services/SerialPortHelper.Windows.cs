@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LorroMex.Logging;
 using GARRINIX.Devices;
+using GARRINIX.Positioning;
 
 namespace GARRINIX.Windows.Services
 {
@@ -263,5 +264,11 @@ namespace GARRINIX.Windows.Services
                 }
             }
         }
+
+        /// <summary>
+        /// Ordinal containment ignoring case; a null text contains nothing.
+        /// </summary>
+        private static bool ContainsIgnoreCase(this string text, string value) =>
+            text != null && text.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
     }
 }

@@ -128,7 +128,7 @@ namespace Galsanex.Wpf.Services
             HookGeoLocator();
             // Clearing first means a failed lookup below leaves the current position null rather
             // than one left from an earlier session.
-            SetCurrentPosition(null);
+            SetCurrentPosition((GnssPosition)null);
             SetCurrentPosition(await GetLastKnownLocationAsync());
             UpdateIsListening();
             // Returns true even when the service is off; IsListening holds the actual state.
@@ -145,7 +145,7 @@ namespace Galsanex.Wpf.Services
             // so the two differ by the UTC offset plus any delay.
             GnssPosition p = new GnssPosition(position.Coordinate.Timestamp.UtcDateTime, position.Coordinate.Point.Position.Latitude, position.Coordinate.Point.Position.Longitude, position.Coordinate.Point.Position.Altitude)
             {
-                TrueHeading = position.Coordinate.Heading, Speed = new GARRINIX.Units.Speed(position.Coordinate.Speed), ReceiveTime = DateTime.Now, PositionSourceType = ToPositionSourceType(position.Coordinate.PositionSource), PositionProviderName = $"UWP_{position.Coordinate.PositionSource}"
+                TrueHeading = position.Coordinate.Heading, Speed = position.Coordinate.Speed.HasValue ? new GARRINIX.Units.Speed(position.Coordinate.Speed.Value) : null, ReceiveTime = DateTime.Now, PositionSourceType = ToPositionSourceType(position.Coordinate.PositionSource), PositionProviderName = $"UWP_{position.Coordinate.PositionSource}"
             };
 
             // see if we have a fix quality source

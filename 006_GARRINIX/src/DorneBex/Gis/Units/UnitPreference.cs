@@ -1,0 +1,23 @@
+namespace DorneBex.Gis.Units
+{
+    /// <summary>
+    /// The user's choice of distance and area units.
+    /// </summary>
+    public class UnitPreference
+    {
+        public UnitPreference(UnitPreferenceDistance unitPreferenceDistance, UnitPreferenceArea unitPreferenceArea)
+        {
+            UnitPreferenceDistance = unitPreferenceDistance;
+            UnitPreferenceArea = unitPreferenceArea;
+        }
+
+        public UnitPreferenceDistance UnitPreferenceDistance { get; }
+
+        public UnitPreferenceArea UnitPreferenceArea { get; }
+
+        /// <summary>
+        /// Both chosen by size.
+        /// </summary>
+        public static UnitPreference GetDefault() => new UnitPreference(UnitPreferenceDistance.Dynamic, UnitPreferenceArea.Dynamic);
+    }
+}

@@ -1,0 +1,62 @@
+using System;
+using System.Threading.Tasks;
+using GARRINIX.Devices;
+using GARRINIX.Nmea;
+using GARRINIX.Positioning;
+using Xunit;
+
+namespace Galsanex.Tests.Gnss;
+
+public class NmeaPositionTests
+{
+    [Fact]
+    public async Task A_receivers_NMEA_epoch_becomes_a_position_with_accuracy_fix_and_satellites()
+    {
+        var receiver = new NmeaReceiverStandIn { Latitude = 45.5, Longitude = -122.25, Altitude = 100, FixQuality = 4 };
+        await using var device = new NmeaGnssDevice(receiver, new TestLogger());
+        var received = new TaskCompletionSource<GnssPosition>(TaskCreationOptions.RunContinuationsAsynchronously);
+        device.GnssPositionReceived += (_, e) =>
+        {
+            if (e.Position?.Accuracy?.EstimatedHorizontalError != null)
+            {
+                received.TrySetResult(e.Position);
+            }
+        };
+
+        await device.Enable();
+        var position = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await device.Disable();
+
+        Assert.Equal(45.5, position.Latitude, 6);
+        Assert.Equal(-122.25, position.Longitude, 6);
+        Assert.Equal(100, position.SeaLevelAltitude, 3);
+        Assert.Equal(FixQuality.RTK, position.FixQuality);
+        Assert.Equal(FixType.ThreeDimensional, position.FixType);
+        Assert.Equal(8, position.SatellitesInFix);
+        Assert.Equal(0.9, position.Accuracy.HorizontalDilution);
+        // GST gives 0.012 m latitude and 0.016 m longitude error: 0.02 m horizontally.
+        Assert.Equal(0.02, position.Accuracy.EstimatedHorizontalError!.Value, 3);
+        Assert.Equal(1.0, position.Speed!.Value.MetersPerSecond, 3);
+        Assert.Equal(90.0, position.TrueHeading);
+        Assert.Equal(8, device.SatelliteInfo.NumberOfSatellitesInView);
+        Assert.Equal(8, device.SatelliteInfo.SatellitesInView.Count);
+    }
+
+    [Fact]
+    public void Checksums_are_checked_and_fields_split_at_every_comma()
+    {
+        var good = NmeaReceiverStandIn.WithChecksum("$GPGGA,100001.00,4530.0000000,N,12215.0000000,W,4,08,0.9,100.000,M,-19.6,M,1.0,0000").TrimEnd();
+        var damaged = good.Replace("4530.0", "4531.0");
+
+        Assert.True(NmeaString.HasValidChecksum(good));
+        Assert.False(NmeaString.HasValidChecksum(damaged));
+
+        var fields = 0;
+        foreach (var field in ",a,,b".AsSpan().Split(','))
+        {
+            Assert.Equal(fields++, field.Index);
+        }
+
+        Assert.Equal(4, fields);
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using GARRINIX.Devices;
+using GARRINIX.Ntrip;
+using GARRINIX.Windows.Services;
+using Xunit;
+
+namespace Galsanex.Tests.Gnss;
+
+public class NtripTests
+{
+    [Fact]
+    public async Task Reads_the_source_table_connects_with_credentials_sends_GGA_forwards_RTCM_and_reconnects()
+    {
+        await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+        var receiver = new NmeaReceiverStandIn();
+        await using var device = new NmeaGnssDevice(receiver, new TestLogger());
+        await device.Enable();
+        var sockets = new NtripSocketProvider();
+
+        var table = await NtripSourceTable.Fetch(sockets.GetHostAddress("127.0.0.1"), caster.Port, sockets, new TestLogger(), skipCache: true);
+        var mount = Assert.Single(table.Streams);
+        Assert.Equal("LOCAL01", mount.MountPoint);
+        Assert.True(mount.NmeaRequired);
+
+        var controller = new NtripController(device, receiver, sockets, new TestLogger());
+        await controller.Connect(caster.Address, caster.Port, "LOCAL01", NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "secret"), sendGga: true);
+        await caster.WaitForStreamConnections(1);
+        Assert.True(controller.Connected);
+        Assert.StartsWith("$GPGGA,", caster.GgaSentences.First());
+
+        await caster.Send(new byte[] { 0xD3, 0x00, 0x01 });
+        await WaitUntil(() => receiver.Received.Any(b => b.SequenceEqual(new byte[] { 0xD3, 0x00, 0x01 })));
+
+        // The caster drops the connection: the controller connects again and corrections flow on.
+        caster.DropClients();
+        await caster.WaitForStreamConnections(2);
+        await caster.Send(new byte[] { 0xD3, 0x00, 0x02 });
+        await WaitUntil(() => receiver.Received.Any(b => b.SequenceEqual(new byte[] { 0xD3, 0x00, 0x02 })));
+        Assert.Equal(2, controller.TotalBytesReceived / 3);
+
+        controller.Disconnect();
+        await device.Disable();
+    }
+
+    [Fact]
+    public async Task Wrong_credentials_are_refused_and_leave_the_controller_disconnected()
+    {
+        await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+        var receiver = new NmeaReceiverStandIn();
+        await using var device = new NmeaGnssDevice(receiver, new TestLogger());
+        await device.Enable();
+        var controller = new NtripController(device, receiver, new NtripSocketProvider(), new TestLogger());
+
+        var error = await Assert.ThrowsAnyAsync<Exception>(() =>
+            controller.Connect(caster.Address, caster.Port, "LOCAL01", NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "wrong"), sendGga: false));
+
+        Assert.Contains("NtripUnauthorized", error.Message);
+        Assert.False(controller.Connected);
+        Assert.Equal(0, caster.StreamConnections);
+        await device.Disable();
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out");
+            await Task.Delay(20);
+        }
+    }
+}
