@@ -7,5 +7,9 @@ public enum GeoLocatorPermission
 {
 	Denied,
 	InUse,
-	Always
+	Always,
+
+	// Names the callers outside Android use for InUse.
+	WhileUsingApp = InUse,
+	Location = InUse
 }

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LorroMex;
 using LorroMex.Logging;
+using GARRINIX.Android;
 using GARRINIX.Positioning;
 using Xamarin.Essentials;
 
@@ -78,11 +79,11 @@ public class EssentialsGeoLocator : LocationServicesGeolocator, IPortInfoGeoLoca
             },
             PositionProviderName = ProviderName,
             PositionSourceType = PositionSourceType.IntegratedSystem,
-            Speed = new Units.Speed(result.Speed),
+            Speed = new Units.Speed(result.Speed ?? double.NaN),
             TrueHeading = result.Course,
             FixType = FixType.NotAvailable,
             ReceiveTime = DateTime.UtcNow,
-            FixQuality = result.IsFromMockProvider ? FixQuality.Simulation : FixQuality.ManualInput
+            FixQuality = result.IsFromMockProvider ? FixQuality.Simulation : FixQuality.Manual
         };
         return data;
     }

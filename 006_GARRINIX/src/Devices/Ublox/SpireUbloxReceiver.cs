@@ -5,8 +5,8 @@ using LorroMex.Logging;
 namespace GARRINIX.Devices.Ublox
 {
     /// <summary>
-    /// The Spire receiver, a u-blox receiver whose update rate is offered through
-    /// <see cref="SpireUpdateRateConfiguration"/>.
+    /// The Spire receiver, a u-blox receiver with its own update rate, SBAS, correction source and
+    /// reset pages.
     /// </summary>
     public class SpireUbloxReceiver : UbloxReceiver
     {
@@ -17,5 +17,11 @@ namespace GARRINIX.Devices.Ublox
         public override string ReceiverName => "Spire";
 
         protected override ReceiverConfiguration CreateUpdateRateConfiguration() => new SpireUpdateRateConfiguration();
+
+        protected override ReceiverConfiguration CreateSbasConfiguration() => new SbasSettingsConfiguration();
+
+        protected override ReceiverConfiguration CreateSbasUsageConfiguration() => new CorrectionSourceConfiguration();
+
+        protected override ReceiverConfiguration CreateResetConfiguration() => new SpireResetConfiguration();
     }
 }

@@ -59,6 +59,12 @@ namespace GARRINIX.Devices.Ublox
         /// </summary>
         protected virtual ReceiverConfiguration CreateUpdateRateConfiguration() => new UpdateRateConfiguration();
 
+        protected virtual ReceiverConfiguration CreateSbasConfiguration() => new SbasConfiguration();
+
+        protected virtual ReceiverConfiguration CreateSbasUsageConfiguration() => new SbasUsageConfiguration();
+
+        protected virtual ReceiverConfiguration CreateResetConfiguration() => new UbloxReceiverResetConfiguration();
+
         protected override async Task OnDetectionStart(IGnssDataProvider dataProvider)
         {
             var command = new PollRecieverVersionCommand();
@@ -108,12 +114,12 @@ namespace GARRINIX.Devices.Ublox
             this.Register(new NmeaMessageConfiguration(), UbloxConfigurationKeys.NmeaLoggingGroupKey);
             this.Register(new NmeaTalkerConfiguration(), UbloxConfigurationKeys.NmeaLoggingGroupKey);
             this.Register(new EnvironmentConfiguration(), UbloxConfigurationKeys.AdvancedGroupKey);
-            this.Register(new SbasConfiguration(), UbloxConfigurationKeys.AdvancedGroupKey);
-            this.Register(new SbasUsageConfiguration(), UbloxConfigurationKeys.AdvancedGroupKey);
+            this.Register(CreateSbasConfiguration(), UbloxConfigurationKeys.AdvancedGroupKey);
+            this.Register(CreateSbasUsageConfiguration(), UbloxConfigurationKeys.AdvancedGroupKey);
             this.Register(new ElevationMaskAngleConfiguration(), UbloxConfigurationKeys.AdvancedGroupKey);
             this.Register(new StaticHoldThresholdConfiguration(), UbloxConfigurationKeys.AdvancedGroupKey);
             this.Register(new ConstellationConfiguration(), UbloxConfigurationKeys.AdvancedGroupKey);
-            this.Register(new ResetReceiverConfiguration(), UbloxConfigurationKeys.MainGroup);
+            this.Register(CreateResetConfiguration(), UbloxConfigurationKeys.MainGroup);
         }
     }
 }

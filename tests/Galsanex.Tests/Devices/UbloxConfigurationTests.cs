@@ -1,0 +1,68 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Commands;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Ublox;
+using GARRINIX.Positioning;
+using Xunit;
+
+namespace Galsanex.Tests.Devices;
+
+public class UbloxConfigurationTests
+{
+    [Fact]
+    public async Task Configurations_read_and_write_the_receiver_settings_as_UBX_messages()
+    {
+        var logger = new TestLogger();
+        var device = new GnssReceiverStandIn(StandInKind.Ublox);
+        await using var receiver = new UbloxReceiver(logger, null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+
+        // CFG-RATE
+        var rate = (UpdateRateConfiguration)receiver.GetConfiguration(UbloxConfigurationKeys.UpdateRate);
+        await rate.Refresh(receiver);
+        Assert.Equal(ReceiverUpdateRates.One, rate.Parameter.SelectedItem.Item);
+        ((UpdateRateConfiguration.ReceiverUpdateRateParameter)rate.Parameter).Select(ReceiverUpdateRates.Five);
+        await rate.Save(receiver);
+        Assert.Equal(200, BitConverter.ToUInt16(device.Ubx[(0x06, 0x08)], 0));
+
+        // CFG-NAV5: only the masked field changes
+        var mask = (ElevationMaskAngleConfiguration)receiver.GetConfiguration(UbloxConfigurationKeys.MaskAngle);
+        await mask.Refresh(receiver);
+        Assert.Equal(5, mask.MaskAngleParameter.Value);
+        mask.MaskAngleParameter.Value = 15;
+        await mask.Save(receiver);
+        Assert.Equal(15, device.Ubx[(0x06, 0x24)][12]);
+        Assert.Equal((byte)UbloxPlatform.Portable, device.Ubx[(0x06, 0x24)][2]);
+
+        // CFG-SBAS
+        var sbas = receiver.GetConfiguration(UbloxConfigurationKeys.Sbas);
+        var sbasChoice = (PickListConfigurationParameter)sbas.Parameters[0];
+        sbasChoice.SelectedItem = sbasChoice.AvailableItems.First(i => (SBAS)i.Item == SBAS.EGNOS);
+        await sbas.Save(receiver);
+        Assert.Equal(81u, BitConverter.ToUInt32(device.Ubx[(0x06, 0x16)], 4));
+
+        // reset: CFG-GNSS, CFG-NAV5, CFG-MSG, CFG-PRT, then CFG-CFG save
+        await ResetReceiverConfiguration.ConfigureDefaults(receiver);
+        Assert.Equal((byte)UbloxPlatform.Pedestrian, device.Ubx[(0x06, 0x24)][2]);
+        Assert.Equal(1, device.MessageRates[(byte)UbloxNmeaMessages.Gst]);
+        Assert.Equal(32, device.Ubx[(0x06, 0x3E)][1]);
+        Assert.True(device.UbxSaves > 0);
+    }
+
+    [Fact]
+    public async Task A_command_the_receiver_refuses_with_ACK_NAK_fails()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Ublox);
+        await using var receiver = new UbloxReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+        device.Ubx.Remove((0x06, 0x16));
+
+        var poll = new PollSbasCommand();
+        await Assert.ThrowsAsync<ReceiverCommandFailedException>(() => receiver.SendCommand(poll));
+        Assert.False(poll.Acknowledged);
+        Assert.Null(poll.Enabled);
+    }
+}
