@@ -2,6 +2,7 @@ using Microsoft.Datasync.Client.SQLiteStore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using SQLite;
+using SQLiteException = Microsoft.Datasync.Client.SQLiteStore.SQLiteException;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Galsanex.Shared;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Entity;
 using Galsanex.Storage.Model.Helpers;
@@ -39,11 +38,12 @@ namespace Galsanex.Storage
         {
             // 1. Open the database copy from
             var source = new DataStorage(logger); 
-            await source.Open(new LocalStorageInfo(copyInformation.TemplateInfo.Name, "", "", true, copyInformation.SourcePath, copyInformation.User.Id, copyInformation.TemplateInfo.Color, copyInformation.TemplateInfo.Icon, null, null, false), copyInformation.User);
+            await source.Open(new LocalStorageInfo(copyInformation.TemplateInfo.Name, "", "", true, copyInformation.SourcePath, copyInformation.User.Id, copyInformation.TemplateInfo.Color, copyInformation.TemplateInfo.Icon, null, null), copyInformation.User);
             // 2. Open the database copy to
             var destination = new DataStorage(logger);
             // The target is created fresh, replacing any file already at TargetPath.
-            await destination.Create(new LocalStorageInfo(copyInformation.TemplateInfo.Name, "", "", true, copyInformation.TargetPath, copyInformation.User.Id, copyInformation.TemplateInfo.Color, copyInformation.TemplateInfo.Icon, null, null, false), copyInformation.User, overrideExistingFile: true);
+            File.Delete(copyInformation.TargetPath);
+            await destination.Create(new LocalStorageInfo(copyInformation.TemplateInfo.Name, "", "", true, copyInformation.TargetPath, copyInformation.User.Id, copyInformation.TemplateInfo.Color, copyInformation.TemplateInfo.Icon, null, null), copyInformation.User);
             // Both stores are closed even when a table fails or the token cancels.
             try
             {
@@ -85,10 +85,10 @@ namespace Galsanex.Storage
             await GenericMigration<T>(
                 source, 
                 destination,
-                Tables.FromType<T>(),
+                GalsanexDataTypeExtensions.GetDataType<T>().ToTableName(),
                 batchSize,
-                (skip, take) => SqlHelper.FetchAll<T>(source, new List<string>() { PropertyCase.PropOrField(x => x.Id) }, false, override_collection: $"SELECT * FROM {Tables.FromType<T>()} LIMIT {batchSize} OFFSET {skip};"),
-                x => SqlHelper.InsertManyAsync(destination, x),
+                (skip, take) => source.FetchEntities<T>(skip, take),
+                x => destination.BatchUpsertEntities(x),
                 token,
                 progressUpdate);
         }
@@ -103,10 +103,10 @@ namespace Galsanex.Storage
             await GenericMigration(
                 source, 
                 destination,
-                Tables.FromType<Attachment>(),
+                GalsanexDataTypeExtensions.GetDataType<Attachment>().ToTableName(),
                 1,
                 (skip, take) => AttachmentSqlHelper.GetAttachments(source, skip, take),
-                (attachments) => AttachmentSqlHelper.InsertAttachments(destination, attachments),
+                (attachments) => AttachmentSqlHelper.BatchInsert(destination, attachments),
                 token,
                 progressUpdate);
         }

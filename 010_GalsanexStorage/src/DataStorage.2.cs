@@ -10,8 +10,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Entity;
-using Galsanex.Storage.Model.FormTraitData;
-using Galsanex.Storage.Model.QueryResult;
 using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Template;
 

@@ -17,25 +17,6 @@ namespace Galsanex.Storage
     /// </summary>
     public partial class DataStorage : IDisposable, ICachedDataStorage, IDataStorage, ITemplateStorage, IBulkOperationManager
     {
-        internal DataStorageCache Cache { get; }
-
-        internal IOfflineTable<RecordTypeEntity> RecordTypeTable { get; }
-
-        internal IOfflineTable<RecordTypeTraitEntity> RecordTypeTraitTable { get; }
-
-        internal IOfflineTable<LinkEntity> LinkTable { get; }
-
-        internal IOfflineTable<RecordEntity> RecordTable { get; }
-
-        internal IOfflineTable<SettingEntity> SettingTable { get; }
-
-        internal IOfflineTable<TemplateDataEntity> TemplateDataTable { get; }
-
-        internal IOfflineTable<TraitEntity> TraitTable { get; }
-
-        internal IOfflineTable<ProjectUserEntity> UserTable { get; }
- 
-        public IDebugLogger Logger { get; }
 
         /// <summary>
         /// Lookup a single matching reserved named object.

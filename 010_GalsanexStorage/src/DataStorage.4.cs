@@ -8,14 +8,11 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Datasync.Client;
-using Microsoft.Datasync.Client.Http;
 using Microsoft.Datasync.Client.Offline;
 using Microsoft.Datasync.Client.Query;
-using Microsoft.Datasync.Client.Table;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SQLite;
-using Galsanex.Shared;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Entity;
 using Galsanex.Storage.Model.TraitData;
@@ -250,7 +247,7 @@ namespace Galsanex.Storage
 
             // Going through the cache returns the tracked instance when there is one, so callers
             // share one object per record.
-            return await r.SelectAwait(async item => await Cache.GetOrCreate<Record>(item, this)).FirstOrDefaultAsync();
+            return await r.Select(async (RecordEntity item, CancellationToken _) => await Cache.GetOrCreate<Record>(item, this)).FirstOrDefaultAsync();
         }
 
         /// <summary>
@@ -836,7 +833,7 @@ namespace Galsanex.Storage
 
             // This matches by reference. First throws if the record's data no longer holds this
             // exact instance.
-            record.Data.Remove(record.Data.First(t => t == traitData));
+            record = record.WithTraitDataDeleted(await LookupAsync<RecordTypeTrait>(record.TraitData.First(t => t.Value == traitData).Key));
 
             await Upsert(record);
         }

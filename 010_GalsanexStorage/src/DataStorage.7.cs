@@ -10,9 +10,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Entity;
-using Galsanex.Storage.Model.Manifest;
 using Galsanex.Storage.Model.TraitData;
-using Galsanex.Storage.StorageCacher;
 using Galsanex.Storage.Template;
 
 namespace Galsanex.Storage

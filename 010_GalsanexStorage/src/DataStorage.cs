@@ -149,7 +149,7 @@ namespace Galsanex.Storage
 
         public Task<IReadOnlyCollection<RecordTypeTrait>> GetRecordTypeTraits(RecordType recordType)
         {
-            return GetRecordTypeTraits(new RecordTraitQuery(recordTypeId: recordType.Id));
+            return GetRecordTypeTraits(new RecordTraitQuery(TraitId: null, RecordTypeId: recordType.Id));
         }
 
         public async Task<RecordTypeTrait?> GetRecordTypeTrait(RecordType recordType, Trait trait, int index)

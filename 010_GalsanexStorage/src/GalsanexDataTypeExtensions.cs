@@ -126,7 +126,7 @@ public static class GalsanexDataTypeExtensions
     /// <param name="tableName">The table name</param>
     /// <returns>The associated enum</returns>
     /// <exception cref="ArgumentOutOfRangeException">If the table is not valid</exception>
-    public static GalsanexDataType FromTableName(string tableName) => tableName switch
+    public static GalsanexDataType FromTableName(this string tableName) => tableName switch
     {
         "galsanex_user" => GalsanexDataType.ProjectUser,
         "galsanex_record_type" => GalsanexDataType.RecordType,

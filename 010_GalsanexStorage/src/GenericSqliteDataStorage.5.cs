@@ -1,7 +1,5 @@
 using Galsanex.Storage.Model;
-using Galsanex.Storage.Platforms;
 using Galsanex.Storage.Template;
-using Galsanex.Storage.ValueHydrators;
 using static Galsanex.Storage.IdConventions;
 
 namespace Galsanex.Storage;

@@ -1,5 +1,4 @@
 using Microsoft.Datasync.Client;
-using Microsoft.Datasync.Client.Http;
 using Microsoft.Datasync.Client.Offline;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Newtonsoft.Json.Linq;
@@ -8,7 +7,6 @@ using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Entity;
 using Galsanex.Storage.Model.Helpers;
 using Galsanex.Storage.Model.MetaData;
-using Galsanex.Storage.Model.Objects;
 using Galsanex.Storage.Model.TraitData;
 using Newtonsoft.Json;
 using System;
@@ -18,7 +16,6 @@ using System.Linq;
 using System.Text;
 using System.IO.Compression;
 using System.Threading.Tasks;
-using Galsanex.Storage.Model.Exceptions;
 using Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Storage

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.Datasync.Client;
 using Microsoft.Datasync.Client.Query;
 using Galsanex.Storage.Model;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 using Galsanex.Storage.Model.Entity;
 
 namespace Galsanex.Storage;
@@ -90,7 +91,7 @@ public static class StorageExtensions
         RecordType relatedRecordType)
     {
         // Subsections are left out, so only direct child forms can match a relationship.
-        var children = (await storage.GetChildForms(recordType, includeSubsections: false)).ToList();
+        var children = (await storage.GetChildForms(recordType, recurse: false)).ToList();
         if (children.Count == 0)
         {
             storage.Logger.Info(recordType.Name + " does not have children");

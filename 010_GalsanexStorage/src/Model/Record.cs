@@ -52,7 +52,7 @@ public sealed record Record : GalsanexData, IRecord
         DateTimeOffset? recordDate = null,
         string? id = null, Record? subsectionParent = null,
         IProjectUser? ownedBy = null) : base(
-            objectType: GalsanexDataType.Record,
+            entityType: GalsanexDataType.Record,
             ownedBy: ownedBy,
             id: id)
     {

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using Galsanex.Storage.Data;
-using Galsanex.Storage.Extensions.Json;
 using Galsanex.Storage.Model.Entity;
-using Galsanex.Storage.Model.Extensions;
 using Galsanex.Storage.Model.Helpers;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.Mutable;
-using Galsanex.Storage.Utilities;
 
 namespace Galsanex.Storage.Model
 {
@@ -110,6 +107,11 @@ namespace Galsanex.Storage.Model
         [JsonIgnore]
         public bool Required => MetaData?.Required ?? false;
 
+        /// <summary>
+        /// The type the values of this trait are stored as, which decides where its data is looked for.
+        /// </summary>
+        internal Type TraitTypeName => typeof(TraitData.TraitDataBase);
+
         [JsonIgnore]
         public bool Hidden => MetaData?.Hidden ?? false;
 
@@ -122,7 +124,7 @@ namespace Galsanex.Storage.Model
             internal init => _traitId = value;
         }
 
-        internal override bool AllExistingRelatedObjectsAreActive => InternalRecordType.IsActive && InternalTrait.IsActive;
+        internal override bool AllExistingRelatedObjectsAreActive => (InternalRecordType?.IsActive ?? true) && (InternalTrait?.IsActive ?? true);
 
         [JsonIgnore]
         internal RecordType? InternalRecordType { get; set; }

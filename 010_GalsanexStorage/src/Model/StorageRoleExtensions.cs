@@ -1,4 +1,4 @@
-using Galsanex.Shared;
+using DorneBex.DataSync;
 
 namespace Galsanex.Storage.Model;
 

@@ -210,7 +210,7 @@ namespace Galsanex.Storage.Template
         /// </summary>
         /// <param name="recordType"></param>
         /// <returns></returns>
-        Task<(IReadOnlyList<RecordType> Context, IReadOnlyList<RecordTypeTrait> With)> GetRelationships(RecordType recordType);
+        Task<(IReadOnlyList<RecordType> RelatedForms, IReadOnlyList<RecordTypeTrait> ReferencedFormTraits)> GetRelationships(RecordType recordType);
 
         /// <summary>
         /// Event for when data changes

@@ -3,9 +3,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Query;
-using Galsanex.Storage.Model.Schema;
 using Galsanex.Storage.Model.TraitValueTypes;
-using Constants = Galsanex.Storage.Model.Constants;
 
 namespace Galsanex.Model
 {

@@ -224,7 +224,7 @@ internal static class EntityExtensions
                 Updated = changeType is null ? traitData.Entity.Updated : DateTimeOffset.Now.ToUnixTimeMilliseconds(),
             },
             Attachment attachmentEntity => attachmentEntity.Entity,
-            ProjectUser projectUserEntity => new ProjectUserEntity(projectUserEntity.Id, projectUserEntity.Name, projectUserEntity.Email, projectUserEntity.Role == ProjectRole.Read ? null : projectUserEntity.Role.ToString()),
+            ProjectUser projectUserEntity => new ProjectUserEntity(projectUserEntity.Id, projectUserEntity.Name, projectUserEntity.Email, projectUserEntity.Role == Role.Read ? null : projectUserEntity.Role.ToString()),
             _ => throw new ArgumentException($"Unexpected data object type {dataObject.GetType()}", nameof(dataObject)),
         };
     }

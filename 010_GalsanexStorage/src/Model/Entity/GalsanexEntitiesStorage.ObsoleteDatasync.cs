@@ -119,32 +119,32 @@ namespace Galsanex.Storage.Model.Entity
         /// <summary>
         /// Getter and setter for the Trait DataType of this TraitData Entity, stored as a number (but is actually a <see cref="DataType"/>).
         /// </summary>
-        public int Type { get; init; }
+        public int Type { get; set; }
         /// <summary>
         /// The time that this trait was updated, as milliseconds UTC since the UNIX epoch.
         /// </summary>
         [JsonProperty("time", DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate)]
-        public long Updated { get; init; }
+        public long Updated { get; set; }
         /// <summary>
         /// Contains the actual data of the trait.
         /// </summary>
         [JsonProperty("values"), JsonConverter(typeof(JsonStringConverter))]
-        public string? ValuesArrayJson { get; init; }
+        public string? ValuesArrayJson { get; set; }
         /// <summary>
         /// Returns the version of the TraitData.
         /// </summary>
         [JsonProperty(DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate)]
-        public int Version { get; init; }
+        public int Version { get; set; }
         /// <summary>
         /// Indicates whether the data is marked as deleted if it would have been queried to the server.
         /// </summary>
         [JsonProperty("deleted", DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate)]
-        public bool Deleted { get; init; }
+        public bool Deleted { get; set; }
         /// <summary>
         /// Gets and inits the additional display text of this piece of trait data, if it has any.
         /// </summary>
         [JsonProperty("text", NullValueHandling = NullValueHandling.Ignore)]
-        public string? DisplayText { get; init; }
+        public string? DisplayText { get; set; }
         
         /// <inheritdoc/>
         [JsonIgnore]
@@ -154,7 +154,7 @@ namespace Galsanex.Storage.Model.Entity
             // that same int. The cast does not check the value, so an int outside DataType's
             // defined members comes back as an undefined enum value.
             get => (DataType)Type;
-            init => Type = (int)value;
+            set => Type = (int)value;
         }
         /// <inheritdoc />
         [JsonIgnore]
@@ -163,7 +163,7 @@ namespace Galsanex.Storage.Model.Entity
         /// Returns the ID of the Trait of which this instance of Trait Data is an instance.
         /// </summary>
         [JsonProperty("traitId")]
-        public string TraitId { get; init; }
+        public string TraitId { get; set; }
     }
 
 

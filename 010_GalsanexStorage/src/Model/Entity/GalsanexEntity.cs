@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using System;
-using Galsanex.Storage.Model.Attributes;
-using Galsanex.Storage.Serialization.Interfaces;
 
 namespace Galsanex.Storage.Model.Entity
 {

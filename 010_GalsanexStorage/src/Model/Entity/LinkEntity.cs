@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace Galsanex.Storage.Model.Entity;
 
 [DataTable("galsanex_link")]
-internal record LinkEntity(string RecordTypeTraitId, string RecordId, string TargetRecordId, int? Index) : GalsanexEntityBase
+internal record LinkEntity(string RecordTypeTraitId, string RecordId, string TargetRecordId, int? Index) : GalsanexEntityBase(GalsanexDataType.Link)
 {
     /// <summary>
     /// Parameterless constructor sets the ids to empty strings and Index to null.

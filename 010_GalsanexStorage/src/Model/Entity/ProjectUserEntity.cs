@@ -1,5 +1,4 @@
 using Microsoft.Datasync.Client;
-using Galsanex.Shared;
 
 namespace Galsanex.Storage.Model.Entity;
 
@@ -29,7 +28,7 @@ record class ProjectUserEntity : GalsanexEntityBase, IProjectUser
     // The default constructor is used for deserialization.
     internal ProjectUserEntity() : this(string.Empty, string.Empty, string.Empty) { }
 
-    Galsanex.Shared.Role IProjectUser.Role => ConvertToEnum(Role);
+    Galsanex.Storage.Role IProjectUser.Role => ConvertToEnum(Role);
 
     private static Role ConvertToEnum(string role)
     {
@@ -43,12 +42,12 @@ record class ProjectUserEntity : GalsanexEntityBase, IProjectUser
         // Unassigned.
         return role?.ToLowerInvariant().Trim() switch
         {
-            "admin" or "1" => Galsanex.Shared.Role.Admin,
-            "owner" or "2" => Galsanex.Shared.Role.Owner,
-            "editor" => Galsanex.Shared.Role.Editor,
-            "viewer" => Galsanex.Shared.Role.Viewer,
-            "writer" => Galsanex.Shared.Role.Writer,
-            _ => Galsanex.Shared.Role.Unassigned
+            "admin" or "1" => Galsanex.Storage.Role.Admin,
+            "owner" or "2" => Galsanex.Storage.Role.Owner,
+            "editor" => Galsanex.Storage.Role.Editor,
+            "viewer" => Galsanex.Storage.Role.Viewer,
+            "writer" => Galsanex.Storage.Role.Writer,
+            _ => Galsanex.Storage.Role.Unassigned
         };
     }
     #endregion

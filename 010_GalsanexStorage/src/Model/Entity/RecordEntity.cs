@@ -47,6 +47,12 @@ record class RecordEntity : GalsanexEntityWithMetaData<RecordMetaData>
     public bool? Archived { get; set; }
 
     /// <summary>
+    /// Whether the record was added only as an optional placeholder (not counted as data).
+    /// </summary>
+    [JsonProperty("optional")]
+    public bool Optional { get; set; }
+
+    /// <summary>
     /// The four bounds are nullable independently, so each one can be absent on its own.
     /// </summary>
     [JsonProperty("maxX")]

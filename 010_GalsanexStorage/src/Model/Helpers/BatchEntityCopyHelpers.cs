@@ -75,7 +75,7 @@ static class BatchEntityCopyHelpers
         foreach (var data in dataObjects)
         {
             // Every item is queued as a pending Update, whether it was new or already stored.
-            operations.Add(BatchInsertHelper.ToOperation(Microsoft.Datasync.Client.Offline.Queue.TableOperationKind.Update, sequence: ++sequence, operationState: Microsoft.Datasync.Client.Offline.Queue.TableOperationState.Pending, tableName: tableName, itemId: data.Id));
+            operations.Add(BatchInsertHelper.ToOperation(Microsoft.Datasync.Client.Offline.Queue.TableOperationKind.Update, sequence: ++sequence, state: Microsoft.Datasync.Client.Offline.Queue.TableOperationState.Pending, tableName: tableName, itemId: data.Id));
         }
 
         // Skips the insert call when there is nothing to queue.

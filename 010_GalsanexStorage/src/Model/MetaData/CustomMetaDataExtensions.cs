@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Galsanex.Storage.Model.Configuration;
 using Galsanex.Storage.Model.Logic;
 
 namespace Galsanex.Storage.Model.MetaData

@@ -76,6 +76,8 @@ public record SelectListItem
     /// <summary>
     /// Returns a copy and leaves this item as it is; a color already set is kept.
     /// </summary>
+    public Galsanex.Storage.Template.SelectListData ToSelectListData(Trait trait) => new(this, trait);
+
     public SelectListItem GenerateColor()
     {
         string color = SelectListOptions.GenerateColorForItem(this);

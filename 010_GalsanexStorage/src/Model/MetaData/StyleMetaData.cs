@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Storage.Model.MetaData;
 
@@ -45,14 +46,14 @@ public record StyleMetaData(int Icon, string Color)
 
             switch (trait.ValueType)
             {
-                case (int)GeoSpatialValueType.Pin:
+                case (int)GeoSpatialValueTypes.Point:
                     result |= StyleProperties.Scale;
                     break;
-                case (int)GeoSpatialValueType.Polyline:
+                case (int)GeoSpatialValueTypes.Line:
                     result |= StyleProperties.StrokeThickness | StyleProperties.LineStyle;
                     break;
-                case (int)GeoSpatialValueType.Polygon:
-                case (int)GeoSpatialValueType.Heatmap:
+                case (int)GeoSpatialValueTypes.Polygon:
+                case (int)GeoSpatialValueTypes.Heatmap:
                     result |= StyleProperties.Opacity | StyleProperties.StrokeThickness | StyleProperties.LineStyle;
                     break;
             }

@@ -100,3 +100,11 @@ public class MutableRecordData : Dictionary<RecordTypeTrait, IMutableTraitData>,
 
     public IReadOnlyDictionary<RecordTypeTrait, TraitDataBase> ToImmutableData() => this.ToDictionary(k => k.Key, v => v.Value.ToImmutableObject());
 }
+
+/// <summary>
+/// Editable copies of trait data.
+/// </summary>
+public static class MutableRecordDataExtensions
+{
+    public static MutableRecordData ToMutableData(this IReadOnlyDictionary<RecordTypeTrait, TraitDataBase> data) => new(data);
+}

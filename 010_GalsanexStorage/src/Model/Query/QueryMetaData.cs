@@ -1,4 +1,3 @@
-using RecordCollector.Common.Model.Geospatial;
 
 namespace Galsanex.Storage.Model.Query;
 

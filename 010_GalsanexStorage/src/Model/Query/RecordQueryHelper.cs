@@ -205,7 +205,7 @@ internal static class RecordQueryHelper
             }
             catch (Exception e)
             {
-                storage.Logger.Warn(e, "RecordQuery.Search: RecordTypeFilter Failed");
+                storage.Logger.Warn("RecordQuery.Search: RecordTypeFilter Failed", e);
                 return Array.Empty<Record>();
             }
         }
@@ -273,7 +273,7 @@ internal static class RecordQueryHelper
 
         // The bounding box is computed from the filtered query before sorting and limits are
         // applied. Only coordinates within longitude (-180,180] and latitude (-90,90] are used.
-        if (queryData.QueryMetaData?.BoundingBoxQueryOptions is BoundingBoxQueryOptions.BoundingBoxOnly or BoundingBoxQueryOptions.BoundingBoxAndData)
+        if (queryData.QueryMetaData?.BoundingBoxQueryOptions is BoundingBoxQueryOptions.BoundingBoxOnly or BoundingBoxQueryOptions.BoundingBoxAndRecords)
         {
             var bounds = query
                 .Select(r => new

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.Helpers;
 
 namespace Galsanex.Storage.Model.Query
 {
@@ -34,7 +35,7 @@ namespace Galsanex.Storage.Model.Query
             {
                 // Write-only, so a payload that carries FormId fills RecordTypeId in normalized
                 // form; a null value clears RecordTypeId.
-                RecordTypeId = value != null ? value.NormalizeId() : null;
+                RecordTypeId = value != null ? JsonSerializeHelper.NormalizeId(value, false, false) : null;
             }
         }
 

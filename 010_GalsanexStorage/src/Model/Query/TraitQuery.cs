@@ -27,5 +27,16 @@ namespace Galsanex.Storage.Model.Query
         /// Limits the number of possessing records returned.
         /// </summary>
         public int? Limit { get; init; }
+
+        /// <summary>
+        /// Keeps only the traits used by this record type.
+        /// </summary>
+        public string? RecordTypeId { get; init; }
+
+        /// <summary>
+        /// Keeps only the traits this predicate accepts.
+        /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public Func<Trait, bool>? TraitFilter { get; init; }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 using Microsoft.Datasync.Client.Query;
-using Microsoft.Datasync.Client.Table;
 
 using Newtonsoft.Json;
 

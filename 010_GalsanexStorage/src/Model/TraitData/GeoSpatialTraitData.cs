@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Microsoft.Datasync.Client.Query;
-using Microsoft.Datasync.Client.Table;
 
 using Newtonsoft.Json;
 
 using Galsanex.Storage.Model.Entity;
-using Galsanex.Storage.Model.Extensions;
 using Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Storage.Model.TraitData

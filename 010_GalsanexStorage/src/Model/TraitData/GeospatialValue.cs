@@ -2,7 +2,6 @@ using System;
 
 using Newtonsoft.Json;
 
-using Galsanex.Storage.Model.Extensions;
 using Galsanex.Storage.Model.Helpers;
 using Galsanex.Storage.Model.MetaData;
 

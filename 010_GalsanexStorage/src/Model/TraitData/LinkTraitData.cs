@@ -34,6 +34,17 @@ public partial record LinkTraitData: TraitData<string>
     }
 
     /// <summary>
+    /// Links to <paramref name="targetRecords"/>; the display text defaults to the first record's name.
+    /// </summary>
+    public LinkTraitData(Trait trait, string? id, string? displayText, params Record[] targetRecords) : base(
+        TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, 0, trait.DataType, targetRecords.Select(r => r.Id).ToArray(),
+            displayText ?? targetRecords.FirstOrDefault()?.Name, id, false), trait, targetRecords.FirstOrDefault()?.Storage ?? trait.Storage)
+    {
+        _firstTargetRecord = targetRecords.FirstOrDefault();
+        _targetRecords = targetRecords;
+    }
+
+    /// <summary>
     /// Only the first-record cache is set here, so GetTargetRecords still reads from Storage.
     /// Storage falls back to the trait's when the record has none.
     /// </summary>

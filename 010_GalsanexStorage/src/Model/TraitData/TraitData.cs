@@ -86,9 +86,9 @@ public abstract record TraitData<T>: TraitDataBase
         values = values.Prepend(firstValue).ToArray();
         // The Values init runs after Entity is set. It reserializes the JSON but keeps the new
         // DisplayText.
-        var copy = this with {Entity = Entity with {ValuesArrayJson = MetaDataBase.Serialize(values), DisplayText = displayText}, Values = values};
-        // This event manager is not related to the original trait data as the value is different.
-        copy.EventManager = new GalsanexObjectEventManager();
+        var copy = this with {Entity = Entity with {ValuesArrayJson = MetaDataBase.Serialize(values), DisplayText = displayText}, Values = values,
+            // This event manager is not related to the original trait data as the value is different.
+            EventManager = new GalsanexObjectEventManager()};
         return copy;
     }
 

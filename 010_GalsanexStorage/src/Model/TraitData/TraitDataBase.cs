@@ -21,7 +21,7 @@ public abstract record TraitDataBase : GalsanexObject, ITraitData
     /// after construction.
     /// </summary>
     private TraitDataEntity _entity;
-    internal TraitDataEntity Entity { get => _entity; init => _entity = value; }
+    internal TraitDataEntity Entity { get => _entity; set => _entity = value; }
 
     GalsanexDataType IGalsanexData.EntityType => GalsanexDataType.TraitData;
 

@@ -10,6 +10,11 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         /// <summary>
         /// Attachments traits
         /// </summary>
-        Attachments = 0
+        Attachments = 0,
+
+        /// <summary>
+        /// Several attachments.
+        /// </summary>
+        List = 1
     }
 }

@@ -8,6 +8,11 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         /// <summary>
         /// Yes/No boolean traits
         /// </summary>
-        Default = 0
+        Default = 0,
+
+        /// <summary>
+        /// Several yes/no values.
+        /// </summary>
+        List = 1
     }
 }

@@ -48,6 +48,11 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         /// <summary>
         /// Indicates an Alarm Value.  Stored in UTC and when retrieved must be adjusted to user local time.
         /// </summary>
-        Alarm = 6
+        Alarm = 6,
+
+        /// <summary>
+        /// A date without a time of day.
+        /// </summary>
+        Date = 7
     }
 }

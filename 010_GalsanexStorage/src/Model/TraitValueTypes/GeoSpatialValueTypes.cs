@@ -28,6 +28,11 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         /// <summary>
         /// Indicates a MultiGeometry value
         /// </summary>
-        MultiGeometry = 4
+        MultiGeometry = 4,
+
+        /// <summary>
+        /// Points drawn as a heat map.
+        /// </summary>
+        Heatmap = 5
     }
 }

@@ -26,6 +26,11 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         /// <summary>
         /// Link RelatedTable Trait Value Type
         /// </summary>
-        RelatedTable = 3
+        RelatedTable = 3,
+
+        /// <summary>
+        /// Several subsection records.
+        /// </summary>
+        Subsections = 4
     }
 }

@@ -11,6 +11,12 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         Default = 0,
 
         /// <summary>
+        /// Several logic values.
+        /// </summary>
+        List = 1,
+
+
+        /// <summary>
         /// Indicates a conditional logic trait
         /// </summary>
         ConditionalLogic = 2

@@ -1,0 +1,19 @@
+using DorneBex.DataSync;
+
+namespace Galsanex.Storage
+{
+    /// <summary>
+    /// Maps a <see cref="Role"/> to the <see cref="Permissions"/> it grants.
+    /// </summary>
+    public static class RoleExtensions
+    {
+        public static Permissions GetPermissions(this Role role) => role switch
+        {
+            Role.Viewer or Role.Read => Permissions.Read,
+            Role.Writer => Permissions.WriterRole,
+            Role.Editor => Permissions.EditorRole,
+            Role.ProjectManager or Role.ProjectAdmin or Role.Admin or Role.Owner or Role.SuperAdmin => Permissions.AdminRole,
+            _ => Permissions.None
+        };
+    }
+}

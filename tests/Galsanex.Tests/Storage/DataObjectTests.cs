@@ -1,0 +1,96 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Galsanex.Storage;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Template;
+using Xunit;
+using Record = Galsanex.Storage.Model.Record;
+
+namespace Galsanex.Tests.Storage;
+
+public class DataObjectTests
+{
+    [Fact]
+    public async Task Stored_objects_can_be_inserted_looked_up_updated_and_deleted_and_each_change_raises_its_event()
+    {
+        using var temp = new TempProject();
+        using var storage = new DataStorage(temp.Logger);
+        await storage.Create(temp.Info(), temp.User);
+        var changes = new List<(ChangeType, GalsanexDataType)>();
+        storage.DataInserted += (_, e) => changes.Add((e.ChangeType, e.DataTypes.Single()));
+        storage.DataUpdated += (_, e) => changes.Add((e.ChangeType, e.DataTypes.Single()));
+        storage.DataDeleted += (_, e) => changes.Add((e.ChangeType, e.DataTypes.Single()));
+
+        var form = new RecordType("Tree", 3, "#00FF00");
+        var name = new Trait("Species", DataType.String);
+        var height = new Trait("Height", DataType.Number);
+        var planted = new Trait("Planted", DataType.DateTime);
+        await storage.Insert(form);
+        await storage.Insert(name);
+        await storage.Insert(height);
+        await storage.Insert(planted);
+        var nameField = new RecordTypeTrait(form, name);
+        var heightField = new RecordTypeTrait(form, height);
+        var plantedField = new RecordTypeTrait(form, planted);
+        await storage.Insert(nameField);
+        await storage.Insert(heightField);
+        await storage.Insert(plantedField);
+
+        var when = new System.DateTimeOffset(2024, 5, 1, 10, 0, 0, System.TimeSpan.Zero);
+        var record = new Record("Oak 1", form, new Dictionary<RecordTypeTrait, TraitDataBase>
+        {
+            [nameField] = new StringTraitData(name, "Oak", "Oak"),
+            [heightField] = new NumberTraitData(height, "12", 12),
+            [plantedField] = new DateTimeTraitData(planted, null, when),
+        });
+        await storage.Insert(record);
+        await storage.Insert(new TemplateData(TemplateDataType.ProjectHierarchy, recordTypeId: form.Id, index: 0));
+        await storage.SaveSettingAsync("colour", null, "red", SettingType.Project);
+
+        using var reopened = new DataStorage(temp.Logger);
+        storage.Close();
+        await reopened.Open(temp.Info(), temp.User);
+        var found = await reopened.LookupAsync<Record>(record.Id);
+        var values = await found.FetchTraitData();
+        Assert.Equal("Oak", ((StringTraitData)values.Single(v => v.Key.TraitId == name.Id).Value).Value);
+        Assert.Equal(12, ((NumberTraitData)values.Single(v => v.Key.TraitId == height.Id).Value).Value);
+        Assert.Equal(when, ((DateTimeTraitData)values.Single(v => v.Key.TraitId == planted.Id).Value).Value);
+        Assert.Equal("red", await reopened.GetSetting<string>("colour", null, SettingType.Project));
+        Assert.Equal(new[] { form.Id }, await reopened.GetProjectHierarchy());
+
+        var renamed = found with { Name = "Oak 2" };
+        await reopened.Update(renamed);
+        Assert.Equal("Oak 2", (await reopened.LookupRecordByName("Oak 2"))?.Name);
+        await reopened.Delete(await reopened.LookupAsync<Trait>(planted.Id));
+        Assert.Null(await reopened.LookupAsync<Trait>(planted.Id));
+
+        Assert.Contains((ChangeType.Insert, GalsanexDataType.Record), changes);
+        Assert.Contains((ChangeType.Insert, GalsanexDataType.Setting), changes);
+    }
+
+    [Fact]
+    public async Task An_attachment_stores_its_data_locally_and_reads_it_back()
+    {
+        using var temp = new TempProject();
+        using var storage = new DataStorage(temp.Logger);
+        await storage.Create(temp.Info(), temp.User);
+        var form = new RecordType("Tree", 3, "#00FF00");
+        await storage.Insert(form);
+        var record = new Record("Oak 1", form, new Dictionary<RecordTypeTrait, TraitDataBase>());
+        await storage.Insert(record);
+
+        var info = AttachmentInfo.Create("bark.jpg");
+        var bytes = new byte[] { 1, 2, 3, 250 };
+        await storage.Insert(new Attachment(info, record.Id, 0, bytes, "bark.jpg", "image/jpeg"));
+
+        Assert.True(await storage.HasAttachment(info.Id));
+        var stored = await storage.LookupAsync<Attachment>(info.Id);
+        Assert.Equal(bytes, stored.Data);
+        Assert.Equal("image/jpeg", stored.MimeType);
+        Assert.Equal(record.Id, stored.RecordId);
+    }
+}
