@@ -141,6 +141,8 @@ namespace Galsanex.Storage
         /// </summary>
         public async Task<IReadOnlyCollection<Trait>> GetTraits(TraitQuery queryData)
         {
+            if (queryData.RecordTypeId == null)
+                return await GetAllTraits(queryData);
             var traits = new List<Trait>();
             await foreach (var formTraitEntity in RecordTypeTraitTable
                                .Where(f => f.RecordTypeId == queryData.RecordTypeId)

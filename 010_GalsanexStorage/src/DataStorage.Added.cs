@@ -9,6 +9,7 @@ using Galsanex.Storage.Model.Helpers;
 using Galsanex.Storage.Model.Query;
 using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Template;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Galsanex.Storage
@@ -244,6 +245,27 @@ namespace Galsanex.Storage
             {
                 await Insert(data);
             }
+        }
+
+        /// <summary>
+        /// The traits of the project (in any record type or none) that match the query.
+        /// </summary>
+        private async Task<IReadOnlyCollection<Trait>> GetAllTraits(TraitQuery queryData)
+        {
+            var traits = new List<Trait>();
+            await foreach (var trait in FetchAll<Trait>())
+            {
+                if (traits.Count == queryData.Limit)
+                    break;
+                if ((queryData.DataType == null || trait.DataType == queryData.DataType) &&
+                    (queryData.ValueType == null || trait.ValueType == queryData.ValueType) &&
+                    (queryData.RelatedRecordTypeId == null || trait.RelatedRecordTypeId == queryData.RelatedRecordTypeId) &&
+                    (queryData.MetaDataContains == null || JsonConvert.SerializeObject(trait.MetaData).Contains(queryData.MetaDataContains)) &&
+                    (queryData.TraitFilter == null || queryData.TraitFilter(trait)))
+                    traits.Add(trait);
+            }
+
+            return traits;
         }
 
         private void InvalidateFormTreeCache(string groupParentId) => Cache.ResetFormTreeCache();

@@ -354,7 +354,7 @@ namespace Galsanex.Storage
 
                     // Here a missing target throws. The multi-value path logs and skips it
                     // instead.
-                    return new LinkTraitData(trait.Trait, linkedTarget ?? throw new InvalidOperationException("Failed to lookup target record: " + linkId), null);
+                    return new LinkTraitData(trait.Trait, linkedTarget ?? throw new InvalidOperationException("Failed to lookup target record: " + linkId), (string?)null);
 
                 }
                 default:
@@ -472,6 +472,5 @@ namespace Galsanex.Storage
             private readonly IReadOnlyList<TraitInfo> _columns;
         }
 
-        public partial record TraitInfo(Trait Trait, ColumnInfo Column, RecordTypeTrait RecordTypeTrait);
     }
 }

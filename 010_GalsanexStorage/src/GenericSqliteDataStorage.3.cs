@@ -28,8 +28,8 @@ public partial class GenericSqliteDataStorage :
             string Name,
             string Type,
             bool NotNull,
-            [JsonProperty("dflt_value")] string? DefaultValue,
-            [JsonProperty("pk")] bool PrimaryKey)
+            [JsonProperty("dflt_value")] string? DefaultValue = null,
+            [JsonProperty("pk")] bool PrimaryKey = false)
         {
             this.ColumnId = ColumnId;
             this.Name = Name;

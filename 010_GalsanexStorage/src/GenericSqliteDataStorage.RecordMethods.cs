@@ -149,7 +149,7 @@ namespace Galsanex.Storage
 
             // Version, field data and oid are skipped here because oid is already declared as the
             // key and the others are not stored in this table.
-            foreach (var (key, jToken) in tableDefinition.Where(c =>
+            foreach (var (key, jToken) in ((IEnumerable<KeyValuePair<string, JToken?>>)tableDefinition).Where(c =>
                          c.Key != "version" && c.Key != "traitData" && c.Key != "oid"))
                 sql.Append(
                     $",[{key}] {jToken?.Type.ToSqlDataType()}");
@@ -232,7 +232,7 @@ namespace Galsanex.Storage
         private void UpdateTraitDataAfterSave(Record record)
         {
             Cache.TrackDomainObject(record, this);
-            var recordEntity = record.ToEntity();
+            var recordEntity = (RecordEntity)record.ToEntity();
 
             var traitJson = new StringBuilder(recordEntity.TraitDataJson);
             foreach (var (traitId, traitDataEntity) in record.TraitDataEntities)

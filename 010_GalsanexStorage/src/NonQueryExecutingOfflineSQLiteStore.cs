@@ -39,5 +39,10 @@ namespace Galsanex.Storage
         /// Creates the defined tables that are missing, without touching the existing ones' rows.
         /// </summary>
         public Task SoftInitialize() => InitializeAsync();
+
+        /// <summary>
+        /// Defines a table of <typeparamref name="T"/> rows by an example row.
+        /// </summary>
+        public void DefineTable<T>(string tableName, JObject definition) => DefineTable(tableName, definition);
     }
 }

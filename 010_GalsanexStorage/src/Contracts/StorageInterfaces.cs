@@ -36,7 +36,7 @@ namespace Galsanex.Storage
 
         T TryGetFromCache<T>(string id) where T : class, IGalsanexData;
         Task<IReadOnlyCollection<RecordTypeTrait>> GetRecordTypeTraits(string formId);
-        Task<RecordTypeTrait> GetRecordTypeTrait(RecordType recordType, Trait trait, int index);
+        Task<RecordTypeTrait> GetRecordTypeTrait(RecordType recordType, Trait trait, int index = 0);
         Task<IProjectUser> GetUser(string userId);
         IAsyncEnumerable<IProjectUser> GetUsers();
         Task BatchUpsert<T>(IEnumerable<T> dataobjects) where T : GalsanexObject;

@@ -68,7 +68,7 @@ namespace Galsanex.Storage.Data
             Target.Logger.Info($"Re-applying {_deferredLinks.Count} deferred links");
             // All deferred updates share one bulk operation, completed after the loop; an
             // exception in between leaves it open.
-            await Target.StartBulkOperation();
+            if (Target is IBulkOperationManager bulk) await bulk.StartBulkOperation();
 
             foreach (var (link, newTargetTrait, originalRecord) in _deferredLinks)
             {
@@ -143,7 +143,7 @@ namespace Galsanex.Storage.Data
             }
 
             // Wrap up the bulk operation with the deferred links
-            await Target.CompleteBulkOperation();
+            if (Target is IBulkOperationManager bulkManager) await bulkManager.CompleteBulkOperation();
         }
 
         private async Task CopyTraits()

@@ -39,6 +39,11 @@ public record Attachment : GalsanexObject
     /// </summary>
     public Attachment UpdateWith(bool uploadRequired) => this with { Entity = Entity with { IsUploaded = !uploadRequired } };
 
+    /// <summary>
+    /// A copy that belongs to the record <paramref name="recordId"/>.
+    /// </summary>
+    public Attachment UpdateWith(string recordId) => this with { Entity = Entity with { RecordId = recordId } };
+
     internal override bool AllExistingRelatedObjectsAreActive => true;
 
     internal override bool OnUpdate(GalsanexEntityBase entity, ICachedDataStorage storage)

@@ -57,6 +57,11 @@ public record Trait : GalsanexData
         init => _metaData = value;
     }
 
+    /// <summary>
+    /// The record type the trait relates to, when this instance holds it (a copy leaves it out).
+    /// </summary>
+    public RecordType? RelatedRecordType { get; init; }
+
     public string? RelatedRecordTypeId
     {
         get => _relatedRecordTypeId;

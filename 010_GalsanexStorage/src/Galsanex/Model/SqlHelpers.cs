@@ -48,7 +48,7 @@ namespace Galsanex.Model
         /// <summary>
         /// Converts a <see cref="DataType"/> to the SQL type.
         /// </summary>
-        public static string ToSqliteDataType(this DataType dataType, ValueType? valueType)
+        public static string ToSqliteDataType(this DataType dataType, int? valueType = null)
         {
             // Link, Geometry and Json are not native SQLite types; SQLite stores them by affinity
             // while ToDataType reads the declared name back.
@@ -162,7 +162,7 @@ namespace Galsanex.Model
                         // A value type found for the element is kept; otherwise the list value
                         // type comes from the data type, and stays null when the element type is
                         // unknown.
-                        return (dType, valType ?? dType?.GetListValueType());
+                        return (dType, valType ?? (ValueType?)dType?.GetListValueType());
                     }
 
                     // Fallback for declared types that merely contain "text", such as "longtext";

@@ -519,7 +519,7 @@ namespace Galsanex.Storage.Model.Query {
                 
                 // Only link columns whose target type the origin record descends from are used.
                 // These are joined with OR inside one group.
-                var isDescendant = await storage.IsDescendent(originRecord, relatedRecordType);
+                var isDescendant = await storage.IsDescendent(originRecord.RecordType, relatedRecordType);
                 if (isDescendant) {
                     foundRelationshipColumn = true;
                     (isWhereStarted, isFilterGroupStared) =

@@ -78,7 +78,7 @@ public record RecordQuery
     /// Record type Ids to filter on
     /// </summary>
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-    public string[]? RecordTypeFilters { get; init; }
+    public string[]? RecordTypeFilters { get; set; }
 
     /// <summary>
     /// User Ids to filter on
@@ -143,7 +143,7 @@ public record RecordQuery
     /// Meta Data Query support
     /// </summary>
     [JsonIgnore]
-    public QueryMetaData? QueryMetaData { get; init; }
+    public QueryMetaData? QueryMetaData { get; set; }
 
     /// <summary>
     /// A list of metadata keys.

@@ -11,7 +11,7 @@ namespace Galsanex.Storage.Model.Query
     /// <param name="TraitId">Specifies a TraitId to act as a filter</param>
     /// <param name="RecordTypeId">Specifies a RecordTypeId to act as a filter</param>
     /// <param name="Index">optional. A number between 1-3 that specifies which index to use</param>
-    public record RecordTraitQuery(string? TraitId, string? RecordTypeId, int? Index = null);
+    public record RecordTraitQuery(string? TraitId = null, string? RecordTypeId = null, int? Index = null);
 
     /// <summary>
     /// A class containing a primary key information for the Record/Trait dynamic table

@@ -23,6 +23,12 @@ namespace Galsanex.Storage.Model.TraitData
 			: this(MetaDataBase.Serialize(geoJson), metaData == null ? null : JsonConvert.SerializeObject(metaData), minX, minY, maxX, maxY)
         { }
 
+        /// <summary>
+        /// A value without bounds.
+        /// </summary>
+        public GeospatialValue(string geoJson, string metaDataJson) : this(geoJson, metaDataJson, null, null, null, null)
+        { }
+
         [JsonConstructor]
         public GeospatialValue(string geoJson, string metaDataJson, double? minX, double? minY, double? maxX, double? maxY)
         {
