@@ -15,7 +15,7 @@ using Sentry;
 using Newtonsoft.Json;
 using Galsanex.Model;
 using Galsanex.Services;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using Sentry.Protocol;
 
 namespace Galsanex

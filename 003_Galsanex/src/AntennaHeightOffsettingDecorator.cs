@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
 using Galsanex.Model;
 
 namespace Galsanex
@@ -143,12 +143,12 @@ namespace Galsanex
 		public Task<GnssPosition> GetLastKnownLocationAsync() => this._decoratee.GetLastKnownLocationAsync();
 
 		/// <inheritdoc />
-		public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout, CancellationToken cancellationToken) =>
+		public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken) =>
 			this._decoratee.GetPositionAsync(timeout, cancellationToken);
 		
 		/// <inheritdoc />
 		public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance,
-			CancellationToken cancellationToken) =>
+			CancellationToken? cancellationToken) =>
 			this._decoratee.StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
 
 		/// <inheritdoc />

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
-using DorneBex.Core;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex
 {

@@ -1,6 +1,6 @@
 using System;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex
 {

@@ -1,11 +1,11 @@
+using GARRINIX.Devices.Hemisphere;
 using System.Globalization;
 using System.Linq;
-using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Gis.Devices.Ublox;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Ublox;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using HemisphereUpdateRateConfiguration = DorneBex.Gis.Devices.Hemisphere.UpdateRateConfiguration;
@@ -320,13 +320,13 @@ public sealed class AutoConfiguringGeolocationManager : IGeolocationManager, IGe
     }
 
     /// <inheritdoc/>
-    public Task<DorneBex.Gis.Positioning.GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken cancellationToken)
+    public Task<DorneBex.Gis.Positioning.GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken)
     {
         return _decoratee.GetPositionAsync(timeout, cancellationToken);
     }
 
     /// <inheritdoc/>
-    public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken cancellationToken)
+    public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken? cancellationToken)
     {
         return _decoratee.StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
     }

@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Galsanex.Properties;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace Galsanex;
 

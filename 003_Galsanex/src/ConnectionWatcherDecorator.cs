@@ -4,13 +4,13 @@ using System.Globalization;
 using System.Reactive.Disposables;
 using System.Threading;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Ntrip;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
@@ -164,7 +164,7 @@ public sealed class ConnectionWatcherDecorator : IGeolocationManager, IDisposabl
     }
 
     /// <inheritdoc/>
-    public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout, CancellationToken cancellationToken)
+    public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken)
     {
         return this._decoratee.GetPositionAsync(timeout, cancellationToken);
     }
@@ -192,7 +192,7 @@ public sealed class ConnectionWatcherDecorator : IGeolocationManager, IDisposabl
     }
 
     /// <inheritdoc/>
-    public async Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken cancellationToken = default)
+    public async Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken? cancellationToken = default)
     {
         // Handlers from a previous start are removed first, so repeated starts never subscribe the
         // same handler twice.
@@ -212,7 +212,7 @@ public sealed class ConnectionWatcherDecorator : IGeolocationManager, IDisposabl
         // still gone and the connection-lost banner should stay suppressed.
         this._underlyingLocatorServiceHasBeenDestroyed = false;
 
-        cancellationToken.ThrowIfCancellationRequested();
+        cancellationToken?.ThrowIfCancellationRequested();
 
         // A banner left over from a connection loss or fix loss is hidden once listening succeeds
         // again.

@@ -1,7 +1,7 @@
 using System.Reactive.Subjects;
-using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex;
@@ -235,11 +235,11 @@ public sealed class CorrectedPositionSessionDecorator
         _decoratee.GetLastKnownLocationAsync();
 
     /// <inheritdoc/>
-    public Task<GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken cancellationToken) =>
+    public Task<GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken) =>
         _decoratee.GetPositionAsync(timeout, cancellationToken);
 
     /// <inheritdoc/>
-    public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken cancellationToken) =>
+    public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken? cancellationToken) =>
         _decoratee.StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
 
     /// <inheritdoc/>

@@ -1,9 +1,9 @@
 #nullable enable
 
-using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Positioning;
+using Mvvm.Core.Notification;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
 
@@ -195,11 +195,11 @@ public sealed class CorrectionSourceWatcherDecorator
         _decoratee.GetLastKnownLocationAsync();
 
     /// <inheritdoc/>
-    public Task<GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken cancellationToken) =>
+    public Task<GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken) =>
         _decoratee.GetPositionAsync(timeout, cancellationToken);
 
     /// <inheritdoc/>
-    public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken cancellationToken) =>
+    public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken? cancellationToken) =>
         _decoratee.StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
 
     /// <inheritdoc/>

@@ -1,7 +1,7 @@
 using System;
 using System.Reactive.Disposables;
 using DorneBex.Core.Units;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 using DorneBex.Gis.Units;
 using Galsanex.Model;
 using Galsanex.Properties;

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using AsyncAwaitBestPractices;
 using ICSharpCode.SharpZipLib.Zip;
 using DorneBex.Core.IO;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using CommunityToolkit.Mvvm.Input;
 using Galsanex.Model;
 using Galsanex.Services;

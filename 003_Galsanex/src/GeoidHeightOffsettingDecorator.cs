@@ -2,17 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Template;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
-using Galsanex.Data.Geoids;
+using Galsanex.Data.Geoids; using Galsanex.Views.Configuration;
 using Galsanex.Ioc;
 using Galsanex.Model;
 using Galsanex.Model.Validation;
@@ -946,12 +946,12 @@ namespace Galsanex
             return _decoratee.GetLastKnownLocationAsync();
         }
 
-        public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout, CancellationToken cancellationToken)
+        public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken)
         {
             return _decoratee.GetPositionAsync(timeout, cancellationToken);
         }
 
-        public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken cancellationToken)
+        public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken? cancellationToken)
         {
             return _decoratee.StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
         }

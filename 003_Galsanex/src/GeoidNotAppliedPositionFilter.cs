@@ -1,7 +1,7 @@
 using System;
 using Galsanex.Services;
-using DorneBex.DataSync.Template;
-using DorneBex.Gis.Positioning;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using GARRINIX.Positioning;
 
 namespace Galsanex;
 

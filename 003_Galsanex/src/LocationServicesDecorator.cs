@@ -1,11 +1,10 @@
 using System.Globalization;
 
-using DorneBex.Core;
-using DorneBex.Core.Timers;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 
 using Microsoft.Extensions.Logging;
 
@@ -85,7 +84,7 @@ public sealed class LocationServicesDecorator : IGeolocationManager
     /// The watchdog starts only after the decoratee succeeds; a false result leaves the filter
     /// state unchanged.
     /// </summary>
-    public async Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken cancellationToken = default)
+    public async Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken? cancellationToken = default)
     {
         var result = await _decoratee.StartListeningAsync(minimumTime, minimumDistance, cancellationToken).ConfigureAwait(false);
         if (result is false)
@@ -279,7 +278,7 @@ public sealed class LocationServicesDecorator : IGeolocationManager
     #region IGeoLocator Delegation
     public Task<GnssPosition?> GetLastKnownLocationAsync() => _decoratee.GetLastKnownLocationAsync();
 
-    public Task<GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken cancellationToken) => _decoratee.GetPositionAsync(timeout, cancellationToken);
+    public Task<GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken) => _decoratee.GetPositionAsync(timeout, cancellationToken);
 
     public bool IsListening => _decoratee.IsListening;
 

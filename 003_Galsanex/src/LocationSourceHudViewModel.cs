@@ -1,22 +1,22 @@
+using GARRINIX.Devices.Hemisphere;
 using System;
 using System.Globalization;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.Units;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Ntrip;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Ntrip; using Galsanex.Configuration;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex;
 

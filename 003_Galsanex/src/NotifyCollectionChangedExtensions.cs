@@ -6,7 +6,7 @@ using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
 using DorneBex.DataSync;
-using DorneBex.DataSync.IO;
+using Galsanex.ViewModel.Map; using Galsanex.Services;
 
 namespace Galsanex
 {

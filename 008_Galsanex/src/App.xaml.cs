@@ -20,7 +20,6 @@ using MainModule = Galsanex.Ioc.MainModule;
 
 namespace Galsanex
 {
-    [XamlFilePath("App.xaml")]
     public partial class App : Application
     {
         

@@ -25,5 +25,14 @@ namespace Galsanex
                                                                               h => bindableObject.PropertyChanged -= h)
                              .Select(args => args.PropertyName);
         }
+
+        /// <summary>
+        /// Binds <paramref name="targetProperty"/> to <paramref name="path"/> on <paramref name="source"/>
+        /// rather than on the binding context.
+        /// </summary>
+        public static void SetBinding(this BindableObject bindableObject, BindableProperty targetProperty, string path, object source)
+        {
+            bindableObject.SetBinding(targetProperty, new Binding(path, source: source));
+        }
     }
 }

@@ -9,7 +9,6 @@ using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map;
 using Galsanex.Views.Pages;
-using Xamarin.CommunityToolkit.Extensions;
 
 namespace Galsanex
 {

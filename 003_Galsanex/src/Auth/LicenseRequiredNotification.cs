@@ -1,5 +1,5 @@
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm.Notification;
+using Galsanex.Subscription;
+using Mvvm.Core.Notification;
 using DorneBex.WebApi.Shared.Models.Enums;
 using System;
 using System.Threading.Tasks;

@@ -1,6 +1,6 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Mvvm.Core.Notification;
 using System.Threading.Tasks;
 using Galsanex.Properties;
 

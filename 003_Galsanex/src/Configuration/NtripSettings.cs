@@ -1,4 +1,4 @@
-using DorneBex.Gis.Ntrip;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
 
 namespace Galsanex.Configuration
 {

@@ -1,5 +1,6 @@
 using Galsanex.Model;
 using Galsanex.Services;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.Data;
 

@@ -1,10 +1,11 @@
 using DorneBex.DataSync.Abstractions;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Galsanex.Model;
 using Galsanex.Services;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.Data;
 

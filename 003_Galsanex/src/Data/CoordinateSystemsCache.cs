@@ -8,11 +8,11 @@ using System.Linq;
 using System.Text;
 using SQLite;
 using Galsanex.Model;
-using DorneBex.DataSync.IO.GeoPackage;
-using DorneBex.Gis.CoordinateSystems;
+using Galsanex.Data.GeoPackage;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
-using DorneBex.Gis;
+using DorneBex.Gis; using Galsanex.ViewModel;
 using Galsanex.Properties;
 using Info = ProjNet.CoordinateSystems.Info;
 
@@ -437,6 +437,8 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
 
         return score;
     }
+
+    Task<IEnumerable<IRecentSridInfo>> ICoordinateSystemsCache.GetRecent() => GetRecent();
 
     public async Task<IEnumerable<IRecentSridInfo>> GetRecent(int limit = 10)
     {

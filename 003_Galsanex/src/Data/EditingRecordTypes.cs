@@ -21,6 +21,6 @@ public interface ISynchronizationController : IDisposable
     /// Synchronizes the given storage on demand, separately from the interval-driven
     /// SynchronizeAsync.
     /// </summary>
-    Task ManualSync(DorneBex.DataSync.ISynchronizableDataStorage storage);
+    Task ManualSync(Galsanex.Storage.ISynchronizableDataStorage storage);
     Task SynchronizeAsync();
 }

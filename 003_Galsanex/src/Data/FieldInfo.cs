@@ -1,6 +1,6 @@
 using System;
 using SharpKml.Dom;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 
 namespace Galsanex.Data
 {

@@ -3,16 +3,17 @@ using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.Text;
 using DorneBex.Core.Units;
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO;
-using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.Gis; using Galsanex.ViewModel;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
 using DorneBex.Gis.Units;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.ObjectPool;
 using NetTopologySuite.Geometries;
 using ProjNet.CoordinateSystems;
+using Unit = DorneBex.Core.Units.Unit;
 using Galsanex.Model;
 using Galsanex.Services;
 
@@ -110,12 +111,12 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
     /// <returns>A string that represents the geometry in a human-readable format, or null if the geometry is null or if the
     /// geometry type is not supported.</returns>
     public string? GetDisplayValue(IGeometry? geometry,
-        GeometryDisplayOptions displayOptions = GeometryDisplayOptions.All)
+        GeometryDisplayOptions displayOptions = GeometryDisplayOptions.Default)
     {
         // None is treated as All so callers never get an empty string for a valid geometry.
         if (displayOptions == GeometryDisplayOptions.None)
         {
-            displayOptions = GeometryDisplayOptions.All;
+            displayOptions = GeometryDisplayOptions.Default;
         }
 
         switch (geometry)
@@ -205,14 +206,14 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
     /// all options are used.</param>
     /// <returns>A string containing the formatted representation of the point or coordinate, based on the current application
     /// settings and the specified display options.</returns>
-    public string ToDisplayCoordinate<T>(T point2D, GeometryDisplayOptions displayOptions = GeometryDisplayOptions.All)
+    public string ToDisplayCoordinate<T>(T point2D, GeometryDisplayOptions displayOptions = GeometryDisplayOptions.Default)
         where T : Point2D
     {
         // None is treated as All, matching GetDisplayValue, so an empty option set never yields an
         // empty coordinate string.
         if (displayOptions == GeometryDisplayOptions.None)
         {
-            displayOptions = GeometryDisplayOptions.All;
+            displayOptions = GeometryDisplayOptions.Default;
         }
 
         // Builders are pooled because this runs for every displayed point; the finally block
@@ -439,6 +440,37 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
                 : null,
             _ => null
         };
+    }
+
+    /// <summary>
+    /// Length in metres, measured in the UTM zone of the geometry's first point; null for a
+    /// geometry without points.
+    /// </summary>
+    public GeoDistance? GetLength(IGeometry geometry)
+    {
+        Point2D? referencePoint = GetReferencePoint(geometry);
+        if (referencePoint == null)
+        {
+            return null;
+        }
+
+        var (system, _) = GetUtmSystem(referencePoint);
+        return GetProjectedLength(geometry, system, p => ToCoordinate(p, system));
+    }
+
+    /// <summary>
+    /// Area in square metres, measured like <see cref="GetLength"/>.
+    /// </summary>
+    public Area? GetArea(IGeometry geometry)
+    {
+        Point2D? referencePoint = GetReferencePoint(geometry);
+        if (referencePoint == null)
+        {
+            return null;
+        }
+
+        var (system, _) = GetUtmSystem(referencePoint);
+        return GetProjectedArea(geometry, system, p => ToCoordinate(p, system));
     }
 
     private static Area? GetProjectedArea(IGeometry geometry, ProjectedCoordinateSystem projected,

@@ -1,13 +1,8 @@
 using GARRINIX;
 using GARRINIX.Geometry;
 using GARRINIX.Units;
-using Microsoft.Datasync.Client;
-using Galsanex.Extensions;
+using DorneBex.Gis.Units;
 using Galsanex.Storage.Model.MetaData;
-using JSDistanceUnits = GARRINIX.Units.DistanceUnits;
-using PointGeom = GARRINIX.Geometry.Point;
-using LineGeom = GARRINIX.Geometry.LineString;
-using PolygonGeom = GARRINIX.Geometry.Polygon;
 
 namespace Galsanex.Data
 {
@@ -17,7 +12,7 @@ namespace Galsanex.Data
         /// By default the output includes every display part; pass other flags to trim it.
         /// </summary>
         string GetDisplayValue(IGeometry geometry, Galsanex.Data.GeometryDisplayOptions displayOptions = GeometryDisplayOptions.Default);
-        GeoDistance GetLength(IGeometry geometry);
-        double GetArea(IGeometry geometry);
+        GeoDistance? GetLength(IGeometry geometry);
+        Area? GetArea(IGeometry geometry);
     }
 }

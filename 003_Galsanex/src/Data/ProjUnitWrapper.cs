@@ -1,5 +1,6 @@
 using DorneBex.Core.Units;
 using ProjNet.CoordinateSystems;
+using Unit = DorneBex.Core.Units.Unit;
 
 namespace Galsanex.Data;
 

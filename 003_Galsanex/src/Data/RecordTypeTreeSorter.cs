@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.ViewModel;
 
 namespace Galsanex.Data;

@@ -1,5 +1,5 @@
 using SQLite;
-using DorneBex.Gis;
+using DorneBex.Gis; using Galsanex.ViewModel;
 
 namespace Galsanex.Data
 {

@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices.MVVM;
-using LorroMex.Collections;
 using LorroMex.IO;
 using LorroMex.Logging;
 using Microsoft.Datasync.Client;

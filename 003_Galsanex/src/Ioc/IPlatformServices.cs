@@ -1,15 +1,15 @@
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.IO;
 using DorneBex.Core.Licensing;
-using DorneBex.Gis.Devices;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
 using DorneBex.Licensing.Services.Interfaces;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Services;
 using Galsanex.Services.Georeferencing;
 using Galsanex.Services.Pdf;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.Ioc;
 

@@ -1,4 +1,4 @@
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using Microsoft.Extensions.Logging;
 using Polly;
 using Polly.CircuitBreaker;
@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Galsanex.Utils;
 
 namespace Galsanex.Ioc;
 
@@ -16,11 +17,11 @@ public static class PollyPolicies
     private static AsyncCircuitBreakerPolicy CircuitBreakerPolicy;
 
     public static Func<Func<Task<HttpResponseMessage>>, Task<HttpResponseMessage>>
-        GetRetryPolicyFunc(Model.IAppSettings settings, ILogger logger, DorneBex.Licensing.Ioc.PollyRetryPolicyOptions options)
+        GetRetryPolicyFunc(Model.IAppSettings settings, LorroMex.Logging.ILogger logger, Galsanex.Subscription.PollyRetryPolicyOptions options)
     {
         if (options is null)
         {
-            options = new DorneBex.Licensing.Ioc.PollyRetryPolicyOptions
+            options = new Galsanex.Subscription.PollyRetryPolicyOptions
             {
                 NumberOfRetries = settings.DefaultRetryPolicyNumberOfTries,
                 RetryIntervalInMilliseconds = settings.DefaultRetryPolicyRetryMultipleInMilliseconds,
@@ -48,8 +49,8 @@ public static class PollyPolicies
 
     private static async Task<HttpResponseMessage> RetryPolicy(
                 Func<Task<HttpResponseMessage>> action,
-                ILogger logger,
-                DorneBex.Licensing.Ioc.PollyRetryPolicyOptions options,
+                LorroMex.Logging.ILogger logger,
+                Galsanex.Subscription.PollyRetryPolicyOptions options,
                 AsyncCircuitBreakerPolicy circuitBreakerPolicy)
     {
 
@@ -71,7 +72,7 @@ public static class PollyPolicies
                                   or HttpStatusCode.Conflict)
                 {
                     //Active server rejection: logged, but neither retried nor counted by the circuit breaker
-                    logger.LogWarning(ex, "Request failed because of active server rejection: " + statusCode);
+                    logger.Warn("Request failed because of active server rejection: " + statusCode, ex);
                     return false;
                 }
 
@@ -79,11 +80,11 @@ public static class PollyPolicies
                 // network outage even when a status code was recorded.
                 if (statusCode is null && ex.IsJavaNetworkException() || ex.InnerException is SocketException)
                 {
-                    logger.LogWarning(ex, "Assuming exception is network related");
+                    logger.Warn("Assuming exception is network related", ex);
                     return false;
                 }
 
-                logger.LogWarning(ex, "Request failed due to connectivity issues.");
+                logger.Warn("Request failed due to connectivity issues.", ex);
                 // Anything else, including 5xx codes and failures with no recorded status, is
                 // retried.
                 return true;
@@ -94,7 +95,7 @@ public static class PollyPolicies
             })
             .WaitAndRetryAsync(delays, (ex, timespan) =>
             {
-                logger.LogWarning($"Wait and retry: {timespan}");
+                logger.Warn($"Wait and retry: {timespan}");
             })
             .ExecuteAsync(async () => await circuitBreakerPolicy.ExecuteAsync(async () => await action()));
     }

@@ -1,8 +1,8 @@
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using DorneBex.DataSync.IO;
-using DorneBex.DataSync.MetaData;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
+using Galsanex.ViewModel.Map; using Galsanex; using Galsanex.Services;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mapbox.Vector.Tile;
 using Microsoft.Extensions.Logging;
 using Nito.AsyncEx.Synchronous;

@@ -1,5 +1,5 @@
 using System;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using SkiaSharp;
 
 namespace Galsanex.Map;

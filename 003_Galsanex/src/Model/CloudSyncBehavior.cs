@@ -9,5 +9,9 @@ public enum CloudSyncBehavior
     None,
     Manual,
     ActiveProject,
-    BackgroundService
+    BackgroundService,
+    /// <summary>
+    /// Stored by older versions; no longer offered as a choice.
+    /// </summary>
+    LegacyOnDemand
 }

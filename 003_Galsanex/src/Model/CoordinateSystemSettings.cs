@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using DorneBex.Gis;
+using DorneBex.Gis; using Galsanex.ViewModel;
 
 namespace Galsanex.Model;
 
@@ -28,7 +28,7 @@ public record CoordinateSystemSettings(GeographicPositionFormat AngularCoordinat
     /// Decimal degrees in geographic coordinates, on SRID 4326 labelled WGS84.
     /// </summary>
     public static CoordinateSystemSettings GetDefault() => new (GeographicPositionFormat.DecimalDegree,
-        CoordinateSystemType.Geographic,
+        CoordinateSystemType.LatitudeLongitude,
         4326,
         "WGS84");
 }//CoordinateSystemSettings

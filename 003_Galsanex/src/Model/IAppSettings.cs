@@ -1,22 +1,18 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.Core.Extensions;
-using DorneBex.DataSync;
-using DorneBex.Gis.CoordinateSystems;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Model;
+using GARRINIX.CoordinateSystems;
 using DorneBex.Gis.Units;
-using DorneBex.Licensing.Geolocation.Enums;
 using DorneBex.Licensing.Model.Interfaces;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
-using Galsanex.Core.ViewModel.TraitDataViews;
 using Galsanex.Data;
-using Galsanex.Extensions;
-using Galsanex.Map;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 using DorneBex.Core.Units;
+using Galsanex.Map;
 
 namespace Galsanex.Model;
 

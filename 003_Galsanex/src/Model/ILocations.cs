@@ -1,4 +1,4 @@
-using DorneBex.Licensing.Subscription.Interfaces;
+using Galsanex.Subscription;
 
 namespace Galsanex.Model;
 

@@ -1,6 +1,6 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.Model;

@@ -1,5 +1,5 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace Galsanex.Model;
 

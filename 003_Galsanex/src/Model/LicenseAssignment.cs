@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using DorneBex.WebApi.Shared.Models.Enums;
 
 namespace Galsanex.Model;
 
@@ -34,6 +35,11 @@ public class LicenseAssignment
     public SubscriptionState? SubscriptionState { get; }
 
     public string? State { get; }
+
+    /// <summary>
+    /// The product the licence is issued for, as the licensing server reports it.
+    /// </summary>
+    public TargetProduct TargetProduct { get; set; }
 
     /// <summary>
     /// Depends only on ExpirationDate. Trial and cancellation state do not change it.

@@ -1,10 +1,10 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using DorneBex.DataSync;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using DorneBex.WebApi.Shared.Models.Enums;
 using Microsoft.Extensions.Logging;
 using Galsanex.Auth;

@@ -1,10 +1,10 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using Galsanex.Model.Settings;
-using Galsanex.Properties;
+using Galsanex.Storage.Model.Query;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Galsanex.ViewModel;
+using Galsanex.Properties;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.Workspaces;
 
@@ -12,10 +12,8 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Query;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.Model
 {

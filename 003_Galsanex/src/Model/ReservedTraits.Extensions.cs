@@ -2,7 +2,6 @@ using Galsanex.Storage.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galsanex.Model.Enums;
 using Galsanex.Storage;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.TraitValueTypes;

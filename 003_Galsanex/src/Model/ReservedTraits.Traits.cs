@@ -1,4 +1,3 @@
-using Galsanex.Model.Enums;
 using Galsanex.Storage.Model;
 using System;
 using System.Collections.Generic;

@@ -7,5 +7,6 @@ namespace Galsanex.Model
     {
         Unlicensed,
         Licensed,
+        All,
     }
 }

@@ -1,7 +1,7 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Template;
+using Galsanex.Storage.Model.Query;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using DorneBex.Licensing;
 using Microsoft.Extensions.Logging;
 using System;

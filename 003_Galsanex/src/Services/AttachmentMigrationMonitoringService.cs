@@ -1,5 +1,5 @@
-using DorneBex.DataSync;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Mvvm.Core.Notification;
 namespace Galsanex.Services;
 
 public class AttachmentMigrationMonitoringService : IAttachmentMigrationMonitoringService

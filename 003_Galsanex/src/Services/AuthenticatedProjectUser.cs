@@ -1,6 +1,7 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.Licensing.Model;
+using Galsanex.Model;
 
 namespace Galsanex.Services
 {

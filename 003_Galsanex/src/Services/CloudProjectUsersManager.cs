@@ -1,9 +1,9 @@
 using DorneBex.Licensing;
-using DorneBex.Licensing.Exceptions;
+using DorneBex.Licensing.Exceptions; using Galsanex.Exceptions;
 using DorneBex.Licensing.Model;
 using DorneBex.Licensing.Services;
 using DorneBex.Licensing.Services.Interfaces;
-using DorneBex.Licensing.Subscription.Interfaces;
+using Galsanex.Subscription;
 using DorneBex.WebApi.Shared.Models.Enums;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -1,8 +1,8 @@
-using DorneBex.Core;
-using DorneBex.DataSync;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.Licensing;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;
@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Galsanex.Model;
 using Galsanex.Properties;
+using Galsanex.Utils;
 
 namespace Galsanex.Services;
 

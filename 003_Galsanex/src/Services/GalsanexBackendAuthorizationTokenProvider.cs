@@ -1,11 +1,10 @@
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.Abstractions.Services.Cloud;
 using DorneBex.DataSync.Exceptions;
-using DorneBex.Licensing.Exceptions;
-using DorneBex.Licensing.Ioc;
+using DorneBex.Licensing.Exceptions; using Galsanex.Exceptions;
 using DorneBex.Licensing.Services;
 using DorneBex.Licensing.Services.Interfaces;
-using DorneBex.Licensing.Subscription.Interfaces;
+using Galsanex.Subscription;
 using DorneBex.WebApi.Shared.Models.Enums;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;

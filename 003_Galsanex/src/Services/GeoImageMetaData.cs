@@ -1,5 +1,5 @@
 using System.Drawing;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using Galsanex.Services.GeoTiff;
 
 namespace Galsanex.Services;

@@ -2,7 +2,8 @@ using System.Drawing;
 using System.Globalization;
 using System.Text;
 using DorneBex.DataSync.IO;
-using DorneBex.Gis.CoordinateSystems;
+using Galsanex.ViewModel.Map; using Galsanex; using Galsanex.Services;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;
@@ -697,7 +698,7 @@ namespace Galsanex.Services
                     if (CoordinateSystemWktReader.Parse(wkt) is CoordinateSystem cs)
                     {
                         // This AuthorityCode becomes the reported SRID even for WKT with no
-                        // authority, in which case ProjNET's default code is reported.
+                        // authority, in which case ProjNet's default code is reported.
                         sourceSrid = (int) cs.AuthorityCode;
                         if (cs.AuthorityCode != Wgs84Epsg)
                         {

@@ -1,10 +1,10 @@
 using System.Threading.Tasks;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using Microsoft.Extensions.Logging;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Specialized;
 using Microsoft.Datasync.Client;
-using DorneBex.Licensing.Exceptions;
+using DorneBex.Licensing.Exceptions; using Galsanex.Exceptions;
 using System.Net.Http;
 
 namespace Galsanex.Services;

@@ -1,10 +1,10 @@
 using DorneBex.Core.IO;
 using DorneBex.DataSync.IO;
+using Galsanex.ViewModel.Map; using Galsanex; using Galsanex.Services;
 using Nito.Collections;
 using Galsanex.Data.IO.Imports;
 using Galsanex.Model;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.Projects;
 
 namespace Galsanex.Services;
 

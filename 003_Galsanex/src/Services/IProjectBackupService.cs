@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 
 namespace Galsanex.Services;
 

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 
 namespace Galsanex.Services;
 

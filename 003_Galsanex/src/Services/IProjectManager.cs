@@ -5,18 +5,14 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.Core.Extensions;
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Input;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using Galsanex.Extensions;
 using Galsanex.Model;
-using Galsanex.ViewModel.Projects;
 
 namespace Galsanex.Services;
 

@@ -1,13 +1,11 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using DorneBex.Core.Extensions;
-using DorneBex.DataSync;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using Galsanex.Subscription;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Nito.AsyncEx;
-using Galsanex.Extensions;
 using Galsanex.Model;
 
 namespace Galsanex.Services;

@@ -2,12 +2,9 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using DynamicData;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Concurrency;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Input;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Secure.Json;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Datasync.Client;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Microsoft.Extensions.Logging;
@@ -20,10 +17,8 @@ using System.Threading;
 using Galsanex.Map;
 using Galsanex.Model;
 using Galsanex.Ioc;
-using Galsanex.Model.OfflineLayers;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.Map;
-using Galsanex.ViewModel.Map.Menu.Layers;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.Services;
 

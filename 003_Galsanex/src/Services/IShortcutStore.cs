@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
-using DorneBex.DataSync.Template;
-using DorneBex.Licensing.Subscription.Interfaces;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using Galsanex.Subscription;
 using Galsanex.Model;
 
 namespace Galsanex.Services;

@@ -1,17 +1,16 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Template;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using Galsanex.Subscription;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Ioc;
 using Galsanex.Model;
 using Galsanex.Services;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.Projects;
 
 namespace Galsanex.Services;
 

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 
 namespace Galsanex.Services;
 

@@ -2,7 +2,8 @@ using Microsoft.Extensions.Logging;
 
 using Galsanex.ViewModel;
 using DorneBex.DataSync.IO;
-using DorneBex.Gis.CoordinateSystems;
+using Galsanex.ViewModel.Map; using Galsanex; using Galsanex.Services;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 
 namespace Galsanex.Services;
 

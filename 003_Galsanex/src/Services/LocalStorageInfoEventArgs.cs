@@ -1,4 +1,4 @@
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 
 namespace Galsanex.Services;
 

@@ -1,8 +1,8 @@
-using DorneBex.DataSync;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
+using DorneBex.DataSync; using Galsanex.Storage;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
 using Galsanex.Ioc;

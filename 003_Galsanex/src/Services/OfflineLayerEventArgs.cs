@@ -1,5 +1,5 @@
 using System;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.Services;
 

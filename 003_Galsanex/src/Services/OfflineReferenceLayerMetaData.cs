@@ -1,4 +1,4 @@
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using Newtonsoft.Json;
 
 namespace Galsanex.Services;

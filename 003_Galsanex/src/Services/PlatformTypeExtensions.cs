@@ -1,5 +1,5 @@
-using DorneBex.Core;
-using DorneBex.DataSync;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using System;
 
 namespace Galsanex.Services;

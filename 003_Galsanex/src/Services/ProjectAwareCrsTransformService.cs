@@ -1,7 +1,8 @@
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.DataSync.IO;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
+using Galsanex.ViewModel.Map; using Galsanex; using Galsanex.Services;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
 
@@ -103,11 +104,11 @@ public sealed class ProjectAwareCrsTransformService : ISpatialReferenceServices,
 
     public Task Transform<T>(int fromSrid, int toSrid, T point) where T : Point2D => _decoratee.Transform(fromSrid, toSrid, point);
 
-    public (double x, double y) Transform(double x, double y) => _decoratee.Transform(x, y);
+    public (double newX, double newY) Transform(double x, double y) => _decoratee.Transform(x, y);
 
     public (double x, double y) Transform(double x, double y, DateTime epoch) => _decoratee.Transform(x, y, epoch);
 
-    public (double x, double y, double z) Transform(double x, double y, double z) => _decoratee.Transform(x, y, z);
+    public (double newX, double newY, double newZ) Transform(double x, double y, double z) => _decoratee.Transform(x, y, z);
 
     public (double x, double y, double z) Transform(double x, double y, double z, DateTime epoch) => _decoratee.Transform(x, y, z, epoch);
 

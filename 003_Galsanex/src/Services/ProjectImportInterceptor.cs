@@ -1,10 +1,10 @@
-using DorneBex.DataSync.IO.Import;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using System.Reactive.Linq;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.Services;
 

@@ -1,7 +1,7 @@
 using System.IO;
 
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 
 namespace Galsanex.Services;
 

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 
 namespace Galsanex.Services;
 

@@ -11,12 +11,11 @@ using Azure;
 using Azure.Storage.Blobs.Models;
 using Ical.Net;
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
-using DorneBex.DataSync.ConditionalLogic;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using DorneBex.DataSync.IO;
 using DorneBex.Logging;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using DorneBex.WebApi.Shared.Dto;
 using Microsoft.Datasync.Client;
 using Microsoft.Extensions.Logging;
@@ -26,10 +25,8 @@ using Galsanex.Configuration;
 using Galsanex.Diagnostics;
 using Galsanex.Properties;
 using Galsanex.Services.Pdf;
-using Galsanex.Utilities;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.Map;
-using Galsanex.ViewModel.Map.Layers;
+using Galsanex.ViewModel.Map; using Galsanex;
 using StringsMetric = DorneBex.Localization.Properties.StringResources;
 
 namespace Galsanex.Services;
@@ -323,7 +320,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 				return false;
 			}
 
-			var import = await GeoreferenceWithGcpsAsync(copy, imageMetaData, map, existingGcps);
+			var import = await TryGeoreferenceImageAsync(copy, imageMetaData, map, existingGcps);
 			if (import is null) // cancelled
 				return false;
 
@@ -416,7 +413,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 			ImageDpi = Dpi.FromPoints(72),
 		};
 
-		return await GeoreferenceWithGcpsAsync(actualPdfFile, _imageMetaData, map, null);
+		return await TryGeoreferenceImageAsync(actualPdfFile, _imageMetaData, map, null);
 	}
 
 	/// <summary>

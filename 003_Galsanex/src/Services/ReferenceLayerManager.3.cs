@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using DorneBex.Core.IO;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using Galsanex.Services.Pdf;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.Services;
 
@@ -100,7 +100,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 return null;
             }
 
-            var import = await GeoreferenceWithGcpsAsync(outputPng, metaData, map, null);
+            var import = await TryGeoreferenceImageAsync(outputPng, metaData, map, null);
             if (import == null)
             {
                 TryDeleteDirectory(tempDirectory);

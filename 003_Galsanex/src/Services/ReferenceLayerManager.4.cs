@@ -1,19 +1,19 @@
 using System.Collections.Concurrent;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.DataSync.Georeferencing;
 using DorneBex.DataSync.Migration;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using Galsanex.Utility;
 using Galsanex.Services.Georeferencing;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Georeferencing;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 using DorneBex.Core.IO;
+using GARRINIX.Geometry;
 using DorneBex.Gis;
 using System.Drawing;
 
@@ -78,6 +78,20 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
             await ToastNotification.ShowError(StringResources.GcpGeoreferencingFailed);
             return null;
         }
+    }
+
+    /// <summary>
+    /// The dialog's points carry map-projection coordinates; the writers take WGS84.
+    /// </summary>
+    private IReadOnlyList<GroundControlPoint> ToWgs84(IReadOnlyList<GroundControlPoint> gcps)
+    {
+        if (_mapCoordinateProjector.IsIdentity)
+            return gcps;
+        return gcps.Select(gcp =>
+        {
+            Point2D wgs84 = _mapCoordinateProjector.ToWgs84(new Point2D(gcp.Longitude, gcp.Latitude));
+            return gcp with { Longitude = wgs84.X, Latitude = wgs84.Y };
+        }).ToList();
     }
 
     /// <summary>

@@ -1,17 +1,17 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.ConditionalLogic;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.Georeferencing;
 using DorneBex.DataSync.IO;
+using Galsanex.Services;
 using DorneBex.Gis;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 using File = System.IO.File;
 
 namespace Galsanex.Services;

@@ -2,12 +2,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.DataSync;
-using DorneBex.DataSync.ConditionalLogic;
-using DorneBex.Gis.Messages;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.WebApi.Shared.Models.Projects;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Identity.Client;
@@ -18,13 +15,12 @@ using System.Collections.Immutable;
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using Galsanex.Messages;
-using Galsanex.Models;
-using Galsanex.Properties;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 using ValueTuple = System.ValueTuple;
 
+using Galsanex.Models;
+using Galsanex.Properties;
 namespace Galsanex.Services;
 
 public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable

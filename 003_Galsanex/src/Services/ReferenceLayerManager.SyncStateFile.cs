@@ -1,7 +1,7 @@
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using Galsanex.Model;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.Services;
 

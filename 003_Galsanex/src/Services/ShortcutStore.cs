@@ -1,5 +1,5 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using System;
 using System.Collections.Generic;
 using System.Linq;

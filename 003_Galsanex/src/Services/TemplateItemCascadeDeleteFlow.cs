@@ -1,9 +1,9 @@
 using System;
 using System.Globalization;
 using System.Threading.Tasks;
-using DorneBex.DataSync;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using IoCActions = DorneBex.Mvvm.Notification.NotificationAction;

@@ -1,7 +1,7 @@
 using AsyncAwaitBestPractices;
 using DorneBex.Licensing.Subscription.EventArgs;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm.Notification;
+using Galsanex.Subscription;
+using Mvvm.Core.Notification;
 using DorneBex.WebApi.Shared.Models.Enums;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;

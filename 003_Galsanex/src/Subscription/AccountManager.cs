@@ -1,5 +1,4 @@
 using LorroMex.Logging;
-using GARRINIX.AppCore.Extensions;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,8 +12,9 @@ using System.Threading.Tasks;
 using Galsanex.Exceptions;
 using Galsanex.Model;
 using Galsanex.Services;
-using Galsanex.Shared;
 using Galsanex.Utils;
+using DorneBex.Licensing.Subscription.EventArgs;
+using DorneBex.WebApi.Shared.Models.Enums;
 
 namespace Galsanex.Subscription
 {
@@ -56,6 +56,40 @@ namespace Galsanex.Subscription
             _machineIdProvider = machineIdProvider;
             _app = app;
             _settings = settings;
+            LicenseAssignmentManagers = Enum.GetValues(typeof(TargetProduct)).Cast<TargetProduct>()
+                .ToDictionary(p => p, p => (ILicenseAssignmentManager)new LicenseAssignmentManager(this, p));
+        }
+
+        public IReadOnlyDictionary<TargetProduct, ILicenseAssignmentManager> LicenseAssignmentManagers { get; }
+
+        public async Task<bool> HasScopeAsync(LicenseScope scope)
+        {
+            var account = await RefreshActiveUserAccount();
+            var activeAssignment = account?.LicenseAssignments.FirstOrDefault(x => x.IsSelected);
+            if (activeAssignment?.LicenseToken == null)
+            {
+                return false;
+            }
+
+            var scopes = TokenClaimsParser.GetClaim(activeAssignment.LicenseToken.AccessToken, "scp");
+            return !string.IsNullOrEmpty(scopes)
+                && scopes.Split(" ").Any(s => string.Equals(s, scope.ToString(), StringComparison.InvariantCultureIgnoreCase));
+        }
+
+        public Task<bool> EnsureScopes() => CurrentUserHasValidLicenseSelectedAsync();
+
+        public Task FetchAndMergeAllLicenseAssignmentsAsync(UserAccount account) => FetchLicenseAssignmentsAsync(account.UserAccountId);
+
+        /// <summary>
+        /// The next check of this assignment validates the licence token again instead of trusting
+        /// the last validation.
+        /// </summary>
+        internal void MarkLicenseTokenAsStale(string licenseAssignmentId)
+        {
+            if (licenseAssignmentId != null)
+            {
+                _licenceValidationCache.Remove(licenseAssignmentId);
+            }
         }
 
         public async Task<bool> IsOnline()

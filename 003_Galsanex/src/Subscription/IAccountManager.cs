@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Galsanex.Model;
-using Galsanex.Shared;
+using DorneBex.Licensing.Subscription.EventArgs;
+using DorneBex.WebApi.Shared.Models.Enums;
 
 namespace Galsanex.Subscription
 {
@@ -81,5 +82,22 @@ namespace Galsanex.Subscription
         Task<bool> HasValidRefreshTokenAsync(string userAccountId, string licenseAssignmentId);
 
         Task<bool> IsOnline();
+
+        /// <summary>
+        /// One licence assignment manager per product.
+        /// </summary>
+        IReadOnlyDictionary<TargetProduct, ILicenseAssignmentManager> LicenseAssignmentManagers { get; }
+
+        /// <summary>
+        /// Whether the selected licence of the active user grants the scope.
+        /// </summary>
+        Task<bool> HasScopeAsync(LicenseScope scope);
+
+        /// <summary>
+        /// Whether the active user holds a valid selected licence.
+        /// </summary>
+        Task<bool> EnsureScopes();
+
+        Task FetchAndMergeAllLicenseAssignmentsAsync(UserAccount account);
     }
 }

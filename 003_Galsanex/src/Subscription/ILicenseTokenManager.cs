@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Galsanex.Model;
-using Galsanex.Shared;
 
 namespace Galsanex.Subscription
 {

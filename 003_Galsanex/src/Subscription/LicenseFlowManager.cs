@@ -200,7 +200,7 @@ namespace Galsanex.Subscription
         /// </summary>
         private async Task ShowDeviceLimitReachedNotification(string userAccountId, string licenseAssignmentId)
         {
-            _analytics.TrackEvent("device-limit-reached", new()
+            _analytics.TrackEvent("device-limit-reached", new Dictionary<string, string>()
             {
                 { "user", userAccountId },
                 { "license", licenseAssignmentId }

@@ -11,7 +11,6 @@ using Galsanex.Exceptions;
 using Galsanex.Ioc;
 using Galsanex.Model;
 using Galsanex.Services;
-using Galsanex.Shared;
 
 namespace Galsanex.Subscription
 {

@@ -1,10 +1,10 @@
-using DorneBex.Common.Utilities;
 using DorneBex.Licensing;
 using DorneBex.Licensing.Model;
-using DorneBex.Licensing.Subscription.Interfaces;
+using Galsanex.Model;
+using Galsanex.Subscription;
 using DorneBex.WebApi.Shared.Models.Enums;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DorneBex.DataSync.IO;
+using Galsanex.ViewModel.Map; using Galsanex; using Galsanex.Services;
 
 namespace Galsanex.Utils;
 

@@ -5,7 +5,7 @@ namespace Galsanex.Utils
 {
     public static class NetworkUtils
     {
-        public static bool IsJavaNetworkException(Exception ex)
+        public static bool IsJavaNetworkException(this Exception ex)
         {
             // Null yields false; otherwise matches message text or type name, so unrelated errors
             // mentioning "connect" also count.

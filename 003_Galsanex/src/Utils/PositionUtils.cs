@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DorneBex.Gis.Geometry;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using System;
 

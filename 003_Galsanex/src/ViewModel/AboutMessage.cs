@@ -1,5 +1,5 @@
-using DorneBex.Mvvm;
-using DorneBex.Core;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net;

@@ -2,14 +2,13 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using ApplicationPlatform = DorneBex.Core.ApplicationPlatform;
 using DorneBex.Core.IO;
-using DorneBex.Licensing.Subscription.Interfaces;
+using Galsanex.Subscription;
 using Serilog.Events;
-using DorneBex.Mvvm.Navigation;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Serilog.Core;
 using Galsanex.Model;
@@ -18,7 +17,7 @@ using Galsanex.Services;
 
 namespace Galsanex.ViewModel;
 
-public class AboutViewModel : ScreenViewModel<AboutMessage>
+public partial class AboutViewModel : ScreenViewModel<AboutMessage>
 {
 	private readonly ILocations _locations;
 	private readonly IAppSettings _appSettings;

@@ -1,10 +1,10 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.IO;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using System.Collections.ObjectModel;
 using System.IO;

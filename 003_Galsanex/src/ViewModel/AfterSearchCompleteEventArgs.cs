@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using DorneBex.Mvvm.Messaging;
-using DorneBex.Mvvm.Navigation;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 using Galsanex.Shared;
 

@@ -5,8 +5,8 @@ using System.ComponentModel;
 using System.Net;
 using System.Threading.Tasks;
 
-using DorneBex.Core;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel

@@ -1,4 +1,4 @@
-using DorneBex.DataSync.IO;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
 
 namespace Galsanex.ViewModel;
 	/// <summary>

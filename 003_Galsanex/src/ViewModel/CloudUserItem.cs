@@ -1,8 +1,8 @@
 using System;
 using Galsanex.Services;
-using DorneBex.Mvvm;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel

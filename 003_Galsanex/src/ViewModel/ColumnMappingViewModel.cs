@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel;
 

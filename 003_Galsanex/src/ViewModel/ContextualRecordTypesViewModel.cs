@@ -1,14 +1,13 @@
 #nullable enable
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitValueTypes;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;

@@ -7,13 +7,13 @@ using System.Threading.Tasks;
 using Galsanex.Data;
 using Galsanex.Model;
 using Galsanex.Properties;
-using DorneBex.Core.Units;
-using DorneBex.DataSync.Template;
-using DorneBex.DataSync.IO;
+using DorneBex.Core.Units; using Unit = DorneBex.Core.Units.Unit;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
 using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
+using GARRINIX.CoordinateSystems;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
 
 namespace Galsanex.ViewModel
 {

@@ -4,12 +4,9 @@ using System.ComponentModel;
 using System.Collections.Specialized;
 using System.Net;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Navigation;
-using DorneBex.Mvvm.Utility.ApplicationService;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Mvvm.ViewModel.FirstLaunch;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel;
 

@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using DorneBex.Mvvm;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 

@@ -1,7 +1,6 @@
 using System.ComponentModel;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using Galsanex.Properties;
 using Galsanex.Storage.Model.MetaData;
 

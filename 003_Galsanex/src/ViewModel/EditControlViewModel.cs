@@ -1,10 +1,10 @@
 using System.Reflection.Metadata;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitValueTypes;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using Galsanex.ViewModel.RecordTypeDesign;
@@ -250,7 +250,7 @@ public abstract class EditControlViewModel : ViewModelBase
     /// Returns where an edit should be saved. Unshared traits always resolve to ApplyToAllForms.
     /// For shared traits the user is asked if the mode is still Prompt.
     /// </summary>
-    protected async Task<TraitEditMode> DetermineEditMode(bool unshareIfRecordTypeTraitOnly)
+    protected async Task<TraitEditMode> DetermineEditMode(bool unshareIfRecordTypeTraitOnly = false)
     {
         if (Parent.IsSharedTrait)
         {

@@ -1,4 +1,4 @@
-using DorneBex.DataSync.Model.Mutable;
+using Galsanex.Storage.Model.Mutable;
 
 namespace Galsanex.ViewModel;
 

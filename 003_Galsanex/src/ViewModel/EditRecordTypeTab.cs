@@ -1,12 +1,11 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using DorneBex.Core;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Template;
-using Galsanex.Locator;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using Galsanex.Properties;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel;
 

@@ -3,17 +3,15 @@ using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using Ical.Net.DataTypes;
 using Ical.Net.Serialization;
-using DorneBex.DataSync;
-using DorneBex.DataSync.ConditionalLogic;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using DorneBex.Gis;
 using DorneBex.Gis.Proj;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.Scalar;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.Geometries.Implementation;
@@ -59,15 +57,6 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         recordViewModel.Deleted -= OnRecordDeleted;
         recordViewModel.DeleteAborted -= OnRecordDeleteAborted;
         await Hide().ConfigureAwait(false);
-    }
-
-    /// <summary>
-    /// Only to be used when navigating away
-    /// </summary>
-    /// <returns></returns>
-    public async Task<bool> SoftSave( string saveTriggerSubsectionRecordId = "")
-    {
-        return await Save(true, saveTriggerSubsectionRecordId).ConfigureAwait(false);
     }
 
     public override bool CanNavigateBack()
@@ -233,12 +222,6 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     private async Task SaveOnBackgroundTask()
     {
         await Save(false);
-    }
-
-    private async Task SaveAndClose()
-    {
-        await Shell.SaveAll().ConfigureAwait(false);
-        await Hide().ConfigureAwait(false);
     }
 
     private static bool IsPastDueTime(DateTimeTraitDataEditor dateVm)
@@ -428,27 +411,6 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         return RecordTypeExtensions.ComputeRecordName(host.RecordTraits.Select(t => t.TraitData));
     }
 
-    private async Task GoNext()
-    {
-        // If no field has focus, FindIndex gives -1, so the search starts at index 0.
-        int startIndex = RecordTraits.ToList().FindIndex(a => a.IsFocused) + 1;
-
-        // Fields that are read-only, hidden or subsections are skipped. The loop stops at the last
-        // index, so that index is selected even when it would otherwise be skipped.
-        while (startIndex < RecordTraits.Count - 1 &&
-               (!RecordTraits[startIndex].TraitData.IsEditable ||
-                !RecordTraits[startIndex].IsVisible ||
-                !RecordTraits[startIndex]
-                    .IsShowing ||
-
-                IsSubsection(RecordTraits[startIndex])))
-        {
-            startIndex++;
-        }
-
-        await SelectIndex(startIndex);
-    }
-
     private async Task AdvanceFromLastField()
     {
         if (IsSubsectionTab)
@@ -585,18 +547,6 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         {
             // Only popups listen for other screen requests, so they can return to the main tab.
             ScreenChangerHub.PreviewShowScreenRequested += OnShowScreenRequest;
-        }
-    }
-
-    private async void OnShowScreenRequest(object sender, PreviewScreenRequestEventArgs e)
-    {
-        ShowMainTab();
-        foreach (KeyValuePair<RecordValueEditor, ViewModelBase> valueTuple in _subsectionTabViewModels)
-        {
-            if (valueTuple.Value is EditRecordViewModel subSectionVm)
-            {
-                subSectionVm.ShowMainTab();
-            }
         }
     }
 

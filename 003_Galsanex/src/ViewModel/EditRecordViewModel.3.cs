@@ -3,26 +3,19 @@ using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
 using DorneBex.Common;
-using DorneBex.Core;
-using DorneBex.DataSync.ConditionalLogic.Abstractions;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Collections;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
 using DorneBex.DataSync.Model.TraitData.Mutable;
-using DorneBex.DataSync.Settings;
 using DorneBex.Gis;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Extensions;
-using DorneBex.Mvvm.Localization;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using DorneBex.Mvvm.Messaging;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.Validation;
-using DorneBex.Mvvm.ViewModel;
-using Microsoft.Extensions.Logging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using Microsoft.Extensions.Logging; using ILogger = Microsoft.Extensions.Logging.ILogger;
 using Sentry;
 using Serilog;
 using System;
@@ -35,11 +28,8 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Galsanex.Localization;
 using Galsanex.Model;
 using Galsanex.Services;
-using Galsanex.Services.Implementations;
-using Galsanex.SyncConfig;
 using Galsanex.ViewModel.Messaging;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Editors;
@@ -166,23 +156,6 @@ namespace Galsanex.ViewModel
             }
 
             return default;
-        }
-
-        private async Task LoadHistoricalData(Record origin)
-        {
-            var originData = await origin.FetchTraitData();
-
-            var historicalChanges = await origin.FetchTraitDataChanges();
-
-            await origin.FetchCustomKeys();
-
-            CustomKeys.Clear();
-
-            var newKeys = origin.CustomKeys
-                .Select(k => new MenuItem<CustomKey>(OnCustomKeyTap, k, k.DisplayKey))
-                .ToList();
-
-            CustomKeys.AddRange(newKeys);
         }
 
         private async Task<bool> IsMatchingRecordType(Record? record,
@@ -341,51 +314,6 @@ namespace Galsanex.ViewModel
             // again; the subsection then takes itself off its parent.
             _correctedLocation = null;
             SubsectionParent?.RemoveSubsection(this);
-        }
-
-        public Task ShowTab(RecordValueEditor recordValueEditor)
-        {
-            _selectedTab = recordValueEditor;
-            switch (recordValueEditor.TraitData)
-            {
-                case LinkTraitDataEditor relationshipTrait:
-                    if (_subsectionTabViewModels.ContainsKey(recordValueEditor))
-                    {
-                        var viewModel = _subsectionTabViewModels[recordValueEditor];
-                        // An existing tab is kept only while its edit mode matches this screen;
-                        // otherwise it is disposed and rebuilt so that the modes agree.
-                        var currentIsEditValue = IsEdit;
-                        var relatedIsEditValue = viewModel.IsEdit;
-
-                        if (currentIsEditValue != relatedIsEditValue)
-                        {
-                            viewModel.Dispose();
-                            _subsectionTabViewModels.Remove(recordValueEditor);
-                            return CreateSubsectionTabViewModel(recordValueEditor);
-                        }
-                    }
-
-                    Storage.TrackingViewedRecord = relationshipTrait.TargetRecordType;
-                    Storage.TrackingViewedRecordParentId = relationshipTrait.SelectedRecord?.Record;
-                    return CreateSubsectionTabViewModel(recordValueEditor);
-                case ProjectMapTraitDataEditor projectMapTraitDataEditor:
-                    // A project map tab is created once and reused, so it keeps its state between
-                    // visits.
-                    if (_subsectionTabViewModels.ContainsKey(recordValueEditor))
-                    {
-                        return Task.CompletedTask;
-                    }
-
-                    var model = new ProjectMapViewModel(projectMapTraitDataEditor)
-                    {
-                        Parent = this,
-                        SoftSave = SoftSave
-                    };
-                    _subsectionTabViewModels.Add(recordValueEditor, model);
-                    return Task.CompletedTask;
-            }
-
-            return Task.CompletedTask;
         }
 
         private async Task CreateSubsectionTabViewModel(RecordValueEditor recordValueEditor)

@@ -4,15 +4,12 @@ using System.Windows.Input;
 using Azure;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.DataSync.Abstractions;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Controls.DataInputs;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using Galsanex.Service;
 
 namespace Galsanex.ViewModel;
 

@@ -1,16 +1,14 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Utility;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.Query;
 using DorneBex.Gis;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.WebApi.Shared;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
@@ -20,11 +18,8 @@ using System.Collections.ObjectModel;
 using System.Reactive.Linq;
 using Galsanex.Model;
 using Galsanex.Properties;
-using Galsanex.Utilities;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Editors;
-using Galsanex.ViewModel.TraitDefinitionValues;
-using Galsanex.ViewModel.TraitDefinitionValues.Editors;
 
 namespace Galsanex.ViewModel
 {
@@ -39,7 +34,7 @@ namespace Galsanex.ViewModel
         /// </summary>
         /// <param name="message">The edit request.</param>
         /// <returns>An async task representing the load.</returns>
-        public override async Task PrivateLoad(EditRecordMessage message)
+        public async Task PrivateLoad(EditRecordMessage message)
         {
             // Keep track on this call if the screen should include the cancel button or not.
             if(message.Type == ScreenRequestType.ShowDialog || message.IsBackPrevented)
@@ -140,28 +135,6 @@ namespace Galsanex.ViewModel
             }
         }
 
-
-		/// <summary>
-		/// Sets the page name and loads the form, or sets up the screen again when it is reshown.
-		/// </summary>
-		/// <param name="isReshow">Whether the screen is being reshown.</param>
-		/// <returns>A task</returns>
-		private async Task SetupReShow(bool isReshow)
-        {
-            Name = string.Format(StringResources.EditRecord_NewName, BaseRecordType?.Name);
-            if (!isReshow)
-            {
-                Logger.LogDebug("Loading " + BaseRecordType?.Name + " recordType");
-                await LoadForm();
-            }
-            else
-            {
-                // A reshow recurses once with false, so both paths end up loading the form; the
-                // name is set on each pass.
-                await SetupReShow(false);
-            }
-            OnPropertyChanged(nameof(Color));
-        }
 
         /// <summary>
         /// Loads the historical data when the record type's layout uses it.

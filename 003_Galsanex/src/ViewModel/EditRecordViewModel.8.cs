@@ -2,41 +2,22 @@ using System.Runtime.CompilerServices;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Logging;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Size;
-using DorneBex.DataSync.Model.ConditionalLogic;
-using DorneBex.DataSync.Model.Mapping;
-using DorneBex.DataSync.Model.Relationship;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitData.Editors;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 using MultiFieldTraitDataEditor = Galsanex.ViewModel.TraitDataValues.Editors.MultiFieldTraitDataEditor;
 using Observer = System.IObserver<object>;
 using System.Collections.Immutable;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.Text;
+using Mvvm.Core.Notification;
 using Galsanex.Properties;
 using Galsanex.Services;
-using Galsanex.ViewModel.TraitDataValues.Traits;
-using Galsanex.ViewModel.TraitDataValues.Traits.Editors;
-using Galsanex.ViewModel.TraitDataValues.TraitValues.Editors;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm.Device;
-using DorneBex.Mvvm.Icons;
-using DorneBex.Mvvm.Reactive;
-using DorneBex.Mvvm.Time;
-using Galsanex.Services.Legacy;
-using Galsanex.ViewModel.TraitDataValues.FilterDescriptors.Editors;
-using DorneBex.Gis.Options;
-using Galsanex.ViewModel.TraitDataValues.Qualifiers.Editors;
-using Galsanex.ViewModel.TraitDataValues.Traits.Editors.FilterEditors;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.ViewModel;
 
@@ -93,41 +74,6 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             // Cancel's availability can depend on the load state, so it is re-evaluated once
             // loading ends.
             CancelCommand.InvalidateCanExecute();
-        }
-    }
-
-    private async Task OnCustomKeyTap(MenuItem<CustomKey> arg)
-    {
-        {
-            // External handlers see the key first. Setting Handled stops both the tab forwarding
-            // and the field handling below.
-            var preview = PreviewCustomKeyTap;
-            var args = new CustomKeyTapEventArgs(arg.Key);
-            await preview.InvokeAsync(this, args);
-
-            if (args.Handled)
-            {
-                Logger.LogDebug("Custom key tap was handled externally");
-                return;
-            }
-        }
-        var selected = Selected;
-        // With no field selected, or a selected field without trait data, the key goes to the open
-        // subsection tab, if that tab is itself a record editor.
-        if (selected?.TraitData == null)
-        {
-            {
-                var currentTab = CurrentSubsectionTab as EditRecordViewModel;
-
-                if (currentTab != null)
-                {
-                    await currentTab.OnCustomKeyTap(arg);
-                }
-            }
-        }
-        else
-        {
-            selected.TraitData.HandleCustomKey(arg.Key);
         }
     }
 

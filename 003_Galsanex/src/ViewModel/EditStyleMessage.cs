@@ -1,11 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -4,17 +4,16 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using Humanizer;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.MetaData;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitValueTypes;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;
@@ -784,7 +783,7 @@ public class EditStyleViewModel : ScreenViewModel<EditStyleMessage>, ISelectable
     {
         var msg = await ProgressMessage.ShowAsync(
             StringResources.Style_ApplyingToFilter,
-            showCancel: true).ConfigureAwait(false);
+            isCancellable: true).ConfigureAwait(false);
 
         if (recordType != null)
         {

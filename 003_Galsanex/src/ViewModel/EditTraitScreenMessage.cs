@@ -1,6 +1,6 @@
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.Net;
 using System.Threading.Tasks;
 using Galsanex.Model;
+using DorneBex.Core;
 
 namespace Galsanex.ViewModel
 {

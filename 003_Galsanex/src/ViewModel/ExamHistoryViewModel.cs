@@ -1,5 +1,5 @@
 using System.Linq;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel;

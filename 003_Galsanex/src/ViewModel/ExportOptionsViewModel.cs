@@ -1,11 +1,11 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Licensing.Subscription.Interfaces;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using Galsanex.Subscription;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;

@@ -1,10 +1,9 @@
 namespace Galsanex.ViewModel;
 
 using CommunityToolkit.Mvvm.ComponentModel;
-using DorneBex.DataSync;
-using DorneBex.DataSync.MetaData;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,9 +1,8 @@
 using AsyncAwaitBestPractices;
 using JetBrains.Annotations;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.WebApi.Shared.Models;
-using Juniper.Json;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -11,20 +10,17 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using DorneBex.Gis;
 using SkiaSharp;
 using Galsanex.Core;
-using Galsanex.Core.Extensions;
 using Galsanex.Core.WellKnownTemplates;
 using Galsanex.Data.Export;
 using Galsanex.Model;
 using Galsanex.Properties;
-using Galsanex.Reporting;
 using Galsanex.Services;
-using Galsanex.Show;
 using Galsanex.ViewModel.ReportWizard;
 
 namespace Galsanex.ViewModel
@@ -219,7 +215,7 @@ namespace Galsanex.ViewModel
             var includeOtherLocationsCommand = new MenuItem(_ => message.IncludeOtherLocations = !message.IncludeOtherLocations,  "Report_IncludeOtherLocations".GetLocalizedValue(), icon: SkiaIconType.XLocationDot);
             var linkAttachments = new MenuItem(_ => message.LinkAttachments = !message.LinkAttachments,  "Export_LinkAttachments".GetLocalizedValue());
 
-            if (SelectedExportFormat == FileFormats.CSV)
+            if (ExportFormat == FileFormats.Csv)
             {
                 message.MenuItems = [
                     includeLocationTraitsCommand,
@@ -229,7 +225,7 @@ namespace Galsanex.ViewModel
                 ];
             }
 
-            if (SelectedExportFormat == FileFormats.KML)
+            if (ExportFormat == FileFormats.KmlKmz)
             {
                 message.MenuItems = [
                     includeOtherLocationsCommand,
@@ -238,7 +234,7 @@ namespace Galsanex.ViewModel
 
             // The GeoPackage menu and the default transform only apply to a plain template: one
             // with an empty, non-null related forms array that is not a record-detail report.
-            if (SelectedExportFormat == FileFormats.GeoPackage && Template.RelatedForms?.Length == 0 && Template.IsRecordDetail != true)
+            if (ExportFormat == FileFormats.Geopackage && Template.RelatedForms?.Length == 0 && Template.IsRecordDetail != true)
             {
                 message.MenuItems = [includeOtherLocationsCommand];
                 EnableTransformByDefault = true;

@@ -1,11 +1,10 @@
 #nullable enable
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core.Text;
-using DorneBex.DataSync;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using System;
 using System.ComponentModel.DataAnnotations;
@@ -57,19 +56,19 @@ namespace Galsanex.ViewModel
         string filepath;
         try
         {
-          filepath = SelectedExportType switch
+          filepath = ExportFormat switch
           {
             FileFormats.Excel => await Task.Run(() => ExportExcel(msg)),
-            FileFormats.Kml => await Task.Run(() => ExportKml(msg)),
+            FileFormats.KmlKmz => await Task.Run(() => ExportKml(msg)),
             FileFormats.Csv => await Task.Run(() => ExportCsv(msg, token)),
             FileFormats.Shape => await Task.Run(() => ExportShape(msg)),
-            FileFormats.GeoPackage => await Task.Run(() => ExportGeoPackage(msg, token)),
-            FileFormats.Zip => await Task.Run(() => ExportZipFile(msg, token)),
+            FileFormats.Geopackage => await Task.Run(() => ExportGeoPackage(msg, token)),
+            FileFormats.AttachmentsZip => await Task.Run(() => ExportZipFile(msg, token)),
             FileFormats.Dxf => await Task.Run(() => ExportDxf(msg, token)),
-            FileFormats.FileGeodatabase => await Task.Run(() => ExportFileGeodatabase(msg, token)),
-            FileFormats.FileGeodatabaseViaBackend => await Task.Run(() => ExportFileGeodatabaseViaBackend(msg, token)),
-            FileFormats.GeoJson => await Task.Run(() => ExportGeoJson(msg, token)),
-            _ => throw new NotSupportedException($"{SelectedExportType} Format not implemented."),
+            FileFormats.FileGeoDatabase when App.Platform == ApplicationPlatform.MobileAndroid => await Task.Run(() => ExportFileGeodatabase(msg, token)),
+            FileFormats.FileGeoDatabase => await Task.Run(() => ExportFileGeodatabaseViaBackend(msg, token)),
+            FileFormats.GeoJson => await Task.Run(() => ExportToGeoJson(msg, token)),
+            _ => throw new NotSupportedException($"{ExportFormat} Format not implemented."),
           };
         }
         finally
@@ -89,7 +88,7 @@ namespace Galsanex.ViewModel
           {
             var toastMessage = string.Format(
               StringResources.Report_UnsupportedMessageFormat,
-              MenuItem<FileFormats>.Get(SelectedExportType).Text
+              ExportFormat?.ToDisplayText()
             );
             _ = ToastNotification.ShowSuccess(
               toastMessage,

@@ -2,26 +2,23 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData.Alias;
 using Galsanex.Data.Export;
-using Galsanex.Data.Shared;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.View;
 using DorneBex.Common;
-using DorneBex.Mvvm.View;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Sentry;
-using Galsanex.View.Control;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using Mvvm.Core.Notification;
 using System.Text.Json.Nodes;
 using SimpleInjector;
 
@@ -36,7 +33,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
     /// or one per selected root record type, merged into a combined generator when there is more
     /// than one.
     /// </summary>
-    private async Task<IReportDataGenerator> GetReportGenerator(bool includeGeometryWkt)
+    private async Task<IReportDataGenerator> CreateReportGenerator(bool includeGeometryWkt)
     {
         // The export profile depends on the loaded template, so this polls every 300 ms until
         // loading ends; it waits forever if IsLoading never clears.

@@ -1,10 +1,10 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Data.Export;
 using Galsanex.Properties;
@@ -140,36 +140,36 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                     case FileFormats.Excel:
                         // Excel and KML/KMZ receive no token, so they run to completion even after
                         // a cancel request.
-                        filepath = await Task.Run(async () => await _reportExporter.ExportExcel()).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportExcel(msg)).ConfigureAwait(false);
                         break;
                     case FileFormats.KmlKmz:
-                        filepath = await Task.Run(async () => await _reportExporter.ExportKmlKmz()).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportKml(msg)).ConfigureAwait(false);
                         break;
                     case FileFormats.Csv:
                         // The token passed to Task.Run only prevents the task from starting once
                         // it is cancelled. It does not stop an export that is already running.
-                        filepath = await Task.Run(async () => await _reportExporter.ExportCsv(), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportCsv(msg, token), token).ConfigureAwait(false);
                         break;
                     case FileFormats.Shape:
-                        filepath = await Task.Run(async () => await _reportExporter.ExportShape(), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportShape(msg), token).ConfigureAwait(false);
                         break;
                     case FileFormats.Geopackage:
-                        filepath = await Task.Run(async () => await _reportExporter.ExportGeoPackage(), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportGeoPackage(msg, token), token).ConfigureAwait(false);
                         break;
                     case FileFormats.AttachmentsZip:
-                        filepath = await Task.Run(async () => await _reportExporter.ExportAttachments(), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportZipFile(msg, token), token).ConfigureAwait(false);
                         break;
                     case FileFormats.Dxf:
-                        filepath = await Task.Run(async () => await _reportExporter.ExportDxf(), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportDxf(msg, token), token).ConfigureAwait(false);
                         break;
                     case FileFormats.FileGeoDatabase:
                         if (App.Platform == ApplicationPlatform.MobileAndroid)
                         {
-                            filepath = await Task.Run(async () => await _reportExporter.ExportFileGeodatabase(), token).ConfigureAwait(false);
+                            filepath = await Task.Run(async () => await ExportFileGeodatabase(msg, token), token).ConfigureAwait(false);
                         }
                         else
                         {
-                            filepath = await Task.Run(async () => await _reportExporter.ExportFileGeodatabaseViaDatasync(), token).ConfigureAwait(false);
+                            filepath = await Task.Run(async () => await ExportFileGeodatabaseViaBackend(msg, token), token).ConfigureAwait(false);
                         }
                         break;
                     // Already rejected above on non-Android platforms. On Android this case shows
@@ -178,7 +178,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                         await UserNotification.ShowNormal(StringResources.NotAvailableOnMobileMessage, string.Empty);
                         return;
                     case FileFormats.GeoJson:
-                        filepath = await Task.Run(async () => await _reportExporter.ExportGeoJson(), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportToGeoJson(msg, token), token).ConfigureAwait(false);
                         break;
                 }
 

@@ -1,13 +1,12 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.IO;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Data;
 using Galsanex.Data.Export;
 using Galsanex.Data.Export.Csv;
 using Galsanex.ViewModel.ReportWizard;
-using static Galsanex.Data.Export.GeoPackageDataStorageExporter;
 using ProgressMessage = DorneBex.Mvvm.ViewModel.ProgressMessage;
 
 namespace Galsanex.ViewModel {

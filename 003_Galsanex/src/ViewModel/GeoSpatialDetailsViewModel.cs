@@ -1,11 +1,10 @@
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.Common;
-using DorneBex.Common.UI;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.Gis;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;

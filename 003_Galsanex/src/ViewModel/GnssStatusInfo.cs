@@ -3,15 +3,15 @@ using System.Globalization;
 
 using DorneBex.Core.Units;
 using DorneBex.Gis;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Ntrip;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
+using GARRINIX.Positioning;
 using DorneBex.Gis.Rtk;
 using DorneBex.Gis.Units;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 using Microsoft.Extensions.Logging;
 

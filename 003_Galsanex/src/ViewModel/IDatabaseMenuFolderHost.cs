@@ -1,4 +1,4 @@
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace Galsanex.ViewModel;
 

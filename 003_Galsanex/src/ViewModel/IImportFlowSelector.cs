@@ -1,7 +1,7 @@
 using DorneBex.Core.IO;
-using DorneBex.DataSync.IO.Import;
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Services;
 
 namespace Galsanex.ViewModel;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel;

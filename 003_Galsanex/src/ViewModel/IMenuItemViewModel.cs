@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel;
 

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace Galsanex.ViewModel;
 

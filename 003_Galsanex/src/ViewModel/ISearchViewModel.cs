@@ -2,8 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
 using Galsanex.ViewModel.Filtering;
 
 namespace Galsanex.ViewModel;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
 using Galsanex.Model;
 using Galsanex.ViewModel.Map;
 

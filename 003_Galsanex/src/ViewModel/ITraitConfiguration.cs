@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel;
 

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core.IO;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core.IO; using Galsanex.Services;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel

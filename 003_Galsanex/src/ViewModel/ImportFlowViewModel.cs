@@ -1,20 +1,18 @@
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO.Import;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel; using ObservablePropertyAttribute = CommunityToolkit.Mvvm.ComponentModel.ObservablePropertyAttribute;
 using System;
 using System.Windows.Input;
 using Galsanex.Services;
 using Galsanex.Auth;
-using static DorneBex.Core.IO.FilePickerFilter;
-using static Galsanex.Services.FilePickerServiceExtensions;
 using Galsanex.Properties;
 
 // ReSharper disable AsyncVoidLambda

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DorneBex.DataSync.IO.Import;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel;
 

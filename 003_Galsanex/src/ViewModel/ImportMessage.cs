@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Threading.Tasks;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.IO;
-using DorneBex.DataSync.IO.Import;
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel;
 

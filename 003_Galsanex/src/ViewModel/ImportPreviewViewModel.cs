@@ -1,9 +1,9 @@
 using System.Globalization;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;

@@ -1,15 +1,14 @@
-using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel; using ObservablePropertyAttribute = CommunityToolkit.Mvvm.ComponentModel.ObservablePropertyAttribute;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using DynamicData;
 using DorneBex;
-using DorneBex.Core;
-using DorneBex.Core.Resources;
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO.Import;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Nito.AsyncEx;
 using System;
@@ -30,7 +29,6 @@ using Galsanex.Resources;
 using Galsanex.Services;
 using Galsanex.ViewModel.Configuration;
 using Galsanex.ViewModel.Messaging;
-using Galsanex.ViewModel.Settings.Reporting;
 
 namespace Galsanex.ViewModel
 {

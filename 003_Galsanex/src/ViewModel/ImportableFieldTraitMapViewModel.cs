@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Reactive.Linq;
-using DorneBex.DataSync.IO.Import;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitValueTypes;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Galsanex.ViewModel;

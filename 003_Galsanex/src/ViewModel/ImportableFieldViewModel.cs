@@ -1,6 +1,6 @@
 using System;
-using DorneBex.DataSync.IO.Import;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel;
 /// <summary>

@@ -1,4 +1,4 @@
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 

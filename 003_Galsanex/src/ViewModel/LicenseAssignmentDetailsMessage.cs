@@ -3,10 +3,10 @@ namespace Galsanex.ViewModel
     using System.Collections.Generic;
     using System.Collections.Specialized;
     using System.Threading.Tasks;
-    using DorneBex.Core;
-    using DorneBex.Licensing.Model;
-    using DorneBex.Mvvm;
-    using DorneBex.Mvvm.ViewModel;
+    using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+    using DorneBex.Licensing.Model; using Galsanex.Model;
+    using DorneBex.Mvvm; using Galsanex.Messaging;
+    using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
     using DorneBex.WebApi.Shared.Models.Enums;
 
     /// <summary>

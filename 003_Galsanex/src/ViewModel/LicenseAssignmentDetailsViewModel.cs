@@ -1,9 +1,9 @@
-using DorneBex.Licensing.Model;
+using DorneBex.Licensing.Model; using Galsanex.Model;
 using DorneBex.Licensing.Model.Interfaces;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.WebApi.Shared.Models.Enums;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;

@@ -1,4 +1,4 @@
-using DorneBex.Licensing.Model;
+using DorneBex.Licensing.Model; using Galsanex.Model;
 
 namespace Galsanex.ViewModel;
 

@@ -5,11 +5,10 @@ using AsyncAwaitBestPractices;
 using DynamicData;
 using DynamicData.Binding;
 using DynamicData.Kernel;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Input;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Properties;
 
 public class MainMenuViewModel : ViewModelBase

@@ -5,8 +5,8 @@ using System.Runtime.CompilerServices;
 using Galsanex.Model;
 using Galsanex.Data;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core;
-using DorneBex.Licensing.Subscription.Interfaces;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using Galsanex.Subscription;
 
 namespace Galsanex.ViewModel
 {

@@ -1,11 +1,9 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Data;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Style;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
-using Galsanex.Settings;
+using Galsanex.Storage.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel
 {

@@ -1,7 +1,6 @@
-using DorneBex.Core;
-using DorneBex.Dbms.Sqlite;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -10,7 +9,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Threading.Tasks;
 using Galsanex.Core;
-using Galsanex.EventTracking;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;

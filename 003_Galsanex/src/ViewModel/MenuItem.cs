@@ -1,8 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Services;
 using CommunityToolkit.Mvvm.Input;
@@ -46,7 +46,7 @@ namespace Galsanex.ViewModel
         private string _color;
 
         /// <inheritdoc cref="ViewModelBase.ViewModelBase()"/>
-        public MenuItem(Action<MenuItem> action, string text, string color, AppIcon icon = AppIcon.None) : this(action, text, icon)
+        public MenuItem(Action<MenuItem> action, string text = null, string color = null, AppIcon icon = AppIcon.None) : this(action, text, icon)
         {
             // Color is set after the chained constructor runs, so it overrides whatever that
             // constructor left in place.
@@ -70,6 +70,31 @@ namespace Galsanex.ViewModel
         /// <inheritdoc cref="ViewModelBase.ViewModelBase()"/>
         public MenuItem(Func<MenuItem, Task> action, string text) : this(action, text, AppIcon.None)
         {
+        }
+
+        /// <inheritdoc cref="ViewModelBase.ViewModelBase()"/>
+        public MenuItem(Action<MenuItem> action, string text, AppIcon icon)
+            : this(action == null ? null : m => { action(m); return Task.CompletedTask; }, text, icon)
+        {
+        }
+
+        /// <inheritdoc cref="ViewModelBase.ViewModelBase()"/>
+        public MenuItem(Func<MenuItem, Task> action, string text, AppIcon icon)
+        {
+            Action = action;
+            _text = text;
+            _icon = icon;
+            _color = DefaultColor;
+            _isVisible = true;
+        }
+
+        /// <summary>
+        /// A menu item that runs <paramref name="command"/> when selected.
+        /// </summary>
+        public MenuItem(string text, AppIcon icon, ICommand command)
+            : this((Func<MenuItem, Task>)null, text, icon)
+        {
+            _selectedCommand = command;
         }
 
         /// <inheritdoc cref="p:Galsanex.ViewModel.IMenuItem.Text" />

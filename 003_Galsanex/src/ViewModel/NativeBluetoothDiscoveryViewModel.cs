@@ -2,8 +2,8 @@
 using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using Galsanex.Services;

@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Gis;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.View;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel
 {

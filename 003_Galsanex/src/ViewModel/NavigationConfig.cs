@@ -1,4 +1,4 @@
-using DorneBex.Gis.Units;
+using DorneBex.Gis.Units; using GARRINIX.Units;
 using Newtonsoft.Json;
 
 namespace Galsanex.ViewModel;

@@ -6,7 +6,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net;
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using Galsanex.Storage.Model;
 
 namespace Galsanex.ViewModel
@@ -52,7 +52,7 @@ namespace Galsanex.ViewModel
             HandleQueryParameters(collection);
         }
 
-        protected sealed override async Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        protected sealed override async Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
         {
             await base.OnAppearing(viewHost, viewModel, isReshow).ConfigureAwait(false);
             // Query parameters are applied once and then cleared, so a reshow does not apply them
@@ -66,7 +66,7 @@ namespace Galsanex.ViewModel
             await ViewModel.OnAppearing(this).ConfigureAwait(false);
         }
 
-        protected sealed override async Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        protected sealed override async Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
         {
             await base.OnAppeared(viewHost, viewModel, isReshow).ConfigureAwait(false);
             await ViewModel.OnAppeared(this).ConfigureAwait(false);
@@ -84,7 +84,7 @@ namespace Galsanex.ViewModel
             await base.OnDisappeared(viewHost).ConfigureAwait(false);
         }
 
-        protected sealed override async Task OnDisappearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow,
+        protected sealed override async Task OnDisappearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow,
             CancelEventArgs cancelEventArgs)
         {
             if (ViewModel != null)

@@ -1,10 +1,9 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 using Galsanex.Properties;
 
-using static Galsanex.ViewModel.NewTraitViewModel;
 
 namespace Galsanex.ViewModel;
 

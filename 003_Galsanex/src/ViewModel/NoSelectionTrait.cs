@@ -1,9 +1,9 @@
 using System.Windows.Input;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Mutable;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
 using Galsanex.Model;
 using Galsanex.ViewModel.TraitDataValues.Editors;
-using RecordTypeTrait = DorneBex.DataSync.Model.RecordTypeTrait;
+using RecordTypeTrait = Galsanex.Storage.Model.RecordTypeTrait;
 
 namespace Galsanex.ViewModel
 {

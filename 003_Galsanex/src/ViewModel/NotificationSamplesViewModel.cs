@@ -1,8 +1,8 @@
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -104,7 +104,7 @@ namespace Galsanex.ViewModel {
                 new("Non-blocking Progress", async () => {
                     // This one is not cancellable and does not block the screen. Other controls
                     // stay usable, and the toast below is the only way to close it early.
-                    var progressMessage = new ProgressMessage("Non-blocking status", isCancellable: false) { Type = ScreenRequestType.NonBlocking };
+                    var progressMessage = new ProgressMessage("Non-blocking status", cancelable: false) { Type = ScreenRequestType.NonBlocking };
                     await progressMessage.Show().ConfigureAwait(false);
 
                     // The toast lives for 10 seconds. Its Cancel action hides the progress.

@@ -1,9 +1,17 @@
-using DorneBex.Gis.Ntrip;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration; using Galsanex.Model;
 
 namespace Galsanex.ViewModel;
 
 public sealed class NtripProviderOption : RtkProviderOption
 {
+    /// <summary>
+    /// The option of a configured NTRIP caster profile, listed under its profile name.
+    /// </summary>
+    public NtripProviderOption(NtripProfile profile) : base(profile.ProfileName, AppIcon.Satellite)
+    {
+        Profile = profile;
+    }
+
     /// <summary>
     /// Two options are equal when they refer to equal profiles.
     /// </summary>

@@ -1,4 +1,6 @@
 using System.Globalization;
+using CommunityToolkit.Mvvm.Input;
+using Galsanex.Properties;
 
 namespace Galsanex.ViewModel;
 

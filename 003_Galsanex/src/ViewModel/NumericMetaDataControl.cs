@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Mutable;
 
 namespace Galsanex.ViewModel;
 

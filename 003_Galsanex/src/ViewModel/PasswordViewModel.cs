@@ -1,4 +1,6 @@
 using System.ComponentModel.DataAnnotations;
+using DorneBex.Mvvm.ViewModel;
+using Galsanex.Properties;
 
 namespace Galsanex.ViewModel;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.Mvvm;
-using DorneBex.DataSync.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace Galsanex.ViewModel;
 

@@ -1,5 +1,5 @@
 using System;
-using DorneBex.DataSync.Model.Query;
+using Galsanex.Storage.Model.Query;
 
 namespace Galsanex.ViewModel
 {

@@ -1,13 +1,7 @@
 using Microsoft.Extensions.Logging;
-using DorneBex.DataSync.Data;
-using DorneBex.DataSync.Data.Query;
-using DorneBex.DataSync.Messaging;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.ViewModel;
-using DorneBex.Megadesk;
-using DorneBex.Megadesk.Util;
-using DorneBex.Mvvm.Navigation;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.Storage.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Nito.AsyncEx;
 using Serilog;
 using System.Threading;

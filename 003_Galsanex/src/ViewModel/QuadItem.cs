@@ -9,14 +9,14 @@ namespace Galsanex.ViewModel;
 /// </summary>
 public struct QuadItem<T> : IQuadItem
 {
-    public QuadItem(T item, DorneBex.DataSync.IO.GeographicBoundingBox box)
+    public QuadItem(T item, Galsanex.ViewModel.Map.GeographicBoundingBox box)
     {
         this.Box = box;
         this.Item = item;
     }
 
     public T Item { get; }
-    public DorneBex.DataSync.IO.GeographicBoundingBox Box { get; }
+    public Galsanex.ViewModel.Map.GeographicBoundingBox Box { get; }
 
     public bool Equals(QuadItem<T> other)
     {

@@ -1,12 +1,11 @@
 using System.Collections.ObjectModel;
 
-using DorneBex.DataSync;
-using DorneBex.DataSync.Distinctions;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 using Microsoft.Extensions.Logging;
 

@@ -1,8 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 using Microsoft.Extensions.Logging;
 

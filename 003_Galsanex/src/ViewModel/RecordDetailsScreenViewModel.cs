@@ -8,15 +8,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Map;
@@ -445,9 +444,9 @@ public partial class RecordDetailsScreenViewModel : ScreenViewModel<RecordDetail
         await Load(message).ConfigureAwait(false);
     }
 
-    protected override void MessageChanged(RecordDetailsScreenMessage? oldValue, RecordDetailsScreenMessage? newValue)
+    protected override void OnMessageChanged(RecordDetailsScreenMessage? oldValue, RecordDetailsScreenMessage? newValue)
     {
-        base.MessageChanged(oldValue, newValue);
+        base.OnMessageChanged(oldValue, newValue);
         if (newValue is not null)
         {
             // Assigning through the property moves the Updated subscription onto the new record.

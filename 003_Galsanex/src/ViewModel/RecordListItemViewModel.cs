@@ -9,10 +9,9 @@ using CommunityToolkit.Mvvm.Input;
 using Galsanex.Model;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.Workspaces;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel;

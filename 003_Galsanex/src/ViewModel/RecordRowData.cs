@@ -1,21 +1,14 @@
 using DynamicData;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.QuickFilter;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitData.Renderers;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
 using DorneBex.Gis;
 using Microsoft.Extensions.Logging;
 using SQLite;
-using Galsanex.Common;
 using Galsanex.Model;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Renderers;
-using Galsanex.ViewModel.TraitViewModels;
-using Galsanex.ViewModel.TraitViewModels.Wrappers;
-using Galsanex.Wrappers;
 
 namespace Galsanex.ViewModel;
 

@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Template;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace Galsanex.ViewModel
 {

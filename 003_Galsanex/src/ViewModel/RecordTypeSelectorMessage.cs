@@ -1,13 +1,13 @@
-using DorneBex.Core;
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Collections.Specialized;
 using System.Net;
 using System.Threading.Tasks;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.ViewModel.RecordTypeDesign;
 
 namespace Galsanex.ViewModel

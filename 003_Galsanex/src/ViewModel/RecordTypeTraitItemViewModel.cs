@@ -1,3 +1,18 @@
+using CommunityToolkit.Mvvm.Input;
+using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Geometry;
+using Galsanex.Model;
+using Galsanex.Storage;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitValueTypes;
+using Galsanex.Storage.Template;
+using Galsanex.ViewModel.Messaging;
+using Galsanex.ViewModel.Workspaces;
+using Microsoft.Extensions.Logging;
+using Mvvm.Core;
+
 namespace Galsanex.ViewModel;
 
 /// <summary>

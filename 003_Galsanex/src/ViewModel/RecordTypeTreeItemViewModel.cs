@@ -2,15 +2,13 @@ using System.ComponentModel;
 using System.Text;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.WebApi.Shared.Model;
-using DorneBex.WebApi.Shared.Model.Paging;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc;
 
 namespace Galsanex.ViewModel;
 

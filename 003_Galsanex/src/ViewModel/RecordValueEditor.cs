@@ -5,11 +5,10 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;
@@ -28,6 +27,27 @@ public partial class RecordValueEditor : MenuItem<RecordTypeTrait>, IRecordValue
     /// Determines if this form field is conditionally showing. 
     /// </summary>
     private bool _isShowing;
+
+    public RecordValueEditor(RecordTypeTrait recordTypeTrait, MutableRecord record, IProjectStorage storage,
+        IAppSettings appSettings, ILogger logger, IRecordEditor recordEditor = null)
+        : base(null, recordTypeTrait, recordTypeTrait.MetaData?.NameOverride ?? recordTypeTrait.Trait?.Name)
+    {
+        Record = record;
+        Storage = storage;
+        AppSettings = appSettings;
+        Logger = logger;
+        RecordEditor = recordEditor;
+        _isShowing = true;
+        LoadRecordTypeTrait();
+        RecordTypeTrait.Updated += OnRecordTypeTraitUpdated;
+    }
+
+    /// <summary>Short name of the field; the field name when the trait has none.</summary>
+    public string Abbreviation => Trait?.MetaData?.Abbreviation ?? Text;
+
+    public bool ShowDescription => !string.IsNullOrWhiteSpace(Description);
+
+    public string FieldDescription => Description;
 
     public RecordType RecordType => RecordTypeTrait.RecordType;
     public IAppSettings AppSettings { get; }
@@ -299,6 +319,33 @@ public partial class RecordValueEditor : MenuItem<RecordTypeTrait>, IRecordValue
             UnsubscribeTraitData(TraitData);
             TraitData?.Dispose();
             RecordTypeTrait.Updated -= OnRecordTypeTraitUpdated;
+        }
+    }
+
+    /// <summary>
+    /// Takes the name, description and required flag of the form field, where the record type
+    /// trait's own values win over the trait's.
+    /// </summary>
+    private void LoadRecordTypeTrait()
+    {
+        Text = RecordTypeTrait.MetaData?.NameOverride ?? Trait?.Name;
+        Description = RecordTypeTrait.MetaData?.DescriptionOverride ?? Trait?.Description;
+        Required = RecordTypeTrait.Required;
+        OnPropertyChanged(nameof(ShowDescription));
+        OnPropertyChanged(nameof(FieldDescription));
+    }
+
+    private void OnRecordTypeTraitUpdated(object sender, EventArgs e)
+    {
+        LoadRecordTypeTrait();
+        OnPropertyChanged(nameof(RecordTypeTrait));
+    }
+
+    private void UnsubscribeTraitData(TraitDataEditor traitData)
+    {
+        if (traitData != null)
+        {
+            traitData.PropertyChanged -= OnTraitDataPropertyChanged;
         }
     }
 

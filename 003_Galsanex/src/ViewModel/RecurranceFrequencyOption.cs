@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.Input;
 using Ical.Net;
 using Ical.Net.DataTypes;
 using JetBrains.Annotations;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -98,7 +98,7 @@ public class RecurranceFrequencyOption : ViewModelBase
         {
             // With no user end date, the text describes the default span rather than a date. These
             // spans match the defaults in GetDefaultEndDate.
-            if (IsDefaultEndDate && this.FrequencyOption != FrequencyType.None)
+            if (IsDefaultEndDate && this.FrequencyOption != RecurrenceFrequency.None)
             {
                 return this.FrequencyOption switch
                 {
@@ -165,7 +165,7 @@ public class RecurranceFrequencyOption : ViewModelBase
         this.FrequencyOption = frequencyOption;
         switch (frequencyOption)
         {
-            case FrequencyType.None:
+            case RecurrenceFrequency.None:
                 this.DisplayText = Properties.StringResources.Recurrence_None;
                 break;
             case FrequencyType.Hourly:
@@ -256,7 +256,7 @@ public class RecurranceFrequencyOption : ViewModelBase
         var start = this.Parent.TraitDataEditor.DateValue ?? DateTime.Now;
         return this.FrequencyOption switch
         {
-            FrequencyType.None => null,
+            RecurrenceFrequency.None => null,
             FrequencyType.Hourly => this.Parent.TraitDataEditor.DateValue,
             FrequencyType.Daily => start.AddDays(7),
             FrequencyType.Weekly => start.AddMonths(1),

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.Input;
 using Ical.Net;
 using Ical.Net.DataTypes;
 using JetBrains.Annotations;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Collections.Generic;
 
@@ -25,7 +25,7 @@ public class RecurranceIntervalOption(FrequencyType type, int interval) : ViewMo
     public string DisplayText { get; } = interval <= 1
         ? type switch
         {
-            FrequencyType.None => null,
+            RecurrenceFrequency.None => null,
             FrequencyType.Hourly => interval + " " + Properties.StringResources.Recurrence_Hour,
             FrequencyType.Daily => interval + " " + Properties.StringResources.Recurrence_Day,
             FrequencyType.Weekly => interval + " " + Properties.StringResources.Recurrence_Week,
@@ -35,7 +35,7 @@ public class RecurranceIntervalOption(FrequencyType type, int interval) : ViewMo
         }
         : type switch
         {
-            FrequencyType.None => null,
+            RecurrenceFrequency.None => null,
             FrequencyType.Hourly => interval + " " + Properties.StringResources.Recurrence_Hours,
             FrequencyType.Daily => interval + " " + Properties.StringResources.Recurrence_Days,
             FrequencyType.Weekly => interval + " " + Properties.StringResources.Recurrence_Weeks,
@@ -87,7 +87,7 @@ public class RecurranceIntervalOption(FrequencyType type, int interval) : ViewMo
         // Only hourly repeats compare full times; other types compare calendar dates so the time
         // of day cannot add or drop an occurrence.
         var totalTimeSpan = this.Type == FrequencyType.Hourly ? endDate - startDate : endDate.Date - startDate.Date;
-        if (this.Type == FrequencyType.None)
+        if (this.Type == RecurrenceFrequency.None)
         {
             return 0;
         }
@@ -147,7 +147,7 @@ public class RecurranceIntervalOption(FrequencyType type, int interval) : ViewMo
         occurrances--;
         return this.Type switch
         {
-            FrequencyType.None => null,
+            RecurrenceFrequency.None => null,
             FrequencyType.Hourly => start.AddHours(this.Interval * occurrances),
             FrequencyType.Daily => start.AddDays(this.Interval * occurrances),
             FrequencyType.Weekly => start.AddDays(this.Interval * 7 * occurrances),

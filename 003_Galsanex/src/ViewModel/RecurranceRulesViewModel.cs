@@ -2,11 +2,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Ical.Net;
 using Ical.Net.DataTypes;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.Query;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using Galsanex.ViewModel.TraitDataValues.Editors;
@@ -36,7 +36,7 @@ public class RecurranceRulesViewModel : ViewModelBase
         {
             FrequencyOptions = new List<RecurranceFrequencyOption>
             {
-                new RecurranceFrequencyOption(this, FrequencyType.None),
+                new RecurranceFrequencyOption(this, RecurrenceFrequency.None),
                 new RecurranceFrequencyOption(this, FrequencyType.Hourly),
                 new RecurranceFrequencyOption(this, FrequencyType.Daily),
                 new RecurranceFrequencyOption(this, FrequencyType.Weekly),
@@ -48,7 +48,7 @@ public class RecurranceRulesViewModel : ViewModelBase
         {
             FrequencyOptions = new List<RecurranceFrequencyOption>
             {
-                new RecurranceFrequencyOption(this, FrequencyType.None),
+                new RecurranceFrequencyOption(this, RecurrenceFrequency.None),
                 new RecurranceFrequencyOption(this, FrequencyType.Daily),
                 new RecurranceFrequencyOption(this, FrequencyType.Weekly),
                 new RecurranceFrequencyOption(this, FrequencyType.Monthly),
@@ -58,7 +58,7 @@ public class RecurranceRulesViewModel : ViewModelBase
 
         // A missing pattern or one with frequency None both map to the first option, which is
         // None.
-        if (RecurrancePattern is null || RecurrancePattern.Frequency == FrequencyType.None)
+        if (RecurrancePattern is null || RecurrancePattern.Frequency == RecurrenceFrequency.None)
         {
             SelectedFrequency = FrequencyOptions.First();
         }
@@ -142,7 +142,7 @@ public class RecurranceRulesViewModel : ViewModelBase
             string? untilDisplayText = SelectedFrequency.UntilDisplayText;
             return SelectedFrequency.FrequencyOption switch
             {
-                FrequencyType.None => null,
+                RecurrenceFrequency.None => null,
                 FrequencyType.Hourly => string.Format(StringResources.Recurrence_SummaryHourlyFormat, untilDisplayText),
                 FrequencyType.Daily => string.Format(StringResources.Recurrence_SummaryDailyFormat, untilDisplayText),
                 FrequencyType.Weekly => string.Format(StringResources.Recurrence_SummaryWeeklyFormat, untilDisplayText),
@@ -246,7 +246,7 @@ public class RecurranceRulesViewModel : ViewModelBase
         var recordEditor = (EditRecordViewModel)editor.RecordEditor;
         recordEditor.Saved -= OnRecordSaved;
         
-        if (SelectedFrequency is not null && SelectedFrequency.FrequencyOption != FrequencyType.None && TraitDataEditor.DateValue is not null)
+        if (SelectedFrequency is not null && SelectedFrequency.FrequencyOption != RecurrenceFrequency.None && TraitDataEditor.DateValue is not null)
         {
             if (EndDate is null)
             {

@@ -1,10 +1,9 @@
 using Microsoft.Extensions.Logging;
 using System.Globalization;
-using DorneBex.Core;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.TraitDataValues;
@@ -20,6 +19,21 @@ public partial class RelatedListViewModel : RelatedDataViewModel, ISearchViewMod
     string _displayValue;
     SearchViewModel _searchViewModel;
     SearchDialogMessage _searchMsg;
+
+    public RelatedListViewModel(RecordViewModel origin, RecordTypeTrait relationField, RecordType relatedRecordType,
+        LinkTraitData existingLinks, IProjectStorage storage, ScreenChangeMessage dialogMessage = null)
+        : base(relationField.Trait?.Name ?? relatedRecordType.Name, relatedRecordType.GetIcon(), relatedRecordType.Color,
+            null, null, dialogMessage != null)
+    {
+        Origin = origin;
+        RelationField = relationField;
+        RelatedRecordType = relatedRecordType;
+        _existingLinks = existingLinks;
+        Storage = storage;
+        DialogMessage = dialogMessage;
+        _relationshipMeta = relationField.MetaData?.RelationshipMetaData;
+        InvalidateRelationshipState();
+    }
 
     public RecordViewModel Origin { get; }
     public RecordType RelatedRecordType { get; }
@@ -81,6 +95,33 @@ public partial class RelatedListViewModel : RelatedDataViewModel, ISearchViewMod
             { SelectedTrait = RelationField.Trait }.Show().ConfigureAwait(false);
         else
             await AddRelationship().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// New-only relationships open the create form at once; the others search for existing
+    /// records, offering to create one unless the relationship takes existing records only.
+    /// </summary>
+    protected override async Task AddRelationship()
+    {
+        if (_relationshipMeta?.NewRecordsOnly == true)
+        {
+            await ShowCreateNew(RelatedRecordType, RelationField).ConfigureAwait(false);
+            return;
+        }
+
+        _searchMsg = new SearchDialogMessage(Origin.Record)
+        {
+            SelectedRecordTypes = [RelatedRecordType],
+            ExcludedFromTabs = true,
+            TargetRelationship = RelationField.Trait,
+        };
+        _searchMsg.SearchResultSelected = OnSearchResultSelected;
+        if (_relationshipMeta?.ExistingRecordsOnly != true)
+        {
+            _searchMsg.CreateNewRequested = OnCreateNewRequested;
+        }
+
+        await _searchMsg.Show(ScreenRequestType.MultiSelect).ConfigureAwait(false);
     }
 
     async Task OnCreateNewRequested(SearchDialogMessage arg)

@@ -1,10 +1,10 @@
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Properties;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues;

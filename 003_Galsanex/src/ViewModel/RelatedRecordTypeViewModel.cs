@@ -1,6 +1,19 @@
+using CommunityToolkit.Mvvm.Input;
+using GARRINIX.Geometry;
+using Galsanex.Model;
+using Galsanex.Storage;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitValueTypes;
+using Galsanex.Storage.Template;
+using Galsanex.ViewModel.Messaging;
+using Galsanex.ViewModel.Workspaces;
+using Microsoft.Extensions.Logging;
+using Mvvm.Core;
 using CommunityToolkit.Mvvm.Messaging;
 using Humanizer;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Reactive.Disposables;
 using Galsanex.ViewModel.Messaging;
 

@@ -1,12 +1,10 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.DataAccess;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.TraitDataValues;
-using Galsanex.ViewModel.Relationship;
 using Galsanex.ViewModel.Workspaces;
 
 namespace Galsanex.ViewModel;

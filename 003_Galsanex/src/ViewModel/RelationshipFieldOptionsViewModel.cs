@@ -1,12 +1,10 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
 using Galsanex.Data;
-using DorneBex.DataSync.DataAccess;
 using Microsoft.Extensions.Logging;
-using Galsanex.Data.SchemaDefinitions;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel;

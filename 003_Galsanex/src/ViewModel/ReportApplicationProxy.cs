@@ -1,12 +1,11 @@
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core;
-using DorneBex.DataSync.Model;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using GARRINIX.Geometry;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Galsanex.Data;
 using Galsanex.Model;
-using Galsanex.Resources;
 
 namespace Galsanex.ViewModel;
 
@@ -74,7 +73,25 @@ internal sealed class ReportApplicationProxy : IApplication, IApplicationPlatfor
     }
 
     /// <inheritdoc />
-    public IAssemblyInfo Info => _decoratee.Info;
+    public bool IsAdmin => _decoratee.IsAdmin;
+
+    /// <inheritdoc />
+    public string Version => _decoratee.Version;
+
+    /// <inheritdoc />
+    public string CompanyWebsite => _decoratee.CompanyWebsite;
+
+    /// <inheritdoc />
+    public string Description => _decoratee.Description;
+
+    /// <inheritdoc />
+    public string Company => _decoratee.Company;
+
+    /// <inheritdoc />
+    public string Title => _decoratee.Title;
+
+    /// <inheritdoc />
+    public string Copyright => _decoratee.Copyright;
 
     /// <inheritdoc />
     public bool IsMainThread => _decoratee.IsMainThread;

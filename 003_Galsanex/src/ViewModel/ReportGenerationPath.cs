@@ -1,13 +1,11 @@
 using DorneBex.DataSync.CloudSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Filtering;
-using DorneBex.DataSync.Model.Query;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
 using Microsoft.Datasync.Client.Http;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
 using Galsanex.Model;
-using Galsanex.Server.Dto;
 
 namespace Galsanex.ViewModel
 {

@@ -1,12 +1,12 @@
 using System.Threading;
-using DorneBex.Core;
-using DorneBex.DataSync;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.CloudSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Template;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using GARRINIX.CoordinateSystems;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Galsanex.Model;
@@ -229,22 +229,22 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 		return _decoratee.LookupRecordByName(name);
 	}
 
-	public Task<ICollection<T>> GetTraitData<T>(TraitDataQuery queryData) where T : TraitData.TraitDataBase
+	public Task<ICollection<T>> GetTraitData<T>(TraitDataQuery queryData) where T : TraitDataBase
 	{
 		return _decoratee.GetTraitData<T>(queryData);
 	}
 
-	public Task<ICollection<TraitData.TraitDataBase>> GetTraitData(Trait trait)
+	public Task<ICollection<TraitDataBase>> GetTraitData(Trait trait)
 	{
 		return _decoratee.GetTraitData(trait);
 	}
 
-	public Task Update(TraitData.TraitDataBase traitData, Record record)
+	public Task Update(TraitDataBase traitData, Record record)
 	{
 		return _decoratee.Update(traitData, record);
 	}
 
-	public Task Insert(TraitData.TraitDataBase traitData, Record record)
+	public Task Insert(TraitDataBase traitData, Record record)
 	{
 		return _decoratee.Insert(traitData, record);
 	}

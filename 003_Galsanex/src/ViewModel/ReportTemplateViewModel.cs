@@ -1,6 +1,6 @@
 using Galsanex.Data.Export;
 using Galsanex.Model;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel;
 

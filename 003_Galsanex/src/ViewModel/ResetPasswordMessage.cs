@@ -2,7 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using Mvvm.Core;
 using Mvvm.Core.ViewModel;
 
@@ -46,7 +46,7 @@ public class ResetPasswordMessage : ScreenChangeMessage<ResetPasswordViewModel>,
     }
 
     /// <inheritdoc />
-    protected sealed override async Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+    protected sealed override async Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
     {
         await base.OnAppearing(viewHost, viewModel, isReshow).ConfigureAwait(false);
 
@@ -59,7 +59,7 @@ public class ResetPasswordMessage : ScreenChangeMessage<ResetPasswordViewModel>,
     }
 
     /// <inheritdoc />
-    protected sealed override async Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+    protected sealed override async Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
     {
         await base.OnAppeared(viewHost, viewModel, isReshow).ConfigureAwait(false);
         await ViewModel.OnAppeared(this).ConfigureAwait(false);
@@ -75,7 +75,7 @@ public class ResetPasswordMessage : ScreenChangeMessage<ResetPasswordViewModel>,
     }
 
     /// <inheritdoc />
-    protected sealed override async Task OnDisappearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
+    protected sealed override async Task OnDisappearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
     {
         if (ViewModel is not null)
         {

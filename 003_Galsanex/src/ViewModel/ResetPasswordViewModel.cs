@@ -4,7 +4,7 @@ using System.Windows.Input;
 using AsyncAwaitBestPractices.MVVM;
 using LorroMex.Logging;
 using Mvvm.Core.Notification;
-using Mvvm.Core.ViewModel;
+using Mvvm.Core.ViewModel; using DorneBex.Mvvm.ViewModel;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel;

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel;

@@ -1,6 +1,6 @@
-using DorneBex.Core;
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Nito.AsyncEx;
 using Serilog;

@@ -1,14 +1,9 @@
 using Microsoft.Extensions.Logging;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Data;
-using DorneBex.DataSync.Data.Query;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.ViewModel;
-using DorneBex.Megadesk;
-using DorneBex.Megadesk.Util;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using Galsanex.Storage.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.Mvvm.Messaging;
-using DorneBex.Mvvm.Navigation;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Linq;
 using Galsanex.Model;
 using System.Windows.Input;

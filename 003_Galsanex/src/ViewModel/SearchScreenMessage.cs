@@ -1,5 +1,5 @@
-using DorneBex.Core;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using Serilog;
 using System.Collections.Specialized;
 using System.ComponentModel;

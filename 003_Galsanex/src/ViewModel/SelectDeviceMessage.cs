@@ -1,10 +1,10 @@
 using System.Collections;
 using System.ComponentModel;
 using System.Net;
-using DorneBex.Core;
-using DorneBex.Licensing.Model;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Licensing.Model; using Galsanex.Model;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel;
 

@@ -1,12 +1,12 @@
 using Microsoft.Extensions.Logging;
-using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel; using ObservablePropertyAttribute = CommunityToolkit.Mvvm.ComponentModel.ObservablePropertyAttribute;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.Licensing.Model;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Licensing.Model; using Galsanex.Model;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel;

@@ -1,23 +1,16 @@
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using System.Collections.Generic;
 using System.Linq;
 using System;
 using System.Threading.Tasks;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model.FormElement;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Mvvm.DataEntry;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.ViewModel.TraitDataValues;
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
-using DorneBex.DataSync.Models;
-using DorneBex.DataSync.Model;
-using Galsanex.ViewModel.Model.Record;
-using Galsanex.ViewModel.Sync;
-using DorneBex.DataSync.Templates;
-using Galsanex.ViewModel.Sync.Templates;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 
 namespace Galsanex.ViewModel
 {

@@ -5,12 +5,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Licensing.Exceptions;
-using DorneBex.Licensing.Model;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Licensing.Exceptions; using Galsanex.Exceptions;
+using DorneBex.Licensing.Model; using Galsanex.Model;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel;

@@ -1,7 +1,7 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using CommunityToolkit.Mvvm.ComponentModel; using ObservablePropertyAttribute = CommunityToolkit.Mvvm.ComponentModel.ObservablePropertyAttribute;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel
 {

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.DataEntry;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 

@@ -4,12 +4,11 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net;
 using System.Threading.Tasks;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.Core;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.DataEntry;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel
 {

@@ -1,6 +1,4 @@
-using static DorneBex.DataSync.IO.SelectableColors;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Dialogs;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel
 {

@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;

@@ -1,5 +1,5 @@
-using DorneBex.DataSync;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Threading.Tasks;
 using Galsanex.Properties;

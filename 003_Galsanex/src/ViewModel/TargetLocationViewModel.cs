@@ -1,6 +1,6 @@
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.ApplicationInsights;
 using Galsanex.ViewModel.Map;
 

@@ -1,15 +1,15 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Net;
 using DorneBex.Licensing;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel;
 

@@ -3,21 +3,15 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using DynamicData;
-using DorneBex.DataSync.ConditionalLogic;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model;
-using DorneBex.FileSystemIO;
-using DorneBex.JuniperCommon;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.Licensing;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Extensions;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using DorneBex.Mvvm.Model;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
-using Galsanex.Model.Sync.DataStorageIntegrityPlan;
-using Galsanex.Model.Sync.SyncAction;
 using Galsanex.Properties;
 using Galsanex.ViewModel.RecordTypeDesign;
 
@@ -211,5 +205,22 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
 
         await RecordDeletionManager.DeleteRecords(storage, Logger, group)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Shows the warning with the records that would be destroyed and waits for the answer;
+    /// only the delete button clears <see cref="WarnCloudDeleteMessage.NoDelete"/>.
+    /// </summary>
+    private static async Task ShowWarnDeleteMessage(WarnCloudDeleteMessage msg)
+    {
+        string text = msg.DestroyedRecords is { Count: > 0 }
+            ? msg.Description + Environment.NewLine + string.Join(Environment.NewLine, msg.DestroyedRecords)
+            : msg.Description;
+        bool confirmed = false;
+        var notification = await BlockingUserNotification.ShowWarning(text, msg.Title,
+            NotificationAction.ForAction(() => confirmed = true, StringResources.Delete),
+            NotificationAction.NoOp(StringResources.Cancel));
+        await notification;
+        msg.NoDelete = !confirmed;
     }
 }

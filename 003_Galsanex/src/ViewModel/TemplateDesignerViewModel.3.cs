@@ -5,10 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using DynamicData;
 using DorneBex.CollectionUtilities;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 
@@ -20,73 +20,6 @@ namespace Galsanex.ViewModel
     public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesignerMessage>, IRecordTypeTreeEditor, IRecordTypeTree, INotifyPropertyChanged, ITabItem
     {
         #region Methods
-
-        /// <summary>
-        /// Runs the Delete confirm and removes the selected record type
-        /// from the current template.
-        /// </summary>
-        /// <param name="item">The record type tree item to delete.</param>
-        /// <returns>A <see cref="Task"/> representing the asynchronous operation.</returns>
-        private async Task Delete(RecordTypeTreeItemViewModel item)
-        {
-            // Only one delete request runs at a time; a second request while one is pending
-            // returns here without touching the in-flight flag, which the finally below clears
-            // only for the request that set it.
-            if (!TryBeginDeleteRequest(item))
-                return;
-
-            try
-            {
-                if (!await Galsanex.Services.ProjectTemplateGuards.EnsureCanEditTemplate(TemplateManager.GetDataStorage()?.StorageInfo).ConfigureAwait(false))
-                    return;
-
-                // The cascade flow decides first; any outcome other than NotApplicable ends the
-                // request here, and the form is removed only when the cascade was actually
-                // applied.
-                var cascadeOutcome = await Galsanex.Services.TemplateItemCascadeDeleteFlow.TryRunAsync(TemplateItemType.RecordType, item.Key.Id, Logger);
-                if (cascadeOutcome != Galsanex.Services.TemplateItemCascadeDeleteFlow.CascadeFlowOutcome.NotApplicable)
-                {
-                    if (cascadeOutcome == Galsanex.Services.TemplateItemCascadeDeleteFlow.CascadeFlowOutcome.CascadeApplied)
-                    {
-                        await FullDeleteForm(item);
-                    }
-
-                    return;
-                }
-
-                var hasData = await TemplateManager.HasData(item.Key);
-
-                if (!hasData)
-                {
-                    // A record type with no records of its own still counts as having data when
-                    // its group holds more than itself, so deleting it would take sub-items with
-                    // it.
-                    hasData = item.GetGroup().Count() > 1;
-                }
-
-                if (hasData)
-                {
-                    Logger.LogWarning($"{item.Text} has existing data and the user has attempted to delete");
-                    // The dialog result is kept so the pending confirmation can be tracked after
-                    // this method returns; the delete itself runs only from the dialog action.
-                    _pendingDeleteConfirmation = await UserNotification.ShowWarning(
-                        string.Format(StringResources.TemplateDesigner_HasDataConfirmDelete, item.Text),
-                        StringResources.ConfirmDelete,
-                        NotificationAction.ForAction(() => FullDeleteForm(item), StringResources.Delete, strongAction: true),
-                        NotificationAction.NoOp(StringResources.Cancel));
-                }
-                else
-                {
-                    await ConfirmDelete(item);
-                }
-            }
-            finally
-            {
-                // Cleared even on early returns and exceptions, so a failed guard or cancelled
-                // dialog never blocks later delete requests.
-                _deleteRequestInFlight = false;
-            }
-        }
 
         /// <summary>
         /// Display confirmation dialog and removes the selected record types.
@@ -151,85 +84,6 @@ namespace Galsanex.ViewModel
             }
 
             await FullDeleteForm(recordTypeTreeItem);
-        }
-
-        /// <summary>
-        /// Removes the selected record type from the current template and saves the changes.
-        /// </summary>
-        /// <param name="recordTypeTreeItem">The record type tree item to delete.</param>
-        /// <returns>A <see cref="Task"/> representing the asynchronous operation.</returns>
-        private async Task FullDeleteForm(RecordTypeTreeItemViewModel recordTypeTreeItem)
-        {
-            IsBusy = true;
-
-            var msg = new ProgressMessage(string.Format(StringResources.TemplateDesigner_DeletingFormat, recordTypeTreeItem.Text), indeterminate: true);
-            // Marks a delete as running for the whole removal; reset in the outer finally whether
-            // the removal succeeds or fails.
-            _deleteInProgress = true;
-
-            try
-            {
-                try
-                {
-                    Logger.LogInformation($"Full delete record type: {recordTypeTreeItem.Text}");
-
-                    var deleted = new List<RecordTypeTreeItemViewModel>();
-                    // Fields are skipped because only record-type level items are deleted; each
-                    // deletable item adds what it removed to the deleted list used below.
-                    await Task.Run(async () =>
-                    {
-                        // Remove from live object structures.
-                        recordTypeTreeItem.GetGroup()
-                            .Where(i => i is not FieldViewModel)
-                            .OfType<IDeletableTreeItemViewModel<RecordTypeTreeItemViewModel>>()
-                            .ForEach(d => d.Delete(deleted));
-                    });
-
-                    // Template and form structures are changed on the UI thread, and only after
-                    // the tree removal has finished, so they reflect exactly the items collected
-                    // in deleted.
-                    await App.InvokeOnUIAsync(() =>
-                    {
-                        // Remove items from shared dependency structures.
-                        Template.RecordTypes.Remove(deleted.Select(r => r.Key));
-
-                        foreach (var rt in deleted)
-                        {
-                            Storage.Form.DeleteFromAllExceptionsForRecordType(rt.Key);
-                        }
-
-                        // Reassigning the form and template pushes the changes to the main view
-                        // model so dependent views reload.
-                        MainViewModel.Storage.Form = Storage.Form;  // reload recordform
-                        MainViewModel.TemplateManager.Template = Template;
-
-                        Logger.LogDebug($"Removed {recordTypeTreeItem.Text} from layout, radio, check and combo groups.");
-                    }).ConfigureAwait(false);
-                }
-                catch (Exception e)
-                {
-                    // Errors are reported to the user and logged rather than rethrown, so callers
-                    // such as dialog actions do not see the failure.
-                    await UserNotification.ShowError(string.Format(StringResources.TemplateDesigner_FailedToDeleteRecordType, recordTypeTreeItem.Text), StringResources.TemplateDesigner_DeletionFailed);
-
-                    Logger.LogError(e, "Failed to delete record type");
-                }
-            }
-            finally
-            {
-                _deleteInProgress = false;
-
-                // The progress message is hidden only if it was shown or requested, so the finally
-                // does not hide a message that never appeared.
-                if (msg.IsShowing || msg.IsShowRequested)
-                {
-                    await msg.Hide();
-                }
-
-                IsBusy = false;
-            }
-
-            Logger.LogDebug("Finished deletion");
         }
 
         /// <summary>

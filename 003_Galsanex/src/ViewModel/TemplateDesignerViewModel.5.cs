@@ -4,14 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DorneBex.DataSync.ConditionalLogic.Visitors;
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Input;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using Galsanex.MobileCustomize;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel
@@ -96,74 +93,5 @@ namespace Galsanex.ViewModel
 			await Refresh(false);
 		}
 
-		public override async Task PreLoad(TemplateDesignerMessage message)
-		{
-			IsBusy = true;
-			await base.PreLoad(message).ConfigureAwait(false);
-			_pendingDeleteConfirmation = null;
-			_userAccessService.UserAccessUpdated += OnUserAccessUpdated;
-
-			// The preview banner is shown at most once; the null check stops repeated PreLoad
-			// calls from stacking banners and navigation handlers.
-			if (_userAccessService.UserAccessLevel < UserAccessLevel.Edit && _userAccessBannerNotification == null)
-			{
-				_userAccessBannerNotification = await BannerNotification.ShowWarning(StringResources.License_TemplateEditPreview, NotificationAction.NoOp("Dismiss"));
-				ScreenChangerHub.PreviewShowScreenRequested += PreviewShowScreenRequested;
-			}
-
-			OnPropertyChanged(nameof(ShowTemplateOverflowMenu));
-			await App.InvokeOnUIAsync(BuildOverflowMenu).ConfigureAwait(false);
-
-			// On a reshow with a template already present, Load is skipped, which keeps unsaved
-			// edits and the saved snapshot intact.
-			if (message.IsReshow && Template != null)
-			{
-				Logger.LogDebug("Template was already loaded previously");
-				IsBusy = false;
-				return;
-			}
-
-			try
-			{
-				await Load(message).ConfigureAwait(false);
-
-				// Detect when templates have been updated since the last load so we can update the UI
-				TemplateManager.DataChanged += OnTemplateDataChanged;
-
-				await _projectHierarchyTab.Load();
-
-				App.TrackEvent("TemplateDesign", new Dictionary<string, string>()
-				{
-					{ "Active Project", TemplateManager.IsDataStorageActive.ToString() },
-					{ "Template Name", Template?.TemplateInfo.Name }
-				});
-			}
-			catch (CorruptTemplateException ex)
-			{
-				Logger.LogWarning(ex, "Failed to load template designer");
-
-				await UserNotification.ShowWarning(StringResources.TemplateDesigner_CorruptTemplateMessage, StringResources.TemplateDesigner_FailedToLoadTemplate,
-					NotificationAction.ForAction(() => Repair(ex), StringResources.TemplateDesigner_Repair, true),
-					NotificationAction.ForAction(CancelLoad, StringResources.Cancel, true));
-			}
-			catch (Exception ex)
-			{
-				Logger.LogError(ex, "Failed to load template designer");
-
-				await UserNotification.ShowError($"{StringResources.TemplateDesigner_TemplateFailedToLoad}{Environment.NewLine}{ex.Message}", StringResources.TemplateDesigner_FailedToLoadTemplate);
-
-				// Message may be null if the base PreLoad did not set it; hiding closes the
-				// designer after an unrecoverable load error.
-				if (Message != null)
-				{
-					await Message.Hide();
-				}
-			}
-			finally
-			{
-				// IsBusy is cleared on every path, including the early reshow return above.
-				IsBusy = false;
-			}
-		}
 	}
 }

@@ -6,18 +6,13 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using Galsanex.ChannelTements;
 using Galsanex.Coat;
 using Galsanex.Coat.Models;
 using Galsanex.Properties;
-using Galsanex.RecordData;
-using Galsanex.RouteHosts;
 using Galsanex.Services;
-using Galsanex.TemplateSystem;
-using Galsanex.TemplateSystem.Enumerations;
 using Binding = Galsanex.ChannelTements.Binding;
 
 namespace Galsanex.ViewModel

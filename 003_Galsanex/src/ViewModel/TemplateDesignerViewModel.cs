@@ -5,17 +5,16 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Services;
-using Galsanex.Services.DesignTime;
 using APP = Galsanex.Properties.StringResources;
 
 namespace Galsanex.ViewModel;
@@ -511,28 +510,6 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         }
     }
 
-    async Task ConfirmDelete(RecordTypeTreeItemViewModel recordTypeTreeItem)
-    {
-        // Set before the first form is deleted so the data change handler skips refreshes for the
-        // whole group.
-        _deleteInProgress = true;
-        try
-        {
-            // Each form is deleted in turn and awaited; if one fails, the rest of the group is
-            // left in place.
-            for (int i = 0; i < recordTypeTreeItem.Group.Count; i++)
-            {
-                var item = recordTypeTreeItem.Group[i];
-
-                await FullDeleteForm(item).ConfigureAwait(false);
-            }
-        }
-        finally
-        {
-            _deleteInProgress = false;
-        }
-    }
-
     static async Task<(int Records, IReadOnlyList<string> AffectedRecordTypeNames)> CountRecordsDestroyedByDelete(IDataStorage storage, IReadOnlyList<RecordTypeTreeItemViewModel> group)
     {
         int totalRecords = 0;
@@ -566,11 +543,6 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         }
 
         return affectedRecordTypeList;
-    }
-
-    async Task FullDeleteForm(RecordTypeTreeItemViewModel recordTypeTreeItem)
-    {
-        await TemplateManager.DeleteForm(recordTypeTreeItem.Key);
     }
 
     Task EditDetails()

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DorneBex.Mvvm;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace Galsanex.ViewModel;
 

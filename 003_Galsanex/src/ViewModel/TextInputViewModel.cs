@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
@@ -47,7 +47,7 @@ namespace Galsanex.ViewModel
                         Message.TextValue = FinalText;
                         await Message.Hide().ConfigureAwait(false);
                     }
-                }, () => !GetErrors(nameof(Text)).Any());
+                }, () => !GetErrors(nameof(Text)).Cast<object>().Any());
         }
 
         public ICommand CancelCommand { get; }

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Threading.Tasks;
+using Mvvm.Core;
 
 namespace Galsanex.ViewModel
 {

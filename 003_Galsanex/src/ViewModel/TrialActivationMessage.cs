@@ -2,12 +2,12 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
-using DorneBex.Core;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.WebApi.Shared.Models.Enums;
-using DorneBex.WebApi.Shared.Models.License;
 using Microsoft.Extensions.Logging;
+using DorneBex.Mvvm.ViewModel;
 
 namespace Galsanex.ViewModel;
 

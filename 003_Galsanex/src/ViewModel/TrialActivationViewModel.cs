@@ -1,11 +1,10 @@
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Licensing.Subscription;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.WebApi.Shared.Models.Enums;
-using DorneBex.WebApi.Shared.Models.License;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel;

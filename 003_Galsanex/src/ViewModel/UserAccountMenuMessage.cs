@@ -1,10 +1,10 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net;
-using DorneBex.Core;
-using DorneBex.Mvvm;
-using DorneBex.WebApi.Shared.Models.Auth;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
+using DorneBex.Mvvm.ViewModel;
 
 namespace Galsanex.ViewModel;
 

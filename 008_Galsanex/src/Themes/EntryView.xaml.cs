@@ -1,6 +1,5 @@
 using NLog;
 
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.CommunityToolkit.UI.Views;
 
 using Xamarin.Forms;

@@ -12,7 +12,6 @@ namespace Galsanex.Views
 	using Xamarin.Forms.Xaml;
 	using Xamarin.Forms.Xaml.Internals;
 
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class CascadingSelectionItemView : ContentView
 	{
 		/// <summary>

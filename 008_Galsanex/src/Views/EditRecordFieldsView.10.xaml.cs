@@ -15,7 +15,6 @@ using Galsanex.Views.Controls;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordFieldsView : ContentView
     {
         // Template for a LinkTraitDataEditor: help text plus find/create/clear/view buttons.

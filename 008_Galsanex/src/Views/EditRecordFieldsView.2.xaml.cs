@@ -17,14 +17,8 @@ using Xamarin.Forms.Xaml.Internals;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordFieldsView : ContentView
     {
-        public EditRecordFieldsView()
-        {
-            InitializeComponent();
-        }
-
         private void InitializeComponent()
         {
             Resources.Add("ContrastColorConverter", new ContrastColorConverter());

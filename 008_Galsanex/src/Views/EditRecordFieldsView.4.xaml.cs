@@ -11,14 +11,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class EditRecordFieldsView : ContentView
 	{
-		public EditRecordFieldsView ()
-		{
-			InitializeComponent ();
-		}
-
 		// Template for an AttachmentArrayEditor.
 		private DataTemplate CreateAttachmentArrayEditorTemplate ()
 		{

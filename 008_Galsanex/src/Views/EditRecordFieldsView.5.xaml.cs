@@ -7,14 +7,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordFieldsView : ContentView
     {
-        public EditRecordFieldsView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds one tile per attachment: tapping the tile opens an action sheet titled with the
         /// file name. The template only binds by path, so every item must expose FileName,
@@ -113,26 +107,6 @@ namespace Galsanex.Views
             item.SetValue(ActionSheetItem.LabelProperty, label);
             item.SetValue(ActionSheetItem.VisibilityProperty, visibility);
             return item;
-        }
-
-        /// <summary>
-        /// Looks in this view's resources first, then the application's; returns null when neither
-        /// has the key, and callers cast without checking.
-        /// </summary>
-        private object FindResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-            {
-                return value;
-            }
-
-            var appResources = Application.Current?.Resources;
-            if (appResources != null && appResources.TryGetValue(key, out value))
-            {
-                return value;
-            }
-
-            return null;
         }
     }
 }

@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordTypeTraitControls : ContentView {
         /// <summary>
         /// This builds the default value panel. Every control binds to the current BindingContext,

@@ -5,16 +5,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("Views\\EditRecordTypeTraitControls.xaml")]
     public partial class EditRecordTypeTraitControls : ContentView
     {
-        public EditRecordTypeTraitControls()
-        {
-            
-            InitializeComponent();
-        }
-
         private static object CreatePickListValuesLayout()
         {
             var valuesLayout = new StackLayout();

@@ -6,14 +6,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views
 {
-	[XamlCompilation (XamlCompilationOptions.Compile)]
 	public partial class EditRecordTypeTraitControls : ContentView
 	{
-		public EditRecordTypeTraitControls()
-		{
-			InitializeComponent ();
-		}
-
 		/// <summary>
 		/// Expects a BindingContext exposing the SelectableListConfigurationControl member names.
 		/// Bindings are by name only, so renaming those members breaks them without a compile

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordTypeTraitControls : ContentView
     {
         private static DataTemplate CreateAllowMultiSelectTemplate()

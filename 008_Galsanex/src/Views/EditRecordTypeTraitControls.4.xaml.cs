@@ -8,7 +8,6 @@ using Galsanex.Storage.Model.Cloud.DisplayObject;
 using Galsanex.Storage.Model.Cloud.MetaData;
 using Galsanex.ViewModel;
 using Galsanex.Views.Controls;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -16,16 +15,10 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordTypeTraitControls : ContentView
     {
         private TraitAccordionView _ensureMainGridHasTapGestureRecognizer;
         
-        public EditRecordTypeTraitControls ()
-        {
-            InitializeComponent ();
-        }
-
         // Content of the template shown for a CustomKeysConfigurationControl.
         private View LoadCustomKeysConfigurationTemplate ()
         {

@@ -5,14 +5,8 @@ using Galsanex.ViewModel;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordTypeTraitControls : ContentView
     {
-        public EditRecordTypeTraitControls()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Bindings here give only property names, so they resolve against the BindingContext each
         /// generated view receives, expected to be a CustomKeysConfigurationControl.

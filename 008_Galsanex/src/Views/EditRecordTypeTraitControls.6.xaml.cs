@@ -15,7 +15,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordTypeTraitControls : ContentView
     {
         /// <summary>

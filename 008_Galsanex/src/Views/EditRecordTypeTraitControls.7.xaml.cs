@@ -1,11 +1,10 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using ViewModel = Galsanex.ViewModel.FormDesign;
+using ViewModel = Galsanex.ViewModel.RecordTypeDesign;
 
 namespace Galsanex.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class EditRecordTypeTraitControls : ContentView
 	{
 		// Options shown for a date trait; bound to ViewModel.DateTraitMetaDataOptionsControl.

@@ -10,7 +10,6 @@ using Galsanex.ViewModel.FormDesign;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Effects;
 using Galsanex.Storage.Model.MetaData;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -19,7 +18,6 @@ namespace Galsanex.Views {
     /// <summary>
     ///   Interaction logic for EditRecordTypeTraitControls.xaml.
     /// </summary>
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditRecordTypeTraitControls: ContentView {
         /// <summary>
         ///   Creates the template that shows a decimal field with buttons to step its value up and down.

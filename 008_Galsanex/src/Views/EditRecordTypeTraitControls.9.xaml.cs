@@ -8,9 +8,6 @@ using Galsanex.ViewModel ;
 
 namespace Galsanex.Views
 {
-    [
-        XamlCompilation ( XamlCompilationOptions.Compile )
-    ]
     public partial class EditRecordTypeTraitControls : ContentView
     {
         /// <summary>

@@ -27,11 +27,6 @@ namespace Galsanex.Views
         /// Builds the whole visual tree in code; the bindings resolve against whatever
         /// BindingContext the host sets, including IsDialog.
         /// </summary>
-        public RecordDetailsView ()
-		{
-            InitializeComponent ();
-        }
-
         private void InitializeComponent()
         {
             Resources.Add("InvertedBoolConverter", new InvertedBoolConverter());

@@ -9,7 +9,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class RecordDetailsView : ContentView
     {
         private object LoadRelatedDataTemplate()

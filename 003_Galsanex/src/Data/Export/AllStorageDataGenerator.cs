@@ -1,11 +1,10 @@
 using System.Runtime.CompilerServices;
 using DorneBex.Core.Units;
-using DorneBex.DataSync.Extensions;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Template;
-using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Gis; using Galsanex.ViewModel;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.ViewModel;
@@ -104,7 +103,7 @@ public class AllStorageDataGenerator : IReportDataGenerator
     /// Resets source and target before every call because the spatial reference services come from
     /// the container and may have been pointed elsewhere since.
     /// </summary>
-    public async Task<(double x, double y)> Transform(double x, double y)
+    public async Task<(double X, double Y)> Transform(double x, double y)
     {
         await _spatialReferenceServices.UpdateSourceSrid(Storage.ProjectSrid ?? 4326);
         await _spatialReferenceServices.UpdateTargetSrid(GetTargetSrid());
@@ -131,7 +130,7 @@ public class AllStorageDataGenerator : IReportDataGenerator
     /// Uses whatever source and target the shared spatial reference services last received, so call
     /// UpdateTargetSrid first to get the project-to-display transform.
     /// </summary>
-    public (double x, double y) TransformToCurrentTargetSrid(double x, double y)
+    public (double X, double Y) TransformToCurrentTargetSrid(double x, double y)
     {
         return _spatialReferenceServices.Transform(x, y);
     }

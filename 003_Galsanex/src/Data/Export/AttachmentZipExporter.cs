@@ -1,9 +1,9 @@
 using System.Globalization;
 using System.IO.Compression;
-using DorneBex.Core.IO;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core.IO; using Galsanex.Services;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using Galsanex.ViewModel.TraitDataValues;
@@ -65,7 +65,7 @@ public class AttachmentZipExporter : DataExporter
                 try
                 {
                     fileName = dataTraitData.Values[valueIndex].Name;
-                    DorneBex.DataSync.Model.Attachment? attachment = await _attachmentManager.Get(dataTraitData, valueIndex, cancellationToken);
+                    Galsanex.Storage.Model.Attachment? attachment = await _attachmentManager.Get(dataTraitData, valueIndex, cancellationToken);
                     // A null attachment is not an exception but still counts as a failed download
                     // and reaches the prompt below.
                     if(attachment != null)

@@ -1,9 +1,9 @@
 using System.Collections;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Template;
-using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Gis; using Galsanex.ViewModel;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using DorneBex.Core.Units;
 using Microsoft.Extensions.Logging;
 

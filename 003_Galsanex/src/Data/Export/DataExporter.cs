@@ -6,7 +6,7 @@ namespace Galsanex.Data.Export;
 public abstract class DataExporter
 {
     /// <summary>Occurs when an exporter has made progress in generating the export.</summary>
-    public event EventHandler<DorneBex.Core.ProgressEventArgs>? ProgressChanged;
+    public event EventHandler<Galsanex.Model.ProgressEventArgs>? ProgressChanged;
 
     /// <summary>
     /// Invokes the <see cref="ProgressChanged"/> event with the specified progress information.
@@ -14,10 +14,10 @@ public abstract class DataExporter
     protected virtual void RaiseProgressChanged(string status, int? current = null, int? total = null)
     {
         // A missing current or total is reported as -1, so handlers must treat -1 as not known.
-        RaiseProgressChanged(new DorneBex.Core.ProgressEventArgs(current ?? -1, total ?? -1, status));
+        RaiseProgressChanged(new Galsanex.Model.ProgressEventArgs(current ?? -1, total ?? -1, status));
     }
 
-    protected virtual void RaiseProgressChanged(DorneBex.Core.ProgressEventArgs e)
+    protected virtual void RaiseProgressChanged(Galsanex.Model.ProgressEventArgs e)
     {
         // Handlers run synchronously on the caller's thread. With no subscribers nothing happens.
         ProgressChanged?.Invoke(this, e);

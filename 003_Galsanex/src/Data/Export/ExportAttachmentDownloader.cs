@@ -1,7 +1,7 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using DorneBex.DataSync.Data;
-using DorneBex.DataSync.Model;
+using Galsanex.Storage.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.ViewModel;
-using RecordTypeTrait = DorneBex.DataSync.Model.RecordTypeTrait;
+using RecordTypeTrait = Galsanex.Storage.Model.RecordTypeTrait;
 
 namespace Galsanex.Data.Export;
 

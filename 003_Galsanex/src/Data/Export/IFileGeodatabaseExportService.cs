@@ -1,10 +1,8 @@
-using DorneBex.Core;
-using DorneBex.Core.IO;
-using DorneBex.DataSync;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Core.IO; using Galsanex.Services;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex;
-using Galsanex.Core.ViewModel.TraitDataViews;
-using Galsanex.Extensions;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 

@@ -1,18 +1,18 @@
 using Humanizer;
 using DorneBex.Core.Units;
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Template;
-using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Gis; using Galsanex.ViewModel;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
 using DorneBex.Gis.Units;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
@@ -365,13 +365,13 @@ public partial class ReportDataGenerator : IReportDataGenerator
 			// shown and the default target SRID stays in place.
 			if (!(await SetCorrectCoordinateReferenceSystemForUtm(result)))
 			{
-				await DorneBex.Mvvm.Notification.UserNotification.ShowWarning(StringResources.ReportData_UnableToUpdateCrs, StringResources.ReportData_CrsUpdate);
+				await Mvvm.Core.Notification.UserNotification.ShowWarning(StringResources.ReportData_UnableToUpdateCrs, StringResources.ReportData_CrsUpdate);
 			}
 		}
 		else if (Template.CoordinateSystem?.DisplayCoordinateSystem == CoordinateSystemType.StatePlane && !(await SetCorrectCoordinateReferenceSystemForStatePlane(result)))
 		{
 			TaskCompletionSource<CoordinateSystemSettings> sridSelectionTask = new TaskCompletionSource<CoordinateSystemSettings>();
-			DorneBex.Mvvm.Notification.BlockingUserNotification notification = await DorneBex.Mvvm.Notification.BlockingUserNotification.ShowWarning(StringResources.ReportData_FailedToFindCrs, StringResources.DxfExport_Title, DorneBex.Mvvm.Notification.NotificationAction.ForAction((Func<Task>)async delegate
+			Mvvm.Core.Notification.BlockingUserNotification notification = await Mvvm.Core.Notification.BlockingUserNotification.ShowWarning(StringResources.ReportData_FailedToFindCrs, StringResources.DxfExport_Title, Mvvm.Core.Notification.NotificationAction.ForAction((Func<Task>)async delegate
 			{
 				SpatialReferenceSearchMessage message = new SpatialReferenceSearchMessage(false, true);
 				Action<SpatialReferenceSearchMessage> handler = delegate(SpatialReferenceSearchMessage msg)
@@ -387,7 +387,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 				};
 				message.AfterHidden(handler);
 				await message.Show();
-			}, StringResources.Specify, true), DorneBex.Mvvm.Notification.NotificationAction.ForAction(delegate
+			}, StringResources.Specify, true), Mvvm.Core.Notification.NotificationAction.ForAction(delegate
 			{
 				sridSelectionTask.TrySetCanceled();
 			}, StringResources.Cancel, true));
@@ -411,7 +411,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 			}
 			else
 			{
-				await DorneBex.Mvvm.Notification.ToastNotification.ShowWarning(StringResources.ReportData_FailedToUpdateCrs);
+				await Mvvm.Core.Notification.ToastNotification.ShowWarning(StringResources.ReportData_FailedToUpdateCrs);
 			}
 		}
 		else

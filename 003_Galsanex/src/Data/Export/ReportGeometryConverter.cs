@@ -1,11 +1,11 @@
 using System.Linq;
 using DorneBex.Core.Units;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Template;
-using DorneBex.Gis;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using Galsanex.ViewModel.Map; using Galsanex.Services;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Gis; using Galsanex.ViewModel;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;

@@ -1,8 +1,8 @@
 using DorneBex.Core.Units;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using DorneBex.Gis.Units;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.ViewModel;

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 
 /// <summary>
 /// Saved report layout serialized with Newtonsoft.Json; members marked to ignore nulls are omitted

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DorneBex.DataSync.IO.GeoPackage;
+using Galsanex.Data.GeoPackage;
 using Galsanex.ViewModel;
 
 namespace Galsanex.Data.Export;

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.IO;
-using DorneBex.Gis;
+using DorneBex.Gis; using Galsanex.ViewModel;
 
 namespace Galsanex.Data.Geoids;
 

@@ -1,6 +1,7 @@
 using System.IO;
+using Microsoft.Extensions.Logging;
 using Galsanex.Model;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex.Data.Geoids
 {

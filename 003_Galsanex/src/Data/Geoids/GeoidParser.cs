@@ -1,5 +1,6 @@
 using Galsanex.Data.Geoids.ISG;
-using DorneBex.Gis.CoordinateSystems;
+using Microsoft.Extensions.Logging;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 
 namespace Galsanex.Data.Geoids
 {
@@ -9,7 +10,7 @@ namespace Galsanex.Data.Geoids
         /// Resolved on first parse, so the container must be set up before any model is loaded.
         /// </summary>
         private static readonly Lazy<ISpatialReferenceDirectory> SpatialReferenceDirectory = new(
-            DorneBex.Mvvm.Mvvm.Current.Ioc.Get<ISpatialReferenceDirectory>);
+            global::System.Mvvm.Current.Ioc.Get<ISpatialReferenceDirectory>);
 
         /// <summary>
         /// Keys are lower case without a dot; callers normalise extensions to that form before

@@ -1,6 +1,6 @@
 using System.Net.Http;
 using System.Xml.Serialization;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.Data.Geoids;

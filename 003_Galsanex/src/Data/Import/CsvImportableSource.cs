@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using LorroMex.Csv;
-using LorroMex.IO;
+using LorroMex.IO; using DorneBex.Core.IO;
 using LorroMex.Logging;
 using GARRINIX.Geometry;
 using Newtonsoft.Json;
@@ -31,7 +30,7 @@ namespace Galsanex.Data.Import
                 Int32 emptyFieldNumber = 1;
                 Dictionary<String, Int32> fieldCount = new Dictionary<String, Int32>();
                 Int32 index = 0;
-                var allFields = await AsyncCsvImporter.ReadHeaderAsync((String)_filePath).SelectAwait<String, ImportableField>(async h =>
+                var allFields = await AsyncCsvImporter.ReadHeaderAsync((String)_filePath).Select<String, ImportableField>(async (h, _) =>
                 {
                     // Parse CSV column name
                     if (String.IsNullOrEmpty(h))

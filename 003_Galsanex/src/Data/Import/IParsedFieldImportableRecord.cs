@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Galsanex.Extensions;
-using Galsanex.Rest.Data.Responses;
 using Galsanex.Storage.Model.TraitData;
 using GeoJsonGeometry = GeoJSON.Net.Geometry;
 

@@ -1,4 +1,4 @@
-using LorroMex;
+using LorroMex; using GARRINIX.Android;
 
 namespace Galsanex.Data.Import
 {

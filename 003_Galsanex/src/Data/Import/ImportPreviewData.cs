@@ -1,4 +1,4 @@
-using DorneBex.Gis.Geometry;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
 using NetTopologySuite.Geometries;
 
 namespace Galsanex.Data.Import;

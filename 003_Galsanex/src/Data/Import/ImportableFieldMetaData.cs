@@ -1,4 +1,3 @@
-using LorroMex.Extensions;
 using GARRINIX;
 using System.ComponentModel.DataAnnotations;
 using Galsanex.Storage.Model.MetaData;

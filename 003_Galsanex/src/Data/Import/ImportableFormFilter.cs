@@ -8,12 +8,12 @@ using Galsanex.Storage.Model;
 
 namespace Galsanex.Data.Import
 {
-    public sealed class ImportableFormFilter
+    public sealed class ImportableRecordTypeFilter
     {
         private readonly IDataStorage _dataStorage;
         private readonly ILogger _logger;
 
-        public ImportableFormFilter(IDataStorage dataStorage, ILogger logger)
+        public ImportableRecordTypeFilter(IDataStorage dataStorage, ILogger logger)
         {
             _dataStorage = dataStorage ?? throw new ArgumentNullException(nameof(dataStorage));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
@@ -23,7 +23,7 @@ namespace Galsanex.Data.Import
         /// <summary>
         /// Finds forms that can be selected to import records to.  
         /// </summary>
-        public async Task<IReadOnlyList<RecordType>> FindSelectableFormsForImport(IImportableSource importableSource, RecordType? parentRecordType, RecordType? originRecordType)
+        public async Task<IReadOnlyList<RecordType>> FindSelectableRecordTypesForImport(IImportableSource importableSource, RecordType? parentRecordType, RecordType? originRecordType)
         {
             IEnumerable<RecordType> results;
             // The query depends on which of parent and origin are given: both, parent only, origin

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Model;
 using Galsanex.Storage;
-using Galsanex.Storage.CachedData;
 using Galsanex.Storage.GeoPackage;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Mutable;

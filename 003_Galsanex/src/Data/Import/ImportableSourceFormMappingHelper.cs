@@ -1,4 +1,4 @@
-using LorroMex;
+using LorroMex; using GARRINIX.Android;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +10,7 @@ namespace Galsanex.Data.Import
     /// Suggests which importable fields can fill a record type trait, using type compatibility and
     /// name-based inference.
     /// </summary>
-    public sealed class ImportableSourceFormMappingHelper
+    public sealed class ImportableSourceRecordTypeMappingHelper
     {
         private static readonly string[][] AliasGroups =
         {

@@ -1,6 +1,5 @@
 using Galsanex.Model;
 using Galsanex.Storage;
-using Galsanex.Storage.Extension;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.Mutable;

@@ -4,7 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
-using LorroMex.IO;
+using LorroMex.IO; using DorneBex.Core.IO;
 using Galsanex.Ioc;
 using Galsanex.Services;
 

@@ -3,10 +3,7 @@ using System.Linq;
 using Galsanex.Storage;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Helpers;
-using Galsanex.Storage.Model.Inspectable;
 using Galsanex.Storage.Model.MetaData;
-using Galsanex.Storage.Model.MetaData.Attribute;
-using Galsanex.Storage.Model.MetaData.Trait;
 using Galsanex.Storage.Template;
 
 namespace Galsanex.Data.Import {

@@ -1,6 +1,6 @@
-using LorroMex.IO;
+using LorroMex.IO; using DorneBex.Core.IO;
 using System.IO.Compression;
-using Galsanex.Services;
+using Galsanex.Services; using Galsanex.Data.IO.Imports;
 
 namespace Galsanex.Data.Import
 {
@@ -9,14 +9,14 @@ namespace Galsanex.Data.Import
     /// </summary>
     public sealed class ZipFileImportableSourceProvider : IDisposable, IImportableSourceProvider
     {
-        private readonly IImportService _importService;
+        private readonly IImportFactory _importService;
         private readonly TempDirectory _unzippedDirectory;
         private readonly IImportableSourceProvider? _overrideProvider;
 
         /// <summary>
         /// Unzips the file and determines the contents
         /// </summary>
-        public static async Task<ZipFileImportableSourceProvider> Extract(FilePath filePath, IImportService service, bool isAutoImport)
+        public static async Task<ZipFileImportableSourceProvider> Extract(FilePath filePath, IImportFactory service, bool isAutoImport)
         {
             if (filePath == null)
                 throw new ArgumentNullException(nameof(filePath));
@@ -122,7 +122,7 @@ namespace Galsanex.Data.Import
         public ImportOptions Options { get; }
 
         private ZipFileImportableSourceProvider(FilePath filePath,
-                                                IImportService importService,
+                                                IImportFactory importService,
                                                 TempDirectory unzippedDirectory,
                                                 IImportableSourceProvider? overrideProvider = null)
         {

@@ -1,5 +1,5 @@
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry;
 using Galsanex.Diagnostics.Contracts;
 
 namespace Galsanex.Services.GeoTiff;

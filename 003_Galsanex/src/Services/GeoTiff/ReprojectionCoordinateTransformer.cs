@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.Gis.CoordinateSystems;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;

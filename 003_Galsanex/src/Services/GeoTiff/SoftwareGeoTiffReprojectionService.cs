@@ -1,5 +1,5 @@
-using DorneBex.DataSync;
-using DorneBex.Gis.CoordinateSystems;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Model;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 
 using Microsoft.Extensions.Logging;
 

@@ -134,7 +134,7 @@ namespace Galsanex.Services.GeoTiff
         private void ReadGeoTiffTags()
         {
             // ModelPixelScaleTag - format: ScaleX, ScaleY, ScaleZ
-            FieldValue[]? scaleField = _tiff!.GetField(GeoTiffTags.ModelPixelScale);
+            FieldValue[]? scaleField = _tiff!.GetField(GeoTiffTagRegistration.ModelPixelScaleTag);
             if (scaleField != null && scaleField.Length >= 1)
             {
                 double[]? scaleValues = scaleField[0].ToDoubleArray();
@@ -145,7 +145,7 @@ namespace Galsanex.Services.GeoTiff
             }
 
             // ModelTiePointTag - format: I, J, K, X, Y, Z where [X,Y,Z] is the tie point in model space
-            FieldValue[]? tieField = _tiff.GetField(GeoTiffTags.ModelTiePoint);
+            FieldValue[]? tieField = _tiff.GetField(GeoTiffTagRegistration.ModelTiePointTag);
             if (tieField != null && tieField.Length >= 2)
             {
                 // ToDoubleArray() returns 6 doubles: [I, J, K, X, Y, Z]

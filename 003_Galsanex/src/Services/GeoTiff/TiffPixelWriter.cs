@@ -133,14 +133,14 @@ namespace Galsanex.Services.GeoTiff
             // ModelPixelScaleTag (33550): [ScaleX, ScaleY, ScaleZ]
             // For geographic CRS: scale units are degrees, so we specify 3 doubles
             double[] scale = { scaleX, scaleY, 0.0 };
-            _tiff!.SetField(GeoTiffTags.ModelPixelScale, scale);
+            _tiff!.SetField(GeoTiffTagRegistration.ModelPixelScaleTag, scale);
 
             // ModelTiePointTag (33922): [I, J, K, X, Y, Z]
             // Tie point maps raster pixel (0,0) to model space X, Y, Z
             // We set the top-left corner (0,0) to (0, 0, 0, West, North, 0)
             // Writing 6 doubles so ToDoubleArray() returns the full set on read
             double[] tiePoint = { 0.0, 0.0, 0.0, West, North, 0.0 };
-            _tiff.SetField(GeoTiffTags.ModelTiePoint, 6, tiePoint);
+            _tiff.SetField(GeoTiffTagRegistration.ModelTiePointTag, 6, tiePoint);
 
             // GeoKeyDirectoryTag (34735) - minimal WGS84 geographic CRS definition
             // Header: KeyDirectoryVersion=1, KeyRevision=1, MinorRevision=0, NumKeys=3
@@ -159,7 +159,7 @@ namespace Galsanex.Services.GeoTiff
                 // Key 3: GeographicTypeGeoKey = WGS84 (4326)
                 2048, 0, 1, 4326
             };
-            _tiff.SetField(GeoTiffTags.GeoKeyDirectory, keyDirectory.Length, keyDirectory);
+            _tiff.SetField(GeoTiffTagRegistration.GeoKeyDirectoryTag, keyDirectory.Length, keyDirectory);
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using DorneBex.DataSync.Georeferencing;
 using NetTopologySuite.Geometries;
 

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
-using LorroMex;
+using LorroMex; using GARRINIX.Android;
 using NetTopologySuite.Geometries;
 using Galsanex.Storage;
+using DorneBex.Core;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.Mutable;

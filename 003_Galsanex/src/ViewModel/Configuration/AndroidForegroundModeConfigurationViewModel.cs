@@ -1,9 +1,8 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
-using Galsanex.Ovum;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;
 using CheckboxParameter = Galsanex.ViewModel.Configuration.Parameters.CheckboxParameterViewModel;

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;

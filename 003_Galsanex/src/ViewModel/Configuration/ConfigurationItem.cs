@@ -1,5 +1,5 @@
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.Configuration;

@@ -3,13 +3,11 @@ using System.ComponentModel;
 using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Input;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Mvvm.ViewModel.Dialog;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Hemisphere;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 using Galsanex.ViewModel.Configuration.Parameters;
 

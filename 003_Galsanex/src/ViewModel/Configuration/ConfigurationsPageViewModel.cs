@@ -1,13 +1,9 @@
 using System.Collections.ObjectModel;
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.Gis.Devices;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Collections;
-using DorneBex.Mvvm.Input;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Mvvm.ViewModel.Dialog;
-using DorneBex.Mvvm.ViewModel.Menus;
+using GARRINIX.Devices;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Configuration;

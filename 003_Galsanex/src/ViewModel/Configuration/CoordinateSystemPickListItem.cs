@@ -1,5 +1,5 @@
-using DorneBex.Gis;
-using DorneBex.Gis.Devices.Configurations;
+using Galsanex.ViewModel;
+using GARRINIX.Devices.Configurations;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.Configuration;

@@ -1,8 +1,8 @@
 using Humanizer;
-using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm;
+using Galsanex.ViewModel;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;

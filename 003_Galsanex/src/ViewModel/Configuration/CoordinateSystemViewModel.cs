@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using ProjNet.CoordinateSystems;
 
 namespace Galsanex.ViewModel.Configuration

@@ -1,11 +1,10 @@
 using DorneBex.Core.Units;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Devices.Configurations;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Galsanex.Core.Services;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;

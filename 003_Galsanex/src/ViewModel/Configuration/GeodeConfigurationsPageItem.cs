@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Hemisphere;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Hemisphere;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.Configuration

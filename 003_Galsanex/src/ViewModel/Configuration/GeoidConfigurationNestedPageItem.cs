@@ -1,20 +1,16 @@
 using System.Threading.Tasks;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using Galsanex.Core.Services;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
-using DorneBex.GnssDevice;
-using DorneBex.Core;
-using DorneBex.Gis.Devices.Configurations;
-using Galsanex.EventTracking;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc;
+using GARRINIX.Devices.Configurations;
 using Galsanex.Model;
 using Galsanex.Properties;
-using GalsanexEventType = Galsanex.EventTracking.EventType;
-using DorneBex.Gis.Devices.Ublox;
-using DorneBex.Gis.Devices;
+using GARRINIX.Devices.Ublox;
+using GARRINIX.Devices;
 using System;
 
 namespace Galsanex.ViewModel.Configuration;

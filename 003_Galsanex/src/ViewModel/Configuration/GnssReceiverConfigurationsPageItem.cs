@@ -1,18 +1,16 @@
-using DorneBex.GnssDevice;
-using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Ublox;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Ublox;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Galsanex.EventTracking;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
@@ -121,17 +119,17 @@ public class GnssReceiverConfigurationsPageItem(IConfigurationsPageNavigator con
     /// </summary>
     private static bool ShouldIncludeConfiguration(ReceiverConfiguration configuration)
     {
-        return configuration is DorneBex.Gis.Devices.Hemisphere.UpdateRateConfiguration ||
-               configuration is DorneBex.Gis.Devices.Ublox.UpdateRateConfiguration ||
+        return configuration is GARRINIX.Devices.Hemisphere.UpdateRateConfiguration ||
+               configuration is GARRINIX.Devices.Ublox.UpdateRateConfiguration ||
                configuration is SpireUpdateRateConfiguration ||
-               configuration is DorneBex.Gis.Devices.Hemisphere.CorrectionConfiguration ||
+               configuration is GARRINIX.Devices.Hemisphere.CorrectionConfiguration ||
                configuration is CorrectionSourceConfiguration ||
                configuration is ElevationMaskAngleConfiguration ||
-               configuration is DorneBex.Gis.Devices.Hemisphere.ResetReceiverConfiguration ||
+               configuration is GARRINIX.Devices.Hemisphere.ResetReceiverConfiguration ||
                configuration is SpireResetConfiguration ||
                configuration is UbloxReceiverResetConfiguration ||
                configuration is SbasSettingsConfiguration ||
-               configuration is DorneBex.Gis.Devices.Hemisphere.SbasConfiguration ||
-               configuration is DorneBex.Gis.Devices.Ublox.SbasConfiguration;
+               configuration is GARRINIX.Devices.Hemisphere.SbasConfiguration ||
+               configuration is GARRINIX.Devices.Ublox.SbasConfiguration;
     }
 }

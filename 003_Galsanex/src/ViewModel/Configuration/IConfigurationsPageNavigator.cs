@@ -1,7 +1,7 @@
-using DorneBex.Core.IO;
+using DorneBex.Core.IO; using Galsanex.Services;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using CommunityToolkit.Mvvm.Input;

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.ViewModel.Configuration.Parameters;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.Configuration;

@@ -1,15 +1,15 @@
-using System.ComponentModel;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Ntrip;
+using System.ComponentModel; using ObservablePropertyAttribute = CommunityToolkit.Mvvm.ComponentModel.ObservablePropertyAttribute;
+using GARRINIX.Devices;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
 using Microsoft.Extensions.Logging;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using NtripProfile = DorneBex.Gis.Ntrip.NtripProfile;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using NtripProfile = Galsanex.ViewModel.Configuration.NtripProfile;
 using Galsanex.Model;
 using Galsanex.Properties;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel.Configuration;
 

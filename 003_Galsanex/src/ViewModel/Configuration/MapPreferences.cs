@@ -1,4 +1,4 @@
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;

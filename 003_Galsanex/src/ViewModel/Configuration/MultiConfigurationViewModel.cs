@@ -7,10 +7,10 @@ using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Aggregation;
 
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Gis.Devices.Ublox;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Devices.Ublox;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 using Galsanex.ViewModel.Configuration.Parameters;
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Ntrip;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;
 

@@ -1,13 +1,12 @@
 using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Ntrip;
-using DorneBex.Mvvm.Notification;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Galsanex.Common.Logger;
 using Galsanex.Model;
 using Galsanex.ViewModel.Configuration.Parameters;
 
@@ -132,10 +131,10 @@ namespace Galsanex.ViewModel.Configuration
             return Task.CompletedTask;
         }
 
-        private async void OnNtripControllerLogStatusChanged(object? sender, Tuple<DateTime, DorneBex.Gis.Ntrip.LogLevel, string> logStatusTuple)
+        private async void OnNtripControllerLogStatusChanged(object? sender, Tuple<DateTime, GARRINIX.Ntrip.LogLevel, string> logStatusTuple)
         {
             // RTCM entries are dropped. They are correction data, not lines for the terminal.
-            if (logStatusTuple.Item2 is DorneBex.Gis.Ntrip.LogLevel.Rtcm)
+            if (logStatusTuple.Item2 is GARRINIX.Ntrip.LogLevel.Rtcm)
             {
                 return;
             }

@@ -1,5 +1,5 @@
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
 using System.Threading.Tasks;
 using Galsanex.ViewModel.Configuration.Parameters;
 

@@ -1,10 +1,10 @@
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Hemisphere;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Hemisphere;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Galsanex.ViewModel.Configuration.Parameters;
-using DorneBex.Gis.Ntrip;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
 
 namespace Galsanex.ViewModel.Configuration
 {

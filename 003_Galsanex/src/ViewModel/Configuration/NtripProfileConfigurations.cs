@@ -1,8 +1,7 @@
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Gis.Ntrip;
-using DorneBex.Gis.SpatialReferences;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;

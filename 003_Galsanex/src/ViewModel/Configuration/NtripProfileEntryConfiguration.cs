@@ -1,5 +1,5 @@
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
 
 namespace Galsanex.ViewModel.Configuration
 {
@@ -19,6 +19,14 @@ namespace Galsanex.ViewModel.Configuration
         }
 
         public StringConfigurationParameter NtripProfileName { get; }
+
+        /// <summary>
+        /// The profile name is not a receiver value, so refresh reads nothing.
+        /// </summary>
+        public override Task Refresh(IGnssReceiver receiver)
+        {
+            return Task.CompletedTask;
+        }
 
         /// <summary>
         /// Null and empty names are rejected, but a whitespace-only name such as " " passes.

@@ -1,9 +1,7 @@
-using DorneBex.Gis.Devices;
+using GARRINIX.Devices;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Threading.Tasks;
-using Galsanex.Device;
-using Galsanex.ViewModel.Device;
 
 namespace Galsanex.ViewModel.Configuration
 {

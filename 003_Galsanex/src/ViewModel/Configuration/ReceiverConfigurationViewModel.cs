@@ -1,13 +1,12 @@
-using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.ViewModel.Configuration.Parameters;
-using Galsanex.ApplicationServices;
 
 namespace Galsanex.ViewModel.Configuration
 {

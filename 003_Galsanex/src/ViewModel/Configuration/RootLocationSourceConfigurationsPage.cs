@@ -1,14 +1,11 @@
 using DynamicData;
-using DorneBex.Gis.Ntrip;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
 using System.Threading.Tasks;
-using Galsanex.Common;
-using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Rtk;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
 using System.ComponentModel.DataAnnotations;
 using Galsanex.ViewModel.Configuration.Parameters;
-using Galsanex.ApplicationServices;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.Configuration

@@ -1,6 +1,6 @@
-using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Devices.Configurations;
+using Galsanex.ViewModel;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using GARRINIX.Devices.Configurations;
 using ProjNet.CoordinateSystems;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
-using DorneBex.Gis;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.ViewModel;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 using Galsanex.Properties;
 

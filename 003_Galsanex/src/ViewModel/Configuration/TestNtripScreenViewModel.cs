@@ -1,25 +1,26 @@
-using System.Diagnostics;
+using System.Diagnostics; using ObservablePropertyAttribute = CommunityToolkit.Mvvm.ComponentModel.ObservablePropertyAttribute;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Windows.Input;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.Core.IO;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Nmea;
-using DorneBex.Gis.Ntrip;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Core.IO; using Galsanex.Services;
+using GARRINIX.Devices;
+using GARRINIX.Nmea; using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 using Microsoft.Extensions.Logging;
 
 using Galsanex.Events;
 using Galsanex.Model;
 using Galsanex.Properties;
+using LorroMex.IO;
 
 namespace Galsanex.ViewModel.Configuration;
 
@@ -541,7 +542,7 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
             // Therefore we have to simulate a GGA for the stream
             if (_geolocationManager.CurrentProvider is IGnssReceiverGeoLocator device && device.IsListening)
             {
-                ((IGgaProvider)device.Receiver).GgaReceived += OnGgaStringReceived;
+                device.Receiver.GgaReceived += OnGgaStringReceived;
 
                 gga = device.Receiver;
             }
@@ -640,7 +641,7 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
             // receiver's GGA events are not relayed to a later stream or run.
             if (gga is not null)
             {
-                ((IGgaProvider)gga).GgaReceived -= OnGgaStringReceived;
+                gga.GgaReceived -= OnGgaStringReceived;
             }
         }
     }
@@ -750,7 +751,7 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
                 receivedGga = true;
             }
 
-            ((IGgaProvider)provider.Receiver).GgaReceived += OnGgaStringReceived;
+            provider.Receiver.GgaReceived += OnGgaStringReceived;
 
             var timer = Stopwatch.StartNew();
 

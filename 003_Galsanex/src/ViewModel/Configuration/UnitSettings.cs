@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 using DorneBex.Gis.Units;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;

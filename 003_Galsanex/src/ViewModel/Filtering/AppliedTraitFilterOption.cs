@@ -2,9 +2,9 @@ using System.Threading.Tasks;
 
 using CommunityToolkit.Mvvm.Input;
 
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel.Filtering
 {

@@ -3,10 +3,9 @@ using System.Collections.Specialized;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using AsyncAwaitBestPractices;
-using DorneBex.DataSync;
-using DorneBex.Diagnostics;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.Input;
 

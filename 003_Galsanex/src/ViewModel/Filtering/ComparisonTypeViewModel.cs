@@ -1,5 +1,5 @@
-using DorneBex.DataSync.Model.Query;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.Storage.Model.Query;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Filtering;

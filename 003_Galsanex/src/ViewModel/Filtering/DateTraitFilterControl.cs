@@ -1,5 +1,4 @@
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Services;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.ViewModel.Filtering;
 

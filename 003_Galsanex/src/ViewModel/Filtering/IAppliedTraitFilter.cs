@@ -1,5 +1,5 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
 
 namespace Galsanex.ViewModel.Filtering;
 

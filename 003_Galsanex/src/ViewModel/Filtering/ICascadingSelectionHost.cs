@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.Filtering;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Input;
-using DorneBex.DataSync;
-using DorneBex.Mvvm;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel.Filtering;
 

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel.Filtering;
 

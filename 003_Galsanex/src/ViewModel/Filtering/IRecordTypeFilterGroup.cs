@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 
 namespace Galsanex.ViewModel.Filtering;
 

@@ -1,8 +1,8 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
 
 namespace Galsanex.ViewModel.Filtering;
 

@@ -4,8 +4,8 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net;
 using System.Threading.Tasks;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Data.Export;
 using Galsanex.Model;
 

@@ -1,6 +1,6 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.DataSync.Model.Query;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.Query;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Filtering

@@ -4,10 +4,10 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.Query;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Filtering

@@ -1,5 +1,6 @@
-using DorneBex.DataSync.Model;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Galsanex.Storage;
 
 namespace Galsanex.ViewModel.Filtering;
 

@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Globalization;
 using System.Threading.Tasks;

@@ -1,5 +1,5 @@
 using DorneBex.DataSync.Georeferencing;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Globalization;
 using Galsanex.Properties;

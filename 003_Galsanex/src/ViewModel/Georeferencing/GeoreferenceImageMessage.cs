@@ -1,15 +1,15 @@
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.IO;
 using DorneBex.DataSync.Georeferencing;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Drawing;
 using System.Threading.Tasks;
 using Galsanex.Services;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.ViewModel.Georeferencing;
 

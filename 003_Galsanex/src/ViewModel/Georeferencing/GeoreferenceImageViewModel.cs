@@ -4,19 +4,18 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.Georeferencing;
-using DorneBex.DataSync.Model;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm.Extensions;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using GARRINIX.CoordinateSystems;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.ViewModel.Georeferencing;
 

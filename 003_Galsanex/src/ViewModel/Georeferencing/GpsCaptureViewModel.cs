@@ -1,9 +1,9 @@
 using System;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.Georeferencing;

@@ -1,14 +1,14 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.DataSync.Template;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitValueTypes;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using GARRINIX.Geometry;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using System.Collections.ObjectModel;
 

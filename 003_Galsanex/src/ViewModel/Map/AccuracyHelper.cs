@@ -1,6 +1,6 @@
 using DorneBex.Core.Units;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Positioning;
 using DorneBex.Gis.Units;
 
 

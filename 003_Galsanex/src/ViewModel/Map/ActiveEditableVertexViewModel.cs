@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 
-using DorneBex.DataSync.Model;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using GARRINIX.Geometry; using Galsanex.Data;
 
 using Microsoft.Extensions.Logging;
 

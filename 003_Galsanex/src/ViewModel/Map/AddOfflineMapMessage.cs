@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using Mvvm.Core;
-using Mvvm.Core.ViewModel;
+using Mvvm.Core.ViewModel; using DorneBex.Mvvm.ViewModel;
 
 namespace Galsanex.ViewModel.Map;
 
@@ -55,7 +55,7 @@ public class AddOfflineMapMessage : ScreenChangeMessage<AddOfflineMapViewModel>,
     }
 
     /// <inheritdoc />
-    protected sealed override async Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+    protected sealed override async Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
     {
         await base.OnAppearing(viewHost, viewModel, isReshow).ConfigureAwait(false);
 
@@ -67,7 +67,7 @@ public class AddOfflineMapMessage : ScreenChangeMessage<AddOfflineMapViewModel>,
     }
 
     /// <inheritdoc />
-    protected sealed override async Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+    protected sealed override async Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
     {
         await base.OnAppeared(viewHost, viewModel, isReshow).ConfigureAwait(false);
         await ViewModel.OnAppeared(this).ConfigureAwait(false);
@@ -83,7 +83,7 @@ public class AddOfflineMapMessage : ScreenChangeMessage<AddOfflineMapViewModel>,
     }
 
     /// <inheritdoc />
-    protected sealed override async Task OnDisappearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
+    protected sealed override async Task OnDisappearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
     {
         if (ViewModel is not null)
         {

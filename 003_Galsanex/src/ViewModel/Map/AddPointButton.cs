@@ -1,9 +1,9 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
 using DorneBex.Gis.Units;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using System;
 using System.ComponentModel;
@@ -106,7 +106,7 @@ public class AddPointButton : MapFeatureButton
         }
     }
 
-    private async Task<DorneBex.Gis.Positioning.GnssPosition?> CaptureGpsPoint()
+    private async Task<GARRINIX.Positioning.GnssPosition?> CaptureGpsPoint()
     {
         // Filter out the rejected position, if configured
         GnssPosition? position = GeoLocator.LastReceivedPosition;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Filtering;
@@ -353,7 +353,7 @@ public class AllRecordTypesLayerOption : MapLayerWithLabels, IRecordTypeLayerOpt
     _recordTypeFilters.ChildrenChanged -= OnRecordTypeFilterChildrenChanged;
   }
 
-  private void OnRecordTypeFilterChildrenChanged(object sender, DorneBex.DataSync.SimpleAsyncEventArgs e)
+  private void OnRecordTypeFilterChildrenChanged(object sender, Galsanex.Storage.SimpleAsyncEventArgs e)
   {
     Logger.LogInformation("Reloading layer options after record type filters changed");
     // The reload is attached to the event so the sender can await it. The false argument is passed

@@ -1,6 +1,6 @@
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections;

@@ -1,11 +1,9 @@
-using DorneBex.Core;
-using DorneBex.Gis.Serialization;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using Galsanex.Filtering;
 using Galsanex.Model;
 using Galsanex.ViewModel.Filtering;
 

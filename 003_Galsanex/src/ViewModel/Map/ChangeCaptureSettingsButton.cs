@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using Galsanex.Properties;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 
 namespace Galsanex.ViewModel.Map {

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 
 namespace Galsanex.ViewModel.Map {

@@ -1,15 +1,13 @@
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Input;
-using DorneBex.Mvvm.Notification;
-using DorneBex.DataSync.Model.TraitValueTypes;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using Galsanex.Storage.Model.TraitValueTypes;
 
 using Microsoft.Extensions.Logging;
 
 using System.Threading.Tasks;
 
 using Galsanex.Properties;
-using Galsanex.ViewModel.Screens;
 
 namespace Galsanex.ViewModel.Map;
 

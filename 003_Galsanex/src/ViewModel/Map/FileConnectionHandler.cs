@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core.IO;
+using DorneBex.Core.IO; using Galsanex.Services;
 
 namespace Galsanex.ViewModel.Map
 {

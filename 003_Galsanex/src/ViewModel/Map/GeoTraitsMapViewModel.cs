@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
+using Galsanex.Storage.Model.MetaData;
+using GARRINIX.Devices;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
-using Galsanex.ViewModel.DataSync.Tabs;
 
 namespace Galsanex.ViewModel.Map
 {

@@ -16,12 +16,12 @@ namespace Galsanex.ViewModel.Map
         /// <summary>
         /// Gets or sets the captured points.
         /// </summary>
-        public IList<DorneBex.Gis.Positioning.GnssPosition>? CapturedPoints {  get; set; }
+        public IList<GARRINIX.Positioning.GnssPosition>? CapturedPoints {  get; set; }
 
         /// <summary>
         /// Gets or sets the geometry type.
         /// </summary>
-        public DorneBex.DataSync.Model.TraitValueTypes.GeoSpatialValueTypes? Type {  get; set; }
+        public Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes? Type {  get; set; }
 
         /// <summary>
         /// Gets or sets the key represented by this geometry data.

@@ -1,10 +1,9 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using DorneBex.Common.Exceptions;
-using DorneBex.Core;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using GARRINIX.Positioning;
+using Mvvm.Core.Notification;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.Map;

@@ -3,9 +3,8 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Validation;
-using DorneBex.Mvvm.Notification;
+using GARRINIX.Positioning;
+using Mvvm.Core.Notification;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.Map

@@ -1,6 +1,5 @@
 using ComponentModel = System.ComponentModel;
 using System.Threading.Tasks;
-using Galsanex.Service.Map;
 using Galsanex.ViewModel.Filtering;
 
 namespace Galsanex.ViewModel.Map;

@@ -1,4 +1,4 @@
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 using System.ComponentModel;
 
 namespace Galsanex.ViewModel.Map;

@@ -1,4 +1,4 @@
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using System.Collections.Generic;
 using Galsanex.ViewModel.Filtering;
 

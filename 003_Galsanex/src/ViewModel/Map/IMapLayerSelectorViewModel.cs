@@ -1,4 +1,4 @@
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading.Tasks;

@@ -2,8 +2,8 @@ using DynamicData;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.DataSync;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Map;
 

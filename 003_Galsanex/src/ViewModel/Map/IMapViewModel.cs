@@ -1,9 +1,9 @@
 using System.Collections.ObjectModel;
-using DorneBex.Gis.Devices;
+using GARRINIX.Devices;
 using Microsoft.Extensions.Logging;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using DorneBex.Core.Units;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using Galsanex.Model;
 using System.ComponentModel;
 

@@ -1,4 +1,4 @@
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.ViewModel.Filtering;
 using Galsanex.Model;
 

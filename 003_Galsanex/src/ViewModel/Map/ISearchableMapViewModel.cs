@@ -1,4 +1,4 @@
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Map;

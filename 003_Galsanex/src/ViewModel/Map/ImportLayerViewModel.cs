@@ -1,23 +1,17 @@
-using DorneBex.DataSync.IO.Import;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Threading.Tasks;
 using Galsanex.Model;
 using Galsanex.Services;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.MetaData;
-using DorneBex.Gis;
-using DorneBex.Common.Logging;
-using Settings = Galsanex.Model.Settings;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel;
 using System.Net.Http;
-using Galsanex.Services.Connectivity;
-using DorneBex.Common.Exceptions;
 using static Galsanex.ViewModel.Map.ImportLayerMessage;
-using DorneBex.Common;
 
 namespace Galsanex.ViewModel.Map;
 

@@ -1,12 +1,11 @@
 using DynamicData;
-using DorneBex.DataSync.MetaData;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
+using GARRINIX.Devices;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using System.Linq;
 using Galsanex.Model;
-using DorneBex.Gis;
+using Galsanex.ViewModel;
 
 namespace Galsanex.ViewModel.Map;
 

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm.Extensions;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
 
 namespace Galsanex.ViewModel.Map;
 

@@ -1,11 +1,10 @@
 using System.Globalization;
 using System.Runtime.ExceptionServices;
-using DorneBex.Core.IO;
-using DorneBex.DataSync.IO;
-using DorneBex.Gis.Geometry;
+using DorneBex.Core.IO; using Galsanex.Services;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map;
+using GARRINIX.Geometry; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using SQLite;
-using SQLite.Extensions;
 
 namespace Galsanex.ViewModel.Map;
 

@@ -1,4 +1,3 @@
-using Mapbox.Extensions;
 using System.Globalization;
 
 namespace Galsanex.ViewModel.Map;

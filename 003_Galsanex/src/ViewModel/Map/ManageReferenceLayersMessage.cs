@@ -1,15 +1,13 @@
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using Galsanex.ViewModel.MemberModels;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc;
 using System.Collections.Generic;
 using System.Linq;
-using DorneBex.DataSync.Abstractions.ConditionalLogic;
 
 namespace Galsanex.ViewModel.Map;
 

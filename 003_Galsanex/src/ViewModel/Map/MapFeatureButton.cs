@@ -1,5 +1,5 @@
-using DorneBex.Gis.Devices;
-using DorneBex.Mvvm;
+using GARRINIX.Devices;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex.ViewModel.Map;
 

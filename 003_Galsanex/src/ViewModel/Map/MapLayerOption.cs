@@ -1,10 +1,7 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using DorneBex.Core;
-using DorneBex.Core.Services;
-using DorneBex.Core.ViewModel;
-using DorneBex.Core.Views;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using CommunityToolkit.Mvvm.ComponentModel; using ObservablePropertyAttribute = CommunityToolkit.Mvvm.ComponentModel.ObservablePropertyAttribute;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Services;
 using Galsanex.ViewModel.Filtering;
 using Microsoft.Extensions.Logging;

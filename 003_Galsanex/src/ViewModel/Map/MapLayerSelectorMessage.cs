@@ -1,10 +1,6 @@
-using DorneBex.Core;
-using DorneBex.Core.Services;
-using DorneBex.Core.Services.ServiceInfo;
-using DorneBex.Core.ViewModel;
-using DorneBex.Core.Views;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Services;
 using Microsoft.Extensions.Logging;
 using Serilog.Events;
@@ -14,10 +10,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using Galsanex.Services.ServiceInfo;
-using Galsanex.ViewModel.MetaData;
-using Galsanex.ViewModel.Records;
-using Galsanex.ViewModel.Tasks;
 
 namespace Galsanex.ViewModel.Map;
 

@@ -1,6 +1,6 @@
 using System.Globalization;
 using DorneBex.Core.IO;
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 using Galsanex.Properties;
 using Galsanex.Services;
 

@@ -1,5 +1,5 @@
 using System;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 
 namespace Galsanex.ViewModel.Map;
 

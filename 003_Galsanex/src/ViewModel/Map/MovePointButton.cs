@@ -1,7 +1,7 @@
-using DorneBex.Gis;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
+using Galsanex.ViewModel;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using System;
 using System.ComponentModel;

@@ -1,7 +1,7 @@
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map;
+using GARRINIX.Geometry;
 using Microsoft.Extensions.Logging;
 using Galsanex.Services;
 

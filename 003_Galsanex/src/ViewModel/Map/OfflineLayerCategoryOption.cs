@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
 using DynamicData;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Threading.Tasks;
@@ -12,12 +12,12 @@ using System.Linq;
 using Galsanex.Properties;
 using System.Collections.ObjectModel;
 using System.IO;
-using DorneBex.Gis;
+using Galsanex.ViewModel;
 using System.Collections.Generic;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc;
 using System.Reactive.Concurrency;
 
 namespace Galsanex.ViewModel.Map;

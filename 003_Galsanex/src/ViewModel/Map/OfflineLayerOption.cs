@@ -1,6 +1,6 @@
-using DorneBex.DataSync.IO;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Linq;

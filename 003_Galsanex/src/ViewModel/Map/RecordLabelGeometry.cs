@@ -1,5 +1,5 @@
-using DorneBex.Gis.Geometry;
-using DorneBex.DataSync.Model.MetaData;
+using GARRINIX.Geometry; using Galsanex.Data;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.ViewModel.Map;
 

@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using System.Windows.Input;
 
 namespace Galsanex.ViewModel.Map;

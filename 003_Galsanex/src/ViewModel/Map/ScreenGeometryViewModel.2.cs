@@ -3,15 +3,14 @@ using System.Diagnostics;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core.Units;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.MetaData;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using Galsanex.Storage.Model.MetaData;
+using GARRINIX.Devices;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
 using DorneBex.Gis.Units;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 using Galsanex.Properties;
 
@@ -1004,7 +1003,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
                 var (lineClosest, _) = line.Points.GetClosestPoint(current);
                 return lineClosest;
             case GeometryType.MultiPolygon:
-                var polygon = (DorneBex.Gis.Geometry.Polygon3D) Geometry!;
+                var polygon = (GARRINIX.Geometry.Polygon3D) Geometry!;
                 // Only the outer (first) ring is searched, so holes never count as the closest
                 // edge. First throws on a polygon with no rings.
                 var (polygonClosest, _) = polygon.Rings.First().GetClosestPoint(current);

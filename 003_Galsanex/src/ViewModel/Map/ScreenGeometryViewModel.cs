@@ -1,11 +1,9 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Options;
+using GARRINIX.Devices;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
 using Galsanex.Properties;
-using Galsanex.ViewModel.Controls;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.Map;

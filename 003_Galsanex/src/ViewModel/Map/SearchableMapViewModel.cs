@@ -19,31 +19,24 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.Common.Exceptions;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Rtk;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Messaging;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using ObservableEvents;
 using Galsanex.Model;
-using Galsanex.Model.ConditionalLogic;
-using Galsanex.Model.ConditionalLogic.Operators;
-using Galsanex.Model.Constraints;
 using Galsanex.Utils;
 using Galsanex.ViewModel.Filtering;
-using Galsanex.ViewModel.TraitDataValues;
+using Galsanex.ViewModel.TraitDataValues; using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues.Renderers;
 
 namespace Galsanex.ViewModel.Map;
@@ -159,11 +152,11 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
             .ToObservableGeometryCache()
             .DisposeWith(this);
         Polygons = _screenGeometryCache
-            .Filter(t => t is PolygonViewModel)
+            .Filter(t => t.GeometryType is GeometryType.Polygon or GeometryType.MultiPolygon)
             .ToObservableGeometryCache()
             .DisposeWith(this);
         Polylines = _screenGeometryCache
-            .Filter(t => t is LineViewModel)
+            .Filter(t => t.GeometryType is GeometryType.Polyline or GeometryType.MultiPolyline)
             .ToObservableGeometryCache()
             .DisposeWith(this);
         Clusters = _screenGeometryCache
@@ -967,7 +960,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
         IsUserRequestedViewPortLimited = isUserRequested;
     }
 
-    private DorneBex.DataSync.Model.Query.RecordQuery AddViewportFilter(DorneBex.DataSync.Model.Query.RecordQuery query)
+    private Galsanex.Storage.Model.Query.RecordQuery AddViewportFilter(Galsanex.Storage.Model.Query.RecordQuery query)
     {
         Logger.LogDebug("Adding viewport filter");
         var traitFilters = query.TraitFilters?.ToList() ?? [];
@@ -1452,7 +1445,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
         OnPropertyChanged(nameof(IsViewportLimited));
     }
 
-    private DorneBex.DataSync.Model.Query.RecordQuery _lastSearchFilters;
+    private Galsanex.Storage.Model.Query.RecordQuery _lastSearchFilters;
     private void InvalidateZoomExtentOnSearchCompletion()
     {
         bool zoomToExtent = false;
@@ -1530,7 +1523,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
         }
     }
 
-    private bool IsExtentAdjustmentRequired(DorneBex.DataSync.Model.Query.RecordQuery previousSearch, DorneBex.DataSync.Model.Query.RecordQuery currentSearch)
+    private bool IsExtentAdjustmentRequired(Galsanex.Storage.Model.Query.RecordQuery previousSearch, Galsanex.Storage.Model.Query.RecordQuery currentSearch)
     {
         // If previous search was null that is always a reposition
         if (previousSearch is null)

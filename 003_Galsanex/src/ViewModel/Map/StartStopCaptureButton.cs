@@ -2,11 +2,11 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Positioning;
 using Galsanex.Properties;
-using DorneBex.Mvvm;
-using DorneBex.Gis.Geometry;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using GARRINIX.Geometry; using Galsanex.Data;
 
 namespace Galsanex.ViewModel.Map;
 

@@ -1,9 +1,8 @@
+using GARRINIX.Geometry;
 namespace Galsanex.ViewModel.Map;
 
 using System.Collections.Specialized;
 using DynamicData;
-using Extensions;
-using Gis.Geometry;
 using Microsoft.Extensions.Logging;
 using Mvvm;
 using Properties;

@@ -1,4 +1,4 @@
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 
 namespace Galsanex.ViewModel.Messaging;
 

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.RecordTypeDesign;

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.ViewModel.RecordTypeDesign;
 

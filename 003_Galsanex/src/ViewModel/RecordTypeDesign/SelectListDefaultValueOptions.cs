@@ -1,5 +1,5 @@
 using System.Linq;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 using Newtonsoft.Json;
 
 namespace Galsanex.ViewModel.RecordTypeDesign;

@@ -1,14 +1,13 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.Core.Csv;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Helpers;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Helpers;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.RecordTypeDesign;

@@ -1,6 +1,6 @@
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis.Geometry;
-using Galsanex.ViewModel.Map;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using GARRINIX.Geometry; using Galsanex.Data;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.ViewModel.TraitDataValues;
 

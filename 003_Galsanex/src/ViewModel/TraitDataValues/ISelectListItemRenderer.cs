@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 
 namespace Galsanex.ViewModel.TraitDataValues;
 

@@ -1,8 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Mutable;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 
 namespace Galsanex.ViewModel.TraitDataValues;

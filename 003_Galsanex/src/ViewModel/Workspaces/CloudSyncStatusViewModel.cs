@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using DorneBex.DataSync;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel.Workspaces;
 

@@ -1,11 +1,11 @@
-using DorneBex.DataSync.Model.Query;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
+using Galsanex.Storage.Model.Query;
+using GARRINIX.Devices;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.ViewModel.Filtering;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.ViewModel.Workspaces;
 

@@ -1,5 +1,5 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 

@@ -1,8 +1,8 @@
 namespace Galsanex.ViewModel.Workspaces;
 
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 
 public class WorkspaceCalendarViewModel : WorkspaceSearchViewModel

@@ -1,6 +1,6 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.Workspaces;

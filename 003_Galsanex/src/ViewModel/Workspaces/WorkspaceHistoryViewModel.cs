@@ -1,12 +1,12 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.Mvvm;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.Storage.Model.Query;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel.Filtering;
 
 namespace Galsanex.ViewModel.Workspaces;
 
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 
 public class WorkspaceHistoryViewModel : WorkspaceSearchViewModel
 {

@@ -1,11 +1,11 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using GARRINIX.Geometry;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Utils;

@@ -13,19 +13,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Query;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
 using DorneBex.Licensing;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
-using Galsanex.Combiner;
 using Galsanex.Model;
 using Galsanex.Properties;
-using Galsanex.ViewModel.Map;
-using Record = DorneBex.DataSync.Model.Record;
+using Galsanex.ViewModel.Map; using Galsanex;
+using Record = Galsanex.Storage.Model.Record;
 
 namespace Galsanex.ViewModel.Workspaces;
 

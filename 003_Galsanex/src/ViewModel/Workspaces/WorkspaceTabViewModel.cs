@@ -1,11 +1,7 @@
-using DorneBex.DataSync;
-using DorneBex.Gis;
-using Juniper.Logging;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Messages;
-using DorneBex.Mvvm.Navigation.Resources;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.Services;
+using DorneBex.DataSync; using Galsanex.Storage;
+using Galsanex.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -20,18 +16,11 @@ using Galsanex.Auth;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services;
-using Galsanex.Utilities;
-using Galsanex.ViewModel.Common;
-using Galsanex.Workflow;
 using DynamicData.Binding;
 using DynamicData;
-using DorneBex.Core;
-using DorneBex.Gis.Rtk;
-using DorneBex.Mvvm.Graphics;
-using DorneBex.Core.Graphics;
-using DorneBex.Gis.Rtk.Common;
+using DorneBex.Core; using Galsanex.Ioc;
 using Galsanex.Data;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.ViewModel.Workspaces;
 

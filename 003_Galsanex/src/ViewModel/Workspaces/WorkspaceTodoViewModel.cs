@@ -1,10 +1,9 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model.MetaData;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using Galsanex.Storage.Model.MetaData;
 using DynamicData;
 
 using Microsoft.Extensions.Logging;
-using Juniper.Logging;
-using DorneBex.DataSync.Model.Query;
+using Galsanex.Storage.Model.Query;
 namespace Galsanex.ViewModel.Workspaces;
 
 public class WorkspaceTodoViewModel : WorkspaceSearchViewModel

@@ -2,9 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.Workspaces;

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using AsyncAwaitBestPractices;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using WeakEventManager = AsyncAwaitBestPractices.WeakEventManager;
 
 namespace Galsanex.Views.Behaviors
 {

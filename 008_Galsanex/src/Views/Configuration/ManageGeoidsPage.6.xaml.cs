@@ -11,7 +11,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views.Configuration
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ManageGeoidsPage : ContentPage
     {
     }

@@ -123,17 +123,5 @@ namespace Galsanex.Views.Configuration
                 return layout;
             });
         }
-
-        /// <summary>
-        /// Resources on this view take precedence over the application's. A key found in neither
-        /// makes the application indexer throw.
-        /// </summary>
-        private object FindResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-                return value;
-
-            return Application.Current.Resources[key];
-        }
     }
 }

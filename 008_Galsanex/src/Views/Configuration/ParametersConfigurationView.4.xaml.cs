@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views.Configuration
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ParametersConfigurationView : ContentView
     {
         // Template for a ButtonPartViewModel: an icon button that is hidden and collapsed when it has no command.

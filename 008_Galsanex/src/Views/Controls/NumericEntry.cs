@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 
 using Xamarin.CommunityToolkit.Behaviors;
-using Xamarin.CommunityToolkit.Extensions;
 
 using Xamarin.Forms;
 

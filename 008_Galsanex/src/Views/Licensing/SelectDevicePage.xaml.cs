@@ -1,7 +1,6 @@
 using Rg.Plugins.Popup.Pages;
 using Xamarin.Essentials;
 using Galsanex.ViewModel;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Galsanex.Model;

@@ -9,7 +9,6 @@ using Xamarin.CommunityToolkit.UI.Views;
 
 namespace Galsanex.Views.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ImportPage : ContentPage
     {
         /// <summary>

@@ -10,7 +10,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ImportPage : ContentPage
     {
         private View CreateImportIssuesView()

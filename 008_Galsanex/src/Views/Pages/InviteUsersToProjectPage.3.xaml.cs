@@ -4,7 +4,6 @@ using Galsanex.Storage.Projects;
 using Galsanex.ViewModel;
 using Galsanex.Views.Controls;
 using Xamarin.CommunityToolkit.Converters;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -8,13 +8,7 @@ using Xamarin.Forms.Xaml;
 using iOSSpecific = Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
 namespace Galsanex.Views.Pages {
-    [XamlCompilation (XamlCompilationOptions.Compile)]
     public partial class InviteUsersToProjectPage : PopupPage {
-        public InviteUsersToProjectPage ()
-        {
-            InitializeComponent ();
-        }
-
         static DataTemplate CreateUserItemTemplate ()
         {
             return new DataTemplate (() => {

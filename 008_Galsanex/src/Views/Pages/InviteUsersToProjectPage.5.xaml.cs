@@ -6,7 +6,6 @@ using JS.Xamarin.MVVM.Views;
 using Rg.Plugins.Popup.Pages;
 using Galsanex.ViewModel;
 using Galsanex.Views.Controls;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.CommunityToolkit.UI.Views.Options;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -10,7 +10,6 @@ using PickListSelector = Galsanex.Views.Controls.PickListSelector;
 
 namespace Galsanex.Views.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class NewDatabaseSetupPage : PopupPage
     {
         /// <summary>

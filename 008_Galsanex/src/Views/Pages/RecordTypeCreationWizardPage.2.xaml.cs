@@ -7,7 +7,6 @@ using Rg.Plugins.Popup.Enums;
 using Xamarin.CommunityToolkit.UI.Views;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Converters;
-using Xamarin.CommunityToolkit.Core;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using static Galsanex.ViewModel.FormDesign.FormDesignViewModel;
@@ -17,7 +16,6 @@ using Galsanex.Model;
 
 namespace Galsanex.Views.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class RecordTypeCreationWizardPage : PopupPage
     {
         /// <summary>

@@ -1,4 +1,3 @@
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 
 namespace Galsanex.Views.Pages

@@ -1,6 +1,5 @@
 using System;
 using Galsanex.Views.Controls;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -11,7 +11,7 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
     /// Holds the trait, its data and a logger for the typed subclasses; the trait passed in is the
     /// data's own Trait.
     /// </summary>
-    public abstract class TraitDataConditionEvaluator<T> : TraitDataConditionEvaluator where T : ITraitData
+    public abstract class TraitDataConditionEvaluator<T> : TraitDataConditionEvaluator where T : IMutableTraitData
     {
         protected Trait _trait;
         protected T _traitData;

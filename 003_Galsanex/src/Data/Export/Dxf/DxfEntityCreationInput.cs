@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
-using DorneBex.DataSync.Model;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
 
 namespace Galsanex.Data.Export.Dxf
 {

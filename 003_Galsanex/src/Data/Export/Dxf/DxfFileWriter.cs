@@ -3,9 +3,8 @@ using System.Text.RegularExpressions;
 using IxMilia.Dxf;
 using IxMilia.Dxf.Blocks;
 using IxMilia.Dxf.Entities;
-using DorneBex.Common.FieldWorks;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 using ProjNet.CoordinateSystems;
@@ -123,7 +122,7 @@ public class DxfFileWriter(ILogger logger)
                 var blockName = $"GALSANEX_{sanitizedLayerName}_{counter++}";
 
                 // For polygon fills, create a custom hatch layer since block rendering doesn't support transparency
-                var blockResult = await DxfGeometryToEntitiesConverter.ConvertToBlock(blockName, record.Record.Name, geom, record.TraitAttributes ?? [], coordinateTransform, color, sanitizedLayerName);
+                var blockResult = await DxfGeometryToEntitiesConverter.ConvertToBlock(blockName, record.Record.Name, geom, record.TraitAttributes ?? [], coordinateTransform, color, sanitizedLayerName, DefaultTextHeight);
 
                 // Log warning if block geometry conversion failed, otherwise set everything up
                 if (blockResult == null)

@@ -2,8 +2,8 @@ using System.Text.RegularExpressions;
 using IxMilia.Dxf;
 using IxMilia.Dxf.Blocks;
 using IxMilia.Dxf.Entities;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
 using NetTopologySuite.Geometries;
 using Galsanex.ViewModel.Map;
 

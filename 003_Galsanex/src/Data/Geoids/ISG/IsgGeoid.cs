@@ -1,9 +1,9 @@
 using DorneBex.Core.Units;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Injection;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
+using Unit = DorneBex.Core.Units.Unit;
 
 namespace Galsanex.Data.Geoids.ISG;
 
@@ -136,7 +136,7 @@ public class IsgGeoid : IGeoid
         // The logger argument is not used; the parser logs through a factory resolved from the
         // container.
         var geoidParser = await GetParserAsync(filePath, spacialReferenceDirectory,
-            Mvvm.Current.Ioc.Get<ILoggerFactory>());
+            global::System.Mvvm.Current.Ioc.Get<ILoggerFactory>());
         var geoid = await geoidParser.ParseAsync(filePath);
         // The parser stays attached because height lookups and splitting go back to it.
         geoid._parser = geoidParser;

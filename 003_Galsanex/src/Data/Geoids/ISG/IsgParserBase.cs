@@ -124,7 +124,7 @@ internal abstract class IsgParserBase : IIsgParser
         // Tile count is the file size divided by the limit, rounded up, so each tile holds roughly
         // maxFileSizeBytes of data. Example: a 250 MB file with a 100 MB limit gives 3 tiles.
         var subGeoidFileCount = (int)Math.Ceiling((double)geoidFileInfo.Length / maxFileSizeBytes);
-        var factors = MathUtils.GetClosestFactors(subGeoidFileCount);
+        (int First, int Second) factors = MathUtils.GetClosestFactors(subGeoidFileCount);
 
         // We only want it to be a multiple of 2 at most, so we need to adjust the closest factors.
         while (factors.Second - factors.First > 2)

@@ -246,7 +246,7 @@ namespace Galsanex.Data.Geoids.ISG
             await stream.WriteLineAsync($"{"ISG format",-10} = {"1.0",10}");
         }
 
-        protected override (double latMin, double latMax) GetLatitudeRange(int rowMin, int rowMax)
+        protected override (double, double) GetLatitudeRange(int rowMin, int rowMax)
         {
             // Row indexes count down from the max, so the larger row gives the smaller latitude.
             double latMin = Geoid.LatitudeMaxInGeoidCrs - (Geoid.CalculatedLatitudeDeltaInGeoidCrs * rowMax);
@@ -255,7 +255,7 @@ namespace Galsanex.Data.Geoids.ISG
             return (latMin, latMax);
         }
 
-        protected override (double lonMin, double lonMax) GetLongitudeRange(int colMin, int colMax)
+        protected override (double, double) GetLongitudeRange(int colMin, int colMax)
         {
             double lonMin = Geoid.LongitudeMinInGeoidCrs + (Geoid.CalculatedLongitudeDeltaInGeoidCrs * colMin);
             double lonMax = Geoid.LongitudeMinInGeoidCrs + (Geoid.CalculatedLongitudeDeltaInGeoidCrs * colMax);

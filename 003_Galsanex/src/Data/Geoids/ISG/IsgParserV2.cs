@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using DorneBex.Gis.CoordinateSystems;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using ProjNet.CoordinateSystems;
 
 namespace Galsanex.Data.Geoids.ISG;
@@ -208,12 +208,12 @@ internal class IsgParserV2 : IsgParserBase
         {
             var destCrs = referencedCrs;
 
-            _spatialReferenceServices ??= new SpatialReferenceServices(_spatialReferenceDirectory, _loggerFactory.CreateLogger("GeoidParser"));
+            _spatialReferenceServices ??= new SpatialReferenceServices(_spatialReferenceDirectory, new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger("GeoidParser")));
 
             _spatialReferenceServices.UpdateSourceSrid(SpatialReferenceDirectory.Wgs84);
             _spatialReferenceServices.UpdateTargetSrid(destCrs);
 
-            var forwardTransformer = new SpatialReferenceServices(_spatialReferenceDirectory, _loggerFactory.CreateLogger("GeoidParser"));
+            var forwardTransformer = new SpatialReferenceServices(_spatialReferenceDirectory, new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger("GeoidParser")));
 
             forwardTransformer.UpdateSourceSrid(referencedCrs);
             forwardTransformer.UpdateTargetSrid(SpatialReferenceDirectory.Wgs84);
@@ -329,7 +329,7 @@ internal class IsgParserV2 : IsgParserBase
         await stream.WriteLineAsync($"{"ISG format",-14} = {"2.0",11}");
     }
 
-    protected override (double LatitudeMin, double LatitudeMax) GetLatitudeRange(int rowMin, int rowMax)
+    protected override (double, double) GetLatitudeRange(int rowMin, int rowMax)
     {
         double latMin;
         double latMax;
@@ -345,7 +345,7 @@ internal class IsgParserV2 : IsgParserBase
         return (latMin, latMax);
     }
 
-    protected override (double LongitudeMin, double LongitudeMax) GetLongitudeRange(int colMin, int colMax)
+    protected override (double, double) GetLongitudeRange(int colMin, int colMax)
     {
         double lonMin;
         double lonMax;

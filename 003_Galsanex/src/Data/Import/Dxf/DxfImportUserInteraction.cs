@@ -3,8 +3,8 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using DorneBex.DataSync.IO.Import.Dxf;
 using ProjNet.CoordinateSystems;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Galsanex.ViewModel.Configuration;
 using Galsanex.Properties;
 

@@ -1,5 +1,5 @@
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Template;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace DorneBex.DataSync.Model;
 

@@ -1,10 +1,9 @@
 using System.Text.Json.Serialization;
 using Ical.Net.DataTypes;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.Views;
-using DorneBex.Mvvm;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Mutable;
+using DorneBex.DataSync.Model.TraitData; using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
 using Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -1,11 +1,9 @@
 using System.Text.Json.Serialization;
 using System.Windows.Input;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model.TraitData; using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.Data;
-using Galsanex.Forms;
-using Galsanex.Conditional;
 using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
 
 namespace DorneBex.DataSync.Model

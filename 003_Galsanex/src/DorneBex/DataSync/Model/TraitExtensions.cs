@@ -1,5 +1,5 @@
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace DorneBex.DataSync.Model
 {

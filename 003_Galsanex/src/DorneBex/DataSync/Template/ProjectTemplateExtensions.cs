@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 using Galsanex.Model;
 
 namespace DorneBex.DataSync.Template

@@ -1,5 +1,5 @@
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using GARRINIX.Positioning;
 
 namespace DorneBex.Gis.Devices
 {

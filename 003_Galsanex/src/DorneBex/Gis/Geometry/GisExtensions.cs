@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using Galsanex;
 using Galsanex.Model;
 using Galsanex.Properties;
+using GARRINIX.Geometry;
+using Galsanex.Data;
 
 namespace DorneBex.Gis.Geometry
 {

@@ -1,10 +1,10 @@
+using Galsanex.Storage.Model.Query;
 using Newtonsoft.Json;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Template;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Model.TraitData; using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 
 namespace Galsanex.Storage.Model.MetaData;
 

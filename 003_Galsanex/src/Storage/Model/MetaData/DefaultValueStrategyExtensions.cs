@@ -1,5 +1,5 @@
 using Galsanex.Properties;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.Storage.Model.MetaData;
 

@@ -3,11 +3,11 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Properties;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,6 +1,6 @@
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using CommunityToolkit.Mvvm.Input;
 
 namespace Galsanex.ViewModel.Configuration.Parameters;

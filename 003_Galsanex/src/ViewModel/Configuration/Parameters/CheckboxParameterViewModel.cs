@@ -2,8 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using DorneBex.Core;
-using DorneBex.Gis.Devices.Configurations;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using GARRINIX.Devices.Configurations;
 using CommunityToolkit.Mvvm.Input;
 
 namespace Galsanex.ViewModel.Configuration.Parameters;

@@ -1,8 +1,8 @@
 using System;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core.Units;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Devices.Configurations;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Configuration.Parameters

@@ -1,4 +1,4 @@
-using DorneBex.Gis.Devices.Hemisphere;
+using GARRINIX.Devices.Hemisphere;
 
 namespace Galsanex.ViewModel.Configuration.Parameters
 {

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core.Units;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Configuration.Parameters

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 
 namespace Galsanex.ViewModel.Configuration.Parameters
 {

@@ -1,4 +1,4 @@
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 
 namespace Galsanex.ViewModel.Configuration.Parameters
 {

@@ -2,9 +2,9 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
 using DorneBex.Core.Units;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Hemisphere;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.Configuration.Parameters

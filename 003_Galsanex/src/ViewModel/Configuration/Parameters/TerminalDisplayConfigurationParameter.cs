@@ -1,5 +1,5 @@
 using System;
-using DorneBex.Gis.Devices.Configurations;
+using GARRINIX.Devices.Configurations;
 
 namespace Galsanex.ViewModel.Configuration.Parameters
 {

@@ -1,6 +1,6 @@
+using GARRINIX.Geometry;
 namespace Galsanex.ViewModel.Map.Measuring;
 
-using Gis.Geometry;
 
 /// <summary>
 /// Geometry-only helpers that derive measurable point sequences and node labels from geometries.

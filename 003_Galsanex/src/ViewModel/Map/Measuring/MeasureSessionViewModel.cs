@@ -2,8 +2,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core.Units;
 using DorneBex.Gis.Units;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 

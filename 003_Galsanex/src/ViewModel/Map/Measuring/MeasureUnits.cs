@@ -1,8 +1,7 @@
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.Units;
-using DorneBex.Gis;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Locations;
+using Galsanex.ViewModel;
+using GARRINIX.Geometry; using Galsanex.Data;
 using DorneBex.Gis.Units;
 using System.Linq;
 using Galsanex.Model;

@@ -1,4 +1,4 @@
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using System;
 using System.Globalization;
 using System.Linq;

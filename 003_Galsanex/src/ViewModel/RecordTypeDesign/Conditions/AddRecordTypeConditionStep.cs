@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel.Filtering;
 
@@ -154,6 +154,6 @@ public class AddRecordTypeConditionStep : EditRecordTypeConditionStep, IRecordTy
         // removed too.
         await filter.ApplyFilters(FilterEditorViewModel.BuildTraitFilter());
 
-        await Host.ChangeStep(new SetRecordTypeConditionActionStep(Host));
+        await Host.UpdateCurrentStep(new EditConditionalActionsStep(Host));
     }
 }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.ViewModel.Filtering;
 
 namespace Galsanex.ViewModel.RecordTypeDesign.Conditions;

@@ -1,8 +1,8 @@
 using System;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.MetaData;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.RecordTypeDesign.Conditions;

@@ -1,7 +1,6 @@
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Template;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using Microsoft.Extensions.Logging;
-using Galsanex.ViewModel.Trait.Configuration;
 
 namespace Galsanex.ViewModel.RecordTypeDesign.Conditions;
 
@@ -11,7 +10,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign.Conditions;
 /// <param name="storage">The DataSync template storage.</param>
 /// <param name="logger">The logger.</param>
 /// <param name="analytics">The analytics service.</param>
-public class ConditionalStyleConfigurationControl(ITemplateStorage storage, ILogger logger, DorneBex.Core.IAnalytics analytics)
+public class ConditionalStyleConfigurationControl(ITemplateStorage storage, ILogger logger, Galsanex.Ioc.IAnalytics analytics)
     : ConditionalActionDataViewModel<StyleMetaData>
 {
     /// <inheritdoc />

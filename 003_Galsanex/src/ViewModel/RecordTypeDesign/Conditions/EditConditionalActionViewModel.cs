@@ -1,10 +1,8 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.DataSync.Model.MetaData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.MetaData;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Active = DorneBex.DataSync.Model.Logic.Active;
-using ActiveType = DorneBex.DataSync.Model.Logic.ActiveType;
 
 namespace Galsanex.ViewModel.RecordTypeDesign.Conditions;
 

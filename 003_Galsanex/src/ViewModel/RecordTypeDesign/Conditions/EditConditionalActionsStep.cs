@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.Mvvm.Notification;
+using Galsanex.Storage.Model.Logic;
+using Mvvm.Core.Notification;
 
 namespace Galsanex.ViewModel.RecordTypeDesign.Conditions;
 

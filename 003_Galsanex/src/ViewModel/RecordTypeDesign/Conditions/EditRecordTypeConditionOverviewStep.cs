@@ -4,18 +4,17 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync;
-using DorneBex.DataSync.ConditionalLogic;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.Mutable;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
-using ConditionalActionMetaData = DorneBex.DataSync.Model.MetaData.ConditionalActionMetaData;
-using RecordTypeTraitMetaData = DorneBex.DataSync.Model.MetaData.RecordTypeTraitMetaData;
+using ConditionalActionMetaData = Galsanex.Storage.Model.MetaData.ConditionalActionMetaData;
+using RecordTypeTraitMetaData = Galsanex.Storage.Model.MetaData.RecordTypeTraitMetaData;
 
 namespace Galsanex.ViewModel.RecordTypeDesign.Conditions
 {

@@ -1,5 +1,5 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.RecordTypeDesign.Conditions;

@@ -1,11 +1,11 @@
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using DorneBex.Core;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Net = System.Net;
 
 namespace Galsanex.ViewModel.RecordTypeDesign.Conditions;

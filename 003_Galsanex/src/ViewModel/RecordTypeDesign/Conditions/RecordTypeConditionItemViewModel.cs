@@ -1,9 +1,9 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Logic;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Template;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Logic;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 
 using System;

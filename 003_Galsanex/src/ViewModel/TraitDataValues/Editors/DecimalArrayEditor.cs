@@ -1,11 +1,10 @@
-using DorneBex.Core;
-using DorneBex.DataSync.ConditionalLogic;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitValueTypes;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitValueTypes;
 using Microsoft.Extensions.Logging;
 using System.Globalization;
 
@@ -19,7 +18,7 @@ public class DecimalArrayEditor : TraitDataArrayEditor<MutableDecimalTraitData, 
 		// Where the decimal separator is a comma, the full numeric input scope is used so the
 		// comma can be typed.
 		if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ",")
-			InputScope = DorneBex.DataSync.Model.MetaData.InputScope.NumericFull;
+			InputScope = Galsanex.Storage.Model.MetaData.InputScope.NumericFull;
 	}
 
 	public override bool HasDefaultEmptyEditor
@@ -114,7 +113,7 @@ public class DecimalTraitDataEditor : TraitDataArrayItemEditor<MutableDecimalTra
 		}
 
 		if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ",")
-			InputScope = DorneBex.DataSync.Model.MetaData.InputScope.NumericFull;
+			InputScope = Galsanex.Storage.Model.MetaData.InputScope.NumericFull;
 	}
 
 	#endregion // Construction

@@ -1,10 +1,10 @@
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using GeoLine = DorneBex.Gis.Geometry.Line3D;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.ViewModel;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
+using GeoLine = GARRINIX.Geometry.Line3D;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 

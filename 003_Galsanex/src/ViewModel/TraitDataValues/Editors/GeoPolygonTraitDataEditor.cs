@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.ViewModel;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
 using Newtonsoft.Json.Linq;
 using NetTopologySuite.Geometries;
 
@@ -17,7 +17,7 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
 {
     #region Members
 
-    private DorneBex.Gis.Geometry.Polygon3D _geometry;
+    private GARRINIX.Geometry.Polygon3D _geometry;
     private GnssPosition[] _points;
     private Polygon _polygon;
 
@@ -87,15 +87,15 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
             {
                 return;
             }
-            if (value is DorneBex.Gis.Geometry.Polygon3D poly)
+            if (value is GARRINIX.Geometry.Polygon3D poly)
             {
                 _geometry = poly;
             }
-            else if (value is DorneBex.Gis.Geometry.Polygon2D poly2)
+            else if (value is GARRINIX.Geometry.Polygon2D poly2)
             {
                 // A 2D polygon is lifted to 3D, keeping points that are already Point3D and giving
                 // the rest a Z of 0.
-                _geometry = new DorneBex.Gis.Geometry.Polygon3D(poly2.Rings.Select(
+                _geometry = new GARRINIX.Geometry.Polygon3D(poly2.Rings.Select(
                                                                                 r => r.Select(
                                                                                           p => p as Point3D
                                                                                               ?? new Point3D(p.X, p.Y, 0))
@@ -130,7 +130,7 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
         }
         // The bounding box is taken from the positions, with longitude as X and latitude as Y, in
         // min-X, min-Y, max-X, max-Y order.
-        var value = new DorneBex.DataSync.Model.TraitData.GeospatialValue(
+        var value = new Galsanex.Storage.Model.TraitData.GeospatialValue(
             Polygon.ToGeoJson(),
             JArray.FromObject(Points),
             Points.Min(m => m.Longitude),Points.Min(m => m.Latitude),
@@ -139,7 +139,7 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
         return true;
     }
 
-    private DorneBex.Gis.Geometry.Polygon3D CreatePolygonGeometry()
+    private GARRINIX.Geometry.Polygon3D CreatePolygonGeometry()
     {
         GnssPosition[] points = Points;
         if (points == null || points.Length == 0)
@@ -154,7 +154,7 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
             //close the poly so FirstOrDefault = LastOrDefault
             points = points.Append(points.FirstOrDefault()).ToArray();
         }
-        return new DorneBex.Gis.Geometry.Polygon3D(new List<Point3D>(points));
+        return new GARRINIX.Geometry.Polygon3D(new List<Point3D>(points));
     }
 
     #endregion

@@ -1,9 +1,9 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Microsoft.Extensions.Logging;
-using RecordValueEditor = Galsanex.ViewModel.TraitDataValues.RecordValueEditor;
+using RecordValueEditor = Galsanex.ViewModel.RecordValueEditor;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;
 

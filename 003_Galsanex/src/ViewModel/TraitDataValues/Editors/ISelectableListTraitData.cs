@@ -1,7 +1,7 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using CommunityToolkit.Mvvm.Input;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;

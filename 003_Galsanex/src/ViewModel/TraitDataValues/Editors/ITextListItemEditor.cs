@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Windows.Input;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;

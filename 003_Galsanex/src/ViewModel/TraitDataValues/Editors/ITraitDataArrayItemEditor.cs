@@ -1,5 +1,5 @@
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using System.Windows.Input;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;

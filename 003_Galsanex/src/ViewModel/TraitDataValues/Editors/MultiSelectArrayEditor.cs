@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;
@@ -111,7 +111,7 @@ public class MultiSelectArrayEditor : StringTraitDataArrayEditor, ISelectableLis
 	
 	public bool IsColored => false;
 
-	public DorneBex.DataSync.Model.MetaData.SelectListItem? AddCandidate => null;
+	public Galsanex.Storage.Model.MetaData.SelectListItem? AddCandidate => null;
 
 	#endregion
 	

@@ -1,14 +1,11 @@
 using System.Security.Cryptography;
-using Galsanex.ViewModel.Attachments;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model.Attachments;
-using DorneBex.DataSync.Model.Mutable;
+using Galsanex.Storage.Model.Mutable;
 using DynamicData;
-using DorneBex.DataSync.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using System.Text.Json;
-using Galsanex.ViewModel.Services;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
+using DorneBex.DataSync.Model; using Galsanex.Model;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;
 

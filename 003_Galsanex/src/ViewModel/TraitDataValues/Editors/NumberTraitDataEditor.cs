@@ -1,6 +1,6 @@
-using DorneBex.DataSync.Model.Mutable;
+using Galsanex.Storage.Model.Mutable;
 using Microsoft.Extensions.Logging;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,8 +8,8 @@ using System.Text;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core;
-using DorneBex.DataSync.Model.MetaData;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors
 {
@@ -20,7 +20,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
     /// </summary>
     public class NumberTraitDataEditor : TraitDataArrayItemEditor<
         MutableNumberTraitData,
-        DorneBex.DataSync.Model.TraitData.NumberTraitData,
+        Galsanex.Storage.Model.TraitData.NumberTraitData,
         long>
     {
         private readonly NumericTraitMetaData? _metaData;
@@ -99,7 +99,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
 
             if (MinValue < 0)
             {
-                InputScope ??= DorneBex.DataSync.Model.MetaData.InputScope.Number;
+                InputScope ??= Galsanex.Storage.Model.MetaData.InputScope.Number;
             }
         }
 
@@ -489,19 +489,19 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             return true;
         }
 
-        public static TraitDataEditor<MutableNumberTraitData> Create(IRecordValueEditor parent, DorneBex.DataSync.Model.TraitData.NumberTraitData? numberTraitData)
+        public static TraitDataEditor<MutableNumberTraitData> Create(IRecordValueEditor parent, Galsanex.Storage.Model.TraitData.NumberTraitData? numberTraitData)
         {
             // A null ValueType is cast as 0. Unknown types are logged and fall back to a plain
             // number editor.
-            var valueType = (DorneBex.DataSync.Model.TraitValueTypes.NumberValueTypes)(parent.Trait.ValueType ?? 0);
+            var valueType = (Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes)(parent.Trait.ValueType ?? 0);
             var data = numberTraitData is not null ? new MutableNumberTraitData(numberTraitData) : new MutableNumberTraitData(parent.Trait, null, []);
 
             return valueType switch
             {
-                DorneBex.DataSync.Model.TraitValueTypes.NumberValueTypes.Number => new NumberTraitDataEditor(parent, data),
-                DorneBex.DataSync.Model.TraitValueTypes.NumberValueTypes.Rating => new RatingTraitDataEditor(parent, data),
-                DorneBex.DataSync.Model.TraitValueTypes.NumberValueTypes.NumberArray => new NumberArrayEditor(parent, data),
-                DorneBex.DataSync.Model.TraitValueTypes.NumberValueTypes.Sequence => new SequenceNumberTraitDataEditor(parent, data),
+                Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Number => new NumberTraitDataEditor(parent, data),
+                Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Rating => new RatingTraitDataEditor(parent, data),
+                Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.NumberArray => new NumberArrayEditor(parent, data),
+                Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Sequence => new SequenceNumberTraitDataEditor(parent, data),
                 _ => OnError()
             };
 

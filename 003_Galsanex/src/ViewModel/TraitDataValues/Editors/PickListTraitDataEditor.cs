@@ -1,9 +1,9 @@
-using DorneBex.DataSync.Model.Mutable;
+using Galsanex.Storage.Model.Mutable;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galsanex.ViewModel.TraitDataValues;
+using Galsanex.ViewModel.TraitDataValues; using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors

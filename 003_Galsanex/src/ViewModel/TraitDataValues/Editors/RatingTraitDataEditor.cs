@@ -1,6 +1,6 @@
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.DataSync.Model.Mutable;
+using Galsanex.Storage.Model.Mutable;
 using System.Threading.Tasks;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors
@@ -32,7 +32,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
           DisabledKeys.Add(key);
       }
     }
-    readonly DorneBex.DataSync.Model.MetaData.NumericTraitMetaData _metaData;
+    readonly Galsanex.Storage.Model.MetaData.NumericTraitMetaData _metaData;
 
     /// <summary>
     /// The Minimum value allowed

@@ -4,22 +4,21 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using Humanizer;
-using DorneBex.Core;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Extensions;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;
 
-public class RelatedTableEditor(DataTraitType dataTrait) : TraitDataEditor<MutableLinkTraitData>, ISearchViewModelParent
+public class RelatedTableEditor(IRecordValueEditor parent, MutableLinkTraitData data) : TraitDataEditor<MutableLinkTraitData>(parent, data), ISearchViewModelParent
 {
-    private readonly string _relatedTableRecordTypeId = dataTrait.RelatedTableRecordTypeId;
+    private readonly string _relatedTableRecordTypeId = parent.RecordTypeTrait.RelatedRecordTypeId ?? data.Trait.RelatedRecordTypeId;
     private List<Record> _added;
     private AsyncRelayCommand _addNewDataCommand;
     private bool _initialized;

@@ -1,7 +1,7 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel;
 

@@ -1,13 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.DataSync.IO.ViewModel;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.Records;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis;
-using DorneBex.Mvvm.ViewModel;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using System.Collections;
 using System.Collections.ObjectModel;

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;
 

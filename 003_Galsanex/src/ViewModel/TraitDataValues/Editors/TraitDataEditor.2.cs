@@ -1,3 +1,15 @@
+using CommunityToolkit.Mvvm.Input;
+using Galsanex.Model;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData;
+using Microsoft.Extensions.Logging;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Windows.Input;
+using DorneBex.Mvvm.ViewModel;
 namespace Galsanex.ViewModel.TraitDataValues.Editors;
 
 /// <summary>
@@ -379,6 +391,11 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
     ///     Trait edited by this editor
     /// </summary>
     public Trait Trait => Parent.Trait;
+
+    /// <summary>
+    ///     Name the record type shows for the edited trait
+    /// </summary>
+    public string TraitName => RecordTypeTrait.GetTraitName();
 
     /// <summary>
     ///     Description of the field

@@ -1,6 +1,6 @@
 using System;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 

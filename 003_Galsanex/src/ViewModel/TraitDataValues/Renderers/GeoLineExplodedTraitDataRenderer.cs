@@ -1,7 +1,7 @@
 using System;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using GARRINIX.Geometry;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 using Galsanex.Data;
@@ -13,7 +13,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 /// Renders one part of a line, its length or its WKT text, chosen by the exploded index given at
 /// construction.
 /// </summary>
-[TraitDataValueRenderer(AssociatedTypes = [typeof(GeoLineTraitData)], SelectionPriority = 1)]
+[TraitDataValueRenderer(AssociatedTypes = [typeof(GeoSpatialTraitData)], SelectionPriority = 1)]
 public class GeoLineExplodedTraitDataRenderer : GeoLineTraitDataRenderer
 {
     private readonly GeoLineExplodedIndexes _explodedIndex;

@@ -2,11 +2,11 @@
 
 using System;
 using System.Linq;
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 using Galsanex.Data;
 using Galsanex.Model;
@@ -16,9 +16,9 @@ using Galsanex.Model;
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 
 /// <summary>
-/// Priority 2 against 1 for the exploded renderer, with both bound to GeoLineTraitData.
+/// Priority 2 against 1 for the exploded renderer, with both bound to the line data (GeoSpatialTraitData).
 /// </summary>
-[TraitDataValueRenderer(AssociatedTypes = [typeof(GeoLineTraitData)], SelectionPriority = 2)]
+[TraitDataValueRenderer(AssociatedTypes = [typeof(GeoSpatialTraitData)], SelectionPriority = 2)]
 public class GeoLineTraitDataRenderer : GeoSpatialTraitDataRenderer
 {
     public GeoLineTraitDataRenderer(RecordData<GeoSpatialTraitData> recordData, IProjectStorage storage, ILogger logger, int index = 0)

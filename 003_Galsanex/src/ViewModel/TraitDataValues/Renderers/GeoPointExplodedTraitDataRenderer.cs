@@ -1,9 +1,9 @@
 using DorneBex.Core.Units;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.ViewModel;
+using GARRINIX.CoordinateSystems;
+using GARRINIX.Geometry;
 using DorneBex.Gis.Units;
 using Microsoft.Extensions.Logging;
 using Galsanex.Data;

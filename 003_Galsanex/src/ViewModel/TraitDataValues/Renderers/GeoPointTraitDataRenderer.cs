@@ -1,10 +1,10 @@
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using GARRINIX.Geometry; using Galsanex.Data;
+using GARRINIX.Positioning;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.ViewModel.TraitDataValues.Editors;

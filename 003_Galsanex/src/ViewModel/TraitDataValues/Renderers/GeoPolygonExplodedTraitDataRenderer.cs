@@ -1,6 +1,6 @@
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using GARRINIX.Geometry;
 using Microsoft.Extensions.Logging;
 using Galsanex.Data;
 using Galsanex.Model;

@@ -1,9 +1,9 @@
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 

@@ -1,8 +1,8 @@
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync.IO; using Galsanex.Services;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitValueTypes;
+using GARRINIX.Devices;
+using GARRINIX.Geometry; using Galsanex.Data;
 
 using Microsoft.Extensions.Logging;
 
@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Galsanex.Model;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -1,9 +1,8 @@
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitData.Geospatial;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
+using DorneBex.DataSync.IO; using Galsanex.Services;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using GARRINIX.Devices;
+using GARRINIX.Geometry; using Galsanex.Data;
 
 using Microsoft.Extensions.Logging;
 
@@ -11,7 +10,7 @@ using System;
 using System.Threading.Tasks;
 
 using Galsanex.Model;
-using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map; using Galsanex;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

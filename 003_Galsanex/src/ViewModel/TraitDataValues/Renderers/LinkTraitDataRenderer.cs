@@ -1,10 +1,9 @@
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.MetaData.Values;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.Mvvm;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitValueTypes;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 
 using Microsoft.Extensions.Logging;
 

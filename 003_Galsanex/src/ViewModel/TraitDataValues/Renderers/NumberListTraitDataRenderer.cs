@@ -1,9 +1,10 @@
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 
 using Microsoft.Extensions.Logging;
 
 using System.Globalization;
+using Galsanex.Model;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -1,13 +1,13 @@
-using DorneBex.DataSync.IO;
-using DorneBex.DataSync.MetaData.Values;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitValueTypes;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitValueTypes;
 
 using Microsoft.Extensions.Logging;
 
 using System.Globalization;
 using System.Threading.Tasks;
+using Galsanex.Model;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -1,5 +1,8 @@
-using DorneBex.DataSync.Model.Query;
+using Galsanex.Storage.Model.Query;
 using Galsanex.Model;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitData;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

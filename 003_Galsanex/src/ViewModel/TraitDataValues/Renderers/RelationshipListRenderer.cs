@@ -1,5 +1,6 @@
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Model;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

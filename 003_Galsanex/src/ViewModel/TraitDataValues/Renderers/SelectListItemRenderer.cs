@@ -1,4 +1,7 @@
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.TraitData;
+using Microsoft.Extensions.Logging;
+using System.ComponentModel;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -1,7 +1,10 @@
 using System.Diagnostics.CodeAnalysis;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Template;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using Galsanex.Model;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitData;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

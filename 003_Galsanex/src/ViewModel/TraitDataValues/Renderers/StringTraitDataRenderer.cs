@@ -1,6 +1,7 @@
-using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.DataSync.Model.TraitData;
+using Galsanex.Storage.Model.TraitValueTypes;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Galsanex.Model;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -1,4 +1,7 @@
 using Galsanex.Model;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitData;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -1,8 +1,7 @@
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.DataSync.ConditionalLogic;
-using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using DorneBex.Mvvm; using Mvvm.Core;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
@@ -101,6 +100,7 @@ public abstract partial class TraitDataRenderer : ViewModelBase, ITraitDataRende
     public RecordData RecordData { get; }
     public Trait Trait => RecordData.Trait;
     public RecordTypeTrait RecordTypeTrait => RecordData.RecordTypeTrait;
+    public virtual string TraitName => RecordTypeTrait.GetTraitName();
     public ITraitData TraitData => RecordData.TraitData;
     IRecord ITraitDataRenderer.Record => Record;
     public Record Record => RecordData.Record;

@@ -55,11 +55,13 @@ namespace DorneBex.Mvvm.ViewModel
         public static ProgressMessage Create(Uri uri) => new ProgressMessage(uri);
 
         /// <summary>
-        /// Creates a progress, shows it and returns it once the show request is sent.
+        /// Creates a progress, shows it and returns it once the show request is sent. With
+        /// <paramref name="isCancellable"/> and no token source of its own it gets one, so its
+        /// cancel button works.
         /// </summary>
-        public static async Task<ProgressMessage> ShowAsync(string title = null, bool useProgressDialog = false, CancellationTokenSource cancellationTokenSource = null)
+        public static async Task<ProgressMessage> ShowAsync(string title = null, ProgressValue progress = null, bool useProgressDialog = false, CancellationTokenSource cancellationTokenSource = null, bool isCancellable = false)
         {
-            var message = new ProgressMessage(title, null, useProgressDialog, cancellationTokenSource);
+            var message = new ProgressMessage(title, progress, useProgressDialog, cancellationTokenSource ?? (isCancellable ? new CancellationTokenSource() : null));
             await message.Show().ConfigureAwait(false);
             return message;
         }
@@ -118,6 +120,11 @@ namespace DorneBex.Mvvm.ViewModel
                 CancellationTokenSource.Cancel();
             return Hide();
         }
+
+        /// <summary>
+        /// Hides the progress.
+        /// </summary>
+        public Task DismissAsync() => Hide();
 
         public async ValueTask DisposeAsync()
         {

@@ -4,6 +4,8 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DorneBex.Mvvm.ViewModel
 {
@@ -17,6 +19,20 @@ namespace DorneBex.Mvvm.ViewModel
         /// Messenger used for broadcasts; the application-wide weak-reference messenger by default.
         /// </summary>
         protected IMessenger MessengerInstance { get; set; } = WeakReferenceMessenger.Default;
+
+        protected ViewModelBase()
+        {
+        }
+
+        protected ViewModelBase(ILogger logger)
+        {
+            Logger = logger ?? NullLogger.Instance;
+        }
+
+        /// <summary>
+        /// The log of this view model; a logger that drops everything until one is given.
+        /// </summary>
+        public ILogger Logger { get; set; } = NullLogger.Instance;
 
         /// <summary>
         /// Raises PropertyChanged for the given property (the calling member when omitted).

@@ -13,6 +13,14 @@ namespace Mvvm.Core.ViewModel
     {
         private T _message;
 
+        protected ScreenViewModel()
+        {
+        }
+
+        protected ScreenViewModel(Microsoft.Extensions.Logging.ILogger logger) : base(logger)
+        {
+        }
+
         /// <inheritdoc />
         public T Message
         {

@@ -25,6 +25,14 @@ namespace Mvvm.Core.ViewModel
         private int _cleanedUp;
         private int _disposed;
 
+        protected ViewModel()
+        {
+        }
+
+        protected ViewModel(Microsoft.Extensions.Logging.ILogger logger) : base(logger)
+        {
+        }
+
         public void Dispose()
         {
             // The first caller wins; a second Dispose returns at once, so Dispose(true) runs at

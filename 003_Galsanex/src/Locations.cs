@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Galsanex.Model;
+using Galsanex.Storage;
 using Galsanex.Storage.Model;
 using Galsanex.Subscription;
 using Xamarin.Essentials;

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using NLog;
 using System;
 using System.Threading.Tasks;
-using LorroMex.Units;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;

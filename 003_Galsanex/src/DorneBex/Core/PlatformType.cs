@@ -1,0 +1,13 @@
+namespace DorneBex.Core
+{
+    /// <summary>
+    /// The platform names the cloud services know.
+    /// </summary>
+    public enum PlatformType
+    {
+        Android,
+        iOS,
+        Windows,
+        MacOS,
+    }
+}

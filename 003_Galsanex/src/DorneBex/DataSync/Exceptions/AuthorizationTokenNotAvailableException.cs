@@ -1,0 +1,21 @@
+using System;
+
+namespace DorneBex.DataSync.Exceptions
+{
+    /// <summary>
+    /// The cloud sync could not get an authorization token: either no user is signed in, or
+    /// getting the token failed (possibly only for now, see <see cref="IsTransient"/>).
+    /// </summary>
+    public class AuthorizationTokenNotAvailableException : Exception
+    {
+        public AuthorizationTokenNotAvailableException(bool userNotLoggedIn, string message, Exception? innerException = null)
+            : base(message, innerException)
+        {
+            UserNotLoggedIn = userNotLoggedIn;
+        }
+
+        public bool UserNotLoggedIn { get; }
+
+        public bool IsTransient { get; init; }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using DorneBex.WebApi.Shared.Models.Enums;
+using Galsanex.Model;
+using Galsanex.Subscription;
+
+namespace DorneBex.Licensing.Subscription.EventArgs
+{
+    /// <summary>
+    /// The licence assignments of one product: acquiring and releasing licences on this device.
+    /// </summary>
+    public interface ILicenseAssignmentManager
+    {
+        TargetProduct TargetProduct { get; }
+
+        event EventHandler<SelectedLicenseChangedEventArgs> SelectedLicenseChanged;
+
+        event EventHandler<AcquireLicenseEventArgs> AcquireLicenseCompleted;
+
+        /// <summary>
+        /// Gets a licence token for the assignment and selects it; null when no token came back.
+        /// </summary>
+        Task<LicenseToken> AcquireAndActivateLicense(LicenseAssignment licenseAssignment);
+
+        /// <summary>
+        /// Releases the licence on a device, this one when no device id is given.
+        /// </summary>
+        Task DeactivateLicenseAsync(LicenseAssignment licenseAssignment, string deviceId = null);
+
+        Task FetchAndMergeLicenseAssignmentsAsync(UserAccount userAccount);
+
+        Task<IEnumerable<DeviceDetails>> FetchDevicesAsync(LicenseAssignment licenseAssignment);
+
+        void MarkLicenseTokenAsStale();
+    }
+}
