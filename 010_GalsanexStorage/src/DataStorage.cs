@@ -17,6 +17,7 @@ using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Template;
 
 #nullable enable
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Galsanex.Storage.Migration")]
 
 namespace Galsanex.Storage
 {

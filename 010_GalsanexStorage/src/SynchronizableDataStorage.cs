@@ -193,6 +193,18 @@ namespace Galsanex.Storage
         }
 
         /// <inheritdoc />
+        public bool SyncingPaused
+        {
+            get => _syncingPaused;
+            set => UpdateSyncingPaused(value);
+        }
+
+        /// <summary>
+        /// True while records or attachments are waiting to be pushed.
+        /// </summary>
+        public bool HasPendingPushData => PendingPushOperations + PendingAttachmentPushOperations > 0;
+
+        /// <inheritdoc />
         public async Task Reinitialize()
         {
             Logger.Warn("Re-initializing " + ActiveDatabaseName);

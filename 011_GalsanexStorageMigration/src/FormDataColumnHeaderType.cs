@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Galsanex.Storage.Model.Helpers;
-using Galsanex.Storage.Model.Traits;
 
 namespace Galsanex.Storage.Migration
 {

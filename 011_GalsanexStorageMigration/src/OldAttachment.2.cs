@@ -2,8 +2,7 @@ using SQLite;
 
 namespace Galsanex.Storage.Migration;
 
-[Table("attachment")]
-public partial class OldAttachment : OldModel
+public partial record OldAttachment
 {
     /// <summary>
     /// Plain path column, read separately from the "path" column mapped to EncryptFilePath.
@@ -13,9 +12,6 @@ public partial class OldAttachment : OldModel
 
     [Column("path")]
     public string EncryptFilePath { get; set; }
-
-    [Column("data")]
-    public byte[] ByteData { get; set; }
 
     [Column("file_type")]
     public AttachmentFileType FileType { get; set; }

@@ -7,7 +7,7 @@ namespace Galsanex.Storage.Migration
     /// Table entry for the attachments associated with a record.
     /// </summary>
     [Table("Attachment")]
-    public record OldAttachment : OldBaseModel
+    public partial record OldAttachment : OldBaseModel
     {
         /// <summary>
         /// Held as base64 text. ByteData decodes it on every read, throwing when the text is null

@@ -8,35 +8,13 @@ namespace Galsanex.Storage.Migration;
 /// The persisted representation for the Attachment record, so that the file can be shared as an attachment
 /// for a TraitData linked field.
 /// </summary>
-public sealed class OldAttachmentRecord
+public sealed partial class OldAttachmentRecord
 {
-    /// <summary>
-    ///  Gets or sets the name that will be displayed for the attachment
-    /// </summary>
-    [JsonProperty("name")]
-    public string Name { get; set; }
-
     /// <summary>
     /// Gets or sets the path to the file source for the attachment
     /// </summary>
     [JsonProperty("path")]
     public string FilePath { get; set; }
-
-    /// <summary>
-    /// Gets or sets the thumbnail of the attachment
-    /// </summary>
-    [JsonProperty("thumbnail")]
-    public string Thumbnail { get; set; }
-
-    /// <summary>
-    /// Deserialize the content of the database to the instance
-    /// </summary>
-    /// <param name="data">The bytes from the database</param>
-    public static OldAttachmentRecord Deserialize(byte[] data)
-    {
-        // Bytes are read as UTF-8 JSON. A null array throws here, before any JSON is parsed.
-        return Deserialize(Encoding.UTF8.GetString(data));
-    }
 
     /// <summary>
     /// Deserialize the content of the database to the instance

@@ -3,7 +3,7 @@ using System.Text;
 
 namespace Galsanex.Storage.Migration
 {
-    public class OldAttachmentRecord
+    public partial class OldAttachmentRecord
     {
         public OldAttachmentRecord(string name, byte[] thumbnail = null)
         {

@@ -15,7 +15,7 @@ namespace Galsanex.Storage.Migration
     /// related to the legacy entity 'Form'. This model is meant to migrate to a model called 'Record'.
     /// </summary>
     [Table("FormData")]
-    internal record class OldFormData : OldBaseModel
+    internal partial record class OldFormData : OldBaseModel
     {
         #region Private Properties
         /// <summary>

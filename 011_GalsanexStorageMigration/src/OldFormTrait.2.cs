@@ -7,33 +7,8 @@ using Galsanex.Storage.Model.TraitData;
 
 namespace Galsanex.Storage.Migration;
 
-[Table("form_trait")]
-public partial class OldFormTrait : OldModel, IDataGrouping
+partial record OldFormTrait : IDataGrouping
 {
-    [Column("form_id")] public string FormId
-    {
-        get;
-        set;
-    }
-
-    [Column("trait_id")] public string TraitId
-    {
-        get;
-        set;
-    }
-
-    [Column("sort_order")] public int SortOrder
-    {
-        get;
-        set;
-    }
-
-    [Column("metadata")] public string MetaData
-    {
-        get;
-        set;
-    }
-
     public RecordTypeTrait ToRecordTypeTrait(Func<string, Trait> lookupTrait, Func<string, RecordType> lookup)
     {
         var form = lookup(FormId);

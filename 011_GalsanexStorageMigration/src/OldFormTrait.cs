@@ -9,6 +9,7 @@ using Galsanex.Storage.Model.Helpers;
 using Galsanex.Storage.Model.Logic;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.Query;
+using Galsanex.Models;
 
 namespace Galsanex.Storage.Migration
 {
@@ -17,7 +18,7 @@ namespace Galsanex.Storage.Migration
     /// template and subsection state held in the migration data.
     /// </summary>
     [TableAttribute("FormTrait")]
-    internal record OldFormTrait : OldBaseModel
+    internal partial record OldFormTrait : OldBaseModel
     {
         private string? _formId;
 

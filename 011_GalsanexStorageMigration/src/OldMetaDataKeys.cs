@@ -83,6 +83,14 @@ namespace Galsanex.Storage.Migration
             return JsonConvert.DeserializeObject<T>(serialized);
         }
 
+        /// <summary>
+        /// Reads metadata JSON stored in an old column.
+        /// </summary>
+        public static MetaData ToMetaData(this string serialized)
+        {
+            return JsonConvert.DeserializeObject<MetaData>(serialized, new MetaDataSerializer());
+        }
+
         public static string[] GetHiddenRelationships(this MetaData form)
         {
             if (form == null)

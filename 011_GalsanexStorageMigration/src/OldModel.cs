@@ -5,7 +5,7 @@ namespace Galsanex.Storage.Migration
     /// <summary>
     /// Base data model for all data model objects.  Provides the "id" field.
     /// </summary>
-    public record OldModel
+    public partial record OldModel
     {
         /// <summary>
         /// Values are stored as given. Id and UserId normalize on every read, while RawId returns

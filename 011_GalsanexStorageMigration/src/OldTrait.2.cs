@@ -7,28 +7,9 @@ using Galsanex.Storage.Template;
 
 namespace Galsanex.Storage.Migration;
 
-[Table("trait")]
-public partial class OldTrait : OldModel
+partial record OldTrait
 {
-    [Column("name")] public string Name
-    {
-        get;
-        set;
-    }
-
-    [Column("description")] public string Description
-    {
-        get;
-        set;
-    }
-
     [Column("category")] public string Category
-    {
-        get;
-        set;
-    }
-
-    [Column("value_type")] public TraitTypes ValueType
     {
         get;
         set;
@@ -47,12 +28,6 @@ public partial class OldTrait : OldModel
     }
 
     [Column("required")] public bool IsRequired
-    {
-        get;
-        set;
-    }
-
-    [Column("metadata")] public string MetaData
     {
         get;
         set;
@@ -108,7 +83,7 @@ public partial class OldTrait : OldModel
     /// Equality needs the base equality and the same value type. GetHashCode adds both hashes to
     /// match.
     /// </summary>
-    public override bool Equals(object obj)
+    public virtual bool Equals(OldTrait obj)
     {
         if (!(obj is OldTrait other))
         {

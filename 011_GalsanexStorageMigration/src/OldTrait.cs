@@ -14,7 +14,7 @@ namespace Galsanex.Storage.Migration
     /// Maps rows of the old "Trait" table; ToTrait turns each row into the current Trait model.
     /// </summary>
     [Table("Trait")]
-    internal record OldTrait : OldBaseModel
+    internal partial record OldTrait : OldBaseModel
     {
         /// <summary>
         /// The abbreviation for the trait.
@@ -49,7 +49,7 @@ namespace Galsanex.Storage.Migration
         /// </summary>
         /// <param name="sqLiteAsyncConnection">The <see cref="SQLiteAsyncConnection"/> to use for data access.</param>
         /// <returns>A task whose result is the <see cref="Trait"/> and an <see cref="IList{TemplateData}"/> of the data that was converted.</returns>
-        public async Task<(Trait trait, IList<TemplateData> selectableValues)> ToTrait(SQLiteAsyncConnection sqLiteAsyncConnection)
+        public async Task<(Trait trait, IList<TemplateData> data)> ToTrait(SQLiteAsyncConnection sqLiteAsyncConnection)
         {
             // Convert the MetaData
             (TraitMetaData? metaData, List<TemplateData>? selectableValues, MetaData? oldMeta) = await ConvertMetaData(MetaData, sqLiteAsyncConnection);

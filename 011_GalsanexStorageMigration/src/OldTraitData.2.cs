@@ -5,15 +5,8 @@ using Galsanex.Storage.Model.Entity;
 
 namespace Galsanex.Storage.Migration;
 
-public partial class OldTraitData : OldModel
+public partial record OldTraitData
 {
-    [Column("form_data_id")]
-    public string FormDataId
-    {
-        get;
-        set;
-    }
-
     [Column("form_trait_id")]
     public string FormTraitId
     {
@@ -48,9 +41,4 @@ public partial class OldTraitData : OldModel
         get;
         set;
     }
-
-    /// <summary>
-    /// String values win over long string values; when both are null the display value is null.
-    /// </summary>
-    public string DisplayValue => StringValue ?? LongStringValue;
 }

@@ -2,7 +2,7 @@ using SQLite;
 
 namespace Galsanex.Storage.Migration
 {
-    public record OldTraitData : OldBaseModel
+    public partial record OldTraitData : OldBaseModel
     {
         /// <summary>
         /// Ids are normalized on every read, while the raw stored value stays in the field.

@@ -12,6 +12,8 @@ using System.Threading.Tasks;
 using Microsoft.Datasync.Client.Offline;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Galsanex.Storage.Model.Helpers;
 using SQLite;
 using Galsanex.Shared;
 using Galsanex.Storage.Model;
@@ -62,7 +64,7 @@ public partial class StorageFormatMigration
         var (storage, _) = StorageHelper.CreateGenericMigrationStorageInfo(destinationPath, user);
         // The destination is created before the source is checked. If the source is invalid, the
         // new file may be left behind.
-        await newStorage.Create(storage, user, null, includeDefaults: false);
+        await newStorage.Create(storage, user, null, isEmpty: true);
         // The source is opened read-only, so migration never changes the old database.
         var sourceConnection = new SQLiteAsyncConnection(sourcePath, SQLiteOpenFlags.ReadOnly, true);
         try
@@ -277,6 +279,46 @@ public partial class StorageFormatMigration
             logger.Debug($"Migrated {total} {typeof(TIn).Name}");
         }
         return dict;
+    }
+
+    /// <summary>
+    /// Stores one converted page: its rows go into the store in one batch and are queued for
+    /// upload, then BatchUpsert writes the links of the records. If a page of traits fails (a
+    /// related record type that is not there yet), they are inserted one by one and the ones that
+    /// still fail are retried by TryInsertTraitsWithForeignKeyFailures.
+    /// </summary>
+    private static async Task DeferredBatchInsert<TIn, TOut>(SQLiteAsyncConnection sourceConnection, DataStorage newStorage,
+        List<TOut> batch, IDebugLogger logger)
+        where TIn : OldModel, new()
+        where TOut : GalsanexObject
+    {
+        var tableName = batch[0].EntityType.ToTableName();
+        var serializer = JsonSerializer.Create(JsonSerializeHelper.SerializerSettings);
+        try
+        {
+            await newStorage.Store.UpsertAsync(tableName,
+                batch.Select(o => JObject.FromObject(o.ToEntity(newStorage.CurrentUser?.Id, ChangeType.Insert), serializer)), true);
+        }
+        catch (Exception e) when (batch is List<Trait> traits)
+        {
+            logger.Warn($"Batch insert of {typeof(TIn).Name} failed, inserting one at a time", e);
+            var failedTraits = new List<Trait>();
+            foreach (var trait in traits)
+            {
+                try
+                {
+                    await newStorage.Insert(trait);
+                }
+                catch (Exception)
+                {
+                    failedTraits.Add(trait);
+                }
+            }
+            await TryInsertTraitsWithForeignKeyFailures(failedTraits, newStorage, sourceConnection);
+            return;
+        }
+        await newStorage.BatchUpsertOperations(tableName, batch);
+        await newStorage.BatchUpsert(batch, false);
     }
 
     private static async Task<Dictionary<string, RecordType>> MigrateForms(SQLiteAsyncConnection sourceConnection,
@@ -684,8 +726,7 @@ public partial class StorageFormatMigration
                     newStorage.Logger.Warn("Failed to lookup target subsection record for " + sub.Record.Name + " " + sub.Trait.FormDataId + " -> " + sub.Trait.ValueId);
                     continue;
                 }
-                var updatedForm = form with { };
-                updatedForm.SubsectionParentId = sub.Record.Id;
+                var updatedForm = form with { SubsectionParentId = sub.Record.Id };
 
                 updated.Add(updatedForm);
             }
@@ -872,7 +913,7 @@ public partial class StorageFormatMigration
                 var linkTrait = current.FirstOrDefault(f => f.Key.TraitId == link.Key.TraitId);
                 if (!(linkTrait.Value is LinkTraitData linkTraitData))
                 {
-                    linkTraitData = new LinkTraitData(data.Traits[link.Key.TraitId], linkedRecord, null);
+                    linkTraitData = new LinkTraitData(data.Traits[link.Key.TraitId], linkedRecord, (string)null);
                     var traitKey = data.FormTraits.Values.First(f =>
                         f.RecordTypeId 
                             == targetRecord.RecordTypeId

@@ -1,10 +1,7 @@
 using SQLite;
 using System.IO;
 using Galsanex.Storage.Model;
-using Galsanex.Storage.Model.Entites;
-using Galsanex.Storage.Model.Entites.Values;
 using Galsanex.Storage.Model.Helpers;
-using Galsanex.Storage.Model.Traits;
 
 namespace Galsanex.Storage.Migration
 {
@@ -22,7 +19,7 @@ namespace Galsanex.Storage.Migration
             var filename = Path.GetFileName(filepath);
             // A null user falls back to the local user, so the returned user is never null.
             user ??= ProjectUser.LocalUser;
-            var storageInfo = new LocalStorageInfo(filename, LocalStorageInfo.UnlicensedSubscriptionId, GalsanexId.New(), true, filepath, user.Id, null, null, LocalStorageInfo.LocalUri);
+            var storageInfo = new LocalStorageInfo(filename, LocalStorageInfo.UnlicensedSubscriptionId, GalsanexId.New(), true, filepath, user.Id, null, null, ServiceUri: LocalStorageInfo.LocalUri);
 
             return (storageInfo, user);
         }

@@ -19,6 +19,10 @@ namespace Galsanex.Storage.Model
         Date = 10,
         Time = 11,
         LinkList = 12,
+        List = 13,
+        SelectList = 14,
+        FormData = 15,
+        Form = 16,
     }
 }
 

@@ -45,6 +45,8 @@ namespace Galsanex.Storage
         Task PullTable<T>() where T : GalsanexData;
         Task Push();
         void UpdateSyncingPaused(bool syncingPaused);
+        bool SyncingPaused { get; set; }
+        bool HasPendingPushData { get; }
         Task PushAttachments(bool deleteLocalCopyAfterUpload);
         Task PullTemplateAsync();
         Task<long> GetPendingPullCount(CancellationToken token);

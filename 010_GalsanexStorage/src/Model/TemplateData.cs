@@ -32,6 +32,8 @@ public record TemplateData : GalsanexData
         Index = index;
     }
 
+    public static TemplateData CreateProjectHierarchyLevel(RecordType recordType, int level) => new(TemplateDataType.ProjectHierarchy, recordTypeId: recordType.Id, index: level);
+
     public TemplateDataType DataType
     {
         get => _dataType;

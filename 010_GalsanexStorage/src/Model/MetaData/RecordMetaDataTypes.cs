@@ -26,7 +26,7 @@ namespace Galsanex.Storage.Model.MetaData
         public bool? StyleOverrideable { get; init; }
 
         [JsonProperty("isTask", NullValueHandling = NullValueHandling.Ignore)]
-        public bool IsTask { get; init; }
+        public bool? IsTask { get; init; }
 
         [JsonProperty("hiddenTypes", NullValueHandling = NullValueHandling.Ignore)]
         public string[] HiddenTypes { get; init; }
@@ -97,7 +97,7 @@ namespace Galsanex.Storage.Model.MetaData
         public LabelOffsetData LabelOffset { get; init; }
 
         [JsonProperty("taskCompleted", NullValueHandling = NullValueHandling.Ignore)]
-        public DateTimeOffset? TaskCompletionDate { get; init; }
+        public long? TaskCompletionDate { get; init; }
 
         [JsonProperty("bulkAddParent", NullValueHandling = NullValueHandling.Ignore)]
         public bool? IsBulkAddParent { get; init; }

@@ -5,7 +5,7 @@ using TraitData;
 /// <summary>
 /// An editable copy of trait data (see <see cref="MutableTraitData{T}"/>).
 /// </summary>
-public interface IMutableTraitData : IMutableGalsanexObject
+public interface IMutableTraitData : IMutableGalsanexObject, ITraitData
 {
     Trait Trait { get; set; }
     string TraitId { get; }
