@@ -117,7 +117,7 @@ public sealed class AppProgressHelper
 			}
 
 			IViewModel? viewModel = e.Request.Message.GetViewModel()
-				?? DorneBex.Mvvm.Mvvm.Current.Ioc.Get(e.Request.Message.GetViewModelType()) as IViewModel;
+				?? System.Mvvm.Current.Ioc.Get(e.Request.Message.GetViewModelType()) as IViewModel;
 
 			if(viewModel is null)
 			{
@@ -195,7 +195,7 @@ public sealed class AppProgressHelper
 	/// <summary>
 	/// Handles the change in progress and notifies all attached helpers.
 	/// </summary>
-	private async ValueTask WhenProgressChanges([AllowNull] Progress progress)
+	private async Task WhenProgressChanges([AllowNull] Progress progress)
 	{
 		if(_attachedNotifiers.Count == 0)
 		{

@@ -49,7 +49,7 @@ public static class AppSettingsExtensions
 	{
 		return appSettings.ObserveSettingChanged<T>(getValue).SubscribeAsync(async ((AsyncEventArgs Args, T Value) e) =>
 		{
-			await e.Args.HandleAsync(() => handler(e.Value));
+			await e.Args.HandleAsync(() => handler(e.Value).AsTask());
 		});
 	}
 
@@ -57,7 +57,7 @@ public static class AppSettingsExtensions
 	{
 		return appSettings.ObserveSettingChanged<T>(getValue).SubscribeAsync(async ((AsyncEventArgs Args, T Value) e) =>
 		{
-			await e.Args.HandleAsync(() => handler(e.Value));
+			await e.Args.HandleAsync(() => handler(e.Value).AsTask());
 		});
 	}
 

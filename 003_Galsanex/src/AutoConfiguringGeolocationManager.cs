@@ -8,8 +8,8 @@ using GARRINIX.Devices.Ublox;
 using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
-using HemisphereUpdateRateConfiguration = DorneBex.Gis.Devices.Hemisphere.UpdateRateConfiguration;
-using UbloxUpdateRateConfiguration = DorneBex.Gis.Devices.Ublox.UpdateRateConfiguration;
+using HemisphereUpdateRateConfiguration = GARRINIX.Devices.Hemisphere.UpdateRateConfiguration;
+using UbloxUpdateRateConfiguration = GARRINIX.Devices.Ublox.UpdateRateConfiguration;
 
 namespace Galsanex;
 
@@ -23,7 +23,7 @@ public sealed class AutoConfiguringGeolocationManager : IGeolocationManager, IGe
     /// <summary>
     /// This is the target rate for receivers whose configuration does not report its own maximum.
     /// </summary>
-    private const ReceiverUpdateRates OptimalRate = ReceiverUpdateRates._10;
+    private const ReceiverUpdateRates OptimalRate = ReceiverUpdateRates.Ten;
 
     private readonly ILogger _logger;
     private readonly ILoggerFactory _loggerFactory;
@@ -112,9 +112,9 @@ public sealed class AutoConfiguringGeolocationManager : IGeolocationManager, IGe
 
     private async Task ConfigureForBestNavigation(IGeoLocator locator, HemisphereReceiver hemisphereReceiver)
     {
-        const ReceiverUpdateRates maxSupported = ReceiverUpdateRates._10;
+        const ReceiverUpdateRates maxSupported = ReceiverUpdateRates.Ten;
 
-        var updateRateConfiguration = new HemisphereUpdateRateConfiguration(_loggerFactory);
+        var updateRateConfiguration = new HemisphereUpdateRateConfiguration();
         // The first pick-list parameter is taken as the update-rate choice. Without one there is
         // nothing to compare against.
         var updateRateParameter = updateRateConfiguration.Parameters
@@ -314,13 +314,13 @@ public sealed class AutoConfiguringGeolocationManager : IGeolocationManager, IGe
     #region IGeoLocator Forwarding Members
 
     /// <inheritdoc/>
-    public Task<DorneBex.Gis.Positioning.GnssPosition?> GetLastKnownLocationAsync()
+    public Task<GARRINIX.Positioning.GnssPosition?> GetLastKnownLocationAsync()
     {
         return _decoratee.GetLastKnownLocationAsync();
     }
 
     /// <inheritdoc/>
-    public Task<DorneBex.Gis.Positioning.GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken)
+    public Task<GARRINIX.Positioning.GnssPosition?> GetPositionAsync(TimeSpan? timeout, CancellationToken? cancellationToken)
     {
         return _decoratee.GetPositionAsync(timeout, cancellationToken);
     }
@@ -341,7 +341,7 @@ public sealed class AutoConfiguringGeolocationManager : IGeolocationManager, IGe
     public bool IsListening => _decoratee.IsListening;
 
     /// <inheritdoc/>
-    public DorneBex.Gis.Positioning.GnssPosition? LastReceivedPosition => _decoratee.LastReceivedPosition;
+    public GARRINIX.Positioning.GnssPosition? LastReceivedPosition => _decoratee.LastReceivedPosition;
 
     /// <inheritdoc/>
     public string ProviderName => _decoratee.ProviderName;
@@ -354,7 +354,7 @@ public sealed class AutoConfiguringGeolocationManager : IGeolocationManager, IGe
     }
 
     /// <inheritdoc/>
-    public event EventHandler<DorneBex.Gis.Positioning.GnssPositionReceivedEventArgs> PositionChanged
+    public event EventHandler<GARRINIX.Positioning.GnssPositionReceivedEventArgs> PositionChanged
     {
         add => _decoratee.PositionChanged += value;
         remove => _decoratee.PositionChanged -= value;

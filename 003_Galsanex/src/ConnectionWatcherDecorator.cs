@@ -283,7 +283,7 @@ public sealed class ConnectionWatcherDecorator : IGeolocationManager, IDisposabl
         // never null.
         var lastFixQuality = this._lastFixQuality;
         var fixQualityChanged = lastFixQuality != e.Position?.FixQuality;
-        this._lastFixQuality = e.Position?.FixQuality ?? FixQuality.Unknown;
+        this._lastFixQuality = e.Position?.FixQuality ?? FixQuality.Invalid;
 
         if (e.Position == null || e.Position.FixQuality == FixQuality.Invalid)
         {

@@ -12,7 +12,7 @@ using DorneBex.Mvvm; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
-using Galsanex.Data.Geoids; using Galsanex.Views.Configuration;
+using Galsanex.Data.Geoids;
 using Galsanex.Ioc;
 using Galsanex.Model;
 using Galsanex.Model.Validation;

@@ -135,8 +135,8 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
             {
                 await EnsureNtripTransformationIsProperlyConfigured(ntripDevice!, e.Position);
             }
-            else if (e.Position.FixQuality is not FixQuality.Float
-                and not FixQuality.Fixed and not FixQuality.Invalid && SpatialServices.SourceSrid != SridCodes.Wgs84)
+            else if (e.Position.FixQuality is not FixQuality.RTKFloat
+                and not FixQuality.RTK and not FixQuality.Invalid && SpatialServices.SourceSrid != SridCodes.Wgs84)
             {
                 Logger.LogInformation("NTRIP is not active, defaulting to WGS84 source datum");
                 SpatialServices.UpdateSourceSrid(SpatialReferenceDirectory.Wgs84);
@@ -146,7 +146,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
         }
         else
         {
-            if (e.Position.FixQuality is not FixQuality.Float and not FixQuality.Fixed
+            if (e.Position.FixQuality is not FixQuality.RTKFloat and not FixQuality.RTK
                 and not FixQuality.Invalid && SpatialServices.SourceSrid != SridCodes.Wgs84)
             {
                 //check to see if the receiver uses differential GNSS
@@ -226,7 +226,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
                     {
                         switch (position.FixQuality)
                         {
-                            case FixQuality.Float or FixQuality.Fixed or FixQuality.Invalid:
+                            case FixQuality.RTKFloat or FixQuality.RTK or FixQuality.Invalid:
                                 break;
                             default:
                                 Logger.LogDebug("Defaulting to WGS84 source datum since no NTRIP transformation is specified");
@@ -347,7 +347,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
         {
             if (ntripDevice.NtripController.TotalBytesReceived > 0)
             {
-                return locator.Receiver.FixQuality is FixQuality.Fixed or FixQuality.Float;
+                return locator.Receiver.FixQuality is FixQuality.RTK or FixQuality.RTKFloat;
             }
 
             return false;
@@ -362,11 +362,11 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
                 return true;
             }
 
-            return locator.Receiver.FixQuality is FixQuality.Fixed or FixQuality.Float;
+            return locator.Receiver.FixQuality is FixQuality.RTK or FixQuality.RTKFloat;
         }
 
         // For other receivers a DGPS fix also counts, not just RTK Float or Fixed.
-        return locator.Receiver.FixQuality is FixQuality.Dgps or FixQuality.Float or FixQuality.Fixed;
+        return locator.Receiver.FixQuality is FixQuality.DGPS or FixQuality.RTKFloat or FixQuality.RTK;
     }
 
     protected override void Dispose(bool disposing)

@@ -3,7 +3,7 @@ namespace Galsanex;
 /// <summary>
 /// Handler-set flag for the synchronous event path; the async variant below carries the same flag.
 /// </summary>
-public class HandledEventArgs : DorneBex.DataSync.SimpleAsyncEventArgs
+public class HandledEventArgs : Galsanex.Storage.SimpleAsyncEventArgs
 {
     public bool Handled { get; set; }
 }

@@ -1,5 +1,4 @@
-using LorroMex.Units;
-using Galsanex.DelayedInitialization;
+using DorneBex.Core.Units;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;

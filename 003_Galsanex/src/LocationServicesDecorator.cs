@@ -168,7 +168,7 @@ public sealed class LocationServicesDecorator : IGeolocationManager
         var positionSourceType = e.Position!.PositionSourceType;
         // Only Bluetooth and USB receivers count as external; every other source type from this
         // provider is dropped.
-        var isExternalLocation = positionSourceType is PositionSourceType.BluetoothGps or PositionSourceType.UsbGps;
+        var isExternalLocation = positionSourceType is PositionSourceType.ExternalGnssReceiver;
         if (isExternalLocation)
         {
             _lastReceivedExternalPosition = e.Position;

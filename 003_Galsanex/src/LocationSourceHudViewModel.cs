@@ -323,9 +323,9 @@ public sealed partial class LocationSourceHudViewModel : ViewModelBase
             GnssPosition? position = _geolocator is { IsListening: true } ? _geolocator.LastReceivedPosition : null;
             CorrectionSourceType source = position?.FixQuality switch
             {
-                FixQuality.Dgnss or FixQuality.Sbas => CorrectionSourceType.Satellite,
-                FixQuality.RtkFixed => CorrectionSourceType.Rtk,
-                FixQuality.RtkFloat => CorrectionSourceType.RtkFloat,
+                FixQuality.DGPS or FixQuality.WAAS => CorrectionSourceType.Satellite,
+                FixQuality.RTK => CorrectionSourceType.Rtk,
+                FixQuality.RTKFloat => CorrectionSourceType.RtkFloat,
                 _ => CorrectionSourceType.None
             };
 
@@ -383,7 +383,7 @@ public sealed partial class LocationSourceHudViewModel : ViewModelBase
             icon = AppIcon.RtkConnected;
             // The display text is "RTK" only once the fix quality is RtkFixed or RtkFloat. While
             // streaming without such a fix, the option's own display string is shown.
-            displayText = fix is FixQuality.RtkFixed or FixQuality.RtkFloat ? "RTK" : CorrectionOption.Rtk.ToDisplayString();
+            displayText = fix is FixQuality.RTK or FixQuality.RTKFloat ? "RTK" : CorrectionOption.Rtk.ToDisplayString();
         }
         else
         {

@@ -8,14 +8,16 @@ namespace Galsanex;
 
 public static class UnitDisplayExtensions
 {
+    static double RoundToDecimalPlaces(this double value, int decimalPlaces) => Math.Round(value, decimalPlaces);
+
     /// <summary>
     /// An explicit override wins; a stored None is treated as AutoDetect.
     /// </summary>
     static UnitPreferenceArea GetPreferredArea(IAppSettings appSettings, UnitPreferenceArea? unitPreferenceAreaOverride = null) =>
-        unitPreferenceAreaOverride ?? (appSettings.UnitPreference.UnitPreferenceArea == UnitPreferenceArea.None ? UnitPreferenceArea.AutoDetect : appSettings.UnitPreference.UnitPreferenceArea);
+        unitPreferenceAreaOverride ?? (appSettings.UnitPreference.UnitPreferenceArea == UnitPreferenceArea.None ? UnitPreferenceArea.Dynamic : appSettings.UnitPreference.UnitPreferenceArea);
 
     static UnitPreferenceDistance GetPreferredDistance(IAppSettings appSettings, UnitPreferenceDistance? unitPreferenceDistanceOverride = null) =>
-        unitPreferenceDistanceOverride ?? (appSettings.UnitPreference.UnitPreferenceDistance == UnitPreferenceDistance.None ? UnitPreferenceDistance.AutoDetect : appSettings.UnitPreference.UnitPreferenceDistance);
+        unitPreferenceDistanceOverride ?? (appSettings.UnitPreference.UnitPreferenceDistance == UnitPreferenceDistance.None ? UnitPreferenceDistance.Dynamic : appSettings.UnitPreference.UnitPreferenceDistance);
 
     public static String GetPolygonDisplayValue(this GeoDistance perimeter, IAppSettings appSettings, Area area) =>
         perimeter.GetPolygonDisplayValue(area, GetPreferredArea(appSettings), GetPreferredDistance(appSettings), appSettings.UnitSystem);
@@ -28,7 +30,7 @@ public static class UnitDisplayExtensions
     {
         var unitPrefenceArea = unitPreferenceAreaOverride ??
                                (appSettings.UnitPreference.UnitPreferenceArea == UnitPreferenceArea.None
-                                   ? UnitPreferenceArea.AutoDetect
+                                   ? UnitPreferenceArea.Dynamic
                                    : appSettings.UnitPreference.UnitPreferenceArea);
 
         return area.GetAreaDisplayValue(unitPrefenceArea, appSettings.UnitSystem, prefix);
@@ -38,7 +40,7 @@ public static class UnitDisplayExtensions
     {
         var unitPreferenceDistance = unitPreferenceDistanceOverride ??
                                      (appSettings.UnitPreference.UnitPreferenceDistance == UnitPreferenceDistance.None
-                                         ? UnitPreferenceDistance.AutoDetect
+                                         ? UnitPreferenceDistance.Dynamic
                                          : appSettings.UnitPreference.UnitPreferenceDistance);
 
         return geoDistance.GetDistanceDisplayValue(unitPreferenceDistance, appSettings.UnitSystem, prefix);
@@ -74,24 +76,24 @@ public static class UnitDisplayExtensions
     public static Unit GetDistanceUnits(UnitPreferenceDistance unitPrefenceDistance, UnitSystem unitSystem)
     {
         // if the preference area is AutoDetect we should use the unit system in appsettings.
-        if (unitPrefenceDistance == UnitPreferenceDistance.AutoDetect)
+        if (unitPrefenceDistance == UnitPreferenceDistance.Dynamic)
         {
-            unitPrefenceDistance = unitSystem == UnitSystem.English ? UnitPreferenceDistance.EnglishImperial : UnitPreferenceDistance.Metric;
+            unitPrefenceDistance = unitSystem == UnitSystem.Imperial ? UnitPreferenceDistance.Feet : UnitPreferenceDistance.Meter;
         }
             
         switch (unitPrefenceDistance)
         {
-            case UnitPreferenceDistance.AutoDetect:
+            case UnitPreferenceDistance.Dynamic:
                 break;
-            case UnitPreferenceDistance.EnglishImperial:
+            case UnitPreferenceDistance.Feet:
                 return Unit.Feet;
-            case UnitPreferenceDistance.EnglishImperialArea:
+            case UnitPreferenceDistance.Yard:
                 return Unit.Yard;
-            case UnitPreferenceDistance.EnglishImperialLength:
+            case UnitPreferenceDistance.Mile:
                 return Unit.Mile;
-            case UnitPreferenceDistance.Metric:
+            case UnitPreferenceDistance.Meter:
                 return Unit.Meter;
-            case UnitPreferenceDistance.MetricLength:
+            case UnitPreferenceDistance.Kilometer:
                 return Unit.Kilometer;
         }
 
@@ -127,28 +129,28 @@ public static class UnitDisplayExtensions
     public static Unit GetAreaUnit(UnitPreferenceArea unitPrefenceArea, UnitSystem unitSystem)
     {
         // if the preference area is AutoDetect we should use the unit system in appsettings.
-        if (unitPrefenceArea == UnitPreferenceArea.AutoDetect)
+        if (unitPrefenceArea == UnitPreferenceArea.Dynamic)
         {
-            unitPrefenceArea = unitSystem == UnitSystem.English ? UnitPreferenceArea.EnglishImperial : UnitPreferenceArea.Metric;
+            unitPrefenceArea = unitSystem == UnitSystem.Imperial ? UnitPreferenceArea.SquareFeet : UnitPreferenceArea.SquareMeter;
         }
 
         switch (unitPrefenceArea)
         {
-            case UnitPreferenceArea.AutoDetect:
+            case UnitPreferenceArea.Dynamic:
                 break;
-            case UnitPreferenceArea.EnglishImperial:
+            case UnitPreferenceArea.SquareFeet:
                 return Unit.SquareFeet;
-            case UnitPreferenceArea.EnglishImperialArea:
+            case UnitPreferenceArea.SquareYards:
                 return Unit.SquareYards;
-            case UnitPreferenceArea.EnglishImperialLength:
+            case UnitPreferenceArea.Acres:
                 return Unit.Acres;
-            case UnitPreferenceArea.AllEnglishImperial:
+            case UnitPreferenceArea.SquareMiles:
                 return Unit.SquareMiles;
-            case UnitPreferenceArea.Metric:
+            case UnitPreferenceArea.SquareMeter:
                 return Unit.SquareMeters;
-            case UnitPreferenceArea.MetricArea:
+            case UnitPreferenceArea.Hectare:
                 return Unit.Hectares;
-            case UnitPreferenceArea.MetricLength:
+            case UnitPreferenceArea.SquareKilometer:
                 return Unit.SquareKilometers;
         }
 

@@ -7,7 +7,7 @@ using Galsanex.Configuration;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
 using Galsanex.ViewModel.Filtering;
-using Galsanex.ViewModel.FormDesign;
+using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.ViewModel.Map;
 using Galsanex.ViewModel.Workspaces;
 using Galsanex.Views;

@@ -204,7 +204,7 @@ public class BlobCacheManager : IAttachmentManager
 			{
 				TraitFilters =
 				[
-					new(trait.Id, null) { Comparison = Comparison.Exists },
+					new(trait.Id, null) { Comparison = Comparison.IsNotNullOrEmpty },
 				],
 			};
 

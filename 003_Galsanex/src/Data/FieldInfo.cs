@@ -62,21 +62,21 @@ namespace Galsanex.Data
             switch (fieldType)
             {
                 case "string":
-                    return DataType.STRING;
+                    return DataType.String;
                 case "ushort":
                 case "int":
                 case "uint":
                 case "short":
-                    return DataType.INTEGER;
+                    return DataType.Number;
                 case "double":
                 case "float":
-                    return DataType.FLOAT;
+                    return DataType.Decimal;
                 case "bool":
-                    return DataType.BOOLEAN;
+                    return DataType.Bool;
                 default:
                     // Unknown or null type names fall back to STRING; matching is case-sensitive,
                     // so "Int" also maps to STRING.
-                    return DataType.STRING;
+                    return DataType.String;
             }
         }
     }

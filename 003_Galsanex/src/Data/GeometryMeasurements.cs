@@ -294,7 +294,7 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
                 // later, at formatting time.
                 SpatialServices.UpdateTargetSrid(SpatialReferenceDirectory.Wgs84);
                 break;
-            case CoordinateSystemType.SRID:
+            case CoordinateSystemType.Srid:
                 // A null SRID leaves the target unchanged, and an unchanged SRID skips the lookup
                 // and transformation rebuild.
                 if (settings.DisplaySrid is not null && settings.DisplaySrid != SpatialServices.TargetSrid)

@@ -53,8 +53,8 @@ namespace Galsanex.Data
             {
                 SharpKml.Dom.Point _ => GeoSpatialValueTypes.Point,
                 SharpKml.Dom.Polygon _ => GeoSpatialValueTypes.Polygon,
-                SharpKml.Dom.LineString _ => GeoSpatialValueTypes.Linestring,
-                SharpKml.Dom.GX.Track _ => GeoSpatialValueTypes.Linestring,
+                SharpKml.Dom.LineString _ => GeoSpatialValueTypes.Line,
+                SharpKml.Dom.GX.Track _ => GeoSpatialValueTypes.Line,
                 _ => (GeoSpatialValueTypes?)null
             };
             if (type is null)
@@ -164,15 +164,15 @@ namespace Galsanex.Data
             var styleData = Galsanex.Storage.Model.MetaData.StyleMetaData.Empty;
 
             // If the geometry is the same as the style, use the style as it was meant to be
-            if (geometryType != null && geometryType != Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Mixed)
+            if (geometryType != null && geometryType != Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.MultiGeometry)
             {
                 switch (geometryType)
                 {
                     case Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Point:
-                    case Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.MultiPoint:
+                    case Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Heatmap:
                         styleData = GetPointStyle(style, styleData);
                         break;
-                    case Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Linestring:
+                    case Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Line:
                         styleData = GetLineStyle(style, styleData);
                         break;
                     case Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Polygon:
@@ -206,7 +206,7 @@ namespace Galsanex.Data
                 {
                     styleData = GetPolygonStyle(style, styleData);
                 }
-                if (geometryType == Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Mixed)
+                if (geometryType == Storage.Model.TraitValueTypes.GeoSpatialValueTypes.MultiGeometry)
                 {
                     styleData = styleData with { Icon = 166 };
                 }
@@ -309,7 +309,7 @@ namespace Galsanex.Data
             return true;
         }
 
-        internal static string? StripHtml(string? value)
+        internal static string? StripHtml(this string? value)
         {
             if (string.IsNullOrEmpty(value))
             {

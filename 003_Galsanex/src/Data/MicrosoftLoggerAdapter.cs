@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace Galsanex.Data
 {
     /// <summary>Lets code that logs through LorroMex loggers write to a Microsoft.Extensions.Logging logger.</summary>
-    internal sealed class MicrosoftLoggerAdapter(Microsoft.Extensions.Logging.ILogger logger) : LorroMex.Logging.ILogger
+    internal sealed class MicrosoftLoggerAdapter(Microsoft.Extensions.Logging.ILogger logger) : LorroMex.Logging.ILogger, Galsanex.Storage.IDebugLogger
     {
         public bool IsDebugEnabled => logger.IsEnabled(LogLevel.Debug);
         public bool IsErrorEnabled => logger.IsEnabled(LogLevel.Error);

@@ -21,7 +21,7 @@ public class VectorTileIconStyleGenerator
 
         switch (style.TargetGeometry)
         {
-            case ReferenceLayerFeatureStyle.Geometry.LineString:
+            case ReferenceLayerFeatureStyle.Geometry.Line:
 
                 using (var strokePaint = new SKPaint
                        {

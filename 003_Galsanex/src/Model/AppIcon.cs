@@ -298,5 +298,17 @@ namespace Galsanex.Model
         SimpleShapeRadioCircle = -19,
         SimpleShapeValve = -20,
         SimpleShapeFocus = -21,
+        /// <summary>
+        /// Font Awesome glyphs, like Plug or Paw above.
+        /// </summary>
+        User = 61447,
+        edit = 61508,
+        ChevronRight = 61524,
+        Connected = 61633,
+        JTmNtripCast = 61598,
+        Project = 61563,
+        History = 61914,
+        Position = 61505,
+        Target = 61760,
     }
 }

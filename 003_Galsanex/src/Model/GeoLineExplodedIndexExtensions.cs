@@ -10,7 +10,7 @@ public static class GeoLineExplodedIndexExtensions
     public static DataType GetDataType(this GeoLineExplodedIndexes type) => type switch
     {
         GeoLineExplodedIndexes.Distance => DataType.Number,
-        GeoLineExplodedIndexes.WKT => DataType.Text,
+        GeoLineExplodedIndexes.WKT => DataType.String,
         _ => throw new ArgumentOutOfRangeException()
     };//GetDataType()
 }//GeoLineExplodedIndexExtensions()

@@ -11,7 +11,7 @@ public static class GeoPolygonExplodedIndexExtensions
     {
         GeoPolygonExplodedIndexes.Area => DataType.Number,
         GeoPolygonExplodedIndexes.Perimeter => DataType.Number,
-        GeoPolygonExplodedIndexes.WKT => DataType.Text,
+        GeoPolygonExplodedIndexes.WKT => DataType.String,
         _ => throw new ArgumentOutOfRangeException()
     };//GetDataType()
 }//GeoPolygonExplodedIndexExtensions()

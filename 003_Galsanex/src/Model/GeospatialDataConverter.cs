@@ -68,7 +68,7 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
         
         // A collection is split into one value per member only when the caller asks for
         // GeometryCollection. Otherwise the whole geometry becomes a single value.
-        if (valueType == GeoSpatialValueTypes.GeometryCollection && geometry is GeometryCollection collection)
+        if (valueType == GeoSpatialValueTypes.MultiGeometry && geometry is GeometryCollection collection)
         {
             return collection.Select(ToGeospatialValue).ToArray();
         }
@@ -124,7 +124,7 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
 
         // A single geometry is written bare unless the trait's type is GeometryCollection. For
         // example, two points become one collection of two.
-        if (geometries.Count == 1 && traitData.ValueType != GeoSpatialValueTypes.GeometryCollection)
+        if (geometries.Count == 1 && traitData.ValueType != GeoSpatialValueTypes.MultiGeometry)
         {
             var geometry = geometries[0];
             wkb = StandardGeoPackageBinary.Write(dimensions, geometry.ToBinary(), geometry.EnvelopeInternal,

@@ -109,7 +109,7 @@ public static class GeospatialTraitDataExtensions
 	    // Checked last, so a collection whose text names any shape above gets that shape's type
 	    // instead.
 	    if (geoValue.GeoJson.Contains("collection", StringComparison.OrdinalIgnoreCase))
-		    return GeoSpatialValueTypes.Geospatial;
+		    return GeoSpatialValueTypes.Default;
 
 	    return null;
     }

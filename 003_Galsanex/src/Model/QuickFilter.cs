@@ -4,7 +4,7 @@ namespace Galsanex.Model;
 
 public record QuickFilter
 {
-    public required DorneBex.DataSync.Model.Query.RecordQuery Query { get; init; }
+    public required Galsanex.Storage.Model.Query.RecordQuery Query { get; init; }
 
     /// <summary>
     /// A null VisibleColumns or Name is left out of the serialized JSON.

@@ -30,13 +30,13 @@ public static class ReservedMetaData
        {
            case GeoSpatialValueTypes.Point:
                return styleMetaData with { Icon = (int)AppIcon.GlobeModel2D };
-           case GeoSpatialValueTypes.MultiPoint:
+           case GeoSpatialValueTypes.Heatmap:
                return styleMetaData with { Icon = (int)AppIcon.GlobeModel2D };
-           case GeoSpatialValueTypes.LineString:
+           case GeoSpatialValueTypes.Line:
                return styleMetaData with { Icon = (int)AppIcon.Polyline3 };
            case GeoSpatialValueTypes.Polygon:
                return styleMetaData with { Icon = (int)AppIcon.AreaChart };
-           case GeoSpatialValueTypes.Any:
+           case GeoSpatialValueTypes.Default:
                return styleMetaData with { Icon = (int)AppIcon.SelectionTool };
            default:
                return styleMetaData with { Icon = (int)AppIcon.GlobeModel2D };

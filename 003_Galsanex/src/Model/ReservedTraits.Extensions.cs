@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Galsanex.Storage;
-using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.MetaData; using MetaData = Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Model
@@ -60,7 +60,7 @@ namespace Galsanex.Model
         public static bool IsFormCondition(this Trait trait)
         {
             if (trait == null) return false;
-            return trait.DataType == DataType.List && trait.ValueType == (int) LogicValueTypes.FormCondition;
+            return trait.DataType == DataType.Logic && trait.ValueType == (int) LogicValueTypes.FormCondition;
         }
         
         /// <summary>
@@ -220,11 +220,11 @@ namespace Galsanex.Model
                 DataType.Decimal => ((DecimalValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
                 DataType.Bool => ((BoolValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
                 DataType.Date => ((DateTimeValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
-                DataType.List => ((LogicValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
+                DataType.Logic => ((LogicValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
                 DataType.Link => ((LinkValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
-                DataType.StringReference => ((BlobValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
+                DataType.Blob => ((BlobValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
                 DataType.GeoSpatial => ((GeoSpatialValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
-                DataType.Attachments => ((AttachmentValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
+                DataType.Attachment => ((AttachmentValueTypes)valueType.GetValueOrDefault()).ToDisplayTypeName(),
                 _ => throw new ArgumentOutOfRangeException()
             };
         }
@@ -233,11 +233,11 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                GeoSpatialValueTypes.GeoSpatial => "GeoSpatial Data",
+                GeoSpatialValueTypes.Default => "GeoSpatial Data",
                 GeoSpatialValueTypes.Point => "Geo-Point",
                 GeoSpatialValueTypes.Line => "Geo-Line",
                 GeoSpatialValueTypes.Polygon => "Geo-Polygon",
-                GeoSpatialValueTypes.MultipleGeoSpatial => "Multiple Geospatial Features",
+                GeoSpatialValueTypes.MultiGeometry => "Multiple Geospatial Features",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }

@@ -2,7 +2,7 @@ using Galsanex.Storage.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.MetaData; using MetaData = Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Model
@@ -78,7 +78,7 @@ namespace Galsanex.Model
                     .InitReserved(this, nameof(PolygonGeometry), (int)ReservedSortOrder.PolygonGeometry, isRequired: true,
                         forms: Forms.Area);
 
-                Attachment = new Trait("Attachments", DataType.Attachments) { ValueType = (int)AttachmentValueTypes.AttachmentList }
+                Attachment = new Trait("Attachments", DataType.Attachment) { ValueType = (int)AttachmentValueTypes.AttachmentList }
                     .InitReserved(this, nameof(Attachment), (int)ReservedSortOrder.Attachment, forms: new[]
                     {
                         Forms.Point, Forms.Line, Forms.Area, Forms.Record
@@ -172,7 +172,7 @@ namespace Galsanex.Model
                     .InitReserved(this, nameof(PolygonGeometry), (int)ReservedSortOrder.Start, isRequired: true, forms: Forms.Area);
 
 
-                Attachment = new Trait("Attachments", DataType.Attachments) { ValueType = (int)AttachmentValueTypes.AttachmentList }
+                Attachment = new Trait("Attachments", DataType.Attachment) { ValueType = (int)AttachmentValueTypes.AttachmentList }
                     .InitReserved(this, nameof(Attachment), (int)ReservedSortOrder.Attachment, forms: new[]
                     {
                         Forms.Job, Forms.Features, Forms.Point, Forms.Line, Forms.Area

@@ -27,7 +27,7 @@ namespace Galsanex.Services
         /// <summary>
         /// Always User, so synchronized field data treats this member as a user record.
         /// </summary>
-        public GalsanexDataType EntityType => GalsanexDataType.User;
+        public GalsanexDataType EntityType => GalsanexDataType.ProjectUser;
 
         public string Email => UserAccount.Email;
 

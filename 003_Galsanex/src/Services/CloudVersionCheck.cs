@@ -65,7 +65,7 @@ public sealed class CloudVersionCheck : IDisposable, ICloudVersionCheck
         // No active user is allowed; the account and subscription ids are then sent as null.
         var currentUser = await _accountManager.RefreshActiveUserAccount();
 
-        var version = _app.Info.Version;
+        var version = _app.Version;
         var platformType = _app.Platform.ToPlatformType();
         var userAccountId = currentUser?.UserAccountId;
 

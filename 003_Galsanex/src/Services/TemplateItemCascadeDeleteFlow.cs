@@ -79,7 +79,7 @@ public static class TemplateItemCascadeDeleteFlow
         }
 
         // We can't preview impact if the user is offline
-        var accountManager = DorneBex.Mvvm.Mvvm.Current?.Ioc?.Get<DorneBex.Licensing.Subscription.Interfaces.IAccountManager>();
+        var accountManager = System.Mvvm.Current?.Ioc?.Get<DorneBex.Licensing.Subscription.Interfaces.IAccountManager>();
         // A missing account manager or account counts as offline, so the user gets the same
         // warning and the caller must not delete locally.
         if (accountManager is null

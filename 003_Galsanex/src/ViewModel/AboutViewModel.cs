@@ -39,14 +39,14 @@ public partial class AboutViewModel : ScreenViewModel<AboutMessage>
 	
 	private IApplication Application { get; }
 
-	public string VersionNumber => "Version: " + Application.Info.Version;
+	public string VersionNumber => "Version: " + Application.Version;
 	/// <summary>
 	/// A hard-coded site is used when the application info has no website.
 	/// </summary>
-	public string CompanyWebsite => Application.Info.CompanyWebsite ?? "www.vendor.example";
+	public string CompanyWebsite => Application.CompanyWebsite ?? "www.vendor.example";
 	public string SupportPhone => "555-010-0199";
-	public string CopyrightInfo => Application.Info.Copyright;
-	public string CompanyName => Application.Info.Company;
+	public string CopyrightInfo => Application.Copyright;
+	public string CompanyName => Application.Company;
 	
 	private AsyncRelayCommand viewThirdPartyNoticesCommand;
 	public AsyncRelayCommand ViewThirdPartyNoticesCommand => viewThirdPartyNoticesCommand ?? (viewThirdPartyNoticesCommand = new AsyncRelayCommand(ViewNotices));

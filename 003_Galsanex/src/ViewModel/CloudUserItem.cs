@@ -38,7 +38,7 @@ namespace Galsanex.ViewModel
         /// The email doubles as the identity, so two entries with the same email share an Id.
         /// </summary>
         public string Id => User.Email;
-        public GalsanexDataType EntityType => GalsanexDataType.User;
+        public GalsanexDataType EntityType => GalsanexDataType.ProjectUser;
 
         #endregion
 

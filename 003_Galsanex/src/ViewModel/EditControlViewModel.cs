@@ -248,13 +248,13 @@ public abstract class EditControlViewModel : ViewModelBase
 
     /// <summary>
     /// Returns where an edit should be saved. Unshared traits always resolve to ApplyToAllForms.
-    /// For shared traits the user is asked if the mode is still Prompt.
+    /// For shared traits the user is asked if the mode is still Undefined.
     /// </summary>
     protected async Task<TraitEditMode> DetermineEditMode(bool unshareIfRecordTypeTraitOnly = false)
     {
         if (Parent.IsSharedTrait)
         {
-            if (Parent.EditMode is TraitEditMode.Prompt)
+            if (Parent.EditMode is TraitEditMode.Undefined)
                 await Parent.PromptUserForEditModeSaveDecision();
 
             // A form-only edit that needs its own data first unshares the trait, and the mode is
@@ -266,9 +266,9 @@ public abstract class EditControlViewModel : ViewModelBase
                 return Parent.EditMode;
             }
 
-            if (Parent.EditMode is not TraitEditMode.Prompt)
+            if (Parent.EditMode is not TraitEditMode.Undefined)
                 return Parent.EditMode;
-            // The mode can still be Prompt after the question when the dialog was dismissed, and
+            // The mode can still be Undefined after the question when the dialog was dismissed, and
             // that case is saved to all forms.
             return TraitEditMode.ApplyToAllForms; // if "cancel"
         }

@@ -197,7 +197,7 @@ public partial class EditRecordTypeTab : MenuItem<EditRecordTypeViewModel.Tabs>
     /// </summary>
     private async void AllRecordTypeTraitsChanged(object? sender, AsyncEventArgs? e)
     {
-        await e!.HandleAsync(Update);
+        await e!.HandleAsync(() => Update().AsTask());
         OnPropertyChanged(nameof(HasItems));
         OnPropertyChanged(nameof(RecordTypeTraits));
         OnPropertyChanged(nameof(HasCheckedItems));
@@ -306,7 +306,7 @@ public partial class EditRecordTypeTab : MenuItem<EditRecordTypeViewModel.Tabs>
     private bool ShouldIncludeInTabList(RecordTypeTraitItemViewModel f) => Key switch
     {
         EditRecordTypeViewModel.Tabs.Fields => f is { IsSubsection: false, IsFormCondition: false },
-        EditRecordTypeViewModel.Tabs.Relationships => !f.IsSubsection && f.Trait?.DataType == DataType.External || f.IsSubsection,
+        EditRecordTypeViewModel.Tabs.Relationships => !f.IsSubsection && f.Trait?.DataType == DataType.Link || f.IsSubsection,
         EditRecordTypeViewModel.Tabs.Conditions => f.IsFormCondition,
         EditRecordTypeViewModel.Tabs.Tabs => f.IsSubsection,
         _ => throw new ArgumentOutOfRangeException()

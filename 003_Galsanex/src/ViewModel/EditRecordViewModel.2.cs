@@ -872,7 +872,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     private async Task LoadSecondaryPrepopulationData(Record originatingContext, IEnumerable<RecordValueEditor> fields)
     {
         foreach (RecordValueEditor fieldData in fields.Where(t =>
-                     t.Trait.DataType == DataType.JunctionChild))
+                     t.Trait.DataType == DataType.Link))
         {
             if (fieldData.TraitData is LinkTraitDataEditor linkTraitData)
             {

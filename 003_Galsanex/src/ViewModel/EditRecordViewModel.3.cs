@@ -45,7 +45,7 @@ namespace Galsanex.ViewModel
             // Returns when the message holds no positions, whether null or empty, so the editors
             // keep their existing values.
             if (prepopulatedPositions is not { Count: > 0 }) return;
-            if (currentField.Trait.DataType != DataType.GeoShapeStorage) return;
+            if (currentField.Trait.DataType != DataType.GeoSpatial) return;
 
             switch (currentField.TraitData)
             {

@@ -122,7 +122,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         // task count, and only on task forms.
         foreach (var a in RecordTraits!)
         {
-            if (a.Trait.DataType != DataType.Relationship)
+            if (a.Trait.DataType != DataType.Link)
             {
                 continue;
             }

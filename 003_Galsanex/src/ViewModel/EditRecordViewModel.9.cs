@@ -172,7 +172,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         }
 
         trait.IsSelected = true;
-        if (selected.Trait.DataType == DataType.Scrollpane
+        if (selected.Trait.DataType == DataType.Link
             && selected.Trait.ValueType is 2 or 3)
         {
             // If we are navigating to a tab, we don't want to select the underlining record trait

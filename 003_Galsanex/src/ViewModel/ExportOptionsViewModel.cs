@@ -158,7 +158,7 @@ namespace Galsanex.ViewModel
         private async Task ExportGeopackage(string filepath)
         {
             var msg = await ProgressMessage.ShowAsync(StringResources.Export_ExportingGeopackage, null).ConfigureAwait(false);
-            void Exporter_ProgressChanged(object o, DorneBex.Core.ProgressEventArgs args)
+            void Exporter_ProgressChanged(object o, Galsanex.Model.ProgressEventArgs args)
             {
                 msg.Status = args.Status;
             }

@@ -129,7 +129,7 @@ public class FeatureStyleViewModel : ObservableObject, ISelectableColorHost
 			value = Math.Clamp(value, 0d, 1d);
 			if (SetProperty(ref _opacity, value))
 			{
-				Style = Style with { FillOpacity = value, TargetGeometry = ReferenceLayerFeatureStyle.Geometry.Area };
+				Style = Style with { FillOpacity = value, TargetGeometry = ReferenceLayerFeatureStyle.Geometry.Polygon };
 			}
 		}
 	}
@@ -238,7 +238,7 @@ public class FeatureStyleViewModel : ObservableObject, ISelectableColorHost
 	{
 		if (Style.TargetGeometry != ReferenceLayerFeatureStyle.Geometry.Point)
 		{
-			return Style.TargetGeometry == ReferenceLayerFeatureStyle.Geometry.Area
+			return Style.TargetGeometry == ReferenceLayerFeatureStyle.Geometry.Polygon
 				? AppIcon.WebSquare
 				: AppIcon.ChevronRightDash;
 		}

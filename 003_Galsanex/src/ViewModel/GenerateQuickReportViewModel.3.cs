@@ -365,7 +365,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
         var selectableRecordFields = new List<TraitColumnViewModel>();
         foreach (RecordTypeTrait recordTypeTrait in recordTypeTraits)
         {
-            if (recordTypeTrait.Trait.DataType == DataType.Relationship)
+            if (recordTypeTrait.Trait.DataType == DataType.Link)
             {
                 // Don't support this yet
                 continue;

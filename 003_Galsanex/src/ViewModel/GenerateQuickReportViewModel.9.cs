@@ -57,7 +57,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             {
                 template.CoordinateSystem = new CoordinateSystemSettings(
                     angularCoordinateFormat,
-                    CoordinateSystemType.Geographic,
+                    CoordinateSystemType.LatitudeLongitude,
                     wgs84EpsgCode,
                     wgs84Name);
             }
@@ -65,7 +65,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             {
                 template.CoordinateSystem = new CoordinateSystemSettings(
                     angularCoordinateFormat,
-                    CoordinateSystemType.Geographic,
+                    CoordinateSystemType.LatitudeLongitude,
                     defaultCsId,
                     _projectSridName);
             }

@@ -1181,7 +1181,7 @@ namespace Galsanex.ViewModel
                 catch (UnauthorizedAccessException ex)
                 {
                     Logger.LogWarning(ex, "Location access has not been granted");
-                    await ToastNotification.ShowWarning(string.Format(StringResources.Gnss_PermissionDeniedFormat, _app.Info.Title, GeoLocationManager.ProviderName), null,
+                    await ToastNotification.ShowWarning(string.Format(StringResources.Gnss_PermissionDeniedFormat, _app.Title, GeoLocationManager.ProviderName), null,
                         new NotificationAction(ConnectHelpCommand, StringResources.Help, true));
                 }
                 catch (Exception ex)
@@ -1234,17 +1234,17 @@ namespace Galsanex.ViewModel
             if (_app.Platform == global::DorneBex.Core.ApplicationPlatform.Windows)
             {
                 sb.AppendLine(
-                    $"To allow {_app.Info.Title} access to your location on Windows, go to Settings > Privacy & Security > Location Privacy Settings. Turn on location services and enable 'let desktop apps access your location'.");
+                    $"To allow {_app.Title} access to your location on Windows, go to Settings > Privacy & Security > Location Privacy Settings. Turn on location services and enable 'let desktop apps access your location'.");
             }
             else if (_app.Platform == global::DorneBex.Core.ApplicationPlatform.Ios)
             {
                 sb.AppendLine(
-                    $"To allow {_app.Info.Title} access to your location on iOS, go to Settings > Privacy & Security > Location Privacy Settings. Turn on location services and ensure {_app.Info.Title} has been granted access.");
+                    $"To allow {_app.Title} access to your location on iOS, go to Settings > Privacy & Security > Location Privacy Settings. Turn on location services and ensure {_app.Title} has been granted access.");
             }
             else if (_app.Platform == global::DorneBex.Core.ApplicationPlatform.Android)
             {
                 sb.AppendLine(
-                    $"To allow {_app.Info.Title} access to your location on Android, go to Settings > Location. Turn on location services and under App permissions ensure {_app.Info.Title} has been granted access.");
+                    $"To allow {_app.Title} access to your location on Android, go to Settings > Location. Turn on location services and under App permissions ensure {_app.Title} has been granted access.");
             }
 
             // Universal message

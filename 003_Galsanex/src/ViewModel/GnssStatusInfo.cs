@@ -112,7 +112,7 @@ namespace Galsanex.ViewModel
             {
                 // Blank the correction source when the new position has no fix, so a stale source
                 // is not shown beside it.
-                UpdateStatusItem(StringResources.CorrectionSource, currentPositionFixQuality == FixQuality.NoFix ? "" : correctionsReceiver.ActiveCorrectionSource.ToDisplayString());
+                UpdateStatusItem(StringResources.CorrectionSource, currentPositionFixQuality == FixQuality.Invalid ? "" : correctionsReceiver.ActiveCorrectionSource.ToDisplayString());
             }
 
             if (locator.Receiver?.NtripController is {} ntripController && 
@@ -198,19 +198,19 @@ namespace Galsanex.ViewModel
             // if the new position is invalid and it appears that our NMEA feed has stopped
             // clear the existing fix quality (avoiding an issue where we display something that
             // doesn't match the displayed quality), otherwise use the current value.
-            var fixQuality = ((currentPosition == null || currentPosition.FixQuality != FixQuality.NoFix)
+            var fixQuality = ((currentPosition == null || currentPosition.FixQuality != FixQuality.Invalid)
                 ? nmea.NmeaProcessor.FixQuality
-                : FixQuality.NoFix);
+                : FixQuality.Invalid);
                 
             // this is a bit of a hack to ensure conformance with discrete RTK indicator. The NMEA always
             // indicates local SBAS/WAAS/etc corrections, but we prefer to only pay attention to those
             // when we received them as a side-effect of applying NTRIP corrections (e.g. through a base station).
 
             var displayQuality = fixQuality switch {
-                FixQuality.RtkFixed or FixQuality.RtkFloat when nmea is IGnssReceiverGeoLocator { Receiver: HemisphereReceiver receiver } &&
+                FixQuality.RTK or FixQuality.RTKFloat when nmea is IGnssReceiverGeoLocator { Receiver: HemisphereReceiver receiver } &&
                                                        receiver.ActiveCorrectionSource is CorrectionSourceType.SBAS or CorrectionSourceType.VirtualStation 
-                        => $"{receiver.ActiveCorrectionSource.ToDisplayString()}{(fixQuality == FixQuality.RtkFixed ? " Converged" : " Converging")}",
-                FixQuality.RtkFixed or FixQuality.RtkFloat when _rtkClient.ActiveSession?.IsVirtualRtk == true 
+                        => $"{receiver.ActiveCorrectionSource.ToDisplayString()}{(fixQuality == FixQuality.RTK ? " Converged" : " Converging")}",
+                FixQuality.RTK or FixQuality.RTKFloat when _rtkClient.ActiveSession?.IsVirtualRtk == true 
                         => $"{fixQuality.ToDisplayString()} (virtual)",
                 _ => fixQuality.ToDisplayString()
             };
@@ -314,7 +314,7 @@ namespace Galsanex.ViewModel
                     // In the data state, only an RTK fixed solution shows datum or mountpoint
                     // details; any other quality reads as applying corrections.
                     var displayStream = receiver.FixQuality switch {
-                        FixQuality.RtkFixed => GetRtkFixStatus(receiver),
+                        FixQuality.RTK => GetRtkFixStatus(receiver),
                         _ => StringResources.GnssStatus_ApplyingCorrections
                     };
                     return displayStream;

@@ -96,7 +96,7 @@ public partial class ImportableFieldTraitMapViewModel : ViewModelBase
     private static bool DoesTraitSupportMultipleSelection(Trait trait, IReadOnlyList<ImportableFieldViewModel> sourceFields)
     {
         // In cases where multiple booleans are available, should allow multiple boolean fields
-        int booleanCount = sourceFields.Count(f => f.Field.DataType == DataType.Boolean);
+        int booleanCount = sourceFields.Count(f => f.Field.DataType == DataType.Bool);
         // Several Boolean columns can feed one attribute, so more than one Boolean source enables
         // multi-select whatever the target type is.
         if (booleanCount > 1)
@@ -167,7 +167,7 @@ public partial class ImportableFieldTraitMapViewModel : ViewModelBase
         new(new(
             NotMapped,
             NotMapped,
-            DataType.Boolean,
+            DataType.Bool,
             null,
             string.Empty));
 

@@ -168,13 +168,13 @@ public partial class ImportableSourceViewModel : ViewModelBase
     {
         return trait.DataType switch
         {
-            DataType.Text => true,
-            DataType.WholeNumber => true,
-            DataType.DecimalNumber => true,
-            DataType.YesNo => true,
+            DataType.String => true,
+            DataType.Number => true,
+            DataType.Decimal => true,
+            DataType.Bool => true,
             DataType.Date => true,
-            DataType.Point => true,
-            DataType.Picture => true,
+            DataType.GeoSpatial => true,
+            DataType.Attachment => true,
             _ => false
         };
     }
@@ -266,7 +266,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
                         }
 
                         // Confirm the spatial source srid for mapped point traits unless it has already been confirmed
-                        if (traitMap.RecordTypeTrait.Trait.DataType == DataType.Point
+                        if (traitMap.RecordTypeTrait.Trait.DataType == DataType.GeoSpatial
                             && !(map.SpatialServices is not null && shouldAutoImport)
                             && map.SpatialReferenceConfigurability != SpatialReferenceConfigurability.NotConfigurable)
                         {
@@ -359,7 +359,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
 
     private async Task<ImportContinuationResult> TryAutoMapPointGeometryFields(MappedImportableSource map, bool sourceCrsDetermined)
     {
-        var pointField = SourceFields.FirstOrDefault(f => f.Field.DataType == DataType.Point);
+        var pointField = SourceFields.FirstOrDefault(f => f.Field.DataType == DataType.GeoSpatial);
         if (pointField is not null)
         {
             // An existing point field needs a CRS prompt only in NewForm mode with AutoImport set.
@@ -387,11 +387,11 @@ public partial class ImportableSourceViewModel : ViewModelBase
 
         // A decimal-number latitude column is preferred. Otherwise the first match is taken, and a
         // wrong type then surfaces later as an import error.
-        var selectedLatitude = matchingLatitudes.FirstOrDefault(f => f.Field.DataType == DataType.DecimalNumber) ?? matchingLatitudes.First();
+        var selectedLatitude = matchingLatitudes.FirstOrDefault(f => f.Field.DataType == DataType.Decimal) ?? matchingLatitudes.First();
 
         // Select a longitude that is a number, otherwise select the first from the list -- this will cause an import error that will be displayed to the user.
         var longitudes = SourceFields.Where(f => MappedImportablePoint.LongitudeRegex.IsMatch(f.Name)).ToArray();
-        var selectedLongitude = longitudes.FirstOrDefault(f => f.Field.DataType == DataType.DecimalNumber) ?? longitudes.FirstOrDefault();
+        var selectedLongitude = longitudes.FirstOrDefault(f => f.Field.DataType == DataType.Decimal) ?? longitudes.FirstOrDefault();
         // A latitude column alone, without a longitude column, is left unmapped and imported as
         // plain fields.
         if (selectedLatitude is null || selectedLongitude is null)
@@ -431,7 +431,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
 
         // Altitude is added only when a matching column is numeric; a text altitude column is
         // ignored.
-        var altitude = SourceFields.FirstOrDefault((f) => MappedImportablePoint.AltitudeRegex.IsMatch(f.Name) && f.Field.DataType is DataType.WholeNumber or DataType.DecimalNumber);
+        var altitude = SourceFields.FirstOrDefault((f) => MappedImportablePoint.AltitudeRegex.IsMatch(f.Name) && f.Field.DataType is DataType.Number or DataType.Decimal);
         var fields = new List<ImportableField>() { selectedLatitude.Field, selectedLongitude.Field };
 
         if (altitude is not null)
@@ -440,7 +440,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
         }
 
         Logger.LogDebug("Auto mapping {latitudeField} and {longitudeField} to GPS Coordinate trait", selectedLatitude.Name, selectedLongitude.Name);
-        map.MapFieldToTrait(new Trait("GPS Coordinate", DataType.Point, null, null) { ValueType = 1, ReservedName = "imported_location" }, fields.ToArray());
+        map.MapFieldToTrait(new Trait("GPS Coordinate", DataType.GeoSpatial, null, null) { ValueType = 1, ReservedName = "imported_location" }, fields.ToArray());
 
         // Here the prompt appears only for the PromptOverrideDefaultSourceSrid configurability;
         // other configurable kinds keep the default source SRID.

@@ -46,7 +46,7 @@ public static partial class IxriVanHelpers
             (AnimalExamined, _) = ReservedTraits.InitRecordTypeTrait(
                 ReservedTraits.InitReserved(
                     //Template
-                    new Trait("Animal", DataType.RecordReference)
+                    new Trait("Animal", DataType.Link)
                     {
                         Description = "The animal being examined",
                         RelatedRecordTypeId = RecordTypes.Animal.Id
@@ -66,7 +66,7 @@ public static partial class IxriVanHelpers
             #region Animal traits
             // BreedStallion uses int.MaxValue as its order, so it sorts after every other field on
             // the Mare form.
-            BreedStallion = ReservedTraits.InitReserved(new Trait("Stallion", DataType.RecordReference)
+            BreedStallion = ReservedTraits.InitReserved(new Trait("Stallion", DataType.Link)
             {
                 Description = "The current stallion used for breeding",
                 RelatedRecordTypeId = RecordTypes.Stallion.Id
@@ -75,7 +75,7 @@ public static partial class IxriVanHelpers
 
             #region Location traits
             LocationName = ReservedTraits.InitReserved(LocationName, this, "LocationName", RecordTypes.Location, 0, required: true, clinical: true);
-            LocationContactInfo = ReservedTraits.InitReserved(new Trait("Contact", DataType.RecordReference)
+            LocationContactInfo = ReservedTraits.InitReserved(new Trait("Contact", DataType.Link)
             {
                 Description = "The contact information for this location",
                 RelatedRecordTypeId = RecordTypes.Contact.Id
@@ -87,20 +87,20 @@ public static partial class IxriVanHelpers
             // in AnimalForms. A Mare or Stallion record therefore carries the same fields as an
             // Animal record.
             AnimalName = ReservedTraits.InitReserved(AnimalName, this, "AnimalName", 0, required: true, clinical: true, RecordTypes.AnimalForms);
-            PrimaryContact = ReservedTraits.InitReserved(new Trait("Primary Contact", DataType.RecordReference)
+            PrimaryContact = ReservedTraits.InitReserved(new Trait("Primary Contact", DataType.Link)
             {
                 Description = "The primary contact for the animal (owner)",
                 RelatedRecordTypeId = RecordTypes.Contact.Id
             }, this, "PrimaryContact", 2, clinical: true, templates: RecordTypes.AnimalForms);
             Birthdate = ReservedTraits.InitReserved(Birthdate, this, "Birthdate", 4, templates: RecordTypes.AnimalForms);
             SecondaryNames = ReservedTraits.InitReserved(SecondaryNames, this, "SecondaryNames", 5, templates: RecordTypes.AnimalForms);
-            SecondaryContacts = ReservedTraits.InitReserved(new Trait("Secondary Contacts", DataType.RecordReference)
+            SecondaryContacts = ReservedTraits.InitReserved(new Trait("Secondary Contacts", DataType.Link)
             {
                 Description = "Optional secondary contact info for the animal",
                 ValueType = 1,
                 RelatedRecordTypeId = RecordTypes.Contact.Id
             }, this, "SecondaryContacts", 5, templates: RecordTypes.AnimalForms);
-            AnimalLocation = ReservedTraits.InitReserved(new Trait("Location", DataType.RecordReference)
+            AnimalLocation = ReservedTraits.InitReserved(new Trait("Location", DataType.Link)
             {
                 Name = "Location",
                 Description = "The animal's location",
@@ -122,7 +122,7 @@ public static partial class IxriVanHelpers
             #region Event traits
             EventDate = ReservedTraits.InitReserved(EventDate, this, "EventDate", RecordTypes.Event, 0, required: true, clinical: true);
             EventReason = ReservedTraits.InitReserved(EventReason, this, "EventReason", RecordTypes.Event, 1, required: true);
-            EventAnimal = ReservedTraits.InitReserved(new Trait("Animal", DataType.RecordReference)
+            EventAnimal = ReservedTraits.InitReserved(new Trait("Animal", DataType.Link)
             {
                 Name = "Animal",
                 Description = "The animal associated with this event",
@@ -131,7 +131,7 @@ public static partial class IxriVanHelpers
             EventNotes = ReservedTraits.InitReserved(EventNotes, this, "EventNotes", RecordTypes.Event, 99);
             // NextEvent may only point at Event records created from this field, because
             // NewRecordsOnly is set. It is attached to every exam form at order 20.
-            NextEvent = ReservedTraits.InitReserved(new Trait("Next Event", DataType.RecordReference)
+            NextEvent = ReservedTraits.InitReserved(new Trait("Next Event", DataType.Link)
             {
                 Description = "Schedule a follow up event",
                 ValueType = 1,
@@ -237,7 +237,7 @@ public static partial class IxriVanHelpers
         #endregion
 
         #region Reproduction traits
-        public Trait LeftOvaryMeasurement { get; } = new Trait("L Ovary", DataType.Double)
+        public Trait LeftOvaryMeasurement { get; } = new Trait("L Ovary", DataType.Decimal)
         {
             Description = "Left Ovary Measurements (mm)",
             ValueType = 1,
@@ -247,12 +247,12 @@ public static partial class IxriVanHelpers
                 CustomKeys = OvaryMeasurementCustomKeys
             }
         };
-        public Trait RightOvaryMeasurement { get; } = new Trait("R Ovary", DataType.Double)
+        public Trait RightOvaryMeasurement { get; } = new Trait("R Ovary", DataType.Decimal)
         {
             Name = "R Ovary",
             Description = "Right Ovary Measurements (mm)",
             ValueType = 1,
-            DataType = DataType.Double,
+            DataType = DataType.Decimal,
             MetaData = new()
             {
                 NumericMetaData = TwoDigitMetaData,
@@ -260,7 +260,7 @@ public static partial class IxriVanHelpers
             }
         };
 
-        public Trait LeftCyst { get; } = new Trait("L Cyst", DataType.Double)
+        public Trait LeftCyst { get; } = new Trait("L Cyst", DataType.Decimal)
         {
             Description = "Left uterine cyst measurements",
             ValueType = 1,
@@ -269,7 +269,7 @@ public static partial class IxriVanHelpers
                 NumericMetaData = TwoDigitMetaData
             }
         };
-        public Trait RightCyst { get; } = new Trait("R Cyst", DataType.Double)
+        public Trait RightCyst { get; } = new Trait("R Cyst", DataType.Decimal)
         {
             Description = "Right uterine cyst measurements",
             ValueType = 1,
@@ -279,7 +279,7 @@ public static partial class IxriVanHelpers
             }
         };
 
-        public Trait Cervix { get; } = new Trait("Cervix", DataType.Double)
+        public Trait Cervix { get; } = new Trait("Cervix", DataType.Decimal)
         {
             Description = "Softness rating of the cervix (0-4)",
             ValueType = 2,
@@ -289,7 +289,7 @@ public static partial class IxriVanHelpers
             }
         };
 
-        public Trait Edema { get; } = new Trait("Edema", DataType.Double)
+        public Trait Edema { get; } = new Trait("Edema", DataType.Decimal)
         {
             Description = "Visual uterine folds (0-4)",
             ValueType = 2,
@@ -299,7 +299,7 @@ public static partial class IxriVanHelpers
             }
         };
 
-        public Trait Fluid { get; } = new Trait("Fluid", DataType.Double)
+        public Trait Fluid { get; } = new Trait("Fluid", DataType.Decimal)
         {
             Description = "Presence of hyperechoic images (0-4)",
             ValueType = 2,
@@ -309,24 +309,24 @@ public static partial class IxriVanHelpers
             }
         };
 
-        public Trait Ovulation { get; } = new Trait("Ovulation", DataType.YesNo)
+        public Trait Ovulation { get; } = new Trait("Ovulation", DataType.Bool)
         {
             Description = "Yes if follicle is absent or CL is present",
-            DataType = DataType.YesNo,
+            DataType = DataType.Bool,
             MetaData = BoolYesNo
         };
-        public Trait Bred { get; } = new Trait("Bred", DataType.YesNo)
+        public Trait Bred { get; } = new Trait("Bred", DataType.Bool)
         {
             Description = "Yes on date of insemination",
-            DataType = DataType.YesNo,
+            DataType = DataType.Bool,
             MetaData = BoolYesNo
         };
-        public Trait Pregnant { get; } = new Trait("Pregnant", DataType.YesNo)
+        public Trait Pregnant { get; } = new Trait("Pregnant", DataType.Bool)
         {
             Description = "Yes on date of confirmed pregnant",
             MetaData = BoolYesNo
         };
-        public Trait EmTransf { get; } = new Trait("Em Transfer", DataType.YesNo)
+        public Trait EmTransf { get; } = new Trait("Em Transfer", DataType.Bool)
         {
             Description = "Successful recovery or transfer of an embryo",
             MetaData = BoolYesNo
@@ -334,14 +334,14 @@ public static partial class IxriVanHelpers
         #endregion
 
         #region Pregnancy traits
-        public Trait Heartbeat { get; } = new Trait("Heartbeat", DataType.YesNo)
+        public Trait Heartbeat { get; } = new Trait("Heartbeat", DataType.Bool)
         {
-            DataType = DataType.YesNo,
+            DataType = DataType.Bool,
             MetaData = BoolYesNo
         };
-        public Trait VesicleSize { get; } = new Trait("Vesicle Size", DataType.Double)
+        public Trait VesicleSize { get; } = new Trait("Vesicle Size", DataType.Decimal)
         {
-            DataType = DataType.Double,
+            DataType = DataType.Decimal,
             MetaData = new()
             {
                 NumericMetaData = TwoDigitMetaData
@@ -388,14 +388,14 @@ public static partial class IxriVanHelpers
             }
         };
 
-        public Trait Notes { get; } = new Trait("Notes", DataType.BasicText)
+        public Trait Notes { get; } = new Trait("Notes", DataType.String)
         {
             ValueType = 7
         };
         #endregion
 
         #region Event traits
-        public Trait EventReason { get; } = new Trait("Reason", DataType.BasicText)
+        public Trait EventReason { get; } = new Trait("Reason", DataType.String)
         {
             Description = "Reason for the next event",
             ValueType = 5,
@@ -425,18 +425,18 @@ public static partial class IxriVanHelpers
             }
         };
 
-        public Trait EventNotes { get; } = new Trait("Notes", DataType.BasicText)
+        public Trait EventNotes { get; } = new Trait("Notes", DataType.String)
         {
             ValueType = 7
         };
         #endregion
 
         #region Animal & Location traits
-        public Trait AnimalName { get; } = new Trait(ReservedTraits.NameResource, DataType.BasicText)
+        public Trait AnimalName { get; } = new Trait(ReservedTraits.NameResource, DataType.String)
         {
             Description = "The primary name of the animal"
         };
-        public Trait SecondaryNames { get; } = new Trait("Secondary Names", DataType.BasicText)
+        public Trait SecondaryNames { get; } = new Trait("Secondary Names", DataType.String)
         {
             Description = "Optional secondary names/ids for the animal",
             ValueType = 1
@@ -459,7 +459,7 @@ public static partial class IxriVanHelpers
         #endregion
 
         #region Location traits
-        public Trait LocationName { get; } = new Trait(ReservedTraits.NameResource, DataType.BasicText)
+        public Trait LocationName { get; } = new Trait(ReservedTraits.NameResource, DataType.String)
         {
             Name = ReservedTraits.NameResource,
             Description = "The location's name",
@@ -471,36 +471,36 @@ public static partial class IxriVanHelpers
         #endregion
 
         #region Contact traits
-        public Trait FirstName { get; } = new Trait("First Name", DataType.BasicText)
+        public Trait FirstName { get; } = new Trait("First Name", DataType.String)
         {
             Description = "The first name of the contact"
         };
-        public Trait LastName { get; } = new Trait("Last Name", DataType.BasicText)
+        public Trait LastName { get; } = new Trait("Last Name", DataType.String)
         {
             Description = "The last name of the contact"
         };
-        public Trait Email { get; } = new Trait("Email", DataType.BasicText)
+        public Trait Email { get; } = new Trait("Email", DataType.String)
         {
             Description = "E-mail Address",
-            DataType = DataType.BasicText,
+            DataType = DataType.String,
             MetaData = new()
             {
                 Icon = 34,
                 InputScope = InputScope.EmailNameOrAddress
             }
         };
-        public Trait Phone { get; } = new Trait("Phone", DataType.BasicText)
+        public Trait Phone { get; } = new Trait("Phone", DataType.String)
         {
             Name = "Phone",
             Description = "Phone number",
-            DataType = DataType.BasicText,
+            DataType = DataType.String,
             MetaData = new()
             {
                 Icon = 36,
                 InputScope = InputScope.TelephoneNumber
             }
         };
-        public Trait AddressStreet { get; } = new Trait("Street", DataType.BasicText)
+        public Trait AddressStreet { get; } = new Trait("Street", DataType.String)
         {
             Description = "The street address",
             MetaData = new()
@@ -508,7 +508,7 @@ public static partial class IxriVanHelpers
                 InputScope = InputScope.AddressStreet
             }
         };
-        public Trait City { get; } = new Trait("City", DataType.BasicText)
+        public Trait City { get; } = new Trait("City", DataType.String)
         {
             Name = "City",
             MetaData = new()
@@ -516,7 +516,7 @@ public static partial class IxriVanHelpers
                 InputScope = InputScope.AddressCity
             }
         };
-        public Trait State { get; } = new Trait("State", DataType.BasicText)
+        public Trait State { get; } = new Trait("State", DataType.String)
         {
             Description = "State/Province/Region",
             MetaData = new()
@@ -524,7 +524,7 @@ public static partial class IxriVanHelpers
                 InputScope = InputScope.AddressStateOrProvince
             }
         };
-        public Trait Zip { get; } = new Trait("Zip", DataType.BasicText)
+        public Trait Zip { get; } = new Trait("Zip", DataType.String)
         {
             Name = "Zip",
             Description = "Zip/Postal Code",

@@ -139,7 +139,7 @@ namespace Galsanex.ViewModel
             {
                 // A view that reports the application title as its own is treated as having no
                 // title of its own, so the project name can still show.
-                if (_viewHostWrapper.TryGetViewTitle(out string title) && title != _application.Info.Title)
+                if (_viewHostWrapper.TryGetViewTitle(out string title) && title != _application.Title)
                 {
                     return title;
                 }
@@ -150,7 +150,7 @@ namespace Galsanex.ViewModel
                 if (Storage.IsInitialized && Storage.ActiveDatabaseName != null)
                     return Storage.ActiveDatabaseName;
 
-                return _application.Info.Title;
+                return _application.Title;
             }
         }
 
@@ -508,7 +508,7 @@ namespace Galsanex.ViewModel
                 OverideTitle = null;
 
                 // Limit 1 is enough, because only the existence of GNSS samples matters.
-                var results = await Storage.GetTraits(new TraitQuery() { DataType = DataType.DataType_GnssSamples, Limit = 1 });
+                var results = await Storage.GetTraits(new TraitQuery() { DataType = DataType.GeoSpatial, Limit = 1 });
                 SupportsGnssData = results.Any();
             }
             catch (Exception ex)

@@ -405,7 +405,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
             // Latitude, Longitude and GeometryType always return here. X and Y return only for a
             // geographic display.
             if (appSettings.CoordinateSystemSettings?.DisplayCoordinateSystem ==
-                CoordinateSystemType.Geographic || (prop.Key != "X" && prop.Key != "Y"))
+                CoordinateSystemType.LatitudeLongitude || (prop.Key != "X" && prop.Key != "Y"))
             {
                 return;
             }
@@ -680,7 +680,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
 
         var distance = currentPosition.DistanceTo(point);
 
-        if (Settings.UnitSystem == UnitSystem.English)
+        if (Settings.UnitSystem == UnitSystem.Imperial)
         {
             // Example: 0.5 mi shows as "2,640.0 ft away"; 1.2 mi shows as "1.20 mi away".
             DistanceAway = distance.Miles > 0.8
@@ -796,7 +796,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
             // geographic and the project SRID is null or 4326. Every other case goes through the
             // alternate path.
             if (displayCoordinateSystem is null ||
-                (displayCoordinateSystem == CoordinateSystemType.Geographic &&
+                (displayCoordinateSystem == CoordinateSystemType.LatitudeLongitude &&
                  ((IDataStorage)viewModel._storage).ProjectSrid is null or 4326))
                 return ValidateLatitude(validationContext, viewModel);
 
@@ -858,7 +858,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
             var displayCoordinateSystem = viewModel.Settings?.CoordinateSystemSettings?.DisplayCoordinateSystem;
 
             if (displayCoordinateSystem is null ||
-                (displayCoordinateSystem == CoordinateSystemType.Geographic &&
+                (displayCoordinateSystem == CoordinateSystemType.LatitudeLongitude &&
                  ((IDataStorage)viewModel._storage).ProjectSrid is null or 4326))
                 return ValidateLongitude(validationContext, viewModel);
 

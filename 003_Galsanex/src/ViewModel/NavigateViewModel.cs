@@ -1173,7 +1173,7 @@ public class NavigateViewModel : ScreenViewModel<NavigateMessage>
     /// </summary>
     internal static double GetDestinationError(GnssPosition? currentPosition, GnssPosition? destination)
     {
-        var hasRtkFix = currentPosition?.FixQuality == FixQuality.Rtk;
+        var hasRtkFix = currentPosition?.FixQuality == FixQuality.RTK;
         var destinationError = destination?.Accuracy?.EstimatedHorizontalError;
 
         if (destinationError is null)

@@ -528,7 +528,7 @@ namespace Galsanex.ViewModel
             // the parent recordType
             var soloRelTraits = await Storage.GetTraits(new TraitQuery
             {
-                DataType = DataType.RecordType,
+                DataType = DataType.Link,
                 RelatedRecordTypeId = recordType.Id,
                 ValueType = (int)RelationshipType.SingleDirectedSolo
             });
@@ -540,7 +540,7 @@ namespace Galsanex.ViewModel
                 soloRelTraits =
                     await Storage.GetTraits(new TraitQuery
                     {
-                        DataType = DataType.RecordType,
+                        DataType = DataType.Link,
                         RelatedRecordTypeId = recordType.Id,
                         ValueType = (int)RelationshipType.SingleDirected,
                     });

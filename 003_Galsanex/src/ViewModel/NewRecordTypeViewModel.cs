@@ -516,7 +516,7 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
         // start with class definition association
         var subsectionDesignations =
             await Storage.GetTraits(new TraitQuery { ValueType = (int)TraitValueType.Value,
-                RelatedRecordTypeId = recordType.Id, DataType = DataType.DesignerReference }).ConfigureAwait(false);
+                RelatedRecordTypeId = recordType.Id, DataType = DataType.Link }).ConfigureAwait(false);
 
         // Value-type designer references are tried first; method-type ones are searched only when
         // none are found.
@@ -524,7 +524,7 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
         {
             subsectionDesignations =
                 await Storage.GetTraits(new TraitQuery { ValueType = (int)TraitValueType.Method,
-                    RelatedRecordTypeId = recordType.Id, DataType = DataType.DesignerReference }).ConfigureAwait(false);
+                    RelatedRecordTypeId = recordType.Id, DataType = DataType.Link }).ConfigureAwait(false);
         }
 
         // Go from trait => traitdef = 1 result

@@ -564,7 +564,7 @@ public partial class NewRelationshipViewModel : ScreenViewModel<NewRelationshipM
     /// </summary>
     private async Task CreateRelationship()
     {
-        var trait = new MutableTrait(string.Empty, DataType.Relationship);
+        var trait = new MutableTrait(string.Empty, DataType.Link);
         switch (SelectedRelationshipType)
         {
             case RelationshipType.ManyToMany:

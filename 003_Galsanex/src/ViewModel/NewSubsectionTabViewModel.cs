@@ -338,7 +338,7 @@ namespace Galsanex.ViewModel
             Logger.LogInformation($"Saving new subsection to '{RecordType!.Name}' called '{subsectionRecordType.Name}'");
             // Subsection tabs use ValueType 2, while related tables use 3 in AddRelatedTableTrait.
             // The same trait object is reused as the template for every child copy below.
-            var trait = new Trait(subsectionRecordType.Name, DataType.Relationship, null, null, null)
+            var trait = new Trait(subsectionRecordType.Name, DataType.Link, null, null, null)
             {
                 Description = subsectionRecordType.Description,
                 RelatedRecordTypeId = subsectionRecordType.Id,
@@ -371,9 +371,9 @@ namespace Galsanex.ViewModel
         private async Task AddRelatedTableTrait(RecordType relatedRecordType)
         {
             Logger.LogInformation($"Adding new subsection table to '{RecordType!.Name}' called '{relatedRecordType.Name}'");
-            var setup = new NewTraitSetupViewModel(DataType.Relationship, relatedRecordType.Name, 3, false);
+            var setup = new NewTraitSetupViewModel(DataType.Link, relatedRecordType.Name, 3, false);
             // The field name is the pluralized table name, for example "Photo" becomes "Photos".
-            var subsectionFieldTrait = new Trait(relatedRecordType.Name.Pluralize(), DataType.Relationship, null, null, null)
+            var subsectionFieldTrait = new Trait(relatedRecordType.Name.Pluralize(), DataType.Link, null, null, null)
             {
                 Description = relatedRecordType.Description,
                 RelatedRecordTypeId = relatedRecordType.Id,

@@ -188,8 +188,8 @@ public class NtripProfileConnectionViewModel : ViewModelBase
             var fixQuality = Receiver.FixQuality;
             StatusText = fixQuality switch
             {
-                FixQuality.RtkFixed => Resources.RTKFix,
-                FixQuality.RtkFloat => Resources.RTKFloat,
+                FixQuality.RTK => Resources.RTKFix,
+                FixQuality.RTKFloat => Resources.RTKFloat,
                 _ => StringResources.NtripProfile_CorrectionsApplied
             };
         }

@@ -183,7 +183,7 @@ public abstract class NumericMetaDataBase : EditControlViewModel {
 
             // Date and time fields store whole numbers, so a limit such as 2.5 is rejected for
             // them.
-            var mustBeInt = RecordTypeTrait.Trait.DataType == DataType.DateTimeUtc || RecordTypeTrait.Trait.DataType == DataType.Text && RecordTypeTrait.Trait.ValueType == ValueType.DateTime;
+            var mustBeInt = RecordTypeTrait.Trait.DataType == DataType.DateTime || RecordTypeTrait.Trait.DataType == DataType.String && RecordTypeTrait.Trait.ValueType == ValueType.DateTime;
             if (validationError == null && mustBeInt) {
                 if (Math.Abs(Value.Value % 1) > double.Epsilon) {
                     validationError = StringResources.NumericMetaData_MustBeInteger;

@@ -27,6 +27,11 @@ public class PasswordViewModel : ViewModelBase {
     /// Only the first error is shown.
     /// </summary>
     public string? PasswordError => GetErrors(nameof(Password)).FirstOrDefault()?.ErrorMessage;
+
+    /// <summary>
+    /// True while the named property fails its validation.
+    /// </summary>
+    public bool PropertyHasErrors(string propertyName) => GetErrors(propertyName).Any();
     /// <summary>
     /// An error on a password that is still null is not flagged as invalid.
     /// </summary>

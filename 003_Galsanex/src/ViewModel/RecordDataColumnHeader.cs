@@ -494,13 +494,13 @@ public class RecordDataColumnHeader
         switch ((GeoPointExplodedIndexes)index)
         {
             case GeoPointExplodedIndexes.Altitude:
-                if (unitSystem == UnitSystem.Standard)
+                if (unitSystem == UnitSystem.Imperial)
                     return name + " (" + Unit.Feet.ToShortString() + ")";
                 else
                     return name + " (" + Unit.Meter.ToShortString() + ")";
 
             case GeoPointExplodedIndexes.Speed:
-                if (unitSystem == UnitSystem.Standard)
+                if (unitSystem == UnitSystem.Imperial)
                     return name + " (" + Unit.MilesPerHour.ToShortString() + ")";
                 else
                     return name + " (" + Unit.KilometersPerHour.ToShortString() + ")";
@@ -511,7 +511,7 @@ public class RecordDataColumnHeader
             case GeoPointExplodedIndexes.AntennaHeight:
             case GeoPointExplodedIndexes.EllipsoidalHeight:
             case GeoPointExplodedIndexes.RawZ:
-                if (unitSystem == UnitSystem.Standard)
+                if (unitSystem == UnitSystem.Imperial)
                     return name + " (" + Unit.Feet.ToShortString() + ")";
                 else
                     return name + " (" + Unit.Meter.ToShortString() + ")";
@@ -747,7 +747,7 @@ public class RecordDataColumnHeader
         double w;
         switch (trait.DataType)
         {
-            case DataType.Text:
+            case DataType.String:
                 switch ((TraitValueTypes.StringValueTypes?)trait.ValueType)
                 {
                     default:
@@ -768,7 +768,7 @@ public class RecordDataColumnHeader
                 }
 
                 break;
-            case DataType.Numeric:
+            case DataType.Number:
                 w = trait.MetaData?.Abbreviation == null
                     ? 0.75d
                     : 0.5; //truncated
@@ -778,7 +778,7 @@ public class RecordDataColumnHeader
                     ? 1.0d
                     : 0.65d; //truncated
                 break;
-            case DataType.Logical:
+            case DataType.Bool:
                 w = trait.MetaData?.Abbreviation == null
                     ? 0.75d
                     : 0.5;//truncated
@@ -801,14 +801,14 @@ public class RecordDataColumnHeader
                 }
 
                 break;
-            case DataType.Geography:
+            case DataType.GeoSpatial:
                 w = 1.5;
                 break;
             case DataType.Link:
                 w = 1.6;
                 break;
             case DataType.Note:
-            case DataType.MultimediaRef:
+            case DataType.Attachment:
                 w = 2.0d;
                 break;
             default:
@@ -922,7 +922,7 @@ public class RecordDataColumnHeader
 
         switch (trait.DataType)
         {
-            case DataType.Geography when trait.ValueType == TraitValueTypes.GeographyValueTypes.AddressPath:
+            case DataType.GeoSpatial when trait.ValueType == TraitValueTypes.GeographyValueTypes.AddressPath:
                 // A header for this trait must already be in the list; the lookup result is
                 // dereferenced without a check.
                 var subsectionHeader = headers.FirstOrDefault(f => f.Trait.Id == trait.Id);
@@ -937,7 +937,7 @@ public class RecordDataColumnHeader
                     {
                         foreach (var subsection in currentTraits)
                         {
-                            if (subsection.DataType is DataType.Geography or DataType.Link)
+                            if (subsection.DataType is DataType.GeoSpatial or DataType.Link)
                             {
 
                                 // Nested names always use a literal ":", not

@@ -540,7 +540,7 @@ public class RecordScreenGeometry : ScreenGeometryViewModel<Record>
 
         // With the GPS listening, geometries other than points and lines first show capture setup;
         // otherwise mapping starts directly.
-        if (GeoLocator?.IsListening == true && GeometryType is not (GeometryType.Point or GeometryType.Line))
+        if (GeoLocator?.IsListening == true && GeometryType is not (GeometryType.Point2D or GeometryType.Line2D))
         {
             await new CaptureSetupMessage(_lastSubscribed, true).Show().ConfigureAwait(false);
         }

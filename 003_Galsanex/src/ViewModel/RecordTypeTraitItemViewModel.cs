@@ -45,7 +45,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     {
         // Only fields whose data type is Trait point to another record type; IdForForeignKey is
         // then that record type's id, and a missing record type fails the assertion.
-        if (RecordTypeTrait.Trait.DataType == DataType.Trait)
+        if (RecordTypeTrait.Trait.DataType == DataType.Link)
         {
             RelatedRecordType = (await Storage.GetRecordType(RecordTypeTrait.Trait.IdForForeignKey)).AssertNotNull();
         }
@@ -763,7 +763,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
         // Trait-typed fields point to related record types by foreign key; other fields have their
         // child forms looked up by the trait's record type id.
-        if (trait.DataType == DataType.Trait)
+        if (trait.DataType == DataType.Link)
         {
             var data = await Storage.GetRelatedRecordTypes(trait.IdForForeignKey).ConfigureAwait(false);
 

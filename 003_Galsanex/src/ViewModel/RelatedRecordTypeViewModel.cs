@@ -242,7 +242,7 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
         {
             // Find a relationship field on the parent that is qualified by the data change
             var matchingField = _allRecordTypeTraits
-                .Where(f => f.Trait.DataType == DataType.Relation)
+                .Where(f => f.Trait.DataType == DataType.Link)
                 .Where(f => e.DataObjects.OfType<RecordData>().Any(r =>
                     r.Trait.Id == f.TraitId &&
                     r.TextData == OriginRecord?.Name))
@@ -414,9 +414,9 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
             [
                 new TraitFilter(field.TraitId)
                 {
-                    Comparison = Comparison.DoesNotEqual,
+                    Comparison = Comparison.NotEqual,
                     RecordTypeId = field.RecordTypeId,
-                    TraitDataType = DataType.Relation
+                    TraitDataType = DataType.Link
                 }
             ],
             QueryMetaData = metaData
@@ -440,7 +440,7 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
         // Tries the group workspace first, leaving out links to the hosting screen's record; if no
         // suitable workspace is found there, the search workspace is filtered instead.
         if (!await FilterWorkspaceToRelatedRecordType(GroupWorkspace, new TraitFilter(LinksTrait.LinkToId, ((Record?)HostedDialog?.GetContextualScreen())?.Id)
-                { Comparison = Comparison.DoesNotEqual },
+                { Comparison = Comparison.NotEqual },
                 new TraitFilter(LinksTrait.LinkFromId, record.Id) { UseDisplayName = true }))
         {
             await FilterWorkspaceToRelatedRecordType(SearchWorkspace,
@@ -744,7 +744,7 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
             {
                 foreach (var trait in _allRecordTypeTraits)
                 {
-                    if (trait.Trait.DataType == DataType.Relation &&
+                    if (trait.Trait.DataType == DataType.Link &&
                         trait.RelatedRecordTypeId is { } &&
                         await Storage.IsDescendent(OriginRecord.RecordType, trait.RelatedRecordTypeId).ConfigureAwait(false))
                     {

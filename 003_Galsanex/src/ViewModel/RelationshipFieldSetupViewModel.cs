@@ -111,7 +111,7 @@ public class RelationshipFieldSetupViewModel : EditControlViewModel
             if (targetRecordId != _originalRecordTypeId // if it has changed and it is from this vm.
                 && fromProperty)
             {
-                if (Parent.EditMode is TraitEditMode.ApplyToAllForms or TraitEditMode.ApplyToRecordType)
+                if (Parent.EditMode is TraitEditMode.ApplyToAllForms or TraitEditMode.CurrentFormOnly)
                 {
                     // treat as committed ...
                     _hasChanges = true;

@@ -206,7 +206,7 @@ namespace Galsanex.ViewModel
                 return;
             }
             var traitType = RecordTypeTrait.Trait.DataType;
-            if (traitType == DataType.Relationship)
+            if (traitType == DataType.Link)
             {
                 await FetchRelatedChildFields();
             }

@@ -154,7 +154,7 @@ namespace GARRINIX.Devices
 
             // The parse loop and the watchdog share this token, so both stop.
             _cancellationTokenSource?.Cancel();
-            _receivedData!.Writer.TryComplete();
+            _receivedData?.Writer.TryComplete();
 
             // Awaited before the source is disposed, and before Disabled is reported, so callers
             // see Disabled only after parsing has stopped.

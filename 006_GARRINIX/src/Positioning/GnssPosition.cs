@@ -189,6 +189,13 @@ namespace GARRINIX.Positioning
         public int? AveragedPositions { get; set; }
 
         /// <summary>
+        /// The coordinates as received, set by the first correction that changes them. Null when
+        /// no correction did, and then omitted from JSON.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public Galsanex.Model.Validation.RawXyz Original { get; set; }
+
+        /// <summary>
         /// Clock offset between the device's Timestamp and when we received it.
         /// </summary>
         /// <remarks>This could be completely wrong if the device clock was changed (after position changed)!</remarks>

@@ -20,6 +20,11 @@ namespace System
         string Copyright { get; }
         ApplicationPlatform Platform { get; }
 
+        /// <summary>
+        /// True when called on the UI thread.
+        /// </summary>
+        bool IsMainThread { get; }
+
         IAppServiceContainer Ioc { get; }
 
         void BeginInvokeOnUI(Action action);

@@ -18,7 +18,7 @@ using Galsanex.Resources;
 using Galsanex.ViewModel.Record;
 using Galsanex.ViewModel.Result;
 using Galsanex.ViewModel.Task;
-using Galsanex.ViewModel.FormDesign;
+using Galsanex.ViewModel.RecordTypeDesign;
 using Xamarin.CommunityToolkit.Effects;
 using Xamarin.CommunityToolkit.Markup;
 using Xamarin.Essentials;

@@ -1,5 +1,5 @@
 using Galsanex.Model;
-using Galsanex.ViewModel.FormDesign;
+using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.Views.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

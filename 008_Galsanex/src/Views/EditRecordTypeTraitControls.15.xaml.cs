@@ -1,6 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Galsanex.ViewModel.FormDesign;
+using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.ViewModel;
 using Galsanex.Views.Controls;
 using Galsanex.Properties;

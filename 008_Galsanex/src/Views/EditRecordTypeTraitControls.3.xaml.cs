@@ -1,6 +1,6 @@
 using Galsanex.Core.Services;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.FormDesign;
+using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.Views.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

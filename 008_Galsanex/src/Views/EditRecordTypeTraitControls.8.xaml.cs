@@ -6,7 +6,7 @@ using Galsanex.Model;
 using Galsanex.Model.Record;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.FormDesign;
+using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Effects;
 using Galsanex.Storage.Model.MetaData;

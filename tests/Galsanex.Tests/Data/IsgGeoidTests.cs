@@ -91,6 +91,7 @@ public class IsgGeoidTests
         public string Title => string.Empty;
         public string Copyright => string.Empty;
         public ApplicationPlatform Platform => default;
+        public bool IsMainThread => true;
         public IAppServiceContainer Ioc => this;
         public T Get<T>() where T : class => (T)Get(typeof(T));
         public object Get(Type type) => type == typeof(ILoggerFactory) ? NullLoggerFactory.Instance : throw new InvalidOperationException(type.Name);

@@ -10,6 +10,16 @@ namespace Galsanex.Tests.Gnss;
 public class NmeaPositionTests
 {
     [Fact]
+    public async Task A_device_that_was_never_enabled_disposes_without_error()
+    {
+        var device = new NmeaGnssDevice(new NmeaReceiverStandIn(), new TestLogger());
+
+        await device.DisposeAsync();
+
+        Assert.False(device.IsEnabled);
+    }
+
+    [Fact]
     public async Task A_receivers_NMEA_epoch_becomes_a_position_with_accuracy_fix_and_satellites()
     {
         var receiver = new NmeaReceiverStandIn { Latitude = 45.5, Longitude = -122.25, Altitude = 100, FixQuality = 4 };

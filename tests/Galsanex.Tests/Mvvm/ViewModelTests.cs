@@ -1,12 +1,28 @@
 using System.ComponentModel;
 using System.Reactive.Subjects;
 using AsyncAwaitBestPractices.MVVM;
+using Mvvm.Core.ViewModel;
 using Xunit;
 
 namespace Galsanex.Tests.Mvvm;
 
 public class ViewModelTests
 {
+    [Fact]
+    public void DisposeWith_ReleasesTheResource_WhenABaseViewModelIsDisposed()
+    {
+        var viewModel = new PlainViewModel();
+        var resource = new System.Reactive.Disposables.BooleanDisposable().DisposeWith(viewModel);
+
+        Assert.False(resource.IsDisposed);
+        viewModel.Dispose();
+        Assert.True(resource.IsDisposed);
+    }
+
+    public sealed class PlainViewModel : DorneBex.Mvvm.ViewModel.ViewModelBase
+    {
+    }
+
     [Fact]
     public void ValidatedSet_RaisesTheChange_AndKeepsErrorsPerProperty()
     {

@@ -188,22 +188,22 @@ namespace Galsanex.Data.ConditionalLogic
                     IMutableTraitData traitData = null;
                     switch (targetTrait.DataType)
                     {
-                        case DataType.STRING:
+                        case DataType.String:
                             traitData = new MutableStringTraitData(targetTrait);
                             break;
-                        case DataType.NUMBER:
+                        case DataType.Number:
                             traitData = new MutableNumberTraitData(targetTrait);
                             break;
-                        case DataType.DECIMAL:
+                        case DataType.Decimal:
                             traitData = new MutableDecimalTraitData(targetTrait);
                             break;
-                        case DataType.BOOL:
+                        case DataType.Bool:
                             traitData = new MutableBoolTraitData(targetTrait);
                             break;
-                        case DataType.DATE_TIME:
+                        case DataType.DateTime:
                             traitData = new MutableDateTimeTraitData(targetTrait);
                             break;
-                        case DataType.GEOSPATIAL:
+                        case DataType.GeoSpatial:
                             traitData = new MutableGeospatialTraitData(targetTrait);
                             break;
                         default:
@@ -214,7 +214,7 @@ namespace Galsanex.Data.ConditionalLogic
                     // so the record holds an empty entry even if SetValue later fails.
                     _record.Add(targetRecordtypeTrait, traitData);
                     targetTraitDatas.Add(traitData);
-                    await _storage.Update(_record).ConfigureAwait(false);
+                    await _storage.Update(_record.ToImmutableObject()).ConfigureAwait(false);
                 }
             }
 
@@ -274,7 +274,7 @@ namespace Galsanex.Data.ConditionalLogic
                 // own Style action saves the record.
                 if (currentStyle != null && _record.Style is null && _storage != null)
                 {
-                    await _storage.Update(_record);
+                    await _storage.Update(_record.ToImmutableObject());
                 }
             }
             else
@@ -305,7 +305,7 @@ namespace Galsanex.Data.ConditionalLogic
                 // instance, so it always counts as changed and triggers a save.
                 if (currentStyle != style && _storage != null)
                 {
-                    await _storage.Update(_record);
+                    await _storage.Update(_record.ToImmutableObject());
                 }
             }
         }
@@ -331,10 +331,10 @@ namespace Galsanex.Data.ConditionalLogic
                         {
                             switch (dateTimeValueType)
                             {
-                                // A DATE_TIME type shows the local time in short general form.
+                                // A DateAndTime type shows the local time in short general form.
                                 // Every other type, including null, shows only the date in
                                 // MM/dd/yy form, from the offset's own clock time.
-                                case DateTimeValueTypes.DATE_TIME: return dateTime.LocalDateTime.ToString("g");
+                                case DateTimeValueTypes.DateAndTime: return dateTime.LocalDateTime.ToString("g");
                                 default: return dateTime.ToString("MM/dd/yy");
                             }
                         };
@@ -386,7 +386,7 @@ namespace Galsanex.Data.ConditionalLogic
                             // of keeping the old one. Because td.Value is compared above, not
                             // Values, a select list may be re-queried even when the option is
                             // already selected.
-                            if (td.StringType == StringValueTypes.SELECT_LIST)
+                            if (td.StringType == StringValueTypes.SelectList)
                             {
                                 var newSelectedOptionText = await GetMatchingSelectListItem(traitData.Trait, stringValue);
                                 if (newSelectedOptionText is not null)
@@ -514,7 +514,7 @@ namespace Galsanex.Data.ConditionalLogic
             var list = await _storage.GetTemplateData(new TemplateDataQuery
             {
                 TraitId = trait.Id,
-                Type = TemplateDataType.SELECT_LIST,
+                Type = TemplateDataType.SelectableValue,
                 MetaDataContains = rawOptionText
             });
             

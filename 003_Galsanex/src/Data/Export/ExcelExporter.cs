@@ -163,7 +163,7 @@ namespace Galsanex.Data.Export
             {
                 // Whole GPS values are left out of the summary. Only the exploded renderers are
                 // written, since each of them shows one component of the position.
-                if (td.Trait?.DataType == DataType.GPS && td is not GeoPointExplodedTraitDataRenderer && td is not GeoLineExplodedTraitDataRenderer && td is not GeoPolygonExplodedTraitDataRenderer)
+                if (td.Trait?.DataType == DataType.GeoSpatial && td is not GeoPointExplodedTraitDataRenderer && td is not GeoLineExplodedTraitDataRenderer && td is not GeoPolygonExplodedTraitDataRenderer)
                 {
                     continue;
                 }

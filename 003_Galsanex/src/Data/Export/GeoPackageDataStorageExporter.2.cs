@@ -594,7 +594,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                 attachment.Values = attachment.Values.Select(a => a with { Thumbnail = null }).ToArray();
             }
         }
-        else if (value is MutableStringTraitData {StringType: StringValueTypes.OptionList} stringOptionList &&
+        else if (value is MutableStringTraitData {StringType: StringValueTypes.SelectList} stringOptionList &&
                  stringOptionList.ValuesCount > 0)
         {
             var listIndex = 0;
@@ -656,7 +656,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                 var dv = Convert.ToDouble(rawValue);
                 return new MutableDecimalTraitData(trait, value.DisplayValue, dv);
 
-            case DataType.Boolean:
+            case DataType.Bool:
                 if (rawValue is not bool boolValue)
                     goto case DataType.None;
                 

@@ -482,11 +482,11 @@ public class KmlExporter : DataExporter
             {
                 case DataType.String:
                     return "string";
-                case DataType.Integer:
+                case DataType.Number:
                     return "int";
-                case DataType.Double:
+                case DataType.Decimal:
                     return "double";
-                case DataType.Boolean:
+                case DataType.Bool:
                     return "bool";
                 // Dates and times are exported as text, not as numeric fields.
                 case DataType.Date:

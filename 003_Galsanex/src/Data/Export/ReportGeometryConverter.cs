@@ -24,7 +24,7 @@ public static class ReportGeometryConverter
         Geometry? result = null;
 
         var projectedUnitSystem = await generator.GetProjectedUnitSystem();
-        var isProjectedInImperialUnits = projectedUnitSystem == UnitSystem.US;
+        var isProjectedInImperialUnits = projectedUnitSystem == UnitSystem.Imperial;
         var verticalDatum = generator.ProjectVerticalDatum;
 
         async Task<Coordinate> BuildCoordinate(Point2D point)
@@ -48,7 +48,7 @@ public static class ReportGeometryConverter
         // Stored GeoJSON is reused only for a geographic display with a vertical datum other than
         // NAVD88; otherwise the shape is rebuilt so coordinates and elevations are transformed.
         if (!string.IsNullOrEmpty(geoSpatialTraitData.GeoValue?.GeoJson) &&
-            generator.Template.CoordinateSystem.DisplayCoordinateSystem == CoordinateSystemType.Geographic &&
+            generator.Template.CoordinateSystem.DisplayCoordinateSystem == CoordinateSystemType.LatitudeLongitude &&
             verticalDatum != VerticalDatum.NAVD88)
         {
             result = geoJsonReader.Read<Geometry>(geoSpatialTraitData.GeoValue.GeoJson);

@@ -422,11 +422,11 @@ public class ShapefileExporter : DataExporter
                 // Every supported type maps to its ZM variant. Point and GPS point share a single
                 // shape type.
                 return ShapeGeometryType.PointZM;
-            case GeoSpatialValueTypes.LineString:
+            case GeoSpatialValueTypes.Line:
                 return ShapeGeometryType.LineStringZM;
             case GeoSpatialValueTypes.Polygon:
                 return ShapeGeometryType.PolygonZM;
-            case GeoSpatialValueTypes.MultiPoint:
+            case GeoSpatialValueTypes.Heatmap:
                 return ShapeGeometryType.MultiPointZM;
         }
 

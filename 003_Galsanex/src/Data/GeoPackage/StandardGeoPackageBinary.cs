@@ -63,12 +63,12 @@ namespace Galsanex.Data.GeoPackage
 
             var ordinates = geometryType switch
                             {
-                                GeometryType.Circle => 1,
-                                GeometryType.Line => 2,
-                                GeometryType.MultiLine => 1,
-                                GeometryType.MultiPoint => 2,
-                                GeometryType.MultiPolygon => 1,
-                                GeometryType.Mesh => 2,
+                                GeometryType.Point2D => 1,
+                                GeometryType.Point3D => 2,
+                                GeometryType.Line2D => 1,
+                                GeometryType.Line3D => 2,
+                                GeometryType.Polygon2D => 1,
+                                GeometryType.Polygon3D => 2,
                                 _ => 1
                             };
 

@@ -95,12 +95,12 @@ namespace Galsanex.Data.Import
         {
             Dictionary<DataType, List<Int32>> typeCandidates = new Dictionary<DataType, List<Int32>>
             {
-                { DataType.Binary, new List<int> {0} },
+                { DataType.Bool, new List<int> {0} },
                 { DataType.Number, new List<int> {0} },
-                { DataType.Float, new List<int> {0} },
+                { DataType.Decimal, new List<int> {0} },
                 { DataType.GeoSpatial, new List<int> {(Int32) GeoSpatialValueTypes.Point} },
                 { DataType.Date, new List<int> {2, 0} },
-                { DataType.Text, new List<int> {(Int32) StringValueTypes.SelectFromList} }
+                { DataType.String, new List<int> {(Int32) StringValueTypes.SelectList} }
             };
             var distinctValues = new Dictionary<String, Int32>();
             Int32 totalValues = 0;
@@ -150,20 +150,20 @@ namespace Galsanex.Data.Import
             {
                 var candidate = typeCandidates.First();
                 // change to text if empty
-                if (candidate.Key == DataType.Binary && distinctValues.ContainsKey(String.Empty) && distinctValues.Count <= 2)
+                if (candidate.Key == DataType.Bool && distinctValues.ContainsKey(String.Empty) && distinctValues.Count <= 2)
                 {
                     if (typeCandidates.Count == 1)
                     {
-                        return (DataType.Text, null, null);
+                        return (DataType.String, null, null);
                     }
 
-                    typeCandidates.Remove(DataType.Binary);
+                    typeCandidates.Remove(DataType.Bool);
                     candidate = typeCandidates.First();
                 }
 
                 // change to seletc list
                 ImportableFieldMetaData? metaData = null;
-                if (candidate.Key == DataType.Text && candidate.Value.FirstOrDefault() == (Int32) StringValueTypes.SelectFromList)
+                if (candidate.Key == DataType.String && candidate.Value.FirstOrDefault() == (Int32) StringValueTypes.SelectList)
                 {
                     // A pick list is rejected when at least half the values are distinct, e.g. 30
                     // distinct values in 50 rows; when there are fewer than 10 rows; when blanks
@@ -175,7 +175,7 @@ namespace Galsanex.Data.Import
                          distinctValues[String.Empty] > totalValues / 1.25) ||
                         distinctValues.Count <= 2)
                     {
-                        return (DataType.Text, null, null);
+                        return (DataType.String, null, null);
                     }
 
                     // Blank values are left out of the list items, and users may add values not
@@ -192,23 +192,23 @@ namespace Galsanex.Data.Import
                 return (candidate.Key, candidate.Value.FirstOrDefault(), metaData);
             }
 
-            return (DataType.Text, null, null);
+            return (DataType.String, null, null);
         }
         private static Boolean SatisfiesTypeRequirement(String value, DataType dataType, Int32 valueType, Dictionary<String, Int32> distinctValues)
         {
             switch (dataType)
             {
-                case DataType.Text when (StringValueTypes) valueType == StringValueTypes.SelectFromList:
+                case DataType.String when (StringValueTypes) valueType == StringValueTypes.SelectList:
                     // This only looks at the running distinct count, so the candidate is dropped
                     // for good on the row that brings in the 50th distinct value.
                     return distinctValues.Count < 50;
                 case DataType.Number:
                     return String.IsNullOrEmpty(value) || Int64.TryParse(value, out _);
-                case DataType.Float:
+                case DataType.Decimal:
                     // Double.TryParse uses the current culture here, so whether "1,5" passes
                     // depends on the machine running the import.
                     return String.IsNullOrEmpty(value) || Double.TryParse(value, out _);
-                case DataType.Binary:
+                case DataType.Bool:
                     return String.IsNullOrEmpty(value) || Boolean.TryParse(value, out _);
                 case DataType.Date:
                     return DateTime.TryParse(value, out _);
@@ -314,9 +314,9 @@ namespace Galsanex.Data.Import
             var field = await GetSourceField(index);
             if (field is not null)
             {
-                if (field.DataType == DataType.Text)
+                if (field.DataType == DataType.String)
                 {
-                    if (field.DataValueType == (Int32?) StringValueTypes.SelectFromList && field.MetaData is not null)
+                    if (field.DataValueType == (Int32?) StringValueTypes.SelectList && field.MetaData is not null)
                     {
                         // Pick list values are turned into the id of the item with matching text.
                         // Text not in the list, such as a value added by the user, passes through

@@ -405,8 +405,8 @@ namespace Galsanex.Data.Import
             var dataTypeComparer = Comparer<DataType>.Create((a, b) =>
             {
                 // The geodata type should always be imported last
-                var aValue = a == DataType.Geo ? 1 : 0;
-                var bValue = b == DataType.Geo ? 1 : 0;
+                var aValue = a == DataType.GeoSpatial ? 1 : 0;
+                var bValue = b == DataType.GeoSpatial ? 1 : 0;
 
                 return aValue.CompareTo(bValue);
             });
@@ -453,12 +453,12 @@ namespace Galsanex.Data.Import
                 TraitDataBase? traitData = field.DataType switch
                 {
                     DataType.String => await importableRecord.ImportStringData(field).ConfigureAwait(false),
-                    DataType.Integer => await importableRecord.ImportNumberData(field, messageHelper.AddWarning).ConfigureAwait(false),
+                    DataType.Number => await importableRecord.ImportNumberData(field, messageHelper.AddWarning).ConfigureAwait(false),
                     DataType.Decimal => await importableRecord.ImportDecimalData(field, messageHelper.AddWarning).ConfigureAwait(false),
-                    DataType.Boolean => await importableRecord.ImportBoolData(field, messageHelper.AddWarning).ConfigureAwait(false),
+                    DataType.Bool => await importableRecord.ImportBoolData(field, messageHelper.AddWarning).ConfigureAwait(false),
                     DataType.DateTime => await importableRecord.ImportDateData(field, messageHelper.AddWarning).ConfigureAwait(false),
                     DataType.Link => await importableRecord.ImportRelationshipData(field, dataMap).ConfigureAwait(false),
-                    DataType.Geo => await importableRecord.ImportGeoTraitData(field, map, messageHelper, _logger).ConfigureAwait(false),
+                    DataType.GeoSpatial => await importableRecord.ImportGeoTraitData(field, map, messageHelper, _logger).ConfigureAwait(false),
                     _ => LogUnsupportedDataType()
                 };
 
@@ -535,10 +535,10 @@ namespace Galsanex.Data.Import
                 int? valueType = field.DataType switch
                 {
                     DataType.String => 1,
-                    DataType.Integer => 1,
+                    DataType.Number => 1,
                     DataType.Decimal => 1,
                     DataType.DateTime => 1,
-                    DataType.Geo => 4,
+                    DataType.GeoSpatial => 4,
                     _ => null
                 };
 

@@ -206,7 +206,7 @@ public static class ImportPreviewGeometryReader
             IReadOnlyList<ImportableField>? fields = await source.GetFields().ConfigureAwait(false);
             // Only the first geometry-typed field is previewed; a source without one returns the
             // empty result.
-            ImportableField? geoField = fields?.FirstOrDefault(f => f.DataType == DataType.Geometry);
+            ImportableField? geoField = fields?.FirstOrDefault(f => f.DataType == DataType.GeoSpatial);
             if (geoField is null) return RawPreviewGeometry.Empty;
 
             int recordCount;

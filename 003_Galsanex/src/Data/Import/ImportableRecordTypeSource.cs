@@ -366,7 +366,7 @@ namespace Galsanex.Data.Import
                     return true;
                 }
 
-                else if (trait.Trait.DataType == DataType.String && trait.Trait.ValueType == (int)StringValueTypes.LongString)
+                else if (trait.Trait.DataType == DataType.String && trait.Trait.ValueType == (int)StringValueTypes.MultilineText)
                 {
                     if (existing is MutableStringTraitData e)
                     {

@@ -35,9 +35,9 @@ namespace Galsanex.Data.Import
             if (trait == null) return false;
             return trait.DataType switch
             {
-                _ when trait.DataType == DataType.Integer => true,
+                _ when trait.DataType == DataType.Number => true,
                 _ when trait.DataType == DataType.String => true,
-                _ when trait.DataType == DataType.Double => true,
+                _ when trait.DataType == DataType.Decimal => true,
                 _ when trait.DataType == DataType.Bool => true,
                 _ when trait.DataType == DataType.DateTime => true,
                 _ when trait.DataType == DataType.Date => true,
@@ -146,7 +146,7 @@ namespace Galsanex.Data.Import
             // fields are not.
             if (trait == null)
             {
-                return WhereTypeIn(DataType.Integer, DataType.Double, DataType.String, DataType.Bool, DataType.Date, DataType.DateTime);
+                return WhereTypeIn(DataType.Number, DataType.Decimal, DataType.String, DataType.Bool, DataType.Date, DataType.DateTime);
             }
 
             // Each trait type accepts fields whose values can convert to it, and String fields are
@@ -154,10 +154,10 @@ namespace Galsanex.Data.Import
             // becomes 0 before it is cast to a geometry type.
             return trait.Trait.DataType switch
             {
-                _ when trait.Trait.DataType == DataType.Integer => WhereTypeIn(DataType.Integer, DataType.Double, DataType.String),
-                _ when trait.Trait.DataType == DataType.String => WhereTypeIn(DataType.Integer, DataType.Double, DataType.String, DataType.Bool, DataType.Date, DataType.DateTime),
-                _ when trait.Trait.DataType == DataType.Double => WhereTypeIn(DataType.Integer, DataType.Double, DataType.String),
-                _ when trait.Trait.DataType == DataType.Bool => WhereTypeIn(DataType.Integer, DataType.Double, DataType.String, DataType.Bool),
+                _ when trait.Trait.DataType == DataType.Number => WhereTypeIn(DataType.Number, DataType.Decimal, DataType.String),
+                _ when trait.Trait.DataType == DataType.String => WhereTypeIn(DataType.Number, DataType.Decimal, DataType.String, DataType.Bool, DataType.Date, DataType.DateTime),
+                _ when trait.Trait.DataType == DataType.Decimal => WhereTypeIn(DataType.Number, DataType.Decimal, DataType.String),
+                _ when trait.Trait.DataType == DataType.Bool => WhereTypeIn(DataType.Number, DataType.Decimal, DataType.String, DataType.Bool),
                 _ when trait.Trait.DataType == DataType.GeoSpatial => WhereTypeIn(DataType.GeoSpatial, DataType.String)
                     .Union(WhereGeometry((TraitValueTypes.GeoSpatialValueTypes)trait.Trait.ValueType.GetValueOrDefault())),
                 _ when trait.Trait.DataType == DataType.Date => WhereTypeIn(DataType.String, DataType.Date, DataType.DateTime),

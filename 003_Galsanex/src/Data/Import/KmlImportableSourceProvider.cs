@@ -129,7 +129,7 @@ namespace Galsanex.Data.Import
                 GeoSpatialValueTypes.Line => (defaultTraits.LineGeometry.ReservedName, "Line"),
                 GeoSpatialValueTypes.Polygon => (defaultTraits.PolygonGeometry.ReservedName, "Polygon"),
                 // this is only hit when the Collection doesnt have a schema
-                GeoSpatialValueTypes.Unspecified => ("MultiGeometry", "MultiGeometry"),
+                GeoSpatialValueTypes.MultiGeometry => ("MultiGeometry", "MultiGeometry"),
                 _ => ("Placemark", "Placemark")
               };
           }
@@ -154,7 +154,7 @@ namespace Galsanex.Data.Import
 
           // Multi-geometries are stored as Unspecified so the set is not treated as a single
           // geometry type.
-          var gType = geometry?.isMultiGeometry == true ? GeoSpatialValueTypes.Unspecified : geometry?.geoSpatialValueTypes;
+          var gType = geometry?.isMultiGeometry == true ? GeoSpatialValueTypes.MultiGeometry : geometry?.geoSpatialValueTypes;
           //kmz don't keep their file names
           var source = kmzParent?.Name ?? filePath.Name;
           recordSet = new(id, recordSetName, source, schemaId, parent, gType, new());

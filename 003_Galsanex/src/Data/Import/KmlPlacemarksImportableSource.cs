@@ -68,7 +68,7 @@ namespace Galsanex.Data.Import
                         {
                             GeoSpatialValueTypes.Location => (int) AppIcon.Placemark,
                             GeoSpatialValueTypes.Point => (int) AppIcon.Location,
-                            GeoSpatialValueTypes.LineString => (int) AppIcon.Line,
+                            GeoSpatialValueTypes.Line => (int) AppIcon.Line,
                             GeoSpatialValueTypes.Polygon => (int) AppIcon.Polygon,
                             GeoSpatialValueTypes.MultiGeometry => (int) AppIcon.MultiGeometry,
                             _ => (int) AppIcon.Placemark
@@ -459,7 +459,7 @@ namespace Galsanex.Data.Import
                 var geo = lineString.Coordinates.ToLineString();
                 var geoJson = JsonConvert.SerializeObject(geo);
                 var bb = GetBoundingBox(lineString.Coordinates);
-                return new ImportableGeometry(GeoSpatialValueTypes.LineString, geoJson, bb);
+                return new ImportableGeometry(GeoSpatialValueTypes.Line, geoJson, bb);
             }
 
             private ImportableGeometry GetGeometryForPolygon(Polygon polygon)
@@ -583,7 +583,7 @@ namespace Galsanex.Data.Import
                 // geometry.
                 var geoLocation = JsonConvert.SerializeObject(new CoordinateCollection(track.Coordinates).ToLineString());
                 var geoJson = JsonConvert.SerializeObject(positions);
-                return new ImportablePartialGeometry(GeoSpatialValueTypes.LineString, geoLocation,
+                return new ImportablePartialGeometry(GeoSpatialValueTypes.Line, geoLocation,
                     new GeographicBoundingBox(minLat, minLong, maxLat, maxLong), geoJson);
             }
 

@@ -26,14 +26,14 @@ namespace Galsanex.Data.Import
 
             switch (trait.DataType)
             {
-                case DataType.Boolean:
+                case DataType.Bool:
                 case DataType.Number:
                 case DataType.Decimal:
-                case DataType.Text:
+                case DataType.String:
                 case DataType.Image:
                     // Text traits of list value type become select lists, resolved against the
                     // source's storage, which may be null.
-                    if (trait.DataType == DataType.Text && trait.ValueType == (int)TraitValueTypes.TextValueTypes.List)
+                    if (trait.DataType == DataType.String && trait.ValueType == (int)TraitValueTypes.StringValueTypes.List)
                     {
                         mappedField = new MappedImportableSelectList(trait, sourceFields, source.Storage);
                         break;
@@ -49,12 +49,12 @@ namespace Galsanex.Data.Import
                     if (sourceFields.Length > 1)
                     {
                         if (trait.ValueType is (int)TraitValueTypes.GeoSpatialValueTypes.Point
-                            && (sourceFields.Length > 1 || sourceFields[0].DataType == DataType.Text))
+                            && (sourceFields.Length > 1 || sourceFields[0].DataType == DataType.String))
                         {
                             mappedField = new MappedImportablePoint(trait, source.SpatialServices, sourceFields);
                         }
                     }
-                    else if (sourceFields.Length == 1 && sourceFields[0].DataType == DataType.Text
+                    else if (sourceFields.Length == 1 && sourceFields[0].DataType == DataType.String
                          && trait.ValueType is (int)TraitValueTypes.GeoSpatialValueTypes.Point)
                     {
                         mappedField = new MappedImportablePoint(trait, source.SpatialServices, sourceFields);

@@ -76,10 +76,10 @@ namespace Galsanex.Data.Import
                 ShapeGeometryType.PointZ => GeoSpatialValueTypes.Point,
                 ShapeGeometryType.PointZM => GeoSpatialValueTypes.Point,
                 ShapeGeometryType.PointM => GeoSpatialValueTypes.Point,
-                ShapeGeometryType.LineString => GeoSpatialValueTypes.LineString,
-                ShapeGeometryType.LineStringZ => GeoSpatialValueTypes.LineString,
-                ShapeGeometryType.LineStringZM => GeoSpatialValueTypes.LineString,
-                ShapeGeometryType.LineStringM => GeoSpatialValueTypes.LineString,
+                ShapeGeometryType.LineString => GeoSpatialValueTypes.Line,
+                ShapeGeometryType.LineStringZ => GeoSpatialValueTypes.Line,
+                ShapeGeometryType.LineStringZM => GeoSpatialValueTypes.Line,
+                ShapeGeometryType.LineStringM => GeoSpatialValueTypes.Line,
                 ShapeGeometryType.Polygon => GeoSpatialValueTypes.Polygon,
                 ShapeGeometryType.PolygonZM => GeoSpatialValueTypes.Polygon,
                 ShapeGeometryType.PolygonZ => GeoSpatialValueTypes.Polygon,
@@ -271,9 +271,9 @@ namespace Galsanex.Data.Import
             // Floating-point numbers map to Decimal, and all other numeric types map to Number,
             // which GetNumber reads as Int64.
             if (type.IsNumeric()) return type.IsFloatingPoint() ? DataType.Decimal : DataType.Number;
-            if (type == typeof(byte[])) return DataType.Bytes;
+            if (type == typeof(byte[])) return DataType.Blob;
             if (type == typeof(DateTime) || type == typeof(DateTimeOffset)) return DataType.DateTime;
-            if (type == typeof(bool)) return DataType.Boolean;
+            if (type == typeof(bool)) return DataType.Bool;
 
             throw new ArgumentOutOfRangeException($"The specified type ({type.Name}) does not map to a data type");
         }

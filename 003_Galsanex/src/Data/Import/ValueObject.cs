@@ -17,14 +17,14 @@ namespace Galsanex.Data.Import
     /// <param name="DataValueType">Expected Data ValueType, if not already specified in DataType</param>
     public record ImportableField(string Name, string ReservedName, DataType DataType, int? DataValueType = null, string? Description = null)
     {
-        public static readonly ImportableField DescriptionField = new ImportableField(nameof(Description), "galsanex_import_description", DataType.Text, null, string.Empty);
-        public static readonly ImportableField IdField = new ImportableField("ID", "galsanex_import_id", DataType.Text, null, string.Empty);
-        public static readonly ImportableField NameField = new ImportableField(ReservedTraits.NameResource, "galsanex_import_name", DataType.Text, null, string.Empty);
+        public static readonly ImportableField DescriptionField = new ImportableField(nameof(Description), "galsanex_import_description", DataType.String, null, string.Empty);
+        public static readonly ImportableField IdField = new ImportableField("ID", "galsanex_import_id", DataType.String, null, string.Empty);
+        public static readonly ImportableField NameField = new ImportableField(ReservedTraits.NameResource, "galsanex_import_name", DataType.String, null, string.Empty);
         public static readonly ImportableField TimestampField = new ImportableField("Timestamp", "galsanex_import_time", DataType.DateTime, null, string.Empty);
         
         // Used internally by importer to set non-provided values if needed;
-        internal static readonly ImportableField GeneratedId = new ImportableField(nameof(GeneratedId), "Galsanex_GeneratedId", DataType.Text, null, string.Empty);
-        internal static readonly ImportableField GeneratedName = new ImportableField(nameof(GeneratedName), "Galsanex_GeneratedName", DataType.Text, null, string.Empty);
+        internal static readonly ImportableField GeneratedId = new ImportableField(nameof(GeneratedId), "Galsanex_GeneratedId", DataType.String, null, string.Empty);
+        internal static readonly ImportableField GeneratedName = new ImportableField(nameof(GeneratedName), "Galsanex_GeneratedName", DataType.String, null, string.Empty);
 
         /// <summary>
         /// Records compare all instance fields, so this cache and MetaData take part in equality,
@@ -89,11 +89,11 @@ namespace Galsanex.Data.Import
 
             return field.DataType switch
             {
-                DataType.Float => (int)FloatValueType.Float64,
-                DataType.Integer => (int)IntegerValueTypes.Integer64,
-                DataType.Boolean => (int)BooleanValueTypes.Basic,
-                DataType.Text => (int)TextValueTypes.String,
-                DataType.DateTime => (int)DateTimeValueTypes.DateTimeUtc,
+                DataType.Decimal => (int)DecimalValueTypes.Default,
+                DataType.Number => (int)NumberValueTypes.Default,
+                DataType.Bool => (int)BoolValueTypes.Default,
+                DataType.String => (int)StringValueTypes.Default,
+                DataType.DateTime => (int)DateTimeValueTypes.DateAndTime,
                 _ => null
             };
         }
@@ -129,7 +129,7 @@ namespace Galsanex.Data.Import
                     // DateTime fields also accept a local-time trait in place of the requested
                     // value type.
                     if (!(DataType is DataType.DateTime
-                        && (trait.ValueType == (int)DateTimeValueTypes.DateTimeLocal)))
+                        && (trait.ValueType == (int)DateTimeValueTypes.Default)))
                     {
                         throw new InvalidOperationException($"The '{Name}' Trait's value type should match the one specified by the importable field ({this.DataValueType})");
                     }
@@ -143,9 +143,9 @@ namespace Galsanex.Data.Import
     /// <summary>
     /// DataValueType stays null; the geometry kind is carried by GeometryType instead.
     /// </summary>
-    public record ImportableGeometryField(string Name, string ReservedName, GeoSpatialValueTypes GeometryType, string? Description) : ImportableField(Name, ReservedName, DataType.Geometry, null, Description);
+    public record ImportableGeometryField(string Name, string ReservedName, GeoSpatialValueTypes GeometryType, string? Description) : ImportableField(Name, ReservedName, DataType.GeoSpatial, null, Description);
     
-    public record ImportableRelationshipField(string Name, string ReservedName, string RelatedFormName, string? Description, string? RelatedRecordTypeId = null) : ImportableField(Name, ReservedName, DataType.Relationship, null, Description)
+    public record ImportableRelationshipField(string Name, string ReservedName, string RelatedFormName, string? Description, string? RelatedRecordTypeId = null) : ImportableField(Name, ReservedName, DataType.Link, null, Description)
     {
         public readonly static ImportableRelationshipField FolderRelationshipField = new ImportableRelationshipField("Folder", "@FolderRelationship", 
             HiddenImportableSourceDescriptor.Folder.Id, string.Empty);
@@ -154,7 +154,7 @@ namespace Galsanex.Data.Import
     /// <summary>
     /// The name serves as both display and reserved name.
     /// </summary>
-    public record ImportableOriginField(string Name, Record Origin) : ImportableField(Name, Name, DataType.Relationship, null, null);
+    public record ImportableOriginField(string Name, Record Origin) : ImportableField(Name, Name, DataType.Link, null, null);
 
     public static class ImportableFieldExtensions
     {

@@ -152,7 +152,7 @@ namespace Galsanex.Storage.Model
                 }
                 
                 var trait = item.Trait?.Trait ?? item.Renderer?.Trait;
-                if (trait?.DataType == DataType.Relationship)
+                if (trait?.DataType == DataType.Link)
                 {
                     // A relationship counts only when it is a label, is required, or has no form
                     // trait at all. A label relationship replaces an earlier non-label one as
@@ -226,7 +226,7 @@ namespace Galsanex.Storage.Model
 
                     // Second pass: labels are always used, and required non-relationship fields
                     // are used only when no label has a value.
-                    if (item.Trait?.IsLabel == true || (!hasLabel && (item.Trait?.Required == true) && item.Trait.Trait?.DataType != DataType.Relationship))
+                    if (item.Trait?.IsLabel == true || (!hasLabel && (item.Trait?.Required == true) && item.Trait.Trait?.DataType != DataType.Link))
                     {
                         // The chosen date field is not appended here; it sets referencedDate and
                         // is added at the end so it follows the other parts.
@@ -256,12 +256,12 @@ namespace Galsanex.Storage.Model
                                     }
                                 }
 
-                                if (item.Trait?.Trait?.DataType == DataType.Relationship)
+                                if (item.Trait?.Trait?.DataType == DataType.Link)
                                 {
                                     relatedCount++;    
                                 }
 
-                                if (item.Trait.Trait.DataType == DataType.Folder && item.Trait.Trait.ValueType == 4 && formName != null)
+                                if (item.Trait.Trait.DataType == DataType.Link && item.Trait.Trait.ValueType == 4 && formName != null)
                                 {
                                     name += formName + " ";
                                 }
@@ -447,7 +447,7 @@ namespace Galsanex.Storage.Model
             ITemplateStorage templateStorage, ILogger logger, bool isNewTrait = true,
                                             Func<RecordTypeTrait, RecordTypeTrait> configureFormTrait = null)
         {
-            NewTraitSetupViewModel traitViewModel = new NewTraitSetupViewModel(DataType.Relationship, 
+            NewTraitSetupViewModel traitViewModel = new NewTraitSetupViewModel(DataType.Link, 
                 subsectionRecordType.Name,
                 2);
 
@@ -475,7 +475,7 @@ namespace Galsanex.Storage.Model
             var displayValue = ((ITraitDataDisplayValue)pair.Renderer)?.DisplayValue ?? pair.traitData?.DisplayText;
             if (displayValue != null)
             {
-                if (pair.Trait?.Trait.DataType == DataType.LongText)
+                if (pair.Trait?.Trait.DataType == DataType.String)
                 {
                     displayValue = System.Text.RegularExpressions.Regex.Replace(displayValue, @"\r|\n", " ");
                 }

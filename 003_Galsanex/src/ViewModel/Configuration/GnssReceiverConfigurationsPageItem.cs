@@ -109,7 +109,7 @@ public class GnssReceiverConfigurationsPageItem(IConfigurationsPageNavigator con
         if (configuration is SpireUpdateRateConfiguration spireUpdateRateConfig)
         {
             // Caps the selectable update rate for this receiver type at 10 Hz.
-            spireUpdateRateConfig.Parameter.MaximumRateOverride = ReceiverUpdateRates.Rate10Hertz;
+            spireUpdateRateConfig.Parameter.MaximumRateOverride = ReceiverUpdateRates.Ten;
         }
     }
 

@@ -32,7 +32,7 @@ namespace Galsanex.ViewModel.Configuration
             // Initial visibility follows only the system type; the SRID lookup in
             // InvalidateAngularCoordinateParameterVisibility is asynchronous and is not awaited
             // here.
-            AngularCoordinateParameter.Parameter.IsVisible = DisplayCoordinateSystem is CoordinateSystemType.Geographic or CoordinateSystemType.Projected;
+            AngularCoordinateParameter.Parameter.IsVisible = DisplayCoordinateSystem is CoordinateSystemType.LatitudeLongitude or CoordinateSystemType.Projected;
             AngularCoordinateParameter.SelectedItemChanged += OnAngularFormatChanged;
 
             Application.TrackEvent("Coordinate Systems");
@@ -70,7 +70,7 @@ namespace Galsanex.ViewModel.Configuration
             }
             else
             {
-                AngularCoordinateParameter.Parameter.IsVisible = DisplayCoordinateSystem is CoordinateSystemType.Geographic or CoordinateSystemType.Projected;
+                AngularCoordinateParameter.Parameter.IsVisible = DisplayCoordinateSystem is CoordinateSystemType.LatitudeLongitude or CoordinateSystemType.Projected;
             }
         }
 
@@ -96,7 +96,7 @@ namespace Galsanex.ViewModel.Configuration
                 ? new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Projected, 4326, "WGS84")
                 : projectSrid is > 0
                     ? new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Projected, projectSrid, projectName)
-                    : new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Geographic, null, null);
+                    : new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.LatitudeLongitude, null, null);
         }
 
         public bool GeographicOnly
@@ -119,7 +119,7 @@ namespace Galsanex.ViewModel.Configuration
         /// With nothing selected, Auto stands in, so SelectedCoordinateSystem is never null here.
         /// </summary>
         public CoordinateSystemPickListItem SelectedCoordinateSystem => CoordinateSystemParameter.SelectedItem ?? CoordinateSystemPickListItem.Auto;
-        public CoordinateSystemType DisplayCoordinateSystem => SelectedCoordinateSystem?.Type ?? CoordinateSystemType.Geographic;
+        public CoordinateSystemType DisplayCoordinateSystem => SelectedCoordinateSystem?.Type ?? CoordinateSystemType.LatitudeLongitude;
         public override string DisplayName => StringResources.Config_CoordinateReferenceSystems;
 
         protected ICoordinateSystemsCache CoordinateSystemsCache { get; }

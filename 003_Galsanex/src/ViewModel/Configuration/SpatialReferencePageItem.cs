@@ -28,7 +28,7 @@ public class SpatialReferencePageItem : NestedConfigurationPageItem
         // setting with an empty name also keeps it.
         switch (settings?.DisplayCoordinateSystem)
         {
-            case CoordinateSystemType.Geographic:
+            case CoordinateSystemType.LatitudeLongitude:
                 description = CoordinateSystemPickListItem.Wgs84Geographic.DisplayName;
                 break;
             case CoordinateSystemType.Mercator:

@@ -411,7 +411,7 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
                 // A fix seen within the first second is ignored as a leftover from before this
                 // test. Success needs RTK Fixed after 1 s together with a correction age under 6
                 // s. For example, a fixed position with CorrectionAge 7.2 keeps the loop waiting.
-                if (position.FixQuality == FixQuality.RtkFixed && timer.ElapsedMilliseconds > 1000)
+                if (position.FixQuality == FixQuality.RTK && timer.ElapsedMilliseconds > 1000)
                 {
                     // we are RTK fixed, not a fluke since it wasn't an immediate event
                     if (position.CorrectionAge is < 6)
@@ -435,7 +435,7 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
                 };
 
                 // Determine status and indicator
-                if (position.FixQuality == FixQuality.RtkFloat && position.CorrectionAge is < 6)
+                if (position.FixQuality == FixQuality.RTKFloat && position.CorrectionAge is < 6)
                 {
                     arg.Description = StringResources.TestNtrip_CorrectionsApplyingStatus + ellipsis;
                     arg.Color = "#FFC107"; // Amber for caution
@@ -458,7 +458,7 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
 
         // After cancellation or timeout, a float or fixed last position leaves the step in its
         // amber waiting state rather than red.
-        if (device.LastReceivedPosition?.FixQuality is not (FixQuality.RtkFixed or FixQuality.RtkFloat))
+        if (device.LastReceivedPosition?.FixQuality is not (FixQuality.RTK or FixQuality.RTKFloat))
         {
             CompleteStepWithError(arg, StringResources.TestNtrip_FailedConfirmCorrectionsError);
         }

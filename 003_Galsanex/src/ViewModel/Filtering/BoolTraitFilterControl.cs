@@ -56,7 +56,7 @@ namespace Galsanex.ViewModel.Filtering
             else
             {
                 // New filters start with an equals comparison.
-                SelectComparison(Comparison.Equals);
+                SelectComparison(Comparison.Equal);
             }
         }
 
@@ -76,6 +76,19 @@ namespace Galsanex.ViewModel.Filtering
         {
             get { return _falseOptionChecked; }
             set { SetProperty(ref _falseOptionChecked, value); }
+        }
+
+        public override TraitFilter GetTraitFilter()
+        {
+            // Both boxes checked match either value; only one checked matches that value.
+            if (TrueValueChecked && FalseValueChecked)
+            {
+                return CreateTraitFilter(true, $"{TrueOptionValue}, {FalseOptionValue}", new object?[] { false });
+            }
+
+            return FalseValueChecked
+                ? CreateTraitFilter(false, FalseOptionValue)
+                : CreateTraitFilter(TrueValueChecked ? true : null, TrueValueChecked ? TrueOptionValue : string.Empty);
         }
 
         public string FalseOptionValue { get; set; }

@@ -273,7 +273,7 @@ namespace Galsanex.ViewModel.Filtering
 
 		private static bool IsFilterable( RecordTypeTrait t )
 		{
-			if ( t.Trait.DataType == DataType.Geometry && t.Trait.ValueType.GetValueOrDefault() == 3 )
+			if ( t.Trait.DataType == DataType.GeoSpatial && t.Trait.ValueType.GetValueOrDefault() == 3 )
 				return false;
 
 			if ( ReservedTraits.IsFormCondition( t ) )

@@ -25,7 +25,7 @@ public class GenericTraitFilterControl : TraitFilterControlViewModel
             // to a text comparison shows it again.
             ValueText = existingFilter.Value?.ToString();
 
-            if (existingFilter.Comparison is Comparison.StartWith or Comparison.Contains)
+            if (existingFilter.Comparison is Comparison.DoesNotContain or Comparison.Contains)
             {
                 ShowValueTextBox = true;
             }
@@ -39,7 +39,7 @@ public class GenericTraitFilterControl : TraitFilterControlViewModel
             return;
         }
 
-        SelectComparison(Comparison.NotNull);
+        SelectComparison(Comparison.IsNotNullOrEmpty);
     }
 
     public bool ShowValueTextBox
@@ -69,18 +69,24 @@ public class GenericTraitFilterControl : TraitFilterControlViewModel
             case Comparison.GreaterThan:
             case Comparison.GreaterThanOrEqual:
             case Comparison.NotEqual:
-            case Comparison.ExclusiveRange:
+            case Comparison.Between:
                 return false;
 
-            case Comparison.StartWith:
+            case Comparison.DoesNotContain:
             case Comparison.Contains:
-            case Comparison.NotNull:
-            case Comparison.Null:
+            case Comparison.IsNotNullOrEmpty:
+            case Comparison.IsNullOrEmpty:
                 return true;
 
             default:
                 throw new ArgumentOutOfRangeException(nameof(comparison), comparison, null);
         }
+    }
+
+    public override TraitFilter GetTraitFilter()
+    {
+        // Presence checks carry no value.
+        return ShowValueTextBox ? CreateTraitFilter(ValueText, ValueText) : CreateTraitFilter(null, string.Empty);
     }
 
     protected override void SetSelectedComparison(ComparisonTypeViewModel? value)
@@ -90,7 +96,7 @@ public class GenericTraitFilterControl : TraitFilterControlViewModel
         // Only the two text comparisons need typed input; a null selection hides the box.
         switch (value?.Comparison)
         {
-            case Comparison.StartWith:
+            case Comparison.DoesNotContain:
             case Comparison.Contains:
                 ShowValueTextBox = true;
                 break;

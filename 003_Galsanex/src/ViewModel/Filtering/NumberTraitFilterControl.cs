@@ -35,7 +35,7 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
             // filter, e.g. 2–8 becomes Value 2 with one nested filter of value 8.
             if (existingFilter.NestedFilters?.Count > 0)
             {
-                SelectComparison(Comparison.ExclusiveRange);
+                SelectComparison(Comparison.Between);
 
                 if (existingFilter.Value is not null)
                 {
@@ -59,7 +59,7 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
         {
             FirstValueLabel = StringResources.Filter_MinValue;
             SecondValueLabel = StringResources.Filter_MaxValue;
-            SelectComparison(Comparison.ExclusiveRange);
+            SelectComparison(Comparison.Between);
         }
     }
 
@@ -173,18 +173,18 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
             case Comparison.GreaterThanOrEqual:
                 return true;
 
-            case Comparison.StartWith:
+            case Comparison.DoesNotContain:
             case Comparison.Contains:
                 return false;
 
-            case Comparison.NotNull:
+            case Comparison.IsNotNullOrEmpty:
                 return true;
-            case Comparison.Null:
+            case Comparison.IsNullOrEmpty:
                 return true;
 
             case Comparison.NotEqual:
                 return true;
-            case Comparison.ExclusiveRange:
+            case Comparison.Between:
                 return true;
 
             default:
@@ -199,7 +199,7 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
         switch (value?.Comparison)
         {
             // A range needs both fields, labelled as minimum and maximum.
-            case Comparison.ExclusiveRange:
+            case Comparison.Between:
                 ShowSecondValue = true;
                 ShowFirstValue = true;
                 FirstValueLabel = StringResources.Filter_MinValue;
@@ -215,8 +215,8 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
                 ShowSecondValue = false;
                 ShowFirstValue = true;
                 break;
-            case Comparison.NotNull:
-            case Comparison.Null:
+            case Comparison.IsNotNullOrEmpty:
+            case Comparison.IsNullOrEmpty:
                 ShowFirstValue = false;
                 ShowSecondValue = false;
                 break;
@@ -227,6 +227,34 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
         Invalidate();
     }
 
+    public override TraitFilter GetTraitFilter()
+    {
+        if (SelectedComparison?.Comparison is Comparison.IsNotNullOrEmpty or Comparison.IsNullOrEmpty)
+        {
+            return CreateTraitFilter(null, string.Empty);
+        }
+
+        if (SelectedComparison?.Comparison != Comparison.Between || SecondValue is null)
+        {
+            return CreateTraitFilter(FirstValue, MinValue);
+        }
+
+        if (FirstValue is null)
+        {
+            return CreateTraitFilter(SecondValue, MaxValue) with { Comparison = Comparison.LessThan };
+        }
+
+        // A range is the minimum in Value and the maximum in the one nested filter (the form the
+        // constructor reads back), both bounds exclusive and joined by AND.
+        TraitFilter filter = CreateTraitFilter(FirstValue, $"{MinValue}-{MaxValue}", new object?[] { SecondValue });
+        return filter with
+        {
+            Comparison = Comparison.GreaterThan,
+            NestedLogic = LogicOperator.And,
+            NestedFilters = [filter.NestedFilters![0] with { Comparison = Comparison.LessThan, ChainLogic = LogicOperator.And }],
+        };
+    }
+
     /// <summary>
     /// Presence checks are always valid; otherwise at least one value is needed, and with the
     /// second field shown the minimum may not exceed the maximum, so 5–3 is invalid while 3–3 is
@@ -234,7 +262,7 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
     /// </summary>
     private void Invalidate()
     {
-        if (SelectedComparison?.Comparison is Comparison.NotNull or Comparison.Null)
+        if (SelectedComparison?.Comparison is Comparison.IsNotNullOrEmpty or Comparison.IsNullOrEmpty)
         {
             IsValid = true;
             return;

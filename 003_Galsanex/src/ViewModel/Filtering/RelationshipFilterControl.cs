@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Mutable;
 using Galsanex.Storage.Model.Query;
@@ -60,8 +61,8 @@ public class RelationshipFilterControl : TraitFilterControlViewModel
 
         // Null checks compare against nothing, so the link picker is hidden for them and shown for
         // every other comparison.
-        IsRelationshipSelectorVisible = value.Comparison != Comparison.IsNull
-            && value.Comparison != Comparison.IsNotNull;
+        IsRelationshipSelectorVisible = value.Comparison != Comparison.IsNullOrEmpty
+            && value.Comparison != Comparison.IsNotNullOrEmpty;
     }
 
     /// <summary>
@@ -76,14 +77,14 @@ public class RelationshipFilterControl : TraitFilterControlViewModel
             case Comparison.NotEqual:
                 return true;
             case Comparison.GreaterThan:
-            case Comparison.GreaterThanEqual:
+            case Comparison.GreaterThanOrEqual:
             case Comparison.LessThan:
-            case Comparison.LessThanEqual:
-            case Comparison.StartsWith:
-            case Comparison.StartsWithIgnoreCase:
+            case Comparison.LessThanOrEqual:
+            case Comparison.Contains:
+            case Comparison.DoesNotContain:
                 return false;
-            case Comparison.IsNull:
-            case Comparison.IsNotNull:
+            case Comparison.IsNullOrEmpty:
+            case Comparison.IsNotNullOrEmpty:
                 return true;
             case Comparison.Between:
                 return false;
@@ -132,6 +133,30 @@ public class RelationshipFilterControl : TraitFilterControlViewModel
         {
             SelectComparison(Comparison.Equal);
         }
+    }
+
+    public override TraitFilter GetTraitFilter()
+    {
+        // The first linked record's id is the value; each further record matches as an alternative.
+        List<RecordViewModel> records = ArrayEditor.Links.Where(l => l.HasSelected).Select(l => l.SelectedRecord).ToList();
+        return CreateTraitFilter(records.FirstOrDefault()?.RecordId,
+            string.Join(", ", records.Select(r => r.RecordName)),
+            records.Skip(1).Select(r => (object?)r.RecordId));
+    }
+
+    /// <summary>
+    /// Reads a token of a filter value: the value is the token itself or an object holding it
+    /// under the key.
+    /// </summary>
+    private static Task<string?> GetFilterToken(TraitFilter filter, string key)
+    {
+        return Task.FromResult(filter.Value switch
+        {
+            null => null,
+            JObject obj => obj.Value<string>(key),
+            IDictionary<string, object?> values => values.TryGetValue(key, out object? token) ? token?.ToString() : null,
+            object value => value.ToString(),
+        });
     }
 
     private async Task<Record?> GetRelationshipFilterValue(TraitFilter existingFilter)

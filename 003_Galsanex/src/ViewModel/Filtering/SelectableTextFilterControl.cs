@@ -52,7 +52,7 @@ namespace Galsanex.ViewModel.Filtering
             // Project storage doubles as template storage when no separate source is given.
             _templateStorage = templateStorage ?? storage;
 
-            SelectComparison(Comparison.Equals);
+            SelectComparison(Comparison.Equal);
 
             // Retrieve selectable values from record type trait or trait
             var selectableValues = recordTypeTrait.MetaData?.SelectableValues ??
@@ -307,6 +307,15 @@ namespace Galsanex.ViewModel.Filtering
                     return StringResources.Filter_NoValuesSelected;
                 }
             }
+        }
+
+        public override TraitFilter GetTraitFilter()
+        {
+            // The first chosen key is the value; each further key matches as an alternative.
+            List<MenuItem<string>> selected = SelectedItems?.ToList() ?? new List<MenuItem<string>>();
+            return CreateTraitFilter(selected.FirstOrDefault()?.Key,
+                string.Join(", ", selected.Select(i => i.Text)),
+                selected.Skip(1).Select(i => (object?)i.Key));
         }
 
         public RelayCommand<MenuItem<string>>? ToggleSelectCommand

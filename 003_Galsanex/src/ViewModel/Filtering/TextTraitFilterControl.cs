@@ -51,8 +51,8 @@ namespace Galsanex.ViewModel.Filtering
             base.SetSelectedComparison(value);
             // Null checks take no operand, so the text box is hidden; every other comparison,
             // including null, shows it.
-            if (value?.Comparison == Comparison.IsNull ||
-                value?.Comparison == Comparison.IsNotNull)
+            if (value?.Comparison == Comparison.IsNullOrEmpty ||
+                value?.Comparison == Comparison.IsNotNullOrEmpty)
             {
                 ShowSearchText = false;
             }
@@ -66,8 +66,8 @@ namespace Galsanex.ViewModel.Filtering
         {
             // Ordering and range comparisons are excluded for text; any remaining comparison is
             // decided by the base class.
-            if (comparison is Comparison.GreaterThan or Comparison.GreaterOrEquals
-                or Comparison.LessThan or Comparison.LessOrEquals or Comparison.Between or Comparison.NotBetween)
+            if (comparison is Comparison.GreaterThan or Comparison.GreaterThanOrEqual
+                or Comparison.LessThan or Comparison.LessThanOrEqual or Comparison.Between)
             {
                 return false;
             }

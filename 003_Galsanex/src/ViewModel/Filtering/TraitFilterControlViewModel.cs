@@ -157,7 +157,7 @@ namespace Galsanex.ViewModel.Filtering
 
 		protected virtual bool IsSupportedComparison(Comparison comparison)
 		{
-			return comparison != Comparison.InsideRange;
+			return comparison != Comparison.Between;
 		}
 
 		protected virtual void SetSelectedComparison(ComparisonTypeViewModel value)
@@ -188,13 +188,44 @@ namespace Galsanex.ViewModel.Filtering
 
 		public abstract TraitFilter GetTraitFilter();
 
+		/// <summary>
+		/// Builds the filter on this trait with the selected comparison, the AND/OR choice and the
+		/// display name. Further values become nested filters joined by OR, so the filter matches
+		/// any of the values.
+		/// </summary>
+		protected TraitFilter CreateTraitFilter(object? value, string? displayValue, IEnumerable<object?>? moreValues = null)
+		{
+			Comparison? comparison = SelectedComparison?.Comparison;
+			List<TraitFilter>? nested = moreValues?
+				.Select(v => new TraitFilter(Trait.Id, v)
+				{
+					RecordTypeId = RecordTypeTrait.RecordTypeId,
+					Comparison = comparison ?? Comparison.Equal,
+					ChainLogic = LogicOperator.Or,
+					TraitDataType = Trait.DataType,
+				})
+				.ToList();
+			return new TraitFilter(Trait.Id, value)
+			{
+				RecordTypeId = RecordTypeTrait.RecordTypeId,
+				Comparison = comparison ?? Comparison.Equal,
+				ChainLogic = AndSelected ? LogicOperator.And : LogicOperator.Or,
+				IsActive = IsActive,
+				IsDisplayValue = IsDisplayValueFilter ? true : null,
+				TraitDataType = Trait.DataType,
+				NestedLogic = nested?.Count > 0 ? LogicOperator.Or : null,
+				NestedFilters = nested?.Count > 0 ? nested : null,
+				DisplayName = GetDisplayName(displayValue ?? string.Empty, comparison, Trait.Name),
+			};
+		}
+
 		protected virtual string GetDisplayName(string displayValue, Comparison? comparison, string traitName)
 		{
 			// Text values are quoted, e.g. Name equals 'abc'. Empty and NotEmpty drop the value
 			// entirely.
-			if (Trait.DataType == DataType.Text)
+			if (Trait.DataType == DataType.String)
 			{
-				if (comparison == Comparison.Empty || comparison == Comparison.NotEmpty)
+				if (comparison == Comparison.IsNullOrEmpty || comparison == Comparison.IsNotNullOrEmpty)
 				{
 					displayValue = string.Empty;
 				}
@@ -205,7 +236,7 @@ namespace Galsanex.ViewModel.Filtering
 			}
 
 			// A null comparison is shown as Equals.
-			return $"{traitName} {comparison?.ToDisplayName() ?? Comparison.Equals.ToDisplayName()} {displayValue}";
+			return $"{traitName} {comparison?.ToDisplayName() ?? Comparison.Equal.ToDisplayName()} {displayValue}";
 		}
 
 		public virtual void InvalidateFilterName()

@@ -13,7 +13,7 @@ using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using ValueType = DorneBex.DataSync.Model.ValueType;
+using Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.ViewModel.Filtering;
 
@@ -155,7 +155,7 @@ public class TraitFilterGroup : CascadingSelectionItem, IFormFieldFilter
   private Task<bool> IsFilterable(RecordTypeTrait t)
   {
     // ignore AutoAssignedId textboxes
-    if (t.Trait.DataType == DataType.Text && t.Trait.ValueType == ValueType.AutoAssignedId)
+    if (t.Trait.DataType == DataType.String && t.Trait.ValueType == (int)StringValueTypes.ReadonlyText)
       return Task.FromResult(false);
 
     return Task.FromResult(!t.Hidden);

@@ -166,7 +166,7 @@ public class RecordPickerViewModel : ViewModelBase
                     new TraitFilter(null, "Viewport")
                     {
                         ChainLogic = LogicOperator.And,
-                        Comparison = Comparison.Equals,
+                        Comparison = Comparison.Equal,
                         TraitDataType = DataType.GeoSpatial,
                         MetaData = new Dictionary<string, string>
                         {

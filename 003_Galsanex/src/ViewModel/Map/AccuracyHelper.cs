@@ -28,23 +28,23 @@ public static class AccuracyHelper
 			{
 				case FixQuality.Invalid:
 					return Galsanex.Properties.StringResources.Map_AccuracyInvalidFix;
-				case FixQuality.Gps:
+				case FixQuality.GPS:
 					return Galsanex.Properties.StringResources.Map_AccuracyGpsFix;
-				case FixQuality.Dgps:
+				case FixQuality.DGPS:
 					return Galsanex.Properties.StringResources.Map_AccuracyDgpsFix;
-				case FixQuality.Pps:
+				case FixQuality.PPS:
 					return Galsanex.Properties.StringResources.Map_AccuracyPps;
-				case FixQuality.Rtk:
+				case FixQuality.RTK:
 					return Galsanex.Properties.StringResources.Map_AccuracyRtk;
-				case FixQuality.RtkFloat:
+				case FixQuality.RTKFloat:
 					return Galsanex.Properties.StringResources.Map_AccuracyRtkFloat;
 				case FixQuality.DeadReckoning:
 					return Galsanex.Properties.StringResources.Map_AccuracyDeadReckoning;
 				case FixQuality.Manual:
 					return Galsanex.Properties.StringResources.Map_AccuracyManual;
-				case FixQuality.Simulator:
+				case FixQuality.Simulation:
 					return Galsanex.Properties.StringResources.Map_AccuracySimulation;
-				case FixQuality.Sbas:
+				case FixQuality.WAAS:
 					return Galsanex.Properties.StringResources.Map_AccuracySbas;
 			}
 

@@ -65,9 +65,9 @@ namespace Galsanex.ViewModel.Map {
                     //provides their own plan/keys
                     var isStadia = IsStadia(layer);
 
-                    // Mobile requires a Basic membership for every online layer except
+                    // Mobile requires a Lite membership for every online layer except
                     // Stadia-hosted ones.
-                    layer.RequiredAccess = isGoogle || isStadia ? UserAccessLevel.Anonymous : UserAccessLevel.Basic;
+                    layer.RequiredAccess = isGoogle || isStadia ? UserAccessLevel.Free : UserAccessLevel.Lite;
                     return layer;
                 })
                 .Cast(o => o as CascadingSelectionItem)

@@ -39,7 +39,7 @@ public class CompleteCaptureButton : MapFeatureButton
     }
 
     // A line needs at least 2 points and an area at least 3; with fewer, drawing mode stays open.
-    if (Parent.Type == GeoSpatialValueTypes.LineString && Parent.CapturedPointsSource.Count < 2)
+    if (Parent.Type == GeoSpatialValueTypes.Line && Parent.CapturedPointsSource.Count < 2)
     {
       await ToastNotification.ShowError(StringResources.MapFeature_InvalidLineMessage);
     }

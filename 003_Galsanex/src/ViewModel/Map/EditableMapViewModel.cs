@@ -205,7 +205,7 @@ namespace Galsanex.ViewModel.Map
 
                 // Point types and types that could not be determined may be captured from the GPS
                 // without drawing first; when GPS is listening there is nothing to start here.
-                if (type is null or GeoSpatialValueTypes.PointValue)
+                if (type is null or GeoSpatialValueTypes.Point)
                 {
                     if (GeoLocator?.IsListening ?? false)
                     {
@@ -338,7 +338,7 @@ namespace Galsanex.ViewModel.Map
 
             // Point and unknown types, and any manual or mouse capture, start immediately; other
             // geometry with GPS shows the capture setup message instead.
-            if (type is null or GeoSpatialValueTypes.PointValue || IsManualCapture || IsMouseEdit)
+            if (type is null or GeoSpatialValueTypes.Point || IsManualCapture || IsMouseEdit)
             {
                 Logger.LogDebug("Manual (no GPS) add point");
                 await ActiveMapFeature.StartMapping();
@@ -779,7 +779,7 @@ namespace Galsanex.ViewModel.Map
             JToken metaData;
             // Point values store a single object built from the first captured point; other types
             // store the whole point list as an array.
-            if (geoTrait.ValueType == GeoSpatialValueTypes.PointValue)
+            if (geoTrait.ValueType == GeoSpatialValueTypes.Point)
             {
                 metaData = JObject.FromObject(data.CapturedPoints![0]);
             }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using GARRINIX.Geometry;
+using Galsanex.Storage;
 
 namespace Galsanex.ViewModel.Map;
 
@@ -60,6 +61,13 @@ public record GeographicBoundingBox
         North = north;
         _east = east;
     }
+
+    /// <summary>
+    /// Initializes a new instance of the <see cref="GeographicBoundingBox"/>
+    /// record with the bounds of a stored extent.
+    /// </summary>
+    public GeographicBoundingBox(GeographicExtent extent)
+        : this(extent.South, extent.West, extent.North, extent.East) { }
 
     /// <summary>
     /// Gets the Easterly line of the box; that is, the intersection of the

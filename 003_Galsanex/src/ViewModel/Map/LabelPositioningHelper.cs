@@ -63,7 +63,7 @@ public static class LabelPositioningHelper
                         {
                             // Averaging as GnssPosition keeps the position's extra data, not only
                             // X, Y and Z.
-                            return GnssPosition.Average(new[] { midGnss, ptm }, false);
+                            return GnssPosition.Average(new[] { midGnss, ptm });
                         }
                         return new Point3D(
                             (middlePoint.X + previousToMiddle.X) / 2,

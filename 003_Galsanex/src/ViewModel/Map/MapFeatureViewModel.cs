@@ -863,7 +863,7 @@ public partial class MapFeatureViewModel : ViewModelBase
         switch (Type)
         {
             case GeoSpatialValueTypes.Point:
-            case GeoSpatialValueTypes.Number:
+            case GeoSpatialValueTypes.Heatmap:
             case null:
                 var lastVertexSelected = CapturedPointGeometries.LastOrDefault(p => p.IsSelected);
                 if (!string.IsNullOrEmpty(lastVertexSelected?.DistanceAway))
@@ -959,7 +959,7 @@ public partial class MapFeatureViewModel : ViewModelBase
                 }
 
                 break;
-            case GeoSpatialValueTypes.Multi:
+            case GeoSpatialValueTypes.MultiGeometry:
                 HelpText = createNew;
                 break;
             default:
@@ -1120,14 +1120,14 @@ public partial class MapFeatureViewModel : ViewModelBase
 
         switch (geometry?.GeometryType)
         {
-            case GeometryType.Point:
-            case GeometryType.MultiPoint:
+            case GeometryType.Point2D:
+            case GeometryType.Point3D:
                 return GeoSpatialValueTypes.Point;
-            case GeometryType.Line:
-            case GeometryType.MultiLine:
+            case GeometryType.Line2D:
+            case GeometryType.Line3D:
                 return GeoSpatialValueTypes.Line;
-            case GeometryType.Polygon:
-            case GeometryType.MultiPolygon:
+            case GeometryType.Polygon2D:
+            case GeometryType.Polygon3D:
                 return GeoSpatialValueTypes.Polygon;
         }
 
@@ -1217,7 +1217,7 @@ public partial class MapFeatureViewModel : ViewModelBase
         switch (Type)
         {
             case GeoSpatialValueTypes.Point:
-            case GeoSpatialValueTypes.Number:
+            case GeoSpatialValueTypes.Heatmap:
             case null:
                 SetupPointCaptureButtons();
                 break;
@@ -1225,7 +1225,7 @@ public partial class MapFeatureViewModel : ViewModelBase
             case GeoSpatialValueTypes.Polygon:
                 SetupLinePolygonCaptureButtons();
                 break;
-            case GeoSpatialValueTypes.Multi:
+            case GeoSpatialValueTypes.MultiGeometry:
                 Logger.LogError("Multi-geometry edit requested");
                 UserNotification.ShowWarning(StringResources.MapFeature_EditMultiGeometryNotSupportedMessage,
                     StringResources.MapFeature_EditMultiGeometryNotSupportedTitle).SafeFireAndForget();
@@ -1239,15 +1239,15 @@ public partial class MapFeatureViewModel : ViewModelBase
 
                     switch (geometryBeingEdited.GeometryType)
                     {
-                        case GeometryType.Point:
-                        case GeometryType.MultiPoint:
+                        case GeometryType.Point2D:
+                        case GeometryType.Point3D:
                             Type = GeoSpatialValueTypes.Point;
                             SetupPointCaptureButtons();
                             break;
-                        case GeometryType.Line:
-                        case GeometryType.MultiLine:
-                        case GeometryType.Polygon:
-                        case GeometryType.MultiPolygon:
+                        case GeometryType.Line2D:
+                        case GeometryType.Line3D:
+                        case GeometryType.Polygon2D:
+                        case GeometryType.Polygon3D:
                             // Existing multi-line geometry is also edited as a polygon here.
                             Type = GeoSpatialValueTypes.Polygon;
                             SetupLinePolygonCaptureButtons();
@@ -1438,9 +1438,9 @@ public partial class MapFeatureViewModel : ViewModelBase
                 {
                     switch (ActiveGeometry.GeometryType)
                     {
-                        case GeometryType.Line:
+                        case GeometryType.Line2D:
                             return new Line2D(pointsNonNan);
-                        case GeometryType.Polygon:
+                        case GeometryType.Polygon2D:
                             return new Polygon2D(pointsNonNan);
                     }
                 }

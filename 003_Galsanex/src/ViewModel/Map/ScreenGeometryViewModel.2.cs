@@ -87,7 +87,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
             };
             // Only point geometries get the position, altitude and accuracy rows, because lines
             // and polygons have no single stored position.
-            if (GeometryType == GeometryType.Point || GeometryType == GeometryType.MultiPoint)
+            if (GeometryType == GeometryType.Point2D || GeometryType == GeometryType.Point3D)
             {
                 AddPointGeometryMenuItems(infoItems);
             }
@@ -108,7 +108,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
 
         // Points draw their own label, so only lines and polygons may spawn a separate label view
         // model.
-        SupportsIndependentLabelGeometry = geometry != null && geometry.GeometryType != GeometryType.Point && geometry.GeometryType != GeometryType.MultiPoint;
+        SupportsIndependentLabelGeometry = geometry != null && geometry.GeometryType != GeometryType.Point2D && geometry.GeometryType != GeometryType.Point3D;
     }
 
     /// <summary>
@@ -218,8 +218,8 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
             // position in the shape relative to the current location.
             switch (GeometryType)
             {
-                case GeometryType.Point:
-                case GeometryType.MultiPoint:
+                case GeometryType.Point2D:
+                case GeometryType.Point3D:
                     return ToPositionString(Geometry);
                 default:
                     var closest = GetClosestPoint();
@@ -284,14 +284,14 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
             if (Label != null) return Label;
             switch (GeometryType)
             {
-                case GeometryType.Point:
-                case GeometryType.MultiPoint:
+                case GeometryType.Point2D:
+                case GeometryType.Point3D:
                     return $"{StringResources.Map_GeometryTypePoint} {TimeStamp:g}";
-                case GeometryType.Polyline:
-                case GeometryType.MultiPolyline:
+                case GeometryType.Line2D:
+                case GeometryType.Line3D:
                     return $"{StringResources.Map_GeometryTypeLine} {TimeStamp:g}";
-                case GeometryType.Polygon:
-                case GeometryType.MultiPolygon:
+                case GeometryType.Polygon2D:
+                case GeometryType.Polygon3D:
                     return $"{StringResources.Map_GeometryTypePolygon} {TimeStamp:g}";
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -772,7 +772,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
             string? seaLevelAltitude;
             switch (Units)
             {
-                case UnitSystem.Us:
+                case UnitSystem.Imperial:
                     seaLevelAltitude = $"{new UnitValue(position.SeaLevelAltitude, Unit.Meter).ConvertTo(Unit.Feet).ToDouble():N0} {Unit.Feet.ToShortString()}";
                     break;
                 case UnitSystem.Metric:
@@ -848,7 +848,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
 
         switch (units)
         {
-            case UnitSystem.Us:
+            case UnitSystem.Imperial:
                 // Below 0.3 m the value switches to a finer unit so that small errors keep
                 // significant digits. For example, 0.25 m shows as 9.8 inches or 25 centimeters.
                 if (eheMeters < 0.3)
@@ -992,27 +992,27 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
         if (current == null) return GetLastPoint();
         switch (GeometryType)
         {
-            case GeometryType.Point:
-            case GeometryType.MultiPoint:
+            case GeometryType.Point2D:
+            case GeometryType.Point3D:
                 var point = (Point2D) Geometry!;
                 return point;
             // Multi types are cast to the 3D classes and single types to the 2D classes; a
             // geometry whose class does not match its GeometryType throws InvalidCastException.
-            case GeometryType.MultiPolyline:
+            case GeometryType.Line3D:
                 var line = (Line3D) Geometry!;
                 var (lineClosest, _) = line.Points.GetClosestPoint(current);
                 return lineClosest;
-            case GeometryType.MultiPolygon:
+            case GeometryType.Polygon3D:
                 var polygon = (GARRINIX.Geometry.Polygon3D) Geometry!;
                 // Only the outer (first) ring is searched, so holes never count as the closest
                 // edge. First throws on a polygon with no rings.
                 var (polygonClosest, _) = polygon.Rings.First().GetClosestPoint(current);
                 return polygonClosest;
-            case GeometryType.Polyline:
+            case GeometryType.Line2D:
                 var multiLine = (Line2D) Geometry!;
                 var (lineClosestPoint, _) = multiLine.Points.GetClosestPoint(current);
                 return lineClosestPoint;
-            case GeometryType.Polygon:
+            case GeometryType.Polygon2D:
                 var multiPolygon = (Polygon2D) Geometry!;
                 var (closestPoint, _) = multiPolygon.Rings.First().GetClosestPoint(current);
                 return closestPoint;
@@ -1071,16 +1071,16 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
         {
             switch (GeometryType)
             {
-                case GeometryType.Point:
-                case GeometryType.MultiPoint:
+                case GeometryType.Point2D:
+                case GeometryType.Point3D:
                 {
                     var point = (Point2D?) Geometry;
                     if (point == null) return null;
                     var bearing = location.GetBearing(point);
                     return bearing;
                 }
-                case GeometryType.Polyline:
-                case GeometryType.MultiPolyline:
+                case GeometryType.Line2D:
+                case GeometryType.Line3D:
                 {
                     switch (Geometry)
                     {
@@ -1100,8 +1100,8 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
                             throw new NotSupportedException($"Unknown Line geometry type {Geometry?.GetType()}");
                     }
                 }
-                case GeometryType.Polygon:
-                case GeometryType.MultiPolygon:
+                case GeometryType.Polygon2D:
+                case GeometryType.Polygon3D:
                 {
                     switch (Geometry)
                     {

@@ -152,11 +152,11 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
             .ToObservableGeometryCache()
             .DisposeWith(this);
         Polygons = _screenGeometryCache
-            .Filter(t => t.GeometryType is GeometryType.Polygon or GeometryType.MultiPolygon)
+            .Filter(t => t.GeometryType is GeometryType.Polygon2D or GeometryType.Polygon3D)
             .ToObservableGeometryCache()
             .DisposeWith(this);
         Polylines = _screenGeometryCache
-            .Filter(t => t.GeometryType is GeometryType.Polyline or GeometryType.MultiPolyline)
+            .Filter(t => t.GeometryType is GeometryType.Line2D or GeometryType.Line3D)
             .ToObservableGeometryCache()
             .DisposeWith(this);
         Clusters = _screenGeometryCache
@@ -969,7 +969,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
         {
             ChainLogic = LogicOperator.And,
             Comparison = Comparison.UniqueStringMatch,
-            TraitDataType = DataType.GeoSpatialFeature,
+            TraitDataType = DataType.GeoSpatial,
             DisplayName = Galsanex.Properties.StringResources.Map_FilteredByMapView,
             MetaData = new Dictionary<string, string>
             {

@@ -365,7 +365,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
             }
 
             // Adjust the group reference for any linked traits that already exist
-            var existingRelatedRecordTypes = await Storage.GetTraits(new TraitQuery { DataType = DataType.RecordType }).ConfigureAwait(false);
+            var existingRelatedRecordTypes = await Storage.GetTraits(new TraitQuery { DataType = DataType.Link }).ConfigureAwait(false);
             var migrationCount = 0;
             foreach (var existingLinkTrait in existingRelatedRecordTypes)
             {

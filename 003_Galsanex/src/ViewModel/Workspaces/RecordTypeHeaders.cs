@@ -89,7 +89,7 @@ public class RecordTypeHeaders : List<RecordDataColumnHeader>, IDisposable
     /// </summary>
     private bool IsIgnorableExplodedTrait(RecordDataColumnHeader h)
     {
-        if (h.Trait?.DataType == DataType.GpsPoint
+        if (h.Trait?.DataType == DataType.GeoSpatial
             && h.Type == RecordColumnHeaderType.ExplodedTrait)
         {
             if (h.ExplodedIndex.HasValue)

@@ -1330,7 +1330,7 @@ namespace Galsanex.ViewModel.Workspaces
                     Logger.LogWarning(e, "Failed to evaluate ProjectDetails workspace availability");
                 }
 
-                var traits = await Storage!.GetTraits(new TraitQuery { DataType = DataType.Location }).ConfigureAwait(false);
+                var traits = await Storage!.GetTraits(new TraitQuery { DataType = DataType.GeoSpatial }).ConfigureAwait(false);
                 if (traits.Any())
                 {
                     result.Add(WorkspaceType.Map);

@@ -536,8 +536,8 @@ public class WorkspaceMapViewModel : WorkspaceTabViewModel, ISearchableWorkspace
         // geospatial data.
         var geoSpatialFilter = new TraitFilter(null, null)
         {
-            TraitDataType = DataType.Raw,
-            Comparison = Comparison.NotNull,
+            TraitDataType = DataType.GeoSpatial,
+            Comparison = Comparison.IsNotNullOrEmpty,
             ChainLogic = LogicOperator.Or
         };
 

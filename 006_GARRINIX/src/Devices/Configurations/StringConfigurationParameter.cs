@@ -77,7 +77,7 @@ namespace GARRINIX.Devices.Configurations
         /// <param name="units">    (Optional) The units.</param>
         ///
         /// <returns>   True if it succeeds, false if it fails.</returns>
-        public bool Validate(string value, UnitSystem units = UnitSystem.Meter)
+        public bool Validate(string value, UnitSystem units = UnitSystem.Metric)
         {
             // Validation also records the unit system, and SetValue depends on it. Validate()
             // passes the default, so it resets Units to Meter.
@@ -121,7 +121,7 @@ namespace GARRINIX.Devices.Configurations
                 case UnitSystem.Imperial:
                     targetUnit = ImperialUnit;
                     break;
-                case UnitSystem.Meter:
+                case UnitSystem.Metric:
                     targetUnit = MetricUnit;
                     break;
                 default:

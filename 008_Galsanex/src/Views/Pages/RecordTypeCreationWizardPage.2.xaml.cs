@@ -9,7 +9,7 @@ using Galsanex.Views.Controls;
 using Galsanex.Views.Converters;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static Galsanex.ViewModel.FormDesign.FormDesignViewModel;
+using static Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel;
 using Galsanex.Storage.Services.Mock;
 using Galsanex.ViewModel;
 using Galsanex.Model;

@@ -77,17 +77,17 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
 
                 switch (filter.Comparison)
                 {
-                    case Comparison.EqualTo:
-                    case Comparison.Like:
+                    case Comparison.Equal:
+                    case Comparison.Contains:
                         return knownValue == value;
-                    case Comparison.NotEqualTo:
-                    case Comparison.NotLike:
+                    case Comparison.NotEqual:
+                    case Comparison.DoesNotContain:
                         return knownValue != value;
                     // Default means the stored value is true, and NotDefault means it is false,
                     // not that a value is present.
-                    case Comparison.Default:
+                    case Comparison.IsNotNullOrEmpty:
                         return _traitData.Value;
-                    case Comparison.NotDefault:
+                    case Comparison.IsNullOrEmpty:
                         return !_traitData.Value;
                 }
             }

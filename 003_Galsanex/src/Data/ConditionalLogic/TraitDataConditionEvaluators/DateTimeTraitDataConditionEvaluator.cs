@@ -35,31 +35,31 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
 
             switch (filter.Comparison)
             {
-                case Comparison.EqualTo:
-                case Comparison.Like:
+                case Comparison.Equal:
+                case Comparison.Contains:
                     // The comparison is exact to the millisecond, so two values on the same day
                     // but at different times are not equal.
                     return _traitData.Value == filterDate;
-                case Comparison.NotEqualTo:
-                case Comparison.NotLike:
+                case Comparison.NotEqual:
+                case Comparison.DoesNotContain:
                     return _traitData.Value != filterDate;
                 // Default always yields true and NotDefault always false, whatever the stored
                 // value is.
-                case Comparison.Default:
+                case Comparison.IsNotNullOrEmpty:
                     var _ = _traitData.Value;
                     return true;
-                case Comparison.NotDefault:
+                case Comparison.IsNullOrEmpty:
                     _ = _traitData.Value;
                     return false;
                 // When filterDate is null, a lifted comparison yields false, so ordering checks
                 // fail without a filter value.
                 case Comparison.GreaterThan:
                     return _traitData.Value > filterDate;
-                case Comparison.GreaterThanOrEqualTo:
+                case Comparison.GreaterThanOrEqual:
                     return _traitData.Value >= filterDate;
                 case Comparison.LessThan:
                     return _traitData.Value < filterDate;
-                case Comparison.LessThanOrEqualTo:
+                case Comparison.LessThanOrEqual:
                     return _traitData.Value <= filterDate;
             }
 

@@ -32,13 +32,13 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
 
                     switch(filter.Comparison)
                     {
-                        case Comparison.EqualTo:
-                        case Comparison.Like:
+                        case Comparison.Equal:
+                        case Comparison.Contains:
                             // Matching is exact and case-sensitive against the selected values,
                             // unlike the base, which lowercases and uses substring Like.
                             return _traitData.Values.Contains(compareValue);
-                        case Comparison.NotEqualTo:
-                        case Comparison.NotLike:
+                        case Comparison.NotEqual:
+                        case Comparison.DoesNotContain:
                             return !_traitData.Values.Contains(compareValue);
                     }
                 }

@@ -34,7 +34,7 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
 
             switch(filter.Comparison)
             {
-                case Comparison.EqualTo:
+                case Comparison.Equal:
                     // When both sides are null, EqualTo is true.
                     return value?.ToLower() == (filter.GetCompareValue())?.ToString().ToLower();
                 case Comparison.GreaterThan:
@@ -55,7 +55,7 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
                     var lessThanVal = Convert.ToDouble(value);
                     var comparisonVal2 = Convert.ToDouble(filter.GetCompareValue());
                     return lessThanVal < comparisonVal2;
-                case Comparison.GreaterThanOrEqualTo:
+                case Comparison.GreaterThanOrEqual:
                     if (string.IsNullOrEmpty(value))
                     {
                         return false;
@@ -63,7 +63,7 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
                     var geThanVal = Convert.ToDouble(value);
                     var comparisonVal3 = Convert.ToDouble(filter.GetCompareValue());
                     return geThanVal >= comparisonVal3;
-                case Comparison.LessThanOrEqualTo:
+                case Comparison.LessThanOrEqual:
                     if (string.IsNullOrEmpty(value))
                     {
                         return false;
@@ -71,19 +71,19 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
                     var leThanVal = Convert.ToDouble(value);
                     var comparisonVal4= Convert.ToDouble(filter.GetCompareValue());
                     return leThanVal <= comparisonVal4;
-                case Comparison.Like:
+                case Comparison.Contains:
                     // A null compare value becomes an empty string, so any non-null value matches
                     // Like.
                     return value?.ToLower().Contains((filter.GetCompareValue())?.ToString().ToLower() ?? string.Empty) ?? false;
-                case Comparison.NotLike:
+                case Comparison.DoesNotContain:
                     // A null value always counts as NotLike.
                     return value == null || !value.ToLower().Contains((filter.GetCompareValue())?.ToString().ToLower() ?? string.Empty);
-                case Comparison.Default:
+                case Comparison.IsNotNullOrEmpty:
                     // A value that is only whitespace counts as not set.
                     return !string.IsNullOrWhiteSpace(value);
-                case Comparison.NotDefault:
+                case Comparison.IsNullOrEmpty:
                     return string.IsNullOrWhiteSpace(value);
-                case Comparison.NotEqualTo:
+                case Comparison.NotEqual:
                     return value?.ToLower() != (filter.GetCompareValue())?.ToString().ToLower();
                 case Comparison.Between:
                     // Between has no generic meaning on display strings, and no subclass shown

@@ -1,4 +1,4 @@
-using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model; using Galsanex.Storage.Model.MetaData;
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace DorneBex.DataSync.Model;
@@ -29,7 +29,7 @@ public static partial class QuickCaptureExtensions {
 		foreach (var trait in traits) {
 			if (trait?.Trait == null) continue;
 
-			if (trait.Trait.DataType == DataType.Geometry) {
+			if (trait.Trait.DataType == DataType.GeoSpatial) {
 				if (trait.Trait.ValueType == GeometryValueType.Point) {
 					hasPointGeometry = true;
 				}

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 using Ical.Net.DataTypes;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData; using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model; using Query = Galsanex.Storage.Model.Query;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
 using Galsanex.ViewModel.TraitDataValues.Renderers;

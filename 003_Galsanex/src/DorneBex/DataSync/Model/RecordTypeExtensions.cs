@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 using System.Windows.Input;
-using DorneBex.DataSync.Model.TraitData; using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.Data;
@@ -146,7 +146,7 @@ public static partial class RecordTypeExtensions {
 		return (recordTypeTrait, recordType, trait, traitData, nameValue);
 	}
 
-	public static async Task<RecordType> CopySubsectionForm(this RecordType existing, ITemplateStorage storage, ILogger logger, DorneBex.Core.IAnalytics analytics,
+	public static async Task<RecordType> CopySubsectionForm(this RecordType existing, ITemplateStorage storage, ILogger logger, Galsanex.Ioc.IAnalytics analytics,
 		bool groupUnderExisting = false,
 		Func<RecordType, RecordType> configureForm = null) {
 		var wizardViewModel = new RecordTypeCreationWizardViewModel(storage, logger, analytics) {
@@ -173,7 +173,7 @@ public static partial class RecordTypeExtensions {
 	public static async Task<RecordTypeTrait> CreateSubsectionRecordTypeTrait(this RecordType subsectionRecordType, Trait trait, RecordType recordType,
 		ITemplateStorage templateStorage,
 		ILogger logger, bool isNewTrait = true, Func<RecordTypeTrait, RecordTypeTrait> configureRecordTypeTrait = null) {
-		var viewModel = new NewTraitSetupViewModel(DataType.Related, subsectionRecordType.Name);
+		var viewModel = new NewTraitSetupViewModel(DataType.Link, subsectionRecordType.Name);
 
 		var recordTypeTrait = new RecordTypeTrait(recordType, trait) {
 			RelatedRecordTypeId = subsectionRecordType.Id

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
-using Galsanex.Model;
+using Galsanex.Model; using Galsanex.Storage.Model;
 
 namespace DorneBex.DataSync.Model
 {

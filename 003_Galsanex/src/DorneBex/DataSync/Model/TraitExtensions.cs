@@ -1,4 +1,4 @@
-using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Configurations; using Galsanex.Storage.Model;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace DorneBex.DataSync.Model

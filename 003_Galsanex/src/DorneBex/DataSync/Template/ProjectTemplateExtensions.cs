@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using GARRINIX.Devices.Configurations;
-using Galsanex.Model;
+using Galsanex.Model; using Galsanex.Storage.Template;
 
 namespace DorneBex.DataSync.Template
 {

@@ -10,7 +10,7 @@ namespace DorneBex.Gis.Devices
 			if (position == null)
 				return false;
 			else
-				return position.FixQuality != FixQuality.None || position.PositionSourceType == PositionSourceType.External;
+				return position.FixQuality != FixQuality.Invalid || position.PositionSourceType == PositionSourceType.ExternalGnssReceiver;
 		}
 
 		public static bool HasUsableQuickCaptureFix(this IGeolocationManager manager) =>

@@ -7,9 +7,11 @@ namespace DorneBex.Licensing.Services.Interfaces
     /// Hands out bearer tokens for the cloud backend: a licensed one (needs a valid licence) or an
     /// unlicensed one (needs only a signed-in user).
     /// </summary>
-    public interface IAuthorizationTokenProvider
+    public interface IAuthorizationTokenProvider : Galsanex.Backend.Contracts.IGalsanexAuthorizationTokenProvider
     {
         Task<string> GetLicensedToken(ResilienceOptions options = null);
+
+        Task<string> Galsanex.Backend.Contracts.IGalsanexAuthorizationTokenProvider.GetLicensedToken() => GetLicensedToken(null);
 
         Task<string> GetUnlicensedToken();
 

@@ -38,10 +38,10 @@ namespace Galsanex.ViewModel.Map.Measuring
         /// </summary>
         private static MeasureLengthUnit LengthFromPreference(UnitPreferenceDistance preference, UnitSystem system) => preference switch
         {
-            UnitPreferenceDistance.Miles => MeasureLengthUnit.Miles,
-            UnitPreferenceDistance.Meters => MeasureLengthUnit.Meters,
+            UnitPreferenceDistance.Mile => MeasureLengthUnit.Miles,
+            UnitPreferenceDistance.Meter => MeasureLengthUnit.Meters,
             UnitPreferenceDistance.Feet => MeasureLengthUnit.Feet,
-            UnitPreferenceDistance.Yards => MeasureLengthUnit.Yards,
+            UnitPreferenceDistance.Yard => MeasureLengthUnit.Yards,
             UnitPreferenceDistance.Kilometer => MeasureLengthUnit.Kilometers,
             _ => system == UnitSystem.Metric ? MeasureLengthUnit.KilometersMeters : MeasureLengthUnit.MilesFeet
         };
@@ -56,9 +56,9 @@ namespace Galsanex.ViewModel.Map.Measuring
             UnitPreferenceArea.SquareYards => MeasureAreaUnit.SquareYards,
             UnitPreferenceArea.Acres => MeasureAreaUnit.Acres,
             UnitPreferenceArea.SquareMiles => MeasureAreaUnit.SquareMiles,
-            UnitPreferenceArea.SquareMeters => MeasureAreaUnit.SquareMeters,
-            UnitPreferenceArea.Hectares => MeasureAreaUnit.Hectares,
-            UnitPreferenceArea.SquareKilometers => MeasureAreaUnit.SquareKilometers,
+            UnitPreferenceArea.SquareMeter => MeasureAreaUnit.SquareMeters,
+            UnitPreferenceArea.Hectare => MeasureAreaUnit.Hectares,
+            UnitPreferenceArea.SquareKilometer => MeasureAreaUnit.SquareKilometers,
             _ => system == UnitSystem.Metric ? MeasureAreaUnit.MetricAuto : MeasureAreaUnit.ImperialAuto
         };
 
@@ -67,14 +67,14 @@ namespace Galsanex.ViewModel.Map.Measuring
         /// </summary>
         public (UnitPreferenceDistance Distance, UnitSystem System) LengthPreference() => Length switch
         {
-            MeasureLengthUnit.MilesFeet => (UnitPreferenceDistance.Auto, UnitSystem.US),
-            MeasureLengthUnit.KilometersMeters => (UnitPreferenceDistance.Auto, UnitSystem.Metric),
-            MeasureLengthUnit.Feet => (UnitPreferenceDistance.Feet, UnitSystem.US),
-            MeasureLengthUnit.Yards => (UnitPreferenceDistance.Yards, UnitSystem.US),
-            MeasureLengthUnit.Miles => (UnitPreferenceDistance.Miles, UnitSystem.US),
-            MeasureLengthUnit.Meters => (UnitPreferenceDistance.Meters, UnitSystem.Metric),
+            MeasureLengthUnit.MilesFeet => (UnitPreferenceDistance.Dynamic, UnitSystem.Imperial),
+            MeasureLengthUnit.KilometersMeters => (UnitPreferenceDistance.Dynamic, UnitSystem.Metric),
+            MeasureLengthUnit.Feet => (UnitPreferenceDistance.Feet, UnitSystem.Imperial),
+            MeasureLengthUnit.Yards => (UnitPreferenceDistance.Yard, UnitSystem.Imperial),
+            MeasureLengthUnit.Miles => (UnitPreferenceDistance.Mile, UnitSystem.Imperial),
+            MeasureLengthUnit.Meters => (UnitPreferenceDistance.Meter, UnitSystem.Metric),
             MeasureLengthUnit.Kilometers => (UnitPreferenceDistance.Kilometer, UnitSystem.Metric),
-            _ => (UnitPreferenceDistance.Auto, UnitSystem.US)
+            _ => (UnitPreferenceDistance.Dynamic, UnitSystem.Imperial)
         };
 
         /// <summary>
@@ -82,16 +82,16 @@ namespace Galsanex.ViewModel.Map.Measuring
         /// </summary>
         public (UnitPreferenceArea Area, UnitSystem System) AreaPreference() => Area switch
         {
-            MeasureAreaUnit.ImperialAuto => (UnitPreferenceArea.Auto, UnitSystem.US),
-            MeasureAreaUnit.MetricAuto => (UnitPreferenceArea.Auto, UnitSystem.Metric),
-            MeasureAreaUnit.SquareFeet => (UnitPreferenceArea.SquareFeet, UnitSystem.US),
-            MeasureAreaUnit.SquareYards => (UnitPreferenceArea.SquareYards, UnitSystem.US),
-            MeasureAreaUnit.Acres => (UnitPreferenceArea.Acres, UnitSystem.US),
-            MeasureAreaUnit.SquareMiles => (UnitPreferenceArea.SquareMiles, UnitSystem.US),
-            MeasureAreaUnit.SquareMeters => (UnitPreferenceArea.SquareMeters, UnitSystem.Metric),
-            MeasureAreaUnit.Hectares => (UnitPreferenceArea.Hectares, UnitSystem.Metric),
-            MeasureAreaUnit.SquareKilometers => (UnitPreferenceArea.SquareKilometers, UnitSystem.Metric),
-            _ => (UnitPreferenceArea.Auto, UnitSystem.US)
+            MeasureAreaUnit.ImperialAuto => (UnitPreferenceArea.Dynamic, UnitSystem.Imperial),
+            MeasureAreaUnit.MetricAuto => (UnitPreferenceArea.Dynamic, UnitSystem.Metric),
+            MeasureAreaUnit.SquareFeet => (UnitPreferenceArea.SquareFeet, UnitSystem.Imperial),
+            MeasureAreaUnit.SquareYards => (UnitPreferenceArea.SquareYards, UnitSystem.Imperial),
+            MeasureAreaUnit.Acres => (UnitPreferenceArea.Acres, UnitSystem.Imperial),
+            MeasureAreaUnit.SquareMiles => (UnitPreferenceArea.SquareMiles, UnitSystem.Imperial),
+            MeasureAreaUnit.SquareMeters => (UnitPreferenceArea.SquareMeter, UnitSystem.Metric),
+            MeasureAreaUnit.Hectares => (UnitPreferenceArea.Hectare, UnitSystem.Metric),
+            MeasureAreaUnit.SquareKilometers => (UnitPreferenceArea.SquareKilometer, UnitSystem.Metric),
+            _ => (UnitPreferenceArea.Dynamic, UnitSystem.Imperial)
         };
 
         /// <summary>

@@ -128,9 +128,9 @@ public class EditConditionalActionViewModel : ConditionalActionViewModel
 		}
 		switch (targetField.Trait.DataType)
 		{
-			case DataType.Text:
+			case DataType.String:
 				return new TextConditionalActionControl();
-			case DataType.Integer:
+			case DataType.Number:
 				return new NumericConditionalActionControl();
 			case DataType.Decimal:
 				return new DecimalConditionalActionControl();

@@ -219,7 +219,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign.Conditions
         public static async Task<Trait> CreateConditionTrait(ITemplateStorage storage)
         {
             storage.Logger.LogInformation("Saving conditional trait");
-            var traitToSave = new Trait(ReservedTraits.RecordTypeConditionTraitName, DataType.Boolean)
+            var traitToSave = new Trait(ReservedTraits.RecordTypeConditionTraitName, DataType.Bool)
             {
                 ValueType = TraitValueTypes.ConditionalConfiguration
             };

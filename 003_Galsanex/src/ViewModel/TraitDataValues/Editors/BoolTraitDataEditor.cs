@@ -264,11 +264,11 @@ public class BoolTraitDataEditor : TraitDataEditor<MutableBoolTraitData>
             return filter.Comparison switch
             {
                 Comparison.Equal
-                    or Comparison.Specified => filterValue == IsTrue,
+                    => filterValue == IsTrue,
                 Comparison.NotEqual
-                    or Comparison.NotSpecified => filterValue != IsTrue,
-                Comparison.EqualMinusNulls => IsTrue == true || IsFalse == true,
-                Comparison.EqualMinusExcludedNulls => IsTrue == null && IsFalse == null,
+                    => filterValue != IsTrue,
+                Comparison.IsNotNullOrEmpty => IsTrue == true || IsFalse == true,
+                Comparison.IsNullOrEmpty => IsTrue == null && IsFalse == null,
                 _ => base.InternalEvaluateCondition(filter)
             };
         }

@@ -81,6 +81,23 @@ public class GeoLineTraitDataEditor : GeoSpatialTraitDataEditor
 		}
 	}
 
+	/// <summary>
+	/// Stores the positions and rebuilds the line from them (longitude as X, latitude as Y); a line
+	/// needs two positions. Returns false when the positions did not change.
+	/// </summary>
+	private bool SetPoints(GnssPosition[]? points)
+	{
+		if (ReferenceEquals(points, _points) || (points != null && _points != null && points.SequenceEqual(_points)))
+			return false;
+
+		_points = points;
+		_geometry = null;
+		Line = points is { Length: > 1 }
+				   ? new LineString(points.Select(p => new CoordinateZ(p.Longitude, p.Latitude, p.SeaLevelAltitude)).ToArray())
+				   : null;
+		return true;
+	}
+
 	#endregion // Properties
 
 	#region Method Overrides

@@ -76,6 +76,35 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
         }
     }
 
+    /// <summary>
+    /// Stores the positions and rebuilds the polygon from them (longitude as X, latitude as Y), closing
+    /// the ring; a polygon needs three positions. Returns false when the positions did not change.
+    /// </summary>
+    private bool SetPoints(GnssPosition[] points)
+    {
+        if (ReferenceEquals(points, _points) || (points != null && _points != null && points.SequenceEqual(_points)))
+        {
+            return false;
+        }
+
+        _points = points;
+        _geometry = null;
+        if (points is not { Length: > 2 })
+        {
+            Polygon = null;
+            return true;
+        }
+
+        var ring = points.Select(p => new CoordinateZ(p.Longitude, p.Latitude, p.SeaLevelAltitude)).ToList();
+        if (!ring[0].Equals2D(ring[^1]))
+        {
+            ring.Add(ring[0]);
+        }
+
+        Polygon = new Polygon(new LinearRing(ring.ToArray()));
+        return true;
+    }
+
     public override IGeometry Geometry
     {
         // Built lazily from Points on first read and cached; returns null while there are no

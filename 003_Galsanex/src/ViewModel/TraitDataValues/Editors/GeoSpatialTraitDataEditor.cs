@@ -152,7 +152,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
             // No usable altitude on any point gives this text instead of a number.
             if (elevation.Value is null) return "no elevation";
             // Values are kept in meters and converted only for display.
-            if (UnitSystem is UnitSystem.US) elevation = elevation.ConvertTo(Unit.Feet);
+            if (UnitSystem is UnitSystem.Imperial) elevation = elevation.ConvertTo(Unit.Feet);
             return $"{label}{elevation.ToDouble():N1} {elevation.Units.ToShortString()}";
         }
     }
@@ -183,7 +183,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
                     return new GeoLineTraitDataEditor(parent, viewModel);
                 case GeoSpatialValueTypes.Polygon:
                     return new GeoPolygonTraitDataEditor(parent, viewModel);
-                case GeoSpatialValueTypes.GeoJson:
+                case GeoSpatialValueTypes.Default:
                     // Inside an array editor a multi-geometry is opened as its element type. The
                     // recursive calls pass Point, Line or Polygon, so they return without
                     // recursing again.
@@ -221,7 +221,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
                     if (dataType == GeoSpatialValueTypes.Point) break;
                     if (dataType == GeoSpatialValueTypes.Line) return new GeoLineTraitDataEditor(parent, viewModel);
                     if (dataType == GeoSpatialValueTypes.Polygon) return new GeoPolygonTraitDataEditor(parent, viewModel);
-                    return Create(parent, traitData, GeoSpatialValueTypes.GeoJson);
+                    return Create(parent, traitData, GeoSpatialValueTypes.Default);
                 default:
                     parent.Logger.LogError($"Unsupported Geospatial value type {type}");
                     throw new ArgumentOutOfRangeException($"Unsupported Geospatial value type {type}");

@@ -1100,17 +1100,16 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
 
                 switch (filter.Comparison)
                 {
-                    case Comparison.EqualTo:
-                    case Comparison.EqualThis:
+                    case Comparison.Equal:
                         return SelectedRecord?.RecordId == value;
                     case Comparison.Contains:
                     // Contains and Different both mean "links to a record other than the filter
                     // value", so an empty link counts as different from any non-null value.
-                    case Comparison.Different:
+                    case Comparison.NotEqual:
                         return value != SelectedRecord?.RecordId;
-                    case Comparison.HasData:
+                    case Comparison.IsNotNullOrEmpty:
                         return SelectedRecord != null;
-                    case Comparison.HasNoData:
+                    case Comparison.IsNullOrEmpty:
                         return SelectedRecord == null;
                 }
             }

@@ -356,8 +356,8 @@ public partial class SelectableListArrayEditor :
                 : Convert.ToString( filter.Value );
             switch ( filter.Comparison )
             {
-                case Comparison.Equals:
-                case Comparison.HasChosen:
+                case Comparison.Equal:
+                case Comparison.IsNotNullOrEmpty:
                 {
                     if ( SelectedItems == null )
                     {
@@ -371,8 +371,8 @@ public partial class SelectableListArrayEditor :
 
                     return InternalSelectedItems.Any( ListItemValueEquals );
                 }
-                case Comparison.NotEquals:
-                case Comparison.HasNotChosen:
+                case Comparison.NotEqual:
+                case Comparison.IsNullOrEmpty:
                 {
                     if ( SelectedItems == null )
                     {

@@ -134,7 +134,7 @@ public class SequenceNumberTraitDataEditor : NumberTraitDataEditor
 		{
 			// load all records, get max value of sequence
 			metaData.CountOnly = false;
-			recordQuery = recordQuery with { TraitFilters = [new TraitFilter(Trait.Id, null) { Comparison = Comparison.Include, RecordTypeId = RecordTypeTrait.RecordTypeId } ], };
+			recordQuery = recordQuery with { TraitFilters = [new TraitFilter(Trait.Id, null) { Comparison = Comparison.IsNotNullOrEmpty, RecordTypeId = RecordTypeTrait.RecordTypeId } ], };
 			var records = await Storage.SearchRecords(recordQuery);
 			long? max = null;
 			foreach (var record in records)

@@ -134,13 +134,13 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
         // throw. Null data passes every cast.
         switch (trait.DataType)
         {
-            case DataType.Text:
+            case DataType.String:
                 return StringTraitDataEditor.Create(parent, (StringTraitData?)data);
-            case DataType.Integer:
+            case DataType.Number:
                 return NumberTraitDataEditor.Create(parent, (NumberTraitData?)data);
             case DataType.Decimal:
                 return DecimalTraitDataEditor.Create(parent, (DecimalTraitData?)data);
-            case DataType.Boolean:
+            case DataType.Bool:
                 return BoolTraitDataEditor.Create(parent, (BoolTraitData?)data);
             case DataType.DateTime:
                 return DateTimeTraitDataEditor.Create(parent, (DateTimeTraitData?)data);
@@ -150,7 +150,7 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
                 return AttachmentTraitDataEditor.Create(parent, (AttachmentTraitData?)data);
             case DataType.GeoSpatial:
                 return GeoSpatialTraitDataEditor.Create(parent, (GeoSpatialTraitData?)data);
-            case DataType.Scan:
+            case DataType.Blob:
             default:
                 // Scan and unknown types get a fire-and-forget toast, so Create stays synchronous
                 // and returns null.
@@ -1178,7 +1178,7 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
 
         switch (filter.Comparison)
         {
-            case Comparison.EqualTo:
+            case Comparison.Equal:
                 var displayValues = DisplayValues;
                 // With several values, any exact match is enough, compared case-insensitively.
                 // Otherwise the main DisplayValue is compared, and a null display equals a null
@@ -1205,12 +1205,12 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
                 value = Convert.ToDouble(DisplayValue);
                 compareValue = Convert.ToDouble(filter.GetCompareValue());
                 return value < compareValue;
-            case Comparison.GreaterThanOrEqualTo:
+            case Comparison.GreaterThanOrEqual:
                 if (string.IsNullOrEmpty(DisplayValue)) return false;
                 value = Convert.ToDouble(DisplayValue);
                 compareValue = Convert.ToDouble(filter.GetCompareValue());
                 return value >= compareValue;
-            case Comparison.LessThanOrEqualTo:
+            case Comparison.LessThanOrEqual:
                 if (string.IsNullOrEmpty(DisplayValue)) return false;
                 value = Convert.ToDouble(DisplayValue);
                 compareValue = Convert.ToDouble(filter.GetCompareValue());
@@ -1268,12 +1268,12 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
 
                 // A null DisplayValue counts as not containing the compare value.
                 return DisplayValue?.Contains(compareVal.ToString()!) != true;
-            case Comparison.HasValue:
+            case Comparison.IsNotNullOrEmpty:
                 // Whitespace-only text counts as no value.
                 return !string.IsNullOrWhiteSpace(DisplayValue);
-            case Comparison.HasNoValue:
+            case Comparison.IsNullOrEmpty:
                 return string.IsNullOrWhiteSpace(DisplayValue);
-            case Comparison.NotEqualTo:
+            case Comparison.NotEqual:
                 return DisplayValue?.ToLower() != filter.GetCompareValue()?.ToString();
             case Comparison.Between:
                 // The base editor supports Between only through a derived override.

@@ -67,7 +67,7 @@ public class GeoPolygonExplodedTraitDataRenderer(
     {
         // Only TextPlus traits with a well-known-type value are supported; anything else throws
         // instead of returning text.
-        if (Trait?.DataType != DataType.TextPlus || Trait.ValueType != (int)ValueType.WellKnownType)
+        if (Trait?.DataType != DataType.String || Trait.ValueType != (int)ValueType.WellKnownType)
         {
             throw new NotSupportedException($"Cannot get trait value for {TraitData.DisplayText ?? TraitData.Id} with exploded index {_explodedIndex}");
         }

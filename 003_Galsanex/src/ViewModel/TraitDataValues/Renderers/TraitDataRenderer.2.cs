@@ -196,7 +196,7 @@ public abstract partial class TraitDataRenderer : ViewModelBase, ITraitDataRende
         // The stored display value is used only for single-valued data that is neither photo nor
         // geospatial; every other case builds and loads a full renderer, because those need a
         // renderer to format the value.
-        if (!string.IsNullOrEmpty(data.DisplayValue) && data.TraitData.ValuesCount <= 1 && data.Trait.DataType != DataType.Photo 
+        if (!string.IsNullOrEmpty(data.DisplayValue) && data.TraitData.ValuesCount <= 1 && data.Trait.DataType != DataType.Attachment 
             && data.TraitData.DataType != DataType.GeoSpatial)
         {
             return data.DisplayValue;
@@ -375,11 +375,11 @@ public abstract partial class TraitDataRenderer : ViewModelBase, ITraitDataRende
 
         return geoSpatialType switch
         {
-            TraitValueTypes.GeoSpatialValueTypes.GeoPoint => 
+            TraitValueTypes.GeoSpatialValueTypes.Point => 
                 new GeoPointExplodedTraitDataRenderer(recordData, (GeoPointExplodedIndexes)explodedIndex, storage, logger),
-            TraitValueTypes.GeoSpatialValueTypes.GeoLineString =>
+            TraitValueTypes.GeoSpatialValueTypes.Line =>
                 new GeoLineExplodedTraitDataRenderer(recordData, (GeoLineExplodedIndexes)explodedIndex, storage, logger),
-            TraitValueTypes.GeoSpatialValueTypes.GeoPolygon =>
+            TraitValueTypes.GeoSpatialValueTypes.Polygon =>
                 new GeoPolygonExplodedTraitDataRenderer(recordData, (GeoPolygonExplodedIndexes)explodedIndex, storage, logger),
             _ => throw new NotSupportedException("Renderer type not supported")
         };

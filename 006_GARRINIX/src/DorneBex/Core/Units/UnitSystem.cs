@@ -1,19 +1,12 @@
 namespace DorneBex.Core.Units
 {
     /// <summary>
-    /// The system of units values are shown in. The other names are spellings of the same two
-    /// systems used across the code.
+    /// The system of units values are shown in.
     /// </summary>
     public enum UnitSystem
     {
         Metric = 0,
         Imperial = 1,
-
-        Meter = Metric,
-        English = Imperial,
-        Standard = Imperial,
-        US = Imperial,
-        Us = Imperial,
     }
 
     public static class UnitSystemExtensions

@@ -4,8 +4,7 @@ namespace DorneBex.Gis.Units
 {
     /// <summary>
     /// The unit areas are shown in. Imperial and Metric are the sets of the choices each system
-    /// offers; Dynamic (zero) belongs to both and picks the unit by size. The other names are
-    /// older spellings of the same choices.
+    /// offers; Dynamic (zero) belongs to both and picks the unit by size.
     /// </summary>
     [Flags]
     public enum UnitPreferenceArea
@@ -26,17 +25,5 @@ namespace DorneBex.Gis.Units
         /// Nothing chosen yet; outside both sets.
         /// </summary>
         None = 128,
-
-        Auto = Dynamic,
-        AutoDetect = Dynamic,
-        SquareMeters = SquareMeter,
-        Hectares = Hectare,
-        SquareKilometers = SquareKilometer,
-        EnglishImperial = SquareFeet,
-        EnglishImperialArea = SquareYards,
-        EnglishImperialLength = Acres,
-        AllEnglishImperial = SquareMiles,
-        MetricArea = Hectare,
-        MetricLength = SquareKilometer,
     }
 }

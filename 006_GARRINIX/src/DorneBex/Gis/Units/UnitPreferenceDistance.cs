@@ -4,8 +4,7 @@ namespace DorneBex.Gis.Units
 {
     /// <summary>
     /// The unit distances are shown in. Imperial and Metric are the sets of the choices each
-    /// system offers; Dynamic (zero) belongs to both and picks the unit by size. The other names
-    /// are older spellings of the same choices.
+    /// system offers; Dynamic (zero) belongs to both and picks the unit by size.
     /// </summary>
     [Flags]
     public enum UnitPreferenceDistance
@@ -24,15 +23,5 @@ namespace DorneBex.Gis.Units
         /// Nothing chosen yet; outside both sets.
         /// </summary>
         None = 32,
-
-        Auto = Dynamic,
-        AutoDetect = Dynamic,
-        Yards = Yard,
-        Miles = Mile,
-        Meters = Meter,
-        EnglishImperial = Feet,
-        EnglishImperialArea = Yard,
-        EnglishImperialLength = Mile,
-        MetricLength = Kilometer,
     }
 }

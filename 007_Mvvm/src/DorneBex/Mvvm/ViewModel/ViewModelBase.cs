@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reactive.Disposables;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
@@ -72,7 +73,20 @@ namespace DorneBex.Mvvm.ViewModel
         protected virtual void Dispose(bool disposing)
         {
             if (disposing)
+            {
                 MessengerInstance.UnregisterAll(this);
+                _disposables.Dispose();
+            }
         }
+
+        /// <summary>
+        /// Keeps a resource to be disposed with this view model (see DisposeWith).
+        /// </summary>
+        protected internal virtual void AddDisposable(IDisposable disposable)
+        {
+            _disposables.Add(disposable);
+        }
+
+        private readonly CompositeDisposable _disposables = new();
     }
 }

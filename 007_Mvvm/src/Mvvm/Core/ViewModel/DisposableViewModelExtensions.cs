@@ -9,7 +9,7 @@ namespace Mvvm.Core.ViewModel
         /// Ties the disposable's lifetime to the view model and returns it so the call can be
         /// chained after creation.
         /// </summary>
-        public static T DisposeWith<T>(this T disposable, ViewModel viewModel)
+        public static T DisposeWith<T>(this T disposable, DorneBex.Mvvm.ViewModel.ViewModelBase viewModel)
             where T : IDisposable
         {
             if (disposable is null) throw new ArgumentNullException(nameof(disposable));

@@ -197,7 +197,7 @@ namespace Mvvm.Core.ViewModel
             }
         }
 
-        protected internal void AddDisposable(IDisposable disposable)
+        protected internal override void AddDisposable(IDisposable disposable)
         {
             _disposables.Add(disposable);
         }
