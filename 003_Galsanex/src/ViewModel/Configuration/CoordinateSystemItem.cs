@@ -3,6 +3,17 @@ namespace Galsanex.ViewModel.Configuration;
 public class CoordinateSystemItem : MenuItem
 {
     /// <summary>
+    /// A menu entry showing the system's name; what choosing it does is left to the list that
+    /// holds it.
+    /// </summary>
+    public CoordinateSystemItem(long srid, string name, DorneBex.Mvvm.AppIcon icon = DorneBex.Mvvm.AppIcon.None)
+        : base((Func<MenuItem, Task>)null, name, icon)
+    {
+        Srid = srid;
+        Name = name;
+    }
+
+    /// <summary>
     /// Spatial reference id of the coordinate system this menu entry selects.
     /// </summary>
     public long Srid { get; }

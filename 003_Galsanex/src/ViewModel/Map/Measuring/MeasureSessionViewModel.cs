@@ -24,7 +24,7 @@ public partial class MeasureSessionViewModel : ViewModelBase
     public IReadOnlyList<MeasureTool> AvailableTools { get; } = (MeasureTool[])Enum.GetValues(typeof(MeasureTool));
 
     public MeasureSessionViewModel(IAppSettings settings, IGeometryMeasurements measurements, ILoggerFactory loggerFactory)
-        : base(loggerFactory)
+        : base(loggerFactory.CreateLogger<MeasureSessionViewModel>())
     {
         ArgumentNullException.ThrowIfNull(settings);
         _measurements = measurements ?? throw new ArgumentNullException(nameof(measurements));
@@ -592,8 +592,8 @@ public partial class MeasureSessionViewModel : ViewModelBase
         var coords = _points.Select(p => p.Location).ToList();
         Polygon2D polygon = new(coords);
 
-        Area area = _measurements.GetArea(polygon);
-        GeoDistance perimeter = _measurements.GetLength(polygon);
+        Area area = _measurements.GetArea(polygon).GetValueOrDefault();
+        GeoDistance perimeter = _measurements.GetLength(polygon).GetValueOrDefault();
         string areaText = FormatArea(area);
 
         return new MeasureResult
@@ -644,7 +644,7 @@ public partial class MeasureSessionViewModel : ViewModelBase
             return new GeoDistance(0);
         }
 
-        return _measurements.GetLength(new Line2D(points));
+        return _measurements.GetLength(new Line2D(points)).GetValueOrDefault();
     }
 
     private string FormatDistance(GeoDistance distance)
