@@ -133,6 +133,14 @@ namespace ELBELIA.Alta.Views
 
         public bool IsVisible => Element.IsVisible;
 
+        public bool IsLoaded => Element.IsLoaded;
+
+        public event RoutedEventHandler Loaded
+        {
+            add => Element.Loaded += value;
+            remove => Element.Loaded -= value;
+        }
+
         public object DataContext
         {
             get => Element.DataContext;
