@@ -1,5 +1,5 @@
 using System;
-using DorneBex.Licensing.Ioc;
+using Galsanex.Subscription;
 using Galsanex.SyncService;
 
 /// <summary>

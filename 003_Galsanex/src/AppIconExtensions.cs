@@ -15,7 +15,7 @@ namespace Galsanex
 			switch (buttonPartPurpose)
 			{
 				case ButtonPartPurpose.TakePhoto:
-					return AppIcon.camera;
+					return AppIcon.Camera;
 				case ButtonPartPurpose.QuickNote:
 					return AppIcon.notesQuickNote;
 				case ButtonPartPurpose.Navigate:
@@ -24,7 +24,7 @@ namespace Galsanex
 					return AppIcon.findFeatureByLocation;
 				// The panic alert button is shown with the map icon.
 				case ButtonPartPurpose.PanicAlert:
-					return AppIcon.map;
+					return AppIcon.Map;
 				case ButtonPartPurpose.BarcodeScan:
 					return AppIcon.barcodeSquareScan;
 				default:

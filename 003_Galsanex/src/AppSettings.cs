@@ -6,6 +6,11 @@ using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
 using Xamarin.Essentials;
+using DorneBex.Core.Units;
+using DorneBex.Gis.Units;
+using Galsanex.Data.Export.Csv;
+using Galsanex.Storage;
+using DorneBex.WebApi.Shared.Models.Enums;
 
 namespace Galsanex
 {
@@ -54,9 +59,41 @@ namespace Galsanex
         /// Lazily creates the object so JSON saved without this member still never yields null
         /// here.
         /// </summary>
-        public CoordinateSystemSettings CoordinateSystemSettings { get => _settings.CoordinateSystemSettings ?? (_settings.CoordinateSystemSettings = new CoordinateSystemSettings()); set => _settings.CoordinateSystemSettings = value; }
+        public CoordinateSystemSettings CoordinateSystemSettings { get => _settings.CoordinateSystemSettings ?? (_settings.CoordinateSystemSettings = CoordinateSystemSettings.GetDefault()); set => _settings.CoordinateSystemSettings = value; }
         public int? MapGeometryLimit { get => _settings.MapGeometryLimit; set => _settings.MapGeometryLimit = value; }
         public bool DisableAutoSync { get => _settings.DisableAutoSync; set => _settings.DisableAutoSync = value; }
+        public UnitPreference UnitPreference { get => _settings.UnitPreference ?? UnitPreference.GetDefault(); set => _settings.UnitPreference = value; }
+        /// <summary>
+        /// An empty or unparseable stored value reads as Information.
+        /// </summary>
+        public Microsoft.Extensions.Logging.LogLevel? LogLevel
+        {
+            get => string.IsNullOrWhiteSpace(_settings.LogLevel) || !Enum.TryParse(_settings.LogLevel, out Microsoft.Extensions.Logging.LogLevel level) ? Microsoft.Extensions.Logging.LogLevel.Information : level;
+            set => _settings.LogLevel = value.ToString();
+        }
+        public bool ShowExperimentalFeatures { get => _settings.ShowExperimentalFeatures; set => _settings.ShowExperimentalFeatures = value; }
+        public CsvExportConfiguration CsvExportConfiguration { get => CsvExportConfiguration.Deserialize(_settings.CsvExportConfiguration) ?? CsvExportConfiguration.GetDefault(); set => _settings.CsvExportConfiguration = value?.Serialize(); }
+        public FileFormats? LastExportFormat { get => (FileFormats?)_settings.LastExportFormat; set => _settings.LastExportFormat = (int?)value; }
+        /// <summary>
+        /// Until options are saved they follow the older ZoomButton setting.
+        /// </summary>
+        public MapCustomizationOptions MapCustomizationOptions
+        {
+            get => MapCustomizationOptions.Deserialize(_settings.MapCustomizationOptions)
+                ?? new MapCustomizationOptions(ZoomButton != ZoomButtonDisplayOptions.Hide, ZoomButton == ZoomButtonDisplayOptions.ZoomInOutRotate, false);
+            set => _settings.MapCustomizationOptions = value.Serialize();
+        }
+        public ShortcutPreferences Shortcuts { get => ShortcutPreferences.Deserialize(_settings.Shortcuts); set => _settings.Shortcuts = (value ?? ShortcutPreferences.GetDefault()).Serialize(); }
+        public bool HomeScreenSortOrderIsDescending { get => _settings.HomeScreenSortOrderIsDescending; set => _settings.HomeScreenSortOrderIsDescending = value; }
+        public SortOption HomeScreenSortOption { get => (SortOption)_settings.HomeScreenSortOption; set => _settings.HomeScreenSortOption = (int)value; }
+        public bool KeepAppInForeground { get => _settings.KeepAppInForeground; set => _settings.KeepAppInForeground = value; }
+        public CloudSyncBehavior SyncBehavior
+        {
+            get => _settings.CloudSyncPreference != 0
+                ? (CloudSyncBehavior)_settings.CloudSyncPreference
+                : _settings.DisableAutoSync ? CloudSyncBehavior.Manual : CloudSyncBehavior.ActiveProject;
+            set => _settings.CloudSyncPreference = (int)value;
+        }
 
         #endregion
 
@@ -74,6 +111,30 @@ namespace Galsanex
         public int TokenAutoRefreshWindowMaxInMinutes => _envSettings.TokenAutoRefreshWindowMaxInMinutes;
         public int DefaultExceptionsAllowedBeforeBreaking => _envSettings.DefaultExceptionsAllowedBeforeBreaking;
         public int DefaultDurationOfBreakInSecond => _envSettings.DefaultDurationOfBreakInSecond;
+        public string SentryMobileDsn => _envSettings.SentryMobileDsn;
+        public string SentryWindowsDsn => _envSettings.SentryWindowsDsn;
+        public float SentryMobileSampleRate => _envSettings.SentryMobileSampleRate;
+        public float SentryWindowsSampleRate => _envSettings.SentryWindowsSampleRate;
+        public string ApplicationInsightsConnectionString => _envSettings.ApplicationInsightsConnectionString;
+        public string RtkServiceApiUrl => _envSettings.RtkServiceApiUrl;
+        public string AzureAdB2CIosAuthoritySignin => _envSettings.AzureAdB2CIosAuthoritySignin;
+        public string AzureAdB2CIosUserFlow => _envSettings.AzureAdB2CIosUserFlow;
+        public string Environment => _envSettings.Environment;
+        /// <summary>
+        /// Environment name appended to the data folder, or empty for production.
+        /// </summary>
+        public string EnvironmentFolderName =>
+            !string.IsNullOrWhiteSpace(Environment) && !string.Equals(Environment, "production", StringComparison.OrdinalIgnoreCase) ? Environment : string.Empty;
+
+        #endregion
+
+        #region Platform Specific
+
+        public TargetProduct PrimaryProduct => TargetProduct.GalsanexAndroid;
+        public TargetProduct[] SecondaryProducts => [TargetProduct.GalsanexWpf];
+        public bool AllowTrialActivation => true;
+        public bool SupportsPerpetualLicenses => false;
+        public bool AutoSelectBestLicense => true;
 
         #endregion
 

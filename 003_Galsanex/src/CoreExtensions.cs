@@ -23,6 +23,12 @@ namespace Galsanex
         public static bool ContainsIgnoreCase(this string text, string value) =>
             text != null && text.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
 
+        public static bool IsNumeric(this Type type) =>
+            Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type) is >= TypeCode.SByte and <= TypeCode.Decimal;
+
+        public static bool IsFloatingPoint(this Type type) =>
+            Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type) is TypeCode.Single or TypeCode.Double or TypeCode.Decimal;
+
         public static IEnumerable<T> Yield<T>(this T item)
         {
             yield return item;
@@ -51,6 +57,21 @@ namespace Galsanex
         /// </summary>
         public static IDisposable SubscribeAsync<T>(this IObservable<T> source, Func<T, Task> onNext) =>
             source.Select(value => Observable.FromAsync(() => onNext(value))).Concat().Subscribe();
+
+        /// <summary>
+        /// Closes the connection, ignoring any error the close throws.
+        /// </summary>
+        public static async ValueTask TryDisposeAsync(this SQLite.SQLiteAsyncConnection connection)
+        {
+            try
+            {
+                await connection.CloseAsync().ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                // closing is best effort
+            }
+        }
 
         public static IDebugLogger ToDebugLogger(this Microsoft.Extensions.Logging.ILogger logger) => new MicrosoftLoggerAdapter(logger);
 

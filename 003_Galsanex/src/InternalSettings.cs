@@ -1,4 +1,4 @@
-using DorneBex.Core.Units;
+using DorneBex.Core.Units; using DorneBex.Gis.Units;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
@@ -31,5 +31,19 @@ namespace Galsanex
         /// Defaults to false, so automatic sync stays on unless this is set.
         /// </summary>
         public bool DisableAutoSync { get; set; }
+        public UnitPreference UnitPreference { get; set; }
+        public string LogLevel { get; set; }
+        public bool ShowExperimentalFeatures { get; set; }
+        public string CsvExportConfiguration { get; set; }
+        public int? LastExportFormat { get; set; }
+        public string MapCustomizationOptions { get; set; }
+        public string Shortcuts { get; set; }
+        public bool HomeScreenSortOrderIsDescending { get; set; }
+        public int HomeScreenSortOption { get; set; }
+        public bool KeepAppInForeground { get; set; }
+        /// <summary>
+        /// 0 means never chosen: the sync behavior then follows DisableAutoSync.
+        /// </summary>
+        public int CloudSyncPreference { get; set; }
     }
 }

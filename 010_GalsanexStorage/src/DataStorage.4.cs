@@ -15,6 +15,7 @@ using Newtonsoft.Json.Linq;
 using SQLite;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Entity;
+using Galsanex.Storage.Model.Helpers;
 using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Template;
 using Exception = System.Exception;
@@ -288,9 +289,24 @@ namespace Galsanex.Storage
             bool updateOperationQueue, bool? reinitializeOperationQueue = default)
             where T : GalsanexObject
         {
-            // Only the record link handling runs here. The parameters for the operation queue are
-            // not used in this body.
-            await OnRecordBatchUpsert(dataobjects);
+            var items = dataobjects.ToList();
+            var serializer = JsonSerializer.Create(JsonSerializeHelper.SerializerSettings);
+            foreach (var group in items.GroupBy(d => d.EntityType))
+            {
+                string tableName = group.Key.ToTableName();
+                await Store.UpsertAsync(tableName, group.Select(d => JObject.FromObject(d.ToEntity(CurrentUser?.Id, ChangeType.Update), serializer)), true);
+                foreach (var data in group)
+                {
+                    Cache.TrackDomainObject(data, this);
+                }
+
+                if (updateOperationQueue)
+                {
+                    await this.BatchUpsertOperations(tableName, group.ToList());
+                }
+            }
+
+            await OnRecordBatchUpsert(items);
         }
 
         /// <summary>

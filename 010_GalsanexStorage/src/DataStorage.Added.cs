@@ -356,6 +356,46 @@ namespace Galsanex.Storage
             }
         }
 
+        public Task<IReadOnlyCollection<RecordType>> GetRootRecordTypes() => GetRootForms();
+
+        public Task<IReadOnlyList<RecordType>> GetRecordTypes() => GetForms();
+
+        /// <inheritdoc />
+        public async Task<IReadOnlyCollection<TraitDataBase>> GetTraitDatas(RecordTypeTrait recordTypeTrait)
+        {
+            var traitDatas = new List<TraitDataBase>();
+            await foreach (var entity in RecordTable.Where(r => r.RecordTypeId == recordTypeTrait.RecordTypeId).ToAsyncEnumerable())
+            {
+                var record = await Cache.GetOrCreate<Record>(entity, this);
+                traitDatas.AddRange((await record.FetchTraitData()).Where(t => t.Key.Id == recordTypeTrait.Id && t.Value != null).Select(t => t.Value));
+            }
+
+            return traitDatas;
+        }
+
+        /// <inheritdoc />
+        public async Task<IReadOnlyCollection<Record>> GetChildRecords(Record record, bool recurse = false)
+        {
+            var children = new List<Record>();
+            var seen = new HashSet<string> { record.Id };
+            var parents = new Queue<string>(new[] { record.Id });
+            while (parents.Count > 0)
+            {
+                var parentId = parents.Dequeue();
+                await foreach (var link in LinkTable.Where(l => l.RecordId == parentId).ToAsyncEnumerable())
+                {
+                    var child = seen.Add(link.TargetRecordId) ? await LookupAsync<Record>(link.TargetRecordId) : null;
+                    if (child == null)
+                        continue;
+                    children.Add(child);
+                    if (recurse)
+                        parents.Enqueue(child.Id);
+                }
+            }
+
+            return children;
+        }
+
         /// <summary>
         /// The records of <paramref name="recordType"/>.
         /// </summary>

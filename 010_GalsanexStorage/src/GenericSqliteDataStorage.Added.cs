@@ -537,6 +537,10 @@ public partial class GenericSqliteDataStorage
     public Task<IReadOnlyList<RecordType>> GetForms() =>
         Task.FromResult<IReadOnlyList<RecordType>>(RecordTables.Values.Select(t => t.RecordType).ToList());
 
+    public Task<IReadOnlyList<RecordType>> GetRecordTypes() => GetForms();
+
+    public Task<IReadOnlyCollection<RecordType>> GetRootRecordTypes() => GetRootForms();
+
     public Task<IReadOnlyCollection<RecordType>> GetRootForms() =>
         Task.FromResult<IReadOnlyCollection<RecordType>>(RecordTables.Values.Select(t => t.RecordType)
             .Where(r => r.GroupParentId == null && r.SubsectionParentId == null).ToList());
@@ -702,6 +706,40 @@ public partial class GenericSqliteDataStorage
     /* records */
 
     public IAsyncEnumerable<Record> GetRecords(RecordType recordType) => ConvertToRecords(recordType);
+
+    public async Task<IReadOnlyCollection<TraitDataBase>> GetTraitDatas(RecordTypeTrait recordTypeTrait)
+    {
+        var traitDatas = new List<TraitDataBase>();
+        if (await LookupAsync<RecordType>(recordTypeTrait.RecordTypeId) is { } recordType)
+        {
+            await foreach (var record in GetRecords(recordType))
+                traitDatas.AddRange((await record.FetchTraitData()).Where(t => t.Key.Id == recordTypeTrait.Id && t.Value != null).Select(t => t.Value));
+        }
+
+        return traitDatas;
+    }
+
+    public async Task<IReadOnlyCollection<Record>> GetChildRecords(Record record, bool recurse = false)
+    {
+        var links = await FetchAll<Link>().ToListAsync();
+        var children = new List<Record>();
+        var seen = new HashSet<string> { record.Id };
+        var parents = new Queue<string>(new[] { record.Id });
+        while (parents.Count > 0)
+        {
+            var parentId = parents.Dequeue();
+            foreach (var link in links.Where(l => l.RecordId == parentId && seen.Add(l.TargetRecordId)))
+            {
+                if (await LookupAsync<Record>(link.TargetRecordId) is not { } child)
+                    continue;
+                children.Add(child);
+                if (recurse)
+                    parents.Enqueue(child.Id);
+            }
+        }
+
+        return children;
+    }
 
     public Task<IReadOnlyList<Record>> SearchRecords(RecordQuery queryData, CancellationToken? token = default) =>
         GenericSqliteStorageQuery.SearchRecords(this, queryData, token);

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace Galsanex.Data
 {
     /// <summary>Lets code that logs through LorroMex loggers write to a Microsoft.Extensions.Logging logger.</summary>
-    internal sealed class MicrosoftLoggerAdapter(Microsoft.Extensions.Logging.ILogger logger) : LorroMex.Logging.ILogger, Galsanex.Storage.IDebugLogger
+    public sealed class MicrosoftLoggerAdapter(Microsoft.Extensions.Logging.ILogger logger) : LorroMex.Logging.ILogger, Galsanex.Storage.IDebugLogger
     {
         public bool IsDebugEnabled => logger.IsEnabled(LogLevel.Debug);
         public bool IsErrorEnabled => logger.IsEnabled(LogLevel.Error);
@@ -32,5 +32,8 @@ namespace Galsanex.Data
         public void Warn(object message, Exception exception) => logger.Log(LogLevel.Warning, exception, "{Message}", message);
         public void WarnFormatted(IFormatProvider formatProvider, string messageFormat, params object[] messageParameters) => Warn(string.Format(formatProvider, messageFormat, messageParameters));
         public void WarnFormatted(string messageFormat, params object[] messageParameters) => Warn(string.Format(messageFormat, messageParameters));
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => logger.Log(logLevel, eventId, state, exception, formatter);
+        public bool IsEnabled(LogLevel logLevel) => logger.IsEnabled(logLevel);
+        public IDisposable BeginScope<TState>(TState state) where TState : notnull => logger.BeginScope(state);
     }
 }

@@ -7,6 +7,14 @@ namespace Galsanex.Model
     {
         Valid,
         Revoked,
-        Expired
+        Expired,
+        /// <summary>
+        /// A licence without an end date; shown as such, it is not Valid for the checks that ask for Valid.
+        /// </summary>
+        Perpetual,
+        /// <summary>
+        /// A trial licence; shown as such, it is not Valid for the checks that ask for Valid.
+        /// </summary>
+        Trial
     }
 }

@@ -21,6 +21,12 @@ namespace Galsanex.Model
         public string Name { get; }
 
         /// <summary>
+        /// The user's full name, as shown for the account (the same as <see cref="Name"/>).
+        /// </summary>
+        [JsonIgnore]
+        public string FullName => Name;
+
+        /// <summary>
         /// The user's emails
         /// </summary>
         public IEnumerable<string> Emails { get; }

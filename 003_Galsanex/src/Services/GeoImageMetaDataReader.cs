@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Text;
 using DorneBex.DataSync.IO;
 using Galsanex.ViewModel.Map; using Galsanex; using Galsanex.Services;
-using GARRINIX.CoordinateSystems; using Galsanex.Data;
+using GARRINIX.CoordinateSystems; using Galsanex.Data; using Galsanex.Storage;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;
@@ -558,7 +558,7 @@ namespace Galsanex.Services
                     }
                 }
 
-                var bounds = new GeographicBoundingBox(south, west, north, east);
+                var bounds = new GeographicExtent(south, west, north, east);
 
                 // Expose the parsed CRS to callers. Prefer the embedded WKT when present;
                 // otherwise fall back to the numeric SRID.
@@ -733,10 +733,10 @@ namespace Galsanex.Services
 
             // This rejects boxes outside valid latitude/longitude, for example when a projected
             // world file has no .prj and its metres are taken as degrees.
-            if (!GeographicBoundingBox.AreValidCoordinates(yLowerRightCoord, xUpperLeftCoord, yUpperLeftCoord, xLowerRightCoord))
+            if (!GeographicExtent.AreValidCoordinates(yLowerRightCoord, xUpperLeftCoord, yUpperLeftCoord, xLowerRightCoord))
                 return null;
 
-            var box = new GeographicBoundingBox(yLowerRightCoord, xUpperLeftCoord, yUpperLeftCoord, xLowerRightCoord);
+            var box = new GeographicExtent(yLowerRightCoord, xUpperLeftCoord, yUpperLeftCoord, xLowerRightCoord);
 
             return new GeoImageMetaData(
                 imageType,
@@ -744,8 +744,8 @@ namespace Galsanex.Services
                 MetaDataSource.SidecarFile,
                 new Size(imageWidth, imageHeight),
                 sourceSrid,
-                bitsPerSample: 8,
-                sidecarFiles)
+                BitsPerSample: 8,
+                SidecarFiles: sidecarFiles)
             {
                 SourceBounds = sourceBounds,
                 SourceWkt = sourceWkt

@@ -37,17 +37,13 @@ public sealed class ImportService : ImportFactory, IImportService, IDisposable
 
     public IImportFlowSelector FlowSelector { get; }
 
-    protected override Task<DorneBex.DataSync.IO.Import.ShapeFileImportableSource> CreateShapefileImportableSource(
+    protected override Task<Galsanex.Data.Import.ShapeFileImportableSource> CreateShapefileImportableSource(
         DorneBex.Core.IO.FilePath filePath,
         ILoggerFactory loggerFactory)
     {
-        // Each shapefile source gets a new resolver, so its projection is matched against the
-        // local cache.
-        return DorneBex.DataSync.IO.Import.ShapeFileImportableSource.Create(
+        return Galsanex.Data.Import.ShapeFileImportableSource.Create(
             filePath,
-            this.CreateCoordinateSystemResolver(loggerFactory),
-            this.SpatialReferenceServices,
-            loggerFactory.CreateLogger<DorneBex.DataSync.IO.Import.ShapeFileImportableSource>());
+            loggerFactory.CreateLogger<Galsanex.Data.Import.ShapeFileImportableSource>());
     }
 
     protected override DorneBex.DataSync.IO.Import.ICoordinateSystemResolver CreateCoordinateSystemResolver(ILoggerFactory loggerFactory)

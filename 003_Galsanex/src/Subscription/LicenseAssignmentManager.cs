@@ -36,6 +36,8 @@ namespace Galsanex.Subscription
             return assignments.FirstOrDefault(a => a.LicenseAssignmentId == licenseAssignment.LicenseAssignmentId)?.LicenseToken;
         }
 
+        public Task ActivateLicenseAsync(LicenseAssignment licenseAssignment) => AcquireAndActivateLicense(licenseAssignment);
+
         public Task DeactivateLicenseAsync(LicenseAssignment licenseAssignment, string deviceId = null)
             => _accountManager.DeactivateLicenseAsync(licenseAssignment.UserAccountId, licenseAssignment.LicenseAssignmentId, deviceId);
 

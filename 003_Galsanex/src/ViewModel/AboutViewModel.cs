@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
-using ApplicationPlatform = DorneBex.Core.ApplicationPlatform;
+using ApplicationPlatform = Mvvm.Core.ApplicationPlatform;
 using DorneBex.Core.IO;
 using Galsanex.Subscription;
 using Serilog.Events;

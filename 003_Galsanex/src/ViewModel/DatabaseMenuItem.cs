@@ -55,7 +55,7 @@ public class DatabaseMenuItem : MenuItem
         _accountManager = accountManager;
         RefreshColorAndIcon();
         LoadContextMenu();
-        CloudStateIcon = IsCloudProject ? AppIcon.cloud : 0;
+        CloudStateIcon = IsCloudProject ? AppIcon.Cloud : 0;
 
         // Cloud-only entries get no FileInfo, and their dates come from the cloud creation time.
         if (StorageInfo is not CloudStorageInfo)
@@ -98,7 +98,7 @@ public class DatabaseMenuItem : MenuItem
             // As this is a local project, we need to have these items:
             // Open, Edit Project, Move, Export, Delete (Manage Access If not Local, Push To Cloud If Local)
             var edit = new MenuItem(_ => ShowEdit(), StringResources.Project_EditProject, AppIcon.edit_file);
-            var export = new MenuItem(_ => ShowExport(), StringResources.Export, AppIcon.export);
+            var export = new MenuItem(_ => ShowExport(), StringResources.Export, AppIcon.Export);
             var moveProject = new MenuItem(_ => ShowProjectFolderPicker(), StringResources.Project_Move, AppIcon.folder_shortcut);
 
             ContextMenuItems =
@@ -115,7 +115,7 @@ public class DatabaseMenuItem : MenuItem
             }
             else
             {
-                var pushToCloud = new MenuItem(_ => PushToCloud(), StringResources.Project_PushToCloud, AppIcon.upload)
+                var pushToCloud = new MenuItem(_ => PushToCloud(), StringResources.Project_PushToCloud, AppIcon.Upload)
                 {
                     RequiredAccess = UserAccessLevel.Premium
                 };
@@ -333,7 +333,7 @@ public class DatabaseMenuItem : MenuItem
 
             var item = new MenuItem((Func<MenuItem, Task>)null, ex is AuthorizationTokenNotAvailableException
                 ? StringResources.Project_FailedToFindLicense
-                : StringResources.Project_FailedToDetermineStatus, AppIcon.error);
+                : StringResources.Project_FailedToDetermineStatus, AppIcon.Error);
             // Appends to existing items on the UI thread so earlier statuses stay visible.
             // Otherwise replacing the collection also raises HasStateItems.
             if (StateItems?.Count > 0)
@@ -392,7 +392,7 @@ public class DatabaseMenuItem : MenuItem
                 {
                     await Parent.ActivateProjectAccount(_accountManager.SelectedProject!);
                 }
-                CloudStateIcon = AppIcon.check;
+                CloudStateIcon = AppIcon.Check;
 
                 // Update the context menu
                 if (waitForSyncToFinish)
@@ -736,7 +736,7 @@ public class DatabaseMenuItem : MenuItem
                             }
                             else
                             {
-                                CloudStateIcon = AppIcon.error;
+                                CloudStateIcon = AppIcon.Error;
                             }
                         }
                         catch (Exception ex)
@@ -980,13 +980,13 @@ public class DatabaseMenuItem : MenuItem
 
     private void AddCloudSyncMenuItem()
     {
-        if (ContextMenuItems.All(i => i.Icon != AppIcon.sync))
+        if (ContextMenuItems.All(i => i.Icon != AppIcon.Sync))
         {
             ContextMenuItems.Insert(ContextMenuItems.Count - 1, new MenuItem(_ =>
             {
                 DorneBex.Mvvm.ApplicationExtensions.RunOffMainThread(Parent.App, SynchronizeCloudProject)
                     .SafeFireAndForget(Parent.Logger);
-            }, StringResources.Project_CloudSync, AppIcon.sync));
+            }, StringResources.Project_CloudSync, AppIcon.Sync));
         }
     }
 }

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using DorneBex.Common;
 using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Mutable;

@@ -11,7 +11,6 @@ using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Stor
 using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using Galsanex.Messages;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.TraitDataValues;

@@ -7,7 +7,6 @@ using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galsanex.Core;
 
 /// <summary>
 /// Represents a view model for managing the feature style properties, including color, opacity, stroke thickness, and

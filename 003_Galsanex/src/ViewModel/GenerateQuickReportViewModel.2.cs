@@ -986,7 +986,7 @@ namespace Galsanex.ViewModel
                         RecursivelyEnableRelatedRecordType(existing);
 
                         var msg = new IntEventMessage((int)WellKnownEvent.OnLayoutUpdated);
-                        await App.Messenger.Publish(msg);
+                        App.Messenger.Send(msg);
 
                         existing.IsSelected = true;
                     }
@@ -1079,7 +1079,7 @@ namespace Galsanex.ViewModel
                 // so the layout has updated before the dependencies are applied.
                 await Task.Delay(1000);
                 var msg = new IntEventMessage((int)WellKnownEvent.OnLayoutUpdated);
-                await App.Messenger.Publish(msg);
+                App.Messenger.Send(msg);
 
                 relatedRecordType.IsSelected = true;
                 // Types not named in the template's related forms get every field selected, with

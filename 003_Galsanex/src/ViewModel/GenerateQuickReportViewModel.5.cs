@@ -5,7 +5,6 @@ using Galsanex.Data.Export;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.View;
-using DorneBex.Common;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -113,7 +113,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             // The returned context is kept and disposed in the finally block after the export
             // ends.
             cancellingProgress = msg!.ChangeContextAsync();
-            msg.ChangeProgress(IndeterminateProgress.Instance);
+            msg.ChangeProgress(global::Mvvm.Core.Progress.Indeterminate);
             msg.CancellationTokenSource?.Dispose();
             msg.CancellationTokenSource = null;
             msg.ChangeTitle(StringResources.CancellingMessage);

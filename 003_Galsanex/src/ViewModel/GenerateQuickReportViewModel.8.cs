@@ -9,7 +9,6 @@ using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Data.Export;
-using Galsanex.Messages;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.ReportWizard;

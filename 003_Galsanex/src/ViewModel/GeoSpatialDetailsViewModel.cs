@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
-using DorneBex.Common;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.Gis;
 using Microsoft.Extensions.Logging;

@@ -323,8 +323,8 @@ namespace Galsanex.ViewModel
 
         }
 
-        public DorneBex.Gis.Devices.IGeolocationManager GeoLocationManager { get; }
-        public DorneBex.Gis.Geometry.IGeometryMeasurements GeometryMeasurements { get; }
+        public IGeolocationManager GeoLocationManager { get; }
+        public IGeometryMeasurements GeometryMeasurements { get; }
 
         private readonly List<GeoLocatorOption> _providersSource = [];
 
@@ -1231,17 +1231,17 @@ namespace Galsanex.ViewModel
             var sb = new StringBuilder();
 
             // The current platform's instructions
-            if (_app.Platform == global::DorneBex.Core.ApplicationPlatform.Windows)
+            if (_app.Platform == global::Mvvm.Core.ApplicationPlatform.Windows)
             {
                 sb.AppendLine(
                     $"To allow {_app.Title} access to your location on Windows, go to Settings > Privacy & Security > Location Privacy Settings. Turn on location services and enable 'let desktop apps access your location'.");
             }
-            else if (_app.Platform == global::DorneBex.Core.ApplicationPlatform.Ios)
+            else if (_app.Platform == global::Mvvm.Core.ApplicationPlatform.Ios)
             {
                 sb.AppendLine(
                     $"To allow {_app.Title} access to your location on iOS, go to Settings > Privacy & Security > Location Privacy Settings. Turn on location services and ensure {_app.Title} has been granted access.");
             }
-            else if (_app.Platform == global::DorneBex.Core.ApplicationPlatform.Android)
+            else if (_app.Platform == global::Mvvm.Core.ApplicationPlatform.Android)
             {
                 sb.AppendLine(
                     $"To allow {_app.Title} access to your location on Android, go to Settings > Location. Turn on location services and under App permissions ensure {_app.Title} has been granted access.");
@@ -1317,6 +1317,70 @@ namespace Galsanex.ViewModel
                     _rtkExpirationBannerShown = true;
                     await BannerNotification.Show(message, NotificationSeverity.Warning, NotificationAction.NoOp(StringResources.GnssConfig_Dismiss));
                 }
+            }
+        }
+
+        /// <summary>
+        /// Stops a running subscription correction session; otherwise starts one for the active
+        /// account's RTK licence: the licence is acquired and activated, its token exchanged for the
+        /// service's caster credentials, and the stream started on the connected receiver.
+        /// </summary>
+        private async Task ToggleJuniperRtkStreaming()
+        {
+            if (_rtkApiClient.ActiveSession?.State is NtripState.Streaming or NtripState.Joined or NtripState.Connecting)
+            {
+                Logger.LogInformation("Stopping the RTK subscription correction stream");
+                await _rtkApiClient.StopCorrectionStream();
+                return;
+            }
+
+            if (StartingRtkStreaming)
+            {
+                await ToastNotification.ShowWarning(StringResources.GnssConfig_AlreadyConnectingRtk);
+                return;
+            }
+
+            var rtkLicenses = _accountManager.ActiveAccount?.LicenseAssignments
+                .Where(la => la.TargetProduct == TargetProduct.Rtk).ToList() ?? [];
+            var license = rtkLicenses.FirstOrDefault(la => la.Status == LicenseAssignmentStatus.Valid);
+            if (license is null)
+            {
+                await ToastNotification.ShowWarning(rtkLicenses.Count > 0
+                    ? StringResources.GnssConfig_RtkSubscriptionExpired
+                    : StringResources.GnssConfig_RtkLicenseRequired);
+                return;
+            }
+
+            StartingRtkStreaming = true;
+            try
+            {
+                await using var progress = await ProgressMessage.ShowAsync(StringResources.GnssConfig_StartingJuniperRtk);
+
+                var token = await _accountManager.LicenseAssignmentManagers[TargetProduct.Rtk].AcquireAndActivateLicense(license);
+                if (token is null)
+                {
+                    await ToastNotification.ShowWarning(StringResources.GnssConfig_UnableToAcquireRtkLicense);
+                    return;
+                }
+
+                var credentials = await _rtkApiClient.GetCredentials(token);
+                if (credentials is null)
+                {
+                    await ToastNotification.ShowError(StringResources.GnssConfig_UnableToGetRtkCredentials);
+                    return;
+                }
+
+                await StartRtkCorrectionStream(credentials);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning(ex, "Failed to start the RTK subscription correction stream");
+                await ToastNotification.ShowError(StringResources.GnssConfig_RtkServiceUnavailable);
+            }
+            finally
+            {
+                StartingRtkStreaming = false;
+                InvalidateState();
             }
         }
 
@@ -1519,14 +1583,14 @@ namespace Galsanex.ViewModel
                 // the underlying locator service, we should suppress erroneous connection
                 // errors by only showing a notification if the connection was lost before the
                 // locator was terminated.
-                if (_app.Platform != global::DorneBex.Core.ApplicationPlatform.Android ||
+                if (_app.Platform != global::Mvvm.Core.ApplicationPlatform.Android ||
                     !_underlyingLocatorServiceHasBeenDestroyed)
                 {
                     var notification = await ToastNotification.ShowError(string.Format(StringResources.Gnss_ConnectionLostFormat,
                         SelectedProvider.DisplayName));
 
                     // On Android the toast is kept so a later service termination can dismiss it.
-                    if (_app.Platform == global::DorneBex.Core.ApplicationPlatform.Android)
+                    if (_app.Platform == global::Mvvm.Core.ApplicationPlatform.Android)
                     {
                         _connectionLostNotification = notification;
                     }

@@ -108,7 +108,7 @@ namespace Galsanex.ViewModel
 
         private void AddGnssReceiverStatusData(IGnssReceiverGeoLocator locator, FixQuality? currentPositionFixQuality = default)
         {
-            if (locator.Receiver is ICorrectedReceiver correctionsReceiver)
+            if (locator.Receiver is ICorrectedGeoLocator correctionsReceiver)
             {
                 // Blank the correction source when the new position has no fix, so a stale source
                 // is not shown beside it.
@@ -117,11 +117,11 @@ namespace Galsanex.ViewModel
 
             if (locator.Receiver?.NtripController is {} ntripController && 
                 locator.Receiver.NtripController?.ConnectedStream is { } ntripStream && 
-                locator.Receiver is ICorrectedReceiver corrections)
+                locator.Receiver is ICorrectedGeoLocator)
             {
                 // The host name is always the first line; Trim drops the empty second line when
                 // the status text is empty.
-                var value = (ntripStream.HostName + Environment.NewLine + GetNtripStatusText(ntripController.State, corrections));
+                var value = (ntripStream.HostName + Environment.NewLine + GetNtripStatusText(ntripController.State, locator.Receiver));
                 UpdateStatusItem(StringResources.GnssStatus_NetworkRtk, value.Trim());
             }
 
@@ -301,7 +301,7 @@ namespace Galsanex.ViewModel
             }
         }
 
-        private string GetNtripStatusText(NtripState state, ICorrectedReceiver receiver)
+        private string GetNtripStatusText(NtripState state, IGnssReceiver receiver)
         {
             switch (state)
             {
@@ -323,7 +323,7 @@ namespace Galsanex.ViewModel
             }
         }
 
-        private string GetRtkFixStatus(ICorrectedReceiver receiver)
+        private string GetRtkFixStatus(IGnssReceiver receiver)
         {
             if (_rtkClient.ActiveSession?.DatumSpecification is { } datum && 
                 _rtkClient.ActiveSession?.State == NtripState.Data)

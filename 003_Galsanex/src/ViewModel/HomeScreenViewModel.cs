@@ -99,7 +99,7 @@ public partial class HomeScreenViewModel
                 OnEditClicked,
                 DatabaseMultiSelectOptions.Edit,
                 StringResources.MultiSelect_Edit,
-                AppIcon.pencil,
+                AppIcon.Pencil,
                 false,
                 false),
             new MenuItem<DatabaseMultiSelectOptions>(
@@ -1007,7 +1007,7 @@ public partial class HomeScreenViewModel
             Logger.LogWarning(ex, $"Failed to restore and apply sort settings");
         }
     }
-    private DorneBex.Licensing.Model.LicenseAssignment? _lastRefreshLicense;
+    private Galsanex.Model.LicenseAssignment? _lastRefreshLicense;
     private ProgressMessage? _refreshing;
 
     private readonly IProjectStorage _storage;

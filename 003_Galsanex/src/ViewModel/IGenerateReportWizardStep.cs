@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows.Input;
+using Galsanex.ViewModel.ReportWizard;
 
 namespace Galsanex.ViewModel;
 

@@ -136,7 +136,7 @@ public partial class ImportFlowViewModel : ScreenViewModel<ImportFlowMessage>, I
 		PresentedView = PresentedView switch
 		{
 			ImportFlowSelectionView.QuickSelect => ImportFlowSelectionView.Mode,
-			ImportFlowSelectionView.SelectFile => Message?.SelectedMode == ImportMode.Overwrite ? ImportFlowSelectionView.QuickSelect : ImportFlowSelectionView.Mode,
+			ImportFlowSelectionView.SelectFile => Message?.SelectedMode == ImportMode.Create ? ImportFlowSelectionView.QuickSelect : ImportFlowSelectionView.Mode,
 			_ => PresentedView
 		};
 
@@ -159,7 +159,7 @@ public partial class ImportFlowViewModel : ScreenViewModel<ImportFlowMessage>, I
 	private async Task SelectAdvancedCustomization()
 	{
 		Message.AdvancedCustomizationSelected = true;
-		Message.SelectedMode = ImportMode.Overwrite;
+		Message.SelectedMode = ImportMode.Create;
 		await GoToSelectFile().ConfigureAwait(false);
 	}
 
@@ -199,7 +199,7 @@ public partial class ImportFlowViewModel : ScreenViewModel<ImportFlowMessage>, I
 
 	private async Task SelectMode(ImportMode mode)
 	{
-		if (mode == ImportMode.Overwrite)
+		if (mode == ImportMode.Create)
 		{
 			// Template authoring and project ownership are now gated separately:
 			// - EditTemplate: prompted when entering the Quick Select view
@@ -227,14 +227,14 @@ public partial class ImportFlowViewModel : ScreenViewModel<ImportFlowMessage>, I
 		}
 
 		// Any mode other than Overwrite is stored as Append.
-		Message.SelectedMode = ImportMode.Append;
+		Message.SelectedMode = ImportMode.Mapped;
 		await GoToSelectFile().ConfigureAwait(false);
 	}
 
 	private async Task SelectQuickImport()
 	{
 		Message.AdvancedCustomizationSelected = false;
-		Message.SelectedMode = ImportMode.Overwrite;
+		Message.SelectedMode = ImportMode.Create;
 		await GoToSelectFile().ConfigureAwait(false);
 	}
 

@@ -25,7 +25,6 @@ using System.Windows.Input;
 using Galsanex.Auth;
 using Galsanex.Model;
 using Galsanex.Properties;
-using Galsanex.Resources;
 using Galsanex.Services;
 using Galsanex.ViewModel.Configuration;
 using Galsanex.ViewModel.Messaging;

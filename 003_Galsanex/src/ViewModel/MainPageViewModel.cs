@@ -25,7 +25,7 @@ namespace Galsanex.ViewModel
 			ISynchronizationController syncManager,
 			ILogger logger,
 			MainMenuViewModel mainMenuViewModel,
-			DorneBex.Core.IAnalytics analytics,
+			Galsanex.Ioc.IAnalytics analytics,
 			ILicenseFlowManager licenseFlow)
 		{
 			MainMenuViewModel = mainMenuViewModel;

@@ -41,7 +41,7 @@ namespace Galsanex.ViewModel
         private readonly IViewModelLocator _viewModelLocator;
         private readonly ICommandManager _commandManager;
         private readonly ILocations _locations;
-        private readonly DorneBex.Licensing.Subscription.Interfaces.ILicenseFlowManager _licenseFlowManager;
+        private readonly Galsanex.Subscription.ILicenseFlowManager _licenseFlowManager;
         private readonly IViewFactory _viewFactory;
         private readonly IPlatformServices _platformServices;
         private readonly ISynchronizationController _syncController;
@@ -545,7 +545,7 @@ namespace Galsanex.ViewModel
 
         #region Constructors
 
-        public MainViewModel(ViewHostWrapper viewHostWrapper, IApplication application, IViewModelLocator locator, ICommandManager commandManager, ISynchronizationController syncController, IProjectStorage storage, IAppSettings settings, ILoggerFactory loggerFactory, ILocations locations, DorneBex.Licensing.Subscription.Interfaces.ILicenseFlowManager licenseFlowManager, IViewFactory viewFactory, IPlatformServices platformServices)
+        public MainViewModel(ViewHostWrapper viewHostWrapper, IApplication application, IViewModelLocator locator, ICommandManager commandManager, ISynchronizationController syncController, IProjectStorage storage, IAppSettings settings, ILoggerFactory loggerFactory, ILocations locations, Galsanex.Subscription.ILicenseFlowManager licenseFlowManager, IViewFactory viewFactory, IPlatformServices platformServices)
             : base(loggerFactory)
         {
             Storage = storage;

@@ -8,7 +8,7 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Threading.Tasks;
-using Galsanex.Core;
+using Galsanex.ViewModel.Configuration;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;

@@ -72,7 +72,7 @@ namespace Galsanex.ViewModel
                         case BluetoothDiscoveryResultError.Cancelled:
                             // A cancellation is shown as an ordinary notice for 8 seconds rather
                             // than as a warning.
-                            await ToastNotification.Show(StringResources.Bluetooth_CancelledConnecting, duration: TimeSpan.FromSeconds(8));
+                            await ToastNotification.Show(StringResources.Bluetooth_CancelledConnecting, timeout: TimeSpan.FromSeconds(8));
                             break;
                         case BluetoothDiscoveryResultError.Failed:
                             await ToastNotification.ShowWarning(StringResources.Bluetooth_FailedToConnect);

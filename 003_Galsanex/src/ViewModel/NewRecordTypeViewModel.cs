@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Common;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.MetaData;
@@ -48,7 +47,7 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
             .Cast<WorkspaceType>()
             .Where(t => TemplateDesignerViewModel.AllowAdvancedFormFeatures
                 ? t != default(WorkspaceType)
-                : t is WorkspaceType.FieldTools or WorkspaceType.Manage or WorkspaceType.Maps)
+                : t is WorkspaceType.FieldTools or WorkspaceType.Manage or WorkspaceType.Map)
             .Select(t => new WorkspaceTypeViewModel(t, this))
             .ToList();
 

@@ -323,7 +323,7 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
     OnPropertyChanged(nameof(SelectedTraitConfiguration));
     // CanSelectOk is evaluated here directly, because AdvanceStepIcon is a plain property, not a
     // command state.
-    AdvanceStepIcon = CanSelectOk() ? AppIcon.ThickCheck : AppIcon.Rightarrow;
+    AdvanceStepIcon = CanSelectOk() ? AppIcon.ThickCheck : AppIcon.RightArrow;
     OnPropertyChanged(nameof(IsValid));
   }
 

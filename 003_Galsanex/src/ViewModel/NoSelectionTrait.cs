@@ -53,7 +53,7 @@ namespace Galsanex.ViewModel
         /// <summary>
         /// Application
         /// </summary>
-        public DorneBex.Mvvm.IApplication App => Parent.App;
+        public IApplication App => Parent.App;
 
         /// <summary>
         /// App settings
@@ -68,7 +68,7 @@ namespace Galsanex.ViewModel
         /// <summary>
         /// Services container
         /// </summary>
-        public DorneBex.Mvvm.IAppServiceContainer Services => null;
+        public Mvvm.Core.IAppServiceContainer Services => null;
 
         /// <summary>
         /// "Empty" trait type

@@ -1,7 +1,7 @@
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.Properties;
 using Galsanex.ViewModel.TraitDataValues.Editors;
-using MutableBoolTraitData = DorneBex.DataSync.Model.Mutable.MutableBoolTraitData;
+using MutableBoolTraitData = Galsanex.Storage.Model.Mutable.MutableBoolTraitData;
 
 namespace Galsanex.ViewModel;
 
@@ -32,7 +32,7 @@ public class NoSelectionTraitDataEditor : TraitDataEditor
     }
 
     /// <inheritdoc />
-    protected override DorneBex.DataSync.Model.RecordData GetRecordData() => null;
+    protected override Galsanex.Storage.Model.RecordData GetRecordData() => null;
 
     /// <inheritdoc />
     public override object GetRawValue()

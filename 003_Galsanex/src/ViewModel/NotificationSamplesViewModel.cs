@@ -112,7 +112,7 @@ namespace Galsanex.ViewModel {
                         "Non-Blocking Progress Visible",
                         notificationAction: NotificationAction.ForAction(() => progressMessage.Hide(),
                             Properties.StringResources.Cancel),
-                        timeToLive: System.TimeSpan.FromSeconds(10));
+                        timeout: System.TimeSpan.FromSeconds(10));
                     // Dismissing the toast also hides the progress, so it never outlives its only
                     // control.
                     toastNotification.DismissRequested += async (a, b) => await progressMessage.Hide().ConfigureAwait(false);

@@ -16,7 +16,6 @@ using Galsanex.Auth;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services;
-using DorneBex.Common;
 
 namespace Galsanex.ViewModel;
 

@@ -42,7 +42,7 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
         TemplateManager.DataChanged += OnTemplateDataChanged;
     }
 
-    private void OnTemplateDataChanged(object? sender, DorneBex.DataSync.DataObjectChangedEventArgs e)
+    private void OnTemplateDataChanged(object? sender, Galsanex.Storage.DataObjectChangedEventArgs e)
     {
         if (e.ChangedTypesInclude<RecordTypeTrait>())
         {

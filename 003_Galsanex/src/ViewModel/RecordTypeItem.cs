@@ -26,7 +26,7 @@ namespace Galsanex.ViewModel
         public RecordTypeItem(
             Action<MenuItem<RecordType>> action,
             RecordType key,
-            DorneBex.Mvvm.AppIcon icon)
+            Galsanex.Model.AppIcon icon)
             : base(action, key, key.Name, icon)
         {
             Color = key.Color;
@@ -35,7 +35,7 @@ namespace Galsanex.ViewModel
         public RecordTypeItem(
             Func<MenuItem<RecordType>, Task> action,
             RecordType key,
-            DorneBex.Mvvm.AppIcon icon)
+            Galsanex.Model.AppIcon icon)
             : base(action, key, key.Name, icon, false, false)
         {
             Color = key.Color;

@@ -232,9 +232,9 @@ public partial class RecordValueEditor : MenuItem<RecordTypeTrait>, IRecordValue
     {
         TraitDataEditor traitDataEditor = TraitDataEditor.Create(this, existing);
         await SetTraitDataViewModel(traitDataEditor);
-        // AppIcon.none means the editor has no icon of its own, so the icon from the record type
+        // AppIcon.None means the editor has no icon of its own, so the icon from the record type
         // trait or trait is kept.
-        if (TraitData != null && TraitData.TraitIcon != AppIcon.none)
+        if (TraitData != null && TraitData.TraitIcon != AppIcon.None)
         {
             TraitIcon = TraitData.TraitIcon;
             Color = TraitData.TraitIconColor;

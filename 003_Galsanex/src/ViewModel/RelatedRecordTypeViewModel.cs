@@ -453,7 +453,7 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
         // The group workspace is chosen before the search workspace; without either, the filter is
         // not loaded and false is returned.
         var workspace = workspaceHost.SelectableWorkspaces.FirstOrDefault(t =>
-                            t.Type == WorkspaceType.Group) ?? // prefer child list view over column list
+                            t.Type == WorkspaceType.Groups) ?? // prefer child list view over column list
                         workspaceHost.SelectableWorkspaces.FirstOrDefault(t => t.Type == WorkspaceType.Search);
 
         if (workspace == null) { return false; }

@@ -200,7 +200,7 @@ namespace Galsanex.ViewModel
             set => _decoratee.HomeScreenSortOrderIsDescending = value;
         }
 
-        public DorneBex.DataSync.SortOption HomeScreenSortOption
+        public Galsanex.Storage.SortOption HomeScreenSortOption
         {
             get => _decoratee.HomeScreenSortOption;
             set => _decoratee.HomeScreenSortOption = value;

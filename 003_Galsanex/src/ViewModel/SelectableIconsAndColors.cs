@@ -49,7 +49,7 @@ namespace Galsanex.ViewModel
             // entry should follow the same pattern so it appears in the same views as the rest.
             list.Add(new SelectableIconMenuItem(onIconSelected,
                 "Pushpin",
-                AppIcon.Pushpin,
+                AppIcon.PushPin,
                 IconCategory.All,
                 IconCategory.General));
 

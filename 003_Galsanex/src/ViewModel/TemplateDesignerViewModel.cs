@@ -61,8 +61,8 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
 
         IndentButton = new MenuItem(Indent, APP.TemplateDesigner_Group, AppIcon.indent_b);
         OutdentButton = new MenuItem(Outdent, APP.TemplateDesigner_Ungroup, AppIcon.outdent_b);
-        UpButton = new MenuItem(MoveUp, APP.TemplateDesigner_MoveUp, AppIcon.up);
-        DownButton = new MenuItem(MoveDown, APP.TemplateDesigner_MoveDown, AppIcon.down);
+        UpButton = new MenuItem(MoveUp, APP.TemplateDesigner_MoveUp, AppIcon.Up);
+        DownButton = new MenuItem(MoveDown, APP.TemplateDesigner_MoveDown, AppIcon.Down);
         MenuItem deselectButton = new(Deselect, APP.TemplateDesigner_Deselect, AppIcon.cancel_b);
         SelectedItemOptions = [OutdentButton, IndentButton, UpButton, DownButton, deselectButton];
 
@@ -565,14 +565,14 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         // current template.
         if (Message?.DatabaseToEdit is null)
         {
-            OverflowMenuItems.Add(new(_ => SaveCommand.ExecuteAsync(default), APP.Save, AppIcon.save));
+            OverflowMenuItems.Add(new(_ => SaveCommand.ExecuteAsync(default), APP.Save, AppIcon.Save));
         }
         else
         {
-            OverflowMenuItems.Add(new(_ => SaveTemplateCommand.ExecuteAsync(default), APP.RecordTypeSelector_SaveAsTemplate, AppIcon.save));
+            OverflowMenuItems.Add(new(_ => SaveTemplateCommand.ExecuteAsync(default), APP.RecordTypeSelector_SaveAsTemplate, AppIcon.Save));
         }
 
-        OverflowMenuItems.Add(new(_ => EditTemplateDetailsCommand.ExecuteAsync(default), APP.TemplateDesigner_EditTemplateDetails, AppIcon.info));
+        OverflowMenuItems.Add(new(_ => EditTemplateDetailsCommand.ExecuteAsync(default), APP.TemplateDesigner_EditTemplateDetails, AppIcon.Info));
     }
 
     void InvalidateSubHeaderText()

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Galsanex.Model;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Common;
 using DorneBex.Core.IO;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
@@ -175,7 +174,7 @@ namespace Galsanex.ViewModel
         /// <summary>
         /// Falls back to the first option, and then to Name, when nothing is selected.
         /// </summary>
-        public DorneBex.DataSync.SortOption SelectedSort => (SortOptions?.FirstOrDefault(i => i.IsSelected) ?? SortOptions?.First())?.Key ?? SortOption.Name;
+        public Galsanex.Storage.SortOption SelectedSort => (SortOptions?.FirstOrDefault(i => i.IsSelected) ?? SortOptions?.First())?.Key ?? SortOption.Name;
         public SortOptionItem? SelectedSortOption => SortOptions?.FirstOrDefault(s => s.IsSelected);
 
         public AsyncRelayCommand ShowSortOptionsCommand

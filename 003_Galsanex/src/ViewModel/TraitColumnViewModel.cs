@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Galsanex.Core;
 using Galsanex.Model;
 using DorneBex.Core.Units;
 using DorneBex.Gis.Units;

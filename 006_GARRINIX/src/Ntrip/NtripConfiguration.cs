@@ -37,7 +37,7 @@ namespace GARRINIX.Ntrip
 
             DisplayName = Resources.NTRIPConfiguration;
             // The order of these Add calls fixes the indexes used by CasterParameter through
-            // SendGgaParamater; reordering them breaks those casts.
+            // SendGgaParameter; reordering them breaks those casts.
             Parameters.Add(new StringConfigurationParameter(Resources.CasterAddress, ValidateCasterAddress, true) { InputScope = InputScope.NumbersAndPunctuation });
             Parameters.Add(new StringConfigurationParameter(Resources.Port, ValidateIntValue, false) { InputScope = InputScope.NumberPad });
             // Username and password have no validator and start as empty strings, so IsValid
@@ -123,7 +123,16 @@ namespace GARRINIX.Ntrip
         public StringConfigurationParameter PortParameter => (StringConfigurationParameter)Parameters[1];
         public StringConfigurationParameter UsernameParameter => (StringConfigurationParameter)Parameters[2];
         public StringConfigurationParameter PasswordParameter => (StringConfigurationParameter)Parameters[3];
-        public CheckboxConfigurationParameter SendGgaParamater => (CheckboxConfigurationParameter)Parameters[4];
+        public CheckboxConfigurationParameter SendGgaParameter => (CheckboxConfigurationParameter)Parameters[4];
+
+        /// <summary>
+        /// The mount point configuration that goes with this one (it sets itself here when created).
+        /// </summary>
+        internal NtripMountPointsConfig MountPoints { get; set; }
+
+        public ComboBoxConfigurationParameter MountPointParameter => MountPoints.MountPointComboBox;
+
+        public ButtonConfigurationParameter DownloadMountPointsButton => MountPoints.DownloadMountPointsButton;
 
         /// <summary>
         /// True only when every parameter's own validator passes; evaluated on each read, so it
@@ -196,7 +205,7 @@ namespace GARRINIX.Ntrip
                 settingStorage.Save(PortSetting, PortParameter.Value!);
                 settingStorage.Save(UsernameSetting, UsernameParameter.Value!);
                 settingStorage.Save(PasswordSetting, PasswordParameter.Value!);
-                settingStorage.Save(SendGgaSetting, SendGgaParamater.IsChecked);
+                settingStorage.Save(SendGgaSetting, SendGgaParameter.IsChecked);
             }
         }
 
@@ -210,7 +219,7 @@ namespace GARRINIX.Ntrip
             var gga = settingStore.Get(SendGgaSetting);
 
             // Stored values other than "true" turn GGA off; a missing value turns it on.
-            SendGgaParamater.IsChecked = gga?.Equals("true") ?? true;
+            SendGgaParameter.IsChecked = gga?.Equals("true") ?? true;
 
             // Raised after loading so listeners re-read IsValid against the restored values.
             RaiseIsValidChanged();

@@ -31,6 +31,7 @@ namespace GARRINIX.Ntrip
         {
             _ntripConfig = ntripConfig;
             _socketProvider = socketProvider;
+            _ntripConfig.MountPoints = this;
             DisplayName = Resources.MountPoints;
             DownloadMountPointsButton = new ButtonConfigurationParameter(Resources.DownloadMountPoints, ButtonConfigurationParameter.New(OnDownloadClicked, Resources.Download));
             // The item list starts empty and is filled only by a successful download. A value with

@@ -91,7 +91,7 @@ namespace GARRINIX.Ntrip
                     {
                         await _controller.Connect(_ntripConfig.HostAddress,
                             _ntripConfig.Port, _mountPointConfig.SelectedMountPoint,
-                            authType, networkCredential, _ntripConfig.SendGgaParamater.IsChecked);
+                            authType, networkCredential, _ntripConfig.SendGgaParameter.IsChecked);
                     }
                     catch (Exception ex)
                     {

@@ -27,6 +27,11 @@ namespace System
 
         IAppServiceContainer Ioc { get; }
 
+        /// <summary>
+        /// The messenger that application-wide messages are published through (the same one the view models use).
+        /// </summary>
+        CommunityToolkit.Mvvm.Messaging.IMessenger Messenger => CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default;
+
         void BeginInvokeOnUI(Action action);
         Task InvokeOnUIAsync(Action action);
         Task InvokeOnUIAsync(Func<Task> action);

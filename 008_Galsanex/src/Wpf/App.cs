@@ -21,10 +21,10 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using AsyncAwaitBestPractices;
 using DevExpress.Xpf.Core;
-using DorneBex.Core;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Core; using Galsanex.Services; using Mvvm.Core;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using DorneBex.Wpf;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -39,10 +39,7 @@ using Galsanex.Ioc;
 using Galsanex.Model;
 using Galsanex.Utils;
 using Galsanex.Wpf.Properties;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.WebApi.Shared.Core.Config;
-using Galsanex.WebApi.Client.Public;
-using Galsanex.WebApi.Client;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Application = System.Windows.Application;
 
 namespace Galsanex.Wpf
@@ -289,7 +286,7 @@ namespace Galsanex.Wpf
 			// flushed by SetLogger below.
 			CheckUserSettings();
 			Args = LoadCommandLineArgs();
-			var instance = new DorneBex.Mvvm.Mvvm(Application);
+			var instance = new System.Mvvm(Application);
 			SetLogger(Ioc.Get<ILoggerFactory>().CreateLogger<App>());
 			// Runs before MainWindow is created so the window's resources load in the override
 			// culture, and after SetLogger so its warnings are logged.
@@ -412,7 +409,7 @@ namespace Galsanex.Wpf
 			}
 		}
 
-		private void CheckIfWeNeedToLoadPreviousSettings(Configuration config)
+		private void CheckIfWeNeedToLoadPreviousSettings(System.Configuration.Configuration config)
 		{
 			//Starting in .Net 5 the settings are no longer loaded from the prior versions settings is the version has changed.
 			//Check to see if there is a missing settings file for the current version. If there is then we copy them from the prior version.

@@ -1,8 +1,8 @@
 using GongSolutions.Wpf.DragDrop;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core.IO;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
 using System.Windows;
 using System.Linq;
 using System;
@@ -115,7 +115,7 @@ internal class AppDropTarget(IImportFlowSelector importFlowSelector, ILogger log
             {
                 using var stream = File.OpenRead(dropFile);
                 var file = new SharedFile(new Uri(dropFile, UriKind.Absolute), null, dropFile.Name, stream);
-                await _importFlowSelector.StartSharedImport(file, ShareAction.Default).ConfigureAwait(false);
+                await _importFlowSelector.StartSharedImport(file, ShareAction.Detect).ConfigureAwait(false);
             }
             catch
             {

@@ -7,7 +7,7 @@ using System.Xml;
 using AsyncAwaitBestPractices;
 using AutoUpdaterDotNET;
 using Microsoft.Extensions.Logging;
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 using Galsanex.Model;
 using Galsanex.Wpf.Properties;
 using StringResources = Galsanex.Wpf.Properties.StringResources;

@@ -3,16 +3,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.Licensing.Model.Interfaces;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Galsanex.Core;
 using Galsanex.Ioc;
 using Galsanex.Model;
-using Galsanex.Model.Entity;
 using Galsanex.Services;
 
 namespace Galsanex.Wpf
@@ -143,8 +141,8 @@ namespace Galsanex.Wpf
                 return BackgroundServiceState.AlreadyRunning;
 
             // The running check comes before the behaviour check, so an already running service is
-            // reported as AlreadyRunning even when sync is not Full.
-            if (Settings.SyncBehavior != CloudSyncBehavior.Full)
+            // reported as AlreadyRunning even when sync is not BackgroundService.
+            if (Settings.SyncBehavior != CloudSyncBehavior.BackgroundService)
                 return BackgroundServiceState.SkippedDueToBehavior;
 
             return await StartBackgroundServiceApp();
@@ -174,10 +172,10 @@ namespace Galsanex.Wpf
                     UseShellExecute = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                startInfo.Arguments = $"--user-data-path {_locations.LocalUserAppDataRoot} " +
+                startInfo.Arguments = $"--user-data-path \"{_locations.LocalUserAppDataRoot}\" " +
                                       $"--user-id {_accountManager.ActiveAccount?.UserAccountId} " +
-                                      $"--active-prj-path '{activeProjectPath}' " +
-                                      $"--licensing-url '{Settings.LicensingApiUrl}' ";
+                                      $"--active-prj-path \"{activeProjectPath}\" " +
+                                      $"--licensing-url \"{Settings.LicensingApiUrl}\" ";
 
                 _logger.LogInformation("Launching background sync process");
                 _trayAppProcess = Process.Start(startInfo);

@@ -6,6 +6,11 @@ namespace Galsanex.Wpf;
 
 public class CommandLineArgs
 {
+    /// <summary>
+    /// Runs the program in another culture: -culture de-DE.
+    /// </summary>
+    public const string CULTURE_FLAG = "-culture";
+
     private readonly IEnumerable<string> _rawArgs;
     private readonly Dictionary<string, List<string>> _flagsToArgs = [];
 

@@ -1,5 +1,5 @@
 using GongSolutions.Wpf.DragDrop;
-using DorneBex.Core.IO;
+using DorneBex.Core.IO; using Galsanex.Services;
 
 namespace Galsanex.Wpf;
 

@@ -1,4 +1,4 @@
-using LorroMex;
+using LorroMex; using GARRINIX.Android;
 using log4net;
 using log4net.Config;
 using log4net.Util;
@@ -110,7 +110,7 @@ namespace Galsanex.Wpf
         /// <summary>
         /// Pattern converter writes the usual log path, not the numbered fallback chosen above.
         /// </summary>
-        protected override void Convert(TextWriter writer, object state)
+        public override void Convert(TextWriter writer, object state)
         {
             writer.Write(Locations.ErrorLogFilepath);
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using LorroMex.IO;
+using LorroMex.IO; using DorneBex.Core.IO;
 using LorroMex.Logging;
 using log4net;
 using Galsanex.Ioc;

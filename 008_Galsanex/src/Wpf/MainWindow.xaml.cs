@@ -10,14 +10,14 @@ using System.Windows.Input;
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Messaging;
 using GongSolutions.Wpf.DragDrop;
-using DorneBex.DataSync;
-using DorneBex.Gis.Devices;
-using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage;
+using GARRINIX.Devices;
+using Galsanex.Subscription;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.Wpf;
-using DorneBex.Wpf.Views;
+using DorneBex.Wpf.Views; using Galsanex.Wpf.Views.Icons;
 using Microsoft.Extensions.Logging;
 using Galsanex.Data;
 using Galsanex.Model;
@@ -27,7 +27,7 @@ using Galsanex.ViewModel.Map;
 using Galsanex.ViewModel.Messaging;
 using Galsanex.Wpf.Properties;
 using Galsanex.Wpf.Views;
-using DataStorageExtensions = DorneBex.DataSync.DataStorageExtensions;
+using DataStorageExtensions = Galsanex.Model.DataStorageExtensions;
 using Timer = System.Timers.Timer;
 
 namespace Galsanex.Wpf
@@ -612,7 +612,7 @@ namespace Galsanex.Wpf
             }
 
             // In manual-only mode, sync is never started automatically, so the user is not warned.
-            if (settings.SyncBehavior == CloudSyncBehavior.ManualOnly)
+            if (settings.SyncBehavior == CloudSyncBehavior.Manual)
             {
                 activeSync = false;
             }

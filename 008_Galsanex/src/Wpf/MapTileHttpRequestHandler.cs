@@ -1,4 +1,4 @@
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel.Map;
 using Galsanex.Wpf.Properties;

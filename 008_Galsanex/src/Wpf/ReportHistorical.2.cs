@@ -4,14 +4,11 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.Input;
 using DevExpress.XtraReports.Native.Layout;
 using DevExpress.XtraReports.UI;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using MapControl;
 using Microsoft.Extensions.Logging;
-using Galsanex.ApiClient;
-using Galsanex.Core.Models.Server;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map;
-using Galsanex.ViewModel.SamplingEvents;
 
 namespace Galsanex.Wpf
 {

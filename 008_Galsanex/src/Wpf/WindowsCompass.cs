@@ -3,7 +3,7 @@
 using System;
 using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.Ioc;
 
 namespace Galsanex.Wpf;

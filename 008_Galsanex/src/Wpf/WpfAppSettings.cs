@@ -6,19 +6,13 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core.Extensions;
-using DorneBex.Core.Functions;
-using DorneBex.Core.Logging;
 using DorneBex.Core.Units;
 using DorneBex.Gis.Units;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using Galsanex.Data.Export.Csv;
 using Galsanex.Model;
-using Galsanex.Model.Attributes;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
-using Galsanex.ViewModel.MapLayer.Layers;
-using Galsanex.ViewModel.Metadata;
 using DorneBex.WebApi.Shared.Models.Enums;
 using DorneBex.Licensing.Model.Interfaces;
 
@@ -213,7 +207,7 @@ namespace Galsanex.Wpf
 
         /// <summary>
         /// A non-zero CloudSyncPreference wins. Zero means no preference has been stored yet, so
-        /// the older DisableAutoSync flag decides: true gives Manual, false gives AutoProjectsOnly.
+        /// the older DisableAutoSync flag decides: true gives Manual, false gives ActiveProject.
         /// </summary>
         public CloudSyncBehavior SyncBehavior
         {
@@ -226,7 +220,7 @@ namespace Galsanex.Wpf
 
                 return _appSettings.DisableAutoSync
                     ? CloudSyncBehavior.Manual
-                    : CloudSyncBehavior.AutoProjectsOnly;
+                    : CloudSyncBehavior.ActiveProject;
             }
             // Once any non-zero behaviour is stored, DisableAutoSync no longer affects this
             // getter.

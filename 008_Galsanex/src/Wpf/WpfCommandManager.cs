@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Input;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex.Wpf
 {
@@ -10,7 +10,7 @@ namespace Galsanex.Wpf
         {
             // The requery is posted to the UI thread, so callers on any thread can request it, but
             // the re-evaluation runs later rather than immediately.
-            DorneBex.Mvvm.Mvvm.Current.BeginInvokeOnUI(new Action(CommandManager.InvalidateRequerySuggested));
+            System.Mvvm.Current.BeginInvokeOnUI(new Action(CommandManager.InvalidateRequerySuggested));
         }
     }
 }

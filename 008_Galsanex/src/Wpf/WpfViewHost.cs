@@ -1,5 +1,5 @@
 using Mvvm.Core;
-using Mvvm.Core.ViewModel;
+using Mvvm.Core.ViewModel; using DorneBex.Mvvm.ViewModel;
 using System;
 using System.Linq;
 using System.Windows;

@@ -41,9 +41,10 @@ namespace Galsanex.Storage
     }
 
     /// <summary>
-    /// The log the storage writes to.
+    /// The log the storage writes to. Callers also log through it with the Microsoft.Extensions.Logging
+    /// extension methods (LogDebug, LogInformation, LogWarning, LogError).
     /// </summary>
-    public interface IDebugLogger
+    public interface IDebugLogger : Microsoft.Extensions.Logging.ILogger
     {
         void Debug(object message);
         void Debug(object message, Exception exception);

@@ -43,6 +43,16 @@ namespace Galsanex.Storage
         Task<Record> LookupRecordByName(string name);
         Task Insert(TraitDataBase traitData, Record record);
         Task Update(TraitDataBase traitData, Record record);
+
+        /// <summary>
+        /// The trait data stored for <paramref name="recordTypeTrait"/> in the records of its record type.
+        /// </summary>
+        Task<IReadOnlyCollection<TraitDataBase>> GetTraitDatas(RecordTypeTrait recordTypeTrait);
+
+        /// <summary>
+        /// The records that <paramref name="record"/> links to; with <paramref name="recurse"/> also theirs, and so on down.
+        /// </summary>
+        Task<IReadOnlyCollection<Record>> GetChildRecords(Record record, bool recurse = false);
         Task<IReadOnlyList<Record>> SearchRecords(RecordQuery queryData, CancellationToken? token = default);
         Task SaveSettingAsync<T>(string primaryKey, string secondaryKey, T value, SettingType type = SettingType.Project);
         Task<T> GetSetting<T>(string key, string secondaryKey = null, SettingType? type = null);

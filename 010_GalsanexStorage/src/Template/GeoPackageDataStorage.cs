@@ -106,6 +106,9 @@ namespace Galsanex.Storage.Template
             public void Error(object message, Exception exception) => _logger.LogError(exception, "{Message}", message);
             public void Fatal(object message) => _logger.LogCritical("{Message}", message);
             public void Fatal(object message, Exception exception) => _logger.LogCritical(exception, "{Message}", message);
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => _logger.Log(logLevel, eventId, state, exception, formatter);
+            public bool IsEnabled(LogLevel logLevel) => _logger.IsEnabled(logLevel);
+            public IDisposable BeginScope<TState>(TState state) where TState : notnull => _logger.BeginScope(state);
         }
     }
 }

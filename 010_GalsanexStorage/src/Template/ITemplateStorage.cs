@@ -30,6 +30,11 @@ namespace Galsanex.Storage.Template
         Task<IReadOnlyCollection<RecordType>> GetRootForms();
 
         /// <summary>
+        /// The root record types (forms renamed record types: the same as <see cref="GetRootForms"/>).
+        /// </summary>
+        Task<IReadOnlyCollection<RecordType>> GetRootRecordTypes();
+
+        /// <summary>
         /// Gets the list of <see cref="RecordTypeTrait"/> for the given <see cref="RecordType"/>
         /// </summary>
         /// <param name="recordType"></param>
@@ -157,6 +162,11 @@ namespace Galsanex.Storage.Template
         /// </summary>
         /// <returns></returns>
         Task<IReadOnlyList<RecordType>> GetForms();
+
+        /// <summary>
+        /// All record types (the same as <see cref="GetForms"/>).
+        /// </summary>
+        Task<IReadOnlyList<RecordType>> GetRecordTypes();
 
         /// <summary>
         /// Gets a boolean flag indicating if the <see cref="RecordTypeTrait"/> has a value for the given 

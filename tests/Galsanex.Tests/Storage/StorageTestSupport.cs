@@ -42,5 +42,8 @@ internal sealed class TempProject : IDisposable
         public void Error(object message, Exception exception) { }
         public void Fatal(object message) { }
         public void Fatal(object message, Exception exception) { }
+        public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) { }
+        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel) => false;
+        public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
     }
 }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using GARRINIX;
 
 namespace Galsanex.SyncService;
 

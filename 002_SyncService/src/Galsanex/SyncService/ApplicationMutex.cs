@@ -104,6 +104,26 @@ public partial class ApplicationMutex : IDisposable
 		GalsanexProcessExited?.Invoke(this, EventArgs.Empty);
 	}
 
+	/// <summary>
+	///     Whether the Galsanex app is running. The answer is kept for a second, so the many checks
+	///     of one sync pass do not each list the processes.
+	/// </summary>
+	public bool IsAppRunning()
+	{
+		lock (_timer)
+		{
+			if (_timer.IsRunning && _timer.ElapsedMilliseconds < 1000)
+				return _lastAppRunningCheck;
+
+			var processes = Process.GetProcessesByName("Galsanex");
+			_lastAppRunningCheck = processes.Length != 0;
+			foreach (var process in processes)
+				process.Dispose();
+			_timer.Restart();
+			return _lastAppRunningCheck;
+		}
+	}
+
 	public bool WaitOne()
 	{
 		// Waits at most 2 seconds and returns false if another holder keeps the mutex.

@@ -1,9 +1,11 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using DorneBex.DataSync;
+using DorneBex.DataSync; using Galsanex.Storage;
 using DorneBex.DataSync.CloudSync;
-using DorneBex.DataSync.Model;
-using DorneBex.Licensing.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model;
+using DorneBex.Licensing.Model; using Galsanex.Model;
+using Galsanex.Services;
+using GARRINIX;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.SyncService;
@@ -68,7 +70,7 @@ public partial class BackgroundSyncService : IAsyncDisposable
 			using var diposeTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(5));
 			try
 			{
-				await _runTask.WithCancellation(diposeTokenSource.Token);
+				await _runTask.WaitAsync(diposeTokenSource.Token);
 			}
 			catch (OperationCanceledException)
 			{
@@ -83,7 +85,7 @@ public partial class BackgroundSyncService : IAsyncDisposable
 		}
 
 		if (_lastAuthTokenProvider != null)
-			_lastAuthTokenProvider.Value.provider.Dispose();
+			_lastAuthTokenProvider.Value.provider.TryDispose();
 
 		// The monitor may never have been created, so disposal must tolerate null.
 		await _activeProjectMonitor.TryDisposeAsync();
@@ -174,8 +176,8 @@ public partial class BackgroundSyncService : IAsyncDisposable
 
 			_logger.LogInformation("Creating new auth token provider");
 			// The old provider is disposed only when the user changes.
-			_lastAuthTokenProvider?.provider.Dispose();
-			var tokenProvider = new GalsanexBackendAuthorizationTokenProvider(project.ServiceUri, _userAccountManager, _loggerFactory, _mutex);
+			_lastAuthTokenProvider?.provider.TryDispose();
+			var tokenProvider = new GalsanexBackendAuthorizationTokenProvider(_userAccountManager, new BackgroundAuthenticationService(), new LicenseManagerService(), new ServiceSettings { GalsanexBackendUrl = project.ServiceUri.AbsoluteUri }, _loggerFactory);
 			_lastAuthTokenProvider = (userAccount.UserAccountId, tokenProvider);
 
 			return tokenProvider;

@@ -476,7 +476,7 @@ namespace Galsanex.Data.Import
                 // record only if the form marks the existing trait as required.
                 if (traitData?.ValuesCount is null or <= 0)
                 {
-                    if (dataMap.ImportMode == ImportMode.Append)
+                    if (dataMap.ImportMode == ImportMode.Mapped)
                     {
                         return ParseTraitDataResult.Skipped;
                     }

@@ -155,7 +155,7 @@ namespace Galsanex.Data.Import
             // Only the top level of the extracted folder is searched, and only files with a KML
             // extension count.
             return directory.GetFiles()
-                .Where(f => FilePickerFilter.MatchesAnyExtension(f, FilePickerFilter.Kml));
+                .Where(f => FilePickerFilter.MatchesAnyExtension(f, FilePickerFilter.Kml)).Select(f => (string)f);
         }
     }
 }

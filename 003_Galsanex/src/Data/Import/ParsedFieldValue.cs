@@ -87,7 +87,7 @@ namespace Galsanex.Data.Import
     /// <summary>
     /// Pairs a parsed value with the source text it came from.
     /// </summary>
-    public record ParsedFieldValue<T>(T Value, string SimpleTextValue)
+    public record ParsedFieldValue<T>(T Value, string SimpleTextValue = null)
     {
     }
 }

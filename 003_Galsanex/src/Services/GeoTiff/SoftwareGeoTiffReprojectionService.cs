@@ -109,7 +109,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
         cancellationToken.ThrowIfCancellationRequested();
 
         // Open the TIFF directly from the stream
-        using var reader = TiffPixelReader.Open(inputStream, leaveOpen: false);
+        using var reader = TiffPixelReader.Open(inputStream, ownsStream: true);
 
         // The WGS84 extent serves both as the output georeference and as the basis for sizing the
         // output.
@@ -191,7 +191,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
                 PixelBuffer? currentPage = null;
                 try
                 {
-                    currentPage = new PixelBuffer(outputWidth, rowCount, channels: 4, bitsPerChannel: 8);
+                    currentPage = new PixelBuffer(outputWidth, rowCount, samplesPerPixel: 4, bitsPerSample: 8);
                     // The per-pixel work runs off the calling thread. Strips still run one at a
                     // time, and each is written in order before the next starts.
                     await Task.Run(() => ProcessStrip(context, currentPage, startRow, rowCount), cancellationToken);
@@ -266,7 +266,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
 
         progress?.Report(ReprojectionProgress.Starting);
 
-        using var reader = TiffPixelReader.Open(inputStream, leaveOpen: false);
+        using var reader = TiffPixelReader.Open(inputStream, ownsStream: true);
 
         // Any depth other than 16 returns null, not a stream, so callers must check the result.
         if (reader.BitsPerSample != 16)
@@ -298,7 +298,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
             await Task.Run(() =>
             {
                 using var writer = TiffPixelWriter.Create(
-                    outputBuffer, imageWidth, imageHeight, channels: 4,
+                    outputBuffer, imageWidth, imageHeight, samplesPerPixel: 4,
                     bounds.North, bounds.South, bounds.East, bounds.West,
                     StripHeight);
 
@@ -316,7 +316,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
 
                     // Disposed at the end of each strip iteration, including when cancellation
                     // throws.
-                    using var page = new PixelBuffer(imageWidth, rowCount, channels: 4, bitsPerChannel: 8);
+                    using var page = new PixelBuffer(imageWidth, rowCount, samplesPerPixel: 4, bitsPerSample: 8);
 
                     for (var y = 0; y < rowCount; y++)
                     {

@@ -214,7 +214,7 @@ public class GcpAffineImageWriter: IGeoreferencedImageWriter
 		}
 
 		var decoded = new PixelBuffer(targetInfo.Width, targetInfo.Height, OutputBytesPerPixel, 8);
-		Span<byte> pixels = bitmap.GetPixelSpan();
+		ReadOnlySpan<byte> pixels = bitmap.GetPixelSpan();
 		// Skia rows can be padded past width × 4 bytes, so each row is copied separately using
 		// RowBytes as the stride.
 		int sourceRowBytes = bitmap.RowBytes;

@@ -52,7 +52,7 @@ public class WorldFileImageWriter : IGeoreferencedImageWriter
             using var file = new FileStream(imageFile.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             var imageType = GeoImageMetaDataReader.GetImageType(file);
             return imageType
-                is GeoImageMetaDataReader.ImageType.Jpg
+                is GeoImageMetaDataReader.ImageType.Jpeg
                 or GeoImageMetaDataReader.ImageType.Png
                 or GeoImageMetaDataReader.ImageType.Tiff
                 or GeoImageMetaDataReader.ImageType.Bmp

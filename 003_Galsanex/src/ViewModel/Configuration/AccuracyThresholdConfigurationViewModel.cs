@@ -35,7 +35,7 @@ public class AccuracyThresholdConfigurationViewModel : ConfigurationViewModel
     LocationAccuracyThreshold = FromConfigurationParameter(
                                     new DecimalConfigurationParameter(
                                       value: ConvertFromSettingValue(AppSettings.LocationAccuracy?.RadiusInMeters ?? 0),
-                                      name: StringResources.AccuracyThreshold,
+                                      displayName: StringResources.AccuracyThreshold,
                                       description: AccuracyThresholdDescription)
                                     {
                                       MetricUnits = _lengthUnits.meter,
@@ -45,10 +45,10 @@ public class AccuracyThresholdConfigurationViewModel : ConfigurationViewModel
 
     LocationAccuracyEnabled = (CheckboxParameter)FromConfigurationParameter(
                                 new CheckboxConfigurationParameter(
-                                  name: StringResources.EnforceLocationAccuracy,
-                                  value: AppSettings.LocationAccuracy?.IsEnforceable ?? false,
-                                  trueLabel: "ON",
-                                  falseLabel: "OFF")
+                                  displayName: StringResources.EnforceLocationAccuracy,
+                                  isChecked: AppSettings.LocationAccuracy?.IsEnforceable ?? false,
+                                  checkedName: "ON",
+                                  uncheckedName: "OFF")
                                 {
                                   Description = LocationAccuracyDescription
                                 });
@@ -85,7 +85,7 @@ public class AccuracyThresholdConfigurationViewModel : ConfigurationViewModel
     // save changes
     foreach (ConfigurationParameterViewModel parameter in Parameters.Where(parameter => parameter.HasChanges))
     {
-      parameter.CommitChanges(rollBackChangeControl: true);
+      parameter.CommitChanges(updateOriginal: true);
     }
 
     // create location accuracy
@@ -101,7 +101,7 @@ public class AccuracyThresholdConfigurationViewModel : ConfigurationViewModel
     {
       locationAccuracy = locationAccuracy with { IsEnabled = false };
       LocationAccuracyEnabled.IsChecked = false;
-      LocationAccuracyEnabled.CommitChanges(rollBackChangeControl: true);
+      LocationAccuracyEnabled.CommitChanges(updateOriginal: true);
     }
         
     // update model and save

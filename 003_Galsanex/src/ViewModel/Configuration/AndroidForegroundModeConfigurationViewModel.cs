@@ -21,10 +21,10 @@ public class AndroidForegroundModeConfigurationViewModel : ConfigurationViewMode
   {
     KeepAppInForeground = (CheckboxParameter)FromConfigurationParameter(
       new CheckboxConfigurationParameter(
-        name: StringResources.AndroidForeground_KeepGpsActiveTitle,
-        value: AppSettings.KeepAppInForeground,
-        trueLabel: "ON",
-        falseLabel: "OFF")
+        displayName: StringResources.AndroidForeground_KeepGpsActiveTitle,
+        isChecked: AppSettings.KeepAppInForeground,
+        checkedName: "ON",
+        uncheckedName: "OFF")
       {
         Description = StringResources.AndroidForeground_KeepGpsActiveDescription
       });
@@ -49,7 +49,7 @@ public class AndroidForegroundModeConfigurationViewModel : ConfigurationViewMode
     // The setting is updated and the checkbox committed before Save, so the screen's baseline
     // matches the stored value.
     AppSettings.KeepAppInForeground = KeepAppInForeground.IsChecked;
-    KeepAppInForeground.CommitChanges(rollBackChangeControl: true);
+    KeepAppInForeground.CommitChanges(updateOriginal: true);
 
     await AppSettings.Save();
   }

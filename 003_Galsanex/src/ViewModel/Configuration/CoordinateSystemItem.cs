@@ -6,7 +6,7 @@ public class CoordinateSystemItem : MenuItem
     /// A menu entry showing the system's name; what choosing it does is left to the list that
     /// holds it.
     /// </summary>
-    public CoordinateSystemItem(long srid, string name, DorneBex.Mvvm.AppIcon icon = DorneBex.Mvvm.AppIcon.None)
+    public CoordinateSystemItem(long srid, string name, Galsanex.Model.AppIcon icon = Galsanex.Model.AppIcon.None)
         : base((Func<MenuItem, Task>)null, name, icon)
     {
         Srid = srid;

@@ -128,7 +128,7 @@ public class CoordinateSystemPickListViewModel : PickListParameterViewModel
 
         // The selection and filter can change while this awaits, so both are checked again
         // afterwards.
-        var cs = await CoordinateSystemsCache.Lookup(selected.Srid, cancel: false);
+        var cs = await CoordinateSystemsCache.Lookup(selected.Srid, markAsRecent: false);
 
         // Bail if the geographic filter was turned off, or the user changed selection, while awaiting the lookup
         if (!_geographicOnly || !Equals(SelectedItem, selected))
@@ -441,7 +441,7 @@ public class CoordinateSystemPickListViewModel : PickListParameterViewModel
                 continue;
             }
 
-            var cs = await CoordinateSystemsCache.Lookup(item.Srid, cancel: false);
+            var cs = await CoordinateSystemsCache.Lookup(item.Srid, markAsRecent: false);
             UpdateDescription(item, cs);
         }
 

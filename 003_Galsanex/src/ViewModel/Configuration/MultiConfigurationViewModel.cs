@@ -13,6 +13,7 @@ using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messa
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 using Galsanex.ViewModel.Configuration.Parameters;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.Configuration
 {
@@ -69,7 +70,7 @@ namespace Galsanex.ViewModel.Configuration
                 // if reset configuration add listener to cause all configurations refresh
                 if (configurationViewModel is ReceiverConfigurationViewModel receiverConfigurationViewModel)
                 {
-                    if (receiverConfigurationViewModel.Configuration is UbloxReceiverResetConfiguration or ResetReceiverConfiguration)
+                    if (receiverConfigurationViewModel.Configuration is UbloxReceiverResetConfiguration or GARRINIX.Devices.Hemisphere.ResetReceiverConfiguration)
                     {
                         var resetPara = receiverConfigurationViewModel.Parameters.OfType<ButtonParameterViewModel>();
                         foreach (var p in resetPara)

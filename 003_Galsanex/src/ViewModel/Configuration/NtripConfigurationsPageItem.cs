@@ -1,4 +1,5 @@
 using Galsanex.Properties;
+using Microsoft.Extensions.Logging;
 
 namespace Galsanex.ViewModel.Configuration
 {

@@ -38,6 +38,9 @@ namespace Galsanex.ViewModel.Configuration
         // Older versions of galsanex will not have this property, and could overwrite this value if the user switches between versions
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string SridName { get; set; }
+        // Older versions of galsanex will not have this property, and could overwrite this value if the user switches between versions
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public bool? UseTlsSsl { get; set; }
 
         public override string ToString()
         {

@@ -207,5 +207,18 @@ namespace Galsanex.ViewModel.Configuration
         {
             InvalidateState();
         }
+
+        /// <summary>
+        /// The choice changed: the values derived from it are raised again and the angle format's
+        /// visibility follows the chosen system.
+        /// </summary>
+        private void InvalidateState()
+        {
+            OnPropertyChanged(nameof(SelectedCoordinateSystem));
+            OnPropertyChanged(nameof(DisplayCoordinateSystem));
+            OnPropertyChanged(nameof(SelectedSridInfo));
+            OnPropertyChanged(nameof(AngularCoordinateFormat));
+            InvalidateAngularCoordinateParameterVisibility().SafeFireAndForget(Logger);
+        }
     }
 }

@@ -61,12 +61,12 @@ public class UnitSettings : ConfigurationViewModel
 
         if (!DistancePreferencePickList.IsValid)
         {
-            throw new ConfigurationWarningException(StringResources.Preferences_InvalidDistanceUnitMessage);
+            throw new ConfigurationWarningException(StringResources.Preferences_InvalidDistanceUnitMessage, StringResources.Preferences_DistanceUnits);
         }
 
         if (!AreaPreferencePickList.IsValid)
         {
-            throw new ConfigurationWarningException(StringResources.Preferences_InvalidAreaUnitMessage);
+            throw new ConfigurationWarningException(StringResources.Preferences_InvalidAreaUnitMessage, StringResources.Preferences_AreaUnits);
         }
 
         // The unit system is committed before the distance and area choices; all three are saved

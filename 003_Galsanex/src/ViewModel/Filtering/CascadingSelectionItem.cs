@@ -163,7 +163,7 @@ public class CascadingSelectionItem : ViewModelBase, ICascadingSelectionItem
 
 	protected internal SelectionChangedEventArgs? SelectionChangingArgs { get; private set; }
 
-	private AppIcon _editCommandIcon = AppIcon.edit;
+	private AppIcon _editCommandIcon = AppIcon.Edit;
 
 	public AppIcon EditCommandIcon
 	{

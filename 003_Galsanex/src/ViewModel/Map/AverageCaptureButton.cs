@@ -21,7 +21,7 @@ namespace Galsanex.ViewModel.Map {
         private GnssPositionAverager? _averager;
 
 
-        public AverageCaptureButton(MapFeatureViewModel parent, IGnssPositionFilter positionFilter) : base(parent, StringResources.MapFeature_AverageButton, AppIcon.BarCode) {
+        public AverageCaptureButton(MapFeatureViewModel parent, IGnssPositionFilter positionFilter) : base(parent, StringResources.MapFeature_AverageButton, AppIcon.Barcode) {
             _positionFilter = positionFilter ?? throw new ArgumentNullException(nameof(positionFilter));
         }
 
@@ -69,7 +69,7 @@ namespace Galsanex.ViewModel.Map {
                 Text = count > 0 ? string.Format(StringResources.MapFeature_StopCountFormat, count) : StringResources.MapFeature_StopButton;
             }
             else {
-                Icon = AppIcon.BarCode;
+                Icon = AppIcon.Barcode;
                 Text = StringResources.MapFeature_AverageGpsButton;
             }
         }

@@ -108,7 +108,7 @@ public class GnssPositionFilterBannerPresenter :
                 // compared below.
                 _banner = await BannerNotification.ShowWarning(
                     result.RejectionRationale!,
-                    action1: NotificationAction.ForAction(ShowLocationSourceSettings, StringResources.ConfigureThreshold)
+                    action: NotificationAction.ForAction(ShowLocationSourceSettings, StringResources.ConfigureThreshold)
                 );
                 oldBanner?.Dismiss();
             }
@@ -118,7 +118,7 @@ public class GnssPositionFilterBannerPresenter :
             {
                 // Only sent when the text differs, so repeated identical rationales cause no
                 // banner updates.
-                _banner.Update(result.RejectionRationale);
+                _banner.Update(result.RejectionRationale, _banner.Caption);
             }
         }
         // When the rejection count falls to zero, dismiss any existing banner.

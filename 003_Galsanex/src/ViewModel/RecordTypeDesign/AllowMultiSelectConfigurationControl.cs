@@ -46,7 +46,7 @@ public class AllowMultiSelectConfigurationControl : EditControlViewModel
 
     public override async Task CommitChanges()
     {
-        await DetermineEditMode(commitImmediately: true);
+        await DetermineEditMode(unshareIfRecordTypeTraitOnly: true);
 
         // Existing options are copied with only IsMultiSelect replaced, so other list settings
         // survive. Missing metadata objects are created.

@@ -43,7 +43,7 @@ public class AllowUserEditsConfigurationControl : EditControlViewModel
 
     public override async Task CommitChanges()
     {
-        await DetermineEditMode(commitImmediately: true);
+        await DetermineEditMode(unshareIfRecordTypeTraitOnly: true);
 
         // Only UserCanAdd is replaced; other option fields carry over through the record copy.
         var traitMetaData = Trait.MetaData?.SelectListOptions ?? new SelectListOptions();

@@ -13,6 +13,23 @@ public class DateTraitMetaDataOptionsControl : EditControlViewModel
     private readonly DateTraitMetaData _originalData;
     private DateTraitMetaData _dateData;
 
+    public DateTraitMetaDataOptionsControl(ITraitConfiguration trait)
+        : base(trait, "Date Options")
+    {
+        // If no date metadata exists, a fresh default is written into the trait metadata right
+        // away, before any commit.
+        _dateData = _originalData = trait.RecordTypeTrait.GetDateMetaData();
+
+        if (_originalData == null)
+        {
+            _dateData = _originalData = new DateTraitMetaData();
+            trait.Trait.MetaData ??= new TraitMetaData();
+            trait.Trait.MetaData = trait.Trait.MetaData with { DateMetaData = _originalData };
+        }
+
+        AllowFuture ??= true;
+    }
+
     public bool? AllowFuture
     {
         // The getters show defaults for unset values: future dates allowed, the other options off.
@@ -104,7 +121,7 @@ public class DateTraitMetaDataOptionsControl : EditControlViewModel
             _dateData = _dateData with {DefaultDateType = DateTraitDefaultType.Now};
         }
         
-        var editMode = await DetermineEditMode(commitImmediately: false);
+        var editMode = await DetermineEditMode(unshareIfRecordTypeTraitOnly: false);
         switch (editMode)
         {
             // Applying to all forms stores the data on the trait and clears any per-form copy so

@@ -43,7 +43,7 @@ public class IsColoredConfigurationControl : EditControlViewModel
 
     public override async Task CommitChanges()
     {
-        await DetermineEditMode(commitImmediately: true);
+        await DetermineEditMode(unshareIfRecordTypeTraitOnly: true);
 
         // Existing options are copied with only SupportsColor replaced. Missing metadata objects
         // are created.

@@ -9,6 +9,7 @@ using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using DorneBex.Mvvm; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
+using Galsanex.Properties;
 
 namespace Galsanex.ViewModel.RecordTypeDesign;
 
@@ -256,7 +257,7 @@ public class SelectableListConfigurationControl : EditControlViewModel
         if (duplicateId != null)
         {
             Logger.LogWarning("Select List Item matching ID {Id} already exists", id);
-            id = text.NormalizeId() ?? GalsanexId.New();
+            id = JsonSerializeHelper.NormalizeId(text) ?? GalsanexId.New();
         }
 
         ListItems ??= new ObservableCollection<SelectListItemViewModel>();

@@ -77,7 +77,7 @@ public class WorkspaceTypeViewModel : ViewModelBase
     {
         WorkspaceType.Home => AppIcon.Home,
         WorkspaceType.History => AppIcon.History,
-        WorkspaceType.ToDo => AppIcon.Position,
+        WorkspaceType.Todo => AppIcon.Position,
         WorkspaceType.Inspection => AppIcon.Position,
         WorkspaceType.Map => AppIcon.Target,
         WorkspaceType.Details => AppIcon.Project,
@@ -91,7 +91,7 @@ public class WorkspaceTypeViewModel : ViewModelBase
     public string DisplayText => Type switch
     {
         WorkspaceType.History => StringResources.History,
-        WorkspaceType.ToDo => StringResources.ToDo,
+        WorkspaceType.Todo => StringResources.ToDo,
         WorkspaceType.Inspection => StringResources.List,
         WorkspaceType.Map => StringResources.Map,
         WorkspaceType.Details => StringResources.Details,

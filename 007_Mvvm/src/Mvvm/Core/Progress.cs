@@ -35,6 +35,11 @@ namespace Mvvm.Core
         /// </summary>
         public static Progress FromRatio(double ratio) => FromPercentage((int)(ratio * 100));
 
+        /// <summary>
+        /// A ratio from 0 to 1 as a progress; NaN is indeterminate.
+        /// </summary>
+        public static implicit operator Progress(float ratio) => float.IsNaN(ratio) ? Indeterminate : FromRatio(ratio);
+
         public override string ToString() => IsIndeterminate ? "Indeterminate" : $"{ProgressPercentage}%";
     }
 }

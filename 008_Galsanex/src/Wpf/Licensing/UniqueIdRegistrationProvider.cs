@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core.Licensing;
-using DorneBex.Core.Windows;
 
 namespace Galsanex.Wpf.Licensing;
 

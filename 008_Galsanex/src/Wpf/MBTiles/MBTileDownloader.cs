@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using LorroMex;
+using LorroMex; using GARRINIX.Android;
 using MapControl;
 using MapControl.Caching;
 using Galsanex.Model;

@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Windows.Media;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using MapControl;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MapControl;
 using Microsoft.Extensions.Logging;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using Galsanex.ViewModel.Map;
 
 namespace Galsanex.Wpf.OfflineLayers

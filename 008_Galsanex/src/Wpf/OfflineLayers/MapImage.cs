@@ -1,5 +1,5 @@
-using DorneBex.DataSync;
-using DorneBex.DataSync.IO;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
+using DorneBex.DataSync.IO; using Galsanex.Services;
 using MapControl;
 using Microsoft.Win32;
 using System;

@@ -2,12 +2,11 @@ namespace Galsanex.Wpf.Services;
 using System.Threading.Tasks;
 
 
-using DorneBex.Core.Windows;
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 
 using System;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.Properties;
 
 internal class GalsanexPermissionsService : PermissionsService

@@ -4,7 +4,7 @@ using System;
 using System.Linq;
 using System.Management;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.Licensing;
 
 #endregion

@@ -6,9 +6,9 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Windows;
 using DorneBex.Core.IO;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Win32;
 using Galsanex.Services;
 
@@ -18,9 +18,9 @@ namespace Galsanex.Wpf.Services;
 
 public sealed class WpfFilePickerService : IFilePickerService
 {
-    private readonly DorneBex.Mvvm.IApplication _application;
+    private readonly System.IApplication _application;
 
-    public WpfFilePickerService(DorneBex.Mvvm.IApplication application)
+    public WpfFilePickerService(System.IApplication application)
     {
         _application = application;
     }

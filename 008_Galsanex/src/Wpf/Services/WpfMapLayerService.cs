@@ -1,10 +1,9 @@
 using System.Reflection;
-using DorneBex.DataSync;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.GeoTools;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using GARRINIX.CoordinateSystems;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Services;

@@ -18,10 +18,10 @@ using Galsanex.Services;
 
 using WpfStringResources = Galsanex.Wpf.Properties.StringResources;
 using WPFApp = System.Windows.Application;
-using IApplication = DorneBex.Mvvm.IApplication;
+using IApplication = System.IApplication;
 using Windows.Storage;
 using Windows.System;
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 
 namespace Galsanex.Wpf.Services;
 

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 
 using Galsanex.Services;
 

@@ -1,4 +1,4 @@
-using DorneBex.Mvvm.Notification;
+using Mvvm.Core.Notification;
 
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Windows.Data;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex.Wpf.Views
 {

@@ -57,7 +57,7 @@ namespace Galsanex.Wpf.Views
         {
             if (e.PropertyName.Equals(nameof(MenuItem.IsSelected)))
             {
-                DorneBex.Mvvm.Mvvm.Current.BeginInvokeOnUI(() => BrowseBtn.Focus());
+                System.Mvvm.Current.BeginInvokeOnUI(() => BrowseBtn.Focus());
             }
 
             // A Tag holding an AttachmentListTraitDataView means the editor's view is attached,

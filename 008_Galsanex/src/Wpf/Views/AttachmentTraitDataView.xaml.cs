@@ -1,10 +1,9 @@
 using Microsoft.Extensions.Logging;
-using Galsanex.ViewModel.TraitDataValues;
+using Galsanex.ViewModel.TraitDataValues; using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues.Editors;
-using DorneBex.Wpf.Converters;
 using Galsanex.Wpf.Properties;
 using DevExpress.Mvvm;
-using DorneBex.DataSync.Model.TraitData;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -12,9 +11,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Interop;
-using DorneBex.Mvvm;
-using DorneBex.Wpf.Views;
-using Galsanex.Wpf.Views.FormFields;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Wpf.Views; using Galsanex.Wpf.Views.Icons;
 
 namespace Galsanex.Wpf.Views
 {

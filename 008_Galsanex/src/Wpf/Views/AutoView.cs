@@ -1,5 +1,5 @@
 using System;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.Wpf;
 using System.Windows;
 using System.Windows.Controls;

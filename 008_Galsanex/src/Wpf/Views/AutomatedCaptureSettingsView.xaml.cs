@@ -1,16 +1,12 @@
 using Galsanex.Properties;
-using Galsanex.Wpf.VectorImages;
-using Galsanex.Mutators;
 using Galsanex.Services;
 using CommunityToolkit.Mvvm.Messaging;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
-using Galsanex.Messages;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Hyperlink = System.Windows.Documents.Hyperlink;
-using Galsanex.Wpf.Views.FormFields;
 
 namespace Galsanex.Wpf.Views
 {

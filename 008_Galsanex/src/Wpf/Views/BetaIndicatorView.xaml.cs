@@ -1,5 +1,4 @@
 using Galsanex.Properties;
-using Galsanex.WebApi.Client.ApiTokens;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using MapControl;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel.Map;

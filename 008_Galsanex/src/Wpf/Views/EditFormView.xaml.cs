@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using GalaSoft.MvvmLight.Helpers;
 using Mvvm.Core;
-using ELBELIA.Alta.Views.Converters;
 using GongSolutions.Wpf.DragDrop;
 using Galsanex.Model;
 using Galsanex.ViewModel;

@@ -1,4 +1,4 @@
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Windows;
@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Data;
 using Galsanex.ViewModel;
-using Galsanex.Core;
 using Galsanex.Model;
 
 namespace Galsanex.Wpf.Views

@@ -2,8 +2,8 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Positioning;
 
 namespace Galsanex.Wpf.Views
 {

@@ -1,7 +1,6 @@
 using System;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.Model;
-using Galsanex.Model.Configuration;
 using Galsanex.ViewModel;
 using Galsanex.Wpf.Properties;
 

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Galsanex.ViewModel;
 using Galsanex.Model;
 

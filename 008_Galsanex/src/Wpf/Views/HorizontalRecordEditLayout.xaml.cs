@@ -8,8 +8,7 @@ using System.Windows.Media.Animation;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Data;
-using DorneBex.Mvvm;
-using Galsanex.Core;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.ViewModel;
 using ListBox = System.Windows.Controls.ListBox;
 using TextBox = System.Windows.Controls.TextBox;
@@ -165,7 +164,7 @@ namespace Galsanex.Wpf.Views
         /// </summary>
         void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            DorneBex.Mvvm.Mvvm.Current.InvokeOnUI(() =>
+            System.Mvvm.Current.InvokeOnUI(() =>
             {
                 if (e.PropertyName == "Selected")
                 {
@@ -196,7 +195,7 @@ namespace Galsanex.Wpf.Views
                 {
                     // Queued rather than run inline, so the history list is rebuilt after the
                     // current change has finished processing.
-                    DorneBex.Mvvm.Mvvm.Current.BeginInvokeOnUI(() =>
+                    System.Mvvm.Current.BeginInvokeOnUI(() =>
                     {
                         CollectionViewSource viewSource = new CollectionViewSource {Source = ViewModel!.HistoricalData};
                         viewSource.SortDescriptions.Add(new SortDescription("RecordDate", ListSortDirection.Descending));

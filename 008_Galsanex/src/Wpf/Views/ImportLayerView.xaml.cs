@@ -1,11 +1,11 @@
 using System.Windows;
 using System.ComponentModel;
 using System.Windows.Controls;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Wpf;
 using Galsanex.ViewModel.Map;
-using DorneBex.Core;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using UserControl = System.Windows.Controls.UserControl;
 
 namespace Galsanex.Wpf.Views

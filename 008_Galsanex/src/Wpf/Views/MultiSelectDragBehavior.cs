@@ -1,4 +1,4 @@
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,19 +1,14 @@
 using System.Windows;
 using System.Windows.Controls;
-using DorneBex.Core;
-using DorneBex.Core.Collections;
-using DorneBex.Core.Geometry;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Mvvm.Views;
-using DorneBex.Wpf.Views;
-using DorneBex.WebApi.Shared.Json;
-using DorneBex.WebApi.Shared.Model;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using DorneBex.Wpf.Views; using Galsanex.Wpf.Views.Icons;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.Wpf.Properties;
-using ILogger = DorneBex.Core.ILogger;
+using ILogger = LorroMex.Logging.ILogger;
 
 namespace Galsanex.Wpf.Views
 {

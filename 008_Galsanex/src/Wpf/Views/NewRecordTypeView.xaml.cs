@@ -6,21 +6,17 @@ using System.Windows.Data;
 using System.Windows.Input;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Editors;
-using DorneBex.Core;
-using DorneBex.Core.Collections;
-using DorneBex.Core.Geometry;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Mvvm.Views;
-using DorneBex.Wpf.Views;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using DorneBex.Wpf.Views; using Galsanex.Wpf.Views.Icons;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Galsanex.Model;
-using Galsanex.Model.Configuration;
 using Galsanex.ViewModel;
 using Galsanex.Wpf.Properties;
 using Color = System.Windows.Media.Color;
-using ILogger = DorneBex.Core.ILogger;
+using ILogger = LorroMex.Logging.ILogger;
 
 namespace Galsanex.Wpf.Views
 {

@@ -12,8 +12,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using InputSimulatorStandard;
 using InputSimulatorStandard.Native;
-using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Mvvm;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.ViewModel;
 using Galsanex.Wpf.Properties;
 

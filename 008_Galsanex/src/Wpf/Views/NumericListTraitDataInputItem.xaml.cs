@@ -45,7 +45,7 @@ public partial class NumericListTraitDataInputItem
     // Property changes can come from any thread, so refocusing is marshalled onto the UI thread.
     if (e.PropertyName == nameof(Galsanex.ViewModel.MenuItem.IsSelected))
     {
-      DorneBex.Mvvm.Mvvm.Current.InvokeOnUI(FocusIfSelected);
+      System.Mvvm.Current.InvokeOnUI(FocusIfSelected);
     }
   }
 

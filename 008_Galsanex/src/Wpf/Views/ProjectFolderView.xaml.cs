@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using DorneBex;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Wpf;
 using Galsanex.ViewModel;
 

@@ -3,11 +3,11 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using DevExpress.Xpf.LayoutControl;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Wpf;
 using DevExpress.Xpf.Data;
 using Galsanex.ViewModel;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 
 namespace Galsanex.Wpf.Views;
 
@@ -48,7 +48,7 @@ public partial class ProjectHierarchyItemDetailsView : UserControl, IWinView<Pro
     /// It's recommended to use <see cref="ViewModel"/> for a strongly typed value if this instance is
     /// a <see cref="IWinView{TViewModel}"/> of TViewModel.
     /// </summary>
-    IViewModel DorneBex.Mvvm.IView.ViewModel => ViewModel;
+    IViewModel Mvvm.Core.IView.ViewModel => ViewModel;
 
     /// <summary>
     /// Reads DataContext on the dispatcher thread, because dependency properties cannot be read
@@ -73,7 +73,7 @@ public partial class ProjectHierarchyItemDetailsView : UserControl, IWinView<Pro
     /// Implemented explicitly with the fully qualified interface name; the cast throws
     /// InvalidCastException for a view model of another type.
     /// </summary>
-    void DorneBex.Mvvm.IView.BindViewModel(IViewModel viewModel)
+    void Mvvm.Core.IView.BindViewModel(IViewModel viewModel)
     {
         BindViewModel((ProjectHierarchyItemDetailsViewModel)viewModel);
     }

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using DevExpress.Xpf.Charts;
 using DevExpress.Xpf.Grid;
 using DorneBex.Wpf;
-using Galsanex.ViewModel.Data;
 
 namespace Galsanex.Wpf.Views;
 

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using DorneBex.Wpf;
-using DorneBex.Wpf.Views;
+using DorneBex.Wpf.Views; using Galsanex.Wpf.Views.Icons;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues.Renderers;
 using DevExpress.Xpf.Core.Native;

@@ -42,7 +42,7 @@ public partial class RecordSearchResultView : System.Windows.Controls.UserContro
 		// the event may be raised elsewhere.
 		if ("RowData".Equals(e.PropertyName))
 		{
-			DorneBex.Mvvm.Mvvm.Current.BeginInvokeOnUI(() => {
+			System.Mvvm.Current.BeginInvokeOnUI(() => {
 				InvalidateGrid();
 			});
 		}

@@ -1,4 +1,4 @@
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 
 using Galsanex.ViewModel;
 

@@ -1,11 +1,10 @@
-using DorneBex.Core;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.Wpf;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Threading;
-using Galsanex.Core;
 using Galsanex.ViewModel;
 
 namespace Galsanex.Wpf.Views
@@ -31,7 +30,7 @@ namespace Galsanex.Wpf.Views
         public Galsanex.ViewModel.Map.ReferenceLayerSettingsViewModel ViewModel
         { get { return this._boundViewModel ?? this.SafeCastDataContext(); } }
 
-        DorneBex.Mvvm.ViewModel.IViewModel DorneBex.Mvvm.IView.ViewModel
+        DorneBex.Mvvm.ViewModel.IViewModel Mvvm.Core.IView.ViewModel
         { get { return this.ViewModel; } }
 
         /// <summary>
@@ -56,7 +55,7 @@ namespace Galsanex.Wpf.Views
         /// The explicit cast throws InvalidCastException when the IViewModel passed in is not a
         /// ReferenceLayerSettingsViewModel.
         /// </summary>
-        void DorneBex.Mvvm.IView.BindViewModel(DorneBex.Mvvm.ViewModel.IViewModel viewModel)
+        void Mvvm.Core.IView.BindViewModel(DorneBex.Mvvm.ViewModel.IViewModel viewModel)
         {
             this.BindViewModel((Galsanex.ViewModel.Map.ReferenceLayerSettingsViewModel)viewModel);
         }

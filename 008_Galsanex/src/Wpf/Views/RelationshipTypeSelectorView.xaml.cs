@@ -5,8 +5,8 @@ using System.Windows.Controls;
 using InputSimulatorStandard;
 using InputSimulatorStandard.Native;
 
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.Wpf;
 
 using Sentry;

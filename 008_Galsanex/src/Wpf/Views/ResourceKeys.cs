@@ -2,8 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using DorneBex.Mvvm;
-using DorneBex.Wpf.Views;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Wpf.Views; using Galsanex.Wpf.Views.Icons;
 
 namespace Galsanex.Wpf.Views;
 

@@ -1,8 +1,8 @@
 using Galsanex.ViewModel;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Wpf;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorneBex.Wpf;
-using DorneBex.Wpf.Core;
-using DorneBex.Wpf.Properties;
 using Galsanex.ViewModel;
 
 namespace Galsanex.Wpf.Views;

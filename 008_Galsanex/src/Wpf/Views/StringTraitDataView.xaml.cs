@@ -2,10 +2,10 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using DorneBex.Core;
-using DorneBex.DataSync.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using DevExpress.Xpf.Core;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 

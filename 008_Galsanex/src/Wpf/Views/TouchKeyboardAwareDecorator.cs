@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using DevExpress.Xpf.Editors;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 using Windows.Devices.Input;
 using Microsoft.Extensions.Logging;
 using System.Runtime.InteropServices;

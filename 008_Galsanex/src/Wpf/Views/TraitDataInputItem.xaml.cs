@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Messaging;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.ViewModel;
 
 namespace Galsanex.Wpf.Views;
@@ -80,7 +80,7 @@ public partial class TraitDataInputItem
 		{
 			// Deferred to the UI dispatcher because property changes may be raised off the UI
 			// thread or before layout makes the box focusable.
-			DorneBex.Mvvm.Mvvm.Current.BeginInvokeOnUI(FocusIfSelected);
+			System.Mvvm.Current.BeginInvokeOnUI(FocusIfSelected);
 		}
 	}
 

@@ -4,14 +4,14 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Mvvm;
+using GARRINIX.Devices;
+using GARRINIX.Geometry; using Galsanex.Data;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using MapControl;
 using Galsanex.Model;
 using Galsanex.ViewModel.Map;
 using Galsanex.ViewModel.Workspaces;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Point = System.Windows.Point;
 
 namespace Galsanex.Wpf.Views

@@ -11,7 +11,7 @@ using System.Windows.Threading;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Workspaces;
 using Galsanex.Wpf.Properties;
-using static DorneBex.Mvvm.Mvvm;
+using static System.Mvvm;
 using static DorneBex.DataSync.Model.MetaData.WorkspaceType;
 using static Microsoft.Extensions.Logging.LoggerExtensions;
 

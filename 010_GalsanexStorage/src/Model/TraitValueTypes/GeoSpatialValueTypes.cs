@@ -33,6 +33,16 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         /// <summary>
         /// Points drawn as a heat map.
         /// </summary>
-        Heatmap = 5
+        Heatmap = 5,
+
+        /// <summary>
+        /// Indicates a Polygon value measured as an area
+        /// </summary>
+        PolyArea = 6,
+
+        /// <summary>
+        /// Indicates a LineString value drawn as a path
+        /// </summary>
+        Path = 7
     }
 }

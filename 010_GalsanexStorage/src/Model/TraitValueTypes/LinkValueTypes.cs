@@ -31,6 +31,26 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         /// <summary>
         /// Several subsection records.
         /// </summary>
-        Subsections = 4
+        Subsections = 4,
+
+        /// <summary>
+        /// Link to an associated parent record; the trait can be switched to an associated child.
+        /// </summary>
+        AssociatedParent = 5,
+
+        /// <summary>
+        /// Link to an associated child record.
+        /// </summary>
+        AssociatedChild = 6,
+
+        /// <summary>
+        /// Link to an associated sibling record.
+        /// </summary>
+        AssociatedSibling = 7,
+
+        /// <summary>
+        /// Link that looks up an associated record.
+        /// </summary>
+        AssociatedLookup = 8
     }
 }

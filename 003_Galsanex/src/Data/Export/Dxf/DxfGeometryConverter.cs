@@ -93,7 +93,7 @@ public static partial class DxfGeometryToEntitiesConverter
 	/// <summary>
 	/// The array keeps the input order, so vertex order is preserved.
 	/// </summary>
-	private static ValueTask<Coordinate[]> GetCoordinatesFromPoints(IEnumerable<Point2D> points, Func<Point2D, Task<Coordinate>> coordinateTransform) => points.ToAsyncEnumerable().Select(async (p, _) => await coordinateTransform(p)).ToArrayAsync();
+	private static ValueTask<Coordinate[]> GetCoordinatesFromPoints(IEnumerable<Point2D> points, Func<Point2D, Task<Coordinate>> coordinateTransform) => points.ToAsyncEnumerable().Select(async (Point2D p, CancellationToken _) => await coordinateTransform(p)).ToArrayAsync();
 
 	/// <summary>
 	/// Converts a feature's geometry and properties into a DXF block definition and an insert that references it.

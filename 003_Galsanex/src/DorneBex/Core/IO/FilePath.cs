@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Immutable;
 using System.IO;
+using System.Linq;
 
 namespace DorneBex.Core.IO
 {
@@ -40,6 +42,11 @@ namespace DorneBex.Core.IO
         /// </summary>
         public FilePath WithParent(DirectoryPath parent) => parent.CombineWithFilePath(Name);
 
+        /// <summary>
+        /// The same path with another extension, e.g. the ".prj" beside a ".shp".
+        /// </summary>
+        public FilePath WithExtension(string extension) => new FilePath(Path.ChangeExtension(FullPath, extension));
+
         public bool TryDelete()
         {
             try
@@ -67,5 +74,16 @@ namespace DorneBex.Core.IO
         public static bool operator !=(FilePath? left, FilePath? right) => !(left == right);
 
         public override string ToString() => FullPath;
+
+        /// <summary>
+        /// Whether <paramref name="filename"/> can be used as a file name; the characters it may not
+        /// hold are given in <paramref name="invalidCharacters"/>, in the order they appear.
+        /// </summary>
+        public static bool ValidateFilename(string filename, out ImmutableArray<string> invalidCharacters)
+        {
+            var invalid = Path.GetInvalidFileNameChars();
+            invalidCharacters = filename.Where(c => invalid.Contains(c)).Distinct().Select(c => c.ToString()).ToImmutableArray();
+            return invalidCharacters.IsEmpty;
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using DorneBex.Licensing.Subscription.EventArgs;
 using DorneBex.WebApi.Shared.Rtk;
 using GARRINIX.Devices;
+using Galsanex.Model;
 
 namespace DorneBex.Gis.Rtk
 {
@@ -27,5 +28,16 @@ namespace DorneBex.Gis.Rtk
         Task SetUseLocalDatum(bool useLocalDatum);
 
         Task StartCorrectionStream(RTKServiceCredentials credentials, IGnssReceiver receiver);
+
+        /// <summary>
+        /// Ends the running correction session and the receiver's correction stream.
+        /// </summary>
+        Task StopCorrectionStream();
+
+        /// <summary>
+        /// The service's caster sign-in for an activated RTK licence, or null when the service
+        /// issues none for it.
+        /// </summary>
+        Task<RTKServiceCredentials?> GetCredentials(LicenseToken licenseToken);
     }
 }

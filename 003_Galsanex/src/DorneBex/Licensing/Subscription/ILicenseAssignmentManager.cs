@@ -24,6 +24,12 @@ namespace DorneBex.Licensing.Subscription.EventArgs
         Task<LicenseToken> AcquireAndActivateLicense(LicenseAssignment licenseAssignment);
 
         /// <summary>
+        /// Acquires a licence token for the assignment on this device and activates it
+        /// (<see cref="AcquireAndActivateLicense"/> without the token).
+        /// </summary>
+        Task ActivateLicenseAsync(LicenseAssignment licenseAssignment);
+
+        /// <summary>
         /// Releases the licence on a device, this one when no device id is given.
         /// </summary>
         Task DeactivateLicenseAsync(LicenseAssignment licenseAssignment, string deviceId = null);

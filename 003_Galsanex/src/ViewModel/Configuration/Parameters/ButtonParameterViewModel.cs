@@ -46,7 +46,7 @@ public class ButtonParameterViewModel : ReceiverConfigurationParameterViewModel<
     /// progress message shows.
     /// </summary>
     private NotificationAction MakeNotification(ButtonConfigurationParameter.ButtonAction t)
-        => new(async () =>
+        => NotificationAction.ForAction(async () =>
         {
             var progress = await ProgressMessage.ShowAsync();
             try
@@ -99,7 +99,7 @@ public class ButtonParameterViewModel : ReceiverConfigurationParameterViewModel<
         {
             Logger.LogDebug("Executing button action without confirmation text");
             // Assumes at least one action; with none, indexing the empty list throws.
-            await notifications[0].ExecuteAsync(null);
+            await ((AsyncAwaitBestPractices.MVVM.IAsyncCommand)notifications[0].Command).ExecuteAsync();
         }
     }
 

@@ -13,7 +13,7 @@ namespace Galsanex.ViewModel.Configuration.Parameters
         /// <summary>
         /// A display-type parameter that carries terminal output text.
         /// </summary>
-        public TerminalDisplayConfigurationParameter(string displayName) : base(ConfigurationParameterType.Display)
+        public TerminalDisplayConfigurationParameter(string displayName) : base(ConfigurationParameterType.Terminal)
         {
             DisplayName = displayName;
         }

@@ -592,8 +592,8 @@ public partial class MeasureSessionViewModel : ViewModelBase
         var coords = _points.Select(p => p.Location).ToList();
         Polygon2D polygon = new(coords);
 
-        Area area = _measurements.GetArea(polygon).GetValueOrDefault();
-        GeoDistance perimeter = _measurements.GetLength(polygon).GetValueOrDefault();
+        Area area = _measurements.GetArea(polygon) ?? new Area(0);
+        GeoDistance perimeter = _measurements.GetLength(polygon) ?? new GeoDistance(0);
         string areaText = FormatArea(area);
 
         return new MeasureResult
@@ -644,7 +644,7 @@ public partial class MeasureSessionViewModel : ViewModelBase
             return new GeoDistance(0);
         }
 
-        return _measurements.GetLength(new Line2D(points)).GetValueOrDefault();
+        return _measurements.GetLength(new Line2D(points)) ?? new GeoDistance(0);
     }
 
     private string FormatDistance(GeoDistance distance)

@@ -73,9 +73,23 @@ namespace DorneBex.Mvvm.ViewModel
         public string Status => _status;
 
         /// <summary>
-        /// Percentage 0–100; -1 while indeterminate.
+        /// The status text, shown as the title of the progress.
         /// </summary>
-        public int Progress => _progress.ProgressPercentage;
+        public string Title
+        {
+            get => _status;
+            set => UpdateStatus(value);
+        }
+
+        /// <summary>
+        /// Percentage 0–100 (-1 while indeterminate) in ProgressPercentage. Set with a
+        /// <see cref="ProgressValue"/> or a ratio (float: 0 to 1, NaN for indeterminate).
+        /// </summary>
+        public ProgressValue Progress
+        {
+            get => _progress;
+            set => UpdateProgress(value);
+        }
 
         public bool Indeterminant => _progress.IsIndeterminate;
 
@@ -94,7 +108,7 @@ namespace DorneBex.Mvvm.ViewModel
         /// </summary>
         public bool IsBlocking => _showAlert && Type != ScreenRequestType.NonBlocking;
 
-        public CancellationTokenSource CancellationTokenSource { get; }
+        public CancellationTokenSource CancellationTokenSource { get; set; }
 
         public CancellationToken CancellationToken => CancellationTokenSource?.Token ?? CancellationToken.None;
 
@@ -102,6 +116,45 @@ namespace DorneBex.Mvvm.ViewModel
         {
             _progress = progress ?? ProgressValue.Indeterminate;
             ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(_progress));
+        }
+
+        /// <summary>
+        /// A progress that shows a bar from 0 and the given title.
+        /// </summary>
+        public static ProgressMessage DeterminateProgress(string title) => new ProgressMessage(title, ProgressValue.None);
+
+        public void ChangeProgress(ProgressValue progress) => UpdateProgress(progress);
+
+        public void ChangeTitle(string title) => UpdateStatus(title);
+
+        /// <summary>
+        /// Starts a new context of this progress: the title, progress and cancel command may be changed
+        /// freely and are put back as they were when the returned context is disposed.
+        /// </summary>
+        public IAsyncDisposable ChangeContextAsync() => new ProgressContext(this);
+
+        private sealed class ProgressContext : IAsyncDisposable
+        {
+            private readonly ProgressMessage _message;
+            private readonly string _status;
+            private readonly ProgressValue _progress;
+            private readonly ICommand _cancelCommand;
+
+            public ProgressContext(ProgressMessage message)
+            {
+                _message = message;
+                _status = message._status;
+                _progress = message._progress;
+                _cancelCommand = message.CancelCommand;
+            }
+
+            public ValueTask DisposeAsync()
+            {
+                _message.CancelCommand = _cancelCommand;
+                _message.UpdateStatus(_status);
+                _message.UpdateProgress(_progress);
+                return default;
+            }
         }
 
         public void UpdateStatus(string status)

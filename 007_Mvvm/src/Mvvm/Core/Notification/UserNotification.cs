@@ -28,13 +28,13 @@ namespace Mvvm.Core.Notification
         public UserNotification(
             string message,
             string caption,
-            NotificationSeverity severity,
-            NotificationPriority priority,
-            string checkboxMessage = null,
+            NotificationSeverity severity = NotificationSeverity.Normal,
+            NotificationPriority priority = NotificationPriority.Normal,
+            string checkBoxMessage = null,
             params NotificationAction[] actions)
             : base(message, caption, severity, priority)
         {
-            CheckBoxMessage = checkboxMessage;
+            CheckBoxMessage = checkBoxMessage;
 
             // A params array is null only when null is passed in explicitly; passing no arguments
             // gives an empty array. An empty array still shows the default "Ok" button, but that

@@ -90,7 +90,7 @@ namespace Mvvm.Core.ViewModel
                     // detached after reporting.
                     if (message.IsShowing || message.IsShowRequested)
                     {
-                        return (accumulator.Sum + message.Progress, accumulator.Count + 1);
+                        return (accumulator.Sum + message.Progress.ProgressPercentage, accumulator.Count + 1);
                     }
 
                     staleMessages.Add(message);

@@ -21,7 +21,7 @@ namespace Mvvm.Core.ViewModel
         public string Status => Message?.Status;
 
         /// <inheritdoc />
-        public int Progress => Message?.Progress ?? -1;
+        public int Progress => Message?.Progress.ProgressPercentage ?? -1;
 
         /// <inheritdoc />
         public ICommand CancelCommand => _cancelCommand ?? (_cancelCommand = new AsyncCommand(Cancel, _ => CanCancel(), null, false));

@@ -1,14 +1,14 @@
 using DorneBex.Core.IO;
-using DorneBex.DataSync;
-using DorneBex.DataSync.Model;
+using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.DataSync.Model.Attachments;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitValueTypes;
+using Galsanex.Storage.Model.TraitValueTypes;
 using DorneBex.Gis;
-using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using GARRINIX.CoordinateSystems;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
@@ -896,7 +896,7 @@ public class FileGeodatabaseExporter : DataExporter, IFileGeodatabaseExportServi
 
         // An exploded part of a geometry column takes the data type of that part, through its
         // exploded index, rather than being treated as text.
-        if (header.Type == RecordColumnHeaderType.Attachment && dataType == DorneBex.DataSync.Model.DataType.GdbGeometry)
+        if (header.Type == RecordColumnHeaderType.Attachment && dataType == Galsanex.Storage.Model.DataType.GdbGeometry)
         {
             if (header.ExplodedIndex is { } index)
             {
@@ -906,16 +906,16 @@ public class FileGeodatabaseExporter : DataExporter, IFileGeodatabaseExportServi
 
         return dataType switch
         {
-            DorneBex.DataSync.Model.DataType.WholeNumber => (FieldType.OFTInteger64, FieldSubType.OFSTNone),
-            DorneBex.DataSync.Model.DataType.Decimal => (FieldType.OFTReal, FieldSubType.OFSTNone),
-            DorneBex.DataSync.Model.DataType.Boolean => (FieldType.OFTInteger, FieldSubType.OFSTBoolean),
-            DorneBex.DataSync.Model.DataType.DateTime => (FieldType.OFTDateTime, FieldSubType.OFSTNone),
+            Galsanex.Storage.Model.DataType.WholeNumber => (FieldType.OFTInteger64, FieldSubType.OFSTNone),
+            Galsanex.Storage.Model.DataType.Decimal => (FieldType.OFTReal, FieldSubType.OFSTNone),
+            Galsanex.Storage.Model.DataType.Boolean => (FieldType.OFTInteger, FieldSubType.OFSTBoolean),
+            Galsanex.Storage.Model.DataType.DateTime => (FieldType.OFTDateTime, FieldSubType.OFSTNone),
             _ => (FieldType.OFTString, FieldSubType.OFSTNone)
         };
     }
 
     private static bool IsNonExplodedGeospatialTrait(RecordDataColumnHeader header) =>
-        header.Trait?.DataType == DorneBex.DataSync.Model.DataType.GdbGeometry && header.Type != RecordColumnHeaderType.Attachment;
+        header.Trait?.DataType == Galsanex.Storage.Model.DataType.GdbGeometry && header.Type != RecordColumnHeaderType.Attachment;
 
     private static string? GetColumnName(RecordDataColumnHeader header) =>
         header.Trait?.MetaData?.ExportName ?? header.Text ?? header.Key?.Name;

@@ -1,4 +1,4 @@
-using DorneBex.Core.IO;
+using DorneBex.Core.IO; using Galsanex.Services;
 using DorneBex.DataSync.Georeferencing;
 using Microsoft.Extensions.Logging;
 using OSGeo.GDAL;

@@ -1,4 +1,4 @@
-using DorneBex.Gis.CoordinateSystems;
+using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using Microsoft.Extensions.Logging;
 using OSGeo.GDAL;
 using System;

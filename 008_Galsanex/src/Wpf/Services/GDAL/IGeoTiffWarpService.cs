@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using OSGeo.GDAL;
 using Galsanex.Services;
 

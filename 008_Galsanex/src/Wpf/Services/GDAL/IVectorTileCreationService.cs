@@ -1,5 +1,5 @@
 using System;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using System.Threading.Tasks;
 using Galsanex.Services;
 

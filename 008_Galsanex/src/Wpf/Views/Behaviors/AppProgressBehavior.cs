@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Microsoft.Xaml.Behaviors;
 
 namespace Galsanex.Wpf.Views.Behaviors;

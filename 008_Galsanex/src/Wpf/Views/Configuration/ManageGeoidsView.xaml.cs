@@ -1,4 +1,4 @@
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Wpf;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;

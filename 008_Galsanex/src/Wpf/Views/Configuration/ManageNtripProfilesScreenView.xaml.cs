@@ -3,10 +3,10 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.Input;
 using Galsanex.ViewModel;
-using DorneBex.Mvvm.ViewModel;
-using DorneBex.Core;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Wpf;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.ViewModel.Configuration;
 
 namespace Galsanex.Wpf.Views.Configuration;

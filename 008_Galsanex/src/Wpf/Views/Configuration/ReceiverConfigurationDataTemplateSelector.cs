@@ -1,8 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using MapControl;
-using Galsanex.Services.PositionEngine;
 using Galsanex.ViewModel.Configuration;
 using Galsanex.ViewModel.Configuration.Parameters;
 

@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Windows.Data;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 
 namespace Galsanex.Wpf.Views.Converters;
 
@@ -51,7 +51,7 @@ public class FileExtensionToAppIconConverter : IValueConverter
 			case "xml":
 				return AppIcon.xml;
 			case "kml":
-				return AppIcon.kml;
+				return AppIcon.Kml;
 			case "kmz":
 				return AppIcon.kmz;
 			case "mkv":

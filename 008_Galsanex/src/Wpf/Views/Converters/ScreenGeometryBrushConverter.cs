@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Windows.Media;
 using System.Windows.Data;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.Wpf.Views.Converters;
 

@@ -1,6 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Media;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.Wpf.Views.Converters;
 

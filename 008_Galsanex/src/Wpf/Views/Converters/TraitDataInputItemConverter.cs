@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Windows.Data;
-using DorneBex.DataSync.Model.TraitValueTypes;
+using Galsanex.Storage.Model.TraitValueTypes;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel;
 

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Galsanex.ViewModel.Filtering;
-using DorneBex.DataSync.Model.MetaData;
+using Galsanex.Storage.Model.MetaData;
 
 namespace Galsanex.Wpf.Views.Filtering
 {

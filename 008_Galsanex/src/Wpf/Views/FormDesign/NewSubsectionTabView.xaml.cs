@@ -1,8 +1,8 @@
 using System.ComponentModel;
 using System.Windows.Controls;
-using DorneBex.Core;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Wpf;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.ViewModel;
 
 namespace Galsanex.Wpf.Views.FormDesign;
@@ -24,7 +24,7 @@ public partial class NewSubsectionTabView : UserControl, IWinView<NewSubsectionT
     /// </summary>
     public NewSubsectionTabViewModel ViewModel => _boundViewModel ?? SafeCastDataContext();
 
-    IViewModel DorneBex.Mvvm.IView.ViewModel => ViewModel;
+    IViewModel Mvvm.Core.IView.ViewModel => ViewModel;
 
     private NewSubsectionTabViewModel _boundViewModel;
 
@@ -40,7 +40,7 @@ public partial class NewSubsectionTabView : UserControl, IWinView<NewSubsectionT
     /// <summary>
     /// Throws InvalidCastException if the given view model is not a NewSubsectionTabViewModel.
     /// </summary>
-    void DorneBex.Mvvm.IView.BindViewModel(IViewModel viewModel) =>
+    void Mvvm.Core.IView.BindViewModel(IViewModel viewModel) =>
         BindViewModel((NewSubsectionTabViewModel)viewModel);
 
     private void WhenViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -6,8 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using DorneBex.Core;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Wpf;
 using Galsanex.Wpf.Properties;
 using Galsanex.ViewModel;
@@ -138,7 +138,7 @@ public partial class RecordTypeConditionEditorView : UserControl,
     RecordTypeConditionEditorViewModel? IView<RecordTypeConditionEditorViewModel>.ViewModel =>
         _boundViewModel ?? SafeCastDataContext();
 
-    DorneBex.Mvvm.ViewModel.IViewModel? DorneBex.Mvvm.IView.ViewModel =>
+    DorneBex.Mvvm.ViewModel.IViewModel? Mvvm.Core.IView.ViewModel =>
         ((IView<RecordTypeConditionEditorViewModel>)this).ViewModel;
     
     /// <summary>
@@ -155,7 +155,7 @@ public partial class RecordTypeConditionEditorView : UserControl,
         return Dispatcher.Invoke(() => DataContext as RecordTypeConditionEditorViewModel);
     }
 
-    void DorneBex.Mvvm.IView.BindViewModel(DorneBex.Mvvm.ViewModel.IViewModel viewModel)
+    void Mvvm.Core.IView.BindViewModel(DorneBex.Mvvm.ViewModel.IViewModel viewModel)
     {
         // Throws InvalidCastException if a view model of any other type is passed in.
         BindViewModel((RecordTypeConditionEditorViewModel)viewModel);

@@ -3,8 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media.Animation;
-using DorneBex.Core;
-using DorneBex.Mvvm;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Wpf;
 using Galsanex.Wpf.Properties;
 using Galsanex.ViewModel;
@@ -41,7 +41,7 @@ public partial class RecordTypeCreationWizardView : UserControl,
     RecordTypeCreationWizardViewModel? IView<RecordTypeCreationWizardViewModel>.ViewModel =>
         _boundViewModel ?? SafeCastDataContext();
 
-    DorneBex.Mvvm.ViewModel.IViewModel? DorneBex.Mvvm.IView.ViewModel =>
+    DorneBex.Mvvm.ViewModel.IViewModel? Mvvm.Core.IView.ViewModel =>
         ((IView<RecordTypeCreationWizardViewModel>)this).ViewModel;
     
     /// <summary>
@@ -58,7 +58,7 @@ public partial class RecordTypeCreationWizardView : UserControl,
         return Dispatcher.Invoke(() => DataContext as RecordTypeCreationWizardViewModel);
     }
 
-    void DorneBex.Mvvm.IView.BindViewModel(DorneBex.Mvvm.ViewModel.IViewModel viewModel)
+    void Mvvm.Core.IView.BindViewModel(DorneBex.Mvvm.ViewModel.IViewModel viewModel)
     {
         // Throws InvalidCastException if a view model of any other type is passed in.
         BindViewModel((RecordTypeCreationWizardViewModel)viewModel);

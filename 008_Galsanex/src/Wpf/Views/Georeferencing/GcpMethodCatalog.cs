@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Media;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Georeferencing;
 

@@ -7,8 +7,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Controls;
 using Galsanex.Model;
-using LorroMex.Helper;
-using LorroMex.Util;
 
 namespace Galsanex.Wpf.Views.Icons
 {

@@ -1,9 +1,7 @@
-using DorneBex.Core;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Infrastructure;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.Wpf;
-using DorneBex.Wpf.Services;
 using Galsanex.ViewModel;
 using System.Windows;
 using System.Windows.Controls;

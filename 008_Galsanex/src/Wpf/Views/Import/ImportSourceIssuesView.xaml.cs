@@ -1,8 +1,6 @@
-using DorneBex.Core;
-using DorneBex.Mvvm;
-using DorneBex.Mvvm.Infrastructure;
+using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
+using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Wpf;
-using DorneBex.Wpf.Services;
 using Galsanex.ViewModel;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using MapControl;
 using Galsanex.ViewModel.Map;
 

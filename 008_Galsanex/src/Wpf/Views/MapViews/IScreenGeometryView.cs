@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using Galsanex.ViewModel.Map;
 
 namespace Galsanex.Wpf.Views.MapViews;

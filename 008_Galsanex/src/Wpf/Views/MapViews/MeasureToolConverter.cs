@@ -3,7 +3,7 @@ namespace Galsanex.Wpf.Views.MapViews;
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.ViewModel.Map.Measuring;
 
 /// <summary>Resolves each measure kind's display name, or by parameter its icon or hint, so the XAML shows tool names without carrying the Measure* keys.</summary>

@@ -1,4 +1,4 @@
-using DorneBex.Mvvm;
+using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Map.Measuring;
 

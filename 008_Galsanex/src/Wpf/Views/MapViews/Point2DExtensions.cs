@@ -1,4 +1,4 @@
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using MapControl;
 using Galsanex.Services;
 

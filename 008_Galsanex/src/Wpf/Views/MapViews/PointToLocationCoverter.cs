@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Windows.Data;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using MapControl;
 
 namespace Galsanex.Wpf.Views.MapViews;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using Galsanex.ViewModel.Map;
 
 namespace Galsanex.Wpf.Views.MapViews;

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using DorneBex.Wpf.Views;
+using DorneBex.Wpf.Views; using Galsanex.Wpf.Views.Icons;
 using MapControl;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel;

@@ -1,4 +1,4 @@
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry; using Galsanex.Data;
 using Galsanex.ViewModel.Map;
 
 namespace Galsanex.Wpf.Views.MapViews;

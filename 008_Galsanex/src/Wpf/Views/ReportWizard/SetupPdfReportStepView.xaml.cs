@@ -10,9 +10,9 @@ using System.Windows.Threading;
 using Galsanex.ViewModel.ReportWizard;
 using Galsanex.Wpf.Properties;
 using Galsanex.Wpf.Views;
-using DorneBex.Core.IO;
-using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.ViewModel;
+using DorneBex.Core.IO; using Galsanex.Services;
+using Mvvm.Core.Notification;
+using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DevExpress.Xpf.Core;
 
 namespace Galsanex.Wpf.Views.ReportWizard;

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Galsanex.Data;
+using Galsanex.Data.Export.Dxf;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitData;
+using Record = Galsanex.Storage.Model.Record;
+using GARRINIX.Geometry;
+using Microsoft.Extensions.Logging.Abstractions;
+using NetTopologySuite.Geometries;
+using Xunit;
+
+namespace Galsanex.Tests.Data;
+
+public class DxfExportTests
+{
+    [Fact]
+    public async Task Records_are_written_as_blocks_on_their_layer_with_transformed_coordinates()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".dxf");
+        try
+        {
+            var wells = new RecordType("Wells", 3, "#00FF00");
+            var well = new Record("Well 7", wells, new Dictionary<RecordTypeTrait, TraitDataBase>());
+            var input = new List<DxfEntityCreationInput>
+            {
+                new(well, [new Point2D(12.5, 41.25)], "Well 7", [("Depth", "30")]),
+                new(well, [new Line2D([new Point2D(12, 41), new Point2D(13, 42)])], "Well 7 line", [], DxfLayerOverride: "Pipes/Main"),
+            };
+
+            await new DxfFileWriter(NullLogger.Instance).Write(path, input,
+                p => Task.FromResult(new Coordinate(p.X * 1000, p.Y * 1000)),
+                new CoordinateSystemInfo(3857, "WGS 84 / Pseudo-Mercator", "EPSG", null, ProjNet.CoordinateSystems.ProjectedCoordinateSystem.WebMercator.WKT),
+                false, new TitleBlockInfo("Survey", "WGS 84 / Pseudo-Mercator", 3857, false, new DateTime(2026, 1, 2)));
+
+            var text = File.ReadAllText(path);
+            // The block counter runs across records; a layer override loses the characters DXF forbids.
+            Assert.Contains("GALSANEX_WELLS_0", text);
+            Assert.Contains("GALSANEX_PIPESMAIN_1", text);
+            Assert.Contains("12500", text);
+            Assert.Contains("41250", text);
+            Assert.Contains("13000", text);
+            Assert.Contains("Well 7", text);
+            Assert.Contains("Depth", text);
+            Assert.Contains("Survey", text);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+}
