@@ -1,3 +1,4 @@
+using DorneBex.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,3 +1,4 @@
+using DorneBex.Wpf;
 using System.Windows.Controls;
 
 namespace ELBELIA.Alta.Views.VectorImages

@@ -7,7 +7,7 @@ namespace DorneBex.Core;
 /// </summary>
 [MeansImplicitUse]
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
-internal sealed class AutoViewAttribute(Type viewModelType) : Attribute
+public sealed class AutoViewAttribute(Type viewModelType) : Attribute
 {
     /// <summary>
     /// Retrieves the type of view model

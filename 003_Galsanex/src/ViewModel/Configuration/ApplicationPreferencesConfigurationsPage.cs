@@ -1,4 +1,5 @@
 using Galsanex.Model;
+using DynamicData;
 
 namespace Galsanex.ViewModel.Configuration;
 

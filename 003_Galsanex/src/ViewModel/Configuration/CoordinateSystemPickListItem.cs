@@ -37,6 +37,10 @@ public class CoordinateSystemPickListItem : PickListItem<CoordinateSystemItem>
 
     public static CoordinateSystemPickListItem Wgs84Utm => new(new CoordinateSystemItem(Wgs84UtmSrid, StringResources.CoordSystem_Wgs84Utm), CoordinateSystemType.Wgs84Utm);
 
+    public static CoordinateSystemPickListItem Wgs84Geographic => new(new CoordinateSystemItem(4326, StringResources.SpatialRef_GlobalWgs84), CoordinateSystemType.LatitudeLongitude);
+
+    public static CoordinateSystemPickListItem WebMercator => new(new CoordinateSystemItem(3857, "WGS 84 / Pseudo-Mercator"), CoordinateSystemType.Mercator);
+
     public static CoordinateSystemPickListItem Other => new(new SearchCoordinateSystemsItem(), CoordinateSystemType.Other);
 
     public CoordinateSystemType Type { get; }

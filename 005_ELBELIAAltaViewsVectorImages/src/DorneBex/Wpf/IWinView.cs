@@ -7,7 +7,7 @@ namespace DorneBex.Wpf
     /// A WPF view as the view host sees it: the size, layout, visibility and events of the element
     /// that shows it.
     /// </summary>
-    public interface IWinView
+    public interface IWinView : global::Mvvm.Core.IView
     {
         double ActualHeight { get; }
         double ActualWidth { get; }

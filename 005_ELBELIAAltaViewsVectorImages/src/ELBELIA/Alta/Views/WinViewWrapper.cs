@@ -1,3 +1,4 @@
+using DorneBex.Wpf;
 using Mvvm.Core;
 using System.Windows;
 using System.Windows.Input;
