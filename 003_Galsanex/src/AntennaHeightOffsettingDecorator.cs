@@ -76,7 +76,7 @@ namespace Galsanex
 						z -= antennaHeight.Value;
 						// The uncorrected coordinates are kept only the first time, so a position
 						// that passes through twice still keeps its true original.
-						e.Position.Original ??= e.Position.ToXyz();
+						e.Position.Original ??= (Galsanex.Model.Validation.RawXyz)e.Position;
 						e.Position.Z = z;
 					}
 				}

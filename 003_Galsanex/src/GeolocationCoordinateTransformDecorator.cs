@@ -29,7 +29,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
     public GeolocationCoordinateTransformDecorator(IGeolocationManager geolocationManager,
         ISpatialReferenceDirectory spatialReferenceDirectory, IAppSettings appSettings,
         IProjectManager projectManager, IRtkServiceApiClient juniperRtkClient, ILoggerFactory loggerFactory)
-        : base(geolocationManager, spatialReferenceDirectory, loggerFactory)
+        : base(geolocationManager, spatialReferenceDirectory, new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<GeolocationCoordinateTransformDecorator>()))
     {
         _appSettings = appSettings;
         _projectManager = projectManager;
@@ -87,13 +87,13 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
         }
         else
         {
-            if (SpatialServices.TargetSrid != SridCodes.Wgs84)
+            if (SpatialServices.TargetSrid != SpatialReferenceDirectory.Wgs84Srid)
             {
                 Logger.LogTrace("No target CRS specified for project, assuming WGS84");
                 SpatialServices.UpdateTargetSrid(SpatialReferenceDirectory.Wgs84);
                 // 0 marks "no project SRID" for the cache. The record is only written when the
                 // target actually changes.
-                _projectGeographicSrid = new ProjectGeographicSrid(0, SridCodes.Wgs84);
+                _projectGeographicSrid = new ProjectGeographicSrid(0, SpatialReferenceDirectory.Wgs84Srid);
             }
         }
     }
@@ -136,7 +136,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
                 await EnsureNtripTransformationIsProperlyConfigured(ntripDevice!, e.Position);
             }
             else if (e.Position.FixQuality is not FixQuality.RTKFloat
-                and not FixQuality.RTK and not FixQuality.Invalid && SpatialServices.SourceSrid != SridCodes.Wgs84)
+                and not FixQuality.RTK and not FixQuality.Invalid && SpatialServices.SourceSrid != SpatialReferenceDirectory.Wgs84Srid)
             {
                 Logger.LogInformation("NTRIP is not active, defaulting to WGS84 source datum");
                 SpatialServices.UpdateSourceSrid(SpatialReferenceDirectory.Wgs84);
@@ -147,17 +147,17 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
         else
         {
             if (e.Position.FixQuality is not FixQuality.RTKFloat and not FixQuality.RTK
-                and not FixQuality.Invalid && SpatialServices.SourceSrid != SridCodes.Wgs84)
+                and not FixQuality.Invalid && SpatialServices.SourceSrid != SpatialReferenceDirectory.Wgs84Srid)
             {
                 //check to see if the receiver uses differential GNSS
                 if (CurrentProvider is IGnssReceiverGeoLocator receiver
-                    && receiver.Receiver is ICorrectedReceiver { ActiveCorrectionSource: CorrectionSourceType.Nmea or CorrectionSourceType.Sbas or CorrectionSourceType.AutonomousGps or CorrectionSourceType.StarFire or CorrectionSourceType.Faa }) //using wgs84
+                    && receiver.Receiver is ICorrectedGeoLocator { ActiveCorrectionSource: CorrectionSourceType.None or CorrectionSourceType.SBAS or CorrectionSourceType.ATLAS }) //using wgs84
                 {
                     SpatialServices.UpdateSourceSrid(SpatialReferenceDirectory.Wgs84);
                 }
                 else if (CurrentProvider is IGnssReceiverGeoLocator
                          {
-                             Receiver: ICorrectedReceiver receiverWithUnknownCorrection
+                             Receiver: ICorrectedGeoLocator receiverWithUnknownCorrection
                          })
                 {
                     Logger.LogWarning("Unknown correction source {correction}", receiverWithUnknownCorrection.ActiveCorrectionSource); //just log this for now
@@ -195,7 +195,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
                     // Fallback order is the profile SRID, then the project's geographic SRID, then
                     // the raw project SRID, then WGS84. The last two apply only when no project
                     // CRS has been resolved yet.
-                    var srid = profile?.Srid ?? _projectGeographicSrid?.GeographicSrid ?? _projectManager.ActiveStorage?.ProjectSrid ?? SridCodes.Wgs84;
+                    var srid = profile?.Srid ?? _projectGeographicSrid?.GeographicSrid ?? _projectManager.ActiveStorage?.ProjectSrid ?? SpatialReferenceDirectory.Wgs84Srid;
                     if (srid != SpatialServices.SourceSrid)
                     {
                         Logger.LogInformation(
@@ -222,7 +222,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
                 }
                 else //normal source, set source srid back to wgs84
                 {
-                    if (SpatialServices.SourceSrid != SridCodes.Wgs84)
+                    if (SpatialServices.SourceSrid != SpatialReferenceDirectory.Wgs84Srid)
                     {
                         switch (position.FixQuality)
                         {
@@ -288,7 +288,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
                     await _juniperRtkClient.SetUseLocalDatum(false);
                 }
                 
-                if (SpatialServices.SourceSrid != SridCodes.Wgs84)
+                if (SpatialServices.SourceSrid != SpatialReferenceDirectory.Wgs84Srid)
                 {
                     Logger.LogInformation("Updating Source SRID to WGS84 since project is in a global datum");
                     SpatialServices.UpdateSourceSrid(SpatialReferenceDirectory.Wgs84);
@@ -357,7 +357,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
         {
             //if the active correction source is NTRIP, it is active
             if (JDiffXCommand.NtripSources.Contains(hemisphere.ActiveCorrectionSource) ||
-                hemisphere.ActiveCorrectionSource == CorrectionSourceType.HemisphereNtrip)
+                hemisphere.ActiveCorrectionSource == CorrectionSourceType.NTRIP)
             {
                 return true;
             }

@@ -194,7 +194,7 @@ public sealed class LocationServicesDecorator : IGeolocationManager
                     NotificationAction.ForAction(NavigateToLocationSourceSettingsAsync, StringResources.Settings, true)),
                 StringResources.Details,
                 false),
-            ignoreAction: NotificationAction.NoOp(StringResources.Ignore)).ConfigureAwait(false);
+            action2: NotificationAction.NoOp(StringResources.Ignore)).ConfigureAwait(false);
     }
 
     private Task NavigateToLocationSourceSettingsAsync() => new LocationSourceSettingsMessage().Show();

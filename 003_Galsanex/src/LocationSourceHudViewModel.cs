@@ -278,7 +278,7 @@ public sealed partial class LocationSourceHudViewModel : ViewModelBase
 
         // Only GNSS receiver locators whose receiver accepts corrections get the NTRIP and
         // correction-source events. The others stay with PositionChanged.
-        if (locator is not IGnssReceiverGeoLocator { Receiver: ICorrectedReceiver correctedLocator })
+        if (locator is not IGnssReceiverGeoLocator { Receiver: ICorrectedGeoLocator correctedLocator })
         {
             SetAsUncorrectable();
             return;
@@ -318,14 +318,14 @@ public sealed partial class LocationSourceHudViewModel : ViewModelBase
     {
         // Locators without a corrected receiver get no preferred option, icon or warning.
         // Correctability is inferred from the last fix quality alone, and only while listening.
-        if (_geolocator is not IGnssReceiverGeoLocator { Receiver: ICorrectedReceiver correctedLocator })
+        if (_geolocator is not IGnssReceiverGeoLocator { Receiver: ICorrectedGeoLocator correctedLocator })
         {
             GnssPosition? position = _geolocator is { IsListening: true } ? _geolocator.LastReceivedPosition : null;
             CorrectionSourceType source = position?.FixQuality switch
             {
-                FixQuality.DGPS or FixQuality.WAAS => CorrectionSourceType.Satellite,
-                FixQuality.RTK => CorrectionSourceType.Rtk,
-                FixQuality.RTKFloat => CorrectionSourceType.RtkFloat,
+                FixQuality.DGPS or FixQuality.WAAS => CorrectionSourceType.SBAS,
+                FixQuality.RTK => CorrectionSourceType.ARTK,
+                FixQuality.RTKFloat => CorrectionSourceType.ARTK,
                 _ => CorrectionSourceType.None
             };
 
@@ -347,7 +347,7 @@ public sealed partial class LocationSourceHudViewModel : ViewModelBase
         // option this leads to the "configure an NTRIP profile" warning.
         NtripState ntripState = correctedLocator is INtripDevice { NtripController: not null } ntripDevice
             ? ntripDevice.NtripController!.State
-            : NtripState.NotConnected;
+            : NtripState.Inactive;
         var current = (
             Preferred: correctedLocator.PreferredCorrection,
             Active: correctedLocator.ActiveCorrectionSource,
@@ -378,18 +378,18 @@ public sealed partial class LocationSourceHudViewModel : ViewModelBase
 
         // An RTK-capable source that is streaming wins over the preferred option, so the switch
         // below and its warnings are skipped.
-        if (ntripState == NtripState.Streaming && active.SatisfiesCorrectionOption(CorrectionOption.Rtk))
+        if (ntripState == NtripState.CorrectionsApplied && active.SatisfiesCorrectionOption(CorrectionOption.NTRIP))
         {
             icon = AppIcon.RtkConnected;
             // The display text is "RTK" only once the fix quality is RtkFixed or RtkFloat. While
             // streaming without such a fix, the option's own display string is shown.
-            displayText = fix is FixQuality.RTK or FixQuality.RTKFloat ? "RTK" : CorrectionOption.Rtk.ToDisplayString();
+            displayText = fix is FixQuality.RTK or FixQuality.RTKFloat ? "RTK" : CorrectionOption.NTRIP.ToDisplayString();
         }
         else
         {
             switch (preferred)
             {
-                case CorrectionOption.Rtk:
+                case CorrectionOption.NTRIP:
                     if (ntripState == NtripState.Connected)
                     {
                         icon = AppIcon.NtripConnected;
@@ -412,21 +412,21 @@ public sealed partial class LocationSourceHudViewModel : ViewModelBase
                     }
 
                     break;
-                case CorrectionOption.Dgnss:
+                case CorrectionOption.SBAS:
                     if (!active.SatisfiesCorrectionOption(preferred))
                     {
                         warning = string.Format(CultureInfo.CurrentCulture, StringResources.LocationsAreNotBeingCorrectedFormat, preferred.ToDisplayString());
                     }
 
                     break;
-                case CorrectionOption.ApiCode:
+                case CorrectionOption.Auto:
                     if (!active.SatisfiesCorrectionOption(preferred))
                     {
                         warning = string.Format(CultureInfo.CurrentCulture, StringResources.LocationsAreNotBeingCorrectedFormat, preferred.ToDisplayString());
                     }
 
                     break;
-                case CorrectionOption.Satellite:
+                case CorrectionOption.ATLAS:
                     if (!active.SatisfiesCorrectionOption(preferred))
                     {
                         // Satellite gets the generic "not being applied" message instead of the

@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using Mvvm.Core;
 using Galsanex.Views.Behaviors;
 using Galsanex.Views.Pages;
@@ -87,7 +87,7 @@ namespace Galsanex
 
         #endregion
 
-        protected sealed override async Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        protected sealed override async Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
         {
             await base.OnAppearing(viewHost, viewModel, isReshow)
                       .ConfigureAwait(false);
@@ -103,7 +103,7 @@ namespace Galsanex
                            .ConfigureAwait(false);
         }
 
-        protected sealed override async Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        protected sealed override async Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
         {
             await base.OnAppeared(viewHost, viewModel, isReshow)
                       .ConfigureAwait(false);
@@ -127,7 +127,7 @@ namespace Galsanex
                       .ConfigureAwait(false);
         }
 
-        protected sealed override async Task OnDisappearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
+        protected sealed override async Task OnDisappearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
         {
             if (ViewModel != null)
             {

@@ -1,4 +1,4 @@
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using LorroMex;
 using LorroMex.Logging;
 using Mvvm.Core;
@@ -163,7 +163,7 @@ namespace Galsanex
             }
 
             // Case 2: request is for a page in navigation stack but not at top, remove it and shuffle
-            var matchingPage = GetNavigationStack().FirstOrDefault(p => this.IsMatch(PageNavigationBehavior.GetCompletion(p)));
+            var matchingPage = GetNavigationStack().FirstOrDefault(p => IsMatch(PageNavigationBehavior.GetCompletion(p)));
             if (matchingPage != null)
             {
                 _logger.Debug("Hide request is for location down the stack");
@@ -597,7 +597,7 @@ namespace Galsanex
 
         private async void OnUserNotificationRequested(object sender, NotificationEventArgs<UserNotification> e)
         {
-            await _userNotificationService.Show(e.Notification, _logger).ConfigureAwait(false);
+            await _userNotificationService.Show(e.Notification, new LorroMexLoggerAdapter(_logger)).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -35,6 +35,8 @@ namespace Galsanex
         /// </summary>
         public ICommand NavigateBackCommand => _navigation.NavigateBackCommand;
 
+        public bool CanNavigateBack() => _navigation.CanNavigateBack();
+
         /// <summary>
         /// Always returns <see cref="_navigation" />.<see cref="_navigation.CurrentScreen"/>
         /// </summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using LorroMex.Logging;
+using LorroMex.Logging; using ILogger = LorroMex.Logging.ILogger;
 using Microsoft.AppCenter.Crashes;
 using NLog;
 using Galsanex;

@@ -170,7 +170,7 @@ namespace Galsanex
                     return location;
                 }
 
-                return GalsanexRoute.CreateAbsoluteUri($"{location.Host}{UriSegmentSeparator}{location.PathAndQuery}");
+                return GalsanexRoute.CreateAbsoluteUri($"{location.Host}{location.PathAndQuery}");
             }
             else if (location.OriginalString.StartsWith("//"))
             {

@@ -333,7 +333,7 @@ namespace Galsanex
 			{
 				// Presentation is never animated. A modal request gives NotAnimated | Modal.
 				PresentationMode presentationMode = PresentationMode.NotAnimated;
-				ViewModelBase viewModel = c.Message.GetViewModel();
+				var viewModel = c.Message.GetViewModel();
 
 				// Assigned only when different, so bindings are not re-evaluated needlessly.
 				if (page.BindingContext != viewModel)

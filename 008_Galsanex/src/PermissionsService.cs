@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using LorroMex;
+using LorroMex; using GARRINIX.Android;
 using Mvvm.Core.Notification;
 using Galsanex.Properties;
 using Xamarin.Essentials;

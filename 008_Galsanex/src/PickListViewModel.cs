@@ -4,9 +4,8 @@ using System.Collections.Specialized;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using Mvvm.Core;
-using Mvvm.Core.Command;
 using Mvvm.Core.ViewModel;
 using Galsanex.Models;
 using Galsanex.Views.Controls;
@@ -64,7 +63,7 @@ namespace Galsanex
 
         protected sealed override async Task OnAppearing(
                 IViewNavigation viewHost,
-                ViewModelBase viewModel,
+                IViewModel viewModel,
                 bool isReshow)
         {
             await base.OnAppearing(viewHost, viewModel, isReshow)
@@ -86,7 +85,7 @@ namespace Galsanex
 
         protected sealed override async Task OnAppeared(
                 IViewNavigation viewHost,
-                ViewModelBase   viewModel,
+                IViewModel   viewModel,
                 bool isReshow)
         {
             await base.OnAppeared(viewHost, viewModel, isReshow)
@@ -110,7 +109,7 @@ namespace Galsanex
 
         protected sealed override async Task OnDisappearing(
                 IViewNavigation viewHost,
-                ViewModelBase viewModel,
+                IViewModel viewModel,
                 bool isReshow,
                 System.ComponentModel.CancelEventArgs cancelEventArgs)
         {

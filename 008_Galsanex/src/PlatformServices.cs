@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using LorroMex;
+using LorroMex; using GARRINIX.Android;
 using GARRINIX.Devices;
 using Mvvm.Core;
 using Galsanex.Ioc;
@@ -16,16 +16,12 @@ using Galsanex.Data;
 using NLog.Layouts;
 using NLog.Targets.Wrappers;
 using Galsanex.Model;
-using Galsanex.Model.Plugins;
-using Galsanex.Model.Popup;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using LorroMex.IO;
-using Galsanex.ViewModel.Plugins;
+using LorroMex.IO; using DorneBex.Core.IO;
 using Exception = System.Exception;
 using AsyncEventArgs = System.AsyncEventArgs;
 using IApplication = System.IApplication;
-using Galsanex.Model.OpenSource;
 using NotSupportedException = System.NotSupportedException;
 
 namespace Galsanex
@@ -96,6 +92,8 @@ namespace Galsanex
 			_viewModelLocator = new ViewModelLocatorWrapper();
 			ScreenChangerHub.RaiseEventsOnUIThread = false;
 		}
+
+		public bool IsMainThread => MainThread.IsMainThread;
 
 		public void BeginInvokeOnUI(Action action) => Device.BeginInvokeOnMainThread(action);
 

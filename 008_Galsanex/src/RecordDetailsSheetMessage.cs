@@ -3,7 +3,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net;
 using System.Threading.Tasks;
-using GalaSoft.MvvmLight;
+using DorneBex.Mvvm.ViewModel;
 using Mvvm.Core;
 using Galsanex.Model;
 using Galsanex.ViewModel;
@@ -14,7 +14,6 @@ namespace Galsanex
 {
 	using System;
 	using Mvvm;
-	using LorroMex.Threading;
 
 	/// <summary>
 	/// Asks for the record details sheet, either for a given record or from a route URI whose query
@@ -61,7 +60,7 @@ namespace Galsanex
 		public RecordViewModel Record { get; }
 		public RecordScreenGeometry ScreenGeometryData { get; }
 
-		protected sealed override async Task OnAppearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+		protected sealed override async Task OnAppearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
 		{
 			await base.OnAppearing(viewHost, viewModel, isReshow).ConfigureAwait(false);
 
@@ -77,7 +76,7 @@ namespace Galsanex
 			await ViewModel.OnAppearing(this).ConfigureAwait(false);
 		}
 
-		protected sealed override async Task OnAppeared(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+		protected sealed override async Task OnAppeared(IViewNavigation viewHost, IViewModel viewModel, bool isReshow)
 		{
 			await base.OnAppeared(viewHost, viewModel, isReshow).ConfigureAwait(false);
 
@@ -96,7 +95,7 @@ namespace Galsanex
 		/// The view model may cancel. When it does, the base step is skipped and the sheet stays
 		/// open.
 		/// </summary>
-		protected sealed override async Task OnDisappearing(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
+		protected sealed override async Task OnDisappearing(IViewNavigation viewHost, IViewModel viewModel, bool isReshow, CancelEventArgs cancelEventArgs)
 		{
 			if (ViewModel != null)
 			{

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using Mvvm.Core;
-using Mvvm.Xamarin;
 using Galsanex.Ioc;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map;

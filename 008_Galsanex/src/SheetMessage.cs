@@ -8,7 +8,7 @@ namespace Galsanex
     /// Sheet settings travel with the screen change message, and SheetViewModel copies them when
     /// its screen appears. Unset properties keep their type defaults.
     /// </summary>
-    public abstract class SheetMessage<T> : ScreenChangeMessage<T>, ISheetMessage where T : GalaSoft.MvvmLight.ViewModelBase, ISheetViewModel
+    public abstract class SheetMessage<T> : ScreenChangeMessage<T>, ISheetMessage where T : DorneBex.Mvvm.ViewModel.ViewModelBase, IScreenViewModel, ISheetViewModel
     {
         protected SheetMessage(T viewmodel, ViewContext context) : base(viewmodel, context)
         {

@@ -1,7 +1,6 @@
 using System;
 
 using Galsanex.Services.Logging;
-using Galsanex.Utilities.Debug;
 
 using Xamarin.Forms;
 

@@ -111,7 +111,7 @@ public class BlobCacheManager : IAttachmentManager
 		// below.
 		if (!Storage.IsOfflineOnly)
 		{
-			var downloadTask = Storage.BlobStorageClient.DownloadAttachment(recordId, cancellationToken);
+			var downloadTask = Storage.BlobStorageClient.DownloadBlob(recordId, cancellationToken);
 			var traitDataRecordTask = Storage.GetTraitDataRecord(guid);
 
 			// The download and the record lookup run at the same time; both must finish before the

@@ -1,7 +1,7 @@
 using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
-using DorneBex.Core.IO;
-using DorneBex.Core.Licensing;
-using DorneBex.Gis.Devices; using GARRINIX.Devices;
+using DorneBex.Core.IO; using LorroMex.IO;
+using DorneBex.Core.Licensing; using LorroMex.Licensing;
+using DorneBex.Gis.Devices; using GARRINIX.Devices; using GARRINIX.Android;
 using DorneBex.Licensing.Services.Interfaces;
 using DorneBex.Mvvm; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;

@@ -12,7 +12,7 @@ using Galsanex.Properties;
 
 namespace Galsanex.Model;
 
-public class ProjectStorage : SynchronizableDataStorage, IProjectStorage, ISynchronizableDataStorage, IDataStorage, DorneBex.DataSync.Template.ITemplateStorage, ITransactionalStorage
+public class ProjectStorage : SynchronizableDataStorage, IProjectStorage, ISynchronizableDataStorage, IDataStorage, Galsanex.Storage.Template.ITemplateStorage, ITransactionalStorage
 {
 	private readonly IAccountManager _accountManager;
 

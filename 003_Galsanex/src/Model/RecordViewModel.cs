@@ -9,6 +9,7 @@ using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.Workspaces;
 
 using System.Runtime.CompilerServices;
+using Humanizer;
 using System.Windows.Input;
 
 using CommunityToolkit.Mvvm.Input;
@@ -209,9 +210,9 @@ namespace Galsanex.Model
         /// </summary>
         public DateTime? DisplayDate => SortOption switch
         {
-            DorneBex.DataSync.SortOption.RecordDateAscending => LocalCreated.LocalDateTime,
-            DorneBex.DataSync.SortOption.RecordDateDescending => LocalUpdated.LocalDateTime,
-            DorneBex.DataSync.SortOption.Name => RecordDate,
+            Galsanex.Storage.SortOption.Created => LocalCreated.LocalDateTime,
+            Galsanex.Storage.SortOption.Updated => LocalUpdated.LocalDateTime,
+            Galsanex.Storage.SortOption.Name => RecordDate,
             _ => RecordDate
         };
 
@@ -489,7 +490,7 @@ namespace Galsanex.Model
         /// <summary>
         /// Gets show updated info.
         /// </summary>
-        public bool ShowUpdatedInfo => SortOption is not null && SortOption != DorneBex.DataSync.SortOption.Unknown;
+        public bool ShowUpdatedInfo => SortOption is not null && SortOption != Galsanex.Storage.SortOption.Default;
 
         /// <summary>
         /// Without a sort option, or with Unknown, no update info is shown.
@@ -529,7 +530,7 @@ namespace Galsanex.Model
         /// <summary>
         /// Gets the time ago.
         /// </summary>
-        public string? TimeAgo => DisplayDate?.GetTimeAgo();
+        public string? TimeAgo => DisplayDate?.Humanize();
 
         /// <summary>
         /// Gets or sets the search query that applies to this record.
@@ -829,6 +830,22 @@ namespace Galsanex.Model
         {
             OnPropertyChanged(nameof(IsComplete));
             OnPropertyChanged(nameof(IsPastDue));
+        }
+
+        /// <summary>
+        /// Saves the completion of a task record. A record that is not a task, or no value
+        /// (null), saves nothing and gives false.
+        /// </summary>
+        public async Task<bool> TryUpdateTaskComplete(bool? complete)
+        {
+            if (!IsTask || complete is null)
+            {
+                return false;
+            }
+
+            await SaveTaskCompletion(complete.Value)
+                .ConfigureAwait(false);
+            return true;
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace Galsanex.Model
         public static bool IsFormCondition(this Trait trait)
         {
             if (trait == null) return false;
-            return trait.DataType == DataType.Logic && trait.ValueType == (int) LogicValueTypes.FormCondition;
+            return trait.DataType == DataType.Logic && trait.ValueType == (int) LogicValueTypes.ConditionalLogic;
         }
         
         /// <summary>
@@ -246,8 +246,8 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                BlobValueTypes.Blob => "Blob",
-                BlobValueTypes.BlobList => "Blob List",
+                BlobValueTypes.Default => "Blob",
+                BlobValueTypes.List => "Blob List",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }
@@ -256,7 +256,7 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                AttachmentValueTypes.AttachmentList => "Attachments",
+                AttachmentValueTypes.List => "Attachments",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }
@@ -265,7 +265,7 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                BoolValueTypes.BoolYesNo => "Bool (Yes/No)",
+                BoolValueTypes.Default => "Bool (Yes/No)",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }
@@ -277,8 +277,8 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                DecimalValueTypes.Decimal => "Decimal",
-                DecimalValueTypes.DecimalList => "Decimal List",
+                DecimalValueTypes.Default => "Decimal",
+                DecimalValueTypes.List => "Decimal List",
                 _ => "Decimal"
             };
         }
@@ -287,9 +287,9 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                LinkValueTypes.Object => "Relationship",
-                LinkValueTypes.Array => "Relationship (list)",
-                LinkValueTypes.Tab => "Tab",
+                LinkValueTypes.Default => "Relationship",
+                LinkValueTypes.List => "Relationship (list)",
+                LinkValueTypes.Subsection => "Tab",
                 LinkValueTypes.RelatedTable => "Related Table",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
@@ -300,7 +300,7 @@ namespace Galsanex.Model
             return type switch
             {
                 LogicValueTypes.List => "Function",
-                LogicValueTypes.FormCondition => "Conditional Logic",
+                LogicValueTypes.ConditionalLogic => "Conditional Logic",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }
@@ -310,12 +310,12 @@ namespace Galsanex.Model
             return type switch
             {
                 DateTimeValueTypes.Date => "Date",
-                DateTimeValueTypes.DateList => "Date List",
+                DateTimeValueTypes.List => "Date List",
                 DateTimeValueTypes.DateAndTime => "Date & Time",
-                DateTimeValueTypes.DateSpan => "Date Range",
+                DateTimeValueTypes.DateRange => "Date Range",
                 DateTimeValueTypes.Timespan => "Timespan",
                 DateTimeValueTypes.Stopwatch => "Stopwatch",
-                DateTimeValueTypes.AlarmClock => "Alarm",
+                DateTimeValueTypes.Alarm => "Alarm",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }
@@ -324,11 +324,11 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                NumberValueTypes.Number => "Number",
-                NumberValueTypes.RankingSlider => "Numeric Slider",
+                NumberValueTypes.Default => "Number",
+                NumberValueTypes.Slider => "Numeric Slider",
                 NumberValueTypes.Rating => "Rating",
-                NumberValueTypes.NumberList => "Numeric List",
-                NumberValueTypes.SequenceNumber => "Sequence Number",
+                NumberValueTypes.List => "Numeric List",
+                NumberValueTypes.Sequence => "Sequence Number",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }
@@ -340,9 +340,9 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                StringValueTypes.Text => "Text",
-                StringValueTypes.TextList => "Text List",
-                StringValueTypes.ImageList => "Image List",
+                StringValueTypes.Default => "Text",
+                StringValueTypes.List => "Text List",
+                StringValueTypes.ImageAssetList => "Image List",
                 StringValueTypes.RichText => "Rich Text",
                 StringValueTypes.PickList => "Pick List",
                 StringValueTypes.MultilineText => "Multiline Text",

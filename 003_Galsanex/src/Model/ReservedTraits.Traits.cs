@@ -78,7 +78,7 @@ namespace Galsanex.Model
                     .InitReserved(this, nameof(PolygonGeometry), (int)ReservedSortOrder.PolygonGeometry, isRequired: true,
                         forms: Forms.Area);
 
-                Attachment = new Trait("Attachments", DataType.Attachment) { ValueType = (int)AttachmentValueTypes.AttachmentList }
+                Attachment = new Trait("Attachments", DataType.Attachment) { ValueType = (int)AttachmentValueTypes.List }
                     .InitReserved(this, nameof(Attachment), (int)ReservedSortOrder.Attachment, forms: new[]
                     {
                         Forms.Point, Forms.Line, Forms.Area, Forms.Record
@@ -172,7 +172,7 @@ namespace Galsanex.Model
                     .InitReserved(this, nameof(PolygonGeometry), (int)ReservedSortOrder.Start, isRequired: true, forms: Forms.Area);
 
 
-                Attachment = new Trait("Attachments", DataType.Attachment) { ValueType = (int)AttachmentValueTypes.AttachmentList }
+                Attachment = new Trait("Attachments", DataType.Attachment) { ValueType = (int)AttachmentValueTypes.List }
                     .InitReserved(this, nameof(Attachment), (int)ReservedSortOrder.Attachment, forms: new[]
                     {
                         Forms.Job, Forms.Features, Forms.Point, Forms.Line, Forms.Area
@@ -233,7 +233,7 @@ namespace Galsanex.Model
             public Trait LeftOvaryMeasurement { get; } = new Trait("L Ovary", DataType.Number)
             {
                 Description = "Left Ovary Measurements (mm)",
-                ValueType = (int)NumberValueTypes.NumberList,
+                ValueType = (int)NumberValueTypes.List,
                 MetaData = new TraitMetaData
                 {
                     NumericMetaData = TwoDigitMetaData,
@@ -270,7 +270,7 @@ namespace Galsanex.Model
             {
                 Name = "R Ovary",
                 Description = "Right Ovary Measurements (mm)",
-                ValueType = (int)NumberValueTypes.NumberList,
+                ValueType = (int)NumberValueTypes.List,
                 MetaData = new TraitMetaData
                 {
                     NumericMetaData = TwoDigitMetaData,
@@ -283,7 +283,7 @@ namespace Galsanex.Model
             public Trait LeftCyst { get;  } = new Trait("L Cyst", DataType.Number)
             {
                 Description = "Left uterine cyst measurements",
-                ValueType = (int)NumberValueTypes.NumberList,
+                ValueType = (int)NumberValueTypes.List,
                 MetaData = new TraitMetaData
                 {
                     NumericMetaData = TwoDigitMetaData  
@@ -292,7 +292,7 @@ namespace Galsanex.Model
             public Trait RightCyst { get;  } = new Trait("R Cyst", DataType.Number)
             {
                 Description = "Right uterine cyst measurements",
-                ValueType = (int)NumberValueTypes.NumberList,
+                ValueType = (int)NumberValueTypes.List,
                 MetaData = new TraitMetaData
                 {
                     NumericMetaData = TwoDigitMetaData
@@ -369,7 +369,7 @@ namespace Galsanex.Model
                 MetaData = new TraitMetaData()
                 {
                     DateMetaData = new DateTraitMetaData { AllowFutureDate = true, PreventPastDate = false, DefaultDateType =  DateTraitDefaultType.RecordedDate, IsRecordDate = true },
-                    InputScope = MetaData.InputScope.TimePickerSpinner
+                    InputScope = MetaData.InputScope.Date
                 }
             };
 
@@ -380,11 +380,11 @@ namespace Galsanex.Model
             public Trait GestationLength { get; } = new Trait("Gestation length", DataType.Date)
             {
                 Description = "Gestation length in days from last ovulation date",
-                ValueType = (int)DateTimeValueTypes.DateSpan,
+                ValueType = (int)DateTimeValueTypes.DateRange,
                 MetaData = new TraitMetaData()
                 {
                     DateMetaData = new DateTraitMetaData{ AllowFutureDate = true, PreventPastDate = false, DefaultDateType = DateTraitDefaultType.RecordedDate, IsRecordDate = true, MinDate = new DateTimeOffset(DateTime.Now.Year - 1, 1, 1, 0,0,0, TimeSpan.Zero),  },
-                    InputScope = MetaData.InputScope.TimePickerSpinner
+                    InputScope = MetaData.InputScope.Date
                 }
                 
             };
@@ -429,7 +429,7 @@ namespace Galsanex.Model
                 MetaData = new TraitMetaData()
                 {
                     DateMetaData = new DateTraitMetaData { AllowFutureDate = true, PreventPastDate = true, MinDate = new DateTimeOffset(DateTime.Now.Year, 1, 1, 0, 0, 0, TimeSpan.Zero), MaxDate = DateTimeOffset.MaxValue, IsRecordDate = true},
-                    InputScope = MetaData.InputScope.TimePickerSpinner
+                    InputScope = MetaData.InputScope.Date
                 }
             };
 
@@ -482,7 +482,7 @@ namespace Galsanex.Model
                 DataType = DataType.String,
                 MetaData = new TraitMetaData()
                 {
-                    InputScope = MetaData.InputScope.Email,
+                    InputScope = MetaData.InputScope.EmailNameOrAddress,
                     Icon = IconCodes.email
                 },
             };
@@ -494,7 +494,7 @@ namespace Galsanex.Model
                 DataType = DataType.String,
                 MetaData = new TraitMetaData()
                 {
-                    InputScope = MetaData.InputScope.Phone,
+                    InputScope = MetaData.InputScope.TelephoneNumber,
                     Icon = IconCodes.phone
                 },
             };
@@ -504,7 +504,7 @@ namespace Galsanex.Model
                 Description = "The street address",
                 MetaData = new TraitMetaData()
                 {
-                    InputScope = MetaData.InputScope.StreetAddress,
+                    InputScope = MetaData.InputScope.AddressStreet,
                 
                 }
                 };
@@ -514,7 +514,7 @@ namespace Galsanex.Model
                 Name = "City",
                 MetaData = new TraitMetaData()
                 {
-                    InputScope = MetaData.InputScope.Address,
+                    InputScope = MetaData.InputScope.AddressCity,
                 }
             };
 
@@ -523,7 +523,7 @@ namespace Galsanex.Model
                 Description = "State/Province/Region",
                 MetaData = new TraitMetaData()
                 {
-                    InputScope = MetaData.InputScope.AddressState,
+                    InputScope = MetaData.InputScope.AddressStateOrProvince,
                 }
             };
 
@@ -548,14 +548,14 @@ namespace Galsanex.Model
                 MetaData = new TraitMetaData()
                 {
                     DateMetaData = new DateTraitMetaData{ AllowFutureDate = false, PreventPastDate = false, DisplayAsTimeAgo = true, MinDate = new DateTimeOffset(1900, 1, 1, 0, 0, 0, TimeSpan.Zero),  },
-                    InputScope = MetaData.InputScope.TimePickerSpinner
+                    InputScope = MetaData.InputScope.Date
                 }
             };
 
             public Trait SecondaryNames { get; } = new Trait("Secondary Names", DataType.String)
             {
                 Description = "Optional secondary names/ids for the animal",
-                ValueType = (int)StringValueTypes.TextList,
+                ValueType = (int)StringValueTypes.List,
             };
 
             #endregion
@@ -674,7 +674,7 @@ namespace Galsanex.Model
                 SecondaryContacts = new Trait("Secondary Contacts", DataType.Link)
                     {
                         Description = "Optional secondary contact info for the animal",
-                        ValueType = (int)LinkValueTypes.Array,
+                        ValueType = (int)LinkValueTypes.List,
                         RelatedRecordTypeId = Forms.Contact.Id
                     }
                     .InitReserved(this, nameof(SecondaryContacts), (int)ReservedSortOrder.SecondaryNames, false, false,
@@ -738,7 +738,7 @@ namespace Galsanex.Model
                 NextEvent = new Trait("Next Event", DataType.Link)
                     {
                         Description = "Schedule a follow up event",
-                        ValueType = (int)LinkValueTypes.Array,
+                        ValueType = (int)LinkValueTypes.List,
                         RelatedRecordTypeId = Forms.Event.Id,
                         MetaData = new TraitMetaData()
                         {

@@ -62,7 +62,7 @@ public class AttachmentMigrationMonitoringService : IAttachmentMigrationMonitori
             // text.
             if (entity?.TotalAttachments is not null)
             {
-                banner.Update($"Attachment Migration Progress {entity.CopiedAttachments}/{entity.TotalAttachments}");
+                banner.Update($"Attachment Migration Progress {entity.CopiedAttachments}/{entity.TotalAttachments}", banner.Caption);
             }
         }
     }

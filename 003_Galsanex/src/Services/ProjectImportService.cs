@@ -72,7 +72,7 @@ public sealed class ProjectImportService : IProjectImportService
     /// <remarks>This field is resolved lazily from the IoC container the first time it is needed.</remarks>
     private IProjectRegistry? _projectRegistry;
 
-    private DorneBex.Licensing.Subscription.Interfaces.IAccountManager? _accountManager;
+    private Galsanex.Subscription.IAccountManager? _accountManager;
     /// <summary>
     /// Initializes a new instance of the ProjectImportService class, enabling project import operations and navigation
     /// within the application.
@@ -260,7 +260,7 @@ public sealed class ProjectImportService : IProjectImportService
 
         async Task CreateProjectToCloudAndRefreshHomeScreen(bool retry = false)
         {
-            var storageInspector = await DorneBex.DataSync.DataStorageInspector.GetProjectDatabaseInfo(new FileInfo(info.Filepath));
+            var storageInspector = await Galsanex.ViewModel.DataStorageInspector.GetProjectDatabaseInfo(new FileInfo(info.Filepath));
 
             // A retry after a Conflict always goes through recreation. This gives the user the
             // chance to pick a new project ID in place of the one that already exists in the
@@ -296,7 +296,7 @@ public sealed class ProjectImportService : IProjectImportService
     /// <param name="progress">An optional progress message to report the status of the recreation process to the user.</param>
     /// <returns>A task representing the asynchronous recreation operation. The task result contains the updated local storage
     /// information for the recreated project.</returns>
-    private async Task<LocalStorageInfo> RecreateProjectForCloudImport(DorneBex.DataSync.DataStorageInspector.ProjectDatabaseInfo databaseInfo, LocalStorageInfo info, IProjectManager storageManager, ProgressMessage progress)
+    private async Task<LocalStorageInfo> RecreateProjectForCloudImport(Galsanex.ViewModel.DataStorageInspector.ProjectDatabaseInfo databaseInfo, LocalStorageInfo info, IProjectManager storageManager, ProgressMessage progress)
     {
         try
         {
@@ -361,7 +361,7 @@ public sealed class ProjectImportService : IProjectImportService
         }
     }
 
-    private async Task RecreateProjectWithFullOperationsQueue(DorneBex.DataSync.DataStorageInspector.ProjectDatabaseInfo databaseInfo, LocalStorageInfo info, IProjectManager storageManager, ProgressMessage progress)
+    private async Task RecreateProjectWithFullOperationsQueue(Galsanex.ViewModel.DataStorageInspector.ProjectDatabaseInfo databaseInfo, LocalStorageInfo info, IProjectManager storageManager, ProgressMessage progress)
     {
         // Derives the backup path by replacing the file name inside the full path, so for
         // "C:/p/abc/site.db" the backup becomes "C:/p/abc/site-backup.db". Every occurrence of the
@@ -390,7 +390,7 @@ public sealed class ProjectImportService : IProjectImportService
 
         if (_accountManager == null)
         {
-            _accountManager = _application.Ioc.Get<DorneBex.Licensing.Subscription.Interfaces.IAccountManager>();
+            _accountManager = _application.Ioc.Get<Galsanex.Subscription.IAccountManager>();
         }
 
         var account = await _accountManager.RefreshActiveUserAccount();
@@ -401,7 +401,7 @@ public sealed class ProjectImportService : IProjectImportService
 
         // The queue is rebuilt with the current account as Administrator, so the recreated
         // operations are attributed to that user.
-        var projectUser = new AuthenticatedProjectUser(user, DorneBex.DataSync.Role.Administrator);
+        var projectUser = new AuthenticatedProjectUser(user, Galsanex.Storage.Role.Admin);
 
         await RecreateOperationsTableAndNotifyProgress(progress, databaseInfo, dbBackupPath, info.Filepath, projectUser).ConfigureAwait(false);
     }
@@ -416,13 +416,13 @@ public sealed class ProjectImportService : IProjectImportService
     {
         if (_accountManager == null)
         {
-            _accountManager = _application.Ioc.Get<DorneBex.Licensing.Subscription.Interfaces.IAccountManager>();
+            _accountManager = _application.Ioc.Get<Galsanex.Subscription.IAccountManager>();
         }
         var activeUser = await _accountManager.RefreshActiveUserAccount();
         var selectedAssignment = activeUser?.LicenseAssignments?.FirstOrDefault(x => x.IsSelected);
         // A user who is not signed in imports as the local user. A signed-in user becomes
         // Administrator of the imported project.
-        var projectUser = activeUser == null ? DorneBex.DataSync.Model.ProjectUser.LocalUser as DorneBex.DataSync.Model.IProjectUser : new AuthenticatedProjectUser(activeUser, DorneBex.DataSync.Role.Administrator) as DorneBex.DataSync.Model.IProjectUser;
+        var projectUser = activeUser == null ? Galsanex.Storage.Model.ProjectUser.LocalUser as Galsanex.Storage.IProjectUser : new AuthenticatedProjectUser(activeUser, Galsanex.Storage.Role.Admin) as Galsanex.Storage.IProjectUser;
 
         // A null or empty ID gets a freshly generated one. CreateNewProject passes an explicit ID
         // so that the re-import does not collide with the existing cloud project.
@@ -461,7 +461,7 @@ public sealed class ProjectImportService : IProjectImportService
 
         try
         {
-            var databaseInfo = await DorneBex.DataSync.DataStorageInspector.GetProjectDatabaseInfo(new FileInfo(filePath));
+            var databaseInfo = await Galsanex.ViewModel.DataStorageInspector.GetProjectDatabaseInfo(new FileInfo(filePath));
 
             if (_projectRegistry == null)
             {
@@ -576,13 +576,13 @@ public sealed class ProjectImportService : IProjectImportService
     /// operation will be stopped and an exception will be thrown.</param>
     /// <returns>A task that represents the asynchronous import operation. The task completes when the project has been
     /// successfully converted and imported.</returns>
-    private async Task ConvertDataStorageToGalsanexProject(FilePath filePath, LocalStorageInfo storageInfo, DorneBex.DataSync.Model.IProjectUser projectUser, ProgressMessage? msg, CancellationToken token)
+    private async Task ConvertDataStorageToGalsanexProject(FilePath filePath, LocalStorageInfo storageInfo, Galsanex.Storage.IProjectUser projectUser, ProgressMessage? msg, CancellationToken token)
     {
         _logger.LogInformation($"Converting data storage to galsanex project");
         var importer = new DorneBex.DataSync.IO.Import.ImportOrchestrator(new DorneBex.DataSync.IO.DataObjectImporterFactory(), _logger);
         using var transformService = new ProjectAwareCrsTransformService(
             _application.Ioc.Get<IProjectManager>(),
-            _application.Ioc.Get<DorneBex.Gis.CoordinateSystems.ISpatialReferenceDirectory>(),
+            _application.Ioc.Get<GARRINIX.CoordinateSystems.ISpatialReferenceDirectory>(),
             _logger,
             true);
         await using var importProvider = await DorneBex.DataSync.IO.Import.DataStorageImportableSourceProvider.Create(filePath, _application.Ioc.Get<Microsoft.Extensions.Logging.ILoggerFactory>(), transformService);
@@ -621,10 +621,10 @@ public sealed class ProjectImportService : IProjectImportService
     /// <param name="token">The cancellation token to observe while waiting for the task to complete.</param>
     /// <returns>A task that represents the asynchronous operations table recreation.</returns>
     private async Task RecreateOperationsTableAndNotifyProgress(ProgressMessage? progressMessage,
-        DorneBex.DataSync.DataStorageInspector.ProjectDatabaseInfo sourceDBInfo,
+        Galsanex.ViewModel.DataStorageInspector.ProjectDatabaseInfo sourceDBInfo,
         string sourceDbPath,
         string destinationDBPath,
-        DorneBex.DataSync.Model.IProjectUser projectUser,
+        Galsanex.Storage.IProjectUser projectUser,
         CancellationToken token = default)
     {
         // Reports progress for each table copied. Progress is the ratio Completed/Total, so 250 of

@@ -214,7 +214,7 @@ public class ProjectRegistry : IProjectRegistry
                 
                 try
                 {
-                    ProjectDatabaseInfo projectInfo = await DataStorageInspector.GetProjectDatabaseInfo(availableFileInfo);
+                    Galsanex.ViewModel.DataStorageInspector.ProjectDatabaseInfo projectInfo = await Galsanex.ViewModel.DataStorageInspector.GetProjectDatabaseInfo(availableFileInfo);
 
                     if (projectInfo.DatabaseType != StorageType.Project)
                     {
@@ -628,7 +628,7 @@ public class ProjectRegistry : IProjectRegistry
         return CurrentRegistryFilePath != oldPath;
     }
 
-    private void AccountManager_ActiveLicenseChanged(object? sender, AsyncEventArgs asyncEventArgs)
+    private void AccountManager_ActiveLicenseChanged(object? sender, EventArgs asyncEventArgs)
     {
         // Clear registered projects when the active user account has changed
         _projectsById = new ConcurrentDictionary<string, LocalStorageInfo>();

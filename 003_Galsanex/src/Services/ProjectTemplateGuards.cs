@@ -12,11 +12,11 @@ public static class ProjectTemplateGuards
     public static Task<bool> EnsureCanEditTemplate()
     {
         // A missing container or project manager passes null, which allows the edit.
-        var projectManager = Mvvm.Current?.Ioc?.Get<IProjectManager>();
+        var projectManager = System.Mvvm.Current?.Ioc?.Get<IProjectManager>();
         return EnsureCanEditTemplate(projectManager?.ActiveStorageInfo);
     }
 
-    public static async Task<bool> EnsureCanEditTemplate(DorneBex.DataSync.LocalStorageInfo? storageInfo)
+    public static async Task<bool> EnsureCanEditTemplate(Galsanex.Storage.LocalStorageInfo? storageInfo)
     {
         // Null storage info, or an empty or whitespace template id, counts as not synced and
         // allows the edit.

@@ -46,7 +46,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     private const int PdfRasterizeDpi = 150;
     private const int PdfRasterizeMaxDimension = 5000;
 
-    private DorneBex.Gis.CoordinateSystems.ISpatialReferenceServices SpatialReferenceServices => App.Ioc.Get<DorneBex.Gis.CoordinateSystems.ISpatialReferenceServices>();
+    private GARRINIX.CoordinateSystems.ISpatialReferenceServices SpatialReferenceServices => App.Ioc.Get<GARRINIX.CoordinateSystems.ISpatialReferenceServices>();
     private IPdfRasterizer PdfRasterizer => App.Ioc.Get<IPdfRasterizer>();
 
     private readonly List<string> _deviceRequestsInPlayForThisDevice = new();
@@ -55,7 +55,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     private readonly SemaphoreSlim _cacheUpdateSemaphore = new(1, 1);
 
     public ReferenceLayerManager(IApplication app, IMapLayerService mapLayerService, ILocations locations, ISynchronizationController synchronizationController,
-        DorneBex.Core.IMachineIdProvider machineIdProvider, ILogger logger,
+        Galsanex.Services.IMachineIdProvider machineIdProvider, ILogger logger,
         IProjectManager storageManager, IFilePickerService filePickerService, IGeoreferencedImageWriter georeferencedImageWriter,
         IMapCoordinateProjector mapCoordinateProjector)
     {

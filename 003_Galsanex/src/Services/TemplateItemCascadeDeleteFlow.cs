@@ -6,7 +6,7 @@ using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
-using IoCActions = DorneBex.Mvvm.Notification.NotificationAction;
+using IoCActions = Mvvm.Core.Notification.NotificationAction;
 
 namespace Galsanex.Services;
 
@@ -50,7 +50,7 @@ public static class TemplateItemCascadeDeleteFlow
     {
         // With no Mvvm container or project manager, storage info is null and the overload returns
         // HandledLocally.
-        var activeStorageInfo = Mvvm.Current?.Ioc?.Get<IProjectManager>()?.ActiveStorageInfo;
+        var activeStorageInfo = System.Mvvm.Current?.Ioc?.Get<IProjectManager>()?.ActiveStorageInfo;
         return TryRunAsync(activeStorageInfo, itemType, itemDtoId, logger);
     }
 
@@ -63,7 +63,7 @@ public static class TemplateItemCascadeDeleteFlow
     /// <param name="logger">Optional logger for failure diagnostics.</param>
     /// <returns>Outcome describing how the caller should proceed.</returns>
     public static async Task<CascadeFlowOutcome> TryRunAsync(
-        DorneBex.DataSync.LocalStorageInfo? storageInfo,
+        Galsanex.Storage.LocalStorageInfo? storageInfo,
         TemplateItemType itemType,
         string itemDtoId,
         ILogger? logger = null)
@@ -79,7 +79,7 @@ public static class TemplateItemCascadeDeleteFlow
         }
 
         // We can't preview impact if the user is offline
-        var accountManager = System.Mvvm.Current?.Ioc?.Get<DorneBex.Licensing.Subscription.Interfaces.IAccountManager>();
+        var accountManager = System.Mvvm.Current?.Ioc?.Get<Galsanex.Subscription.IAccountManager>();
         // A missing account manager or account counts as offline, so the user gets the same
         // warning and the caller must not delete locally.
         if (accountManager is null
@@ -93,7 +93,7 @@ public static class TemplateItemCascadeDeleteFlow
         }
 
         // Confirm if we should fan out the change
-        var cloudProjectManager = Mvvm.Current?.Ioc?.Get<ICloudProjectManager>();
+        var cloudProjectManager = System.Mvvm.Current?.Ioc?.Get<ICloudProjectManager>();
         // Reached only after the online check passes, so a missing registration is logged without
         // a user warning.
         if (cloudProjectManager is null)

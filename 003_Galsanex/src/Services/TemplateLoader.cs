@@ -72,25 +72,25 @@ public class TemplateLoader : ITemplateLoader
         return options;
     }
 
-    public static DorneBex.DataSync.Template.ProjectTemplate GetUtilitySample()
+    public static Galsanex.Storage.Template.ProjectTemplate GetUtilitySample()
     {
         var sample = DeserializeTemplate(Resources.Utilities_Standard);
         return sample;
     }
 
-    public static DorneBex.DataSync.Template.ProjectTemplate GetIrrigationSample()
+    public static Galsanex.Storage.Template.ProjectTemplate GetIrrigationSample()
     {
         var sample = DeserializeTemplate(Resources.Irrigation_Standard);
         return sample;
     }
 
-    public static DorneBex.DataSync.Template.ProjectTemplate GetTreeSample()
+    public static Galsanex.Storage.Template.ProjectTemplate GetTreeSample()
     {
         var sample = DeserializeTemplate(Resources.Tree_Survey_example);
         return sample;
     }
 
-    public static DorneBex.DataSync.Template.ProjectTemplate GetWaterUtilitiesSample()
+    public static Galsanex.Storage.Template.ProjectTemplate GetWaterUtilitiesSample()
     {
         var sample = DeserializeTemplate(Resources.Water_Utilities_example);
         return sample;
@@ -100,10 +100,10 @@ public class TemplateLoader : ITemplateLoader
     /// Built-in samples are embedded as UTF-8 JSON bytes and are parsed again on every call, so
     /// each caller gets its own template object.
     /// </summary>
-    private static DorneBex.DataSync.Template.ProjectTemplate DeserializeTemplate(byte[] templateBytes)
+    private static Galsanex.Storage.Template.ProjectTemplate DeserializeTemplate(byte[] templateBytes)
     {
         var json = System.Text.Encoding.UTF8.GetString(templateBytes);
-        var template = DorneBex.DataSync.Template.ProjectTemplate.Deserialize(json);
+        var template = Galsanex.Storage.Template.ProjectTemplate.Deserialize(json);
         return template;
     }
 

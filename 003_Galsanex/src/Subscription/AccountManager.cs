@@ -62,6 +62,8 @@ namespace Galsanex.Subscription
 
         public IReadOnlyDictionary<TargetProduct, ILicenseAssignmentManager> LicenseAssignmentManagers { get; }
 
+        public ILicenseAssignmentManager PrimaryLicenseManager => LicenseAssignmentManagers[_settings.PrimaryProduct];
+
         public async Task<bool> HasScopeAsync(LicenseScope scope)
         {
             var account = await RefreshActiveUserAccount();

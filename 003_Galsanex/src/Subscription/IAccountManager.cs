@@ -89,6 +89,11 @@ namespace Galsanex.Subscription
         IReadOnlyDictionary<TargetProduct, ILicenseAssignmentManager> LicenseAssignmentManagers { get; }
 
         /// <summary>
+        /// The licence assignment manager of the settings' primary product.
+        /// </summary>
+        ILicenseAssignmentManager PrimaryLicenseManager { get; }
+
+        /// <summary>
         /// Whether the selected licence of the active user grants the scope.
         /// </summary>
         Task<bool> HasScopeAsync(LicenseScope scope);

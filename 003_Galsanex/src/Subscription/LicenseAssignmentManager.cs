@@ -25,6 +25,10 @@ namespace Galsanex.Subscription
 
         public TargetProduct TargetProduct { get; }
 
+        public LicenseAssignment SelectedLicense =>
+            _accountManager.ActiveAccount?.LicenseAssignments?.FirstOrDefault(a => a.IsSelected && a.TargetProduct == TargetProduct)
+            ?? _accountManager.ActiveAccount?.LicenseAssignments?.FirstOrDefault(a => a.IsSelected);
+
         public event EventHandler<SelectedLicenseChangedEventArgs> SelectedLicenseChanged;
 
         public event EventHandler<AcquireLicenseEventArgs> AcquireLicenseCompleted;

@@ -37,7 +37,7 @@ public sealed class AddOrManageRtkProviderOption : RtkProviderOption
         // Blank or whitespace-only settings count as having no profiles.
         if (!string.IsNullOrWhiteSpace(serializedNtripProfiles))
         {
-            var settings = serializedNtripProfiles.DeserializeNtripSettings();
+            var settings = NtripSettingsExtensions.DeserializeNtripSettings(serializedNtripProfiles);
 
             if (settings.Profiles?.Count > 0)
             {

@@ -5,7 +5,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using Galsanex.Storage.Data;
-using Microsoft.Datasync.Client.Model;
 using Microsoft.Extensions.Logging;
 using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;

@@ -196,7 +196,7 @@ public abstract class EditControlViewModel : ViewModelBase
 
         switch (type)
         {
-            case StringValueTypes.Text:
+            case StringValueTypes.Default:
                 list.Add(new DefaultValueMetaDataOptions(trait, []));
                 return list;
             case StringValueTypes.PickList:

@@ -19,7 +19,7 @@ public partial class EditProjectPositionViewModel : ScreenViewModel<EditProjectP
 
     private readonly IProjectManager _projectManager;
 
-    public EditProjectPositionViewModel(IProjectManager projectManager, ILoggerFactory loggerFactory) : base(loggerFactory)
+    public EditProjectPositionViewModel(IProjectManager projectManager, ILoggerFactory loggerFactory) : base(loggerFactory.CreateLogger<EditProjectPositionViewModel>())
     {
         _projectManager = projectManager;
     }
@@ -88,7 +88,7 @@ public partial class EditProjectPositionViewModel : ScreenViewModel<EditProjectP
         {
             Logger.LogError(ex, "Failed to save the project position");
             // Retry goes through the command, so it runs only if CanSave still holds at that time.
-            await ToastNotification.ShowError(StringResources.ProjectPosition_SaveFailed, action: NotificationAction.ForAction(() => SaveCommand.Execute(null), StringResources.Retry)).ConfigureAwait(true);
+            await ToastNotification.ShowError(StringResources.ProjectPosition_SaveFailed, notificationAction: NotificationAction.ForAction(() => SaveCommand.Execute(null), StringResources.Retry)).ConfigureAwait(true);
         }
         finally
         {

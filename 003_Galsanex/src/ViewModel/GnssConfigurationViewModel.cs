@@ -400,7 +400,7 @@ namespace Galsanex.ViewModel
         }
 
         public AppIcon RtkToggleButtonIcon => NtripProfile?.IsConnected == true ||
-                                              _rtkApiClient.ActiveSession?.State is NtripState.Streaming or NtripState.Joined
+                                              _rtkApiClient.ActiveSession?.State is NtripState.CorrectionsApplied or NtripState.Joined
             ? AppIcon.Loop
             : !SupportsRtk
                 ? AppIcon.Info
@@ -1252,7 +1252,7 @@ namespace Galsanex.ViewModel
             sb.Append(
                 StringResources.Gnss_ExternalDeviceHelp);
 
-            await UserNotification.ShowSuccess(message: sb.ToString(), title: StringResources.Gnss_ConnectionHelp);
+            await UserNotification.ShowSuccess(message: sb.ToString(), caption: StringResources.Gnss_ConnectionHelp);
         }
 
         public bool RtkConnected
@@ -1261,7 +1261,7 @@ namespace Galsanex.ViewModel
             {
                 // A subscription session counts as connected while streaming or joined, whether or
                 // not a caster profile is connected.
-                if (_rtkApiClient.ActiveSession?.State is NtripState.Streaming or NtripState.Joined)
+                if (_rtkApiClient.ActiveSession?.State is NtripState.CorrectionsApplied or NtripState.Joined)
                 {
                     return true;
                 }
@@ -1327,7 +1327,7 @@ namespace Galsanex.ViewModel
         /// </summary>
         private async Task ToggleJuniperRtkStreaming()
         {
-            if (_rtkApiClient.ActiveSession?.State is NtripState.Streaming or NtripState.Joined or NtripState.Connecting)
+            if (_rtkApiClient.ActiveSession?.State is NtripState.CorrectionsApplied or NtripState.Joined or NtripState.Connecting)
             {
                 Logger.LogInformation("Stopping the RTK subscription correction stream");
                 await _rtkApiClient.StopCorrectionStream();

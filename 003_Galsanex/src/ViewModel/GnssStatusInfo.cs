@@ -186,7 +186,7 @@ namespace Galsanex.ViewModel
                 return;
             }
             
-            if (nmea.NmeaProcessor.EstimatedUpdateRate != ReceiverUpdateRates.Unknown)
+            if (nmea.NmeaProcessor.EstimatedUpdateRate != ReceiverUpdateRates.Zero)
             {
                 UpdateStatusItem(StringResources.UpdateRate, nmea.NmeaProcessor.EstimatedUpdateRate.AsHemisphereString() + Unit.Hertz.ShortDisplay);
             }
@@ -208,7 +208,7 @@ namespace Galsanex.ViewModel
 
             var displayQuality = fixQuality switch {
                 FixQuality.RTK or FixQuality.RTKFloat when nmea is IGnssReceiverGeoLocator { Receiver: HemisphereReceiver receiver } &&
-                                                       receiver.ActiveCorrectionSource is CorrectionSourceType.SBAS or CorrectionSourceType.VirtualStation 
+                                                       receiver.ActiveCorrectionSource is CorrectionSourceType.SBAS or CorrectionSourceType.ATLAS 
                         => $"{receiver.ActiveCorrectionSource.ToDisplayString()}{(fixQuality == FixQuality.RTK ? " Converged" : " Converging")}",
                 FixQuality.RTK or FixQuality.RTKFloat when _rtkClient.ActiveSession?.IsVirtualRtk == true 
                         => $"{fixQuality.ToDisplayString()} (virtual)",
@@ -305,12 +305,12 @@ namespace Galsanex.ViewModel
         {
             switch (state)
             {
-                case NtripState.None:
+                case NtripState.Inactive:
                 case NtripState.Disconnected:
                     return "Disconnected";
                 case NtripState.Connecting:
                     return "Connecting...";
-                case NtripState.Data:
+                case NtripState.CorrectionsApplied:
                     // In the data state, only an RTK fixed solution shows datum or mountpoint
                     // details; any other quality reads as applying corrections.
                     var displayStream = receiver.FixQuality switch {
@@ -326,7 +326,7 @@ namespace Galsanex.ViewModel
         private string GetRtkFixStatus(IGnssReceiver receiver)
         {
             if (_rtkClient.ActiveSession?.DatumSpecification is { } datum && 
-                _rtkClient.ActiveSession?.State == NtripState.Data)
+                _rtkClient.ActiveSession?.State == NtripState.CorrectionsApplied)
             {
                 // When the datum and realization match, the epoch tells them apart, for example "X
                 // (2010.0)".

@@ -78,7 +78,7 @@ namespace Galsanex.ViewModel
                             await ToastNotification.ShowWarning(StringResources.Bluetooth_FailedToConnect);
                             _logger.LogWarning(ex, "Exception while natively discovering bluetooth devices.");
                             break;
-                        case BluetoothDiscoveryResultError.Disabled:
+                        case BluetoothDiscoveryResultError.BluetoothDisabled:
                             await ToastNotification.ShowWarning(StringResources.Bluetooth_Disabled);
                             break;
                         case BluetoothDiscoveryResultError.AlreadyConnected:

@@ -668,7 +668,7 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
         {
           Description = Galsanex.Properties.StringResources.FieldType_MultiIntegerDescription
         };
-      case TraitValueTypes.NumberValueTypes.SequenceNumber:
+      case TraitValueTypes.NumberValueTypes.Sequence:
         return new NewTraitSetupViewModel(DataType.Number, arg.ToDisplayTypeName(), (int)arg, false,
           TraitDataTypeFilters.Numeric, TraitDataTypeFilters.Advanced)
         {

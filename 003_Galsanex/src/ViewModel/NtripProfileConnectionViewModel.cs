@@ -182,7 +182,7 @@ public class NtripProfileConnectionViewModel : ViewModelBase
 
         // While corrections flow, RTK fixed or float is shown in preference to the generic applied
         // text.
-        if (Receiver.NtripController.State == NtripState.Communicating)
+        if (Receiver.NtripController.State == NtripState.CorrectionsApplied)
         {
             // Check if RTK is being used
             var fixQuality = Receiver.FixQuality;
@@ -200,6 +200,6 @@ public class NtripProfileConnectionViewModel : ViewModelBase
 
         // Both the connected and communicating states count as connected for this profile.
         IsConnected = Receiver.NtripController.State == NtripState.Connected ||
-                      Receiver.NtripController.State == NtripState.Communicating;
+                      Receiver.NtripController.State == NtripState.CorrectionsApplied;
     }
 }

@@ -21,7 +21,7 @@ public class OnlineTemplateOption : TemplateOption {
     public static TemplateGallery? TemplateGallery { get; set; }
 
     public OnlineTemplateOption(OnlineTemplate template)
-        : base(template.Name, (DorneBex.Mvvm.AppIcon)template.Icon, TemplateType.Predefined) {
+        : base(template.Name, (AppIcon)template.Icon, TemplateType.Predefined) {
 
         // The "d" format uses the current culture's short date pattern.
         var date = DateTimeOffset.FromUnixTimeSeconds(template.UnixTime);

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using DorneBex.Mvvm.ViewModel;
+using Mvvm.Core.ViewModel;
 using Galsanex.Properties;
 
 namespace Galsanex.ViewModel;
@@ -9,6 +10,16 @@ public class PasswordViewModel : ViewModelBase {
     private string? _password;
     private bool _showPassword;
     private bool _disablePasswordValidation = false;
+
+    public PasswordViewModel() {
+        // Each change of a field's validation errors is passed on as that field's validation.
+        ErrorsChanged += (_, e) => PropertyValidated?.Invoke(this, new PropertyValidatedEventArgs(e.PropertyName));
+    }
+
+    /// <summary>
+    /// Raised when the errors of Password or ConfirmPassword change.
+    /// </summary>
+    public event EventHandler<PropertyValidatedEventArgs>? PropertyValidated;
 
     [Password]
     public string? Password {

@@ -13,6 +13,7 @@ namespace Galsanex.ViewModel
    public class RecordColumnPath
    {
       protected const string TraitPathSeparator = "|";
+      public const string TraitDelimiter = TraitPathSeparator;
 
       private string? _displayPath;
       private RecordColumnPath? _next;

@@ -17,6 +17,31 @@ namespace Galsanex.ViewModel
       private bool _subscribedToRenderer = false;
       private string? _displayValue;
 
+      /// <summary>
+      /// A cell of a row under one column header. The value provider gives the display value the
+      /// cell starts with and the raw value; recordData is null for columns with no trait data.
+      /// </summary>
+      public RecordDataCellViewModel(RecordRowData parent, RecordDataColumnHeader header, RecordData? recordData, ITraitDataValueProvider valueProvider)
+      {
+         Parent = parent;
+         Header = header;
+         RecordData = recordData!;
+         TraitData = recordData?.TraitData;
+         _valueProvider = valueProvider;
+         _displayValue = valueProvider.DisplayValue;
+
+         // A link cell shows the target's name, so it follows renames of the target record.
+         if (TraitData is LinkTraitData { TargetRecord: not null } linkTraitData)
+         {
+            linkTraitData.TargetRecord.Updated += OnLinkUpdated;
+         }
+      }
+
+      /// <summary>
+      /// A cell with nothing to display is left out of the visible cells.
+      /// </summary>
+      public bool ShowData => !string.IsNullOrWhiteSpace(_displayValue);
+
       public object? RawValue
       {
          get { return _valueProvider.GetRawValue(); }
@@ -102,7 +127,7 @@ namespace Galsanex.ViewModel
             }
 
             // Creates the renderer lazily without loading it; LoadViewModelAsync loads it later.
-            return _viewModel ??= TraitDataRenderer.Create(RecordData, Parent.Storage, focusable: true);
+            return _viewModel ??= TraitDataRenderer.Create(RecordData, Parent.Storage, live: true);
          }
          // The getter fills the field without raising PropertyChanged, but the setter raises it.
          set { SetProperty(ref _viewModel, value); }

@@ -8,6 +8,7 @@ using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.ViewModel;
 
@@ -63,7 +64,7 @@ public class RecordDataColumnHeader
         , AppIcon? icon
         , RecordColumnPath? relatedTraitPath = null
         , int? explodedIndex = null)
-        : base(key: trait
+        : base(action: (Func<MenuItem<Trait>, Task>)null, key: trait
             , text: displayName ?? GetDisplayName(type, trait, relatedTraitPath)
         )
     {
@@ -275,7 +276,7 @@ public class RecordDataColumnHeader
         RecordData? result = null;
         if (this.Path != null)
         {
-            TraitData.LinkTraitData? linkTraitData;
+            LinkTraitData? linkTraitData;
             var currentColumn = this.Path.First;
             RecordData? currentRecordData = null;
             Record currentRecord = root;
@@ -298,7 +299,7 @@ public class RecordDataColumnHeader
                 // A link is followed only when another node remains and the data really is
                 // LinkTraitData. A non-link node in the middle keeps the same record for the next
                 // step.
-                if (currentColumn != null && currentTrait.DataType == DataType.Link && (linkTraitData = currentRecordData.TraitData as TraitData.LinkTraitData) != null)
+                if (currentColumn != null && currentTrait.DataType == DataType.Link && (linkTraitData = currentRecordData.TraitData as LinkTraitData) != null)
                 {
                     if ((currentRecord = await linkTraitData.FetchTargetRecord()) == null)
                     {
@@ -676,7 +677,7 @@ public class RecordDataColumnHeader
                 var recordTraitIds = recordTypeTrait.TraitId;
                 // Single throws unless the record type has exactly one entry for this trait id. A
                 // missing record type makes relatedTo null and ends in InvalidOperationException.
-                var relatedTo = recordType?.Traits.Single(r => r.TraitId == recordTraitIds)
+                var relatedTo = (recordType == null ? null : await recordType.FetchRecordTypeTraits())?.Single(r => r.TraitId == recordTraitIds)
                     .RelatedTo;
                 if (relatedTo == null)
                 {
@@ -684,7 +685,7 @@ public class RecordDataColumnHeader
                 }
                 // The RelatedTo trait ids are joined with the identifier delimiter and resolved
                 // into a linked path. That path is then wrapped with the root trait id at index 0.
-                var recordTypeTraitPath = await ToColumnPath(string.Join(TraitData.TraitDataConstants.IdentifierDelimiter.ToString(), relatedTo.Select(t => t.TraitId))
+                var recordTypeTraitPath = await ToColumnPath(string.Join(RecordColumnPath.TraitDelimiter, relatedTo.Select(t => t.TraitId))
                     , storage);
                 var relatedTraitPath = new RecordColumnPath(recordTypeTraitPath.Last.Trait
                     , recordTypeTraitPath.First
@@ -753,17 +754,8 @@ public class RecordDataColumnHeader
                     default:
                         w = 2d;
                         break;
-                    case TraitValueTypes.StringValueTypes.AlphaAndPunctuation:
-                        w = 0.65d;
-                        break;
-                    case TraitValueTypes.StringValueTypes.NumericTrailingAlpha:
-                        w = 3;
-                        break;
-                    case TraitValueTypes.StringValueTypes.Paragraph:
+                    case TraitValueTypes.StringValueTypes.MultilineText:
                         w = 2.5;
-                        break;
-                    case TraitValueTypes.StringValueTypes.AlphaNumeric:
-                        w = 1.0d;
                         break;
                 }
 
@@ -773,7 +765,7 @@ public class RecordDataColumnHeader
                     ? 0.75d
                     : 0.5; //truncated
                 break;
-            case DataType.Choice:
+            case DataType.SelectList:
                 w = trait.MetaData?.Abbreviation == null
                     ? 1.0d
                     : 0.65d; //truncated
@@ -786,15 +778,6 @@ public class RecordDataColumnHeader
             case DataType.DateTime:
                 switch ((TraitValueTypes.DateTimeValueTypes?)trait.ValueType)
                 {
-                    case TraitValueTypes.DateTimeValueTypes.Time:
-                        w = 0.75d;
-                        break;
-                    case TraitValueTypes.DateTimeValueTypes.DateShortDash:
-                    case TraitValueTypes.DateTimeValueTypes.DateShort:
-                    case TraitValueTypes.DateTimeValueTypes.DateMedium:
-                    case TraitValueTypes.DateTimeValueTypes.DateTimeFractionalSeconds:
-                    case TraitValueTypes.DateTimeValueTypes.DateTimeSeconds:
-                    case TraitValueTypes.DateTimeValueTypes.TimestampIso8601:
                     default:
                         w = 1.25;
                         break;
@@ -807,7 +790,6 @@ public class RecordDataColumnHeader
             case DataType.Link:
                 w = 1.6;
                 break;
-            case DataType.Note:
             case DataType.Attachment:
                 w = 2.0d;
                 break;
@@ -906,7 +888,7 @@ public class RecordDataColumnHeader
         var trait = recordTypeTrait.Trait
             ?? await storage.LookupAsync<Trait>(recordTypeTrait.TraitId!);
 
-        await AddSubsectionColumns(storage, headers, trait, recordTypeTrait.Abbreviation);
+        await AddSubsectionColumns(storage, headers, trait, trait.MetaData?.Abbreviation);
     }
 
     /// <summary>
@@ -1032,7 +1014,7 @@ public class RecordDataColumnHeader
                 storage.Logger.LogWarning("Header for exports should not use both includeAllRecordTypeTraits and filterByColumn to avoid duplicates & unnecessary overhead");
             }
 
-            foreach (var recordTypeTrait in rootRecordType.Traits)
+            foreach (var recordTypeTrait in await rootRecordType.FetchRecordTypeTraits())
             {
                 // Record type traits that already have a header from the explicit columns are
                 // skipped.

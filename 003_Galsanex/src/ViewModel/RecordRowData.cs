@@ -71,7 +71,7 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
             {
                 return Result.SearchQuery.SortOption.Value switch
                 {
-                    SortOption.Date => RowKey.Date.LocalDateTime,
+                    SortOption.RecordDate => RowKey.Date.LocalDateTime,
                     SortOption.Created => RowKey.LocalCreated.LocalDateTime,
                     SortOption.Updated => RowKey.LocalUpdated.LocalDateTime,
                     SortOption.User => RowKey.Date.LocalDateTime,
@@ -312,6 +312,83 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
 
         var rowValues = await CreateRowAsync().ConfigureAwait(false);
         return rowValues;
+    }
+
+    /// <summary>
+    /// Builds one text and one cell per header. Record columns read the record itself; a trait
+    /// column takes the record's data for its trait, a related trait column the data found along
+    /// its path; an exploded column shows one part of a geometry, the WKT column its shape text.
+    /// With loadCells the cells' renderers are loaded as well.
+    /// </summary>
+    public async Task<List<string>> CreateRowAsync(bool loadCells = true)
+    {
+        var row = BlankRow(Headers);
+        var cells = new List<RecordDataCellViewModel>(Headers.Count);
+        var recordData = await RowKey.FetchRecordData().ConfigureAwait(false);
+        _traitData.Clear();
+
+        for (var i = 0; i < Headers.Count; i++)
+        {
+            var header = Headers[i];
+            RecordData? data = header.Type switch
+            {
+                RecordColumnHeaderType.Trait or RecordColumnHeaderType.ExplodedTrait => recordData.FirstOrDefault(d => d.Trait?.Id == header.Trait?.Id),
+                RecordColumnHeaderType.RelatedTrait => await header.GetValue(Storage, RowKey).ConfigureAwait(false),
+                _ => null
+            };
+
+            ITraitDataValueProvider provider;
+            switch (header.Type)
+            {
+                case RecordColumnHeaderType.RecordName:
+                    provider = CreateValueProvider(RowKey.Name);
+                    break;
+                case RecordColumnHeaderType.Date:
+                    provider = CreateValueProvider(SortDate?.ToString("g"), SortDate);
+                    break;
+                case RecordColumnHeaderType.User:
+                    provider = CreateValueProvider((await RowKey.FetchOwnedBy().ConfigureAwait(false))?.Name);
+                    break;
+                case RecordColumnHeaderType.RecordMetaData:
+                    provider = CreateValueProvider(header.ExplodedIndex switch
+                    {
+                        RecordMetaDataExplodedIndex.NameIndex => RowKey.Name,
+                        RecordMetaDataExplodedIndex.IdIndex => RowKey.Id,
+                        RecordMetaDataExplodedIndex.CreatedIndex => RowKey.LocalCreated.LocalDateTime.ToString("g"),
+                        RecordMetaDataExplodedIndex.UpdatedIndex => RowKey.LocalUpdated.LocalDateTime.ToString("g"),
+                        _ => null
+                    });
+                    break;
+                case RecordColumnHeaderType.ExplodedTrait when data is RecordData<GeoSpatialTraitData> geoData:
+                    var value = header.IsWktHeader()
+                        ? GetWktValue(geoData.TraitData)
+                        : await TraitDataRenderer.GetExplodedTraitValue(geoData, header.ExplodedIndex!.Value, Storage).ConfigureAwait(false);
+                    provider = GetTraitDataProvider(header.ExplodedIndex!.Value, geoData, value);
+                    break;
+                default:
+                    provider = GetTraitDataProvider(data, data?.DisplayValue);
+                    break;
+            }
+
+            row[i] = provider.DisplayValue;
+            if (data is not null)
+            {
+                _traitData[header] = (data, provider);
+            }
+
+            cells.Add(new RecordDataCellViewModel(this, header, data, provider));
+        }
+
+        Cells = cells;
+        if (loadCells)
+        {
+            foreach (var cell in cells)
+            {
+                await cell.LoadViewModelAsync().ConfigureAwait(false);
+            }
+        }
+
+        return row;
     }
 
     /// <summary>

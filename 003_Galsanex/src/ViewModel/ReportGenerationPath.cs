@@ -1,7 +1,6 @@
 using DorneBex.DataSync.CloudSync;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Query;
-using Microsoft.Datasync.Client.Http;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
@@ -76,7 +75,7 @@ namespace Galsanex.ViewModel
         {
             var quickFilter = new QuickFilter()
             {
-                Query = new RecordQuery() { Descending = true, SortOption = DorneBex.DataSync.SortOption.Modified }
+                Query = new RecordQuery() { Descending = true, SortOption = Galsanex.Storage.SortOption.Updated }
             };
 
             var generation = new ReportGenerationPath(quickFilter)

@@ -99,9 +99,9 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 		return _decoratee.SyncUserTable(token);
 	}
 
-	public Task SynchronizeAsync(CancellationToken? token)
+	public Task SynchronizeAsync()
 	{
-		return _decoratee.SynchronizeAsync(token);
+		return _decoratee.SynchronizeAsync();
 	}
 
 	public Task PullTable<T>() where T : GalsanexData
@@ -109,9 +109,44 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 		return _decoratee.PullTable<T>();
 	}
 
-	public Task Push(CancellationToken? token)
+	public Task Push()
 	{
-		return _decoratee.Push(token);
+		return _decoratee.Push();
+	}
+
+	public void UpdateSyncingPaused(bool syncingPaused)
+	{
+		_decoratee.UpdateSyncingPaused(syncingPaused);
+	}
+
+	public Task Open(LocalStorageInfo info, IProjectUser currentUser)
+	{
+		return _decoratee.Open(info, currentUser);
+	}
+
+	public Task Create(LocalStorageInfo info, IProjectUser currentUser, ProjectTemplate template = null, bool isEmpty = false)
+	{
+		return _decoratee.Create(info, currentUser, template, isEmpty);
+	}
+
+	public void Close()
+	{
+		_decoratee.Close();
+	}
+
+	public Task<IReadOnlyCollection<TraitDataBase>> GetTraitDatas(RecordTypeTrait recordTypeTrait)
+	{
+		return _decoratee.GetTraitDatas(recordTypeTrait);
+	}
+
+	public Task<IReadOnlyCollection<Record>> GetChildRecords(Record record, bool recurse = false)
+	{
+		return _decoratee.GetChildRecords(record, recurse);
+	}
+
+	public void ExecuteNonQuery(string sql, Dictionary<string, object> parameters = null)
+	{
+		_decoratee.ExecuteNonQuery(sql, parameters);
 	}
 
 	public Task PushAttachments(bool deleteLocalCopyAfterUpload)
@@ -305,7 +340,7 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 		return _decoratee.GetSettings(primaryKey);
 	}
 
-	public Task<IEnumerable<(T, string SecondaryKey)>> GetSettings<T>(string primaryKey)
+	public Task<IEnumerable<(T value, string secondaryKey)>> GetSettings<T>(string primaryKey)
 	{
 		return _decoratee.GetSettings<T>(primaryKey);
 	}
@@ -527,12 +562,49 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 		return _decoratee.GetRelatedRecordTypes(recordType);
 	}
 
+	IDebugLogger ITemplateStorage.Logger => ((ITemplateStorage)_decoratee).Logger;
+
+	public Task<IReadOnlyCollection<RecordType>> GetRootForms()
+	{
+		return _decoratee.GetRootForms();
+	}
+
+	public Task<IReadOnlyList<RecordType>> GetForms()
+	{
+		return _decoratee.GetForms();
+	}
+
+	public Task<IReadOnlyCollection<RecordType>> GetChildForms(RecordType recordType, bool recurse = false)
+	{
+		return _decoratee.GetChildForms(recordType, recurse);
+	}
+
+	public Task<IReadOnlyCollection<RecordType>> GetChildForms(string formId, bool recurse = false)
+	{
+		return _decoratee.GetChildForms(formId, recurse);
+	}
+
+	public Task<IReadOnlyCollection<RecordType>> GetLeafForms(RecordType recordType)
+	{
+		return _decoratee.GetLeafForms(recordType);
+	}
+
+	public Task<IReadOnlyCollection<RecordType>> GetChildFormsWithRelationship(RecordType recordType, RecordType relatedRecordType)
+	{
+		return _decoratee.GetChildFormsWithRelationship(recordType, relatedRecordType);
+	}
+
+	public Task<IReadOnlyCollection<RecordType>> GetRelatedForms(RecordType recordType)
+	{
+		return _decoratee.GetRelatedForms(recordType);
+	}
+
 	public Task<IReadOnlyCollection<RecordTypeTrait>> GetExternalRelationships(RecordType recordType)
 	{
 		return _decoratee.GetExternalRelationships(recordType);
 	}
 
-	public Task<(IReadOnlyList<RecordType> RecordTypesUsed, IReadOnlyList<RecordTypeTrait> RelationshipTraitsUsed)> GetRelationships(RecordType recordType)
+	public Task<(IReadOnlyList<RecordType> RelatedForms, IReadOnlyList<RecordTypeTrait> ReferencedFormTraits)> GetRelationships(RecordType recordType)
 	{
 		return _decoratee.GetRelationships(recordType);
 	}

@@ -19,6 +19,10 @@ public interface ICoordinateSystemsCache : IAsyncDisposable
 	Task<IEnumerable<CoordinateSystem>> Search(string text, bool filterGeographic,
 		bool filterGeocentric = false, bool filterProjected = false);
 	Task<IEnumerable<IRecentSridInfo>> GetRecent();
+	/// <summary>
+	/// The most recent entries, at most <paramref name="limit"/>.
+	/// </summary>
+	Task<IEnumerable<IRecentSridInfo>> GetRecent(int limit);
 	Task Close();
 	Task UpdateRecent(IRecentSridInfo recentlyUsed);
 }

@@ -8,6 +8,7 @@ namespace GARRINIX.CoordinateSystems;
 /// </summary>
 public interface ISpatialReferenceDirectory
 {
+	ICoordinateSystemsCache LocalCache { get; }
 	/// <summary>
 	/// Returns null when no system is found.
 	/// </summary>

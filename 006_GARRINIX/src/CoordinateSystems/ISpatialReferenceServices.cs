@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using GARRINIX.Geometry;
+using ProjNet.CoordinateSystems;
 
 namespace GARRINIX.CoordinateSystems;
 
@@ -11,6 +12,14 @@ public interface ISpatialReferenceServices
 	ISpatialReferenceDirectory Directory { get; }
 	int SourceSrid { get; }
 	int TargetSrid { get; }
+	CoordinateSystem? FromSystem { get; }
+	CoordinateSystem? ToSystem { get; }
+	/// <summary>
+	/// When set, a 3D transform returns the height it was given instead of the shifted one.
+	/// </summary>
+	bool PreserveHeightsOnDatumShift { get; set; }
+	void UpdateTargetSrid(CoordinateSystem toSystem);
+	void UpdateSourceSrid(CoordinateSystem fromSystem);
 	Task UpdateTargetSrid(int targetSrid);
 	Task UpdateSourceSrid(int sourceSrid);
 	void Transform<T>(T point) where T : Point2D;

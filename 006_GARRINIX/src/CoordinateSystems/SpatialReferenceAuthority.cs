@@ -1,12 +1,14 @@
 namespace GARRINIX.CoordinateSystems;
 
 /// <summary>
-/// Naming authority for an SRID; Unknown is looked up as EPSG.
+/// Naming authority for an SRID; Unknown, Juniper and Any are looked up as EPSG.
 /// </summary>
 public enum SpatialReferenceAuthority
 {
 	Unknown,
 	Epsg,
 	Esri,
-	UserDefined
+	UserDefined,
+	Juniper,
+	Any
 }

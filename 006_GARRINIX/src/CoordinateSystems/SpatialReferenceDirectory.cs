@@ -62,6 +62,7 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
 	}
 
 	public ILogger Logger { get; }
+	public ICoordinateSystemsCache LocalCache => _localCache;
 
 	protected internal ProjNet.CoordinateSystems.CoordinateSystemFactory CoordinateSystemFactory { get; }
 	protected internal CoordinateTransformationFactory CoordinateTransformFactory { get; }
@@ -179,7 +180,7 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
 	{
 		var authority = key.Type switch
 		{
-			SpatialReferenceAuthority.Unknown => "epsg",
+			SpatialReferenceAuthority.Unknown or SpatialReferenceAuthority.Any or SpatialReferenceAuthority.Juniper => "epsg",
 			SpatialReferenceAuthority.Epsg => "epsg",
 			SpatialReferenceAuthority.Esri => "esri",
 			SpatialReferenceAuthority.UserDefined => "sr-org",

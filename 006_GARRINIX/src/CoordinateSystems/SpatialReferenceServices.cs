@@ -36,6 +36,7 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 	public CoordinateSystem? ToSystem { get; private set; }
 	public int SourceSrid { get; private set; } = 4326;
 	public int TargetSrid { get; private set; } = 4326;
+	public bool PreserveHeightsOnDatumShift { get; set; }
 
 	public void UpdateTargetSrid(CoordinateSystem toSystem)
 	{
@@ -120,6 +121,7 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 
 			if (point is GnssPosition position)
 			{
+				position.SourceSrid = sourceSrid;
 				position.Srid = TargetSrid;
 			}
 		}
@@ -172,6 +174,18 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 		}
 	}
 
+	/// <summary>
+	/// Converts X and Y of the point in place between the given systems, ignoring the current
+	/// source and target.
+	/// </summary>
+	public void Transform<T>(T point, CoordinateSystem fromSystem, CoordinateSystem toSystem) where T : Point2D
+	{
+		var transform = CoordinateTransformationFactory.CreateFromCoordinateSystems(fromSystem, toSystem);
+		var (x, y) = transform.MathTransform.Transform(point.X, point.Y);
+		point.X = x;
+		point.Y = y;
+	}
+
 	public (double newX, double newY) Transform(double x, double y)
 	{
 		var key = new TransformIds(SourceSrid, TargetSrid);
@@ -222,7 +236,8 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 			_transformers[key] = transform;
 		}
 
-		return transform.MathTransform.Transform(x, y, z);
+		var (newX, newY, newZ) = transform.MathTransform.Transform(x, y, z);
+		return (newX, newY, PreserveHeightsOnDatumShift ? z : newZ);
 	}
 
 	public static (int utmZone, string utmGridSquare) GetUtmZone(Point2D point2D)

@@ -82,6 +82,8 @@ namespace GARRINIX.Devices
 
         public NtripController NtripController { get; }
 
+        public bool SupportsNtrip => NtripController.StartNtripConfiguration != null;
+
         /// <summary>
         /// Get whether the receiver has been detected successfully
         /// </summary>
@@ -431,6 +433,8 @@ namespace GARRINIX.Devices
         /// Get the statistics of the receiver's data processing
         /// </summary>
         public ReceiverUpdateRates EstimatedUpdateRate => NmeaProcessor.EstimatedUpdateRate;
+        public BatteryInfo? LastBatteryInfo => NmeaProcessor.LastBatteryInfo;
+        public TimeSpan LastReceiveTime => NmeaProcessor.LastReceiveTime;
 
         public event EventHandler<ReceiverCommand> CommandTimeout;
 

@@ -86,6 +86,10 @@ namespace GARRINIX.Devices
         /// </summary>
         Task SendCommand(string command);
         NtripController NtripController { get; }
+        /// <summary>
+        /// True once the receiver has registered the NTRIP configurations.
+        /// </summary>
+        bool SupportsNtrip { get; }
     }
 
     public interface IGnssPositionProcessor
@@ -127,6 +131,14 @@ namespace GARRINIX.Devices
         /// The rate is estimated from incoming data, not read from configuration.
         /// </summary>
         ReceiverUpdateRates EstimatedUpdateRate { get; }
+        /// <summary>
+        /// The last battery report, or null before any arrived.
+        /// </summary>
+        BatteryInfo? LastBatteryInfo { get; }
+        /// <summary>
+        /// Time since data was last received; TimeSpan.MaxValue before any arrived.
+        /// </summary>
+        TimeSpan LastReceiveTime { get; }
     }
 
     /// <summary>

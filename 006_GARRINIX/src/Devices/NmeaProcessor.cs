@@ -99,6 +99,12 @@ public class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IAsyncDispo
         protected set;
     }
 
+    public BatteryInfo? LastBatteryInfo { get; private set; }
+
+    private DateTime? _lastLocalReceiveTime;
+
+    public TimeSpan LastReceiveTime => _lastLocalReceiveTime is { } received ? DateTime.UtcNow - received : TimeSpan.MaxValue;
+
     public int? NmeaPrecision
     {
         get;
@@ -293,6 +299,7 @@ public class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IAsyncDispo
     {
         var localReceiveTime = receiveTime ?? DateTime.UtcNow;
         DateTime? gpsTime;
+        _lastLocalReceiveTime = localReceiveTime;
 
         // The update rate comes from consecutive sentence time stamps, e.g. 12:00:00.0 then
         // 12:00:00.2 gives 200 ms. Several sentences in one epoch share a stamp, giving a zero
@@ -427,7 +434,8 @@ public class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IAsyncDispo
     {
         CurrentNmeaStringSet.Add(pjsi, localReceiveTime);
 
-        RaiseBatteryInfoReceived(new BatteryInfoReceivedEventArgs(new BatteryInfo(pjsi.BatteryPercentage, pjsi.BatteryStatus, pjsi.BatteryId, localReceiveTime)));
+        LastBatteryInfo = new BatteryInfo(pjsi.BatteryPercentage, pjsi.BatteryStatus, pjsi.BatteryId, localReceiveTime);
+        RaiseBatteryInfoReceived(new BatteryInfoReceivedEventArgs(LastBatteryInfo));
     }
 
     protected virtual void ProcessGllData(NmeaStringGll gll, DateTime localReceiveTime)

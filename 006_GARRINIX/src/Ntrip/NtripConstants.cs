@@ -42,7 +42,10 @@ namespace GARRINIX.Ntrip
         Inactive,
         Disconnected,
         Connecting,
-        CorrectionsApplied
+        CorrectionsApplied,
+        Connected,
+        Joined,
+        PartiallyConnected
     }
 
     public enum NtripConnectionState

@@ -92,6 +92,11 @@ namespace GARRINIX.Ntrip
         /// </summary>
         public bool Connected { get; private set; }
 
+        /// <summary>
+        /// The stream in use while <see cref="Connected"/>; null otherwise.
+        /// </summary>
+        public NtripStream? ConnectedStream => Connected ? _ntripStream : null;
+
         public NtripState State
         {
             get
@@ -206,7 +211,7 @@ namespace GARRINIX.Ntrip
         /// Initiates a connection to the Ntrip Stream caster.
         /// </summary>
         public async Task Connect(byte[] hostAddress, int port, string mountpoint,
-                                  NTripAuthenticationType authenticationType, NetworkCredential credentials, bool sendGga)
+                                  NTripAuthenticationType authenticationType, NetworkCredential credentials, bool sendGga, string? hostName = null)
         {
             TotalBytesReceived = 0;
             _lastByteCount = 0;
@@ -248,7 +253,7 @@ namespace GARRINIX.Ntrip
                     _ntripStream.RtcmDataAvailable -= OnRtcmDataReceived;
                 }
 
-                _ntripStream = new NtripStream(hostAddress, port, mountpoint, _socketProvider, authenticationType, credentials, sendGgaToCaster, _device, Logger);
+                _ntripStream = new NtripStream(hostAddress, port, mountpoint, _socketProvider, authenticationType, credentials, sendGgaToCaster, _device, Logger) { HostName = hostName };
                 _ntripStream.Disconnected += OnNtripStreamDisconnected;
                 _ntripStream.RtcmDataAvailable += OnRtcmDataReceived;
 

@@ -91,7 +91,7 @@ namespace GARRINIX.Ntrip
                     {
                         await _controller.Connect(_ntripConfig.HostAddress,
                             _ntripConfig.Port, _mountPointConfig.SelectedMountPoint,
-                            authType, networkCredential, _ntripConfig.SendGgaParameter.IsChecked);
+                            authType, networkCredential, _ntripConfig.SendGgaParameter.IsChecked, _ntripConfig.CasterParameter.Value);
                     }
                     catch (Exception ex)
                     {

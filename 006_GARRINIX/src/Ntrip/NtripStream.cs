@@ -48,6 +48,11 @@ namespace GARRINIX.Ntrip
 
         public byte[] HostAddress { get; }
 
+        /// <summary>
+        /// The caster address as the user entered it, before it was resolved to <see cref="HostAddress"/>.
+        /// </summary>
+        public string? HostName { get; init; }
+
         public int Port { get; set; }
 
         public string Mountpoint { get; }

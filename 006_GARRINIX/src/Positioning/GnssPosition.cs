@@ -293,6 +293,12 @@ namespace GARRINIX.Positioning
         public long? Srid { get; set; }
 
         /// <summary>
+        /// The SRID the position had before it was transformed to <see cref="Srid"/>; null when not transformed.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public long? SourceSrid { get; set; }
+
+        /// <summary>
         /// The time at which position was received, stored as UTC.
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Properties;
-using LorroMex.IO;
+using LorroMex.IO; using DorneBex.Core.IO;
 namespace Galsanex.Services
 {
     public abstract class FilePickerService : IFilePickerService

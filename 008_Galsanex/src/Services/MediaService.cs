@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using LorroMex.IO;
+using LorroMex.IO; using DorneBex.Core.IO;
 using Galsanex.Properties;
 using Xamarin.Essentials;
 using FileSystem = Xamarin.Essentials.FileSystem;

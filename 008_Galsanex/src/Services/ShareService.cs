@@ -1,11 +1,10 @@
-using LorroMex.IO;
+using LorroMex.IO; using DorneBex.Core.IO;
 using LorroMex.Logging;
 using Mvvm.Core.Notification;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading.Tasks;
-using Galsanex.Annotations;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
 using Xamarin.Essentials;

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using LorroMex.Logging;
+using Microsoft.Extensions.Logging;
 using Mvvm.Core.Notification;
 
 namespace Galsanex.Services

@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using NLog;
-using Galsanex.Extensions;
 using Galsanex.Model;
-using Galsanex.Model.Collections;
 using Galsanex.ViewModel;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -1,4 +1,3 @@
-using LorroMex.Extensions;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows.Input;

@@ -3,8 +3,6 @@ using Rg.Plugins.Popup.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
-using Galsanex.Common.Extensions;
-using Galsanex.Helpers;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Filtering;

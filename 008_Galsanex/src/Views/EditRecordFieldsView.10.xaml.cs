@@ -4,12 +4,9 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using Mvvm;
-using Mvvm.Services;
-using JS;
 
 using Galsanex.ViewModel.TraitDataValues.Editors;
 using Galsanex.Model;
-using Galsanex.Controllers;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.Views.Controls;
 

@@ -46,7 +46,7 @@ namespace Galsanex.Views
                     ShowShadow = true,
                     ShowBorder = true,
                     IconColor = GetColor("SecondaryColor"),
-                    Icon = AppIcon.add,
+                    Icon = AppIcon.Add,
                     StyleClass = new List<string>(1) { "FloatingActionButton" },
                     VerticalOptions = LayoutOptions.End
                 };

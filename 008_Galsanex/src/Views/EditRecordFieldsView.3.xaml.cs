@@ -1,17 +1,9 @@
 using System.Runtime.CompilerServices;
-using Galsanex.Controllers;
-using Galsanex.Data.Delegates;
 using Galsanex.Model;
-using Galsanex.Platforms;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.Actions;
 using Galsanex.ViewModel.TraitDataValues.Editors;
-using Galsanex.Views.Components;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Effects;
-using Galsanex.Views.Models;
-using Galsanex.Views.Option;
-using Galsanex.Views.Util;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Galsanex.Io.Model;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Galsanex.Core.Helpers;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Effects;
 using Xamarin.Forms;

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Threading.Tasks;
 using Mvvm.Core.Notification;
-using Galsanex.ModelDisplay;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues;

@@ -156,7 +156,7 @@ namespace Galsanex.Views
                     return null;
                 case DataType.Recordset:
                     return RelationshipTemplate;
-                case DataType.Image:
+                case DataType.Attachment:
                 // Image and Range both use the attachment template.
                 case DataType.Range:
                     return AttachmentTemplate;

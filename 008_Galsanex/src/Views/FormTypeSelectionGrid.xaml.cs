@@ -1,6 +1,5 @@
 using System.Reactive.Linq;
 using Galsanex.Model;
-using Galsanex.Storage.Repository;
 using Galsanex.ViewModel;
 using Galsanex.Views.Controls;
 using Xamarin.Forms;

@@ -1,6 +1,5 @@
 using Galsanex.Model;
 using Galsanex.ViewModel;
-using JS.Core;
 using System.Linq;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -8,7 +8,6 @@ using Galsanex.Model;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Renderers;
 using Galsanex.ViewModel.Map;
-using Galsanex.ViewModel.TraitDataValues.Geospatial;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Converters;
 using Galsanex.Views.Effects;

@@ -1,5 +1,4 @@
 using System;
-using Galsanex.Core.ViewModel;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues;

@@ -1,4 +1,4 @@
-using Galsanex.Views;
+using Galsanex.Views.Pages;
 
 namespace Galsanex.Views
 {

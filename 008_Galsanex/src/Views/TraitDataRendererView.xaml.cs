@@ -1,8 +1,6 @@
 using Galsanex.Model;
-using Galsanex.Resx;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues;
-using Galsanex.Views.Renderers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -16,6 +16,7 @@ public class GeolocationManagerTests
     /// <summary>WGS 84 and WGS 84 / UTM zone 10N, the two systems the test transforms between.</summary>
     private sealed class UtmDirectory : ISpatialReferenceDirectory
     {
+        public ICoordinateSystemsCache LocalCache => null!;
         public Task<CoordinateSystem> LookupCoordinateSystem(int srid, SpatialReferenceAuthority type = SpatialReferenceAuthority.Epsg) =>
             Task.FromResult<CoordinateSystem>(srid == 32610
                 ? ProjectedCoordinateSystem.WGS84_UTM(10, true)

@@ -45,6 +45,44 @@ public class CoordinateSystemsTests
     }
 
     [Fact]
+    public async Task A_transformed_position_keeps_its_source_srid_and_heights_can_be_preserved()
+    {
+        var cache = new InMemoryCoordinateSystemsCache();
+        cache.Systems[32633] = new CoordinateSystemFactory().CreateFromWkt(Utm33NorthWkt);
+        var services = new SpatialReferenceServices(new SpatialReferenceDirectory(cache, new TestLogger()), new TestLogger());
+        await services.UpdateTargetSrid(32633);
+
+        var position = new GARRINIX.Positioning.GnssPosition(0.0, 15.0, 100.0) { Srid = 4326 };
+        services.Transform(position);
+
+        Assert.Equal(500000, position.X, 3);
+        Assert.Equal(32633, position.Srid);
+        Assert.Equal(4326, position.SourceSrid);
+
+        // Geographic to geocentric moves the third ordinate far from the height, unless heights
+        // are preserved.
+        await services.UpdateTargetSrid(SpatialReferenceDirectory.Itrf2000Srid);
+        Assert.NotEqual(100.0, services.Transform(15.0, 0.0, 100.0).newZ, 3);
+        services.PreserveHeightsOnDatumShift = true;
+        Assert.Equal(100.0, services.Transform(15.0, 0.0, 100.0).newZ, 3);
+    }
+
+    [Fact]
+    public void Comparers_collapse_shared_geographic_systems_and_equal_authority_codes()
+    {
+        var utm10 = ProjectedCoordinateSystem.WGS84_UTM(10, true);
+        var utm33 = ProjectedCoordinateSystem.WGS84_UTM(33, true);
+
+        var geographic = new[] { utm10.GeographicCoordinateSystem, utm33.GeographicCoordinateSystem, GeographicCoordinateSystem.WGS84 }
+            .Distinct(new GeographicCoordinateSystemComparer()).ToList();
+        var systems = new CoordinateSystem[] { utm10, ProjectedCoordinateSystem.WGS84_UTM(10, true), utm33 }
+            .Distinct(CoordinateSystemComparer.Instance).ToList();
+
+        Assert.Single(geographic);
+        Assert.Equal(new[] { utm10, utm33 }, systems);
+    }
+
+    [Fact]
     public void Great_circle_distance_bearing_and_point_in_polygon()
     {
         var equatorStart = new Point2D(0, 0);
@@ -101,6 +139,7 @@ public class CoordinateSystemsTests
             => Task.FromResult(Systems.Values.Where(s => s.Name.Contains(text)));
 
         public Task<IEnumerable<IRecentSridInfo>> GetRecent() => Task.FromResult(Enumerable.Empty<IRecentSridInfo>());
+        public Task<IEnumerable<IRecentSridInfo>> GetRecent(int limit) => GetRecent();
 
         public Task Close() => Task.CompletedTask;
 

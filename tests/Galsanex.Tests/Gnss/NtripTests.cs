@@ -26,9 +26,10 @@ public class NtripTests
         Assert.True(mount.NmeaRequired);
 
         var controller = new NtripController(device, receiver, sockets, new TestLogger());
-        await controller.Connect(caster.Address, caster.Port, "LOCAL01", NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "secret"), sendGga: true);
+        await controller.Connect(caster.Address, caster.Port, "LOCAL01", NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "secret"), sendGga: true, hostName: "127.0.0.1");
         await caster.WaitForStreamConnections(1);
         Assert.True(controller.Connected);
+        Assert.Equal("127.0.0.1", controller.ConnectedStream?.HostName);
         Assert.StartsWith("$GPGGA,", caster.GgaSentences.First());
 
         await caster.Send(new byte[] { 0xD3, 0x00, 0x01 });
@@ -42,6 +43,7 @@ public class NtripTests
         Assert.Equal(2, controller.TotalBytesReceived / 3);
 
         controller.Disconnect();
+        Assert.Null(controller.ConnectedStream);
         await device.Disable();
     }
 

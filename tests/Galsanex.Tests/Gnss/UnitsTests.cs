@@ -27,4 +27,16 @@ public class UnitsTests
         Assert.Equal("d: 1,500.00 m", new GeoDistance(1500).GetDistanceDisplayValue(UnitPreferenceDistance.Meter, UnitSystem.Metric, "d: "));
         Assert.Equal("2.00 ha", new Area(20000).GetAreaDisplayValue(UnitPreferenceArea.Dynamic, UnitSystem.Metric, string.Empty));
     }
+
+    [Fact]
+    public void A_unit_preference_survives_the_settings_text_and_no_text_gives_none()
+    {
+        var stored = new UnitPreference(UnitPreferenceDistance.Meter, UnitPreferenceArea.Dynamic).Serialize();
+
+        var read = UnitPreference.Deserialize(stored);
+
+        Assert.Equal(UnitPreferenceDistance.Meter, read.UnitPreferenceDistance);
+        Assert.Equal(UnitPreferenceArea.Dynamic, read.UnitPreferenceArea);
+        Assert.Null(UnitPreference.Deserialize(""));
+    }
 }

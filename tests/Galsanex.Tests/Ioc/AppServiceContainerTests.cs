@@ -24,6 +24,8 @@ public sealed class AppServiceContainerTests
         await using var container = new AppServiceContainer();
         container.Register<ILoggerFactory>(() => NullLoggerFactory.Instance, true);
         container.Register<IGeolocationManager>(() => platformManager, true);
+        // The platform supplies the settings; here every setting reads its default.
+        container.Register<Galsanex.Model.IAppSettings>(() => DispatchProxy.Create<Galsanex.Model.IAppSettings, DefaultSettings>(), true);
         container.RegisterDecorators();
 
         var manager = container.Get<IGeolocationManager>();
@@ -49,6 +51,12 @@ public sealed class AppServiceContainerTests
         Assert.Same(container.Get<ICommandManager>(), container.Get(typeof(ICommandManager)));
         Assert.NotSame(container.Get<DefaultCommandManager>(), container.Get<DefaultCommandManager>());
         Assert.Same(container.Get<ILogger<AppServiceContainerTests>>(), container.Get<ILogger<AppServiceContainerTests>>());
+    }
+
+    public class DefaultSettings : DispatchProxy
+    {
+        protected override object Invoke(MethodInfo method, object[] args) =>
+            method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
     }
 
     /// <summary>

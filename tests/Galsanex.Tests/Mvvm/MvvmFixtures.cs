@@ -58,6 +58,7 @@ public sealed class RecordingViewHost : IViewNavigation
     }
 
     public ScreenChangeMessage CurrentScreen => Shown.LastOrDefault()?.Message;
+    public bool CanNavigateBack() => Shown.Count > 0;
     public bool IsNavigatingHome => false;
     public System.Windows.Input.ICommand NavigateBackCommand => null;
     public IReadOnlyList<ScreenChangeMessage> Stack => Shown.Select(r => r.Message).ToList();

@@ -93,4 +93,22 @@ public class DataObjectTests
         Assert.Equal("image/jpeg", stored.MimeType);
         Assert.Equal(record.Id, stored.RecordId);
     }
+
+    [Fact]
+    public void Relinking_an_editable_link_carries_the_new_target_into_the_saved_copy()
+    {
+        var form = new RecordType("Tree", 3, "#00FF00");
+        var below = new Trait("Saplings", DataType.Link);
+        var oak = new Record("Oak", form, new Dictionary<RecordTypeTrait, TraitDataBase>());
+        var elm = new Record("Elm", form, new Dictionary<RecordTypeTrait, TraitDataBase>());
+        var editable = new Galsanex.Storage.Model.Mutable.MutableLinkTraitData(new LinkTraitData(below, oak));
+        Assert.Equal(oak.Id, editable.TargetRecordId);
+
+        editable.TargetRecord = elm;
+        var saved = editable.ToImmutableObject();
+
+        Assert.Equal(elm.Id, saved.TargetRecordId);
+        Assert.Same(elm, saved.TargetRecord);
+        Assert.Equal("Elm", saved.DisplayText);
+    }
 }

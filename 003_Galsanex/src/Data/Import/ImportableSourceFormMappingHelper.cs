@@ -42,8 +42,8 @@ namespace Galsanex.Data.Import
                 _ when trait.DataType == DataType.DateTime => true,
                 _ when trait.DataType == DataType.Date => true,
                 _ when trait.DataType == DataType.GeoSpatial => true,
-                _ when trait.DataType == DataType.Document => true,
-                _ when trait.DataType == DataType.Image => true,
+                _ when trait.DataType == DataType.Blob => true,
+                _ when trait.DataType == DataType.Attachment => true,
                 _ => false
             };
         }
@@ -162,8 +162,8 @@ namespace Galsanex.Data.Import
                     .Union(WhereGeometry((TraitValueTypes.GeoSpatialValueTypes)trait.Trait.ValueType.GetValueOrDefault())),
                 _ when trait.Trait.DataType == DataType.Date => WhereTypeIn(DataType.String, DataType.Date, DataType.DateTime),
                 _ when trait.Trait.DataType == DataType.DateTime => WhereTypeIn(DataType.String, DataType.Date, DataType.DateTime),
-                _ when trait.Trait.DataType == DataType.Document => WhereTypeIn(DataType.String),
-                _ when trait.Trait.DataType == DataType.Image => WhereTypeIn(DataType.String),
+                _ when trait.Trait.DataType == DataType.Blob => WhereTypeIn(DataType.String),
+                _ when trait.Trait.DataType == DataType.Attachment => WhereTypeIn(DataType.String),
                 _ => Enumerable.Empty<ImportableField>()
             };
 

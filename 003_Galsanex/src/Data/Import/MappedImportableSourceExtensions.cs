@@ -30,7 +30,7 @@ namespace Galsanex.Data.Import
                 case DataType.Number:
                 case DataType.Decimal:
                 case DataType.String:
-                case DataType.Image:
+                case DataType.Attachment:
                     // Text traits of list value type become select lists, resolved against the
                     // source's storage, which may be null.
                     if (trait.DataType == DataType.String && trait.ValueType == (int)TraitValueTypes.StringValueTypes.List)

@@ -234,9 +234,9 @@ namespace Galsanex.ViewModel.Configuration
         public bool IsNtripEnabled => Receiver is INtripDevice ntripDevice &&
                                       ntripDevice.NtripController.State switch
                                       {
-                                          NtripState.Disconnected => false,
+                                          NtripState.Disconnected or NtripState.Inactive => false,
                                           NtripState.Connecting or
-                                              NtripState.Synchronizing or
+                                              NtripState.CorrectionsApplied or
                                               NtripState.Connected => true,
                                           _ => throw new ArgumentOutOfRangeException()
                                       };

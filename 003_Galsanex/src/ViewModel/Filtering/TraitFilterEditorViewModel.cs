@@ -517,7 +517,7 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
         switch (valueType)
         {
             case null:
-            case TraitValueTypes.DecimalValueTypes.Decimal:
+            case TraitValueTypes.DecimalValueTypes.Default:
             case TraitValueTypes.DecimalValueTypes.Float:
                 return new NumberTraitFilterControl(Storage, recordTypeTrait, existingFilter);
 

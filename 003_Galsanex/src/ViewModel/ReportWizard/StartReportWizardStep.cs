@@ -35,7 +35,7 @@ public class StartReportWizardStep : GenerateReportWizardStep
         if (App.Platform != ApplicationPlatform.Desktop)
         {
             var tilesets = 
-                await Storage.GetTraits(new TraitQuery {DataType = DataType.Image, Limit = 1});
+                await Storage.GetTraits(new TraitQuery {DataType = DataType.Attachment, Limit = 1});
             
             if (tilesets.Count > 0)
             {

@@ -18,6 +18,8 @@ namespace Mvvm.Core
 
         ICommand NavigateBackCommand { get; }
 
+        bool CanNavigateBack();
+
         IReadOnlyList<ScreenChangeMessage> Stack { get; }
 
         Task HideView(ScreenRequest request);

@@ -669,7 +669,7 @@ namespace Mvvm.Core
             return true;
         }
 
-        private bool CanNavigateBack()
+        public bool CanNavigateBack()
         {
             //Do we force back navigation to the current screen?
             if (CurrentScreen?.IsBackRequired == true) return true;

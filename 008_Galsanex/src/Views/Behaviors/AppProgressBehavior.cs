@@ -215,7 +215,7 @@ namespace Galsanex.Views.Behaviors
             }
         }
 
-        public async Task UpdateProgress(Progress progress)
+        public async ValueTask UpdateProgress(Progress progress)
         {
             // Stored before any thread switch so a bar added or re-marked later can replay the
             // latest value.

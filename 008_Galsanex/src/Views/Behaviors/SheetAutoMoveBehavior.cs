@@ -203,7 +203,7 @@ namespace Galsanex.Views.Behaviors
             double additionalHeight = 0;
             if (Device.RuntimePlatform == Device.iOS)
             {
-                var safeArea = sheet.On<PlatformConfiguration.iOS>().SafeAreaInsets();
+                var safeArea = sheet.On<Xamarin.Forms.PlatformConfiguration.iOS>().SafeAreaInsets();
                 // On iOS the safe-area inset is subtracted too: the right inset for a side sheet,
                 // top plus bottom otherwise.
                 additionalHeight = (sheet.Position == SheetPosition.Side) ? safeArea.Right : safeArea.VerticalThickness;
@@ -237,8 +237,8 @@ namespace Galsanex.Views.Behaviors
 
             // Only position and margin changes alter the result. Other property changes are
             // ignored to avoid recomputing on every update.
-            if (e.PropertyName != VisualElement.XProperty.PropertyName &&
-                e.PropertyName != VisualElement.YProperty.PropertyName &&
+            if (e.PropertyName != Xamarin.Forms.VisualElement.XProperty.PropertyName &&
+                e.PropertyName != Xamarin.Forms.VisualElement.YProperty.PropertyName &&
                 e.PropertyName != View.MarginProperty.PropertyName &&
                 e.PropertyName != SheetMarginProperty.PropertyName)
             {

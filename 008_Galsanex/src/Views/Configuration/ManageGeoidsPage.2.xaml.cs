@@ -1,8 +1,6 @@
 namespace Galsanex.Views.Configuration;
 
 using AsyncAwaitBestPractices.MVVM;
-using JS;
-using JS.Data;
 using JS.Data.Geoids;
 using Galsanex.Data.Geoids;
 using Galsanex.Model;

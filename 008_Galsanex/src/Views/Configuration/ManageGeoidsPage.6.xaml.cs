@@ -1,9 +1,6 @@
 using NLog;
 using System.Collections.Generic;
-using Galsanex.Core.Classes;
 using Galsanex.Data.Geoids;
-using Galsanex.Lib;
-using Galsanex.Services.Geoids;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

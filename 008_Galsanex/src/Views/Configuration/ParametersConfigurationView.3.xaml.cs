@@ -9,7 +9,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Galsanex.Views.Configuration.Parameters;
 using Galsanex.Views.Controls;
-using Galsanex.Views.DataTemplates;
 using Galsanex.Views.Filtering;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Linq;
-using Galsanex.Common;
 using Xamarin.Forms;
 
 namespace Galsanex.Views.Controls

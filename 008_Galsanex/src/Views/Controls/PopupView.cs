@@ -1,5 +1,4 @@
 using System.Windows.Input;
-using Galsanex.Common;
 using Galsanex.Model;
 using Xamarin.Forms;
 

@@ -8,7 +8,6 @@ using Galsanex.Storage;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 using Galsanex.Views.Behaviors;
-using Galsanex.Views.Styles;
 using Xamarin.CommunityToolkit.ObjectModel;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -1,4 +1,4 @@
-using GARRINIX.Units;
+using DorneBex.Gis.Units;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Galsanex.ViewModel.Map;
@@ -29,7 +29,7 @@ public class DragVertexBehavior
         {
             if (_debounce.ElapsedMilliseconds <= 140)
             {
-                if (e.MotionType == TouchMotionType.Up)
+                if (e.MotionType == TouchMotionType.End)
                 {
                     _dragStarted = false;
                     _debounce.Reset();
@@ -82,7 +82,7 @@ public class DragVertexBehavior
         GARRINIX.Geometry.Point2D dragPoint,
         double toleranceMultiplier)
     {
-        if (e.MotionType != TouchMotionType.Down)
+        if (e.MotionType != TouchMotionType.Start)
         {
             return;
         }
@@ -108,7 +108,7 @@ public class DragVertexBehavior
         // For example, with a 5 m selection tolerance and a multiplier of 4, a Down within 20 m
         // catches the vertex. Once a drag has started, distance no longer matters.
         var isRelevantInitialTouch = dist.Meters <= e.SelectionToleranceInMeters * touchToleranceMultiplier &&
-                                     e.MotionType == TouchMotionType.Down;
+                                     e.MotionType == TouchMotionType.Start;
 
         if (isRelevantInitialTouch || _dragStarted)
         {
@@ -128,7 +128,7 @@ public class DragVertexBehavior
         e.Handled = true;
 
         // The point is committed only on Up. Moves before that just drag the vertex.
-        if (e.MotionType == TouchMotionType.Up)
+        if (e.MotionType == TouchMotionType.End)
         {
             // replace vertex
             selectedVertex.ActiveMapFeature.ReplaceCapturedPoint(selectedVertex.Index, dragPoint);

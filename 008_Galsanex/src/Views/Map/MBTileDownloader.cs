@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using JS;
 using LorroMex;
 using LorroMex.Logging;
 using GARRINIX.Geometry;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using GARRINIX.Geometry;
 using Galsanex.ViewModel.Map;
-using Galsanex.Views.Markers;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;

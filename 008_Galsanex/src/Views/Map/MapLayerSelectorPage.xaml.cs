@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
 using GalaSoft.MvvmLight;
-using GARRINIX.Symbol.Style;
-using Galsanex.Extensions;
 using Galsanex.ViewModel.Map;
 using Galsanex.Views.Pages;
 using Xamarin.CommunityToolkit.ObjectModel;

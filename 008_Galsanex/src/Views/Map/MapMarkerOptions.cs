@@ -1,7 +1,6 @@
-using GARRINIX.Symbol.Style;
 using Galsanex.ViewModel.Map;
-using Galsanex.Views.Markers;
 using Xamarin.Forms;
+using AppTheme = Xamarin.Essentials.AppTheme;
 
 namespace Galsanex.Views.Map;
 

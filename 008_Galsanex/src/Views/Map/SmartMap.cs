@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using LorroMex.Temporal;
-using LorroMex.Units;
+using DorneBex.Core.Units;
 using GARRINIX.Geometry;
 using GARRINIX.Positioning;
 using Galsanex.ViewModel;
@@ -12,6 +11,7 @@ using Xamarin.CommunityToolkit.ObjectModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.Internals;
+using AppTheme = Xamarin.Essentials.AppTheme;
 
 namespace Galsanex.Views.Map
 {

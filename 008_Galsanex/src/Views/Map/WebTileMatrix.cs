@@ -1,7 +1,6 @@
 #nullable enable
 using System;
 using GARRINIX.Geometry;
-using GARRINIX.Projection;
 using Galsanex;
 
 namespace Galsanex.Views.Map;

@@ -1,18 +1,13 @@
 using System;
 using System.Globalization;
 using Galsanex.ViewModel;
-using Galsanex.Views.Popups;
 using Xamarin.Forms;
 using Xamarin.CommunityToolkit.ObjectModel;
 
 
 using Galsanex.Models;
 using Xamarin.Essentials;
-using GARRINIX.MapGeometry;
-using Galsanex.Views.Editors;
-using Galsanex.Core.Models;
 using Rg.Plugins.Popup.Extensions;
-using Galsanex.Views.Layout;
 
 using SkiaSharp;
 using SkiaSharp.Views.Forms;

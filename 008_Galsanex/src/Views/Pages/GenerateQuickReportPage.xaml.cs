@@ -7,7 +7,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using LorroMex.IO;
 using Mvvm.Core.Notification;
 using Rg.Plugins.Popup.Pages;
-using Galsanex.Data.Model;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services;

@@ -1,10 +1,6 @@
 using Microsoft.AppCenter.Crashes;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Pages;
-using Galsanex.Core.Data.Configuration;
-using Galsanex.Core.Data.Types;
-using Galsanex.Core.Tasks;
-using Galsanex.ViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

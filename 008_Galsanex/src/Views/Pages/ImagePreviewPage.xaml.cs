@@ -1,8 +1,4 @@
 using LorroMex.IO;
-using GARRINIX.Maps;
-using GARRINIX.Maps.Cropping;
-using Galsanex.ModelsBase;
-using Galsanex.Popups;
 using Galsanex.ViewModel;
 using Galsanex.Views.Pages;
 using Xamarin.Forms;

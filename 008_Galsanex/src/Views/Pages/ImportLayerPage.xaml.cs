@@ -1,7 +1,3 @@
-using LorroMex.ViewModels;
-using GARRINIX.Maps.Cropping;
-using Galsanex.ModelsBase;
-using Galsanex.Popups;
 using Galsanex.Services;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map;

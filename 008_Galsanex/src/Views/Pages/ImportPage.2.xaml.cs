@@ -97,7 +97,7 @@ namespace Galsanex.Views.Pages
                                             // existing record type.
                                             Icon = AppIcon.Link,
                                         }.WithBinding(VisualElement.IsVisibleProperty, new Binding(path: "ImportHost.ImportMode",
-                                            converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Append)),
+                                            converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Mapped)),
                                         new AppIconView
                                         {
                                             Icon = AppIcon.FormatListBulletedSquare,
@@ -200,7 +200,7 @@ namespace Galsanex.Views.Pages
                                             Converter = (AllTrueConverter)Xamarin.Forms.Application.Current.Resources["AllTrueConverter"], 
                                             Bindings = {
                                                 new Binding(path: "ImportHost.ImportMode",
-                                                    converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Append),
+                                                    converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Mapped),
                                                 new Binding(nameof(ImportableSourceViewModel.IncludeInImport))
                                             }
                                         }),

@@ -1,12 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Galsanex.Common;
-using Galsanex.Controllers;
-using Galsanex.Common.Controllers;
-using Galsanex.Common.Logging;
-using Galsanex.Common.Models;
-using Galsanex.Commands;
 
 namespace Galsanex.Views.Pages
 {

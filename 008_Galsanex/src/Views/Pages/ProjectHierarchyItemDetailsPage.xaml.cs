@@ -1,5 +1,4 @@
 using AsyncAwaitBestPractices.MVVM;
-using Mvvm.Core.Enums;
 using Rg.Plugins.Popup.Pages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

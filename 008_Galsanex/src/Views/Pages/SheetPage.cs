@@ -756,6 +756,54 @@ namespace Galsanex.Views.Pages
             }
         }
 
+        /// <summary>
+        /// Drags the content towards its closing side (down for a bottom sheet, right for a side
+        /// sheet). On release the sheet closes when dragged past the closing edge or flicked
+        /// faster than the edge per second; otherwise it slides back.
+        /// </summary>
+        private void WhenPanUpdated(object sender, PanUpdatedEventArgs e)
+        {
+            if (_content is null)
+            {
+                return;
+            }
+
+            var isSide = Position is SheetPosition.Side;
+            switch (e.StatusType)
+            {
+                case GestureStatus.Started:
+                    _panStart = DateTimeOffset.Now;
+                    _currentPan = 0;
+                    break;
+                case GestureStatus.Running when _currentPan.HasValue:
+                    _currentPan = Math.Max(0, isSide ? e.TotalX : e.TotalY);
+                    if (isSide)
+                    {
+                        _content.TranslationX = _currentPan.Value;
+                    }
+                    else
+                    {
+                        _content.TranslationY = _currentPan.Value;
+                    }
+                    break;
+                case GestureStatus.Completed:
+                case GestureStatus.Canceled:
+                    var pan = _currentPan ?? 0;
+                    var seconds = _panStart.HasValue ? (DateTimeOffset.Now - _panStart.Value).TotalSeconds : 0;
+                    _currentPan = null;
+                    _panStart = null;
+                    if (pan > 0 && (pan > _closingEdge || (seconds > 0 && pan / seconds > _closingEdge)))
+                    {
+                        CloseCommand?.Execute(null);
+                    }
+                    else
+                    {
+                        _content.TranslateTo(0, 0, 150, Easing.CubicOut);
+                    }
+                    break;
+            }
+        }
+
         private void WhenContentSizeChanges(object sender, EventArgs e)
         {
             FindClosingEdge();

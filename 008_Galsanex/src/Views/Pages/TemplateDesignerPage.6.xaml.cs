@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using GalaSoft.MvvmLight;
-using LorroMex.Models;
-using Galsanex.Core.Extensions;
 using Galsanex.Model;
 using Galsanex.ViewModel;
 using Xamarin.Essentials;

@@ -1,4 +1,3 @@
-using Galsanex.CustomControls;
 using Galsanex.Services.Logging;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Renderers;

@@ -1,4 +1,3 @@
-using Galsanex.ViewModel.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight;
-using Galsanex.ViewModel.Models;
 using Xamarin.Forms.Xaml;
 
 namespace Galsanex.Views.Popup

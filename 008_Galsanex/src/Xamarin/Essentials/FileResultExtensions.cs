@@ -3,7 +3,7 @@ namespace Xamarin.Essentials
     using System;
     using System.IO;
     using System.Threading.Tasks;
-    using LorroMex.IO;
+    using LorroMex.IO; using DorneBex.Core.IO;
 
     /// <summary>
     /// Extensions for intereacting with the <see cref="FileResult"/> object.

@@ -48,6 +48,11 @@ public record MutableDateTimeTraitData : MutableTraitData<DateTimeTraitData, Dat
     {
     }
 
+    /// <summary>
+    /// The trait's date value type (date only, date and time, ...).
+    /// </summary>
+    public TraitValueTypes.DateTimeValueTypes? DateType => (TraitValueTypes.DateTimeValueTypes?)Trait.ValueType;
+
     protected override DateTimeTraitData CreateNewImmutableObject() => new(Trait, Id, DisplayText, Values);
 }
 
@@ -72,10 +77,42 @@ public record MutableGeospatialTraitData : MutableTraitData<GeoSpatialTraitData,
 /// </summary>
 public record MutableLinkTraitData : MutableTraitData<LinkTraitData, string>
 {
-    private readonly Record? _firstTargetRecord;
+    private Record? _firstTargetRecord;
 
     public MutableLinkTraitData(LinkTraitData original) : base(original)
     {
+        _firstTargetRecord = original.TargetRecord;
+    }
+
+    /// <summary>
+    /// The first target record. Setting it makes it the only link, with its name as the display text.
+    /// </summary>
+    public Record? TargetRecord
+    {
+        get => _firstTargetRecord;
+        set
+        {
+            _firstTargetRecord = value;
+            Values = value is null ? Array.Empty<string>() : new[] { value.Id };
+            DisplayText = value?.Name;
+        }
+    }
+
+    /// <summary>
+    /// The id of the first target record.
+    /// </summary>
+    public string? TargetRecordId => Values?.FirstOrDefault();
+
+    /// <summary>
+    /// A copy made from an original keeps the original's cached record, so a relinked target is
+    /// carried over when it is the only linked id.
+    /// </summary>
+    public override LinkTraitData ToImmutableObject()
+    {
+        var data = base.ToImmutableObject();
+        return _firstTargetRecord is not null && Values.Length == 1 && data.TargetRecordId == _firstTargetRecord.Id && !ReferenceEquals(data.TargetRecord, _firstTargetRecord)
+            ? data with { TargetRecord = _firstTargetRecord }
+            : data;
     }
 
     public MutableLinkTraitData(Trait trait, string? displayText = null, params Record[] targetRecords)

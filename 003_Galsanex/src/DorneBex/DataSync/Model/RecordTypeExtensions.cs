@@ -13,10 +13,6 @@ using Microsoft.Extensions.Logging;
 namespace DorneBex.DataSync.Model;
 
 public static partial class RecordTypeExtensions {
-	public static AppIcon GetIcon(this RecordType recordType) {
-		return recordType?.Style?.Icon ?? default;
-	}
-
 	/// <summary>
 	/// Sort a collection of forms such that groups, sections, and subsections are sorted.
 	///

@@ -12,18 +12,5 @@ namespace DorneBex.DataSync.Model
 			// so equal items may change order.
 			recordTypeTraits.Sort((t1, t2) => CompareTo(t1, t2));
 		}
-
-		public static AppIcon? GetIcon(this RecordTypeTrait recordTrait)
-		{
-			// The record-type trait's own icon wins; the trait's icon is used only when the
-			// record-type trait has none.
-			int? icon = recordTrait?.MetaData?.Icon ?? recordTrait?.Trait.MetaData?.Icon;
-			if (icon == null)
-			{
-				return null;
-			}
-
-			return (AppIcon)icon;
-		}
 	}
 }

@@ -14,6 +14,12 @@ namespace DorneBex.Licensing.Subscription.EventArgs
     {
         TargetProduct TargetProduct { get; }
 
+        /// <summary>
+        /// The selected licence assignment of the active user (of this product where one is
+        /// selected for it), or null.
+        /// </summary>
+        LicenseAssignment SelectedLicense { get; }
+
         event EventHandler<SelectedLicenseChangedEventArgs> SelectedLicenseChanged;
 
         event EventHandler<AcquireLicenseEventArgs> AcquireLicenseCompleted;

@@ -4,7 +4,7 @@ using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Gals
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using Galsanex.Storage.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData; using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 
 namespace Galsanex.Storage.Model.MetaData;
 

@@ -498,7 +498,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
 
             return valueType switch
             {
-                Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Number => new NumberTraitDataEditor(parent, data),
+                Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Default => new NumberTraitDataEditor(parent, data),
                 Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Rating => new RatingTraitDataEditor(parent, data),
                 Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.NumberArray => new NumberArrayEditor(parent, data),
                 Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Sequence => new SequenceNumberTraitDataEditor(parent, data),

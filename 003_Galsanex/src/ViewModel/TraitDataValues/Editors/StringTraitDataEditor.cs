@@ -62,7 +62,7 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
     /// A trait with no value type is treated as plain text.
     /// </summary>
     public StringValueTypes ValueType => Trait.ValueType == null
-        ? StringValueTypes.Text
+        ? StringValueTypes.Default
         : (StringValueTypes)Trait.ValueType.Value;
 
     public override bool IsMultiline => ValueType == StringValueTypes.Multiline;
@@ -219,7 +219,7 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
     {
         switch (valueType)
         {
-            case StringValueTypes.Text:
+            case StringValueTypes.Default:
             case StringValueTypes.AlphaNumeric:
             case StringValueTypes.Multiline:
                 return true;
@@ -252,7 +252,7 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
 
     private void ValidateNumericText(string? value)
     {
-        if (ValueType != StringValueTypes.Numeric)
+        if (ValueType != StringValueTypes.NumericText)
         {
             return;
         }
@@ -316,7 +316,7 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
         switch (mutableTraitData.StringType)
         {
             case null:
-            case StringValueTypes.Text:
+            case StringValueTypes.Default:
                 return new StringTraitDataEditor(parent, mutableTraitData);
 
             case StringValueTypes.Multiline:
@@ -334,7 +334,7 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
             case StringValueTypes.MultiSelect:
                 return new MultiSelectArrayEditor(parent, mutableTraitData);
 
-            case StringValueTypes.Numeric:
+            case StringValueTypes.NumericText:
                 return new StringTraitDataArrayEditor(parent, mutableTraitData)
                 {
                     InputScope = InputScope.Number

@@ -19,5 +19,16 @@ namespace DorneBex.Gis.Units
         /// Both chosen by size.
         /// </summary>
         public static UnitPreference GetDefault() => new UnitPreference(UnitPreferenceDistance.Dynamic, UnitPreferenceArea.Dynamic);
+
+        /// <summary>
+        /// JSON text, the same form the settings file keeps the preference in.
+        /// </summary>
+        public string Serialize() => Newtonsoft.Json.JsonConvert.SerializeObject(this);
+
+        /// <summary>
+        /// Null when no preference was stored.
+        /// </summary>
+        public static UnitPreference Deserialize(string serialized) =>
+            string.IsNullOrWhiteSpace(serialized) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<UnitPreference>(serialized);
     }
 }

@@ -70,7 +70,7 @@ namespace DorneBex.Mvvm.ViewModel
 
         public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
 
-        public string Status => _status;
+        public string Status { get => _status; set => UpdateStatus(value); }
 
         /// <summary>
         /// The status text, shown as the title of the progress.

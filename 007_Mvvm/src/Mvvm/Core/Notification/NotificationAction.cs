@@ -42,11 +42,23 @@ namespace Mvvm.Core.Notification
 
         public string Caption { get; }
 
+        /// <summary>
+        /// The action a view presents as the default choice (e.g. the one Enter triggers).
+        /// </summary>
+        public bool IsDefaultAction { get; init; }
+
+        /// <summary>
+        /// The action a view styles as destructive.
+        /// </summary>
+        public bool IsDestructive { get; init; }
+
         public static NotificationAction ForAction(
             Action action,
             string message,
             bool autoDismiss = true,
-            Func<bool> canExecute = null)
+            Func<bool> canExecute = null,
+            bool isDefaultAction = false,
+            bool isDestructive = false)
         {
             if (action == null)
                 throw new ArgumentNullException(nameof(action));
@@ -56,21 +68,23 @@ namespace Mvvm.Core.Notification
                 action();
 
                 return Task.CompletedTask;
-            }, _ => canExecute?.Invoke() ?? true), message, autoDismiss);
+            }, _ => canExecute?.Invoke() ?? true), message, autoDismiss) { IsDefaultAction = isDefaultAction, IsDestructive = isDestructive };
         }
 
         public static NotificationAction ForAction(
             Func<Task> action,
             string message,
             bool autoDismiss = true,
-            Func<bool> canExecute = null)
+            Func<bool> canExecute = null,
+            bool isDefaultAction = false,
+            bool isDestructive = false)
         {
             if (action == null)
                 throw new ArgumentNullException(nameof(action));
 
             return canExecute == null
-                ? new NotificationAction(new AsyncCommand(action), message, autoDismiss)
-                : new NotificationAction(new AsyncCommand(action, _ => canExecute()), message, autoDismiss);
+                ? new NotificationAction(new AsyncCommand(action), message, autoDismiss) { IsDefaultAction = isDefaultAction, IsDestructive = isDestructive }
+                : new NotificationAction(new AsyncCommand(action, _ => canExecute()), message, autoDismiss) { IsDefaultAction = isDefaultAction, IsDestructive = isDestructive };
         }
 
         public static NotificationAction ForCommand(ICommand command, string message, bool autoDismiss = true)

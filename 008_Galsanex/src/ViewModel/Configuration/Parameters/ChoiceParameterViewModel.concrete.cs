@@ -1,4 +1,3 @@
-using Galsanex.Framework;
 using Galsanex.Model.Configuration.Parameters;
 using System.Collections.Generic;
 

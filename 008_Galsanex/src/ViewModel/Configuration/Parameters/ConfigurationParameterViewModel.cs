@@ -4,7 +4,6 @@ using Galsanex.Model.Configuration.Parameters;
 using GARRINIX.Devices.Configurations;
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using Galsanex.Framework;
 using GalsanexApplicationService=Galsanex.Model.ApplicationService;
 using Galsanex.ViewModel;
 

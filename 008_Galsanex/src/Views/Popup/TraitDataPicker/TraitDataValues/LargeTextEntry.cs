@@ -1,8 +1,5 @@
 using Mvvm;
-using Mvvm.Views;
-using Galsanex.ViewModel.Models;
 using Xamarin.Forms;
-using Xamarin.Forms.Markup;
 
 namespace Galsanex.Views.Popup.TraitDataPicker.TraitDataValues
 {

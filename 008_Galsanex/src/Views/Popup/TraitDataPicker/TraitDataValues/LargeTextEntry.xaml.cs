@@ -1,7 +1,6 @@
 using Galsanex.Services.Logging;
 using Galsanex.Services.TraitValidation;
 using Galsanex.Utility.Events;
-using Galsanex.ViewModel.Models;
 
 using Xamarin.Forms;
 

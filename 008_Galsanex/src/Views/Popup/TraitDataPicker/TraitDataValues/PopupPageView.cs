@@ -1,9 +1,6 @@
 using Mvvm;
-using Mvvm.Views;
-using Mvvm.Views.Popup;
 using Mvvm.Views.Popup.ListPicker;
 
-using Galsanex.CustomControls.Popup;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Renderers;
 
