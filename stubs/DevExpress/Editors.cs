@@ -243,7 +243,13 @@ namespace DevExpress.Xpf.Editors
 
     public class ColorEdit : BaseEdit
     {
-        public ObservableCollection<ColorPalette> Palettes { get; } = new ObservableCollection<ColorPalette>();
+        // The editor comes with its built-in palettes: theme, standard and the default one at index 2.
+        public ObservableCollection<ColorPalette> Palettes { get; } = new ObservableCollection<ColorPalette>
+        {
+            new CustomPalette("Theme Colors", new[] { Colors.White, Colors.Black, Color.FromRgb(0xE7, 0xE6, 0xE6), Color.FromRgb(0x44, 0x54, 0x6A), Color.FromRgb(0x44, 0x72, 0xC4), Color.FromRgb(0xED, 0x7D, 0x31), Color.FromRgb(0xA5, 0xA5, 0xA5), Color.FromRgb(0xFF, 0xC0, 0x00), Color.FromRgb(0x5B, 0x9B, 0xD5), Color.FromRgb(0x70, 0xAD, 0x47) }),
+            new CustomPalette("Standard Colors", new[] { Color.FromRgb(0xC0, 0x00, 0x00), Colors.Red, Color.FromRgb(0xFF, 0xC0, 0x00), Colors.Yellow, Color.FromRgb(0x92, 0xD0, 0x50), Color.FromRgb(0x00, 0xB0, 0x50), Color.FromRgb(0x00, 0xB0, 0xF0), Color.FromRgb(0x00, 0x70, 0xC0), Color.FromRgb(0x00, 0x20, 0x60), Color.FromRgb(0x70, 0x30, 0xA0) }),
+            new CustomPalette("Default Colors", new[] { Colors.Red, Colors.Orange, Colors.Yellow, Colors.Green, Colors.Blue, Colors.Indigo, Colors.Violet, Colors.Gray, Colors.Black, Colors.White })
+        };
         public Color Color
         {
             get { return EditValue is Color color ? color : Colors.Transparent; }

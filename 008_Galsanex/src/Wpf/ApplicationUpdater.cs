@@ -136,20 +136,20 @@ public sealed class ApplicationUpdater : IDisposable
     private static Version? GetRunningApplicationVersion()
     {
         // Try to parse the application version first (from Version.Revision)
-        if (Version.TryParse(App.Application.Info.Version, out var version))
+        if (Version.TryParse(App.Application.Version, out var version))
         {
             return version;
         }
 
         // Try to parse the application version as a pre-release version
-        var versionFromInformationalVersion = TryParsePreReleaseVersion(App.Application.Info.Version);
+        var versionFromInformationalVersion = TryParsePreReleaseVersion(App.Application.Version);
         if (versionFromInformationalVersion is not null)
         {
             return versionFromInformationalVersion;
         }
 
         //fall back to the file version of the product (if not in prerelease, this may not parse correctly)
-        App.Logger.LogWarning("Could not parse the app version {Version}", App.Application.Info.Version);
+        App.Logger.LogWarning("Could not parse the app version {Version}", App.Application.Version);
         var fileVersion = FileVersionInfo.GetVersionInfo(App.AppExecutablePath.Value);
         if (fileVersion.FileVersion is not null)
         {
@@ -275,7 +275,7 @@ public sealed class ApplicationUpdater : IDisposable
             {
                 { "installed-version", installed.ToString() },
                 { "available-version", updateVersion.ToString() },
-                { "app-version", App.Application.Info.Version }
+                { "app-version", App.Application.Version }
             });
 
             // A release build that is ahead of the server is unexpected, so only that case logs an

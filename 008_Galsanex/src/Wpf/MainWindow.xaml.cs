@@ -144,7 +144,7 @@ namespace Galsanex.Wpf
                 return;
             }
 
-            Mvvm.Current.BeginInvokeOnUI(() => { Application.Current.Shutdown(); });
+            System.Mvvm.Current.BeginInvokeOnUI(() => { Application.Current.Shutdown(); });
 
             msg.Handled = true;
         }
@@ -260,7 +260,7 @@ namespace Galsanex.Wpf
         private void DiscardChangesAndClose()
         {
             _host.NotifyClosing();
-            Mvvm.Current.InvokeOnUI(() => { Application.Current.Shutdown(); });
+            System.Mvvm.Current.InvokeOnUI(() => { Application.Current.Shutdown(); });
         }
 
 
@@ -453,7 +453,7 @@ namespace Galsanex.Wpf
                     AnalyticsWrapper.TrackEvent("Advanced Features", new Dictionary<string, string>
                     {
                         { "MainWindow", "Yes" },
-                        { "Version", App.Application.Info.Version }
+                        { "Version", App.Application.Version }
                     });
                 }
             }
@@ -589,7 +589,7 @@ namespace Galsanex.Wpf
             AnalyticsWrapper.TrackEvent("AttachmentCache", new Dictionary<string, string>
             {
                 { "Enabled", settings.DeleteAttachmentCacheAfterUpload.ToString() },
-                { "Version", App.Application.Info.Version }
+                { "Version", App.Application.Version }
             });
         }
 
@@ -663,7 +663,7 @@ namespace Galsanex.Wpf
             // closed.
             if (Application.Current is not null)
             {
-                Mvvm.Current.InvokeOnUI(() => { Application.Current.Shutdown(); });
+                System.Mvvm.Current.InvokeOnUI(() => { Application.Current.Shutdown(); });
             }
             else
             {

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.Input;
-using DevExpress.XtraReports.Native.Layout;
 using DevExpress.XtraReports.UI;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using MapControl;

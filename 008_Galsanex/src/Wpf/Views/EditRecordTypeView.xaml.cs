@@ -117,11 +117,11 @@ public partial class EditRecordTypeView : IDropTarget
         {
             // Property changes may be raised off the UI thread, so the rebuild is queued onto it
             // instead of touching elements here.
-            Mvvm.Current.BeginInvokeOnUI(InvalidateChildFormVisibility);
+            System.Mvvm.Current.BeginInvokeOnUI(InvalidateChildFormVisibility);
         }
         else if (e.PropertyName == nameof(EditRecordTypeViewModel.Headers))
         {
-            Mvvm.Current.BeginInvokeOnUI(InvalidateHeaderGrid);
+            System.Mvvm.Current.BeginInvokeOnUI(InvalidateHeaderGrid);
         }
     }
 

@@ -461,7 +461,7 @@ public partial class EditRecordView : IFileDropHandler, IView<EditRecordViewMode
         {
             // Layout is recomputed later on the UI thread at the current render size, since the
             // selection or record type may change the arrangement.
-            Mvvm.Current.BeginInvokeOnUI(() => InvalidateLayout(RenderSize));
+            System.Mvvm.Current.BeginInvokeOnUI(() => InvalidateLayout(RenderSize));
         }
     }
 

@@ -74,20 +74,20 @@ public partial class HistoricalFeedToolbar : UserControl
 		if (e.PropertyName.Equals(nameof(RecordFeedViewModel.FeedData)))
 		{
 			// Only queues an empty action on the UI thread.
-			Mvvm.Current.BeginInvokeOnUI(() => { });
+			System.Mvvm.Current.BeginInvokeOnUI(() => { });
 		}
 		else if (e.PropertyName.Equals(nameof(RecordFeedViewModel.ShowCalendar)))
 		{
 			// Opens the calendar only if none exists yet and the view model asks to show it.
 			if (ViewModel is RecordFeedViewModel viewModel && Calendar == null && viewModel.ShowCalendar)
-				Mvvm.Current.BeginInvokeOnUI(() => { OnCalendarClick(this, null); });
+				System.Mvvm.Current.BeginInvokeOnUI(() => { OnCalendarClick(this, null); });
 		}
 		else if (e.PropertyName.Equals(nameof(RecordFeedViewModel.IsDayVisible)))
 		{
 			// Hiding the day view resets an existing calendar to its first view, or asks for one
 			// to be made.
 			if (_viewModel is RecordFeedViewModel viewModel && !viewModel.IsDayVisible)
-				Mvvm.Current.BeginInvokeOnUI(() => { OnCalendarClick(this, null); });
+				System.Mvvm.Current.BeginInvokeOnUI(() => { OnCalendarClick(this, null); });
 		}
 	}
 

@@ -17,7 +17,7 @@ namespace Galsanex.Wpf.Views
     public partial class HorizontalErrorView : UserControl
     {
         private readonly IMapCoordinateProjector _projector;
-        private Map _map;
+        private MapControl.Map _map;
         private ICurrentLocation _viewModel;
 
         public HorizontalErrorView()
@@ -71,7 +71,7 @@ namespace Galsanex.Wpf.Views
             GnssPosition position = _viewModel?.CurrentLocation;
             double? estimatedHorizontalError = position?.Accuracy?.EstimatedHorizontalError;
 
-            Mvvm.Current.BeginInvokeOnUI(() =>
+            System.Mvvm.Current.BeginInvokeOnUI(() =>
             {
                 this.InvalidateLocation(position);
 
@@ -157,7 +157,7 @@ namespace Galsanex.Wpf.Views
             {
                 try
                 {
-                    Mvvm.Current.BeginInvokeOnUI(this.MapViewPortChanged);
+                    System.Mvvm.Current.BeginInvokeOnUI(this.MapViewPortChanged);
                 }
                 catch (Exception ex)
                 {

@@ -95,7 +95,7 @@ public partial class HorizontalLayoutHistoryRow : UserControl
             await _viewModel.RowData.CreateRowAsync(false);
         });
 
-        Mvvm.Current.BeginInvokeOnUI(DisplayRowData);
+        System.Mvvm.Current.BeginInvokeOnUI(DisplayRowData);
     }
 
     private async Task<IList<(RecordTypeTraitSpreadsheetColumn column, RecordDataColumnHeader rowHeader)>> FetchColumns()

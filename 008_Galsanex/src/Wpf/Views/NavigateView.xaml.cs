@@ -127,7 +127,7 @@ public partial class NavigateView : UserControl, IView<NavigateViewModel>, IWinV
         }
 
         // Position events can arrive off the UI thread, so map work is queued onto the dispatcher.
-        Mvvm.Current.BeginInvokeOnUI(InvalidateNavigation);
+        System.Mvvm.Current.BeginInvokeOnUI(InvalidateNavigation);
     }
 
     private void InvalidateNavigation()
@@ -212,7 +212,7 @@ public partial class NavigateView : UserControl, IView<NavigateViewModel>, IWinV
             e.PropertyName == "CurrentHeading" ||
             e.PropertyName == "IsNavigating")
         {
-            Mvvm.Current.BeginInvokeOnUI(InvalidateNavigation);
+            System.Mvvm.Current.BeginInvokeOnUI(InvalidateNavigation);
         }
     }
 

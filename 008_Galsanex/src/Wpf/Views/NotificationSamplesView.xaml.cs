@@ -14,8 +14,8 @@ namespace Galsanex.Wpf.Views
 
 	#region NotificationSamplesView class
 
-	[AutoView(typeof(ViewModel.NotificationSamplesViewModel))]
-	public partial class NotificationSamplesView : UserControl, IView<ViewModel.NotificationSamplesViewModel>
+	[AutoView(typeof(Galsanex.ViewModel.NotificationSamplesViewModel))]
+	public partial class NotificationSamplesView : UserControl, IView<Galsanex.ViewModel.NotificationSamplesViewModel>
 	{
 		/// <summary>
 		/// The constructor only loads the XAML; AutoView names the view model type.

@@ -289,7 +289,7 @@ public partial class NumPadView : UserControl
     {
         // The refresh is queued on the UI thread, so changes raised from other threads or during
         // load are applied once the current work finishes.
-        Mvvm.Current.BeginInvokeOnUI(() =>
+        System.Mvvm.Current.BeginInvokeOnUI(() =>
         {
             InvalidateCustomKeys();
             InvalidateDisabledKeys();

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using DevExpress.Xpf.LayoutControl;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Wpf;
-using DevExpress.Xpf.Data;
 using Galsanex.ViewModel;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 

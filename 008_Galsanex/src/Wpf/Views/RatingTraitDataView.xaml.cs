@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DevExpress.Xpf.Charts;
-using DevExpress.Xpf.Grid;
 using DorneBex.Wpf;
 
 namespace Galsanex.Wpf.Views;

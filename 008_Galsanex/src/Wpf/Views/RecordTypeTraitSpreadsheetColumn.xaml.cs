@@ -187,7 +187,7 @@ public partial class RecordTypeTraitSpreadsheetColumn : UserControl {
       oldValue.FocusRequested -= oldHandler;
     }
     EventHandler onFocusRequested = (sender, args) => {
-      Mvvm.Current.BeginInvokeOnUI(() => {
+      System.Mvvm.Current.BeginInvokeOnUI(() => {
         // on focus event handlers always should favor to be read only if text is empty 
         if (textBox.IsReadOnly) {
           textBox.IsReadOnlyCaretVisible = string.IsNullOrWhiteSpace(textBox.Text);

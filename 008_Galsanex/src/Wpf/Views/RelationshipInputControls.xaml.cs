@@ -65,7 +65,7 @@ namespace Galsanex.Wpf.Views
                         // Work is queued on the UI thread rather than run inline, so focus is
                         // applied after the selection change has settled. This also holds when
                         // PropertyChanged is raised from another thread.
-                        Mvvm.Current.BeginInvokeOnUI(this.InvalidateSelected);
+                        System.Mvvm.Current.BeginInvokeOnUI(this.InvalidateSelected);
                         break;
                     }
                 default:

@@ -58,7 +58,7 @@ namespace Galsanex.Wpf.Views
                 // false, because the value itself is not checked.
                 case nameof(RecordValueEditor.IsSelected):
                     {
-                        Mvvm.Current.BeginInvokeOnUI(()=>this.NewButton.Focus());
+                        System.Mvvm.Current.BeginInvokeOnUI(()=>this.NewButton.Focus());
                         break;
                     }
                 default:

@@ -128,7 +128,7 @@ namespace Galsanex.Wpf.Views
             if (e.PropertyName != nameof(SearchViewModel.SelectedColumns)) return;
             // Rebuilt on the UI thread because the view model may raise the change from another
             // thread.
-            Mvvm.Current.BeginInvokeOnUI(InvalidateColumnHeader);
+            System.Mvvm.Current.BeginInvokeOnUI(InvalidateColumnHeader);
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ using MapControl;
 
 namespace Galsanex.Wpf.Views;
 
-public class SmartMap : Map
+public class SmartMap : MapControl.Map
 	{
 	public SmartMap()
 		{

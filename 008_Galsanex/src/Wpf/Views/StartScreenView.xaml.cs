@@ -71,7 +71,7 @@ public partial class StartScreenView : IView<StartScreenViewModel>
         {
             // Deferred to the UI thread because the view model may raise PropertyChanged from a
             // background thread.
-            Mvvm.Current.BeginInvokeOnUI(InvalidateGridView);
+            System.Mvvm.Current.BeginInvokeOnUI(InvalidateGridView);
         }
     }
 
@@ -236,7 +236,7 @@ public partial class StartScreenView : IView<StartScreenViewModel>
 
         void OnPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args)
         {
-            Mvvm.Current.BeginInvokeOnUI(() =>
+            System.Mvvm.Current.BeginInvokeOnUI(() =>
             {
                 var angle = (item.IsToggled ? 180 : 0);
                 rotateTransform.BeginAnimation(RotateTransform.AngleProperty,

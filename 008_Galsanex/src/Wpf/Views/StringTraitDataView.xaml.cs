@@ -104,7 +104,7 @@ public partial class StringTraitDataView : UserControl, IView<ITextListItemEdito
         {
             // Deferred to the UI dispatcher so the focus call runs after the current layout or
             // event pass.
-            Mvvm.Current.BeginInvokeOnUI(() => { StringInput.Focus(); });
+            System.Mvvm.Current.BeginInvokeOnUI(() => { StringInput.Focus(); });
         }
     }
 

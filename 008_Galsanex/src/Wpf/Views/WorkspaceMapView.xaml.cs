@@ -383,11 +383,11 @@ namespace Galsanex.Wpf.Views {
 			if (e.PropertyName == "CurrentLocation") {
 				// Two nested UI dispatches: the recording check runs on a later dispatcher turn,
 				// and the on-screen test after that.
-				Mvvm.Current.BeginInvokeOnUI(() => {
+				System.Mvvm.Current.BeginInvokeOnUI(() => {
 					if (this.ViewModel.Map.ActiveMapFeature != null) {
 						var isRecording = this.ViewModel.Map.ActiveMapFeature.GetIsRecording();
 						if (isRecording == true) {
-							Mvvm.Current.BeginInvokeOnUI(() => {
+							System.Mvvm.Current.BeginInvokeOnUI(() => {
 								if (!this.MapView.IsOnScreen(this.MapView.CurrentLocationPin)) {
 									this.MapView.CenterOnGps();
 								}
@@ -398,7 +398,7 @@ namespace Galsanex.Wpf.Views {
 			}
 
 			if (e.PropertyName == "SelectedRecord") {
-				Mvvm.Current.BeginInvokeOnUI(() => {
+				System.Mvvm.Current.BeginInvokeOnUI(() => {
 					if (this.ViewModel.Map.SelectedRecord == null) {
 						this.HideSelectedRecordPopup();
 					} else {

@@ -52,7 +52,7 @@ namespace Galsanex.Wpf.Views
         private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(WorkspaceProjectDetailsViewModel.PositionPoint))
-                Mvvm.Current.InvokeOnUI(UpdatePositionPreview);
+                System.Mvvm.Current.InvokeOnUI(UpdatePositionPreview);
         }
 
         private void UpdatePositionPreview()
@@ -137,7 +137,7 @@ namespace Galsanex.Wpf.Views
 
             previewMap.Dispose();
 
-            Mvvm.Current.BeginInvokeOnUI(() =>
+            System.Mvvm.Current.BeginInvokeOnUI(() =>
             {
                 // Runs later on the UI thread, so a newer preview may exist by then; only the
                 // preview being torn down is detached.

@@ -884,9 +884,9 @@ public class FileGeodatabaseExporter : DataExporter, IFileGeodatabaseExportServi
     private wkbGeometryType ToOgrGeometryType(GeoSpatialValueTypes? type) => type switch
     {
         null or default(GeoSpatialValueTypes) or GeoSpatialValueTypes.Point => wkbGeometryType.wkbPoint25D,
-        GeoSpatialValueTypes.Polyline => wkbGeometryType.wkbLineString25D,
+        GeoSpatialValueTypes.Line => wkbGeometryType.wkbLineString25D,
         GeoSpatialValueTypes.Polygon => wkbGeometryType.wkbPolygon25D,
-        GeoSpatialValueTypes.MultiPoint => wkbGeometryType.wkbMultiPoint25D,
+        GeoSpatialValueTypes.Heatmap => wkbGeometryType.wkbMultiPoint25D,
         _ => LogConversionError(type)
     };
 

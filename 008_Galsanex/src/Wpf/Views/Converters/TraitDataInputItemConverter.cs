@@ -72,7 +72,7 @@ public class TraitDataInputItemConverter : IValueConverter
                     if (traitConfigItem.Trait.ValueType.HasValue)
                         switch ((DecimalValueTypes)traitConfigItem.Trait.ValueType.Value)
                         {
-                            case DecimalValueTypes.Decimal:
+                            case DecimalValueTypes.Default:
                                 return new NumericListTraitDataInputItem();
                         }
 

@@ -34,7 +34,7 @@ public class LineScreenGeometry : MapPolyline, IScreenGeometryView
         IsEnabled = false;
     }
 
-    public Map Map => MapView.Map;
+    public MapControl.Map Map => MapView.Map;
 
     public int PointCount
     {

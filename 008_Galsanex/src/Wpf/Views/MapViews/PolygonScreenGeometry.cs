@@ -38,7 +38,7 @@ public class PolygonScreenGeometry : MapPolygon, IScreenGeometryView
         }
     }
 
-    public Map Map => MapView.Map;
+    public MapControl.Map Map => MapView.Map;
     public MapView MapView { get; }
     public FrameworkElement Self => this;
 

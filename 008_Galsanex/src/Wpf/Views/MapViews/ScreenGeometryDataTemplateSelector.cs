@@ -34,9 +34,9 @@ public class ScreenGeometryDataTemplateSelector : DataTemplateSelector
 
         System.Type screenGeometryType = viewModel.GeometryType switch
         {
-            GeometryType.Point or GeometryType.MultiPoint => typeof(PointScreenGeometry),
-            GeometryType.LineString or GeometryType.MultiLineString => typeof(LineScreenGeometry),
-            GeometryType.Polygon or GeometryType.MultiPolygon => typeof(PolygonScreenGeometry),
+            GeometryType.Point2D or GeometryType.Point3D => typeof(PointScreenGeometry),
+            GeometryType.Line2D or GeometryType.Line3D => typeof(LineScreenGeometry),
+            GeometryType.Polygon2D or GeometryType.Polygon3D => typeof(PolygonScreenGeometry),
             _ => throw new ArgumentOutOfRangeException(
                 nameof(viewModel.GeometryType),
                 $"Unsupported Geometry type {viewModel.GeometryType}")

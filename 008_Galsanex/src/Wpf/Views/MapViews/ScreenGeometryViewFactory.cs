@@ -26,7 +26,7 @@ public class ScreenGeometryViewFactory(MapView mapView)
         {
             // Cluster markers are points too, but they have their own element type and bin, so
             // they must be checked before the plain point path.
-            case GeometryType.Point or GeometryType.MultiPoint:
+            case GeometryType.Point2D or GeometryType.Point3D:
                 if (viewModel is ClusterMarkerViewModel)
                 {
                     return TryGetFromCache(_clusterRecycleBin, viewModel)
@@ -38,11 +38,11 @@ public class ScreenGeometryViewFactory(MapView mapView)
                         ?? CreateScreenGeometryView(viewModel);
                 }
 
-            case GeometryType.LineString or GeometryType.MultiLineString:
+            case GeometryType.Line2D or GeometryType.Line3D:
                 return TryGetFromCache(_lineRecycleBin, viewModel)
                     ?? CreateScreenGeometryView(viewModel);
 
-            case GeometryType.Polygon or GeometryType.MultiPolygon:
+            case GeometryType.Polygon2D or GeometryType.Polygon3D:
                 return TryGetFromCache(_polygonRecycleBin, viewModel)
                     ?? CreateScreenGeometryView(viewModel);
 
@@ -146,7 +146,7 @@ public class ScreenGeometryViewFactory(MapView mapView)
         FrameworkElement geometryView;
         switch (viewModel.GeometryType)
         {
-            case GeometryType.Point or GeometryType.MultiPoint:
+            case GeometryType.Point2D or GeometryType.Point3D:
 
                 geometryView = new PointScreenGeometry(_mapView)
                 {
@@ -154,13 +154,13 @@ public class ScreenGeometryViewFactory(MapView mapView)
                 };
                 break;
 
-            case GeometryType.LineString or GeometryType.MultiLineString:
+            case GeometryType.Line2D or GeometryType.Line3D:
                 geometryView = new LineScreenGeometry(_mapView, this)
                 {
                     DataContext = viewModel
                 };
                 break;
-            case GeometryType.Polygon or GeometryType.MultiPolygon:
+            case GeometryType.Polygon2D or GeometryType.Polygon3D:
 
                 geometryView = new PolygonScreenGeometry(_mapView, this)
                 {

@@ -79,7 +79,7 @@ namespace Galsanex.Wpf.Views.MapViews
         private void OnShowContextMenuRequest(object sender, HandledEventArgs e)
         {
             // Menu work is queued to the UI thread because it touches WPF elements.
-            Mvvm.Current.BeginInvokeOnUI(() =>
+            System.Mvvm.Current.BeginInvokeOnUI(() =>
             {
                 // The menu is built once from the current view model and then reused. If none can
                 // be built, nothing opens.

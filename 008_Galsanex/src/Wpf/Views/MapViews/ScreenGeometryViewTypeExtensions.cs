@@ -11,15 +11,15 @@ public static class ScreenGeometryViewTypeExtensions
         // which returns Unknown.
         switch (viewModel?.GeometryType)
         {
-            case GeometryType.Point or GeometryType.MultiPoint:
+            case GeometryType.Point2D or GeometryType.Point3D:
                 return viewModel is ClusterMarkerViewModel
                     ? ScreenGeometryViewType.Cluster
                     : ScreenGeometryViewType.Point;
 
-            case GeometryType.LineString or GeometryType.MultiLineString:
+            case GeometryType.Line2D or GeometryType.Line3D:
                 return ScreenGeometryViewType.Line;
 
-            case GeometryType.Polygon or GeometryType.MultiPolygon:
+            case GeometryType.Polygon2D or GeometryType.Polygon3D:
                 return ScreenGeometryViewType.Polygon;
         }
 
