@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 using Galsanex.Model;
 using Galsanex.Services;
 using Galsanex.Storage;
-using Galsanex.Storage.CloudSync;
+using Galsanex.Storage.CloudSync; using DorneBex.Mvvm.ViewModel;
 using Galsanex.Storage.Exceptions;
 using Galsanex.Subscription;
 using Galsanex.Utils;
