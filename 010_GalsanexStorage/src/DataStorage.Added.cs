@@ -18,9 +18,54 @@ namespace Galsanex.Storage
     /// Members of <see cref="DataStorage"/> that its callers use and no other piece declares: opening the
     /// offline store, closing, settings, template data and the change events.
     /// </summary>
-    public partial class DataStorage
+    public partial class DataStorage : ITransactionalStorage
     {
+        private readonly SemaphoreSlim _transactionLock = new SemaphoreSlim(1);
+        private int _pendingTransactions;
+
         public event EventHandler Initialized;
+
+        /// <summary>
+        /// Transactions running or waiting for the one that runs.
+        /// </summary>
+        public int PendingTransactions => _pendingTransactions;
+
+        /// <summary>
+        /// Runs <paramref name="action"/> as one bulk operation inside one SQLite transaction, one
+        /// transaction at a time; what the action returns commits or rolls back its changes, and a
+        /// throwing action rolls back.
+        /// </summary>
+        public async ValueTask DoInTransaction(Func<CancellationToken, ValueTask<DorneBex.DataSync.CloudSync.TransactionCompletionBehavior>> action, CancellationToken cancellationToken = default)
+        {
+            Interlocked.Increment(ref _pendingTransactions);
+            try
+            {
+                await _transactionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await StartBulkOperation().ConfigureAwait(false);
+                    ExecuteNonQuery("BEGIN TRANSACTION;");
+                    var behavior = DorneBex.DataSync.CloudSync.TransactionCompletionBehavior.Cancel;
+                    try
+                    {
+                        behavior = await action(cancellationToken).ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        ExecuteNonQuery(behavior == DorneBex.DataSync.CloudSync.TransactionCompletionBehavior.Commit ? "COMMIT;" : "ROLLBACK;");
+                        await CompleteBulkOperation().ConfigureAwait(false);
+                    }
+                }
+                finally
+                {
+                    _transactionLock.Release();
+                }
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _pendingTransactions);
+            }
+        }
 
         public event EventHandler Closed;
 
@@ -29,6 +74,17 @@ namespace Galsanex.Storage
         public event EventHandler<DataObjectChangedEventArgs> DataUpdated;
 
         public event EventHandler<DataObjectChangedEventArgs> DataDeleted;
+
+        /// <summary>
+        /// Takes the project's new location into the open storage's info; a storage without info is left as it is.
+        /// </summary>
+        public void UpdateStorageInfoLocation(string location)
+        {
+            if (StorageInfo != null)
+            {
+                StorageInfo = StorageInfo with { Location = location };
+            }
+        }
 
         /// <summary>
         /// Spatial reference id of the project's geometries, from its storage info.

@@ -13,6 +13,12 @@ namespace Galsanex.Storage;
 public static class StorageExtensions
 {
     /// <summary>
+    /// True while the storage runs or waits for a transaction, or a bulk operation is open.
+    /// </summary>
+    public static bool HasPendingTransaction(this ISynchronizableDataStorage storage) =>
+        (storage as ITransactionalStorage)?.PendingTransactions > 0 || (storage as IBulkOperationManager)?.IsBulkOperationStarted == true;
+
+    /// <summary>
     /// Orders forms so each one comes after the forms it depends on through links, subsection
     /// parents and group parents. Traits are fetched one form at a time, in order.
     /// </summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Galsanex.Storage;
 
-public class SyncCompletedEventArgs : EventArgs
+public class SyncCompletedEventArgs : SimpleAsyncEventArgs
 {
     /// <summary>
     /// TableChanges maps each table name to an int count. Error is null when the sync finished

@@ -18,6 +18,7 @@ using Microsoft.Datasync.Client.Query.Linq.Nodes;
 using Newtonsoft.Json.Linq;
 using Galsanex.Backend.Contracts;
 using Galsanex.Storage.CloudSync;
+using DorneBex.DataSync.CloudSync;
 using Galsanex.Storage.Exceptions;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Entity;
@@ -69,6 +70,7 @@ namespace Galsanex.Storage
         private readonly Dictionary<AuthClient, ProjectAuthorizationDelegatingHandler> _authClientHandlers = new Dictionary<AuthClient, ProjectAuthorizationDelegatingHandler>();
         private long _pendingPushAttachments;
         private bool _syncingPaused;
+        private SyncAuthCircuitBreaker _authCircuitBreaker;
 
         public SynchronizableDataStorage(IDebugLogger logger) : base(logger)
         {
@@ -174,9 +176,21 @@ namespace Galsanex.Storage
         }
 
         /// <inheritdoc />
+        public Task SynchronizeAsync(CancellationToken token)
+        {
+            return SynchronizeAsync(true, true, false, true, token);
+        }
+
+        /// <inheritdoc />
         public Task Push()
         {
             return SynchronizeAsync(true, false, false, true);
+        }
+
+        /// <inheritdoc />
+        public Task Push(CancellationToken token)
+        {
+            return SynchronizeAsync(true, false, false, true, token);
         }
 
         /// <inheritdoc />
@@ -229,7 +243,8 @@ namespace Galsanex.Storage
         /// <param name="pull">If pull is <c>true</c>, updated data will be harvested from the cloud according to the time table for the local storage</param>
         /// <param name="pullTemplates">If <c>true</c> only pull template data stored in the cloud. This is useful to say keep list of project templates up to date</param>
         /// <returns>Returns a <see cref="Task"/> object.</returns>
-        protected virtual async Task SynchronizeAsync(bool push, bool pull, bool pullTemplates, bool pushAttachments = true)
+        /// <param name="token">A token that also cancels the sync, besides <see cref="Close"/>.</param>
+        protected virtual async Task SynchronizeAsync(bool push, bool pull, bool pullTemplates, bool pushAttachments = true, CancellationToken? token = default)
         {
             if (IsOfflineOnly)
             {
@@ -252,6 +267,12 @@ namespace Galsanex.Storage
             if (_syncingPaused)
             {
                 Logger.Warn("Preventing sync because syncing is paused");
+                return;
+            }
+
+            if (_authCircuitBreaker?.IsOpen == true)
+            {
+                Logger.Warn("Preventing sync because authorization keeps failing");
                 return;
             }
 
@@ -279,7 +300,7 @@ namespace Galsanex.Storage
             // The source is kept in a field so Close can cancel a sync that is running. A second
             // sync that gets here overwrites the field, and Close then cancels only the newest
             // one.
-            var tokenSource = _syncTokenSource = new CancellationTokenSource();
+            var tokenSource = _syncTokenSource = token.HasValue ? CancellationTokenSource.CreateLinkedTokenSource(token.Value) : new CancellationTokenSource();
             try
             {
                 SyncInProgress = true;
@@ -320,10 +341,16 @@ namespace Galsanex.Storage
                 {
                     await PushAttachments(false, tokenSource.Token);
                 }
+
+                _authCircuitBreaker?.Reset();
             }
             catch (Exception ex)
             {
                 syncException = ex;
+                if (IsAuthorizationFailure(ex))
+                {
+                    _authCircuitBreaker?.RecordFailure();
+                }
                 throw;
             }
             finally
@@ -365,8 +392,32 @@ namespace Galsanex.Storage
                 }
 
                 SyncInProgress = false;
-                SyncCompleted?.Invoke(this, new SyncCompletedEventArgs(changedTables, syncException));
+                var completedArgs = new SyncCompletedEventArgs(changedTables, syncException);
+                SyncCompleted?.Invoke(this, completedArgs);
+                if (completedArgs.HandlingTask != null) await completedArgs.HandlingTask;
             }
+        }
+
+        /// <summary>
+        /// The client of the service that converts GeoPackage exports into file geodatabases; null
+        /// while none is set, and geodatabase export then reports that it needs the cloud.
+        /// </summary>
+        public IGeodatabaseConversionClient GeodatabaseConversionClient { get; protected set; }
+
+        /// <summary>
+        /// The service refused the project's credentials (401 or 403), here or in an inner exception.
+        /// </summary>
+        private static bool IsAuthorizationFailure(Exception ex)
+        {
+            for (var e = ex; e != null; e = e.InnerException)
+            {
+                if (e is HttpRequestException { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden })
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         /// <inheritdoc/>
@@ -579,9 +630,11 @@ namespace Galsanex.Storage
         }
 
         /// <inheritdoc />
+        /// <param name="authCircuitBreaker">When given, syncs are skipped while it is open, and it records the authorization failures and successes of syncs.</param>
         public virtual async Task Open(LocalStorageInfo info, IProjectUser currentUser,
-            IGalsanexAuthorizationTokenProvider authorizationTokenProvider)
+            IGalsanexAuthorizationTokenProvider authorizationTokenProvider, SyncAuthCircuitBreaker authCircuitBreaker = null)
         {
+            _authCircuitBreaker = authCircuitBreaker;
             if (info.IsLocal)
             {
                 await base.Open(info, currentUser);
@@ -598,8 +651,9 @@ namespace Galsanex.Storage
 
         /// <inheritdoc />
         public virtual async Task Create(LocalStorageInfo info, IProjectUser currentUser, ProjectTemplate template,
-            IGalsanexAuthorizationTokenProvider authorizationTokenProvider, bool isEmpty = false)
+            IGalsanexAuthorizationTokenProvider authorizationTokenProvider, bool isEmpty = false, SyncAuthCircuitBreaker authCircuitBreaker = null)
         {
+            _authCircuitBreaker = authCircuitBreaker;
             if (info.IsLocal)
             {
                 await base.Create(info, currentUser, template, isEmpty);
@@ -670,6 +724,28 @@ namespace Galsanex.Storage
                 throw new InvalidOperationException("Trying to open an online project without an authorization token provider.");
             }
             return base.Open(info, currentUser);
+        }
+
+        /// <summary>
+        /// Closes the storage once a running sync has let go of it: the sync is cancelled first and
+        /// the close waits for its lock.
+        /// </summary>
+        public async Task CloseAsync()
+        {
+            if (SyncInProgress)
+            {
+                _syncTokenSource?.Cancel();
+            }
+
+            await _syncLock.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                Close();
+            }
+            finally
+            {
+                _syncLock.Release();
+            }
         }
 
         public override void Close()

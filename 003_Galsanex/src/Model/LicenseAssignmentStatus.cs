@@ -15,6 +15,14 @@ namespace Galsanex.Model
         /// <summary>
         /// A trial licence; shown as such, it is not Valid for the checks that ask for Valid.
         /// </summary>
-        Trial
+        Trial,
+        /// <summary>
+        /// Revoked by the account that holds the licence; refused like Revoked.
+        /// </summary>
+        RevokedByAccount,
+        /// <summary>
+        /// Revoked by an administrator of the subscription; refused like Revoked.
+        /// </summary>
+        RevokedByAdmin
     }
 }

@@ -25,7 +25,7 @@ public class ProjectStorage : SynchronizableDataStorage, IProjectStorage, ISynch
 	public IBlobStorageClient BlobStorageClient => this;
 
 	public ProjectStorage(IApplication app, IAccountManager accountManager, ILogger logger)
-		: base(logger)
+		: base(logger.ToDebugLogger())
 	{
 		_accountManager = accountManager;
 		App = app;
@@ -41,7 +41,7 @@ public class ProjectStorage : SynchronizableDataStorage, IProjectStorage, ISynch
 		// so the warning is not raised again.
 		if (_licenseNotification == null || _licenseNotification.IsDismissed)
 		{
-			Notification notification = await LicenseRequiredNotification.DetermineAndShow(_accountManager, StringResources.ProjectStorage_CloudSyncPreventedNoLicense, NotificationType.Warning, LicenseScope.DataCapture);
+			Notification notification = await LicenseRequiredNotification.DetermineAndShow(_accountManager, StringResources.ProjectStorage_CloudSyncPreventedNoLicense, NotificationType.Toast, LicenseScope.DataCapture);
 			// A returned notification means no active license; keeping it suppresses further
 			// checks, and sync is skipped.
 			if (notification != null)

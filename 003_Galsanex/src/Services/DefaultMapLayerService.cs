@@ -14,7 +14,7 @@ using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services.GeoTiff;
 using Galsanex.ViewModel.Map; using Galsanex;
-using ApplicationPlatform = DorneBex.Core.ApplicationPlatform;
+using ApplicationPlatform = Mvvm.Core.ApplicationPlatform;
 using NotSupportedException = System.NotSupportedException;
 
 namespace Galsanex.Services;

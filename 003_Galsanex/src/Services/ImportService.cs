@@ -43,7 +43,7 @@ public sealed class ImportService : ImportFactory, IImportService, IDisposable
     {
         return Galsanex.Data.Import.ShapeFileImportableSource.Create(
             filePath,
-            loggerFactory.CreateLogger<Galsanex.Data.Import.ShapeFileImportableSource>());
+            new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<Galsanex.Data.Import.ShapeFileImportableSource>()));
     }
 
     protected override DorneBex.DataSync.IO.Import.ICoordinateSystemResolver CreateCoordinateSystemResolver(ILoggerFactory loggerFactory)

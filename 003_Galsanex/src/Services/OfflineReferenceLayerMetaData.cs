@@ -1,5 +1,6 @@
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using Newtonsoft.Json;
+using Galsanex.ViewModel.Map;
 
 namespace Galsanex.Services;
 

@@ -27,6 +27,8 @@ public sealed class ProjectAwareCrsTransformService : ISpatialReferenceServices,
     /// </summary>
     public bool MatchProjectCrsAsTarget { get; set; } = true;
 
+    public bool PreserveHeightsOnDatumShift { get => _decoratee.PreserveHeightsOnDatumShift; set => _decoratee.PreserveHeightsOnDatumShift = value; }
+
     public ProjectAwareCrsTransformService(IProjectManager projectManager, ISpatialReferenceDirectory directory, ILogger logger, bool matchProjectCrsAsTarget = true)
         : this(new SpatialReferenceServices(directory, logger))
     {

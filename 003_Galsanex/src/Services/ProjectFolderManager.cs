@@ -137,7 +137,7 @@ public class ProjectFolderManager : IProjectFolderManager
 		// Projects filtered out for lack of permission are left untouched.
 		foreach (var project in projects.Where(x => x.IsLocal).Concat(cloudProjects))
 		{
-			await _projectManager.DeleteProject(project);
+			await _projectManager.DeleteProject(project, promptCloudDeletion: false);
 		}
 	}
 
@@ -160,7 +160,7 @@ public class ProjectFolderManager : IProjectFolderManager
 					throw new FailedToValidateAccessException(StringResources.ProjectFolder_CannotAccessCloudMessage);
 				}
 
-				if (role.Value.HasPermission(PermissionSets.View))
+				if (role.Value.HasPermission(Permissions.ViewProject))
 				{
 					allowedProjects.Add(project);
 				}

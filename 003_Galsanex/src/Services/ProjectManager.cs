@@ -226,7 +226,7 @@ namespace Galsanex.Services
                     // registry already holds the new name and path.
                     await _projectRegistry.AddOrReplaceStorageInfo(
                         newStorageInfo,
-                        persistInfoFile: newStorageInfo.SubscriptionId != LocalStorageInfo.UnlicensedSubscriptionId && !newStorageInfo.IsLocal);
+                        updateCloud: newStorageInfo.SubscriptionId != LocalStorageInfo.UnlicensedSubscriptionId && !newStorageInfo.IsLocal);
 
                     _logger.LogInformation($"Moving {originalFilename} to {newDbFilepath}");
                     File.Move(originalDbFilepath, newDbFilepath);
@@ -412,7 +412,7 @@ namespace Galsanex.Services
                 {
                     var result = await BlockingUserNotification.ShowNormal(
                         message: StringResources.Project_DeletedLocallyCloudPrompt,
-                        title: deletedLocalDb
+                        caption: deletedLocalDb
                             ? StringResources.Project_ProjectDeleted
                             : StringResources.Project_DeleteCloudProject,
                        new[] {
@@ -426,7 +426,7 @@ namespace Galsanex.Services
                     var leaveProject = false;
                     var result = await BlockingUserNotification.ShowWarning(
                         message: StringResources.Project_NoDeleteAccessWarning,
-                        title: StringResources.Project_AdminPrivilegesRequired,
+                        caption: StringResources.Project_AdminPrivilegesRequired,
                         actions: new[] {
                             NotificationAction.ForAction(() => leaveProject = true, StringResources.Project_LeaveProject),
                             NotificationAction.NoOp(StringResources.OK),
@@ -457,7 +457,7 @@ namespace Galsanex.Services
             // (1) Back up the local database first; abort if the backup fails so no data is lost.
             try
             {
-                progress?.UpdateStatusWithEllipsis(StringResources.Sync_ResetProgressBackingUp);
+                progress?.UpdateStatus(StringResources.Sync_ResetProgressBackingUp + "…");
                 // A loaded project is handed to the backup so its open connection is used; an
                 // unopened project is backed up from the file path alone.
                 _projects.TryGetValue(storageInfo, out var loadedProjectForBackup);
@@ -516,7 +516,7 @@ namespace Galsanex.Services
             // (4) Re-download the cloud project into a fresh local database.
             try
             {
-                progress?.UpdateStatusWithEllipsis(StringResources.Sync_ResetProgressDownloading);
+                progress?.UpdateStatus(StringResources.Sync_ResetProgressDownloading + "…");
                 await DownloadCloudProjectAsync(cloudInfo);
             }
             catch (Exception ex)
@@ -1051,7 +1051,7 @@ namespace Galsanex.Services
 
             var activeUser = await GetActiveUserInfo(Role.ProjectAdmin);
             var activeUserAccount = await _accountManager.RefreshActiveUserAccount();
-            LicenseAssignmentDetailsDto defaultAssignment = activeUserAccount?.LicenseAssignments?.FirstOrDefault(x => x.IsSelected);
+            LicenseAssignment defaultAssignment = activeUserAccount?.LicenseAssignments?.FirstOrDefault(x => x.IsSelected);
 
             if(defaultAssignment is null)
             {
@@ -1115,7 +1115,7 @@ namespace Galsanex.Services
 
             var activeUser = await GetActiveUserInfo(Role.ProjectAdmin);
             var activeUserAccount = await _accountManager.RefreshActiveUserAccount();
-            LicenseAssignmentDetailsDto defaultAssignment = activeUserAccount?.LicenseAssignments?.FirstOrDefault(x => x.IsSelected);
+            LicenseAssignment defaultAssignment = activeUserAccount?.LicenseAssignments?.FirstOrDefault(x => x.IsSelected);
 
             if (subscriptionId is null)
             {
@@ -1171,7 +1171,7 @@ namespace Galsanex.Services
                 }
 
                 await newProject.Create(projectInfo, activeUser, template, _authorizationTokenProvider, authCircuitBreaker: GetAuthCircuitBreaker(projectInfo));
-                await _projectRegistry.AddOrReplaceStorageInfo(projectInfo, persistInfoFile: true);
+                await _projectRegistry.AddOrReplaceStorageInfo(projectInfo, updateCloud: true);
                 // Added before SetActiveProject so it finds and reuses this open storage instead
                 // of opening a second one.
                 _projects[projectInfo] = newProject;
@@ -1243,7 +1243,7 @@ namespace Galsanex.Services
                     Location: cloudInfo.Location);
 
                 var newProject = CreateProjectStorage(cloudInfo.ProjectName);
-                await newProject.Create(downloadInfo, activeUser, null, _authorizationTokenProvider, reset: true, GetAuthCircuitBreaker(downloadInfo));
+                await newProject.Create(downloadInfo, activeUser, null, _authorizationTokenProvider, isEmpty: true, GetAuthCircuitBreaker(downloadInfo));
                 await _projectRegistry.AddOrReplaceStorageInfo(downloadInfo);
                 // Added before activating so SetActiveProject reuses this storage.
                 _projects[downloadInfo] = newProject;
@@ -1300,7 +1300,7 @@ namespace Galsanex.Services
                 await _cloudProjectManager.ChangeProjectSubscription(info.ProjectId, subscriptionId);
 
                 var newInfo = info with { SubscriptionId = subscriptionId };
-                await _projectRegistry.AddOrReplaceStorageInfo(newInfo, persistInfoFile: true);
+                await _projectRegistry.AddOrReplaceStorageInfo(newInfo, updateCloud: true);
             }
             catch(Exception ex)
             {

@@ -13,10 +13,8 @@ using Ical.Net;
 using DorneBex.Core.IO;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using DorneBex.DataSync.IO;
-using DorneBex.Logging;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
-using DorneBex.WebApi.Shared.Dto;
 using Microsoft.Datasync.Client;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -267,7 +265,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 	/// Sends the layer's ground control points and a copy of its image to the GCP picker and, on
 	/// success, imports the output, removing the old layer when the output got a different name.
 	/// </remarks>
-	public async Task<bool> EditGeoReferenceAsync(OfflineLayer layer, ISelectableLayerMapViewModel map)
+	public async Task<bool> EditGeoreferenceAsync(OfflineLayer layer, ISelectableLayerMapViewModel map)
 	{
 		// Everything under one short-lived work area that is removed when done.
 		var tempDir = Path.Combine(Path.GetTempPath(), $"Georeference_{Guid.NewGuid():N}");

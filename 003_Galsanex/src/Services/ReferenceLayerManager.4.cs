@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.DataSync.Georeferencing;
-using DorneBex.DataSync.Migration;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
@@ -189,5 +188,5 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     /// SourceTiffToDelete and TemporaryDirectoriesToCleanup are null when the image was written in
     /// place.
     /// </summary>
-    public record GeoreferencedImport(FilePath File, IReadOnlyList<GroundControlPoint> Gcps, FilePath? SourceTiffToDelete = null, IReadOnlyList<string>? TemporaryDirectoriesToCleanup = null, Extent? CoverageExtent = null);
+    public record GeoreferencedImport(FilePath FileToImport, IReadOnlyList<GroundControlPoint> Gcps, FilePath? SourceTiffToDelete = null, IReadOnlyList<string>? TemporaryDirectoriesToCleanup = null, GeographicExtent? CoverageExtent = null);
 }

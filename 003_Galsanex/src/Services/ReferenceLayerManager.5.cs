@@ -9,7 +9,6 @@ using DorneBex.Core.IO;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using DorneBex.Gis; using Galsanex.ViewModel;
 using DorneBex.DataSync.Abstractions;
-using DorneBex.Logging;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
@@ -22,16 +21,14 @@ using SkiaSharp;
 using SQLite;
 using Galsanex.ViewModel.Map; using Galsanex;
 using ProgressMessage = DorneBex.Mvvm.ViewModel.ProgressMessage;
-using AlreadyExistsException = Galsanex.ViewModel.Map.AlreadyExistsException;
-using MapElement = DorneBex.Gis.MapElement;
-using CoordinateSystem = DorneBex.Gis.CoordinateSystem;
+using AlreadyExistsException = Galsanex.AlreadyExistsException;
 using Galsanex.Properties;
 
 namespace Galsanex.Services;
 
 public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 {
-    public async Task<bool> ImportOfflineLayerFile(FilePath importFile, MapVM map, bool overwrite = false,
+    public async Task<bool> ImportOfflineLayerFile(FilePath importFile, ISelectableLayerMapViewModel map, bool overwrite = false,
         bool autoRename = false, GeoreferencedImport? precomputedImport = null)
     {
         bool imported = false;

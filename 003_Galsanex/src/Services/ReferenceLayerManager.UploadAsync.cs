@@ -16,7 +16,6 @@ using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;
 using Serilog.Context;
 using Galsanex.Model;
-using Galsanex.Plugins.MapboxVectorTile;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map; using Galsanex;

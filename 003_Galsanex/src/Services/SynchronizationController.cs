@@ -122,7 +122,7 @@ public class SynchronizationController : ISynchronizationController, IDisposable
             return;
         }
 
-        var isLicensed = await _accountManager.ActiveUserHasAccessTo(LicenseScope.Project);
+        var isLicensed = await _accountManager.HasScopeAsync(LicenseScope.Project);
         if (!isLicensed)
         {
             await ToastNotification.ShowWarning(StringResources.Sync_LicenseNotFound);
@@ -596,7 +596,7 @@ public class SynchronizationController : ISynchronizationController, IDisposable
     {
         try
         {
-            var homeScreen = _viewModelLocator.GetViewModel<HomeScreenViewModel>(ViewContext.Application);
+            var homeScreen = _viewModelLocator.GetFromKernel<HomeScreenViewModel>(ViewContext.Application, false);
             await homeScreen.Refresh();
         }
         catch (Exception ex)
@@ -992,7 +992,7 @@ public class SynchronizationController : ISynchronizationController, IDisposable
         try
         {
             _lastSyncAttempt.Restart();
-            var isLicensed = await _accountManager.ActiveUserHasAccessTo(LicenseScope.Project);
+            var isLicensed = await _accountManager.HasScopeAsync(LicenseScope.Project);
             if (!isLicensed)
             {
                 _logger.LogWarning("User does not have a valid license so cloud sync will be skipped");

@@ -8,7 +8,6 @@ using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.WebApi.Shared.Models;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Throw;
 using Galsanex.Properties;
 using Galsanex.Services;
 using Galsanex.ViewModel.TraitDataValues.Editors;

@@ -24,7 +24,7 @@ using Galsanex.ViewModel.Messaging;
 using Galsanex.ViewModel.TemplateTypes;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 using Galsanex.ViewModel.Workspaces;
-using DataType = DorneBex.DataSync.Model.DataType;
+using DataType = Galsanex.Storage.Model.DataType;
 
 namespace Galsanex.ViewModel;
 

@@ -5,7 +5,7 @@ using DynamicData.Binding;
 using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Mutable;
-using DorneBex.DataSync.Model.TraitData.Mutable;
+using Galsanex.Storage.Model.Mutable;
 using DorneBex.Gis;
 using GARRINIX.Geometry; using Galsanex.Data;
 using GARRINIX.Positioning;

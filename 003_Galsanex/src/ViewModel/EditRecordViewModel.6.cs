@@ -16,7 +16,6 @@ using Galsanex.Properties;
 using Galsanex.Services;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Editors;
-using Color = DorneBex.Mvvm.Model.Color;
 
 namespace Galsanex.ViewModel;
 

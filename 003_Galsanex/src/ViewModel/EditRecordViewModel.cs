@@ -32,7 +32,6 @@ using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using NetTopologySuite.Geometries;
-using AutoResetEvent = Nito.AsyncEx.AutoResetEvent;
 
 namespace Galsanex.ViewModel;
 

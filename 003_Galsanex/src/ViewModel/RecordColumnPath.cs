@@ -29,6 +29,18 @@ namespace Galsanex.ViewModel
          Next = next;
       }
 
+      /// <summary>
+      /// A node of a related path that also names the root record type trait the path hangs from:
+      /// its trait id and its index among that trait's placements on the record type.
+      /// </summary>
+      public RecordColumnPath(Trait trait, RecordColumnPath? previous, (uint Index, string TraitId) root)
+         : this(trait, previous)
+      {
+         Root = root;
+      }
+
+      public (uint Index, string TraitId)? Root { get; }
+
       public RecordColumnPath? Next
       {
          get { return _next; }

@@ -708,7 +708,7 @@ public class RecordDataColumnHeader
                     new RecordDataColumnHeader(RecordColumnHeaderType.RecordName, null, "Name", AppIcon.Barcode, null, null)
                 };
             default:
-                throw new InvalidOperationException($"Unsupported {nameof(recordTypeTrait.RecordTypeTraitType)}: {recordTypeTrait.RecordTypeTraitType}");
+                throw new InvalidOperationException($"Unsupported RecordTypeTraitType: {recordTypeTrait.RecordTypeTraitType}");
         }
     }
 
@@ -904,16 +904,16 @@ public class RecordDataColumnHeader
 
         switch (trait.DataType)
         {
-            case DataType.GeoSpatial when trait.ValueType == TraitValueTypes.GeographyValueTypes.AddressPath:
+            case DataType.GeoSpatial when trait.RelatedRecordType != null:
                 // A header for this trait must already be in the list; the lookup result is
                 // dereferenced without a check.
                 var subsectionHeader = headers.FirstOrDefault(f => f.Trait.Id == trait.Id);
                 subsectionHeader!.IsToggled = true;
 
-                var currentTemplate = (trait.MetaData as TraitMetaData.ValueTypeTraitMetaData)?.CurrentTemplate;
+                var currentTemplate = trait.RelatedRecordType;
                 if (currentTemplate != null)
                 {
-                    var currentTraits = await currentTemplate.FetchTraits();
+                    var currentTraits = (await currentTemplate.FetchRecordTypeTraits()).Select(t => t.Trait!);
 
                     if (currentTraits?.Any() == true)
                     {
@@ -925,8 +925,8 @@ public class RecordDataColumnHeader
                                 // Nested names always use a literal ":", not
                                 // RelatedTraitHeaderSeparator.
                                 await AddSubsectionColumns(storage, headers, subsection, (recordTypeTraitName != null ? recordTypeTraitName + ":" : null) + subsection.Name
-                                    , currentPath
-                                      + $"{RecordColumnPath.TraitDelimiter}{trait.Id}{RecordColumnPath.TraitDelimiter}{subsection.Id}"
+                                    , await ToColumnPath(currentPath?.TraitPath
+                                      + $"{RecordColumnPath.TraitDelimiter}{trait.Id}{RecordColumnPath.TraitDelimiter}{subsection.Id}", storage)
                                 );
                             }
                         }
@@ -940,9 +940,9 @@ public class RecordDataColumnHeader
         {
             // This takes the first record type trait, across all record types containing this
             // trait, whose Name equals the built name.
-            var recordTypeTrait = (await ((ITemplateStorage)storage).RecordTypesWithTrait(trait))
-                .SelectMany(r => r.Traits)
-                .FirstOrDefault(t => t.Name == recordTypeTraitName);
+            var recordTypeTrait = (await Task.WhenAll((await ((ITemplateStorage)storage).RecordTypesWithTrait(trait)).Select(r => r.FetchRecordTypeTraits())))
+                .SelectMany(r => r)
+                .FirstOrDefault(t => t.GetTraitName() == recordTypeTraitName);
 
             if (recordTypeTrait != null)
             {
@@ -958,13 +958,12 @@ public class RecordDataColumnHeader
                 var currentAdd = new RecordDataColumnHeader(RecordColumnHeaderType.RelatedTrait, recordTypeTrait.Trait, displayName: recordTypeTraitName, recordTypeTrait.GetIcon(), new RecordColumnPath(recordTypeTrait.Trait, null, null), null);
                 headers.Add(currentAdd);
                 var recordType = await ((ITemplateStorage)storage).LookupAsync<RecordType>(recordTypeTrait.RecordTypeId!);
-                var rtHeader = currentPath + $"{RecordColumnPath.TraitDelimiter}{recordTypeTrait.TraitId}";
+                var rtHeader = currentPath.TraitPath + $"{RecordColumnPath.TraitDelimiter}{recordTypeTrait.TraitId}";
                 var rtPath = await ToColumnPath(rtHeader, storage);
 
                 // A record type's record-date trait gets no full-path column.
-                var isRecordDateSubsection = recordType!.Traits.Select(t => t.Trait)
-                    .OfType<Trait<DateTime?>>()
-                    .Any(t => t.MetaData != null && t.MetaData.RecordDate == true && t.Id == rtPath.Last.Trait.Id);
+                var isRecordDateSubsection = (await recordType!.FetchRecordTypeTraits()).Select(t => t.Trait)
+                    .Any(t => t?.MetaData?.DateMetaData?.IsRecordDate == true && t.Id == rtPath.Last.Trait.Id);
 
                 if (!isRecordDateSubsection) /// if trait is RectordDate don't create column for its subsections
                 {

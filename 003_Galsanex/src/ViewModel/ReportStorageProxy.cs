@@ -104,6 +104,11 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 		return _decoratee.SynchronizeAsync();
 	}
 
+	public Task SynchronizeAsync(CancellationToken token)
+	{
+		return _decoratee.SynchronizeAsync(token);
+	}
+
 	public Task PullTable<T>() where T : GalsanexData
 	{
 		return _decoratee.PullTable<T>();
@@ -112,6 +117,11 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 	public Task Push()
 	{
 		return _decoratee.Push();
+	}
+
+	public Task Push(CancellationToken token)
+	{
+		return _decoratee.Push(token);
 	}
 
 	public void UpdateSyncingPaused(bool syncingPaused)

@@ -15,5 +15,10 @@ namespace Galsanex.Storage
             Role.ProjectManager or Role.ProjectAdmin or Role.Admin or Role.Owner or Role.SuperAdmin => Permissions.AdminRole,
             _ => Permissions.None
         };
+
+        /// <summary>
+        /// True when the role grants every part of <paramref name="permission"/>.
+        /// </summary>
+        public static bool HasPermission(this Role role, Permissions permission) => role.GetPermissions().HasFlag(permission);
     }
 }

@@ -131,6 +131,11 @@ namespace Galsanex.Storage
         public int? Srid { get; init; }
 
         /// <summary>
+        /// The project's attachments are being moved to new cloud storage; cleared once the move completes.
+        /// </summary>
+        public bool IsMigratingAttachments { get; init; }
+
+        /// <summary>
         /// Opened read only (mode "ro").
         /// </summary>
         public bool IsReadonly => Mode == "ro";

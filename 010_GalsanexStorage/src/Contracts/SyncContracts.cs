@@ -42,8 +42,10 @@ namespace Galsanex.Storage
         event EventHandler<PreviewHttpRequestEventArgs> PreviewHttpRequest;
 
         Task SynchronizeAsync();
+        Task SynchronizeAsync(CancellationToken token);
         Task PullTable<T>() where T : GalsanexData;
         Task Push();
+        Task Push(CancellationToken token);
         void UpdateSyncingPaused(bool syncingPaused);
         bool SyncingPaused { get; set; }
         bool HasPendingPushData { get; }
@@ -78,5 +80,28 @@ namespace Galsanex.Storage
         /// Whether the push may go on past this failure.
         /// </summary>
         public bool ContinuePush => Result?.AllowPushContinuation ?? false;
+
+        /// <summary>
+        /// Why the push of the item failed, as the storage worked it out; null when it gave no reason.
+        /// </summary>
+        public string Message => Result?.FatalErrorMessage;
+
+        /// <summary>
+        /// Drops the queued operation and the local item with foreign keys off, as rows that still
+        /// point at the item would otherwise block its deletion.
+        /// </summary>
+        public async Task SafeCancelAndDiscardItemAsync()
+        {
+            var dataStorage = Storage as DataStorage;
+            dataStorage?.SwitchForeignKeys(false);
+            try
+            {
+                await Error.CancelAndDiscardItemAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                dataStorage?.SwitchForeignKeys(true);
+            }
+        }
     }
 }

@@ -2,7 +2,7 @@ using System.Text;
 
 namespace Galsanex.Data.Import
 {
-	public record ImportMessageIdentifier(ImportableSourceDescriptor? Source, ImportableRecordDescriptor? Record)
+	public record ImportMessageIdentifier(ImportableSourceDescriptor? Source, ImportableRecordDescriptor? Record = null)
 	{
 		/// <summary>
 		/// ToString shows the source name, then " -&gt; " and the record name only when a record is

@@ -336,8 +336,8 @@ namespace Galsanex.Data.Import
 
         private async Task WriteToStorageIfNecessary(ImportedRecordTypeMap map, ImportMessageHelper importMessageHelper)
         {
-            // A dry run only fills the map and never writes to storage.
-            if (map.ImportedData.ImportBehavior == ImportBehavior.DryRun)
+            // A batch-on-complete import writes once at the end, never in batches here.
+            if (map.ImportedData.ImportBehavior == ImportOperationBehavior.BatchOnComplete)
             {
                 return;
             }
@@ -560,8 +560,7 @@ namespace Galsanex.Data.Import
                         {
                             // The `with { }` copy is needed because Trait is a record and the map
                             // must receive a new instance.
-                            var trait = (Trait) traitTemp with { };
-                            trait.ValueType = valueType;
+                            var trait = (Trait) traitTemp with { ValueType = valueType };
                             traitTemp = trait;
                             map.UpdateTrait(traitTemp);
                         }

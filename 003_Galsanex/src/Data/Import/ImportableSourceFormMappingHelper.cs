@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Galsanex.Storage.Model;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Data.Import
 {
@@ -89,7 +90,7 @@ namespace Galsanex.Data.Import
 
                     // Distinct drops repeated entries when the same field appears more than once
                     // in the input.
-                    return (s.Confidence, includesConfidence?.Distinct());
+                    return (s.Confidence, Includes: includesConfidence?.Distinct());
                 })
                 .FirstOrNullable(pair => pair.Includes != null) ?? (HeaderMappingInferenceConfidence.None, null);
 

@@ -168,8 +168,8 @@ namespace Galsanex.Data.Import
             {
                 var pos = (Position)point.Coordinates;
                 var xy = spatialServices.Transform(pos.Longitude, pos.Latitude);
-                var x = xy.x;
-                var y = xy.y;
+                var x = xy.newX;
+                var y = xy.newY;
                 point = new Point(new Position(y, x, pos.Altitude));
             }
 
@@ -370,8 +370,8 @@ namespace Galsanex.Data.Import
             if (SpatialServices != null)
             {
                 var xy = SpatialServices.Transform(lng, lat);
-                var x = xy.x;
-                var y = xy.y;
+                var x = xy.newX;
+                var y = xy.newY;
                 lng = x;
                 lat = y;
             }

@@ -49,7 +49,7 @@ namespace Galsanex.Data.Import
 
         public override IAsyncEnumerable<ImportableGeometry?> GetGeometry(IParsedFieldImportableRecord record)
         {
-            return record.GetGeometry(_originalField);
+            return record.GetGeometry(_originalField.Name);
         }
 
         public override IAsyncEnumerable<ParsedFieldValue<long>?> GetNumber(IParsedFieldImportableRecord record)

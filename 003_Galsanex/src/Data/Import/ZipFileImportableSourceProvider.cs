@@ -136,7 +136,7 @@ namespace Galsanex.Data.Import
             Sources           = overrideProvider?.Sources ?? Files.Select(f => f.Name).ToList();
             Name              = filePath.Name;
             // More than one source nests the import; a single one imports flat.
-            Options           = new ImportOptions { Nesting = Sources.Count > 1 ? ImportNesting.Nested : ImportNesting.Flat };
+            Options           = new ImportOptions { Nesting = Sources.Count > 1 ? ImportNesting.TopLevelOnly : ImportNesting.None };
         }
 
         private static IEnumerable<FilePath> GetSupportedFileTypes(DirectoryPath directory)

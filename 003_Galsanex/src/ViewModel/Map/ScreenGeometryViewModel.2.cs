@@ -34,7 +34,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
     private string? _label;
     private ScreenGeometryViewModel? _labelGeometry;
     private LabelOffsetData? _labelOffset;
-    private StrokeStyle? _lineStyle;
+    private StrokeStyle _lineStyle;
     private IMapLayerOption? _mapLayer;
     private Action<ScreenGeometryViewModel>? _removeAction;
     private DateTime? _timeStamp;
@@ -199,7 +199,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
     /// <summary>
     ///     Gets or sets the line style for the shape's polygon.
     /// </summary>        
-    public virtual StrokeStyle? LineStyle
+    public virtual StrokeStyle LineStyle
     {
         get => _lineStyle;
         set => SetProperty(ref _lineStyle, value);

@@ -46,6 +46,9 @@ namespace DorneBex.Core.IO
         public IEnumerable<FilePath> GetFiles()
             => Exists ? Directory.EnumerateFiles(FullPath).Select(f => new FilePath(f)) : Enumerable.Empty<FilePath>();
 
+        public IEnumerable<FilePath> GetFiles(string? searchPattern, SearchOption searchOption)
+            => Exists ? Directory.EnumerateFiles(FullPath, searchPattern ?? "*", searchOption).Select(f => new FilePath(f)) : Enumerable.Empty<FilePath>();
+
         public static implicit operator string(DirectoryPath? path) => path?.FullPath!;
 
         public bool Equals(DirectoryPath? other) => other is not null && Fold == other.Fold;

@@ -26,7 +26,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors;
 
 public partial class SelectableListArrayEditor :
     TraitDataArrayEditor<MutableStringTraitData, StringTraitData, string>,
-    ISelectableListTraitData
+    ISelectableListTraitData, ISelectListRenderer
 {
     private readonly ReadOnlyObservableCollection<SelectableListItemEditor> _selectableItems;
     private readonly ReadOnlyObservableCollection<SelectableListItemEditor> _selectedItems;

@@ -1,0 +1,48 @@
+using System.Linq;
+using System.Threading.Tasks;
+using DorneBex.DataSync;
+using DorneBex.DataSync.CloudSync;
+using Galsanex.Storage;
+using Galsanex.Storage.Model;
+using Xunit;
+
+namespace Galsanex.Tests.Storage;
+
+public class TransactionTests
+{
+    [Theory]
+    [InlineData(TransactionCompletionBehavior.Commit, true)]
+    [InlineData(TransactionCompletionBehavior.Cancel, false)]
+    public async Task A_transaction_keeps_its_inserts_only_when_the_work_commits(TransactionCompletionBehavior behavior, bool kept)
+    {
+        using var temp = new TempProject();
+        var form = new RecordType("Tree", 3, "#00FF00");
+        using (var storage = new DataStorage(temp.Logger))
+        {
+            await storage.Create(temp.Info(), temp.User);
+            await storage.DoInTransaction(async _ =>
+            {
+                await storage.Insert(form);
+                Assert.Equal(1, storage.PendingTransactions);
+                Assert.True(storage.IsBulkOperationStarted);
+                return behavior;
+            });
+            Assert.Equal(0, storage.PendingTransactions);
+            storage.Close();
+        }
+
+        using var reopened = new DataStorage(temp.Logger);
+        await reopened.Open(temp.Info(), temp.User);
+        var forms = await reopened.FetchAll<RecordType>().ToListAsync();
+        Assert.Equal(kept, forms.Any(f => f.Id == form.Id));
+    }
+
+    [Theory]
+    [InlineData("/A/B/C/", "/A/B/", "/A/X/", true, "/A/X/C/")]
+    [InlineData("/A/B/C/", "/A/B/", "/D/", false, "/D/B/C/")]
+    [InlineData("/E/", "/A/B/", "/D/", false, "/E/")]
+    public void A_renamed_or_moved_folder_takes_the_projects_below_it_along(string project, string oldPath, string updatedPath, bool isRename, string expected)
+    {
+        Assert.Equal(expected, project.GetUpdatedProjectPath(oldPath, updatedPath, isRename));
+    }
+}
