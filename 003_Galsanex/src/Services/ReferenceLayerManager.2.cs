@@ -25,7 +25,7 @@ using Galsanex.Properties;
 using Galsanex.Services.Pdf;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map; using Galsanex;
-using StringsMetric = DorneBex.Localization.Properties.StringResources;
+using StringsMetric = Galsanex.Properties.StringResources;
 
 namespace Galsanex.Services;
 
@@ -327,7 +327,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 			// failed import never loses it.
 			var isRenamed = !string.Equals(import.FileToImport.Name, layer.FileName,
 				StringComparison.OrdinalIgnoreCase);
-			var result = await ImportReferenceLayer(import.FileToImport, map, false, !isRenamed, import);
+			var result = await ImportOfflineLayerFile(import.FileToImport, map, autoRename: false, overwrite: !isRenamed, precomputedImport: import);
 
 			if (result && isRenamed)
 				await MapLayerService.DeleteOfflineLayer(layer);

@@ -97,6 +97,41 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     /// Rebuilds the cached layer list from project settings only when the cache is marked for
     /// invalidation; otherwise the current cached items are returned without touching storage.
     /// </summary>
+    public Task<IReadOnlyList<OfflineReferenceLayerMetaData>> GetReferenceLayerMetaData() =>
+        UpdateCachedReferenceLayerMetaData();
+
+    public async Task<DynamicData.IObservableCache<OfflineReferenceLayerMetaData, string>> GetReferenceLayerMetaDataObservableCache()
+    {
+        await UpdateCachedReferenceLayerMetaData().ConfigureAwait(false);
+        return _cachedReferenceLayerMetaData.AsObservableCache();
+    }
+
+    public async Task<bool> ImportReferenceLayer(ISelectableLayerMapViewModel map)
+    {
+        FilePath? importFile = await _filePickerService.PickFile(StringResources.ReferenceLayer_ImportPickerTitle,
+            FilePickerFilter.OfflineReferenceLayer);
+        return importFile != null && await ImportOfflineLayerFile(importFile, map);
+    }
+
+    /// <summary>
+    /// A stored setting changed locally, so the reference layer settings are read again on the next request.
+    /// </summary>
+    private void OnProjectDataChanged(object sender, DataObjectChangedEventArgs e)
+    {
+        if (e.ChangedTypesInclude<Setting>())
+            _cacheRequiresInvalidation = true;
+    }
+
+    public void Dispose()
+    {
+        _storageManager.ActiveStorageChanged -= OnActiveStorageChanged;
+        ProjectStorage.SyncCompleted -= OnProjectSynchronized;
+        ProjectStorage.DataChanged -= OnProjectDataChanged;
+        ProjectStorage.Initialized -= OnProjectStorageInitialized;
+        _cachedReferenceLayerMetaData.Dispose();
+        _cacheUpdateSemaphore.Dispose();
+    }
+
     private async Task<IReadOnlyList<OfflineReferenceLayerMetaData>> UpdateCachedReferenceLayerMetaData()
     {
         if (!_cacheRequiresInvalidation)

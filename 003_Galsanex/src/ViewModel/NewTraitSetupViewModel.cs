@@ -3,6 +3,7 @@ using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Stor
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 using Galsanex.Properties;
+using TraitDataTypeFilters = Galsanex.ViewModel.NewTraitViewModel.TraitDataTypeFilters;
 
 
 namespace Galsanex.ViewModel;
