@@ -70,17 +70,17 @@ namespace Galsanex.Data
         internal static Galsanex.Storage.Model.DataType GetDataType(this SimpleField simpleField)
         {
             // Matching is exact and case-sensitive. Any unlisted or missing type, including
-            // "string", becomes Text.
+            // "string", becomes String.
             return simpleField.FieldType switch
             {
-                "ushort" => Galsanex.Storage.Model.DataType.Integer,
-                "int" => Galsanex.Storage.Model.DataType.Integer,
-                "uint" => Galsanex.Storage.Model.DataType.Integer,
-                "short" => Galsanex.Storage.Model.DataType.Integer,
-                "double" => Galsanex.Storage.Model.DataType.Float,
-                "float" => Galsanex.Storage.Model.DataType.Float,
-                "bool" => Galsanex.Storage.Model.DataType.Boolean,
-                _ => Galsanex.Storage.Model.DataType.Text,
+                "ushort" => Galsanex.Storage.Model.DataType.Number,
+                "int" => Galsanex.Storage.Model.DataType.Number,
+                "uint" => Galsanex.Storage.Model.DataType.Number,
+                "short" => Galsanex.Storage.Model.DataType.Number,
+                "double" => Galsanex.Storage.Model.DataType.Decimal,
+                "float" => Galsanex.Storage.Model.DataType.Decimal,
+                "bool" => Galsanex.Storage.Model.DataType.Bool,
+                _ => Galsanex.Storage.Model.DataType.String,
             };
         }
 

@@ -189,7 +189,7 @@ namespace Galsanex.Data.ConditionalLogic
                     switch (targetTrait.DataType)
                     {
                         case DataType.String:
-                            traitData = new MutableStringTraitData(targetTrait);
+                            traitData = new MutableStringTraitData(targetTrait, null);
                             break;
                         case DataType.Number:
                             traitData = new MutableNumberTraitData(targetTrait);
@@ -198,7 +198,7 @@ namespace Galsanex.Data.ConditionalLogic
                             traitData = new MutableDecimalTraitData(targetTrait);
                             break;
                         case DataType.Bool:
-                            traitData = new MutableBoolTraitData(targetTrait);
+                            traitData = new MutableBoolTraitData(new BoolTraitData(targetTrait));
                             break;
                         case DataType.DateTime:
                             traitData = new MutableDateTimeTraitData(targetTrait);

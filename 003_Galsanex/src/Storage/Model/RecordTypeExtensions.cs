@@ -13,7 +13,7 @@ using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Template;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.FormDesign;
+using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -1,0 +1,33 @@
+using ProjNet.CoordinateSystems;
+
+namespace Galsanex.Data;
+
+public static class CoordinateSystemDatumExtensions
+{
+    /// <summary>
+    /// The datum of a geographic system, or of the geographic system under a projected one; null for
+    /// any other system and for null.
+    /// </summary>
+    public static HorizontalDatum? GetHorizontalDatum(this CoordinateSystem? coordinateSystem) => coordinateSystem switch
+    {
+        GeographicCoordinateSystem geographic => geographic.HorizontalDatum,
+        ProjectedCoordinateSystem projected => projected.HorizontalDatum ?? projected.GeographicCoordinateSystem?.HorizontalDatum,
+        _ => null,
+    };
+
+    /// <summary>
+    /// True when both systems have a horizontal datum and the datums have equal parameters.
+    /// </summary>
+    public static bool IsHorizontalDatumMatch(this CoordinateSystem? coordinateSystem, CoordinateSystem? other)
+    {
+        var datum = coordinateSystem.GetHorizontalDatum();
+        var otherDatum = other.GetHorizontalDatum();
+        return datum != null && otherDatum != null && datum.EqualParams(otherDatum);
+    }
+
+    /// <summary>
+    /// True when the datum carries WGS84 shift parameters that are not all zero.
+    /// </summary>
+    public static bool HasWgs84DatumShiftParameters(this CoordinateSystem? coordinateSystem)
+        => coordinateSystem.GetHorizontalDatum()?.Wgs84Parameters is { HasZeroValuesOnly: false };
+}
