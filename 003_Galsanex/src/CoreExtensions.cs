@@ -75,6 +75,8 @@ namespace Galsanex
 
         public static IDebugLogger ToDebugLogger(this Microsoft.Extensions.Logging.ILogger logger) => new MicrosoftLoggerAdapter(logger);
 
+        public static IDebugLogger ToDebugLogger(this LorroMex.Logging.ILogger logger) => logger as IDebugLogger ?? new LorroMexDebugLoggerAdapter(logger);
+
         public static void Debug(this Microsoft.Extensions.Logging.ILogger logger, object message, Exception exception = null) => logger.ToDebugLogger().Debug(message, exception);
 
         public static void Info(this Microsoft.Extensions.Logging.ILogger logger, object message, Exception exception = null) => logger.ToDebugLogger().Info(message, exception);

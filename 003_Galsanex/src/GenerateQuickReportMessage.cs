@@ -9,6 +9,7 @@ using System.Net;
 using System.Threading.Tasks;
 using Galsanex.Data.Export;
 using Galsanex.Model;
+using Galsanex.ViewModel;
 
 /// <summary>
 /// A message to generate a report based on the provided template.

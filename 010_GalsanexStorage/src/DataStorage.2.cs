@@ -318,6 +318,24 @@ namespace Galsanex.Storage
 
 
         /// <summary>
+        /// Deletes every record of a record type that no longer exists, with its outgoing links and
+        /// local attachments. Works on the stored rows, as such records cannot be loaded.
+        /// </summary>
+        public async Task DeleteOrphanedRecords(string recordTypeId)
+        {
+            await foreach (var record in RecordTable.Where(r => r.RecordTypeId == recordTypeId).ToAsyncEnumerable())
+            {
+                Logger.Debug("Deleting orphaned record '" + record.Id + "' of missing record type '" + recordTypeId + "'");
+                await DeleteInternalLinks(record.Id);
+                await AttachmentSqlHelper.DeleteAttachmentsForRecordId(record.Id, this);
+                await RecordTable.DeleteItemAsync(record);
+                Cache.TryRemove(record.ToKey());
+            }
+
+            LastLocalChange = DateTime.Now;
+        }
+
+        /// <summary>
         /// Removes every link whose source is the given record; links from other records that
         /// target it are left alone.
         /// </summary>

@@ -876,6 +876,10 @@ public partial class GenericSqliteDataStorage
 
     public Task DeleteLocalAttachments(Record record) => AttachmentSqlHelper.DeleteAttachmentsForRecordId(record.Id, this);
 
+    // Here each record table gives its record type (one is made from the table name when no entity
+    // describes it), so no record is ever left without a record type and there is nothing to delete.
+    public Task DeleteOrphanedRecords(string recordTypeId) => Task.CompletedTask;
+
     /* events */
 
     protected virtual void RaiseDataInserted(DataObjectChangedEventArgs e)

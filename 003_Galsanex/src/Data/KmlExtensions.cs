@@ -70,7 +70,7 @@ namespace Galsanex.Data
         internal static Galsanex.Storage.Model.DataType GetDataType(this SimpleField simpleField)
         {
             // Matching is exact and case-sensitive. Any unlisted or missing type, including
-            // "string", becomes String.
+            // "string", becomes Text.
             return simpleField.FieldType switch
             {
                 "ushort" => Galsanex.Storage.Model.DataType.Number,

@@ -189,7 +189,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
     #region Style Screen
 
-    private void EditStyle(Style? style)
+    private void EditStyle(StyleMetaData? style)
     {
         if (style is null) return;
 

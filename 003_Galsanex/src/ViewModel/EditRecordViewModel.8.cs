@@ -6,7 +6,6 @@ using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Gals
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.ViewModel.TraitDataValues;
 using Galsanex.ViewModel.TraitDataValues.Editors;
-using MultiFieldTraitDataEditor = Galsanex.ViewModel.TraitDataValues.Editors.MultiFieldTraitDataEditor;
 using Observer = System.IObserver<object>;
 using System.Collections.Immutable;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;

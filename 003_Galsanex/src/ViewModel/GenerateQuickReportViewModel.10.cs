@@ -20,12 +20,6 @@ using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services;
 using Galsanex.ViewModel.ReportWizard;
-using ExportFieldFilter = Galsanex.Data.Export.Filters.FieldFilter;
-using ExportRecordBrowseFilter = Galsanex.Data.Export.Filters.RecordBrowseFilter;
-using ExportRecordFilter = Galsanex.Data.Export.Filters.RecordFilter;
-using ExportRecordGroup = Galsanex.Data.Export.Filters.RecordGroup;
-using ExportSelectedRecordFilter = Galsanex.Data.Export.Filters.SelectedRecordFilter;
-using ReportRecordGroup = Galsanex.Data.Export.Filters.RecordGroup;
 
 namespace Galsanex.ViewModel;
 

@@ -15,7 +15,6 @@ using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Stor
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using DorneBex.Gis;
 using SkiaSharp;
-using Galsanex.Core;
 using Galsanex.Core.WellKnownTemplates;
 using Galsanex.Data.Export;
 using Galsanex.Model;

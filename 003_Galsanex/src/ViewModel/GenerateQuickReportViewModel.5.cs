@@ -4,7 +4,6 @@ using DynamicData.Alias;
 using Galsanex.Data.Export;
 using Galsanex.Model;
 using Galsanex.Properties;
-using Galsanex.View;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -7,7 +7,6 @@ using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Service
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.Licensing;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
-using DorneBex.Mvvm.Model;
 using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;

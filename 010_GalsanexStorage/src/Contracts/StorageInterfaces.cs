@@ -72,6 +72,7 @@ namespace Galsanex.Storage
         Task<bool> HasAttachment(string attachmentId);
         Task<bool> Exists(GalsanexDataType dataType, string id);
         Task DeleteLocalAttachments(Record record);
+        Task DeleteOrphanedRecords(string recordTypeId);
     }
 
     /// <summary>

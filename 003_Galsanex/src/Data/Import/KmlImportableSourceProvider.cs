@@ -104,7 +104,7 @@ namespace Galsanex.Data.Import
         RecordSet BuildRecordSet(Placemark placemark, Container parent)
         {
           var schemaId = placemark.ExtendedData?.SchemaData?.FirstOrDefault()?.SchemaUrl?.OriginalString.Replace("#", string.Empty);
-          var geometry = placemark.Geometry.GetGeometryDetails();
+          (GeoSpatialValueTypes geoSpatialValueTypes, bool isMultiGeometry)? geometry = placemark.Geometry.GetGeometryDetails();
           var geomType = geometry != null ? GeometryName(geometry.Value) : "Placemark";
           var schema = string.IsNullOrEmpty(schemaId) ? null : schemas.FirstOrDefault(s => s.Id == schemaId);
 
