@@ -105,7 +105,7 @@ public sealed class AutoConfiguringReceiverHost : IGnssReceiverHost, IAsyncDispo
 						NotificationAction.ForAction(
 							ConfigureAggressively,
 							StringResources.AutoConfigure,
-							dismissAfterExecute: true),
+							autoDismiss: true),
 						NotificationAction.NoOp(StringResources.Ignore));
 				}
 

@@ -58,7 +58,7 @@ namespace Galsanex.Model
         /// projectManager may be null, as Wrap passes; TemplateStorage and IsDataStorageActive
         /// tolerate that, but the Load overload taking LocalStorageInfo dereferences it.
         /// </summary>
-        public TemplateManager(IProjectManager projectManager, ILogger logger)
+        public TemplateManager(IProjectManager projectManager, IDebugLogger logger)
         {
             Logger = logger;
             _projectManager = projectManager;
@@ -70,11 +70,16 @@ namespace Galsanex.Model
         public ITemplateStorage TemplateStorage => ActiveTemplate ?? _projectManager?.ActiveStorage;
 
         /// <inheritdoc />
-        public ILogger Logger { get; }
+        public IDebugLogger Logger { get; }
 
         public Task<string[]> GetProjectHierarchy()
         {
             return TemplateStorage.GetProjectHierarchy();
+        }
+
+        public Task<IReadOnlyCollection<RecordType>> GetRootForms()
+        {
+            return TemplateStorage.GetRootForms();
         }
 
         public Task<IReadOnlyCollection<RecordType>> GetRootRecordTypes()
@@ -144,24 +149,49 @@ namespace Galsanex.Model
             return TemplateStorage.GetTraits(queryData);
         }
 
+        public Task<IReadOnlyCollection<RecordType>> GetChildForms(RecordType recordType, bool recurse = false)
+        {
+            return TemplateStorage.GetChildForms(recordType, recurse);
+        }
+
+        public Task<IReadOnlyCollection<RecordType>> GetChildForms(string formId, bool recurse = false)
+        {
+            return TemplateStorage.GetChildForms(formId, recurse);
+        }
+
+        public Task<IReadOnlyCollection<RecordType>> GetLeafForms(RecordType recordType)
+        {
+            return TemplateStorage.GetLeafForms(recordType);
+        }
+
+        public Task<IReadOnlyCollection<RecordType>> GetChildFormsWithRelationship(RecordType recordType, RecordType relatedRecordType)
+        {
+            return TemplateStorage.GetChildFormsWithRelationship(recordType, relatedRecordType);
+        }
+
+        public Task<IReadOnlyList<RecordType>> GetForms()
+        {
+            return TemplateStorage.GetForms();
+        }
+
         public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypes(RecordType recordType, bool recurse = false)
         {
-            return TemplateStorage.GetChildRecordTypes(recordType, recurse);
+            return TemplateStorage.GetChildForms(recordType, recurse);
         }
 
         public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypes(string recordTypeId, bool recurse = false)
         {
-            return TemplateStorage.GetChildRecordTypes(recordTypeId, recurse);
+            return TemplateStorage.GetChildForms(recordTypeId, recurse);
         }
 
         public Task<IReadOnlyCollection<RecordType>> GetLeafRecordTypes(RecordType recordType)
         {
-            return TemplateStorage.GetLeafRecordTypes(recordType);
+            return TemplateStorage.GetLeafForms(recordType);
         }
 
         public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypesWithRelationship(RecordType recordType, RecordType relatedRecordType)
         {
-            return TemplateStorage.GetChildRecordTypesWithRelationship(recordType, relatedRecordType);
+            return TemplateStorage.GetChildFormsWithRelationship(recordType, relatedRecordType);
         }
 
         public Task<IReadOnlyList<RecordType>> GetRecordTypes()
@@ -189,9 +219,14 @@ namespace Galsanex.Model
             return TemplateStorage.IsDescendent(recordType, recordTypeId);
         }
 
+        public Task<IReadOnlyCollection<RecordType>> GetRelatedForms(RecordType recordType)
+        {
+            return TemplateStorage.GetRelatedForms(recordType);
+        }
+
         public Task<IReadOnlyCollection<RecordType>> GetRelatedRecordTypes(RecordType recordType)
         {
-            return TemplateStorage.GetRelatedRecordTypes(recordType);
+            return TemplateStorage.GetRelatedForms(recordType);
         }
 
         public Task<IReadOnlyCollection<RecordTypeTrait>> GetExternalRelationships(RecordType recordType)
@@ -199,7 +234,7 @@ namespace Galsanex.Model
             return TemplateStorage.GetExternalRelationships(recordType);
         }
 
-        public Task<(IReadOnlyList<RecordType> RecordTypes, IReadOnlyList<RecordTypeTrait> RelatedLines)> GetRelationships(RecordType recordType)
+        public Task<(IReadOnlyList<RecordType> RelatedForms, IReadOnlyList<RecordTypeTrait> ReferencedFormTraits)> GetRelationships(RecordType recordType)
         {
             return TemplateStorage.GetRelationships(recordType);
         }
@@ -291,7 +326,7 @@ namespace Galsanex.Model
 
             if (ActiveTemplate is ProjectTemplateDatabase ptd)
             {
-                Logger.LogInformation($"Closing active template database {ptd.FilePath}");
+                Logger.LogInformation($"Closing active template database {ptd.ActiveDatabasePath}");
                 ptd.Close();
             }
 
@@ -342,7 +377,7 @@ namespace Galsanex.Model
 
         #region ITemplateStorage
 
-        ILogger ITemplateStorage.Logger => TemplateStorage.Logger;
+        IDebugLogger ITemplateStorage.Logger => TemplateStorage.Logger;
         #endregion
 
         /// <summary>

@@ -1,5 +1,6 @@
 using DorneBex.Licensing;
 using DorneBex.Licensing.Model;
+using DorneBex.Licensing.Model.Interfaces;
 using Galsanex.Model;
 using Galsanex.Subscription;
 using DorneBex.WebApi.Shared.Models.Enums;
@@ -20,6 +21,15 @@ namespace Galsanex.Subscription;
 /// </summary>
 public class NotificationService : INotificationService
 {
+    private readonly IAccountManager _accountManager;
+    private readonly ILicensingSettings _licensingSettings;
+
+    public NotificationService(IAccountManager accountManager, ILicensingSettings licensingSettings)
+    {
+        _accountManager = accountManager ?? throw new ArgumentNullException(nameof(accountManager));
+        _licensingSettings = licensingSettings ?? throw new ArgumentNullException(nameof(licensingSettings));
+    }
+
     /// <inheritdoc/>
     public async Task ShowSuccessToast(string message)
     {
@@ -74,9 +84,42 @@ public class NotificationService : INotificationService
     }
 
     /// <inheritdoc/>
+    public async Task ShowDeviceList(string userAccountId, string licenseAssignmentId, Func<Task>? cancelAction = null)
+    {
+        var licenseAssignments = await _accountManager.GetLicenseAssignmentsByUserIdAsync(userAccountId);
+        var licenseAssignment = licenseAssignments?.FirstOrDefault(la => la.LicenseAssignmentId == licenseAssignmentId)
+            ?? throw new InvalidOperationException($"License assignment {licenseAssignmentId} was not found for the user account");
+
+        // Closing the list without freeing a device counts as backing out.
+        if (!await ShowDeviceList(licenseAssignment) && cancelAction != null)
+            await cancelAction();
+    }
+
+    /// <inheritdoc/>
+    public async Task ShowLicenseList(string userAccountId, Func<Task>? cancelAction = null)
+    {
+        // The license screen lists the active account's licenses of the primary product.
+        var msg = new SelectLicenseMessage(_licensingSettings.PrimaryProduct);
+        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        msg.Hidden += (_, _) => tcs.TrySetResult();
+        await msg.Show();
+        await tcs.Task;
+
+        if (msg.SelectedLicense == null && cancelAction != null)
+            await cancelAction();
+    }
+
+    /// <inheritdoc/>
+    public Task ShowTrialActivation(string userAccountId)
+    {
+        // The trial screen redeems the trial for the active account, which is the one given here.
+        return ShowTrialActivation(_licensingSettings.PrimaryProduct);
+    }
+
+    /// <inheritdoc/>
     public async Task<IProgressNotification> ShowProgress(string? progressStatus = null, bool isBlocking = true)
     {
-        var msg = await ProgressMessage.ShowAsync(progressStatus, isBlocking: isBlocking);
+        var msg = await ProgressMessage.ShowAsync(progressStatus, useProgressDialog: isBlocking);
         // Callers get only UpdateStatus and Hide, not the message itself.
         var notification = new ProgressNotification(msg);
         return notification;
@@ -120,6 +163,13 @@ public class NotificationService : INotificationService
         await UserNotification.ShowSuccess(message, caption, [
             NotificationAction.NoOp(StringResources.OK),
         ]);
+    }
+
+    /// <inheritdoc/>
+    public Task ShowWarningAlert(string caption, string message, string actionLabel, string actionLabel2,
+        Func<Task> action1, Func<Task>? action2 = null)
+    {
+        return ShowWarningAlert(caption, message, actionLabel, actionLabel2, action1, action2, null);
     }
 
     /// <summary>

@@ -277,6 +277,10 @@ namespace GARRINIX.Devices
 
         public IGnssReceiver Current { get; private set; }
 
+        public IReadOnlyList<GnssReceiverRegistration> RegisteredReceivers =>
+            _registeredReceivers.Select(type => new GnssReceiverRegistration(type,
+                _deviceNameHints.TryGetValue(type, out var hint) ? hint : null)).ToList();
+
         /// <summary>
         /// Swaps the error subscription to the new receiver, disposes the old one and raises the
         /// change event; passing the same receiver does nothing.

@@ -14,6 +14,10 @@ namespace GARRINIX.Devices
     {
         IGnssReceiver Current { get; }
         /// <summary>
+        /// The registered receiver types in detection order, with their device name hints.
+        /// </summary>
+        System.Collections.Generic.IReadOnlyList<GnssReceiverRegistration> RegisteredReceivers { get; }
+        /// <summary>
         /// T selects the receiver implementation to use with the given provider.
         /// </summary>
         Task<bool> Connect<T>(IGnssDataProvider provider) where T: IGnssReceiver;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using GARRINIX.Devices;
 using GARRINIX.Devices.Hemisphere;
@@ -24,6 +25,23 @@ public class ReceiverDetectionTests
 
         Assert.IsType(expected, receiver);
         Assert.Same(receiver, host.Current);
+        await host.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task RegisteredReceivers_keeps_order_and_reports_added_hint()
+    {
+        var logger = new TestLogger();
+        var host = new GnssReceiverHost(new ReceiverServices(logger), logger);
+
+        host.RegisterReceiver<UbloxReceiver>("^ublox");
+
+        var registrations = host.RegisteredReceivers;
+        // A type already registered keeps its place and only gains the hint.
+        Assert.Equal(new[] { typeof(HemisphereReceiver), typeof(UbloxReceiver), typeof(NmeaGnssReceiver) },
+            registrations.Select(r => r.ReceiverType));
+        Assert.Null(registrations[0].DeviceNameHint);
+        Assert.Equal("^ublox", registrations[1].DeviceNameHint?.ToString());
         await host.DisposeAsync();
     }
 }
