@@ -27,6 +27,14 @@ namespace GeoJSON.Net.Geometry
             Altitude = altitude;
         }
 
+        /// <summary>Reads the parts as invariant-culture numbers; a blank altitude is none.</summary>
+        public Position(string latitude, string longitude, string? altitude = null)
+            : this(double.Parse(latitude, System.Globalization.CultureInfo.InvariantCulture),
+                   double.Parse(longitude, System.Globalization.CultureInfo.InvariantCulture),
+                   string.IsNullOrWhiteSpace(altitude) ? null : double.Parse(altitude, System.Globalization.CultureInfo.InvariantCulture))
+        {
+        }
+
         public double Latitude { get; }
         public double Longitude { get; }
         public double? Altitude { get; }
