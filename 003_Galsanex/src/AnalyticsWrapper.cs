@@ -192,7 +192,7 @@ namespace Galsanex
 			}
 		}
 
-		public void UpdateActiveUser(string userId, string userEmail)
+		public static void UpdateActiveUser(string userId, string userEmail)
 		{
 			try
 			{

@@ -5,7 +5,12 @@ using DorneBex.Gis.Devices; using GARRINIX.Devices;
 using GARRINIX.Positioning;
 using Mvvm.Core.Notification;
 using Galsanex.Properties;
+using Galsanex.Messaging;
 using Galsanex.ViewModel;
+using Galsanex.Model;
+using Galsanex.Data;
+using AsyncAwaitBestPractices;
+using Mvvm.Core.ViewModel;
 
 namespace Galsanex;
 
@@ -31,6 +36,21 @@ public sealed class CorrectionSourceWatcherDecorator
     #endregion
 
     #region Constructors
+
+    /// <summary>
+    /// Watches the decorated manager through its own location-source HUD view model: the warning
+    /// text drives the banner, and a configuration that turns non-correctable hides it.
+    /// </summary>
+    public CorrectionSourceWatcherDecorator(IGeolocationManager decoratee, IAppSettings appSettings,
+        IGeometryMeasurements geometryMeasurements, IApplication application, Microsoft.Extensions.Logging.ILoggerFactory loggerFactory)
+        : this(decoratee)
+    {
+        _locationSourceHudViewModel = new LocationSourceHudViewModel(decoratee, appSettings, geometryMeasurements, application, loggerFactory);
+        _locationSourceHudViewModel.CorrectionWarningTextObservable
+            .Subscribe(message => OnCorrectionAvailableChanged(message).SafeFireAndForget())
+            .DisposeWith(_locationSourceHudViewModel);
+        _locationSourceHudViewModel.IsCorrectableObservable.Subscribe(OnIsCorrectableChanged).DisposeWith(_locationSourceHudViewModel);
+    }
 
     private CorrectionSourceWatcherDecorator(IGeolocationManager decoratee)
     {

@@ -124,6 +124,14 @@ namespace Galsanex
         }
 
         /// <summary>
+        /// Maps a value that is there; null stays null.
+        /// </summary>
+        public static TResult MapToObject<T, TResult>(this T? value, Func<T, TResult> map) where T : struct where TResult : class
+        {
+            return value.HasValue ? map(value.Value) : null;
+        }
+
+        /// <summary>
         /// The cleanup runs only when enumeration reaches the end. It is skipped if the consumer
         /// stops early or an exception is thrown.
         /// </summary>

@@ -349,8 +349,7 @@ namespace Galsanex
         {
             try
             {
-                // The path uses a Windows backslash separator.
-                var overridePath = locations.SettingsDirectory + @"\environmentSpecificSettings.json";
+                var overridePath = Path.Combine(locations.SettingsDirectory, "environmentSpecificSettings.json");
 
                 if (File.Exists(overridePath))
                 {

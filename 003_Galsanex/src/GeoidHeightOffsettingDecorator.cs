@@ -109,7 +109,7 @@ namespace Galsanex
             _heightServices = new SpatialReferenceServices(
                 spatialReferenceDirectory
                     ?? throw new ArgumentNullException(nameof(spatialReferenceDirectory)),
-                logger)
+                new MicrosoftLoggerAdapter(logger))
             {
                 // Heights must move with datum shifts, since the converted heights are the whole
                 // point of the transform.

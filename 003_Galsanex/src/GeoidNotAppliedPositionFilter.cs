@@ -32,21 +32,21 @@ public class GeoidNotAppliedPositionFilter : IGnssPositionFilter
             return GnssPositionFilterResult.Accepted;
         }
 
-        // A match needs a non-empty DisplayName compared case-insensitively with the receiver's
+        // A match needs a non-empty Name compared case-insensitively with the receiver's
         // model name; a null position, or a model with only an Id, always falls through to
         // rejection.
         if (position != null && 
-            !string.IsNullOrEmpty(geoidModel.DisplayName) &&
-            string.Equals(position.GeoidModelName, geoidModel.DisplayName, StringComparison.OrdinalIgnoreCase))
+            !string.IsNullOrEmpty(geoidModel.Name) &&
+            string.Equals(position.GeoidModelName, geoidModel.Name, StringComparison.OrdinalIgnoreCase))
         {
             return GnssPositionFilterResult.Accepted;
         }
 
-        // The warning names the model by DisplayName, falling back to Id, which the earlier check
+        // The warning names the model by Name, falling back to Id, which the earlier check
         // guarantees is non-empty.
-        var geoidModelName = string.IsNullOrEmpty(geoidModel.DisplayName) 
+        var geoidModelName = string.IsNullOrEmpty(geoidModel.Name) 
             ? geoidModel.Id 
-            : geoidModel.DisplayName;
+            : geoidModel.Name;
         
         var message = string.Format(
             Properties.StringResources.VerticalDatum_GeoidNotAppliedWarningFormat,

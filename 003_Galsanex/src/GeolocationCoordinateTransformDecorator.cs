@@ -26,11 +26,15 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
     private ProjectGeographicSrid? _projectGeographicSrid;
     private readonly SemaphoreSlim _lock = new(1, 1);
 
+    // The base logs through a LorroMex logger; this class logs through Microsoft.Extensions.Logging.
+    private new ILogger Logger { get; }
+
     public GeolocationCoordinateTransformDecorator(IGeolocationManager geolocationManager,
         ISpatialReferenceDirectory spatialReferenceDirectory, IAppSettings appSettings,
         IProjectManager projectManager, IRtkServiceApiClient juniperRtkClient, ILoggerFactory loggerFactory)
         : base(geolocationManager, spatialReferenceDirectory, new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<GeolocationCoordinateTransformDecorator>()))
     {
+        Logger = loggerFactory.CreateLogger<GeolocationCoordinateTransformDecorator>();
         _appSettings = appSettings;
         _projectManager = projectManager;
         _juniperRtkClient = juniperRtkClient;
@@ -48,7 +52,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
     {
         try
         {
-            await e.HandleAsync(InvalidateTargetCrsToMatchProject);
+            await e.HandleAsync(() => InvalidateTargetCrsToMatchProject().AsTask());
         }
         catch (Exception ex)
         {
@@ -479,7 +483,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
                                     "Multiple matching coordinate systems found for local datum: {DatumSpecification}. Using {srid}",
                                     datumSpecification, searchResults[0].AuthorityCode);
 
-                                if (Logger.IsEnabled(LogLevel.Debug))
+                                if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Debug))
                                 {
                                     foreach (var coordinateSystem in searchResults)
                                     {

@@ -2,10 +2,12 @@ using GARRINIX.Devices.Hemisphere;
 using System;
 using System.Globalization;
 using System.Linq;
+using System.ComponentModel;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.Units;
+using DorneBex.Gis.Units;
 using DorneBex.Gis.Devices; using GARRINIX.Devices;
 using DorneBex.Gis.Geometry; using GARRINIX.Geometry; using Galsanex.Data;
 using GARRINIX.Ntrip; using Galsanex.Configuration;
@@ -464,4 +466,27 @@ public sealed partial class LocationSourceHudViewModel : ViewModelBase
 
     /// <summary>An observable of the preferred correction source changes of this object.</summary>
     public IObservable<CorrectionOption> PreferredCorrectionSourceObservable => this.ObservePropertyChanged().Where(x => x.PropertyName == nameof(PreferredCorrectionSource)).Select(_ => PreferredCorrectionSource).StartWith(PreferredCorrectionSource);
+
+    /// <summary>
+    /// The HUD text the setting asks for: the horizontal accuracy, the elevation (alone, with the
+    /// horizontal accuracy or with the vertical accuracy), or the coordinates of the fix.
+    /// </summary>
+    private static string GetAccuracyText(GnssPosition? position, UnitSystem unitSystem, LocationHUDText hudText)
+    {
+        string elevation = position == null || double.IsNaN(position.SeaLevelAltitude)
+            ? StringResources.LocationHud_ElevationUnavailable
+            : new GeoDistance(position.SeaLevelAltitude).ToString(unitSystem);
+        return hudText switch
+        {
+            LocationHUDText.Elevation => elevation,
+            LocationHUDText.HorizontalAccuracyAndElevation => $"{position.GetAccuracyText(unitSystem)} | {elevation}",
+            LocationHUDText.ElevationAndVerticalAccuracy => position?.Accuracy?.EstimatedVerticalError is double vertical
+                ? $"{elevation} \u00B1 {new GeoDistance(vertical).ToString(unitSystem)}"
+                : elevation,
+            LocationHUDText.Coordinates => position == null
+                ? StringResources.Map_AccuracyNotAvailable
+                : string.Format(CultureInfo.CurrentCulture, "{0:F6}, {1:F6}", position.Latitude, position.Longitude),
+            _ => position.GetAccuracyText(unitSystem),
+        };
+    }
 }

@@ -135,7 +135,7 @@ namespace Galsanex
                     var navigator = _compositionGraph.Get<GalsanexNavigator>();
                     _shell = new MainPage(navigator)
                     {
-                        BindingContext = viewModelLocator.GetFromKernel<MainPageViewModel>(),
+                        BindingContext = viewModelLocator.GetFromKernel<MainPageViewModel>(ViewContext.Application),
                     };
                 }
 
@@ -163,7 +163,7 @@ namespace Galsanex
                 // to undefined behavior and hard crashes. To handle that, we have a stop point inside
                 // the shell's view model that displays an error message. This will eliminate any route
                 // from being presented and causing issues or crashing the app
-                SqliteUtils.InitializeSqlite(Logger);
+                SqliteUtils.InitializeSqlite(new LorroMexLoggerAdapter(Logger));
                 // Load runs off the UI thread. The shell is mounted on the main thread only after
                 // Load finishes, and user validation starts only after that.
                 Task.Run(async () =>
@@ -178,7 +178,7 @@ namespace Galsanex
                         MainPage = _shell;
                     });
 
-                    await _shell.ViewModel.HandleSartupUserValidation().ConfigureAwait(false);
+                    await _shell.ViewModel.HandleStartupUserValidation().ConfigureAwait(false);
                 }).SafeFireAndForget();
             }
             catch (Exception ex)
@@ -204,7 +204,7 @@ namespace Galsanex
 
             // Set here so the first-start path in OnStart has a logger before SqliteUtils and the
             // fire-and-forget handler use it.
-            Logger = services.LogProvider.GetLogger("App");
+            Logger = ioc.Get<ILoggerProvider>().GetLogger("App");
             Logger.Info($"Initialized DI services after {_iocBuildTimer.ElapsedMilliseconds} ms");
 
             // This class wraps analytics so we can handle App Center events, but it doesn't auto enable/disable to start receiving events.

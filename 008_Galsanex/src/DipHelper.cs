@@ -21,7 +21,7 @@ namespace Galsanex
             return pixels / Density;
         }
 
-        public static double ToPixels(double dip)
+        public static double ToPixels(this double dip)
         {
             return dip * Density;
         }

@@ -61,6 +61,11 @@ namespace Galsanex
 
         public ICommand NavigateBackCommand { get; }
 
+        /// <summary>
+        /// True when there is a page to go back to and the current screen does not prevent it.
+        /// </summary>
+        public bool CanNavigateBack() => GetNavigationStack().Count > 1 && NavigateBackCommand.CanExecute(null);
+
         public ScreenChangeMessage CurrentScreen
         {
             get

@@ -4,6 +4,8 @@ using System.Linq;
 using Mvvm.Core;
 using Mvvm.Core.ViewModel;
 using Galsanex.Configuration;
+using Galsanex.Messaging;
+using DorneBex.Mvvm.ViewModel;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
 using Galsanex.ViewModel.Filtering;

@@ -64,7 +64,8 @@ namespace Galsanex
                     await UserNotification.Show(
                                                   StringResources.EnableLocationServicesInSettingsMessage,
                                                   StringResources.LocationPermission,
-                                                  NotificationSeverity.Information
+                                                  NotificationSeverity.Information,
+                                                  NotificationPriority.Normal
                                                  );
                 }
 
@@ -131,6 +132,7 @@ namespace Galsanex
                                                                  StringResources.LocationServicesPermissionRationaleMessage,
                                                                  StringResources.LocationPermission,
                                                                  NotificationSeverity.Information,
+                                                                 NotificationPriority.Normal,
                                                                  actions: new[] { ok, cancel }
                                                                 );
 

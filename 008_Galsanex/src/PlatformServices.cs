@@ -47,6 +47,8 @@ namespace Galsanex
 		private ShareService _shareService;
 		private IToastService _toastService;
 		private IUserNotificationService _userNotificationService;
+		private IDeviceInformationService _deviceInformationService;
+		private Microsoft.Extensions.Logging.ILoggerFactory _loggerFactory;
 
 		public abstract ApplicationPlatform Platform { get; }
 
@@ -63,6 +65,12 @@ namespace Galsanex
 		public abstract IFilePickerService FilePicker { get; }
 
 		public abstract IAuthenticationService AuthenticationService { get; }
+
+		public abstract IBackgroundSyncMonitor BackgroundSync { get; }
+
+		public abstract IDiskSpaceService DiskSpaceService { get; }
+
+		public virtual IDeviceInformationService DeviceInformationService => _deviceInformationService ??= new DeviceInformationService();
 
 		public bool IsAdmin => false;
 
@@ -135,7 +143,7 @@ namespace Galsanex
 		object Mvvm.Core.IAppServiceContainer.Get(Type type) => _ioc.Get(type);
 		object LorroMex.IAppServiceProvider.Get(Type type) => _ioc.Get(type);
 
-		T LorroMex.IAppServiceProvider.Get<T>() => _ioc.Get<T>();
+		T LorroMex.IAppServiceProvider.Get<T>() => (T)_ioc.Get(typeof(T));
 
 		/// <summary>
 		/// Load must run before any service below is touched, because they take loggers from
@@ -148,6 +156,7 @@ namespace Galsanex
 			_logProvider = new NLogProvider(GetLocations());
 			_ioc = container;
 			container.Register<IRouteProvider, GalsanexRouteProvider>(true);
+			container.Register<ILoggerProvider>(() => _logProvider, true);
 
 			// The wrapped locator is built lazily with this container, so the container must be
 			// set before the first locator call.
@@ -155,9 +164,31 @@ namespace Galsanex
 		}
 		
 		/// <summary>
+		/// The mobile app hands over no view models of its own: the container builds them on request.
+		/// </summary>
+		public void Load(DorneBex.Core.Licensing.IViewModelFactory viewModelFactory)
+		{
+			ArgumentNullException.ThrowIfNull(viewModelFactory);
+		}
+
+		/// <summary>
 		/// Null until Load has run.
 		/// </summary>
 		public ILoggerProvider LogProvider => _logProvider;
+
+		/// <summary>
+		/// Microsoft.Extensions.Logging loggers written through the NLog loggers of LogProvider; Load must have run.
+		/// </summary>
+		public Microsoft.Extensions.Logging.ILoggerFactory LogFactory => _loggerFactory ??= new Microsoft.Extensions.Logging.LoggerFactory(new[] { new NLogLoggerFactoryProvider(_logProvider) });
+
+		private sealed class NLogLoggerFactoryProvider(ILoggerProvider logProvider) : Microsoft.Extensions.Logging.ILoggerProvider
+		{
+			public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName) => new LorroMexLoggerAdapter(logProvider.GetLogger(categoryName));
+
+			public void Dispose()
+			{
+			}
+		}
 
 		public ICompass Compass => _compass ?? (_compass = CreateCompassService());
 
@@ -186,7 +217,7 @@ namespace Galsanex
 		/// Resolves its dependencies from the container on first access, so the container must
 		/// already hold IProjectImportService and ISpatialReferenceDirectory.
 		/// </summary>
-		public IImportService Import => _importService ?? (_importService = new ImportService(new ImportFlowSelector(Ioc.Get<IProjectImportService>(), MapLayers, LogProvider.GetLogger("ImportFlowSelector")), new DataObjectImporterFactory(), LogProvider, Ioc.Get<GARRINIX.CoordinateSystems.ISpatialReferenceDirectory>()));
+		public IImportService Import => _importService ?? (_importService = new ImportService(new ImportFlowSelector(Ioc.Get<IProjectImportService>(), MapLayers, Ioc.Get<IUserAccessService>(), LogFactory.CreateLogger(nameof(ImportFlowSelector))), new DataObjectImporterFactory(), Ioc.Get<IProjectManager>(), Ioc.Get<GARRINIX.CoordinateSystems.ISpatialReferenceDirectory>(), LogFactory));
 
 		public LorroMex.Licensing.IRegistrationProvider RegistrationProvider => _registrationProvider ?? (_registrationProvider = new RegistrationProvider(this.IdProvider, LogProvider.GetLogger(nameof(RegistrationProvider))));
 
@@ -197,7 +228,7 @@ namespace Galsanex
 		/// <summary>
 		/// Builds its own ImportFlowSelector, separate from the one Import holds.
 		/// </summary>
-		public virtual IShareService Share => _shareService ?? (_shareService = new ShareService(this, new ImportFlowSelector(Ioc.Get<IProjectImportService>(), MapLayers, LogProvider.GetLogger("ImportFlowSelector")), LogProvider.GetLogger(nameof(ShareService))));
+		public virtual IShareService Share => _shareService ?? (_shareService = new ShareService(this, new ImportFlowSelector(Ioc.Get<IProjectImportService>(), MapLayers, Ioc.Get<IUserAccessService>(), LogFactory.CreateLogger(nameof(ImportFlowSelector))), LogProvider.GetLogger(nameof(ShareService))));
 
 		/// <summary>
 		/// One instance per services object, shared by Locations, AppSettings, Analytics and the

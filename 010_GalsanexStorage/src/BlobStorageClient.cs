@@ -115,13 +115,13 @@ namespace Galsanex.Storage
             return GetConnectionString(true, parameters);
         }
 
-        private async Task<string> GetConnectionString(bool needsWriteAccess, Dictionary<string, string> parameters)
+        private async Task<string> GetConnectionString(bool needsWriteAccess, Dictionary<string, string> parameters, string resource = "attachments")
         {
             // Values are escaped and null becomes empty; keys are sent as written. Reading id "a
             // b" requests "/attachments/read-token?attachmentId=a%20b".
             var queryString = String.Join("&", parameters.Select(x => x.Key + "=" + Uri.EscapeDataString(x.Value ?? string.Empty)));
             var tokenType = needsWriteAccess ? "write-token" : "read-token";
-            var uri = "/attachments/" + tokenType + "?" + queryString;
+            var uri = "/" + resource + "/" + tokenType + "?" + queryString;
             var response = await _httpClient.GetAsync(uri);
 
             SasTokenResult? sasTokenInformation = null;
@@ -139,6 +139,35 @@ namespace Galsanex.Storage
             }
             // Appends the SAS token as the query of the blob URI, the form BlobClient accepts.
             return sasTokenInformation.BlobUri + "?" + sasTokenInformation.SasToken;
+        }
+
+        /// <summary>
+        /// Reference layers are kept under their blob key; like attachments, they are reached through a
+        /// SAS link from the reference-layers token endpoints. An existing blob is overwritten.
+        /// </summary>
+        public async Task<bool> UploadReferenceLayer(string blobKey, Stream stream, CancellationToken token, IProgress<long> progressHandler = null)
+        {
+            var connectionString = await GetConnectionString(true, new Dictionary<string, string> { { "blobKey", blobKey } }, "reference-layers");
+            var client = new BlobClient(new Uri(connectionString));
+            var result = await client.UploadAsync(stream, new BlobUploadOptions { ProgressHandler = progressHandler }, token);
+            return result.GetRawResponse().Status == 201;
+        }
+
+        public async Task<Stream> DownloadReferenceLayer(string blobKey, string fileName, CancellationToken token)
+        {
+            var connectionString = await GetConnectionString(false, new Dictionary<string, string> { { "blobKey", blobKey }, { "fileName", fileName } }, "reference-layers");
+            var client = new BlobClient(new Uri(connectionString));
+            return await client.OpenReadAsync(cancellationToken: token);
+        }
+
+        /// <summary>
+        /// True when the service removed the layer's blob.
+        /// </summary>
+        public async Task<bool> DeleteReferenceLayer(string blobKey, string fileName)
+        {
+            _logger.Info("Deleting reference layer " + fileName);
+            var result = await _httpClient.DeleteAsync("/reference-layers?blobKey=" + Uri.EscapeDataString(blobKey) + "&fileName=" + Uri.EscapeDataString(fileName));
+            return result.IsSuccessStatusCode;
         }
 
         /// <summary>

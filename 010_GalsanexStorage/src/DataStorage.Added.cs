@@ -416,6 +416,16 @@ namespace Galsanex.Storage
 
         public Task<IReadOnlyList<RecordType>> GetRecordTypes() => GetForms();
 
+        public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypes(RecordType recordType, bool recurse = false) => GetChildForms(recordType, recurse);
+
+        public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypes(string recordTypeId, bool recurse = false) => GetChildForms(recordTypeId, recurse);
+
+        public Task<IReadOnlyCollection<RecordType>> GetLeafRecordTypes(RecordType recordType) => GetLeafForms(recordType);
+
+        public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypesWithRelationship(RecordType recordType, RecordType relatedRecordType) => GetChildFormsWithRelationship(recordType, relatedRecordType);
+
+        public Task<IReadOnlyCollection<RecordType>> GetRelatedRecordTypes(RecordType recordType) => GetRelatedForms(recordType);
+
         /// <inheritdoc />
         public async Task<IReadOnlyCollection<TraitDataBase>> GetTraitDatas(RecordTypeTrait recordTypeTrait)
         {

@@ -541,6 +541,16 @@ public partial class GenericSqliteDataStorage
 
     public Task<IReadOnlyCollection<RecordType>> GetRootRecordTypes() => GetRootForms();
 
+    public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypes(RecordType recordType, bool recurse = false) => GetChildForms(recordType, recurse);
+
+    public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypes(string recordTypeId, bool recurse = false) => GetChildForms(recordTypeId, recurse);
+
+    public Task<IReadOnlyCollection<RecordType>> GetLeafRecordTypes(RecordType recordType) => GetLeafForms(recordType);
+
+    public Task<IReadOnlyCollection<RecordType>> GetChildRecordTypesWithRelationship(RecordType recordType, RecordType relatedRecordType) => GetChildFormsWithRelationship(recordType, relatedRecordType);
+
+    public Task<IReadOnlyCollection<RecordType>> GetRelatedRecordTypes(RecordType recordType) => GetRelatedForms(recordType);
+
     public Task<IReadOnlyCollection<RecordType>> GetRootForms() =>
         Task.FromResult<IReadOnlyCollection<RecordType>>(RecordTables.Values.Select(t => t.RecordType)
             .Where(r => r.GroupParentId == null && r.SubsectionParentId == null).ToList());

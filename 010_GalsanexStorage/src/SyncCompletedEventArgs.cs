@@ -17,4 +17,9 @@ public class SyncCompletedEventArgs : SimpleAsyncEventArgs
 
     public IReadOnlyDictionary<string, int> TableChanges { get; }
     public Exception? Error { get; }
+
+    /// <summary>
+    /// Attachments whose lost upload this sync recovered; 0 when none were.
+    /// </summary>
+    public int RecoveredAttachmentCount { get; init; }
 }

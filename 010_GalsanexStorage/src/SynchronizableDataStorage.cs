@@ -219,6 +219,9 @@ namespace Galsanex.Storage
         public bool HasPendingPushData => PendingPushOperations + PendingAttachmentPushOperations > 0;
 
         /// <inheritdoc />
+        public bool CloudAuthorizationRequired => _authCircuitBreaker?.IsOpen == true;
+
+        /// <inheritdoc />
         public async Task Reinitialize()
         {
             Logger.Warn("Re-initializing " + ActiveDatabaseName);
@@ -1894,5 +1897,20 @@ namespace Galsanex.Storage
             }
             return task;
         }
+
+        /// <inheritdoc />
+        public Task<bool> UploadReferenceLayer(string blobKey, Stream stream, CancellationToken token, IProgress<long> progressHandler = null) =>
+            _blobStorageClient?.UploadReferenceLayer(blobKey, stream, token, progressHandler)
+            ?? throw new ArgumentNullException("Storage must be opened before accessing blob storage");
+
+        /// <inheritdoc />
+        public Task<Stream> DownloadReferenceLayer(string blobKey, string fileName, CancellationToken token) =>
+            _blobStorageClient?.DownloadReferenceLayer(blobKey, fileName, token)
+            ?? throw new ArgumentNullException("Storage must be opened before accessing blob storage");
+
+        /// <inheritdoc />
+        public Task<bool> DeleteReferenceLayer(string blobKey, string fileName) =>
+            _blobStorageClient?.DeleteReferenceLayer(blobKey, fileName)
+            ?? throw new ArgumentNullException("Storage must be opened before accessing blob storage");
     }
 }

@@ -13,11 +13,10 @@ partial record OldFormTrait : IDataGrouping
     {
         var form = lookup(FormId);
         var trait = lookupTrait(TraitId);
-        // The old link id is kept as the layout id, and SortOrder keeps the field order. The
-        // layout value 1 is passed as is.
-        return new RecordTypeTrait(form, trait, layout: new DesignerLayout(Id, 1, SortOrder)) with
+        // The old link id is kept as the record-type trait id, and SortOrder keeps the field order.
+        return new RecordTypeTrait(form, trait, null, Id) with
         {
-            Entity = Entity with { CreatedAt = LocalCreate.ToUnixTimeMilliseconds(), UpdatedAt    = LocalUpdate.ToUnixTimeMilliseconds() }
+            SortOrder = SortOrder, LocalCreated = LocalCreate, LocalUpdated = LocalUpdate
         };
     }
 

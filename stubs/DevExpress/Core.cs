@@ -24,6 +24,12 @@ namespace DevExpress.Xpf.Core
         public static string ApplicationThemeName { get; set; }
     }
 
+    /// <summary>Whether the controls clear pending UI automation events; the app switches it off.</summary>
+    public static class ClearAutomationEventsHelper
+    {
+        public static bool IsEnabled { get; set; } = true;
+    }
+
     /// <summary>Theme names are attached to elements and inherited down the tree.</summary>
     public static class ThemeManager
     {

@@ -97,6 +97,37 @@ namespace DevExpress.Mvvm
         public DelegateCommand(Action execute, Func<bool> canExecute = null)
             : base(_ => execute(), canExecute == null ? null : _ => canExecute()) { }
     }
+
+    /// <summary>Runs an asynchronous action; it cannot run again while it runs.</summary>
+    public class AsyncCommand : ICommand
+    {
+        readonly Func<System.Threading.Tasks.Task> execute;
+        readonly Func<bool> canExecute;
+        public AsyncCommand(Func<System.Threading.Tasks.Task> execute, Func<bool> canExecute = null)
+        {
+            this.execute = execute;
+            this.canExecute = canExecute;
+        }
+        public bool IsExecuting { get; private set; }
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+        public bool CanExecute(object parameter) => !IsExecuting && (canExecute == null || canExecute());
+        public async void Execute(object parameter)
+        {
+            if (!CanExecute(parameter))
+                return;
+            IsExecuting = true;
+            try { await execute(); }
+            finally
+            {
+                IsExecuting = false;
+                CommandManager.InvalidateRequerySuggested();
+            }
+        }
+    }
 }
 
 namespace DevExpress.Mvvm.Native

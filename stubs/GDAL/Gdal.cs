@@ -131,6 +131,10 @@ namespace OSGeo.OSR
         public int ImportFromWkt(ref string wkt) { _wkt = wkt; return 0; }
         public int ExportToWkt(out string wkt, string[] options) { wkt = _wkt; return 0; }
         public string GetName() => throw StandIn.Unavailable();
+        public int ImportFromProj4(string proj4) => throw StandIn.Unavailable();
+        public int ExportToProj4(out string proj4) => throw StandIn.Unavailable();
+        public string GetAttrValue(string name, int child) => throw StandIn.Unavailable();
+        public int SetFromUserInput(string definition) => throw StandIn.Unavailable();
         public void SetAxisMappingStrategy(AxisMappingStrategy strategy) { }
         public void Dispose() { GC.SuppressFinalize(this); }
     }
@@ -200,6 +204,9 @@ namespace OSGeo.OGR
         public int CreateFeature(Feature feature) => throw StandIn.Unavailable();
         public FeatureDefn GetLayerDefn() => throw StandIn.Unavailable();
         public Feature GetNextFeature() => throw StandIn.Unavailable();
+        public Feature GetFeature(long fid) => throw StandIn.Unavailable();
+        public void ResetReading() => throw StandIn.Unavailable();
+        public long GetFeatureCount(int force) => throw StandIn.Unavailable();
         public SpatialReference GetSpatialRef() => throw StandIn.Unavailable();
         public wkbGeometryType GetGeomType() => throw StandIn.Unavailable();
         public void Dispose() { GC.SuppressFinalize(this); }
@@ -252,7 +259,10 @@ namespace OSGeo.OGR
         public long FID { get; set; } = -1;
 
         public long GetFID() => FID;
+        public int SetFID(long fid) { FID = fid; return Ogr.OGRERR_NONE; }
+        public int SetFrom(Feature other, int forgiving) => throw StandIn.Unavailable();
         public int GetFieldIndex(string name) => Definition.GetFieldIndex(name);
+        public string GetFieldAsString(int index) => _values.TryGetValue(Definition.GetFieldDefn(index).Name, out var value) ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
         public void SetField(string name, string value) => _values[name] = value;
         public void SetField(string name, int value) => _values[name] = value;
         public void SetField(string name, double value) => _values[name] = value;

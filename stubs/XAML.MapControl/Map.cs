@@ -267,6 +267,11 @@ namespace MapControl
     }
 
     /// <summary>A marker placed at a location on its parent map: a content control shown above its point.</summary>
+    /// <summary>The map's scale bar; here only the owner of the scale properties.</summary>
+    public class MapScale : MapPanel
+    {
+    }
+
     public class Pushpin : ContentControl
     {
         public static readonly DependencyProperty LocationProperty = MapPanel.LocationProperty.AddOwner(typeof(Pushpin));

@@ -121,7 +121,7 @@ public class BlobCacheManager : IAttachmentManager
 			await using var stream = downloadTask.Result;
 			var record = traitDataRecordTask.Result;
 
-			var traitDataList = await record.FetchTraitData(false);
+			var traitDataList = await record.FetchTraitData();
 
 			foreach (var (traitKey, traitValue) in traitDataList)
 			{
@@ -149,7 +149,7 @@ public class BlobCacheManager : IAttachmentManager
 
 				// The downloaded bytes are cached through Insert so the next Get finds them
 				// locally.
-				var created = new Attachment(data, record.Id, index, reader.ReadBytes((int)stream.Length), name, null, true);
+				var created = new Attachment(attachmentInfo, record.Id, index, reader.ReadBytes((int)stream.Length), name, null, true);
 
 				await Storage.Insert(created);
 

@@ -16,6 +16,25 @@ public static class CoordinateSystemDatumExtensions
     };
 
     /// <summary>
+    /// The geographic system itself, or the geographic system under a projected one; null for any
+    /// other system and for null.
+    /// </summary>
+    public static GeographicCoordinateSystem? GetGeographicCrs(this CoordinateSystem? coordinateSystem) => coordinateSystem switch
+    {
+        GeographicCoordinateSystem geographic => geographic,
+        ProjectedCoordinateSystem projected => projected.GeographicCoordinateSystem,
+        _ => null,
+    };
+
+    /// <summary>
+    /// True when the system's datum carries no shift from WGS84 (no or all-zero WGS84 parameters),
+    /// as global frames such as WGS84 and ITRF do; false for null and for systems without a datum.
+    /// </summary>
+    public static bool IsLikelyGlobalReferenceFrame(this CoordinateSystem? coordinateSystem)
+        => coordinateSystem.GetHorizontalDatum() is { } datum
+           && (datum.Wgs84Parameters == null || datum.Wgs84Parameters.HasZeroValuesOnly);
+
+    /// <summary>
     /// True when both systems have a horizontal datum and the datums have equal parameters.
     /// </summary>
     public static bool IsHorizontalDatumMatch(this CoordinateSystem? coordinateSystem, CoordinateSystem? other)

@@ -8,7 +8,7 @@ namespace Galsanex.Data
     /// </summary>
     public static class GeoJson
     {
-        public static string ToGeoJson(Geometry geometry) => new GeoJsonWriter().Write(geometry);
+        public static string ToGeoJson(this Geometry geometry) => new GeoJsonWriter().Write(geometry);
 
         /// <summary>
         /// Null for the GeoJSON null; text that is not GeoJSON throws.

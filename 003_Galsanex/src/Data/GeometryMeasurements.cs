@@ -16,6 +16,7 @@ using ProjNet.CoordinateSystems;
 using Unit = DorneBex.Core.Units.Unit;
 using Galsanex.Model;
 using Galsanex.Services;
+using Galsanex.Properties;
 
 namespace Galsanex.Data;
 
@@ -66,7 +67,7 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
         ILoggerFactory loggerFactory)
     {
         SpatialServices = new SpatialReferenceServices(spatialReferenceDirectory,
-            loggerFactory.CreateLogger<SpatialReferenceServices>());
+            new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<SpatialReferenceServices>()));
         Logger = loggerFactory.CreateLogger<GeometryMeasurements>();
         _settings = settings;
         _projectManager = projectManager;
@@ -129,7 +130,7 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
                 return polygon2D.GetPolygonDisplayValue(_settings, this);
             case Line2D line2D:
                 // Only the text part of the line display result is returned here.
-                return line2D.Points.GetLineDisplayValue(_settings, this).Item1;
+                return line2D.Points.ToList().GetLineDisplayValue(_settings, this).Item1;
             case Line3D line3D:
                 return line3D.Points.GetLineDisplayValue(_settings, this).Item1;
             case Point2D point2D:
@@ -380,7 +381,7 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
         SpatialServices.UpdateTargetSrid(autoUtm);
         try
         {
-            if (displayOptions.HasFlag(GeometryDisplayOptions.UtmZone))
+            if (displayOptions.HasFlag(GeometryDisplayOptions.IncludeZone))
             {
                 displayValueBuilder.AppendFormat("{0},", utmZone);
             }
@@ -423,6 +424,21 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
         // The label joins zone and hemisphere, for example zone 12 with Y of 40 gives "12N", and Y
         // of -33 in zone 56 gives "56S"; a Y of exactly 0 counts as north.
         return (autoUtm, $"{utmZone}{(isNorth ? 'N' : 'S')}");
+    }
+
+    /// <summary>
+    /// Transforms every coordinate of <paramref name="geometry"/> in place; heights are kept as they
+    /// are.
+    /// </summary>
+    public static void CoordinateTransformGeometry(Geometry geometry,
+        ProjNet.CoordinateSystems.Transformations.ICoordinateTransformation transform)
+    {
+        geometry.Apply(new Export.CoordinateSequenceTransformer(c =>
+        {
+            var (x, y) = transform.MathTransform.Transform(c.X, c.Y);
+            return (x, y, c.Z);
+        }));
+        geometry.GeometryChanged();
     }
 
     private static Point2D? GetReferencePoint(IGeometry geometry)
@@ -527,6 +543,76 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
 
     #region Formatted Coordinate Display
 
+    /// <summary>
+    /// Appends the point in the current target system: latitude and longitude in the angular
+    /// format of the settings when the target is geographic, else northing and easting in the
+    /// app's length unit; then the height of a 3D point in the app's length unit. Axis 1 is the
+    /// latitude or northing, axis 2 the longitude or easting. The options pick the parts, their
+    /// labels and units, and whether each part goes on its own line.
+    /// </summary>
+    private void ToCurrentSpatialReferenceDisplay(Point2D point2D, GeometryDisplayOptions displayOptions,
+        StringBuilder displayValueBuilder)
+    {
+        var separator = displayOptions.HasFlag(GeometryDisplayOptions.IncludeLineBreaks) ? Environment.NewLine : ", ";
+        var labels = displayOptions.HasFlag(GeometryDisplayOptions.IncludeAxisLabel);
+        var metric = _settings.UnitSystem == UnitSystem.Metric;
+        var unitText = displayOptions.HasFlag(GeometryDisplayOptions.IncludeUnits) ? (metric ? " m" : " ft") : string.Empty;
+        var parts = new List<string>(3);
+
+        var (x, y, height, unit, _) = TransformCoordinateToAppUnits(point2D, SpatialServices, _settings);
+        if (unit is not null)
+        {
+            if (displayOptions.HasFlag(GeometryDisplayOptions.IncludeAxis1))
+            {
+                parts.Add($"{(labels ? StringResources.Northing + ": " : string.Empty)}{ToDisplayValue<Point2D>(y)}{unitText}");
+            }
+
+            if (displayOptions.HasFlag(GeometryDisplayOptions.IncludeAxis2))
+            {
+                parts.Add($"{(labels ? StringResources.Easting + ": " : string.Empty)}{ToDisplayValue<Point2D>(x)}{unitText}");
+            }
+        }
+        else
+        {
+            var format = _settings.CoordinateSystemSettings?.AngularCoordinateFormat ?? GeographicPositionFormat.DecimalDegree;
+            if (displayOptions.HasFlag(GeometryDisplayOptions.IncludeAxis1))
+            {
+                parts.Add($"{(labels ? StringResources.Latitude + ": " : string.Empty)}{ToAngleDisplay(y, format, 'N', 'S')}");
+            }
+
+            if (displayOptions.HasFlag(GeometryDisplayOptions.IncludeAxis2))
+            {
+                parts.Add($"{(labels ? StringResources.Longitude + ": " : string.Empty)}{ToAngleDisplay(x, format, 'E', 'W')}");
+            }
+
+            // A geographic target leaves the height in metres.
+            height = metric || double.IsNaN(height) ? height : UnitConverter.ConvertValue(height, Unit.Meter, Unit.Feet);
+        }
+
+        if (displayOptions.HasFlag(GeometryDisplayOptions.IncludeElevation) && point2D is Point3D && !double.IsNaN(height))
+        {
+            parts.Add($"{(labels ? "Elevation: " : string.Empty)}{ToDisplayValue<Point3D>(height)}{unitText}");
+        }
+
+        displayValueBuilder.AppendJoin(separator, parts);
+    }
+
+    /// <summary>
+    /// Decimal degrees with seven decimals and a sign (-33.8688000°), or degrees and decimal minutes
+    /// with a hemisphere letter (33° 52.1280' S).
+    /// </summary>
+    private static string ToAngleDisplay(double degrees, GeographicPositionFormat format, char positive, char negative)
+    {
+        if (format == GeographicPositionFormat.DecimalDegree)
+        {
+            return $"{degrees:0.0000000}°";
+        }
+
+        var absolute = Math.Abs(degrees);
+        var whole = Math.Floor(absolute);
+        return $"{whole:0}° {(absolute - whole) * 60:0.0000}' {(degrees < 0 ? negative : positive)}";
+    }
+
     private string ToDisplayValue<T>(double value)
         where T : Point2D
     {
@@ -536,4 +622,33 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
     }
     #endregion
     #endregion
+
+    /// <summary>
+    /// Transforms the coordinate with the services (project CRS to display CRS). On a linear
+    /// system the ordinates and height are converted from the system's unit (coordinateUnit) to
+    /// the app's length unit (unit); on a geographic system both units are null and the degrees
+    /// are returned as they are. A missing Z is passed as NaN.
+    /// </summary>
+    public static (double ordinate1, double ordinate2, double height, Unit? unit, Unit? coordinateUnit) TransformCoordinateToAppUnits(
+        Point2D coordinate, SpatialReferenceServices services, IAppSettings settings)
+    {
+        var (x, y, z) = services.Transform(coordinate.X, coordinate.Y, (coordinate as Point3D)?.Z ?? double.NaN);
+        if (services.ToSystem is null or GeographicCoordinateSystem)
+        {
+            return (x, y, z, null, null);
+        }
+
+        Unit coordinateUnit = ToUnit(services.ToSystem.GetUnits(0));
+        Unit unit = settings.UnitSystem.GetLengthUnit();
+        if (coordinateUnit == unit)
+        {
+            return (x, y, z, unit, coordinateUnit);
+        }
+
+        return (UnitConverter.ConvertValue(x, coordinateUnit, unit),
+            UnitConverter.ConvertValue(y, coordinateUnit, unit),
+            UnitConverter.ConvertValue(z, coordinateUnit, unit),
+            unit,
+            coordinateUnit);
+    }
 }

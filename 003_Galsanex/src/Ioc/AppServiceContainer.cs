@@ -99,7 +99,7 @@ public sealed class AppServiceContainer : IAppServiceRegistrar, IViewModelFactor
     private static Type FindImplementation(Type service, Assembly assembly)
     {
         var candidates = assembly.GetTypes()
-            .Where(t => t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters && service.IsAssignableFrom(t)
+            .Where(t => t.IsClass && t.IsVisible && !t.IsAbstract && !t.ContainsGenericParameters && service.IsAssignableFrom(t)
                 && t.GetCustomAttribute<DecoratorAttribute>() == null)
             .ToList();
         return candidates.FirstOrDefault(t => t.Name == service.Name.Substring(1))

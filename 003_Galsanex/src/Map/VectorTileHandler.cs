@@ -999,7 +999,7 @@ namespace Galsanex.Map
             {
                 // A layer without a saved style gets a random color. The color is not kept unless
                 // GetStyles saves it as a style.
-                var color = SelectableColors.GetRandomColor(true).HexColor;
+                var color = Galsanex.ViewModel.SelectableIconsAndColors.GetRandomColor(true).HexColor;
                 var strokeWidth = geomType switch
                 {
                     Mapbox.Vector.Tile.Tile.GeomType.Linestring => _defaultLineStrokeWidth,

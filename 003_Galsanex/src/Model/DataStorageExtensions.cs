@@ -117,7 +117,7 @@ public static class DataStorageExtensions
     }
     
     /// <summary>
-    /// Opens the file only if it is not already the active database, using a PlatformAdmin user. It
+    /// Opens the file only if it is not already the active database, using a SuperAdmin user. It
     /// then removes the project_id setting and marks every attachment as not uploaded.
     /// </summary>
     public static async Task CleanForExport(this DataStorage storage, string filepath)
@@ -125,8 +125,8 @@ public static class DataStorageExtensions
         if (storage.ActiveDatabasePath != filepath)
         {
             var filename = System.IO.Path.GetFileName(filepath);
-            var storageInfo = new LocalStorageInfo(filename, string.Empty, string.Empty, true, filepath, string.Empty, string.Empty, 0, null, "rw");
-            await storage.Open(storageInfo, new ProjectUser(string.Empty, string.Empty, string.Empty, Shared.Role.PlatformAdmin));
+            var storageInfo = new LocalStorageInfo(filename, string.Empty, string.Empty, true, filepath, string.Empty, string.Empty, 0, null, Mode: "rw");
+            await storage.Open(storageInfo, new ProjectUser(string.Empty, string.Empty, string.Empty, Role.SuperAdmin));
         }
 
         await storage.DeleteSetting("project_id");

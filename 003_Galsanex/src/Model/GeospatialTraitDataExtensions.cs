@@ -309,4 +309,70 @@ public static class GeospatialTraitDataExtensions
     {
         return GeoJsonReader.Read<T>(json);
     }
+
+    /// <summary>
+    /// True when the first value carries the GNSS positions it was measured with.
+    /// </summary>
+    public static bool HasGnssMetaData(this GeoSpatialTraitData? geoSpatialData)
+    {
+        var metaDataJson = geoSpatialData?.GeoValue?.MetaDataJson;
+        return !string.IsNullOrEmpty(metaDataJson) && HasGnssPositionAttributes(metaDataJson);
+    }
+
+    /// <summary>
+    /// The GNSS metadata of the first value as compact JSON, with null members left out, ready to
+    /// be written raw into another JSON document.
+    /// </summary>
+    public static string GetCleanGnssMetaDataJson(this GeoSpatialTraitData geoSpatialData)
+    {
+        var token = Newtonsoft.Json.Linq.JToken.Parse(geoSpatialData.GeoValue.MetaDataJson);
+        foreach (var nullProperty in token.SelectTokens("$..*").OfType<Newtonsoft.Json.Linq.JValue>()
+                     .Where(v => v.Type == Newtonsoft.Json.Linq.JTokenType.Null && v.Parent is Newtonsoft.Json.Linq.JProperty)
+                     .Select(v => (Newtonsoft.Json.Linq.JProperty)v.Parent!).ToList())
+        {
+            nullProperty.Remove();
+        }
+
+        return token.ToString(Formatting.None);
+    }
+
+    /// <summary>
+    /// The stored GeoJSON with heights in <paramref name="verticalDatum"/>. Heights are stored as sea
+    /// level altitudes; an ellipsoidal datum adds, vertex by vertex, the geoid height of the GNSS
+    /// position in the metadata (a closing polygon vertex takes the first position's). Other datums,
+    /// and values without GNSS positions, give the stored GeoJSON.
+    /// </summary>
+    public static string ToGeoJsonWithVerticalDatum(this GeospatialValue geoValue, DorneBex.DataSync.Template.VerticalDatum verticalDatum)
+    {
+        var geoJson = geoValue.GeoJson;
+        if (verticalDatum != DorneBex.DataSync.Template.VerticalDatum.Ellipsoid || string.IsNullOrEmpty(geoJson)
+            || string.IsNullOrEmpty(geoValue.MetaDataJson) || !HasGnssPositionAttributes(geoValue.MetaDataJson))
+        {
+            return geoJson;
+        }
+
+        var positions = geoValue.MetaDataJson.TrimStart().StartsWith("[")
+            ? DeserializeJson<GnssPosition[]>(geoValue.MetaDataJson)
+            : new[] { DeserializeJson<GnssPosition>(geoValue.MetaDataJson)! };
+        var geometry = DeserializeJson<NetTopologySuite.Geometries.Geometry>(geoJson);
+        if (positions is not { Length: > 0 } || geometry is null)
+        {
+            return geoJson;
+        }
+
+        var coordinates = geometry.Coordinates;
+        for (var i = 0; i < coordinates.Length; i++)
+        {
+            var geoidHeight = positions[i % positions.Length]?.GeoidHeight;
+            if (geoidHeight is double separation && !double.IsNaN(separation) && !double.IsNaN(coordinates[i].Z))
+            {
+                coordinates[i].Z += separation;
+            }
+        }
+
+        geometry.GeometryChanged();
+        using var writer = new System.IO.StringWriter();
+        GeoJsonSerializer.Create(new JsonSerializerSettings(), NetTopologySuite.Geometries.GeometryFactory.Default, 3).Serialize(writer, geometry);
+        return writer.ToString();
+    }
 }

@@ -2,6 +2,10 @@ using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Gals
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
+using GARRINIX.CoordinateSystems;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData;
 
 namespace Galsanex.Model;
 
@@ -17,4 +21,31 @@ public interface IProjectStorage : ISynchronizableDataStorage, ITemplateStorage,
     IGeodatabaseConversionClient GeodatabaseConversionClient { get; }
 
     Task SyncUserTable(CancellationToken token);
+
+    /// <summary>
+    /// The vertical datum the project stores its heights in (project setting "project_vertical_datum").
+    /// </summary>
+    VerticalDatum ProjectVerticalDatum { get; }
+
+    /// <summary>
+    /// The geoid model of a <see cref="VerticalDatum.GeoidModel"/> project (project setting "project_geoid_model_name").
+    /// </summary>
+    GeoidModelReference ProjectGeoidModel { get; }
+
+    Task UpdateProjectVerticalDatumAsync(VerticalDatum datum, GeoidModelReference geoidModel);
+
+    IAsyncEnumerable<T> FetchWhere<T>(Func<T, bool> predicate) where T : GalsanexObject;
+
+    Task<ICollection<T>> GetTraitData<T>(TraitDataQuery queryData) where T : TraitDataBase;
+
+    Task<ICollection<TraitDataBase>> GetTraitData(Trait trait);
+
+    /// <summary>
+    /// Whether the record type of <paramref name="record"/> is a descendent of <paramref name="recordTypeId"/>.
+    /// </summary>
+    Task<bool> IsDescendent(Record record, string recordTypeId);
+
+    Task StartBulkOperation();
+
+    Task CompleteBulkOperation();
 }

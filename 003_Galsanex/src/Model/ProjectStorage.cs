@@ -9,6 +9,11 @@ using DorneBex.WebApi.Shared.Models.Enums;
 using Microsoft.Extensions.Logging;
 using Galsanex.Auth;
 using Galsanex.Properties;
+using DorneBex.DataSync.Template;
+using GARRINIX.CoordinateSystems;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData;
 
 namespace Galsanex.Model;
 
@@ -30,6 +35,7 @@ public class ProjectStorage : SynchronizableDataStorage, IProjectStorage, ISynch
 		_accountManager = accountManager;
 		App = app;
 		Logger = logger;
+		SyncCompleted += OnSyncCompleted;
 	}
 
 	/// <summary>
@@ -61,5 +67,119 @@ public class ProjectStorage : SynchronizableDataStorage, IProjectStorage, ISynch
 	Task IProjectStorage.SyncUserTable(CancellationToken token)
 	{
 		return SyncUserTable(token);
+	}
+
+	private const string ProjectVerticalDatumSetting = "project_vertical_datum";
+
+	private const string ProjectGeoidModelSetting = "project_geoid_model_name";
+
+	public VerticalDatum ProjectVerticalDatum { get; private set; }
+
+	public GeoidModelReference ProjectGeoidModel { get; private set; }
+
+	/// <summary>
+	/// Stores the datum and geoid model as project settings, so they sync with the project.
+	/// </summary>
+	public async Task UpdateProjectVerticalDatumAsync(VerticalDatum datum, GeoidModelReference geoidModel)
+	{
+		await SaveSettingAsync(ProjectVerticalDatumSetting, null, datum.ToString());
+		if (geoidModel != null)
+		{
+			await SaveSettingAsync(ProjectGeoidModelSetting, null, geoidModel);
+		}
+		else
+		{
+			await DeleteSetting(ProjectGeoidModelSetting);
+		}
+
+		ProjectVerticalDatum = datum;
+		ProjectGeoidModel = geoidModel;
+	}
+
+	protected override async Task OnOfflineStoreInitialized(LocalStorageInfo localStorageInfo)
+	{
+		await base.OnOfflineStoreInitialized(localStorageInfo);
+		await LoadProjectVerticalDatumAsync();
+	}
+
+	/// <summary>
+	/// Settings pulled by a sync may carry another datum; the handling task re-reads them before the
+	/// other SyncCompleted handlers' work runs on.
+	/// </summary>
+	private void OnSyncCompleted(object sender, SyncCompletedEventArgs e)
+	{
+		if (e.TableChanges.ContainsKey("galsanex_setting"))
+		{
+			e.AddHandlingTask(LoadProjectVerticalDatumAsync);
+		}
+	}
+
+	private async Task LoadProjectVerticalDatumAsync()
+	{
+		string datum = await GetSetting<string>(ProjectVerticalDatumSetting);
+		ProjectVerticalDatum = Enum.TryParse(datum, out VerticalDatum value) ? value : VerticalDatum.Legacy;
+		ProjectGeoidModel = await GetSetting<GeoidModelReference>(ProjectGeoidModelSetting);
+	}
+
+	public IAsyncEnumerable<T> FetchWhere<T>(Func<T, bool> predicate) where T : GalsanexObject
+	{
+		return FetchAll<T>().Where(predicate);
+	}
+
+	/// <summary>
+	/// Reads the trait data of the query's record, or of every record, and keeps the values that
+	/// match the query; Limit caps the count returned.
+	/// </summary>
+	public async Task<ICollection<T>> GetTraitData<T>(TraitDataQuery queryData) where T : TraitDataBase
+	{
+		var records = new List<Record>();
+		if (queryData.RecordId != null)
+		{
+			if (await LookupAsync<Record>(queryData.RecordId) is { } record)
+			{
+				records.Add(record);
+			}
+		}
+		else
+		{
+			foreach (RecordType recordType in await GetRecordTypes())
+			{
+				await foreach (Record record in GetRecords(recordType))
+				{
+					records.Add(record);
+				}
+			}
+		}
+
+		var traitData = new List<T>();
+		foreach (Record record in records)
+		{
+			IEnumerable<T> values = (await record.FetchTraitData()).Values.OfType<T>()
+				.Where(t => (queryData.TraitId == null || t.TraitId == queryData.TraitId)
+					&& (queryData.TraitDataId == null || t.Id == queryData.TraitDataId)
+					&& (queryData.DisplayValueSearchText == null || (t.DisplayText?.Contains(queryData.DisplayValueSearchText, StringComparison.CurrentCultureIgnoreCase) ?? false)));
+			if (queryData.IsFirst == BooleanColumnQuery.TrueOrNull)
+			{
+				values = values.Take(1);
+			}
+
+			traitData.AddRange(values);
+			if (traitData.Count >= queryData.Limit)
+			{
+				return traitData.Take(queryData.Limit.Value).ToList();
+			}
+		}
+
+		return traitData;
+	}
+
+	public Task<ICollection<TraitDataBase>> GetTraitData(Trait trait)
+	{
+		return GetTraitData<TraitDataBase>(new TraitDataQuery { TraitId = trait.Id });
+	}
+
+	public async Task<bool> IsDescendent(Record record, string recordTypeId)
+	{
+		return await IsDescendent(record.RecordType ?? await LookupAsync<RecordType>(record.RecordTypeId), recordTypeId);
 	}
 }

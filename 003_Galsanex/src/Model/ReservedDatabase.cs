@@ -29,6 +29,15 @@ public static class ReservedDatabase
     }
 
     /// <summary>
+    /// Fetches the record's trait data that holds geometry, typed for the geometry renderers.
+    /// </summary>
+    public static async Task<IReadOnlyCollection<RecordData<Galsanex.Storage.Model.TraitData.GeoSpatialTraitData>>> FetchGeoSpatialTraitData(this Record record)
+    {
+        var recordData = await record.FetchRecordData();
+        return recordData.OfType<RecordData<Galsanex.Storage.Model.TraitData.GeoSpatialTraitData>>().ToList();
+    }
+
+    /// <summary>
     /// Search the database for records
     /// </summary>
     public static async Task<IEnumerable<RecordViewModel>> Search(this IProjectStorage storage, RecordQuery query)

@@ -49,10 +49,9 @@ public class CloudProjectUsersManager : ICloudProjectUsersManager
             throw new NoActiveUserException("Failed to get current user when getting subscription users");
         }
 
-        // With throwOnFailure set, a failed token lookup throws instead of sending an
-        // unauthenticated request.
-        var (_, idToken) = await _authenticationService.GetTokenSilentAsync(
-            currentUser, throwOnFailure: true);
+        // A failed token lookup throws instead of sending an unauthenticated request.
+        var idToken = await _authenticationService.GetTokenSilentAsync(
+            currentUser.UserAccountId) ?? throw new InvalidOperationException("Failed to get a token for the subscription users request");
 
         var baseUrl = _settings.LicensingApiUrl;
 

@@ -14,6 +14,7 @@ using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services.GeoTiff;
 using Galsanex.ViewModel.Map; using Galsanex;
+using GARRINIX;
 using ApplicationPlatform = Mvvm.Core.ApplicationPlatform;
 using NotSupportedException = System.NotSupportedException;
 
@@ -493,7 +494,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
     {
         // A fresh SpatialReferenceServices is built from the directory for this read, rather than
         // reusing the injected instance.
-        var metadata = await GeoImageMetaDataReader.Read(stream, new SpatialReferenceServices(_spatialReferenceDirectory, _loggerFactory.CreateLogger<SpatialReferenceServices>()), Logger);
+        var metadata = await GeoImageMetaDataReader.Read(stream, new SpatialReferenceServices(_spatialReferenceDirectory, new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<SpatialReferenceServices>())), Logger);
 
         if (metadata == null)
         {
@@ -562,8 +563,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                     using (var cts = new CancellationTokenSource(TimeSpan.FromMinutes(GeoTiffProcessingTimeoutMinutes)))
                     {
                         var progressMessage = await ProgressMessage.ShowAsync(
-                            StringResources.MapLayer_ReprojectingGeoTiff,
-                            notificationPriority: NotificationPriority.Low);
+                            StringResources.MapLayer_ReprojectingGeoTiff);
 
                         var progress = new Progress<ReprojectionProgress>(p => progressMessage.UpdateStatus(p.Status));
 
@@ -713,8 +713,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
         using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(GeoTiffProcessingTimeoutMinutes));
 
         var progressMessage = await ProgressMessage.ShowAsync(
-            StringResources.MapLayer_ConvertingGeoTiff,
-            notificationPriority: NotificationPriority.Low);
+            StringResources.MapLayer_ConvertingGeoTiff);
 
         var progress = new Progress<ReprojectionProgress>(p => progressMessage.UpdateStatus(p.Status));
 
@@ -826,7 +825,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
     private async Task ValidateMbTile(FilePath destinationFilePath)
     {
         // This service is passed as the file check for opening the database.
-        var mbTileData = await MBTileData.CreateAsync(destinationFilePath, logger: Logger, fileCheck: this);
+        var mbTileData = await MBTileData.CreateAsync(destinationFilePath, logger: Logger, mapLayerService: this);
 
         try
         {

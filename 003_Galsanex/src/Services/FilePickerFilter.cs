@@ -191,5 +191,20 @@ namespace Galsanex.Services
         /// "text/csv". A null type or null MimeTypes gives false.
         /// </summary>
         public bool MatchesType(string type) => MimeTypes?.Any(m => string.Equals(type, m, StringComparison.OrdinalIgnoreCase)) is true;
+
+        /// <summary>
+        /// Filters for AutoCAD drawing exchange files.
+        /// </summary>
+        public static FilePickerFilter Dxf { get; } = new("AutoCAD DXF File", new[] { "dxf" }, new[] { "image/vnd.dxf", "application/dxf", "application/octet-stream" });
+
+        /// <summary>
+        /// Filters for GeoJSON files.
+        /// </summary>
+        public static FilePickerFilter GeoJson { get; } = new("GeoJSON File", new[] { "geojson" }, new[] { "application/geo+json", "application/json", "text/plain" });
+
+        /// <summary>
+        /// Raster images a reference layer can be placed from (GeoTIFF, or an image with a world file).
+        /// </summary>
+        public static FilePickerFilter GeoImage { get; } = new("Georeferenced Image", new[] { "tif", "tiff", "png", "jpg", "jpeg" }, new[] { "image/tiff", "image/png", "image/jpeg" });
     }
 }

@@ -29,7 +29,7 @@ public sealed class ImportService : ImportFactory, IImportService, IDisposable
                 projectManager,
                 spatialReferenceDirectory,
                 loggerFactory.CreateLogger<ProjectAwareCrsTransformService>(),
-                checkPrimaryMeridian: true),
+                matchProjectCrsAsTarget: true),
             loggerFactory)
     {
         FlowSelector = flowSelector ?? throw new ArgumentNullException(nameof(flowSelector));

@@ -31,8 +31,8 @@ public sealed class MapCoordinateProjector : IMapCoordinateProjector, IDisposabl
         _projectManager = projectManager;
         _application = application;
         _logger = loggerFactory.CreateLogger<MapCoordinateProjector>();
-        _toWgs84 = new SpatialReferenceServices(spatialReferenceDirectory, loggerFactory.CreateLogger<SpatialReferenceServices>());
-        _fromWgs84 = new SpatialReferenceServices(spatialReferenceDirectory, loggerFactory.CreateLogger<SpatialReferenceServices>());
+        _toWgs84 = new SpatialReferenceServices(spatialReferenceDirectory, new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<SpatialReferenceServices>()));
+        _fromWgs84 = new SpatialReferenceServices(spatialReferenceDirectory, new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<SpatialReferenceServices>()));
 
         // Both services start as WGS84 to WGS84, which matches IsIdentity = true, until the
         // project CRS is resolved.
@@ -155,7 +155,7 @@ public sealed class MapCoordinateProjector : IMapCoordinateProjector, IDisposabl
 
     private async void OnProjectInitialized(object? sender, LocalStorageInfoEventArgs e)
     {
-        await e.HandleAsync(InvalidateProjectCrsAsync);
+        await e.HandleAsync(() => InvalidateProjectCrsAsync().AsTask());
     }
 
     private void OnProjectSynchronized(object? sender, SyncCompletedEventArgs e)

@@ -12,7 +12,7 @@ namespace Galsanex.Services;
 /// <see cref="ISpatialReferenceServices"/> decorator that keeps the wrapped service's CRS state in sync with
 /// the active <see cref="IProjectManager"/>: it updates the CRS when a project storage is already active at
 /// construction time and on <see cref="IProjectManager.ActiveStorageInitialized"/> via
-/// <see cref="SpatialExtensions.UpdateCrsToMatchProject"/>.
+/// <see cref="SpatialReferenceServicesExtensions.UpdateTargetCrsToMatchProject"/> (or the source-side one).
 /// </summary>
 [Decorator(typeof(ISpatialReferenceServices))]
 public sealed class ProjectAwareCrsTransformService : ISpatialReferenceServices, IDisposable
@@ -22,7 +22,7 @@ public sealed class ProjectAwareCrsTransformService : ISpatialReferenceServices,
     private ISpatialReferenceServices _decoratee;
 
     /// <summary>
-    /// Passed to <see cref="SpatialExtensions.UpdateCrsToMatchProject"/> to decide whether the project's CRS
+    /// Passed to UpdateCrs to decide whether the project's CRS
     /// is used as the target. Defaults to <see langword="true"/>.
     /// </summary>
     public bool MatchProjectCrsAsTarget { get; set; } = true;
@@ -30,7 +30,7 @@ public sealed class ProjectAwareCrsTransformService : ISpatialReferenceServices,
     public bool PreserveHeightsOnDatumShift { get => _decoratee.PreserveHeightsOnDatumShift; set => _decoratee.PreserveHeightsOnDatumShift = value; }
 
     public ProjectAwareCrsTransformService(IProjectManager projectManager, ISpatialReferenceDirectory directory, ILogger logger, bool matchProjectCrsAsTarget = true)
-        : this(new SpatialReferenceServices(directory, logger))
+        : this(new SpatialReferenceServices(directory, new MicrosoftLoggerAdapter(logger)))
     {
         _projectManager = projectManager;
         _logger = logger;
@@ -70,7 +70,9 @@ public sealed class ProjectAwareCrsTransformService : ISpatialReferenceServices,
     {
         // Reads ActiveStorage at call time rather than capturing it, so a storage switched before
         // the deferred update runs is the one applied.
-        await _decoratee.UpdateCrsToMatchProject(_projectManager.ActiveStorage, MatchProjectCrsAsTarget);
+        await (MatchProjectCrsAsTarget
+            ? _decoratee.UpdateTargetCrsToMatchProject(_projectManager.ActiveStorage)
+            : _decoratee.UpdateSourceCrsToMatchProject(_projectManager.ActiveStorage));
     }
 
     /// <summary>
@@ -102,17 +104,11 @@ public sealed class ProjectAwareCrsTransformService : ISpatialReferenceServices,
     /// </summary>
     public void Transform<T>(T point) where T : Point2D => _decoratee.Transform(point);
 
-    public void Transform<T>(T point, DateTime epoch) where T : Point2D => _decoratee.Transform(point, epoch);
-
     public Task Transform<T>(int fromSrid, int toSrid, T point) where T : Point2D => _decoratee.Transform(fromSrid, toSrid, point);
 
     public (double newX, double newY) Transform(double x, double y) => _decoratee.Transform(x, y);
 
-    public (double x, double y) Transform(double x, double y, DateTime epoch) => _decoratee.Transform(x, y, epoch);
-
     public (double newX, double newY, double newZ) Transform(double x, double y, double z) => _decoratee.Transform(x, y, z);
-
-    public (double x, double y, double z) Transform(double x, double y, double z, DateTime epoch) => _decoratee.Transform(x, y, z, epoch);
 
     public Task UpdateSourceSrid(int sourceSrid)
     {

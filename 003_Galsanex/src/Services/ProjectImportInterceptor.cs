@@ -31,7 +31,7 @@ public sealed class ProjectImportInterceptor : IImportOperationInterceptor
         if (_importAsReferenceLayerNotificationHasBeenShown == false
             && options.Mode == ImportMode.Create
             && recordCount > 1000
-            && _application.Platform == DorneBex.Core.ApplicationPlatform.Mobile)
+            && _application.Platform == Mvvm.Core.ApplicationPlatform.Mobile)
         {
             _importAsReferenceLayerNotificationHasBeenShown = true;
 

@@ -484,17 +484,17 @@ public sealed class ProjectImportService : IProjectImportService
             );
             cloudInfo.StorageType = databaseInfo.DatabaseType;
 
-            // Legacy formats are converted record by record. Appia files are copied as-is when
-            // their operations queue is complete, and rebuilt otherwise. Sqlite2 is rejected.
-            if (databaseInfo.DatabaseType is StorageType.SqliteLegacy or DorneBex.DataSync.StorageType.DataSyncLegacy)
+            // Legacy formats (V1 queue layout) are converted record by record. V2 files are copied
+            // as-is when their operations queue is complete, and rebuilt otherwise. Sqlite2 is rejected.
+            if (databaseInfo.DatabaseType is StorageType.SqliteLegacy or StorageType.V1)
             {
                 await ConvertDataStorageToGalsanexProject(filePath, cloudInfo, projectUser, msg, tokenSource.Token);
             }
-            else if (databaseInfo.DatabaseType == DorneBex.DataSync.StorageType.Sqlite2)
+            else if (databaseInfo.DatabaseType == StorageType.Sqlite2)
             {
                 throw new NotSupportedException("The project is not supported");
             }
-            else if (databaseInfo.DatabaseType == DorneBex.DataSync.StorageType.Appia)
+            else if (databaseInfo.DatabaseType == StorageType.V2)
             {
                 _logger.LogInformation($"Copying database file {filePath.Name}");
 
@@ -516,7 +516,7 @@ public sealed class ProjectImportService : IProjectImportService
 
             // The storage is opened so that the registry receives the StorageInfo as the opened
             // database reports it. The using declaration closes it when the method exits.
-            using var dataStorage = new DorneBex.DataSync.DataStorage(_logger);
+            using var dataStorage = new Galsanex.Storage.DataStorage(_logger.ToDebugLogger());
 
             await dataStorage.Open(cloudInfo, projectUser).ConfigureAwait(false);
 
@@ -579,20 +579,16 @@ public sealed class ProjectImportService : IProjectImportService
     private async Task ConvertDataStorageToGalsanexProject(FilePath filePath, LocalStorageInfo storageInfo, Galsanex.Storage.IProjectUser projectUser, ProgressMessage? msg, CancellationToken token)
     {
         _logger.LogInformation($"Converting data storage to galsanex project");
-        var importer = new DorneBex.DataSync.IO.Import.ImportOrchestrator(new DorneBex.DataSync.IO.DataObjectImporterFactory(), _logger);
-        using var transformService = new ProjectAwareCrsTransformService(
-            _application.Ioc.Get<IProjectManager>(),
-            _application.Ioc.Get<GARRINIX.CoordinateSystems.ISpatialReferenceDirectory>(),
-            _logger,
-            true);
-        await using var importProvider = await DorneBex.DataSync.IO.Import.DataStorageImportableSourceProvider.Create(filePath, _application.Ioc.Get<Microsoft.Extensions.Logging.ILoggerFactory>(), transformService);
+        var importer = new Galsanex.Data.Import.ImportOrchestrator(new DataObjectImporterFactory(), new MicrosoftLoggerAdapter(_logger));
+        // The provider builds its transforms from the spatial reference directory.
+        using var importProvider = await Galsanex.Data.Import.DataStorageImportableSourceProvider.Create(filePath, new MicrosoftLoggerAdapter(_logger), _application.Ioc.Get<GARRINIX.CoordinateSystems.ISpatialReferenceDirectory>());
 
         // _accountManager has already been resolved by ImportProjectFile, which is the only
         // caller, so the null-forgiving operator holds here.
         using var destination = new Galsanex.Model.ProjectStorage(_application, _accountManager!, _logger);
         await destination.Create(storageInfo, projectUser);
 
-        var operation = await importer.CreateOperation(importProvider, destination, new()
+        var operation = await importer.CreateOperation(importProvider, destination, new(Galsanex.Data.Import.ImportMode.Create)
         {
             ProgressNotifier = msg,
             CancellationToken = token,
@@ -604,7 +600,7 @@ public sealed class ProjectImportService : IProjectImportService
         // shown as a toast rather than treated as a failure.
         if (!string.IsNullOrEmpty(result))
         {
-            await DorneBex.Mvvm.Notification.ToastNotification.ShowWarning(result);
+            await ToastNotification.ShowWarning(result);
         }
 
         destination.Close();
@@ -629,21 +625,21 @@ public sealed class ProjectImportService : IProjectImportService
     {
         // Reports progress for each table copied. Progress is the ratio Completed/Total, so 250 of
         // 1000 rows shows as 25%.
-        Action<DorneBex.DataSync.DatabaseCopyProgressInformation>? updateProgress = progressInfo =>
+        Action<DatabaseCopyProgressInformation>? updateProgress = progressInfo =>
         {
             progressMessage?.UpdateStatus($"Copying {progressInfo.TableName}s table");
-            progressMessage?.UpdateProgress(DorneBex.Mvvm.Progress.FromRatio(progressInfo.Completed, progressInfo.Total));
+            progressMessage?.UpdateProgress(Mvvm.Core.Progress.FromRatio(progressInfo.Completed, progressInfo.Total));
         };
 
         // Desktop copies 10000 rows per batch. Other platforms use 1000 to keep memory use lower.
-        int batchSize = _application.Platform == DorneBex.Core.ApplicationPlatform.Desktop ? 10000 : 1000;
+        int batchSize = _application.Platform == Mvvm.Core.ApplicationPlatform.Desktop ? 10000 : 1000;
         // When the source has no template info, a fallback is built from the source file name with
         // 0 as its second argument.
-        var databaseCopyInformation = new DorneBex.DataSync.DatabaseCopyInformation(sourceDbPath, destinationDBPath, sourceDBInfo.TemplateInfo ?? new(Path.GetFileNameWithoutExtension(sourceDbPath), 0), projectUser);
+        var databaseCopyInformation = new DatabaseCopyInformation(sourceDbPath, destinationDBPath, sourceDBInfo.TemplateInfo ?? new(Path.GetFileNameWithoutExtension(sourceDbPath), 0, null), projectUser);
 
         // The copy runs on the thread pool so that the database work does not block the calling
         // context. The token cancels it both before it starts and during the copy.
-        await Task.Run(async () => { await DorneBex.DataSync.DbCopyService.CopyDBAndRecreateTheOperationsQueue(databaseCopyInformation, batchSize, _logger, token, updateProgress); }, token);
+        await Task.Run(async () => { await DbCopyService.CopyDBAndRecreateTheOperationsQueue(databaseCopyInformation, batchSize, _logger.ToDebugLogger(), token, updateProgress); }, token);
     }
 
     private async Task ShowSuccessMessage() => await UserNotification.ShowSuccess(StringResources.ProjectImport_CloudProjectCreatedMessage, StringResources.ProjectImport_CloudProjectCreated, NotificationAction.NoOp(StringResources.OK));

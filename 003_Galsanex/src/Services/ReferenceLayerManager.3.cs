@@ -111,7 +111,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
             // and is cleaned up with the layer.
             return import with
             {
-                TempDirectories = new List<string>(import.TempDirectories ?? Array.Empty<string>()) { tempDirectory }
+                TemporaryDirectoriesToCleanup = new List<string>(import.TemporaryDirectoriesToCleanup ?? Array.Empty<string>()) { tempDirectory }
             };
         }
         catch (Exception ex)

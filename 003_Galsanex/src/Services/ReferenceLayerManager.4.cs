@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using DynamicData;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Galsanex.Model;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.DataSync.Georeferencing;
@@ -80,6 +81,96 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     }
 
     /// <summary>
+    /// Edits the geo reference of a layer.
+    /// </summary>
+    /// <remarks>
+    /// Sends the layer's ground control points and a copy of its image to the GCP picker and, on
+    /// success, imports the output, removing the old layer when the output got a different name.
+    /// </remarks>
+    public async Task<bool> EditGeoreferenceAsync(OfflineLayer layer, ISelectableLayerMapViewModel map)
+    {
+        // Everything under one short-lived work area that is removed when done.
+        var tempDir = Path.Combine(Path.GetTempPath(), $"Georeference_{Guid.NewGuid():N}");
+        try
+        {
+            Directory.CreateDirectory(tempDir);
+
+            // Use the original image beside the layer when it exists, otherwise the layer's own file.
+            var source = layer.MetaData?.ImageMetaData;
+            var workingPath = layer.Path;
+            var workingName = layer.FileName;
+            var originalName = source?.OriginalImageFileName;
+            if (originalName != null)
+            {
+                var shadow = new FilePath(Path.Combine(
+                    Path.GetDirectoryName(layer.Path.FullPath)!, originalName));
+                if (shadow.Exists)
+                {
+                    workingPath = shadow;
+                    workingName = Path.GetFileNameWithoutExtension(originalName);
+                }
+            }
+
+            var copy = new FilePath(Path.Combine(tempDir, workingName));
+            // The work is done on a copy, so the current layer file stays untouched if
+            // georeferencing fails or is cancelled.
+            File.Copy((string)workingPath, (string)copy);
+
+            GeoImageMetaData imageMetaData;
+            await using (var stream = new FileStream(
+                (string)copy, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                imageMetaData = await GeoImageMetaDataReader.TryRead(
+                    stream, SpatialReferenceServices, _logger);
+            }
+
+            // An empty image size means the metadata could not be read.
+            if (imageMetaData.ImageSize.IsEmpty)
+            {
+                await ToastNotification.ShowError(StringResources.GcpUnableToReadImage);
+                return false;
+            }
+
+            var existingGcps = source?.GeoreferencingGcps;
+            // At least three ground control points are required; fewer are treated as a
+            // georeferencing failure.
+            if (existingGcps is null || existingGcps.Count < 3)
+            {
+                await ToastNotification.ShowError(StringResources.GcpGeoreferencingFailed);
+                return false;
+            }
+
+            var import = await TryGeoreferenceImageAsync(copy, imageMetaData, map, existingGcps);
+            if (import is null) // cancelled
+                return false;
+
+            // When the output keeps the layer's file name, the import replaces it in place. When
+            // the name differs, the old layer is deleted only after a successful import, so a
+            // failed import never loses it.
+            var isRenamed = !string.Equals(import.FileToImport.Name, layer.FileName,
+                StringComparison.OrdinalIgnoreCase);
+            var result = await ImportOfflineLayerFile(import.FileToImport, map, autoRename: false, overwrite: !isRenamed, precomputedImport: import);
+
+            if (result && isRenamed)
+                await MapLayerService.DeleteOfflineLayer(layer);
+
+            return result;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to edit the georeference of {Layer}", layer.Name);
+            await ToastNotification.ShowError(StringResources.GcpGeoreferencingFailed);
+            return false;
+        }
+        finally
+        {
+            // Runs on every exit path, including early returns and errors. The work folder is
+            // unique per call through the GUID.
+            TryDeleteDirectory(tempDir);
+        }
+    }
+
+    /// <summary>
     /// The dialog's points carry map-projection coordinates; the writers take WGS84.
     /// </summary>
     private IReadOnlyList<GroundControlPoint> ToWgs84(IReadOnlyList<GroundControlPoint> gcps)
@@ -157,7 +248,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                     continue;
                 }
 
-                if (setting.Type != SettingType.Data)
+                if (setting.Type != SettingType.Local)
                 {
                     continue;
                 }

@@ -58,7 +58,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 
             if (IsPdf(importFile))
             {
-                if ((georeferencedImport = await GeoreferencePdfAsync(importFile, map)) == null)
+                if ((georeferencedImport = await ImportPdfWithGcpsAsync(importFile, map)) == null)
                     return false;
 
                 // From here on importFile points at the georeferenced output, not the file the
@@ -79,7 +79,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 
             var progressMessage = await ProgressMessage.ShowAsync(
                 StringResources.ReferenceLayer_CopyingMap, progress: null, 
-                isConfirmationRequired: true, tokenSource: null);
+                useProgressDialog: true, cancellationTokenSource: null);
 
             OfflineLayer? offlineLayer = null;
             try
@@ -100,7 +100,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                     }
                     else
                     {
-                        offlineLayer = await ConvertVectorFile((string)importFile, map, autoRename, overwrite, progressMessage);
+                        offlineLayer = await MapLayerService.ConvertVectorLayerToVectorTileThenImport((string)importFile, autoRename, overwrite, progressMessage);
                         imported = true;
                         // Returning here still runs both finally blocks, so vector conversions
                         // also get the upload prompt and temp cleanup.
@@ -122,16 +122,16 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                         string.Format(StringResources.ReferenceLayer_FileAlreadyExists, importFile.Name),
                         StringResources.ReferenceLayer_FileAlreadyExistsTitle,
                         NotificationAction.ForAction(
-                                call: () => ImportOfflineLayerFile(importFile, map, overwrite: true, precomputedImport: georeferencedImport),
-                                label: StringResources.Overwrite,
-                                dismissOnClick: true),
+                                action: () => ImportOfflineLayerFile(importFile, map, overwrite: true, precomputedImport: georeferencedImport),
+                                message: StringResources.Overwrite,
+                                autoDismiss: true),
                         NotificationAction.ForAction(
-                                call: () => ImportOfflineLayerFile(importFile, map, autoRename: true, precomputedImport: georeferencedImport),
-                                label: StringResources.KeepBoth,
-                                dismissOnClick: true),
-                    NotificationAction.ForAction(call: () => CleanUpImportTempDirectories(georeferencedImport),
-                                label: StringResources.Cancel,
-                                dismissOnClick: true));
+                                action: () => ImportOfflineLayerFile(importFile, map, autoRename: true, precomputedImport: georeferencedImport),
+                                message: StringResources.KeepBoth,
+                                autoDismiss: true),
+                    NotificationAction.ForAction(action: () => CleanUpImportTempDirectories(georeferencedImport),
+                                message: StringResources.Cancel,
+                                autoDismiss: true));
                 }
                 catch (VectorTileConversionException ex)
                 {

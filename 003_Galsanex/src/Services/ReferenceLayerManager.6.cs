@@ -23,7 +23,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
         // Only layers whose local file exists at this moment are considered; every later query
         // filters this same list and does not look at the disk again.
         IReadOnlyList<(ProjectReferenceLayerMetaData MetaData, ReferenceLayerSyncStateFile SyncStateFile)> referenceLayersOnDevice = (await GetReferenceLayerMetaDataWithSyncStatus())
-            .Where(x => File.Exists(x.SyncStateFile.LocalFile.LocalOSPath))
+            .Where(x => File.Exists(Path.Combine(_locations.OfflineLayersDirectory, x.MetaData.FileName)))
             .ToList();
 
         List<(ProjectReferenceLayerMetaData MetaData, ReferenceLayerSyncStateFile AsSyncStateFile)> referenceLayersWithChangesFromProject = [];
@@ -103,7 +103,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 NotificationPriority.Normal,
                 actions: [
                     NotificationAction.ForAction(
-                        async () => await GotoReferenceLayerSyncPageAsync(selectableLayerMapViewModel), 
+                        async () => await ShowManageReferenceLayersMessage(selectableLayerMapViewModel), 
                         StringResources.ReferenceLayer_ViewLayerFiles, true
                     ),
                     NotificationAction.NoOp(StringResources.Close)
@@ -131,7 +131,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 NotificationPriority.Normal,
                 actions:
                 [
-                    NotificationAction.ForAction(() => GotoReferenceLayerSyncPageAsync(selectableLayerMapViewModel),
+                    NotificationAction.ForAction(() => ShowManageReferenceLayersMessage(selectableLayerMapViewModel),
                         StringResources.ReferenceLayer_ViewLayerFiles, true),
                     NotificationAction.NoOp(StringResources.Close)
                 ]);
@@ -144,7 +144,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
         // some of these may be for files that don't exist in our list of things to download, e.g. if you enabled a file
         // but linked one with the same project file name.
         IEnumerable<(ProjectReferenceLayerMetaData MetaData, ReferenceLayerSyncStateFile SyncStateFile)> missingRequiredLayersWithoutLocalFiles = referenceLayersOnDevice
-            .Where(x => !File.Exists(x.SyncStateFile.LocalFile.LocalOSPath) && !x.MetaData.Required && x.SyncStateFile.LayerSyncStatus != ReferenceLayerSyncStatus.Download && x.MetaData.BlobKey != null);
+            .Where(x => !File.Exists(Path.Combine(_locations.OfflineLayersDirectory, x.MetaData.FileName)) && !x.MetaData.Required && x.SyncStateFile.LayerSyncStatus != ReferenceLayerSyncStatus.Download && x.MetaData.BlobKey != null);
 
         // Because the list was already filtered on File.Exists, this notice only appears if the
         // same check now gives a different answer for the same path.
@@ -160,7 +160,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 NotificationPriority.Normal,
                 actions:
                 [
-                    NotificationAction.ForAction(() => GotoReferenceLayerSyncPageAsync(selectableLayerMapViewModel),
+                    NotificationAction.ForAction(() => ShowManageReferenceLayersMessage(selectableLayerMapViewModel),
                         StringResources.ReferenceLayer_ViewLayerFiles, true),
                     NotificationAction.NoOp(StringResources.Close)
                 ]);
@@ -199,7 +199,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 NotificationSeverity.Critical, NotificationPriority.Normal,
                 actions:
                 [
-                    NotificationAction.ForAction(async () => { await DeleteReferenceLayerFromDevice(offlineLayer, menuItem, metaData); }, notificationActionTitle, true),
+                    NotificationAction.ForAction(async () => { await DeleteLocalReferenceFile(offlineLayer, menuItem, metaData); }, notificationActionTitle, true),
                     NotificationAction.NoOp(StringResources.Cancel)
                 ]);
     }

@@ -58,8 +58,8 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 		var userNotification =
 			new UserNotification(
 				string.Format(StringResources.ReferenceLayer_UploadToCloudPrompt,
-					offlineLayer.FileName), StringResources.ReferenceLayer_UploadToCloudTitle,
-				messageDetails: string.Format(StringResources.ReferenceLayer_MakeLayerRequired, Environment.NewLine));
+					offlineLayer.FileName) + Environment.NewLine + string.Format(StringResources.ReferenceLayer_MakeLayerRequired, Environment.NewLine),
+				StringResources.ReferenceLayer_UploadToCloudTitle);
 			
 		userNotification.SetUserActions
 		(
@@ -103,7 +103,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 		catch (Exception e)
 		{
 			_logger.LogWarning(e, "Failure to download reference layers");
-			TrackException(e, null, "Error downloading reference layers");
+			AnalyticsWrapper.TrackError(e, null, "Error downloading reference layers");
 		}
 	}
 
@@ -185,7 +185,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 		
 		try
 		{
-			await ZipFileAndPushToBlobStorage(offlineLayer, metaData, cancellationToken, progressHandler);
+			await ZipFileAndPushToBlobStorage(offlineLayer, offlineLayer.FullPath, cancellationToken, progressHandler);
 
 			await ShowToastOnUI(new ToastNotification(string.Format(Properties.StringResources.ReferenceLayer_HasBeenUploaded, offlineLayer.FileName), null,					NotificationSeverity.Information, null, null, NotificationPriority.Normal));
 		}
@@ -228,7 +228,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 			
 			var result = await GeoImageMetaDataReader.TryRead(stream, SpatialReferenceServices, _logger);
 	
-			var extent = result?.BoundingBox != null ? new GeographicExtent(result.BoundingBox) : null;
+			var extent = result?.BoundingBox;
 	
 			return extent;
 		}

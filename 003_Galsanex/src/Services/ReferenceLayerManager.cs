@@ -117,10 +117,10 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 {
                     App.InvokeOnUI(() => BlobStorageLimitExceeded = false);
 
-                    var setting = await ProjectStorage.GetSetting("general", "general");
-                    var generalSetting = setting != null ? JsonSerializer.Deserialize<GeneralSetting>(setting.Value) : null;
+                    var setting = await ProjectStorage.GetSetting("general", "general", null);
+                    var generalSetting = setting?.GetValue<GeneralSetting>();
                     var total = GeneralSetting.UploadLimitInBytes(generalSetting?.BlobStorageLimit);
-                    var used = ProjectStorage.StorageInfo?.BlobStorageGroupUsage ?? 0;
+                    var used = (await GetReferenceLayerProjectSettings()).Where(m => m.BlobKey != null).Sum(m => m.FileSizeInBytes);
                     if (!total.HasValue)
                     {
                         _logger.LogDebug("Blob Storage Limit Remaining skipped - total limit unknown. Did you sync yet?");
@@ -156,7 +156,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     {
         await UserNotification.Show(
             message: string.Format(StringResources.ReferenceLayer_DownloadAndReplacePrompt, metaData.FileName),
-            title: StringResources.ReferenceLayer_DownloadAndReplace,
+            caption: StringResources.ReferenceLayer_DownloadAndReplace,
             severity: NotificationSeverity.Warning,
             priority: NotificationPriority.Low,
             actions: new NotificationAction[]
@@ -317,7 +317,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     {
         var layerType = ReferenceLayerHelpers.DetectLayerType(fileName: offlineLayer.FileName);
         var canConvertToImage = layerType == LayerType.ImageOverlay ||
-                                 ImageFileExtensions.GeoReferenceableImage.Contains(IOHelpers.GetExtension(offlineLayer.FileName));
+                                 FilePickerFilter.GeoImage.MatchesExtension(offlineLayer.FileName);
 
         NotificationAction? keepOriginalAction = null;
         if (canConvertToImage)
@@ -339,7 +339,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 
             await UserNotification.Show(
                 message: string.Format(StringResources.ReferenceLayer_UploadAndReplacePrompt, offlineLayer.FileName),
-                title: StringResources.ReferenceLayer_UploadAndReplace,
+                caption: StringResources.ReferenceLayer_UploadAndReplace,
                 severity: NotificationSeverity.Warning,
                 priority: NotificationPriority.Low,
                 actions: new[]
@@ -353,7 +353,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 
         await UserNotification.Show(
             message: string.Format(StringResources.ReferenceLayer_UploadAndReplacePrompt, offlineLayer.FileName),
-            title: StringResources.ReferenceLayer_UploadAndReplace,
+            caption: StringResources.ReferenceLayer_UploadAndReplace,
             severity: NotificationSeverity.Warning,
             priority: NotificationPriority.Low,
             actions: new[]
@@ -369,7 +369,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     {
         return UserNotification.Show(
             message: string.Format(StringResources.ReferenceLayer_ConfirmDeleteFromCloud, metaData.FileName),
-            title: StringResources.ConfirmDelete,
+            caption: StringResources.ConfirmDelete,
             severity: NotificationSeverity.Warning,
             priority: NotificationPriority.Low,
             actions: new NotificationAction[]
@@ -416,7 +416,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     {
         return UserNotification.Show(
             message: string.Format(StringResources.ReferenceLayer_ConfirmDeleteFromDevice, offlineLayer.Name, DeviceId),
-            title: StringResources.ConfirmDelete,
+            caption: StringResources.ConfirmDelete,
             severity: NotificationSeverity.Warning,
             priority: NotificationPriority.Low,
             actions: new NotificationAction[]
@@ -437,7 +437,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     {
         return UserNotification.Show(
             message: string.Format(StringResources.ReferenceLayer_UploadAndReplacePrompt, metaData.FileName),
-            title: StringResources.ReferenceLayer_UploadAndReplace,
+            caption: StringResources.ReferenceLayer_UploadAndReplace,
             severity: NotificationSeverity.Warning,
             priority: NotificationPriority.Low,
             actions: new NotificationAction[]
@@ -464,7 +464,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
             await App.InvokeOnUIAsync(() => System.Diagnostics.Debug.Assert(App.IsMainThread));
 #endif
 
-            if (ProjectStorage.BlobStorageClient?.IsConnected != true)
+            if (_storageManager.ActiveStorageInfo?.IsLocal ?? true)
             {
                 return;
             }
@@ -483,11 +483,10 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 var currentLayer = MapLayerService.OfflineLayers.Lookup(layer.FileName).ValueOrDefault();
 
                 if (currentLayer != null &&
-                    layer.SHA256 == currentLayer.SHA256 &&
-                    currentLayer.PortalItemId == layer.PortalItemId &&
-                    currentLayer.UploadedBy == layer.UploadedBy)
+                    layer.SHA256 == currentLayer.MetaData?.SHA256 &&
+                    currentLayer.MetaData?.UploadedBy == layer.UploadedBy)
                 {
-                    if (!currentLayer.Path.Exists) await currentLayer.ResetFileRelatedProperties();
+                    if (!currentLayer.Path.Exists) currentLayer.ResetMetaData();
                     continue;
                 }
 
@@ -568,7 +567,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 
             await UserNotification.Show(
                 message: string.Format(StringResources.ReferenceLayer_Required, DescribeNames(message)),
-                title: StringResources.ReferenceLayer_ReferenceLayerRequired,
+                caption: StringResources.ReferenceLayer_ReferenceLayerRequired,
                 severity: NotificationSeverity.Warning,
                 priority: NotificationPriority.Low,
                 actions: new[]
@@ -580,7 +579,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
         }
     }
 
-    private async Task<IReadOnlyList<(ProjectReferenceLayerMetaData, ReferenceLayerSyncStateFile)>> GetReferenceLayerMetaDataWithSyncStatus()
+    private async Task<IReadOnlyList<(ProjectReferenceLayerMetaData MetaData, ReferenceLayerSyncStateFile SyncStateFile)>> GetReferenceLayerMetaDataWithSyncStatus()
     {
         var allReferenceLayerSettings = await GetReferenceLayerProjectSettings();
 
@@ -621,7 +620,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
         {
             var layerType = ReferenceLayerHelpers.DetectLayerType(fileName: offlineLayer.FileName);
             var weight = ReferenceLayerHelpers.ComputeLayerWeight(fileName: offlineLayer.FileName);
-            var tilesLayerHasZippedPackage = offlineLayer.DirectoryContents.OfType<DirectoryInfo>().Any();
+            var tilesLayerHasZippedPackage = Directory.EnumerateDirectories(offlineLayer.Directory.FullPath).Any();
 
             if (!required && !await PromptUserAddressMappingProtocolIfAppropriate(weight))
             {
@@ -630,9 +629,9 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
             }
 
             string hash;
-            await using (var fileStream = offlineLayer.FullPath.OpenRead(FileMode.Open, FileAccess.Read, FileShare.Read, Consts.OneMegabyte, false))
+            await using (var fileStream = new FileStream(offlineLayer.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read, Consts.OneMegabyte, false))
             {
-                hash = await FileHelpers.ComputeSha256HashAsync(fileStream);
+                hash = await Task.Run(() => fileStream.ComputeFileHash(_logger));
             }
 
             //majorminor version does not need to match in order to perform image upgrade
@@ -641,7 +640,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                  !offlineLayer.MetaData.UtaVersion.Equals(Consts.AppVersion.Minor)))
             {
                 await UserNotification.Show(StringResources.ReferenceLayer_OutdatedVersion_Message, null,
-                    NotificationSeverity.Error);
+                    NotificationSeverity.Error, NotificationPriority.Low);
                 await SetFileStateIconViaMainThread(menuItem, AppIcon.ExclamationCircle);
                 return;
             }
@@ -680,15 +679,16 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 hash,
                 offlineLayer.MetaData?.Drive ?? "/",
                 cancellationToken.IsCancellationRequested ? DateTimeOffset.MaxValue : DateTimeOffset.Now,
-                BlobStorageClient.ContainerName,
+                ProjectStorage.StorageInfo?.ProjectId,
                 uploadFilePath, //Applicable only to tilesLayer with a zipped package.
-                Consts.AppVersion.Reduce(AppVersion.RevisionNumber),
+                new Version(Consts.AppVersion.Major, Consts.AppVersion.Minor, Math.Max(Consts.AppVersion.Build, 0)),
                 offlineLayer.MetaData?.UploadedBy ?? DeviceId,
                 ImageMetaData: offlineLayer.MetaData?.ImageMetaData,
                 LayerType: layerType
             )
             {
-                Required = required
+                Required = required,
+                BlobKey = offlineLayer.Name
             };
 
             _logger.LogDebug("Updating reference layer setting");
@@ -710,7 +710,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
         {
             _logger.LogWarning(e, "Reference layer {Layer} was not uploaded", offlineLayer.FileName);
             await SetFileStateIconViaMainThread(menuItem, AppIcon.File);
-            await UserNotification.Show(StringResources.ReferenceLayer_UploadErrorMessage, null, NotificationSeverity.Warning);
+            await UserNotification.Show(StringResources.ReferenceLayer_UploadErrorMessage, null, NotificationSeverity.Warning, NotificationPriority.Low);
         }
     }
 
@@ -729,9 +729,9 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
     {
         async Task<long> retriveCurrentProjectSizeAsync()
         {
-            var totalCurrentUploadSize = await AggregateDirectoryToTotalStorageSizeInBytes(ProjectStorage.LocationProvider.ProjectDirectory.Path.FullPath);
+            var totalCurrentUploadSize = await AggregateDirectoryToTotalStorageSizeInBytes(Path.GetDirectoryName(ProjectStorage.StorageInfo.Filepath));
 
-            var layerSize = await offlineLayer.CalculateFolderSizeInBytes();
+            var layerSize = offlineLayer.FileSizeInBytes;
 
             await UpdateUIOnMainThread(() =>
             {
@@ -757,7 +757,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
             await UpdateUIOnMainThread(() =>
             {
                 menuItem.RecordsCounts = uploads + inboundOutboundDeletions;
-                menuItem.SyncedAt = ProjectStorage.LastSynchronizedAt ?? DateTimeOffset.Now;
+                menuItem.SyncedAt = DateTimeOffset.Now - ProjectStorage.LastSync;
             });
 
             return new[] { uploads, inboundOutboundDeletions };
@@ -797,26 +797,26 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
         var totalCurrentUploadSize = await retriveCurrentProjectSizeAsync();
 
         var (_, tooLargeForWorkspace) = evaluateReferenceLayerMemorySlot(menuItem.Size, totalCurrentUploadSize);
-        var warranted = tooLargeForWorkspace && await promptUserToAcknowledgeSlowUploadAsync();
+        var warranted = !tooLargeForWorkspace || await promptUserToAcknowledgeSlowUploadAsync();
 
         var syncCounts = await retrieveSyncCountsOfThisLocalDevice();
-        warranted = warranted || !await performThresholdingAsync(syncCounts, menuItem.WorkspaceSize);
+        warranted = warranted && await performThresholdingAsync(syncCounts, menuItem.WorkspaceSize);
 
         return warranted;
     }
 
     private async Task ZipFileAndPushToBlobStorage(OfflineLayer offlineLayer, string fileToUpload, CancellationToken cancellationToken, IProgress<long>? progressHandler)
     {
-        var fis = await FileInfoStream.Construct(fileToUpload, FileMode.Open, FileAccess.Read, FileShare.Read, Consts.OneMegabyte, true);
+        var fis = new FileStream(fileToUpload, FileMode.Open, FileAccess.Read, FileShare.Read, Consts.OneMegabyte, true);
         try
         {
 #if DEBUG
             //because of local device sharing.
-            _logger.LogDebug($"Uploading to debug container {BlobStorageClient.ContainerName}");
+            _logger.LogDebug($"Uploading to debug container {ProjectStorage.StorageInfo?.ProjectId}");
 #endif
 
             //Uploading to Blob with a client-provided key. If a blob already exists in the blob container with the name key, it will be overwritten.
-            await BlobStorageClient.UploadReferenceLayer(offlineLayer.Name, fis, cancellationToken, FileAccess.Read,
+            await BlobStorageClient.UploadReferenceLayer(offlineLayer.Name, fis, cancellationToken,
                 progressHandler);
         }
         finally
@@ -859,7 +859,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 
     private async Task ShowToastOnUI(ToastNotification toastNotification)
     {
-        await App.InvokeOnUIAsync(() => UserNotification.Show(toastNotification));
+        await App.InvokeOnUIAsync(() => toastNotification.Show());
     }
 
     private async Task SetFileStateIconViaMainThread(ReferenceLayerMenuItem menuItem, AppIcon appIcon)

@@ -197,7 +197,7 @@ public sealed class ShortcutCaptureService : IShortcutCaptureService
             await viewModel.OnAppearing(request).ConfigureAwait(false);
 
             RecordValueEditor? nameEditor = viewModel.RecordTraits
-                .FirstOrDefault(t => t.RecordTrait is NameTraitMetadata);
+                .FirstOrDefault(t => ReservedTraits.NameResource.EqualsIgnoreCase(t.RecordTypeTrait?.GetTraitName()));
 
             // A record type with no string name trait cannot be renamed, so the user is shown an
             // error rather than just getting a log entry.

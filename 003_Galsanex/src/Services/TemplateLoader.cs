@@ -49,7 +49,7 @@ public class TemplateLoader : ITemplateLoader
             // on.
             if (TemplateDesignerViewModel.AllowAdvancedFormFeatures)
             {
-                templates.Add(new PredefinedTemplate(IxriVanHelpers.CreateIxriVanTemplate()));
+                templates.Add(new PredefinedTemplate(ReservedTemplates.GetVetTemplate().Item1));
             }
         }
 

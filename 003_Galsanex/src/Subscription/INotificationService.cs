@@ -34,5 +34,10 @@ namespace Galsanex.Subscription
         /// Blocking by default. The returned handle must be hidden by the caller.
         /// </summary>
         Task<IProgressNotification> ShowProgress(string progressStatus = null, bool isBlocking = true);
+
+        /// <summary>
+        /// Opens the user account menu unless one is already showing.
+        /// </summary>
+        Task ShowUserAccountMenu();
     }
 }

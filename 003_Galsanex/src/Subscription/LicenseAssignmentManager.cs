@@ -21,6 +21,7 @@ namespace Galsanex.Subscription
             TargetProduct = targetProduct;
             _accountManager.SelectedLicenseChanged += OnSelectedLicenseChanged;
             _accountManager.AcquireLicenseCompleted += OnAcquireLicenseCompleted;
+            _accountManager.LicenseAssignmentsUpdated += OnLicenseAssignmentsUpdated;
         }
 
         public TargetProduct TargetProduct { get; }
@@ -32,6 +33,8 @@ namespace Galsanex.Subscription
         public event EventHandler<SelectedLicenseChangedEventArgs> SelectedLicenseChanged;
 
         public event EventHandler<AcquireLicenseEventArgs> AcquireLicenseCompleted;
+
+        public event EventHandler<AsyncEventArgs> LicenseAssignmentsUpdated;
 
         public async Task<LicenseToken> AcquireAndActivateLicense(LicenseAssignment licenseAssignment)
         {
@@ -62,7 +65,13 @@ namespace Galsanex.Subscription
         {
             var account = _accountManager.ActiveAccount;
             var selected = account?.LicenseAssignments?.FirstOrDefault(a => a.IsSelected);
-            SelectedLicenseChanged?.Invoke(this, new SelectedLicenseChangedEventArgs(TargetProduct, account?.UserAccountId, selected?.LicenseAssignmentId));
+            // The account manager's raise waits for the async work of this manager's handlers.
+            _ = e.HandleAsync(() => SelectedLicenseChanged.InvokeAsync(this, new SelectedLicenseChangedEventArgs(TargetProduct, account?.UserAccountId, selected?.LicenseAssignmentId)));
+        }
+
+        private void OnLicenseAssignmentsUpdated(object sender, AsyncEventArgs e)
+        {
+            LicenseAssignmentsUpdated?.Invoke(this, e);
         }
 
         private void OnAcquireLicenseCompleted(object sender, AcquireLicenseEventArgs e)

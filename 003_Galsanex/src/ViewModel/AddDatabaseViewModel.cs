@@ -118,13 +118,13 @@ public class AddDatabaseViewModel : ScreenViewModel<AddDatabaseMessage>
     {
         var filePath = await _fileService.PickFile(
             "Import",
-            FileFormats.Database,
-            FileFormats.KmlKmz,
-            FileFormats.Shape,
-            FileFormats.Csv,
-            FileFormats.Geopackage,
-            FileFormats.Dxf,
-            FileFormats.GeoJson);
+            FilePickerFilter.ProjectFile,
+            FilePickerFilter.KeyholeMarkup,
+            FilePickerFilter.Shp,
+            FilePickerFilter.Csv,
+            FilePickerFilter.GeoPackage,
+            FilePickerFilter.Dxf,
+            FilePickerFilter.GeoJson);
 
         if (filePath is null)
             return;
@@ -133,7 +133,7 @@ public class AddDatabaseViewModel : ScreenViewModel<AddDatabaseMessage>
         if (_application.Platform != ApplicationPlatform.Windows
             && filePath.HasExtension("shp"))
         {
-            await UserNotification.ShowError(StringResources.LooseShapefileMessage);
+            await UserNotification.ShowError(StringResources.LooseShapefileMessage, null);
             return;
         }
 
@@ -168,7 +168,7 @@ public class AddDatabaseViewModel : ScreenViewModel<AddDatabaseMessage>
         }
 
         // Reached when the file matches neither the project filter nor the record filter.
-        await UserNotification.ShowError(StringResources.ImportFileNotSupported);
+        await UserNotification.ShowError(StringResources.ImportFileNotSupported, null);
     }
 
     private async Task ImportDbFile(FilePath filePath)

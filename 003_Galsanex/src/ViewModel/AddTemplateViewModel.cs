@@ -11,6 +11,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Galsanex.Model;
+using Galsanex.Storage;
 using Galsanex.Properties;
 using Galsanex.Services;
 
@@ -66,13 +67,13 @@ public class AddTemplateViewModel : ScreenViewModel<AddTemplateMessage>
         // may later replace entries with the same Text.
         _sampleTemplateOptions =
         [
-            new PredefinedTemplate(DorneBex.DataSync.Model.ReservedTemplates.GetBasicTemplate()),
+            new PredefinedTemplate(ReservedTemplates.GetBasicTemplate()),
             new PredefinedTemplate(TemplateLoader.GetUtilitySample()),
             new PredefinedTemplate(TemplateLoader.GetIrrigationSample()),
             new PredefinedTemplate(TemplateLoader.GetWaterUtilitiesSample()),
             new PredefinedTemplate(TemplateLoader.GetTreeSample()),
-            new PredefinedTemplate(IxriVanHelpers.CreateIxriVanTemplate()),
-            new PredefinedTemplate(DorneBex.DataSync.Model.ReservedTemplates.GetBasicRelationshipTemplate())
+            new PredefinedTemplate(ReservedTemplates.GetVetTemplate().Item1),
+            new PredefinedTemplate(ReservedTemplates.GetBasicRelationshipTemplate())
         ];
 
         // Each option needs PreviewSelect wired so a tap resolves the template here instead of the
@@ -248,7 +249,7 @@ public class AddTemplateViewModel : ScreenViewModel<AddTemplateMessage>
 
         // The name is reset to match the file name without extension, so a nameless template
         // picked as "a.json" is named "a".
-        template.TemplateInfo.Name = Path.GetFileNameWithoutExtension(name);
+        template.TemplateInfo = template.TemplateInfo with { Name = Path.GetFileNameWithoutExtension(name) };
         return template;
     }
 
@@ -408,7 +409,7 @@ public class AddTemplateViewModel : ScreenViewModel<AddTemplateMessage>
 
     private async static Task<ProjectTemplate> ImportProjectDatabaseTemplate(string filepath, IApplication application)
     {
-        var (storage, _) = DorneBex.DataSync.LocalStorageInfo.GetLocalReadonlyInfo(filepath);
+        var (storage, _) = LocalStorageInfo.GetLocalReadonlyInfo(filepath);
         var databaseTemplate = new DatabaseTemplate(storage, application);
 
         var template = await databaseTemplate.GetTemplate().ConfigureAwait(false);

@@ -205,8 +205,7 @@ namespace Galsanex.ViewModel
                                          }
                                      }
                                  },
-                                 StringResources.Save,
-                                 isModal: true),
+                                 StringResources.Save),
                              NotificationAction.ForAction(
                                  async () =>
                                  {
@@ -225,8 +224,7 @@ namespace Galsanex.ViewModel
                                              .ConfigureAwait(false);
                                      }
                                  },
-                                 StringResources.DontSave,
-                                 isModal: true),
+                                 StringResources.DontSave),
                              NotificationAction.NoOp(StringResources.Cancel));
 
         }

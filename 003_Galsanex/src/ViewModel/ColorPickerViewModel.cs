@@ -201,10 +201,10 @@ public class ColorPickerViewModel : ScreenViewModel<ColorPickerMessage> {
             return;
         _suppressUpdates = true;
         try {
-            _alpha = argb.Value.Alpha;
-            R = argb.Value.Red;
-            G = argb.Value.Green;
-            B = argb.Value.Blue;
+            _alpha = argb.Value.A;
+            R = argb.Value.R;
+            G = argb.Value.G;
+            B = argb.Value.B;
         } finally {
             _suppressUpdates = false;
         }
@@ -264,7 +264,7 @@ public class ColorPickerViewModel : ScreenViewModel<ColorPickerMessage> {
     }
 
     bool CanSelectOk() {
-        if (GetErrors(nameof(Color)).Any()) {
+        if (PropertyHasErrors(nameof(Color))) {
             return false;
         }
 
@@ -276,9 +276,9 @@ public class ColorPickerViewModel : ScreenViewModel<ColorPickerMessage> {
         // parsed, the raw text is returned as typed.
         var argb = ColorUtils.GetARGBFromHex(FormattedColor);
         if (argb is not null) {
-            Message.Color = argb.Value.Alpha is not null
-                ? $"#{argb.Value.Alpha.Value:X2}{argb.Value.Red:X2}{argb.Value.Green:X2}{argb.Value.Blue:X2}"
-                : $"#{argb.Value.Red:X2}{argb.Value.Green:X2}{argb.Value.Blue:X2}";
+            Message.Color = argb.Value.A is not null
+                ? $"#{argb.Value.A.Value:X2}{argb.Value.R:X2}{argb.Value.G:X2}{argb.Value.B:X2}"
+                : $"#{argb.Value.R:X2}{argb.Value.G:X2}{argb.Value.B:X2}";
         } else {
             Message.Color = Color;
         }

@@ -89,7 +89,7 @@ public class ColumnSelectorViewModel : ScreenViewModel<ColumnSelectorMessage>
             return;
         }
 
-        if (e.PropertyName.Equals(nameof(FilterOptions.AppliedFilters)))
+        if (e.PropertyName.Equals(nameof(Filtering.FilterOptionsViewModel.AppliedFilters)))
         {
             var recordTypeFilters = Host.FilterOptions.GetRecordTypeFilters();
 
@@ -210,7 +210,7 @@ public class ColumnSelectorViewModel : ScreenViewModel<ColumnSelectorMessage>
         var rowData = columns.Length > 0 ? new RecordRowData(searchResult, columns) : null;
         if (rowData is not null)
         {
-            await rowData.CreateRowAsync(createViewModel: false);
+            await rowData.CreateRowAsync(false);
 
             if (rowData.Cells is not null)
             {
@@ -280,7 +280,7 @@ public class ColumnSelectorViewModel : ScreenViewModel<ColumnSelectorMessage>
                     // loop.
                     if (count < 30)
                     {
-                        await rowData.CreateRowAsync(createViewModel: false);
+                        await rowData.CreateRowAsync(false);
                     }
 
                     result.RowData = rowData;
@@ -302,54 +302,39 @@ public class ColumnSelectorViewModel : ScreenViewModel<ColumnSelectorMessage>
         {
             var trait = c.RecordTypeTrait;
             var icon = c.Icon;
-            var sortOrder = c.SortOrder;
-            var traitType = trait.DataType;
-            Guid? attributeOptionId = null; // Attribute options not supported in search, desktop
-            string format = trait.GetFormat();
-            AppSettings settings = AppSettings.Current;
-            var group = trait.RecordType.GetRecordTypeGroup(storage);
 
-            if (traitType.GetElementType() == ElementType.ExplodedTrait)
+            if (c.Children?.OfType<ExplodedTraitOption>().Any() == true)
             {
                 // For exploded traits we need to add a column for each instance
-                int explodedIndex = 0;
-                // One header is added per exploded option, in child order; explodedIndex counts
-                // from 0 and ends up in the header path that LoadSelectedColumns parses back.
+                // One header is added per exploded option, in child order; the exploded index ends
+                // up in the header path that LoadSelectedColumns parses back.
                 foreach (ExplodedTraitOption option in c.Children.OfType<ExplodedTraitOption>())
                 {
-                    traitType = option.DataType;
-                    // The format is taken from the parent trait, not from the option, even though
-                    // the data type comes from the option.
-                    format = trait.GetFormat();
-
-                    var wrapper = new FormattableTrait(trait, traitType, settings, format);
                     var header = new RecordDataColumnHeader(
                         Model.RecordColumnHeaderType.ExplodedTrait,
-                        $"{trait.TraitId}:{trait.TraitLabel}:{explodedIndex}",
-                        traitType,
-                        attributeOptionId,
-                        group,
+                        trait.Trait,
+                        option.Name,
                         icon,
-                        sortOrder,
-                        format,
-                        wrapper);
+                        null,
+                        option.ExplodedIndex);
                     columns.Add(header);
-                    ++explodedIndex;
+                }
+            }
+            else if (c is AddressColumnViewModel)
+            {
+                // The address column stands for its street, city, state and zip traits.
+                foreach (var part in c.Children)
+                {
+                    columns.Add(new RecordDataColumnHeader(Model.RecordColumnHeaderType.Trait, part.RecordTypeTrait.Trait, part.Name, part.Icon));
                 }
             }
             else
             {
-                var wrapper = new FormattableTrait(trait, traitType, settings, format);
                 var header = new RecordDataColumnHeader(
                     Model.RecordColumnHeaderType.Trait,
-                    trait.TraitId,
-                    traitType,
-                    attributeOptionId,
-                    group,
-                    icon,
-                    sortOrder,
-                    format,
-                    wrapper);
+                    trait.Trait,
+                    null,
+                    icon);
                 columns.Add(header);
             }
         }

@@ -477,7 +477,7 @@ public class ContextualRecordTypesViewModel : ViewModelBase
         var msg = new EditRecordMessage(recordType, recordToEdit);
         if(Origin is not null)
         {
-            msg.PrepopulatedRecords = new()
+            msg.PrepopulatedRecords = new List<EditRecordMessage.PrepopulatedRelationshipField?>()
             {
                 new EditRecordMessage.PrepopulatedRelationshipField(Origin, null)
             };
@@ -523,7 +523,7 @@ public class ContextualRecordTypesViewModel : ViewModelBase
                     // (When a record links itself using a subsection link, we have to save the origin record again to
                     //  ensure the UI is properly refreshed. Do that here)
                     // So just "update" the origin record to reload it
-                    await args.HandleAsync(() => SaveSubsectionLinkToOrigin(msg.SavedRecord));
+                    await args.HandleAsync(() => SaveSubsectionLinkToOrigin(msg.SavedRecord).AsTask());
                 }
                 // AddComplete is raised for every saved close, edits included. RecordCreated is
                 // raised only for new records.
@@ -555,18 +555,18 @@ public class ContextualRecordTypesViewModel : ViewModelBase
         }
 
         // Only the first subsection link trait on the origin's type is considered.
-        var subsectionTrait = (await OriginRecordType!.FetchRecordTypeTraits()).FirstOrDefault(t => (LinkValueTypes?)t.Trait.ValueType is LinkValueTypes.SubsectionAll or LinkValueTypes.SubsectionVisible);
+        var subsectionTrait = (await OriginRecordType!.FetchRecordTypeTraits()).FirstOrDefault(t => (LinkValueTypes?)t.Trait.ValueType is LinkValueTypes.Subsection or LinkValueTypes.Subsections);
         if (subsectionTrait is not null)
         {
             switch ((LinkValueTypes?)subsectionTrait.Trait.ValueType)
             {
-                case LinkValueTypes.SubsectionAll:
+                case LinkValueTypes.Subsection:
                     // If it was an 'All' subsection link, the parent record will only use
                     // one trait and we know what it is and can update it directly
                     await Storage!.Update(Origin!.With(subsectionTrait, new LinkTraitData(subsectionTrait.Trait)));
                     break;
 
-                case LinkValueTypes.SubsectionVisible:
+                case LinkValueTypes.Subsections:
                     // If it was a 'visible' subsection link, the parent record will use two traits
                     // and we don't know which one to update since it was the link itself that's not part of this subsection
                     break;
@@ -588,7 +588,7 @@ public class ContextualRecordTypesViewModel : ViewModelBase
     /// </summary>
     public event EventHandler<RecordType>? RecordCreated;
 
-    public async Task<ICollection<RelatedRecordTypeViewModel>> FetchRelatedFormViewModels(ScreenChangeMessage host)
+    public async Task<ICollection<RelatedRecordTypeViewModel>> FetchRelatedFormViewModels(ScreenChangeMessage? host = null)
     {
         if (_relatedViewModels is not null)
             return _relatedViewModels;
@@ -610,10 +610,10 @@ public class ContextualRecordTypesViewModel : ViewModelBase
             // And all the relationship's that exist
             var relationshipResults = await Storage.GetRelationships(OriginRecordType);
 
-            if (relationshipResults.LinkedRecordTypes is null)
+            if (relationshipResults.RelatedForms is null)
                 return null!;
 
-            foreach (var linkedRecordType in relationshipResults.LinkedRecordTypes)
+            foreach (var linkedRecordType in relationshipResults.RelatedForms)
             {
                 // Because of relationship constraints, multiple fields could
                 // successfully link two RecordTypes, so collect every field
@@ -622,7 +622,7 @@ public class ContextualRecordTypesViewModel : ViewModelBase
                 // A linked trait counts when its record type descends from the linked record type.
                 // For example, two traits on different descendants would give relevantLinks.Count
                 // of 2, which is only logged.
-                foreach (var link in relationshipResults.LinkedTraits)
+                foreach (var link in relationshipResults.ReferencedFormTraits)
                 {
                     if (await Storage.IsDescendent(link.RecordType, linkedRecordType.Id))
                         relevantLinks.Add(link);

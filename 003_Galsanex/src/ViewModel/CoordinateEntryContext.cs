@@ -20,6 +20,7 @@ namespace Galsanex.ViewModel
     public sealed partial class CoordinateEntryContext
     {
         private const string OrdinateFormat = "0.###";
+        private const string DegreesFormat = "0.#########";
 
         private readonly IAppSettings _settings;
         private readonly IProjectStorage? _storage;
@@ -40,8 +41,8 @@ namespace Galsanex.ViewModel
             _storage = storage;
             _geoLocator = geoLocator;
             _logger = loggerFactory.CreateLogger<CoordinateEntryContext>();
-            _fromDisplayToProjectSrid = new SpatialReferenceServices(spatialReferenceDirectory, loggerFactory.CreateLogger<SpatialReferenceServices>());
-            _fromProjectSridToDisplay = new SpatialReferenceServices(spatialReferenceDirectory, loggerFactory.CreateLogger<SpatialReferenceServices>());
+            _fromDisplayToProjectSrid = new SpatialReferenceServices(spatialReferenceDirectory, new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<SpatialReferenceServices>()));
+            _fromProjectSridToDisplay = new SpatialReferenceServices(spatialReferenceDirectory, new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<SpatialReferenceServices>()));
             _fromDisplayToProjectSrid.UpdateSourceSrid(SpatialReferenceDirectory.Wgs84);
             _fromDisplayToProjectSrid.UpdateTargetSrid(SpatialReferenceDirectory.Wgs84);
             _fromProjectSridToDisplay.UpdateSourceSrid(SpatialReferenceDirectory.Wgs84);
@@ -83,7 +84,7 @@ namespace Galsanex.ViewModel
                 default:
                     // A geographic project is shown as is: both sides of each transform use the
                     // project system.
-                    if (projectCoordinateSystem.IsGeographic())
+                    if (projectCoordinateSystem is GeographicCoordinateSystem)
                     {
                         _fromDisplayToProjectSrid.UpdateSourceSrid(projectCoordinateSystem);
                         _fromProjectSridToDisplay.UpdateTargetSrid(projectCoordinateSystem);
@@ -193,7 +194,7 @@ namespace Galsanex.ViewModel
             _fromDisplayToProjectSrid.UpdateSourceSrid(currentSystem);
             // The display transform must target this zone before the coordinate is converted, or
             // the easting and northing would be for the wrong zone.
-            var transformed = coordinate.TransformCoordinateToAppUnits(_fromProjectSridToDisplay, _settings);
+            var transformed = GeometryMeasurements.TransformCoordinateToAppUnits(coordinate, _fromProjectSridToDisplay, _settings);
 
             string unitSuffix = $" ({transformed.unit!.ToShortString()})";
             return display with
@@ -258,7 +259,7 @@ namespace Galsanex.ViewModel
                 return display;
             }
 
-            var transformedCoordinate = coordinate.TransformCoordinateToAppUnits(_fromProjectSridToDisplay, _settings);
+            var transformedCoordinate = GeometryMeasurements.TransformCoordinateToAppUnits(coordinate, _fromProjectSridToDisplay, _settings);
             if (transformedCoordinate.unit != null)
             {
                 string unitString = transformedCoordinate.unit.ToShortString();
@@ -359,8 +360,8 @@ namespace Galsanex.ViewModel
             // before the transform.
             if (_settings.UnitSystem == UnitSystem.Imperial)
             {
-                x = x.ConvertValue(Unit.Feet, Unit.Meter);
-                y = y.ConvertValue(Unit.Feet, Unit.Meter);
+                x = UnitConverter.ConvertValue(x, Unit.Feet, Unit.Meter);
+                y = UnitConverter.ConvertValue(y, Unit.Feet, Unit.Meter);
             }
 
             return GetTransformedPoint(x, y, elevation);
@@ -375,8 +376,8 @@ namespace Galsanex.ViewModel
             {
                 if (_displayToTransformUnits.inputUnits != _displayToTransformUnits.coordinateUnits)
                 {
-                    x = x.ConvertValue(_displayToTransformUnits.inputUnits!, _displayToTransformUnits.coordinateUnits!);
-                    y = y.ConvertValue(_displayToTransformUnits.inputUnits!, _displayToTransformUnits.coordinateUnits!);
+                    x = UnitConverter.ConvertValue(x, _displayToTransformUnits.inputUnits!, _displayToTransformUnits.coordinateUnits!);
+                    y = UnitConverter.ConvertValue(y, _displayToTransformUnits.inputUnits!, _displayToTransformUnits.coordinateUnits!);
                 }
             }
 
@@ -391,7 +392,7 @@ namespace Galsanex.ViewModel
                 // A geocentric transform needs all three values, and a missing elevation is passed
                 // as NaN.
                 var transformed = _fromDisplayToProjectSrid.Transform(x, y, elevation ?? double.NaN);
-                return new Point3D(transformed.x, transformed.y, transformed.z);
+                return new Point3D(transformed.newX, transformed.newY, transformed.newZ);
             }
 
             // Without an elevation a 2D point is transformed and the result gets a NaN Z, so
@@ -414,6 +415,30 @@ namespace Galsanex.ViewModel
             {
                 return StringResources.ManualCoordinate_ElevationMsl;
             }
+        }
+
+        /// <summary>
+        /// Shows the coordinate as latitude (Y) then longitude (X) in decimal degrees; without a
+        /// coordinate only the labels are set.
+        /// </summary>
+        private static CoordinateEntryDisplay ToDisplayLatitudeLongitude(CoordinateEntryDisplay display, Point3D? coordinate)
+        {
+            display = display with
+            {
+                IsGeographic = true,
+                Ordinate1Name = StringResources.Latitude,
+                Ordinate2Name = StringResources.Longitude
+            };
+            if (coordinate == null)
+            {
+                return display;
+            }
+
+            return display with
+            {
+                Ordinate1Text = coordinate.Y.ToString(DegreesFormat),
+                Ordinate2Text = coordinate.X.ToString(DegreesFormat)
+            };
         }
     }
 }

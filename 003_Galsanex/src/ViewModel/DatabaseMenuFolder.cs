@@ -26,6 +26,11 @@ public class DatabaseMenuFolder : MenuItem
     /// Represents the folder id of the root folder
     /// </summary>
     public const string HomeFolderId = "42";
+
+    /// <summary>
+    /// The formatted path of the root folder (see <see cref="GetPathFromFolderDescriptors"/>)
+    /// </summary>
+    public const string HomeFolderPath = "/";
     public static string HomeFolderName => StringResources.ProjectFolder_Home;
 
     private ObservableCollection<MenuItem>? _contextMenuItems;

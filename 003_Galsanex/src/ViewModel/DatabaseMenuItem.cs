@@ -363,14 +363,14 @@ public class DatabaseMenuItem : MenuItem
 
     /// <summary>
     /// Always ends by replacing StateItems with a fresh collection, so earlier items are cleared
-    /// even when nothing was added. Everything is skipped while the active storage is a precompiled
-    /// or master template.
+    /// even when nothing was added. Everything is skipped while the active storage is a master
+    /// template.
     /// </summary>
     private async Task LoadStateIcons(CancellationToken cancellationToken, bool waitForSyncToFinish = true)
     {
         var statusIcons = new ObservableCollection<MenuItem>();
 
-        if (!Parent.ProjectManager.ActiveStorage.IsPrecompiledTemplate && !Parent.ProjectManager.ActiveStorage.IsMasterTemplate)
+        if (Parent.ProjectManager.ActiveStorage.StorageInfo?.IsMasterTemplate != true)
         {
             if ( StorageInfo is CloudStorageInfo cloudStorageInfo)
             {
@@ -390,7 +390,7 @@ public class DatabaseMenuItem : MenuItem
                 await SynchronizeProjectWithPendingCountUpdates(Parent.ProjectManager.ActiveStorage);
                 if (Parent.ProjectManager.ActiveStorage.CloudAuthorizationRequired)
                 {
-                    await Parent.ActivateProjectAccount(_accountManager.SelectedProject!);
+                    await _accountManager.AuthenticateUserAsync();
                 }
                 CloudStateIcon = AppIcon.Check;
 
@@ -406,7 +406,7 @@ public class DatabaseMenuItem : MenuItem
 
                 // Auto-sync runs only when the setting is on, the platform is desktop and the
                 // cloud project is subscribed.
-                var syncStarted = Parent.Settings.CloudAutoSync
+                var syncStarted = Parent.Settings.SyncBehavior is CloudSyncBehavior.ActiveProject or CloudSyncBehavior.BackgroundService
                                   && ((IApplicationPlatformProvider)Parent.App).Platform == ApplicationPlatform.Desktop
                                   && cloudStorageInfo.IsSubscribed;
 
@@ -419,7 +419,7 @@ public class DatabaseMenuItem : MenuItem
                         .WaitAsync(waitForSyncToFinish ? TimeSpan.FromMinutes(5) : TimeSpan.FromMilliseconds(200));
 
                     cancellationToken.ThrowIfCancellationRequested();
-                    await Parent.ProjectManager.ActiveStorage.CompileAllTemplatesAsync([], true);
+                    await Parent.ProjectManager.ActiveStorage.PullTemplateAsync();
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
@@ -441,7 +441,7 @@ public class DatabaseMenuItem : MenuItem
         // waited on for 200 ms. An expired wait throws TimeoutException while the queued push
         // keeps going. The direct sync path has no time limit.
         var platform = ((IApplicationPlatformProvider)Parent.App).Platform;
-        var useCloudQueue = Parent.Settings.CloudAutoSync && platform is ApplicationPlatform.Desktop;
+        var useCloudQueue = Parent.Settings.SyncBehavior is CloudSyncBehavior.ActiveProject or CloudSyncBehavior.BackgroundService && platform is ApplicationPlatform.Desktop;
         var timeout = useCloudQueue
             ? TimeSpan.FromMilliseconds(200)
             : TimeSpan.FromMinutes(3);
@@ -451,7 +451,7 @@ public class DatabaseMenuItem : MenuItem
             if (useCloudQueue)
             {
                 await Parent.App.Ioc.Get<ISynchronizationController>()
-                    .Push(Parent.ProjectManager.ActiveStorage).WaitAsync(timeout);
+                    .ManualSync(Parent.ProjectManager.ActiveStorage).WaitAsync(timeout);
             }
             else
             {
@@ -753,19 +753,19 @@ public class DatabaseMenuItem : MenuItem
     }
 
     /// <summary>
-    /// Users are loaded on the thread pool and preloaded into the view model before the screen
-    /// changes.
+    /// The members of the open project (its user table) are loaded on the thread pool and preloaded
+    /// into the view model before the screen changes.
     /// </summary>
     private async Task ShowManageAccess()
     {
-        var members = await Task.Run(_accountManager.ReloadUsers);
+        var members = await Task.Run(() => Parent.ProjectManager.ActiveStorage.GetUsers().ToListAsync().AsTask());
         
-        var viewModel = new AccountViewModel(Parent.App.RequestScreenChange,
-            await DorneBex.Mvvm.ApplicationExtensions.GetPlatformHelper(Parent.App),
+        var viewModel = new AccountViewModel(message => message.Show(),
+            Parent.App.Ioc.Get<IPlatformServices>(),
             StorageInfo, _accountManager)
         {
             // Preload
-            Members = new ObservableCollectionExtended<IProjectUser>(members.Select(u => new ProjectUser(u.UserId, u.Name, u.Email, u.Role)))
+            Members = new ObservableCollectionExtended<IProjectUser>(members.Select(u => new ProjectUser(u.Id, u.Name, u.Email, u.Role)))
         };
         await Parent.RequestScreenChange(viewModel);
     }

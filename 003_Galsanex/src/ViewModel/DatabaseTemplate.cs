@@ -24,6 +24,22 @@ public class DatabaseTemplate : TemplateOption
 	private readonly FileInfo _fileInfo;
 	private readonly LocalStorageInfo _info;
 
+	/// <summary>
+	/// The project's own icon and colour stand until <see cref="Load"/> reads the stored ones; the
+	/// projects are listed under the previous projects group.
+	/// </summary>
+	public DatabaseTemplate(LocalStorageInfo info, IApplication app) : base(info.Name, info.Icon is int icon ? (AppIcon)icon : AppIcon.Project, TemplateType.ExistingProject)
+	{
+		_info = info;
+		_app = app;
+		_dbFilepath = info.Filepath;
+		_fileInfo = new FileInfo(info.Filepath);
+		_logger = app.Ioc.Get<ILoggerFactory>().CreateLogger<DatabaseTemplate>();
+		_groupName = Properties.StringResources.Template_PreviousProjects;
+		if (info.Color is not null)
+			Color = info.Color;
+	}
+
 	public override string DisplayDate => _fileInfo.LastWriteTime.ToString("d");
 	public override string GroupName => _groupName;
 
@@ -51,7 +67,7 @@ public class DatabaseTemplate : TemplateOption
 		}
 		else
 		{
-			var opened = new DataStorage(_logger);
+			var opened = new DataStorage(_logger.ToDebugLogger());
 			await opened.OpenReadonly(_dbFilepath, _info.ProjectId);
 
 			ownedStorage = opened;
@@ -87,7 +103,7 @@ public class DatabaseTemplate : TemplateOption
 		_logger.LogDebug($"Opening database '{Text}' to extract project info");
 		// Opened read-only and disposed at the end so listing projects never changes or holds
 		// their databases.
-		using var dataStorage = new DataStorage(_logger);
+		using var dataStorage = new DataStorage(_logger.ToDebugLogger());
 		await dataStorage.OpenReadonly(_dbFilepath, _info.ProjectId);
 
 		_projectTemplateInfo = dataStorage.ProjectTemplateInfo;

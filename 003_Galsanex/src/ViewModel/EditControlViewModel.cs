@@ -138,11 +138,11 @@ public abstract class EditControlViewModel : ViewModelBase
 
     private static ICollection<EditControlViewModel>? Load(DateTimeValueTypes type, ITraitConfiguration trait)
     {
-        if (type is DateTimeValueTypes.Date or DateTimeValueTypes.DateTime)
+        if (type is DateTimeValueTypes.Date or DateTimeValueTypes.DateAndTime)
         {
             // Date and DateTime can be swapped for each other, so both are offered.
             if(trait is EditTraitScreenViewModel et)
-                et.SelectableValueTypes = new[] { (int) DateTimeValueTypes.Date, (int) DateTimeValueTypes.DateTime };
+                et.SelectableValueTypes = new[] { (int) DateTimeValueTypes.Date, (int) DateTimeValueTypes.DateAndTime };
 
             return [new DateTraitMetaDataOptionsControl(trait)];
         }
@@ -183,9 +183,9 @@ public abstract class EditControlViewModel : ViewModelBase
         // for the types listed.
         return type switch
         {
-            NumberValueTypes.SequentialNumber => null,
-            NumberValueTypes.AutoNumber or NumberValueTypes.Normal
-                or NumberValueTypes.StarRating or NumberValueTypes.Time => list,
+            NumberValueTypes.Sequence => null,
+            NumberValueTypes.Default or NumberValueTypes.List
+                or NumberValueTypes.Rating or NumberValueTypes.Slider => list,
             _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
         };
     }
@@ -203,7 +203,7 @@ public abstract class EditControlViewModel : ViewModelBase
                 // The final argument differs between pick list (50) and checklist (40).
                 list.Add(new PickListConfigurationControl(trait, null, 50));
                 return list;
-            case StringValueTypes.Phone:
+            case StringValueTypes.NumericText:
                 list.Add(new DefaultValueMetaDataOptions(trait, []));
                 return list;
             case StringValueTypes.List:
@@ -213,19 +213,14 @@ public abstract class EditControlViewModel : ViewModelBase
                 list.Add(new IsColoredConfigurationControl(trait));
                 list.Add(new SelectListDefaultValueOptions(trait, []));
                 return list;
-            case StringValueTypes.Checklist:
+            case StringValueTypes.Checkboxes:
                 list.Add(new PickListConfigurationControl(trait, StringResources.EditControl_CheckboxValuesLabel, 40));
                 return list;
-            case StringValueTypes.Cycle:
-                list.Add(new NumericMetaDataControl(NumericMetaDataBase.MetaType.Min, trait));
-                list.Add(new NumericMetaDataControl(NumericMetaDataBase.MetaType.Max, trait));
-                list.Add(new CustomKeysConfigurationControl(trait));
-                return list;
-            case StringValueTypes.MultiLineText:
-            case StringValueTypes.Media:
-            case StringValueTypes.CurrentUser:
-            case StringValueTypes.Hashtag:
-            case StringValueTypes.Barcode:
+            case StringValueTypes.MultilineText:
+            case StringValueTypes.ImageAssetList:
+            case StringValueTypes.ReadonlyText:
+            case StringValueTypes.RichText:
+            case StringValueTypes.Url:
                 return list;
             default:
                 throw new ArgumentOutOfRangeException(nameof(type), type, null);

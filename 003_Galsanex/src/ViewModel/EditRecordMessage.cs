@@ -32,7 +32,7 @@ public class EditRecordMessage : ScreenChangeMessage<EditRecordViewModel>, IRout
         RecordType = recordType;
         // Navigation is prevented only when the current platform is a scale device; with no
         // current Mvvm instance it stays allowed.
-        IsNavigationPrevented = Mvvm.Current?.Platform == ApplicationPlatform.ScaleDevice;
+        IsNavigationPrevented = System.Mvvm.Current?.Platform == ApplicationPlatform.ScaleDevice;
         IsEdit = recordToEdit is not null;
         SavedRecord = recordToEdit;
     }

@@ -233,6 +233,23 @@ public partial class EditRecordTypeTab : MenuItem<EditRecordTypeViewModel.Tabs>
         return new ObservableCollection<RecordTypeTraitItemViewModel>(recordTypeTraits!);
     }
 
+    /// <summary>
+    /// Adds a row for each field of another record type that links to this one, so the
+    /// relationships tab also shows the relationships made from the other side.
+    /// </summary>
+    private async Task<List<RecordTypeTraitItemViewModel>> AddExternalRelationships(List<RecordTypeTraitItemViewModel> traits)
+    {
+        var externalRelationships = await Storage.GetExternalRelationships(Host.RecordType).ConfigureAwait(false);
+        foreach (var relationship in externalRelationships)
+        {
+            var row = new ExternalRelationshipViewModel(Host, relationship);
+            await row.Load().ConfigureAwait(false);
+            traits.Add(row);
+        }
+
+        return traits;
+    }
+
     protected internal async ValueTask Update()
     {
         // First update only builds the list; with nothing built yet there are no slots to

@@ -695,9 +695,9 @@ public class EditRecordTypeViewModel : ScreenViewModel<EditRecordTypeMessage>, I
             Logger.LogDebug("Relationship wizard hidden");
             await args.HandleAsync(async () =>
             {
-                if (relationshipMessage.Result != default)
+                if (relationshipMessage.RelationshipFieldResult != default)
                 {
-                    await AddNewRecordTypeTrait(relationshipMessage.Result);
+                    await AddNewRecordTypeTrait(relationshipMessage.RelationshipFieldResult);
                     var id = relationshipMessage.RightSide?.Id;
                     if (id != null)
                     {
@@ -736,9 +736,9 @@ public class EditRecordTypeViewModel : ScreenViewModel<EditRecordTypeMessage>, I
         var childForms = await Storage.GetChildRecordTypes(Message.RecordType);
         foreach (var childForm in childForms)
         {
-            // A trait counts as present in a child when it equals one of the child's traits after
-            // merge decisions are applied.
-            var exists = childForm.RecordTypeTraits.Select(t => t.ApplyMergeDecisions()).Contains(newRecordTypeTrait);
+            // A trait counts as present in a child when one of the child's record type traits is
+            // for the same trait.
+            var exists = (await Storage.GetRecordTypeTraits(childForm)).Any(t => t.TraitId == newRecordTypeTrait.TraitId);
             if (!exists)
             {
                 await Storage.Update(childForm);
@@ -846,14 +846,14 @@ public class EditRecordTypeViewModel : ScreenViewModel<EditRecordTypeMessage>, I
                 {
                     _userAccessBannerNotification = await BannerNotification
                         .ShowError(message: StringResources.License_PointRecordTypeRequired,
-                            primaryAction: NotificationAction.NoOp("Dismiss"), storeInHub: false);
+                            action: NotificationAction.NoOp("Dismiss"));
                     ScreenChangerHub.PreviewShowScreenRequested += OnPreviewShowScreenRequested;
                 }
                 else
                 {
                     _userAccessBannerNotification = await BannerNotification
                         .ShowWarning(message: StringResources.License_RecordTypeEditPreviewOnly,
-                            primaryAction: NotificationAction.NoOp("Dismiss"), storeInHub: false);
+                            action: NotificationAction.NoOp("Dismiss"));
                 }
             }
         }
@@ -1122,4 +1122,14 @@ public class EditRecordTypeViewModel : ScreenViewModel<EditRecordTypeMessage>, I
     {
         await SortRecordTypeTraits(AllRecordTypeTraits);
     }
+
+    /// <summary>
+    /// Set by a trait row once it has changed whether a field is required.
+    /// </summary>
+    public bool HasRequireChanges { get; set; }
+
+    /// <summary>
+    /// Set by a trait row once it has removed a field from the record type.
+    /// </summary>
+    public bool HasFormRemovals { get; set; }
 }

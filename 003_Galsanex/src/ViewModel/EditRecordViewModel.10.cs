@@ -63,6 +63,36 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     }
 
     /// <summary>
+    /// Takes the style chosen on the style screen into the record being edited: a reset clears the
+    /// record's own style, a cancel keeps it, and any other result takes the chosen style.
+    /// </summary>
+    private void OnEditStyleHidden(object? sender, AsyncEventArgs e)
+    {
+        if (sender is not EditStyleMessage msg)
+        {
+            return;
+        }
+
+        msg.Hidden -= OnEditStyleHidden;
+        switch (msg.Result)
+        {
+            case null:
+            case EditStyleMessage.EditStyleResult.Cancelled:
+                return;
+            case EditStyleMessage.EditStyleResult.Reset:
+                Record.Style = null;
+                break;
+            default:
+                Record.Style = msg.StyleToEdit;
+                break;
+        }
+
+        OnPropertyChanged(nameof(StyleData));
+        OnPropertyChanged(nameof(Color));
+        OnPropertyChanged(nameof(Icon));
+    }
+
+    /// <summary>
     /// Shows the given sub-section tab, or the main tab when null.
     /// </summary>
     /// <returns></returns>

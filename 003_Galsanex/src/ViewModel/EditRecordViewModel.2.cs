@@ -25,6 +25,7 @@ using Galsanex.ViewModel.TemplateTypes;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 using Galsanex.ViewModel.Workspaces;
 using DataType = Galsanex.Storage.Model.DataType;
+using Galsanex.Storage.Model.Query;
 
 namespace Galsanex.ViewModel;
 
@@ -36,11 +37,9 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     {
         if (Message != null)
         {
-            // Both handlers are attached before deleting, and each one detaches both, so a single
-            // outcome, deleted or aborted, leaves no handler behind on the record.
-            Message.Deleted += OnRecordDeleted;
-            Message.DeleteAborted += OnRecordDeleteAborted;
-            await Message.Delete();
+            // The deletion prompt runs on a snapshot of the record, whose deleted and aborted
+            // outcomes detach both handlers again.
+            await DeleteRecordAsync();
         }
     }
 
@@ -112,7 +111,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
                 }
             }), base.OnNavigateBack(args));
         }
-        else if (SaveFlowActive)
+        else if (_savingTask != null)
         {
             await base.OnNavigateBack(args);
         }
@@ -158,11 +157,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
     private async Task DeleteSoftSave()
     {
-        // The record and its media references are removed first, and a single commit then persists
-        // both.
-        await Storage.RemoveRecord(Record, true);
-        await Storage.DereferenceOrDeleteMediaFiles(RecordImageList.Select(i => i.RecordMediaFile).ToList());
-        await Storage.CommitAsync();
+        // The soft-saved field data and record are removed, if the license allows it.
+        await DeleteSoftSavedRecordIfFoundAsync();
     }
 
     public static bool IsSubsection(IRecordValueEditor valueEditor)
@@ -174,7 +170,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     {
         // An auto-save needs both a base type and a resolved final type. Before a type is chosen
         // nothing is saved.
-        if (Message?.BaseRecordType != null && FinalRecordType != null)
+        if (Message?.RecordType != null && FinalRecordType != null)
         {
             await SaveOnBackgroundTask();
         }
@@ -215,8 +211,15 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
     public void Invalidate()
     {
-        // The flag is set on the UI thread because editors may invalidate from background work.
-        App.BeginInvokeOnUI(() => HasChangesAfterLoad = true);
+        // Raised on the UI thread because editors may invalidate from background work; the
+        // style-dependent values and the change state are read again.
+        App.BeginInvokeOnUI(() =>
+        {
+            OnPropertyChanged(nameof(StyleData));
+            OnPropertyChanged(nameof(Color));
+            OnPropertyChanged(nameof(Icon));
+            OnPropertyChanged(nameof(HasChangesAfterLoad));
+        });
     }
 
     private async Task SaveOnBackgroundTask()
@@ -240,11 +243,10 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     {
         if (await Save().ConfigureAwait(false))
         {
-            // Hide, the shell save and the context save run in that order. Subsection tabs close
-            // alongside them.
+            // The screen hides and its subsection tabs close alongside it.
             await Task.WhenAll(
                 CloseSubSectionTabs(),
-                Hide().ContinueWith(t => Shell.SaveAll().ConfigureAwait(false)).ContinueWith(t => ContextRecord.SaveAll().ConfigureAwait(false))
+                Hide()
             ).ConfigureAwait(false);
         }
     }
@@ -281,15 +283,15 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
         if (softSave)
         {
-            bool completedSuccessfully = await App.BeginInvokeOnUI(() =>
+            bool completedSuccessfully = await App.InvokeOnUIAsync(() =>
             {
                 // A soft save prefixes the name, so "Tree" is stored as "Auto-Save - Tree". The
                 // prefix is added again on each soft save.
                 Record.Name = $"Auto-Save - {Record.Name}";
-                return Shell.TrySaveAsync(null, true);
+                return SaveRecordToStorage();
             }).ConfigureAwait(false);
 
-            await App.BeginInvokeOnUI(() =>
+            await App.InvokeOnUIAsync(() =>
             {
                 Saved?.Invoke(this, new HandledEventArgs { Handled = true });
             }).ConfigureAwait(false);
@@ -303,11 +305,11 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
                 // only clean up saves if we're not saving all the way up to the root parent, y'know?
                 if (a.Result.All(b => b) && saveTriggerSubsectionRecordId == "")
                 {
-                    // Stacks are cleared only when every sibling and root soft save succeeded and
-                    // the save was not triggered by a subsection. A save that climbs to the root
-                    // parent keeps them. The outer continuation always yields true, whatever this
-                    // returns.
-                    return Storage.RecordStacks.Clear(Message?.ReachableParent.Item2, Record) && Storage.FormDataStacks.DiscardStack(Message?.SubsectionParent.Item2, Record);
+                    // Every sibling and root save succeeded and the save was not triggered by a
+                    // subsection: the saved record is the one now shown. The outer continuation
+                    // always yields true, whatever this returns.
+                    OnPropertyChanged(nameof(HasChanges));
+                    return true;
                 }
                 return true;
             }).ContinueWith(a => true).ConfigureAwait(false);
@@ -439,8 +441,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             parentViewModel._subsectionTabViewModels[Message.SubsectionParent.Item1] is EditRecordViewModel
                 priorTabViewModel)
         {
-            await parentViewModel.ShowSubsection(Message.SubsectionParent.Item1);
-            priorTabViewModel.FocusLastField();
+            await parentViewModel.ShowTab(Message.SubsectionParent.Item1);
+            await priorTabViewModel.SelectLastField();
         }
         else
         {
@@ -482,7 +484,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             if (index == 0 && IsSubsectionTab && Message.SubsectionParent.Item2 is EditRecordViewModel parentTab &&
                 parentTab.RecordTraits.Any())
             {
-                await parentTab.ShowSubsection(Message.SubsectionParent.Item1);
+                await parentTab.ShowTab(Message.SubsectionParent.Item1);
                 break;
             }
 
@@ -519,7 +521,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         FilteredRecordTraits = RecordTraits;
         if (_userAccessBannerNotification != null)
         {
-            _ = _userAccessBannerNotification?.CloseNotification();
+            _userAccessBannerNotification?.Dismiss();
             _userAccessBannerNotification = null;
         }
 
@@ -535,6 +537,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         }
 
         Disappearing = true;
+        IsActive = false;
         Storage.SyncingPaused = false;
         return base.OnDisappearing(message, cancelEventArgs);
     }
@@ -542,6 +545,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     public override async Task OnAppeared(EditRecordMessage message)
     {
         await base.OnAppeared(message);
+        IsActive = true;
 
         if (message.Type == ScreenRequestType.Popup)
         {
@@ -553,8 +557,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     private async Task Load(EditRecordMessage message)
     {
         // The name is read once because the message may change while loading.
-        string messageName = message.Name; // cache this cause the message might change asynchronously
-        if (!String.IsNullOrEmpty(message.Name))
+        string messageName = message.SavedRecord?.Name; // cache this cause the message might change asynchronously
+        if (!String.IsNullOrEmpty(messageName))
         {
             // clean subsection names
             if (messageName.Contains(" - "))
@@ -584,24 +588,24 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             await SetupReShow(IsEdit);
         }
 
-        if (message.CreateNew == true)
+        if (!message.IsEdit)
         {
             await LoadNewRecord(message.IsReshow);
         }
         else
         {
             await Task.Yield();
-            long lastId = -1;
+            string? lastId = null;
             try
             {
                 await FinishLoad(message.FinalRecordType);
             }
             catch (Exception e)
             {
-                if (lastId == message.Record.Id)
+                if (lastId == message.SavedRecord?.Id)
                 {
                     Logger.LogError(e, "EditRecordViewModel Load Error: " + e.Message);
-                    await UserNotification.ShowError(StringResources.EditRecord_LoadValueError);
+                    await UserNotification.ShowError(StringResources.EditRecord_LoadValueError, StringResources.EditRecord_LoadFailed);
                 }
 
                 // Any load failure closes the screen.
@@ -609,9 +613,9 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
                 return;
             }
 
-            lastId = message.Record.Id;
+            lastId = message.SavedRecord?.Id;
 
-            if (message.Record.Id == lastId)
+            if (message.SavedRecord?.Id == lastId)
             {
                 // When the screen is inactive, it is made active for one yield and then set back.
                 bool isActive = IsActive;
@@ -641,7 +645,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
         FormLoading = false;
         Loaded = true;
-        base.Invalidate();
+        OnPropertyChanged(string.Empty);
     }
 
     private async Task SetupReShow(bool isEdit)
@@ -652,13 +656,13 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         if (IsActive)
         {
             IsActive = false;
-            base.Invalidate();
+            OnPropertyChanged(string.Empty);
             await Task.Yield();
         }
 
         InitializeTraitEditors();
-        Subsections.Clear();
-        SubsectionGroups.Clear();
+        _subsections = null;
+        _formTabs = null;
         _subsectionTabViewModels.Clear();
         // Images are disposed before the list is cleared, because clearing alone would not release
         // them.
@@ -709,15 +713,15 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             };
             dialog.AfterHidden(async m =>
             {
-                if (!m.IsValid)
+                if (m.Selected is null)
                 {
                     await Hide();
                 }
                 else
                 {
-                    if (dialog.SelectedType != null)
+                    if (dialog.Selected != null)
                     {
-                        await FinishLoad(dialog.SelectedType);
+                        await FinishLoad(dialog.Selected);
                     }
                     else if (IsEdit)
                     {
@@ -780,7 +784,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         // Fields marked to hide in subsections are dropped before they are shown.
         if (PresentAsSubsection)
         {
-            recordTypeTraitViewModels = recordTypeTraitViewModels.Where(t => t.RecordTypeTrait.HideInSubsection == false).ToList();
+            recordTypeTraitViewModels = recordTypeTraitViewModels.Where(t => t.RecordTypeTrait.Hidden == false).ToList();
         }
 
         RecordTraits.AddRange(recordTypeTraitViewModels);
@@ -796,9 +800,9 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             }
         }
 
-        await LoadSecondaryPrepopulationData(ContextRecord.Record, recordTypeTraitViewModels);
+        await LoadSecondaryPrepopulationData(ContextRecord?.Record, recordTypeTraitViewModels);
 
-        if (HasCalculations)
+        if (Conditions?.Count > 0)
         {
             Invalidate();
         }
@@ -816,7 +820,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
     private async Task LoadHistoricalData()
     {
-        Record record = Record;
+        Record record = Record.ToImmutableObject();
 
         var children = await Storage.GetChildRecords(record, true);
         await ContextRecord.Refresh();
@@ -833,43 +837,36 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     {
         var formTraits = new List<RecordValueEditor>();
         var recordTypeTraitViewModels = new List<RecordValueEditor>();
-        TraitTemplateBuilder builder = new TraitTemplateBuilder(Storage, App, this);
-        foreach (RecordTypeTrait recordTypeTrait in await recordType.GetTraitsForForm())
+        foreach (RecordTypeTrait recordTypeTrait in await Storage.GetRecordTypeTraits(recordType))
         {
-            // Junction media fields are left out of subsections.
-            if (recordTypeTrait.Trait.IsJunctionMedia() && PresentAsSubsection)
+            // Attachment fields are left out of subsections.
+            if (recordTypeTrait.Trait.DataType == DataType.Attachment && PresentAsSubsection)
             {
                 continue;
             }
 
-            // templates all have a name
-            TraitTemplateViewModel traitTemplate = new TraitTemplateViewModel(builder, recordTypeTrait);
-
-            RecordValueEditor valueEditor =
-                await TemplateValueEditFormFactory.CreateAsync(traitTemplate, App, Storage, this);
+            // Each field edits the record's stored value for its trait, when there is one.
+            RecordValueEditor valueEditor = new RecordValueEditor(recordTypeTrait, Record, Storage, AppSettings,
+                _loggerFactory.CreateLogger<RecordValueEditor>(), this);
+            await valueEditor.Load(await GetExistingTraitData(recordTypeTrait));
             recordTypeTraitViewModels.Add(valueEditor);
 
-            if (EvaluateRecordTypeTraitSecurity(recordTypeTrait))
+            if (!recordTypeTrait.Hidden)
             {
                 formTraits.Add(valueEditor);
-            }
-
-            if (valueEditor.TraitData is LinkTraitDataEditor linkTrait)
-            {
-                linkTrait.ShouldWriteToLinkedRecordAsk = recordType?.SaveContextOnSave == true;
             }
         }
 
         // Old fields are cleared only after the new editors exist.
         RecordTraits.Clear();
-        Subsections.Clear();
-        SubsectionGroups.Clear();
+        _subsections = null;
+        _formTabs = null;
         _subsectionTabViewModels.Clear();
 
         return recordTypeTraitViewModels;
     }
 
-    private async Task LoadSecondaryPrepopulationData(Record originatingContext, IEnumerable<RecordValueEditor> fields)
+    private async Task LoadSecondaryPrepopulationData(Record? originatingContext, IEnumerable<RecordValueEditor> fields)
     {
         foreach (RecordValueEditor fieldData in fields.Where(t =>
                      t.Trait.DataType == DataType.Link))
@@ -877,6 +874,33 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             if (fieldData.TraitData is LinkTraitDataEditor linkTraitData)
             {
                 await LoadSecondaryPrepopulationData(originatingContext, linkTraitData);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Fills an empty link field with a record that the originating record links to, when that
+    /// record is of the field's target type.
+    /// </summary>
+    private async Task LoadSecondaryPrepopulationData(Record? originatingContext, LinkTraitDataEditor linkTraitData)
+    {
+        if (originatingContext == null || linkTraitData.SelectedRecord != null)
+        {
+            return;
+        }
+
+        var originatingData = await originatingContext.FetchTraitData();
+        foreach (var link in originatingData.Values.OfType<LinkTraitData>())
+        {
+            if (link.TargetRecord == null)
+            {
+                await link.FetchTargetRecord();
+            }
+
+            if (await IsMatchingRecordType(link.TargetRecord, linkTraitData))
+            {
+                linkTraitData.SelectedRecord = RecordViewModel.Create(link.TargetRecord!, Storage);
+                return;
             }
         }
     }
@@ -892,109 +916,191 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         return prepopChildRecord;
     }
 
+    /// <summary>
+    /// A link field whose default value strategy is Retained starts with the record that the
+    /// newest record of the same record type links to in that field. Returns the field and that
+    /// record, or nulls when nothing was filled.
+    /// </summary>
     private async Task<(TraitDataEditor, Record)> TryPrepopulateRelationshipField(RecordValueEditor currentField)
     {
-        // For multi-child types, the parent id is pointed at this record for the query and
-        // restored at the end.
-        var saveFoundRecordParentId = Record.ParentId;
-        Record saveFoundRecord = null;
-        TraitDataEditor modifiedContext = null;
-        
-        if (Record.RecordType is { CanPrepopulate: true } && currentField.TraitData is LinkTraitDataEditor linkTraitData)
+        if (currentField.TraitData is not LinkTraitDataEditor { SelectedRecord: null } linkTraitData
+            || currentField.RecordTypeTrait.GetDefaultValueMetaData()?.Strategy != DefaultValueStrategy.Retained)
         {
-            if (Record.RecordType.IsMultiChild)
-            {
-                Record.ParentId = Record.Id;
-            }
-
-            var lastChildRecords = await Storage.Query<Record>(rec => rec.ParentId == Record.ParentId && rec.Id != Record.Id &&
-                                                               rec.Root == false &&
-                                                               rec.RecordType.ShowInList && rec.IsDeleted == false).ConfigureAwait(false);
-            // The most recent sibling is chosen by date.
-            var lastChildRecord = lastChildRecords.Any()
-                ? lastChildRecords.OrderByDescending(r => r.Date).First()
-                : null;
-
-            var prepPvm = Record.RecordType.Prepopulate.FirstOrDefault(p => p.Trait.Id == currentField.Trait.Id);
-
-            // The first sibling with a matching related record wins, and the loop breaks after it.
-            foreach (var childRecord in lastChildRecords)
-            {
-                var relatedValue = childRecord.RecordValues.FirstOrDefault(a => prepPvm != null && a.Trait.Id == prepPvm.RecordType.Trait.Id);
-                if (relatedValue != null)
-                {
-                    var recordMatch = await Storage.Query<Record>(r => r.Id == relatedValue.Value).ConfigureAwait(false);
-                    if (recordMatch.Any())
-                    {
-                        linkTraitData.SelectedRecord = recordMatch.FirstOrDefault();
-
-                        currentField.RefreshViewProperties();
-                        modifiedContext = currentField.TraitData;
-                        saveFoundRecord = recordMatch.First();
-                        saveFoundRecordParentId = saveFoundRecord.ParentId;
-
-                        var traitsForForm = await saveFoundRecord.GetValueTuples();
-                        if (saveFoundRecord.RecordType.IsContextForm)
-                        {
-                            var linkType = Record.RecordType.RecordTypeTraits.FirstOrDefault(
-                                ft => ft.Trait.Id == linkTraitData.RecordTypeTrait.Trait.Id)?.LinkTarget;
-                            if (linkType != null)
-                            {
-                                foreach (var fieldType in linkType.GetInheritableTRaitsFromContextRecord())
-                                {
-                                    var trait =
-                                        traitsForForm.FirstOrDefault(recType =>
-                                            recType.Item2.Id == fieldType.TraitId);
-
-                                    // A missing trait yields a default tuple with a null value,
-                                    // which is skipped.
-                                    var recordValue = trait.Item1;
-                                    if (recordValue == null)
-                                    {
-                                        continue;
-                                    }
-
-                                    RecordValueEditor editor =
-                                        RecordTraits.FirstOrDefault(a => a.TraitData.TraitId == fieldType.Id);
-
-                                    if (editor?.TraitData is LinkTraitDataEditor envLink)
-                                    {
-                                        envLink.ExistingIdToLoad = recordValue.Value;
-                                        envLink.Invalidate();
-                                    }
-
-                                    editor?.RefreshViewProperties();
-                                }
-                            }
-                        }
-                        else
-                        {
-                            foreach ((RecordValue, Trait) thing in traitsForForm)
-                            {
-                                RecordValue recordValue = thing.Item1;
-                                if (recordValue?.Value == null)
-                                {
-                                    continue;
-                                }
-
-                                RecordValueEditor editor =
-                                    RecordTraits.FirstOrDefault(a => a.TraitData.TraitId == thing.Item2.Id);
-
-                                editor?.RefreshViewProperties();
-                            }
-                        }
-
-                        break;
-                    }
-                }
-            }
-
-            if (Record.RecordType.IsMultiChild)
-            {
-                Record.ParentId = saveFoundRecordParentId;
-            }
+            return (null, null);
         }
 
-        return (modifiedContext, saveFoundRecord);
+        var lastRecords = await Storage.SearchRecords(new RecordQuery
+        {
+            RecordTypeFilters = [currentField.RecordTypeTrait.RecordTypeId],
+            Limit = 1,
+            SortOption = SortOption.Updated,
+            Descending = true
+        }).ConfigureAwait(false);
+        if (lastRecords.FirstOrDefault() is not { } lastRecord)
+        {
+            return (null, null);
+        }
+
+        var lastRecordData = await lastRecord.FetchTraitData().ConfigureAwait(false);
+        var link = lastRecordData.Values.OfType<LinkTraitData>().FirstOrDefault(l => l.TraitId == currentField.Trait.Id);
+        if (link is { TargetRecord: null })
+        {
+            await link.FetchTargetRecord();
+        }
+
+        if (link?.TargetRecord is not { } targetRecord)
+        {
+            return (null, null);
+        }
+
+        linkTraitData.SelectedRecord = RecordViewModel.Create(targetRecord, Storage);
+        currentField.RefreshViewProperties();
+        return (currentField.TraitData, targetRecord);
+    }
+
+    /// <summary>
+    /// Commits every field's editor into the record; a field that fails to commit stops the save.
+    /// </summary>
+    private async Task<bool> CommitChanges()
+    {
+        if (RecordTraits == null)
+        {
+            return false;
+        }
+
+        try
+        {
+            foreach (var field in RecordTraits)
+            {
+                await field.Commit();
+            }
+
+            return true;
+        }
+        catch (Exception e)
+        {
+            Logger.LogError(e, "Failed to commit the fields of {RecordType}", FinalRecordType?.Name);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Writes the record: inserted when storage does not hold it yet, otherwise updated.
+    /// </summary>
+    private async Task<bool> SaveRecordToStorage()
+    {
+        var record = Record.ToImmutableObject();
+        if (await Record.ExistInDatabase(Storage) == true)
+        {
+            await Storage.Update(record);
+        }
+        else
+        {
+            await Storage.Insert(record);
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Soft saves the forms open in this form's subsection tabs.
+    /// </summary>
+    private async Task<bool> SoftSaveSiblingSubsectionTabs(string saveTriggerSubsectionRecordId)
+    {
+        var results = await Task.WhenAll(_subsectionTabViewModels.Values.OfType<EditRecordViewModel>()
+            .Select(tab => tab.SoftSave(saveTriggerSubsectionRecordId)));
+        return results.All(saved => saved);
+    }
+
+    /// <summary>
+    /// A form shown inside another saves through the root form; the root form writes its record
+    /// under its computed name.
+    /// </summary>
+    private async Task<bool> SoftSaveRootRecord(string saveTriggerSubsectionRecordId, bool parentRecordNameChanged)
+    {
+        var root = FindRootParent();
+        if (root != this)
+        {
+            return await root.SoftSave(string.IsNullOrEmpty(saveTriggerSubsectionRecordId) ? Record.Id : saveTriggerSubsectionRecordId);
+        }
+
+        UpdateRecordName();
+        return await SaveRecordToStorage();
+    }
+
+    /// <summary>
+    /// Hides the forms open in this form's subsection tabs and forgets them.
+    /// </summary>
+    private async Task CloseSubSectionTabs()
+    {
+        foreach (var tab in _subsectionTabViewModels.Values.OfType<EditRecordViewModel>().ToList())
+        {
+            await tab.Hide();
+        }
+
+        _subsectionTabViewModels.Clear();
+    }
+
+    private List<ImageDisplayData>? _recordImageList;
+    private bool _formLoading;
+    private bool _isActive;
+    private bool _hasHistory;
+    private IList<RecordValueEditor>? _filteredRecordTraits;
+
+    /// <summary>
+    /// True while the screen is shown; set when it has appeared and cleared when it disappears.
+    /// </summary>
+    public bool IsActive
+    {
+        get => _isActive;
+        set => SetProperty(ref _isActive, value);
+    }
+
+    /// <summary>
+    /// True while the form of a record is being loaded.
+    /// </summary>
+    public bool FormLoading
+    {
+        get => _formLoading;
+        private set => SetProperty(ref _formLoading, value);
+    }
+
+    /// <summary>
+    /// True when the record has more than one child record to show as history.
+    /// </summary>
+    public bool HasHistory
+    {
+        get => _hasHistory;
+        private set => SetProperty(ref _hasHistory, value);
+    }
+
+    /// <summary>
+    /// The fields the form lists; all fields unless the form is shown as a subsection.
+    /// </summary>
+    public IList<RecordValueEditor>? FilteredRecordTraits
+    {
+        get => _filteredRecordTraits;
+        private set => SetProperty(ref _filteredRecordTraits, value);
+    }
+
+    /// <summary>
+    /// True when this screen is shown as one of its parent form's subsection tabs.
+    /// </summary>
+    private bool IsSubsectionTab => Message?.SubsectionParent.Item2 is { } parent && parent._subsectionTabViewModels.ContainsValue(this);
+
+    /// <summary>
+    /// Empties the fields, so a reshown form builds its editors again.
+    /// </summary>
+    private void InitializeTraitEditors() => RecordTraits = [];
+
+    /// <summary>
+    /// A field whose value editor was replaced changes what the form holds.
+    /// </summary>
+    private void EditValueChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(RecordValueEditor.TraitData))
+        {
+            OnPropertyChanged(nameof(HasChangesAfterLoad));
+        }
     }
 }

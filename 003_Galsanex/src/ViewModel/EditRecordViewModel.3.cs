@@ -261,65 +261,11 @@ namespace Galsanex.ViewModel
             base.Dispose(false);
         }
 
-        protected internal async Task CompleteIfDone()
-        {
-            // Returns unless a corrected location exists and its status is Completed.
-            if (CorrectedLocation is not { Value.Status: CorrectedLocationStatus.Completed } correctedLocation)
-            {
-                return;
-            }
-
-            await Update(async record =>
-            {
-                var defaultTrait = (correctedLocation.RecordTypeTrait ?? RecordType?.Outline)!;
-                var defaultData = new DorneBex.DataSync.Model.TraitData.Mutable.GeoShapeTraitData(
-                    correctedLocation.Value.Points.ToList(), correctedLocation.Value.PointCount);
-                var traitData = new TraitData(defaultTrait, defaultData);
-                // When the correction has no trait yet, the reserved location-update trait is
-                // looked up for the target record type and attached before the switch below reads
-                // it.
-                if (correctedLocation.Trait == null &&
-                    await Storage.FindTrait(correctedLocation.TargetRecordType,
-                        ReservedTraits.LocationUpdate.Id) is { } correctionTrait)
-                {
-                    correctedLocation.SetTrait(correctionTrait);
-                }
-
-                switch (_correctedLocation)
-                {
-                    case { Trait: null, Value.Status: CorrectedLocationStatus.Skipped }:
-                    {
-                        await Storage.SaveEditDataTracking(record, false, CancellationToken.None, traitData);
-                        break;
-                    }
-                    // A relationship trait or a correction trait means the correction is saved
-                    // together with its relationship data; without one, only the location data is
-                    // saved.
-                    case { RecordTypeTrait: not null } or { Trait: not null }:
-                        var (relationshipTrait, relationshipTraitData) =
-                            CorrectedLocation.CreateCorrectionTraitData(traitData, record);
-                        await Storage.SaveEditDataTracking(record, false, CancellationToken.None,
-                            traitData, relationshipTrait, relationshipTraitData);
-                        break;
-                    case null:
-                    {
-                        await Storage.SaveEditDataTracking(record, false, CancellationToken.None, traitData);
-                        break;
-                    }
-                }
-            });
-
-            // Cleared after the save so that a second call will not save the same correction
-            // again; the subsection then takes itself off its parent.
-            _correctedLocation = null;
-            SubsectionParent?.RemoveSubsection(this);
-        }
-
         private async Task CreateSubsectionTabViewModel(RecordValueEditor recordValueEditor)
         {
-            if (recordValueEditor.Trait.ValueType == ValueType.File)
+            if (recordValueEditor.Trait.ValueType == (int)Galsanex.Storage.Model.TraitValueTypes.LinkValueTypes.RelatedTable)
             {
-                // File fields use their own editor as the tab view model, so no nested record
+                // Related table fields use their own editor as the tab view model, so no nested record
                 // screen is built for them.
                 _subsectionTabViewModels.Add(recordValueEditor, (ViewModelBase)recordValueEditor.TraitData);
                 return;
@@ -378,28 +324,10 @@ namespace Galsanex.ViewModel
             await msg.Show();
         }
 
-        private async Task ShowCustomizeFieldsScreen()
-        {
-            var msg = ListEditMessage.Create(RecordTraits, Localizer.Instance[RK.Text_CustomFields]);
-            await msg.Show();
-            // Save errors are shown for every field even when the dialog was cancelled; changes
-            // are applied only when Accepted is true.
-            foreach (var trait in msg.Data)
-            {
-                var validationStatus = trait.SaveResult;
-                if (!validationStatus.Succeeded)
-                {
-                    await new GenericMessage(string.Join("\t",
-                            validationStatus.Errors.Select((e) => Localizer.Instance[e.Message])))
-                        .Show().ConfigureAwait(false);
-                }
-            }
-
-            if (msg.Accepted == true)
-            {
-                RecordTraits?.EditDiff(msg.Data);
-            }
-        }
+        /// <summary>
+        /// Customizing the fields is done on the record type's edit screen.
+        /// </summary>
+        private Task ShowCustomizeFieldsScreen() => ShowEditRecordType();
 
         public void UpdateFormDateOnSubsections(DateTimeTraitDataEditor formDateField)
         {

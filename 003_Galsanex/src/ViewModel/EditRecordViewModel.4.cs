@@ -193,14 +193,11 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     {
         if (style is null) return;
 
-        var screen = new EditStyleMessage()
-        {
-            StyleToEdit = style,
-        };
+        var screen = EditStyleMessage.Create(RecordTraits?.Select(t => t.Trait) ?? [], FinalRecordType!, style);
 
-        // The style is written back only when the style screen is disposed, and Color and Icon are
+        // The style is written back only when the style screen is hidden, and Color and Icon are
         // refreshed to show it.
-        screen.Disposing += (sender, e) =>
+        screen.Hidden += (sender, e) =>
         {
             Record.Style = screen.StyleToEdit;
             OnPropertyChanged(nameof(Color));

@@ -113,7 +113,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         Logger.LogInformation("Finished soft-save delete");
     }
 
-    private async Task SaveAndCloseAsyncIf()
+    internal async Task SaveAndCloseAsyncIf()
     {
         var linkTraitTemplatesThatCompleteTask = new List<LinkTraitDataEditor>();
 

@@ -114,6 +114,35 @@ public partial class EditRecordViewModel :
         OnPropertyChanged(nameof(ShowContextRecordButton));
     }
 
+    /// <summary>
+    /// Section and column fields of the form, which lay the other fields out; null until the form
+    /// has one.
+    /// </summary>
+    public IList<RecordValueEditor>? Sections { get; private set; }
+
+    public IList<RecordValueEditor>? Columns { get; private set; }
+
+    /// <summary>
+    /// Makes the record the form was opened from its context record. The field that links to it
+    /// is remembered, so its prefilled value does not count as an unsaved change, and watched, so
+    /// the context is dropped when the field points at another record. A null record leaves the
+    /// context unset.
+    /// </summary>
+    private void LoadOriginatingRecordContext(Record? originatingRecord, RecordValueEditor? originField)
+    {
+        if (originatingRecord is null)
+        {
+            return;
+        }
+
+        ContextRecord = RecordViewModel.Create(originatingRecord, Storage);
+        _prePopulatedContextField = originField;
+        if (originField?.TraitData is LinkTraitDataEditor linkEditor)
+        {
+            linkEditor.PropertyChanged += OnContextRecordEditorPropertyChanged;
+        }
+    }
+
     private async Task CompleteLoading(IReadOnlyCollection<RecordValueEditor> recordTypeTraitViewModels)
     {
         await LoadHistoricalData();
@@ -135,13 +164,13 @@ public partial class EditRecordViewModel :
                         // so the editor is added.
                         if (isNew || SubsectionTraits?.All(_ => _.Trait != editor.Trait) != false)
                         {
-                            SubsectionTraits ??= [];
-                            SubsectionTraits.Add(editor);
+                            _subsections ??= [];
+                            _subsections.Add(editor);
                         }
                     }
                     else
                     {
-                        switch (editor.Trait.TraitType)
+                        switch (editor.Trait.DataType == DataType.Link ? editor.Trait.ValueType : null)
                         {
                             case TraitType.Section:
                                 Sections ??= [];

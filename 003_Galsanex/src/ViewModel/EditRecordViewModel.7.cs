@@ -137,6 +137,23 @@ namespace Galsanex.ViewModel
 
 
         /// <summary>
+        /// Starts a new record. A reshow keeps the record and rebuilds the fields; otherwise a new
+        /// record is made and the form is loaded for the record type, letting the user pick one
+        /// when the base type has several.
+        /// </summary>
+        private async Task LoadNewRecord(bool isReshow)
+        {
+            if (isReshow)
+            {
+                await SetupReShow(false);
+                return;
+            }
+
+            Record = new MutableRecord();
+            await LoadForm();
+        }
+
+        /// <summary>
         /// Loads the historical data when the record type's layout uses it.
         /// </summary>
         /// <returns>A task</returns>
@@ -191,7 +208,7 @@ namespace Galsanex.ViewModel
                     RecordTypeFilters = [FinalRecordType.Id],
                     Descending = true,
                     Limit = 30,
-                    SortOption = SortOption.Date
+                    SortOption = SortOption.RecordDate
                 });
             }
 

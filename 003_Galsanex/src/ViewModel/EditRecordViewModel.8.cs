@@ -26,6 +26,20 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     /// Initialization runs before the progress message so that FinalRecordType is available for the
     /// loading text.
     /// </summary>
+    /// <summary>
+    /// Takes the message the screen shows, so its record types, and with them the loading text,
+    /// are known before the form loads.
+    /// </summary>
+    private Task InitializeScreen(EditRecordMessage message)
+    {
+        Message = message;
+        BulkAddOriginData = message.BulkAddOriginData;
+        IsDialog = message.Type == ScreenRequestType.ShowDialog;
+        OnPropertyChanged(nameof(PresentAsSubsection));
+        OnPropertyChanged(nameof(Icon));
+        return Task.CompletedTask;
+    }
+
     private async Task LoadScreen(EditRecordMessage message)
     {
         await InitializeScreen(message).ConfigureAwait(false);
@@ -81,7 +95,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         // Listeners and the override get the first chance to claim the navigation. A handled
         // request skips the unsaved-change checks entirely.
         RaisePreviewNavigateBack(args);
-        await OnNavigatingBack(args).ConfigureAwait(false);
+        await OnNavigateBack(args).ConfigureAwait(false);
         if (args.Handled)
         {
             return;

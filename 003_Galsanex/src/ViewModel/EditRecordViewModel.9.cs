@@ -20,34 +20,29 @@ namespace Galsanex.ViewModel;
 
 public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, IRecordEditor
 {
-    private async Task SaveWithCompletionPrompt()
+    /// <summary>
+    /// Checks every showing field; the first one that cannot be saved is selected and the reason
+    /// is shown. Conditionally hidden fields are not checked.
+    /// </summary>
+    private bool ValidateTraits()
     {
-        if (!ValidateTraits())
+        if (RecordTraits == null)
         {
-            Logger.LogWarning($"Failed to save {FinalRecordType.Name}");
-            return;
+            return false;
         }
 
-        // The prompt appears only for an incomplete task form that has a state field whose current
-        // state is completable; otherwise saving goes ahead with no question.
-        if (!IsComplete && IsTaskForm && RecordTraits.Any(rva => rva is StateTraitDataEditor {CurrentState.Completable: true}))
+        foreach (var field in RecordTraits.Where(f => f.IsShowing))
         {
-            UserNotification.ShowSuccess(AppStrings.EditRecord_MarkTaskCompletedPrompt,
-                    AppStrings.EditRecord_CompleteTaskQuestion,
-                    NotificationAction.ForAction(() =>
-                        {
-                            Record.CompleteTask(true);
-                            SaveAndCloseAsync().SafeFireAndForget(Logger);
-                        }, AppStrings.EditRecord_Complete, true),
-                    NotificationAction.ForAction(() => SaveAndCloseAsync().SafeFireAndForget(Logger), AppStrings.EditRecord_DontComplete, true),
-                    NotificationAction.NoOp(AppStrings.Cancel))
-                .SafeFireAndForget();
-            // The notification actions run the save themselves, so returning here avoids a second
-            // save. Cancel leaves the record unsaved and the screen open.
-            return;
+            if (!field.CanSave(out var reason))
+            {
+                Logger.LogInformation("{Field} cannot be saved: {Reason}", field.Text, reason);
+                ToastNotification.ShowWarning(reason).SafeFireAndForget(Logger);
+                Select(field).SafeFireAndForget(Logger);
+                return false;
+            }
         }
 
-        await SaveAndCloseAsync().ConfigureAwait(false);
+        return true;
     }
 
     private async Task SaveAndClose()

@@ -80,7 +80,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     /// <summary>
     /// The style icon wins unless it is None; otherwise the record type's icon is used.
     /// </summary>
-    public AppIcon Icon => StyleData is { Icon: var styleIcon, } && styleIcon != IconOptions.None
+    public AppIcon Icon => StyleData is { Icon: var styleIcon, } && styleIcon != (int)AppIcon.None
         ? (AppIcon) StyleData.Icon
         : FinalRecordType.GetIcon();
 
@@ -382,10 +382,10 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         get
         {
             // When the record type does not set the flag, the style can be overridden only if some
-            // field is a geometry or input trait.
+            // field is a geospatial trait.
             if (FinalRecordType?.MetaData?.StyleOverrideable is not { } styleOverridable)
             {
-                return _recordTypeTraits?.Any(t => t.Trait is GeometryTrait or InputTrait) == true;
+                return _recordTypeTraits?.Any(t => t.Trait?.DataType == DataType.GeoSpatial) == true;
             }
 
             if (styleOverridable == false)
@@ -466,7 +466,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     private void SynchronizeDisplayedFields()
     {
         // The displayed list is rebuilt on the UI thread because it is bound to the view.
-        App.InvokeOnUI(() => DisplayedFormFields.Clear(VisibleFormFields));
+        App.InvokeOnUI(() => { DisplayedFormFields.Clear(); foreach (var field in VisibleFormFields ?? []) DisplayedFormFields.Add(field); });
     }
     public IEnumerable<RecordValueEditor>? VisibleFormFields => RecordTraits?.Where(t => t.IsVisible && t.ShowAtPath);
 
@@ -606,7 +606,12 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
                 try
                 {
                     await arrayEditor.Execute(null);
-                    EditRecordExtensions.Select(this, arrayEditor, true);
+                    if (arrayEditor.Parent != null)
+                    {
+                        await Select(arrayEditor.Parent);
+                    }
+
+                    arrayEditor.IsFocused = true;
                 }
                 catch (Exception ex)
                 {
@@ -697,7 +702,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             case RecordValueEditor editor:
                 _lastSelected = Selected;
                 Selected = editor;
-                await editor.Select();
+                editor.IsSelected = true;
+                await (editor.TraitData?.OnSelected() ?? Task.CompletedTask);
                 break;
         }
     }
@@ -756,6 +762,11 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     public bool ShowDelete => Record?.Id != null;
 
     public bool HasContextRecord => ContextRecord != null;
+
+    /// <summary>
+    /// Name of the context record, shown on its button.
+    /// </summary>
+    public string? ContextCaption => ContextRecord?.RecordName;
 
     /// <summary>
     /// The context record button is hidden inside subsection screens and while a subsection tab is

@@ -164,7 +164,7 @@ namespace Galsanex.ViewModel
                 OnPropertyChanged(nameof(Styles));
                 FilterValue = _mapLayerService.GetSearch(Layer);
 
-            }).SafeFireAndForget();
+            }).SafeFireAndForget(Logger);
             // The appearing handler is called from OnAppeared, not the base appeared handler.
             return base.OnAppearing(message);
         }

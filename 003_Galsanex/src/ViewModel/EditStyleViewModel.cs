@@ -993,7 +993,7 @@ public class EditStyleViewModel : ScreenViewModel<EditStyleMessage>, ISelectable
         Load(message.PropertiesToEdit, message.StyleToEdit, message.AllowReset);
     }
 
-    public void Load(StyleProperties propertiesToEdit, StyleMetaData styleData, bool showReset)
+    public void Load(StyleProperties propertiesToEdit, StyleMetaData styleData, bool showReset = false)
     {
         if (styleData == null)
         {
@@ -1073,7 +1073,7 @@ public class EditStyleViewModel : ScreenViewModel<EditStyleMessage>, ISelectable
     public MenuItem AddCustomIcon(int icon)
     {
         var iconId = (AppIcon)icon;
-        var s = Enum.IsDefined(typeof(AppIcon), icon) ? iconId.ToStringFast().Humanize(LetterCasing.Title) : $"Custom ({icon})";
+        var s = Enum.IsDefined(typeof(AppIcon), icon) ? iconId.ToString().Humanize(LetterCasing.Title) : $"Custom ({icon})";
         var menuItem = new MenuItem(OnIconSelected, s, iconId);
         // Inserting at 0 puts the custom entry at the top of the list.
         SelectableIcons.Insert(0, menuItem);

@@ -219,6 +219,30 @@ namespace Galsanex.ViewModel
             return true;
         }
 
+        /// <summary>
+        /// Writes the entered details into the template the message carries (the workflow steps
+        /// replace its project hierarchy) and into the loaded template's stored info, and closes
+        /// the screen.
+        /// </summary>
+        private async Task SelectOk()
+        {
+            Template.TemplateInfo = Template.TemplateInfo with
+            {
+                Name = Name,
+                Description = Description,
+                Icon = SelectedIcon is null ? Template.TemplateInfo.Icon : (int)SelectedIcon.Icon,
+                Color = SelectedColor?.Color ?? Template.TemplateInfo.Color,
+            };
+
+            Template.TemplateData = (Template.TemplateData ?? new List<TemplateData>())
+                .Where(t => t.DataType != TemplateDataType.ProjectHierarchy)
+                .Concat((WorkflowItems ?? new ObservableCollection<ProjectHierarchyItem>()).Select((item, level) => TemplateData.CreateProjectHierarchyLevel(item.Key, level)))
+                .ToList();
+
+            await TemplateManager.UpdateTemplateInfo(Template.TemplateInfo);
+            await Message.Hide();
+        }
+
         #endregion Screen Behavior
 
         #region Commands
@@ -233,7 +257,7 @@ namespace Galsanex.ViewModel
                 relatedRecordTypes = await TemplateManager.GetRelatedRecordTypes(WorkflowItems.Last().Key);
 
             else
-                relatedRecordTypes = Template.RecordTypes.Where(f => f.GroupParentId is null && !f.IsSubsection).ToArray();
+                relatedRecordTypes = Template.Forms.Where(f => f.GroupParentId is null && !f.IsSubsection).ToArray();
 
             if (relatedRecordTypes.Count == 0)
             {

@@ -10,6 +10,7 @@ using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data; using Gals
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Helpers;
 using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
 using Galsanex.Storage.Model.Mutable;
 using Galsanex.Storage.Model.TraitValueTypes;
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
@@ -147,7 +148,6 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 		DataType.Logic => AppIcon.ControlHiddenPage,
 		DataType.Link => AppIcon.EditDatasheetLink,
 		DataType.Blob or DataType.Attachment => AppIcon.SupportingfilesAppcontrol,
-		DataType.Media_Gallery => AppIcon.NotepadAppcontrol,
 		_ => AppIcon.EditField
 	};
 
@@ -312,11 +312,9 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 		var cascadeOutcome = await TemplateItemCascadeDeleteFlow.TryRunAsync(TemplateItemType.Trait, RecordTypeTrait.Original.Id, Logger);
 		// The field is removed only when cascade cleanup either ran with the user's confirmation
 		// or had nothing to do. Any other outcome leaves the field in place and the screen open.
-		if (cascadeOutcome is TemplateItemCascadeDeleteFlow.CascadeFlowOutcome.ConfirmedAndRan or TemplateItemCascadeDeleteFlow.CascadeFlowOutcome.NothingToCascade)
+		if (cascadeOutcome is TemplateItemCascadeDeleteFlow.CascadeFlowOutcome.CascadeApplied or TemplateItemCascadeDeleteFlow.CascadeFlowOutcome.HandledLocally)
 		{
-			// Deleted child record types are included, so the removal also reaches child forms
-			// that are marked deleted.
-			var childRecordTypes = await Storage.GetChildRecordTypes(RecordType, skipDeleted: false);
+			var childRecordTypes = await Storage.GetChildRecordTypes(RecordType);
 			await RecordTypeTraitItemViewModel.DeleteRecordTypeTrait(Storage, RecordTypeTrait.Original, childRecordTypes.ToArray());
 			await Cancel();
 		}
@@ -383,6 +381,26 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 			return false;
 		}
 	}
+
+	/// <summary>
+	/// The trait-level values that UpdateTrait writes: name, description, abbreviation, export name
+	/// and value type.
+	/// </summary>
+	private bool HasTraitAttributeChanges()
+	{
+		if (Trait is null)
+		{
+			return false;
+		}
+
+		return Name != Trait.Name
+			|| NullIfEmpty(Description) != NullIfEmpty(Trait.Description)
+			|| NullIfEmpty(Abbreviation) != Trait.MetaData?.Abbreviation
+			|| NullIfEmpty(ExportName) != Trait.MetaData?.ExportName
+			|| TypeName != SelectedTypeName;
+	}
+
+	private string? OriginalName => RecordTypeTrait.Original.Trait?.Name;
 
 	private bool HasRecordTypeTraitAttributeChanges()
 	{
@@ -548,7 +566,7 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 		// Edit controls are loaded before the sharing information, so controls cannot see
 		// SharedForms or SharedRecordTypeTraits during OnLoadForEdit.
 		await LoadEditControls().ConfigureAwait(false);
-		SharedRecordTypeTraits = await Storage.GetRecordTypeTraitsByTrait(message.RecordTypeTrait.Id).ConfigureAwait(false);
+		SharedRecordTypeTraits = await Storage.GetRecordTypeTraits(new RecordTraitQuery(message.RecordTypeTrait.TraitId)).ConfigureAwait(false);
 		SharedForms = SharedRecordTypeTraits.Select(static recordTypeTrait => recordTypeTrait.RecordType).ToList();
 	}
 

@@ -230,7 +230,7 @@ public partial class EditorConditionalLogicExecutor : IDisposable
             // has nothing after it to join, so the flag follows the last filter that does join.
             if (ConditionData!.ConditionFilters?.Length is not > 1 || ConditionData.ConditionFilters!.LastOrDefault() != condition)
             {
-                IsAny = condition.ChainLogic == LogicOperator.OR;
+                IsAny = condition.ChainLogic == LogicOperator.Or;
             }
 
             // Created lazily, so it stays null when no condition can be monitored.
@@ -239,6 +239,140 @@ public partial class EditorConditionalLogicExecutor : IDisposable
             _conditionMonitors.Add(monitor);
             monitor.StartMonitoring();
         }
+    }
+
+    /// <summary>
+    /// Values still to be written by this rule's set-value actions; a set-value action adds its
+    /// value to Once and the field editor removes it once written.
+    /// </summary>
+    public ConditionalSetValues Set { get; } = new();
+
+    /// <summary>
+    /// Runs the then actions when the conditions are met and the else actions when they are not;
+    /// a missing action list is logged and nothing runs.
+    /// </summary>
+    private async Task OnAllConditionsMetChanged(bool conditionsMet)
+    {
+        var conditionalActions = conditionsMet ? ConditionData?.ThenActions : ConditionData?.ElseActions;
+        if (conditionalActions == null)
+        {
+            Logger.LogInformation("No '{Branch}' conditional actions found to execute on {Trait}", conditionsMet ? "then" : "else", ConditionalRecordTypeTrait.GetTraitName());
+            return;
+        }
+
+        foreach (var conditionalAction in conditionalActions)
+        {
+            await ExecuteAction(conditionalAction);
+        }
+    }
+
+    /// <summary>
+    /// Style actions change the record; every other action works on the fields of the target
+    /// trait. An unknown action type throws.
+    /// </summary>
+    private async Task ExecuteAction(ConditionalAction action)
+    {
+        if (action.Type is ConditionalActionType.Style or ConditionalActionType.SetStyle or ConditionalActionType.DisplayStyle
+            or ConditionalActionType.ResetStyle or ConditionalActionType.RemoveStyle or ConditionalActionType.ClearStyle or ConditionalActionType.StyleClear)
+        {
+            await ExecuteStyleAction(action);
+            return;
+        }
+
+        var targetEditors = RecordEditor.RecordTraits.Where(t => t.Trait.Id == action.TargetTraitId).ToArray();
+        if (targetEditors.Length == 0)
+        {
+            Logger.LogWarning("Failed to execute conditional action {Type}: {Trait} with target ID {Target}", action.Type, ConditionalRecordTypeTrait.GetTraitName(), action.TargetTraitId);
+            return;
+        }
+
+        Logger.LogDebug("Executing conditional action: {Trait}", ConditionalRecordTypeTrait.GetTraitName());
+        switch (action.Type)
+        {
+            case ConditionalActionType.Show:
+            case ConditionalActionType.ShowFields:
+                foreach (var editor in targetEditors)
+                {
+                    editor.IsShowing = true;
+                }
+
+                break;
+            case ConditionalActionType.Hide:
+            case ConditionalActionType.HideFields:
+                foreach (var editor in targetEditors)
+                {
+                    editor.IsShowing = false;
+                }
+
+                break;
+            case ConditionalActionType.SetValue:
+            case ConditionalActionType.Set:
+                // The skip marker skips the field; any other data is written as display text.
+                object setValue = Equals(action.Data, TraitDataEditor.SkipDisplay)
+                    ? SkipValue.Instance
+                    : new DisplayValue(Convert.ToString(action.Data, System.Globalization.CultureInfo.CurrentCulture));
+                foreach (var editor in targetEditors)
+                {
+                    Set.Once.Add(setValue);
+                    await SetValue(editor.TraitData, setValue);
+                }
+
+                break;
+            case ConditionalActionType.RequireValue:
+            case ConditionalActionType.Require:
+            case ConditionalActionType.MakeRequired:
+                foreach (var editor in targetEditors)
+                {
+                    editor.Required = true;
+                }
+
+                break;
+            case ConditionalActionType.OptionalValue:
+            case ConditionalActionType.MakeUnrequired:
+            case ConditionalActionType.MakeNotRequired:
+            case ConditionalActionType.Unrequire:
+                foreach (var editor in targetEditors)
+                {
+                    editor.Required = false;
+                }
+
+                break;
+            default:
+                throw new ArgumentOutOfRangeException(nameof(action), action.Type, null);
+        }
+    }
+
+    /// <summary>
+    /// The overall result is only decided when every monitor has a result: any met (Or chain) or
+    /// all met (And chain).
+    /// </summary>
+    private void OnIndividualConditionMetChanged(bool value)
+    {
+        if (_conditionMonitors == null || _conditionMonitors.Count == 0 || _conditionMonitors.Any(p => p.IsMet == null))
+        {
+            Logger.LogDebug("Indeterminate condition met state for {Trait}", ConditionalRecordTypeTrait.GetTraitName());
+            return;
+        }
+
+        ConditionsRequirementMet = IsAny
+            ? _conditionMonitors.Any(p => p.IsMet.GetValueOrDefault())
+            : _conditionMonitors.All(p => p.IsMet.GetValueOrDefault());
+    }
+
+    /// <summary>
+    /// Watches the record's fields for the rule's filters; the monitors are rebuilt whenever the
+    /// field list is replaced.
+    /// </summary>
+    private void StartConditionalLogicEvaluation()
+    {
+        if (ConditionData?.ConditionFilters == null)
+        {
+            Logger.LogError("Failed to find conditional logic to evaluate on {Trait}", ConditionalRecordTypeTrait.GetTraitName());
+            return;
+        }
+
+        RecordEditor.PropertyChanged += OnRecordEditorPropertyChanged;
+        InvalidateConditionMonitors();
     }
 
     private partial class ConditionMonitor : IDisposable
@@ -330,6 +464,36 @@ public partial class EditorConditionalLogicExecutor : IDisposable
             // Evaluates right away, so the result reflects the current value before any change
             // comes in.
             EvaluateCondition();
+        }
+
+        /// <summary>
+        /// Evaluates the filter against the current value editor; a failed evaluation is logged
+        /// and shown, and leaves the result unchanged.
+        /// </summary>
+        private void EvaluateCondition()
+        {
+            var traitData = TraitData;
+            if (traitData == null)
+            {
+                Logger.LogDebug("Condition '{Filter}' cannot be evaluated because the trait data for {Trait} is not available", Filter.DisplayName, TraitViewModel.RecordTypeTrait.GetTraitName());
+                return;
+            }
+
+            if (Filter.TraitId != TraitViewModel.Trait.Id)
+            {
+                Logger.LogError("Condition evaluation does not match the intended TraitId");
+                return;
+            }
+
+            try
+            {
+                IsMet = traitData.EvaluateCondition(Filter);
+            }
+            catch (Exception e)
+            {
+                Logger.LogError(e, "Failed to evaluate {Filter}", Filter.DisplayName);
+                ToastNotification.ShowError(string.Format(StringResources.ConditionalLogic_EvaluationFailedFormat, Filter.DisplayName)).SafeFireAndForget();
+            }
         }
 
         private void OnTraitDataPropertyChanged(object? sender, PropertyChangedEventArgs e)

@@ -224,7 +224,7 @@ namespace Galsanex.ViewModel
                 // instance so that the live active database is left unchanged.
                 if (!_storage.IsOfflineOnly)
                 {
-                    using var offlineStorage = new DataStorage(Logger);
+                    using var offlineStorage = new DataStorage(new MicrosoftLoggerAdapter(Logger));
                     await DataStorageExtensions.CleanForExport(offlineStorage, filepath);
                 }
             }

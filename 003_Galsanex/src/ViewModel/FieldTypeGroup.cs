@@ -15,7 +15,7 @@ namespace Galsanex.ViewModel
         /// changes to its host; the host must not be null because derived option lists read from
         /// it.
         /// </summary>
-        protected FieldTypeGroup(string text, NewTraitViewModel host) : base(text: text) => Host = host;
+        protected FieldTypeGroup(string text, NewTraitViewModel host) : base(null, text) => Host = host;
 
         /// <summary>
         /// New trait host

@@ -1,5 +1,6 @@
 using Galsanex.Model;
 using Galsanex.Properties;
+using Galsanex.Services;
 
 namespace Galsanex.ViewModel;
 
@@ -31,6 +32,27 @@ public static class FileFormatsExtensions
         _ => format.ToString(),
     };
 
+    /// <summary>
+    /// The format a file extension (or file name) belongs to; Any when no format takes it.
+    /// </summary>
+    public static FileFormats ToFileFormats(this string extension) => extension switch
+    {
+        _ when FilePickerFilter.Pdf.MatchesExtension(extension) => FileFormats.Pdf,
+        _ when FilePickerFilter.Excel.MatchesExtension(extension) => FileFormats.Excel,
+        _ when FilePickerFilter.KeyholeMarkup.MatchesExtension(extension) => FileFormats.KmlKmz,
+        _ when FilePickerFilter.Csv.MatchesExtension(extension) => FileFormats.Csv,
+        _ when FilePickerFilter.MapBoxVectorTile.MatchesExtension(extension) => FileFormats.MbTiles,
+        _ when FilePickerFilter.GeoImage.MatchesExtension(extension) => FileFormats.GeoImage,
+        _ when FilePickerFilter.Shp.MatchesExtension(extension) => FileFormats.Shape,
+        _ when FilePickerFilter.Text.MatchesExtension(extension) => FileFormats.Txt,
+        _ when FilePickerFilter.GeoPackage.MatchesExtension(extension) => FileFormats.Geopackage,
+        _ when FilePickerFilter.Dxf.MatchesExtension(extension) => FileFormats.Dxf,
+        _ when FilePickerFilter.GeoJson.MatchesExtension(extension) => FileFormats.GeoJson,
+        _ when FilePickerFilter.Json.MatchesExtension(extension) => FileFormats.Json,
+        _ when FilePickerFilter.ProjectFile.MatchesExtension(extension) => FileFormats.Database,
+        _ => FileFormats.Any,
+    };
+
     public static AppIcon ToIcon(this FileFormats format) => format switch
     {
         FileFormats.Pdf => AppIcon.PdfFile,
@@ -51,4 +73,18 @@ public static class FileFormatsExtensions
         FileFormats.FileGeoDatabase => AppIcon.GeoFile,
         _ => AppIcon.GenericFile,
     };
+
+    /// <summary>
+    /// KML and GeoJSON are defined on WGS84 longitude and latitude, so their exports take no other
+    /// coordinate system.
+    /// </summary>
+    public static bool RequiresGeographicCoordinateSystem(this FileFormats? format) =>
+        format is FileFormats.KmlKmz or FileFormats.GeoJson;
+
+    /// <summary>
+    /// Formats whose output carries coordinates, so the user can choose how they are written.
+    /// </summary>
+    public static bool SupportsCoordinateSystemSelection(FileFormats? format) => format is FileFormats.Pdf
+        or FileFormats.Excel or FileFormats.Csv or FileFormats.KmlKmz or FileFormats.Shape or FileFormats.Geopackage
+        or FileFormats.Dxf or FileFormats.GeoJson or FileFormats.FileGeoDatabase;
 }

@@ -44,7 +44,7 @@ public class FileTemplate : TemplateOption
 
 		// Shouldn't load forms before this because templates could get saved/updated while re-opening
 		if (RootForms is null || RootForms.Count == 0)
-			SetRootForms(exported.RecordTypes);
+			SetRootForms(exported.Forms);
 
 		return exported;
 	}
@@ -122,7 +122,7 @@ public class FileTemplate : TemplateOption
 
 		// Nested group forms are dropped before conversion; SetRootForms then also removes
 		// subsections and duplicate badges.
-		SetRootForms(summary.Forms.Where(f => f.GroupParentId is null).Select(f => ReservedRecordTypes.ToForm(f)));
+		SetRootForms(summary.Forms.Where(f => f.GroupParentId is null).Select(f => ReservedForms.ToForm(f)));
 	}
 
 	public override async Task Load()

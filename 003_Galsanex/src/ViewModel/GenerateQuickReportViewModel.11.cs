@@ -30,7 +30,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
 		Logger.LogDebug("Loading level 1 related record types for report customization");
 		// Level1RelatedRecordTypes must be assigned before UpdateRelatedRecordTypes, which
 		// restores the template only when passed this same list instance.
-		Level1RelatedRecordTypes = await GetDistinctLeafRecordTypes(relatedRecordTypes, filterRecordType: RelatedFilterRecordType);
+		Level1RelatedRecordTypes = await GetDistinctLeafRecordTypes(relatedRecordTypes, rootRecordType: RelatedFilterRecordType);
 		await UpdateRelatedRecordTypes(Level1RelatedRecordTypes);
 
 		//default to include any level 1 related that have selected fields

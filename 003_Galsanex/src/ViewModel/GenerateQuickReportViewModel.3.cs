@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text.Json;
@@ -148,7 +149,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             Galsanex.Properties.StringResources.GeodatabaseConversionOnlinePromptTitle,
             NotificationAction.ForAction(() => convertOnline = true,
                 Galsanex.Properties.StringResources.GeodatabaseConvertOnlineAction,
-                primary: true),
+                true),
             NotificationAction.NoOp(Galsanex.Properties.StringResources.Cancel));
         await notification;
         return convertOnline;
@@ -314,12 +315,12 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
 
         if (relatedRecordTypes is not null)
         {
-            await UpdateRelatedRecordTypes(relatedRecordTypes);
+            await LoadRelatedDetails(relatedRecordTypes);
         }
 
         // With no related types, a summary choice has no meaning, so the report defaults to record
         // detail.
-        if (!HasRelatedTypes && SelectedReportType == ReportType.None)
+        if (!HasRelatedTypes && SelectedReportType == ReportType.Historical)
         {
             SelectedReportType = ReportType.RecordDetail;
         }
@@ -443,7 +444,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             return;
         }
 
-        _ = Task.Run(async () =>
+        Task.Run(async () =>
         {
             // Resolve a name with no collision: append " - 2", " - 3", ... until we find
             // one that isn't taken. The first free name (suffix and all) is what we save
@@ -471,9 +472,9 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                     string.Format(Galsanex.Properties.StringResources.Report_OverwriteTemplateMessage, rename),
                     string.Format(Galsanex.Properties.StringResources.Report_OverwriteTemplate, rename),
                     NotificationAction.ForAction(() => overwrite = true,
-                        Galsanex.Properties.StringResources.Overwrite, primary: true),
+                        Galsanex.Properties.StringResources.Overwrite, true),
                     NotificationAction.ForAction(() => overwrite = null,
-                        Galsanex.Properties.StringResources.KeepBoth, primary: true),
+                        Galsanex.Properties.StringResources.KeepBoth, true),
                     NotificationAction.NoOp(Galsanex.Properties.StringResources.Cancel));
 
                 await prompt;
@@ -536,7 +537,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             title,
             NotificationAction.ForAction(() => ConfirmDeleteProfile(name).SafeFireAndForget(Logger),
                 Galsanex.Properties.StringResources.Delete,
-                primary: true),
+                true),
             NotificationAction.NoOp(Galsanex.Properties.StringResources.Cancel));
     }
 

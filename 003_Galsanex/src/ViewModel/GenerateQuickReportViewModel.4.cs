@@ -58,12 +58,12 @@ namespace Galsanex.ViewModel
         {
           filepath = ExportFormat switch
           {
-            FileFormats.Excel => await Task.Run(() => ExportExcel(msg)),
-            FileFormats.KmlKmz => await Task.Run(() => ExportKml(msg)),
-            FileFormats.Csv => await Task.Run(() => ExportCsv(msg, token)),
+            FileFormats.Excel => await Task.Run(() => ExportToExcel(msg)),
+            FileFormats.KmlKmz => await Task.Run(() => GetExportKml(msg)),
+            FileFormats.Csv => await Task.Run(() => ExportToCsv(msg)),
             FileFormats.Shape => await Task.Run(() => ExportShape(msg)),
-            FileFormats.Geopackage => await Task.Run(() => ExportGeoPackage(msg, token)),
-            FileFormats.AttachmentsZip => await Task.Run(() => ExportZipFile(msg, token)),
+            FileFormats.Geopackage => await Task.Run(() => ExportToGeoPackage(msg, token)),
+            FileFormats.AttachmentsZip => await Task.Run(() => GetExportArchiveFile(msg, token)),
             FileFormats.Dxf => await Task.Run(() => ExportDxf(msg, token)),
             FileFormats.FileGeoDatabase when App.Platform == ApplicationPlatform.MobileAndroid => await Task.Run(() => ExportFileGeodatabase(msg, token)),
             FileFormats.FileGeoDatabase => await Task.Run(() => ExportFileGeodatabaseViaBackend(msg, token)),

@@ -82,7 +82,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                 AppSettings,
                 SpatialReferenceServices,
                 IncludeExtras,
-                filterColumnAndRecord: (null, ReportItems.First().Record),
+                filterColumnValue: (null, ReportItems.First().Record),
                 includeGeometryWkt);
         }
         else if (!HasColumnCustomizations)
@@ -94,7 +94,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             {
                 // Prefetched data from the message is reused only on this path; the other
                 // generators fetch their own.
-                return new ReportDataGenerator(template, Storage, AppSettings, SpatialReferenceServices, IncludeExtras, filterColumnAndRecord: (null, ReportItems?.FirstOrDefault()?.Record), includeGeometryWkt)
+                return new ReportDataGenerator(template, Storage, AppSettings, SpatialReferenceServices, IncludeExtras, filterColumnValue: (null, ReportItems?.FirstOrDefault()?.Record), includeGeometryWkt)
                 {
                     PrefetchedData = Message?.PrefetchedData,
                     ReportName = _header,

@@ -19,7 +19,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
     /// Validates the chosen format, routes it through its setup step, then exports it under a
     /// progress dialog. Only one outcome (success, cancellation or error) is reported per call.
     /// </summary>
-    private async Task OnExport()
+    public async Task Export()
     {
         if (ExportFormat is null)
         {
@@ -122,7 +122,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
         {
             // ConfigureAwait(false) means the rest of this method can resume off the UI thread.
             msg = await ProgressMessage.ShowAsync(
-                title: string.Format(StringResources.Report_Exporting, ExportFormat.ToDisplayText()),
+                title: string.Format(StringResources.Report_Exporting, ExportFormat.Value.ToDisplayText()),
                 useProgressDialog: true,
                 cancellationTokenSource: cancellationTokenSource).ConfigureAwait(false);
             try
@@ -140,24 +140,24 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                     case FileFormats.Excel:
                         // Excel and KML/KMZ receive no token, so they run to completion even after
                         // a cancel request.
-                        filepath = await Task.Run(async () => await ExportExcel(msg)).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportToExcel(msg)).ConfigureAwait(false);
                         break;
                     case FileFormats.KmlKmz:
-                        filepath = await Task.Run(async () => await ExportKml(msg)).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await GetExportKml(msg)).ConfigureAwait(false);
                         break;
                     case FileFormats.Csv:
                         // The token passed to Task.Run only prevents the task from starting once
                         // it is cancelled. It does not stop an export that is already running.
-                        filepath = await Task.Run(async () => await ExportCsv(msg, token), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportToCsv(msg), token).ConfigureAwait(false);
                         break;
                     case FileFormats.Shape:
                         filepath = await Task.Run(async () => await ExportShape(msg), token).ConfigureAwait(false);
                         break;
                     case FileFormats.Geopackage:
-                        filepath = await Task.Run(async () => await ExportGeoPackage(msg, token), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await ExportToGeoPackage(msg, token), token).ConfigureAwait(false);
                         break;
                     case FileFormats.AttachmentsZip:
-                        filepath = await Task.Run(async () => await ExportZipFile(msg, token), token).ConfigureAwait(false);
+                        filepath = await Task.Run(async () => await GetExportArchiveFile(msg, token), token).ConfigureAwait(false);
                         break;
                     case FileFormats.Dxf:
                         filepath = await Task.Run(async () => await ExportDxf(msg, token), token).ConfigureAwait(false);
@@ -186,7 +186,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                 // is shown.
                 if (!string.IsNullOrEmpty(filepath))
                 {
-                    await OnFinishExport(filepath);
+                    await OnExportComplete(filepath);
                 }
                 else
                 {

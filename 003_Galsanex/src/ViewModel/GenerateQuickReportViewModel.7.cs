@@ -40,7 +40,7 @@ namespace Galsanex.ViewModel {
             
             // The all-columns format writes several files, so a folder is chosen and returned
             // instead of a single file.
-            if (config.Format == CsvExportConfiguration.ExportFormat.AllColumns) {
+            if (config.Format == CsvExportFormat.AllColumns) {
                 var folder = await FilePicker.SelectDirectory(GetExportFileName(reportGenerator));
                 if (folder == null) {
                     return null;
@@ -81,7 +81,7 @@ namespace Galsanex.ViewModel {
 
         private async Task<string> ExportToGeoJson(ProgressMessage progressMessage, CancellationToken token) {
             // Extras are left out of GeoJSON export.
-            var reportGenerator = await GetReportGenerator(includeExtras: false);
+            var reportGenerator = await GetReportGenerator(false);
             var filePath = await FilePicker.SelectOutputFile(GetExportFileName(reportGenerator), FilePickerFilter.GeoJson);
 
             // canceled
@@ -115,7 +115,7 @@ namespace Galsanex.ViewModel {
         private async Task<string> ExportToGeoPackage(ProgressMessage msg, CancellationToken cancellationToken) {
             Logger.LogInformation("Exporting to GeoPackage");
             
-            var reportGenerator = await GetReportGenerator(includeExtras: false);
+            var reportGenerator = await GetReportGenerator(false);
             
             var filePath = await FilePicker.SelectOutputFile(GetExportFileName(reportGenerator), FilePickerFilter.GeoPackage);
             // cancelled
@@ -149,7 +149,7 @@ namespace Galsanex.ViewModel {
             // Missing attachments must be downloaded before exporting; a false result means the
             // user cancelled, and the export returns null like a cancelled file picker.
             if (includeAttachments) {
-                var success = await _attachmentManager.EnsureMissingAttachmentsDownloadedAsync(Logger, msg, cancellationToken);
+                var success = await ExportAttachmentDownloader.EnsureMissingAttachmentsDownloadedAsync(_attachmentManager, Logger, msg, cancellationToken);
                 if (!success) {
                     // cancelled
                     return null;

@@ -24,7 +24,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
     /// template has none, then either lists root record types to pick from or loads the saved
     /// template.
     /// </summary>
-    private async Task InitFromTemplate(ReportTemplate template)
+    internal async Task InitFromTemplate(ReportTemplate template)
     {
         _projectSrid = (Storage as IDataStorage)?.ProjectSrid;
         if (_projectSrid is { } csId && csId > 0)
@@ -73,7 +73,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             {
                 template.CoordinateSystem = new CoordinateSystemSettings(
                     angularCoordinateFormat,
-                    CoordinateSystemType.Unspecified);
+                    CoordinateSystemType.Unspecified, null, null);
             }
         }
 
@@ -163,10 +163,10 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                 var recordTypes = new List<RecordType>();
                 foreach (var x in recordTypeFilters)
                 {
-                    recordTypes.Add(await ((DorneBex.DataSync.Template.ITemplateStorage)Storage).LookupAsync<RecordType>(x));
+                    recordTypes.Add(await ((Galsanex.Storage.Template.ITemplateStorage)Storage).LookupAsync<RecordType>(x));
                 }
                 
-                await UpdateRelatedRecordTypes(recordTypes);
+                await LoadRelatedDetails(recordTypes);
             }
             else
             {
@@ -177,7 +177,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                 }
 
                 // Subsection record types are left out of the selectable root types.
-                await UpdateRelatedRecordTypes((await ((DorneBex.DataSync.Template.ITemplateStorage)Storage).GetRootRecordTypes()).Where(f => !f.IsSubsection));
+                await LoadRelatedDetails((await ((Galsanex.Storage.Template.ITemplateStorage)Storage).GetRootRecordTypes()).Where(f => !f.IsSubsection));
             }
 
             IsLoading = false;

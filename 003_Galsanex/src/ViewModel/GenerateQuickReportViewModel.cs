@@ -225,7 +225,7 @@ namespace Galsanex.ViewModel
         /// coordinate system choice.
         /// </summary>
         public Boolean ShowSpatialOptions => HasGeospatialData
-                                             && FilePickerServiceExtensions.SupportsCoordinateSystemSelection(ExportFormat);
+                                             && FileFormatsExtensions.SupportsCoordinateSystemSelection(ExportFormat);
 
         public IList<MenuItem<FileFormats>>? ExportFormats
         {
@@ -744,7 +744,7 @@ namespace Galsanex.ViewModel
                 // the exporter reports work. A status update alone still goes through.
                 if (args.TotalWork > 0)
                 {
-                    progressMessage.UpdateProgress(Progress.FromPercentage(args.ProgressPercent));
+                    progressMessage.UpdateProgress(Progress.FromRatio((double)args.CurrentWork / args.TotalWork));
                 }
             };
         }

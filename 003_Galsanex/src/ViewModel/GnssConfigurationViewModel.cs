@@ -1301,7 +1301,7 @@ namespace Galsanex.ViewModel
             // Expired assignments are included so their expiry flag can still produce the warning.
             var productLicense = activeUser?.LicenseAssignments.FirstOrDefault(la =>
                 la.TargetProduct == TargetProduct.Rtk &&
-                (la.Status is LicenseAssignmentStatus.Active or LicenseAssignmentStatus.ExpiresSoon or LicenseAssignmentStatus.Expired));
+                (la.Status is LicenseAssignmentStatus.Valid or LicenseAssignmentStatus.Expired));
 
             if (productLicense?.SubscriptionIsExpiring == true)
             {

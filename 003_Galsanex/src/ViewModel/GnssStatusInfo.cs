@@ -270,7 +270,7 @@ namespace Galsanex.ViewModel
 
             // Timestamps are shown for debugging, advanced form features, or an invalid position,
             // to help explain the bad fix.
-            var showExtendedValues = Logger.IsEnabled(LogLevel.Debug) || 
+            var showExtendedValues = Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Debug) || 
                                      TemplateDesignerViewModel.AllowAdvancedFormFeatures || 
                                      valid == false;
 

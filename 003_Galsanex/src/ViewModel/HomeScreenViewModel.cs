@@ -142,8 +142,8 @@ public partial class HomeScreenViewModel
             {
                 IsSelected = true
             }
-            , new(OnSortItemClick, SortOption.UpdatedDate)
-            , new(OnSortItemClick, SortOption.CreatedDate)
+            , new(OnSortItemClick, SortOption.Updated)
+            , new(OnSortItemClick, SortOption.Created)
         ];
 
         _storage.SyncCompleted += OnSyncCompleted;
@@ -160,7 +160,7 @@ public partial class HomeScreenViewModel
         var activeUser = AccountManager.ActiveAccount;
         if (!string.IsNullOrEmpty(activeUser?.UserAccountId))
         {
-            App.GetAnalytics().UpdateActiveUser(activeUser.UserAccountId, activeUser.Email);
+            AnalyticsWrapper.UpdateActiveUser(activeUser.UserAccountId, activeUser.Email);
         }
     }
 
@@ -201,7 +201,7 @@ public partial class HomeScreenViewModel
                 await this._statusLoadGate.WaitAsync().ConfigureAwait(false);
                 try
                 {
-                    await proj.Load(Logger).ConfigureAwait(false);
+                    await proj.Load(Logger, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -567,7 +567,7 @@ public partial class HomeScreenViewModel
         Logger.LogDebug($"Getting available projects");
 
         var databases = await ProjectRegistry
-            .GetAvailableProjectsStorageInfo(update: true, forceRefresh).ConfigureAwait(false);
+            .GetAvailableProjectsStorageInfo(getUnregisteredProjects: true, forceRefresh).ConfigureAwait(false);
         // A registry with projects is returned at once, even on a first run, so samples never land
         // beside a user's existing projects.
         if (databases.Count != 0)
@@ -597,7 +597,7 @@ public partial class HomeScreenViewModel
             if (createdFolder)
             {
                 return await ProjectRegistry
-                    .GetAvailableProjectsStorageInfo(update: true, forceRefresh).ConfigureAwait(false);
+                    .GetAvailableProjectsStorageInfo(getUnregisteredProjects: true, forceRefresh).ConfigureAwait(false);
             }
         }
 
@@ -669,7 +669,7 @@ public partial class HomeScreenViewModel
             Logger.LogInformation("Creating basic project for lite user");
 
             // Load basic template
-            var templates = await _templateLoader.GetTemplates(loadMetadata: true);
+            var templates = await _templateLoader.GetTemplates(isForNewProject: true);
             // The template is found by its display text "Basic". If no template has that exact
             // text, no starter project is created and only a warning is logged.
             var basicTemplate = templates.FirstOrDefault(x => x.Text == "Basic");
@@ -804,7 +804,7 @@ public partial class HomeScreenViewModel
             }
             else
             {
-                WorkspaceHostMessage msg = new(startingRecord: null);
+                WorkspaceHostMessage msg = new(origin: null);
                 await msg.Show().ConfigureAwait(false);
             }
 
@@ -1185,16 +1185,16 @@ public partial class HomeScreenViewModel
     private int CompareSort(DatabaseMenuItem i1, DatabaseMenuItem i2)
     {
         // The sign flips every comparison, so descending is the same ordering reversed.
-        // CreatedDate and None share one branch, and any other key throws.
+        // Created and Default share one branch, and any other key throws.
         var descending = IsDescending ? -1 : 1;
 
         return this.SelectedSort switch
         {
             SortOption.Name => NaturalSort.Compare(i1.Text, i2.Text) *
                                descending,
-            SortOption.CreatedDate or SortOption.None => i1.CreatedDate.CompareTo(i2.CreatedDate) *
+            SortOption.Created or SortOption.Default => i1.CreatedDate.CompareTo(i2.CreatedDate) *
                                  descending,
-            SortOption.UpdatedDate => i1.UpdatedDate.CompareTo(i2.UpdatedDate) *
+            SortOption.Updated => i1.UpdatedDate.CompareTo(i2.UpdatedDate) *
                                       descending,
             _ => throw new ArgumentOutOfRangeException()
         };
@@ -1309,7 +1309,7 @@ public partial class HomeScreenViewModel
                 {
                     // We're only updating sync status, so skip the full project load and
                     // instead borrow the lightest-weight "load" option to check sync status.
-                    await proj.Load(Logger, CancellationToken.None, justCheckStatus: true).ConfigureAwait(false);
+                    await proj.Load(Logger, CancellationToken.None, waitForSyncToFinish: false).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -1526,7 +1526,7 @@ public partial class HomeScreenViewModel
 
         await UserNotification.ShowWarning(msg,
             StringResources.ConfirmDelete,
-            NotificationAction.ForAction(ConfirmDelete, StringResources.Delete, isAttentionAction: true),
+            NotificationAction.ForAction(ConfirmDelete, StringResources.Delete, isDestructive: true),
             NotificationAction.NoOp(StringResources.Cancel));
     }
 
@@ -1909,5 +1909,13 @@ public partial class HomeScreenViewModel
     {
         await this._projectFolderManager.DeleteFolder(folder.FormattedPath);
         await this.Refresh(force: true, CurrentFolder!.FormattedPath);
+    }
+
+    /// <summary>
+    /// Shows the view model as a screen of its own.
+    /// </summary>
+    public Task RequestScreenChange<T>(T viewModel) where T : ViewModelBase, IScreenViewModel
+    {
+        return new ScreenChangeMessage<T>(viewModel, ViewContext.None).Show();
     }
 }

@@ -55,4 +55,14 @@ public interface IWorkspaceHost : ISelectableWorkspace, INotifyPropertyChanged, 
     void RaisePropertyChanged(string propertyName);
 
     bool IsTabStripVisible { get; }
+
+    /// <summary>
+    /// Whether the workspace tabs can be switched (more than one tab and no map capture running).
+    /// </summary>
+    bool ShowSelectableWorkspaces { get; }
+
+    /// <summary>
+    /// Whether the current workspace offers the add button.
+    /// </summary>
+    bool ShowAddButton { get; }
 }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
@@ -166,7 +167,7 @@ public partial class ImportFlowViewModel : ScreenViewModel<ImportFlowMessage>, I
 	private async Task SelectFile()
 	{
 		// Get the file and decide how to "import" it.
-		var filePath = await _filePicker.PickFile(StringResources.Import_SelectFileToImport, FileFormats.Any).ConfigureAwait(false);
+		var filePath = await _filePicker.PickFile(StringResources.Import_SelectFileToImport, FilePickerFilter.Any).ConfigureAwait(false);
 		if (filePath == null)
 		{
 			return;
@@ -181,8 +182,8 @@ public partial class ImportFlowViewModel : ScreenViewModel<ImportFlowMessage>, I
 
 		// Accepted when the extension is a record format, or a JSON extension whose content also
 		// looks like GeoJSON; plain JSON is rejected.
-		if (!Record.MatchesExtension(filePath.Extension)
-			&& (!Json.MatchesExtension(filePath.Extension) || !GeoJsonImportableSourceProvider.LooksLikeGeoJson(filePath)))
+		if (!FilePickerFilter.Record.MatchesExtension(filePath.Extension)
+			&& (!FilePickerFilter.Json.MatchesExtension(filePath.Extension) || !GeoJsonImportableSourceProvider.LooksLikeGeoJson(filePath)))
 		{
 			await UserNotification.ShowError(StringResources.Import_FileNotSupported, string.Empty);
 			return;
@@ -219,7 +220,7 @@ public partial class ImportFlowViewModel : ScreenViewModel<ImportFlowMessage>, I
 					user,
 					DorneBex.DataSync.Permissions.AdminRole,
 					StringResources.Import_AdminRequired,
-					NotificationType.Error);
+					NotificationType.UserAction);
 			}
 
 			PresentedView = ImportFlowSelectionView.QuickSelect;

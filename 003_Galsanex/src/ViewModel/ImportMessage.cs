@@ -20,7 +20,7 @@ public class ImportMessage : ScreenChangeMessage<ImportViewModel>, IRoutableScre
 	/// </summary>
 	public ImportMessage(ImportMode importMode, ImportFlow flow = ImportFlow.None) : base(ViewContext.None)
 	{
-		Type = DorneBex.Mvvm.ScreenRequestType.Show;
+		Type = Mvvm.Core.ScreenRequestType.Show;
 		Mode = importMode;
 		Flow = flow;
 	}

@@ -28,11 +28,11 @@ public class ImportPreviewViewModel : ScreenViewModel<ImportPreviewMessage>
 		var ioc = application.Ioc;
 		Map = new ImportPreviewMapViewModel(
 			ioc.Get<IMapLayerService>(),
-			ioc.Get<DorneBex.Gis.Devices.IGeoLocator>(),
+			ioc.Get<GARRINIX.Devices.IGeoLocator>(),
 			ioc.Get<IProjectStorage>(),
 			application,
 			ioc.Get<IAppSettings>(),
-			ioc.Get<DorneBex.Gis.Geometry.IGeometryMeasurements>(),
+			ioc.Get<Galsanex.Data.IGeometryMeasurements>(),
 			ioc.Get<Microsoft.Extensions.Logging.ILoggerFactory>());
 	}
 

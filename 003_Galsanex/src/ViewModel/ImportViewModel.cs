@@ -12,6 +12,7 @@ using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Nito.AsyncEx;
 using System;
+using System.ComponentModel;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
@@ -194,9 +195,9 @@ namespace Galsanex.ViewModel
 				return;
 			}
 
-			// Add mode needs template override permission. When a notification was shown, the
+			// Create mode needs template override permission. When a notification was shown, the
 			// screen closes.
-			if (message.Mode == ImportMode.Add)
+			if (message.Mode == ImportMode.Create)
 			{
 				var notification = await PermissionsAccessNotification.CheckPermissionsAndNotifyIfNecessary(
 					Storage.CurrentUser,
@@ -213,12 +214,12 @@ namespace Galsanex.ViewModel
 			UpdateDisplay(ImportDisplay.Loading);
 
 			// The importer is created on the thread pool the first time it is awaited. The flag is
-			// true for auto imports and for advanced Add imports.
+			// true for auto imports and for advanced Create imports.
 			_importProvider = new AsyncLazy<IImportableSourceProvider>(() => Task.Run(async () =>
 			{
 				var importer = await _importService.GetImporter(message.File,
 					message.AutoImport || (message.Flow == ImportMessage.ImportFlow.Advanced &&
-											message.Mode == ImportMode.Add));
+											message.Mode == ImportMode.Create));
 				return importer;
 			}));
 
@@ -361,7 +362,7 @@ namespace Galsanex.ViewModel
 
 		private bool CanQuickImport()
 		{
-			return Display == ImportDisplay.QuickSelect && ImportMode == ImportMode.Add;
+			return Display == ImportDisplay.QuickSelect && ImportMode == ImportMode.Create;
 		}
 
 		private bool CanSelectSource(ImportableSourceViewModel source)
@@ -419,7 +420,7 @@ namespace Galsanex.ViewModel
 			try
 			{
 				var progressViewModel =
-					new ProgressNotifierViewModel(_importCancellation.Token);
+					new ProgressNotifierViewModel();
 				Progress = progressViewModel;
 
 				UpdateDisplay(ImportDisplay.Progress);
@@ -431,7 +432,7 @@ namespace Galsanex.ViewModel
 				if (provider is null) return;
 
 				var mappedProvider =
-					new MappedImportableSourceProvider(provider, Storage, Logger);
+					new MappedImportableSourceProvider(provider, Storage, new MicrosoftLoggerAdapter(Logger));
 
 				var hasImportableData = false;
 
@@ -452,7 +453,7 @@ namespace Galsanex.ViewModel
 				// auto import also marks the message cancelled before hiding.
 				if (mappedProvider.Sources.Count == 0 || !hasImportableData)
 				{
-					await UserNotification.ShowWarning(StringResources.Import_NoSourcesConfigured);
+					await UserNotification.ShowWarning(StringResources.Import_NoSourcesConfigured, string.Empty);
 
 					if (Message is not null && Message.AutoImport)
 					{
@@ -465,9 +466,9 @@ namespace Galsanex.ViewModel
 				}
 
 				// Use the caller's options when given. Otherwise build defaults from the message
-				// mode, falling back to Add.
+				// mode, falling back to Create.
 				var importOptions = Message?.Options
-									?? new ImportOperationOptions(Message?.Mode ?? ImportMode.Add);
+									?? new ImportOperationOptions(Message?.Mode ?? ImportMode.Create);
 
 				importOptions.Options ??= new ImportOptions();
 
@@ -493,13 +494,13 @@ namespace Galsanex.ViewModel
 
 				switch (ImportMode)
 				{
-					case ImportMode.Add:
+					case ImportMode.Create:
 						importOptions.ParentRecordType = Message?.ParentRecordType;
 						importOptions.Origin = Message?.Origin;
 						break;
 
-					case ImportMode.Replace:
-						// Replace mode always imports flat, with no nesting.
+					case ImportMode.Mapped:
+						// Mapped mode always imports flat, with no nesting.
 						importOptions.Options.Nesting = ImportNesting.None;
 						importOptions.Origin = Message?.Origin;
 						break;
@@ -574,7 +575,7 @@ namespace Galsanex.ViewModel
 						if (operation.HasErrors || operation.HasWarnings)
 						{
 							progress.UpdateStatus(StringResources.Import_VerifyingImport);
-							progress.UpdateProgress();
+							progress.UpdateProgress(global::Mvvm.Core.Progress.Indeterminate);
 
 							// Only leaf sources collect issues. Parents with sub sources have none
 							// of their own.
@@ -655,7 +656,7 @@ namespace Galsanex.ViewModel
 				// one storage transaction.
 				if (importOptions.Behavior is ImportOperationBehavior.Transactional)
 					await Storage.DoInTransaction(
-							async ct => { await DoImport(); },
+							async ct => { await DoImport(); return DorneBex.DataSync.CloudSync.TransactionCompletionBehavior.Commit; },
 							importOptions.CancellationToken ?? CancellationToken.None)
 						;
 				else

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations; using System.ComponentModel; using DataType = Galsanex.Storage.Model.DataType;
 using System.Linq;
 using System.Reactive.Linq;
 using DorneBex.DataSync.IO.Import; using Galsanex.Data.Import;
@@ -82,6 +82,24 @@ public partial class ImportableFieldTraitMapViewModel : ViewModelBase
 
             return ValidationResult.Success;
         }
+    }
+
+    /// <summary>
+    /// A single-source map lists the not-mapped entry first, so the mapping can be cleared; a
+    /// multi-source map lists only the fields.
+    /// </summary>
+    public ImportableFieldTraitMapViewModel(IReadOnlyList<ImportableFieldViewModel> sourceFields, RecordTypeTrait recordTypeTrait)
+    {
+        RecordTypeTrait = recordTypeTrait;
+        var trait = recordTypeTrait.Trait!;
+        TraitName = trait.Name;
+        // The attribute named together with the record type it belongs to.
+        FullTraitName = recordTypeTrait.RecordType is { } recordType ? $"{recordType.Name} - {trait.Name}" : trait.Name;
+        TraitType = trait.DataType.ToString();
+        Required = recordTypeTrait.Required;
+        HelpText = trait.Description;
+        AllowMultipleSources = DoesTraitSupportMultipleSelection(trait, sourceFields);
+        SourceFields = AllowMultipleSources ? sourceFields : sourceFields.Prepend(NotMappedFallbackSingleItem).ToList();
     }
 
     public bool AllowMultipleSources { get; }

@@ -79,7 +79,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
     {
         ImportHost = importViewModel ?? throw new ArgumentNullException(nameof(importViewModel));
         Source = source;
-        Name = Source.Descriptor.DisplayName ?? Source.Descriptor.Name;
+        Name = Source.Descriptor.Name;
         Description = Source.Descriptor.Description;
         Parent = parent;
         IsHidden = source.IsHidden();
@@ -245,7 +245,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
             map.ClearMappings();
             map.SpatialServices = Source.SpatialServices;
 
-            if (ImportHost.ImportMode == ImportMode.ExistingForm)
+            if (ImportHost.ImportMode == ImportMode.Mapped)
             {
                 // map traits according to selection
                 foreach (var traitMap in TraitMaps)
@@ -268,7 +268,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
                         // Confirm the spatial source srid for mapped point traits unless it has already been confirmed
                         if (traitMap.RecordTypeTrait.Trait.DataType == DataType.GeoSpatial
                             && !(map.SpatialServices is not null && shouldAutoImport)
-                            && map.SpatialReferenceConfigurability != SpatialReferenceConfigurability.NotConfigurable)
+                            && map.SpatialReferenceConfigurability != SpatialReferenceConfigurability.None)
                         {
                             Logger.LogInformation("Mapped Geospatial traits detected, but spatial reference is not confirmed");
                             if (await RequestUserDefinedCoordinateSystem(map) != ImportContinuationResult.ContinueImport)
@@ -365,10 +365,10 @@ public partial class ImportableSourceViewModel : ViewModelBase
             // An existing point field needs a CRS prompt only in NewForm mode with AutoImport set.
             // The prompt is also skipped when the CRS is already determined or cannot be
             // configured.
-            if (ImportMode != ImportMode.NewForm
+            if (ImportMode != ImportMode.Create
                 || ImportHost.Message?.AutoImport != true
                 || (map.SpatialServices is not null && sourceCrsDetermined)
-                || map.SpatialReferenceConfigurability == SpatialReferenceConfigurability.NotConfigurable)
+                || map.SpatialReferenceConfigurability == SpatialReferenceConfigurability.None)
             {
                 return ImportContinuationResult.ContinueImport;
             }
@@ -442,9 +442,9 @@ public partial class ImportableSourceViewModel : ViewModelBase
         Logger.LogDebug("Auto mapping {latitudeField} and {longitudeField} to GPS Coordinate trait", selectedLatitude.Name, selectedLongitude.Name);
         map.MapFieldToTrait(new Trait("GPS Coordinate", DataType.GeoSpatial, null, null) { ValueType = 1, ReservedName = "imported_location" }, fields.ToArray());
 
-        // Here the prompt appears only for the PromptOverrideDefaultSourceSrid configurability;
+        // Here the prompt appears only for the UserDefined configurability;
         // other configurable kinds keep the default source SRID.
-        if (!(map.SpatialServices is not null && sourceCrsDetermined) && map.SpatialReferenceConfigurability == SpatialReferenceConfigurability.PromptOverrideDefaultSourceSrid)
+        if (!(map.SpatialServices is not null && sourceCrsDetermined) && map.SpatialReferenceConfigurability == SpatialReferenceConfigurability.UserDefined)
         {
             var continueResult = await RequestUserDefinedCoordinateSystem(map);
             if (continueResult != ImportContinuationResult.ContinueImport)
@@ -668,7 +668,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
                 // The progress modal is disposed when this block ends, so it closes as soon as the
                 // raw read finishes and before projection starts.
                 await using var progress = await ProgressMessage.ShowAsync(StringResources.Import_ReadingGeometryForPreview, isCancellable: true).ConfigureAwait(false);
-                _cachedPreviewRaw = await ImportPreviewGeometryReader.ReadRaw(importSource, Logger, actionProgress: progress).ConfigureAwait(false);
+                _cachedPreviewRaw = await ImportPreviewGeometryReader.ReadRaw(importSource, Logger, progress: progress).ConfigureAwait(false);
             }
 
             // The projection is CPU-bound, so it runs off the UI thread
@@ -868,8 +868,8 @@ public partial class ImportableSourceViewModel : ViewModelBase
 
     public void ExtractImportIssues(ImportMessageCollection messageCollection)
     {
-        var errorMessages = messageCollection.GetErrorsForSource(Source.Descriptor).ToList();
-        var messageMessages = messageCollection.GetWarningsForSource(Source.Descriptor).ToList();
+        var errorMessages = messageCollection.GetErrorsForSource(Source.Descriptor.Id).ToList();
+        var messageMessages = messageCollection.GetWarningsForSource(Source.Descriptor.Id).ToList();
         // Messages with no record are issues for the source as a whole and are grouped into one
         // entry.
         var sourceErrorMessages = errorMessages.Where(e => e.Identifier.Record == null).ToList();
@@ -929,7 +929,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
             }
 
             // In ExistingForm mode a plain source with no form yet asks for one while loading.
-            if (ImportHost.ImportMode == ImportMode.ExistingForm && !HasSubSources && MappedRecordType is null)
+            if (ImportHost.ImportMode == ImportMode.Mapped && !HasSubSources && MappedRecordType is null)
             {
                 await ChooseForm().ConfigureAwait(false);
             }
@@ -950,7 +950,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
 
     private async Task<IReadOnlyList<RecordType>> FindSelectableRecordTypes()
     {
-        var filter = new ImportableRecordTypeFilter((IDataStorage)ImportHost.Storage, ImportHost.Logger);
+        var filter = new ImportableRecordTypeFilter((IDataStorage)ImportHost.Storage, new MicrosoftLoggerAdapter(ImportHost.Logger));
         var selectable = await filter.FindSelectableRecordTypesForImport(Source, ImportHost.Message?.ParentRecordType, ImportHost.Message?.Origin?.RecordType).ConfigureAwait(false);
         return selectable;
     }
@@ -1005,6 +1005,29 @@ public partial class ImportableSourceViewModel : ViewModelBase
             ImportHost.Logger.LogError(ex, "Choosing a record type for import failed");
             await UserNotification.ShowError(StringResources.Import_RecordTypesNotDetermined, string.Empty);
         }
+    }
+
+    /// <summary>
+    /// Maps this source into <paramref name="recordType"/>: its attributes become the targets that
+    /// the source fields are mapped to.
+    /// </summary>
+    private async Task ConfigureImportForForm(RecordType recordType)
+    {
+        _traits = (await ImportHost.Storage.GetRecordTypeTraits(recordType.Id).ConfigureAwait(false)).ToList();
+        MappedRecordType = recordType;
+        await UpdateTraitMaps().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Whether the attribute links to the record type of the import's origin record, so the origin
+    /// can be offered as the record every imported record links to.
+    /// </summary>
+    private Task<bool> IsOriginRelationshipTrait(RecordTypeTrait trait)
+    {
+        var origin = ImportHost.Message?.Origin;
+        return Task.FromResult(origin is not null
+                               && trait.Trait?.DataType == DataType.Link
+                               && trait.RelatedRecordTypeId == origin.RecordTypeId);
     }
 
     private async Task UpdateTraitMaps()
@@ -1083,8 +1106,8 @@ public partial class ImportableSourceViewModel : ViewModelBase
                 .CombineLatest(MappedRecordTypeObservable,
                 (mode, form) => mode switch
                 {
-                    ImportMode.NewForm => string.IsNullOrEmpty(_styleMetadata?.Color) ? DefaultColor : _styleMetadata.Color,
-                    ImportMode.ExistingForm => string.IsNullOrEmpty(form?.Color) ? DefaultColor : form.Color,
+                    ImportMode.Create => string.IsNullOrEmpty(_styleMetadata?.Color) ? DefaultColor : _styleMetadata.Color,
+                    ImportMode.Mapped => string.IsNullOrEmpty(form?.Color) ? DefaultColor : form.Color,
                     _ => DefaultColor
                 })
                 .AsReadOnlyObservableProperty(this, nameof(Color))
@@ -1094,8 +1117,8 @@ public partial class ImportableSourceViewModel : ViewModelBase
                 .CombineLatest(MappedRecordTypeObservable,
                 (mode, form) => mode switch
                 {
-                    ImportMode.NewForm => _styleMetadata?.Icon is not null ? (AppIcon)_styleMetadata.Icon : default,
-                    ImportMode.ExistingForm => form?.Icon is not null ? (AppIcon)form.Icon : default,
+                    ImportMode.Create => _styleMetadata?.Icon is not null ? (AppIcon)_styleMetadata.Icon : default,
+                    ImportMode.Mapped => form?.Icon is not null ? (AppIcon)form.Icon : default,
                     _ => default,
                 })
                 .AsReadOnlyObservableProperty(this, nameof(Icon))
@@ -1181,7 +1204,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
 
                         return mode switch
                         {
-                            ImportMode.NewForm => true,
+                            ImportMode.Create => true,
                             _ => HasSubSources ? aSubSourceCanImport : form is not null && !hasMappingError
                         };
                     })

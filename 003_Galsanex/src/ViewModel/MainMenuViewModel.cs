@@ -397,7 +397,7 @@ public class MainMenuViewModel : ViewModelBase
                     NotificationAction.ForAction(
                         () => ShowScreen(matchingEntry).SafeFireAndForget(),
                         StringResources.NavigateBack,
-                        isDefault: true
+                        isDefaultAction: true
                     ),
                     NotificationAction.NoOp(StringResources.Cancel)
                 );
@@ -435,7 +435,7 @@ public class MainMenuViewModel : ViewModelBase
 
     private void CleanMainViewContext()
     {
-        ViewContextHub.CleanViewContext(this, ViewContext.CleanOnMain).SafeFireAndForget();
+        ViewContextHub.CleanViewContext(this, ViewContext.CleanOnMain);
     }
     
     /// <summary>

@@ -13,7 +13,7 @@ using DorneBex.DataSync; using Galsanex.Storage;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Query;
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
-using GARRINIX.Devices;
+using GARRINIX; using GARRINIX.Devices;
 using GARRINIX.Geometry;
 using DorneBex.Licensing.Model;
 using Galsanex.Subscription;
@@ -620,7 +620,7 @@ namespace Galsanex.ViewModel
                 {
                     foreach (var item in Menu)
                     {
-                        if (!Equals(item, SelectedMenuItem) || item.Key == MenuItems.Header)
+                        if (!Equals(item, SelectedMenuItem) || item.Key == MenuItems.Account)
                             item.IsSelected = false;
                     }
                 }
@@ -825,7 +825,7 @@ namespace Galsanex.ViewModel
 
             await busy.Hide().ConfigureAwait(false);
 
-            var item = new RecordTypeSelectorMessage(forms.ToList()) { AllowTemplateEditing = true };
+            var item = new RecordTypeSelectorMessage(forms.ToList(), isAddingRelationship: false) { AllowTemplateEditing = true };
             // Choosing a type opens the record editor, and closing the editor reopens the selector
             // so records can be added one after another. Cancelling clears the selection only when
             // the New item is the one selected.
@@ -957,7 +957,7 @@ namespace Galsanex.ViewModel
         {
             // Close main view-context sessions if there are no messages on the top of the stack.
             if (ViewHost.ViewStackCount <= 1 || ViewHost.ViewStackCount <= 2 && ViewHost.CurrentScreen is HomeScreenMessage)
-                await ViewContextHub.CleanViewContext(this, ViewContext.CleanOnMain);
+                ViewContextHub.CleanViewContext(this, ViewContext.CleanOnMain);
         }
 
         private void ShowMainMenu()
@@ -1121,7 +1121,7 @@ namespace Galsanex.ViewModel
                 return;
 
             // The new host is stored through the wrapper, which other consumers share.
-            ViewHost = new ViewHost(_viewFactory, viewPresenter, _viewModelLocator, _loggerFactory.CreateLogger<ViewHost>(), true);
+            ViewHost = new ViewHost(_viewFactory, viewPresenter, _viewModelLocator, new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<ViewHost>()), _application);
             ViewHost.ScreenChanged += WhenScreenChanges;
             ViewHost.InvalidateTitle += OnInvalidateTitle;
             ViewHost.NavigateBackCommand.CanExecuteChanged += OnNavigateBackCanExecuteChanged;

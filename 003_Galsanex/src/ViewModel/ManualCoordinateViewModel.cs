@@ -367,7 +367,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
     private double GetSourceElevationMeters(Point3D center)
     {
         // If the project's vertical datum is ellipsoidal, use the ellipsoidal height from the GNSS position
-        if (((IDataStorage)_storage)?.ProjectVerticalDatum == VerticalDatum.Ellipsoid &&
+        if (_storage?.ProjectVerticalDatum == VerticalDatum.Ellipsoid &&
             center is GnssPosition gnssPosition &&
             gnssPosition.EllipsoidalHeight is double ellipsoidalHeight &&
             !double.IsNaN(ellipsoidalHeight))

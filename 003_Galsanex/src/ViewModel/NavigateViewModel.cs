@@ -69,7 +69,7 @@ public class NavigateViewModel : ScreenViewModel<NavigateMessage>
         ILocations locations,
         IApplication app, ILoggerFactory loggerFactory,
         IMapLayerService layerService, IProjectStorage storage, IToastService toastService)
-        : base(loggerFactory)
+        : base(loggerFactory.CreateLogger<NavigateViewModel>())
     {
         Compass = compass;
         Locations = locations;
@@ -333,7 +333,7 @@ public class NavigateViewModel : ScreenViewModel<NavigateMessage>
 
     public bool ShowElevationChange =>
         TargetLocation.CurrentLocation?.Z is not (0 or double.NaN) and not null ||
-        NavigateGeometry?.GetClosestPoint() is Point3D { Z: not (0 or double.NaN) and not null };
+        NavigateGeometry?.GetClosestPoint() is Point3D { Z: not (0 or double.NaN) };
 
     public static double AverageAngleDegrees(params double[] angles)
     {
@@ -365,13 +365,13 @@ public class NavigateViewModel : ScreenViewModel<NavigateMessage>
         double sinSum = 0d, cosSum = 0d;
         foreach (var angle in angles)
         {
-            sinSum += Math.Sin(angle.ToRadians());
-            cosSum += Math.Cos(angle.ToRadians());
+            sinSum += Math.Sin(MathExtensions.ToRadians(angle));
+            cosSum += Math.Cos(MathExtensions.ToRadians(angle));
         }
 
         // Atan only covers -90 to 90 degrees, so the quadrant is restored from the signs of the
         // sums. With cosSum at zero the division gives an infinity, and Atan of that is ±90.
-        var avgAngle = Math.Atan(sinSum / cosSum).ToDegrees();
+        var avgAngle = MathExtensions.ToDegrees(Math.Atan(sinSum / cosSum));
         if (cosSum < 0)
         {
             avgAngle += 180;
@@ -492,7 +492,7 @@ public class NavigateViewModel : ScreenViewModel<NavigateMessage>
             {
                 // The view context is cleaned in finally, so it is released even if an earlier
                 // dispose step throws.
-                ViewContextHub.CleanViewContext(this, _viewContext).SafeFireAndForget(Logger);
+                ViewContextHub.CleanViewContext(this, _viewContext);
             }
         }
         else
@@ -1240,12 +1240,12 @@ public class NavigateViewModel : ScreenViewModel<NavigateMessage>
                 // point.
                 ourClosestPointAhead = new GnssPosition(ourClosestPointAhead)
                 {
-                    Accuracy = new GnssPositionAccuracy(),
+                    Accuracy = new GnssPositionAccuracy(null, null, null),
                     TimeStamp = DateTime.UtcNow,
                 };
             }
 
-            ourClosestPointAhead.Accuracy = new GnssPositionAccuracy
+            ourClosestPointAhead.Accuracy = new GnssPositionAccuracy(null, null, null)
             {
                 EstimatedHorizontalError = destinationError
             };
@@ -1259,7 +1259,7 @@ public class NavigateViewModel : ScreenViewModel<NavigateMessage>
 
         // Arrival needs both the combined error budget and the hard 3 m cap, so a very poor fix
         // cannot widen the arrival circle past MaximumDestinationErrorMeters.
-        if (distanceAway != default && distanceAway.Value.Meters < ourError
+        if (distanceAway != null && distanceAway.Value.Meters < ourError
             && distanceAway.Value.Meters < MaximumDestinationErrorMeters)
         {
             ShowArrived = true;

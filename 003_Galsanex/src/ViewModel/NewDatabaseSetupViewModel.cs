@@ -198,7 +198,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             }
 
             var role = _storageManager.ActiveStorage.CurrentUser?.Role;
-            _isAdminOrOwner = role == DorneBex.DataSync.Role.Owner || role == DorneBex.DataSync.Role.Admin;
+            _isAdminOrOwner = role == Role.Owner || role == Role.Admin;
 
             var info = Message.ProjectToEdit;
             IsMasterTemplate = info.IsMasterTemplate;
@@ -347,7 +347,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
     {
         // Mirrors GetValidationError in part: a name and errors from the ProjectName attribute. A
         // template is needed only when creating a project that is not empty.
-        if (string.IsNullOrEmpty(DatabaseName) || GetErrors(nameof(DatabaseName)).Any())
+        if (string.IsNullOrEmpty(DatabaseName) || PropertyHasErrors(nameof(DatabaseName)))
         {
             return false;
         }
@@ -393,7 +393,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
         // Trimmed before the uniqueness check and the save, so "Site A " and "Site A" count as the
         // same name.
         DatabaseName = DatabaseName.Trim();
-        var projectsOnDir = await _projectRegistry.GetAvailableProjectsStorageInfo();
+        var projectsOnDir = await _projectRegistry.GetAvailableProjectsStorageInfo(true);
 
         // Names are compared case-insensitively, and the project being edited is left out so it
         // does not clash with its own name. A clash warns, but Continue still saves.
@@ -542,12 +542,11 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             template = template with
             {
                 // Update the icon and color
-            };
-
-            template.TemplateInfo = template.TemplateInfo with
-            {
-                Color = projectToEdit.Color,
-                Icon = (int)SelectedIcon.Icon,
+                TemplateInfo = template.TemplateInfo with
+                {
+                    Color = projectToEdit.Color,
+                    Icon = (int)SelectedIcon.Icon,
+                }
             };
 
             try
@@ -589,10 +588,12 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             // Keeps the template's stored name in step with the renamed project.
             if (template != null && template.Name != renamed.Name)
             {
-                template = template with { };
-                template.TemplateInfo = template.TemplateInfo with
+                template = template with
                 {
-                    Name = renamed.Name
+                    TemplateInfo = template.TemplateInfo with
+                    {
+                        Name = renamed.Name
+                    }
                 };
 
                 await Storage.SaveProjectTemplateInfo(template).ConfigureAwait(false);
@@ -784,7 +785,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
         {
             progress?.UpdateStatus(string.Format(StringResources.VerticalDatum_DownloadingGeoidFormat, modelName));
             var geoidProgress = progress != null
-                ? new Progress<int>(pct => progress.UpdateProgress(DorneBex.Mvvm.Progress.FromPercentage(pct)))
+                ? new Progress<int>(pct => progress.UpdateProgress(Mvvm.Core.Progress.FromPercentage(pct)))
                 : null;
             var info = await _geoidLibrary.EnsureModelDownloadedAsync(modelName, geoidProgress);
             if (info == null)
@@ -828,7 +829,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             {
                 _logger.LogDebug("Setting project srid to {0}",
                     CoordinateSystemSelector.SelectedCoordinateSystemOption.Srid);
-                template.Srid = CoordinateSystemSelector.SelectedCoordinateSystemOption.Srid;
+                template.Srid = (int)CoordinateSystemSelector.SelectedCoordinateSystemOption.Srid;
             }
 
             _logger.LogDebug("Setting project vertical datum to {0}", VerticalDatumSelector.SelectedDatum);
@@ -867,8 +868,8 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
                 var mtTemplate = new ProjectTemplate(
                     template.TemplateInfo,
                     new System.Collections.Generic.List<RecordType>(),
-                    new System.Collections.Generic.List<DorneBex.DataSync.Model.Trait>(),
-                    new System.Collections.Generic.List<DorneBex.DataSync.Model.RecordTypeTrait>());
+                    new System.Collections.Generic.List<Trait>(),
+                    new System.Collections.Generic.List<RecordTypeTrait>());
                 mtTemplate.Srid = template.Srid;
                 mtTemplate.VerticalDatum = template.VerticalDatum;
                 mtTemplate.GeoidModel = template.GeoidModel;
@@ -960,17 +961,17 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             if (SelectedTemplate.Type == TemplateType.File)
             {
                 _logger.LogInformation($"Ensuring {template.TemplateInfo.Name} is a valid file based template");
-                await template.ValidateTemplate(_logger);
+                await template.ValidateTemplate(_logger.ToDebugLogger());
             }
 
             if (SelectedIcon != null)
             {
-                template.TemplateInfo.Icon = (int)SelectedIcon.Icon;
+                template.TemplateInfo = template.TemplateInfo with { Icon = (int)SelectedIcon.Icon };
             }
 
             if (SelectedColor?.Color != null)
             {
-                template.TemplateInfo.Color = SelectedColor.Color;
+                template.TemplateInfo = template.TemplateInfo with { Color = SelectedColor.Color };
             }
 
             _logger.LogInformation($"Using seed template {template.TemplateInfo.Name}");
@@ -1086,7 +1087,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             return;
         }
 
-        var subscriptions = await _accountManager.GetSubscriptionsForUser(account, TargetProduct.Galsanex);
+        var subscriptions = await _accountManager.GetSubscriptionsByUserAccountAsync(account.UserAccountId);
 
         // A cloud project whose only subscription is the one it already uses has nothing to switch
         // to, so the user is warned. An empty subscription list also triggers this warning.
@@ -1342,7 +1343,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             {
                 // Setting a project type runs its item's command, which calls LocalSelected or
                 // CloudSelected. This applies both to a user's choice and to a value set in code.
-                _selectedProjectType?.SelectCommand.ExecuteAsync(_selectedProjectType).SafeFireAndForget(Logger);
+                _selectedProjectType?.SelectCommand.Execute(_selectedProjectType);
             }
         }
     }

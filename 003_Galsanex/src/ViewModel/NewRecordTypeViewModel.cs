@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Workspaces;
+using Galsanex.Models;
 
 namespace Galsanex.ViewModel;
 
@@ -246,8 +247,8 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
 
         // New forms start with icon and colour style properties; an edit replaces them with those
         // derived from the form's existing traits.
-        var styleProps = global::DorneBex.DataSync.Model.MetaData.StyleProperties.Icon
-                         | global::DorneBex.DataSync.Model.MetaData.StyleProperties.Color;
+        var styleProps = StyleProperties.Icon
+                         | StyleProperties.Color;
 
         if (IsEdit)
         {
@@ -269,10 +270,10 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
             FormColor = Message.RecordTypeToEdit.Color;
             IsSubSectionForm = Message.RecordTypeToEdit.IsSubsection;
             ParentTypeName = FormName;
-            // A stored layout of null is read as Grid, which matches the default that
+            // A stored layout of null is read as Default, which matches the default that
             // CommitFormChanges does not write back.
             SelectedLayout = (RecordTypeLayout)(Message.RecordTypeToEdit.MetaData?.Layout ??
-                                                (int)RecordTypeLayout.Grid);
+                                                (int)RecordTypeLayout.Default);
             IsTaskForm = Message.RecordTypeToEdit.IsTask;
             IconNumber = Message.RecordTypeToEdit.Icon;
 
@@ -298,11 +299,11 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
             // Defaults are set first and then overwritten in order by the group parent and then
             // the subsection parent, so the subsection parent wins where both exist.
             FormColor = "#3F51B5";
-            IconNumber = (int)KnownIcon.File;
+            IconNumber = (int)AppIcon.File;
             if (Parent != null)
             {
                 FormColor = Parent.Color;
-                SelectedLayout = (RecordTypeLayout)(Parent.MetaData?.Layout ?? (int)RecordTypeLayout.Grid);
+                SelectedLayout = (RecordTypeLayout)(Parent.MetaData?.Layout ?? (int)RecordTypeLayout.Default);
                 IsTaskForm = Parent.IsTask;
                 IsSubSectionForm = Parent.IsSubsection;
                 IconNumber = Parent.Icon;
@@ -313,7 +314,7 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
                 IsSubSectionForm = true;
                 FormColor = Message.SubSectionParent.Color;
                 SelectedLayout = (RecordTypeLayout)(Message.SubSectionParent.MetaData?.Layout ??
-                                                    (int)RecordTypeLayout.Grid);
+                                                    (int)RecordTypeLayout.Default);
                 IsTaskForm = Message.SubSectionParent.IsTask;
                 IconNumber = Message.SubSectionParent.Icon;
             }
@@ -347,7 +348,7 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
 
     private async Task SelectOk()
     {
-        await DeferAsync(async _ =>
+        await Task.Run(async () =>
         {
             var asyncOperation = await ProgressMessage.ShowAsync().ConfigureAwait(false);
             await using (asyncOperation)
@@ -416,10 +417,10 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
         // anyway.
         recordType.Name = FormName ?? recordType.Name;
 
-        // Layout metadata is written only when it departs from Grid or was already stored, so a
-        // new form left on Grid keeps MetaData null and later steps can tell untouched records
+        // Layout metadata is written only when it departs from Default or was already stored, so a
+        // new form left on Default keeps MetaData null and later steps can tell untouched records
         // apart.
-        if (SelectedLayout != RecordTypeLayout.Grid || recordType.MetaData?.Layout != null)
+        if (SelectedLayout != RecordTypeLayout.Default || recordType.MetaData?.Layout != null)
             recordType.MetaData = (recordType.MetaData ?? new RecordTypeMetaData())
                 with
                 { Layout = (int)SelectedLayout };

@@ -359,7 +359,7 @@ public partial class NewRelationshipViewModel : ScreenViewModel<NewRelationshipM
         var targetList = rootRecordTypes.ToList();
         targetList.Add(NewRecordTypeRecordType);
 
-        var rtMsg = new RecordTypeSelectorMessage(targetList)
+        var rtMsg = new RecordTypeSelectorMessage(targetList, true)
         {
             AllowGenericFormSelection = true,
             AllowTemplateEditing = false,
@@ -379,7 +379,7 @@ public partial class NewRelationshipViewModel : ScreenViewModel<NewRelationshipM
     /// added to the selector list.
     /// </summary>
     public RecordType? NewRecordTypeRecordType => _newRecordTypeRecordType ??=
-        new(StringResources.NewRecordType, AppIcon.PlusSolid, "#757575", string.Empty)
+        new(StringResources.NewRecordType, (int)AppIcon.PlusSolid, "#757575", string.Empty)
         {
             Description = StringResources.NewRelationship_NewRecordTypeDescription,
         };
@@ -618,6 +618,29 @@ public partial class NewRelationshipViewModel : ScreenViewModel<NewRelationshipM
         Message!.RelationshipFieldResult = relationshipObj;
 
         TrackCreateEvent();
+    }
+
+    /// <summary>
+    /// Adds to the left record type the related table tab (a link trait of value type 3, named
+    /// after the right record type in plural) that lists the right record type's records.
+    /// </summary>
+    private async Task<RecordTypeTrait> CreateRelatedTableTabTrait()
+    {
+        var tabTrait = new Trait(RightRecordType!.Name.Pluralize(), DataType.Link, null, null, null)
+        {
+            Description = RightRecordType.Description,
+            RelatedRecordTypeId = RightRecordType.Id,
+            ValueType = 3
+        };
+
+        var tabField = new RecordTypeTrait(LeftRecordType!, tabTrait, null, null)
+        {
+            RelatedRecordTypeId = RightRecordType.SubsectionParentId == LeftRecordType!.Id ? RightRecordType.Id : null
+        };
+        await new NewTraitSetupViewModel(DataType.Link, RightRecordType.Name, 3, false).Save(tabField, Storage, true);
+        Logger.LogDebug("Created new related table tab trait");
+
+        return tabField;
     }
 
     private void TrackCreateEvent()

@@ -135,7 +135,7 @@ namespace Galsanex.ViewModel
                     // Reference comparison against the placeholder instance created above.
                     if (recordType == relatedTableOption)
                     {
-                        await args.HandleAsync(ShowCreateNewRelatedRecordType).ConfigureAwait(false);
+                        await args.HandleAsync(() => ShowCreateNewRelatedRecordType().AsTask()).ConfigureAwait(false);
                     }
                     else
                     {
@@ -169,7 +169,7 @@ namespace Galsanex.ViewModel
                 Message!.IsSubsectionANewRecordType = true;
                 await e.HandleAsync(async () =>
                 {
-                    await AddRelatedTableRelationship(msg.ResultRecordType);
+                    await AddRelatedTableTrait(msg.ResultRecordType);
                 });
             }
         }
@@ -275,7 +275,7 @@ namespace Galsanex.ViewModel
 
         private async Task AddSubsectionBasedOnExistingRecordType(RecordType existing)
         {
-            var recordTypeCopy = await existing.CopySubsectionForm(Storage, Logger, Analytics, false,
+            var recordTypeCopy = await Galsanex.Storage.Model.RecordTypeExtensions.CopySubsectionForm(existing, Storage, Logger, Analytics, false,
                 f => f with { GroupParentId = null, Description = RecordType!.Name + " " + f.Name }).ConfigureAwait(false);
 
             Logger.LogDebug("Creating subsection based on existing type");
@@ -344,7 +344,7 @@ namespace Galsanex.ViewModel
                 RelatedRecordTypeId = subsectionRecordType.Id,
                 ValueType = 2
             };
-            var newSubsectionTrait = await subsectionRecordType.CreateSubsectionRecordTypeTrait(trait, RecordType, Storage, Logger, true).ConfigureAwait(false);
+            var newSubsectionTrait = await subsectionRecordType.CreateSubsectionFormTrait(trait, RecordType, Storage, Logger, true).ConfigureAwait(false);
             // The message field holds only the field created on this record type, not the copies
             // made on child types.
             Message!.NewSubsectionField = newSubsectionTrait;
@@ -356,8 +356,8 @@ namespace Galsanex.ViewModel
                 Logger.LogDebug("Creating subsection on all child record types");
                 foreach (var childForm in childForms)
                 {
-                    var subsectionCopy = await subsectionRecordType.CopySubsectionForm(Storage, Logger, Analytics, true, f => f with { Description = childForm.Name + " " + subsectionRecordType.Name }).ConfigureAwait(false);
-                    await subsectionCopy.CreateSubsectionRecordTypeTrait(trait, childForm, Storage, Logger, false).ConfigureAwait(false);
+                    var subsectionCopy = await Galsanex.Storage.Model.RecordTypeExtensions.CopySubsectionForm(subsectionRecordType, Storage, Logger, Analytics, true, f => f with { Description = childForm.Name + " " + subsectionRecordType.Name }).ConfigureAwait(false);
+                    await subsectionCopy.CreateSubsectionFormTrait(trait, childForm, Storage, Logger, false).ConfigureAwait(false);
                 }
             }
 

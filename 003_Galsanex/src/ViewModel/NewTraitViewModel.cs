@@ -507,7 +507,7 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
       {
         Description = Galsanex.Properties.StringResources.FieldType_GeoPointDescription
       },
-      TraitValueTypes.GeoSpatialValueTypes.Distance => new NewTraitSetupViewModel(
+      TraitValueTypes.GeoSpatialValueTypes.Line => new NewTraitSetupViewModel(
         DataType.GeoSpatial, arg.ToDisplayTypeName(), (int)arg, false,
         TraitDataTypeFilters.GeoSpatial, TraitDataTypeFilters.Standard)
       {
@@ -530,7 +530,7 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
 
   private NewTraitSetupViewModel? CreateValueType(TraitValueTypes.AttachmentValueTypes arg)
   {
-    if (arg == TraitValueTypes.AttachmentValueTypes.SingleAttachment)
+    if (arg == TraitValueTypes.AttachmentValueTypes.Attachments)
     {
       return new NewTraitSetupViewModel(DataType.Attachment, arg.ToDisplayTypeName(), (int)arg, false,
         TraitDataTypeFilters.Advanced, TraitDataTypeFilters.Standard)
@@ -546,23 +546,19 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
   {
     switch (arg)
     {
-      case TraitValueTypes.LinkValueTypes.Relationship:
+      case TraitValueTypes.LinkValueTypes.Default:
         return new NewTraitSetupViewModel(DataType.Link, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Advanced)
         {
           Description = Galsanex.Properties.StringResources.FieldType_RelationshipDescription
         };
 
-      case TraitValueTypes.LinkValueTypes.RelationshipList:
+      case TraitValueTypes.LinkValueTypes.List:
         return new NewTraitSetupViewModel(DataType.Link, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Advanced)
         {
           Description = Galsanex.Properties.StringResources.FieldType_RelationshipListDescription
         };
-
-      case TraitValueTypes.LinkValueTypes.ButtonControl:
-      case TraitValueTypes.LinkValueTypes.ButtonControlList:
-        return null; // Not supported yet
 
       default:
         Logger.LogError($"Unsupported value type {arg}");
@@ -574,10 +570,6 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
   {
     switch (arg)
     {
-      case TraitValueTypes.LogicValueTypes.ImageScan:
-      case TraitValueTypes.LogicValueTypes.RecordId:
-        return null; // Not supported yet
-
       default:
         Logger.LogError($"Unsupported value type {arg}");
         return null;
@@ -594,18 +586,17 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
         {
           Description = Galsanex.Properties.StringResources.FieldType_DateDescription
         };
-      case TraitValueTypes.DateTimeValueTypes.DateTime:
+      case TraitValueTypes.DateTimeValueTypes.DateAndTime:
         return new NewTraitSetupViewModel(DataType.DateTime, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Date)
         {
           Description = Galsanex.Properties.StringResources.FieldType_DateTimeDescription
         };
 
-      case TraitValueTypes.DateTimeValueTypes.Time:
-      case TraitValueTypes.DateTimeValueTypes.TimeOfDay:
-      case TraitValueTypes.DateTimeValueTypes.WeekOfYear:
-      case TraitValueTypes.DateTimeValueTypes.DateOfYear:
-      case TraitValueTypes.DateTimeValueTypes.TimeDurationSpan:
+      case TraitValueTypes.DateTimeValueTypes.DateRange:
+      case TraitValueTypes.DateTimeValueTypes.Timespan:
+      case TraitValueTypes.DateTimeValueTypes.Stopwatch:
+      case TraitValueTypes.DateTimeValueTypes.Alarm:
         return null; // Not supported yet
 
       default:
@@ -616,7 +607,7 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
 
   private NewTraitSetupViewModel? CreateValueType(TraitValueTypes.BoolValueTypes arg)
   {
-    if (arg == TraitValueTypes.BoolValueTypes.Toggle)
+    if (arg == TraitValueTypes.BoolValueTypes.Default)
     {
       return new NewTraitSetupViewModel(DataType.Bool, arg.ToDisplayTypeName(), (int)arg, true,
         TraitDataTypeFilters.Standard)
@@ -633,13 +624,13 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
   {
     switch (arg)
     {
-      case TraitValueTypes.DecimalValueTypes.SingleDecimal:
+      case TraitValueTypes.DecimalValueTypes.Default:
         return new NewTraitSetupViewModel(DataType.Decimal, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Numeric, TraitDataTypeFilters.Standard)
         {
           Description = Galsanex.Properties.StringResources.FieldType_DecimalDescription
         };
-      case TraitValueTypes.DecimalValueTypes.MultiDecimal:
+      case TraitValueTypes.DecimalValueTypes.List:
         return new NewTraitSetupViewModel(DataType.Decimal, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Numeric)
         {
@@ -656,13 +647,13 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
   {
     switch (arg)
     {
-      case TraitValueTypes.NumberValueTypes.SingleInteger:
+      case TraitValueTypes.NumberValueTypes.Default:
         return new NewTraitSetupViewModel(DataType.Number, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Numeric)
         {
           Description = Galsanex.Properties.StringResources.FieldType_IntegerDescription
         };
-      case TraitValueTypes.NumberValueTypes.MultiInteger:
+      case TraitValueTypes.NumberValueTypes.List:
         return new NewTraitSetupViewModel(DataType.Number, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Numeric)
         {
@@ -676,7 +667,7 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
         };
 
       case TraitValueTypes.NumberValueTypes.Rating:
-      case TraitValueTypes.NumberValueTypes.Progress:
+      case TraitValueTypes.NumberValueTypes.Slider:
         return null; // Not supported yet
 
       default:
@@ -689,13 +680,13 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
   {
     switch (arg)
     {
-      case TraitValueTypes.StringValueTypes.SingleText:
+      case TraitValueTypes.StringValueTypes.Default:
         return new NewTraitSetupViewModel(DataType.String, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Text, TraitDataTypeFilters.Standard)
         {
           Description = Galsanex.Properties.StringResources.FieldType_TextDescription
         };
-      case TraitValueTypes.StringValueTypes.MultiText:
+      case TraitValueTypes.StringValueTypes.MultilineText:
         return new NewTraitSetupViewModel(DataType.String, arg.ToDisplayTypeName(), (int)arg, false,
           TraitDataTypeFilters.Advanced)
         {
@@ -707,25 +698,25 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
         {
           Description = Galsanex.Properties.StringResources.FieldType_PickListDescription
         };
-      case TraitValueTypes.StringValueTypes.UuidKey:
+      case TraitValueTypes.StringValueTypes.ReadonlyText:
         return new NewTraitSetupViewModel(DataType.String, arg.ToDisplayTypeName(), (int)arg, false,
           TraitDataTypeFilters.Text)
         {
           Description = Galsanex.Properties.StringResources.FieldType_MemoDescription
         };
-      case TraitValueTypes.StringValueTypes.SelectListControl:
+      case TraitValueTypes.StringValueTypes.SelectList:
         return new NewTraitSetupViewModel(DataType.String, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Text, TraitDataTypeFilters.Standard)
         {
           Description = Galsanex.Properties.StringResources.FieldType_SelectListDescription
         };
-      case TraitValueTypes.StringValueTypes.CheckListControl:
+      case TraitValueTypes.StringValueTypes.Checkboxes:
         // No filter tags are given, so this type only appears under the All filter.
         return new NewTraitSetupViewModel(DataType.String, arg.ToDisplayTypeName(), (int)arg, true)
         {
           Description = Galsanex.Properties.StringResources.FieldType_CheckListDescription
         };
-      case TraitValueTypes.StringValueTypes.NumericKeypad:
+      case TraitValueTypes.StringValueTypes.NumericText:
         return new NewTraitSetupViewModel(DataType.String, arg.ToDisplayTypeName(), (int)arg, true,
           TraitDataTypeFilters.Numeric, TraitDataTypeFilters.Text, TraitDataTypeFilters.Advanced)
         {
@@ -733,9 +724,6 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
         };
 
       case TraitValueTypes.StringValueTypes.Url:
-      case TraitValueTypes.StringValueTypes.Email:
-      case TraitValueTypes.StringValueTypes.Telephone:
-      case TraitValueTypes.StringValueTypes.Color:
         return null; // Not supported yet
 
       default:

@@ -16,7 +16,7 @@ namespace Galsanex.ViewModel
         /// <summary>
         /// Create a new no selection trait
         /// </summary>
-        public NoSelectionTrait(EditRecordViewModel parent) : base()
+        public NoSelectionTrait(EditRecordViewModel parent) : base(default(Action<MenuItem>), string.Empty)
         {
             // Parent has to be assigned first, because the logger override and the data editor
             // created below both go through it.

@@ -2,6 +2,7 @@ using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messa
 using Galsanex.Properties;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 using MutableBoolTraitData = Galsanex.Storage.Model.Mutable.MutableBoolTraitData;
+using System.Windows.Input;
 
 namespace Galsanex.ViewModel;
 

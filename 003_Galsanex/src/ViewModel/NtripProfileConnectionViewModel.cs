@@ -188,8 +188,8 @@ public class NtripProfileConnectionViewModel : ViewModelBase
             var fixQuality = Receiver.FixQuality;
             StatusText = fixQuality switch
             {
-                FixQuality.RTK => Resources.RTKFix,
-                FixQuality.RTKFloat => Resources.RTKFloat,
+                FixQuality.RTK => StringResources.Map_AccuracyRtk,
+                FixQuality.RTKFloat => StringResources.Map_AccuracyRtkFloat,
                 _ => StringResources.NtripProfile_CorrectionsApplied
             };
         }

@@ -1,6 +1,8 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using Galsanex.Properties;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.ViewModel;
 
@@ -183,7 +185,7 @@ public abstract class NumericMetaDataBase : EditControlViewModel {
 
             // Date and time fields store whole numbers, so a limit such as 2.5 is rejected for
             // them.
-            var mustBeInt = RecordTypeTrait.Trait.DataType == DataType.DateTime || RecordTypeTrait.Trait.DataType == DataType.String && RecordTypeTrait.Trait.ValueType == ValueType.DateTime;
+            var mustBeInt = RecordTypeTrait.Trait.DataType == DataType.DateTime || RecordTypeTrait.Trait.DataType == DataType.String && RecordTypeTrait.Trait.ValueType == (int)DateTimeValueTypes.DateAndTime;
             if (validationError == null && mustBeInt) {
                 if (Math.Abs(Value.Value % 1) > double.Epsilon) {
                     validationError = StringResources.NumericMetaData_MustBeInteger;

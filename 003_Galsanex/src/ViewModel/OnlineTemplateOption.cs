@@ -3,6 +3,8 @@ using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Xml.Serialization;
+using Galsanex.Model;
+using Galsanex.Properties;
 
 namespace Galsanex.ViewModel;
 

@@ -15,7 +15,7 @@ public class PredefinedTemplate : TemplateOption
 	public PredefinedTemplate(ProjectTemplate template) : base(template.TemplateInfo.Name, (AppIcon)template.TemplateInfo.Icon, TemplateType.Predefined)
 	{
 		_template = template;
-		SetRootForms(template.RecordTypes);
+		SetRootForms(template.Forms);
 		Description = template.TemplateInfo.Description;
 		// Falls back to the default colour when the sample template has none.
 		Color = template.TemplateInfo.Color ?? DefaultColor;

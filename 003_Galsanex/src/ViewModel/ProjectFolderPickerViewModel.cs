@@ -263,7 +263,7 @@ public class ProjectFolderPickerViewModel : ScreenViewModel<ProjectFolderPickerM
                     folderDeletionMessage,
                     StringResources.ProjectFolderPicker_FolderDeletionNotice,
                     NotificationAction.NoOp(StringResources.Yes),
-                    NotificationAction.ForAction(() => shouldContinue = false, StringResources.Cancel, isCancel: true));
+                    NotificationAction.ForAction(() => shouldContinue = false, StringResources.Cancel));
 
                 // Waits for the user's choice; Cancel clears shouldContinue through its action.
                 await cancelResult;

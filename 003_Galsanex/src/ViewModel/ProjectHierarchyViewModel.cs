@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.Mutable;
 using DorneBex.Mvvm; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
@@ -182,7 +183,7 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
             {
                 // Picking the placeholder starts the creation wizard instead of adding a level
                 // directly.
-                e.HandleAsync(async () => await CreateLevelUsingNewRecordType()).AsTask().SafeFireAndForget(Logger);
+                e.HandleAsync(async () => await CreateLevelUsingNewRecordType()).SafeFireAndForget(Logger);
             }
             else
             {
@@ -190,7 +191,7 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
                 e.HandleAsync(async () =>
                 {
                     await AddNewWorkflowItem(recordType);
-                }).AsTask().SafeFireAndForget(Logger);
+                }).SafeFireAndForget(Logger);
             }
         };
         await msg.Show().ConfigureAwait(false);
@@ -205,7 +206,7 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
 
     private async Task SelectExistingRecordTypeForNewLevel()
     {
-        var msg = new RecordTypeSelectorMessage()
+        var msg = new RecordTypeSelectorMessage(null, false)
         {
             AllowGenericFormSelection = true,
             AllowImporting = false,
@@ -226,7 +227,7 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
         if (_oneToManyForms != null) return _oneToManyForms;
 
         // Only top-level forms are considered. Grouped children and subsections are skipped.
-        var forms = (await TemplateManager.GetRecordTypes()).Where(f => !f.GroupParentId.HasValue && !f.IsSubsection).ToArray();
+        var forms = (await TemplateManager.GetRecordTypes()).Where(f => f.GroupParentId == null && !f.IsSubsection).ToArray();
 
         _oneToManyForms = new Dictionary<RecordType, IReadOnlyCollection<RecordTypeTrait>>();
         foreach (var form in forms)
@@ -266,7 +267,7 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
     {
         // An empty hierarchy becomes null so that it matches a null saved hierarchy.
         var recordTypes = WorkflowItems?.Count > 0 ? WorkflowItems.Select(i => i.Key).ToArray() : null;
-        var existingWorkflow = await TemplateManager.GetTemplateData(new TemplateDataQuery(){Type = TemplateDataType.ProjectWorkflow});
+        var existingWorkflow = await TemplateManager.GetTemplateData(new TemplateDataQuery(){Type = Galsanex.Storage.TemplateDataType.ProjectHierarchy});
         var original = await TemplateManager.GetProjectHierarchy();
 
         var recordTypeIds = recordTypes?.Select(f => f.Id).ToArray();
@@ -334,7 +335,7 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
                 args.HandleAsync(async () =>
                 {
                     await CreateNewLevel(newMsg.ResultRecordType);
-                }).AsTask().SafeFireAndForget(Logger);
+                }).SafeFireAndForget(Logger);
             }
         };
         await newMsg.Show();
@@ -365,6 +366,46 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
                 },
                 StringResources.ProjectHierarchy_LinkAll, true),
             NotificationAction.NoOp(StringResources.Cancel));
+    }
+
+    /// <summary>
+    /// Links every top-level form to <paramref name="recordType"/>: each gets a relationship field
+    /// to it (many to one, as the relationship wizard builds one), so each can be a level below
+    /// it. With <paramref name="checkForExisting"/>, a form that already links to it is left as it is.
+    /// </summary>
+    private async Task AddRelationshipToForms(RecordType recordType, bool checkForExisting = false)
+    {
+        var forms = (await TemplateManager.GetRecordTypes()).Where(f => f.GroupParentId == null && !f.IsSubsection && f.Id != recordType.Id).ToArray();
+        foreach (var form in forms)
+        {
+            if (checkForExisting && (await TemplateManager.GetRecordTypeTraits(form))
+                    .Any(t => t.RelatedRecordTypeId == recordType.Id || t.Trait?.RelatedRecordTypeId == recordType.Id))
+                continue;
+
+            var trait = new MutableTrait(recordType.Name, DataType.Link) { RelatedRecordTypeId = recordType.Id, ValueType = 0 };
+            await TemplateManager.Insert(trait.ToImmutableObject());
+            await TemplateManager.Insert(new MutableRecordTypeTrait(form, trait.ToImmutableObject()).ToImmutableObject());
+        }
+
+        // The relationships changed, so the cached map is rebuilt on the next read.
+        _oneToManyForms = null;
+    }
+
+    /// <summary>
+    /// Removes the relationship fields of <paramref name="recordType"/> that point at
+    /// <paramref name="relatedRecordType"/>.
+    /// </summary>
+    private async Task RemoveWorkflowRelationships(RecordType recordType, RecordType relatedRecordType)
+    {
+        var relationships = (await TemplateManager.GetRecordTypeTraits(recordType))
+            .Where(t => t.RelatedRecordTypeId == relatedRecordType.Id || t.Trait?.RelatedRecordTypeId == relatedRecordType.Id)
+            .ToArray();
+        foreach (var relationship in relationships)
+        {
+            await TemplateManager.Delete(relationship);
+        }
+
+        _oneToManyForms = null;
     }
 
     private async Task RemoveLastWorkflowRelationship(RecordType newLevel)

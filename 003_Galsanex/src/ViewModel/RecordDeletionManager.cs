@@ -11,6 +11,8 @@ using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.ViewModel.Messaging;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
+using DorneBex.DataSync.CloudSync;
 
 namespace Galsanex.ViewModel;
 
@@ -116,9 +118,7 @@ public static partial class RecordDeletionManager
                     {
                         // The link data is copied with a record "with" expression before its
                         // targets change, so the fetched instance is not modified in place.
-                        var clone = linkTraitData with { };
-                        clone.TargetRecords = updatedRecords;
-                        linkTraitData = clone;
+                        linkTraitData = linkTraitData with { TargetRecords = updatedRecords };
                         logger.LogWarning(
                             $"Force deleting {linkTraitData.Trait.Name} relationship list link on {subRecord.Name} that relates to {recordViewModel.RecordName}");
                         await storage.Update(linkTraitData, subRecord);
@@ -172,7 +172,7 @@ public static partial class RecordDeletionManager
     /// <summary>
     ///     Delete the given record.
     /// </summary>
-    public static async Task<(bool, IReadOnlyList<Record>?)> DeleteRecord(
+    public static async Task<(bool, IReadOnlyList<Record>? failures)> DeleteRecord(
         this Record recordToDelete, IDataStorage storage, bool forceDeleteRelationalLinks = false)
     {
         var logger = storage.Logger;
@@ -299,7 +299,7 @@ public static partial class RecordDeletionManager
 
         // Searched after forced link removal, so only references that link removal could not clear
         // remain.
-        var relatedRecords = await storage.SearchRecords(recordToDelete);
+        var relatedRecords = await storage.SearchRecords(new RecordQuery { RecordId = recordToDelete.Id });
         if (relatedRecords.Count <= 0)
         {
             return (true, null);
@@ -365,7 +365,7 @@ public static partial class RecordDeletionManager
         if (relatedRecords.Count == 1 && relatedRecords[0].Id == recordToDelete.SubsectionParentId)
         {
             var parent = relatedRecords[0];
-            var parentTraitData = await parent.FetchTraitData(false);
+            var parentTraitData = await parent.FetchTraitData();
             // First throws if the parent holds no link targeting this record, which the catch in
             // ConfirmDelete reports as already deleted.
             var link = parentTraitData.First(kv =>
@@ -379,6 +379,66 @@ public static partial class RecordDeletionManager
         logger.LogWarning(
             $"{recordToDelete.Name} has {relatedRecords.Count} related records and cannot be deleted. First: {relatedRecords.First().Name}");
         return (false, related);
+    }
+
+    /// <summary>
+    /// Related table links own the records they list.
+    /// </summary>
+    private static bool IsRelatedTableTrait(Trait trait) =>
+        trait.DataType == DataType.Link && trait.ValueType == (int)TraitValueTypes.LinkValueTypes.RelatedTable;
+
+    /// <summary>
+    /// True when a required link of another record type to this one still holds data: deleting
+    /// the records it links to would leave those records without a required value.
+    /// </summary>
+    private static async Task<bool> HasRequiredLinkedRecords(IDataStorage db, RecordType recordType, ILogger logger,
+        IReadOnlyCollection<RecordTypeTrait> externalRelationships)
+    {
+        foreach (var relationship in externalRelationships.Where(r => r.Required))
+        {
+            var linkData = await db.GetTraitDatas(relationship).ConfigureAwait(false);
+            if (linkData.Count > 0)
+            {
+                logger.LogWarning($"{recordType.Name} cannot be deleted because the required field {relationship.GetTraitName()} links to its records");
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Removes the fields of other record types that link to this one.
+    /// </summary>
+    private static async Task DeleteExternalRelationships(this ITemplateManager storage, RecordType recordType)
+    {
+        var externalRelationships = await storage.GetExternalRelationships(recordType).ConfigureAwait(false);
+        foreach (var relationship in externalRelationships)
+        {
+            await RecordTypeTraitItemViewModel.DeleteRecordTypeTrait(storage, relationship).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Runs the work in one transaction and returns its result; the behavior the work returns
+    /// commits or cancels the transaction. A storage without transactions runs the work directly.
+    /// </summary>
+    private static async ValueTask<T> DoInTransaction<T>(this IDataStorage db,
+        Func<CancellationToken, ValueTask<(T, TransactionCompletionBehavior)>> action)
+    {
+        if (db is not ITransactionalStorage transactional)
+        {
+            return (await action(CancellationToken.None).ConfigureAwait(false)).Item1;
+        }
+
+        T result = default!;
+        await transactional.DoInTransaction(async token =>
+        {
+            var (value, behavior) = await action(token).ConfigureAwait(false);
+            result = value;
+            return behavior;
+        }).ConfigureAwait(false);
+        return result;
     }
 
     private static async Task DeleteExternalLinks(Record recordToDelete, IDataStorage storage)
@@ -418,7 +478,7 @@ public static partial class RecordDeletionManager
             // A missing target is logged but does not block deletion.
             return null;
         }
-        var relatedDetails = await storage.SearchRecords(linkTraitData.TargetRecord);
+        var relatedDetails = await storage.SearchRecords(new RecordQuery { RecordId = linkTraitData.TargetRecord.Id });
         if (relatedDetails.Count > 0)
         {
             // The only reference being the record being deleted itself does not count as blocking.
@@ -635,7 +695,7 @@ public static partial class RecordDeletionManager
         var recordTypeTraits = await storage.GetRecordTypeTraits(recordType).ConfigureAwait(false);
         foreach (var recordTypeTrait in recordTypeTraits)
         {
-            await storage.DeleteRecordTypeTrait(recordTypeTrait).ConfigureAwait(false);
+            await RecordTypeTraitItemViewModel.DeleteRecordTypeTrait(storage, recordTypeTrait).ConfigureAwait(false);
         }
     }
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
@@ -366,7 +367,7 @@ public partial class RecordDetailsScreenViewModel : ScreenViewModel<RecordDetail
             {
                 // Runs in a finally block so the view context is cleaned even if disposing a child
                 // throws.
-                ViewContextHub.CleanViewContext(this, _viewContext).SafeFireAndForget(Logger);
+                ViewContextHub.CleanViewContext(this, _viewContext);
             }
         }
         else base.Dispose(disposing);
@@ -598,6 +599,76 @@ public partial class RecordDetailsScreenViewModel : ScreenViewModel<RecordDetail
         }
     }
 
+    /// <summary>
+    /// For an open task, each relationship field marked as completing the task gets an editor:
+    /// linking a record there completes the task.
+    /// </summary>
+    private async Task SetupTaskCompletionOptions(IReadOnlyCollection<RecordTypeTrait>? traits, List<ITraitDataRenderer> traitDataViewModels)
+    {
+        _completionTasks = null;
+        if (traits is null || ContextRecord?.IsComplete != false)
+        {
+            return;
+        }
+
+        foreach (var completionTaskRelationship in traits.Where(t => t.GetRelationshipMetaData()?.CompletesTask == true))
+        {
+            traitDataViewModels.Add(await CreateCompletionTaskViewModel(completionTaskRelationship).ConfigureAwait(false));
+        }
+    }
+
+    /// <summary>
+    /// Renderers for a related record's summary (label) fields, which stand for that record in
+    /// the related data.
+    /// </summary>
+    private async Task<List<ITraitDataRenderer>> GetRecordSummaryTraits(Record record)
+    {
+        var summaryTraits = new List<ITraitDataRenderer>();
+        var recordData = await record.FetchRecordData().ConfigureAwait(false);
+        foreach (var data in recordData.Where(d => d.RecordTypeTrait.IsLabel))
+        {
+            if (await TraitDataRenderer.CreateAndLoad(data, Storage).ConfigureAwait(false) is { } renderer)
+            {
+                summaryTraits.Add(renderer);
+            }
+        }
+
+        return summaryTraits;
+    }
+
+    /// <summary>
+    /// One card for each relationship field of the record that links nothing yet, so a record can
+    /// be added or linked from the details. Fields with links are shown with the trait data.
+    /// </summary>
+    private async Task LoadLinkableRecords()
+    {
+        var linkableRecords = new ObservableCollection<RelatedDataViewModel>();
+        var traits = await ContextRecord!.GetRecordTypeTraits().ConfigureAwait(false);
+        var traitData = await ContextRecord.Record.FetchTraitData().ConfigureAwait(false);
+        foreach (var relationField in traits ?? [])
+        {
+            if (relationField.Trait?.DataType != DataType.Link || relationField.Trait.IsSubsection() || relationField.Hidden)
+            {
+                continue;
+            }
+
+            var links = traitData.TryGetValue(relationField, out var data) ? data as LinkTraitData : null;
+            var relatedRecordTypeId = relationField.GetRelationshipRecordTypeId();
+            if (links?.ValuesCount > 0 || relatedRecordTypeId is null)
+            {
+                continue;
+            }
+
+            var relatedRecordType = await Storage.LookupAsync<RecordType>(relatedRecordTypeId).ConfigureAwait(false);
+            if (relatedRecordType is not null)
+            {
+                linkableRecords.Add(new RelatedListViewModel(ContextRecord, relationField, relatedRecordType, links, Storage, IsDialog ? Message : null));
+            }
+        }
+
+        LinkableRecords = linkableRecords;
+    }
+
     private async Task<ITraitDataRenderer> CreateCompletionTaskViewModel(RecordTypeTrait completionTaskRelationship)
     {
         var viewModel = await RelatedCompletionTaskViewModel
@@ -760,7 +831,7 @@ public partial class RecordDetailsScreenViewModel : ScreenViewModel<RecordDetail
             {
                 var subsectionParentTraits = new List<TraitDataRenderer>();
                 var traitData = await subsectionParent.FetchRecordData().ConfigureAwait(false);
-                foreach (var renderer in traitData.Select(d => TraitDataRenderer.Create(d, Storage, allowNavigationToRelatedObject: true)))
+                foreach (var renderer in traitData.Select(d => TraitDataRenderer.Create(d, Storage)))
                 {
                     await renderer.LoadAsync().ConfigureAwait(false);
                     subsectionParentTraits.Add(renderer);
@@ -781,7 +852,7 @@ public partial class RecordDetailsScreenViewModel : ScreenViewModel<RecordDetail
             // always dropped.
             if ( (Message?.FilteredRelationships is not null && (data.TraitData as LinkTraitData)?.Id != Message.FilteredRelationships.Id) || IsItemEmptyString(data.TraitData)) continue;
             var recordTypeTrait = data.RecordTypeTrait;
-            var viewModel = await TraitDataRenderer.CreateAndLoad(data, Storage, allowNavigationToRelatedObject: true)
+            var viewModel = await TraitDataRenderer.CreateAndLoad(data, Storage)
                 .ConfigureAwait(false);
 
             // Special handling of subsections

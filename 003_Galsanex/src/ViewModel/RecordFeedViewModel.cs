@@ -645,7 +645,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
         {
             RecordId = origin.RecordId,
             Descending = true,
-            SortOption = SortOption.ModifiedDate,
+            SortOption = SortOption.Updated,
             SearchString = includeFilterOptions && !string.IsNullOrEmpty(searchString) ? searchString : null,
             // We have to limit this for performance reasons.
             Limit = includeFilterOptions ? 1000 : 50000
@@ -1017,7 +1017,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
             }
         }
 
-        PreviewSearchResultFound?.Invoke(this, new PreviewSearchResultFoundEventArgs(result));
+        PreviewSearchResultFound?.Invoke(this, new PreviewSearchResultFoundEventArgs(result, _searchCts));
         // This relies on the header for the type having been cached in AddResultIfMatch first; if
         // it is missing, the lookup throws.
         feed.Add(new RecordListItemViewModel(result, Record.Record, this, _formHeaders[result.RecordTypeId]));
@@ -1092,7 +1092,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
                 _contextualRecordTypes = new ContextualRecordTypesViewModel(Record.Record, _storage, Logger);
             }
 
-            await _contextualRecordTypes.ShowRelatedFormSelector(subSectionsOnly: false, subTasksOnly: ShowTodo);
+            await _contextualRecordTypes.ShowRelatedFormSelector(limitToGeoSpatial: false, limitToTaskRecordTypes: ShowTodo);
         }
         finally
         {

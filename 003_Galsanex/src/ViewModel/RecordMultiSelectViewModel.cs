@@ -63,7 +63,7 @@ namespace Galsanex.ViewModel
 
             // Inserting at Count - 1 keeps SelectAll as the last entry. With the six base items,
             // Add goes in at index 5, ahead of SelectAll.
-            if (Storage.App.Platform == DorneBex.Core.ApplicationPlatform.Windows)
+            if (Storage.App.Platform == Mvvm.Core.ApplicationPlatform.Windows)
             {
                 // Note: have to dynamically insert on windows because LimitedModeService doesn't have a related feature that can be detected in Galsanex.Core
                 menuItems.Insert(menuItems.Count - 1, new MenuItem<MenuItems>(OnMenuItemSelected, MenuItems.Add, StringResources.MultiSelect_BulkAdd, AppIcon.PlusList));
@@ -345,13 +345,13 @@ namespace Galsanex.ViewModel
                         // The post-increment reports progress before the current item is counted.
                         // With 4 records the bar shows 0, 0.25, 0.5 and 0.75, and Complete is set
                         // after the loop.
-                        msg.UpdateProgress(DorneBex.Mvvm.Progress.FromRatio(count++, total));
+                        msg.UpdateProgress(Mvvm.Core.Progress.FromRatio(count++, total));
                     }
                 }
 
                 await using (msg)
                 {
-                    msg.UpdateProgress(DorneBex.Mvvm.Progress.None);
+                    msg.UpdateProgress(Mvvm.Core.Progress.None);
 
                     // The progress message's cancellation token is passed to the transaction.
                     await Storage.DoInTransaction(async _ =>
@@ -384,12 +384,14 @@ namespace Galsanex.ViewModel
                                 failedDeletes.Add((record.Record, re));
                             }
                         }
+
+                        return DorneBex.DataSync.CloudSync.TransactionCompletionBehavior.Commit;
                     }, msg.CancellationToken);
 
                     msg.UpdateStatus(string.Empty);
 
                     // Complete progress to show it as finished
-                    msg.UpdateProgress(DorneBex.Mvvm.Progress.Complete);
+                    msg.UpdateProgress(Mvvm.Core.Progress.Complete);
                 }
 
                 // Only the first exception is logged, whatever the number of failed deletes.
@@ -674,7 +676,7 @@ namespace Galsanex.ViewModel
                 return;
             }
 
-            RecordTypeSelectorMessage formType = new(recordTypes)
+            RecordTypeSelectorMessage formType = new(recordTypes, false)
             {
                 TypeName = StringResources.RecordMultiSelect_RelatedData,
                 OriginRecordType = originRecordType,
@@ -809,7 +811,7 @@ namespace Galsanex.ViewModel
                 switch (trait.Trait.DataType)
                 {
                     case DataType.Link:
-                        if (trait.TraitData is TraitData.LinkTraitData ltd)
+                        if (trait.TraitData is LinkTraitData ltd)
                         {
                             related.Add((trait.Trait, await ltd.FetchTargetRecord()));
                         }

@@ -480,7 +480,7 @@ public class RecordScreenGeometry : ScreenGeometryViewModel<Record>
     {
         Logger.LogInformation("Adjusting existing geometry from map screen");
 
-        Storage.App?.TrackEvent("MoveGeometry-Map", new()
+        Storage.App?.TrackEvent("MoveGeometry-Map", new Dictionary<string, string>
         {
             { "GeometryType", GeometryType.ToString() }
         });
@@ -643,9 +643,9 @@ public class RecordScreenGeometry : ScreenGeometryViewModel<Record>
 
         if (HasLabelGeometry)
         {
-            CreateLabelGeometry();
+            var labelGeometry = CreateLabelGeometry();
             var label = GetLabelGeometryViewModel();
-            label!.Geometry = LabelGeometry;
+            label!.Geometry = labelGeometry;
         }
 
         var newTraitData = activeFeature.GeometryBeingEdited;

@@ -31,6 +31,8 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
     private readonly IGeolocationManager _geoLocationManager;
     private readonly Stack<RecordType> _selectionStack = new();
     private IReadOnlyCollection<RecordType>? _currentStartForms;
+    // The group whose children are listed, offered as a choice of its own while the list shows.
+    private RecordType? _selectedBaseRecordType;
 
     public RecordTypeSelectorViewModel(ITemplateStorage storage,
                                        IImportService importService,
@@ -457,7 +459,7 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
             foreach (var item in SelectableForms)
             {
                 // Fixes RT edit of record types not recognized by this form.
-                await item.LoadAsync(Storage, refresh: false).ConfigureAwait(false);
+                await item.LoadAsync(Storage, refreshKey: false).ConfigureAwait(false);
             }
         }
         else
@@ -736,7 +738,7 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
 
     private async Task Import()
     {
-        var importMessage = await _importService.FlowSelector.GetImportMessage(parentRecordType: ParentRecordType, origin: Message?.Origin).ConfigureAwait(false);
+        var importMessage = await _importService.FlowSelector.GetImportMessage(parent: ParentRecordType, origin: Message?.Origin).ConfigureAwait(false);
         if (importMessage != null)
         {
             await Message.TryHide().ConfigureAwait(false);

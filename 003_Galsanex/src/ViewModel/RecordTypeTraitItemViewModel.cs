@@ -12,6 +12,11 @@ using Galsanex.ViewModel.Messaging;
 using Galsanex.ViewModel.Workspaces;
 using Microsoft.Extensions.Logging;
 using Mvvm.Core;
+using Mvvm.Core.Notification;
+using Galsanex.Properties;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.ViewModel.RecordTypeDesign.Conditions;
+using Xamarin.Essentials;
 
 namespace Galsanex.ViewModel;
 
@@ -38,16 +43,61 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     private readonly MenuItem _toggleRequiredItem;
 
     /// <summary>
+    /// A row of <paramref name="parent"/>'s trait list. <paramref name="relatedRecordType"/> is the
+    /// record type the row stands for when it is not the trait's own link target (external
+    /// relationships).
+    /// </summary>
+    public RecordTypeTraitItemViewModel(EditRecordTypeViewModel parent, RecordTypeTrait recordTypeTrait, RecordType? relatedRecordType = null)
+        : base(recordTypeTrait, parent.Headers, parent.Logger)
+    {
+        Parent = parent;
+        _recordTypeTrait = recordTypeTrait;
+        Name = recordTypeTrait.MetaData?.NameOverride ?? recordTypeTrait.Trait?.Name ?? string.Empty;
+        RelatedRecordType = relatedRecordType;
+
+        _toggleRequiredItem = new MenuItem(ToggleRequired, StringResources.RecordTypeTrait_MakeRequired, AppIcon.None);
+        _toggleLabelItem = new MenuItem(ToggleLabel, StringResources.RecordTypeTrait_AddToLabel, AppIcon.AddRound);
+        _toggleHideItem = new MenuItem(ToggleHide, StringResources.Hide, AppIcon.None);
+
+        _menuItems = [new MenuItem(Edit, StringResources.Edit, AppIcon.None), _toggleRequiredItem, _toggleLabelItem, _toggleHideItem];
+        if (IsFormCondition)
+        {
+            _menuItems.Add(new MenuItem(EditCondition, StringResources.Edit, AppIcon.None));
+        }
+        else if (recordTypeTrait.Trait?.DataType == DataType.Link)
+        {
+            _menuItems.Add(new MenuItem(EditForm, StringResources.RecordTypeTrait_EditRecordType, AppIcon.None));
+        }
+        _menuItems.Add(new MenuItem(Delete, StringResources.Delete, AppIcon.None));
+
+        InvalidateRequiredState();
+        InvalidateLabelState();
+        InvalidateHideState();
+    }
+
+    /// <summary>
+    /// The help text: a temporary text while one is set, otherwise the record type's own
+    /// description of the field, otherwise the trait's.
+    /// </summary>
+    public string? Description => TemporaryHelpText ?? RecordTypeTrait.MetaData?.DescriptionOverride ?? Trait?.Description;
+
+    /// <summary>
+    /// Whether the row is a record type condition rather than a field.
+    /// </summary>
+    public bool IsFormCondition => RecordTypeTrait.IsFormCondition();
+
+    /// <summary>
     /// Asynchronously loads data for the current instance, including the related record type.
     /// </summary>
     /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task Load()
     {
-        // Only fields whose data type is Trait point to another record type; IdForForeignKey is
-        // then that record type's id, and a missing record type fails the assertion.
+        // Only link fields point to another record type; RelatedRecordTypeId is then that record
+        // type's id, and a missing record type fails the assertion.
         if (RecordTypeTrait.Trait.DataType == DataType.Link)
         {
-            RelatedRecordType = (await Storage.GetRecordType(RecordTypeTrait.Trait.IdForForeignKey)).AssertNotNull();
+            RelatedRecordType = await Storage.LookupAsync<RecordType>(RecordTypeTrait.Trait.RelatedRecordTypeId!)
+                ?? throw new InvalidOperationException($"Related record type {RecordTypeTrait.Trait.RelatedRecordTypeId} was not found");
         }
     }
 
@@ -220,16 +270,9 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     /// </summary>
     private async Task ClickTrait()
     {
-        // ToggleLabel on the parent runs on the main thread; the change flag is set only when it
-        // reports that the label changed.
-        if (await MainThread.InvokeOnMainThreadAsync(() =>
-             {
-                 return Parent.ToggleLabel(RecordTypeTrait);
-             }
-         ).ConfigureAwait(true))
-        {
-            Parent.HasLabelChanges = true;
-        }
+        // The label is toggled on the main thread; UpdateFieldLabel flags the parent's label
+        // changes.
+        await MainThread.InvokeOnMainThreadAsync(() => ToggleLabel(null)).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -273,10 +316,6 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     {
         await Task.Run(async () =>
          {
-             // The parent's record type is reloaded from storage before the toggle so later reads
-             // do not use a stale model instance.
-             Parent.RecordType = (await Storage.GetRecordType(Parent.RecordType.IdForForeignKey)).AssertNotNull();
-
              await UpdateFieldRequired(RecordTypeTrait, !RecordTypeTrait.Required).ConfigureAwait(false);
          }
         ).ConfigureAwait(false);
@@ -284,7 +323,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
     private async Task UpdateFieldRequired(RecordTypeTrait field, bool required)
     {
-        var recordType = await this.Storage.GetRecordType(field.RecordTypeId);
+        var recordType = await this.Storage.LookupAsync<RecordType>(field.RecordTypeId);
 
         if (recordType is null)
             return;
@@ -312,9 +351,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
                     Required = required
                 };
 
-                itemField.MetaData = data;
-
-                await Storage.Update(itemField);
+                await Storage.Update(itemField with { MetaData = data });
             }
         }
 
@@ -323,7 +360,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
         var details = field.MetaData is null || field.MetaData is null ?
              new RecordTypeTraitMetaData() : field.MetaData;
 
-        details.Required = required;
+        details = details with { Required = required };
 
         await Storage.Update(field with { MetaData = details }).ConfigureAwait(false);
 
@@ -346,8 +383,6 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     {
         await Task.Run(async () =>
         {
-            Parent.RecordType = (await Storage.GetRecordType(Parent.RecordType.IdForForeignKey)).AssertNotNull();
-
             await UpdateFieldLabel(RecordTypeTrait, !RecordTypeTrait.IsLabel).ConfigureAwait(false);
         }
         );
@@ -550,29 +585,29 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     /// </summary>
     private async Task PropagateConditionalLogicEditToChildren(RecordTypeTrait updatedTrait)
     {
-        var metaData = updatedTrait.MetaData?.ConditionalAction;
-
-        var associatedTraits = await Storage.GetRecordTypeTraits(updatedTrait.ChildRecordTypeId);
+        var metaData = updatedTrait.MetaData?.ConditionalLogic;
 
         foreach (var childFormItem in MenuItems.OfType<MenuItem<RecordType>>())
         {
             // Only child forms whose menu entry is checked receive the propagated logic.
-            if (childFormItem.IsChecked is false) continue;
+            if (childFormItem.IsSelected is false) continue;
+
+            var associatedTraits = await Storage.GetRecordTypeTraits(childFormItem.Key!);
 
             // Null logic means the user cleared it: dependent conditional actions targeting this
             // field are removed and the method returns after the first checked child form.
             if (metaData is null)
             {
-                // clear all associated conditional logic for this form if the user cleared their logic
+                // clear the child form's copy of this condition if the user cleared their logic
                 foreach (var trait in associatedTraits)
                 {
-                    if (trait.MetaData?.ConditionalAction?.TargetTraitId == updatedTrait.TraitId)
+                    if (trait.TraitId == updatedTrait.TraitId && trait.MetaData?.ConditionalLogic is not null)
                     {
                         await Storage.Update(trait with
                         {
                             MetaData = trait.MetaData with
                             {
-                                ConditionalAction = null
+                                ConditionalLogic = null
                             }
                         });
                     }
@@ -588,17 +623,13 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
                 continue;
             }
 
-            // The copied action is retargeted at the child form and the child's own field, so each
-            // form's logic points inside that form.
+            // The child form's copy of the condition takes the same logic; fields are shared
+            // between forms, so the actions' target fields stay valid there.
             existingItem = existingItem with
             {
-                MetaData = existingItem.MetaData with
+                MetaData = (existingItem.MetaData ?? new RecordTypeTraitMetaData()) with
                 {
-                    ConditionalAction = metaData with
-                    {
-                        TargetRecordTypeId = childFormItem.Key!.Id,
-                        TargetTraitId = existingItem.TraitId
-                    }
+                    ConditionalLogic = metaData
                 }
             };
 
@@ -616,11 +647,11 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
     internal async Task ConfirmDelete()
     {
-        var trait = this.Trait.AssertNotNull(nameof(Trait));
+        var trait = this.Trait ?? throw new InvalidOperationException("The row has no trait");
 
-        var children = await Parent.RecordType.GetChildren(true).ConfigureAwait(false);
+        var children = (await Storage.GetChildRecordTypes(Parent.RecordType, true).ConfigureAwait(false)).ToArray();
 
-        if (children is not null)
+        if (children.Length > 0)
         {
             // The field is removed from the parent form first; if that is cancelled, no child form
             // is touched.
@@ -641,50 +672,23 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
                 bool? deleteFromChildren = null;
 
-                var notification = new BlockingUserNotification()
-                {
-                    Message = string.Format(Galsanex.Properties.StringResources.RecordTypeTrait_RetainDataFormat, child.Name),
-                    Title = Galsanex.Properties.StringResources.Documentation_DeleteColumnTitle,
-                    Prority = NotificationPriority.Critical,
-                    Actions =
-                    [
-                        new()
+                var notification = await BlockingUserNotification.ShowWarning(
+                    string.Format(Galsanex.Properties.StringResources.RecordTypeTrait_RetainDataFormat, child.Name),
+                    Galsanex.Properties.StringResources.Documentation_DeleteColumnTitle,
+                    NotificationPriority.Critical,
+                    NotificationAction.ForAction(() => { userCancelled = true; }, Galsanex.Properties.StringResources.Yes),
+                    NotificationAction.ForAction(() =>
                     {
-                        Text = Galsanex.Properties.StringResources.Yes,
-                        Accent = false,
-                        IsCancel = true,
-                        IsPrimary = true,
-                        OnActivate = () =>
-                        {
-                            userCancelled = true;
-                        }
-                    },
-                        new()
+                        userCancelled = false;
+                        deleteFromChildren = false;
+                    }, string.Format(Galsanex.Properties.StringResources.RecordTypeTrait_KeepDataInFormFormat, Parent.RecordType.Name)),
+                    NotificationAction.ForAction(() =>
                     {
-                        Text = Galsanex.Properties.StringResources.RecordTypeTrait_KeepDataInFormFormat.FormatInvariant(Parent.RecordType.Name),
-                        Accent = true,
-                        OnActivate = () =>
-                        {
-                            userCancelled = false;
-                            deleteFromChildren = false;
-                        }
-                    },
-                        new()
-                    {
-                        Text = Galsanex.Properties.StringResources.RecordTypeTrait_RemoveDataFormat,
-                        Accent = true,
-                        OnActivate = () =>
-                        {
-                            userCancelled = false;
-                            deleteFromChildren = true;
-                        }
-                    }
-                    ]
-                };
+                        userCancelled = false;
+                        deleteFromChildren = true;
+                    }, Galsanex.Properties.StringResources.RecordTypeTrait_RemoveDataFormat)).ConfigureAwait(false);
 
-                notification.Filters().Add(NotificationBase.Filter.IsNotActive);
-
-                await notification.ShowAsync().ConfigureAwait(false);
+                await notification;
 
                 // Cancelling on any child stops the loop, so children already handled stay handled
                 // and the rest are left.
@@ -695,7 +699,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
                 // Non-link fields always lose their data in child forms; the keep-data choice
                 // applies only to link fields.
-                if (trait.IsLink() is false)
+                if (trait.DataType != DataType.Link)
                 {
                     deleteFromChildren = true;
                 }
@@ -714,7 +718,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
                 // that set the flag.
                 var shouldForceDelete = deleteFromChildren is not null;
 
-                var data = await DeleteRecordTypeTrait(Parent.Storage, field, await child.GetChildren(true), deleteFromChildren: shouldForceDelete).ConfigureAwait(false);
+                var data = await DeleteRecordTypeTrait(Parent.Storage, field, (await Storage.GetChildRecordTypes(child, true)).ToArray(), deleteFromChildren: shouldForceDelete).ConfigureAwait(false);
 
                 if (data is false)
                 {
@@ -725,72 +729,15 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
         else
         {
             // Without child forms the field is removed only from the current form, with
-            // conditional logic prompts enabled by default.
+            // conditional logic prompts enabled by default; DeleteRecordTypeTrait also removes the
+            // conditions that refer to it.
             await DeleteFieldFromForms(trait, [Parent.RecordType], Parent.Storage).ConfigureAwait(false);
-
-            if (await Storage.TraitIsCondition(trait).ConfigureAwait(false))
-            {
-                var template = await Storage.GetTemplate().ConfigureAwait(false);
-
-                if (template is null) return;
-
-                // Every record type in the template drops stored values tied to this field, and
-                // the template is saved once after all forms are rebuilt.
-                for (var i = 0; i < template.RecordTypes.Count; i++)
-                {
-                    var form = template.RecordTypes[i];
-
-                    var updated = form with
-                    {
-                        Values = form.Values.RemoveAll(v => v.Trait?.Id == trait.Id)
-                    };
-
-                    // The rebuilt form is given the current template before the template itself is
-                    // replaced with one holding the rebuilt form.
-                    updated.SetTemplate(template);
-
-                    template = template with
-                    {
-                        RecordTypes = template.RecordTypes.SetItem(i, updated)
-                    };
-                }
-
-                await Storage.SaveTemplate(template).ConfigureAwait(false);
-            }
-
-            await Parent.RecordType.DeleteChildForms(trait.Id).ConfigureAwait(false);
-        }
-
-        // Trait-typed fields point to related record types by foreign key; other fields have their
-        // child forms looked up by the trait's record type id.
-        if (trait.DataType == DataType.Link)
-        {
-            var data = await Storage.GetRelatedRecordTypes(trait.IdForForeignKey).ConfigureAwait(false);
-
-            if (data is not null)
-            {
-                foreach (var record in data)
-                {
-                    await Parent.RecordType.RemoveRelatedRecordType(record);
-                }
-            }
-        }
-        else
-        {
-            var data = await Parent.RecordType.GetChildForms(trait.RecordType.Id).ConfigureAwait(false);
-
-            foreach (var record in data)
-            {
-                await Parent.RecordType.RemoveRelatedRecordType(record);
-            }
         }
 
         Parent.HasFormRemovals = true;
 
-        // Drops cached children so the refresh reloads them from storage.
-        _recordTypeTrait.Children = null;
-
-        await ForceRefresh();
+        // The parent reloads its rows from storage.
+        await Parent.Load();
     }
 
     /// <summary>
@@ -808,34 +755,35 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     {
         var delete = true;
 
-        var trait = recordTypeTrait.Trait ?? await storage.GetTraitAsync(recordTypeTrait.TraitId);
+        var trait = recordTypeTrait.Trait ?? await storage.LookupAsync<Trait>(recordTypeTrait.TraitId);
 
-        // The data-deletion prompt wording depends on the value type; photo, audio and password
-        // get their own message keys.
-        var key = trait.ValueType switch
+        // A field with stored data asks first: keeping the data skips the data delete but still
+        // processes dependent conditional logic; cancelling stops the delete.
+        if (await storage.HasData(recordTypeTrait))
         {
-            ValueType.Photo => DataDeleteMessageKey.PhotoDelete,
-            ValueType.Audio => DataDeleteMessageKey.AudioDelete,
-            ValueType.Password => DataDeleteMessageKey.PasswordDelete,
-            _ => DataDeleteMessageKey.TraitDataDelete,
-        };
+            bool? removeData = null;
+            var notification = await BlockingUserNotification.ShowWarning(
+                string.Format(Galsanex.Properties.StringResources.RecordTypeTrait_HasExistingDataFormat, trait.Name),
+                string.Format(Galsanex.Properties.StringResources.RecordTypeTrait_HasExistingDataTitleFormat, trait.Name),
+                NotificationAction.ForAction(() => { removeData = true; }, Galsanex.Properties.StringResources.RecordTypeTrait_DeleteAll),
+                NotificationAction.ForAction(() => { removeData = false; }, string.Format(Galsanex.Properties.StringResources.RecordTypeTrait_KeepDataInFormFormat, recordTypeTrait.RecordType?.Name)),
+                NotificationAction.NoOp(Galsanex.Properties.StringResources.Cancel));
+            await notification;
 
-        var response = await recordTypeTrait.CheckRecordTypeTraitData(key, storage);
+            if (removeData is null)
+            {
+                return false;
+            }
 
-        // Answering yes to keeping data skips the data delete but still processes dependent
-        // conditional logic.
-        if (response.Key is OptionReference.YES)
-        {
-            delete = false;
-        }
-        else if (response.Key is CheckRecordTypeTraitDataResult.Responded)
-        {
-           return false;
+            if (removeData is false)
+            {
+                delete = false;
+            }
         }
 
         // Null here means the user cancelled the conditional logic prompt, which aborts the whole
         // delete with false.
-        deleteRelatedConditionalLogic = await DeleteRelatedConditionalRecordTypeTraits(storage, recordTypeTrait, deleteRelatedConditionalLogic, name: Ellipsis.Shorten(trait.Name));
+        deleteRelatedConditionalLogic = await DeleteRelatedConditionalRecordTypeTraits(storage, recordTypeTrait, deleteRelatedConditionalLogic, name: trait.Name);
 
         if (deleteRelatedConditionalLogic is null)
         {
@@ -849,7 +797,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
         if (delete)
         {
-            await RunForceDeleteField(storage, recordTypeTrait, children, Ellipsis.Shorten(trait.Name));
+            await RunForceDeleteField(storage, recordTypeTrait, children, trait.Name);
         }
 
         return true;
@@ -863,13 +811,13 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     {
         var deleteConditionalActions = new List<RecordTypeTrait>();
 
-        // Only fields in the child record type are searched for filters and conditional actions
-        // that refer to this field.
-        var allTraits = await storage.GetRecordTypeTraits(recordTypeTrait.ChildRecordTypeId);
+        // Only the conditions of the field's own record type are searched for filters and
+        // conditional actions that refer to this field.
+        var allTraits = await storage.GetRecordTypeTraits(new RecordTraitQuery(RecordTypeId: recordTypeTrait.RecordTypeId));
 
-        foreach (var item in allTraits.Where(t => t.MetaData?.Filter is not null))
+        foreach (var item in allTraits.Where(t => t.MetaData?.ConditionalLogic?.ConditionFilters is not null))
         {
-            if (item.MetaData?.Filter?.Any(x => x.TraitId == recordTypeTrait.TraitId) is true)
+            if (item.MetaData?.ConditionalLogic?.ConditionFilters?.Any(x => x.TraitId == recordTypeTrait.TraitId) is true)
             {
                 deleteConditionalActions.Add(item);
             }
@@ -884,40 +832,14 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
                 return true;
             }
 
-            var notification = new BlockingUserNotification()
-            {
-                Message = string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterFormat, name),
-                Title = string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterTitleFormat.FormatInvariant(deleteConditionalActions.Count)),
-                Actions =
-                [
-                    new()
-                {
-                    Text = Galsanex.Properties.StringResources.Cancel,
-                    Accent = false,
-                    Link = false,
-                    IsCancel = true,
-                    IsPrimary = true,
-                    OnActivate = () =>
-                    {
-                        deleteConditionalFilters = false;
-                    }
-                },
-                new()
-                {
-                    Text = Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterAction,
-                    Accent = true,
-                    Link = false,
-                    OnActivate = () =>
-                    {
-                        deleteConditionalFilters = true;
-                    }
-                }
-                ]
-            };
+            var notification = await BlockingUserNotification.ShowWarning(
+                string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterFormat, name),
+                string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterTitleFormat, deleteConditionalActions.Count),
+                NotificationPriority.Critical,
+                NotificationAction.ForAction(() => { deleteConditionalFilters = false; }, Galsanex.Properties.StringResources.Cancel),
+                NotificationAction.ForAction(() => { deleteConditionalFilters = true; }, Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterAction)).ConfigureAwait(true);
 
-            notification.Filters().Add(NotificationBase.Filter.IsNotActive);
-
-            await notification.ShowAsync().ConfigureAwait(true);
+            await notification;
 
             // Cancel maps to null so callers can tell a cancel from a decision.
             if (deleteConditionalFilters is false)
@@ -930,9 +852,12 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
                 {
                     var result = trait with
                     {
-                        MetaData = trait.MetaData with
+                        MetaData = trait.MetaData! with
                         {
-                            Filter = trait.MetaData.Filter.RemoveAll(x => x.TraitId == recordTypeTrait.TraitId)
+                            ConditionalLogic = trait.MetaData.ConditionalLogic! with
+                            {
+                                ConditionFilters = trait.MetaData.ConditionalLogic.ConditionFilters.Where(x => x.TraitId != recordTypeTrait.TraitId).ToArray()
+                            }
                         }
                     };
 
@@ -941,7 +866,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
             }
         }
 
-        var testTraits = allTraits.Where(t => t.MetaData?.ConditionalAction is not null).ToList();
+        var testTraits = allTraits.Where(t => t.MetaData?.ConditionalLogic is not null && TargetsTrait(t.MetaData.ConditionalLogic, recordTypeTrait.TraitId)).ToList();
 
         if (testTraits.Count > 0)
         {
@@ -952,13 +877,13 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
                 // Then perform the removal if deleteConditionalActions is true.
                 foreach (var rtTrait in testTraits)
                 {
-                    if (rtTrait.MetaData?.ConditionalAction?.TargetTraitId == recordTypeTrait.TraitId)
+                    if (TargetsTrait(rtTrait.MetaData!.ConditionalLogic!, recordTypeTrait.TraitId))
                     {
                         await storage.Update(rtTrait with
                         {
                             MetaData = rtTrait.MetaData with
                             {
-                                ConditionalAction = null
+                                ConditionalLogic = WithoutActionsOn(rtTrait.MetaData.ConditionalLogic!, recordTypeTrait.TraitId)
                             }
                         });
                     }
@@ -967,39 +892,14 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
                 return true;
             }
 
-            var notification = new BlockingUserNotification()
-            {
-                Message = string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterFormat, name),
-                Title = string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterTitleFormat.FormatInvariant(testTraits.Count)),
-                Prority = NotificationPriority.Critical,
-                Actions =
-                [
-                    new()
-                {
-                    Text = Galsanex.Properties.StringResources.Cancel,
-                    Accent = false,
-                    IsCancel = true,
-                    IsPrimary = true,
-                    OnActivate = () =>
-                    {
-                        deleteConditionalFilters = false;
-                    }
-                },
-                new()
-                {
-                    Text = Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterAction,
-                    Accent = true,
-                    OnActivate = () =>
-                    {
-                        deleteConditionalFilters = true;
-                    }
-                }
-                ]
-            };
+            var notification = await BlockingUserNotification.ShowWarning(
+                string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterFormat, name),
+                string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterTitleFormat, testTraits.Count),
+                NotificationPriority.Critical,
+                NotificationAction.ForAction(() => { deleteConditionalFilters = false; }, Galsanex.Properties.StringResources.Cancel),
+                NotificationAction.ForAction(() => { deleteConditionalFilters = true; }, Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterAction)).ConfigureAwait(true);
 
-            notification.Filters().Add(NotificationBase.Filter.IsNotActive);
-
-            await notification.ShowAsync().ConfigureAwait(true);
+            await notification;
 
             if (deleteConditionalFilters is false)
             {
@@ -1010,13 +910,13 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
                 // Then perform the removal if deleteConditionalActions is true.
                 foreach (var rtTrait in testTraits)
                 {
-                    if (rtTrait.MetaData?.ConditionalAction?.TargetTraitId == recordTypeTrait.TraitId)
+                    if (TargetsTrait(rtTrait.MetaData!.ConditionalLogic!, recordTypeTrait.TraitId))
                     {
                         await storage.Update(rtTrait with
                         {
                             MetaData = rtTrait.MetaData with
                             {
-                                ConditionalAction = null
+                                ConditionalLogic = WithoutActionsOn(rtTrait.MetaData.ConditionalLogic!, recordTypeTrait.TraitId)
                             }
                         });
                     }
@@ -1026,6 +926,21 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
         return true;
     }
+
+    /// <summary>
+    /// True when a then or else action of <paramref name="logic"/> acts on the trait.
+    /// </summary>
+    private static bool TargetsTrait(ConditionalActionMetaData logic, string traitId)
+        => (logic.ThenActions ?? []).Concat(logic.ElseActions ?? []).Any(a => a.TargetTraitId == traitId);
+
+    /// <summary>
+    /// The logic without the actions that act on the trait.
+    /// </summary>
+    private static ConditionalActionMetaData WithoutActionsOn(ConditionalActionMetaData logic, string traitId) => logic with
+    {
+        ThenActions = logic.ThenActions?.Where(a => a.TargetTraitId != traitId).ToArray(),
+        ElseActions = logic.ElseActions?.Where(a => a.TargetTraitId != traitId).ToArray()
+    };
 
     private static async Task RunForceDeleteField(ITemplateStorage storage, RecordTypeTrait recordTypeTrait, RecordType[]? children, string? name)
     {
@@ -1044,89 +959,23 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     private static async Task ConfirmForceDelete(IDataStorage storage, RecordTypeTrait recordTypeTrait, RecordType[]? children, ProgressMessage msg, CancellationToken token)
     {
         var entries = await storage.GetTraitDatas(recordTypeTrait);
+        var steps = entries.Count + 1;
+        var done = 0;
 
         foreach (var entry in entries)
         {
             await ForceDeleteTraitData(storage, recordTypeTrait, children, entry).ConfigureAwait(false);
-            msg.UpdateProgress();
+            msg.UpdateProgress(Progress.FromRatio(++done, steps));
         }
 
         await storage.Delete(recordTypeTrait).ConfigureAwait(false);
-        msg.UpdateProgress();
+        msg.UpdateProgress(Progress.FromRatio(++done, steps));
     }
 
     private static async Task ForceDeleteTraitData(IDataStorage storage, RecordTypeTrait recordTypeTrait, RecordType[]? children, TraitDataBase traitData)
     {
-        // For the title field, child forms whose title equals the deleted value get their title
-        // cleared; subsections are left alone.
-        if (recordTypeTrait.TraitId == RecordType.TitleTraitId && traitData.Value is not null)
-        {
-            var value = traitData.Value.ToString();
-
-            if (children is not null)
-            {
-                foreach (var item in children.Where(k => !k.IsSubsection))
-                {
-                    if (item.Title == value)
-                    {
-                        item.Title = null;
-
-                        await storage.Update(item);
-                    }
-                }
-            }
-        }
-        else if (traitData is LinkTraitData linkTraitData)
-        {
-            var record = await storage.GetRecordById(recordTypeTrait.RecordTypeId, linkTraitData.RecordId);
-
-            if (record is not null)
-            {
-                // Removes this field's links from the linked record, then clears matching links on
-                // the other side of each connected link.
-                record = record with
-                {
-                    Links = record.Links.RemoveAll(r => r.TraitId == recordTypeTrait.Id)
-                };
-
-                await storage.Update(record);
-
-                var template = await storage.GetTemplate();
-
-                var connectedTrait = template.AllTraits.FirstOrDefault(k => k.Id == linkTraitData.TraitId);
-
-                if (connectedTrait is not null)
-                {
-                    var links = await storage.GetLinks(connectedTrait, linkTraitData.RecordId);
-
-                    if (links is not null)
-                    {
-                        foreach (var link in links)
-                        {
-                            // we just deleted the parent (this link)
-                            if (link.Record.Id == record.Id)
-                            {
-                                continue;
-                            }
-
-                            record = await storage.GetRecordById(link.Record.IdForForeignKey, true);
-
-                            if (record is not null)
-                            {
-                                record = record with
-                                {
-                                    Links = record.Links.RemoveAll(r => r.TraitId == link.TraitId)
-                                };
-
-                                await storage.Update(record);
-                            }
-                        }
-                    }
-                }
-            }
-        }
-
-        // The data row itself is deleted in every branch.
+        // The data row holds the field's value, link targets included, so deleting it removes the
+        // value and the links together.
         await storage.Delete(traitData);
     }
 

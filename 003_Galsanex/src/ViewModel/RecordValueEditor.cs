@@ -350,4 +350,63 @@ public partial class RecordValueEditor : MenuItem<RecordTypeTrait>, IRecordValue
     }
 
     ILogger IRecordValueEditor.Logger => Logger;
+
+    /// <summary>
+    /// The field's value: the entries of a collection editor as a <see cref="MutableDataCollection"/>,
+    /// otherwise the editor's raw value. Setting a collection replaces the entries of a collection
+    /// editor; other values are not written.
+    /// </summary>
+    public object? Value
+    {
+        get => TraitData is CollectionTraitDataEditor collectionEditor
+            ? new MutableDataCollection(collectionEditor.ArrayValues)
+            : TraitData?.GetRawValue();
+        set
+        {
+            if (value is MutableDataCollection values && TraitData is CollectionTraitDataEditor collectionEditor)
+            {
+                collectionEditor.SetValues(values).SafeFireAndForget(Logger);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Raises the change notifications of <see cref="TraitData"/> for callers that changed the
+    /// value behind it.
+    /// </summary>
+    public PropertyChangeNotifier TraitDataProperty => new(OnPropertyChanged, OnPropertyChanging, nameof(TraitData));
+
+    /// <summary>
+    /// Shown among the form's fields at the current place: the field is showing and is not a
+    /// subsection, which is shown as a tab instead.
+    /// </summary>
+    public bool ShowAtPath => IsShowing && !EditRecordViewModel.IsSubsection(this);
+
+    /// <summary>
+    /// True while the field's editor has input focus.
+    /// </summary>
+    public bool IsFocused => TraitData?.IsFocused == true;
+
+    /// <summary>
+    /// Position of the field on the form, from the record type trait's sort order; fields without
+    /// one go last.
+    /// </summary>
+    public int Order => RecordTypeTrait.SortOrder ?? int.MaxValue;
+
+    /// <summary>
+    /// The form screen the field was placed on when the form was loaded.
+    /// </summary>
+    public EditRecordViewModel? Parent { get; set; }
+
+    /// <summary>
+    /// Raises the changes of the properties the field's view shows, after its value was filled
+    /// from outside the editor.
+    /// </summary>
+    public void RefreshViewProperties()
+    {
+        OnPropertyChanged(nameof(TraitData));
+        OnPropertyChanged(nameof(IsShowing));
+        OnPropertyChanged(nameof(IsConditionallyHidden));
+        OnPropertyChanged(nameof(AlternateBackground));
+    }
 }

@@ -81,7 +81,7 @@ public class RecurranceFrequencyOption : ViewModelBase
                 OnPropertyChanged(nameof(UntilDisplayText));
             }
             Parent.RaisePropertyChanged(nameof(Parent.RecurranceSummaryText));
-            Parent.RaisePropertyChanged(nameof(Parent.RecurrenceText));
+            Parent.TraitDataEditor.RaisePropertyChanged(nameof(Parent.TraitDataEditor.RecurrenceText));
             Parent.RaisePropertyChanged(nameof(EndDate));
             Parent.RaisePropertyChanged(nameof(Parent.OccurrenceCount));
         }
@@ -303,7 +303,7 @@ public class RecurranceFrequencyOption : ViewModelBase
         }
         // Raised for every property change of any interval, not only selection.
         Parent.RaisePropertyChanged(nameof(Parent.SelectedInterval));
-        Parent.RaisePropertyChanged(nameof(Parent.UntilDisplayText));
+        Parent.RaisePropertyChanged(nameof(Parent.RecurranceSummaryText));
         OnPropertyChanged(nameof(UntilDisplayText));
     }
 

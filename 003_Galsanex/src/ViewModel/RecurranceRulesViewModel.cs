@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Ical.Net;
 using Ical.Net.DataTypes;
-using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Mutable;
 using Galsanex.Storage.Model.Query;
 using Mvvm.Core.Notification;

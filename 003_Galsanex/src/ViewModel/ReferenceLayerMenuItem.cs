@@ -355,7 +355,7 @@ public class ReferenceLayerMenuItem : MenuItem
     {
         // The toggle runs off the UI thread, and failures go to the logger instead of the caller.
         // The success toast is shown only after the manager call completes without throwing.
-        _ = Task.Run(async () =>
+        Task.Run(async () =>
         {
             await _parent.ReferenceLayerManager
                 .ToggleRequiredState(ProjectMetaData, toggle)
@@ -504,4 +504,38 @@ public class ReferenceLayerMenuItem : MenuItem
         
         base.Dispose(disposing);
     }
+
+    private bool _isDeviceBusy;
+
+    /// <summary>
+    /// True while this device moves the file (upload or download).
+    /// </summary>
+    public bool IsDeviceBusy
+    {
+        get => _isDeviceBusy;
+        private set => SetProperty(ref _isDeviceBusy, value);
+    }
+
+    /// <summary>
+    /// Marks the item busy until the returned handle is disposed.
+    /// </summary>
+    public IDisposable DeviceBusyDisposable()
+    {
+        IsDeviceBusy = true;
+        return System.Reactive.Disposables.Disposable.Create(() => IsDeviceBusy = false);
+    }
+
+    /// <summary>
+    /// Size of the layer and of the project's workspace at the last upload check, in bytes.
+    /// </summary>
+    public long Size { get; set; }
+
+    public long WorkspaceSize { get; set; }
+
+    /// <summary>
+    /// Pending record uploads and deletions of this device at the last upload check.
+    /// </summary>
+    public int RecordsCounts { get; set; }
+
+    public DateTimeOffset SyncedAt { get; set; }
 }

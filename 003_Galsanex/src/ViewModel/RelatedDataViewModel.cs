@@ -134,4 +134,30 @@ public abstract partial class RelatedDataViewModel : ViewModelBase
     protected abstract Task ViewDetails();
 
     protected abstract Task AddRelationship();
+
+    /// <summary>
+    /// Links <paramref name="target"/> through the relationship field that <paramref name="source"/>
+    /// holds and saves the source. Returns the field's links, or null when the target was already
+    /// linked.
+    /// </summary>
+    public static async Task<LinkTraitData> AddLink(Record source, RecordTypeTrait relationshipField, IProjectStorage storage, Record target)
+    {
+        var traitData = await source.FetchTraitData().ConfigureAwait(false);
+        var existing = traitData.TryGetValue(relationshipField, out var data) ? data as LinkTraitData : null;
+        var targets = new List<Record>();
+        if (existing is not null)
+        {
+            await foreach (var linked in existing.GetTargetRecords().ConfigureAwait(false))
+            {
+                if (linked.Id == target.Id)
+                    return null;
+                targets.Add(linked);
+            }
+        }
+
+        targets.Add(target);
+        var links = new LinkTraitData(relationshipField.Trait, existing?.Id, targets.ToArray());
+        await storage.Update(source.With(relationshipField, links)).ConfigureAwait(false);
+        return links;
+    }
 }

@@ -109,19 +109,18 @@ public partial class RelatedListViewModel : RelatedDataViewModel, ISearchViewMod
             return;
         }
 
-        _searchMsg = new SearchDialogMessage(Origin.Record)
+        // The search lists the related record type only; a chosen result comes back through
+        // OnSearchResultSelected.
+        _searchViewModel ??= new SearchViewModel(this, Storage.App, Storage, Storage.Logger);
+        _searchViewModel.FilterOptions.AffixedFormFilters = [RelatedRecordType];
+        _searchMsg = new SearchDialogMessage(_searchViewModel, GroupName,
+            _relationshipMeta?.ExistingRecordsOnly != true ? OnCreateNewRequested : null,
+            RelationField.Trait)
         {
-            SelectedRecordTypes = [RelatedRecordType],
-            ExcludedFromTabs = true,
-            TargetRelationship = RelationField.Trait,
+            Type = ScreenRequestType.MultiSelect
         };
-        _searchMsg.SearchResultSelected = OnSearchResultSelected;
-        if (_relationshipMeta?.ExistingRecordsOnly != true)
-        {
-            _searchMsg.CreateNewRequested = OnCreateNewRequested;
-        }
 
-        await _searchMsg.Show(ScreenRequestType.MultiSelect).ConfigureAwait(false);
+        await _searchMsg.Show().ConfigureAwait(false);
     }
 
     async Task OnCreateNewRequested(SearchDialogMessage arg)

@@ -18,6 +18,22 @@ namespace Galsanex.ViewModel;
 /// </summary>
 public class RelatedRecordDataViewModel : RelatedDataViewModel
 {
+    /// <summary>
+    /// The card is grouped under the relationship's field name and takes its icon, color and date
+    /// from the linked record; it is a dialog card only when a dialog message is supplied.
+    /// </summary>
+    public RelatedRecordDataViewModel(IRelationshipRenderer relatedItem, IEnumerable<ITraitDataRenderer> recordData, ScreenChangeMessage? dialogMessage = default)
+        : base(relatedItem.TraitName,
+              relatedItem.TargetRecord!.GetIcon(),
+              relatedItem.TargetRecord.Color,
+              relatedItem.TargetRecord.DisplayDate,
+              recordData,
+              dialogMessage is not null)
+    {
+        RelatedItem = relatedItem;
+        DialogMessage = dialogMessage;
+    }
+
     public ScreenChangeMessage? DialogMessage { get; }
 
     public IRelationshipRenderer RelatedItem { get; }

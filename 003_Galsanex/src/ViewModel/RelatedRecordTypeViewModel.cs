@@ -16,6 +16,11 @@ using Humanizer;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Reactive.Disposables;
 using Galsanex.ViewModel.Messaging;
+using System.Globalization;
+using Galsanex.ViewModel.Map;
+using Mvvm.Core.Notification;
+using Galsanex.Storage.Model.MetaData;
+using DorneBex.DataSync.Model;
 
 namespace Galsanex.ViewModel;
 
@@ -54,7 +59,9 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
         : base(recordType.Name.Pluralize(),
             recordType.GetIcon(),
             recordType.Color,
-            isHosted: hostedDialogMessage?.Type == ScreenRequestType.Modal)
+            null,
+            null,
+            hostedDialogMessage?.Type == ScreenRequestType.Modal)
     {
         Context = context;
         Storage = storage;
@@ -198,6 +205,30 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
 
     #endregion
 
+    /// <summary>
+    /// Works out from the context how this record type sits under the open form: as the form's
+    /// subsection parent, or as a subsection the form shows as a tab, which is a list when it is a
+    /// related table.
+    /// </summary>
+    private void DetermineSubsectionState()
+    {
+        IsSubsectionParent = OriginRecord?.RecordType?.SubsectionParentId == RecordType.Id;
+
+        var subsectionTraits = Context?.OriginSubsectionTraits?
+            .Where(t => t.RelatedRecordTypeId == RecordType.Id || t.Trait?.RelatedRecordTypeId == RecordType.Id)
+            .ToList() ?? [];
+        IsSubsectionTab = subsectionTraits.Count > 0;
+        IsSubsectionList = subsectionTraits.Any(t => t.Trait?.ValueType == (int)LinkValueTypes.RelatedTable);
+    }
+
+    /// <summary>
+    /// True when every relationship field takes new records only, so existing records are never
+    /// linked.
+    /// </summary>
+    private bool IsRelationshipLimitedToNewOnly()
+        => RelationshipFields is { Count: > 0 } fields
+           && fields.All(f => (f.MetaData?.RelationshipMetaData ?? f.Trait?.MetaData?.RelationshipMetaData)?.NewRecordsOnly == true);
+
     #region Methods
 
     protected override void Dispose(bool disposing)
@@ -245,7 +276,7 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
                 .Where(f => f.Trait.DataType == DataType.Link)
                 .Where(f => e.DataObjects.OfType<RecordData>().Any(r =>
                     r.Trait.Id == f.TraitId &&
-                    r.TextData == OriginRecord?.Name))
+                    r.DisplayValue == OriginRecord?.Name))
                 .FirstOrDefault();
 
             if (matchingField is { } &&
@@ -254,7 +285,7 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
                 // Written to the backing field directly, so no property notice is raised and the
                 // add button is not refreshed here.
                 _isExistingItemLinkable = true;
-                Logger.LogDebug("Contextual form indicated behavior is linkable after data change. Field: {Field} ", matchingField.Name);
+                Logger.LogDebug("Contextual form indicated behavior is linkable after data change. Field: {Field} ", matchingField.Trait.Name);
                 return;
             }
         }
@@ -437,15 +468,8 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
             return;
         }
 
-        // Tries the group workspace first, leaving out links to the hosting screen's record; if no
-        // suitable workspace is found there, the search workspace is filtered instead.
-        if (!await FilterWorkspaceToRelatedRecordType(GroupWorkspace, new TraitFilter(LinksTrait.LinkToId, ((Record?)HostedDialog?.GetContextualScreen())?.Id)
-                { Comparison = Comparison.NotEqual },
-                new TraitFilter(LinksTrait.LinkFromId, record.Id) { UseDisplayName = true }))
-        {
-            await FilterWorkspaceToRelatedRecordType(SearchWorkspace,
-                new TraitFilter(LinksTrait.LinkFromId, record.Id) { UseDisplayName = true });
-        }
+        // The records of this type related to the origin are shown; a single one opens directly.
+        await ShowRelatedRecordDetails();
     }
 
     private async Task<bool> FilterWorkspaceToRelatedRecordType(IWorkspaceHost workspaceHost, params TraitFilter[] traitFilters)
@@ -682,31 +706,21 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
 
     private async Task ShowLinkedSearchDialog()
     {
-        // The hosting screen is kept here so it can be restored after the search dialog closes.
-        var alive = HostedDialog?.GetContextualScreen();
+        // The search lists this record type only; a chosen result comes back through
+        // OnSearchResultSelected, and the create-new button runs OnCreateNewRequested.
+        _linkedSearchViewModel ??= new SearchViewModel(this, Storage.App, Storage, Storage.Logger);
+        _linkedSearchViewModel.FilterOptions.AffixedFormFilters = [RecordType];
 
-        _searchMessage = new SearchDialogMessage((Record)OriginRecord)
+        _searchMessage = new SearchDialogMessage(_linkedSearchViewModel, GroupName, OnCreateNewRequested,
+            _relationshipFields?.FirstOrDefault()?.Trait)
         {
-            ExclusiveModalOnUniqueSelection = true,
-            SearchOptionTogglesEnabled = new SearchOptionTogglesEnabled { Books = false },
-            SelectedRecordTypes = [RecordType],
-            ExcludedFromTabs = true,
-            TargetRelationship = _relationshipFields?.FirstOrDefault()?.Trait,
+            Type = ScreenRequestType.MultiSelect
         };
 
         Logger.LogDebug("Prompting for existing record(s) to link with {Name}", OriginRecord.Name);
 
-        _searchMessage.SearchResultSelected = OnSearchResultSelected;
-        _searchMessage.CreateNewRequested = OnCreateNewRequested;
-        _searchMessage.ShowProcessException = false;
-
         // Show runs on the thread pool.
-        await Task.Run(() => _searchMessage.Show(ScreenRequestType.MultiSelect));
-
-        if (alive != null)
-        {
-            await Task.Run(() => alive.RestoreAlive());
-        }
+        await Task.Run(() => _searchMessage.Show());
     }
 
     private async Task OnCreateNewRequested(SearchDialogMessage msg)
@@ -920,7 +934,7 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
 
     private async Task<bool> AddLink(RecordViewModel result, RecordTypeTrait relationshipToLink)
     {
-        await AddLink(result.Record, relationshipToLink, Storage, OriginRecord);
+        await RelatedDataViewModel.AddLink(result.Record, relationshipToLink, Storage, OriginRecord);
         // Adding a link can use up the last linkable record, so linkability is recomputed.
         IsExistingItemLinkable = await DetermineIfExternalRelationshipsSupportLinking();
         return true;
@@ -944,40 +958,11 @@ public partial class RelatedRecordTypeViewModel : RelatedDataViewModel, ISearchV
             return matchingRelationshipField;
         }
 
-        // This means we have selected a query result for a specific relationship field or dialog allows
-        // us to exclude groups which don't support this record type
+        // A result of a descendant record type is linked through the field of the dialog's target
+        // trait.
         if (_searchMessage?.TargetRelationship is { } targetTrait)
         {
-            List<RecordData>? defaultPrimaryKeyValues = null;
-            // Sorted by TraitId so FindIndex below picks the same field each time.
-            var linkableRelationshipFields = (await Storage
-                .GetRecordTypeTraitRelationships(targetTrait.RecordType, RecordType)
-                .ConfigureAwait(false))
-                .OrderBy(f => f.TraitId)
-                .ToList();
-
-            if (OriginRecord is not null)
-            {
-                if (await Storage.LookupAsync<RecordType>(OriginRecord.RecordTypeId) is { } recordType)
-                {
-                    defaultPrimaryKeyValues = OriginRecord.GetPrimaryKeys(recordType).ToList();
-                }
-            }
-
-            if (defaultPrimaryKeyValues == null)
-            {
-                return null;
-            }
-
-            // Picks the field whose TraitId equals the record type id of the last relation-typed
-            // primary key on the origin record; null when there is none.
-            var i = linkableRelationshipFields.FindIndex(f => f.TraitId == defaultPrimaryKeyValues
-                .Select(k => k.Trait)
-                .OfType<RelationTrait>()
-                .Select(k => k.RecordTypeId)
-                .LastOrDefault());
-
-            return i != -1 ? linkableRelationshipFields[i] : null;
+            return RelationshipFields.FirstOrDefault(f => f.TraitId == targetTrait.Id);
         }
 
         return default;

@@ -127,7 +127,7 @@ internal sealed class ReportApplicationProxy : IApplication, IApplicationPlatfor
         {
             // Measurements are built once, from the report settings rather than the app settings,
             // and shared by both Get overloads.
-            return (_geometryMeasurements ??= new GeometryMeasurements(Get<DorneBex.Gis.CoordinateSystems.ISpatialReferenceDirectory>(), Settings, Get<Services.IProjectManager>(), Get<ILoggerFactory>()))
+            return (_geometryMeasurements ??= new GeometryMeasurements(Get<GARRINIX.CoordinateSystems.ISpatialReferenceDirectory>(), Settings, Get<Services.IProjectManager>(), Get<ILoggerFactory>()))
                 as GeometryMeasurements
                 ?? throw new InvalidOperationException();
         }
@@ -143,7 +143,7 @@ internal sealed class ReportApplicationProxy : IApplication, IApplicationPlatfor
                 return GetGeometryMeasurements() as T;
             }
 
-            if (typeof(T) == typeof(DorneBex.Gis.CoordinateSystems.ISpatialReferenceServices))
+            if (typeof(T) == typeof(GARRINIX.CoordinateSystems.ISpatialReferenceServices))
             {
                 var factory = GetGeometryMeasurements();
                 return factory.SpatialServices as T;
@@ -164,7 +164,7 @@ internal sealed class ReportApplicationProxy : IApplication, IApplicationPlatfor
                 return GetGeometryMeasurements();
             }
 
-            if (type == typeof(DorneBex.Gis.CoordinateSystems.ISpatialReferenceServices))
+            if (type == typeof(GARRINIX.CoordinateSystems.ISpatialReferenceServices))
             {
                 var factory = GetGeometryMeasurements();
                 return factory.SpatialServices;

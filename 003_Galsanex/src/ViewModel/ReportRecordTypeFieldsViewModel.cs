@@ -1,6 +1,7 @@
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitValueTypes;
 using DorneBex.Licensing;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
@@ -11,7 +12,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Data.Export;
 using Galsanex.Model;
-using Galsanex.View;
 
 namespace Galsanex.ViewModel;
 
@@ -32,7 +32,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
     {
         RecordType = recordType;
         Host = host; 
-        OverrideLogger(Host.Logger);
+        Logger = Host.Logger;
         Parent = parent;
         // Level counts this node plus every ancestor: a root is 1, a child of the root is 2, a
         // grandchild 3.
@@ -117,14 +117,14 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
     public async Task<List<TraitColumnViewModel>> FetchRecordTypeFields()
     {
         var newFields = new List<TraitColumnViewModel>();
-        foreach (var ft in await Host.Storage.GetTraitsForRecordType(RecordType.Id))
+        foreach (var ft in await Host.Storage.GetRecordTypeTraits(RecordType))
         {
             var newField = await CreateAndLoadFieldSelector(ft);
             newFields.Add(newField);
 
             // A related-record field that is already part of the host path marks this node as
             // reached through that relationship, and its path is rebuilt around it.
-            if (ft.Trait.MetaData?.Type == TraitType.RelatedRecord && await IsColumnSelectedInPath(ft, false))
+            if (ft.Trait is { DataType: DataType.Link } && (ft.Trait.ValueType ?? (int)LinkValueTypes.Default) == (int)LinkValueTypes.Default && await IsColumnSelectedInPath(ft, false))
             {
                 HandleParentRelationshipField(newField);
 
@@ -141,9 +141,10 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
         try
         {
             _fields = [];
-            if (Host.Template?.SelectedColumns != null)
+            var templateForm = Host.Template?.RelatedForms?.FirstOrDefault(f => f.RecordTypeId == RecordType.Id);
+            if (templateForm?.SelectedColumns != null)
             {
-                await SelectColumns(Host.Template.SelectedColumns);
+                await SelectColumns(templateForm.Value.SelectedColumns);
             }
 
             foreach (var f in newFields)
@@ -176,11 +177,12 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
 
     private async Task<TraitColumnViewModel> CreateAndLoadFieldSelector(RecordTypeTrait ft)
     {
-        // A field starts selected when the path includes all traits, when it is the padding date
-        // trait, or when the host path already names it.
-        var isPathTrait = Host.Path.AllSearchRecordTypeTraits || Path.PaddingDateFieldTrait == ft.Trait || await IsColumnSelectedInPath(ft, false);
+        // A field starts selected when the path includes all traits or when the host path already
+        // names it.
+        var isPathTrait = Host.Path.AllSearchRecordTypeTraits || await IsColumnSelectedInPath(ft, false);
 
-        var field = await TraitColumnViewModel.Create(Host.Storage, this, ft, "DataSync:TraitIcon:", RecordType, addAdditionalRelatedTraitsForMobile: Host.IsMetadataNoteBookEnabled);
+        var field = new TraitColumnViewModel(ft, Host.Storage, Logger);
+        await field.Load();
         field.IsSelected = isPathTrait; 
 
         return field;
@@ -219,8 +221,8 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
         // the auto-select limit; otherwise only when selecting all left some field selected.
         var isAlreadySelected = isRelationshipColumnInPath || SearchLevel < Defaults.AUTOSELECT_MAX_LEVELS;
 
-        var recordTypeId = ft.Trait.GetRelatedRecordTypeId();
-        IReadOnlyCollection<RecordType> relatedRecordTypes = await Host.Storage.GetRelatedRecordTypeRecordTypes(recordTypeId, RecordType.Id, ft.Trait);
+        var recordTypeId = ft.GetRelationshipRecordTypeId();
+        IReadOnlyCollection<RecordType> relatedRecordTypes = await Host.Storage.GetLeafRecordTypes(await Host.Storage.LookupAsync<RecordType>(recordTypeId));
         IList<RecordType> allIncludedRecordTypes = [];
         foreach (var rrecordType in relatedRecordTypes)
         {
@@ -230,11 +232,11 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
             allIncludedRecordTypes.Add(rrecordType);
         }
 
-        var leafRecordTypes = await Host.GetDistinctLeafRecordTypes(allIncludedRecordTypes, this, ft.RecordTypeId);
+        var leafRecordTypes = await Host.GetDistinctLeafRecordTypes(allIncludedRecordTypes, this, ft.RecordType);
 
         foreach (var rrecordType in leafRecordTypes)
         {
-            var relatedRecordType = new ReportRecordTypeFieldsViewModel(rrecordType, Host, this);
+            var relatedRecordType = rrecordType;
             await relatedRecordType.SelectAndIncludeByDefault();
             var include = isAlreadySelected || relatedRecordType.Fields.Any(f => f.IsSelected);
             if (include)
@@ -483,7 +485,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
 
     private async Task<IList<RecordColumnPath>> GetFilterPath()
     {
-        var filterPaths = await Path.GetFilterColumnPaths();
+        IList<RecordColumnPath> filterPaths = Path.FilterColumnPath is null ? null : [Path.FilterColumnPath];
         if (filterPaths == null)
         {
             filterPaths = [null];

@@ -189,6 +189,8 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 
 	public bool HasPendingPushData => _decoratee.HasPendingPushData;
 
+	public bool CloudAuthorizationRequired => _decoratee.CloudAuthorizationRequired;
+
 	public bool SyncInProgress => _decoratee.SyncInProgress;
 
 	/// <summary>
@@ -327,7 +329,17 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 	public Task<IReadOnlyList<Record>> SearchRecords(Record originRecord, string searchString, SortOption sortOption, bool descending, int? limit, CancellationToken? token, DateTimeOffset? startDate, DateTimeOffset? endDate,
 		params RecordType[] recordTypes)
 	{
-		return _decoratee.SearchRecords(originRecord, searchString, sortOption, descending, limit, token, startDate, endDate, recordTypes);
+		return _decoratee.SearchRecords(new RecordQuery
+		{
+			RecordId = originRecord?.Id,
+			SearchString = searchString,
+			SortOption = sortOption,
+			Descending = descending,
+			Limit = limit,
+			StartDate = startDate,
+			EndDate = endDate,
+			RecordTypeFilters = recordTypes?.Select(r => r.Id).ToArray()
+		}, token);
 	}
 
 	public Task SaveSettingAsync<T>(string primaryKey, string secondaryKey, T value, SettingType type)
@@ -654,6 +666,16 @@ internal sealed class ReportStorageProxy : IProjectStorage, IDisposable
 	}
 
 	public int PendingTransactions => _decoratee.PendingTransactions;
+
+	public Task StartBulkOperation()
+	{
+		return _decoratee.StartBulkOperation();
+	}
+
+	public Task CompleteBulkOperation()
+	{
+		return _decoratee.CompleteBulkOperation();
+	}
 
 	#endregion
 }

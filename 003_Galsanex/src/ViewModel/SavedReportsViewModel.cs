@@ -251,7 +251,7 @@ public class SavedReportsViewModel
     private async void ConfirmDelete(ReportTemplateViewModel toDelete)
     {
         // Stored templates are deleted by their display text, so the text acts as the setting key.
-        await Storage.DeleteSetting("report_template", toDelete.Text, SettingType.Program);
+        await Storage.DeleteSetting("report_template", toDelete.Text, Galsanex.Storage.SettingType.Program);
         ReportTemplates!.Remove(toDelete);
     }
 

@@ -3,6 +3,7 @@ using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using Galsanex.Storage.Data;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.Mvvm.Messaging;
+using Mvvm.Core;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using System.Linq;
 using Galsanex.Model;

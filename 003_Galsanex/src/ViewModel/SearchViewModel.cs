@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel; using ObservablePropertyAttribute = 
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using DynamicData;
+using ChangeType = Galsanex.Storage.ChangeType;
 using DynamicData.Binding;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
@@ -1578,7 +1579,7 @@ namespace Galsanex.ViewModel
 			var query = await BuildQuery();
 			var q = query with { };
 			var recordTypeFilters = query.TraitFilters?.Where(t => !t.IsViewportFilter()).ToArray();
-			q.TraitFilters = recordTypeFilters;
+			q = q with { TraitFilters = recordTypeFilters };
 			query = q;
 			if (LastSearch?.ExcludeSubsections == true)
 			{

@@ -188,21 +188,20 @@ namespace Galsanex.ViewModel
 			// A field is kept only if it links to no record type, or links to the model of the
 			// controller being edited.
 			var allTraits = (await Storage.GetRecordTypeTraits(RecordType))
-				.Where(t => t.LinkedRecordType == null || t.LinkedRecordType == Parent.Parent.Controller.Model)
+				.Where(t => t.RelatedRecordTypeId == null || t.RelatedRecordTypeId == Parent.Parent.RecordType?.Id)
 				.ToList();
 			// The list is replaced, not appended to. Calling Load again rebuilds the fields and
 			// their Selected subscriptions from scratch.
 			_formFields = [];
 			foreach (var rtTrait in allTraits)
 			{
-				var ff = new NewTraitSetupViewModel(Parent.Parent.Controller);
-				ff.LoadFormField(rtTrait);
+				var ff = new NewTraitSetupViewModel(rtTrait.Trait!);
 				ff.Selected += OnExistingFieldSelected;
 				_formFields.Add(ff);
 			}
 
 			// Sort, with natural sort to account for numeric suffixes in serial sorting (1,2,10,20)
-			_formFields.Sort((NewTraitSetupViewModel i1, NewTraitSetupViewModel i2) => NaturalSort.Compare(i1.Field.Name, i2.Field.Name));
+			_formFields.Sort((NewTraitSetupViewModel i1, NewTraitSetupViewModel i2) => NaturalSort.Compare(i1.Name, i2.Name));
 		}
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using System.Windows.Input;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Galsanex.ViewModel.TraitDataValues;

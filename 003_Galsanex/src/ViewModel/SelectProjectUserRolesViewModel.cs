@@ -132,7 +132,7 @@ public class SelectProjectUserRolesViewModel : ScreenViewModel<SelectProjectUser
             try
             {
                 _logger.LogDebug("Synchronizing user table to make sure user permissions are up to date");
-                await storage.SyncUserTable();
+                await storage.SyncUserTable(CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -218,7 +218,7 @@ public class SelectProjectUserRolesViewModel : ScreenViewModel<SelectProjectUser
             string.Format(Galsanex.Properties.StringResources.ProjectUserRoles_ConfirmRevokeAccess, arg!.Email),
             Galsanex.Properties.StringResources.ProjectUserRoles_RevokeUserAccess,
             NotificationAction.ForAction(() => confirmRevoke = true,
-                Galsanex.Properties.StringResources.ProjectUserRoles_RevokeAccess, isPrimaryAction: true),
+                Galsanex.Properties.StringResources.ProjectUserRoles_RevokeAccess, isDefaultAction: true),
             NotificationAction.NoOp(Galsanex.Properties.StringResources.Cancel));
 
         if (confirmRevoke)
@@ -385,7 +385,7 @@ public class SelectProjectUserRolesViewModel : ScreenViewModel<SelectProjectUser
             }
             
             var retryAction = NotificationAction.ForAction(async () => await SelectOk(),
-                Galsanex.Properties.StringResources.Retry, isPrimaryAction: true);
+                Galsanex.Properties.StringResources.Retry, isDefaultAction: true);
             
             await UserNotification.ShowError(string.Format(Galsanex.Properties.StringResources.ProjectUserRoles_FailedToEditUsers, failedEmails),
                 Galsanex.Properties.StringResources.ProjectUserRoles_ManageProjectAccess, retryAction,
@@ -407,7 +407,7 @@ public class SelectProjectUserRolesViewModel : ScreenViewModel<SelectProjectUser
             await await BlockingUserNotification.ShowWarning(Galsanex.Properties.StringResources.ProjectUserRoles_RemovedSelfFromProject,
                 Galsanex.Properties.StringResources.ProjectUserRoles_ProjectCleanUp,
                 NotificationAction.ForAction(() => confirmProjectDeletion = true,
-                    Galsanex.Properties.StringResources.ProjectUserRoles_DeleteLocalCopy, isPrimaryAction: true),
+                    Galsanex.Properties.StringResources.ProjectUserRoles_DeleteLocalCopy, isDefaultAction: true),
                 NotificationAction.NoOp(
                     Galsanex.Properties.StringResources.ProjectUserRoles_KeepLocalCopy));
 
@@ -417,7 +417,7 @@ public class SelectProjectUserRolesViewModel : ScreenViewModel<SelectProjectUser
                 await _projectManager.DeleteProject(Message.StorageInfo with
                 {
                     IsLocal = true
-                });
+                }, promptCloudDeletion: false);
             }
         }
 
@@ -435,7 +435,7 @@ public class SelectProjectUserRolesViewModel : ScreenViewModel<SelectProjectUser
                 // Try to sync user table since we may have changed permissions before location permissions and before
                 // we were ever synced with the backend
                 _logger.LogDebug("Synchronizing user table");
-                _projectManager.ActiveStorage?.SyncUserTable();
+                _projectManager.ActiveStorage?.SyncUserTable(CancellationToken.None);
             }
 
             _logger.LogDebug("Refreshing projects");

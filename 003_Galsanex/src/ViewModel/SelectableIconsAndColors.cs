@@ -9,6 +9,40 @@ namespace Galsanex.ViewModel
     public static class SelectableIconsAndColors
     {
         /// <summary>
+        /// The icon given to record types made by an import.
+        /// </summary>
+        public const int CloudImport = (int)AppIcon.CloudDownload;
+
+        // The palettes are the colours the program already uses: the Material colours of ColorCodes
+        // and the reserved record types (ReservedForms) for features, the other ColorCodes for
+        // reference layers.
+        public static IReadOnlyList<(string Name, string HexColor)> AllSelectableColors { get; } = new[]
+        {
+            ("Red", ColorCodes.MaterialRed), ("Pink", "#E91E63"), ("Deep Purple", ColorCodes.DeepPurple),
+            ("Indigo", "#3F51B5"), ("Blue", ColorCodes.MaterialBlue), ("Cyan", "#00BCD4"),
+            ("Teal", ColorCodes.Teal), ("Green", ColorCodes.Green), ("Yellow", ColorCodes.Yellow),
+            ("Amber", ColorCodes.Amber), ("Deep Orange", "#FF5722"), ("Brown", "#795548"),
+            ("Blue Grey", "#607D8B"),
+        };
+
+        public static IReadOnlyList<(string Name, string HexColor)> AllSelectableReferenceColors { get; } = new[]
+        {
+            ("Red", ColorCodes.Red), ("Orange Red", ColorCodes.OrangeRed), ("Dark Orange", ColorCodes.DarkOrange),
+            ("Orange", ColorCodes.Orange), ("Juniper Orange", ColorCodes.JuniperOrange), ("Lime Green", ColorCodes.LimeGreen),
+            ("Dark Teal", ColorCodes.DarkTeal), ("Light Blue", ColorCodes.LightBlue), ("Blue", ColorCodes.Blue),
+            ("Dark Slate Blue", ColorCodes.DarkSlateBlue), ("Dark Orchid", ColorCodes.DarkOrchid), ("Dark Slate Gray", ColorCodes.DarkSlateGray),
+        };
+
+        /// <summary>
+        /// A colour picked at random from one palette.
+        /// </summary>
+        public static (string Name, string HexColor) GetRandomColor(bool useReferenceColors = false)
+        {
+            var colors = useReferenceColors ? AllSelectableReferenceColors : AllSelectableColors;
+            return colors[Random.Shared.Next(colors.Count)];
+        }
+
+        /// <summary>
         /// Returns one menu item per palette colour, in the palette's own order. When a host is
         /// given, a "more colours" entry is added as the last item.
         /// </summary>

@@ -5,7 +5,7 @@ using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.Abstractions;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
-using GARRINIX.Devices;
+using DorneBex.Gis.Devices; using GARRINIX.Devices;
 using GARRINIX.Positioning;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;

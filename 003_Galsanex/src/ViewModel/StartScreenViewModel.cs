@@ -76,9 +76,9 @@ public class StartScreenViewModel : ScreenViewModel<StartScreenMessage>, ISearch
         var sortKeySelector = SearchViewModel.GetSortingComparisonObservable<StartScreenItem>(
             static (model, option, _) => option switch
             {
-                SortOption.CreatedDate => model.Result.LocalCreated,
-                SortOption.UpdatedDate => model.Result.LocalUpdated,
-                SortOption.TakenDate => model.Result.RecordDate,
+                SortOption.Created => model.Result.LocalCreated,
+                SortOption.Updated => model.Result.LocalUpdated,
+                SortOption.RecordDate => model.Result.RecordDate,
                 _ => (IComparable?)(model.Result.RecordName ?? model.Result.FormName),
             });
 
@@ -263,7 +263,7 @@ public class StartScreenViewModel : ScreenViewModel<StartScreenMessage>, ISearch
 
     private List<RecordDataColumnHeader> CreateHeaders()
     {
-        var recordNameHeader = new RecordDataColumnHeader(RecordColumnHeaderType.RecordName);
+        var recordNameHeader = new RecordDataColumnHeader(RecordColumnHeaderType.RecordName, null);
         recordNameHeader.PreviewSelect += OnHeaderSelected;
 
         return [recordNameHeader];
@@ -289,7 +289,7 @@ public class StartScreenViewModel : ScreenViewModel<StartScreenMessage>, ISearch
         }
 
         SelectedHeader = header;
-        await SearchViewModel.SelectSortOption(SortOption.RecordName, header.IsToggled).ConfigureAwait(false);
+        await SearchViewModel.SelectSortOption(SortOption.Name, header.IsToggled).ConfigureAwait(false);
     }
 
     public async Task SelectItem(StartScreenItem value)

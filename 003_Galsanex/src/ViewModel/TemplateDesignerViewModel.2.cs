@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using DynamicData;
-using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
+using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services; using Galsanex.Storage;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using DorneBex.Licensing;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
@@ -92,9 +92,9 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
             RecordTypeTreeItemViewModel selectedToGroup = Selected;
             Logger.LogInformation("Grouping {name}", selectedToGroup.Text);
 
-            RecordTypeCreationWizardMessage msg = new(RecordTypeCreationOption.Grouping, selectedToGroup.Parent!, LevelViewMode, Selected);
+            RecordTypeCreationWizardMessage msg = RecordTypeCreationWizardMessage.NewGroup(selectedToGroup.Parent?.Key, selectedToGroup.Key);
 
-            return ShowRecordTypeCreationWizardDialog(msg, (_, args) =>
+            msg.Hidden += (_, args) =>
             {
                 // A null result group means the wizard was closed without creating a group.
                 if (msg.ResultGroup == null)
@@ -112,14 +112,15 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
                 {
                     try
                     {
-                        await GroupUnderNewParent(newGroup, selectedToGroup);
+                        await Link(newGroup, selectedToGroup);
                     }
                     catch (Exception ex)
                     {
-                        await HandleReorderFailure(ex, "indent");
+                        await HandleRecordTypeOperationFailureAsync(ex, "indent");
                     }
-                }).AsTask().SafeFireAndForget(Logger);
-            });
+                }).SafeFireAndForget(Logger);
+            };
+            return msg.Show();
         }
 
         // Without siblings or a selection there is nothing to group, so a completed task is
@@ -158,13 +159,13 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
                     RecordType recordType = item.Key;
                     _formDictionary.Remove(recordType.Id);
                     deleted.Add(item);
-                    Template.RecordTypes.Remove(recordType);
+                    Template.Forms.Remove(recordType);
                 }
             }).ConfigureAwait(false);
 
             // The tree items are removed on the UI thread in one pass after the background loop,
             // since AllRecordTypes backs the visible tree.
-            await RunOnUiThread(() =>
+            await App.InvokeOnUIAsync(() =>
             {
                 foreach (RecordTypeTreeItemViewModel item in deleted)
                     AllRecordTypes.Remove(item);
@@ -181,7 +182,7 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
 
     private async Task DestroyRecords(params RecordTypeTreeItemViewModel[] group)
     {
-        IDataStorage storage = TemplateManager.ParentNest.DataStorage;
+        IDataStorage storage = TemplateManager.GetDataStorage();
 
         // Counting runs off the calling thread because it queries storage before the warning can
         // be shown.
@@ -202,8 +203,9 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         if (msg.NoDelete)
             return;
 
-        await RecordDeletionManager.DeleteRecords(storage, Logger, group)
-            .ConfigureAwait(false);
+        foreach (RecordTypeTreeItemViewModel member in group)
+            await foreach (Record record in storage.GetRecords(member.Key).ConfigureAwait(false))
+                await record.DeleteRecord(storage, true).ConfigureAwait(false);
     }
 
     /// <summary>

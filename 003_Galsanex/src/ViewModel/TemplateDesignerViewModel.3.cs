@@ -50,7 +50,7 @@ namespace Galsanex.ViewModel
                 {
                     (count, entityNames) = await Task.Run<(int, IReadOnlyList<string>)>(async () =>
                     {
-                        var retrievedCount = await storage.GetCountOfRecords(recordTypeTreeItemGroup.Select(g => g.Key));
+                        var (retrievedCount, _) = await CountRecordsDestroyedByDelete(storage, recordTypeTreeItemGroup);
                         var retrievedEntityNames = recordTypeTreeItemGroup.Select(rt => rt.Text).ToList();
 
                         return (retrievedCount, retrievedEntityNames);
@@ -73,7 +73,7 @@ namespace Galsanex.ViewModel
                     _pendingDeleteConfirmation = await UserNotification.ShowWarning(
                         text, 
                         string.Format(StringResources.TemplateDesigner_HasAssociatedRecords, recordTypeTreeItem.Text),
-                        NotificationAction.ForAction(() => FullDeleteForm(recordTypeTreeItem), StringResources.DeleteAll, strongAction: true),
+                        NotificationAction.ForAction(() => FullDeleteForm(recordTypeTreeItem), StringResources.DeleteAll, isDestructive: true),
                         NotificationAction.NoOp(StringResources.Cancel));
 
                     // Returning here leaves the delete to the dialog's Delete All action; falling

@@ -117,7 +117,7 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
                         string.Format(StringResources.TemplateDesigner_GroupTitle, selected.Text, neighbor.Text),
                         new[]
                         {
-                            NotificationAction.ForAction(CreateIndentGroup, StringResources.TemplateDesigner_CreateNewGroup, true),
+                            NotificationAction.ForAction(GroupFormCore, StringResources.TemplateDesigner_CreateNewGroup, true),
                             NotificationAction.NoOp(StringResources.Cancel)
                         });
                     return;
@@ -141,7 +141,7 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         }
         catch (Exception ex)
         {
-            await HandleReorderFailure(ex, "indent").ConfigureAwait(false);
+            await HandleRecordTypeOperationFailureAsync(ex, "indent").ConfigureAwait(false);
         }
     }
 

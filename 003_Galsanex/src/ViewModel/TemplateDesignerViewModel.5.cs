@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData;
+using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Model; using Galsanex.Storage.Model.TraitData; using Galsanex.Storage;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;

@@ -8,6 +8,8 @@ using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Galsanex.Data;
+using DynamicData;
+using static Galsanex.Properties.StringResources;
 
 namespace Galsanex.ViewModel;
 
@@ -36,7 +38,7 @@ public partial class TemplateDesignerViewModel
 			Logger.LogDebug("Refreshing recordType-tree");
 		}
 
-		List<RecordTypeTreeItemViewModel> formList = [.. Template.RecordTypes.Where(f => !f.IsSubsection).Select(f => new RecordTypeTreeItemViewModel(f, this))];
+		List<RecordTypeTreeItemViewModel> formList = [.. Template.Forms.Where(f => !f.IsSubsection).Select(f => new RecordTypeTreeItemViewModel(f, this))];
 
 		try
 		{
@@ -231,23 +233,12 @@ public partial class TemplateDesignerViewModel
 	/// <param name="isNewTemplate">If the template is new and upgrading an old form</param>
 	public async Task<EditTemplateDetailsMessage?> EditTemplateDetails(bool isNewTemplate = false)
 	{
-		// A new template leaves Author unset; otherwise the current user name is filled in.
-		EditTemplateDetailsMessage message = isNewTemplate
-			? new()
-			{
-				Name = Template!.TemplateInfo.Name,
-				Description = Template.TemplateInfo.Description,
-			}
-			: new()
-			{
-				Name = Template!.TemplateInfo.Name,
-				Author = Settings!.UserName,
-				Description = Template.TemplateInfo.Description,
-			};
+		// isEdit is the opposite of isNewTemplate; the view model fills in the current details.
+		EditTemplateDetailsMessage message = new(Template!, !isNewTemplate);
 
-		bool result = await App.InvokeOnUIAsync(() => message.ShowDialog(this, false, null, true, null, false));
+		await App.InvokeOnUIAsync(() => message.ShowDialog());
 
-		if (!result || message.Cancel)
+		if (message.Cancelled)
 		{
 			return null!;
 		}

@@ -15,6 +15,7 @@ using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using Galsanex.Services;
+using Galsanex.ViewModel.RecordTypeDesign;
 using APP = Galsanex.Properties.StringResources;
 
 namespace Galsanex.ViewModel;
@@ -59,11 +60,11 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         TemplateManager = templateManager;
         Locations = locations;
 
-        IndentButton = new MenuItem(Indent, APP.TemplateDesigner_Group, AppIcon.indent_b);
-        OutdentButton = new MenuItem(Outdent, APP.TemplateDesigner_Ungroup, AppIcon.outdent_b);
-        UpButton = new MenuItem(MoveUp, APP.TemplateDesigner_MoveUp, AppIcon.Up);
-        DownButton = new MenuItem(MoveDown, APP.TemplateDesigner_MoveDown, AppIcon.Down);
-        MenuItem deselectButton = new(Deselect, APP.TemplateDesigner_Deselect, AppIcon.cancel_b);
+        IndentButton = new MenuItem(_ => Indent(), APP.TemplateDesigner_Group, AppIcon.indent_b);
+        OutdentButton = new MenuItem(_ => Outdent(), APP.TemplateDesigner_Ungroup, AppIcon.outdent_b);
+        UpButton = new MenuItem(_ => MoveUp(), APP.TemplateDesigner_MoveUp, AppIcon.Up);
+        DownButton = new MenuItem(_ => MoveDown(), APP.TemplateDesigner_MoveDown, AppIcon.Down);
+        MenuItem deselectButton = new(_ => Deselect(), APP.TemplateDesigner_Deselect, AppIcon.cancel_b);
         SelectedItemOptions = [OutdentButton, IndentButton, UpButton, DownButton, deselectButton];
 
         _projectHierarchyTab = new ProjectHierarchyViewModel(templateManager, locations, app, analytics, Logger);
@@ -239,33 +240,31 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
             // Counts every record stored under each form in the group, because the delete removes
             // the whole group; example: two members holding 3 and 0 records give 3, with only the
             // first member's name listed.
-            var (recordCount, affectedRecordTypeNames) = await CountRecordsDestroyedByDelete(TemplateManager, item.Group);
+            var (recordCount, affectedRecordTypeNames) = await CountRecordsDestroyedByDelete(TemplateManager.GetDataStorage(), item.GetGroup().ToList());
 
             // With no records at stake the delete runs at once; only a nonzero count asks the user
             // to confirm.
             if (recordCount > 0)
             {
-                await ScreenChanger.InvokeOnUIAsync(async () =>
+                await App.InvokeOnUIAsync(async () =>
                 {
                     // Checked again on the UI thread because a delete may have started while the
                     // records were being counted.
-                    if (_deleteInProgress || DeleteCommand?.IsRunning == true)
+                    if (_deleteInProgress)
                     {
                         Logger.LogWarning("Ignoring delete of {ItemText}; a delete is already running", item.Text);
                         return;
                     }
 
-                    // The title wording follows the record count, while the body wording follows
-                    // the group size, so one form holding 4 records and two forms holding 4
-                    // records between them get different bodies.
-                    var dialog = UserNotification.ShowWarning(
-                        recordCount == 1 ? APP.Project_MasterTemplateInUseMessageSingular : APP.Project_MasterTemplateInUseMessagePlural,
-                        string.Format(item.Group.Count == 1 ? APP.TemplateDesigner_DeleteFieldFormatSingular : APP.TemplateDesigner_DeleteFieldFormatPlural, recordCount),
+                    // The body wording follows the record count and lists the affected record
+                    // types; the title names the item.
+                    var dialog = await UserNotification.ShowWarning(
+                        string.Format(recordCount == 1 ? APP.TemplateDesigner_ConfirmDeleteRecordsSingle : APP.TemplateDesigner_ConfirmDeleteRecordsPlural, recordCount, BuildAffectedRecordTypeList(affectedRecordTypeNames)),
+                        string.Format(APP.TemplateDesigner_HasAssociatedRecords, item.Text),
                         NotificationAction.ForAction(() => ConfirmDelete(item), APP.Delete));
                     // Kept so that a further delete request is refused until this dialog is
                     // dismissed.
                     _pendingDeleteConfirmation = dialog;
-                    ShowPopupMessage(dialog);
                 }).ConfigureAwait(false);
             }
             else
@@ -314,9 +313,10 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
     /// <returns>The message, or null if it was aborted or dismissed</returns>
     public async Task<EditTemplateDetailsMessage?> ShowEditTemplateDetailsDialog(bool isNewTemplate = false)
     {
-        var dialog = new EditTemplateDetailsMessage(isNewTemplate);
+        var dialog = new EditTemplateDetailsMessage(Template!, !isNewTemplate);
 
-        bool updated = await dialog.Show() ?? false;
+        await dialog.ShowDialog();
+        bool updated = !dialog.Cancelled;
 
         return updated ? dialog : null;
     }
@@ -396,9 +396,7 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
                 APP.License_TemplateEditPreview,
                 NotificationAction.NoOp("Dismiss"),
                 null,
-                null,
-                NotificationPriority.Medium,
-                showDismiss: false);
+                NotificationPriority.Medium);
             // Navigating to another screen removes the banner, so it does not stay over screens it
             // does not belong to.
             ScreenChangerHub.PreviewShowScreenRequested += PreviewShowScreenRequested;
@@ -437,7 +435,7 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
             await UserNotification.ShowWarning(
                 APP.TemplateDesigner_CorruptTemplateMessage,
                 APP.TemplateDesigner_FailedToLoadTemplate,
-                NotificationAction.ForAction(() => { _ = RepairTemplate(corrupt); }, APP.TemplateDesigner_Repair),
+                NotificationAction.ForAction(() => RepairTemplate(corrupt), APP.TemplateDesigner_Repair),
                 NotificationAction.ForAction(CancelLoad, APP.Cancel));
         }
         catch (Exception e)
@@ -485,13 +483,13 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         {
             // Deletes made by this screen already update the tree, so the refresh that the storage
             // change would trigger is skipped.
-            if (_deleteInProgress && e.ChangeType == ChangeType.Deleted)
+            if (_deleteInProgress && e.ChangeType == ChangeType.Delete)
             {
                 // Skip redundant refreshes for internal deletes
                 return;
             }
             Logger.LogDebug($"Refershing record type tree after record type {e.ChangeType}");
-            e.AddHandlingTask(Refresh);
+            e.AddHandlingTask(() => Refresh());
         }
         else
         {
@@ -595,20 +593,20 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
 
     async Task Import()
     {
-        var e = new BrowseFileEventArgs(APP.TemplateDesigner_SelectFormFile, ".xml");
+        var e = new BrowseFileEventArgs(FileFormats.Json) { Title = APP.TemplateDesigner_SelectTemplateFileToImport };
         await RaiseImportRequestAsync(e);
 
-        if (!e.Cancel && e.FileName is not null)
+        if (!e.Canceled && e.Filepath is not null)
         {
             try
             {
-                var templateData = await ProjectTemplate.Load(e.FileName);
+                var templateData = ProjectTemplate.Deserialize(await System.IO.File.ReadAllTextAsync(e.Filepath));
                 await ImportTemplateData(templateData);
             }
             catch (Exception exception)
             {
                 Logger.LogError(exception, "Failed to import template");
-                await UserNotification.ShowError($"{APP.TemplateDesigner_FailedToImport}\r\n\r\n{exception.Message}");
+                await UserNotification.ShowError($"{APP.TemplateDesigner_FailedToImport}\r\n\r\n{exception.Message}", APP.TemplateDesigner_ImportFailed);
             }
         }
     }
@@ -622,7 +620,9 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
             {
                 throw new InvalidOperationException("Backing DataStorage must exist to import template data");
             }
-            await ProjectTemplateDatabase.LoadProjectTemplate(importData, dataStorage, true);
+            await dataStorage.BatchUpsert(importData.Forms ?? new List<RecordType>());
+            await dataStorage.BatchUpsert(importData.Traits ?? new List<Trait>());
+            await dataStorage.BatchUpsert(importData.FormTraits ?? new List<RecordTypeTrait>());
             // The template is exported again after the load so that Template shows the merged
             // result rather than only the imported file.
             var template = await dataStorage.ExportTemplate();
@@ -674,96 +674,27 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
 
         if (Message.DatabaseToEdit is not null)
         {
-            // OK, we are adding this form to a database
-            await base.Modify();
-            var dataStorage = TemplateManager.GetDataStorage() as DataStorage;
-            if (dataStorage is null)
-            {
-                Logger.LogError("dataStorage should not be null here");
-                return;
-            }
-
-            TemplateDatabase templateDatabase = new(dataStorage);
-            await templateDatabase.SaveDatabase();
-
+            // A database's design is edited in the database itself, so there is nothing left to
+            // write; the screen closes.
             await Message.Hide();
-            App.TrackEvent("Apply Template", null, Template?.Name ?? "");
+            App.TrackEvent("Apply Template", new Dictionary<string, string> { { "Template Name", Template?.TemplateInfo.Name ?? "" } });
         }
         else if (Message.TemplateToEdit is not null)
         {
-            // The active storage is cleared while writing the file and restored in finally, even
-            // if the save throws.
-            TemplateManager.SetDataStorage(null);
+            // The template is written to the templates folder under its name (SaveTemplateChanges
+            // reports a failed write itself), and the screen closes after the save.
+            await SaveTemplateChanges();
+            SubHeaderText = $"Template: {Template?.TemplateInfo.Name}";
 
-            try
-            {
-                // Update the template with any changes
-                if (Template is not null)
-                {
-                    bool saved = await Template.Save(Message.TemplateToEdit.FilePath);
-
-                    // We need to update the hash with the new template.
-                    if (saved)
-                    {
-                        // The hash and the snapshot are refreshed only after a successful write,
-                        // so a failed write still counts as unsaved.
-                        Template.RecalculateFormsHash();
-                        _savedTemplate = Template.Serialize(Newtonsoft.Json.Formatting.Indented);
-                        SubHeaderText = $"Template: {Message.TemplateToEdit.Name}";
-                    }
-                }
-
-                // The screen closes after the save even when Template.Save returns false.
-                await Message.Hide();
-                App.TrackEvent("Save Template", null, Template?.Name ?? "");
-            }
-            catch (Exception e)
-            {
-                Logger.LogError(e, "Failed to save changes to template");
-
-                await UserNotification.ShowError(
-                    string.Format(APP.TemplateDesigner_FailedToSaveFormat, Message.TemplateToEdit.FilePath, e.Message),
-                    APP.Save);
-            }
-            finally
-            {
-                TemplateManager.SetDataStorage(Message.TemplateToEdit);
-            }
+            await Message.Hide();
+            App.TrackEvent("Save Template", new Dictionary<string, string> { { "Template Name", Template?.TemplateInfo.Name ?? "" } });
         }
-        else if (Message.NewTemplate is not null)
+        else
         {
-            TemplateManager.SetDataStorage(null);
+            await SaveTemplateChanges();
+            SubHeaderText = $"Template: {Template?.TemplateInfo.Name}";
 
-            try
-            {
-                // Update the template with any changes
-                if (Template is not null)
-                {
-                    bool saved = await Template.Save(Message.NewTemplate.FilePath);
-
-                    // We need to update the hash with the new template.
-                    if (saved)
-                    {
-                        Template.RecalculateFormsHash();
-                        _savedTemplate = Template.Serialize(Newtonsoft.Json.Formatting.Indented);
-                        SubHeaderText = $"{APP.Properties_Template}: {Message.NewTemplate.Name}";
-                    }
-
-                    App.TrackEvent("Save New Template", null, Template?.Name ?? "");
-                }
-            }
-            catch (Exception e)
-            {
-                Logger.LogError(e, "Failed to save changes to template");
-
-                await UserNotification.ShowError(
-                    $"Failed to save template {Message.NewTemplate.FilePath}. {e.Message}",
-                    APP.Save);
-            }
-            finally
-            {
-                TemplateManager.SetDataStorage(Message.NewTemplate);
-            }
+            App.TrackEvent("Save New Template", new Dictionary<string, string> { { "Template Name", Template?.TemplateInfo.Name ?? "" } });
         }
     }
 
@@ -826,5 +757,143 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         }
 
         return (prev, next, index, parentPrevious, parentNext);
+    }
+
+    Task Deselect()
+    {
+        Selected = null;
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Takes the selected item out of its group, so it sits beside the group it was in.
+    /// </summary>
+    async Task Outdent()
+    {
+        var selected = Selected;
+        if (selected?.Parent is null)
+        {
+            return;
+        }
+
+        try
+        {
+            await selected.UpdateParent(selected.Parent.Parent).ConfigureAwait(false);
+            InvalidateSelectedItemOptions(selected);
+        }
+        catch (Exception ex)
+        {
+            await HandleRecordTypeOperationFailureAsync(ex, "outdent").ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// The tree is ordered by name inside each group, so an item changes place only by changing
+    /// group: up joins the group of the item shown above it.
+    /// </summary>
+    Task MoveUp()
+    {
+        var selected = Selected;
+        return selected is null ? Task.CompletedTask : MoveToGroupOf(selected, GetNeighbors(selected).Item1, "move up");
+    }
+
+    /// <summary>
+    /// Down joins the group of the first item shown below the selected item's own group.
+    /// </summary>
+    Task MoveDown()
+    {
+        var selected = Selected;
+        return selected is null ? Task.CompletedTask : MoveToGroupOf(selected, GetItemBelowGroup(selected), "move down");
+    }
+
+    async Task MoveToGroupOf(RecordTypeTreeItemViewModel selected, RecordTypeTreeItemViewModel? neighbor, string operation)
+    {
+        if (neighbor is null || neighbor == selected.Parent || neighbor.Parent == selected.Parent)
+        {
+            return;
+        }
+
+        try
+        {
+            await selected.UpdateParent(neighbor.Parent).ConfigureAwait(false);
+            InvalidateSelectedItemOptions(selected);
+        }
+        catch (Exception ex)
+        {
+            await HandleRecordTypeOperationFailureAsync(ex, operation).ConfigureAwait(false);
+        }
+    }
+
+    RecordTypeTreeItemViewModel? GetItemBelowGroup(RecordTypeTreeItemViewModel item)
+    {
+        var group = item.GetGroup().ToList();
+        return AllRecordTypes?.SkipWhile(r => r != item).Skip(1).FirstOrDefault(r => !group.Contains(r));
+    }
+
+    /// <summary>
+    /// Shows only the options that would change something for <paramref name="item"/>.
+    /// </summary>
+    void InvalidateSelectedItemOptions(RecordTypeTreeItemViewModel item)
+    {
+        if (AllRecordTypes?.Contains(item) != true)
+        {
+            return;
+        }
+
+        var (previous, _, _, parentPrevious, _) = GetNeighbors(item);
+        var below = GetItemBelowGroup(item);
+
+        IndentButton.IsVisible = parentPrevious is not null || previous is not null;
+        OutdentButton.IsVisible = item.Parent is not null;
+        UpButton.IsVisible = previous is not null && previous != item.Parent && previous.Parent != item.Parent;
+        DownButton.IsVisible = below is not null && below.Parent != item.Parent;
+    }
+
+    bool HasSiblings(RecordTypeTreeItemViewModel? item)
+        => item is not null && AllRecordTypes?.Any(r => r != item && r.Parent == item.Parent) == true;
+
+    /// <summary>
+    /// Opens the record type wizard for a new record type, inside the selected group when there is
+    /// a selection.
+    /// </summary>
+    Task Add()
+    {
+        var msg = RecordTypeCreationWizardMessage.New(Selected?.Key);
+        return msg.Show();
+    }
+
+    /// <summary>
+    /// Asks for the new template's details and saves the design as a template file under that name.
+    /// </summary>
+    async Task ShowTemplateNamePrompt()
+    {
+        var details = await ShowEditTemplateDetailsDialog(true);
+        if (details is null)
+        {
+            return;
+        }
+
+        try
+        {
+            System.IO.Directory.CreateDirectory(Locations.TemplatesDirectory);
+            var template = await Storage.ExportTemplate();
+            template.TemplateInfo = details.Template.TemplateInfo;
+            await template.SaveFile(System.IO.Path.Combine(Locations.TemplatesDirectory, $"{template.TemplateInfo.Name}{ProjectTemplate.Extension}"));
+            Message.SavedTemplateName = template.TemplateInfo.Name;
+        }
+        catch (Exception e)
+        {
+            Logger.LogError(e, e.Message);
+            await UserNotification.ShowError($"{APP.TemplateDesigner_FailedToSaveTemplate}{Environment.NewLine}{Environment.NewLine}{e.Message}", APP.TemplateDesigner_SaveFailed);
+        }
+    }
+
+    Task CancelLoad() => Message.Hide();
+
+    void DismissUserAccessNotificationIfAvailable()
+    {
+        ScreenChangerHub.PreviewShowScreenRequested -= PreviewShowScreenRequested;
+        _userAccessBannerNotification?.Dismiss();
+        _userAccessBannerNotification = null;
     }
 }

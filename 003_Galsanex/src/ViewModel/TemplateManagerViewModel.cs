@@ -10,7 +10,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core.IO;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
-using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
+using Galsanex.Storage.Template;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
@@ -80,7 +80,7 @@ namespace Galsanex.ViewModel
             SortOptions = new List<SortOptionItem>
             {
                 new SortOptionItem(OnSortItemClick, SortOption.Name) { IsSelected = true },
-                new SortOptionItem(OnSortItemClick, SortOption.Date),
+                new SortOptionItem(OnSortItemClick, SortOption.Updated),
             };
         }
 
@@ -284,7 +284,7 @@ namespace Galsanex.ViewModel
                         new TemplateDescriptor(
                             m.SavedTemplateName,
                             new DirectoryPath(Locations.TemplatesDirectory)
-                            .CombineWithFilePath($"{m.SavedTemplateName}.{FileNames.TemplateFileExtension.Trim('.')}")));
+                            .CombineWithFilePath($"{m.SavedTemplateName}.{ProjectTemplate.Extension.Trim('.')}")));
                     return default;
                 });
          
@@ -521,7 +521,7 @@ namespace Galsanex.ViewModel
                 var convertTemplate = JsonConvert.DeserializeObject<ProjectTemplate>(stringTemplate);
                 // Only the last saved file name is kept. The share event that follows refers to
                 // that one file even when several templates were exported.
-                filename = await convertTemplate.SaveFile(Locations, filePath, saveFormName: false).ConfigureAwait(false);
+                filename = await convertTemplate.SaveFile(Locations, filePath).ConfigureAwait(false);
                 template.IsSelected = false;
             }
 
@@ -546,7 +546,7 @@ namespace Galsanex.ViewModel
 
         private async Task OnCopyClicked(MenuItem<TemplateMultiSelectOption> obj)
         {
-            await using var dialog = await ProgressMessage.ShowAsync(cancellation: true).ConfigureAwait(false);
+            await using var dialog = await ProgressMessage.ShowAsync(isCancellable: true).ConfigureAwait(false);
             var copied = new List<string>();
             try
             {
@@ -716,12 +716,12 @@ namespace Galsanex.ViewModel
 
                 int? result = null;
 
-                // Date and DateReversed both compare ascending here. The direction comes only from
+                // Updated and DateReversed both compare ascending here. The direction comes only from
                 // IsToggled further down. If t1 has no date, result stays null and the pair falls
                 // back to name order. If only t2 has no date, t1 sorts first.
                 switch (SelectedSort)
                 {
-                    case SortOption.Date:
+                    case SortOption.Updated:
                     case SortOption.DateReversed:
                         if (t1.Date != null)
                         {

@@ -77,7 +77,7 @@ public abstract class TemplateOption : MenuItem
 
 	protected void SetRootForms(IEnumerable<RecordTypeInfo> rootRecordTypes)
 	{
-		var forms = rootRecordTypes.Select(f => ReservedRecordTypes.ToForm(f));
+		var forms = rootRecordTypes.Select(f => ReservedForms.ToForm(f));
 		SetRootForms(forms);
 	}
 

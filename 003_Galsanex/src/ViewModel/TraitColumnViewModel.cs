@@ -18,7 +18,26 @@ namespace Galsanex.ViewModel
 {
     public partial class TraitColumnViewModel : ViewModelBase
     {
+        public TraitColumnViewModel(RecordTypeTrait recordTypeTrait, IDataStorage storage, ILogger logger, TraitColumnViewModel parent = null, UnitSystem? unitSystem = null, UnitPreference unitPref = null, string name = null)
+            : base(logger)
+        {
+            RecordTypeTrait = recordTypeTrait;
+            Storage = storage;
+            Parent = parent;
+            _unitSystem = unitSystem;
+            _unitPreference = unitPref;
+            Name = name ?? recordTypeTrait?.Trait?.Name;
+            RecordType = recordTypeTrait?.RecordType;
+            _isVisible = true;
+            if (parent != null)
+            {
+                PropertyChanged += parent.OnChildPropertyChanged;
+            }
+        }
+
         public RecordTypeTrait RecordTypeTrait { get; }
+        public AppIcon? Icon => RecordTypeTrait?.GetIcon();
+        public int? SortOrder => RecordTypeTrait?.SortOrder;
         public IDataStorage Storage { get; }
         public TraitColumnViewModel Parent { get; }
         bool _isVisible;
@@ -250,27 +269,24 @@ namespace Galsanex.ViewModel
         async Task FetchRelatedChildFields()
         {
             // Get the related collection and trait
-            var relationshipField = RecordTypeTrait.FieldType as RelationshipField;
-            // relationshipField is null if FieldType is not a RelationshipField, and this line
-            // then throws.
-            var relatedCollection = Storage[relationshipField.RelatedCollectionName];
+            var recordType = await Storage.LookupAsync<RecordType>(RecordTypeTrait.GetRelationshipRecordTypeId());
 
             // If we can get the trait, make a shortcut to it
-            var recordType = await relatedCollection.GetRecordType(relationshipField.IdListName);
+            var traitsInItem = await Storage.GetRecordTypeTraits(recordType);
             // A related record type with no traits gives an empty list, so CanHaveChildren becomes
             // false.
-            var hasChildren = recordType.TraitsInItem.Count > 0;
+            var hasChildren = traitsInItem.Count > 0;
 
             _canHaveChildren = hasChildren;
             var childTraits = new List<TraitColumnViewModel>();
-            foreach (var traitInItem in recordType.TraitsInItem)
+            foreach (var traitInItem in traitsInItem)
             {
                 // Create the column view model with any preloadedinformation
-                var viewModel = TraitColumnViewModel.Create(traitInItem, relatedCollection, Logger, this, _unitSystem, _unitPreference);
+                var viewModel = new TraitColumnViewModel(traitInItem, Storage, Logger, this, _unitSystem, _unitPreference);
                 childTraits.Add(viewModel);
             }
             ChildIcon = AppIcon.Shortcut;
-            ChildrenColor = StandardColors.ParentTraitColor;
+            ChildrenColor = recordType.Color;
             Children = childTraits;
         }
 
@@ -286,7 +302,7 @@ namespace Galsanex.ViewModel
 
         async Task InvalidateForm()
         {
-            var recordType = await Storage[RecordTypeTrait.FieldType.TargetCollectionName].GetRecordType(RecordTypeTrait.Trait.FieldName);
+            var recordType = RecordTypeTrait.RecordType ?? await Storage.LookupAsync<RecordType>(RecordTypeTrait.RecordTypeId);
             RecordType = recordType;
         }
 

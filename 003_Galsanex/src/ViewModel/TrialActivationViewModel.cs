@@ -6,6 +6,8 @@ using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messa
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using DorneBex.WebApi.Shared.Models.Enums;
 using Galsanex.Properties;
+using Microsoft.Extensions.Logging;
+using Mvvm.Core.Notification;
 
 namespace Galsanex.ViewModel;
 
@@ -57,6 +59,30 @@ public partial class TrialActivationViewModel : ScreenViewModel<TrialActivationM
 
     private async Task CloseAsync()
     {
+        await Message.TryHide();
+    }
+
+    /// <summary>
+    /// Starts the trial of the signed-in account through the account manager, which activates and
+    /// selects the trial licence. On failure the reason is shown and the screen stays open.
+    /// </summary>
+    private async Task TryRedeemTrialAsync()
+    {
+        var account = _accountManager.ActiveAccount;
+        if (account == null)
+            return;
+
+        try
+        {
+            await _accountManager.StartTrialSubscriptionAsync(account.UserAccountId);
+        }
+        catch (Exception ex)
+        {
+            Logger.LogError(ex, "Failed to activate the trial");
+            await ToastNotification.ShowError(string.Format(StringResources.Trial_ActivationFailedFormat, ex.Message));
+            return;
+        }
+
         await Message.TryHide();
     }
 }

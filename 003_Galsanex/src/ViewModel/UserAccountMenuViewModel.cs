@@ -325,9 +325,8 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
         try
         {
             _logger.LogDebug("Adding bew user account");
-            // The flag is true only when the app is not already authenticated, which tells
-            // AddUserAccountAsync whether this is a first sign-in.
-            await _accountManager.AddUserAccountAsync(!_appSettings.IsAuthenticated);
+            // Signing in another user adds that user's account.
+            await _accountManager.AuthenticateUserAsync();
             await ToastNotification.ShowSuccess(StringResources.UserAccount_AccountAddedMessage,
                 StringResources.AccountAddedTitle);
         }
@@ -351,7 +350,7 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
     private async Task DeleteActiveAccountAsync()
     {
         var message =
-            StringResources.UserAccount_DeleteAccountMessage.Format(ActiveAccount.FullName + " (" +
+            string.Format(StringResources.UserAccount_DeleteAccountMessage, ActiveAccount.FullName + " (" +
                                                                     ActiveAccount.Email + ")");
         await UserNotification.ShowWarning(
             message,
@@ -367,7 +366,7 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
                         if (!await ProjectClosureConfirmation().ConfigureAwait(false)) return;
 
                         _logger.LogInformation("Deleting current user account");
-                        await _accountManager.MarkActiveUserAccountDeletedAsync();
+                        await _accountManager.LogoutActiveUserAsync();
                         await SetUserAccounts();
                     }
                     catch (MsalException ex)
@@ -400,9 +399,9 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
             _logger.LogInformation("Logging out of current user account");
             var level = await _accountManager.LogoutActiveUserAsync();
             await SetUserAccounts();
-            // Unsynced means the account was removed only on this device, and the user is told so
+            // LocalOnly means the account was removed only on this device, and the user is told so
             // with a blocking notification.
-            if (level is LogoutLevel.Unsynced)
+            if (level is LogoutLevel.LocalOnly)
                 await BlockingUserNotification.ShowSuccess(StringResources.UserAccount_AccountRemovedLocallyMessage,
                     StringResources.UserAccount_AccountRemovedLocallyTitle,
                     NotificationAction.NoOp(StringResources.Close));
@@ -424,7 +423,7 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
     /// </summary>
     private async Task LogoutAccountAsync(UserAccount userAccount)
     {
-        await _accountManager.LogoutUserAsync(userAccount);
+        await _accountManager.LogoutUserAsync(userAccount.UserAccountId);
         await SetUserAccounts();
     }
 
@@ -435,13 +434,13 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
         if (!await ProjectClosureConfirmation().ConfigureAwait(false)) return;
 
         var msg = await ProgressMessage.ShowAsync(StringResources.UserAccount_SwitchingAccounts);
-        await _accountManager.SetActiveUserAccountAsync(userAccount);
+        await _accountManager.SetActiveUserAccountAsync(userAccount.UserAccountId);
         await SetUserAccounts();
 
         // This reads from the passed userAccount, not from ActiveAccount after the switch. Only
-        // Active and Canceled assignments that are close to expiring are counted.
+        // Valid assignments that are close to expiring are counted.
         var soonToExpireLicenses = userAccount.LicenseAssignments.Where(la =>
-                la.Status is LicenseAssignmentStatus.Active or LicenseAssignmentStatus.Canceled)
+                la.Status is LicenseAssignmentStatus.Valid)
             .Where(la => la.SubscriptionIsExpiring).ToList();
         await msg.TryHide();
 
@@ -452,7 +451,7 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
                     ? StringResources.UserAccount_LicensesExpiringSoon
                     : StringResources.UserAccount_LicensesExpiringSoonPlural;
             await ToastNotification.ShowWarning(
-                message.Format(soonToExpireLicenses.Count));
+                string.Format(message, soonToExpireLicenses.Count));
         }
     }
 
@@ -591,11 +590,11 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
         {
             // Deselect all other licenses for this product
             AppLicenses.Where(la => la.IsSelected && la.TargetProduct == _licensingSettings.PrimaryProduct)
-                .ForEach(la => la.IsSelected = false);
+                .ForEach(la => la.LicenseAssignment.DeselectLicenseAssignment());
 
             SelectedLicense = license;
 
-            await _accountManager.PrimaryLicenseManager.SetSelectedLicenseAsync(license);
+            await _accountManager.SetSelectedLicenseAssignmentAsync(license.UserAccountId, license.LicenseAssignmentId);
         }
         catch (MsalException ex)
         {
@@ -666,11 +665,11 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
             }
             
             // Get auth token
-            var authenticatedUser = await _authenticationService.GetTokenSilentAsync(ActiveAccount);
+            var authenticatedUser = await _authenticationService.GetTokenSilentAsync(ActiveAccount.UserAccountId);
 
             // Check server coupon
             var coupon =
-                await _licenseManagerService.ValidateTrialEligibilityAsync(authenticatedUser.Token,
+                await _licenseManagerService.ValidateTrialEligibilityAsync(authenticatedUser.AccessToken,
                     _licensingSettings.PrimaryProduct);
             // A null coupon counts as not eligible.
             IsTrialEligible = coupon?.CouponValid ?? false;

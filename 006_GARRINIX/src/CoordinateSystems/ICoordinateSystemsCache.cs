@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ProjNet.CoordinateSystems;
 
@@ -25,6 +27,23 @@ public interface ICoordinateSystemsCache : IAsyncDisposable
 	Task<IEnumerable<IRecentSridInfo>> GetRecent(int limit);
 	Task Close();
 	Task UpdateRecent(IRecentSridInfo recentlyUsed);
+
+	/// <summary>
+	/// The SRID and name of each system the search finds, without building the systems. A cache
+	/// that has no lighter way builds them through Search.
+	/// </summary>
+	async Task<IReadOnlyList<CoordinateSystemMatch>> SearchMatches(string text, bool filterGeographic,
+		bool filterGeocentric = false, bool filterProjected = false, CancellationToken cancellationToken = default)
+	{
+		var systems = await Search(text, filterGeographic, filterGeocentric, filterProjected).ConfigureAwait(false);
+		cancellationToken.ThrowIfCancellationRequested();
+		return systems.Select(s => new CoordinateSystemMatch(s.AuthorityCode, s.Name)).ToList();
+	}
+
+	/// <summary>
+	/// The area the system is meant for; null when none is known for the SRID.
+	/// </summary>
+	Task<CrsAreaOfUse?> GetAreaOfUse(long srid);
 }
 
 /// <summary>

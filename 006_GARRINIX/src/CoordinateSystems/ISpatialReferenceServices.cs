@@ -30,4 +30,15 @@ public interface ISpatialReferenceServices
 	(double newX, double newY) Transform(double x, double y);
 
 	(double newX, double newY, double newZ) Transform(double x, double y, double z);
+
+	/// <summary>
+	/// The area the system is meant for, from the local coordinate system store; null when none is known.
+	/// </summary>
+	Task<CrsAreaOfUse?> GetAreaOfUse(CoordinateSystem crs);
+
+	/// <summary>
+	/// The SRID of the US State Plane zone whose area of use holds the point (longitude X,
+	/// latitude Y); null when the local coordinate system store knows none there.
+	/// </summary>
+	int? GetStatePlaneSridForLocation(Point2D point2D);
 }

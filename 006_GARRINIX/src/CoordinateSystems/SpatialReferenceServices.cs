@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using LorroMex.Logging;
 using GARRINIX.Geometry;
@@ -21,6 +23,14 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 	/// </summary>
 	private readonly ConcurrentDictionary<TransformIds, ICoordinateTransformation> _transformers = new();
 
+	/// <summary>
+	/// EPSG codes of the NAD83 State Plane zones in metres, named "NAD83 / &lt;State&gt; &lt;Zone&gt;": 26929
+	/// (Alabama East) to 26998 (Missouri West) and 32100 (Montana) to 32161 (Puerto Rico and Virgin Is.).
+	/// </summary>
+	private static readonly (int First, int Last)[] StatePlaneSridRanges = { (26929, 26998), (32100, 32161) };
+
+	private IReadOnlyList<(int Srid, CrsAreaOfUse Area)>? _statePlaneZones;
+
 	public SpatialReferenceServices(ISpatialReferenceDirectory directory, ILogger logger)
 	{
 		Directory = directory;
@@ -37,6 +47,8 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 	public int SourceSrid { get; private set; } = 4326;
 	public int TargetSrid { get; private set; } = 4326;
 	public bool PreserveHeightsOnDatumShift { get; set; }
+
+	public Task<CrsAreaOfUse?> GetAreaOfUse(CoordinateSystem crs) => Directory.LocalCache.GetAreaOfUse(crs.AuthorityCode);
 
 	public void UpdateTargetSrid(CoordinateSystem toSystem)
 	{
@@ -256,6 +268,64 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 		// Hemisphere from latitude sign; Y = 0 counts as north, giving "10N".
 		var formattedUtmZone = $"{utmZone}{(point2D.Y < 0 ? "S" : "N")}";
 		return (utmZone, formattedUtmZone);
+	}
+
+	public int? GetStatePlaneSridForLocation(Point2D point2D)
+	{
+		if (point2D == null)
+		{
+			return null;
+		}
+
+		// The local store is read asynchronously and only once; the read runs on the thread pool, so
+		// waiting for it here cannot deadlock on a UI context.
+		_statePlaneZones ??= Task.Run(LoadStatePlaneZones).GetAwaiter().GetResult();
+
+		// Zone areas are boxes that overlap near state and zone borders, so the smallest box holding
+		// the point wins; on equal areas the lower SRID.
+		int? statePlaneSrid = null;
+		var smallestArea = double.MaxValue;
+		foreach (var (srid, area) in _statePlaneZones)
+		{
+			if (!area.Contains(point2D.X, point2D.Y))
+			{
+				continue;
+			}
+
+			var width = area.West <= area.East ? area.East - area.West : area.East - area.West + 360;
+			var size = (area.North - area.South) * width;
+			if (size < smallestArea)
+			{
+				smallestArea = size;
+				statePlaneSrid = srid;
+			}
+		}
+
+		if (statePlaneSrid == null)
+		{
+			Logger.Debug($"No state plane zone found for {point2D.X}, {point2D.Y}");
+		}
+
+		return statePlaneSrid;
+	}
+
+	/// <summary>
+	/// The NAD83 State Plane zones the local store holds with an area of use, by SRID.
+	/// </summary>
+	private async Task<IReadOnlyList<(int Srid, CrsAreaOfUse Area)>> LoadStatePlaneZones()
+	{
+		var zones = new List<(int Srid, CrsAreaOfUse Area)>();
+		var matches = await Directory.LocalCache.SearchMatches("NAD83", false, filterProjected: true).ConfigureAwait(false);
+		foreach (var match in matches.Where(m => StatePlaneSridRanges.Any(r => m.Srid >= r.First && m.Srid <= r.Last)))
+		{
+			var area = await Directory.LocalCache.GetAreaOfUse(match.Srid).ConfigureAwait(false);
+			if (area != null)
+			{
+				zones.Add(((int)match.Srid, area));
+			}
+		}
+
+		return zones.OrderBy(z => z.Srid).ToList();
 	}
 
 	private record struct TransformIds(int FromSrid, int ToSrid);

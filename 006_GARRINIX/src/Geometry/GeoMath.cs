@@ -255,7 +255,7 @@ public static class GeoMath
     /// </summary>
     /// <param name="angle"></param>
     /// <returns></returns>
-    public static double NormalizeAngle(double angle)
+    public static double NormalizeAngle(this double angle)
     {
 	    // Maps into 0 up to but not including 360: -400 gives 320, -725 gives 355 and 725 gives 5.
 	    // NaN passes through unchanged.
@@ -321,7 +321,7 @@ public static class GeoMath
 	/// </summary>
 	/// <param name="current">The given point</param>
 	/// <returns>Returns the closest Point2d and its distance as tuple</returns>
-	public static System.ValueTuple<Point2D, GeoDistance> GetClosestPoint(System.Collections.Generic.IEnumerable<Point2D> points, Point2D current)
+	public static System.ValueTuple<Point2D, GeoDistance> GetClosestPoint(this System.Collections.Generic.IEnumerable<Point2D> points, Point2D current)
 	{
 		// With no points the result is (null, double.MaxValue meters). Ties keep the first point,
 		// since the test is strictly less.

@@ -11,7 +11,11 @@ namespace GARRINIX.Ntrip
         Warn,
         Error,
         Fatal,
-        AdvancedDebug
+        AdvancedDebug,
+        /// <summary>
+        /// Correction data passed through, not a line of text for the log view.
+        /// </summary>
+        Rtcm
     }
 
     public enum NTripAuthenticationType

@@ -59,6 +59,16 @@ namespace GARRINIX.Ntrip
 
         public bool SendGga { get; }
 
+        /// <summary>
+        /// Whether the socket is connected to the caster.
+        /// </summary>
+        public bool IsConnected => _socket?.Connected == true;
+
+        /// <summary>
+        /// This stream talks to the caster over plain TCP; it never uses TLS/SSL.
+        /// </summary>
+        public bool UseTlsSsl => false;
+
         public void Dispose()
         {
             // Set before shutdown so the read loop reports the end as expected. Wait blocks until

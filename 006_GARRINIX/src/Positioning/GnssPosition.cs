@@ -299,6 +299,26 @@ namespace GARRINIX.Positioning
         public long? SourceSrid { get; set; }
 
         /// <summary>
+        /// Height above the ellipsoid: the sea level altitude plus the geoid height. Null without a
+        /// geoid height.
+        /// </summary>
+        [JsonIgnore]
+        public double? EllipsoidalHeight => GeoidHeight is double geoidHeight ? SeaLevelAltitude + geoidHeight : null;
+
+        /// <summary>
+        /// Id of the differential reference station the correction came from; null when unknown.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string DifferentialReferenceStationId { get; set; }
+
+        /// <summary>
+        /// How long, in seconds, positions were collected for an averaged position; null when not
+        /// averaged.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public double? AverageTimeSeconds { get; set; }
+
+        /// <summary>
         /// The time at which position was received, stored as UTC.
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
@@ -970,6 +990,20 @@ namespace GARRINIX.Positioning
   
             return stringBuilder.ToString();  
         }  
+
+        /// <summary>
+        /// Parses an entered ordinate: a plain number in the current culture, else a lat/lng text in
+        /// <see cref="StringFormat"/>. Null when neither parses.
+        /// </summary>
+        public static double? ParseCoordinate(string text)
+        {
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value))
+            {
+                return value;
+            }
+
+            return TryParse(text, StringFormat, out double point, CultureInfo.CurrentCulture) ? point : null;
+        }
 
         /// <summary>
         /// Parses a string value into a lat/lng value.

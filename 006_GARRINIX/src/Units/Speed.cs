@@ -42,5 +42,9 @@ namespace GARRINIX.Units
         public static bool operator <(Speed left, Speed right) => left.MetersPerSecond < right.MetersPerSecond;
 
         public static bool operator >(Speed left, Speed right) => left.MetersPerSecond > right.MetersPerSecond;
+
+        public static bool operator <=(Speed left, Speed right) => left.MetersPerSecond <= right.MetersPerSecond;
+
+        public static bool operator >=(Speed left, Speed right) => left.MetersPerSecond >= right.MetersPerSecond;
     }
 }

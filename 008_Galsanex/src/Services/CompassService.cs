@@ -81,15 +81,15 @@ namespace Galsanex.Services
         }
 
         /// <summary>
-        /// Slow maps to SensorSpeed.UI and Normal to Default. An unlisted rate throws.
+        /// UI maps to SensorSpeed.UI and Default to Default. An unlisted rate throws.
         /// </summary>
         private SensorSpeed ToSensorSpeed(CompassUpdateRate rate)
         {
             switch (rate)
             {
-                case CompassUpdateRate.Normal:
+                case CompassUpdateRate.Default:
                     return SensorSpeed.Default;
-                case CompassUpdateRate.Slow:
+                case CompassUpdateRate.UI:
                     return SensorSpeed.UI;
                 case CompassUpdateRate.Game:
                     return SensorSpeed.Game;

@@ -87,7 +87,7 @@ namespace Galsanex.Services
             }
 
             public Task<FilePath> GetFilePath()
-                => _openReadAsync.GetFilePath(_generatedFileName);
+                => FileResultExtensions.GetFilePath(_openReadAsync, _generatedFileName);
         }
     }
 }

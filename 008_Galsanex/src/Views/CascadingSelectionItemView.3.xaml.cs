@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Windows.Input;
 using Galsanex.Model;
 using Galsanex.ViewModel.Filtering;
-using Version = Galsanex.Model.Version;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

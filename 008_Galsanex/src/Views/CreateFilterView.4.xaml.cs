@@ -7,7 +7,6 @@ using Galsanex.Model;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Filtering;
 using Galsanex.Views.Controls;
-using AppTheme = Galsanex.Resources.AppTheme;
 namespace Galsanex.Views
 {
     public partial class CreateFilterView : ContentView

@@ -86,5 +86,25 @@ namespace Galsanex.Views
                 return layout;
             });
         }
+
+        /// <summary>
+        /// One comparison of the picker's list: its display name.
+        /// </summary>
+        private object CreateComparisonItemView()
+        {
+            var label = new Label { FontSize = 14d, VerticalOptions = LayoutOptions.Center };
+            label.SetBinding(Label.TextProperty, nameof(ComparisonTypeViewModel.DisplayName));
+            return label;
+        }
+
+        /// <summary>
+        /// The picker's chosen comparison: the display name of its SelectedItem.
+        /// </summary>
+        private object CreateSelectedComparisonItemView()
+        {
+            var label = new Label { FontSize = 14d, VerticalOptions = LayoutOptions.Center };
+            label.SetBinding(Label.TextProperty, "SelectedItem." + nameof(ComparisonTypeViewModel.DisplayName));
+            return label;
+        }
     }
 }

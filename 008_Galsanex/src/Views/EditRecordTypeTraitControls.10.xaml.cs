@@ -1,5 +1,5 @@
 using System;
-using Galsanex.ViewModel.DefaultValueMetaDataOptions;
+using static Galsanex.ViewModel.DefaultValueMetaDataOptions;
 using Xamarin.Forms;
 
 namespace Galsanex.Views

@@ -13,6 +13,16 @@ namespace Galsanex.Views
 		/// Bindings are by name only, so renaming those members breaks them without a compile
 		/// error.
 		/// </summary>
+		/// <summary>
+		/// One item of the select list: a chip with the item's text.
+		/// </summary>
+		private object CreateSelectListItemTemplate()
+		{
+			var label = new Label { MaxLines = 1, VerticalOptions = LayoutOptions.Center };
+			label.SetBinding(Label.TextProperty, nameof(Galsanex.ViewModel.SelectListItemViewModel.Text));
+			return new Frame { Margin = new Thickness(0, 2, 3, 2), Padding = new Thickness(10, 4), CornerRadius = 16f, HasShadow = false, Content = label };
+		}
+
 		private View CreateSelectableListConfigurationView()
 		{
 			var addEntry = new EntryView();

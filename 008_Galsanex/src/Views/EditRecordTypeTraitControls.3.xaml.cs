@@ -1,4 +1,3 @@
-using Galsanex.Core.Services;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.Views.Controls;

@@ -1,11 +1,7 @@
 using System.Runtime.CompilerServices;
 using AsyncAwaitBestPractices.MVVM;
-using Galsanex.Helpers;
 using Galsanex.Model;
 using Galsanex.Properties;
-using Galsanex.Storage.Model.Cloud;
-using Galsanex.Storage.Model.Cloud.DisplayObject;
-using Galsanex.Storage.Model.Cloud.MetaData;
 using Galsanex.ViewModel;
 using Galsanex.Views.Controls;
 using Xamarin.CommunityToolkit.UI.Views;
@@ -17,9 +13,17 @@ namespace Galsanex.Views
 {
     public partial class EditRecordTypeTraitControls : ContentView
     {
-        private TraitAccordionView _ensureMainGridHasTapGestureRecognizer;
         
         // Content of the template shown for a CustomKeysConfigurationControl.
+        // One custom key: its value, opening the key's dialog when tapped.
+        private object LoadCustomKeyTemplate ()
+        {
+            var keyButton = new Button { Margin = new Thickness (0, 0, 6, 0) };
+            keyButton.SetBinding (Button.TextProperty, nameof (CustomKeyConfigurationViewModel.KeyValue));
+            keyButton.SetBinding (Button.CommandProperty, nameof (CustomKeyConfigurationViewModel.ViewDialogCommand));
+            return keyButton;
+        }
+
         private View LoadCustomKeysConfigurationTemplate ()
         {
             // Builds the tree in code, with bindings by property name, so the BindingContext must

@@ -1,11 +1,7 @@
 using System.Collections.Immutable;
 using AsyncAwaitBestPractices;
-using GARRINIX.Core.View;
-using GARRINIX.Core.ViewModel;
 using NLog;
-using Galsanex.Core.Properties;
 using Galsanex.Model;
-using Galsanex.Model.Enumerations;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.ViewModel;
 using Galsanex.Views.Controls;

@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Windows.Input;
 using Galsanex.Model;
-using Galsanex.Model.Record;
 using Galsanex.Properties;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.RecordTypeDesign;

@@ -48,6 +48,22 @@ namespace Galsanex.Views
             } ;
         }
 
+        // One default-value strategy of the picker's list: its display name.
+        private object LoadStrategyItemTemplate ( )
+        {
+            var label = new Label { VerticalOptions = LayoutOptions.Center } ;
+            label.SetBinding ( Label.TextProperty, nameof ( DefaultValueMetaDataOptions.DefaultValueStrategyViewModel.DisplayName ) ) ;
+            return label ;
+        }
+
+        // The picker's chosen strategy: the display name of its SelectedItem.
+        private object LoadSelectedStrategyItemTemplate ( )
+        {
+            var label = new Label { VerticalOptions = LayoutOptions.Center } ;
+            label.SetBinding ( Label.TextProperty, "SelectedItem." + nameof ( DefaultValueMetaDataOptions.DefaultValueStrategyViewModel.DisplayName ) ) ;
+            return label ;
+        }
+
         private object LoadDefaultValueTraitTemplate ( )
         {
             var selector = new PickListSelector

@@ -33,7 +33,7 @@ namespace Galsanex.Views
 				// comma can be typed. Other cultures keep the entry's existing input scope.
 				if (System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ",")
 				{
-					Effects.KeyboardEffect.SetInputScope(entry, InputScope.NumbersAndPunctuation);
+					Galsanex.Views.Effects.KeyboardEffect.SetInputScope(entry, InputScope.NumbersAndPunctuation);
 				}
 			}
 		}

@@ -91,7 +91,7 @@ namespace Galsanex.Views
                     // The initial full Reset is sent only if no change event has arrived since
                     // subscribing. Failures go to the logger.
                     if (_lastChange is null)
-                        HandleChange(new ListChange(collection, null, null), CancellationToken.None).SafeFireAndForget(((App) Application.Current).Logger);
+                        HandleChange(new ListChange(collection, null, null), CancellationToken.None).SafeFireAndForget(new LorroMexLoggerAdapter(((App) Application.Current).Logger));
                 }
                 else if (collection is INotifyCollectionChanged observableCollection)
                 {

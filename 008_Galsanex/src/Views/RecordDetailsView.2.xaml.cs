@@ -1,6 +1,5 @@
 using Galsanex.Diagnostics;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 using Galsanex.Properties;
 using Galsanex.Storage;
 using Galsanex.ViewModel;
@@ -37,7 +36,7 @@ namespace Galsanex.Views
             {
                 Setters =
                 {
-                    new Setter { Property = Layout.PaddingProperty, Value = new Thickness(0, 0, 0, 70) }
+                    new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(0, 0, 0, 70) }
                 },
                 Triggers =
                 {
@@ -47,7 +46,7 @@ namespace Galsanex.Views
                         Value = true,
                         Setters =
                         {
-                            new Setter { Property = Layout.PaddingProperty, Value = new Thickness(0) }
+                            new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(0) }
                         }
                     }
                 }
@@ -61,7 +60,7 @@ namespace Galsanex.Views
             {
                 Setters =
                 {
-                    new Setter { Property = Layout.PaddingProperty, Value = new Thickness(16) },
+                    new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(16) },
                     new Setter
                     {
                         Property = View.MarginProperty,
@@ -79,7 +78,7 @@ namespace Galsanex.Views
                         Value = true,
                         Setters =
                         {
-                            new Setter { Property = Layout.PaddingProperty, Value = new Thickness(20, 4, 20, 8) },
+                            new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(20, 4, 20, 8) },
                             new Setter { Property = View.MarginProperty, Value = new Thickness(0) },
                             new Setter { Property = Frame.CornerRadiusProperty, Value = 2f }
                         }
@@ -352,6 +351,26 @@ namespace Galsanex.Views
                 return typed;
             }
             return default(T);
+        }
+
+        /// <summary>
+        /// One value of the record: the field's name above its display value.
+        /// </summary>
+        private object LoadTraitDataTemplate()
+        {
+            var nameLabel = new Label { FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)), Opacity = 0.7 };
+            nameLabel.SetBinding(Label.TextProperty, nameof(ITraitDataRenderer.TraitName));
+            var valueLabel = new Label { LineBreakMode = LineBreakMode.TailTruncation, MaxLines = 2 };
+            valueLabel.SetBinding(Label.TextProperty, nameof(ITraitDataRenderer.DisplayValue));
+            return new StackLayout { Margin = new Thickness(0, 0, 12, 6), Spacing = 0, Children = { nameLabel, valueLabel } };
+        }
+
+        /// <summary>
+        /// One attachment of the record, drawn by the attachment tile.
+        /// </summary>
+        private object LoadAttachmentTemplate()
+        {
+            return new AttachmentTileTemplate { parentValues = new object[] { this } }.LoadDataTemplate();
         }
 	}
 }

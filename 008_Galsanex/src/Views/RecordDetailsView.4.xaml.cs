@@ -10,6 +10,16 @@ namespace Galsanex.Views
 {
     public partial class RecordDetailsView : ContentView
     {
+        /// <summary>
+        /// One value of a related record: its display value.
+        /// </summary>
+        private object LoadRecordDataTemplate()
+        {
+            var valueLabel = new Label { Margin = new Thickness(6, 0), FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)) };
+            valueLabel.SetBinding(Label.TextProperty, nameof(ITraitDataRenderer.DisplayValue));
+            return valueLabel;
+        }
+
         private object LoadRelatedDataTemplate()
         {
             // The frame style carries both surface colours: the plain setter gives the normal

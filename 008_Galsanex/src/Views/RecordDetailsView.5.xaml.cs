@@ -17,6 +17,8 @@ namespace Galsanex.Views
     {
         private sealed partial class AttachmentTileTemplate
         {
+            internal object[] parentValues;
+
             /// <summary>
             /// Builds a new tile tree on every call, so each attachment gets its own controls and
             /// bindings against its own binding context.

@@ -47,7 +47,7 @@ namespace Galsanex.Views {
                 // A second tap on an already selected item opens it for editing; the first tap
                 // only selects it.
                 if (item.IsSelected) {
-                    item.EditCommand.ExecuteAsync().SafeFireAndForget();
+                    item.EditCommand.ExecuteAsync(null).SafeFireAndForget();
                 }
                 else {
                     ViewModel.Selected = item;

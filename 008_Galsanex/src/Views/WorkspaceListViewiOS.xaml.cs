@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using System;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;

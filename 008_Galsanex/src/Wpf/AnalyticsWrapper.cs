@@ -50,6 +50,16 @@ namespace Galsanex.Wpf
 
         public static void TrackError(Exception exception, IDictionary<string, string> properties = null, params ErrorAttachmentLog[] attachments) => Crashes.TrackError(exception, properties, attachments);
 
+        /// <summary>
+        /// The Sentry environment of a backend address; the shared analytics decide it.
+        /// </summary>
+        public static string GetEnvironmentFromBackendUrl(string backendUrl) => Galsanex.AnalyticsWrapper.GetEnvironmentFromBackendUrl(backendUrl);
+
+        /// <summary>
+        /// Attaches the tail of the log to a Sentry report, as the shared analytics do.
+        /// </summary>
+        public static void AddLogsToHint(Sentry.SentryHint hint) => Galsanex.AnalyticsWrapper.AddLogsToHint(hint);
+
         void IAnalytics.TrackEvent(string name, IDictionary<string, string> properties) => TrackEvent(name, properties);
     }
 }

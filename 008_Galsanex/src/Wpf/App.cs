@@ -36,6 +36,7 @@ using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using Galsanex.Ioc;
+using GARRINIX;
 using Galsanex.Model;
 using Galsanex.Utils;
 using Galsanex.Wpf.Properties;
@@ -595,7 +596,7 @@ namespace Galsanex.Wpf
 					{
 						if (sentryEvent.Exception != null)
 						{
-							Logger?.LogError(sentryEvent.Exception);
+							Logger?.LogError(sentryEvent.Exception, sentryEvent.Exception.Message);
 						}
 
 						//attach the logs unless custom attachments were already added before the event is finished.

@@ -109,7 +109,7 @@ internal class AppDropTarget(IImportFlowSelector importFlowSelector, ILogger log
 
         // Import runs off the UI thread; the stream is disposed when the import task finishes, so
         // StartSharedImport must finish reading before it returns.
-        _ = Task.Run(async () =>
+        Task.Run(async () =>
         {
             try
             {

@@ -262,7 +262,7 @@ public sealed class ApplicationUpdater : IDisposable
         }
 
         var displayUpdateVersion = args is UpdateInfo { DisplayVersion: not null } info ? info.DisplayVersion : ToShortVersionString(updateVersion);
-        var message = string.Format(StringResources.NewVersionAvailable_Message, Resources.AppName, displayUpdateVersion, App.Application?.Info.Version ?? args.InstalledVersion.ToString());
+        var message = string.Format(StringResources.NewVersionAvailable_Message, Resources.AppName, displayUpdateVersion, App.Application?.Version ?? args.InstalledVersion.ToString());
         var title = string.Format(StringResources.NewVersionAvailable_Title, Resources.AppName);
         SafeFireAndForgetExtensions.SafeFireAndForget(UserNotification.ShowSuccess(message, title, [.. actions]));
     }

@@ -138,12 +138,12 @@ namespace Galsanex.Wpf
             }
 
             if (IsBackgroundSyncServiceRunning())
-                return BackgroundServiceState.AlreadyRunning;
+                return BackgroundServiceState.PreviouslyRunning;
 
             // The running check comes before the behaviour check, so an already running service is
-            // reported as AlreadyRunning even when sync is not BackgroundService.
+            // reported as PreviouslyRunning even when sync is not BackgroundService.
             if (Settings.SyncBehavior != CloudSyncBehavior.BackgroundService)
-                return BackgroundServiceState.SkippedDueToBehavior;
+                return BackgroundServiceState.Unnecessary;
 
             return await StartBackgroundServiceApp();
         }
@@ -207,7 +207,7 @@ namespace Galsanex.Wpf
                     }
 
                     _logger.LogWarning("Background service process is not running. Exited: {2}", _trayAppProcess?.HasExited);
-                    return BackgroundServiceState.NotRunning;
+                    return BackgroundServiceState.FailedToStart;
                 }
                 finally
                 {

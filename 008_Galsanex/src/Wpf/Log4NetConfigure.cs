@@ -2,6 +2,7 @@ using LorroMex; using GARRINIX.Android;
 using log4net;
 using log4net.Config;
 using log4net.Util;
+using Microsoft.Extensions.Logging;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -84,8 +85,8 @@ namespace Galsanex.Wpf
             XmlConfigurator.Configure(new FileInfo(logConfigPath));
             // The logger is only set after configuration, so App.Logger stays unset until this
             // point.
-            App.SetLogger(Log4NetLogger.Get(Resources.AppNameCombined));
-            App.Logger.InfoFormatted("Starting {0}", Resources.AppNameCombined);
+            App.SetLogger(new WpfServiceProvider.Log4NetLoggerProvider().CreateLogger(Resources.AppNameCombined));
+            App.Logger.LogInformation("Starting {0}", Resources.AppNameCombined);
         }
 
         private static string GetDefaultFilePath()

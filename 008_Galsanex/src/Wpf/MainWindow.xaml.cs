@@ -245,8 +245,7 @@ namespace Galsanex.Wpf
                 .ShowWarning(StringResources.UnsavedChanges_Message, StringResources.UnsavedChanges_Title,
                     NotificationAction.ForAction(
                         DiscardChangesAndClose,
-                        StringResources.UnsavedChanges_CloseAnyway,
-                        preserveOrder: true),
+                        StringResources.UnsavedChanges_CloseAnyway),
                     NotificationAction.NoOp(StringResources.Dialog_Cancel))
                 .SafeFireAndForget();
 
@@ -485,8 +484,7 @@ namespace Galsanex.Wpf
                                 () =>
                                 {
                                 },
-                                StringResources.CloudUploadUtility_UploadData,
-                                preserveOrder: true));
+                                StringResources.CloudUploadUtility_UploadData));
                 }
             }
 
@@ -564,11 +562,10 @@ namespace Galsanex.Wpf
                         .ShowNormal(StringResources.AttachmentCache_SettingsChanged_Message,
                             StringResources.AttachmentCache_SettingsChanged_Title,
                             NotificationAction.ForAction(
-                                () => storage.ClearAttachmentCache().SafeFireAndForget(App.Logger), StringResources.AttachmentCache_Clear,
-                                preserveOrder: true),
+                                () => storage.ClearAttachmentCache().SafeFireAndForget(App.Logger), StringResources.AttachmentCache_Clear),
                             NotificationAction.ForAction(
                                 async () => await ToggleAttachmentCacheSettings(settings),
-                                StringResources.AttachmentCache_ReEnable, preserveOrder: true),
+                                StringResources.AttachmentCache_ReEnable),
                             NotificationAction.NoOp(StringResources.Dialog_Ok))
                         .SafeFireAndForget();
                 }
@@ -627,9 +624,8 @@ namespace Galsanex.Wpf
                             // The Sync choice starts a sync and leaves the window open. ManualSync
                             // logs and toasts its own failures.
                             ManualSync().SafeFireAndForget(App.Logger);
-                        }, StringResources.Dialog_Sync,
-                        preserveOrder: true), NotificationAction.ForAction(ConfirmClose,
-                        StringResources.Dialog_Close, preserveOrder: true), NotificationAction.NoOp(StringResources.Dialog_Cancel))
+                        }, StringResources.Dialog_Sync), NotificationAction.ForAction(ConfirmClose,
+                        StringResources.Dialog_Close), NotificationAction.NoOp(StringResources.Dialog_Cancel))
                     .SafeFireAndForget();
 
                 AnalyticsWrapper.TrackEvent("Unfinished Sync");
@@ -641,7 +637,7 @@ namespace Galsanex.Wpf
                         string.Format(StringResources.Application_CloseTitle,
                             Properties.Resources.AppName),
                         NotificationAction.ForAction(
-                            ConfirmClose, StringResources.Dialog_Close, preserveOrder: true),
+                            ConfirmClose, StringResources.Dialog_Close),
                         NotificationAction.NoOp(StringResources.Dialog_Cancel))
                     .SafeFireAndForget();
             }

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using SQLite;
-using BlobCacheItem = BlobCache.BlobCacheItem;
+using BlobCacheItem = Galsanex.BlobCache.BlobCacheItem;
 
 namespace Galsanex.Wpf;
 

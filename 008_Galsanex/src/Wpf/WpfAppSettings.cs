@@ -171,6 +171,8 @@ namespace Galsanex.Wpf
         /// </summary>
         public bool ForceExternalLocationServices { get; set; }
 
+        public bool KeepAppInForeground { get; set; }
+
         public RecordTypeSelectorDisplay RecordTypeSelectorDisplay { get; set; }
 
         #endregion user customizable
@@ -298,14 +300,14 @@ namespace Galsanex.Wpf
         }
 
         /// <summary>
-        /// None hides the zoom buttons. Juniper shows them with the second flag set. Any other
-        /// value shows them without that flag. The third flag is always false.
+        /// Hide hides the zoom buttons. ZoomInOutRotate shows them with the rotate button. Any other
+        /// value shows them without it. The multi-select button is never shown.
         /// </summary>
         private MapCustomizationOptions GetMapCustomizationOptionsFromZoomButtonDisplayOptions()
         {
             return new MapCustomizationOptions(
-                ZoomButton != ZoomButtonDisplayOptions.None,
-                ZoomButton == ZoomButtonDisplayOptions.Juniper,
+                ZoomButton != ZoomButtonDisplayOptions.Hide,
+                ZoomButton == ZoomButtonDisplayOptions.ZoomInOutRotate,
                 false);
         }
 

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using GARRINIX.Devices;
+using GARRINIX.Android;
 using GARRINIX.Positioning;
 using GARRINIX.Windows.Services;
 using Mvvm.Core.Notification;

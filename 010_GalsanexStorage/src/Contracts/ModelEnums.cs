@@ -23,6 +23,7 @@ namespace Galsanex.Storage.Model
         SelectList = 14,
         FormData = 15,
         Form = 16,
+        Mixed = 17,
     }
 }
 
@@ -64,6 +65,7 @@ namespace Galsanex.Storage.Model.MetaData
         FixedRows,
         ListSelection,
         Blank,
+        Calendar,
     }
 
     /// <summary>

@@ -20,5 +20,10 @@ namespace Galsanex.Storage
         /// True when the role grants every part of <paramref name="permission"/>.
         /// </summary>
         public static bool HasPermission(this Role role, Permissions permission) => role.GetPermissions().HasFlag(permission);
+
+        /// <summary>
+        /// True when the role may change the project's template (the admin roles).
+        /// </summary>
+        public static bool CanEditTemplate(this Role role) => role.HasPermission(Permissions.ViewEditTemplate);
     }
 }

@@ -165,5 +165,15 @@ namespace Galsanex.Storage
         : LocalStorageInfo(Name, SubscriptionId, ProjectId, false, null, null, Color, Icon, Path)
     {
         public string ProjectName => Name;
+
+        /// <summary>
+        /// When the project was created on the service.
+        /// </summary>
+        public DateTimeOffset CreatedAt { get; init; }
+
+        /// <summary>
+        /// The project belongs to a subscription (it is not an unlicensed project).
+        /// </summary>
+        public bool IsSubscribed => !string.IsNullOrEmpty(SubscriptionId) && SubscriptionId != UnlicensedSubscriptionId;
     }
 }

@@ -75,6 +75,7 @@ namespace Galsanex.Storage
         GeoSqlite,
         Geopackage,
         JsonDirectory,
+        Sqlite2,
     }
 
     /// <summary>

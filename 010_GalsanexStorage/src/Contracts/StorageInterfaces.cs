@@ -109,6 +109,9 @@ namespace Galsanex.Storage
         Task<Stream> DownloadBlob(string id);
         Task<Stream> DownloadBlob(string id, CancellationToken token);
         Task<bool> UploadBlob(string attachmentId, string formTraitId, string recordId, Stream stream);
+        Task<bool> UploadReferenceLayer(string blobKey, Stream stream, CancellationToken token, IProgress<long> progressHandler = null);
+        Task<Stream> DownloadReferenceLayer(string blobKey, string fileName, CancellationToken token);
+        Task<bool> DeleteReferenceLayer(string blobKey, string fileName);
     }
 
     /// <summary>

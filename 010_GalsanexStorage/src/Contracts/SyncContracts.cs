@@ -49,6 +49,12 @@ namespace Galsanex.Storage
         void UpdateSyncingPaused(bool syncingPaused);
         bool SyncingPaused { get; set; }
         bool HasPendingPushData { get; }
+
+        /// <summary>
+        /// The service keeps refusing the project's credentials, so syncs are held back until the
+        /// account is authorized again.
+        /// </summary>
+        bool CloudAuthorizationRequired { get; }
         Task PushAttachments(bool deleteLocalCopyAfterUpload);
         Task PullTemplateAsync();
         Task<long> GetPendingPullCount(CancellationToken token);

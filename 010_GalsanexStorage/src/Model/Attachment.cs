@@ -44,6 +44,16 @@ public record Attachment : GalsanexObject
     /// </summary>
     public Attachment UpdateWith(string recordId) => this with { Entity = Entity with { RecordId = recordId } };
 
+    /// <summary>
+    /// A copy holding <paramref name="data"/> as its bytes.
+    /// </summary>
+    public Attachment UpdateWith(byte[] data) => this with { Entity = Entity with { Data = data } };
+
+    /// <summary>
+    /// A copy holding <paramref name="data"/> (null leaves it without bytes) that belongs to the record <paramref name="recordId"/>.
+    /// </summary>
+    public Attachment UpdateWith(byte[]? data, string recordId) => this with { Entity = Entity with { Data = data!, RecordId = recordId } };
+
     internal override bool AllExistingRelatedObjectsAreActive => true;
 
     internal override bool OnUpdate(GalsanexEntityBase entity, ICachedDataStorage storage)

@@ -16,6 +16,7 @@ namespace Galsanex.Storage.Model.TraitData
         string? SubsectionParentId { get; }
         RecordMetaData MetaData { get; }
         global::Galsanex.BoundingBox? BoundingBox { get; }
+        StyleMetaData? Style { get; }
         IReadOnlyDictionary<string, ITraitData> TraitData { get; }
         Task<IReadOnlyDictionary<RecordTypeTrait, TraitDataBase>> FetchTraitData();
     }
@@ -117,6 +118,7 @@ namespace Galsanex
         public double West => MinX;
         public double Width => MaxX - MinX;
         public double Height => MaxY - MinY;
+        public (double X, double Y) Center => (MinX + Width / 2, MinY + Height / 2);
 
         public bool Intersects(BoundingBox other) =>
             other != null && MinX <= other.MaxX && other.MinX <= MaxX && MinY <= other.MaxY && other.MinY <= MaxY;

@@ -255,5 +255,40 @@ namespace Galsanex.Storage.Model
             builder.Append(TraitId);
             return true;
         }
+
+        /// <summary>
+        /// The hidden record type traits of every given record type.
+        /// </summary>
+        public static async Task<IReadOnlyList<RecordTypeTrait>> GetHiddenTraits(IEnumerable<RecordType> recordTypes)
+        {
+            var hidden = new List<RecordTypeTrait>();
+            foreach (var recordType in recordTypes)
+            {
+                hidden.AddRange((await recordType.FetchRecordTypeTraits().ConfigureAwait(false)).Where(t => t.Hidden));
+            }
+
+            return hidden;
+        }
+
+        /// <summary>
+        /// The record type traits of the first record type whose trait every other given record type
+        /// has too, in the first type's order; none for no record types.
+        /// </summary>
+        public static async Task<IReadOnlyList<RecordTypeTrait>> GetMatchingTraitsAsync(IReadOnlyList<RecordType> recordTypes, Template.ITemplateStorage storage)
+        {
+            if (recordTypes.Count == 0)
+            {
+                return Array.Empty<RecordTypeTrait>();
+            }
+
+            var matching = (await storage.GetRecordTypeTraits(recordTypes[0]).ConfigureAwait(false)).ToList();
+            foreach (var recordType in recordTypes.Skip(1))
+            {
+                var traitIds = (await storage.GetRecordTypeTraits(recordType).ConfigureAwait(false)).Select(t => t.TraitId).ToHashSet();
+                matching.RemoveAll(t => !traitIds.Contains(t.TraitId));
+            }
+
+            return matching;
+        }
     }
 }

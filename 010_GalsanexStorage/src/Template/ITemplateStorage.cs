@@ -242,6 +242,31 @@ namespace Galsanex.Storage.Template
         Task<ProjectTemplate> ExportTemplate(CancellationToken? cancellationToken = default);
 
         /// <summary>
+        /// The child record types (the same as <see cref="GetChildForms(RecordType, bool)"/>).
+        /// </summary>
+        Task<IReadOnlyCollection<RecordType>> GetChildRecordTypes(RecordType recordType, bool recurse = false);
+
+        /// <summary>
+        /// The child record types (the same as <see cref="GetChildForms(string, bool)"/>).
+        /// </summary>
+        Task<IReadOnlyCollection<RecordType>> GetChildRecordTypes(string recordTypeId, bool recurse = false);
+
+        /// <summary>
+        /// The leaf record types (the same as <see cref="GetLeafForms"/>).
+        /// </summary>
+        Task<IReadOnlyCollection<RecordType>> GetLeafRecordTypes(RecordType recordType);
+
+        /// <summary>
+        /// The child record types with a relationship (the same as <see cref="GetChildFormsWithRelationship"/>).
+        /// </summary>
+        Task<IReadOnlyCollection<RecordType>> GetChildRecordTypesWithRelationship(RecordType recordType, RecordType relatedRecordType);
+
+        /// <summary>
+        /// The related record types (the same as <see cref="GetRelatedForms"/>).
+        /// </summary>
+        Task<IReadOnlyCollection<RecordType>> GetRelatedRecordTypes(RecordType recordType);
+
+        /// <summary>
         /// Returns the data storage behind this template store; its behaviour and lifetime are set
         /// by the implementation, so nothing here says whether each call returns the same instance.
         /// </summary>

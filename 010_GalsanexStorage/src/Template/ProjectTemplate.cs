@@ -69,6 +69,30 @@ public class ProjectTemplate
     public List<TemplateData>? TemplateData { get; set; }
 
     /// <summary>
+    /// Spatial reference id that projects made from the template use; null leaves the default.
+    /// </summary>
+    [JsonProperty("srid", NullValueHandling = NullValueHandling.Ignore)]
+    public int? Srid { get; set; }
+
+    /// <summary>
+    /// Vertical datum of the template's heights as its numeric code; null means the default.
+    /// </summary>
+    [JsonProperty("verticalDatum", NullValueHandling = NullValueHandling.Ignore)]
+    public int? VerticalDatumCode { get; set; }
+
+    /// <summary>
+    /// Geoid library id of the geoid model the template's heights refer to, if any.
+    /// </summary>
+    [JsonProperty("geoidModelId", NullValueHandling = NullValueHandling.Ignore)]
+    public string? GeoidModelId { get; set; }
+
+    /// <summary>
+    /// Display name of that geoid model.
+    /// </summary>
+    [JsonProperty("geoidModelName", NullValueHandling = NullValueHandling.Ignore)]
+    public string? GeoidModelName { get; set; }
+
+    /// <summary>
     /// Additional project template data for project hierarchy.
     /// </summary>
     [JsonIgnore]

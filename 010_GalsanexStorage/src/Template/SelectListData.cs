@@ -34,6 +34,21 @@ public record SelectListData
     /// </summary>
     public Task Insert(IDataStorage storage) => storage.Insert(Data);
 
+    /// <summary>
+    /// Stores the template data of this value in a template storage.
+    /// </summary>
+    public Task Insert(ITemplateStorage storage) => storage.Insert(Data);
+
+    /// <summary>
+    /// Writes the changed value over its stored template data.
+    /// </summary>
+    public Task Update(ITemplateStorage storage) => storage.Update(Data);
+
+    /// <summary>
+    /// Removes the stored template data of this value.
+    /// </summary>
+    public Task Delete(ITemplateStorage storage) => storage.Delete(Data);
+
     public SelectListItem Value { get; init; }
 
     /// <summary>

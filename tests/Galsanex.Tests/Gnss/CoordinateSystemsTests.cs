@@ -145,6 +145,8 @@ public class CoordinateSystemsTests
 
         public Task UpdateRecent(IRecentSridInfo recentlyUsed) => Task.CompletedTask;
 
+        public Task<CrsAreaOfUse?> GetAreaOfUse(long srid) => Task.FromResult<CrsAreaOfUse?>(null);
+
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 }

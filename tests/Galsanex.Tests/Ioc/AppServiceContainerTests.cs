@@ -26,6 +26,10 @@ public sealed class AppServiceContainerTests
         container.Register<IGeolocationManager>(() => platformManager, true);
         // The platform supplies the settings; here every setting reads its default.
         container.Register<Galsanex.Model.IAppSettings>(() => DispatchProxy.Create<Galsanex.Model.IAppSettings, DefaultSettings>(), true);
+        // What the app registers beside the platform: the navigator, the application.
+        container.Register<IViewNavigation>(() => DispatchProxy.Create<IViewNavigation, DefaultSettings>(), true);
+        container.Register<IApplication>(() => DispatchProxy.Create<IApplication, DefaultSettings>(), true);
+        container.Register<Galsanex.Ioc.ILoggerProvider>(() => new NLogProvider(new Locations()), true);
         container.RegisterDecorators();
 
         var manager = container.Get<IGeolocationManager>();

@@ -76,13 +76,13 @@ public class CombinedReportDataGenerator(string reportName, params ReportDataGen
             await foreach (var record in generator.FetchTables(null, cancellationToken))
             {
                 count++;
-                if (tableTypes.ContainsKey(record.Type))
+                if (tableTypes.ContainsKey(record.recordType))
                 {
-                    generator.Logger.LogDebug($"Merging tables {record.TableData.TableType.Name}");
-                    await tableTypes[record.Type].MergeTable(record.TableData);
+                    generator.Logger.LogDebug($"Merging tables {record.Data.TableType.Name}");
+                    await tableTypes[record.recordType].MergeTable(record.Data);
                     continue;
                 }
-                tableTypes.Add(record.Type, record.TableData);
+                tableTypes.Add(record.recordType, record.Data);
             }
             logger?.LogDebug($"Fetched {count} tables from {generator.ReportName}");
         }

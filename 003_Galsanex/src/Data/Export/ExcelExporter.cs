@@ -539,7 +539,58 @@ namespace Galsanex.Data.Export
             }
         }
 
-        private string GetSanitizedSheetName(string sheetName)
+        /// <summary>
+        /// Adds one sheet for a geometry, with one row per GNSS position: where the receiver put the
+        /// vertex, its height, the estimated errors and the fix it had. Heights and errors are in
+        /// feet for imperial settings, else in metres. A taken sheet name gets a number appended.
+        /// </summary>
+        private static Task AddGnssPointMetaDataSheet(IEnumerable<GnssPosition> positions, IAppSettings settings, ExcelPackage excelPackage, IGeospatialGeometryRenderer geo)
+        {
+            var baseName = GetSanitizedSheetName($"{geo.TraitName} GNSS");
+            var sheetName = baseName;
+            for (var copy = 2; excelPackage.Workbook.Worksheets[sheetName] != null; copy++)
+            {
+                sheetName = GetSanitizedSheetName($"{baseName.Substring(0, Math.Min(baseName.Length, 27))} {copy}");
+            }
+
+            var sheet = excelPackage.Workbook.Worksheets.Add(sheetName);
+            var imperial = settings?.UnitSystem == DorneBex.Core.Units.UnitSystem.Imperial;
+            double? Length(double? meters) => meters is double m && imperial ? DorneBex.Core.Units.UnitConverter.ConvertValue(m, DorneBex.Core.Units.Unit.Meter, DorneBex.Core.Units.Unit.Feet) : meters;
+
+            var headers = new[] { "#", "Latitude", "Longitude", "Altitude", "Geoid Height", "Horizontal Error", "Vertical Error", "PDOP", "HDOP", "VDOP", "Satellites", "Fix Quality", "Fix Type", "Correction Age", "Averaged Positions", "Time (UTC)" };
+            for (var col = 0; col < headers.Length; col++)
+            {
+                sheet.Cells[1, col + 1].Value = headers[col];
+                sheet.Cells[1, col + 1].Style.Font.Bold = true;
+            }
+
+            var row = 2;
+            foreach (var position in positions)
+            {
+                var accuracy = position.Accuracy;
+                sheet.Cells[row, 1].Value = row - 1;
+                sheet.Cells[row, 2].Value = position.Latitude;
+                sheet.Cells[row, 3].Value = position.Longitude;
+                sheet.Cells[row, 4].Value = double.IsNaN(position.SeaLevelAltitude) ? null : Length(position.SeaLevelAltitude);
+                sheet.Cells[row, 5].Value = Length(position.GeoidHeight);
+                sheet.Cells[row, 6].Value = Length(accuracy?.EstimatedHorizontalError);
+                sheet.Cells[row, 7].Value = Length(accuracy?.EstimatedVerticalError);
+                sheet.Cells[row, 8].Value = accuracy?.PositionalDilution;
+                sheet.Cells[row, 9].Value = accuracy?.HorizontalDilution;
+                sheet.Cells[row, 10].Value = accuracy?.VerticalDilution;
+                sheet.Cells[row, 11].Value = position.SatellitesInFix;
+                sheet.Cells[row, 12].Value = position.FixQuality.ToString();
+                sheet.Cells[row, 13].Value = position.FixType.ToString();
+                sheet.Cells[row, 14].Value = position.CorrectionAge;
+                sheet.Cells[row, 15].Value = position.AveragedPositions;
+                sheet.Cells[row, 16].Value = position.TimeStamp?.ToString("u");
+                row++;
+            }
+
+            return Task.CompletedTask;
+        }
+
+        private static string GetSanitizedSheetName(string sheetName)
         {
             var sanitizedSheetName = sheetName;
             // Removes the characters Excel forbids in sheet names: \ / * ? [ ] and the colon.

@@ -276,10 +276,10 @@ public sealed class GeoJsonExporter : DataExporter
 
             geom.Apply(new CoordinateSequenceTransformer(c =>
             {
-                // Transform takes latitude before longitude; height is kept untouched, since the
-                // vertical datum was already applied above.
-                var result = _spatialServices.Transform(c.latitude, c.longitude);
-                return (result.latitude, result.longitude, c.height);
+                // Transform takes x (longitude) before y (latitude); height is kept untouched,
+                // since the vertical datum was already applied above.
+                var result = _spatialServices.Transform(c.X, c.Y);
+                return (result.newX, result.newY, c.Z);
             }));
 
             return GeoJson.ToGeoJson(geom);

@@ -131,6 +131,32 @@ public partial class GeoPackageDataStorageExporter : DataExporter
     }
 
     /// <summary>
+    /// Writes a summary as a one-row table of its source record's type, one column per summary
+    /// trait, the same way record tables are written. A summary without a source or traits is
+    /// skipped.
+    /// </summary>
+    private async Task ExportSummaryData(IReportSummaryData summaryData, IDataStorage targetStorage)
+    {
+        var traitData = await summaryData.GetSummaryData();
+        if (summaryData.Source is null || traitData is not { Count: > 0 })
+        {
+            return;
+        }
+
+        var headers = traitData
+            .Where(d => d.Trait is not null)
+            .Select(d => new RecordDataColumnHeader(RecordColumnHeaderType.Trait, d.Trait, d.TraitName, d.TraitIcon))
+            .ToArray();
+        var tableData = new ReportTableData(summaryData.Source.RecordType, headers);
+        var row = new ReportRowData(summaryData.Source.ToViewModel(Storage), tableData.TableHeader);
+        tableData.AddRow(row);
+
+        var targetRecordTypeId = await EnsureRecordTypeAndTraitsExist(targetStorage, tableData);
+        var targetRecordType = await targetStorage.LookupAsync<RecordType>(targetRecordTypeId!);
+        await ExportRow(targetStorage, targetRecordType, row);
+    }
+
+    /// <summary>
     /// Drops the galsanex__entity table, then every table and view whose name matches galsanex_%, and
     /// then runs VACUUM to reclaim the freed pages. In LIKE, the underscore matches any single
     /// character.
@@ -226,7 +252,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
         };
         // Falls back to the source id as the reserved name, so the copy still records which source
         // type it came from.
-        newRecordType.ReservedName = recordType.ReservedName ?? recordType.Id;
+        newRecordType = newRecordType with { ReservedName = recordType.ReservedName ?? recordType.Id };
         await targetStorage.Insert(newRecordType);
         var newRecordTypeId = newRecordType.Id;
         _idMap.MapId(recordType.Id, newRecordTypeId);
@@ -265,7 +291,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
         {
             // For example, two tables that both have a "Date" column resolve to the same trait id
             // and reuse one trait.
-            var dataSyncId = IdMapper.GetDataSyncCompliantId(header.Text, includeNumberSign: false);
+            var dataSyncId = IdMapper.GetDataSyncCompliantId(header.Text, ensureUnique: false);
             var exists = await targetStorage.Exists(GalsanexDataType.Trait, dataSyncId);
             if (exists is false)
             {
@@ -279,7 +305,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                     _ => throw new ArgumentOutOfRangeException()
                 };
 
-                trait = new Trait(name: header.Text, dataTypes, projectUser: null, relatedRecordType: null, id: dataSyncId);
+                trait = new Trait(name: header.Text, dataTypes, id: dataSyncId);
                 await targetStorage.Upsert(trait);
             }
             else
@@ -362,7 +388,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
             newRecordTypeTrait = sourceRecordTypeTrait
                 .CopyToForm(targetRecordType)
                 .UpdateTrait(newTrait) with {};
-            newRecordTypeTrait.ReservedName = sourceRecordTypeTrait.ReservedName ?? sourceRecordTypeTrait.Id;
+            newRecordTypeTrait = newRecordTypeTrait with { ReservedName = sourceRecordTypeTrait.ReservedName ?? sourceRecordTypeTrait.Id };
         }
         else
         {
@@ -392,7 +418,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
     /// </summary>
     private async Task<Trait> CreateTargetTraitFromSource(IDataStorage targetStorage, Trait trait)
     {
-        var dataSyncId = IdMapper.GetDataSyncCompliantId(trait.Name, includeNumberSign: false);
+        var dataSyncId = IdMapper.GetDataSyncCompliantId(trait.Name, ensureUnique: false);
         var exists = await targetStorage.Exists(trait.EntityType, dataSyncId);
         if (exists is false)
         {
@@ -407,7 +433,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                     RelatedRecordTypeId = relatedTargetRecordTypeId
                 };
             }
-            newTrait.ReservedName ??= trait.Id;
+            newTrait = newTrait with { ReservedName = newTrait.ReservedName ?? trait.Id };
             // When metadata is stripped, list traits are exported as single-value traits.
             if (_includeMetaData is false && newTrait.IsListTrait())
             {
@@ -451,13 +477,13 @@ public partial class GeoPackageDataStorageExporter : DataExporter
         {
             switch (header.Trait.ValueType)
             {
-                case (int)GeospatialValueTypes.GeoPoint:
+                case (int)GeoSpatialValueTypes.Point:
                     return ((GeoPointExplodedIndexes)header.ExplodedIndex).GetDataType();
 
-                case (int)GeospatialValueTypes.GeoLine:
+                case (int)GeoSpatialValueTypes.Line:
                     return ((GeoLineExplodedIndexes)header.ExplodedIndex).GetDataType();
 
-                case (int)GeospatialValueTypes.GeoPolygon:
+                case (int)GeoSpatialValueTypes.Polygon:
                     return ((GeoPolygonExplodedIndexes)header.ExplodedIndex).GetDataType();
             }
         }
@@ -529,7 +555,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                         _logger.LogDebug($"Updating record {record.Id} to include link to {link.TargetRecordId}({link.TargetRecord.Name})")
                         ;
                         record[targetRecordTypeTrait] = link;
-                        await record.Update(targetStorage);
+                        await targetStorage.Update(record.ToImmutableObject());
                     }
                     else
                     {
@@ -658,7 +684,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
 
             case DataType.Bool:
                 if (rawValue is not bool boolValue)
-                    goto case DataType.None;
+                    goto case DataType.Link;
                 
                 return new MutableBoolTraitData(trait, value.DisplayValue, boolValue);
 
@@ -679,7 +705,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                         return new MutableDateTimeTraitData(trait, value.DisplayValue, DateTimeOffset.Parse(stringValue));
                 }
                 
-                goto case DataType.None;
+                goto case DataType.Link;
 
             case DataType.Blob:
                 if (rawValue is byte[][] blobs)
@@ -688,7 +714,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                 if (rawValue is byte[] blob)
                     return new MutableBlobTraitData(trait, value.DisplayValue, blob);
                 
-                goto case DataType.None;
+                goto case DataType.Link;
 
             case DataType.GeoSpatial:
                 if (rawValue is GeospatialValue[] geospatialValues)
@@ -701,22 +727,19 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                     return new MutableGeospatialTraitData(trait, value.DisplayValue, geospatialValue);
                 }
                 
-                goto case DataType.None;
+                goto case DataType.Link;
 
             default:
                 throw new ArgumentOutOfRangeException();
 
-            case DataType.Video:
             case DataType.Link:
-            case DataType.None:
                 return new MutableGenericTraitData(trait, value.DisplayValue, rawValue);
         }
     }
 
     /// <summary>
-    /// Subsections are skipped unless their parent type still has the parent trait. Each table's
-    /// rows are written in one transaction. The completion message is sent even when the
-    /// transaction fails or is cancelled.
+    /// Subsections are skipped unless their parent type still has the parent trait. The completion
+    /// message is sent even when writing a table's rows fails or is cancelled.
     /// </summary>
     private async Task ExportTableData(IReportDataGenerator dataGenerator, IDataStorage targetStorage, CancellationToken cancellationToken)
     {
@@ -727,7 +750,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
             {
                 if (table.TableType.SubsectionParentId is null
                     || (await Storage.GetRecordTypeTraits(table.TableType.SubsectionParentId))
-                    .FirstOrDefault(t => t.Trait.Id == table.TableType.SubsectionParentTraitId) is null)
+                    .FirstOrDefault(t => t.RelatedRecordTypeId == table.TableType.Id) is null)
                 {
                     _logger.LogWarning($"Skipping subsection ({table.TableType.Id}:{table.TableType.Name}) record type export");
                     continue;
@@ -742,14 +765,11 @@ public partial class GeoPackageDataStorageExporter : DataExporter
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                await targetStorage.DoInTransaction(async token =>
+                foreach (var row in table.RowData)
                 {
-                    foreach (var row in table.RowData)
-                    {
-                        await ExportRow(targetStorage, targetRecordType, row);
-                        token.ThrowIfCancellationRequested();
-                    }
-                }, cancellationToken);
+                    await ExportRow(targetStorage, targetRecordType, row);
+                    cancellationToken.ThrowIfCancellationRequested();
+                }
             }
             finally
             {
@@ -781,7 +801,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
 
         if (row.IsRowLoaded is false)
         {
-            await row.CreateRowAsync(refreshIfLoaded: true);
+            await row.CreateRowAsync(true);
         }
 
         foreach (var value in row.Cells)
@@ -814,15 +834,17 @@ public partial class GeoPackageDataStorageExporter : DataExporter
         {
             Storage.Logger.LogWarning("Row {0} was previously exported", row.Result.RecordId);
             record.Id = localRowId;
-            await record.Update(targetStorage);
+            await targetStorage.Update(record.ToImmutableObject());
         }
         else
         {
             // The copy is made so the local timestamps can be set before insert without changing
             // the mutable record.
-            var actualRow = record.ToImmutableObject() with {};
-            actualRow.LocalUpdated = row.RowKey.LocalUpdated;
-            actualRow.LocalCreated = row.RowKey.LocalCreated;
+            var actualRow = record.ToImmutableObject() with
+            {
+                LocalUpdated = row.RowKey.LocalUpdated,
+                LocalCreated = row.RowKey.LocalCreated
+            };
             await targetStorage.Insert(actualRow);
             record.Id = actualRow.Id;
             _idMap.MapId(row.RowKey.Id, record.Id);
@@ -881,7 +903,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                     _idMap.TryGetRecordTypeTrait(value.Header, out var recordTypeTrait);
                     if (await applyTargetRecordTypeTrait(recordTypeTrait))
                     {
-                        await record.Update(targetStorage);
+                        await targetStorage.Update(record.ToImmutableObject());
                     }
                     else
                     {
@@ -899,23 +921,18 @@ public partial class GeoPackageDataStorageExporter : DataExporter
     }
 
     /// <summary>
-    /// Creates the GeoPackage at Filepath as view-only, owned by the local user. Coordinates are
-    /// converted to the configured system, with the source system set first when one is configured.
+    /// Creates the GeoPackage at Filepath, owned by the local user. Its geometries are written by
+    /// the GeoPackage converter in WGS84, as they are stored.
     /// </summary>
     private async Task<GeoPackageDataStorage> CreateTargetStorage(string name)
     {
         var spatialServices = Storage.App.Ioc.Get<ISpatialReferenceServices>();
-        var geoServices = new GeospatialDataConverter(spatialServices.Directory, Storage.App.Ioc.Get<ILoggerFactory>(), spatialServices.ToSystem,
-            targetVerticalDatum: Storage.ProjectVerticalDatum);
-        if (spatialServices.FromSystem is not null)
-        {
-            geoServices.SpatialServices.UpdateSourceSrid(spatialServices.FromSystem);
-        }
+        var geoServices = new GeospatialDataConverter(spatialServices.Directory, new MicrosoftLoggerAdapter(_logger));
 
         var targetStorage = new GeoPackageDataStorage(_logger, geoServices);
         var user = ProjectUser.LocalUser;
-        var newStorageInfo = new LocalStorageInfo(name, storageVersion: string.Empty,
-            storageName: string.Empty, isViewOnly: true, dataPath: Filepath, owner: user.Id)
+        var newStorageInfo = new LocalStorageInfo(name, string.Empty,
+            string.Empty, IsLocal: true, Filepath: Filepath, UserId: user.Id)
         {
             Srid = targetStorage.ProjectSrid
         };

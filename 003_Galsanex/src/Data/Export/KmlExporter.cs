@@ -129,7 +129,7 @@ public class KmlExporter : DataExporter
 
         foreach (ITraitDataRenderer traitDataViewModel in data)
         {
-            headers.AddRange(await RecordDataColumnHeader.GetHeaders(traitDataViewModel.RecordTypeTrait, Storage, _appSettings.UnitSystem, _appSettings.UnitPreference, isSummaryExport: false));
+            headers.AddRange(await RecordDataColumnHeader.GetHeaders(traitDataViewModel.RecordTypeTrait, Storage, _appSettings.UnitSystem, _appSettings.UnitPreference));
         }
 
         // A summary becomes a single placemark built from its source record, and only when at
@@ -280,7 +280,7 @@ public class KmlExporter : DataExporter
 
         if (spatialData != null)
         {
-            if (GeoSpatialTraitDataRenderer.Create(spatialData, storage, storage.Logger) is
+            if (GeoSpatialTraitDataRenderer.Create(spatialData, storage) is
                 IGeospatialGeometryRenderer geoViewModel)
             {
                 Geometry? geometry = await ToPlacemarkGeometry(row, style, geoViewModel, MaximizeCompatibility, _coordinates);
@@ -384,7 +384,7 @@ public class KmlExporter : DataExporter
             }
 
             // If no record in the type carries geometry, the type's icon becomes an info marker.
-            if (recordTypeDocument.Features.Count > 0 && !hasSpatialData)
+            if (recordTypeDocument.Features.Any() && !hasSpatialData)
             {
                 recordTypeStyle.Icon.Icon = new IconStyle.IconLink(new Uri("http://maps.google.com/mapfiles/kml/shapes/info-i.png"));
                 logger.LogInformation($"No geospatial data found for {recordType.Name}");
@@ -493,9 +493,9 @@ public class KmlExporter : DataExporter
                     return "string";
                 case DataType.Time:
                     return "string";
-                case DataType.Http:
+                case DataType.DateTime:
                     return "string";
-                case DataType.Classification:
+                case DataType.SelectList:
                     return "string";
                 case DataType.GeoSpatial:
                     return "string";
@@ -518,33 +518,37 @@ public class KmlExporter : DataExporter
             // A few shapes have no matching icon and fall through to the blank paddle.
             switch (iconType.ToShapeType())
             {
-                case SimpleShapeType.RoundedSquare:
-                case SimpleShapeType.HollowTriangle:
-                case SimpleShapeType.RoundedRectangle:
+                case SimpleShapeType.HalfCircle:
+                case SimpleShapeType.Valve:
                     break;
                 case SimpleShapeType.Circle:
                     return "http://maps.google.com/mapfiles/kml/shapes/placemark_circle.png";
                 case SimpleShapeType.Square:
                     return "http://maps.google.com/mapfiles/kml/shapes/placemark_square.png";
-                case SimpleShapeType.FilledCircle:
+                case SimpleShapeType.Dot:
                     return "http://maps.google.com/mapfiles/kml/shapes/placemark_circle.png";
                 case SimpleShapeType.Triangle:
                     return "http://maps.google.com/mapfiles/kml/shapes/triangle.png";
                 case SimpleShapeType.Diamond:
+                case SimpleShapeType.Diamond2:
+                case SimpleShapeType.Rhombus:
                     return "http://maps.google.com/mapfiles/kml/shapes/open-diamond.png";
                 case SimpleShapeType.Star:
+                case SimpleShapeType.Star4:
                     return "http://maps.google.com/mapfiles/kml/shapes/star.png";
-                case SimpleShapeType.Target:
+                case SimpleShapeType.Bullseye:
+                case SimpleShapeType.Focus:
+                case SimpleShapeType.Bore:
                     return "http://maps.google.com/mapfiles/kml/shapes/target.png";
-                case SimpleShapeType.Shape:
+                case SimpleShapeType.Pentagon:
+                case SimpleShapeType.Hexagon:
+                case SimpleShapeType.Octagon:
                     return "http://maps.google.com/mapfiles/kml/shapes/polygon.png";
-                case SimpleShapeType.HollowDiamond:
-                    return "http://maps.google.com/mapfiles/kml/shapes/open-diamond.png";
-                case SimpleShapeType.HollowSquare:
+                case SimpleShapeType.SquareCircle:
+                case SimpleShapeType.Radiobox:
                     return "http://maps.google.com/mapfiles/kml/shapes/target.png";
-                case SimpleShapeType.HollowCircle:
-                    return "http://maps.google.com/mapfiles/kml/paddle/wht-circle-lv.png";
-                case SimpleShapeType.Cross:
+                case SimpleShapeType.Plus:
+                case SimpleShapeType.X:
                     return "http://maps.google.com/mapfiles/kml/shapes/cross-hairs.png";
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -351,7 +351,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		{
 			// Prefetched data skips every query and date adjustment and counts as already
 			// filtered.
-			result = PrefetchedData.Select((RecordViewModel r) => r.Record).ToSearchResults(Storage).ToList();
+			result = PrefetchedData.Select((RecordViewModel r) => r.Record).ToSearchResults(Storage, null).ToList();
 			dataFetched = true;
 		}
 		Logger.LogInformation("Found {ResultsCount} records for report {ReportName}", result.Count, ReportName);
@@ -528,6 +528,11 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		return h.Key == FilterColumnValue.FilterColumnPath.First?.Trait;
 	}
 
+	private static bool IsRelatedTableCell(RecordDataCellViewModel cell)
+	{
+		return cell.Header.Trait?.IsRelatedTable() == true;
+	}
+
 	private async Task FetchAnyRelatedTableData(RecordViewModel item, ReportRowData row, Func<GeoSpatialTraitData, string> wktConverter = null, CancellationToken cancellationToken = default(CancellationToken))
 	{
 		RecordDataCellViewModel[] relatedCells = row.Cells?.Where(IsRelatedTableCell).ToArray();
@@ -699,7 +704,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 			double z = source.Z;
 			if (!double.IsNaN(source.Z) && isProjectedInImperialUnits)
 			{
-				z = UnitConverter.ConvertValue(z, Unit.Meter, Unit.Feet);
+				z = UnitConverter.ConvertValue(z, DorneBex.Core.Units.Unit.Meter, DorneBex.Core.Units.Unit.Feet);
 			}
 			return (X: transformed.X, Y: transformed.Y, Z: z);
 		};
@@ -968,7 +973,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 	{
 		// A header matches by exact trait path, or else by having the same trait as the last step
 		// of the filter path.
-		if (!(h.Header.TraitPath == FilterColumnValue.FilterColumnPath.TraitPath))
+		if (!(h.Path?.TraitPath == FilterColumnValue.FilterColumnPath.TraitPath))
 		{
 			if (h.Trait != null)
 			{

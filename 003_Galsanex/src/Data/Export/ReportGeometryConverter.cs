@@ -1,4 +1,5 @@
 using System.Linq;
+using Galsanex.Model;
 using DorneBex.Core.Units;
 using Galsanex.ViewModel.Map; using Galsanex.Services;
 using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
@@ -56,7 +57,7 @@ public static class ReportGeometryConverter
         else
         {
             var factory = geometryFactory;
-            var geometry = geoSpatialTraitData.DeserializeGeometry();
+            var geometry = geoSpatialTraitData.GeoValue.DeserializeGeometry();
 
             // GnssPosition and Point3D must come before Point2D, since the first matching arm wins
             // and a more general arm placed earlier would catch them.

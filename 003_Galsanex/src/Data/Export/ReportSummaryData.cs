@@ -152,7 +152,7 @@ public class ReportSummaryData(
 
                 if (recordData != null)
                 {
-                    if (recordData.Trait.ValueType == TraitValueType.Link &&
+                    if (recordData.Trait.DataType == DataType.Link &&
                         recordData.TraitData is LinkTraitData linkData)
                     {
                         if (!includeSubsectionData)

@@ -125,7 +125,7 @@ public class ReportTableData
                         return (r1.RowKey.LocalCreated.CompareTo(r2.RowKey.LocalCreated)) * (descending ? -1 : 1);
                     case SortOption.Updated:
                         return (r1.RowKey.LocalUpdated.CompareTo(r2.RowKey.LocalUpdated)) * (descending ? -1 : 1);
-                    case SortOption.DateTime:
+                    case SortOption.RecordDate:
                         // With either date missing this falls through to the first-column ordering
                         // below.
                         if (r1.SortDate != null && r2.SortDate != null)

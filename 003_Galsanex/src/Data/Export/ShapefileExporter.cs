@@ -202,7 +202,7 @@ public class ShapefileExporter : DataExporter
                 table.RowData.Count, table.TableType.Name);
 
         // Reader for geojson
-        var reader = new GeoJsonReader(geometryFactory, new JsonSerializerSettings(), maxNumberOfNestedObjects: 3);
+        var reader = new GeoJsonReader(geometryFactory, new JsonSerializerSettings(), 3);
         
         // Loop over report rows
         foreach (var reportRow in table.RowData)
@@ -366,7 +366,7 @@ public class ShapefileExporter : DataExporter
         // We store the geo column in order to export geometry without only if it's present in the summary data
         RecordDataColumnHeader? geoColumn = null;
 
-        var summaryData = await recordData.GetSummaryData(forceRefresh: false);
+        var summaryData = await recordData.GetSummaryData();
         if (summaryData is not null && summaryData.Count > 0)
         {
             // Summary items that render geometry count as geospatial here even when their trait is
@@ -405,7 +405,7 @@ public class ShapefileExporter : DataExporter
             tableData.AddRow(reportRow);
 
             // Finalize the rows data before export
-            await reportRow.CreateRowAsync(forceLoad: false);
+            await reportRow.CreateRowAsync(false);
 
             // The summary's name is used as the file name, so a summary that shares a table type's
             // name writes over that table's files, or is written over by them.
@@ -418,7 +418,7 @@ public class ShapefileExporter : DataExporter
         switch (type)
         {
             case GeoSpatialValueTypes.Point:
-            case GeoSpatialValueTypes.GpsPoint:
+            case GeoSpatialValueTypes.LocationOnly:
                 // Every supported type maps to its ZM variant. Point and GPS point share a single
                 // shape type.
                 return ShapeGeometryType.PointZM;

@@ -67,7 +67,7 @@ namespace DorneBex.DataSync.IO
         {
             public LorroMex.Logging.ILogger GetLogger(Type type) => new MicrosoftLoggerAdapter(factory.CreateLogger(type));
             public LorroMex.Logging.ILogger GetLogger(string name) => new MicrosoftLoggerAdapter(factory.CreateLogger(name));
-            public Type GetLoggerType(Type requestingType) => requestingType;
+            public Type GetLoggerType(Type requestingType) => typeof(MicrosoftLoggerAdapter);
         }
     }
 }

@@ -3,6 +3,10 @@ namespace Galsanex.Data.Import
     public enum ImportOperationBehavior
     {
         BatchOnComplete,
-        IncrementalBatch
+        IncrementalBatch,
+        /// <summary>
+        /// Written in batches like IncrementalBatch, the whole import inside one storage transaction.
+        /// </summary>
+        Transactional
     }
 }

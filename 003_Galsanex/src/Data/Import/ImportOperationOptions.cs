@@ -56,5 +56,10 @@ namespace Galsanex.Data.Import
         /// progress is reported.
         /// </summary>
         public IProgressNotifier ProgressNotifier { get; set; }
+
+        /// <summary>
+        /// Optional. Called before each source is imported; it can stop the import.
+        /// </summary>
+        public IImportOperationInterceptor Interceptor { get; set; }
     }
 }

@@ -150,6 +150,11 @@ namespace Galsanex.Data.Import
                                 var recordMap = await map.GetMap(importableSource.Descriptor.Id, (await nestedParentForm).ReservedName).ConfigureAwait(false);
                             }
 
+                            if (importOperationOptions.Interceptor != null)
+                            {
+                                await importOperationOptions.Interceptor.BeforeSourceImport(importableSource, importOperationOptions).ConfigureAwait(false);
+                            }
+
                             // A validation error is recorded, but the import is still attempted.
                             var validationError = await importableSource.ValidateSource().ConfigureAwait(false);
                             if (validationError != null)
@@ -352,7 +357,7 @@ namespace Galsanex.Data.Import
                     importMessageHelper.AddError("Some data failed to import due to missing relationships");
                 }
                 map.ImportedData.Storage.Logger.Debug($"Batch importing records incrementally after {importableData.Count}");
-                await map.ImportedData.Import(new DataObjectImporter(map.ImportedData.Storage, map.ImportedData.Storage.Logger));
+                await map.ImportedData.Import(new DataObjectImporter(map.ImportedData.Storage, new MicrosoftLoggerAdapter(map.ImportedData.Storage.Logger)));
             }
         }
 

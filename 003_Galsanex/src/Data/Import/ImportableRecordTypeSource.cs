@@ -575,7 +575,7 @@ namespace Galsanex.Data.Import
                 {
                     // Content is left out of the inserted attachment, and the attachment is
                     // rebound to the imported record and marked as not yet consumed.
-                    attachment_ = att.UpdateWith(content: null, recordId: targetRecord.Id, consumed: false);
+                    attachment_ = att.UpdateWith(data: null, recordId: targetRecord.Id).UpdateWith(uploadRequired: true);
                     await targetStorage.Insert(attachment_);
                 }
             }

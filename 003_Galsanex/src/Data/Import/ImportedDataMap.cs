@@ -466,7 +466,7 @@ internal sealed class ImportedDataMap
 
                 // A computed name equal to the type's default record name replaces the current
                 // name only when that name is empty.
-                if (record.RecordType.Name.GetDefaultRecordName() != newName || string.IsNullOrEmpty(record.Name))
+                if (RecordTypeExtensions.GetDefaultRecordName(record.RecordType.Name) != newName || string.IsNullOrEmpty(record.Name))
                 {
                     record.Name = newName;
                 }

@@ -66,7 +66,7 @@ namespace Galsanex.Data.Import
                     {
                         Icon = recordSet.GeometryType switch
                         {
-                            GeoSpatialValueTypes.Location => (int) AppIcon.Placemark,
+                            GeoSpatialValueTypes.LocationOnly => (int) AppIcon.Placemark,
                             GeoSpatialValueTypes.Point => (int) AppIcon.Location,
                             GeoSpatialValueTypes.Line => (int) AppIcon.Line,
                             GeoSpatialValueTypes.Polygon => (int) AppIcon.Polygon,

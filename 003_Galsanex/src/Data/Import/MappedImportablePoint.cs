@@ -121,10 +121,10 @@ namespace Galsanex.Data.Import
                 // DMS
                 if (value.Contains("\'") || value.Contains("\""))
                 {
-                    var lat = ManualCoordinateViewModel.ParseCoordinate(values[0]);
+                    var lat = GnssPosition.ParseCoordinate(values[0]);
                     if (lat.HasValue)
                     {
-                        var lng = ManualCoordinateViewModel.ParseCoordinate(values[1]);
+                        var lng = GnssPosition.ParseCoordinate(values[1]);
                         if (lng.HasValue)
                         {
                             if (values.Length > 2)

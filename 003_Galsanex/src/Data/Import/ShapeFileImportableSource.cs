@@ -240,7 +240,7 @@ namespace Galsanex.Data.Import
 
         private async Task SelectSpatialReference(TaskCompletionSource<bool> taskCompletionSource)
         {
-            var sridSelector = new SpatialReferenceSearchMessage(null);
+            var sridSelector = new SpatialReferenceSearchMessage();
 
             // The outcome is decided when the selector closes. A selected system installs the
             // transform, and the SRID alone decides success. A system chosen without an SRID still

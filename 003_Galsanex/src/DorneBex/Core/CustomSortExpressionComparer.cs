@@ -22,6 +22,27 @@ namespace DorneBex.Core
             => new CustomSortExpressionComparer<T>((x, y) => comparer.Compare(expression(y), expression(x)));
 
         /// <summary>
+        /// Items this comparer finds equal are then ordered by the given value, ascending (natural
+        /// order for text).
+        /// </summary>
+        public CustomSortExpressionComparer<T> ThenByAscending<TComparable>(Func<T, TComparable> expression)
+            => ThenBy(Ascending(expression, new Galsanex.NaturalSortExpressionComparer<TComparable>()));
+
+        /// <summary>
+        /// Items this comparer finds equal are then ordered by the given value, descending (natural
+        /// order for text).
+        /// </summary>
+        public CustomSortExpressionComparer<T> ThenByDescending<TComparable>(Func<T, TComparable> expression)
+            => ThenBy(Descending(expression, new Galsanex.NaturalSortExpressionComparer<TComparable>()));
+
+        private CustomSortExpressionComparer<T> ThenBy(IComparer<T> next)
+            => new CustomSortExpressionComparer<T>((x, y) =>
+            {
+                var result = Compare(x, y);
+                return result != 0 ? result : next.Compare(x, y);
+            });
+
+        /// <summary>
         /// Null items sort first.
         /// </summary>
         public int Compare(T x, T y)

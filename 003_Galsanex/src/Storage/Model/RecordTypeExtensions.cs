@@ -24,7 +24,7 @@ namespace Galsanex.Storage.Model
         public static List<RecordType> TreeSort(this IEnumerable<RecordType> forms, bool allowMissingParents = false)
         {
             RecordTypeTreeSorter sorter = new RecordTypeTreeSorter(forms, allowMissingParents);
-            return sorter.GetSortedForms();
+            return sorter.GetSortedRecordTypes();
         }
 
         public static string ComputeRecordName(RecordType recordType, IEnumerable<(RecordTypeTrait Trait, IEnumerable<ITraitData> traitData)> traitPairs)
@@ -404,7 +404,7 @@ namespace Galsanex.Storage.Model
         /// </summary>
         public static async Task<RecordType> CopySubsectionForm(this RecordType existing,
             ITemplateStorage storage,
-                                 ILogger logger,
+                                 Microsoft.Extensions.Logging.ILogger logger,
                                  IAnalytics analytics,
                                  bool groupUnderExisting = false,
                                  Func<RecordType, RecordType> configureForm = null)
@@ -444,12 +444,12 @@ namespace Galsanex.Storage.Model
         public static async Task<RecordTypeTrait> CreateSubsectionFormTrait(this RecordType subsectionRecordType,
             Trait trait,
             RecordType recordType,
-            ITemplateStorage templateStorage, ILogger logger, bool isNewTrait = true,
+            ITemplateStorage templateStorage, Microsoft.Extensions.Logging.ILogger logger, bool isNewTrait = true,
                                             Func<RecordTypeTrait, RecordTypeTrait> configureFormTrait = null)
         {
             NewTraitSetupViewModel traitViewModel = new NewTraitSetupViewModel(DataType.Link, 
                 subsectionRecordType.Name,
-                2);
+                2, false);
 
             var newTrait = new RecordTypeTrait(recordType, trait, null)
             {

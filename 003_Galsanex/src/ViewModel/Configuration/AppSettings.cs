@@ -6,6 +6,7 @@ using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;
 
 namespace Galsanex.ViewModel.Configuration;
+using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
 
 /// <summary>
 /// Settings section for how project data syncs with the cloud.

@@ -9,6 +9,7 @@ using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;
 
 namespace Galsanex.ViewModel.Configuration;
+using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
 
 /// <summary>
 /// View model for coordinate system pick list. This will manage a pick list parameter with the following behaviors:

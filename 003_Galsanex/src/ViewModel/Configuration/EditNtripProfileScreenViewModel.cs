@@ -1,6 +1,8 @@
 using GARRINIX.Ntrip;
 using Microsoft.Extensions.Logging;
 using Mvvm.Core.ViewModel;
+using Galsanex.Data;
+using LorroMex.IO;
 
 namespace Galsanex.ViewModel.Configuration;
 
@@ -22,5 +24,18 @@ public class EditNtripProfileScreenViewModel : ScreenViewModel<EditNtripProfileM
     {
         base.OnMessageChanged(oldValue, newValue);
         RaisePropertyChanged(nameof(NtripProfile));
+    }
+
+    /// <summary>
+    /// The mount points the caster lists in its source table. The table is read over plain TCP, as
+    /// the NTRIP stream connects, so <paramref name="useTls"/> changes nothing here.
+    /// </summary>
+    public static async Task<IReadOnlyList<string>> FetchMountPoints(string casterAddress, int port, ISocketProvider socketProvider, bool useTls,
+        ILoggerFactory loggerFactory, CancellationToken cancellationToken)
+    {
+        var logger = new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<EditNtripProfileScreenViewModel>());
+        var sourceTable = await NtripSourceTable.Fetch(socketProvider.GetHostAddress(casterAddress), port, socketProvider, logger)
+            .WaitAsync(cancellationToken).ConfigureAwait(false);
+        return sourceTable?.Streams?.Select(s => s.MountPoint).ToList() ?? new List<string>();
     }
 }

@@ -10,6 +10,7 @@ using Galsanex.Properties;
 using Galsanex.ViewModel.Configuration.Parameters;
 
 namespace Galsanex.ViewModel.Configuration;
+using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
 
 public class GeneralGpsConfigurationViewModel : ConfigurationViewModel
 {

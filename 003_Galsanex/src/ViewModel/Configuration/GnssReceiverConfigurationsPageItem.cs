@@ -67,12 +67,12 @@ public class GnssReceiverConfigurationsPageItem(IConfigurationsPageNavigator con
 
         // Each configuration the receiver reports that passes the filter gets its own page
         // section.
-        foreach (var config in GatherRelevantConfigurations(await receiver.GetConfigurationGroup(token)))
+        foreach (var config in GatherRelevantConfigurations(receiver.Configurations))
         {
             viewModels.Add(new(receiver, config, configurationsNavigator));
         }
 
-        return new MultiConfigurationViewModel(configurationsNavigator, viewModels);
+        return new MultiConfigurationViewModel(viewModels, configurationsNavigator);
     }
 
     /// <summary>

@@ -283,7 +283,7 @@ public class ManageGeoidsViewModel : ScreenViewModel<ManageGeoidsMessage>
                     StringResources.ManageGeoids_DownloadGeoidTitle,
                     NotificationSeverity.Question, NotificationPriority.High,
                     NotificationAction.ForAction(DownloadSelectedOnlineGeoidAsync,
-                        StringResources.ManageGeoids_DownloadButton, isDefault: true),
+                        StringResources.ManageGeoids_DownloadButton, isDefaultAction: true),
                     NotificationAction.NoOp(StringResources.Cancel)
                 );
             }
@@ -340,7 +340,7 @@ public class ManageGeoidsViewModel : ScreenViewModel<ManageGeoidsMessage>
             StringResources.ManageGeoids_DeleteGeoidTitle,
             NotificationSeverity.Question, NotificationPriority.High,
             NotificationAction.ForAction(DeleteSelectedDownloadedGeoidAsync,
-                StringResources.Delete, isDefault: true),
+                StringResources.Delete, isDefaultAction: true),
             NotificationAction.NoOp(StringResources.Cancel)
         );
     }

@@ -174,7 +174,7 @@ public partial class ManageNtripProfileMenuItemViewModel : ViewModelBase
             StringResources.ManageNtrip_CannotUndoWarning,
             string.Format(StringResources.ManageNtrip_DeleteConfirmation, ProfileName),
             [
-                NotificationAction.ForAction(() => confirmDelete = true, StringResources.Delete, destructiveAction: true),
+                NotificationAction.ForAction(() => confirmDelete = true, StringResources.Delete, isDestructive: true),
                 NotificationAction.NoOp(StringResources.Cancel)
             ]
         );

@@ -1,3 +1,4 @@
+using Mvvm.Core;
 using Galsanex.Properties;
 using Microsoft.Extensions.Logging;
 
@@ -25,7 +26,7 @@ namespace Galsanex.ViewModel.Configuration
             // The cast throws if the navigator's message is not a LocationSourceSettingsMessage.
             var currentScreen = (LocationSourceSettingsMessage)ConfigurationsNavigator.Message;
 
-            async ValueTask RestoreScreenAfterHideAny(ManageNtripProfilesScreenMessage hiddenMessage)
+            async Task RestoreScreenAfterHideAny(ManageNtripProfilesScreenMessage hiddenMessage)
             {
                 Logger.LogDebug("Reshowing configurations after hiding manage profiles");
                 await currentScreen.Show();
@@ -36,7 +37,7 @@ namespace Galsanex.ViewModel.Configuration
             var message = new ManageNtripProfilesScreenMessage();
             // A tertiary screen is hidden while the profile manager is open. It is shown again
             // once that manager is hidden.
-            if (currentScreen.Type == DorneBex.Mvvm.ScreenRequestType.Tertiary)
+            if (currentScreen.Type == Mvvm.Core.ScreenRequestType.Tertiary)
             {
                 currentScreen.IsTemporarilyHidden = true;
                 await currentScreen.TryHide(null);

@@ -12,6 +12,7 @@ using Galsanex.ViewModel.Configuration.Parameters;
 
 namespace Galsanex.ViewModel.Configuration
 {
+    using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
     /// <summary>
     /// Settings screen for the NTRIP correction source. It applies saved profiles to the connection
     /// fields, locks those fields while connected and persists the last selected profile.
@@ -253,7 +254,7 @@ namespace Galsanex.ViewModel.Configuration
             try
             {
                 Logger.LogDebug("LoadNtripProfile running");
-                var ntripProfiles = navigator.AppSettings.DeserializeNtripProfile();
+                var ntripProfiles = navigator.AppSettings.DeserializeNtripSettings();
 
                 _selectedProfile = new NtripProfile();
                 // True when there is no stored last profile or the requested profile differs from

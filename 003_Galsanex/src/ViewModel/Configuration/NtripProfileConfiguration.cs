@@ -8,6 +8,7 @@ using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Con
 
 namespace Galsanex.ViewModel.Configuration
 {
+    using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
     public class NtripProfileConfiguration : ReceiverConfiguration
     {
         /// <summary>
@@ -17,13 +18,13 @@ namespace Galsanex.ViewModel.Configuration
         public NtripProfileConfiguration() : base(NtripProfileConfigurationKey)
         {
             // The pick list starts with no items, and nothing in this class adds any.
-            NtripProfilePickList = new PickListConfigurationParameter(pickListItems: new List<PickListItem>())
+            NtripProfilePickList = new PickListConfigurationParameter(selectedItem: null, selectableItems: new List<PickListItem>())
             {
                 DisplayName = "Ntrip Profile",
                 Description = "Select, add, or edit"
             };
 
-            NtripConfigurationDisplayText = new DisplayTextConfigurationParameter(displayText: null);
+            NtripConfigurationDisplayText = new DisplayTextConfigurationParameter(displayName: null);
 
             Parameters.Add(NtripProfilePickList);
             Parameters.Add(NtripConfigurationDisplayText);

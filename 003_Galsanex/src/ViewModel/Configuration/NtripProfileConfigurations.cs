@@ -64,9 +64,9 @@ namespace Galsanex.ViewModel.Configuration
                 {
                     if (arg.SelectedSystem is ProjNet.CoordinateSystems.ProjectedCoordinateSystem)
                     {
-                        DorneBex.Mvvm.Notification.UserNotification.ShowError(
-                                body: "Are you sure you selected the right coordinate system?\n\nProjected coordinate systems are typically not used as the spatial reference frame for correction sources. They are typically based in a geographic or geocentric model.",
-                                title: "Are you sure?");
+                        Mvvm.Core.Notification.UserNotification.ShowError(
+                                message: "Are you sure you selected the right coordinate system?\n\nProjected coordinate systems are typically not used as the spatial reference frame for correction sources. They are typically based in a geographic or geocentric model.",
+                                caption: "Are you sure?");
                         return Task.CompletedTask;
                     }
                     SridConfig.Value = SpatialReferenceConfigurationViewModel.ToSridListItem((int)arg.SelectedSrid, arg.SelectedSridName);

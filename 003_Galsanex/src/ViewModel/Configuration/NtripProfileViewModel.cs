@@ -46,7 +46,7 @@ namespace Galsanex.ViewModel.Configuration
 			{
 				new ButtonPart()
 				{
-					Purpose = ButtonPartPurpose.Text,
+					Purpose = ButtonPartPurpose.Edit,
 					AsyncCommandCallback = async () =>
 					{
 						TextInputMessage message = new TextInputMessage("Mount Point", string.Empty, ValidateInput, "Manually Enter Mount Point", "Enter mount point manually");

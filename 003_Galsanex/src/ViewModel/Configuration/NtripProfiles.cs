@@ -15,7 +15,7 @@ namespace Galsanex.ViewModel.Configuration
         public List<NtripProfile> Profiles { get; } = new List<NtripProfile>();
     }
 
-    public class NtripProfile
+    public record NtripProfile
     {
         public NtripProfile()
         {

@@ -81,13 +81,13 @@ namespace Galsanex.ViewModel.Configuration
             {
                 // Only JSON and IO failures are swallowed here; anything else propagates to the
                 // caller.
-                Mvvm.Current.Ioc.Get<ILogger>()
+                System.Mvvm.Current.Ioc.Get<ILogger>()
                     ?.LogError(e, "Failed to delete NTRIP profile");
                 return false;
             }
         }
 
-        public static NtripProfile? DeserializeNtripProfile(string? serialized)
+        public static NtripProfile? DeserializeNtripProfile(this string? serialized)
         {
             try
             {
@@ -97,7 +97,7 @@ namespace Galsanex.ViewModel.Configuration
             }
             catch (JsonException e)
             {
-                Mvvm.Current.Ioc.Get<ILogger>()
+                System.Mvvm.Current.Ioc.Get<ILogger>()
                     ?.LogWarning(e, "Failed to deserialize ntrip profile");
                 return null;
             }

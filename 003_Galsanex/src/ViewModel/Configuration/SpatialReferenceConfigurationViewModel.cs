@@ -4,6 +4,8 @@ using GARRINIX.Devices.Configurations;
 using ProjNet.CoordinateSystems;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using Mvvm.Core;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
@@ -13,6 +15,7 @@ using Galsanex.ViewModel.Configuration.Parameters;
 
 namespace Galsanex.ViewModel.Configuration
 {
+    using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
     /// <summary>
     /// Settings page for the map's coordinate reference system and the angle display format; its
     /// changes only reach AppSettings when SaveAsync runs.
@@ -219,6 +222,90 @@ namespace Galsanex.ViewModel.Configuration
             OnPropertyChanged(nameof(SelectedSridInfo));
             OnPropertyChanged(nameof(AngularCoordinateFormat));
             InvalidateAngularCoordinateParameterVisibility().SafeFireAndForget(Logger);
+        }
+
+        /// <summary>
+        /// A combo box of SRID entries (WGS84 to begin with) whose search button opens the spatial
+        /// reference search; the callback gets the search message once the search closes.
+        /// </summary>
+        public static ComboBoxParameterViewModel CreateSridParameter(Func<SpatialReferenceSearchMessage, Task> onSearchClosed)
+        {
+            var parameter = new ComboBoxConfigurationParameter(StringResources.ColumnHeader_Srid, new List<string> { ToSridListItem(4326, "WGS84") })
+            {
+                ButtonParts = new List<ButtonPart>
+                {
+                    new ButtonPart
+                    {
+                        Purpose = ButtonPartPurpose.FindRecord,
+                        AsyncCommandCallback = async () =>
+                        {
+                            var message = new SpatialReferenceSearchMessage();
+                            message.AfterHidden(onSearchClosed);
+                            await message.Show();
+                        }
+                    }
+                }
+            };
+            return new ComboBoxParameterViewModel(parameter);
+        }
+
+        /// <summary>
+        /// The text of an SRID entry in a combo box, "srid: name", e.g. "4326: WGS84".
+        /// </summary>
+        public static string ToSridListItem(long srid, string name) => $"{srid}: {name}";
+
+        /// <summary>
+        /// The SRID and name of an entry made by ToSridListItem. Empty text gives (0, null); text
+        /// that does not start with an SRID gives 0 and the whole text as the name.
+        /// </summary>
+        public static (int srid, string sridName) ParseSridListItem(string? value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+                return (0, null);
+
+            var separator = value.IndexOf(':');
+            if (separator > 0 && int.TryParse(value.Substring(0, separator), NumberStyles.Integer, CultureInfo.InvariantCulture, out var srid))
+                return (srid, value.Substring(separator + 1).Trim());
+
+            return (0, value.Trim());
+        }
+
+        /// <summary>
+        /// Adds the three most recently used SRIDs (after the optional filter) to the combo box
+        /// entries, behind those it already has. With settings that hold a display SRID, that one
+        /// leads and becomes the value. A failure is logged and leaves the entries as they were.
+        /// </summary>
+        public static async Task TryLoadRecentSridOptions(ComboBoxParameterViewModel sridComboBox, ICoordinateSystemsCache csCache, ILogger logger, IAppSettings? settings = null, Func<IEnumerable<IRecentSridInfo>, Task<IEnumerable<IRecentSridInfo>>>? sridFilter = null)
+        {
+            logger.LogDebug("Fetching recently used SRID values");
+
+            try
+            {
+                var recentSrids = await csCache.GetRecent(3);
+                if (recentSrids is null)
+                    return;
+
+                if (sridFilter is not null)
+                    recentSrids = await sridFilter(recentSrids);
+
+                var newItems = recentSrids.Select(r => ToSridListItem(r.Srid, r.Name ?? "unspecified")).ToList();
+
+                if (settings?.CoordinateSystemSettings?.DisplaySrid is > 0)
+                {
+                    var selected = ToSridListItem(settings.CoordinateSystemSettings.DisplaySrid.Value, settings.CoordinateSystemSettings.DisplaySridName);
+                    newItems.Remove(selected);
+                    newItems.Insert(0, selected);
+                    sridComboBox.Value = selected;
+                }
+
+                var allItems = (sridComboBox.SelectableItems ?? new List<string>()).ToList();
+                allItems.AddRange(newItems.Where(i => !allItems.Contains(i)));
+                sridComboBox.Parameter.UpdateSelectableItems(allItems);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "Failed to get recently used SRIDs");
+            }
         }
     }
 }

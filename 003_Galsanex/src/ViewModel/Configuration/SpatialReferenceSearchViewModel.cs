@@ -1,3 +1,4 @@
+using System.Reactive.Linq;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -310,7 +311,7 @@ public class SpatialReferenceSearchViewModel : ScreenViewModel<SpatialReferenceS
             {
                 try
                 {
-                    var epsgMatch = await Directory.LookupCoordinateSystem(epsgCode, SpatialReferenceAuthority.EPSG);
+                    var epsgMatch = await Directory.LookupCoordinateSystem(epsgCode, SpatialReferenceAuthority.Epsg);
                     // The registry lookup takes no token, so cancellation is checked after it
                     // returns to stop a superseded search from publishing an EPSG hit.
                     cancellationToken.ThrowIfCancellationRequested();

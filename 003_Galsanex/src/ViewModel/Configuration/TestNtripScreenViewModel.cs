@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.Core.IO; using Galsanex.Services;
-using GARRINIX.Devices;
+using GARRINIX; using GARRINIX.Devices;
 using GARRINIX.Nmea; using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Ntrip; using Galsanex.ViewModel.Configuration; using Galsanex.Configuration;
 using GARRINIX.Positioning;
@@ -174,7 +174,7 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
     {
         bool apply = false;
         var prompt = await BlockingUserNotification.ShowSuccess(StringResources.TestNtrip_ApplyCorrectionsPrompt,
-            title: StringResources.TestNtrip_ApplyCorrectionsTitle,
+            caption: StringResources.TestNtrip_ApplyCorrectionsTitle,
             NotificationAction.ForAction(() => apply = true, StringResources.TestNtrip_ApplyButton, true),
             NotificationAction.NoOp(StringResources.TestNtrip_DontApplyButton));
 
@@ -547,18 +547,19 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
                 gga = device.Receiver;
             }
 
-            NtripStream stream = new(ntripProfile.CasterAddress,
+            NtripStream stream = new(_socketProvider.GetHostAddress(ntripProfile.CasterAddress),
                                      port,
                                      ntripProfile.MountPoint,
                                      _socketProvider,
-                                     authenticationType: NTripAuthenticationType.UsernamePassword,
-                                     networkCredentials: new NetworkCredential(ntripProfile.Username, ntripProfile.Password),
+                                     authenticationType: NTripAuthenticationType.Basic,
+                                     credentials: new NetworkCredential(ntripProfile.Username, ntripProfile.Password),
                                      sendGga: ntripProfile.SendGga ?? false,
-                                     ggaProvider: this, // we will provide our own strings
-                                     sslTls: ntripProfile.UseTlsSsl ?? false,
-                                     // no proxy support for now
-                                     logger: _loggerFactory,
-                                     cancellationToken: _tokenSource?.Token ?? CancellationToken.None);
+                                     ggaProvider: gga, // the stream takes its GGA from the listening receiver
+                                     // plain TCP: the stream has no TLS and no proxy support
+                                     logger: new Galsanex.Data.MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<NtripStream>()))
+            {
+                HostName = ntripProfile.CasterAddress
+            };
 
             try
             {

@@ -6,6 +6,7 @@ using Galsanex.ViewModel.Configuration.Parameters;
 using UnitSystem = DorneBex.Core.Units.UnitSystem;
 
 namespace Galsanex.ViewModel.Configuration;
+using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
 
 /// <summary>
 /// Settings section for the unit system and the distance and area units allowed within it.

@@ -24,11 +24,11 @@ namespace Galsanex.ViewModel.Filtering
         )
             : base(
                 host: parent.Host,
-                displayName: traitFilter.DisplayName,
+                text: traitFilter.DisplayName,
                 default(AppIcon),
                 color: "#5f5f5f",
-                new(initialSelectedState),
-                childCollection: null
+                initialSelectedState,
+                children: null
             )
         {
             // The filter takes its record type from the parent option; the icon and color below
@@ -55,6 +55,23 @@ namespace Galsanex.ViewModel.Filtering
             {
                 UpdateNestedFilterName(parent);
             }
+        }
+
+        /// <summary>
+        /// Prefixes the filter's name with the relationship fields it is reached through, outermost
+        /// first, for example "Site > Owner > Name is Bob".
+        /// </summary>
+        private void UpdateNestedFilterName(TraitFilterOption parent)
+        {
+            var names = new List<string> { Text };
+            var recordTypeOption = parent.RecordTypeFilterOption;
+            while (recordTypeOption is NestedRecordTypeFilterOption nested)
+            {
+                names.Insert(0, nested.RelatedParent.Trait.Name);
+                recordTypeOption = nested.RelatedParent.RecordTypeFilterOption;
+            }
+
+            Text = string.Join(" > ", names);
         }
 
         private async Task QuickDelete()
@@ -97,10 +114,10 @@ namespace Galsanex.ViewModel.Filtering
         )
             : base(
                 host: host,
-                displayName: filter.DisplayName,
+                text: filter.DisplayName,
                 AppIcon.BlockedCircle,
                 color: "#5f5f5f",
-                new(initialSelectedState),
+                initialSelectedState,
                 null
             )
         {

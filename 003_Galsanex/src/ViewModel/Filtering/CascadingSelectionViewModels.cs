@@ -17,7 +17,7 @@ public class RecordSelectionFilterOption : CascadingSelectionItem
     public string[] SelectedRecordIds { get; }
 
     public RecordSelectionFilterOption(IFilterOptionsViewModel host, string[] selectedRecordIds) : base(host,
-        StringResources.Filter_RecordIds, AppIcon.SelectAll, "#5f5f5f", isSelected: true)
+        StringResources.Filter_RecordIds, AppIcon.SelectAll, "#5f5f5f", initialSelectionState: true)
     {
         Color = "#FFC107";
         SelectedRecordIds = selectedRecordIds;

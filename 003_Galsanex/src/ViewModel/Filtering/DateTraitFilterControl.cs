@@ -1,6 +1,7 @@
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.Logic;
 using Galsanex.Model;
 
 namespace Galsanex.ViewModel.Filtering;

@@ -20,6 +20,25 @@ public class EditableTraitFilterOption : ViewModelBase
     private List<MenuItem<RecordTypeTrait>> _selectableTraits;
     private MenuItem<RecordTypeTrait> _selectedTrait;
 
+    /// <summary>
+    /// A row offers every filterable field of the editor's record type. With a control, the row
+    /// starts on that control's field and keeps the control as that field's editor.
+    /// </summary>
+    public EditableTraitFilterOption(ITraitFilterEditor filterEditor, TraitFilterControlViewModel? filterControl)
+    {
+        FilterEditor = filterEditor;
+        _andSelected = filterEditor.MatchAll;
+        _selectableTraits = filterEditor.RecordTypeFilterGroup.TraitFilterOptions
+            .Select(o => new MenuItem<RecordTypeTrait>((Func<MenuItem<RecordTypeTrait>, Task>)null, o.RecordTypeTrait, o.RecordTypeTrait.GetTraitName()))
+            .ToList();
+        if (filterControl is null) return;
+
+        _andSelected = filterControl.AndSelected;
+        _fieldToFilterEditor.Add(filterControl.RecordTypeTrait, filterControl);
+        _currentFilterControl = filterControl;
+        _selectedTrait = _selectableTraits.FirstOrDefault(t => t.Key == filterControl.RecordTypeTrait);
+    }
+
     public ITraitFilterEditor FilterEditor { get; }
 
     public bool OrSelected

@@ -920,7 +920,7 @@ public class FilterOptionsViewModel : ScreenViewModel<FilterOptionsMessage>, IFi
         await m.Show().ConfigureAwait(false);
     }
     
-    async ValueTask OnSaveFilterMessageHidden(SaveFilterMessage m)
+    async Task OnSaveFilterMessageHidden(SaveFilterMessage m)
     {
         // An empty name means the dialog was dismissed without saving.
         if (!string.IsNullOrEmpty(m.SavedFilterName))

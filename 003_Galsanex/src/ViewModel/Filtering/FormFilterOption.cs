@@ -417,7 +417,7 @@ namespace Galsanex.ViewModel.Filtering
 
 			// Children are loaded only when the user selects the option, and never twice through
 			// this path.
-			if ( value == true && source == SelectionChangeSource.User && _fetchedChildren == false )
+			if ( value == true && source == SelectionChangeSource.Self && _fetchedChildren == false )
 			{
 				await FetchChildren();
 			}

@@ -1,6 +1,7 @@
 using System.Globalization;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.Logic;
 using Galsanex.Model;
 using Galsanex.Properties;
 

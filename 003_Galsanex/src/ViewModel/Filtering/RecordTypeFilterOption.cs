@@ -14,6 +14,7 @@ using System.Linq;
 using System.Reactive.Disposables;
 using System.Threading.Tasks;
 using Galsanex.ViewModel.Messaging;
+using DynamicData;
 
 namespace Galsanex.ViewModel.Filtering
 {
@@ -82,7 +83,7 @@ namespace Galsanex.ViewModel.Filtering
 
         async Task Initialize()
         {
-            if (!Storage.HasPendingTransaction())
+            if ((Storage as ISynchronizableDataStorage)?.HasPendingTransaction() != true)
             {
                 await InvalidateRecordCountAndVisibility();
             }
@@ -148,7 +149,7 @@ namespace Galsanex.ViewModel.Filtering
         {
             // Changes made inside a pending transaction are ignored here; counts are refreshed
             // once the bulk work finishes, through WhenBulkOperationCompletes.
-            if (Storage.HasPendingTransaction())
+            if ((Storage as ISynchronizableDataStorage)?.HasPendingTransaction() == true)
             {
                 return;
             }
@@ -167,7 +168,7 @@ namespace Galsanex.ViewModel.Filtering
             }
             // Removals are skipped because their records cannot be checked for descent from this
             // type.
-            if (e.ChangeType == ChangeType.Remove)
+            if (e.ChangeType == Galsanex.Storage.ChangeType.Delete)
             {
                 return;
             }
@@ -176,7 +177,7 @@ namespace Galsanex.ViewModel.Filtering
             {
                 // The count is recomputed once for every changed record that descends from this
                 // type, so one event with several matching records runs several queries.
-                var isChild = await Storage.IsDescendent(record, RecordType.Id);
+                var isChild = await Storage.IsDescendent(record.RecordType, RecordType.Id);
                 if (isChild)
                 {
                     await InvalidateRecordCountAndVisibility();
@@ -342,6 +343,20 @@ namespace Galsanex.ViewModel.Filtering
             await base.OnCascadeChildSelectionState(value, originator, child);
         }
 
+        /// <summary>
+        /// Polygon geometry, record type condition and hidden traits get no filter option.
+        /// </summary>
+        private static bool IsFilterable(RecordTypeTrait t)
+        {
+            if (t.Trait.DataType == DataType.GeoSpatial && t.Trait.ValueType.GetValueOrDefault() == 3)
+                return false;
+
+            if (t.IsFormCondition())
+                return false;
+
+            return !t.Hidden;
+        }
+
         internal protected async Task<(List<RecordTypeTrait> recordTypeTraits, List<TraitFilterOption> filterOptions)> CreateTraitFilterOptions()
         {
             var traits = await Storage.GetRecordTypeTraits(RecordType);
@@ -453,7 +468,7 @@ namespace Galsanex.ViewModel.Filtering
                                 if (e.Originator != childTraitFilter)
                                 {
                                     // descendents of the trait (lookups) will bubble up and say this is their parent, add them too.
-                                    chainFromOriginator.Add(childTraitFilter);
+                                    chainFromOriginator.Add((CascadingSelectionItem)childTraitFilter);
                                 }
 
                                 // Walks from this option up to the root. Each ancestor is made
@@ -515,7 +530,7 @@ namespace Galsanex.ViewModel.Filtering
 
             // The children are loaded only on a user selection that has not fetched them yet;
             // selections cascaded from elsewhere do not trigger a fetch.
-            if (value == true && source == SelectionChangeSource.User && !_fetchedChildren)
+            if (value == true && source == SelectionChangeSource.Self && !_fetchedChildren)
             {
                 // when the checkbox is selected make sure the children are populated.
                 await FetchChildren();

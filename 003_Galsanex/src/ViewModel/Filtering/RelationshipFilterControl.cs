@@ -167,7 +167,7 @@ public class RelationshipFilterControl : TraitFilterControlViewModel
 
         return value is null
             ? null
-            : await Storage!.PersistentApp.Records.GetRecord(value, RecordTypeTrait.RecordType)
+            : await Storage!.LookupAsync<Record>(value)
                 .ConfigureAwait(false);
     }
 }

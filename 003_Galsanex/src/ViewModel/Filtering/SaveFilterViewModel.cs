@@ -203,7 +203,7 @@ public class SaveFilterViewModel : ScreenViewModel<SaveFilterMessage>
             {
                 if(Message.IsQuickFilter)
                 {
-                    var setting = await Storage.GetSetting("filters", Message.OriginalFilterName);
+                    var setting = await Storage.GetSetting("filters", Message.OriginalFilterName, null);
                     if (setting is not null)
                     {
                         Logger.LogInformation($"Deleting existing {setting.Key} setting to rename from '{setting.SecondaryKey}' to '{FilterName}'");
@@ -217,7 +217,7 @@ public class SaveFilterViewModel : ScreenViewModel<SaveFilterMessage>
                 }
                 else
                 {
-                    var setting = await Storage.GetSetting("report_template", Message.OriginalFilterName);
+                    var setting = await Storage.GetSetting("report_template", Message.OriginalFilterName, null);
                     if (setting is not null)
                     {
                         Logger.LogInformation($"Deleting existing {setting.Key} setting to rename from '{setting.SecondaryKey}' to '{FilterName}'");

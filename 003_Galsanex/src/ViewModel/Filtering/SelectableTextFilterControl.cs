@@ -14,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Galsanex.Model;
 using Galsanex.Properties;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.ViewModel.Filtering
 {
@@ -107,7 +108,7 @@ namespace Galsanex.ViewModel.Filtering
         {
             await base.Load();
 
-            if (Trait.ValueType == TraitValueType.SelectList)
+            if (Trait.ValueType == (int)TraitValueTypes.StringValueTypes.SelectList)
             {
                 // Asynchronously populate the filter choices
                 var items = await SelectListOptions.GetListOptions(_templateStorage, Trait, 250);

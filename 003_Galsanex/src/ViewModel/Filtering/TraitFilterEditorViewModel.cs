@@ -16,6 +16,7 @@ using Galsanex.Properties;
 using AsyncAwaitBestPractices;
 using Microsoft.Extensions.Logging.Abstractions;
 using StringResources = Galsanex.Properties.StringResources;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.ViewModel.Filtering;
 
@@ -419,8 +420,8 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
     }
 
     /// <summary>
-    /// The editor is chosen by the field's DataType, then by its ValueType within that kind. Enum
-    /// and Flags fields, and unknown data types, fall back to the generic editor, so a control is
+    /// The editor is chosen by the field's DataType, then by its ValueType within that kind. List
+    /// and SelectList fields, and unknown data types, fall back to the generic editor, so a control is
     /// always returned.
     /// </summary>
     private TraitFilterControlViewModel CreateFilterControl(RecordTypeTrait recordTypeTrait, TraitFilter? existingFilter)
@@ -447,8 +448,8 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
             case DataType.Link:
                 return CreateLinkFilterControl(recordTypeTrait, existingFilter);
 
-            case DataType.Enum:
-            case DataType.Flags:
+            case DataType.SelectList:
+            case DataType.List:
                 return new GenericTraitFilterControl(Storage, recordTypeTrait, existingFilter);
 
             default:
@@ -465,9 +466,9 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
         switch (valueType)
         {
             case null:
-            case TraitValueTypes.LinkValueTypes.Single:
-            case TraitValueTypes.LinkValueTypes.SingleReverse:
-            case TraitValueTypes.LinkValueTypes.Multiple:
+            case TraitValueTypes.LinkValueTypes.Default:
+            case TraitValueTypes.LinkValueTypes.AssociatedParent:
+            case TraitValueTypes.LinkValueTypes.List:
                 return new RelationshipFilterControl(Storage, recordTypeTrait, existingFilter);
 
             default:
@@ -482,10 +483,10 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
         switch (valueType)
         {
             case null:
-            case TraitValueTypes.DateTimeValueTypes.Absolute:
+            case TraitValueTypes.DateTimeValueTypes.Default:
             case TraitValueTypes.DateTimeValueTypes.Date:
-            case TraitValueTypes.DateTimeValueTypes.Time:
-            case TraitValueTypes.DateTimeValueTypes.Timestamp:
+            case TraitValueTypes.DateTimeValueTypes.Timespan:
+            case TraitValueTypes.DateTimeValueTypes.DateAndTime:
                 return new DateTraitFilterControl(Storage, recordTypeTrait, existingFilter);
 
             default:
@@ -502,7 +503,7 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
         switch (valueType)
         {
             case null:
-            case TraitValueTypes.BoolValueTypes.Boolean:
+            case TraitValueTypes.BoolValueTypes.Default:
                 return new BoolTraitFilterControl(Storage, recordTypeTrait, existingFilter);
 
             default:
@@ -518,7 +519,7 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
         {
             case null:
             case TraitValueTypes.DecimalValueTypes.Default:
-            case TraitValueTypes.DecimalValueTypes.Float:
+            case TraitValueTypes.DecimalValueTypes.List:
                 return new NumberTraitFilterControl(Storage, recordTypeTrait, existingFilter);
 
             default:
@@ -533,11 +534,11 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
         switch (valueType)
         {
             case null:
-            case TraitValueTypes.NumberValueTypes.Basic:
-            case TraitValueTypes.NumberValueTypes.Autoincrement:
-            case TraitValueTypes.NumberValueTypes.Geodetic:
-            case TraitValueTypes.NumberValueTypes.Lock:
-            case TraitValueTypes.NumberValueTypes.GridRef:
+            case TraitValueTypes.NumberValueTypes.Default:
+            case TraitValueTypes.NumberValueTypes.Sequence:
+            case TraitValueTypes.NumberValueTypes.List:
+            case TraitValueTypes.NumberValueTypes.Rating:
+            case TraitValueTypes.NumberValueTypes.Slider:
                 return new NumberTraitFilterControl(Storage, recordTypeTrait, existingFilter);
 
             default:
@@ -552,25 +553,25 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
         switch (valueType)
         {
             case null:
-            case TraitValueTypes.StringValueTypes.String:
-            case TraitValueTypes.StringValueTypes.MultilineString:
-            case TraitValueTypes.StringValueTypes.Guid:
-            case TraitValueTypes.StringValueTypes.Light:
-            case TraitValueTypes.StringValueTypes.Asterisked:
+            case TraitValueTypes.StringValueTypes.Default:
+            case TraitValueTypes.StringValueTypes.MultilineText:
+            case TraitValueTypes.StringValueTypes.List:
+            case TraitValueTypes.StringValueTypes.Url:
+            case TraitValueTypes.StringValueTypes.RichText:
                 return new TextTraitFilterControl(Storage, recordTypeTrait, existingFilter);
 
             // Selectable string kinds filter on the displayed value rather than the stored one.
             // They need TemplateStorage, which may still be null at this point.
-            case TraitValueTypes.StringValueTypes.SelectableString:
-            case TraitValueTypes.StringValueTypes.SelectableMultilineString:
-            case TraitValueTypes.StringValueTypes.ConditionalSelectableString:
+            case TraitValueTypes.StringValueTypes.PickList:
+            case TraitValueTypes.StringValueTypes.Checkboxes:
+            case TraitValueTypes.StringValueTypes.SelectList:
                 return new SelectableTextFilterControl(Storage, recordTypeTrait, existingFilter, TemplateStorage)
                 {
                     IsDisplayValueFilter = true
                 };
 
-            case TraitValueTypes.StringValueTypes.Multimedia:
-            case TraitValueTypes.StringValueTypes.Keypad:
+            case TraitValueTypes.StringValueTypes.ImageAssetList:
+            case TraitValueTypes.StringValueTypes.NumericText:
                 return new GenericTraitFilterControl(Storage, recordTypeTrait, existingFilter);
 
             // An unknown string value type warns the user and falls back to a plain text editor

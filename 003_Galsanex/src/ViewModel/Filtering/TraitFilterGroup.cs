@@ -27,7 +27,7 @@ public class TraitFilterGroup : CascadingSelectionItem, IFormFieldFilter
   /// loaded lazily the first time it is toggled.
   /// </summary>
   public TraitFilterGroup(RecordTypeFilterOption parent)
-    : base(parent.Host, $"{parent.RecordType.Name} Fields")
+    : base(parent.Host, $"{parent.RecordType.Name} Fields", AppIcon.None)
   {
     RecordTypeFilterOption = parent;
 

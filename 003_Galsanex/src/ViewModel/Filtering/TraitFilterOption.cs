@@ -41,6 +41,51 @@ public partial class TraitFilterOption : CascadingSelectionItem, IEditableTraitF
     return option;
   }
 
+  /// <summary>
+  /// An option for one field of the record type. The option for a relationship field's own
+  /// conditions is made with <paramref name="relationshipOwner"/>, the relationship option that
+  /// holds it.
+  /// </summary>
+  protected TraitFilterOption(RecordTypeFilterOption recordTypeFilterOption, RecordTypeTrait trait, IDataStorage storage, TraitFilterOption? relationshipOwner)
+    : base(recordTypeFilterOption.Host, trait.GetTraitName() ?? trait.Trait.Name, trait.Trait.GetIcon() ?? AppIcon.None)
+  {
+    RecordTypeFilterOption = recordTypeFilterOption;
+    RecordTypeTrait = trait;
+    RecordType = recordTypeFilterOption.RecordType;
+    Storage = storage;
+    _relationshipOwner = relationshipOwner;
+    // An option becomes selectable once it holds applied conditions (see ApplyFilters).
+    IsSelectable = false;
+  }
+
+  private readonly TraitFilterOption? _relationshipOwner;
+
+  /// <summary>
+  /// A relationship field becomes a group of two children: the option for conditions on the
+  /// relationship itself (RelationshipTraitFilter) and the fields of the related record type
+  /// (NestedRelation). Other fields, and the relationship's own condition option, stay leaves.
+  /// </summary>
+  private async Task Load()
+  {
+    if (Trait.DataType != DataType.Link || _relationshipOwner is not null)
+      return;
+
+    var relatedRecordTypeId = RecordTypeTrait.GetRelationshipRecordTypeId();
+    if (relatedRecordTypeId is null)
+      return;
+
+    _relatedRecordType = await Storage.LookupAsync<RecordType>(relatedRecordTypeId).ConfigureAwait(false);
+    if (_relatedRecordType is null)
+      return;
+
+    RelationshipTraitFilter = new TraitFilterOption(RecordTypeFilterOption, RecordTypeTrait, Storage, this);
+    NestedRelation = (NestedRecordTypeFilterOption)await RecordTypeFilterOption.Create(
+      _relatedRecordType, Storage, RecordTypeFilterOption.Root, null, this).ConfigureAwait(false);
+    Color = InactiveColor;
+    IsGroup = true;
+    await SetChildren(new ObservableCollection<CascadingSelectionItem> { RelationshipTraitFilter, NestedRelation }).ConfigureAwait(false);
+  }
+
   #region Properties
 
   public RecordTypeFilterOption RecordTypeFilterOption { get; }

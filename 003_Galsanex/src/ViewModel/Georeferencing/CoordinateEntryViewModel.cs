@@ -115,7 +115,7 @@ public class CoordinateEntryViewModel : ViewModelBase
 
 	public bool IsZoneInvalid
 	{
-		get => ShowZoneEntry && !string.IsNullOrWhiteSpace(ZoneText) && CoordinateEntryContext.ParseUtmZone(ZoneText) is { IsValid: false };
+		get => ShowZoneEntry && !string.IsNullOrWhiteSpace(ZoneText) && CoordinateEntryContext.ParseUtmZone(ZoneText) is { IsSuccess: false };
 	}
 
 	public string ValidationMessage
@@ -144,7 +144,7 @@ public class CoordinateEntryViewModel : ViewModelBase
 
 			if (IsZoneInvalid)
 			{
-				return CoordinateEntryContext.ParseUtmZone(ZoneText).ErrorMessage ?? string.Empty;
+				return CoordinateEntryContext.ParseUtmZone(ZoneText).Error ?? string.Empty;
 			}
 
 			// Both ordinates parse but the zone is blank: the position cannot be built yet, so
@@ -199,7 +199,7 @@ public class CoordinateEntryViewModel : ViewModelBase
 	/// </summary>
 	public async Task InitializeAsync()
 	{
-		var display = await _context.ConfigureAsync(_settings.CoordinateSystemSettings).ConfigureAwait(true);
+		var display = await _context.ConfigureAsync(_settings.CoordinateSystemSettings, null).ConfigureAwait(true);
 
 		Ordinate1Name = display.Ordinate1Name;
 		Ordinate2Name = display.Ordinate2Name;

@@ -122,7 +122,7 @@ public class GpsCaptureViewModel : ViewModelBase
     {
         // With no application context the position is applied on the calling thread; otherwise it
         // is marshalled to the UI thread.
-        if (DorneBex.Mvvm.Mvvm.Current is not { } app)
+        if (System.Mvvm.Current is not { } app)
         {
             if (!_isDisposed)
                 CurrentPosition = position;

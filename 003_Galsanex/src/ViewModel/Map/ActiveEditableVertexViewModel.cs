@@ -4,6 +4,7 @@ using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Mode
 using GARRINIX.Geometry; using Galsanex.Data;
 
 using Microsoft.Extensions.Logging;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 using System.Linq;
 using System.Threading.Tasks;

@@ -6,6 +6,8 @@ using AsyncAwaitBestPractices.MVVM;
 using LorroMex.IO;
 using LorroMex.Logging;
 using Mvvm.Core;
+using DorneBex.Core.IO;
+using DorneBex.Mvvm.ViewModel;
 using Mvvm.Core.Notification;
 using Mvvm.Core.ViewModel;
 using Galsanex.Model;
@@ -73,7 +75,7 @@ public class AddOfflineMapViewModel : ScreenViewModel<AddOfflineMapMessage>
             // The picked file is cast to its path and opened for reading; the stream is disposed
             // when the try block exits.
             using var stream = new FileStream((string)importFile, FileMode.Open);
-           await _layers.ImportOfflineLayer(importFile.Name, stream).ConfigureAwait(false);
+           await _layers.ImportOfflineLayer(importFile.Name, stream, autoRename: false).ConfigureAwait(false);
         }
         catch (AlreadyExistsException)
         {

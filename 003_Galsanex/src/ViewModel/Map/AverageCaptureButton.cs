@@ -108,7 +108,7 @@ namespace Galsanex.ViewModel.Map {
                     //Capture the averaged location as a marker
                     await Parent.MappingButtons.OfType<MovePointButton>()
                         .First()
-                        .CapturePoint(averaged, moveCursor: false)
+                        .CapturePoint(averaged)
                         .ConfigureAwait(false);
                 }
 

@@ -71,7 +71,7 @@ namespace Galsanex.ViewModel.Map {
                     return layer;
                 })
                 .Cast(o => o as CascadingSelectionItem)
-                .SortAndBind(cascadingSelectionCollection, new Comparer<CascadingSelectionItem>((x, y) => {
+                .SortAndBind(cascadingSelectionCollection, Comparer<CascadingSelectionItem>.Create((x, y) => {
                     // Stadia-hosted layers sort ahead of all others; within each group, order is
                     // by display text, ignoring case.
                     return IsStadia(x) && !IsStadia(y) ? -1 :
@@ -89,8 +89,8 @@ namespace Galsanex.ViewModel.Map {
         /// False for any item that is not a BaseMapLayerOption.
         /// </summary>
         public static bool IsStadia(CascadingSelectionItem option) => option is BaseMapLayerOption baseLayer && baseLayer.LayerSource.Source switch {
-            MapTileSource.MapboxLight or MapTileSource.MapboxDark or MapTileSource.MapboxTerrainDark
-                or MapTileSource.MapboxTerrainLight or MapTileSource.HybridFromGmaps => true,
+            MapTileSource.StadiaSmooth or MapTileSource.StadiaDark or MapTileSource.StadiaToner
+                or MapTileSource.StadiaStreet or MapTileSource.StadiaSatellite => true,
             _ => false
         };
     }

@@ -51,7 +51,7 @@ namespace Galsanex.ViewModel.Map {
             }
 
             //Remember user-selected layer between launches
-            if (source == SelectionChangeSource.User) {
+            if (source == SelectionChangeSource.Self) {
                 try {
                     var storage = this.Host.App.Ioc.Get<IProjectStorage>();
                     // Only user-made changes are persisted; selection changes from code or map
@@ -91,7 +91,7 @@ namespace Galsanex.ViewModel.Map {
         /// B. To avoid using Google Maps, in any way, in Galsanex for Mobile.
         /// </summary>
         private static bool IsGoogleSource(MapTileSource source) => source switch {
-            MapTileSource.GmapStreet or MapTileSource.GmapSatellite or MapTileSource.GmapTerrain or MapTileSource.GmapHybrid => true,
+            MapTileSource.GoogleRoad or MapTileSource.GoogleSatellite or MapTileSource.GoogleTerrain or MapTileSource.GoogleHybrid => true,
             _ => false
         };
 

@@ -173,6 +173,8 @@ namespace Galsanex.ViewModel.Map
         #endregion LayerSelectorMessage Property
 
         public ObservableCollection<OfflineLayerOption> SelectedOfflineLayers { get; }
+
+        public bool ShowGraticule { get; set => SetProperty(ref field, value); }
         #endregion Properties
 
         #region Methods
@@ -655,7 +657,7 @@ namespace Galsanex.ViewModel.Map
         }
 
         private static bool IsGoogleSource(MapTileSource source) =>
-            source is MapTileSource.GoogleStreets or
+            source is MapTileSource.GoogleRoad or
                       MapTileSource.GoogleHybrid or
                       MapTileSource.GoogleSatellite or
                       MapTileSource.GoogleTerrain;

@@ -17,6 +17,11 @@ namespace Galsanex.ViewModel.Map
         private IResourceConnectionManager? _currentConnectionManager;
         private readonly System.Threading.SemaphoreSlim _connectionLock = new(1, 1);
 
+        public FileConnectionHandler(FilePath filePath)
+        {
+            FilePath = filePath;
+        }
+
         /// <inheritdoc/>
         public FilePath FilePath { get; set; }
 

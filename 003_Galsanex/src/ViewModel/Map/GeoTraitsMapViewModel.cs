@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DynamicData;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.Input;
@@ -66,7 +67,7 @@ namespace Galsanex.ViewModel.Map
                 {
                     Logger.LogWarning( "ScreenGeometry did not exist for " + currentData.GeospatialTraitData.TraitName);
                     StyleMetaData? style = currentData.GeospatialTraitData.Record?.Style;
-                    DorneBex.DataSync.Model.RecordType? type = currentData.GeospatialTraitData.Record?.RecordType;
+                    Galsanex.Storage.Model.RecordType? type = currentData.GeospatialTraitData.Record?.RecordType;
                     var label = new ScreenGeometryViewModel(this, currentData.GeospatialTraitData.Geometry)
                     {
                         Color = style?.Color ?? type?.Color,

@@ -13,6 +13,10 @@ public interface ISelectableLayerMapViewModel : IMapViewModel
     /// Mutable collection, so callers add and remove offline layers in place.
     /// </summary>
     ObservableCollection<OfflineLayerOption> SelectedOfflineLayers { get; }
+    /// <summary>
+    /// Whether the latitude/longitude grid lines are drawn over the map.
+    /// </summary>
+    bool ShowGraticule { get; set; }
 
     Task ShowBasemapDownloadOptions();
 }

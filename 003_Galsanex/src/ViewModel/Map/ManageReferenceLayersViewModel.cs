@@ -38,7 +38,7 @@ public class ManageReferenceLayersViewModel(IProjectStorage projectStorage, IApp
             // Downloaded metadata is re-evaluated whenever the offline layer set changes, so an
             // entry disappears once an offline layer with the same file name exists. Only entries
             // with a blob key are listed.
-            var metaDataObservable = connectedCache
+            var metaDataObservable = connectedCache.Connect()
                 .AutoRefreshOnObservable(_ => offlineLayers.Connect())
                 .Filter(x => x.BlobKey != null && offlineLayers.Items.All(y => y.Path.Name != x.FileName))
                 .TransformAsync(async metaData =>

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
+using System.Windows.Input;
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -35,6 +36,50 @@ public partial class MapFeatureViewModel : ViewModelBase
     private bool _canAddNewData;
     private AsyncRelayCommand? _cancelCommand;
     private bool _canManualEdit;
+
+    /// <summary>
+    /// Creates the feature that captures the geometry of a record of the given type on the map.
+    /// With an existing record, that record's geometry is loaded for editing when mapping starts.
+    /// </summary>
+    public MapFeatureViewModel(RecordType recordType, IEditableMapViewModel map, Record? existingRecord = null)
+        : base(map.Logger)
+    {
+        RecordType = recordType;
+        Map = map;
+        RecordBeingEdited = existingRecord!;
+        _lastAutoSave = new Stopwatch();
+        _compositeDisposable = new CompositeDisposable();
+
+        // Positions are checked the same way as for quick capture: the accuracy threshold from
+        // the settings and the project's geoid requirement.
+        var positionFilter = new CompositeGnssPositionFilter(
+            new ErrorThresholdPositionFilter(map.Settings),
+            new GeoidNotAppliedPositionFilter(map.App.Ioc.Get<IProjectManager>()));
+        _compositeDisposable.Add(positionFilter);
+        _positionFilter = positionFilter;
+
+        CapturedPointsSource = new SourceList<Point2D>();
+        _compositeDisposable.Add(CapturedPointsSource);
+        _compositeDisposable.Add(CapturedPointsSource.Connect()
+            .Bind(out _capturedPoints)
+            .Subscribe());
+        _compositeDisposable.Add(CapturedPointsSource.Connect()
+            .Transform(TransformToVertexScreenGeometry)
+            .Bind(out _capturedPointGeometries)
+            .Subscribe(changes =>
+            {
+                foreach (var change in changes)
+                {
+                    OnCapturedGeometriesChanged(change);
+                }
+            }));
+        _compositeDisposable.Add(Observable.FromEventPattern<GnssPositionReceivedEventArgs>(
+                h => GeoLocator.PositionChanged += h,
+                h => GeoLocator.PositionChanged -= h)
+            .SubscribeAsync(_ => InvalidateCurrentPosition()));
+
+        Map.PropertyChanged += OnMapPropertyChanged;
+    }
 
     private void OnCapturedGeometriesChanged(Change<ActiveEditableVertexViewModel> obj)
     {
@@ -339,7 +384,7 @@ public partial class MapFeatureViewModel : ViewModelBase
             InvalidateHelpText();
         }
 
-        if (e.PropertyName.Equals(nameof(IMapViewModel.IsMouseEdit)))
+        if (e.PropertyName.Equals(nameof(IEditableMapViewModel.IsMouseEdit)))
         {
             InvalidatePendingGeometry();
             InvalidateHelpText();
@@ -492,7 +537,7 @@ public partial class MapFeatureViewModel : ViewModelBase
 
         // save away the geometry
         var capturedPoints = CapturedPointsSource.Items
-            .Select(c => new GnssPosition(c.Latitude) { Longitude = c.Longitude })
+            .Select(c => new GnssPosition(c.Y, c.X, 0))
             .ToList();
         Logger.LogDebug("Auto-saving {Type} geometry", Type!);
         // The throttle restarts before the storage write is awaited, so any call arriving during a
@@ -942,9 +987,9 @@ public partial class MapFeatureViewModel : ViewModelBase
 
                     // A degenerate polygon, such as collinear points, has zero area. In that case
                     // the vertex count is shown instead.
-                    if (area.SquareMeters > 0)
+                    if (area?.SquareMeters > 0)
                     {
-                        HelpText = area.GetAreaDisplayValue(Map.Settings);
+                        HelpText = area.Value.GetAreaDisplayValue(Map.Settings);
                     }
                     else
                     {
@@ -986,8 +1031,8 @@ public partial class MapFeatureViewModel : ViewModelBase
                 string.Format(StringResources.MapFeature_FinishGeometryMessageFormat, FormName),
                 StringResources.MapFeature_UnsavedGeometryTitle,
                 NotificationAction.ForAction(Finish, StringResources.MapFeature_FinishAction,
-                    isDefault: true),
-                NotificationAction.ForAction(Discard, StringResources.DontSave, isDefault: true),
+                    isDefaultAction: true),
+                NotificationAction.ForAction(Discard, StringResources.DontSave, isDefaultAction: true),
                 NotificationAction.NoOp(StringResources.Cancel));
         }
         else
@@ -1111,6 +1156,24 @@ public partial class MapFeatureViewModel : ViewModelBase
         // feature in "new geometry" mode.
         GeometryBeingEdited = traitData;
         LoadGeometryToEdit(value);
+    }
+
+    /// <summary>
+    /// Puts the vertices of an existing geometry into the captured points so they can be edited.
+    /// A polygon gives the points of its outer ring.
+    /// </summary>
+    private void LoadExistingGeometry(IGeometry? geometry)
+    {
+        ICollection<Point2D>? points = geometry switch
+        {
+            Point2D point => [point],
+            Line2D line => line.Points,
+            Line3D line => line.Points.ToList<Point2D>(),
+            Polygon2D polygon => polygon.Rings.FirstOrDefault(),
+            Polygon3D polygon => polygon.Rings.FirstOrDefault()?.ToList<Point2D>(),
+            _ => null
+        };
+        ResetCapturedPoints(points);
     }
 
     private GeoSpatialValueTypes? LoadGeometryToEdit(GeospatialValue geoSpatialData)

@@ -205,7 +205,7 @@ public class MapLayerSelectorViewModel(
 
             OfflineLayerOptions.Add(OfflineLayers);
             OnlineLayerOptions.Add(OnlineLayers);
-            _layerOptions.AddRange(_mapGroups);
+            DynamicData.ListEx.AddRange(_layerOptions, _mapGroups);
         });
 
         // The category groups load at the same time. With record types hidden or a map that is not
@@ -227,7 +227,7 @@ public class MapLayerSelectorViewModel(
     {
         // if type changes, search down version might not include that layer option
         if (
-            e.ChangeType == ChangeType.Replaced
+            e.ChangeType == ChangeType.Update
             && e.ChangedTypesInclude<GeoSpatialTraitData>()
         )
         {
@@ -242,7 +242,7 @@ public class MapLayerSelectorViewModel(
         else
         {
             Logger.LogDebug(
-                $"Search won't be invalidated because of {e.ChangeType} to {e.DataTypes.FirstOrDefault()?.Name}"
+                $"Search won't be invalidated because of {e.ChangeType} to {e.DataTypes.FirstOrDefault()}"
             );
         }
     }

@@ -18,7 +18,7 @@ public class MapLayerWithLabels : MapLayerOption, IMapLayerWithLabels
 
     public MapLayerWithLabels(ISelectableLayerMapViewModel map, ICascadingSelectionHost host, string layerName, MapLayerType type,
         bool? initialLabels = true,
-        bool? initialSelection = null) : base(map, host, layerName, type, initialSelection, autoSelectChildren: true)
+        bool? initialSelection = null) : base(map, host, layerName, type, initialSelection)
     {
         _showLabels = initialLabels;
     }

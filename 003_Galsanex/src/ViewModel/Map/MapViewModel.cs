@@ -11,7 +11,7 @@ using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.IO; using Galsanex.ViewModel.Map; using Galsanex.Services;
 using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Galsanex.ViewModel;
-using GARRINIX.Devices;
+using GARRINIX; using GARRINIX.Devices;
 using GARRINIX.Geometry;
 using GARRINIX.Positioning;
 using DorneBex.Core; using Galsanex.Ioc; using Mvvm.Core;
@@ -65,6 +65,111 @@ namespace Galsanex.ViewModel.Map
         LocationSourceHudViewModel _locationSourceHud;
 
         #endregion Private Fields
+
+        public MapViewModel(IMapLayerService layers, IGeoLocator geoLocator, IGeometryMeasurements geometryMeasurements, IAppSettings appSettings, IApplication app, ILoggerFactory loggerFactory, bool autoTrack = true)
+            : base(loggerFactory)
+        {
+            Layers = layers ?? throw new ArgumentNullException(nameof(layers));
+            GeoLocator = geoLocator ?? throw new ArgumentNullException(nameof(geoLocator));
+            GeometryMeasurements = geometryMeasurements ?? throw new ArgumentNullException(nameof(geometryMeasurements));
+            Settings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
+            App = app ?? throw new ArgumentNullException(nameof(app));
+            _loggerFactory = loggerFactory;
+            this.autoTrack = autoTrack;
+            MeasureSession = new Measuring.MeasureSessionViewModel(appSettings, geometryMeasurements, loggerFactory).DisposeWith(this);
+
+            _loadingHelper = new LoadingHelper();
+            _loadingHelper.LoadingChanged += OnLoadingHelperChanged;
+
+            ScreenGeometrySource.Connect()
+                .Bind(out _screenGeometry)
+                .Subscribe(changes =>
+                {
+                    foreach (var change in changes)
+                    {
+                        OnScreenGeometryChanged(change);
+                    }
+                })
+                .DisposeWith(this);
+
+            _unitSystem = Settings.ObserveSettingChanged(s => s.UnitSystem)
+                .Select(t => t.Value)
+                .AsReadOnlyObservableProperty(this, nameof(UnitSystem))
+                .DisposeWith(this);
+            _coordinateDisplayFormat = Settings.ObserveSettingChanged(s => (s.CoordinateSystemSettings ?? CoordinateSystemSettings.GetDefault()).AngularCoordinateFormat)
+                .Select(t => t.Value)
+                .AsReadOnlyObservableProperty(this, nameof(CoordinateDisplayFormat))
+                .DisposeWith(this);
+            _centerPointFormattedDisplay = CenterPointObservable
+                .Where(p => p is not null)
+                .CombineLatest(_coordinateDisplayFormat, _unitSystem, FormatCenterPoint)
+                .AsReadOnlyObservableProperty(this, nameof(CenterPointFormattedDisplay))
+                .DisposeWith(this);
+
+            IsLoadingObservable
+                .DistinctUntilChanged()
+                .Skip(1)
+                .Subscribe(HandleIsLoadingChanged)
+                .DisposeWith(this);
+            AutoTrackObservable
+                .DistinctUntilChanged()
+                .Where(enabled => enabled)
+                .SubscribeAsync(CenterOnGpsWhenAutoTrackEnabled)
+                .DisposeWith(this);
+            Observable.FromEventPattern<GnssPositionReceivedEventArgs>(AddPositionChangedHandler, RemovePositionChangedHandler)
+                .SubscribeAsync(OnPositionReceived)
+                .DisposeWith(this);
+
+            GeoLocator.PositionChanged += WhenPositionChanges;
+            Settings.SettingsChanged += OnSettingsChanged;
+            Layers.BaseMapLayerUpdated += WhenTileLayerChanges;
+            _baseMapLayerSource = Layers.SelectedTileLayer;
+            _currentLocation = GeoLocator.IsListening ? GeoLocator.LastReceivedPosition : null;
+            CurrentLocationColor = _currentLocation?.GetAccuracyColor() ?? "#1face3";
+        }
+
+        public IObservable<bool> AutoTrackObservable =>
+            this.ObservePropertyChanged()
+                .Where(x => x.PropertyName == nameof(AutoTrack))
+                .Select(_ => AutoTrack)
+                .StartWith(AutoTrack);
+
+        public IObservable<bool> IsLoadingObservable =>
+            this.ObservePropertyChanged()
+                .Where(x => x.PropertyName == nameof(IsLoading))
+                .Select(_ => IsLoading)
+                .StartWith(IsLoading);
+
+        public IObservable<Point2D> CenterPointObservable =>
+            this.ObservePropertyChanged()
+                .Where(x => x.PropertyName == nameof(CenterPoint))
+                .Select(_ => CenterPoint)
+                .StartWith(CenterPoint);
+
+        /// <summary>
+        /// Asks for a typed coordinate, starting from the map center. The entered coordinate
+        /// becomes the map center, which manual capture then uses.
+        /// </summary>
+        protected virtual Task ShowManualCoordinateDialog()
+        {
+            var center = CenterPoint ?? GetBestCenter() ?? new Point2D();
+            var message = new ManualCoordinateMessage(center as Point3D ?? new Point3D(center.X, center.Y, 0));
+            message.AfterHidden(async m =>
+            {
+                if (m.ResultCoordinate is null)
+                {
+                    return;
+                }
+
+                await App.InvokeOnUIAsync(() =>
+                {
+                    AutoTrack = false;
+                    CenterPoint = m.ResultCoordinate;
+                }).ConfigureAwait(false);
+            });
+            return message.Show();
+        }
+
         public IApplication App { get; }
         public Measuring.MeasureSessionViewModel MeasureSession { get; }
         public bool CanSelectMultiSelectMode { get; set => SetProperty(ref field, value); }
@@ -376,7 +481,7 @@ namespace Galsanex.ViewModel.Map
                     OnPropertyChanged(nameof(ShowCenterOnGps));
                     // A null location falls back to the default marker color instead of a quality
                     // color.
-                    CurrentLocationColor = value?.GetGnssQualityColor() ?? "#1face3";
+                    CurrentLocationColor = value?.GetAccuracyColor() ?? "#1face3";
                 }
             }
         }
@@ -943,7 +1048,7 @@ namespace Galsanex.ViewModel.Map
                 if(CurrentLocation is not null)
                 {
                     CurrentLocation.FixQuality = FixQuality.Invalid;
-                    CurrentLocation.FixType = FixType.Invalid;
+                    CurrentLocation.FixType = FixType.NotAvailable;
                     CurrentLocation = GeoLocator.IsListening ? CurrentLocation : null;
                 }
             }
@@ -987,7 +1092,7 @@ namespace Galsanex.ViewModel.Map
 
         private string FormatCenterPoint(Point2D position, GeographicPositionFormat format, UnitSystem unitSystem)
         {
-            return GeometryMeasurements.GetDisplayValue(position, GeometryDisplayOptions.All);
+            return GeometryMeasurements.GetDisplayValue(position, GeometryDisplayOptions.Default);
         }
 
         #endregion Private Methods

@@ -19,15 +19,15 @@ public class MouseSelectButton : MapFeatureButton
     private void OnMapPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         // Visibility is recomputed through the parent rather than set here.
-        if(e.PropertyName.Equals(nameof(ISelectableLayerMapViewModel.IsMouseEdit)))
+        if(e.PropertyName.Equals(nameof(IEditableMapViewModel.IsMouseEdit)))
             Parent.InvalidateButtonVisibility();
     }
 
     protected override Task OnSelect()
     {
         // Toggles the map's flag; the button's selection then mirrors the resulting map state.
-        Map.IsMultiSelect = !Map.IsMultiSelect;
-        IsSelected = Map.IsMultiSelect;
+        Map.IsMultiSelectMode = !Map.IsMultiSelectMode;
+        IsSelected = Map.IsMultiSelectMode;
         return Task.CompletedTask;
     }
 
@@ -41,14 +41,14 @@ public class MouseSelectButton : MapFeatureButton
 
             // Turns multi-select off so the map is not left in that mode once its button is gone.
             if(IsSelected)
-                Map.IsMultiSelect = false;
+                Map.IsMultiSelectMode = false;
         }
     }
 
     public override void Invalidate()
     {
         IsVisible = Map.IsMouseEdit;
-        IsSelected = Map.IsMultiSelect;
+        IsSelected = Map.IsMultiSelectMode;
 
         // ReSharper disable once SuspiciousTypeConversion.Global
         if (Parent.MappingButtons?.FirstOrDefault(x => x is MovePointButton) is MovePointButton moveButton)

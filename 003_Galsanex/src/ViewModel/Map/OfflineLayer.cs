@@ -56,6 +56,22 @@ public partial record OfflineLayer(string Name, FilePath Path, OfflineType Offli
     /// </summary>
     public async Task<OfflineReferenceLayerMetaData?> LoadMetaData(IReferenceLayerManager referenceLayerManager) =>
         MetaData = await LoadMetaData(this, referenceLayerManager);
+    /// <summary>
+    /// Reads the geographic extent from the image's own georeferencing (GeoTIFF tags or sidecar
+    /// files) into the setting. Throws when the image cannot be read.
+    /// </summary>
+    private static async Task<ProjectReferenceLayerMetaData> LoadImageGeographicExtentFromFile(
+        IReferenceLayerManager referenceLayerManager,
+        FileStream fileStream,
+        ProjectReferenceLayerMetaData setting) {
+        var app = referenceLayerManager.App;
+        var imageMetaData = await GeoImageMetaDataReader.Read(
+            fileStream,
+            app.Ioc.Get<GARRINIX.CoordinateSystems.ISpatialReferenceServices>(),
+            app.Ioc.Get<ILogger>());
+        return imageMetaData.BoundingBox is null ? setting : setting with { Extent = imageMetaData.BoundingBox };
+    }
+
     public static async Task<OfflineReferenceLayerMetaData?> LoadMetaData(OfflineLayer layer, IReferenceLayerManager referenceLayerManager) {
         var projectReferenceLayerMetaData =
             await referenceLayerManager.GetReferenceLayerMetaData();
@@ -114,7 +130,7 @@ public partial record OfflineLayer(string Name, FilePath Path, OfflineType Offli
                         logger,
                         layer, 
                         referenceLayerManager.MapLayerService, 
-                        editable: false);
+                        loadTileHandler: false);
                     existingSetting = existingSetting with { IsVectorTile = mbTileData.IsVectorTile };
                 }
                 
@@ -301,5 +317,18 @@ public partial record OfflineLayer(string Name, FilePath Path, OfflineType Offli
     public void ResetMetaData() {
         // The field is written directly, so MetaDataChanged is not raised.
         _metaData = null; 
+    }
+
+    /// <summary>
+    /// Opens a downloaded layer file with its project metadata; the layer is then in step with the cloud.
+    /// </summary>
+    public static OfflineLayer OpenLayer(FilePath path, ProjectReferenceLayerMetaData metaData) {
+        if (!TryParseLayer(path, out var layer) || layer == null) {
+            throw new NotSupportedException($"{path} is not a reference layer file");
+        }
+
+        layer.MetaData = new OfflineReferenceLayerMetaData(metaData,
+            new ReferenceLayerSyncStateFile(ReferenceLayerSyncStatus.None, ReferenceLayerSyncStateFile.GetSyncStateFilePath(path)));
+        return layer;
     }
 }

@@ -42,7 +42,7 @@ public class OfflineLayerCategoryOption : MapLayerOption
     /// The parent <see cref="ICascadingSelectionHost"/>.
     /// </param>
     public OfflineLayerCategoryOption(Func<Task> addNew, ISelectableLayerMapViewModel map, ICascadingSelectionHost host, IReferenceLayerManager referenceLayerManager)
-        : base(map, host, StringResources.OfflineLayers, MapLayerType.Offline, isToggled: false)
+        : base(map, host, StringResources.OfflineLayers, MapLayerType.Offline)
     {
         _addNew = addNew ?? throw new ArgumentNullException(nameof(addNew));
         _referenceLayerManager = referenceLayerManager;
@@ -109,7 +109,7 @@ public class OfflineLayerCategoryOption : MapLayerOption
         }
 
         IObservableCache<OfflineLayer, string> offlineLayers = _referenceLayerManager.MapLayerService.OfflineLayers;
-        IObservable<IChangeSet<OfflineLayerOption, string>> dynamicOfflineLayers =
+        IObservable<IChangeSet<CascadingSelectionItem, string>> dynamicOfflineLayers =
             offlineLayers.Connect()
             .TransformAsync(async layer =>
             {
@@ -155,9 +155,7 @@ public class OfflineLayerCategoryOption : MapLayerOption
                     Map,
                     Host,
                     layer,
-                    iconType,
-                    isToggled: true,
-                    required: metaData?.Required ?? false)
+                    iconType)
                 .DisposeWith(this);
             })
             .Cast<OfflineLayerOption, string, CascadingSelectionItem>(o => o); // cast to base type
@@ -332,7 +330,7 @@ public class OfflineLayerCategoryOption : MapLayerOption
 
                // The token source is never cancelled here, so this download runs until Download
                // returns.
-               bool result = await _referenceLayerManager.Download(layerOption.MetaData, app: null, cancellationTokenSource, progress);
+               bool result = await _referenceLayerManager.Download(layerOption.MetaData, referenceLayerMenuItem: null, cancellationTokenSource, progress);
                if (result)
                {
                    // update visual status
@@ -375,7 +373,7 @@ public class OfflineLayerCategoryOption : MapLayerOption
                        layerOption.Text = $"{fileName}... {StorageHelper.GetBytesReadable(progress)}/{StorageHelper.GetBytesReadable(metaData.FileSizeInBytes)}";
                    });
                }
-           }, StringResources.Map_BeginDownloadAction, dismiss: true),
+           }, StringResources.Map_BeginDownloadAction, autoDismiss: true),
            NotificationAction.NoOp(StringResources.Cancel)
          );
     }

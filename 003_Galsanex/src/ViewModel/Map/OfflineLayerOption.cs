@@ -257,14 +257,14 @@ public class OfflineLayerOption : MapLayerOption
 						"ref_layers",
 						this.Layer.FileName,
 						true,
-						DorneBex.DataSync.Model.SettingType.Local);
+						Galsanex.Storage.SettingType.Local);
 				}
 				else if (value == false)
 				{
 					await storage.DeleteSetting(
 						"ref_layers",
 						this.Layer.FileName,
-						DorneBex.DataSync.Model.SettingType.Local);
+						Galsanex.Storage.SettingType.Local);
 				}
 			}
 			catch (Exception ex)

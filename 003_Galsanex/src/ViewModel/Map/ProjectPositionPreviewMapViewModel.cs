@@ -1,3 +1,4 @@
+using DynamicData;
 using GARRINIX.Devices;
 using GARRINIX.Geometry; using Galsanex.Data;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;

@@ -67,4 +67,9 @@ public record ProjectReferenceLayerMetaData(
     public double? Opacity { get; init; }
 
     public int? ZIndex { get; init; }
+
+    /// <summary>
+    /// Id of an unfinished upload of the file; cleared when a new upload starts.
+    /// </summary>
+    public string? TransferId { get; init; }
 }

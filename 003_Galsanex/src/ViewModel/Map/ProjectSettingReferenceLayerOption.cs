@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
+using System.Windows.Input;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using Galsanex.Services;
 using Galsanex.ViewModel.Filtering;

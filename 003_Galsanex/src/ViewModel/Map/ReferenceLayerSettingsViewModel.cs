@@ -572,7 +572,7 @@ public class ReferenceLayerSettingsViewModel(IReferenceLayerManager referenceLay
                 _overlayedPendingMessage.AfterHidden(_ =>
                 {
                     _overlayedPendingMessage = null;
-                    return ValueTask.CompletedTask;
+                    return Task.CompletedTask;
                 });
             }
 

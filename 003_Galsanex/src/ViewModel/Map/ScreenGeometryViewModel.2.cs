@@ -441,7 +441,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
     public IGeometry? Geometry
     {
         get => _geometry;
-        private set => SetProperty(ref _geometry, value);
+        set => SetProperty(ref _geometry, value);
     }
 
     /// <summary>
@@ -928,8 +928,14 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
         _infoItems = null!;
         _distanceItem = null!;
         _bearingItem = null!;
+        IsDisposed = true;
         OnPropertyChanged(nameof(IsDisposed));
     }
+
+    /// <summary>
+    ///     Gets whether this view model has been disposed.
+    /// </summary>
+    public bool IsDisposed { get; private set; }
 
     /// <summary>
     /// This is async void and runs on a fire-and-forget basis. It raises TimeAgo changes every

@@ -38,10 +38,11 @@ using Galsanex.Utils;
 using Galsanex.ViewModel.Filtering;
 using Galsanex.ViewModel.TraitDataValues; using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues.Renderers;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.ViewModel.Map;
 
-public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewModel, IViewportAwareMapViewModel
+public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewModel, IViewportAwareMapViewModel, ISearchViewModelParent
 {
     public const int NeverClusterGeometryCount = 150;
     public const float NeverClusterZoomLevel = 17.5f;
@@ -166,8 +167,8 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
         Labels = _screenGeometryCache
             .AutoRefresh(p => p.IsLabelVisible)
             .AutoRefresh(p => p.IsLabelOverlapped)
-            .BatchIf(EvaluatingLabelOverlapObservable)
-            .BatchIf(IsLoadingObservable)
+            .BatchIf(EvaluatingLabelOverlapObservable, initialPauseState: false, scheduler: null)
+            .BatchIf(IsLoadingObservable, initialPauseState: false, scheduler: null)
             .Filter(g => g.IsLabelVisible && g is not ClusterMarkerViewModel && ViewportBounds?.Contains(g.GetLabelPoint()) == true && g.IsLabelOverlapped != true)
             .ToObservableGeometryCache()
             .DisposeWith(this);
@@ -672,6 +673,24 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
     }
 
     /// <summary>
+    /// Draws a shape directly or puts it into a cluster. The shape takes the box of its label point
+    /// grown by the margins, so shapes whose label points lie within a margin of each other share a
+    /// cluster. Up to the draw limit a shape joins a cluster only when it overlaps one already
+    /// formed; past the limit every shape is clustered.
+    /// </summary>
+    private static void EvaluateItemForCluster(ScreenGeometryViewModel item, bool overGeometryLimit,
+        QuadTree<QuadItem<ScreenGeometryViewModel>> quadTree,
+        Dictionary<GeographicBoundingBox, List<QuadItem<ScreenGeometryViewModel>>> clusterSets,
+        List<ScreenGeometryViewModel> directMapGeometry, double widthMargin, double heightMargin)
+    {
+        var labelPoint = item.GetLabelPoint();
+        var box = new GeographicBoundingBox(labelPoint.Y - heightMargin, labelPoint.X - widthMargin,
+            labelPoint.Y + heightMargin, labelPoint.X + widthMargin);
+        if (AddClusterItem(quadTree, new QuadItem<ScreenGeometryViewModel>(item, box), clusterSets, !overGeometryLimit) == false)
+            directMapGeometry.Add(item);
+    }
+
+    /// <summary>
     /// Returns true when the item joined an existing cluster, false when addOnlyIfClustered blocked
     /// a new set, and null when it started a new set of its own.
     /// </summary>
@@ -968,7 +987,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
         TraitFilter viewportFilterSchema = new(null, "Viewport")
         {
             ChainLogic = LogicOperator.And,
-            Comparison = Comparison.UniqueStringMatch,
+            Comparison = Comparison.Equal,
             TraitDataType = DataType.GeoSpatial,
             DisplayName = Galsanex.Properties.StringResources.Map_FilteredByMapView,
             MetaData = new Dictionary<string, string>
@@ -1116,7 +1135,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
                 // vm's that result from a huge number or records or for points. This render functionality will still render
                 // in other views.
                 if (!(SearchViewModel?.SearchResultCount >= 200) && geospatialTraitDatum.Trait?.ValueType !=
-                    TraitValueTypes.Point)
+                    (int)TraitValueTypes.GeoSpatialValueTypes.Point)
                     continue;
 
                 vm.IsLabelVisible = false;
@@ -1500,7 +1519,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
             {
                 Logger.LogInformation("Computing extent for viewport limited search results");
                 var meta = query.QueryMetaData ?? new QueryMetaData();
-                meta.BoundingBoxQueryOptions = BoundingBoxQueryOptions.ComputeBoundsFromResults;
+                meta.BoundingBoxQueryOptions = BoundingBoxQueryOptions.BoundingBoxOnly;
                 query = query with
                 {
                     QueryMetaData = meta,
@@ -1508,7 +1527,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
                 };
                 // Limit is set after the with-expression, so it changes the copy and not
                 // SearchViewModel.LastSearch. The metadata object is shared between them, though.
-                query.Limit = null;
+                query = query with { Limit = null };
                 await Storage.SearchRecords(query);
             }
             var geoBounds = query.QueryMetaData?.BoundingBox;
@@ -1707,7 +1726,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
                 _disposed = true;
             }
 
-            _progressMessage?.DisposeAsync().SafeFireAndForget();
+            _progressMessage?.DisposeAsync().AsTask().SafeFireAndForget();
             _progressMessage = null;
         }
 

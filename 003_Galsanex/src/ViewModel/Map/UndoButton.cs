@@ -6,6 +6,7 @@ using DynamicData;
 using Microsoft.Extensions.Logging;
 using Mvvm;
 using Properties;
+using Galsanex.Model;
 
 /// <summary>
 /// Records each change to the host's captured points so a select can revert the latest one, or a

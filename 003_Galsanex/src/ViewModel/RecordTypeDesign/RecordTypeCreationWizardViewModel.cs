@@ -14,6 +14,7 @@ using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
 using System.Linq;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 #nullable enable
 
 namespace Galsanex.ViewModel.RecordTypeDesign
@@ -262,7 +263,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
             if (RecordTypeToEdit != null)
             {
                 var allTraits = (await Storage!.GetTraits(RecordTypeToEdit)).ToList();
-                if (allTraits.Any(t => t.DataType == DataType.Image))
+                if (allTraits.Any(t => t.DataType == DataType.Attachment))
                 {
                     var props = EditStyleViewModel.GetStyleProperties(allTraits);
                     StyleViewModel.Load(props, RecordTypeToEdit.Style);
@@ -319,7 +320,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
             Logger.LogInformation($"Creating {existingLeafRecordType.Name} as a group");
             // The group starts as a deep copy of the leaf, so it inherits the leaf's metadata and
             // style unless they are overridden below.
-            var newGroupRecordType = existingLeafRecordType.Copy(deep: true);
+            var newGroupRecordType = existingLeafRecordType.Copy();
             // A blank or whitespace GroupName derives the group name from the leaf, e.g. "tree"
             // becomes "Trees". Description is cleared only when the name actually changes.
             if (newGroupRecordType.Name != GroupName)
@@ -582,8 +583,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
             }
             else
             {
-                // Without a template, the new type gets the stored image, style sheet and text
-                // handling fields. Only the "Symbol Type" field keeps a description, and that
+                // Without a template, the new type gets the stored attachment (image) fields. Only the "Symbol Type" field keeps a description, and that
                 // description gets a GIS prefix.
                 await AddDefaultFields(recordType).ConfigureAwait(false);
             }
@@ -593,7 +593,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
 
         async Task AddDefaultFields(RecordType recordType)
         {
-            await AddRecordTypeTraitsToForm(recordType, (await Storage.GetTraits()).Where(t => t.DataType is DataType.Image or DataType.StyleSheet or DataType.TextHandling).Select(t => t.CreateRecordTypeTrait() with { Description = t.ReservedName == "Symbol Type" ? "(For GIS templates) " + t.Description : null })).ConfigureAwait(false);
+            await AddRecordTypeTraitsToForm(recordType, (await Storage.GetTraits(new TraitQuery())).Where(t => t.DataType is DataType.Attachment).Select(t => new RecordTypeTrait(recordType, t, null, null) with { MetaData = new RecordTypeTraitMetaData { DescriptionOverride = t.ReservedName == "Symbol Type" ? "(For GIS templates) " + t.Description : null } })).ConfigureAwait(false);
         }
 
         async Task AddDefaultFields(RecordType recordType, RecordType reservedTemplate)
@@ -601,8 +601,8 @@ namespace Galsanex.ViewModel.RecordTypeDesign
             Logger.LogInformation($"Adding default record type fields from '{reservedTemplate.Name}' to new record type '{recordType.Name}'");
             // Each reserved field description gets the new type's name in front, e.g. "Trees" + "
             // " + description.
-            var recordTypeTraitsToCopy = ReservedTraits.GisTemplate.RecordTypeTraits.OfType<RecordTypeTrait>().Where(f => f.RecordTypeId == reservedTemplate.Id)
-                .Select(f => f with { Description = recordType.Name + " " + f.Description });
+            var recordTypeTraitsToCopy = ReservedTraits.GisTemplate.OfType<RecordTypeTrait>().Where(f => f.RecordTypeId == reservedTemplate.Id)
+                .Select(f => f with { MetaData = (f.MetaData ?? new RecordTypeTraitMetaData()) with { DescriptionOverride = recordType.Name + " " + (f.MetaData?.DescriptionOverride ?? f.Trait?.Description) } });
             var adjustedTraits = new List<RecordTypeTrait>();
             foreach (var recordTypeTrait in recordTypeTraitsToCopy)
             {
@@ -653,7 +653,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
             Trait traitToCopy = (await Storage.LookupAsync<Trait>(recordTypeTraitToCopy.TraitId).ConfigureAwait(false))!;
 
             // clone the trait (deep copy)
-            Trait newTrait = traitToCopy.Copy(deep: true);
+            Trait newTrait = traitToCopy.Copy();
             if (traitToCopy.RelatedRecordTypeId != null)
             {
                 var newRelatedRecordType = (await Storage.LookupAsync<RecordType>(traitToCopy.RelatedRecordTypeId).ConfigureAwait(false))!;
@@ -756,7 +756,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
                 var childRecordTypes = await Storage.GetChildRecordTypes(ParentGroup).ConfigureAwait(false);
                 if (childRecordTypes.Count == 0)
                 {
-                    var hasData = await Storage.HasData(ParentGroup, leafOnly: true);
+                    var hasData = await Storage.HasData(ParentGroup, recordsOnly: true);
                     if (hasData)
                     {
                         Logger.LogDebug($"The parent record type {ParentGroup.Name} is a leaf with data, so it would need to be made into a group");
@@ -863,7 +863,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
                     break;
             }
 
-            var builtInRecordTypes = ReservedTraits.GisTemplate.RecordTypes;
+            var builtInRecordTypes = ReservedTraits.GisTemplate.Forms;
 
             // Each insert goes to index 0, so inserting Area, Line and Point in turn lists them as
             // Point, Line, Area.

@@ -192,7 +192,7 @@ namespace Galsanex.ViewModel.ReportWizard
         {
             // A non-positive srid is treated as having no coordinate system, and the lookup is
             // skipped.
-            int srid = Host.SpatialReferenceConfiguration.SelectedSridInfo.srid;
+            int srid = Host.SpatialReferenceConfiguration.SelectedSridInfo.Srid;
             if (srid <= 0)
             {
                 IsProjectedCoordinateSystem = false;
@@ -200,7 +200,7 @@ namespace Galsanex.ViewModel.ReportWizard
             }
 
             CoordinateSystemInfo coordinateSystemInfo = await Host.SpatialReferenceServices.Directory
-                .LookupCoordinateSystemInfo(srid, SpatialReferenceAuthority.EPSG);
+                .LookupCoordinateSystemInfo(srid, SpatialReferenceAuthority.Epsg);
          
             var csFactory = new CoordinateSystemFactory();
             // The WKT is parsed with ProjNET only so the projected and geographic cases can be
@@ -277,12 +277,12 @@ namespace Galsanex.ViewModel.ReportWizard
             var useDotAction = NotificationAction.ForAction(
                 () => choice = CsvDecimalSeparatorChoice.UseDot,
                 StringResources.CsvExport_UseDotSeparatorAction,
-                isPrimaryAction: true);
+                true);
             var keepRegionalAction = NotificationAction.ForAction(
                 () => choice = CsvDecimalSeparatorChoice.KeepRegional,
                 string.Format(CultureInfo.CurrentCulture, StringResources.CsvExport_KeepSeparatorActionFormat,
                     regionalSeparator),
-                isPrimaryAction: true);
+                true);
             string message = string.Format(CultureInfo.CurrentCulture, messageFormat, regionalSeparator);
 
             if (includeCancel)

@@ -145,7 +145,7 @@ public class ReportOverviewStep : GenerateReportWizardStep
 
       if (value.Text != null)
         Host.Header = value.Text;
-      await Host.LoadTemplate(value.Template);
+      await Host.InitFromTemplate(value.Template);
 
       value.IsSelected = true;
       InvalidateIncludedRecordTypes();
@@ -180,7 +180,7 @@ public class ReportOverviewStep : GenerateReportWizardStep
         args.HandleAsync(async () =>
         {
           await currentMessage.Show();
-        }).AsTask().SafeFireAndForget(Logger);
+        }).SafeFireAndForget(Logger);
         // The handler removes itself so it fires once per search.
         msg.Hidden -= onHidden;
         currentMessage.ViewContext = ViewContext.None;
@@ -188,7 +188,7 @@ public class ReportOverviewStep : GenerateReportWizardStep
       };
       msg.Hidden += onHidden;
       currentMessage.ViewContext = ViewContext.CleanOnMain;
-      e.HandleAsync(async () => await currentMessage.Hide()).AsTask().SafeFireAndForget(Logger);
+      e.HandleAsync(async () => await currentMessage.Hide()).SafeFireAndForget(Logger);
     }
     else
     {

@@ -196,6 +196,14 @@ namespace Galsanex.ViewModel.ReportWizard
 			}
 		}
 
+		/// <summary>
+		/// A picked size becomes the selected paper size.
+		/// </summary>
+		private void OnPageSizeSelected(MenuItem<PageSizes> pageSize)
+		{
+			SelectedPaperSize = pageSize;
+		}
+
 		private string ToDisplay(PageSizes pageSizes)
 		{
 			switch (pageSizes)

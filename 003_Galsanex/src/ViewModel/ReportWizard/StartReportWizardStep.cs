@@ -68,7 +68,7 @@ public class StartReportWizardStep : GenerateReportWizardStep
             {
                 Logger.LogInformation("Re-showing report wizard after selecting CRS");
                 Host.SkipReload = true;
-                args.HandleAsync(async () => { await currentMessage!.Show(); }).AsTask().SafeFireAndForget(Logger);
+                args.HandleAsync(async () => { await currentMessage!.Show(); }).SafeFireAndForget(Logger);
                 msg.Hidden -= OnHidden;
 
                 currentMessage!.ViewContext = ViewContext.None;
@@ -80,7 +80,7 @@ public class StartReportWizardStep : GenerateReportWizardStep
             // The view context is set before the hide so the wizard leaves the main view while the
             // coordinate system search is shown.
             currentMessage!.ViewContext = ViewContext.CleanOnMain;
-            e.HandleAsync(async () => { await currentMessage.Hide(); }).AsTask().SafeFireAndForget(Logger);
+            e.HandleAsync(async () => { await currentMessage.Hide(); }).SafeFireAndForget(Logger);
         }
         else if (currentMessage?.IsShowing != true && e.Request.Message is not GenerateQuickReportMessage)
         {

@@ -1,4 +1,5 @@
 using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.MetaData;
 using GARRINIX.Devices;
 using GARRINIX.Geometry; using Galsanex.Data;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
@@ -56,7 +57,7 @@ public class EditableWorkspaceMap : EditableMapViewModel
         
         if (IsViewportLimited
             && SearchViewModel.FilterOptions.AdditionalAppliedFilter?.OfType<ViewportFilterOption>().Any() != true
-            && Host!.CurrentWorkspace.Type != Map)
+            && Host!.CurrentWorkspace.Type != WorkspaceType.Map)
         {
             Logger.LogDebug("Skipping viewport filter because map tab is not selected");
             return;

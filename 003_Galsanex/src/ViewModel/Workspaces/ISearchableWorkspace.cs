@@ -10,4 +10,5 @@ public interface ISearchableWorkspace : INotifyPropertyChanged
     SearchViewModel SearchViewModel { get; }
     IWorkspaceHost Host { get; }
     bool ShowSearchOptions { get; set; }
+    bool IsSelected { get; }
 }

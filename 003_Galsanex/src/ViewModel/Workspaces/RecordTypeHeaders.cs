@@ -96,18 +96,12 @@ public class RecordTypeHeaders : List<RecordDataColumnHeader>, IDisposable
             {
                 // We always allow the index columns and accuracy/dilution columns to be exploded (the user may turn the columns on
                 // in a list), which results in the NULL defaults that can be easily overlooked...
-                if (h.Trait.ValueType is GeoPointValueTypes.Grid or GeoPointValueTypes.Geographic)
-                {
-                    // ...but we *will* include the static values (grid north/east, or geo lat/lon). These should
-                    // never be visible by default (the traditional display of location is enough)...
-                    return true;
-                }
-                else switch ((GeoPointExplodedIndexes)h.ExplodedIndex.Value)
+                switch ((GeoPointExplodedIndexes)h.ExplodedIndex.Value)
                 {
                     // ...but we *will* include the static values (grid north/east, or lat/lon). These should
                     // never be visible by default (the traditional display of location is enough)...
-                    case GeoPointExplodedIndexes.GridNorth:
-                    case GeoPointExplodedIndexes.GridEast:
+                    case GeoPointExplodedIndexes.RawY:
+                    case GeoPointExplodedIndexes.RawX:
                     case GeoPointExplodedIndexes.Latitude:
                     case GeoPointExplodedIndexes.Longitude:
                     // ...and finally, the ellipsoidal height, which shouldn't be visible by default

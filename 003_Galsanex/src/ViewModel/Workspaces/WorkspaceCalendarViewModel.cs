@@ -12,7 +12,7 @@ public class WorkspaceCalendarViewModel : WorkspaceSearchViewModel
     /// removed.
     /// </summary>
     public WorkspaceCalendarViewModel(IWorkspaceHost host, ILogger logger)
-        : base(Calendar, host, logger, true, sort: SortOption.CustomDateRange)
+        : base(WorkspaceType.Calendar, host, logger, true, defaultSortOption: SortOption.CustomDateRange)
     {
         ToolbarItems.Remove(WorkspaceToolbarItems.Sort);
     }

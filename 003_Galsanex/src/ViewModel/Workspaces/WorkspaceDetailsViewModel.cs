@@ -9,7 +9,7 @@ public class WorkspaceDetailsViewModel : WorkspaceTabViewModel
 {
     private Task? _lazyLoadTask;
     
-    public WorkspaceDetailsViewModel(IWorkspaceHost host) : base(Details, host, GetToolbarOptions(host, Details))
+    public WorkspaceDetailsViewModel(IWorkspaceHost host) : base(WorkspaceType.Details, host, GetToolbarOptions(host, WorkspaceType.Details))
     {
         ShowAddButton = false;
     }

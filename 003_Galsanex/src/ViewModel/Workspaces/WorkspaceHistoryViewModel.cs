@@ -12,7 +12,7 @@ public class WorkspaceHistoryViewModel : WorkspaceSearchViewModel
 {
     private bool _hideCompletedByDefault = false;
     public WorkspaceHistoryViewModel(IWorkspaceHost host, ILogger logger)
-        : base(History, host, logger, true, sort: SortOption.CustomDateRange)
+        : base(WorkspaceType.History, host, logger, true, defaultSortOption: SortOption.CustomDateRange)
     {
         SearchViewModel.CanSort = false;
         SearchViewModel.CanShowColumnSelector = false;

@@ -456,7 +456,7 @@ namespace Galsanex.ViewModel.Workspaces
 
         public async Task Import(FilePath filePath)
         {
-            if (await _importService.FlowSelector.GetImportMessage(filePath, record: Record).ConfigureAwait(false) is { } msg)
+            if (await _importService.FlowSelector.GetImportMessage(filePath, origin: Record).ConfigureAwait(false) is { } msg)
             {
                 await msg.ShowDialog().ConfigureAwait(false);
             }
@@ -542,8 +542,8 @@ namespace Galsanex.ViewModel.Workspaces
             await App.InvokeOnUIAsync(() => Coachmark.Show(
                 StringResources.Coachmark_FastMapTitle,
                 string.Format(StringResources.Coachmark_FastMapBody, recordType.Name),
-                showGps: true,
-                armedRecordTypeId: recordType.Id)).ConfigureAwait(false);
+                isSuccess: true,
+                targetRecordTypeId: recordType.Id)).ConfigureAwait(false);
 
             Shortcuts.HighlightTarget(recordType.Id);
         }
@@ -568,8 +568,8 @@ namespace Galsanex.ViewModel.Workspaces
             await App.InvokeOnUIAsync(() => Coachmark.Show(
                 StringResources.Coachmark_NotCapturableTitle,
                 string.Format(body, recordType.Name),
-                showGps: false,
-                armedRecordTypeId: recordType.Id)).ConfigureAwait(false);
+                isSuccess: false,
+                targetRecordTypeId: recordType.Id)).ConfigureAwait(false);
             Shortcuts.HighlightTarget(recordType.Id);
         }
 
@@ -589,8 +589,8 @@ namespace Galsanex.ViewModel.Workspaces
             await App.InvokeOnUIAsync(() => Coachmark.Show(
                 StringResources.Coachmark_NoGpsTitle,
                 StringResources.Coachmark_NoGpsBody,
-                showGps: false,
-                armedRecordTypeId: recordType.Id)).ConfigureAwait(false);
+                isSuccess: false,
+                targetRecordTypeId: recordType.Id)).ConfigureAwait(false);
 
             Shortcuts.HighlightTarget(recordType.Id);
             return true;
@@ -874,7 +874,7 @@ namespace Galsanex.ViewModel.Workspaces
         /// </summary>
         private async Task OpenStandardAddFlowAsync(RecordType recordType)
         {
-            var completedArgs = new RecordTypeSelectionCompletedEventArgs(recordType, quickCaptureSelected: false);
+            var completedArgs = new RecordTypeSelectionCompletedEventArgs(recordType, isNewRecordType: false);
             OnRecordTypeSelectionCompleted(this, completedArgs);
             if (completedArgs.Handled)
             {
@@ -1135,7 +1135,7 @@ namespace Galsanex.ViewModel.Workspaces
                 finally
                 {
                     // The view context is cleaned even if an earlier step throws.
-                    ViewContextHub.CleanViewContext(this, ViewContext).SafeFireAndForget(Logger);
+                    ViewContextHub.CleanViewContext(this, ViewContext);
                 }
             }
             else
@@ -1262,7 +1262,7 @@ namespace Galsanex.ViewModel.Workspaces
                             return;
                         }
 
-                        var completedArgs = new RecordTypeSelectionCompletedEventArgs(a.Selected, quickCaptureSelected: false);
+                        var completedArgs = new RecordTypeSelectionCompletedEventArgs(a.Selected, isNewRecordType: false);
                         OnRecordTypeSelectionCompleted(this, completedArgs);
                         if (!completedArgs.Handled)
                         {

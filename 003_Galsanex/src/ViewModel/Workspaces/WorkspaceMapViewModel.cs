@@ -311,7 +311,7 @@ public class WorkspaceMapViewModel : WorkspaceTabViewModel, ISearchableWorkspace
         // another workspace was visible.
         if (isReshow)
         {
-            await SearchViewModel.InvalidateSearch(returnToFirstPage: true);
+            await SearchViewModel.InvalidateSearch(force: true);
         }
 
         // Only a map with nothing in the viewport and no search results counts as new; anything

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
+using ChangeType = Galsanex.Storage.ChangeType;
 using DynamicData.Binding;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
@@ -340,8 +341,8 @@ public class WorkspaceSearchViewModel : WorkspaceTabViewModel, ISearchViewModelP
 
         var sortingComparisonObservable = SearchViewModel.GetSortingComparisonObservable<RecordListItemViewModel>(
             (result, option, _) => option switch {
-                SortOption.UpdateDate => (IComparable)result.Result.LocalUpdated,
-                SortOption.CreatedDate => result.Result.LocalCreated,
+                SortOption.Updated => (IComparable)result.Result.LocalUpdated,
+                SortOption.Created => result.Result.LocalCreated,
                 SortOption.RecordDate => result.Result.RecordDate,
                 _ => result.Result.RecordName ?? result.Result.FormName,
             });
@@ -637,7 +638,7 @@ public class WorkspaceSearchViewModel : WorkspaceTabViewModel, ISearchViewModelP
         {
             await e.HandleAsync(Prefetch);
 
-            async ValueTask Prefetch()
+            async Task Prefetch()
             {
                 await PrefetchFeedData(e);
             }

@@ -9,13 +9,13 @@ namespace Galsanex.ViewModel.Workspaces;
 public class WorkspaceTodoViewModel : WorkspaceSearchViewModel
 {
     public WorkspaceTodoViewModel(IWorkspaceHost host, ILogger logger)
-    : base(WorkspaceType.Todo, host, logger, false, null, SortOption.ModifiedDate, false){}
+    : base(WorkspaceType.Todo, host, logger, false, null, SortOption.Updated, false){}
 
     protected override void OnPreviewSearch(object? sender, PreviewSearchArgs e)
     {
         // Every search on this tab is forced to open tasks, oldest modified first, whatever sort
         // or filter the user picked.
-        RecordQuery newQ = e.Query with { SortOption = SortOption.ModifiedDate, Descending = false, IsComplete = false, IsTask = true };
+        RecordQuery newQ = e.Query with { SortOption = SortOption.Updated, Descending = false, IsComplete = false, IsTask = true };
         e.Query = newQ;
         base.OnPreviewSearch(sender, e);
     }

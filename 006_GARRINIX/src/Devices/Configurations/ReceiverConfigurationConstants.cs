@@ -43,6 +43,12 @@ namespace GARRINIX.Devices.Configurations
         Add,
         Delete,
         Download,
-        Edit
+        Edit,
+        TakePhoto,
+        QuickNote,
+        Navigate,
+        FindRecord,
+        PanicAlert,
+        BarcodeScan
     }
 }

@@ -270,6 +270,10 @@ namespace GARRINIX.Devices.Hemisphere
         CorrectionSourceType ActiveCorrectionSource { get; }
         CorrectionOption PreferredCorrection { get; }
         CorrectionSourceType RequestedCorrectionSource { get; }
+        /// <summary>
+        /// The fix quality of the receiver's current fix.
+        /// </summary>
+        GARRINIX.Positioning.FixQuality FixQuality { get; }
         event EventHandler ActiveCorrectionSourceChanged;
         event EventHandler PreferredCorrectionChanged;
         event EventHandler RequestedCorrectionSourceChanged;

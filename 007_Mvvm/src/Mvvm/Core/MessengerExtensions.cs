@@ -14,5 +14,19 @@ namespace Mvvm.Core
             messenger.Send(message);
             return Task.CompletedTask;
         }
+
+        /// <summary>
+        /// Registers <paramref name="handler"/> for <typeparamref name="TMessage"/> unless the
+        /// recipient is already registered for it (Register would throw then), so a view model that
+        /// registers twice keeps one registration.
+        /// </summary>
+        public static void RegisterSafe<TMessage>(this IMessenger messenger, object recipient, MessageHandler<object, TMessage> handler)
+            where TMessage : class
+        {
+            if (!messenger.IsRegistered<TMessage>(recipient))
+            {
+                messenger.Register(recipient, handler);
+            }
+        }
     }
 }

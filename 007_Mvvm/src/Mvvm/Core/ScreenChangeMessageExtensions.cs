@@ -9,7 +9,7 @@ namespace Mvvm.Core
         /// The handler removes itself before running, so the continuation runs for the first Hidden
         /// event only.
         /// </summary>
-        public static void AfterHidden<T>(this T message, Func<T, Task> continuation)
+        public static T AfterHidden<T>(this T message, Func<T, Task> continuation)
             where T : ScreenChangeMessage
         {
             async void Callback(object sender, AsyncEventArgs args)
@@ -21,6 +21,20 @@ namespace Mvvm.Core
             }
 
             message.Hidden += Callback;
+            return message;
+        }
+
+        /// <summary>
+        /// The same as the Func&lt;T, Task&gt; form, for a continuation that does its work synchronously.
+        /// </summary>
+        public static T AfterHidden<T>(this T message, Action<T> continuation)
+            where T : ScreenChangeMessage
+        {
+            return message.AfterHidden(m =>
+            {
+                continuation(m);
+                return Task.CompletedTask;
+            });
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 namespace Galsanex.Views.Configuration;
 
 using AsyncAwaitBestPractices.MVVM;
-using JS.Data.Geoids;
 using Galsanex.Data.Geoids;
 using Galsanex.Model;
 using Galsanex.Views.Controls;
@@ -12,6 +11,51 @@ using Xamarin.CommunityToolkit.Helpers;
 using Xamarin.Forms;
 
 public partial class ManageGeoidsPage : ContentPage {
+	private ManageGeoidsPage PageManageGeoids;
+
+	/// <summary>
+	/// Builds the header of one geoid group: title and description, and for the online group the
+	/// switch that filters its geoids by the current location.
+	/// </summary>
+	private sealed class GroupHeaderTemplateLoader
+	{
+		internal object[] parentValues;
+		internal ManageGeoidsPage root;
+
+		internal object LoadDataTemplate()
+		{
+			var titleLabel = new Label();
+			titleLabel.SetBinding(Label.TextProperty, nameof(GeoidsGroup.Title));
+			var descriptionLabel = new Label { FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)) };
+			descriptionLabel.SetBinding(Label.TextProperty, nameof(GeoidsGroup.Description));
+			Grid.SetRow(descriptionLabel, 1);
+			var filterCheckBox = new CheckBoxView { Content = new Label { Text = "Filter by current location", VerticalOptions = LayoutOptions.Center } };
+			filterCheckBox.SetBinding(CheckBoxView.IsCheckedProperty, new Binding("ViewModel.FilterOnlineGeoidsByCurrentLocation", source: root));
+			filterCheckBox.SetBinding(VisualElement.IsVisibleProperty, nameof(GeoidsGroup.IsOnlineGeoids));
+			Grid.SetColumn(filterCheckBox, 1);
+			Grid.SetRowSpan(filterCheckBox, 2);
+			var grid = new Grid
+			{
+				Padding = new Thickness(16, 8),
+				ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Star }, new ColumnDefinition { Width = GridLength.Auto } },
+				RowDefinitions = { new RowDefinition { Height = GridLength.Star }, new RowDefinition { Height = GridLength.Star } },
+				Children = { titleLabel, descriptionLabel, filterCheckBox }
+			};
+			return new ViewCell { View = grid, Height = 60 };
+		}
+	}
+
+	/// <summary>
+	/// Builds one geoid entry with the page's geoid template.
+	/// </summary>
+	private sealed class GeoidItemTemplateLoader
+	{
+		internal object[] parentValues;
+		internal ManageGeoidsPage root;
+
+		internal object LoadDataTemplate() => root.LoadDataTemplate();
+	}
+
 
 	/// <summary>
 	/// Builds the page in code: search entry, separator, grouped geoid list (star row) and bottom

@@ -604,6 +604,30 @@ namespace Galsanex.Views.Controls
         }
 
         /// <summary>
+        /// A label styled like the generated item labels; configure sets its bindings.
+        /// </summary>
+        public View CreateMenuItemPickListTextControl(Action<Label> configure)
+        {
+            var label = new Label { StyleClass = new List<string> { "PickListItemLabel" }, VerticalOptions = LayoutOptions.Center };
+            configure(label);
+            return label;
+        }
+
+        /// <summary>
+        /// The menu item's icon beside a label from CreateMenuItemPickListTextControl. The icon binds
+        /// Icon, or SelectedItem.Icon where the template's context holds the selection.
+        /// </summary>
+        public View CreateIconAndTextMenuItemPickListTextControl(Action<Label> configure)
+        {
+            var label = (Label)CreateMenuItemPickListTextControl(configure);
+            var icon = new AppIconView { IconSize = 20, VerticalOptions = LayoutOptions.Center };
+            icon.SetBinding(AppIconView.IconColorProperty, new Binding(nameof(Label.TextColor), source: label));
+            icon.BindingContextChanged += (_, _) => icon.SetBinding(AppIconView.IconProperty,
+                icon.BindingContext?.GetType().GetProperty(nameof(SelectedItem)) != null ? "SelectedItem.Icon" : "Icon");
+            return new StackLayout { Orientation = StackOrientation.Horizontal, Children = { icon, label } };
+        }
+
+        /// <summary>
         /// Precedence is SelectedItemTemplate, then ItemTemplate, then a generated label bound to
         /// DisplayMemberName, or to the item itself when no member name is set.
         /// </summary>

@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using System;
 using System.Collections.Specialized;
 using System.ComponentModel;

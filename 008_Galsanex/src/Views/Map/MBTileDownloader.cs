@@ -598,7 +598,7 @@ namespace Galsanex.Views.Map
                 File.Delete(path);
             }
 
-            var mbDatabase = await MBTileData.CreateAsync(path, _logger);
+            var mbDatabase = await MBTileData.CreateAsync(path, new LorroMexLoggerAdapter(_logger));
             return mbDatabase;
         }
 

@@ -244,7 +244,7 @@ namespace Galsanex.Views.Map
             // Below level 18 the map zooms in to 18. At or above it, the current zoom is kept and
             // the map only recenters when the center differs.
             if (Map.ZoomLevel < MyLocationZoomLevel && centerPoint != null)
-                centeredRegion = new SmartMapRegion(centerPoint, zoom: MyLocationZoomLevel);
+                centeredRegion = new SmartMapRegion(centerPoint, Zoom: MyLocationZoomLevel);
             else if (centerPoint != null && Map.CenterPosition != centerPoint)
                 centeredRegion = new SmartMapRegion(centerPoint);
             

@@ -27,5 +27,5 @@ namespace Galsanex.Views.Map
     /// Indicates whether the transition from the current map view to the new one specified by this request
     /// should be animated (<c>true</c>) or immediate (<c>false</c>).
     /// </param>
-    public record SmartMapRegion(Point2D Center, double? Zoom, double? Tilt, double? Bearing, bool Animate);
+    public record SmartMapRegion(Point2D Center, double? Zoom = null, double? Tilt = null, double? Bearing = null, bool Animate = true);
 }

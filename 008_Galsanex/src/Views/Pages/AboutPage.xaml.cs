@@ -1,4 +1,6 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Galsanex.Properties;
+using Galsanex.Themes;
 using Galsanex.ViewModel;
 using Galsanex.Views.Controls;
 using Xamarin.CommunityToolkit.UI.Views.Options;
@@ -15,6 +17,8 @@ namespace Galsanex.Views.Pages
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AboutPage : ContentPageWithCustomToolbar
     {
+        private Image BackgroundGraphic;
+
         public AboutPage()
         {
             Title = StringResources.About;

@@ -75,7 +75,7 @@ namespace Galsanex.Views.Pages
             if (_viewmodel.IsBackVisible)
             {
 
-                _viewmodel.BackCommand.ExecuteAsync().SafeFireAndForget(_viewmodel.Logger);
+                _viewmodel.BackCommand.ExecuteAsync(null).SafeFireAndForget(_viewmodel.Logger);
                 // Returning true keeps the platform from leaving the page while in-app back steps
                 // up a level.
                 return true;

@@ -23,15 +23,15 @@ namespace Galsanex.Views.Pages {
 
             switch (menuItem.Key)
             {
-                case EditRecordTypeViewModel.Tabs.FIELDS:
+                case EditRecordTypeViewModel.Tabs.Fields:
                     // The order is the specific template, then DefaultTemplate, then the error
                     // view, so an unset property never returns null to the list.
                     return FieldsTemplate ?? DefaultTemplate ?? UnMatchedTemplate.Value;
-                case EditRecordTypeViewModel.Tabs.CONDITIONS:
+                case EditRecordTypeViewModel.Tabs.Conditions:
                     return ConditionsTemplate ?? DefaultTemplate ?? UnMatchedTemplate.Value;
-                case EditRecordTypeViewModel.Tabs.RELATIONSHIPS:
+                case EditRecordTypeViewModel.Tabs.Relationships:
                     return RelationshipsTemplate ?? DefaultTemplate ?? UnMatchedTemplate.Value;
-                case EditRecordTypeViewModel.Tabs.SYNC_SCREEN_PARENT_TABS:
+                case EditRecordTypeViewModel.Tabs.Tabs:
                     return TabsTemplate ?? DefaultTemplate ?? UnMatchedTemplate.Value;
             }
 

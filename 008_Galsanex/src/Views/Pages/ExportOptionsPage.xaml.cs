@@ -73,7 +73,7 @@ namespace Galsanex.Views.Pages
                 e.Filepath = Path.Combine(_viewModel.Locations.ReportsDirectory, e.FileName);
             }
 
-            return e.NotifyBrowseCompleteAsync(e.Filepath);
+            return e.NotifyBrowseCompleteAsync(e.Filepath).AsTask();
         }
     }
 }

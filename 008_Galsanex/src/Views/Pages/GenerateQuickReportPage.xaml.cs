@@ -4,9 +4,10 @@ using System.IO;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices.MVVM;
 using ICSharpCode.SharpZipLib.Zip;
-using LorroMex.IO;
+using LorroMex.IO; using DorneBex.Core.IO;
 using Mvvm.Core.Notification;
 using Rg.Plugins.Popup.Pages;
+using Galsanex.Data;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services;
@@ -106,7 +107,7 @@ namespace Galsanex.Views.Pages
         {
             // Only shapefile folders get a FinishExport handler here, so they are zipped before
             // opening. Other formats get no handler from this page.
-            if (ViewModel.ExportFormat == FileFormats.Shapefile)
+            if (ViewModel.ExportFormat == FileFormats.Shape)
             {
                 ViewModel.FinishExport += HandleOpen;
             }
@@ -160,7 +161,7 @@ namespace Galsanex.Views.Pages
             {
                 args.Handled = true;
 
-                var filePath = ViewModel.ExportFormat == FileFormats.Shapefile
+                var filePath = ViewModel.ExportFormat == FileFormats.Shape
                     ? ZipDirectoryPath(args.Filepath)
                     : args.Filepath;
 
@@ -173,7 +174,7 @@ namespace Galsanex.Views.Pages
             await args.HandleAsync(async () =>
             {
                 args.Handled = true;
-                var filePath = ViewModel.ExportFormat == FileFormats.Shapefile ? ZipDirectoryPath(args.Filepath) : args.Filepath;
+                var filePath = ViewModel.ExportFormat == FileFormats.Shape ? ZipDirectoryPath(args.Filepath) : args.Filepath;
 
                 var fileSaved = await ((Locations) ViewModel.Locations).SaveFile(filePath);
                 if (fileSaved)
@@ -187,7 +188,7 @@ namespace Galsanex.Views.Pages
             {
                 args.Handled = true;
 
-                var filePath = ViewModel.ExportFormat == FileFormats.Shapefile
+                var filePath = ViewModel.ExportFormat == FileFormats.Shape
                     ? ZipDirectoryPath(args.Filepath)
                     : args.Filepath;
                 // The title comes from the export path rather than the zip, so "roads.shp" shares

@@ -68,7 +68,7 @@ namespace Galsanex.Views.Pages
         {
             switch (view)
             {
-                case ImportFlowSelectionView.SelectImportMode:
+                case ImportFlowSelectionView.Mode:
                     await Task.WhenAll(
                         FadeInAsync(ModeView),
                         FadeOutRightAsync(QuickSelectView),

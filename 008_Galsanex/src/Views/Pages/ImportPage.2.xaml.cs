@@ -6,6 +6,7 @@ using Galsanex.Views.Effects;
 using Galsanex.Data.Import;
 using Galsanex.Views.Converters;
 using Xamarin.CommunityToolkit.UI.Views;
+using Xamarin.CommunityToolkit.Converters;
 
 namespace Galsanex.Views.Pages
 {

@@ -67,6 +67,20 @@ namespace Galsanex.Views.Pages
         }
 
         /// <summary>
+        /// A warning row: the error row's layout with the warning icon in the warning colours.
+        /// </summary>
+        private object CreateImportWarningItemView()
+        {
+            var itemLayout = (StackLayout)CreateImportErrorItemView();
+            var icon = (AppIconView)itemLayout.Children[0];
+            icon.SetValue(AppIconView.IconProperty, AppIcon.Warning);
+            icon.SetOnAppTheme<object>(AppIconView.IconColorProperty,
+                FindPageResource("LightWarningColor"),
+                FindPageResource("DarkWarningColor"));
+            return itemLayout;
+        }
+
+        /// <summary>
         /// Looks up the key in this page's resources first, then in the application resources. The
         /// application dictionary indexer throws if the key is in neither place.
         /// </summary>

@@ -5,6 +5,8 @@ namespace Galsanex.Views.Pages {
     using iOSVisualElement = Xamarin.Forms.PlatformConfiguration.iOSSpecific.VisualElement;
 
     public partial class InviteUsersToProjectPage : Rg.Plugins.Popup.Pages.PopupPage {
+        private EntryView SearchBox;
+
 
         /// <summary>
         /// Builds the popup in code; row 2 stacks the spacer, e-mail card and user list, only one
@@ -170,13 +172,7 @@ namespace Galsanex.Views.Pages {
                 Text = "Invite users by entering their emails on the search bar.",
             });
 
-            var userTemplate = new DataTemplate();
-            var userTemplateLoader = new oc {
-                parentValues = new object[] { userTemplate, usersLayout, usersScrollView, contentGrid, popupView, this },
-                root = this,
-            };
-            ((Xamarin.Forms.Internals.IDataTemplate)userTemplate).LoadTemplate = userTemplateLoader.LoadDataTemplate;
-            BindableLayout.SetItemTemplate(usersLayout, userTemplate);
+            BindableLayout.SetItemTemplate(usersLayout, CreateUserItemTemplate());
 
             usersScrollView.Content = usersLayout;
             contentGrid.Children.Add(usersScrollView);

@@ -78,7 +78,7 @@ namespace Galsanex.Views.Pages
             // the command runs unawaited, exceptions handed to the logger.
             if (_viewmodel.IsBackVisible)
             {
-                _viewmodel.BackCommand.ExecuteAsync().SafeFireAndForget(_viewmodel.Logger);
+                _viewmodel.BackCommand.ExecuteAsync(null).SafeFireAndForget(_viewmodel.Logger);
                 return true;
             }
 

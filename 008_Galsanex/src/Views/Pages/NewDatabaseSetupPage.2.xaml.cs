@@ -269,7 +269,7 @@ namespace Galsanex.Views.Pages
             var templateEditorLayout = new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.Center };
 
             var editTemplatesButton = new IconButton { Icon = AppIcon.Edit, HorizontalOptions = LayoutOptions.Center };
-            editTemplatesButton.SetAppTheme(
+            editTemplatesButton.SetOnAppTheme<object>(
                 VisualElement.BackgroundProperty,
                 Application.Current.Resources["LightSurfaceAlternateColor"],
                 Application.Current.Resources["DarkSurfaceAlternateColor"]);
@@ -280,7 +280,7 @@ namespace Galsanex.Views.Pages
             editTemplatesButton.VerticalOptions = LayoutOptions.End;
 
             var manageAccessButton = new IconButton { Icon = AppIcon.Sharing, HorizontalOptions = LayoutOptions.Center };
-            manageAccessButton.SetAppTheme(
+            manageAccessButton.SetOnAppTheme<object>(
                 VisualElement.BackgroundProperty,
                 Application.Current.Resources["LightSurfaceAlternateColor"],
                 Application.Current.Resources["DarkSurfaceAlternateColor"]);

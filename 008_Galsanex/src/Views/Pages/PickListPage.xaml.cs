@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using Galsanex.Views.Controls;
 using System.Collections;
 using System.Collections.Generic;

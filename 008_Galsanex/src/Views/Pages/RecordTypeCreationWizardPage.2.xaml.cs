@@ -1,7 +1,6 @@
 using Rg.Plugins.Popup.Pages;
 using System.Collections.Generic;
 using System;
-using Galsanex.Storage.Services;
 using Galsanex.Storage.Model;
 using Rg.Plugins.Popup.Enums;
 using Xamarin.CommunityToolkit.UI.Views;
@@ -10,7 +9,6 @@ using Galsanex.Views.Converters;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using static Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel;
-using Galsanex.Storage.Services.Mock;
 using Galsanex.ViewModel;
 using Galsanex.Model;
 

@@ -15,6 +15,8 @@ namespace Galsanex.Views.Pages
         /// </summary>
         private sealed partial class TabItemTemplate
         {
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 // The grid wraps the stack so the stack's centre options position it inside the

@@ -146,7 +146,7 @@ namespace Galsanex.Views.Pages
 			}
 		}
 
-		void OnThemeChanged(object sender, AppThemeChangedEventArgs e)
+		void OnThemeChanged(object sender, Xamarin.Forms.AppThemeChangedEventArgs e)
 		{
 			// Each item is cleared and re-added in the same order, so the toolbar is rebuilt with
 			// the recoloured icons.

@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core.Licensing;
+using LorroMex.Licensing;
 
 namespace Galsanex.Wpf.Licensing;
 

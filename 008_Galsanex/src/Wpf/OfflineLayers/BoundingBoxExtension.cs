@@ -4,6 +4,7 @@ using System.Windows;
 
 namespace Galsanex.Wpf.OfflineLayers
 {
+    using BoundingBox = MapControl.BoundingBox;
     /// <summary>
     /// Helpers that read MapControl bounding boxes and tile grids as WPF points, with X as
     /// longitude and Y as latitude.

@@ -14,6 +14,7 @@ using Windows.Devices.Geolocation;
 using Windows.Services.Maps;
 
 namespace Galsanex.Wpf.OfflineLayers;
+using BoundingBox = MapControl.BoundingBox;
 
 public class MBTileDownloader : IDisposable, IAsyncDisposable
 {

@@ -11,6 +11,7 @@ using Galsanex.ViewModel.Map;
 
 namespace Galsanex.Wpf.OfflineLayers
 {
+    using BoundingBox = MapControl.BoundingBox;
     /// <summary>
     /// Tile Layer that uses MBTile files (See https://docs.mapbox.com/help/glossary/mbtiles/) as the tile source
     /// </summary>

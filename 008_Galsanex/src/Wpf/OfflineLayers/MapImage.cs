@@ -15,6 +15,7 @@ using Galsanex.ViewModel.Map;
 
 namespace Galsanex.Wpf.OfflineLayers
 {
+    using BoundingBox = MapControl.BoundingBox;
     /// <summary>
     /// Image placed on a MapPanel by its BoundingBox; Fill stretches the bitmap across those
     /// bounds.

@@ -22,7 +22,7 @@ internal class GalsanexPermissionsService : PermissionsService
     protected override async Task<bool> RequestPermissionToEnableBluetooth()
     {
         var allowed = false;
-        var wm = await DorneBex.Mvvm.Notification.BlockingUserNotification.ShowNormal(
+        var wm = await BlockingUserNotification.ShowNormal(
             StringResources.BluetoothEnableRequestMessage,
             string.Empty,
             new NotificationAction[]

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Management;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
-using DorneBex.Core.Licensing;
+using LorroMex.Licensing;
 
 #endregion
 

@@ -142,7 +142,7 @@ public sealed class WpfFilePickerService : IFilePickerService
             .ToArray();
     }
 
-    private static string BuildFilterString(FilePickerFilter[] filters)
+    internal static string BuildFilterString(FilePickerFilter[] filters)
     {
         var parts = GetConcreteFilters(filters)
             .Select(f =>

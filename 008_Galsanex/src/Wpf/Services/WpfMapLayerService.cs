@@ -28,7 +28,7 @@ public class WpfMapLayerService : DefaultMapLayerService
         IProjectStorage projectStorage, ISpatialReferenceDirectory spatialReferenceDirectory,
         ISpatialReferenceServices spatialReferenceServices, IApplication application)
         : base(locations, loggerFactory, projectStorage, spatialReferenceDirectory, spatialReferenceServices,
-            application, issueCachedTilePreviews: true)
+            application)
     {
         _appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
         _vectorTileCreationService = new VectorTileCreationService(
@@ -225,7 +225,7 @@ public class WpfMapLayerService : DefaultMapLayerService
             {
                 // Update banner with conversion progress
                 var statusText = string.Format(StringResources.WpfMapLayer_ConvertingFormat, Path.GetFileName(fileName), status);
-                backgroundNotification.Update(statusText);
+                backgroundNotification.Update(statusText, null);
             }
         }
 
@@ -234,7 +234,7 @@ public class WpfMapLayerService : DefaultMapLayerService
         {
             // The result is written into a captured local so whichever path finishes, foreground
             // or background, can read it after awaiting this task.
-            convertedFilePath = await _vectorTileCreationService.CreateFromGeoPackageFile(fileName, UpdateProgress);
+            convertedFilePath = await _vectorTileCreationService.CreateVectorTileFromReferenceFile(fileName, UpdateProgress);
         });
 
         // Wait for either conversion to complete or 10 second timeout
@@ -273,7 +273,7 @@ public class WpfMapLayerService : DefaultMapLayerService
                         NotificationSeverity.Info,
                         NotificationAction.ForAction(() => backgroundNotification.Dismiss(),
                             StringResources.FileConversion_Hide),
-                        null, null, NotificationPriority.High, false);
+                        null, NotificationPriority.High);
 
                     // Show the banner
                     await backgroundNotification.Show();

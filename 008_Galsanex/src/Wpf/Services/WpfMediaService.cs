@@ -22,6 +22,7 @@ using IApplication = System.IApplication;
 using Windows.Storage;
 using Windows.System;
 using Mvvm.Core.Notification;
+using Mvvm.Core;
 
 namespace Galsanex.Wpf.Services;
 
@@ -54,7 +55,7 @@ internal sealed class WpfMediaService(IApplication application) : IMediaService
         var savedPictureTask = watcher.WaitForPhoto();
 
         // Create a task that completes when the process has finished
-        var exitedTask = process.AwaitExit();
+        var exitedTask = process.WaitForExitAsync();
 
         // Wait until something finished
         var completedTask = await Task.WhenAny(

@@ -13,6 +13,7 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Wpf.Views; using Galsanex.Wpf.Views.Icons;
+using Galsanex.Wpf.Views.MapViews;
 
 namespace Galsanex.Wpf.Views
 {
@@ -150,7 +151,7 @@ namespace Galsanex.Wpf.Views
                 header.SetBinding(TextBlock.TextProperty, new Binding(nameof(vm.FileName)));
                 
                 // A disabled item acts as the menu title and cannot be clicked.
-                menu.Items.Add(new MenuItem
+                menu.Items.Add(new System.Windows.Controls.MenuItem
                 {
                     Header = header,
                     IsEnabled = false,

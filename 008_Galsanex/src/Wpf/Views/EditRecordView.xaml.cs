@@ -252,7 +252,7 @@ public partial class EditRecordView : IFileDropHandler, IView<EditRecordViewMode
         // Default width below which vertical layouts switch to portrait.
         var minArSpan = 700d;
         var layout = (RecordTypeLayout?)ViewModel?.FinalRecordType?.MetaData?.Layout;
-        if (layout == RecordTypeLayout.Horizontal)
+        if (layout == RecordTypeLayout.SingleEntrySpreadsheet)
         {
             // For horizontal layouts the threshold is placed just under or just over the current
             // width, so only clearly wide sizes (width above height + 100) come out landscape;
@@ -326,7 +326,7 @@ public partial class EditRecordView : IFileDropHandler, IView<EditRecordViewMode
             InputGrid.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star);
             // This decides whether to keep the layout normal or shifted
             var maxBottom = Math.Max(310, ActualHeight / 2 + 40); // need all sub-buttons to show
-            if (formLayout == RecordTypeLayout.Horizontal)
+            if (formLayout == RecordTypeLayout.SingleEntrySpreadsheet)
             {
                 // give trait list 2/3 control and input area 1/3. If the content is less than 2/3, 
                 // everything will collapse to the top leaving blank area at the bottom.

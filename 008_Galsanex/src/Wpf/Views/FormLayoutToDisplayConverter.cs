@@ -17,9 +17,9 @@ namespace Galsanex.Wpf.Views
             {
                 switch (layout)
                 {
-                    case RecordTypeLayout.Vertical:
+                    case RecordTypeLayout.Default:
                         return StringResources.RecordType_LayoutVertical;
-                    case RecordTypeLayout.Horizontal:
+                    case RecordTypeLayout.SingleEntrySpreadsheet:
                         return StringResources.RecordType_LayoutHorizontal;
                     // A new RecordTypeLayout member must be added here, otherwise binding it
                     // throws.

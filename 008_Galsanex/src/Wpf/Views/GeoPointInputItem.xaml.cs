@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Galsanex.ViewModel;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 
 namespace Galsanex.Wpf.Views;

@@ -5,6 +5,7 @@ using MapControl;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.Wpf.Views;
+using BoundingBox = MapControl.BoundingBox;
 
 /// <summary>
 /// Interaction logic for GeoSpatialRecordDetails.xaml

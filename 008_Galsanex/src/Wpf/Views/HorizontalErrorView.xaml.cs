@@ -45,7 +45,7 @@ namespace Galsanex.Wpf.Views
 
             // Only a Map that is the direct logical parent is tracked. Any other parent leaves
             // _map null, so the radius is not drawn.
-            _map = this.Parent as Map;
+            _map = this.Parent as MapControl.Map;
 
             if (_map is not null)
             {

@@ -16,8 +16,8 @@ namespace Galsanex.Wpf.Views
 
 	#region NewTraitView class
 
-	[AutoView(typeof(ViewModel.NewTraitViewModel))]
-	public partial class NewTraitView : UserControl, IView<ViewModel.NewTraitViewModel>
+	[AutoView(typeof(Galsanex.ViewModel.NewTraitViewModel))]
+	public partial class NewTraitView : UserControl, IView<Galsanex.ViewModel.NewTraitViewModel>
 	{
 		public NewTraitView()
 		{

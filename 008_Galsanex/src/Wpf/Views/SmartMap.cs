@@ -99,6 +99,28 @@ public class SmartMap : MapControl.Map
 
 	public int SluggishCount { get; private set; }
 
+	/// <summary>
+	/// Where an element on the map lies in view coordinates: its bounding box when it has one, else
+	/// its rendered size centred on its location, else its rendered bounds within the map.
+	/// </summary>
+	public System.Windows.Rect CalculateViewportBounds(System.Windows.FrameworkElement element)
+		{
+		if (MapPanel.GetBoundingBox(element) is { } box && MapProjection.BoundingBoxToMap(box) is { } mapRect)
+			{
+			return new System.Windows.Rect(ViewTransform.MapToView(mapRect.TopLeft), ViewTransform.MapToView(mapRect.BottomRight));
+			}
+
+		var size = element.RenderSize;
+		if (MapPanel.GetLocation(element) is { } location && LocationToView(location) is { } position)
+			{
+			return new System.Windows.Rect(position.X - size.Width / 2, position.Y - size.Height / 2, size.Width, size.Height);
+			}
+
+		return IsAncestorOf(element)
+			? element.TransformToAncestor(this).TransformBounds(new System.Windows.Rect(size))
+			: System.Windows.Rect.Empty;
+		}
+
 	public event EventHandler? HasBeenSluggishChanged;
 
 	private bool _hasBeenSluggish;

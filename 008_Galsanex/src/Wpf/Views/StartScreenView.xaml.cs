@@ -186,7 +186,7 @@ public partial class StartScreenView : IView<StartScreenViewModel>
         {
             switch (rec.Type)
             {
-                case RecordColumnHeaderType.Name:
+                case RecordColumnHeaderType.RecordName:
                     columnDefinition.Width = new GridLength(1, GridUnitType.Star);
                     columnDefinition.MaxWidth = 300;
                     // Overrides the alignment chosen from the header position in

@@ -8,6 +8,7 @@ using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using DorneBex.Mvvm; using Galsanex.Model; using Galsanex.Messaging;
 using Microsoft.Extensions.Logging;
 using Galsanex.ViewModel.TraitDataValues.Editors;
+using DorneBex.Wpf;
 
 namespace Galsanex.Wpf.Views;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using Galsanex.ViewModel.TraitDataValues.Editors;
+using Galsanex.Models;
 
 namespace Galsanex.Wpf.Views;
 

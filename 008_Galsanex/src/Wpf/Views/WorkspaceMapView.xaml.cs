@@ -23,6 +23,7 @@ using MapControl;
 using Microsoft.Extensions.Logging;
 
 namespace Galsanex.Wpf.Views {
+	using BoundingBox = MapControl.BoundingBox;
 	/// <summary>
 	/// Interaction logic for WorkspaceMapView.xaml
 	/// </summary>

@@ -16,6 +16,7 @@ using Point = System.Windows.Point;
 
 namespace Galsanex.Wpf.Views
 {
+    using BoundingBox = MapControl.BoundingBox;
     /// <summary>
     /// Interaction logic for WorkspaceProjectDetailsView.xaml
     /// </summary>

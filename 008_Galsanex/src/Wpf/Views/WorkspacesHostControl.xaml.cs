@@ -12,7 +12,7 @@ using Galsanex.ViewModel;
 using Galsanex.ViewModel.Workspaces;
 using Galsanex.Wpf.Properties;
 using static System.Mvvm;
-using static DorneBex.DataSync.Model.MetaData.WorkspaceType;
+using static Galsanex.Storage.Model.MetaData.WorkspaceType;
 using static Microsoft.Extensions.Logging.LoggerExtensions;
 
 namespace Galsanex.Wpf.Views;

@@ -1,6 +1,7 @@
 using MapControl;
 
 namespace Galsanex.Wpf.Views;
+using BoundingBox = MapControl.BoundingBox;
 
 /// <summary>
 /// Handled lets a listener mark the zoom request as already dealt with.

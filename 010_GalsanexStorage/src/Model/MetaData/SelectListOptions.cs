@@ -76,12 +76,12 @@ public record SelectListOptions
         return Colors[colorIndex];
     }
 
-    public static async Task<IReadOnlyList<SelectListItem>> FindListItems(IDataStorage storage, string? searchText, Trait trait)
+    public static async Task<IReadOnlyList<SelectListItem>> FindListItems(IDataStorage storage, string? searchText, Trait trait, int? limit = null)
     {
-        // Null or empty search returns the normal option list, capped at 100.
+        // Null or empty search returns the normal option list, capped at the limit or else 100.
         if (string.IsNullOrEmpty(searchText))
         {
-            return await GetListOptions(storage, trait);
+            return await GetListOptions(storage, trait, limit ?? 100);
         }
 
         IReadOnlyCollection<TemplateData> data = await storage.GetTemplateData(new TemplateDataQuery
@@ -89,6 +89,7 @@ public record SelectListOptions
             TraitId = trait.Id,
             Type = TemplateDataType.SelectableValue,
             MetaDataContains = searchText,
+            Limit = limit,
         });
 
         var result = new List<SelectListItem>();

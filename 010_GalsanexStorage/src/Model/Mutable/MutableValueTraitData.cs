@@ -69,6 +69,11 @@ public record MutableGeospatialTraitData : MutableTraitData<GeoSpatialTraitData,
     {
     }
 
+    /// <summary>
+    /// The geometry kind, from the trait's value type; null when the trait has none.
+    /// </summary>
+    public TraitValueTypes.GeoSpatialValueTypes? GeospatialType => Trait.ValueType == null ? null : (TraitValueTypes.GeoSpatialValueTypes)Trait.ValueType;
+
     protected override GeoSpatialTraitData CreateNewImmutableObject() => new(Trait, DisplayText, Id, Values);
 }
 
@@ -102,6 +107,11 @@ public record MutableLinkTraitData : MutableTraitData<LinkTraitData, string>
     /// The id of the first target record.
     /// </summary>
     public string? TargetRecordId => Values?.FirstOrDefault();
+
+    /// <summary>
+    /// The link kind, from the trait's value type; null when the trait has none.
+    /// </summary>
+    public TraitValueTypes.LinkValueTypes? LinkType => Trait.ValueType == null ? null : (TraitValueTypes.LinkValueTypes)Trait.ValueType;
 
     /// <summary>
     /// A copy made from an original keeps the original's cached record, so a relinked target is

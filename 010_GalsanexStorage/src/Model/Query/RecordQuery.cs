@@ -165,6 +165,51 @@ public record RecordQuery
     public string? SubsectionParentId { get; init; }
 
     /// <summary>
+    /// Limits the results to the records with these ids (a hand-picked selection).
+    /// </summary>
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+    public string[]? SelectedRecordIds { get; init; }
+
+    /// <summary>
+    /// Whether this query asks for the same records as another. Every criterion is compared, arrays
+    /// item by item; the limit counts only with <paramref name="includeLimit"/>, and
+    /// <paramref name="traitFilterFilterOut"/>, when given, picks the trait filters that are compared.
+    /// The result metadata (QueryMetaData) is not a criterion.
+    /// </summary>
+    public bool Matches(RecordQuery? other, bool includeLimit = true, Func<TraitFilter, bool>? traitFilterFilterOut = null)
+    {
+        if (other is null)
+            return false;
+
+        static bool Same<T>(IEnumerable<T>? left, IEnumerable<T>? right) =>
+            (left ?? []).SequenceEqual(right ?? []);
+
+        IEnumerable<TraitFilter> Filters(RecordQuery query) =>
+            traitFilterFilterOut is null ? query.TraitFilters ?? [] : (query.TraitFilters ?? []).Where(traitFilterFilterOut);
+
+        return (!includeLimit || Limit == other.Limit)
+               && SearchString == other.SearchString
+               && SortOption == other.SortOption
+               && RecordId == other.RecordId
+               && Descending == other.Descending
+               && StartDate == other.StartDate
+               && EndDate == other.EndDate
+               && RelativeDate == other.RelativeDate
+               && Same(RecordTypeFilters, other.RecordTypeFilters)
+               && Same(UserFilters, other.UserFilters)
+               && Same(Filters(this), Filters(other))
+               && IncludeCompletedTasks == other.IncludeCompletedTasks
+               && ExcludeSubsections == other.ExcludeSubsections
+               && RecordNameSearch == other.RecordNameSearch
+               && IsTask == other.IsTask
+               && IsComplete == other.IsComplete
+               && Same(MetaDataKeys, other.MetaDataKeys)
+               && HasCustomStyle == other.HasCustomStyle
+               && SubsectionParentId == other.SubsectionParentId
+               && Same(SelectedRecordIds, other.SelectedRecordIds);
+    }
+
+    /// <summary>
     /// Converts the record type filters to an array of <see cref="RecordType"/>
     /// </summary>
     /// <returns>The array of <see cref="RecordType"/></returns>

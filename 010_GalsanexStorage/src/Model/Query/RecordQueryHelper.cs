@@ -82,6 +82,9 @@ internal static class RecordQueryHelper
         if (queryData.RecordId != null)
             query = query.Where(r => r.TraitDataJson.Contains(queryData.RecordId));
 
+        if (queryData.SelectedRecordIds is { Length: > 0 } selectedRecordIds)
+            query = query.Where(r => selectedRecordIds.Contains(r.Id));
+
         if (queryData.HasCustomStyle == true)
             query = query.Where(r => r.Style != null);
 

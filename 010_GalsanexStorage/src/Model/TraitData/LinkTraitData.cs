@@ -117,6 +117,21 @@ public partial record LinkTraitData: TraitData<string>
     public LinkValueTypes? ValueType => (LinkValueTypes?)Trait.ValueType;
 
     /// <summary>
+    /// True when the link's trait relates to <paramref name="recordType"/> or to one of the groups
+    /// it descends from, so a record of that type may be a target of this link.
+    /// </summary>
+    public bool AllowsAnyOfTraitRecordTypesOrDescendants(RecordType recordType)
+    {
+        for (var current = recordType; current is not null; current = current.GroupParent)
+        {
+            if (current.Id == Trait.RelatedRecordTypeId)
+                return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
     /// True while the records are not loaded. Any loaded inactive record makes it false.
     /// </summary>
     internal override bool AllExistingRelatedObjectsAreActive =>

@@ -43,6 +43,11 @@ namespace Galsanex.Storage.Model.TraitValueTypes
         /// <summary>
         /// Indicates a LineString value drawn as a path
         /// </summary>
-        Path = 7
+        Path = 7,
+
+        /// <summary>
+        /// Indicates a Point value holding only a captured location
+        /// </summary>
+        LocationOnly = 8
     }
 }

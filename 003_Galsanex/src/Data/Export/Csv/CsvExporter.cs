@@ -65,7 +65,7 @@ public class CsvExporter : DataExporter
 
             // FileMode.Create truncates an existing file at that path.
             using var csvStream = File.Open(filePath, FileMode.Create, FileAccess.Write);
-            await using var csvBuilder = new CsvBuilder(csvStream, seperator);
+            await using var csvBuilder = new CsvBuilder(csvStream, seperator, false);
 
             var headers = new List<string>();
 
@@ -226,7 +226,7 @@ public class CsvExporter : DataExporter
                         {
                             var polgyonGeometryPoints = new List<Point3D>();
                             polgyonGeometryPoints.AddRange(ring.Select((point) => new Point3D() { X = point.X, Y = point.Y }));
-                            return polgyonGeometryPoints;
+                            return (IList<Point3D>)polgyonGeometryPoints;
                         }).ToList()), row.Result.Record);
                         break;
                     case Polygon3D polygon:

@@ -64,9 +64,9 @@ public class DxfExporter : DataExporter
                         default(GeographicPositionFormat),
                         _appSettings.UnitSystem == UnitSystem.Metric
                             ? CoordinateSystemType.ProjectedMetric
-                            : CoordinateSystemType.ProjectedImperial),
+                            : CoordinateSystemType.ProjectedImperial, null, null),
                     StringResources.DxfExport_YesRecommended,
-                    preventsRoundtrip: true);
+                    true);
 
                 // This stays null unless the specify action runs, so "Yes" and "No" never wait on
                 // a search dialog.
@@ -98,7 +98,7 @@ public class DxfExporter : DataExporter
                         }
                     });
                     await msg.Show();
-                }, StringResources.DxfExport_SpecifyCrsAdvanced, preventsRoundtrip: true);
+                }, StringResources.DxfExport_SpecifyCrsAdvanced, true);
 
                 var question = await BlockingUserNotification.ShowWarning(msgString, StringResources.DxfExport_Title, yesAction, NotificationAction.NoOp(StringResources.No), specifyAction);
                 
@@ -299,12 +299,12 @@ public class DxfExporter : DataExporter
             var traitValues = new List<(string Name, string Value)>();
             string? dxfLayerOverride = null;
 
-            var geoTraitData = await row.Result.Record.FetchGeoSpatialTraitData();
+            var geoTraitData = (await row.Result.Record.FetchTraitData()).Values.OfType<GeoSpatialTraitData>();
             if (geoTraitData is not null)
             {
                 foreach (var traitDataGeo in geoTraitData)
                 {
-                    foreach (var value in traitDataGeo.TraitData.Values)
+                    foreach (var value in traitDataGeo.Values)
                     {
                         geometries.Add(value.DeserializeGeometry());
                     }

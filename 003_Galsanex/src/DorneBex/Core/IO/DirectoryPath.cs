@@ -41,6 +41,16 @@ namespace DorneBex.Core.IO
         public void Delete(bool recursive) => Directory.Delete(FullPath, recursive);
 
         /// <summary>
+        /// Leaves the directory existing and empty: its files and subdirectories are deleted.
+        /// </summary>
+        public void Clean()
+        {
+            if (Exists)
+                Directory.Delete(FullPath, true);
+            Directory.CreateDirectory(FullPath);
+        }
+
+        /// <summary>
         /// The files directly in this directory; none when it does not exist.
         /// </summary>
         public IEnumerable<FilePath> GetFiles()

@@ -33,6 +33,11 @@ namespace DorneBex.Core.IO
         public bool Exists => File.Exists(FullPath);
 
         /// <summary>
+        /// The size of the file on disk; throws when the file does not exist.
+        /// </summary>
+        public long FileSizeInBytes => new FileInfo(FullPath).Length;
+
+        /// <summary>
         /// The full path folded to one case, for comparing paths on file systems that ignore case.
         /// </summary>
         public string Fold => FullPath.ToUpperInvariant();
@@ -46,6 +51,11 @@ namespace DorneBex.Core.IO
         /// The same path with another extension, e.g. the ".prj" beside a ".shp".
         /// </summary>
         public FilePath WithExtension(string extension) => new FilePath(Path.ChangeExtension(FullPath, extension));
+
+        /// <summary>
+        /// True when the file ends in <paramref name="extension"/> (with or without its dot, any case).
+        /// </summary>
+        public bool HasExtension(string extension) => string.Equals(Extension.TrimStart('.'), extension.TrimStart('.'), StringComparison.OrdinalIgnoreCase);
 
         public bool TryDelete()
         {

@@ -1,4 +1,5 @@
 using Galsanex.Storage.Model; using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.TraitValueTypes;
 using DorneBex.DataSync.Template; using Galsanex.Storage.Template;
 
 namespace DorneBex.DataSync.Model;
@@ -30,7 +31,7 @@ public static partial class QuickCaptureExtensions {
 			if (trait?.Trait == null) continue;
 
 			if (trait.Trait.DataType == DataType.GeoSpatial) {
-				if (trait.Trait.ValueType == GeometryValueType.Point) {
+				if (trait.Trait.ValueType == (int)GeoSpatialValueTypes.Point) {
 					hasPointGeometry = true;
 				}
 				else {
@@ -65,5 +66,32 @@ public static partial class QuickCaptureExtensions {
 	public static async Task<bool> IsQuickCapturableAsync(this RecordType recordType, ITemplateStorage storage, Record origin = null) {
 		var reason = await GetQuickCaptureBlockReasonAsync(recordType, storage, origin).ConfigureAwait(false);
 		return reason == QuickCaptureBlockReason.None;
+	}
+
+	/// <summary>
+	/// With an origin, the link traits that point at the origin's record type count as filled from
+	/// that context.
+	/// </summary>
+	public static async Task<QuickCaptureBlockReason> GetQuickCaptureBlockReasonAsync(this RecordType recordType, ITemplateStorage storage, Record origin = null) {
+		if (recordType == null) return QuickCaptureBlockReason.NoPointGeometry;
+
+		var traits = await storage.GetRecordTypeTraits(recordType).ConfigureAwait(false);
+		var contextFilledTraits = origin == null
+			? null
+			: traits.Where(t => t?.Trait?.DataType == DataType.Link
+				&& (t.RelatedRecordTypeId ?? t.Trait.RelatedRecordTypeId) == origin.RecordTypeId).ToHashSet();
+		return GetQuickCaptureBlockReason(recordType, traits, contextFilledTraits);
+	}
+
+	/// <summary>
+	/// A trait fills itself when its default value metadata gives a strategy; with none stored, a
+	/// fixed value or auto-sequence counts as predefined (as the default value reader decides).
+	/// </summary>
+	private static bool IsAutoFillable(RecordTypeTrait trait) {
+		var defaultValue = trait.Trait.MetaData?.DefaultValue;
+		if (defaultValue == null) return false;
+		var strategy = defaultValue.Strategy ??
+			(defaultValue.DefaultValue is null && defaultValue.AutoSequence != true ? DefaultValueStrategy.None : DefaultValueStrategy.Predefined);
+		return strategy != DefaultValueStrategy.None;
 	}
 }

@@ -8,9 +8,9 @@ namespace DorneBex.DataSync.Model
 	{
 		public static void SortRecordTypeTraits(this List<RecordTypeTrait> recordTypeTraits)
 		{
-			// CompareTo is defined in another part of this partial class; List.Sort is unstable,
-			// so equal items may change order.
-			recordTypeTraits.Sort((t1, t2) => CompareTo(t1, t2));
+			// CompareTo is the one of Galsanex.Storage.Model.RecordTypeTraitExtensions; List.Sort is
+			// unstable, so equal items may change order.
+			recordTypeTraits.Sort((t1, t2) => global::Galsanex.Storage.Model.RecordTypeTraitExtensions.CompareTo(t1, t2));
 		}
 	}
 }

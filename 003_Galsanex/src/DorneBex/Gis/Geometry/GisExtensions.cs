@@ -33,5 +33,28 @@ namespace DorneBex.Gis.Geometry
 
 			return (distance, vertexCount);
 		}
+
+		/// <summary>
+		/// Perimeter and area of the polygon as the measurement service gives them, in the preferred
+		/// units; null without a service or when it cannot measure the polygon.
+		/// </summary>
+		public static string GetPolygonDisplayValue(this Polygon2D polygon, IAppSettings appSettings,
+			IGeometryMeasurements geometryMeasurements) => GetPolygonDisplayValue((IGeometry)polygon, appSettings, geometryMeasurements);
+
+		public static string GetPolygonDisplayValue(this Polygon3D polygon, IAppSettings appSettings,
+			IGeometryMeasurements geometryMeasurements) => GetPolygonDisplayValue((IGeometry)polygon, appSettings, geometryMeasurements);
+
+		private static string GetPolygonDisplayValue(IGeometry polygon, IAppSettings appSettings,
+			IGeometryMeasurements geometryMeasurements)
+		{
+			if (polygon is null
+				|| geometryMeasurements?.GetLength(polygon) is not { } perimeter
+				|| geometryMeasurements.GetArea(polygon) is not { } area)
+			{
+				return null;
+			}
+
+			return perimeter.GetPolygonDisplayValue(appSettings, area);
+		}
 	}
 }

@@ -22,6 +22,11 @@ namespace DorneBex.Licensing.Subscription.EventArgs
 
         event EventHandler<SelectedLicenseChangedEventArgs> SelectedLicenseChanged;
 
+        /// <summary>
+        /// The licence assignments of the user were fetched again.
+        /// </summary>
+        event EventHandler<AsyncEventArgs> LicenseAssignmentsUpdated;
+
         event EventHandler<AcquireLicenseEventArgs> AcquireLicenseCompleted;
 
         /// <summary>

@@ -3,7 +3,7 @@ namespace DorneBex.Licensing.Subscription.EventArgs
     /// <summary>
     /// The selected licence of a user changed (selected, acquired or released).
     /// </summary>
-    public class SelectedLicenseChangedEventArgs : System.EventArgs
+    public class SelectedLicenseChangedEventArgs : System.AsyncEventArgs
     {
         public SelectedLicenseChangedEventArgs(DorneBex.WebApi.Shared.Models.Enums.TargetProduct targetProduct, string userAccountId, string licenseAssignmentId)
         {

@@ -108,7 +108,7 @@ public static class DefaultValueExtensions
                     {
                         RecordTypeFilters = [recordTypeTrait.RecordTypeId],
                         Limit = 1,
-                        SortOption = SortOption.LastModified,
+                        SortOption = SortOption.Updated,
                         Descending = true
                     }).ConfigureAwait(false);            
 

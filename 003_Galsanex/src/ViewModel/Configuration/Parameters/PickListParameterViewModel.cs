@@ -4,6 +4,7 @@ using GARRINIX.Devices.Configurations;
 
 namespace Galsanex.ViewModel.Configuration.Parameters
 {
+    using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
     /// <summary>
     /// Edits a choice from the parameter's item list. A null selection is invalid and differs from
     /// any non-null original.

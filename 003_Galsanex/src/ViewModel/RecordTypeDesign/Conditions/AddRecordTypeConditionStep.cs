@@ -136,23 +136,16 @@ public class AddRecordTypeConditionStep : EditRecordTypeConditionStep, IRecordTy
     /// <inheritdoc />
     protected override async Task OnActionButtonClick()
     {
-        if (FilterEditorViewModel.SelectedFilterOption is not ConditionalFilterOption filter)
+        if (FilterEditorViewModel.AppliedFilters?.Any(f => f.CurrentFilterControl is not null) != true)
         {
-            await UserInteraction.ShowMessage(new MessageNotification("Please select a trait"));
+            await UserNotification.ShowNormal("Please select a trait", null);
             return;
         }
 
-        // Every option's filters are cleared first so the new filter for the chosen trait replaces
-        // its earlier ones instead of being added beside them.
-        var options = FilterEditorViewModel.GetAllOptions();
-        foreach (var opt in options)
-        {
-            await opt.ClearAppliedFilters();
-        }
-
-        // Applying happens after clearing; in the other order the freshly applied filter would be
-        // removed too.
-        await filter.ApplyFilters(FilterEditorViewModel.BuildTraitFilter());
+        // The editor clears every option's filters and then applies the filters built for the
+        // chosen traits, so the new filters replace the earlier ones instead of being added
+        // beside them.
+        await FilterEditorViewModel.ApplyFilters();
 
         await Host.UpdateCurrentStep(new EditConditionalActionsStep(Host));
     }

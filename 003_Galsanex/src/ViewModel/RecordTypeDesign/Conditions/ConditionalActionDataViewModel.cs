@@ -1,4 +1,5 @@
 using System;
+using Galsanex.Storage;
 using Galsanex.Storage.Model.Logic;
 using Galsanex.Storage.Model.MetaData;
 using Mvvm.Core.Notification;

@@ -76,7 +76,7 @@ public class EditConditionalActionsStep: EditRecordTypeConditionStep
 		{
 			await UserNotification.ShowWarning(
 				message: Properties.StringResources.Conditions_ActionRequired,
-				title: Properties.StringResources.Conditions_NoActionsTitle);
+				caption: Properties.StringResources.Conditions_NoActionsTitle);
 			return;
 		}
 
@@ -93,7 +93,7 @@ public class EditConditionalActionsStep: EditRecordTypeConditionStep
 			{
 				await UserNotification.ShowWarning(
 					message: Properties.StringResources.Conditions_IncompleteActions,
-					title: Properties.StringResources.Conditions_InvalidActionsTitle);
+					caption: Properties.StringResources.Conditions_InvalidActionsTitle);
 				return;
 			}
 		}

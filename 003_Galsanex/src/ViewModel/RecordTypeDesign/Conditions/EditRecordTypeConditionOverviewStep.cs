@@ -13,6 +13,9 @@ using Mvvm.Core.Notification;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
+using Galsanex.Data.ConditionalLogic;
+using Galsanex.Storage.Model.TraitValueTypes;
+using Mvvm.Core;
 using ConditionalActionMetaData = Galsanex.Storage.Model.MetaData.ConditionalActionMetaData;
 using RecordTypeTraitMetaData = Galsanex.Storage.Model.MetaData.RecordTypeTraitMetaData;
 
@@ -168,11 +171,11 @@ namespace Galsanex.ViewModel.RecordTypeDesign.Conditions
             var progress = await ProgressMessage.ShowAsync(StringResources.Conditions_UpdatingRecords);
             var records = dataStorage.GetRecords(Host.RecordType);
             var traits = (await dataStorage.GetRecordTypeTraits(Host.RecordType))
-                .Where(t => t.Name != ReservedTraits.RowFilterTraitName).ToArray();
+                .Where(t => t.IsFormCondition()).ToArray();
             var totalRecordsUpdated = 0;
             await foreach (var record in records)
             {
-                var conditionalLogicExecutors = new List<ConditionalLogicExecutor>();
+                var conditionalLogicExecutors = new List<EditorlessConditionalLogicExecutor>();
                 // The editable copy is created lazily inside the loop. If no traits remain,
                 // records are never converted.
                 MutableRecord mutableRecord = null;
@@ -181,8 +184,8 @@ namespace Galsanex.ViewModel.RecordTypeDesign.Conditions
                     mutableRecord ??= await record.ToEditableObject();
                     // Each executor gets a function that returns the shared list, so it can see
                     // the executors added after it for this record.
-                    var conditionalLogicExecutor = new ConditionalLogicExecutor(() => conditionalLogicExecutors,
-                        trait, mutableRecord, Host.Logger, dataStorage);
+                    var conditionalLogicExecutor = new EditorlessConditionalLogicExecutor(() => conditionalLogicExecutors,
+                        trait, mutableRecord, new MicrosoftLoggerAdapter(Host.Logger), dataStorage);
                     conditionalLogicExecutors.Add(conditionalLogicExecutor);
                     // All conditions on a record are evaluated before any action runs, so actions
                     // do not change values while other conditions are still being read.
@@ -219,9 +222,9 @@ namespace Galsanex.ViewModel.RecordTypeDesign.Conditions
         public static async Task<Trait> CreateConditionTrait(ITemplateStorage storage)
         {
             storage.Logger.LogInformation("Saving conditional trait");
-            var traitToSave = new Trait(ReservedTraits.RecordTypeConditionTraitName, DataType.Bool)
+            var traitToSave = new Trait(ReservedTraits.FormConditionTraitName, DataType.Bool)
             {
-                ValueType = TraitValueTypes.ConditionalConfiguration
+                ValueType = (int)LogicValueTypes.ConditionalLogic
             };
 
             await storage.Insert(traitToSave);

@@ -213,20 +213,20 @@ public class RecordTypeConditionEditorViewModel : ScreenViewModel<RecordTypeCond
 
         foreach (var trait in all)
         {
-            if (!validDataTypes.Contains(trait.Type))
+            if (trait.Trait?.ValueType is not { } valueType || !validDataTypes.Contains(valueType))
             {
                 continue;
             }
 
             // A non-blank description is used as the label, otherwise the name. For example, a
             // trait named "qty" with description "Quantity" shows "Quantity".
-            if (!string.IsNullOrWhiteSpace(trait.Description))
+            if (!string.IsNullOrWhiteSpace(trait.Trait.Description))
             {
-                choices.Add(new ConditionalFilterOption { Key = trait.Id, Value = trait.Description });
+                choices.Add(new ConditionalFilterOption(trait, RecordType, trait.Trait.Description, this));
             }
             else
             {
-                choices.Add(new ConditionalFilterOption { Key = trait.Id, Value = trait.Name });
+                choices.Add(new ConditionalFilterOption(trait, RecordType, trait.Trait.Name, this));
             }
         }
 

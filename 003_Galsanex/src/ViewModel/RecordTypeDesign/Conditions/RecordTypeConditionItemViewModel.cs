@@ -76,7 +76,7 @@ public class RecordTypeConditionItemViewModel : IRecordTypeConditionHost
 			var styleProperties = EditStyleViewModel.GetStyleProperties(recordTypeTraits.Select(f => f.RecordTypeTrait).ToList());
 			// Style properties are gathered from every trait on the parent record type, not only
 			// the condition's own.
-			styleConfigurationControl.StyleViewModel.Load(styleProperties, styleMetaData, isInConditionalAction: false);
+			styleConfigurationControl.StyleViewModel.Load(styleProperties, styleMetaData, false);
 			return new ConditionalActionViewModel(a, null, _log, styleConfigurationControl);
 		}
 
@@ -93,6 +93,6 @@ public class RecordTypeConditionItemViewModel : IRecordTypeConditionHost
 			return null;
 		}
 
-		return new ConditionalActionViewModel(a, new ConditionalFilterOption(item, recordTypeTrait), _log, null);
+		return new ConditionalActionViewModel(a, new ConditionalFilterOption(recordTypeTrait, item.RecordType, recordTypeTrait.Trait?.Name, item), _log, null);
 	}
 }

@@ -233,9 +233,9 @@ public class AttachmentArrayEditor : TraitDataArrayEditor<MutableAttachmentTrait
     /// </summary>
     public async Task AddPreexistingAttachment(AttachmentInfo attachmentInfo)
     {
-        var query = await AttachmentManager.Get(attachmentInfo.Id);
+        var exists = await AttachmentManager.HasLocal(attachmentInfo.Id);
 
-        if (query == null)
+        if (!exists)
         {
             Logger.LogWarning($"Tried to add preexisting attachment {attachmentInfo.Name} but it doesn't exist in the database");
             return;

@@ -8,6 +8,7 @@ using Galsanex.Storage.Model.Mutable;
 using Galsanex.Storage.Model.Query;
 using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Microsoft.Extensions.Logging;
+using System.Windows.Input;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;
 

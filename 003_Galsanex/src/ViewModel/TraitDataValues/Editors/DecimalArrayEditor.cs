@@ -18,7 +18,7 @@ public class DecimalArrayEditor : TraitDataArrayEditor<MutableDecimalTraitData, 
 		// Where the decimal separator is a comma, the full numeric input scope is used so the
 		// comma can be typed.
 		if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ",")
-			InputScope = Galsanex.Storage.Model.MetaData.InputScope.NumericFull;
+			InputScope = Galsanex.Storage.Model.MetaData.InputScope.NumbersAndPunctuation;
 	}
 
 	public override bool HasDefaultEmptyEditor
@@ -113,7 +113,7 @@ public class DecimalTraitDataEditor : TraitDataArrayItemEditor<MutableDecimalTra
 		}
 
 		if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ",")
-			InputScope = Galsanex.Storage.Model.MetaData.InputScope.NumericFull;
+			InputScope = Galsanex.Storage.Model.MetaData.InputScope.NumbersAndPunctuation;
 	}
 
 	#endregion // Construction
@@ -388,16 +388,16 @@ public class DecimalTraitDataEditor : TraitDataArrayItemEditor<MutableDecimalTra
 									new MutableDecimalTraitData(parent.Trait, null) :
 									new MutableDecimalTraitData(existingData);
 
-		switch (traitData.ValueType)
+		switch ((DecimalValueTypes?)parent.Trait.ValueType)
 		{
 			case null:
-			case DecimalValueTypes.Single:
+			case DecimalValueTypes.Default:
 				return new DecimalTraitDataEditor(parent, traitData);
-			case DecimalValueTypes.Array:
+			case DecimalValueTypes.List:
 				return new DecimalArrayEditor(parent, traitData);
 			default:
 				// Choose by the number of values stored
-				parent.Logger.LogError("Unsupported decimal recordType data view model type {ValueType}", traitData.ValueType);
+				parent.Logger.LogError("Unsupported decimal recordType data view model type {ValueType}", parent.Trait.ValueType);
 				// An unknown value type still gets an editor, chosen by how many values are
 				// stored.
 				return traitData.ValuesCount > 1 ?

@@ -4,6 +4,7 @@ using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Galsanex.ViewModel;
 using GARRINIX.Geometry; using Galsanex.Data;
 using GARRINIX.Positioning;
+using Galsanex.Model;
 using GeoLine = GARRINIX.Geometry.Line3D;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
@@ -42,7 +43,6 @@ public class GeoLineTraitDataEditor : GeoSpatialTraitDataEditor
 			// as longitude with Z kept.
 			SetPoints(line.Points.Select(p => p as GnssPosition
 													?? new GnssPosition(p.Y, p.X,
-																	null, null, null, // altitude, age, dgps testince
 																	p.Z)).ToArray());
 		}
 	}
@@ -126,7 +126,7 @@ public class GeoLineTraitDataEditor : GeoSpatialTraitDataEditor
 			else if (value is Line2D line2)
 			{
 				// Convert to 3D
-				_geometry = new GeoLine(line2.Points.Select(p => (p as Point3D) ?? new Point3D(p.X, p.Y))); // Default to zero for Z dimension
+				_geometry = new GeoLine(line2.Points.Select(p => (p as Point3D) ?? new Point3D(p.X, p.Y, 0))); // Default to zero for Z dimension
 			}
 			else
 				throw new InvalidOperationException("Geometry must be a line type");

@@ -4,6 +4,7 @@ using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Galsanex.ViewModel;
 using GARRINIX.Geometry; using Galsanex.Data;
 using GARRINIX.Positioning;
+using Galsanex.Model;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 

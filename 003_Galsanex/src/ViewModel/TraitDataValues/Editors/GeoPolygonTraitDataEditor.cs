@@ -6,6 +6,7 @@ using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Galsanex.ViewModel;
 using GARRINIX.Geometry; using Galsanex.Data;
 using GARRINIX.Positioning;
+using Galsanex.Model;
 using Newtonsoft.Json.Linq;
 using NetTopologySuite.Geometries;
 

@@ -3,6 +3,7 @@ using System.Linq;
 using Galsanex.Storage.Model.Mutable;
 using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using Microsoft.Extensions.Logging;
+using Galsanex.Models;
 using RecordValueEditor = Galsanex.ViewModel.RecordValueEditor;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors;

@@ -153,7 +153,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
             if (elevation.Value is null) return "no elevation";
             // Values are kept in meters and converted only for display.
             if (UnitSystem is UnitSystem.Imperial) elevation = elevation.ConvertTo(Unit.Feet);
-            return $"{label}{elevation.ToDouble():N1} {elevation.Units.ToShortString()}";
+            return $"{label}{elevation.ToDouble():N1} {elevation.Unit.ToShortString()}";
         }
     }
 
@@ -183,7 +183,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
                     return new GeoLineTraitDataEditor(parent, viewModel);
                 case GeoSpatialValueTypes.Polygon:
                     return new GeoPolygonTraitDataEditor(parent, viewModel);
-                case GeoSpatialValueTypes.Default:
+                case GeoSpatialValueTypes.MultiGeometry:
                     // Inside an array editor a multi-geometry is opened as its element type. The
                     // recursive calls pass Point, Line or Polygon, so they return without
                     // recursing again.
@@ -214,14 +214,14 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
                     }
 
                     return new GeoSpatialTraitDataArrayEditor(parent, viewModel);
-                case GeoSpatialValueTypes.Unknown:
-                    // An Unknown type falls back to the shape of the stored data. Anything not a
+                case GeoSpatialValueTypes.Default:
+                    // A Default type falls back to the shape of the stored data. Anything not a
                     // point, line or polygon is handled as a multi-geometry.
                     var dataType = traitData.GetGeospatialType();
                     if (dataType == GeoSpatialValueTypes.Point) break;
                     if (dataType == GeoSpatialValueTypes.Line) return new GeoLineTraitDataEditor(parent, viewModel);
                     if (dataType == GeoSpatialValueTypes.Polygon) return new GeoPolygonTraitDataEditor(parent, viewModel);
-                    return Create(parent, traitData, GeoSpatialValueTypes.Default);
+                    return Create(parent, traitData, GeoSpatialValueTypes.MultiGeometry);
                 default:
                     parent.Logger.LogError($"Unsupported Geospatial value type {type}");
                     throw new ArgumentOutOfRangeException($"Unsupported Geospatial value type {type}");
@@ -254,7 +254,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
         if (Equals(Geometry, _lastGeometrySync) && (ScreenGeometry is not null ||
             Geometry is null)) return;
 
-        SyncGeometryProperties();
+        SetLastGeometry(Geometry);
 
         InvalidateScreenGeometry();
 
@@ -432,7 +432,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
         if (Parent.Record.Style is StyleMetaData style)
         {
             vm.Color = style.Color;
-            vm.Icon = (AppIcon?)style.Icon;
+            vm.Icon = (AppIcon)style.Icon;
         }
         else if (Parent.Record?.RecordType != null)
         {
@@ -506,7 +506,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
             {
                 // Inside an array an Unknown item is opened as a point. A value with no type
                 // throws below.
-                case GeoSpatialValueTypes.Unknown:
+                case GeoSpatialValueTypes.Default:
                 case GeoSpatialValueTypes.Point:
                     return new GeoPointTraitDataEditor(parentArray, value);
                 case GeoSpatialValueTypes.Line:

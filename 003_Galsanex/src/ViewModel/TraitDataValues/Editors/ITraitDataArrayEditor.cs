@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Model.Mutable;
 using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 
@@ -56,4 +57,33 @@ public interface ITraitDataArrayEditor<TMutable, TImmutable, TValue> :
     /// </summary>
     /// <param name="focusedItem"></param>
     Task<bool> OnGoNext(TraitDataArrayItemEditor<TMutable, TImmutable, TValue> focusedItem);
+}
+
+/// <summary>
+/// Editor of a trait that holds a collection of values, to which a tapped custom key is applied
+/// as a new entry.
+/// </summary>
+public interface CollectionTraitDataEditor : ITraitDataArrayEditor
+{
+    /// <summary>
+    /// The entries being edited, in order; an entry without a value is null.
+    /// </summary>
+    IReadOnlyList<object?> ArrayValues { get; }
+
+    /// <summary>
+    /// The custom key tapped last, applied by <see cref="Execute"/>; null when none is pending.
+    /// </summary>
+    CustomKey? LastCustomKeyTapped { get; set; }
+
+    void SetCustomKeyTapped(CustomKey customKey);
+
+    /// <summary>
+    /// Applies the pending custom key to an empty entry, added when there is none.
+    /// </summary>
+    Task Execute(object? parameter);
+
+    /// <summary>
+    /// Replaces the entries with editors for the given values.
+    /// </summary>
+    Task SetValues(IEnumerable<object?> values);
 }

@@ -17,6 +17,7 @@ using Microsoft.Extensions.Logging;
 using Nito.AsyncEx.Synchronous;
 using Galsanex.Model;
 using Galsanex.Properties;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors
 {
@@ -143,7 +144,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             var result = await Task.Run(async () =>
             {
                 var selected = SelectedRecord;
-                var matches = await Storage.SearchRecords(selected.Record).ConfigureAwait(false);
+                var matches = await Storage.SearchRecords(new RecordQuery { RecordId = selected.Record.Id }).ConfigureAwait(false);
 
                 switch (matches.Count)
                 {
@@ -436,7 +437,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
 
                 // Showing the saved record as the only search result makes it visible at once
                 // without waiting for a fresh search.
-                Search?.OverrideSearchResults(savedViewModel);
+                Search?.OverrideSearchResults([savedViewModel]);
                 SelectedRecord = savedViewModel;
             }
         }
@@ -559,7 +560,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
                 OnPropertyChanged(nameof(SelectedRecord));
 
                 //prevent data reload with pre-filter info
-                Search?.OverrideSearchResults(_selectedRecord);
+                Search?.OverrideSearchResults([_selectedRecord]);
             }
         }
 
@@ -623,6 +624,50 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             return result;
         }
 
+        /// <summary>
+        /// Id of a record to select the next time the link is invalidated; cleared once taken.
+        /// </summary>
+        public string? ExistingIdToLoad { get; set; }
+
+        /// <summary>
+        /// Selects the record of <see cref="ExistingIdToLoad"/> when one is set, and raises the
+        /// changes of the selection so the field shows the current record.
+        /// </summary>
+        public void Invalidate()
+        {
+            if (ExistingIdToLoad is { } id)
+            {
+                ExistingIdToLoad = null;
+                SelectExisting(id).SafeFireAndForget(Logger);
+            }
+
+            OnPropertyChanged(nameof(SelectedRecord));
+            OnPropertyChanged(nameof(HasSelected));
+        }
+
+        private async Task SelectExisting(string recordId)
+        {
+            if (await Storage.LookupAsync<Record>(recordId) is { } record)
+            {
+                SelectedRecord = RecordViewModel.Create(record, Storage);
+            }
+        }
+
+        /// <summary>
+        /// How the link picks its records, from the record type trait, falling back to the
+        /// trait's own.
+        /// </summary>
+        public RelationshipMetaData? MetaData => RecordTypeTrait?.GetRelationshipMetaData();
+
+        /// <summary>
+        /// A link that completes its task asks the form to complete the task, which it does once
+        /// every such link has a record.
+        /// </summary>
+        private Task CompleteIfTask() =>
+            MetaData?.CompletesTask == true && Parent.RecordEditor is EditRecordViewModel form
+                ? form.SaveAndCloseAsyncIf()
+                : Task.CompletedTask;
+
         public static TraitDataEditor<MutableLinkTraitData> Create(IRecordValueEditor parent, LinkTraitData existingData)
         {
             var data = existingData == null
@@ -633,14 +678,19 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             // both fall back to a single-pick editor, and an unknown type throws.
             switch (data.LinkType)
             {
-                case TraitValueTypes.LinkValueTypes.NoLink:
+                case TraitValueTypes.LinkValueTypes.Default:
                 case null:
                     return new LinkTraitDataEditor(parent, data);
-                case TraitValueTypes.LinkValueTypes.Relationship:
+                case TraitValueTypes.LinkValueTypes.List:
                     return new RelationshipListEditor(parent, data);
-                case TraitValueTypes.LinkValueTypes.Pick:
+                case TraitValueTypes.LinkValueTypes.Subsection:
+                case TraitValueTypes.LinkValueTypes.Subsections:
+                case TraitValueTypes.LinkValueTypes.AssociatedParent:
+                case TraitValueTypes.LinkValueTypes.AssociatedChild:
+                case TraitValueTypes.LinkValueTypes.AssociatedSibling:
+                case TraitValueTypes.LinkValueTypes.AssociatedLookup:
                     return new LinkTraitDataEditor(parent, data);
-                case TraitValueTypes.LinkValueTypes.Children:
+                case TraitValueTypes.LinkValueTypes.RelatedTable:
                     return new RelatedTableEditor(parent, data);
                 default:
                     throw new ArgumentOutOfRangeException(nameof(data.LinkType), data.LinkType,
@@ -960,7 +1010,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             {
                 await _searchMsg.Hide().ConfigureAwait(false);
             }
-            else if(TraitData.LinkType == TraitValueTypes.LinkValueTypes.Relationship)
+            else if(TraitData.LinkType == TraitValueTypes.LinkValueTypes.List)
             {
                 var modifyCollection = await ParentArray.OnSearchResultSelected(result);
                 if (modifyCollection) { return true; }

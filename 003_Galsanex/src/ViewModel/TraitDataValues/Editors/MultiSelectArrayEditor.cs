@@ -20,7 +20,7 @@ public class MultiSelectArrayEditor : StringTraitDataArrayEditor, ISelectableLis
 		// Builds one editor per allowed value, reusing any stored editor whose value matches so it
 		// starts ticked; values with no stored match get a fresh, unticked editor. Null when the
 		// trait has no selectable values.
-		SelectableValues = Host.Trait.MetaData?.SelectableValues?.Select(v =>
+		SelectableValues = host.Trait.MetaData?.SelectableValues?.Select(v =>
 		{
 			MultiSelectableValueEditor? found = ValuesSource.Items.OfType<MultiSelectableValueEditor>()
 				.FirstOrDefault(e => e.Value == v);

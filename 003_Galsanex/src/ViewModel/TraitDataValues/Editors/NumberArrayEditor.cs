@@ -21,7 +21,7 @@ public class NumberArrayEditor : TraitDataArrayEditor<MutableNumberTraitData, Nu
 	{
 		// The sign key is added only on Windows, and only when no custom keys are set yet, so
 		// existing keys are never replaced.
-		if (App.Platform != DorneBex.Core.ApplicationPlatform.Windows
+		if (App.Platform != Mvvm.Core.ApplicationPlatform.Windows
 			|| CustomKeys?.Length > 0)
 		{
 			return;

@@ -10,6 +10,8 @@ using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core; using Galsanex.Services; using Galsanex.Ioc; using Mvvm.Core;
 using Galsanex.Storage.Model.MetaData;
+using GARRINIX;
+using EndianAwareBitConverter = GARRINIX.Devices.Ublox.EndianAwareBitConverter;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors
 {
@@ -84,7 +86,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
         /// </summary>
         private void InitializeNegateKey()
         {
-            if (App.Platform == DorneBex.Core.ApplicationPlatform.Ios)
+            if (App.Platform == Mvvm.Core.ApplicationPlatform.Ios)
             {
                 // make sure custom keys are loaded
                 if (CustomKeys?.Length > 0) return; // already setup
@@ -252,7 +254,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
                 {
                     DisplayValue = withheldkey.DisplayKey;
 
-                    if (withheldkey.DisplayKey == IxriVanHelpers.IxriVanTraits.MSF)
+                    if (withheldkey.DisplayKey == ReservedTraits.IxriVanTraits.MSF)
                     {
                         ParentArray?.NextCommand.Execute(null);
                     }
@@ -261,7 +263,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
                 {
                     DisplayValue = withheldkey.DisplayKey;
 
-                    if (withheldkey.DisplayKey == IxriVanHelpers.IxriVanTraits.MSF)
+                    if (withheldkey.DisplayKey == ReservedTraits.IxriVanTraits.MSF)
                     {
                         ParentArray?.NextCommand.Execute(null);
                     }
@@ -500,7 +502,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             {
                 Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Default => new NumberTraitDataEditor(parent, data),
                 Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Rating => new RatingTraitDataEditor(parent, data),
-                Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.NumberArray => new NumberArrayEditor(parent, data),
+                Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.List => new NumberArrayEditor(parent, data),
                 Galsanex.Storage.Model.TraitValueTypes.NumberValueTypes.Sequence => new SequenceNumberTraitDataEditor(parent, data),
                 _ => OnError()
             };

@@ -326,7 +326,7 @@ public class RelatedTableEditor(IRecordValueEditor parent, MutableLinkTraitData 
         await message.Show().ConfigureAwait(false);
     }
 
-    private async ValueTask OnEditRecordMessageAfterHidden(EditRecordMessage m)
+    private async Task OnEditRecordMessageAfterHidden(EditRecordMessage m)
     {
         if (m.SavedRecord == null)
         {

@@ -13,12 +13,31 @@ using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Model;
 using Galsanex.Properties;
+using System.Windows.Input;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors
 {
     public class RelationshipListEditor : TraitDataArrayEditor<MutableLinkTraitData, LinkTraitData, string>, ISearchViewModelParent
     {
         private readonly RelationshipMetaData _meta;
+        private RecordListOptions _options;
+
+        /// <summary>
+        /// The link options come from the record type trait, falling back to the trait's own.
+        /// </summary>
+        public RelationshipListEditor(IRecordValueEditor host, MutableLinkTraitData traitData) : base(host, traitData)
+        {
+            _meta = host.RecordTypeTrait?.GetRelationshipMetaData();
+        }
+
+        /// <summary>
+        /// What the list offers, set when the editor loads.
+        /// </summary>
+        public RecordListOptions Options
+        {
+            get => _options;
+            private set => SetProperty(ref _options, value);
+        }
 
         /// <summary>
         /// The trait's record type setting wins over the trait's own value when RecordTypeTrait is
@@ -75,7 +94,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             if (ValuesCount == 1 && ValuesSource.Items.First() is LinkTraitDataEditor first
                 && first.ViewDetailsCommand.CanExecute(null))
             {
-                return first.ViewDetailsCommand.ExecuteAsync(default);
+                return first.ViewDetailsCommand.ExecuteAsync();
             }
             else
             {
@@ -102,7 +121,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             }
             else
             {
-                Search = new SearchViewModel(this, App);
+                Search = new SearchViewModel(this, App, Storage, Logger);
                 Options |= RecordListOptions.CanSearch;
             }
 
@@ -302,14 +321,14 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
                             removed.SelectedRecord = null;
                         else
                             await base.TryRemove(toRemove);
-                    }, StringResources.Delete, important: true),
+                    }, StringResources.Delete, isDestructive: true),
                     NotificationAction.ForAction(async () =>
                     {
                         if (this.ValuesCount <= 1)
                             removed.SelectedRecord = null;
                         else
                             await base.TryRemove(toRemove);
-                    }, StringResources.Link_RemoveLink, important: true),
+                    }, StringResources.Link_RemoveLink, isDestructive: true),
                     NotificationAction.NoOp(StringResources.Cancel));
                 // Always false because removal happens later inside the chosen notification
                 // action, not in this call; the caller must not treat the item as already removed.

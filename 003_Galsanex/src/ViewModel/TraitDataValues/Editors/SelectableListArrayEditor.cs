@@ -187,6 +187,14 @@ public partial class SelectableListArrayEditor :
     #endregion
 
     /// <summary>
+    /// Names the field, the kind of its list and the project whose list data could not be found,
+    /// so the log says what is missing.
+    /// </summary>
+    private static string BuildTraitLoadFailureMessage(Trait trait, SelectListOptions? listOptions, IProjectStorage storage) =>
+        $"The list items of '{trait?.Name}' ({trait?.Id}, {(listOptions?.IsMultiSelect == true ? "multi-select" : "single-select")} list) " +
+        $"could not be loaded: the list data of project '{storage?.StorageInfo?.MasterTemplateName ?? storage?.StorageInfo?.Name}' was not found";
+
+    /// <summary>
     /// Replaces the selectable list with every list item from storage. Failures are logged and
     /// rethrown, so loading does not complete silently with an empty list.
     /// </summary>

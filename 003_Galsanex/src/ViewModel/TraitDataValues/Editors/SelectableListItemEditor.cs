@@ -171,7 +171,7 @@ public class SelectableListItemEditor : TraitDataArrayItemEditor<MutableStringTr
             else
             {
                 Logger.LogInformation($"Select list item for {TraitName} with value: {ListItem.Text} ({ListItem.Id}) did not exist previously");
-                await Storage.Insert(data);
+                await Storage.Insert(data.Data);
             }
         }
     }

@@ -156,7 +156,7 @@ public class StandaloneRecordTraitEditor : ViewModelBase, IRecordEditor
 
 	public async Task Load()
 	{
-		await ValueEditor.OnLoadAsync();
+		await ValueEditor.Load();
 	}
 
 	ILogger IRecordEditor.Logger => Logger;
@@ -166,11 +166,17 @@ public class StandaloneRecordTraitEditor : ViewModelBase, IRecordEditor
 	/// </summary>
 	public async Task Save()
 	{
-		// The saved record returned by storage is used below, not the local one.
-		var record = (await Storage.SaveRecord(Record, Data));
-
-		// update the data in the case that it might have been updated by history triggers
-		Data.TraitData.ReplaceWithActual(record);
+		// Only this field's value is written: updated when the record already had it, inserted
+		// otherwise.
+		var traitData = ValueEditor.TraitData.TraitData.ToImmutableObject();
+		if (IsEdit)
+		{
+			await Storage.Update(traitData, Data.Record);
+		}
+		else
+		{
+			await Storage.Insert(traitData, Data.Record);
+		}
 
 	}
 

@@ -65,7 +65,7 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
         ? StringValueTypes.Default
         : (StringValueTypes)Trait.ValueType.Value;
 
-    public override bool IsMultiline => ValueType == StringValueTypes.Multiline;
+    public override bool IsMultiline => ValueType == StringValueTypes.MultilineText;
 
     protected override void OnValueChanged(string? oldValue, string? newValue)
     {
@@ -215,13 +215,45 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
         return lastWord != null && int.TryParse(lastWord, out number);
     }
 
+    /// <summary>
+    /// True when the field's default value is an auto sequence.
+    /// </summary>
+    private bool IsAutoSequenced() => RecordTypeTrait.GetDefaultValueMetaData()?.AutoSequence == true;
+
+    /// <summary>
+    /// Fills the field of a new record with its first default value. For an auto-sequenced field
+    /// the stored sequence (null when none is stored yet), the value handed out and the stored
+    /// number are kept, so the commit can advance or move the sequence.
+    /// </summary>
+    private async Task InitializeWithDefaultValue()
+    {
+        if (RecordTypeTrait.GetDefaultValueMetaData() is not { } defaultValueMetaData)
+        {
+            return;
+        }
+
+        var defaultValues = await RecordTypeTrait.GetDefaultValues(defaultValueMetaData, Storage);
+        if (defaultValues.Count == 0)
+        {
+            return;
+        }
+
+        if (IsAutoSequenced())
+        {
+            var sequence = await RecordTypeTrait.GetSequenceNumber(Storage);
+            _sequencedValue = (sequence, defaultValues[0], sequence?.Value ?? 0);
+        }
+
+        Value = defaultValues[0];
+    }
+
     internal static bool SupportsRawEdit(StringValueTypes valueType)
     {
         switch (valueType)
         {
             case StringValueTypes.Default:
-            case StringValueTypes.AlphaNumeric:
-            case StringValueTypes.Multiline:
+            case StringValueTypes.List:
+            case StringValueTypes.MultilineText:
                 return true;
 
             default:
@@ -312,32 +344,32 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
     public static TraitDataEditor<MutableStringTraitData> Create(IRecordValueEditor parent, StringTraitData? traitData = null)
     {
         // Without existing data, a new value is built from the parent trait's definition.
-        var mutableTraitData = traitData != null ? new MutableStringTraitData(traitData) : new MutableStringTraitData(parent.Trait);
+        var mutableTraitData = traitData != null ? new MutableStringTraitData(traitData) : new MutableStringTraitData(parent.Trait, null);
         switch (mutableTraitData.StringType)
         {
             case null:
             case StringValueTypes.Default:
                 return new StringTraitDataEditor(parent, mutableTraitData);
 
-            case StringValueTypes.Multiline:
+            case StringValueTypes.MultilineText:
                 return new StringTraitDataEditor(parent, mutableTraitData);
 
             case StringValueTypes.PickList:
                 return new PickListTraitDataEditor(parent, mutableTraitData);
 
-            case StringValueTypes.AlphaNumeric:
+            case StringValueTypes.List:
                 return new StringTraitDataArrayEditor(parent, mutableTraitData);
 
-            case StringValueTypes.SelectableList:
+            case StringValueTypes.SelectList:
                 return new SelectableListArrayEditor(parent, mutableTraitData);
 
-            case StringValueTypes.MultiSelect:
+            case StringValueTypes.Checkboxes:
                 return new MultiSelectArrayEditor(parent, mutableTraitData);
 
             case StringValueTypes.NumericText:
                 return new StringTraitDataArrayEditor(parent, mutableTraitData)
                 {
-                    InputScope = InputScope.Number
+                    InputScope = Galsanex.Storage.Model.MetaData.InputScope.Number
                 };
 
             default:
@@ -361,7 +393,7 @@ public partial class StringTraitDataEditor : TraitDataArrayItemEditor<MutableStr
     protected internal override bool CommitToTraitData()
     {
         // Selectable lists set Value themselves, so DisplayValue is not copied over it.
-        if (ValueType != StringValueTypes.SelectableList)
+        if (ValueType != StringValueTypes.SelectList)
         {
             Value = DisplayValue;
         }

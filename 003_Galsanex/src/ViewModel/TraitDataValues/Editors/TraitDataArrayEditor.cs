@@ -14,7 +14,7 @@ using System.Text;
 
 namespace Galsanex.ViewModel.TraitDataValues.Editors
 {
-    public abstract class TraitDataArrayEditor<TMutable, TImmutable, TValue> : TraitDataEditor<TMutable>, ITraitDataArrayEditor<TMutable, TImmutable, TValue>
+    public abstract class TraitDataArrayEditor<TMutable, TImmutable, TValue> : TraitDataEditor<TMutable>, ITraitDataArrayEditor<TMutable, TImmutable, TValue>, CollectionTraitDataEditor
         where TImmutable : TraitData<TValue>
         where TMutable : MutableTraitData<TImmutable, TValue>
     {
@@ -169,7 +169,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             }
             return await base.OnAdvanceInput(inputKey);
         }
-        protected override bool OnBackSpace()
+        protected internal override bool OnBackSpace()
         {
             //Before we just delete the whole multiEditor, try deleting the last one first
             var last = ValuesSource.Items.LastOrDefault(f => f.IsFocused) ?? ValuesSource.Items.LastOrDefault();
@@ -371,6 +371,37 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
                 await lastOne.OnSelected();
             }
             await base.OnSelected();
+        }
+
+        public IReadOnlyList<object?> ArrayValues => ValuesSource.Items.Select(i => (object?)i.Value).ToList();
+
+        public CustomKey? LastCustomKeyTapped { get; set; }
+
+        public void SetCustomKeyTapped(CustomKey customKey) => LastCustomKeyTapped = customKey;
+
+        /// <summary>
+        /// Applies the pending custom key to the last empty entry, adding an entry after the last
+        /// one when none is empty; without a pending key nothing changes.
+        /// </summary>
+        public async Task Execute(object? parameter)
+        {
+            if (LastCustomKeyTapped is not { } customKey)
+            {
+                return;
+            }
+
+            var target = ValuesSource.Items.LastOrDefault(i => i.IsNullOrEmpty(i.Value))
+                ?? await Add(ValuesSource.Items.LastOrDefault());
+            target.HandleCustomKey(customKey);
+        }
+
+        public async Task SetValues(IEnumerable<object?> values)
+        {
+            ValuesSource.Clear();
+            foreach (var value in values)
+            {
+                await Add(value: value is TValue typed ? typed : default);
+            }
         }
     }
 }

@@ -10,6 +10,9 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Input;
 using DorneBex.Mvvm.ViewModel;
+using Galsanex.Properties;
+using Mvvm.Core.Notification;
+using Galsanex.Storage.Model.Logic;
 namespace Galsanex.ViewModel.TraitDataValues.Editors;
 
 /// <summary>
@@ -156,7 +159,7 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
                 // and returns null.
                 ToastNotification.ShowWarning(
                         string.Format(StringResources.TraitData_UnsupportedFieldFormat, trait.Name))
-                    .SafeFireAndForget();
+                    .SafeFireAndForget(parent.Logger);
                 return null;
         }
     }
@@ -227,6 +230,12 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
     ///     Indicates if this is a completion task which has not been completed
     /// </summary>
     public virtual bool IsUncompletedTask => IsCompletionTask && !ExistsInDatabase;
+
+    /// <summary>
+    ///     Indicates if this field completes its task form once it has a value (a link whose
+    ///     relationship settings say so)
+    /// </summary>
+    public bool IsCompletionTask => RecordTypeTrait?.GetRelationshipMetaData()?.CompletesTask == true;
 
     /// <summary>
     ///     Retrieves the currently set DisplayValue without custom handling
@@ -822,7 +831,7 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
     /// <summary>
     ///     Invoked when the back space key is pressed. Remove a character from the back of the value
     /// </summary>
-    protected virtual bool OnBackSpace()
+    protected internal virtual bool OnBackSpace()
     {
         return OnBackSpace(this);
     }
@@ -1132,10 +1141,10 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
 
         // Short-circuit: under AND, a false base result is final, so the nested filters are never
         // evaluated.
-        if (filter.NestedLogic == LogicOperator.AND && eval == false) return false;
+        if (filter.NestedLogic == LogicOperator.And && eval == false) return false;
 
         // Under OR, a true base result is final without evaluating the nested filters.
-        if (filter.NestedLogic == LogicOperator.OR && eval == true) return true;
+        if (filter.NestedLogic == LogicOperator.Or && eval == true) return true;
 
         foreach (var nested in filter.NestedFilters)
         {
@@ -1147,11 +1156,11 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
             // is set explicitly.
             switch (filter.NestedLogic ?? filter.ChainLogic)
             {
-                case LogicOperator.OR:
+                case LogicOperator.Or:
                     if (nestedTest == true) return true;
 
                     break;
-                case LogicOperator.AND:
+                case LogicOperator.And:
                     if (nestedTest == false) return false;
 
                     break;

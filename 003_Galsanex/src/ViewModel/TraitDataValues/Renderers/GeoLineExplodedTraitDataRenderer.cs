@@ -47,7 +47,7 @@ public class GeoLineExplodedTraitDataRenderer : GeoLineTraitDataRenderer
             case GeoLineExplodedIndexes.Distance:
                 var distanceUnit = AppSettings.UnitPreference.UnitPreferenceDistance;
                 var distance = GeometryMeasurements.GetLength(Line);
-                return distance.GetDistanceValue(distanceUnit, AppSettings.UnitSystem);
+                return distance?.GetDistanceValue(distanceUnit, AppSettings.UnitSystem);
             case GeoLineExplodedIndexes.WKT:
                 return GetWkt();
             default:
@@ -61,14 +61,14 @@ public class GeoLineExplodedTraitDataRenderer : GeoLineTraitDataRenderer
     {
         // Only X and Y are copied, so the WKT text is always two-dimensional and any Z value is
         // dropped.
-        return Line?.ToGeometry(p => new Coordinate(p.X, p.Y))?.AsText();
+        return Line is null ? null : Galsanex.Data.GeometryMeasurements.ToGeometry(Line, p => new Coordinate(p.X, p.Y))?.AsText();
     }
 
     private string? GetExplodedTraitValue()
     {
-        // Only geospatial traits with an array value type can be split into parts; anything else
-        // throws before the line is read.
-        bool isTypedArray = Trait is { DataType: DorneBex.DataSync.Model.DataType.Geospatial, ValueType: (int)DorneBex.DataSync.Model.ValueType.Array };
+        // Only geospatial line traits can be split into parts; anything else throws before the
+        // line is read.
+        bool isTypedArray = Trait is { DataType: DataType.GeoSpatial, ValueType: (int)Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Line };
         if (!isTypedArray)
         {
             throw new NotSupportedException("Cannot get trait value for " + (TraitData.DisplayText ?? TraitData.Id) + " with exploded index " + _explodedIndex);
@@ -82,7 +82,7 @@ public class GeoLineExplodedTraitDataRenderer : GeoLineTraitDataRenderer
             case GeoLineExplodedIndexes.Distance:
                 var distanceUnit = AppSettings.UnitPreference.UnitPreferenceDistance;
                 var distance = GeometryMeasurements.GetLength(Line);
-                return distance.GetFormattedDistanceValue(distanceUnit, AppSettings.UnitSystem);
+                return distance?.GetFormattedDistanceValue(distanceUnit, AppSettings.UnitSystem);
             case GeoLineExplodedIndexes.WKT:
                 return GetWkt();
             default:

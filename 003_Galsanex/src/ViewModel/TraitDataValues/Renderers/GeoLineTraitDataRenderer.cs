@@ -70,7 +70,7 @@ public class GeoLineTraitDataRenderer : GeoSpatialTraitDataRenderer
     {
         get
         {
-            var displayValue = GeometryMeasurements.GetDisplayValue(Line, GeometryDisplayOptions.ShowCoordinateSystem | GeometryDisplayOptions.ShowGeoid | GeometryDisplayOptions.ShowAccuracy | GeometryDisplayOptions.ShowMemo | GeometryDisplayOptions.ShowCoordinates | GeometryDisplayOptions.ShowAttributes | GeometryDisplayOptions.ShowPresentationAttributes);
+            var displayValue = GeometryMeasurements.GetDisplayValue(Line, GeometryDisplayOptions.Default);
             // Falls back to the base display text when the geometry yields nothing or only
             // whitespace, including a null line.
             return string.IsNullOrWhiteSpace(displayValue) ? base.DisplayValue : displayValue;

@@ -94,6 +94,11 @@ public partial class GeoPointExplodedTraitDataRenderer(RecordData<GeoSpatialTrai
     }
 
     /// <summary>
+    /// The raw value as text in the current culture; no value gives an empty text.
+    /// </summary>
+    private string GetExplodedTraitValue() => Convert.ToString(GetRawValue(), System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty;
+
+    /// <summary>
     /// Returns null when the position is not a Point2D or no measurements object exists, which
     /// makes callers use the raw latitude and longitude.
     /// </summary>
@@ -112,8 +117,8 @@ public partial class GeoPointExplodedTraitDataRenderer(RecordData<GeoSpatialTrai
             var zone = SpatialReferenceServices.GetUtmZone(position);
             data.SpatialServices.UpdateTargetSrid(ProjNet.CoordinateSystems.ProjectedCoordinateSystem.WGS84_UTM(zone.Item1, (position.Y >= 0)));
         }
-        // Only x and y are kept; the other four transformed components are discarded.
-        var (x, y, _, _, _, _) = Galsanex.Data.GeometryMeasurements.TransformCoordinateToAppUnits(position, data.SpatialServices, AppSettings);
+        // Only x and y are kept; the other three transformed components are discarded.
+        var (x, y, _, _, _) = Galsanex.Data.GeometryMeasurements.TransformCoordinateToAppUnits(position, data.SpatialServices, AppSettings);
         return (x, y);
     }
 }

@@ -25,7 +25,7 @@ public partial class GeoPointTraitDataRenderer(RecordData<GeoSpatialTraitData> r
         {
             // Easting/northing, latitude, longitude and altitude are requested together. Which
             // parts actually appear is decided by GetDisplayValue.
-            var display = GeometryMeasurements.GetDisplayValue(Position, GeometryDisplayOptions.EastingNorthing | GeometryDisplayOptions.Latitude | GeometryDisplayOptions.Longitude | GeometryDisplayOptions.Altitude);
+            var display = GeometryMeasurements.GetDisplayValue(Position, GeometryDisplayOptions.IncludeAxis1 | GeometryDisplayOptions.IncludeAxis2 | GeometryDisplayOptions.IncludeElevation);
             // Fallback order: formatted display, then the position's own text, then the base
             // renderer's value.
             return !string.IsNullOrWhiteSpace(display) ? display : Position?.ToString() ?? base.DisplayValue;
@@ -50,18 +50,37 @@ public partial class GeoPointTraitDataRenderer(RecordData<GeoSpatialTraitData> r
         // there. If no mutable record is loaded, an error toast is shown instead.
         message.AfterHidden(async m =>
         {
-            StandaloneRecordTraitEditor? editor = null;
-            if (await editor.LoadAsync(RecordData.Record) is DorneBex.DataSync.Model.Mutable.MutableRecord record)
+            using StandaloneRecordTraitEditor editor = await StandaloneRecordTraitEditor.Create(RecordData, Storage);
+            if (editor.TraitDataEditor is GeoPointTraitDataEditor pointEditor && m.ResultCoordinate is { } coordinate)
             {
-                await RecordDataColumnHeader.UpdateRecordAsync(record, Trait!, m.Value, toast: true);
+                pointEditor.Geometry = coordinate;
+                await editor.SoftSave();
             }
             else
             {
-                await new ToastNotification("Error", "Failed to update record with coordinate data").Show();
+                await new ToastNotification("Failed to update record with coordinate data", "Error", NotificationSeverity.Error).Show();
             }
         });
         return message.Show();
     }
 
     public override IGeometry? Geometry => Position;
+
+    /// <summary>
+    /// The point at Index as a GNSS position, parsed again only when the trait data's UpdatedAt
+    /// changes. A point that is not a GNSS position is wrapped, taking Y as latitude and X as
+    /// longitude.
+    /// </summary>
+    public GnssPosition? Position
+    {
+        get
+        {
+            if (_cachedPoint.Item1 == null || _cachedPoint.Item2 != TraitData.UpdatedAt)
+            {
+                var point = TraitData.DeserializePoint(Index);
+                _cachedPoint = (point as GnssPosition ?? (point == null ? null! : new GnssPosition(point.Y, point.X, (point as Point3D)?.Z ?? double.NaN)), TraitData.UpdatedAt);
+            }
+            return _cachedPoint.Item1;
+        }
+    }
 }

@@ -41,9 +41,9 @@ public class GeoPolygonExplodedTraitDataRenderer(
         return _explodedIndex switch
         {
             GeoPolygonExplodedIndexes.Perimeter => 
-                GeometryMeasurements.GetLength(Polygon).GetDistanceValue(AppSettings.UnitPreference.UnitPreferenceDistance, AppSettings.UnitSystem),
+                GeometryMeasurements.GetLength(Polygon)?.GetDistanceValue(AppSettings.UnitPreference.UnitPreferenceDistance, AppSettings.UnitSystem),
             GeoPolygonExplodedIndexes.Area => 
-                GeometryMeasurements.GetArea(Polygon).GetAreaValue(AppSettings.UnitPreference.UnitPreferenceArea, AppSettings.UnitSystem),
+                GeometryMeasurements.GetArea(Polygon)?.GetAreaValue(AppSettings.UnitPreference.UnitPreferenceArea, AppSettings.UnitSystem),
             GeoPolygonExplodedIndexes.WKT => 
                 GetWkt(),
             _ => throw new ArgumentOutOfRangeException(nameof(_explodedIndex), _explodedIndex, null)
@@ -65,9 +65,9 @@ public class GeoPolygonExplodedTraitDataRenderer(
 
     private string GetExplodedTraitValue()
     {
-        // Only TextPlus traits with a well-known-type value are supported; anything else throws
-        // instead of returning text.
-        if (Trait?.DataType != DataType.String || Trait.ValueType != (int)ValueType.WellKnownType)
+        // Only geospatial polygon traits are supported; anything else throws instead of returning
+        // text.
+        if (Trait?.DataType != DataType.GeoSpatial || Trait.ValueType != (int)Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Polygon)
         {
             throw new NotSupportedException($"Cannot get trait value for {TraitData.DisplayText ?? TraitData.Id} with exploded index {_explodedIndex}");
         }

@@ -3,6 +3,7 @@ using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Stor
 using Galsanex.Storage.Model.TraitData; using Galsanex.Storage.Model;
 using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using GARRINIX.Geometry;
+using DorneBex.Gis.Geometry;
 using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 using Galsanex.Model;
@@ -38,10 +39,10 @@ public class GeoPolygonTraitDataRenderer(RecordData<GeoSpatialTraitData> recordD
     {
         get
         {
-            var display = GeometryMeasurements.GetDisplayValue(Polygon, GeometryDisplayOptions.EastingNorthing | GeometryDisplayOptions.Latitude | GeometryDisplayOptions.Longitude | GeometryDisplayOptions.Altitude);
+            var display = GeometryMeasurements.GetDisplayValue(Polygon, GeometryDisplayOptions.IncludeAxis1 | GeometryDisplayOptions.IncludeAxis2 | GeometryDisplayOptions.IncludeElevation);
             // Falls back to the polygon's own summary for the app settings, then to the base
             // renderer's value.
-            return !string.IsNullOrWhiteSpace(display) ? display : Polygon.GetPolygonDisplayValue(AppSettings) ?? base.DisplayValue;
+            return !string.IsNullOrWhiteSpace(display) ? display : Polygon?.GetPolygonDisplayValue(AppSettings, GeometryMeasurements) ?? base.DisplayValue;
         }
     }
 

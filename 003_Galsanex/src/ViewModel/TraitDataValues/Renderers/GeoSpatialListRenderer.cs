@@ -41,16 +41,16 @@ public class GeoSpatialListRenderer : TraitDataArrayRenderer<GeoSpatialTraitData
       ILogger logger)
    {
       var geoType = value.GetGeospatialType();
-      // Point and DecimalDegree share the point renderer; any other type throws, so one unknown
+      // Point and Default share the point renderer; any other type throws, so one unknown
       // value fails the whole list's construction.
       switch (geoType)
       {
          case GeoSpatialValueTypes.Point:
-         case GeoSpatialValueTypes.DecimalDegree:
+         case GeoSpatialValueTypes.Default:
             return new GeoPointTraitDataRenderer(recordData, storage, logger, index);
          case GeoSpatialValueTypes.Line:
             return new GeoLineTraitDataRenderer(recordData, storage, logger, index);
-         case GeoSpatialValueTypes.Area:
+         case GeoSpatialValueTypes.Polygon:
             return new GeoPolygonTraitDataRenderer(recordData, storage, logger, index);
       }
       throw new ArgumentOutOfRangeException();

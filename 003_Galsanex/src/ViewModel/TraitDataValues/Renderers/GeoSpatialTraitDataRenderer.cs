@@ -31,6 +31,23 @@ public abstract class GeoSpatialTraitDataRenderer : TraitDataItemRenderer<GeoSpa
       : base(recordData, storage, logger, index)
    { }
 
+   /// <summary>
+   /// Chooses the renderer by the geometry kind of the data: the point, line or polygon renderer
+   /// for a single shape, and the list renderer for a multi-geometry or a kind that cannot be
+   /// told. Without a logger the storage logger is used.
+   /// </summary>
+   public static TraitDataRenderer Create(RecordData<GeoSpatialTraitData> recordData, IProjectStorage storage, ILogger? logger = null)
+   {
+      logger ??= storage.Logger;
+      return recordData.TraitData.GetGeospatialType() switch
+      {
+         Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Point => new GeoPointTraitDataRenderer(recordData, storage, logger),
+         Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Line => new GeoLineTraitDataRenderer(recordData, storage, logger),
+         Galsanex.Storage.Model.TraitValueTypes.GeoSpatialValueTypes.Polygon => new GeoPolygonTraitDataRenderer(recordData, storage, logger),
+         _ => new GeoSpatialListRenderer(recordData, storage, logger)
+      };
+   }
+
    public abstract IGeometry? Geometry { get; }
 
    public IGeometryMeasurements GeometryMeasurements => _geometryMeasurements ?? (_geometryMeasurements = App.Ioc.Get<IGeometryMeasurements>());
@@ -97,7 +114,7 @@ public abstract class GeoSpatialTraitDataRenderer : TraitDataItemRenderer<GeoSpa
       {
          Color = Record?.Color ?? RecordTypeTrait?.RecordType?.Color ?? TraitIconColor,
          Icon = Record?.GetIcon() ?? TraitIcon,
-         LineStyle = Record?.Style?.GetLineStyle() ?? default,
+         LineStyle = Record?.Style?.StrokeStyle ?? default,
       };
    }
 

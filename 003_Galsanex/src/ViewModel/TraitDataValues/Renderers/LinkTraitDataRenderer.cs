@@ -139,9 +139,9 @@ public class LinkTraitDataRenderer : TraitDataItemRenderer<LinkTraitData, string
       switch (linkType)
       {
          case null:
-         case LinkValueTypes.Reference:
+         case LinkValueTypes.Default:
             return new LinkTraitDataRenderer(recordData, storage, logger);
-         case LinkValueTypes.RelationshipList:
+         case LinkValueTypes.List:
             return new RelationshipListRenderer(recordData, storage, logger);
          case LinkValueTypes.Subsection:
             return new SubsectionTraitDataRenderer(recordData, storage, logger);

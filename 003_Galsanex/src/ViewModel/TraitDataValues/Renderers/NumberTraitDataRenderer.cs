@@ -25,21 +25,20 @@ public class NumberTraitDataRenderer : TraitDataRenderer<NumberTraitData>
    /// </summary>
    public NumericTraitMetaData? NumericMetaData => _numberMetaData ?? (_numberMetaData = RecordTypeTrait?.MetaData?.NumericMetaData ?? Trait.MetaData?.NumericMetaData);
 
-   public override string DisplayValue => TraitData.GetDisplayText(CultureInfo.CurrentCulture);
+   public override string? DisplayValue => TraitData.Values.Length > 0 ? TraitData.Value.ToString(CultureInfo.CurrentCulture) : base.DisplayValue;
 
    public static TraitDataRenderer Create(RecordData<NumberTraitData> recordData, IProjectStorage storage, ILogger logger)
    {
-      // Every single-value numeric type shares this renderer; only IntegerList gets the list
+      // Every single-value numeric type shares this renderer; only List gets the list
       // renderer.
       switch (recordData.TraitData.ValueType)
       {
-         case NumberValueTypes.Integer:
-         case NumberValueTypes.LongNumber:
-         case NumberValueTypes.Decimal:
-         case NumberValueTypes.DecimalSigFig:
-         case NumberValueTypes.Currency:
+         case NumberValueTypes.Default:
+         case NumberValueTypes.Rating:
+         case NumberValueTypes.Slider:
+         case NumberValueTypes.Sequence:
             return new NumberTraitDataRenderer(recordData, storage, logger);
-         case NumberValueTypes.IntegerList:
+         case NumberValueTypes.List:
             return new NumberListTraitDataRenderer(recordData, storage, logger);
       }
 

@@ -1,6 +1,7 @@
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
 using Galsanex.Model;
 using Microsoft.Extensions.Logging;
+using System.Windows.Input;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 

@@ -24,37 +24,30 @@ public class StringTraitDataRenderer : TraitDataRenderer<StringTraitData>
 	{
 		switch (recordData.TraitData.ValueType)
 		{
-			case StringValueTypes.Undefined:
-			case StringValueTypes.Inherit:
+			case StringValueTypes.Default:
+			case StringValueTypes.Url:
 				// Plain single values render as one string.
 				return new StringTraitDataRenderer(recordData, storage, logger);
 
 			//list values
-			case StringValueTypes.Regex:
-			case StringValueTypes.AutoNumbering:
-			case StringValueTypes.FieldSync3Source:
-			case StringValueTypes.FieldSync3Destination:
-			case StringValueTypes.MultiSelect:
+			case StringValueTypes.List:
+			case StringValueTypes.PickList:
+			case StringValueTypes.ImageAssetList:
+			case StringValueTypes.Checkboxes:
+			case StringValueTypes.NumericText:
 				// These types may hold several values, so each is rendered as a list entry.
 				return new StringListTraitDataRenderer(recordData, storage, logger);
 
 			//string values
-			case StringValueTypes.Memo:
+			case StringValueTypes.MultilineText:
+			case StringValueTypes.RichText:
+			case StringValueTypes.ReadonlyText:
 				return new StringTraitDataRenderer(recordData, storage, logger);
 
 
 			//select lists
 			case StringValueTypes.SelectList:
 				return new SelectListRenderer(recordData, storage, logger);
-
-			//link traits
-			case StringValueTypes.RecordLink:
-			case StringValueTypes.RelatedRecordType:
-				return new StringListTraitDataRenderer(recordData, storage, logger);
-
-			case StringValueTypes.Session:
-			case StringValueTypes.MagicValue:
-				return new StringListTraitDataRenderer(recordData, storage, logger);
 
 			default:
 				// Unknown types are logged and still shown as plain text rather than failing.
@@ -63,7 +56,7 @@ public class StringTraitDataRenderer : TraitDataRenderer<StringTraitData>
 		}
 	}
 
-	public override string DisplayValue => TraitData.GetDisplayText();
+	public override string DisplayValue => TraitData.DisplayText;
 
 	/// <summary>
 	/// Returns the stored value rather than its display text.

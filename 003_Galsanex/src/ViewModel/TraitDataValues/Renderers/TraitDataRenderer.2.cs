@@ -11,6 +11,7 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using AsyncAwaitBestPractices;
 using Galsanex.Model;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.ViewModel.TraitDataValues.Renderers;
 /// <summary>
@@ -317,7 +318,8 @@ public abstract partial class TraitDataRenderer : ViewModelBase, ITraitDataRende
         // Subscribers to PreviewViewDetails run first and can set Handled to stop the default
         // editor from opening. Handlers are held weakly, so a subscriber does not keep this
         // renderer's listener alive.
-        await _previewSelectEventManager.InvokeAsync(this, nameof(PreviewViewDetails), args).ConfigureAwait(false);
+        EventHandler<HandledAsyncEventArgs> raisePreview = (sender, e) => _previewSelectEventManager.RaiseEvent(sender, e, nameof(PreviewViewDetails));
+        await raisePreview.InvokeAsync(this, args).ConfigureAwait(false);
 
         // Check if handled
         if (args.Handled)

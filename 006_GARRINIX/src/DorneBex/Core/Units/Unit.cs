@@ -61,6 +61,8 @@ namespace DorneBex.Core.Units
 
         public string ToShortString() => ShortDisplay;
 
+        public string ToLongString() => LongDisplay;
+
         public override string ToString() => Name;
 
         private static UnitConverter[] To(Unit unit, double factor) => new[] { new UnitConverter(unit, factor) };

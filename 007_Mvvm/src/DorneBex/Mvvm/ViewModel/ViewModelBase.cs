@@ -31,9 +31,23 @@ namespace DorneBex.Mvvm.ViewModel
         }
 
         /// <summary>
+        /// The log is made by the factory under the name of the concrete view model type.
+        /// </summary>
+        protected ViewModelBase(ILoggerFactory loggerFactory)
+        {
+            Logger = loggerFactory?.CreateLogger(GetType()) ?? NullLogger.Instance;
+        }
+
+        /// <summary>
         /// The log of this view model; a logger that drops everything until one is given.
         /// </summary>
         public ILogger Logger { get; set; } = NullLogger.Instance;
+
+        /// <summary>
+        /// Replaces the log of this view model, e.g. with the log of the screen that hosts it; null
+        /// gives the logger that drops everything.
+        /// </summary>
+        protected void OverrideLogger(ILogger logger) => Logger = logger ?? NullLogger.Instance;
 
         /// <summary>
         /// Raises PropertyChanged for the given property (the calling member when omitted).

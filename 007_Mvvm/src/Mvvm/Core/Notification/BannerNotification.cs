@@ -12,6 +12,16 @@ namespace Mvvm.Core.Notification
 
         public NotificationAction Action2 { get; }
 
+        /// <summary>
+        /// A third action, for banners offering more than two choices.
+        /// </summary>
+        public NotificationAction Action3 { get; private set; }
+
+        /// <summary>
+        /// A temporary banner is closed again by its owner after a short while.
+        /// </summary>
+        public bool IsTemporary { get; private set; }
+
         public BannerNotification(
             string message,
             NotificationSeverity severity,
@@ -57,6 +67,25 @@ namespace Mvvm.Core.Notification
             NotificationAction action,
             NotificationAction action2 = null,
             NotificationPriority priority = NotificationPriority.Normal) => Show(message, NotificationSeverity.Success, action, action2, priority);
+
+        public static async Task<BannerNotification> ShowSuccess(
+            string message,
+            NotificationAction action,
+            NotificationAction action2,
+            NotificationAction action3,
+            NotificationPriority priority = NotificationPriority.Normal,
+            bool isTemporary = false)
+        {
+            var notification = new BannerNotification(message, NotificationSeverity.Success, action, action2, priority)
+            {
+                Action3 = action3,
+                IsTemporary = isTemporary
+            };
+            if (action3 != null)
+                action3.Notification = notification;
+            await notification.Show();
+            return notification;
+        }
 
         public static Task<BannerNotification> ShowWarning(
             string message,

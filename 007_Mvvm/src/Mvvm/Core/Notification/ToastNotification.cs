@@ -11,8 +11,8 @@ namespace Mvvm.Core.Notification
         /// </summary>
         public ToastNotification(
             string message,
-            string caption,
-            NotificationSeverity severity,
+            string caption = null,
+            NotificationSeverity severity = NotificationSeverity.Normal,
             NotificationAction action = null,
             TimeSpan? timeout = null,
             NotificationPriority priority = NotificationPriority.Normal)

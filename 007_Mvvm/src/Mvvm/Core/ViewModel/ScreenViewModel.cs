@@ -21,6 +21,10 @@ namespace Mvvm.Core.ViewModel
         {
         }
 
+        protected ScreenViewModel(Microsoft.Extensions.Logging.ILoggerFactory loggerFactory) : base(loggerFactory)
+        {
+        }
+
         /// <inheritdoc />
         public T Message
         {

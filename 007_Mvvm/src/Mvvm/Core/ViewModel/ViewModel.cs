@@ -33,6 +33,10 @@ namespace Mvvm.Core.ViewModel
         {
         }
 
+        protected ViewModel(Microsoft.Extensions.Logging.ILoggerFactory loggerFactory) : base(loggerFactory)
+        {
+        }
+
         public void Dispose()
         {
             // The first caller wins; a second Dispose returns at once, so Dispose(true) runs at

@@ -14,7 +14,7 @@ namespace System.Windows.Input
     public static class CommandExtensions
     {
         /// <summary>
-        /// AsyncCommand and IAsyncCommand return their own task. Any other ICommand runs
+        /// AsyncCommand, IAsyncCommand and IAsyncRelayCommand return their own task. Any other ICommand runs
         /// synchronously via Execute(null), so its exceptions surface from this call rather than
         /// from the task.
         /// </summary>
@@ -29,6 +29,8 @@ namespace System.Windows.Input
                     return asyncCommmand.ExecuteAsync();
                 case IAsyncCommand asyncCommmand:
                     return asyncCommmand.ExecuteAsync();
+                case CommunityToolkit.Mvvm.Input.IAsyncRelayCommand asyncRelayCommand:
+                    return asyncRelayCommand.ExecuteAsync(null);
                 default:
                     command.Execute(null);
                     return Task.CompletedTask;

@@ -81,7 +81,7 @@ public sealed class GalsanexViewRegisterer : IViewRegisterer
 	// Keyed by an interface rather than a concrete class, so any implementation of
 	// IProgressViewModel resolves to ProgressView only if the factory looks up by interface as
 	// well as by exact type.
-	factory.Register<DorneBex.Mvvm.ViewModel.IProgressViewModel, Galsanex.Wpf.Views.ProgressView>(() => new Galsanex.Wpf.Views.ProgressView());
+	factory.Register<global::Mvvm.Core.ViewModel.IProgressViewModel, Galsanex.Wpf.Views.ProgressView>(() => new Galsanex.Wpf.Views.ProgressView());
 	factory.Register<Galsanex.ViewModel.ProjectFolderPickerViewModel, Galsanex.Wpf.Views.ProjectFolderPickerView>(() => new Galsanex.Wpf.Views.ProjectFolderPickerView());
 	factory.Register<Galsanex.ViewModel.ProjectHierarchyItemDetailsViewModel, Galsanex.Wpf.Views.ProjectHierarchyItemDetailsView>(() => new Galsanex.Wpf.Views.ProjectHierarchyItemDetailsView());
 	factory.Register<Galsanex.ViewModel.RecordDetailsScreenViewModel, Galsanex.Wpf.Views.RecordDetailsScreenView>(() => new Galsanex.Wpf.Views.RecordDetailsScreenView());
@@ -110,7 +110,7 @@ public sealed class GalsanexViewRegisterer : IViewRegisterer
 	factory.Register<Galsanex.ViewModel.UserAccountMenuViewModel, Galsanex.Wpf.Views.UserAccountMenuView>(() => new Galsanex.Wpf.Views.UserAccountMenuView());
 	// UserNotificationViewModel comes from the shared Mvvm library, not from the application's own
 	// logic namespace, yet its view is still supplied here.
-	factory.Register<DorneBex.Mvvm.ViewModel.UserNotificationViewModel, Galsanex.Wpf.Views.UserNotificationView>(() => new Galsanex.Wpf.Views.UserNotificationView());
+	factory.Register<global::Mvvm.Core.ViewModel.UserNotificationViewModel, Galsanex.Wpf.Views.UserNotificationView>(() => new Galsanex.Wpf.Views.UserNotificationView());
 	factory.Register<Galsanex.ViewModel.Workspaces.WorkspaceHostDialogViewModel, Galsanex.Wpf.Views.WorkspaceHostDialogView>(() => new Galsanex.Wpf.Views.WorkspaceHostDialogView());
 	factory.Register<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel, Galsanex.Wpf.Views.WorkspaceHostView>(() => new Galsanex.Wpf.Views.WorkspaceHostView());	}
 }

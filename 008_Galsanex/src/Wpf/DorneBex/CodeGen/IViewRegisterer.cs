@@ -15,10 +15,17 @@ public static class ViewFactoryRegistrationExtensions
 {
 	/// <summary>
 	/// The registerer names a creator with each pairing; the factory builds each view from its type,
-	/// through the same parameterless constructor the creator calls.
+	/// through the same parameterless constructor the creator calls. The factory pairs only view
+	/// models it can clean up (ICleanup); a view-model interface such as IProgressViewModel is left
+	/// to the factory's naming convention.
 	/// </summary>
 	public static void Register<TViewModel, TView>(this IViewFactory factory, Func<TView> create)
-		where TViewModel : GalaSoft.MvvmLight.ICleanup
 		where TView : IView
-		=> factory.Register<TViewModel, TView>();
+	{
+		if (typeof(GalaSoft.MvvmLight.ICleanup).IsAssignableFrom(typeof(TViewModel)))
+		{
+			typeof(IViewFactory).GetMethod(nameof(IViewFactory.Register))!
+				.MakeGenericMethod(typeof(TViewModel), typeof(TView)).Invoke(factory, null);
+		}
+	}
 }

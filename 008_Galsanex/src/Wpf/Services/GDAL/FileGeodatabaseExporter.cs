@@ -1,9 +1,7 @@
 using DorneBex.Core.IO;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using DorneBex.DataSync.Model; using Galsanex.Storage.Model; using Galsanex.Storage.Model.TraitData;
-using DorneBex.DataSync.Model.Attachments;
 using Galsanex.Storage.Model.MetaData;
-using DorneBex.DataSync.Model.TraitData;
 using Galsanex.Storage.Model.TraitValueTypes;
 using DorneBex.Gis;
 using GARRINIX.CoordinateSystems;
@@ -503,7 +501,7 @@ public class FileGeodatabaseExporter : DataExporter, IFileGeodatabaseExportServi
 
             // The composite, one-to-many relationship uses GlobalID on the parent and REL_GLOBALID
             // on the attachment table.
-            relationship.SetType(RelationshipType.GRT_COMPOSITE);
+            relationship.SetType(OSGeo.GDAL.RelationshipType.GRT_COMPOSITE);
             relationship.SetLeftTableFields([GlobalIdFieldName]);
             relationship.SetRightTableFields([RelGlobalIdFieldName]);
             relationship.SetRelatedTableType("media");
@@ -543,7 +541,7 @@ public class FileGeodatabaseExporter : DataExporter, IFileGeodatabaseExportServi
 
         // The record name field is added only for tables with no summary column, so summary layers
         // have no Name field.
-        if (headers.All(h => h.Type != RecordColumnHeaderType.Summary))
+        if (headers.All(h => h.Type != RecordColumnHeaderType.RecordName))
         {
             using var recordFieldDefn = new FieldDefn(SanitizeIdentifier("Name", usedFieldNames), FieldType.OFTString);
             nameFieldName = CreateFieldAndGetActualName(layer, recordFieldDefn);
@@ -896,7 +894,7 @@ public class FileGeodatabaseExporter : DataExporter, IFileGeodatabaseExportServi
 
         // An exploded part of a geometry column takes the data type of that part, through its
         // exploded index, rather than being treated as text.
-        if (header.Type == RecordColumnHeaderType.Attachment && dataType == Galsanex.Storage.Model.DataType.GdbGeometry)
+        if (header.Type == RecordColumnHeaderType.ExplodedTrait && dataType == Galsanex.Storage.Model.DataType.GeoSpatial)
         {
             if (header.ExplodedIndex is { } index)
             {
@@ -906,16 +904,16 @@ public class FileGeodatabaseExporter : DataExporter, IFileGeodatabaseExportServi
 
         return dataType switch
         {
-            Galsanex.Storage.Model.DataType.WholeNumber => (FieldType.OFTInteger64, FieldSubType.OFSTNone),
+            Galsanex.Storage.Model.DataType.Number => (FieldType.OFTInteger64, FieldSubType.OFSTNone),
             Galsanex.Storage.Model.DataType.Decimal => (FieldType.OFTReal, FieldSubType.OFSTNone),
-            Galsanex.Storage.Model.DataType.Boolean => (FieldType.OFTInteger, FieldSubType.OFSTBoolean),
+            Galsanex.Storage.Model.DataType.Bool => (FieldType.OFTInteger, FieldSubType.OFSTBoolean),
             Galsanex.Storage.Model.DataType.DateTime => (FieldType.OFTDateTime, FieldSubType.OFSTNone),
             _ => (FieldType.OFTString, FieldSubType.OFSTNone)
         };
     }
 
     private static bool IsNonExplodedGeospatialTrait(RecordDataColumnHeader header) =>
-        header.Trait?.DataType == Galsanex.Storage.Model.DataType.GdbGeometry && header.Type != RecordColumnHeaderType.Attachment;
+        header.Trait?.DataType == Galsanex.Storage.Model.DataType.GeoSpatial && header.Type != RecordColumnHeaderType.ExplodedTrait;
 
     private static string? GetColumnName(RecordDataColumnHeader header) =>
         header.Trait?.MetaData?.ExportName ?? header.Text ?? header.Key?.Name;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using OSGeo.GDAL;
+using OSGeo.OGR;
 
 namespace Galsanex.Wpf.Services.GDAL;
 
@@ -43,5 +44,14 @@ public static class MyGdalConfiguration
         Gdal.SetConfigOption("GDAL_DRIVER_PATH", Path.Combine(nativePath, "plugins"));
         Gdal.SetConfigOption("PROJ_LIB", Path.Combine(gdalRoot, "share"));
         _usable = true;
+    }
+
+    /// <summary>
+    /// Configures GDAL and registers the vector (OGR) drivers.
+    /// </summary>
+    public static void ConfigureOgr()
+    {
+        ConfigureGdal();
+        Ogr.RegisterAll();
     }
 }

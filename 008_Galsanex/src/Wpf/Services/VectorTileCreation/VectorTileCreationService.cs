@@ -257,7 +257,7 @@ public class VectorTileCreationService : IVectorTileCreationService
 
             // Only errors at Error level or above abort the run and delete the partial output.
             // Lower-level messages are ignored.
-            var errors = gdalErrorHandler.Errors.Where(x => x.Level >= GdalErrorLevel.Error);
+            var errors = gdalErrorHandler.Errors.Where(x => x.Level >= CPLErr.CE_Failure);
             if (errors.Any())
             {
                 if (File.Exists(outputFilePath))

@@ -20,6 +20,7 @@ using MapPanel = MapControl.MapPanel;
 
 namespace Galsanex.Wpf.Views.Georeferencing
 {
+    using BoundingBox = MapControl.BoundingBox;
     public partial class GeoreferenceMapPanel : UserControl
     {
         private const double MapClickThreshold = 5;
@@ -30,7 +31,7 @@ namespace Galsanex.Wpf.Views.Georeferencing
         private const int FallbackZoomLevel = 4;
 
         private GeoreferenceImageViewModel? _viewModel;
-        private Map? _map;
+        private MapControl.Map? _map;
         private MapControl.MapPanel? _markerPanel;
         private Image? _imagePreview;
         private System.Windows.Media.Imaging.BitmapSource? _previewBitmap;
@@ -205,7 +206,7 @@ namespace Galsanex.Wpf.Views.Georeferencing
             var sourceMap = _viewModel.Message.SourceMap;
             var center = sourceMap?.CenterPoint;
 
-            _map = new Map
+            _map = new MapControl.Map
             {
                 Center = center != null ? ToMapLocation(center) : new Location(0, 0),
                 ZoomLevel = FallbackZoomLevel,
@@ -281,18 +282,18 @@ namespace Galsanex.Wpf.Views.Georeferencing
         }
 
         private MapControl.Location ToMapLocation(double latitude, double longitude)
-            => new DorneBex.Gis.Geometry.Point2D(longitude, latitude).ToLocation(_projector);
+            => new GARRINIX.Geometry.Point2D(longitude, latitude).ToLocation(_projector);
 
-        private MapControl.Location ToMapLocation(DorneBex.Gis.Geometry.Point2D projectPoint)
+        private MapControl.Location ToMapLocation(GARRINIX.Geometry.Point2D projectPoint)
             => projectPoint.ToLocation(_projector);
 
         /// <summary>
         /// The map works in WGS84 while the view model takes project coordinates. Without a
         /// projector, coordinates pass through unchanged.
         /// </summary>
-        private DorneBex.Gis.Geometry.Point2D ToProjectPoint(MapControl.Location location)
+        private GARRINIX.Geometry.Point2D ToProjectPoint(MapControl.Location location)
         {
-            var wgs84 = new DorneBex.Gis.Geometry.Point2D(location.Longitude, location.Latitude);
+            var wgs84 = new GARRINIX.Geometry.Point2D(location.Longitude, location.Latitude);
             return _projector?.FromWgs84(wgs84) ?? wgs84;
         }
 

@@ -23,13 +23,13 @@ public sealed class MeasureSnapper
     public MeasureSnapper(MapView mapView) => _mapView = mapView ?? throw new ArgumentNullException(nameof(mapView));
 
     /// <summary>Returns the nearest rendered feature node within the snap distance of the tap, or null when no geometry is in reach.</summary>
-    public (DorneBex.Gis.Geometry.Point2D Point, string Name)? SnapPoint(Point tap)
+    public (GARRINIX.Geometry.Point2D Point, string Name)? SnapPoint(Point tap)
     {
         // Comparing squared distances avoids a square root. The cutoff then shrinks to each closer
         // hit, so the final best is the nearest node within 16 px (256 squared). On an exact tie,
         // the node found first is kept.
         var cutoff = SnapThreshold * SnapThreshold;
-        (DorneBex.Gis.Geometry.Point2D Point, string Name)? best = null;
+        (GARRINIX.Geometry.Point2D Point, string Name)? best = null;
         foreach (var geometry in VisibleGeometry())
         {
             // Each node is projected to the view; the nearest one to the tap wins.
@@ -65,11 +65,11 @@ public sealed class MeasureSnapper
     }
 
     /// <summary>A rendered feature's measurable nodes, each carrying the feature's name.</summary>
-    private static IEnumerable<(DorneBex.Gis.Geometry.Point2D Point, string Name)> Nodes(ScreenGeometryViewModel geometry) =>
+    private static IEnumerable<(GARRINIX.Geometry.Point2D Point, string Name)> Nodes(ScreenGeometryViewModel geometry) =>
         MeasureGeometry.Nodes(geometry.Geometry, NameOf(geometry));
 
     /// <summary>The feature's name, else its label, else the generic fallback word.</summary>
     private static string NameOf(ScreenGeometryViewModel geometry) => string.IsNullOrEmpty(geometry.Name)
-        ? string.IsNullOrEmpty(geometry.Label) ? Properties.StringResources.MeasureFeatureFallback : geometry.Label
+        ? string.IsNullOrEmpty(geometry.Label) ? Galsanex.Properties.StringResources.MeasureFeatureFallback : geometry.Label
         : geometry.Name;
 }

@@ -37,19 +37,19 @@ public sealed class MeasureToolConverter : IValueConverter
 
     private static string NameFor(MeasureTool tool) => tool switch
     {
-        MeasureTool.Distance => Properties.StringResources.MeasureToolDistance,
-        MeasureTool.Circle => Properties.StringResources.MeasureToolCircle,
-        MeasureTool.Polygon => Properties.StringResources.MeasureToolPolygon,
-        MeasureTool.Path => Properties.StringResources.MeasureToolPath,
+        MeasureTool.Distance => Galsanex.Properties.StringResources.MeasureToolDistance,
+        MeasureTool.Circle => Galsanex.Properties.StringResources.MeasureToolCircle,
+        MeasureTool.Polygon => Galsanex.Properties.StringResources.MeasureToolPolygon,
+        MeasureTool.Path => Galsanex.Properties.StringResources.MeasureToolPath,
         _ => string.Empty,
     };
 
     private static string HintFor(MeasureTool tool) => tool switch
     {
-        MeasureTool.Distance => Properties.StringResources.MeasureHintDistance,
-        MeasureTool.Circle => Properties.StringResources.MeasureHintCircle,
-        MeasureTool.Polygon => Properties.StringResources.MeasureHintPolygon,
-        MeasureTool.Path => Properties.StringResources.MeasureHintPath,
+        MeasureTool.Distance => Galsanex.Properties.StringResources.MeasureHintDistance,
+        MeasureTool.Circle => Galsanex.Properties.StringResources.MeasureHintCircle,
+        MeasureTool.Polygon => Galsanex.Properties.StringResources.MeasureHintPolygon,
+        MeasureTool.Path => Galsanex.Properties.StringResources.MeasureHintPath,
         _ => string.Empty,
     };
 }

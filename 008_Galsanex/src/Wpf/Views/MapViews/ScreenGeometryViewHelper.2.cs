@@ -128,7 +128,7 @@ namespace Galsanex.Wpf.Views.MapViews
             }
         }
 
-        private void OnGeometryChanged(DorneBex.Gis.Geometry.IGeometry viewModelGeometry)
+        private void OnGeometryChanged(GARRINIX.Geometry.IGeometry viewModelGeometry)
         {
             This.OnGeometryChanged(viewModelGeometry);
         }

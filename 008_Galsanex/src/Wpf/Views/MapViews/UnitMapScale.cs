@@ -15,10 +15,10 @@ namespace Galsanex.Wpf.Views.MapViews
     /// </summary>
     public class UnitMapScale : MapPanel
     {
-        public static readonly DependencyProperty PaddingProperty = DependencyPropertyHelper.Register<MapScale, Thickness>(
+        public static readonly DependencyProperty PaddingProperty = MapControl.DependencyPropertyHelper.Register<MapScale, Thickness>(
             nameof(Padding), new Thickness(4.0));
 
-        public static readonly DependencyProperty StrokeThicknessProperty = DependencyPropertyHelper.Register<MapScale, double>(
+        public static readonly DependencyProperty StrokeThicknessProperty = MapControl.DependencyPropertyHelper.Register<MapScale, double>(
             nameof(StrokeThickness), 1.0);
 
         public static readonly DependencyProperty UnitSystemProperty =

@@ -22,6 +22,7 @@ using Galsanex.ViewModel.Map;
 using Galsanex.ViewModel.Workspaces;
 
 namespace Galsanex.Wpf.Views.MapViews;
+using BoundingBox = MapControl.BoundingBox;
 
 public partial class MapDownloadOverlayView
 {

@@ -1,0 +1,30 @@
+using System.Threading.Tasks;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+
+namespace Galsanex.Configuration
+{
+    /// <summary>
+    /// Whether the caster connection uses TLS/SSL. It sits two keys above the caster
+    /// configuration (ConfigurationType.Ntrip + 2), where a receiver that supports it lists it.
+    /// </summary>
+    public class NtripUseTlsConfiguration : ReceiverConfiguration
+    {
+        public NtripUseTlsConfiguration() : base((int)ConfigurationType.Ntrip + 2)
+        {
+            DisplayName = "TLS/SSL";
+            // Off unless the profile asks for it.
+            Parameters.Add(new CheckboxConfigurationParameter("Use TLS/SSL", false));
+        }
+
+        public CheckboxConfigurationParameter UseTlsSslParameter => (CheckboxConfigurationParameter)Parameters[0];
+
+        /// <summary>
+        /// Nothing is read from the receiver; the value comes from the NTRIP profile.
+        /// </summary>
+        public override Task Refresh(IGnssReceiver receiver)
+        {
+            return Task.CompletedTask;
+        }
+    }
+}
