@@ -810,6 +810,7 @@ public partial class GenericSqliteDataStorage
         var traitData = record.CachedTraitData?.FirstOrDefault(t => t.Key.Id == recordTypeTraitId).Value;
         if (traitData != null)
         {
+            traitData.SetId(value.Id);
             traitData.Update(value, this);
             Cache.TrackDomainObject(traitData, record);
         }

@@ -113,6 +113,11 @@ namespace DevExpress.Xpf.Core.Native
             return null;
         }
     }
+
+    public static class DoubleExtensions
+    {
+        public static bool IsNaN(this double value) => double.IsNaN(value);
+    }
 }
 
 namespace DevExpress.Xpf.Utils.Themes

@@ -88,6 +88,36 @@ namespace MapControl
         Task LoadTilesAsync(IEnumerable<Tile> tiles, TileSource tileSource, string cacheName, IProgress<double> progress);
     }
 
+    /// <summary>A tile layer of Bing Maps imagery in one of its modes (no metadata request in the stand-in).</summary>
+    public class BingMapTileLayer : MapTileLayer
+    {
+        public enum MapMode { Road, Aerial, AerialWithLabels }
+
+        public MapMode Mode { get; set; }
+    }
+
+    /// <summary>Decodes tile images and holds the HTTP client tiles are fetched with.</summary>
+    public static class ImageLoader
+    {
+        public static System.Net.Http.HttpClient HttpClient { get; set; } = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+
+        /// <summary>The frozen image decoded from an encoded image buffer (PNG, JPEG, ...).</summary>
+        public static Task<ImageSource> LoadImageAsync(byte[] buffer)
+        {
+            return Task.Run(() =>
+            {
+                using var stream = new System.IO.MemoryStream(buffer);
+                var image = new System.Windows.Media.Imaging.BitmapImage();
+                image.BeginInit();
+                image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                image.StreamSource = stream;
+                image.EndInit();
+                image.Freeze();
+                return (ImageSource)image;
+            });
+        }
+    }
+
     public class TileImageLoader : ITileImageLoader
     {
         /// <summary>The cache that tile images are kept in, by source name and tile.</summary>

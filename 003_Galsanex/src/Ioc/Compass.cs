@@ -24,6 +24,16 @@ namespace Galsanex.Ioc
     /// </summary>
     public readonly struct CompassReadingData
     {
+        public CompassReadingData(double headingMagneticNorth, SensorReadingAccuracy accuracy,
+            IReadOnlyDictionary<string, object> data = null, DateTimeOffset? timestamp = null, double? headingTrueNorth = null)
+        {
+            HeadingMagneticNorth = headingMagneticNorth;
+            HeadingTrueNorth = headingTrueNorth;
+            Accuracy = accuracy;
+            Timestamp = timestamp ?? DateTimeOffset.UtcNow;
+            Data = data ?? new Dictionary<string, object>();
+        }
+
         /// <summary>
         /// Gets a value representing the heading in degrees according to the magnetic north reference frame.
         /// </summary>

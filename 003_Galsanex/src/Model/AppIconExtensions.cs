@@ -99,4 +99,13 @@ public static class AppIconExtensions
             default: throw new ArgumentOutOfRangeException(nameof(buttonPartPurpose), buttonPartPurpose, null);
         }
     }
+
+    /// <summary>
+    /// The glyph of an icon whose value is a Material Design Icons code point (the private use
+    /// plane from U+F0000); null for every other icon.
+    /// </summary>
+    public static string? ToMaterialIconFont(this AppIcon icon)
+    {
+        return (int)icon is >= 0xF0000 and <= 0xFFFFD ? char.ConvertFromUtf32((int)icon) : null;
+    }
 }

@@ -47,6 +47,19 @@ public partial class AboutViewModel : ScreenViewModel<AboutMessage>
 	public string SupportPhone => "555-010-0199";
 	public string CopyrightInfo => Application.Copyright;
 	public string CompanyName => Application.Company;
+
+	/// <summary>
+	/// The selected licence of the settings' primary product, shown as it is: nothing here checks it.
+	/// </summary>
+	private LicenseAssignment? SelectedLicense => _accountManager?.PrimaryLicenseManager?.SelectedLicense;
+	public string ActiveUserName => "User: " + _accountManager?.ActiveAccount?.Name;
+	public string LicenseType => "License: " + (SelectedLicense?.LicenseName ?? SelectedLicense?.PlanName);
+	public string LicenseStatus => "Status: " + SelectedLicense?.Status;
+	public bool InTrialPeriod => SelectedLicense?.InTrialPeriod == true;
+	public string LicenseExpiration => "Expires: " + SelectedLicense?.ExpirationDate.ToLocalTime().ToShortDateString();
+	public string TrialExpiration => "Trial ends: " + SelectedLicense?.TrialEndsAt?.ToLocalTime().ToShortDateString();
+	public string SubscriptionOwnerName => "Subscription owner: " + SelectedLicense?.OwnerDisplayName;
+	public string SubscriptionOwnerEmail => SelectedLicense?.OwnerEmail;
 	
 	private AsyncRelayCommand viewThirdPartyNoticesCommand;
 	public AsyncRelayCommand ViewThirdPartyNoticesCommand => viewThirdPartyNoticesCommand ?? (viewThirdPartyNoticesCommand = new AsyncRelayCommand(ViewNotices));

@@ -41,5 +41,16 @@ public enum NumPadKey
     /// <summary>
     /// Fixed at 99 so it stays apart from the sequential keys if more are added.
     /// </summary>
-    ToggleCustom = 99
+    ToggleCustom = 99,
+    // navigation and scan keys of the desktop keypad, after the fixed ToggleCustom
+    Left,
+    Right,
+    Up,
+    Down,
+    PageUp,
+    PageDown,
+    Home,
+    End,
+    Space,
+    BarcodeScan
 }

@@ -238,6 +238,12 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
 
     public AsyncRelayCommand StartTrialCommand => _startTrialCommand ??= new AsyncRelayCommand(StartTrialAsync);
 
+    /// <summary>
+    /// The licence list of the active account (the account card of the menu).
+    /// </summary>
+    public AsyncRelayCommand ShowLicenseAssignmentsCommand => field ??= new AsyncRelayCommand(
+        () => _application.Ioc.Get<INotificationService>().ShowLicenseList(ActiveAccount?.UserAccountId), () => ActiveAccount != null);
+
     public AsyncRelayCommand<LicenseAssignmentDisplayItem> SelectLicenseCommand =>
         _selectLicenseCommand ??= new AsyncRelayCommand<LicenseAssignmentDisplayItem>(SelectLicenseAsync);
 

@@ -14,37 +14,23 @@ namespace Galsanex.Views
 
 	public partial class CascadingSelectionItemView : ContentView
 	{
+		private StackLayout ChildrenLayout;
+
 		/// <summary>
-		/// Builds the row in code. Child rows come from the ft template bound to Children.
+		/// Builds the row in code. Child rows come from the template the constructor sets on ChildrenLayout.
 		/// </summary>
 		private void InitializeComponent()
 		{
-			SetBinding(VisualElement.IsVisibleProperty, "IsVisible");
+			this.SetBinding(VisualElement.IsVisibleProperty, "IsVisible");
 
 			var isNotNullOrEmptyConverter = new IsNotNullOrEmptyConverter();
 			Resources.Add("IsNotNullOrEmptyConverter", isNotNullOrEmptyConverter);
 
 			var toggleTemplateSelector = new CascadingItemTemplateSelector();
 
-			var defaultTemplate = new DataTemplate();
-			((IDataTemplate)defaultTemplate).LoadTemplate = new fo { parentValues = new object[] { defaultTemplate, toggleTemplateSelector, this }, root = this }.LoadDataTemplate;
-			toggleTemplateSelector.DefaultTemplate = defaultTemplate;
-
-			var labeledLayerTemplate = new DataTemplate();
-			((IDataTemplate)labeledLayerTemplate).LoadTemplate = new fp { parentValues = new object[] { labeledLayerTemplate, toggleTemplateSelector, this }, root = this }.LoadDataTemplate;
-			toggleTemplateSelector.LabeledLayerTemplate = labeledLayerTemplate;
-
-			var baseMapLayerCategoryTemplate = new DataTemplate();
-			((IDataTemplate)baseMapLayerCategoryTemplate).LoadTemplate = new fq { parentValues = new object[] { baseMapLayerCategoryTemplate, toggleTemplateSelector, this }, root = this }.LoadDataTemplate;
-			toggleTemplateSelector.BaseMapLayerCategoryTemplate = baseMapLayerCategoryTemplate;
-
-			var offlineLayerCategoryTemplate = new DataTemplate();
-			((IDataTemplate)offlineLayerCategoryTemplate).LoadTemplate = new fr { parentValues = new object[] { offlineLayerCategoryTemplate, toggleTemplateSelector, this }, root = this }.LoadDataTemplate;
-			toggleTemplateSelector.OfflineLayerCategoryTemplate = offlineLayerCategoryTemplate;
-
-			var offlineLayerTemplate = new DataTemplate();
-			((IDataTemplate)offlineLayerTemplate).LoadTemplate = new fs { parentValues = new object[] { offlineLayerTemplate, toggleTemplateSelector, this }, root = this }.LoadDataTemplate;
-			toggleTemplateSelector.OfflineLayerTemplate = offlineLayerTemplate;
+			// The default row (select-all label and checkbox) comes from CreateItemTemplate; the layer
+			// templates of the other build are not in this tree, so those items use the default too.
+			toggleTemplateSelector.DefaultTemplate = CreateItemTemplate();
 
 			Resources.Add("ToggleTemplateSelector", toggleTemplateSelector);
 
@@ -186,9 +172,6 @@ namespace Galsanex.Views
 			ChildrenLayout = childrenLayout;
 			childrenLayout.SetBinding(BindableLayout.ItemsSourceProperty, "Children");
 			childrenLayout.SetBinding(VisualElement.IsVisibleProperty, "IsToggled");
-			var childTemplate = new DataTemplate();
-			((IDataTemplate)childTemplate).LoadTemplate = new ft { parentValues = new object[] { childTemplate, childrenLayout, rootLayout, this }, root = this }.LoadDataTemplate;
-			BindableLayout.SetItemTemplate(childrenLayout, childTemplate);
 			rootLayout.Children.Add(childrenLayout);
 
 			var separator = new Xamarin.Forms.Shapes.Rectangle { HeightRequest = 1, HorizontalOptions = LayoutOptions.Fill, VerticalOptions = LayoutOptions.End };

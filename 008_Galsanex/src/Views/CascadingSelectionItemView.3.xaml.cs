@@ -16,13 +16,14 @@ namespace Galsanex.Views
         /// Each property below mirrors one member of CascadingSelectionItem. Its change callback
         /// forwards the new value into root, the item being shown, and does nothing while root is
         /// null. Values set before a CascadingSelectionItem becomes the binding context therefore
-        /// stay only on the view. This declaration also hides VisualElement.IsVisibleProperty, so
+        /// stay only on the view. Command, IsEditable, Children and IsRoot are read-only on the item
+        /// and are not forwarded. This declaration also hides VisualElement.IsVisibleProperty, so
         /// IsVisibleProperty inside this class means this one.
         /// </summary>
         public static readonly BindableProperty IsVisibleProperty = 
             BindableProperty.Create(nameof(IsVisible), typeof(bool), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.IsVisible = (bool)c; });
         public static readonly BindableProperty CommandProperty = 
-            BindableProperty.Create(nameof(Command), typeof(AsyncAwaitBestPractices.MVVM.AsyncCommand), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.ClickCommand = (AsyncAwaitBestPractices.MVVM.AsyncCommand)c; });
+            BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(CascadingSelectionItemView));
         public static readonly BindableProperty IsBusyProperty = 
             BindableProperty.Create(nameof(IsBusy), typeof(bool), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.IsBusy = (bool)c; });
         public static readonly BindableProperty ShowRecordCountProperty = 
@@ -41,7 +42,7 @@ namespace Galsanex.Views
         public static readonly BindableProperty EditCommandIconProperty = 
             BindableProperty.Create(nameof(EditCommandIcon), typeof(AppIcon), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.EditCommandIcon = (AppIcon)c; });
         public static readonly BindableProperty IsEditableProperty = 
-            BindableProperty.Create(nameof(IsEditable), typeof(bool), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.IsEditable = (bool)c; });
+            BindableProperty.Create(nameof(IsEditable), typeof(bool), typeof(CascadingSelectionItemView));
         public static readonly BindableProperty IconProperty = 
             BindableProperty.Create(nameof(Icon), typeof(AppIcon), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.Icon = (AppIcon)c; });
         public static readonly BindableProperty TextProperty = 
@@ -49,7 +50,7 @@ namespace Galsanex.Views
         public static readonly BindableProperty IsGroupProperty = 
             BindableProperty.Create(nameof(IsGroup), typeof(bool), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.IsGroup = (bool)c; });
         public static readonly BindableProperty ChildrenProperty = 
-            BindableProperty.Create(nameof(Children), typeof(ObservableCollection<CascadingSelectionItem>), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.Children = (ObservableCollection<CascadingSelectionItem>)c; });
+            BindableProperty.Create(nameof(Children), typeof(ObservableCollection<CascadingSelectionItem>), typeof(CascadingSelectionItemView));
         /// <summary>
         /// Two-way by default, so a value set on this view is also pushed back to the bound source,
         /// not only to root.
@@ -57,7 +58,7 @@ namespace Galsanex.Views
         public static readonly BindableProperty IsToggledProperty = 
             BindableProperty.Create(nameof(IsToggled), typeof(bool), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.IsToggled = (bool)c; }, defaultBindingMode: BindingMode.TwoWay);
         public static readonly BindableProperty IsRootProperty = 
-            BindableProperty.Create(nameof(IsRoot), typeof(bool), typeof(CascadingSelectionItemView), propertyChanged: (a, b, c) => { if (a is CascadingSelectionItemView f && f.root != null) f.root.IsRoot = (bool)c; });
+            BindableProperty.Create(nameof(IsRoot), typeof(bool), typeof(CascadingSelectionItemView));
 
         /// <summary>
         /// Setting through this accessor can forward to root twice: once from the change callback
@@ -78,16 +79,12 @@ namespace Galsanex.Views
             }
         }
 
-        public AsyncAwaitBestPractices.MVVM.AsyncCommand Command
+        public ICommand Command
         {
-            get => (AsyncAwaitBestPractices.MVVM.AsyncCommand)GetValue(CommandProperty);
+            get => (ICommand)GetValue(CommandProperty);
             set
             {
                 SetValue(CommandProperty, value);
-                if (root != null)
-                {
-                    root.ClickCommand = value;
-                }
             }
         }
 
@@ -171,10 +168,6 @@ namespace Galsanex.Views
             set
             {
                 SetValue(IsEditableProperty, value);
-                if (root != null)
-                {
-                    root.IsEditable = value;
-                }
             }
         }
 
@@ -226,10 +219,6 @@ namespace Galsanex.Views
             set
             {
                 SetValue(ChildrenProperty, value);
-                if (root != null)
-                {
-                    root.Children = value;
-                }
             }
         }
 
@@ -252,10 +241,6 @@ namespace Galsanex.Views
             set
             {
                 SetValue(IsRootProperty, value);
-                if (root != null)
-                {
-                    root.IsRoot = value;
-                }
             }
         }
 

@@ -26,6 +26,7 @@ namespace Galsanex.Views
             Resources.Add("FileExtensionToAppIconConverter", new FileExtensionToAppIconConverter());
             Resources.Add("AllTrueConverter", new VariableMultiValueConverter { ConditionType = MultiBindingCondition.All });
             Resources.Add("InvertedBoolConverter", new InvertedBoolConverter());
+            Resources.Add("InverseBool", new InvertedBoolConverter());
             Resources.Add("TabBarHeight", new TabBarHeightConverter());
 
             var helpTextLabelStyle = new Style(typeof(Label)) { Class = "HelpTextLabel" };
@@ -44,7 +45,7 @@ namespace Galsanex.Views
             Resources.Add(iconButtonStyle);
 
             var topButtons = new ControlTemplate();
-            ((IDataTemplate)topButtons).LoadTemplate = new TopButtonsTemplateLoader { parentValues = new object[] { topButtons, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)topButtons).LoadTemplate = new gu { parentValues = new object[] { topButtons, this }, root = this }.LoadDataTemplate;
             Resources.Add("TopButtons", topButtons);
 
             var circularTraitButtonStyle = new Style(typeof(LabelButton));
@@ -58,110 +59,42 @@ namespace Galsanex.Views
             circularTraitButtonStyle.Setters.Add(new Setter { Property = TouchButton.BorderColorProperty, Value = ThemeResource("LightSurfaceAlternateColor", "DarkSurfaceAlternateColor") });
             Resources.Add("CircularTraitButton", circularTraitButtonStyle);
 
-            var traitDataList = new ControlTemplate();
-            ((IDataTemplate)traitDataList).LoadTemplate = new TraitDataListTemplateLoader { parentValues = new object[] { traitDataList, this }, root = this }.LoadDataTemplate;
-            Resources.Add("TraitDataList", traitDataList);
-
             var fieldTemplateSelector = new FieldTemplateSelector();
 
-            var defaultTemplate = new DataTemplate();
-            ((IDataTemplate)defaultTemplate).LoadTemplate = new DefaultFieldTemplateLoader { parentValues = new object[] { defaultTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.DefaultTemplate = defaultTemplate;
+            fieldTemplateSelector.DefaultTemplate = CreateDefaultFieldTemplate();
 
-            var attachmentTemplate = new DataTemplate();
-            ((IDataTemplate)attachmentTemplate).LoadTemplate = new AttachmentFieldTemplateLoader { parentValues = new object[] { attachmentTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.AttachmentTemplate = attachmentTemplate;
+            fieldTemplateSelector.AttachmentTemplate = CreateAttachmentArrayEditorTemplate();
 
             var textTemplate = new DataTemplate();
-            ((IDataTemplate)textTemplate).LoadTemplate = new TextFieldTemplateLoader { parentValues = new object[] { textTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)textTemplate).LoadTemplate = new StringEditorTemplate { parentValues = new object[] { textTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
             fieldTemplateSelector.TextTemplate = textTemplate;
 
-            var decimalListTemplate = new DataTemplate();
-            ((IDataTemplate)decimalListTemplate).LoadTemplate = new DecimalListFieldTemplateLoader { parentValues = new object[] { decimalListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.DecimalListTemplate = decimalListTemplate;
-
-            var stringListTemplate = new DataTemplate();
-            ((IDataTemplate)stringListTemplate).LoadTemplate = new StringListFieldTemplateLoader { parentValues = new object[] { stringListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.StringListTemplate = stringListTemplate;
-
-            var ratingTemplate = new DataTemplate();
-            ((IDataTemplate)ratingTemplate).LoadTemplate = new RatingFieldTemplateLoader { parentValues = new object[] { ratingTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.RatingTemplate = ratingTemplate;
-
-            var numberTemplate = new DataTemplate();
-            ((IDataTemplate)numberTemplate).LoadTemplate = new NumberFieldTemplateLoader { parentValues = new object[] { numberTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.NumberTemplate = numberTemplate;
-
-            var numberListTemplate = new DataTemplate();
-            ((IDataTemplate)numberListTemplate).LoadTemplate = new NumberListFieldTemplateLoader { parentValues = new object[] { numberListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.NumberListTemplate = numberListTemplate;
-
-            var decimalTemplate = new DataTemplate();
-            ((IDataTemplate)decimalTemplate).LoadTemplate = new DecimalFieldTemplateLoader { parentValues = new object[] { decimalTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.DecimalTemplate = decimalTemplate;
-
             var editorTemplate = new DataTemplate();
-            ((IDataTemplate)editorTemplate).LoadTemplate = new EditorFieldTemplateLoader { parentValues = new object[] { editorTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)editorTemplate).LoadTemplate = new StringEditorTemplate { parentValues = new object[] { editorTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
             fieldTemplateSelector.EditorTemplate = editorTemplate;
 
-            var pickListTemplate = new DataTemplate();
-            ((IDataTemplate)pickListTemplate).LoadTemplate = new PickListFieldTemplateLoader { parentValues = new object[] { pickListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.PickListTemplate = pickListTemplate;
-
-            var multiSelectTemplate = new DataTemplate();
-            ((IDataTemplate)multiSelectTemplate).LoadTemplate = new MultiSelectFieldTemplateLoader { parentValues = new object[] { multiSelectTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.MultiSelectTemplate = multiSelectTemplate;
-
-            var selectListTemplate = new DataTemplate();
-            ((IDataTemplate)selectListTemplate).LoadTemplate = new SelectListFieldTemplateLoader { parentValues = new object[] { selectListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.SelectListTemplate = selectListTemplate;
-
             var boolTemplate = new DataTemplate();
-            ((IDataTemplate)boolTemplate).LoadTemplate = new BoolFieldTemplateLoader { parentValues = new object[] { boolTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)boolTemplate).LoadTemplate = new hn { parentValues = new object[] { boolTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
             fieldTemplateSelector.BoolTemplate = boolTemplate;
 
-            var dateTemplate = new DataTemplate();
-            ((IDataTemplate)dateTemplate).LoadTemplate = new DateFieldTemplateLoader { parentValues = new object[] { dateTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.DateTemplate = dateTemplate;
-
             var dateTimeTemplate = new DataTemplate();
-            ((IDataTemplate)dateTimeTemplate).LoadTemplate = new DateTimeFieldTemplateLoader { parentValues = new object[] { dateTimeTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)dateTimeTemplate).LoadTemplate = new DateTimeEditorTemplate { parentValues = new object[] { dateTimeTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
             fieldTemplateSelector.DateTimeTemplate = dateTimeTemplate;
 
-            var dateRangeTemplate = new DataTemplate();
-            ((IDataTemplate)dateRangeTemplate).LoadTemplate = new DateRangeFieldTemplateLoader { parentValues = new object[] { dateRangeTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.DateRangeTemplate = dateRangeTemplate;
+            fieldTemplateSelector.DateRangeTemplate = new DataTemplate(CreateDateRangeInputControl);
 
-            var geoSpatialTemplate = new DataTemplate();
-            ((IDataTemplate)geoSpatialTemplate).LoadTemplate = new GeoSpatialFieldTemplateLoader { parentValues = new object[] { geoSpatialTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.GeoSpatialTemplate = geoSpatialTemplate;
+            fieldTemplateSelector.RelationshipTemplate = CreateLinkTraitDataEditorTemplate();
 
-            var geoSpatialArrayTemplate = new DataTemplate();
-            ((IDataTemplate)geoSpatialArrayTemplate).LoadTemplate = new GeoSpatialArrayFieldTemplateLoader { parentValues = new object[] { geoSpatialArrayTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.GeoSpatialArrayTemplate = geoSpatialArrayTemplate;
-
-            var geoPointTemplate = new DataTemplate();
-            ((IDataTemplate)geoPointTemplate).LoadTemplate = new GeoPointFieldTemplateLoader { parentValues = new object[] { geoPointTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.GeoPointTemplate = geoPointTemplate;
-
-            var relationshipTemplate = new DataTemplate();
-            ((IDataTemplate)relationshipTemplate).LoadTemplate = new RelationshipFieldTemplateLoader { parentValues = new object[] { relationshipTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.RelationshipTemplate = relationshipTemplate;
-
-            var relationshipListTemplate = new DataTemplate();
-            ((IDataTemplate)relationshipListTemplate).LoadTemplate = new RelationshipListFieldTemplateLoader { parentValues = new object[] { relationshipListTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
-            fieldTemplateSelector.RelationshipListTemplate = relationshipListTemplate;
-
+            // Number, decimal, list, rating, pick-list, select-list, date and geospatial editors have no
+            // template in this tree: FieldTemplateSelector shows them through DefaultTemplate.
             Resources.Add("FieldTemplateSelector", fieldTemplateSelector);
 
             var tabTemplateSelector = new EditRecordTabTemplateSelector();
 
-            var fieldDataTemplate = new DataTemplate();
-            ((IDataTemplate)fieldDataTemplate).LoadTemplate = new FieldDataTabTemplateLoader { parentValues = new object[] { fieldDataTemplate, tabTemplateSelector, this }, root = this }.LoadDataTemplate;
-            tabTemplateSelector.FieldDataTemplate = fieldDataTemplate;
+            tabTemplateSelector.FieldDataTemplate = new DataTemplate(typeof(EditRecordFieldsView));
 
             var relatedTableTemplate = new DataTemplate();
-            ((IDataTemplate)relatedTableTemplate).LoadTemplate = new RelatedTableTabTemplateLoader { parentValues = new object[] { relatedTableTemplate, tabTemplateSelector, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)relatedTableTemplate).LoadTemplate = new RelatedTableTemplate().LoadDataTemplate;
             tabTemplateSelector.RelatedTableTemplate = relatedTableTemplate;
 
             Resources.Add("SelectedTabTemplate", tabTemplateSelector);
@@ -195,7 +128,7 @@ namespace Galsanex.Views
             tabsLayout.VerticalOptions = LayoutOptions.Center;
 
             var tabTemplate = new DataTemplate();
-            ((IDataTemplate)tabTemplate).LoadTemplate = new TabItemTemplateLoader { parentValues = new object[] { tabTemplate, tabsLayout, tabsScroll, tabBarFrame, rootGrid, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)tabTemplate).LoadTemplate = new TabHeaderTemplate { parentValues = new object[] { tabTemplate, tabsLayout, tabsScroll, tabBarFrame, rootGrid, this }, root = this }.LoadDataTemplate;
             BindableLayout.SetItemTemplate(tabsLayout, tabTemplate);
 
             tabsScroll.Content = tabsLayout;

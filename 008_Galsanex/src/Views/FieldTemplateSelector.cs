@@ -135,13 +135,13 @@ namespace Galsanex.Views
         {
             switch (dataType)
             {
-                case DataType.Text:
+                case DataType.String:
                     return TextTemplate;
-                case DataType.Int32:
+                case DataType.Number:
                     return NumberTemplate;
                 case DataType.Decimal:
                     return DecimalTemplate;
-                case DataType.Boolean:
+                case DataType.Bool:
                     return BoolTemplate;
                 case DataType.DateTime:
                     // Only sub-type 2 gets the date-and-time template. Any other sub-type,
@@ -151,16 +151,14 @@ namespace Galsanex.Views
                         2 => DateTimeTemplate,
                         _ => DateTemplate
                     };
-                case DataType.Guid:
-                    // Guid has no editor, so the caller ends on DefaultTemplate.
+                case DataType.Blob:
+                    // Blob has no editor, so the caller ends on DefaultTemplate.
                     return null;
-                case DataType.Recordset:
+                case DataType.Link:
                     return RelationshipTemplate;
                 case DataType.Attachment:
-                // Image and Range both use the attachment template.
-                case DataType.Range:
                     return AttachmentTemplate;
-                case DataType.Geography:
+                case DataType.GeoSpatial:
                     return GeoSpatialTemplate;
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -57,8 +57,8 @@ namespace Galsanex.Views
 				case AttachmentListRenderer _:
 					return _dataTemplateView != null && _dataTemplateView.ContentTemplate == TraitDataDisplayValueTemplateSelector?.AttachmentTemplate;
 				case RecordDataCellViewModel headerColumn:
-					if (headerColumn.Header.Type == RecordColumnHeaderType.PartColumn || 
-					    headerColumn.Header.Type == RecordColumnHeaderType.TraitColumn)
+					if (headerColumn.Header.Type == RecordColumnHeaderType.RelatedTrait || 
+					    headerColumn.Header.Type == RecordColumnHeaderType.Trait)
 					{
 						if (headerColumn.ViewModel != null)
 						{
@@ -130,8 +130,8 @@ namespace Galsanex.Views
                     ApplyAttachmentRendererTemplate();
                     break;
                 case RecordDataCellViewModel headerColumn:
-                    if (headerColumn.Header.Type == RecordColumnHeaderType.PartColumn || 
-					    headerColumn.Header.Type == RecordColumnHeaderType.TraitColumn)
+                    if (headerColumn.Header.Type == RecordColumnHeaderType.RelatedTrait || 
+					    headerColumn.Header.Type == RecordColumnHeaderType.Trait)
                     {
                         if (headerColumn.ViewModel != null)
                         {

@@ -31,8 +31,8 @@ namespace Galsanex.Views
 						return AttachmentTemplate;
 
 					case RecordDataCellViewModel headerColumn:
-						if (headerColumn.Header.Type == RecordColumnHeaderType.PartColumn || 
-						    headerColumn.Header.Type == RecordColumnHeaderType.TraitColumn)
+						if (headerColumn.Header.Type == RecordColumnHeaderType.RelatedTrait || 
+						    headerColumn.Header.Type == RecordColumnHeaderType.Trait)
 						{
 							if (headerColumn.ViewModel != null)
 							{

@@ -18,8 +18,8 @@ namespace Galsanex.Views
         {
             if (value is RecordDataCellViewModel headerColumn)
             {
-                if ((headerColumn.Header.Type == RecordColumnHeaderType.PartColumn 
-                    || headerColumn.Header.Type == RecordColumnHeaderType.TraitColumn)
+                if ((headerColumn.Header.Type == RecordColumnHeaderType.RelatedTrait 
+                    || headerColumn.Header.Type == RecordColumnHeaderType.Trait)
                     && headerColumn.ViewModel != null)
                     return headerColumn.ViewModel;
                 return headerColumn;

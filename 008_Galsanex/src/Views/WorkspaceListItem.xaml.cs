@@ -96,7 +96,7 @@ namespace Galsanex.Views
 			if (vm.TraitData is StringTraitData sdata)
 			{
 				// NOTE: If a string trait, always resize for "Long Answer" traits
-				if (sdata.ValueType == Galsanex.Storage.Model.TraitValueTypes.StringValueTypes.LongAnswer)
+				if (sdata.ValueType == Galsanex.Storage.Model.TraitValueTypes.StringValueTypes.MultilineText)
 				{
 					return true;
 				}

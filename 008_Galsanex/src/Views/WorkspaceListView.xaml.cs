@@ -117,12 +117,12 @@ namespace Galsanex.Views
         {
             if (e.PropertyName == "SelectedItems")
             {
-                var selectedItemCount = ViewModel.SearchViewModel.SelectionViewModel.SelectedItemCache.Count;
+                var selectedItemCount = ViewModel.SearchViewModel.SelectionViewModel.SelectedItems.Count;
 
                 // When a single item is selected and it is the record just cleared by an empty
                 // CollectionView selection, it is unselected here and the list is left alone.
                 // _lastDeselected is then cleared so that this happens only once.
-                if (selectedItemCount == 1 && _lastDeselected == ViewModel.SearchViewModel.SelectionViewModel.SelectedItemCache.Items.First())
+                if (selectedItemCount == 1 && _lastDeselected == ViewModel.SearchViewModel.SelectionViewModel.SelectedItems.First())
                 {
                     _lastDeselected.IsSelected = false;
                     _lastDeselected = null;

@@ -19,7 +19,7 @@ namespace Galsanex.Views
 		{
 			var icon = Item switch
 			{
-				WorkspaceToolbarItems.None => Model.AppIcon.Menu,
+				WorkspaceToolbarItems.Search => Model.AppIcon.Menu,
 				WorkspaceToolbarItems.Export => Model.AppIcon.Upload,
 				WorkspaceToolbarItems.Edit => Model.AppIcon.Edit,
 				WorkspaceToolbarItems.Delete => Model.AppIcon.Delete,
@@ -27,7 +27,7 @@ namespace Galsanex.Views
 				WorkspaceToolbarItems.Layers => Model.AppIcon.Layers,
 				WorkspaceToolbarItems.Sort => Model.AppIcon.Sort,
 				WorkspaceToolbarItems.Columns => Model.AppIcon.Column,
-				WorkspaceToolbarItems.CloudSync => Model.AppIcon.CloudSync,
+				WorkspaceToolbarItems.Sync => Model.AppIcon.CloudSync,
 				WorkspaceToolbarItems.Import => Model.AppIcon.Import,
 				WorkspaceToolbarItems.ProjectEditor => Model.AppIcon.Project,
 				WorkspaceToolbarItems.ManageGps => Model.AppIcon.Bluetooth,
@@ -45,8 +45,8 @@ namespace Galsanex.Views
 			// with no Order set stay in the default toolbar position.
 			switch (item)
 			{
-				// None gets no text and no icon.
-				case WorkspaceToolbarItems.None:
+				// Search gets no text and no icon.
+				case WorkspaceToolbarItems.Search:
 					break;
 
 				case WorkspaceToolbarItems.Export:
@@ -88,7 +88,7 @@ namespace Galsanex.Views
 					Order = ToolbarItemOrder.Secondary;
 					break;
 
-				case WorkspaceToolbarItems.CloudSync:
+				case WorkspaceToolbarItems.Sync:
 					Text = "Cloud Sync";
 					IconImageSource = CreateAppIconImageSource(Model.AppIcon.CloudSync);
 					Order = ToolbarItemOrder.Secondary;

@@ -11,14 +11,14 @@ public static class MapTileLayerFactory
         switch (layerSource.Source)
         {
             case MapTileSource.BingAerial:
-            case MapTileSource.BingRoad:
-            case MapTileSource.BingAerialWithLabels:
+            case MapTileSource.BingMapsRoad:
+            case MapTileSource.BingHybrid:
                 BingMapTileLayer layer = new()
                 {
                     Mode = layerSource.Source switch
                     {
-                        MapTileSource.BingAerialWithLabels => BingMapTileLayer.MapMode.AerialWithLabels,
-                        MapTileSource.BingRoad => BingMapTileLayer.MapMode.Road,
+                        MapTileSource.BingHybrid => BingMapTileLayer.MapMode.AerialWithLabels,
+                        MapTileSource.BingMapsRoad => BingMapTileLayer.MapMode.Road,
                         _ => BingMapTileLayer.MapMode.Aerial
                     },
                 };
@@ -38,7 +38,7 @@ public static class MapTileLayerFactory
                 }
 
                 return layer;
-            case MapTileSource.GoogleRoads:
+            case MapTileSource.GoogleRoad:
             case MapTileSource.GoogleSatellite:
             case MapTileSource.GoogleHybrid:
             case MapTileSource.GoogleTerrain:

@@ -39,8 +39,8 @@ public class WindowsCompass : ICompass
                 return;
             }
 
-            // The driver's own default interval, reused by the Fastest rate. If it is zero,
-            // Fastest falls back to NormalInterval.
+            // The driver's own default interval, reused by the Default rate. If it is zero,
+            // Default falls back to NormalInterval.
             _initialReportInterval = _compass.ReportInterval;
         }
         catch (Exception ex)
@@ -80,16 +80,16 @@ public class WindowsCompass : ICompass
 
         switch (rate)
         {
-            case CompassUpdateRate.Fastest:
+            case CompassUpdateRate.Default:
                 _compass!.ReportInterval = _initialReportInterval > 0 ? _initialReportInterval : NormalInterval;
                 break;
-            case CompassUpdateRate.Normal:
+            case CompassUpdateRate.UI:
                 _compass!.ReportInterval = NormalInterval;
                 break;
             case CompassUpdateRate.Game:
                 _compass!.ReportInterval = GameInterval;
                 break;
-            case CompassUpdateRate.Custom:
+            case CompassUpdateRate.Fastest:
                 // Uses the fastest interval the hardware allows, but never below 8 ms.
                 _compass!.ReportInterval = Math.Max(FastestInterval, _compass!.MinimumReportInterval);
                 break;
@@ -117,7 +117,7 @@ public class WindowsCompass : ICompass
         LastReceivedReading = readingArgs.Reading;
 
         // Depending on the fastest rate, catch up with the UI
-        if (_monitoringRate == CompassUpdateRate.Normal || _monitoringRate == CompassUpdateRate.Fastest)
+        if (_monitoringRate == CompassUpdateRate.UI || _monitoringRate == CompassUpdateRate.Default)
         {
             App.BeginInvokeOnUI(() =>
             {

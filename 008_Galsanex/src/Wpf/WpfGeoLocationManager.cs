@@ -13,6 +13,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Galsanex.Model;
+using Galsanex.Data;
 using Galsanex.Wpf.Properties;
 using Galsanex.Wpf.Services;
 
@@ -31,13 +32,15 @@ public class WpfGeoLocationManager : GeoLocationManager
   private readonly ConcurrentDictionary<string, IGeoLocator> _cachedLocators =
     new ConcurrentDictionary<string, IGeoLocator>(StringComparer.OrdinalIgnoreCase);
   private bool _attemptReconnectOnResume;
+  // the base logger, seen as the Microsoft logger it wraps
+  private new MicrosoftLoggerAdapter Logger => (MicrosoftLoggerAdapter)base.Logger;
 
   public WpfGeoLocationManager(
     IGnssReceiverHost receiverHost,
     IPermissionsService permissions,
     ILocations locations,
     ILoggerFactory loggerFactory
-  ) : base(loggerFactory)
+  ) : base(new MicrosoftLoggerAdapter(loggerFactory.CreateLogger<WpfGeoLocationManager>()))
   {
     _receiverHost = receiverHost;
     _permissions = permissions;
@@ -84,7 +87,7 @@ public class WpfGeoLocationManager : GeoLocationManager
   )
   {
     await base.DetectAvailableProviders(providerCollection, cancellationToken).ConfigureAwait(false);
-    if (UwpGeolocator.TryCreate(_loggerFactory.CreateLogger<UwpGeolocator>(), out UwpGeolocator? uwpGeolocator))
+    if (UwpGeolocator.TryCreate(new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<UwpGeolocator>()), out UwpGeolocator? uwpGeolocator))
     {
       providerCollection.AddProvider(uwpGeolocator);
     }
@@ -97,10 +100,9 @@ public class WpfGeoLocationManager : GeoLocationManager
         .ConfigureAwait(false);
       if (serialPortInfos is not null)
       {
-        // Bluetooth serial ports are left out here because the Bluetooth watcher below adds them
-        // with their device information. Listing them in both places would give two providers for
-        // one receiver.
-        foreach (SerialPortInfo portInfo in serialPortInfos.Where(r => r.IsBluetoothSerial != true))
+        // Bluetooth serial ports are listed here with the wired ones: the Windows Bluetooth watcher and
+        // Bluetooth data provider that discovered them apart exist in no part.
+        foreach (SerialPortInfo portInfo in serialPortInfos)
         {
           CacheLocator(portInfo, null, providerCollection);
           cancellationToken.ThrowIfCancellationRequested();
@@ -113,88 +115,6 @@ public class WpfGeoLocationManager : GeoLocationManager
       // ignored by design, we fall back to Uwp sensors or other devices
     }
 
-    try
-    {
-      using BluetoothDeviceWatcher watcher = new BluetoothDeviceWatcher(
-        _permissions,
-        _loggerFactory.CreateLogger<BluetoothDeviceWatcher>(),
-        HasSerialRfComm
-      );
-      watcher.Detected += (
-        (_, detectedDeviceInfo) =>
-        {
-          // Devices without a name yet are skipped here. A later Updated event that carries the
-          // name adds them then.
-          if (string.IsNullOrWhiteSpace(detectedDeviceInfo.Name))
-          {
-            Logger.LogInformation(
-              $"Not including detected bluetooth ID {detectedDeviceInfo.Id} because it does not yet have a name"
-            );
-            return;
-          }
-
-          var portInfo = new SerialPortInfo
-          {
-            DisplayName = detectedDeviceInfo.Name,
-            DeviceId = BluetoothDeviceWatcher.GetMacAddress(detectedDeviceInfo) ?? detectedDeviceInfo.Id,
-            IsBluetoothSerial = true
-          };
-          CacheLocator(portInfo, detectedDeviceInfo, providerCollection);
-        }
-      );
-      watcher.Updated += (
-        (_, updatedDeviceInfo) =>
-        {
-          if (string.IsNullOrWhiteSpace(updatedDeviceInfo.Name))
-          {
-            Logger.LogInformation(
-              $"Not including detected bluetooth ID {updatedDeviceInfo.Id} still does not have a name"
-            );
-            return;
-          }
-
-          var portInfo = new SerialPortInfo
-          {
-            DisplayName = updatedDeviceInfo.Name,
-            DeviceId = BluetoothDeviceWatcher.GetMacAddress(updatedDeviceInfo) ?? updatedDeviceInfo.Id,
-            IsBluetoothSerial = true
-          };
-          CacheLocator(portInfo, updatedDeviceInfo, providerCollection);
-        }
-      );
-      watcher.Removed += (
-        (_, removedDeviceInfo) =>
-        {
-          // Must derive the key the same way as Detected and Updated (MAC address, else device
-          // Id), or the cached locator is never found and stays in the collection.
-          string deviceId = BluetoothDeviceWatcher.GetMacAddress(removedDeviceInfo) ?? removedDeviceInfo.Id;
-          if (_cachedLocators.TryRemove(deviceId, out IGeoLocator? cachedLocator))
-          {
-            providerCollection.RemoveProvider(cachedLocator);
-          }
-        }
-      );
-      // Discovery runs for at most 20 seconds. Cancellation is swallowed below, so providers found
-      // before then remain in the collection.
-      await watcher.DiscoverBluetoothDevicesAsync(cancellationToken, TimeSpan.FromSeconds(20)).ConfigureAwait(false);
-    }
-    catch (OperationCanceledException)
-    {
-    }
-    catch (Exception e)
-    {
-      Logger.LogWarning(e, e.Message);
-      // Only InvalidOperationException is shown to the user. Other failures are logged and
-      // discovery ends quietly.
-      if (e is InvalidOperationException)
-      {
-        await ToastNotification
-          .ShowWarning($"{StringResources.BluetoothDiscovery_FailedPrefix}" + e.Message)
-          .ConfigureAwait(false);
-      }
-
-      // ignored by design, we fall back to Bluetooth sensors, or Uwp, or other devices
-    }
   }
 
   protected override ValueTask DisposeAsync(bool disposing)
@@ -302,91 +222,27 @@ public class WpfGeoLocationManager : GeoLocationManager
   }
 
   /// <summary>
-  /// Bluetooth devices get a data provider opened on demand over Bluetooth. Wired recognised
-  /// receivers go through the receiver host, and any other wired port becomes a plain serial
+  /// Recognised receivers go through the receiver host, and any other port becomes a plain serial
   /// locator.
   /// </summary>
   private IGeoLocator CreateGeolocator(SerialPortInfo portInfo, Windows.Devices.Enumeration.DeviceInformation? bluetoothDeviceInformation = null)
   {
-    if (bluetoothDeviceInformation != null)
-    {
-      if (ReceiverDetectionHelper.IsJuniperGnss(portInfo) || ReceiverDetectionHelper.IsSupportedExternalGnss(portInfo))
-      {
-        return new LazyGnssReceiverGeoLocator(
-          portInfo,
-          _receiverHost,
-          _loggerFactory,
-          async t => await BluetoothGnssDataProvider.Create(bluetoothDeviceInformation, _permissions, _loggerFactory.CreateLogger<BluetoothGnssDataProvider>(), t)
-        );
-      }
-
-      return new DataProviderGeoLocator(
-        portInfo,
-        _loggerFactory,
-        async t => await BluetoothGnssDataProvider.Create(bluetoothDeviceInformation, _permissions, _loggerFactory.CreateLogger<BluetoothGnssDataProvider>(), t)
-      );
-    }
-
-    if (ReceiverDetectionHelper.IsJuniperGnss(portInfo))
+    if (ReceiverDetectionHelper.IsGeode(portInfo))
     {
       return new LazyGnssReceiverGeoLocator(
         portInfo,
         _receiverHost,
-        _loggerFactory,
-        _ => Task.FromResult<IGnssDataProvider>(SerialPortGnssDataProvider.Create(portInfo, _loggerFactory))
+        new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<LazyGnssReceiverGeoLocator>()),
+        _ => Task.FromResult<IGnssDataProvider>(SerialPortGnssDataProvider.Create(portInfo, new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<SerialPortGnssDataProvider>())))
       );
     }
 
-    return new SerialPortGeolocator(_loggerFactory) { PortInfo = portInfo };
+    return new SerialPortGeolocator(new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<SerialPortGeolocator>())) { PortInfo = portInfo };
   }
 
   private string GetPortInfoFilePath()
   {
     return Path.Combine(_locations.SettingsDirectory, "portInfo.json");
-  }
-
-  private async Task<bool> HasSerialRfComm(Windows.Devices.Enumeration.DeviceInformation deviceInformation)
-  {
-    try
-    {
-      // Receivers recognised by name skip the RFCOMM lookup and are accepted directly.
-      if (ReceiverDetectionHelper.IsJuniperGnss(deviceInformation.Name) || ReceiverDetectionHelper.IsSupportedExternalGnss(deviceInformation.Name))
-      {
-        // For some reason things like the Bluetooth MC cannot get services for the id..?
-        return true;
-      }
-
-      using var bluetoothDevice = await Windows.Devices.Bluetooth.BluetoothDevice
-        .FromIdAsync(deviceInformation.Id);
-      
-      // The cached service list is tried first. The slower uncached query runs only when the cache
-      // has no serial port service.
-      var cachedServices = await bluetoothDevice.GetRfcommServicesForIdAsync(
-        Windows.Devices.Bluetooth.Rfcomm.RfcommServiceId.SerialPort,
-        Windows.Devices.Bluetooth.BluetoothCacheMode.Cached);
-      var cachedService = cachedServices.Services.FirstOrDefault();
-      var service = cachedService 
-        ?? (await bluetoothDevice.GetRfcommServicesForIdAsync(
-        Windows.Devices.Bluetooth.Rfcomm.RfcommServiceId.SerialPort,
-        Windows.Devices.Bluetooth.BluetoothCacheMode.Uncached))
-          .Services.FirstOrDefault();
-      bool hasRfCommService = service is not null;
-      // A device advertising the positioning capability is accepted even when it exposes no serial
-      // RFCOMM service.
-      if (bluetoothDevice.ClassOfDevice.ServiceCapabilities.HasFlag(
-            Windows.Devices.Bluetooth.BluetoothServiceCapabilities.PositioningService
-          ))
-      {
-        return true;
-      }
-
-      return hasRfCommService;
-    }
-    catch
-    {
-      // Error is typically due to access denied
-      return false;
-    }
   }
 
   private void LoadSavedPortInfo()
@@ -410,7 +266,7 @@ public class WpfGeoLocationManager : GeoLocationManager
       // The built-in sensor is restored only if it can still be created on this machine. Otherwise
       // a loaded port info is applied only when the current provider is a serial locator.
       if (portInfo?.DeviceId == nameof(UwpGeolocator)
-          && UwpGeolocator.TryCreate(_loggerFactory.CreateLogger<UwpGeolocator>(), out var uwpGeolocator))
+          && UwpGeolocator.TryCreate(new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<UwpGeolocator>()), out var uwpGeolocator))
       {
         CurrentProvider = uwpGeolocator;
       }
@@ -500,7 +356,7 @@ public class WpfGeoLocationManager : GeoLocationManager
         {
           // When no previous listen configuration exists, this restarts with a 1 second interval
           // and a distance threshold of 0.
-          await StartListeningAsync(ListenConfig?.interval ?? TimeSpan.FromSeconds(1), ListenConfig?.distanceThreshold ?? 0).ConfigureAwait(false);
+          await StartListeningAsync(ListenConfig?.minimumTime ?? TimeSpan.FromSeconds(1), ListenConfig?.minimumDistance ?? 0).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

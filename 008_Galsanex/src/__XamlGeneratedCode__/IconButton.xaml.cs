@@ -42,7 +42,6 @@ namespace __XamlGeneratedCode__ {
             Add("DoubleToThicknessConverter", new global::Galsanex.Views.Converters.DoubleToThicknessConverter());
             Add("AnyTrueConverter", anyTrueConverter);
             Add("NotEqualConverter", new NotEqualConverter());
-            Add("IconButtonLayoutKeyConverter", new global::Galsanex.Views.Converters.IconButtonLayoutKeyConverter());
             Add("AllTrueConverter", allTrueConverter);
             Add("NullToFalseConverter", nullToFalseConverter);
 

@@ -8,8 +8,16 @@ namespace __XamlGeneratedCode__ {
     
     public partial class __Typec98ee1d6b52541e883b4a3d30b8298b2 : Xamarin.Forms.ResourceDictionary {
         
+        private void __InitComponentRuntime() {
+            global::Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(__Typec98ee1d6b52541e883b4a3d30b8298b2));
+        }
+
         private sealed partial class ab {
             
+            internal object[] parentValues;
+
+            internal object root;
+
             internal object LoadDataTemplate() {
                 var icon = new AppIconView();
                 var label = new Label();

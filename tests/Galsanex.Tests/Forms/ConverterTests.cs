@@ -56,4 +56,56 @@ public sealed class ConverterTests
         Assert.Equal(Color.FromHex("#FF0000"), brush.Color);
         Assert.Same(Brush.Default, converter.Convert(42, typeof(Brush), null, CultureInfo.InvariantCulture));
     }
+
+    [Fact]
+    public void ImportModes_AreMatchedAgainstTheParameter_TheInvertedOneTellsASetModeWithoutParameter()
+    {
+        var matches = new NullableEnumToBoolConverter();
+        var inverted = new InvertedNullableEnumToBoolConverter();
+
+        Assert.Equal(true, matches.Convert(Galsanex.Data.Import.ImportMode.Mapped, typeof(bool), Galsanex.Data.Import.ImportMode.Mapped, CultureInfo.InvariantCulture));
+        Assert.Equal(false, matches.Convert(null, typeof(bool), Galsanex.Data.Import.ImportMode.Mapped, CultureInfo.InvariantCulture));
+        Assert.Equal(true, inverted.Convert(Galsanex.Data.Import.ImportMode.Create, typeof(bool), null, CultureInfo.InvariantCulture));
+        Assert.Equal(false, inverted.Convert(null, typeof(bool), null, CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void Opacity_IsShownAsARoundedPercentage_AndStoredBackAsAFraction()
+    {
+        var converter = new NormalizedPercentageConverter { RoundDigits = 0 };
+
+        Assert.Equal(36d, converter.Convert(0.355, typeof(double), null, CultureInfo.InvariantCulture));
+        Assert.Equal(0.5, converter.ConvertBack(50d, typeof(double), null, CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void LineStyles_GiveTheirDashPattern_SolidNone()
+    {
+        var converter = new ScreenGeometryStrokeDashArrayConverter();
+
+        Assert.Equal(new double[] { 3, 1 }, (DoubleCollection)converter.Convert(global::Galsanex.StrokeStyle.Dashed, typeof(DoubleCollection), null, CultureInfo.InvariantCulture));
+        Assert.Equal(new double[] { 3, 1.5, 1, 1.5 }, (DoubleCollection)converter.Convert(global::Galsanex.StrokeStyle.DotDash, typeof(DoubleCollection), null, CultureInfo.InvariantCulture));
+        Assert.Empty((DoubleCollection)converter.Convert(global::Galsanex.StrokeStyle.Solid, typeof(DoubleCollection), null, CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void Banners_AreToldApartByType_AndStateKeysRoundTripThroughTheEnumName()
+    {
+        var isText = new IsOfTypeConverter { Type = typeof(string) };
+        Assert.Equal(true, isText.Convert("banner", typeof(bool), null, CultureInfo.InvariantCulture));
+        Assert.Equal(false, isText.Convert(null, typeof(bool), null, CultureInfo.InvariantCulture));
+
+        var names = new EnumToStringConverter();
+        Assert.Equal("Mapped", names.Convert(Galsanex.Data.Import.ImportMode.Mapped, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal(Galsanex.Data.Import.ImportMode.Create, names.ConvertBack("Create", typeof(Galsanex.Data.Import.ImportMode?), null, CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void SliderBounds_AreFormattedWithTheSlidersFormat()
+    {
+        var converter = new Galsanex.Views.Controls.SliderValueFormatConverter();
+
+        Assert.Equal("100 %", converter.Convert(new object[] { 100d, "{0:N0} %" }, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal("1", converter.Convert(new object[] { 1d, null }, typeof(string), null, CultureInfo.InvariantCulture));
+    }
 }

@@ -104,7 +104,7 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider, ID
 
         // GeoPackage and generic SQLite files are opened read-only; a project database is opened
         // in the default mode.
-        if (type is StorageType.GeoSqlite or StorageType.GenericSqlite)
+        if (type is StorageType.GeoSqlite or StorageType.Geopackage or StorageType.GenericSqlite)
         {
             info = info with { Mode = "ro" };
         }
@@ -119,6 +119,7 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider, ID
                 break;
             case StorageType.JsonDirectory:
                 throw new NotImplementedException("Cannot import from old Galsanex project format");
+            case StorageType.Geopackage:
             case StorageType.GeoSqlite:
                 var geoPackage =
                     new GeoPackageDataStorage(Logger.ToDebugLogger(),

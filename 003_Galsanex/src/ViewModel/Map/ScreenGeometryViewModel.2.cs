@@ -1509,6 +1509,12 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
         return LabelPositioningHelper.GetLabelPositionForGeometry(Geometry);
     }
 
+    /// <summary>
+    /// The geometry's position on the map: the point itself, or the point a label would take for
+    /// a line or polygon; null without a geometry.
+    /// </summary>
+    public Point2D? GetPosition() => LabelPositioningHelper.GetLabelPositionForGeometry(Geometry);
+
     /// <summary>Raises the <see cref="ShowMenuRequested"/> event.</summary>
     protected virtual Task RaiseShowMenuRequest(HandledEventArgs e)
     {

@@ -20,5 +20,8 @@ namespace Galsanex.Model
         public long TotalWork { get; }
 
         public string Status { get; }
+
+        /// <summary>CurrentWork as a percentage of TotalWork; 0 while the total is not known.</summary>
+        public double ProgressPercent => TotalWork > 0 ? CurrentWork * 100d / TotalWork : 0;
     }
 }

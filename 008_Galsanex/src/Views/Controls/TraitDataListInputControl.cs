@@ -31,16 +31,16 @@ namespace Galsanex.Views.Controls
         }
 
         /// <summary>
-        /// Only categorical traits with numeric values change the keyboard; every other binding
+        /// Only string traits with numeric text values change the keyboard; every other binding
         /// context leaves the current Keyboard as it is.
         /// </summary>
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
 
-            if ( BindingContext is ITraitDataListRenderer vm && vm.Trait.DataType == DataType.CategoricalTrait )
+            if ( BindingContext is ITraitDataListRenderer vm && vm.Trait.DataType == DataType.String )
             {
-                if ( vm.Trait.ValueType == ValueType.Numeric )
+                if ( vm.Trait.ValueType == (int)Galsanex.Storage.Model.TraitValueTypes.StringValueTypes.NumericText )
                 {
                     // KeyboardFlags.None gives a plain keyboard with no capitalisation, spellcheck
                     // or suggestions.

@@ -132,7 +132,7 @@ namespace Galsanex.Views.Pages
                                                 .WithBinding(AppIconView.IconProperty, new Binding(path: "Icon"))
                                                 .WithBinding(AppIconView.IconColorProperty, new Binding(path: "Color"))
                                                 .WithBinding(VisualElement.IsVisibleProperty, new Binding(path: "ImportHost.ImportMode",
-                                                    converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Config)),
+                                                    converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Create)),
                                                 new Label
                                                 {
                                                     FontSize = (double)new FontSizeConverter().ConvertFromInvariantString("Medium"),
@@ -198,7 +198,7 @@ namespace Galsanex.Views.Pages
                                                 }.WithBinding(Label.TextProperty, new Binding(path: "MappedRecordType.Name")),
                                             }
                                         }.WithBinding(VisualElement.IsVisibleProperty, new MultiBinding {
-                                            Converter = (AllTrueConverter)Xamarin.Forms.Application.Current.Resources["AllTrueConverter"], 
+                                            Converter = (VariableMultiValueConverter)Xamarin.Forms.Application.Current.Resources["AllTrueConverter"], 
                                             Bindings = {
                                                 new Binding(path: "ImportHost.ImportMode",
                                                     converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Mapped),
@@ -210,7 +210,7 @@ namespace Galsanex.Views.Pages
                                             Style = (Style)Xamarin.Forms.Application.Current.Resources["SubTextStyle"],
                                             Text = "Tap to select Record Type for mapping...",
                                         }.WithBinding(VisualElement.IsVisibleProperty, new MultiBinding { 
-                                            Converter = (AllTrueConverter)Xamarin.Forms.Application.Current.Resources["AllTrueConverter"], 
+                                            Converter = (VariableMultiValueConverter)Xamarin.Forms.Application.Current.Resources["AllTrueConverter"], 
                                             Bindings = {
                                                 new Binding(nameof(ImportableSourceViewModel.NeedsConfiguration)),
                                                 new Binding(nameof(ImportableSourceViewModel.IncludeInImport))
@@ -227,10 +227,10 @@ namespace Galsanex.Views.Pages
                                             Style = (Style)Xamarin.Forms.Application.Current.Resources["SubTextStyle"],
                                             Text = "Importing as new record type",
                                         }.WithBinding(VisualElement.IsVisibleProperty, new MultiBinding {
-                                            Converter = (AllTrueConverter)Xamarin.Forms.Application.Current.Resources["AllTrueConverter"], 
+                                            Converter = (VariableMultiValueConverter)Xamarin.Forms.Application.Current.Resources["AllTrueConverter"], 
                                             Bindings = {
                                                 new Binding(path: "ImportHost.ImportMode",
-                                                    converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Config),
+                                                    converter: (NullableEnumToBoolConverter)Xamarin.Forms.Application.Current.Resources["NullableEnumToBoolConverter"], converterParameter: ImportMode.Create),
                                                 new Binding(nameof(ImportableSourceViewModel.IncludeInImport))
                                             }
                                         })

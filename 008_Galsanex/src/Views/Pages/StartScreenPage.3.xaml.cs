@@ -15,11 +15,11 @@ namespace Galsanex.Views.Pages
                 if (args.PropertyName != nameof(ViewModel.Animation))
                     return;
 
-                if (ViewModel.Animation != ListAnimationType.From_Right)
+                if (ViewModel.Animation != ListAnimationType.SlideIn)
                     return;
 
                 // Unsubscribing before the first await makes the slide-in run only once, even if
-                // Animation is set to From_Right again.
+                // Animation is set to SlideIn again.
                 ViewModel.PropertyChanged -= AnimationUpdated;
                 StartItemsList.Opacity = 0;
                 // Starts half a page width to the right, e.g. 180 on a 360-wide page.

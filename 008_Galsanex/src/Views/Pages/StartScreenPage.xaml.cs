@@ -40,7 +40,7 @@ namespace Galsanex.Views.Pages
 					case ListAnimationType.None:
 						break;
 
-					case ListAnimationType.SlideOutThenIn:
+					case ListAnimationType.SlideIn:
 
 						// Fade out prior list
 						var fadeAnimation = StartItemsList.FadeTo(0, 130);
@@ -48,14 +48,17 @@ namespace Galsanex.Views.Pages
 						// fade.
 						var translateAnimation = StartItemsList.TranslateTo(-(Width / 2), 0, 130);
 
-						// One-shot handler: it removes itself on the first StartItems change, so
+						// One-shot handler: it removes itself on the first Items change, so
 						// each slide-out repositions the list only once.
 						void viewModelOpacityChange(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 						{
-							if (e.PropertyName is nameof(ViewModel.StartItems))
+							if (e.PropertyName is nameof(ViewModel.Items))
 							{
 								StartItemsList.TranslationX = Width / 2;
 								this.ViewModel.PropertyChanged -= viewModelOpacityChange;
+								// The view model sends no second animation once the new items are in, so they
+								// fade and slide in from the right here.
+								_ = Task.WhenAll(StartItemsList.FadeTo(1, 250), StartItemsList.TranslateTo(0, 0, 250));
 							}
 						}
 
@@ -64,7 +67,7 @@ namespace Galsanex.Views.Pages
 						await Task.WhenAll(fadeAnimation, translateAnimation).ConfigureAwait(false);
 						break;
 
-					case ListAnimationType.FadeTo:
+					case ListAnimationType.SlideBack:
 						// Fade in new list
 						StartItemsList.Opacity = 0;
 						// The new list starts hidden, half a page width to the left, then fades in

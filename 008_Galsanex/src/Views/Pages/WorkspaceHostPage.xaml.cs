@@ -201,9 +201,9 @@ namespace Galsanex.Views.Pages
 
 			foreach (var toolbarItem in itemsToRemove)
 			{
-				// None stands for the search button, not a toolbar entry, so it toggles
+				// Search stands for the search button, not a toolbar entry, so it toggles
 				// IsSearchButtonVisible.
-				if (toolbarItem.Item == WorkspaceToolbarItems.None)
+				if (toolbarItem.Item == WorkspaceToolbarItems.Search)
 					IsSearchButtonVisible = false;
 				else
 					ToolbarItems.Remove(toolbarItem);
@@ -211,7 +211,7 @@ namespace Galsanex.Views.Pages
 
 			foreach (var item in itemsToAdd)
 			{
-				if (item == WorkspaceToolbarItems.None)
+				if (item == WorkspaceToolbarItems.Search)
 					IsSearchButtonVisible = true;
 				else
 					ToolbarItems.Add(_allToolbarItemOptions[item]);

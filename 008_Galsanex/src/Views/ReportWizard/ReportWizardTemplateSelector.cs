@@ -33,7 +33,7 @@ namespace Galsanex.Views.ReportWizard
             return (item is StartReportWizardStep ? StartReportWizardStepTemplate :
                                                     item is ReportOverviewStep ? ReportOverviewStepTemplate :
                                                                                  item is SavedReportsStep ? SavedReportsStepTemplate :
-                                                                                                            item is RelatedFormTypeDetailsStep ? RelatedFormTypeDetailsStepTemplate :
+                                                                                                            item is RelatedRecordTypeDetailsStep ? RelatedFormTypeDetailsStepTemplate :
                                                                                                                                                  item is GeoPackageSetupStep ? GeoPackageSetupStepTemplate :
                                                                                                                                                                                item is KmlKmzSetupStep ? KmlSetupStepTemplate :
                                                                                                                                                                                                          item is RecordDetailsStep ? RecordDetailsStepTemplate : DefaultTemplate) ?? DefaultTemplate;

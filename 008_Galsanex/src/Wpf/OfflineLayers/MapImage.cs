@@ -35,7 +35,7 @@ namespace Galsanex.Wpf.OfflineLayers
             // The file is opened read-only with shared read access, and OnLoad caching decodes it
             // fully in EndInit, so the stream can be disposed once the callback returns.
             var result = await layerSource.Layer.ConnectAsync(new ResourceConnectionManager<FileStream>(() => new FileStream(layerSource.Layer.Path.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read),
-                async (filestream) => await filestream.DisposeAsync(), disposeAsync: true), (filestream) =>
+                async (filestream) => await filestream.DisposeAsync(), closeConnectionAfterUse: true), (filestream) =>
                 {
                     var image = new BitmapImage();
                     image.BeginInit();

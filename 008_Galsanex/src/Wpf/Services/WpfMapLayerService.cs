@@ -1,3 +1,4 @@
+using System.IO;
 using System.Reflection;
 using DorneBex.DataSync; using Galsanex.Storage; using Galsanex.Data;
 using GARRINIX.CoordinateSystems;

@@ -20,20 +20,19 @@ namespace Galsanex.Wpf.Views
 				case IGnssReceiver receiver:
 					switch( receiver.FixType )
 					{
-						case FixType.NoFix:
+						case FixType.NotAvailable:
 							if( receiver.IsConnected )
 								return Brushes.Red;
 							// A disconnected receiver with no fix falls through to gray, which
 							// separates "no device" from "device present but no fix".
 							break;
-						case FixType.TwoDimensionFix:
+						case FixType.TwoDimensional:
 							return Brushes.Red;
-						case FixType.ThreeDimensionFix:
+						case FixType.ThreeDimensional:
 							// An Invalid quality is checked before calling GetFixQualityBrush,
 							// although that method would also return red for it.
 							return receiver.FixQuality == FixQuality.Invalid ? Brushes.Red : GetFixQualityBrush( receiver.FixQuality );
-						case FixType.DifferentialFix:
-							return Brushes.Gold;
+						// (a DifferentialFix case is left out: FixType has no such value)
 					}
 
 					break;
@@ -84,14 +83,14 @@ namespace Galsanex.Wpf.Views
 				case FixQuality.DGPS:
 					return Brushes.DeepSkyBlue;
 				case FixQuality.PPS:
-				case FixQuality.RTKFixed:
+				case FixQuality.RTK:
 				case FixQuality.RTKFloat:
-				case FixQuality.Estimated:
+				case FixQuality.DeadReckoning:
 					return Brushes.DeepSkyBlue;
 				case FixQuality.Manual:
-				case FixQuality.Simulator:
+				case FixQuality.Simulation:
 					return Brushes.MediumSeaGreen;
-				case FixQuality.SBAS:
+				case FixQuality.WAAS:
 					return Brushes.DodgerBlue;
 				default:
 					// Any FixQuality value not listed throws, so adding an enum member without a

@@ -292,7 +292,7 @@ public partial class GenerateQuickReportView: IWinView<GenerateQuickReportViewMo
 	{
 		var msg = await ProgressMessage.ShowAsync(
 			StringResources.Report_GeneratingPdf,
-			canCancel: true);
+			isCancellable: true);
 		
 		await Task.Run(async () =>
 		{
@@ -328,12 +328,11 @@ public partial class GenerateQuickReportView: IWinView<GenerateQuickReportViewMo
 			App.Logger.LogWarning(e, e.Message);
 			UserNotification.ShowWarning(
 				message: e.Message,
-				title: StringResources.Report_ExportFailed_Title,
+				caption: StringResources.Report_ExportFailed_Title,
 				actions: [
 					NotificationAction.ForAction(
 						action: () => TryExport(report, exportPath),
-						label: "Retry",
-						shouldUpdateProgress: true),
+						message: "Retry"),
 					NotificationAction.NoOp(StringResources.Dialog_Cancel),
 				]
 			).SafeFireAndForget();
@@ -370,7 +369,7 @@ public partial class GenerateQuickReportView: IWinView<GenerateQuickReportViewMo
 		var vm = (GenerateQuickReportViewModel)DataContext;
 		var msg = await ProgressMessage.ShowAsync(
 			StringResources.Report_CreatingPdf,
-			canCancel: true);
+			isCancellable: true);
 		
 		try
 		{

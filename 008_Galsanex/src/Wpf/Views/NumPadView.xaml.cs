@@ -135,7 +135,7 @@ public partial class NumPadView : UserControl
         // A minus keypress stands for the first custom key when that key is "-".
         if (key == null && IsNegateKeyPress(e))
         {
-            key = NumPadKey.Negate;
+            key = NumPadKey.Custom1;
         }
 
         if (key != null)
@@ -151,7 +151,7 @@ public partial class NumPadView : UserControl
             return false;
         }
 
-        if (DisabledKeys?.Contains(NumPadKey.Negate) == true)
+        if (DisabledKeys?.Contains(NumPadKey.Custom1) == true)
         {
             return false;
         }
@@ -170,61 +170,61 @@ public partial class NumPadView : UserControl
         {
             case Key.NumPad0:
             case Key.D0:
-                key = NumPadKey.Key0;
+                key = NumPadKey.Num0;
                 break;
             case Key.NumPad1:
             case Key.D1:
-                key = NumPadKey.Key1;
+                key = NumPadKey.Num1;
                 break;
             case Key.NumPad2:
             case Key.D2:
-                key = NumPadKey.Key2;
+                key = NumPadKey.Num2;
                 break;
             case Key.NumPad3:
             case Key.D3:
-                key = NumPadKey.Key3;
+                key = NumPadKey.Num3;
                 break;
             case Key.NumPad4:
             case Key.D4:
-                key = NumPadKey.Key4;
+                key = NumPadKey.Num4;
                 break;
             case Key.NumPad5:
             case Key.D5:
-                key = NumPadKey.Key5;
+                key = NumPadKey.Num5;
                 break;
             case Key.NumPad6:
             case Key.D6:
-                key = NumPadKey.Key6;
+                key = NumPadKey.Num6;
                 break;
             case Key.NumPad7:
             case Key.D7:
-                key = NumPadKey.Key7;
+                key = NumPadKey.Num7;
                 break;
             case Key.NumPad8:
             case Key.D8:
-                key = NumPadKey.Key8;
+                key = NumPadKey.Num8;
                 break;
             case Key.NumPad9:
             case Key.D9:
-                key = NumPadKey.Key9;
+                key = NumPadKey.Num9;
                 break;
             case Key.Cancel:
             case Key.Clear:
             case Key.Delete:
             case Key.OemClear:
-                key = NumPadKey.Clear;
+                key = NumPadKey.Delete;
                 break;
             case Key.Back:
-                key = NumPadKey.Back;
+                key = NumPadKey.BackSpace;
                 break;
             case Key.Tab:
             case Key.PageDown:
                 // Shift+Tab and Shift+PageDown move back, matching normal focus order.
-                key = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? NumPadKey.Previous : NumPadKey.Next;
+                key = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? NumPadKey.Prev : NumPadKey.Next;
                 break;
             case Key.PageUp:
             case Key.Left:
-                key = NumPadKey.Previous;
+                key = NumPadKey.Prev;
                 break;
             case Key.Right:
                 key = NumPadKey.Next;
@@ -234,18 +234,18 @@ public partial class NumPadView : UserControl
                 break;
             case Key.Add:
             case Key.OemPlus:
-                key = NumPadKey.Plus;
+                key = NumPadKey.Add;
                 break;
             case Key.Decimal:
             case Key.OemPeriod:
-                key = NumPadKey.Period;
+                key = NumPadKey.Decimal;
                 break;
             // A comma counts as the decimal key only where the culture uses a comma separator;
             // elsewhere it is ignored.
             case Key.OemComma:
                 if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == "," || CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator == ",")
                 {
-                    key = NumPadKey.Period;
+                    key = NumPadKey.Decimal;
                 }
 
                 break;
@@ -370,7 +370,7 @@ public partial class NumPadView : UserControl
 
             // With three or more custom keys, Custom2 toggles the custom layout instead of sending
             // a value.
-            Custom2Button.CommandParameter = NumPadKey.Visibility;
+            Custom2Button.CommandParameter = NumPadKey.ToggleCustom;
         }
 
         // Update the alphabetical key content and command value
@@ -407,9 +407,9 @@ public partial class NumPadView : UserControl
 
         // Custom keys are laid out from Negate upward, so the offset from Negate is the index into
         // CustomNumericKeys. For example, Negate+3 gives index 3.
-        if (i >= (int)NumPadKey.Negate)
+        if (i >= (int)NumPadKey.Custom1)
         {
-            int index = i - (int)NumPadKey.Negate;
+            int index = i - (int)NumPadKey.Custom1;
             return CustomNumericKeys[index];
         }
 
@@ -425,9 +425,9 @@ public partial class NumPadView : UserControl
             // Reverse mapping when the custom keys are hidden: Negate+1 .. Negate+10 go back to
             // the digit with the same offset. Negate itself is excluded so the first custom key
             // keeps its value.
-            if (k > (int)NumPadKey.Negate && k < (int)NumPadKey.Negate + 11)
+            if (k > (int)NumPadKey.Custom1 && k < (int)NumPadKey.Custom1 + 11)
             {
-                return (NumPadKey)((int)current - (int)NumPadKey.Negate);
+                return (NumPadKey)((int)current - (int)NumPadKey.Custom1);
             }
 
             return current;
@@ -437,11 +437,11 @@ public partial class NumPadView : UserControl
         // offsets above depend on that ordering.
         if (k <= 9)
         {
-            if (current == NumPadKey.Key0)
+            if (current == NumPadKey.Num0)
             {
                 if (CustomNumericKeys.Count > 9)
                 {
-                    return (NumPadKey)((int)NumPadKey.Key9 + (int)NumPadKey.Negate);
+                    return (NumPadKey)((int)NumPadKey.Num9 + (int)NumPadKey.Custom1);
                 }
             }
             else
@@ -451,7 +451,7 @@ public partial class NumPadView : UserControl
                 // digit.
                 if (CustomNumericKeys.Count > k)
                 {
-                    return (NumPadKey)((int)current + (int)NumPadKey.Negate);
+                    return (NumPadKey)((int)current + (int)NumPadKey.Custom1);
                 }
             }
         }
@@ -486,7 +486,7 @@ public partial class NumPadView : UserControl
                 {
                     isEnabled = false;
                 }
-                else if (CustomKeysVisible && (int)commandParam < (int)NumPadKey.Negate && commandParam != NumPadKey.Skip && commandParam != NumPadKey.Visibility)
+                else if (CustomKeysVisible && (int)commandParam < (int)NumPadKey.Custom1 && commandParam != NumPadKey.Skip && commandParam != NumPadKey.ToggleCustom)
                 {
                     isEnabled = false;
                 }
@@ -506,7 +506,7 @@ public partial class NumPadView : UserControl
         var btn = (ButtonBase)sender;
         var key = (NumPadKey)btn.CommandParameter;
 
-        if (key == NumPadKey.Visibility)
+        if (key == NumPadKey.ToggleCustom)
         {
             ToggleCustomKeysVisibility();
             return;
@@ -523,7 +523,7 @@ public partial class NumPadView : UserControl
         }
 
         // After a custom key is pressed, return to the numbers
-        if (CustomKeysVisible && (int)key > (int)NumPadKey.Negate)
+        if (CustomKeysVisible && (int)key > (int)NumPadKey.Custom1)
         {
             ToggleCustomKeysVisibility();
         }
@@ -579,7 +579,7 @@ public partial class NumPadView : UserControl
 
     private bool IsNoKey(NumPadKey key)
     {
-        return key == NumPadKey.Negate && (CustomNumericKeys == null || CustomNumericKeys.Count < 1);
+        return key == NumPadKey.Custom1 && (CustomNumericKeys == null || CustomNumericKeys.Count < 1);
     }
 
     public event EventHandler<NumPadKeyEventArgs> KeyPressed;
@@ -588,37 +588,37 @@ public partial class NumPadView : UserControl
     {
         switch (key)
         {
-            case NumPadKey.Key0:
+            case NumPadKey.Num0:
                 return VirtualKeyCode.NUMPAD0;
-            case NumPadKey.Key1:
+            case NumPadKey.Num1:
                 return VirtualKeyCode.NUMPAD1;
-            case NumPadKey.Key2:
+            case NumPadKey.Num2:
                 return VirtualKeyCode.NUMPAD2;
-            case NumPadKey.Key3:
+            case NumPadKey.Num3:
                 return VirtualKeyCode.NUMPAD3;
-            case NumPadKey.Key4:
+            case NumPadKey.Num4:
                 return VirtualKeyCode.NUMPAD4;
-            case NumPadKey.Key5:
+            case NumPadKey.Num5:
                 return VirtualKeyCode.NUMPAD5;
-            case NumPadKey.Key6:
+            case NumPadKey.Num6:
                 return VirtualKeyCode.NUMPAD6;
-            case NumPadKey.Key7:
+            case NumPadKey.Num7:
                 return VirtualKeyCode.NUMPAD7;
-            case NumPadKey.Key8:
+            case NumPadKey.Num8:
                 return VirtualKeyCode.NUMPAD8;
-            case NumPadKey.Key9:
+            case NumPadKey.Num9:
                 return VirtualKeyCode.NUMPAD9;
-            case NumPadKey.Previous:
+            case NumPadKey.Prev:
                 return VirtualKeyCode.MEDIA_PREV_TRACK;
             case NumPadKey.PageDown:
                 return VirtualKeyCode.NEXT;
-            case NumPadKey.Plus:
+            case NumPadKey.Add:
                 return VirtualKeyCode.ADD;
-            case NumPadKey.Minus:
+            case NumPadKey.Remove:
                 return VirtualKeyCode.SUBTRACT;
             case NumPadKey.Skip:
                 return VirtualKeyCode.RETURN;
-            case NumPadKey.Clear:
+            case NumPadKey.Delete:
                 return VirtualKeyCode.DELETE;
             case NumPadKey.Yes:
                 return VirtualKeyCode.VK_Y;
@@ -626,9 +626,9 @@ public partial class NumPadView : UserControl
                 return VirtualKeyCode.VK_N;
             case NumPadKey.Next:
                 return VirtualKeyCode.NEXT;
-            case NumPadKey.Back:
+            case NumPadKey.BackSpace:
                 return VirtualKeyCode.BACK;
-            case NumPadKey.Period:
+            case NumPadKey.Decimal:
                 return VirtualKeyCode.DECIMAL;
         }
 

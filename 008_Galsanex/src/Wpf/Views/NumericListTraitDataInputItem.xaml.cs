@@ -127,7 +127,7 @@ public partial class NumericListTraitDataInputItem
         // Marking the event handled stops the TextBox from applying Backspace or Space itself; the
         // editor acts instead, with Space mapped to a barcode scan.
         e.Handled = true;
-        Task<bool> handleKeypress = editor.HandleNumPadKey(e.Key == Key.Space ? NumPadKey.BarcodeScan : NumPadKey.Backspace);
+        Task<bool> handleKeypress = editor.HandleNumPadKey(e.Key == Key.Space ? NumPadKey.BarcodeScan : NumPadKey.BackSpace);
         handleKeypress.SafeFireAndForget();
         break;
     }

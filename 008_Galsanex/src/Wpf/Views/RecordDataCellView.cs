@@ -105,7 +105,7 @@ public class RecordDataCellView : UserControl
                         Value = true,
                         Setters =
                         {
-                            new ClrSetter { Property = WidthProperty, Value = double.NaN }
+                            new Setter { Property = WidthProperty, Value = double.NaN }
                         }
                     },
                     new DataTrigger()
@@ -114,7 +114,7 @@ public class RecordDataCellView : UserControl
                         Value = true,
                         Setters = 
                         {
-                            new ClrSetter { Property = WidthProperty, Value = double.NaN },
+                            new Setter { Property = WidthProperty, Value = double.NaN },
                         }
                     }
                 }

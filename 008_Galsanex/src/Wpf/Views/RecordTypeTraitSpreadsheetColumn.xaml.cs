@@ -121,10 +121,9 @@ public partial class RecordTypeTraitSpreadsheetColumn : UserControl {
         }
       }
 
-      // Negation and keypad handling on read-only boxes apply only to numeric traits and to
-      // identity traits whose ValueType is 12.
-      if (_vm.Trait.DataType is DataType.Integer or DataType.Decimal
-        || (_vm.Trait.DataType is DataType.Identity && _vm.Trait.ValueType == 12)) {
+      // Negation and keypad handling on read-only boxes apply only to numeric traits (the older
+      // model's identity traits of value type 12 have no data type here).
+      if (_vm.Trait.DataType is DataType.Number or DataType.Decimal) {
         // allow negates on readonly to toggle values; changing values allowed, not caret moves
         if (e.Key is Key.Subtract or Key.OemMinus 
           && display?.TraitData is DecimalTraitDataEditor decTrait) {

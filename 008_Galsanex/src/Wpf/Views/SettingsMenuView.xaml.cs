@@ -63,7 +63,7 @@ namespace Galsanex.Wpf.Views
                 await Task.Run(async () =>
                 {
                     var template = await vm.Storage.ExportTemplate();
-                    string saveFile = await template.SaveFile(App.Ioc.Get<ILocations>(), allowInteractive: true);
+                    string saveFile = await template.SaveFile(App.Ioc.Get<ILocations>());
                     // Opens the folder that contains the saved template through the shell, rather
                     // than the file itself.
                     Process.Start(new ProcessStartInfo(Path.GetDirectoryName(saveFile)) { UseShellExecute = true });
@@ -134,7 +134,7 @@ namespace Galsanex.Wpf.Views
             await UserNotification.ShowWarning(
                 StringResources.Settings_AdvancedSettings_Warning,
                 StringResources.Settings_AdvancedSettings_Title,
-                NotificationAction.ForAction(UpdateCustomDirectoryPaths, StringResources.Dialog_Save, closeOnExecute: true),
+                NotificationAction.ForAction(UpdateCustomDirectoryPaths, StringResources.Dialog_Save, autoDismiss: true),
                 NotificationAction.NoOp(StringResources.Dialog_Cancel)
             );
 
@@ -195,8 +195,8 @@ namespace Galsanex.Wpf.Views
                         {
                             await progress.Hide();
                         }
-                    }, StringResources.Settings_MigrateData_Migrate, closeOnExecute: true),
-                    NotificationAction.ForAction(() => SaveUpdatedPathSettings(projectsPath, documentsPath), StringResources.Settings_MigrateData_DontMigrate, closeOnExecute: true),
+                    }, StringResources.Settings_MigrateData_Migrate, autoDismiss: true),
+                    NotificationAction.ForAction(() => SaveUpdatedPathSettings(projectsPath, documentsPath), StringResources.Settings_MigrateData_DontMigrate, autoDismiss: true),
                     NotificationAction.NoOp(StringResources.Dialog_Cancel)
                 ).SafeFireAndForget();
             }

@@ -495,13 +495,8 @@ namespace Galsanex.Wpf.Views
             switch (inputElement)
             {
                 case TextBoxBase tbx:
-                    // Number traits with Angle values never get the touch keyboard.
-                    if (tbx.DataContext is TraitDataEditor editor)
-                    {
-                        // logic to determine if we should not show the touch keyboard
-                        if (editor.Trait.DataType == DataType.Number && editor.Trait.ValueType == DorneBex.DataSync.Model.ValueType.Angle)
-                            return false;
-                    }
+                    // (the check that kept the touch keyboard from Number traits of an Angle value type is
+                    // left out: no number value type Angle exists in this model)
                     return !tbx.IsReadOnly;
                 case DevExpress.Xpf.Editors.TextEditBase editBase:
                     return !editBase.IsReadOnly; // if control is read-only or insensitive, it is not a supported type for keyboard input

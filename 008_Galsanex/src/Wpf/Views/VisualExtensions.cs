@@ -69,5 +69,12 @@ namespace Galsanex.Wpf.Views {
 
             return children;
         }
+
+        /// <summary>
+        /// The element's layout rectangle in the coordinates of <paramref name="relativeTo"/>.
+        /// </summary>
+        public static Rect GetBounds(this FrameworkElement element, Visual relativeTo) {
+            return element.TransformToVisual(relativeTo).TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight));
+        }
     }
 }

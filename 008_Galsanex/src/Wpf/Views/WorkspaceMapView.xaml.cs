@@ -107,7 +107,7 @@ namespace Galsanex.Wpf.Views {
 					layerOption.Disposed -= this.OnLayerOptionDisposed;
 
 					switch (layer.OfflineType) {
-						case OfflineType.RASTER:
+						case OfflineType.MBTile:
 							if (this._offlineTileLayers.ContainsKey(layer)) {
 								var tileLayer = this._offlineTileLayers[layer];
 								tileLayer.Visibility = Visibility.Hidden;
@@ -124,7 +124,7 @@ namespace Galsanex.Wpf.Views {
 								this.ViewModel.Logger.LogWarning($"Unable to hide offline layer {layer.Name}");
 							}
 							break;
-						case OfflineType.IMAGE:
+						case OfflineType.Image:
 							// Image layers are held through weak references. If the image has
 							// already been collected, there is nothing to remove and only a
 							// warning is logged.
@@ -163,7 +163,7 @@ namespace Galsanex.Wpf.Views {
 					layerOption.Disposed += this.OnLayerOptionDisposed;
 
 					switch (layer.OfflineType) {
-						case OfflineType.RASTER:
+						case OfflineType.MBTile:
 
 							if (this._offlineTileLayers.TryGetValue(layer, out MBTileLayer tileLayer)) {
 								await tileLayer.UpdateFile(layer.Path.FullPath, this.ViewModel.Map.Layers, layer);
@@ -200,7 +200,7 @@ namespace Galsanex.Wpf.Views {
 							}
 							break;
 
-						case OfflineType.IMAGE:
+						case OfflineType.Image:
 							MapImage image = null;
 							if (this._offlineImageLayers.TryGetValue(layer, out WeakReference<MapImage> reference)) {
 								reference.TryGetTarget(out image);

@@ -12,6 +12,7 @@ using Galsanex.ViewModel;
 using Galsanex.ViewModel.Workspaces;
 using Galsanex.Wpf.Properties;
 using static System.Mvvm;
+using Galsanex.Storage.Model.MetaData;
 using static Galsanex.Storage.Model.MetaData.WorkspaceType;
 using static Microsoft.Extensions.Logging.LoggerExtensions;
 
@@ -254,7 +255,7 @@ public partial class WorkspacesHostControl : UserControl
                 catch (Exception ex)
                 {
                     App.Logger.LogError(ex, ex.Message);
-                    await DorneBex.Mvvm.Notification.ToastNotification.ShowError(StringResources.MapSnapshot_FailedPrefix + ex.Message);
+                    await Mvvm.Core.Notification.ToastNotification.ShowError(StringResources.MapSnapshot_FailedPrefix + ex.Message);
                 }
             });
     }
@@ -405,24 +406,23 @@ public partial class WorkspacesHostControl : UserControl
         if (selected is null)
             return;
 
-        LogDebug(App.Logger, "Loading workspace view: {Type}", selected.Type);
+        App.Logger.LogDebug("Loading workspace view: {Type}", selected.Type);
         UIElement? view = selected.Type switch
         {
             History => LoadHistoricalView(),
-            ToDo => LoadToDoView(),
+            Todo => LoadToDoView(),
             List => LoadListView(),
-            Map => LoadMapView(),
+            WorkspaceType.Map => LoadMapView(),
             Details => LoadDetailsView(),
-            Project => LoadProjectDetailsView(),
-            Dynamic or Observations => null,
+            ProjectDetails => LoadProjectDetailsView(),
             _ => null
         };
-        // Dynamic and Observations have no view here, so the current content stays in place.
+        // Types without a view here leave the current content in place.
         if (view is null)
             return;
 
         MainContent.Child = view;
-        LogDebug(App.Logger, "Loaded workspace view: {Type}", selected.Type);
+        App.Logger.LogDebug("Loaded workspace view: {Type}", selected.Type);
 
         // Analytics
         AnalyticsWrapper.TrackEvent("WorkspaceTab", new Dictionary<string, string> { { "Name", selected.DisplayText }, { "Type", selected.Type.ToString() } });

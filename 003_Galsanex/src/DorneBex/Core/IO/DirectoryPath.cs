@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
 
@@ -72,5 +73,16 @@ namespace DorneBex.Core.IO
         public static bool operator !=(DirectoryPath? left, DirectoryPath? right) => !(left == right);
 
         public override string ToString() => FullPath;
+
+        /// <summary>
+        /// Whether <paramref name="path"/> can be used as a path; the characters it may not hold are
+        /// given in <paramref name="invalidCharacters"/>, in the order they appear.
+        /// </summary>
+        public static bool ValidatePath(string path, out ImmutableArray<string> invalidCharacters)
+        {
+            var invalid = Path.GetInvalidPathChars();
+            invalidCharacters = path.Where(c => invalid.Contains(c)).Distinct().Select(c => c.ToString()).ToImmutableArray();
+            return invalidCharacters.IsEmpty;
+        }
     }
 }

@@ -57,6 +57,8 @@ namespace DorneBex.Core.IO
         /// </summary>
         public bool HasExtension(string extension) => string.Equals(Extension.TrimStart('.'), extension.TrimStart('.'), StringComparison.OrdinalIgnoreCase);
 
+        public void Delete() => File.Delete(FullPath);
+
         public bool TryDelete()
         {
             try

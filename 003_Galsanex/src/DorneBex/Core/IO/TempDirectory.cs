@@ -22,6 +22,9 @@ namespace DorneBex.Core.IO
             return new TempDirectory(directory);
         }
 
+        /// <summary>A file of a new random name with the given extension (".shp") in this directory.</summary>
+        public FilePath GetFile(string extension) => Directory.CombineWithFilePath(Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + extension);
+
         public void Dispose()
         {
             try

@@ -285,6 +285,7 @@ public class ConditionalActionViewModel : ViewModelBase
         {
             string text => new TextConditionalActionControl {Value = text},
             int num => new NumericConditionalActionControl {Value = num},
+            long num => new NumericConditionalActionControl {Value = (int)num},
             double dec => new DecimalConditionalActionControl {Value = dec},
             bool yn => new BoolConditionalActionControl {Value = yn},
             DateTime dt => new DateConditionalActionControl {Value = dt},

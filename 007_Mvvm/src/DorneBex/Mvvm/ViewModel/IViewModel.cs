@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using GalaSoft.MvvmLight;
 
@@ -9,5 +10,7 @@ namespace DorneBex.Mvvm.ViewModel
     /// </summary>
     public interface IViewModel : INotifyPropertyChanged, ICleanup
     {
+        /// <summary>Raised when the view model has been disposed (views unhook from it).</summary>
+        event EventHandler Disposed;
     }
 }

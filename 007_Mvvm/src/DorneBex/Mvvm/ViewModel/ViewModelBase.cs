@@ -90,8 +90,13 @@ namespace DorneBex.Mvvm.ViewModel
             {
                 MessengerInstance.UnregisterAll(this);
                 _disposables.Dispose();
+                OnDisposed();
             }
         }
+
+        public event EventHandler Disposed;
+
+        protected void OnDisposed() => Disposed?.Invoke(this, EventArgs.Empty);
 
         /// <summary>
         /// Keeps a resource to be disposed with this view model (see DisposeWith).

@@ -5,7 +5,7 @@ namespace Mvvm.Core.ViewModel
     /// <summary>
     ///     Requirements for a view model that will be displayed in the progress dialog.
     /// </summary>
-    public interface IProgressViewModel
+    public interface IProgressViewModel : DorneBex.Mvvm.ViewModel.IViewModel
     {
         /// <summary>
         ///     Gets a value describing the current status of the operation (for screen readers).

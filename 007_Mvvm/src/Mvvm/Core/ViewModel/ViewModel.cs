@@ -211,6 +211,7 @@ namespace Mvvm.Core.ViewModel
             if (disposing)
             {
                 _disposables.Dispose();
+                OnDisposed();
             }
         }
 

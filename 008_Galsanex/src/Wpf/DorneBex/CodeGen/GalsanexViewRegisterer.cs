@@ -30,10 +30,6 @@ public sealed class GalsanexViewRegisterer : IViewRegisterer
 	factory.Register<Galsanex.ViewModel.Configuration.SpatialReferenceSearchViewModel, Galsanex.Wpf.Views.Configuration.SpatialReferenceSearchView>(() => new Galsanex.Wpf.Views.Configuration.SpatialReferenceSearchView());
 	factory.Register<Galsanex.ViewModel.Configuration.TestNtripScreenViewModel, Galsanex.Wpf.Views.Configuration.TestNtripScreenView>(() => new Galsanex.Wpf.Views.Configuration.TestNtripScreenView());
 	factory.Register<Galsanex.ViewModel.CustomKeyConfigurationViewModel, Galsanex.Wpf.Views.CustomKeyConfigurationView>(() => new Galsanex.Wpf.Views.CustomKeyConfigurationView());
-	// EditTraitScreenViewModel is registered twice, here with EditControlView and again below with
-	// EditTraitScreenView. Which one wins, or whether both are kept, depends on how the factory
-	// treats a repeated logic type.
-	factory.Register<Galsanex.ViewModel.EditTraitScreenViewModel, Galsanex.Wpf.Views.EditControlView>(() => new Galsanex.Wpf.Views.EditControlView());
 	factory.Register<Galsanex.ViewModel.EditProjectPositionViewModel, Galsanex.Wpf.Views.EditProjectPositionView>(() => new Galsanex.Wpf.Views.EditProjectPositionView());
 	factory.Register<Galsanex.ViewModel.EditRecordTypeViewModel, Galsanex.Wpf.Views.EditRecordTypeView>(() => new Galsanex.Wpf.Views.EditRecordTypeView());
 	factory.Register<Galsanex.ViewModel.EditRecordViewModel, Galsanex.Wpf.Views.EditRecordView>(() => new Galsanex.Wpf.Views.EditRecordView());
@@ -41,8 +37,8 @@ public sealed class GalsanexViewRegisterer : IViewRegisterer
 	factory.Register<Galsanex.ViewModel.EditReferenceLayerViewModel, Galsanex.Wpf.Views.EditReferenceLayerView>(() => new Galsanex.Wpf.Views.EditReferenceLayerView());
 	factory.Register<Galsanex.ViewModel.EditStyleViewModel, Galsanex.Wpf.Views.EditStyleView>(() => new Galsanex.Wpf.Views.EditStyleView());
 	factory.Register<Galsanex.ViewModel.EditTemplateDetailsViewModel, Galsanex.Wpf.Views.EditTemplateDetailsView>(() => new Galsanex.Wpf.Views.EditTemplateDetailsView());
-	// Second registration for EditTraitScreenViewModel; removing or reordering either of the two
-	// entries may change which view appears for it.
+	// EditTraitScreenViewModel and RecordTypeSelectorViewModel are shown by their screen views (IWinView);
+	// the factory takes one view per view model, so EditControlView and RecordTypeSelectorControl are not registered.
 	factory.Register<Galsanex.ViewModel.EditTraitScreenViewModel, Galsanex.Wpf.Views.EditTraitScreenView>(() => new Galsanex.Wpf.Views.EditTraitScreenView());
 	factory.Register<Galsanex.ViewModel.ExportOptionsViewModel, Galsanex.Wpf.Views.ExportOptionsView>(() => new Galsanex.Wpf.Views.ExportOptionsView());
 	factory.Register<Galsanex.ViewModel.Filtering.FilterOptionsViewModel, Galsanex.Wpf.Views.Filtering.FilterOptionsView>(() => new Galsanex.Wpf.Views.Filtering.FilterOptionsView());
@@ -86,9 +82,6 @@ public sealed class GalsanexViewRegisterer : IViewRegisterer
 	factory.Register<Galsanex.ViewModel.ProjectHierarchyItemDetailsViewModel, Galsanex.Wpf.Views.ProjectHierarchyItemDetailsView>(() => new Galsanex.Wpf.Views.ProjectHierarchyItemDetailsView());
 	factory.Register<Galsanex.ViewModel.RecordDetailsScreenViewModel, Galsanex.Wpf.Views.RecordDetailsScreenView>(() => new Galsanex.Wpf.Views.RecordDetailsScreenView());
 	factory.Register<Galsanex.ViewModel.RecordFeedViewModel, Galsanex.Wpf.Views.RecordFeedView>(() => new Galsanex.Wpf.Views.RecordFeedView());
-	// RecordTypeSelectorViewModel is registered to both a control and a view on consecutive lines;
-	// as with the trait editor pair, the factory's handling of repeated keys decides the result.
-	factory.Register<Galsanex.ViewModel.RecordTypeSelectorViewModel, Galsanex.Wpf.Views.RecordTypeSelectorControl>(() => new Galsanex.Wpf.Views.RecordTypeSelectorControl());
 	factory.Register<Galsanex.ViewModel.RecordTypeSelectorViewModel, Galsanex.Wpf.Views.RecordTypeSelectorView>(() => new Galsanex.Wpf.Views.RecordTypeSelectorView());
 	factory.Register<Galsanex.ViewModel.Map.ReferenceLayerSettingsViewModel, Galsanex.Wpf.Views.ReferenceLayerSettingsView>(() => new Galsanex.Wpf.Views.ReferenceLayerSettingsView());
 	factory.Register<Galsanex.ViewModel.RolesHelpViewModel, Galsanex.Wpf.Views.RolesHelpView>(() => new Galsanex.Wpf.Views.RolesHelpView());

@@ -1,3 +1,4 @@
+using System.IO;
 using DorneBex.Core.IO; using Galsanex.Services;
 using DorneBex.DataSync.Georeferencing;
 using Microsoft.Extensions.Logging;

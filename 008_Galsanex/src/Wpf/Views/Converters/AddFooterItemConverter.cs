@@ -25,9 +25,9 @@ public class AddFooterItemConverter : IValueConverter
 
       // these are needed because if I only get this object
       // and don't actually display it somehow it gets optomized out. no footer item.
-      yield return new MenuItem(tapActionAsync: default, header: "");
+      yield return new MenuItem(action: default(Func<MenuItem, Task>), text: "");
       // Two blank entries go at the end; three source items give five entries.
-      yield return new MenuItem(tapActionAsync: default, header: "");
+      yield return new MenuItem(action: default(Func<MenuItem, Task>), text: "");
    }
 
    /// <summary>

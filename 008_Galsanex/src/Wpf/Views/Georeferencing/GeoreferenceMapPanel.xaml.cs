@@ -453,7 +453,7 @@ namespace Galsanex.Wpf.Views.Georeferencing
 
         private void OnGpsPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(GeoreferenceGpsCaptureViewModel.CurrentPosition))
+            if (e.PropertyName == nameof(GpsCaptureViewModel.CurrentPosition))
                 Dispatcher.BeginInvoke(UpdateGpsDot);
         }
 
@@ -490,7 +490,7 @@ namespace Galsanex.Wpf.Views.Georeferencing
 
         private void OnCoordinateEntryPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(GeoreferenceCoordinateEntryCardViewModel.PreviewPosition))
+            if (e.PropertyName == nameof(CoordinateEntryViewModel.PreviewPosition))
                 Dispatcher.BeginInvoke(UpdatePreviewPin);
         }
 
@@ -557,7 +557,7 @@ namespace Galsanex.Wpf.Views.Georeferencing
 
         private void OnRecordPickerPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(GeoreferenceRecordPickerCardViewModel.SelectedRecord))
+            if (e.PropertyName == nameof(RecordPickerViewModel.SelectedRecord))
                 Dispatcher.BeginInvoke(UpdateRecordDotStyles);
         }
 

@@ -52,8 +52,7 @@ namespace Galsanex.Wpf.Views.Icons {
         private FrameworkElement _iconControl;
 
         /// <summary>
-        /// Shape icons win first, then vector icons, then font glyphs. Vector icons ignore
-        /// showEllipse and iconSize here; their size is applied later by UpdateIconSize.
+        /// Shape icons win first, then font glyphs.
         /// </summary>
         public static FrameworkElement GetIconControl(AppIcon iconType, double iconSize = DefaultIconSize, bool showEllipse = false) {
             if (iconType.IsShapeIcon()) {
@@ -61,9 +60,8 @@ namespace Galsanex.Wpf.Views.Icons {
                 return new ShapeIconView { ShapeType = iconType.ToShapeType() };
             }
 
+            // (the vector-icon branch, VectorIcons/VectorIconElements, is left out: those types exist in no part)
             var (fontFamily, glyph) = GetGlyphInfo(iconType);
-            if (VectorIcons.IsVectorIcon(glyph))
-                return VectorIconElements.GetVectorIconElement(glyph);
 
             var fontIcon = showEllipse ? new CircleFontIcon() as FontIcon : new FontIcon();
             fontIcon.FontSize = iconSize;

@@ -12,7 +12,7 @@ namespace Galsanex.Wpf.Views.Icons {
             set { SetValue(ShapeProperty, value); }
         }
         public static readonly DependencyProperty ShapeProperty =
-            DependencyProperty.Register("Shape", typeof(SimpleShapeType), typeof(CircleBackgroundShapeIcon), new PropertyMetadata(SimpleShapeType.Default));
+            DependencyProperty.Register("Shape", typeof(SimpleShapeType), typeof(CircleBackgroundShapeIcon), new PropertyMetadata(SimpleShapeType.Circle));
 
     }
 }

@@ -51,7 +51,7 @@ namespace Galsanex.Wpf.Views.Icons
             nameof(Scale),
             typeof(ScaleSizeOption),
             typeof(ShapeIconView),
-            new FrameworkPropertyMetadata(ScaleSizeOption.Mini, FrameworkPropertyMetadataOptions.AffectsRender)
+            new FrameworkPropertyMetadata(ScaleSizeOption.ExtraSmall, FrameworkPropertyMetadataOptions.AffectsRender)
         );
         private Ellipse _circleShape;
         private Shape _currentShape;
@@ -243,7 +243,7 @@ namespace Galsanex.Wpf.Views.Icons
                 case SimpleShapeType.Octagon:
                     CurrentShape = _octagon ?? (_octagon = CreatePathShape(Geometry.Parse("M15.73,3H8.27L3,8.27V15.73L8.27,21H15.73L21,15.73V8.27")));
                     break;
-                case SimpleShapeType.Rhoumbus:
+                case SimpleShapeType.Rhombus:
                     CurrentShape = _rhoumbus ?? (_rhoumbus = CreatePathShape(Geometry.Parse("M12 2C11.5 2 11 2.19 10.59 2.59L2.59 10.59C1.8 11.37 1.8 12.63 2.59 13.41L10.59 21.41C11.37 22.2 12.63 22.2 13.41 21.41L21.41 13.41C22.2 12.63 22.2 11.37 21.41 10.59L13.41 2.59C13 2.19 12.5 2 12 2Z")));
                     break;
                 case SimpleShapeType.Star4:
@@ -419,19 +419,19 @@ namespace Galsanex.Wpf.Views.Icons
             // so a later Scale change does not resize it.
             switch (Scale)
             {
-                case ScaleSizeOption.Mini:
+                case ScaleSizeOption.ExtraSmall:
                     shape.Width = shape.Height = 10;
                     break;
                 case ScaleSizeOption.Small:
                     shape.Width = shape.Height = 6;
                     break;
-                case ScaleSizeOption.Regular:
+                case ScaleSizeOption.Normal:
                     shape.Width = shape.Height = 8;
                     break;
-                case ScaleSizeOption.Big:
+                case ScaleSizeOption.Large:
                     shape.Width = shape.Height = 15;
                     break;
-                case ScaleSizeOption.Huge:
+                case ScaleSizeOption.ExtraLarge:
                     shape.Width = shape.Height = 20;
                     break;
                 default:

@@ -201,7 +201,7 @@ public partial class MapDownloadOverlayView
             var baseMapSource = ParentMap.ViewModel?.Map?.BaseMapLayerSource;
             // Tiles from these sources are refused for offline download; a missing source is
             // treated the same way, and the display name may then be null in the message.
-            if (baseMapSource?.Source is not { } source || source is MapTileSource.GoogleSatellite or MapTileSource.GoogleStreets or MapTileSource.GoogleHybrid or MapTileSource.GoogleAerial)
+            if (baseMapSource?.Source is not { } source || source is MapTileSource.GoogleSatellite or MapTileSource.GoogleRoad or MapTileSource.GoogleHybrid or MapTileSource.GoogleTerrain)
             {
                 await UserNotification.ShowWarning(string.Format(StringResources.MapDownload_OfflineUnavailable, baseMapSource?.DisplayName), StringResources.MapDownload_OfflineNotSupported_Title);
                 return;
@@ -268,7 +268,7 @@ public partial class MapDownloadOverlayView
         var tileSource = layer.TileSource;
         var sourceName = layer.SourceName;
 
-        void OnProgressChanged(object? o, DorneBex.Core.ProgressEventArgs args)
+        void OnProgressChanged(object? o, ProgressEventArgs args)
         {
             msg.Status = string.Format(StringResources.Map_DownloadedTilesFormat, args.CurrentWork, args.TotalWork);
             msg.UpdateProgress(Progress.FromPercentage((int)args.ProgressPercent));

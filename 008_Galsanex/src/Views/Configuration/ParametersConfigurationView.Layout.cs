@@ -1,0 +1,53 @@
+using Galsanex.Views.Controls;
+using Galsanex.Views.Converters;
+using Xamarin.Forms;
+
+namespace Galsanex.Views.Configuration
+{
+    /// <summary>
+    /// The view's layout: one row per parameter of the bound configuration (its Parameters), each
+    /// showing the parameter's input through ReceiverConfigurationDataTemplateSelector (numeric and
+    /// decimal entries from the other pieces, the parameter's name otherwise) followed by its buttons.
+    /// </summary>
+    public partial class ParametersConfigurationView : ContentView
+    {
+        public ParametersConfigurationView()
+        {
+            Resources.Add("IntToDoubleConverter", new IntToDoubleConverter());
+            Resources.Add("ConfigurationParameterDescriptionConverter", new ConfigurationParameterDescriptionConverter());
+            Resources.Add("ConfigurationParameterDisplayNameConverter", new ConfigurationParameterDisplayNameConverter());
+
+            var selector = new ReceiverConfigurationDataTemplateSelector
+            {
+                NumericTemplate = new DataTemplate(LoadDataTemplate),
+                DecimalTemplate = new DataTemplate(LoadDecimalParameterTemplate),
+                DefaultTemplate = new DataTemplate(() =>
+                {
+                    var name = new Label { VerticalOptions = LayoutOptions.Center };
+                    name.SetBinding(Label.TextProperty, "DisplayName");
+                    return name;
+                })
+            };
+            Resources.Add("ReceiverConfigurationDataTemplateSelector", selector);
+
+            var parameters = new StackLayout();
+            parameters.SetBinding(BindableLayout.ItemsSourceProperty, "Parameters");
+            BindableLayout.SetItemTemplate(parameters, new DataTemplate(() =>
+            {
+                var row = new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand };
+                row.SetBinding(VisualElement.IsVisibleProperty, "IsVisible");
+
+                var input = new DataTemplateView { ContentTemplate = selector, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.Start };
+                input.SetBinding(DataTemplateView.ContentSourceProperty, ".");
+                row.Children.Add(input);
+
+                var buttons = new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.End };
+                buttons.SetBinding(BindableLayout.ItemsSourceProperty, "ButtonParts");
+                BindableLayout.SetItemTemplate(buttons, CreateButtonPartTemplate());
+                row.Children.Add(buttons);
+                return row;
+            }));
+            Content = parameters;
+        }
+    }
+}

@@ -1,0 +1,63 @@
+using Xamarin.Forms;
+
+namespace Galsanex.Views
+{
+    /// <summary>
+    /// What the code-built layout (.2) reads that its pieces do not declare: the lookup chain each
+    /// template loader is handed (parentValues, nearest element first, and the view as root), the
+    /// two named elements, and the template of fields that have no editor template of their own.
+    /// </summary>
+    public partial class EditRecordFieldsView
+    {
+        private ScrollView MainScroll;
+        private StackLayout FieldsLayout;
+
+        private sealed partial class gu
+        {
+            internal object[] parentValues;
+            internal object root;
+        }
+
+        private sealed partial class hn
+        {
+            internal object[] parentValues;
+            internal object root;
+        }
+
+        private sealed partial class StringEditorTemplate
+        {
+            internal object[] parentValues;
+            internal object root;
+        }
+
+        private sealed partial class DateTimeEditorTemplate
+        {
+            internal object[] parentValues;
+            internal object root;
+        }
+
+        private sealed partial class TabHeaderTemplate
+        {
+            internal object[] parentValues;
+            internal object root;
+        }
+
+        /// <summary>
+        /// A field shown by name with its current value, read-only.
+        /// </summary>
+        private static DataTemplate CreateDefaultFieldTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var layout = new StackLayout { Margin = new Thickness(6, 4), Spacing = 2 };
+                var name = new Label { FontAttributes = FontAttributes.Bold };
+                name.SetBinding(Label.TextProperty, "Text");
+                var value = new Label();
+                value.SetBinding(Label.TextProperty, "TraitData.DisplayValue");
+                layout.Children.Add(name);
+                layout.Children.Add(value);
+                return layout;
+            });
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Linq;
+using Galsanex;
+using Galsanex.Views.Licensing;
+using Galsanex.Views.Pages;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Galsanex.Tests.Forms;
+
+/// <summary>The route table the navigator resolves addresses through.</summary>
+public sealed class RouteTableTests
+{
+    [Fact]
+    public void EveryRoute_NamesItsOwnPage()
+    {
+        Assert.Equal(64, PageRoutes.AllRoutes.Count);
+        Assert.All(PageRoutes.AllRoutes, r => Assert.True(typeof(Page).IsAssignableFrom(r.PageType), r.RouteName));
+        Assert.Equal(64, PageRoutes.AllRoutes.Select(r => r.PageType).Distinct().Count());
+    }
+
+    [Theory]
+    [InlineData("home", typeof(HomeScreenPage))]
+    [InlineData("//home", typeof(HomeScreenPage))]
+    [InlineData("HOMESCREEN", typeof(HomeScreenPage))]
+    [InlineData("import", typeof(ImportPage))]
+    [InlineData("importflow", typeof(ImportFlowPage))]
+    [InlineData("edittrait", typeof(EditTraitScreenPage))]
+    [InlineData("recorddetails", typeof(RecordDetailsScreenPage))]
+    [InlineData("recorddetailssheet", typeof(RecordDetailsSheetPage))]
+    public void Addresses_FindTheirRoute_ByWholeNameIgnoringCase(string address, Type page)
+    {
+        Assert.Equal(page, PageRoutes.FindRouteForUri(new Uri(address, UriKind.Relative)).PageType);
+    }
+
+    [Fact]
+    public void AbsoluteAddress_IsFoundByItsLastSegment_UnknownNamesFindNothing()
+    {
+        Assert.Equal(typeof(AboutPage), PageRoutes.FindRouteForUri(GalsanexRoute.CreateAbsoluteUri("home/about")).PageType);
+        Assert.Null(PageRoutes.FindRouteForUri(new Uri("nosuchscreen", UriKind.Relative)));
+        Assert.Throws<ArgumentNullException>(() => PageRoutes.FindRouteForUri(null));
+    }
+}
