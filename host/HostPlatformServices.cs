@@ -160,14 +160,15 @@ public sealed class HostPlatformServices : PlatformServices
         }
     }
 
-    /// <summary>Logs the prompt and answers it with the choice the host is handed, else its cancel or skip.</summary>
+    /// <summary>Logs the prompt and answers it with the choice the host is handed, else its cancel or skip (if it has one).</summary>
     private sealed class LoggingPrompts(HostPlatformServices host) : IUserNotificationService
     {
         public Task Show(UserNotification userNotification, Microsoft.Extensions.Logging.ILogger logger)
         {
             host.Log($"prompt: {userNotification.Caption}: {userNotification.Message} [{string.Join(" | ", userNotification.Actions.Select(a => a.Caption))}]");
             var answer = host.AnswerPrompt();
-            var action = userNotification.Actions.FirstOrDefault(a => a.Caption == answer);
+            var action = userNotification.Actions.FirstOrDefault(a => a.Caption == answer)
+                ?? userNotification.Actions.FirstOrDefault(a => a.Caption == Properties.StringResources.Cancel || a.Caption == Properties.StringResources.Skip);
             if (action?.Command.CanExecute(null) == true)
             {
                 action.Command.Execute(null);
@@ -180,7 +181,8 @@ public sealed class HostPlatformServices : PlatformServices
     /// <summary>The shared map-layer service with the tree's own vector-tile handler and style icons.</summary>
     private sealed class HostMapLayerService(ILocations locations, ILoggerFactory loggerFactory, IProjectStorage projectStorage,
         ISpatialReferenceDirectory spatialReferenceDirectory, ISpatialReferenceServices spatialReferenceServices, IApplication application)
-        : DefaultMapLayerService(locations, loggerFactory, projectStorage, spatialReferenceDirectory, spatialReferenceServices, application)
+        : DefaultMapLayerService(locations, loggerFactory, projectStorage, spatialReferenceDirectory, spatialReferenceServices, application,
+            reprojectionService: new Services.GeoTiff.SoftwareGeoTiffReprojectionService(spatialReferenceDirectory, loggerFactory.CreateLogger<Services.GeoTiff.SoftwareGeoTiffReprojectionService>()))
     {
         protected override IVectorTileHandler InnerCreateVectorTileHandler(OfflineLayer layer, MBTileData mBTileData) =>
             new Map.VectorTileHandler(ReferenceLayerManager, layer, mBTileData, Logger);

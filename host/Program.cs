@@ -48,6 +48,7 @@ public sealed class HostedApp
     /// <summary>Creates App on the main thread with the host's services and runs its start (OnStart).</summary>
     public static async Task<HostedApp> Start(string dataFolder, Uri licensingServer)
     {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.GetFullPath(dataFolder));
         Directory.CreateDirectory(dataFolder);
         var mainThread = FormsHost.Init();
         var services = new HostPlatformServices(Path.GetFullPath(dataFolder), licensingServer);

@@ -31,6 +31,7 @@ namespace Galsanex
         private readonly Func<IPlatformServices> _services;
         private readonly Stopwatch _iocBuildTimer = Stopwatch.StartNew();
         private static MainPage _shell;
+        private static DorneBex.Mvvm.ViewNavigationHandler _screenRequests;
         private readonly Lazy<BannerViewModel> _bannerViewModel;
 
         public static ILogger GetLogger(string loggerName = null)
@@ -213,6 +214,9 @@ namespace Galsanex
             {
                 wrappedAnalytics.Enable();
             }
+
+            // Screen requests sent through the hub (message.Show()) reach the navigator from here on.
+            _screenRequests = new DorneBex.Mvvm.ViewNavigationHandler(ioc.Get<IViewNavigation>(), ioc.Get<IViewModelLocator>(), ioc.Get<Microsoft.Extensions.Logging.ILoggerFactory>());
 
             return ioc;
         }

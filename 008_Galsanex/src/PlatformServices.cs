@@ -30,7 +30,7 @@ namespace Galsanex
 	/// Platform projects supply the abstract members. The shared services below are created on
 	/// first access and then reused for the life of this object.
 	/// </summary>
-	public abstract class PlatformServices : IPlatformServices, Mvvm.Core.IAppServiceContainer, IAsyncDisposable, IApplication, LorroMex.IAppServiceProvider
+	public abstract class PlatformServices : IPlatformServices, Mvvm.Core.IAppServiceContainer, IAsyncDisposable, IApplication, LorroMex.IAppServiceProvider, DorneBex.DataSync.Model.IApplicationPlatformProvider
 	{
 		private readonly ViewModelLocatorWrapper _viewModelLocator;
 		private IAppServiceRegistrar _ioc;

@@ -143,6 +143,8 @@ namespace DevExpress.XtraReports.UI
 
     public class DetailBand : Band { }
 
+    public class PageFooterBand : Band { }
+
     public class GroupHeaderBand : Band
     {
         public bool RepeatEveryPage { get; set; }

@@ -13,6 +13,8 @@ public static class MainModule
 {
     public static IAppServiceContainer Initialize(IPlatformServices platform)
     {
+        // The application that the view models, commands and hubs reach through System.Mvvm.Current.
+        System.Mvvm.ForceApplicationUpdate(platform.App);
         var container = new AppServiceContainer(platform.GetType().Assembly);
         container.Register(() => platform, true);
         container.Register(() => platform.Analytics, true);

@@ -6786,5 +6786,68 @@ namespace Galsanex.Wpf.Properties {
                 return ResourceManager.GetString("UserAccount_HideExpired", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///  Looks up a localized string similar to Enter.
+        ///</summary>
+        public static string NumPad_Enter {
+            get {
+                return ResourceManager.GetString("NumPad_Enter", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///  Looks up a localized string similar to Documents path.
+        ///</summary>
+        public static string Settings_DocumentsPath {
+            get {
+                return ResourceManager.GetString("Settings_DocumentsPath", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///  Looks up a localized string similar to Select the documents folder.
+        ///</summary>
+        public static string Settings_DocumentsPath_SelectDirectory {
+            get {
+                return ResourceManager.GetString("Settings_DocumentsPath_SelectDirectory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///  Looks up a localized string similar to Project databases path.
+        ///</summary>
+        public static string Settings_ProjectDatabasesPath {
+            get {
+                return ResourceManager.GetString("Settings_ProjectDatabasesPath", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///  Looks up a localized string similar to Select the project databases folder.
+        ///</summary>
+        public static string Settings_ProjectDatabasesPath_SelectDirectory {
+            get {
+                return ResourceManager.GetString("Settings_ProjectDatabasesPath_SelectDirectory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///  Looks up a localized string similar to Reset to default paths.
+        ///</summary>
+        public static string Settings_ResetDefaultPaths {
+            get {
+                return ResourceManager.GetString("Settings_ResetDefaultPaths", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///  Looks up a localized string similar to Save settings.
+        ///</summary>
+        public static string Settings_SaveSettings {
+            get {
+                return ResourceManager.GetString("Settings_SaveSettings", resourceCulture);
+            }
+        }
     }
 }
