@@ -268,10 +268,9 @@ namespace Galsanex.Subscription
 
         private string SetupFile(string root, string fileName)
         {
-            // Paths use a backslash separator, e.g. root "C:\Data" gives
-            // "C:\Data\.licenses\accounts.json".
-            string location = root + "\\.licenses";
-            string path = location + "\\" + fileName + ".json";
+            // e.g. root "C:\Data" gives "C:\Data\.licenses\accounts.json".
+            string location = Path.Combine(root, ".licenses");
+            string path = Path.Combine(location, fileName + ".json");
             if (!File.Exists(path))
             {
                 if (!Directory.Exists(location))
