@@ -44,6 +44,9 @@ public static class MainModule
         container.Register(() => platform.DeviceInformationService, true);
         container.Register(() => platform.BackgroundSync, true);
         container.Register(() => platform.DiskSpaceService, true);
+        // The view models' project storage is the active project's (the wrapper follows project switches).
+        container.Register<Galsanex.Model.IProjectStorage>(() => Galsanex.Storage.ProjectStorageWrapper.Get(container.Get<Galsanex.Services.IProjectManager>(), platform.App), true);
+        container.Register<Galsanex.Storage.IDataStorage>(() => container.Get<Galsanex.Model.IProjectStorage>(), true);
         platform.Load((IAppServiceRegistrar) container);
 
         container.RegisterDecorators();

@@ -526,6 +526,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         }
 
         await base.OnAppearing(message);
+        await LoadScreen(message);
     }
 
     public override Task OnDisappearing(EditRecordMessage message, CancelEventArgs cancelEventArgs)
@@ -823,7 +824,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         Record record = Record.ToImmutableObject();
 
         var children = await Storage.GetChildRecords(record, true);
-        await ContextRecord.Refresh();
+        // A new record opened from no other record has no context to refresh.
+        await (ContextRecord?.Refresh() ?? Task.CompletedTask);
 
         App.BeginInvokeOnUI(() =>
         {

@@ -27,11 +27,11 @@ public class SortOptionItem : SelectableToggleButton<SortOption>
 	
 	private static string GetSortOptionName(SortOption key)
 	{
-		// Every SortOption value needs a case here; a value without one throws when the item is
-		// constructed.
+		// Every SortOption value needs a case here (the search's Default order is by name); a value
+		// without one throws when the item is constructed.
 		return key switch
 		{
-			SortOption.Name => StringResources.SortOption_Name,
+			SortOption.Name or SortOption.Default => StringResources.SortOption_Name,
 			SortOption.Created => StringResources.SortOption_Created,
 			SortOption.Updated => StringResources.SortOption_Updated,
 			SortOption.RecordDate => StringResources.SortOption_RecordDate,

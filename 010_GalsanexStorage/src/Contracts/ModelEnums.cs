@@ -16,7 +16,7 @@ namespace Galsanex.Storage.Model
         Blob = 7,
         Attachment = 8,
         Logic = 9,
-        Date = 10,
+        Date = DateTime,
         Time = 11,
         LinkList = 12,
         List = 13,
@@ -34,10 +34,10 @@ namespace Galsanex.Storage.Model.MetaData
     /// </summary>
     public enum WorkspaceType
     {
-        Undefined = 0,
+        Auto = 0,
+        Undefined,
         None,
         Default,
-        Auto,
         List,
         Map,
         Details,

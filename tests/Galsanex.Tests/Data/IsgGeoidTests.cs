@@ -94,7 +94,7 @@ public class IsgGeoidTests
         public bool IsMainThread => true;
         public IAppServiceContainer Ioc => this;
         public T Get<T>() where T : class => (T)Get(typeof(T));
-        public object Get(Type type) => type == typeof(ILoggerFactory) ? NullLoggerFactory.Instance : throw new InvalidOperationException(type.Name);
+        public object Get(Type type) => type == typeof(ILoggerFactory) ? NullLoggerFactory.Instance : null;
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
         public void BeginInvokeOnUI(Action action) => action();
         public Task InvokeOnUIAsync(Action action) { action(); return Task.CompletedTask; }

@@ -8,44 +8,150 @@ using System.Threading.Tasks;
 using Galsanex.Host;
 using Galsanex.ViewModel;
 using Galsanex.Views.Licensing;
+using Xamarin.Forms;
 using Xunit;
 
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// The mobile app started the way `dotnet run --project host -- &lt;data folder&gt;` starts it: App on the
-/// host's main thread with the host's platform services, the licensing address at a refusing stand-in.
+/// The mobile app started ONCE per test run the way `dotnet run --project host -- &lt;data folder&gt;` starts it
+/// (App keeps its composition graph in a static): App on the host's main thread with the host's platform
+/// services, the licensing address at a refusing stand-in. The data folder is deleted at the end.
 /// </summary>
-public sealed class HostStartTests
+public sealed class HostedAppFixture : IAsyncLifetime
+{
+    private readonly DirectoryInfo _data = Directory.CreateTempSubdirectory("galsanex-host-");
+    private readonly LicensingServerStandIn _licensing = new();
+
+    public HostedApp Hosted { get; private set; } = null!;
+
+    public Page Home { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Hosted = await HostedApp.Start(_data.FullName, _licensing.Address);
+        Home = await Hosted.WaitForScreen(TimeSpan.FromMinutes(1));
+    }
+
+    /// <summary>Runs on the app's main thread, as a tap on a bound control would.</summary>
+    public Task<T> OnMainThread<T>(Func<Task<T>> action)
+    {
+        var result = new TaskCompletionSource<T>();
+        _ = Hosted.MainThread.InvokeAsync(async () =>
+        {
+            try
+            {
+                result.SetResult(await action());
+            }
+            catch (Exception e)
+            {
+                result.SetException(e);
+            }
+        });
+        return result.Task;
+    }
+
+    public Task OnMainThread(Func<Task> action) => OnMainThread(async () => { await action(); return true; });
+
+    /// <summary>The topmost page the navigator shows (pages, then modals, then popups) once its view model is a <typeparamref name="TViewModel"/>.</summary>
+    public async Task<TViewModel> WaitForScreen<TViewModel>(TimeSpan? timeout = null) where TViewModel : class
+    {
+        var navigator = Hosted.Services.Ioc.Get<GalsanexNavigator>();
+        var until = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
+        while (DateTime.UtcNow < until)
+        {
+            TViewModel? viewModel = null;
+            await Hosted.MainThread.InvokeAsync(() => viewModel = navigator.GetNavigationStack().LastOrDefault()?.BindingContext as TViewModel);
+            if (viewModel != null)
+            {
+                return viewModel;
+            }
+            await Task.Delay(100);
+        }
+        var shown = "";
+        await Hosted.MainThread.InvokeAsync(() => shown = string.Join(" > ", navigator.GetNavigationStack().Select(p => $"{p.GetType().Name}({p.BindingContext?.GetType().Name})")));
+        throw new TimeoutException($"No {typeof(TViewModel).Name} screen; shown: {shown}; {Log()}");
+    }
+
+    /// <summary>Back (the navigator's back command, as the back button) until the home screen is on top.</summary>
+    public async Task BackToHome()
+    {
+        var navigator = Hosted.Services.Ioc.Get<GalsanexNavigator>();
+        for (var i = 0; i < 10; i++)
+        {
+            var top = false;
+            await Hosted.MainThread.InvokeAsync(() => top = navigator.GetNavigationStack().LastOrDefault()?.BindingContext is HomeScreenViewModel);
+            if (top)
+            {
+                return;
+            }
+            await Back();
+        }
+        await WaitForScreen<HomeScreenViewModel>();
+    }
+
+    /// <summary>The navigator's back command, as the back button runs it.</summary>
+    public Task Back() =>
+        OnMainThread(() => ((AsyncAwaitBestPractices.MVVM.IAsyncCommand)Hosted.Services.Ioc.Get<GalsanexNavigator>().NavigateBackCommand).ExecuteAsync());
+
+    /// <summary>Waits until the condition holds (read on the main thread).</summary>
+    public async Task WaitUntil(Func<bool> condition, string what, TimeSpan? timeout = null)
+    {
+        var until = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
+        while (DateTime.UtcNow < until)
+        {
+            var done = false;
+            await Hosted.MainThread.InvokeAsync(() => done = condition());
+            if (done)
+            {
+                return;
+            }
+            await Task.Delay(100);
+        }
+        throw new TimeoutException($"Timed out waiting for {what}; {Log()}");
+    }
+
+    /// <summary>The prompts and toasts shown, and the end of the app log, for failure messages.</summary>
+    public string Log()
+    {
+        var log = Path.Combine(_data.FullName, "Internal", "logs", "Log.txt");
+        var tail = File.Exists(log) ? string.Join(Environment.NewLine, File.ReadLines(log).TakeLast(60)) : "";
+        return $"shown: [{string.Join(" / ", Hosted.Services.Shown)}]{Environment.NewLine}{tail}";
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Hosted.Stop();
+        _licensing.Dispose();
+        _data.Delete(true);
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class HostedAppCollection : ICollectionFixture<HostedAppFixture>
+{
+    public const string Name = "Hosted app";
+}
+
+[Collection(HostedAppCollection.Name)]
+public sealed class HostStartTests(HostedAppFixture app)
 {
     [Fact]
-    public async Task The_app_composes_its_graph_and_shows_the_home_screen_with_its_view_model()
+    public void The_app_composes_its_graph_and_shows_the_home_screen_with_its_view_model()
     {
-        var data = Directory.CreateTempSubdirectory("galsanex-host-");
-        try
-        {
-            using var licensing = new LicensingServerStandIn();
-            var hosted = await HostedApp.Start(data.FullName, licensing.Address);
+        var hosted = app.Hosted;
 
-            var screen = await hosted.WaitForScreen(TimeSpan.FromMinutes(1));
+        Assert.IsType<HomeScreenPage>(app.Home);
+        Assert.IsType<HomeScreenViewModel>(app.Home.BindingContext);
+        Assert.True(Directory.Exists(hosted.Services.Locations.LocalUserProjectDatabasesRoot));
 
-            Assert.IsType<HomeScreenPage>(screen);
-            Assert.IsType<HomeScreenViewModel>(screen.BindingContext);
-            Assert.True(Directory.Exists(hosted.Services.Locations.LocalUserProjectDatabasesRoot));
-
-            // The platform's geolocation manager is served wrapped in its [Decorator] chain, once.
-            var manager = hosted.Services.Ioc.Get<IGeolocationManager>();
-            var chain = Chain(manager);
-            Assert.True(chain.Length > 2);
-            Assert.Contains(chain, m => m is CorrectedPositionSessionDecorator);
-            Assert.Same(hosted.Services.GeoLocationManager, chain[^1]);
-            Assert.Same(manager, hosted.Services.Ioc.Get<IGeolocationManager>());
-            await hosted.Stop();
-        }
-        finally
-        {
-            data.Delete(true);
-        }
+        // The platform's geolocation manager is served wrapped in its [Decorator] chain, once.
+        var manager = hosted.Services.Ioc.Get<IGeolocationManager>();
+        var chain = Chain(manager);
+        Assert.True(chain.Length > 2);
+        Assert.Contains(chain, m => m is CorrectedPositionSessionDecorator);
+        Assert.Same(hosted.Services.GeoLocationManager, chain[^1]);
+        Assert.Same(manager, hosted.Services.Ioc.Get<IGeolocationManager>());
     }
 
     /// <summary>Each decorator keeps the manager it wraps in a field; followed from the outermost inwards.</summary>

@@ -489,8 +489,6 @@ public class KmlExporter : DataExporter
                 case DataType.Bool:
                     return "bool";
                 // Dates and times are exported as text, not as numeric fields.
-                case DataType.Date:
-                    return "string";
                 case DataType.Time:
                     return "string";
                 case DataType.DateTime:
