@@ -47,6 +47,9 @@ public static class MainModule
         // The view models' project storage is the active project's (the wrapper follows project switches).
         container.Register<Galsanex.Model.IProjectStorage>(() => Galsanex.Storage.ProjectStorageWrapper.Get(container.Get<Galsanex.Services.IProjectManager>(), platform.App), true);
         container.Register<Galsanex.Storage.IDataStorage>(() => container.Get<Galsanex.Model.IProjectStorage>(), true);
+        // Template design works on the template the manager has loaded, else on the open project.
+        container.Register<Galsanex.Storage.Template.ITemplateStorage>(() => container.Get<Galsanex.Model.ITemplateManager>(), true);
+        container.Register<Galsanex.Storage.IDebugLogger>(() => new Galsanex.Data.MicrosoftLoggerAdapter(container.Get<Microsoft.Extensions.Logging.ILogger>()), true);
         platform.Load((IAppServiceRegistrar) container);
 
         container.RegisterDecorators();

@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 /// (App keeps its composition graph in a static): App on the host's main thread with the host's platform
 /// services, the licensing address at a refusing stand-in. The data folder is deleted at the end.
 /// </summary>
-public sealed class HostedAppFixture : IAsyncLifetime
+public sealed partial class HostedAppFixture : IAsyncLifetime
 {
     private readonly DirectoryInfo _data = Directory.CreateTempSubdirectory("galsanex-host-");
     private readonly LicensingServerStandIn _licensing = new();
