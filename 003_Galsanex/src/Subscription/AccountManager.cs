@@ -184,20 +184,21 @@ namespace Galsanex.Subscription
             }
         }
 
-        public async Task StartTrialSubscriptionAsync(string userAccountId)
+        public async Task<bool> StartTrialSubscriptionAsync(string userAccountId)
         {
             var isOnline = await IsOnline();
 
             if (!isOnline)
             {
                 await RaiseDeviceOfflineDetected("Cannot activate trial subscription when offline");
-                return;
+                return false;
             }
 
             try
             {
                 await ActivateTrialSubscriptionAsync(userAccountId);
                 await SelectTrialLicense(userAccountId);
+                return true;
             }
             catch (Exception ex)
             {

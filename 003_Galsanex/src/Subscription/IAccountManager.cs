@@ -55,7 +55,10 @@ namespace Galsanex.Subscription
         // Needs to take both the userId and the assignmentId
         Task SetSelectedLicenseAssignmentAsync(string userId, string licenseAssignmentId);
 
-        Task StartTrialSubscriptionAsync(string userAccountId);
+        /// <summary>
+        /// False when offline (reported through DeviceOfflineDetected); the trial is then not started.
+        /// </summary>
+        Task<bool> StartTrialSubscriptionAsync(string userAccountId);
 
         Task<IReadOnlyList<SubscriptionInformation>> GetSubscriptionsByUserAccountAsync(string userAccountId);
 

@@ -74,7 +74,9 @@ public partial class TrialActivationViewModel : ScreenViewModel<TrialActivationM
 
         try
         {
-            await _accountManager.StartTrialSubscriptionAsync(account.UserAccountId);
+            // False when offline: the account manager has shown why, and the screen stays open.
+            if (!await _accountManager.StartTrialSubscriptionAsync(account.UserAccountId))
+                return;
         }
         catch (Exception ex)
         {

@@ -332,9 +332,12 @@ public class UserAccountMenuViewModel : ScreenViewModel<UserAccountMenuMessage>
         {
             _logger.LogDebug("Adding bew user account");
             // Signing in another user adds that user's account.
-            await _accountManager.AuthenticateUserAsync();
-            await ToastNotification.ShowSuccess(StringResources.UserAccount_AccountAddedMessage,
-                StringResources.AccountAddedTitle);
+            // False when offline: the account manager has already reported why.
+            if (await _accountManager.AuthenticateUserAsync())
+            {
+                await ToastNotification.ShowSuccess(StringResources.UserAccount_AccountAddedMessage,
+                    StringResources.AccountAddedTitle);
+            }
         }
         catch (PlatformNotSupportedException)
         {

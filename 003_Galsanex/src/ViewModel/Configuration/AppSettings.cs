@@ -49,10 +49,10 @@ public class AppSettings : ConfigurationViewModel
 
     private PickListParameterViewModel BuildSyncBehaviorPickListParameter()
     {
-        // LegacyOnDemand is never offered, so a stored LegacyOnDemand value matches no item and
-        // the selection starts out null.
+        // None (not yet chosen) and LegacyOnDemand are never offered, so a stored None or
+        // LegacyOnDemand value matches no item and the selection starts out null.
         var pickListItems = Enum.GetValues<CloudSyncBehavior>()
-            .Where(o => o != CloudSyncBehavior.LegacyOnDemand)
+            .Where(o => o != CloudSyncBehavior.None && o != CloudSyncBehavior.LegacyOnDemand)
             .Select(f =>
                 new PickListItem<CloudSyncBehavior>(f, ToDisplay(f))
                 {
@@ -60,7 +60,7 @@ public class AppSettings : ConfigurationViewModel
                 })
             .ToList();
 
-        // Can be null when the stored behavior is LegacyOnDemand or otherwise not in the list;
+        // Can be null when the stored behavior is None, LegacyOnDemand or otherwise not in the list;
         // SaveAsync handles a null selection.
         var selectedPickListItem = pickListItems.FirstOrDefault(o => o.Item == AppSettings.SyncBehavior);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using GalaSoft.MvvmLight;
 
@@ -99,9 +100,14 @@ namespace Mvvm.Core
         {
             Type result;
             string viewName;
-            if (_viewModelToView.ContainsKey(viewModelType))
+            // A view model not registered by its own type takes the view registered for one of
+            // its interfaces (IProgressViewModel, for instance).
+            var registeredType = _viewModelToView.ContainsKey(viewModelType)
+                ? viewModelType
+                : viewModelType.GetInterfaces().FirstOrDefault(_viewModelToView.ContainsKey);
+            if (registeredType != null)
             {
-                result = _viewModelToView[viewModelType];
+                result = _viewModelToView[registeredType];
                 // Registered views skip convention naming but are still cached under their own
                 // type name.
                 viewName = result.Name;
