@@ -16,8 +16,8 @@ public static class ViewFactoryRegistrationExtensions
 	/// <summary>
 	/// The registerer names a creator with each pairing; the factory builds each view from its type,
 	/// through the same parameterless constructor the creator calls. The factory pairs only view
-	/// models it can clean up (ICleanup); a view-model interface such as IProgressViewModel is left
-	/// to the factory's naming convention.
+	/// models it can clean up (ICleanup); a view-model interface such as IProgressViewModel is one,
+	/// and the factory finds its view for any view model that implements it.
 	/// </summary>
 	public static void Register<TViewModel, TView>(this IViewFactory factory, Func<TView> create)
 		where TView : IView
