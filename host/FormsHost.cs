@@ -70,10 +70,10 @@ public sealed class MainThread
 /// <summary>Gives Xamarin.Forms what a device's platform project would before the app is created.</summary>
 public static class FormsHost
 {
-    public static MainThread Init()
+    public static MainThread Init(string dataFolder)
     {
         var mainThread = new MainThread();
-        Device.PlatformServices = new HostFormsPlatform(mainThread);
+        Device.PlatformServices = new HostFormsPlatform(mainThread, new HostIsolatedStorage(Path.Combine(dataFolder, "IsolatedStorage")));
         Device.Info = new HostDeviceInfo();
         Device.SetIdiom(TargetIdiom.Phone);
         DependencyService.Register<ISystemResourcesProvider, HostSystemResources>();
@@ -81,7 +81,7 @@ public static class FormsHost
         return mainThread;
     }
 
-    private sealed class HostFormsPlatform(MainThread mainThread) : IPlatformServices
+    private sealed class HostFormsPlatform(MainThread mainThread, IIsolatedStorageFile isolatedStorage) : IPlatformServices
     {
         public bool IsInvokeRequired => !mainThread.IsCurrent;
 
@@ -121,7 +121,7 @@ public static class FormsHost
             return new MemoryStream(await client.GetByteArrayAsync(uri, cancellationToken));
         }
 
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("The host has no isolated storage.");
+        public IIsolatedStorageFile GetUserStoreForApplication() => isolatedStorage;
 
         public void OpenUriAction(Uri uri) => Console.WriteLine($"Open {uri}");
 
@@ -137,6 +137,28 @@ public static class FormsHost
                     timer?.Dispose();
                 }
             }), null, interval, interval);
+        }
+    }
+
+    /// <summary>The app's isolated storage (what the image cache keeps): a folder under the data folder.</summary>
+    private sealed class HostIsolatedStorage(string root) : IIsolatedStorageFile
+    {
+        private string Full(string path) => Path.Combine(root, path);
+
+        public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult<DateTimeOffset>(File.GetLastWriteTimeUtc(Full(path)));
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+        {
+            Directory.CreateDirectory(root);
+            return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
         }
     }
 

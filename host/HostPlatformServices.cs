@@ -1,7 +1,10 @@
 // Stand-in for the Android project's platform services: the members a device's platform project
 // supplies. The tree's own implementations are used where they exist (the GARRINIX geolocation
-// manager and NTRIP socket provider, the shared map-layer services); what is Android's
-// (permissions, file picker, toasts and prompts, thumbnails, sign-in) is a plain stand-in.
+// manager with the receiver host and serial-port data provider, the NTRIP socket provider, the shared
+// map-layer services); what is Android's (permissions, file picker, toasts and prompts, thumbnails,
+// sign-in) is a plain stand-in.
+using System.Collections.Concurrent;
+using System.IO.Ports;
 using Galsanex.Data;
 using Galsanex.Model;
 using Galsanex.Services;
@@ -9,6 +12,7 @@ using Galsanex.ViewModel.Map;
 using GARRINIX.Android;
 using GARRINIX.CoordinateSystems;
 using GARRINIX.Devices;
+using GARRINIX.Positioning;
 using GARRINIX.Windows.Services;
 using LorroMex.IO;
 using Microsoft.Extensions.Logging;
@@ -23,11 +27,13 @@ public sealed class HostPlatformServices : PlatformServices
 {
     private readonly HostLocations _locations;
     private readonly List<string> _shown = new();
+    private readonly string? _receiverPort;
     private IGeolocationManager? _geoLocationManager;
     private IMapLayerService? _mapLayers;
 
-    public HostPlatformServices(string dataFolder, Uri licensingServer, Func<string?>? answerPrompt = null)
+    public HostPlatformServices(string dataFolder, Uri licensingServer, Func<string?>? answerPrompt = null, string? receiverPort = null)
     {
+        _receiverPort = receiverPort;
         _locations = new HostLocations(dataFolder);
         Directory.CreateDirectory(_locations.SettingsDirectory);
         // The licensing service is the stand-in on this machine (it refuses every call).
@@ -47,7 +53,7 @@ public sealed class HostPlatformServices : PlatformServices
 
     public override IPermissionsService Permissions { get; } = new GrantedPermissions();
 
-    public override IGeolocationManager GeoLocationManager => _geoLocationManager ??= new GeoLocationManager(LogProvider.GetLogger(nameof(GeoLocationManager)));
+    public override IGeolocationManager GeoLocationManager => _geoLocationManager ??= new SerialPortGeoLocationManager(Ioc.Get<IGnssReceiverHost>(), _receiverPort, LogProvider);
 
     public override ISocketProvider NtripSocketProvider { get; } = new NtripSocketProvider();
 
@@ -84,6 +90,31 @@ public sealed class HostPlatformServices : PlatformServices
         public override string LocalUserAppDataRoot => Path.Combine(dataFolder, "AppData");
         public override string InternalAppDataRoot => Path.Combine(dataFolder, "Internal");
         public override string LocalUserAppDocumentsRoot => Path.Combine(dataFolder, "Documents");
+    }
+
+    /// <summary>
+    /// The device's receivers are, here, the receivers on this machine's serial ports and on the port handed on the
+    /// command line: each listed as the platforms list theirs, a receiver detected through the receiver host on
+    /// first use over the library's serial-port data provider (plain NMEA if none answers).
+    /// </summary>
+    private sealed class SerialPortGeoLocationManager(IGnssReceiverHost receiverHost, string? receiverPort, Ioc.ILoggerProvider logs)
+        : GeoLocationManager(logs.GetLogger(nameof(GeoLocationManager)))
+    {
+        private readonly ConcurrentDictionary<string, IGeoLocator> _locators = new();
+
+        protected override async Task DetectAvailableProviders(ProviderCollection providerCollection, CancellationToken cancellationToken)
+        {
+            await base.DetectAvailableProviders(providerCollection, cancellationToken);
+            foreach (var port in SerialPort.GetPortNames().Append(receiverPort).OfType<string>().Distinct())
+            {
+                providerCollection.AddProvider(_locators.GetOrAdd(port, _ =>
+                {
+                    var portInfo = new SerialPortInfo { PortName = port, DeviceId = port, DisplayName = port };
+                    return new LazyGnssReceiverGeoLocator(portInfo, receiverHost, logs.GetLogger(nameof(LazyGnssReceiverGeoLocator)),
+                        _ => Task.FromResult<IGnssDataProvider>(SerialPortGnssDataProvider.Create(portInfo, logs.GetLogger(nameof(SerialPortGnssDataProvider)))));
+                }));
+            }
+        }
     }
 
     private sealed class GrantedPermissions : IPermissionsService
@@ -137,14 +168,14 @@ public sealed class HostPlatformServices : PlatformServices
         public Task<bool> ShowWarningIfNeeded() => Task.FromResult(GetDiskSpaceHealth() == DiskSpaceHealth.Critical);
     }
 
-    /// <summary>Sign-in is Android's (a browser flow): here it never signs anybody in.</summary>
+    /// <summary>Sign-in is Android's (a browser flow): here it never signs anybody in, and has no token for anybody.</summary>
     private sealed class RefusingSignIn : IAuthenticationService
     {
         public Task<(UserAccount, AzureAdToken)> AuthenticateInteractiveAsync() =>
             throw new UnauthorizedAccessException("Sign-in is not available on the host.");
 
         public Task<AzureAdToken> GetTokenSilentAsync(string userId, bool showSignInFlowWhenUiRequired = false) =>
-            throw new UnauthorizedAccessException("Sign-in is not available on the host.");
+            throw new Exceptions.AccountTokenNotAvailableException("No token is available on the host.", null);
 
         public Task LogoutUserAsync(string userId) => Task.CompletedTask;
 
@@ -160,7 +191,10 @@ public sealed class HostPlatformServices : PlatformServices
         }
     }
 
-    /// <summary>Logs the prompt and answers it with the choice the host is handed, else its cancel or skip (if it has one).</summary>
+    /// <summary>
+    /// Logs the prompt and answers it, as a tap would, with the choice the host is handed, else its cancel or skip,
+    /// else its only choice (a tap on it completes a blocking prompt).
+    /// </summary>
     private sealed class LoggingPrompts(HostPlatformServices host) : IUserNotificationService
     {
         public Task Show(UserNotification userNotification, Microsoft.Extensions.Logging.ILogger logger)
@@ -168,7 +202,8 @@ public sealed class HostPlatformServices : PlatformServices
             host.Log($"prompt: {userNotification.Caption}: {userNotification.Message} [{string.Join(" | ", userNotification.Actions.Select(a => a.Caption))}]");
             var answer = host.AnswerPrompt();
             var action = userNotification.Actions.FirstOrDefault(a => a.Caption == answer)
-                ?? userNotification.Actions.FirstOrDefault(a => a.Caption == Properties.StringResources.Cancel || a.Caption == Properties.StringResources.Skip);
+                ?? userNotification.Actions.FirstOrDefault(a => a.Caption == Properties.StringResources.Cancel || a.Caption == Properties.StringResources.Skip)
+                ?? (userNotification.Actions.Count == 1 ? userNotification.Actions[0] : null);
             if (action?.Command.CanExecute(null) == true)
             {
                 action.Command.Execute(null);

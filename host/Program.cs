@@ -1,5 +1,5 @@
 // The host program: starts the mobile app here in the place of the Android project (README).
-// usage: dotnet run --project host -- <data folder>
+// usage: dotnet run --project host -- <data folder> [<receiver port>]
 using Xamarin.Forms;
 
 namespace Galsanex.Host;
@@ -8,14 +8,14 @@ public static class Program
 {
     public static async Task<int> Main(string[] args)
     {
-        if (args.Length != 1)
+        if (args.Length is < 1 or > 2)
         {
-            Console.Error.WriteLine("usage: Galsanex.Host <data folder>");
+            Console.Error.WriteLine("usage: Galsanex.Host <data folder> [<receiver port, e.g. a pseudo-terminal /dev/pts/N>]");
             return 2;
         }
 
         using var licensing = new LicensingServerStandIn();
-        var hosted = await HostedApp.Start(args[0], licensing.Address);
+        var hosted = await HostedApp.Start(args[0], licensing.Address, args.Length > 1 ? args[1] : null);
         var home = await hosted.WaitForScreen(TimeSpan.FromMinutes(1));
         Console.WriteLine($"Screen shown: {home.GetType().Name} ({home.BindingContext?.GetType().Name})");
 
@@ -45,13 +45,16 @@ public sealed class HostedApp
 
     public App App { get; }
 
-    /// <summary>Creates App on the main thread with the host's services and runs its start (OnStart).</summary>
-    public static async Task<HostedApp> Start(string dataFolder, Uri licensingServer)
+    /// <summary>
+    /// Creates App on the main thread with the host's services and runs its start (OnStart). The receiver port
+    /// (a serial port or pseudo-terminal path) is listed as a location source beside the machine's serial ports.
+    /// </summary>
+    public static async Task<HostedApp> Start(string dataFolder, Uri licensingServer, string? receiverPort = null)
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.GetFullPath(dataFolder));
         Directory.CreateDirectory(dataFolder);
-        var mainThread = FormsHost.Init();
-        var services = new HostPlatformServices(Path.GetFullPath(dataFolder), licensingServer);
+        var mainThread = FormsHost.Init(Path.GetFullPath(dataFolder));
+        var services = new HostPlatformServices(Path.GetFullPath(dataFolder), licensingServer, receiverPort: receiverPort);
         App? app = null;
         await mainThread.InvokeAsync(() =>
         {

@@ -157,6 +157,8 @@ namespace Galsanex
 			_ioc = container;
 			container.Register<IRouteProvider, GalsanexRouteProvider>(true);
 			container.Register<ILoggerProvider>(() => _logProvider, true);
+			// The platform's receiver host: the receivers it registers (Hemisphere, u-blox, plain NMEA), built by the container.
+			container.Register<IGnssReceiverHost>(() => new GnssReceiverHost(this, _logProvider.GetLogger(nameof(GnssReceiverHost))), true);
 
 			// The wrapped locator is built lazily with this container, so the container must be
 			// set before the first locator call.

@@ -5,12 +5,16 @@ using GARRINIX.Devices.Configurations;
 namespace Galsanex.Configuration
 {
     /// <summary>
-    /// Whether the caster connection uses TLS/SSL. It sits two keys above the caster
-    /// configuration (ConfigurationType.Ntrip + 2), where a receiver that supports it lists it.
+    /// Whether the caster connection uses TLS/SSL, where a receiver that supports it lists it.
     /// </summary>
     public class NtripUseTlsConfiguration : ReceiverConfiguration
     {
-        public NtripUseTlsConfiguration() : base((int)ConfigurationType.Ntrip + 2)
+        /// <summary>
+        /// Its own key beside the caster, mount point and start configurations (int.MinValue + 1..3).
+        /// </summary>
+        public const int NtripUseTlsConfigurationKey = int.MinValue + 4;
+
+        public NtripUseTlsConfiguration() : base(NtripUseTlsConfigurationKey)
         {
             DisplayName = "TLS/SSL";
             // Off unless the profile asks for it.

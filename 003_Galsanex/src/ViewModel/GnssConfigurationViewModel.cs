@@ -1473,10 +1473,9 @@ namespace Galsanex.ViewModel
 
                 Logger.LogDebug("Updating NTRIP profile to {0}", profile.ProfileName);
 
-                // The configuration key is passed as a raw unchecked int; if the receiver returns
-                // no NtripStartConfig for it, the method logs and exits without touching
-                // NtripProfile, so the previous connection view model stays in place.
-                if ((gnssReceiver.GetConfiguration(unchecked((int)0x80000005)) as NtripStartConfig) is { } ntripStartConfig)
+                // If the receiver returns no NtripStartConfig at its key, the method logs and exits
+                // without touching NtripProfile, so the previous connection view model stays in place.
+                if ((gnssReceiver.GetConfiguration(NtripStartConfig.NtripStartConfigKey) as NtripStartConfig) is { } ntripStartConfig)
                 {
                     config = ntripStartConfig;
                 }

@@ -123,7 +123,7 @@ public class NtripProfileConnectionViewModel : ViewModelBase
             ntripConf.MountPointParameter.Value = Profile.MountPoint ?? string.Empty;
         }
 
-        if (Receiver.GetConfiguration((ConfigurationType) (ConfigurationType.Ntrip + 2)) is NtripUseTlsConfiguration ntripConf2)
+        if (Receiver.GetConfiguration(NtripUseTlsConfiguration.NtripUseTlsConfigurationKey) is NtripUseTlsConfiguration ntripConf2)
         {
             // Only an explicit true enables TLS; null and false both turn it off.
             ntripConf2.UseTlsSslParameter.IsChecked = Profile.UseTlsSsl == true;

@@ -10,7 +10,7 @@ namespace GARRINIX.Devices
     /// Detects and connects to a receiver on the port only when first needed, falling back to raw
     /// NMEA data when no known receiver is found.
     /// </summary>
-    public sealed class LazyGnssReceiverGeoLocator : GeoLocatorBase, IPortInfoGeoLocator
+    public sealed class LazyGnssReceiverGeoLocator : GeoLocatorBase, IPortInfoGeoLocator, IGnssReceiverGeoLocator, INmeaGeoLocator
     {
         private readonly Func<CancellationToken, Task<IGnssDataProvider>> _dataProvider;
         private readonly IGnssReceiverHost _receiverHost;

@@ -16,12 +16,15 @@ namespace Galsanex.Tests.Host;
 /// <summary>
 /// The mobile app started ONCE per test run the way `dotnet run --project host -- &lt;data folder&gt;` starts it
 /// (App keeps its composition graph in a static): App on the host's main thread with the host's platform
-/// services, the licensing address at a refusing stand-in. The data folder is deleted at the end.
+/// services, the licensing address at a refusing stand-in, a Hemisphere receiver played on a pseudo-terminal
+/// handed as the receiver port. The data folder is deleted at the end.
 /// </summary>
 public sealed partial class HostedAppFixture : IAsyncLifetime
 {
     private readonly DirectoryInfo _data = Directory.CreateTempSubdirectory("galsanex-host-");
     private readonly LicensingServerStandIn _licensing = new();
+
+    public ReceiverOnPty Receiver { get; } = new(Galsanex.Tests.Devices.StandInKind.Hemisphere);
 
     public HostedApp Hosted { get; private set; } = null!;
 
@@ -29,7 +32,7 @@ public sealed partial class HostedAppFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Hosted = await HostedApp.Start(_data.FullName, _licensing.Address);
+        Hosted = await HostedApp.Start(_data.FullName, _licensing.Address, Receiver.PortName);
         Home = await Hosted.WaitForScreen(TimeSpan.FromMinutes(1));
     }
 
@@ -123,6 +126,7 @@ public sealed partial class HostedAppFixture : IAsyncLifetime
     {
         await Hosted.Stop();
         _licensing.Dispose();
+        Receiver.Dispose();
         _data.Delete(true);
     }
 }

@@ -10,22 +10,14 @@ namespace Galsanex.ViewModel.Configuration
 {
     public class NtripConfigurations
     {
-        /// <summary>
-        /// Fixed ids used to look up the receiver's NTRIP settings; a different receiver result for
-        /// these ids makes the casts below throw.
-        /// </summary>
-        private const int NtripConfigurationId = -2147483647;
-
-        private const int NtripStartConfigId = -2147483643;
-
         public NtripConfigurations(
             IConfigurationsPageNavigator configurationsNavigator,
             IGnssReceiver receiver)
         {
             ConfigurationsNavigator = configurationsNavigator;
             Receiver = receiver;
-            NtripConfiguration = (NtripConfiguration)receiver.GetConfiguration(NtripConfigurationId);
-            NtripStartConfig = (NtripStartConfig)receiver.GetConfiguration(NtripStartConfigId);
+            NtripConfiguration = (NtripConfiguration)receiver.GetConfiguration(NtripConfiguration.NtripConfigurationKey);
+            NtripStartConfig = (NtripStartConfig)receiver.GetConfiguration(NtripStartConfig.NtripStartConfigKey);
             NtripProfileConfiguration = new NtripProfileConfiguration();
             NtripDiagnosticsConfiguration = new NtripDiagnosticsConfiguration();
 
