@@ -101,10 +101,11 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                     else
                     {
                         offlineLayer = await MapLayerService.ConvertVectorLayerToVectorTileThenImport((string)importFile, autoRename, overwrite, progressMessage);
-                        imported = true;
+                        // No layer when the conversion was refused (the service has told the user why).
+                        imported = offlineLayer is not null;
                         // Returning here still runs both finally blocks, so vector conversions
                         // also get the upload prompt and temp cleanup.
-                        return true;
+                        return imported;
                     }
                 }
                 catch (AlreadyExistsException aex)

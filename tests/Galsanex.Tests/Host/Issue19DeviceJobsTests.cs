@@ -1,9 +1,14 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Messaging;
 using Galsanex.ViewModel;
+using Galsanex.Model;
+using Galsanex.Subscription;
 using Galsanex.ViewModel.Configuration;
+using Galsanex.ViewModel.Map;
 using Mvvm.Core;
 using Xunit;
 
@@ -32,6 +37,13 @@ public sealed partial class HostedAppFixture
         await WaitUntil(() => gnss.IsConnected && gnss.CurrentPosition != null, "a position from the receiver", TimeSpan.FromMinutes(1));
         return gnss;
     }
+
+    /// <summary>The menu's Projects item, from a screen the menu shows as the root (About, Account).</summary>
+    public async Task ShowHomeFromMenu()
+    {
+        await OnMainThread(() => new HomeScreenMessage().Show());
+        Assert.Same(HomeViewModel, await WaitForScreen<HomeScreenViewModel>());
+    }
 }
 
 /// <summary>Issue 19: what a device gives the app, done on the host through the screens.</summary>
@@ -53,6 +65,81 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
         await app.OnMainThread(() => settings.CurrentConfigurationsPage.Configurations.OfType<GnssReceiverConfigurationsPageItem>().Single().ShowCommand.ExecuteAsync(null));
         await app.WaitUntil(() => settings.CurrentConfigurationsPage.Configurations.SingleOrDefault() is MultiConfigurationViewModel { Configurations.Count: > 0 },
             "the receiver's pages");
+        await app.BackToHome();
+    }
+
+    [Fact]
+    public async Task About_opens_and_extract_logs_hands_a_zip_with_the_log()
+    {
+        await app.BackToHome();
+        await app.OnMainThread(() => new AboutMessage().Show());
+        var about = await app.WaitForScreen<AboutViewModel>();
+
+        var started = DateTime.Now.AddSeconds(-1);
+        await app.OnMainThread(() => about.ExtractLogsCommand.ExecuteAsync(null));
+
+        // The zip the share sheet is handed (the extractor's folder in the temp directory).
+        var folder = Path.Combine(Path.GetTempPath(), "galsanex-logs");
+        await app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.zip").Any(f => File.GetLastWriteTime(f) >= started), "the logs zip");
+        using var zip = ZipFile.OpenRead(Directory.GetFiles(folder, "*.zip").OrderBy(File.GetLastWriteTime).Last());
+        Assert.Contains(zip.Entries, e => e.Name == "Log.txt");
+        await app.ShowHomeFromMenu();
+    }
+
+    [Fact]
+    public async Task Signing_out_a_stored_account_removes_it_from_the_account_menu()
+    {
+        await app.BackToHome();
+        // An account a sign-in on this device stored earlier.
+        var accounts = app.Hosted.Services.Ioc.Get<IAccountManager>();
+        await app.Hosted.Services.Ioc.Get<IAccountRepository>().AddUserAccountAsync(new UserAccount("issue19-user", "Issue19 User", ["issue19@example.org"]));
+        await accounts.SetActiveUserAccountAsync("issue19-user");
+
+        await app.OnMainThread(() => new UserAccountMenuMessage().Show());
+        var menu = await app.WaitForScreen<UserAccountMenuViewModel>();
+        await app.WaitUntil(() => menu.ActiveAccount?.UserAccountId == "issue19-user", "the account in the menu");
+
+        // Sign out; an open project with changes not yet synced is closed when the app asks.
+        app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.UserAccount_CloseProject;
+        try
+        {
+            await app.OnMainThread(() => menu.LogoutActiveAccountCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            app.Hosted.Services.AnswerPrompt = () => null;
+        }
+
+        await app.WaitUntil(() => menu.ActiveAccount == null && menu.OtherAccounts.All(a => a.UserAccountId != "issue19-user"), "the account gone from the menu");
+        Assert.Empty(await accounts.GetUserAccountsAsync());
+        await app.ShowHomeFromMenu();
+    }
+
+    [Fact]
+    public async Task A_refused_reference_layer_import_returns_to_the_import_screen_with_its_message()
+    {
+        // The import screen as the app shows it for a file handed to an open project.
+        await app.CreateProject("Issue19 layers");
+        var file = Path.Combine(Path.GetTempPath(), $"issue19-{Guid.NewGuid():N}.geojson");
+        await File.WriteAllTextAsync(file, "{\"type\":\"FeatureCollection\",\"features\":[]}");
+        var picker = (Galsanex.Host.HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
+        try
+        {
+            await app.OnMainThread(() => new ImportLayerMessage(null!, null!).Show());
+            var import = await app.WaitForScreen<ImportLayerViewModel>();
+            picker.PickPath = file;
+
+            // A vector file: the mobile app cannot convert it and says so; the prompt's only answer returns here.
+            await app.OnMainThread(() => import.ImportReferenceLayerCommand.ExecuteAsync(null)).WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.Contains(app.Hosted.Services.Shown, s => s.Contains(Properties.StringResources.DefaultMapLayer_VectorConvertNotAvailableMobile));
+            Assert.Same(import, await app.WaitForScreen<ImportLayerViewModel>());
+        }
+        finally
+        {
+            picker.PickPath = null;
+            File.Delete(file);
+        }
         await app.BackToHome();
     }
 }
