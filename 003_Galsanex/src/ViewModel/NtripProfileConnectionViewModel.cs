@@ -123,7 +123,7 @@ public class NtripProfileConnectionViewModel : ViewModelBase
             ntripConf.MountPointParameter.Value = Profile.MountPoint ?? string.Empty;
         }
 
-        if (Receiver.GetConfiguration((ConfigurationType) (ConfigurationType.Ntrip + 2)) is NtripUseTlsConfiguration ntripConf2)
+        if (Receiver.GetConfiguration(NtripUseTlsConfiguration.NtripUseTlsConfigurationKey) is NtripUseTlsConfiguration ntripConf2)
         {
             // Only an explicit true enables TLS; null and false both turn it off.
             ntripConf2.UseTlsSslParameter.IsChecked = Profile.UseTlsSsl == true;
@@ -153,7 +153,7 @@ public class NtripProfileConnectionViewModel : ViewModelBase
         {
             Logger.LogError(caught, "Failed to start NTRIP");
             // Failures are shown to the user rather than rethrown, so the command never faults.
-            await ToastNotification.ShowError(string.Format(StringResources.NtripProfile_ErrorStartingNtrip, caught.Message));
+            await ToastNotification.ShowError(caught.Message, StringResources.NtripProfile_ErrorStartingNtrip);
         }
     }
 
