@@ -70,12 +70,11 @@ namespace Galsanex.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Please remove the following invalid characters from the Project Name: / \ : * ? &quot; &lt; &gt; |.
+        ///   Looks up a localized string similar to Please remove the following invalid characters from the Project Name: {0}.
         /// </summary>
         public static string Project_InvalidCharacterValidation {
             get {
-                // The character list is display text only. Changing this resource does not change
-                // which characters any validation code rejects.
+                // {0} is the first invalid character found in the name.
                 return ResourceManager.GetString("Project_InvalidCharacterValidation", resourceCulture);
             }
         }
@@ -357,24 +356,21 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Receiver capture configuration is suboptimal. {0} Recommend: {1}.
+        ///   Looks up a localized string similar to Receiver capture configuration of {0} is suboptimal..
         /// </summary>
         public static string NonOptimalReceiverCaptureConfigurationMessageFormat {
             get {
-                // {0} is the issue and {1} is the recommendation, in that order. For example,
-                // ("Rate 1 Hz.", "5 Hz") gives "... suboptimal. Rate 1 Hz. Recommend: 5 Hz."
+                // {0} is the receiver name.
                 return ResourceManager.GetString("NonOptimalReceiverCaptureConfigurationMessageFormat", resourceCulture);
             }
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Receiver navigation configuration is suboptimal. {0} Recommend: {1}.
+        ///   Looks up a localized string similar to Receiver navigation configuration of {0} is suboptimal..
         /// </summary>
         public static string NonOptimalReceiverNavigationConfigurationMessageFormat {
             get {
-                // This uses the same two-argument layout as the capture variant: {0} is the
-                // problem and {1} is the suggested value. It is a separate key, so translations
-                // must be kept in step by hand.
+                // {0} is the location provider name.
                 return ResourceManager.GetString("NonOptimalReceiverNavigationConfigurationMessageFormat", resourceCulture);
             }
         }
@@ -418,7 +414,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Error starting NTRIP..
+        ///   Looks up a localized string similar to Error starting NTRIP. {0}.
         /// </summary>
         public static string NtripProfile_ErrorStartingNtrip {
             get {
@@ -695,7 +691,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Maximum value exceeded.
+        ///   Looks up a localized string similar to Maximum value exceeded: {0}.
         /// </summary>
         public static string PickList_MaxValueExceeded {
             get {
@@ -707,7 +703,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Maximum values exceeded.
+        ///   Looks up a localized string similar to Maximum values exceeded: {0}.
         /// </summary>
         public static string PickList_MaxValuesExceeded {
             get {
@@ -745,13 +741,12 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Position rejected, horizontal error {0:N3}..
+        ///   Looks up a localized string similar to Position rejected, horizontal error {0} exceeds {1}..
         /// </summary>
         public static string PositionRejectedDueToHorizontalErrorFormat {
             get {
-                // {0:N3} shows the horizontal error with three decimals. For example, 0.04567
-                // becomes "0.046", rounded, in en-US. The argument must be a numeric type for N3
-                // to apply.
+                // {0} is the horizontal error and {1} the threshold, both already formatted in the
+                // unit system.
                 return ResourceManager.GetString("PositionRejectedDueToHorizontalErrorFormat", resourceCulture);
             }
         }
@@ -802,23 +797,21 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Error loading location preferences: .
+        ///   Looks up a localized string similar to Error loading location preferences: {0}.
         /// </summary>
         public static string Preferences_ErrorLoadingLocationSettings {
             get {
-                // The text ends with ": " and has no placeholder. Callers append the error detail
-                // by concatenation, so the trailing space should be kept in translations.
+                // {0} is the error detail.
                 return ResourceManager.GetString("Preferences_ErrorLoadingLocationSettings", resourceCulture);
             }
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Error loading application preferences: .
+        ///   Looks up a localized string similar to Error loading application preferences: {0}.
         /// </summary>
         public static string Preferences_ErrorLoadingSettings {
             get {
-                // This uses the same trailing ": " convention as the other Preferences error
-                // texts. The detail is concatenated after it, not formatted in.
+                // {0} is the error detail.
                 return ResourceManager.GetString("Preferences_ErrorLoadingSettings", resourceCulture);
             }
         }
@@ -934,7 +927,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Confirm Permanent Delete.
+        ///   Looks up a localized string similar to Confirm Permanent Delete: {0}.
         /// </summary>
         public static string Project_ConfirmPermanentDelete {
             get {
@@ -1017,15 +1010,15 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Cannot delete &quot;{0}&quot; because it is used as a Master Template by:
-        ///{1}
+        ///   Looks up a localized string similar to Cannot delete &quot;{0}&quot; because it is used as a Master Template by {1} projects:
+        ///{2}
         ///Remove the corresponding trait(s) or change the Master Template in those Settings to a different template first..
         /// </summary>
         public static string Project_MasterTemplateInUseMessageFormat {
             get {
-                // The resource holds embedded line breaks: {0} is the template name on the first
-                // line and {1} is the list of users on its own line. Any line endings inside the
-                // {1} argument are inserted as they are.
+                // The resource holds embedded line breaks: {0} is the template name and {1} the
+                // number of projects on the first line, and {2} is the list of projects on its own
+                // line. Any line endings inside the {2} argument are inserted as they are.
                 return ResourceManager.GetString("Project_MasterTemplateInUseMessageFormat", resourceCulture);
             }
         }
@@ -1071,7 +1064,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to You Left Project.
+        ///   Looks up a localized string similar to You Left Project {0}.
         /// </summary>
         public static string Project_LeftProject {
             get {
@@ -1098,12 +1091,11 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to A project with that name already exists in this location. Please select another name..
+        ///   Looks up a localized string similar to A project named {0} already exists in this location. Please select another name..
         /// </summary>
         public static string Project_RenameFileAlreadyExistsFormat {
             get {
-                // The name says Format, but the text has no placeholder. Formatting it with
-                // arguments is harmless because unused arguments are ignored.
+                // {0} is the new project name.
                 return ResourceManager.GetString("Project_RenameFileAlreadyExistsFormat", resourceCulture);
             }
         }
@@ -1365,7 +1357,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Folder Deleted.
+        ///   Looks up a localized string similar to Folder Deleted: {0}.
         /// </summary>
         public static string ProjectFolder_FolderDeleted {
             get {
@@ -1374,7 +1366,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Folder Moved.
+        ///   Looks up a localized string similar to Folder Moved: {0}.
         /// </summary>
         public static string ProjectFolder_FolderMoved {
             get {
@@ -1484,7 +1476,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Failed to Edit Project. An error occurred: .
+        ///   Looks up a localized string similar to Failed to Edit Project. An error occurred: {0}.
         /// </summary>
         public static string ProjectFolderPicker_FailedToEditProject {
             get {
@@ -1557,13 +1549,11 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Do you want to create new &quot;{0}&quot; records automatically for every existing &quot;{1}&quot; record?.
+        ///   Looks up a localized string similar to Do you want to create new &quot;{0}&quot; records automatically for every existing record?.
         /// </summary>
         public static string ProjectHierarchy_LinkAllConfirmMessage {
             get {
-                // There are two quoted placeholders: {0} is the record type to create and {1} is
-                // the existing record type. Swapping the arguments reverses the meaning of the
-                // question.
+                // {0} is the record type of the new level.
                 return ResourceManager.GetString("ProjectHierarchy_LinkAllConfirmMessage", resourceCulture);
             }
         }
@@ -1710,7 +1700,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Importing.
+        ///   Looks up a localized string similar to Importing {0}.
         /// </summary>
         public static string ProjectImport_Importing {
             get {
@@ -1737,12 +1727,11 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Please remove the following invalid characters from the &apos;{0}&apos; field: {1}.
+        ///   Looks up a localized string similar to Please remove the following invalid characters from the project name: {0}.
         /// </summary>
         public static string ProjectNameInvalidCharacterFormatMessage {
             get {
-                // {0} is the field label, shown in single quotes, and {1} is the list of offending
-                // characters. The list argument is inserted as plain text, so characters like
+                // {0} is the offending character, inserted as plain text, so characters like
                 // quotes need no escaping.
                 return ResourceManager.GetString("ProjectNameInvalidCharacterFormatMessage", resourceCulture);
             }
@@ -1854,7 +1843,7 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Failed to edit users. An error occurred.
+        ///   Looks up a localized string similar to Failed to edit users. An error occurred: {0}.
         /// </summary>
         public static string ProjectUserRoles_FailedToEditUsers {
             get {

@@ -1151,7 +1151,7 @@ namespace Galsanex.Services
                     virtualFolderPath,
                     new Uri(_appSettings.GalsanexBackendUrl),
                     IsMasterTemplate: isMasterTemplate,
-                    MasterTemplateProjectId: masterTemplateProjectId);
+                    MasterTemplateProjectId: masterTemplateProjectId) { Srid = template.Srid };
 
                 var newProject = CreateProjectStorage(projectName);
 

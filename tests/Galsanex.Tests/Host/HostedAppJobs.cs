@@ -38,43 +38,26 @@ public sealed partial class HostedAppFixture
 
     /// <summary>
     /// Home: New project, Create a new project; on the setup screen: the name, a template (Basic unless given), OK;
-    /// then ✕ back home, where the refreshed list shows the project.
+    /// the screen closes back home, where the refreshed list shows the project.
     /// </summary>
     public async Task CreateProject(string name, Galsanex.Storage.Template.ProjectTemplate? template = null)
     {
         await BackToHome();
         await OnMainThread(() => HomeViewModel.NewDatabaseCommand.ExecuteAsync(null));
         var add = await WaitForScreen<AddDatabaseViewModel>();
-        await WithoutSampleTemplates(() => OnMainThread(() => add.CreateProjectCommand.ExecuteAsync(null)));
+        await OnMainThread(() => add.CreateProjectCommand.ExecuteAsync(null));
         var setup = await WaitForScreen<NewDatabaseSetupViewModel>();
-        await WithoutSampleTemplates(() => OnMainThread(() =>
+        await OnMainThread(() =>
         {
             // What the template picker's and the name entry's bindings set: a template the loader lists (Basic first).
             setup.SelectedTemplate = new PredefinedTemplate(template ?? ReservedTemplates.GetBasicTemplate());
             setup.DatabaseName = name;
             return setup.SelectOkCommand.ExecuteAsync(null);
-        }));
+        });
         Assert.Equal(name, HomeViewModel.ProjectManager.ActiveStorage?.ActiveDatabaseName);
-        if (await OnMainThread(() => Task.FromResult(setup.Message?.HasBeenHidden == false)))
-        {
-            await OnMainThread(() => setup.CloseCommand.ExecuteAsync(null));
-        }
         await WaitForScreen<HomeScreenViewModel>();
         await OnMainThread(() => HomeViewModel.RefreshProjectsCommand.ExecuteAsync(null));
         await WaitUntil(() => HomeViewModel.Databases?.Any(d => d.Text == name) == true, $"{name} in the project list");
     }
 
-    /// <summary>
-    /// Each time the setup screen appears it loads its template list, which throws here: the sample
-    /// templates are resources this tree lacks (Properties.Resources returns null), so the screen neither
-    /// lists templates nor closes itself after OK. That failure (and only that) is let through.
-    /// </summary>
-    private static async Task WithoutSampleTemplates(Func<Task> action)
-    {
-        var e = await Record.ExceptionAsync(action);
-        if (e != null && !(e is ArgumentNullException && e.StackTrace!.Contains("TemplateLoader.GetTemplates")))
-        {
-            throw e;
-        }
-    }
 }
