@@ -106,10 +106,13 @@ public static class LicenseRequiredNotification
         if ( action is not null ) {
             switch ( type ) {
                 case NotificationType.System:
+                case NotificationType.Toast:
                     // Toasts get no caption, only the message and one action.
                     return await ToastNotification.ShowWarning( msg, null,
                         NotificationAction.ForAction( action, actionMsg, true ) );
                 case NotificationType.UserAction:
+                case NotificationType.User:
+                case NotificationType.Ask:
                     return await UserNotification.ShowWarning( msg, caption,
                         NotificationAction.ForAction( action, actionMsg, true ),
                         NotificationAction.NoOp( StringResources.Cancel ) );
@@ -118,8 +121,7 @@ public static class LicenseRequiredNotification
                         NotificationAction.NoOp( StringResources.Dismiss ) );
 
                 default:
-                    // Rejects enum values outside the three handled types, including any added
-                    // later.
+                    // Rejects enum values outside the handled types, including any added later.
                     throw new ArgumentOutOfRangeException(nameof(type), type, null);
             }
         }
@@ -127,6 +129,7 @@ public static class LicenseRequiredNotification
         switch ( type )
         {
             case NotificationType.System:
+            case NotificationType.Toast:
                 if ( accountManager is not null ) {
                     // The sign-in action awaits authentication; its result is not inspected here.
                     return await ToastNotification.ShowWarning(msg, null,
@@ -139,6 +142,8 @@ public static class LicenseRequiredNotification
                 return await ToastNotification.ShowWarning(msg, null, null);
 
             case NotificationType.UserAction:
+            case NotificationType.User:
+            case NotificationType.Ask:
                 if ( accountManager is not null ) {
                     return await UserNotification.ShowWarning(msg, caption,
                         NotificationAction.ForAction(async () => { await accountManager.AuthenticateUserAsync(); }, StringResources.SignIn,

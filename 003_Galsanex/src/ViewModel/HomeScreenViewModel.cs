@@ -1600,14 +1600,9 @@ public partial class HomeScreenViewModel
         Logger.LogInformation($"Sort click: {item.Key}");
         foreach (var sortItem in this.SortOptions)
         {
-            // Clicking the selected option again keeps it selected; the item itself handles
-            // toggling direction, and the order is read from it afterwards.
-            if (sortItem == item)
-            {
-                continue;
-            }
-
-            sortItem.IsSelected = false;
+            // The clicked option becomes (or stays) the selected one; the item itself toggles
+            // direction when clicked while selected, and the order is read from it afterwards.
+            sortItem.IsSelected = sortItem == item;
         }
 
         var sorted = this.Databases!.ToList();

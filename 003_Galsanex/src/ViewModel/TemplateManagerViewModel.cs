@@ -554,8 +554,8 @@ namespace Galsanex.ViewModel
                 {
                     var template = await templateOption.GetTemplate().ConfigureAwait(false);
 
-                    // Save 
-                    var path = await template.SaveFile(Locations).ConfigureAwait(false);
+                    // Saved as a new file beside the original ("Name (2)")
+                    var path = await template.SaveFile(Locations, overwrite: false).ConfigureAwait(false);
                     
                     // The file name is recorded without its extension, so the toast shows just the
                     // template name.

@@ -1469,8 +1469,10 @@ namespace Galsanex.ViewModel.Workspaces
 
         private async Task LoadWorkspaces()
         {
-            // Null, empty, or Auto anywhere means the tabs are worked out from the data.
-            if (Workspaces is null || Workspaces.Length == 0 || Workspaces.Contains(WorkspaceType.Auto))
+            // Null, empty, or Auto anywhere means the tabs are worked out from the data. So does Stage:
+            // a record tapped on the last level of the project's workflow opens with the tabs its
+            // own data gives (its details and its child records).
+            if (Workspaces is null || Workspaces.Length == 0 || Workspaces.Contains(WorkspaceType.Auto) || Workspaces.Contains(WorkspaceType.Stage))
             {
                 Workspaces = await DetermineAutoWorkspace().ConfigureAwait(false);
             }
