@@ -489,7 +489,9 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
                 return;
             }
             Logger.LogDebug($"Refershing record type tree after record type {e.ChangeType}");
-            e.AddHandlingTask(() => Refresh());
+            // The template is read again: the tree is built from it, and it holds no record type
+            // added or changed since it was loaded.
+            e.AddHandlingTask(() => Refresh(true));
         }
         else
         {

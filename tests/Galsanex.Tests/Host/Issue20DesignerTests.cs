@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Galsanex.Model;
+using Galsanex.Storage.Template;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.RecordTypeDesign;
+using Galsanex.Views;
+using Galsanex.Views.Pages;
+using Xamarin.CommunityToolkit.UI.Views;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>Issue 20: the mobile template designer, from the Templates screen.</summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue20DesignerTests(HostedAppFixture app)
+{
+    [Fact]
+    public async Task A_template_s_designer_shows_its_tabs_adds_a_record_type_and_saves_a_template_a_project_is_created_from()
+    {
+        await app.BackToHome();
+        var templates = app.Hosted.Services.Locations.TemplatesDirectory;
+        Directory.CreateDirectory(templates);
+        // A template file the user has.
+        var template = ReservedTemplates.GetBasicRelationshipTemplate();
+        template.TemplateInfo = template.TemplateInfo with { Name = "20 design" };
+        await template.SaveFile(Path.Combine(templates, "20 design.json"));
+
+        // Menu: Templates; the template tapped.
+        await app.OnMainThread(() => new TemplateManagerMessage().Show());
+        try
+        {
+            await DesignTemplate();
+        }
+        finally
+        {
+            await app.OnMainThread(() => new HomeScreenMessage().Show());
+            await app.WaitForScreen<HomeScreenViewModel>();
+        }
+
+        var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(Path.Combine(templates, "20 design.json")))!;
+        await app.CreateProject("20 designed", saved);
+        var start = await app.OpenProject("20 designed");
+        Assert.Contains(await start.Storage.GetRecordTypes(), r => r.Name == "20 Tree");
+    }
+
+    private async Task DesignTemplate()
+    {
+        var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+        await app.WaitUntil(() => manager.Templates?.Any(t => t.Text == "20 design") == true, "20 design listed");
+        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)manager.Templates!.Single(t => t.Text == "20 design").SelectCommand).ExecuteAsync(null));
+        var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Job") == true && designer.OverflowMenuItems.Count > 0, "the designer loaded");
+
+        // The page: a tab per view model with its view, the designer's actions in the toolbar.
+        var page = await app.OnMainThread(() => Task.FromResult((TemplateDesignerPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+        var tabs = page.FindByName<TabView>("Tabs").TabItems;
+        Assert.Equal(designer.TabViewModels, tabs.Select(t => t.BindingContext));
+        Assert.IsType<TemplateDesignerRecordTypesTab>(tabs[0].Content);
+        Assert.IsType<ProjectHierarchyViewModel>(tabs[1].Content.BindingContext);
+        Assert.Equal(designer.OverflowMenuItems.Select(m => m.Text), page.ToolbarItems.Select(t => t.Text));
+
+        // The add button; in the wizard: the name, OK.
+        await app.OnMainThread(() => designer.AddCommand.ExecuteAsync(null));
+        var wizard = await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
+        await app.OnMainThread(() =>
+        {
+            wizard.FormName = "20 Tree";
+            return wizard.SelectOkCommand.ExecuteAsync(null);
+        });
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "20 Tree") == true, "20 Tree in the designer");
+
+        // The toolbar's Save.
+        var save = page.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save);
+        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)save.Command).ExecuteAsync(null));
+    }
+}
