@@ -57,13 +57,14 @@ public class DefaultValueMetaDataOptions : EditControlViewModel
         : base(record, StringResources.DefaultValueHeader)
     {
        var current = Trait.MetaData?.DefaultValue;
+       // The stored default, which HasChanges compares the edited one with.
+       DefaultMetaData = current;
 
         var list = new List<DefaultValueStrategyViewModel> { new(null, StringResources.DefaultValueStrategy_OnNew, StringResources.DefaultValueStrategy_Description_OnNew) };
         list.AddRange(strategies.Select(s => new DefaultValueStrategyViewModel(s, s.GetDisplayName(), s.GetDescription())));
 
         SelectableStrategies = list;
-        // MatchesDefaultStrategy reads DefaultMetaData with a null-forgiving operator, so this
-        // line relies on DefaultMetaData being set before it runs.
+        // Without a stored default nothing matches, and the "on new" entry is selected.
         SelectedStrategy = SelectableStrategies.FirstOrDefault(MatchesDefaultStrategy)
                            ?? SelectableStrategies.First(x => x.Strategy == null);
 
@@ -105,7 +106,7 @@ public class DefaultValueMetaDataOptions : EditControlViewModel
 
     private bool MatchesDefaultStrategy(DefaultValueStrategyViewModel s)
     {
-        return s.Strategy == DefaultMetaData!.Strategy.GetValueOrDefault();
+        return DefaultMetaData is not null && s.Strategy == DefaultMetaData.Strategy.GetValueOrDefault();
     }
 
     public long? SequenceNumber

@@ -207,6 +207,7 @@ public abstract class EditControlViewModel : ViewModelBase
                 list.Add(new DefaultValueMetaDataOptions(trait, []));
                 return list;
             case StringValueTypes.List:
+            case StringValueTypes.SelectList:
                 list.Add(new SelectableListConfigurationControl(trait));
                 list.Add(new AllowMultiSelectConfigurationControl(trait));
                 list.Add(new AllowUserEditsConfigurationControl(trait));

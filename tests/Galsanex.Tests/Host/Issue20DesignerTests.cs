@@ -2,6 +2,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Model;
+using Galsanex.Storage.Model;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 using Galsanex.Storage.Template;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.RecordTypeDesign;
@@ -43,7 +45,10 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(Path.Combine(templates, "20 design.json")))!;
         await app.CreateProject("20 designed", saved);
         var start = await app.OpenProject("20 designed");
-        Assert.Contains(await start.Storage.GetRecordTypes(), r => r.Name == "20 Tree");
+        var tree = (await start.Storage.GetRecordTypes()).Single(r => r.Name == "20 Tree");
+        var traits = await start.Storage.GetRecordTypeTraits(tree.Id);
+        Assert.Contains(traits, t => t.Trait.Name == "Notes");
+        Assert.Contains(traits, t => t.Trait.Name == "Species" && t.Trait.ValueType == (int)TraitValueTypes.StringValueTypes.SelectList);
     }
 
     private async Task DesignTemplate()
@@ -72,8 +77,49 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         });
         await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "20 Tree") == true, "20 Tree in the designer");
 
+        // 20 Tree selected, its fields edited: a text field and a choice field added.
+        await app.OnMainThread(() =>
+        {
+            designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == "20 Tree");
+            return designer.EditFieldsCommand.ExecuteAsync(null);
+        });
+        var fields = await app.WaitForScreen<EditRecordTypeViewModel>();
+        await AddField(fields, TraitValueTypes.StringValueTypes.Default, "Notes");
+        await AddField(fields, TraitValueTypes.StringValueTypes.SelectList, "Species", "Oak", "Pine");
+        await app.Back();
+        await app.WaitForScreen<TemplateDesignerViewModel>();
+
         // The toolbar's Save.
         var save = page.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save);
         await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)save.Command).ExecuteAsync(null));
+    }
+
+    /// <summary>The add button; in the new field screen: the field type, next, the name, next, the choices (if any), OK.</summary>
+    private async Task AddField(EditRecordTypeViewModel fields, TraitValueTypes.StringValueTypes type, string name, params string[] choices)
+    {
+        await app.OnMainThread(() => fields.AddTraitCommand.ExecuteAsync(null));
+        var field = await app.WaitForScreen<NewTraitViewModel>();
+        await app.OnMainThread(() =>
+        {
+            field.SelectedTraitDataType = field.NewTraitDataTypes.Single(t => t.DataType == DataType.String && t.ValueType == (int)type);
+            return field.AdvanceStepCommand.ExecuteAsync(null);
+        });
+        await app.OnMainThread(() =>
+        {
+            field.Name = name;
+            return field.AdvanceStepCommand.ExecuteAsync(null);
+        });
+        await app.OnMainThread(() =>
+        {
+            foreach (var choice in choices)
+            {
+                var list = field.EditControls!.OfType<SelectableListConfigurationControl>().Single();
+                list.AddText = choice;
+                list.AddCommand.Execute(null);
+            }
+            return field.AdvanceStepCommand.ExecuteAsync(null);
+        });
+        await app.WaitForScreen<EditRecordTypeViewModel>();
+        await app.WaitUntil(() => fields.AllRecordTypeTraits?.Any(t => t.Trait?.Name == name) == true, $"{name} among the fields");
     }
 }

@@ -620,6 +620,8 @@ public class SelectableListConfigurationControl : EditControlViewModel
         }
 
         Logger.LogDebug($"Invalidating {ListItems.Count} select list items");
+        // A new field was never loaded for editing: it has no stored items yet.
+        _originalListItems ??= [];
 
         // Holds every current item whose value differs from its loaded counterpart, so edited and
         // newly added items both land here; removals are handled by the id pass below.
