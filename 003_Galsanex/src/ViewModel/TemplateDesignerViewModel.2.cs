@@ -130,7 +130,11 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
 
     private async Task FullDeleteForm(RecordTypeTreeItemViewModel recordTypeTreeItem)
     {
+        IsBusy = true;
         ProgressMessage msg = new();
+        // Marks a delete as running for the whole removal, so the data changes it makes do not
+        // refresh the tree; reset in finally whether the removal succeeds or fails.
+        _deleteInProgress = true;
         try
         {
             List<RecordTypeTreeItemViewModel> deleted = new();
@@ -172,11 +176,21 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
                 Selected = null;
             });
         }
+        catch (Exception e)
+        {
+            // Errors are reported to the user and logged rather than rethrown, so callers such as
+            // dialog actions do not see the failure.
+            await UserNotification.ShowError(string.Format(StringResources.TemplateDesigner_FailedToDeleteRecordType, recordTypeTreeItem.Text), StringResources.TemplateDesigner_DeletionFailed);
+
+            Logger.LogError(e, "Failed to delete record type");
+        }
         finally
         {
+            _deleteInProgress = false;
             // TryHide runs on every path, including when the progress screen was never shown or a
             // deletion threw.
             await ScreenChangeMessageExtensions.TryHide(msg);
+            IsBusy = false;
         }
     }
 

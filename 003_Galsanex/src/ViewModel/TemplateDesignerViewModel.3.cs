@@ -21,6 +21,73 @@ namespace Galsanex.ViewModel
         #region Methods
 
         /// <summary>
+        /// Runs the Delete confirm and removes the selected record type
+        /// from the current template.
+        /// </summary>
+        /// <param name="item">The record type tree item to delete.</param>
+        /// <returns>A <see cref="Task"/> representing the asynchronous operation.</returns>
+        public async Task Delete(RecordTypeTreeItemViewModel item)
+        {
+            // Only one delete request runs at a time; a second request while one is pending
+            // returns here without touching the in-flight flag, which the finally below clears
+            // only for the request that set it.
+            if (!TryBeginDeleteRequest(item))
+                return;
+
+            try
+            {
+                if (!await Galsanex.Services.ProjectTemplateGuards.EnsureCanEditTemplate(TemplateManager.GetDataStorage()?.StorageInfo).ConfigureAwait(false))
+                    return;
+
+                // The cascade flow decides first; any outcome other than HandledLocally ends the
+                // request here, and the form is removed only when the cascade was actually
+                // applied.
+                var cascadeOutcome = await Galsanex.Services.TemplateItemCascadeDeleteFlow.TryRunAsync(TemplateItemType.RecordType, item.Key.Id, Logger);
+                if (cascadeOutcome != Galsanex.Services.TemplateItemCascadeDeleteFlow.CascadeFlowOutcome.HandledLocally)
+                {
+                    if (cascadeOutcome == Galsanex.Services.TemplateItemCascadeDeleteFlow.CascadeFlowOutcome.CascadeApplied)
+                    {
+                        await FullDeleteForm(item);
+                    }
+
+                    return;
+                }
+
+                var hasData = await TemplateManager.HasData(item.Key);
+
+                if (!hasData)
+                {
+                    // A record type with no records of its own still counts as having data when
+                    // its group holds more than itself, so deleting it would take sub-items with
+                    // it.
+                    hasData = item.GetGroup().Count() > 1;
+                }
+
+                if (hasData)
+                {
+                    Logger.LogWarning($"{item.Text} has existing data and the user has attempted to delete");
+                    // The dialog result is kept so the pending confirmation can be tracked after
+                    // this method returns; the delete itself runs only from the dialog action.
+                    _pendingDeleteConfirmation = await UserNotification.ShowWarning(
+                        string.Format(StringResources.TemplateDesigner_HasDataConfirmDelete, item.Text),
+                        StringResources.ConfirmDelete,
+                        NotificationAction.ForAction(() => FullDeleteForm(item), StringResources.Delete, isDestructive: true),
+                        NotificationAction.NoOp(StringResources.Cancel));
+                }
+                else
+                {
+                    await ConfirmDelete(item);
+                }
+            }
+            finally
+            {
+                // Cleared even on early returns and exceptions, so a failed guard or cancelled
+                // dialog never blocks later delete requests.
+                _deleteRequestInFlight = false;
+            }
+        }
+
+        /// <summary>
         /// Display confirmation dialog and removes the selected record types.
         /// </summary>
         /// <param name="recordTypeTreeItem">The record type tree item to delete.</param>

@@ -228,58 +228,6 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
 
     public ITemplateStorage Storage => TemplateManager;
 
-    public async Task Delete(RecordTypeTreeItemViewModel item)
-    {
-        if (!TryBeginDeleteRequest(item))
-        {
-            return;
-        }
-
-        try
-        {
-            // Counts every record stored under each form in the group, because the delete removes
-            // the whole group; example: two members holding 3 and 0 records give 3, with only the
-            // first member's name listed.
-            var (recordCount, affectedRecordTypeNames) = await CountRecordsDestroyedByDelete(TemplateManager.GetDataStorage(), item.GetGroup().ToList());
-
-            // With no records at stake the delete runs at once; only a nonzero count asks the user
-            // to confirm.
-            if (recordCount > 0)
-            {
-                await App.InvokeOnUIAsync(async () =>
-                {
-                    // Checked again on the UI thread because a delete may have started while the
-                    // records were being counted.
-                    if (_deleteInProgress)
-                    {
-                        Logger.LogWarning("Ignoring delete of {ItemText}; a delete is already running", item.Text);
-                        return;
-                    }
-
-                    // The body wording follows the record count and lists the affected record
-                    // types; the title names the item.
-                    var dialog = await UserNotification.ShowWarning(
-                        string.Format(recordCount == 1 ? APP.TemplateDesigner_ConfirmDeleteRecordsSingle : APP.TemplateDesigner_ConfirmDeleteRecordsPlural, recordCount, BuildAffectedRecordTypeList(affectedRecordTypeNames)),
-                        string.Format(APP.TemplateDesigner_HasAssociatedRecords, item.Text),
-                        NotificationAction.ForAction(() => ConfirmDelete(item), APP.Delete));
-                    // Kept so that a further delete request is refused until this dialog is
-                    // dismissed.
-                    _pendingDeleteConfirmation = dialog;
-                }).ConfigureAwait(false);
-            }
-            else
-            {
-                await ConfirmDelete(item).ConfigureAwait(false);
-            }
-        }
-        finally
-        {
-            // Cleared on every path, including a refused or failed count, so later delete requests
-            // are not blocked forever.
-            _deleteRequestInFlight = false;
-        }
-    }
-
     /// <summary>
     /// Returns false while a delete is running, while another request is still counting records, or
     /// while a confirmation dialog is open and not dismissed; otherwise it claims the request slot.

@@ -51,9 +51,80 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         Assert.Contains(traits, t => t.Trait.Name == "Species" && t.Trait.ValueType == (int)TraitValueTypes.StringValueTypes.SelectList);
     }
 
+    [Fact]
+    public async Task Save_as_template_in_a_project_s_designer_writes_a_template_a_project_is_created_from()
+    {
+        var designer = await OpenProjectDesigner("20 save as");
+
+        // The toolbar's Save as template; the details: a name, OK.
+        await app.WaitUntil(() => designer.OverflowMenuItems.Count > 0, "the designer's actions");
+        var page = await app.OnMainThread(() => Task.FromResult((TemplateDesignerPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+        var saveAs = page.ToolbarItems.Single(t => t.Text == Properties.StringResources.RecordTypeSelector_SaveAsTemplate);
+        _ = app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)saveAs.Command).ExecuteAsync(null));
+        var details = await app.WaitForScreen<EditTemplateDetailsViewModel>();
+        await app.OnMainThread(() =>
+        {
+            details.Name = "20 saved";
+            return details.SelectOkCommand.ExecuteAsync(null);
+        });
+        var file = Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, "20 saved" + ProjectTemplate.Extension);
+        await app.WaitUntil(() => File.Exists(file), "the template file");
+
+        var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(file))!;
+        Assert.Equal("20 saved", saved.TemplateInfo.Name);
+        await app.CreateProject("20 from saved", saved);
+        var created = await app.OpenProject("20 from saved");
+        Assert.Contains(await created.Storage.GetRecordTypes(), r => r.Name == "Job");
+    }
+
+    /// <summary>
+    /// A Basic relationship project with a job; the job's workspace, its toolbar's project editor.
+    /// </summary>
+    private async Task<TemplateDesignerViewModel> OpenProjectDesigner(string project)
+    {
+        await app.CreateProject(project, ReservedTemplates.GetBasicRelationshipTemplate());
+        var start = await app.OpenProject(project);
+        await app.AddRecord(start, "Job 1");
+        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job 1"), "Job 1 listed");
+        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
+        var workspace = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+        await app.WaitUntil(() => workspace.CurrentWorkspace != null, "the job's workspace");
+        await app.OnMainThread(() => workspace.CurrentWorkspace!.OnToolbarItemClick(Galsanex.ViewModel.Workspaces.WorkspaceToolbarItems.ProjectEditor));
+        var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Job") == true, "the designer loaded");
+        return designer;
+    }
+
+    [Fact]
+    public async Task Deleting_a_record_type_that_holds_records_confirms_once_and_deletes_it()
+    {
+        var designer = await OpenProjectDesigner("20 delete");
+        var shown = app.Hosted.Services.Shown.Count;
+
+        // The record type's delete button; the prompt answered Delete.
+        app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.Delete;
+        try
+        {
+            await app.OnMainThread(() => designer.AllRecordTypes!.Single(r => r.Text == "Job").DeleteCommand.ExecuteAsync(null));
+            await app.WaitUntil(() => designer.AllRecordTypes!.All(r => r.Text != "Job"), "Job deleted");
+        }
+        finally
+        {
+            app.Hosted.Services.AnswerPrompt = () => null;
+        }
+
+        // The designer's own confirmation once (its fields' data prompts follow it), not a second one for the records.
+        var prompts = app.Hosted.Services.Shown.Skip(shown).ToArray();
+        Assert.Single(prompts, p => p.StartsWith($"prompt: {Properties.StringResources.ConfirmDelete}:"));
+        Assert.DoesNotContain(prompts, p => p.Contains(string.Format(Properties.StringResources.TemplateDesigner_HasAssociatedRecords, "Job")));
+    }
+
     private async Task DesignTemplate()
     {
         var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+        // What the screen runs on appearing: the host raises no Appearing for a menu screen shown
+        // again (nothing tells the page it disappeared when the menu left it).
+        await app.OnMainThread(() => manager.Refresh(false));
         await app.WaitUntil(() => manager.Templates?.Any(t => t.Text == "20 design") == true, "20 design listed");
         await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)manager.Templates!.Single(t => t.Text == "20 design").SelectCommand).ExecuteAsync(null));
         var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
