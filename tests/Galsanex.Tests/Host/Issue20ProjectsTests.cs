@@ -27,11 +27,15 @@ public sealed class Issue20ProjectsTests(HostedAppFixture app)
         File.SetLastWriteTime(Home.Databases!.Single(d => d.Text == "20 sort B").DbFilePath, DateTime.Now.AddDays(-1));
         await app.OnMainThread(() => Home.RefreshProjectsCommand.ExecuteAsync(null));
 
-        // The sort sheet's Updated item, tapped.
-        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)Home.SortOptions.Single(o => o.Key == SortOption.Updated).SelectCommand).ExecuteAsync(null));
+        // The sort sheet's Updated item, tapped; then tapped again (newest first).
+        var updated = (CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)Home.SortOptions.Single(o => o.Key == SortOption.Updated).SelectCommand;
+        await app.OnMainThread(() => updated.ExecuteAsync(null));
 
         Assert.Equal(SortOption.Updated, Home.SelectedSort);
         Assert.Equal(["20 sort A", "20 sort B"], Ours(Home));
+
+        await app.OnMainThread(() => updated.ExecuteAsync(null));
+        Assert.Equal(["20 sort B", "20 sort A"], Ours(Home));
 
         // A restart: the settings read back from the stored preferences, the home screen made and shown again.
         var services = app.Hosted.Services;
@@ -43,7 +47,7 @@ public sealed class Issue20ProjectsTests(HostedAppFixture app)
         await app.WaitUntil(() => home.Databases?.Count(d => d.Text.StartsWith("20 sort")) == 2, "the projects listed after the restart");
 
         Assert.Equal(SortOption.Updated, home.SelectedSort);
-        Assert.Equal(["20 sort A", "20 sort B"], Ours(home));
+        Assert.Equal(["20 sort B", "20 sort A"], Ours(home));
     }
 
     private static string[] Ours(HomeScreenViewModel home) =>
