@@ -1,0 +1,196 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Galsanex.Model;
+using Galsanex.Storage.Model;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
+using Galsanex.Storage.Template;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.RecordTypeDesign;
+using Galsanex.Views;
+using Galsanex.Views.Pages;
+using Xamarin.CommunityToolkit.UI.Views;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>Issue 20: the mobile template designer, from the Templates screen.</summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue20DesignerTests(HostedAppFixture app)
+{
+    [Fact]
+    public async Task A_template_s_designer_shows_its_tabs_adds_a_record_type_and_saves_a_template_a_project_is_created_from()
+    {
+        await app.BackToHome();
+        var templates = app.Hosted.Services.Locations.TemplatesDirectory;
+        Directory.CreateDirectory(templates);
+        // A template file the user has.
+        var template = ReservedTemplates.GetBasicRelationshipTemplate();
+        template.TemplateInfo = template.TemplateInfo with { Name = "20 design" };
+        await template.SaveFile(Path.Combine(templates, "20 design.json"));
+
+        // Menu: Templates; the template tapped.
+        await app.OnMainThread(() => new TemplateManagerMessage().Show());
+        try
+        {
+            await DesignTemplate();
+        }
+        finally
+        {
+            await app.OnMainThread(() => new HomeScreenMessage().Show());
+            await app.WaitForScreen<HomeScreenViewModel>();
+        }
+
+        var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(Path.Combine(templates, "20 design.json")))!;
+        await app.CreateProject("20 designed", saved);
+        var start = await app.OpenProject("20 designed");
+        var tree = (await start.Storage.GetRecordTypes()).Single(r => r.Name == "20 Tree");
+        var traits = await start.Storage.GetRecordTypeTraits(tree.Id);
+        Assert.Contains(traits, t => t.Trait.Name == "Notes");
+        Assert.Contains(traits, t => t.Trait.Name == "Species" && t.Trait.ValueType == (int)TraitValueTypes.StringValueTypes.SelectList);
+    }
+
+    [Fact]
+    public async Task Save_as_template_in_a_project_s_designer_writes_a_template_a_project_is_created_from()
+    {
+        var designer = await OpenProjectDesigner("20 save as");
+
+        // The toolbar's Save as template; the details: a name, OK.
+        await app.WaitUntil(() => designer.OverflowMenuItems.Count > 0, "the designer's actions");
+        var page = await app.OnMainThread(() => Task.FromResult((TemplateDesignerPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+        var saveAs = page.ToolbarItems.Single(t => t.Text == Properties.StringResources.RecordTypeSelector_SaveAsTemplate);
+        _ = app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)saveAs.Command).ExecuteAsync(null));
+        var details = await app.WaitForScreen<EditTemplateDetailsViewModel>();
+        await app.OnMainThread(() =>
+        {
+            details.Name = "20 saved";
+            return details.SelectOkCommand.ExecuteAsync(null);
+        });
+        var file = Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, "20 saved" + ProjectTemplate.Extension);
+        await app.WaitUntil(() => File.Exists(file), "the template file");
+
+        var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(file))!;
+        Assert.Equal("20 saved", saved.TemplateInfo.Name);
+        await app.CreateProject("20 from saved", saved);
+        var created = await app.OpenProject("20 from saved");
+        Assert.Contains(await created.Storage.GetRecordTypes(), r => r.Name == "Job");
+    }
+
+    /// <summary>
+    /// A Basic relationship project with a job; the job's workspace, its toolbar's project editor.
+    /// </summary>
+    private async Task<TemplateDesignerViewModel> OpenProjectDesigner(string project)
+    {
+        await app.CreateProject(project, ReservedTemplates.GetBasicRelationshipTemplate());
+        var start = await app.OpenProject(project);
+        await app.AddRecord(start, "Job 1");
+        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job 1"), "Job 1 listed");
+        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
+        var workspace = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+        await app.WaitUntil(() => workspace.CurrentWorkspace != null, "the job's workspace");
+        await app.OnMainThread(() => workspace.CurrentWorkspace!.OnToolbarItemClick(Galsanex.ViewModel.Workspaces.WorkspaceToolbarItems.ProjectEditor));
+        var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Job") == true, "the designer loaded");
+        return designer;
+    }
+
+    [Fact]
+    public async Task Deleting_a_record_type_that_holds_records_confirms_once_and_deletes_it()
+    {
+        var designer = await OpenProjectDesigner("20 delete");
+        var shown = app.Hosted.Services.Shown.Count;
+
+        // The record type's delete button; the prompt answered Delete.
+        app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.Delete;
+        try
+        {
+            await app.OnMainThread(() => designer.AllRecordTypes!.Single(r => r.Text == "Job").DeleteCommand.ExecuteAsync(null));
+            await app.WaitUntil(() => designer.AllRecordTypes!.All(r => r.Text != "Job"), "Job deleted");
+        }
+        finally
+        {
+            app.Hosted.Services.AnswerPrompt = () => null;
+        }
+
+        // The designer's own confirmation once (its fields' data prompts follow it), not a second one for the records.
+        var prompts = app.Hosted.Services.Shown.Skip(shown).ToArray();
+        Assert.Single(prompts, p => p.StartsWith($"prompt: {Properties.StringResources.ConfirmDelete}:"));
+        Assert.DoesNotContain(prompts, p => p.Contains(string.Format(Properties.StringResources.TemplateDesigner_HasAssociatedRecords, "Job")));
+    }
+
+    private async Task DesignTemplate()
+    {
+        var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+        // What the screen runs on appearing: the host raises no Appearing for a menu screen shown
+        // again (nothing tells the page it disappeared when the menu left it).
+        await app.OnMainThread(() => manager.Refresh(false));
+        await app.WaitUntil(() => manager.Templates?.Any(t => t.Text == "20 design") == true, "20 design listed");
+        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)manager.Templates!.Single(t => t.Text == "20 design").SelectCommand).ExecuteAsync(null));
+        var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Job") == true && designer.OverflowMenuItems.Count > 0, "the designer loaded");
+
+        // The page: a tab per view model with its view, the designer's actions in the toolbar.
+        var page = await app.OnMainThread(() => Task.FromResult((TemplateDesignerPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+        var tabs = page.FindByName<TabView>("Tabs").TabItems;
+        Assert.Equal(designer.TabViewModels, tabs.Select(t => t.BindingContext));
+        Assert.IsType<TemplateDesignerRecordTypesTab>(tabs[0].Content);
+        Assert.IsType<ProjectHierarchyViewModel>(tabs[1].Content.BindingContext);
+        Assert.Equal(designer.OverflowMenuItems.Select(m => m.Text), page.ToolbarItems.Select(t => t.Text));
+
+        // The add button; in the wizard: the name, OK.
+        await app.OnMainThread(() => designer.AddCommand.ExecuteAsync(null));
+        var wizard = await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
+        await app.OnMainThread(() =>
+        {
+            wizard.FormName = "20 Tree";
+            return wizard.SelectOkCommand.ExecuteAsync(null);
+        });
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "20 Tree") == true, "20 Tree in the designer");
+
+        // 20 Tree selected, its fields edited: a text field and a choice field added.
+        await app.OnMainThread(() =>
+        {
+            designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == "20 Tree");
+            return designer.EditFieldsCommand.ExecuteAsync(null);
+        });
+        var fields = await app.WaitForScreen<EditRecordTypeViewModel>();
+        await AddField(fields, TraitValueTypes.StringValueTypes.Default, "Notes");
+        await AddField(fields, TraitValueTypes.StringValueTypes.SelectList, "Species", "Oak", "Pine");
+        await app.Back();
+        await app.WaitForScreen<TemplateDesignerViewModel>();
+
+        // The toolbar's Save.
+        var save = page.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save);
+        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)save.Command).ExecuteAsync(null));
+    }
+
+    /// <summary>The add button; in the new field screen: the field type, next, the name, next, the choices (if any), OK.</summary>
+    private async Task AddField(EditRecordTypeViewModel fields, TraitValueTypes.StringValueTypes type, string name, params string[] choices)
+    {
+        await app.OnMainThread(() => fields.AddTraitCommand.ExecuteAsync(null));
+        var field = await app.WaitForScreen<NewTraitViewModel>();
+        await app.OnMainThread(() =>
+        {
+            field.SelectedTraitDataType = field.NewTraitDataTypes.Single(t => t.DataType == DataType.String && t.ValueType == (int)type);
+            return field.AdvanceStepCommand.ExecuteAsync(null);
+        });
+        await app.OnMainThread(() =>
+        {
+            field.Name = name;
+            return field.AdvanceStepCommand.ExecuteAsync(null);
+        });
+        await app.OnMainThread(() =>
+        {
+            foreach (var choice in choices)
+            {
+                var list = field.EditControls!.OfType<SelectableListConfigurationControl>().Single();
+                list.AddText = choice;
+                list.AddCommand.Execute(null);
+            }
+            return field.AdvanceStepCommand.ExecuteAsync(null);
+        });
+        await app.WaitForScreen<EditRecordTypeViewModel>();
+        await app.WaitUntil(() => fields.AllRecordTypeTraits?.Any(t => t.Trait?.Name == name) == true, $"{name} among the fields");
+    }
+}
