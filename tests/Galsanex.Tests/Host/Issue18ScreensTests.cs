@@ -1,0 +1,84 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using Galsanex.Storage;
+using Galsanex.ViewModel;
+using Galsanex.Views.Pages;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>Issue 18: the side menu, the sheet pages and the screens the container could not build, reached through the screens.</summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue18ScreensTests(HostedAppFixture app)
+{
+    private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
+
+    /// <summary>A tap on a menu item (its bound SelectCommand), then the screen it opens.</summary>
+    private async Task<TViewModel> Tap<TViewModel>(IMenuItem item) where TViewModel : class
+    {
+        await app.OnMainThread(() => ((IAsyncRelayCommand)item.SelectCommand).ExecuteAsync(null));
+        return await app.WaitForScreen<TViewModel>();
+    }
+
+    [Fact]
+    public async Task The_flyout_shows_the_main_menu_and_each_item_opens_its_screen()
+    {
+        await app.BackToHome();
+        var menu = await app.OnMainThread(() => Task.FromResult(((MainMenuPage)((FlyoutPage)Application.Current!.MainPage).Flyout).ViewModel));
+        IMenuItem Item(string text) => menu.Menu.Concat(menu.QuickActions).Single(i => i.Text == text);
+        Assert.Equal(["Account", "Projects", "Templates", "Settings", "About"], menu.Menu.Select(i => i.Text));
+
+        await Tap<TemplateManagerViewModel>(Item("Templates"));
+        await Tap<HomeScreenViewModel>(Item("Projects"));
+        await Tap<SettingsMenuViewModel>(Item("Settings"));
+        await app.BackToHome();
+        await Tap<UserAccountMenuViewModel>(Item("Account"));
+        await app.BackToHome();
+        await Tap<GnssConfigurationViewModel>(menu.QuickActions.Single());
+        await app.BackToHome();
+    }
+
+    [Fact]
+    public async Task Home_sort_options_sheet_opens_and_its_choice_reaches_the_home_screen()
+    {
+        await app.CreateProject("18 sort");
+        await app.OnMainThread(() => Home.ShowSortOptionsCommand.ExecuteAsync(null));
+        var sort = await app.WaitForScreen<SortOptionsViewModel>();
+
+        await app.OnMainThread(() => ((IAsyncRelayCommand)sort.SortOptions!.Single(o => o.Key == SortOption.Updated).SelectCommand).ExecuteAsync(null));
+
+        // The home screen's sort handler ran: it unselects the options other than the one tapped (Name was selected).
+        Assert.False(Home.SortOptions.Single(o => o.Key == SortOption.Name).IsSelected);
+        await app.OnMainThread(() => sort.HideCommand.ExecuteAsync(null));
+        await app.WaitForScreen<HomeScreenViewModel>();
+    }
+
+    [Fact]
+    public async Task The_search_s_sort_and_filter_sheets_and_an_action_sheet_open_and_close()
+    {
+        await app.CreateProject("18 sheets", Galsanex.Model.ReservedTemplates.GetBasicRelationshipTemplate());
+        var search = (await app.OpenProject("18 sheets")).SearchViewModel;
+
+        await app.OnMainThread(() => ((IAsyncRelayCommand)search.ShowSortOptionsCommand).ExecuteAsync(null));
+        var sort = await app.WaitForScreen<SortOptionsViewModel>();
+        Assert.Same(search.SortOptions, sort.SortOptions);
+        await app.OnMainThread(() => sort.HideCommand.ExecuteAsync(null));
+        await app.WaitForScreen<StartScreenViewModel>();
+
+        await app.OnMainThread(() => ((IAsyncRelayCommand)search.ShowFilterOptionsCommand).ExecuteAsync(null));
+        Assert.Same(search.FilterOptions, await app.WaitForScreen<Galsanex.ViewModel.Filtering.FilterOptionsViewModel>());
+        await app.Back();
+        await app.WaitForScreen<StartScreenViewModel>();
+
+        var tapped = false;
+        var item = new Galsanex.Views.Behaviors.ActionSheetItem { Label = "Open", Command = new AsyncAwaitBestPractices.MVVM.AsyncCommand(() => { tapped = true; return Task.CompletedTask; }) };
+        await app.OnMainThread(() => new ActionSheetMessage(item).Show());
+        var sheet = await app.WaitForScreen<ActionSheetViewModel>();
+        await app.OnMainThread(() => ((AsyncAwaitBestPractices.MVVM.IAsyncCommand)sheet.Items.Single().Command).ExecuteAsync());
+        Assert.True(tapped);
+        await app.WaitForScreen<StartScreenViewModel>();
+    }
+}
