@@ -81,4 +81,37 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         Assert.True(tapped);
         await app.WaitForScreen<StartScreenViewModel>();
     }
+
+    [Fact]
+    public async Task The_map_tab_shows_the_map_view_bound_to_the_map_view_model_whose_layers_button_opens_the_layer_sheet()
+    {
+        await app.CreateProject("18 map");
+        var item = Home.Databases!.Single(d => d.Text == "18 map");
+        await app.OnMainThread(() => ((IAsyncRelayCommand)item.SelectCommand).ExecuteAsync(null));
+        // A project whose map is empty opens on the map tab with the GNSS screen over it ("connect GPS").
+        await app.WaitForScreen<GnssConfigurationViewModel>();
+        await app.Back();
+        await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+
+        var page = await app.OnMainThread(() => Task.FromResult(app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+        var tab = await app.OnMainThread(() => Task.FromResult(page.FindByName<Galsanex.Views.Controls.DataTemplateView>("TabContent")));
+        await app.WaitUntil(() => tab.Content != null, "tab content " + tab.ContentSource);
+        var view = (Galsanex.Views.Map.WorkspaceMapView)tab.Content;
+        var map = Assert.IsType<Galsanex.ViewModel.Workspaces.WorkspaceMapViewModel>(view.BindingContext);
+        var buttons = Descendants(view).OfType<Button>().ToDictionary(b => b.Text, b => b.Command);
+        Assert.Same(map.Map.ZoomToExtentCommand, buttons["Extent"]);
+        Assert.Same(map.Map.ToggleAutoTrackCommand, buttons["Track"]);
+        Assert.Same(map.Map.ShowMapRotateCommand, buttons["Rotate"]);
+        Assert.Same(map.Map.AddNewDataCommand, buttons["+"]);
+        Assert.Same(map.Map.MeasureSession.ToggleToolPickerCommand, buttons["Measure"]);
+        Assert.Same(map.Map.ScreenGeometry, Descendants(view).OfType<Galsanex.Views.Map.SmartMap>().Single().PointItemsSource);
+
+        await app.OnMainThread(() => ((IAsyncRelayCommand)buttons["Layers"]).ExecuteAsync(null));
+        await app.WaitForScreen<Galsanex.ViewModel.Map.MapLayerSelectorViewModel>();
+        await app.Back();
+        await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+    }
+
+    private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
+        ((IElementController)element).LogicalChildren.SelectMany(c => Descendants(c).Prepend(c));
 }

@@ -14,6 +14,12 @@ namespace Galsanex.Views.Map
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class WorkspaceMapView : ContentView
 	{
+		public WorkspaceMapView()
+		{
+			InitializeComponent();
+			BindableLayout.SetItemTemplate(FeatureButtons, new DataTemplate(new FeatureButtonTemplate().LoadDataTemplate));
+		}
+
 		private sealed partial class FeatureButtonTemplate
 		{
 			#region Internal Methods
