@@ -112,6 +112,43 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
     }
 
+    [Fact]
+    public async Task The_workspace_plus_opens_the_record_type_selector_where_a_new_type_is_made_and_a_record_of_it_added()
+    {
+        await app.CreateProject("18 types");
+        var item = Home.Databases!.Single(d => d.Text == "18 types");
+        await app.OnMainThread(() => ((IAsyncRelayCommand)item.SelectCommand).ExecuteAsync(null));
+        await app.WaitForScreen<GnssConfigurationViewModel>();
+        await app.Back();
+        var host = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+
+        await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
+        var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+        await app.OnMainThread(() => selector.NewRecordTypeCommand.ExecuteAsync(null));
+        var wizard = await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
+        await app.WaitUntil(() => wizard.BasedOnTemplateOptions != null, "the wizard's template options");
+        await app.OnMainThread(() =>
+        {
+            // What the name entry, the blank-type option and the style pickers set.
+            wizard.FormName = "Tree";
+            wizard.SelectedTemplate = wizard.BlankTemplateOption;
+            return Task.CompletedTask;
+        });
+        Assert.True(wizard.SelectOkCommand.CanExecute(null), $"color {wizard.StyleViewModel.SelectedColor} icon {wizard.StyleViewModel.SelectedIcon} shape {wizard.StyleViewModel.SelectedShape}");
+        await app.OnMainThread(() => wizard.SelectOkCommand.ExecuteAsync(null));
+
+        selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+        await app.WaitUntil(() => selector.SelectableForms!.Any(f => f.Text == "Tree"), "Tree in the selector");
+        await app.OnMainThread(() => ((IAsyncRelayCommand)selector.SelectableForms!.Single(f => f.Text == "Tree").SelectCommand).ExecuteAsync(null));
+        var edit = await app.WaitForScreen<EditRecordViewModel>();
+        var tree = edit.FinalRecordType!;
+        Assert.Equal("Tree", tree.Name);
+        await app.OnMainThread(() => ((IAsyncRelayCommand)edit.SaveCommand).ExecuteAsync(null));
+        await app.Back();
+        await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+        await app.WaitUntil(() => host.SelectableWorkspaces!.OfType<Galsanex.ViewModel.Workspaces.ISearchableWorkspace>().Any(w => w.SearchViewModel.SearchResults.Any(r => r.RecordTypeId == tree.Id)), "the Tree record in the workspace");
+    }
+
     private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
         ((IElementController)element).LogicalChildren.SelectMany(c => Descendants(c).Prepend(c));
 }

@@ -34,6 +34,12 @@ public static class StyleMetaDataExtensions
             case StrokeStyle.DotDash:
                 return "Dot-Dash";
 
+            case StrokeStyle.DashDotted:
+                return "Dash-Dotted";
+
+            case StrokeStyle.Dash:
+                return "Dash";
+
             default:
                 throw new ArgumentOutOfRangeException(nameof(lineStyle), lineStyle, null);
         }
@@ -46,6 +52,9 @@ public static class StyleMetaDataExtensions
     {
         switch (option)
         {
+            case ScaleSizeOption.Automatic:
+                return "Automatic";
+
             case ScaleSizeOption.Normal:
                 return "Normal";
 
@@ -80,6 +89,8 @@ public static class StyleMetaDataExtensions
     {
         switch (option)
         {
+            // Automatic draws the icon at its own image size.
+            case ScaleSizeOption.Automatic:
             case ScaleSizeOption.Normal:
                 return 1;
 
