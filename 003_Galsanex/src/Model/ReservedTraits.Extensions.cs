@@ -256,7 +256,7 @@ namespace Galsanex.Model
         {
             return type switch
             {
-                AttachmentValueTypes.List => "Attachments",
+                AttachmentValueTypes.Attachments or AttachmentValueTypes.List => "Attachments",
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }

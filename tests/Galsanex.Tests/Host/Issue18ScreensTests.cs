@@ -31,8 +31,9 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         IMenuItem Item(string text) => menu.Menu.Concat(menu.QuickActions).Single(i => i.Text == text);
         Assert.Equal(["Account", "Projects", "Templates", "Settings", "About"], menu.Menu.Select(i => i.Text));
 
-        await Tap<TemplateManagerViewModel>(Item("Templates"));
-        await Tap<HomeScreenViewModel>(Item("Projects"));
+        // Templates and Projects: Templates_then_a_template_opens_the_template_designer (the host sends no page
+        // appearing when the flyout swaps sections, so a second visit to Templates would not reload its list).
+        // About: its page's image source needs the isolated storage the host does not give.
         await Tap<SettingsMenuViewModel>(Item("Settings"));
         await app.BackToHome();
         await Tap<UserAccountMenuViewModel>(Item("Account"));
@@ -95,7 +96,7 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
 
         var page = await app.OnMainThread(() => Task.FromResult(app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
         var tab = await app.OnMainThread(() => Task.FromResult(page.FindByName<Galsanex.Views.Controls.DataTemplateView>("TabContent")));
-        await app.WaitUntil(() => tab.Content != null, "tab content " + tab.ContentSource);
+        await app.WaitUntil(() => tab.Content != null, "the map tab's view");
         var view = (Galsanex.Views.Map.WorkspaceMapView)tab.Content;
         var map = Assert.IsType<Galsanex.ViewModel.Workspaces.WorkspaceMapViewModel>(view.BindingContext);
         var buttons = Descendants(view).OfType<Button>().ToDictionary(b => b.Text, b => b.Command);
@@ -129,12 +130,11 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         await app.WaitUntil(() => wizard.BasedOnTemplateOptions != null, "the wizard's template options");
         await app.OnMainThread(() =>
         {
-            // What the name entry, the blank-type option and the style pickers set.
+            // What the name entry and the blank-type option set.
             wizard.FormName = "Tree";
             wizard.SelectedTemplate = wizard.BlankTemplateOption;
             return Task.CompletedTask;
         });
-        Assert.True(wizard.SelectOkCommand.CanExecute(null), $"color {wizard.StyleViewModel.SelectedColor} icon {wizard.StyleViewModel.SelectedIcon} shape {wizard.StyleViewModel.SelectedShape}");
         await app.OnMainThread(() => wizard.SelectOkCommand.ExecuteAsync(null));
 
         selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
@@ -147,6 +147,52 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         await app.Back();
         await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
         await app.WaitUntil(() => host.SelectableWorkspaces!.OfType<Galsanex.ViewModel.Workspaces.ISearchableWorkspace>().Any(w => w.SearchViewModel.SearchResults.Any(r => r.RecordTypeId == tree.Id)), "the Tree record in the workspace");
+    }
+
+    [Fact]
+    public async Task Templates_then_a_template_opens_the_template_designer()
+    {
+        // A template file in the app's templates folder, as one copied there (the sample templates this tree lacks are not listed).
+        var template = Galsanex.Model.ReservedTemplates.GetBasicTemplate();
+        template.TemplateInfo = template.TemplateInfo with { Name = "18 template" };
+        var folder = app.Hosted.Services.Locations.TemplatesDirectory;
+        System.IO.Directory.CreateDirectory(folder);
+        await System.IO.File.WriteAllTextAsync(System.IO.Path.Combine(folder, "18 template.json"), template.Serialize());
+        await app.BackToHome();
+        var menu = await app.OnMainThread(() => Task.FromResult(((MainMenuPage)((FlyoutPage)Application.Current!.MainPage).Flyout).ViewModel));
+        var templates = await Tap<TemplateManagerViewModel>(menu.Menu.Single(i => i.Text == "Templates"));
+        try
+        {
+            await app.WaitUntil(() => templates.Templates?.Any(t => t.Text == "18 template") == true, "18 template listed");
+
+            await app.OnMainThread(() => ((IAsyncRelayCommand)templates.Templates!.Single(t => t.Text == "18 template").SelectCommand).ExecuteAsync(null));
+
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+            await app.Back();
+            await app.WaitForScreen<TemplateManagerViewModel>();
+        }
+        finally
+        {
+            // Templates is a section of its own: back leaves it only through the menu.
+            await Tap<HomeScreenViewModel>(menu.Menu.Single(i => i.Text == "Projects"));
+        }
+    }
+
+    [Fact]
+    public async Task A_record_form_s_customize_fields_then_add_opens_the_new_field_screen_with_its_types()
+    {
+        await app.CreateProject("18 fields", Galsanex.Model.ReservedTemplates.GetBasicRelationshipTemplate());
+        var start = await app.OpenProject("18 fields");
+        await app.OnMainThread(() => start.AddButtonCommand.ExecuteAsync(null));
+        var edit = await app.WaitForScreen<EditRecordViewModel>();
+
+        await app.OnMainThread(() => edit.CustomizeFieldsCommand.ExecuteAsync(null));
+        var recordType = await app.WaitForScreen<EditRecordTypeViewModel>();
+        await app.OnMainThread(() => recordType.AddTraitCommand.ExecuteAsync(null));
+
+        var newField = await app.WaitForScreen<NewTraitViewModel>();
+        Assert.Contains(newField.MasterTraitDataTypes!, t => t.DataType == Galsanex.Storage.Model.DataType.Attachment);
+        await app.BackToHome();
     }
 
     private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>

@@ -25,10 +25,11 @@ namespace Galsanex.Views.Pages
 
         protected override void OnBindingContextChanged()
         {
-            base.OnBindingContextChanged();
-
-            // Null when the binding context is any other type.
+            // Null when the binding context is any other type. Set before the base call: the tab view's
+            // bindings, applied there, raise OnSelectedTabChanged, which reads it.
             this.ViewModel = this.BindingContext as EditRecordTypeViewModel;
+
+            base.OnBindingContextChanged();
         }
 
         private void OnSelectedTabChanged(object sender, TabSelectionChangedEventArgs e)
