@@ -84,6 +84,39 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
     }
 
     [Fact]
+    public async Task A_record_form_s_checkbox_field_opens_the_select_list_sheet()
+    {
+        // The Basic template with a checkbox field on its Record type.
+        var template = Galsanex.Model.ReservedTemplates.GetBasicTemplate(out var traits);
+        var colours = new Galsanex.Storage.Model.Trait("Colours", Galsanex.Storage.Model.DataType.String, (int)Galsanex.Storage.Model.TraitValueTypes.StringValueTypes.Checkboxes)
+        {
+            MetaData = new Galsanex.Storage.Model.MetaData.TraitMetaData { SelectableValues = ["Red", "Green"] }
+        };
+        template.Traits!.Add(colours);
+        template.FormTraits!.Add(Galsanex.Storage.Model.RecordTypeTraitExtensions.ToRecordTypeTrait(colours, traits.Forms.Record, 100));
+        await app.CreateProject("18 list", template);
+        await app.OnMainThread(() => ((IAsyncRelayCommand)Home.Databases!.Single(d => d.Text == "18 list").SelectCommand).ExecuteAsync(null));
+        await app.WaitForScreen<GnssConfigurationViewModel>();
+        await app.Back();
+        var host = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+        await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
+        var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+        await app.WaitUntil(() => selector.SelectableForms!.Any(f => f.Text == "Record"), "Record in the selector");
+        await app.OnMainThread(() => ((IAsyncRelayCommand)selector.SelectableForms!.Single(f => f.Text == "Record").SelectCommand).ExecuteAsync(null));
+        var edit = await app.WaitForScreen<EditRecordViewModel>();
+        await app.WaitUntil(() => edit.RecordTraits?.FirstOrDefault(e => e.Text == "Colours")?.TraitData != null, "the Colours field");
+
+        // What the field's tap in EditRecordFieldsView shows.
+        var field = (Galsanex.ViewModel.TraitDataValues.Editors.ISelectableListTraitData)edit.RecordTraits!.First(e => e.Text == "Colours").TraitData;
+        await app.OnMainThread(() => new SelectListPopupMessage(field).Show());
+
+        Assert.Same(field, (await app.WaitForScreen<SelectListPopupViewModel>()).SelectableFieldViewModel);
+        await app.Back();
+        await app.WaitForScreen<EditRecordViewModel>();
+        await app.BackToHome();
+    }
+
+    [Fact]
     public async Task The_map_tab_shows_the_map_view_bound_to_the_map_view_model_whose_layers_button_opens_the_layer_sheet()
     {
         await app.CreateProject("18 map");
@@ -155,9 +188,7 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         // A template file in the app's templates folder, as one copied there (the sample templates this tree lacks are not listed).
         var template = Galsanex.Model.ReservedTemplates.GetBasicTemplate();
         template.TemplateInfo = template.TemplateInfo with { Name = "18 template" };
-        var folder = app.Hosted.Services.Locations.TemplatesDirectory;
-        System.IO.Directory.CreateDirectory(folder);
-        await System.IO.File.WriteAllTextAsync(System.IO.Path.Combine(folder, "18 template.json"), template.Serialize());
+        await Galsanex.Model.ReservedTemplates.SaveFile(template, app.Hosted.Services.Locations);
         await app.BackToHome();
         var menu = await app.OnMainThread(() => Task.FromResult(((MainMenuPage)((FlyoutPage)Application.Current!.MainPage).Flyout).ViewModel));
         var templates = await Tap<TemplateManagerViewModel>(menu.Menu.Single(i => i.Text == "Templates"));
