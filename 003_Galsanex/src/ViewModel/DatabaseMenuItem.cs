@@ -370,7 +370,7 @@ public class DatabaseMenuItem : MenuItem
     {
         var statusIcons = new ObservableCollection<MenuItem>();
 
-        if (Parent.ProjectManager.ActiveStorage.StorageInfo?.IsMasterTemplate != true)
+        if (Parent.ProjectManager.ActiveStorage?.StorageInfo?.IsMasterTemplate != true)
         {
             if ( StorageInfo is CloudStorageInfo cloudStorageInfo)
             {

@@ -6,6 +6,7 @@ using System.Reflection;
 using GARRINIX.Devices;
 using System.Threading.Tasks;
 using Galsanex.Host;
+using Galsanex.Messaging;
 using Galsanex.ViewModel;
 using Galsanex.Views.Licensing;
 using Xamarin.Forms;
@@ -90,6 +91,8 @@ public sealed partial class HostedAppFixture : IAsyncLifetime
             }
             await Back();
         }
+        // A screen the menu shows as a section's root (About, Account) has no back: the menu's Projects item.
+        await OnMainThread(() => new HomeScreenMessage().Show());
         await WaitForScreen<HomeScreenViewModel>();
     }
 

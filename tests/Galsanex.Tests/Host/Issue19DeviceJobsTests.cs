@@ -80,10 +80,22 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
 
         // The zip the share sheet is handed (the extractor's folder in the temp directory).
         var folder = Path.Combine(Path.GetTempPath(), "galsanex-logs");
-        await app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.zip").Any(f => File.GetLastWriteTime(f) >= started), "the logs zip");
-        using var zip = ZipFile.OpenRead(Directory.GetFiles(folder, "*.zip").OrderBy(File.GetLastWriteTime).Last());
-        Assert.Contains(zip.Entries, e => e.Name == "Log.txt");
+        await app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.zip").Any(f => File.GetLastWriteTime(f) >= started && HoldsLog(f)), "the logs zip with Log.txt");
         await app.ShowHomeFromMenu();
+    }
+
+    /// <summary>Whether the zip, once written whole, holds Log.txt.</summary>
+    private static bool HoldsLog(string path)
+    {
+        try
+        {
+            using var zip = ZipFile.OpenRead(path);
+            return zip.Entries.Any(e => e.Name == "Log.txt");
+        }
+        catch (InvalidDataException)
+        {
+            return false;
+        }
     }
 
     [Fact]
