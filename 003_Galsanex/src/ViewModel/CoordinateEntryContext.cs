@@ -96,7 +96,8 @@ namespace Galsanex.ViewModel
 
         /// <summary>
         /// Returns null unless both ordinates are present. The zone and hemisphere are used only
-        /// for WGS84 UTM, and a null display setting is treated like the project system.
+        /// for WGS84 UTM; every other display (latitude/longitude, the project system, a custom
+        /// SRID) is entered in the system ConfigureAsync set up for it.
         /// </summary>
         public Point3D? ToProjectGeographic(double? ordinate1, double? ordinate2, double? elevationMeters, int? zone, bool hemisphereIsSouth)
         {
@@ -107,14 +108,10 @@ namespace Galsanex.ViewModel
 
             switch (_settings.CoordinateSystemSettings?.DisplayCoordinateSystem)
             {
-                case null:
-                case CoordinateSystemType.ProjectStorage:
-                case CoordinateSystemType.Custom:
-                    return GetTransformedPoint(ordinate1.Value, ordinate2.Value, elevationMeters);
                 case CoordinateSystemType.Wgs84Utm:
                     return ConvertUtmCoordinateToPoint3D(ordinate1.Value, ordinate2.Value, elevationMeters, zone, hemisphereIsSouth);
                 default:
-                    throw new ArgumentOutOfRangeException(nameof(ordinate1), _settings.CoordinateSystemSettings?.DisplayCoordinateSystem, null);
+                    return GetTransformedPoint(ordinate1.Value, ordinate2.Value, elevationMeters);
             }
         }
 

@@ -234,9 +234,11 @@ public class RecurranceRulesViewModel : ViewModelBase
         Logger.LogDebug("Waiting for final record save to create additional recurrances");
         
         // Subscribes to the record editor's Saved event so the copies are made only after the
-        // original record is stored; the handler unsubscribes itself, so it runs once per call.
+        // original record is stored; the handler unsubscribes itself, and a commit repeated before
+        // the save (each save commits the fields again) still leaves one subscription.
         var editor = (RecordValueEditor)TraitDataEditor.Parent;
         var recordEditor = (EditRecordViewModel)editor.RecordEditor;
+        recordEditor.Saved -= OnRecordSaved;
         recordEditor.Saved += OnRecordSaved;
     }
 

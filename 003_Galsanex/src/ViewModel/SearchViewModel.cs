@@ -367,7 +367,9 @@ namespace Galsanex.ViewModel
 				new SortOptionItem(SelectSort, SortOption.Default) { IsSelected = true },
 				new SortOptionItem(SelectSort, SortOption.Updated),
 				new SortOptionItem(SelectSort, SortOption.Created),
-				new SortOptionItem(SelectSort, SortOption.RecordDate)
+				new SortOptionItem(SelectSort, SortOption.RecordDate),
+				// The date-range order of the calendar and history tabs; they choose it, the sort menu does not list it.
+				new SortOptionItem(SelectSort, SortOption.CustomDateRange) { IsVisible = false }
 			];
 			foreach (var sortOption in SortOptions)
 			{
@@ -630,7 +632,7 @@ namespace Galsanex.ViewModel
 			{
 				SortOption.Updated => result.LocalUpdated,
 				SortOption.Created => result.LocalCreated,
-				SortOption.RecordDate => result.RecordDate,
+				SortOption.RecordDate or SortOption.CustomDateRange => result.RecordDate,
 				_ => (IComparable)result.RecordName ?? result.FormName
 			});
 			_searchResultsSource
@@ -1627,7 +1629,7 @@ namespace Galsanex.ViewModel
 				SortOption.Created => toggled
 							   ? SortExpressionComparer<T>.Descending(s => selector(s, sortOptionItem?.Key ?? SortOption.Default, sortOptionItem?.IsToggled == true ? SortDirection.Descending : SortDirection.Ascending))
 							   : SortExpressionComparer<T>.Ascending(s => selector(s, sortOptionItem?.Key ?? SortOption.Default, sortOptionItem?.IsToggled == true ? SortDirection.Descending : SortDirection.Ascending)),
-				SortOption.RecordDate => toggled
+				SortOption.RecordDate or SortOption.CustomDateRange => toggled
 							   ? SortExpressionComparer<T>.Descending(s => selector(s, sortOptionItem?.Key ?? SortOption.Default, sortOptionItem?.IsToggled == true ? SortDirection.Descending : SortDirection.Ascending))
 							   : SortExpressionComparer<T>.Ascending(s => selector(s, sortOptionItem?.Key ?? SortOption.Default, sortOptionItem?.IsToggled == true ? SortDirection.Descending : SortDirection.Ascending)),
 				_ => throw new ArgumentOutOfRangeException(),

@@ -34,7 +34,7 @@ public class SortOptionItem : SelectableToggleButton<SortOption>
 			SortOption.Name or SortOption.Default => StringResources.SortOption_Name,
 			SortOption.Created => StringResources.SortOption_Created,
 			SortOption.Updated => StringResources.SortOption_Updated,
-			SortOption.RecordDate => StringResources.SortOption_RecordDate,
+			SortOption.RecordDate or SortOption.CustomDateRange => StringResources.SortOption_RecordDate,
 			_ => throw new ArgumentOutOfRangeException(nameof(key), key, null)
 		};
 	}

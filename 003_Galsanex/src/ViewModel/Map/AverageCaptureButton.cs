@@ -75,12 +75,19 @@ namespace Galsanex.ViewModel.Map {
         }
 
         protected async Task OnStart() {
-            using var bannerPresenter = new GnssPositionFilterBannerPresenter(this._positionFilter);
-            // The banner presenter is disposed when OnStart returns, so it lives only for the
-            // length of the polling loop below.
+            var bannerPresenter = new GnssPositionFilterBannerPresenter(this._positionFilter);
             var averager = this._averager = await GeoLocator!.StartAveraging(bannerPresenter).ConfigureAwait(false);
 
             Map.AutomatedCaptureSettings.SupportsTimeOrDistanceCriteria = false;
+
+            // The polling loop is not awaited, so the select command is free again for the tap
+            // that stops averaging.
+            PollAveraging(averager, bannerPresenter).SafeFireAndForget(Logger);
+        }
+
+        private async Task PollAveraging(GnssPositionAverager averager, GnssPositionFilterBannerPresenter bannerPresenter) {
+            // The banner presenter is disposed when the polling loop ends.
+            using var _ = bannerPresenter;
 
             //While the user hasn't selected a different method...
             while (IsSelected) {
@@ -126,7 +133,7 @@ namespace Galsanex.ViewModel.Map {
 
             if (disposing) {
                 Map.AutomatedCaptureSettings.StatusText = null;
-                // Clearing IsSelected also ends any OnStart loop still polling.
+                // Clearing IsSelected also ends the polling loop of a running average.
                 IsSelected = false;
                 _averager?.Dispose();
             }

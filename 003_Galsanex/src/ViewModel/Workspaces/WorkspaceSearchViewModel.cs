@@ -343,7 +343,7 @@ public class WorkspaceSearchViewModel : WorkspaceTabViewModel, ISearchViewModelP
             (result, option, _) => option switch {
                 SortOption.Updated => (IComparable)result.Result.LocalUpdated,
                 SortOption.Created => result.Result.LocalCreated,
-                SortOption.RecordDate => result.Result.RecordDate,
+                SortOption.RecordDate or SortOption.CustomDateRange => result.Result.RecordDate,
                 _ => result.Result.RecordName ?? result.Result.FormName,
             });
         // Sorts the feed by the selected sort option, moves the result onto the UI thread, and

@@ -25,7 +25,7 @@ namespace Galsanex.Storage.Model.MetaData
         [JsonProperty("styleOverrideable", NullValueHandling = NullValueHandling.Ignore)]
         public bool? StyleOverrideable { get; init; }
 
-        [JsonProperty("isTask", NullValueHandling = NullValueHandling.Ignore)]
+        [JsonProperty("task", NullValueHandling = NullValueHandling.Ignore)]
         public bool? IsTask { get; init; }
 
         [JsonProperty("hiddenTypes", NullValueHandling = NullValueHandling.Ignore)]

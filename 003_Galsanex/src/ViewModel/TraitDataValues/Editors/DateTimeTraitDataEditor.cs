@@ -225,6 +225,11 @@ public class DateTimeTraitDataEditor : TraitDataEditor<MutableDateTimeTraitData>
         }
 
         TraitData.Values = new[] { Value.Value };
+
+        // A repeat set on the field is stored in the record's metadata, and its copies are made
+        // once the record is saved.
+        _recurranceViewModel?.CommitSaveData();
+        _recurranceViewModel?.OnSave();
         return true;
     }
 

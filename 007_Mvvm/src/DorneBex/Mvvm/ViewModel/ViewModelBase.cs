@@ -74,6 +74,28 @@ namespace DorneBex.Mvvm.ViewModel
         }
 
         /// <summary>
+        /// Sets the field and raises PropertyChanged when the value changed; with validate, the new
+        /// value is then checked by ValidatePropertyValue, so the errors land in the store that
+        /// HasErrors of the view model reads.
+        /// </summary>
+        protected new bool SetProperty<T>(ref T field, T newValue, bool validate, [CallerMemberName] string propertyName = null)
+        {
+            if (!SetProperty(ref field, newValue, propertyName))
+                return false;
+
+            if (validate)
+                ValidatePropertyValue(newValue, propertyName);
+
+            return true;
+        }
+
+        /// <summary>
+        /// Checks a property's new value against its attributes; by default into the validator's own
+        /// error store.
+        /// </summary>
+        protected virtual void ValidatePropertyValue(object value, string propertyName) => ValidateProperty(value, propertyName);
+
+        /// <summary>
         /// Unregisters this instance from MessengerInstance.
         /// </summary>
         public virtual void Cleanup() => MessengerInstance.UnregisterAll(this);

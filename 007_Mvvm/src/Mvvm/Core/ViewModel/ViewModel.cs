@@ -309,7 +309,7 @@ namespace Mvvm.Core.ViewModel
         /// Checks the candidate value against the property's attributes only, not class-level
         /// rules.
         /// </summary>
-        private void ValidatePropertyValue(object value, string propertyName)
+        protected override void ValidatePropertyValue(object value, string propertyName)
         {
             if (propertyName == null) return;
 
