@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using GARRINIX.Devices;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map;
 using Galsanex.ViewModel.Workspaces;
@@ -12,14 +13,19 @@ internal static class Issue25Jobs
 {
     /// <summary>
     /// Home: a tap on a project without levels opens its workspace; its map tab asks to connect a
-    /// receiver the first time, which is dismissed with back.
+    /// receiver when none is listening and none gave a position, which is dismissed with back.
     /// </summary>
     public static async Task<WorkspaceHostViewModel> OpenWorkspace(this HostedAppFixture app, string name)
     {
         var item = ((HomeScreenViewModel)app.Home.BindingContext).Databases!.Single(d => d.Text == name);
+        var gnss = app.Hosted.Services.Ioc.Get<IGeolocationManager>();
+        var asks = !gnss.IsListening && gnss.LastReceivedPosition == null;
         await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)item.SelectCommand).ExecuteAsync(null));
-        await app.WaitForScreen<GnssConfigurationViewModel>();
-        await app.Back();
+        if (asks)
+        {
+            await app.WaitForScreen<GnssConfigurationViewModel>();
+            await app.Back();
+        }
         return await app.WaitForScreen<WorkspaceHostViewModel>();
     }
 
