@@ -6,7 +6,7 @@ using System.Reflection;
 using GARRINIX.Devices;
 using System.Threading.Tasks;
 using Galsanex.Host;
-using Galsanex.Messaging;
+
 using Galsanex.ViewModel;
 using Galsanex.Views.Licensing;
 using Xamarin.Forms;
