@@ -153,7 +153,7 @@ public class NtripProfileConnectionViewModel : ViewModelBase
         {
             Logger.LogError(caught, "Failed to start NTRIP");
             // Failures are shown to the user rather than rethrown, so the command never faults.
-            await ToastNotification.ShowError(caught.Message, StringResources.NtripProfile_ErrorStartingNtrip);
+            await ToastNotification.ShowError(string.Format(StringResources.NtripProfile_ErrorStartingNtrip, caught.Message));
         }
     }
 

@@ -38,6 +38,19 @@ public sealed partial class HostedAppFixture
         return gnss;
     }
 
+    /// <summary>The GNSS screen's connect button, now Disconnect, so the next job finds no receiver connected; then home.</summary>
+    public async Task DisconnectReceiver()
+    {
+        await OnMainThread(() => new GnssConfigurationMessage().Show());
+        var gnss = await WaitForScreen<GnssConfigurationViewModel>();
+        if (await OnMainThread(() => Task.FromResult(gnss.IsConnected)))
+        {
+            await OnMainThread(() => gnss.ToggleButtonCommand.ExecuteAsync(null));
+        }
+        await WaitUntil(() => !gnss.IsConnected, "the receiver disconnected");
+        await BackToHome();
+    }
+
     /// <summary>The menu's Projects item, from a screen the menu shows as the root (About, Account).</summary>
     public async Task ShowHomeFromMenu()
     {
@@ -65,7 +78,7 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
         await app.OnMainThread(() => settings.CurrentConfigurationsPage.Configurations.OfType<GnssReceiverConfigurationsPageItem>().Single().ShowCommand.ExecuteAsync(null));
         await app.WaitUntil(() => settings.CurrentConfigurationsPage.Configurations.SingleOrDefault() is MultiConfigurationViewModel { Configurations.Count: > 0 },
             "the receiver's pages");
-        await app.BackToHome();
+        await app.DisconnectReceiver();
     }
 
     [Fact]

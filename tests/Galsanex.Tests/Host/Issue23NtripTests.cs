@@ -45,7 +45,7 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
 
         await Toggle(gnss, profile);
         await app.WaitUntil(() => gnss.NtripProfile?.StartConfig.StartButtonParameter.IsChecked == false, "the profile disconnected");
-        await app.BackToHome();
+        await app.DisconnectReceiver();
     }
 
     private Task SaveProfile(NtripProfile profile) => app.OnMainThread(async () =>
