@@ -526,7 +526,13 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         }
 
         await base.OnAppearing(message);
-        await LoadScreen(message);
+
+        // The form is loaded when it is first shown; when it reappears (after a popup or a
+        // screen over it closes) it keeps the fields and values it holds.
+        if (!message.IsReshow)
+        {
+            await LoadScreen(message);
+        }
     }
 
     public override Task OnDisappearing(EditRecordMessage message, CancelEventArgs cancelEventArgs)
@@ -599,15 +605,13 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             string? lastId = null;
             try
             {
-                await FinishLoad(message.FinalRecordType);
+                // The record to edit is taken from the message and its form is loaded.
+                await PrivateLoad(message);
             }
             catch (Exception e)
             {
-                if (lastId == message.SavedRecord?.Id)
-                {
-                    Logger.LogError(e, "EditRecordViewModel Load Error: " + e.Message);
-                    await UserNotification.ShowError(StringResources.EditRecord_LoadValueError, StringResources.EditRecord_LoadFailed);
-                }
+                Logger.LogError(e, "EditRecordViewModel Load Error: " + e.Message);
+                await UserNotification.ShowError(StringResources.EditRecord_LoadValueError, StringResources.EditRecord_LoadFailed);
 
                 // Any load failure closes the screen.
                 await Hide();
@@ -801,6 +805,9 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             }
         }
 
+        // The name, the captured geometry and the related records the form was opened with are
+        // filled in before the context record's relationships.
+        await LoadPrepopulatedFields(recordTypeTraitViewModels.ToList());
         await LoadSecondaryPrepopulationData(ContextRecord?.Record, recordTypeTraitViewModels);
 
         if (Conditions?.Count > 0)
