@@ -1008,6 +1008,12 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             await Storage.Insert(record);
         }
 
+        // Whoever showed the form reads the stored record from its message.
+        if (Message != null)
+        {
+            Message.SavedRecord = record;
+        }
+
         return true;
     }
 

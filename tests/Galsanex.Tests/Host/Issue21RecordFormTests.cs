@@ -120,6 +120,39 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
             "SELECT name || ' ' || round(minX, 2) || ' ' || round(minY, 2) FROM galsanex_record ORDER BY name"));
     }
 
+    [Fact]
+    public async Task A_quick_capture_saves_a_point_at_the_receiver_s_position()
+    {
+        var (host, database) = await OpenNewBasicProject("21 quick capture");
+        var receiver = new Gnss.NmeaReceiverStandIn { Latitude = -33.8568, Longitude = 151.2153 };
+        var manager = app.Hosted.Services.GeoLocationManager;
+        await manager.EnableProvider(new GARRINIX.Devices.DataProviderGeoLocator(new GARRINIX.Positioning.SerialPortInfo { PortName = "stand-in" },
+            new Gnss.TestLogger(), _ => Task.FromResult<GARRINIX.Devices.IGnssDataProvider>(receiver)));
+        try
+        {
+            Assert.True(await manager.StartListeningAsync(System.TimeSpan.Zero, 0));
+            await app.WaitUntil(() => manager.LastReceivedPosition != null, "a fix");
+
+            // Add, the quick-capture filter, Point.
+            await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
+            var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+            await app.OnMainThread(() => selector.ToggleQuickCaptureFilterCommand.ExecuteAsync(null));
+            await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Key.Name == "Point") == true, "Point in the selector");
+            await app.OnMainThread(() => ((IAsyncRelayCommand)selector.SelectableForms!.First(f => f.Key.Name == "Point").SelectCommand).ExecuteAsync(null));
+
+            await app.WaitUntil(() =>
+            {
+                using var db = new SQLite.SQLiteConnection(database);
+                return db.ExecuteScalar<int>("SELECT COUNT(*) FROM galsanex_record WHERE round(minX, 4) = 151.2153 AND round(minY, 4) = -33.8568") == 1;
+            }, "the point saved at the receiver's position");
+        }
+        finally
+        {
+            await manager.StopListeningAsync();
+            await manager.EnableProvider(null!);
+        }
+    }
+
     /// <summary>Home > the new Basic project; the GNSS screen it opens on an empty map is closed.</summary>
     private async Task<(WorkspaceHostViewModel Host, string Database)> OpenNewBasicProject(string name)
     {
