@@ -61,7 +61,7 @@ public partial class EditRecordViewModel :
             }
         }
 
-        if (Message.BulkAddOriginData != null && BulkAddOriginData != null)
+        if (Message?.BulkAddOriginData != null && BulkAddOriginData != null)
         {
             await ToastNotification.ShowWarning(StringResources.EditRecord_FailedBulkAddMatch);
         }
