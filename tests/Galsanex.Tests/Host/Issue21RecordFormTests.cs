@@ -42,6 +42,7 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
 
         Assert.Equal(4, edit.RecordTraits!.Count);
         using var db = new SQLite.SQLiteConnection(database);
+        Assert.Equal(["Site with files"], db.QueryScalars<string>("SELECT name FROM galsanex_record"));
         Assert.Equal(2, db.ExecuteScalar<int>(
             "SELECT COUNT(*) FROM galsanex_attachment a JOIN galsanex_record r ON r.id = a.recordId WHERE r.name = ?", "Site with files"));
     }
