@@ -31,19 +31,10 @@ namespace Galsanex
 
         public Task ExtractLogs(FilePath path)
         {
-            return Task.Run(() =>
-            {
-                // Flush first so entries still buffered reach the file before it is zipped.
-                LogManager.Flush();
-
-                var logDirectory = Path.GetDirectoryName(_locations.ErrorLogFilepath);
-                path.Parent?.Touch();
-
-                var fastZip = new FastZip();
-                // Zips the whole directory that holds the error log, recursing into subfolders,
-                // with a filter that matches every file.
-                fastZip.CreateZip(path, logDirectory, true, @".*");
-            });
+            // Flush first so entries still buffered reach the file before it is zipped; the log
+            // folder is zipped from copies, as the log keeps growing while the zip is written.
+            LogManager.Flush();
+            return new GalsanexLogExtractor(_locations).ExtractLogs(path);
         }
 
         public IEnumerable<string> TailLog(int lines = 2000)

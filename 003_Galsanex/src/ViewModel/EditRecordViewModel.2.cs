@@ -1040,7 +1040,17 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         }
 
         UpdateRecordName();
-        return await SaveRecordToStorage();
+        var saved = await SaveRecordToStorage();
+
+        // Those waiting for the record to be stored (recurring copies, bulk-added links) add their work to the event.
+        var savedArgs = new HandledEventArgs { Handled = true };
+        await App.InvokeOnUIAsync(() => Saved?.Invoke(this, savedArgs)).ConfigureAwait(false);
+        if (savedArgs.HandlingTask != null)
+        {
+            await savedArgs.HandlingTask.ConfigureAwait(false);
+        }
+
+        return saved;
     }
 
     /// <summary>

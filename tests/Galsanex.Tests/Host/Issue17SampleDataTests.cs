@@ -58,7 +58,7 @@ public sealed class Issue17SampleDataTests(HostedAppFixture app)
         // A name with "/" fails the name rule with its message, and OK shows the invalid-character prompt; the user then corrects it.
         await app.OnMainThread(() => Task.FromResult(setup.DatabaseName = "17 Trees/2"));
         Assert.Equal(["Please remove the following invalid characters from the project name: /"],
-            ((CommunityToolkit.Mvvm.ComponentModel.ObservableValidator)setup).GetErrors(nameof(setup.DatabaseName)).Select(e => e.ErrorMessage));
+            setup.GetErrors(nameof(setup.DatabaseName)).OfType<string>());
         await app.OnMainThread(() => setup.SelectOkCommand.ExecuteAsync(null));
         Assert.Contains(app.Hosted.Services.Shown, s => s.Contains("Please remove the following invalid characters from the Project Name: /"));
         await app.OnMainThread(() =>

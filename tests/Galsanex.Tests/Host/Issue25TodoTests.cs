@@ -60,5 +60,10 @@ public sealed class Issue25TodoTests(HostedAppFixture app)
         var calendar = host.CalendarViewModel!;
         await app.OnMainThread(calendar.OnShow);
         await app.WaitUntil(() => calendar.SearchViewModel.SearchResults.Any(r => r.Record.Id == task.Id), "the task on the calendar");
+
+        // Its weekly occurrences up to the end date, on both tabs.
+        await app.WaitUntil(() => todo.SearchViewModel.SearchResults.Count(r => r.RecordName == "Water the beds") == 4, "the task and its three weekly occurrences");
+        Assert.Equal(new[] { 7, 14, 21 }.Select(d => start.AddDays(d).Date), todo.SearchViewModel.SearchResults.Where(r => r.Record.GetRecurrancePattern() == null).Select(r => r.RecordDate.Date).Order());
+        await app.WaitUntil(() => calendar.SearchViewModel.SearchResults.Count(r => r.RecordName == "Water the beds") == 4, "four calendar entries");
     }
 }
