@@ -42,7 +42,7 @@ namespace Microsoft.Datasync.Client.Serialization
     }
 
     /// <summary>
-    /// The serializer settings of the client: camel case, nulls left out, ISO dates, non-public default
+    /// The serializer settings of the client: camel case, nulls left out, ISO dates (read back as dates), non-public default
     /// constructors allowed.
     /// </summary>
     public class DatasyncSerializerSettings : JsonSerializerSettings
@@ -51,7 +51,6 @@ namespace Microsoft.Datasync.Client.Serialization
         {
             ContractResolver = new DatasyncContractResolver();
             NullValueHandling = NullValueHandling.Ignore;
-            DateParseHandling = DateParseHandling.None;
             ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor;
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore;
             Converters.Add(new DatasyncIsoDateTimeConverter());

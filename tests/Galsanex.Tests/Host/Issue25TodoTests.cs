@@ -56,7 +56,7 @@ public sealed class Issue25TodoTests(HostedAppFixture app)
         await app.WaitUntil(() => todo.SearchViewModel.SearchResults.Any(r => r.Record.GetRecurrancePattern() != null), "the task on the To-do tab");
         var task = todo.SearchViewModel.SearchResults.Single(r => r.Record.GetRecurrancePattern() != null).Record;
         Assert.Equal(FrequencyType.Weekly, task.GetRecurrancePattern()!.Frequency);
-        Assert.Contains(ReservedMetaData.RecurranceEnd, task.MetaData!.CustomMetaData!.Keys);
+        Assert.Equal(start.AddDays(21), task.GetRecurranceEnd());
         var calendar = host.CalendarViewModel!;
         await app.OnMainThread(calendar.OnShow);
         await app.WaitUntil(() => calendar.SearchViewModel.SearchResults.Any(r => r.Record.Id == task.Id), "the task on the calendar");
