@@ -89,6 +89,7 @@ namespace Galsanex
         private const string ImportflowConvention = "ImportFlow";
         private const string ImportlayerConvention = "ImportLayer";
         private const string ImportConvention = "Import";
+        private const string ImportpreviewConvention = "ImportPreview";
         private const string InviteuserstoprojectConvention = "InviteUsersToProject";
         private const string LicenseassignmentdetailsConvention = "LicenseAssignmentDetails";
         private const string LocationsourcesettingsConvention = "LocationSourceSettings";
@@ -199,6 +200,8 @@ namespace Galsanex
         private static readonly GalsanexRoute ImportlayerRoute = new GalsanexRoute(ImportlayerConvention, typeof(ImportLayerMessage), typeof(ImportLayerViewModel), typeof(ImportLayerPage), (uri) => ImportLayerMessage.Create(uri), () => new ImportLayerPage(), "importlayer");
         /// <summary>Represents the route for the Import page</summary>
         private static readonly GalsanexRoute ImportRoute = new GalsanexRoute(ImportConvention, typeof(ImportMessage), typeof(ImportViewModel), typeof(ImportPage), (uri) => ImportMessage.Create(uri), () => new ImportPage(), "import");
+        /// <summary>Represents the route for the ImportPreview page</summary>
+        private static readonly GalsanexRoute ImportpreviewRoute = new GalsanexRoute(ImportpreviewConvention, typeof(ImportPreviewMessage), typeof(ImportPreviewViewModel), typeof(ImportPreviewPage), (uri) => ImportPreviewMessage.Create(uri), () => new ImportPreviewPage(), "importpreview");
         /// <summary>Represents the route for the InviteUsersToProject page</summary>
         private static readonly GalsanexRoute InviteuserstoprojectRoute = new GalsanexRoute(InviteuserstoprojectConvention, typeof(InviteUsersToProjectMessage), typeof(InviteUsersToProjectViewModel), typeof(InviteUsersToProjectPage), (uri) => InviteUsersToProjectMessage.Create(uri), () => new InviteUsersToProjectPage(), "inviteuserstoproject");
         /// <summary>Represents the route for the LicenseAssignmentDetails page</summary>
@@ -307,6 +310,7 @@ namespace Galsanex
             ImportflowRoute,
             ImportlayerRoute,
             ImportRoute,
+            ImportpreviewRoute,
             InviteuserstoprojectRoute,
             LicenseassignmentdetailsRoute,
             LocationsourcesettingsRoute,
@@ -379,6 +383,7 @@ namespace Galsanex
             { ImportflowConvention, ImportflowRoute },
             { ImportlayerConvention, ImportlayerRoute },
             { ImportConvention, ImportRoute },
+            { ImportpreviewConvention, ImportpreviewRoute },
             { InviteuserstoprojectConvention, InviteuserstoprojectRoute },
             { LicenseassignmentdetailsConvention, LicenseassignmentdetailsRoute },
             { LocationsourcesettingsConvention, LocationsourcesettingsRoute },

@@ -22,6 +22,48 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
 	#region Methods
 
 	/// <summary>
+	/// Updates for a new selection of related record types.
+	/// </summary>
+	/// <param name="relatedRecordTypes">The new related record types.</param>
+	protected internal async Task UpdateRelatedRecordTypes(IList<ReportRecordTypeFieldsViewModel> relatedRecordTypes)
+	{
+		// The list is stored before the current type is chosen so later reference comparisons
+		// against Level1RelatedRecordTypes see the new list.
+		RelatedRecordTypes = relatedRecordTypes;
+
+		// Prefers an already selected type; falls back to the first entry, and stays null when the
+		// list is empty.
+		CurrentRelatedRecordType = relatedRecordTypes.FirstOrDefault(f => f.IsSelected) ?? relatedRecordTypes.FirstOrDefault();
+
+		await UpdateCurrentRelatedFields();
+
+		// Only a single report item whose record type belongs to a group needs its group parent
+		// fetched.
+		if (ReportItems?.Count == 1 && ReportItems[0].RecordType.GroupParentId != null)
+		{
+			await ReportItems[0].RecordType.FetchGroupParent();
+		}
+
+		//apply saved report template complex relationships state
+		if (Template.RelatedForms is { Length: > 0 } && relatedRecordTypes == Level1RelatedRecordTypes)
+		{
+			// Template restore clears the current type so each restored entry is loaded without
+			// one being shown as current.
+			CurrentRelatedRecordType = null;
+			Logger.LogInformation($"Restoring complex relationship template '{Template.Path.ReportName}'");
+			foreach (var item in Template.RelatedForms)
+			{
+				var recordTypeFields = Level1RelatedRecordTypes.FirstOrDefault(f => f.RecordType.Id == item.RecordTypeId);
+				// Template entries whose record type is no longer among the level 1 types are
+				// skipped rather than failing the restore.
+				if (recordTypeFields is null)
+					continue;
+				await recordTypeFields.Load(item);
+			}
+		}
+	}
+
+	/// <summary>
 	/// Loads the data needed for related record types and initializes their view models.
 	/// </summary>
 	/// <returns>A task that represents the asynchronous operation.</returns>

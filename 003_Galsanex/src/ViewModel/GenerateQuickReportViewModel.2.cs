@@ -192,34 +192,6 @@ namespace Galsanex.ViewModel
 		}
 
 
-        /// <summary>
-        /// Sets up the wizard from the incoming message: report items can change unless the message
-        /// fixes them, the export formats are offered with the last used one selected, the wizard
-        /// starts at its first step, and then the message's template is applied. A reshow after a
-        /// wizard step hid the dialog (for a coordinate system search) keeps everything as it is.
-        /// </summary>
-        public override async Task OnAppearing(GenerateQuickReportMessage message)
-        {
-            await base.OnAppearing(message).ConfigureAwait(false);
-            if (SkipReload)
-            {
-                SkipReload = false;
-                return;
-            }
-
-            CanChangeReportItems = !message.FixedReportItems;
-            ExportFormats ??= new[]
-            {
-                FileFormats.Pdf, FileFormats.Excel, FileFormats.Csv, FileFormats.KmlKmz, FileFormats.Shape,
-                FileFormats.Geopackage, FileFormats.GeoJson, FileFormats.Dxf, FileFormats.FileGeoDatabase,
-                FileFormats.AttachmentsZip
-            }.Select(f => CreateExportItem(f)).ToList();
-            SelectedFormat ??= ExportFormats.FirstOrDefault(f => f.Key == AppSettings.LastExportFormat);
-            CurrentWizardStep ??= new StartReportWizardStep(this);
-
-            await InitFromTemplate(message.Template ?? new ReportTemplate { Path = ReportGenerationPath.CreateDefaultReport() }).ConfigureAwait(false);
-        }
-
         public event EventHandler<HandledEventArgs> PreviewExport;
 
         public async Task ShowGeoPackageSetup()
@@ -298,33 +270,6 @@ namespace Galsanex.ViewModel
 			}
 
 			return toConvert.Select(r => new ReportRecordTypeFieldsViewModel(r, this, parent) { IsSelected = true }).ToList();
-		}
-
-		/// <summary>
-		/// Shows the given types as the related record types. When they are the level-1 list, the
-		/// template's saved forms are applied to the matching types, which loads their fields and,
-		/// through each type, its saved nested types.
-		/// </summary>
-		protected internal async Task UpdateRelatedRecordTypes(IList<ReportRecordTypeFieldsViewModel> relatedRecordTypes)
-		{
-			relatedRecordTypes ??= RelatedRecordTypes;
-			RelatedRecordTypes = relatedRecordTypes;
-
-			if (relatedRecordTypes == null || !ReferenceEquals(relatedRecordTypes, Level1RelatedRecordTypes) || Template?.RelatedForms == null)
-			{
-				return;
-			}
-
-			foreach (var relatedForm in Template.RelatedForms)
-			{
-				var recordType = relatedRecordTypes.FirstOrDefault(r => r.RecordType.Id == relatedForm.RecordTypeId);
-				if (recordType != null)
-				{
-					await recordType.Load(relatedForm);
-				}
-			}
-
-			RelatedRecordTypes = relatedRecordTypes;
 		}
 
         /// <summary>

@@ -184,6 +184,14 @@ namespace Galsanex.ViewModel
 
 		public override async Task OnAppearing(ImportMessage message)
 		{
+			// Reappearing after a prompt or the record type selector over it, the screen keeps the
+			// sources it has read and where it is.
+			if (_allSourceViewModels is not null)
+			{
+				await base.OnAppearing(message).ConfigureAwait(false);
+				return;
+			}
+
 			// A missing file gives an error and closes the screen before any importer is built.
 			if (!message.File.Exists)
 			{
@@ -224,6 +232,65 @@ namespace Galsanex.ViewModel
 			}));
 
 			await base.OnAppearing(message).ConfigureAwait(false);
+		}
+
+		public override async Task OnAppeared(ImportMessage message)
+		{
+			await base.OnAppeared(message).ConfigureAwait(false);
+
+			// The sources are read once the screen shows, so a record type prompt while loading a
+			// single source shows over it.
+			if (_importProvider is not null && _allSourceViewModels is null)
+				await LoadSources(message).ConfigureAwait(false);
+		}
+
+		/// <summary>
+		/// Builds a view model for each source the provider lists (with their sub sources), then
+		/// shows the quick select screen for an auto import, goes straight to the configuration of
+		/// a single source, or lists the sources.
+		/// </summary>
+		private async Task LoadSources(ImportMessage message)
+		{
+			ImportMode = message.Mode;
+
+			var roots = new List<ImportableSourceViewModel>();
+			try
+			{
+				var provider = await AwaitImportProvider().ConfigureAwait(false);
+				foreach (var name in provider.Sources)
+				{
+					var source = await provider.GetSource(name).ConfigureAwait(false);
+					roots.Add(await ImportableSourceViewModel.Create(this, source, (IDataStorage)Storage, Logger).ConfigureAwait(false));
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.LogError(ex, "Failed to read the import sources");
+
+				await UserNotification.ShowError(StringResources.Import_SomethingWentWrong,
+					StringResources.Oops);
+
+				await message.TryHide().ConfigureAwait(false);
+				return;
+			}
+
+			static IEnumerable<ImportableSourceViewModel> WithSubSources(ImportableSourceViewModel vm)
+				=> vm.SubSources.SelectMany(WithSubSources).Prepend(vm);
+
+			_rootLevelViewModels = roots;
+			_allSourceViewModels = new SourceList<ImportableSourceViewModel>().DisposeWith(this);
+			_allSourceViewModels.AddRange(roots.SelectMany(WithSubSources));
+
+			HasFolderSource = _allSourceViewModels.Items.Any(v => v.Source is KmlFoldersImportableSource);
+			IsSingleSource = roots.Count(r => !r.IsHidden) == 1;
+			AllowSourceSelection = !IsSingleSource;
+
+			if (message.AutoImport)
+				UpdateDisplay(ImportDisplay.QuickSelect);
+			else if (IsSingleSource)
+				await SelectSource(roots.First(r => !r.IsHidden)).ConfigureAwait(false);
+			else
+				ShowSources();
 		}
 
 		public override async Task OnDisappeared(ImportMessage message)

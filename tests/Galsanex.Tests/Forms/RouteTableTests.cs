@@ -14,9 +14,9 @@ public sealed class RouteTableTests
     [Fact]
     public void EveryRoute_NamesItsOwnPage()
     {
-        Assert.Equal(64, PageRoutes.AllRoutes.Count);
+        Assert.Equal(65, PageRoutes.AllRoutes.Count);
         Assert.All(PageRoutes.AllRoutes, r => Assert.True(typeof(Page).IsAssignableFrom(r.PageType), r.RouteName));
-        Assert.Equal(64, PageRoutes.AllRoutes.Select(r => r.PageType).Distinct().Count());
+        Assert.Equal(65, PageRoutes.AllRoutes.Select(r => r.PageType).Distinct().Count());
     }
 
     [Theory]

@@ -254,7 +254,9 @@ namespace Galsanex.Data.Import
             Int32 rowNumber = 0;
             // Rows are named from the name column only when the header contains one; otherwise
             // they get the source name plus a counter.
-            Boolean isRowNumber = (await _fields).Any(f => ImportableField.NameField.MatchesName(f.Name));
+            // The column is matched by name ignoring case, so its value is read under the header's own spelling.
+            var nameField = (await _fields).FirstOrDefault(f => ImportableField.NameField.MatchesName(f.Name));
+            Boolean isRowNumber = nameField is not null;
             await foreach (var row in AsyncCsvImporter.ReadRecordsAsync((String)_filePath))
             {
                 List<String> fieldValues = await row.ToListAsync().ConfigureAwait(false);
@@ -268,7 +270,7 @@ namespace Galsanex.Data.Import
                 var name = $"{Descriptor.Name} {rowNumber}";
                 if (isRowNumber)
                 {
-                    var nameVal = await GetFieldValue(ImportableField.NameField.Name, fieldValues);
+                    var nameVal = await GetFieldValue(nameField!.Name, fieldValues);
                     if (!String.IsNullOrEmpty(nameVal?.Value))
                     {
                         name = nameVal.Value;

@@ -185,14 +185,14 @@ namespace Galsanex.Data.Import
                 }
             }
 
-            // The first split covers building the map. The second split, taken afterwards, is
-            // handed to the returned operation by replacing the notifier on the caller's options
-            // object.
-            await PopulateMap(sourceProvider, progressSplitter.Split(), topLevelForm).ConfigureAwait(false);
+            // The first split covers building the map. The second split is handed to the returned
+            // operation by replacing the notifier on the caller's options object. Both are taken
+            // before the map reports progress, since the splitter refuses a split after that.
+            var mapProgressNotifier = progressSplitter.Split();
+            var newProgressNotifier = progressSplitter.Split();
+            await PopulateMap(sourceProvider, mapProgressNotifier, topLevelForm).ConfigureAwait(false);
 
             IDataObjectImporter dataObjectImporter = _dataObjectImporterFactory.CreateDataObjectImporter(dataStorage, _logger);
-
-            var newProgressNotifier = progressSplitter.Split();
 
             importOperationOptions.ProgressNotifier = newProgressNotifier;
 

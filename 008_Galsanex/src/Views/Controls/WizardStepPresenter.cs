@@ -25,6 +25,7 @@ namespace Galsanex.Views.Controls
         public DataTemplate RelatedFormTypeDetailsTemplate { get; set; }
         public DataTemplate GeoPackageSetupTemplate { get; set; }
         public DataTemplate KmlSetupTemplate { get; set; }
+        public DataTemplate CsvSetupTemplate { get; set; }
         public DataTemplate RecordDetailsTemplate { get; set; }
         public DataTemplate DefaultTemplate { get; set; }
 
@@ -45,6 +46,7 @@ namespace Galsanex.Views.Controls
                 RelatedFormTypeDetailsStepTemplate = RelatedFormTypeDetailsTemplate,
                 GeoPackageSetupStepTemplate = GeoPackageSetupTemplate,
                 KmlSetupStepTemplate = KmlSetupTemplate,
+                CsvSetupStepTemplate = CsvSetupTemplate,
                 RecordDetailsStepTemplate = RecordDetailsTemplate
             };
             var template = selector.SelectTemplate(step, this);

@@ -22,6 +22,8 @@ namespace Galsanex.Views.ReportWizard
 
         public DataTemplate KmlSetupStepTemplate { get; set; }
 
+        public DataTemplate CsvSetupStepTemplate { get; set; }
+
         public DataTemplate RecordDetailsStepTemplate { get; set; }
 
         protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
@@ -36,6 +38,7 @@ namespace Galsanex.Views.ReportWizard
                                                                                                             item is RelatedRecordTypeDetailsStep ? RelatedFormTypeDetailsStepTemplate :
                                                                                                                                                  item is GeoPackageSetupStep ? GeoPackageSetupStepTemplate :
                                                                                                                                                                                item is KmlKmzSetupStep ? KmlSetupStepTemplate :
+                                                                                                                                                                                                         item is CsvSetupStep ? CsvSetupStepTemplate :
                                                                                                                                                                                                          item is RecordDetailsStep ? RecordDetailsStepTemplate : DefaultTemplate) ?? DefaultTemplate;
         }
     }

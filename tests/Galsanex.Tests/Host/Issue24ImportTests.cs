@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Galsanex.Data.Import;
+using Galsanex.Host;
+using Galsanex.Services;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.Query;
+using Galsanex.Storage.Model.TraitData;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.Workspaces;
+using Xunit;
+using Record = Galsanex.Storage.Model.Record;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>
+/// Importing data into an open project as a user does it: the workspace's Import (shown the way the record type
+/// selector's Import button shows it), the import flow's mode and file, the import screen's source and its field
+/// mapping onto the project's Point form, then Import.
+/// </summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue24ImportTests(HostedAppFixture app)
+{
+    /// <summary>Three trees, the second without a species.</summary>
+    internal const string TreesCsv = "name,species,height,lat,lon\nOak 1,Oak,12.5,45.50,-73.60\nElm 2,,8.25,45.51,-73.61\nAsh 3,Ash,10,45.52,-73.62\n";
+
+    [Fact]
+    public async Task A_csv_with_coordinates_imports_its_rows_with_their_fields_and_points()
+    {
+        var file = Write("24-trees.csv", TreesCsv);
+        await app.CreateProject("24 import csv");
+        var workspace = await OpenWorkspace(app, "24 import csv");
+
+        var records = await Import(app, workspace, file, ImportMode.Create);
+
+        await AssertTrees(records);
+    }
+
+    /// <summary>Home: a tap on the (Basic) project; the GNSS setup it may open first is closed with back.</summary>
+    internal static async Task<WorkspaceHostViewModel> OpenWorkspace(HostedAppFixture app, string name)
+    {
+        var home = (HomeScreenViewModel)app.Home.BindingContext;
+        var item = home.Databases!.Single(d => d.Text == name);
+        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)item.SelectCommand).ExecuteAsync(null));
+        var navigator = app.Hosted.Services.Ioc.Get<GalsanexNavigator>();
+        await app.WaitUntil(() => navigator.GetNavigationStack().Any(p => p.BindingContext is WorkspaceHostViewModel), "the project's workspace");
+        await Task.Delay(1000);
+        if (await app.OnMainThread(() => Task.FromResult(navigator.GetNavigationStack().Last().BindingContext is GnssConfigurationViewModel)))
+        {
+            await app.Back();
+        }
+        var workspace = await app.WaitForScreen<WorkspaceHostViewModel>();
+        await app.WaitUntil(() => workspace.CurrentWorkspace != null, "the workspace tab");
+        return workspace;
+    }
+
+    internal static string Write(string name, string text)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("galsanex-i24-").FullName, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    /// <summary>
+    /// The workspace's + > Import, the mode, the file. Mapped: on the import screen the project's Point form is
+    /// chosen for the source (the selector the screen opens), Description is mapped to the species field, then
+    /// Import. Create: the quick import (Auto), then Import on its quick select screen. The coordinate system it
+    /// asks for is the one detected, a preview is confirmed. Returns the records of the form imported into.
+    /// </summary>
+    internal static async Task<IReadOnlyList<Record>> Import(HostedAppFixture app, WorkspaceHostViewModel workspace, string file, ImportMode mode)
+    {
+        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
+        var navigator = app.Hosted.Services.Ioc.Get<GalsanexNavigator>();
+        // It returns once the import screen it opens is shown.
+        _ = app.OnMainThread(() => workspace.CurrentWorkspace!.OnToolbarItemClick(WorkspaceToolbarItems.Import));
+        var flow = await app.WaitForScreen<ImportFlowViewModel>();
+        picker.PickPath = file;
+        try
+        {
+            if (mode == ImportMode.Create)
+            {
+                await app.OnMainThread(() => flow.SelectModeCommand.ExecuteAsync(ImportMode.Create));
+                await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)flow.QuickImportCommand).ExecuteAsync(null));
+            }
+            else
+            {
+                await app.OnMainThread(() => flow.SelectModeCommand.ExecuteAsync(ImportMode.Mapped));
+            }
+        }
+        finally
+        {
+            picker.PickPath = null;
+        }
+
+        ImportViewModel import;
+        if (mode == ImportMode.Create)
+        {
+            import = await app.WaitForScreen<ImportViewModel>();
+            await app.WaitUntil(() => import.Display == ImportDisplay.QuickSelect, "the quick select screen");
+            _ = app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)import.QuickImportCommand).ExecuteAsync(null));
+        }
+        else
+        {
+            // The import screen reads the file's single source and opens the record type selector for it.
+            var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+            import = await app.OnMainThread(() => Task.FromResult(navigator.GetNavigationStack().Select(p => p.BindingContext).OfType<ImportViewModel>().Single()));
+            await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Text == "Point") == true, "the Point form offered");
+            await app.OnMainThread(() =>
+            {
+                selector.SelectableForms!.First(f => f.Text == "Point").SelectCommand.Execute(null);
+                return Task.CompletedTask;
+            });
+            await app.WaitUntil(() => import.Display == ImportDisplay.SourceConfig && import.SelectedSource?.TraitMaps.Count > 0, "the field mapping");
+            await app.OnMainThread(() =>
+            {
+                // What the Description row's field picker sets: the species field.
+                var description = import.SelectedSource!.TraitMaps.Single(m => m.TraitName == "Description");
+                description.SelectedField = description.SourceFields.Single(f => f.Name.Equals("species", StringComparison.OrdinalIgnoreCase));
+                _ = import.ImportCommand.ExecuteAsync(null);
+                return Task.CompletedTask;
+            });
+        }
+
+        app.Hosted.Services.AnswerPrompt = () => Galsanex.Properties.StringResources.Import_UseCurrent;
+        try
+        {
+            await app.WaitUntil(() =>
+            {
+                if (navigator.GetNavigationStack().LastOrDefault()?.BindingContext is ImportPreviewViewModel preview && preview.ConfirmCommand.CanExecute(null))
+                {
+                    preview.ConfirmCommand.Execute(null);
+                }
+                return import.Message?.HasBeenHidden != false || import.Display == ImportDisplay.Issues;
+            }, "the import done", TimeSpan.FromSeconds(60));
+        }
+        finally
+        {
+            app.Hosted.Services.AnswerPrompt = () => null;
+        }
+        // Done with warnings (the empty field), the issues are shown: the user closes them.
+        if (import.Display == ImportDisplay.Issues)
+        {
+            await app.OnMainThread(() => import.CloseCommand.ExecuteAsync(null));
+        }
+
+        var storage = app.Hosted.Services.Ioc.Get<IProjectManager>().ActiveStorage!;
+        var target = mode == ImportMode.Mapped
+            ? (await storage.GetRootRecordTypes()).Single(t => t.Name == "Point")
+            : (await storage.GetRootRecordTypes()).Single(t => t.Name == Path.GetFileNameWithoutExtension(file));
+        return await new RecordQuery { RecordTypeFilters = [target.Id] }.ExecuteAsync(storage);
+    }
+
+    /// <summary>Each tree by name: its species in Description (none for Elm 2) and its point.</summary>
+    internal static async Task AssertTrees(IReadOnlyList<Record> records)
+    {
+        var trees = new List<(string?, string?, double, double)>();
+        foreach (var record in records)
+        {
+            var data = await record.FetchTraitData();
+            var description = data.FirstOrDefault(d => d.Key.Trait.Name is "Description" or "species").Value?.DisplayText;
+            if (!data.Any(d => d.Key.Trait.DataType == DataType.GeoSpatial)) throw new Exception("DEBUG3 " + string.Join("; ", data.Select(d => $"{d.Key.Trait.Name}={d.Value?.DisplayText}")));
+            var point = ((GeoSpatialTraitData)data.Single(d => d.Key.Trait.DataType == DataType.GeoSpatial).Value).Value!;
+            var xy = System.Text.Json.JsonDocument.Parse(point.GeoJson).RootElement.GetProperty("coordinates");
+            trees.Add((record.Name, string.IsNullOrEmpty(description) ? null : description, Math.Round(xy[1].GetDouble(), 2), Math.Round(xy[0].GetDouble(), 2)));
+        }
+        Assert.Equal([("Ash 3", "Ash", 45.52, -73.62), ("Elm 2", null, 45.51, -73.61), ("Oak 1", "Oak", 45.50, -73.60)], trees.OrderBy(t => t.Item1));
+    }
+}
