@@ -27,6 +27,14 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             return;
         }
 
+        // A format above the user's access level (listed with its RequiredAccess) is refused with
+        // the access message, as the desktop's locked format is.
+        if (SelectedFormat is { } format && _userAccessService is { } access && access.UserAccessLevel < format.RequiredAccess)
+        {
+            await access.ShowUserAccessNotification(access.UserAccessLevel, format.RequiredAccess, format.Text);
+            return;
+        }
+
         if (ExportFormat == FileFormats.Pdf && App.Platform != ApplicationPlatform.MobileAndroid)
         {
             await UserNotification.ShowNormal(StringResources.NotAvailableOnMobileMessage, string.Empty);

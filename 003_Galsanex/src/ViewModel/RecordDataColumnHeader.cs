@@ -1023,6 +1023,9 @@ public class RecordDataColumnHeader
                     continue;
                 }
 
+                // Each trait's own column comes first; the subsection columns below expand it.
+                var trait = recordTypeTrait.Trait ?? await storage.LookupAsync<Trait>(recordTypeTrait.TraitId!);
+                result.Add(new RecordDataColumnHeader(RecordColumnHeaderType.Trait, trait, recordTypeTrait.GetTraitName(), null));
                 await AddSubsectionColumns(storage, recordTypeTrait, result);
             }
         }

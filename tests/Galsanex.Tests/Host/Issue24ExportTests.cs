@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Galsanex.Data;
+using Galsanex.Data.Import;
+using Galsanex.Host;
+using Galsanex.Model;
+using Galsanex.Properties;
+using Galsanex.Services;
+using Galsanex.Subscription;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.ReportWizard;
+using Xunit;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>
+/// Exporting a project's records from the report screen (Home > project menu > Export > Export data) at the
+/// access level of a user signed in without a licence (Lite) and of a signed-out user (Free).
+/// </summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue24ExportTests(HostedAppFixture app)
+{
+    [Fact]
+    public async Task A_lite_user_exports_csv_and_excel_with_the_records_saves_a_profile_and_is_refused_premium_formats()
+    {
+        var services = app.Hosted.Services;
+        var access = services.Ioc.Get<IUserAccessService>();
+
+        // Signed out (Free): Excel asks for an account and the premium formats for a licence.
+        await app.CreateProject("24 export free");
+        var free = await OpenReportScreen("24 export free");
+        Assert.Equal(UserAccessLevel.Free, access.UserAccessLevel);
+        Assert.Contains(StringResources.UserAccess_AccountRequiredMessage, await Refused(free, FileFormats.Excel));
+        Assert.Contains(StringResources.UserAccess_LicenseRequiredMessage, await Refused(free, FileFormats.Geopackage));
+
+        await SignInWithoutLicence();
+        try
+        {
+            await app.CreateProject("24 export");
+            var workspace = await Issue24ImportTests.OpenWorkspace(app, "24 export");
+            await Issue24ImportTests.Import(app, workspace, Issue24ImportTests.Write("24-trees.csv", Issue24ImportTests.TreesCsv), ImportMode.Create);
+            var report = await OpenReportScreen("24 export");
+            Assert.True(report.HasGeospatialData);
+
+            // The premium formats are refused with the licence message.
+            foreach (var premium in new[] { FileFormats.KmlKmz, FileFormats.Shape, FileFormats.Geopackage, FileFormats.Dxf })
+            {
+                Assert.Contains(StringResources.UserAccess_LicenseRequiredMessage, await Refused(report, premium));
+            }
+
+            // CSV: its setup step, then the export into the folder picked.
+            var csvFolder = Directory.CreateTempSubdirectory("galsanex-i24-csv-").FullName;
+            await Choose(report, FileFormats.Csv);
+            await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
+            Assert.IsType<CsvSetupStep>(report.CurrentWizardStep);
+            await app.WaitUntil(() => ((CsvSetupStep)report.CurrentWizardStep).SelectedDelimiter != null, "the CSV settings");
+            await ExportInto(report, csvFolder);
+            var csv = string.Join("\n", Directory.GetFiles(csvFolder, "*.csv", SearchOption.AllDirectories).Select(File.ReadAllText));
+            Assert.All(new[] { "species", "height", "Oak 1", "Elm 2", "Ash 3", "Oak", "12.5" }, text => Assert.Contains(text, csv));
+
+            // Excel: the workbook written where the picker points.
+            var excelFolder = Directory.CreateTempSubdirectory("galsanex-i24-xlsx-").FullName;
+            await app.OnMainThread(() =>
+            {
+                report.GoBackCommand.Execute(null);
+                return Task.CompletedTask;
+            });
+            await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
+            await Choose(report, FileFormats.Excel);
+            await ExportInto(report, excelFolder);
+            var workbook = Directory.GetFiles(excelFolder, "*", SearchOption.AllDirectories).Single();
+            var sheets = string.Join("\n", ReadWorkbookText(workbook));
+            Assert.All(new[] { "species", "Oak 1", "Elm 2", "Ash 3", "Ash" }, text => Assert.Contains(text, sheets));
+
+            // The export profile saved under its name is listed under Saved reports.
+            await app.OnMainThread(() =>
+            {
+                report.ExportProfileName = "24 tree profile";
+                report.SaveExportProfileCommand.Execute(null);
+                return Task.CompletedTask;
+            });
+            var start = (StartReportWizardStep)report.CurrentWizardStep;
+            SavedReportsStep? saved = null;
+            await app.WaitUntil(() =>
+            {
+                if (report.CurrentWizardStep is SavedReportsStep s)
+                {
+                    saved = s;
+                    return s.ExistingReportTemplates?.Any(t => t.Text == "24 tree profile") == true;
+                }
+                start.SavedReportsCommand.Execute(null);
+                return false;
+            }, "the saved profile listed");
+            await app.Back();
+        }
+        finally
+        {
+            await SignOut();
+        }
+
+        await app.BackToHome();
+    }
+
+    /// <summary>Home: the project's menu, Export; on the export options screen, Export data.</summary>
+    private async Task<GenerateQuickReportViewModel> OpenReportScreen(string project)
+    {
+        await app.BackToHome();
+        var home = (HomeScreenViewModel)app.Home.BindingContext;
+        await app.OnMainThread(() => home.RefreshProjectsCommand.ExecuteAsync(null));
+        await app.WaitUntil(() => home.Databases?.Any(d => d.Text == project) == true, $"{project} listed");
+        var item = home.Databases!.Single(d => d.Text == project);
+        await app.OnMainThread(() =>
+        {
+            (item.ContextMenuItems.SingleOrDefault(m => m.Text == StringResources.Export) ?? throw new Exception("DEBUG5 " + string.Join(",", item.ContextMenuItems.Select(m => m.Text)))).SelectCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        var options = await app.WaitForScreen<ExportOptionsViewModel>();
+        await app.OnMainThread(() => options.ExportDataCommand.ExecuteAsync(null));
+        var report = await app.WaitForScreen<GenerateQuickReportViewModel>();
+        await app.WaitUntil(() => report.ExportFormats != null && report.Level1RelatedRecordTypes?.Count > 0, "the report screen loaded");
+        return report;
+    }
+
+    /// <summary>What the format picker sets.</summary>
+    private Task Choose(GenerateQuickReportViewModel report, FileFormats format) => app.OnMainThread(() =>
+    {
+        report.SelectedFormat = report.ExportFormats!.Single(f => f.Key == format);
+        return Task.CompletedTask;
+    });
+
+    /// <summary>Export with the format chosen; returns what was shown.</summary>
+    private async Task<string> Refused(GenerateQuickReportViewModel report, FileFormats format)
+    {
+        var before = app.Hosted.Services.Shown.Count;
+        await Choose(report, format);
+        await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
+        Assert.IsType<StartReportWizardStep>(report.CurrentWizardStep);
+        return string.Join(" / ", app.Hosted.Services.Shown.Skip(before));
+    }
+
+    /// <summary>Export, the picker handed the folder; waits for the file written.</summary>
+    private async Task ExportInto(GenerateQuickReportViewModel report, string folder)
+    {
+        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
+        picker.PickPath = folder;
+        try
+        {
+            await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            picker.PickPath = null;
+        }
+        await app.WaitUntil(() => Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Any(), $"a file in {folder}");
+    }
+
+    /// <summary>The account a sign-in keeps (no licence assigned), made the active one.</summary>
+    private async Task SignInWithoutLicence()
+    {
+        var repository = app.Hosted.Services.Ioc.Get<IAccountRepository>();
+        await repository.AddUserAccountAsync(new UserAccount("i24-lite", "Lite user", ["lite@example.com"]));
+        await app.Hosted.Services.Ioc.Get<IAccountManager>().RefreshActiveUserAccount();
+        var access = app.Hosted.Services.Ioc.Get<IUserAccessService>();
+        await app.WaitUntil(() => access.UserAccessLevel == UserAccessLevel.Lite, "Lite access");
+    }
+
+    private async Task SignOut()
+    {
+        await app.Hosted.Services.Ioc.Get<IAccountRepository>().RemoveUserAccountAsync("i24-lite");
+        await app.Hosted.Services.Ioc.Get<IAccountManager>().RefreshActiveUserAccount();
+        var access = app.Hosted.Services.Ioc.Get<IUserAccessService>();
+        await app.WaitUntil(() => access.UserAccessLevel == UserAccessLevel.Free, "Free access");
+    }
+
+    /// <summary>The text of the workbook's shared strings and sheets.</summary>
+    private static string[] ReadWorkbookText(string path)
+    {
+        using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+        return zip.Entries.Where(e => e.FullName.StartsWith("xl/") && e.FullName.EndsWith(".xml"))
+            .Select(e => new StreamReader(e.Open()).ReadToEnd()).ToArray();
+    }
+}
