@@ -39,6 +39,70 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         await AssertTrees(records);
     }
 
+    [Fact]
+    public async Task A_kml_file_imports_its_placemarks_mapped_onto_the_point_form()
+    {
+        var file = Write("24-trees.kml", """
+            <?xml version="1.0" encoding="UTF-8"?>
+            <kml xmlns="http://www.opengis.net/kml/2.2"><Document>
+            <Placemark><name>Oak 1</name><ExtendedData><Data name="species"><value>Oak</value></Data><Data name="height"><value>12.5</value></Data></ExtendedData><Point><coordinates>-73.60,45.50</coordinates></Point></Placemark>
+            <Placemark><name>Elm 2</name><ExtendedData><Data name="species"><value></value></Data><Data name="height"><value>8.25</value></Data></ExtendedData><Point><coordinates>-73.61,45.51</coordinates></Point></Placemark>
+            <Placemark><name>Ash 3</name><ExtendedData><Data name="species"><value>Ash</value></Data><Data name="height"><value>10</value></Data></ExtendedData><Point><coordinates>-73.62,45.52</coordinates></Point></Placemark>
+            </Document></kml>
+            """);
+        await app.CreateProject("24 import kml");
+        var workspace = await OpenWorkspace(app, "24 import kml");
+
+        await AssertTrees(await Import(app, workspace, file, ImportMode.Mapped));
+    }
+
+    [Fact]
+    public async Task A_zipped_shapefile_imports_its_features_with_their_fields()
+    {
+        var folder = Directory.CreateTempSubdirectory("galsanex-i24-shp-").FullName;
+        var factory = new NetTopologySuite.Geometries.GeometryFactory();
+        NetTopologySuite.IO.Esri.Shapefile.WriteAllFeatures(
+            new[] { ("Oak 1", "Oak", 12.5, -73.60, 45.50), ("Elm 2", "", 8.25, -73.61, 45.51), ("Ash 3", "Ash", 10.0, -73.62, 45.52) }
+                .Select(t => new NetTopologySuite.Features.Feature(factory.CreatePoint(new NetTopologySuite.Geometries.Coordinate(t.Item4, t.Item5)),
+                    new NetTopologySuite.Features.AttributesTable { { "name", t.Item1 }, { "species", t.Item2 }, { "height", t.Item3 } })),
+            Path.Combine(folder, "24-trees.shp"));
+        File.WriteAllText(Path.Combine(folder, "24-trees.prj"),
+            "GEOGCS[\"GCS_WGS_1984\",DATUM[\"D_WGS_1984\",SPHEROID[\"WGS_1984\",6378137.0,298.257223563]],PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433]]");
+        var zip = Path.Combine(Directory.CreateTempSubdirectory("galsanex-i24-zip-").FullName, "24-trees.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(folder, zip);
+        await app.CreateProject("24 import shp");
+        var workspace = await OpenWorkspace(app, "24 import shp");
+
+        await AssertTrees(await Import(app, workspace, zip, ImportMode.Create));
+    }
+
+    [Fact]
+    public async Task A_file_of_another_kind_is_refused_with_its_message()
+    {
+        var file = Write("24-notes.txt", "not data");
+        await app.CreateProject("24 import wrong");
+        var workspace = await OpenWorkspace(app, "24 import wrong");
+        var shown = app.Hosted.Services.Shown.Count;
+
+        _ = app.OnMainThread(() => workspace.CurrentWorkspace!.OnToolbarItemClick(WorkspaceToolbarItems.Import));
+        var flow = await app.WaitForScreen<ImportFlowViewModel>();
+        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
+        picker.PickPath = file;
+        try
+        {
+            await app.OnMainThread(() => flow.SelectModeCommand.ExecuteAsync(ImportMode.Mapped));
+        }
+        finally
+        {
+            picker.PickPath = null;
+        }
+
+        Assert.Contains(Galsanex.Properties.StringResources.Import_FileNotSupported, string.Join(" / ", app.Hosted.Services.Shown.Skip(shown)));
+        Assert.Same(flow, await app.WaitForScreen<ImportFlowViewModel>());
+        await app.OnMainThread(() => flow.CloseCommand.ExecuteAsync(null));
+        await app.WaitForScreen<WorkspaceHostViewModel>();
+    }
+
     /// <summary>Home: a tap on the (Basic) project; the GNSS setup it may open first is closed with back.</summary>
     internal static async Task<WorkspaceHostViewModel> OpenWorkspace(HostedAppFixture app, string name)
     {
@@ -149,7 +213,7 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         var storage = app.Hosted.Services.Ioc.Get<IProjectManager>().ActiveStorage!;
         var target = mode == ImportMode.Mapped
             ? (await storage.GetRootRecordTypes()).Single(t => t.Name == "Point")
-            : (await storage.GetRootRecordTypes()).Single(t => t.Name == Path.GetFileNameWithoutExtension(file));
+            : (await storage.GetRootRecordTypes()).First(t => t.Name.StartsWith(Path.GetFileNameWithoutExtension(file)));
         return await new RecordQuery { RecordTypeFilters = [target.Id] }.ExecuteAsync(storage);
     }
 
