@@ -82,15 +82,22 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
                 return Task.CompletedTask;
             });
             var start = (StartReportWizardStep)report.CurrentWizardStep;
-            SavedReportsStep? saved = null;
             await app.WaitUntil(() =>
             {
+                // The save runs in the background: a list read before it finished is left (back) and opened again.
                 if (report.CurrentWizardStep is SavedReportsStep s)
                 {
-                    saved = s;
-                    return s.ExistingReportTemplates?.Any(t => t.Text == "24 tree profile") == true;
+                    if (s.ExistingReportTemplates?.Any(t => t.Text == "24 tree profile") == true)
+                    {
+                        return true;
+                    }
+                    report.GoBackCommand.Execute(null);
+                    return false;
                 }
-                start.SavedReportsCommand.Execute(null);
+                if (report.CurrentWizardStep == start)
+                {
+                    start.SavedReportsCommand.Execute(null);
+                }
                 return false;
             }, "the saved profile listed");
             await app.Back();
@@ -113,7 +120,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
         var item = home.Databases!.Single(d => d.Text == project);
         await app.OnMainThread(() =>
         {
-            (item.ContextMenuItems.SingleOrDefault(m => m.Text == StringResources.Export) ?? throw new Exception("DEBUG5 " + string.Join(",", item.ContextMenuItems.Select(m => m.Text)))).SelectCommand.Execute(null);
+            item.ContextMenuItems.Single(m => m.Text == StringResources.Export).SelectCommand.Execute(null);
             return Task.CompletedTask;
         });
         var options = await app.WaitForScreen<ExportOptionsViewModel>();

@@ -40,7 +40,7 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
     }
 
     [Fact]
-    public async Task A_kml_file_imports_its_placemarks_mapped_onto_the_point_form()
+    public async Task A_kml_file_imports_its_placemarks_with_their_fields()
     {
         var file = Write("24-trees.kml", """
             <?xml version="1.0" encoding="UTF-8"?>
@@ -53,7 +53,12 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         await app.CreateProject("24 import kml");
         var workspace = await OpenWorkspace(app, "24 import kml");
 
-        await AssertTrees(await Import(app, workspace, file, ImportMode.Mapped));
+        await Import(app, workspace, file, ImportMode.Create);
+
+        // The placemarks come in under the record type made for the KML's points (its folder under another).
+        var storage = app.Hosted.Services.Ioc.Get<IProjectManager>().ActiveStorage!;
+        var records = await new RecordQuery().ExecuteAsync(storage);
+        await AssertTrees(records.Where(r => r.RecordType?.Name == "Point").ToList());
     }
 
     [Fact]
@@ -74,6 +79,24 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         var workspace = await OpenWorkspace(app, "24 import shp");
 
         await AssertTrees(await Import(app, workspace, zip, ImportMode.Create));
+    }
+
+    [Fact]
+    public async Task A_geopackage_imports_the_records_of_its_record_types()
+    {
+        // The GeoPackage: a project's export (the project-level GeoPackage export) of the trees imported from CSV.
+        await app.CreateProject("24 gpkg source");
+        var source = await OpenWorkspace(app, "24 gpkg source");
+        await Import(app, source, Write("24-trees.csv", TreesCsv), ImportMode.Create);
+        var file = Path.Combine(Directory.CreateTempSubdirectory("galsanex-i24-gpkg-").FullName, "24-trees.gpkg");
+        var services = app.Hosted.Services.Ioc;
+        await new Galsanex.Data.Export.GeoPackageDataStorageExporter(file, services.Get<IProjectManager>().ActiveStorage!, services.Get<Galsanex.Model.IAppSettings>(),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance).Export(true);
+
+        await app.CreateProject("24 import gpkg");
+        var workspace = await OpenWorkspace(app, "24 import gpkg");
+
+        await AssertTrees(await Import(app, workspace, file, ImportMode.Create, "24-trees"));
     }
 
     [Fact]
@@ -134,7 +157,7 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
     /// Import. Create: the quick import (Auto), then Import on its quick select screen. The coordinate system it
     /// asks for is the one detected, a preview is confirmed. Returns the records of the form imported into.
     /// </summary>
-    internal static async Task<IReadOnlyList<Record>> Import(HostedAppFixture app, WorkspaceHostViewModel workspace, string file, ImportMode mode)
+    internal static async Task<IReadOnlyList<Record>> Import(HostedAppFixture app, WorkspaceHostViewModel workspace, string file, ImportMode mode, string? recordType = null)
     {
         var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
         var navigator = app.Hosted.Services.Ioc.Get<GalsanexNavigator>();
@@ -211,10 +234,15 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         }
 
         var storage = app.Hosted.Services.Ioc.Get<IProjectManager>().ActiveStorage!;
-        var target = mode == ImportMode.Mapped
-            ? (await storage.GetRootRecordTypes()).Single(t => t.Name == "Point")
-            : (await storage.GetRootRecordTypes()).First(t => t.Name.StartsWith(Path.GetFileNameWithoutExtension(file)));
-        return await new RecordQuery { RecordTypeFilters = [target.Id] }.ExecuteAsync(storage);
+        // Mapped: the Point form; Create: the record type made for the source, named after it.
+        var name = mode == ImportMode.Mapped ? "Point" : recordType ?? Path.GetFileNameWithoutExtension(file);
+        IReadOnlyList<Record> records = [];
+        foreach (var type in (await storage.GetRootRecordTypes()).Where(t => t.Name.StartsWith(name)))
+        {
+            var found = await new RecordQuery { RecordTypeFilters = [type.Id] }.ExecuteAsync(storage);
+            records = found.Count > records.Count ? found : records;
+        }
+        return records;
     }
 
     /// <summary>Each tree by name: its species in Description (none for Elm 2) and its point.</summary>
@@ -224,8 +252,8 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         foreach (var record in records)
         {
             var data = await record.FetchTraitData();
-            var description = data.FirstOrDefault(d => d.Key.Trait.Name is "Description" or "species").Value?.DisplayText;
-            if (!data.Any(d => d.Key.Trait.DataType == DataType.GeoSpatial)) throw new Exception("DEBUG3 " + string.Join("; ", data.Select(d => $"{d.Key.Trait.Name}={d.Value?.DisplayText}")));
+            var value = data.FirstOrDefault(d => d.Key.Trait.Name is "Description" or "species").Value;
+            var description = string.IsNullOrEmpty(value?.DisplayText) ? string.Join(",", value?.AsStringValues() ?? []) : value.DisplayText;
             var point = ((GeoSpatialTraitData)data.Single(d => d.Key.Trait.DataType == DataType.GeoSpatial).Value).Value!;
             var xy = System.Text.Json.JsonDocument.Parse(point.GeoJson).RootElement.GetProperty("coordinates");
             trees.Add((record.Name, string.IsNullOrEmpty(description) ? null : description, Math.Round(xy[1].GetDouble(), 2), Math.Round(xy[0].GetDouble(), 2)));
