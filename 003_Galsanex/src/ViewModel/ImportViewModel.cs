@@ -504,9 +504,11 @@ namespace Galsanex.ViewModel
 				var hasImportableData = false;
 
 				// Walk only included roots that either have children or need no configuration of
-				// their own. Unconfigured leaf roots are left out of the import.
+				// their own. Unconfigured leaf roots are left out of the import, and so are hidden
+				// (folder) roots in Mapped mode, which imports flat.
 				var rootVmsToWalk = _rootLevelViewModels
-					.Where(s => s.IncludeInImport && (s.HasSubSources || !s.NeedsConfiguration));
+					.Where(s => s.IncludeInImport && (s.HasSubSources || !s.NeedsConfiguration)
+						&& !(s.IsHidden && ImportMode == ImportMode.Mapped));
 				foreach (var vm in rootVmsToWalk)
 				{
 					var hasImportable = await vm.ConfigureImport(mappedProvider)

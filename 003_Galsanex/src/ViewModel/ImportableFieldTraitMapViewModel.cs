@@ -129,6 +129,13 @@ public partial class ImportableFieldTraitMapViewModel : ViewModelBase
             return true;
         }
 
+        // A point can be read from separate latitude, longitude and altitude columns
+        if (trait.DataType == DataType.GeoSpatial && trait.ValueType == (int)GeoSpatialValueTypes.Point
+            && sourceFields.Count(f => MappedImportablePoint.MatchesParseableField(f.Field)) > 1)
+        {
+            return true;
+        }
+
         return false;
     }
 

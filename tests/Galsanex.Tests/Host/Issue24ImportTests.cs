@@ -27,6 +27,16 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
     /// <summary>Three trees, the second without a species.</summary>
     internal const string TreesCsv = "name,species,height,lat,lon\nOak 1,Oak,12.5,45.50,-73.60\nElm 2,,8.25,45.51,-73.61\nAsh 3,Ash,10,45.52,-73.62\n";
 
+    /// <summary>The same trees as placemarks with their data.</summary>
+    internal const string TreesKml = """
+        <?xml version="1.0" encoding="UTF-8"?>
+        <kml xmlns="http://www.opengis.net/kml/2.2"><Document>
+        <Placemark><name>Oak 1</name><ExtendedData><Data name="species"><value>Oak</value></Data><Data name="height"><value>12.5</value></Data></ExtendedData><Point><coordinates>-73.60,45.50</coordinates></Point></Placemark>
+        <Placemark><name>Elm 2</name><ExtendedData><Data name="species"><value></value></Data><Data name="height"><value>8.25</value></Data></ExtendedData><Point><coordinates>-73.61,45.51</coordinates></Point></Placemark>
+        <Placemark><name>Ash 3</name><ExtendedData><Data name="species"><value>Ash</value></Data><Data name="height"><value>10</value></Data></ExtendedData><Point><coordinates>-73.62,45.52</coordinates></Point></Placemark>
+        </Document></kml>
+        """;
+
     [Fact]
     public async Task A_csv_with_coordinates_imports_its_rows_with_their_fields_and_points()
     {
@@ -42,14 +52,7 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
     [Fact]
     public async Task A_kml_file_imports_its_placemarks_with_their_fields()
     {
-        var file = Write("24-trees.kml", """
-            <?xml version="1.0" encoding="UTF-8"?>
-            <kml xmlns="http://www.opengis.net/kml/2.2"><Document>
-            <Placemark><name>Oak 1</name><ExtendedData><Data name="species"><value>Oak</value></Data><Data name="height"><value>12.5</value></Data></ExtendedData><Point><coordinates>-73.60,45.50</coordinates></Point></Placemark>
-            <Placemark><name>Elm 2</name><ExtendedData><Data name="species"><value></value></Data><Data name="height"><value>8.25</value></Data></ExtendedData><Point><coordinates>-73.61,45.51</coordinates></Point></Placemark>
-            <Placemark><name>Ash 3</name><ExtendedData><Data name="species"><value>Ash</value></Data><Data name="height"><value>10</value></Data></ExtendedData><Point><coordinates>-73.62,45.52</coordinates></Point></Placemark>
-            </Document></kml>
-            """);
+        var file = Write("24-trees.kml", TreesKml);
         await app.CreateProject("24 import kml");
         var workspace = await OpenWorkspace(app, "24 import kml");
 
@@ -124,6 +127,20 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         Assert.Same(flow, await app.WaitForScreen<ImportFlowViewModel>());
         await app.OnMainThread(() => flow.CloseCommand.ExecuteAsync(null));
         await app.WaitForScreen<WorkspaceHostViewModel>();
+    }
+
+    [Fact]
+    public async Task Mapped_onto_the_point_form_a_csv_takes_its_lat_lon_columns_and_a_kml_its_placemarks()
+    {
+        // CSV: the Location row offers the lat, lon (and height) columns together, as inferred.
+        await app.CreateProject("21 mapped csv");
+        var csv = await OpenWorkspace(app, "21 mapped csv");
+        await AssertTrees(await Import(app, csv, Write("21-trees.csv", TreesCsv), ImportMode.Mapped));
+
+        // KML: the file's hidden folder source is left out of a mapped import.
+        await app.CreateProject("21 mapped kml");
+        var kml = await OpenWorkspace(app, "21 mapped kml");
+        await AssertTrees(await Import(app, kml, Write("21-trees.kml", TreesKml), ImportMode.Mapped));
     }
 
     /// <summary>Home: a tap on the (Basic) project; the GNSS setup it may open first is closed with back.</summary>
