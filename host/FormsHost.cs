@@ -2,6 +2,7 @@
 // the device info, the system resources, the animation ticker and one main (UI) thread that runs
 // what is posted to it. Nothing is drawn: pages and views live as objects only.
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -77,8 +78,43 @@ public static class FormsHost
         Device.Info = new HostDeviceInfo();
         Device.SetIdiom(TargetIdiom.Phone);
         DependencyService.Register<ISystemResourcesProvider, HostSystemResources>();
-        Ticker.SetDefault(new HostTicker());
+        Ticker.SetDefault(new HostTicker(mainThread));
         return mainThread;
+    }
+
+    /// <summary>
+    /// What the platform's page renderers do as the flyout's detail is attached to the window and detached from it:
+    /// the detail shown gets Appearing, the detail replaced gets Disappearing (each passed on to its page on top).
+    /// </summary>
+    public static void ShowPages(Application app) => app.PropertyChanged += WhenMainPageChanges;
+
+    private static void WhenMainPageChanges(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(Application.MainPage) || ((Application)sender!).MainPage is not FlyoutPage flyout)
+        {
+            return;
+        }
+        flyout.PropertyChanging -= WhenDetailChanging;
+        flyout.PropertyChanging += WhenDetailChanging;
+        flyout.PropertyChanged -= WhenDetailChanged;
+        flyout.PropertyChanged += WhenDetailChanged;
+        flyout.Detail?.SendAppearing();
+    }
+
+    private static void WhenDetailChanging(object? sender, Xamarin.Forms.PropertyChangingEventArgs e)
+    {
+        if (e.PropertyName == nameof(FlyoutPage.Detail))
+        {
+            ((FlyoutPage)sender!).Detail?.SendDisappearing();
+        }
+    }
+
+    private static void WhenDetailChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(FlyoutPage.Detail))
+        {
+            ((FlyoutPage)sender!).Detail?.SendAppearing();
+        }
     }
 
     private sealed class HostFormsPlatform(MainThread mainThread, IIsolatedStorageFile isolatedStorage) : IPlatformServices
@@ -91,7 +127,7 @@ public static class FormsHost
 
         public void BeginInvokeOnMainThread(Action action) => mainThread.Post(action);
 
-        public Ticker CreateTicker() => new HostTicker();
+        public Ticker CreateTicker() => new HostTicker(mainThread);
 
         public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
 
@@ -176,11 +212,12 @@ public static class FormsHost
         public IResourceDictionary GetSystemResources() => new ResourceDictionary();
     }
 
-    private sealed class HostTicker : Ticker
+    /// <summary>The animation ticker: its signals run on the main thread, as the device's frame callbacks do.</summary>
+    private sealed class HostTicker(MainThread mainThread) : Ticker
     {
         private Timer? _timer;
 
-        protected override void EnableTimer() => _timer = new Timer(_ => SendSignals(), null, 16, 16);
+        protected override void EnableTimer() => _timer = new Timer(_ => mainThread.Post(() => SendSignals()), null, 16, 16);
 
         protected override void DisableTimer() => _timer?.Dispose();
     }

@@ -60,6 +60,7 @@ public sealed class HostedApp
         {
             app = new App(() => services);
             Application.SetCurrentApplication(app);
+            FormsHost.ShowPages(app);
             app.SendStart();
         });
         return new HostedApp(mainThread, services, app!);

@@ -31,8 +31,7 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         IMenuItem Item(string text) => menu.Menu.Concat(menu.QuickActions).Single(i => i.Text == text);
         Assert.Equal(["Account", "Projects", "Templates", "Settings", "About"], menu.Menu.Select(i => i.Text));
 
-        // Templates and Projects: Templates_then_a_template_opens_the_template_designer (the host sends no page
-        // appearing when the flyout swaps sections, so a second visit to Templates would not reload its list).
+        // Templates and Projects: Templates_then_a_template_opens_the_template_designer.
         // About: its page's image source needs the isolated storage the host does not give.
         await Tap<SettingsMenuViewModel>(Item("Settings"));
         await app.BackToHome();
@@ -192,6 +191,13 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         await app.BackToHome();
         var menu = await app.OnMainThread(() => Task.FromResult(((MainMenuPage)((FlyoutPage)Application.Current!.MainPage).Flyout).ViewModel));
         var templates = await Tap<TemplateManagerViewModel>(menu.Menu.Single(i => i.Text == "Templates"));
+        var page = await app.OnMainThread(() => Task.FromResult(app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+        // Left through the menu, the page is marked hidden (what the shell reads to send it Appearing when Templates is shown again).
+        await Tap<HomeScreenViewModel>(menu.Menu.Single(i => i.Text == "Projects"));
+        Assert.False(await app.OnMainThread(() => Task.FromResult(PageNavigationBehavior.GetIsVisible(page))));
+        Assert.Same(templates, await Tap<TemplateManagerViewModel>(menu.Menu.Single(i => i.Text == "Templates")));
+        // What the screen runs on appearing: the navigator runs a screen's OnAppeared only on its page's first appearance.
+        await app.OnMainThread(() => templates.Refresh(false));
         try
         {
             await app.WaitUntil(() => templates.Templates?.Any(t => t.Text == "18 template") == true, "18 template listed");

@@ -122,8 +122,8 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
     private async Task DesignTemplate()
     {
         var manager = await app.WaitForScreen<TemplateManagerViewModel>();
-        // What the screen runs on appearing: the host raises no Appearing for a menu screen shown
-        // again (nothing tells the page it disappeared when the menu left it).
+        // What the screen runs on appearing: the navigator runs a screen's OnAppeared only on its page's
+        // first appearance, so Templates shown again through the menu keeps its list.
         await app.OnMainThread(() => manager.Refresh(false));
         await app.WaitUntil(() => manager.Templates?.Any(t => t.Text == "20 design") == true, "20 design listed");
         await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)manager.Templates!.Single(t => t.Text == "20 design").SelectCommand).ExecuteAsync(null));
