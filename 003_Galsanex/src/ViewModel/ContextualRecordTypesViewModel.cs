@@ -303,11 +303,17 @@ public class ContextualRecordTypesViewModel : ViewModelBase
                         return;
                     }
 
-                    // Opening the form inside HandleAsync lets whoever raised Hidden wait for the
-                    // form to be shown.
+                    // Listeners of RecordTypeSelectionCompleted (the map starts capture) may take
+                    // the selection; otherwise the form opens. Inside HandleAsync, whoever raised
+                    // Hidden waits for it.
                     await args.HandleAsync(async () =>
                     {
-                        await ShowNewFormScreen(recordTypeMsg.Selected!).ConfigureAwait(false);
+                        var selected = new RecordTypeSelectionCompletedEventArgs(recordTypeMsg.Selected!, false);
+                        await RaiseRecordTypeSelected(selected).ConfigureAwait(false);
+                        if (!selected.Handled)
+                        {
+                            await ShowNewFormScreen(recordTypeMsg.Selected!).ConfigureAwait(false);
+                        }
                     }).ConfigureAwait(false);
                 }
                 else if (recordTypeMsg.EditRecordTypeMessage is null && recordTypeMsg.NewRecordTypeMsg is null)
