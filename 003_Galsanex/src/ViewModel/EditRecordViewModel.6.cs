@@ -74,8 +74,25 @@ public partial class EditRecordViewModel :
 
         if (Message?.PrepopulatedRecords is not null)
         {
-            foreach (var field in Message.PrepopulatedRecords)
+            foreach (var field in Message.PrepopulatedRecords.OfType<EditRecordMessage.PrepopulatedRelationshipField>())
             {
+                // The empty link field that targets the prepopulated record (the one named, else
+                // the first of its record type) holds it, and makes it the context record.
+                foreach (var linkField in fields)
+                {
+                    if (linkField.TraitData is LinkTraitDataEditor { SelectedRecord: null } link
+                        && (MatchesTargetField(field, link) ?? await IsMatchingRecordType(field.ValueRecord, link)))
+                    {
+                        link.SelectedRecord = RecordViewModel.Create(field.ValueRecord, Storage);
+                        linkField.RefreshViewProperties();
+                        if (ContextRecord is null)
+                        {
+                            LoadOriginatingRecordContext(field.ValueRecord, linkField);
+                        }
+                        break;
+                    }
+                }
+
                 Logger.LogDebug($"Loading the secondary relationships of {field.ValueRecord.Name} as prepopulation candidates");
                 await LoadSecondaryPrepopulationData(field.ValueRecord, fields);
             }
