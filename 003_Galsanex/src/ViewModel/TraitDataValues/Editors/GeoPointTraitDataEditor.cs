@@ -109,10 +109,11 @@ public class GeoPointTraitDataEditor : GeoSpatialTraitDataEditor
 
 	protected internal override bool CommitToTraitData()
 	{
-		// Store geojson and the gnss position; the bounding box of a point is the point itself.
+		// Stored as storage reads it back: the GeoJSON text as is and the gnss position as the
+		// metadata object; the bounding box of a point is the point itself.
 		if (Point != null && Position != null)
 		{
-			TraitData.Value = new GeospatialValue(Point.ToGeoJson(), new[] { Position },
+			TraitData.Value = new GeospatialValue(Point.ToGeoJson(), Newtonsoft.Json.JsonConvert.SerializeObject(Position),
 													Position.Longitude, Position.Latitude,
 													Position.Longitude, Position.Latitude);
 			return true;
