@@ -29,6 +29,7 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
     private readonly IAppSettings _appSettings;
     private readonly IImportService _importService;
     private readonly IGeolocationManager _geoLocationManager;
+    private readonly IUserAccessService _userAccessService;
     private readonly Stack<RecordType> _selectionStack = new();
     private IReadOnlyCollection<RecordType>? _currentStartForms;
     // The group whose children are listed, offered as a choice of its own while the list shows.
@@ -39,9 +40,11 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
                                        IApplication app,
                                        ILocations locations,
                                        IAppSettings appSettings,
-                                       IGeolocationManager geoLocationManager)
+                                       IGeolocationManager geoLocationManager,
+                                       IUserAccessService userAccessService)
 
     {
+        _userAccessService = userAccessService ?? throw new ArgumentNullException(nameof(userAccessService));
         _importService = importService ?? throw new ArgumentNullException(nameof(importService));
         _appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
         _geoLocationManager = geoLocationManager ?? throw new ArgumentNullException(nameof(geoLocationManager));
@@ -864,6 +867,14 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
             !(f.ShowChildrenCount && f.ChildrenCount > 0))
         {
             await OnEditRecordTypeClick(f).ConfigureAwait(false);
+            return;
+        }
+
+        // An item above the user's access level (its RequiredAccess) is refused with the access
+        // notification.
+        if (_userAccessService.UserAccessLevel < obj.RequiredAccess)
+        {
+            await _userAccessService.ShowUserAccessNotification(_userAccessService.UserAccessLevel, obj.RequiredAccess, obj.Text).ConfigureAwait(false);
             return;
         }
 
