@@ -85,23 +85,26 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
     [Fact]
     public async Task A_record_form_s_checkbox_field_opens_the_select_list_sheet()
     {
-        // The Basic template with a checkbox field on its Record type.
+        // The Basic template with a checkbox field on its Point type, the one a user without a licence may save.
+        await using var user = await app.SignedInWithoutLicence();
         var template = Galsanex.Model.ReservedTemplates.GetBasicTemplate(out var traits);
         var colours = new Galsanex.Storage.Model.Trait("Colours", Galsanex.Storage.Model.DataType.String, (int)Galsanex.Storage.Model.TraitValueTypes.StringValueTypes.Checkboxes)
         {
             MetaData = new Galsanex.Storage.Model.MetaData.TraitMetaData { SelectableValues = ["Red", "Green"] }
         };
         template.Traits!.Add(colours);
-        template.FormTraits!.Add(Galsanex.Storage.Model.RecordTypeTraitExtensions.ToRecordTypeTrait(colours, traits.Forms.Record, 100));
+        template.FormTraits!.Add(Galsanex.Storage.Model.RecordTypeTraitExtensions.ToRecordTypeTrait(colours, traits.Forms.Point, 100));
         await app.CreateProject("18 list", template);
         await app.OnMainThread(() => ((IAsyncRelayCommand)Home.Databases!.Single(d => d.Text == "18 list").SelectCommand).ExecuteAsync(null));
         await app.WaitForScreen<GnssConfigurationViewModel>();
         await app.Back();
         var host = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+        // The List tab (on the map a Point starts its capture), then +.
+        await app.OnMainThread(() => host.SetCurrentWorkspace(host.SelectableWorkspaces.OfType<Galsanex.ViewModel.Workspaces.WorkspaceListViewModel>().Single()));
         await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
         var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
-        await app.WaitUntil(() => selector.SelectableForms!.Any(f => f.Text == "Record"), "Record in the selector");
-        await app.OnMainThread(() => ((IAsyncRelayCommand)selector.SelectableForms!.Single(f => f.Text == "Record").SelectCommand).ExecuteAsync(null));
+        await app.WaitUntil(() => selector.SelectableForms!.Any(f => f.Text == "Point"), "Point in the selector");
+        await app.OnMainThread(() => ((IAsyncRelayCommand)selector.SelectableForms!.Single(f => f.Text == "Point").SelectCommand).ExecuteAsync(null));
         var edit = await app.WaitForScreen<EditRecordViewModel>();
         await app.WaitUntil(() => edit.RecordTraits?.FirstOrDefault(e => e.Text == "Colours")?.TraitData != null, "the Colours field");
 
@@ -146,7 +149,7 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
     }
 
     [Fact]
-    public async Task The_workspace_plus_opens_the_record_type_selector_where_a_new_type_is_made_and_a_record_of_it_added()
+    public async Task The_workspace_plus_opens_the_record_type_selector_where_a_new_type_is_made_and_adding_its_record_needs_a_licence()
     {
         await app.CreateProject("18 types");
         var item = Home.Databases!.Single(d => d.Text == "18 types");
@@ -169,16 +172,15 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         });
         await app.OnMainThread(() => wizard.SelectOkCommand.ExecuteAsync(null));
 
+        // The new type is offered; a record of it is refused without a licence (the licensing stand-in refuses every one).
         selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
         await app.WaitUntil(() => selector.SelectableForms!.Any(f => f.Text == "Tree"), "Tree in the selector");
+        var before = app.Hosted.Services.Shown.Count;
         await app.OnMainThread(() => ((IAsyncRelayCommand)selector.SelectableForms!.Single(f => f.Text == "Tree").SelectCommand).ExecuteAsync(null));
-        var edit = await app.WaitForScreen<EditRecordViewModel>();
-        var tree = edit.FinalRecordType!;
-        Assert.Equal("Tree", tree.Name);
-        await app.OnMainThread(() => ((IAsyncRelayCommand)edit.SaveCommand).ExecuteAsync(null));
-        await app.Back();
+        Assert.Contains(Galsanex.Properties.StringResources.UserAccess_LicenseRequiredMessage, string.Join(" / ", app.Hosted.Services.Shown.Skip(before)));
+        Assert.Same(selector, await app.WaitForScreen<RecordTypeSelectorViewModel>());
+        await app.OnMainThread(() => selector.CloseCommand.ExecuteAsync(null));
         await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
-        await app.WaitUntil(() => host.SelectableWorkspaces!.OfType<Galsanex.ViewModel.Workspaces.ISearchableWorkspace>().Any(w => w.SearchViewModel.SearchResults.Any(r => r.RecordTypeId == tree.Id)), "the Tree record in the workspace");
     }
 
     [Fact]

@@ -115,6 +115,8 @@ public sealed class Issue20ProjectsTests(HostedAppFixture app)
     [Fact]
     public async Task Tapping_a_job_of_a_basic_relationship_project_opens_its_workspace_where_a_child_record_is_added()
     {
+        // Point, the one record type a user without a licence may save.
+        await using var user = await app.SignedInWithoutLicence();
         await app.CreateProject("20 drill", ReservedTemplates.GetBasicRelationshipTemplate());
         var start = await app.OpenProject("20 drill");
         await app.AddRecord(start, "Job 1");
@@ -127,8 +129,8 @@ public sealed class Issue20ProjectsTests(HostedAppFixture app)
         // Add, then a record type the job holds, then the form: Name, Save.
         await app.OnMainThread(() => workspace.AddNewDataCommand.ExecuteAsync(null));
         var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
-        await app.WaitUntil(() => selector.SelectableForms?.Count > 0, "the record types to add");
-        var point = selector.SelectableForms!.First();
+        await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Key.Name == "Point") == true, "the record types to add");
+        var point = selector.SelectableForms!.First(f => f.Key.Name == "Point");
         await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)point.SelectCommand).ExecuteAsync(null));
         var edit = await app.WaitForScreen<EditRecordViewModel>();
         await app.WaitUntil(() => edit.RecordTraits?.FirstOrDefault(e => e.Text == "Name")?.TraitData != null, "the Name field");

@@ -24,8 +24,9 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
     [Fact]
     public async Task A_record_with_two_attachments_is_saved_with_both()
     {
+        await using var user = await app.SignedInWithoutLicence();
         var (host, database) = await OpenNewBasicProject("21 attachments");
-        var edit = await AddFromWorkspace(host, "Record");
+        var edit = await AddFromWorkspace(host, "Point");
         var attachments = (AttachmentArrayEditor)edit.RecordTraits!.Single(t => t.TraitData is AttachmentArrayEditor).TraitData;
         var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
 
@@ -40,7 +41,7 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
         picker.PickPath = null;
         await SaveAs(edit, "Site with files");
 
-        Assert.Equal(4, edit.RecordTraits!.Count);
+        Assert.Equal(5, edit.RecordTraits!.Count);
         using var db = new SQLite.SQLiteConnection(database);
         Assert.Equal(["Site with files"], db.QueryScalars<string>("SELECT name FROM galsanex_record"));
         Assert.Equal(2, db.ExecuteScalar<int>(
@@ -50,8 +51,9 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
     [Fact]
     public async Task An_existing_record_opens_with_its_values_is_changed_saved_and_deleted_from_its_form()
     {
+        await using var user = await app.SignedInWithoutLicence();
         var (host, database) = await OpenNewBasicProject("21 edit");
-        await SaveAs(await AddFromWorkspace(host, "Record"), "Old well");
+        await SaveAs(await AddFromWorkspace(host, "Point"), "Old well");
         await app.Back();
 
         // List tab > the record > Details > Edit.
@@ -124,6 +126,7 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
     [Fact]
     public async Task A_quick_capture_saves_a_point_at_the_receiver_s_position()
     {
+        await using var user = await app.SignedInWithoutLicence();
         var (host, database) = await OpenNewBasicProject("21 quick capture");
         var receiver = new Gnss.NmeaReceiverStandIn { Latitude = -33.8568, Longitude = 151.2153 };
         var manager = app.Hosted.Services.GeoLocationManager;
@@ -165,9 +168,10 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
         return (await app.WaitForScreen<WorkspaceHostViewModel>(), item.DbFilePath);
     }
 
-    /// <summary>The workspace's add button, then the record type in the selector.</summary>
+    /// <summary>The List tab (on the map a geospatial type starts its capture), the workspace's add button, then the record type in the selector.</summary>
     private async Task<EditRecordViewModel> AddFromWorkspace(WorkspaceHostViewModel host, string recordType)
     {
+        await app.OnMainThread(() => host.SetCurrentWorkspace(host.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single()));
         await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
         var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
         await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Key.Name == recordType) == true, recordType + " in the selector");

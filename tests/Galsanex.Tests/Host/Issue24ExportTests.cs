@@ -8,7 +8,6 @@ using Galsanex.Host;
 using Galsanex.Model;
 using Galsanex.Properties;
 using Galsanex.Services;
-using Galsanex.Subscription;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.ReportWizard;
 using Xunit;
@@ -35,7 +34,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
         Assert.Contains(StringResources.UserAccess_AccountRequiredMessage, await Refused(free, FileFormats.Excel));
         Assert.Contains(StringResources.UserAccess_LicenseRequiredMessage, await Refused(free, FileFormats.Geopackage));
 
-        await SignInWithoutLicence();
+        await app.SignInWithoutLicence();
         try
         {
             await app.CreateProject("24 export");
@@ -104,7 +103,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
         }
         finally
         {
-            await SignOut();
+            await app.SignOut();
         }
 
         await app.BackToHome();
@@ -161,24 +160,6 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
             picker.PickPath = null;
         }
         await app.WaitUntil(() => Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Any(), $"a file in {folder}");
-    }
-
-    /// <summary>The account a sign-in keeps (no licence assigned), made the active one.</summary>
-    private async Task SignInWithoutLicence()
-    {
-        var repository = app.Hosted.Services.Ioc.Get<IAccountRepository>();
-        await repository.AddUserAccountAsync(new UserAccount("i24-lite", "Lite user", ["lite@example.com"]));
-        await app.Hosted.Services.Ioc.Get<IAccountManager>().RefreshActiveUserAccount();
-        var access = app.Hosted.Services.Ioc.Get<IUserAccessService>();
-        await app.WaitUntil(() => access.UserAccessLevel == UserAccessLevel.Lite, "Lite access");
-    }
-
-    private async Task SignOut()
-    {
-        await app.Hosted.Services.Ioc.Get<IAccountRepository>().RemoveUserAccountAsync("i24-lite");
-        await app.Hosted.Services.Ioc.Get<IAccountManager>().RefreshActiveUserAccount();
-        var access = app.Hosted.Services.Ioc.Get<IUserAccessService>();
-        await app.WaitUntil(() => access.UserAccessLevel == UserAccessLevel.Free, "Free access");
     }
 
     /// <summary>The text of the workbook's shared strings and sheets.</summary>

@@ -132,6 +132,8 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
     [Fact]
     public async Task Mapped_onto_the_point_form_a_csv_takes_its_lat_lon_columns_and_a_kml_its_placemarks()
     {
+        // Mapping onto Point, the one record type a user without a licence may save.
+        await using var user = await app.SignedInWithoutLicence();
         // CSV: the Location row offers the lat, lon (and height) columns together, as inferred.
         await app.CreateProject("21 mapped csv");
         var csv = await OpenWorkspace(app, "21 mapped csv");

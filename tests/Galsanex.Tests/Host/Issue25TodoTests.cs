@@ -18,6 +18,8 @@ public sealed class Issue25TodoTests(HostedAppFixture app)
     [Fact]
     public async Task A_weekly_task_saved_with_an_end_date_keeps_its_repeat_and_shows_on_the_To_do_and_Calendar_tabs()
     {
+        // Point, the one record type a user without a licence may save.
+        await using var user = await app.SignedInWithoutLicence();
         // A Basic template whose Point type the user made a task in the designer (the record type's "task" flag).
         var template = ReservedTemplates.GetBasicTemplate();
         var point = template.Forms!.Single(f => f.Name == "Point");
