@@ -50,14 +50,16 @@ public sealed class AppServiceContainer : IAppServiceRegistrar, IViewModelFactor
     /// Wraps every service type named by a [Decorator] in this assembly with its decorators, each
     /// a singleton, in the order the types stand in the assembly: the first wraps the registered
     /// service, each next one wraps the one before. A decorator whose public constructor takes no
-    /// decoratee builds its own, so it is registered as the service itself.
+    /// decoratee builds its own, so it is registered as the service itself. The internal ones (the
+    /// report proxies of settings, storage and application) are made by the code that needs them,
+    /// where a report or import is made, and wrap nothing app-wide.
     /// </summary>
     public void RegisterDecorators()
     {
         foreach (var decorator in typeof(AppServiceContainer).Assembly.GetTypes())
         {
             var service = decorator.GetCustomAttribute<DecoratorAttribute>()?.DecorateeType;
-            if (service == null)
+            if (service == null || !decorator.IsPublic)
             {
                 continue;
             }
