@@ -499,6 +499,12 @@ namespace Galsanex.Properties {
             }
         }
         
+        public static string CoordSystem_Other {
+            get {
+                return ResourceManager.GetString("CoordSystem_Other", resourceCulture);
+            }
+        }
+        
         public static string Rtk_JuniperRtk {
             get {
                 return ResourceManager.GetString("Rtk_JuniperRtk", resourceCulture);

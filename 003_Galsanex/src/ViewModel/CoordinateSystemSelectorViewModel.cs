@@ -96,10 +96,16 @@ public partial class CoordinateSystemSelectorViewModel : ViewModelBase
                     InitializeCoordinateSystems((int)m.SelectedSrid.Value, selected));
             }
         });
-        await message.Show();
-
-        // Runs after the lookup has closed, so the search entry never stays selected.
-        SelectedCoordinateSystemOption = _lastCoordinateSystemSelected;
+        try
+        {
+            await message.Show();
+        }
+        finally
+        {
+            // Runs after the lookup has closed, or failed to open (the shell opens no screen over
+            // the new-project popup), so the search entry never stays selected.
+            SelectedCoordinateSystemOption = _lastCoordinateSystemSelected;
+        }
     }
 
     public async Task InitializeCoordinateSystems(int? selectedSrid,

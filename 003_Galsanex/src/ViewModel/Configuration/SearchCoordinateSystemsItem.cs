@@ -8,7 +8,7 @@ namespace Galsanex.ViewModel.Configuration;
 /// </summary>
 public class SearchCoordinateSystemsItem : CoordinateSystemItem
 {
-    public SearchCoordinateSystemsItem() : base(-1, StringResources.EditNtrip_SelectOtherLabel, Galsanex.Model.AppIcon.MapMarkerOutline)
+    public SearchCoordinateSystemsItem() : base(-1, StringResources.CoordSystem_Other, Galsanex.Model.AppIcon.MapMarkerOutline)
     {
 
     }
