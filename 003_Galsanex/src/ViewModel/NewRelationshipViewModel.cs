@@ -388,7 +388,9 @@ public partial class NewRelationshipViewModel : ScreenViewModel<NewRelationshipM
     {
         var msg = (RecordTypeSelectorMessage)sender;
 
-        RightRecordType = msg.Selected;
+        // Kept on the message too: the screen appears again when the selector closes, and its
+        // OnAppeared takes the right side from the message.
+        RightRecordType = Message!.RightSide = msg.Selected;
     }
 
     /// <summary>
