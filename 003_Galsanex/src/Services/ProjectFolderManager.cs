@@ -95,7 +95,7 @@ public class ProjectFolderManager : IProjectFolderManager
 		var deleteConfirmed = false;
 		// ShowNormal returns a task that wraps another task; the second await waits until the user
 		// picks an action, so deleteConfirmed is read only after the dialog closes.
-		await await BlockingUserNotification.ShowNormal(StringResources.ProjectFolder_DeleteAllConfirm, StringResources.ProjectFolder_DeleteFolder,
+		await await BlockingUserNotification.ShowNormal(string.Format(StringResources.ProjectFolder_DeleteAllConfirm, GetDisplayFolderName(folderPath)), StringResources.ProjectFolder_DeleteFolder,
 			NotificationAction.ForAction(() => deleteConfirmed = true, StringResources.DeleteAll, true),
 			NotificationAction.NoOp(StringResources.Cancel));
 		// Dismissing or choosing Cancel leaves the flag false. The cancellation exception is
@@ -114,7 +114,7 @@ public class ProjectFolderManager : IProjectFolderManager
 		{
 			// The flag is reset so the first confirmation does not count for the cloud prompt.
 			deleteConfirmed = false;
-			await await BlockingUserNotification.ShowNormal(StringResources.ProjectFolder_CloudDeleteConfirm, StringResources.ProjectFolder_DeleteFolderFromCloud,
+			await await BlockingUserNotification.ShowNormal(string.Format(StringResources.ProjectFolder_CloudDeleteConfirm, GetDisplayFolderName(folderPath)), StringResources.ProjectFolder_DeleteFolderFromCloud,
 				NotificationAction.ForAction(() => deleteConfirmed = true, StringResources.DeleteAll, true),
 				NotificationAction.NoOp(StringResources.Cancel));
 			if (!deleteConfirmed)

@@ -397,11 +397,12 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
 
         // Names are compared case-insensitively, and the project being edited is left out so it
         // does not clash with its own name. A clash warns, but Continue still saves.
-        var exists = projectsOnDir.Any(p =>
+        var existing = projectsOnDir.FirstOrDefault(p =>
             p.ProjectId != Message?.ProjectToEdit?.ProjectId && p.Name.ToLower() == DatabaseName.ToLower());
-        if (exists)
+        if (existing != null)
         {
-            await UserNotification.ShowWarning(StringResources.Project_NameAlreadyExistsMessage,
+            await UserNotification.ShowWarning(string.Format(StringResources.Project_NameAlreadyExistsMessage,
+                    DatabaseName, ProjectFolderManager.GetDisplayFolderName(existing.FolderPath)),
                 StringResources.Project_NameAlreadyExistsTitle,
                 NotificationAction.ForAction(SaveProject, StringResources.Continue, true),
                 NotificationAction.NoOp(StringResources.Cancel));
