@@ -190,8 +190,8 @@ namespace GARRINIX.Ntrip
         public event EventHandler<Tuple<DateTime, LogLevel, string>>? LogStatusChanged;
 
         /// <summary>
-        /// Registration order sets the order of the three entries in the group; the mount point and
-        /// start entries depend on the caster config created here.
+        /// Registration order sets the order of the entries in the group; the mount point and start
+        /// entries depend on the caster config created here.
         /// </summary>
         public void RegisterReceiverConfigurations(IConfigurationManager configurationManager)
         {
@@ -205,6 +205,8 @@ namespace GARRINIX.Ntrip
 
             StartNtripConfiguration = new NtripStartConfig(this, config, mountPointsConfig);
             configurationManager.Register(StartNtripConfiguration, NtripConfigurationGroup);
+
+            configurationManager.Register(new NtripUseTlsConfiguration(), NtripConfigurationGroup);
         }
 
         /// <summary>

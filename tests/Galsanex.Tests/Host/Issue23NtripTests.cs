@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Model;
+using GARRINIX.Ntrip;
 using Galsanex.Tests.Gnss;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
@@ -23,7 +24,7 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
         var profile = new NtripProfile
         {
             ProfileName = "Issue23 caster", CasterAddress = "127.0.0.1", Port = caster.Port.ToString(),
-            Username = "surveyor", Password = "wrong", MountPoint = "LOCAL01", SendGga = true
+            Username = "surveyor", Password = "wrong", MountPoint = "LOCAL01", SendGga = true, UseTlsSsl = true
         };
         await SaveProfile(profile);
 
@@ -39,6 +40,9 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
         // Connected (corrections count as applied only once the receiver reports an RTK fix): the button offers Stop.
         await app.WaitUntil(() => gnss.NtripProfile?.StartConfig.StartButtonParameter.IsChecked == true, "the profile connected");
         await app.WaitUntil(() => caster.GgaSentences.Any(s => s.StartsWith("$GPGGA,")), "GGA at the caster");
+        // The profile's TLS flag is on the receiver's NTRIP configurations the connection was made from.
+        await app.WaitUntil(() => gnss.NtripProfile!.Receiver.GetConfiguration(NtripUseTlsConfiguration.NtripUseTlsConfigurationKey)
+            is NtripUseTlsConfiguration { UseTlsSslParameter.IsChecked: true }, "the profile's TLS setting on the receiver");
         byte[] rtcm = [0xD3, 0x00, 0x02, 0x7A, 0x01];
         await caster.Send(rtcm);
         await app.WaitUntil(() => app.Receiver.Received.SelectMany(b => b).ToArray().AsSpan().IndexOf(rtcm) >= 0, "the RTCM at the receiver");

@@ -2,10 +2,11 @@ using System.Threading.Tasks;
 using GARRINIX.Devices;
 using GARRINIX.Devices.Configurations;
 
-namespace Galsanex.Configuration
+namespace GARRINIX.Ntrip
 {
     /// <summary>
-    /// Whether the caster connection uses TLS/SSL, where a receiver that supports it lists it.
+    /// Whether the caster connection uses TLS/SSL; registered with the receiver's other NTRIP
+    /// configurations, and set from the NTRIP profile when the profile is toggled.
     /// </summary>
     public class NtripUseTlsConfiguration : ReceiverConfiguration
     {
