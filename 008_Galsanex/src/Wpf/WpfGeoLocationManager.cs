@@ -8,6 +8,8 @@ using GARRINIX.Devices;
 using GARRINIX.Android;
 using GARRINIX.Positioning;
 using GARRINIX.Windows.Services;
+using GARRINIX.Windows.Bluetooth;
+using DorneBex.Core.Windows.Bluetooth;
 using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -100,9 +102,10 @@ public class WpfGeoLocationManager : GeoLocationManager
         .ConfigureAwait(false);
       if (serialPortInfos is not null)
       {
-        // Bluetooth serial ports are listed here with the wired ones: the Windows Bluetooth watcher and
-        // Bluetooth data provider that discovered them apart exist in no part.
-        foreach (SerialPortInfo portInfo in serialPortInfos)
+        // Bluetooth serial ports are left out here because the Bluetooth watcher below adds them
+        // with their device information. Listing them in both places would give two providers for
+        // one receiver.
+        foreach (SerialPortInfo portInfo in serialPortInfos.Where(r => r.IsBluetoothSerial != true))
         {
           CacheLocator(portInfo, null, providerCollection);
           cancellationToken.ThrowIfCancellationRequested();
@@ -115,6 +118,88 @@ public class WpfGeoLocationManager : GeoLocationManager
       // ignored by design, we fall back to Uwp sensors or other devices
     }
 
+    try
+    {
+      using BluetoothDeviceWatcher watcher = new BluetoothDeviceWatcher(
+        _permissions,
+        _loggerFactory.CreateLogger<BluetoothDeviceWatcher>(),
+        HasSerialRfComm
+      );
+      watcher.Detected += (
+        (_, detectedDeviceInfo) =>
+        {
+          // Devices without a name yet are skipped here. A later Updated event that carries the
+          // name adds them then.
+          if (string.IsNullOrWhiteSpace(detectedDeviceInfo.Name))
+          {
+            Logger.LogInformation(
+              $"Not including detected bluetooth ID {detectedDeviceInfo.Id} because it does not yet have a name"
+            );
+            return;
+          }
+
+          var portInfo = new SerialPortInfo
+          {
+            DisplayName = detectedDeviceInfo.Name,
+            DeviceId = BluetoothDeviceWatcher.GetMacAddress(detectedDeviceInfo) ?? detectedDeviceInfo.Id,
+            IsBluetoothSerial = true
+          };
+          CacheLocator(portInfo, detectedDeviceInfo, providerCollection);
+        }
+      );
+      watcher.Updated += (
+        (_, updatedDeviceInfo) =>
+        {
+          if (string.IsNullOrWhiteSpace(updatedDeviceInfo.Name))
+          {
+            Logger.LogInformation(
+              $"Not including detected bluetooth ID {updatedDeviceInfo.Id} still does not have a name"
+            );
+            return;
+          }
+
+          var portInfo = new SerialPortInfo
+          {
+            DisplayName = updatedDeviceInfo.Name,
+            DeviceId = BluetoothDeviceWatcher.GetMacAddress(updatedDeviceInfo) ?? updatedDeviceInfo.Id,
+            IsBluetoothSerial = true
+          };
+          CacheLocator(portInfo, updatedDeviceInfo, providerCollection);
+        }
+      );
+      watcher.Removed += (
+        (_, removedDeviceInfo) =>
+        {
+          // Must derive the key the same way as Detected and Updated (MAC address, else device
+          // Id), or the cached locator is never found and stays in the collection.
+          string deviceId = BluetoothDeviceWatcher.GetMacAddress(removedDeviceInfo) ?? removedDeviceInfo.Id;
+          if (_cachedLocators.TryRemove(deviceId, out IGeoLocator? cachedLocator))
+          {
+            providerCollection.RemoveProvider(cachedLocator);
+          }
+        }
+      );
+      // Discovery runs for at most 20 seconds. Cancellation is swallowed below, so providers found
+      // before then remain in the collection.
+      await watcher.DiscoverBluetoothDevicesAsync(cancellationToken, TimeSpan.FromSeconds(20)).ConfigureAwait(false);
+    }
+    catch (OperationCanceledException)
+    {
+    }
+    catch (Exception e)
+    {
+      Logger.LogWarning(e, e.Message);
+      // Only InvalidOperationException is shown to the user. Other failures are logged and
+      // discovery ends quietly.
+      if (e is InvalidOperationException)
+      {
+        await ToastNotification
+          .ShowWarning($"{StringResources.BluetoothDiscovery_FailedPrefix}" + e.Message)
+          .ConfigureAwait(false);
+      }
+
+      // ignored by design, we fall back to Bluetooth sensors, or Uwp, or other devices
+    }
   }
 
   protected override ValueTask DisposeAsync(bool disposing)
@@ -222,11 +307,31 @@ public class WpfGeoLocationManager : GeoLocationManager
   }
 
   /// <summary>
-  /// Recognised receivers go through the receiver host, and any other port becomes a plain serial
+  /// Bluetooth devices get a data provider opened on demand over Bluetooth. Wired recognised
+  /// receivers go through the receiver host, and any other wired port becomes a plain serial
   /// locator.
   /// </summary>
   private IGeoLocator CreateGeolocator(SerialPortInfo portInfo, Windows.Devices.Enumeration.DeviceInformation? bluetoothDeviceInformation = null)
   {
+    if (bluetoothDeviceInformation != null)
+    {
+      if (ReceiverDetectionHelper.IsGeode(portInfo))
+      {
+        return new LazyGnssReceiverGeoLocator(
+          portInfo,
+          _receiverHost,
+          new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<LazyGnssReceiverGeoLocator>()),
+          async t => await BluetoothGnssDataProvider.Create(bluetoothDeviceInformation, _permissions, _loggerFactory.CreateLogger<BluetoothGnssDataProvider>(), t)
+        );
+      }
+
+      return new DataProviderGeoLocator(
+        portInfo,
+        new MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<DataProviderGeoLocator>()),
+        async t => await BluetoothGnssDataProvider.Create(bluetoothDeviceInformation, _permissions, _loggerFactory.CreateLogger<BluetoothGnssDataProvider>(), t)
+      );
+    }
+
     if (ReceiverDetectionHelper.IsGeode(portInfo))
     {
       return new LazyGnssReceiverGeoLocator(
@@ -243,6 +348,50 @@ public class WpfGeoLocationManager : GeoLocationManager
   private string GetPortInfoFilePath()
   {
     return Path.Combine(_locations.SettingsDirectory, "portInfo.json");
+  }
+
+  private async Task<bool> HasSerialRfComm(Windows.Devices.Enumeration.DeviceInformation deviceInformation)
+  {
+    try
+    {
+      // Receivers recognised by name skip the RFCOMM lookup and are accepted directly.
+      if (ReceiverDetectionHelper.IsGeode(deviceInformation.Name))
+      {
+        // For some reason things like the Bluetooth MC cannot get services for the id..?
+        return true;
+      }
+
+      using var bluetoothDevice = await Windows.Devices.Bluetooth.BluetoothDevice
+        .FromIdAsync(deviceInformation.Id);
+      
+      // The cached service list is tried first. The slower uncached query runs only when the cache
+      // has no serial port service.
+      var cachedServices = await bluetoothDevice.GetRfcommServicesForIdAsync(
+        Windows.Devices.Bluetooth.Rfcomm.RfcommServiceId.SerialPort,
+        Windows.Devices.Bluetooth.BluetoothCacheMode.Cached);
+      var cachedService = cachedServices.Services.FirstOrDefault();
+      var service = cachedService 
+        ?? (await bluetoothDevice.GetRfcommServicesForIdAsync(
+        Windows.Devices.Bluetooth.Rfcomm.RfcommServiceId.SerialPort,
+        Windows.Devices.Bluetooth.BluetoothCacheMode.Uncached))
+          .Services.FirstOrDefault();
+      bool hasRfCommService = service is not null;
+      // A device advertising the positioning capability is accepted even when it exposes no serial
+      // RFCOMM service.
+      if (bluetoothDevice.ClassOfDevice.ServiceCapabilities.HasFlag(
+            Windows.Devices.Bluetooth.BluetoothServiceCapabilities.PositioningService
+          ))
+      {
+        return true;
+      }
+
+      return hasRfCommService;
+    }
+    catch
+    {
+      // Error is typically due to access denied
+      return false;
+    }
   }
 
   private void LoadSavedPortInfo()
