@@ -227,7 +227,7 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
             // display.
             CoordinateSystemType displayCoordinateSystem =
                 _settings.CoordinateSystemSettings?.DisplayCoordinateSystem ?? CoordinateSystemType.None;
-            if (displayCoordinateSystem == CoordinateSystemType.Projected)
+            if (displayCoordinateSystem == CoordinateSystemType.Utm)
             {
                 ConvertToDisplayUtm(point2D, displayOptions, displayValueBuilder);
             }
@@ -256,7 +256,7 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
     /// Updates the coordinate system settings for the spatial services based on the provided configuration.
     /// </summary>
     /// <remarks>The source CRS is first updated to match the current project. The display CRS then follows the
-    /// specified settings: the project's CRS (or WGS84 when the project has none), WGS84 for projected display, or a
+    /// specified settings: the project's CRS (or WGS84 when the project has none), WGS84 for UTM display, or a
     /// specific SRID. If no settings are provided or the type is unexpected, an error is logged and the display CRS is
     /// left unchanged.</remarks>
     /// <param name="settings">An object containing the coordinate system preferences, including the desired display coordinate system
@@ -290,8 +290,8 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
                 }
 
                 break;
-            case CoordinateSystemType.Projected:
-                // Projected display targets WGS84 here because each point's UTM zone is picked
+            case CoordinateSystemType.Utm:
+                // UTM display targets WGS84 here because each point's UTM zone is picked
                 // later, at formatting time.
                 SpatialServices.UpdateTargetSrid(SpatialReferenceDirectory.Wgs84);
                 break;
@@ -396,9 +396,9 @@ public partial class GeometryMeasurements : IGeometryMeasurements, IDisposable
 
     private ProjectedCoordinateSystem? GetAutoUtmSystem(IGeometry geometry)
     {
-        // An auto UTM system applies only when projected display is selected; otherwise null tells
+        // An auto UTM system applies only when UTM display is selected; otherwise null tells
         // callers to use the configured target CRS.
-        if (_settings.CoordinateSystemSettings?.DisplayCoordinateSystem != CoordinateSystemType.Projected)
+        if (_settings.CoordinateSystemSettings?.DisplayCoordinateSystem != CoordinateSystemType.Utm)
         {
             return null;
         }

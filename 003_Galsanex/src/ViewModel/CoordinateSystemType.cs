@@ -2,26 +2,29 @@ namespace Galsanex.ViewModel
 {
     /// <summary>
     /// How coordinates are shown and which kind of coordinate-system choice a pick-list item is.
-    /// Other is the value for systems that are neither lat/long nor UTM; Projected shows them in the
-    /// chosen SRID (metric or imperial units for the drawing exports), ResultantGis in the SRID
-    /// picked for a report.
+    /// Other is the value for systems that are neither lat/long nor UTM: the chosen SRID (Srid from
+    /// the pick list, Custom and ResultantGis for an export, Projected for an export's default).
+    /// LatitudeLongitude shows the project's own system, WGS84 when it has none (None, and Auto in
+    /// the pick list); Utm the UTM zone of each point (Wgs84Utm in the pick list). Each name follows
+    /// its member, so ToString gives the member's own name. ProjectedMetric and ProjectedImperial
+    /// are the drawing export's own kinds.
     /// </summary>
     public enum CoordinateSystemType
     {
         LatitudeLongitude,
+        None = LatitudeLongitude,
+        Auto = LatitudeLongitude,
         Utm,
+        Wgs84Utm = Utm,
         Other,
-        None,
+        Srid = Other,
+        Custom = Other,
+        Projected = Other,
+        ResultantGis = Other,
         Default,
-        Auto,
-        Srid,
-        Wgs84Utm,
-        Custom,
-        Projected,
         ProjectedMetric,
         ProjectedImperial,
         ProjectStorage,
-        ResultantGis,
         StatePlane,
         Mercator,
         Unspecified
