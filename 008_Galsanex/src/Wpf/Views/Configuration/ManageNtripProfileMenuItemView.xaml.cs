@@ -28,6 +28,8 @@ public partial class ManageNtripProfileMenuItemView : UserControl
             _viewModel = vm;
             _viewModel.Disposed += OnViewModelDisposed;
             _viewModel.ExportFileRequested += OnExportFileRequested;
+            // The desktop's file action is Share: it saves the profile where the user picks.
+            _viewModel.ShareFileRequested += OnExportFileRequested;
         }
     }
 
@@ -37,6 +39,7 @@ public partial class ManageNtripProfileMenuItemView : UserControl
         {
             _viewModel.Disposed -= OnViewModelDisposed;
             _viewModel.ExportFileRequested -= OnExportFileRequested;
+            _viewModel.ShareFileRequested -= OnExportFileRequested;
             _viewModel = null;
         }
     }
