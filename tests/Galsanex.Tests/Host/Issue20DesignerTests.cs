@@ -78,7 +78,8 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
     }
 
     /// <summary>
-    /// A Basic relationship project with a job; the job's workspace, its toolbar's project editor.
+    /// A Basic relationship project with a job; the job's workspace, its + button; in the record type selector:
+    /// the edit (pencil) button, then the template editor button.
     /// </summary>
     private async Task<TemplateDesignerViewModel> OpenProjectDesigner(string project)
     {
@@ -89,7 +90,11 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
         var workspace = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
         await app.WaitUntil(() => workspace.CurrentWorkspace != null, "the job's workspace");
-        await app.OnMainThread(() => workspace.CurrentWorkspace!.OnToolbarItemClick(Galsanex.ViewModel.Workspaces.WorkspaceToolbarItems.ProjectEditor));
+        await app.OnMainThread(() => workspace.AddNewDataCommand.ExecuteAsync(null));
+        var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+        await app.OnMainThread(() => { selector.ToggleFormEditCommand.Execute(null); return Task.CompletedTask; });
+        await app.WaitUntil(() => selector.IsTemplateEditEnabled, "the selector's edit mode");
+        await app.OnMainThread(() => selector.ViewTemplateEditorCommand.ExecuteAsync(null));
         var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
         await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Job") == true, "the designer loaded");
         return designer;

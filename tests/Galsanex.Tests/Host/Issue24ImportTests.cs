@@ -17,8 +17,8 @@ using Record = Galsanex.Storage.Model.Record;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Importing data into an open project as a user does it: the workspace's Import (shown the way the record type
-/// selector's Import button shows it), the import flow's mode and file, the import screen's source and its field
+/// Importing data into an open project as a user does it: the workspace's + and the record type selector's Import
+/// button, the import flow's mode and file, the import screen's source and its field
 /// mapping onto the project's Point form, then Import.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
@@ -110,8 +110,7 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         var workspace = await OpenWorkspace(app, "24 import wrong");
         var shown = app.Hosted.Services.Shown.Count;
 
-        _ = app.OnMainThread(() => workspace.CurrentWorkspace!.OnToolbarItemClick(WorkspaceToolbarItems.Import));
-        var flow = await app.WaitForScreen<ImportFlowViewModel>();
+        var flow = await app.OpenImportFlow(workspace);
         var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
         picker.PickPath = file;
         try
@@ -126,6 +125,9 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         Assert.Contains(Galsanex.Properties.StringResources.Import_FileNotSupported, string.Join(" / ", app.Hosted.Services.Shown.Skip(shown)));
         Assert.Same(flow, await app.WaitForScreen<ImportFlowViewModel>());
         await app.OnMainThread(() => flow.CloseCommand.ExecuteAsync(null));
+        // Back on the record type selector the flow was opened from.
+        var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+        await app.OnMainThread(() => selector.CloseCommand.ExecuteAsync(null));
         await app.WaitForScreen<WorkspaceHostViewModel>();
     }
 
@@ -178,9 +180,7 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
     {
         var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
         var navigator = app.Hosted.Services.Ioc.Get<GalsanexNavigator>();
-        // It returns once the import screen it opens is shown.
-        _ = app.OnMainThread(() => workspace.CurrentWorkspace!.OnToolbarItemClick(WorkspaceToolbarItems.Import));
-        var flow = await app.WaitForScreen<ImportFlowViewModel>();
+        var flow = await app.OpenImportFlow(workspace);
         picker.PickPath = file;
         try
         {
