@@ -136,6 +136,8 @@ static class ApplicationConfiguration
         // see https://aka.ms/applicationconfiguration.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if !MONO // not in Mono's Windows Forms
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -27,17 +27,21 @@ public partial class ApplicationMutex : IDisposable
 		// started by another user still finds it.
 		var mutexId = $"Global\\{{{appGuid}}}";
 
+#if !MONO // Mono has no access lists on a mutex (README)
 		// Granting full control to the world SID lets processes running as other users open and
 		// wait on the same mutex.
 		var securityIdentifier = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 		var rule = new MutexAccessRule(securityIdentifier, MutexRights.FullControl, AccessControlType.Allow);
 		var mutexSecurity = new MutexSecurity();
 		mutexSecurity.AddAccessRule(rule);
+#endif
 
 		// Created unowned; ownership is taken only through WaitOne, and whether the mutex already
 		// existed is ignored.
 		_mutex = new Mutex(false, mutexId, out _);
+#if !MONO
 		_mutex.SetAccessControl(mutexSecurity);
+#endif
 
 		// If this is the Galsanex process, monitor galsanex.exe
 		if (appGuid == GalsanexAppGuid)

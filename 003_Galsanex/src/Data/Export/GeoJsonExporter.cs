@@ -61,7 +61,12 @@ public sealed class GeoJsonExporter : DataExporter
         // export leaves a partial, invalid JSON file behind rather than the previous contents.
         await using var fileStream = File.Open(Filepath, FileMode.Create, FileAccess.Write, FileShare.None);
         await using var writer = new StreamWriter(fileStream);
+#if NETSTANDARD2_1
+        // the Mono build (README): Newtonsoft's netstandard writer has no DisposeAsync
+        using var jsonWriter = new JsonTextWriter(writer);
+#else
         await using var jsonWriter = new JsonTextWriter(writer);
+#endif
 
         jsonWriter.Formatting = Newtonsoft.Json.Formatting.Indented;
         // The writer does not close the StreamWriter; each layer is disposed by its own await

@@ -25,8 +25,13 @@ public static partial class DxfGeometryToEntitiesConverter
 	// Also cannot contain unicode spaces and will be replaced with underscore.
 	private const string InvalidDxfNameCharsPattern = @"[<>/\\\""\:;\?\*\|='']+";
 
+#if NETSTANDARD2_1
+	// the Mono build (README): netstandard has no regex source generator
+	private static Regex UnicodeSpaceRegex() => new(@"\p{Zs}");
+#else
 	[GeneratedRegex(@"\p{Zs}")]
 	private static partial Regex UnicodeSpaceRegex();
+#endif
 
 	private static async Task<DxfModelPoint?> GeneratePoint(Point2D location, Func<Point2D, Task<Coordinate>> coordinateTransform)
 	{
