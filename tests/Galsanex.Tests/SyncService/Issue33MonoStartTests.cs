@@ -27,13 +27,13 @@ public class Issue33MonoStartTests
     private const string UserId = "user-1";
 
     /// <summary>
-    /// A test that runs only where Mono is installed.
+    /// A test that runs only where Mono (with its Windows Forms) is installed, as the Mono build does.
     /// </summary>
     public sealed class MonoFactAttribute : FactAttribute
     {
         public MonoFactAttribute()
         {
-            if (!File.Exists(Mono))
+            if (!File.Exists("/usr/lib/mono/4.5/System.Windows.Forms.dll"))
                 Skip = "Mono is not installed";
         }
     }
