@@ -1,4 +1,4 @@
-// The System.Threading.Tasks.Extensions package's public types, handed on to the runtime's (MonoFacades/*.csproj).
+// Stand-in for the System.Threading.Tasks.Extensions package's assembly under Mono (README): its public types, handed on to Mono's own.
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
