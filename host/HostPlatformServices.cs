@@ -127,7 +127,10 @@ public sealed class HostPlatformServices : PlatformServices
             Task.FromResult(requiredPermission ?? GeoLocatorPermission.WhileUsingApp);
     }
 
-    /// <summary>Takes the path it is handed (PickPath) instead of showing a picker; none handed is a cancel.</summary>
+    /// <summary>
+    /// Takes the path it is handed (PickPath) instead of showing a picker; none handed is a cancel. An output file is
+    /// named, as the platform's picker names it, with the suggested name and the first filter's extension.
+    /// </summary>
     public sealed class HostFilePicker : IFilePickerService
     {
         public string? PickPath { get; set; }
@@ -139,7 +142,8 @@ public sealed class HostPlatformServices : PlatformServices
             Task.FromResult(PickPath is null ? null : (DirectoryPath?)new DirectoryPath(PickPath));
 
         public Task<FilePath?> SelectOutputFile(string suggestedFileName, params FilePickerFilter[] filters) =>
-            Task.FromResult(PickPath is null ? null : (FilePath?)new FilePath(Path.Combine(PickPath, suggestedFileName)));
+            Task.FromResult(PickPath is null ? null : (FilePath?)new FilePath(Path.Combine(PickPath,
+                filters.FirstOrDefault()?.Extensions.FirstOrDefault() is { Length: > 0 } extension ? suggestedFileName + "." + extension : suggestedFileName)));
     }
 
     private sealed class NoThumbnails : IThumbnailService

@@ -256,11 +256,16 @@ namespace Galsanex.ViewModel
 
         /// <summary>
         /// Builds view models for the given types, once per type and all selected. An empty input
-        /// shows an error and returns null.
+        /// shows an error and returns null when it is the screen's own list (no parent); a record
+        /// type without related types (a parent given) has none to nest and gets an empty list.
         /// </summary>
         protected internal async Task<IList<ReportRecordTypeFieldsViewModel>> GetDistinctLeafRecordTypes(IEnumerable<RecordType> relatedRecordTypes, ReportRecordTypeFieldsViewModel parent = null, RecordType rootRecordType = null)
 		{
 			var toConvert = relatedRecordTypes.DistinctBy(r => r.Id).ToList();
+			if (toConvert.Count == 0 && parent is not null)
+			{
+				return [];
+			}
 			if (toConvert.Count == 0)
 			{
 				var messageCollection = new MessageCollection();
@@ -363,6 +368,7 @@ namespace Galsanex.ViewModel
                 FilterRecordTypeId = Template.FilterRecordTypeId ?? ReportItems?.FirstOrDefault()?.RecordTypeId,
                 IncludedRecordDetails = await GetIncludedRecordDetails(),
                 CoordinateSystem = _storageProxy.SettingsProxy.CoordinateSystemSettings,
+                ExportFormat = ExportFormat,
             };
 
         }

@@ -128,6 +128,9 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
         });
         try
         {
+            // The screen appears again when the progress closes; it keeps its state (format, step),
+            // as around the wizard's own popups.
+            SkipReload = true;
             // ConfigureAwait(false) means the rest of this method can resume off the UI thread.
             msg = await ProgressMessage.ShowAsync(
                 title: string.Format(StringResources.Report_Exporting, ExportFormat.Value.ToDisplayText()),

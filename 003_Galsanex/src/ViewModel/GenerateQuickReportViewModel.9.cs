@@ -88,6 +88,11 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
             // the UI thread.
             await App.InvokeOnUIAsync(() =>
             {
+                // The profile's own format, when the screen lists it.
+                if (ExportFormats?.FirstOrDefault(f => f.Key == template.ExportFormat) is { } format)
+                {
+                    SelectedFormat = format;
+                }
                 ExportProfileName = _appliedProfileName;
                 OnPropertyChanged(nameof(CanDeleteProfile));
                 DeleteProfileCommand.NotifyCanExecuteChanged();

@@ -365,6 +365,15 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
                         : await TraitDataRenderer.GetExplodedTraitValue(geoData, header.ExplodedIndex!.Value, Storage).ConfigureAwait(false);
                     provider = GetTraitDataProvider(header.ExplodedIndex!.Value, geoData, value);
                     break;
+                // A shape keeps no display text: its column shows what its renderer shows (the
+                // point's coordinates, the line's or area's measure).
+                case RecordColumnHeaderType.Trait when data is RecordData<GeoSpatialTraitData> geoData:
+                    using (var renderer = TraitDataRenderer.Create(geoData, Storage, false)!)
+                    {
+                        await renderer.LoadAsync().ConfigureAwait(false);
+                        provider = GetTraitDataProvider(data, renderer.DisplayValue);
+                    }
+                    break;
                 default:
                     provider = GetTraitDataProvider(data, data?.DisplayValue);
                     break;

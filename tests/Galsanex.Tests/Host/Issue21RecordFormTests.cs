@@ -155,7 +155,7 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
     }
 
     /// <summary>Home > the new Basic project; the GNSS screen it opens on an empty map is closed.</summary>
-    private async Task<(WorkspaceHostViewModel Host, string Database)> OpenNewBasicProject(string name)
+    internal async Task<(WorkspaceHostViewModel Host, string Database)> OpenNewBasicProject(string name)
     {
         await app.CreateProject(name);
         var item = ((HomeScreenViewModel)app.Home.BindingContext).Databases!.Single(d => d.Text == name);
@@ -180,7 +180,7 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
     /// centre; the first time it asks to connect one, which is closed); each point is the map's centre
     /// when Add (or, for a point, Finish) is tapped; Finish opens the record's form.
     /// </summary>
-    private async Task<EditRecordViewModel> CaptureOnMap(WorkspaceHostViewModel host, string recordType, params Point2D[] points)
+    internal async Task<EditRecordViewModel> CaptureOnMap(WorkspaceHostViewModel host, string recordType, params Point2D[] points)
     {
         var map = host.MapViewModel!.Map;
         var type = (await map.Storage.GetRootRecordTypes()).Single(t => t.Name == recordType);
@@ -221,7 +221,7 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
     }
 
     /// <summary>The Name entry's binding, then Save.</summary>
-    private Task SaveAs(EditRecordViewModel edit, string name) => app.OnMainThread(() =>
+    internal Task SaveAs(EditRecordViewModel edit, string name) => app.OnMainThread(() =>
     {
         ((StringTraitDataEditor)edit.RecordTraits!.First(e => e.Text == "Name").TraitData).Value = name;
         return ((IAsyncRelayCommand)edit.SaveCommand).ExecuteAsync(null);

@@ -111,7 +111,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
     }
 
     /// <summary>Home: the project's menu, Export; on the export options screen, Export data.</summary>
-    private async Task<GenerateQuickReportViewModel> OpenReportScreen(string project)
+    internal async Task<GenerateQuickReportViewModel> OpenReportScreen(string project)
     {
         await app.BackToHome();
         var home = (HomeScreenViewModel)app.Home.BindingContext;
@@ -131,7 +131,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
     }
 
     /// <summary>What the format picker sets.</summary>
-    private Task Choose(GenerateQuickReportViewModel report, FileFormats format) => app.OnMainThread(() =>
+    internal Task Choose(GenerateQuickReportViewModel report, FileFormats format) => app.OnMainThread(() =>
     {
         report.SelectedFormat = report.ExportFormats!.Single(f => f.Key == format);
         return Task.CompletedTask;
@@ -164,7 +164,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
     }
 
     /// <summary>The account a sign-in keeps (no licence assigned), made the active one.</summary>
-    private async Task SignInWithoutLicence()
+    internal async Task SignInWithoutLicence()
     {
         var repository = app.Hosted.Services.Ioc.Get<IAccountRepository>();
         await repository.AddUserAccountAsync(new UserAccount("i24-lite", "Lite user", ["lite@example.com"]));
@@ -173,7 +173,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
         await app.WaitUntil(() => access.UserAccessLevel == UserAccessLevel.Lite, "Lite access");
     }
 
-    private async Task SignOut()
+    internal async Task SignOut()
     {
         await app.Hosted.Services.Ioc.Get<IAccountRepository>().RemoveUserAccountAsync("i24-lite");
         await app.Hosted.Services.Ioc.Get<IAccountManager>().RefreshActiveUserAccount();
@@ -182,7 +182,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
     }
 
     /// <summary>The text of the workbook's shared strings and sheets.</summary>
-    private static string[] ReadWorkbookText(string path)
+    internal static string[] ReadWorkbookText(string path)
     {
         using var zip = System.IO.Compression.ZipFile.OpenRead(path);
         return zip.Entries.Where(e => e.FullName.StartsWith("xl/") && e.FullName.EndsWith(".xml"))

@@ -40,4 +40,11 @@ public class ReportTemplate
 
 	[JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
 	public CoordinateSystemSettings CoordinateSystem { get; set; }
+
+	/// <summary>
+	/// The format the profile was saved with, chosen again when it is opened; profiles saved
+	/// before it was kept have none and open with the last format used.
+	/// </summary>
+	[JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+	public FileFormats? ExportFormat { get; set; }
 }

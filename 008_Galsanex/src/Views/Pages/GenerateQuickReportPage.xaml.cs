@@ -66,6 +66,9 @@ namespace Galsanex.Views.Pages
                     Command = new AsyncCommand(Save),
                     Label = StringResources.SaveFile
                 });
+            // The page appears again when the sheet closes; it keeps its state, as around the
+            // wizard's own popups, so the export the sheet's item runs finds its format and step.
+            ViewModel.SkipReload = true;
             await message.Show().ConfigureAwait(false);
         }
 

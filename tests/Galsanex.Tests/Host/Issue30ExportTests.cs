@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using AsyncAwaitBestPractices.MVVM;
+using Galsanex.Data;
+using Galsanex.Host;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.ReportWizard;
+using Galsanex.Views.Pages;
+using GARRINIX.Geometry;
+using Xunit;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>
+/// Three wells captured on the map of a Basic project, exported from the report screen as a user does it:
+/// the page's own Export button, then Open on the sheet it shows.
+/// </summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue30ExportTests(HostedAppFixture app)
+{
+    private static readonly (string Name, Point2D Point)[] Wells =
+        [("Wells A", new(151.2051, -33.8512)), ("Wells B", new(151.2152, -33.8613)), ("Wells C", new(151.2253, -33.8714))];
+
+    [Fact]
+    public async Task The_report_page_s_export_writes_csv_and_excel_with_the_wells_and_their_coordinates_and_a_saved_csv_profile_reopens_as_csv()
+    {
+        var export = new Issue24ExportTests(app);
+        await export.SignInWithoutLicence();
+        try
+        {
+            await AddWells("30 export");
+            var shown = app.Hosted.Services.Shown.Count;
+            var report = await export.OpenReportScreen("30 export");
+
+            // CSV: Export shows its setup step, Export again writes the file.
+            var csvFolder = Directory.CreateTempSubdirectory("galsanex-i30-csv-").FullName;
+            await export.Choose(report, FileFormats.Csv);
+            await PressExport();
+            Assert.IsType<CsvSetupStep>(report.CurrentWizardStep);
+            await app.WaitUntil(() => ((CsvSetupStep)report.CurrentWizardStep).SelectedDelimiter != null, "the CSV settings");
+            var csv = string.Join("\n", (await ExportInto(csvFolder)).Select(File.ReadAllText));
+            AssertWells(csv);
+
+            // Back to the first step, where the CSV export is saved as a profile.
+            await app.OnMainThread(() =>
+            {
+                report.GoBackCommand.Execute(null);
+                return Task.CompletedTask;
+            });
+            await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
+            await app.OnMainThread(() =>
+            {
+                report.ExportProfileName = "Wells CSV";
+                report.SaveExportProfileCommand.Execute(null);
+                return Task.CompletedTask;
+            });
+            await app.WaitUntil(() => app.Hosted.Services.Shown.Any(s => s.Contains(string.Format(Galsanex.Properties.StringResources.Report_SavedTemplate, "Wells CSV"))), "the profile saved");
+
+            // Excel, Export.
+            await export.Choose(report, FileFormats.Excel);
+            var workbook = (await ExportInto(Directory.CreateTempSubdirectory("galsanex-i30-xlsx-").FullName)).Single();
+            Assert.Equal(".xlsx", Path.GetExtension(workbook));
+            AssertWells(string.Join("\n", Issue24ExportTests.ReadWorkbookText(workbook)));
+
+            // The report screen again, Saved reports, Wells CSV: CSV is the format.
+            report = await export.OpenReportScreen("30 export");
+            await app.OnMainThread(() => ((StartReportWizardStep)report.CurrentWizardStep).SavedReportsCommand.ExecuteAsync(null));
+            var saved = (SavedReportsStep)report.CurrentWizardStep;
+            await app.WaitUntil(() => saved.ExistingReportTemplates?.Any(t => t.Text == "Wells CSV") == true, "Wells CSV listed");
+            await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)saved.ExistingReportTemplates!.Single(t => t.Text == "Wells CSV").SelectCommand).ExecuteAsync(null));
+            await app.WaitUntil(() => report.ExportProfileName == "Wells CSV", "the profile applied");
+            Assert.Equal(FileFormats.Csv, report.SelectedFormat?.Key);
+
+            // The Basic types relate to none: the screen's loads prompted nothing about it.
+            Assert.DoesNotContain(app.Hosted.Services.Shown.Skip(shown), s => s.Contains(Galsanex.Properties.StringResources.RecordMultiSelect_NoRelatedRecordTypes));
+        }
+        finally
+        {
+            await export.SignOut();
+        }
+        await app.BackToHome();
+    }
+
+    /// <summary>A Basic project with the three wells captured on its map as points.</summary>
+    private async Task AddWells(string project)
+    {
+        var forms = new Issue21RecordFormTests(app);
+        var (host, _) = await forms.OpenNewBasicProject(project);
+        foreach (var (name, point) in Wells)
+        {
+            await forms.SaveAs(await forms.CaptureOnMap(host, "Point", point), name);
+            await app.Back();
+            await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+        }
+    }
+
+    /// <summary>
+    /// Each well's name, and its point in the project's system (the UTM zone the first capture chose, 56 south), as
+    /// northing and easting to the centimetre.
+    /// </summary>
+    private static void AssertWells(string text)
+    {
+        var utm = new ProjNet.CoordinateSystems.Transformations.CoordinateTransformationFactory().CreateFromCoordinateSystems(
+            ProjNet.CoordinateSystems.GeographicCoordinateSystem.WGS84, ProjNet.CoordinateSystems.ProjectedCoordinateSystem.WGS84_UTM(56, false));
+        var numbers = System.Text.RegularExpressions.Regex.Matches(text, @"\d+\.\d+").Select(m => double.Parse(m.Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        foreach (var (name, point) in Wells)
+        {
+            var (easting, northing) = utm.MathTransform.Transform(point.X, point.Y);
+            Assert.True(text.Contains(name) && numbers.Any(n => Math.Abs(n - northing) < 0.01) && numbers.Any(e => Math.Abs(e - easting) < 0.01),
+                $"{name} at {northing:F2} N {easting:F2} E in: {text}");
+        }
+    }
+
+    /// <summary>The report page's Export button.</summary>
+    private Task PressExport() => app.OnMainThread(async () =>
+    {
+        var page = (GenerateQuickReportPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last(p => p is GenerateQuickReportPage);
+        await ((IAsyncCommand)page.ExportCommand).ExecuteAsync();
+    });
+
+    /// <summary>Export, Open on the sheet it shows (the picker handed the folder); the files written.</summary>
+    private async Task<string[]> ExportInto(string folder)
+    {
+        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
+        picker.PickPath = folder;
+        try
+        {
+            var pressed = PressExport();
+            var sheet = await app.WaitForScreen<ActionSheetViewModel>();
+            await app.OnMainThread(() => ((IAsyncCommand)sheet.Items.Single(i => i.Item.Label == Galsanex.Properties.StringResources.Open).Command).ExecuteAsync());
+            await pressed;
+            await app.WaitUntil(() => Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Any(), $"a file in {folder}");
+        }
+        finally
+        {
+            picker.PickPath = null;
+        }
+        return Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
+    }
+}
