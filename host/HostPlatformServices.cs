@@ -217,7 +217,10 @@ public sealed class HostPlatformServices : PlatformServices
         }
     }
 
-    /// <summary>The shared map-layer service with the tree's own vector-tile handler and style icons.</summary>
+    /// <summary>
+    /// The shared map-layer service with the tree's own vector-tile handler and style icons; its online layers are the
+    /// platform's base maps, <see cref="MapTileLayerSource.Defaults"/>, as the desktop's service supplies them.
+    /// </summary>
     private sealed class HostMapLayerService(ILocations locations, ILoggerFactory loggerFactory, IProjectStorage projectStorage,
         ISpatialReferenceDirectory spatialReferenceDirectory, ISpatialReferenceServices spatialReferenceServices, IApplication application)
         : DefaultMapLayerService(locations, loggerFactory, projectStorage, spatialReferenceDirectory, spatialReferenceServices, application,
@@ -228,5 +231,7 @@ public sealed class HostPlatformServices : PlatformServices
 
         public override byte[] GenerateSampleImageFromStyle(ReferenceLayerFeatureStyle style) =>
             Map.VectorTileIconStyleGenerator.GenerateIconStyle(style);
+
+        protected override IEnumerable<MapTileLayerSource> GetTileLayers() => MapTileLayerSource.Defaults;
     }
 }

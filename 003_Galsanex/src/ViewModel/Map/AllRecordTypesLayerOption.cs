@@ -176,6 +176,14 @@ public class AllRecordTypesLayerOption : MapLayerWithLabels, IRecordTypeLayerOpt
       SelectionChangeSource source, CascadingSelectionItem originator)
   {
     await base.OnIsSelectedChanged(previous, value, source, originator);
+    // While the group is being built, its new children (each still to read its filter) spread
+    // their unset state to it; that is not a selection to push to the filters. Load reads the
+    // filters' selection into the group once the children exist.
+    if (!IsLoaded && source == SelectionChangeSource.Child)
+    {
+      return;
+    }
+
     if (value is null)
     {
       // This assumes Load has already captured the filter group. Before that, a null selection

@@ -24,9 +24,10 @@ public record ProjectReferenceLayerMetaData(
 {
     /// <summary>
     /// A setting for a local file that has not been uploaded: the name stands for the file name
-    /// too, and the file goes in the root drive.
+    /// too, and the file goes in the root drive. Not public, so the stored setting reads back
+    /// through the record's own (only public) constructor.
     /// </summary>
-    public ProjectReferenceLayerMetaData(string? blobKey, string name, long fileSize, string fileHash, bool required = false)
+    internal ProjectReferenceLayerMetaData(string? blobKey, string name, long fileSize, string fileHash, bool required = false)
         : this(name, name, fileHash, "/", null, null, null, null, null)
     {
         BlobKey = blobKey;

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using Galsanex.Host;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Workspaces;
+using GARRINIX.Geometry;
+using Xunit;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>
+/// The map tab of a Basic project, as a user works it: the layer sheet its Layers button opens (offline maps, online
+/// base maps, record types) and the records captured on it.
+/// </summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue30MapTests(HostedAppFixture app)
+{
+    [Fact]
+    public async Task An_mbtiles_map_imported_from_the_layer_sheet_is_listed_when_the_project_is_left_and_opened_again()
+    {
+        var file = WriteMbTiles("30-harbour.mbtiles");
+        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("30 offline");
+
+        // Layers, Import, the reference layer import (the picker handed the file).
+        var sheet = await OpenLayerSheet(host);
+        await app.OnMainThread(() => sheet.ImportLayerCommand.ExecuteAsync(null));
+        var import = await app.WaitForScreen<ImportLayerViewModel>();
+        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
+        picker.PickPath = file;
+        try
+        {
+            await app.OnMainThread(() => import.ImportReferenceLayerCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            picker.PickPath = null;
+        }
+        await app.WaitUntil(() => Top() is not ImportLayerViewModel, "the import screen closed");
+
+        // Home, the project again: its workspace opens and its layer sheet lists the map.
+        await app.BackToHome();
+        host = await app.OpenWorkspace("30 offline");
+        sheet = await OpenLayerSheet(host);
+        await app.WaitUntil(() => sheet.OfflineLayers?.Children?.OfType<OfflineLayerOption>().Any(o => o.Text == "30-harbour.mbtiles") == true, "30-harbour listed");
+        await app.BackToHome();
+    }
+
+    [Fact]
+    public async Task The_layer_sheet_lists_online_base_maps_and_leaves_the_records_on_the_map_when_closed()
+    {
+        var forms = new Issue21RecordFormTests(app);
+        var (host, _) = await forms.OpenNewBasicProject("30 layers");
+        var map = host.MapViewModel!.Map;
+        for (var i = 0; i < 3; i++)
+        {
+            await forms.SaveAs(await forms.CaptureOnMap(host, "Point", new Point2D(151.20 + i / 100.0, -33.85)), $"Post {i}");
+            await app.Back();
+            await app.WaitForScreen<WorkspaceHostViewModel>();
+        }
+        await app.WaitUntil(() => map.AllCurrentSearchGeometry.Count() == 3, "three features on the map");
+
+        var sheet = await OpenLayerSheet(host);
+        await app.WaitUntil(() => sheet.OnlineLayers?.Children?.OfType<BaseMapLayerOption>().Any() == true, "online base maps listed");
+        await app.WaitUntil(() => sheet.RecordTypeLayerOptions.OfType<AllRecordTypesLayerOption>().SingleOrDefault()?.IsLoaded == true, "the record type layers loaded");
+        await app.Back();
+        await app.WaitForScreen<WorkspaceHostViewModel>();
+
+        // The record type layers' load ran the map's search: the three are still there.
+        await app.WaitUntil(() => map.AllCurrentSearchGeometry.Count() == 3 && !map.IsLoading, "three features on the map after the sheet closed");
+        await app.BackToHome();
+    }
+
+    /// <summary>The map tab's Layers button.</summary>
+    private async Task<MapLayerSelectorViewModel> OpenLayerSheet(WorkspaceHostViewModel host)
+    {
+        var tab = host.SelectableWorkspaces.OfType<WorkspaceMapViewModel>().Single();
+        await app.OnMainThread(() => tab.ShowMapLayersCommand.ExecuteAsync(null));
+        return await app.WaitForScreen<MapLayerSelectorViewModel>();
+    }
+
+    private object? Top() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().LastOrDefault()?.BindingContext;
+
+    /// <summary>An MBTiles file: its metadata and one PNG tile over Sydney harbour at zoom 10.</summary>
+    private static string WriteMbTiles(string name)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("galsanex-i30-mbtiles-").FullName, name);
+        using var bitmap = new SkiaSharp.SKBitmap(256, 256);
+        bitmap.Erase(SkiaSharp.SKColors.SteelBlue);
+        var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
+        using var db = new SQLite.SQLiteConnection(path);
+        db.Execute("CREATE TABLE metadata (name TEXT, value TEXT)");
+        db.Execute("CREATE TABLE tiles (zoom_level INTEGER, tile_column INTEGER, tile_row INTEGER, tile_data BLOB)");
+        foreach (var (key, value) in new[] { ("name", "30-harbour"), ("format", "png"), ("type", "baselayer"), ("minzoom", "10"), ("maxzoom", "10"), ("bounds", "150.8203,-34.0162,151.1719,-33.7243") })
+        {
+            db.Execute("INSERT INTO metadata VALUES (?, ?)", key, value);
+        }
+        db.Execute("INSERT INTO tiles VALUES (10, 941, 627, ?)", png);
+        return path;
+    }
+}
