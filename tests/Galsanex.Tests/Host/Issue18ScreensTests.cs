@@ -232,6 +232,6 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
         await app.BackToHome();
     }
 
-    private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
+    internal static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
         ((IElementController)element).LogicalChildren.SelectMany(c => Descendants(c).Prepend(c));
 }

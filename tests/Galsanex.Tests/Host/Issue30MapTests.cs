@@ -8,6 +8,7 @@ using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map;
 using Galsanex.ViewModel.Workspaces;
 using GARRINIX.Geometry;
+using Xamarin.Forms;
 using Xunit;
 
 namespace Galsanex.Tests.Host;
@@ -73,6 +74,61 @@ public sealed class Issue30MapTests(HostedAppFixture app)
         await app.WaitUntil(() => map.AllCurrentSearchGeometry.Count() == 3 && !map.IsLoading, "three features on the map after the sheet closed");
         await app.BackToHome();
     }
+
+    [Fact]
+    public async Task Three_points_saved_in_a_row_are_all_on_the_map_in_each_of_several_runs()
+    {
+        var forms = new Issue21RecordFormTests(app);
+        for (var run = 0; run < 5; run++)
+        {
+            var (host, _) = await forms.OpenNewBasicProject($"30 run {run}");
+            var map = host.MapViewModel!.Map;
+            for (var i = 0; i < 3; i++)
+            {
+                await forms.SaveAs(await forms.CaptureOnMap(host, "Point", new Point2D(151.20 + i / 100.0, -33.85)), $"Well {i}");
+                await app.Back();
+                await app.WaitForScreen<WorkspaceHostViewModel>();
+            }
+            await app.WaitUntil(() => map.AllCurrentSearchGeometry.Count() == 3 && !map.IsLoading, $"three features on the map in run {run}", TimeSpan.FromSeconds(20));
+        }
+        await app.BackToHome();
+    }
+
+    [Fact]
+    public async Task A_distance_measured_from_the_map_view_over_two_taps_is_shown_on_it()
+    {
+        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("30 measure");
+        var view = await app.OnMainThread(() => Task.FromResult(app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()
+            .FindByName<Galsanex.Views.Controls.DataTemplateView>("TabContent")));
+        await app.WaitUntil(() => view.Content is Galsanex.Views.Map.WorkspaceMapView, "the map tab's view");
+        var mapView = (Galsanex.Views.Map.WorkspaceMapView)view.Content;
+
+        // Measure, then Distance among the tools the measure view shows.
+        await Tap(mapView, "Measure");
+        var measure = Issue18ScreensTests.Descendants(mapView).OfType<Galsanex.Views.Map.MeasureView>().Single();
+        await app.WaitUntil(() => measure.IsVisible && Issue18ScreensTests.Descendants(measure).OfType<Button>().Any(b => b.Text == "Distance"), "the measure tools");
+        await Tap(measure, "Distance");
+
+        // Two taps on the map, as its renderer reports them: 0.01° apart in latitude and longitude.
+        var map = (Xamarin.Forms.Maps.Map)Issue18ScreensTests.Descendants(mapView).OfType<Galsanex.Views.Map.SmartMap>().Single();
+        await app.OnMainThread(() =>
+        {
+            map.SendMapClicked(new Xamarin.Forms.Maps.Position(-33.85, 151.20));
+            map.SendMapClicked(new Xamarin.Forms.Maps.Position(-33.86, 151.21));
+            return Task.CompletedTask;
+        });
+
+        await app.WaitUntil(() => Issue18ScreensTests.Descendants(measure).OfType<Label>().Any(l => l.Text == "1.44 km"), "1.44 km on the measure view");
+        await app.BackToHome();
+    }
+
+    /// <summary>A button of the view, by its text, as a tap runs it.</summary>
+    private Task Tap(Element view, string text) => app.OnMainThread(() =>
+    {
+        var button = Issue18ScreensTests.Descendants(view).OfType<Button>().Single(b => b.Text == text);
+        button.Command.Execute(button.CommandParameter);
+        return Task.CompletedTask;
+    });
 
     /// <summary>The map tab's Layers button.</summary>
     private async Task<MapLayerSelectorViewModel> OpenLayerSheet(WorkspaceHostViewModel host)

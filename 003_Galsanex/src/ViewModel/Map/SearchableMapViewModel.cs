@@ -1297,9 +1297,11 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
         int transformed = 0;
         try
         {
-            // Transforms started after cancellation return nothing, so stale results from a
-            // superseded search produce no shapes.
-            if (_geometryTransformCancellationSource?.Token.IsCancellationRequested == true)
+            // Transforms started after cancellation return nothing for results the superseding
+            // search has already dropped. A result still listed is drawn: the newer search lists
+            // it again without adding it, so its shapes would never be made.
+            if (_geometryTransformCancellationSource?.Token.IsCancellationRequested == true
+                && !SearchViewModel.SearchResultsSource.Items.Contains(result))
                 return [];
             if (!IsLoading)
             {

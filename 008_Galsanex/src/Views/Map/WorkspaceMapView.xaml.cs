@@ -14,10 +14,29 @@ namespace Galsanex.Views.Map
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class WorkspaceMapView : ContentView
 	{
+		private readonly DragVertexBehavior _dragVertex = new();
+
 		public WorkspaceMapView()
 		{
 			InitializeComponent();
 			BindableLayout.SetItemTemplate(FeatureButtons, new DataTemplate(new FeatureButtonTemplate().LoadDataTemplate));
+		}
+
+		/// <summary>
+		/// The map's touches go to the active feature, whose captured points they drag.
+		/// </summary>
+		private void OnMapTouched(object sender, MapTouchEventArgs e) =>
+			_dragVertex.TryPerformVertexDrag(e, BindingContext as WorkspaceMapViewModel);
+
+		/// <summary>
+		/// A tap on the map, while a measurement is engaged, is the measure tool's next point.
+		/// </summary>
+		private void OnMapClicked(object sender, Xamarin.Forms.Maps.MapClickedEventArgs e)
+		{
+			if (BindingContext is WorkspaceMapViewModel { Map.MeasureSession: { IsEngaged: true } session })
+			{
+				session.AddPoint(new GARRINIX.Geometry.Point2D(e.Position.Longitude, e.Position.Latitude));
+			}
 		}
 
 		private sealed partial class FeatureButtonTemplate
