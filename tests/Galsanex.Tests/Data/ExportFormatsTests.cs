@@ -50,7 +50,8 @@ public sealed class ExportFormatsTests : IAsyncLifetime
     {
         // The GeoPackage exporter and the trait renderers take services from the application's container.
         var ioc = DispatchProxy.Create<global::Mvvm.Core.IAppServiceContainer, Container>();
-        ((Container)(object)ioc).Services = new() { [typeof(ISpatialReferenceServices)] = Spatial(), [typeof(ILoggerFactory)] = NullLoggerFactory.Instance };
+        ((Container)(object)ioc).Services = new() { [typeof(ISpatialReferenceServices)] = Spatial(), [typeof(ILoggerFactory)] = NullLoggerFactory.Instance,
+            [typeof(IGeometryMeasurements)] = new GeometryMeasurements(Spatial().Directory, Fake<IAppSettings>.Create(), Fake<Galsanex.Services.IProjectManager>.Create(), NullLoggerFactory.Instance) };
         _storage = new ProjectStorage(Fake<global::System.IApplication>.Create(new Dictionary<string, object> { ["Ioc"] = ioc }), null!, NullLogger.Instance);
         await _storage.Create(_temp.Info(), _temp.User);
         var wells = new RecordType("Wells", 3, "#00FF00");
