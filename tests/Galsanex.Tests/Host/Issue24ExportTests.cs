@@ -110,7 +110,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
     }
 
     /// <summary>Home: the project's menu, Export; on the export options screen, Export data.</summary>
-    private async Task<GenerateQuickReportViewModel> OpenReportScreen(string project)
+    internal async Task<GenerateQuickReportViewModel> OpenReportScreen(string project)
     {
         await app.BackToHome();
         var home = (HomeScreenViewModel)app.Home.BindingContext;
@@ -130,7 +130,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
     }
 
     /// <summary>What the format picker sets.</summary>
-    private Task Choose(GenerateQuickReportViewModel report, FileFormats format) => app.OnMainThread(() =>
+    internal Task Choose(GenerateQuickReportViewModel report, FileFormats format) => app.OnMainThread(() =>
     {
         report.SelectedFormat = report.ExportFormats!.Single(f => f.Key == format);
         return Task.CompletedTask;
@@ -163,7 +163,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
     }
 
     /// <summary>The text of the workbook's shared strings and sheets.</summary>
-    private static string[] ReadWorkbookText(string path)
+    internal static string[] ReadWorkbookText(string path)
     {
         using var zip = System.IO.Compression.ZipFile.OpenRead(path);
         return zip.Entries.Where(e => e.FullName.StartsWith("xl/") && e.FullName.EndsWith(".xml"))
