@@ -145,6 +145,8 @@ public sealed class Issue32Tests(HostedAppFixture app)
     [Fact]
     public async Task A_relationship_to_the_record_type_picked_in_the_selector_is_saved_with_the_template()
     {
+        // The selector offers a relationship to a type other than Point from the Lite level: a user signed in without a licence.
+        await using var user = await app.SignedInWithoutLicence();
         await app.BackToHome();
         var templates = app.Hosted.Services.Locations.TemplatesDirectory;
         Directory.CreateDirectory(templates);
