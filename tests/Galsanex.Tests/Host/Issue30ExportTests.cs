@@ -27,7 +27,7 @@ public sealed class Issue30ExportTests(HostedAppFixture app)
     public async Task The_report_page_s_export_writes_csv_and_excel_with_the_wells_and_their_coordinates_and_a_saved_csv_profile_reopens_as_csv()
     {
         var export = new Issue24ExportTests(app);
-        await export.SignInWithoutLicence();
+        await app.SignInWithoutLicence();
         try
         {
             await AddWells("30 export");
@@ -78,7 +78,7 @@ public sealed class Issue30ExportTests(HostedAppFixture app)
         }
         finally
         {
-            await export.SignOut();
+            await app.SignOut();
         }
         await app.BackToHome();
     }
