@@ -210,7 +210,10 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
         }
         else
         {
-            // The import screen reads the file's single source and opens the record type selector for it.
+            // The import screen reads the file's single source and opens the record type selector for it (the
+            // selector that opened the import flow closes first).
+            await app.WaitUntil(() => navigator.GetNavigationStack().SkipWhile(p => p.BindingContext is not ImportViewModel)
+                .Any(p => p.BindingContext is RecordTypeSelectorViewModel), "the import screen's record type selector");
             var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
             import = await app.OnMainThread(() => Task.FromResult(navigator.GetNavigationStack().Select(p => p.BindingContext).OfType<ImportViewModel>().Single()));
             await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Text == "Point") == true, "the Point form offered");

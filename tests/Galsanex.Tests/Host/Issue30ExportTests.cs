@@ -97,19 +97,16 @@ public sealed class Issue30ExportTests(HostedAppFixture app)
     }
 
     /// <summary>
-    /// Each well's name, and its point in the project's system (the UTM zone the first capture chose, 56 south), as
-    /// northing and easting to the centimetre.
+    /// Each well's name, and its point as the app shows coordinates (its default display system, latitude and
+    /// longitude), to the seventh decimal.
     /// </summary>
     private static void AssertWells(string text)
     {
-        var utm = new ProjNet.CoordinateSystems.Transformations.CoordinateTransformationFactory().CreateFromCoordinateSystems(
-            ProjNet.CoordinateSystems.GeographicCoordinateSystem.WGS84, ProjNet.CoordinateSystems.ProjectedCoordinateSystem.WGS84_UTM(56, false));
-        var numbers = System.Text.RegularExpressions.Regex.Matches(text, @"\d+\.\d+").Select(m => double.Parse(m.Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        var numbers = System.Text.RegularExpressions.Regex.Matches(text, @"-?\d+\.\d+").Select(m => double.Parse(m.Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         foreach (var (name, point) in Wells)
         {
-            var (easting, northing) = utm.MathTransform.Transform(point.X, point.Y);
-            Assert.True(text.Contains(name) && numbers.Any(n => Math.Abs(n - northing) < 0.01) && numbers.Any(e => Math.Abs(e - easting) < 0.01),
-                $"{name} at {northing:F2} N {easting:F2} E in: {text}");
+            Assert.True(text.Contains(name) && numbers.Any(n => Math.Abs(n - point.Y) < 1e-7) && numbers.Any(n => Math.Abs(n - point.X) < 1e-7),
+                $"{name} at {point.Y}, {point.X} in: {text}");
         }
     }
 
