@@ -39,6 +39,18 @@ public sealed partial class HostedAppFixture
     }
 
     public long LogLength => new FileInfo(Path.Combine(_data.FullName, "Internal", "logs", "Log.txt")).Length;
+
+    /// <summary>On the GNSS screen, its settings, then Coordinate systems: the settings screen and its coordinate system page.</summary>
+    public async Task<(LocationSourceSettingsViewModel Location, SpatialReferenceConfigurationViewModel Spatial)> OpenCoordinateSystems()
+    {
+        var gnss = await WaitForScreen<GnssConfigurationViewModel>();
+        await OnMainThread(() => gnss.NavigateToAdditionalSettingsCommand.ExecuteAsync(null));
+        var location = await WaitForScreen<LocationSourceSettingsViewModel>();
+        await WaitUntil(() => location.CurrentConfigurationsPage?.Configurations.OfType<SpatialReferencePageItem>().Any() == true, "the coordinate systems entry");
+        await OnMainThread(() => location.CurrentConfigurationsPage.Configurations.OfType<SpatialReferencePageItem>().Single().ShowCommand.ExecuteAsync(null));
+        await WaitUntil(() => location.CurrentConfigurationsPage.Configurations.SingleOrDefault() is SpatialReferenceConfigurationViewModel, "the coordinate system page");
+        return (location, (SpatialReferenceConfigurationViewModel)location.CurrentConfigurationsPage.Configurations.Single());
+    }
 }
 
 /// <summary>
@@ -144,16 +156,16 @@ public sealed class Issue29PlatformTests(HostedAppFixture app)
     /// <summary>The GNSS screen's "Position" status line.</summary>
     private static string Position(GnssConfigurationViewModel gnss) => gnss.Status.StatusItems.Single(i => i.Label == "Position").Value;
 
-    /// <summary>
-    /// What the coordinate systems page's Save writes for the item picked (its kind, and its SRID and name unless
-    /// 0), then saves. The page itself writes through the report decorator the app wraps its settings in, which
-    /// drops the value (issue 32).
-    /// </summary>
+    /// <summary>The GNSS screen's settings, Coordinate systems: the item picked, Save, close.</summary>
     private async Task SaveDisplaySystem(CoordinateSystemPickListItem item)
     {
-        var settings = app.Hosted.Services.AppSettings;
-        settings.CoordinateSystemSettings = new CoordinateSystemSettings(settings.CoordinateSystemSettings.AngularCoordinateFormat,
-            item.Type, item.Srid == 0 ? null : item.Srid, item.Srid == 0 ? null : item.Name);
-        await settings.Save();
+        var (location, spatial) = await app.OpenCoordinateSystems();
+        await app.OnMainThread(() =>
+        {
+            spatial.CoordinateSystemParameter.SelectedItem = spatial.CoordinateSystemParameter.AvailableItems.OfType<CoordinateSystemPickListItem>().Single(i => i.Equals(item));
+            return location.SaveCommand.ExecuteAsync(null);
+        });
+        await app.OnMainThread(() => location.CloseCommand.ExecuteAsync(null));
+        await app.WaitForScreen<GnssConfigurationViewModel>();
     }
 }

@@ -27,13 +27,7 @@ public sealed class Issue32Tests(HostedAppFixture app)
         await app.BackToHome();
         // The GNSS screen's settings, then Coordinate systems.
         await app.OnMainThread(() => new GnssConfigurationMessage().Show());
-        var gnss = await app.WaitForScreen<GnssConfigurationViewModel>();
-        await app.OnMainThread(() => gnss.NavigateToAdditionalSettingsCommand.ExecuteAsync(null));
-        var location = await app.WaitForScreen<LocationSourceSettingsViewModel>();
-        await app.WaitUntil(() => location.CurrentConfigurationsPage?.Configurations.OfType<SpatialReferencePageItem>().Any() == true, "the coordinate systems entry");
-        await app.OnMainThread(() => location.CurrentConfigurationsPage.Configurations.OfType<SpatialReferencePageItem>().Single().ShowCommand.ExecuteAsync(null));
-        await app.WaitUntil(() => location.CurrentConfigurationsPage.Configurations.SingleOrDefault() is SpatialReferenceConfigurationViewModel, "the coordinate system page");
-        var spatial = (SpatialReferenceConfigurationViewModel)location.CurrentConfigurationsPage.Configurations.Single();
+        var (location, spatial) = await app.OpenCoordinateSystems();
         try
         {
             // The pick list's Other, which opens the search; "32610" searched, the result picked, OK.
