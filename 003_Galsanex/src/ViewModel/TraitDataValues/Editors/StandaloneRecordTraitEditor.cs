@@ -185,7 +185,7 @@ public class StandaloneRecordTraitEditor : ViewModelBase, IRecordEditor
 	/// </summary>
 	/// <param name="sender">The sender.</param>
 	/// <param name="e">The <see cref="AsyncEventArgs"/> instance containing the event data.</param>
-	private async void OnSaveRecord(object? sender, AsyncEventArgs e)
+	internal async void OnSaveRecord(object? sender, AsyncEventArgs e)
 	{
 		Logger.LogDebug($"Auto saving stand-alone trait data {TraitDataEditor}");
 		// Wrapping the save in HandleAsync lets whoever raised the event await its completion.

@@ -119,6 +119,9 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
 
         var editor = new StandaloneRecordTraitEditor(data, mutable, storage);
         await editor.Load();
+        // Only the trait data editor is handed on, so its commit saves the record through the
+        // standalone editor.
+        editor.ValueEditor.TraitData.CommittedToRecord += editor.OnSaveRecord;
 
         return editor.ValueEditor.TraitData;
     }
