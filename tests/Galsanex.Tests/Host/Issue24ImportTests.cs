@@ -201,41 +201,42 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
             picker.PickPath = null;
         }
 
-        ImportViewModel import;
-        if (mode == ImportMode.Create)
-        {
-            import = await app.WaitForScreen<ImportViewModel>();
-            await app.WaitUntil(() => import.Display == ImportDisplay.QuickSelect, "the quick select screen");
-            _ = app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)import.QuickImportCommand).ExecuteAsync(null));
-        }
-        else
-        {
-            // The import screen reads the file's single source and opens the record type selector for it (the
-            // selector that opened the import flow closes first).
-            await app.WaitUntil(() => navigator.GetNavigationStack().SkipWhile(p => p.BindingContext is not ImportViewModel)
-                .Any(p => p.BindingContext is RecordTypeSelectorViewModel), "the import screen's record type selector");
-            var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
-            import = await app.OnMainThread(() => Task.FromResult(navigator.GetNavigationStack().Select(p => p.BindingContext).OfType<ImportViewModel>().Single()));
-            await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Text == "Point") == true, "the Point form offered");
-            await app.OnMainThread(() =>
-            {
-                selector.SelectableForms!.First(f => f.Text == "Point").SelectCommand.Execute(null);
-                return Task.CompletedTask;
-            });
-            await app.WaitUntil(() => import.Display == ImportDisplay.SourceConfig && import.SelectedSource?.TraitMaps.Count > 0, "the field mapping");
-            await app.OnMainThread(() =>
-            {
-                // What the Description row's field picker sets: the species field.
-                var description = import.SelectedSource!.TraitMaps.Single(m => m.TraitName == "Description");
-                description.SelectedField = description.SourceFields.Single(f => f.Name.Equals("species", StringComparison.OrdinalIgnoreCase));
-                _ = import.ImportCommand.ExecuteAsync(null);
-                return Task.CompletedTask;
-            });
-        }
-
+        // The coordinate system the import asks for: the one detected (answered as soon as the import starts).
         app.Hosted.Services.AnswerPrompt = () => Galsanex.Properties.StringResources.Import_UseCurrent;
+        ImportViewModel import;
         try
         {
+            if (mode == ImportMode.Create)
+            {
+                import = await app.WaitForScreen<ImportViewModel>();
+                await app.WaitUntil(() => import.Display == ImportDisplay.QuickSelect, "the quick select screen");
+                _ = app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)import.QuickImportCommand).ExecuteAsync(null));
+            }
+            else
+            {
+                // The import screen reads the file's single source and opens the record type selector for it (the
+                // selector that opened the import flow closes first).
+                await app.WaitUntil(() => navigator.GetNavigationStack().SkipWhile(p => p.BindingContext is not ImportViewModel)
+                    .Any(p => p.BindingContext is RecordTypeSelectorViewModel), "the import screen's record type selector");
+                var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+                import = await app.OnMainThread(() => Task.FromResult(navigator.GetNavigationStack().Select(p => p.BindingContext).OfType<ImportViewModel>().Single()));
+                await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Text == "Point") == true, "the Point form offered");
+                await app.OnMainThread(() =>
+                {
+                    selector.SelectableForms!.First(f => f.Text == "Point").SelectCommand.Execute(null);
+                    return Task.CompletedTask;
+                });
+                await app.WaitUntil(() => import.Display == ImportDisplay.SourceConfig && import.SelectedSource?.TraitMaps.Count > 0, "the field mapping");
+                await app.OnMainThread(() =>
+                {
+                    // What the Description row's field picker sets: the species field.
+                    var description = import.SelectedSource!.TraitMaps.Single(m => m.TraitName == "Description");
+                    description.SelectedField = description.SourceFields.Single(f => f.Name.Equals("species", StringComparison.OrdinalIgnoreCase));
+                    _ = import.ImportCommand.ExecuteAsync(null);
+                    return Task.CompletedTask;
+                });
+            }
+
             await app.WaitUntil(() =>
             {
                 if (navigator.GetNavigationStack().LastOrDefault()?.BindingContext is ImportPreviewViewModel preview && preview.ConfirmCommand.CanExecute(null))
