@@ -213,7 +213,7 @@ namespace GARRINIX.Ntrip
         /// Initiates a connection to the Ntrip Stream caster.
         /// </summary>
         public async Task Connect(byte[] hostAddress, int port, string mountpoint,
-                                  NTripAuthenticationType authenticationType, NetworkCredential credentials, bool sendGga, string? hostName = null)
+                                  NTripAuthenticationType authenticationType, NetworkCredential credentials, bool sendGga, string? hostName = null, bool sslTls = false)
         {
             TotalBytesReceived = 0;
             _lastByteCount = 0;
@@ -255,7 +255,7 @@ namespace GARRINIX.Ntrip
                     _ntripStream.RtcmDataAvailable -= OnRtcmDataReceived;
                 }
 
-                _ntripStream = new NtripStream(hostAddress, port, mountpoint, _socketProvider, authenticationType, credentials, sendGgaToCaster, _device, Logger) { HostName = hostName };
+                _ntripStream = new NtripStream(hostAddress, port, mountpoint, _socketProvider, authenticationType, credentials, sendGgaToCaster, _device, Logger, sslTls) { HostName = hostName };
                 _ntripStream.Disconnected += OnNtripStreamDisconnected;
                 _ntripStream.RtcmDataAvailable += OnRtcmDataReceived;
 

@@ -91,7 +91,8 @@ namespace GARRINIX.Ntrip
                     {
                         await _controller.Connect(_ntripConfig.HostAddress,
                             _ntripConfig.Port, _mountPointConfig.SelectedMountPoint,
-                            authType, networkCredential, _ntripConfig.SendGgaParameter.IsChecked, _ntripConfig.CasterParameter.Value);
+                            authType, networkCredential, _ntripConfig.SendGgaParameter.IsChecked, _ntripConfig.CasterParameter.Value,
+                            obj.GetConfiguration(NtripUseTlsConfiguration.NtripUseTlsConfigurationKey) is NtripUseTlsConfiguration { UseTlsSslParameter.IsChecked: true });
                     }
                     catch (Exception ex)
                     {

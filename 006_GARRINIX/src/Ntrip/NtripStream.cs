@@ -65,9 +65,10 @@ namespace GARRINIX.Ntrip
         public bool IsConnected => _socket?.Connected == true;
 
         /// <summary>
-        /// This stream talks to the caster over plain TCP; it never uses TLS/SSL.
+        /// Whether the stream talks to the caster through TLS/SSL, started once the socket is
+        /// connected and authenticated for <see cref="HostName"/>.
         /// </summary>
-        public bool UseTlsSsl => false;
+        public bool UseTlsSsl { get; }
 
         public void Dispose()
         {
@@ -216,11 +217,15 @@ namespace GARRINIX.Ntrip
             }
         }
 
-        private Task InitializeSocket(ISocketProvider socketProvider)
+        private async Task InitializeSocket(ISocketProvider socketProvider)
         {
             _recieveBuffer = new byte[BufferSize];
             _socket = socketProvider.CreateStream();
-            return _socket.ConnectAsync(HostAddress, Port);
+            await _socket.ConnectAsync(HostAddress, Port);
+            if (UseTlsSsl)
+            {
+                await _socket.AuthenticateAsClientAsync(HostName);
+            }
         }
 
         private async Task InitializeConnection_AuthNone()
@@ -372,7 +377,7 @@ namespace GARRINIX.Ntrip
             }
         }
 
-        public NtripStream(byte[] hostAddress, int port, string mountpoint, ISocketProvider socketProvider, NTripAuthenticationType authenticationType, NetworkCredential credentials, bool sendGga, INmeaGnssDevice ggaProvider, ILogger logger)
+        public NtripStream(byte[] hostAddress, int port, string mountpoint, ISocketProvider socketProvider, NTripAuthenticationType authenticationType, NetworkCredential credentials, bool sendGga, INmeaGnssDevice ggaProvider, ILogger logger, bool sslTls = false)
         {
             // Position reporting needs a GGA source. Without one the request could never include a
             // position.
@@ -391,6 +396,7 @@ namespace GARRINIX.Ntrip
             Mountpoint = mountpoint;
             Port = port;
             SendGga = sendGga;
+            UseTlsSsl = sslTls;
 
             if (sendGga)
             {

@@ -1,6 +1,7 @@
 using LorroMex.IO;
 using System;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 
@@ -29,6 +30,7 @@ namespace GARRINIX.Ntrip
         public class StreamSocketWrapper : IStreamSocket
         {
             private readonly Socket _internalSocket;
+            private SslStream? _sslStream;
 
             public StreamSocketWrapper()
             {
@@ -65,6 +67,12 @@ namespace GARRINIX.Ntrip
                     port);
             }
 
+            public Task AuthenticateAsClientAsync(string targetHost)
+            {
+                _sslStream = new SslStream(new NetworkStream(_internalSocket));
+                return _sslStream.AuthenticateAsClientAsync(targetHost);
+            }
+
             /// <summary>
             /// Returns after any bytes arrive, possibly fewer than the buffer length. Zero means
             /// the peer closed the connection.
@@ -76,7 +84,7 @@ namespace GARRINIX.Ntrip
 
             public Task<int> ReceiveAsync(byte[] buffer)
             {
-                return _internalSocket.ReceiveAsync(
+                return _sslStream?.ReadAsync(buffer, 0, buffer.Length) ?? _internalSocket.ReceiveAsync(
                     new ArraySegment<byte>(buffer),
                     SocketFlags.None);
             }
@@ -90,11 +98,17 @@ namespace GARRINIX.Ntrip
                 return _internalSocket.Send(buffer);
             }
 
-            public Task<int> SendAsync(byte[] buffer)
+            public async Task<int> SendAsync(byte[] buffer)
             {
-                return _internalSocket.SendAsync(
-                    new ArraySegment<byte>(buffer),
-                    SocketFlags.None);
+                if (_sslStream == null)
+                {
+                    return await _internalSocket.SendAsync(
+                        new ArraySegment<byte>(buffer),
+                        SocketFlags.None);
+                }
+
+                await _sslStream.WriteAsync(buffer, 0, buffer.Length);
+                return buffer.Length;
             }
 
             /// <summary>

@@ -1,12 +1,17 @@
 // Stand-in for an NTRIP caster (a server), listening on 127.0.0.1 only: it serves a source table,
 // checks Basic credentials for its mount point, answers "ICY 200 OK", keeps the GGA sentences a
-// client sends and streams to every connected client the RTCM bytes it is given.
+// client sends and streams to every connected client the RTCM bytes it is given. Given a certificate,
+// it talks TLS; it keeps the first bytes each client sends, before any TLS is unwrapped.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,12 +22,14 @@ public sealed class NtripCasterStandIn : IAsyncDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly CancellationTokenSource _stop = new();
-    private readonly ConcurrentDictionary<TcpClient, NetworkStream> _streaming = new();
+    private readonly ConcurrentDictionary<TcpClient, Stream> _streaming = new();
     private readonly string _mountPoint;
     private readonly string _authorization;
+    private readonly X509Certificate2? _certificate;
 
-    public NtripCasterStandIn(string mountPoint, string user, string password)
+    public NtripCasterStandIn(string mountPoint, string user, string password, X509Certificate2? certificate = null)
     {
+        _certificate = certificate;
         _mountPoint = mountPoint;
         _authorization = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes($"{user}:{password}"));
         _listener.Start();
@@ -39,6 +46,8 @@ public sealed class NtripCasterStandIn : IAsyncDisposable
     public int StreamConnections;
 
     public ConcurrentQueue<string> GgaSentences { get; } = new();
+
+    public ConcurrentQueue<byte[]> FirstBytes { get; } = new();
 
     public string SourceTable =>
         $"STR;{_mountPoint};Local;RTCM 3.2;1004(1),1012(1);2;GPS+GLO;LOCAL;USA;45.50;-122.25;1;0;sNTRIP;none;B;N;9600;\r\n" +
@@ -114,11 +123,19 @@ public sealed class NtripCasterStandIn : IAsyncDisposable
 
     private async Task Serve(TcpClient client)
     {
-        var stream = client.GetStream();
+        Stream stream = client.GetStream();
         var buffer = new byte[4096];
         var request = new StringBuilder();
         try
         {
+            FirstBytes.Enqueue(buffer[..await client.Client.ReceiveAsync(buffer, SocketFlags.Peek, _stop.Token)]);
+            if (_certificate != null)
+            {
+                var tls = new SslStream(stream);
+                await tls.AuthenticateAsServerAsync(_certificate);
+                stream = tls;
+            }
+
             while (!request.ToString().Contains("\r\n\r\n"))
             {
                 var count = await stream.ReadAsync(buffer, _stop.Token);
@@ -166,7 +183,7 @@ public sealed class NtripCasterStandIn : IAsyncDisposable
         catch (Exception) when (_stop.IsCancellationRequested || !client.Connected)
         {
         }
-        catch (System.IO.IOException)
+        catch (Exception e) when (e is IOException or AuthenticationException)
         {
         }
         finally
@@ -184,5 +201,5 @@ public sealed class NtripCasterStandIn : IAsyncDisposable
         }
     }
 
-    private static Task Reply(NetworkStream stream, string text) => stream.WriteAsync(Encoding.ASCII.GetBytes(text)).AsTask();
+    private static Task Reply(Stream stream, string text) => stream.WriteAsync(Encoding.ASCII.GetBytes(text)).AsTask();
 }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Model;
-using GARRINIX.Ntrip;
 using Galsanex.Tests.Gnss;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Configuration;
@@ -24,7 +23,7 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
         var profile = new NtripProfile
         {
             ProfileName = "Issue23 caster", CasterAddress = "127.0.0.1", Port = caster.Port.ToString(),
-            Username = "surveyor", Password = "wrong", MountPoint = "LOCAL01", SendGga = true, UseTlsSsl = true
+            Username = "surveyor", Password = "wrong", MountPoint = "LOCAL01", SendGga = true, UseTlsSsl = false
         };
         await SaveProfile(profile);
 
@@ -40,9 +39,6 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
         // Connected (corrections count as applied only once the receiver reports an RTK fix): the button offers Stop.
         await app.WaitUntil(() => gnss.NtripProfile?.StartConfig.StartButtonParameter.IsChecked == true, "the profile connected");
         await app.WaitUntil(() => caster.GgaSentences.Any(s => s.StartsWith("$GPGGA,")), "GGA at the caster");
-        // The profile's TLS flag is on the receiver's NTRIP configurations the connection was made from.
-        await app.WaitUntil(() => gnss.NtripProfile!.Receiver.GetConfiguration(NtripUseTlsConfiguration.NtripUseTlsConfigurationKey)
-            is NtripUseTlsConfiguration { UseTlsSslParameter.IsChecked: true }, "the profile's TLS setting on the receiver");
         byte[] rtcm = [0xD3, 0x00, 0x02, 0x7A, 0x01];
         await caster.Send(rtcm);
         await app.WaitUntil(() => app.Receiver.Received.SelectMany(b => b).ToArray().AsSpan().IndexOf(rtcm) >= 0, "the RTCM at the receiver");
@@ -52,7 +48,7 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
         await app.DisconnectReceiver();
     }
 
-    private Task SaveProfile(NtripProfile profile) => app.OnMainThread(async () =>
+    internal Task SaveProfile(NtripProfile profile) => app.OnMainThread(async () =>
     {
         var settings = app.Hosted.Services.AppSettings;
         var ntrip = settings.DeserializeNtripSettings();
@@ -61,7 +57,7 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
         await ntrip.Save(settings);
     });
 
-    private async Task Toggle(GnssConfigurationViewModel gnss, NtripProfile profile)
+    internal async Task Toggle(GnssConfigurationViewModel gnss, NtripProfile profile)
     {
         await app.WaitUntil(() => gnss.AvailableRtkProviders?.OfType<NtripProviderOption>().Any(o => o.Profile.Id == profile.Id) == true, "the profile in the RTK list");
         await app.OnMainThread(() =>

@@ -28,7 +28,7 @@ public class EditNtripProfileScreenViewModel : ScreenViewModel<EditNtripProfileM
 
     /// <summary>
     /// The mount points the caster lists in its source table. The table is read over plain TCP, as
-    /// the NTRIP stream connects, so <paramref name="useTls"/> changes nothing here.
+    /// NtripController reads it whatever the stream uses, so <paramref name="useTls"/> changes nothing here.
     /// </summary>
     public static async Task<IReadOnlyList<string>> FetchMountPoints(string casterAddress, int port, ISocketProvider socketProvider, bool useTls,
         ILoggerFactory loggerFactory, CancellationToken cancellationToken)

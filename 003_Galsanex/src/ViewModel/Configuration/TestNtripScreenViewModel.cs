@@ -555,7 +555,8 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
                                      credentials: new NetworkCredential(ntripProfile.Username, ntripProfile.Password),
                                      sendGga: ntripProfile.SendGga ?? false,
                                      ggaProvider: gga, // the stream takes its GGA from the listening receiver
-                                     // plain TCP: the stream has no TLS and no proxy support
+                                     sslTls: ntripProfile.UseTlsSsl ?? false,
+                                     // no proxy support for now
                                      logger: new Galsanex.Data.MicrosoftLoggerAdapter(_loggerFactory.CreateLogger<NtripStream>()))
             {
                 HostName = ntripProfile.CasterAddress

@@ -16,6 +16,12 @@ namespace LorroMex.IO
 
         Task ConnectAsync(byte[] ipAddress, int port);
 
+        /// <summary>
+        /// Talks TLS over the connected socket from now on, with the server's certificate checked
+        /// for the host name.
+        /// </summary>
+        Task AuthenticateAsClientAsync(string targetHost);
+
         Task<int> ReceiveAsync(byte[] buffer);
 
         Task<int> SendAsync(byte[] buffer);
