@@ -50,13 +50,13 @@ namespace Microsoft.Datasync.Client
         public ITableQuery<T> Where(Expression<Func<T, bool>> predicate)
         {
             var copy = Copy();
-            copy._filters.Add(predicate.Compile());
+            copy._filters.Add(Bind(predicate));
             return copy;
         }
 
         private ITableQuery<T> Order<TKey>(Expression<Func<T, TKey>> keySelector, bool descending)
         {
-            var key = keySelector.Compile();
+            var key = Bind(keySelector);
             var copy = Copy();
             copy._orderings.Add((item => key(item), descending));
             return copy;
@@ -86,7 +86,7 @@ namespace Microsoft.Datasync.Client
 
         public ITableQuery<U> Select<U>(Expression<Func<T, U>> selector)
         {
-            var s = selector.Compile();
+            var s = Bind(selector);
             return new TableQuery<U>(async token => (await EvaluateAsync(token).ConfigureAwait(false)).Select(s).ToList());
         }
 
@@ -132,6 +132,32 @@ namespace Microsoft.Datasync.Client
 
         public async Task<int> CountAsync(CancellationToken cancellationToken = default) =>
             (await EvaluateAsync(cancellationToken).ConfigureAwait(false)).Count();
+
+        // The service translates an expression into a filter over the row, so every parameter of the row type
+        // stands for the one row, also one left free by a combined predicate: those are bound to the lambda's
+        // own parameter before compiling. A nested lambda's own parameters stay its own.
+        private static TDelegate Bind<TDelegate>(Expression<TDelegate> lambda) =>
+            ((Expression<TDelegate>)new RowBinder(lambda.Parameters[0]).Visit(lambda)).Compile();
+
+        private sealed class RowBinder : ExpressionVisitor
+        {
+            private readonly ParameterExpression _row;
+            private readonly HashSet<ParameterExpression> _declared = new();
+
+            internal RowBinder(ParameterExpression row)
+            {
+                _row = row;
+            }
+
+            protected override Expression VisitLambda<TLambda>(Expression<TLambda> node)
+            {
+                _declared.UnionWith(node.Parameters);
+                return base.VisitLambda(node);
+            }
+
+            protected override Expression VisitParameter(ParameterExpression node) =>
+                node.Type == typeof(T) && !_declared.Contains(node) ? _row : node;
+        }
 
         // A null met inside a predicate (e.g. a missing string column) counts as no match, as it does in SQL.
         private static bool Evaluate(Func<T, bool> predicate, T item)
