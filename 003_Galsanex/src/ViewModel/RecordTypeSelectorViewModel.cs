@@ -870,11 +870,8 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
             return;
         }
 
-        // An item above the user's access level (its RequiredAccess) is refused with the access
-        // notification.
-        if (_userAccessService.UserAccessLevel < obj.RequiredAccess)
+        if (await IsRefused(_userAccessService, obj.RequiredAccess, obj.Text).ConfigureAwait(false))
         {
-            await _userAccessService.ShowUserAccessNotification(_userAccessService.UserAccessLevel, obj.RequiredAccess, obj.Text).ConfigureAwait(false);
             return;
         }
 
@@ -1382,9 +1379,18 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
             return UserAccessLevel.Free;
         }
 
-        if (Message.IsAddingRelationship)
+        return DetermineRequiredAccess(item.Key, Message.IsAddingRelationship, item.ChildrenCount);
+    }
+
+    /// <summary>
+    /// The rule outside edit mode, which the start screen's shortcut past this selector (a level
+    /// with a single record type) applies too.
+    /// </summary>
+    internal static UserAccessLevel DetermineRequiredAccess(RecordType? recordType, bool isAddingRelationship, int? childrenCount)
+    {
+        if (isAddingRelationship)
         {
-            if (!EditRecordViewModel.LiteUserCanSaveRecordType(item.Key))
+            if (!EditRecordViewModel.LiteUserCanSaveRecordType(recordType))
             {
                 return UserAccessLevel.Lite;
             }
@@ -1392,13 +1398,27 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
             return UserAccessLevel.Premium;
         }
 
-        if (!EditRecordViewModel.LiteUserCanSaveRecordType(item.Key) && item.ChildrenCount is not > 0)
+        if (!EditRecordViewModel.LiteUserCanSaveRecordType(recordType) && childrenCount is not > 0)
         {
             // The user can't save this recordType and it has no children to choose from instead.
             return UserAccessLevel.Premium;
         }
 
         return UserAccessLevel.Lite;
+    }
+
+    /// <summary>
+    /// A choice above the user's access level is refused with the access notification.
+    /// </summary>
+    internal static async Task<bool> IsRefused(IUserAccessService access, UserAccessLevel requiredAccess, string featureName)
+    {
+        if (access.UserAccessLevel >= requiredAccess)
+        {
+            return false;
+        }
+
+        await access.ShowUserAccessNotification(access.UserAccessLevel, requiredAccess, featureName).ConfigureAwait(false);
+        return true;
     }
 
     #endregion Private methods

@@ -408,7 +408,12 @@ public class StartScreenViewModel : ScreenViewModel<StartScreenMessage>, ISearch
         // Shortcut dialog if there is no choice,.
         if (children.Count == 0)
         {
-            await ShowNewRecordScreen(CurrentScreen.Value, selectedParent).ConfigureAwait(false);
+            // The selector's access rule and notification hold on the shortcut too.
+            var requiredAccess = RecordTypeSelectorViewModel.DetermineRequiredAccess(CurrentScreen.Value, false, children.Count);
+            if (!await RecordTypeSelectorViewModel.IsRefused(App.Ioc.Get<IUserAccessService>(), requiredAccess, CurrentScreen.Value.Name).ConfigureAwait(false))
+            {
+                await ShowNewRecordScreen(CurrentScreen.Value, selectedParent).ConfigureAwait(false);
+            }
             return;
         }
 
