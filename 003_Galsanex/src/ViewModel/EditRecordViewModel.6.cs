@@ -77,13 +77,14 @@ public partial class EditRecordViewModel :
             foreach (var field in Message.PrepopulatedRecords.OfType<EditRecordMessage.PrepopulatedRelationshipField>())
             {
                 // The empty link field that targets the prepopulated record (the one named, else
-                // the first of its record type) holds it, and makes it the context record.
+                // the first of its record type) holds it, as data restored during load (not a
+                // pick, which advances the form), and makes it the context record.
                 foreach (var linkField in fields)
                 {
                     if (linkField.TraitData is LinkTraitDataEditor { SelectedRecord: null } link
                         && (MatchesTargetField(field, link) ?? await IsMatchingRecordType(field.ValueRecord, link)))
                     {
-                        link.SelectedRecord = RecordViewModel.Create(field.ValueRecord, Storage);
+                        link.SetSelected(field.ValueRecord);
                         linkField.RefreshViewProperties();
                         if (ContextRecord is null)
                         {
