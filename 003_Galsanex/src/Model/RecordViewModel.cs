@@ -129,6 +129,10 @@ namespace Galsanex.Model
                 return;
             }
 
+            // The saved copy that raised the update (it shares this record's handlers) is the
+            // record now; the record held here is no longer the stored one.
+            Record = sender is Record { IsDisposed: false } saved ? saved : Record;
+
             // The row is reset before RowData change is raised, so bindings reading it see the
             // reset state.
             RowData?.ResetRow();
@@ -391,7 +395,7 @@ namespace Galsanex.Model
         /// <summary>
         /// Gets the Record with all the underlying data.
         /// </summary>
-        public Record Record { get; }
+        public Record Record { get; private set; }
 
         /// <summary>
         /// Gets or sets the cached record data.
