@@ -38,7 +38,8 @@ public sealed class FirstJobTests(HostedAppFixture app)
     [Fact]
     public async Task Adding_a_record_with_its_form_and_saving_it_lists_it_on_the_start_screen()
     {
-        await app.CreateProject("Job three", ReservedTemplates.GetBasicRelationshipTemplate());
+        await using var user = await app.SignedInWithoutLicence();
+        await app.CreateProject("Job three", HostedAppFixture.PointLevelTemplate());
         var start = await app.OpenProject("Job three");
 
         await app.AddRecord(start, "Site A");
@@ -49,7 +50,8 @@ public sealed class FirstJobTests(HostedAppFixture app)
     [Fact]
     public async Task Searching_a_project_s_records_by_name_finds_the_saved_record()
     {
-        await app.CreateProject("Job four", ReservedTemplates.GetBasicRelationshipTemplate());
+        await using var user = await app.SignedInWithoutLicence();
+        await app.CreateProject("Job four", HostedAppFixture.PointLevelTemplate());
         var start = await app.OpenProject("Job four");
         await app.AddRecord(start, "North field");
         await app.AddRecord(start, "South field");

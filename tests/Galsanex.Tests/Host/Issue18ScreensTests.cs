@@ -220,9 +220,14 @@ public sealed class Issue18ScreensTests(HostedAppFixture app)
     [Fact]
     public async Task A_record_form_s_customize_fields_then_add_opens_the_new_field_screen_with_its_types()
     {
-        await app.CreateProject("18 fields", Galsanex.Model.ReservedTemplates.GetBasicRelationshipTemplate());
-        var start = await app.OpenProject("18 fields");
-        await app.OnMainThread(() => start.AddButtonCommand.ExecuteAsync(null));
+        // A job's form: its workspace's Details tab, Edit.
+        var start = await app.OpenProjectWithJobs("18 fields", "Job 1");
+        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
+        var job = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+        await app.WaitUntil(() => job.SelectableWorkspaces?.OfType<Galsanex.ViewModel.Workspaces.WorkspaceDetailsViewModel>().Any() == true, "the job's Details tab");
+        await app.OnMainThread(() => job.SetCurrentWorkspace(job.SelectableWorkspaces.OfType<Galsanex.ViewModel.Workspaces.WorkspaceDetailsViewModel>().Single()));
+        await app.WaitUntil(() => job.RecordDetails.Record?.Name == "Job 1", "the job's details");
+        await app.OnMainThread(() => job.RecordDetails.EditCommand.ExecuteAsync(null));
         var edit = await app.WaitForScreen<EditRecordViewModel>();
 
         await app.OnMainThread(() => edit.CustomizeFieldsCommand.ExecuteAsync(null));

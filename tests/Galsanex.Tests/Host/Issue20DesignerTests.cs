@@ -83,10 +83,7 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
     /// </summary>
     private async Task<TemplateDesignerViewModel> OpenProjectDesigner(string project)
     {
-        await app.CreateProject(project, ReservedTemplates.GetBasicRelationshipTemplate());
-        var start = await app.OpenProject(project);
-        await app.AddRecord(start, "Job 1");
-        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job 1"), "Job 1 listed");
+        var start = await app.OpenProjectWithJobs(project, "Job 1");
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
         var workspace = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
         await app.WaitUntil(() => workspace.CurrentWorkspace != null, "the job's workspace");

@@ -117,10 +117,7 @@ public sealed class Issue20ProjectsTests(HostedAppFixture app)
     {
         // Point, the one record type a user without a licence may save.
         await using var user = await app.SignedInWithoutLicence();
-        await app.CreateProject("20 drill", ReservedTemplates.GetBasicRelationshipTemplate());
-        var start = await app.OpenProject("20 drill");
-        await app.AddRecord(start, "Job 1");
-        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job 1"), "Job 1 listed");
+        var start = await app.OpenProjectWithJobs("20 drill", "Job 1");
 
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
         var workspace = await app.WaitForScreen<WorkspaceHostViewModel>();

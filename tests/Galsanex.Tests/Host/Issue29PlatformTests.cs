@@ -64,10 +64,7 @@ public sealed class Issue29PlatformTests(HostedAppFixture app)
     public async Task The_mobile_workspace_of_a_record_shows_the_mobile_toolbar_without_the_project_editor()
     {
         // A job's workspace: its tab's toolbar on the workspace page.
-        await app.CreateProject("29 toolbar", ReservedTemplates.GetBasicRelationshipTemplate());
-        var start = await app.OpenProject("29 toolbar");
-        await app.AddRecord(start, "Job 1");
-        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job 1"), "Job 1 listed");
+        var start = await app.OpenProjectWithJobs("29 toolbar", "Job 1");
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
         var workspace = await app.WaitForScreen<WorkspaceHostViewModel>();
         var page = await app.OnMainThread(() => Task.FromResult(app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));

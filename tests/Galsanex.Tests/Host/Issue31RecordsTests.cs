@@ -77,10 +77,7 @@ public sealed class Issue31RecordsTests(HostedAppFixture app)
     public async Task A_point_added_from_a_job_s_workspace_is_saved_linked_to_the_job_and_listed_under_it()
     {
         await using var user = await app.SignedInWithoutLicence();
-        await app.CreateProject("31 jobs", ReservedTemplates.GetBasicRelationshipTemplate());
-        var start = await app.OpenProject("31 jobs");
-        await app.AddRecord(start, "Job South");
-        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job South"), "Job South listed");
+        var start = await app.OpenProjectWithJobs("31 jobs", "Job South");
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job South")));
         var job = await app.WaitForScreen<WorkspaceHostViewModel>();
         await app.WaitUntil(() => job.SelectableWorkspaces?.OfType<WorkspaceListViewModel>().Any() == true, "the job's List tab");
