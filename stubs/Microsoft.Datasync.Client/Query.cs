@@ -50,8 +50,16 @@ namespace Microsoft.Datasync.Client
         public ITableQuery<T> Where(Expression<Func<T, bool>> predicate)
         {
             var copy = Copy();
-            copy._filters.Add(predicate.Compile());
+            // The service's query translation reads a member by its name, whatever parameter it is reached through (an
+            // OR joined from several predicates keeps each one's parameter): each such parameter is the row here.
+            var row = predicate.Parameters[0];
+            copy._filters.Add(Expression.Lambda<Func<T, bool>>(new RowBinder(row).Visit(predicate.Body), row).Compile());
             return copy;
+        }
+
+        private sealed class RowBinder(ParameterExpression row) : ExpressionVisitor
+        {
+            protected override Expression VisitParameter(ParameterExpression node) => node.Type == typeof(T) ? row : node;
         }
 
         private ITableQuery<T> Order<TKey>(Expression<Func<T, TKey>> keySelector, bool descending)

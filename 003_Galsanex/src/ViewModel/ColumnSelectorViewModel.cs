@@ -91,7 +91,7 @@ public class ColumnSelectorViewModel : ScreenViewModel<ColumnSelectorMessage>
 
         if (e.PropertyName.Equals(nameof(Filtering.FilterOptionsViewModel.AppliedFilters)))
         {
-            var recordTypeFilters = Host.FilterOptions.GetRecordTypeFilters();
+            var recordTypeFilters = GetRecordTypeFilters();
 
             // With no record-type filter there are no shared traits to offer, so the columns, the
             // remembered filter and the host's selected columns are all cleared.
@@ -119,10 +119,17 @@ public class ColumnSelectorViewModel : ScreenViewModel<ColumnSelectorMessage>
         }
     }
 
+    /// <summary>
+    /// The record types of the host's filter. The "no record types" filter (every type hidden) is
+    /// no type of the project and has no storage: it stands for none, so it gives no columns.
+    /// </summary>
+    private RecordType[] GetRecordTypeFilters() =>
+        Host.FilterOptions.GetRecordTypeFilters()?.Where(f => f.Id != Filtering.AllRecordTypesFilterOption.NoRecordTypeId).ToArray();
+
     internal async Task InvalidateColumns()
     {
         var hidden = new List<RecordTypeTrait>();
-        var recordTypeFilters = Host.FilterOptions.GetRecordTypeFilters();
+        var recordTypeFilters = GetRecordTypeFilters();
         // Hidden traits are fetched for the same filter set and removed from the shared traits, so
         // they never become columns.
         if (recordTypeFilters is not null && recordTypeFilters.Length > 0)
