@@ -148,7 +148,7 @@ namespace Galsanex.Storage
             // zero and an empty string.
             TemplateInfo templateInfo = await this.GetSetting<TemplateInfo>("template_info", null, SettingType.Project)
                                    ?? new TemplateInfo(ActiveDatabaseName, 0, string.Empty);
-            var t = new ProjectTemplate(templateInfo, forms, traits, formTraits) { TemplateData = templateData };
+            var t = new ProjectTemplate(templateInfo, forms, traits, formTraits) { TemplateData = templateData, Srid = ProjectSrid };
 
             return t;
         }

@@ -702,7 +702,7 @@ public partial class GenericSqliteDataStorage
         cancellationToken?.ThrowIfCancellationRequested();
         var templateData = (await GetTemplateData(new TemplateDataQuery())).Where(f => f.DataType != TemplateDataType.SequenceNumber).ToList();
         var templateInfo = await GetSetting<TemplateInfo>(ProjectTemplateInfoKey) ?? new TemplateInfo(ActiveDatabaseName, 0, string.Empty);
-        return new ProjectTemplate(templateInfo, forms, traits, formTraits) { TemplateData = templateData };
+        return new ProjectTemplate(templateInfo, forms, traits, formTraits) { TemplateData = templateData, Srid = ProjectSrid };
     }
 
     public IDataStorage GetDataStorage() => this;

@@ -52,7 +52,7 @@ public class ProjectTemplateDatabase : DataStorage
     {
         var user = ProjectUser.LocalUser;
         var info = new LocalStorageInfo(template.TemplateInfo?.Name, LocalStorageInfo.UnlicensedSubscriptionId, Model.Helpers.GalsanexId.New(), true, _filepath, user.Id,
-            template.TemplateInfo?.Color, template.TemplateInfo?.Icon);
+            template.TemplateInfo?.Color, template.TemplateInfo?.Icon) { Srid = template.Srid };
         await Create(info, user, template);
     }
 
