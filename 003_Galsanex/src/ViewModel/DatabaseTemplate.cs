@@ -80,6 +80,8 @@ public class DatabaseTemplate : TemplateOption
 		{
 			// Get the ExportedTemplate information
 			_exported = await dataStorage.ExportTemplate();
+			// A project opened read-only here has no srid in its storage info; the registry's has it.
+			_exported.Srid ??= _info.Srid;
 			return _exported;
 		}
 		finally
