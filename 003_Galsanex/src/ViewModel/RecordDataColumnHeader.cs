@@ -977,7 +977,8 @@ public class RecordDataColumnHeader
 
     /// <summary>
     /// Primarily for use in the record form as a header for
-    /// geospatial columns (Point, Line, Polygon)
+    /// geospatial columns (Point, Line, Polygon). A report's header (recordDateColumn) takes the
+    /// record-date field as its Date column, whose value is the record's date.
     /// </summary>
     public static async Task<List<RecordDataColumnHeader>> CreateFormHeader(bool includeAllRecordTypeTraits
         , (RecordColumnHeaderType Type, string RecordTypeTraitColumn)[] columns
@@ -985,7 +986,8 @@ public class RecordDataColumnHeader
         , IDataStorage storage
         , UnitSystem unitSystem
         , UnitPreference unitPreference
-        , RecordColumnPath? filterByColumn)
+        , RecordColumnPath? filterByColumn
+        , bool recordDateColumn = false)
     {
         var result = new List<RecordDataColumnHeader>();
 
@@ -1025,7 +1027,7 @@ public class RecordDataColumnHeader
 
                 // Each trait's own column comes first; the subsection columns below expand it.
                 var trait = recordTypeTrait.Trait ?? await storage.LookupAsync<Trait>(recordTypeTrait.TraitId!);
-                result.Add(new RecordDataColumnHeader(RecordColumnHeaderType.Trait, trait, recordTypeTrait.GetTraitName(), null));
+                result.Add(new RecordDataColumnHeader(recordDateColumn ? recordTypeTrait.RecordTypeTraitType : RecordColumnHeaderType.Trait, trait, recordTypeTrait.GetTraitName(), null));
                 await AddSubsectionColumns(storage, recordTypeTrait, result);
             }
         }

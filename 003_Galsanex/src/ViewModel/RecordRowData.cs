@@ -61,7 +61,8 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
 
     /// <summary>
     /// Uses the search query's sort option when one is set. The User option sorts by record date,
-    /// as does a row with no query or no option. Any other option throws.
+    /// as do a row with no query or no option and any other option (a name order, the calendar's
+    /// date range).
     /// </summary>
     public DateTime? SortDate
     {
@@ -75,7 +76,7 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
                     SortOption.Created => RowKey.LocalCreated.LocalDateTime,
                     SortOption.Updated => RowKey.LocalUpdated.LocalDateTime,
                     SortOption.User => RowKey.Date.LocalDateTime,
-                    _ => throw new ArgumentOutOfRangeException()
+                    _ => RowKey.Date.LocalDateTime
                 };
             }
 

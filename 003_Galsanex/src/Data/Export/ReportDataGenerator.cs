@@ -760,7 +760,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 
 	private async Task<List<RecordDataColumnHeader>> GetTableHeaders(Record item, (RecordColumnHeaderType Type, string Id)[] columns)
 	{
-		List<RecordDataColumnHeader> columnHeaders = await RecordDataColumnHeader.CreateFormHeader(Path.AllSearchRecordTypeTraits, columns, item.RecordType, Storage, _appSettings.UnitSystem, _appSettings.UnitPreference, Path.FilterColumnPath);
+		List<RecordDataColumnHeader> columnHeaders = await RecordDataColumnHeader.CreateFormHeader(Path.AllSearchRecordTypeTraits, columns, item.RecordType, Storage, _appSettings.UnitSystem, _appSettings.UnitPreference, Path.FilterColumnPath, true);
 		(string Easting, string Northing, string Name) coordinateSystemInfo = await GetCoordinateSystemInfo(_spatialReferenceServices.Directory);
 		columnHeaders.ForEach(delegate(RecordDataColumnHeader h)
 		{
