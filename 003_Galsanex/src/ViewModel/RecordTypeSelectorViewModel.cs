@@ -530,15 +530,16 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
         };
 
         // Types can only be hidden when the list is relative to an origin type. They start hidden
-        // when the origin's metadata lists their id.
-        if (Message.OriginRecordType != null)
+        // when the origin's metadata lists their id. A list still being built when the screen is
+        // hidden finds the message cleared.
+        if (Message?.OriginRecordType is { } origin)
         {
             item.CanBeHidden = true;
 
-            var hidden = Message.OriginRecordType.MetaData?.HiddenTypes;
+            var hidden = origin.MetaData?.HiddenTypes;
              if (hidden?.Length > 0 && hidden.Contains(f.Id))
             {
-                Logger.LogDebug("{childRecordType} is a hidden relationship on {originRecordType}", f.Name, Message.OriginRecordType.Name);
+                Logger.LogDebug("{childRecordType} is a hidden relationship on {originRecordType}", f.Name, origin.Name);
                 item.IsHidden = true;
                 item.IsVisible = false;
             }
@@ -1379,7 +1380,7 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
             return UserAccessLevel.Free;
         }
 
-        return DetermineRequiredAccess(item.Key, Message.IsAddingRelationship, item.ChildrenCount);
+        return DetermineRequiredAccess(item.Key, Message?.IsAddingRelationship == true, item.ChildrenCount);
     }
 
     /// <summary>
