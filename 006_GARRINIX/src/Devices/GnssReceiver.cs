@@ -772,7 +772,18 @@ namespace GARRINIX.Devices
             using var args = new ReceiverReplyArgs(e.Borrow(), Logger);
             if (!HandleReplyData(args))
             {
-                NmeaProcessor.ProcessRawNmeaData(e);
+                // Only what no command claimed goes on: a reply read together with NMEA left the rest in args.
+                if (args.BinaryData.Equals(e.Data))
+                {
+                    NmeaProcessor.ProcessRawNmeaData(e);
+                }
+                else
+                {
+                    var rest = System.Buffers.MemoryPool<byte>.Shared.Rent(args.BinaryData.Length);
+                    args.BinaryData.CopyTo(rest.Memory);
+                    using var unclaimed = GnssDataReceivedEventArgs.Create(rest, args.BinaryData.Length, e.ReceiveTimeElapsed);
+                    NmeaProcessor.ProcessRawNmeaData(unclaimed);
+                }
             }
         }
 

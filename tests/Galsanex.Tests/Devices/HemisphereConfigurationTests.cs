@@ -1,9 +1,14 @@
+using System;
+using System.Collections.Concurrent;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using GARRINIX.Devices;
+using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Positioning;
+using LorroMex.IO.Ports;
 using Xunit;
 
 namespace Galsanex.Tests.Devices;
@@ -40,4 +45,39 @@ public class HemisphereConfigurationTests
         await sbas.Save(receiver);
         Assert.Contains(device.Commands, c => c.StartsWith("$JWAASPRN,"));
     }
+
+    /// <summary>
+    /// A command's "$>" read in one piece with the NMEA after it: only the NMEA is parsed, so the receiver does not
+    /// report NoData (no data from the device, on which a connected NTRIP stream is dropped and a starting one is set inactive).
+    /// </summary>
+    [Fact]
+    public async Task A_command_s_acknowledgement_read_with_NMEA_leaves_the_receiver_reporting_data()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Hemisphere) { EmitNmea = false };
+        var provider = new SerialPortGnssDataProvider(device, false);
+        await using var receiver = new HemisphereReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(provider));
+        var statuses = new ConcurrentQueue<GnssPositionStatus>();
+        receiver.GnssPositionStatusChanged += (_, e) => statuses.Enqueue(e.Status);
+        var lastGga = new TaskCompletionSource();
+        var ggas = 0;
+        receiver.GgaReceived += (_, _) => { if (System.Threading.Interlocked.Increment(ref ggas) == 3) lastGga.TrySetResult(); };
+        var received = (ISerialDataReceiver)provider;
+        received.ReceiveData(Encoding.ASCII.GetBytes(Gga("120000.00") + Gga("120001.00")));
+        while (receiver.Status != GnssPositionStatus.Ready) await Task.Delay(10);
+
+        // A command the stand-in leaves unanswered; its acknowledgement then arrives with the next GGA.
+        var sent = receiver.SendCommand(new Acknowledged());
+        while (!device.Commands.Contains("$PTEST,1")) await Task.Delay(10);
+        received.ReceiveData(Encoding.ASCII.GetBytes("$>\r\n" + Gga("120002.00")));
+
+        Assert.Null((await sent).Exception);
+        await lastGga.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain(GnssPositionStatus.NoData, statuses);
+    }
+
+    private static string Gga(string time) =>
+        GnssReceiverStandIn.WithChecksum($"GPGGA,{time},4530.000000,N,12215.000000,W,2,09,0.9,50.00,M,-20.0,M,1.0,0000");
+
+    private sealed class Acknowledged() : ReceiverCommand("PTEST", "$PTEST,1\r\n", "$>\r\n");
 }

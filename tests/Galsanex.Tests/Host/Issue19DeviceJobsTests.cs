@@ -51,6 +51,14 @@ public sealed partial class HostedAppFixture
         await BackToHome();
     }
 
+    /// <summary>Disposed, <see cref="DisconnectReceiver"/>: also after a failed step, so the next test finds no receiver (nor NTRIP stream) connected.</summary>
+    public IAsyncDisposable ReceiverDisconnectedAtEnd() => new ReceiverDisconnected(this);
+
+    private sealed class ReceiverDisconnected(HostedAppFixture app) : IAsyncDisposable
+    {
+        public ValueTask DisposeAsync() => new(app.DisconnectReceiver());
+    }
+
     /// <summary>The menu's Projects item, from a screen the menu shows as the root (About, Account).</summary>
     public async Task ShowHomeFromMenu()
     {
@@ -66,6 +74,7 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
     [Fact]
     public async Task A_receiver_on_a_serial_port_is_listed_connects_shows_its_position_and_its_settings_open()
     {
+        await using var receiver = app.ReceiverDisconnectedAtEnd();
         var gnss = await app.ConnectReceiver();
 
         Assert.Equal(45.5, gnss.CurrentPosition!.Latitude, 3);
@@ -78,7 +87,6 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
         await app.OnMainThread(() => settings.CurrentConfigurationsPage.Configurations.OfType<GnssReceiverConfigurationsPageItem>().Single().ShowCommand.ExecuteAsync(null));
         await app.WaitUntil(() => settings.CurrentConfigurationsPage.Configurations.SingleOrDefault() is MultiConfigurationViewModel { Configurations.Count: > 0 },
             "the receiver's pages");
-        await app.DisconnectReceiver();
     }
 
     [Fact]

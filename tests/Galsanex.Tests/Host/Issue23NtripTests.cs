@@ -17,6 +17,7 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
     public async Task Toggling_a_saved_profile_connects_sends_GGA_and_passes_RTCM_to_the_receiver_a_wrong_password_shows_the_refusal()
     {
         await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+        await using var receiver = app.ReceiverDisconnectedAtEnd();
         var gnss = await app.ConnectReceiver();
 
         // What the profile editor saves.
@@ -45,7 +46,6 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
 
         await Toggle(gnss, profile);
         await app.WaitUntil(() => gnss.NtripProfile?.StartConfig.StartButtonParameter.IsChecked == false, "the profile disconnected");
-        await app.DisconnectReceiver();
     }
 
     internal Task SaveProfile(NtripProfile profile) => app.OnMainThread(async () =>
@@ -59,10 +59,11 @@ public sealed class Issue23NtripTests(HostedAppFixture app)
 
     internal async Task Toggle(GnssConfigurationViewModel gnss, NtripProfile profile)
     {
-        await app.WaitUntil(() => gnss.AvailableRtkProviders?.OfType<NtripProviderOption>().Any(o => o.Profile.Id == profile.Id) == true, "the profile in the RTK list");
+        // The list is rebuilt off the main thread after a save: the option holding the profile as saved, not an earlier copy.
+        await app.WaitUntil(() => gnss.AvailableRtkProviders?.OfType<NtripProviderOption>().Any(o => o.Profile == profile) == true, "the profile in the RTK list");
         await app.OnMainThread(() =>
         {
-            gnss.SelectedRtkProvider = gnss.AvailableRtkProviders!.OfType<NtripProviderOption>().First(o => o.Profile.Id == profile.Id);
+            gnss.SelectedRtkProvider = gnss.AvailableRtkProviders!.OfType<NtripProviderOption>().First(o => o.Profile == profile);
             return gnss.ToggleRtkStreamingCommand.ExecuteAsync(null);
         });
     }

@@ -18,6 +18,7 @@ public sealed class Issue38NtripTlsTests(HostedAppFixture app)
     public async Task With_TLS_off_the_caster_receives_a_plain_GET_for_the_mount_point()
     {
         await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+        await using var receiver = app.ReceiverDisconnectedAtEnd();
         var gnss = await app.ConnectReceiver();
         var ntrip = new Issue23NtripTests(app);
         var profile = Profile(caster, useTls: false);
@@ -30,7 +31,6 @@ public sealed class Issue38NtripTlsTests(HostedAppFixture app)
 
         await ntrip.Toggle(gnss, profile);
         await app.WaitUntil(() => gnss.NtripProfile?.StartConfig.StartButtonParameter.IsChecked == false, "the profile disconnected");
-        await app.DisconnectReceiver();
     }
 
     [Fact]
@@ -40,6 +40,7 @@ public sealed class Issue38NtripTlsTests(HostedAppFixture app)
         var certificate = new CertificateRequest("CN=127.0.0.1", ECDsa.Create(), HashAlgorithmName.SHA256)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
         await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret", certificate);
+        await using var receiver = app.ReceiverDisconnectedAtEnd();
         var gnss = await app.ConnectReceiver();
         var ntrip = new Issue23NtripTests(app);
         var profile = Profile(caster, useTls: true);
@@ -52,7 +53,6 @@ public sealed class Issue38NtripTlsTests(HostedAppFixture app)
         Assert.All(first[..^1], b => Assert.StartsWith("GET / ", Encoding.ASCII.GetString(b)));
         Assert.Equal([0x16, 0x03], first[^1][..2]);
         Assert.False(await app.OnMainThread(() => Task.FromResult(gnss.NtripProfile!.StartConfig.StartButtonParameter.IsChecked)));
-        await app.DisconnectReceiver();
     }
 
     private static NtripProfile Profile(NtripCasterStandIn caster, bool useTls) => new()
