@@ -147,7 +147,7 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
     }
 
     /// <summary>Export, the picker handed the folder; waits for the file written.</summary>
-    private async Task ExportInto(GenerateQuickReportViewModel report, string folder)
+    internal async Task ExportInto(GenerateQuickReportViewModel report, string folder)
     {
         var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
         picker.PickPath = folder;

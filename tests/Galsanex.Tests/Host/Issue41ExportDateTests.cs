@@ -74,17 +74,7 @@ public sealed class Issue41ExportDateTests(HostedAppFixture app)
     private async Task<string[]> ExportInto(GenerateQuickReportViewModel report)
     {
         var folder = Directory.CreateTempSubdirectory("galsanex-i41-").FullName;
-        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
-        picker.PickPath = folder;
-        try
-        {
-            await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
-        }
-        finally
-        {
-            picker.PickPath = null;
-        }
-        await app.WaitUntil(() => Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Any(), $"a file in {folder}");
+        await new Issue24ExportTests(app).ExportInto(report, folder);
         return Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
     }
 }
