@@ -299,11 +299,14 @@ namespace Galsanex
 
         /// <summary>
         /// A reshow follows when the closed page asks for one or when the page now on top is
-        /// flagged as needing it; disappear handling and the reshow run concurrently.
+        /// flagged as needing it; disappear handling and the reshow run concurrently. The page
+        /// reshown is the one uncovered, read before the disappear handling, whose handlers may
+        /// already be showing a new screen over it (that screen has its own first appearance).
         /// </summary>
         protected override async Task AfterHidden(Page page)
         {
             var location = PageNavigationBehavior.GetCompletion(page);
+            var top = GetNavigationStack().LastOrDefault();
 
             var closeCausesReshow = page.PageCloseCausesReshow(location);
             if (!closeCausesReshow)
@@ -314,7 +317,7 @@ namespace Galsanex
 
             await Task.WhenAll(
                 HandleDisappearedPage(page),
-                closeCausesReshow ? this.ReshowTopPage() : Task.CompletedTask
+                closeCausesReshow ? this.ReshowTopPage(top) : Task.CompletedTask
             ).ConfigureAwait(false);
         }
 
@@ -608,13 +611,12 @@ namespace Galsanex
         /// <summary>
         /// Handle case where a page was closed and top of stack needs shown. Typically page was shown by backgounding the app
         /// </summary>
-        private Task ReshowTopPage()
+        private Task ReshowTopPage(Page top)
         {
             // The flag is cleared first so one close triggers one reshow. A short-circuiting top
             // message only waits for its disappearance; otherwise OnAppearing and OnAppeared run
             // with isReshow true on the thread pool, with a recheck after OnAppearing since the
             // message state can change during it.
-            var top = GetNavigationStack().LastOrDefault();
             if (top is null)
             {
                 return Task.CompletedTask;
