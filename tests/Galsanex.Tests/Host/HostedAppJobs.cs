@@ -54,7 +54,12 @@ public sealed partial class HostedAppFixture
             setup.DatabaseName = name;
             return setup.SelectOkCommand.ExecuteAsync(null);
         });
-        Assert.Equal(name, HomeViewModel.ProjectManager.ActiveStorage?.ActiveDatabaseName);
+        // The app log in the message, as the waits give it: the setup screen may have refused or shown a prompt.
+        var active = HomeViewModel.ProjectManager.ActiveStorage?.ActiveDatabaseName;
+        if (name != active)
+        {
+            Assert.Fail($"{name} was not made the active project, {active} is; {Log()}");
+        }
         await WaitForScreen<HomeScreenViewModel>();
         await OnMainThread(() => HomeViewModel.RefreshProjectsCommand.ExecuteAsync(null));
         await WaitUntil(() => HomeViewModel.Databases?.Any(d => d.Text == name) == true, $"{name} in the project list");
