@@ -112,6 +112,8 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider, ID
         IDataStorage storage;
         switch (type)
         {
+            case StorageType.V1:
+            case StorageType.V2:
             case StorageType.Sqlite:
                 var dataStorage = new DataStorage(Logger.ToDebugLogger());
                 await dataStorage.Open(info, ProjectUser.LocalUser);
