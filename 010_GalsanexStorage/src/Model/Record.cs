@@ -169,7 +169,7 @@ public sealed record Record : GalsanexData, IRecord
             {
                 foreach (var (trait, data) in this.CachedTraitData)
                 {
-                    if (trait.MetaData?.DateMetaData?.IsRecordDate is true)
+                    if ((trait.MetaData?.DateMetaData ?? trait.Trait?.MetaData?.DateMetaData)?.IsRecordDate is true)
                     {
                         if (data is DateTimeTraitData dateTimeTraitData)
                         {

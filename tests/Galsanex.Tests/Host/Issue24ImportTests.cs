@@ -177,8 +177,10 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
     /// chosen for the source (the selector the screen opens), Description is mapped to the species field, then
     /// Import. Create: the quick import (Auto), then Import on its quick select screen. The coordinate system it
     /// asks for is the one detected, a preview is confirmed. Returns the records of the form imported into.
+    /// Mapped: map sets any other rows' field pickers.
     /// </summary>
-    internal static async Task<IReadOnlyList<Record>> Import(HostedAppFixture app, WorkspaceHostViewModel workspace, string file, ImportMode mode, string? recordType = null)
+    internal static async Task<IReadOnlyList<Record>> Import(HostedAppFixture app, WorkspaceHostViewModel workspace, string file, ImportMode mode, string? recordType = null,
+        Action<ImportableSourceViewModel>? map = null)
     {
         var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
         var navigator = app.Hosted.Services.Ioc.Get<GalsanexNavigator>();
@@ -232,6 +234,7 @@ public sealed class Issue24ImportTests(HostedAppFixture app)
                     // What the Description row's field picker sets: the species field.
                     var description = import.SelectedSource!.TraitMaps.Single(m => m.TraitName == "Description");
                     description.SelectedField = description.SourceFields.Single(f => f.Name.Equals("species", StringComparison.OrdinalIgnoreCase));
+                    map?.Invoke(import.SelectedSource!);
                     _ = import.ImportCommand.ExecuteAsync(null);
                     return Task.CompletedTask;
                 });

@@ -44,19 +44,7 @@ public sealed class Issue41ExportDateTests(HostedAppFixture app)
             await app.WaitForScreen<WorkspaceHostViewModel>();
         }
 
-        // The List's Export: the export page; CSV (its setup step, Export), then back and Excel.
-        await app.OnMainThread(() => host.CurrentWorkspace!.OnToolbarItemClick(WorkspaceToolbarItems.Export));
-        var report = await app.WaitForScreen<GenerateQuickReportViewModel>();
-        await app.WaitUntil(() => report.ExportFormats != null && report.Level1RelatedRecordTypes?.Count > 0, "the export page loaded");
-        var export = new Issue24ExportTests(app);
-        await export.Choose(report, FileFormats.Csv);
-        await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
-        await app.WaitUntil(() => (report.CurrentWizardStep as CsvSetupStep)?.SelectedDelimiter != null, "the CSV settings");
-        var csv = File.ReadAllLines((await ExportInto(report)).Single(f => f.EndsWith(".csv")));
-        await app.OnMainThread(() => { report.GoBackCommand.Execute(null); return Task.CompletedTask; });
-        await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
-        await export.Choose(report, FileFormats.Excel);
-        var sheets = string.Join("\n", Issue24ExportTests.ReadWorkbookText((await ExportInto(report)).Single()));
+        var (csv, sheets) = await ExportCsvAndExcel(host);
 
         // One Date/Time column, the other fields' columns after it; each well's row has its date as the List has it.
         Assert.Equal("Date/Time,Name,Description,Location,Attachments", csv[0]);
@@ -68,6 +56,23 @@ public sealed class Issue41ExportDateTests(HostedAppFixture app)
             Assert.Contains(date, sheets);
         }
         await app.BackToHome();
+    }
+
+    /// <summary>The List's Export: the export page; CSV (its setup step, Export), then back and Excel. The CSV's lines, the workbook's text.</summary>
+    internal async Task<(string[] Csv, string Sheets)> ExportCsvAndExcel(WorkspaceHostViewModel host)
+    {
+        await app.OnMainThread(() => host.CurrentWorkspace!.OnToolbarItemClick(WorkspaceToolbarItems.Export));
+        var report = await app.WaitForScreen<GenerateQuickReportViewModel>();
+        await app.WaitUntil(() => report.ExportFormats != null && report.Level1RelatedRecordTypes?.Count > 0, "the export page loaded");
+        var export = new Issue24ExportTests(app);
+        await export.Choose(report, FileFormats.Csv);
+        await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
+        await app.WaitUntil(() => (report.CurrentWizardStep as CsvSetupStep)?.SelectedDelimiter != null, "the CSV settings");
+        var csv = File.ReadAllLines((await ExportInto(report)).Single(f => f.EndsWith(".csv")));
+        await app.OnMainThread(() => { report.GoBackCommand.Execute(null); return Task.CompletedTask; });
+        await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
+        await export.Choose(report, FileFormats.Excel);
+        return (csv, string.Join("\n", Issue24ExportTests.ReadWorkbookText((await ExportInto(report)).Single())));
     }
 
     /// <summary>Export, the picker handed a new folder; the files written there.</summary>

@@ -223,7 +223,7 @@ public record MutableRecord : MutableGalsanexData<Record>, IRecord
             throw new InvalidOperationException("TraitData Trait must match RecordTypeTrait Trait");
         }
 
-        if (value is MutableDateTimeTraitData dv && trait.MetaData?.DateMetaData?.IsRecordDate == true)
+        if (value is MutableDateTimeTraitData dv && (trait.MetaData?.DateMetaData ?? trait.Trait?.MetaData?.DateMetaData)?.IsRecordDate == true)
         {
             Date = dv.Value;
         }
