@@ -124,7 +124,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
 
             // A related-record field that is already part of the host path marks this node as
             // reached through that relationship, and its path is rebuilt around it.
-            if (ft.Trait is { DataType: DataType.Link } && (ft.Trait.ValueType ?? (int)LinkValueTypes.Default) == (int)LinkValueTypes.Default && await IsColumnSelectedInPath(ft, false))
+            if (Parent != null && ft.Trait is { DataType: DataType.Link } && (ft.Trait.ValueType ?? (int)LinkValueTypes.Default) == (int)LinkValueTypes.Default && await IsColumnSelectedInPath(ft, false))
             {
                 HandleParentRelationshipField(newField);
 
