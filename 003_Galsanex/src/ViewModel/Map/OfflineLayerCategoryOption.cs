@@ -205,7 +205,8 @@ public class OfflineLayerCategoryOption : MapLayerOption
             .Subscribe(a => UpdateOrderLayersVisibility())
             .DisposeWith(this);
 
-        await SetChildren(_childrenObservableCollection).ConfigureAwait(false);
+        // The list is filled on the UI thread, so it is handed on there too: SetChildren copies it.
+        await App.InvokeOnUIAsync(() => SetChildren(_childrenObservableCollection)).ConfigureAwait(false);
     }
 
     private void UpdateOrderLayersVisibility()
