@@ -25,7 +25,8 @@ public class NtripTests
         Assert.Equal("LOCAL01", mount.MountPoint);
         Assert.True(mount.NmeaRequired);
 
-        var controller = new NtripController(device, receiver, sockets, new TestLogger());
+        var log = new TestLogger();
+        var controller = new NtripController(device, receiver, sockets, log);
         await controller.Connect(caster.Address, caster.Port, "LOCAL01", NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "secret"), sendGga: true, hostName: "127.0.0.1");
         await caster.WaitForStreamConnections(1);
         Assert.True(controller.Connected);
@@ -38,6 +39,9 @@ public class NtripTests
         // The caster drops the connection: the controller connects again and corrections flow on.
         caster.DropClients();
         await caster.WaitForStreamConnections(2);
+        // The caster counts the connection once it has written "ICY 200 OK", and the app takes its first
+        // read as that reply: send only once the app has it, or the bytes can come in the same read.
+        await WaitUntil(() => log.Entries.Any(e => e.Contains("NTRIP connection restored")));
         await caster.Send(new byte[] { 0xD3, 0x00, 0x02 });
         await WaitUntil(() => receiver.Received.Any(b => b.SequenceEqual(new byte[] { 0xD3, 0x00, 0x02 })));
         Assert.Equal(2, controller.TotalBytesReceived / 3);
