@@ -30,6 +30,23 @@ public sealed partial class HostedAppFixture
         return await WaitForScreen<ImportFlowViewModel>();
     }
 
+    /// <summary>The import flow (<see cref="OpenImportFlow"/>): Create, <paramref name="file"/> picked, the quick import.</summary>
+    public async Task QuickImport(WorkspaceHostViewModel workspace, string file)
+    {
+        var flow = await OpenImportFlow(workspace);
+        var picker = (HostPlatformServices.HostFilePicker)Hosted.Services.FilePicker;
+        picker.PickPath = file;
+        try
+        {
+            await OnMainThread(() => flow.SelectModeCommand.ExecuteAsync(ImportMode.Create));
+            await OnMainThread(() => ((IAsyncRelayCommand)flow.QuickImportCommand).ExecuteAsync(null));
+        }
+        finally
+        {
+            picker.PickPath = null;
+        }
+    }
+
     /// <summary>The app log written since <paramref name="from"/> (its length then).</summary>
     public string LogSince(long from)
     {
@@ -84,18 +101,7 @@ public sealed class Issue29PlatformTests(HostedAppFixture app)
         var shown = app.Hosted.Services.Shown.Count;
 
         // The import flow: create, the file, the quick import; Import on its quick select screen.
-        var flow = await app.OpenImportFlow(workspace);
-        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
-        picker.PickPath = file;
-        try
-        {
-            await app.OnMainThread(() => flow.SelectModeCommand.ExecuteAsync(ImportMode.Create));
-            await app.OnMainThread(() => ((IAsyncRelayCommand)flow.QuickImportCommand).ExecuteAsync(null));
-        }
-        finally
-        {
-            picker.PickPath = null;
-        }
+        await app.QuickImport(workspace, file);
         var import = await app.WaitForScreen<ImportViewModel>();
         await app.WaitUntil(() => import.Display == ImportDisplay.QuickSelect, "the quick select screen");
         // The recommendation's choice: import them as editable records all the same.

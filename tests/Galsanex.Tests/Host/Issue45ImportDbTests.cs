@@ -63,19 +63,7 @@ public sealed class Issue45ImportDbTests(HostedAppFixture app)
         await app.CreateProject("45 import no db");
         var workspace = await Issue24ImportTests.OpenWorkspace(app, "45 import no db");
         var shown = app.Hosted.Services.Shown.Count;
-
-        var flow = await app.OpenImportFlow(workspace);
-        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
-        picker.PickPath = file;
-        try
-        {
-            await app.OnMainThread(() => flow.SelectModeCommand.ExecuteAsync(ImportMode.Create));
-            await app.OnMainThread(() => ((IAsyncRelayCommand)flow.QuickImportCommand).ExecuteAsync(null));
-        }
-        finally
-        {
-            picker.PickPath = null;
-        }
+        await app.QuickImport(workspace, file);
 
         await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(shown).Any(s => s.Contains(StringResources.Import_SomethingWentWrong)), "the app's message");
         await app.WaitForScreen<WorkspaceHostViewModel>();
