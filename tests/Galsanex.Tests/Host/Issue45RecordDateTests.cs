@@ -1,17 +1,23 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
+using Galsanex.Data;
 using Galsanex.Data.Import;
 using Galsanex.Model;
 using Galsanex.ViewModel;
+using Galsanex.ViewModel.ReportWizard;
 using Galsanex.ViewModel.TraitDataValues.Editors;
 using Galsanex.ViewModel.Workspaces;
 using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 45, item 1: a record's date is the value typed or imported into its Date/Time field.</summary>
+/// <summary>
+/// Issue 45, item 1: a record's date is the value typed or imported into its Date/Time field. Issue 41: the export
+/// page (the List's Export) writes each record's date in its one Date/Time column.
+/// </summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class Issue45RecordDateTests(HostedAppFixture app)
 {
@@ -66,7 +72,10 @@ public sealed class Issue45RecordDateTests(HostedAppFixture app)
             });
         await app.WaitForScreen<WorkspaceHostViewModel>();
         await app.OnMainThread(() => host.SetCurrentWorkspace(list));
-        var (csv, sheets) = await new Issue41ExportDateTests(app).ExportCsvAndExcel(host);
+        await app.OnMainThread(() => host.CurrentWorkspace!.OnToolbarItemClick(WorkspaceToolbarItems.Export));
+        var report = await app.WaitForScreen<GenerateQuickReportViewModel>();
+        await app.WaitUntil(() => report.ExportFormats != null && report.Level1RelatedRecordTypes?.Count > 0, "the export page loaded");
+        var (csv, sheets) = await ExportCsvAndExcel(report);
 
         // Each record's date in the List, at the start of its CSV row (the one Date/Time column) and in the workbook.
         Assert.Equal("Date/Time,Name,Description,Location,Attachments", csv[0]);
@@ -81,5 +90,27 @@ public sealed class Issue45RecordDateTests(HostedAppFixture app)
             Assert.StartsWith(date.ToString("g") + ",", csv.Single(l => l.Contains(name)));
             Assert.Contains(date.ToString("g"), sheets);
         }
+    }
+
+    /// <summary>On the export page: CSV (its setup step, Export), then back and Excel. The CSV's lines, the workbook's text.</summary>
+    internal async Task<(string[] Csv, string Sheets)> ExportCsvAndExcel(GenerateQuickReportViewModel report)
+    {
+        var export = new Issue24ExportTests(app);
+        await export.Choose(report, FileFormats.Csv);
+        await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
+        await app.WaitUntil(() => (report.CurrentWizardStep as CsvSetupStep)?.SelectedDelimiter != null, "the CSV settings");
+        var csv = File.ReadAllLines((await ExportInto(report)).Single(f => f.EndsWith(".csv")));
+        await app.OnMainThread(() => { report.GoBackCommand.Execute(null); return Task.CompletedTask; });
+        await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
+        await export.Choose(report, FileFormats.Excel);
+        return (csv, string.Join("\n", Issue24ExportTests.ReadWorkbookText((await ExportInto(report)).Single())));
+    }
+
+    /// <summary>Export, the picker handed a new folder; the files written there.</summary>
+    private async Task<string[]> ExportInto(GenerateQuickReportViewModel report)
+    {
+        var folder = Directory.CreateTempSubdirectory("galsanex-i45-").FullName;
+        await new Issue24ExportTests(app).ExportInto(report, folder);
+        return Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
@@ -6,7 +5,6 @@ using Galsanex.Data;
 using Galsanex.Properties;
 using Galsanex.Services;
 using Galsanex.ViewModel;
-using Galsanex.ViewModel.ReportWizard;
 using Xunit;
 
 namespace Galsanex.Tests.Host;
@@ -32,14 +30,7 @@ public sealed class Issue45SampleExportTests(HostedAppFixture app)
             Assert.Equal(["Site", "Date/Time", "Location", "Name", "Attachments"], types["Feature"]);
 
             // CSV: its setup step, then Export; back, Excel, Export.
-            await export.Choose(report, FileFormats.Csv);
-            await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
-            await app.WaitUntil(() => (report.CurrentWizardStep as CsvSetupStep)?.SelectedDelimiter != null, "the CSV settings");
-            var csv = File.ReadAllLines((await ExportInto(report)).Single());
-            await app.OnMainThread(() => { report.GoBackCommand.Execute(null); return Task.CompletedTask; });
-            await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
-            await export.Choose(report, FileFormats.Excel);
-            var sheets = string.Join("\n", Issue24ExportTests.ReadWorkbookText((await ExportInto(report)).Single()));
+            var (csv, sheets) = await new Issue45RecordDateTests(app).ExportCsvAndExcel(report);
 
             // The sample's three Sites (it has no Features; a Lite user is refused adding one).
             Assert.Equal("Date/Time,Name,Attachments", csv[0]);
@@ -53,13 +44,6 @@ public sealed class Issue45SampleExportTests(HostedAppFixture app)
             await app.OnMainThread(() => home.NavigateToFolderCommand.ExecuteAsync(DatabaseMenuFolder.HomeFolderId));
             await app.SignOut();
             await app.OnMainThread(() => home.ProjectManager.SetActiveProject(open!));
-        }
-
-        async Task<string[]> ExportInto(GenerateQuickReportViewModel report)
-        {
-            var folder = Directory.CreateTempSubdirectory("galsanex-i45-").FullName;
-            await export.ExportInto(report, folder);
-            return Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
         }
     }
 }
