@@ -53,6 +53,9 @@ public record MutableDateTimeTraitData : MutableTraitData<DateTimeTraitData, Dat
     /// </summary>
     public TraitValueTypes.DateTimeValueTypes? DateType => (TraitValueTypes.DateTimeValueTypes?)Trait.ValueType;
 
+    protected internal override string ConvertToEntityValue(DateTimeOffset[] values) => MetaData.MetaDataBase.Serialize(values.Select(d =>
+        DateType == TraitValueTypes.DateTimeValueTypes.Date ? ((DateTimeOffset)d.Date).ToUnixTimeMilliseconds() : d.ToUnixTimeMilliseconds()).ToArray())!;
+
     protected override DateTimeTraitData CreateNewImmutableObject() => new(Trait, Id, DisplayText, Values);
 }
 
