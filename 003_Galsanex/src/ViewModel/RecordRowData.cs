@@ -84,6 +84,11 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
         }
     }
 
+    /// <summary>
+    /// The Date column's value: the sort date, as the List shows it.
+    /// </summary>
+    protected virtual DateTime? DateColumnValue => SortDate;
+
     public bool IsRowLoaded => _rowCells is not null;
 
     public string? this[RecordDataColumnHeader header]
@@ -345,7 +350,7 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
                     provider = CreateValueProvider(RowKey.Name);
                     break;
                 case RecordColumnHeaderType.Date:
-                    provider = CreateValueProvider(SortDate?.ToString("g"), SortDate);
+                    provider = CreateValueProvider(DateColumnValue?.ToString("g"), DateColumnValue);
                     break;
                 case RecordColumnHeaderType.User:
                     provider = CreateValueProvider((await RowKey.FetchOwnedBy().ConfigureAwait(false))?.Name);

@@ -36,6 +36,12 @@ public class ReportRowData : RecordRowData
         _wktConverter = wktConverter;
     }
 
+    /// <summary>
+    /// An export's Date column is the record-date field, whose value is the record's date whatever
+    /// the report is sorted by.
+    /// </summary>
+    protected override DateTime? DateColumnValue => RowKey.Date.LocalDateTime;
+
     public async Task<IList<(byte[] imageData, string fileName)>> FetchImages()
     {
         Record record = RowKey;
