@@ -65,6 +65,10 @@ namespace Galsanex.Storage
                                 // related-forms lookup, which must be rebuilt after the change.
                                 Cache.ResetRelatedFormsCache();
                             }
+
+                            // The record type's cached trait list holds the replaced link, so it
+                            // is dropped, as on insert and delete.
+                            Cache.ResetFormTraitCache(formTraitEntity.RecordTypeId);
                             break;
 
                         case TemplateDataEntity templateDataEntity:

@@ -426,10 +426,20 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 	{
 		try
 		{
+			foreach (var control in EditControls ?? [])
+			{
+				await control.CommitChanges();
+			}
+
 			await UpdateTrait();
 			// The trait is written first, then the form link. If either write throws, the error is
 			// logged, the user is notified, and the screen stays open.
 			await Storage.Update(RecordTypeTrait.ToImmutableObject());
+			foreach (var control in EditControls ?? [])
+			{
+				await control.AfterSave();
+			}
+
 			await Cancel();
 		}
 		catch (Exception ex)
@@ -537,7 +547,8 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 		}
 
 		Logger.LogInformation("Updating Trait '{TraitName}' on {FormName}", Trait.Name, FormName);
-		await Storage.Update(Trait.ToImmutableObject());
+		RecordTypeTrait.Trait = Trait.ToImmutableObject();
+		await Storage.Update(RecordTypeTrait.Trait);
 	}
 
 	/// <summary>
@@ -562,6 +573,17 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 	public override async Task OnAppeared(EditTraitScreenMessage message)
 	{
 		await base.OnAppeared(message).ConfigureAwait(false);
+
+		RecordTypeTrait = message.RecordTypeTrait.ToEditableObject();
+		Trait = RecordTypeTrait.Trait.ToEditableObject();
+		Name = Trait.Name;
+		Description = Trait.Description;
+		Abbreviation = Trait.MetaData?.Abbreviation;
+		ExportName = Trait.MetaData?.ExportName;
+		Required = RecordTypeTrait.Required;
+		IsSummaryField = RecordTypeTrait.IsLabel;
+		SelectedTypeName = TypeName;
+		OnPropertyChanged(string.Empty);
 
 		// Edit controls are loaded before the sharing information, so controls cannot see
 		// SharedForms or SharedRecordTypeTraits during OnLoadForEdit.

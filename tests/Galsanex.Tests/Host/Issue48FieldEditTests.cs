@@ -1,0 +1,132 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Template;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.RecordTypeDesign;
+using Galsanex.Views.Pages;
+using Xunit;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>Issue 48, item 3: a designer field's row menu > Edit.</summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue48FieldEditTests(HostedAppFixture app)
+{
+    [Fact]
+    public async Task A_select_list_field_opened_from_its_row_menu_is_renamed_and_given_a_choice_that_the_saved_template_keeps()
+    {
+        await app.BackToHome();
+        var navigation = app.Hosted.Services.Ioc.Get<global::Mvvm.Core.IViewNavigation>();
+        // Menu: Templates; +; Create new; Basic; the details: a name, OK.
+        await app.OnMainThread(() => navigation.GoToTemplatesRoot());
+        var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+        try
+        {
+            _ = app.OnMainThread(() => manager.NewTemplateCommand.ExecuteAsync(null));
+            var add = await app.WaitForScreen<AddTemplateViewModel>();
+            await app.OnMainThread(() =>
+            {
+                add.CreateNewCommand.Execute(null);
+                return ((IAsyncRelayCommand)add.SelectableTemplateOptions!.Single(t => t.Text == "Basic").SelectCommand).ExecuteAsync(null);
+            });
+            var details = await app.WaitForScreen<EditTemplateDetailsViewModel>();
+            await app.WaitUntil(() => details.Template != null, "the details loaded");
+            await app.OnMainThread(() =>
+            {
+                details.Name = "48 fields";
+                return details.SelectOkCommand.ExecuteAsync(null);
+            });
+            var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+            await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Point") == true && designer.OverflowMenuItems.Count > 0, "the designer loaded");
+
+            // +: a type "48 Wall"; its fields: + Select List "Material" (Wood, Steel, Concrete).
+            await app.OnMainThread(() => designer.AddCommand.ExecuteAsync(null));
+            var wizard = await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
+            await app.OnMainThread(() =>
+            {
+                wizard.FormName = "48 Wall";
+                return wizard.SelectOkCommand.ExecuteAsync(null);
+            });
+            await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "48 Wall") == true, "48 Wall in the designer");
+            await app.OnMainThread(() =>
+            {
+                designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == "48 Wall");
+                return designer.EditFieldsCommand.ExecuteAsync(null);
+            });
+            var fields = await app.WaitForScreen<EditRecordTypeViewModel>();
+            await app.OnMainThread(() => fields.AddTraitCommand.ExecuteAsync(null));
+            var field = await app.WaitForScreen<NewTraitViewModel>();
+            await app.OnMainThread(() =>
+            {
+                field.SelectedTraitDataType = field.NewTraitDataTypes.Single(t => t.DataType == DataType.String && t.ValueType == (int)TraitValueTypes.StringValueTypes.SelectList);
+                return field.AdvanceStepCommand.ExecuteAsync(null);
+            });
+            await app.OnMainThread(() =>
+            {
+                field.Name = "Material";
+                return field.AdvanceStepCommand.ExecuteAsync(null);
+            });
+            await app.OnMainThread(() =>
+            {
+                AddChoices(field.EditControls!, "Wood", "Steel", "Concrete");
+                return field.AdvanceStepCommand.ExecuteAsync(null);
+            });
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await app.WaitUntil(() => fields.AllRecordTypeTraits?.Any(t => t.Trait?.Name == "Material") == true, "Material among the fields");
+
+            // Material's row menu: Edit. The screen shows its name, kind and choices.
+            var row = fields.AllRecordTypeTraits!.Single(t => t.Trait?.Name == "Material");
+            _ = app.OnMainThread(() => ((IAsyncRelayCommand)row.MenuItems.First(m => m.Text == Properties.StringResources.Edit).SelectCommand).ExecuteAsync(null));
+            var edit = await app.WaitForScreen<EditTraitScreenViewModel>();
+            await app.WaitUntil(() => edit.HasEditControls, "the field's options");
+            Assert.Equal("Material", edit.Name);
+            var screen = await app.OnMainThread(() => Task.FromResult((Xamarin.Forms.ContentPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+            Assert.Equal("Edit Select List Field", ((Xamarin.Forms.Label)((Xamarin.Forms.StackLayout)screen.Content).Children[0]).Text);
+            await app.WaitUntil(() => edit.EditControls!.OfType<SelectableListConfigurationControl>().Single().ListItems?.Count == 3, "the three choices");
+
+            // Stone added; the name emptied keeps Save off; "Material used", Save.
+            await app.OnMainThread(() =>
+            {
+                AddChoices(edit.EditControls!, "Stone");
+                edit.Name = "";
+                Assert.False(edit.SaveCommand.CanExecute(null));
+                edit.Name = "Material used";
+                return edit.SaveCommand.ExecuteAsync(null);
+            });
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await app.WaitUntil(() => fields.AllRecordTypeTraits?.Any(t => t.Trait?.Name == "Material used") == true, "Material used among the fields");
+            await app.Back();
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+
+            // The toolbar's Save.
+            var page = await app.OnMainThread(() => Task.FromResult((TemplateDesignerPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+            await app.OnMainThread(() => ((IAsyncRelayCommand)page.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save).Command).ExecuteAsync(null));
+            await app.WaitForScreen<TemplateManagerViewModel>();
+        }
+        finally
+        {
+            await app.OnMainThread(() => navigation.NavigateHome());
+            await app.BackToHome();
+        }
+
+        // The template read back from its file.
+        var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, "48 fields" + ProjectTemplate.Extension)))!;
+        var material = saved.Traits!.Single(t => t.Name == "Material used");
+        Assert.DoesNotContain(saved.Traits!, t => t.Name == "Material");
+        Assert.Equal(["Concrete", "Steel", "Stone", "Wood"], saved.TemplateData!.Where(d => d.TraitId == material.Id).Select(d => d.ToSelectListData().Value.Text).Order());
+    }
+
+    private static void AddChoices(System.Collections.Generic.IEnumerable<EditControlViewModel> controls, params string[] choices)
+    {
+        var list = controls.OfType<SelectableListConfigurationControl>().Single();
+        foreach (var choice in choices)
+        {
+            list.AddText = choice;
+            list.AddCommand.Execute(null);
+        }
+    }
+}
