@@ -140,25 +140,10 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         Assert.IsType<ProjectHierarchyViewModel>(tabs[1].Content.BindingContext);
         Assert.Equal(designer.OverflowMenuItems.Select(m => m.Text), page.ToolbarItems.Select(t => t.Text));
 
-        // The add button; in the wizard: the name, OK.
-        await app.OnMainThread(() => designer.AddCommand.ExecuteAsync(null));
-        var wizard = await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
-        await app.OnMainThread(() =>
-        {
-            wizard.FormName = "20 Tree";
-            return wizard.SelectOkCommand.ExecuteAsync(null);
-        });
-        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "20 Tree") == true, "20 Tree in the designer");
-
-        // 20 Tree selected, its fields edited: a text field and a choice field added.
-        await app.OnMainThread(() =>
-        {
-            designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == "20 Tree");
-            return designer.EditFieldsCommand.ExecuteAsync(null);
-        });
-        var fields = await app.WaitForScreen<EditRecordTypeViewModel>();
-        await AddField(fields, TraitValueTypes.StringValueTypes.Default, "Notes");
-        await AddField(fields, TraitValueTypes.StringValueTypes.SelectList, "Species", "Oak", "Pine");
+        // A record type "20 Tree" added, its fields edited: a text field and a choice field added.
+        var fields = await AddRecordType(app, designer, "20 Tree");
+        await AddField(app, fields, TraitValueTypes.StringValueTypes.Default, "Notes");
+        await AddField(app, fields, TraitValueTypes.StringValueTypes.SelectList, "Species", "Oak", "Pine");
         await app.Back();
         await app.WaitForScreen<TemplateDesignerViewModel>();
 
@@ -167,8 +152,27 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)save.Command).ExecuteAsync(null));
     }
 
+    /// <summary>The designer's add button; in the wizard: the name, OK; the new type selected, its fields edited.</summary>
+    internal static async Task<EditRecordTypeViewModel> AddRecordType(HostedAppFixture app, TemplateDesignerViewModel designer, string name)
+    {
+        await app.OnMainThread(() => designer.AddCommand.ExecuteAsync(null));
+        var wizard = await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
+        await app.OnMainThread(() =>
+        {
+            wizard.FormName = name;
+            return wizard.SelectOkCommand.ExecuteAsync(null);
+        });
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == name) == true, $"{name} in the designer");
+        await app.OnMainThread(() =>
+        {
+            designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == name);
+            return designer.EditFieldsCommand.ExecuteAsync(null);
+        });
+        return await app.WaitForScreen<EditRecordTypeViewModel>();
+    }
+
     /// <summary>The add button; in the new field screen: the field type, next, the name, next, the choices (if any), OK.</summary>
-    private async Task AddField(EditRecordTypeViewModel fields, TraitValueTypes.StringValueTypes type, string name, params string[] choices)
+    internal static async Task AddField(HostedAppFixture app, EditRecordTypeViewModel fields, TraitValueTypes.StringValueTypes type, string name, params string[] choices)
     {
         await app.OnMainThread(() => fields.AddTraitCommand.ExecuteAsync(null));
         var field = await app.WaitForScreen<NewTraitViewModel>();
@@ -184,15 +188,24 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         });
         await app.OnMainThread(() =>
         {
-            foreach (var choice in choices)
+            if (choices.Length > 0)
             {
-                var list = field.EditControls!.OfType<SelectableListConfigurationControl>().Single();
-                list.AddText = choice;
-                list.AddCommand.Execute(null);
+                AddChoices(field.EditControls!, choices);
             }
             return field.AdvanceStepCommand.ExecuteAsync(null);
         });
         await app.WaitForScreen<EditRecordTypeViewModel>();
         await app.WaitUntil(() => fields.AllRecordTypeTraits?.Any(t => t.Trait?.Name == name) == true, $"{name} among the fields");
+    }
+
+    /// <summary>A choice field's options: each choice typed and added.</summary>
+    internal static void AddChoices(System.Collections.Generic.IEnumerable<EditControlViewModel> controls, params string[] choices)
+    {
+        var list = controls.OfType<SelectableListConfigurationControl>().Single();
+        foreach (var choice in choices)
+        {
+            list.AddText = choice;
+            list.AddCommand.Execute(null);
+        }
     }
 }

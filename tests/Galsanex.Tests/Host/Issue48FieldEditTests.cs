@@ -44,39 +44,8 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
             await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Point") == true && designer.OverflowMenuItems.Count > 0, "the designer loaded");
 
             // +: a type "48 Wall"; its fields: + Select List "Material" (Wood, Steel, Concrete).
-            await app.OnMainThread(() => designer.AddCommand.ExecuteAsync(null));
-            var wizard = await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
-            await app.OnMainThread(() =>
-            {
-                wizard.FormName = "48 Wall";
-                return wizard.SelectOkCommand.ExecuteAsync(null);
-            });
-            await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "48 Wall") == true, "48 Wall in the designer");
-            await app.OnMainThread(() =>
-            {
-                designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == "48 Wall");
-                return designer.EditFieldsCommand.ExecuteAsync(null);
-            });
-            var fields = await app.WaitForScreen<EditRecordTypeViewModel>();
-            await app.OnMainThread(() => fields.AddTraitCommand.ExecuteAsync(null));
-            var field = await app.WaitForScreen<NewTraitViewModel>();
-            await app.OnMainThread(() =>
-            {
-                field.SelectedTraitDataType = field.NewTraitDataTypes.Single(t => t.DataType == DataType.String && t.ValueType == (int)TraitValueTypes.StringValueTypes.SelectList);
-                return field.AdvanceStepCommand.ExecuteAsync(null);
-            });
-            await app.OnMainThread(() =>
-            {
-                field.Name = "Material";
-                return field.AdvanceStepCommand.ExecuteAsync(null);
-            });
-            await app.OnMainThread(() =>
-            {
-                AddChoices(field.EditControls!, "Wood", "Steel", "Concrete");
-                return field.AdvanceStepCommand.ExecuteAsync(null);
-            });
-            await app.WaitForScreen<EditRecordTypeViewModel>();
-            await app.WaitUntil(() => fields.AllRecordTypeTraits?.Any(t => t.Trait?.Name == "Material") == true, "Material among the fields");
+            var fields = await Issue20DesignerTests.AddRecordType(app, designer, "48 Wall");
+            await Issue20DesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.SelectList, "Material", "Wood", "Steel", "Concrete");
 
             // Material's row menu: Edit. The screen shows its name, kind and choices.
             var row = fields.AllRecordTypeTraits!.Single(t => t.Trait?.Name == "Material");
@@ -91,7 +60,7 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
             // Stone added; the name emptied keeps Save off; "Material used", Save.
             await app.OnMainThread(() =>
             {
-                AddChoices(edit.EditControls!, "Stone");
+                Issue20DesignerTests.AddChoices(edit.EditControls!, "Stone");
                 edit.Name = "";
                 Assert.False(edit.SaveCommand.CanExecute(null));
                 edit.Name = "Material used";
@@ -118,15 +87,5 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
         var material = saved.Traits!.Single(t => t.Name == "Material used");
         Assert.DoesNotContain(saved.Traits!, t => t.Name == "Material");
         Assert.Equal(["Concrete", "Steel", "Stone", "Wood"], saved.TemplateData!.Where(d => d.TraitId == material.Id).Select(d => d.ToSelectListData().Value.Text).Order());
-    }
-
-    private static void AddChoices(System.Collections.Generic.IEnumerable<EditControlViewModel> controls, params string[] choices)
-    {
-        var list = controls.OfType<SelectableListConfigurationControl>().Single();
-        foreach (var choice in choices)
-        {
-            list.AddText = choice;
-            list.AddCommand.Execute(null);
-        }
     }
 }
