@@ -24,32 +24,37 @@ public sealed class Issue48TemplateChoicesTests(HostedAppFixture app)
     [Fact]
     public async Task A_record_of_each_sample_type_with_a_choice_field_opens_in_its_form_with_its_choices_listed()
     {
-        await using var user = await app.SignedInWithoutLicence();
-        foreach (var (template, types) in new[]
+        await using (await app.SignedInWithoutLicence())
         {
-            (TemplateLoader.GetIrrigationSample(), new[] { "Sprinkler Head", "Pipe" }),
-            (TemplateLoader.GetUtilitySample(), ["Pole", "Power Line"]),
-            (TemplateLoader.GetWaterUtilitiesSample(), ["Hydrant", "Water Main"]),
-            (TemplateLoader.GetTreeSample(), ["Tree", "Hedgerow", "Stand"]),
-        })
-        {
-            await app.CreateProject("48 " + template.TemplateInfo.Name, template);
-            await OpenInForms("48 " + template.TemplateInfo.Name, types);
-        }
+            foreach (var (template, types) in new[]
+            {
+                (TemplateLoader.GetIrrigationSample(), new[] { "Sprinkler Head", "Pipe" }),
+                (TemplateLoader.GetUtilitySample(), ["Pole", "Power Line"]),
+                (TemplateLoader.GetWaterUtilitiesSample(), ["Hydrant", "Water Main"]),
+                (TemplateLoader.GetTreeSample(), ["Tree", "Hedgerow", "Stand"]),
+            })
+            {
+                await app.CreateProject("48 " + template.TemplateInfo.Name, template);
+                await OpenInForms("48 " + template.TemplateInfo.Name, types);
+            }
 
-        // The sample project, in its folder.
-        await app.BackToHome();
-        try
-        {
-            await app.OnMainThread(() => ((IAsyncRelayCommand)Home.CurrentFolder!.Folders.Single(f => f.Text == StringResources.Home_SampleProjects).SelectCommand).ExecuteAsync(null));
-            await app.WaitUntil(() => Home.Databases?.Any(d => d.Text == "Riverside Park Tree Survey") == true, "the sample project");
-            await OpenInForms("Riverside Park Tree Survey", "Tree");
-        }
-        finally
-        {
+            // The sample project, in its folder.
             await app.BackToHome();
-            await app.OnMainThread(() => Home.NavigateToFolderCommand.ExecuteAsync(DatabaseMenuFolder.HomeFolderId));
+            try
+            {
+                await app.OnMainThread(() => ((IAsyncRelayCommand)Home.CurrentFolder!.Folders.Single(f => f.Text == StringResources.Home_SampleProjects).SelectCommand).ExecuteAsync(null));
+                await app.WaitUntil(() => Home.Databases?.Any(d => d.Text == "Riverside Park Tree Survey") == true, "the sample project");
+                await OpenInForms("Riverside Park Tree Survey", "Tree");
+            }
+            finally
+            {
+                await app.BackToHome();
+                await app.OnMainThread(() => Home.NavigateToFolderCommand.ExecuteAsync(DatabaseMenuFolder.HomeFolderId));
+            }
         }
+        // Signed out, a project of the signed-out user open (the next job may open again the project it finds open), its
+        // start screen shown: a project opened next from the sample's template (the sample itself) lists its own records.
+        await app.OpenProjectWithJobs("48 choices signed out", "48 job");
     }
 
     /// <summary>
