@@ -92,8 +92,17 @@ public partial class EditRecordTypeTab : MenuItem<EditRecordTypeViewModel.Tabs>
         if (e.PropertyName == nameof(HasCheckedItems))
         {
             // Null when the list is not built yet; both comparisons below are then false, hiding
-            // Deselect and Edit.
-            var selectedCount = _traitList?.Where(t => t.IsChecked).Count();
+            // Deselect and Edit. Counted under the list's lock, as HasCheckedItems counts it, so an
+            // Update running beside it never changes the list mid-count.
+            var traitList = _traitList;
+            int? selectedCount = null;
+            if (traitList is not null)
+            {
+                lock (traitList)
+                {
+                    selectedCount = traitList.Count(t => t.IsChecked);
+                }
+            }
             _deselectItem.IsVisible = selectedCount > 0;
             // Edit acts on exactly one item, matching the single-selection check in EditClicked.
             _editItem.IsVisible = selectedCount == 1;
