@@ -65,4 +65,28 @@ public sealed partial class HostedAppFixture
         await WaitUntil(() => HomeViewModel.Databases?.Any(d => d.Text == name) == true, $"{name} in the project list");
     }
 
+    /// <summary>The page on top of the navigator's stack (pages, then modals, then popups).</summary>
+    public Task<Xamarin.Forms.Page> TopPage() =>
+        OnMainThread(() => Task.FromResult(Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
+
+    /// <summary>
+    /// A user's tap on a control, as the renderer sends it: a button's click (its Clicked and its Command), else the
+    /// control's first tap gesture (its Tapped and its Command). Async commands run on; wait for what they show.
+    /// </summary>
+    public Task Tap(Xamarin.Forms.View view) => OnMainThread(() =>
+    {
+        switch (view)
+        {
+            case Xamarin.Forms.Button button:
+                ((Xamarin.Forms.IButtonController)button).SendClicked();
+                break;
+            case Xamarin.Forms.ImageButton image:
+                ((Xamarin.Forms.IButtonController)image).SendClicked();
+                break;
+            default:
+                view.GestureRecognizers.OfType<Xamarin.Forms.TapGestureRecognizer>().First().SendTapped(view);
+                break;
+        }
+        return Task.CompletedTask;
+    });
 }
