@@ -1,8 +1,13 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using DorneBex.Licensing.Model.Interfaces;
+using Galsanex.Model;
 using Galsanex.Properties;
+using Galsanex.Services;
+using Galsanex.Subscription;
 using Galsanex.ViewModel;
+using Galsanex.ViewModel.Configuration;
 using Xamarin.Forms;
 using Xunit;
 
@@ -66,5 +71,66 @@ public sealed class Issue53AccountTests(HostedAppFixture app)
         {
             app.Hosted.Services.AnswerPrompt = () => null;
         }
+    }
+
+    [Fact]
+    public async Task A_licence_the_account_holds_is_listed_and_its_selection_and_its_details_Activate_are_refused_without_a_token()
+    {
+        await using var user = await app.SignedInWithoutLicence();
+        // A licence of the app assigned to the account, as a sign-in's fetch stores it: no licence token on this device
+        // (the stand-in refuses every fetch, so a test stores it).
+        var product = app.Hosted.Services.Ioc.Get<ILicensingSettings>().PrimaryProduct;
+        await app.Hosted.Services.Ioc.Get<IAccountRepository>().AddOrUpdateLicenseAssignmentsAsync("i24-lite",
+            [new LicenseAssignment("issue53-licence", "i24-lite", "issue53-plan", "Issue53 plan", "Issue53 licence", null, "Owner", "owner@example.com", false, DateTime.UtcNow.AddYears(1), null, "Active") { TargetProduct = product }]);
+        await app.OnMainThread(() => new UserAccountMenuMessage().Show());
+        await app.WaitForScreen<UserAccountMenuViewModel>();
+        var page = await app.TopPage();
+        var licences = page.FindByName<StackLayout>("AppLicenses");
+        await app.WaitUntil(() => licences.IsVisible && Issue18ScreensTests.Descendants(licences).OfType<Label>().Any(l => l.Text == "Issue53 licence"), "the licence listed");
+
+        // A tap on the licence selects it: refused, as it has no token.
+        var before = app.Hosted.Services.Shown.Count;
+        await app.Tap(Issue18ScreensTests.Descendants(licences).OfType<Grid>().First(g => g.GestureRecognizers.Count > 0));
+        await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(before).Any(s => s.Contains(StringResources.UserAccount_RefreshLicensesFailed)), "the selection refused");
+
+        // Details, then Activate: the token is refused, the details close back to the menu.
+        await app.Tap(Issue18ScreensTests.Descendants(licences).OfType<Button>().Single(b => b.Text == "Details"));
+        await app.WaitForScreen<LicenseAssignmentDetailsViewModel>();
+        var details = await app.TopPage();
+        Assert.Contains(Issue18ScreensTests.Descendants(details).OfType<Label>(), l => l.Text == "Issue53 plan");
+        before = app.Hosted.Services.Shown.Count;
+        await app.Tap(Control<Button>(details, b => b.Text == "Activate license"));
+        await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(before).Any(s => s.Contains(StringResources.LicenseAssignment_FailedToActivateLicense)), "the activation refused");
+        await app.WaitForScreen<UserAccountMenuViewModel>();
+        Assert.Equal(UserAccessLevel.Lite, app.Hosted.Services.Ioc.Get<IUserAccessService>().UserAccessLevel);
+    }
+
+    [Fact]
+    public async Task The_GNSS_screen_lists_the_RTK_providers_keeps_the_one_picked_and_refuses_the_subscription_without_a_licence()
+    {
+        await using var user = await app.SignedInWithoutLicence();
+        await using var receiver = app.ReceiverDisconnectedAtEnd();
+        var gnss = await app.ConnectReceiver();
+        // What the profile editor saves.
+        await new Issue23NtripTests(app).SaveProfile(new NtripProfile { ProfileName = "Issue53 caster", CasterAddress = "127.0.0.1", Port = "2101", MountPoint = "LOCAL01" });
+        var page = await app.TopPage();
+        var picker = Control<Picker>(page, p => p.Title == "RTK provider");
+        await app.WaitUntil(() => picker.IsEnabled && picker.Items.Contains("Issue53 caster"), "the profile in the RTK list");
+        Assert.Equal(StringResources.Rtk_JuniperRtk, picker.Items[0]);
+        Assert.Equal(StringResources.RtkProvider_ManageNtripProfiles, picker.Items[^1]);
+
+        // The profile picked: the screen keeps it.
+        await app.OnMainThread(() => Task.FromResult(picker.SelectedIndex = picker.Items.IndexOf("Issue53 caster")));
+        await Task.Delay(500);
+        Assert.Equal("Issue53 caster", (gnss.SelectedRtkProvider as NtripProviderOption)?.Profile.ProfileName);
+        Assert.Equal("Issue53 caster", picker.SelectedItem?.ToString());
+
+        // The subscription picked, then RTK: refused without an RTK licence, the pick kept.
+        await app.OnMainThread(() => Task.FromResult(picker.SelectedIndex = 0));
+        var before = app.Hosted.Services.Shown.Count;
+        await app.Tap(Control<Button>(page, b => b.Text == "RTK"));
+        await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(before).Any(s => s.Contains(StringResources.GnssConfig_RtkLicenseRequired)), "the licence refusal");
+        Assert.IsType<JuniperRtkProviderOption>(gnss.SelectedRtkProvider);
+        Assert.Same(gnss.SelectedRtkProvider, picker.SelectedItem);
     }
 }
