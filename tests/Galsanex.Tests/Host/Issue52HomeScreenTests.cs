@@ -72,6 +72,8 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
         finally
         {
             app.Hosted.Services.AnswerPrompt = () => null;
+            // Left at the root folder, where the other jobs create their projects.
+            await app.OnMainThread(() => Home.NavigateToFolderCommand.ExecuteAsync(DatabaseMenuFolder.HomeFolderId));
         }
     }
 
