@@ -141,7 +141,7 @@ public sealed class Issue30MapTests(HostedAppFixture app)
     private object? Top() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().LastOrDefault()?.BindingContext;
 
     /// <summary>An MBTiles file: its metadata and one PNG tile over Sydney harbour at zoom 10.</summary>
-    private static string WriteMbTiles(string name)
+    internal static string WriteMbTiles(string name)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("galsanex-i30-mbtiles-").FullName, name);
         using var bitmap = new SkiaSharp.SKBitmap(256, 256);

@@ -1,4 +1,9 @@
 using System.Collections.Generic;
+using System.Linq;
+using AsyncAwaitBestPractices;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Map.GeometrySelectionTools;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
@@ -22,11 +27,89 @@ namespace Galsanex.Views.Map
 			BindableLayout.SetItemTemplate(FeatureButtons, new DataTemplate(new FeatureButtonTemplate().LoadDataTemplate));
 		}
 
+		private Xamarin.Forms.Maps.Position? _selectionStart;
+
 		/// <summary>
-		/// The map's touches go to the active feature, whose captured points they drag.
+		/// The map's touches trace the measure tool's path while it is the active tool, draw the selection
+		/// rectangle while that tool is on, and otherwise go to the active feature, whose captured points they drag.
 		/// </summary>
-		private void OnMapTouched(object sender, MapTouchEventArgs e) =>
-			_dragVertex.TryPerformVertexDrag(e, BindingContext as WorkspaceMapViewModel);
+		private void OnMapTouched(object sender, MapTouchEventArgs e)
+		{
+			var vm = BindingContext as WorkspaceMapViewModel;
+			var point = new GARRINIX.Geometry.Point2D(e.TouchPosition.Longitude, e.TouchPosition.Latitude);
+			if (vm?.Map.MeasureSession is { IsPathToolActive: true } session)
+			{
+				if (e.MotionType == TouchMotionType.Start)
+				{
+					session.BeginFreehand();
+				}
+				if (e.MotionType != TouchMotionType.FeatureDetect)
+				{
+					session.AppendFreehandPoint(point);
+				}
+				if (e.MotionType == TouchMotionType.End)
+				{
+					session.EndFreehand();
+				}
+				e.Handled = true;
+				return;
+			}
+
+			if (vm?.Map is { IsMultiSelectMode: true, IsRectangleSelectionEnabled: true } map)
+			{
+				if (e.MotionType == TouchMotionType.Start)
+				{
+					_selectionStart = e.TouchPosition;
+				}
+				else if (e.MotionType == TouchMotionType.End && _selectionStart is { } start)
+				{
+					// The corners in either drag direction, as the desktop's rectangle takes them.
+					map.SelectWithin(new MapRectangleGeometrySelection(
+						new GARRINIX.Geometry.Point2D(System.Math.Min(start.Longitude, point.X), System.Math.Min(start.Latitude, point.Y)),
+						new GARRINIX.Geometry.Point2D(System.Math.Max(start.Longitude, point.X), System.Math.Max(start.Latitude, point.Y))), true);
+					_selectionStart = null;
+				}
+				e.Handled = true;
+				return;
+			}
+
+			_dragVertex.TryPerformVertexDrag(e, vm);
+		}
+
+		/// <summary>
+		/// A tapped shape runs its click command; a record it selects on the map opens in the map's record sheet.
+		/// </summary>
+		private async void OnGeometryTapped(object sender, GeometryTappedEventArgs e)
+		{
+			await e.Geometry.ClickCommand!.ExecuteAsync(null);
+			if (e.Geometry is RecordScreenGeometry record && BindingContext is WorkspaceMapViewModel vm && vm.Map.SelectedRecord == record)
+			{
+				await new RecordDetailsSheetMessage(record).Show();
+			}
+		}
+
+		/// <summary>
+		/// Shapes tapped together are taken as a cluster's items: the cluster marker's click selects them.
+		/// </summary>
+		private void OnClusterTapped(object sender, ClusterTappedEventArgs e)
+		{
+			if (BindingContext is WorkspaceMapViewModel vm)
+			{
+				var items = e.Geometries.ToList();
+				new ClusterMarkerViewModel(vm.Map, items[0].GetLabelPoint()) { ClusterItems = items }.ClickCommand!.ExecuteAsync(null).SafeFireAndForget();
+			}
+		}
+
+		/// <summary>
+		/// The bounds the renderer reports go to the map view model, which searches, labels and clusters within them.
+		/// </summary>
+		private void OnViewportChanged(object sender, System.EventArgs e)
+		{
+			if (BindingContext is WorkspaceMapViewModel vm && sender is SmartMap { ViewportBounds: { } bounds } map)
+			{
+				vm.Map.UpdateViewPort(bounds.South, bounds.West, bounds.North, bounds.East, map.ZoomLevel);
+			}
+		}
 
 		/// <summary>
 		/// A tap on the map, while a measurement is engaged, is the measure tool's next point.
