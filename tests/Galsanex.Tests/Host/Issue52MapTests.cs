@@ -37,7 +37,15 @@ public sealed class Issue52MapTests(HostedAppFixture app)
         await app.WaitUntil(() => map.PointItemsSource.Contains(Shape("Gate")) && map.PolylineItemsSource.Single() == Shape("Fence")
             && map.PolygonItemsSource.Single() == Shape("Paddock"), "the point, the line and the area in the map's item sources");
         Assert.Same(vm.Clusters, map.ClusterItemsSource);
-        Assert.Same(vm.Labels, map.LabelItemsSource);
+
+        // The renderer reports the viewport around them: the line's and the area's labels are drawn.
+        await app.OnMainThread(() =>
+        {
+            map.ViewportBounds = new GeographicBoundingBox(-33.88, 151.19, -33.84, 151.23);
+            ((ISmartMapController)map).SendViewportChanged();
+            return Task.CompletedTask;
+        });
+        await app.WaitUntil(() => map.LabelItemsSource.Contains(Shape("Fence")) && map.LabelItemsSource.Contains(Shape("Paddock")), "the line's and the area's labels in the map's label items");
 
         // The line tapped, as the renderer reports it: the map's record sheet shows it.
         await app.OnMainThread(() =>
