@@ -1,0 +1,165 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using Galsanex.Host;
+using Galsanex.Model;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.TraitValueTypes;
+using Galsanex.Storage.Template;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.TraitDataValues.Editors;
+using Galsanex.Views;
+using Galsanex.Views.Controls;
+using GARRINIX.Geometry;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>Issue 52, item 2: the record details page shows a record's fields, attachments, related and linkable records; the map's record sheet.</summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
+{
+    [Fact]
+    public async Task A_job_s_details_link_its_points_list_them_and_a_point_s_details_show_its_fields_and_attachments()
+    {
+        await using var user = await app.SignedInWithoutLicence();
+        // A sub-projects project whose jobs hold a Points list and whose points a Condition choice; Job North stored as a
+        // licensed user's project holds it. The start screen: the job, then its points.
+        await app.CreateProject("52 details", Template());
+        var start = await app.OpenProject("52 details");
+        await start.Storage.Insert(new Galsanex.Storage.Model.Record("Job North", (await start.Storage.GetRecordTypes()).Single(t => t.Name == "Job"), new System.Collections.Generic.Dictionary<RecordTypeTrait, Galsanex.Storage.Model.TraitData.TraitDataBase>()));
+        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job North"), "Job North listed");
+        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job North")));
+
+        // +: the form: name, description, a hand-set Date/Time, a choice, two files; Save. Then Post B.
+        await app.OnMainThread(() => start.AddButtonCommand.ExecuteAsync(null));
+        var edit = await app.WaitForScreen<EditRecordViewModel>();
+        await app.WaitUntil(() => edit.Loaded && edit.RecordTraits?.FirstOrDefault(e => e.Text == "Condition")?.TraitData is SelectableListArrayEditor { SelectableItems.Count: 2 }, "the form's fields");
+        var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
+        foreach (var name in new[] { "52-post-photo.txt", "52-post-notes.txt" })
+        {
+            picker.PickPath = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllText(picker.PickPath, name);
+            await app.OnMainThread(() => ((IAsyncRelayCommand)((AttachmentArrayEditor)edit.RecordTraits!.Single(t => t.TraitData is AttachmentArrayEditor).TraitData).PickFileCommand).ExecuteAsync(null));
+            await app.WaitForScreen<EditRecordViewModel>();
+        }
+        picker.PickPath = null;
+        var date = new DateTime(2026, 11, 1, 10, 30, 0);
+        await app.OnMainThread(() =>
+        {
+            T Field<T>(string field) => (T)(object)edit.RecordTraits!.First(e => e.Text == field).TraitData;
+            Field<StringTraitDataEditor>("Name").Value = "Post A";
+            Field<StringTraitDataEditor>("Description").Value = "Leaning gate post";
+            Field<DateTimeTraitDataEditor>("Date/Time").SetValue(date);
+            Field<SelectableListArrayEditor>("Condition").SelectableItems.Single(i => i.DisplayText == "Poor").IsChecked = true;
+            return ((IAsyncRelayCommand)edit.SaveCommand).ExecuteAsync(null);
+        });
+        await app.Back();
+        await app.WaitForScreen<StartScreenViewModel>();
+        await app.AddRecord(start, "Post B");
+
+        // The selected job's info: its details offer to link Points; +, Post A and Post B picked in the search, OK.
+        await app.OnMainThread(() => start.ShowMoreInfoCommand!.ExecuteAsync(null));
+        var job = await app.WaitForScreen<RecordDetailsScreenViewModel>();
+        var page = await app.TopPage();
+        View? row = null;
+        await app.WaitUntil(() => (row = Row(page, "Points")) is Grid, "the Points link card");
+        await app.Tap(Descendants(row!).OfType<Button>().Single(b => b.Text == "+"));
+        var search = await app.WaitForScreen<SearchDialogViewModel>();
+        await app.WaitUntil(() => search.Search?.SearchResults?.Count == 2, "the two points to pick");
+        foreach (var point in search.Search!.SearchResults.ToArray())
+        {
+            // What a result's tap sets.
+            await app.OnMainThread(() => Task.FromResult(search.Search.Selected = point));
+        }
+        await app.WaitUntil(() => search.SelectOkCommand.CanExecute(null), "OK");
+        await app.OnMainThread(() => ((IAsyncRelayCommand)search.SelectOkCommand).ExecuteAsync(null));
+        Assert.Same(job, await app.WaitForScreen<RecordDetailsScreenViewModel>());
+
+        // The job lists them: its Points field; a tap lists each point; a tap on Post A opens its details.
+        await app.WaitUntil(() => Fields(page).TryGetValue("Points", out var points) && points == "Post A\nPost B" && (row = Row(page, "Points")) != null, "the job's Points field");
+        await app.Tap(row!);
+        await app.WaitUntil(() => Top() is RecordDetailsScreenViewModel { HasRelatedData: true } listed && listed != job, "the job's points");
+        page = await app.TopPage();
+        await app.WaitUntil(() => Row(page, "Post B") is Grid && (row = Row(page, "Post A")) is Grid, "Post A and Post B listed");
+        await app.Tap(row!);
+        await app.WaitUntil(() => Top() is RecordDetailsScreenViewModel { RecordName: "Post A", Loaded: true }, "Post A's details");
+        page = await app.TopPage();
+        await app.WaitUntil(() => Fields(page).Count >= 5 && Shown(page).Contains("52-post-notes.txt"), "Post A's fields and attachments");
+        var (fields, shown) = await app.OnMainThread(() => Task.FromResult((Fields(page), Shown(page))));
+        Assert.Equal(("Post A", "Leaning gate post", date.ToString("g"), "Poor", "Job North"),
+            (fields["Name"], fields["Description"], fields["Date/Time"], fields["Condition"], fields["Job"]));
+        Assert.Subset(shown.ToHashSet(), new[] { "Attachments", "52-post-photo.txt", "52-post-notes.txt" }.ToHashSet());
+        await app.BackToHome();
+    }
+
+    [Fact]
+    public async Task The_map_record_sheet_s_Label_toggles_the_record_s_label_and_Style_opens_its_style()
+    {
+        var forms = new Issue21RecordFormTests(app);
+        var (host, _) = await forms.OpenNewBasicProject("52 sheet");
+        await forms.SaveAs(await forms.CaptureOnMap(host, "Point", new Point2D(151.20, -33.85)), "Gate");
+        await app.Back();
+        var map = host.MapViewModel!.Map;
+        await app.WaitUntil(() => map.AllCurrentSearchGeometry.OfType<RecordScreenGeometry>().Any(), "Gate on the map");
+        var gate = map.AllCurrentSearchGeometry.OfType<RecordScreenGeometry>().Single();
+
+        // The sheet for the record on the map (nothing in the tree asks for it; shown as its message asks).
+        await app.OnMainThread(() => new RecordDetailsSheetMessage(gate).Show());
+        await app.WaitForScreen<RecordDetailsSheetViewModel>();
+        var sheet = await app.TopPage();
+        var shown = gate.IsLabelVisible;
+        await app.Tap(Descendants(sheet).OfType<Button>().Single(b => b.Text == "Label"));
+        await app.WaitUntil(() => gate.IsLabelVisible != shown, "the label toggled");
+        await app.Tap(Descendants(sheet).OfType<Button>().Single(b => b.Text == "Style"));
+        await app.WaitForScreen<EditStyleViewModel>();
+        await app.BackToHome();
+    }
+
+    /// <summary>Sub-projects with levels Job, Point; a job's Points (a list of points), a point's Condition (Good, Poor).</summary>
+    private static ProjectTemplate Template()
+    {
+        var (template, traits) = ReservedTemplates.GetBasicRelationshipTemplateData();
+        var points = new Trait("Points", DataType.Link, (int)LinkValueTypes.List) { RelatedRecordTypeId = traits.Forms.Point.Id };
+        var condition = new Trait("Condition", DataType.String, (int)StringValueTypes.SelectList);
+        template.Traits!.AddRange([points, condition]);
+        template.FormTraits!.AddRange([new RecordTypeTrait(traits.Forms.Job, points) { SortOrder = 50 }, new RecordTypeTrait(traits.Forms.Point, condition) { SortOrder = 50 }]);
+        template.TemplateData =
+        [
+            TemplateData.CreateProjectHierarchyLevel(traits.Forms.Job, 0), TemplateData.CreateProjectHierarchyLevel(traits.Forms.Point, 1),
+            new SelectListData(new SelectListItem("Good"), condition).Data, new SelectListData(new SelectListItem("Poor"), condition).Data,
+        ];
+        return template;
+    }
+
+    /// <summary>The page's field rows: each field's name, as its renderer view shows it, and its value as shown.</summary>
+    private static System.Collections.Generic.Dictionary<string, string?> Fields(Page page) =>
+        Descendants(page).OfType<TraitDataRendererView>().ToDictionary(
+            v => Descendants(v).OfType<Label>().Last().Text,
+            v => Shown(((StackLayout)v.Parent).Children.OfType<TraitDataDisplayValueView>().Single().Content)?.Trim());
+
+    /// <summary>The tappable row or card showing <paramref name="text"/>.</summary>
+    private static View? Row(Page page, string text) =>
+        Descendants(page).OfType<Label>().Where(l => l.Text == text).Select(l => l.Parent).Select(Tappable).FirstOrDefault(v => v != null);
+
+    private static View? Tappable(Element? element) =>
+        element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() ? view : element?.Parent is { } parent ? Tappable(parent) : null;
+
+    private static string[] Shown(Page page) => Descendants(page).OfType<Label>().Select(l => l.Text).ToArray();
+
+    private static string? Shown(View? view) => view switch
+    {
+        Label label => label.Text,
+        DataTemplateView template => Shown(template.Content),
+        _ => null,
+    };
+
+    private object? Top() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().LastOrDefault()?.BindingContext;
+
+    private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) => Issue18ScreensTests.Descendants(element);
+}
