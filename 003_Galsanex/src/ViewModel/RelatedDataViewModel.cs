@@ -142,6 +142,8 @@ public abstract partial class RelatedDataViewModel : ViewModelBase
     /// </summary>
     public static async Task<LinkTraitData> AddLink(Record source, RecordTypeTrait relationshipField, IProjectStorage storage, Record target)
     {
+        // The stored record: a link added just before (several picked in one search) is already in it.
+        source = await storage.LookupAsync<Record>(source.Id).ConfigureAwait(false) ?? source;
         var traitData = await source.FetchTraitData().ConfigureAwait(false);
         var existing = traitData.TryGetValue(relationshipField, out var data) ? data as LinkTraitData : null;
         var targets = new List<Record>();

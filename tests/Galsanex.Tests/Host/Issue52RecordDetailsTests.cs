@@ -7,6 +7,7 @@ using Galsanex.Host;
 using Galsanex.Model;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.TraitData;
 using Galsanex.Storage.Model.TraitValueTypes;
 using Galsanex.Storage.Template;
 using Galsanex.ViewModel;
@@ -28,13 +29,15 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
     public async Task A_job_s_details_link_its_points_list_them_and_a_point_s_details_show_its_fields_and_attachments()
     {
         await using var user = await app.SignedInWithoutLicence();
-        // A sub-projects project whose jobs hold a Points list and whose points a Condition choice; Job North stored as a
+        // A sub-projects project whose jobs hold a Points list and whose points a Condition choice; Job South stored as a
         // licensed user's project holds it. The start screen: the job, then its points.
         await app.CreateProject("52 details", Template());
         var start = await app.OpenProject("52 details");
-        await start.Storage.Insert(new Galsanex.Storage.Model.Record("Job North", (await start.Storage.GetRecordTypes()).Single(t => t.Name == "Job"), new System.Collections.Generic.Dictionary<RecordTypeTrait, Galsanex.Storage.Model.TraitData.TraitDataBase>()));
-        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job North"), "Job North listed");
-        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job North")));
+        var storage = start.Storage;
+        var jobType = (await storage.GetRecordTypes()).Single(t => t.Name == "Job");
+        await storage.Insert(new Galsanex.Storage.Model.Record("Job South", jobType, new System.Collections.Generic.Dictionary<RecordTypeTrait, TraitDataBase>()));
+        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job South"), "Job South listed");
+        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job South")));
 
         // +: the form: name, description, a hand-set Date/Time, a choice, two files; Save. Then Post B.
         await app.OnMainThread(() => start.AddButtonCommand.ExecuteAsync(null));
@@ -72,7 +75,8 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
         await app.Tap(Descendants(row!).OfType<Button>().Single(b => b.Text == "+"));
         var search = await app.WaitForScreen<SearchDialogViewModel>();
         await app.WaitUntil(() => search.Search?.SearchResults?.Count == 2, "the two points to pick");
-        foreach (var point in search.Search!.SearchResults.ToArray())
+        var picked = search.Search!.SearchResults.Select(r => r.Record).OrderBy(r => r.Name).ToArray();
+        foreach (var point in search.Search.SearchResults.ToArray())
         {
             // What a result's tap sets.
             await app.OnMainThread(() => Task.FromResult(search.Search.Selected = point));
@@ -80,9 +84,28 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
         await app.WaitUntil(() => search.SelectOkCommand.CanExecute(null), "OK");
         await app.OnMainThread(() => ((IAsyncRelayCommand)search.SelectOkCommand).ExecuteAsync(null));
         Assert.Same(job, await app.WaitForScreen<RecordDetailsScreenViewModel>());
+        var database = ((HomeScreenViewModel)app.Home.BindingContext).Databases!.Single(d => d.Text == "52 details").DbFilePath;
+        using (var db = new SQLite.SQLiteConnection(database))
+        {
+            Assert.Equal(["Post A", "Post B"], db.QueryScalars<string>(
+                "SELECT t.name FROM galsanex_link l JOIN galsanex_record r ON r.id = l.recordId JOIN galsanex_record t ON t.id = l.targetRecordId WHERE r.name = 'Job South' ORDER BY t.name"));
+        }
 
-        // The job lists them: its Points field; a tap lists each point; a tap on Post A opens its details.
-        await app.WaitUntil(() => Fields(page).TryGetValue("Points", out var points) && points == "Post A\nPost B" && (row = Row(page, "Points")) != null, "the job's Points field");
+        // ✕; Job North stored holding both points; the device's back: the jobs; Job North, its info: its Points field
+        // lists them; a tap lists each point; a tap on Post A opens its details.
+        await app.Tap(Descendants(page).OfType<Button>().Single(b => b.Text == "✕"));
+        await app.WaitForScreen<StartScreenViewModel>();
+        var points = (await storage.GetRecordTypeTraits(jobType.Id)).Single(t => t.Trait.Name == "Points");
+        await storage.Insert(new Galsanex.Storage.Model.Record("Job North", jobType, new System.Collections.Generic.Dictionary<RecordTypeTrait, TraitDataBase> { [points] = new LinkTraitData(points.Trait, picked) }));
+        await app.OnMainThread(() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().HandleBackButton());
+        await app.WaitUntil(() => start.SelectedItem == null && start.Items.Any(i => i.RecordName == "Job North"), "the jobs");
+        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job North")));
+        await app.WaitUntil(() => start.SelectedItem != null, "Job North selected");
+        await app.OnMainThread(() => start.ShowMoreInfoCommand!.ExecuteAsync(null));
+        job = await app.WaitForScreen<RecordDetailsScreenViewModel>();
+        page = await app.TopPage();
+        // (A list field shows its first record's name.)
+        await app.WaitUntil(() => Fields(page).TryGetValue("Points", out var shown) && shown == "Post A" && (row = Row(page, "Points")) != null, "the job's Points field");
         await app.Tap(row!);
         await app.WaitUntil(() => Top() is RecordDetailsScreenViewModel { HasRelatedData: true } listed && listed != job, "the job's points");
         page = await app.TopPage();
@@ -92,7 +115,7 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
         page = await app.TopPage();
         await app.WaitUntil(() => Fields(page).Count >= 5 && Shown(page).Contains("52-post-notes.txt"), "Post A's fields and attachments");
         var (fields, shown) = await app.OnMainThread(() => Task.FromResult((Fields(page), Shown(page))));
-        Assert.Equal(("Post A", "Leaning gate post", date.ToString("g"), "Poor", "Job North"),
+        Assert.Equal(("Post A", "Leaning gate post", date.ToString("g"), "Poor", "Job South"),
             (fields["Name"], fields["Description"], fields["Date/Time"], fields["Condition"], fields["Job"]));
         Assert.Subset(shown.ToHashSet(), new[] { "Attachments", "52-post-photo.txt", "52-post-notes.txt" }.ToHashSet());
         await app.BackToHome();
@@ -121,14 +144,16 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
         await app.BackToHome();
     }
 
-    /// <summary>Sub-projects with levels Job, Point; a job's Points (a list of points), a point's Condition (Good, Poor).</summary>
+    /// <summary>Sub-projects with levels Job, Point; a job's Points (a list of points), a point's Description and Condition (Good, Poor).</summary>
     private static ProjectTemplate Template()
     {
         var (template, traits) = ReservedTemplates.GetBasicRelationshipTemplateData();
         var points = new Trait("Points", DataType.Link, (int)LinkValueTypes.List) { RelatedRecordTypeId = traits.Forms.Point.Id };
-        var condition = new Trait("Condition", DataType.String, (int)StringValueTypes.SelectList);
-        template.Traits!.AddRange([points, condition]);
-        template.FormTraits!.AddRange([new RecordTypeTrait(traits.Forms.Job, points) { SortOrder = 50 }, new RecordTypeTrait(traits.Forms.Point, condition) { SortOrder = 50 }]);
+        var condition = new Trait("Condition", DataType.String, (int)StringValueTypes.SelectList) { MetaData = new TraitMetaData { SelectListOptions = new SelectListOptions() } };
+        var description = new Trait("Description", DataType.String, (int)StringValueTypes.MultilineText);
+        template.Traits!.AddRange([points, condition, description]);
+        template.FormTraits!.AddRange([new RecordTypeTrait(traits.Forms.Job, points) { SortOrder = 50 }, new RecordTypeTrait(traits.Forms.Point, condition) { SortOrder = 50 },
+            new RecordTypeTrait(traits.Forms.Point, description) { SortOrder = 40 }]);
         template.TemplateData =
         [
             TemplateData.CreateProjectHierarchyLevel(traits.Forms.Job, 0), TemplateData.CreateProjectHierarchyLevel(traits.Forms.Point, 1),
