@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -35,7 +36,7 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
         var start = await app.OpenProject("52 details");
         var storage = start.Storage;
         var jobType = (await storage.GetRecordTypes()).Single(t => t.Name == "Job");
-        await storage.Insert(new Galsanex.Storage.Model.Record("Job South", jobType, new System.Collections.Generic.Dictionary<RecordTypeTrait, TraitDataBase>()));
+        await storage.Insert(new Galsanex.Storage.Model.Record("Job South", jobType, new Dictionary<RecordTypeTrait, TraitDataBase>()));
         await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "Job South"), "Job South listed");
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job South")));
 
@@ -96,7 +97,7 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
         await app.Tap(Descendants(page).OfType<Button>().Single(b => b.Text == "✕"));
         await app.WaitForScreen<StartScreenViewModel>();
         var points = (await storage.GetRecordTypeTraits(jobType.Id)).Single(t => t.Trait.Name == "Points");
-        await storage.Insert(new Galsanex.Storage.Model.Record("Job North", jobType, new System.Collections.Generic.Dictionary<RecordTypeTrait, TraitDataBase> { [points] = new LinkTraitData(points.Trait, picked) }));
+        await storage.Insert(new Galsanex.Storage.Model.Record("Job North", jobType, new Dictionary<RecordTypeTrait, TraitDataBase> { [points] = new LinkTraitData(points.Trait, picked) }));
         await app.OnMainThread(() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().HandleBackButton());
         await app.WaitUntil(() => start.SelectedItem == null && start.Items.Any(i => i.RecordName == "Job North"), "the jobs");
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job North")));
@@ -163,7 +164,7 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
     }
 
     /// <summary>The page's field rows: each field's name, as its renderer view shows it, and its value as shown.</summary>
-    private static System.Collections.Generic.Dictionary<string, string?> Fields(Page page) =>
+    private static Dictionary<string, string?> Fields(Page page) =>
         Descendants(page).OfType<TraitDataRendererView>().ToDictionary(
             v => Descendants(v).OfType<Label>().Last().Text,
             v => Shown(((StackLayout)v.Parent).Children.OfType<TraitDataDisplayValueView>().Single().Content)?.Trim());
@@ -175,7 +176,10 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
     private static View? Tappable(Element? element) =>
         element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() ? view : element?.Parent is { } parent ? Tappable(parent) : null;
 
-    private static string[] Shown(Page page) => Descendants(page).OfType<Label>().Select(l => l.Text).ToArray();
+    /// <summary>The texts of the labels shown (each with its containers visible).</summary>
+    private static string[] Shown(Page page) => Descendants(page).OfType<Label>().Where(Visible).Select(l => l.Text).ToArray();
+
+    private static bool Visible(Element element) => element is not VisualElement { IsVisible: false } && (element.Parent is null || Visible(element.Parent));
 
     private static string? Shown(View? view) => view switch
     {
@@ -186,5 +190,5 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
 
     private object? Top() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().LastOrDefault()?.BindingContext;
 
-    private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) => Issue18ScreensTests.Descendants(element);
+    private static IEnumerable<Element> Descendants(Element element) => Issue18ScreensTests.Descendants(element);
 }
