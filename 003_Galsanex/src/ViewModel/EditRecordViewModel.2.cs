@@ -792,7 +792,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             recordTypeTraitViewModels = recordTypeTraitViewModels.Where(t => t.RecordTypeTrait.Hidden == false).ToList();
         }
 
-        RecordTraits.AddRange(recordTypeTraitViewModels);
+        // Set through the property, as the sorted copy is: the displayed fields, the tabs and the fields' handlers follow it.
+        await App.InvokeOnUIAsync(() => RecordTraits = new System.Collections.ObjectModel.ObservableCollection<RecordValueEditor>(RecordTraits.Concat(recordTypeTraitViewModels)));
 
         foreach (RecordValueEditor valueEditor in recordTypeTraitViewModels)
         {

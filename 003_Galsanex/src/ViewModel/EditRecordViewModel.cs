@@ -663,7 +663,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         App = app;
         Storage = storage;
         AppSettings = appSettings;
-        PreviousCommand = new AsyncRelayCommand(GoPrevious);
+        // GoBack, GoNext's counterpart, steps back from the selected field; GoPrevious starts from a focused field and stays on it.
+        PreviousCommand = new AsyncRelayCommand(GoBack);
         NextCommand = new AsyncRelayCommand(GoNext);
         SaveCommand = new AsyncRelayCommand(SaveOnBackgroundTask, CanSave);
         DisplayedFormFields = [ ];

@@ -85,8 +85,12 @@ namespace Galsanex.Views
 
             fieldTemplateSelector.RelationshipTemplate = CreateLinkTraitDataEditorTemplate();
 
-            // Number, decimal, list, rating, pick-list, select-list, date and geospatial editors have no
-            // template in this tree: FieldTemplateSelector shows them through DefaultTemplate.
+            fieldTemplateSelector.DecimalTemplate = CreateDecimalFieldTemplate();
+
+            fieldTemplateSelector.SelectListTemplate = CreateSelectListFieldTemplate();
+
+            // Number, list, rating, pick-list, date and geospatial editors have no template in this
+            // tree: FieldTemplateSelector shows them through DefaultTemplate.
             Resources.Add("FieldTemplateSelector", fieldTemplateSelector);
 
             var tabTemplateSelector = new EditRecordTabTemplateSelector();
@@ -185,7 +189,7 @@ namespace Galsanex.Views
 
             var fieldsLayout = new StackLayout { Margin = new Thickness(6, 0) };
             fieldsLayout.SetValue(BindableLayout.ItemTemplateSelectorProperty, FindResource("FieldTemplateSelector"));
-            fieldsLayout.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("VisibleFormFields"));
+            fieldsLayout.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("DisplayedFormFields"));
             mainLayout.Children.Add(fieldsLayout);
 
             mainScroll.Content = mainLayout;
@@ -215,7 +219,8 @@ namespace Galsanex.Views
         {
             // Both keys are resolved once, when the binding is built.
             var themeBinding = new AppThemeBindingExtension { Light = FindResource(lightKey), Dark = FindResource(darkKey) };
-            return ((IMarkupExtension<BindingBase>)themeBinding).ProvideValue(null);
+            // The extension needs a target property to convert for: every theme resource here is a colour.
+            return (BindingBase)ProvideValue(themeBinding, null, new Setter { Property = VisualElement.BackgroundColorProperty });
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using Galsanex.Views.Controls;
 using Xamarin.Forms;
 
 namespace Galsanex.Views
@@ -57,6 +58,44 @@ namespace Galsanex.Views
                 layout.Children.Add(name);
                 layout.Children.Add(value);
                 return layout;
+            });
+        }
+
+        /// <summary>
+        /// A decimal field: its value typed in an entry.
+        /// </summary>
+        private static DataTemplate CreateDecimalFieldTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var entry = new Entry { Keyboard = Keyboard.Numeric };
+                entry.SetBinding(Entry.TextProperty, "DisplayValue");
+                var inputControl = new TraitDataInputContentControl();
+                inputControl.SetValue(TraitDataInputContentControl.InputControlProperty, entry);
+                return inputControl;
+            });
+        }
+
+        /// <summary>
+        /// A select-list field: a button per choice, a tap checks or unchecks it.
+        /// </summary>
+        private static DataTemplate CreateSelectListFieldTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var choices = new StackLayout();
+                choices.SetBinding(BindableLayout.ItemsSourceProperty, "SelectableItems");
+                BindableLayout.SetItemTemplate(choices, new DataTemplate(() =>
+                {
+                    var choice = new IconButton();
+                    choice.SetBinding(TouchButton.CommandProperty, "CheckCommand");
+                    choice.SetBinding(TouchButton.IsSelectedProperty, "IsChecked");
+                    choice.SetBinding(LabelButton.LabelTextProperty, "DisplayText");
+                    return choice;
+                }));
+                var inputControl = new TraitDataInputContentControl();
+                inputControl.SetValue(TraitDataInputContentControl.InputControlProperty, choices);
+                return inputControl;
             });
         }
     }

@@ -169,7 +169,7 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
     }
 
     /// <summary>The List tab (on the map a geospatial type starts its capture), the workspace's add button, then the record type in the selector.</summary>
-    private async Task<EditRecordViewModel> AddFromWorkspace(WorkspaceHostViewModel host, string recordType)
+    internal async Task<EditRecordViewModel> AddFromWorkspace(WorkspaceHostViewModel host, string recordType)
     {
         await app.OnMainThread(() => host.SetCurrentWorkspace(host.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single()));
         await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
