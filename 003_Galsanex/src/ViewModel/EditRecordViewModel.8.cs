@@ -85,8 +85,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             }
 
             // Cancel's availability can depend on the load state, so it is re-evaluated once
-            // loading ends.
-            CancelCommand.InvalidateCanExecute();
+            // loading ends. (As an IRelayCommand: the ICommand extension raises only the other library's commands.)
+            ((IRelayCommand)CancelCommand).InvalidateCanExecute();
         }
     }
 

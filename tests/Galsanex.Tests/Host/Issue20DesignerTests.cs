@@ -87,13 +87,19 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
         var workspace = await app.WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
         await app.WaitUntil(() => workspace.CurrentWorkspace != null, "the job's workspace");
+        return await OpenDesigner(app, workspace, "Job");
+    }
+
+    /// <summary>The workspace's + button; in the record type selector: the edit (pencil) button, then the template editor button.</summary>
+    internal static async Task<TemplateDesignerViewModel> OpenDesigner(HostedAppFixture app, Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel workspace, string recordType)
+    {
         await app.OnMainThread(() => workspace.AddNewDataCommand.ExecuteAsync(null));
         var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
         await app.OnMainThread(() => { selector.ToggleFormEditCommand.Execute(null); return Task.CompletedTask; });
         await app.WaitUntil(() => selector.IsTemplateEditEnabled, "the selector's edit mode");
         await app.OnMainThread(() => selector.ViewTemplateEditorCommand.ExecuteAsync(null));
         var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
-        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Job") == true, "the designer loaded");
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == recordType) == true, "the designer loaded");
         return designer;
     }
 
@@ -172,13 +178,17 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
     }
 
     /// <summary>The add button; in the new field screen: the field type, next, the name, next, the choices (if any), OK.</summary>
-    internal static async Task AddField(HostedAppFixture app, EditRecordTypeViewModel fields, TraitValueTypes.StringValueTypes type, string name, params string[] choices)
+    internal static Task AddField(HostedAppFixture app, EditRecordTypeViewModel fields, TraitValueTypes.StringValueTypes type, string name, params string[] choices) =>
+        AddField(app, fields, DataType.String, (int)type, name, choices);
+
+    /// <summary>As above, a field of any data type and value type.</summary>
+    internal static async Task AddField(HostedAppFixture app, EditRecordTypeViewModel fields, DataType dataType, int valueType, string name, params string[] choices)
     {
         await app.OnMainThread(() => fields.AddTraitCommand.ExecuteAsync(null));
         var field = await app.WaitForScreen<NewTraitViewModel>();
         await app.OnMainThread(() =>
         {
-            field.SelectedTraitDataType = field.NewTraitDataTypes.Single(t => t.DataType == DataType.String && t.ValueType == (int)type);
+            field.SelectedTraitDataType = field.NewTraitDataTypes.Single(t => t.DataType == dataType && t.ValueType == valueType);
             return field.AdvanceStepCommand.ExecuteAsync(null);
         });
         await app.OnMainThread(() =>
