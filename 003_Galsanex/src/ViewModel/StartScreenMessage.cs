@@ -31,7 +31,6 @@ namespace Galsanex.ViewModel.Workspaces
         public StartScreenMessage()
             : base(ViewContext.Application)
         {
-            NewInstance = false;
         }
 
         private StartScreenMessage(Uri uri)
