@@ -162,7 +162,7 @@ namespace Galsanex.ViewModel
             OnPropertyChanged(nameof(HasSelected));
             // OK is enabled only while something is selected, so its state is refreshed after each
             // change.
-            CommandExtensions.InvalidateCanExecute(SelectOkCommand);
+            CommunityToolkit.Mvvm.Input.RelayCommandExtensions.InvalidateCanExecute(_selectOkCommand);
             return Task.CompletedTask;
         }
 
@@ -188,7 +188,7 @@ namespace Galsanex.ViewModel
             result.ShowHighlighted = true;
             OnPropertyChanged(nameof(Selected));
             OnPropertyChanged(nameof(HasSelected));
-            CommandExtensions.InvalidateCanExecute(SelectOkCommand);
+            CommunityToolkit.Mvvm.Input.RelayCommandExtensions.InvalidateCanExecute(_selectOkCommand);
             return true;
         }
     }

@@ -94,7 +94,7 @@ public sealed class Issue36RecordsTests(HostedAppFixture app)
     }
 
     /// <summary>A sub-projects project holding Job South; on its start screen, a tap on the job.</summary>
-    private async Task<WorkspaceHostViewModel> OpenJob(string project)
+    internal async Task<WorkspaceHostViewModel> OpenJob(string project)
     {
         var start = await app.OpenProjectWithJobs(project, "Job South");
         await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job South")));
@@ -104,7 +104,7 @@ public sealed class Issue36RecordsTests(HostedAppFixture app)
     }
 
     /// <summary>The job's +, then Point; the form once loaded, its Job field holding the job.</summary>
-    private async Task<EditRecordViewModel> ChildForm(WorkspaceHostViewModel job)
+    internal async Task<EditRecordViewModel> ChildForm(WorkspaceHostViewModel job)
     {
         await app.OnMainThread(() => job.AddNewDataCommand.ExecuteAsync(null));
         var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();

@@ -53,6 +53,12 @@ namespace Galsanex.Views.Pages
             SearchTools.InputTransparent = false;
         }
 
+        /// <summary>A tap on a result picks it, as the search's Selected takes a pick.</summary>
+        void OnResultTapped(object sender, EventArgs e)
+        {
+            ((SearchDialogViewModel)BindingContext).Search.Selected = (Galsanex.Model.RecordViewModel)((BindableObject)sender).BindingContext;
+        }
+
         async void OnTextChanged(object sender, TextChangedEventArgs e)
         {
             if (string.IsNullOrEmpty(e.NewTextValue))
