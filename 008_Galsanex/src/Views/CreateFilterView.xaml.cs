@@ -15,10 +15,12 @@ namespace Galsanex.Views
     {
         public CreateFilterView()
         {
+            Resources.Add("EditableTraitFilters", new FilterTemplateSelector { Generic = CreateGenericFilterTemplate(), Text = CreateGenericFilterTemplate("ShowSearchText", "SearchText"), Bool = LoadDataTemplate() });
+            Resources.Add(new Style(typeof(DataTemplateView)) { Setters = { new Setter { Property = TemplatedView.ControlTemplateProperty, Value = new ControlTemplate(typeof(ContentPresenter)) } } });
             InitializeComponent();
         }
 
-        private DataTemplate CreateGenericFilterTemplate()
+        private DataTemplate CreateGenericFilterTemplate(string showValue = "ShowValueTextBox", string value = "ValueText")
         {
             // Each filter row gets its own layout, state group and controls.
             return new DataTemplate(() =>
@@ -56,13 +58,13 @@ namespace Galsanex.Views
                 // room the entry would have used; the trigger below returns it to 120.
                 comparisonSelector.Triggers.Add(new DataTrigger(typeof(PickListSelector))
                 {
-                    Binding = new Binding("ShowValueTextBox"),
+                    Binding = new Binding(showValue),
                     Value = false,
                     Setters = { new Setter { Property = VisualElement.WidthRequestProperty, Value = 150d } }
                 });
                 comparisonSelector.Triggers.Add(new DataTrigger(typeof(PickListSelector))
                 {
-                    Binding = new Binding("ShowValueTextBox"),
+                    Binding = new Binding(showValue),
                     Value = true,
                     Setters = { new Setter { Property = VisualElement.WidthRequestProperty, Value = 120d } }
                 });
@@ -78,13 +80,24 @@ namespace Galsanex.Views
                 };
                 valueEntry.SetValue(EntryView.FontSizeProperty, 14d);
                 // The value box is hidden for comparisons that take no value.
-                valueEntry.SetBinding(VisualElement.IsVisibleProperty, "ShowValueTextBox");
+                valueEntry.SetBinding(VisualElement.IsVisibleProperty, showValue);
                 valueEntry.SetValue(EntryView.PlaceholderProperty, "Value");
-                valueEntry.SetBinding(EntryView.TextProperty, "ValueText");
+                valueEntry.SetBinding(EntryView.TextProperty, value);
                 layout.Children.Add(valueEntry);
 
                 return layout;
             });
+        }
+
+        /// <summary>The filter control's own row: a text field's comparison and text, a yes/no field's two values, else a comparison and value.</summary>
+        private sealed class FilterTemplateSelector : DataTemplateSelector
+        {
+            public DataTemplate Generic { get; set; }
+            public DataTemplate Text { get; set; }
+            public DataTemplate Bool { get; set; }
+
+            protected override DataTemplate OnSelectTemplate(object item, BindableObject container) =>
+                item switch { TextTraitFilterControl => Text, BoolTraitFilterControl => Bool, _ => Generic };
         }
 
         /// <summary>

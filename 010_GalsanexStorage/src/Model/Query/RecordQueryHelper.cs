@@ -820,12 +820,12 @@ internal static class RecordQueryHelper
         bool? ApplyChainLogic()
         {
             // A miss under AND ends the chain as false. A match ends it as true when the chain has
-            // no logic or the next filter targets another type. Otherwise the result is deferred,
+            // Or logic or the next filter targets another type. Otherwise the result is deferred,
             // except for the last filter.
             if (isMatch == false && filter.ChainLogic == LogicOperator.And)
                 return false;
 
-            if (isMatch == true && (filter.ChainLogic == default || NextFilterIsTargetingDifferentRecordType(next, filter)))
+            if (isMatch == true && (filter.ChainLogic == LogicOperator.Or || NextFilterIsTargetingDifferentRecordType(next, filter)))
                 return true;
 
             return next == null ? isMatch : null;
