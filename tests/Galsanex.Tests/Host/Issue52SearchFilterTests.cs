@@ -58,7 +58,7 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
         var points = (await job.ContextualRecordTypes!.FetchRelatedFormViewModels()).Single(r => r.RecordType.Name == "Feature");
         await points.LoadAsync();
         await app.WaitUntil(() => points.IsExistingItemLinkable == true, "Points to link");
-        await app.OnMainThread(() => points!.AddRelationshipCommand.ExecuteAsync(null));
+        await app.OnMainThread(() => points.AddRelationshipCommand.ExecuteAsync(null));
         await app.WaitForScreen<SearchDialogViewModel>();
         picker = await app.TopPage();
         await app.WaitUntil(() => Rows(picker).Count(r => r.Text.StartsWith("52 Post")) == 2, "the Points listed");
@@ -118,7 +118,7 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
         // The gate filter's delete, Apply: the name filter alone applies.
         page = await OpenFilters(host);
         await app.WaitUntil(() => Filters(page).Length == 2, "both filters");
-        await app.Tap(Issue18ScreensTests.Descendants(Filters(page).Single(f => Value(f).Text == "gate")).OfType<IconButton>().Single());
+        await app.Tap(Issue18ScreensTests.Descendants(Filters(page).Single(f => Value(f)!.Text == "gate")).OfType<IconButton>().Single());
         await app.WaitUntil(() => Filters(page).Length == 1, "the gate filter deleted");
         await app.Tap(Button(page, "Apply"));
         await app.WaitUntil(() => Listed(list).SequenceEqual(["Fence B", "Post B"]), "the Points whose name holds B");
