@@ -439,7 +439,8 @@ public class NewTraitViewModel : ScreenViewModel<NewTraitMessage>, ITraitConfigu
 
     // Every DataType member is visited. A member not handled below is logged and skipped rather
     // than failing the screen.
-    foreach (DataType dataType in Enum.GetValues(typeof(DataType)))
+    // Distinct: Date is another name of DateTime, whose kinds are made once.
+    foreach (DataType dataType in Enum.GetValues(typeof(DataType)).Cast<DataType>().Distinct())
     {
       IList<NewTraitSetupViewModel>? values;
       switch (dataType)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Xamarin.Forms;
 using System.Threading.Tasks;
 using Xamarin.Forms.Xaml;
@@ -6,6 +7,7 @@ using Galsanex.Storage.Model.MetaData;
 using System.Windows.Input;
 using Galsanex.ViewModel;
 using Galsanex.Model;
+using Galsanex.ViewModel.RecordTypeDesign;
 
 namespace Galsanex.Views
 {
@@ -17,6 +19,53 @@ namespace Galsanex.Views
 		public EditRecordTypeTraitControls()
 		{
 			InitializeComponent();
+			BindableLayout.SetItemTemplateSelector(EditControlsLayout, new EditControlTemplateSelector(new Dictionary<Type, DataTemplate>
+			{
+				[typeof(SelectableListConfigurationControl)] = new DataTemplate(CreateSelectableListConfigurationView),
+				[typeof(DecimalMetaDataControl)] = CreateDecimalMetaDataTemplate(),
+				[typeof(NumericMetaDataControl)] = new DataTemplate(LoadNumericTraitTemplate),
+				[typeof(AllowMultiSelectConfigurationControl)] = CreateAllowMultiSelectTemplate(),
+				[typeof(AllowUserEditsConfigurationControl)] = CreateAllowUserEditsTemplate(),
+				[typeof(IsColoredConfigurationControl)] = CreateIsColoredTemplate(),
+				[typeof(DefaultValueMetaDataOptions)] = new DataTemplate(LoadDefaultValueTraitTemplate),
+				[typeof(PickListConfigurationControl)] = new DataTemplate(CreatePickListValuesLayout),
+				[typeof(BooleanOptionControl)] = CreateBooleanOptionTemplate(),
+				[typeof(DateTraitMetaDataOptionsControl)] = CreateDateTraitOptionsTemplate(),
+				[typeof(RelationshipFieldSetupViewModel)] = CreateRelatedTypeTemplate(),
+				[typeof(RelationshipFieldOptionsViewModel)] = CreateRelationshipFieldOptionsTemplate(),
+				[typeof(CustomKeysConfigurationControl)] = new DataTemplate(LoadCustomKeysConfigurationTemplate)
+			}));
+		}
+
+		/// <summary>
+		/// An edit control's template: the one made for its type, else for the nearest base type
+		/// (a select list's default value takes the default value template); any other control
+		/// shows its header.
+		/// </summary>
+		private sealed class EditControlTemplateSelector : DataTemplateSelector
+		{
+			private readonly Dictionary<Type, DataTemplate> _templates;
+			private readonly DataTemplate _headerTemplate = new DataTemplate(() =>
+			{
+				var label = new Label();
+				label.SetBinding(Label.TextProperty, nameof(EditControlViewModel.Header));
+				return label;
+			});
+
+			public EditControlTemplateSelector(Dictionary<Type, DataTemplate> templates) => _templates = templates;
+
+			protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
+			{
+				for (var type = item?.GetType(); type != null; type = type.BaseType)
+				{
+					if (_templates.TryGetValue(type, out var template))
+					{
+						return template;
+					}
+				}
+
+				return _headerTemplate;
+			}
 		}
 
 		public Thickness ScrollViewPadding

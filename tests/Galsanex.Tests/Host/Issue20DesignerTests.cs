@@ -8,6 +8,7 @@ using Galsanex.Storage.Template;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.RecordTypeDesign;
 using Galsanex.Views;
+using Galsanex.Views.Controls;
 using Galsanex.Views.Pages;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Forms;
@@ -171,41 +172,50 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         return await app.WaitForScreen<EditRecordTypeViewModel>();
     }
 
-    /// <summary>The add button; in the new field screen: the field type, next, the name, next, the choices (if any), OK.</summary>
-    internal static async Task AddField(HostedAppFixture app, EditRecordTypeViewModel fields, TraitValueTypes.StringValueTypes type, string name, params string[] choices)
+    /// <summary>
+    /// The add button; on the new field page: the kind (of <paramref name="type"/>'s data type) tapped, the name typed,
+    /// Next, the choices (if any) typed into its list control, OK.
+    /// </summary>
+    internal static Task AddField(HostedAppFixture app, EditRecordTypeViewModel fields, System.Enum type, string name, params string[] choices) =>
+        AddField(app, fields, type, name, page => AddChoices(app, page, choices));
+
+    /// <summary>The add button; on the new field page: the kind tapped, the name typed, Next, <paramref name="options"/> on its options, OK.</summary>
+    internal static async Task AddField(HostedAppFixture app, EditRecordTypeViewModel fields, System.Enum type, string name, System.Func<Page, Task> options)
     {
         await app.OnMainThread(() => fields.AddTraitCommand.ExecuteAsync(null));
         var field = await app.WaitForScreen<NewTraitViewModel>();
-        await app.OnMainThread(() =>
-        {
-            field.SelectedTraitDataType = field.NewTraitDataTypes.Single(t => t.DataType == DataType.String && t.ValueType == (int)type);
-            return field.AdvanceStepCommand.ExecuteAsync(null);
-        });
-        await app.OnMainThread(() =>
-        {
-            field.Name = name;
-            return field.AdvanceStepCommand.ExecuteAsync(null);
-        });
-        await app.OnMainThread(() =>
-        {
-            if (choices.Length > 0)
-            {
-                AddChoices(field.EditControls!, choices);
-            }
-            return field.AdvanceStepCommand.ExecuteAsync(null);
-        });
+        var page = await app.TopPage();
+        var dataType = System.Enum.Parse<DataType>(type.GetType().Name.Replace("ValueTypes", ""));
+        await app.Tap(Issue18ScreensTests.Descendants(page).OfType<StackLayout>().Single(k =>
+            k.GestureRecognizers.Count > 0 && k.BindingContext is NewTraitSetupViewModel { TraitTemplate: null } t && t.DataType == dataType && t.ValueType == System.Convert.ToInt32(type)));
+        await app.WaitUntil(() => field.IsNamingStepVisible, "the naming step");
+        await app.OnMainThread(() => Task.FromResult(PageEntry(page, "Name").Text = name));
+        await app.Tap(PageButton(page, "Next"));
+        await app.WaitUntil(() => field.IsFinalConfigurationStepVisible, "the options step");
+        await options(page);
+        await app.Tap(PageButton(page, "OK"));
         await app.WaitForScreen<EditRecordTypeViewModel>();
         await app.WaitUntil(() => fields.AllRecordTypeTraits?.Any(t => t.Trait?.Name == name) == true, $"{name} among the fields");
     }
 
-    /// <summary>A choice field's options: each choice typed and added.</summary>
-    internal static void AddChoices(System.Collections.Generic.IEnumerable<EditControlViewModel> controls, params string[] choices)
+    /// <summary>A choice field's options, on its page's list control: each choice typed and added.</summary>
+    internal static async Task AddChoices(HostedAppFixture app, Page page, params string[] choices)
     {
-        var list = controls.OfType<SelectableListConfigurationControl>().Single();
         foreach (var choice in choices)
         {
-            list.AddText = choice;
-            list.AddCommand.Execute(null);
+            var entry = Issue18ScreensTests.Descendants(page).OfType<EntryView>().Single(e => e.BindingContext is SelectableListConfigurationControl);
+            await app.OnMainThread(() => Task.FromResult(entry.Text = choice));
+            await app.Tap(((StackLayout)entry.Parent).Children.OfType<IconButton>().Single());
+            var list = (SelectableListConfigurationControl)entry.BindingContext;
+            await app.WaitUntil(() => list.ListItems?.Any(i => i.Text == choice) == true, choice + " listed");
         }
     }
+
+    /// <summary>The page's entry with this placeholder.</summary>
+    internal static Entry PageEntry(Page page, string placeholder) =>
+        Issue18ScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == placeholder);
+
+    /// <summary>The page's button with this text.</summary>
+    internal static Button PageButton(Page page, string text) =>
+        Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == text);
 }

@@ -158,9 +158,9 @@ public sealed class Issue21RecordFormTests(HostedAppFixture app)
     }
 
     /// <summary>Home > the new Basic project; the GNSS screen it opens on an empty map is closed.</summary>
-    internal async Task<(WorkspaceHostViewModel Host, string Database)> OpenNewBasicProject(string name)
+    internal async Task<(WorkspaceHostViewModel Host, string Database)> OpenNewBasicProject(string name, Galsanex.Storage.Template.ProjectTemplate? template = null)
     {
-        await app.CreateProject(name);
+        await app.CreateProject(name, template);
         var item = ((HomeScreenViewModel)app.Home.BindingContext).Databases!.Single(d => d.Text == name);
         await app.OnMainThread(() => ((IAsyncRelayCommand)item.SelectCommand).ExecuteAsync(null));
         await app.WaitForScreen<GnssConfigurationViewModel>();

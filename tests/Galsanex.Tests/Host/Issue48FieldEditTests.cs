@@ -16,6 +16,28 @@ namespace Galsanex.Tests.Host;
 [Collection(HostedAppCollection.Name)]
 public sealed class Issue48FieldEditTests(HostedAppFixture app)
 {
+    /// <summary>On Templates: +; Create new; Basic; the details: a name, OK. The designer of the new template.</summary>
+    internal static async Task<TemplateDesignerViewModel> NewBasicTemplate(HostedAppFixture app, TemplateManagerViewModel manager, string name)
+    {
+        _ = app.OnMainThread(() => manager.NewTemplateCommand.ExecuteAsync(null));
+        var add = await app.WaitForScreen<AddTemplateViewModel>();
+        await app.OnMainThread(() =>
+        {
+            add.CreateNewCommand.Execute(null);
+            return ((IAsyncRelayCommand)add.SelectableTemplateOptions!.Single(t => t.Text == "Basic").SelectCommand).ExecuteAsync(null);
+        });
+        var details = await app.WaitForScreen<EditTemplateDetailsViewModel>();
+        await app.WaitUntil(() => details.Template != null, "the details loaded");
+        await app.OnMainThread(() =>
+        {
+            details.Name = name;
+            return details.SelectOkCommand.ExecuteAsync(null);
+        });
+        var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+        await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Point") == true && designer.OverflowMenuItems.Count > 0, "the designer loaded");
+        return designer;
+    }
+
     [Fact]
     public async Task A_select_list_field_opened_from_its_row_menu_is_renamed_and_given_a_choice_that_the_saved_template_keeps()
     {
@@ -26,22 +48,7 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
         var manager = await app.WaitForScreen<TemplateManagerViewModel>();
         try
         {
-            _ = app.OnMainThread(() => manager.NewTemplateCommand.ExecuteAsync(null));
-            var add = await app.WaitForScreen<AddTemplateViewModel>();
-            await app.OnMainThread(() =>
-            {
-                add.CreateNewCommand.Execute(null);
-                return ((IAsyncRelayCommand)add.SelectableTemplateOptions!.Single(t => t.Text == "Basic").SelectCommand).ExecuteAsync(null);
-            });
-            var details = await app.WaitForScreen<EditTemplateDetailsViewModel>();
-            await app.WaitUntil(() => details.Template != null, "the details loaded");
-            await app.OnMainThread(() =>
-            {
-                details.Name = "48 fields";
-                return details.SelectOkCommand.ExecuteAsync(null);
-            });
-            var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
-            await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Point") == true && designer.OverflowMenuItems.Count > 0, "the designer loaded");
+            var designer = await NewBasicTemplate(app, manager, "48 fields");
 
             // +: a type "48 Wall"; its fields: + Select List "Material" (Wood, Steel, Concrete).
             var fields = await Issue20DesignerTests.AddRecordType(app, designer, "48 Wall");
@@ -58,9 +65,9 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
             await app.WaitUntil(() => edit.EditControls!.OfType<SelectableListConfigurationControl>().Single().ListItems?.Count == 3, "the three choices");
 
             // Stone added; the name emptied keeps Save off; "Material used", Save.
+            await Issue20DesignerTests.AddChoices(app, screen, "Stone");
             await app.OnMainThread(() =>
             {
-                Issue20DesignerTests.AddChoices(edit.EditControls!, "Stone");
                 edit.Name = "";
                 Assert.False(edit.SaveCommand.CanExecute(null));
                 edit.Name = "Material used";

@@ -1,3 +1,4 @@
+using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -12,6 +13,13 @@ namespace Galsanex.Views.Licensing
         public EditTraitScreenPage()
         {
             InitializeComponent();
+        }
+
+        /// <summary>A kind's radio button, made once the kinds are known: checked if it is the field's kind.</summary>
+        private void OnTypeNameAdded(object sender, ElementEventArgs e)
+        {
+            var radio = (RadioButton)e.Element;
+            radio.IsChecked = Equals(radio.Value, RadioButtonGroup.GetSelectedValue((BindableObject)sender));
         }
     }
 }

@@ -1,0 +1,164 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Template;
+using Galsanex.Storage.Model.TraitData;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.TraitDataValues.Editors;
+using Galsanex.ViewModel.Workspaces;
+using Galsanex.Views.Controls;
+using Galsanex.Views.Pages;
+using Xamarin.Forms;
+using Xunit;
+using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>Issue 53, item 1: the field designer's pages (the Fields tab, + field, a field's Edit) on their own controls.</summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
+{
+    [Fact]
+    public async Task Fields_are_added_opened_edited_made_required_and_deleted_on_the_designer_s_pages()
+    {
+        await app.BackToHome();
+        var navigation = app.Hosted.Services.Ioc.Get<global::Mvvm.Core.IViewNavigation>();
+        await app.OnMainThread(() => navigation.GoToTemplatesRoot());
+        var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+        try
+        {
+            var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "53 fields");
+
+            // "53 Wall": + field, Select List "Material" (Wood, Steel, Concrete); + field, Decimal "Height", Min 0, Max 30.
+            var wall = await Issue20DesignerTests.AddRecordType(app, designer, "53 Wall");
+            await Issue20DesignerTests.AddField(app, wall, TraitValueTypes.StringValueTypes.SelectList, "Material", "Wood", "Steel", "Concrete");
+            await Issue20DesignerTests.AddField(app, wall, TraitValueTypes.DecimalValueTypes.Default, "Height", page => app.OnMainThread(() =>
+            {
+                var limits = Issue18ScreensTests.Descendants(page).OfType<EntryView>().Where(e => e.BindingContext is DecimalMetaDataControl).ToArray();
+                limits[0].Text = "0";
+                limits[1].Text = "30";
+                return Task.CompletedTask;
+            }));
+            var wallType = wall.RecordType!;
+            var height = (await wall.Storage.GetRecordTypeTraits(wallType)).Single(t => t.Trait.Name == "Height");
+            Assert.Equal((0d, 30d), (height.Trait.MetaData!.DecimalMetaData!.MinValue, height.Trait.MetaData.DecimalMetaData.MaxValue));
+
+            // + field, Text, no name: Next and OK stay off; ✕.
+            await app.OnMainThread(() => wall.AddTraitCommand.ExecuteAsync(null));
+            var field = await app.WaitForScreen<NewTraitViewModel>();
+            var newPage = await app.TopPage();
+            await app.Tap(Issue18ScreensTests.Descendants(newPage).OfType<StackLayout>().Single(k =>
+                k.GestureRecognizers.Count > 0 && k.BindingContext is NewTraitSetupViewModel { TraitTemplate: null, DataType: DataType.String, ValueType: 0 }));
+            await app.WaitUntil(() => field.IsNamingStepVisible, "the naming step");
+            Assert.False(Issue20DesignerTests.PageButton(newPage, "Next").IsEnabled);
+            Assert.False(Issue20DesignerTests.PageButton(newPage, "OK").IsEnabled);
+            await app.Tap(Issue20DesignerTests.PageButton(newPage, "✕"));
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+
+            // Material's row tapped: its Edit page shows its name and choices; Stone added; no name keeps Save off; "Material used", Save.
+            var wallPage = await app.TopPage();
+            await app.Tap(Row(wallPage, "Material"));
+            var edit = await app.WaitForScreen<EditTraitScreenViewModel>();
+            var editPage = await app.TopPage();
+            await app.WaitUntil(() => edit.HasEditControls, "the field's options");
+            Assert.Equal("Material", Issue20DesignerTests.PageEntry(editPage, "Name").Text);
+            await app.Tap(Issue20DesignerTests.PageButton(editPage, "Select List options"));
+            await app.WaitUntil(() => Issue18ScreensTests.Descendants(editPage).OfType<Label>().Select(l => l.Text).Intersect(["Wood", "Steel", "Concrete"]).Count() == 3, "the three choices listed");
+            await Issue20DesignerTests.AddChoices(app, editPage, "Stone");
+            await app.OnMainThread(() => Task.FromResult(Issue20DesignerTests.PageEntry(editPage, "Name").Text = ""));
+            Assert.False(Issue20DesignerTests.PageButton(editPage, "Save").IsEnabled);
+            await app.OnMainThread(() => Task.FromResult(Issue20DesignerTests.PageEntry(editPage, "Name").Text = "Material used"));
+            await app.Tap(Issue20DesignerTests.PageButton(editPage, "Save"));
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await app.WaitUntil(() => Labels(wallPage).Contains("Material used"), "Material used in the tab");
+
+            // "53 Floor" (under Point, not under 53 Wall whose fields it would take): + field, Use an existing field,
+            // 53 Wall's Height, OK; its row's Make required, then its Delete.
+            await app.Back();
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+            await app.OnMainThread(() => Task.FromResult(designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == "Point")));
+            var floor = await Issue20DesignerTests.AddRecordType(app, designer, "53 Floor");
+            await app.OnMainThread(() => floor.AddTraitCommand.ExecuteAsync(null));
+            field = await app.WaitForScreen<NewTraitViewModel>();
+            newPage = await app.TopPage();
+            await app.Tap(Issue20DesignerTests.PageButton(newPage, "Use an existing field"));
+            await app.WaitUntil(() => Issue18ScreensTests.Descendants(newPage).OfType<Button>().Any(b => b.Text == "53 Wall"), "53 Wall among the record types");
+            await app.Tap(Issue20DesignerTests.PageButton(newPage, "53 Wall"));
+            StackLayout? shared = null;
+            await app.WaitUntil(() => (shared = Issue18ScreensTests.Descendants(newPage).OfType<StackLayout>().FirstOrDefault(k =>
+                k.GestureRecognizers.Count > 0 && k.BindingContext is NewTraitSetupViewModel { TraitTemplate.Name: "Height" })) != null, "53 Wall's Height");
+            await app.Tap(shared!);
+            await app.WaitUntil(() => Issue20DesignerTests.PageEntry(newPage, "Name").Text == "Height", "the shared field's name");
+            await app.Tap(Issue20DesignerTests.PageButton(newPage, "OK"));
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+            var floorPage = await app.TopPage();
+            await app.WaitUntil(() => Labels(floorPage).Contains("Height"), "Height in 53 Floor's tab");
+            Assert.Equal(height.TraitId, (await floor.Storage.GetRecordTypeTraits(floor.RecordType!)).Single(t => t.Trait.Name == "Height").TraitId);
+
+            await app.Tap(MenuButton(floorPage, "Height", "⋯"));
+            await app.Tap(MenuButton(floorPage, "Height", Properties.StringResources.RecordTypeTrait_MakeRequired));
+            var floorType = floor.RecordType!;
+            await app.WaitUntil(() => floor.Storage.GetRecordTypeTraits(floorType).Result.Single(t => t.Trait.Name == "Height").Required, "Height required");
+            app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.RecordTypeTrait_DeleteAll;
+            try
+            {
+                await app.Tap(MenuButton(floorPage, "Height", Properties.StringResources.Delete));
+                await app.WaitUntil(() => !Labels(floorPage).Contains("Height"), "Height deleted from 53 Floor");
+            }
+            finally
+            {
+                app.Hosted.Services.AnswerPrompt = () => null;
+            }
+            Assert.Contains(await floor.Storage.GetRecordTypeTraits(wallType), t => t.Trait.Name == "Height");
+            await app.Back();
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+
+            // The toolbar's Save.
+            var designerPage = (TemplateDesignerPage)await app.TopPage();
+            await app.OnMainThread(() => ((IAsyncRelayCommand)designerPage.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save).Command).ExecuteAsync(null));
+            await app.WaitForScreen<TemplateManagerViewModel>();
+        }
+        finally
+        {
+            await app.OnMainThread(() => navigation.NavigateHome());
+            await app.BackToHome();
+        }
+
+        var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, "53 fields" + ProjectTemplate.Extension)))!;
+        var material = saved.Traits!.Single(t => t.Name == "Material used");
+        Assert.Equal(["Concrete", "Steel", "Stone", "Wood"], saved.TemplateData!.Where(d => d.TraitId == material.Id).Select(d => d.ToSelectListData().Value.Text).Order());
+
+        // A project made from the template, a 53 Wall record in it (stored, as a licensed user adds one): its form
+        // lists Material used with its choices.
+        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("53 from fields", saved);
+        var wallRecords = (await host.Storage.GetRecordTypes()).Single(r => r.Name == "53 Wall");
+        await host.Storage.Insert(new Galsanex.Storage.Model.Record("53 wall", wallRecords, new Dictionary<RecordTypeTrait, TraitDataBase>()));
+        var list = host.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single();
+        await app.OnMainThread(() => host.SetCurrentWorkspace(list));
+        await app.WaitUntil(() => list.FeedItemsSource.Items.Any(i => i.Result.RecordName == "53 wall"), "the record listed");
+        await app.OnMainThread(() => list.FeedItemsSource.Items.Single(i => i.Result.RecordName == "53 wall").SelectCommand.ExecuteAsync(null));
+        WorkspaceHostViewModel? details = null;
+        await app.WaitUntil(() => (details = app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last().BindingContext as WorkspaceHostViewModel)?.RecordDetails.Record?.Name == "53 wall", "the record's workspace");
+        await app.OnMainThread(() => details!.RecordDetails.EditCommand.ExecuteAsync(null));
+        var form = await app.WaitForScreen<EditRecordViewModel>();
+        await app.WaitUntil(() => form.RecordTraits?.FirstOrDefault(e => e.Text == "Material used")?.TraitData is SelectableListArrayEditor choices
+            && choices.SelectableItems.Select(i => i.DisplayText).Order().SequenceEqual(["Concrete", "Steel", "Stone", "Wood"]), "Material used with its choices in the form");
+        await app.BackToHome();
+    }
+
+    /// <summary>The texts the page's field rows show.</summary>
+    private static string[] Labels(Page page) =>
+        Issue18ScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(Issue18ScreensTests.Descendants).OfType<Label>().Select(l => l.Text).ToArray();
+
+    /// <summary>The tappable part of a field's row in the page's Fields tab.</summary>
+    private static StackLayout Row(Page page, string name) =>
+        Issue18ScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(Issue18ScreensTests.Descendants).OfType<StackLayout>()
+            .First(s => s.GestureRecognizers.Count > 0 && s.Children.OfType<Label>().FirstOrDefault()?.Text == name);
+
+    /// <summary>A field row's menu button (the ⋯ shows them).</summary>
+    private static Button MenuButton(Page page, string name, string text) =>
+        Issue18ScreensTests.Descendants((Element)Row(page, name).Parent.Parent).OfType<Button>().Single(b => b.Text == text);
+}
