@@ -186,14 +186,15 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         var field = await app.WaitForScreen<NewTraitViewModel>();
         var page = await app.TopPage();
         var dataType = System.Enum.Parse<DataType>(type.GetType().Name.Replace("ValueTypes", ""));
-        await app.Tap(Issue18ScreensTests.Descendants(page).OfType<StackLayout>().Single(k =>
+        await app.Tap((await Views<StackLayout>(app, page)).Single(k =>
             k.GestureRecognizers.Count > 0 && k.BindingContext is NewTraitSetupViewModel { TraitTemplate: null } t && t.DataType == dataType && t.ValueType == System.Convert.ToInt32(type)));
         await app.WaitUntil(() => field.IsNamingStepVisible, "the naming step");
-        await app.OnMainThread(() => Task.FromResult(PageEntry(page, "Name").Text = name));
-        await app.Tap(PageButton(page, "Next"));
+        var entry = await PageEntry(app, page, "Name");
+        await app.OnMainThread(() => Task.FromResult(entry.Text = name));
+        await app.Tap(await PageButton(app, page, "Next"));
         await app.WaitUntil(() => field.IsFinalConfigurationStepVisible, "the options step");
         await options(page);
-        await app.Tap(PageButton(page, "OK"));
+        await app.Tap(await PageButton(app, page, "OK"));
         await app.WaitForScreen<EditRecordTypeViewModel>();
         await app.WaitUntil(() => fields.AllRecordTypeTraits?.Any(t => t.Trait?.Name == name) == true, $"{name} among the fields");
     }
@@ -203,7 +204,7 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
     {
         foreach (var choice in choices)
         {
-            var entry = Issue18ScreensTests.Descendants(page).OfType<EntryView>().Single(e => e.BindingContext is SelectableListConfigurationControl);
+            var entry = (await Views<EntryView>(app, page)).Single(e => e.BindingContext is SelectableListConfigurationControl);
             await app.OnMainThread(() => Task.FromResult(entry.Text = choice));
             await app.Tap(((StackLayout)entry.Parent).Children.OfType<IconButton>().Single());
             var list = (SelectableListConfigurationControl)entry.BindingContext;
@@ -211,11 +212,15 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         }
     }
 
+    /// <summary>The views of type <typeparamref name="T"/> under <paramref name="root"/>, read on the main thread.</summary>
+    internal static Task<T[]> Views<T>(HostedAppFixture app, Element root) =>
+        app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(root).OfType<T>().ToArray()));
+
     /// <summary>The page's entry with this placeholder.</summary>
-    internal static Entry PageEntry(Page page, string placeholder) =>
-        Issue18ScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == placeholder);
+    internal static async Task<Entry> PageEntry(HostedAppFixture app, Page page, string placeholder) =>
+        (await Views<Entry>(app, page)).Single(e => e.Placeholder == placeholder);
 
     /// <summary>The page's button with this text.</summary>
-    internal static Button PageButton(Page page, string text) =>
-        Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == text);
+    internal static async Task<Button> PageButton(HostedAppFixture app, Page page, string text) =>
+        (await Views<Button>(app, page)).Single(b => b.Text == text);
 }

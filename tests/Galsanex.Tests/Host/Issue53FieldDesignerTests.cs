@@ -50,30 +50,31 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.OnMainThread(() => wall.AddTraitCommand.ExecuteAsync(null));
             var field = await app.WaitForScreen<NewTraitViewModel>();
             var newPage = await app.TopPage();
-            await app.Tap(Issue18ScreensTests.Descendants(newPage).OfType<StackLayout>().Single(k =>
+            await app.Tap((await Issue20DesignerTests.Views<StackLayout>(app, newPage)).Single(k =>
                 k.GestureRecognizers.Count > 0 && k.BindingContext is NewTraitSetupViewModel { TraitTemplate: null, DataType: DataType.String, ValueType: 0 }));
             await app.WaitUntil(() => field.IsNamingStepVisible, "the naming step");
-            Assert.False(Issue20DesignerTests.PageButton(newPage, "Next").IsEnabled);
-            Assert.False(Issue20DesignerTests.PageButton(newPage, "OK").IsEnabled);
-            await app.Tap(Issue20DesignerTests.PageButton(newPage, "✕"));
+            Assert.False((await Issue20DesignerTests.PageButton(app, newPage, "Next")).IsEnabled);
+            Assert.False((await Issue20DesignerTests.PageButton(app, newPage, "OK")).IsEnabled);
+            await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "✕"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
 
             // Material's row tapped: its Edit page shows its name and choices; Stone added; no name keeps Save off; "Material used", Save.
             var wallPage = await app.TopPage();
-            await app.Tap(Row(wallPage, "Material"));
+            await app.Tap(await Row(app, wallPage, "Material"));
             var edit = await app.WaitForScreen<EditTraitScreenViewModel>();
             var editPage = await app.TopPage();
             await app.WaitUntil(() => edit.HasEditControls, "the field's options");
-            Assert.Equal("Material", Issue20DesignerTests.PageEntry(editPage, "Name").Text);
-            await app.Tap(Issue20DesignerTests.PageButton(editPage, "Select List options"));
+            var name = await Issue20DesignerTests.PageEntry(app, editPage, "Name");
+            Assert.Equal("Material", name.Text);
+            await app.Tap(await Issue20DesignerTests.PageButton(app, editPage, "Select List options"));
             await app.WaitUntil(() => Issue18ScreensTests.Descendants(editPage).OfType<Label>().Select(l => l.Text).Intersect(["Wood", "Steel", "Concrete"]).Count() == 3, "the three choices listed");
             await Issue20DesignerTests.AddChoices(app, editPage, "Stone");
-            await app.OnMainThread(() => Task.FromResult(Issue20DesignerTests.PageEntry(editPage, "Name").Text = ""));
-            Assert.False(Issue20DesignerTests.PageButton(editPage, "Save").IsEnabled);
-            await app.OnMainThread(() => Task.FromResult(Issue20DesignerTests.PageEntry(editPage, "Name").Text = "Material used"));
-            await app.Tap(Issue20DesignerTests.PageButton(editPage, "Save"));
+            await app.OnMainThread(() => Task.FromResult(name.Text = ""));
+            Assert.False((await Issue20DesignerTests.PageButton(app, editPage, "Save")).IsEnabled);
+            await app.OnMainThread(() => Task.FromResult(name.Text = "Material used"));
+            await app.Tap(await Issue20DesignerTests.PageButton(app, editPage, "Save"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
-            await app.WaitUntil(() => Labels(wallPage).Contains("Material used"), "Material used in the tab");
+            await app.WaitUntil(() => Labels(wallPage)?.Contains("Material used") == true, "Material used in the tab");
 
             // "53 Floor" (under Point, not under 53 Wall whose fields it would take): + field, Use an existing field,
             // 53 Wall's Height, OK; its row's Make required, then its Delete.
@@ -84,29 +85,29 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.OnMainThread(() => floor.AddTraitCommand.ExecuteAsync(null));
             field = await app.WaitForScreen<NewTraitViewModel>();
             newPage = await app.TopPage();
-            await app.Tap(Issue20DesignerTests.PageButton(newPage, "Use an existing field"));
+            await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "Use an existing field"));
             await app.WaitUntil(() => Issue18ScreensTests.Descendants(newPage).OfType<Button>().Any(b => b.Text == "53 Wall"), "53 Wall among the record types");
-            await app.Tap(Issue20DesignerTests.PageButton(newPage, "53 Wall"));
+            await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "53 Wall"));
             StackLayout? shared = null;
             await app.WaitUntil(() => (shared = Issue18ScreensTests.Descendants(newPage).OfType<StackLayout>().FirstOrDefault(k =>
                 k.GestureRecognizers.Count > 0 && k.BindingContext is NewTraitSetupViewModel { TraitTemplate.Name: "Height" })) != null, "53 Wall's Height");
             await app.Tap(shared!);
-            await app.WaitUntil(() => Issue20DesignerTests.PageEntry(newPage, "Name").Text == "Height", "the shared field's name");
-            await app.Tap(Issue20DesignerTests.PageButton(newPage, "OK"));
+            await app.WaitUntil(() => Issue18ScreensTests.Descendants(newPage).OfType<Entry>().Single(e => e.Placeholder == "Name").Text == "Height", "the shared field's name");
+            await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "OK"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
             var floorPage = await app.TopPage();
-            await app.WaitUntil(() => Labels(floorPage).Contains("Height"), "Height in 53 Floor's tab");
+            await app.WaitUntil(() => Labels(floorPage)?.Contains("Height") == true, "Height in 53 Floor's tab");
             Assert.Equal(height.TraitId, (await floor.Storage.GetRecordTypeTraits(floor.RecordType!)).Single(t => t.Trait.Name == "Height").TraitId);
 
-            await app.Tap(MenuButton(floorPage, "Height", "⋯"));
-            await app.Tap(MenuButton(floorPage, "Height", Properties.StringResources.RecordTypeTrait_MakeRequired));
+            await app.Tap(await MenuButton(app, floorPage, "Height", "⋯"));
+            await app.Tap(await MenuButton(app, floorPage, "Height", Properties.StringResources.RecordTypeTrait_MakeRequired));
             var floorType = floor.RecordType!;
             await app.WaitUntil(() => floor.Storage.GetRecordTypeTraits(floorType).Result.Single(t => t.Trait.Name == "Height").Required, "Height required");
             app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.RecordTypeTrait_DeleteAll;
             try
             {
-                await app.Tap(MenuButton(floorPage, "Height", Properties.StringResources.Delete));
-                await app.WaitUntil(() => !Labels(floorPage).Contains("Height"), "Height deleted from 53 Floor");
+                await app.Tap(await MenuButton(app, floorPage, "Height", Properties.StringResources.Delete));
+                await app.WaitUntil(() => Labels(floorPage) is { } shown && !shown.Contains("Height"), "Height deleted from 53 Floor");
             }
             finally
             {
@@ -149,16 +150,28 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
         await app.BackToHome();
     }
 
-    /// <summary>The texts the page's field rows show.</summary>
-    private static string[] Labels(Page page) =>
-        Issue18ScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(Issue18ScreensTests.Descendants).OfType<Label>().Select(l => l.Text).ToArray();
+    /// <summary>
+    /// The texts the page's field rows show (read on the main thread, in a wait); null while the list changes, as the
+    /// tab's rows are updated from the storage's thread.
+    /// </summary>
+    private static string[]? Labels(Page page)
+    {
+        try
+        {
+            return Issue18ScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(Issue18ScreensTests.Descendants).OfType<Label>().Select(l => l.Text).ToArray();
+        }
+        catch (System.InvalidOperationException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>The tappable part of a field's row in the page's Fields tab.</summary>
-    private static StackLayout Row(Page page, string name) =>
+    private static Task<StackLayout> Row(HostedAppFixture app, Page page, string name) => app.OnMainThread(() => Task.FromResult(
         Issue18ScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(Issue18ScreensTests.Descendants).OfType<StackLayout>()
-            .First(s => s.GestureRecognizers.Count > 0 && s.Children.OfType<Label>().FirstOrDefault()?.Text == name);
+            .First(s => s.GestureRecognizers.Count > 0 && s.Children.OfType<Label>().FirstOrDefault()?.Text == name)));
 
-    /// <summary>A field row's menu button (the ⋯ shows them).</summary>
-    private static Button MenuButton(Page page, string name, string text) =>
-        Issue18ScreensTests.Descendants((Element)Row(page, name).Parent.Parent).OfType<Button>().Single(b => b.Text == text);
+    /// <summary>A field row's button: its ⋯, or one of the menu's that the ⋯ shows.</summary>
+    private static async Task<Button> MenuButton(HostedAppFixture app, Page page, string name, string text) =>
+        (await Issue20DesignerTests.Views<Button>(app, (Element)(await Row(app, page, name)).Parent.Parent)).Single(b => b.Text == text);
 }
