@@ -432,6 +432,12 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 			}
 
 			await UpdateTrait();
+			// The form-level values the screen edits (and HasChanges compares) go with the link.
+			if (HasRecordTypeTraitAttributeChanges())
+			{
+				RecordTypeTrait.Required = Required;
+				RecordTypeTrait.IsLabel = IsSummaryField;
+			}
 			// The trait is written first, then the form link. If either write throws, the error is
 			// logged, the user is notified, and the screen stays open.
 			await Storage.Update(RecordTypeTrait.ToImmutableObject());

@@ -58,7 +58,8 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "✕"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
 
-            // Material's row tapped: its Edit page shows its name and choices; Stone added; no name keeps Save off; "Material used", Save.
+            // Material's row tapped: its Edit page shows its name and choices; Stone added; no name keeps Save off;
+            // "Material used", Required, Save.
             var wallPage = await app.TopPage();
             await app.Tap(await Row(app, wallPage, "Material"));
             var edit = await app.WaitForScreen<EditTraitScreenViewModel>();
@@ -72,9 +73,12 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.OnMainThread(() => Task.FromResult(name.Text = ""));
             Assert.False((await Issue20DesignerTests.PageButton(app, editPage, "Save")).IsEnabled);
             await app.OnMainThread(() => Task.FromResult(name.Text = "Material used"));
+            var required = (await Issue20DesignerTests.Views<CheckBox>(app, editPage)).First();
+            await app.OnMainThread(() => Task.FromResult(required.IsChecked = true));
             await app.Tap(await Issue20DesignerTests.PageButton(app, editPage, "Save"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
             await app.WaitUntil(() => Labels(wallPage)?.Contains("Material used") == true, "Material used in the tab");
+            Assert.True((await wall.Storage.GetRecordTypeTraits(wallType)).Single(t => t.Trait.Name == "Material used").Required);
 
             // "53 Floor" (under Point, not under 53 Wall whose fields it would take): + field, Use an existing field,
             // 53 Wall's Height, OK; its row's Make required, then its Delete.
