@@ -83,8 +83,8 @@ public sealed class Issue52RecordFormTests(HostedAppFixture app)
             var designer = await Issue20DesignerTests.OpenDesigner(app, host, "Point");
             var fields = await Issue20DesignerTests.AddRecordType(app, designer, "52 Survey");
             await Issue20DesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.SelectList, "Soil", "Clay", "Sand");
-            await Issue20DesignerTests.AddField(app, fields, DataType.Decimal, (int)TraitValueTypes.DecimalValueTypes.Default, "Depth");
-            await Issue20DesignerTests.AddField(app, fields, DataType.Bool, (int)TraitValueTypes.BoolValueTypes.Default, "Dry");
+            await Issue20DesignerTests.AddField(app, fields, TraitValueTypes.DecimalValueTypes.Default, "Depth");
+            await Issue20DesignerTests.AddField(app, fields, TraitValueTypes.BoolValueTypes.Default, "Dry");
             while (await app.OnMainThread(() => Task.FromResult(Top() != host)))
             {
                 await app.Back();
