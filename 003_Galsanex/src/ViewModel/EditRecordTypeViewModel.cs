@@ -753,6 +753,21 @@ public class EditRecordTypeViewModel : ScreenViewModel<EditRecordTypeMessage>, I
 
     private Task ShowCreateChildFormScreen()
     {
+        // As EditForm: the full editor (routed on Windows only) with advanced features there, else the creation wizard.
+        if (!(TemplateDesignerViewModel.AllowAdvancedFormFeatures && App.Platform == ApplicationPlatform.Windows))
+        {
+            var wizard = RecordTypeCreationWizardMessage.New(RecordType);
+            wizard.Hidden += (_, _) =>
+            {
+                if (wizard.ResultRecordType != null)
+                {
+                    ChildForms.Add(ToChildFormMenuItem(wizard.ResultRecordType));
+                }
+                ChildForms = new List<MenuItem<RecordType>>(ChildForms);
+            };
+            return wizard.Show();
+        }
+
         var msg = new NewRecordTypeMessage { GroupParentId = RecordType.Id };
         msg.Hidden += (_, _) =>
         {
