@@ -123,6 +123,9 @@ public static class StyleMetaDataExtensions
             case StrokeThicknessOption.Thin:
                 return 1;
 
+            case StrokeThicknessOption.MediumThin:
+                return 1.25;
+
             case StrokeThicknessOption.Medium:
                 return 1.75;
 
