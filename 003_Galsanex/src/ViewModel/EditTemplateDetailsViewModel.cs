@@ -240,6 +240,17 @@ namespace Galsanex.ViewModel
                 .ToList();
 
             await TemplateManager.UpdateTemplateInfo(Template.TemplateInfo);
+
+            // The designer's Save exports the hierarchy from the storage, as the info above: a changed workflow is stored there.
+            var stored = await TemplateManager.GetTemplateData(new Galsanex.Storage.Model.Query.TemplateDataQuery { Type = TemplateDataType.ProjectHierarchy });
+            if (!stored.OrderBy(l => l.Index).Select(l => l.RecordTypeId).SequenceEqual(WorkflowItems?.Select(i => i.Key.Id) ?? []))
+            {
+                foreach (var level in stored)
+                    await TemplateManager.Delete(level);
+                foreach (var level in Template.TemplateData.Where(t => t.DataType == TemplateDataType.ProjectHierarchy))
+                    await TemplateManager.Insert(level);
+            }
+
             await Message.Hide();
         }
 

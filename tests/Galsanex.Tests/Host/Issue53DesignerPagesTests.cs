@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using Galsanex.Model;
 using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Template;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map;
 using Galsanex.ViewModel.Workspaces;
@@ -62,6 +64,123 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         Assert.Equal(0.5, types["Area"].Style!.Opacity!.Value);
         Assert.Equal((int)SimpleShapeType.Square.ToAppIcon(), types["Point"].Style!.Icon);
         await app.BackToHome();
+    }
+
+    [Fact]
+    public async Task A_template_s_colour_picked_and_its_workflow_step_removed_on_its_details_page_are_saved()
+    {
+        var (designer, file) = await OpenTemplateDesigner("53 details");
+        try
+        {
+            // The toolbar's Edit template details; on the page: the fourth colour, the workflow step's ✕, OK; Save.
+            var page = await app.TopPage();
+            _ = app.OnMainThread(() => ((IAsyncRelayCommand)page.ToolbarItems.Single(t => t.Text == Properties.StringResources.TemplateDesigner_EditTemplateDetails).Command).ExecuteAsync(null));
+            await app.WaitForScreen<EditTemplateDetailsViewModel>();
+            var details = await app.TopPage();
+            await app.WaitUntil(() => Issue18ScreensTests.Descendants(details).OfType<Button>().Any(b => b.BindingContext is ProjectHierarchyItem), "the workflow step");
+            var swatch = Issue18ScreensTests.Descendants(details).OfType<Grid>().Where(g => g.BindingContext is MenuItem && g.GestureRecognizers.Count > 0).ElementAt(3);
+            await app.Tap(swatch);
+            await app.Tap(Issue18ScreensTests.Descendants(details).OfType<Button>().Single(b => b.BindingContext is ProjectHierarchyItem));
+            await app.WaitUntil(() => !Issue18ScreensTests.Descendants(details).OfType<Button>().Any(b => b.BindingContext is ProjectHierarchyItem), "the step removed");
+            await app.Tap(Issue18ScreensTests.Descendants(details).OfType<Button>().Single(b => b.Text == "OK"));
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+            await Save(page);
+
+            await app.WaitUntil(() => Saved(file).TemplateInfo.Color == ((MenuItem)swatch.BindingContext).Color, "the colour saved");
+            Assert.Empty(Saved(file).ProjectHierarchy!);
+        }
+        finally
+        {
+            await CloseDesigner();
+        }
+    }
+
+    [Fact]
+    public async Task A_two_way_one_to_many_relationship_made_on_its_page_is_saved()
+    {
+        await using var user = await app.SignedInWithoutLicence();
+        var (designer, file) = await OpenTemplateDesigner("53 relationship", ReservedTemplates.GetBasicTemplate());
+        try
+        {
+            // A type "53 Site"; on its page the Relationships tab, Add; One to many, Two-way, the other type: Line (in the
+            // picker), OK.
+            var site = await Issue20DesignerTests.AddRecordType(app, designer, "53 Site");
+            var page = await app.TopPage();
+            await app.OnMainThread(() =>
+            {
+                Issue18ScreensTests.Descendants(page).OfType<Xamarin.CommunityToolkit.UI.Views.TabView>().Single().SelectedIndex =
+                    site.SelectableTabs.IndexOf(site.SelectableTabs.Single(t => t.Key == EditRecordTypeViewModel.Tabs.Relationships));
+                return Task.CompletedTask;
+            });
+            await app.WaitUntil(() => site.IsRelationshipsSelected, "the Relationships tab");
+            await app.Tap(page.FindByName<View>("ActionButton"));
+            await app.WaitForScreen<NewRelationshipViewModel>();
+            var relationship = await app.TopPage();
+            await app.Tap(Issue18ScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == Properties.StringResources.Relationship_CardinalityOneToMany));
+            await app.OnMainThread(() =>
+            {
+                Issue18ScreensTests.Descendants(relationship).OfType<CheckBox>().Single().IsChecked = true;
+                return Task.CompletedTask;
+            });
+            await app.Tap(Issue18ScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == Properties.StringResources.Relationship_SelectARelatedType));
+            var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+            await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Text == "Line") == true, "Line offered");
+            await app.Tap(await PickerItem("Line"));
+            await app.WaitForScreen<NewRelationshipViewModel>();
+            await app.Tap(Issue18ScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == "OK"));
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await app.Back();
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+            await Save(await app.TopPage());
+
+            // The related table on 53 Site (value type 3), the link to 53 Site on Line.
+            await app.WaitUntil(() => Saved(file).Forms!.Any(r => r.Name == "53 Site"), "53 Site saved");
+            var saved = Saved(file);
+            var siteId = saved.Forms!.Single(r => r.Name == "53 Site").Id;
+            var lineId = saved.Forms!.Single(r => r.Name == "Line").Id;
+            var traits = saved.Traits!.ToDictionary(t => t.Id);
+            Assert.Contains(saved.FormTraits!, f => f.RecordTypeId == siteId && traits[f.TraitId] is { ValueType: 3 } t && t.RelatedRecordTypeId == lineId);
+            Assert.Contains(saved.FormTraits!, f => f.RecordTypeId == lineId && traits[f.TraitId] is { ValueType: 0 } t && t.RelatedRecordTypeId == siteId);
+        }
+        finally
+        {
+            await CloseDesigner();
+        }
+    }
+
+    /// <summary>A template's file (the Basic relationship template, its workflow: Job); Menu: Templates, the template tapped.</summary>
+    private async Task<(TemplateDesignerViewModel Designer, string File)> OpenTemplateDesigner(string name, ProjectTemplate? template = null)
+    {
+        await app.BackToHome();
+        template ??= ReservedTemplates.GetBasicRelationshipTemplate();
+        template.TemplateInfo = template.TemplateInfo with { Name = name };
+        var file = Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, name + ProjectTemplate.Extension);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        await template.SaveFile(file);
+        await app.OnMainThread(() => new TemplateManagerMessage().Show());
+        var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+        await app.OnMainThread(() => manager.Refresh(false));
+        await app.WaitUntil(() => manager.Templates?.Any(t => t.Text == name) == true, name + " listed");
+        await app.OnMainThread(() => ((IAsyncRelayCommand)manager.Templates!.Single(t => t.Text == name).SelectCommand).ExecuteAsync(null));
+        var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+        await app.WaitUntil(() => designer.AllRecordTypes?.Count > 0 && designer.OverflowMenuItems.Count > 0, "the designer loaded");
+        return (designer, file);
+    }
+
+    /// <summary>The designer's toolbar Save.</summary>
+    private Task Save(Page designer) =>
+        app.OnMainThread(() => ((IAsyncRelayCommand)designer.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save).Command).ExecuteAsync(null));
+
+    private Task CloseDesigner() => app.OnMainThread(() => new HomeScreenMessage().Show()).ContinueWith(_ => app.WaitForScreen<HomeScreenViewModel>()).Unwrap();
+
+    private static ProjectTemplate Saved(string file) => ProjectTemplate.Deserialize(File.ReadAllText(file))!;
+
+    /// <summary>The record-type picker's item for a type, on the picker's page.</summary>
+    private async Task<View> PickerItem(string type)
+    {
+        var page = await app.TopPage();
+        var sl = Issue18ScreensTests.Descendants(page).OfType<StackLayout>().Last();
+        return Issue18ScreensTests.Descendants(page).OfType<StackLayout>().Single(s => s.BindingContext is RecordTypeItem i && i.Text == type && s.GestureRecognizers.Count > 0);
     }
 
     /// <summary>
