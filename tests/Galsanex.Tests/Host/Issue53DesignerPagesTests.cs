@@ -148,6 +148,52 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         }
     }
 
+    [Fact]
+    public async Task A_child_form_added_on_a_record_type_s_page_is_listed_there_and_deleted_from_its_own_page()
+    {
+        var (designer, file) = await OpenTemplateDesigner("53 child", ReservedTemplates.GetBasicTemplate());
+        try
+        {
+            // A type "53 Site"; on its page New child form; the wizard: "53 Site visit", OK.
+            var site = await Issue20DesignerTests.AddRecordType(app, designer, "53 Site");
+            var page = await app.TopPage();
+            await app.Tap(Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "New child form"));
+            var wizard = await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
+            await app.OnMainThread(() =>
+            {
+                wizard.FormName = "53 Site visit";
+                return wizard.SelectOkCommand.ExecuteAsync(null);
+            });
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+
+            // The page lists it; tapped, its page; Delete, answered Delete.
+            Label? child = null;
+            await app.WaitUntil(() => (child = Issue18ScreensTests.Descendants(page).OfType<Label>().SingleOrDefault(l => l.Text == "53 Site visit" && l.Parent is View { IsVisible: true })) != null, "the child form listed");
+            await app.Tap(child!);
+            await app.WaitUntil(() => Top().BindingContext is EditRecordTypeViewModel { Name: "53 Site visit", RecordType.GroupParentId: not null }, "the child's page");
+            var childPage = await app.TopPage();
+            app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.Delete;
+            try
+            {
+                await app.Tap(Issue18ScreensTests.Descendants(childPage).OfType<Button>().Single(b => b.Text == "Delete"));
+                await app.WaitUntil(() => Top() == page, "back on 53 Site's page");
+            }
+            finally
+            {
+                app.Hosted.Services.AnswerPrompt = () => null;
+            }
+            await app.Back();
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+            await Save(await app.TopPage());
+            await app.WaitUntil(() => Saved(file).Forms!.Any(r => r.Name == "53 Site"), "53 Site saved");
+            Assert.DoesNotContain(Saved(file).Forms!, r => r.Name == "53 Site visit");
+        }
+        finally
+        {
+            await CloseDesigner();
+        }
+    }
+
     /// <summary>A template's file (the Basic relationship template, its workflow: Job); Menu: Templates, the template tapped.</summary>
     private async Task<(TemplateDesignerViewModel Designer, string File)> OpenTemplateDesigner(string name, ProjectTemplate? template = null)
     {
@@ -166,6 +212,9 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         await app.WaitUntil(() => designer.AllRecordTypes?.Count > 0 && designer.OverflowMenuItems.Count > 0, "the designer loaded");
         return (designer, file);
     }
+
+    /// <summary>The top page, read on the main thread (in a wait's condition).</summary>
+    private Page Top() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last();
 
     /// <summary>The designer's toolbar Save.</summary>
     private Task Save(Page designer) =>
