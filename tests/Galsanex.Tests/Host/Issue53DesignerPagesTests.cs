@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using Galsanex.Model;
+using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.MetaData;
 using Galsanex.Storage.Template;
 using Galsanex.ViewModel;
@@ -193,6 +194,75 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
             await CloseDesigner();
         }
     }
+
+    [Fact]
+    public async Task In_the_type_picker_a_hidden_related_type_is_no_longer_offered_the_quick_capture_filter_narrows_the_list_and_a_group_shows_its_count()
+    {
+        // A job's workspace, +: the picker lists the types related to the job; the pencil, a type's Hide, Save; + again.
+        var start = await app.OpenProjectWithJobs("53 hide", "Job 1");
+        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "Job 1")));
+        var job = await app.WaitForScreen<WorkspaceHostViewModel>();
+        await app.WaitUntil(() => job.CurrentWorkspace != null, "the job's workspace");
+        var picker = await OpenPicker(job);
+        // The picker's footer (its pencil, its Save) is the popup's, outside its element tree: its commands, as Issue 20's tests run them.
+        await ToggleEdit(picker);
+        Button? hide = null;
+        await app.WaitUntil(() => (hide = Issue18ScreensTests.Descendants(picker).OfType<Button>().FirstOrDefault(b => b.Text == "Hide" && b.IsVisible)) != null, "a type's Hide");
+        var hidden = ((RecordTypeItem)hide!.BindingContext).Text;
+        await app.Tap(hide);
+        await ToggleEdit(picker);
+        await app.WaitUntil(() => !Offered(picker).Contains(hidden), hidden + " hidden");
+        await app.Back();
+        await app.WaitForScreen<WorkspaceHostViewModel>();
+        picker = await OpenPicker(job);
+        Assert.DoesNotContain(hidden, Offered(picker));
+        await app.BackToHome();
+
+        // A Basic project whose Area holds a type, a receiver listening; on the map +: Area shows its count; the
+        // quick-capture filter narrows the list to Point.
+        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("53 quick");
+        var storage = host.MapViewModel!.Map.Storage;
+        var area = (await storage.GetRootRecordTypes()).Single(t => t.Name == "Area");
+        await storage.Insert(new RecordType("53 Pond", area.Icon, area.Color) with { GroupParent = area });
+        var manager = app.Hosted.Services.GeoLocationManager;
+        await manager.EnableProvider(new GARRINIX.Devices.DataProviderGeoLocator(new GARRINIX.Positioning.SerialPortInfo { PortName = "stand-in" },
+            new Gnss.TestLogger(), _ => Task.FromResult<GARRINIX.Devices.IGnssDataProvider>(new Gnss.NmeaReceiverStandIn { Latitude = -33.8568, Longitude = 151.2153 })));
+        try
+        {
+            Assert.True(await manager.StartListeningAsync(TimeSpan.Zero, 0));
+            picker = await OpenPicker(host);
+            await app.WaitUntil(() => Issue18ScreensTests.Descendants(picker).OfType<Label>().Any(l => l.BindingContext is RecordTypeItem { Text: "Area" } && l.IsVisible && l.Text == "1"), "Area's count");
+            var all = Offered(picker);
+            await app.Tap(Issue18ScreensTests.Descendants(picker).OfType<Button>().Single(b => b.Command == ((RecordTypeSelectorViewModel)picker.BindingContext).ToggleQuickCaptureFilterCommand));
+            await app.WaitUntil(() => Offered(picker).Count < all.Count && Offered(picker).Contains("Point"), "the list narrowed");
+        }
+        finally
+        {
+            await manager.StopListeningAsync();
+            await manager.EnableProvider(null!);
+            await app.BackToHome();
+        }
+    }
+
+    /// <summary>The workspace's +: the type picker, its types listed.</summary>
+    private async Task<Page> OpenPicker(WorkspaceHostViewModel workspace)
+    {
+        await app.OnMainThread(() => workspace.AddNewDataCommand.ExecuteAsync(null));
+        var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+        await app.WaitUntil(() => selector.SelectableForms?.Count > 0, "the picker's types");
+        return await app.TopPage();
+    }
+
+    private Task ToggleEdit(Page picker) => app.OnMainThread(() =>
+    {
+        ((RecordTypeSelectorViewModel)picker.BindingContext).ToggleFormEditCommand.Execute(null);
+        return Task.CompletedTask;
+    });
+
+    /// <summary>The types the picker's grid shows.</summary>
+    private static List<string> Offered(Page picker) =>
+        Issue18ScreensTests.Descendants(picker).OfType<StackLayout>().Where(s => s.BindingContext is RecordTypeItem && s.GestureRecognizers.Count > 0 && s.IsVisible)
+            .Select(s => ((RecordTypeItem)s.BindingContext).Text).ToList();
 
     /// <summary>A template's file (the Basic relationship template, its workflow: Job); Menu: Templates, the template tapped.</summary>
     private async Task<(TemplateDesignerViewModel Designer, string File)> OpenTemplateDesigner(string name, ProjectTemplate? template = null)
