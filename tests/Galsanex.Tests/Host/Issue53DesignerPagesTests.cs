@@ -59,8 +59,30 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         });
         Assert.Equal(((int)SimpleShapeType.Square.ToAppIcon(), ScaleSizeOption.ExtraLarge.ToScaleRatio()), (point.StyleData!.Icon, point.Scale));
 
-        // Kept as each type's style.
-        var types = (await host.MapViewModel!.Map.Storage.GetRootRecordTypes()).ToDictionary(t => t.Name);
+        // Save as template (the picker's edit mode, the template editor's toolbar), named on the details page; a project
+        // made from it: each type's style kept.
+        await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
+        var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+        await ToggleEdit(await app.TopPage());
+        await app.WaitUntil(() => selector.IsTemplateEditEnabled, "the picker's edit mode");
+        await app.OnMainThread(() => selector.ViewTemplateEditorCommand.ExecuteAsync(null));
+        var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+        await app.WaitUntil(() => designer.OverflowMenuItems.Count > 0, "the designer's actions");
+        var toolbar = await app.TopPage();
+        _ = app.OnMainThread(() => ((IAsyncRelayCommand)toolbar.ToolbarItems.Single(t => t.Text == Properties.StringResources.RecordTypeSelector_SaveAsTemplate).Command).ExecuteAsync(null));
+        await app.WaitForScreen<EditTemplateDetailsViewModel>();
+        var details = await app.TopPage();
+        await app.OnMainThread(() =>
+        {
+            Issue18ScreensTests.Descendants(details).OfType<Entry>().Single().Text = "53 styled";
+            return Task.CompletedTask;
+        });
+        await app.Tap(Issue18ScreensTests.Descendants(details).OfType<Button>().Single(b => b.Text == "OK"));
+        var file = Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, "53 styled" + ProjectTemplate.Extension);
+        await app.WaitUntil(() => File.Exists(file), "the template file");
+        await app.CreateProject("53 from styled", Saved(file));
+        var made = await app.OpenWorkspace("53 from styled");
+        var types = (await made.MapViewModel!.Map.Storage.GetRootRecordTypes()).ToDictionary(t => t.Name);
         Assert.Equal((color, (int?)1, (double?)6), (types["Line"].Style!.Color, types["Line"].Style!.LineStyle, types["Line"].Style!.StrokeThickness));
         Assert.Equal(0.5, types["Area"].Style!.Opacity!.Value);
         Assert.Equal((int)SimpleShapeType.Square.ToAppIcon(), types["Point"].Style!.Icon);
@@ -114,7 +136,9 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
                 return Task.CompletedTask;
             });
             await app.WaitUntil(() => site.IsRelationshipsSelected, "the Relationships tab");
-            await app.Tap(page.FindByName<View>("ActionButton"));
+            var add = page.FindByName<View>("ActionButton");
+            Assert.True(add.IsVisible);
+            await app.Tap(add);
             await app.WaitForScreen<NewRelationshipViewModel>();
             var relationship = await app.TopPage();
             await app.Tap(Issue18ScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == Properties.StringResources.Relationship_CardinalityOneToMany));
