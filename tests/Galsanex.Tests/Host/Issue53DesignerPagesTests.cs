@@ -23,13 +23,13 @@ namespace Galsanex.Tests.Host;
 public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
 {
     [Fact]
-    public async Task A_line_s_and_a_point_s_style_set_on_the_style_page_is_kept_for_its_type_and_drawn_so_on_the_map()
+    public async Task Styles_set_on_the_style_page_are_drawn_on_the_map_and_kept_in_a_template_a_project_is_made_from()
     {
         var forms = new Issue21RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("53 style");
         Point2D[] shape = [new(151.20, -33.85), new(151.21, -33.85), new(151.21, -33.86)];
 
-        // A line: the third colour, 50% opacity where the type offers it, Dashed, width 6, for every line.
+        // A line: the third colour, Dashed, width 6 (a line's type offers no opacity: an area's does), for every line.
         string? color = null;
         var line = await Styled(forms, host, "Line", "53 fence", shape, page =>
         {
