@@ -114,7 +114,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         }
         finally
         {
-            await CloseDesigner();
+            await app.BackToHome();
         }
     }
 
@@ -169,7 +169,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         }
         finally
         {
-            await CloseDesigner();
+            await app.BackToHome();
         }
     }
 
@@ -200,7 +200,8 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
             app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.Delete;
             try
             {
-                await app.Tap(Issue18ScreensTests.Descendants(childPage).OfType<Button>().Single(b => b.Text == "Delete"));
+                // The page's own Delete (each field's row menu holds one too, for the field).
+                await app.Tap(Issue18ScreensTests.Descendants(childPage).OfType<Button>().Single(b => b.Text == "Delete" && b.BindingContext is EditRecordTypeViewModel));
                 await app.WaitUntil(() => Top() == page, "back on 53 Site's page");
             }
             finally
@@ -215,7 +216,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         }
         finally
         {
-            await CloseDesigner();
+            await app.BackToHome();
         }
     }
 
@@ -313,8 +314,6 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
     /// <summary>The designer's toolbar Save.</summary>
     private Task Save(Page designer) =>
         app.OnMainThread(() => ((IAsyncRelayCommand)designer.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save).Command).ExecuteAsync(null));
-
-    private Task CloseDesigner() => app.OnMainThread(() => new HomeScreenMessage().Show()).ContinueWith(_ => app.WaitForScreen<HomeScreenViewModel>()).Unwrap();
 
     private static ProjectTemplate Saved(string file) => ProjectTemplate.Deserialize(File.ReadAllText(file))!;
 
