@@ -174,7 +174,8 @@ public class UserAccessService : IUserAccessService, IDisposable
         else
         {
             var hasLicense = await _accountManager.CurrentUserHasValidLicenseSelectedAsync();
-            UserAccessLevel = hasLicense ? UserAccessLevel.Premium : UserAccessLevel.Lite;
+            // The check re-reads the account: signed out meanwhile (a logout, a deleted account), it is Free.
+            UserAccessLevel = _accountManager.ActiveAccount == null ? UserAccessLevel.Free : hasLicense ? UserAccessLevel.Premium : UserAccessLevel.Lite;
         }
     }
 

@@ -96,9 +96,26 @@ public sealed partial class HostedAppFixture : IAsyncLifetime
         await WaitForScreen<HomeScreenViewModel>();
     }
 
-    /// <summary>The navigator's back command, as the back button runs it.</summary>
-    public Task Back() =>
-        OnMainThread(() => ((AsyncAwaitBestPractices.MVVM.IAsyncCommand)Hosted.Services.Ioc.Get<GalsanexNavigator>().NavigateBackCommand).ExecuteAsync());
+    /// <summary>
+    /// The navigator's back command, as the back button runs it; failed, with the log, when it doesn't complete (a
+    /// navigation waits for the one before it to finish), and at once while an earlier back still hangs.
+    /// </summary>
+    public async Task Back()
+    {
+        if (_hungBack?.IsCompleted == false)
+        {
+            throw new TimeoutException($"An earlier back has not completed; {Log()}");
+        }
+        var back = OnMainThread(() => ((AsyncAwaitBestPractices.MVVM.IAsyncCommand)Hosted.Services.Ioc.Get<GalsanexNavigator>().NavigateBackCommand).ExecuteAsync());
+        if (await Task.WhenAny(back, Task.Delay(TimeSpan.FromSeconds(30))) != back)
+        {
+            _hungBack = back;
+            throw new TimeoutException($"Back did not complete in 30 s; {Log()}");
+        }
+        await back;
+    }
+
+    private Task? _hungBack;
 
     /// <summary>Waits until the condition holds (read on the main thread).</summary>
     public async Task WaitUntil(Func<bool> condition, string what, TimeSpan? timeout = null)
