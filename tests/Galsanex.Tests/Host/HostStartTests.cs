@@ -134,11 +134,19 @@ public sealed partial class HostedAppFixture : IAsyncLifetime
         throw new TimeoutException($"Timed out waiting for {what}; {Log()}");
     }
 
+    /// <summary>
+    /// The log file the app writes to now: past its size NLog goes on in a numbered file (Log_01.txt, ...) and deletes
+    /// the oldest, Log.txt first; null before the first line.
+    /// </summary>
+    public string? LogPath => Directory.Exists(Path.Combine(_data.FullName, "Internal", "logs"))
+        ? new DirectoryInfo(Path.Combine(_data.FullName, "Internal", "logs")).GetFiles("Log*.txt").OrderBy(f => f.LastWriteTimeUtc).LastOrDefault()?.FullName
+        : null;
+
     /// <summary>The prompts and toasts shown, and the end of the app log, for failure messages.</summary>
     public string Log()
     {
-        var log = Path.Combine(_data.FullName, "Internal", "logs", "Log.txt");
-        var tail = File.Exists(log) ? string.Join(Environment.NewLine, File.ReadLines(log).TakeLast(60)) : "";
+        var log = LogPath;
+        var tail = log != null ? string.Join(Environment.NewLine, File.ReadLines(log).TakeLast(60)) : "";
         return $"shown: [{string.Join(" / ", Hosted.Services.Shown)}]{Environment.NewLine}{tail}";
     }
 

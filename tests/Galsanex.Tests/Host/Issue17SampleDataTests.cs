@@ -20,8 +20,10 @@ public sealed class Issue17SampleDataTests(HostedAppFixture app)
     public async Task The_first_start_deploys_the_sample_project_into_its_folder_with_its_records()
     {
         await app.BackToHome();
-        using (var log = new StreamReader(new FileStream(app.Hosted.Services.Locations.ErrorLogFilepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+        // The first start's lines, while NLog keeps them (past its size it goes on in a numbered file and deletes the oldest).
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(app.Hosted.Services.Locations.ErrorLogFilepath)!, "Log*.txt"))
         {
+            using var log = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
             Assert.DoesNotContain("Project directory root could not be created", await log.ReadToEndAsync());
         }
         await app.WaitUntil(() => Home.CurrentFolder?.Folders.Any(f => f.Text == StringResources.Home_SampleProjects) == true, "the samples folder");

@@ -50,12 +50,12 @@ public sealed partial class HostedAppFixture
     /// <summary>The app log written since <paramref name="from"/> (its length then).</summary>
     public string LogSince(long from)
     {
-        using var log = new FileStream(Path.Combine(_data.FullName, "Internal", "logs", "Log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var log = new FileStream(LogPath!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         log.Position = from;
         return new StreamReader(log).ReadToEnd();
     }
 
-    public long LogLength => new FileInfo(Path.Combine(_data.FullName, "Internal", "logs", "Log.txt")).Length;
+    public long LogLength => new FileInfo(LogPath!).Length;
 
     /// <summary>On the GNSS screen, its settings, then Coordinate systems: the settings screen and its coordinate system page.</summary>
     public async Task<(LocationSourceSettingsViewModel Location, SpatialReferenceConfigurationViewModel Spatial)> OpenCoordinateSystems()
