@@ -13,7 +13,11 @@ namespace Galsanex.Themes
     /// Compiled XAML reports markup errors at build time, not at runtime.
     /// </summary>
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public class EntryView : ResourceDictionary
+    public partial class EntryView : ResourceDictionary
     {
+        public EntryView()
+        {
+            InitializeComponent();
+        }
     }
 }

@@ -212,6 +212,7 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         {
             var entry = (await Views<EntryView>(app, page)).Single(e => e.BindingContext is SelectableListConfigurationControl);
             await app.OnMainThread(() => Task.FromResult(entry.Text = choice));
+            Assert.NotNull(entry.Entry); // the add tap focuses the template's entry
             await app.Tap(((StackLayout)entry.Parent).Children.OfType<IconButton>().Single());
             var list = (SelectableListConfigurationControl)entry.BindingContext;
             await app.WaitUntil(() => list.ListItems?.Any(i => i.Text == choice) == true, choice + " listed");
