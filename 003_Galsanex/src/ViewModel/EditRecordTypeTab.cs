@@ -206,7 +206,8 @@ public partial class EditRecordTypeTab : MenuItem<EditRecordTypeViewModel.Tabs>
     /// </summary>
     private async void AllRecordTypeTraitsChanged(object? sender, AsyncEventArgs? e)
     {
-        await e!.HandleAsync(() => Update().AsTask());
+        // On the UI thread: the tab's list is bound, and the raiser may publish from a storage thread.
+        await e!.HandleAsync(() => Host.App.InvokeOnUIAsync(() => Update().AsTask()));
         OnPropertyChanged(nameof(HasItems));
         OnPropertyChanged(nameof(RecordTypeTraits));
         OnPropertyChanged(nameof(HasCheckedItems));
