@@ -158,10 +158,10 @@ namespace Microsoft.Datasync.Client
             protected override Expression VisitParameter(ParameterExpression node) =>
                 node.Type == typeof(T) && !_declared.Contains(node) ? _row : node;
 
-            // The store turns a string's Contains into SQL's LIKE, which ignores case.
+            // The store turns a string's Contains into SQL's LIKE, which ignores case (IndexOf: netstandard2.0, Mono's build, has no Contains with a comparison).
             protected override Expression VisitMethodCall(MethodCallExpression node) =>
                 node.Method.DeclaringType == typeof(string) && node.Method.Name == nameof(string.Contains) && node.Arguments.Count == 1 && node.Arguments[0].Type == typeof(string)
-                    ? Expression.Call(Visit(node.Object), typeof(string).GetMethod(nameof(string.Contains), new[] { typeof(string), typeof(StringComparison) })!, Visit(node.Arguments[0]), Expression.Constant(StringComparison.OrdinalIgnoreCase))
+                    ? Expression.GreaterThanOrEqual(Expression.Call(Visit(node.Object), typeof(string).GetMethod(nameof(string.IndexOf), new[] { typeof(string), typeof(StringComparison) })!, Visit(node.Arguments[0]), Expression.Constant(StringComparison.OrdinalIgnoreCase)), Expression.Constant(0))
                     : base.VisitMethodCall(node);
         }
 
