@@ -78,10 +78,7 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
             await app.Back();
             await app.WaitForScreen<TemplateDesignerViewModel>();
 
-            // The toolbar's Save.
-            var page = await app.OnMainThread(() => Task.FromResult((TemplateDesignerPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
-            await app.OnMainThread(() => ((IAsyncRelayCommand)page.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save).Command).ExecuteAsync(null));
-            await app.WaitForScreen<TemplateManagerViewModel>();
+            await SaveDesigner(app);
         }
         finally
         {
@@ -90,9 +87,21 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
         }
 
         // The template read back from its file.
-        var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, "48 fields" + ProjectTemplate.Extension)))!;
+        var saved = await SavedTemplate(app, "48 fields");
         var material = saved.Traits!.Single(t => t.Name == "Material used");
         Assert.DoesNotContain(saved.Traits!, t => t.Name == "Material");
         Assert.Equal(["Concrete", "Steel", "Stone", "Wood"], saved.TemplateData!.Where(d => d.TraitId == material.Id).Select(d => d.ToSelectListData().Value.Text).Order());
     }
+
+    /// <summary>The designer's toolbar Save, back on the template list.</summary>
+    internal static async Task SaveDesigner(HostedAppFixture app)
+    {
+        var page = (TemplateDesignerPage)await app.TopPage();
+        await app.OnMainThread(() => ((IAsyncRelayCommand)page.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save).Command).ExecuteAsync(null));
+        await app.WaitForScreen<TemplateManagerViewModel>();
+    }
+
+    /// <summary>The template <paramref name="name"/> read back from its file.</summary>
+    internal static async Task<ProjectTemplate> SavedTemplate(HostedAppFixture app, string name) =>
+        ProjectTemplate.Deserialize(await File.ReadAllTextAsync(Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, name + ProjectTemplate.Extension)))!;
 }

@@ -121,10 +121,7 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.Back();
             await app.WaitForScreen<TemplateDesignerViewModel>();
 
-            // The toolbar's Save.
-            var designerPage = (TemplateDesignerPage)await app.TopPage();
-            await app.OnMainThread(() => ((IAsyncRelayCommand)designerPage.ToolbarItems.Single(t => t.Text == Properties.StringResources.Save).Command).ExecuteAsync(null));
-            await app.WaitForScreen<TemplateManagerViewModel>();
+            await Issue48FieldEditTests.SaveDesigner(app);
         }
         finally
         {
@@ -132,7 +129,7 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.BackToHome();
         }
 
-        var saved = ProjectTemplate.Deserialize(await File.ReadAllTextAsync(Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, "53 fields" + ProjectTemplate.Extension)))!;
+        var saved = await Issue48FieldEditTests.SavedTemplate(app, "53 fields");
         var material = saved.Traits!.Single(t => t.Name == "Material used");
         Assert.Equal(["Concrete", "Steel", "Stone", "Wood"], saved.TemplateData!.Where(d => d.TraitId == material.Id).Select(d => d.ToSelectListData().Value.Text).Order());
 
