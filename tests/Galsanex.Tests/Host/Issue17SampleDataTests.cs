@@ -23,8 +23,15 @@ public sealed class Issue17SampleDataTests(HostedAppFixture app)
         // The first start's lines, while NLog keeps them (past its size it goes on in a numbered file and deletes the oldest).
         foreach (var file in Directory.GetFiles(Path.GetDirectoryName(app.Hosted.Services.Locations.ErrorLogFilepath)!, "Log*.txt"))
         {
-            using var log = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-            Assert.DoesNotContain("Project directory root could not be created", await log.ReadToEndAsync());
+            try
+            {
+                using var log = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+                Assert.DoesNotContain("Project directory root could not be created", await log.ReadToEndAsync());
+            }
+            catch (FileNotFoundException)
+            {
+                // Deleted by NLog since it was listed.
+            }
         }
         await app.WaitUntil(() => Home.CurrentFolder?.Folders.Any(f => f.Text == StringResources.Home_SampleProjects) == true, "the samples folder");
 
