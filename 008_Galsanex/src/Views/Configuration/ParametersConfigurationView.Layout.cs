@@ -7,7 +7,8 @@ namespace Galsanex.Views.Configuration
     /// <summary>
     /// The view's layout: one row per parameter of the bound configuration (its Parameters), each
     /// showing the parameter's input through ReceiverConfigurationDataTemplateSelector (numeric and
-    /// decimal entries from the other pieces, the parameter's name otherwise) followed by its buttons.
+    /// decimal entries from the other pieces; a pick list, a check box or a text entry written here;
+    /// the parameter's name otherwise) followed by its buttons.
     /// </summary>
     public partial class ParametersConfigurationView : ContentView
     {
@@ -21,6 +22,25 @@ namespace Galsanex.Views.Configuration
             {
                 NumericTemplate = new DataTemplate(LoadDataTemplate),
                 DecimalTemplate = new DataTemplate(LoadDecimalParameterTemplate),
+                PickListTemplate = new DataTemplate(() => LoadPickList("AvailableItems", "SelectedItem", "DisplayName")),
+                ComboBoxTemplate = new DataTemplate(() => LoadPickList("SelectableItems", "Value", null)),
+                StringTemplate = new DataTemplate(() =>
+                {
+                    var entry = new EntryView();
+                    entry.SetBinding(EntryView.TextProperty, new Binding("Value", BindingMode.TwoWay));
+                    entry.SetBinding(EntryView.PlaceholderProperty, "DisplayName");
+                    entry.SetBinding(VisualElement.IsEnabledProperty, "IsEditable");
+                    return entry;
+                }),
+                CheckboxTemplate = new DataTemplate(() =>
+                {
+                    var label = new Label { VerticalOptions = LayoutOptions.Center };
+                    label.SetBinding(Label.TextProperty, "InlineDisplayName");
+                    var checkBox = new CheckBoxView { Content = label };
+                    checkBox.SetBinding(CheckBoxView.IsCheckedProperty, "IsChecked");
+                    checkBox.SetBinding(VisualElement.IsEnabledProperty, "IsEditable");
+                    return checkBox;
+                }),
                 DefaultTemplate = new DataTemplate(() =>
                 {
                     var name = new Label { VerticalOptions = LayoutOptions.Center };
@@ -48,6 +68,17 @@ namespace Galsanex.Views.Configuration
                 return row;
             }));
             Content = parameters;
+        }
+
+        /// <summary>A pick list headed by the parameter's name, its choices from <paramref name="items"/>, the pick two-way on <paramref name="selection"/>.</summary>
+        private static PickListSelector LoadPickList(string items, string selection, string displayMember)
+        {
+            var pickList = new PickListSelector { DisplayMemberName = displayMember };
+            pickList.SetBinding(PickListSelector.HeaderProperty, "DisplayName");
+            pickList.SetBinding(PickListSelector.ItemsSourceProperty, items);
+            pickList.SetBinding(PickListSelector.SelectedItemProperty, new Binding(selection, BindingMode.TwoWay));
+            pickList.SetBinding(VisualElement.IsEnabledProperty, "IsEditable");
+            return pickList;
         }
     }
 }
