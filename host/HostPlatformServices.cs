@@ -1,8 +1,8 @@
 // Stand-in for the Android project's platform services: the members a device's platform project
 // supplies. The tree's own implementations are used where they exist (the GARRINIX geolocation
 // manager with the receiver host and serial-port data provider, the NTRIP socket provider, the shared
-// map-layer services); what is Android's (permissions, file picker, toasts and prompts, thumbnails,
-// sign-in) is a plain stand-in.
+// map-layer services); what is Android's (permissions, file picker, toasts and prompts, sign-in) is a
+// plain stand-in; thumbnails are made of images with SkiaSharp.
 using System.Collections.Concurrent;
 using System.IO.Ports;
 using Galsanex.Data;
@@ -34,13 +34,13 @@ public sealed class HostPlatformServices : PlatformServices
     public HostPlatformServices(string dataFolder, Uri licensingServer, Func<string?>? answerPrompt = null, string? receiverPort = null)
     {
         _receiverPort = receiverPort;
-        _locations = new HostLocations(dataFolder);
+        FilePicker = new HostFilePicker();
+        _locations = new HostLocations(dataFolder, FilePicker);
         Directory.CreateDirectory(_locations.SettingsDirectory);
         // The licensing service is the stand-in on this machine (it refuses every call).
         File.WriteAllText(Path.Combine(_locations.SettingsDirectory, "environmentSpecificSettings.json"),
             $"{{ \"Environment\": \"dev\", \"LicensingApiUrl\": \"{licensingServer}\" }}");
         AnswerPrompt = answerPrompt ?? (() => null);
-        FilePicker = new HostFilePicker();
     }
 
     /// <summary>What the user would pick in a prompt: the caption of one of its choices, or null to cancel.</summary>
@@ -57,7 +57,7 @@ public sealed class HostPlatformServices : PlatformServices
 
     public override ISocketProvider NtripSocketProvider { get; } = new NtripSocketProvider();
 
-    public override IThumbnailService ThumbnailService { get; } = new NoThumbnails();
+    public override IThumbnailService ThumbnailService { get; } = new SkiaThumbnails();
 
     public override IMapLayerService MapLayers => _mapLayers ??= new HostMapLayerService(Locations, LogFactory,
         Ioc.Get<IProjectStorage>(), Ioc.Get<ISpatialReferenceDirectory>(), Ioc.Get<ISpatialReferenceServices>(), this);
@@ -85,11 +85,28 @@ public sealed class HostPlatformServices : PlatformServices
         Console.WriteLine(text);
     }
 
-    private sealed class HostLocations(string dataFolder) : Locations
+    private sealed class HostLocations(string dataFolder, IFilePickerService filePicker) : Locations
     {
         public override string LocalUserAppDataRoot => Path.Combine(dataFolder, "AppData");
         public override string InternalAppDataRoot => Path.Combine(dataFolder, "Internal");
         public override string LocalUserAppDocumentsRoot => Path.Combine(dataFolder, "Documents");
+
+        /// <summary>
+        /// Saves the file where the user picks, as the platform's save does: the file picker's output file under the
+        /// file's name, a copy of it (a file picked where it already is stays); no file picked is a cancel.
+        /// </summary>
+        public override async Task<bool> SaveFile(string filepath)
+        {
+            if (await filePicker.SelectOutputFile(Path.GetFileName(filepath)) is not { } target)
+            {
+                return false;
+            }
+            if (Path.GetFullPath(target.FullPath) != Path.GetFullPath(filepath))
+            {
+                File.Copy(filepath, target.FullPath, true);
+            }
+            return true;
+        }
     }
 
     /// <summary>
@@ -146,12 +163,24 @@ public sealed class HostPlatformServices : PlatformServices
                 filters.FirstOrDefault()?.Extensions.FirstOrDefault() is { Length: > 0 } extension ? suggestedFileName + "." + extension : suggestedFileName)));
     }
 
-    private sealed class NoThumbnails : IThumbnailService
+    /// <summary>
+    /// Thumbnails of images, as a device makes them (SkiaSharp): the image decoded, scaled to fit the size asked
+    /// for, its aspect kept, written as PNG.
+    /// </summary>
+    private sealed class SkiaThumbnails : IThumbnailService
     {
-        public bool CanCreateThumbnail(string extension) => false;
+        public bool CanCreateThumbnail(string extension) =>
+            extension.TrimStart('.').ToLowerInvariant() is "bmp" or "gif" or "jpeg" or "jpg" or "png";
 
-        public Task CreateThumbnail(string inputFilePath, Stream outputStream, int width, int height) =>
-            throw new NotSupportedException("The host makes no thumbnails.");
+        public Task CreateThumbnail(string inputFilePath, Stream outputStream, int width, int height)
+        {
+            using var image = SkiaSharp.SKBitmap.Decode(inputFilePath) ?? throw new InvalidDataException($"{inputFilePath} is not an image.");
+            var scale = Math.Min((float)width / image.Width, (float)height / image.Height);
+            using var thumbnail = image.Resize(new SkiaSharp.SKImageInfo(Math.Max(1, (int)(image.Width * scale)), Math.Max(1, (int)(image.Height * scale))),
+                SkiaSharp.SKFilterQuality.Medium);
+            thumbnail.Encode(outputStream, SkiaSharp.SKEncodedImageFormat.Png, 100);
+            return Task.CompletedTask;
+        }
     }
 
     /// <summary>Background sync is Android's scheduled work: the host has none, so it fails to start.</summary>

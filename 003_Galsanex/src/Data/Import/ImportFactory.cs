@@ -13,7 +13,7 @@ namespace DorneBex.DataSync.IO
 {
     /// <summary>
     /// Opens an import file by its extension: CSV and shapefiles as single sources, KML and KMZ,
-    /// zip archives of those, and project databases (GeoPackage) as providers of several sources.
+    /// GeoJSON, zip archives of those, and project databases (GeoPackage) as providers of several sources.
     /// </summary>
     public abstract class ImportFactory : IImportFactory
     {
@@ -46,6 +46,9 @@ namespace DorneBex.DataSync.IO
                     return await KmzFileImportableSourceProvider.Extract(filePath, loggers).ConfigureAwait(false);
                 case "zip":
                     return await ZipFileImportableSourceProvider.Extract(filePath, this, isAutoImport).ConfigureAwait(false);
+                case "json":
+                case "geojson":
+                    return await GeoJsonImportableSourceProvider.Create(filePath, loggers.GetLogger(typeof(GeoJsonImportableSourceProvider))).ConfigureAwait(false);
                 case "gpkg":
                 case "db":
                     return await DataStorageImportableSourceProvider.Create(filePath, loggers.GetLogger(typeof(DataStorageImportableSourceProvider)), SpatialReferenceServices.Directory).ConfigureAwait(false);
