@@ -304,6 +304,7 @@ public class RecurranceFrequencyOption : ViewModelBase
         // Raised for every property change of any interval, not only selection.
         Parent.RaisePropertyChanged(nameof(Parent.SelectedInterval));
         Parent.RaisePropertyChanged(nameof(Parent.RecurranceSummaryText));
+        Parent.RaisePropertyChanged(nameof(Parent.OccurrenceCount));
         OnPropertyChanged(nameof(UntilDisplayText));
     }
 

@@ -108,14 +108,15 @@ public class RecurranceRulesViewModel : ViewModelBase
                 oldFrequency?.RaisePropertyChanged(nameof(RecurranceFrequencyOption.IsSelected));
                 value?.RaisePropertyChanged(nameof(RecurranceFrequencyOption.IsSelected));
 
-                // Interval choices, end date and summary all belong to the selected frequency
-                // option, so every dependent property is raised when it changes.
+                // Interval choices, end date, count and summary all belong to the selected
+                // frequency option, so every dependent property is raised when it changes.
                 IntervalOptions = value?.IntervalOptions;
                 
                 OnPropertyChanged(nameof(HasIntervalOptions));
                 
                 OnPropertyChanged(nameof(SelectedInterval));
                 OnPropertyChanged(nameof(EndDate));
+                OnPropertyChanged(nameof(OccurrenceCount));
                 OnPropertyChanged(nameof(RecurranceSummaryText));
                 TraitDataEditor.RaisePropertyChanged(nameof(TraitDataEditor.RecurrenceText));
             }

@@ -89,8 +89,10 @@ namespace Galsanex.Views
 
             fieldTemplateSelector.SelectListTemplate = CreateSelectListFieldTemplate();
 
-            // Number, list, rating, pick-list, date and geospatial editors have no template in this
-            // tree: FieldTemplateSelector shows them through DefaultTemplate.
+            fieldTemplateSelector.GeoPointTemplate = CreateGeoPointFieldTemplate();
+
+            // Number, list, rating, pick-list, date-only, line, area and multi-geometry editors have
+            // no template in this tree: FieldTemplateSelector shows them through DefaultTemplate.
             Resources.Add("FieldTemplateSelector", fieldTemplateSelector);
 
             var tabTemplateSelector = new EditRecordTabTemplateSelector();

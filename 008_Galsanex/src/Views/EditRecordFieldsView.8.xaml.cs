@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Galsanex.Model;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Effects;
 using Xamarin.Forms;
@@ -56,6 +57,45 @@ namespace Galsanex.Views
                 pickerRow.Children.Add(timePicker);
 
                 container.Children.Add(pickerRow);
+
+                // The repeat (the desktop's repeat controls): a frequency, its interval, how many
+                // times, and the summary the rules give.
+                var frequencyPicker = new Picker { Title = "Repeat", ItemDisplayBinding = new Binding("DisplayText") };
+                frequencyPicker.SetBinding(Picker.ItemsSourceProperty, "RecurranceViewModel.FrequencyOptions");
+                frequencyPicker.SetBinding(Picker.SelectedItemProperty, "RecurranceViewModel.SelectedFrequency");
+                container.Children.Add(frequencyPicker);
+
+                var intervals = new StackLayout { Orientation = StackOrientation.Horizontal };
+                intervals.SetBinding(BindableLayout.ItemsSourceProperty, "RecurranceViewModel.IntervalOptions");
+                BindableLayout.SetItemTemplate(intervals, new DataTemplate(() =>
+                {
+                    var interval = new IconButton();
+                    interval.SetBinding(TouchButton.CommandProperty, "SelectCommand");
+                    interval.SetBinding(TouchButton.IsSelectedProperty, "IsSelected");
+                    interval.SetBinding(LabelButton.LabelTextProperty, "DisplayText");
+                    return interval;
+                }));
+                container.Children.Add(intervals);
+
+                var countRow = new StackLayout { Orientation = StackOrientation.Horizontal };
+                countRow.SetBinding(VisualElement.IsVisibleProperty, "RecurranceViewModel.HasIntervalOptions");
+                var fewer = new IconButton();
+                fewer.SetValue(IconButton.IconProperty, AppIcon.Minus);
+                fewer.SetBinding(TouchButton.CommandProperty, "RecurranceViewModel.DecrementOccurranceCommand");
+                var count = new Label { VerticalOptions = LayoutOptions.Center };
+                count.SetBinding(Label.TextProperty, new Binding("RecurranceViewModel.OccurrenceCount", stringFormat: "{0}"));
+                var more = new IconButton();
+                more.SetValue(IconButton.IconProperty, AppIcon.Plus);
+                more.SetBinding(TouchButton.CommandProperty, "RecurranceViewModel.IncrementOccurranceCommand");
+                countRow.Children.Add(fewer);
+                countRow.Children.Add(count);
+                countRow.Children.Add(more);
+                container.Children.Add(countRow);
+
+                var summary = new Label { StyleClass = new List<string> { "HelpTextLabel" } };
+                summary.SetBinding(Label.TextProperty, "RecurrenceText");
+                container.Children.Add(summary);
+
                 inputControl.SetValue(TraitDataInputContentControl.InputControlProperty, container);
                 return inputControl;
             }

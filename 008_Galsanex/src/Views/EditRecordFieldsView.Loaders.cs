@@ -1,4 +1,6 @@
+using Galsanex.Model;
 using Galsanex.Views.Controls;
+using Galsanex.Views.Converters;
 using Xamarin.Forms;
 
 namespace Galsanex.Views
@@ -72,6 +74,39 @@ namespace Galsanex.Views
                 entry.SetBinding(Entry.TextProperty, "DisplayValue");
                 var inputControl = new TraitDataInputContentControl();
                 inputControl.SetValue(TraitDataInputContentControl.InputControlProperty, entry);
+                return inputControl;
+            });
+        }
+
+        /// <summary>
+        /// A point field, as the first commit's Location template (LoadDataTemplate in
+        /// EditRecordFieldsView.xaml) shows it: the position ("no data" without one) over its
+        /// elevation, and Move, which moves it on the map. The editor has no command for that
+        /// template's coordinate, Update and Average buttons.
+        /// </summary>
+        private static DataTemplate CreateGeoPointFieldTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var position = new Label();
+                position.SetBinding(Label.TextProperty, new Binding("Position", stringFormat: "{0}") { TargetNullValue = "no data" });
+                var elevation = new Label { FontSize = 11 };
+                elevation.SetBinding(Label.TextProperty, "Altitude");
+                elevation.SetBinding(VisualElement.IsVisibleProperty, new Binding("Position", converter: new NullToFalseConverter()));
+                var value = new StackLayout { VerticalOptions = LayoutOptions.Center, Spacing = 0, Margin = new Thickness(0, 6, 6, 6) };
+                value.Children.Add(position);
+                value.Children.Add(elevation);
+
+                var move = new IconButton { VerticalOptions = LayoutOptions.End };
+                move.SetBinding(TouchButton.CommandProperty, "MoveGeometryCommand");
+                move.SetValue(IconButton.IconProperty, AppIcon.LocationMove);
+                move.SetValue(LabelButton.LabelTextProperty, "Move");
+
+                var layout = new FlexLayout { JustifyContent = FlexJustify.Start, Wrap = FlexWrap.Wrap, AlignItems = FlexAlignItems.Center, Direction = FlexDirection.Row };
+                layout.Children.Add(value);
+                layout.Children.Add(move);
+                var inputControl = new TraitDataInputContentControl();
+                inputControl.SetValue(TraitDataInputContentControl.InputControlProperty, layout);
                 return inputControl;
             });
         }

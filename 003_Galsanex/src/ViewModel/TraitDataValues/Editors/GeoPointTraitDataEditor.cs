@@ -103,6 +103,18 @@ public class GeoPointTraitDataEditor : GeoSpatialTraitDataEditor
 		}
 	}
 
+	/// <summary>
+	/// A new record's point, while it has none (neither placed on the map nor moved), takes the
+	/// receiver's position: with a receiver listening, + > Point opens the form without a capture
+	/// on the map.
+	/// </summary>
+	protected override void OnGeoLocationChanged(object? sender, GnssPositionReceivedEventArgs e)
+	{
+		if (Position == null && Parent.RecordEditor?.IsEdit == false)
+			Position = e.Position;
+		base.OnGeoLocationChanged(sender, e);
+	}
+
 	#endregion // Method Overrides
 
 	#region IRecordValueEditor
