@@ -275,6 +275,8 @@ public class DatabaseMenuItem : MenuItem
         // The second argument is false only for a silent delete of a non-cloud project. Cloud-only
         // entries always pass true.
         await Parent.ProjectManager.DeleteProject(StorageInfo, !deleteSilently || StorageInfo is CloudStorageInfo);
+        // Deleting the open project closes it, so the home screen's bar of the open project is told.
+        await Parent.App.InvokeOnUIAsync(() => Parent.RaisePropertyChanged(nameof(HomeScreenViewModel.ActiveDatabaseName)));
     }
 
     /// <summary>

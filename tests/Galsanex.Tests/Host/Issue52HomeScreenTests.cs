@@ -161,7 +161,7 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
     }
 
     /// <summary>A row's ⋮, then the item of the menu it opens.</summary>
-    private async Task ChooseFromMenu(Page page, string row, string item)
+    internal async Task ChooseFromMenu(Page page, string row, string item)
     {
         var line = (Grid)Row(page, row)!.Parent.Parent;
         await app.Tap(line.Children.OfType<Button>().Single());
@@ -172,7 +172,7 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
         Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == text && IsShown(b));
 
     /// <summary>The label shown with the text, on a row (a folder's or a project's), a breadcrumb or the open project's name.</summary>
-    private static Label? Shown<TContext>(Page page, string text) =>
+    internal static Label? Shown<TContext>(Page page, string text) =>
         Issue18ScreensTests.Descendants(page).OfType<Label>().FirstOrDefault(l => l.Text == text && l.BindingContext is TContext && IsShown(l));
 
     private static Label? Row(Page page, string text) => Shown<Galsanex.ViewModel.MenuItem>(page, text);
