@@ -144,7 +144,8 @@ public partial class RecordDetailsScreenViewModel : ScreenViewModel<RecordDetail
                 // ContextCaption falls back to RecordName, which comes from the context record, so
                 // it is raised here as well.
                 OnPropertyChanged(nameof(ContextCaption));
-                if (value is not null) value.Updated += OnStorageDataChanged;
+                // A cleaned screen (its record unhooked, its lists dropped) is never hooked again.
+                if (value is not null && !IsCleaned) value.Updated += OnStorageDataChanged;
             }
         }
     }

@@ -146,7 +146,7 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
     }
 
     /// <summary>Sub-projects with levels Job, Point; a job's Points (a list of points), a point's Description and Condition (Good, Poor).</summary>
-    private static ProjectTemplate Template()
+    internal static ProjectTemplate Template()
     {
         var (template, traits) = ReservedTemplates.GetBasicRelationshipTemplateData();
         var points = new Trait("Points", DataType.Link, (int)LinkValueTypes.List) { RelatedRecordTypeId = traits.Forms.Point.Id };
@@ -164,20 +164,20 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
     }
 
     /// <summary>The page's field rows: each field's name, as its renderer view shows it, and its value as shown.</summary>
-    private static Dictionary<string, string?> Fields(Page page) =>
+    internal static Dictionary<string, string?> Fields(Page page) =>
         Descendants(page).OfType<TraitDataRendererView>().ToDictionary(
             v => Descendants(v).OfType<Label>().Last().Text,
             v => Shown(((StackLayout)v.Parent).Children.OfType<TraitDataDisplayValueView>().Single().Content)?.Trim());
 
     /// <summary>The tappable row or card showing <paramref name="text"/>.</summary>
-    private static View? Row(Page page, string text) =>
+    internal static View? Row(Page page, string text) =>
         Descendants(page).OfType<Label>().Where(l => l.Text == text).Select(l => l.Parent).Select(Tappable).FirstOrDefault(v => v != null);
 
     private static View? Tappable(Element? element) =>
         element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() ? view : element?.Parent is { } parent ? Tappable(parent) : null;
 
     /// <summary>The texts of the labels shown (each with its containers visible).</summary>
-    private static string[] Shown(Page page) => Descendants(page).OfType<Label>().Where(Visible).Select(l => l.Text).ToArray();
+    internal static string[] Shown(Page page) => Descendants(page).OfType<Label>().Where(Visible).Select(l => l.Text).ToArray();
 
     private static bool Visible(Element element) => element is not VisualElement { IsVisible: false } && (element.Parent is null || Visible(element.Parent));
 
