@@ -8,6 +8,11 @@ using Galsanex.Views.Controls;
 namespace __XamlGeneratedCode__ {
     public partial class __Typec98ee1d6b52541e883b4a3d30b8298b2 : global::Xamarin.Forms.ResourceDictionary {
         
+        // The icon buttons' styles and template, merged into App's resources as the other control themes are.
+        public __Typec98ee1d6b52541e883b4a3d30b8298b2() {
+            InitializeComponent();
+        }
+        
         /// <summary>
         /// Builds the icon button styles in code; returns early when a runtime XAML loader can
         /// supply this dictionary instead.

@@ -146,7 +146,7 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
     }
 
     /// <summary>Sub-projects with levels Job, Point; a job's Points (a list of points), a point's Description and Condition (Good, Poor).</summary>
-    private static ProjectTemplate Template()
+    internal static ProjectTemplate Template()
     {
         var (template, traits) = ReservedTemplates.GetBasicRelationshipTemplateData();
         var points = new Trait("Points", DataType.Link, (int)LinkValueTypes.List) { RelatedRecordTypeId = traits.Forms.Point.Id };

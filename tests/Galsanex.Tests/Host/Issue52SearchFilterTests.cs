@@ -126,7 +126,7 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
     }
 
     /// <summary>The List's filter sheet: Point's Description (or its applied filter) opens the field-value filter page.</summary>
-    private async Task<Page> OpenFilters(WorkspaceHostViewModel host)
+    internal async Task<Page> OpenFilters(WorkspaceHostViewModel host)
     {
         if ((await app.TopPage()).BindingContext is not FilterOptionsViewModel)
         {

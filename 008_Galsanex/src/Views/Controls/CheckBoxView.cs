@@ -53,9 +53,10 @@ namespace Galsanex.Views.Controls
 
             if (GetTemplateChild("PART_Checkbox") is CheckBox checkBox)
             {
+                // Attached first: the binding sets the behaviour's value, which it hands on to its check box at once.
                 var behavior = new IndeterminateCheckboxBehavior();
-                behavior.SetBinding(IndeterminateCheckboxBehavior.IsCheckedProperty, new Binding(nameof(IsChecked), BindingMode.TwoWay, source: this));
                 checkBox.Behaviors.Add(behavior);
+                behavior.SetBinding(IndeterminateCheckboxBehavior.IsCheckedProperty, new Binding(nameof(IsChecked), BindingMode.TwoWay, source: this));
             }
 
             var indicatorName = Device.RuntimePlatform == Device.iOS ? "iOSIndeterminateIndicator" : "androidIndeterminateIndicator";
