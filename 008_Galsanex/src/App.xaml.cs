@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
+using CommunityToolkit.Mvvm.Messaging;
 using LorroMex.Logging;
 using Mvvm.Core;
 using Mvvm.Core.Notification;
@@ -158,6 +159,11 @@ namespace Galsanex
                 {
                     Logger?.Error(e.Message, e);
                 });
+
+                // The About page's advanced-mode tap turns the experimental features on or off, as the
+                // desktop's About view does; the shell, as the graph, lives as long as the process.
+                WeakReferenceMessenger.Default.Register<Galsanex.Themes.ActiveModeChangedMessage>(_shell, (_, m) =>
+                    (m.Value as AboutViewModel)?.ToggleExperimentalModeCommand.ExecuteAsync(null).SafeFireAndForget());
 
                 // This recovery path can happen when the app is in a corrupt state that isn't resolvable
                 // In these situations, invoking any other views throughout the application can lead

@@ -43,7 +43,10 @@ namespace Xamarin.Essentials
 
         public static Task OpenAsync(OpenFileRequest request)
         {
-            Console.WriteLine($"Open {request.Title}: {request.File?.FullPath}");
+            // A folder opens to the list of its files.
+            var path = request.File?.FullPath;
+            var files = Directory.Exists(path) ? " [" + string.Join(", ", Directory.GetFiles(path).Select(Path.GetFileName)) + "]" : "";
+            Console.WriteLine($"Open {request.Title}: {path}{files}");
             return Task.CompletedTask;
         }
     }

@@ -190,8 +190,9 @@ namespace Galsanex.ViewModel
                 if (SetProperty(ref _currentWizardStep, value))
                 {
                     // Whether back is possible depends on the step, so the command and the derived
-                    // flags are refreshed together.
-                    GoBackCommand?.InvalidateCanExecute();
+                    // flags are refreshed together (the relay command's own refresh: the ICommand
+                    // one raises only the async commands).
+                    _goBackCommand?.InvalidateCanExecute();
                     OnPropertyChanged(nameof(IsFirstStep));
                     OnPropertyChanged(nameof(IsBackVisible));
                 }

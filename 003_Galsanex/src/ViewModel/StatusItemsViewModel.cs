@@ -176,10 +176,11 @@ public class StatusItemsViewModel : ViewModelBase
                 {
                     Logger.LogTrace("updating status with {0} items", updatedItems.Length);
                     StatusItems = updatedItems;
-                    _statusText = null;
                     OnPropertyChanged(nameof(HasStatus));
                 }
-                // Raised on every batch, even when the list is unchanged.
+                // Rebuilt and raised on every batch, even when the list is unchanged: the items'
+                // values are changed in place.
+                _statusText = null;
                 OnPropertyChanged(nameof(StatusText));
             }
             finally

@@ -106,7 +106,7 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
     }
 
     /// <summary>Whether the zip, once written whole, holds Log.txt.</summary>
-    private static bool HoldsLog(string path)
+    internal static bool HoldsLog(string path)
     {
         try
         {

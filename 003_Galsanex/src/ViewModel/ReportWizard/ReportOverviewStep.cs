@@ -54,6 +54,8 @@ public class ReportOverviewStep : GenerateReportWizardStep
       if (Host.ExportName != value)
       {
         Host.ExportName = value;
+        // The name typed here is also the name an export profile is saved under.
+        Host.ExportProfileName = value;
         // Keeps the path's report name in step with the export name when a path exists.
         if (Host.Path != null)
           Host.Path.ReportName = value;

@@ -133,6 +133,8 @@ namespace Galsanex.Views.Pages
             details.Children.Add(supportLabel);
             details.Children.Add(CreateLinkLabel(agreementLink));
             details.Children.Add(CreateLinkLabel(thirdPartyLink));
+            details.Children.Add(CreateCommandLabel("Extract Logs", nameof(AboutViewModel.ExtractLogsCommand)));
+            details.Children.Add(CreateCommandLabel("Show Log Files", nameof(AboutViewModel.ShowLogFilesCommand)));
 
             var frame = new Frame
             {
@@ -198,6 +200,23 @@ namespace Galsanex.Views.Pages
                 Style = (Style)FindResource("HyperlinkContainerLabelStyle"),
                 FormattedText = formattedText
             };
+        }
+
+        private Label CreateCommandLabel(string text, string commandPath)
+        {
+            // Drawn as the links above; a tap runs the view model's command.
+            var label = new Label
+            {
+                Style = (Style)FindResource("HyperlinkContainerLabelStyle"),
+                FontSize = 16,
+                TextDecorations = TextDecorations.Underline,
+                Text = text
+            };
+            label.SetOnAppTheme<object>(Label.TextColorProperty, FindResource("SecondaryColor"), FindResource("SecondaryColorLight"));
+            var tap = new TapGestureRecognizer();
+            tap.SetBinding(TapGestureRecognizer.CommandProperty, commandPath);
+            label.GestureRecognizers.Add(tap);
+            return label;
         }
 
         private void WhenAdvancedModeIsTapped(object sender, System.EventArgs e)
