@@ -89,29 +89,13 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
             "the receiver's pages");
     }
 
-    [Fact]
-    public async Task About_opens_and_extract_logs_hands_a_zip_with_the_log()
-    {
-        await app.BackToHome();
-        await app.OnMainThread(() => new AboutMessage().Show());
-        var about = await app.WaitForScreen<AboutViewModel>();
-
-        var started = DateTime.Now.AddSeconds(-1);
-        await app.OnMainThread(() => about.ExtractLogsCommand.ExecuteAsync(null));
-
-        // The zip the share sheet is handed (the extractor's folder in the temp directory).
-        var folder = Path.Combine(Path.GetTempPath(), "galsanex-logs");
-        await app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.zip").Any(f => File.GetLastWriteTime(f) >= started && HoldsLog(f)), "the logs zip with Log.txt");
-        await app.ShowHomeFromMenu();
-    }
-
-    /// <summary>Whether the zip, once written whole, holds Log.txt.</summary>
+    /// <summary>Whether the zip, once written whole, holds the app log (Log.txt, or the numbered file NLog goes on in past its size).</summary>
     internal static bool HoldsLog(string path)
     {
         try
         {
             using var zip = ZipFile.OpenRead(path);
-            return zip.Entries.Any(e => e.Name == "Log.txt");
+            return zip.Entries.Any(e => e.Name.StartsWith("Log") && e.Name.EndsWith(".txt"));
         }
         catch (InvalidDataException)
         {

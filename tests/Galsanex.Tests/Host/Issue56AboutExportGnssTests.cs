@@ -30,7 +30,7 @@ public sealed class Issue56AboutExportGnssTests(HostedAppFixture app)
         await app.WaitForScreen<AboutViewModel>();
         var page = await app.TopPage();
 
-        // Extract logs: a zip holding Log.txt in the extractor's folder (handed to the share sheet).
+        // Extract logs: a zip holding the log in the extractor's folder (handed to the share sheet).
         var folder = Path.Combine(Path.GetTempPath(), "galsanex-logs");
         var started = DateTime.Now.AddSeconds(-1);
         await app.Tap(Control<Label>(page, l => l.Text == "Extract Logs"));
@@ -44,7 +44,7 @@ public sealed class Issue56AboutExportGnssTests(HostedAppFixture app)
         {
             await app.Tap(Control<Label>(page, l => l.Text == "Show Log Files"));
             var logs = app.Hosted.Services.Locations.ErrorLogsDirectory;
-            await app.WaitUntil(() => System.Text.RegularExpressions.Regex.IsMatch(output.ToString(), $@"Open logs: {System.Text.RegularExpressions.Regex.Escape(logs)} \[[^\]]*\bLog\.txt\b"), "the log files listed");
+            await app.WaitUntil(() => System.Text.RegularExpressions.Regex.IsMatch(output.ToString(), $@"Open logs: {System.Text.RegularExpressions.Regex.Escape(logs)} \[[^\]]*\bLog(_\d+)?\.txt\b"), "the log files listed");
         }
         finally
         {
