@@ -605,9 +605,13 @@ public static partial class RecordDeletionManager
         }
 
         // Template pieces are removed in dependency order: relationships, type trait assignments,
-        // traits pointing at this type, template data, and the type last.
+        // traits pointing at this type, template data, and the type last. A field whose delete is
+        // cancelled, or whose data is kept in the type, keeps the type, which its link needs.
         await storage.DeleteExternalRelationships(recordType).ConfigureAwait(false);
-        await storage.DeleteRecordTypeTraits(recordType).ConfigureAwait(false);
+        if (!await storage.DeleteRecordTypeTraits(recordType).ConfigureAwait(false))
+        {
+            return false;
+        }
         await DeleteRelatedTraits(storage, recordType).ConfigureAwait(false);
         await DeleteTemplateData(storage, recordType).ConfigureAwait(false);
         try
@@ -690,13 +694,21 @@ public static partial class RecordDeletionManager
         }
     }
 
-    private static async Task DeleteRecordTypeTraits(this ITemplateStorage storage, RecordType recordType)
+    /// <summary>
+    /// Returns false when a field stays: its delete cancelled, or its data kept.
+    /// </summary>
+    private static async Task<bool> DeleteRecordTypeTraits(this ITemplateStorage storage, RecordType recordType)
     {
         var recordTypeTraits = await storage.GetRecordTypeTraits(recordType).ConfigureAwait(false);
         foreach (var recordTypeTrait in recordTypeTraits)
         {
-            await RecordTypeTraitItemViewModel.DeleteRecordTypeTrait(storage, recordTypeTrait).ConfigureAwait(false);
+            if (!await RecordTypeTraitItemViewModel.DeleteRecordTypeTrait(storage, recordTypeTrait).ConfigureAwait(false))
+            {
+                return false;
+            }
         }
+
+        return (await storage.GetRecordTypeTraits(recordType).ConfigureAwait(false)).Count == 0;
     }
 
     /// <summary>

@@ -145,7 +145,7 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
                 foreach (RecordTypeTreeItemViewModel item in recordTypeTreeItem.GetGroup().Reverse())
                 {
                     Logger.LogInformation($"Deleting record type {item.FullPath ?? item.Text}");
-                    await RecordDeletionManager.DeleteRecordTypeAndRecords(
+                    if (!await RecordDeletionManager.DeleteRecordTypeAndRecords(
                         TemplateManager,
                         item.Key,
                         Logger,
@@ -157,9 +157,12 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
                             if (!msg.IsShowing && !msg.IsShowRequested)
                                 msg.Show().SafeFireAndForget(Logger);
                             msg.Status = s;
-                        }).ConfigureAwait(false);
+                        }).ConfigureAwait(false))
+                    {
+                        break;
+                    }
                     // The lookup, the deleted list and the template are updated only after the
-                    // deletion call returns, so a failing record type stays in all three.
+                    // deletion call succeeds, so a failing record type stays in all three.
                     RecordType recordType = item.Key;
                     _formDictionary.Remove(recordType.Id);
                     deleted.Add(item);

@@ -110,8 +110,9 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         var designer = await OpenProjectDesigner("20 delete");
         var shown = app.Hosted.Services.Shown.Count;
 
-        // The record type's delete button; the prompt answered Delete.
-        app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.Delete;
+        // The record type's delete button; the prompt answered Delete, its fields' data prompts Delete all.
+        app.Hosted.Services.AnswerPrompt = () => app.Hosted.Services.Shown[^1].Contains(Properties.StringResources.RecordTypeTrait_DeleteAll)
+            ? Properties.StringResources.RecordTypeTrait_DeleteAll : Properties.StringResources.Delete;
         try
         {
             await app.OnMainThread(() => designer.AllRecordTypes!.Single(r => r.Text == "Job").DeleteCommand.ExecuteAsync(null));
@@ -159,16 +160,12 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
         await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)save.Command).ExecuteAsync(null));
     }
 
-    /// <summary>The designer's add button; in the wizard: the name, OK; the new type selected, its fields edited.</summary>
+    /// <summary>The designer's add button; in the wizard: the name, Based On a blank type, OK; the new type selected, its fields edited.</summary>
     internal static async Task<EditRecordTypeViewModel> AddRecordType(HostedAppFixture app, TemplateDesignerViewModel designer, string name)
     {
-        await app.OnMainThread(() => designer.AddCommand.ExecuteAsync(null));
-        var wizard = await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
-        await app.OnMainThread(() =>
-        {
-            wizard.FormName = name;
-            return wizard.SelectOkCommand.ExecuteAsync(null);
-        });
+        var wizard = await Issue57DesignerTests.OpenWizard(app, designer);
+        await Issue57DesignerTests.Fill(app, wizard, name);
+        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)Issue57DesignerTests.Ok(wizard)).ExecuteAsync(null));
         await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == name) == true, $"{name} in the designer");
         await app.OnMainThread(() =>
         {

@@ -183,21 +183,20 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
             var site = await Issue20DesignerTests.AddRecordType(app, designer, "53 Site");
             var page = await app.TopPage();
             await app.Tap(Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "New child form"));
-            var wizard = await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
-            await app.OnMainThread(() =>
-            {
-                wizard.FormName = "53 Site visit";
-                return wizard.SelectOkCommand.ExecuteAsync(null);
-            });
+            await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
+            var wizard = await app.TopPage();
+            await Issue57DesignerTests.Fill(app, wizard, "53 Site visit");
+            await app.OnMainThread(() => ((IAsyncRelayCommand)Issue57DesignerTests.Ok(wizard)).ExecuteAsync(null));
             await app.WaitForScreen<EditRecordTypeViewModel>();
 
-            // The page lists it; tapped, its page; Delete, answered Delete.
+            // The page lists it; tapped, its page; Delete, answered Delete (its fields' data prompts Delete all).
             Label? child = null;
             await app.WaitUntil(() => (child = Issue18ScreensTests.Descendants(page).OfType<Label>().SingleOrDefault(l => l.Text == "53 Site visit" && l.Parent is View { IsVisible: true })) != null, "the child form listed");
             await app.Tap(child!);
             await app.WaitUntil(() => Top().BindingContext is EditRecordTypeViewModel { Name: "53 Site visit", RecordType.GroupParentId: not null }, "the child's page");
             var childPage = await app.TopPage();
-            app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.Delete;
+            app.Hosted.Services.AnswerPrompt = () => app.Hosted.Services.Shown[^1].Contains(Properties.StringResources.RecordTypeTrait_DeleteAll)
+                ? Properties.StringResources.RecordTypeTrait_DeleteAll : Properties.StringResources.Delete;
             try
             {
                 // The page's own Delete (each field's row menu holds one too, for the field).

@@ -56,7 +56,7 @@ namespace Galsanex.Views.Pages
             var basedOnSelector = new PickListSelector();
             basedOnSelector.SetValue(PickListSelector.HeaderProperty, "Based On");
             basedOnSelector.SetBinding(PickListSelector.ItemsSourceProperty, "BasedOnTemplateOptions");
-            basedOnSelector.SetBinding(PickListSelector.SelectedItemProperty, "SelectedTemplate", BindingMode.TwoWay);
+            basedOnSelector.SetBinding(PickListSelector.SelectedItemProperty, new Binding("SelectedTemplate", BindingMode.TwoWay));
             basedOnSelector.SetBinding(VisualElement.IsVisibleProperty, "AllowBasedOnSelection");
             basedOnSelector.SetValue(PickListSelector.ItemTemplateProperty, new DataTemplate(CreateTemplateItemView));
             basedOnSelector.SetValue(PickListSelector.SelectedItemTemplateProperty, new DataTemplate(CreateSelectedTemplateView));
@@ -83,7 +83,7 @@ namespace Galsanex.Views.Pages
             var symbolTypeSelector = new PickListSelector { Margin = new Thickness(0, 6, 0, 0) };
             symbolTypeSelector.SetValue(PickListSelector.HeaderProperty, "Symbol Type");
             symbolTypeSelector.SetBinding(PickListSelector.ItemsSourceProperty, "StyleViewModel.SelectableSymbolTypes");
-            symbolTypeSelector.SetBinding(PickListSelector.SelectedItemProperty, "StyleViewModel.SelectedSymbolType", BindingMode.TwoWay);
+            symbolTypeSelector.SetBinding(PickListSelector.SelectedItemProperty, new Binding("StyleViewModel.SelectedSymbolType", BindingMode.TwoWay));
             symbolTypeSelector.SetBinding(VisualElement.IsVisibleProperty, "StyleViewModel.ShowSymbolType");
             symbolTypeSelector.SetValue(PickListSelector.ItemTemplateProperty, new DataTemplate(CreateSymbolTypeItemView));
             symbolTypeSelector.SetValue(PickListSelector.SelectedItemTemplateProperty, new DataTemplate(CreateSelectedSymbolTypeView));
@@ -99,14 +99,14 @@ namespace Galsanex.Views.Pages
             var colorSelector = new PickListSelector();
             colorSelector.SetValue(PickListSelector.HeaderProperty, "Color");
             colorSelector.SetBinding(PickListSelector.ItemsSourceProperty, "StyleViewModel.SelectableColors");
-            colorSelector.SetBinding(PickListSelector.SelectedItemProperty, "StyleViewModel.SelectedColor", BindingMode.TwoWay);
+            colorSelector.SetBinding(PickListSelector.SelectedItemProperty, new Binding("StyleViewModel.SelectedColor", BindingMode.TwoWay));
             colorSelector.StyleClass = new List<string> { "IconMenuItemPickList" };
             symbolStyleLayout.Children.Add(colorSelector);
 
             var iconSelector = new PickListSelector();
             iconSelector.SetValue(PickListSelector.HeaderProperty, "Icon");
             iconSelector.SetBinding(PickListSelector.ItemsSourceProperty, "StyleViewModel.SelectableIcons");
-            iconSelector.SetBinding(PickListSelector.SelectedItemProperty, "StyleViewModel.SelectedIcon", BindingMode.TwoWay);
+            iconSelector.SetBinding(PickListSelector.SelectedItemProperty, new Binding("StyleViewModel.SelectedIcon", BindingMode.TwoWay));
             iconSelector.SetBinding(VisualElement.IsVisibleProperty, "StyleViewModel.ShowIconSelector");
             iconSelector.StyleClass = new List<string> { "IconMenuItemPickList" };
             symbolStyleLayout.Children.Add(iconSelector);
@@ -114,7 +114,7 @@ namespace Galsanex.Views.Pages
             var shapeSelector = new PickListSelector();
             shapeSelector.SetValue(PickListSelector.HeaderProperty, "Shape");
             shapeSelector.SetBinding(PickListSelector.ItemsSourceProperty, "StyleViewModel.SelectableShapes");
-            shapeSelector.SetBinding(PickListSelector.SelectedItemProperty, "StyleViewModel.SelectedShape", BindingMode.TwoWay);
+            shapeSelector.SetBinding(PickListSelector.SelectedItemProperty, new Binding("StyleViewModel.SelectedShape", BindingMode.TwoWay));
             shapeSelector.SetBinding(VisualElement.IsVisibleProperty, "StyleViewModel.ShowSimpleShapeOptions");
             shapeSelector.StyleClass = new List<string> { "IconMenuItemPickList" };
             symbolStyleLayout.Children.Add(shapeSelector);
@@ -181,7 +181,7 @@ namespace Galsanex.Views.Pages
             lineStyleSelector.SetValue(PickListSelector.HeaderProperty, "Shape");
             lineStyleSelector.SetBinding(VisualElement.IsVisibleProperty, "IsLineStyleEditable");
             lineStyleSelector.SetBinding(PickListSelector.ItemsSourceProperty, "SelectableLineStyles");
-            lineStyleSelector.SetBinding(PickListSelector.SelectedItemProperty, "SelectedLineStyle", BindingMode.TwoWay);
+            lineStyleSelector.SetBinding(PickListSelector.SelectedItemProperty, new Binding("SelectedLineStyle", BindingMode.TwoWay));
             lineStyleSelector.SetValue(PickListSelector.ItemTemplateProperty, new DataTemplate(CreateLineStyleItemView));
             styleOptionsLayout.Children.Add(lineStyleSelector);
 
