@@ -97,6 +97,11 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
             using var zip = ZipFile.OpenRead(path);
             return zip.Entries.Any(e => e.Name.StartsWith("Log") && e.Name.EndsWith(".txt"));
         }
+        catch (IOException)
+        {
+            // Still being written (held open, or not yet a whole zip).
+            return false;
+        }
         catch (InvalidDataException)
         {
             return false;
