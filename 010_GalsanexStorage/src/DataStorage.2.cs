@@ -147,9 +147,14 @@ namespace Galsanex.Storage
 
             if (!skipCache)
             {
-                // Tracking must precede Cache.Update so the cache update reaches this instance
-                // rather than a stale copy.
-                Cache.TrackDomainObject(data, this);
+                // A copy of a tracked, active object (made with `with`) updates the tracked one,
+                // which stays tracked, so every holder sees the change (records keep their record
+                // type's instance); otherwise tracking must precede Cache.Update so the cache
+                // update reaches this instance.
+                if (cache is not { IsActive: true })
+                {
+                    Cache.TrackDomainObject(data, this);
+                }
 
                 if (data is Record record)
                 {

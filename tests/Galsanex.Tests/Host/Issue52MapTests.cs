@@ -202,7 +202,7 @@ public sealed class Issue52MapTests(HostedAppFixture app)
         double.Parse(label.Text[..^3], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture);
 
     /// <summary>The workspace's map tab view and its map.</summary>
-    private async Task<(WorkspaceMapView View, SmartMap Map)> MapView()
+    internal async Task<(WorkspaceMapView View, SmartMap Map)> MapView()
     {
         var tab = (await app.TopPage()).FindByName<Galsanex.Views.Controls.DataTemplateView>("TabContent");
         await app.WaitUntil(() => tab.Content is WorkspaceMapView, "the map tab's view");

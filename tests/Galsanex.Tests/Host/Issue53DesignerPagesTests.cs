@@ -357,7 +357,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
     }
 
     /// <summary>A picker's choice, as a user's pick sets it.</summary>
-    private static void Pick<T>(Page page, string title, T key)
+    internal static void Pick<T>(Page page, string title, T key)
     {
         var picker = Issue18ScreensTests.Descendants(page).OfType<Picker>().Single(p => p.Title == title);
         picker.SelectedItem = picker.ItemsSource.Cast<MenuItem<T>>().Single(i => Equals(i.Key, key));
