@@ -647,11 +647,12 @@ namespace Galsanex.ViewModel.Map
             return App.InvokeOnUIAsync(() =>
             {
                 // Runs on the UI thread so the duplicate check and Add cannot interleave; a file
-                // name already selected is never added twice.
+                // name already selected is never added twice. The option is made selected: left
+                // unset, it would select itself and add itself too.
                 if (SelectedOfflineLayers.Any(x => x.Layer.FileName == offlineLayer.FileName))
                     return;
 
-                SelectedOfflineLayers.Add(new OfflineLayerOption(Layers, this, cascadingSelectionHost, offlineLayer)
+                SelectedOfflineLayers.Add(new OfflineLayerOption(Layers, this, cascadingSelectionHost, offlineLayer, isSelected: true)
                     .DisposeWith(this));
             });
         }
