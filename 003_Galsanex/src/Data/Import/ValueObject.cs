@@ -77,7 +77,7 @@ namespace Galsanex.Data.Import
 
         /// <summary>
         /// An explicit DataValueType always wins; otherwise a default per data type is used, e.g.
-        /// Float without a value type gives Float64.
+        /// Float without a value type gives Float64, and a geometry field gives its GeometryType.
         /// </summary>
         internal static int? GetValueType(ImportableField field)
         {
@@ -94,6 +94,7 @@ namespace Galsanex.Data.Import
                 DataType.Bool => (int)BoolValueTypes.Default,
                 DataType.String => (int)StringValueTypes.Default,
                 DataType.DateTime => (int)DateTimeValueTypes.DateAndTime,
+                DataType.GeoSpatial when field is ImportableGeometryField geometry => (int)geometry.GeometryType,
                 _ => null
             };
         }

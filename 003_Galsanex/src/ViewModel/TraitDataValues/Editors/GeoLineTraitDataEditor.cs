@@ -131,6 +131,8 @@ public class GeoLineTraitDataEditor : GeoSpatialTraitDataEditor
 			else
 				throw new InvalidOperationException("Geometry must be a line type");
 
+			// The line is committed from its points, so they take the new geometry's vertices.
+			Points = _geometry.Points.Select(p => p as GnssPosition ?? new GnssPosition(p.Y, p.X, p.Z)).ToArray();
 			OnPropertyChanged(nameof(Geometry));
 		}
 	}

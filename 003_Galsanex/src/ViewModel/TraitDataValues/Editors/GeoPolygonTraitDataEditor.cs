@@ -137,6 +137,8 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
                 // Any geometry other than a 2D or 3D polygon is rejected rather than ignored.
                 throw new System.InvalidOperationException("Geometry must be a polygon type");
             }
+            // The polygon is committed from its points, so they take the new geometry's outer ring.
+            Points = _geometry.Rings[0].Select(p => p as GnssPosition ?? new GnssPosition(p.Y, p.X, p.Z)).ToArray();
             OnPropertyChanged();
         }
     }

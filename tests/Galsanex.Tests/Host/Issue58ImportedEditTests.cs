@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using Galsanex.Data.Import;
+using Galsanex.ViewModel;
+using Galsanex.ViewModel.Map;
+using Galsanex.ViewModel.Workspaces;
+using GARRINIX.Geometry;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Galsanex.Tests.Host;
+
+/// <summary>Issue 58, item 1: an imported line's and area's geometry edited on the map.</summary>
+[Collection(HostedAppCollection.Name)]
+public sealed class Issue58ImportedEditTests(HostedAppFixture app)
+{
+    [Fact]
+    public async Task An_imported_line_and_area_each_get_a_vertex_moved_on_the_map_and_are_drawn_so_after_a_restart()
+    {
+        var file = Issue24ImportTests.Write("58-shapes.kml", """
+            <?xml version="1.0" encoding="UTF-8"?>
+            <kml xmlns="http://www.opengis.net/kml/2.2"><Document id="d58"><description>Farm</description>
+            <Placemark id="f58"><name>Fence 58</name><description>Wire</description><LineString><coordinates>151.20,-33.85 151.21,-33.85 151.21,-33.86</coordinates></LineString></Placemark>
+            <Placemark id="p58"><name>Paddock 58</name><description>Grass</description><Polygon><outerBoundaryIs><LinearRing><coordinates>151.20,-33.85 151.21,-33.85 151.21,-33.86 151.20,-33.85</coordinates></LinearRing></outerBoundaryIs></Polygon></Placemark>
+            </Document></kml>
+            """);
+        await app.CreateProject("58 kml");
+        var host = await Issue24ImportTests.OpenWorkspace(app, "58 kml");
+        // + > Import, Create (the quick import): a record type for the line, one for the area.
+        await Issue24ImportTests.Import(app, host, file, ImportMode.Create);
+        await app.WaitForScreen<WorkspaceHostViewModel>();
+        await app.OnMainThread(() => host.SetCurrentWorkspace(host.SelectableWorkspaces.OfType<WorkspaceMapViewModel>().Single()));
+        var map = host.MapViewModel!.Map;
+        RecordScreenGeometry? Shape(string name) => map.AllCurrentSearchGeometry.OfType<RecordScreenGeometry>().SingleOrDefault(g => g.Label == name);
+        await app.WaitUntil(() => Shape("Fence 58") != null && Shape("Paddock 58") != null && !map.IsLoading, "the line and the area on the map");
+
+        // Each tapped (the record sheet), its Move; the map panned, the feature buttons' Move (the last vertex), Finish.
+        foreach (var name in new[] { "Fence 58", "Paddock 58" })
+        {
+            var (_, smartMap) = await new Issue52MapTests(app).MapView();
+            await app.OnMainThread(() =>
+            {
+                ((Galsanex.Views.Map.ISmartMapController)smartMap).SendGeometryTapped(Shape(name)!);
+                return Task.CompletedTask;
+            });
+            await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
+            await app.Tap(Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Move"));
+            await app.WaitUntil(() => map.ActiveMapFeature?.MappingButtons != null, name + "'s edit buttons");
+            var buttons = map.ActiveMapFeature!.MappingButtons!;
+            await app.OnMainThread(() =>
+            {
+                map.CenterPoint = new Point2D(151.23, -33.87);
+                return ((IAsyncRelayCommand)buttons.OfType<MovePointButton>().Single().SelectCommand).ExecuteAsync(null);
+            });
+            await app.OnMainThread(() => ((IAsyncRelayCommand)buttons.OfType<CompleteCaptureButton>().Single().SelectCommand).ExecuteAsync(null));
+            await app.WaitUntil(() => map.ActiveMapFeature == null, name + "'s edit finished");
+            // The edited record selected again: its sheet, closed.
+            await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
+            await app.Back();
+            await app.WaitForScreen<WorkspaceHostViewModel>();
+        }
+
+        // Another project, then this one again from its files: both drawn through the moved vertex.
+        await app.CreateProject("58 other");
+        map = (await Issue24ImportTests.OpenWorkspace(app, "58 kml")).MapViewModel!.Map;
+        await app.WaitUntil(() => Shape("Fence 58") != null && Shape("Paddock 58") != null && !map.IsLoading, "the line and the area on the map again");
+        foreach (var name in new[] { "Fence 58", "Paddock 58" })
+        {
+            IEnumerable<Point2D> points = Shape(name)!.Geometry is Line3D line ? line.Points : ((Polygon3D)Shape(name)!.Geometry!).Rings[0];
+            Assert.Contains((151.23, -33.87), points.Select(p => (Math.Round(p.X, 2), Math.Round(p.Y, 2))));
+        }
+        await app.BackToHome();
+    }
+}
