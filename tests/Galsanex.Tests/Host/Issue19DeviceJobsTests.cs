@@ -101,17 +101,17 @@ public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
 
         // The zip the share sheet is handed (the extractor's folder in the temp directory).
         var folder = Path.Combine(Path.GetTempPath(), "galsanex-logs");
-        await app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.zip").Any(f => File.GetLastWriteTime(f) >= started && HoldsLog(f)), "the logs zip with Log.txt");
+        await app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.zip").Any(f => File.GetLastWriteTime(f) >= started && HoldsLog(f)), "the logs zip with the log");
         await app.ShowHomeFromMenu();
     }
 
-    /// <summary>Whether the zip, once written whole, holds Log.txt.</summary>
+    /// <summary>Whether the zip, once written whole, holds the log (Log.txt, or past its size the numbered files NLog goes on in, Log.txt deleted first).</summary>
     private static bool HoldsLog(string path)
     {
         try
         {
             using var zip = ZipFile.OpenRead(path);
-            return zip.Entries.Any(e => e.Name == "Log.txt");
+            return zip.Entries.Any(e => e.Name.StartsWith("Log") && e.Name.EndsWith(".txt"));
         }
         catch (InvalidDataException)
         {
