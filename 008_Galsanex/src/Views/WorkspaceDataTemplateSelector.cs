@@ -63,6 +63,7 @@ namespace Galsanex.Views
 
 			switch (workspace.Type)
 			{
+				case WorkspaceType.List:
 				case WorkspaceType.ListSelection:
 				case WorkspaceType.Rows:
 				case WorkspaceType.FixedRows:
@@ -71,6 +72,7 @@ namespace Galsanex.Views
 					return (DeviceInfo.Platform == DevicePlatform.iOS ? ListiOSTemplate : ListTemplate) ?? DefaultTemplate;
 				case WorkspaceType.Map:
 					return MapTemplate ?? DefaultTemplate;
+				case WorkspaceType.Details:
 				case WorkspaceType.Blank:
 					return DetailsTemplate ?? DefaultTemplate;
 				default:

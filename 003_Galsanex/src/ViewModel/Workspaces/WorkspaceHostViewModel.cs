@@ -234,7 +234,7 @@ namespace Galsanex.ViewModel.Workspaces
                 if (ActiveSearchViewModel?.SelectionViewModel.HasSelectedItems == true && CurrentWorkspace is WorkspaceSearchViewModel w && w.SearchViewModel == ActiveSearchViewModel) return false; // Selecting records for some other operation
                 return true;
             }
-            internal set
+            set
             {
                 if (SetProperty(ref _showAddButton, value))
                 {
