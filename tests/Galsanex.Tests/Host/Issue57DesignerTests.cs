@@ -154,13 +154,15 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
     }
 
     /// <summary>
-    /// On the type wizard: the name typed; <paramref name="basedOn"/> picked in its Based On list, else its first choice (a
-    /// blank type) when none is picked yet (what a tap on the list's row sets on the list control).
+    /// On the type wizard, once it shows its choices and its icon (a child form's wizard reads its parent's first): the name
+    /// typed; <paramref name="basedOn"/> picked in its Based On list, else its first choice (a blank type) when none is
+    /// picked yet (what a tap on the list's row sets on the list control).
     /// </summary>
     internal static async Task Fill(HostedAppFixture app, Page wizard, string name, string? basedOn = null)
     {
-        var list = (await Issue20DesignerTests.Views<PickListSelector>(app, wizard)).Single(p => p.Header == "Based On");
-        await app.WaitUntil(() => list.ItemsSource != null, "the Based On choices");
+        var lists = await Issue20DesignerTests.Views<PickListSelector>(app, wizard);
+        var list = lists.Single(p => p.Header == "Based On");
+        await app.WaitUntil(() => list.ItemsSource != null && lists.Single(p => p.Header == "Icon").SelectedItem != null, "the Based On choices and the icon");
         await app.OnMainThread(() =>
         {
             Issue18ScreensTests.Descendants(wizard).OfType<EntryView>().Single(e => e.AutomationId == "RecordTypeNameEntry").Text = name;
