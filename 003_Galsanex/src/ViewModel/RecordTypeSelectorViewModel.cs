@@ -447,13 +447,6 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
 
         AllowQuickCapture = message.AllowQuickCapture;
 
-        // The origin's hidden types are read from its stored copy: the caller's copy (a workspace's record's type)
-        // predates a hide saved here since.
-        if (message.OriginRecordType is { } origin)
-        {
-            message.OriginRecordType = await Storage.LookupAsync<RecordType>(origin.Id).ConfigureAwait(false) ?? origin;
-        }
-
         if (startForms == null || startForms.Count == 0)
         {
             Logger.LogWarning("No starting recordTypes specified");

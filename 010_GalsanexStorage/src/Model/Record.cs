@@ -407,7 +407,7 @@ public sealed record Record : GalsanexData, IRecord
 
     public async Task<IReadOnlyList<RecordData>> FetchRecordData()
     {
-        // This is reset whenever the trait data is replaced: by the CachedTraitData init, With, OnCopy,
+        // This is reset whenever the trait data is replaced: by the CachedTraitData init, OnCopy,
         // OnUpdate and Dispose.
         if (this._recordData is not null)
         {
@@ -473,7 +473,6 @@ public sealed record Record : GalsanexData, IRecord
             {
                 CachedTraitData = newCachedTraitData,
             },
-            _recordData = null,
             Storage = null,
             EventManager = new(),
         };
