@@ -999,23 +999,33 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
     /// </summary>
     private async Task<bool> SaveRecordToStorage()
     {
-        var record = Record.ToImmutableObject();
-        if (await Record.ExistInDatabase(Storage) == true)
+        // One save at a time: the auto-save a field selection starts runs beside the Save button's,
+        // and each finds the record the one before inserted and writes the values committed by then.
+        await _saveSemaphore.WaitAsync();
+        try
         {
-            await Storage.Update(record);
-        }
-        else
-        {
-            await Storage.Insert(record);
-        }
+            var record = Record.ToImmutableObject();
+            if (await Record.ExistInDatabase(Storage) == true)
+            {
+                await Storage.Update(record);
+            }
+            else
+            {
+                await Storage.Insert(record);
+            }
 
-        // Whoever showed the form reads the stored record from its message.
-        if (Message != null)
-        {
-            Message.SavedRecord = record;
-        }
+            // Whoever showed the form reads the stored record from its message.
+            if (Message != null)
+            {
+                Message.SavedRecord = record;
+            }
 
-        return true;
+            return true;
+        }
+        finally
+        {
+            _saveSemaphore.Release();
+        }
     }
 
     /// <summary>
