@@ -1039,6 +1039,7 @@ public partial class HomeScreenViewModel
         {
             // Avoid deadlock if the user manually uses a [R]efresh button
             // while we are also refreshing automatically in the background
+            ProgressMessage refreshing;
             await this._refreshSemaphore.WaitAsync();
             try
             {
@@ -1052,7 +1053,11 @@ public partial class HomeScreenViewModel
                     return;
                 }
 
-                this._refreshing = await ProgressMessage.ShowAsync();
+                refreshing = await ProgressMessage.ShowAsync();
+                // Only a forced refresh turns the others away: a reshow's unforced one keeps the
+                // list when no project was added, so a forced one asked meanwhile (a folder
+                // renamed from its menu) still runs.
+                if (force) this._refreshing = refreshing;
             }
             finally
             {
@@ -1126,8 +1131,8 @@ public partial class HomeScreenViewModel
             {
                 // If the project was deleted, we didn't create a new progress message, so make sure we don't dismiss a prior one
                 // This would cause the wait indicator to flicker or stop sometimes when deleting projects
-                this._refreshing?.TryHide();
-                this._refreshing = null;
+                refreshing.TryHide();
+                if (force) this._refreshing = null;
             }
         }
         catch (Exception e)
