@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -33,64 +35,76 @@ public sealed class Issue56ThemesTests(HostedAppFixture app)
             return page;
         }
 
-        await app.BackToHome();
-        await Walked("home");
-        await app.OnMainThread(() => new UserAccountMenuMessage().Show());
-        await app.WaitForScreen<UserAccountMenuViewModel>();
-        var logout = Issue18ScreensTests.Descendants(await Walked("account menu")).OfType<LabelButton>().Single(b => b.LabelText == "Logout");
-        Assert.Contains(Issue18ScreensTests.Descendants(logout).OfType<Label>(), l => l.Text == "Logout");
-        await app.ShowHomeFromMenu();
-        await app.OnMainThread(() => new AboutMessage().Show());
-        await app.WaitForScreen<AboutViewModel>();
-        await Walked("About");
-        await app.ShowHomeFromMenu();
-
-        await app.OnMainThread(() => new GnssConfigurationMessage().Show());
-        var gnss = await app.WaitForScreen<GnssConfigurationViewModel>();
-        await Walked("GNSS configuration");
-        await app.OnMainThread(() => gnss.NavigateToAdditionalSettingsCommand.ExecuteAsync(null));
-        await app.WaitForScreen<LocationSourceSettingsViewModel>();
-        var save = (await Walked("location settings")).FindByName<IconButton>("SaveBtn");
-        Assert.NotEmpty(Issue18ScreensTests.Descendants(save));
-        await app.BackToHome();
-
-        await app.OnMainThread(() => new SettingsMenuMessage().Show());
-        var menu = await app.WaitForScreen<SettingsMenuViewModel>();
-        await app.OnMainThread(() =>
+        // What the main thread throws while they are shown (the host writes it to the error output; on a device it ends the app).
+        var errors = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(TextWriter.Synchronized(errors));
+        try
         {
-            menu.Menu!.Single(i => i.Text == Galsanex.Properties.StringResources.SettingsMenu_Preferences).SelectCommand.Execute(null);
-            return Task.CompletedTask;
-        });
-        var preferences = await app.WaitForScreen<ApplicationPreferencesViewModel>();
-        await app.WaitUntil(() => preferences.CurrentConfigurationsPage != null, "the preferences listed");
-        await Walked("preferences");
-        await app.BackToHome();
+            await app.BackToHome();
+            await Walked("home");
+            await app.OnMainThread(() => new UserAccountMenuMessage().Show());
+            await app.WaitForScreen<UserAccountMenuViewModel>();
+            var logout = Issue18ScreensTests.Descendants(await Walked("account menu")).OfType<LabelButton>().Single(b => b.LabelText == "Logout");
+            Assert.Contains(Issue18ScreensTests.Descendants(logout).OfType<Label>(), l => l.Text == "Logout");
+            await app.ShowHomeFromMenu();
+            await app.OnMainThread(() => new AboutMessage().Show());
+            await app.WaitForScreen<AboutViewModel>();
+            await Walked("About");
+            await app.ShowHomeFromMenu();
 
-        // Issue 52's jobs project: its start screen; a job, + (a Point's form), back; the job's details.
-        await app.CreateProject("56 jobs", Issue52RecordDetailsTests.Template());
-        var start = await app.OpenProject("56 jobs");
-        var job = (await start.Storage.GetRecordTypes()).Single(t => t.Name == "Job");
-        await start.Storage.Insert(new Galsanex.Storage.Model.Record("56 job", job, new Dictionary<Galsanex.Storage.Model.RecordTypeTrait, Galsanex.Storage.Model.TraitData.TraitDataBase>()));
-        await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "56 job"), "56 job listed");
-        await Walked("start screen");
-        await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "56 job")));
-        await app.OnMainThread(() => start.AddButtonCommand.ExecuteAsync(null));
-        var edit = await app.WaitForScreen<EditRecordViewModel>();
-        await app.WaitUntil(() => edit.Loaded && edit.RecordTraits?.FirstOrDefault(e => e.Text == "Name")?.TraitData != null, "the Point's form");
-        await Walked("record form");
-        await app.Back();
-        await app.WaitForScreen<StartScreenViewModel>();
-        await app.OnMainThread(() => start.ShowMoreInfoCommand!.ExecuteAsync(null));
-        var details = await app.WaitForScreen<RecordDetailsScreenViewModel>();
-        await app.WaitUntil(() => details.Loaded, "the job's details");
-        await Walked("record details");
-        await app.BackToHome();
+            await app.OnMainThread(() => new GnssConfigurationMessage().Show());
+            var gnss = await app.WaitForScreen<GnssConfigurationViewModel>();
+            await Walked("GNSS configuration");
+            await app.OnMainThread(() => gnss.NavigateToAdditionalSettingsCommand.ExecuteAsync(null));
+            await app.WaitForScreen<LocationSourceSettingsViewModel>();
+            var save = (await Walked("location settings")).FindByName<IconButton>("SaveBtn");
+            Assert.NotEmpty(Issue18ScreensTests.Descendants(save));
+            await app.BackToHome();
 
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("56 filters");
-        await new Issue52SearchFilterTests(app).OpenFilters(host);
-        await Walked("field filters");
-        await app.BackToHome();
+            await app.OnMainThread(() => new SettingsMenuMessage().Show());
+            var menu = await app.WaitForScreen<SettingsMenuViewModel>();
+            await app.OnMainThread(() =>
+            {
+                menu.Menu!.Single(i => i.Text == Galsanex.Properties.StringResources.SettingsMenu_Preferences).SelectCommand.Execute(null);
+                return Task.CompletedTask;
+            });
+            var preferences = await app.WaitForScreen<ApplicationPreferencesViewModel>();
+            await app.WaitUntil(() => preferences.CurrentConfigurationsPage != null, "the preferences listed");
+            await Walked("preferences");
+            await app.BackToHome();
+
+            // Issue 52's jobs project: its start screen; a job, + (a Point's form), back; the job's details.
+            await app.CreateProject("56 jobs", Issue52RecordDetailsTests.Template());
+            var start = await app.OpenProject("56 jobs");
+            var job = (await start.Storage.GetRecordTypes()).Single(t => t.Name == "Job");
+            await start.Storage.Insert(new Galsanex.Storage.Model.Record("56 job", job, new Dictionary<Galsanex.Storage.Model.RecordTypeTrait, Galsanex.Storage.Model.TraitData.TraitDataBase>()));
+            await app.WaitUntil(() => start.Items.Any(i => i.RecordName == "56 job"), "56 job listed");
+            await Walked("start screen");
+            await app.OnMainThread(() => start.SelectItemCommand!.ExecuteAsync(start.Items.Single(i => i.RecordName == "56 job")));
+            await app.OnMainThread(() => start.AddButtonCommand.ExecuteAsync(null));
+            var edit = await app.WaitForScreen<EditRecordViewModel>();
+            await app.WaitUntil(() => edit.Loaded && edit.RecordTraits?.FirstOrDefault(e => e.Text == "Name")?.TraitData != null, "the Point's form");
+            await Walked("record form");
+            await app.Back();
+            await app.WaitForScreen<StartScreenViewModel>();
+            await app.OnMainThread(() => start.ShowMoreInfoCommand!.ExecuteAsync(null));
+            var details = await app.WaitForScreen<RecordDetailsScreenViewModel>();
+            await app.WaitUntil(() => details.Loaded, "the job's details");
+            await Walked("record details");
+            await app.BackToHome();
+
+            var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("56 filters");
+            await new Issue52SearchFilterTests(app).OpenFilters(host);
+            await Walked("field filters");
+            await app.BackToHome();
+        }
+        finally
+        {
+            Console.SetError(stderr);
+        }
 
         Assert.Empty(missing);
+        Assert.DoesNotContain("Unhandled on the main thread", errors.ToString());
     }
 }

@@ -16,7 +16,8 @@ namespace Galsanex.Views.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            throw new NotSupportedException();
+            // The check box theme binds its indicators two-way; they never set the check.
+            return Binding.DoNothing;
         }
     }
 }

@@ -66,7 +66,7 @@ namespace Galsanex.Views.Pages
                         await Task.WhenAll(t1, t2);
                     }
 
-                    _stackCount = _viewmodel.StackCount;
+                    _stackCount = ((LocationSourceSettingsViewModel)sender).StackCount;
                     break;
             }
         }
