@@ -50,13 +50,14 @@ public sealed class Issue30ExportTests(HostedAppFixture app)
                 return Task.CompletedTask;
             });
             await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
+            var before = app.Hosted.Services.Shown.Count;
             await app.OnMainThread(() =>
             {
                 report.ExportProfileName = "Wells CSV";
                 report.SaveExportProfileCommand.Execute(null);
                 return Task.CompletedTask;
             });
-            await app.WaitUntil(() => app.Hosted.Services.Shown.Any(s => s.Contains(string.Format(Galsanex.Properties.StringResources.Report_SavedTemplate, "Wells CSV"))), "the profile saved");
+            await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(before).Any(s => s.Contains(string.Format(Galsanex.Properties.StringResources.Report_SavedTemplate, "Wells CSV"))), "the profile saved");
 
             // Excel, Export.
             await export.Choose(report, FileFormats.Excel);
