@@ -67,6 +67,8 @@ namespace Galsanex.Views
 				case WorkspaceType.ListSelection:
 				case WorkspaceType.Rows:
 				case WorkspaceType.FixedRows:
+				case WorkspaceType.Todo:
+				case WorkspaceType.History:
 					// On iOS only ListiOSTemplate is tried. ListTemplate is never used there, so a
 					// missing iOS template falls straight to DefaultTemplate.
 					return (DeviceInfo.Platform == DevicePlatform.iOS ? ListiOSTemplate : ListTemplate) ?? DefaultTemplate;

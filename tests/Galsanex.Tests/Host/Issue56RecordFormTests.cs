@@ -8,6 +8,7 @@ using Galsanex.Storage.Model.MetaData;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map;
 using Galsanex.ViewModel.Workspaces;
+using Galsanex.Views;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Pages;
 using GARRINIX.Geometry;
@@ -96,7 +97,10 @@ public sealed class Issue56RecordFormTests(HostedAppFixture app)
         var host = await app.OpenWorkspace("56 chores");
         await app.WaitUntil(() => host.SelectableWorkspaces?.Any(w => w is WorkspaceTodoViewModel) == true, "the To-do tab");
         var todo = host.SelectableWorkspaces!.OfType<WorkspaceTodoViewModel>().Single();
-        await app.OnMainThread(() => { host.CurrentWorkspace = todo; return Task.CompletedTask; });
+        var hostPage = await app.TopPage();
+        await app.TapTouch(Issue18ScreensTests.Descendants(hostPage.FindByName<Frame>("TabStrip")).OfType<Grid>().Single(g => g.BindingContext == todo));
+        WorkspaceListView? list = null;
+        await app.WaitUntil(() => (list = Issue18ScreensTests.Descendants(hostPage.FindByName<DataTemplateView>("TabContent")).OfType<WorkspaceListView>().SingleOrDefault()) != null, "the To-do tab's list");
 
         // Add, Point; on the form: the name, the date and time, Repeat: Weekly, − down to 1 time, + up to 4, Save.
         await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
@@ -133,7 +137,8 @@ public sealed class Issue56RecordFormTests(HostedAppFixture app)
         await app.WaitForScreen<WorkspaceHostViewModel>();
 
         // The task on the To-do tab with its weekly repeat until its fourth time, and its three weekly occurrences.
-        await app.WaitUntil(() => todo.SearchViewModel.SearchResults.Count(r => r.RecordName == "Water the beds") == 4, "the task and its three weekly occurrences");
+        var rows = list!.FindByName<CollectionView>("ListView");
+        await app.WaitUntil(() => ((IEnumerable<RecordListItemViewModel>)rows.ItemsSource).Count(r => r.Result.RecordName == "Water the beds") == 4, "the task and its three weekly occurrences listed");
         var task = todo.SearchViewModel.SearchResults.Single(r => r.Record.GetRecurrancePattern() != null).Record;
         Assert.Equal(FrequencyType.Weekly, task.GetRecurrancePattern()!.Frequency);
         Assert.Equal(1, task.GetRecurrancePattern()!.Interval);
