@@ -37,8 +37,9 @@ namespace Galsanex.Storage.Model.MetaData
         Auto = 0,
         Undefined,
         None,
-        Default,
-        List,
+        /// <summary>The tabs worked out from the data, as <see cref="Auto"/> (the map's View asks for it).</summary>
+        Default = Auto,
+        List = 4,
         Map,
         Details,
         ProjectDetails,

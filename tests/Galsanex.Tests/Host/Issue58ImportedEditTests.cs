@@ -72,6 +72,35 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
             IEnumerable<Point2D> points = Shape(name)!.Geometry is Line3D line ? line.Points : ((Polygon3D)Shape(name)!.Geometry!).Rings[0];
             Assert.Contains((151.23, -33.87), points.Select(p => (Math.Round(p.X, 2), Math.Round(p.Y, 2))));
         }
+
+        // The area's form (the sheet's View, Edit), renamed and saved: its stored extent stays where it was drawn.
+        var (_, mapView) = await new Issue52MapTests(app).MapView();
+        await app.OnMainThread(() =>
+        {
+            ((Galsanex.Views.Map.ISmartMapController)mapView).SendGeometryTapped(Shape("Paddock 58")!);
+            return Task.CompletedTask;
+        });
+        await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
+        await app.Tap(Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "View"));
+        var navigator = app.Hosted.Services.Ioc.Get<GalsanexNavigator>();
+        await app.WaitUntil(() => navigator.GetNavigationStack().Last().BindingContext is WorkspaceHostViewModel { RecordDetails.Record.Name: "Paddock 58" }, "the area's workspace");
+        var details = (WorkspaceHostViewModel)navigator.GetNavigationStack().Last().BindingContext;
+        await app.OnMainThread(() => details.RecordDetails!.EditCommand.ExecuteAsync(null));
+        await app.WaitForScreen<EditRecordViewModel>();
+        var form = await app.TopPage();
+        await app.WaitUntil(() => Issue18ScreensTests.Descendants(form).OfType<Editor>().Any(e => e.Text == "Paddock 58"), "the area's name on its form");
+        await app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(form).OfType<Editor>().First(e => e.Text == "Paddock 58").Text = "Paddock 58b"));
+        await app.Tap(form.FindByName<Galsanex.Views.Controls.IconButton>("SaveBtn"));
+        var database = ((HomeScreenViewModel)app.Home.BindingContext).Databases!.Single(d => d.Text == "58 kml").DbFilePath;
+        await app.WaitUntil(() => Extent(database, "Paddock 58b") != null, "the renamed area saved");
+        Assert.Equal("151.2 -33.87 151.23 -33.85", Extent(database, "Paddock 58b"));
         await app.BackToHome();
+    }
+
+    /// <summary>The stored extent (min x, min y, max x, max y, rounded to 2 places) of the record with this name.</summary>
+    private static string? Extent(string database, string name)
+    {
+        using var db = new SQLite.SQLiteConnection(database);
+        return db.QueryScalars<string>("SELECT round(minX, 2) || ' ' || round(minY, 2) || ' ' || round(maxX, 2) || ' ' || round(maxY, 2) FROM galsanex_record WHERE name = ?", name).SingleOrDefault();
     }
 }

@@ -47,7 +47,7 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
             var points = poly.Rings.FirstOrDefault();
             SetPoints(points == null
                           ? null
-                          : points.Select(m => new GnssPosition(m.X, m.Y, m.Z)).ToArray());
+                          : points.Select(m => new GnssPosition(m.Y, m.X, m.Z)).ToArray());
         }
     }
 
