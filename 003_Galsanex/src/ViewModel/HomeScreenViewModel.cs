@@ -1010,6 +1010,10 @@ public partial class HomeScreenViewModel
     private Galsanex.Model.LicenseAssignment? _lastRefreshLicense;
     private ProgressMessage? _refreshing;
 
+    private bool _refreshAgain;
+
+    private string? _refreshAgainPath;
+
     private readonly IProjectStorage _storage;
 
     private readonly ISynchronizationController _syncController;
@@ -1050,14 +1054,13 @@ public partial class HomeScreenViewModel
                 if (this._refreshing?.HasBeenHidden == false)
                 {
                     Logger.LogWarning("Database list is already being refreshed");
+                    // A forced refresh asked meanwhile (a folder renamed from its menu) runs when
+                    // this one ends: a reshow's unforced one keeps the list when no project was added.
+                    if (force) (_refreshAgain, _refreshAgainPath) = (true, folderPath);
                     return;
                 }
 
-                refreshing = await ProgressMessage.ShowAsync();
-                // Only a forced refresh turns the others away: a reshow's unforced one keeps the
-                // list when no project was added, so a forced one asked meanwhile (a folder
-                // renamed from its menu) still runs.
-                if (force) this._refreshing = refreshing;
+                this._refreshing = refreshing = await ProgressMessage.ShowAsync();
             }
             finally
             {
@@ -1132,7 +1135,12 @@ public partial class HomeScreenViewModel
                 // If the project was deleted, we didn't create a new progress message, so make sure we don't dismiss a prior one
                 // This would cause the wait indicator to flicker or stop sometimes when deleting projects
                 refreshing.TryHide();
-                if (force) this._refreshing = null;
+                if (this._refreshing == refreshing) this._refreshing = null;
+                if (_refreshAgain)
+                {
+                    _refreshAgain = false;
+                    await Refresh(true, _refreshAgainPath).ConfigureAwait(false);
+                }
             }
         }
         catch (Exception e)
