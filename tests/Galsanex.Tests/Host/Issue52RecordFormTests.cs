@@ -114,7 +114,8 @@ public sealed class Issue52RecordFormTests(HostedAppFixture app)
             await app.Tap(Field(page, "Dry").OfType<IconButton>().Single(b => b.LabelText == "Yes"));
             await app.Tap(page.FindByName<IconButton>("SaveBtn"));
 
-            await app.WaitUntil(() => Stored(database, "id", pit.Id)?.Contains("2.75") == true, "Pit 52 saved");
+            // The form's own saves (a field left) may store 2.75 before Save stores the yes.
+            await app.WaitUntil(() => Stored(database, "id", pit.Id) is { } stored && stored.Contains("2.75") && stored.Contains("\"values\":[true]"), "Pit 52 saved");
             var saved = Stored(database, "id", pit.Id)!;
             Assert.Contains("\"values\":[\"sand\"],\"text\":\"Sand\"", saved);
             Assert.Contains("\"values\":[2.75]", saved);
