@@ -282,7 +282,8 @@ namespace Galsanex.ViewModel
                 }
 
                 // When nothing changed, Edit is skipped so no empty changeset is sent, but the
-                // menu state is still refreshed.
+                // menu state is still refreshed. The refresh is posted to the UI thread behind the
+                // mirror's update (ObserveOnUI), so its notifications find SelectedItems changed.
                 if (itemsToAdd.Count > 0 || itemsToRemove.Count > 0)
                 {
                     _selectedItemsSource.Edit(updater =>
@@ -300,7 +301,7 @@ namespace Galsanex.ViewModel
                     });
                 }
 
-                InvalidateSelected();
+                Storage.App.BeginInvokeOnUI(InvalidateSelected);
             }
             catch (Exception e)
             {
