@@ -219,7 +219,7 @@ public class RecordScreenGeometry : ScreenGeometryViewModel<Record>
         set => SetProperty(ref _shouldMoveDown, value);
     }
 
-    public bool CanMove => GeoTraitData?.Trait?.ValueType is not TraitType.Relationship;
+    public bool CanMove => GeoTraitData?.Trait?.IsRelationship() != true;
 
     public RecordDetailsScreenViewModel? RecordDetails => _recordDetails;
 
@@ -350,7 +350,7 @@ public class RecordScreenGeometry : ScreenGeometryViewModel<Record>
     /// A relationship geometry has a label only when the record holds exactly one value.
     /// </summary>
     public override ScreenGeometryViewModel? GetLabelGeometryViewModel() =>
-        GeoTraitData is { Trait.ValueType: TraitType.Relationship }
+        GeoTraitData?.Trait?.IsRelationship() == true
         && GeoTraitData.RecordData.TraitData.ValuesCount != 1 ? null : base.GetLabelGeometryViewModel();
 
     private async Task ExportRecord(MenuItem menuItem)

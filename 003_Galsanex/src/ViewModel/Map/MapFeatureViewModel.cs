@@ -1160,7 +1160,7 @@ public partial class MapFeatureViewModel : ViewModelBase
 
     /// <summary>
     /// Puts the vertices of an existing geometry into the captured points so they can be edited.
-    /// A polygon gives the points of its outer ring.
+    /// A polygon gives the corners of its outer ring, without the closing point that repeats the first.
     /// </summary>
     private void LoadExistingGeometry(IGeometry? geometry)
     {
@@ -1173,6 +1173,10 @@ public partial class MapFeatureViewModel : ViewModelBase
             Polygon3D polygon => polygon.Rings.FirstOrDefault()?.ToList<Point2D>(),
             _ => null
         };
+        if (geometry is Polygon2D or Polygon3D && points is { Count: > 1 } && Equals(points.First(), points.Last()))
+        {
+            points = points.Take(points.Count - 1).ToList();
+        }
         ResetCapturedPoints(points);
     }
 
