@@ -7,8 +7,8 @@ namespace Galsanex.Views.Configuration
     /// <summary>
     /// The view's layout: one row per parameter of the bound configuration (its Parameters), each
     /// showing the parameter's input through ReceiverConfigurationDataTemplateSelector (numeric and
-    /// decimal entries from the other pieces; a pick list, a check box or a text entry written here;
-    /// the parameter's name otherwise) followed by its buttons.
+    /// decimal entries from the other pieces; a pick list, a check box, a text entry or a button
+    /// written here; the parameter's name otherwise) followed by its buttons.
     /// </summary>
     public partial class ParametersConfigurationView : ContentView
     {
@@ -40,6 +40,14 @@ namespace Galsanex.Views.Configuration
                     checkBox.SetBinding(CheckBoxView.IsCheckedProperty, "IsChecked");
                     checkBox.SetBinding(VisualElement.IsEnabledProperty, "IsEditable");
                     return checkBox;
+                }),
+                ButtonTemplate = new DataTemplate(() =>
+                {
+                    var button = new LabelButton { HorizontalOptions = LayoutOptions.Start };
+                    button.SetBinding(LabelButton.LabelTextProperty, "ButtonTitle");
+                    button.SetBinding(TouchButton.CommandProperty, "ButtonClickCommand");
+                    button.SetBinding(VisualElement.IsEnabledProperty, "IsEditable");
+                    return button;
                 }),
                 DefaultTemplate = new DataTemplate(() =>
                 {
@@ -74,6 +82,8 @@ namespace Galsanex.Views.Configuration
         private static PickListSelector LoadPickList(string items, string selection, string displayMember)
         {
             var pickList = new PickListSelector { DisplayMemberName = displayMember };
+            // The theme's look shows its rows and the choice only through ItemTemplate (the selected one falls back to it).
+            pickList.ItemTemplate = new DataTemplate(() => pickList.CreateMenuItemPickListTextControl(label => label.SetBinding(Label.TextProperty, displayMember ?? ".")));
             pickList.SetBinding(PickListSelector.HeaderProperty, "DisplayName");
             pickList.SetBinding(PickListSelector.ItemsSourceProperty, items);
             pickList.SetBinding(PickListSelector.SelectedItemProperty, new Binding(selection, BindingMode.TwoWay));
