@@ -7,8 +7,8 @@ namespace Galsanex.Views.Configuration
     /// <summary>
     /// The view's layout: one row per parameter of the bound configuration (its Parameters), each
     /// showing the parameter's input through ReceiverConfigurationDataTemplateSelector (numeric and
-    /// decimal entries from the other pieces; a pick list, a check box, a text entry or a button
-    /// written here; the parameter's name otherwise) followed by its buttons.
+    /// decimal entries from the other pieces; a pick list, a check box, a text entry, a button, a
+    /// display text or a terminal written here; the parameter's name otherwise) followed by its buttons.
     /// </summary>
     public partial class ParametersConfigurationView : ContentView
     {
@@ -48,6 +48,29 @@ namespace Galsanex.Views.Configuration
                     button.SetBinding(TouchButton.CommandProperty, "ButtonClickCommand");
                     button.SetBinding(VisualElement.IsEnabledProperty, "IsEditable");
                     return button;
+                }),
+                DisplayTextTemplate = new DataTemplate(() =>
+                {
+                    var name = new Label { FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)) };
+                    name.SetBinding(Label.TextProperty, "DisplayName");
+                    var text = new Label();
+                    text.SetBinding(Label.TextProperty, "DisplayText");
+                    return new StackLayout { Spacing = 0, Children = { name, text } };
+                }),
+                TerminalDisplayTemplate = new DataTemplate(() =>
+                {
+                    var name = new Label();
+                    name.SetBinding(Label.TextProperty, "DisplayName");
+                    // One line per item as it arrives, in the console look of the other version's CreateConsoleTextTemplate.
+                    var lines = new StackLayout { Spacing = 0 };
+                    lines.SetBinding(BindableLayout.ItemsSourceProperty, "ItemsSource");
+                    BindableLayout.SetItemTemplate(lines, new DataTemplate(() =>
+                    {
+                        var line = new Label { FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)) };
+                        line.SetBinding(Label.TextProperty, "Data");
+                        return line;
+                    }));
+                    return new StackLayout { Children = { name, lines } };
                 }),
                 DefaultTemplate = new DataTemplate(() =>
                 {
