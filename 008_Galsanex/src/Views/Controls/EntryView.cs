@@ -161,12 +161,21 @@ namespace Galsanex.Views.Controls
         {
             base.OnApplyTemplate();
             Entry = (GetTemplateChild("EntryElement") ?? GetTemplateChild("PART_Entry")) as Entry;
+            EnableNumericEntry();
         }
 
         private void OnEntryTypeChanged(EntryType entryType)
         {
             BehaveAsDropDown = entryType == EntryType.Selector;
             UpdateActualKeyboard();
+            EnableNumericEntry();
+        }
+
+        /// <summary>A numeric entry's text is validated and synced with its <see cref="NumericEntry"/> value once that is enabled on it, which needs the template's entry.</summary>
+        private void EnableNumericEntry()
+        {
+            if (Entry != null && EntryType == EntryType.Numeric)
+                NumericEntry.SetIsEnabled(this, true);
         }
 
         private void UpdateActualKeyboard() =>
