@@ -534,14 +534,16 @@ namespace Galsanex.Views.Controls
 				return;
 			}
             
+            // In single mode the list closes before the pick is set, so a screen the pick shows
+            // (the coordinate system's Other opens its search) is not pushed over the pop-up.
+            await _pickListMessage.TryHide();
+
             // Raises the SelectedItem change, and through it UpdateEntryBinding, before listeners
             // are notified. Handlers therefore already see the new value and the refreshed entry
             // text.
             SetValueCore(SelectedItemProperty, item, SetValueFlags.None);
 
             await ItemSelected.InvokeAsync(this, new AsyncEventArgs());
-            // In single mode the list closes only after all ItemSelected handlers have completed.
-            await _pickListMessage.TryHide();
         }
 
         private async Task ShowPickList()
