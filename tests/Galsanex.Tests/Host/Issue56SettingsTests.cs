@@ -128,7 +128,7 @@ public sealed class Issue56SettingsTests(HostedAppFixture app)
     }
 
     /// <summary>The settings menu's entry (as Issue 23 opens it); its page.</summary>
-    private async Task<Page> OpenSettings<TViewModel>(string entry) where TViewModel : class
+    internal async Task<Page> OpenSettings<TViewModel>(string entry) where TViewModel : class
     {
         await app.BackToHome();
         await app.OnMainThread(() => new SettingsMenuMessage().Show());
@@ -143,7 +143,7 @@ public sealed class Issue56SettingsTests(HostedAppFixture app)
     }
 
     /// <summary>The pick list offering an item <paramref name="which"/> takes, that item picked as the list's pop-up sets it.</summary>
-    private async Task Pick(Page page, Func<PickListItem, bool> which)
+    internal async Task Pick(Page page, Func<PickListItem, bool> which)
     {
         PickListItem? item = null;
         var pickList = await Find<PickListSelector>(page, p => (item = (p.ItemsSource as IEnumerable)?.OfType<PickListItem>().FirstOrDefault(which)) != null, "the pick list");
@@ -157,7 +157,7 @@ public sealed class Issue56SettingsTests(HostedAppFixture app)
         return await app.OnMainThread(() => Task.FromResult((box.IsChecked = box.IsChecked != true).Value));
     }
 
-    private async Task<T> Find<T>(Page page, Func<T, bool> which, string what) where T : Element
+    internal async Task<T> Find<T>(Page page, Func<T, bool> which, string what) where T : Element
     {
         T? found = null;
         await app.WaitUntil(() => (found = Elements(page).OfType<T>().FirstOrDefault(which)) != null, what);
@@ -165,7 +165,7 @@ public sealed class Issue56SettingsTests(HostedAppFixture app)
     }
 
     /// <summary>The elements under <paramref name="element"/>, with what each DataTemplateView shows (a logical child only once its theme gives it a template).</summary>
-    private static IEnumerable<Element> Elements(Element element) =>
+    internal static IEnumerable<Element> Elements(Element element) =>
         Issue18ScreensTests.Descendants(element).Prepend(element)
             .SelectMany(e => e is DataTemplateView { Content: { } content } ? Elements(content).Prepend(e) : [e]).Distinct();
 }
