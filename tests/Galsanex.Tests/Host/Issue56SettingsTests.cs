@@ -143,7 +143,7 @@ public sealed class Issue56SettingsTests(HostedAppFixture app)
     }
 
     /// <summary>The pick list offering an item <paramref name="which"/> takes, that item picked as the list's pop-up sets it.</summary>
-    private async Task Pick(Page page, Func<PickListItem, bool> which)
+    internal async Task Pick(Page page, Func<PickListItem, bool> which)
     {
         PickListItem? item = null;
         var pickList = await Find<PickListSelector>(page, p => (item = (p.ItemsSource as IEnumerable)?.OfType<PickListItem>().FirstOrDefault(which)) != null, "the pick list");
