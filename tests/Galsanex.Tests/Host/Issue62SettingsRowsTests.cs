@@ -13,7 +13,7 @@ using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 62, items 1 and 2: the settings rows' pick lists show the choices' names; a receiver's Reset shows its title and resets.</summary>
+/// <summary>Issue 62, items 1 and 2: the settings rows' pick lists show the choices' names; the receiver page shows its current rate; a receiver's Reset shows its title and resets.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class Issue62SettingsRowsTests(HostedAppFixture app)
 {
@@ -57,7 +57,7 @@ public sealed class Issue62SettingsRowsTests(HostedAppFixture app)
     }
 
     [Fact]
-    public async Task The_receiver_page_s_Reset_shows_its_title_and_a_tap_sends_the_reset_to_the_receiver()
+    public async Task The_receiver_page_shows_its_rate_and_its_Reset_shows_its_title_and_a_tap_sends_the_reset_to_the_receiver()
     {
         await using var receiver = app.ReceiverDisconnectedAtEnd();
         var gnss = await app.ConnectReceiver();
@@ -71,6 +71,10 @@ public sealed class Issue62SettingsRowsTests(HostedAppFixture app)
             var page = await app.TopPage();
             var settings56 = new Issue56SettingsTests(app);
             await app.Tap(await settings56.Find<ContentButton>(page, b => b.BindingContext is GnssReceiverConfigurationsPageItem, "the receiver's entry"));
+            // The rate's pick list shows the receiver's current rate, read from it as the page opens.
+            var rate = await settings56.Find<PickListSelector>(page, p => (p.ItemsSource as IEnumerable)?.OfType<PickListItem>().Any(i => i.Item is GARRINIX.Devices.ReceiverUpdateRates) == true, "the rate's pick list");
+            var one = ((IEnumerable)rate.ItemsSource).OfType<PickListItem>().Single(i => Equals(i.Item, GARRINIX.Devices.ReceiverUpdateRates.One));
+            await app.WaitUntil(() => Issue56SettingsTests.Elements(rate).OfType<Label>().Any(l => l.Text == one.DisplayName), $"{one.DisplayName} shown as the receiver's rate");
             var reset = await settings56.Find<LabelButton>(page, b => b.BindingContext is ButtonParameterViewModel, "the receiver's Reset");
             Assert.Contains(GARRINIX.Properties.Resources.ResetReceiver, Issue56SettingsTests.Elements(reset).OfType<Label>().Select(l => l.Text));
 

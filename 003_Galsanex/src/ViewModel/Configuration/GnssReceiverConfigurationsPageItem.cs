@@ -69,6 +69,10 @@ public class GnssReceiverConfigurationsPageItem(IConfigurationsPageNavigator con
         // section.
         foreach (var config in GatherRelevantConfigurations(receiver.Configurations))
         {
+            // Each setting is read from the receiver, as the Geode page does, so the page opens on
+            // the receiver's current values.
+            token.ThrowIfCancellationRequested();
+            await config.Refresh(receiver).ConfigureAwait(false);
             viewModels.Add(new(receiver, config, configurationsNavigator));
         }
 
