@@ -52,13 +52,13 @@ namespace Galsanex.Services
         private static readonly Lazy<FilePickerFilter> PdfFilter = new Lazy<FilePickerFilter>(() => new FilePickerFilter("Adobe Acrobat File", new[] { "pdf" }, CombineMimeTypes(new[] { "application/pdf" }, Binary)));
         private static readonly Lazy<FilePickerFilter> ProjectFileFilter = new Lazy<FilePickerFilter>(() => new FilePickerFilter("Galsanex Project File", new[] { "db" }, CombineMimeTypes(new[] { "application/vnd.sqlite3" }, Binary)));
         /// <summary>
-        /// Extensions come out as kml, kmz, csv, shp, zip, db, gpkg, sqlite, db3. The shared
+        /// Extensions come out as kml, kmz, csv, shp, zip, db, gpkg, sqlite, db3, geojson. The shared
         /// sqlite3 type is kept only once.
         /// </summary>
         private static readonly Lazy<FilePickerFilter> RecordFilter = new Lazy<FilePickerFilter>(() => new FilePickerFilter(
             "Record File",
-            CombineExtensions(KeyholeMarkup, Csv, Shp, ProjectFile, GeoPackage),
-            CombineMimeTypes(KeyholeMarkup, Csv, Shp, ProjectFile, GeoPackage)));
+            CombineExtensions(KeyholeMarkup, Csv, Shp, ProjectFile, GeoPackage, GeoJson),
+            CombineMimeTypes(KeyholeMarkup, Csv, Shp, ProjectFile, GeoPackage, GeoJson)));
 
         /// <summary>
         /// Because of the zip extension, every .zip path also matches Shp.

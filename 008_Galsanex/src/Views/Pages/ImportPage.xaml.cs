@@ -11,6 +11,8 @@ namespace Galsanex.Views.Pages
 		{
 			// Builds the page from its XAML; named controls stay null until this runs.
 			InitializeComponent();
+			// Each source shows as its card, whose tap selects it (LoadDataTemplate).
+			SourcesView.ItemTemplate = new DataTemplate(LoadDataTemplate);
 		}
 	}
 }
