@@ -565,7 +565,11 @@ public class EditRecordTypeViewModel : ScreenViewModel<EditRecordTypeMessage>, I
             // The deletion runs off the UI thread and reports status through the progress message.
             // Deleted is set only after it succeeds. A failure leaves the screen open with a
             // toast.
-            await Task.Run(() => RecordDeletionManager.DeleteRecordTypeAndRecords(Storage, RecordType, Logger, s => msg.Status = s)).ConfigureAwait(false);
+            // A field's delete cancelled, or its data kept, keeps the type: the screen stays open.
+            if (!await Task.Run(() => RecordDeletionManager.DeleteRecordTypeAndRecords(Storage, RecordType, Logger, s => msg.Status = s)).ConfigureAwait(false))
+            {
+                return;
+            }
             Message.Deleted = true;
         }
         catch (Exception e)

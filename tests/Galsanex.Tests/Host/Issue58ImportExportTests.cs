@@ -150,7 +150,7 @@ public sealed class Issue58ImportExportTests(HostedAppFixture app)
     /// The report page's Export, Save File on its sheet: the export's picker is handed <paramref name="exportFolder"/>,
     /// the save's <paramref name="saveFolder"/> (none is a cancel).
     /// </summary>
-    private async Task SaveFile(GenerateQuickReportViewModel report, string exportFolder, string? saveFolder)
+    internal async Task SaveFile(GenerateQuickReportViewModel report, string exportFolder, string? saveFolder)
     {
         var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
         System.EventHandler<BrowseFileEventArgs> saveAsks = (_, _) => picker.PickPath = saveFolder;

@@ -24,7 +24,7 @@ namespace Galsanex.Views.Pages
     public partial class GenerateQuickReportPage : PopupPage
     {
         /// <summary>
-        /// Zips a shapefile output folder into a new temp directory and returns the zip path. A
+        /// Zips a shapefile (or all-columns CSV) output folder into a new temp directory and returns the zip path. A
         /// trailing ".shp" is dropped from the name, so both "roads.shp" and "roads" give
         /// "roads.zip".
         /// </summary>
@@ -177,7 +177,7 @@ namespace Galsanex.Views.Pages
             await args.HandleAsync(async () =>
             {
                 args.Handled = true;
-                var filePath = ViewModel.ExportFormat == FileFormats.Shape ? ZipDirectoryPath(args.Filepath) : args.Filepath;
+                var filePath = ViewModel.ExportFormat == FileFormats.Shape || Directory.Exists(args.Filepath) ? ZipDirectoryPath(args.Filepath) : args.Filepath;
 
                 var fileSaved = await ((Locations) ViewModel.Locations).SaveFile(filePath);
                 if (fileSaved)
