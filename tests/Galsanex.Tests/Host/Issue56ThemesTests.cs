@@ -72,6 +72,9 @@ public sealed class Issue56ThemesTests(HostedAppFixture app)
             var preferences = await app.WaitForScreen<ApplicationPreferencesViewModel>();
             await app.WaitUntil(() => preferences.CurrentConfigurationsPage != null, "the preferences listed");
             await Walked("preferences");
+            // Preferences closed shows the settings menu again (its AfterHidden); that is closed in turn.
+            await app.Back();
+            await app.WaitForScreen<SettingsMenuViewModel>();
             await app.BackToHome();
 
             // Issue 52's jobs project: its start screen; a job, + (a Point's form), back; the job's details.

@@ -63,6 +63,7 @@ public sealed class Issue62SettingsEntryTests(HostedAppFixture app)
             await Type(entry, "1500");
             await app.Tap(page.FindByName<IconButton>("SaveBtn"));
             await app.WaitUntil(() => settings.MapGeometryLimit == 1500, "the geometry limit saved");
+            await app.WaitForScreen<SettingsMenuViewModel>();
         }
         finally
         {
