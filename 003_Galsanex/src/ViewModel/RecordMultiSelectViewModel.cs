@@ -36,11 +36,12 @@ namespace Galsanex.ViewModel
 
             // Mirrors the selected search results into a UI-bound collection keyed by RecordId.
             // With resetThreshold 25, a batch of more than 25 changes reaches the view as one
-            // Reset instead of one notification per item.
+            // Reset instead of one notification per item. The menu state is refreshed after each
+            // change the mirror has applied (ObserveOnUI takes one changeset per UI dispatch).
             _selectedItemsSource.Connect()
                 .ObserveOnUI(storage.App)
                 .Bind(out _selected, resetThreshold: 25)
-                .Subscribe()
+                .Subscribe(_ => InvalidateSelected())
                 .DisposeWith(_cacheDisposables);
 
             // AutoRefresh turns each IsSelected flip into a Refresh change. Without it, toggling
@@ -282,8 +283,8 @@ namespace Galsanex.ViewModel
                 }
 
                 // When nothing changed, Edit is skipped so no empty changeset is sent, but the
-                // menu state is still refreshed. The refresh is posted to the UI thread behind the
-                // mirror's update (ObserveOnUI), so its notifications find SelectedItems changed.
+                // menu state is still refreshed, posted to the UI thread; otherwise the mirror's
+                // own update refreshes it (see the constructor).
                 if (itemsToAdd.Count > 0 || itemsToRemove.Count > 0)
                 {
                     _selectedItemsSource.Edit(updater =>
@@ -300,8 +301,10 @@ namespace Galsanex.ViewModel
                         }
                     });
                 }
-
-                Storage.App.BeginInvokeOnUI(InvalidateSelected);
+                else
+                {
+                    Storage.App.BeginInvokeOnUI(InvalidateSelected);
+                }
             }
             catch (Exception e)
             {
