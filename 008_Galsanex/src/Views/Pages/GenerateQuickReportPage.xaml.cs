@@ -45,6 +45,9 @@ namespace Galsanex.Views.Pages
             return (string)localFile;
         }
 
+        /// <summary>A shapefile's or an all-columns CSV's export is a folder, handed on as its zip.</summary>
+        private bool IsFolderExport(string path) => ViewModel.ExportFormat == FileFormats.Shape || Directory.Exists(path);
+
         private async Task LaunchActionSheet()
         {
             var message = new ActionSheetMessage(
@@ -108,12 +111,9 @@ namespace Galsanex.Views.Pages
 
         private async Task Open()
         {
-            // Only shapefile folders get a FinishExport handler here, so they are zipped before
-            // opening. Other formats get no handler from this page.
-            if (ViewModel.ExportFormat == FileFormats.Shape)
-            {
-                ViewModel.FinishExport += HandleOpen;
-            }
+            // Folder exports are zipped before opening; HandleOpen leaves other formats to the
+            // view model's own open.
+            ViewModel.FinishExport += HandleOpen;
 
             try
             {
@@ -162,13 +162,13 @@ namespace Galsanex.Views.Pages
         private async void HandleOpen(object o, BrowseFileEventArgs args) =>
             await args.HandleAsync(async () =>
             {
+                if (!IsFolderExport(args.Filepath))
+                {
+                    return;
+                }
                 args.Handled = true;
 
-                var filePath = ViewModel.ExportFormat == FileFormats.Shape
-                    ? ZipDirectoryPath(args.Filepath)
-                    : args.Filepath;
-
-                await ViewModel.Locations.StartProcess(filePath);
+                await ViewModel.Locations.StartProcess(ZipDirectoryPath(args.Filepath));
 
                 ViewModel.Logger.Info("Finished open request");
             }).ConfigureAwait(false);
@@ -177,7 +177,7 @@ namespace Galsanex.Views.Pages
             await args.HandleAsync(async () =>
             {
                 args.Handled = true;
-                var filePath = ViewModel.ExportFormat == FileFormats.Shape || Directory.Exists(args.Filepath) ? ZipDirectoryPath(args.Filepath) : args.Filepath;
+                var filePath = IsFolderExport(args.Filepath) ? ZipDirectoryPath(args.Filepath) : args.Filepath;
 
                 var fileSaved = await ((Locations) ViewModel.Locations).SaveFile(filePath);
                 if (fileSaved)
@@ -191,7 +191,7 @@ namespace Galsanex.Views.Pages
             {
                 args.Handled = true;
 
-                var filePath = ViewModel.ExportFormat == FileFormats.Shape
+                var filePath = IsFolderExport(args.Filepath)
                     ? ZipDirectoryPath(args.Filepath)
                     : args.Filepath;
                 // The title comes from the export path rather than the zip, so "roads.shp" shares
