@@ -20,15 +20,18 @@ namespace Galsanex.Storage
         public async Task Update<T>(T data) where T : GalsanexObject
         {
             var cache = Cache.TryGetCacheObject<T>(data.EntityType, data.Id);
-            // The cache returned the very same instance that was passed in, so there is nothing to
-            // write to the store; only re-activation may be needed.
+            // The cache holds the very same instance that was passed in, or one equal to it (records
+            // compare by value), so there is nothing to write to the store; only re-activation may be
+            // needed.
             if (cache == data)
             {
                 Logger.Info(data.GetType().Name + " data " + data.Id + " has not changed and does not need to be updated");
 
                 // An inactive instance that equals the cached one is re-tracked and refreshed from
-                // the cached entity so that it receives later cache updates.
-                if (!data.IsActive)
+                // the cached entity so that it receives later cache updates, unless the cached one is
+                // active: an unchanged copy (made with `with`) must not take the place of the
+                // instance its holders keep.
+                if (!data.IsActive && cache is not { IsActive: true })
                 {
                     Logger.Warn($"Tracking a duplicate instance of {data.EntityType} {data.Id}");
                     Cache.TrackDomainObject(data, this);
