@@ -1,9 +1,6 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Properties;
-using Galsanex.Storage.Model;
-using Galsanex.Storage.Model.TraitData;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Workspaces;
 using Galsanex.Views;
@@ -20,28 +17,7 @@ public sealed class Issue66SelectAllTests(HostedAppFixture app)
     [Fact]
     public async Task Select_all_ticks_every_row_and_Deselect_all_unticks_them_hides_the_menu_and_a_row_tap_opens_the_record()
     {
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("66 select all");
-        var point = (await host.Storage.GetRecordTypes()).Single(t => t.Name == "Point");
-        var name = (await host.Storage.GetRecordTypeTraits(point.Id)).Single(t => t.Trait.Name == "Name");
-        foreach (var well in new[] { "Well 1", "Well 2", "Well 3", "Well 4" })
-        {
-            await host.Storage.Insert(new Galsanex.Storage.Model.Record(well, point, new Dictionary<RecordTypeTrait, TraitDataBase> { [name] = new StringTraitData(name.Trait, well, well) }));
-        }
-
-        // The tab strip's List; a row for each record, as the list's item template makes it.
-        var page = await app.TopPage();
-        await app.TapTouch(Issue18ScreensTests.Descendants(page.FindByName<Frame>("TabStrip")).OfType<Grid>().Single(g => g.BindingContext is WorkspaceListViewModel));
-        WorkspaceListView? list = null;
-        await app.WaitUntil(() => (list = Issue18ScreensTests.Descendants(page.FindByName<DataTemplateView>("TabContent")).OfType<WorkspaceListView>().SingleOrDefault()) != null, "the List tab's list view");
-        var rows = list!.FindByName<CollectionView>("ListView");
-        var items = () => ((IEnumerable<RecordListItemViewModel>)rows.ItemsSource).ToList();
-        await app.WaitUntil(() => items().Count == 4, "the four wells listed");
-        var row = await app.OnMainThread(() => Task.FromResult(items().ToDictionary(i => i.Result.RecordName, i =>
-        {
-            var view = (View)rows.ItemTemplate.CreateContent();
-            view.BindingContext = i;
-            return view;
-        })));
+        var (_, list, rows, _, row) = await Issue63RecordsListTests.OpenListOfFourWells(app, "66 select all");
         var ticked = () => row.Keys.Where(w => Issue18ScreensTests.Descendants(row[w]).OfType<CheckBox>().Single().IsChecked).OrderBy(w => w).ToList();
         var menu = Issue18ScreensTests.Descendants(list).OfType<RecordSelectionMenuView>().Single();
         var selectAll = () => Issue18ScreensTests.Descendants(menu).OfType<IconButton>().Single(b => b.BindingContext is MenuItem<RecordMultiSelectViewModel.MenuItems> { Key: RecordMultiSelectViewModel.MenuItems.SelectAll });
