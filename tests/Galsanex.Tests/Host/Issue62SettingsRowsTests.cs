@@ -39,7 +39,9 @@ public sealed class Issue62SettingsRowsTests(HostedAppFixture app)
                 row.BindingContext = item;
                 return row;
             }).ToList()));
-            Assert.Equal(items.Select(i => i.DisplayName), rows.Select(r => string.Concat(Issue56SettingsTests.Elements(r).OfType<Label>().Select(l => l.Text))));
+            // Read on the main thread, after the rebuild each row's template posted there as it was set.
+            var shown = await app.OnMainThread(() => Task.FromResult(rows.Select(r => string.Concat(Issue56SettingsTests.Elements(r).OfType<Label>().Select(l => l.Text))).ToList()));
+            Assert.Equal(items.Select(i => i.DisplayName), shown);
 
             // Coordinates' row tapped: the pick list shows it as its choice.
             var coordinates = items.Single(i => Equals(i.Item, LocationHUDText.Coordinates));
