@@ -178,7 +178,14 @@ public class ActiveProjectMonitor : IDisposable
     /// </summary>
     private async void OnActiveProjectFileUpdated(object sender, FileSystemEventArgs e)
     {
-        await InvalidateActiveProjectId();
+        try
+        {
+            await InvalidateActiveProjectId();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to invalidate active project ids");
+        }
     }
 
     async Task InvalidateActiveProjectId(bool retry = false)
