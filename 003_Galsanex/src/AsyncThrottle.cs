@@ -67,8 +67,8 @@ public static class AsyncThrottle
 
 		// Removed before invoking so a call arriving during the invocation starts a new throttle
 		// window.
-		DueTimes.TryRemove(id, out _);
-		await func.Invoke().ConfigureAwait(false);
+		var toInvoke = DueTimes.TryRemove(id, out var accepted) ? accepted.AcceptedFunc : func;
+		await toInvoke.Invoke().ConfigureAwait(false);
 	}
 
 	public static async void ThrottleInvoke(
