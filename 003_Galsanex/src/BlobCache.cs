@@ -76,10 +76,10 @@ public abstract class BlobCache : ObjectCache, IDisposable
 
 	public override object? this[string key]
 	{
-		get => TryTransform(Get(key));
+		get => Get(key);
 		// A null policy is passed, and Set derives no expiration from the policy, so stored items
 		// keep whatever Expiration the Transform gave them.
-		set => Set(key, TryTransform(value), null!);
+		set => Set(key, value, null!);
 	}
 
 	public static DateTime LastCacheRequest { get; protected set; }
