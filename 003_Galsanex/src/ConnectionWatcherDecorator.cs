@@ -404,8 +404,12 @@ public sealed class ConnectionWatcherDecorator : IGeolocationManager, IDisposabl
             await using var progress = await ProgressMessage.ShowAsync(string.Format(CultureInfo.CurrentCulture, StringResources.ConnectingToMessageFormat, this.ProviderName));
 
             // Try to reconnect
-            await this._decoratee.StartListeningAsync(this._lastStartParameters.MinimumTime, this._lastStartParameters.MinimumDistance,
+            var started = await this._decoratee.StartListeningAsync(this._lastStartParameters.MinimumTime, this._lastStartParameters.MinimumDistance,
                 cancellationTokenSource.Token).ConfigureAwait(false);
+            if (!started)
+            {
+                throw new InvalidOperationException("Listening could not be started.");
+            }
         }
         catch (Exception e)
         {
