@@ -174,7 +174,7 @@ namespace Galsanex.Data.ConditionalLogic
             _logger.Debug($"Executing conditional action: {_conditionalRecordTypeTrait.GetTraitName()}");
 
             //if for some reason we don't have a trait data was created on the record already (sometimes conditions are changed after a record has been created)...
-            if (!targetTraitDatas.Any())
+            if (!targetTraitDatas.Any() && _storage is not null)
             {
                 _logger.Debug($"Target trait: {action.TargetTraitId} wasn't found on the record trait data so adding it now.");
 
@@ -257,14 +257,20 @@ namespace Galsanex.Data.ConditionalLogic
                             conditionalLogicExecutor.FormConditionMetaData.ThenActions.Any(a => a.Type == ConditionalActionType.Style) &&
                             conditionalLogicExecutor.ConditionsRequirementMet)
                         {
-                            await conditionalLogicExecutor.OnAllConditionsMetChanged(true);
+                            foreach (var styleAction in conditionalLogicExecutor.FormConditionMetaData.ThenActions.Where(a => a.Type == ConditionalActionType.Style))
+                            {
+                                await conditionalLogicExecutor.ExecuteStyleAction(styleAction);
+                            }
                         }
 
                         if (conditionalLogicExecutor.FormConditionMetaData?.ElseActions?.Length > 0 &&
                             conditionalLogicExecutor.FormConditionMetaData.ElseActions.Any(a => a.Type == ConditionalActionType.Style) &&
                             !conditionalLogicExecutor.ConditionsRequirementMet)
                         {
-                            await conditionalLogicExecutor.OnAllConditionsMetChanged(false);
+                            foreach (var styleAction in conditionalLogicExecutor.FormConditionMetaData.ElseActions.Where(a => a.Type == ConditionalActionType.Style))
+                            {
+                                await conditionalLogicExecutor.ExecuteStyleAction(styleAction);
+                            }
                         }
                     }
                 }
