@@ -23,10 +23,10 @@ namespace Galsanex.Data.ConditionalLogic.TraitDataConditionEvaluators
             var trueValue = "Yes";
             var falseValue = "No";
 
-            // Custom labels are used only when more than two selectable values exist, so a list of
-            // exactly two keeps "Yes" and "No". Index 0 is the false label and index 1 the true
+            // Custom labels are used when at least two selectable values exist; otherwise "Yes"
+            // and "No" are kept. Index 0 is the false label and index 1 the true
             // label.
-            if(selectableValues != null && selectableValues.Length > 2)
+            if(selectableValues != null && selectableValues.Length >= 2)
             {
                 falseValue = selectableValues[0];
                 trueValue = selectableValues[1];
