@@ -26,6 +26,7 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
     // seeded crs_helmert_transform table.
     Dictionary<long, CrsDatumShiftParameters>? _datumShifts;
     bool _datumShiftLoadKickedOff;
+    readonly SemaphoreSlim _connectionLock = new(1, 1);
     readonly System.Collections.Concurrent.ConcurrentDictionary<long, CrsAreaOfUse?> _areaOfUseCache = new();
 
     /// <summary>
@@ -694,6 +695,20 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
     }
 
     async Task EnsureConnection()
+    {
+        await _connectionLock.WaitAsync().ConfigureAwait(false);
+
+        try
+        {
+            await EnsureConnectionCore().ConfigureAwait(false);
+        }
+        finally
+        {
+            _connectionLock.Release();
+        }
+    }
+
+    async Task EnsureConnectionCore()
     {
         if (_localCacheConnection == null)
         {
