@@ -52,6 +52,7 @@ public class AttachmentZipExporter : DataExporter
         for(int index = 0; index < attachmentPathAndAttachmentTraitDatas.Count; ++index)
         {
             bool userAborted = false;
+            bool retrying = false;
             if(cancellationToken.IsCancellationRequested) return;
 
             RaiseProgressChanged(string.Format(StringResources.Export_DownloadingAttachmentFormat, index + 1, attachmentPathAndAttachmentTraitDatas.Count), null, null);
@@ -62,6 +63,7 @@ public class AttachmentZipExporter : DataExporter
             // written separately under its own name into the entry's folder.
             for(int valueIndex = 0; valueIndex < dataTraitData.ValuesCount; ++valueIndex)
             {
+                downloaded = false;
                 try
                 {
                     fileName = dataTraitData.Values[valueIndex].Name;
@@ -92,8 +94,9 @@ public class AttachmentZipExporter : DataExporter
                 // because valueIndex is reset, every value of that entry is fetched again,
                 // including ones already saved. Skip only counts, and Abort sets a flag that is
                 // checked after the prompts.
-                BlockingUserNotification result = await BlockingUserNotification.ShowWarning(string.Format(CultureInfo.CurrentCulture, StringResources.Attachment_FailedToDownloadFormat, fileName ?? StringResources.Attachment_DefaultName), StringResources.Error, NotificationAction.ForAction(() => { --index; }, StringResources.Retry), NotificationAction.ForAction(() => { ++skipCount; }, StringResources.Skip), NotificationAction.ForAction(() => { userAborted = true; }, StringResources.Abort));
+                BlockingUserNotification result = await BlockingUserNotification.ShowWarning(string.Format(CultureInfo.CurrentCulture, StringResources.Attachment_FailedToDownloadFormat, fileName ?? StringResources.Attachment_DefaultName), StringResources.Error, NotificationAction.ForAction(() => { --index; retrying = true; }, StringResources.Retry), NotificationAction.ForAction(() => { ++skipCount; }, StringResources.Skip), NotificationAction.ForAction(() => { userAborted = true; }, StringResources.Abort));
                 await result;
+                if(retrying) break;
 
                 // After more than three skips the user is offered to skip all further failures.
                 // Answering No sets autoSkipAll to false, which stops this question from being
