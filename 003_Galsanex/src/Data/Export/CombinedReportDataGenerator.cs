@@ -73,7 +73,7 @@ public class CombinedReportDataGenerator(string reportName, params ReportDataGen
         foreach (var generator in _generators)
         {
             var count = 0;
-            await foreach (var record in generator.FetchTables(null, cancellationToken))
+            await foreach (var record in generator.FetchTables(limit, cancellationToken))
             {
                 count++;
                 if (tableTypes.ContainsKey(record.recordType))
