@@ -85,7 +85,7 @@ public class DxfExporter : DataExporter
                             // selected. The existing angular format is kept and only the system
                             // type and SRID change.
                             sridSelectionTask.TrySetResult(new CoordinateSystemSettings(
-                                reportData.Template.CoordinateSystem.AngularCoordinateFormat,
+                                reportData.Template.CoordinateSystem?.AngularCoordinateFormat ?? default(GeographicPositionFormat),
                                 CoordinateSystemType.Custom,
                                 (int)msg.SelectedSrid!.Value, msg.SelectedSridName));
                         }
