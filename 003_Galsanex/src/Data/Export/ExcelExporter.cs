@@ -435,6 +435,8 @@ namespace Galsanex.Data.Export
                 RaiseProgressChanged(string.Format(StringResources.Export_ExportingFormat, sheetName));
 
                 var duplicateNameCount = 1;
+                var baseSheetName = GetSanitizedSheetName(sheetName);
+                sheetName = baseSheetName;
 
                 // Excel treats sheet names case-insensitively, so the check lowercases both sides.
                 // For example, if "Trees" exists, the next table named "trees" becomes "Trees
@@ -443,7 +445,8 @@ namespace Galsanex.Data.Export
                 {
                     Logger.LogWarning($"{table.TableType.Name} {duplicateNameCount} sheet already existed");
                     duplicateNameCount ++;
-                    sheetName = $"{table.TableType.Name} ({duplicateNameCount})";
+                    var suffix = $" ({duplicateNameCount})";
+                    sheetName = baseSheetName.Substring(0, Math.Min(baseSheetName.Length, 31 - suffix.Length)) + suffix;
                 }
 
                 var sheet = excelPackage.Workbook.Worksheets.Add(GetSanitizedSheetName(sheetName));
