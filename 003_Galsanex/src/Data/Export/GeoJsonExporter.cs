@@ -275,8 +275,8 @@ public sealed class GeoJsonExporter : DataExporter
 
             if (geom is null)
             {
-                // Unparseable text is passed through unchanged rather than failing the export.
-                return geoJson;
+                // Unparseable text cannot be reprojected, so the export fails rather than writing it.
+                throw new InvalidOperationException("Stored geometry could not be parsed for reprojection.");
             }
 
             geom.Apply(new CoordinateSequenceTransformer(c =>
@@ -291,12 +291,11 @@ public sealed class GeoJsonExporter : DataExporter
         }
         catch (Exception ex)
         {
-            // Any reprojection error is logged and the untransformed geometry is exported, so a
-            // file can mix reprojected and source coordinates under one CRS name.
-            _logger.LogError(ex, "Failed to reproject geometry for GeoJSON export; writing the stored coordinates");
+            // Any reprojection error is logged and the export fails, so a file never mixes
+            // reprojected and source coordinates under one CRS name.
+            _logger.LogError(ex, "Failed to reproject geometry for GeoJSON export");
 
-            // Fall back to the stored coordinates.
-            return geoJson;
+            throw;
         }
     }
 }
