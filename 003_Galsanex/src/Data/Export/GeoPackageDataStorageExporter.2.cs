@@ -962,9 +962,11 @@ public partial class GeoPackageDataStorageExporter : DataExporter
         {
             _logger.LogDebug("Executing any deferred export actions");
             Exception? error = null;
-            foreach (var (originalTargetId, deferredActions) in _deferredLinks)
+            var deferredLinks = _deferredLinks.ToList();
+            _deferredLinks.Clear();
+            foreach (var (originalTargetId, deferredActions) in deferredLinks)
             {
-                // An unmapped target drops its actions, because the queue is cleared below.
+                // An unmapped target drops its actions, because the queue is cleared above.
                 if (_idMap.TryGetId(originalTargetId, out var targetId))
                 {
                     foreach (var updateDeferredLink in deferredActions)
@@ -986,7 +988,6 @@ public partial class GeoPackageDataStorageExporter : DataExporter
                 }
             }
 
-            _deferredLinks.Clear();
             foreach (var deferredAction in _deferredActions)
             {
                 try
