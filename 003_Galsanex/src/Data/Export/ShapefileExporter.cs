@@ -225,12 +225,12 @@ public class ShapefileExporter : DataExporter
                         columnIdentifier = s;
                 }
 
-                // Shapefile attribute names are cut to 11 characters. For example,
-                // "SampleDepthMeters" becomes "SampleDepth". Two names sharing their first 11
+                // Shapefile attribute names are cut to 10 characters. For example,
+                // "SampleDepthMeters" becomes "SampleDept". Two names sharing their first 10
                 // characters collide after this, and the duplicate check below skips the later
                 // one.
-                if (columnIdentifier.Length > 11)
-                    columnIdentifier = columnIdentifier.Substring(0, 11);
+                if (columnIdentifier.Length > 10)
+                    columnIdentifier = columnIdentifier.Substring(0, 10);
                 
                 // Prevent duplicate attribute names (possible when trait name starts with column name)
                 if (attr.Exists(columnIdentifier))
@@ -389,7 +389,7 @@ public class ShapefileExporter : DataExporter
                     var header = new RecordDataColumnHeader(RecordColumnHeaderType.Trait, d.Trait, d.TraitName, d.TraitIcon);
 
                     // Save the geoColumn if this header is for a geospatial trait and we don't have a geoColumn set
-                    if (d.Trait.DataType == DataType.GeoSpatial && geoColumn is null)
+                    if (d.Trait?.DataType == DataType.GeoSpatial && geoColumn is null)
                     {
                         geoColumn = header;
                     }
