@@ -59,7 +59,7 @@ namespace Galsanex.Data.GeoPackage
             if (wkb == null) return;
 
             // Every blob from this overload carries this SRS id, whatever the geometry.
-            const int SrsId = 4236;
+            const int SrsId = 4326;
 
             var ordinates = geometryType switch
                             {
@@ -76,7 +76,7 @@ namespace Galsanex.Data.GeoPackage
             var boundingBox = data?.BoundingBox;
             Write(ordinates, 
                   wkb, 
-                  new Envelope(boundingBox?.MinX ?? 0, boundingBox?.MinY ?? 0, boundingBox?.MaxX ?? 0, boundingBox?.MaxY ?? 0),
+                  new Envelope(boundingBox?.MinX ?? 0, boundingBox?.MaxX ?? 0, boundingBox?.MinY ?? 0, boundingBox?.MaxY ?? 0),
                   SrsId, 
                   stream);
         }
