@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using Galsanex.Utils;
 
@@ -59,26 +60,26 @@ namespace Galsanex.Data.Geoids.ISG
                     case "lat min":
                         // The header bound is copied into both the geoid-CRS field and the general
                         // bound; later code reads the geoid-CRS one.
-                        geoid.LatitudeMinInGeoidCrs = double.Parse(line.Value);
+                        geoid.LatitudeMinInGeoidCrs = double.Parse(line.Value, CultureInfo.InvariantCulture);
                         geoid.LatitudeMin = geoid.LatitudeMinInGeoidCrs;
                         break;
                     case "lat max":
-                        geoid.LatitudeMaxInGeoidCrs = double.Parse(line.Value);
+                        geoid.LatitudeMaxInGeoidCrs = double.Parse(line.Value, CultureInfo.InvariantCulture);
                         geoid.LatitudeMax = geoid.LatitudeMaxInGeoidCrs;
                         break;
                     case "lon min":
-                        geoid.LongitudeMinInGeoidCrs = double.Parse(line.Value);
+                        geoid.LongitudeMinInGeoidCrs = double.Parse(line.Value, CultureInfo.InvariantCulture);
                         geoid.LongitudeMin = geoid.LongitudeMinInGeoidCrs;
                         break;
                     case "lon max":
-                        geoid.LongitudeMaxInGeoidCrs = double.Parse(line.Value);
+                        geoid.LongitudeMaxInGeoidCrs = double.Parse(line.Value, CultureInfo.InvariantCulture);
                         geoid.LongitudeMax = geoid.LongitudeMaxInGeoidCrs;
                         break;
                     case "delta lat":
-                        geoid.LatitudeDeltaInGeoidCrs = double.Parse(line.Value);
+                        geoid.LatitudeDeltaInGeoidCrs = double.Parse(line.Value, CultureInfo.InvariantCulture);
                         break;
                     case "delta lon":
-                        geoid.LongitudeDeltaInGeoidCrs = double.Parse(line.Value);
+                        geoid.LongitudeDeltaInGeoidCrs = double.Parse(line.Value, CultureInfo.InvariantCulture);
                         break;
                     case "nrows":
                         geoid.NumberOfRows = int.Parse(line.Value);
@@ -89,7 +90,7 @@ namespace Galsanex.Data.Geoids.ISG
                     case "nodata":
                         // NoDataValue is parsed and written back out but is not compared against
                         // cell values in this class.
-                        geoid.NoDataValue = double.Parse(line.Value);
+                        geoid.NoDataValue = double.Parse(line.Value, CultureInfo.InvariantCulture);
                         break;
                     default:
                         // Don't need to worry about other properties
@@ -125,9 +126,9 @@ namespace Galsanex.Data.Geoids.ISG
 
             // validate that the delta is equal to the calculated value
             Geoid.CalculatedLatitudeDeltaInGeoidCrs = (geoid.LatitudeMaxInGeoidCrs - geoid.LatitudeMinInGeoidCrs) / (geoid.NumberOfRows);
-            // Casting to int overflows once the scaled value exceeds int.MaxValue, which 12
-            // decimal places reach for any delta above about 0.002.
-            if ((int)Math.Round(Geoid.CalculatedLatitudeDeltaInGeoidCrs  * scaledUpValue) != (int)Math.Round(geoid.LatitudeDeltaInGeoidCrs * scaledUpValue))
+            // Scaled values are cast to long, which holds the range reached with 12 decimal
+            // places.
+            if ((long)Math.Round(Geoid.CalculatedLatitudeDeltaInGeoidCrs  * scaledUpValue) != (long)Math.Round(geoid.LatitudeDeltaInGeoidCrs * scaledUpValue))
             {
                 string computedLatitudeDelta = string.Format("{0:f" + CoordinateDecimalPlaces.ToString() + "}", Geoid.CalculatedLatitudeDeltaInGeoidCrs);
                 throw new InvalidOperationException($"{Geoid.ModelName} - Error in latitude grid. Computed 'delta lat' {computedLatitudeDelta} does not match 'delta lat' {geoid.LatitudeDeltaInGeoidCrs} in header. Make sure the header coordinate values are correct.");
@@ -135,7 +136,7 @@ namespace Galsanex.Data.Geoids.ISG
 
             // validate that the delta is equal to the calculated value
             Geoid.CalculatedLongitudeDeltaInGeoidCrs = (geoid.LongitudeMaxInGeoidCrs - geoid.LongitudeMinInGeoidCrs) / (geoid.NumberOfColumns);
-            if ((int)Math.Round(Geoid.CalculatedLongitudeDeltaInGeoidCrs * scaledUpValue) != (int)Math.Round(geoid.LongitudeDeltaInGeoidCrs * scaledUpValue))
+            if ((long)Math.Round(Geoid.CalculatedLongitudeDeltaInGeoidCrs * scaledUpValue) != (long)Math.Round(geoid.LongitudeDeltaInGeoidCrs * scaledUpValue))
             {
                 string computedLongitudeDelta = string.Format("{0:f" + CoordinateDecimalPlaces.ToString() + "}", Geoid.CalculatedLongitudeDeltaInGeoidCrs);
                 throw new InvalidOperationException($"{Geoid.ModelName} - Error in longitude grid. Computed 'delta lon' {computedLongitudeDelta} does not match 'delta lon' {geoid.LongitudeDeltaInGeoidCrs} in header. Make sure the header coordinate values are correct.");
@@ -231,17 +232,17 @@ namespace Galsanex.Data.Geoids.ISG
             await stream.WriteLineAsync($"{"model type",-10} : {Geoid.ModelType}");
             await stream.WriteLineAsync($"{"units",-10} : {Geoid.DataUnitsString}");
             await stream.WriteLineAsync($"{"reference",-10} : {Geoid.ReferenceEllipsoid}");
-            await stream.WriteLineAsync($"{"lat min",-10} = {latitudeMin,10:0.0000}");
-            await stream.WriteLineAsync($"{"lat max",-10} = {latitudeMax,10:0.0000}");
-            await stream.WriteLineAsync($"{"lon min",-10} = {longitudeMin,10:0.0000}");
-            await stream.WriteLineAsync($"{"lon max",-10} = {longitudeMax,10:0.0000}");
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"lat min",-10} = {latitudeMin,10:0.0000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"lat max",-10} = {latitudeMax,10:0.0000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"lon min",-10} = {longitudeMin,10:0.0000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"lon max",-10} = {longitudeMax,10:0.0000}"));
             // The computed deltas are written, not the header values, so the output matches the
             // grid actually built.
-            await stream.WriteLineAsync($"{"delta lat",-10} = {Geoid.CalculatedLatitudeDeltaInGeoidCrs,10:0.0000}");
-            await stream.WriteLineAsync($"{"delta lon",-10} = {Geoid.CalculatedLongitudeDeltaInGeoidCrs,10:0.0000}");
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"delta lat",-10} = {Geoid.CalculatedLatitudeDeltaInGeoidCrs,10:0.0000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"delta lon",-10} = {Geoid.CalculatedLongitudeDeltaInGeoidCrs,10:0.0000}"));
             await stream.WriteLineAsync($"{"nrows",-10} = {numRows,10}");
             await stream.WriteLineAsync($"{"ncols",-10} = {numCols,10}");
-            await stream.WriteLineAsync($"{"nodata",-10} = {Geoid.NoDataValue,10:0.0000}");
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"nodata",-10} = {Geoid.NoDataValue,10:0.0000}"));
             // The version is written as "1.0", in step with IsgVersion.
             await stream.WriteLineAsync($"{"ISG format",-10} = {"1.0",10}");
         }
