@@ -39,7 +39,7 @@ internal class IsgParserV2 : IsgParserBase
             _coordinateDecimalPlaces = 3;
         }
 
-        if (Geoid.DataFormat == "sparse")
+        if (Geoid.Header.TryGetValue("data format", out var dataFormat) && dataFormat == "sparse")
         {
             throw new NotSupportedException("Geoid with sparse data format not supported.");
         }
