@@ -29,6 +29,7 @@ namespace Galsanex.Data.Import
             {
                 Int32 emptyFieldNumber = 1;
                 Dictionary<String, Int32> fieldCount = new Dictionary<String, Int32>();
+                HashSet<String> usedNames = new HashSet<String>();
                 Int32 index = 0;
                 var allFields = await AsyncCsvImporter.ReadHeaderAsync((String)_filePath).Select<String, ImportableField>(async (h, _) =>
                 {
@@ -54,6 +55,13 @@ namespace Galsanex.Data.Import
                         {
                             fieldCount[hLowered] = 1;
                         }
+                    }
+
+                    String baseName = h;
+                    Int32 suffix = 1;
+                    while (!usedNames.Add(h))
+                    {
+                        h = $"{baseName} {++suffix}";
                     }
 
                     DataType type = default;
@@ -415,9 +423,9 @@ namespace Galsanex.Data.Import
             {
                 var value = await GetFieldValue(name).ConfigureAwait(false);
 
-                // A null value here, from a row too short to hold this column, throws instead of
-                // producing a null geometry.
-                var pnt = MappedImportablePoint.ParseFullLocation(value!.Value, _source.SpatialServices);
+                // A null value here, from a row too short to hold this column, produces a null
+                // geometry.
+                var pnt = value is null ? null : MappedImportablePoint.ParseFullLocation(value.Value, _source.SpatialServices);
                 if (pnt is null)
                 {
                     yield return null;
