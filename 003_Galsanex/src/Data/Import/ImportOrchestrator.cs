@@ -101,11 +101,11 @@ namespace Galsanex.Data.Import
 
                 var form = new AsyncLazy<MutableRecordType>(async () =>
                 {
-                    var formMap = await map.GetMap(sourceProvider.Name).ConfigureAwait(false);
+                    var formMap = await map.GetMap(importableSourceProvider.Name).ConfigureAwait(false);
                     var form = formMap.RecordType;
                     if (form.Original?.IsActive != true)
                     {
-                        form.Name = sourceProvider.Name;
+                        form.Name = importableSourceProvider.Name;
                         form.Description = $"Imported from {topLevelProvider.Name}";
                         form.Style = form.Style with { Icon = SelectableIconsAndColors.CloudImport, Color = SelectableIconsAndColors.GetRandomColor().HexColor };
                     }
