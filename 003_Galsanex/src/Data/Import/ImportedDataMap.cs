@@ -483,6 +483,10 @@ internal sealed class ImportedDataMap
         // This key is built from the trait ID rather than the reserved name. The geo entry is
         // replaced only if one already exists.
         var key = new TraitKey(trait.Id.ToLowerInvariant(), trait.DataType, trait.ValueType);
+        foreach (var existingKey in _columnToTrait.Where(p => p.Value.Id == trait.Id).Select(p => p.Key).ToList())
+        {
+            _columnToTrait[existingKey] = trait;
+        }
         _columnToTrait[key] = trait;
         if (_geoTraits.ContainsKey(trait.ReservedName ?? trait.Id))
         {
