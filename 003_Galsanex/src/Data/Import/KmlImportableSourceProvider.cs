@@ -138,6 +138,11 @@ namespace Galsanex.Data.Import
           // into one record set, and later placemarks reuse the first set's parent container.
           if (recordSets.TryGetValue(id, out var recordSet)) return recordSet;
 
+          // A further set of the same schema name takes its geometry type in its name, so each
+          // set gets a name of its own, as its id does.
+          if (schema != null && recordSets.Values.Any(r => r.Name.EqualsIgnoreCase(recordSetName)))
+            recordSetName = $"{recordSetName} {geomType}".StripHtml();
+
           // merge matching layers if the have no schemas
           if (schema == null)
           {
