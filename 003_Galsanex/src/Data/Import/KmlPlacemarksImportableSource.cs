@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using GeoJSON.Net.Geometry;
@@ -270,7 +271,7 @@ namespace Galsanex.Data.Import
                 if (string.IsNullOrEmpty(value))
                     return Array.Empty<ParsedFieldValue<double>>().ToAsyncEnumerable();
 
-                if (!double.TryParse(value, out var number))
+                if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
                     throw new ImportException("The value was not a decimal");
 
                 return new[] {new ParsedFieldValue<double>(number, value)}.ToAsyncEnumerable();
@@ -441,7 +442,7 @@ namespace Galsanex.Data.Import
 
             private ImportableGeometry GetGeometryForLineString(LineString lineString)
             {
-                if (lineString is null || lineString.Coordinates.Count == 0)
+                if (lineString?.Coordinates is null || lineString.Coordinates.Count == 0)
                 {
                     _source.Warn("Line with no coordinates was ignored");
                     return null;
@@ -617,8 +618,11 @@ namespace Galsanex.Data.Import
                             continue;
                     }
 
-                    // Line and polygon readers can return null, so this stream may contain null
-                    // entries.
+                    // Line and polygon readers can return null; such entries are skipped so the
+                    // stream holds no null entries.
+                    if (geo is null)
+                        continue;
+
                     yield return geo;
                 }
             }
