@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using GeoJSON.Net.Geometry;
@@ -180,8 +181,10 @@ namespace Galsanex.Data.Import
         {
             // Requires at least two parts that parse as numbers; a non-numeric part makes this
             // false and sends the text to the swapped-order branch.
-            return values.Count > 1 && double.TryParse(values[0], out var lat) &&
-                double.TryParse(values[1], out var lng) && lat <= 90 && lat >= -90 && lng <= 180 && lng >= -180;
+            return values.Count > 1 &&
+                double.TryParse(values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat) &&
+                double.TryParse(values[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var lng) &&
+                lat <= 90 && lat >= -90 && lng <= 180 && lng >= -180;
         }
 
         private static ImportableGeometry? ParsePoint(string value, ISpatialReferenceServices? spatialServices)
@@ -251,16 +254,16 @@ namespace Galsanex.Data.Import
             var altitudeField = SourceFields.FirstOrDefault(s => AltitudeRegex.IsMatch(s.Name));
 
             // With no name match, falls back to loose rules in which a name ending or starting
-            // with x becomes latitude and y becomes longitude.
+            // with y becomes latitude and x becomes longitude.
             if (latitudeField == null && longitudeField == null)
             {
                 latitudeField = SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().Contains("lat")) ??
-                    SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().EndsWith('x')) ??
-                    SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().StartsWith("x"));
-                longitudeField = SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().Contains("lng")) ??
-                    SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().Contains("long")) ??
                     SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().EndsWith('y')) ??
                     SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().StartsWith("y"));
+                longitudeField = SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().Contains("lng")) ??
+                    SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().Contains("long")) ??
+                    SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().EndsWith('x')) ??
+                    SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().StartsWith("x"));
                 if (latitudeField == null && longitudeField == null)
                 {
                     throw new ImportException(
