@@ -39,7 +39,7 @@ namespace Galsanex.Data.Import {
 			{
 				await foreach (var str in record.GetString(field))
 				{
-					if (ListOptions != null)
+					if (ListOptions != null && Storage != null)
 					{
 						// A value matching several list items is treated like no match, not
 						// resolved to any one of them.
