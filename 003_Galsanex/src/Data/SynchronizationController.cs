@@ -170,6 +170,7 @@ namespace Galsanex.Data
                     else
                     {
                         _logger.Info("User activity has not been detected so sync will be suppressed");
+                        StartTimer();
                         return;
                     }
 
@@ -193,6 +194,8 @@ namespace Galsanex.Data
                 // Restarted before the license and version checks, so skipped attempts also count
                 // toward the 5-minute network backoff in the push timer.
                 _lastSyncAttempt.Restart();
+                _syncTimer?.Dispose();
+                _syncTimer = null;
                 var userHasAccess = await _subscriptionManager.ActiveUserHasAccessTo(Scopes.Licensed);
                 if (!userHasAccess)
                 {
