@@ -845,7 +845,7 @@ namespace Galsanex
         {
             // Grids stored with longitudes beyond 180 are sampled with
             // shifted longitudes.
-            if (_geoid!.LongitudeMax > 180)
+            if (_geoid!.LongitudeMax > 180 && longitude < 0)
             {
                 // Example: for a grid spanning 0–360, longitude −105 is sampled at 255. This
                 // assumes such grids don't also hold negative longitudes.
