@@ -19,8 +19,8 @@ namespace Galsanex.Ioc
     }
 
     /// <summary>
-    /// Properties have no setters or constructor, so every instance holds defaults: heading 0, no
-    /// true-north value, and a null Data.
+    /// Properties have no setters; values are supplied through the constructor. A default instance
+    /// holds heading 0, no true-north value, and a null Data.
     /// </summary>
     public readonly struct CompassReadingData
     {
