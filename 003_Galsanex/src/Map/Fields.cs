@@ -10,7 +10,7 @@ namespace Galsanex.Map
     /// mapping data. Fields are accessible by their unique names and can be enumerated or updated as needed. This class
     /// is designed to be serialized to and from JSON, supporting extension data for flexible metadata
     /// storage.</remarks>
-    public class Fields
+    public class Fields : IJsonOnDeserialized
     {
         /// <summary>
         /// The serializer routes every JSON property without a matching member here on read, and
@@ -19,11 +19,12 @@ namespace Galsanex.Map
         [JsonExtensionData]
         public Dictionary<string, JsonElement> ExtensionData
         {
-            // Returns a fresh empty dictionary each time, so serializing never writes the fields
-            // back out and adding to the result changes nothing.
-            get => [];
+            // Returns the stored JSON values, so serializing writes the fields back out with
+            // their original kinds; entries the serializer adds on read are applied afterwards.
+            get => _extensionData;
             set
             {
+                _extensionData = value;
                 // Replaces all fields at once: strings keep their text, null becomes an empty
                 // string, and numbers, bools, objects and arrays keep their raw JSON, so 3.50
                 // stays "3.50".
@@ -74,5 +75,9 @@ namespace Galsanex.Map
         }
 
         private Dictionary<string, string> _fields = [];
+
+        private Dictionary<string, JsonElement> _extensionData = [];
+
+        void IJsonOnDeserialized.OnDeserialized() => ExtensionData = _extensionData;
     }
 }
