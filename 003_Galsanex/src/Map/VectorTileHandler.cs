@@ -128,7 +128,7 @@ namespace Galsanex.Map
         public virtual Task<byte[]> ConvertVectorDataToImage(byte[] rawData)
         {
             var layers = VectorTileReader.ReadTileData(rawData);
-            var bitmap = GenerateBitmap(512, 512, layers);
+            using var bitmap = GenerateBitmap(512, 512, layers);
             return Task.FromResult(BitmapToImageByteArray(bitmap));
         }
 
@@ -404,7 +404,7 @@ namespace Galsanex.Map
                         {
                             // Enum.Parse throws on a geometry name that does not match a GeomType
                             // member, which stops style creation for the whole layer.
-                            var geomType = (Mapbox.Vector.Tile.Tile.GeomType)Enum.Parse(typeof(Mapbox.Vector.Tile.Tile.GeomType), vectorLayer.Geometry);
+                            var geomType = (Mapbox.Vector.Tile.Tile.GeomType)Enum.Parse(typeof(Mapbox.Vector.Tile.Tile.GeomType), vectorLayer.Geometry, true);
                             var paint = GetPaintForLayer(vectorLayer.Name, geomType, false);
                             var style = GenerateFeatureStyleFromFeature(geomType, vectorLayer.Name, paint.Item1);
                             if (style != null)
@@ -891,9 +891,12 @@ namespace Galsanex.Map
                 }
             }
 
-            // Reaching this point after the scan overwrites any UseDefaultId or UseAttributeAsId
+            // Reaching this point after the scan keeps any UseDefaultId or UseAttributeAsId
             // set above without an early return.
-            _idConfiguration = VectorTileIdConfiguration.NoIdFound;
+            if (_idConfiguration == VectorTileIdConfiguration.NotSet)
+            {
+                _idConfiguration = VectorTileIdConfiguration.NoIdFound;
+            }
             return;
         }
 
