@@ -69,32 +69,40 @@ public static class BatchInsertHelper
 		// an exception skips it.
 		await store.ExecuteQueryAsync(tableName, "BEGIN TRANSACTION", null);
 
-		// Column names are bracket-quoted with "]" doubled. OR IGNORE silently skips rows that
-		// violate a constraint.
-		var sqlBase = $@"INSERT OR IGNORE INTO {tableName} ({string.Join(", ", columns.Select(c => c.Name).Select(s => "[" + s.Replace("]", "]]") + "]"))}) VALUES ";
-		// For example, 20 columns gives 800 / 20 = 40 rows per statement, using 800 parameters.
-		var batchSize = ValidateParameterCount(columns.Length);
-		foreach (var subset in items.Split(batchSize))
+		try
 		{
-			var sql = new StringBuilder(sqlBase);
-			var parameters = new Dictionary<string, object?>();
-
-			foreach (var item in subset)
+			// Column names are bracket-quoted with "]" doubled. OR IGNORE silently skips rows that
+			// violate a constraint.
+			var sqlBase = $@"INSERT OR IGNORE INTO {tableName} ({string.Join(", ", columns.Select(c => c.Name).Select(s => "[" + s.Replace("]", "]]") + "]"))}) VALUES ";
+			// For example, 20 columns gives 800 / 20 = 40 rows per statement, using 800 parameters.
+			var batchSize = ValidateParameterCount(columns.Length);
+			foreach (var subset in items.Split(batchSize))
 			{
-				AppendInsertValuesSql(sql, parameters, columns, item);
-				sql.Append(",");
+				var sql = new StringBuilder(sqlBase);
+				var parameters = new Dictionary<string, object?>();
+
+				foreach (var item in subset)
+				{
+					AppendInsertValuesSql(sql, parameters, columns, item);
+					sql.Append(",");
+				}//foreach
+
+				// Strips the trailing comma left after the last row. Parameters are empty only when
+				// there are no columns.
+				if (parameters.Any())
+				{
+					sql.Remove(sql.Length - 1, 1);
+					await store.ExecuteQueryAsync(tableName, sql.ToString(), parameters);
+				}//if
 			}//foreach
 
-			// Strips the trailing comma left after the last row. Parameters are empty only when
-			// there are no columns.
-			if (parameters.Any())
-			{
-				sql.Remove(sql.Length - 1, 1);
-				await store.ExecuteQueryAsync(tableName, sql.ToString(), parameters);
-			}//if
-		}//foreach
-
-		await store.ExecuteQueryAsync(tableName, "COMMIT TRANSACTION", null);
+			await store.ExecuteQueryAsync(tableName, "COMMIT TRANSACTION", null);
+		}
+		catch
+		{
+			await store.ExecuteQueryAsync(tableName, "ROLLBACK TRANSACTION", null);
+			throw;
+		}
 	}//BatchInsert()
 
 	private static int ValidateParameterCount(int parametersCount)
@@ -131,9 +139,9 @@ public static class BatchInsertHelper
 	private static string AddParameter(JObject item, Dictionary<string, object?> parameters, JProperty column)
 	{
 		var jToken = item.GetValue(column.Name, StringComparison.OrdinalIgnoreCase);
-		// Every value is sent as text. A property missing from this item makes ToString throw.
-		var value = jToken!.ToString();
-		var result = CreateParameter(parameters, value);
+		// Every value is sent as text. A missing property or a JSON null is sent as NULL.
+		var value = jToken == null || jToken.Type == JTokenType.Null ? null : jToken.ToString();
+		var result = CreateParameter(parameters, value!);
 
 		return result;
     }//AddParameter()
