@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using NetTopologySuite;
 using LorroMex.Logging;
 using GARRINIX.CoordinateSystems;
 using NetTopologySuite.Geometries;
@@ -94,7 +96,8 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
                 continue;
             }
 
-            var geojsonReader = new GeoJsonReader();
+            var geojsonReader = new GeoJsonReader(NtsGeometryServices.Instance.CreateGeometryFactory(4326),
+                new JsonSerializerSettings(), 3);
             var geometry = geojsonReader.Read<Geometry>(value.GeoJson);
 
             if (geometry is null)
@@ -122,18 +125,21 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
             return true;
         }
 
+        // The WKB carries Z only when a geometry above had elevation.
+        var wkbWriter = new WKBWriter(ByteOrder.LittleEndian, false, dimensions == 3);
+
         // A single geometry is written bare unless the trait's type is GeometryCollection. For
         // example, two points become one collection of two.
         if (geometries.Count == 1 && traitData.ValueType != GeoSpatialValueTypes.MultiGeometry)
         {
             var geometry = geometries[0];
-            wkb = StandardGeoPackageBinary.Write(dimensions, geometry.ToBinary(), geometry.EnvelopeInternal,
+            wkb = StandardGeoPackageBinary.Write(dimensions, wkbWriter.Write(geometry), geometry.EnvelopeInternal,
                 geometry.SRID);
             return true;
         }
 
         var collection = new GeometryCollection(geometries.ToArray());
-        wkb = StandardGeoPackageBinary.Write(dimensions, collection.ToBinary(), collection.EnvelopeInternal, collection.SRID);
+        wkb = StandardGeoPackageBinary.Write(dimensions, wkbWriter.Write(collection), collection.EnvelopeInternal, collection.SRID);
 
         return true;
     }
