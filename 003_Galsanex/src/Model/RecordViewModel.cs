@@ -326,10 +326,9 @@ namespace Galsanex.Model
             {
                 if (Due is not null)
                 {
-                    // For a date-only due, Due is midnight, so the difference turns negative as
-                    // the day begins. Such a task therefore counts as past due from the start of
-                    // its due day.
-                    var dueTime = Due.Value - DateTime.Now;
+                    // For a date-only due, Due is midnight at the start of the day, so a day is
+                    // added. Such a task therefore counts as past due only once its due day ends.
+                    var dueTime = (IsDateOnly(Record.Date) ? Due.Value.AddDays(1) : Due.Value) - DateTime.Now;
                     // Comparing with false rather than using ! means a null IsComplete (a
                     // non-task) is never past due.
                     if (IsComplete == false && dueTime.TotalDays < 0)
