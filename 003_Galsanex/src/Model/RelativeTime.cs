@@ -16,13 +16,13 @@ namespace Galsanex.Model
         public static DateTimeOffset AdjustToRelativeDate(this DateTimeOffset value,
             DateTimeOffset? relativeDate = null)
         {
-            // The kind is forced to Utc so the subtraction below measures from UTC midnight, not a
-            // local or unspecified date.
+            // The kind is forced to Utc so today is marked as the UTC date, not a local or
+            // unspecified date.
             var today = DateTime.SpecifyKind(DateTimeOffset.UtcNow.Date, DateTimeKind.Utc);
             var schemaDate = relativeDate?.Date ?? today;
-            // Includes value's time-of-day and offset, but only the date part of the result is
-            // used; hour, minute, second and offset come from value. Sub-second parts are dropped.
-            var offset = value - schemaDate;
+            // Whole days between value's own date and the schema date; hour, minute, second and
+            // offset come from value. Sub-second parts are dropped.
+            var offset = value.Date - schemaDate;
             var adjusted = today.Add(offset);
             return new DateTimeOffset(
                 adjusted.Year,
