@@ -126,7 +126,7 @@ namespace Galsanex.Model
 
             // In certain cases, (ie future dates only, default to recorded time, not user selected) 
             // it can be selected date, and not stored date
-            if (metaData is {AllowFutureDate: true, PreventPastDate: not true, DefaultDateType: DateTraitDefaultType.RecordedDate})
+            if (metaData is {AllowFutureDate: true, PreventPastDate: true, DefaultDateType: DateTraitDefaultType.RecordedDate})
                 return true;
 
             return false;
