@@ -265,7 +265,7 @@ namespace Galsanex.Model
             CloseActiveTemplate();
 
             //Check if the provided storageInfo is already the active storage, if it is not we should update the active project to load information and user properties
-            if (((IDataStorage)_projectManager.ActiveStorage).ActiveDatabasePath != storageInfo.Filepath)
+            if (((IDataStorage)_projectManager.ActiveStorage)?.ActiveDatabasePath != storageInfo.Filepath)
                 await _projectManager.SetActiveProject(storageInfo);
 
             // The project storage becomes the active template, and Closed is subscribed so that
