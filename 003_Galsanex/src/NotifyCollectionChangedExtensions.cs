@@ -55,9 +55,16 @@ namespace Galsanex
                     int oldFrom = change.EventArgs.OldStartingIndex;
                     int newFrom = change.EventArgs.NewStartingIndex;
                     int size = change.EventArgs.OldItems.Count;
-                    // Moves the block one item at a time, advancing both indexes together.
+                    // Moves the block one item at a time; towards a lower index both indexes advance
+                    // together, towards a higher index each item goes to the end of the target block.
                     for (int i = 0; i < size; i++)
                     {
+                        if (newFrom > oldFrom)
+                        {
+                            observableList.Move(oldFrom, newFrom + size - 1);
+                            continue;
+                        }
+
                         observableList.Move(oldFrom, newFrom);
                         oldFrom++;
                         newFrom++;
@@ -65,8 +72,15 @@ namespace Galsanex
 
                     break;
                 case NotifyCollectionChangedAction.Remove:
-                    // Removes by item value, not by the event's index.
-                    observableList.RemoveMany(change.EventArgs.OldItems.OfType<T>());
+                    // Removes by the event's index when known, otherwise by item value.
+                    if (change.EventArgs.OldStartingIndex > -1)
+                    {
+                        observableList.RemoveRange(change.EventArgs.OldStartingIndex, change.EventArgs.OldItems.Count);
+                    }
+                    else
+                    {
+                        observableList.RemoveMany(change.EventArgs.OldItems.OfType<T>());
+                    }
                     break;
                 case NotifyCollectionChangedAction.Replace:
                     // Old and new items are paired by position inside one edit, so subscribers see
