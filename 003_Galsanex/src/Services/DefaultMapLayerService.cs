@@ -417,12 +417,14 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
             }
 
             string[] sidecarFiles = null;
+            string sidecarSourceStem = null;
             if (tempOfflineLayer.OfflineType == OfflineType.Image)
             {
                 // Images must carry geo metadata. Without it ValidateReferenceImage throws and
                 // nothing is copied.
                 var metadata = await ValidateReferenceImage(stream);
                 sidecarFiles = metadata?.SidecarFiles;
+                sidecarSourceStem = Path.GetFileNameWithoutExtension(stream is FileStream sourceFileStream ? sourceFileStream.Name : filepath);
             }
 
             // The data is written to a .tmp name first and then moved. The watcher ignores .tmp
@@ -452,7 +454,12 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
             {
                 foreach (var sidecar in sidecarFiles)
                 {
-                    var sidecarDestination = destinationDirectory.CombineWithFilePath(Path.GetFileName(sidecar));
+                    var sidecarName = Path.GetFileName(sidecar);
+                    if (!string.IsNullOrEmpty(sidecarSourceStem) && sidecarName.StartsWith(sidecarSourceStem, StringComparison.OrdinalIgnoreCase))
+                    {
+                        sidecarName = Path.GetFileNameWithoutExtension(destinationFilePath) + sidecarName.Substring(sidecarSourceStem.Length);
+                    }
+                    var sidecarDestination = destinationDirectory.CombineWithFilePath(sidecarName);
                     File.Copy(sidecar, sidecarDestination, overwrite: true);
                 }
             }
@@ -817,7 +824,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
         // Six lines in the world file order: X pixel size, two zero rotation terms, Y pixel size,
         // then the X and Y of the top-left pixel centre. F15 keeps enough decimals for
         // degree-sized pixels.
-        var worldFileContent = $"{pixelSizeX:F15}\n0.0\n0.0\n{pixelSizeY:F15}\n{topLeftX:F15}\n{topLeftY:F15}";
+        var worldFileContent = FormattableString.Invariant($"{pixelSizeX:F15}\n0.0\n0.0\n{pixelSizeY:F15}\n{topLeftX:F15}\n{topLeftY:F15}");
 
         await File.WriteAllTextAsync(path, worldFileContent);
     }
@@ -835,6 +842,9 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                 !_supportedTileImageFormats.Contains(format.ToLower()))
             {
                 Logger.LogWarning("Failed to identify tile image format.");
+
+                await mbTileData.DisposeAsync();
+                mbTileData = null;
 
                 destinationFilePath.TryDelete();
 
@@ -986,9 +996,16 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                 return; // Ignore these since they are not tile cache files
         }
 
-        if (OfflineLayer.TryParseLayer(e.FullPath, out var offlineLayer))
+        try
         {
-            AddOrUpdateOfflineLayer(offlineLayer);
+            if (OfflineLayer.TryParseLayer(e.FullPath, out var offlineLayer))
+            {
+                AddOrUpdateOfflineLayer(offlineLayer);
+            }
+        }
+        catch (IOException ioe)
+        {
+            Logger.LogWarning(ioe, "Failed to read offline file after it was created");
         }
     }
 
