@@ -100,6 +100,7 @@ namespace Galsanex.Services
         public static async Task<GeoImageMetaData?> TryRead(Stream stream, ISpatialReferenceServices? spatialServices, ILogger logger)
         {
             GeoImageMetaData? metaData = null;
+            long startPosition = stream.Position;
             try
             {
                 metaData = await Read(stream, spatialServices, logger);
@@ -112,8 +113,9 @@ namespace Galsanex.Services
             if (metaData != null)
                 return metaData;
 
-            // After a throw the stream position may not be restored, and GetImageType and
+            // The stream position is restored after a throw, since GetImageType and
             // GetImageSize read from that position.
+            stream.Position = startPosition;
             var imageType = GetImageType(stream);
             var imageSize = GetImageSize(stream, imageType, logger);
             // Size-only metadata assumes WGS84 and 8 bits per sample, with no bounds.
@@ -357,7 +359,7 @@ namespace Galsanex.Services
                         height = (int) valueOffset;
                         break;
                     case 0x0102: // Tag 258 = BitsPerSample
-                        if (valueCount > 1 && dataType == TiffTagDataTypes.Short)
+                        if (valueCount > 2 && dataType == TiffTagDataTypes.Short)
                         {
                             // Values larger than 4 bytes point to an offset; read first value there
                             stream.Seek(valueOffset, SeekOrigin.Begin);
@@ -367,9 +369,11 @@ namespace Galsanex.Services
                         }
                         else
                         {
-                            // One value fits inline in the entry, so the offset field is the value
-                            // itself.
-                            bitsPerSample = (int) valueOffset;
+                            // Up to two Shorts fit inline in the entry, so the offset field holds
+                            // the value itself; with two, the first Short is taken.
+                            bitsPerSample = valueCount == 2 && dataType == TiffTagDataTypes.Short
+                                ? (int) (isLittleEndian ? valueOffset & 0xFFFF : valueOffset >> 16)
+                                : (int) valueOffset;
                         }
                         break;
 
@@ -428,7 +432,8 @@ namespace Galsanex.Services
                                         // before any later projected key is seen. A projected code
                                         // found afterwards replaces it when bounds are
                                         // transformed.
-                                        if (geographicCrsEpsgCode != spatialServices?.SourceSrid && geographicCrsEpsgCode != UserDefinedEpsg)
+                                        if (geographicCrsEpsgCode != spatialServices?.SourceSrid && geographicCrsEpsgCode != UserDefinedEpsg
+                                            && (spatialServices != null || geographicCrsEpsgCode != Wgs84Epsg))
                                         {
                                             if (spatialServices == null)
                                             {
@@ -636,7 +641,7 @@ namespace Galsanex.Services
             {
                 if (OperatingSystem.IsWindows())
                 {
-                    var image = System.Drawing.Image.FromStream(fs);
+                    using var image = System.Drawing.Image.FromStream(fs);
                     // The position is restored before the image header is parsed, so the fallback
                     // readers and later reads start from the same place.
                     fs.Position = originalPos;
