@@ -55,9 +55,14 @@ public static class DatumCorrection
             .LookupCoordinateSystem((int)coordinateSystem.AuthorityCode, SpatialReferenceAuthority.Juniper)
             .ConfigureAwait(false);
 
-        // Only a geographic match is accepted here; a projected match from the authority lookup
-        // falls through to the name search.
-        if (match is GeographicCoordinateSystem correctedGeographic && correctedGeographic.HorizontalDatum?.Wgs84Parameters is not null)
+        // A projected match from the authority lookup is reduced to its geographic system.
+        var correctedGeographic = match switch
+        {
+            ProjectedCoordinateSystem projectedMatch => projectedMatch.GeographicCoordinateSystem,
+            GeographicCoordinateSystem geographicMatch => geographicMatch,
+            _ => null
+        };
+        if (correctedGeographic?.HorizontalDatum?.Wgs84Parameters is not null)
         {
             return UpdateToCrsWithDatumShift(coordinateSystem, correctedGeographic);
         }
