@@ -377,14 +377,14 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
         var sourcePixelHeight = Math.Abs(northCorner - southCorner) / sourceHeight;
         var avgSourcePixelSize = (sourcePixelWidth + sourcePixelHeight) / 2.0;
 
-        // Convert the pixel size to degrees at center latitude
+        // Convert the pixel size to degrees using the source CRS units per degree measured across the extent
         var centerLat = (outputBounds.North + outputBounds.South) / 2.0;
         var centerLatRad = centerLat * Math.PI / 180.0;
 
-        // A degree of longitude shrinks by cos(latitude). Near the poles this approaches zero and
-        // the longitude degree size grows without bound.
-        var metersPerDegreeLon = MetersPerDegreeAtEquator * Math.Cos(centerLatRad);
-        var metersPerDegreeLat = MetersPerDegreeAtEquator;
+        // Source CRS units per degree, taken from the transformed corners, so projected (meter)
+        // and geographic (degree) source CRSs are both handled.
+        var metersPerDegreeLon = Math.Abs(eastCorner - westCorner) / lonRange;
+        var metersPerDegreeLat = Math.Abs(northCorner - southCorner) / latRange;
 
         var pixelSizeDegreesLon = avgSourcePixelSize / metersPerDegreeLon;
         var pixelSizeDegreesLat = avgSourcePixelSize / metersPerDegreeLat;
