@@ -327,7 +327,9 @@ namespace Galsanex.Services.GeoTiff
             }
             else
             {
-                // Grayscale or single-channel: fully opaque
+                // Grayscale or single-channel: gray is replicated into G and B, fully opaque
+                pixelData[1] = pixelData[0];
+                pixelData[2] = pixelData[0];
                 pixelData[3] = 255;
             }
         }
