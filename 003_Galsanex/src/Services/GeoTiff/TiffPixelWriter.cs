@@ -12,6 +12,7 @@ namespace Galsanex.Services.GeoTiff
     {
         private Tiff? _tiff;
         private bool _disposed;
+        private bool _completed;
         private readonly Stream _stream;
         private int _currentStrip;
 
@@ -107,6 +108,11 @@ namespace Galsanex.Services.GeoTiff
             {
                 case 1:
                     _tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
+                    break;
+                case 2:
+                    _tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
+                    // For gray + alpha, indicate that 2nd sample is unassociated alpha
+                    _tiff.SetField(TiffTag.EXTRASAMPLES, 1, new short[] { (short)ExtraSample.UNASSALPHA });
                     break;
                 case 3:
                     _tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB);
@@ -210,8 +216,9 @@ namespace Galsanex.Services.GeoTiff
         /// </summary>
         public void Complete()
         {
-            if (_tiff == null) return;
+            if (_tiff == null || _completed) return;
 
+            _completed = true;
             _tiff.WriteDirectory();
             _tiff.Flush();
         }
