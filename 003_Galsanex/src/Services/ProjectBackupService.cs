@@ -24,6 +24,7 @@ public class ProjectBackupService : IProjectBackupService
     public async Task<LocalStorageInfo> CreateBackup(string filePath, DataStorage openStore = null)
     {
         var backupFilepath = GetBackupFilepath(filePath);
+        var stagingPreexisted = File.Exists(backupFilepath);
 
         try
         {
@@ -46,7 +47,10 @@ public class ProjectBackupService : IProjectBackupService
         {
             // Cleanup also runs when the import fails after a snapshot succeeded, so no orphan
             // staging file remains.
-            TryDeleteStagingBackup(backupFilepath);
+            if (!stagingPreexisted)
+            {
+                TryDeleteStagingBackup(backupFilepath);
+            }
             throw new ProjectBackupCreationException("Failed to create backup", ex);
         }
     }
@@ -59,6 +63,7 @@ public class ProjectBackupService : IProjectBackupService
     {
         if (openStore != null)
         {
+            var destinationExisted = File.Exists(destinationPath);
             try
             {
                 // VACUUM INTO takes a consistent snapshot through the open connection, unlike
@@ -71,8 +76,11 @@ public class ProjectBackupService : IProjectBackupService
             {
                 _logger.LogWarning(ex, "VACUUM INTO snapshot failed for {SourcePath}; falling back to a file copy", sourcePath);
                 // A failed VACUUM may leave a partial file, and File.Copy below throws if the
-                // destination exists.
-                TryDeleteStagingBackup(destinationPath);
+                // destination exists. A file that was there before is another backup and is kept.
+                if (!destinationExisted)
+                {
+                    TryDeleteStagingBackup(destinationPath);
+                }
             }
         }
 
