@@ -89,7 +89,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                     if (GalsanexFilePickerFilters.MapBoxVectorTile.MatchesExtension((string)importFile)
                         || FilePickerFilter.GeoImage.MatchesExtension((string)importFile))
                     {
-                        await using Stream fileStream = new FileStream((string)importFile, FileMode.Open);
+                        await using Stream fileStream = new FileStream((string)importFile, FileMode.Open, FileAccess.Read);
                         offlineLayer = await MapLayerService.ImportOfflineLayer((string)importFile, fileStream, autoRename, overwrite)
                             .ConfigureAwait(false);
 
