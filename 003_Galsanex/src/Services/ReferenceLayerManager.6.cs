@@ -115,10 +115,10 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 
         // reassess missing required layers in case any were discovered
         IEnumerable<(ProjectReferenceLayerMetaData MetaData, ReferenceLayerSyncStateFile SyncStateFile)> missingRequiredLayers = referenceLayersOnDevice
-            .Where(x => !x.MetaData.Required && x.SyncStateFile.LayerSyncStatus != ReferenceLayerSyncStatus.Download && x.MetaData.BlobKey != null);
+            .Where(x => x.MetaData.Required && x.SyncStateFile.LayerSyncStatus != ReferenceLayerSyncStatus.Download && x.MetaData.BlobKey != null);
 
-        // This set uses the same filter as the skip at the top of the loop, so each layer that
-        // passed that filter gets its own notice, whether or not it was offered above.
+        // This set holds only required layers, which the loop above skips, so each of them gets
+        // its own notice.
         foreach ((ProjectReferenceLayerMetaData metaData, ReferenceLayerSyncStateFile syncStateFile) in missingRequiredLayers)
         {
             string message = string.Format(StringResources.ReferenceLayer_IncompleteDownload, metaData.FileName);
