@@ -51,6 +51,18 @@ public partial class ReferenceLayerManager
                     // the temp directory.
                     var zipFileName = $"{metaData.RemoteLocationId}_{metaData.FileName}.zip";
                     var filePath = Path.Join(Locations.TempDirectory, zipFileName);
+
+                    var zipFilePathAsFilePath = new FilePath(filePath);
+                    // Writing the archive over the layer's own file would destroy the source, so
+                    // the upload is stopped.
+                    if (zipFilePathAsFilePath.Fold == offlineLayer.Path.Fold)
+                    {
+                        _logger.LogWarning(
+                            "Reference layer upload attempted while zip path matches source file: {ZipPath}",
+                            (string)zipFilePathAsFilePath);
+                        throw new InvalidOperationException("The reference layer archive path matches the layer's source file.");
+                    }
+
                     zipFilePath = filePath;
 
                     // The archive is opened in create mode over File.OpenWrite, which does not
@@ -58,17 +70,6 @@ public partial class ReferenceLayerManager
                     if (File.Exists(filePath))
                     {
                         File.Delete(filePath);
-                    }
-
-                    var zipFilePathAsFilePath = new FilePath(filePath);
-                    // Writing the archive over the layer's own file would destroy the source, so
-                    // the export is skipped.
-                    if (zipFilePathAsFilePath.Fold == offlineLayer.Path.Fold)
-                    {
-                        _logger.LogWarning(
-                            "Reference layer upload attempted while zip path matches source file: {ZipPath}",
-                            (string)zipFilePathAsFilePath);
-                        return Task.CompletedTask;
                     }
 
                     _logger.LogWarning("Exporting reference layer zip archive: {LayerPath}", offlineLayer.FullPath);
