@@ -392,7 +392,7 @@ namespace Galsanex.Storage.Model
                     ReservedTraits.NameResource.EqualsIgnoreCase(RecordTypeTraitExtensions.GetTraitName(p.Trait))
                     ||
                     ReservedTraits.NameResource.EqualsIgnoreCase(p.renderer?.RecordTypeTrait?.GetTraitName()) ||
-                        ReservedTraits.NameResource.EqualsIgnoreCase(p.Trait.Trait.Name)
+                        ReservedTraits.NameResource.EqualsIgnoreCase(p.Trait?.Trait?.Name)
                 )
                 .MapToObject(GetDisplayValue);
         }
