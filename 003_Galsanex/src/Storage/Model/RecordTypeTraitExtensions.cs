@@ -91,7 +91,7 @@ public static class RecordTypeTraitExtensions
 
     /// <summary>
     /// Non-subsection traits always sort before subsections. Among traits of the same kind, a trait
-    /// with a SortOrder ranks ahead of one without. When only t2 has one, a difference in Required
+    /// with a SortOrder ranks ahead of one without. When only one has one, a difference in Required
     /// is checked first.
     /// </summary>
     public static int CompareTo(this RecordTypeTrait t1, RecordTypeTrait t2)
@@ -111,6 +111,10 @@ public static class RecordTypeTraitExtensions
             if (t2.SortOrder != null)
             {
                 return t1.SortOrder.Value.CompareTo(t2.SortOrder.Value);
+            }
+            if (t2.Required && !t1.Required)
+            {
+                return 1;
             }
             return -1;
         }
