@@ -6,6 +6,17 @@ namespace Galsanex.Utils
     {
         public static double DmsToDegrees(string dms)
         {
+            // Fill in zero minutes and seconds when the value ends at the degree or minute symbol
+            var trimmed = dms.TrimEnd();
+            if (trimmed.EndsWith('°'))
+            {
+                dms = trimmed + "0'0\"";
+            }
+            else if (trimmed.EndsWith('\''))
+            {
+                dms = trimmed + "0\"";
+            }
+
             // Split the input string on the degree, minute and second symbols
             var temp = dms.Split(new[] { '°', '\'', '"' }, StringSplitOptions.RemoveEmptyEntries);
 
