@@ -133,7 +133,10 @@ namespace Galsanex.ViewModel
             {
                 // The root page is created once and reused if the screen appears again.
                 _rootConfigurations ??= new ApplicationPreferencesConfigurationsPage(this, AppSettings);
-                await PushConfigurationPage(_rootConfigurations);
+                if (_configurationGroupsStack.Count == 0)
+                {
+                    await PushConfigurationPage(_rootConfigurations);
+                }
             }
             catch (Exception ex)
             {
