@@ -56,8 +56,7 @@ namespace Galsanex.ViewModel
                     _minDistance = 0;
 
                     OnPropertyChanged();
-                    // The save command must exist before any assignment, because a null reference
-                    // here throws; Load and the step commands assume SaveCommand was read first.
+                    // The save command may not exist yet; the extension then does nothing.
                     _saveCommand.InvalidateCanExecute();
                     OnPropertyChanged(nameof(Value));
                 }
@@ -333,8 +332,8 @@ namespace Galsanex.ViewModel
 
             SavedMethod = await Storage.GetSetting<CaptureMethod>("capture_method");
 
-            // Only the matching flag is set; flags for other modes keep their earlier values, and
-            // IsTime starts out true.
+            // The matching flag is set and IsTime, which starts out true, is cleared for other
+            // automatic modes; remaining flags keep their earlier values.
             if (SavedMethod != null)
                 switch (SavedMethod)
                 {
@@ -349,11 +348,13 @@ namespace Galsanex.ViewModel
 
                     case CaptureMethod.Distance:
                         ShowCaptureSettings = true;
+                        IsTime = false;
                         IsDistance = true;
                         break;
 
                     case CaptureMethod.DistanceAndTime:
                         ShowCaptureSettings = true;
+                        IsTime = false;
                         IsDistanceAndTime = true;
                         break;
                 }
@@ -409,7 +410,7 @@ namespace Galsanex.ViewModel
                 DecrementDistance();
                 SecondsInterval = (int?)MinDistance;
             }
-            else if (IsTime)
+            else if (IsTime || IsDistanceAndTime)
             {
                 DecrementTime();
                 MinDistance = SecondsInterval;
