@@ -70,15 +70,15 @@ namespace Galsanex.ViewModel
 
                 //Next, either there already aren't two values, or two values of boolean options don't match
                 if (values.Length < 2
-                    || values[1] != Value)
+                    || values[IsOption2 ? 1 : 0] != Value)
                     return true;
 
-                // Expects a non-option-2 sibling to exist; First throws otherwise.
+                // Expects a sibling for the other option to exist; First throws otherwise.
                 var otherOption = Parent.EditControls
                     .OfType<BooleanOptionControl>()
-                    .First(c => !c.IsOption2);
+                    .First(c => c.IsOption2 != IsOption2);
 
-                if (otherOption.Value != values[0])
+                if (otherOption.Value != values[IsOption2 ? 0 : 1])
                     return true;
 
                 //Nothing's changed, not saving
