@@ -153,9 +153,11 @@ public class CaptureSetupViewModel : ScreenViewModel<CaptureSetupMessage> {
         set {
             if (SetProperty(ref _isAuto, value)) {
                 OnPropertyChanged(nameof(IsManual));
-                // Automatic capture and visible capture settings are kept as one flag; this throws
-                // if CaptureSettings is null.
-                CaptureSettings.ShowCaptureSettings = value;
+                // Automatic capture and visible capture settings are kept as one flag; nothing is
+                // set while CaptureSettings is null.
+                if (CaptureSettings != null) {
+                    CaptureSettings.ShowCaptureSettings = value;
+                }
             }
         }
     }
@@ -222,8 +224,10 @@ public class CaptureSetupViewModel : ScreenViewModel<CaptureSetupMessage> {
         else {
             // When opened without a start button, closing keeps the choice and refreshes the
             // feature's mapping buttons.
-            await CaptureSettings.Save();
-            ActiveMapFeature.SetupMappingButtons(ActiveMapFeature.Type);
+            if (CaptureSettings != null) {
+                await CaptureSettings.Save();
+            }
+            ActiveMapFeature?.SetupMappingButtons(ActiveMapFeature.Type);
         }
 
         await Message.Hide();
