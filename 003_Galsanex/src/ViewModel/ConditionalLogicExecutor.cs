@@ -185,9 +185,8 @@ namespace Galsanex.ViewModel {
             if (action.Data is StyleMetaData metaData) {
                 style = metaData;
             } else if (action.Data is JObject jObject) {
-                // Once a style has been stored, a JObject action reuses it instead of parsing the
-                // new data.
-                style = _setStyle ?? jObject.ToObject<StyleMetaData>();
+                // A JObject action is parsed into the style it carries.
+                style = jObject.ToObject<StyleMetaData>();
             } else {
                 Logger.Warn($"Unable to extract style from {action.Data}");
                 Logger.Error("Failed to extract style from conditional action meta data");
@@ -261,6 +260,14 @@ namespace Galsanex.ViewModel {
             foreach (var condition in ConditionData.ConditionFilters) {
                 MonitorConditionMet(condition);
             }
+
+            // Monitoring starts only once every monitor exists, so the overall state is never
+            // computed from a partial list.
+            if (_conditionMonitors != null) {
+                foreach (var conditionMonitor in _conditionMonitors) {
+                    conditionMonitor.StartMonitoring();
+                }
+            }
         }
 
         private void OnRecordEditorLoaded(object sender, EventArgs e) {
@@ -312,7 +319,6 @@ namespace Galsanex.ViewModel {
                 _conditionMonitors ??= new List<ConditionMonitor>();
                 var monitor = new ConditionMonitor(this, traitViewModels[0], condition);
                 _conditionMonitors.Add(monitor);
-                monitor.StartMonitoring();
             }
         }
 
