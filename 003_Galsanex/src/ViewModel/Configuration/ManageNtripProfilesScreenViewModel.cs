@@ -249,6 +249,7 @@ public partial class ManageNtripProfilesScreenViewModel : ScreenViewModel<Manage
     private async ValueTask OnNtripProfilesSettingChanged(string arg)
     {
         await LoadNtripProfiles().ConfigureAwait(false);
+        InvalidateNtripConnectionState();
     }
     
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
