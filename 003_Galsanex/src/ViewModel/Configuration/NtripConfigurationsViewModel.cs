@@ -220,7 +220,14 @@ namespace Galsanex.ViewModel.Configuration
                     // equals the stored last profile. Either way, nothing is saved.
                     if (success)
                     {
-                        await SaveLastSelectedProfileId(ntripProfile.Id);
+                        try
+                        {
+                            await SaveLastSelectedProfileId(ntripProfile.Id);
+                        }
+                        catch (Exception)
+                        {
+                            // SaveLastSelectedProfileId has already logged the error and shown it.
+                        }
                     }
                 }
             }
@@ -370,10 +377,14 @@ namespace Galsanex.ViewModel.Configuration
             Receiver.NtripController.LogStatusChanged -= OnNtripControllerLogStatusChanged;
             // The original start action is put back at index 0, and the wrapping copy at index 1
             // is removed, leaving the list as it was found.
-            _ntripConfigurations.NtripStartConfig.StartButtonParameter.Actions[0] = _startButtonAction;
-            if (_ntripConfigurations.NtripStartConfig.StartButtonParameter.Actions.Count > 1)
+            // This only happens when this instance wrapped the action.
+            if (_startButtonAction.Action is not null)
             {
-                _ntripConfigurations.NtripStartConfig.StartButtonParameter.Actions.RemoveAt(1);
+                _ntripConfigurations.NtripStartConfig.StartButtonParameter.Actions[0] = _startButtonAction;
+                if (_ntripConfigurations.NtripStartConfig.StartButtonParameter.Actions.Count > 1)
+                {
+                    _ntripConfigurations.NtripStartConfig.StartButtonParameter.Actions.RemoveAt(1);
+                }
             }
         }
     }
