@@ -294,7 +294,7 @@ namespace Galsanex.ViewModel.Configuration
 
 		private async Task DeleteProfile(IAppSettings appSettings)
 		{
-			NtripProfiles savedProfileEntry = JsonConvert.DeserializeObject<NtripProfiles>(appSettings.NtripProfiles) ?? new NtripProfiles();
+			NtripProfiles savedProfileEntry = (string.IsNullOrWhiteSpace(appSettings.NtripProfiles) ? null : JsonConvert.DeserializeObject<NtripProfiles>(appSettings.NtripProfiles)) ?? new NtripProfiles();
 
 			// Remove(null) returns false when no stored profile matches, so settings are left
 			// untouched. The page is popped either way.
