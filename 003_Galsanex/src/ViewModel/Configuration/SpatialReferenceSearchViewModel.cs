@@ -132,6 +132,14 @@ public class SpatialReferenceSearchViewModel : ScreenViewModel<SpatialReferenceS
         if (message.FilterGeographic) FilterGeographic = true;
         if (message.FilterProjected) FilterProjected = true;
 
+        if (!Equals(_dataExtent, message.DataExtent))
+        {
+            lock (_searchGate)
+            {
+                _lastExecutedQuery = null;
+            }
+        }
+
         _dataExtent = message.DataExtent;
         if (_dataExtent is not null)
         {
