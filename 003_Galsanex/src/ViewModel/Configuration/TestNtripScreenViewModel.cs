@@ -346,10 +346,10 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
         finally
         {
             // _activeStream is only assigned after a successful credentials step, so it is null
-            // when that step failed; TryDispose is applied to it as a nullable. The stream is not
-            // cleared here, so a later CheckCorrectionsApplied or Close can still see the disposed
-            // instance.
+            // when that step failed; TryDispose is applied to it as a nullable. The field is then
+            // cleared, so a later run does not see the disposed instance.
             _activeStream.TryDispose();
+            _activeStream = null;
 
             IsTestRunning = false;
 
@@ -757,18 +757,25 @@ public partial class TestNtripScreenViewModel : ScreenViewModel<TestNtripMessage
 
             var timer = Stopwatch.StartNew();
 
-            while (_tokenSource?.IsCancellationRequested == false && !receivedGga)
+            try
             {
-                // provide some asynch activity while waiting
-                await Task.Delay(100, _tokenSource.Token);
-
-                arg.Description = StringResources.TestNtrip_WaitingGPSPositionProgress;
-
-                // The step allows about five seconds for a valid GGA, measured in 100 ms polls.
-                if (timer.ElapsedMilliseconds > 5000)
+                while (_tokenSource?.IsCancellationRequested == false && !receivedGga)
                 {
-                    break;
+                    // provide some asynch activity while waiting
+                    await Task.Delay(100, _tokenSource.Token);
+
+                    arg.Description = StringResources.TestNtrip_WaitingGPSPositionProgress;
+
+                    // The step allows about five seconds for a valid GGA, measured in 100 ms polls.
+                    if (timer.ElapsedMilliseconds > 5000)
+                    {
+                        break;
+                    }
                 }
+            }
+            finally
+            {
+                provider.Receiver.GgaReceived -= OnGgaStringReceived;
             }
 
             if (receivedGga)
