@@ -130,6 +130,10 @@ public partial class CoordinateSystemSelectorViewModel : ViewModelBase
             {
                 selected = AddOption(coordinateSystemOptions, selected);
             }
+            else
+            {
+                selected = wgs84;
+            }
 
             selected.IsSelected = true;
         }
