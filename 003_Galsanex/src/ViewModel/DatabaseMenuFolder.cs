@@ -89,7 +89,7 @@ public class DatabaseMenuFolder : MenuItem
     }
 
     /// <summary>
-    /// Descends one level at a time into the first child whose formatted path occurs within the
+    /// Descends one level at a time into the first child whose formatted path is a prefix of the
     /// target, and returns null when no child matches.
     /// </summary>
     public DatabaseMenuFolder? GetChildFolderWithPath(string targetFolderPath)
@@ -97,9 +97,9 @@ public class DatabaseMenuFolder : MenuItem
         var targetFolder = this;
         while(targetFolder != null && targetFolder.FormattedPath != targetFolderPath)
         {
-            // Contains is a substring test, not a prefix test, so the first child in list order
-            // whose path appears anywhere in the target is followed.
-            targetFolder = targetFolder.Folders.FirstOrDefault(x => targetFolderPath.Contains(x.FormattedPath));
+            // StartsWith is a prefix test, so only a child whose path begins the target is
+            // followed.
+            targetFolder = targetFolder.Folders.FirstOrDefault(x => targetFolderPath.StartsWith(x.FormattedPath, StringComparison.Ordinal));
         }
 
         if (targetFolder?.FormattedPath == targetFolderPath)
