@@ -312,7 +312,7 @@ public class DatabaseMenuItem : MenuItem
         {
             await LoadStateIcons(token, waitForSyncToFinish);
         }
-        catch (TaskCanceledException)
+        catch (OperationCanceledException)
         {
             logger.LogDebug($"Cancelled loading project status for {Text}");
         }
