@@ -30,8 +30,8 @@ public static class EditDiffExtensions
     {
         var newItems = newCollection.ToHashSet();
         var oldItems = currentCollection.ToHashSet();
-        // The loop bound is fixed up front while the current list grows and shrinks, so steps
-        // below adjust the index or break early.
+        // The loop bound is set up front and raised when the current list grows; as it shrinks,
+        // steps below adjust the index or break early.
         var max = Math.Max(newCollection.Count, currentCollection.Count);
         for (var index = 0; index < max; index++)
         {
@@ -77,6 +77,7 @@ public static class EditDiffExtensions
                 if (newItemExists && !oldItems.Contains(newItem!))
                 {
                     currentCollection.Insert(index, newItem!);
+                    max = Math.Max(newCollection.Count, currentCollection.Count);
                     continue;
                 }
 
