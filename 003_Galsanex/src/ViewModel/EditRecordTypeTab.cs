@@ -262,13 +262,16 @@ public partial class EditRecordTypeTab : MenuItem<EditRecordTypeViewModel.Tabs>
 
     protected internal async ValueTask Update()
     {
-        // First update only builds the list; with nothing built yet there are no slots to
-        // reconcile.
+        // First update builds the list; only Relationships then goes on to reconcile, so external
+        // relationships are added.
         if (_traitList is null)
         {
             _traitList = CreateObservableList();
             OnPropertyChanged(nameof(RecordTypeTraits));
-            return;
+            if (_traitList is null || Key is not EditRecordTypeViewModel.Tabs.Relationships)
+            {
+                return;
+            }
         }
 
         var index = 0;
