@@ -136,9 +136,10 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             await withProgress.Hide();
         }
 
-        // Throws KeyNotFoundException if creation failed above, since the error is only logged and
+        // Nothing more to show if creation failed above, since the error is only logged and
         // toasted.
-        var viewModel = _subsectionTabViewModels[recordValueEditor];
+        if (!_subsectionTabViewModels.TryGetValue(recordValueEditor, out var viewModel))
+            return;
         CurrentSubsectionTab = viewModel;
 
         // If there is a nested sub-section and it is showing, show the nested sub-section
@@ -243,9 +244,10 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             }
 
             saved = await Save(true, saveTriggerSubsectionRecordId, false);
-            // Snapshot is taken after Save returns, so a save that throws leaves the previous
-            // snapshot and the next call retries.
-            _lastSoftSave = values;
+            // Snapshot is taken only after Save succeeds, so a save that fails or throws leaves the
+            // previous snapshot and the next call retries.
+            if (saved)
+                _lastSoftSave = values;
         }
         catch (Exception e)
         {
