@@ -107,9 +107,10 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             {
                 Logger.LogError(ex, ex.Message);
                 await UserNotification.ShowError(ex.Message, Galsanex.Properties.StringResources.EditRecord_LoadFailed);
-                // Rethrows after logging and notifying the user, so the progress indicator below
-                // is not hidden when loading fails.
-                throw;
+                // Hides the progress indicator after logging and notifying the user, then stops
+                // when loading fails.
+                await progress.Hide().ConfigureAwait(false);
+                return;
             }
 
             await progress.Hide().ConfigureAwait(false);
