@@ -69,7 +69,7 @@ public partial class EditRecordViewModel :
         if (ContextRecord is null && (selectedTrait is not null || rootRecord is not null))
         {
             // selectedTrait can be null here when only rootRecord was set.
-            LoadOriginatingRecordContext(rootRecord, (RecordValueEditor)selectedTrait!.Parent);
+            LoadOriginatingRecordContext(rootRecord, (RecordValueEditor?)selectedTrait?.Parent);
         }
 
         if (Message?.PrepopulatedRecords is not null)
