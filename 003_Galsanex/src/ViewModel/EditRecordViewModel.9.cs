@@ -95,6 +95,8 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         }
     }
 
+    private Task? _saveAndCloseTask;
+
     private async Task Back()
     {
         if (!FindRootParent().Message.IsActive())
@@ -105,7 +107,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
         // Copied to a local so the null check and the await see the same task even if SaveAndClose
         // clears the field meanwhile.
-        var savingTask = _savingTask;
+        var savingTask = _savingTask ?? _saveAndCloseTask;
         // A tap while a save is running waits for that save instead of starting another, so one
         // record is never written twice.
         if (savingTask != null)
@@ -115,7 +117,19 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
             return;
         }
 
-        await Task.Run(SaveAndClose);
+        var saveAndCloseTask = Task.Run(SaveAndClose);
+        _saveAndCloseTask = saveAndCloseTask;
+        try
+        {
+            await saveAndCloseTask;
+        }
+        finally
+        {
+            if (ReferenceEquals(_saveAndCloseTask, saveAndCloseTask))
+            {
+                _saveAndCloseTask = null;
+            }
+        }
     }
 
     private async Task SaveTraitData(IRecordValueEditor? selected)
