@@ -165,8 +165,8 @@ namespace Galsanex.ViewModel
                 FilterValue = _mapLayerService.GetSearch(Layer);
 
             }).SafeFireAndForget(Logger);
-            // The appearing handler is called from OnAppeared, not the base appeared handler.
-            return base.OnAppearing(message);
+            // The base appeared handler runs once the background load has been started.
+            return base.OnAppeared(message);
         }
 
 
@@ -193,6 +193,8 @@ namespace Galsanex.ViewModel
         {
             // The search filter is written before the styles, and the screen hides only after the
             // style update completes.
+            if (Styles == null)
+                return;
             _mapLayerService.UpdateSearch(Layer, FilterValue);
             // Every style in the list is written back, including unchanged ones.
             await _mapLayerService.UpdateStylesForOfflineLayer(Layer, Styles.Select(x => x.Style).ToList());
