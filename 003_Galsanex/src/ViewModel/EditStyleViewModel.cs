@@ -263,8 +263,8 @@ public class EditStyleViewModel : ScreenViewModel<EditStyleMessage>, ISelectable
         {
             if (SetProperty(ref _opacity, value))
             {
-                // The cast truncates rather than rounds, so 0.999 shows as 99.
-                OpacityPercent = value.HasValue ? (int)(value.Value * 100) : null;
+                // The value is rounded to the nearest percent, so 0.999 shows as 100.
+                OpacityPercent = value.HasValue ? (int)Math.Round(value.Value * 100) : null;
             }
         }
     }
@@ -275,7 +275,7 @@ public class EditStyleViewModel : ScreenViewModel<EditStyleMessage>, ISelectable
         set
         {
             // Opacity and OpacityPercent update each other. The equality checks in SetProperty and
-            // the truncation comparison below stop the loop.
+            // the rounding comparison below stop the loop.
             if (SetProperty(ref _opacityPercent, value))
             {
                 if (!value.HasValue)
@@ -284,12 +284,12 @@ public class EditStyleViewModel : ScreenViewModel<EditStyleMessage>, ISelectable
                 }
                 else
                 {
-                    // The comparison uses the same truncation as the Opacity setter. Otherwise a
-                    // value like 0.456 (shown as 45) would be rewritten to 0.45 just by echoing
+                    // The comparison uses the same rounding as the Opacity setter. Otherwise a
+                    // value like 0.456 (shown as 46) would be rewritten to 0.46 just by echoing
                     // back into Opacity.
                     if (Opacity.HasValue)
                     {
-                        var currentValue = (int) (Opacity.Value * 100);
+                        var currentValue = (int) Math.Round(Opacity.Value * 100);
                         if (currentValue != value)
                         {
                             Opacity = value.Value / 100.0;
@@ -656,12 +656,12 @@ public class EditStyleViewModel : ScreenViewModel<EditStyleMessage>, ISelectable
                     {
                         // The ??= stores the result back into matchingRecords, so the overrideAll
                         // pass further down reuses this list instead of searching again. A null
-                        // result (no data storage) makes Count throw, which the outer catch logs.
+                        // result (no data storage) skips the warning and only the type style is saved.
                         var matches = matchingRecords ??= await SearchRecordsWithCustomStyles(recordType);
                         // The originating record is left out of the count because its own custom
                         // style is cleared below anyway. Only other records with a style should
                         // trigger the warning.
-                        if (matches.Count(r => r.Id != record.Id && r.Style != null) > 0)
+                        if (matches is not null && matches.Count(r => r.Id != record.Id && r.Style != null) > 0)
                         {
                             await UserNotification.ShowWarning(
                                 string.Format(StringResources.EditStyle_OverwriteBodyFormat, recordType.Name),
