@@ -395,7 +395,10 @@ namespace Galsanex.ViewModel
                         break;
                     }
 
-                    WorkflowItems.Add(new ProjectHierarchyItem(WorkflowItems, firstRecordType, App));
+                    this.App.InvokeOnUI(() =>
+                    {
+                        WorkflowItems.Add(new ProjectHierarchyItem(WorkflowItems, firstRecordType, App));
+                    });
                 }
             }
         }
