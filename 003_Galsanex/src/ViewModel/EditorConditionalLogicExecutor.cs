@@ -78,6 +78,8 @@ public partial class EditorConditionalLogicExecutor : IDisposable
     {
         RecordEditor.PropertyChanged -= OnRecordEditorPropertyChanged;
         RecordEditor.LoadComplete -= OnRecordEditorLoaded;
+        _conditionMonitors?.ForEach(m => m.Dispose());
+        _conditionMonitors = null;
     }
 
     /// <summary>
@@ -129,9 +131,9 @@ public partial class EditorConditionalLogicExecutor : IDisposable
         }
         else if (action.Data is JObject jObject)
         {
-            // A style this rule has already parsed is reused, so the data is read into a style
-            // only once.
-            style = _setStyle ?? jObject.ToObject<StyleMetaData>();
+            // The data is read into a style each time the action runs, so each branch applies its
+            // own style.
+            style = jObject.ToObject<StyleMetaData>();
         }
         else
         {
