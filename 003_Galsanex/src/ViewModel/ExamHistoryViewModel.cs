@@ -15,11 +15,11 @@ public static class ExamHistoryViewModel
 		var recordTypeTraits = (await item.GetRecordTypeTraits()).ToArray();
 		headerList.Sort((header, header2) =>
 		{
-			if (header.Type == RecordColumnHeaderType.Date) return -1;
+			if (header.Type == RecordColumnHeaderType.Date) return header2.Type == RecordColumnHeaderType.Date ? 0 : -1;
 			if (header2.Type == RecordColumnHeaderType.Date) return 1;
 			var h = recordTypeTraits.FirstOrDefault(t => t.TraitId == header.Key.Id);
-			if (h == null) return 1;
 			var h2 = recordTypeTraits.FirstOrDefault(t => t.TraitId == header2.Key.Id);
+			if (h == null) return h2 == null ? 0 : 1;
 			if (h2 == null) return -1;
 			var frozen1 = h?.MetaData?.Frozen;
 			var frozen2 = h2?.MetaData?.Frozen;
