@@ -53,6 +53,8 @@ public class FeatureStyleViewModel : ObservableObject, ISelectableColorHost
 		// A colour not in the palette is added at the front as a custom entry, so the saved colour
 		// is always selectable.
 		SelectedColor = SelectableColors.FirstOrDefault(f => f.Color == style.Color) ?? AddCustomColor(style.Color);
+		// The setters above retarget the geometry; the loaded style keeps its own.
+		Style = Style with { TargetGeometry = style.TargetGeometry };
 		_getImageForStyle = getImageForStyle;
 		// The preview delegate is optional; without it SampleImage stays null.
 		if(getImageForStyle != null)
