@@ -147,6 +147,11 @@ namespace Galsanex.ViewModel.Filtering
 
         protected override Task Click()
         {
+            if (ParentTraitOption is null)
+            {
+                return Task.CompletedTask;
+            }
+
             return new TraitFilterEditorMessage(ParentTraitOption.RecordTypeTrait, ParentTraitOption.RecordTypeFilterOption).Show();
         }
         
