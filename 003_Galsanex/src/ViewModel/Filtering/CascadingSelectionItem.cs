@@ -31,13 +31,18 @@ public class CascadingSelectionItem : ViewModelBase, ICascadingSelectionItem
 			IsSelectable = true;
 
 		_children = children;
-		// The constructor sets parents only; child selection events are wired later, when children
-		// are assigned through the Children setter.
+		// The constructor sets parents and wires child selection and collection events; a later
+		// Children assignment rewires them.
+		if (_children is not null)
+			_children.CollectionChanged += OnChildrenCollectionChanged;
 		if (_children?.Count > 0)
 		{
 			IsGroup = true;
 			foreach (var child in _children)
+			{
 				child.Parent = this;
+				child.IsSelectedChanged += OnChildIsSelectedChanged;
+			}
 		}
 	}
 
@@ -535,6 +540,12 @@ public class CascadingSelectionItem : ViewModelBase, ICascadingSelectionItem
 
 	private void OnChildIsSelectedChanged(object? sender, SelectionChangedEventArgs e)
 	{
+		if (sender is CascadingSelectionItem child && Children?.Contains(child) != true)
+		{
+			child.IsSelectedChanged -= OnChildIsSelectedChanged;
+			return;
+		}
+
 		// The handler hands its work back as a task on the args; the raising item awaits it, which
 		// keeps the upward pass in step with the change.
 		e.HandlingTask = HandleChildIsSelectedChanged(sender, e);
