@@ -63,7 +63,12 @@ public class NestedRecordTypeFilterOption : RecordTypeFilterOption
         if (RelatedParent.RecordTypeFilterOption is NestedRecordTypeFilterOption parent)
         {
             var upper = parent.GetTraitPath();
-            upper.path.Next = nextPath;
+            var tail = upper.path;
+            while (tail.Next != null)
+            {
+                tail = tail.Next;
+            }
+            tail.Next = nextPath;
             return upper;
         }
 
