@@ -829,12 +829,12 @@ public class FilterOptionsViewModel : ScreenViewModel<FilterOptionsMessage>, IFi
 
     private void OnStartDateClick(CascadingSelectionItem obj)
     {
-        _startDate = null;
+        StartDate = null;
     }
 
     private void OnEndDateClick(CascadingSelectionItem obj)
     {
-        _endDate = null;
+        EndDate = null;
     }
 
     private void ClearFilters()
