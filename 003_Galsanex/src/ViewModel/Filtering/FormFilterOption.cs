@@ -128,9 +128,12 @@ namespace Galsanex.ViewModel.Filtering
 				return;
 			}
 
-			// For adds, no recount is made here.
+			// For adds, the whole count is recomputed once.
 			if ( e.ChangeType == ChangeType.Add )
+			{
+				e.AddHandlingTask( InvalidateRecordCountAndVisibility );
 				return;
+			}
 
 			// A recount runs once for each changed record that descends from this type, so N
 			// matching records start N count queries in turn.
