@@ -38,7 +38,10 @@ namespace Galsanex.ViewModel.Filtering
             if (RelatedParent.FormFilterOption is NestedFormFilterOption parent)
             {
                 var parentTrait = parent.GetTraitPath();
-                parentTrait.Item1.Next = path;
+                var tail = parentTrait.Item1;
+                while (tail.Next != null)
+                    tail = tail.Next;
+                tail.Next = path;
                 return parentTrait;
             }
 
