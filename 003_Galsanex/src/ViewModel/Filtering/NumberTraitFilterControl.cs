@@ -70,7 +70,7 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
     /// </summary>
     public string? MinValue
     {
-        get => FirstValue?.ToString();
+        get => FirstValue?.ToString(CultureInfo.CurrentUICulture);
         set
         {
             if (double.TryParse(value, NumberStyles.Any,
@@ -89,7 +89,7 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
 
     public string? MaxValue
     {
-        get => SecondValue?.ToString();
+        get => SecondValue?.ToString(CultureInfo.CurrentUICulture);
         set
         {
             if (double.TryParse(value, NumberStyles.Any,
@@ -269,7 +269,7 @@ public class NumberTraitFilterControl : TraitFilterControlViewModel
             return;
         }
 
-        if (FirstValue is null && SecondValue is null)
+        if (FirstValue is null && (SecondValue is null || !ShowSecondValue))
         {
             IsValid = false;
         }
