@@ -56,7 +56,7 @@ public class SaveFilterViewModel : ScreenViewModel<SaveFilterMessage>
 
         // A default name is only suggested when exactly one record type is filtered and no name is
         // set yet. A record type that is not found formats as a null name.
-        if (Message.QuickFilter.Query?.RecordTypeFilters?.Length == 1)
+        if (Message.QuickFilter?.Query?.RecordTypeFilters?.Length == 1)
         {
             if (string.IsNullOrEmpty(FilterName))
             {
@@ -190,6 +190,8 @@ public class SaveFilterViewModel : ScreenViewModel<SaveFilterMessage>
     {
         var msg = await ProgressMessage.ShowAsync(StringResources.Filtering_Saving).ConfigureAwait(false);
 
+        try
+        {
         await Task.Run(async () =>
         {
             // This is set before any storage work, so the caller reloads its filters even if a
@@ -249,11 +251,14 @@ public class SaveFilterViewModel : ScreenViewModel<SaveFilterMessage>
             Message.SavedFilterName = FilterName;
 
         });
-
-        // The progress message is hidden before the screen closes, so it does not outlive the
-        // screen.
-        await msg.Hide().ConfigureAwait(false);
-        await Close().ConfigureAwait(false); 
+        }
+        finally
+        {
+            // The progress message is hidden before the screen closes, so it does not outlive the
+            // screen.
+            await msg.Hide().ConfigureAwait(false);
+            await Close().ConfigureAwait(false); 
+        }
     }
 
     private Task Close()
