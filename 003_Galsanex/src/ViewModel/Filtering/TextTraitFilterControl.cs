@@ -26,7 +26,7 @@ namespace Galsanex.ViewModel.Filtering
             // filters default to Contains.
             if (existingFilter != null)
             {
-                SearchText = existingFilter.GetValue<string>();
+                _searchText = existingFilter.GetValue<string>();
             }
             else
             {
