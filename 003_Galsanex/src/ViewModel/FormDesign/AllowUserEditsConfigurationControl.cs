@@ -10,7 +10,7 @@ public class AllowUserEditsConfigurationControl : EditControlViewModel
     public AllowUserEditsConfigurationControl(ITraitConfiguration trait) 
         : base(trait, "User Editable")
     {
-        // UserCanAdd defaults to true when nothing is stored; UserCanDelete stays false.
+        // UserCanAdd defaults to true when nothing is stored; UserCanDelete defaults to false.
         _userCanAdd = true;
 
         SelectListOptions listOptions = Trait.MetaData?.SelectListOptions;
@@ -18,6 +18,8 @@ public class AllowUserEditsConfigurationControl : EditControlViewModel
         {
             if (listOptions.UserCanAdd.HasValue)
                 UserCanAdd = listOptions.UserCanAdd.Value;
+            if (listOptions.UserCanDelete.HasValue)
+                UserCanDelete = listOptions.UserCanDelete.Value;
         }
     }
 
@@ -60,9 +62,9 @@ public class AllowUserEditsConfigurationControl : EditControlViewModel
 
         // select list options
         var listOptions = (Trait.MetaData?.SelectListOptions
-                           ?? new SelectListOptions()) with { UserCanAdd = UserCanAdd };
+                           ?? new SelectListOptions()) with { UserCanAdd = UserCanAdd, UserCanDelete = UserCanDelete };
 
-        // Copies keep every other option; only UserCanAdd is written here.
+        // Copies keep every other option; only UserCanAdd and UserCanDelete are written here.
         Trait.MetaData = (Trait.MetaData ?? new TraitMetaData()) with { SelectListOptions = listOptions };
     }
 }
