@@ -337,7 +337,7 @@ namespace Galsanex.ViewModel.FormDesign.Conditions
 
 			var actionText = new StringBuilder();
 
-			foreach (var action in ThenActions)
+			foreach (var action in ThenActions ?? Enumerable.Empty<EditConditionalActionViewModel>())
 			{
 				if (actionText.Length == 0)
 				{
