@@ -222,7 +222,7 @@ namespace Galsanex.ViewModel.FormDesign.Conditions
                 throw new InvalidOperationException("RecordType Trait must be a recordType condition");
             }
 
-            FormConditionMetaData = ConditionRecordTypeTrait.RecordTypeTrait.MetaData?.ConditionalLogic;
+            FormConditionMetaData = ConditionRecordTypeTrait.RecordTypeTrait.MetaData?.ConditionalLogic ?? new ConditionalActionMetaData();
 
             // Conditions stays null when the metadata has no filters; each filter view model gets
             // the full filter array too.
