@@ -239,7 +239,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
 
         // This branch needs at least one report item. With exactly one item that can still be
         // changed, the header is the bare record name without the report suffix.
-        if (ReportItems is not null && _header is null)
+        if (ReportItems is { Count: > 0 } && _header is null)
         {
             if (ReportItems.Count == 1 && !CanChangeReportItems)
             {
