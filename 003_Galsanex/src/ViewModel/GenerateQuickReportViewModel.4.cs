@@ -82,7 +82,7 @@ namespace Galsanex.ViewModel
         {
           if (IsAnyShareMenuItemSelected)
           {
-            await Locations.StartProcess(filepath).ConfigureAwait(false);
+            await Locations.StartProcess(filepath);
           }
           else
           {
