@@ -584,7 +584,7 @@ namespace Galsanex.ViewModel
                 }
                 // If StartDate has no time portion, force it to use 00:00:00.0 in the user's time zone offset
                 //  so inclusive start day is properly handled
-                if (StartDate.Value.Kind == DateTimeKind.Unspecified || StartDate.Value.Hour == 0)
+                if (StartDate.Value.Hour == 0)
                 {
                     // The Local kind makes the implicit DateTimeOffset conversion use the user's
                     // current offset, so the inclusive start is local midnight and not UTC
@@ -612,7 +612,7 @@ namespace Galsanex.ViewModel
                 // widened.
                 DateTime? userDate = EndDate;
                 // Force DateTime to have local kind
-                if (userDate.Value.Kind == DateTimeKind.Unspecified || userDate.Value.Hour == 0)
+                if (userDate.Value.Hour == 0)
                 {
                     // SpecifyKind keeps the date unchanged and only marks it Local, so the
                     // implicit conversion to DateTimeOffset applies the user's own offset.
