@@ -518,6 +518,7 @@ public class GeoreferenceImageViewModel : ScreenViewModel<GeoreferenceImageMessa
             // read relies on edited points being complete.
             _undoStack.Push(new ImagePointMoved(target, target.PixelX!.Value, target.PixelY!.Value));
             target.SetImagePoint(pixelX, pixelY);
+            RecalculateTransform();
 
             CurrentStep = GeoreferenceStep.SetMapPosition;
             // Prefer the method this GCP was placed with, then the method in use, then the
