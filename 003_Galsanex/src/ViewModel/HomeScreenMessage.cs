@@ -49,7 +49,7 @@ namespace Galsanex.ViewModel
             }
             // Stored because the view model may not exist yet; OnAppearing hands the parameters
             // over.
-            _query = query;
+            _query = ViewModel == null ? query : null;
             HandleQueryParameters(query);
         }
 
