@@ -128,7 +128,7 @@ namespace Galsanex.ViewModel
         {
             await base.OnAppeared(message);
 
-            IList<MenuItem> icons = message.SelectableIcons;
+            IList<MenuItem> icons = message.SelectableIcons ?? new List<MenuItem>();
             if (message.OriginalSelectedIcon is not null)
             {
                 // Index 0 needs no move and -1 means the icon is not in the list, so both are left
