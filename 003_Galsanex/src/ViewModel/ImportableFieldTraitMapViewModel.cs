@@ -115,9 +115,9 @@ public partial class ImportableFieldTraitMapViewModel : ViewModelBase
     {
         // In cases where multiple booleans are available, should allow multiple boolean fields
         int booleanCount = sourceFields.Count(f => f.Field.DataType == DataType.Bool);
-        // Several Boolean columns can feed one attribute, so more than one Boolean source enables
-        // multi-select whatever the target type is.
-        if (booleanCount > 1)
+        // Several Boolean columns can feed one Boolean attribute, so more than one Boolean source
+        // enables multi-select when the target type is Boolean.
+        if (trait.DataType == DataType.Bool && booleanCount > 1)
         {
             return true;
         }
