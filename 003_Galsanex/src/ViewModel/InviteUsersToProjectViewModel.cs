@@ -120,9 +120,8 @@ public class InviteUsersToProjectViewModel(
 
 	private async Task SelectOk()
 	{
-		// Only selected users in the visible list are returned, so selected users hidden by the
-		// search are not included.
-		this.Message.SelectedUsers = [.. this.FilteredUsers!.Where(x => x.IsSelected)];
+		// All selected users are returned, including those hidden by the search.
+		this.Message.SelectedUsers = [.. this._allUsers!.Where(x => x.IsSelected)];
 		await this.Message.TryHide();
 	}
 
@@ -144,13 +143,13 @@ public class InviteUsersToProjectViewModel(
 			var progress = new ProgressMessage(StringResources.InviteUsers_LoadingUsers);
 			var users = new List<Services.CloudUser>();
 
-			// This call is outside the try block, so a failed account refresh skips the progress
-			// and error handling below.
-			var userAccounts = await this.GetAvailableSubscriptions();
-
 			try
 			{
 				await progress.Show().ConfigureAwait(false);
+
+				// The account refresh runs inside the try block, so a failure reaches the error
+				// handling below.
+				var userAccounts = await this.GetAvailableSubscriptions();
 
 				Exception? exception = null;
 				foreach (var account in userAccounts)
@@ -248,10 +247,9 @@ public class InviteUsersToProjectViewModel(
 			users = users.Where(x => x.User.DisplayName.ToLowerInvariant().Contains(this.SearchText.ToLowerInvariant()) || x.User.Email.ToLowerInvariant().Contains(this.SearchText.ToLowerInvariant()));
 		}
 
-		// Only the count is compared, so when a new set has the same size as the shown list (say 5
-		// users swapped for 5 others) the visible rows stay unchanged and only the derived flags
-		// are raised.
-		if (this.FilteredUsers!.Count != users.Count())
+		// The visible rows are rebuilt only when the new set differs from the shown list;
+		// otherwise only the derived flags are raised.
+		if (!this.FilteredUsers!.ToHashSet().SetEquals(users))
 		{
 			this._app.BeginInvokeOnUI(() =>
 			{
@@ -329,8 +327,8 @@ public class InviteUsersToProjectViewModel(
 			this._allUsers!.Add(newUser);
 
 			// The collection change and the clearing of the search run on the UI thread. Clearing
-			// SearchText runs FilterUsers again, which re-sorts the list only if the count
-			// changed.
+			// SearchText runs FilterUsers again, which re-sorts the list only if the set of
+			// users changed.
 			await this._app.InvokeOnUIAsync(() =>
 			{
 				this.FilteredUsers!.Add(newUser);
