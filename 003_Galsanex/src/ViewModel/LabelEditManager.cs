@@ -79,7 +79,11 @@ public class LabelEditManager(IEditableMapViewModel map) : ViewModelBase
         Map.Logger.LogInformation("Saving label geometry edits");
 
         var count = 0;
-        foreach (var e in _originalOffsets)
+        // Taken and cleared before any write is awaited, so a session started meanwhile keeps its
+        // own originals.
+        var edits = new List<KeyValuePair<ScreenGeometryViewModel, LabelOffsetData>>(_originalOffsets);
+        _originalOffsets.Clear();
+        foreach (var e in edits)
         {
             // Labels returned to their starting offset are not written.
             if (e.Value == e.Key.LabelOffset) { continue; }
@@ -104,9 +108,6 @@ public class LabelEditManager(IEditableMapViewModel map) : ViewModelBase
             }
         }
 
-        // Cleared only after every write has been awaited, so each saved label is written once per
-        // session.
-        _originalOffsets.Clear();
         Map.Logger.LogInformation($"Saved {count} label geometry edits");
     }
 
