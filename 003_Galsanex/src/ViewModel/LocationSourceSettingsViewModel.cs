@@ -217,18 +217,18 @@ namespace Galsanex.ViewModel
             // receive back navigation.
             if (CurrentConfigurationsPage.HasChanges)
             {
-                args.Handled = true;
+                if (args != null) args.Handled = true;
                 await ShowDirtyNotification();
             }
             else if (Application.Platform != ApplicationPlatform.iOS
                 && IsBackVisible)
             {
-                args.Handled = true;
+                if (args != null) args.Handled = true;
                 await GoBack();
             }
             else if (Application.Platform != ApplicationPlatform.iOS && !IsBackVisible)
             {
-                args.Handled = true;
+                if (args != null) args.Handled = true;
                 await CloseAsync().ConfigureAwait(false);
             }
 
