@@ -38,7 +38,10 @@ public class ManageGeoidsMessage : ScreenChangeMessage<ManageGeoidsViewModel>, I
 
     public string? SelectedGeoidModelName { get; set; }
 
-    private ManageGeoidsMessage(Uri uri) : base(uri) { }
+    private ManageGeoidsMessage(Uri uri) : base(uri)
+    {
+        Type = ScreenRequestType.ModalPopover;
+    }
 
     public static ManageGeoidsMessage Create(Uri uri)
     {
