@@ -603,7 +603,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
         return base.OnDisappeared(message);
     }
 
-    private bool CanSelectOk() => !HasErrors;
+    private bool CanSelectOk() => !HasErrors && ParsedCoordinate is not null;
 
     private async Task Close()
     {
@@ -716,7 +716,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
             { "PositionProviderName", position?.PositionProviderName ?? "<none>" }
         });
 
-        // OK is enabled only while there are no validation errors.
+        // OK is enabled only while there are no validation errors and a coordinate has been parsed.
         Message.ResultCoordinate = ParsedCoordinate!;
 
         await Message.TryHide().ConfigureAwait(false);
