@@ -74,7 +74,7 @@ public class AddOfflineMapViewModel : ScreenViewModel<AddOfflineMapMessage>
         {
             // The picked file is cast to its path and opened for reading; the stream is disposed
             // when the try block exits.
-            using var stream = new FileStream((string)importFile, FileMode.Open);
+            using var stream = new FileStream((string)importFile, FileMode.Open, FileAccess.Read);
            await _layers.ImportOfflineLayer(importFile.Name, stream, autoRename: false).ConfigureAwait(false);
         }
         catch (AlreadyExistsException)
