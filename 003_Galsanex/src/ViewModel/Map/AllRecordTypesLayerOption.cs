@@ -213,7 +213,7 @@ public class AllRecordTypesLayerOption : MapLayerWithLabels, IRecordTypeLayerOpt
         }
       }
 
-      else if (value == false && _recordTypeFilters.IsSelected is true)
+      else if (value == false && _recordTypeFilters?.IsSelected is true)
       {
         // A self-initiated deselect is reverted while the filter group is still fully selected, so
         // the layer cannot be hidden apart from its filters.
@@ -407,6 +407,14 @@ public class AllRecordTypesLayerOption : MapLayerWithLabels, IRecordTypeLayerOpt
 
   private async Task ShowEditRecordTypes()
   {
+    if (_recordTypeFilters is null)
+    {
+      await Load();
+      if (_recordTypeFilters is null)
+      {
+        return;
+      }
+    }
     if (Host is MapLayerSelectorViewModel layerSelector)
     {
       await layerSelector.Message.Hide().ConfigureAwait(false);
