@@ -69,7 +69,7 @@ namespace Galsanex.ViewModel.Map {
                             await storage.SaveSettingAsync("online_layer", null, saved.ToString()).ConfigureAwait(false);
                         }
                     }
-                    else if (previous == false && this.Map.BaseMapLayerSource == null) {
+                    else if (previous == true && this.Map.BaseMapLayerSource == null) {
                         //Restore the default layer source
                         await storage.DeleteSetting("online_layer").ConfigureAwait(false);
                     }
