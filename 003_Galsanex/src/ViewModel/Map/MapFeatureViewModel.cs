@@ -1104,10 +1104,14 @@ public partial class MapFeatureViewModel : ViewModelBase
                 else
                 {
                     var snapshot = await RecordBeingEdited.FetchRecordData();
-                    // This assumes the fetched data contains geospatial values. If none do, null
-                    // reaches LoadExistingGeoSpatialData.
-                    LoadExistingGeoSpatialData(snapshot.Select(d => d.TraitData)
-                        .OfType<GeoSpatialTraitData>().FirstOrDefault(f => f.ValuesCount > 0)!);
+                    // The fetched data may contain no geospatial values, in which case nothing is
+                    // loaded.
+                    var fetchedGeoData = snapshot.Select(d => d.TraitData)
+                        .OfType<GeoSpatialTraitData>().FirstOrDefault(f => f.ValuesCount > 0);
+                    if (fetchedGeoData != null)
+                    {
+                        LoadExistingGeoSpatialData(fetchedGeoData);
+                    }
                 }
             }
             else
