@@ -16,7 +16,7 @@ public static class MapLayerServiceExtensions
     {
         // The stream is disposed when this method returns, after the import has finished reading
         // it.
-        await using var stream = new FileStream((string)filePath, FileMode.Open);
+        await using var stream = new FileStream((string)filePath, FileMode.Open, FileAccess.Read);
         await mapLayerService.TryImportOfflineLayer((string)filePath, stream).ConfigureAwait(false);
     }
 
