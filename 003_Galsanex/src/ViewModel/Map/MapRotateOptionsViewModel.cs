@@ -12,7 +12,7 @@ public class MapRotateOptionsViewModel : ScreenViewModel<MapRotateOptionsMessage
     public int Heading
     {
         // With no message the heading reads as 0, and setting it is ignored.
-        get => Message?.Map.Heading ?? 0;
+        get => Message?.Map?.Heading ?? 0;
         set
         {
             var map = Message?.Map;
