@@ -868,7 +868,12 @@ namespace Galsanex.ViewModel.Map
                 //Don't include extents from the saved position marker
                 if (!vmAdd.ExcludeFromExtentAndHitTest)
                 {
-                    var min = vmAdd.GetBottomLeft() ?? new Point2D();
+                    // Geometry without computable bounds does not contribute to the extent.
+                    if (vmAdd.GetBottomLeft() is not { } min || vmAdd.GetTopRight() is not { } max)
+                    {
+                        continue;
+                    }
+
                     if (east.Equals(0) || min.X < east)
                     {
                         east = min.X;
@@ -879,7 +884,6 @@ namespace Galsanex.ViewModel.Map
                         south = min.Y;
                     }
 
-                    var max = vmAdd.GetTopRight() ?? new Point2D();
                     if (west.Equals(0) || max.X > west)
                     {
                         west = max.X;
