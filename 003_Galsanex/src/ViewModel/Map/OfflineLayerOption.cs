@@ -138,7 +138,7 @@ public class OfflineLayerOption : MapLayerOption
 							}
 							&& watch.Elapsed.TotalSeconds <= 1)
 						{
-							await Task.Delay(2).ConfigureAwait(false);
+							await Task.Delay(2);
 						}
 					}
 
@@ -236,7 +236,7 @@ public class OfflineLayerOption : MapLayerOption
 
 			this.Map.SelectedOfflineLayers.Add(this);
 		}
-		else if (existing != null)
+		else if (value != true && existing != null)
 		{
 			this.Map.SelectedOfflineLayers.Remove(existing);
 		}
