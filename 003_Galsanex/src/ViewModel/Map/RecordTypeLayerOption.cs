@@ -274,6 +274,8 @@ namespace Galsanex.ViewModel.Map
       // The existing collection is reused and cleared, so the rebuilt list keeps the same instance
       // when one exists.
       var newChildren = Children ?? new();
+      foreach (var oldLayer in newChildren.OfType<RecordTypeLayerOption>().ToList())
+        oldLayer.Dispose();
       newChildren.Clear();
       var recordTypeOptions = new List<RecordTypeLayerOption>();
       foreach (var child in filterChildren)
