@@ -638,10 +638,9 @@ public class ReferenceLayerSettingsViewModel(IReferenceLayerManager referenceLay
         ref var metaDataRef = ref metaData;
         {
             metaDataRef = metaDataRef with { Opacity = Opacity / (double)100 };
-            // Offsets are stored only for image layers and only when at least one is non-zero.
-            // Resetting both to zero therefore keeps the offsets that were saved earlier on the
-            // existing entry.
-            if (XOffset != 0 || YOffset != 0)
+            // Offsets are stored only for image layers, when at least one is non-zero or image
+            // metadata already exists. Resetting both to zero therefore clears saved offsets.
+            if (XOffset != 0 || YOffset != 0 || metaDataRef.ImageMetaData is not null)
             {
                 if (Layer.OfflineType == OfflineType.Image)
                 {
