@@ -1653,9 +1653,9 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
         }
         if (value is not null)
         {
-            // ViewportBounds is used without a null check here. An off-screen record is brought
-            // into view by centring on its label point.
-            bool isOffScreen = !ViewportBounds.Intersects(value.BoundingBox);
+            // A record counts as off-screen only once viewport bounds are known. An off-screen
+            // record is brought into view by centring on its label point.
+            bool isOffScreen = ViewportBounds is not null && !ViewportBounds.Intersects(value.BoundingBox);
             if (isOffScreen)
             {
                 CenterPoint = value.GetLabelPoint();
@@ -1845,10 +1845,10 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
 
     public async ValueTask DisposeAsync()
     {
+        // Managed cleanup runs first: DisposeAsyncCore disposes the cluster channel's cancellation
+        // source, which the synchronous channel dispose in Dispose(true) would then cancel.
+        Dispose(true);
         await DisposeAsyncCore(true).ConfigureAwait(false);
-        // The argument is true only if the synchronous dispose has already nulled the viewport
-        // collection. On a first dispose it passes false, so managed cleanup is skipped.
-        Dispose(_currentViewportGeometry == null);
 #pragma warning disable CA1816
         GC.SuppressFinalize(this);
 #pragma warning restore CA1816
