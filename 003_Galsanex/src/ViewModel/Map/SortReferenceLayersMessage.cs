@@ -46,6 +46,7 @@ public class SortReferenceLayersMessage : ScreenChangeMessage<SortReferenceLayer
     private SortReferenceLayersMessage(Uri uri)
         : base(uri)
     {
+        Layers = new List<OfflineLayerOption>();
     }
 
     /// <summary>
