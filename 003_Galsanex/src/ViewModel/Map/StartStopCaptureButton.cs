@@ -132,9 +132,12 @@ public class StartStopCaptureButton : MapFeatureButton
 
             await Map.RaiseCenterOnGps().ConfigureAwait(false);
         }
-        catch
+        catch (Exception ex)
         {
             // Throw everything away in the event of failure.
+            Logger.LogError(ex, "Failed to start capture session");
+            IsSelected = false;
+            Map.ShowAutomatedCaptureSettings = false;
             _session?.Dispose();
             // On any failure the session and banner are released and the exception is not
             // rethrown.
