@@ -88,7 +88,7 @@ namespace Galsanex.ViewModel
             };
             // The Hidden handler sets the result; after Show returns only the clean-up below is
             // left.
-            await msg.Show().ConfigureAwait(false);
+            await msg.Show().ConfigureAwait(true);
 
             // This delay provides a visual queue to the user
             // that the more color picker has completely closed
