@@ -375,7 +375,7 @@ public partial class NewRelationshipViewModel : ScreenViewModel<NewRelationshipM
     }
 
     /// <summary>
-    /// Created once and reused, so the Id comparison in SelectOk sees the same instance that was
+    /// Created once and reused, so the instance comparison in SelectOk sees the same instance that was
     /// added to the selector list.
     /// </summary>
     public RecordType? NewRecordTypeRecordType => _newRecordTypeRecordType ??=
@@ -471,10 +471,9 @@ public partial class NewRelationshipViewModel : ScreenViewModel<NewRelationshipM
         {
             Message!.RightSide = RightRecordType;
 
-            // The "New record type" placeholder is matched by Id. It is built with an empty Id
-            // argument, so an existing type whose Id equals the placeholder's also takes the
-            // creation path.
-            if (RightRecordType.Id == NewRecordTypeRecordType.Id)
+            // The "New record type" placeholder is matched by instance. It is built with an empty Id
+            // argument, so an existing type with an empty Id must not be mistaken for it.
+            if (ReferenceEquals(RightRecordType, NewRecordTypeRecordType))
             {
                 RecordType? relatedRecordType = null;
                 // Only OneToMany passes the left type into the wizard as the related type. Every
@@ -665,15 +664,15 @@ public partial class NewRelationshipViewModel : ScreenViewModel<NewRelationshipM
     }
 
     /// <summary>
-    /// Left-side values come from Message, so they are raised before the base call assigns it. The
+    /// Left-side values come from Message, so they are raised after the base call assigns it. The
     /// right side is read from the message only after the base call.
     /// </summary>
     public override async Task OnAppeared(NewRelationshipMessage message)
     {
+        await base.OnAppeared(message).ConfigureAwait(false);
+
         OnPropertyChanged(nameof(LeftRecordType));
         OnPropertyChanged(nameof(LeftRecordTypeIcon));
-
-        await base.OnAppeared(message).ConfigureAwait(false);
         RightRecordType = Message!.RightSide;
     }
 }
