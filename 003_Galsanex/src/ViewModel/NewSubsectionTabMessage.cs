@@ -61,9 +61,12 @@ public class NewSubsectionTabMessage : ScreenChangeMessage<NewSubsectionTabViewM
             // never escaped text.
             query.Add(item.Key, WebUtility.UrlDecode(item.Value));
         }
-        _query = query;
-        // Also forwarded now; if the view model already exists it receives them at once, and the
-        // stored copy is replayed on appearing.
+        if (ViewModel == null)
+        {
+            _query = query;
+        }
+        // Also forwarded now; if the view model already exists it receives them at once, otherwise
+        // the stored copy is replayed on appearing.
         HandleQueryParameters(query);
     }
 
