@@ -86,7 +86,7 @@ public class NewTraitSetupViewModel : MenuItem
             t = t with
             {
                 DataType = DataType,
-                ValueType = ValueType ?? TraitTemplate.ValueType
+                ValueType = ValueType ?? TraitTemplate?.ValueType
             };
 
             // The returned link replaces the old one, so the later steps and the caller all use
@@ -94,9 +94,9 @@ public class NewTraitSetupViewModel : MenuItem
             recordTypeTrait = recordTypeTrait.UpdateTrait(t);
         }
 
-        // Runs before anything is written. Its returned tuple is discarded, so only its side
-        // effects count.
-        OnSaveAction?.Invoke(recordTypeTrait.RecordType, t, recordTypeTrait, storage);
+        // Runs before anything is written. Its returned trait and link replace the current ones.
+        if (OnSaveAction != null)
+            (t, recordTypeTrait) = OnSaveAction(recordTypeTrait.RecordType, t, recordTypeTrait, storage);
 
         if (newTrait)
             await storage.Insert(t);
