@@ -115,8 +115,12 @@ public abstract class NumericMetaDataBase : EditControlViewModel {
 
             // NumberStyles.Any with the current culture accepts group separators and currency
             // symbols, so "1,000" parses as 1000 where the comma is a group separator.
-            if (double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out var i)) {
+            if (string.IsNullOrWhiteSpace(value)) {
+                Value = null;
+                ValidateValue();
+            } else if (double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out var i)) {
                 Value = i;
+                ValidateValue();
             } else {
                 // Value is left at its last parsed number, so it can disagree with the shown text
                 // while the error is displayed.
