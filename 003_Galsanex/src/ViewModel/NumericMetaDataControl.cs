@@ -22,7 +22,7 @@ public class NumericMetaDataControl : NumericMetaDataBase
 
     /// <summary>
     /// With no stored settings, any entered value is a change; a cleared value on existing settings
-    /// converts to 0, so it compares against 0 rather than null.
+    /// compares as null, matching what is stored on commit.
     /// </summary>
     public override bool HasChanges =>
         _originalData switch
@@ -30,10 +30,10 @@ public class NumericMetaDataControl : NumericMetaDataBase
             null => Value != null,
             _ => Type switch
             {
-                MetaType.Min => _originalData.MinValue != Convert.ToInt64(Value),
-                MetaType.Max => _originalData.MaxValue != Convert.ToInt64(Value),
-                MetaType.Increment => _originalData.Increment != Convert.ToInt64(Value),
-                MetaType.Default => _originalData.DefaultValue != Convert.ToInt64(Value),
+                MetaType.Min => _originalData.MinValue != (Value == null ? null : (long?)Convert.ToInt64(Value)),
+                MetaType.Max => _originalData.MaxValue != (Value == null ? null : (long?)Convert.ToInt64(Value)),
+                MetaType.Increment => _originalData.Increment != (Value == null ? null : (long?)Convert.ToInt64(Value)),
+                MetaType.Default => _originalData.DefaultValue != (Value == null ? null : (long?)Convert.ToInt64(Value)),
                 _ => true
             }
         };
