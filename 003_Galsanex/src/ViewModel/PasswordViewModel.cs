@@ -25,7 +25,10 @@ public class PasswordViewModel : ViewModelBase {
     public string? Password {
         get => _password;
         // The true argument validates on every set, so errors update as the user types.
-        set => SetProperty(ref _password, value, true);
+        set {
+            SetProperty(ref _password, value, true);
+            ValidateProperty(ConfirmPassword, nameof(ConfirmPassword));
+        }
     }
 
     [PasswordConfirmation]
