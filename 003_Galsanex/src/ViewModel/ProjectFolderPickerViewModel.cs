@@ -109,10 +109,11 @@ public class ProjectFolderPickerViewModel : ScreenViewModel<ProjectFolderPickerM
                 var folder = homeFolder;
                 while (folder != null && folder.FormattedPath != currentFolderPath)
                 {
-                    // Descends by substring match, so a child is followed whenever its path text
-                    // appears anywhere in the target; the loop ends when no child matches (folder
-                    // becomes null) or the exact path is reached.
-                    folder = folder.Children.FirstOrDefault(x => currentFolderPath.Contains(x.FormattedPath));
+                    // Descends by whole-segment prefix match, so a child is followed only when its
+                    // path is the target or an ancestor of it; the loop ends when no child matches
+                    // (folder becomes null) or the exact path is reached.
+                    folder = folder.Children.FirstOrDefault(x => currentFolderPath == x.FormattedPath
+                        || currentFolderPath.StartsWith(x.FormattedPath.TrimEnd('/') + "/", StringComparison.Ordinal));
                     if (folder != null)
                         folder.IsToggled = true;
                 }
@@ -359,7 +360,7 @@ public class ProjectFolderPickerViewModel : ScreenViewModel<ProjectFolderPickerM
             //  use the candidateParent to find the child with the path, then if the path
             //  of the child matches the destination folder, the current candidate is 
             //  the parent and the algorithm is done
-            var actual = candidateParent.Children.FirstOrDefault(x => targetFolderPath.Contains(x.FormattedPath));
+            var actual = candidateParent.Children.FirstOrDefault(x => targetFolderPath.StartsWith(x.FormattedPath, StringComparison.Ordinal));
             if (actual?.FormattedPath == targetFolderPath)
             {
                 return candidateParent;
