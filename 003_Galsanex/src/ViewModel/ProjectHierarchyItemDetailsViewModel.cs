@@ -121,8 +121,7 @@ public class ProjectHierarchyItemDetailsViewModel : ScreenViewModel<ProjectHiera
 
    private async Task Delete()
    {
-      // The item's delete command checks CanDelete, so on a level that is not last nothing is
-      // removed, but the screen still hides.
+      // Delete is shown only for the last level, the one the item's delete command allows.
       await ItemBeingEdited!.DeleteCommand.ExecuteAsync(null).ConfigureAwait(false);
 
       await Message.Hide();
@@ -141,7 +140,7 @@ public class ProjectHierarchyItemDetailsViewModel : ScreenViewModel<ProjectHiera
 
    public int WorkspaceCount => SelectableWorkspaces?.Count ?? 0;
 
-   public bool ShowDelete => ItemBeingEdited != null && (ItemBeingEdited.IsFirst || ItemBeingEdited.IsLast);
+   public bool ShowDelete => ItemBeingEdited != null && ItemBeingEdited.IsLast;
 
    private AsyncRelayCommand? _okCommand;
    public AsyncRelayCommand OkCommand => _okCommand ??= new AsyncRelayCommand(SelectOk);
