@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -32,6 +33,7 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
     private AsyncRelayCommand? _addWorkflowItemCommand;
     private Dictionary<RecordType, IReadOnlyCollection<RecordTypeTrait>>? _oneToManyForms;
     private ObservableCollection<ProjectHierarchyItem>? _workflowItems;
+    private readonly SemaphoreSlim _hierarchySaveLock = new(1, 1);
 
     public ProjectHierarchyViewModel(ITemplateManager templateManager, ILocations locations, IApplication app, IAnalytics analytics, ILogger logger) : base(logger)
     {
@@ -94,8 +96,8 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
         }
         foreach (var id in startingWorkflowItems)
         {
-            var form = await TemplateManager.LookupAsync<RecordType>(id).ConfigureAwait(false) ??
-                       await TemplateManager.LookupReservedAsync<RecordType>(id).ConfigureAwait(false);
+            var form = await TemplateManager.LookupAsync<RecordType>(id) ??
+                       await TemplateManager.LookupReservedAsync<RecordType>(id);
             if (form == null)
             {
                 Logger.LogError($"Failed to find start screen workflow item with ID: {id}");
@@ -264,6 +266,19 @@ public partial class ProjectHierarchyViewModel : ViewModelBase, ITabItem
     }
 
     private async Task InvalidateTemplateWorkflow()
+    {
+        await _hierarchySaveLock.WaitAsync();
+        try
+        {
+            await InvalidateTemplateWorkflowCore();
+        }
+        finally
+        {
+            _hierarchySaveLock.Release();
+        }
+    }
+
+    private async Task InvalidateTemplateWorkflowCore()
     {
         // An empty hierarchy becomes null so that it matches a null saved hierarchy.
         var recordTypes = WorkflowItems?.Count > 0 ? WorkflowItems.Select(i => i.Key).ToArray() : null;
