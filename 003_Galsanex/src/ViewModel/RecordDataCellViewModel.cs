@@ -182,8 +182,8 @@ namespace Galsanex.ViewModel
       {
          get
          {
-            // Compares header objects, so the answer is the same for every cell in the row.
-            return Parent.Cells.LastOrDefault()?.Header == Parent.Headers.LastOrDefault();
+            // Compares this cell's header object with the row's last header.
+            return Header == Parent.Headers.LastOrDefault();
          }
       }
 
