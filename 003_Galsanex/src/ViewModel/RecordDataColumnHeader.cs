@@ -905,10 +905,12 @@ public class RecordDataColumnHeader
         switch (trait.DataType)
         {
             case DataType.GeoSpatial when trait.RelatedRecordType != null:
-                // A header for this trait must already be in the list; the lookup result is
-                // dereferenced without a check.
-                var subsectionHeader = headers.FirstOrDefault(f => f.Trait.Id == trait.Id);
-                subsectionHeader!.IsToggled = true;
+                // A header for this trait, if already in the list, is toggled.
+                var subsectionHeader = headers.FirstOrDefault(f => f.Trait?.Id == trait.Id);
+                if (subsectionHeader != null)
+                {
+                    subsectionHeader.IsToggled = true;
+                }
 
                 var currentTemplate = trait.RelatedRecordType;
                 if (currentTemplate != null)
