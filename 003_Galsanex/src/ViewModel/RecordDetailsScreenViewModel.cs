@@ -942,7 +942,7 @@ public partial class RecordDetailsScreenViewModel : ScreenViewModel<RecordDetail
 
         if (IsDialog && (Message?.PreventNonModalNavigation ?? false)) return;
 
-        IWorkspaceMessage msg = IsDialog && Message is not WorkspaceDetailsMessage and not RecordGeometryDetailsMessage and null
+        IWorkspaceMessage msg = IsDialog && Message is not WorkspaceDetailsMessage and not RecordGeometryDetailsMessage and not null
             ? new WorkspaceHostDialogMessage(Record)
             : new WorkspaceHostMessage(Record);
 
