@@ -102,6 +102,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
         {
             if (SetProperty(ref _record, value))
             {
+                _contextualRecordTypes = null;
                 _app.InvokeOnUI(() =>
                 {
                     OnPropertyChanged(nameof(ContextColor));
@@ -765,7 +766,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
 
 
         // Items are ordered newest SortDate first, and ties are broken by newest LocalCreated. An
-        // item whose r2 SortDate is null sorts as -1. On the to-do tab, past-due items come first
+        // item with no SortDate sorts as the newest. On the to-do tab, past-due items come first
         // and the rest of the order is reversed, so the soonest dates come first.
         feed.Sort((r1, r2) =>
         {
@@ -777,7 +778,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
             }
             else
             {
-                result = r2.SortDate?.CompareTo(r1.SortDate ?? DateTime.MaxValue) ?? -1;
+                result = (r2.SortDate ?? DateTime.MaxValue).CompareTo(r1.SortDate ?? DateTime.MaxValue);
             }
 
             if (ShowTodo)
