@@ -296,7 +296,7 @@ public class RecordListItemViewModel
     {
         get
         {
-            if (Result?.CachedRecordData == null)
+            if (Result?.CachedRecordData == null || OriginatingParent == null)
             {
                 return null;
             }
