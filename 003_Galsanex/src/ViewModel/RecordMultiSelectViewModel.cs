@@ -236,8 +236,8 @@ namespace Galsanex.ViewModel
                 List<string> itemsToRemove = [];
 
                 foreach (Change<RecordViewModel> change in changes)
+                foreach (RecordViewModel? item in change.Type == DynamicData.ChangeType.Range ? (IEnumerable<RecordViewModel?>)change.Range : new[] { change.Item.Current })
                 {
-                    RecordViewModel? item = change.Item.Current;
 
                     // Changes whose current item is null are skipped.
                     if (item is null)
