@@ -109,7 +109,7 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
                 if (headerIndex > 0)
                 {
                     UpdateHeader(Headers);
-                    if (Row.Count >= headerIndex)
+                    if (Row.Count > headerIndex)
                     {
                         return this[header];
                     }
