@@ -651,11 +651,10 @@ public class RecordScreenGeometry : ScreenGeometryViewModel<Record>
         var newTraitData = activeFeature.GeometryBeingEdited;
         IsVisible = true;
 
-        if (newTraitData is not null)
+        if (newTraitData is not null && newGeometry is not null)
         {
-            // newGeometry is assumed non-null here; a capture that returned no geometry still
-            // reaches the save with null.
-            await SaveGeometry(newTraitData, newGeometry!).ConfigureAwait(false);
+            // A capture that returned no geometry is not saved, so the stored geometry is kept.
+            await SaveGeometry(newTraitData, newGeometry).ConfigureAwait(false);
         }
         else
         {
