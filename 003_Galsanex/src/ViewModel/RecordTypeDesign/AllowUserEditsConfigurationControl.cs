@@ -12,12 +12,14 @@ public class AllowUserEditsConfigurationControl : EditControlViewModel
     public AllowUserEditsConfigurationControl(ITraitConfiguration trait)
         : base(trait, StringResources.Config_UserEditable)
     {
-        // Only UserCanAdd is read from the stored options.
+        // UserCanAdd and UserCanDelete are read from the stored options.
         var data = Trait.MetaData?.SelectListOptions;
         if (data != null)
         {
             if (data.UserCanAdd.HasValue)
                 UserCanAdd = data.UserCanAdd.Value;
+            if (data.UserCanDelete.HasValue)
+                UserCanDelete = data.UserCanDelete.Value;
         }
     }
 
@@ -45,9 +47,9 @@ public class AllowUserEditsConfigurationControl : EditControlViewModel
     {
         await DetermineEditMode(unshareIfRecordTypeTraitOnly: true);
 
-        // Only UserCanAdd is replaced; other option fields carry over through the record copy.
+        // Only UserCanAdd and UserCanDelete are replaced; other option fields carry over through the record copy.
         var traitMetaData = Trait.MetaData?.SelectListOptions ?? new SelectListOptions();
-        traitMetaData = traitMetaData with {UserCanAdd = UserCanAdd};
+        traitMetaData = traitMetaData with {UserCanAdd = UserCanAdd, UserCanDelete = UserCanDelete};
 
         Trait.MetaData = (Trait.MetaData ?? new TraitMetaData()) with {SelectListOptions = traitMetaData};
     }
