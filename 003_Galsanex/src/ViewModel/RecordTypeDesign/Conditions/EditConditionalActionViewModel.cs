@@ -64,6 +64,10 @@ public class EditConditionalActionViewModel : ConditionalActionViewModel
 						? string.Format(Properties.StringResources.ConditionalAction_SetValueNotSupportedFormat, selectedTrait.TraitName)
 						: null;
 				}
+				else
+				{
+					SelectedActionControl = null;
+				}
 				ShowSelectableTraits = true;
 				break;
 			case ConditionalActionType.SetStyle:
