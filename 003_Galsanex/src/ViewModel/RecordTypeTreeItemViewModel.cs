@@ -205,7 +205,9 @@ public class RecordTypeTreeItemViewModel
                 }
             }
 
-            node = FormDictionary[parentId];
+            node = FormDictionary.TryGetValue(parentId, out var found)
+                ? found
+                : FormDictionary.Values.First(f => f.Key.Id == parentId);
             path.Add(node);
             parentId = node.Key.GroupParentId;
 
