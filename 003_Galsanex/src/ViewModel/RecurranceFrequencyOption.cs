@@ -248,7 +248,7 @@ public class RecurranceFrequencyOption : ViewModelBase
         period);
 
     /// <summary>
-    /// Hourly defaults to the start itself and stays null when there is no start; the others count
+    /// Hourly defaults to one hour after the start and stays null when there is no start; the others count
     /// from the start or, failing that, the current time.
     /// </summary>
     private DateTime? GetDefaultEndDate()
@@ -257,7 +257,7 @@ public class RecurranceFrequencyOption : ViewModelBase
         return this.FrequencyOption switch
         {
             RecurrenceFrequency.None => null,
-            FrequencyType.Hourly => this.Parent.TraitDataEditor.DateValue,
+            FrequencyType.Hourly => this.Parent.TraitDataEditor.DateValue?.AddHours(1),
             FrequencyType.Daily => start.AddDays(7),
             FrequencyType.Weekly => start.AddMonths(1),
             FrequencyType.Monthly => start.AddYears(1),
