@@ -116,9 +116,16 @@ public class RecurranceIntervalOption(FrequencyType type, int interval) : ViewMo
     public IList<DateTime> GetRepeatDates(DateTime start, DateTime end)
     {
         var dates = new List<DateTime>();
-        // The step is recomputed from each date because monthly steps vary in length.
-        for (var date = start.Add(this.GetIntervalTimeSpan(start)); date <= end; date = date.Add(this.GetIntervalTimeSpan(date)))
+        // Each date is measured from the start, so monthly steps keep the start's day where the month allows.
+        for (var i = 1; ; i++)
         {
+            var date = this.Type == FrequencyType.Monthly
+                ? start.AddMonths(this.Interval * i)
+                : start.AddTicks(this.GetIntervalTimeSpan(start).Ticks * i);
+            if (date > end)
+            {
+                break;
+            }
             dates.Add(date);
         }
         return dates;
