@@ -187,7 +187,9 @@ public class RecurranceRulesViewModel : ViewModelBase
         {
             // A count entered before a start value existed is applied now that the start value is
             // known, which also sets the end date.
-            OccurrenceCount = _occurrenceCount.Value;
+            int pendingCount = _occurrenceCount.Value;
+            _occurrenceCount = null;
+            OccurrenceCount = pendingCount;
         }
         else if (TraitDataEditor.Value > EndDate)
         {
