@@ -501,6 +501,10 @@ public class ReferenceLayerMenuItem : MenuItem
         {
             _offlineLayer.MetaDataChanged -= OnMetaDataChanged;
         }
+
+        // Completing ends the sampling and its timer; the subject is not disposed, since a transfer
+        // still running may report progress later, which a completed subject ignores.
+        _rawProgress.OnCompleted();
         
         base.Dispose(disposing);
     }
