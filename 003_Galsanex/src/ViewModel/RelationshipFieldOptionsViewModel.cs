@@ -39,6 +39,7 @@ public class RelationshipFieldOptionsViewModel : EditControlViewModel
         _existingOnly = metaData?.ExistingRecordsOnly == true;
         _readOnlyWhenPrePopulated = metaData?.IsReadOnlyWhenPrePopulated == true;
         _completesTask = metaData?.CompletesTask == true;
+        _showTaskOptions = _newOnly && IsTaskForm;
         // The loaded metadata is kept so that HasChanges compares against what was loaded, not
         // against the last edit.
         _originalData = metaData;
@@ -56,7 +57,13 @@ public class RelationshipFieldOptionsViewModel : EditControlViewModel
     public bool CompletesTask
     {
         get => _completesTask;
-        set => SetProperty(ref _completesTask, value);
+        set
+        {
+            if (SetProperty(ref _completesTask, value))
+            {
+                Invalidate();
+            }
+        }
     }
 
     /// <summary>
