@@ -257,11 +257,11 @@ public class ReportOverviewStep : GenerateReportWizardStep
 
   private async void OnRecordTypeSelected(MenuItem<ReportRecordTypeFieldsViewModel> menuItem)
   {
-    // Checking an item with no selected fields selects it; any other change opens that record
-    // type's details instead.
+    // Checking an item with no selected fields selects it, which also makes it current; any other
+    // change makes it current directly. Either way its details open next, on the UI thread.
     if (menuItem.IsSelected && !menuItem.Key.HasSelectedFields)
     {
-      await menuItem.Key.SelectAsync().ConfigureAwait(false);
+      await menuItem.Key.SelectAsync();
     }
     else
     {
