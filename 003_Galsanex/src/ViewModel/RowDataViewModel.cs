@@ -16,6 +16,7 @@ public class RowDataViewModel : ViewModelBase
     private bool _isLast;
     private List<string> _row;
     private IReadOnlyDictionary<string, string> _rowValues;
+    private bool _rowValuesFromRow;
 
     protected RowDataViewModel(IReadOnlyList<string> headers, ILogger logger) :
         base(logger)
@@ -48,8 +49,20 @@ public class RowDataViewModel : ViewModelBase
         // Derived from Row on first read. CreateRowValue reads RowValues, so an override of
         // CreateRow that calls it while RowValues is unset and no value was assigned would recurse
         // back into Row.
-        get => _rowValues ??= GetRowValueDictionary();
-        set => SetProperty(ref _rowValues, value);
+        get
+        {
+            if (_rowValues == null)
+            {
+                _rowValues = GetRowValueDictionary();
+                _rowValuesFromRow = true;
+            }
+            return _rowValues;
+        }
+        set
+        {
+            _rowValuesFromRow = false;
+            SetProperty(ref _rowValues, value);
+        }
     }
 
     /// <summary>
@@ -58,8 +71,12 @@ public class RowDataViewModel : ViewModelBase
     public virtual void ResetRow()
     {
         _row = null;
-        _rowValues = null;
-        // Only Row raises a change notification; RowValues is rebuilt on its next read.
+        if (_rowValuesFromRow)
+        {
+            _rowValues = null;
+        }
+        // Only Row raises a change notification; RowValues derived from Row is rebuilt on its
+        // next read, while assigned values are kept.
         OnPropertyChanged(nameof(Row));
     }
 
