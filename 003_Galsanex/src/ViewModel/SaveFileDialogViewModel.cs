@@ -70,7 +70,7 @@ public class SaveFileDialogViewModel : ScreenViewModel<SaveFileDialogMessage>, I
         FileName = message.Title;
         FileTypes = message.FileTypes;
         // Defaults to the first offered type, or null when the list is empty.
-        SelectedFileType = FileTypes.FirstOrDefault();
+        SelectedFileType = FileTypes?.FirstOrDefault();
         return Task.CompletedTask;
     }
 
