@@ -232,7 +232,11 @@ public class SavedReportsViewModel
             {
                 if (msg.InvalidateFilters)
                 {
-                    await Storage.App.InvokeOnUIAsync(() => ReportTemplates!.Remove(obj)).ConfigureAwait(false);
+                    await Storage.App.InvokeOnUIAsync(() =>
+                    {
+                        _masterList.Remove(obj);
+                        ReportTemplates!.Remove(obj);
+                    }).ConfigureAwait(false);
                 }
             });
         }
@@ -252,6 +256,7 @@ public class SavedReportsViewModel
     {
         // Stored templates are deleted by their display text, so the text acts as the setting key.
         await Storage.DeleteSetting("report_template", toDelete.Text, Galsanex.Storage.SettingType.Program);
+        _masterList.Remove(toDelete);
         ReportTemplates!.Remove(toDelete);
     }
 
