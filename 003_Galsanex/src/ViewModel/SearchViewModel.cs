@@ -962,15 +962,27 @@ namespace Galsanex.ViewModel
 				}
 			}
 
+			IDisposable searchLock;
 			try
 			{
-				using var searchLock = await _searchSemaphore.WaitAsyncAsDisposable().ConfigureAwait(false);
+				searchLock = await _searchSemaphore.WaitAsyncAsDisposable().ConfigureAwait(false);
 			}
 			catch (ObjectDisposedException e)
 			{
 				Logger.LogWarning(e, "Search semaphore was already disposed. Viewmodel must have been cleaned up");
 				return false;
 			}
+			// The lock is held until the search ends; a view model cleaned up meanwhile has disposed it.
+			using var heldSearchLock = Disposable.Create(() =>
+			{
+				try
+				{
+					searchLock.Dispose();
+				}
+				catch (ObjectDisposedException)
+				{
+				}
+			});
 
 			if (_lastRequestedSearch.SearchString != value && timestamp < _lastRequestedSearch.Timestamp)
 			{
