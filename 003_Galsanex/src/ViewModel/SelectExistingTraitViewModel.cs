@@ -68,7 +68,7 @@ namespace Galsanex.ViewModel
 			{
 				// The load runs once per group. Later selections of the same group reuse the
 				// FormFields already cached.
-				await value.Load().ConfigureAwait(false);
+				await value.Load();
 			}
 
 			// It is possible that the user changed selected type again while trait id's were being fetched
@@ -105,8 +105,14 @@ namespace Galsanex.ViewModel
 		public async Task Load()
 		{
 			var msg = WorkingMessage.Send("Load");
-			await OnLoad();
-			msg.Hide();
+			try
+			{
+				await OnLoad();
+			}
+			finally
+			{
+				msg.Hide();
+			}
 		}
 
 		private async Task OnLoad()
