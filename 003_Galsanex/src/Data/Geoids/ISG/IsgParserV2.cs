@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.Logging;
 using GARRINIX.CoordinateSystems; using Galsanex.Data;
 using ProjNet.CoordinateSystems;
@@ -53,7 +54,7 @@ internal class IsgParserV2 : IsgParserBase
 
     private void SetGeometryProperties()
     {
-        Func<string, double> _parseDouble = double.Parse;
+        Func<string, double> _parseDouble = value => double.Parse(value, CultureInfo.InvariantCulture);
 
         if (Geoid.Header["coord units"] == "dms")
         {
@@ -137,7 +138,7 @@ internal class IsgParserV2 : IsgParserBase
                     Geoid.NumberOfColumns = int.Parse(item.Value);
                     break;
                 case "nodata":
-                    Geoid.NoDataValue = double.Parse(item.Value);
+                    Geoid.NoDataValue = double.Parse(item.Value, CultureInfo.InvariantCulture);
                     break;
             }
         }
@@ -294,12 +295,12 @@ internal class IsgParserV2 : IsgParserBase
 
         if (Geoid.CoordinateType == "projected")
         {
-            await stream.WriteLineAsync($"{"north min",-14} = {latitudeMin,11:0.000}");
-            await stream.WriteLineAsync($"{"north max",-14} = {latitudeMax,11:0.000}");
-            await stream.WriteLineAsync($"{"east min",-14} = {longitudeMin,11:0.000}");
-            await stream.WriteLineAsync($"{"east max",-14} = {longitudeMax,11:0.000}");
-            await stream.WriteLineAsync($"{"delta north",-14} = {Geoid.CalculatedLatitudeDeltaInGeoidCrs,11:0.000}");
-            await stream.WriteLineAsync($"{"delta east",-14} = {Geoid.CalculatedLongitudeDeltaInGeoidCrs,11:0.000}");
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"north min",-14} = {latitudeMin,11:0.000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"north max",-14} = {latitudeMax,11:0.000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"east min",-14} = {longitudeMin,11:0.000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"east max",-14} = {longitudeMax,11:0.000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"delta north",-14} = {Geoid.CalculatedLatitudeDeltaInGeoidCrs,11:0.000}"));
+            await stream.WriteLineAsync(FormattableString.Invariant($"{"delta east",-14} = {Geoid.CalculatedLongitudeDeltaInGeoidCrs,11:0.000}"));
         }
         else
         {
@@ -314,17 +315,17 @@ internal class IsgParserV2 : IsgParserBase
             }
             else
             {
-                await stream.WriteLineAsync($"{"lat min",-14} = {latitudeMin,11:0.000000}");
-                await stream.WriteLineAsync($"{"lat max",-14} = {latitudeMax,11:0.000000}");
-                await stream.WriteLineAsync($"{"lon min",-14} = {longitudeMin,11:0.000000}");
-                await stream.WriteLineAsync($"{"lon max",-14} = {longitudeMax,11:0.000000}");
-                await stream.WriteLineAsync($"{"delta lat",-14} = {Geoid.CalculatedLatitudeDeltaInGeoidCrs,11:0.000000}");
-                await stream.WriteLineAsync($"{"delta lon",-14} = {Geoid.CalculatedLongitudeDeltaInGeoidCrs,11:0.000000}");
+                await stream.WriteLineAsync(FormattableString.Invariant($"{"lat min",-14} = {latitudeMin,11:0.000000}"));
+                await stream.WriteLineAsync(FormattableString.Invariant($"{"lat max",-14} = {latitudeMax,11:0.000000}"));
+                await stream.WriteLineAsync(FormattableString.Invariant($"{"lon min",-14} = {longitudeMin,11:0.000000}"));
+                await stream.WriteLineAsync(FormattableString.Invariant($"{"lon max",-14} = {longitudeMax,11:0.000000}"));
+                await stream.WriteLineAsync(FormattableString.Invariant($"{"delta lat",-14} = {Geoid.CalculatedLatitudeDeltaInGeoidCrs,11:0.000000}"));
+                await stream.WriteLineAsync(FormattableString.Invariant($"{"delta lon",-14} = {Geoid.CalculatedLongitudeDeltaInGeoidCrs,11:0.000000}"));
             } 
         }
         await stream.WriteLineAsync($"{"nrows",-14} = {numRows,11}");
         await stream.WriteLineAsync($"{"ncols",-14} = {numCols,11}");
-        await stream.WriteLineAsync($"{"nodata",-14} = {Geoid.NoDataValue,11:0.0000}");
+        await stream.WriteLineAsync(FormattableString.Invariant($"{"nodata",-14} = {Geoid.NoDataValue,11:0.0000}"));
         await stream.WriteLineAsync($"{"creation date",-14} = {Geoid.CreationDate,11}");
         await stream.WriteLineAsync($"{"ISG format",-14} = {"2.0",11}");
     }
