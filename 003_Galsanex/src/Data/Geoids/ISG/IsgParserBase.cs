@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -257,14 +258,14 @@ internal abstract class IsgParserBase : IIsgParser
             float parsedHeight = 0;
             // Only tokens that parse as floats are kept. parsedHeight is captured and read in
             // Select, which relies on LINQ evaluating Where and Select one element at a time.
-            var heightsInRow = splitLine.Where((height, _) => float.TryParse(height, out parsedHeight))
+            var heightsInRow = splitLine.Where((height, _) => float.TryParse(height, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedHeight))
                 .Select(_ => parsedHeight).ToArray();
 
             for (var i = colStart; i < colEnd; i++)
             {
                 // Heights are rewritten in a fixed 10-character, 4-decimal format, so the source
                 // file's number formatting is not preserved.
-                latitude.Append($"{heightsInRow[i],10:0.0000} ");
+                latitude.Append(FormattableString.Invariant($"{heightsInRow[i],10:0.0000} "));
             }
 
             await subGeoidStream.WriteLineAsync(latitude.ToString());
@@ -503,7 +504,7 @@ internal abstract class IsgParserBase : IIsgParser
                 // Cache the grid node heights for the current row.
                 // ReSharper disable once AccessToModifiedClosure
                 var heightsInRow = currentRowData.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                    .Where((height, index) => Cache.MinLongitudeIndex <= index && index <= Cache.MaxLongitudeIndex && float.TryParse(height, out parsedHeight))
+                    .Where((height, index) => Cache.MinLongitudeIndex <= index && index <= Cache.MaxLongitudeIndex && float.TryParse(height, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedHeight))
                     // ReSharper disable once AccessToModifiedClosure
                     .Select(_ => parsedHeight == Geoid.NoDataValue ? float.NaN : parsedHeight).ToArray();
 
