@@ -163,16 +163,19 @@ namespace Galsanex.ViewModel {
                                 conditionalLogicExecutor.ConditionData.ThenActions.Any(
                                     a => a.Type == ConditionalActionType.Style) &&
                                 conditionalLogicExecutor.ConditionsRequirementMet == true) {
-                                // This re-runs every then action of that executor, not only its
-                                // style actions.
-                                await conditionalLogicExecutor.OnAllConditionsMetChanged(true);
+                                // Only its style actions are re-run.
+                                foreach (var styleAction in conditionalLogicExecutor.ConditionData.ThenActions.Where(a => a.Type == ConditionalActionType.Style)) {
+                                    await conditionalLogicExecutor.ExecuteStyleAction(styleAction);
+                                }
                             }
 
                             if (conditionalLogicExecutor.ConditionData?.ElseActions?.Length > 0 &&
                                 conditionalLogicExecutor.ConditionData.ElseActions.Any(
                                     a => a.Type == ConditionalActionType.Style) &&
                                 conditionalLogicExecutor.ConditionsRequirementMet == false) {
-                                await conditionalLogicExecutor.OnAllConditionsMetChanged(false);
+                                foreach (var styleAction in conditionalLogicExecutor.ConditionData.ElseActions.Where(a => a.Type == ConditionalActionType.Style)) {
+                                    await conditionalLogicExecutor.ExecuteStyleAction(styleAction);
+                                }
                             }
                         }
                     }
