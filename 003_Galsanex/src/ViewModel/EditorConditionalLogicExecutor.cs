@@ -83,8 +83,8 @@ public partial class EditorConditionalLogicExecutor : IDisposable
     }
 
     /// <summary>
-    /// Resetting the style clears this rule's style, then runs every other rule whose style action
-    /// currently applies again, so a style set by another rule is restored.
+    /// Resetting the style clears this rule's style, then runs the set-style actions of every other
+    /// rule whose style action currently applies again, so a style set by another rule is restored.
     /// </summary>
     private async Task ExecuteStyleAction(ConditionalAction action)
     {
@@ -109,13 +109,19 @@ public partial class EditorConditionalLogicExecutor : IDisposable
                         if (conditionData?.ThenActions?.Length > 0 && conditionData.ThenActions.Any(a => a.Type == ConditionalActionType.SetStyle) &&
                             condition.ConditionsRequirementMet == true)
                         {
-                            await condition.OnAllConditionsMetChanged(true);
+                            foreach (var styleAction in conditionData.ThenActions.Where(a => a.Type == ConditionalActionType.SetStyle))
+                            {
+                                await condition.ExecuteStyleAction(styleAction);
+                            }
                         }
 
                         if (condition.ConditionData?.ElseActions?.Length > 0 && condition.ConditionData.ElseActions.Any(a => a.Type == ConditionalActionType.SetStyle) &&
                             condition.ConditionsRequirementMet == false)
                         {
-                            await condition.OnAllConditionsMetChanged(false);
+                            foreach (var styleAction in condition.ConditionData.ElseActions.Where(a => a.Type == ConditionalActionType.SetStyle))
+                            {
+                                await condition.ExecuteStyleAction(styleAction);
+                            }
                         }
                     }
                 }
