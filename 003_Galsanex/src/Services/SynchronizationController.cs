@@ -969,6 +969,7 @@ public class SynchronizationController : ISynchronizationController, IDisposable
             else
             {
                 _logger.LogInformation("User activity has not been detected so sync will be suppressed");
+                StartTimer();
                 return;
             }
         }
@@ -992,6 +993,8 @@ public class SynchronizationController : ISynchronizationController, IDisposable
         try
         {
             _lastSyncAttempt.Restart();
+            _syncTimer?.Dispose();
+            _syncTimer = null;
             var isLicensed = await _accountManager.HasScopeAsync(LicenseScope.Project);
             if (!isLicensed)
             {
@@ -1171,8 +1174,7 @@ public class SynchronizationController : ISynchronizationController, IDisposable
             // storage is known to be non-null here because a null storage returns before the try.
             _projectManager.ReportSyncAuthBreakerState(storage?.StorageInfo);
 
-            // The timer is never null here because every path above ends in StartTimer, so this
-            // branch only logs; the 30-second pending-pull restart never runs as written.
+            // The timer is null here only when a path above returned without calling StartTimer.
             if (_syncTimer == null && !storage.IsOfflineOnly)
             {
                 if (storage.PendingPullOperations > 0 || ActiveStorage?.PendingPullOperations > 0)
