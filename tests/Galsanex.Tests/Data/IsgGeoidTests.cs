@@ -67,6 +67,28 @@ public class IsgGeoidTests
     }
 
     [Fact]
+    public async Task A_version_1_grid_reads_the_same_under_a_comma_decimal_culture()
+    {
+        global::System.Mvvm.ForceApplicationUpdate(new TestApplication());
+        var path = WriteGrid("1.0");
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var geoid = await IsgGeoid.ParseAsync(path, null!, null!);
+
+            Assert.Equal(40, geoid.LatitudeMin);
+            Assert.Equal(14, geoid.LongitudeMax);
+            Assert.Equal(13.75, await geoid.EvaluateHeightAsync(42.25, 11.75), 6);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public async Task An_unknown_format_version_is_refused()
     {
         global::System.Mvvm.ForceApplicationUpdate(new TestApplication());
