@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -45,6 +46,23 @@ public class ImportFormatsTests : IDisposable
         Assert.Equal(new[] { "Well 1", "Well 2" }, records.Select(r => r.Descriptor.Name));
         Assert.Equal(30, (await records[0].GetNumber("Depth").SingleAsync()).Value);
         Assert.False((await records[1].GetBoolean("Checked")).Value);
+    }
+
+    [Fact]
+    public async Task Csv_headers_that_repeat_a_numbered_name_each_keep_their_column()
+    {
+        var path = Path.Combine(_folder, "repeats.csv");
+        await File.WriteAllTextAsync(path, "Name,Name 2,Name\nWell 1,North,South\n");
+
+        var source = new CsvImportableSource(new FilePath(path), false, Logger);
+        var fields = await source.GetFields();
+        var record = await source.GetRecords().Cast<IParsedFieldImportableRecord>().SingleAsync();
+
+        Assert.Equal(3, fields.Select(f => f.Name).Distinct().Count());
+        var values = new List<string>();
+        foreach (var field in fields)
+            values.Add((await record.GetString(field.Name).SingleAsync()).Value);
+        Assert.Equal(new[] { "Well 1", "North", "South" }, values);
     }
 
     [Fact]
