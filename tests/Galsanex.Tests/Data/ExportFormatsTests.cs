@@ -183,6 +183,35 @@ public sealed class ExportFormatsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_shapefile_field_with_a_long_name_is_cut_to_ten_characters_and_keeps_its_values()
+    {
+        var samples = new RecordType("Samples", 3, "#0000FF");
+        var depth = new Trait("SampleDepthMetres", DataType.Number);
+        var location = new Trait("Spot", DataType.GeoSpatial, (int)GeoSpatialValueTypes.Point);
+        await _storage.Insert(samples);
+        await _storage.Insert(depth);
+        await _storage.Insert(location);
+        var depthField = new RecordTypeTrait(samples, depth);
+        var locationField = new RecordTypeTrait(samples, location);
+        await _storage.Insert(depthField);
+        await _storage.Insert(locationField);
+        await _storage.Insert(new Record("Sample 1", samples, new Dictionary<RecordTypeTrait, TraitDataBase>
+        {
+            [depthField] = new NumberTraitData(depth, "7", 7),
+            [locationField] = new GeoSpatialTraitData(location, new GeospatialValue("{\"type\":\"Point\",\"coordinates\":[12.5,41.25]}", null, 12.5, 41.25, 12.5, 41.25)),
+        }));
+        _columns = [.. _columns, (RecordColumnHeaderType.Trait, depth.Id), (RecordColumnHeaderType.Trait, location.Id)];
+
+        var exporter = new ShapefileExporter(new DirectoryPath(Output("long")), _storage, NullLogger.Instance);
+        await exporter.Export(Generator(), new ProgressMessage());
+
+        var shp = Directory.GetFiles(exporter.OutputDirectory.FullPath, "*Samples*.shp", SearchOption.AllDirectories).Single();
+        var source = await ShapeFileImportableSource.Create(new FilePath(shp), Logger);
+        var record = Assert.Single(await source.GetRecords().Cast<IParsedFieldImportableRecord>().ToListAsync());
+        Assert.Equal(7, (await record.GetNumber("SampleDept").SingleAsync()).Value);
+    }
+
+    [Fact]
     public async Task A_geopackage_export_imports_back_as_a_record_type_source_with_its_records()
     {
         var path = Output("survey.gpkg");
