@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Threading.Tasks;
+using Galsanex.Model;
+using Galsanex.Storage;
+using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Mutable;
+using Galsanex.Storage.Template;
+using Galsanex.Tests.Storage;
+using Galsanex.ViewModel;
+using Xunit;
+
+namespace Galsanex.Tests.ViewModel
+{
+    /// <summary>
+    /// Issue 69: a number field's optional limit, as typed into its entry on the field designer.
+    /// </summary>
+    public sealed class Issue69NumericLimitTests : System.IDisposable
+    {
+        private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
+        private readonly TempProject _temp = new();
+        private readonly DataStorage _storage;
+
+        public Issue69NumericLimitTests()
+        {
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            _storage = new DataStorage(_temp.Logger);
+        }
+
+        public void Dispose()
+        {
+            CultureInfo.CurrentCulture = _culture;
+            _storage.Dispose();
+            _temp.Dispose();
+        }
+
+        [Fact]
+        public void Clearing_a_saved_maximum_leaves_no_maximum_and_no_error()
+        {
+            var max = MaxControl(10);
+
+            max.StringValue = "";
+
+            Assert.Null(max.Value);
+            Assert.True(max.IsValid);
+            Assert.True(max.HasChanges);
+        }
+
+        [Fact]
+        public void Retyping_the_saved_maximum_after_a_typo_clears_the_format_error()
+        {
+            var max = MaxControl(10);
+
+            max.StringValue = "1x";
+            Assert.False(max.IsValid);
+            max.StringValue = "10";
+
+            Assert.True(max.IsValid);
+            Assert.Null(max.ErrorMessage);
+        }
+
+        private NumericMetaDataControl MaxControl(long saved)
+        {
+            var trait = new MutableTrait("Count", DataType.Number)
+            {
+                MetaData = new TraitMetaData { NumericMetaData = new NumericTraitMetaData { MaxValue = saved } },
+            };
+            var form = new RecordType("Tree", 3, "#00FF00");
+            var field = new Field(trait, new MutableRecordTypeTrait(form, trait.ToImmutableObject()), form, _storage);
+            var max = new NumericMetaDataControl(NumericMetaDataBase.MetaType.Max, field);
+            field.EditControls.Add(max);
+            return max;
+        }
+
+        private sealed class Field(MutableTrait trait, MutableRecordTypeTrait recordTypeTrait, RecordType recordType, ITemplateStorage storage)
+            : ITraitConfiguration
+        {
+            public event PropertyChangedEventHandler? PropertyChanged { add { } remove { } }
+            public MutableTrait Trait => trait;
+            public MutableRecordTypeTrait RecordTypeTrait => recordTypeTrait;
+            public RecordType RecordType => recordType;
+            public List<EditControlViewModel> EditControls { get; } = [];
+            IEnumerable<EditControlViewModel> ITraitConfiguration.EditControls => EditControls;
+            public ITemplateStorage Storage => storage;
+            public IApplication App => null!;
+            public string Name { get; set; } = trait.Name;
+            public string Description { get; set; } = "";
+            public string Abbreviation { get; set; } = "";
+            public string ExportName { get; set; } = "";
+            public bool ShowAdvancedDesignFeatures => false;
+            public bool Required { get; set; }
+            public void InvalidateCommands() { }
+            public TraitEditMode EditMode => default;
+            public bool IsSharedTrait => false;
+            public IReadOnlyCollection<RecordTypeTrait> SharedRecordTypeTraits => [];
+            public bool IsValid => true;
+            public Task PromptUserForEditModeSaveDecision() => Task.CompletedTask;
+            public Task UnshareTrait() => Task.CompletedTask;
+        }
+    }
+}
