@@ -31,8 +31,8 @@ namespace Galsanex.Tests.ViewModel
             var start = new DateTime(2024, 1, 31);
 
             var monthly = new RecurranceIntervalOption(FrequencyType.Monthly, 1).GetRepeatDates(start, new DateTime(2024, 4, 29));
-            // Calendar months from each date: Jan 31, Feb 29, Mar 29, Apr 29 (the end itself counts).
-            Assert.Equal(new[] { new DateTime(2024, 2, 29), new DateTime(2024, 3, 29), new DateTime(2024, 4, 29) }, monthly);
+            // Calendar months from the start: Feb 29 (clipped), Mar 31; Apr 30 is past the end.
+            Assert.Equal(new[] { new DateTime(2024, 2, 29), new DateTime(2024, 3, 31) }, monthly);
 
             Assert.Equal(start.AddDays(28), new RecurranceIntervalOption(FrequencyType.Weekly, 2).GetEndDate(start, 3));
             Assert.Null(new RecurranceIntervalOption(RecurrenceFrequency.None, 1).GetEndDate(start, 3));
