@@ -21,7 +21,7 @@ namespace Galsanex.Tests.ViewModel
     {
         private static readonly Trait Visit = new("Visit", DataType.DateTime);
 
-        private static RecurranceRulesViewModel Open(MutableRecord record, DateTimeOffset start)
+        private static RecurranceRulesViewModel Open(MutableRecord record, DateTimeOffset? start)
         {
             var host = Fake<IRecordValueEditor>.Create(new Dictionary<string, object>
             {
@@ -54,6 +54,22 @@ namespace Galsanex.Tests.ViewModel
             Assert.Equal(2, reopened.SelectedInterval!.Interval);
             Assert.Equal(start.DateTime.AddDays(28), reopened.EndDate);
             Assert.Equal(3, reopened.OccurrenceCount);
+        }
+
+        [Fact]
+        public void A_count_picked_before_the_start_is_set_gives_the_end_date_once_the_start_is_set()
+        {
+            var record = new MutableRecord("Well 8", new RecordType("Wells", 3, "#00FF00"));
+            var rules = Open(record, null);
+            rules.SelectedFrequency = rules.FrequencyOptions.Single(f => f.FrequencyOption == FrequencyType.Weekly);
+            rules.SelectedFrequency.IntervalOptions.Single(i => i.Interval == 2).IsSelected = true;
+            rules.OccurrenceCount = 3;
+
+            var start = new DateTimeOffset(2024, 3, 1, 0, 0, 0, TimeSpan.Zero);
+            rules.TraitDataEditor.Value = start;
+
+            Assert.Equal(start.DateTime.AddDays(28), rules.EndDate);
+            Assert.Equal(3, rules.OccurrenceCount);
         }
     }
 }
