@@ -197,6 +197,10 @@ public partial class EditorConditionalLogicExecutor : IDisposable
         {
             MonitorConditionMet(condition);
         }
+
+        // Monitoring starts only once every monitor exists, so the overall state is never
+        // computed from a partial list.
+        _conditionMonitors?.ForEach(m => m.StartMonitoring());
     }
 
     private void OnRecordEditorLoaded(object? sender, EventArgs e)
@@ -245,7 +249,6 @@ public partial class EditorConditionalLogicExecutor : IDisposable
             _conditionMonitors ??= [];
             var monitor = new ConditionMonitor(this, editors[0], condition);
             _conditionMonitors.Add(monitor);
-            monitor.StartMonitoring();
         }
     }
 
