@@ -49,5 +49,16 @@ namespace Galsanex.Tests.ViewModel
             shown.EditDiff(System.Array.Empty<Field>());
             Assert.Empty(shown);
         }
+
+        [Fact]
+        public void EditDiff_NewFirstItemStillRemovesStaleTrailingItem()
+        {
+            var a = new Field("a"); var b = new Field("b"); var x = new Field("x");
+            var shown = new ObservableCollection<Field> { a, x };
+
+            shown.EditDiff(new[] { b, a });
+
+            Assert.Equal(new[] { b, a }, shown.ToArray());
+        }
     }
 }
