@@ -499,8 +499,8 @@ public class ReferenceLayerSettingsViewModel(IReferenceLayerManager referenceLay
         ShowOffsets = layer.OfflineType == OfflineType.Image;
 
         // Stored opacity is a fraction from 0 to 1 and the slider works in whole percent, so 0.85
-        // becomes 85. The int cast truncates, so 0.857 shows as 85.
-        Opacity = layer.MetaData?.Opacity is not null ? (int)(layer.MetaData.Opacity * 100) : DefaultOpacity;
+        // becomes 85. It is rounded to the nearest percent, so a saved 57 (0.57) shows as 57 again.
+        Opacity = layer.MetaData?.Opacity is not null ? (int)Math.Round(layer.MetaData.Opacity.Value * 100) : DefaultOpacity;
 
         if (layer.MetaData is null)
         {
