@@ -40,7 +40,7 @@ internal static class UtilityExtensions
         // restores value's own time of day and offset. For example, four days and 14:30 after
         // relativeDate's midnight becomes four days after today at 14:30.
         var now = DateTimeOffset.Now.Date;
-        var offset = value - (relativeDate?.Date ?? now);
+        var offset = value.Date - (relativeDate?.Date ?? now);
         var date = now.Add(offset);
         return new DateTimeOffset(date.Year, date.Month, date.Day, value.Hour, value.Minute, value.Second,
             value.Offset);
