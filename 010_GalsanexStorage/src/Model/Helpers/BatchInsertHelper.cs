@@ -90,32 +90,40 @@ internal static class BatchInsertHelper
         var items = toInsert.ToList();
         var columns = items.First().Properties().ToArray();
         await store.ExecuteQueryAsync(tableName, "BEGIN TRANSACTION", null, CancellationToken.None);
-        // INSERT OR IGNORE makes rows that conflict with an existing row be skipped instead of
-        // failing the batch.
-        var sqlBase = $"INSERT OR IGNORE INTO {Helpers.BatchInsertHelper.OperationsTableName} ({string.Join(", ", columns.Select(c => c.Name).Select(s => $"[{s}]"))}) VALUES ";
-        // Each row uses one parameter per column, so the batch size keeps each statement under the
-        // parameter limit. With 8 columns, 800 / 8 = 100 rows per statement.
-        var batchSize = ValidateParameterCount(columns.Length);
-
-        foreach (IEnumerable<JObject> group in items.Split(batchSize))
+        try
         {
-            StringBuilder sql = new StringBuilder(sqlBase);
-            Dictionary<string, object> parameters = new Dictionary<string, object>();
-            foreach (var jo in group)
-            {
-                AppendInsertValuesSql(sql, parameters, columns, jo);
-                // A comma follows every row tuple; the last one is removed before the statement
-                // runs.
-                sql.Append(",");
-            }
+            // INSERT OR IGNORE makes rows that conflict with an existing row be skipped instead of
+            // failing the batch.
+            var sqlBase = $"INSERT OR IGNORE INTO {Helpers.BatchInsertHelper.OperationsTableName} ({string.Join(", ", columns.Select(c => c.Name).Select(s => $"[{s}]"))}) VALUES ";
+            // Each row uses one parameter per column, so the batch size keeps each statement under the
+            // parameter limit. With 8 columns, 800 / 8 = 100 rows per statement.
+            var batchSize = ValidateParameterCount(columns.Length);
 
-            if (parameters.Any())
+            foreach (IEnumerable<JObject> group in items.Split(batchSize))
             {
-                sql.Remove(sql.Length - 1, 1);
-                await store.ExecuteQueryAsync(tableName, sql.ToString(), parameters, CancellationToken.None);
+                StringBuilder sql = new StringBuilder(sqlBase);
+                Dictionary<string, object> parameters = new Dictionary<string, object>();
+                foreach (var jo in group)
+                {
+                    AppendInsertValuesSql(sql, parameters, columns, jo);
+                    // A comma follows every row tuple; the last one is removed before the statement
+                    // runs.
+                    sql.Append(",");
+                }
+
+                if (parameters.Any())
+                {
+                    sql.Remove(sql.Length - 1, 1);
+                    await store.ExecuteQueryAsync(tableName, sql.ToString(), parameters, CancellationToken.None);
+                }
             }
+            await store.ExecuteQueryAsync(tableName, "COMMIT TRANSACTION", null, CancellationToken.None);
         }
-        await store.ExecuteQueryAsync(tableName, "COMMIT TRANSACTION", null, CancellationToken.None);
+        catch
+        {
+            await store.ExecuteQueryAsync(tableName, "ROLLBACK TRANSACTION", null, CancellationToken.None);
+            throw;
+        }
     }
 
     /// <summary>
