@@ -67,6 +67,36 @@ public class IsgGeoidTests
     }
 
     [Fact]
+    public async Task A_version_2_grid_with_bounds_in_degrees_and_minutes_reads_them_as_such()
+    {
+        global::System.Mvvm.ForceApplicationUpdate(new TestApplication());
+        var path = WriteGrid("2.0", "coord type : geodetic\ncoord units : dms\n");
+        // Version 2 bounds are node positions: 40°30' .. 43°30' N and 10°30' .. 13°30' E, 1° apart.
+        File.WriteAllLines(path, File.ReadAllLines(path).Select(line => line.Split('=')[0].Trim() switch
+        {
+            "lat min" => "lat min    =  40°30'",
+            "lat max" => "lat max    =  43°30'",
+            "lon min" => "lon min    =  10°30'",
+            "lon max" => "lon max    =  13°30'",
+            "delta lat" => "delta lat  =  1°",
+            "delta lon" => "delta lon  =  1°",
+            _ => line,
+        }));
+        try
+        {
+            var geoid = await IsgGeoid.ParseAsync(path, null!, null!);
+
+            Assert.Equal(40.5, geoid.LatitudeMin, 6);
+            Assert.Equal(13.5, geoid.LongitudeMax, 6);
+            Assert.Equal(11, await geoid.EvaluateHeightAsync(42.5, 11.5), 6);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public async Task A_version_1_grid_reads_the_same_under_a_comma_decimal_culture()
     {
         global::System.Mvvm.ForceApplicationUpdate(new TestApplication());
