@@ -267,7 +267,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign.Conditions
             }
 
             var thenBuilder = new StringBuilder();
-            foreach (var condition in ThenActions)
+            foreach (var condition in ThenActions ?? Enumerable.Empty<EditConditionalActionViewModel>())
             {
                 if (thenBuilder.Length == 0)
                 {
