@@ -27,7 +27,7 @@ public class RecordTypeConditionItemViewModel : IRecordTypeConditionHost
 		if (!ConditionRecordTypeTrait.IsFormCondition)
 			throw new InvalidOperationException("RecordType Trait must be a recordType condition");
 
-		FormConditionMetaData = ConditionRecordTypeTrait.RecordTypeTrait.MetaData!.ConditionalLogic!;
+		FormConditionMetaData = ConditionRecordTypeTrait.RecordTypeTrait.MetaData?.ConditionalLogic ?? new ConditionalActionMetaData();
 		// Conditions stays null when the metadata has no filters; each filter view model also
 		// receives the full filter array.
 		Conditions = FormConditionMetaData.ConditionFilters?.Select(f => new AppliedConditionFilterViewModel(ConditionRecordTypeTrait.RecordTypeTrait, f, FormConditionMetaData.ConditionFilters)).ToList();
