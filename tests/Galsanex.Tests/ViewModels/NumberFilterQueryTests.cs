@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Model;
@@ -19,11 +20,9 @@ namespace Galsanex.Tests.ViewModels;
 /// </summary>
 public class NumberFilterQueryTests
 {
-    [Fact]
-    public async Task A_range_selects_the_records_between_its_bounds_and_reopens_with_the_same_bounds()
+    /// <summary>A new project holding a Wells type with a Depth number field.</summary>
+    private static async Task<(RecordType Wells, Trait Depth, RecordTypeTrait DepthField)> CreateWellsWithDepth(ProjectStorage storage, TempProject temp)
     {
-        using var temp = new TempProject();
-        using var storage = new ProjectStorage(null!, null!, NullLogger.Instance);
         await storage.Create(temp.Info(), temp.User);
         var wells = new RecordType("Wells", 3, "#00FF00");
         var depth = new Trait("Depth", DataType.Number);
@@ -31,6 +30,15 @@ public class NumberFilterQueryTests
         await storage.Insert(depth);
         var depthField = new RecordTypeTrait(wells, depth);
         await storage.Insert(depthField);
+        return (wells, depth, depthField);
+    }
+
+    [Fact]
+    public async Task A_range_selects_the_records_between_its_bounds_and_reopens_with_the_same_bounds()
+    {
+        using var temp = new TempProject();
+        using var storage = new ProjectStorage(null!, null!, NullLogger.Instance);
+        var (wells, depth, depthField) = await CreateWellsWithDepth(storage, temp);
         foreach (var (name, metres) in new[] { ("Shallow", 5L), ("Middle", 12L), ("Deep", 30L), ("Deepest", 40L) })
             await storage.Insert(new Record(name, wells, new Dictionary<RecordTypeTrait, TraitDataBase> { [depthField] = new NumberTraitData(depth, null, metres) }));
 
@@ -52,5 +60,29 @@ public class NumberFilterQueryTests
         var reopened = new NumberTraitFilterControl(storage, depthField, filter);
         Assert.Equal((Comparison.Between, 10.0, 40.0), (reopened.SelectedComparison!.Comparison, reopened.FirstValue, reopened.SecondValue));
         storage.Close();
+    }
+
+    [Fact]
+    public async Task A_decimal_value_shown_in_the_box_reads_back_unchanged_when_the_culture_and_UI_culture_differ()
+    {
+        using var temp = new TempProject();
+        using var storage = new ProjectStorage(null!, null!, NullLogger.Instance);
+        var (wells, depth, depthField) = await CreateWellsWithDepth(storage, temp);
+
+        var (culture, uiCulture) = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture);
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            CultureInfo.CurrentUICulture = new CultureInfo("en-US");
+            var control = new NumberTraitFilterControl(storage, depthField, null) { FirstValue = 1.5 };
+            // The box shows MinValue and hands the same text back.
+            control.MinValue = control.MinValue;
+            Assert.Equal(1.5, control.FirstValue);
+        }
+        finally
+        {
+            (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture) = (culture, uiCulture);
+            storage.Close();
+        }
     }
 }
