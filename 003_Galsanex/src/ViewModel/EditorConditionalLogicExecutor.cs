@@ -78,11 +78,13 @@ public partial class EditorConditionalLogicExecutor : IDisposable
     {
         RecordEditor.PropertyChanged -= OnRecordEditorPropertyChanged;
         RecordEditor.LoadComplete -= OnRecordEditorLoaded;
+        _conditionMonitors?.ForEach(m => m.Dispose());
+        _conditionMonitors = null;
     }
 
     /// <summary>
-    /// Resetting the style clears this rule's style, then runs every other rule whose style action
-    /// currently applies again, so a style set by another rule is restored.
+    /// Resetting the style clears this rule's style, then runs the set-style actions of every other
+    /// rule whose style action currently applies again, so a style set by another rule is restored.
     /// </summary>
     private async Task ExecuteStyleAction(ConditionalAction action)
     {
@@ -107,13 +109,19 @@ public partial class EditorConditionalLogicExecutor : IDisposable
                         if (conditionData?.ThenActions?.Length > 0 && conditionData.ThenActions.Any(a => a.Type == ConditionalActionType.SetStyle) &&
                             condition.ConditionsRequirementMet == true)
                         {
-                            await condition.OnAllConditionsMetChanged(true);
+                            foreach (var styleAction in conditionData.ThenActions.Where(a => a.Type == ConditionalActionType.SetStyle))
+                            {
+                                await condition.ExecuteStyleAction(styleAction);
+                            }
                         }
 
                         if (condition.ConditionData?.ElseActions?.Length > 0 && condition.ConditionData.ElseActions.Any(a => a.Type == ConditionalActionType.SetStyle) &&
                             condition.ConditionsRequirementMet == false)
                         {
-                            await condition.OnAllConditionsMetChanged(false);
+                            foreach (var styleAction in condition.ConditionData.ElseActions.Where(a => a.Type == ConditionalActionType.SetStyle))
+                            {
+                                await condition.ExecuteStyleAction(styleAction);
+                            }
                         }
                     }
                 }
@@ -129,9 +137,9 @@ public partial class EditorConditionalLogicExecutor : IDisposable
         }
         else if (action.Data is JObject jObject)
         {
-            // A style this rule has already parsed is reused, so the data is read into a style
-            // only once.
-            style = _setStyle ?? jObject.ToObject<StyleMetaData>();
+            // The data is read into a style each time the action runs, so each branch applies its
+            // own style.
+            style = jObject.ToObject<StyleMetaData>();
         }
         else
         {
@@ -189,6 +197,10 @@ public partial class EditorConditionalLogicExecutor : IDisposable
         {
             MonitorConditionMet(condition);
         }
+
+        // Monitoring starts only once every monitor exists, so the overall state is never
+        // computed from a partial list.
+        _conditionMonitors?.ForEach(m => m.StartMonitoring());
     }
 
     private void OnRecordEditorLoaded(object? sender, EventArgs e)
@@ -237,7 +249,6 @@ public partial class EditorConditionalLogicExecutor : IDisposable
             _conditionMonitors ??= [];
             var monitor = new ConditionMonitor(this, editors[0], condition);
             _conditionMonitors.Add(monitor);
-            monitor.StartMonitoring();
         }
     }
 
