@@ -28,6 +28,21 @@ public sealed partial class HostedAppFixture
         await WaitForScreen<StartScreenViewModel>();
     }
 
+    /// <summary>
+    /// The map's record sheet, shown again after an edit, closed with Back. The sheet hides itself at the next screen
+    /// request another part sends (the progress of the search that follows the edit), so Back is sent only while the
+    /// sheet is still the shown page, checked and sent in one step on the main thread; the workspace is then on top.
+    /// </summary>
+    public async Task BackFromRecordSheet()
+    {
+        await WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
+        var navigator = Hosted.Services.Ioc.Get<GalsanexNavigator>();
+        await OnMainThread(() => navigator.GetNavigationStack().LastOrDefault()?.BindingContext is Galsanex.RecordDetailsSheetViewModel { Message.IsShowing: true }
+            ? ((AsyncAwaitBestPractices.MVVM.IAsyncCommand)navigator.NavigateBackCommand).ExecuteAsync()
+            : Task.CompletedTask);
+        await WaitForScreen<Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel>();
+    }
+
     /// <summary>Home: a tap on the project in the list.</summary>
     public async Task<StartScreenViewModel> OpenProject(string name)
     {

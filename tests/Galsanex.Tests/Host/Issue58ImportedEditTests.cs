@@ -58,9 +58,7 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
             await app.OnMainThread(() => ((IAsyncRelayCommand)buttons.OfType<CompleteCaptureButton>().Single().SelectCommand).ExecuteAsync(null));
             await app.WaitUntil(() => map.ActiveMapFeature == null, name + "'s edit finished");
             // The edited record selected again: its sheet, closed.
-            await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
-            await app.Back();
-            await app.WaitForScreen<WorkspaceHostViewModel>();
+            await app.BackFromRecordSheet();
         }
 
         // Another project, then this one again from its files: both drawn through the moved vertex.

@@ -75,9 +75,7 @@ public sealed class Issue62MapEditTests(HostedAppFixture app)
             });
             await app.OnMainThread(() => ((IAsyncRelayCommand)buttons.OfType<CompleteCaptureButton>().Single().SelectCommand).ExecuteAsync(null));
             await app.WaitUntil(() => map.ActiveMapFeature == null, name + "'s edit finished");
-            await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
-            await app.Back();
-            await app.WaitForScreen<WorkspaceHostViewModel>();
+            await app.BackFromRecordSheet();
             // The stored ring (in either direction): two corners kept, the moved one, and the first again.
             AssertTriangle(Ring(database, name));
         }
