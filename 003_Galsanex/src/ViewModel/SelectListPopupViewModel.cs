@@ -22,8 +22,8 @@ namespace Galsanex.ViewModel
 
         public override async Task OnAppearing(SelectListPopupMessage message)
         {
-            // The base OnAppeared is called from inside OnAppearing.
-            await base.OnAppeared(message).ConfigureAwait(false);
+            // The base OnAppearing is called from inside OnAppearing.
+            await base.OnAppearing(message).ConfigureAwait(false);
             SelectableFieldViewModel = Message.SelectedField;
             // This subscription is removed in Dispose.
             SelectableFieldViewModel.PreviewGoNext += OnGoNext;
