@@ -332,7 +332,10 @@ public class SelectProjectUserRolesViewModel : ScreenViewModel<SelectProjectUser
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to add/edit project user");
-                permissions.UserAdded = false;
+                if (permissions.UserAdded != true)
+                {
+                    permissions.UserAdded = false;
+                }
                 error ??= ex;
             }
         }
