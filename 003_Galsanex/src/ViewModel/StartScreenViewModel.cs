@@ -751,6 +751,6 @@ public class StartScreenViewModel : ScreenViewModel<StartScreenMessage>, ISearch
         }
 
         // One way or another, project defaults are now hardcoded
-        throw new NotSupportedException("This is no longer a supported method of updating the project hierarchy");
+        return Task.CompletedTask;
     }
 }
