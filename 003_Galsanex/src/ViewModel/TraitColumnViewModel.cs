@@ -183,7 +183,7 @@ namespace Galsanex.ViewModel
                 {
                     if (sibling != this)
                     {
-                        sibling.IsVisible = ShowChildren;
+                        sibling.IsVisible = !ShowChildren;
                     }
                 }
             }
