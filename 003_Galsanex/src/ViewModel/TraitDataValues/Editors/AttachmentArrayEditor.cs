@@ -402,7 +402,10 @@ public class AttachmentArrayEditor : TraitDataArrayEditor<MutableAttachmentTrait
 
             // Add to deleted list
             // Wait until commit to delete as the user might cancel.
-            _deleted.Add(vm);
+            if (!_deleted.Contains(vm))
+            {
+                _deleted.Add(vm);
+            }
         }
     }
 
