@@ -187,7 +187,7 @@ public class BoolTraitDataEditor : TraitDataEditor<MutableBoolTraitData>
     {
         // Selects this editor first if it isn't selected, so a tap on a label both focuses the
         // field and sets the value.
-        if (!IsSelected && SelectedCommand != null) await SelectedCommand.ExecuteAsync().ConfigureAwait(false);
+        if (!IsSelected && SelectedCommand != null) await SelectedCommand.ExecuteAsync();
 
         // Tapping the already-chosen option toggles it off, leaving the value unset.
         if (IsFalse == true)
@@ -198,7 +198,7 @@ public class BoolTraitDataEditor : TraitDataEditor<MutableBoolTraitData>
 
     private async Task SetTrue()
     {
-        if (!IsSelected && SelectedCommand != null) await SelectedCommand.ExecuteAsync().ConfigureAwait(false);
+        if (!IsSelected && SelectedCommand != null) await SelectedCommand.ExecuteAsync();
         if (IsTrue == true)
             IsTrue = null;
         else
