@@ -55,12 +55,16 @@ public class GeoSpatialTraitDataArrayEditor
 
     protected override void InvalidateDisplayValue()
     {
-        // With no items DisplayValue keeps its previous text and is not reset.
+        // With no items DisplayValue is cleared.
         if (ValuesSource.Items is { } items && items.Any())
         {
             int count = ValuesSource.Items.Count();
             // One item reads "1 geometry" and three read "3 geometries".
             DisplayValue = $"{count} geometr{(count > 1 ? "ies" : "y")}";
+        }
+        else
+        {
+            DisplayValue = null;
         }
     }
 
