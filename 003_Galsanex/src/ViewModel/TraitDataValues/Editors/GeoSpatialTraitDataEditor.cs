@@ -318,7 +318,7 @@ public abstract class GeoSpatialTraitDataEditor : TraitDataArrayItemEditor<Mutab
             IsNavigationPrevented = true, Type = App.Platform is ApplicationPlatform.Desktop ? ScreenRequestType.Popup : ScreenRequestType.Workflow
         };
 
-        await screen.Show().ConfigureAwait(false);
+        await screen.Show();
 
         // With no view model the edit cannot start, so the user sees an error toast.
         if (screen.ViewModel is not null)
