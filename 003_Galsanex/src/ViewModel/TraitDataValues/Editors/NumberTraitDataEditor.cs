@@ -148,9 +148,8 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             {
                 if (Value is null) return null;
                 if (!HasAppendKeys) return null;
-                // Only the first byte of the Int32 form is read. Convert.ToInt32 throws
-                // OverflowException for values outside the int range.
-                return EndianAwareBitConverter.GetBytes(Convert.ToInt32(Value.Value))[0];
+                // Only the lowest byte of the value is read.
+                return (byte)(Value.Value & 0xFF);
             }
         }
 
@@ -159,11 +158,9 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             get {
                 if (Value is null) return null;
                 if (!HasAppendKeys) return Value;
-                byte[] currentValueBytes = EndianAwareBitConverter.GetBytes(Convert.ToInt32(Value.Value));
                 // Clearing the flag byte leaves only the typed digits. For example, 0x0102 with
                 // bit 1 set in the low byte becomes 0x0100.
-                currentValueBytes[0] = 0;
-                return EndianAwareBitConverter.ToInt32(currentValueBytes, 0);
+                return Value.Value & ~0xFFL;
             }
         }
 
@@ -190,7 +187,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             {
                 _pendingNegative = false;
                 Value = null;
-                IsValid = true;
+                IsValid = !RecordTypeTrait.Required;
                 return;
             }
             if (long.TryParse(value, out var longValue))
@@ -377,9 +374,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
         private long ReappendCustomKeys(long value)
         {
             if (CurrentAppendByte is null) return value;
-            byte[] bytes = EndianAwareBitConverter.GetBytes(Convert.ToInt32(value));
-            bytes[0] = CurrentAppendByte.Value;
-            return EndianAwareBitConverter.ToInt32(bytes, 0);
+            return (value & ~0xFFL) | CurrentAppendByte.Value;
         }
 
         protected internal override bool HandleCustomKey(CustomKey customKey)
@@ -424,8 +419,8 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
                 bytes[0] = bytes[0].SetBit(aliasByte, true); // turn on
             }
 
-            // ToInt32 reads only the first 4 bytes, even when the 8-byte form was used above.
-            Value = EndianAwareBitConverter.ToInt32(bytes, 0);
+            // Only the low byte changes; the higher bytes of the value are kept.
+            Value = (Value.GetValueOrDefault() & ~0xFFL) | bytes[0];
 
             return true;
         }
