@@ -32,6 +32,7 @@ public class RelatedTableEditor(IRecordValueEditor parent, MutableLinkTraitData 
         {
             if (SearchViewModel == null)
             {
+                base.Dispose(disposing);
                 return;
             }
 
@@ -156,7 +157,8 @@ public class RelatedTableEditor(IRecordValueEditor parent, MutableLinkTraitData 
                 {
                     AffixedFormFilters = [RelatedTableType]
                 },
-                CanResultsBeSelected = true
+                CanResultsBeSelected = true,
+                FetchTotalResultCountIfLimitHit = true
             };
             // The search is limited to records related to the parent as it stands at load time.
             await SearchViewModel.FilterOptions.SetOriginRecordFilter(Parent.Record.ToImmutableObject());
@@ -189,8 +191,8 @@ public class RelatedTableEditor(IRecordValueEditor parent, MutableLinkTraitData 
             return;
         }
 
-        // The count shown is the number of loaded search results.
-        var totalRelatedRecordCount = SearchViewModel.SearchResults.Count;
+        // The count shown is the total number of matching search results.
+        var totalRelatedRecordCount = (int)(SearchViewModel.TotalResultCount ?? SearchViewModel.SearchResults.Count);
         UpdateDisplayValue(totalRelatedRecordCount);
     }
 
