@@ -113,8 +113,8 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             Options &= ~RecordListOptions.CanEdit;
             Options &= ~RecordListOptions.CanDeleteRecord;
 
-            // A non-blank Description turns search off and Search is never created, so commands
-            // that use Search expect the search path to be on.
+            // A non-blank Description turns search off and Search is not created here, so commands
+            // that use Search create it when needed or skip it when it is missing.
             if (Description is { } && !string.IsNullOrWhiteSpace(Description))
             {
                 Options &= ~RecordListOptions.CanSearch;
@@ -181,7 +181,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
                     var record = RecordViewModel.Create(m.SavedRecord, Storage);
                     // Seeds the search results with the new record so the search dialog shows it
                     // without a fresh search.
-                    Search.OverrideSearchResults([record]);
+                    Search?.OverrideSearchResults([record]);
                     await AddLink(record).ConfigureAwait(false);
                 }
             });
@@ -240,6 +240,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
 
         private Task ShowAddRelationship()
         {
+            Search ??= new SearchViewModel(this, App, Storage, Logger);
             _searchMsg = new SearchDialogMessage(Search, this.Description ?? $"Add {RecordTypeTrait?.RecordType.Name} {TraitName}");
 
             // Runs the first search only when there are no results yet, keeping any earlier or
