@@ -325,21 +325,25 @@ public partial class SelectableListArrayEditor :
     public async Task<IReadOnlyList<SelectableListItemEditor>> Search( string? searchText )
     {
         var listOptions = await SelectListOptions.FindListItems( Storage, searchText, Trait );
-        var matchingItems = new ObservableCollection<SelectableListItemEditor>( listOptions.Select( m => _masterList.ContainsKey( m ) ? _masterList[m] : ToSelectableTraitData( m ) ) );
-
-        if ( _newlyAdded != null )
+        ObservableCollection<SelectableListItemEditor> matchingItems;
+        lock ( _masterList )
         {
-            foreach ( var newItem in _newlyAdded )
-            {
-                // Only new items that have an editor in _masterList and whose text contains the
-                // search text, ignoring case, are appended. A null searchText here would throw;
-                // the channel path never passes one.
-                if ( !_masterList.ContainsKey( newItem ) || !newItem.Text.ToLowerInvariant().Contains( searchText.ToLowerInvariant() ) )
-                {
-                    continue;
-                }
+            matchingItems = new ObservableCollection<SelectableListItemEditor>( listOptions.Select( m => _masterList.ContainsKey( m ) ? _masterList[m] : ToSelectableTraitData( m ) ) );
 
-                matchingItems.Add( _masterList[newItem] );
+            if ( _newlyAdded != null )
+            {
+                foreach ( var newItem in _newlyAdded )
+                {
+                    // Only new items that have an editor in _masterList and whose text contains the
+                    // search text, ignoring case, are appended. A null searchText here would throw;
+                    // the channel path never passes one.
+                    if ( !_masterList.ContainsKey( newItem ) || !newItem.Text.ToLowerInvariant().Contains( searchText.ToLowerInvariant() ) )
+                    {
+                        continue;
+                    }
+
+                    matchingItems.Add( _masterList[newItem] );
+                }
             }
         }
 
@@ -439,9 +443,12 @@ public partial class SelectableListArrayEditor :
             return;
         }
 
-        _newlyAdded ??= new List<SelectListItem>();
+        if ( AddCandidate is not { } candidate )
+        {
+            return;
+        }
 
-        var candidate = AddCandidate!; // if the user was allowed to enter it in a text box, it couldn't be null
+        _newlyAdded ??= new List<SelectListItem>();
         _newlyAdded.Add( candidate );
 
         var selected = ( SelectableListItemEditor )CreateEditor( candidate.Id, true );
@@ -482,7 +489,11 @@ public partial class SelectableListArrayEditor :
         // DataSync has a bug/quirk where it can return a new instance of a
         // select list item with a different ID than the one in the list
         // this addresses both but they shouldn't be used in parallel
-        var existing = _masterList.ContainsKey( item ) ? _masterList[item] : null;
+        SelectableListItemEditor? existing;
+        lock ( _masterList )
+        {
+            existing = _masterList.ContainsKey( item ) ? _masterList[item] : null;
+        }
         if ( existing != null )
         {
             existing.ListItem = item;
@@ -509,9 +520,12 @@ public partial class SelectableListArrayEditor :
     /// </summary>
     private void UpdateMasterList( SelectableListItemEditor match )
     {
-        if ( match.ListItem != null && !_masterList.ContainsKey( match.ListItem ) )
+        lock ( _masterList )
         {
-            _masterList.Add( match.ListItem, match );
+            if ( match.ListItem != null && !_masterList.ContainsKey( match.ListItem ) )
+            {
+                _masterList.Add( match.ListItem, match );
+            }
         }
     }
 
@@ -529,7 +543,10 @@ public partial class SelectableListArrayEditor :
                 _selectableItemsSource.Edit( s =>
                 {
                     s.Clear();
-                    s.AddRange( _masterList.Values );
+                    lock ( _masterList )
+                    {
+                        s.AddRange( _masterList.Values.ToList() );
+                    }
                 } );
                 return;
             }
@@ -580,7 +597,13 @@ public partial class SelectableListArrayEditor :
     /// </summary>
     private void UpdateAddCandidate( string? searchText )
     {
-        if ( string.IsNullOrWhiteSpace( searchText ) || _masterList.Keys.Any( i => i.Text == searchText ) )
+        bool known;
+        lock ( _masterList )
+        {
+            known = !string.IsNullOrWhiteSpace( searchText ) && _masterList.Keys.Any( i => i.Text == searchText );
+        }
+
+        if ( string.IsNullOrWhiteSpace( searchText ) || known )
         {
             AddCandidate = null;
             return;
