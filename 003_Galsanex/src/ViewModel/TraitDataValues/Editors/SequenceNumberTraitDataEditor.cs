@@ -96,7 +96,7 @@ public class SequenceNumberTraitDataEditor : NumberTraitDataEditor
 				o.PropertyChanged -= OnContextPropertyChanged;
 			}
 
-			if (sender is IRecordEditor editor)
+			if (sender is IRecordEditor editor && (Value == null || Value <= 0))
 			{
 				await LoadSequenceNumber(editor.ContextRecord?.Record);
 			}
