@@ -56,19 +56,19 @@ public abstract class TraitDataEditor<T> : TraitDataEditor, ITraitDataEditor<T>,
 		}
 
 		CustomKey customKey = null;
-		// Custom1 and Custom2 index the custom keys directly without a length check; Custom3 and
-		// higher are bounds-checked from index 0.
+		// Custom1 and Custom2 index the custom keys directly; Custom3 and higher are
+		// bounds-checked from index 2.
 		if (key == NumPadKey.Custom1)
 		{
-			customKey = CustomKeys[0];
+			customKey = CustomKeys.Length > 0 ? CustomKeys[0] : null;
 		}
 		else if (key == NumPadKey.Custom2)
 		{
-			customKey = CustomKeys[1];
+			customKey = CustomKeys.Length > 1 ? CustomKeys[1] : null;
 		}
 		else if (key >= NumPadKey.Custom3)
 		{
-			int index = key - NumPadKey.Custom3;
+			int index = key - NumPadKey.Custom3 + 2;
 			if (index < CustomKeys.Length && index >= 0)
 			{
 				customKey = CustomKeys[index];
