@@ -111,7 +111,7 @@ public class GeoSpatialListRenderer : TraitDataArrayRenderer<GeoSpatialTraitData
 
    protected virtual ScreenGeometryViewModel? CreateScreenGeometry()
    {
-      if (Renderers.Count == 0)
+      if (Renderers == null || Renderers.Count == 0)
       {
          return null;
       }
