@@ -1528,6 +1528,7 @@ namespace Galsanex.ViewModel.Workspaces
             var result = StartWorkspace = _currentWorkspace = (workspaceTabs.FirstOrDefault(w => w.Type == defaultWorkspace) ?? workspaceTabs.First());
 
             SelectableWorkspaces = workspaceTabs;
+            ActiveSearchViewModel = (result as ISearchableWorkspace)?.SearchViewModel;
 
             OnPropertyChanged(nameof(CurrentWorkspace));
             OnPropertyChanged(nameof(IsMapVisible));
