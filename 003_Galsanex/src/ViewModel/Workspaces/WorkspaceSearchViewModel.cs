@@ -663,28 +663,33 @@ public class WorkspaceSearchViewModel : WorkspaceTabViewModel, ISearchViewModelP
         if (args.SearchResults?.Count > 0)
         {
             FetchingItems = true;
-
-            Logger.LogDebug($"Pre-loading feed data results");
-
-            // Preloads twice the scroll batch size, capped at the result count. For example, a
-            // threshold of 5 with 40 results preloads 10, and a threshold of 5 with 3 results
-            // preloads 3.
-            var preLoadLimit = Math.Min(FetchMoreItemsThreshold * 2, args.SearchResults.Count);
-            var i = 0;
-            for (; i < preLoadLimit; i++)
+            try
             {
-                var result = args.SearchResults[i];
+                Logger.LogDebug($"Pre-loading feed data results");
 
-                // Rows that are already loaded are skipped. The loop counter still moves forward,
-                // so the logged count includes the skipped rows.
-                if (result.RowData?.IsRowLoaded == true) continue;
+                // Preloads twice the scroll batch size, capped at the result count. For example, a
+                // threshold of 5 with 40 results preloads 10, and a threshold of 5 with 3 results
+                // preloads 3.
+                var preLoadLimit = Math.Min(FetchMoreItemsThreshold * 2, args.SearchResults.Count);
+                var i = 0;
+                for (; i < preLoadLimit; i++)
+                {
+                    var result = args.SearchResults[i];
 
-                var createResult = await CreateFeedDataViewModel(result);
-                await createResult.Load(true).ConfigureAwait(false);
+                    // Rows that are already loaded are skipped. The loop counter still moves forward,
+                    // so the logged count includes the skipped rows.
+                    if (result.RowData?.IsRowLoaded == true) continue;
+
+                    var createResult = await CreateFeedDataViewModel(result);
+                    await createResult.Load(true).ConfigureAwait(false);
+                }
+
+                Logger.LogDebug($"Pre-loaded {i} feed data results");
             }
-
-            Logger.LogDebug($"Pre-loaded {i} feed data results");
-            FetchingItems = false;
+            finally
+            {
+                FetchingItems = false;
+            }
         }
     }
 
