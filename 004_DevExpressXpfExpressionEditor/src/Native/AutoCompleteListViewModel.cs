@@ -182,9 +182,9 @@ namespace DevExpress.Xpf.ExpressionEditor.Native {
 		}
 		void IAutoCompleteWindow.SetItems(IEnumerable<DevExpress.Data.Controls.ExpressionEditor.AutoCompleteItem> items) {
 			RealItemsSource = items;
-			// Unlike ApplySearchString, this match is culture-sensitive and case-sensitive, and it
+			// As in ApplySearchString, this match is case-insensitive, and it
 			// throws if items is null.
-			ItemsSource = RealItemsSource.Where(x => x.Value.IndexOf(this.searchString) >= 0).OrderBy(x => x, new AutoCompleteComparer(searchString));
+			ItemsSource = RealItemsSource.Where(x => x.Value.IndexOf(this.searchString, StringComparison.CurrentCultureIgnoreCase) >= 0).OrderBy(x => x, new AutoCompleteComparer(searchString));
 			EditValue = ItemsSource.FirstOrDefault();
 		}
 		void IAutoCompleteWindow.ScrollItemsList(int delta) {
