@@ -89,12 +89,12 @@ namespace DevExpress.Xpf.ExpressionEditor.Native
         {
             // Page movement is simulated by raising a PageDown key event on the list, so the
             // list's own paging logic decides how far to move.
-            ItemsHost.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(ItemsHost), 0, Key.PageDown));
+            ItemsHost.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(ItemsHost), 0, Key.PageDown) { RoutedEvent = Keyboard.KeyDownEvent });
         }
 
         void IAutoCompleteNavigationService.PageUp()
         {
-            ItemsHost.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(ItemsHost), 0, Key.PageUp));
+            ItemsHost.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(ItemsHost), 0, Key.PageUp) { RoutedEvent = Keyboard.KeyDownEvent });
         }
 
         static AutoCompleteNavigationService()
