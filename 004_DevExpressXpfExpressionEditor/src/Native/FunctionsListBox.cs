@@ -13,6 +13,13 @@ namespace DevExpress.Xpf.ExpressionEditor.Native
             // Listens to the attached TextSearch.Text value, which has no change event of its own.
             var descriptor = DependencyPropertyDescriptor.FromProperty(TextSearch.TextProperty, typeof(TextSearch));
             descriptor.AddValueChanged(this, OnTextSearchTextChanged);
+            Loaded += (s, e) =>
+            {
+                descriptor.RemoveValueChanged(this, OnTextSearchTextChanged);
+                descriptor.AddValueChanged(this, OnTextSearchTextChanged);
+                OnTextSearchTextChanged(this, EventArgs.Empty);
+            };
+            Unloaded += (s, e) => descriptor.RemoveValueChanged(this, OnTextSearchTextChanged);
         }
 
         private void OnTextSearchTextChanged(object sender, EventArgs e)
