@@ -94,6 +94,8 @@ namespace DevExpress.Xpf.ExpressionEditor.Native
             item.ExpandSubtree();
             // Syncs selection for items that appear after CurrentItem was set.
             item.IsSelected = ItemContainerGenerator.ItemFromContainer(item) == CurrentItem;
+            if (!item.IsSelected)
+                OnCurrentItemChanged();
         }
 
 
