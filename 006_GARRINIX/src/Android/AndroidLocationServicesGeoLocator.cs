@@ -62,7 +62,7 @@ internal partial class GeolocationContinuousListener : Java.Lang.Object, ILocati
         // Only providers enabled now are counted; others join later through OnProviderEnabled.
         foreach (var p in providers)
         {
-            if (manager.IsProviderEnabled(p))
+            if (p != LocationManager.PassiveProvider && manager.IsProviderEnabled(p))
             {
                 _activeProviders.Add(p);
             }
