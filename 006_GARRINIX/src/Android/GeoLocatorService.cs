@@ -404,6 +404,8 @@ namespace GARRINIX.Android
 					await dataProvider.DisposeAsync().ConfigureAwait(false);
 				}
 			}
+			else
+				await dataProvider.DisposeAsync().ConfigureAwait(false);
 
 			// The factory reopens the Bluetooth connection on demand. Each attempt is limited to
 			// 45 seconds.
@@ -482,6 +484,8 @@ namespace GARRINIX.Android
 					// The previous locator is unsubscribed and disposed before its replacement is
 					// created.
 					await _locator.TryDisposeAsync().ConfigureAwait(false);
+					_locator = null;
+					_currentConfiguration = null;
 				}
 
 				await CreateLocatorForConfiguration(pending);
