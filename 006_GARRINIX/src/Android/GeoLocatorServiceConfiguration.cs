@@ -80,7 +80,7 @@ namespace GARRINIX.Android
         public override int GetHashCode()
         {
 	        var hc = new System.HashCode();
-	        hc.Add(base.GetHashCode());
+	        hc.Add(GetType());
 	        hc.Add(BluetoothDevice?.Address, StringComparer.OrdinalIgnoreCase);
 	        hc.Add(ServiceType);
 	        return hc.ToHashCode();
