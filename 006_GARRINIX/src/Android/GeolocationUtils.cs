@@ -43,7 +43,7 @@ namespace GARRINIX.Android
 
       var innerCancellationToken = cancellationToken ?? CancellationToken.None;
       var actualPermission = await GetLocationPermissionStatus().ConfigureAwait(false);
-      if (actualPermission == GeoLocatorPermission.Denied)
+      if (actualPermission == GeoLocatorPermission.Denied && Xamarin.Essentials.DeviceInfo.Platform == DevicePlatform.iOS)
         {
         return GeoLocatorPermission.Denied;
         }
