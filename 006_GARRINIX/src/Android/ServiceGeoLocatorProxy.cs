@@ -108,6 +108,7 @@ public static class ServiceGeoLocatorProxy
             await _activeLocator.StopListeningAsync().ConfigureAwait(false);
             _activeLocator.PositionChanged -= WhenPositionChanges;
             _activeLocator.IsListeningChanged -= WhenIsListeningChanged;
+            _activeLocator = null;
             await Connection.UnbindServiceAsync(tokenSource.Token);
         }
         // Checked after the old service is unbound, so a missing activity still leaves the
