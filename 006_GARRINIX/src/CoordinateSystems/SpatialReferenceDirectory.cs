@@ -240,8 +240,8 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
 		catch (Exception e)
 		{
 			Logger.Warn($"Failed to fetch coordinate system ID {key.Srid} from {onlineDirectoryUrl}", e);
-			// When throwOnFail is true a parse failure also propagates, not only an HTTP error.
-			if (throwOnFail)
+			// When throwOnFail is true only an HTTP error propagates; other failures return null.
+			if (throwOnFail && e is HttpRequestException)
 			{
 				throw;
 			}
