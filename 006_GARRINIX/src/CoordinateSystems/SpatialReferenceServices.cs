@@ -114,22 +114,27 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 
 	public void Transform<T>(T point) where T : Point2D
 	{
-		// Equal SRIDs leave the point untouched, even when the point carries its own different
-		// Srid.
-		if (SourceSrid == TargetSrid)
+		// A position's own Srid, when set, is the system the point is converted from.
+		var sourceSrid = point is GnssPosition { Srid: { } } gnssPosition ? (int)gnssPosition.Srid : SourceSrid;
+
+		// Equal SRIDs leave the point untouched.
+		if (sourceSrid == TargetSrid)
 		{
 			return;
 		}
 
-		// A position's own Srid is only checked for zero; the conversion itself always uses the
-		// current source and target systems.
-		var sourceSrid = point is GnssPosition { Srid: { } } gnssPosition ? (int)gnssPosition.Srid : SourceSrid;
-
 		if (sourceSrid != 0 && TargetSrid != 0)
 		{
-			var (x, y) = Transform(point.X, point.Y);
-			point.X = x;
-			point.Y = y;
+			if (sourceSrid != SourceSrid)
+			{
+				Transform(sourceSrid, TargetSrid, point).GetAwaiter().GetResult();
+			}
+			else
+			{
+				var (x, y) = Transform(point.X, point.Y);
+				point.X = x;
+				point.Y = y;
+			}
 
 			if (point is GnssPosition position)
 			{
@@ -153,8 +158,8 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 		}
 		else
 		{
-			var fromSystem = await Directory.LookupCoordinateSystem(fromSrid);
-			var toSystem = await Directory.LookupCoordinateSystem(toSrid);
+			var fromSystem = await Directory.LookupCoordinateSystem(fromSrid).ConfigureAwait(false);
+			var toSystem = await Directory.LookupCoordinateSystem(toSrid).ConfigureAwait(false);
 			// A null lookup result is passed to the factory unchecked.
 			transform = CoordinateTransformationFactory.CreateFromCoordinateSystems(fromSystem, toSystem);
 			_transformers[key] = transform;
