@@ -15,6 +15,7 @@ public partial class CommandHandler : IDisposable
 {
     private readonly CommandAwaiter _awaiter;
     private CommandCompletion? _completion;
+    private readonly object _completionLock = new();
     private readonly Action<CommandHandler, ReceiverReplyArgs>? _handler;
     private readonly ILogger _logger;
     private readonly Action<CommandHandler>? _onTimeout;
@@ -48,8 +49,11 @@ public partial class CommandHandler : IDisposable
     {
         _cancellationTokenSource?.Dispose();
         // Reset advances the version before the completion goes back to the pool.
-        _completion?.Reset();
-        _completion = null;
+        lock (_completionLock)
+        {
+            _completion?.Reset();
+            _completion = null;
+        }
     }
 
     /// <summary>
@@ -84,13 +88,19 @@ public partial class CommandHandler : IDisposable
         // finished Result.
         Result.Complete(false);
         // After Dispose _completion is null, so completing does not reach any awaiter.
-        _completion?.TryComplete(Result);
+        lock (_completionLock)
+        {
+            _completion?.TryComplete(Result);
+        }
     }
 
     public void TrySetException(Exception exception)
     {
         Result?.Complete(exception, false);
-        _completion?.TrySetException(exception);
+        lock (_completionLock)
+        {
+            _completion?.TrySetException(exception);
+        }
     }
 
     private void TryCancel()
