@@ -104,7 +104,7 @@ namespace GARRINIX.Devices.Configurations
             {
                 var oldConfig = _configurations.Keys.FirstOrDefault(config => config.Key == configuration.Key);
                 _logger.WarnFormatted("Configuration {0} already existed in the container previously.  Removing previous {1} and re-adding {0}.", configuration, oldConfig);
-                RemoveConfiguration(configuration, groupKey);
+                RemoveConfiguration(configuration, _groups.First(g => g.Value == _configurations[configuration]).Key);
             }
 
             var group = _groups[groupKey];
