@@ -142,8 +142,10 @@ namespace GARRINIX.Devices.Configurations
                 int value1;
                 if (int.TryParse(str, out value1))
                     return value1;
-                T valueFromString = (T)GetValueFromString(str);
-                return Convert.ToInt32(valueFromString);
+                object valueFromString = GetValueFromString(str);
+                if (valueFromString == null)
+                    return null;
+                return Convert.ToInt32((T)valueFromString);
             }
             try
             {
