@@ -69,11 +69,12 @@ public sealed class DataProviderGeoLocator : GeoLocatorBase, IPortInfoGeoLocator
         TimeSpan? timeout = default,
         CancellationToken? cancellationToken = default)
     {
-        // This only creates the provider and does not enable it. Without a timeout or token, the
-        // wait lasts until a position event fires.
+        // This creates the provider if needed, and it is enabled below when not already enabled.
+        // Without a timeout or token, the wait lasts until a position event fires.
         var isConnected = await TryGetProvider(true).ConfigureAwait(false);
         if (isConnected == null)
             return null;
+        var wasEnabled = isConnected.IsEnabled;
 
         // connection isn't enabled, lets return a reply when we receive the next position
         var completion = new TaskCompletionSource<GnssPosition>();
@@ -97,11 +98,13 @@ public sealed class DataProviderGeoLocator : GeoLocatorBase, IPortInfoGeoLocator
                 disposables.Add(cancellationToken.Value.Register(() => completion.TrySetCanceled()));
             }
             PositionChanged += PositionReceived;
+            if (!wasEnabled) await isConnected.Enable(cancellationToken).ConfigureAwait(false);
             return await completion.Task;
         }
         finally
         {
             PositionChanged -= PositionReceived;
+            if (!wasEnabled) await StopListeningAsync().ConfigureAwait(false);
         }
     }
 
