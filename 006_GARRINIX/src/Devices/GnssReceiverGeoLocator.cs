@@ -89,7 +89,7 @@ namespace GARRINIX.Devices
                     // request and stopped again in finally, leaving the prior state unchanged.
                     if (!IsListening)
                     {
-                        stopListening = true;
+                        stopListening = !Receiver.IsEnabled;
                         await StartListeningAsync(TimeSpan.FromSeconds(1), 0).ConfigureAwait(false);
                     }
 
