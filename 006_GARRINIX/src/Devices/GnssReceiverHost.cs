@@ -267,7 +267,7 @@ namespace GARRINIX.Devices
             {
                 await provider.Disable().ConfigureAwait(false);
             }
-            else
+            else if (foundReceiver != null)
             {
                 await UpdateCurrentReceiver(foundReceiver).ConfigureAwait(false);
             }
