@@ -1,6 +1,7 @@
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Devices.Hemisphere.PELNERO;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -42,7 +43,7 @@ namespace GARRINIX.Devices.Hemisphere
             var item = _rateParameter.SelectedItem;
             // A missing or non-rate selection is sent as "0", the same value as switching the
             // report off.
-            string hz = (item.Item is BatteryReportRate r ? r.AsHzString() : null) ?? "0";
+            string hz = (item?.Item is BatteryReportRate r ? r.AsHzString() : null) ?? "0";
             var command = new ConfigCommand("BAT", hz); 
             await receiver.SendCommand(command).ConfigureAwait(false);
 
@@ -62,7 +63,7 @@ namespace GARRINIX.Devices.Hemisphere
                         new ReceiverCommandFailedException("Failed to fetch battery report rate.", e, c)).ConfigureAwait(false);
 
             // The reply value is parsed as a frequency in hertz, for example "1" gives 1.0.
-            if (double.TryParse(command.Value, out double rate))
+            if (double.TryParse(command.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double rate))
             {
                 return rate;
             }
