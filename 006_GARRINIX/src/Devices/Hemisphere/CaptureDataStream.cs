@@ -156,7 +156,7 @@ namespace GARRINIX.Devices.Hemisphere
 
             // Flushes about every 20 seconds. For example, at 45,000 ms, 45000 / 20000 = 2, so a
             // flush happens if the counter is at 2, and the counter then moves to 3.
-            if (CaptureDurationStopwatch.ElapsedMilliseconds / 20000 >= _writerCounter)
+            if (_logDataToFile && _nmeaWriter != null && CaptureDurationStopwatch.ElapsedMilliseconds / 20000 >= _writerCounter)
             {
                 _writerCounter++;
 
