@@ -286,6 +286,11 @@ namespace GARRINIX.Devices.Hemisphere
         /// </summary>
         protected override bool IsEligible(PickListItem value, CorrectionOption enumValue)
         {
+            if (enumValue == CorrectionOption.Auto && !IncludeAuto)
+            {
+                return false;
+            }
+
             if (enumValue is CorrectionOption.Auto or CorrectionOption.SBAS or CorrectionOption.ATLAS
                               or CorrectionOption.NTRIP or CorrectionOption.None)
             {
