@@ -36,14 +36,13 @@ namespace GARRINIX.Devices.Hemisphere
 			Parameters.Add(_updaterParameter);
 		}
 
-		public override Task Refresh(IGnssReceiver receiver)
+		public override async Task Refresh(IGnssReceiver receiver)
 		{
 			_receiver = receiver;
 
-			// The value is the Task itself, not the version text; the command is retried once on
+			// The value is the version text returned by the receiver; the command is retried once on
 			// failure.
-			_versionParameter.SetValue(new UnitValue(FetchFirmwareVersion(receiver, true), Unit.None));
-			return Task.CompletedTask;
+			_versionParameter.SetValue(new UnitValue(await FetchFirmwareVersion(receiver, true), Unit.None));
 		}
 
         private async Task<string> FetchFirmwareVersion(IGnssReceiver receiver, bool allowRetry = true)
