@@ -175,6 +175,7 @@ namespace GARRINIX.Devices.Hemisphere
                     {
                         ResponseData.Add(ch);
                         State = ParseState.Unknown;
+                        return ParseResult.Handled;
                     }
 
                     // The sentence doesn't match, declare the sentence bad
