@@ -164,6 +164,8 @@ internal class HemisphereAvailableSubscriptionConfiguration : ReceiverConfigurat
             return;
         }
 
+        IsEnabled = true;
+
         if (_forceRefresh) await hemisphereReceiver.RetrieveJkShowSubscriptionInfo().ConfigureAwait(false);
         // Expiring and permanent features are merged so that either kind counts as already owned.
         _currentlyActiveSubscriptions = hemisphereReceiver.ActiveSubscription.ExpireableSubscriptions | hemisphereReceiver.ActiveSubscription.PermanentActivations;
