@@ -853,8 +853,8 @@ namespace GARRINIX.Devices.Hemisphere
             if (e?.Position != null && ActiveCorrectionSource != CorrectionSourceType.None)
             {
                 var position = e.Position;
-                // Only fills a missing source; a value already set by other code is kept.
-                position.CorrectionSource ??= this.ActiveCorrectionSource.ToString();
+                // Always set from the current source, since the same position object is reused.
+                position.CorrectionSource = this.ActiveCorrectionSource.ToString();
             }
 
             base.RaiseGnssPositionReceived(e);
@@ -1099,11 +1099,18 @@ namespace GARRINIX.Devices.Hemisphere
         }
 
         /// <summary>
-        /// async void: exceptions from the commands are not caught here.
+        /// async void: exceptions from the commands are caught and logged here.
         /// </summary>
         private async void OnJascD1CommandActivationEvent(object sender, EventArgs e)
         {
-            await SendEnableAtlasCommands();
+            try
+            {
+                await SendEnableAtlasCommands();
+            }
+            catch (Exception ex)
+            {
+                this.Logger.Error("Failed to send Atlas commands", ex);
+            }
         }
 
         private async Task RegisterConfigurations()
