@@ -177,7 +177,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// </summary>
         public override TimeSpan OnTimeout(ReceiverReplyArgs unhandledData)
         {
-            if(_saveState != JSaveState.Saving)
+            if(_saveState != JSaveState.Saving && _saveState != JSaveState.PreSave)
             {
                 _saveState = JSaveState.None;
                 State = ParseState.None;
