@@ -132,9 +132,12 @@ namespace GARRINIX.Devices.Hemisphere
 
             switch (fieldData?.ToUpperInvariant())
             {
-                // Upper-case names only; unknown names, and L1C, are ignored.
+                // Upper-case names only; unknown names are ignored.
                 case "ALL":
                     _response.Add(JSignals.All);
+                    break;
+                case "L1C":
+                    _response.Add(JSignals.L1C);
                     break;
                 case "L1CA":
                     _response.Add(JSignals.L1Ca);
@@ -204,6 +207,9 @@ namespace GARRINIX.Devices.Hemisphere
                     break;
                 case "B2ACE":
                     _response.Add(JSignals.B2ACE);
+                    break;
+                case "IRNL5":
+                    _response.Add(JSignals.IRNL5);
                     break;
             }
 
