@@ -31,7 +31,7 @@ namespace GARRINIX.Devices.Hemisphere.PELNERO
         /// Only leading '$' bytes are skipped. The remaining bytes follow the prefix exactly as
         /// given, and no line ending is appended.
         /// </summary>
-        protected internal PelneroAsciiCommand(string commandId, byte[] command) : base($"{ResponsePrefix}{commandId.TrimStart('$')}\r\n", Encoding.UTF8.GetBytes(Prefix).Concat(command.SkipWhile(b => b == '$')).ToArray())
+        protected internal PelneroAsciiCommand(string commandId, byte[] command) : base($"{ResponsePrefix}{commandId.TrimStart('$')}", Encoding.UTF8.GetBytes(Prefix).Concat(command.SkipWhile(b => b == '$')).ToArray())
         {
             Timeout = TimeSpan.FromSeconds(2);
         }
