@@ -177,7 +177,7 @@ namespace GARRINIX.Devices.Hemisphere
       int defaultDeadTime = 45 * 60;
 
       // JAGE is only sent when the reported age differs, which avoids a needless command.
-      if (jshowCommand.Response.GetAge() != defaultDeadTime)
+      if (jshowCommand?.Response?.GetAge() != defaultDeadTime)
       {
         await receiver.SendCommandWithSilentFailure(new ReceiverCommand("JAGE", $"$JAGE,{defaultDeadTime}", "$>\r\n")).ConfigureAwait(false);
       }
@@ -207,7 +207,7 @@ namespace GARRINIX.Devices.Hemisphere
       }
 
       IList<JMode> activeModes = await jshowCommand.GetEnabledModes(receiver).ConfigureAwait(false);
-      int? environmentMask = jshowCommand.Response.GetMask();
+      int? environmentMask = jshowCommand.Response?.GetMask();
       await EnvironmentConfiguration.UpdateEnvironment(activeModes, modesToEnable, environmentMask, 10, receiver).ConfigureAwait(false);
     }
 
