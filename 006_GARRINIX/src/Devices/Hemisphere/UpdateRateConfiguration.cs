@@ -43,6 +43,8 @@ namespace GARRINIX.Devices.Hemisphere
 
 						var hemisphere = (HemisphereReceiver)receiver;
 
+						if (hemisphere.ActiveSubscription == null) return max;
+
 						updateRate = hemisphere.ActiveSubscription.GetMaxUpdateRate (hemisphere);
 
 						return updateRate < max ? updateRate : max;
