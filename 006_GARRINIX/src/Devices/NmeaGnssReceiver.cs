@@ -32,6 +32,14 @@ namespace GARRINIX.Devices
         protected override Task<bool> OnDetectionCompleted()
         {
             _dataDetectBuffer.Clear();
+            if (!DetectionSuccessful)
+            {
+                lock (_detectionDataReceived)
+                {
+                    _detectionDataReceived.ForEach(d => d.Dispose());
+                    _detectionDataReceived.Clear();
+                }
+            }
             return Task.FromResult(DetectionSuccessful);
         }
 
@@ -47,8 +55,7 @@ namespace GARRINIX.Devices
                     {
                         // Replayed in arrival order. The finally block releases and empties the
                         // list even if processing throws.
-                        using (data)
-                            NmeaProcessor!.ProcessRawNmeaData(data);
+                        NmeaProcessor!.ProcessRawNmeaData(data);
                     }
                 }
                 finally
