@@ -870,7 +870,7 @@ public class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IAsyncDispo
             // current time is used.
             var receiveTime = _receiveTimeQueue.TryDequeue(out var time) ? time : DateTime.UtcNow;
 
-            var len = line.Length - 1;
+            var len = line.Length;
             if (len <= 0) continue;
 
 
@@ -972,6 +972,10 @@ public class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IAsyncDispo
 
         await _rawDataPipe.Writer.CompleteAsync().ConfigureAwait(false);
 
-        _rawDataPipeCancellationTokenSource.Cancel();
+        try
+        {
+            _rawDataPipeCancellationTokenSource.Cancel();
+        }
+        catch (ObjectDisposedException) { }
     }
 }
