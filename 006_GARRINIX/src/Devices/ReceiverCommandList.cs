@@ -145,6 +145,13 @@ public sealed class ReceiverCommandList : IDisposable
         });
 
         AddHandler(command, handler, insert);
+        var addedHandler = _handlers.FirstOrDefault(h => h.Command == command);
+        if (addedHandler != null && addedHandler != handler)
+        {
+            handler.Dispose();
+            return addedHandler;
+        }
+
         return handler;
     }
 
