@@ -240,6 +240,7 @@ namespace GARRINIX.Devices
             // Guards Average() against an empty list, though the call adds nothing until four
             // positions have arrived.
             if (_clockOffsetAverage.Count == 0) UpdateClockOffset(position);
+            if (_clockOffsetAverage.Count == 0) return;
 
             var average = _clockOffsetAverage.Average();
             AverageClockOffset = average;
