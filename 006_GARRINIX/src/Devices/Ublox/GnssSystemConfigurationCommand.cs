@@ -61,7 +61,7 @@ namespace GARRINIX.Devices.Ublox
 		        result.Add((byte) (configBlock.Enable ? 1 : 0));
                 result.Add(0);
 		        result.Add(configBlock.SigCfgMask);
-                result.Add(configBlock.SigCfgMask);
+                result.Add(0);
 	        }
 
 	        return result.ToArray();
