@@ -62,7 +62,7 @@ namespace GARRINIX.Devices.Ublox
 			{
 				var cmd = new PollMessageConfigCommand(messageParameter.Key);
 				await receiver.SendCommandWithSilentFailure(cmd).ConfigureAwait(false);
-				if (cmd.PortSendRates != null)
+				if (cmd.PortSendRates != null && (ublox.ActivePortId ?? 3) < cmd.PortSendRates.Count())
 					messageParameter.Value.IsChecked = cmd.PortSendRates[ublox.ActivePortId ?? 3] > 0;
 			}
 		}
