@@ -60,9 +60,9 @@ namespace GARRINIX.Devices.Ublox
                         DynModel = (UbloxPlatform)receivedPayload[2];
                         break;
                     case Nav5Bitfield.MinEl:
-                        // Convert.ToSByte throws on a byte above 127, so a negative elevation byte
-                        // fails the parse rather than wrapping.
-                        MinElevation = Convert.ToSByte(receivedPayload[12]);
+                        // The elevation byte is a signed field, so it is reinterpreted as sbyte
+                        // and values above 127 wrap to negative elevations.
+                        MinElevation = unchecked((sbyte)receivedPayload[12]);
                         break;
                     case Nav5Bitfield.PosFixMode:
                         FixMode = (PositionFixingMode)receivedPayload[3];
