@@ -50,12 +50,15 @@ namespace GARRINIX.Devices.Ublox
                     await ConfigureDefaultM8N(receiver).ConfigureAwait(false);
                     break;
             }
+
+            // save again so the satellite system configuration is stored too
+            await receiver.SendCommandWithSilentFailure(new SaveConfigCommand()).ConfigureAwait(false);
         }
         private static async Task ConfigureDefaultM8N(UbloxReceiver receiver)
         {
             await ConfigureM8Common(receiver).ConfigureAwait(false);
             // ConfigureM8Common saves before this runs, so the satellite system configuration here
-            // is sent after that save and is not included in it.
+            // is sent after that save; ConfigureDefaults saves again afterwards to store it.
             await receiver.SendCommandWithSilentFailure(new GnssSystemConfigurationCommand(
                 32,
                 new GnssSystemConfigBlock(0, 8, 16, true, 1),
