@@ -367,10 +367,10 @@ public static class GeoMath
         // Solve for t1 and t2
         var denominator = (dy12 * dx34 - dx12 * dy34);
 
-        // Division by zero yields infinity rather than throwing, and that is how parallel lines
-        // are caught here.
+        // Division by zero yields infinity or NaN rather than throwing, and that is how parallel
+        // lines are caught here.
         var t1 = ((p1.X - p3.X) * dy34 + (p3.Y - p1.Y) * dx34) / denominator;
-        if (double.IsInfinity(t1))
+        if (double.IsInfinity(t1) || double.IsNaN(t1))
         {
             // The lines are parallel (or close enough to it).
             linesIntersect = false;
