@@ -301,9 +301,9 @@ namespace GARRINIX.Ntrip
                 // Subscribed only after a successful connect; Disconnect removes it.
                 _device.GgaReceived += OnGgaReceived;
 
-                // The loop is started from the user's sendGga flag, and GGA forced by the source
-                // table is passed to the stream instead.
-                if (sendGga)
+                // The loop is started whenever GGA goes to the caster, whether the user chose it or
+                // the source table forces it.
+                if (sendGgaToCaster)
                 {
                     _cancellationTokenSource = new CancellationTokenSource();
                     _cancellationToken = _cancellationTokenSource.Token;
