@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace GARRINIX.Ntrip
 {
@@ -45,7 +46,7 @@ namespace GARRINIX.Ntrip
                 // Some casters insert an extra field before latitude. When field 9 is not a
                 // number, every later field shifts by one. Example: "STR;MP;..;DEU;extra;50.1;8.6"
                 // reads latitude from index 10.
-                var offset = decimal.TryParse(TryGetPart(parts, 9), out _) ? 0 : 1;
+                var offset = decimal.TryParse(TryGetPart(parts, 9), NumberStyles.Number, CultureInfo.InvariantCulture, out _) ? 0 : 1;
 
                 streamDescriptor.Latitude = TryGetPart(parts, 9 + offset);
                 streamDescriptor.Longitude = TryGetPart(parts, 10 + offset);
