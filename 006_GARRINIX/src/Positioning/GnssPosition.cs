@@ -352,7 +352,7 @@ namespace GARRINIX.Positioning
                 {
                     // Elapsed time is later this offset plus the stopwatch. A value 2 s before
                     // now, plus 3 s on the stopwatch, gives 5 s.
-                    this._receiveTimeOffset = timeNow - value.Value;
+                    this._receiveTimeOffset = timeNow - this._receiveTime.Value;
                 }
             }
         }
@@ -1331,7 +1331,7 @@ namespace GARRINIX.Positioning
             }
 
             double degrees;
-            if (!double.TryParse(degreeAmount, out degrees))
+            if (!double.TryParse(degreeAmount, NumberStyles.Float | NumberStyles.AllowThousands, cultureInfo, out degrees))
             {
                 point = Double.NaN;
                 return false;
@@ -1340,7 +1340,7 @@ namespace GARRINIX.Positioning
             // The sign of the degrees is carried to minutes and seconds. For example, "-76° 22'
             // 35.04"" gives -76 - 22/60 - 35.04/3600 = -76.3764.
             int signIndicator = 1;
-            if (degrees < 0)
+            if (degrees < 0 || degreeAmount.StartsWith(cultureInfo.NumberFormat.NegativeSign, StringComparison.Ordinal))
             {
                 signIndicator = -1;
             }
@@ -1350,7 +1350,7 @@ namespace GARRINIX.Positioning
             if (hasMinutes && !string.IsNullOrEmpty(minuteAmount))
             {
                 double minutes;
-                if (!double.TryParse(minuteAmount, out minutes))
+                if (!double.TryParse(minuteAmount, NumberStyles.Float | NumberStyles.AllowThousands, cultureInfo, out minutes))
                 {
                     point = Double.NaN;
                     return false;
@@ -1358,7 +1358,7 @@ namespace GARRINIX.Positioning
                 if (hasSeconds && !string.IsNullOrEmpty(secondAmount))
                 {
                     double seconds;
-                    if (!double.TryParse(secondAmount, out seconds))
+                    if (!double.TryParse(secondAmount, NumberStyles.Float | NumberStyles.AllowThousands, cultureInfo, out seconds))
                     {
                         point = Double.NaN;
                         return false;
@@ -1615,11 +1615,6 @@ namespace GARRINIX.Positioning
                 hashCode = (hashCode * 397) ^ Latitude.GetHashCode();
                 hashCode = (hashCode * 397) ^ Speed.GetHashCode();
                 hashCode = (hashCode * 397) ^ TimeStamp.GetHashCode();
-                hashCode = (hashCode * 397) ^ (int)FixType;
-                hashCode = (hashCode * 397) ^ (int)FixQuality;
-                hashCode = (hashCode * 397) ^ SatellitesInFix;
-                hashCode = (hashCode * 397) ^ (Accuracy != null ? Accuracy.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ TrueHeading.GetHashCode();
                 return hashCode;
             }
         }
