@@ -318,9 +318,9 @@ namespace GARRINIX.Positioning
                     // The final checks are line segment angle checks
                     if (lastTrackPositionCount >= 2)
                     {
-                        // With exactly two entries, index 1 is the newest, the same position
-                        // LastTrackPosition returns.
-                        GnssPosition fromPosition = _lastTrackPositions.ElementAt(1);
+                        // With exactly two entries, index 0 is the oldest, the start of the
+                        // segment ending at LastTrackPosition.
+                        GnssPosition fromPosition = _lastTrackPositions.ElementAt(0);
 
                         double deltaPlannedLat = position.Latitude - fromPosition.Latitude;
                         double deltaPlannedLon = position.Longitude - fromPosition.Longitude;
@@ -345,14 +345,14 @@ namespace GARRINIX.Positioning
                         }
                     }
                 }
-            }
 
-            // This point is acceptable.
-            _lastTrackPositions.Enqueue(position);
-            // Keeps only the two newest points for the direction check.
-            if (_lastTrackPositions.Count > 2)
-            {
-                _lastTrackPositions.Dequeue();
+                // This point is acceptable.
+                _lastTrackPositions.Enqueue(position);
+                // Keeps only the two newest points for the direction check.
+                if (_lastTrackPositions.Count > 2)
+                {
+                    _lastTrackPositions.Dequeue();
+                }
             }
 
             // Raised on the device's event thread for every accepted point, the first included.
