@@ -229,7 +229,7 @@ public static class NmeaStringSpanExtensions
             if (value.Index == 1
                 && value.Data.Length >= 2)
             {
-                millisecond = ParseNmeaInt(value.Data) ?? 0;
+                millisecond = ParseNmeaInt(value.Data[..Math.Min(3, value.Data.Length)]) ?? 0;
             }
         }
 
@@ -262,7 +262,8 @@ public static class NmeaStringSpanExtensions
             ? year + 1900
             : year + 2000;
 
-        if (year != null && month != null && day != null)
+        if (year != null && month >= 1 && month <= 12 && day >= 1
+            && day <= DateTime.DaysInMonth(year.Value, month.Value))
         {
             return new DateTime(year.Value, month.Value, day.Value);
         }
@@ -309,12 +310,13 @@ public static class NmeaStringSpanExtensions
             return default;
         }
 
-        int.TryParse(
+        return int.TryParse(
             trimmedString,
             NumberStyles.Any,
             CultureInfo.InvariantCulture,
-            out var returnValue);
-        return returnValue;
+            out var returnValue)
+            ? returnValue
+            : default(int?);
     }
 
     /// <summary>
