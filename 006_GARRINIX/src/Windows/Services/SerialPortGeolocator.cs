@@ -520,7 +520,7 @@ namespace GARRINIX.Windows.Services
             }
             finally
             {
-                if (dataProvider != null) await ((IAsyncDisposable)dataProvider).DisposeAsync();
+                if (dataProvider != null && !ReferenceEquals(GnssDataProvider.provider, dataProvider)) await ((IAsyncDisposable)dataProvider).DisposeAsync();
 
 
             }
