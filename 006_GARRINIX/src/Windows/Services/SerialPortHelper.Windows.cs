@@ -45,17 +45,17 @@ namespace GARRINIX.Windows.Services
 
                                 if (descriptionProp == null) continue;
 
-                                // IndexOf returns -1 when there is no '(', so index is 0 and the
+                                // LastIndexOf returns -1 when there is no '(', so index is 0 and the
                                 // DeviceID fallback runs. For "USB Serial (COM3)", index is 12 and
                                 // the slice between the parentheses is "COM3".
-                                var index = descriptionProp.IndexOf('(') + 1;
+                                var index = descriptionProp.LastIndexOf('(') + 1;
                                 string portNameSection;
                                 if (index > 0)
                                 {
                                     // This length assumes a ')' after the '('. With no ')' it goes
                                     // negative and Substring throws, which the catch below logs
                                     // before skipping the device.
-                                    var commIndex = descriptionProp.IndexOf(')') - index;
+                                    var commIndex = descriptionProp.LastIndexOf(')') - index;
                                     portNameSection = descriptionProp.Substring(index, commIndex);
                                 }
                                 else
