@@ -7,8 +7,8 @@ namespace Mvvm.Core.Notification
 {
     /// <summary>
     /// Lets a caller block or await until the user responds. Both the wait handle and the task
-    /// complete after an action's command finishes, but a plain dismissal releases only the wait
-    /// handle.
+    /// complete after an action's command finishes, and a plain dismissal also completes both,
+    /// with the task result false.
     /// </summary>
     public sealed class BlockingUserNotification : UserNotification
     {
@@ -76,13 +76,15 @@ namespace Mvvm.Core.Notification
 
         /// <summary>
         /// Releases threads blocked in Wait when the notification is dismissed without an action.
-        /// The awaiter is not completed here, so an await can still be pending after a dismissal.
+        /// The awaiter is completed with false here, so an await does not stay pending after a dismissal.
         /// </summary>
         public override void Dismiss()
         {
             base.Dismiss();
 
             SignalWaitHandle();
+
+            _completion.TrySetResult(false);
         }
 
         /// <summary>
