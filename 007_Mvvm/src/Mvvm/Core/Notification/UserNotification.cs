@@ -37,13 +37,10 @@ namespace Mvvm.Core.Notification
             CheckBoxMessage = checkBoxMessage;
 
             // A params array is null only when null is passed in explicitly; passing no arguments
-            // gives an empty array. An empty array still shows the default "Ok" button, but that
-            // button is not wired to WhenCommandExecutes.
-            if (actions == null)
-            {
-                AttachDefaultCommands();
-            }
-            else
+            // gives an empty array. An empty array still shows the default "Ok" button, which is
+            // wired to WhenCommandExecutes like in the other constructors.
+            AttachDefaultCommands();
+            if (actions != null)
             {
                 SetUserActions(actions);
             }
