@@ -277,6 +277,7 @@ namespace Mvvm.Core.Notification
                     WorkingMessages.Clear();
                     foreach (var workingMessage in WaitEvents)
                     {
+                        workingMessage.Value.Set();
                         workingMessage.Value.Dispose();
                         
                     }
