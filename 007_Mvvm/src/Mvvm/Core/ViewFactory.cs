@@ -137,13 +137,14 @@ namespace Mvvm.Core
                     if (!_assemblyCache.ContainsKey(baseViewAssemblyName))
                         _assemblyCache.Add(baseViewAssemblyName, assembly);
 
-                    // A prefix match is preferred over a substring match. The first exported type
-                    // in enumeration order wins, so "OrderView" may resolve to "OrderViewItem".
+                    // A prefix match is preferred over a substring match. An exact name match wins;
+                    // otherwise the first prefix match in enumeration order is used.
                     foreach (var t in assembly.ExportedTypes)
-                        if (t.Name.StartsWith(viewName))
+                        if (t.Name.StartsWith(viewName) && (result == null || t.Name == viewName))
                         {
                             result = t;
-                            break;
+                            if (t.Name == viewName)
+                                break;
                         }
 
                     if (result == null)
