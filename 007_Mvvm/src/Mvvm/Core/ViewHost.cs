@@ -104,7 +104,7 @@ namespace Mvvm.Core
             }
         }
 
-        public bool HasDialog => Current != null;
+        public bool HasDialog => _currentDialog != null;
         
         /// <summary>
         /// The view model check throws straight to the caller, not through the returned task, since
