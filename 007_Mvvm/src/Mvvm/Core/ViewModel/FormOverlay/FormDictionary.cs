@@ -105,7 +105,7 @@ namespace Mvvm.Core.ViewModel.FormOverlay
         {
             if (_items.ContainsKey(key)) return _items[key];
 
-            return FindKey(key, _items.Values);
+            return FindKey(key, _items.Values) ?? throw new KeyNotFoundException($"{key} was not found");
         }
 
         private static FormItem FindKey(string key, IEnumerable<FormItem> values)
@@ -123,9 +123,8 @@ namespace Mvvm.Core.ViewModel.FormOverlay
                 }
             }
 
-            // A missing key throws, even from inside a nested search; the check after the
-            // recursive call therefore never sees null.
-            throw new KeyNotFoundException($"{key} was not found");
+            // A missing key yields null here; the top-level lookup throws when nothing is found.
+            return null;
         }
     }
 }
