@@ -98,9 +98,8 @@ namespace Mvvm.Core.ViewModel
                 });
 
                 // Integer average of the counted messages, for example 40 and 75 give 57. If every
-                // message was stale, Count is zero and the double division yields NaN before the
-                // int cast.
-                await _progressHandler(Progress.Determinate((int)((double)progress.Sum / progress.Count))).ConfigureAwait(false);
+                // message was stale, Count is zero and null is reported, as for an empty list.
+                await _progressHandler(progress.Count == 0 ? null : Progress.Determinate((int)((double)progress.Sum / progress.Count))).ConfigureAwait(false);
                 staleMessages.ForEach(DetachProgressMessage);
 
             }
