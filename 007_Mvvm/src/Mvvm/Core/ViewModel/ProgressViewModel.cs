@@ -14,6 +14,7 @@ namespace Mvvm.Core.ViewModel
     {
         private readonly ILog _logger;
         private AsyncCommand _cancelCommand;
+        private ProgressMessage _subscribedMessage;
 
         public ProgressViewModel(ILog logger) { _logger = logger; }
 
@@ -48,19 +49,19 @@ namespace Mvvm.Core.ViewModel
             // Back navigation is consumed unless the message allows cancellation and its command
             // can run, so the dialog cannot be dismissed by going back otherwise.
             if (!Message.AllowsCancellation || !Message.CancelCommand.CanExecute(null)) { args.Handled = true; }
-            // Runs the dialog's own command, which checks CanCancel again before cancelling and
-            // hiding.
-            if (Message.CancelCommand != null) { await CancelCommand.ExecuteAsync().ConfigureAwait(false); }
+            // Runs the dialog's own command only when CanCancel allows it, which cancels and
+            // hides.
+            if (CanCancel()) { await CancelCommand.ExecuteAsync().ConfigureAwait(false); }
         }
 
         public override async Task OnAppeared(ProgressMessage message)
         {
-            // Cleanup is called before the new message is stored.
-            Cleanup();
+            // The previous message's handlers are removed before the new message is stored.
+            UnsubscribeMessage();
             await base.OnAppeared(message);
 
-            // These subscriptions are undone only in Dispose, for whichever message is current at
-            // that time.
+            // These subscriptions are undone when another message appears or in Dispose.
+            _subscribedMessage = message;
             message.StatusChanged += WhenStatusChanged;
             message.ProgressChanged += WhenProgressChanged;
             if (message.CancelCommand != null) { message.CancelCommand.CanExecuteChanged += WhenCancellationExecutionChanges; }
@@ -79,17 +80,23 @@ namespace Mvvm.Core.ViewModel
 
         private void WhenCancellationExecutionChanges(object sender, EventArgs e) { _cancelCommand?.InvalidateCanExecute(); }
 
+        private void UnsubscribeMessage()
+        {
+            var message = _subscribedMessage;
+            if (message == null) { return; }
+            _subscribedMessage = null;
+
+            message.StatusChanged -= WhenStatusChanged;
+            message.ProgressChanged -= WhenProgressChanged;
+            if (message.CancelCommand != null) { message.CancelCommand.CanExecuteChanged -= WhenCancellationExecutionChanges; }
+        }
+
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
             if (!disposing) { return; }
 
-            var message = Message;
-            if (message == null) { return; }
-
-            message.StatusChanged -= WhenStatusChanged;
-            message.ProgressChanged -= WhenProgressChanged;
-            if (message.CancelCommand != null) { message.CancelCommand.CanExecuteChanged -= WhenCancellationExecutionChanges; }
+            UnsubscribeMessage();
         }
 
 
