@@ -9,8 +9,7 @@ namespace Mvvm.Core.ViewModel
 {
     /// <summary>
     /// Shows one UserNotification at a time; the rest wait in per-priority queues. _gate guards the
-    /// queues and the visible notification, but the count bookkeeping in HandleNotification runs
-    /// outside it.
+    /// queues, the visible notification and the count bookkeeping in HandleNotification.
     /// </summary>
     public class UserNotificationViewModel : ViewModel
     {
@@ -312,6 +311,9 @@ namespace Mvvm.Core.ViewModel
             _button1Command = null;
             _button2Command = null;
             _button3Command = null;
+            RaisePropertyChanged(nameof(Button1Command));
+            RaisePropertyChanged(nameof(Button2Command));
+            RaisePropertyChanged(nameof(Button3Command));
         }
 
         private async Task ClickButton1()
@@ -352,6 +354,8 @@ namespace Mvvm.Core.ViewModel
                         TotalNotificationCount = 0;
                     }
 
+                    ShowNotificationCount = _notificationCount.Count > 1;
+
                     _visibleNotification = null;
                 }
 
@@ -363,6 +367,8 @@ namespace Mvvm.Core.ViewModel
                 {
                     LoadMessageData(notification);
                 }
+
+                RaisePropertyChanged(nameof(NotificationCountString));
             }
         }
 
@@ -420,17 +426,17 @@ namespace Mvvm.Core.ViewModel
 
         private void HandleNotification(UserNotification notification)
         {
-            // Counting happens before the lock. A notification added twice throws here, because
-            // Dictionary.Add rejects a duplicate key.
-            _notificationCount.Add(notification, TotalNotificationCount + 1);
-            TotalNotificationCount += 1;
-            // The counter is shown only while more than one notification is pending.
-            ShowNotificationCount = _notificationCount.Count > 1;
-
-            RaisePropertyChanged(nameof(NotificationCountString));
-
             lock (_gate)
             {
+                // Counting happens inside the lock. A notification added twice throws here, because
+                // Dictionary.Add rejects a duplicate key.
+                _notificationCount.Add(notification, TotalNotificationCount + 1);
+                TotalNotificationCount += 1;
+                // The counter is shown only while more than one notification is pending.
+                ShowNotificationCount = _notificationCount.Count > 1;
+
+                RaisePropertyChanged(nameof(NotificationCountString));
+
                 if (IsVisible)
                 {
                     // This comparison treats the lower enum value as the higher priority. The
