@@ -300,7 +300,9 @@ namespace Mvvm.Core.ViewModel
 
             var validationResults = new List<ValidationResult>();
 
-            Validator.TryValidateObject(this, context, validationResults, true);
+            var property = GetType().GetProperty(propertyName);
+            if (property != null)
+                Validator.TryValidateProperty(property.GetValue(this), context, validationResults);
 
             return validationResults;
         }
