@@ -157,7 +157,7 @@ namespace Galsanex
                 var routeName = routeUri.Segments.Reverse().FirstOrDefault(s => String.IsNullOrEmpty(s.Trim('/')) == false);
                 if (routeName != null)
                 {
-                    return routeName;
+                    return routeName.Trim('/');
                 }
 
                 return routeUri.Host;
