@@ -42,7 +42,7 @@ namespace Galsanex
         public static NavigationPlan Create(string? currentLocation, string requestedLocation, IReadOnlyList<Page> navigationStack)
         {
             return Create(
-                NormalizeLocation(currentLocation),
+                currentLocation is null ? null : NormalizeLocation(currentLocation),
                 NormalizeLocation(requestedLocation),
                 navigationStack);
         }
@@ -103,7 +103,7 @@ namespace Galsanex
                     var destSegments = destLoc.PathAndQuery.Trim(UriSegmentSeparator).Split(UriSegmentSeparator, StringSplitOptions.RemoveEmptyEntries);
                     // Segments are compared position by position with case-sensitive equality; the
                     // query stays attached to the last segment.
-                    var matchingSegmentCount = currentSegments.Zip(destSegments, (c, t) => (c, t)).Count(tuple => string.Equals(tuple.c, tuple.t));
+                    var matchingSegmentCount = currentSegments.Zip(destSegments, (c, t) => (c, t)).TakeWhile(tuple => string.Equals(tuple.c, tuple.t)).Count();
 
                     popCount = Math.Max(0, currentSegments.Length - matchingSegmentCount);
 
