@@ -1,6 +1,7 @@
 using JetBrains.Annotations;
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
@@ -26,6 +27,8 @@ namespace Galsanex.Views.Behaviors
                 });
 
         private IEnumerable _boundCollection;
+
+        private readonly List<BindableObject> _boundItems = new List<BindableObject>();
 
         public IEnumerable ItemsSource
         {
@@ -53,6 +56,7 @@ namespace Galsanex.Views.Behaviors
             // model.
             item.SetBinding(BindingContextProperty, new Binding("BindingContext", BindingMode.OneWay, source: AssociatedObject));
             item.PropertyChanged += WhenActionBarItemPropertyChanged;
+            _boundItems.Add(item);
         }
 
         private void RemoveFromToolbar(ToolbarItem item)
@@ -112,6 +116,7 @@ namespace Galsanex.Views.Behaviors
         {
             item.RemoveBinding(BindingContextProperty);
             item.PropertyChanged -= WhenActionBarItemPropertyChanged;
+            _boundItems.Remove(item);
         }
 
         private void UpdateSource([CanBeNull] IEnumerable newValue)
@@ -182,7 +187,31 @@ namespace Galsanex.Views.Behaviors
                         RemoveFromToolbar(item);
                     }
                     break;
-                // Replace, Move and Reset fall through to a full resync of order and visibility.
+                case NotifyCollectionChangedAction.Replace:
+                    foreach (var item in e.OldItems.OfType<ActionBarItem>())
+                    {
+                        Unbind(item);
+                        RemoveFromToolbar(item);
+                    }
+                    foreach (var item in e.NewItems.OfType<ActionBarItem>())
+                    {
+                        Bind(item);
+                    }
+                    SyncToolbar();
+                    break;
+                case NotifyCollectionChangedAction.Reset:
+                    foreach (var item in _boundItems.OfType<ActionBarItem>().ToList())
+                    {
+                        Unbind(item);
+                        RemoveFromToolbar(item);
+                    }
+                    foreach (var item in _boundCollection.OfType<ActionBarItem>())
+                    {
+                        Bind(item);
+                    }
+                    SyncToolbar();
+                    break;
+                // Move falls through to a full resync of order and visibility.
                 default:
                     SyncToolbar();
                     break;
