@@ -26,7 +26,7 @@ public sealed class PropertySyncBehavior : BindableBehavior
     /// <summary>
     /// Changing Property copies the value again at once.
     /// </summary>
-    public BindableProperty PropertyProperty = BindableProperty.Create(nameof(Property),
+    public static readonly BindableProperty PropertyProperty = BindableProperty.Create(nameof(Property),
                                                typeof(BindableProperty),
                                                typeof(PropertySyncBehavior),
                                                null,
@@ -41,7 +41,7 @@ public sealed class PropertySyncBehavior : BindableBehavior
     /// Changing Source moves the PropertyChanged subscription from the old object to the new one,
     /// then copies the value again.
     /// </summary>
-    public BindableProperty SourceProperty = BindableProperty.Create(nameof(Source),
+    public static readonly BindableProperty SourceProperty = BindableProperty.Create(nameof(Source),
                                              typeof(BindableObject),
                                              typeof(PropertySyncBehavior),
                                              null,
@@ -57,8 +57,8 @@ public sealed class PropertySyncBehavior : BindableBehavior
     {
         base.OnAttachedTo(bindable);
         // Source may be set before attachment, while AssociatedObject is still null and syncing is
-        // skipped. This subscribes to it and copies the value now.
-        UpdateSource(null, Source);
+        // skipped. This subscribes to it once and copies the value now.
+        UpdateSource(Source, Source);
     }
 
     protected override void OnDetachingFrom(BindableObject bindable)
