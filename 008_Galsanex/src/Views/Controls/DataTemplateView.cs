@@ -195,7 +195,12 @@ namespace Galsanex.Views.Controls
 
                 if (KeepCached == true)
                 {
-                    _cachedTemplateViews[type] = newView;
+                    // Only views built from a template for this source are kept. A fallback label or
+                    // a View given as the source is shown but not reused for later items.
+                    if (view_bindingContext == ContentSource)
+                    {
+                        _cachedTemplateViews[type] = newView;
+                    }
                     UpdateCachedView(newView);
                 }
                 else
@@ -222,6 +227,11 @@ namespace Galsanex.Views.Controls
             // All cached views share the Grid's single cell, stacked on top of each other.
             CachedGrid ??= new Grid();
 
+            foreach (var stale in CachedGrid.Children.Where(c => c != cachedView && !_cachedTemplateViews.ContainsValue(c)).ToList())
+            {
+                CachedGrid.Children.Remove(stale);
+            }
+
             if (!CachedGrid.Children.Contains(cachedView))
             {
                 CachedGrid.Children.Add(cachedView);
@@ -241,7 +251,7 @@ namespace Galsanex.Views.Controls
             Content = CachedGrid;
 
             // A reused view is rebound to the current source each time it is shown.
-            if (cachedView.BindingContext != ContentSource)
+            if (_cachedTemplateViews.ContainsValue(cachedView) && cachedView.BindingContext != ContentSource)
             {
                 cachedView.BindingContext = ContentSource;
             }
