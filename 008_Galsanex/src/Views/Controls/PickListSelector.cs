@@ -536,7 +536,8 @@ namespace Galsanex.Views.Controls
             
             // In single mode the list closes before the pick is set, so a screen the pick shows
             // (the coordinate system's Other opens its search) is not pushed over the pop-up.
-            await _pickListMessage.TryHide();
+            if (_pickListMessage is { } pickListMessage)
+	            await pickListMessage.TryHide();
 
             // Raises the SelectedItem change, and through it UpdateEntryBinding, before listeners
             // are notified. Handlers therefore already see the new value and the refreshed entry
