@@ -20,8 +20,14 @@ namespace Galsanex.Views.Converters
 				case string colorString:
 					// Strings use invariant-culture parsing. If no Color results, the code falls
 					// through to Brush.Default, as null and other types do.
-					if (Converter.ConvertFromInvariantString(colorString) is Color convertedColor)
-						return new SolidColorBrush(convertedColor);
+					try
+					{
+						if (Converter.ConvertFromInvariantString(colorString) is Color convertedColor)
+							return new SolidColorBrush(convertedColor);
+					}
+					catch (Exception)
+					{
+					}
 					break;
 			}
 
