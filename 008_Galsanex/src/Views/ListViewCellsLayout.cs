@@ -100,10 +100,13 @@ namespace Galsanex.Views
                     return;
             }
 
-            // A null or empty cell list leaves the current children in place rather than clearing
-            // them.
+            // A null or empty cell list clears the current children so no other record's cells
+            // remain visible.
             if ((cellViewModels == null) || (cellViewModels.Count == 0))
+            {
+                Children.Clear();
                 return;
+            }
 
             UpdateRecordDataCellViews(Children, cellViewModels);
         }
