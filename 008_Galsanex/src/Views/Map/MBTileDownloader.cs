@@ -686,7 +686,7 @@ namespace Galsanex.Views.Map
             if (buffer?.Length > 0)
             {
                 tile.DownloadSize = buffer.Length;
-                await tile.Database!.WriteImageBuffer(tile.X, tile.Y, tile.ZoomLevel, buffer);
+                await tile.Database!.WriteImageBuffer(tile.XIndex, tile.Y, tile.ZoomLevel, buffer);
             }
 
             tile.RaiseDownloadComplete();
