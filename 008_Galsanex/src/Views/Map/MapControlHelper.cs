@@ -81,9 +81,13 @@ namespace Galsanex.Views.Map
         }
         public MapSpan GetExtent(IList<ScreenGeometryViewModel> screenGeometry)
         {
-            // Returns null while loading or before the first load, so ZoomToExtent does nothing in
-            // that state.
-            if (ViewModel.IsLoading || !ViewModel.IsLoaded) return null;
+            // Returns null while loading or before the first load, and defers the zoom until
+            // loading completes.
+            if (ViewModel.IsLoading || !ViewModel.IsLoaded)
+            {
+                _pendingZoomToExtent = true;
+                return null;
+            }
 
             var MaxLatitude = -90d;
             var MinLatitude = 90d;
