@@ -132,10 +132,13 @@ namespace Galsanex.Views
             if (!ReferenceEquals(sender, _binding))
                 return;
             
-            // These become empty arrays, never null, so every collection event, Reset included,
+            // These become empty arrays, never null, so every collection event other than Reset
             // reaches Update rather than Reset.
             T[] addedItems = e?.NewItems?.OfType<T>().ToArray() ?? Array.Empty<T>();
             T[] removedItems = e?.OldItems?.OfType<T>().ToArray() ?? Array.Empty<T>();
+
+            if (e?.Action == NotifyCollectionChangedAction.Reset)
+                addedItems = removedItems = null;
 
             _changesChannel.TryWrite(new ListChange(_binding as IEnumerable<T>, addedItems, removedItems));
         }
