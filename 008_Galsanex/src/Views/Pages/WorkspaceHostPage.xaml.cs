@@ -52,6 +52,14 @@ namespace Galsanex.Views.Pages
 
 				ViewModel.PropertyChanged += OnViewModelPropertyChanged;
 
+				if (_subscribedWorkspace != null)
+					_subscribedWorkspace.ToolbarItems.CollectionChanged -= OnToolBarItemsCollectionChanged;
+
+				_subscribedWorkspace = ViewModel.CurrentWorkspace;
+
+				if (_subscribedWorkspace != null)
+					_subscribedWorkspace.ToolbarItems.CollectionChanged += OnToolBarItemsCollectionChanged;
+
 				// There is one cached item per enum value, keyed by Item, so adding a toolbar item
 				// reuses the same instance.
 				_allToolbarItemOptions = Enum.GetValues(typeof(WorkspaceToolbarItems)).OfType<WorkspaceToolbarItems>()
