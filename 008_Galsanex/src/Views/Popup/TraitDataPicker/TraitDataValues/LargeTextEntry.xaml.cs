@@ -36,7 +36,7 @@ namespace Galsanex.Views.Popup.TraitDataPicker.TraitDataValues
 
 			// Avoid a new line at the beginning
 			if (string.IsNullOrWhiteSpace(editor.Text))
-				editor.Text = editor.Text.TrimStart();
+				editor.Text = editor.Text?.TrimStart();
 			else
 			// Only report this once
 			if (pageNumber > -1)
