@@ -242,7 +242,7 @@ namespace Galsanex.Views
             nearestGeometryLabel.SetBinding(VisualElement.IsVisibleProperty,
                 new Binding("GeoTraitsMapViewModel.CurrentLocation", converter: nullFalseConverter));
             nearestGeometryLabel.SetOnAppTheme(Label.TextColorProperty,
-                StaticResource<Color>("DarkOnSurfaceAlternateColor"),
+                StaticResource<Color>("LightOnSurfaceAlternateColor"),
                 StaticResource<Color>("DarkOnSurfaceAlternateColor"));
             nearestGeometryLabel.SetBinding(Label.TextProperty, new MultiBinding
             {
