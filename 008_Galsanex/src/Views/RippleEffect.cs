@@ -60,7 +60,7 @@ namespace Galsanex.Views
         ///     The long pressed command parameter property.
         /// </summary>
         public static readonly BindableProperty LongPressedCommandParameterProperty = 
-            BindableProperty.CreateAttached("LongPressedCommandParameter", typeof(object), typeof(Interaction), false, BindingMode.TwoWay, null, (bindable, oldvalue, newvalue) => UpdateImplicitEffect(bindable, oldvalue, newvalue));
+            BindableProperty.CreateAttached("LongPressedCommandParameter", typeof(object), typeof(Interaction), null, BindingMode.TwoWay, null, (bindable, oldvalue, newvalue) => UpdateImplicitEffect(bindable, oldvalue, newvalue));
 
         /// <summary>
         ///     The show visual feed back when tapped property.
