@@ -343,7 +343,7 @@ namespace Galsanex.Wpf
 			try
 			{
 				await MapControl.TileImageLoader.Cache.TryDisposeAsync();
-				await Ioc.DisposeAsync().ConfigureAwait(false);
+				await Ioc.DisposeAsync();
 			}
 			catch
 			{ }
@@ -405,7 +405,10 @@ namespace Galsanex.Wpf
 					Logger.LogError(ex, ex.Message);
 				}
 
-				File.Delete(filePath);
+				if (!string.IsNullOrEmpty(filePath))
+				{
+					File.Delete(filePath);
+				}
 				Settings.Default.Reset();
 			}
 		}
