@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -94,10 +95,10 @@ namespace Galsanex.Wpf.MBTiles
                         App.Logger.Info("Creating MB File database: " + mbTileDb.Filepath);
                         mbTileDb.Metadata["name"] = Path.GetFileNameWithoutExtension(mbTileDb.Filepath);
                         mbTileDb.Metadata["format"] = "jpg";
-                        mbTileDb.Metadata["bounds"] = string.Format("{0},{1},{2},{3}", boundingBox.West,
+                        mbTileDb.Metadata["bounds"] = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", boundingBox.West,
                             boundingBox.South, boundingBox.East, boundingBox.North);
                         var center = boundingBox.GetCenter();
-                        mbTileDb.Metadata["center"] = string.Format("{0},{1},{2:N0}", center.X, center.Y,
+                        mbTileDb.Metadata["center"] = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2:N0}", center.X, center.Y,
                             startingZoomLevel);
                         mbTileDb.Metadata["minzoom"] = tileGrid.ZoomLevel.ToString();
                         mbTileDb.Metadata["maxzoom"] = tileGrid.ZoomLevel.ToString();
