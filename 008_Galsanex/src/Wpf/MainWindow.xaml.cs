@@ -271,6 +271,7 @@ namespace Galsanex.Wpf
         {
             if (!CanShutdownEmber())
             {
+                e.Cancel = true;
                 return;
             }
 
