@@ -28,9 +28,9 @@ namespace Galsanex.Wpf.OfflineLayers
         public static int GetTileCount(this TileMatrix grid)
         {
             // Each span is floored at 1, so a degenerate grid still counts one tile; a grid with
-            // XMax - XMin = 3 and YMax - YMin = 0 gives 3.
-            return Math.Max(1, grid.XMax - grid.XMin) * 
-                Math.Max(1, grid.YMax - grid.YMin);
+            // XMax - XMin = 3 and YMax - YMin = 0 gives 4.
+            return Math.Max(1, grid.XMax - grid.XMin + 1) * 
+                Math.Max(1, grid.YMax - grid.YMin + 1);
         }
 
         public static Point GetTopLeft(this BoundingBox boundingBox)
