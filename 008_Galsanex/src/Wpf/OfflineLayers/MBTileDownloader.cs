@@ -656,6 +656,7 @@ public class MBTileDownloader : IDisposable, IAsyncDisposable
         // The first grid is what the current view shows; deeper levels cover the bounding box
         // corners through small 2x2 views.
         var currentLevel = GetTileGrid(boundingBox.GetCenter(), startZoomLevel, startingSize, heading);
+        grids.Add(currentLevel);
         var zoomLevel = currentLevel.ZoomLevel + 1;
         var totalTileCount = currentLevel.GetTileCount();
         while (zoomLevel <= maxZoomLevel)
@@ -680,7 +681,7 @@ public class MBTileDownloader : IDisposable, IAsyncDisposable
             // of the one above it.
             while (levelTileCount > tileLimit)
             {
-                if (grids.Count <= 0)
+                if (grids.Count <= 1)
                 {
                     break;
                 }
