@@ -152,8 +152,8 @@ namespace Galsanex.Wpf.OfflineLayers
 
         static BoundingBox ToBoundingBox(GeographicBoundingBox box)
         {
-            // MapControl takes the edges in south-west order as north, west, south, east.
-            return new BoundingBox(box.North, box.West, box.South, box.East);
+            // MapControl takes the edges in south-west order as south, west, north, east.
+            return new BoundingBox(box.South, box.West, box.North, box.East);
         }
 
         void OnLayerMetaDataChanged(object sender, EventArgs e)
@@ -181,8 +181,9 @@ namespace Galsanex.Wpf.OfflineLayers
                 }
             }
 
-            // The bounds are taken without the option's offsets.
-            var offsetBounds = LayerSource?.Layer?.GetOffsetBounds();
+            // The bounds are taken with the option's offsets.
+            var offsetBounds = LayerSource?.Layer?.GetOffsetBounds(LayerSource.XOffsetMeters.GetValueOrDefault(),
+                LayerSource.YOffsetMeters.GetValueOrDefault());
             if (offsetBounds != null)
             {
                 BoundingBox = ToBoundingBox(offsetBounds);
