@@ -96,9 +96,9 @@ namespace Galsanex.Wpf
 
             App.Logger.LogDebug("Generating map image");
 
-            // The tile wait casts MapLayer directly, so this path assumes the map layer is a
-            // MapTileLayer even when imageLoader is null.
-            var mapImage = await ToImage(map, new Size(mapWidth, mapHeight), targetDpi, async () => await WaitForTilesToUpdateAsync((MapTileLayer)map.MapLayer, imageLoader), () => FindOverlaysOnTop(map, int.MaxValue, bottomOverlays)).ConfigureAwait(true);
+            // The tile wait only runs when the map layer is a MapTileLayer; other layers are
+            // captured without waiting.
+            var mapImage = await ToImage(map, new Size(mapWidth, mapHeight), targetDpi, async () => { if (map.MapLayer is MapTileLayer tileLayer) await WaitForTilesToUpdateAsync(tileLayer, imageLoader); }, () => FindOverlaysOnTop(map, int.MaxValue, bottomOverlays)).ConfigureAwait(true);
             _mapImage = mapImage;
 
             App.Logger.LogDebug("Restoring map state");
