@@ -300,8 +300,9 @@ public partial class ReportHistorical : XtraReport
         using var imageStream = new MemoryStream();
         renderer.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(imageSource));
         renderer.Save(imageStream);
-        // Image.FromStream is given a stream that is disposed on return, so the returned image is
-        // read from a stream that no longer exists.
-        return Image.FromStream(imageStream);
+        // The decoded image is copied into a standalone bitmap so it stays valid after the stream
+        // is disposed on return.
+        using var streamImage = Image.FromStream(imageStream);
+        return new Bitmap(streamImage);
     }
 }
