@@ -9,11 +9,10 @@ public class ReportPreviewControl : DocumentPreviewControl
     public Views.LightboxView PageSetupLightbox { get; set; }
 
     /// <summary>
-    /// Page setup opens the print preview for the current document, which must implement IReport or
-    /// the cast throws.
+    /// Page setup shows the in-window page setup lightbox.
     /// </summary>
     protected override void PageSetup()
     {
-        PrintHelper.ShowPrintPreview(this, (IReport)DocumentSource);
+        PageSetupLightbox.Visibility = Visibility.Visible;
     }
 }
