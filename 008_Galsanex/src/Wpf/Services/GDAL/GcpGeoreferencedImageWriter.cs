@@ -24,6 +24,10 @@ public class GcpGeoreferencedImageWriter : IGeoreferencedImageWriter
     /// Held in a field so the delegate passed to native GDAL stays reachable until it is popped.
     /// </summary>
     private static Gdal.GDALErrorHandlerDelegate? _errorHandlerDelegate;
+    /// <summary>
+    /// Lets one warp at a time own the shared error handler field.
+    /// </summary>
+    private static readonly SemaphoreSlim _warpLock = new(1, 1);
     private readonly ILogger _logger;
     private readonly WorldFileImageWriter _worldFileWriter = new((ILogger)null!);
 
@@ -55,13 +59,23 @@ public class GcpGeoreferencedImageWriter : IGeoreferencedImageWriter
         AffineTransformParameters transform,
         CancellationToken cancellationToken)
     {
-        InitializeGdal();
-        // Pops a handler a previous run left pushed, so handlers do not stack.
-        CleanUpErrorHandler();
+        await _warpLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        GDalErrorHandler gdalErrorHandler;
+        try
+        {
+            InitializeGdal();
+            // Pops a handler a previous run left pushed, so handlers do not stack.
+            CleanUpErrorHandler();
 
-        var gdalErrorHandler = new GDalErrorHandler();
-        _errorHandlerDelegate = gdalErrorHandler.HandleError;
-        Gdal.PushErrorHandler(_errorHandlerDelegate);
+            gdalErrorHandler = new GDalErrorHandler();
+            _errorHandlerDelegate = gdalErrorHandler.HandleError;
+            Gdal.PushErrorHandler(_errorHandlerDelegate);
+        }
+        catch
+        {
+            _warpLock.Release();
+            throw;
+        }
 
         // A unique folder per call keeps concurrent or repeated warps of the same image name from
         // overwriting each other.
@@ -197,6 +211,7 @@ public class GcpGeoreferencedImageWriter : IGeoreferencedImageWriter
         {
             // Runs on success and failure so the handler pushed above is always popped.
             CleanUpErrorHandler();
+            _warpLock.Release();
         }
     }
 
