@@ -374,11 +374,12 @@ namespace Galsanex.Wpf.Services.GDAL
                             "Source TIFF: {Width}x{Height}, {BandCount} bands",
                             src.RasterXSize, src.RasterYSize, sourceBands);
 
-                        // No nodata mapping is given, so -ot Byte narrows every 16-bit value to
-                        // the 0..255 range.
+                        // No nodata mapping is given, and -scale with -ot Byte maps the source
+                        // value range onto 0..255.
                         var translateOptions = new GDALTranslateOptions(new[]
                         {
                             "-ot", "Byte",
+                            "-scale",
                             "-co", "TILED=YES",
                             "-co", "COMPRESS=DEFLATE",
                             "-co", "PREDICTOR=2"
