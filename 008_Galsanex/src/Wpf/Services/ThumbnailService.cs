@@ -63,17 +63,17 @@ internal class ThumbnailService : IThumbnailService
         // shape.
         var imageAspect = (float)img.Width / img.Height;
         float newWidth, newHeight;
-        // Fits the longer side. A 400x200 image in 128x128 gives 128x64 drawn at y=32. A square
+        // Fits the side that limits the scale. A 400x200 image in 128x128 gives 128x64 drawn at y=32. A square
         // image takes the else branch and fills the box.
-        if (imageAspect > 1)
+        if (imageAspect > (float)width / height)
         {
             newWidth = width;
-            newHeight = height / imageAspect;
+            newHeight = width / imageAspect;
         }
         else
         {
             newHeight = height;
-            newWidth = width * imageAspect;
+            newWidth = height * imageAspect;
         }
 
         graph.DrawImage(img, new Rectangle(((int)(width - newWidth) / 2), ((int)(height - newHeight) / 2), ((int)newWidth), ((int)newHeight)),
