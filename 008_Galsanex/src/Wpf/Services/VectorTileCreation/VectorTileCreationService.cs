@@ -448,9 +448,9 @@ public class VectorTileCreationService : IVectorTileCreationService
             await ApplyBoolToStringFix(kmlFile);
         }
 
-        // The rebuilt KMZ goes to the temp folder under the original file name. It overwrites any
-        // earlier copy and is deleted after conversion.
-        var fixedKmzPath = Path.Combine(Path.GetTempPath(), Path.GetFileName(inputPath));
+        // The rebuilt KMZ goes to the temp folder under the original file name, or a unique variant
+        // when the original already lies there. It overwrites any earlier copy and is deleted after conversion.
+        var fixedKmzPath = GetTempCopyPath(inputPath);
         if (File.Exists(fixedKmzPath))
             File.Delete(fixedKmzPath);
 
@@ -463,13 +463,21 @@ public class VectorTileCreationService : IVectorTileCreationService
 
     private static async Task<(bool, string)> GetCorrectedPathForKml(string inputPath)
     {
-        var tempFile = Path.Combine(Path.GetTempPath(), Path.GetFileName(inputPath));
+        var tempFile = GetTempCopyPath(inputPath);
         if (File.Exists(tempFile))
             File.Delete(tempFile);
         File.Copy(inputPath, tempFile);
 
         await ApplyBoolToStringFix(tempFile);
         return (true, tempFile);
+    }
+
+    private static string GetTempCopyPath(string inputPath)
+    {
+        var tempPath = Path.Combine(Path.GetTempPath(), Path.GetFileName(inputPath));
+        if (string.Equals(Path.GetFullPath(tempPath), Path.GetFullPath(inputPath), StringComparison.OrdinalIgnoreCase))
+            tempPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(inputPath) + "_" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + Path.GetExtension(inputPath));
+        return tempPath;
     }
 
     private static bool IsDxfFile(string path) =>
@@ -508,9 +516,12 @@ public class VectorTileCreationService : IVectorTileCreationService
         for (var layerIdx = 0; layerIdx < layersCount; layerIdx++)
         {
             var inputLayer = dataSource.GetLayerByIndex(layerIdx);
-            // Passing 0 means no forced scan. Some drivers may return -1 when the count is not
-            // cheap, which would lower the total.
-            result += inputLayer.GetFeatureCount(0);
+            // Passing 0 means no forced scan. Some drivers return -1 when the count is not
+            // cheap, in which case the count is computed with a forced scan.
+            var count = inputLayer.GetFeatureCount(0);
+            if (count < 0)
+                count = inputLayer.GetFeatureCount(1);
+            result += count;
         }
 
         return result;
