@@ -165,6 +165,7 @@ public class WpfMapLayerService : DefaultMapLayerService
                 // The processed file is deleted only after a successful import; if
                 // ImportOfflineLayer throws, the finally block removes the temporary input but
                 // leaves this file behind.
+                await processedStream.DisposeAsync();
                 File.Delete(processedPath);
 
                 if (processedFrom != null)
