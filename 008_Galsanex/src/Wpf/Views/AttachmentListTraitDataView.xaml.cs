@@ -43,7 +43,7 @@ namespace Galsanex.Wpf.Views
         {
             if (_viewModel is not null)
             {
-                _viewModel.Clean -= OnClean;
+                Cleanup();
             }
 
             _viewModel = DataContext as AttachmentArrayEditor;
@@ -108,7 +108,7 @@ namespace Galsanex.Wpf.Views
                 // next one starts.
                 foreach(var file in files)
                 {
-                    await dataContext.AddCommand.ExecuteAsync(file).ConfigureAwait(false);
+                    await dataContext.AddCommand.ExecuteAsync(file).ConfigureAwait(true);
                 }
             }
 
