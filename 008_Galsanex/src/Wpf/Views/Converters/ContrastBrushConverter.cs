@@ -45,9 +45,8 @@ public class ContrastBrushConverter : IValueConverter
 			_ => null
 		};
 
-		// Unreadable input falls back to OnSurfaceColor, a colour rather than a brush, unlike
-		// every other branch.
-		if (colorValue == null) return ResourceKeys.OnSurfaceColor;
+		// Unreadable input falls back to a brush of OnSurfaceColor.
+		if (colorValue == null) return new SolidColorBrush(ResourceKeys.OnSurfaceColor);
 
 		return GetContrastBrush(colorValue.Value, ContrastColor);
 	}
