@@ -83,12 +83,20 @@ namespace Galsanex.Wpf.Views
                         // the row makes the index lookup throw, and that column is left at the
                         // default star width.
                         FrameworkElement headerColumnElement = (FrameworkElement)ExamHistoryHeader.Children[headerIndex];
-                        // This handler is added again on every load of the row and is never
-                        // removed.
-                        headerColumnElement.SizeChanged += (object o, SizeChangedEventArgs args) =>
+                        // This handler is added again on every load of the row and is removed
+                        // when the row unloads.
+                        SizeChangedEventHandler headerSizeChanged = (object o, SizeChangedEventArgs args) =>
                         {
                             columnDefinition.Width = new GridLength(args.NewSize.Width);
                         };
+                        headerColumnElement.SizeChanged += headerSizeChanged;
+                        RoutedEventHandler? rowUnloaded = null;
+                        rowUnloaded = (object o, RoutedEventArgs args) =>
+                        {
+                            headerColumnElement.SizeChanged -= headerSizeChanged;
+                            rowGrid.Unloaded -= rowUnloaded;
+                        };
+                        rowGrid.Unloaded += rowUnloaded;
                         columnDefinition.Width = new GridLength(headerColumnElement.ActualWidth);
                     }
                     catch (Exception ex)
