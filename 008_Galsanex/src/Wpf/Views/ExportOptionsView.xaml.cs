@@ -39,8 +39,12 @@ namespace Galsanex.Wpf.Views
 			// if this view is being removed from the visual tree, drop its view model reference
 			if( Parent is null )
 			{
-				// Only the field is cleared here; the SaveFileClicked subscription is left on the
-				// old view model until the next InvalidateDataContext call.
+				// The SaveFileClicked subscription is removed along with the field; it is attached
+				// again by InvalidateDataContext when the view is reparented.
+				if( _viewModel != null )
+				{
+					_viewModel.SaveFileClicked -= OnSaveClicked;
+				}
 				_viewModel = null;
 				return;
 			}
@@ -64,9 +68,9 @@ namespace Galsanex.Wpf.Views
 				_viewModel.SaveFileClicked -= OnSaveClicked;
 			}
 
-			// A direct cast throws InvalidCastException if the DataContext is anything other than
-			// an ExportOptionsViewModel; null passes through and leaves no subscription.
-			_viewModel = (ExportOptionsViewModel) DataContext;
+			// Any DataContext other than an ExportOptionsViewModel yields null, which leaves no
+			// subscription.
+			_viewModel = DataContext as ExportOptionsViewModel;
 
 			if( _viewModel != null )
 			{
