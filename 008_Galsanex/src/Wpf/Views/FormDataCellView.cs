@@ -207,8 +207,9 @@ public class FormDataCellView : UserControl
 
                 if (ViewModel.Header != null)
                 {
-                    // This subscribes again on every call with no matching unsubscribe here, so
-                    // the same handler can be attached to one header more than once.
+                    // Removes any earlier subscription first, so the handler is attached to one
+                    // header at most once.
+                    ViewModel.Header.PropertyChanged -= OnHeaderViewModelPropertyChanged;
                     ViewModel.Header.PropertyChanged += OnHeaderViewModelPropertyChanged;
 
                     _headerIcon.Icon = ViewModel.Header.Icon;
