@@ -20,6 +20,10 @@ namespace Galsanex.Wpf.Views
         /// </summary>
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            if (e.OldValue is FormTraitViewModel oldVm)
+            {
+                oldVm.PropertyChanged -= OnViewModelPropertyChanged;
+            }
             if (DataContext is FormTraitViewModel vm)
             {
                 vm.PropertyChanged += OnViewModelPropertyChanged;
