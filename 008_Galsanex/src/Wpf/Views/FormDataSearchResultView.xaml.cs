@@ -14,6 +14,7 @@ namespace Galsanex.Wpf.Views
     public partial class FormDataSearchResultView : UserControl
     {
         private FormDataSearchResult _viewModel;
+        private int _gridVersion;
 
         public FormDataSearchResultView()
         {
@@ -54,6 +55,7 @@ namespace Galsanex.Wpf.Views
         /// </summary>
         private async void InvalidateGrid()
         {
+            var version = ++_gridVersion;
             RowDataGrid.Children.Clear();
             RowDataGrid.ColumnDefinitions.Clear();
             RowDataGrid.RowDefinitions.Clear();
@@ -86,6 +88,10 @@ namespace Galsanex.Wpf.Views
                 // thread because the cells created next are UI elements.
                 await Task.Run(async () => await result.CreateRowAsync().ConfigureAwait(false)).ConfigureAwait(true);
                 App.Logger.Debug($"Lazy loaded row for {_viewModel.FormDataName} in {timer.ElapsedMilliseconds} ms");
+                if (version != _gridVersion)
+                {
+                    return;
+                }
             }
 
             var index = 0;
@@ -94,7 +100,7 @@ namespace Galsanex.Wpf.Views
             foreach (var fdh in result.Headers)
             {
                 var border = ExamHistoryView.CreateRowCell(index, fdh, Brushes.White, 16,
-                    _viewModel?.RowData, HorizontalAlignment.Left);
+                    result, HorizontalAlignment.Left);
                 border.Padding = new Thickness(5, 4, 5, 4);
                 border.DataContext = result;
 
