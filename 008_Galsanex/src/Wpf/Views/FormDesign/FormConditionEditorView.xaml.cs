@@ -67,10 +67,10 @@ namespace Galsanex.Wpf.Views.FormDesign
                 return;
             }
 
-            // The outgoing view is assumed to be the first child.
+            // The outgoing view is assumed to be the last child.
             if (MainContentGrid.Children.Count > 0)
             {
-                var existingStepView = MainContentGrid.Children[0];
+                var existingStepView = MainContentGrid.Children[MainContentGrid.Children.Count - 1];
                 // Cast holds because every cached control is given a TranslateTransform.
                 var existingStepTransform = (TranslateTransform)existingStepView.RenderTransform;
 
@@ -85,7 +85,13 @@ namespace Galsanex.Wpf.Views.FormDesign
 
                 var fadeOutAnimation = new DoubleAnimation(1.0, 0.0, _animationDuration);
                 // Removal waits for the fade, so old and new views overlap for 300 ms.
-                fadeOutAnimation.Completed += (sender, args) => MainContentGrid.Children.Remove(existingStepView);
+                fadeOutAnimation.Completed += (sender, args) =>
+                {
+                    if (MainContentGrid.Children.IndexOf(existingStepView) != MainContentGrid.Children.Count - 1)
+                    {
+                        MainContentGrid.Children.Remove(existingStepView);
+                    }
+                };
                 existingStepView.BeginAnimation(OpacityProperty, fadeOutAnimation);
             }
 
@@ -111,6 +117,7 @@ namespace Galsanex.Wpf.Views.FormDesign
                 _viewCache.Add(ViewModel.CurrentStep, contentControl);
             }
 
+            MainContentGrid.Children.Remove(contentControl);
             MainContentGrid.Children.Add(contentControl);
 
             var animationDirection = 1;
