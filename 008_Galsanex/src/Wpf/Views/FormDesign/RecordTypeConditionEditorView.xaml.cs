@@ -55,11 +55,11 @@ public partial class RecordTypeConditionEditorView : UserControl,
         }
 
         UIElement? existingStepView;
-        // Only child 0 is treated as the outgoing view; a view still fading out from an earlier
-        // transition may sit at a later index.
+        // The last child is the view most recently shown, so it is treated as the outgoing view;
+        // views still fading out from earlier transitions sit at lower indexes.
         if (MainContentGrid.Children.Count > 0)
         {
-            existingStepView = MainContentGrid.Children[0];
+            existingStepView = MainContentGrid.Children[MainContentGrid.Children.Count - 1];
             // The cast holds because every view added to the grid is created below with a
             // TranslateTransform.
             var existingStepTransform = (TranslateTransform)existingStepView.RenderTransform;
@@ -77,6 +77,13 @@ public partial class RecordTypeConditionEditorView : UserControl,
             // while they cross.
             opacityAnimation.Completed += (_, _) =>
             {
+                // A view that has become the current step again stays in the grid.
+                var currentStep = ViewModel?.CurrentStep;
+                if (currentStep != null && _viewCache.TryGetValue(currentStep, out var currentView)
+                    && currentView == existingStepView)
+                {
+                    return;
+                }
                 MainContentGrid.Children.Remove(existingStepView);
             };
             existingStepView.BeginAnimation(OpacityProperty, opacityAnimation);
