@@ -94,6 +94,9 @@ namespace Galsanex.Wpf.Views
 		private void OnRawEditBoxLoaded(object sender, RoutedEventArgs e)
 		{
 			var textBox = (TextBox)sender;
+			textBox.DataContextChanged -= OnTextBoxDataContextChanged;
+			textBox.IsVisibleChanged -= OnTextBoxVisibilityChanged;
+			textBox.PreviewKeyDown -= OnTextKeyDown;
 			textBox.DataContextChanged += OnTextBoxDataContextChanged;
 			textBox.IsVisibleChanged += OnTextBoxVisibilityChanged;
 			textBox.PreviewKeyDown += OnTextKeyDown;
