@@ -13,7 +13,7 @@ public partial class GeoPointInputItem : UserControl
 {
 	/// <summary>
 	/// Set only when the data context is a RecordValueEditor wrapping a GeoPointTraitDataEditor;
-	/// otherwise the previous editor stays.
+	/// otherwise null.
 	/// </summary>
 	private GeoPointTraitDataEditor _viewModel;
 
@@ -29,13 +29,14 @@ public partial class GeoPointInputItem : UserControl
 	{
 		// Focusing a button selects the editor, and selecting focuses the button, so IsSelected is
 		// checked to stop the loop.
-		if (!_viewModel.IsSelected) _viewModel.SelectedCommand.Execute(null);
+		if (_viewModel != null && !_viewModel.IsSelected) _viewModel.SelectedCommand.Execute(null);
 	}
 
 	private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
 	{
 		// Unhooks the old editor first so only the current one can move focus.
 		if (_viewModel != null) _viewModel.Selected -= OnViewModelSelected;
+		_viewModel = null;
 
 		if (e.NewValue is RecordValueEditor viewModel)
 			if (viewModel.TraitData is GeoPointTraitDataEditor geoPointTraitDataEditor)
