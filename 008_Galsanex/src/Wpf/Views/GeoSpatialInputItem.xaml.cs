@@ -13,7 +13,7 @@ public partial class GeoSpatialInputItem : UserControl
 {
 	/// <summary>
 	/// Only assigned when the data context wraps a GeoSpatialTraitDataEditor; a different context
-	/// leaves the old value.
+	/// clears it.
 	/// </summary>
 	private GeoSpatialTraitDataEditor _viewModel;
 
@@ -27,12 +27,13 @@ public partial class GeoSpatialInputItem : UserControl
 	private void OnButtonGotFocus(object sender, RoutedEventArgs e)
 	{
 		// IsSelected is checked so focus and selection do not keep raising each other.
-		if (!_viewModel.IsSelected) _viewModel.SelectedCommand.Execute(null);
+		if (_viewModel != null && !_viewModel.IsSelected) _viewModel.SelectedCommand.Execute(null);
 	}
 
 	private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
 	{
 		if (_viewModel != null) _viewModel.Selected -= OnViewModelSelected;
+		_viewModel = null;
 
 		if (e.NewValue is RecordValueEditor viewModel)
 			if (viewModel.TraitData is GeoSpatialTraitDataEditor traitDataEditor)
