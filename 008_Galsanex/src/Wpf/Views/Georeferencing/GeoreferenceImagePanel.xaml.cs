@@ -23,6 +23,7 @@ public partial class GeoreferenceImagePanel : UserControl
     private GeoreferenceImageViewModel? _viewModel;
     private BitmapSource? _loadedImage;
     private bool _imageLoaded;
+    private bool _canvasHandlersAttached;
 
     private readonly Dictionary<GcpItemViewModel, FrameworkElement> _markers = new();
     private readonly HashSet<GcpItemViewModel> _subscribedGcps = new();
@@ -69,6 +70,7 @@ public partial class GeoreferenceImagePanel : UserControl
         }
 
         _viewModel = e.NewValue as GeoreferenceImageViewModel;
+        _imageLoaded = false;
 
         if (_viewModel != null)
         {
@@ -152,9 +154,8 @@ public partial class GeoreferenceImagePanel : UserControl
     /// </summary>
     private void TryLoadImage()
     {
-        // Loading runs only once per panel. The canvas handlers below are attached here, and a
-        // second load would attach them again. Any later Message change is ignored once an image
-        // is shown.
+        // Loading runs only once per view model. The canvas handlers below are attached only on
+        // the first load. Any later Message change is ignored once an image is shown.
         if (_imageLoaded || _viewModel?.Message?.ImageFile == null) return;
 
         var path = _viewModel.Message.ImageFile.FullPath;
@@ -183,11 +184,15 @@ public partial class GeoreferenceImagePanel : UserControl
             Stretch = Stretch.Fill
         };
 
-        ImageCanvas.MouseLeftButtonDown += OnCanvasMouseLeftButtonDown;
-        ImageCanvas.MouseLeftButtonUp += OnCanvasMouseLeftButtonUp;
-        ImageCanvas.MouseMove += OnCanvasMouseMove;
-        ImageCanvas.MouseLeave += OnCanvasMouseLeave;
-        ImageScrollViewer.PreviewMouseWheel += OnScrollViewerPreviewMouseWheel;
+        if (!_canvasHandlersAttached)
+        {
+            ImageCanvas.MouseLeftButtonDown += OnCanvasMouseLeftButtonDown;
+            ImageCanvas.MouseLeftButtonUp += OnCanvasMouseLeftButtonUp;
+            ImageCanvas.MouseMove += OnCanvasMouseMove;
+            ImageCanvas.MouseLeave += OnCanvasMouseLeave;
+            ImageScrollViewer.PreviewMouseWheel += OnScrollViewerPreviewMouseWheel;
+            _canvasHandlersAttached = true;
+        }
 
         _imageLoaded = true;
         _zoomLevel = 1.0;
