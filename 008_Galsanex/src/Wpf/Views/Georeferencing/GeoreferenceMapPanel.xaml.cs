@@ -201,7 +201,17 @@ namespace Galsanex.Wpf.Views.Georeferencing
         {
             // Only one Map is ever built. Later DataContext changes reuse it and do not recentre
             // it on the new source map.
-            if (_map != null || _viewModel?.Message == null) return;
+            if (_map != null)
+            {
+                _previewBitmap = null;
+                if (_imagePreview != null) { _map.Children.Remove(_imagePreview); _imagePreview = null; }
+                TryLoadPreviewBitmap();
+                ResubscribeGcps();
+                UpdateAllPins();
+                UpdateImagePreview();
+                return;
+            }
+            if (_viewModel?.Message == null) return;
 
             var sourceMap = _viewModel.Message.SourceMap;
             var center = sourceMap?.CenterPoint;
@@ -260,7 +270,7 @@ namespace Galsanex.Wpf.Views.Georeferencing
 
         private void TryLoadPreviewBitmap()
         {
-            // The bitmap is loaded only once per control. A missing path or file leaves
+            // The bitmap is loaded only once per view model. A missing path or file leaves
             // _previewBitmap null, and UpdateImagePreview then shows no overlay.
             if (_previewBitmap != null || _viewModel?.Message?.ImageFile?.FullPath is not { } path || !System.IO.File.Exists(path)) return;
 
