@@ -71,6 +71,7 @@ public partial class HistoricalFeedToolbar : UserControl
 
 	private void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 	{
+		if (e.PropertyName == null) return;
 		if (e.PropertyName.Equals(nameof(RecordFeedViewModel.FeedData)))
 		{
 			// Only queues an empty action on the UI thread.
