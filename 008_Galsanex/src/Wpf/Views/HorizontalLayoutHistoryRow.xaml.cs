@@ -16,6 +16,7 @@ public partial class HorizontalLayoutHistoryRow : UserControl
     private IList<(RecordTypeTraitSpreadsheetColumn column, RecordDataColumnHeader rowHeader)> _columns;
     private HorizontalRecordEditLayout? _parentLayout;
     private RecordViewModel? _viewModel;
+    private readonly List<(RecordTypeTraitSpreadsheetColumn column, SizeChangedEventHandler handler)> _sizeHandlers = new();
 
     public HorizontalLayoutHistoryRow()
     {
@@ -145,6 +146,11 @@ public partial class HorizontalLayoutHistoryRow : UserControl
     private void DisplayRowData()
     {
         // Clearing first keeps repeated calls from stacking duplicate cells.
+        foreach (var (column, handler) in _sizeHandlers)
+        {
+            column.SizeChanged -= handler;
+        }
+        _sizeHandlers.Clear();
         if (RowPanel.Children.Count > 0)
         {
             RowPanel.Children.Clear();
@@ -179,10 +185,12 @@ public partial class HorizontalLayoutHistoryRow : UserControl
         // SizeChanged reports only later changes, so the current width is copied once here.
         cellView.Width = columnView.ActualWidth;
 
-        columnView.SizeChanged += (object sender, SizeChangedEventArgs args) =>
+        SizeChangedEventHandler handler = (object sender, SizeChangedEventArgs args) =>
         {
             cellView.Width = columnView.ActualWidth;
         };
+        columnView.SizeChanged += handler;
+        _sizeHandlers.Add((columnView, handler));
 
         return cellView;
     }
