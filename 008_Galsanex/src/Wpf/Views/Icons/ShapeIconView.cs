@@ -513,13 +513,14 @@ namespace Galsanex.Wpf.Views.Icons
         {
             if (value is double v)
             {
-                // The shape's own box is compared with the largest of this control's Width,
-                // ActualWidth and ActualHeight.
-                var shapeSize = Math.Max(_shapeView.Width, Math.Max(_shapeView.ActualWidth, _shapeView.ActualHeight));
+                // The shape's own box is compared with the largest of this control's Width (when
+                // set), ActualWidth and ActualHeight.
+                var shapeSize = Math.Max(double.IsNaN(_shapeView.Width) ? 0 : _shapeView.Width, Math.Max(_shapeView.ActualWidth, _shapeView.ActualHeight));
                 // Thickness is raised in proportion so that it looks like StrokeThickness after
                 // the Viewbox scales the shape down. Example: StrokeThickness 1, box 24, control
                 // 12 wide gives 1 * (24 / 12) = 2 units, which the Viewbox halves back to 1.
-                var result = v * (_shapeSize / shapeSize);
+                // Before the first layout no size is known yet, so the thickness is passed through.
+                var result = shapeSize > 0 ? v * (_shapeSize / shapeSize) : v;
                 return result;
             }
 
