@@ -46,9 +46,9 @@ public class IndependentLabelScreenGeometryHelper<T> : ScreenGeometryViewHelper<
     /// </summary>
     private void InvalidateLabelGeometry()
     {
-        // The label is shown only when the view model supports independent labels, ShowLabel is
-        // set and a label view model exists; otherwise any current label is removed.
-        if (ViewModel?.SupportsIndependentLabelGeometry == true && ViewModel.ShowLabel)
+        // The label is shown only when the view model supports independent labels, is visible,
+        // ShowLabel is set and a label view model exists; otherwise any current label is removed.
+        if (ViewModel?.SupportsIndependentLabelGeometry == true && ViewModel.IsVisible && ViewModel.ShowLabel)
         {
             var labelGeometryVm = ViewModel.GetLabelGeometryViewModel();
             if (labelGeometryVm != null)
