@@ -272,9 +272,9 @@ public class LabelView : Border
         {
             FrameworkElement? parent = _forcedEnabledParent ?? Parent as FrameworkElement;
             var targetParent = parent as MapView;
-            // Climbs logical parents until a MapView is found, and keeps climbing while any
-            // templated parent remains.
-            while ((targetParent == null && parent?.Parent != null) || parent?.TemplatedParent != null)
+            // Climbs logical parents until a MapView is found, including while a templated
+            // parent remains.
+            while (targetParent == null && (parent?.Parent != null || parent?.TemplatedParent != null))
             {
                 parent = parent.Parent as FrameworkElement;
                 targetParent = parent as MapView;
