@@ -30,7 +30,7 @@ public static class ScreenGeometryViewHelper
         bool isRightClick = e is MouseButtonEventArgs { ChangedButton: MouseButton.Right };
 
         if (!isRightClick && self.DataContext is RecordScreenGeometry geometry
-                && await geometry.PerformClick().ConfigureAwait(false))
+                && await geometry.PerformClick())
         {
             // The record geometry handled the click itself
         }
@@ -89,13 +89,16 @@ public static class ScreenGeometryViewHelper
             CreateInfoItemContextMenu(item, result);
         }
 
-        // Add Separator if there are Info items
+        // Add Separator, hidden while there are no Info items
         if (geometry.InfoItems.Any())
         {
-            // The separator is only added when info items exist at build time; without it, action
-            // refreshes clear the whole menu, info items included, because the start index becomes
-            // -1.
+            // The separator is always added so action refreshes can find where the action block
+            // starts; it stays collapsed until info items exist.
             result.Items.Add(new Separator() { Tag = ActionItemsSeparator });
+        }
+        else
+        {
+            result.Items.Add(new Separator() { Tag = ActionItemsSeparator, Visibility = Visibility.Collapsed });
         }
 
         // Collection changed, add/remove menu items
@@ -200,6 +203,10 @@ public static class ScreenGeometryViewHelper
                 // add lands in reverse order.
                 var index = args.NewStartingIndex;
                 CreateInfoItemContextMenu(item, contextMenu, index);
+            }
+            foreach (var sep in contextMenu.Items.OfType<Separator>().Where(s => s.Tag as string == ActionItemsSeparator))
+            {
+                sep.Visibility = Visibility.Visible;
             }
         }
         //Removing menu items is not currently supported
