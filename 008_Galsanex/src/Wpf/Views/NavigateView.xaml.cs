@@ -230,6 +230,7 @@ public partial class NavigateView : UserControl, IView<NavigateViewModel>, IWinV
                 {"Arrived", _viewModel?.ShowArrived.ToString()},
                 {"HasArrived", _viewModel?.HasArrived.ToString()}
             });
+            Navigating = true;
         }
 
         if (_viewModel?.Map?.CurrentLocation != null)
