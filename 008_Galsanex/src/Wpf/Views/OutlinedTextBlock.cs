@@ -78,6 +78,8 @@ public class OutlinedTextBlock : FrameworkElement
     private double _ellipsisTotalWidth;
     private double[] _ellipsisAdvanceWidths;
     private ushort[] _ellipsisGlyphIndices;
+    private double _ellipsisFontSize;
+    private double _glyphRunMaxWidth;
 
     public string Text
     {
@@ -182,7 +184,7 @@ public class OutlinedTextBlock : FrameworkElement
             return;
         }
 
-        if (Equals(_glyphTypeface, glyphTypeFace))
+        if (Equals(_glyphTypeface, glyphTypeFace) && _ellipsisFontSize.Equals(FontSize))
         {
             return;
         }
@@ -220,6 +222,7 @@ public class OutlinedTextBlock : FrameworkElement
         _ellipsisTotalWidth = ellipsisTotalWidth;
         _ellipsisAdvanceWidths = ellipsisAdvanceWidths;
         _ellipsisGlyphIndices = ellipsisGlyphIndices;
+        _ellipsisFontSize = FontSize;
     }
 
     /// <summary>
@@ -264,7 +267,7 @@ public class OutlinedTextBlock : FrameworkElement
     /// </summary>
     private bool CheckGlyphRun()
     {
-        if (_glyphRun != null)
+        if (_glyphRun != null && _glyphRunMaxWidth.Equals(MaxWidth))
         {
             return true;
         }
@@ -376,6 +379,7 @@ public class OutlinedTextBlock : FrameworkElement
 
         // Calculate baseline
         var glyphOrigin = new Point();
+        _glyphRunMaxWidth = MaxWidth;
 
         // Create GlyphRun with full font size
         _glyphRun = new GlyphRun(_glyphTypeface,
