@@ -7,6 +7,7 @@ namespace Galsanex.Wpf.Views;
 public partial class RecordSearchResultView : System.Windows.Controls.UserControl
 {
 	private Model.RecordViewModel _viewModel;
+	private int _redrawVersion;
 
 	/// <summary>
 	/// Subscribes before InitializeComponent so a DataContext set while the XAML loads still
@@ -25,6 +26,7 @@ public partial class RecordSearchResultView : System.Windows.Controls.UserContro
 		if (_viewModel != null)
 		{
 			_viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+			_viewModel = null;
 		}
 
 		if (DataContext is Model.RecordViewModel vm)
@@ -50,6 +52,7 @@ public partial class RecordSearchResultView : System.Windows.Controls.UserContro
 
 	private async void InvalidateGrid()
 	{
+		int version = ++_redrawVersion;
 		RowDataGrid.Children.Clear();
 		RowDataGrid.ColumnDefinitions.Clear();
 		RowDataGrid.RowDefinitions.Clear();
@@ -78,6 +81,10 @@ public partial class RecordSearchResultView : System.Windows.Controls.UserContro
 			// Loading runs off the UI thread; after the await, the cells are built back on the
 			// calling context.
 			await System.Threading.Tasks.Task.Run(async () => await result.CreateRowAsync(false));
+			if (version != _redrawVersion)
+			{
+				return;
+			}
 			App.Logger.LogDebug($"Lazy loaded row for {_viewModel.RecordName} in {timer.ElapsedMilliseconds} ms");
 		}
 		int i = 0;
