@@ -95,6 +95,9 @@ public partial class RecordTypeTraitSpreadsheetColumn : UserControl {
 
   private void OnRawEditBoxLoaded(object sender, RoutedEventArgs e) {
     var textBox = (TextBox)sender;
+    textBox.DataContextChanged -= OnTextBoxDataContextChanged;
+    textBox.IsVisibleChanged -= OnTextBoxVisibilityChanged;
+    textBox.PreviewKeyDown -= OnTextKeyDown;
     textBox.DataContextChanged += OnTextBoxDataContextChanged;
     textBox.IsVisibleChanged += OnTextBoxVisibilityChanged;
     textBox.PreviewKeyDown += OnTextKeyDown;
