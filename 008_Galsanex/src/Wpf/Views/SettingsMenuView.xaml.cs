@@ -303,9 +303,9 @@ namespace Galsanex.Wpf.Views
                             }
                             else
                             {
-                                // Only the top-level files of srcDir are merged. Its subfolders
-                                // are not moved, so TryDeleteEmptyDirectory then leaves srcDir in
-                                // place.
+                                // The top-level files of srcDir are merged, then its subfolders
+                                // are moved across. A subfolder that cannot be moved is counted as
+                                // an error, and TryDeleteEmptyDirectory then leaves srcDir in place.
                                 foreach (var file in Directory.EnumerateFiles(srcDir))
                                 {
                                     var fileDest = Path.Combine(destDir, Path.GetFileName(file));
@@ -319,6 +319,21 @@ namespace Galsanex.Wpf.Views
                                         App.Logger.LogError(ex, "Failed to move file for migration");
                                         ++errorCount;
                                         pathWithIssue = file;
+                                    }
+                                }
+                                foreach (var dir in Directory.EnumerateDirectories(srcDir).ToList())
+                                {
+                                    var dirDest = Path.Combine(destDir, Path.GetFileName(dir));
+                                    App.Logger.LogInformation($"Moving directory {dir} to {dirDest}");
+                                    try
+                                    {
+                                        Directory.Move(dir, dirDest);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        App.Logger.LogError(ex, "Failed to move folder for migration");
+                                        ++errorCount;
+                                        pathWithIssue = dir;
                                     }
                                 }
                                 TryDeleteEmptyDirectory(srcDir);
