@@ -262,7 +262,7 @@ public class SmartMap : MapControl.Map
 			}
 
 		// Something may already have cleared the flag during the delay.
-		if (HasRecentlyBeenSluggish == false)
+		if (_hasBeenSluggish == false)
 			{
 			// Seems we aren't currently sluggish
 			return;
