@@ -9,7 +9,7 @@ namespace Galsanex.Wpf.Views;
 
 /// <summary>
 /// Picks an input view for each editor type and caches one template per concrete type for the life
-/// of the selector.
+/// of the selector, except for types whose view depends on the instance.
 /// </summary>
 public class TraitDataInputTemplateSelector : DataTemplateSelector
 {
@@ -37,7 +37,7 @@ public class TraitDataInputTemplateSelector : DataTemplateSelector
 		// null.
 		if (HasTemplate(item, out var template))
 		{
-			if (item is not null)
+			if (item is not null and not DateTimeTraitDataEditor and not StringTraitDataArrayEditor)
 			{
 				_dataTemplateDictionary.Add(item.GetType(), template);
 			}
