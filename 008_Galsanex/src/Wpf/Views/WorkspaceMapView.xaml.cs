@@ -33,6 +33,7 @@ namespace Galsanex.Wpf.Views {
 
 		private readonly Dictionary<OfflineLayer, MBTileLayer> _offlineTileLayers = new Dictionary<OfflineLayer, MBTileLayer>(new OfflineLayerEqualityComparer());
 		private readonly Dictionary<OfflineLayer, WeakReference<MapImage>> _offlineImageLayers = new Dictionary<OfflineLayer, WeakReference<MapImage>>(new OfflineLayerEqualityComparer());
+		private readonly List<OfflineLayerOption> _shownLayerOptions = new List<OfflineLayerOption>();
 
 		public WorkspaceMapView() {
 			Visibility = Visibility.Hidden;
@@ -103,6 +104,7 @@ namespace Galsanex.Wpf.Views {
 				foreach (OfflineLayerOption layerOption in oldLayers) {
 					OfflineLayer layer = layerOption.Layer;
 
+					this._shownLayerOptions.Remove(layerOption);
 					layerOption.ZoomToBounds -= this.OnLayerZoomToBoundsRequested;
 					layerOption.Disposed -= this.OnLayerOptionDisposed;
 
@@ -161,6 +163,9 @@ namespace Galsanex.Wpf.Views {
 					layerOption.ZoomToBounds -= this.OnLayerZoomToBoundsRequested;
 					layerOption.ZoomToBounds += this.OnLayerZoomToBoundsRequested;
 					layerOption.Disposed += this.OnLayerOptionDisposed;
+					if (!this._shownLayerOptions.Contains(layerOption)) {
+						this._shownLayerOptions.Add(layerOption);
+					}
 
 					switch (layer.OfflineType) {
 						case OfflineType.MBTile:
@@ -410,10 +415,16 @@ namespace Galsanex.Wpf.Views {
 		}
 
 		private async void OnOfflineLayerCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
+			IList<OfflineLayerOption> newLayers = e.NewItems?.OfType<OfflineLayerOption>().ToArray();
+			IList<OfflineLayerOption> oldLayers = e.OldItems?.OfType<OfflineLayerOption>().ToArray();
+			if (e.Action == NotifyCollectionChangedAction.Reset) {
+				oldLayers = this._shownLayerOptions.ToArray();
+				newLayers = (sender as IEnumerable<OfflineLayerOption>)?.ToArray();
+			}
 			// Synchronize ZIndex
 			await this.Dispatcher.InvokeAsync(async () => await this.InvalidateOfflineLayers(
-				e.NewItems?.OfType<OfflineLayerOption>().ToArray(),
-				e.OldItems?.OfType<OfflineLayerOption>().ToArray()
+				newLayers,
+				oldLayers
 			));
 		}
 
