@@ -62,7 +62,7 @@ namespace Galsanex.Wpf.Views
             if (_viewModel?.PositionPoint is not Point2D point)
                 return;
 
-            if (_previewMap is null)
+            if (_previewMap is null || _previewMap.IsDisposed)
             {
                 _previewMap = new ProjectPositionPreviewMapViewModel(
                     App.Ioc.Get<IMapLayerService>(),
@@ -73,6 +73,7 @@ namespace Galsanex.Wpf.Views
                     App.Ioc.Get<IGeometryMeasurements>(),
                     App.Ioc.Get<ILoggerFactory>());
                 PositionMap.DataContext = _previewMap;
+                PositionMap.PreviewZoomToBounds -= OnPreviewZoomToBounds;
                 PositionMap.PreviewZoomToBounds += OnPreviewZoomToBounds;
 
                 var preview = _previewMap;
