@@ -408,6 +408,7 @@ namespace Galsanex.Wpf
             RaiseViewChanged();
             AnimatingOut = false;
             lastView.RenderTransform = new TranslateTransform();
+            lastView.BeginAnimation(UIElement.OpacityProperty, null);
         }
 
         void RaiseViewChanged()
