@@ -13,7 +13,7 @@ namespace Galsanex.Droid
             (int Width, int Height)? dimensions = null,
             Func<int, int, Bitmap.Config, Bitmap>? bitmapCreator = null)
         {
-            if (drawable is BitmapDrawable bitmapDrawable && bitmapDrawable.Bitmap != null)
+            if (dimensions == null && drawable is BitmapDrawable bitmapDrawable && bitmapDrawable.Bitmap != null)
             {
                 // Returns a copy rather than the drawable's own bitmap, so the caller may recycle
                 // or hand it on without affecting the drawable.
