@@ -127,7 +127,7 @@ public class CustomKeyEffect : PlatformEffect
             {
                 Input.ShowSoftInput(currentFocus, ShowFlags.Forced);
 
-                if (selected is not null)
+                if (selected is not null && _editViewModel is not null)
                 {
                     _editViewModel.Selected = selected;
 
