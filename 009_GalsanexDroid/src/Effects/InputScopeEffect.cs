@@ -82,12 +82,12 @@ namespace Galsanex.Droid.Effects
                     case InputScope.FileName:
                         // Raw input type changes the keyboard shown without changing how the text
                         // is displayed.
-                        edit.SetRawInputType(Android.Text.InputTypes.TextVariationUri);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationUri);
                         break;
 
                     case InputScope.EmailUserName:
                     case InputScope.EmailSmtpAddress:
-                        edit.SetRawInputType(Android.Text.InputTypes.TextVariationEmailAddress);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationEmailAddress);
                         break;
 
                     case InputScope.LogOnName:
@@ -141,19 +141,19 @@ namespace Galsanex.Droid.Effects
                         break;
 
                     case InputScope.Date:
-                        edit.SetRawInputType(Android.Text.InputTypes.DatetimeVariationDate);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassDatetime | Android.Text.InputTypes.DatetimeVariationDate);
                         break;
 
                     case InputScope.DateMonth:
-                        edit.SetRawInputType(Android.Text.InputTypes.DatetimeVariationDate);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassDatetime | Android.Text.InputTypes.DatetimeVariationDate);
                         break;
 
                     case InputScope.DateDay:
-                        edit.SetRawInputType(Android.Text.InputTypes.DatetimeVariationDate);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassDatetime | Android.Text.InputTypes.DatetimeVariationDate);
                         break;
 
                     case InputScope.DateYear:
-                        edit.SetRawInputType(Android.Text.InputTypes.DatetimeVariationDate);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassDatetime | Android.Text.InputTypes.DatetimeVariationDate);
                         break;
 
                     case InputScope.DateMonthName:
@@ -173,7 +173,7 @@ namespace Galsanex.Droid.Effects
                         break;
 
                     case InputScope.Password:
-                        edit.SetRawInputType(Android.Text.InputTypes.TextVariationPassword);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationPassword);
                         break;
 
                     case InputScope.TelephoneNumber:
@@ -190,15 +190,15 @@ namespace Galsanex.Droid.Effects
                         break;
 
                     case InputScope.Time:
-                        edit.SetRawInputType(Android.Text.InputTypes.DatetimeVariationTime);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassDatetime | Android.Text.InputTypes.DatetimeVariationTime);
                         break;
 
                     case InputScope.TimeHour:
-                        edit.SetRawInputType(Android.Text.InputTypes.DatetimeVariationTime);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassDatetime | Android.Text.InputTypes.DatetimeVariationTime);
                         break;
 
                     case InputScope.TimeMinorSec:
-                        edit.SetRawInputType(Android.Text.InputTypes.DatetimeVariationTime);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassDatetime | Android.Text.InputTypes.DatetimeVariationTime);
                         break;
 
                     case InputScope.NumberFullWidth:
@@ -208,7 +208,7 @@ namespace Galsanex.Droid.Effects
                     case InputScope.AlphanumericFullWidth:
                         // Visible-password type gives a plain keyboard with no suggestions, used
                         // for alphanumeric scopes.
-                        edit.SetRawInputType(Android.Text.InputTypes.TextVariationVisiblePassword);
+                        edit.SetRawInputType(Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationVisiblePassword);
                         break;
 
                     default:
