@@ -291,6 +291,7 @@ namespace Galsanex.Droid.Effects
                     // button is not rebuilt on every property change; None is always reapplied.
                     if (inputLayout.EndIconMode == iconMode && iconMode != TextInputLayout.EndIconNone)
                     {
+                        inputLayout.SetEndIconTintList(hasError ? _errorTintList : _defaultTintList);
                         return;
                     }
 
