@@ -1,3 +1,4 @@
+using Android.OS;
 using Android.Widget;
 using Google.Android.Material.TextField;
 using Xamarin.Forms;
@@ -59,7 +60,10 @@ namespace Galsanex.Droid.Effects
                 inputLayout.ApplyTheme(picker.TextColor, picker.TextColor);
             }
 
-            ((TextView) inputLayout.EditText)?.SetTextCursorDrawable(2131165305);
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
+            {
+                ((TextView) inputLayout.EditText)?.SetTextCursorDrawable(2131165305);
+            }
         }
     }
 }
