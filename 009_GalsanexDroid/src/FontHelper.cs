@@ -16,6 +16,8 @@ namespace Galsanex.Droid
         public static Typeface? GetTypeface(string? fontFamily)
         {
             // The static lambda captures nothing, so no closure is allocated on each lookup.
+            if (fontFamily is null)
+                return Font.OfSize(fontFamily, NamedSize.Default).ToTypeface();
             return TypeFaces.GetOrAdd(fontFamily, static family => Font.OfSize(family, NamedSize.Default).ToTypeface());
         }
     }
