@@ -63,8 +63,9 @@ namespace Galsanex.Droid.Map
                 return;
 
             // The options are stored before Render runs, so a second call made before the main
-            // thread gets to it is skipped as a duplicate.
-            _currentClusterOptions = clusterOptions;
+            // thread gets to it is skipped as a duplicate. A hidden marker loads no icon, so its
+            // options are not kept and the icon is loaded when it is shown.
+            _currentClusterOptions = viewModel.IsVisible ? clusterOptions : null;
             if (MainThread.IsMainThread)
                 Render();
             else
