@@ -17,9 +17,9 @@ namespace Galsanex.Tests.ViewModel
     /// </summary>
     public class RequiredFieldTests
     {
-        private static NumberTraitDataEditor Editor(bool required)
+        internal static NumberTraitDataEditor Editor(bool required, TraitMetaData? metaData = null)
         {
-            var trait = new Trait("Depth", DataType.Number);
+            var trait = new Trait("Depth", DataType.Number) { MetaData = metaData };
             var field = new RecordTypeTrait(new RecordType("Wells", 3, "#00FF00"), trait) { MetaData = new RecordTypeTraitMetaData { Required = required } };
             var host = Fake<IRecordValueEditor>.Create(new Dictionary<string, object>
             {
