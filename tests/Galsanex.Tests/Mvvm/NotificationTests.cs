@@ -44,4 +44,26 @@ public class NotificationTests
             NotificationHub.UserNotificationRequest -= onUser;
         }
     }
+
+    [Fact]
+    public async Task BlockingNotification_DismissedWithoutAnAction_CompletesItsAwaiter()
+    {
+        // Dismissed as the prompt's close does, not through the hub, which a hosted app in this
+        // process also answers (with the prompt's only action).
+        var notification = new BlockingUserNotification("Delete the plot?", "Delete", NotificationSeverity.Warning);
+        var answer = Task.Run(async () => await notification);
+        notification.Dismiss();
+        Assert.Same(answer, await Task.WhenAny(answer, Task.Delay(TimeSpan.FromSeconds(5))));
+        Assert.False(await answer);
+    }
+
+    [Fact]
+    public async Task CheckBoxNotification_WithoutActions_IsDismissedByItsOkButton()
+    {
+        var notification = new UserNotification("Update the app", "Update", checkBoxMessage: "Don't show again");
+
+        await ((AsyncAwaitBestPractices.MVVM.IAsyncCommand)notification.Actions[0].Command).ExecuteAsync();
+
+        Assert.True(notification.IsDismissed);
+    }
 }

@@ -83,4 +83,55 @@ public class ProgressTests
             ScreenChangerHub.HideScreenRequested -= hide;
         }
     }
+
+    [Fact]
+    public async Task Aggregator_ReportsNothingInProgress_WhenNoAttachedMessageIsShown()
+    {
+        var reported = new List<Progress>();
+        var aggregator = new ProgressMessageAggregator(p =>
+        {
+            reported.Add(p);
+            return Task.CompletedTask;
+        });
+
+        await aggregator.AttachProgress(new ProgressMessage("a", Progress.FromPercentage(40)));
+
+        Assert.Null(reported[^1]);
+    }
+
+    [Fact]
+    public async Task ProgressDialog_BackNavigation_DoesNotCancel_WhileItsCancelCommandCannotRun()
+    {
+        var source = new CancellationTokenSource();
+        var message = new ProgressMessage("Working", cancellationTokenSource: source);
+        message.CancelCommand = new AsyncAwaitBestPractices.MVVM.AsyncCommand(() =>
+        {
+            source.Cancel();
+            return Task.CompletedTask;
+        }, _ => false);
+        using var viewModel = new ProgressViewModel(null!);
+        await viewModel.OnAppeared(message);
+
+        var args = new BackNavigationArgs();
+        await viewModel.OnNavigateBack(args);
+
+        Assert.True(args.Handled);
+        Assert.False(source.IsCancellationRequested);
+    }
+
+    [Fact]
+    public async Task ProgressDialog_Disposed_NoLongerFollowsItsMessage()
+    {
+        var message = new ProgressMessage("Working");
+        var viewModel = new ProgressViewModel(null!);
+        await viewModel.OnAppeared(message);
+        var changed = new List<string>();
+        viewModel.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        viewModel.Dispose();
+        changed.Clear();
+        message.UpdateStatus("Saving");
+
+        Assert.Empty(changed);
+    }
 }
