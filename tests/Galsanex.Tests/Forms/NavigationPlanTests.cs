@@ -40,6 +40,17 @@ public sealed class NavigationPlanTests
     }
 
     [Fact]
+    public void AddressesThatPartAtTheFirstSegment_PopEveryPushedPage_ThoughALaterSegmentIsAlike()
+    {
+        var c = new ContentPage();
+
+        var plan = NavigationPlan.Create("galsanex://home/a/b/c", "//home/x/b", new[] { Root, A, B, c });
+
+        Assert.Equal(new Page[] { c, B, A }, plan.Popping);
+        Assert.Null(plan.DestinationPage);
+    }
+
+    [Fact]
     public void WithoutCurrentAddress_TheRequestIsMadeAbsolute_AndLandsOnTheRoot()
     {
         var plan = NavigationPlan.Create(null, new Uri("home", UriKind.Relative), new[] { Root });
