@@ -40,4 +40,10 @@ public sealed class RouteTableTests
         Assert.Null(PageRoutes.FindRouteForUri(new Uri("nosuchscreen", UriKind.Relative)));
         Assert.Throws<ArgumentNullException>(() => PageRoutes.FindRouteForUri(null));
     }
+
+    [Fact]
+    public void AbsoluteAddressEndingInASlash_IsFoundByItsLastSegment()
+    {
+        Assert.Equal(typeof(AboutPage), PageRoutes.FindRouteForUri(new Uri("galsanex://home/about/")).PageType);
+    }
 }
