@@ -54,6 +54,8 @@ namespace GARRINIX.Devices.Hemisphere
                 return;
             }
 
+            IsEnabled = true;
+
             if (_forceRefresh)
             {
                 await hemisphere.RetrieveJkShowSubscriptionInfo().ConfigureAwait(false);
