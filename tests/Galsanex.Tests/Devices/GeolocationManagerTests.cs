@@ -54,4 +54,18 @@ public class GeolocationManagerTests
         Assert.True(await watchdog.StopListeningAsync());
         Assert.False(watchdog.IsListening);
     }
+
+    [Fact]
+    public async Task A_position_asked_of_a_port_locator_not_listening_arrives_and_the_port_is_closed_again()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.PlainNmea, 45.5, -122.25);
+        var locator = new DataProviderGeoLocator(new SerialPortInfo { PortName = device.PortName }, new TestLogger(),
+            _ => Task.FromResult<IGnssDataProvider>(new SerialPortGnssDataProvider(device, false)));
+
+        var position = await locator.GetPositionAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(45.5, position.Latitude, 6);
+        Assert.False(device.IsOpen);
+        Assert.False(locator.IsListening);
+    }
 }

@@ -76,6 +76,39 @@ public class HemisphereConfigurationTests
         Assert.DoesNotContain(GnssPositionStatus.NoData, statuses);
     }
 
+    /// <summary>The Geode's configuration page hides Auto among the correction sources, then reads the receiver.</summary>
+    [Fact]
+    public async Task Excluding_Auto_takes_it_from_the_correction_choices()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Hemisphere);
+        await using var receiver = new HemisphereReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+        var correction = ((IConfigurationManager)receiver).Container.AllConfigurations.OfType<CorrectionConfiguration>().Single();
+        var choice = (PickListConfigurationParameter)correction.Parameters[0];
+        Assert.Contains(choice.AvailableItems, i => (CorrectionOption)i.Item == CorrectionOption.Auto);
+
+        correction.ExcludeAuto();
+        await correction.Refresh(receiver);
+
+        Assert.DoesNotContain(choice.AvailableItems, i => (CorrectionOption)i.Item == CorrectionOption.Auto);
+        Assert.Equal(CorrectionOption.SBAS, (CorrectionOption)choice.SelectedItem.Item);
+    }
+
+    /// <summary>With no rate chosen, saving the battery report sends zero (the report off).</summary>
+    [Fact]
+    public async Task Saving_the_battery_report_with_no_rate_chosen_switches_the_report_off()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Hemisphere);
+        await using var receiver = new HemisphereReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+        var battery = receiver.GetConfiguration(HemisphereConfigurations.BatteryReport);
+        Assert.Null(((PickListConfigurationParameter)battery.Parameters[0]).SelectedItem);
+
+        await battery.Save(receiver);
+
+        Assert.Contains("$JRELAY,A,$PJSI,CFG,BAT,0", device.Commands);
+    }
+
     private static string Gga(string time) =>
         GnssReceiverStandIn.WithChecksum($"GPGGA,{time},4530.000000,N,12215.000000,W,2,09,0.9,50.00,M,-20.0,M,1.0,0000");
 

@@ -29,6 +29,22 @@ public class ReceiverDetectionTests
     }
 
     [Fact]
+    public async Task A_detection_that_finds_nothing_on_an_open_port_keeps_the_current_receiver()
+    {
+        var logger = new TestLogger();
+        var host = new GnssReceiverHost(new ReceiverServices(logger), logger);
+        var receiver = await host.DetectReceiverType(new SerialPortGnssDataProvider(new GnssReceiverStandIn(StandInKind.Hemisphere), false), leaveEnabled: true);
+        var silent = new SerialPortGnssDataProvider(new GnssReceiverStandIn(StandInKind.PlainNmea) { EmitNmea = false }, false);
+        await silent.Enable();
+
+        Assert.Null(await host.DetectReceiverType(silent, leaveEnabled: true));
+
+        Assert.Same(receiver, host.Current);
+        Assert.True(receiver.IsEnabled);
+        await host.DisposeAsync();
+    }
+
+    [Fact]
     public async Task RegisteredReceivers_keeps_order_and_reports_added_hint()
     {
         var logger = new TestLogger();

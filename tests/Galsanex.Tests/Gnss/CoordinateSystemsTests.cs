@@ -68,6 +68,25 @@ public class CoordinateSystemsTests
     }
 
     [Fact]
+    public async Task A_position_is_transformed_from_its_own_srid_when_the_source_srid_differs()
+    {
+        var cache = new InMemoryCoordinateSystemsCache();
+        cache.Systems[32633] = new CoordinateSystemFactory().CreateFromWkt(Utm33NorthWkt);
+        var services = new SpatialReferenceServices(new SpatialReferenceDirectory(cache, new TestLogger()), new TestLogger());
+        await services.UpdateSourceSrid(32633);
+        await services.UpdateTargetSrid(SpatialReferenceDirectory.WebMercatorSrid);
+
+        var position = new GARRINIX.Positioning.GnssPosition(0.0, 15.0, 100.0) { Srid = 4326 };
+        services.Transform(position);
+
+        // 15 degrees east on the equator in Web Mercator, converted from WGS 84, not from UTM 33N.
+        Assert.Equal(1669792.36, position.X, 2);
+        Assert.Equal(0, position.Y, 2);
+        Assert.Equal(SpatialReferenceDirectory.WebMercatorSrid, position.Srid);
+        Assert.Equal(4326, position.SourceSrid);
+    }
+
+    [Fact]
     public void Comparers_collapse_shared_geographic_systems_and_equal_authority_codes()
     {
         var utm10 = ProjectedCoordinateSystem.WGS84_UTM(10, true);
