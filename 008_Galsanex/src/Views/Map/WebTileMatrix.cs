@@ -53,13 +53,13 @@ public static class TileBoundingBoxEtensions
 
     /// <summary>
     /// Each span is clamped to at least 1, so a zero-width range still counts. For x 3..7 and y
-    /// 2..2 the count is 4 × 1 = 4.
+    /// 2..2 the count is 5 × 1 = 5.
     /// </summary>
     public static int GetTileCount(
         this TileMatrix grid)
     {
-        return Math.Max(1, grid.XMax - grid.XMin) *
-               Math.Max(1, grid.YMax - grid.YMin);
+        return Math.Max(1, grid.XMax - grid.XMin + 1) *
+               Math.Max(1, grid.YMax - grid.YMin + 1);
     }
 
     public static Point2D GetTopLeft(
