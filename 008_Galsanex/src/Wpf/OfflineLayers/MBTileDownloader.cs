@@ -49,8 +49,7 @@ public class MBTileDownloader : IDisposable, IAsyncDisposable
             {
                 var numValuesAtZoom = 1 << ZoomLevel;
                 // Wraps X into the range 0..2^zoom-1 so tiles west of the antimeridian map to a
-                // valid column; at zoom 2, X = -1 gives ((-1 % 4) + 4) % 4 = 3. The raw X is still
-                // what gets written to the database.
+                // valid column; at zoom 2, X = -1 gives ((-1 % 4) + 4) % 4 = 3.
                 return ((X % numValuesAtZoom) + numValuesAtZoom) % numValuesAtZoom;
             }
         }
@@ -557,7 +556,7 @@ public class MBTileDownloader : IDisposable, IAsyncDisposable
         if ((buffer != null) && (buffer.Length > 0))
         {
             tile.DownloadSize = buffer.Length;
-            await tile.Database.WriteImageBuffer(tile.X, tile.Y, tile.ZoomLevel, buffer);
+            await tile.Database.WriteImageBuffer(tile.XIndex, tile.Y, tile.ZoomLevel, buffer);
         }
 
         // Raised whether or not a buffer was stored, so progress advances for every attempted
