@@ -227,8 +227,8 @@ namespace Galsanex.Wpf.MBTiles
                 get
                 {
                     var quotient = 1 << ZoomLevel;
-                    // Wraps X into 0..2^z-1 for URLs and cache keys. At zoom 2, X = -1 gives (-1 %
-                    // 4 + 4) % 4 = 3. The database write uses X as it stands.
+                    // Wraps X into 0..2^z-1 for URLs, cache keys and the database write. At zoom 2,
+                    // X = -1 gives (-1 % 4 + 4) % 4 = 3.
                     return (X % quotient + quotient) % quotient;
                 }
             }
@@ -557,7 +557,7 @@ namespace Galsanex.Wpf.MBTiles
             if (buffer != null && buffer.Length > 0)
             {
                 tile.DownloadSize = buffer.Length;
-                await tile.Database.WriteImageBuffer(tile.X, tile.Y, tile.ZoomLevel, buffer);
+                await tile.Database.WriteImageBuffer(tile.XIndex, tile.Y, tile.ZoomLevel, buffer);
             }
 
             // Raised for stored and failed tiles alike, so progress counts attempts.
