@@ -694,9 +694,10 @@ namespace Galsanex.Wpf.MBTiles
             double startZoomLevel, int maxZoomLevel, double heading, int? tileLimit)
         {
             var list = new List<TileMatrix>();
-            // The starting view grid is not added to the list. It only fixes the first level (one
+            // The starting view grid is the first in the list. It fixes the next level (one
             // deeper) and adds to the running count.
             var tile = GetTileGrid(boundingBox.GetCenter(), startZoomLevel, startingSize, heading);
+            list.Add(tile);
             var z = tile.ZoomLevel + 1;
             var count = tile.GetTileCount();
             while (z <= maxZoomLevel)
@@ -723,7 +724,7 @@ namespace Galsanex.Wpf.MBTiles
                 while (true)
                 {
                     if (lastTileCount <= tileLimit) break;
-                    if (list.Count <= 0) break;
+                    if (list.Count <= 1) break;
                     list.Remove(lastTile);
                     count -= lastTileCount;
                     if (count < tileLimit)
