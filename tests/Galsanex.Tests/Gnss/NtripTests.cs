@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -67,6 +68,47 @@ public class NtripTests
         Assert.False(controller.Connected);
         Assert.Equal(0, caster.StreamConnections);
         await device.Disable();
+    }
+
+    [Fact]
+    public async Task A_mount_point_that_requires_NMEA_gets_GGA_again_when_the_user_left_GGA_off()
+    {
+        await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+        var receiver = new NmeaReceiverStandIn();
+        await using var device = new NmeaGnssDevice(receiver, new TestLogger());
+        await device.Enable();
+        var controller = new NtripController(device, receiver, new NtripSocketProvider(), new TestLogger());
+
+        // The source table marks LOCAL01 as needing NMEA: GGA goes with the request and then again from the loop.
+        await controller.Connect(caster.Address, caster.Port, "LOCAL01", NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "secret"), sendGga: false, hostName: "127.0.0.1");
+        await caster.WaitForStreamConnections(1);
+        await WaitUntil(() => caster.GgaSentences.Count >= 2);
+
+        controller.Disconnect();
+        await device.Disable();
+    }
+
+    [Fact]
+    public async Task The_source_table_is_read_alike_where_the_culture_has_a_decimal_comma()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+        try
+        {
+            await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+            var sockets = new NtripSocketProvider();
+
+            var table = await NtripSourceTable.Fetch(sockets.GetHostAddress("127.0.0.1"), caster.Port, sockets, new TestLogger(), skipCache: true);
+
+            var mount = Assert.Single(table.Streams);
+            Assert.Equal("45.50", mount.Latitude);
+            Assert.Equal("-122.25", mount.Longitude);
+            Assert.True(mount.NmeaRequired);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     private static async Task WaitUntil(Func<bool> condition)
