@@ -53,6 +53,35 @@ public class UbloxConfigurationTests
     }
 
     [Fact]
+    public async Task The_reset_sends_each_satellite_system_block_with_its_flags_in_place()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Ublox);
+        await using var receiver = new UbloxReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+
+        await ResetReceiverConfiguration.ConfigureDefaults(receiver);
+
+        // CFG-GNSS block: gnssId, resTrkCh, maxTrkCh, reserved, then the flags (X4, little-endian): enable in
+        // the first byte, sigCfgMask in the third, the top byte zero. The first block is GPS.
+        var gnss = device.Ubx[(0x06, 0x3E)];
+        Assert.Equal(new byte[] { 0, 8, 16, 0, 1, 0, 1, 0 }, gnss[4..12]);
+    }
+
+    [Fact]
+    public async Task The_reset_saves_the_satellite_system_table_it_sends()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Ublox);
+        await using var receiver = new UbloxReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+
+        await ResetReceiverConfiguration.ConfigureDefaults(receiver);
+
+        // CFG-CFG (06-09) stores what was sent before it: it must follow CFG-GNSS (06-3E).
+        var commands = device.Commands.ToList();
+        Assert.True(commands.FindLastIndex(c => c.StartsWith("UBX 06-09")) > commands.FindLastIndex(c => c.StartsWith("UBX 06-3E")));
+    }
+
+    [Fact]
     public async Task A_command_the_receiver_refuses_with_ACK_NAK_fails()
     {
         var device = new GnssReceiverStandIn(StandInKind.Ublox);
