@@ -53,6 +53,15 @@ public class NmeaPositionTests
     }
 
     [Fact]
+    public void A_GGA_whose_time_has_four_fraction_digits_is_read()
+    {
+        var gga = NmeaReceiverStandIn.WithChecksum("$GPGGA,100001.1234,4530.0000000,N,12215.0000000,W,4,08,0.9,100.000,M,-19.6,M,1.0,0000").TrimEnd();
+
+        Assert.True(NmeaString.TryParseString(new RawNmeaString(gga), out NmeaStringGga parsed));
+        Assert.Equal(new TimeSpan(0, 10, 0, 1, 123), parsed.UtcTime!.Value.TimeOfDay);
+    }
+
+    [Fact]
     public void Checksums_are_checked_and_fields_split_at_every_comma()
     {
         var good = NmeaReceiverStandIn.WithChecksum("$GPGGA,100001.00,4530.0000000,N,12215.0000000,W,4,08,0.9,100.000,M,-19.6,M,1.0,0000").TrimEnd();
