@@ -330,9 +330,9 @@ namespace Galsanex.Views.Map
                         _logger.Info("Creating MB File database: " + mbTileDb!.Filepath);
                         mbTileDb.Metadata["name"] = Path.GetFileNameWithoutExtension(mbTileDb.Filepath);
                         mbTileDb.Metadata["format"] = "jpg";
-                        mbTileDb.Metadata["bounds"] = $"{boundingBox.West},{boundingBox.South},{boundingBox.East},{boundingBox.North}";
+                        mbTileDb.Metadata["bounds"] = FormattableString.Invariant($"{boundingBox.West},{boundingBox.South},{boundingBox.East},{boundingBox.North}");
                         var center = boundingBox.GetCenter();
-                        mbTileDb.Metadata["center"] = $"{center.X},{center.Y},{startingZoomLevel:N0}";
+                        mbTileDb.Metadata["center"] = FormattableString.Invariant($"{center.X},{center.Y},{startingZoomLevel:N0}");
                         mbTileDb.Metadata["minzoom"] = tileGrid.ZoomLevel.ToString();
                         mbTileDb.Metadata["maxzoom"] = tileGrid.ZoomLevel.ToString();
                         await mbTileDb.WriteMetadata();
@@ -471,7 +471,7 @@ namespace Galsanex.Views.Map
         }
 
         /// <summary>
-        /// The starting grid's tiles count toward the limit, but the grid is not returned. Each
+        /// The starting grid is the first returned, and its tiles count toward the limit. Each
         /// deeper level is bounded by the tiles under the box corners, found with 2 x 2 pixel
         /// views.
         /// </summary>
@@ -479,6 +479,7 @@ namespace Galsanex.Views.Map
         {
             var tiles = new List<TileMatrix>();
             var startTile = GetTileGrid(boundingBox.GetCenter(), startZoomLevel, startingSize, heading);
+            tiles.Add(startTile);
             var zoom = startTile.ZoomLevel + 1;
             var tileCount = startTile.GetTileCount();
             while (zoom <= maxZoomLevel)
@@ -501,7 +502,7 @@ namespace Galsanex.Views.Map
 
                 // Drops the deepest levels first while the deepest one alone exceeds the limit. It
                 // stops early once the total falls below the limit.
-                while (tilesDownloading > tileLimit && tiles.Count > 0)
+                while (tilesDownloading > tileLimit && tiles.Count > 1)
                 {
                     tiles.Remove(last);
                     tileCount -= tilesDownloading;
