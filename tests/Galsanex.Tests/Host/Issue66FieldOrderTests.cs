@@ -32,6 +32,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
                 await Issue20DesignerTests.AddField(app, tank, TraitValueTypes.StringValueTypes.Default, name);
             }
             var page = await app.TopPage();
+            await app.WaitUntil(() => Rows(page).Contains("C3"), "C3 among the rows"); // the rows follow the fields a moment later
             shown = await Shown(page);
             head = shown[..^3];
             Assert.Equal(["A1", "B2", "C3"], shown[^3..]);
@@ -119,9 +120,11 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
     });
 
     /// <summary>The names the Fields tab's rows show, top to bottom.</summary>
-    private Task<string[]> Shown(Page page) => app.OnMainThread(() => Task.FromResult(
+    private Task<string[]> Shown(Page page) => app.OnMainThread(() => Task.FromResult(Rows(page)));
+
+    private static string[] Rows(Page page) =>
         Issue18ScreensTests.Descendants(FieldsTab(page)).OfType<StackLayout>().Where(s => s.GestureRecognizers.Count > 0 && s.BindingContext is RecordTypeTraitItemViewModel)
-            .Select(s => s.Children.OfType<Label>().First().Text).ToArray()));
+            .Select(s => s.Children.OfType<Label>().First().Text).ToArray();
 
     /// <summary>The page's Fields tab.</summary>
     private static EditFormListView FieldsTab(Page page) =>
