@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -94,10 +95,10 @@ namespace Galsanex.Wpf.MBTiles
                         App.Logger.Info("Creating MB File database: " + mbTileDb.Filepath);
                         mbTileDb.Metadata["name"] = Path.GetFileNameWithoutExtension(mbTileDb.Filepath);
                         mbTileDb.Metadata["format"] = "jpg";
-                        mbTileDb.Metadata["bounds"] = string.Format("{0},{1},{2},{3}", boundingBox.West,
+                        mbTileDb.Metadata["bounds"] = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", boundingBox.West,
                             boundingBox.South, boundingBox.East, boundingBox.North);
                         var center = boundingBox.GetCenter();
-                        mbTileDb.Metadata["center"] = string.Format("{0},{1},{2:N0}", center.X, center.Y,
+                        mbTileDb.Metadata["center"] = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2:N0}", center.X, center.Y,
                             startingZoomLevel);
                         mbTileDb.Metadata["minzoom"] = tileGrid.ZoomLevel.ToString();
                         mbTileDb.Metadata["maxzoom"] = tileGrid.ZoomLevel.ToString();
@@ -226,8 +227,8 @@ namespace Galsanex.Wpf.MBTiles
                 get
                 {
                     var quotient = 1 << ZoomLevel;
-                    // Wraps X into 0..2^z-1 for URLs and cache keys. At zoom 2, X = -1 gives (-1 %
-                    // 4 + 4) % 4 = 3. The database write uses X as it stands.
+                    // Wraps X into 0..2^z-1 for URLs, cache keys and the database write. At zoom 2,
+                    // X = -1 gives (-1 % 4 + 4) % 4 = 3.
                     return (X % quotient + quotient) % quotient;
                 }
             }
@@ -556,7 +557,7 @@ namespace Galsanex.Wpf.MBTiles
             if (buffer != null && buffer.Length > 0)
             {
                 tile.DownloadSize = buffer.Length;
-                await tile.Database.WriteImageBuffer(tile.X, tile.Y, tile.ZoomLevel, buffer);
+                await tile.Database.WriteImageBuffer(tile.XIndex, tile.Y, tile.ZoomLevel, buffer);
             }
 
             // Raised for stored and failed tiles alike, so progress counts attempts.
@@ -693,9 +694,10 @@ namespace Galsanex.Wpf.MBTiles
             double startZoomLevel, int maxZoomLevel, double heading, int? tileLimit)
         {
             var list = new List<TileMatrix>();
-            // The starting view grid is not added to the list. It only fixes the first level (one
+            // The starting view grid is the first in the list. It fixes the next level (one
             // deeper) and adds to the running count.
             var tile = GetTileGrid(boundingBox.GetCenter(), startZoomLevel, startingSize, heading);
+            list.Add(tile);
             var z = tile.ZoomLevel + 1;
             var count = tile.GetTileCount();
             while (z <= maxZoomLevel)
@@ -722,7 +724,7 @@ namespace Galsanex.Wpf.MBTiles
                 while (true)
                 {
                     if (lastTileCount <= tileLimit) break;
-                    if (list.Count <= 0) break;
+                    if (list.Count <= 1) break;
                     list.Remove(lastTile);
                     count -= lastTileCount;
                     if (count < tileLimit)
