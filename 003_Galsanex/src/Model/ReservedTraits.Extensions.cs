@@ -160,7 +160,12 @@ namespace Galsanex.Model
             // The reserved ID is prefixed by the form's ReservedName, so one trait placed on
             // several forms yields a distinct ID per form, e.g. form "Exam" and trait "Notes" give
             // "Exam_Notes".
-            return (trait, ReservedDatabase.InitReserved(trait.ToRecordTypeTrait(recordType, sortOrder, isSummaryItem, isRequired, relatedRecordTypeId, recordTypeTraitMeta), container, $"{recordType.ReservedName}_{reservedId}", true));
+            // The ids are the trait name with a short random salt, so the copies on several forms may
+            // draw the same one; such a copy draws again, as a project refuses a repeated id.
+            var recordTypeTrait = trait.ToRecordTypeTrait(recordType, sortOrder, isSummaryItem, isRequired, relatedRecordTypeId, recordTypeTraitMeta);
+            while (container.Any(d => d.Id == recordTypeTrait.Id))
+                recordTypeTrait = trait.ToRecordTypeTrait(recordType, sortOrder, isSummaryItem, isRequired, relatedRecordTypeId, recordTypeTraitMeta);
+            return (trait, ReservedDatabase.InitReserved(recordTypeTrait, container, $"{recordType.ReservedName}_{reservedId}", true));
         }
 
         /// <summary>
