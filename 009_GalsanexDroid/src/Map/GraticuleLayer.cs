@@ -291,8 +291,8 @@ namespace Galsanex.Droid.Map
             {
                 if (_polylines.Count <= index)
                 {
-                    // The colour is applied only when a polyline is created; pooled polylines keep
-                    // the colour they were created with.
+                    // The colour follows the current theme; pooled polylines are recoloured when
+                    // reused.
                     int lineColor = Theme == AppTheme.Light ?
                         LightContrastGraticuleLineColor :
                         DarkContrastGraticuleLineColor;
@@ -311,6 +311,9 @@ namespace Galsanex.Droid.Map
                 else
                 {
                     Polyline polyline = _polylines[index];
+                    polyline.Color = Theme == AppTheme.Light ?
+                        LightContrastGraticuleLineColor :
+                        DarkContrastGraticuleLineColor;
                     polyline.Visible = true;
 
                     return polyline;
@@ -499,7 +502,7 @@ namespace Galsanex.Droid.Map
 
                 double lineDistanceDegrees = equalDirectionDistances[index] / divisor;
 
-                return DipHelper.ToPixels(lineDistanceDegrees);
+                return lineDistanceDegrees;
             }
         }
 
