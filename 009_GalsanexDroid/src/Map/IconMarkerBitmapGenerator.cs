@@ -69,6 +69,8 @@ namespace Galsanex.Droid.Map
                 drawable = new LayerDrawable(new[] { selectedDrawable, drawable });
                 _.Add(drawable);
                 drawable.SetLayerGravity(1, Android.Views.GravityFlags.Center);
+                sizer = SimpleMarkerSizer.Value.Scale((markerOptions.Scale ?? 1.0)
+                    * ((double)SimpleMarkerSizer.Value.SelectedDipSize / SimpleMarkerSizer.Value.DipSize));
                 drawable.SetLayerSize(0, sizer.PixelSize, sizer.PixelSize);
             }
             return drawable.GetBitmap(sizer.PixelDimensions, bitmapCreator);
