@@ -278,12 +278,9 @@ namespace Galsanex.Droid.Map
             if (Math.Abs(marker.Position.Latitude - position.Y) > float.Epsilon
                 || Math.Abs(marker.Position.Longitude - position.X) > float.Epsilon)
             {
-                // Because the marker's LatLng is changed and then assigned back, the new position
-                // reaches the native marker through the setter.
-                var latLng = Marker.Position;
-                latLng.Longitude = position.X;
-                latLng.Latitude = position.Y;
-                marker.Position = latLng;
+                // A new LatLng is assigned, so the new position reaches the native marker through
+                // the setter.
+                marker.Position = position.ToLatLng();
             }
         }
 
