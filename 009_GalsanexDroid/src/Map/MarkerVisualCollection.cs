@@ -150,21 +150,21 @@ namespace Galsanex.Droid.Map
 
             foreach (var item in add)
             {
-                var pendingRemove = _pendingRemove;
-                if (pendingRemove?.Count > 0)
+                lock (_visuals)
                 {
-                    var possibleReuse = pendingRemove?.FirstOrDefault();
-                    // Only a visual that still owns a live marker and a typed geometry can be
-                    // reused; otherwise a new visual is created.
-                    if (possibleReuse?.Marker != null && possibleReuse.GeometryViewModel is T geometry)
+                    var pendingRemove = _pendingRemove;
+                    if (pendingRemove?.Count > 0)
                     {
-                        lock (_visuals)
+                        var possibleReuse = pendingRemove?.FirstOrDefault();
+                        // Only a visual that still owns a live marker and a typed geometry can be
+                        // reused; otherwise a new visual is created.
+                        if (possibleReuse?.Marker != null && possibleReuse.GeometryViewModel is T geometry)
                         {
                             pendingRemove.Remove(possibleReuse);
-                        }
 
-                        RecycleMarkerWithNewGeometryViewModel(possibleReuse, item, geometry);
-                        continue;
+                            RecycleMarkerWithNewGeometryViewModel(possibleReuse, item, null);
+                            continue;
+                        }
                     }
                 }
 
