@@ -142,6 +142,7 @@ namespace Galsanex.Droid.Map
             Polyline.Points?.ForEach(p => p.Dispose());
             Polyline.Points?.Clear();
             Polyline = null;
+            _simplifyOptions = null;
         }
 
         private async Task UpdatePoints()
