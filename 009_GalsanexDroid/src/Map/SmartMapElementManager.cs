@@ -293,12 +293,10 @@ internal sealed class SmartMapElementManager : IDisposable
         bool hasNewBoundsForRotation() =>
             bearing.HasValue
             && bounds != null
-            && _lastMapRotationBounds != null
-            && !LatLngBoundsMatch(bounds, _lastMapRotationBounds);
+            && (_lastMapRotationBounds == null || !LatLngBoundsMatch(bounds, _lastMapRotationBounds));
 
-        // A bounds change alone only counts when a bearing is also given and an earlier rotated
-        // bounds fit has been recorded; the first rotated fit gets through only when one of the
-        // other values differs.
+        // A bounds change alone only counts when a bearing is also given and the bounds differ
+        // from the last rotated bounds fit, or no rotated bounds fit has been recorded yet.
         if (targetChanged || zoomChanged || tiltChanged || bearingChanged || hasNewBoundsForRotation())
         {
             double bearingValue = bearing ?? currentPosition.Bearing;
