@@ -18,8 +18,8 @@ namespace Galsanex.Droid.Renderers
         }
 
         /// <summary>
-        /// Writes into refToUpdate when given, avoiding a new LatLng; a null refToUpdate gets a new
-        /// instance.
+        /// Returns refToUpdate when it already holds the point, avoiding a new LatLng; otherwise, or for
+        /// a null refToUpdate, returns a new instance.
         /// </summary>
         public static LatLng ToLatLng(this Point2D point, LatLng refToUpdate)
         {
@@ -33,9 +33,12 @@ namespace Galsanex.Droid.Renderers
                 return ToLatLng(point);
             }
 
-            refToUpdate.Latitude = point.Y;
-            refToUpdate.Longitude = point.X;
-            return refToUpdate;
+            if (Equals(refToUpdate, point))
+            {
+                return refToUpdate;
+            }
+
+            return ToLatLng(point);
         }
 
         /// <summary>
