@@ -83,7 +83,7 @@ namespace Galsanex.Droid.Services
                 // a later DismissRequested does not reach this service.
                 while (_snackBars.TryPeek(out var oldSnackBar) && !oldSnackBar.IsShownOrQueued)
                 {
-                    if (_snackBarLookUp.TryGetValue(oldSnackBar, out var oldToastNotification))
+                    if (_snackBarLookUp.TryRemove(oldSnackBar, out var oldToastNotification))
                     {
                         oldToastNotification.DismissRequested -= ToastNotification_DismissRequested;
                     }
