@@ -20,8 +20,8 @@ namespace Galsanex.Droid.Services
         /// </summary>
         public async Task Show(UserNotification userNotification, ILogger logger)
         {
-            // The dialog cannot be cancelled by an outside touch, so a button press is the only
-            // place this source is completed.
+            // The dialog cannot be cancelled by an outside touch or the back button, so a button
+            // press is the only place this source is completed.
             var taskCompletionSource = new TaskCompletionSource<bool>();
 
             await Device.InvokeOnMainThreadAsync(() =>
@@ -82,6 +82,7 @@ namespace Galsanex.Droid.Services
 
                     var dialog = alert.Create();
                     dialog.SetCanceledOnTouchOutside(false);
+                    dialog.SetCancelable(false);
                     dialog?.Show();
                 }
             }).ConfigureAwait(false);
@@ -109,10 +110,15 @@ namespace Galsanex.Droid.Services
             // Logs the choice first, so the record exists even if the command throws.
             logger.Info($"USER selected '{action.Caption}' on message '{notification.Message}' '{notification.Caption}'");
 
-            await action.Command.ExecuteAsync();
-
-            // If the command throws, this is never reached and Show keeps waiting.
-            taskCompletionSource.TrySetResult(true);
+            try
+            {
+                await action.Command.ExecuteAsync();
+            }
+            finally
+            {
+                // Reached even if the command throws, so Show always returns.
+                taskCompletionSource.TrySetResult(true);
+            }
         }
     }
 }
