@@ -266,13 +266,13 @@ namespace Galsanex.Droid
                     // the await but not the Glide request itself.
                     Java.Lang.Object bitmap = await Task.Run(() => future!.Get(), token).ConfigureAwait(true);
                     
-                    if (bitmap is Bitmap b) return b;
-                    if (bitmap is BitmapDrawable bmd) return bmd.Bitmap;
+                    if (bitmap is Bitmap b) return b.Copy(b.GetConfig() ?? Bitmap.Config.Argb8888!, false);
+                    if (bitmap is BitmapDrawable { Bitmap: { } db }) return db.Copy(db.GetConfig() ?? Bitmap.Config.Argb8888!, false);
                 }
                 finally
                 {
-                    // Releasing the future returns its resources to Glide. Clearing may recycle
-                    // the bitmap returned above, depending on Glide's pool.
+                    // Releasing the future returns its resources to Glide. The bitmap returned
+                    // above is a copy, so it stays valid after clearing.
                     if (future != null)
                     {
                         Glide.With(context!).Clear(future);
@@ -302,8 +302,10 @@ namespace Galsanex.Droid
             BitmapTarget target = new();
             Glide.With(context).Load(filePath).SetDiskCacheStrategy(DiskCacheStrategy.None)
                 .AddListener(LoggingListener.Value).Into(target);
-            // This completes only when Glide reports success or failure. A cleared load never
-            // completes the task.
+            using CancellationTokenRegistration registration = token.Register(() =>
+                Xamarin.Essentials.MainThread.BeginInvokeOnMainThread(() =>
+                    Glide.With(Xamarin.Essentials.Platform.AppContext).Clear(target)));
+            // This completes when Glide reports success, failure or a cleared load.
             return await target.WaitForResourceReady().ConfigureAwait(true);
         }
 
@@ -386,6 +388,7 @@ namespace Galsanex.Droid
 
         public override void OnLoadCleared(Android.Graphics.Drawables.Drawable? p0)
         {
+            _tcs.TrySetResult(null);
         }
 
         public override void OnLoadFailed(Android.Graphics.Drawables.Drawable? errorDrawable)
