@@ -192,13 +192,15 @@ internal static class AttachmentSqlHelper
         long totalCount = await GetPendingUploadAttachmentCount(storage);
         int take = 50;
         int skip = 0;
-        // skip counts pages, not rows, so the offset is skip * take; with 120 pending rows this
-        // runs three queries at offsets 0, 50 and 100.
+        // skip counts pages, not rows; each page continues after the last id already returned, so
+        // with 120 pending rows this runs three queries of up to 50 rows each.
+        string lastId = string.Empty;
         while ((skip * take) < totalCount)
         {
-            string query = string.Format("Select * From {0} where isUploaded is NULL or isUploaded = false LIMIT {1} OFFSET {2}", "galsanex_attachment", take, skip * take);
-            await foreach (var item in GetAttachments(storage, query))
+            string query = string.Format("Select * From {0} where (isUploaded is NULL or isUploaded = false) and id > ? ORDER BY id LIMIT {1}", "galsanex_attachment", take);
+            await foreach (var item in GetAttachments(storage, query, lastId))
             {
+                lastId = item.Entity.Id;
                 yield return item;
             }
             skip++;
@@ -228,13 +230,13 @@ internal static class AttachmentSqlHelper
     /// The connection stays open while the caller enumerates and is closed when enumeration ends or
     /// the enumerator is disposed.
     /// </summary>
-    private static async IAsyncEnumerable<Attachment> GetAttachments(ICachedDataStorage storage, string query)
+    private static async IAsyncEnumerable<Attachment> GetAttachments(ICachedDataStorage storage, string query, params object[] args)
     {
         SQLiteAsyncConnection connection = new SQLiteAsyncConnection(storage.ActiveDatabasePath);
         try
         {
             // Rows are read lazily as the loop advances rather than loaded into a list first.
-            var results = await connection.DeferredQueryAsync<AttachmentPOCO>(query);
+            var results = await connection.DeferredQueryAsync<AttachmentPOCO>(query, args);
             foreach (var item in results)
             {
                 yield return new Attachment(item.ToEntity(), storage);
