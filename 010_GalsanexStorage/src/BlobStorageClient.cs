@@ -47,10 +47,9 @@ namespace Galsanex.Storage
             var result = await Task.WhenAny(getDownloadStreamTask, CheckForCancellationAndTimeout(token, timeoutInSeconds))
                 .ConfigureAwait(false);
 
-            // A faulted download also falls through, so only a completed, non-faulted download
-            // returns a stream.
-            if (result == getDownloadStreamTask && !getDownloadStreamTask.IsFaulted)
-                return getDownloadStreamTask.Result;
+            // A finished download returns its stream or rethrows its own exception.
+            if (result == getDownloadStreamTask)
+                return await getDownloadStreamTask.ConfigureAwait(false);
             
             // Checked first so caller cancellation surfaces as OperationCanceledException rather
             // than TimeoutException.
