@@ -366,9 +366,10 @@ namespace Galsanex.Storage.Data
                 while (true)
                 {
                     var deferredCopy = new List<Record>();
+                    var copiedCount = 0;
                     // On later passes this enumerates only the deferred records of the current
-                    // type. A subsection parent that is never mapped makes the loop repeat
-                    // forever.
+                    // type. A pass that copies nothing ends the loop, leaving the remaining
+                    // records uncopied.
                     await foreach(var record in source)
                     {
                         // Records may reference a sub-section record in the same record type
@@ -398,14 +399,19 @@ namespace Galsanex.Storage.Data
 
                         // Keep track of the new Id
                         _idMap.MapId(record.Id, copy.Id);
+                        copiedCount++;
                     }
 
-                    if (deferredCopy.Count > 0)
+                    if (deferredCopy.Count > 0 && copiedCount > 0)
                     {
                         source = deferredCopy.ToAsyncEnumerable();
                     }
                     else
                     {
+                        if (deferredCopy.Count > 0)
+                        {
+                            Target.Logger.Warn($"Skipped {deferredCopy.Count} {recType.Name} records whose subsection parent could not be resolved");
+                        }
                         break;
                     }
                 }
