@@ -26,7 +26,7 @@ namespace Galsanex.Storage.Data
             }
             else
             {
-                proposedId = JsonSerializeHelper.NormalizeId(sourceId, underscoreCase, true) ?? GalsanexId.New();
+                proposedId = JsonSerializeHelper.NormalizeId(sourceId, true, underscoreCase) ?? GalsanexId.New();
             }
             if (proposedId == null)
             {
