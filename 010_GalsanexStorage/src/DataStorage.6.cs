@@ -264,7 +264,7 @@ namespace Galsanex.Storage
             {
                 // The second pass serializes each value to JSON and matches the id anywhere in the
                 // text, so ids held in nested parts of the value are also found.
-                RecordParentsData = (this as IDataStorage).TraitDataTable.Select(c => (c as RecordParentsTraitData)).ToList().Where(c => JsonConvert.SerializeObject(c.Value)?.Contains(recordTypeTrait.Id) == true);
+                RecordParentsData = (this as IDataStorage).TraitDataTable.Select(c => (c as RecordParentsTraitData)).ToList().Where(c => c != null && JsonConvert.SerializeObject(c.Value)?.Contains(recordTypeTrait.Id) == true);
             }
 
             // A text match alone is not enough: the record type must also be a key of the value
@@ -302,7 +302,7 @@ namespace Galsanex.Storage
                     // The record_type_id entry is read from the parameters object in the trait's
                     // metadata.
                     var rtId = jobj.GetValue("record_type_id")?.ToObject<string>();
-                    if (rtId.Equals(recordTypeTrait.Id))
+                    if (rtId != null && rtId.Equals(recordTypeTrait.Id))
                     {
                         return true;
                     }
