@@ -380,6 +380,7 @@ namespace Galsanex.Storage
         public class TransactionArgs
         {
             private readonly List<Func<bool, Task>> _continuations = new List<Func<bool, Task>>();
+            private int _executedCount;
             public IReadOnlyList<Func<bool, Task>> Continuations => _continuations;
 
             public void ContinueWith( Func<bool, Task> continuation )
@@ -387,11 +388,18 @@ namespace Galsanex.Storage
                 _continuations.Add( continuation );
             }
 
+            /// <summary>
+            /// A success runs only the continuations not yet run; a failure runs them all again.
+            /// </summary>
             public async Task ExecuteContinuations( bool result )
             {
-                foreach ( var cont in Continuations )
+                for ( var i = result ? _executedCount : 0; i < _continuations.Count; i++ )
                 {
-                    await cont( result ).ConfigureAwait( false );
+                    await _continuations[i]( result ).ConfigureAwait( false );
+                }
+                if ( result )
+                {
+                    _executedCount = _continuations.Count;
                 }
             }
         }
