@@ -366,17 +366,24 @@ namespace Galsanex.Storage
         private void ImportLinkTraitData(Record owningRecord, string recordTypeTraitId, TraitDataEntity traitData)
         {
             // When the record already holds data for this trait, the id from the stored entity
-            // wins. The data is re-tracked under the owning record.
+            // wins. Live data is re-tracked under the owning record, and deleted data is evicted.
             if (owningRecord.TraitData.TryGetValue(recordTypeTraitId, out var td) && td is TraitDataBase tdb)
             {
-                if (tdb!.Id != traitData.Id) {
-                    tdb.SetId(traitData.Id);
-                }
-
-                Cache.TrackDomainObject(tdb, owningRecord);
-                if (tdb is LinkTraitData linkDataExisting)
+                if (traitData.Deleted)
                 {
-                    ImportLinkTraitData(linkDataExisting, owningRecord, recordTypeTraitId);
+                    Cache.TryRemove(traitData.ToKey(), null);
+                }
+                else
+                {
+                    if (tdb!.Id != traitData.Id) {
+                        tdb.SetId(traitData.Id);
+                    }
+
+                    Cache.TrackDomainObject(tdb, owningRecord);
+                    if (tdb is LinkTraitData linkDataExisting)
+                    {
+                        ImportLinkTraitData(linkDataExisting, owningRecord, recordTypeTraitId);
+                    }
                 }
             }
             else
