@@ -107,12 +107,12 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
             var labelTraits = cachedTraitData.Where(t => t.Key.IsLabel).ToList();
             // Label traits are joined with spaces, so labels "Ada" and "Lovelace" give the name
             // "Ada Lovelace".
-            if (labelTraits.Count > 0 && name == null)
+            if (labelTraits.Count > 0 && string.IsNullOrEmpty(name))
             {
                 name = string.Join(" ", labelTraits.SelectMany(l => l.Value.AsStringValues()));
             }
 
-            if (name == null)
+            if (string.IsNullOrEmpty(name))
             {
                 foreach (var cachedTrait in cachedTraitData)
                 {
@@ -127,7 +127,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
                 }
             }
 
-            if (name == null)
+            if (string.IsNullOrEmpty(name))
             {
                 // The last fallback combines type name and row id, for example "Patient 42".
                 name = $"{recordType.Name} {rowId}";
