@@ -257,7 +257,7 @@ namespace Galsanex.Storage
                     value = value with { Id = newTraitDataId };
 
                     // This loop runs until the cache no longer holds the old id; if the object
-                    // cannot be fetched while the id is still reported, it does not end.
+                    // cannot be fetched while the id is still reported, it stops.
                     while (Cache.HasCachedId(GalsanexDataType.TraitData, oldTraitDataId))
                     {
                         // in theory, if a traitdata with the wrong id,
@@ -266,10 +266,13 @@ namespace Galsanex.Storage
                         // basically, remove the wrongly id'd data.
                         if (Cache.TryGetCacheObject<TraitDataBase>(oldTraitDataId) is { } traitData)
                         {
-                            Cache.TryRemove(value.ToKey(), traitData);
+                            Cache.TryRemove(traitDataEntity.ToKey(), traitData, false);
+                            traitData.SetId(value.Id);
                             traitData.Update(value, this);
                             Cache.TrackDomainObject(traitData, record);
                         }
+                        else
+                            break;
                     }
 
                     UpdateValueOnRecordStyle(record, traitId, value);
