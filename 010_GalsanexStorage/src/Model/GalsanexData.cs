@@ -166,10 +166,7 @@ public abstract record GalsanexData : GalsanexObject
         if (OwnedById != entity.OwnedById)
         {
             _ownedById = entity.OwnedById;
-            if (entity.OwnedById != null)
-            {
-                _ownedBy = storage.TryGetFromCache<IProjectUser>(entity.OwnedById);
-            }
+            _ownedBy = entity.OwnedById != null ? storage.TryGetFromCache<IProjectUser>(entity.OwnedById) : null;
         }
 
         if (UpdatedById != entity.UpdatedById)
