@@ -72,7 +72,7 @@ static class BatchEntityCopyHelpers
         // three items get 42, 43 and 44.
         var sequence = (await store.ExecuteQueryAsync(tableName, "select max(sequence) from __operations", null)).FirstOrDefault()?.Value<int?>("max(sequence)") ?? 0;
         var operations = new List<JObject>();
-        foreach (var data in dataObjects)
+        foreach (var data in dataObjects.Where(t => t is not null))
         {
             // Every item is queued as a pending Update, whether it was new or already stored.
             operations.Add(BatchInsertHelper.ToOperation(Microsoft.Datasync.Client.Offline.Queue.TableOperationKind.Update, sequence: ++sequence, state: Microsoft.Datasync.Client.Offline.Queue.TableOperationState.Pending, tableName: tableName, itemId: data.Id));
