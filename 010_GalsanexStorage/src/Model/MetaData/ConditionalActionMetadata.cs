@@ -63,19 +63,24 @@ namespace Galsanex.Storage.Model.MetaData
 		/// </summary>
 		public override int GetHashCode()
 		{
-			int hashCode = base.GetHashCode();
+			int hashCode = 0;
 			hashCode = (hashCode * 397) ^ getHashCode(ConditionFilters);
 			hashCode = (hashCode * 397) ^ getHashCode(ThenActions);
 			hashCode = (hashCode * 397) ^ getHashCode(ElseActions);
 			return hashCode;
 
-			static int getHashCode<T>(T obj)
+			static int getHashCode<T>(T[] obj)
 			{
 				if (obj == null)
 				{
 					return 0;
 				}
-				return obj.GetHashCode();
+				int result = 0;
+				foreach (T item in obj)
+				{
+					result = (result * 397) ^ (item == null ? 0 : item.GetHashCode());
+				}
+				return result;
 			}
 		}
 	}
