@@ -130,7 +130,7 @@ public record TraitMetaData : MetaDataBase
     public override int GetHashCode()
     {
         var hashCode = base.GetHashCode();
-        hashCode = (hashCode * 397) ^ GetHashCodeOrZero(CustomKeys);
+        hashCode = (hashCode * 397) ^ GetArrayHashCodeOrZero(CustomKeys);
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(DateMetaData);
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(DecimalMetaData);
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(DefaultValue);
@@ -139,7 +139,7 @@ public record TraitMetaData : MetaDataBase
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(IsMultiValue);
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(NumericMetaData);
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(RelationshipMetaData);
-        hashCode = (hashCode * 397) ^ GetHashCodeOrZero(SelectableValues);
+        hashCode = (hashCode * 397) ^ GetArrayHashCodeOrZero(SelectableValues);
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(SelectListOptions);
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(Icon);
         hashCode = (hashCode * 397) ^ GetHashCodeOrZero(Abbreviation);
@@ -183,6 +183,22 @@ public record TraitMetaData : MetaDataBase
         }
 
         return obj.GetHashCode();
+    }
+
+    private static int GetArrayHashCodeOrZero<TElement>(TElement[] array)
+    {
+        if (array is null)
+        {
+            return 0;
+        }
+
+        var hash = 0;
+        foreach (var item in array)
+        {
+            hash = unchecked((hash * 397) ^ GetHashCodeOrZero(item));
+        }
+
+        return hash;
     }
 }
 
