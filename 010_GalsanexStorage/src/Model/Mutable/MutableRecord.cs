@@ -20,6 +20,7 @@ public record MutableRecord : MutableGalsanexData<Record>, IRecord
     private MutableRecord(Record original) : base(original)
     {
         Date = original.Date;
+        Archived = original.Archived;
         RecordType = original.RecordType;
         MetaData = original.MetaData;
         Name = original.Name;
