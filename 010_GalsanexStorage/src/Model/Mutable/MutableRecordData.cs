@@ -62,7 +62,7 @@ public class MutableRecordData : Dictionary<RecordTypeTrait, IMutableTraitData>,
         if (ReferenceEquals(this, other)) return true;
         if (_original is null) return other._original is null || other._original.Count == 0;
         if (other._original is null) return Count == 0;
-        if (_original.Count != other.Count) return false;
+        if (_original.Count != other._original.Count) return false;
         foreach (var row in _original)
         {
             if (!other._original.ContainsKey(row.Key)) return false;
