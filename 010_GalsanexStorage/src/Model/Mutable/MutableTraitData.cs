@@ -91,9 +91,10 @@ public abstract record MutableTraitData<TData, TValue> : MutableTraitData<TData>
     /// <inheritdoc />
     public override void ClearAndMarkDeleted()
     {
-        // Only the values and display text are cleared; the Deleted flag is left unchanged.
+        // The values and display text are cleared and the Deleted flag is set.
         Values = Array.Empty<TValue>();
         DisplayText = null;
+        Deleted = true;
     }
 
     /// <summary>
@@ -131,7 +132,7 @@ public abstract record MutableTraitData<TData, TValue> : MutableTraitData<TData>
                 return Original;
             }
 
-            TData ret = (TData)((TraitData<TValue>)Original with { Trait = Trait, Values = Values, Entity = newEntity });
+            TData ret = (TData)((TraitData<TValue>)Original with { Trait = Trait, Values = Values.ToArray(), Entity = newEntity });
             // An active snapshot is not replaced, and each later call is compared against it
             // again.
             if (Original.IsActive)
