@@ -158,8 +158,11 @@ namespace Galsanex.Storage.Model.Query {
                     }
                 }
 
-                // If none of the filters resolve, this array is empty and the check below then
-                // searches every table.
+                // If none of the given filters resolve, no table can match and nothing is returned.
+                if (recordTypeFilters.Length > 0 && leafRecordTypeIds.Count == 0) {
+                    return records;
+                }
+
                 recordTypeFilters = leafRecordTypeIds.Distinct().ToArray();
             }
 
@@ -348,8 +351,8 @@ namespace Galsanex.Storage.Model.Query {
                     }
 
                     // A geospatial filter with no trait becomes one IsNotNullOrEmpty filter for
-                    // each geospatial column. The recursive call's result is not checked, and any
-                    // filters after this one are not processed.
+                    // each geospatial column. A false result from the recursive call excludes the
+                    // table, otherwise the remaining filters are processed.
                     if (filter.TraitId == null) {
                         var traitFilters = table.Columns
                             .Where(t => t.Trait.DataType == DataType.GeoSpatial)
@@ -359,8 +362,11 @@ namespace Galsanex.Storage.Model.Query {
                                 Comparison = Comparison.IsNotNullOrEmpty
                             })
                             .ToArray();
-                        await AddTraitFilters(storage, traitFilters, table, sql, isWhereStarted, parameters);
-                        return true;
+                        if (!await AddTraitFilters(storage, traitFilters, table, sql, isWhereStarted, parameters)) {
+                            return false;
+                        }
+                        isWhereStarted = true;
+                        continue;
                     }
                 }
 
@@ -445,7 +451,9 @@ namespace Galsanex.Storage.Model.Query {
                 if (filter.NestedFilters?.Count > 0) {
                     // Nested filters reuse isWhereStarted, so their own groups are appended inside
                     // this filter's open EXISTS bracket when there is one.
-                    await AddTraitFilters(storage, filter.NestedFilters.ToArray(), table, sql, isWhereStarted, parameters);
+                    if (!await AddTraitFilters(storage, filter.NestedFilters.ToArray(), table, sql, isWhereStarted, parameters)) {
+                        return false;
+                    }
                 }
 
                 if (isJArrayQuery) {
@@ -523,7 +531,7 @@ namespace Galsanex.Storage.Model.Query {
                 if (isDescendant) {
                     foundRelationshipColumn = true;
                     (isWhereStarted, isFilterGroupStared) =
-                        AddFilterGroupWhereClause(sql, isWhereStarted, isFilterGroupStared);
+                        AddFilterGroupWhereClause(sql, isWhereStarted, isFilterGroupStared, isFilterGroupStared ? "OR" : "AND");
                     
                     var rowId = IdConventions.GetRowIdFromRecord(originRecord);
                     if (column.Trait.IsListTrait()) {
