@@ -203,6 +203,8 @@ internal static class RecordQueryHelper
                     {
                         if (queryData.IsTask != true || formFilter.IsTask)
                             query = query.Where(r => r.RecordTypeId == formFilter.Id);
+                        else
+                            return Array.Empty<Record>();
                     }
                 }
             }
@@ -360,11 +362,10 @@ internal static class RecordQueryHelper
         while (lastCount == queryData.Limit && matchingRecords.Count < queryData.Limit)
         {
             storage.Logger.Warn($"Multiple queries required to support filter requirements {matchingRecords.Count} of {totalCount} skip: {skip}");
-            // The return value of Skip is not assigned, so the query that runs again is the same
-            // query as before.
-            query.Skip(initialLimit);
+            // Each pass reads the next page after the rows already read.
+            var pagedQuery = query.Skip(skip);
 
-            var (results, count) = await ExecuteQuery(queryData, storage, query, postQueryFilters, token);
+            var (results, count) = await ExecuteQuery(queryData, storage, pagedQuery, postQueryFilters, token);
 
             matchingRecords.AddRange(results);
             totalCount += count;
