@@ -163,12 +163,23 @@ namespace Galsanex.Storage.Model.Query
         {
             switch (this.Value)
             {
-                // A direct type match wins. A JObject is converted by Json.NET. A non-empty array
-                // and any other type give default.
+                // A direct type match wins. A JObject is converted by Json.NET, or gives default
+                // when it cannot be. A non-empty array and any other type give default.
                 case T castValue:
                     return castValue;
                 case JObject obj:
-                    return obj.Value<T>();
+                    try
+                    {
+                        return obj.ToObject<T>();
+                    }
+                    catch (JsonException)
+                    {
+                        return default;
+                    }
+                    catch (ArgumentException)
+                    {
+                        return default;
+                    }
                 case JArray array:
                     if (array.Count == 0)
                     {
