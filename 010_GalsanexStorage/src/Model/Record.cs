@@ -350,11 +350,17 @@ public sealed record Record : GalsanexData, IRecord
                     };
                 }
 
+                // Entries that resolve to a RecordTypeTrait already loaded, for example through
+                // the fallbacks above, are skipped.
+                if (resultDictionary.ContainsKey(recordTypeTrait))
+                {
+                    storage.Logger.Warn($"Record {this.Id} has more than one trait data entry for RecordTypeTrait {recordTypeTrait.Id}");
+                    continue;
+                }
+
                 // The original trait data id is mapped, which is the same id the entity copy
                 // keeps.
                 storage.Cache.MapTraitDataId(this, recordTypeTraitData.Id);
-                // Add throws if two entries resolve to equal RecordTypeTrait keys, for example
-                // through the fallbacks above.
                 resultDictionary.Add(recordTypeTrait, await storage.Cache.GetOrCreate<TraitDataBase>(entity, storage));
             }
 
@@ -475,6 +481,7 @@ public sealed record Record : GalsanexData, IRecord
             },
             Storage = null,
             EventManager = new(),
+            _recordData = null,
         };
     }
 
@@ -533,6 +540,7 @@ public sealed record Record : GalsanexData, IRecord
         {
             _lazyTraitData = new LazyTraitData(newTraitData.Serialize(), newTraitData),
             EventManager = new(),
+            _recordData = null,
         };
     }
 
@@ -636,10 +644,14 @@ public sealed record Record : GalsanexData, IRecord
             hasChanges = true;
             this._subsectionParentId = typedEntity.SubsectionParentId;
             // The parent instance is taken only from the cache. When the id becomes null, the
-            // previous instance is not cleared.
+            // previous instance is cleared.
             if (this._subsectionParentId is not null)
             {
                 this._subsectionParent = storage.TryGetFromCache<Record>(this._subsectionParentId);
+            }
+            else
+            {
+                this._subsectionParent = null;
             }
         }
 
@@ -909,6 +921,7 @@ public sealed record Record : GalsanexData, IRecord
         var result = this with
         {
             RecordType = newRecordType,
+            _recordData = null,
             _lazyTraitData = new LazyTraitData(rawMetaData: reassignedTraitData.Serialize(), deserializedTraitData: reassignedTraitData),
         };
 
