@@ -173,10 +173,12 @@ public partial record LinkTraitData: TraitData<string>
         _targetRecords = null;
         if (_firstTargetRecord?.Id != TargetRecordId)
         {
-            // The first record is replaced only from the cache. Nothing is looked up in storage
-            // here.
+            // The first record is replaced only from the cache, otherwise it is cleared. Nothing is
+            // looked up in storage here.
             if (storage?.Cache != null)
                 _firstTargetRecord = storage.TryGetFromCache<Record>(GalsanexDataType.Record, TargetRecordId);
+            else
+                _firstTargetRecord = null;
         }
     }
 
