@@ -120,15 +120,13 @@ public abstract record TraitData<T>: TraitDataBase
 
     public override int GetHashCode()
     {
-        // Uses the cached field, and arrays compare by reference. Element-equal values held in
-        // different arrays are not equal.
-        return base.GetHashCode() * -1521134295 + EqualityComparer<T[]?>.Default.GetHashCode(_values);
+        // The values follow the entity's JSON, which the base already hashes.
+        return base.GetHashCode();
     }
 
     public virtual bool Equals(TraitData<T>? other)
     {
-        return ReferenceEquals(this, other) || (base.Equals(other) &&
-                                                EqualityComparer<T[]?>.Default.Equals(_values, other._values));
+        return ReferenceEquals(this, other) || base.Equals(other);
     }
 
     /// <summary>
