@@ -100,7 +100,7 @@ public static class StorageExtensions
         var children = (await storage.GetChildForms(recordType, recurse: false)).ToList();
         if (children.Count == 0)
         {
-            storage.Logger.Info(recordType.Name + " does not have children");
+            storage.Logger.Info(recordType?.Name + " does not have children");
             return children;
         }
 
