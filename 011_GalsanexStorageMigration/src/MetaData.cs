@@ -50,7 +50,7 @@ namespace Galsanex.Storage.Migration
                 {
                     if (!value.StartsWith("{"))
                     {
-                        value = new string(Convert.FromBase64String(value).Select(b => (char)b).ToArray());
+                        value = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(value));
                     }
                 }
                 catch (Exception)
