@@ -132,7 +132,7 @@ namespace Galsanex.Storage.Migration
         /// </summary>
         public RecordType ToRecordType(StorageFormatMigration.MigrationData migrationData)
         {
-            var style =  new Model.MetaData.StyleMetaData(this.Icon.Value, this.Color);
+            var style = new Model.MetaData.StyleMetaData(this.Icon ?? 0, this.Color);
             var recordMeta = this.ConvertMetaData(this.MetaData, out var oldMeta);
             // oldMeta is null when the metadata was empty, an empty object or a single null entry,
             // so no style lookup happens then.
