@@ -80,6 +80,11 @@ namespace Galsanex.Storage.Migration
             // that shape into the requested type.
             string serialized = JsonConvert.SerializeObject(meta[key]);
 
+            if (serialized == "null")
+            {
+                return default(T);
+            }
+
             return JsonConvert.DeserializeObject<T>(serialized);
         }
 
@@ -196,15 +201,15 @@ namespace Galsanex.Storage.Migration
 
             SelectListOptions options = new()
             {
-                UserCanAdd = listOptionData.UserCanAdd,
-                IsMultiSelect = listOptionData.IsMultiSelect,
-                SupportsColor = listOptionData.SupportsColor,
-                UserCanDelete = listOptionData.UserCanDelete
+                UserCanAdd = listOptionData?.UserCanAdd,
+                IsMultiSelect = listOptionData?.IsMultiSelect,
+                SupportsColor = listOptionData?.SupportsColor,
+                UserCanDelete = listOptionData?.UserCanDelete
             };
 
             // The null-forgiving operator only silences the compiler. If the stored options have
             // no "items" entry, items is still null.
-            SelectListItem[] items = listOptionData.ListItems!;
+            SelectListItem[] items = listOptionData?.ListItems!;
 
             return (options, items);
         }
