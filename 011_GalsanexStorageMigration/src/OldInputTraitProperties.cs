@@ -10,5 +10,6 @@ namespace Galsanex.Storage.Migration
         public const string Prefix = @"Prefix";
         public const string Suffix = @"Suffix";
         public const string IsSecure = @"IsSecure";
+        public const string IsFirst = @"IsFirst";
     }
 }

@@ -70,8 +70,8 @@ partial record OldTrait
             settings.IsSecure = (bool)isSecure;
         }
 
-        // Reads the IsSecure key, so IsFirst always ends up equal to IsSecure.
-        if (meta.TryGetValue(OldInputTraitProperties.IsSecure, out var isFirst))
+        // Reads the IsFirst key.
+        if (meta.TryGetValue(OldInputTraitProperties.IsFirst, out var isFirst))
         {
             settings.IsFirst = (bool)isFirst;
         }
