@@ -687,7 +687,8 @@ public partial class StorageFormatMigration
                         data.Storage.Logger.Warn(string.Concat("Multiple ", recordTypeTrait.Trait.Name, " subsections existed for ", @record.Name));
                         data.Storage.Logger.Error("Multiple subsection links found. Only 1 should exist. The last updated will be used.", error);
                         data.SubsectionRecords.Add((@record,
-                            linkTraits.OrderByDescending(k => k.LocalUpdate).First(f => f.ValueId != null)));
+                            linkTraits.OrderByDescending(k => k.LocalUpdate).FirstOrDefault(f => f.ValueId != null)
+                            ?? linkTraits.OrderByDescending(k => k.LocalUpdate).First()));
                     }
                 }
 
