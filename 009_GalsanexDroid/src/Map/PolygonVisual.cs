@@ -133,6 +133,7 @@ namespace Galsanex.Droid.Map
             Polygon.Points?.ForEach(p => p.Dispose());
             Polygon.Points?.Clear();
             Polygon = null;
+            _simplifyOptions = null;
         }
 
         private async Task UpdatePoints()
