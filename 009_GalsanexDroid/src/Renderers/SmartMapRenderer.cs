@@ -282,7 +282,6 @@ namespace Galsanex.Droid.Renderers
             double east = SmartMap.ViewportBounds.East;
             double west = SmartMap.ViewportBounds.West;
 
-            // Try to update our existing viewport and return it if possible
             LatLngBounds viewportBounds = _elementManager?.Bounds;
 
             // Returns null when the bound bounds already match the camera, so callers skip a move
@@ -296,18 +295,7 @@ namespace Galsanex.Droid.Renderers
                 return null;
             }
 
-            if (viewportBounds == null)
-            {
-                return new LatLngBounds(new LatLng(south, west), new LatLng(north, east));
-            }
-
-            // Writes the bound edges into the manager's existing bounds object instead of
-            // allocating a new one, so that object also changes.
-            viewportBounds.Northeast.Latitude = north;
-            viewportBounds.Northeast.Longitude = east;
-            viewportBounds.Southwest.Latitude = south;
-            viewportBounds.Southwest.Longitude = west;
-            return viewportBounds;
+            return new LatLngBounds(new LatLng(south, west), new LatLng(north, east));
         }
         
         private void MoveToRegion(MapSpan span, bool animate, double? bearing = null)
