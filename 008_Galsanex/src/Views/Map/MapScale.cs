@@ -12,19 +12,19 @@ public record MapScale
 #pragma warning disable CA2201 // Do not raise reserved exception types
 #pragma warning disable CA1040 // Avoid empty interfaces
     /// <summary>
-    /// Per-dip values divide the per-pixel values by density, and every "per unit" value is the
-    /// inverse of its "unit per" value. With metersPerPixel 2 and density 2, MetersPerDip is 1 and
-    /// DipsPerMeter is 1.
+    /// Per-dip values multiply the per-pixel values by density (a dip is density pixels), and every
+    /// "per unit" value is the inverse of its "unit per" value. With metersPerPixel 2 and density 2,
+    /// MetersPerDip is 4 and DipsPerMeter is 0.25.
     /// </summary>
     public MapScale([UsedImplicitly] double metersPerPixel, [UsedImplicitly] double feetPerPixel,
         double degreesPerPixel, [UsedImplicitly] double density)
     {
         MetersPerPixel = metersPerPixel;
-        MetersPerDip = metersPerPixel / density;
+        MetersPerDip = metersPerPixel * density;
         FeetPerPixel = feetPerPixel;
-        FeetPerDip = feetPerPixel / density;
+        FeetPerDip = feetPerPixel * density;
         DegreesPerPixel = degreesPerPixel;
-        DegreesPerDip = degreesPerPixel / density;
+        DegreesPerDip = degreesPerPixel * density;
         // These are double divisions, so a zero input gives infinity, not an exception.
         PixelsPerMeter = 1 / MetersPerPixel;
         PixelsPerDegree = 1 / DegreesPerPixel;
