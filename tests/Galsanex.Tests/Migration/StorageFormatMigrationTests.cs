@@ -116,4 +116,23 @@ public class StorageFormatMigrationTests
         };
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => migration.Migrate(source, temp.User, cancel.Token, Path.Combine(temp.Folder, "b.db")));
     }
+
+    [Fact]
+    public async Task A_form_without_an_icon_is_migrated()
+    {
+        using var temp = new TempProject();
+        var source = Path.Combine(temp.Folder, "site.db");
+        WriteOldDatabase(source);
+        using (var db = new SQLiteConnection(source))
+        {
+            db.Execute("INSERT INTO Form (id, Name, Color, LocalCreated, LocalUpdated) VALUES ('f2', 'Rock', '#0000ff', 1700000000, 1700000000)");
+            db.Execute("INSERT INTO FormData (id, FormId, Name, SortDate, UserId) VALUES ('r3', 'f2', 'Rock 1', 1700000300, 'u1')");
+        }
+
+        using var storage = await new StorageFormatMigration(temp.Logger).Migrate(source, temp.User, CancellationToken.None);
+
+        var record = await storage.LookupAsync<Record>("r3");
+        Assert.Equal("Rock", record.RecordType.Name);
+        Assert.Equal("#0000ff", record.Color);
+    }
 }
