@@ -135,4 +135,22 @@ public class StorageFormatMigrationTests
         Assert.Equal("Rock", record.RecordType.Name);
         Assert.Equal("#0000ff", record.Color);
     }
+
+    [Fact]
+    public async Task A_subsection_field_whose_old_links_have_no_target_is_migrated()
+    {
+        using var temp = new TempProject();
+        var source = Path.Combine(temp.Folder, "site.db");
+        WriteOldDatabase(source);
+        using (var db = new SQLiteConnection(source))
+        {
+            db.Execute("INSERT INTO Trait (id, Name, DataType, ValueType) VALUES ('t3', 'Parts', 'Link', 2)");
+            db.Execute("INSERT INTO FormTrait (id, FormId, TraitId, SortOrder) VALUES ('ft3', 'f1', 't3', 2)");
+            db.Execute("INSERT INTO FormDataTraitData (id, TraitId, FormDataId, LocalUpdated) VALUES ('l1', 't3', 'r1', 1700000100), ('l2', 't3', 'r1', 1700000200)");
+        }
+
+        using var storage = await new StorageFormatMigration(temp.Logger).Migrate(source, temp.User, CancellationToken.None);
+
+        Assert.Equal("Oak 1", (await storage.LookupAsync<Record>("r1")).Name);
+    }
 }
