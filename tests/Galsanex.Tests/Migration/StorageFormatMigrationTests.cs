@@ -153,4 +153,22 @@ public class StorageFormatMigrationTests
 
         Assert.Equal("Oak 1", (await storage.LookupAsync<Record>("r1")).Name);
     }
+
+    [Fact]
+    public async Task A_base64_field_name_with_non_ascii_letters_is_migrated_intact()
+    {
+        using var temp = new TempProject();
+        var source = Path.Combine(temp.Folder, "site.db");
+        WriteOldDatabase(source);
+        var encoded = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"name\":\"Baumart \u00e4\u00df\"}"));
+        using (var db = new SQLiteConnection(source))
+        {
+            db.Execute("UPDATE FormTrait SET MetaData = ? WHERE id = 'ft1'", "{\"serialized\":\"" + encoded + "\"}");
+        }
+
+        using var storage = await new StorageFormatMigration(temp.Logger).Migrate(source, temp.User, CancellationToken.None);
+
+        var values = await (await storage.LookupAsync<Record>("r1")).FetchTraitData();
+        Assert.Equal("Baumart \u00e4\u00df", values.Single(v => v.Key.TraitId == "t1").Key.MetaData.NameOverride);
+    }
 }
