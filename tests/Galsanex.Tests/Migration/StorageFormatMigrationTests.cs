@@ -171,4 +171,21 @@ public class StorageFormatMigrationTests
         var values = await (await storage.LookupAsync<Record>("r1")).FetchTraitData();
         Assert.Equal("Baumart \u00e4\u00df", values.Single(v => v.Key.TraitId == "t1").Key.MetaData.NameOverride);
     }
+
+    [Fact]
+    public async Task A_field_whose_list_options_are_null_is_migrated()
+    {
+        using var temp = new TempProject();
+        var source = Path.Combine(temp.Folder, "site.db");
+        WriteOldDatabase(source);
+        using (var db = new SQLiteConnection(source))
+        {
+            db.Execute("UPDATE Trait SET MetaData = '{\"list-opt\":null}' WHERE id = 't1'");
+        }
+
+        using var storage = await new StorageFormatMigration(temp.Logger).Migrate(source, temp.User, CancellationToken.None);
+
+        var values = await (await storage.LookupAsync<Record>("r1")).FetchTraitData();
+        Assert.Equal("Oak", ((StringTraitData)values.Single(v => v.Key.TraitId == "t1").Value).Value);
+    }
 }
