@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DorneBex.DataSync;
@@ -35,6 +36,20 @@ public class TransactionTests
         await reopened.Open(temp.Info(), temp.User);
         var forms = await reopened.FetchAll<RecordType>().ToListAsync();
         Assert.Equal(kept, forms.Any(f => f.Id == form.Id));
+    }
+
+    [Fact]
+    public async Task Each_continuation_of_nested_transactions_in_a_bulk_operation_runs_once()
+    {
+        using var temp = new TempProject();
+        var connection = new GenericSqliteConnection(temp.Info() with { Filepath = System.IO.Path.Combine(temp.Folder, "t.sqlite") }, temp.Logger, null!);
+        var runs = new List<string>();
+        await connection.StartBulkOperation();
+        await connection.StartOrContinueTransaction(t => { t.ContinueWith(_ => { runs.Add("first"); return Task.CompletedTask; }); return Task.CompletedTask; });
+        await connection.StartOrContinueTransaction(t => { t.ContinueWith(_ => { runs.Add("second"); return Task.CompletedTask; }); return Task.CompletedTask; });
+        await connection.CompleteBulkOperation();
+        await connection.CloseAsync();
+        Assert.Equal(new[] { "first", "second" }, runs);
     }
 
     [Theory]
