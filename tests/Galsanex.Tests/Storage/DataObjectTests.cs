@@ -95,6 +95,31 @@ public class DataObjectTests
     }
 
     [Fact]
+    public async Task Pending_uploads_list_every_attachment_when_each_is_marked_uploaded_while_listing()
+    {
+        using var temp = new TempProject();
+        using var storage = new DataStorage(temp.Logger);
+        await storage.Create(temp.Info(), temp.User);
+        var form = new RecordType("Tree", 3, "#00FF00");
+        await storage.Insert(form);
+        var record = new Record("Oak 1", form, new Dictionary<RecordTypeTrait, TraitDataBase>());
+        await storage.Insert(record);
+        for (var i = 0; i < 120; i++)
+            await storage.Insert(new Attachment(AttachmentInfo.Create($"bark{i}.jpg"), record.Id, i, new byte[] { 1 }, $"bark{i}.jpg", "image/jpeg", false));
+
+        var pending = (IAsyncEnumerable<Attachment>)typeof(DataStorage).Assembly.GetType("Galsanex.Storage.AttachmentSqlHelper")!
+            .GetMethod("GetPendingUploadAttachments")!.Invoke(null, new object[] { storage })!;
+        var listed = 0;
+        await foreach (var attachment in pending)
+        {
+            listed++;
+            await storage.Update(attachment.UpdateWith(uploadRequired: false));
+        }
+
+        Assert.Equal(120, listed);
+    }
+
+    [Fact]
     public void Relinking_an_editable_link_carries_the_new_target_into_the_saved_copy()
     {
         var form = new RecordType("Tree", 3, "#00FF00");
