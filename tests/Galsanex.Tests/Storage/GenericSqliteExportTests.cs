@@ -84,6 +84,21 @@ public class GenericSqliteExportTests
         }
     }
 
+    [Fact(Timeout = 30000)]
+    public async Task An_export_ends_when_a_record_has_a_subsection_parent_that_is_not_in_the_project()
+    {
+        using var temp = new TempProject();
+        using var source = await CreateSurvey(temp);
+        var tree = Assert.Single(await source.GetForms());
+        await source.Insert(new Record("Orphan", tree, new Dictionary<RecordTypeTrait, TraitDataBase>()) with { SubsectionParentId = "missing_record" });
+        using var target = new GenericSqliteDataStorage(temp.Logger, null);
+        await target.Create(temp.Info("export") with { Filepath = Path.Combine(temp.Folder, "orphan.sqlite") }, temp.User);
+
+        await new DataStorageExporter(source, target).ExportAll();
+
+        Assert.Equal(3, await target.GetRecords(Assert.Single(await target.GetForms())).CountAsync());
+    }
+
     [Fact]
     public async Task A_project_exported_to_a_geopackage_lists_its_tables_in_the_geopackage_contents()
     {
