@@ -149,4 +149,20 @@ public class GenericSqliteExportTests
         await storage.SearchRecords(count);
         Assert.Equal(3, count.QueryMetaData.Count);
     }
+
+    [Fact]
+    public async Task A_deleted_record_inserted_again_is_stored_with_its_values_under_its_new_id()
+    {
+        using var temp = new TempProject();
+        using var storage = await ExportToSqlite(temp, Path.Combine(temp.Folder, "again.sqlite"));
+        var tree = Assert.Single(await storage.GetForms());
+        var oak = (await storage.GetRecords(tree).ToListAsync()).Single(r => r.Name == "Oak north");
+        Assert.Equal("Oak", (await oak.FetchTraitData()).Values.OfType<StringTraitData>().Single().Value);
+        await storage.Delete(oak);
+
+        await Task.Run(() => storage.Insert(oak)).WaitAsync(System.TimeSpan.FromSeconds(20));
+
+        var again = (await storage.GetRecords(tree).ToListAsync()).Single(r => r.Id == oak.Id);
+        Assert.Equal("Oak", (await again.FetchTraitData()).Values.OfType<StringTraitData>().Single().Value);
+    }
 }
