@@ -136,4 +136,29 @@ public class DataObjectTests
         Assert.Same(elm, saved.TargetRecord);
         Assert.Equal("Elm", saved.DisplayText);
     }
+
+    [Fact]
+    public async Task An_archived_record_edited_without_changes_is_returned_unchanged_and_still_archived()
+    {
+        var form = new RecordType("Task", 3, "#00FF00");
+        var done = new Record("Done", form, new Dictionary<RecordTypeTrait, TraitDataBase>()) { Archived = true };
+
+        var editable = await done.ToEditableObject();
+
+        Assert.Same(done, editable.ToImmutableObject());
+    }
+
+    [Fact]
+    public void A_saved_value_is_not_changed_by_later_edits_and_a_cleared_value_is_saved_as_deleted()
+    {
+        var height = new Trait("Height", DataType.Number);
+        var editable = new Galsanex.Storage.Model.Mutable.MutableNumberTraitData(new NumberTraitData(height, "12", 12));
+        editable.Value = 15;
+        var saved = editable.ToImmutableObject();
+        editable.Value = 20;
+        Assert.Equal(15, saved.Value);
+
+        editable.ClearAndMarkDeleted();
+        Assert.True(((ITraitData)editable.ToImmutableObject()).Deleted);
+    }
 }
