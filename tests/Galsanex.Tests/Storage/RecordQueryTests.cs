@@ -64,6 +64,29 @@ public class RecordQueryTests
     }
 
     [Fact]
+    public async Task A_trait_filter_search_past_its_limit_reads_each_page_once_and_a_task_search_of_a_plain_form_finds_nothing()
+    {
+        using var temp = new TempProject();
+        using var storage = new DataStorage(temp.Logger);
+        await storage.Create(temp.Info(), temp.User);
+        var trees = new RecordType("Tree", 3, "#00FF00");
+        var species = new Trait("Species", DataType.String);
+        await storage.Insert(trees);
+        await storage.Insert(species);
+        var speciesField = new RecordTypeTrait(trees, species);
+        await storage.Insert(speciesField);
+        foreach (var (name, value) in new[] { ("A Oak", "Oak"), ("B Birch", "Birch"), ("C Oak", "Oak"), ("D Elm", "Elm") })
+        {
+            await storage.Insert(new Record(name, trees, new Dictionary<RecordTypeTrait, TraitDataBase> { [speciesField] = new StringTraitData(species, value, value) }));
+        }
+
+        var oaks = await new RecordQuery { TraitFilters = new[] { new TraitFilter(species.Id, "Oak") { TraitDataType = DataType.String } }, Limit = 2, SortOption = SortOption.Name }.ExecuteAsync(storage);
+        Assert.Equal(new[] { "A Oak", "C Oak" }, oaks.Select(r => r.Name));
+
+        Assert.Empty(await new RecordQuery { RecordTypeFilters = new[] { trees.Id }, IsTask = true }.ExecuteAsync(storage));
+    }
+
+    [Fact]
     public async Task A_bounding_box_query_reports_the_extent_of_the_matching_geometries()
     {
         using var temp = new TempProject();
