@@ -144,6 +144,7 @@ public class GenericSqliteExportTests
 
         Assert.Single(await storage.SearchRecords(new RecordQuery { Limit = 1 }));
         Assert.Empty(await storage.SearchRecords(new RecordQuery { RecordTypeFilters = new[] { "no_such_type" }, SearchString = "Nothing" }));
+        Assert.Empty(await storage.SearchRecords(new RecordQuery { RecordTypeFilters = new[] { "no_such_type" } }));
 
         var count = new RecordQuery { QueryMetaData = new QueryMetaData { CountOnly = true } };
         await storage.SearchRecords(count);
