@@ -161,4 +161,18 @@ public class DataObjectTests
         editable.ClearAndMarkDeleted();
         Assert.True(((ITraitData)editable.ToImmutableObject()).Deleted);
     }
+
+    [Fact]
+    public async Task A_record_copied_with_a_new_value_lists_the_new_value_in_its_record_data()
+    {
+        var form = new RecordType("Tree", 3, "#00FF00");
+        var species = new Trait("Species", DataType.String);
+        var field = new RecordTypeTrait(form, species);
+        var oak = new Record("Tree 1", form, new Dictionary<RecordTypeTrait, TraitDataBase> { [field] = new StringTraitData(species, "Oak", "Oak") });
+        Assert.Equal("Oak", Assert.Single(await oak.FetchRecordData()).DisplayValue);
+
+        var elm = oak.With(field, new StringTraitData(species, "Elm", "Elm"));
+
+        Assert.Equal("Elm", Assert.Single(await elm.FetchRecordData()).DisplayValue);
+    }
 }
