@@ -15,10 +15,10 @@ public class DateTimeListRenderer : TraitDataArrayRenderer<DateTimeTraitData, Da
 
     /// <summary>
     /// The "g" format is the current culture's short date with short time, so the text depends on
-    /// the user's locale.
+    /// the user's locale; stored values carry a zero offset and are shown in local time.
     /// </summary>
     protected override string GetDisplayValue(DateTimeOffset value, int index)
     {
-        return value.ToString("g");
+        return value.ToLocalTime().ToString("g");
     }
 }

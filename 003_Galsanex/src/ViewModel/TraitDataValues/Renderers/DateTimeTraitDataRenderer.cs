@@ -17,11 +17,11 @@ public class DateTimeTraitDataRenderer : TraitDataRenderer<DateTimeTraitData>
     { }
 
     /// <summary>
-    /// Same "g" format as the list renderer (short date and time of the user's culture); without a
-    /// value the stored display text is shown.
+    /// Same "g" format as the list renderer (short date and time of the user's culture), in local
+    /// time, as the date editor reads it; without a value the stored display text is shown.
     /// </summary>
     public override string? DisplayValue => TraitData.Values.Length > 0
-        ? TraitData.Value.ToString("g")
+        ? TraitData.Value.ToLocalTime().ToString("g")
         : base.DisplayValue;
 
     public static TraitDataRenderer Create(RecordData<DateTimeTraitData> recordData, IProjectStorage storage, ILogger logger)
