@@ -116,4 +116,76 @@ public class StorageFormatMigrationTests
         };
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => migration.Migrate(source, temp.User, cancel.Token, Path.Combine(temp.Folder, "b.db")));
     }
+
+    [Fact]
+    public async Task A_form_without_an_icon_is_migrated()
+    {
+        using var temp = new TempProject();
+        var source = Path.Combine(temp.Folder, "site.db");
+        WriteOldDatabase(source);
+        using (var db = new SQLiteConnection(source))
+        {
+            db.Execute("INSERT INTO Form (id, Name, Color, LocalCreated, LocalUpdated) VALUES ('f2', 'Rock', '#0000ff', 1700000000, 1700000000)");
+            db.Execute("INSERT INTO FormData (id, FormId, Name, SortDate, UserId) VALUES ('r3', 'f2', 'Rock 1', 1700000300, 'u1')");
+        }
+
+        using var storage = await new StorageFormatMigration(temp.Logger).Migrate(source, temp.User, CancellationToken.None);
+
+        var record = await storage.LookupAsync<Record>("r3");
+        Assert.Equal("Rock", record.RecordType.Name);
+        Assert.Equal("#0000ff", record.Color);
+    }
+
+    [Fact]
+    public async Task A_subsection_field_whose_old_links_have_no_target_is_migrated()
+    {
+        using var temp = new TempProject();
+        var source = Path.Combine(temp.Folder, "site.db");
+        WriteOldDatabase(source);
+        using (var db = new SQLiteConnection(source))
+        {
+            db.Execute("INSERT INTO Trait (id, Name, DataType, ValueType) VALUES ('t3', 'Parts', 'Link', 2)");
+            db.Execute("INSERT INTO FormTrait (id, FormId, TraitId, SortOrder) VALUES ('ft3', 'f1', 't3', 2)");
+            db.Execute("INSERT INTO FormDataTraitData (id, TraitId, FormDataId, LocalUpdated) VALUES ('l1', 't3', 'r1', 1700000100), ('l2', 't3', 'r1', 1700000200)");
+        }
+
+        using var storage = await new StorageFormatMigration(temp.Logger).Migrate(source, temp.User, CancellationToken.None);
+
+        Assert.Equal("Oak 1", (await storage.LookupAsync<Record>("r1")).Name);
+    }
+
+    [Fact]
+    public async Task A_base64_field_name_with_non_ascii_letters_is_migrated_intact()
+    {
+        using var temp = new TempProject();
+        var source = Path.Combine(temp.Folder, "site.db");
+        WriteOldDatabase(source);
+        var encoded = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"name\":\"Baumart \u00e4\u00df\"}"));
+        using (var db = new SQLiteConnection(source))
+        {
+            db.Execute("UPDATE FormTrait SET MetaData = ? WHERE id = 'ft1'", "{\"serialized\":\"" + encoded + "\"}");
+        }
+
+        using var storage = await new StorageFormatMigration(temp.Logger).Migrate(source, temp.User, CancellationToken.None);
+
+        var values = await (await storage.LookupAsync<Record>("r1")).FetchTraitData();
+        Assert.Equal("Baumart \u00e4\u00df", values.Single(v => v.Key.TraitId == "t1").Key.MetaData.NameOverride);
+    }
+
+    [Fact]
+    public async Task A_field_whose_list_options_are_null_is_migrated()
+    {
+        using var temp = new TempProject();
+        var source = Path.Combine(temp.Folder, "site.db");
+        WriteOldDatabase(source);
+        using (var db = new SQLiteConnection(source))
+        {
+            db.Execute("UPDATE Trait SET MetaData = '{\"list-opt\":null}' WHERE id = 't1'");
+        }
+
+        using var storage = await new StorageFormatMigration(temp.Logger).Migrate(source, temp.User, CancellationToken.None);
+
+        var values = await (await storage.LookupAsync<Record>("r1")).FetchTraitData();
+        Assert.Equal("Oak", ((StringTraitData)values.Single(v => v.Key.TraitId == "t1").Value).Value);
+    }
 }

@@ -95,6 +95,31 @@ public class DataObjectTests
     }
 
     [Fact]
+    public async Task Pending_uploads_list_every_attachment_when_each_is_marked_uploaded_while_listing()
+    {
+        using var temp = new TempProject();
+        using var storage = new DataStorage(temp.Logger);
+        await storage.Create(temp.Info(), temp.User);
+        var form = new RecordType("Tree", 3, "#00FF00");
+        await storage.Insert(form);
+        var record = new Record("Oak 1", form, new Dictionary<RecordTypeTrait, TraitDataBase>());
+        await storage.Insert(record);
+        for (var i = 0; i < 120; i++)
+            await storage.Insert(new Attachment(AttachmentInfo.Create($"bark{i}.jpg"), record.Id, i, new byte[] { 1 }, $"bark{i}.jpg", "image/jpeg", false));
+
+        var pending = (IAsyncEnumerable<Attachment>)typeof(DataStorage).Assembly.GetType("Galsanex.Storage.AttachmentSqlHelper")!
+            .GetMethod("GetPendingUploadAttachments")!.Invoke(null, new object[] { storage })!;
+        var listed = 0;
+        await foreach (var attachment in pending)
+        {
+            listed++;
+            await storage.Update(attachment.UpdateWith(uploadRequired: false));
+        }
+
+        Assert.Equal(120, listed);
+    }
+
+    [Fact]
     public void Relinking_an_editable_link_carries_the_new_target_into_the_saved_copy()
     {
         var form = new RecordType("Tree", 3, "#00FF00");
@@ -110,5 +135,44 @@ public class DataObjectTests
         Assert.Equal(elm.Id, saved.TargetRecordId);
         Assert.Same(elm, saved.TargetRecord);
         Assert.Equal("Elm", saved.DisplayText);
+    }
+
+    [Fact]
+    public async Task An_archived_record_edited_without_changes_is_returned_unchanged_and_still_archived()
+    {
+        var form = new RecordType("Task", 3, "#00FF00");
+        var done = new Record("Done", form, new Dictionary<RecordTypeTrait, TraitDataBase>()) { Archived = true };
+
+        var editable = await done.ToEditableObject();
+
+        Assert.Same(done, editable.ToImmutableObject());
+    }
+
+    [Fact]
+    public void A_saved_value_is_not_changed_by_later_edits_and_a_cleared_value_is_saved_as_deleted()
+    {
+        var height = new Trait("Height", DataType.Number);
+        var editable = new Galsanex.Storage.Model.Mutable.MutableNumberTraitData(new NumberTraitData(height, "12", 12));
+        editable.Value = 15;
+        var saved = editable.ToImmutableObject();
+        editable.Value = 20;
+        Assert.Equal(15, saved.Value);
+
+        editable.ClearAndMarkDeleted();
+        Assert.True(((ITraitData)editable.ToImmutableObject()).Deleted);
+    }
+
+    [Fact]
+    public async Task A_record_copied_with_a_new_value_lists_the_new_value_in_its_record_data()
+    {
+        var form = new RecordType("Tree", 3, "#00FF00");
+        var species = new Trait("Species", DataType.String);
+        var field = new RecordTypeTrait(form, species);
+        var oak = new Record("Tree 1", form, new Dictionary<RecordTypeTrait, TraitDataBase> { [field] = new StringTraitData(species, "Oak", "Oak") });
+        Assert.Equal("Oak", Assert.Single(await oak.FetchRecordData()).DisplayValue);
+
+        var elm = oak.With(field, new StringTraitData(species, "Elm", "Elm"));
+
+        Assert.Equal("Elm", Assert.Single(await elm.FetchRecordData()).DisplayValue);
     }
 }

@@ -84,6 +84,21 @@ public class GenericSqliteExportTests
         }
     }
 
+    [Fact(Timeout = 30000)]
+    public async Task An_export_ends_when_a_record_has_a_subsection_parent_that_is_not_in_the_project()
+    {
+        using var temp = new TempProject();
+        using var source = await CreateSurvey(temp);
+        var tree = Assert.Single(await source.GetForms());
+        await source.Insert(new Record("Orphan", tree, new Dictionary<RecordTypeTrait, TraitDataBase>()) with { SubsectionParentId = "missing_record" });
+        using var target = new GenericSqliteDataStorage(temp.Logger, null);
+        await target.Create(temp.Info("export") with { Filepath = Path.Combine(temp.Folder, "orphan.sqlite") }, temp.User);
+
+        await new DataStorageExporter(source, target).ExportAll();
+
+        Assert.Equal(3, await target.GetRecords(Assert.Single(await target.GetForms())).CountAsync());
+    }
+
     [Fact]
     public async Task A_project_exported_to_a_geopackage_lists_its_tables_in_the_geopackage_contents()
     {
@@ -129,9 +144,26 @@ public class GenericSqliteExportTests
 
         Assert.Single(await storage.SearchRecords(new RecordQuery { Limit = 1 }));
         Assert.Empty(await storage.SearchRecords(new RecordQuery { RecordTypeFilters = new[] { "no_such_type" }, SearchString = "Nothing" }));
+        Assert.Empty(await storage.SearchRecords(new RecordQuery { RecordTypeFilters = new[] { "no_such_type" } }));
 
         var count = new RecordQuery { QueryMetaData = new QueryMetaData { CountOnly = true } };
         await storage.SearchRecords(count);
         Assert.Equal(3, count.QueryMetaData.Count);
+    }
+
+    [Fact]
+    public async Task A_deleted_record_inserted_again_is_stored_with_its_values_under_its_new_id()
+    {
+        using var temp = new TempProject();
+        using var storage = await ExportToSqlite(temp, Path.Combine(temp.Folder, "again.sqlite"));
+        var tree = Assert.Single(await storage.GetForms());
+        var oak = (await storage.GetRecords(tree).ToListAsync()).Single(r => r.Name == "Oak north");
+        Assert.Equal("Oak", (await oak.FetchTraitData()).Values.OfType<StringTraitData>().Single().Value);
+        await storage.Delete(oak);
+
+        await Task.Run(() => storage.Insert(oak)).WaitAsync(System.TimeSpan.FromSeconds(20));
+
+        var again = (await storage.GetRecords(tree).ToListAsync()).Single(r => r.Id == oak.Id);
+        Assert.Equal("Oak", (await again.FetchTraitData()).Values.OfType<StringTraitData>().Single().Value);
     }
 }
