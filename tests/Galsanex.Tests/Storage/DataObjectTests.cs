@@ -72,16 +72,24 @@ public class DataObjectTests
         Assert.Contains((ChangeType.Insert, GalsanexDataType.Setting), changes);
     }
 
-    [Fact]
-    public async Task An_attachment_stores_its_data_locally_and_reads_it_back()
+    /// <summary>A new project storage holding one record of a Tree form.</summary>
+    static async Task<(DataStorage, Record)> StorageWithOneRecord(TempProject temp)
     {
-        using var temp = new TempProject();
-        using var storage = new DataStorage(temp.Logger);
+        var storage = new DataStorage(temp.Logger);
         await storage.Create(temp.Info(), temp.User);
         var form = new RecordType("Tree", 3, "#00FF00");
         await storage.Insert(form);
         var record = new Record("Oak 1", form, new Dictionary<RecordTypeTrait, TraitDataBase>());
         await storage.Insert(record);
+        return (storage, record);
+    }
+
+    [Fact]
+    public async Task An_attachment_stores_its_data_locally_and_reads_it_back()
+    {
+        using var temp = new TempProject();
+        var (storage, record) = await StorageWithOneRecord(temp);
+        using var _ = storage;
 
         var info = AttachmentInfo.Create("bark.jpg");
         var bytes = new byte[] { 1, 2, 3, 250 };
@@ -98,12 +106,8 @@ public class DataObjectTests
     public async Task Pending_uploads_list_every_attachment_when_each_is_marked_uploaded_while_listing()
     {
         using var temp = new TempProject();
-        using var storage = new DataStorage(temp.Logger);
-        await storage.Create(temp.Info(), temp.User);
-        var form = new RecordType("Tree", 3, "#00FF00");
-        await storage.Insert(form);
-        var record = new Record("Oak 1", form, new Dictionary<RecordTypeTrait, TraitDataBase>());
-        await storage.Insert(record);
+        var (storage, record) = await StorageWithOneRecord(temp);
+        using var _ = storage;
         for (var i = 0; i < 120; i++)
             await storage.Insert(new Attachment(AttachmentInfo.Create($"bark{i}.jpg"), record.Id, i, new byte[] { 1 }, $"bark{i}.jpg", "image/jpeg", false));
 
