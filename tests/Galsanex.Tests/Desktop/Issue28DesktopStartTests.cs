@@ -157,8 +157,8 @@ public class Issue28DesktopStartTests
             {
                 root = root.Parent!;
             }
-            var project = XDocument.Load(Path.Combine(root.FullName, "008_Galsanex", "Galsanex.Wpf.csproj"));
-            var folder = Path.Combine(root.FullName, "008_Galsanex", "bin", "Galsanex.Wpf", configuration,
+            var project = XDocument.Load(Path.Combine(root.FullName, "Galsanex", "Galsanex.Wpf.csproj"));
+            var folder = Path.Combine(root.FullName, "Galsanex", "bin", "Galsanex.Wpf", configuration,
                 project.Descendants("TargetFramework").Single().Value);
             Assert.True(File.Exists(Path.Combine(folder, "Galsanex.dll")), $"the desktop program is built into {folder}");
             return folder;
