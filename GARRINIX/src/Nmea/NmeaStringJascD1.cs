@@ -85,19 +85,19 @@ namespace GARRINIX.Nmea
 
                         // Field 4 holds two rates joined by '-', e.g. "12-7" gives 12 and 7; a
                         // missing second part leaves BitErrorRate2 at its default.
-                        foreach (var item2 in item.Data.Split('-'))
+                        foreach (var rate in item.Data.Split('-'))
                         {
-                            switch (item2.Index)
+                            switch (rate.Index)
                             {
                                 case 0:
 
-                                    BitErrorRate1 = item2.Data.ParseNmeaInt() ?? 0;
+                                    BitErrorRate1 = rate.Data.ParseNmeaInt() ?? 0;
 
                                     break;
 
                                 case 1:
 
-                                    BitErrorRate2 = item2.Data.ParseNmeaInt() ?? 0;
+                                    BitErrorRate2 = rate.Data.ParseNmeaInt() ?? 0;
 
                                     break;
                             }

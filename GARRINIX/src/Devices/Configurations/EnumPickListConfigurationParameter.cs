@@ -139,9 +139,9 @@ namespace GARRINIX.Devices.Configurations
                 string str = (string)value;
                 if (string.IsNullOrEmpty(str))
                     return null;
-                int value1;
-                if (int.TryParse(str, out value1))
-                    return value1;
+                int number;
+                if (int.TryParse(str, out number))
+                    return number;
                 object valueFromString = GetValueFromString(str);
                 if (valueFromString == null)
                     return null;
@@ -202,9 +202,9 @@ namespace GARRINIX.Devices.Configurations
             if (Enum.TryParse(value, true, out result))
                 return result;
 
-            int result2;
-            if (int.TryParse(value, out result2))
-                return (T)(object)result2;
+            int number;
+            if (int.TryParse(value, out number))
+                return (T)(object)number;
 
             return null;
         }

@@ -368,15 +368,15 @@ namespace GARRINIX.Devices.Hemisphere
 
         public static string GetThisPortName(this IReadOnlyDictionary<JshowCommand.JshowType, List<JshowResponse>> configurationData)
         {
-            string tmp = string.Empty;
+            string portName = string.Empty;
 
             if (configurationData.ContainsKey(JshowCommand.JshowType.ThisPort))
             {
                 // Throws if ThisPort has an empty list or no fields.
-                tmp = configurationData[JshowCommand.JshowType.ThisPort].First().Data[0];
+                portName = configurationData[JshowCommand.JshowType.ThisPort].First().Data[0];
             }
 
-            return tmp;
+            return portName;
         }
 
         public static string GetThisPortName(this JshowCommand command)

@@ -309,9 +309,9 @@ namespace GARRINIX.Devices.Ublox
 				// only the StaticHold bit is cleared.
 				if (value != null)
 				{
-					var tmp = EndianAwareBitConverter.GetBytes(value.Value, Endianness.LittleEndian);
-					payload[28] = tmp[0];
-					payload[29] = tmp[1];
+					var distanceBytes = EndianAwareBitConverter.GetBytes(value.Value, Endianness.LittleEndian);
+					payload[28] = distanceBytes[0];
+					payload[29] = distanceBytes[1];
 				}
 				UpdatePayload(payload);
 				// Setting either static hold value to null clears StaticHold even if the other

@@ -31,13 +31,13 @@ namespace GARRINIX.Devices.Ublox
         public static async Task ConfigureDefaults(UbloxReceiver receiver)
         {
             var command = new PollRecieverVersionCommand();
-            var r = UbloxReceiverType.Unknown;
+            var receiverType = UbloxReceiverType.Unknown;
             var responseRecieved = await receiver.SendCommandWithSilentFailure(command);
             if (responseRecieved)
             {
-                r = command.ReceiverType;
+                receiverType = command.ReceiverType;
             }
-            switch (r)
+            switch (receiverType)
             {
                 case UbloxReceiverType.M8N:
                     await ConfigureDefaultM8N(receiver).ConfigureAwait(false);

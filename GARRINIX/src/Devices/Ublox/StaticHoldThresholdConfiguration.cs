@@ -43,20 +43,20 @@ namespace GARRINIX.Devices.Ublox
             {
                 return false;
             }
-            var num = double.Parse(displayValue);
+            var threshold = double.Parse(displayValue);
 
             switch (unitSystem)
             {
                 case UnitSystem.Imperial:
                     // These limits keep the converted value within a byte. For example, 5.7 mph ×
                     // 44.704 = 254.8 cm/s, and 9.18 km/h ÷ 0.036 = 255 cm/s.
-                    if (num > 5.7 || num < 0)
+                    if (threshold > 5.7 || threshold < 0)
                     {
                         return false;
                     }
                     break;
                 case UnitSystem.Metric:
-                    if (num > 9.18 || num < 0)
+                    if (threshold > 9.18 || threshold < 0)
                     {
                         return false;
                     }

@@ -39,9 +39,9 @@ namespace GARRINIX.Windows.Services
 
                         try
                         {
-                            using (var obj = (ManagementObject) device)
+                            using (var port = (ManagementObject) device)
                             {
-                                var descriptionProp = obj.GetPropertyValue("Caption")?.ToString();
+                                var descriptionProp = port.GetPropertyValue("Caption")?.ToString();
 
                                 if (descriptionProp == null) continue;
 
@@ -60,14 +60,14 @@ namespace GARRINIX.Windows.Services
                                 }
                                 else
                                 {
-                                    portNameSection = obj.GetPropertyValue("DeviceID")?.ToString();
+                                    portNameSection = port.GetPropertyValue("DeviceID")?.ToString();
                                 }
 
                                 // This check is case sensitive and drops anything without
                                 // upper-case "COM" before the Bluetooth lookup runs.
                                 if (portNameSection == null || !portNameSection.Contains("COM")) continue;
 
-                                var pnpDeviceId = obj.GetPropertyValue("PNPDeviceID")?.ToString();
+                                var pnpDeviceId = port.GetPropertyValue("PNPDeviceID")?.ToString();
 
                                 bool isBluetooth = false;
 
@@ -79,15 +79,15 @@ namespace GARRINIX.Windows.Services
                                 }
                                 else
                                 {
-                                    foreach (var prop in obj.Properties)
+                                    foreach (var prop in port.Properties)
                                     {
                                         // if we see the name, description, or caption property and it contains "bluetooth" mark it accordingly.
                                         if (prop.Name == "Name" || prop.Name == "Description" || prop.Name == "Caption")
                                         {
                                             // A null property value throws here. The catch then
                                             // skips the whole device, not just this property.
-                                            var val = obj.GetPropertyValue(prop.Name).ToString();
-                                            if (val.ToLower().Contains("bluetooth"))
+                                            var propertyText = port.GetPropertyValue(prop.Name).ToString();
+                                            if (propertyText.ToLower().Contains("bluetooth"))
                                             {
                                                 isBluetooth = true;
                                                 break;
@@ -228,12 +228,12 @@ namespace GARRINIX.Windows.Services
                     try
                     {
                         string pnpId;
-                        using (var m = (ManagementObject) device)
+                        using (var bluetoothDevice = (ManagementObject) device)
                         {
                             // A missing PNPDeviceID or Caption throws here. The catch logs it and
                             // moves to the next device.
-                            pnpId = m.GetPropertyValue("PNPDeviceID").ToString();
-                            var name = m.GetPropertyValue("Caption").ToString();
+                            pnpId = bluetoothDevice.GetPropertyValue("PNPDeviceID").ToString();
+                            var name = bluetoothDevice.GetPropertyValue("Caption").ToString();
 
                             logger.Debug($"Bluetooth device: {name} ID: {pnpId}");
 
