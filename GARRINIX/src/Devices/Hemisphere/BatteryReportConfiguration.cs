@@ -9,7 +9,7 @@ namespace GARRINIX.Devices.Hemisphere
 {
     public class BatteryReportConfiguration : ReceiverConfiguration
     {
-        public BatteryReportConfiguration() : base(12)
+        public BatteryReportConfiguration() : base(HemisphereConfigurations.BatteryReport)
         {
             DisplayName = "Battery Status Sentence";
             Description = "Enable, disable, or change the frequency of battery report sentences.";

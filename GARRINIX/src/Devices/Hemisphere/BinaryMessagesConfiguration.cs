@@ -14,7 +14,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// <summary>
         /// One checkbox parameter is created per message type, except the skipped ones below.
         /// </summary>
-        public BinaryMessagesConfiguration() : base(6)
+        public BinaryMessagesConfiguration() : base(HemisphereConfigurations.BinaryMessages)
         {
             DisplayName = Properties.Resources.BinaryMessages;
             Description = Properties.Resources.BinaryMessagesDescription;

@@ -9,7 +9,7 @@ namespace GARRINIX.Devices.Hemisphere
 {
     class BuadRateConfiguration : ReceiverConfiguration
     {
-        public BuadRateConfiguration() : base(3)
+        public BuadRateConfiguration() : base(HemisphereConfigurations.BaudRate)
         {
             DisplayName = Properties.Resources.BaudRate;
             Parameters.Add(new BaudRateParameter(this));

@@ -11,7 +11,7 @@ namespace GARRINIX.Devices.Hemisphere
 	public class EnvironmentConfiguration : ReceiverConfiguration
 	{
 		public EnvironmentConfiguration()
-		: base(0)
+		: base(HemisphereConfigurations.Environment)
 		{
 			DisplayName = Resources.Environment;
 			Description = Resources.EnvironmentDescription;

@@ -20,7 +20,7 @@ namespace GARRINIX.Devices.Hemisphere
 		private IGnssReceiver _receiver;
 
 		public FirmwareUpdateConfiguration()
-		: base(11)
+		: base(HemisphereConfigurations.FirmwareUpdate)
 		{
 			DisplayName = "Firmware Update";
 			Description = "Update the firmware on the receiver.";

@@ -583,7 +583,7 @@ namespace GARRINIX.Devices.Hemisphere
                     this.EnsureBaudRateConfigurationRemoved();
                     break;
                 case Port.PORTB:
-                    if (!this.HasConfiguration(3))
+                    if (!this.HasConfiguration(HemisphereConfigurations.BaudRate))
                     {
                         this.Register(new BuadRateConfiguration());
                     }
@@ -974,9 +974,9 @@ namespace GARRINIX.Devices.Hemisphere
 
         private void EnsureBaudRateConfigurationRemoved()
         {
-            if (this.HasConfiguration(3))
+            if (this.HasConfiguration(HemisphereConfigurations.BaudRate))
             {
-                var r = this.GetConfiguration(3);
+                var r = this.GetConfiguration(HemisphereConfigurations.BaudRate);
                 this.RemoveConfiguration(r);
             }
         }
@@ -1122,13 +1122,13 @@ namespace GARRINIX.Devices.Hemisphere
             if (this.Configurations == null || this.TotalConfigurations == 0)
             {
                 firstRegister = true;
-                this.RegisterGroup(2, Resources.AdvancedConfigGroup);
+                this.RegisterGroup(HemisphereConfigurationGroups.Advanced, Resources.AdvancedConfigGroup);
 
                 this.Register(new NmeaTalkerConfiguration());
                 this.Register(new NmeaStringsConfiguration());
-                this.Register(new NmeaPrecisionConfiguration(), 2);
+                this.Register(new NmeaPrecisionConfiguration(), HemisphereConfigurationGroups.Advanced);
                 this.Register(new UpdateRateConfiguration());
-                this.Register(new MaskAngleConfiguration(), 2);
+                this.Register(new MaskAngleConfiguration(), HemisphereConfigurationGroups.Advanced);
 
                 if (InfoCommand.GpsEngine == GpsEngine.DF5r)
                 {
@@ -1136,15 +1136,15 @@ namespace GARRINIX.Devices.Hemisphere
 
                     // have to do it this way because no matter what we can't guarantee it will be refreshed before the register is complete
                     await correctionConfiguration.Refresh(this);
-                    this.Register(correctionConfiguration, 2);
+                    this.Register(correctionConfiguration, HemisphereConfigurationGroups.Advanced);
                 }
                 else
                 {
                     PreferredCorrection = CorrectionOption.None;
                 }
 
-                this.Register(new SbasConfiguration(), 2);
-                this.Register(new ModeConfiguration(), 2);
+                this.Register(new SbasConfiguration(), HemisphereConfigurationGroups.Advanced);
+                this.Register(new ModeConfiguration(), HemisphereConfigurationGroups.Advanced);
                 if (InfoCommand.GpsEngine == GpsEngine.DF5r)
                 {
                     this.RegisterGroup(3, "Manage Subscriptions");
@@ -1162,7 +1162,7 @@ namespace GARRINIX.Devices.Hemisphere
                     var result = await this.SendCommand(batteryCommand).ConfigureAwait(false);
 
                     // battery level supported
-                    this.Register(new BatteryReportConfiguration(), 2);
+                    this.Register(new BatteryReportConfiguration(), HemisphereConfigurationGroups.Advanced);
                 }
                 catch (Exception ex)
                 {
@@ -1178,7 +1178,7 @@ namespace GARRINIX.Devices.Hemisphere
             var cmd = await this.GetValidActiveConfiguration().ConfigureAwait(false);
             if (serialDataProvider == null || !serialDataProvider.IsBluetooth)
             {
-                if (!this.HasConfiguration(3))
+                if (!this.HasConfiguration(HemisphereConfigurations.BaudRate))
                 {
                     // If port is already set, don't allow to change it
                     if (cmd?.GetThisPortName() != "PORTU")
@@ -1194,7 +1194,7 @@ namespace GARRINIX.Devices.Hemisphere
 
             if (firstRegister)
             {
-                this.Register(new ResetReceiverConfiguration(), 2);
+                this.Register(new ResetReceiverConfiguration(), HemisphereConfigurationGroups.Advanced);
                 this.NtripController.RegisterReceiverConfigurations(this);
             }
         }

@@ -9,7 +9,7 @@ namespace GARRINIX.Devices.Hemisphere
 	internal class MaskAngleConfiguration : ReceiverConfiguration
 	{
 		public MaskAngleConfiguration()
-			: base(4)
+			: base(HemisphereConfigurations.Mask)
 		{
 			DisplayName = Resources.MaskAngle;
 			Description = Resources.MaskAngleDescription;

@@ -9,7 +9,7 @@ namespace GARRINIX.Devices.Hemisphere
 	internal class ModeConfiguration : ReceiverConfiguration
 	{
 		public ModeConfiguration()
-			: base(5)
+			: base(HemisphereConfigurations.Mode)
 		{
 			DisplayName = Resources.ReceiverMode;
 			Description = Resources.ReceiverModeDescription;

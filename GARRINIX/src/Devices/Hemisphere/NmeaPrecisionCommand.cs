@@ -70,7 +70,7 @@ namespace GARRINIX.Devices.Hemisphere
     internal class NmeaPrecisionConfiguration : ReceiverConfiguration
     {
         public NmeaPrecisionConfiguration()
-            : base(10)
+            : base(HemisphereConfigurations.NmeaPrecision)
         {
             DisplayName = Resources.NmeaPrecisionConfiguration;
             Description = Resources.NmeaPrecisionDescription;

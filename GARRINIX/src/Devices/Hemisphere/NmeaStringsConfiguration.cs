@@ -15,7 +15,7 @@ namespace GARRINIX.Devices.Hemisphere
 		private readonly IEnumerable<HemisphereNmeaSentences> _values;
 
 		public NmeaStringsConfiguration()
-			: base(1)
+			: base(HemisphereConfigurations.NmeaStrings)
 		{
 			DisplayName = Resources.NMEASentences;
 			Description = Resources.NMEASentencesDescription;
@@ -39,7 +39,7 @@ namespace GARRINIX.Devices.Hemisphere
 
 			// Configuration 9 provides which talkers are enabled; the cast fails if another type
 			// is registered there.
-			var gnssConfiguration = (NmeaTalkerConfiguration)receiver.GetConfiguration(9);
+			var gnssConfiguration = (NmeaTalkerConfiguration)receiver.GetConfiguration(HemisphereConfigurations.NmeaTalker);
 
 
 			foreach (HemisphereNmeaSentenceParameter item in Parameters.OfType<HemisphereNmeaSentenceParameter>())

@@ -15,7 +15,7 @@ namespace GARRINIX.Devices.Hemisphere
 	/// </summary>
 	public class NmeaTalkerConfiguration : ReceiverConfiguration
 	{
-		public NmeaTalkerConfiguration() : base(9)
+		public NmeaTalkerConfiguration() : base(HemisphereConfigurations.NmeaTalker)
 		{
 			DisplayName = Resources.NmeaTalkerId;
 			Description = Resources.NmeaTalkerIdDescription;
@@ -182,7 +182,7 @@ namespace GARRINIX.Devices.Hemisphere
 		/// </summary>
 		public override async Task Save(IGnssReceiver receiver)
 		{
-			var configuration = receiver.GetConfiguration(1);
+			var configuration = receiver.GetConfiguration(HemisphereConfigurations.NmeaStrings);
 
 			await configuration.Save(receiver).ConfigureAwait(false);
 			await ConfigureJSignal(receiver).ConfigureAwait(false);

@@ -12,7 +12,7 @@ namespace GARRINIX.Devices.Hemisphere
 		/// </summary>
 		public class SbasConfiguration : ReceiverConfiguration
 		{
-				public SbasConfiguration () : base (8)
+				public SbasConfiguration () : base (HemisphereConfigurations.SBAS)
 				{
 						DisplayName = Resources.SBASSatelliteAckronym;
 						Description = Resources.SBASDescription;

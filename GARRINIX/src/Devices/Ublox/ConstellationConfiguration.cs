@@ -17,7 +17,7 @@ namespace GARRINIX.Devices.Ublox
     /// </summary>
     public class ConstellationConfiguration : ReceiverConfiguration
     {
-        public ConstellationConfiguration() : base(7)
+        public ConstellationConfiguration() : base(UbloxConfigurationKeys.Constellation)
         {
             DisplayName = Resources.GnssConstellations;
             Description = Resources.GnssConstellationsDescription;

@@ -13,7 +13,7 @@ namespace GARRINIX.Devices.Ublox
 	/// </summary>
 	public class ElevationMaskAngleConfiguration : ReceiverConfiguration
     {
-        public ElevationMaskAngleConfiguration() : base(5)
+        public ElevationMaskAngleConfiguration() : base(UbloxConfigurationKeys.MaskAngle)
         {
             DisplayName = Resources.ElevationMaskAngle;
             Description = Resources.ElevationMaskAngleDescription;

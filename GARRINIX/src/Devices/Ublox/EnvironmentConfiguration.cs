@@ -13,7 +13,7 @@ namespace GARRINIX.Devices.Ublox
 	/// </summary>
 	internal class EnvironmentConfiguration : ReceiverConfiguration
     {
-        public EnvironmentConfiguration() : base(2)
+        public EnvironmentConfiguration() : base(UbloxConfigurationKeys.Environment)
         {
             DisplayName = Resources.Environment;
             Description = Resources.EnvironmentDescription;

@@ -16,7 +16,7 @@ namespace GARRINIX.Devices.Ublox
 		private readonly Dictionary<UbloxNmeaMessages, UbloxNmeaMessageParameter> _parameters = new Dictionary<UbloxNmeaMessages, UbloxNmeaMessageParameter>();
 
 		public NmeaMessageConfiguration()
-			: base(0)
+			: base(UbloxConfigurationKeys.NmeaMessages)
 		{
 			DisplayName = Resources.NMEAMessages;
 			Description = Resources.NMEAMessagesDescription + Resources.SensorDriverNmeaMessagesNote;

@@ -16,7 +16,7 @@ namespace GARRINIX.Devices.Ublox
 		private PollNmeaProtocolCommand _refreshCommand;
 
 		public NmeaTalkerConfiguration()
-			: base(9)
+			: base(UbloxConfigurationKeys.NmeaTalker)
 		{
 			DisplayName = Resources.NmeaTalkerId;
 			Description = Resources.NmeaTalkerIdDescription;

@@ -10,7 +10,7 @@ namespace GARRINIX.Devices.Ublox
         /// The receiver's model is read first so the matching satellite table is sent; a failed
         /// poll or unknown model falls back to the M8N defaults.
         /// </summary>
-        public ResetReceiverConfiguration() : base(8)
+        public ResetReceiverConfiguration() : base(UbloxConfigurationKeys.ResetReceiver)
         {
             DisplayName = Resources.ReceiverReset;
             Description = Resources.FactoryResetDescription;

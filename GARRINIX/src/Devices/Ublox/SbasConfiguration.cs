@@ -12,7 +12,7 @@ namespace GARRINIX.Devices.Ublox
     public class SbasConfiguration : ReceiverConfiguration
     {
         private readonly SbasParameter _sbasPickListParameter;
-        public SbasConfiguration() : base(3)
+        public SbasConfiguration() : base(UbloxConfigurationKeys.Sbas)
         {
             DisplayName = Resources.SBAS;
             Description = Resources.SBASDescription;

@@ -15,7 +15,7 @@ namespace GARRINIX.Devices.Ublox
         private readonly SbasUsageParameter _differentialCorrectionsParameter;
         private readonly SbasUsageParameter _rangingParameter;
 
-        public SbasUsageConfiguration() : base(4)
+        public SbasUsageConfiguration() : base(UbloxConfigurationKeys.SbasUsage)
         {
             DisplayName = Resources.SBASServices;
             Description = Resources.SBASServicesDescription;

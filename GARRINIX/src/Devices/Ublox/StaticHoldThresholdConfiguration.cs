@@ -13,7 +13,7 @@ namespace GARRINIX.Devices.Ublox
     /// </summary>
     public class StaticHoldThresholdConfiguration : ReceiverConfiguration
     {
-        public StaticHoldThresholdConfiguration() : base(6)
+        public StaticHoldThresholdConfiguration() : base(UbloxConfigurationKeys.StaticHoldThreshold)
         {
             DisplayName = Resources.StaticHold;
             StaticHoldThresholdParameter = new StringConfigurationParameter(Resources.StaticHoldThreshold, ValidateStaticHoldThreshold, Unit.MilesPerHour, Unit.KilometersPerHour, Resources.NumberFormatOptional1Decimal, false, ConfigurationParameterType.StringEntry)

@@ -11,7 +11,7 @@ namespace GARRINIX.Devices.Ublox
     /// </summary>
     public class UpdateRateConfiguration : ReceiverConfiguration
     {
-        public UpdateRateConfiguration() : base(1)
+        public UpdateRateConfiguration() : base(UbloxConfigurationKeys.UpdateRate)
         {
 
             DisplayName = Properties.Resources.UpdateRate;
