@@ -976,8 +976,8 @@ namespace GARRINIX.Devices.Hemisphere
         {
             if (this.HasConfiguration(HemisphereConfigurations.BaudRate))
             {
-                var r = this.GetConfiguration(HemisphereConfigurations.BaudRate);
-                this.RemoveConfiguration(r);
+                var baudRateConfiguration = this.GetConfiguration(HemisphereConfigurations.BaudRate);
+                this.RemoveConfiguration(baudRateConfiguration);
             }
         }
 
