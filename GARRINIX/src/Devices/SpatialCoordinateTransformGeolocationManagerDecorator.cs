@@ -202,9 +202,7 @@ namespace GARRINIX.Devices
         /// <exception cref="PositionUnavailableException">PositionUnavailableException</exception>
         public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout = default(TimeSpan?), CancellationToken? token = null)
         {
-            // The cast to IGeoLocator selects that interface's overload; it requires the wrapped
-            // manager to also implement IGeoLocator, otherwise it throws InvalidCastException.
-            return ((IGeoLocator)_geolocationManager).GetPositionAsync(timeout, token);
+            return _geolocationManager.GetPositionAsync(timeout, token);
         }
 
         /// <summary>
@@ -221,9 +219,9 @@ namespace GARRINIX.Devices
         /// <returns></returns>
         public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken? cancellationToken = null)
         {
-            // Same cast as in GetPositionAsync; positions delivered through PositionChanged after
-            // this call are converted by this decorator.
-            return ((IGeoLocator)_geolocationManager).StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
+            // Positions delivered through PositionChanged after this call are converted by this
+            // decorator.
+            return _geolocationManager.StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
         }
 
         /// <summary>

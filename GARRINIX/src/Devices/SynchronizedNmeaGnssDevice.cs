@@ -215,7 +215,7 @@ namespace GARRINIX.Devices
                 _updateRate = dt;
                 // Timeout is three update intervals clamped to 1–10 s; for example, a 200 ms rate
                 // gives 600 ms, raised to 1000 ms, and a 5 s rate gives 15 s, cut to 10 s.
-                var timeout = Convert.ToInt32((int)(dt.TotalMilliseconds * 3));
+                var timeout = (int)(dt.TotalMilliseconds * 3);
                 timeout = Math.Min(timeout, DefaultTimeout); // no greater than
                 timeout = Math.Max(1000, timeout); // no less than
                 _expectedDataFrequency = timeout;

@@ -337,9 +337,8 @@ namespace GARRINIX.Devices.Commands
         /// <param name="originatesAtConfiguration"></param>
         protected internal virtual async Task OnSend(IGnssReceiver receiver, bool originatesAtConfiguration)
         {
-            // The receiver must implement INmeaGnssDevice, or this cast throws. ASCII text is sent
-            // in preference to bytes.
-            IGnssDataProvider provider = ((INmeaGnssDevice)receiver).DataProvider;
+            // ASCII text is sent in preference to bytes.
+            IGnssDataProvider provider = receiver.DataProvider;
             StartTimer();
             if (!string.IsNullOrEmpty(AsciiCommand))
             {

@@ -284,7 +284,7 @@ namespace GARRINIX.Devices.Ublox
 				var payload = GetPayload();
 				// StaticHoldThreshold is a single byte at offset 22; it shares the StaticHold bit
 				// with StaticHoldDistance.
-				payload[22] = (byte)(value ?? 0);
+				payload[22] = value ?? 0;
 				UpdatePayload(payload);
 				Mask = value == null ? Mask & ~Nav5Bitfield.StaticHoldMask : Mask | Nav5Bitfield.StaticHoldMask;
 			}

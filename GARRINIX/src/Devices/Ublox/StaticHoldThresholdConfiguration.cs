@@ -91,7 +91,7 @@ namespace GARRINIX.Devices.Ublox
 
             // The receiver value is in cm/s, and 1 cm/s = 0.036 km/h. For example, 100 gives 3.6
             // km/h.
-            byte staticHoldThreshold = (byte) command.StaticHoldThreshold.Value;
+            byte staticHoldThreshold = command.StaticHoldThreshold.Value;
             var displayThreshold = staticHoldThreshold * 0.036;
             StaticHoldThresholdParameter.SetValue(new UnitValue(displayThreshold, Unit.KilometersPerHour));
             StaticHoldDistanceParameter.Value = command.StaticHoldDistance.Value;
