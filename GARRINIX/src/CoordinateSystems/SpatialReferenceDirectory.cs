@@ -122,9 +122,7 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
 			return wkt;
 		}
 
-		var internetWkt = await FetchWktFromInternet(key);
-
-		return internetWkt;
+		return await FetchWktFromInternet(key);
 	}
 
 	internal async Task<string?> FetchWktFromInternet(CoordinateSystemKey key)

@@ -376,8 +376,7 @@ namespace GARRINIX.Devices.Commands
                 builder.Append(character);
             }
 
-            string response = builder.ToString();
-            return response;
+            return builder.ToString();
         }
 
         /// <summary>   Handles the unprocessed data.</summary>

@@ -115,8 +115,7 @@ namespace GARRINIX.Devices.Hemisphere
             // clock time get the same name. File.OpenWrite does not truncate, so a reused name
             // overwrites from the start and leaves any older tail in place.
             CapturingFileName = $"{captureType}_{DateTime.Now.ToString("yyyyMMdd_hhmmss")}.{extension}";
-            var file = File.OpenWrite(Path.Combine(_captureInputDataFolder, CapturingFileName));
-            return file;
+            return File.OpenWrite(Path.Combine(_captureInputDataFolder, CapturingFileName));
         }
 
         /// <summary>

@@ -85,8 +85,7 @@ namespace GARRINIX.Devices.Hemisphere
 			// lists are left untouched.
 			if (receiverModel == "GNS3M" || receiverModel == "GNS3S")
 			{
-				var modesWithoutGlofixIfGns3 = modes.Where(x=> x != JMode.GloFix).ToList();
-				return modesWithoutGlofixIfGns3;
+				return modes.Where(x=> x != JMode.GloFix).ToList();
 			}
 
 			return modes;

@@ -305,8 +305,7 @@ namespace GARRINIX.Devices.Hemisphere
             if (!response.ContainsKey(JshowCommand.JshowType.Modes))
                 return null;
 
-            JshowResponse modes = response[JshowCommand.JshowType.Modes].FirstOrDefault();
-            return modes;
+            return response[JshowCommand.JshowType.Modes].FirstOrDefault();
         }
 
         /// <summary>
