@@ -44,8 +44,8 @@ public class SpatialReferenceServices : ISpatialReferenceServices
 	public ILogger Logger { get; }
 	public CoordinateSystem? FromSystem { get; private set; }
 	public CoordinateSystem? ToSystem { get; private set; }
-	public int SourceSrid { get; private set; } = 4326;
-	public int TargetSrid { get; private set; } = 4326;
+	public int SourceSrid { get; private set; } = SpatialReferenceDirectory.Wgs84Srid;
+	public int TargetSrid { get; private set; } = SpatialReferenceDirectory.Wgs84Srid;
 	public bool PreserveHeightsOnDatumShift { get; set; }
 
 	public Task<CrsAreaOfUse?> GetAreaOfUse(CoordinateSystem crs) => Directory.LocalCache.GetAreaOfUse(crs.AuthorityCode);

@@ -11,7 +11,7 @@ namespace GARRINIX.Devices.Ublox
         /// </summary>
         public ConfigureNmeaProtocolCommand(byte filter, byte nmeaVersion, byte numSv, byte flags, uint gnssToFilter,
             byte svNumbering, byte mainTalkerId, byte gsvTalkerId, char[] bdsTalkerId) : base(
-            0x17,
+            PollNmeaProtocolCommand.CfgNmea,
             CreatePayload(filter, nmeaVersion, numSv, flags, gnssToFilter, svNumbering, mainTalkerId, gsvTalkerId, bdsTalkerId), "CFG-NMEA")
         {
         }

@@ -19,7 +19,7 @@ namespace GARRINIX.Devices.Ublox
 											   sbyte? minElevation = null,
 											   byte? staticHoldThreshold = null,
 											   ushort? staticHoldDistance = null)
-			: base(36, new byte[36], "CFG-NAV5")
+			: base(PollNavigationEngineSettingsCommand.CfgNav5, new byte[36], "CFG-NAV5")
 		{
 			// Both constructors start from an all-zero 36-byte payload, so the mask begins empty
 			// and each non-null setter below turns on only its own bit.
@@ -72,7 +72,7 @@ namespace GARRINIX.Devices.Ublox
 											   byte? cnoThreshold = null,
 											   ushort? staticHoldMaxDistance = null,
 											   UbloxUtcStandard? utcStandard = null)
-			: base(36, new byte[36], "CFG-NAV5")
+			: base(PollNavigationEngineSettingsCommand.CfgNav5, new byte[36], "CFG-NAV5")
 		{
 			CommandAcknowledgementReplyType = UbloxResponse.StandardAcknowledgement;
 			DynModel = dynModel;

@@ -6,7 +6,7 @@ namespace GARRINIX.Devices.Ublox
         /// The command name includes the message so that logs and acknowledgements can tell the
         /// rate settings apart.
         /// </summary>
-        public SetMessageRateCommand(UbloxNmeaMessages message, byte rate) : base(0x01, CreatePayload(message, rate), "SET-MSG-RATE-" + message.ToString())
+        public SetMessageRateCommand(UbloxNmeaMessages message, byte rate) : base(PollMessageConfigCommand.CfgMsgId, CreatePayload(message, rate), "SET-MSG-RATE-" + message.ToString())
         {
             CommandAcknowledgementReplyType = UbloxResponse.StandardAcknowledgement;
         }
@@ -15,7 +15,7 @@ namespace GARRINIX.Devices.Ublox
         {
             // The payload is three bytes: the fixed 0xF0 class byte, the message id taken from the
             // enum value, and the rate.
-            byte[] payload = { 0xF0, (byte) message, rate };
+            byte[] payload = { StandardNmeaClass, (byte) message, rate };
             return payload;
         }
     }

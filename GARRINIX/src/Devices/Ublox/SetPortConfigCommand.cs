@@ -5,7 +5,7 @@ namespace GARRINIX.Devices.Ublox
 {
     public class SetPortConfigCommand : ConfigureUbloxCommand
     {
-        public SetPortConfigCommand(byte portId, short txReady, int? mode, int baudRate, InProtoMask inMask, OutPortProtoMask mask) : base(0x00, CreatePayload(portId, txReady, mode, baudRate, inMask, mask), "CFG-PRT")
+        public SetPortConfigCommand(byte portId, short txReady, int? mode, int baudRate, InProtoMask inMask, OutPortProtoMask mask) : base(PollPortConfigCommand.CfgPrtId, CreatePayload(portId, txReady, mode, baudRate, inMask, mask), "CFG-PRT")
         {
 
         }
