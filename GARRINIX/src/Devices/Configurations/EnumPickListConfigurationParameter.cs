@@ -153,7 +153,7 @@ namespace GARRINIX.Devices.Configurations
             }
             catch (Exception)
             {
-                return new int?();
+                return null;
             }
         }
 
@@ -168,7 +168,7 @@ namespace GARRINIX.Devices.Configurations
                 case T _:
                     return ConvertToDisplay((T)value);
                 case int _:
-                    return ConvertToDisplay((T)(object)(int)value);
+                    return ConvertToDisplay((T)value);
                 default:
                     return value as string;
             }
