@@ -146,25 +146,25 @@ namespace Mvvm.Core
                 {
                     // canExecute is checked again here because Execute can be called directly
                     // without consulting CanExecute first.
-                    if (!canExecute__Cast(canExecute, t)) return;
+                    if (!canExecute_WithCast(canExecute, t)) return;
 
                     // If TryExecute returns false because a run is already in progress, the call
                     // simply completes.
                     await singleExecutor.TryExecute(async () => await execute(t));
                 }
 
-                bool canExecute_SingleRun(object p) => !singleExecutor.IsExecuting && canExecute__Cast(canExecute, p);
+                bool canExecute_SingleRun(object p) => !singleExecutor.IsExecuting && canExecute_WithCast(canExecute, p);
 
                 return new AsyncCommand<T>(execute_SingleRun, canExecute_SingleRun, onException, continueOnCapturedContext);
             }
             else
             {
-                return new AsyncCommand<T>(execute, p => canExecute__Cast(canExecute, p), onException, continueOnCapturedContext);
+                return new AsyncCommand<T>(execute, p => canExecute_WithCast(canExecute, p), onException, continueOnCapturedContext);
             }
 
             // An argument that is not a T, including null, reaches canExecute as default(T). For
             // example, an int command receives 0.
-            static bool canExecute__Cast(Func<T, bool> canExecute, object p)
+            static bool canExecute_WithCast(Func<T, bool> canExecute, object p)
             {
                 if (canExecute is not null)
                 {
@@ -185,21 +185,21 @@ namespace Mvvm.Core
                 {
                     // The predicate is called with null here because execute takes no parameter.
                     // Through CanExecute, the same predicate may receive a non-null parameter.
-                    if (!canExecute_WithCast(canExecute, null)) return;
+                    if (!canExecute_OrTrue(canExecute, null)) return;
 
                     await singleExecutor.TryExecute(async () => await execute());
                 }
 
-                bool canExecute_SingleRun(object p) => !singleExecutor.IsExecuting && canExecute_WithCast(canExecute, p);
+                bool canExecute_SingleRun(object p) => !singleExecutor.IsExecuting && canExecute_OrTrue(canExecute, p);
 
                 return new AsyncCommand(execute_SingleRun, canExecute_SingleRun, onException, continueOnCapturedContext);
             }
             else
             {
-                return new AsyncCommand(execute, p => canExecute_WithCast(canExecute, p), onException, continueOnCapturedContext);
+                return new AsyncCommand(execute, p => canExecute_OrTrue(canExecute, p), onException, continueOnCapturedContext);
             }
 
-            static bool canExecute_WithCast(Func<object, bool> canExecute, object p)
+            static bool canExecute_OrTrue(Func<object, bool> canExecute, object p)
             {
                 return canExecute is null || canExecute(p);
             }
@@ -216,20 +216,20 @@ namespace Mvvm.Core
 
                 async Task execute_SingleRun()
                 {
-                    if (!canExecuteWithCast(canExecute)) return;
+                    if (!canExecute_OrTrue(canExecute)) return;
 
                     await singleExecutor.TryExecute(async () => await execute());
                 }
-                bool canExecute_SingleRun(object e) => !singleExecutor.IsExecuting && canExecuteWithCast(canExecute);
+                bool canExecute_SingleRun(object e) => !singleExecutor.IsExecuting && canExecute_OrTrue(canExecute);
 
                 return new AsyncCommand(execute_SingleRun, canExecute_SingleRun, onException, continueOnCapturedContext);
             }
             else
             {
-                return new AsyncCommand(execute, e => canExecuteWithCast(canExecute), onException, continueOnCapturedContext);
+                return new AsyncCommand(execute, e => canExecute_OrTrue(canExecute), onException, continueOnCapturedContext);
             }
 
-            static bool canExecuteWithCast(Func<bool> canExecute)
+            static bool canExecute_OrTrue(Func<bool> canExecute)
             {
                 return canExecute is null || canExecute();
             }
