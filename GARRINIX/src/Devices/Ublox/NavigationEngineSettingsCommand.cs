@@ -19,7 +19,7 @@ namespace GARRINIX.Devices.Ublox
 											   sbyte? minElevation = null,
 											   byte? staticHoldThreshold = null,
 											   ushort? staticHoldDistance = null)
-			: base(36, new byte[36], "CFG-NAV5")
+			: base(PollNavigationEngineSettingsCommand.CfgNav5, new byte[36], "CFG-NAV5")
 		{
 			// Both constructors start from an all-zero 36-byte payload, so the mask begins empty
 			// and each non-null setter below turns on only its own bit.
@@ -72,7 +72,7 @@ namespace GARRINIX.Devices.Ublox
 											   byte? cnoThreshold = null,
 											   ushort? staticHoldMaxDistance = null,
 											   UbloxUtcStandard? utcStandard = null)
-			: base(36, new byte[36], "CFG-NAV5")
+			: base(PollNavigationEngineSettingsCommand.CfgNav5, new byte[36], "CFG-NAV5")
 		{
 			CommandAcknowledgementReplyType = UbloxResponse.StandardAcknowledgement;
 			DynModel = dynModel;
@@ -284,7 +284,7 @@ namespace GARRINIX.Devices.Ublox
 				var payload = GetPayload();
 				// StaticHoldThreshold is a single byte at offset 22; it shares the StaticHold bit
 				// with StaticHoldDistance.
-				payload[22] = (byte)(value ?? 0);
+				payload[22] = value ?? 0;
 				UpdatePayload(payload);
 				Mask = value == null ? Mask & ~Nav5Bitfield.StaticHoldMask : Mask | Nav5Bitfield.StaticHoldMask;
 			}
@@ -309,9 +309,9 @@ namespace GARRINIX.Devices.Ublox
 				// only the StaticHold bit is cleared.
 				if (value != null)
 				{
-					var tmp = EndianAwareBitConverter.GetBytes(value.Value, Endianness.LittleEndian);
-					payload[28] = tmp[0];
-					payload[29] = tmp[1];
+					var distanceBytes = EndianAwareBitConverter.GetBytes(value.Value, Endianness.LittleEndian);
+					payload[28] = distanceBytes[0];
+					payload[29] = distanceBytes[1];
 				}
 				UpdatePayload(payload);
 				// Setting either static hold value to null clears StaticHold even if the other

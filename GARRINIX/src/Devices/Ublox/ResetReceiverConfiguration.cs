@@ -10,7 +10,7 @@ namespace GARRINIX.Devices.Ublox
         /// The receiver's model is read first so the matching satellite table is sent; a failed
         /// poll or unknown model falls back to the M8N defaults.
         /// </summary>
-        public ResetReceiverConfiguration() : base(8)
+        public ResetReceiverConfiguration() : base(UbloxConfigurationKeys.ResetReceiver)
         {
             DisplayName = Resources.ReceiverReset;
             Description = Resources.FactoryResetDescription;
@@ -31,13 +31,13 @@ namespace GARRINIX.Devices.Ublox
         public static async Task ConfigureDefaults(UbloxReceiver receiver)
         {
             var command = new PollRecieverVersionCommand();
-            var r = UbloxReceiverType.Unknown;
+            var receiverType = UbloxReceiverType.Unknown;
             var responseRecieved = await receiver.SendCommandWithSilentFailure(command);
             if (responseRecieved)
             {
-                r = command.ReceiverType;
+                receiverType = command.ReceiverType;
             }
-            switch (r)
+            switch (receiverType)
             {
                 case UbloxReceiverType.M8N:
                     await ConfigureDefaultM8N(receiver).ConfigureAwait(false);

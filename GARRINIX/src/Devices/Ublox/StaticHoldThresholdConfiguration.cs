@@ -13,7 +13,7 @@ namespace GARRINIX.Devices.Ublox
     /// </summary>
     public class StaticHoldThresholdConfiguration : ReceiverConfiguration
     {
-        public StaticHoldThresholdConfiguration() : base(6)
+        public StaticHoldThresholdConfiguration() : base(UbloxConfigurationKeys.StaticHoldThreshold)
         {
             DisplayName = Resources.StaticHold;
             StaticHoldThresholdParameter = new StringConfigurationParameter(Resources.StaticHoldThreshold, ValidateStaticHoldThreshold, Unit.MilesPerHour, Unit.KilometersPerHour, Resources.NumberFormatOptional1Decimal, false, ConfigurationParameterType.StringEntry)
@@ -43,20 +43,20 @@ namespace GARRINIX.Devices.Ublox
             {
                 return false;
             }
-            var num = double.Parse(displayValue);
+            var threshold = double.Parse(displayValue);
 
             switch (unitSystem)
             {
                 case UnitSystem.Imperial:
                     // These limits keep the converted value within a byte. For example, 5.7 mph ×
                     // 44.704 = 254.8 cm/s, and 9.18 km/h ÷ 0.036 = 255 cm/s.
-                    if (num > 5.7 || num < 0)
+                    if (threshold > 5.7 || threshold < 0)
                     {
                         return false;
                     }
                     break;
                 case UnitSystem.Metric:
-                    if (num > 9.18 || num < 0)
+                    if (threshold > 9.18 || threshold < 0)
                     {
                         return false;
                     }
@@ -91,7 +91,7 @@ namespace GARRINIX.Devices.Ublox
 
             // The receiver value is in cm/s, and 1 cm/s = 0.036 km/h. For example, 100 gives 3.6
             // km/h.
-            byte staticHoldThreshold = (byte) command.StaticHoldThreshold.Value;
+            byte staticHoldThreshold = command.StaticHoldThreshold.Value;
             var displayThreshold = staticHoldThreshold * 0.036;
             StaticHoldThresholdParameter.SetValue(new UnitValue(displayThreshold, Unit.KilometersPerHour));
             StaticHoldDistanceParameter.Value = command.StaticHoldDistance.Value;
