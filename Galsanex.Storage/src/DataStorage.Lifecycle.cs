@@ -148,9 +148,7 @@ namespace Galsanex.Storage
             // zero and an empty string.
             TemplateInfo templateInfo = await this.GetSetting<TemplateInfo>("template_info", null, SettingType.Project)
                                    ?? new TemplateInfo(ActiveDatabaseName, 0, string.Empty);
-            var t = new ProjectTemplate(templateInfo, forms, traits, formTraits) { TemplateData = templateData, Srid = ProjectSrid };
-
-            return t;
+            return new ProjectTemplate(templateInfo, forms, traits, formTraits) { TemplateData = templateData, Srid = ProjectSrid };
         }
 
         /// <summary>
@@ -170,9 +168,7 @@ namespace Galsanex.Storage
                 throw new InvalidOperationException("Storage must be opened before executing queries");
             }
 
-            IList<JObject> result = await Store.ExecuteQueryAsync(tableName, sql, parameters, default);
-
-            return result;
+            return await Store.ExecuteQueryAsync(tableName, sql, parameters, default);
         }
 
         /// <summary>

@@ -261,26 +261,22 @@ namespace Galsanex.Storage
         /// </summary>
         public async Task<bool> HasData(RecordTypeTrait recordTypeTrait)
         {
-            bool ret;
             if (recordTypeTrait == null) throw new ArgumentNullException(nameof(recordTypeTrait));
             switch (GalsanexDataTypeExtensions.GetDataType(recordTypeTrait.TraitTypeName))
             {
                 case GalsanexDataType.TraitData:
-                    ret = await RecordTypeTraitTable.Where(f =>
+                    return await RecordTypeTraitTable.Where(f =>
                             f.RecordTypeId == recordTypeTrait.RecordTypeId &&
                             f.TraitId == recordTypeTrait.TraitId)
                         .HasAny();
-                    return ret;
                 case GalsanexDataType.MetaData:
                     // Only non-optional records of the form count as data for metadata traits.
-                    ret = await RecordTable.Where(f => f.RecordTypeId == recordTypeTrait.RecordTypeId && f.Optional == false).HasAny();
-                    return ret;
+                    return await RecordTable.Where(f => f.RecordTypeId == recordTypeTrait.RecordTypeId && f.Optional == false).HasAny();
                 case GalsanexDataType.LinkData:
                     // The second query runs only when the first finds nothing, because ||
                     // short-circuits across the awaits.
-                    ret = await RecordTypeTraitTable.Where(f => f.Id == recordTypeTrait.Id).HasAny() ||
-                          await RecordTypeTable.Where(f => f.SubsectionParentId == recordTypeTrait.RecordTypeId).HasAny();
-                    return ret;
+                    return await RecordTypeTraitTable.Where(f => f.Id == recordTypeTrait.Id).HasAny() ||
+                           await RecordTypeTable.Where(f => f.SubsectionParentId == recordTypeTrait.RecordTypeId).HasAny();
             }
 
             // Unrecognised or unhandled data types answer true, so callers treat them as holding

@@ -82,10 +82,9 @@ namespace Galsanex.Storage
                 while (await iterator.MoveNextAsync())
                 {
                     RecordEntity recordEntity = iterator.Current;
-                    Model.Record record = await Cache.GetOrCreate(recordEntity, this);
                     // Only the first record with this name is returned, so any duplicates are
                     // ignored. The method returns null when no record matches.
-                    return record;
+                    return await Cache.GetOrCreate(recordEntity, this);
                 }
             }
 
@@ -111,12 +110,10 @@ namespace Galsanex.Storage
                 // null or already equal.
                 if (StorageInfo != null && projectId != StorageInfo.ProjectId)
                 {
-                    var newStorageInfo = StorageInfo with
+                    StorageInfo = StorageInfo with
                     {
                         ProjectId = projectId
                     };
-
-                    StorageInfo = newStorageInfo;
                 }
             }
         }

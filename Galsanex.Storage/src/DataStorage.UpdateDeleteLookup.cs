@@ -392,8 +392,7 @@ namespace Galsanex.Storage
 
                         // GetOrCreate keeps a single tracked instance per entity, so repeated
                         // lookups of the same id yield the same object.
-                        var tmp = await Cache.GetOrCreate<T>(entity, this);
-                        return tmp;
+                        return await Cache.GetOrCreate<T>(entity, this);
                     }
 
                 case GalsanexDataType.Trait:
@@ -402,8 +401,7 @@ namespace Galsanex.Storage
                         if (entity == null)
                             return null;
 
-                        var tmp = await Cache.GetOrCreate<T>(entity, this);
-                        return tmp;
+                        return await Cache.GetOrCreate<T>(entity, this);
                     }
 
                 case GalsanexDataType.RecordTypeTrait:
@@ -412,8 +410,7 @@ namespace Galsanex.Storage
                         if (entity == null)
                             return null;
 
-                        var tmp = await Cache.GetOrCreate<T>(entity, this);
-                        return tmp;
+                        return await Cache.GetOrCreate<T>(entity, this);
                     }
 
                 case GalsanexDataType.TemplateData:
@@ -422,8 +419,7 @@ namespace Galsanex.Storage
                         if (entity == null)
                             return null;
 
-                        var tmp = await Cache.GetOrCreate<T>(entity, this);
-                        return tmp;
+                        return await Cache.GetOrCreate<T>(entity, this);
                     }
 
                 case GalsanexDataType.Record:
@@ -432,8 +428,7 @@ namespace Galsanex.Storage
                         if (entity == null)
                             return null;
 
-                        var tmp = await Cache.GetOrCreate<T>(entity, this);
-                        return tmp;
+                        return await Cache.GetOrCreate<T>(entity, this);
                     }
 
                 case GalsanexDataType.Link:
@@ -442,8 +437,7 @@ namespace Galsanex.Storage
                         if (entity == null)
                             return null;
 
-                        var tmp = await Cache.GetOrCreate<T>(entity, this);
-                        return tmp;
+                        return await Cache.GetOrCreate<T>(entity, this);
                     }
 
                 case GalsanexDataType.Setting:
@@ -452,8 +446,7 @@ namespace Galsanex.Storage
                         if (entity == null)
                             return null;
 
-                        var tmp = await Cache.GetOrCreate<T>(entity, this);
-                        return tmp;
+                        return await Cache.GetOrCreate<T>(entity, this);
                     }
 
                 case GalsanexDataType.Attachment:
