@@ -192,7 +192,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
         var finalTableName = IdConventions.GetExtendedRecordTableName(record.RecordType);
         // Trait data, and then the version field, are taken out of the JSON so that only the
         // extended metadata columns are written.
-        var recordEntity = ((RecordEntity)((Record)record).ToEntity()) with { TraitDataJson = string.Empty };
+        var recordEntity = ((RecordEntity)record.ToEntity()) with { TraitDataJson = string.Empty };
         var json = JObject.FromObject(recordEntity);
         json.Remove("traitData");
         json.Remove("version");

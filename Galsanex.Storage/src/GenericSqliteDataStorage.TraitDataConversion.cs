@@ -64,10 +64,9 @@ namespace Galsanex.Storage
                                 // milliseconds, smaller ones as seconds. For example, 1700000000
                                 // is taken as seconds, while 1700000000000 is over the cutoff and
                                 // taken as milliseconds.
-                                var timestampOffset = l > 999999999999
+                                return l > 999999999999
                                     ? DateTimeOffset.FromUnixTimeMilliseconds(l)
                                     : DateTimeOffset.FromUnixTimeSeconds(l);
-                                return timestampOffset;
                             }).ToArray();
                         return new DateTimeTraitData(trait.Trait, null, timestamps);
                     }
@@ -225,21 +224,21 @@ namespace Galsanex.Storage
                     // If the boxed value is not already a long, for example a string or a double,
                     // it falls back to token conversion. That conversion can throw when the text
                     // is not numeric.
-                    long number = (v.Value as long?) ?? ((JToken)v).ToObject<long>();
+                    long number = (v.Value as long?) ?? v.ToObject<long>();
                     return new NumberTraitData(trait.Trait, null, number);
                 case DataType.Decimal:
-                    double dub = (v.Value as double?) ?? ((JToken)v).ToObject<double>();
+                    double dub = (v.Value as double?) ?? v.ToObject<double>();
                     return new DecimalTraitData(trait.Trait, null, dub);
                 case DataType.Bool:
-                    bool boolean = (v.Value as bool?) ?? ((JToken)v).ToObject<bool>()!;
+                    bool boolean = (v.Value as bool?) ?? v.ToObject<bool>()!;
                     return new BoolTraitData(trait.Trait, null, boolean);
                 case DataType.DateTime:
                     DateTimeOffset timestamp;
-                    switch (((JToken)v).Type)
+                    switch (v.Type)
                     {
                         case JTokenType.Integer:
                         case JTokenType.Float:
-                            long unixTime = (v.Value as long?) ?? ((JToken)v).ToObject<long>();
+                            long unixTime = (v.Value as long?) ?? v.ToObject<long>();
                             // This is the same seconds-or-milliseconds cutoff as in the
                             // multi-value path: 1700000000 is seconds, 1700000000000 is
                             // milliseconds. Float tokens are converted to long, so any fraction is
@@ -255,25 +254,25 @@ namespace Galsanex.Storage
                             break;
                         }
                         default:
-                            timestamp = ((JToken) v).ToObject<DateTimeOffset>();
+                            timestamp = v.ToObject<DateTimeOffset>();
                             break;
                     }
                     return new DateTimeTraitData(trait.Trait, null, timestamp);
                 case DataType.Blob:
                 {
-                    if (((JToken) v).Type == JTokenType.String)
+                    if (v.Type == JTokenType.String)
                     {
                         var stringy = (string)v.Value!;
                         byte[] blobby = Convert.FromBase64String(stringy ?? String.Empty);
                         return new BlobTraitData(trait.Trait, null, blobby);
                     }
                     //BLOB, get bytes from value and create required type
-                    var bytes = (v.Value as byte[]) ?? ((JToken)v).ToObject<byte[]>();
+                    var bytes = (v.Value as byte[]) ?? v.ToObject<byte[]>();
                     return new BlobTraitData(trait.Trait, null, bytes!);
                 }
                 case DataType.GeoSpatial:
                 {
-                    switch (((JToken)v).Type)
+                    switch (v.Type)
                     {
                         case JTokenType.String:
                         {
@@ -306,7 +305,7 @@ namespace Galsanex.Storage
                         {
                             // Non-string tokens are treated as raw geometry bytes. Empty or
                             // missing bytes are rejected before the converter is called.
-                            var bytes = (v.Value as byte[]) ?? ((JToken)v).ToObject<byte[]>();
+                            var bytes = (v.Value as byte[]) ?? v.ToObject<byte[]>();
                             if (bytes == null || bytes.Length == 0) { 
                                 Logger?.Warn("Failed to deserialize geospatial data bytes");
                                 return null;
@@ -331,7 +330,7 @@ namespace Galsanex.Storage
                 case DataType.Link:
                 {
                     string? linkId;
-                    if (((JToken)v).Type == JTokenType.Integer)
+                    if (v.Type == JTokenType.Integer)
                     {
                         var str = v.ToObject<long>();
                         string? targetRecordTypeId = trait.RelatedRecordTypeId ?? trait.Trait.RelatedRecordTypeId;
