@@ -291,8 +291,8 @@ namespace Galsanex.Storage
                         {
                             Logger.Debug("Marking associated LinkTraitData as deleted since " + link.Id + " was deleted");
 
-                            var entity1 = record.TraitDataEntities[link.RecordTypeTraitId];
-                            var linkTraitData = await Cache.GetOrCreate<LinkTraitData>(entity1, this);
+                            var linkTraitDataEntity = record.TraitDataEntities[link.RecordTypeTraitId];
+                            var linkTraitData = await Cache.GetOrCreate<LinkTraitData>(linkTraitDataEntity, this);
                             await DeleteTraitData(linkTraitData);
                         }
 

@@ -76,8 +76,8 @@ namespace Galsanex.Storage
                         return new DateTimeTraitData(trait.Trait, null, timestamps);
                     }
                     
-                    var timestampss = v.ToObject<DateTimeOffset[]>();
-                    return new DateTimeTraitData(trait.Trait, null, timestampss);
+                    var dateTimeOffsets = v.ToObject<DateTimeOffset[]>();
+                    return new DateTimeTraitData(trait.Trait, null, dateTimeOffsets);
                     
                 }
                 case DataType.Blob:
@@ -155,13 +155,13 @@ namespace Galsanex.Storage
                     // rather than full unique IDs.
                     if (v.All(t => t.Type == JTokenType.Integer))
                     {
-                        var linkA = v.ToObject<long[]>();
-                        var query = trait.RelatedRecordTypeId ?? trait.Trait.RelatedRecordTypeId;
+                        var rowNumbers = v.ToObject<long[]>();
+                        var relatedRecordTypeId = trait.RelatedRecordTypeId ?? trait.Trait.RelatedRecordTypeId;
                         // The id is built as the related type id, then "_", then the row number.
                         // With a related type "T" and row 7 this gives "T_7". If no related type
                         // is set, the prefix is empty and the id becomes "_7", unlike the
                         // single-value path, which refuses in that case.
-                        linkIds = linkA?.Select(id => query + "_" + id).ToArray();
+                        linkIds = rowNumbers?.Select(id => relatedRecordTypeId + "_" + id).ToArray();
                     }
 
                     // This runs only when the integer branch did not produce ids, so the array is
@@ -227,8 +227,8 @@ namespace Galsanex.Storage
                     long number = (v.Value as long?) ?? v.ToObject<long>();
                     return new NumberTraitData(trait.Trait, null, number);
                 case DataType.Decimal:
-                    double dub = (v.Value as double?) ?? v.ToObject<double>();
-                    return new DecimalTraitData(trait.Trait, null, dub);
+                    double decimalValue = (v.Value as double?) ?? v.ToObject<double>();
+                    return new DecimalTraitData(trait.Trait, null, decimalValue);
                 case DataType.Bool:
                     bool boolean = (v.Value as bool?) ?? v.ToObject<bool>()!;
                     return new BoolTraitData(trait.Trait, null, boolean);
@@ -262,9 +262,9 @@ namespace Galsanex.Storage
                 {
                     if (v.Type == JTokenType.String)
                     {
-                        var stringy = (string)v.Value!;
-                        byte[] blobby = Convert.FromBase64String(stringy ?? String.Empty);
-                        return new BlobTraitData(trait.Trait, null, blobby);
+                        var base64Text = (string)v.Value!;
+                        byte[] decodedBytes = Convert.FromBase64String(base64Text ?? String.Empty);
+                        return new BlobTraitData(trait.Trait, null, decodedBytes);
                     }
                     //BLOB, get bytes from value and create required type
                     var bytes = (v.Value as byte[]) ?? v.ToObject<byte[]>();
@@ -332,17 +332,17 @@ namespace Galsanex.Storage
                     string? linkId;
                     if (v.Type == JTokenType.Integer)
                     {
-                        var str = v.ToObject<long>();
+                        var rowNumber = v.ToObject<long>();
                         string? targetRecordTypeId = trait.RelatedRecordTypeId ?? trait.Trait.RelatedRecordTypeId;
                         if (targetRecordTypeId == null)
                         {
-                            Logger?.Warn($"Cannot import {trait.Trait.Name} ({trait.Id}) link to {str} because related type is not specified");
+                            Logger?.Warn($"Cannot import {trait.Trait.Name} ({trait.Id}) link to {rowNumber} because related type is not specified");
                             return null;
                         }
                         // The single-value path refuses a bare row number without a related type
                         // and returns null. The multi-value path builds an id with an empty prefix
                         // in that case.
-                        linkId = IdConventions.GetRecordId(targetRecordTypeId, str);
+                        linkId = IdConventions.GetRecordId(targetRecordTypeId, rowNumber);
                     }
                     else
                     {
