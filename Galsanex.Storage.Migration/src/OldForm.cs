@@ -149,7 +149,7 @@ namespace Galsanex.Storage.Migration
                 }
             }
 
-            var tmp = new RecordType(Name, style, null, null, null, Id)
+            var recordType = new RecordType(Name, style, null, null, null, Id)
             {
                 Description = Description,
                 GroupParentId = ParentId,
@@ -164,10 +164,10 @@ namespace Galsanex.Storage.Migration
             if (this.IsSubsection != null && this.IsSubsection.Value && migrationData != null)
             {
                 migrationData.Subsections ??= new ();
-                migrationData.Subsections[tmp.Id] = tmp;   
+                migrationData.Subsections[recordType.Id] = recordType;   
             }
 
-            return tmp;
+            return recordType;
         }
 
         #endregion

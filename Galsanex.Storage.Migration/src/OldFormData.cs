@@ -143,7 +143,7 @@ namespace Galsanex.Storage.Migration
             // throws KeyNotFoundException. The initializer runs after the constructor, so its Date
             // replaces the one passed in: Date when SortDate is set, otherwise LocalCreate. Style
             // comes only from old metadata and is null when that metadata has no style data.
-            var tmp = new Record( name,
+            return new Record( name,
                 forms[this.FormId],
                 new Dictionary<RecordTypeTrait, TraitDataBase>(),
                 this.Date,
@@ -158,7 +158,6 @@ namespace Galsanex.Storage.Migration
                 OwnedById = this.UserId,
                 Style = oldMeta != null? OldMetaDataKeys.GetStyleData(oldMeta)?.ToNew() : null
             };
-            return tmp;
         }
         #endregion
         
