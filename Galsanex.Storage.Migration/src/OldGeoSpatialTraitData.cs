@@ -52,9 +52,9 @@ namespace Galsanex.Storage.Migration
             }
 
             builder.Append("Value = ");
-            builder.Append((object?) Value);
+            builder.Append(Value);
             builder.Append(", RawData = ");
-            builder.Append((object?) RawData);
+            builder.Append(RawData);
             builder.Append(", MinLatitude = ");
             builder.Append(MinLatitude.ToString());
             builder.Append(", MinLongitude = ");

@@ -58,7 +58,7 @@ public abstract record MutableGalsanexData<T> : MutableGalsanexObject<T>
 		}
 
 		builder.Append("ReservedName = ");
-		builder.Append((object)ReservedName);
+		builder.Append(ReservedName);
 		return true;
 	}
 }

@@ -123,11 +123,11 @@ public abstract record MutableGalsanexObject<T> : IMutableGalsanexObject<T>
 		// InsufficientExecutionStackException before the stack overflows.
 		RuntimeHelpers.EnsureSufficientExecutionStack();
 		builder.Append("Original = ");
-		builder.Append((object)Original);
+		builder.Append(Original);
 		builder.Append(", Id = ");
-		builder.Append((object)Id);
+		builder.Append(Id);
 		builder.Append(", EntityType = ");
-		builder.Append((object)EntityType.ToString());
+		builder.Append(EntityType.ToString());
 		return true;
 	}
 }

@@ -261,7 +261,7 @@ public record MutableRecord : MutableGalsanexData<Record>, IRecord
         }
         builder.Append(nameof(Data));
         builder.Append(" = ");
-        builder.Append((object?)Data);
+        builder.Append(Data);
         builder.Append(", ");
         builder.Append(nameof(Archived));
         builder.Append(" = ");
@@ -269,7 +269,7 @@ public record MutableRecord : MutableGalsanexData<Record>, IRecord
         builder.Append(", ");
         builder.Append(nameof(BoundingBox));
         builder.Append(" = ");
-        builder.Append((object?)BoundingBox);
+        builder.Append(BoundingBox);
         builder.Append(", ");
         builder.Append(nameof(Date));
         builder.Append(" = ");
@@ -277,23 +277,23 @@ public record MutableRecord : MutableGalsanexData<Record>, IRecord
         builder.Append(", ");
         builder.Append(nameof(RecordType));
         builder.Append(" = ");
-        builder.Append((object?)RecordType);
+        builder.Append(RecordType);
         builder.Append(", ");
         builder.Append(nameof(RecordTypeId));
         builder.Append(" = ");
-        builder.Append((object?)RecordTypeId);
+        builder.Append(RecordTypeId);
         builder.Append(", ");
         builder.Append(nameof(MetaData));
         builder.Append(" = ");
-        builder.Append((object?)MetaData);
+        builder.Append(MetaData);
         builder.Append(", ");
         builder.Append(nameof(Name));
         builder.Append(" = ");
-        builder.Append((object?)Name);
+        builder.Append(Name);
         builder.Append(", ");
         builder.Append(nameof(Color));
         builder.Append(" = ");
-        builder.Append((object?)Color);
+        builder.Append(Color);
         builder.Append(", ");
         builder.Append(nameof(Icon));
         builder.Append(" = ");
@@ -301,15 +301,15 @@ public record MutableRecord : MutableGalsanexData<Record>, IRecord
         builder.Append(", ");
         builder.Append(nameof(Style));
         builder.Append(" = ");
-        builder.Append((object?)Style);
+        builder.Append(Style);
         builder.Append(", ");
         builder.Append(nameof(SubsectionParentId));
         builder.Append(" = ");
-        builder.Append((object?)SubsectionParentId);
+        builder.Append(SubsectionParentId);
         builder.Append(", ");
         builder.Append(nameof(TraitData));
         builder.Append(" = ");
-        builder.Append((object?)TraitData);
+        builder.Append(TraitData);
         return true;
     }
 }

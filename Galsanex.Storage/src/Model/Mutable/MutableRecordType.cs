@@ -124,27 +124,27 @@ public record MutableRecordType : MutableGalsanexData<RecordType>, IRecordType
         }
         builder.Append(nameof(Name));
         builder.Append(" = ");
-        builder.Append((object?)Name);
+        builder.Append(Name);
         builder.Append(", ");
         builder.Append(nameof(Description));
         builder.Append(" = ");
-        builder.Append((object?)Description);
+        builder.Append(Description);
         builder.Append(", ");
         builder.Append(nameof(GroupParentId));
         builder.Append(" = ");
-        builder.Append((object?)GroupParentId);
+        builder.Append(GroupParentId);
         builder.Append(", ");
         builder.Append(nameof(MetaData));
         builder.Append(" = ");
-        builder.Append((object?)MetaData);
+        builder.Append(MetaData);
         builder.Append(", ");
         builder.Append(nameof(Style));
         builder.Append(" = ");
-        builder.Append((object?)Style);
+        builder.Append(Style);
         builder.Append(", ");
         builder.Append(nameof(SubsectionParentId));
         builder.Append(" = ");
-        builder.Append((object?)SubsectionParentId);
+        builder.Append(SubsectionParentId);
         return true;
     }
 }

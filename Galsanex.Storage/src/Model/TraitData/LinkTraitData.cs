@@ -237,12 +237,12 @@ public partial record LinkTraitData: TraitData<string>
         if (base.PrintMembers(builder))
             builder.Append(", ");
         builder.Append("TargetRecord = ");
-        builder.Append((object?)TargetRecord);
+        builder.Append(TargetRecord);
         builder.Append(", TargetRecordId = ");
-        builder.Append((object?)TargetRecordId);
+        builder.Append(TargetRecordId);
         builder.Append(", TargetRecordIds = ");
         // An array prints its type name here, not its ids.
-        builder.Append((object?)TargetRecordIds);
+        builder.Append(TargetRecordIds);
         builder.Append(", ValueType = ");
         builder.Append(ValueType);
         return true;

@@ -110,11 +110,11 @@ public abstract record TraitData<T>: TraitDataBase
         if (base.PrintMembers(builder))
             builder.Append(", ");
         builder.Append("Value = ");
-        builder.Append((object?)Value);
+        builder.Append(Value);
         builder.Append(", ");
         builder.Append(nameof(Values));
         builder.Append(" = ");
-        builder.Append((object?)Values);
+        builder.Append(Values);
         return true;
     }
 
