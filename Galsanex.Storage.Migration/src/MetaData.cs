@@ -31,9 +31,7 @@ namespace Galsanex.Storage.Migration
             {
                 if (this.Data.Count == 0) { return null; }
 
-                string json = JsonConvert.SerializeObject(this.Data);
-
-                return json;
+                return JsonConvert.SerializeObject(this.Data);
             }
             set
             {

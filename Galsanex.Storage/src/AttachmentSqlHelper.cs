@@ -251,8 +251,7 @@ internal static class AttachmentSqlHelper
     public static async Task<long> GetPendingUploadAttachmentCount(DataStorage storage)
     {
         // Matches both null and false, the same rows the paged query selects.
-        long count = await storage.AttachmentTable.Where(o => o.IsUploaded != true).LongCountAsync();
-        return count;
+        return await storage.AttachmentTable.Where(o => o.IsUploaded != true).LongCountAsync();
     }
 
     /// <summary>

@@ -110,8 +110,7 @@ namespace Galsanex.Storage
         public async Task<T> ExecuteScalarAsync<T>( string sql, params object?[] args )
         {
             Logger.Debug( $"SQL: {sql}" );
-            T result = await Connection.ExecuteScalarAsync<T>( sql, args );
-            return result;
+            return await Connection.ExecuteScalarAsync<T>( sql, args );
         }
 
         public async Task BeginTransaction()
@@ -203,8 +202,7 @@ namespace Galsanex.Storage
         {
             Logger.Debug( $"SQL [{table}]: {sqlStatement}" );
 
-            var results = await Store.ExecuteQueryAsync( table, sqlStatement, parameters, token );
-            return results;
+            return await Store.ExecuteQueryAsync( table, sqlStatement, parameters, token );
         }
 
         public Task InsertOrReplaceAsync( object obj )
@@ -347,8 +345,7 @@ namespace Galsanex.Storage
         private Task<GeospatialValue[]> ConvertValue( IReadOnlyList<sqlite3_value> args )
         {
             var blob = raw.sqlite3_value_blob( args[0] );
-            var task = _geospatialDataConverter.Convert( blob.ToArray() );
-            return task;
+            return _geospatialDataConverter.Convert( blob.ToArray() );
         }
 
         /// <summary>

@@ -276,8 +276,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
             return null;
         }
 
-        Record record = await ConvertToRecord(jObject, tableInfo.RecordType, tableInfo.Columns.Select(c => c.RecordTypeTrait).ToList());
-        return record;
+        return await ConvertToRecord(jObject, tableInfo.RecordType, tableInfo.Columns.Select(c => c.RecordTypeTrait).ToList());
     }
 
     /// <summary>
@@ -525,8 +524,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
         sb.Append(foreignKeys.ToString());
         sb.Append(')');
 
-        var sql = sb.ToString();
-        return sql;
+        return sb.ToString();
     }
 
     private string GetRelatedTableId(RecordTypeTrait column)
@@ -562,8 +560,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
 
     private ColumnInfo ToColumnInfo(RecordTypeTrait recordTypeTrait, int i)
     {
-        var columnInfo = new ColumnInfo(i, IdConventions.ToColumnName(recordTypeTrait.Trait), recordTypeTrait.Trait.DataType.ToSqliteDataType(recordTypeTrait.Trait.ValueType), recordTypeTrait.Required);
-        return columnInfo;
+        return new ColumnInfo(i, IdConventions.ToColumnName(recordTypeTrait.Trait), recordTypeTrait.Trait.DataType.ToSqliteDataType(recordTypeTrait.Trait.ValueType), recordTypeTrait.Required);
     }
 
     private async Task UpsertRecord(Record record)

@@ -76,7 +76,6 @@ internal static class UtilityExtensions
         if (hashCode < 0)
             hashCode = Math.Abs(hashCode);
         var index = hashCode % ColorOptions.Length;
-        var color = ColorOptions[index];
-        return color;
+        return ColorOptions[index];
     }
 }

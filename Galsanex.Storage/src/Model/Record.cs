@@ -407,8 +407,7 @@ public sealed record Record : GalsanexData, IRecord
 
         // Storage must be set when only the parent id is known. The looked-up parent is not
         // stored, so each call repeats the lookup.
-        var result = await ((ITemplateStorage)this.Storage).LookupAsync<Record>(this._subsectionParentId);
-        return result;
+        return await this.Storage.LookupAsync<Record>(this._subsectionParentId);
     }
 
     public async Task<IReadOnlyList<RecordData>> FetchRecordData()

@@ -110,8 +110,7 @@ public record SelectListOptions
     {
         // index must be valid for traitData.Values.
         string id = traitData.Values[index];
-        SelectListItem? result = await LookupListItem(storage, id, traitData.TraitId).ConfigureAwait(false);
-        return result;
+        return await LookupListItem(storage, id, traitData.TraitId).ConfigureAwait(false);
     }
 
     public static async Task<SelectListItem?> LookupListItem(IDataStorage storage, string? id, string traitId)
