@@ -631,9 +631,9 @@ public partial class StorageFormatMigration
                 // Attachment info is kept by the raw blob id, so the attachment table pass can
                 // match files to records later.
                 data.AttachmentIds ??= new Dictionary<string, (Record record, OldBlobTraitData item, AttachmentInfo attachment)>();
-                foreach (var t2 in attachments)
+                foreach (var attachmentEntry in attachments)
                 {
-                    data.AttachmentIds[t2.item.RawId] = t2;
+                    data.AttachmentIds[attachmentEntry.item.RawId] = attachmentEntry;
                 }
                 return new AttachmentTraitData(recordTypeTrait.Trait, displayValue, id, attachments.Select(b => b.attachment).ToArray());
             }))(),
@@ -1009,11 +1009,11 @@ public partial class StorageFormatMigration
         {
             return Task.FromResult<Attachment>(null);
         }
-        var (rec, data1, attachment) = data.AttachmentIds[old.Id];
+        var (rec, blobTraitData, attachment) = data.AttachmentIds[old.Id];
         // The blob value's display text is used as the name, and the attachment's own name is the
         // fallback.
         var newAttachment =
-            new Attachment(attachment, rec.Id, 0, old.ByteData, data1.DisplayValue ?? attachment.Name, null,
+            new Attachment(attachment, rec.Id, 0, old.ByteData, blobTraitData.DisplayValue ?? attachment.Name, null,
                 isUploaded: old.IsUploaded);
         return Task.FromResult(newAttachment);
     }

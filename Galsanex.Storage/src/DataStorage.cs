@@ -211,20 +211,20 @@ namespace Galsanex.Storage
 
             // Throws NullReferenceException when the database is not open, unlike GetRootForms,
             // which checks for that first.
-            var form2 = RecordTypeTraitTable!.CreateQuery();
+            var recordTypeTraitQuery = RecordTypeTraitTable!.CreateQuery();
 
             if (query.RecordTypeId is not null)
             {
-                form2 = form2.Where(f => f.RecordTypeId == query.RecordTypeId);
+                recordTypeTraitQuery = recordTypeTraitQuery.Where(f => f.RecordTypeId == query.RecordTypeId);
             }
 
             if (query.TraitId is not null)
             {
-                form2 = form2.Where(f => f.TraitId == query.TraitId);
+                recordTypeTraitQuery = recordTypeTraitQuery.Where(f => f.TraitId == query.TraitId);
             }
 
             var results = new List<RecordTypeTrait>();
-            await foreach (var formTraitEntity in form2.ToAsyncEnumerable())
+            await foreach (var formTraitEntity in recordTypeTraitQuery.ToAsyncEnumerable())
             {
                 results.Add(await Cache.GetOrCreate<RecordTypeTrait>(formTraitEntity, this));
             }
