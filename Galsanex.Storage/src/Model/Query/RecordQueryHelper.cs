@@ -68,12 +68,12 @@ internal static class RecordQueryHelper
                 if (boundaryQueryOptions == null || boundaryQueryOptions != BoundingBoxQueryOptions.BoundingBoxOnly)
                 {
                     storage.Logger.Debug("TODO: remove artificial limit on all queries");
-                    query = query.Take(1000);
+                    query = query.Take(DataStorage.DefaultQueryLimit);
                     // Limit is copied into the query data so the paging loop and LimitHit below
                     // compare against the same cap that the SQL Take used.
                     queryData = queryData with
                     {
-                        Limit = 1000
+                        Limit = DataStorage.DefaultQueryLimit
                     };
                 }
             }
@@ -353,7 +353,7 @@ internal static class RecordQueryHelper
         // returned a limited set, we should ensure that we have gone through the entire result set
         // until we either reach the limit OR, all data has been returned.
 
-        var initialLimit = queryData.Limit ?? 1000;
+        var initialLimit = queryData.Limit ?? DataStorage.DefaultQueryLimit;
         var skip = initialLimit;
         // Post-query filters can drop rows after the SQL limit was applied, so a full page that
         // produced fewer matches than the limit means more rows may exist. The loop runs again
