@@ -343,7 +343,7 @@ public partial class StorageFormatMigration
             // A link-list field with no related type is still migrated, but it is logged.
             if (result.trait?.DataType == DataType.LinkList && result.trait.RelatedRecordTypeId == null)
             {
-                newStorage.Logger.Warn("No related record type specified for Trait " + ((GalsanexObject)result.trait).Id + $" ({result.trait.Name})");
+                newStorage.Logger.Warn("No related record type specified for Trait " + result.trait.Id + $" ({result.trait.Name})");
                 newStorage.Logger.Error($"No related record type specified for Trait");
             }
             return result.trait;

@@ -685,7 +685,7 @@ namespace Galsanex.Storage
         {
             // The count comes from the database, and SyncStateChanged is raised only when it
             // differs from the cached value.
-            var pendingAttachmentCount = await AttachmentSqlHelper.GetPendingUploadAttachmentCount((DataStorage)this);
+            var pendingAttachmentCount = await AttachmentSqlHelper.GetPendingUploadAttachmentCount(this);
             if (_pendingPushAttachments != pendingAttachmentCount)
             {
                 _pendingPushAttachments = pendingAttachmentCount;
