@@ -190,11 +190,10 @@ public static class StorageExtensions
             if (relationship.RelatedRecordTypeId == null ||
                 await storage.IsDescendent(recordType, relationship.RelatedRecordTypeId))
             {
-                var kv =
+                var recordTypeTrait =
                     await storage.Cache.GetOrCreate<Model.RecordTypeTrait>(relationship, storage);
-                var r = kv;
-                relationships.Add(r);
-                var relatedRecordType = r.RecordType;
+                relationships.Add(recordTypeTrait);
+                var relatedRecordType = recordTypeTrait.RecordType;
 
                 // A form is skipped when it descends from a form already collected. A form added
                 // earlier is not removed if a later form turns out to be its ancestor.
