@@ -159,7 +159,7 @@ public static class StorageExtensions
         this RecordType recordType, DataStorage storage)
     {
         // used ToAsyncEnumerable for await after GetTraits
-        var rels = storage.TraitTable.Where(t => t.RelatedRecordTypeId != null || t.DataType == 6)
+        var rels = storage.TraitTable.Where(t => t.RelatedRecordTypeId != null || t.DataType == (int)DataType.Link)
             .ToAsyncEnumerable();
 
         var candidateFormTraits = new List<RecordTypeTraitEntity>();
