@@ -26,10 +26,10 @@ public static class ValueTypeExtensions
     [Pure]
     public static bool IsListTrait(this DataType dataType, int? valueType) => dataType switch
     {
-        DataType.String => (StringValueTypes?)valueType is StringValueTypes.List or StringValueTypes.PickList or StringValueTypes.ImageAssetList or >= (StringValueTypes)10 and <= (StringValueTypes)12,
+        DataType.String => (StringValueTypes?)valueType is StringValueTypes.List or StringValueTypes.PickList or StringValueTypes.ImageAssetList or >= StringValueTypes.SelectList and <= StringValueTypes.NumericText,
         DataType.Number => (NumberValueTypes?)valueType == NumberValueTypes.List,
         DataType.Decimal=> (DecimalValueTypes?)valueType == DecimalValueTypes.List,
-        DataType.Bool => valueType == 1,
+        DataType.Bool => (BoolValueTypes?)valueType == BoolValueTypes.List,
         DataType.DateTime => (DateTimeValueTypes?)valueType == DateTimeValueTypes.List,
         DataType.Blob => (BlobValueTypes?)valueType == BlobValueTypes.List,
         DataType.Attachment => true,
