@@ -70,7 +70,7 @@ namespace Galsanex.Storage
                 var client = new BlobClient(new Uri(connectionString));
                 var result = await client.UploadAsync(stream);
 
-                return result.GetRawResponse().Status == 201;
+                return result.GetRawResponse().Status == (int)HttpStatusCode.Created;
             }
             catch (RequestFailedException e) when (e.ErrorCode == "BlobAlreadyExists")
             {
@@ -149,7 +149,7 @@ namespace Galsanex.Storage
             var connectionString = await GetConnectionString(true, new Dictionary<string, string> { { "blobKey", blobKey } }, "reference-layers");
             var client = new BlobClient(new Uri(connectionString));
             var result = await client.UploadAsync(stream, new BlobUploadOptions { ProgressHandler = progressHandler }, token);
-            return result.GetRawResponse().Status == 201;
+            return result.GetRawResponse().Status == (int)HttpStatusCode.Created;
         }
 
         public async Task<Stream> DownloadReferenceLayer(string blobKey, string fileName, CancellationToken token)
