@@ -27,7 +27,7 @@ namespace Galsanex.Storage.Migration
                     if (dateValue < 9.999999999e9) // 9999999999
                     {
                         dateValue = dateValue * 1000;
-                        arg = arg with { Value = (object)(long)dateValue };
+                        arg = arg with { Value = (long)dateValue };
                     }
                     
                 }
