@@ -8,7 +8,7 @@ using Galsanex.Storage.Model;
 namespace Galsanex.Storage;
 
 //
-// GenericSqliteDataStorage.cs - Generic implementation of the IDataStorage interface for
+// GenericSqliteDataStorage - Generic implementation of the IDataStorage interface for
 // SQLite databases.
 //
 public partial class GenericSqliteDataStorage :
