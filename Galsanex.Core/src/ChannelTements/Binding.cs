@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Galsanex.Coat.Models;
 
-namespace Galsanex.ChannelTements;
+namespace Galsanex.Channels;
 
 /// <summary>
 /// Binds a source channel's records of one template to a target channel, with the field mappings

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Logging;
 using Galsanex.Coat.Models;
 using Galsanex.Properties;
 using Galsanex.Services;
-using Binding = Galsanex.ChannelTements.Binding;
+using Binding = Galsanex.Channels.Binding;
 
 namespace Galsanex.ViewModel
 {
