@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Galsanex.Coat.Models;
+using Galsanex.Channels.Models;
 
 namespace Galsanex.Channels;
 

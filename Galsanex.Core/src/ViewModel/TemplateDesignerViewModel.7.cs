@@ -9,7 +9,7 @@ using DynamicData;
 using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Model; using Galsanex.Messaging;
 using DorneBex.Mvvm.ViewModel; using Mvvm.Core.ViewModel;
 using Microsoft.Extensions.Logging;
-using Galsanex.Coat.Models;
+using Galsanex.Channels.Models;
 using Galsanex.Properties;
 using Galsanex.Services;
 using Binding = Galsanex.Channels.Binding;

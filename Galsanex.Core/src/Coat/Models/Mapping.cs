@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Galsanex.Coat.Models;
+namespace Galsanex.Channels.Models;
 
 /// <summary>
 /// Maps one field of a channel binding's source record type to a field of its target record type.
