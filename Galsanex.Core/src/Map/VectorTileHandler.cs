@@ -200,7 +200,7 @@ namespace Galsanex.Map
                         {
                             // Lines/polygons: prefer the unclipped (pre-clip) geometry so querying across
                             // this tile edge returns a complete Line2D/Polygon2D rather than the open
-                            // fragment of the part that lies inside the tile (ADO #7066). Fall back to a
+                            // fragment of the part that lies inside the tile. Fall back to a
                             // cross-zoom ancestor lookup when this tile's rendering was overzoomed past
                             // its own maxzoom, then to the nominal decode.
                             var geom = IsFeatureUnclipped(feature, layer.Extent) ? UnclippedToGeography(tileClickInformation.Coordinates, feature, layer.Extent) : await TryGetUnclippedGeometryAtLowerZoom(tileClickInformation, layer.Name, featureId, feature.GeometryType, tileCache);

@@ -11,8 +11,7 @@ using Galsanex.Model;
 
 namespace Galsanex.Services;
 
-// A more specific authorization token provider that will shortcut around the issue noted by this bug
-// DS-10319
+// A more specific authorization token provider for the Galsanex backend.
 public class GalsanexBackendAuthorizationTokenProvider : AuthorizationTokenProvider, IAuthorizationTokenProvider
 {
     private readonly IAccountManager _accountManager;

@@ -48,7 +48,6 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 }
 
                 // Don't use a using statement here. This will make syncing impossible.
-                // #733
                 if (IsOpenForWritingElsewhere(offlineLayer))
                 {
                     hasChangesFromProject = true;
