@@ -42,10 +42,7 @@ public static class ReservedDatabase
     /// </summary>
     public static async Task<IEnumerable<RecordViewModel>> Search(this IProjectStorage storage, RecordQuery query)
     {
-        // The storage is cast to IDataStorage because SearchRecords is reached through that
-        // interface; a storage that does not implement it throws InvalidCastException here.
-        var costedResults = ((IDataStorage)storage).SearchRecords(query);
-        var results = await costedResults;
+        var results = await storage.SearchRecords(query);
         // The same query is attached to every view model so each result knows which search
         // produced it.
         return results.ToSearchResults(storage, query);

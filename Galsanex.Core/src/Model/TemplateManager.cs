@@ -265,13 +265,13 @@ namespace Galsanex.Model
             CloseActiveTemplate();
 
             //Check if the provided storageInfo is already the active storage, if it is not we should update the active project to load information and user properties
-            if (((IDataStorage)_projectManager.ActiveStorage)?.ActiveDatabasePath != storageInfo.Filepath)
+            if (_projectManager.ActiveStorage?.ActiveDatabasePath != storageInfo.Filepath)
                 await _projectManager.SetActiveProject(storageInfo);
 
             // The project storage becomes the active template, and Closed is subscribed so that
             // closing that database clears it here too.
             ActiveTemplate = _projectManager.ActiveStorage;
-            ((IDataStorage)_projectManager.ActiveStorage).Closed += OnActiveTemplateClosed;
+            _projectManager.ActiveStorage.Closed += OnActiveTemplateClosed;
 
             // The template is exported only after the switch, so it reflects the newly active
             // project.

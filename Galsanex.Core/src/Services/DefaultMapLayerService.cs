@@ -111,7 +111,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
         _application = application;
 
         // Release the vector tile handlers whenever a project closes.
-        ((IDataStorage)ProjectStorage).Closed += OnProjectStorageClosed;
+        ProjectStorage.Closed += OnProjectStorageClosed;
 
         // On Android and iOS the software reprojection service is required. Desktop may pass null,
         // in which case GeoTIFFs import without reprojection.

@@ -354,7 +354,7 @@ public partial class GeoPackageDataStorageExporter : DataExporter
         RecordTypeTrait? sourceRecordTypeTrait = null;
         if (header.Trait is not null)
         {
-            sourceRecordTypeTrait = await ((IDataStorage)Storage)
+            sourceRecordTypeTrait = await Storage
                 .GetRecordTypeTrait(row.TableType, header.Trait);
         }
 

@@ -135,7 +135,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 	}
 
-	public string ReportColor => FilterRecord?.RecordType.Color ?? ((Path?.FilterRecordTypeId == null) ? null : ((IDataStorage)Storage).TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Color);
+	public string ReportColor => FilterRecord?.RecordType.Color ?? ((Path?.FilterRecordTypeId == null) ? null : Storage.TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Color);
 
 	public bool IncludeExtras { get; internal set; }
 
@@ -658,7 +658,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 			}
 			if (Path.FilterRecordTypeId != null)
 			{
-				string text = ((IDataStorage)Storage).TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Name;
+				string text = Storage.TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Name;
 				if (!string.IsNullOrEmpty(text))
 				{
 					return text + " Report";
@@ -667,7 +667,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 		if (PrefetchedData == null || PrefetchedData.Count == 0)
 		{
-			return ((IDataStorage)Storage).ActiveDatabaseName;
+			return Storage.ActiveDatabaseName;
 		}
 		return StringResources.Report_GeneralReport;
 	}
@@ -685,7 +685,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 		// With no project SRID, 4326 is assumed, and columns are labelled as latitude and
 		// longitude of the geographic CRS.
-		int num = ((IDataStorage)Storage).ProjectSrid.GetValueOrDefault(4326);
+		int num = Storage.ProjectSrid.GetValueOrDefault(4326);
 		ProjNet.CoordinateSystems.CoordinateSystem coordinateSystem = await directory.LookupCoordinateSystem(num, SpatialReferenceAuthority.Epsg);
 		return (Easting: StringResources.Longitude, Northing: StringResources.Latitude, Name: coordinateSystem.GetGeographicCrs().Name);
 	}
@@ -891,7 +891,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 		else
 		{
-			targetSrid = ((IDataStorage)Storage).ProjectSrid.GetValueOrDefault(4326);
+			targetSrid = Storage.ProjectSrid.GetValueOrDefault(4326);
 		}
 		_targetSrid = targetSrid;
 		return targetSrid;
