@@ -166,12 +166,12 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		CoordinateSystem coordinateSystem = new ProjNet.CoordinateSystems.CoordinateSystemFactory().CreateFromWkt(coordinateSystemInfo.Wkt);
 		if (coordinateSystem is ProjectedCoordinateSystem projectedCoordinateSystem)
 		{
-			string text = projectedCoordinateSystem.LinearUnit.Name.ToLowerInvariant();
-			if (text.Contains("metre") || text.Contains("meter"))
+			string linearUnitName = projectedCoordinateSystem.LinearUnit.Name.ToLowerInvariant();
+			if (linearUnitName.Contains("metre") || linearUnitName.Contains("meter"))
 			{
 				return UnitSystem.Metric;
 			}
-			if (text.Contains("foot"))
+			if (linearUnitName.Contains("foot"))
 			{
 				return UnitSystem.Imperial;
 			}
@@ -658,10 +658,10 @@ public partial class ReportDataGenerator : IReportDataGenerator
 			}
 			if (Path.FilterRecordTypeId != null)
 			{
-				string text = Storage.TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Name;
-				if (!string.IsNullOrEmpty(text))
+				string recordTypeName = Storage.TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Name;
+				if (!string.IsNullOrEmpty(recordTypeName))
 				{
-					return text + " Report";
+					return recordTypeName + " Report";
 				}
 			}
 		}
@@ -685,8 +685,8 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 		// With no project SRID, 4326 is assumed, and columns are labelled as latitude and
 		// longitude of the geographic CRS.
-		int num = Storage.ProjectSrid.GetValueOrDefault(4326);
-		ProjNet.CoordinateSystems.CoordinateSystem coordinateSystem = await directory.LookupCoordinateSystem(num, SpatialReferenceAuthority.Epsg);
+		int srid = Storage.ProjectSrid.GetValueOrDefault(4326);
+		ProjNet.CoordinateSystems.CoordinateSystem coordinateSystem = await directory.LookupCoordinateSystem(srid, SpatialReferenceAuthority.Epsg);
 		return (Easting: StringResources.Longitude, Northing: StringResources.Latitude, Name: coordinateSystem.GetGeographicCrs().Name);
 	}
 
