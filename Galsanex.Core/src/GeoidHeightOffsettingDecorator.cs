@@ -567,7 +567,7 @@ namespace Galsanex
                 + receiverGeoidHeight;
 
             // A geoid without a reference SRID is evaluated against WGS 84 heights.
-            int geoidSensitiveSrid = _geoid.ReferenceSrid ?? 4326;
+            int geoidSensitiveSrid = _geoid.ReferenceSrid ?? SpatialReferenceDirectory.Wgs84Srid;
             double ellipsoidalHeight = await ConvertEllipsoidalHeightAsync(
                     positionToUpdate,
                     receiverEllipsoidalHeight,
@@ -786,7 +786,7 @@ namespace Galsanex
             return await TryTransformFromSourceAsync(
                        position,
                        point,
-                       4326)
+                       SpatialReferenceDirectory.Wgs84Srid)
                 ? (point.Latitude, point.Longitude)
                 : (position.Latitude, position.Longitude);
         }

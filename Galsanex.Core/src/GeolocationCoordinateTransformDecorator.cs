@@ -256,7 +256,7 @@ public sealed class GeolocationCoordinateTransformDecorator : SpatialCoordinateT
             var projectSrid = project?.ProjectSrid;
             // A project without an SRID, or one in 4326, is treated as global. RTK then stays on
             // WGS84 and the source becomes WGS84.
-            if (projectSrid != null && projectSrid != 4326)
+            if (projectSrid != null && projectSrid != SpatialReferenceDirectory.Wgs84Srid)
             {
                 if (SpatialServices.SourceSrid != projectSrid.Value)
                 {

@@ -454,7 +454,7 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
 
         // With no history, WGS 84 (4326) is returned as the single entry, so callers always get at
         // least one item.
-        return new RecentlyUsedSrid { Name = "WGS 84", Srid = 4326, Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }.Yield();
+        return new RecentlyUsedSrid { Name = "WGS 84", Srid = SpatialReferenceDirectory.Wgs84Srid, Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }.Yield();
     }
 
     public async Task Close()

@@ -47,16 +47,16 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
             rawValue = gpkg.Wkb;
 
             // An SrsId of zero or below is treated as already 4326, so no transform is applied.
-            if (gpkg.Header.SrsId > 0 && gpkg.Header.SrsId != 4326)
+            if (gpkg.Header.SrsId > 0 && gpkg.Header.SrsId != SpatialReferenceDirectory.Wgs84Srid)
             {
                 // Need to transform from a custom/alternate SRS to ESPG 4326 which is what we store on the entity
                 await _spatialServices.UpdateSourceSrid(gpkg.Header.SrsId);
                 requiresTransform = true;
             }
-            else if (_spatialServices.SourceSrid != 4326)
+            else if (_spatialServices.SourceSrid != SpatialReferenceDirectory.Wgs84Srid)
             {
                 // Revert back to ESPG 4326 as that is what we need for the rest of this method to work
-                await _spatialServices.UpdateSourceSrid(4326);
+                await _spatialServices.UpdateSourceSrid(SpatialReferenceDirectory.Wgs84Srid);
             }
         }
 
@@ -96,7 +96,7 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
                 continue;
             }
 
-            var geojsonReader = new GeoJsonReader(NtsGeometryServices.Instance.CreateGeometryFactory(4326),
+            var geojsonReader = new GeoJsonReader(NtsGeometryServices.Instance.CreateGeometryFactory(SpatialReferenceDirectory.Wgs84Srid),
                 new JsonSerializerSettings(), 3);
             var geometry = geojsonReader.Read<Geometry>(value.GeoJson);
 

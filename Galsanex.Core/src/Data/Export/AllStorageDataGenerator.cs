@@ -49,7 +49,7 @@ public class AllStorageDataGenerator : IReportDataGenerator
     public async IAsyncEnumerable<ReportTableData> FetchData(int? limit = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // A project without an SRID is treated as 4326 for the source.
-        await _spatialReferenceServices.UpdateSourceSrid(Storage.ProjectSrid ?? 4326);
+        await _spatialReferenceServices.UpdateSourceSrid(Storage.ProjectSrid ?? SpatialReferenceDirectory.Wgs84Srid);
         await _spatialReferenceServices.UpdateTargetSrid(GetTargetSrid());
         var rootTypes = await Storage.GetRootRecordTypes();
         foreach (var recordType in rootTypes)
@@ -105,7 +105,7 @@ public class AllStorageDataGenerator : IReportDataGenerator
     /// </summary>
     public async Task<(double X, double Y)> Transform(double x, double y)
     {
-        await _spatialReferenceServices.UpdateSourceSrid(Storage.ProjectSrid ?? 4326);
+        await _spatialReferenceServices.UpdateSourceSrid(Storage.ProjectSrid ?? SpatialReferenceDirectory.Wgs84Srid);
         await _spatialReferenceServices.UpdateTargetSrid(GetTargetSrid());
         return _spatialReferenceServices.Transform(x, y);
     }
@@ -117,12 +117,12 @@ public class AllStorageDataGenerator : IReportDataGenerator
         // DisplaySrid is at least 1000 is used as is; anything else, including a null setting,
         // falls back to 4326.
         return _targetSrid ??= Template.CoordinateSystem?.DisplayCoordinateSystem == CoordinateSystemType.Projected
-            && Template.CoordinateSystem.DisplaySrid is >= 1000 ? Template.CoordinateSystem.DisplaySrid.Value : 4326;
+            && Template.CoordinateSystem.DisplaySrid is >= 1000 ? Template.CoordinateSystem.DisplaySrid.Value : SpatialReferenceDirectory.Wgs84Srid;
     }
 
     public async Task UpdateTargetSrid()
     {
-        await _spatialReferenceServices.UpdateSourceSrid(Storage.ProjectSrid ?? 4326);
+        await _spatialReferenceServices.UpdateSourceSrid(Storage.ProjectSrid ?? SpatialReferenceDirectory.Wgs84Srid);
         await _spatialReferenceServices.UpdateTargetSrid(GetTargetSrid());
     }
 

@@ -720,7 +720,7 @@ public class KmlExporter : DataExporter
     {
         VerticalDatum verticalDatum = Storage.ProjectVerticalDatum;
         // Without coordinate settings, the recorded CRS defaults to WGS84 (EPSG:4326).
-        int srid = _appSettings.CoordinateSystemSettings?.DisplaySrid ?? 4326;
+        int srid = _appSettings.CoordinateSystemSettings?.DisplaySrid ?? SpatialReferenceDirectory.Wgs84Srid;
 
         // Any projected target is swapped for its geographic CRS, or WGS84 when none can be found.
         // The coordinate transform then yields degrees. This changes the target on the shared

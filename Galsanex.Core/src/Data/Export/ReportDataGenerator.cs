@@ -685,7 +685,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 		// With no project SRID, 4326 is assumed, and columns are labelled as latitude and
 		// longitude of the geographic CRS.
-		int srid = Storage.ProjectSrid.GetValueOrDefault(4326);
+		int srid = Storage.ProjectSrid.GetValueOrDefault(SpatialReferenceDirectory.Wgs84Srid);
 		ProjNet.CoordinateSystems.CoordinateSystem coordinateSystem = await directory.LookupCoordinateSystem(srid, SpatialReferenceAuthority.Epsg);
 		return (Easting: StringResources.Longitude, Northing: StringResources.Latitude, Name: coordinateSystem.GetGeographicCrs().Name);
 	}
@@ -891,7 +891,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 		else
 		{
-			targetSrid = Storage.ProjectSrid.GetValueOrDefault(4326);
+			targetSrid = Storage.ProjectSrid.GetValueOrDefault(SpatialReferenceDirectory.Wgs84Srid);
 		}
 		_targetSrid = targetSrid;
 		return targetSrid;

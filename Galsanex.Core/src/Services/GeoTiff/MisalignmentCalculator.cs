@@ -37,7 +37,7 @@ public static class MisalignmentCalculator
         ISpatialReferenceDirectory spatialReferenceDirectory)
     {
         // Source already in WGS84 means the box is the exact corners, so no transformer is built.
-        if (sourceEpsgCode == 4326)
+        if (sourceEpsgCode == SpatialReferenceDirectory.Wgs84Srid)
         {
             return 0.0;
         }
@@ -91,7 +91,7 @@ public static class MisalignmentCalculator
         ISpatialReferenceDirectory spatialReferenceDirectory,
         double thresholdMeters = DefaultThresholdMeters)
     {
-        if (metadata.SourceEpsgCode == 4326)
+        if (metadata.SourceEpsgCode == SpatialReferenceDirectory.Wgs84Srid)
         {
             return true;
         }

@@ -44,7 +44,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
     public async Task<bool> ShouldReprojectAsync(GeoImageMetaData metadata, double thresholdMeters = 1.0)
     {
         // Already WGS84, no reprojection needed
-        if (metadata.SourceEpsgCode == 4326)
+        if (metadata.SourceEpsgCode == SpatialReferenceDirectory.Wgs84Srid)
         {
             return false;
         }
@@ -75,7 +75,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
         ArgumentNullException.ThrowIfNull(metadata);
 
         // Mirrors ShouldReprojectAsync: WGS84 input is rejected instead of being copied through.
-        if (metadata.SourceEpsgCode == 4326)
+        if (metadata.SourceEpsgCode == SpatialReferenceDirectory.Wgs84Srid)
         {
             throw new ArgumentException(
                 $"Image is already in WGS84 (EPSG:{metadata.SourceEpsgCode}), no reprojection needed",

@@ -199,7 +199,7 @@ internal class IsgParserV2 : IsgParserBase
         CoordinateSystem? referencedCrs = null;
         if (!string.IsNullOrEmpty(Geoid.EpsgCode))
         {
-            if (int.TryParse(Geoid.EpsgCode, out int epsgCode) && epsgCode != 4326)
+            if (int.TryParse(Geoid.EpsgCode, out int epsgCode) && epsgCode != SpatialReferenceDirectory.Wgs84Srid)
             {
                 referencedCrs = await _spatialReferenceDirectory.LookupCoordinateSystem(epsgCode, SpatialReferenceAuthority.Epsg);
             }
