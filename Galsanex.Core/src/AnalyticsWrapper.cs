@@ -149,8 +149,7 @@ namespace Galsanex
 			{
 				compressionStream.Write(textData, 0, textData.Length);
 			}
-			var output = outputStream.ToArray();
-			return output;
+			return outputStream.ToArray();
 		}
 
 		public static void UpdateActiveProject(string projectId, string projectName)

@@ -345,8 +345,7 @@ public sealed class ConnectionWatcherDecorator : IGeolocationManager, IDisposabl
         // connection-lost banner.
         DetachFromProvider();
         await HideBanner();
-        var result = await this._decoratee.StopListeningAsync().ConfigureAwait(false);
-        return result;
+        return await this._decoratee.StopListeningAsync().ConfigureAwait(false);
     }
 
     private static async Task ShowGnssConfiguration()

@@ -55,9 +55,7 @@ public static class UnitDisplayExtensions
 
         var value = geoDistance.Meters;
         // Convert from the native geodistance meters to this intended value.
-        var convVal = UnitConverter.ConvertValue(value, Unit.Meter, finalUnit);
-
-        return convVal;
+        return UnitConverter.ConvertValue(value, Unit.Meter, finalUnit);
     }
 
     public static string GetFormattedDistanceValue(this GeoDistance geoDistance,
@@ -108,9 +106,7 @@ public static class UnitDisplayExtensions
         var finalUnit = GetAreaUnit(unitPrefenceArea, unitSystem);
 
         var meters = area.SquareMeters;
-        double convVal = UnitConverter.ConvertValue(meters, Unit.SquareMeters, finalUnit);
-
-        return convVal;
+        return UnitConverter.ConvertValue(meters, Unit.SquareMeters, finalUnit);
     }
 
     public static string GetFormattedAreaValue(this Area area, UnitPreferenceArea unitPrefenceArea,

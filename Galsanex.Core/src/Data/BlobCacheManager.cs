@@ -79,8 +79,7 @@ public class BlobCacheManager : IAttachmentManager
 	/// <inheritdoc />
 	public async Task<Attachment?> Get(string attachmentId)
 	{
-		var attachment = await Storage.LookupAsync<Attachment>(attachmentId);
-		return attachment;
+		return await Storage.LookupAsync<Attachment>(attachmentId);
 	}
 
 	/// <inheritdoc />

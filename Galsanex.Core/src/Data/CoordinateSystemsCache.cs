@@ -131,9 +131,7 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
 
             if (words.Length > 1)
             {
-                var wordResults = await SearchRows(words, filterGeographic, filterGeocentric, filterProjected, true, cancellationToken).ConfigureAwait(false);
-
-                return wordResults;
+                return await SearchRows(words, filterGeographic, filterGeocentric, filterProjected, true, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -590,7 +588,7 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
             _ => coordinateSystem.Alias is { } alias && !string.IsNullOrWhiteSpace(alias) ? alias : null
         };
 
-        var value = new GeoPackageSpatialReferenceSystem
+        return new GeoPackageSpatialReferenceSystem
         {
             Definition = coordinateSystem.WKT,
             Name = coordinateSystem.Name,
@@ -599,8 +597,6 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
             OrganizationId = coordinateSystem.AuthorityCode,
             Description = description
         };
-
-        return value;
     }
 
     [Table("recent_srid")]

@@ -365,8 +365,7 @@ namespace Galsanex.Data
             }
             // Position takes latitude first, then longitude. Altitude is passed through and may be
             // null.
-            var lineString = new GeoJSON.Net.Geometry.LineString(coordinateCollection.Select(c => new Position(c.Latitude, c.Longitude, c.Altitude)));
-            return lineString;
+            return new GeoJSON.Net.Geometry.LineString(coordinateCollection.Select(c => new Position(c.Latitude, c.Longitude, c.Altitude)));
         }
     }
 }

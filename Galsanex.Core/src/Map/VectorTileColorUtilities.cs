@@ -51,8 +51,7 @@ public static class VectorTileColorUtilities
     {
         int opacityValue = (int)Math.Round(transparency * 255);
         string opacityHex = opacityValue.ToString("X2");
-        string colorWithAlpha = $"#{opacityHex}{GetColorWithoutTransparency(colorHex).Substring(1)}";
-        return colorWithAlpha;
+        return $"#{opacityHex}{GetColorWithoutTransparency(colorHex).Substring(1)}";
     }
 
     public static string GetColorWithDefaultTransparency(string colorHex)

@@ -440,8 +440,7 @@ namespace Galsanex.Map
                 return _layer.MetaData;
             }
 
-            var metaData = await _layer.LoadMetaData(ReferenceLayerManager);
-            return metaData;
+            return await _layer.LoadMetaData(ReferenceLayerManager);
 
         }
 

@@ -141,9 +141,7 @@ public static class BatchInsertHelper
 		var jToken = item.GetValue(column.Name, StringComparison.OrdinalIgnoreCase);
 		// Every value is sent as text. A missing property or a JSON null is sent as NULL.
 		var value = jToken == null || jToken.Type == JTokenType.Null ? null : jToken.ToString();
-		var result = CreateParameter(parameters, value!);
-
-		return result;
+		return CreateParameter(parameters, value!);
     }//AddParameter()
 
     private static string CreateParameter(Dictionary<string, object?> parameters, object value)

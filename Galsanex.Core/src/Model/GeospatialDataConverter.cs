@@ -157,8 +157,7 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
         var minY = geometry.Envelope.Coordinates?.Min(c => c.Y);
         
         var geojson = this._writer.Write(geometry);
-        var value = new GeospatialValue(geojson, null, minX, minY, maxX, maxY);
-        return value;
+        return new GeospatialValue(geojson, null, minX, minY, maxX, maxY);
     }
 
     /// <summary>

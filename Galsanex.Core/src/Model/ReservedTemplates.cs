@@ -39,9 +39,7 @@ namespace Galsanex.Model
         private static ProjectTemplate DeserializeTemplate(byte[] templateBytes)
         {
             var json = Encoding.UTF8.GetString(templateBytes);
-            var template = ProjectTemplate.Deserialize(json);
-
-            return template;
+            return ProjectTemplate.Deserialize(json);
         }
 
         /// <summary>
@@ -81,12 +79,10 @@ namespace Galsanex.Model
 
             var newTemplate = new TemplateInfo("Basic", 4, "#69797E");
 
-            var template = new ProjectTemplate(newTemplate,
+            return new ProjectTemplate(newTemplate,
                 traits.Forms.OfType<RecordType>().ToList(),
                 traits.OfType<Trait>().ToList(),
                 traits.OfType<RecordTypeTrait>().ToList());
-
-            return template;
         }
 
         public static async Task<string> SaveFile(this ProjectTemplate template, ILocations locations, string directoryPath = null, string fileName = null, bool overwrite = true)
@@ -94,9 +90,7 @@ namespace Galsanex.Model
             // A null directoryPath falls back to the app's templates directory; an empty string is
             // not treated as missing.
             var exportDir = directoryPath ?? locations.TemplatesDirectory;
-            var filepath = await SaveFile(template, exportDir, fileName, overwrite);
-
-            return filepath;
+            return await SaveFile(template, exportDir, fileName, overwrite);
         }
         private static async Task<string> SaveFile(ProjectTemplate template, string exportDir, string fileName, bool overwrite)
         {

@@ -275,8 +275,7 @@ namespace Galsanex.Model
 
             // The template is exported only after the switch, so it reflects the newly active
             // project.
-            ProjectTemplate template = await TemplateStorage.ExportTemplate();
-            return template;
+            return await TemplateStorage.ExportTemplate();
         }
 
         /// <summary>

@@ -73,8 +73,7 @@ namespace Galsanex.Services
                 // Unknown headers are tried as TIFF as well; with an odd byte order they are then
                 // read as big-endian.
                 case ImageType.Tiff:
-                    GeoImageMetaData metaData = await ReadTiffBoundingBox(stream, spatialServices, logger);
-                    return metaData;
+                    return await ReadTiffBoundingBox(stream, spatialServices, logger);
                 case ImageType.Jpeg:
                 case ImageType.Bmp:
                 case ImageType.Png:

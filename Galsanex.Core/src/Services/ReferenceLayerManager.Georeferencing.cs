@@ -61,11 +61,10 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
                 // converted to PNG; the source file and the output's directory are then reported
                 // for cleanup.
                 bool tiffWasConvertedToPng = image.OutputImage.FullPath != imageFile.FullPath;
-                GeoreferencedImport result = new(image.OutputImage, georeferenceMessage.ResultGcps,
+                return new(image.OutputImage, georeferenceMessage.ResultGcps,
                     SourceTiffToDelete: tiffWasConvertedToPng ? imageFile : null,
                     TemporaryDirectoriesToCleanup: tiffWasConvertedToPng ? [Path.GetDirectoryName(image.OutputImage.FullPath)!] : null,
                     CoverageExtent: image.Extent);
-                return result;
             }
             finally
             {

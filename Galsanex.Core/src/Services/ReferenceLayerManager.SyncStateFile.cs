@@ -79,9 +79,7 @@ public record ReferenceLayerSyncStateFile(ReferenceLayerSyncStatus LayerSyncStat
     {
         var folderPath = new DirectoryPath(locations.OfflineLayersDirectory);
         var filePath = folderPath.CombineWithFilePath(metaData.FileName);
-        var syncFilepath = GetSyncStateFilePath(filePath);
-
-        return syncFilepath;
+        return GetSyncStateFilePath(filePath);
     }
 
     private static async Task<ReferenceLayerSyncStateFile> Save(ReferenceLayerSyncStatus state, string syncFilepath)

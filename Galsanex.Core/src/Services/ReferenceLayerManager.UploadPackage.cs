@@ -228,9 +228,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 			
 			var result = await GeoImageMetaDataReader.TryRead(stream, SpatialReferenceServices, _logger);
 	
-			var extent = result?.BoundingBox;
-	
-			return extent;
+			return result?.BoundingBox;
 		}
 
 		catch (Exception e)

@@ -718,10 +718,9 @@ public class SynchronizationController : ISynchronizationController, IDisposable
         {
             // A pending discard matches on item id, table and status together, so the same item
             // failing with a different status is still prompted.
-            var isPending = _failedDiscard.Any(f => f.ItemId == failure.ItemId
+            return _failedDiscard.Any(f => f.ItemId == failure.ItemId
                 && f.Error.TableName == failure.Error.TableName
                 && f.Error.Status == failure.Error.Status);
-            return isPending;
         }
     }
 

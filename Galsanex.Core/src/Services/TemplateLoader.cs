@@ -74,26 +74,22 @@ public class TemplateLoader : ITemplateLoader
 
     public static Galsanex.Storage.Template.ProjectTemplate GetUtilitySample()
     {
-        var sample = DeserializeTemplate(Resources.Utilities_Standard);
-        return sample;
+        return DeserializeTemplate(Resources.Utilities_Standard);
     }
 
     public static Galsanex.Storage.Template.ProjectTemplate GetIrrigationSample()
     {
-        var sample = DeserializeTemplate(Resources.Irrigation_Standard);
-        return sample;
+        return DeserializeTemplate(Resources.Irrigation_Standard);
     }
 
     public static Galsanex.Storage.Template.ProjectTemplate GetTreeSample()
     {
-        var sample = DeserializeTemplate(Resources.Tree_Survey_example);
-        return sample;
+        return DeserializeTemplate(Resources.Tree_Survey_example);
     }
 
     public static Galsanex.Storage.Template.ProjectTemplate GetWaterUtilitiesSample()
     {
-        var sample = DeserializeTemplate(Resources.Water_Utilities_example);
-        return sample;
+        return DeserializeTemplate(Resources.Water_Utilities_example);
     }
 
     /// <summary>
@@ -103,8 +99,7 @@ public class TemplateLoader : ITemplateLoader
     private static Galsanex.Storage.Template.ProjectTemplate DeserializeTemplate(byte[] templateBytes)
     {
         var json = System.Text.Encoding.UTF8.GetString(templateBytes);
-        var template = Galsanex.Storage.Template.ProjectTemplate.Deserialize(json);
-        return template;
+        return Galsanex.Storage.Template.ProjectTemplate.Deserialize(json);
     }
 
     private async Task<List<TemplateOption>> GetFileTemplates()

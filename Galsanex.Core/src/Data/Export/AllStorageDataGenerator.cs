@@ -89,8 +89,7 @@ public class AllStorageDataGenerator : IReportDataGenerator
 
     public async Task<CoordinateSystemInfo> GetCoordinateSystemInfo()
     {
-        var csi = await _spatialReferenceServices.Directory.LookupCoordinateSystemInfo(GetTargetSrid(), SpatialReferenceAuthority.Epsg);
-        return csi;
+        return await _spatialReferenceServices.Directory.LookupCoordinateSystemInfo(GetTargetSrid(), SpatialReferenceAuthority.Epsg);
     }
 
     public async Task<UnitSystem?> GetProjectedUnitSystem()

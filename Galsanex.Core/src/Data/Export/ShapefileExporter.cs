@@ -185,8 +185,7 @@ public class ShapefileExporter : DataExporter
             }
         }
 
-        var result = validFileName.ToString();
-        return result;
+        return validFileName.ToString();
     }
 
     private async Task ExportShapeTable(ReportTableData table, IReportDataGenerator generator, RecordDataColumnHeader geoColumn, ProgressMessage msg, string? filename = null)

@@ -67,8 +67,7 @@ namespace Galsanex.Data.Geoids
         {
             // The backend URL is joined without a separator, so it must end with a slash.
             var onlineGeoidsFileUrl = new Uri($"{_appSettings.GalsanexBackendUrl}Content/geoids/geoids.xml");
-            List<GeoidInfo> onlineGeoids = await OnlineGeoids.GetOnlineGeoids(onlineGeoidsFileUrl, _logger);
-            return onlineGeoids;
+            return await OnlineGeoids.GetOnlineGeoids(onlineGeoidsFileUrl, _logger);
         }
 
         /// <inheritdoc />
@@ -104,8 +103,7 @@ namespace Galsanex.Data.Geoids
                 return null;
             }
 
-            IGeoid geoid = await LoadFromFileAsync(geoidInfo.Value.LocalFilePath);
-            return geoid;
+            return await LoadFromFileAsync(geoidInfo.Value.LocalFilePath);
         }
 
         /// <inheritdoc />

@@ -40,8 +40,7 @@ namespace Galsanex.Data.Geoids
             string extension = Path.GetExtension(filePath).TrimStart('.').ToLower();
             if (ExtensionToParsingMethods.TryGetValue(extension, out Func<string, ILogger?, Task<IGeoid>>? parseMethod))
             {
-                IGeoid geoid = await parseMethod(filePath, logger);
-                return geoid;
+                return await parseMethod(filePath, logger);
             }
 
             throw new NotSupportedException($"Geoid with extension {extension} is not supported.");

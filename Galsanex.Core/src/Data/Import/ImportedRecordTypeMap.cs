@@ -53,9 +53,7 @@ namespace Galsanex.Data.Import
 			var existingTraits = await Storage.GetRecordTypeTraits(new RecordTraitQuery(traitId, recordTypeId))
 				.ConfigureAwait(false);
 
-			var existingTrait = existingTraits.FirstOrDefault();
-
-			return existingTrait;
+			return existingTraits.FirstOrDefault();
 		}
 
 		internal async Task<RecordTypeTrait> AddFormTrait(Trait trait, string? id = null)
@@ -102,8 +100,7 @@ namespace Galsanex.Data.Import
 
 		public async Task<MutableRecord> GetOrCreateRecord(ImportableRecordDescriptor descriptor)
 		{
-			var record = await ImportedData.GetOrCreateRecord(descriptor).ConfigureAwait(false);
-			return record;
+			return await ImportedData.GetOrCreateRecord(descriptor).ConfigureAwait(false);
 		}
 
 		public async Task<Trait> GetOrCreateGeoTrait(ImportableField field, GeoSpatialValueTypes geoType)

@@ -436,8 +436,7 @@ namespace Galsanex.Data.Import
                     return sd;
                 }
 
-                var data = _data.FirstOrDefault(d => name.EqualsIgnoreCase(d.Name))?.Value;
-                return data;
+                return _data.FirstOrDefault(d => name.EqualsIgnoreCase(d.Name))?.Value;
             }
 
             private ImportableGeometry GetGeometryForLineString(LineString lineString)

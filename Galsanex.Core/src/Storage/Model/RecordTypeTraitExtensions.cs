@@ -78,10 +78,9 @@ public static class RecordTypeTraitExtensions
         if (recordType?.Id == null)
             throw new ArgumentNullException(nameof(recordType));
         
-        var rtt = new RecordTypeTrait(recordType, trait) { SortOrder = sortOrder,
+        return new RecordTypeTrait(recordType, trait) { SortOrder = sortOrder,
         MetaData = meta != null ? meta with { Label = isSummaryItem, Required = isRequired } : new RecordTypeTraitMetaData {Label = isSummaryItem, Required = isRequired},
         RelatedRecordTypeId = relatedRecordTypeId };
-        return rtt;
     }
 
     public static void SortFormTraits(this List<RecordTypeTrait> formTraits)

@@ -17,9 +17,7 @@ namespace DorneBex.DataSync.Template
 		{
 			string exportDir = directoryPath ?? locations.TemplatesDirectory;
 
-			var exportedFilePath = await SaveFile(template, exportDir, fileName, overwrite);
-
-			return exportedFilePath;
+			return await SaveFile(template, exportDir, fileName, overwrite);
 		}
 		
 		private static async Task<string> SaveFile(ProjectTemplate template, string exportDir,

@@ -17,17 +17,13 @@ public static class DefaultValueExtensions
     public static async Task<IReadOnlyList<string>> GetDefaultValues(this RecordTypeTrait recordTypeTrait, DefaultValueMetaData defaultValueMetaData,
     IDataStorage dataStorage)
     {
-        var result = await GetDefaultValue(recordTypeTrait, defaultValueMetaData, dataStorage);
-
-        return result;
+        return await GetDefaultValue(recordTypeTrait, defaultValueMetaData, dataStorage);
     }//GetDefaultValues()
 
     public static async Task<IReadOnlyList<string>> GetDefaultValues(this RecordTypeTrait recordTypeTrait, IDataStorage dataStorage)
     {
         var defaultValueMetaData = recordTypeTrait.Trait.MetaData.DefaultValue;
-        var result = await GetDefaultValue(recordTypeTrait, defaultValueMetaData, dataStorage);
-
-        return result;
+        return await GetDefaultValue(recordTypeTrait, defaultValueMetaData, dataStorage);
     }//GetDefaultValues()
 
     /// <summary>

@@ -9,7 +9,7 @@ public static class DefaultValueStrategyExtensions
     {
         // Unknown values throw rather than show blank text. A new strategy needs a case here and
         // in GetDisplayName.
-        var result = strategy switch
+        return strategy switch
         {
             DefaultValueStrategy.None => StringResources.DefaultValueStrategyNoneDescription,
             DefaultValueStrategy.Predefined => StringResources.DefaultValueStrategyPredefinedDescription,
@@ -19,8 +19,6 @@ public static class DefaultValueStrategyExtensions
 
             _ => throw new ArgumentOutOfRangeException(nameof(strategy), strategy, null),
         };
-
-        return result;
     }//GetDescription()
 
     /// <summary>
@@ -28,7 +26,7 @@ public static class DefaultValueStrategyExtensions
     /// </summary>
     public static string GetDisplayName(this DefaultValueStrategy strategy)
     {
-        var result = strategy switch
+        return strategy switch
         {
             DefaultValueStrategy.None => StringResources.None,
             DefaultValueStrategy.Predefined => StringResources.Predefined,
@@ -38,7 +36,5 @@ public static class DefaultValueStrategyExtensions
 
             _ => throw new ArgumentOutOfRangeException(nameof(strategy), strategy, null),
         };
-
-        return result;
     }//GetDisplayName()
 }
