@@ -25,7 +25,6 @@ using Galsanex.Properties;
 using Galsanex.Services.Pdf;
 using Galsanex.ViewModel;
 using Galsanex.ViewModel.Map; using Galsanex;
-using StringsMetric = Galsanex.Properties.StringResources;
 
 namespace Galsanex.Services;
 
@@ -202,7 +201,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 			if (anyWarnings)
 			{
 				await ShowToastOnUI(new ToastNotificationWarning(
-					StringsMetric.ReferenceLayer_InvalidMd5DetectedProperlyReloadReferenceLayers
+					StringResources.ReferenceLayer_InvalidMd5DetectedProperlyReloadReferenceLayers
 				));
 			}
 			else

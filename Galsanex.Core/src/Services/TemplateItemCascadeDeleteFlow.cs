@@ -6,7 +6,6 @@ using DorneBex.Mvvm; using Mvvm.Core; using Galsanex.Messaging;
 using Mvvm.Core.Notification;
 using Microsoft.Extensions.Logging;
 using Galsanex.Properties;
-using IoCActions = Mvvm.Core.Notification.NotificationAction;
 
 namespace Galsanex.Services;
 
@@ -140,13 +139,13 @@ public static class TemplateItemCascadeDeleteFlow
         var userResponse = await BlockingUserNotification.ShowWarning(
             FormatImpactMessage(impact),
             StringResources.TemplateCascade_ConfirmTitle,
-            IoCActions.ForAction(() =>
+            NotificationAction.ForAction(() =>
                 {
                     confirmed = true;
                 },
                 StringResources.TemplateCascade_DeleteInAllConsumers,
                 isDestructive: true),
-            IoCActions.NoOp(StringResources.Cancel)).ConfigureAwait(false);
+            NotificationAction.NoOp(StringResources.Cancel)).ConfigureAwait(false);
         // ShowWarning returns a task that completes once the dialog is shown; awaiting it waits
         // for the user's choice, so confirmed is only read after the action has had a chance to
         // run.
