@@ -277,21 +277,21 @@ internal class IsgParserV2 : IsgParserBase
 
     protected async override Task WriteHeaderToStream(StreamWriter stream, double latitudeMin, double latitudeMax, double longitudeMin, double longitudeMax, int numRows, int numCols)
     {
-        await stream.WriteLineAsync($"{"model name",-14} : {had(Geoid.ModelName)}");
-        await stream.WriteLineAsync($"{"model year", -14} : {had(Geoid.ModelYear)}");
-        await stream.WriteLineAsync($"{"model type", -14} : {had(Geoid.ModelType)}");
-        await stream.WriteLineAsync($"{"data type", -14} : {had(Geoid.DataType)}");
-        await stream.WriteLineAsync($"{"data units", -14} : {had(Geoid.DataUnitsString)}");
-        await stream.WriteLineAsync($"{"data format", -14} : {had(Geoid.DataFormat)}");
-        await stream.WriteLineAsync($"{"data ordering", -14} : {had(Geoid.DataOrdering)}");
-        await stream.WriteLineAsync($"{"ref ellipsoid", -14} : {had(Geoid.ReferenceEllipsoid)}");
-        await stream.WriteLineAsync($"{"ref frame", -14} : {had(Geoid.ReferenceFrame)}");
-        await stream.WriteLineAsync($"{"height datum", -14} : {had(Geoid.HeightDatum)}");
-        await stream.WriteLineAsync($"{"tide systen", -14} : {had(Geoid.TideSystem)}");
-        await stream.WriteLineAsync($"{"coord type",-14} : {had(Geoid.CoordinateType)}");
-        await stream.WriteLineAsync($"{"coord units",-14} : {had(Geoid.CoordinateUnits)}");
-        await stream.WriteLineAsync($"{"map projection",-14} : {had(Geoid.MapProjection)}");
-        await stream.WriteLineAsync($"{"EPSG code",-14} : {had(Geoid.EpsgCode)}");
+        await stream.WriteLineAsync($"{"model name",-14} : {ValueOrDashes(Geoid.ModelName)}");
+        await stream.WriteLineAsync($"{"model year", -14} : {ValueOrDashes(Geoid.ModelYear)}");
+        await stream.WriteLineAsync($"{"model type", -14} : {ValueOrDashes(Geoid.ModelType)}");
+        await stream.WriteLineAsync($"{"data type", -14} : {ValueOrDashes(Geoid.DataType)}");
+        await stream.WriteLineAsync($"{"data units", -14} : {ValueOrDashes(Geoid.DataUnitsString)}");
+        await stream.WriteLineAsync($"{"data format", -14} : {ValueOrDashes(Geoid.DataFormat)}");
+        await stream.WriteLineAsync($"{"data ordering", -14} : {ValueOrDashes(Geoid.DataOrdering)}");
+        await stream.WriteLineAsync($"{"ref ellipsoid", -14} : {ValueOrDashes(Geoid.ReferenceEllipsoid)}");
+        await stream.WriteLineAsync($"{"ref frame", -14} : {ValueOrDashes(Geoid.ReferenceFrame)}");
+        await stream.WriteLineAsync($"{"height datum", -14} : {ValueOrDashes(Geoid.HeightDatum)}");
+        await stream.WriteLineAsync($"{"tide systen", -14} : {ValueOrDashes(Geoid.TideSystem)}");
+        await stream.WriteLineAsync($"{"coord type",-14} : {ValueOrDashes(Geoid.CoordinateType)}");
+        await stream.WriteLineAsync($"{"coord units",-14} : {ValueOrDashes(Geoid.CoordinateUnits)}");
+        await stream.WriteLineAsync($"{"map projection",-14} : {ValueOrDashes(Geoid.MapProjection)}");
+        await stream.WriteLineAsync($"{"EPSG code",-14} : {ValueOrDashes(Geoid.EpsgCode)}");
 
         if (Geoid.CoordinateType == "projected")
         {
@@ -374,5 +374,5 @@ internal class IsgParserV2 : IsgParserBase
         return (Geoid.DataOrdering == "N-to-S, E-to-W" || Geoid.DataOrdering == "S-to-N, E-to-W") ? true : false;
     }
 
-    internal static string had(string? property) => !string.IsNullOrEmpty(property) ? property : "---";
+    internal static string ValueOrDashes(string? property) => !string.IsNullOrEmpty(property) ? property : "---";
 }
