@@ -611,10 +611,10 @@ namespace Galsanex.Map
             var hasGlobalFilter = string.IsNullOrWhiteSpace(_globalSearchFilterValue);
             // The cast assumes the attribute list is a List. Any other IEnumerable type throws
             // InvalidCastException here.
-            var attriutes = (List<KeyValuePair<string, object>>)feature.Attributes;
+            var attributes = (List<KeyValuePair<string, object>>)feature.Attributes;
             // Each KeyValuePair prints as "[key, value]", so filter text can match an attribute
             // name as well as its value.
-            var attributeAsString = attriutes.Select(x => x.ToString());
+            var attributeAsString = attributes.Select(x => x.ToString());
             foreach (var attribute in attributeAsString)
             {
                 if (!hasLayerFilter && attribute.ContainsIgnoreCase(_layerSpecificFilterValue))
