@@ -141,7 +141,7 @@ public sealed class AutoConfiguringReceiverHost : IGnssReceiverHost, IAsyncDispo
 	/// Releases the resources used by the underlying implementation.
 	/// </summary>
 	/// <returns>A task that represents the asynchronous dispose operation.</returns>
-	public ValueTask DisposeAsync() => ((IAsyncDisposable)_receiverHost).DisposeAsync();
+	public ValueTask DisposeAsync() => _receiverHost.DisposeAsync();
 
 	/// <inheritdoc/>
 	public IList<DetectionResult> GetDetectionResults(IGnssDataProvider dataProvider) =>

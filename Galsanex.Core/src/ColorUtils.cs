@@ -55,7 +55,7 @@ public static class ColorUtils
 
     private static uint ToHex(char c)
     {
-        uint result = (ushort)c;
+        uint result = c;
 
         if (result >= 0x30 && result <= 0x39)
         {

@@ -18,9 +18,9 @@ public class ProjUnitWrapper : Unit
     /// Creates a new wrapper around a ProjNET unit.
     /// </summary>
     public ProjUnitWrapper(IUnit projUnit)
-        : base(((IInfo)projUnit).Name,
+        : base(projUnit.Name,
                GetShortDisplayUnit(projUnit),
-               ((IInfo)projUnit).Name,
+               projUnit.Name,
                Array.Empty<UnitConverter>())
     {
         ProjUnit = projUnit;
@@ -33,30 +33,30 @@ public class ProjUnitWrapper : Unit
     private static string GetShortDisplayUnit(IUnit projUnit)
     {
         // Check for US Foot
-        if (((IInfo)projUnit).AuthorityCode == ((Info)GeometryMeasurements.UsFoot).AuthorityCode)
+        if (projUnit.AuthorityCode == GeometryMeasurements.UsFoot.AuthorityCode)
         {
             return "USft";
         }
 
         // Check for Degrees
-        if (((IInfo)projUnit).AuthorityCode == ((Info)GeometryMeasurements.Degrees).AuthorityCode ||
-            ((IInfo)projUnit).Name == ((Info)GeometryMeasurements.Degrees).Name)
+        if (projUnit.AuthorityCode == GeometryMeasurements.Degrees.AuthorityCode ||
+            projUnit.Name == GeometryMeasurements.Degrees.Name)
         {
             // Matching by name as well catches a degree unit lacking the expected authority code.
             return Unit.Degrees.ShortDisplay;
         }
 
         // Check if there is an abbreviation
-        if (!string.IsNullOrEmpty(((IInfo)projUnit).Abbreviation))
+        if (!string.IsNullOrEmpty(projUnit.Abbreviation))
         {
-            return ((IInfo)projUnit).Abbreviation;
+            return projUnit.Abbreviation;
         }
 
-        if (!string.IsNullOrEmpty(((IInfo)projUnit).Alias))
+        if (!string.IsNullOrEmpty(projUnit.Alias))
         {
-            return ((IInfo)projUnit).Alias;
+            return projUnit.Alias;
         }
 
-        return ((IInfo)projUnit).Name;
+        return projUnit.Name;
     }
 }

@@ -35,42 +35,42 @@ public class ViewHostWrapper : IViewHost, IViewNavigation
 	{
 		// Navigation members cast ViewHost to IViewNavigation, so the assigned host must implement
 		// both interfaces or the cast throws InvalidCastException.
-		add => ((IViewNavigation)ViewHost).ScreenChanged += value;
-		remove => ((IViewNavigation)ViewHost).ScreenChanged -= value;
+		add => ViewHost.ScreenChanged += value;
+		remove => ViewHost.ScreenChanged -= value;
 	}
 
 	/// <inheritdoc />
-	public ScreenChangeMessage CurrentScreen => ((IViewNavigation)ViewHost).CurrentScreen;
+	public ScreenChangeMessage CurrentScreen => ViewHost.CurrentScreen;
 
 	/// <inheritdoc />
 	public bool HasView => ViewHost.HasView;
 
 	/// <inheritdoc />
-	public bool IsNavigatingHome => ((IViewNavigation)ViewHost).IsNavigatingHome;
+	public bool IsNavigatingHome => ViewHost.IsNavigatingHome;
 
 	/// <inheritdoc />
 	public bool IsNotificationVisible => ViewHost.IsNotificationVisible;
 
 	/// <inheritdoc />
-	public ICommand NavigateBackCommand => ((IViewNavigation)ViewHost).NavigateBackCommand;
+	public ICommand NavigateBackCommand => ViewHost.NavigateBackCommand;
 
 	/// <inheritdoc />
-	public IReadOnlyList<ScreenChangeMessage> Stack => ((IViewNavigation)ViewHost).Stack;
+	public IReadOnlyList<ScreenChangeMessage> Stack => ViewHost.Stack;
 
 	/// <inheritdoc />
 	public int ViewStackCount => ViewHost.ViewStackCount;
 
 	/// <inheritdoc />
-	public bool CanNavigateBack() => ((IViewNavigation)ViewHost).CanNavigateBack();
+	public bool CanNavigateBack() => ViewHost.CanNavigateBack();
 
 	/// <inheritdoc />
-	public Task HideView(ScreenRequest request) => ((IViewNavigation)ViewHost).HideView(request);
+	public Task HideView(ScreenRequest request) => ViewHost.HideView(request);
 
 	/// <inheritdoc />
-	public Task<bool> NavigateHome() => ((IViewNavigation)ViewHost).NavigateHome();
+	public Task<bool> NavigateHome() => ViewHost.NavigateHome();
 
 	/// <inheritdoc />
-	public Task ShowView(ScreenRequest request) => ((IViewNavigation)ViewHost).ShowView(request);
+	public Task ShowView(ScreenRequest request) => ViewHost.ShowView(request);
 
 	/// <inheritdoc />
 	public void NotifyClosing() => ViewHost.NotifyClosing();

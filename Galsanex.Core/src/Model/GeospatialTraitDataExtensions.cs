@@ -197,7 +197,7 @@ public static class GeospatialTraitDataExtensions
             // Only the first polygon's exterior ring is used, and holes are dropped. With no
             // polygon inside, First throws InvalidOperationException, which DeserializePolygon
             // does not catch.
-            polygonCoordinates = ((NetTopologySuite.Geometries.Polygon)ntsMultiPolygon.Geometries.OfType<NetTopologySuite.Geometries.Polygon>().First()).ExteriorRing.Coordinates.Select(pos => new GnssPosition(pos.Y, pos.X, pos.Z)).ToArray();
+            polygonCoordinates = ntsMultiPolygon.Geometries.OfType<NetTopologySuite.Geometries.Polygon>().First().ExteriorRing.Coordinates.Select(pos => new GnssPosition(pos.Y, pos.X, pos.Z)).ToArray();
         }
         else
         {

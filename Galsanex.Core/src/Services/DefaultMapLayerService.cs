@@ -624,7 +624,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                                     // still apply.
                                     var offlineLayer = await ImportOfflineLayer(filepath, reprojectedFile, autoRename, overwrite);
 
-                                    await ((ScreenChangeMessage)progressMessage).Hide();
+                                    await progressMessage.Hide();
 
                                     await ToastNotification.ShowSuccess(
                                         string.Format(StringResources.OfflineLayer_ReprojectedAndImportedFormat,
@@ -644,7 +644,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                             catch (OperationCanceledException)
                             {
                                 Logger.LogWarning("Reprojection was cancelled or timed out");
-                                await ((ScreenChangeMessage)progressMessage).Hide();
+                                await progressMessage.Hide();
 
                                 await await BlockingUserNotification.ShowError(
                                     GeoTiffTimeoutMessage,
@@ -657,7 +657,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                             catch (GeoTiffReprojectionException ex)
                             {
                                 Logger.LogWarning(ex, "Reprojection failed");
-                                await ((ScreenChangeMessage)progressMessage).Hide();
+                                await progressMessage.Hide();
 
                                 // Show error to the user so they know what happened
                                 await await BlockingUserNotification.ShowError(
@@ -670,7 +670,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                         finally
                         {
                             // Hide runs on every path, including after the explicit hides above.
-                            await ((ScreenChangeMessage)progressMessage).Hide();
+                            await progressMessage.Hide();
                         }
                     }
             }
@@ -735,7 +735,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                 // original.
                 if (converted8BitStream == null)
                 {
-                    await ((ScreenChangeMessage)progressMessage).Hide();
+                    await progressMessage.Hide();
                     return null;
                 }
 
@@ -762,7 +762,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
                     using var convertedFile = File.OpenRead(tempFilePath);
                     var offlineLayer = await ImportOfflineLayer(filepath, convertedFile, autoRename, overwrite);
 
-                    await ((ScreenChangeMessage)progressMessage).Hide();
+                    await progressMessage.Hide();
 
                     await ToastNotification.ShowSuccess(
                         string.Format(StringResources.OfflineLayer_ConvertedAndImportedFormat, Path.GetFileNameWithoutExtension(fileName)));
@@ -780,7 +780,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
             catch (OperationCanceledException)
             {
                 Logger.LogWarning("Conversion was cancelled or timed out");
-                await ((ScreenChangeMessage)progressMessage).Hide();
+                await progressMessage.Hide();
 
                 await await BlockingUserNotification.ShowError(
                     GeoTiffTimeoutMessage,
@@ -793,7 +793,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
             catch (GeoTiffReprojectionException ex)
             {
                 Logger.LogWarning(ex, "Conversion failed");
-                await ((ScreenChangeMessage)progressMessage).Hide();
+                await progressMessage.Hide();
 
                 // Show error to the user so they know what happened
                 await await BlockingUserNotification.ShowError(
@@ -805,7 +805,7 @@ public abstract class DefaultMapLayerService : IMapLayerService, IDisposable
         }
         finally
         {
-            await ((ScreenChangeMessage)progressMessage).Hide();
+            await progressMessage.Hide();
         }
     }
 

@@ -487,7 +487,7 @@ namespace Galsanex.Services
                     // The read is capped at both the declared count and the bytes left in the
                     // file, so a count past end-of-file gives a short read rather than a failure.
                     // The int cast is safe because of the outer Math.Min.
-                    int asciiLength = (int) Math.Min(Math.Min((long) geoAsciiParamsCount, availableBytes), int.MaxValue);
+                    int asciiLength = (int) Math.Min(Math.Min(geoAsciiParamsCount, availableBytes), int.MaxValue);
                     byte[] asciiBuf = reader.ReadBytes(asciiLength);
                     // The position is reset at once so later failures leave the caller's stream
                     // where it started.
@@ -851,7 +851,7 @@ namespace Galsanex.Services
 
             // The slice is clipped to the buffer, so a count past the end yields a shorter string
             // instead of throwing.
-            int end = (int) Math.Min(asciiBuf.Length, (uint) (offset + count));
+            int end = (int) Math.Min(asciiBuf.Length, offset + count);
             // Trailing NULs, pipes and spaces are stripped; GeoAsciiParams ends each string with
             // '|'.
             string text = Encoding.ASCII.GetString(asciiBuf, (int) offset, end - (int) offset)

@@ -422,7 +422,7 @@ public sealed class ProjectImportService : IProjectImportService
         var selectedAssignment = activeUser?.LicenseAssignments?.FirstOrDefault(x => x.IsSelected);
         // A user who is not signed in imports as the local user. A signed-in user becomes
         // Administrator of the imported project.
-        var projectUser = activeUser == null ? Galsanex.Storage.Model.ProjectUser.LocalUser as Galsanex.Storage.IProjectUser : new AuthenticatedProjectUser(activeUser, Galsanex.Storage.Role.Admin) as Galsanex.Storage.IProjectUser;
+        var projectUser = activeUser == null ? Galsanex.Storage.Model.ProjectUser.LocalUser as Galsanex.Storage.IProjectUser : new AuthenticatedProjectUser(activeUser, Galsanex.Storage.Role.Admin);
 
         // A null or empty ID gets a freshly generated one. CreateNewProject passes an explicit ID
         // so that the re-import does not collide with the existing cloud project.

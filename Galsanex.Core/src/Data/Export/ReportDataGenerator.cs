@@ -371,7 +371,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		else if (Template.CoordinateSystem?.DisplayCoordinateSystem == CoordinateSystemType.StatePlane && !(await SetCorrectCoordinateReferenceSystemForStatePlane(result)))
 		{
 			TaskCompletionSource<CoordinateSystemSettings> sridSelectionTask = new TaskCompletionSource<CoordinateSystemSettings>();
-			Mvvm.Core.Notification.BlockingUserNotification notification = await Mvvm.Core.Notification.BlockingUserNotification.ShowWarning(StringResources.ReportData_FailedToFindCrs, StringResources.DxfExport_Title, Mvvm.Core.Notification.NotificationAction.ForAction((Func<Task>)async delegate
+			Mvvm.Core.Notification.BlockingUserNotification notification = await Mvvm.Core.Notification.BlockingUserNotification.ShowWarning(StringResources.ReportData_FailedToFindCrs, StringResources.DxfExport_Title, Mvvm.Core.Notification.NotificationAction.ForAction(async delegate
 			{
 				SpatialReferenceSearchMessage message = new SpatialReferenceSearchMessage(false, true);
 				Action<SpatialReferenceSearchMessage> handler = delegate(SpatialReferenceSearchMessage msg)
@@ -961,7 +961,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 
 	private bool IsFilterColumnTraitData(RecordData t)
 	{
-		return ((GalsanexObject)t.Trait).Id == FilterColumnValue.FilterColumnPath.First?.Trait.Id;
+		return t.Trait.Id == FilterColumnValue.FilterColumnPath.First?.Trait.Id;
 	}
 
 	private bool MatchesFilterRecord((RecordDataColumnHeader Header, RecordData ColumnData) t)

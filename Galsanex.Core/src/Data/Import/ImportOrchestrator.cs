@@ -565,7 +565,7 @@ namespace Galsanex.Data.Import
                         {
                             // The `with { }` copy is needed because Trait is a record and the map
                             // must receive a new instance.
-                            var trait = (Trait) traitTemp with { ValueType = valueType };
+                            var trait = traitTemp with { ValueType = valueType };
                             traitTemp = trait;
                             map.UpdateTrait(traitTemp);
                         }

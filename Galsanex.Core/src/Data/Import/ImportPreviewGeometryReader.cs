@@ -170,7 +170,7 @@ public static class ImportPreviewGeometryReader
             var transformFactory = new ProjNet.CoordinateSystems.Transformations.CoordinateTransformationFactory();
             // A new transformation is built on every call, so this does not depend on any source's
             // services.
-            ICoordinateTransformation transform = transformFactory.CreateFromCoordinateSystems(fromSystem, (ProjNet.CoordinateSystems.CoordinateSystem)SpatialReferenceDirectory.Wgs84);
+            ICoordinateTransformation transform = transformFactory.CreateFromCoordinateSystems(fromSystem, SpatialReferenceDirectory.Wgs84);
 
             (double minLon, double minLat, double maxLon, double maxLat) = Galsanex.Services.EdgeSampler.SampleEdges(
                 extent.MinX, extent.MinY, extent.MaxX, extent.MaxY,

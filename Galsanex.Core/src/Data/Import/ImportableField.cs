@@ -67,7 +67,7 @@ namespace Galsanex.Data.Import
                         ValueType = GetValueType(this),
                         Description = Description,
                         ReservedName = ReservedName,
-                        MetaData = (TraitMetaData?)MetaData,
+                        MetaData = MetaData,
                     };
                 }
 

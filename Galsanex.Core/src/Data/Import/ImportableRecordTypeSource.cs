@@ -300,7 +300,7 @@ namespace Galsanex.Data.Import
                                 }
 
                                 // Copy the trait and update it to point at the new record type
-                                var updatedTrait = (Trait)targetTrait with { RelatedRecordType = map_.RecordType.ToImmutableObject() };
+                                var updatedTrait = targetTrait with { RelatedRecordType = map_.RecordType.ToImmutableObject() };
                                 targetTrait = updatedTrait;
                             }
                         }
@@ -427,7 +427,7 @@ namespace Galsanex.Data.Import
                     TraitDataBase dataValue;
                     if (!(convert = ReservedTraitData.TryConvertDataType(traitData, trait.Trait.DataType, out dataValue)))
                     {
-                        importMessage.AddError($"Cannot convert {trait.GetTraitName()} value '{((IMutableTraitData)value).Values.FirstOrDefault()}' to {trait.Trait.DataType}");
+                        importMessage.AddError($"Cannot convert {trait.GetTraitName()} value '{value.Values.FirstOrDefault()}' to {trait.Trait.DataType}");
                         return (null, null);
                     }
 

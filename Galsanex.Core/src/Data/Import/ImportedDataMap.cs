@@ -320,7 +320,7 @@ internal sealed class ImportedDataMap
         }
         else
         {
-            trait = field.Trait with { ReservedName = newReservedName, ValueType = field.Trait.ValueType ?? ImportableField.GetValueType(field), MetaData = (TraitMetaData)field.MetaData };
+            trait = field.Trait with { ReservedName = newReservedName, ValueType = field.Trait.ValueType ?? ImportableField.GetValueType(field), MetaData = field.MetaData };
             _columnToTrait[key] = trait;
         }
 

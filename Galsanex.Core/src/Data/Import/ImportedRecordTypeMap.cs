@@ -136,10 +136,10 @@ namespace Galsanex.Data.Import
 			}
 			else if (metadata.Count > 0) // Maps or non-formLayout Metadata
 			{
-				RecordType.MetaData = (RecordTypeMetaData)((RecordType.MetaData ?? new RecordTypeMetaData()) with
+				RecordType.MetaData = (RecordType.MetaData ?? new RecordTypeMetaData()) with
 				{
 					CustomMetaData = metadata
-				});
+				};
 			}
 
 			return RecordType;

@@ -304,7 +304,7 @@ namespace Galsanex.Data.Import
 
         // The inline style is keyed by its metadata hash, so placemarks with equal inline styles
         // share one cache entry and one URL and are counted together when choosing a set's style.
-        var hash = ((object)inlineStyleMeta).GetHashCode().ToString();
+        var hash = inlineStyleMeta.GetHashCode().ToString();
         _styleCache[hash] = inlineStyleMeta;
         placemark.StyleUrl = new Uri(hash, UriKind.Relative);
       }

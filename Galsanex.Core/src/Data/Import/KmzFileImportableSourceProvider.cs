@@ -44,7 +44,7 @@ namespace Galsanex.Data.Import
             };
             // When exactly one KML was found its own source list is used; otherwise each extracted
             // KML file name becomes a source.
-            Sources = ((IImportableSourceProvider)singleKmlSourceProvider)?.Sources ?? Files.Select(f => f.Name).ToList();
+            Sources = singleKmlSourceProvider?.Sources ?? Files.Select(f => f.Name).ToList();
             Name = filePath.Name;
         }
 

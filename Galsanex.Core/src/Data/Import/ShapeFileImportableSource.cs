@@ -103,7 +103,7 @@ namespace Galsanex.Data.Import
                 fields.Add(new ImportableField(name, name, ToDataType(type)));
             }
 
-            fields.Add((ImportableField)ImportableField.ForGeometry(_geometryValueType));
+            fields.Add(ImportableField.ForGeometry(_geometryValueType));
 
             return fields;
         }

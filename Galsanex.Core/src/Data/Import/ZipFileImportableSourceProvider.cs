@@ -100,7 +100,7 @@ namespace Galsanex.Data.Import
             // false.
             var importer = await _importService.GetImporter(file, file.Extension?.ToLowerInvariant().EndsWith("csv") ?? false)
                                                .ConfigureAwait(false);
-            var sourceProvider = (IImportableSourceProvider)importer!;
+            var sourceProvider = importer!;
 
             if (sourceProvider is IImportableSource importableSource)
                 return new CombinedImportableSourceAndProvider(sourceProvider, importableSource);

@@ -41,7 +41,7 @@ public sealed class ReprojectionCoordinateTransformer
 
         try
         {
-            var sourceCs = (ProjNet.CoordinateSystems.CoordinateSystem) await spatialReferenceDirectory.LookupCoordinateSystem(sourceEpsgCode, SpatialReferenceAuthority.Epsg);
+            var sourceCs = await spatialReferenceDirectory.LookupCoordinateSystem(sourceEpsgCode, SpatialReferenceAuthority.Epsg);
 
             if (sourceCs == null)
                 throw new CoordinateTransformException(

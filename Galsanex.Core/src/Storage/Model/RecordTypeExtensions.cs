@@ -230,7 +230,7 @@ namespace Galsanex.Storage.Model
                     {
                         // The chosen date field is not appended here; it sets referencedDate and
                         // is added at the end so it follows the other parts.
-                        if (string.IsNullOrWhiteSpace(name) && firstDateDisplayable == item.Renderer && firstDateDisplayable != null && ((ITraitDataDisplayValue)firstDateDisplayable).DisplayValue != null)
+                        if (string.IsNullOrWhiteSpace(name) && firstDateDisplayable == item.Renderer && firstDateDisplayable != null && firstDateDisplayable.DisplayValue != null)
                         {
                             referencedDate = true;
                         }
@@ -288,7 +288,7 @@ namespace Galsanex.Storage.Model
                         // or the only label is the date already referenced.
                         if (containsLabelCount == 0 || containsLabelCount == 1 && referencedDate)
                         {
-                            name = ((ITraitDataDisplayValue)firstRequired.Renderer).DisplayValue;
+                            name = firstRequired.Renderer.DisplayValue;
                             nameLength = name.Length;
                         }
                     }
@@ -310,9 +310,9 @@ namespace Galsanex.Storage.Model
                             name = string.Empty;
                         }
 
-                        if (requiredCount == 1 && ((ITraitDataDisplayValue)firstRequired.Renderer)?.DisplayValue != null && !name.Contains(((ITraitDataDisplayValue)firstRequired.Renderer).DisplayValue))
+                        if (requiredCount == 1 && ((ITraitDataDisplayValue)firstRequired.Renderer)?.DisplayValue != null && !name.Contains(firstRequired.Renderer.DisplayValue))
                         {
-                            name += " (" + ((ITraitDataDisplayValue)firstRequired.Renderer).DisplayValue + ")";
+                            name += " (" + firstRequired.Renderer.DisplayValue + ")";
                         }
                         else if (formName != null && !name.Contains(formName) && !formName.Contains(name))
                         {
@@ -320,7 +320,7 @@ namespace Galsanex.Storage.Model
                         }
                     }
                     // The display value has ":00 " removed, so "9:00 AM" shows as "9AM".
-                    name += " " + ((ITraitDataDisplayValue)firstDateDisplayable).DisplayValue.Replace(":00 ", string.Empty);
+                    name += " " + firstDateDisplayable.DisplayValue.Replace(":00 ", string.Empty);
                 }
 
                 // A lone related value is prefixed with the form name unless it already contains

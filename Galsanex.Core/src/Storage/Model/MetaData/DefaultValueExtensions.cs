@@ -81,7 +81,7 @@ public static class DefaultValueExtensions
                 {
                     // The cast throws InvalidCastException unless the storage also implements
                     // ITemplateStorage.
-                    var sequenceData = await recordTypeTrait.GetSequenceNumber((ITemplateStorage)dataStorage);
+                    var sequenceData = await recordTypeTrait.GetSequenceNumber(dataStorage);
                     // The next number is one past the stored sequence. A stored 4 gives 5, and no
                     // sequence gives 1.
                     var number = (sequenceData?.Value ?? 0) + 1;
