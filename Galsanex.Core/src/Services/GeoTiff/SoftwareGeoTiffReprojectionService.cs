@@ -50,7 +50,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
         }
 
         // Check whether the misalignment without reprojection stays within the threshold
-        var hasValidEpsgCode = metadata.SourceEpsgCode > 0 && metadata.SourceEpsgCode < 32767;
+        var hasValidEpsgCode = metadata.SourceEpsgCode > 0 && metadata.SourceEpsgCode < GeoImageMetaDataReader.UserDefinedEpsg;
         if (hasValidEpsgCode)
         {
             var skip = await MisalignmentCalculator.ShouldSkipReprojectionAsync(
@@ -82,7 +82,7 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
                 nameof(metadata));
         }
 
-        var hasValidEpsgCode = metadata.SourceEpsgCode > 0 && metadata.SourceEpsgCode < 32767;
+        var hasValidEpsgCode = metadata.SourceEpsgCode > 0 && metadata.SourceEpsgCode < GeoImageMetaDataReader.UserDefinedEpsg;
         var hasWkt = !string.IsNullOrWhiteSpace(metadata.SourceWkt);
         // At least one CRS source is required, or no transformer can be built.
         if (!hasValidEpsgCode && !hasWkt)
