@@ -4,8 +4,9 @@ using Galsanex.Abstractions;
 using Galsanex.Auth;
 using Galsanex.Storage;
 using Galsanex.Subscription;
+using Mvvm.Core.Notification;
 
-namespace Mvvm.Core.Notification;
+namespace Galsanex.Services;
 
 /// <summary>
 /// The cloud side of projects: listing, creating, editing and deleting them, their members, the
