@@ -131,9 +131,7 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
 
             if (words.Length > 1)
             {
-                var wordResults = await SearchRows(words, filterGeographic, filterGeocentric, filterProjected, true, cancellationToken).ConfigureAwait(false);
-
-                return wordResults;
+                return await SearchRows(words, filterGeographic, filterGeocentric, filterProjected, true, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -454,7 +452,7 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
 
         // With no history, WGS 84 (4326) is returned as the single entry, so callers always get at
         // least one item.
-        return new RecentlyUsedSrid { Name = "WGS 84", Srid = 4326, Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }.Yield();
+        return new RecentlyUsedSrid { Name = "WGS 84", Srid = SpatialReferenceDirectory.Wgs84Srid, Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }.Yield();
     }
 
     public async Task Close()
@@ -590,7 +588,7 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
             _ => coordinateSystem.Alias is { } alias && !string.IsNullOrWhiteSpace(alias) ? alias : null
         };
 
-        var value = new GeoPackageSpatialReferenceSystem
+        return new GeoPackageSpatialReferenceSystem
         {
             Definition = coordinateSystem.WKT,
             Name = coordinateSystem.Name,
@@ -599,8 +597,6 @@ public class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposable
             OrganizationId = coordinateSystem.AuthorityCode,
             Description = description
         };
-
-        return value;
     }
 
     [Table("recent_srid")]

@@ -200,7 +200,7 @@ namespace Galsanex.Map
                         {
                             // Lines/polygons: prefer the unclipped (pre-clip) geometry so querying across
                             // this tile edge returns a complete Line2D/Polygon2D rather than the open
-                            // fragment of the part that lies inside the tile (ADO #7066). Fall back to a
+                            // fragment of the part that lies inside the tile. Fall back to a
                             // cross-zoom ancestor lookup when this tile's rendering was overzoomed past
                             // its own maxzoom, then to the nominal decode.
                             var geom = IsFeatureUnclipped(feature, layer.Extent) ? UnclippedToGeography(tileClickInformation.Coordinates, feature, layer.Extent) : await TryGetUnclippedGeometryAtLowerZoom(tileClickInformation, layer.Name, featureId, feature.GeometryType, tileCache);
@@ -440,8 +440,7 @@ namespace Galsanex.Map
                 return _layer.MetaData;
             }
 
-            var metaData = await _layer.LoadMetaData(ReferenceLayerManager);
-            return metaData;
+            return await _layer.LoadMetaData(ReferenceLayerManager);
 
         }
 
@@ -612,10 +611,10 @@ namespace Galsanex.Map
             var hasGlobalFilter = string.IsNullOrWhiteSpace(_globalSearchFilterValue);
             // The cast assumes the attribute list is a List. Any other IEnumerable type throws
             // InvalidCastException here.
-            var attriutes = (List<KeyValuePair<string, object>>)feature.Attributes;
+            var attributes = (List<KeyValuePair<string, object>>)feature.Attributes;
             // Each KeyValuePair prints as "[key, value]", so filter text can match an attribute
             // name as well as its value.
-            var attributeAsString = attriutes.Select(x => x.ToString());
+            var attributeAsString = attributes.Select(x => x.ToString());
             foreach (var attribute in attributeAsString)
             {
                 if (!hasLayerFilter && attribute.ContainsIgnoreCase(_layerSpecificFilterValue))

@@ -135,7 +135,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 	}
 
-	public string ReportColor => FilterRecord?.RecordType.Color ?? ((Path?.FilterRecordTypeId == null) ? null : ((IDataStorage)Storage).TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Color);
+	public string ReportColor => FilterRecord?.RecordType.Color ?? ((Path?.FilterRecordTypeId == null) ? null : Storage.TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Color);
 
 	public bool IncludeExtras { get; internal set; }
 
@@ -166,12 +166,12 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		CoordinateSystem coordinateSystem = new ProjNet.CoordinateSystems.CoordinateSystemFactory().CreateFromWkt(coordinateSystemInfo.Wkt);
 		if (coordinateSystem is ProjectedCoordinateSystem projectedCoordinateSystem)
 		{
-			string text = projectedCoordinateSystem.LinearUnit.Name.ToLowerInvariant();
-			if (text.Contains("metre") || text.Contains("meter"))
+			string linearUnitName = projectedCoordinateSystem.LinearUnit.Name.ToLowerInvariant();
+			if (linearUnitName.Contains("metre") || linearUnitName.Contains("meter"))
 			{
 				return UnitSystem.Metric;
 			}
-			if (text.Contains("foot"))
+			if (linearUnitName.Contains("foot"))
 			{
 				return UnitSystem.Imperial;
 			}
@@ -371,7 +371,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		else if (Template.CoordinateSystem?.DisplayCoordinateSystem == CoordinateSystemType.StatePlane && !(await SetCorrectCoordinateReferenceSystemForStatePlane(result)))
 		{
 			TaskCompletionSource<CoordinateSystemSettings> sridSelectionTask = new TaskCompletionSource<CoordinateSystemSettings>();
-			Mvvm.Core.Notification.BlockingUserNotification notification = await Mvvm.Core.Notification.BlockingUserNotification.ShowWarning(StringResources.ReportData_FailedToFindCrs, StringResources.DxfExport_Title, Mvvm.Core.Notification.NotificationAction.ForAction((Func<Task>)async delegate
+			Mvvm.Core.Notification.BlockingUserNotification notification = await Mvvm.Core.Notification.BlockingUserNotification.ShowWarning(StringResources.ReportData_FailedToFindCrs, StringResources.DxfExport_Title, Mvvm.Core.Notification.NotificationAction.ForAction(async delegate
 			{
 				SpatialReferenceSearchMessage message = new SpatialReferenceSearchMessage(false, true);
 				Action<SpatialReferenceSearchMessage> handler = delegate(SpatialReferenceSearchMessage msg)
@@ -658,16 +658,16 @@ public partial class ReportDataGenerator : IReportDataGenerator
 			}
 			if (Path.FilterRecordTypeId != null)
 			{
-				string text = ((IDataStorage)Storage).TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Name;
-				if (!string.IsNullOrEmpty(text))
+				string recordTypeName = Storage.TryGetFromCache<RecordType>(Path.FilterRecordTypeId)?.Name;
+				if (!string.IsNullOrEmpty(recordTypeName))
 				{
-					return text + " Report";
+					return recordTypeName + " Report";
 				}
 			}
 		}
 		if (PrefetchedData == null || PrefetchedData.Count == 0)
 		{
-			return ((IDataStorage)Storage).ActiveDatabaseName;
+			return Storage.ActiveDatabaseName;
 		}
 		return StringResources.Report_GeneralReport;
 	}
@@ -685,8 +685,8 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 		// With no project SRID, 4326 is assumed, and columns are labelled as latitude and
 		// longitude of the geographic CRS.
-		int num = ((IDataStorage)Storage).ProjectSrid.GetValueOrDefault(4326);
-		ProjNet.CoordinateSystems.CoordinateSystem coordinateSystem = await directory.LookupCoordinateSystem(num, SpatialReferenceAuthority.Epsg);
+		int srid = Storage.ProjectSrid.GetValueOrDefault(SpatialReferenceDirectory.Wgs84Srid);
+		ProjNet.CoordinateSystems.CoordinateSystem coordinateSystem = await directory.LookupCoordinateSystem(srid, SpatialReferenceAuthority.Epsg);
 		return (Easting: StringResources.Longitude, Northing: StringResources.Latitude, Name: coordinateSystem.GetGeographicCrs().Name);
 	}
 
@@ -891,7 +891,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 		}
 		else
 		{
-			targetSrid = ((IDataStorage)Storage).ProjectSrid.GetValueOrDefault(4326);
+			targetSrid = Storage.ProjectSrid.GetValueOrDefault(SpatialReferenceDirectory.Wgs84Srid);
 		}
 		_targetSrid = targetSrid;
 		return targetSrid;
@@ -961,7 +961,7 @@ public partial class ReportDataGenerator : IReportDataGenerator
 
 	private bool IsFilterColumnTraitData(RecordData t)
 	{
-		return ((GalsanexObject)t.Trait).Id == FilterColumnValue.FilterColumnPath.First?.Trait.Id;
+		return t.Trait.Id == FilterColumnValue.FilterColumnPath.First?.Trait.Id;
 	}
 
 	private bool MatchesFilterRecord((RecordDataColumnHeader Header, RecordData ColumnData) t)

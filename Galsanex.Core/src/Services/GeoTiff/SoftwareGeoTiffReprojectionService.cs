@@ -44,13 +44,13 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
     public async Task<bool> ShouldReprojectAsync(GeoImageMetaData metadata, double thresholdMeters = 1.0)
     {
         // Already WGS84, no reprojection needed
-        if (metadata.SourceEpsgCode == 4326)
+        if (metadata.SourceEpsgCode == SpatialReferenceDirectory.Wgs84Srid)
         {
             return false;
         }
 
         // Check whether the misalignment without reprojection stays within the threshold
-        var hasValidEpsgCode = metadata.SourceEpsgCode > 0 && metadata.SourceEpsgCode < 32767;
+        var hasValidEpsgCode = metadata.SourceEpsgCode > 0 && metadata.SourceEpsgCode < GeoImageMetaDataReader.UserDefinedEpsg;
         if (hasValidEpsgCode)
         {
             var skip = await MisalignmentCalculator.ShouldSkipReprojectionAsync(
@@ -75,14 +75,14 @@ public sealed class SoftwareGeoTiffReprojectionService : ISoftwareGeoTiffReproje
         ArgumentNullException.ThrowIfNull(metadata);
 
         // Mirrors ShouldReprojectAsync: WGS84 input is rejected instead of being copied through.
-        if (metadata.SourceEpsgCode == 4326)
+        if (metadata.SourceEpsgCode == SpatialReferenceDirectory.Wgs84Srid)
         {
             throw new ArgumentException(
                 $"Image is already in WGS84 (EPSG:{metadata.SourceEpsgCode}), no reprojection needed",
                 nameof(metadata));
         }
 
-        var hasValidEpsgCode = metadata.SourceEpsgCode > 0 && metadata.SourceEpsgCode < 32767;
+        var hasValidEpsgCode = metadata.SourceEpsgCode > 0 && metadata.SourceEpsgCode < GeoImageMetaDataReader.UserDefinedEpsg;
         var hasWkt = !string.IsNullOrWhiteSpace(metadata.SourceWkt);
         // At least one CRS source is required, or no transformer can be built.
         if (!hasValidEpsgCode && !hasWkt)

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Galsanex.Coat.Models;
+using Galsanex.Channels.Models;
 
-namespace Galsanex.ChannelTements;
+namespace Galsanex.Channels;
 
 /// <summary>
 /// Binds a source channel's records of one template to a target channel, with the field mappings
