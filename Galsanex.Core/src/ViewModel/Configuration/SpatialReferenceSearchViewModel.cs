@@ -509,7 +509,7 @@ public class SpatialReferenceSearchViewModel : ScreenViewModel<SpatialReferenceS
     {
         // Relative sketch/model spaces have no CRS; they can legitimately sit
         // anywhere, so the magnitude cull cannot judge them. Only
-        // grid-registered projects carry a CRS here (issue #350).
+        // grid-registered projects carry a CRS here.
         if (crs is null)
         {
             return true;
