@@ -412,8 +412,7 @@ public class AddTemplateViewModel : ScreenViewModel<AddTemplateMessage>
         var (storage, _) = LocalStorageInfo.GetLocalReadonlyInfo(filepath);
         var databaseTemplate = new DatabaseTemplate(storage, application);
 
-        var template = await databaseTemplate.GetTemplate().ConfigureAwait(false);
-        return template;
+        return await databaseTemplate.GetTemplate().ConfigureAwait(false);
     }
 
     private async Task Import()

@@ -89,8 +89,7 @@ namespace Galsanex.ViewModel
 
         public async Task<ConfigurationsPageViewModel?> PopConfigurationPage()
         {
-            var lastConfigurationGroupStackItem = await ConfirmBack();
-            return lastConfigurationGroupStackItem;
+            return await ConfirmBack();
         }
 
         /// <summary>

@@ -521,8 +521,7 @@ public class DatabaseMenuItem : MenuItem
         IsLoading = true;
         try
         {
-            var changed = await LoadDatabase();
-            return changed;
+            return await LoadDatabase();
         }
         finally
         {

@@ -269,8 +269,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
     internal async Task<bool> Save()
     {
-        bool b = await Save(false);
-        return b;
+        return await Save(false);
     }
 
     private async Task<bool> Save(bool softSave, string saveTriggerSubsectionRecordId = "", bool parentRecordNameChanged = false)
@@ -922,8 +921,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
         TryPrepopulateGeoSpatialData(currentField);
 
-        var prepopChildRecord = await TryPrepopulateRelationshipField(currentField);
-        return prepopChildRecord;
+        return await TryPrepopulateRelationshipField(currentField);
     }
 
     /// <summary>

@@ -470,8 +470,7 @@ namespace Galsanex.ViewModel
                 }
             };
 
-            var outputPath = await exporter.ExportAsync(folder, reportGenerator, Storage, progressMessage, token);
-            return outputPath;
+            return await exporter.ExportAsync(folder, reportGenerator, Storage, progressMessage, token);
         }
 
         internal async Task<(RecordColumnHeaderType, string)[]> GetIncludedRecordDetails()

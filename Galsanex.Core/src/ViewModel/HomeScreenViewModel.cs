@@ -761,8 +761,7 @@ public partial class HomeScreenViewModel
             };
             addDb.Hidden += WhenNewDatabaseOptionSelected;
             await addDb.ShowDialog().ConfigureAwait(false);
-            var result = await _newProjectCompletion.Task.ConfigureAwait(false);
-            return result;
+            return await _newProjectCompletion.Task.ConfigureAwait(false);
         }
         finally
         {

@@ -178,8 +178,7 @@ namespace Galsanex.ViewModel
 			var lazyProvider = _importProvider;
 			if (lazyProvider is null) return null;
 
-			var provider = await lazyProvider;
-			return provider;
+			return await lazyProvider;
 		}
 
 		public override async Task OnAppearing(ImportMessage message)

@@ -951,8 +951,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
     private async Task<IReadOnlyList<RecordType>> FindSelectableRecordTypes()
     {
         var filter = new ImportableRecordTypeFilter((IDataStorage)ImportHost.Storage, new MicrosoftLoggerAdapter(ImportHost.Logger));
-        var selectable = await filter.FindSelectableRecordTypesForImport(Source, ImportHost.Message?.ParentRecordType, ImportHost.Message?.Origin?.RecordType).ConfigureAwait(false);
-        return selectable;
+        return await filter.FindSelectableRecordTypesForImport(Source, ImportHost.Message?.ParentRecordType, ImportHost.Message?.Origin?.RecordType).ConfigureAwait(false);
     }
 
     private async Task ChooseForm()

@@ -140,8 +140,7 @@ namespace Galsanex.ViewModel
         /// </summary>
         public async Task<ConfigurationsPageViewModel> PopConfigurationPage()
         {
-            var pageVm = await ConfirmBack();
-            return pageVm;
+            return await ConfirmBack();
         }
 
         public void InvalidateHasChanges()

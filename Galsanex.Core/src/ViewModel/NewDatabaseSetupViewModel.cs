@@ -699,8 +699,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
     {
         try
         {
-            var updatedDatabase = await _storageManager.RenameProject(currentInfo, newName).ConfigureAwait(false);
-            return updatedDatabase;
+            return await _storageManager.RenameProject(currentInfo, newName).ConfigureAwait(false);
         }
         catch (HttpRequestException webException)
         {

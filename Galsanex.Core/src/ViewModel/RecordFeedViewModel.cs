@@ -515,8 +515,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
             // this one through the exchange above. A cancelled search returns an empty list rather
             // than throwing, which means callers cannot tell cancellation apart from a search that
             // found nothing.
-            var searchResults = await Task.Run(() => RunSearch(token), token);
-            return searchResults;
+            return await Task.Run(() => RunSearch(token), token);
         }
         catch (Exception e) when (token.IsCancellationRequested)
         {

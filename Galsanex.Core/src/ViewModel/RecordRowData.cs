@@ -316,8 +316,7 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
             _rowCells = null;
         }
 
-        var rowValues = await CreateRowAsync().ConfigureAwait(false);
-        return rowValues;
+        return await CreateRowAsync().ConfigureAwait(false);
     }
 
     /// <summary>
@@ -439,8 +438,7 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
             return new TraitDataValueProvider(traitDisplayValue, () =>
             {
                 var renderer = TraitDataRenderer.Create(data, Storage, false);
-                var rawValue = renderer.GetRawValue();
-                return rawValue;
+                return renderer.GetRawValue();
             });
         }
         return new TraitDataValueProvider(null, () =>
@@ -461,8 +459,7 @@ public partial class RecordRowData : RowDataViewModel<Record>, IEquatable<Record
             if(rowData == null) return null;
 
             var renderer = TraitDataRenderer.GetExplodedTraitRenderer(rowData, explodedIndex, Storage, Logger);
-            var xyValue = renderer.GetRawValue();
-            return xyValue;
+            return renderer.GetRawValue();
         });
     }
 

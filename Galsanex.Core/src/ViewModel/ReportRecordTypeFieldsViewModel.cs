@@ -356,8 +356,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
 
     private async Task<bool> IsColumnSelectedInPath(RecordTypeTrait ft, bool isRelatedTrait)
     {
-        var isPathTrait = await Host.IsColumnInPath(ft, isRelatedTrait, SearchLevel);
-        return isPathTrait;
+        return await Host.IsColumnInPath(ft, isRelatedTrait, SearchLevel);
     }
 
     public void ToggleSelectAll(bool selectAll)

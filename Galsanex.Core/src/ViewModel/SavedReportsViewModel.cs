@@ -207,8 +207,7 @@ public class SavedReportsViewModel
             var form = template.RelatedForms[0];
             if (form.RelatedForms == null || form.RelatedForms.Length == 0)
             {
-                var recordType = (await Storage.LookupAsync<RecordType>(form.RecordTypeId));
-                return recordType;
+                return await Storage.LookupAsync<RecordType>(form.RecordTypeId);
             }
         }
 

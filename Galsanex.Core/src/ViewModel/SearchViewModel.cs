@@ -1333,8 +1333,7 @@ namespace Galsanex.ViewModel
 
 		public async Task<RecordQuery> BuildQuery(DateTimeOffset? relativeDate = null)
 		{
-			var query = await BuildQuery(SearchBoxText, relativeDate);
-			return query;
+			return await BuildQuery(SearchBoxText, relativeDate);
 		}
 
 		public async Task<RecordQuery> BuildQuery(string value, DateTimeOffset? relativeDate = null)

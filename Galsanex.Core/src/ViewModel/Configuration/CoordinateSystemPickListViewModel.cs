@@ -609,13 +609,11 @@ public class CoordinateSystemPickListViewModel : PickListParameterViewModel
     public static CoordinateSystemPickListItem ToSridListItem(IRecentSridInfo t)
     {
         // A recent entry without a name is shown as "unspecified".
-        var csi = ToSridListItem(t.Srid, t.Name ?? "unspecified");
-        return csi;
+        return ToSridListItem(t.Srid, t.Name ?? "unspecified");
     }
 
     public static CoordinateSystemPickListItem ToSridListItem(long srid, string name)
     {
-        var listItem = new CoordinateSystemPickListItem(new CoordinateSystemItem(srid, name), CoordinateSystemType.Srid);
-        return listItem;
+        return new CoordinateSystemPickListItem(new CoordinateSystemItem(srid, name), CoordinateSystemType.Srid);
     }
 }

@@ -31,8 +31,7 @@ namespace Galsanex.ViewModel.Configuration
         /// </summary>
         protected override async Task<ConfigurationViewModel> LoadNestedConfigurations()
         {
-            ConfigurationViewModel result = await LoadGeodeConfigurationsPage(ConfigurationsNavigator, Receiver);
-            return result;
+            return await LoadGeodeConfigurationsPage(ConfigurationsNavigator, Receiver);
         }
 
         private static async Task<MultiConfigurationViewModel> LoadGeodeConfigurationsPage(

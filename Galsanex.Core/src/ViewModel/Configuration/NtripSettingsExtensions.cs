@@ -106,8 +106,7 @@ namespace Galsanex.ViewModel.Configuration
         public static Task SaveNtripProfile(this NtripProfile profile, string filepath)
         {
             var jsonProfile = JsonConvert.SerializeObject(profile);
-            var task = File.WriteAllTextAsync(filepath, jsonProfile);
-            return task;
+            return File.WriteAllTextAsync(filepath, jsonProfile);
         }
     }
 }

@@ -189,8 +189,7 @@ public class AllRecordTypesFilterOption : CascadingSelectionItem
 
     private async Task<RecordTypeFilterOption> ToFormFilterOption(RecordType item)
     {
-        RecordTypeFilterOption option = await RecordTypeFilterOption.Create(item, Storage, this, null);
-        return option;
+        return await RecordTypeFilterOption.Create(item, Storage, this, null);
     }
 
     private async Task<IReadOnlyCollection<RecordType>?> FetchRelatedForms(Record relatedParent)

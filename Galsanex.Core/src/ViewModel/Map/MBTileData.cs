@@ -218,8 +218,7 @@ public class MBTileData : IMBTileData
 
         var res = await _fileConnectionHandler.ConnectAsync(_resourceConnectionManager, async sqliteConnection =>
         {
-            var results = await sqliteConnection.QueryAsync<MBTile>("Select tile_column, tile_row from tiles where zoom_level = ?", zoomLevel);
-            return results;
+            return await sqliteConnection.QueryAsync<MBTile>("Select tile_column, tile_row from tiles where zoom_level = ?", zoomLevel);
         });
 
         // A null result from the handler is turned into an empty list, so callers never get null.

@@ -126,8 +126,7 @@ public class MapLayerSelectorViewModel(
         if (recordOption == null)
             return null;
 
-        var result = await recordOption.GetLayerOption(recordTypeId);
-        return result;
+        return await recordOption.GetLayerOption(recordTypeId);
     }
 
     public override async Task OnAppeared(MapLayerSelectorMessage message)

@@ -1000,8 +1000,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
         {
             case GeometryType.Point2D:
             case GeometryType.Point3D:
-                var point = (Point2D) Geometry!;
-                return point;
+                return (Point2D) Geometry!;
             // Multi types are cast to the 3D classes and single types to the 2D classes; a
             // geometry whose class does not match its GeometryType throws InvalidCastException.
             case GeometryType.Line3D:
@@ -1037,8 +1036,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
         if (position == null) return null;
         var closestPoint = GetClosestPoint();
         if (closestPoint == null) return null;
-        var distance = position.DistanceTo(closestPoint);
-        return distance;
+        return position.DistanceTo(closestPoint);
     }
 
     /// <summary>
@@ -1082,8 +1080,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
                 {
                     var point = (Point2D?) Geometry;
                     if (point == null) return null;
-                    var bearing = location.GetBearing(point);
-                    return bearing;
+                    return location.GetBearing(point);
                 }
                 case GeometryType.Line2D:
                 case GeometryType.Line3D:
@@ -1254,8 +1251,7 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
         if (HasLabelGeometry)
         {
             var label = GetLabelGeometryViewModel()!;
-            var geometry = label.GetLastPoint();
-            return geometry;
+            return label.GetLastPoint();
         }
         // CreateLabelGeometry is computed afresh on every call when no label child exists; the
         // fallbacks are used only when it yields null.

@@ -661,8 +661,7 @@ namespace Galsanex.ViewModel.RecordTypeDesign
             }
 
             // add all traits to the  recordtype
-            RecordTypeTrait formTrait = recordTypeTraitToCopy.CopyToForm(recordType);
-            return formTrait;
+            return recordTypeTraitToCopy.CopyToForm(recordType);
         }
 
         /// <summary>
