@@ -101,13 +101,13 @@ public class DateRangeTraitDataEditor : TraitDataEditor<MutableDateTimeTraitData
             return true;
         }
 
-        var num = (int)key;
-        if (num < 0 || num > 9)
+        var digit = (int)key;
+        if (digit < 0 || digit > 9)
             return await base.HandleNumPadKey(key);
 
         if (int.TryParse(newValue, out _))
         {
-            newValue += num.ToString();
+            newValue += digit.ToString();
 
             if (int.TryParse(newValue, out var intValue))
                 UpdateValueFromDays(intValue);

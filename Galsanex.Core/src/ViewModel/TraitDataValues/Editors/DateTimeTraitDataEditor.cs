@@ -161,8 +161,8 @@ public class DateTimeTraitDataEditor : TraitDataEditor<MutableDateTimeTraitData>
 
     public override async Task<bool> HandleNumPadKey(NumPadKey key)
     {
-        var num = (int)key;
-        if (!HasDateComponentSelected || num is < 0 or > 9 && key != NumPadKey.BackSpace)
+        var digit = (int)key;
+        if (!HasDateComponentSelected || digit is < 0 or > 9 && key != NumPadKey.BackSpace)
             return await base.HandleNumPadKey(key);
 
         if (key == NumPadKey.BackSpace)
@@ -174,17 +174,17 @@ public class DateTimeTraitDataEditor : TraitDataEditor<MutableDateTimeTraitData>
         // A full part starts again, so typing over "12" begins a new month.
         else if (IsMonthSelected)
         {
-            _month = (_month.Length >= 2 ? string.Empty : _month) + num;
+            _month = (_month.Length >= 2 ? string.Empty : _month) + digit;
             if (_month.Length == 2) IsDaySelected = true;
         }
         else if (IsDaySelected)
         {
-            _day = (_day.Length >= 2 ? string.Empty : _day) + num;
+            _day = (_day.Length >= 2 ? string.Empty : _day) + digit;
             if (_day.Length == 2) IsYearSelected = true;
         }
         else
         {
-            _year = (_year.Length >= 4 ? string.Empty : _year) + num;
+            _year = (_year.Length >= 4 ? string.Empty : _year) + digit;
         }
 
         OnPropertyChanged(nameof(Month));

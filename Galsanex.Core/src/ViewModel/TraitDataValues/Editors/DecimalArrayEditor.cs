@@ -241,11 +241,11 @@ public class DecimalTraitDataEditor : TraitDataArrayItemEditor<MutableDecimalTra
 			return true;
 		}
 
-		var num = (int)key;
+		var digit = (int)key;
 		// Only keys whose numeric value is 0 to 9 are treated as digits and appended as text.
-		if (num >= 0 && num <= 9)
+		if (digit >= 0 && digit <= 9)
 		{
-			DisplayValue += num.ToString();
+			DisplayValue += digit.ToString();
 			return true;
 		}
 
