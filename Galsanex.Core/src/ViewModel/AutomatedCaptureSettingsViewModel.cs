@@ -198,7 +198,7 @@ namespace Galsanex.ViewModel
         {
             get => IsDistance
                 ? MinDistance
-                : (SecondsInterval == null ? (double?)null : SecondsInterval.Value);
+                : (SecondsInterval == null ? null : SecondsInterval.Value);
 
             set
             {

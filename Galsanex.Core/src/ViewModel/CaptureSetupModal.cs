@@ -212,7 +212,7 @@ public class CaptureSetupViewModel : ScreenViewModel<CaptureSetupMessage> {
                     ActiveMapFeature.Map.IsMouseEdit = true;
                 }
                 else {
-                    ((IMapViewModel)ActiveMapFeature.Map).IsManualCapture = true;
+                    ActiveMapFeature.Map.IsManualCapture = true;
                 }
 
                 await ActiveMapFeature.StartMapping();

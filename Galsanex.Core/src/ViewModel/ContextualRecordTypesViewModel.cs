@@ -286,7 +286,7 @@ public class ContextualRecordTypesViewModel : ViewModelBase
             {
                 // If no record type was selected, the selector may only be hidden
                 // while another view is shown, so keep listening in that case
-                var recordTypeMsg = (RecordTypeSelectorMessage)arg.Msg;
+                var recordTypeMsg = arg.Msg;
                 // Hidden can fire more than once for the same selector. The handler unsubscribes
                 // only once the outcome is final: a selection was made, or the selector closed
                 // with no pending new or edit record type message.
@@ -348,7 +348,7 @@ public class ContextualRecordTypesViewModel : ViewModelBase
                 // arg.Msg, so it follows the replacement as well.
                 if (arg.Msg is not null)
                 {
-                    msg = (RecordTypeSelectorMessage)arg.Msg;
+                    msg = arg.Msg;
                 }
 
                 // No handler subscribed to the event to do something special with the form - just open it

@@ -48,7 +48,7 @@ public class DatabaseMenuItem : MenuItem
     /// StorageInfo must be set before the icon and menu steps because both read it. A
     /// CloudStateIcon of 0 means no icon.
     /// </summary>
-    public DatabaseMenuItem(HomeScreenViewModel parent, LocalStorageInfo storageInfo, IAccountManager accountManager) : base((Func<MenuItem, Task>)null, storageInfo.Name, AppIcon.database2)
+    public DatabaseMenuItem(HomeScreenViewModel parent, LocalStorageInfo storageInfo, IAccountManager accountManager) : base(null, storageInfo.Name, AppIcon.database2)
     {
         Parent = parent;
         StorageInfo = storageInfo;
@@ -333,7 +333,7 @@ public class DatabaseMenuItem : MenuItem
 
             LoadFailed = true;
 
-            var item = new MenuItem((Func<MenuItem, Task>)null, ex is AuthorizationTokenNotAvailableException
+            var item = new MenuItem(null, ex is AuthorizationTokenNotAvailableException
                 ? StringResources.Project_FailedToFindLicense
                 : StringResources.Project_FailedToDetermineStatus, AppIcon.Error);
             // Appends to existing items on the UI thread so earlier statuses stay visible.
@@ -383,7 +383,7 @@ public class DatabaseMenuItem : MenuItem
                     Parent.Logger.LogWarning($"Cloud project '{Text}' is setup to sync with {backendUrl}");
                     await Parent.App.InvokeOnUIAsync(() =>
                     {
-                        statusIcons.Add(new MenuItem((Func<MenuItem, Task>)null, StringResources.Project_IncompatibleCloud, AppIcon.cloud_off));
+                        statusIcons.Add(new MenuItem(null, StringResources.Project_IncompatibleCloud, AppIcon.cloud_off));
                     });
                 }
 
@@ -464,7 +464,7 @@ public class DatabaseMenuItem : MenuItem
 
     private static bool IsTransientSqliteLock(Microsoft.Datasync.Client.SQLiteStore.SQLiteException ex)
     {
-        var code = (int)ex.SqliteErrorCode;
+        var code = ex.SqliteErrorCode;
         return code is 5 or 6 // SQLITE_BUSY, SQLITE_LOCKED
                || (ex.SqliteMessage?.Contains("lock", StringComparison.OrdinalIgnoreCase) == true);
     }

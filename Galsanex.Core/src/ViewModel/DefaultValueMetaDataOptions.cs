@@ -41,7 +41,7 @@ public class DefaultValueMetaDataOptions : EditControlViewModel
         var autoSeq = meta.AutoSequence == true ? true : (bool?)null;
         // User is treated as the absence of a strategy, the same as the "on new" entry whose
         // strategy is null.
-        var strategy = meta.Strategy is DefaultValueStrategy.User ? (DefaultValueStrategy?)null : meta.Strategy;
+        var strategy = meta.Strategy is DefaultValueStrategy.User ? null : meta.Strategy;
 
         if (defaultValue == null && autoSeq != true && strategy == null)
             return null;

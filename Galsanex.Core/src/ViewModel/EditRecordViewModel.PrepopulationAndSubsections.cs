@@ -267,7 +267,7 @@ namespace Galsanex.ViewModel
             {
                 // Related table fields use their own editor as the tab view model, so no nested record
                 // screen is built for them.
-                _subsectionTabViewModels.Add(recordValueEditor, (ViewModelBase)recordValueEditor.TraitData);
+                _subsectionTabViewModels.Add(recordValueEditor, recordValueEditor.TraitData);
                 return;
             }
 

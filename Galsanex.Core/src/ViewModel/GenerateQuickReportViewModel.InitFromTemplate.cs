@@ -168,7 +168,7 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                 var recordTypes = new List<RecordType>();
                 foreach (var x in recordTypeFilters)
                 {
-                    recordTypes.Add(await ((Galsanex.Storage.Template.ITemplateStorage)Storage).LookupAsync<RecordType>(x));
+                    recordTypes.Add(await Storage.LookupAsync<RecordType>(x));
                 }
                 
                 await LoadRelatedDetails(recordTypes);
@@ -178,11 +178,11 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
                 // The database name is used as the header only when no header has been set yet.
                 if (_header == null)
                 {
-                    this.Header = ((IDataStorage)Storage).ActiveDatabaseName;
+                    this.Header = Storage.ActiveDatabaseName;
                 }
 
                 // Subsection record types are left out of the selectable root types.
-                await LoadRelatedDetails((await ((Galsanex.Storage.Template.ITemplateStorage)Storage).GetRootRecordTypes()).Where(f => !f.IsSubsection));
+                await LoadRelatedDetails((await Storage.GetRootRecordTypes()).Where(f => !f.IsSubsection));
             }
 
             IsLoading = false;

@@ -165,7 +165,7 @@ namespace Galsanex.ViewModel
                 {
                     if (Equals(value, _addOrManageRtkProviderOption))
                     {
-                        ((ICommand)ShowAddOrManageNtripProfileCommand).ExecuteAsync().SafeFireAndForget();
+                        ShowAddOrManageNtripProfileCommand.ExecuteAsync().SafeFireAndForget();
                     }
                     else
                     {
@@ -1394,7 +1394,7 @@ namespace Galsanex.ViewModel
 
                 try
                 {
-                    await ((ICommand)NtripProfile.ToggleCommand).ExecuteAsync();
+                    await NtripProfile.ToggleCommand.ExecuteAsync();
                 }
                 finally
                 {

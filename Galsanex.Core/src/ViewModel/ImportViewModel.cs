@@ -259,7 +259,7 @@ namespace Galsanex.ViewModel
 				foreach (var name in provider.Sources)
 				{
 					var source = await provider.GetSource(name).ConfigureAwait(false);
-					roots.Add(await ImportableSourceViewModel.Create(this, source, (IDataStorage)Storage, Logger).ConfigureAwait(false));
+					roots.Add(await ImportableSourceViewModel.Create(this, source, Storage, Logger).ConfigureAwait(false));
 				}
 			}
 			catch (Exception ex)

@@ -310,7 +310,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
                 // Add origin as a mapped field if it's related record type name matches imported field name
                 if (origin is not null)
                 {
-                    var relatedTraits = await ((ITemplateStorage)ImportHost.Storage).GetTraits(new TraitQuery { RelatedRecordTypeId = origin.RecordTypeId });
+                    var relatedTraits = await ImportHost.Storage.GetTraits(new TraitQuery { RelatedRecordTypeId = origin.RecordTypeId });
                     // A single trait related to the origin's record type is used directly. With
                     // several or none, the reserved name decides, and otherwise a new link field
                     // is created.
@@ -950,7 +950,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
 
     private async Task<IReadOnlyList<RecordType>> FindSelectableRecordTypes()
     {
-        var filter = new ImportableRecordTypeFilter((IDataStorage)ImportHost.Storage, new MicrosoftLoggerAdapter(ImportHost.Logger));
+        var filter = new ImportableRecordTypeFilter(ImportHost.Storage, new MicrosoftLoggerAdapter(ImportHost.Logger));
         return await filter.FindSelectableRecordTypesForImport(Source, ImportHost.Message?.ParentRecordType, ImportHost.Message?.Origin?.RecordType).ConfigureAwait(false);
     }
 

@@ -80,7 +80,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
         // Elevation is typed in ElevationUnit and stored in meters. A cleared field stays null
         // rather than becoming zero.
         _parsedElevation = ElevationObservable
-            .Select(v => v is null ? null : (double?)UnitConverter.ConvertValue(v, ElevationUnit, Unit.Meter))
+            .Select(v => v is null ? null : UnitConverter.ConvertValue(v, ElevationUnit, Unit.Meter))
             .AsReadOnlyObservableProperty(this, nameof(ParsedElevation))
             .DisposeWith(this);
 
@@ -797,7 +797,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
             // alternate path.
             if (displayCoordinateSystem is null ||
                 (displayCoordinateSystem == CoordinateSystemType.LatitudeLongitude &&
-                 ((IDataStorage)viewModel._storage).ProjectSrid is null or 4326))
+                 viewModel._storage.ProjectSrid is null or 4326))
                 return ValidateLatitude(validationContext, viewModel);
 
             return ValidateAlternateCoordinateSystem(viewModel, validationContext)!;
@@ -859,7 +859,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
 
             if (displayCoordinateSystem is null ||
                 (displayCoordinateSystem == CoordinateSystemType.LatitudeLongitude &&
-                 ((IDataStorage)viewModel._storage).ProjectSrid is null or 4326))
+                 viewModel._storage.ProjectSrid is null or 4326))
                 return ValidateLongitude(validationContext, viewModel);
 
             return ValidateAlternateCoordinateSystem(viewModel, validationContext);

@@ -92,7 +92,7 @@ namespace Galsanex.ViewModel
         /// A menu item that runs <paramref name="command"/> when selected.
         /// </summary>
         public MenuItem(string text, AppIcon icon, ICommand command)
-            : this((Func<MenuItem, Task>)null, text, icon)
+            : this(null, text, icon)
         {
             _selectedCommand = command;
         }

@@ -16,7 +16,7 @@ namespace Galsanex.ViewModel
         /// <summary>
         /// Creates a new instance of <see cref="MoreColorsOption"/>
         /// </summary>
-        public MoreColorsOption(ISelectableColorHost host) : base((Func<MenuItem, Task>)null, StringResources.MoreColors, AppIcon.Settings)
+        public MoreColorsOption(ISelectableColorHost host) : base(null, StringResources.MoreColors, AppIcon.Settings)
         {
             Host = host;
             Host.PropertyChanged += OnHostPropertyChanged;

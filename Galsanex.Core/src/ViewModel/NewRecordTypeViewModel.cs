@@ -515,7 +515,7 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
     {
         // start with class definition association
         var subsectionDesignations =
-            await Storage.GetTraits(new TraitQuery { ValueType = (int)TraitValueType.Value,
+            await Storage.GetTraits(new TraitQuery { ValueType = TraitValueType.Value,
                 RelatedRecordTypeId = recordType.Id, DataType = DataType.Link }).ConfigureAwait(false);
 
         // Value-type designer references are tried first; method-type ones are searched only when
@@ -523,7 +523,7 @@ public class NewRecordTypeViewModel : ScreenViewModel<NewRecordTypeMessage>, ISe
         if (subsectionDesignations.Count == 0)
         {
             subsectionDesignations =
-                await Storage.GetTraits(new TraitQuery { ValueType = (int)TraitValueType.Method,
+                await Storage.GetTraits(new TraitQuery { ValueType = TraitValueType.Method,
                     RelatedRecordTypeId = recordType.Id, DataType = DataType.Link }).ConfigureAwait(false);
         }
 

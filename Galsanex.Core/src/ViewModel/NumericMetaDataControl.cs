@@ -30,10 +30,10 @@ public class NumericMetaDataControl : NumericMetaDataBase
             null => Value != null,
             _ => Type switch
             {
-                MetaType.Min => _originalData.MinValue != (Value == null ? null : (long?)Convert.ToInt64(Value)),
-                MetaType.Max => _originalData.MaxValue != (Value == null ? null : (long?)Convert.ToInt64(Value)),
-                MetaType.Increment => _originalData.Increment != (Value == null ? null : (long?)Convert.ToInt64(Value)),
-                MetaType.Default => _originalData.DefaultValue != (Value == null ? null : (long?)Convert.ToInt64(Value)),
+                MetaType.Min => _originalData.MinValue != (Value == null ? null : Convert.ToInt64(Value)),
+                MetaType.Max => _originalData.MaxValue != (Value == null ? null : Convert.ToInt64(Value)),
+                MetaType.Increment => _originalData.Increment != (Value == null ? null : Convert.ToInt64(Value)),
+                MetaType.Default => _originalData.DefaultValue != (Value == null ? null : Convert.ToInt64(Value)),
                 _ => true
             }
         };

@@ -64,7 +64,7 @@ public class RecordDataColumnHeader
         , AppIcon? icon
         , RecordColumnPath? relatedTraitPath = null
         , int? explodedIndex = null)
-        : base(action: (Func<MenuItem<Trait>, Task>)null, key: trait
+        : base(action: null, key: trait
             , text: displayName ?? GetDisplayName(type, trait, relatedTraitPath)
         )
     {
@@ -655,7 +655,7 @@ public class RecordDataColumnHeader
         // A record type id, when set, is looked up and replaces the attached RecordType.
         if (recordTypeTrait.RecordTypeId != null)
         {
-            recordType = await ((ITemplateStorage)storage).LookupAsync<RecordType>(recordTypeTrait.RecordTypeId);
+            recordType = await storage.LookupAsync<RecordType>(recordTypeTrait.RecordTypeId);
         }
 
         switch (recordTypeTrait.RecordTypeTraitType)
@@ -942,7 +942,7 @@ public class RecordDataColumnHeader
         {
             // This takes the first record type trait, across all record types containing this
             // trait, whose Name equals the built name.
-            var recordTypeTrait = (await Task.WhenAll((await ((ITemplateStorage)storage).RecordTypesWithTrait(trait)).Select(r => r.FetchRecordTypeTraits())))
+            var recordTypeTrait = (await Task.WhenAll((await storage.RecordTypesWithTrait(trait)).Select(r => r.FetchRecordTypeTraits())))
                 .SelectMany(r => r)
                 .FirstOrDefault(t => t.GetTraitName() == recordTypeTraitName);
 
@@ -959,7 +959,7 @@ public class RecordDataColumnHeader
                 // full path from the root.
                 var currentAdd = new RecordDataColumnHeader(RecordColumnHeaderType.RelatedTrait, recordTypeTrait.Trait, displayName: recordTypeTraitName, recordTypeTrait.GetIcon(), new RecordColumnPath(recordTypeTrait.Trait, null, null), null);
                 headers.Add(currentAdd);
-                var recordType = await ((ITemplateStorage)storage).LookupAsync<RecordType>(recordTypeTrait.RecordTypeId!);
+                var recordType = await storage.LookupAsync<RecordType>(recordTypeTrait.RecordTypeId!);
                 var rtHeader = currentPath.TraitPath + $"{RecordColumnPath.TraitDelimiter}{recordTypeTrait.TraitId}";
                 var rtPath = await ToColumnPath(rtHeader, storage);
 

@@ -496,9 +496,9 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     /// Order is target plus one and MoveBelow is target minus one, so the resulting position
     /// depends on the direction the parent sorts in.
     /// </summary>
-    public Task MoveAbove(RecordTypeTraitItemViewModel target) => UpdateSortOrder((int)(target.RecordTypeTrait.SortOrder ?? 0) + 1);
+    public Task MoveAbove(RecordTypeTraitItemViewModel target) => UpdateSortOrder((target.RecordTypeTrait.SortOrder ?? 0) + 1);
 
-    public Task MoveBelow(RecordTypeTraitItemViewModel target) => UpdateSortOrder((int)(target.RecordTypeTrait.SortOrder ?? 0) - 1);
+    public Task MoveBelow(RecordTypeTraitItemViewModel target) => UpdateSortOrder((target.RecordTypeTrait.SortOrder ?? 0) - 1);
 
     /// <summary>
     /// Black and no icon are the defaults when there is no related record type.

@@ -60,7 +60,7 @@ public class ReferenceLayerMenuItem : MenuItem
 
     private ReferenceLayerMenuItem(ManageReferenceLayersViewModel parent, string text, AppIcon primaryIcon,
         bool isOfflineOnly)
-        : base((Func<MenuItem, Task>?)null, text, primaryIcon)
+        : base(null, text, primaryIcon)
     {
         _parent = parent;
         _isOfflineOnly = isOfflineOnly;

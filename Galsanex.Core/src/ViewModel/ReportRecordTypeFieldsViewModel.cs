@@ -594,7 +594,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
             {
                 // Template children are matched by record type id; saved forms whose type is no
                 // longer related are skipped.
-                var first = RelatedRecordTypes.FirstOrDefault(f => ((RecordType)f.RecordType).Id == relatedForm.RecordTypeId);
+                var first = RelatedRecordTypes.FirstOrDefault(f => f.RecordType.Id == relatedForm.RecordTypeId);
                 if (first != null)
                 {
                     // The host must show this node's related types before a child is loaded, since

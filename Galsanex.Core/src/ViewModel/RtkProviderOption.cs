@@ -11,5 +11,5 @@ namespace Galsanex.ViewModel;
 public abstract class RtkProviderOption : MenuItem
 {
     protected RtkProviderOption(string text, AppIcon icon, string color = null) : 
-        base((Func<MenuItem, Task>)null, text, color ?? "#2F4F4F", icon) { }
+        base(null, text, color ?? "#2F4F4F", icon) { }
 }

@@ -79,7 +79,7 @@ public class StartScreenViewModel : ScreenViewModel<StartScreenMessage>, ISearch
                 SortOption.Created => model.Result.LocalCreated,
                 SortOption.Updated => model.Result.LocalUpdated,
                 SortOption.RecordDate => model.Result.RecordDate,
-                _ => (IComparable?)(model.Result.RecordName ?? model.Result.FormName),
+                _ => model.Result.RecordName ?? model.Result.FormName,
             });
 
         SearchViewModel.SearchResultsSource

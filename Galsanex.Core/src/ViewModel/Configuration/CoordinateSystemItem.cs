@@ -7,7 +7,7 @@ public class CoordinateSystemItem : MenuItem
     /// holds it.
     /// </summary>
     public CoordinateSystemItem(long srid, string name, Galsanex.Model.AppIcon icon = Galsanex.Model.AppIcon.None)
-        : base((Func<MenuItem, Task>)null, name, icon)
+        : base(null, name, icon)
     {
         Srid = srid;
         Name = name;

@@ -29,7 +29,7 @@ public class EditableTraitFilterOption : ViewModelBase
         FilterEditor = filterEditor;
         _andSelected = filterEditor.MatchAll;
         _selectableTraits = filterEditor.RecordTypeFilterGroup.TraitFilterOptions
-            .Select(o => new MenuItem<RecordTypeTrait>((Func<MenuItem<RecordTypeTrait>, Task>)null, o.RecordTypeTrait, o.RecordTypeTrait.GetTraitName()))
+            .Select(o => new MenuItem<RecordTypeTrait>(null, o.RecordTypeTrait, o.RecordTypeTrait.GetTraitName()))
             .ToList();
         if (filterControl is null) return;
 

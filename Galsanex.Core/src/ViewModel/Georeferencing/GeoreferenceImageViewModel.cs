@@ -463,15 +463,13 @@ public class GeoreferenceImageViewModel : ScreenViewModel<GeoreferenceImageMessa
         GpsCapture?.Dispose();
         RecordPicker?.Dispose();
 
-        // The message's SourceMap is cast to IMapViewModel to reach its GeoLocator. A SourceMap of
-        // another type throws here.
-        CoordinateEntryContext entryContext = new(_settings, _projectStorage, ((IMapViewModel)message.SourceMap).GeoLocator, _spatialReferenceDirectory, _loggerFactory);
+        CoordinateEntryContext entryContext = new(_settings, _projectStorage, message.SourceMap.GeoLocator, _spatialReferenceDirectory, _loggerFactory);
 
         CoordinateEntry = new CoordinateEntryViewModel((latitude, longitude) => PlaceMapPoint(latitude, longitude), entryContext, _settings);
         // Initialisation runs without being awaited; failures are logged rather than surfaced.
         CoordinateEntry.InitializeAsync().SafeFireAndForget(Logger);
 
-        GpsCapture = new GpsCaptureViewModel(((IMapViewModel)message.SourceMap).GeoLocator, PlaceGpsPosition);
+        GpsCapture = new GpsCaptureViewModel(message.SourceMap.GeoLocator, PlaceGpsPosition);
 
         RecordPicker = new RecordPickerViewModel(_storage, PlaceRecordPosition, Logger);
 

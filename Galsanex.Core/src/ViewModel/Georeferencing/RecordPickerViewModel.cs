@@ -252,9 +252,8 @@ public class RecordPickerViewModel : ViewModelBase
         if (_pointRecordTypeIds is not null)
             return _pointRecordTypeIds;
 
-        // The storage must also implement ITemplateStorage, or this cast throws. Inside
-        // RefreshAsync that exception is logged and the list is left unchanged.
-        var recordTypes = await ((ITemplateStorage)_storage).GetRecordTypes().ConfigureAwait(true);
+        // Inside RefreshAsync a failure here is logged and the list is left unchanged.
+        var recordTypes = await _storage.GetRecordTypes().ConfigureAwait(true);
 
         // Record types that are group parents are skipped
         var groupParentIds = recordTypes

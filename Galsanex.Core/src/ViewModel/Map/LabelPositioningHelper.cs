@@ -179,6 +179,6 @@ public static class LabelPositioningHelper
             return new Point2D((intersectedPoints[0].X + intersectedPoints[1].X) / 2, (intersectedPoints[0].Y + intersectedPoints[1].Y) / 2);
         }
 
-        return intersectedPoints.Count > 0 ? intersectedPoints[0] : (Point2D)pointsArray.First();
+        return intersectedPoints.Count > 0 ? intersectedPoints[0] : pointsArray.First();
     }
 }

@@ -15,7 +15,7 @@ public abstract class MapFeatureButton : MenuItem
         Parent = parent;
         // The logger comes from the map, so Map must already resolve through Parent; Parent is set
         // first for that reason.
-        OverrideLogger(((IMapViewModel)Map).Logger);
+        OverrideLogger(Map.Logger);
     }
 
     public ContextualRecordTypesViewModel ContextualRecordTypes => Map.ContextualRecordTypes;

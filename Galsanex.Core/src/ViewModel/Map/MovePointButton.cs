@@ -31,12 +31,12 @@ public class MovePointButton : MapFeatureButton
 
     public async Task CapturePoint(bool silentFail = false)
     {
-        if (((IMapViewModel)Map).IsManualCapture)
+        if (Map.IsManualCapture)
         {
             { // normal behavior if manual capture enabled
                 Parent.Logger.LogDebug("Manual move at map center: ({X:R}, {Y:R})",
-                    ((IMapViewModel)Map).CenterPoint?.X, ((IMapViewModel)Map).CenterPoint?.Y);
-                await CapturePoint(((IMapViewModel)Map).CenterPoint, silentFail);
+                    Map.CenterPoint?.X, Map.CenterPoint?.Y);
+                await CapturePoint(Map.CenterPoint, silentFail);
             }
         }
         else if (!GeoLocator.IsListening)
@@ -98,8 +98,8 @@ public class MovePointButton : MapFeatureButton
             // Recentres on GPS when the GPS position itself was captured, or when neither manual
             // capture nor mouse edit is active.
             if (capturedPoint == GeoLocator.LastReceivedPosition ||
-                !(((IMapViewModel)Map).IsManualCapture || Map.IsMouseEdit))
-                await ((IMapViewModel)Map).RaiseCenterOnGps().ConfigureAwait(false);
+                !(Map.IsManualCapture || Map.IsMouseEdit))
+                await Map.RaiseCenterOnGps().ConfigureAwait(false);
         }
         else
         {
@@ -116,7 +116,7 @@ public class MovePointButton : MapFeatureButton
         if (Parent.CapturedPointsSource.Count > 0)
         {
             IsEnabled = true;
-            if (((IMapViewModel)Parent.Map).IsManualCapture)
+            if (Parent.Map.IsManualCapture)
             {
                 { // regular behavior
                     Text = StringResources.MapFeature_MoveButton;
@@ -135,14 +135,14 @@ public class MovePointButton : MapFeatureButton
         {
             Icon = AppIcon.icon_move_point;
             IsEnabled = false;
-            Text = ((IMapViewModel)Parent.Map).IsManualCapture
+            Text = Parent.Map.IsManualCapture
                 ? StringResources.MapFeature_MoveButton
                 : StringResources.MapFeature_MoveGpsButton;
         }
         else
         {
             Icon = AppIcon.icon_move_point;
-            if (Parent.GeoLocator?.IsListening == true && !((IMapViewModel)Parent.Map).IsManualCapture)
+            if (Parent.GeoLocator?.IsListening == true && !Parent.Map.IsManualCapture)
             {
                 Text = StringResources.MapFeature_CaptureGpsButton;
             }

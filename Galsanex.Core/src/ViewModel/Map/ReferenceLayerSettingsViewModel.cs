@@ -623,7 +623,7 @@ public class ReferenceLayerSettingsViewModel(IReferenceLayerManager referenceLay
         var referenceLayer = meta?.FirstOrDefault(i => i.FileName == Layer.FileName);
         // Nothing is written for a layer with no saved entry when opacity is 0 and there is no
         // offset. At any other opacity a new entry is created, including the default of 85.
-        if (referenceLayer == null && (int)Opacity == 0 && XOffset == 0 && YOffset == 0)
+        if (referenceLayer == null && Opacity == 0 && XOffset == 0 && YOffset == 0)
         {
             Logger.LogInformation("No metadata changes to save for " + Layer.Name);
             return;
@@ -660,7 +660,7 @@ public class ReferenceLayerSettingsViewModel(IReferenceLayerManager referenceLay
         // Records compare by value, so the save and the vector refresh are skipped when nothing
         // changed. A new style array differs by reference from the stored one, so vector layers
         // with styles usually count as changed.
-        if ((ProjectReferenceLayerMetaData?)Layer.MetaData != metaData)
+        if (Layer.MetaData != metaData)
         {
             await _referenceLayers.SaveReferenceLayerSetting(metaData);
             if (IsVectorTile)

@@ -1323,43 +1323,43 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
                 // Min over nullable values ignores nulls, so NaN coordinates are skipped; if every
                 // coordinate is NaN the result is null and the corner falls back to NaN. For X
                 // values 3, NaN and 1, minx is 1.
-                var minx = line.Points.Select(p => p.X).Min(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = line.Points.Select(p => p.Y).Min(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = line.Points.Select(p => p.X).Min(x => double.IsNaN(x) ? null : x);
+                var miny = line.Points.Select(p => p.Y).Min(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Polyline2D polyline:
             {
                 if (polyline.Points == null || polyline.Points.Count == 0) return null;
-                var minx = polyline.Points.Select(p => p.X).Min(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = polyline.Points.Select(p => p.Y).Min(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = polyline.Points.Select(p => p.X).Min(x => double.IsNaN(x) ? null : x);
+                var miny = polyline.Points.Select(p => p.Y).Min(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Polyline3D polyline:
             {
                 if (polyline.Points == null || polyline.Points.Count == 0) return null;
-                var minx = polyline.Points.Select(p => p.X).Min(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = polyline.Points.Select(p => p.Y).Min(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = polyline.Points.Select(p => p.X).Min(x => double.IsNaN(x) ? null : x);
+                var miny = polyline.Points.Select(p => p.Y).Min(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Line3D line:
             {
                 if (line.Points == null || line.Points.Length == 0) return null;
-                var minx = line.Points.Select(p => p.X).Min(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = line.Points.Select(p => p.Y).Min(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = line.Points.Select(p => p.X).Min(x => double.IsNaN(x) ? null : x);
+                var miny = line.Points.Select(p => p.Y).Min(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Polygon2D polygon:
             {
                 if (polygon.Rings == null || polygon.Rings.Count == 0 || polygon.Rings[0].Count == 0) return null;
-                var minx = polygon.Rings.First().Select(p => p.X).Min(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = polygon.Rings.First().Select(p => p.Y).Min(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = polygon.Rings.First().Select(p => p.X).Min(x => double.IsNaN(x) ? null : x);
+                var miny = polygon.Rings.First().Select(p => p.Y).Min(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Polygon3D polygon:
             {
                 if (polygon.Rings == null || polygon.Rings.Count == 0 || polygon.Rings[0].Count == 0) return null;
-                var minx = polygon.Rings.First().Select(p => p.X).Min(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = polygon.Rings.First().Select(p => p.Y).Min(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = polygon.Rings.First().Select(p => p.X).Min(x => double.IsNaN(x) ? null : x);
+                var miny = polygon.Rings.First().Select(p => p.Y).Min(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             default:
@@ -1379,43 +1379,43 @@ public class ScreenGeometryViewModel : ViewModelBase, IGeometry
             case Line2D line:
             {
                 if (line.Points == null || line.Points.Count == 0) return null;
-                var minx = line.Points.Select(p => p.X).Max(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = line.Points.Select(p => p.Y).Max(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = line.Points.Select(p => p.X).Max(x => double.IsNaN(x) ? null : x);
+                var miny = line.Points.Select(p => p.Y).Max(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Polyline2D polyline:
             {
                 if (polyline.Points == null || polyline.Points.Count == 0) return null;
-                var minx = polyline.Points.Select(p => p.X).Max(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = polyline.Points.Select(p => p.Y).Max(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = polyline.Points.Select(p => p.X).Max(x => double.IsNaN(x) ? null : x);
+                var miny = polyline.Points.Select(p => p.Y).Max(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Polyline3D polyline:
             {
                 if (polyline.Points == null || polyline.Points.Count == 0) return null;
-                var minx = polyline.Points.Select(p => p.X).Max(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = polyline.Points.Select(p => p.Y).Max(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = polyline.Points.Select(p => p.X).Max(x => double.IsNaN(x) ? null : x);
+                var miny = polyline.Points.Select(p => p.Y).Max(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Line3D line:
             {
                 if (line.Points == null || line.Points.Length == 0) return null;
-                var minx = line.Points.Select(p => p.X).Max(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = line.Points.Select(p => p.Y).Max(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = line.Points.Select(p => p.X).Max(x => double.IsNaN(x) ? null : x);
+                var miny = line.Points.Select(p => p.Y).Max(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Polygon2D polygon:
             {
                 if (polygon.Rings == null || polygon.Rings.Count == 0 || polygon.Rings[0].Count == 0) return null;
-                var minx = polygon.Rings.First().Select(p => p.X).Max(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = polygon.Rings.First().Select(p => p.Y).Max(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = polygon.Rings.First().Select(p => p.X).Max(x => double.IsNaN(x) ? null : x);
+                var miny = polygon.Rings.First().Select(p => p.Y).Max(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             case Polygon3D polygon:
             {
                 if (polygon.Rings == null || polygon.Rings.Count == 0 || polygon.Rings[0].Count == 0) return null;
-                var minx = polygon.Rings.First().Select(p => p.X).Max(x => double.IsNaN(x) ? (double?)null : x);
-                var miny = polygon.Rings.First().Select(p => p.Y).Max(x => double.IsNaN(x) ? (double?)null : x);
+                var minx = polygon.Rings.First().Select(p => p.X).Max(x => double.IsNaN(x) ? null : x);
+                var miny = polygon.Rings.First().Select(p => p.Y).Max(x => double.IsNaN(x) ? null : x);
                 return new Point2D(minx ?? double.NaN, miny ?? double.NaN);
             }
             default:

@@ -203,7 +203,7 @@ public class StartStopCaptureButton : MapFeatureButton
                     //filter by distance
                     if (Settings.SavedDistance.HasValue
                         && settings.SavedMethod != CaptureMethod.Time
-                        && lastPoint.DistanceTo((Point2D)position) < Settings.SavedDistance.GetValueOrDefault())
+                        && lastPoint.DistanceTo(position) < Settings.SavedDistance.GetValueOrDefault())
                     {
                         return;
                     }

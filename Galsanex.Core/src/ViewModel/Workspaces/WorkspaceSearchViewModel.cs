@@ -341,7 +341,7 @@ public class WorkspaceSearchViewModel : WorkspaceTabViewModel, ISearchViewModelP
 
         var sortingComparisonObservable = SearchViewModel.GetSortingComparisonObservable<RecordListItemViewModel>(
             (result, option, _) => option switch {
-                SortOption.Updated => (IComparable)result.Result.LocalUpdated,
+                SortOption.Updated => result.Result.LocalUpdated,
                 SortOption.Created => result.Result.LocalCreated,
                 SortOption.RecordDate or SortOption.CustomDateRange => result.Result.RecordDate,
                 _ => result.Result.RecordName ?? result.Result.FormName,

@@ -130,7 +130,7 @@ public partial class GeoPolygonTraitDataEditor : GeoSpatialTraitDataEditor
                                                                                           p => p as Point3D
                                                                                               ?? new Point3D(p.X, p.Y, 0))
                                                                                       .ToList() as IList<Point3D>)
-                                                                            .ToList() as IList<IList<Point3D>>);
+                                                                            .ToList());
             }
             else
             {

@@ -1051,7 +1051,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             }
 
             _selectedRecord = RecordViewModel.Create(match, Storage);
-            Value = ((GalsanexObject) match).Id;
+            Value = match.Id;
 
             ActionKeys = _unlinkKeys;
             UpdateDisplayValue(match);

@@ -346,7 +346,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
                 // pending minus sign.
                 if (stringValue.Length > Length)
                 {
-                    Value = (long)keyCode; // We had a multi stroke entry in progress, refresh and start again with this key
+                    Value = keyCode; // We had a multi stroke entry in progress, refresh and start again with this key
                     return true;
                 }
                 // The flag byte is restored after the digits change, so selected append keys

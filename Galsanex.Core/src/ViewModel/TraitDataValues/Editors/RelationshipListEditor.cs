@@ -192,7 +192,7 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
 
         private async Task<bool> TrySoftSave()
         {
-            return await TrySoftSave((TraitDataEditor)this);
+            return await TrySoftSave(this);
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ public class SequenceNumberTraitDataEditor : NumberTraitDataEditor
 		// form if for the new record
 		if (Value is null || Value <= 0)
 		{
-			if (Trait.ValueType == (int)TraitType.SequenceNumber)
+			if (Trait.ValueType == TraitType.SequenceNumber)
 			{
 				Logger.LogInformation($"Loading a sequence number but the trait {Trait.Name}:{Trait.DataType} is not a sequence number type {Trait.ValueType}");
 			}

@@ -26,7 +26,7 @@ public abstract class TraitDataRenderer<T> : TraitDataRenderer, ITraitDataRender
     /// renderer produces.
     /// </summary>
     protected string GetDisplayValueFromDisplayText(int index) =>
-        GetDisplayValueFromDisplayText(index, (TraitDataBase)RecordData.TraitData, "\n");
+        GetDisplayValueFromDisplayText(index, RecordData.TraitData, "\n");
 
     ILogger ITraitDataRenderer.Logger => Logger;
 }
