@@ -79,29 +79,27 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
     System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
     // If no type has selected fields, the filtered array is empty rather than null, so the check
     // below falls back to all related types.
-    ReportRecordTypeFieldsViewModel[] obj = RelatedRecordTypes?.Where((ReportRecordTypeFieldsViewModel f) => f.HasSelectedFields)?.ToArray();
-    ReportRecordTypeFieldsViewModel[] array;
-    if (obj == null)
+    ReportRecordTypeFieldsViewModel[] withSelectedFields = RelatedRecordTypes?.Where((ReportRecordTypeFieldsViewModel f) => f.HasSelectedFields)?.ToArray();
+    ReportRecordTypeFieldsViewModel[] selectedOrAll;
+    if (withSelectedFields == null)
     {
-      IList<ReportRecordTypeFieldsViewModel> relatedRecordTypes = RelatedRecordTypes;
-      array = relatedRecordTypes?.ToArray();
+      selectedOrAll = RelatedRecordTypes?.ToArray();
     }
     else
     {
-      array = obj;
+      selectedOrAll = withSelectedFields;
     }
-    IEnumerable<ReportRecordTypeFieldsViewModel> reportRecordTypeFieldsViewModels = array;
+    IEnumerable<ReportRecordTypeFieldsViewModel> reportRecordTypeFieldsViewModels = selectedOrAll;
     if (reportRecordTypeFieldsViewModels == null || reportRecordTypeFieldsViewModels.Count() == 0)
     {
-      IList<ReportRecordTypeFieldsViewModel> obj2 = RelatedRecordTypes?.ToArray();
-      reportRecordTypeFieldsViewModels = obj2;
+      reportRecordTypeFieldsViewModels = RelatedRecordTypes?.ToArray();
     }
     if (reportRecordTypeFieldsViewModels != null)
     {
       if (reportRecordTypeFieldsViewModels.Count() == 1)
       {
-        RecordType element = reportRecordTypeFieldsViewModels.ElementAt(0).RecordType;
-        stringBuilder.Append(StartScreenViewModel.ToUpperPlural(element.Name));
+        RecordType onlyRecordType = reportRecordTypeFieldsViewModels.ElementAt(0).RecordType;
+        stringBuilder.Append(StartScreenViewModel.ToUpperPlural(onlyRecordType.Name));
       }
       else
       {
@@ -111,10 +109,10 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
         // same group become one plural parent name.
         if (recordType?.GroupParentId != null && reportRecordTypeFieldsViewModels.All((ReportRecordTypeFieldsViewModel rt) => rt.RecordType?.GroupParentId == recordType.GroupParentId))
         {
-          RecordType recordType2 = (await reportRecordTypeFieldsViewModels.First().RecordType.FetchGroupParent());
-          if (recordType2 != null)
+          RecordType groupParent = (await reportRecordTypeFieldsViewModels.First().RecordType.FetchGroupParent());
+          if (groupParent != null)
           {
-            stringBuilder.Append(StartScreenViewModel.ToUpperPlural(recordType2.Name));
+            stringBuilder.Append(StartScreenViewModel.ToUpperPlural(groupParent.Name));
           }
         }
         else if (reportRecordTypeFieldsViewModels.Count() < 4)
@@ -130,33 +128,33 @@ public partial class GenerateQuickReportViewModel : ScreenViewModel<GenerateQuic
         }
         else
         {
-          List<RecordType> list = new List<RecordType>();
-          ReportRecordTypeFieldsViewModel[] array2 = reportRecordTypeFieldsViewModels.ToArray();
-          for (int i = 0; i < array2.Length; i++)
+          List<RecordType> topLevelRecordTypes = new List<RecordType>();
+          ReportRecordTypeFieldsViewModel[] fieldsViewModels = reportRecordTypeFieldsViewModels.ToArray();
+          for (int i = 0; i < fieldsViewModels.Length; i++)
           {
-            ReportRecordTypeFieldsViewModel reportRecordTypeFieldsViewModel2 = array2[i];
-            RecordType element;
+            ReportRecordTypeFieldsViewModel fieldsViewModel = fieldsViewModels[i];
+            RecordType topLevel;
             // Walks up GroupParentId until it reaches a top-level record type, or null if a parent
             // lookup finds nothing.
-            for (element = reportRecordTypeFieldsViewModel2.RecordType; element?.GroupParentId != null; element = await Storage.LookupAsync<RecordType>(element.GroupParentId))
+            for (topLevel = fieldsViewModel.RecordType; topLevel?.GroupParentId != null; topLevel = await Storage.LookupAsync<RecordType>(topLevel.GroupParentId))
             {
             }
-            if (!list.Contains(element))
+            if (!topLevelRecordTypes.Contains(topLevel))
             {
-              list.Add(element);
+              topLevelRecordTypes.Add(topLevel);
             }
           }
           // Six or more distinct top-level types leave the builder empty, so the title falls back
           // below.
-          if (list.Count < 6)
+          if (topLevelRecordTypes.Count < 6)
           {
-            foreach (RecordType item2 in list)
+            foreach (RecordType topLevelRecordType in topLevelRecordTypes)
             {
               if (stringBuilder.Length > 0)
               {
                 stringBuilder.Append("/");
               }
-              stringBuilder.Append(StartScreenViewModel.ToUpperPlural(item2.Name));
+              stringBuilder.Append(StartScreenViewModel.ToUpperPlural(topLevelRecordType.Name));
             }
           }
         }
