@@ -61,7 +61,7 @@ namespace Galsanex.ViewModel
 		[ObservableProperty, ReactiveProperty] private ImportableSourceViewModel _selectedSource;
 		private AsyncRelayCommand<ImportableSourceViewModel> _selectSourceCommand;
 		private ImportConfigurationNavigator _configNavigator;
-		private AsyncRelayCommand _backCommand2;
+		private AsyncRelayCommand _backCommandAlternate;
 
 		[ObservableProperty, ReactiveProperty]
 		public partial bool AllowSourceSelection { get; private set; }
@@ -121,7 +121,7 @@ namespace Galsanex.ViewModel
 			=> _backCommand ??= new AsyncRelayCommand(GoBack, CanNavigateBack);
 
 		public AsyncRelayCommand BackCommandAlternate
-			=> _backCommand2 ??= new AsyncRelayCommand(GoBack);
+			=> _backCommandAlternate ??= new AsyncRelayCommand(GoBack);
 
 		public AsyncRelayCommand CloseCommand
 			=> _closeCommand ??= new AsyncRelayCommand(TryClose);

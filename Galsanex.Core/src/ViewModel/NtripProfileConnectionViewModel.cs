@@ -123,10 +123,10 @@ public class NtripProfileConnectionViewModel : ViewModelBase
             ntripConf.MountPointParameter.Value = Profile.MountPoint ?? string.Empty;
         }
 
-        if (Receiver.GetConfiguration(NtripUseTlsConfiguration.NtripUseTlsConfigurationKey) is NtripUseTlsConfiguration ntripConf2)
+        if (Receiver.GetConfiguration(NtripUseTlsConfiguration.NtripUseTlsConfigurationKey) is NtripUseTlsConfiguration tlsConf)
         {
             // Only an explicit true enables TLS; null and false both turn it off.
-            ntripConf2.UseTlsSslParameter.IsChecked = Profile.UseTlsSsl == true;
+            tlsConf.UseTlsSslParameter.IsChecked = Profile.UseTlsSsl == true;
         }
 
         try

@@ -789,8 +789,8 @@ public class RecordTypeSelectorViewModel : ScreenViewModel<RecordTypeSelectorMes
                             if (startFormGroupIds[0] == null)
                             {
                                 // We were displaying root objects only. Refresh and it'll appear. We're done here.
-                                var data2 = await Storage.GetRootRecordTypes();
-                                originalScreen.StartForms = data2.ToArray();
+                                var rootRecordTypes = await Storage.GetRootRecordTypes();
+                                originalScreen.StartForms = rootRecordTypes.ToArray();
                                 await UpdateSelectableForms(originalScreen.StartForms);
                                 return;
                             }

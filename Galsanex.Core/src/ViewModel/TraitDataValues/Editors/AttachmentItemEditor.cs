@@ -244,9 +244,9 @@ public class AttachmentItemEditor : TraitDataArrayItemEditor<MutableAttachmentTr
                             ? string.Format(StringResources.FileAccessErrorMessageFormat, FileName)
                             : StringResources.AttachmentSaveErrorMessage;
 
-                    ToastNotification message1 = new(message, null, NotificationSeverity.Error);
-                    message1.Timeout = TimeSpan.FromSeconds(12);
-                    await message1.Show();
+                    ToastNotification toast = new(message, null, NotificationSeverity.Error);
+                    toast.Timeout = TimeSpan.FromSeconds(12);
+                    await toast.Show();
                 }
 
                 // If we failed to save the attachment, remove the attachment trait data, let the user save again

@@ -863,8 +863,8 @@ public abstract partial class TraitDataEditor : ViewModelBase, ITraitDataEditor 
                     rating.Value = null;
                 break;
             case NumberTraitDataEditor number:
-                if (int.TryParse(next, out var int64))
-                    number.Value = int64;
+                if (int.TryParse(next, out var numberValue))
+                    number.Value = numberValue;
                 else
                     number.Value = null;
                 break;
