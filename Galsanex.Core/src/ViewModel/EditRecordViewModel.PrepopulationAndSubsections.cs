@@ -164,9 +164,7 @@ namespace Galsanex.ViewModel
 
             var recordTypeId = linkTraitDataTrait.RecordTypeId;
 
-            var isMatch = await IsMatchingRecordType(record, recordTypeId);
-
-            return isMatch;
+            return await IsMatchingRecordType(record, recordTypeId);
         }
 
         private async Task<bool> IsMatchingRecordType(Record? record,
@@ -179,9 +177,7 @@ namespace Galsanex.ViewModel
             if (record.RecordTypeId == recordTypeId)
                 return true;
 
-            var isChild = await Storage.IsDescendent(record, recordTypeId);
-
-            return isChild;
+            return await Storage.IsDescendent(record, recordTypeId);
         }
 
         private async Task<TraitDataBase?> GetExistingTraitData(RecordTypeTrait trait)

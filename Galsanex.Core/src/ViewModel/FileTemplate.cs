@@ -56,13 +56,10 @@ public class FileTemplate : TemplateOption
 		if (_serialized is null)
 		{
 			using var reader = File.OpenText(_filepath);
-			var str = await reader.ReadToEndAsync().ConfigureAwait(false);
-			_serialized = str;
+			_serialized = await reader.ReadToEndAsync().ConfigureAwait(false);
 		}
 
-		var exported = ProjectTemplate.Deserialize(_serialized);
-
-		return exported;
+		return ProjectTemplate.Deserialize(_serialized);
 	}
 
 	protected override async Task OnSelected()
@@ -100,8 +97,7 @@ public class FileTemplate : TemplateOption
 		OnPropertyChanged(nameof(DisplayDate));
 
 		using var reader = File.OpenText(_filepath);
-		var str = await reader.ReadToEndAsync().ConfigureAwait(false);
-		_serialized = str;
+		_serialized = await reader.ReadToEndAsync().ConfigureAwait(false);
 		// Only the summary is parsed here, which is enough for the list row; the full template is
 		// parsed when it is needed.
 		var summary = JsonConvert.DeserializeObject<ProjectTemplateSummary>(_serialized);

@@ -1073,9 +1073,7 @@ public class RecordDataColumnHeader
                 throw new ArgumentOutOfRangeException();
         }
 
-        var name = ReservedDatabase.NormalizeIdentifier(header);
-
-        return name;
+        return ReservedDatabase.NormalizeIdentifier(header);
     }
 
     /// <summary>

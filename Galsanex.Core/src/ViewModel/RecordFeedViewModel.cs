@@ -313,9 +313,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
         // The record id is cleared so that the saved filter is not tied to this record. The dates
         // are taken relative to today.
         var query = GetQuery(Record, true) with { RecordId = null };
-        var filter = new QuickFilter { Query = query with { StartDate = FilterOptions.StartDate, EndDate = FilterOptions.EndDate, RelativeDate = DateTime.Today } };
-
-        return filter;
+        return new QuickFilter { Query = query with { StartDate = FilterOptions.StartDate, EndDate = FilterOptions.EndDate, RelativeDate = DateTime.Today } };
     }
 
     private async void OnApplyQuickFilter(object sender, ApplyFilterEventArgs e)

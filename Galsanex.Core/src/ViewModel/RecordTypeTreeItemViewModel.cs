@@ -156,9 +156,7 @@ public class RecordTypeTreeItemViewModel
 
         // Appending the separator to both paths makes a parent sort before its descendants and
         // keeps sibling order independent of what follows each name.
-        var result = NaturalSort.Compare(FullPath + PathSeparator, other.FullPath + PathSeparator);
-
-        return result;
+        return NaturalSort.Compare(FullPath + PathSeparator, other.FullPath + PathSeparator);
     }    
 
     /// <summary>

@@ -51,9 +51,7 @@ namespace Galsanex.ViewModel.Map
         {
             // The async path lets the user override a rejection through the toast action.
             var res = _filter.Filter(position);            
-            var result = await WarnOnAccuracyRejection(res);
-            
-            return result;
+            return await WarnOnAccuracyRejection(res);
         }
 
         /// <summary>
