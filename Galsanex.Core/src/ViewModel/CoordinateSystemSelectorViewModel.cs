@@ -118,7 +118,7 @@ public partial class CoordinateSystemSelectorViewModel : ViewModelBase
         // Ten recents are fetched because only geographic ones qualify; at most three are kept.
         IRecentSridInfo[] recent = (await spatialDirectory.LocalCache.GetRecent(10)).ToArray();
 
-        CoordinateSystemItem wgs84 = new CoordinateSystemItem(4326, StringResources.SpatialRef_GlobalWgs84,
+        CoordinateSystemItem wgs84 = new CoordinateSystemItem(SpatialReferenceDirectory.Wgs84Srid, StringResources.SpatialRef_GlobalWgs84,
             AppIcon.CoordinateSystem);
 
         List<CoordinateSystemItem>? coordinateSystemOptions = new List<CoordinateSystemItem>(1) { wgs84 };
@@ -126,7 +126,7 @@ public partial class CoordinateSystemSelectorViewModel : ViewModelBase
         if (selected != null)
         {
             // WGS-84 is always first, so a selected WGS-84 item is not added twice.
-            if (selected.Srid != 4326)
+            if (selected.Srid != SpatialReferenceDirectory.Wgs84Srid)
             {
                 selected = AddOption(coordinateSystemOptions, selected);
             }
@@ -138,7 +138,7 @@ public partial class CoordinateSystemSelectorViewModel : ViewModelBase
             selected.IsSelected = true;
         }
 
-        if (selectedSrid == 4326)
+        if (selectedSrid == SpatialReferenceDirectory.Wgs84Srid)
         {
             // WGS-84 is already selected.
             wgs84.IsSelected = true;

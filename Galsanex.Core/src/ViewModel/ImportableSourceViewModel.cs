@@ -528,7 +528,7 @@ public partial class ImportableSourceViewModel : ViewModelBase
             if (map.SpatialServices is not null)
             {
                 // Default to the project SRID, or WGS 84 when the project has none
-                await map.SpatialServices.UpdateSourceSrid(ImportHost.Storage.ProjectSrid ?? 4326);
+                await map.SpatialServices.UpdateSourceSrid(ImportHost.Storage.ProjectSrid ?? SpatialReferenceDirectory.Wgs84Srid);
             }
             else
             {

@@ -797,7 +797,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
             // alternate path.
             if (displayCoordinateSystem is null ||
                 (displayCoordinateSystem == CoordinateSystemType.LatitudeLongitude &&
-                 viewModel._storage.ProjectSrid is null or 4326))
+                 viewModel._storage.ProjectSrid is null or SpatialReferenceDirectory.Wgs84Srid))
                 return ValidateLatitude(validationContext, viewModel);
 
             return ValidateAlternateCoordinateSystem(viewModel, validationContext)!;
@@ -859,7 +859,7 @@ public class ManualCoordinateViewModel : ScreenViewModel<ManualCoordinateMessage
 
             if (displayCoordinateSystem is null ||
                 (displayCoordinateSystem == CoordinateSystemType.LatitudeLongitude &&
-                 viewModel._storage.ProjectSrid is null or 4326))
+                 viewModel._storage.ProjectSrid is null or SpatialReferenceDirectory.Wgs84Srid))
                 return ValidateLongitude(validationContext, viewModel);
 
             return ValidateAlternateCoordinateSystem(viewModel, validationContext);

@@ -263,7 +263,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
         else
         {
             CoordinateSystemSelector.IsVisible = true;
-            var selectedEpsg = IsEdit ? Storage?.ProjectSrid : 4326;
+            var selectedEpsg = IsEdit ? Storage?.ProjectSrid : SpatialReferenceDirectory.Wgs84Srid;
             await CoordinateSystemSelector.InitializeCoordinateSystems(selectedEpsg);
         }
 

@@ -152,13 +152,13 @@ public class CoordinateSystemPickListViewModel : PickListParameterViewModel
     /// </summary>
     private void SelectGeographicFallback()
     {
-        var wgs84 = AvailableItems.OfType<CoordinateSystemPickListItem>().FirstOrDefault(i => i.Srid == 4326);
+        var wgs84 = AvailableItems.OfType<CoordinateSystemPickListItem>().FirstOrDefault(i => i.Srid == SpatialReferenceDirectory.Wgs84Srid);
 
         // WGS 84 may have been removed by the filter or never listed, so it is built and inserted
         // before it is selected.
         if (wgs84 == null)
         {
-            wgs84 = ToSridListItem(4326, "WGS84");
+            wgs84 = ToSridListItem(SpatialReferenceDirectory.Wgs84Srid, "WGS84");
             InsertCurrentCoordinateSystem(wgs84);
             // InsertCurrentCoordinateSystem only changes AvailableItems; pushing the list to
             // Parameter keeps both in step.
@@ -188,8 +188,8 @@ public class CoordinateSystemPickListViewModel : PickListParameterViewModel
         if (geographicOnly)
         {
             var label = "WGS84 " + StringResources.FormatDefaultSuffix;
-            synthetic = new CoordinateSystemPickListItem(new CoordinateSystemItem(4326, label), CoordinateSystemType.Srid);
-            dedupeSrid = 4326;
+            synthetic = new CoordinateSystemPickListItem(new CoordinateSystemItem(SpatialReferenceDirectory.Wgs84Srid, label), CoordinateSystemType.Srid);
+            dedupeSrid = SpatialReferenceDirectory.Wgs84Srid;
         }
         else if (projectSrid is > 0)
         {
@@ -553,7 +553,7 @@ public class CoordinateSystemPickListViewModel : PickListParameterViewModel
                 // the only entry, remove it and wait until the setting for SRID is updated - this means the api to
                 // get the recently used SRIDs must return the projected SRID first
 
-                if (newSridListItems.Count == 1 && newSridListItems[0].Srid == 4326)
+                if (newSridListItems.Count == 1 && newSridListItems[0].Srid == SpatialReferenceDirectory.Wgs84Srid)
                 {
                     if (sridComboBox.AvailableItems.OfType<CoordinateSystemPickListItem>().Any(i => i.Type == CoordinateSystemType.Default))
                     {

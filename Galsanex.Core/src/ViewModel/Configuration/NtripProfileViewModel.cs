@@ -231,7 +231,7 @@ namespace Galsanex.ViewModel.Configuration
 				// SRID 0 (nothing chosen) and 4326 are stored as null, so the saved profile
 				// carries no coordinate system. Any other SRID is kept together with its display
 				// name.
-				if (srid == 0 || srid == 4326)
+				if (srid == 0 || srid == SpatialReferenceDirectory.Wgs84Srid)
 				{
 					selectedProfile.Srid = null;
 					selectedProfile.SridName = null;

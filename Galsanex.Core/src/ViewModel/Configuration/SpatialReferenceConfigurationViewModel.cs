@@ -96,7 +96,7 @@ namespace Galsanex.ViewModel.Configuration
             // Geographic-only forces 4326 "WGS84" stored as Projected; a project SRID of null or 0
             // or below falls back to plain Geographic with no SRID or name.
             AppSettings.CoordinateSystemSettings = geographicOnly
-                ? new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Projected, 4326, "WGS84")
+                ? new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Projected, SpatialReferenceDirectory.Wgs84Srid, "WGS84")
                 : projectSrid is > 0
                     ? new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.Projected, projectSrid, projectName)
                     : new CoordinateSystemSettings(AngularCoordinateFormat, CoordinateSystemType.LatitudeLongitude, null, null);
@@ -230,7 +230,7 @@ namespace Galsanex.ViewModel.Configuration
         /// </summary>
         public static ComboBoxParameterViewModel CreateSridParameter(Func<SpatialReferenceSearchMessage, Task> onSearchClosed)
         {
-            var parameter = new ComboBoxConfigurationParameter(StringResources.ColumnHeader_Srid, new List<string> { ToSridListItem(4326, "WGS84") })
+            var parameter = new ComboBoxConfigurationParameter(StringResources.ColumnHeader_Srid, new List<string> { ToSridListItem(SpatialReferenceDirectory.Wgs84Srid, "WGS84") })
             {
                 ButtonParts = new List<ButtonPart>
                 {
