@@ -840,8 +840,7 @@ public class DatabaseMenuItem : MenuItem
 
         try
         {
-            var dbInfo = await Parent.ProjectManager.DownloadCloudProjectAsync(cloudInfo).ConfigureAwait(false);
-            StorageInfo = dbInfo;
+            StorageInfo = await Parent.ProjectManager.DownloadCloudProjectAsync(cloudInfo).ConfigureAwait(false);
 
             // Pull the template only
             await Parent.ProjectManager.ActiveStorage.PullTemplateAsync();

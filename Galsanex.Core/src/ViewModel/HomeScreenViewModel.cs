@@ -998,8 +998,7 @@ public partial class HomeScreenViewModel
             // If the saved sort key matches no option, nothing is selected, and the toggle goes to
             // the first option, which SelectedSort also falls back to.
             var selected = SortOptions.FirstOrDefault(i => i.IsSelected) ?? SortOptions.First();
-            var savedOrder = Settings.HomeScreenSortOrderIsDescending;
-            selected.IsToggled = savedOrder;
+            selected.IsToggled = Settings.HomeScreenSortOrderIsDescending;
         }
         catch (Exception ex)
         {

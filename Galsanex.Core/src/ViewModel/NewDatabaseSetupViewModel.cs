@@ -235,8 +235,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             if (info.Icon.HasValue)
             {
                 var icon = (AppIcon)info.Icon.Value;
-                var selectedIconMenuItem = SelectableIcons.FirstOrDefault(i => i.Icon == icon) ?? AddCustomIcon(icon);
-                SelectedIcon = selectedIconMenuItem;
+                SelectedIcon = SelectableIcons.FirstOrDefault(i => i.Icon == icon) ?? AddCustomIcon(icon);
             }
         }
         else
@@ -320,8 +319,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
     {
         LoadingTemplates = true;
         _logger.LogDebug("Loading selectable templates");
-        var templates = await _templateLoader.GetTemplates(true);
-        SelectableTemplates = templates;
+        SelectableTemplates = await _templateLoader.GetTemplates(true);
 
         if (_userAccessService.UserAccessLevel == Services.UserAccessLevel.Premium)
         {

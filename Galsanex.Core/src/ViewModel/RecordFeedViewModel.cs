@@ -934,8 +934,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
                 continue;
             }
 
-            var isRecordTypeDescendant = await AnyIsDescendent(forms, recordTypeViewModel.RecordType.Id);
-            recordTypeViewModel.IsVisible = isRecordTypeDescendant;
+            recordTypeViewModel.IsVisible = await AnyIsDescendent(forms, recordTypeViewModel.RecordType.Id);
         }
     }
 

@@ -433,8 +433,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
                     };
                     if (SearchLevel <= 1)
                     {
-                        var details = await Host.GetIncludedRecordDetails();
-                        data.IncludedRecordDetails = details;
+                        data.IncludedRecordDetails = await Host.GetIncludedRecordDetails();
                     }
 
                     data.CoordinateSystem = Host.AppSettings.CoordinateSystemSettings;

@@ -1287,8 +1287,7 @@ namespace Galsanex.ViewModel
 							}
 							else
 							{
-								var q = query with { QueryMetaData = new QueryMetaData { CountOnly = true } };
-								query = q;
+								query = query with { QueryMetaData = new QueryMetaData { CountOnly = true } };
 								await Storage.SearchRecords(query).ConfigureAwait(false);
 								SearchResultCount = e.SearchResults.Count;
 								RecordCount = e.SearchResults.Count;

@@ -302,8 +302,7 @@ namespace Galsanex.ViewModel
 
         async Task InvalidateForm()
         {
-            var recordType = RecordTypeTrait.RecordType ?? await Storage.LookupAsync<RecordType>(RecordTypeTrait.RecordTypeId);
-            RecordType = recordType;
+            RecordType = RecordTypeTrait.RecordType ?? await Storage.LookupAsync<RecordType>(RecordTypeTrait.RecordTypeId);
         }
 
         /// <summary>

@@ -364,8 +364,7 @@ public class TraitFilterEditorViewModel : ScreenViewModel<TraitFilterEditorMessa
                 {
                     // If the requested field is not among the selectable fields, FirstOrDefault
                     // yields null and the new row is left with no field selected.
-                    var trait = list.SelectableTraits.FirstOrDefault(f => f.Key == recordTypeTrait);
-                    list.SelectedTrait = trait;
+                    list.SelectedTrait = list.SelectableTraits.FirstOrDefault(f => f.Key == recordTypeTrait);
                 }
             }
         });

@@ -124,8 +124,7 @@ public class ActiveEditableVertexViewModel : ScreenGeometryViewModel
 			if (index < 0) return;
 			var activePoints = activeLine.Points.ToList();
 			activePoints[index] = dragPoint;
-			var newGeometry = new Line2D(activePoints);
-			selectedVertex.ActiveMapFeature.ActiveGeometry.Geometry = newGeometry;
+			selectedVertex.ActiveMapFeature.ActiveGeometry.Geometry = new Line2D(activePoints);
 			selectedVertex.ActiveMapFeature.InvalidateHelpText();
 		}
 		else if (selectedVertex.ActiveMapFeature.ActiveGeometry != null)

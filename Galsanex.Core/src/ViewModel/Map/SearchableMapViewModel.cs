@@ -926,8 +926,7 @@ public partial class SearchableMapViewModel : MapViewModel, ISearchableMapViewMo
 
             if (origin.CachedRecordData?.OfType<RecordData<GeoSpatialTraitData>>().Any() == true)
             {
-                var geometry = await ToScreenGeometry(origin).ConfigureAwait(false);
-                OriginGeometry = geometry;
+                OriginGeometry = await ToScreenGeometry(origin).ConfigureAwait(false);
                 if (OriginGeometry is not null)
                 {
                     foreach (RecordScreenGeometry item in OriginGeometry)

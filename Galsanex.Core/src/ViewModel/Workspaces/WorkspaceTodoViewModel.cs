@@ -15,8 +15,7 @@ public class WorkspaceTodoViewModel : WorkspaceSearchViewModel
     {
         // Every search on this tab is forced to open tasks, oldest modified first, whatever sort
         // or filter the user picked.
-        RecordQuery newQ = e.Query with { SortOption = SortOption.Updated, Descending = false, IsComplete = false, IsTask = true };
-        e.Query = newQ;
+        e.Query = e.Query with { SortOption = SortOption.Updated, Descending = false, IsComplete = false, IsTask = true };
         base.OnPreviewSearch(sender, e);
     }
 }

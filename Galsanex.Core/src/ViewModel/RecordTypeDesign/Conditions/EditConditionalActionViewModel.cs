@@ -181,11 +181,9 @@ public class EditConditionalActionViewModel : ConditionalActionViewModel
 			Logger.LogWarning($"Multiple Traits found that could match the {action.Type} action");
 		}
 
-		var selectedTrait = matches.FirstOrDefault();
-		SelectedTrait = selectedTrait;
+		SelectedTrait = matches.FirstOrDefault();
 		// The data editor is set after the field, replacing the empty one the change handler made
 		// for that field, so the saved value is kept.
-		var selectedActionControl = GetActionDataViewModel(action, Logger);
-		SelectedActionControl = selectedActionControl;
+		SelectedActionControl = GetActionDataViewModel(action, Logger);
 	}
 }
