@@ -761,8 +761,7 @@ public partial class HomeScreenViewModel
             };
             addDb.Hidden += WhenNewDatabaseOptionSelected;
             await addDb.ShowDialog().ConfigureAwait(false);
-            var result = await _newProjectCompletion.Task.ConfigureAwait(false);
-            return result;
+            return await _newProjectCompletion.Task.ConfigureAwait(false);
         }
         finally
         {
@@ -999,8 +998,7 @@ public partial class HomeScreenViewModel
             // If the saved sort key matches no option, nothing is selected, and the toggle goes to
             // the first option, which SelectedSort also falls back to.
             var selected = SortOptions.FirstOrDefault(i => i.IsSelected) ?? SortOptions.First();
-            var savedOrder = Settings.HomeScreenSortOrderIsDescending;
-            selected.IsToggled = savedOrder;
+            selected.IsToggled = Settings.HomeScreenSortOrderIsDescending;
         }
         catch (Exception ex)
         {

@@ -61,7 +61,7 @@ namespace Galsanex.ViewModel
 		[ObservableProperty, ReactiveProperty] private ImportableSourceViewModel _selectedSource;
 		private AsyncRelayCommand<ImportableSourceViewModel> _selectSourceCommand;
 		private ImportConfigurationNavigator _configNavigator;
-		private AsyncRelayCommand _backCommand2;
+		private AsyncRelayCommand _backCommandAlternate;
 
 		[ObservableProperty, ReactiveProperty]
 		public partial bool AllowSourceSelection { get; private set; }
@@ -121,7 +121,7 @@ namespace Galsanex.ViewModel
 			=> _backCommand ??= new AsyncRelayCommand(GoBack, CanNavigateBack);
 
 		public AsyncRelayCommand BackCommandAlternate
-			=> _backCommand2 ??= new AsyncRelayCommand(GoBack);
+			=> _backCommandAlternate ??= new AsyncRelayCommand(GoBack);
 
 		public AsyncRelayCommand CloseCommand
 			=> _closeCommand ??= new AsyncRelayCommand(TryClose);
@@ -178,8 +178,7 @@ namespace Galsanex.ViewModel
 			var lazyProvider = _importProvider;
 			if (lazyProvider is null) return null;
 
-			var provider = await lazyProvider;
-			return provider;
+			return await lazyProvider;
 		}
 
 		public override async Task OnAppearing(ImportMessage message)
@@ -260,7 +259,7 @@ namespace Galsanex.ViewModel
 				foreach (var name in provider.Sources)
 				{
 					var source = await provider.GetSource(name).ConfigureAwait(false);
-					roots.Add(await ImportableSourceViewModel.Create(this, source, (IDataStorage)Storage, Logger).ConfigureAwait(false));
+					roots.Add(await ImportableSourceViewModel.Create(this, source, Storage, Logger).ConfigureAwait(false));
 				}
 			}
 			catch (Exception ex)

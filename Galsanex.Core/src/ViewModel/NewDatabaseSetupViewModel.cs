@@ -235,8 +235,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
             if (info.Icon.HasValue)
             {
                 var icon = (AppIcon)info.Icon.Value;
-                var selectedIconMenuItem = SelectableIcons.FirstOrDefault(i => i.Icon == icon) ?? AddCustomIcon(icon);
-                SelectedIcon = selectedIconMenuItem;
+                SelectedIcon = SelectableIcons.FirstOrDefault(i => i.Icon == icon) ?? AddCustomIcon(icon);
             }
         }
         else
@@ -263,7 +262,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
         else
         {
             CoordinateSystemSelector.IsVisible = true;
-            var selectedEpsg = IsEdit ? Storage?.ProjectSrid : 4326;
+            var selectedEpsg = IsEdit ? Storage?.ProjectSrid : SpatialReferenceDirectory.Wgs84Srid;
             await CoordinateSystemSelector.InitializeCoordinateSystems(selectedEpsg);
         }
 
@@ -320,8 +319,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
     {
         LoadingTemplates = true;
         _logger.LogDebug("Loading selectable templates");
-        var templates = await _templateLoader.GetTemplates(true);
-        SelectableTemplates = templates;
+        SelectableTemplates = await _templateLoader.GetTemplates(true);
 
         if (_userAccessService.UserAccessLevel == Services.UserAccessLevel.Premium)
         {
@@ -699,8 +697,7 @@ public class NewDatabaseSetupViewModel : ScreenViewModel<NewDatabaseSetupMessage
     {
         try
         {
-            var updatedDatabase = await _storageManager.RenameProject(currentInfo, newName).ConfigureAwait(false);
-            return updatedDatabase;
+            return await _storageManager.RenameProject(currentInfo, newName).ConfigureAwait(false);
         }
         catch (HttpRequestException webException)
         {

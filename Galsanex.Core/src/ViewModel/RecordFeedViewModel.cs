@@ -313,9 +313,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
         // The record id is cleared so that the saved filter is not tied to this record. The dates
         // are taken relative to today.
         var query = GetQuery(Record, true) with { RecordId = null };
-        var filter = new QuickFilter { Query = query with { StartDate = FilterOptions.StartDate, EndDate = FilterOptions.EndDate, RelativeDate = DateTime.Today } };
-
-        return filter;
+        return new QuickFilter { Query = query with { StartDate = FilterOptions.StartDate, EndDate = FilterOptions.EndDate, RelativeDate = DateTime.Today } };
     }
 
     private async void OnApplyQuickFilter(object sender, ApplyFilterEventArgs e)
@@ -515,8 +513,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
             // this one through the exchange above. A cancelled search returns an empty list rather
             // than throwing, which means callers cannot tell cancellation apart from a search that
             // found nothing.
-            var searchResults = await Task.Run(() => RunSearch(token), token);
-            return searchResults;
+            return await Task.Run(() => RunSearch(token), token);
         }
         catch (Exception e) when (token.IsCancellationRequested)
         {
@@ -937,8 +934,7 @@ public class RecordFeedViewModel : ScreenViewModel<RecordFeedMessage>, ISearchVi
                 continue;
             }
 
-            var isRecordTypeDescendant = await AnyIsDescendent(forms, recordTypeViewModel.RecordType.Id);
-            recordTypeViewModel.IsVisible = isRecordTypeDescendant;
+            recordTypeViewModel.IsVisible = await AnyIsDescendent(forms, recordTypeViewModel.RecordType.Id);
         }
     }
 

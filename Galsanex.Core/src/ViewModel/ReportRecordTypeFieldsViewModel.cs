@@ -356,8 +356,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
 
     private async Task<bool> IsColumnSelectedInPath(RecordTypeTrait ft, bool isRelatedTrait)
     {
-        var isPathTrait = await Host.IsColumnInPath(ft, isRelatedTrait, SearchLevel);
-        return isPathTrait;
+        return await Host.IsColumnInPath(ft, isRelatedTrait, SearchLevel);
     }
 
     public void ToggleSelectAll(bool selectAll)
@@ -434,8 +433,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
                     };
                     if (SearchLevel <= 1)
                     {
-                        var details = await Host.GetIncludedRecordDetails();
-                        data.IncludedRecordDetails = details;
+                        data.IncludedRecordDetails = await Host.GetIncludedRecordDetails();
                     }
 
                     data.CoordinateSystem = Host.AppSettings.CoordinateSystemSettings;
@@ -595,7 +593,7 @@ public class ReportRecordTypeFieldsViewModel : MenuItem<RecordType>
             {
                 // Template children are matched by record type id; saved forms whose type is no
                 // longer related are skipped.
-                var first = RelatedRecordTypes.FirstOrDefault(f => ((RecordType)f.RecordType).Id == relatedForm.RecordTypeId);
+                var first = RelatedRecordTypes.FirstOrDefault(f => f.RecordType.Id == relatedForm.RecordTypeId);
                 if (first != null)
                 {
                     // The host must show this node's related types before a child is loaded, since

@@ -1287,8 +1287,7 @@ namespace Galsanex.ViewModel
 							}
 							else
 							{
-								var q = query with { QueryMetaData = new QueryMetaData { CountOnly = true } };
-								query = q;
+								query = query with { QueryMetaData = new QueryMetaData { CountOnly = true } };
 								await Storage.SearchRecords(query).ConfigureAwait(false);
 								SearchResultCount = e.SearchResults.Count;
 								RecordCount = e.SearchResults.Count;
@@ -1333,8 +1332,7 @@ namespace Galsanex.ViewModel
 
 		public async Task<RecordQuery> BuildQuery(DateTimeOffset? relativeDate = null)
 		{
-			var query = await BuildQuery(SearchBoxText, relativeDate);
-			return query;
+			return await BuildQuery(SearchBoxText, relativeDate);
 		}
 
 		public async Task<RecordQuery> BuildQuery(string value, DateTimeOffset? relativeDate = null)
