@@ -2,9 +2,8 @@ using Xamarin.Forms;
 
 namespace Galsanex.Themes
 {
-    // The controls' styles and control templates, each the code-behind of the theme XAML named in its x:Class
-    // (Themes/, XamlCSharp/, v2/, Galsanex.Forms/, Source/Mobile/, Microsoft/Views/), merged into App's resources as
-    // instances, as SheetPage and EntryView are.
+    // The controls' styles and control templates, each the code-behind of the theme XAML in Themes/ named in its
+    // x:Class, merged into App's resources as instances, as SheetPage and EntryView are.
 
     public partial class LabelButtonTheme : ResourceDictionary
     {

@@ -5,7 +5,7 @@ namespace Galsanex.Views.Controls
 {
     /// <summary>
     /// A row of items whose look comes from its control template (the MultiSelectMenu style of
-    /// Galsanex.Forms/Themes/TemplatedItemsView.xaml lays ItemsSource out in a scrolling row).
+    /// Themes/TemplatedItemsView.xaml lays ItemsSource out in a scrolling row).
     /// </summary>
     public class TemplatedItemsView : TemplatedView
     {
