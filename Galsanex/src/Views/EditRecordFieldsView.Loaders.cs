@@ -6,7 +6,7 @@ using Xamarin.Forms;
 namespace Galsanex.Views
 {
     /// <summary>
-    /// What the code-built layout (.2) reads that its pieces do not declare: the lookup chain each
+    /// What the code-built layout (.InitializeComponent) reads that its pieces do not declare: the lookup chain each
     /// template loader is handed (parentValues, nearest element first, and the view as root), the
     /// two named elements, and the template of fields that have no editor template of their own.
     /// </summary>
