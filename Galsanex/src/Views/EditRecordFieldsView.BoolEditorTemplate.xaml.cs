@@ -10,7 +10,7 @@ namespace Galsanex.Views
 {
     public partial class EditRecordFieldsView : ContentView
     {
-        private sealed partial class hn
+        private sealed partial class BoolEditorTemplate
         {
             internal object LoadDataTemplate()
             {

@@ -45,7 +45,7 @@ namespace Galsanex.Views
             Resources.Add(iconButtonStyle);
 
             var topButtons = new ControlTemplate();
-            ((IDataTemplate)topButtons).LoadTemplate = new gu { parentValues = new object[] { topButtons, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)topButtons).LoadTemplate = new TopButtonsTemplate { parentValues = new object[] { topButtons, this }, root = this }.LoadDataTemplate;
             Resources.Add("TopButtons", topButtons);
 
             var circularTraitButtonStyle = new Style(typeof(LabelButton));
@@ -74,7 +74,7 @@ namespace Galsanex.Views
             fieldTemplateSelector.EditorTemplate = editorTemplate;
 
             var boolTemplate = new DataTemplate();
-            ((IDataTemplate)boolTemplate).LoadTemplate = new hn { parentValues = new object[] { boolTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
+            ((IDataTemplate)boolTemplate).LoadTemplate = new BoolEditorTemplate { parentValues = new object[] { boolTemplate, fieldTemplateSelector, this }, root = this }.LoadDataTemplate;
             fieldTemplateSelector.BoolTemplate = boolTemplate;
 
             var dateTimeTemplate = new DataTemplate();

@@ -15,13 +15,13 @@ namespace Galsanex.Views
         private ScrollView MainScroll;
         private StackLayout FieldsLayout;
 
-        private sealed partial class gu
+        private sealed partial class TopButtonsTemplate
         {
             internal object[] parentValues;
             internal object root;
         }
 
-        private sealed partial class hn
+        private sealed partial class BoolEditorTemplate
         {
             internal object[] parentValues;
             internal object root;

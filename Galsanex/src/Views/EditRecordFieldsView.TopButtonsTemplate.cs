@@ -8,7 +8,7 @@ namespace Galsanex.Views
 {
     public partial class EditRecordFieldsView : ContentView
     {
-        private sealed partial class gu
+        private sealed partial class TopButtonsTemplate
         {
             internal object LoadDataTemplate()
             {
