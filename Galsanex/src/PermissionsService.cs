@@ -262,28 +262,28 @@ namespace Galsanex
                     throw new ArgumentException("The required permission cannot be denied");
                 case GeoLocatorPermission.Always:
 
-                    var a = await MainThread.InvokeOnMainThreadAsync(
+                    var alwaysStatus = await MainThread.InvokeOnMainThreadAsync(
                                                   Permissions
                                                      .RequestAsync<Permissions
                                                             .LocationAlways>
                                                  )
                                             .ConfigureAwait(false);
 
-                    return a switch
+                    return alwaysStatus switch
                     {
                             PermissionStatus.Granted => GeoLocatorPermission.Always,
                             _                        => GeoLocatorPermission.Denied
                     };
                 case GeoLocatorPermission.WhileUsingApp:
 
-                    var w = await MainThread.InvokeOnMainThreadAsync(
+                    var whenInUseStatus = await MainThread.InvokeOnMainThreadAsync(
                                                   Permissions
                                                      .RequestAsync<Permissions
                                                             .LocationWhenInUse>
                                                  )
                                             .ConfigureAwait(false);
 
-                    return w switch
+                    return whenInUseStatus switch
                     {
                             PermissionStatus.Granted => GeoLocatorPermission.WhileUsingApp,
                             _                        => GeoLocatorPermission.Denied
