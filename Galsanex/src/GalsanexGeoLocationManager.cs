@@ -108,14 +108,12 @@ namespace Galsanex
         /// </summary>
         public async Task<IGeoLocationSession> StartCaptureSession()
         {
-            var session = await ((IGeoLocator)_platformGeolocationManager).TryStartCaptureSession().ConfigureAwait(false);
-            return session;
+            return await ((IGeoLocator)_platformGeolocationManager).TryStartCaptureSession().ConfigureAwait(false);
         }
 
         public async Task<IGeoLocationSession> StartNavigationSession()
         {
-            var session = await ((IGeoLocator)_platformGeolocationManager).TryStartNavigationSession().ConfigureAwait(false);
-            return session;
+            return await ((IGeoLocator)_platformGeolocationManager).TryStartNavigationSession().ConfigureAwait(false);
         }
     }
 }

@@ -454,9 +454,7 @@ namespace Galsanex
                 }
             }
 
-            var nc = new NavigationCompletion(destinationUri, route, message);
-
-            return nc;
+            return new NavigationCompletion(destinationUri, route, message);
         }
 
         internal async Task HandleAppearingPage(Page page)

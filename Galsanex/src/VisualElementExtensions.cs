@@ -171,8 +171,7 @@ namespace Galsanex
             }
 
             // With no matcher, the first behavior of type T is returned.
-            var behavior = visualElement.Behaviors.OfType<T>().FirstOrDefault(b => matcher?.Invoke(b) ?? true);
-            return behavior;
+            return visualElement.Behaviors.OfType<T>().FirstOrDefault(b => matcher?.Invoke(b) ?? true);
         }
 
         /// <summary>

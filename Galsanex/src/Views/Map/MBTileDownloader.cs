@@ -599,8 +599,7 @@ namespace Galsanex.Views.Map
                 File.Delete(path);
             }
 
-            var mbDatabase = await MBTileData.CreateAsync(path, new LorroMexLoggerAdapter(_logger));
-            return mbDatabase;
+            return await MBTileData.CreateAsync(path, new LorroMexLoggerAdapter(_logger));
         }
 
         async Task<TileImageCacheItem?> GetCacheAsync(string cacheKey)

@@ -47,8 +47,7 @@ public static class TileBoundingBoxEtensions
         // The center is the plain midpoint of the edges, with X as longitude and Y as latitude.
         var x = (boundingBox.East + boundingBox.West) / 2;
         var y = (boundingBox.North + boundingBox.South) / 2;
-        var center = new Point2D(x, y);
-        return center;
+        return new Point2D(x, y);
     }
 
     /// <summary>
