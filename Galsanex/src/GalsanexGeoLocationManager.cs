@@ -10,8 +10,7 @@ namespace Galsanex
 {
     /// <summary>
     /// Forwards every member to the platform manager and adds one analytics event when listening
-    /// starts. The IGeoLocator members go through a cast, so the platform manager must also
-    /// implement IGeoLocator or each of those calls throws InvalidCastException.
+    /// starts.
     /// </summary>
     public class GalsanexGeoLocationManager : IGeolocationManager, IGeoLocator, IGeoLocationSessionProvider
     {
@@ -25,9 +24,9 @@ namespace Galsanex
             _analytics = analytics;
         }
 
-        public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout = default, CancellationToken? token = default) => ((IGeoLocator)_platformGeolocationManager).GetPositionAsync(timeout, token);
+        public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout = default, CancellationToken? token = default) => _platformGeolocationManager.GetPositionAsync(timeout, token);
 
-        public bool IsListening => ((IGeoLocator)_platformGeolocationManager).IsListening;
+        public bool IsListening => _platformGeolocationManager.IsListening;
 
         /// <summary>
         /// Handlers are attached to the platform manager itself, so this wrapper keeps no list of
@@ -35,21 +34,21 @@ namespace Galsanex
         /// </summary>
         public event EventHandler IsListeningChanged
         {
-            add => ((IGeoLocator)_platformGeolocationManager).IsListeningChanged += value;
-            remove => ((IGeoLocator)_platformGeolocationManager).IsListeningChanged -= value;
+            add => _platformGeolocationManager.IsListeningChanged += value;
+            remove => _platformGeolocationManager.IsListeningChanged -= value;
         }
 
         public event EventHandler<GnssPositionReceivedEventArgs> PositionChanged
         {
-            add => ((IGeoLocator)_platformGeolocationManager).PositionChanged += value;
-            remove => ((IGeoLocator)_platformGeolocationManager).PositionChanged -= value;
+            add => _platformGeolocationManager.PositionChanged += value;
+            remove => _platformGeolocationManager.PositionChanged -= value;
         }
 
-        public Task<GnssPosition> GetLastKnownLocationAsync() => ((IGeoLocator)_platformGeolocationManager).GetLastKnownLocationAsync();
+        public Task<GnssPosition> GetLastKnownLocationAsync() => _platformGeolocationManager.GetLastKnownLocationAsync();
 
         public async Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken? cancellationToken = default)
         {
-            var success = await ((IGeoLocator)_platformGeolocationManager).StartListeningAsync(minimumTime, minimumDistance, cancellationToken).ConfigureAwait(false);
+            var success = await _platformGeolocationManager.StartListeningAsync(minimumTime, minimumDistance, cancellationToken).ConfigureAwait(false);
 
             // Recorded after the platform call returns, whatever its result, with the provider
             // name and the runtime type name of the current provider.
@@ -61,12 +60,12 @@ namespace Galsanex
             return success;
         }
 
-        public Task<bool> StopListeningAsync() => ((IGeoLocator)_platformGeolocationManager).StopListeningAsync();
+        public Task<bool> StopListeningAsync() => _platformGeolocationManager.StopListeningAsync();
        
 
-        public string ProviderName => ((IGeoLocator)_platformGeolocationManager).ProviderName;
+        public string ProviderName => _platformGeolocationManager.ProviderName;
 
-        public GnssPosition LastReceivedPosition => ((IGeoLocator)_platformGeolocationManager).LastReceivedPosition;
+        public GnssPosition LastReceivedPosition => _platformGeolocationManager.LastReceivedPosition;
 
         public IGeoLocator CurrentProvider => _platformGeolocationManager.CurrentProvider;
 
@@ -108,12 +107,12 @@ namespace Galsanex
         /// </summary>
         public async Task<IGeoLocationSession> StartCaptureSession()
         {
-            return await ((IGeoLocator)_platformGeolocationManager).TryStartCaptureSession().ConfigureAwait(false);
+            return await _platformGeolocationManager.TryStartCaptureSession().ConfigureAwait(false);
         }
 
         public async Task<IGeoLocationSession> StartNavigationSession()
         {
-            return await ((IGeoLocator)_platformGeolocationManager).TryStartNavigationSession().ConfigureAwait(false);
+            return await _platformGeolocationManager.TryStartNavigationSession().ConfigureAwait(false);
         }
     }
 }

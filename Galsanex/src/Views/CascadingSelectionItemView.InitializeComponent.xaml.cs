@@ -190,7 +190,7 @@ namespace Galsanex.Views
 		{
 			var serviceProvider = new XamlServiceProvider();
 			// ProvideValue reads the target object and property from this provider.
-			serviceProvider.Add(typeof(IProvideValueTarget), new SimpleValueTargetProvider(new[] { target }, property, (INameScope)null));
+			serviceProvider.Add(typeof(IProvideValueTarget), new SimpleValueTargetProvider(new[] { target }, property, null));
 			var themeBinding = new AppThemeBindingExtension
 			{
 				Light = Application.Current.Resources[lightKey],

@@ -24,7 +24,7 @@ namespace Galsanex.Views
                 {
                     var serviceProvider = new XamlServiceProvider();
                     serviceProvider.Add(typeof(IProvideValueTarget), new SimpleValueTargetProvider(parentValues, null, scope));
-                    return ((IMarkupExtension)new StaticResourceExtension { Key = key }).ProvideValue(serviceProvider);
+                    return new StaticResourceExtension { Key = key }.ProvideValue(serviceProvider);
                 }
 
                 Setter ThemedSetter(BindableProperty property, string lightKey, string darkKey)

@@ -233,7 +233,7 @@ namespace Galsanex.Views
         private object ProvideValue(IMarkupExtension extension, object targetProperty, params object[] targetAndParents)
         {
             var serviceProvider = new XamlServiceProvider();
-            serviceProvider.Add(typeof(IProvideValueTarget), new SimpleValueTargetProvider(targetAndParents, targetProperty, (INameScope)null));
+            serviceProvider.Add(typeof(IProvideValueTarget), new SimpleValueTargetProvider(targetAndParents, targetProperty, null));
             return extension.ProvideValue(serviceProvider);
         }
     }

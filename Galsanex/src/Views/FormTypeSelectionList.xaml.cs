@@ -47,7 +47,7 @@ namespace Galsanex.Views
 			parentAnimation.Add(0.0, 1.0, fadeAnimation);
 
 			// Naming by element Id gives each cell its own animation; total length is 250 ms.
-			parentAnimation.Commit(element, "ViewCellAppearingAnimation" + element.Id, length: (uint)Convert.ToUInt32(250), finished: null);
+			parentAnimation.Commit(element, "ViewCellAppearingAnimation" + element.Id, length: Convert.ToUInt32(250), finished: null);
 		}
 	}
 }

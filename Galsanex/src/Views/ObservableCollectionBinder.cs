@@ -83,7 +83,7 @@ namespace Galsanex.Views
                 {
                     if (typeof(T) != typeof(ScreenGeometryViewModel))
                     {
-                        ((App) Application.Current).Logger?.Error((string) $"Unexpected type {typeof(T)} being bound to screen geometry cache");
+                        ((App) Application.Current).Logger?.Error($"Unexpected type {typeof(T)} being bound to screen geometry cache");
                     }
 
                     readOnlyObservableCollection.Changed += WhenGeometryCacheChanges;
@@ -97,7 +97,7 @@ namespace Galsanex.Views
                 {
                     _changesChannel = DataChannel.CreateUnbounded<ListChange>(
                         HandleChange,
-                        e => ((App) Application.Current).Logger?.Error((string)"Failed to handle a collection change", e),
+                        e => ((App) Application.Current).Logger?.Error("Failed to handle a collection change", e),
                         true,
                         true);
                     // Queued before subscribing, so the full Reset is handled before any

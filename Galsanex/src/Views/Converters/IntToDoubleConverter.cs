@@ -17,7 +17,7 @@ namespace Galsanex.Views.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value == null ? null : (object)(int)Math.Round(System.Convert.ToDouble(value, culture));
+            return value == null ? null : (int)Math.Round(System.Convert.ToDouble(value, culture));
         }
     }
 }

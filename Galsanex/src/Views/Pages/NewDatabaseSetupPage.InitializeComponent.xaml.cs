@@ -49,7 +49,7 @@ namespace Galsanex.Views.Pages
             databaseNameEntryView.SetValue(ContextualHelp.HelpTextProperty, "Enter a project name");
             databaseNameEntryView.SetValue(
                 Validation.SourceProperty,
-                ((IMarkupExtension<string>)new NameOfExtension { Binding = new Binding("DatabaseName") }).ProvideValue(null));
+                new NameOfExtension { Binding = new Binding("DatabaseName") }.ProvideValue(null));
             databaseNameEntryView.SetBinding(EntryView.IsReadOnlyProperty, new Binding("IsNameReadOnly"));
             databaseNameEntryView.SetBinding(EntryView.TextProperty, new Binding("DatabaseName"));
 
