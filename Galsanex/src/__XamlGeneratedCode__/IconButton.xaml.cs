@@ -80,7 +80,7 @@ namespace __XamlGeneratedCode__ {
 
             var iconButtonTemplate = new ControlTemplate();
             var templateSetter = new Setter { Property = TemplatedView.ControlTemplateProperty };
-            var templateLoader = new ab();
+            var templateLoader = new IconButtonTemplate();
             templateLoader.parentValues = new object[] { iconButtonTemplate, templateSetter, iconButtonStyle, this };
             templateLoader.root = this;
             ((IDataTemplate)iconButtonTemplate).LoadTemplate = templateLoader.LoadDataTemplate;

@@ -12,7 +12,7 @@ namespace __XamlGeneratedCode__ {
             global::Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(__Typec98ee1d6b52541e883b4a3d30b8298b2));
         }
 
-        private sealed partial class ab {
+        private sealed partial class IconButtonTemplate {
             
             internal object[] parentValues;
 
