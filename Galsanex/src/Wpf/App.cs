@@ -80,8 +80,7 @@ namespace Galsanex.Wpf
 				// true only when elevated.
 				var windowsIdentity = WindowsIdentity.GetCurrent();
 				var windowsPrincipal = new WindowsPrincipal(windowsIdentity);
-				var isAdmin = windowsPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
-				return isAdmin;
+				return windowsPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
 			}
 		}
 
@@ -478,8 +477,7 @@ namespace Galsanex.Wpf
 				return null;
 			}
 
-			var userConfigXml = XDocument.Load(versionSpecificDir + @"\user.config");
-			return userConfigXml;
+			return XDocument.Load(versionSpecificDir + @"\user.config");
 		}
 
 		/// <summary>

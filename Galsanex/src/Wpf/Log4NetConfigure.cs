@@ -92,8 +92,7 @@ namespace Galsanex.Wpf
         private static string GetDefaultFilePath()
         {
             string errorLogsDirectory = GetErrorLogsDirectory();
-            var logConfigPath = Path.Combine(errorLogsDirectory, GetDefaultFileName());
-            return logConfigPath;
+            return Path.Combine(errorLogsDirectory, GetDefaultFileName());
         }
 
         private static string GetErrorLogsDirectory()

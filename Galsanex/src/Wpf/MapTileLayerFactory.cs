@@ -42,8 +42,7 @@ public static class MapTileLayerFactory
             case MapTileSource.GoogleSatellite:
             case MapTileSource.GoogleHybrid:
             case MapTileSource.GoogleTerrain:
-                GoogleMapTileLayer layer1 = new(layerSource);
-                return layer1;
+                return new GoogleMapTileLayer(layerSource);
         }
         // Sources not matched above are built from the configured URL template, with a default max
         // zoom of 22 when none is set.

@@ -98,8 +98,7 @@ namespace Galsanex.Wpf
 
             // The tile wait only runs when the map layer is a MapTileLayer; other layers are
             // captured without waiting.
-            var mapImage = await ToImage(map, new Size(mapWidth, mapHeight), targetDpi, async () => { if (map.MapLayer is MapTileLayer tileLayer) await WaitForTilesToUpdateAsync(tileLayer, imageLoader); }, () => FindOverlaysOnTop(map, int.MaxValue, bottomOverlays)).ConfigureAwait(true);
-            _mapImage = mapImage;
+            _mapImage = await ToImage(map, new Size(mapWidth, mapHeight), targetDpi, async () => { if (map.MapLayer is MapTileLayer tileLayer) await WaitForTilesToUpdateAsync(tileLayer, imageLoader); }, () => FindOverlaysOnTop(map, int.MaxValue, bottomOverlays)).ConfigureAwait(true);
 
             App.Logger.LogDebug("Restoring map state");
             MapBase.ImageFadeDuration = animFade;

@@ -21,8 +21,7 @@ namespace Galsanex.Wpf.OfflineLayers
 
             double x = (boundingBox.East + boundingBox.West) / 2;
             double y = (boundingBox.North + boundingBox.South) / 2;
-            Point point = new Point(x, y);
-            return point;
+            return new Point(x, y);
         }
 
         public static int GetTileCount(this TileMatrix grid)

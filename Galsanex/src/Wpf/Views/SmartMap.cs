@@ -180,8 +180,7 @@ public class SmartMap : MapControl.Map
 	protected override System.Windows.Size MeasureOverride(System.Windows.Size constraint)
 		{
 		_timer.Restart();
-		var newSize = base.MeasureOverride(constraint);
-		return newSize;
+		return base.MeasureOverride(constraint);
 		}
 
 	protected override void OnViewportChanged(ViewportChangedEventArgs e)
@@ -196,8 +195,7 @@ public class SmartMap : MapControl.Map
 			{
 			return base.ArrangeOverride(arrangeBounds);
 			}
-		var size = TrackArrangePerformance(arrangeBounds);
-		return size;
+		return TrackArrangePerformance(arrangeBounds);
 		}
 
 	private System.Windows.Size TrackArrangePerformance(System.Windows.Size arrangeBounds)

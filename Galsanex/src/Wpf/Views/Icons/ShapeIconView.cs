@@ -520,8 +520,7 @@ namespace Galsanex.Wpf.Views.Icons
                 // the Viewbox scales the shape down. Example: StrokeThickness 1, box 24, control
                 // 12 wide gives 1 * (24 / 12) = 2 units, which the Viewbox halves back to 1.
                 // Before the first layout no size is known yet, so the thickness is passed through.
-                var result = shapeSize > 0 ? v * (_shapeSize / shapeSize) : v;
-                return result;
+                return shapeSize > 0 ? v * (_shapeSize / shapeSize) : v;
             }
 
             // Non-double input is passed through unchanged.

@@ -174,8 +174,7 @@ public partial class MapDownloadOverlayView
 
         var downloadBoundsInTargetMap = DownloadAreaSquare.GetBounds(ParentMap);
 
-        var boundingBox = ParentMap.MapView.Map.ViewRectToBoundingBox(downloadBoundsInTargetMap);
-        return boundingBox;
+        return ParentMap.MapView.Map.ViewRectToBoundingBox(downloadBoundsInTargetMap);
     }
 
     /// <summary>
