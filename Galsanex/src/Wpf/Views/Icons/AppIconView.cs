@@ -60,7 +60,7 @@ namespace Galsanex.Wpf.Views.Icons {
                 return new ShapeIconView { ShapeType = iconType.ToShapeType() };
             }
 
-            // (the vector-icon branch, VectorIcons/VectorIconElements, is left out: those types exist in no part)
+            // (the vector-icon branch, VectorIcons/VectorIconElements, is left out: those types are in none of the projects)
             var (fontFamily, glyph) = GetGlyphInfo(iconType);
 
             var fontIcon = showEllipse ? new CircleFontIcon() as FontIcon : new FontIcon();
