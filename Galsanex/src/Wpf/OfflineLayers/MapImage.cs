@@ -162,7 +162,7 @@ namespace Galsanex.Wpf.OfflineLayers
             // UI thread.
             if (!this.Dispatcher.CheckAccess())
             {
-                this.Dispatcher.BeginInvoke((Action)InvalidateMetaData);
+                this.Dispatcher.BeginInvoke(InvalidateMetaData);
                 return;
             }
 

@@ -89,7 +89,7 @@ namespace Galsanex.Wpf.Views
                 return;
             }
 
-            var location = PointExtensions.ToLocation((Point2D)position, _projector);
+            var location = PointExtensions.ToLocation(position, _projector);
 
             // Projection can fail or yield NaN coordinates. Placing the view there would corrupt
             // the MapPanel layout, so it keeps its previous location.

@@ -63,7 +63,7 @@ namespace Galsanex.Wpf.Views.Icons {
             // (the vector-icon branch, VectorIcons/VectorIconElements, is left out: those types are in none of the projects)
             var (fontFamily, glyph) = GetGlyphInfo(iconType);
 
-            var fontIcon = showEllipse ? new CircleFontIcon() as FontIcon : new FontIcon();
+            var fontIcon = showEllipse ? new CircleFontIcon() : new FontIcon();
             fontIcon.FontSize = iconSize;
             fontIcon.Text = glyph;
             fontIcon.FontFamily = fontFamily;

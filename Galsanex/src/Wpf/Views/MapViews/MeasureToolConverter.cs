@@ -13,12 +13,12 @@ public sealed class MeasureToolConverter : IValueConverter
     /// A value that is not a MeasureTool gives null. The string parameter "Icon" or "Hint" selects
     /// that lookup, and any other parameter, including none, gives the display name.
     /// </summary>
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not MeasureTool tool ? null : (object?)((parameter as string) switch
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not MeasureTool tool ? null : (parameter as string) switch
     {
         "Icon" => IconFor(tool),
         "Hint" => HintFor(tool),
         _ => NameFor(tool),
-    });
+    };
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
 
