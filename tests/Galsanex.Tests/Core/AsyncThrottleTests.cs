@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Core;
 
-public class Issue69AsyncThrottleTests
+public class AsyncThrottleTests
 {
     [Fact]
     public async Task The_latest_callback_of_a_throttled_burst_is_the_one_that_runs()

@@ -16,10 +16,10 @@ using static Galsanex.Tests.Core.UserAccessServiceTests;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// Issue 69: a form condition over several fields that already hold values decides only once
+    /// A form condition over several fields that already hold values decides only once
     /// every field has been read.
     /// </summary>
-    public class Issue69ConditionalLogicTests
+    public class MultiFieldConditionTests
     {
         [Fact]
         public async Task A_condition_met_by_the_first_field_only_does_not_run_its_then_actions()

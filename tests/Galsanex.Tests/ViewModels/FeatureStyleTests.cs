@@ -8,7 +8,7 @@ namespace Galsanex.Tests.ViewModels;
 /// <summary>
 /// A reference layer's style opened for editing keeps the geometry it is for.
 /// </summary>
-public class Issue69FeatureStyleTests
+public class FeatureStyleTests
 {
     [Fact]
     public void A_point_style_with_a_stroke_width_and_fill_opacity_opens_as_a_point_style()

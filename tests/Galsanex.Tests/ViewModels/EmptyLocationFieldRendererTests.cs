@@ -14,9 +14,9 @@ using Record = Galsanex.Storage.Model.Record;
 namespace Galsanex.Tests.ViewModels;
 
 /// <summary>
-/// Issue 71: a location field that holds no shapes, as its renderer is asked for the shape to draw.
+/// A location field that holds no shapes, as its renderer is asked for the shape to draw.
 /// </summary>
-public class Issue71GeoSpatialListTests
+public class EmptyLocationFieldRendererTests
 {
     [Fact]
     public void A_location_field_with_no_shapes_has_nothing_to_draw()

@@ -11,10 +11,10 @@ using static Galsanex.Tests.Core.UserAccessServiceTests;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// Issue 29: the platform value each program reports selects its own branch of a site that tests for the
+    /// The platform value each program reports selects its own branch of a site that tests for the
     /// desktop under another name (Windows).
     /// </summary>
-    public class Issue29DesktopPlatformTests
+    public class PlatformBranchTests
     {
         [Theory]
         [InlineData(ApplicationPlatform.Wpf, "ManageNtrip_ShareButton")]

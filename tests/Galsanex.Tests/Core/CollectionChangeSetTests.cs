@@ -9,7 +9,7 @@ namespace Galsanex.Tests.Core;
 /// <summary>
 /// A plain collection's change events replayed as a DynamicData change stream.
 /// </summary>
-public class Issue69ChangeSetTests
+public class CollectionChangeSetTests
 {
     [Fact]
     public void A_block_moved_to_a_higher_index_keeps_the_source_order()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Mvvm;
 
-public class Issue25ValidationTests
+public class ValidationTests
 {
     [Fact]
     public void A_validated_SetProperty_reports_its_errors_through_the_screen_s_HasErrors_and_ErrorsChanged()

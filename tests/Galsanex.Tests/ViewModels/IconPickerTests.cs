@@ -8,7 +8,7 @@ namespace Galsanex.Tests.ViewModels;
 /// <summary>
 /// The icon picker opened through its route, whose message carries no icon list.
 /// </summary>
-public class Issue69IconPickerTests
+public class IconPickerTests
 {
     [Fact]
     public async Task The_picker_opened_by_its_route_appears_with_its_categories_and_no_icons()

@@ -7,9 +7,9 @@ using Xunit;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// Issue 71: a number field's custom keys, as pressed on the number pad.
+    /// A number field's custom keys, as pressed on the number pad.
     /// </summary>
-    public class Issue71NumPadKeyTests
+    public class NumPadKeyTests
     {
         private static NumberTraitDataEditor Editor(params CustomKey[] keys) =>
             RequiredFieldTests.Editor(false, new TraitMetaData { CustomKeys = keys });

@@ -15,15 +15,15 @@ using Xunit;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// Issue 69: a number field's optional limit, as typed into its entry on the field designer.
+    /// A number field's optional limit, as typed into its entry on the field designer.
     /// </summary>
-    public sealed class Issue69NumericLimitTests : System.IDisposable
+    public sealed class NumericLimitTests : System.IDisposable
     {
         private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
         private readonly TempProject _temp = new();
         private readonly DataStorage _storage;
 
-        public Issue69NumericLimitTests()
+        public NumericLimitTests()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             _storage = new DataStorage(_temp.Logger);

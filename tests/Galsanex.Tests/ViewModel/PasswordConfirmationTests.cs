@@ -4,10 +4,10 @@ using Xunit;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// Issue 69: the password and confirmation entries, where the password is edited after the
+    /// The password and confirmation entries, where the password is edited after the
     /// confirmation was typed.
     /// </summary>
-    public class Issue69PasswordTests
+    public class PasswordConfirmationTests
     {
         [Fact]
         public void Editing_the_password_to_match_the_typed_confirmation_clears_the_mismatch()

@@ -21,7 +21,7 @@ namespace Galsanex.Tests.SyncService;
 /// The sync service's Mono build (Galsanex.SyncService.exe, which the solution builds where Mono is installed),
 /// started as the desktop starts it, under Mono on an Xvfb display.
 /// </summary>
-public class Issue33MonoStartTests
+public class MonoStartTests
 {
     private const string Mono = "/usr/bin/mono";
     private const string UserId = "user-1";

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Mvvm;
 
-public class Issue71FormDictionaryTests
+public class FormDictionaryTests
 {
     [Fact]
     public void A_key_in_the_second_row_of_a_form_is_found_through_the_overlay_data()

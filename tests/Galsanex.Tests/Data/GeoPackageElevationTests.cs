@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Data;
 /// <summary>
 /// A location value with elevation as it is written into a GeoPackage geometry blob.
 /// </summary>
-public class Issue69GeoPackageElevationTests
+public class GeoPackageElevationTests
 {
     [Fact]
     public void A_point_with_elevation_keeps_its_height_and_the_WGS84_srs_in_the_geopackage_blob()

@@ -6,9 +6,9 @@ using Xunit;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// Issue 71: the column selector's tree of fields, as a field's children are shown and hidden.
+    /// The column selector's tree of fields, as a field's children are shown and hidden.
     /// </summary>
-    public class Issue71ColumnSelectorTests
+    public class ColumnSelectorTests
     {
         [Fact]
         public async Task Expanding_a_field_hides_its_siblings_and_collapsing_shows_them_again()

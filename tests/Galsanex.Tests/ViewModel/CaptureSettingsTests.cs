@@ -12,9 +12,9 @@ using static Galsanex.Tests.Core.UserAccessServiceTests;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// Issue 69: the map's automatic capture settings load the stored method and save it again unchanged.
+    /// The map's automatic capture settings load the stored method and save it again unchanged.
     /// </summary>
-    public class Issue69CaptureSettingsTests
+    public class CaptureSettingsTests
     {
         /// <summary>Project settings kept in a dictionary by key.</summary>
         public class SettingsStorage : DispatchProxy

@@ -8,7 +8,7 @@ namespace Galsanex.Tests.Core;
 /// <summary>
 /// The field list of a vector tile layer as the tile set's metadata JSON gives it.
 /// </summary>
-public class Issue69MapFieldsTests
+public class VectorTileLayerFieldsTests
 {
     [Fact]
     public void Layer_fields_read_from_the_metadata_and_are_written_back()

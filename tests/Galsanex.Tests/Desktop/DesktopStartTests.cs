@@ -22,7 +22,7 @@ namespace Galsanex.Tests.Desktop;
 /// The desktop program's start (008/src/Wpf: Program.Main, App.Start), on its built assembly. WPF does not run
 /// here, so the program is loaded beside the tests and driven through its own classes up to where WPF begins.
 /// </summary>
-public class Issue28DesktopStartTests
+public class DesktopStartTests
 {
     [Fact]
     public void The_start_reads_its_log_configuration_product_id_name_texts_and_icons_from_the_program_s_resources()
