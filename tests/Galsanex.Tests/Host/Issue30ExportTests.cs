@@ -26,7 +26,7 @@ public sealed class Issue30ExportTests(HostedAppFixture app)
     [Fact]
     public async Task The_report_page_s_export_writes_csv_and_excel_with_the_wells_and_their_coordinates_and_a_saved_csv_profile_reopens_as_csv()
     {
-        var export = new Issue24ExportTests(app);
+        var export = new ExportByAccessLevelTests(app);
         await app.SignInWithoutLicence();
         try
         {
@@ -63,7 +63,7 @@ public sealed class Issue30ExportTests(HostedAppFixture app)
             await export.Choose(report, FileFormats.Excel);
             var workbook = (await ExportInto(Directory.CreateTempSubdirectory("galsanex-i30-xlsx-").FullName)).Single();
             Assert.Equal(".xlsx", Path.GetExtension(workbook));
-            AssertWells(string.Join("\n", Issue24ExportTests.ReadWorkbookText(workbook)));
+            AssertWells(string.Join("\n", ExportByAccessLevelTests.ReadWorkbookText(workbook)));
 
             // The report screen again, Saved reports, Wells CSV: CSV is the format.
             report = await export.OpenReportScreen("30 export");
@@ -87,7 +87,7 @@ public sealed class Issue30ExportTests(HostedAppFixture app)
     /// <summary>A Basic project with the three wells captured on its map as points.</summary>
     private async Task AddWells(string project)
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject(project);
         foreach (var (name, point) in Wells)
         {

@@ -24,7 +24,7 @@ public sealed class Issue30MapTests(HostedAppFixture app)
     public async Task An_mbtiles_map_imported_from_the_layer_sheet_is_listed_when_the_project_is_left_and_opened_again()
     {
         var file = WriteMbTiles("30-harbour.mbtiles");
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("30 offline");
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("30 offline");
 
         // Layers, Import, the reference layer import (the picker handed the file).
         var sheet = await OpenLayerSheet(host);
@@ -53,7 +53,7 @@ public sealed class Issue30MapTests(HostedAppFixture app)
     [Fact]
     public async Task The_layer_sheet_lists_online_base_maps_and_leaves_the_records_on_the_map_when_closed()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("30 layers");
         var map = host.MapViewModel!.Map;
         for (var i = 0; i < 3; i++)
@@ -78,7 +78,7 @@ public sealed class Issue30MapTests(HostedAppFixture app)
     [Fact]
     public async Task Three_points_saved_in_a_row_are_all_on_the_map_in_each_of_several_runs()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         for (var run = 0; run < 5; run++)
         {
             var (host, _) = await forms.OpenNewBasicProject($"30 run {run}");
@@ -97,7 +97,7 @@ public sealed class Issue30MapTests(HostedAppFixture app)
     [Fact]
     public async Task A_distance_measured_from_the_map_view_over_two_taps_is_shown_on_it()
     {
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("30 measure");
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("30 measure");
         var view = await app.OnMainThread(() => Task.FromResult(app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()
             .FindByName<Galsanex.Views.Controls.DataTemplateView>("TabContent")));
         await app.WaitUntil(() => view.Content is Galsanex.Views.Map.WorkspaceMapView, "the map tab's view");
@@ -105,12 +105,12 @@ public sealed class Issue30MapTests(HostedAppFixture app)
 
         // Measure, then Distance among the tools the measure view shows.
         await Tap(mapView, "Measure");
-        var measure = Issue18ScreensTests.Descendants(mapView).OfType<Galsanex.Views.Map.MeasureView>().Single();
-        await app.WaitUntil(() => measure.IsVisible && Issue18ScreensTests.Descendants(measure).OfType<Button>().Any(b => b.Text == "Distance"), "the measure tools");
+        var measure = MenuSheetsAndScreensTests.Descendants(mapView).OfType<Galsanex.Views.Map.MeasureView>().Single();
+        await app.WaitUntil(() => measure.IsVisible && MenuSheetsAndScreensTests.Descendants(measure).OfType<Button>().Any(b => b.Text == "Distance"), "the measure tools");
         await Tap(measure, "Distance");
 
         // Two taps on the map, as its renderer reports them: 0.01° apart in latitude and longitude.
-        var map = (Xamarin.Forms.Maps.Map)Issue18ScreensTests.Descendants(mapView).OfType<Galsanex.Views.Map.SmartMap>().Single();
+        var map = (Xamarin.Forms.Maps.Map)MenuSheetsAndScreensTests.Descendants(mapView).OfType<Galsanex.Views.Map.SmartMap>().Single();
         await app.OnMainThread(() =>
         {
             map.SendMapClicked(new Xamarin.Forms.Maps.Position(-33.85, 151.20));
@@ -118,14 +118,14 @@ public sealed class Issue30MapTests(HostedAppFixture app)
             return Task.CompletedTask;
         });
 
-        await app.WaitUntil(() => Issue18ScreensTests.Descendants(measure).OfType<Label>().Any(l => l.Text == "1.44 km"), "1.44 km on the measure view");
+        await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(measure).OfType<Label>().Any(l => l.Text == "1.44 km"), "1.44 km on the measure view");
         await app.BackToHome();
     }
 
     /// <summary>A button of the view, by its text, as a tap runs it.</summary>
     private Task Tap(Element view, string text) => app.OnMainThread(() =>
     {
-        var button = Issue18ScreensTests.Descendants(view).OfType<Button>().Single(b => b.Text == text);
+        var button = MenuSheetsAndScreensTests.Descendants(view).OfType<Button>().Single(b => b.Text == text);
         button.Command.Execute(button.CommandParameter);
         return Task.CompletedTask;
     });

@@ -17,7 +17,7 @@ public sealed class Issue31MapEditTests(HostedAppFixture app)
     public async Task A_point_moved_on_the_map_is_at_its_new_position_when_the_project_is_opened_again()
     {
         await using var user = await app.SignedInWithoutLicence();
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("31 move");
         await forms.SaveAs(await forms.CaptureOnMap(host, "Point", new Point2D(151.20, -33.85)), "Well");
         await app.Back();

@@ -131,7 +131,7 @@ public sealed class Issue31RecordsTests(HostedAppFixture app)
         var host = await app.OpenWorkspace("31 filter");
         await CaptureFromMapPlus(host, "Point", new Point2D(151.20, -33.85));
         await SaveAs(await FormShown(), "Well 1");
-        await Issue24ImportTests.Import(app, host, Issue24ImportTests.Write("31-trees.csv", Issue24ImportTests.TreesCsv), Galsanex.Data.Import.ImportMode.Create);
+        await DataImportTests.Import(app, host, DataImportTests.Write("31-trees.csv", DataImportTests.TreesCsv), Galsanex.Data.Import.ImportMode.Create);
         await app.WaitForScreen<WorkspaceHostViewModel>();
 
         var list = host.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single();

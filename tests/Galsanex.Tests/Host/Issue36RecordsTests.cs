@@ -119,7 +119,7 @@ public sealed class Issue36RecordsTests(HostedAppFixture app)
     /// <summary>The Name entry's binding, Save, then back to the job.</summary>
     private async Task SaveAs(EditRecordViewModel edit, string name)
     {
-        await new Issue21RecordFormTests(app).SaveAs(edit, name);
+        await new RecordFormTests(app).SaveAs(edit, name);
         await app.Back();
         await app.WaitForScreen<WorkspaceHostViewModel>();
     }

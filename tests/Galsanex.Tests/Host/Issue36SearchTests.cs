@@ -19,9 +19,9 @@ public sealed class Issue36SearchTests(HostedAppFixture app)
     {
         await app.CreateProject("36 search");
         var opened = app.LogLength;
-        var host = await Issue24ImportTests.OpenWorkspace(app, "36 search");
-        await Issue24ImportTests.Import(app, host, Issue24ImportTests.Write("36-trees.csv", Issue24ImportTests.TreesCsv), ImportMode.Create);
-        await Issue24ImportTests.Import(app, host, Issue24ImportTests.Write("36-posts.csv", "name,lat,lon\nPost 4,45.53,-73.63\n"), ImportMode.Create);
+        var host = await DataImportTests.OpenWorkspace(app, "36 search");
+        await DataImportTests.Import(app, host, DataImportTests.Write("36-trees.csv", DataImportTests.TreesCsv), ImportMode.Create);
+        await DataImportTests.Import(app, host, DataImportTests.Write("36-posts.csv", "name,lat,lon\nPost 4,45.53,-73.63\n"), ImportMode.Create);
         await app.WaitForScreen<WorkspaceHostViewModel>();
         var list = host.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single();
         await app.OnMainThread(() => host.SetCurrentWorkspace(list));

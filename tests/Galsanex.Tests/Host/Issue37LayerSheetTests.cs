@@ -17,7 +17,7 @@ public sealed class Issue37LayerSheetTests(HostedAppFixture app)
     [Fact]
     public async Task Record_types_ticked_on_and_off_in_the_layer_sheet_show_and_hide_their_records_and_the_columns_follow()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("37 layers");
         await forms.SaveAs(await forms.CaptureOnMap(host, "Line", new(151.20, -33.85), new(151.21, -33.85)), "Fence");
         await app.Back();

@@ -20,7 +20,7 @@ public sealed class Issue38NtripTlsTests(HostedAppFixture app)
         await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
         await using var receiver = app.ReceiverDisconnectedAtEnd();
         var gnss = await app.ConnectReceiver();
-        var ntrip = new Issue23NtripTests(app);
+        var ntrip = new NtripProfileTests(app);
         var profile = Profile(caster, useTls: false);
         await ntrip.SaveProfile(profile);
 
@@ -42,7 +42,7 @@ public sealed class Issue38NtripTlsTests(HostedAppFixture app)
         await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret", certificate);
         await using var receiver = app.ReceiverDisconnectedAtEnd();
         var gnss = await app.ConnectReceiver();
-        var ntrip = new Issue23NtripTests(app);
+        var ntrip = new NtripProfileTests(app);
         var profile = Profile(caster, useTls: true);
         await ntrip.SaveProfile(profile);
 

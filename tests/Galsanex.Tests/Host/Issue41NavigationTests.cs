@@ -21,7 +21,7 @@ public sealed class Issue41NavigationTests(HostedAppFixture app)
         var template = ReservedTemplates.GetBasicTemplate();
         template.Forms!.AddRange(Enumerable.Range(1, 200).Select(i => new RecordType($"Type {i}", 1, "#69797E")));
         await app.CreateProject("41 many types", template);
-        var workspace = await Issue24ImportTests.OpenWorkspace(app, "41 many types");
+        var workspace = await DataImportTests.OpenWorkspace(app, "41 many types");
 
         // The workspace's +, then Close on the selector before its list of 200 record types is built.
         var add = app.OnMainThread(() => workspace.AddNewDataCommand.ExecuteAsync(null));

@@ -41,8 +41,8 @@ public sealed class Issue45ImportDbTests(HostedAppFixture app)
         }
 
         await app.CreateProject("45 import db");
-        var workspace = await Issue24ImportTests.OpenWorkspace(app, "45 import db");
-        await Issue24ImportTests.Import(app, workspace, backup, ImportMode.Create, "Site");
+        var workspace = await DataImportTests.OpenWorkspace(app, "45 import db");
+        await DataImportTests.Import(app, workspace, backup, ImportMode.Create, "Site");
 
         // The + lists the record type brought in (the sample's other types hold no records, so none are made for them)
         // and the List tab its records.
@@ -59,9 +59,9 @@ public sealed class Issue45ImportDbTests(HostedAppFixture app)
     [Fact]
     public async Task A_db_file_that_is_no_database_is_refused_with_the_app_s_message()
     {
-        var file = Issue24ImportTests.Write("45-notes.db", "not a database");
+        var file = DataImportTests.Write("45-notes.db", "not a database");
         await app.CreateProject("45 import no db");
-        var workspace = await Issue24ImportTests.OpenWorkspace(app, "45 import no db");
+        var workspace = await DataImportTests.OpenWorkspace(app, "45 import no db");
         var shown = app.Hosted.Services.Shown.Count;
         await app.QuickImport(workspace, file);
 

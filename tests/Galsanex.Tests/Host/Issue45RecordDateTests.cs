@@ -34,7 +34,7 @@ public sealed class Issue45RecordDateTests(HostedAppFixture app)
 
     private async Task Job()
     {
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("45 record date");
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("45 record date");
         var list = host.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single();
         await app.OnMainThread(() => host.SetCurrentWorkspace(list));
 
@@ -63,7 +63,7 @@ public sealed class Issue45RecordDateTests(HostedAppFixture app)
         var saved = DateTimeOffset.Now;
 
         // + > Import > Mapped onto Point, the surveyed column on the Date/Time row.
-        await Issue24ImportTests.Import(app, host, Issue24ImportTests.Write("45-surveys.csv",
+        await DataImportTests.Import(app, host, DataImportTests.Write("45-surveys.csv",
             "name,species,surveyed,lat,lon\nOak 45,Oak,2026-10-05 09:15,45.50,-73.60\nElm 45,Elm,2026-10-06 14:40,45.51,-73.61\nAsh 45,Ash,2026-10-07 08:05,45.52,-73.62\n"),
             ImportMode.Mapped, map: source =>
             {
@@ -95,7 +95,7 @@ public sealed class Issue45RecordDateTests(HostedAppFixture app)
     /// <summary>On the export page: CSV (its setup step, Export), then back and Excel. The CSV's lines, the workbook's text.</summary>
     internal async Task<(string[] Csv, string Sheets)> ExportCsvAndExcel(GenerateQuickReportViewModel report)
     {
-        var export = new Issue24ExportTests(app);
+        var export = new ExportByAccessLevelTests(app);
         await export.Choose(report, FileFormats.Csv);
         await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
         await app.WaitUntil(() => (report.CurrentWizardStep as CsvSetupStep)?.SelectedDelimiter != null, "the CSV settings");
@@ -103,14 +103,14 @@ public sealed class Issue45RecordDateTests(HostedAppFixture app)
         await app.OnMainThread(() => { report.GoBackCommand.Execute(null); return Task.CompletedTask; });
         await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
         await export.Choose(report, FileFormats.Excel);
-        return (csv, string.Join("\n", Issue24ExportTests.ReadWorkbookText((await ExportInto(report)).Single())));
+        return (csv, string.Join("\n", ExportByAccessLevelTests.ReadWorkbookText((await ExportInto(report)).Single())));
     }
 
     /// <summary>Export, the picker handed a new folder; the files written there.</summary>
     private async Task<string[]> ExportInto(GenerateQuickReportViewModel report)
     {
         var folder = Directory.CreateTempSubdirectory("galsanex-i45-").FullName;
-        await new Issue24ExportTests(app).ExportInto(report, folder);
+        await new ExportByAccessLevelTests(app).ExportInto(report, folder);
         return Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
     }
 }

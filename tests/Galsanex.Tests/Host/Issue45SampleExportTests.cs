@@ -17,7 +17,7 @@ public sealed class Issue45SampleExportTests(HostedAppFixture app)
     public async Task The_sample_project_s_export_page_opens_with_its_record_types_and_fields_and_writes_csv_and_excel_with_its_sites()
     {
         var home = (HomeScreenViewModel)app.Home.BindingContext;
-        var export = new Issue24ExportTests(app);
+        var export = new ExportByAccessLevelTests(app);
         var open = home.ProjectManager.ActiveStorage?.StorageInfo;
         await app.SignInWithoutLicence();
         try

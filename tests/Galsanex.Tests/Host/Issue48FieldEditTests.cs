@@ -51,8 +51,8 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
             var designer = await NewBasicTemplate(app, manager, "48 fields");
 
             // +: a type "48 Wall"; its fields: + Select List "Material" (Wood, Steel, Concrete).
-            var fields = await Issue20DesignerTests.AddRecordType(app, designer, "48 Wall");
-            await Issue20DesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.SelectList, "Material", "Wood", "Steel", "Concrete");
+            var fields = await TemplateDesignerTests.AddRecordType(app, designer, "48 Wall");
+            await TemplateDesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.SelectList, "Material", "Wood", "Steel", "Concrete");
 
             // Material's row menu: Edit. The screen shows its name, kind and choices.
             var row = fields.AllRecordTypeTraits!.Single(t => t.Trait?.Name == "Material");
@@ -65,7 +65,7 @@ public sealed class Issue48FieldEditTests(HostedAppFixture app)
             await app.WaitUntil(() => edit.EditControls!.OfType<SelectableListConfigurationControl>().Single().ListItems?.Count == 3, "the three choices");
 
             // Stone added; the name emptied keeps Save off; "Material used", Save.
-            await Issue20DesignerTests.AddChoices(app, screen, "Stone");
+            await TemplateDesignerTests.AddChoices(app, screen, "Stone");
             await app.OnMainThread(() =>
             {
                 edit.Name = "";

@@ -18,7 +18,7 @@ public sealed class Issue48ProjectExportTests(HostedAppFixture app)
         await using (await app.SignedInWithoutLicence())
         {
             // A point captured on the map; on its form the Date/Time set by hand, the name, Save; back.
-            var forms = new Issue21RecordFormTests(app);
+            var forms = new RecordFormTests(app);
             var (host, _) = await forms.OpenNewBasicProject("48 project export");
             var edit = await forms.CaptureOnMap(host, "Point", new Point2D(151.2051, -33.8512));
             var date = new DateTime(2026, 11, 1, 10, 30, 0);
@@ -32,7 +32,7 @@ public sealed class Issue48ProjectExportTests(HostedAppFixture app)
             await app.WaitForScreen<WorkspaceHostViewModel>();
 
             // Home: the project's menu, Export, Export data; CSV, then Excel.
-            var report = await new Issue24ExportTests(app).OpenReportScreen("48 project export");
+            var report = await new ExportByAccessLevelTests(app).OpenReportScreen("48 project export");
             var (csv, sheets) = await new Issue45RecordDateTests(app).ExportCsvAndExcel(report);
             Assert.Equal("Date/Time,Name,Description,Location,Attachments", csv[0]);
             Assert.StartsWith(date.ToString("g") + ",", csv.Single(l => l.Contains("Well 48")));

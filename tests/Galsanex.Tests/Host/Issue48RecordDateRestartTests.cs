@@ -21,7 +21,7 @@ public sealed class Issue48RecordDateRestartTests(HostedAppFixture app)
     {
         var manager = app.Hosted.Services.Ioc.Get<IProjectManager>();
         await using var user = await app.SignedInWithoutLicence();
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("48 dates");
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("48 dates");
         var list = host.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single();
         await app.OnMainThread(() => host.SetCurrentWorkspace(list));
         // + > Point: Name, Date/Time 11/01/2026 10:30, Save.
@@ -32,7 +32,7 @@ public sealed class Issue48RecordDateRestartTests(HostedAppFixture app)
         await Save(await app.WaitForScreen<EditRecordViewModel>(), "Well 48", new DateTime(2026, 11, 1, 10, 30, 0));
 
         // + > Import > Mapped onto Point, the surveyed column on the Date/Time row.
-        await Issue24ImportTests.Import(app, host, Issue24ImportTests.Write("48-surveys.csv",
+        await DataImportTests.Import(app, host, DataImportTests.Write("48-surveys.csv",
             "name,species,surveyed,lat,lon\nOak 48,Oak,2026-10-05 09:15,45.50,-73.60\nElm 48,Elm,2026-10-06 14:40,45.51,-73.61\nAsh 48,Ash,2026-10-07 08:05,45.52,-73.62\n"),
             ImportMode.Mapped, map: source =>
             {
@@ -54,7 +54,7 @@ public sealed class Issue48RecordDateRestartTests(HostedAppFixture app)
 
         // Another project made (this one closes), then this one opened again from its files; the List.
         await app.CreateProject("48 other");
-        var reopened = await Issue24ImportTests.OpenWorkspace(app, "48 dates");
+        var reopened = await DataImportTests.OpenWorkspace(app, "48 dates");
         Assert.NotSame(written, manager.ActiveStorage);
         var again = reopened.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single();
         await app.OnMainThread(() => reopened.SetCurrentWorkspace(again));

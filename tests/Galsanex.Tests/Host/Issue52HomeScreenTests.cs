@@ -53,8 +53,8 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
         await ChooseFromMenu(page, "52 folder", StringResources.Rename);
         await app.WaitForScreen<TextInputViewModel>();
         var input = await app.TopPage();
-        await app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(input).OfType<Entry>().Single().Text = "52 renamed"));
-        await app.Tap(Issue18ScreensTests.Descendants(input).OfType<Button>().Single(b => b.Text == "OK"));
+        await app.OnMainThread(() => Task.FromResult(MenuSheetsAndScreensTests.Descendants(input).OfType<Entry>().Single().Text = "52 renamed"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(input).OfType<Button>().Single(b => b.Text == "OK"));
         await app.WaitForScreen<HomeScreenViewModel>();
         await app.WaitUntil(() => Row(page, "52 renamed") != null && Row(page, "52 folder") == null, "the folder renamed");
         await app.Tap((View)Row(page, "52 renamed")!.Parent);
@@ -88,7 +88,7 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
         var setup = await app.WaitForScreen<NewDatabaseSetupViewModel>();
         await app.WaitUntil(() => setup.IsEdit && setup.DatabaseName == "52 menu", "the project on the edit screen");
         var setupPage = await app.TopPage();
-        await app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(setupPage).OfType<EntryView>().Single(e => e.AutomationId == "NewDatabaseSetupDatabaseName").Text = "52 menu renamed"));
+        await app.OnMainThread(() => Task.FromResult(MenuSheetsAndScreensTests.Descendants(setupPage).OfType<EntryView>().Single(e => e.AutomationId == "NewDatabaseSetupDatabaseName").Text = "52 menu renamed"));
         await app.OnMainThread(() => setup.SelectOkCommand.ExecuteAsync(null));
         await app.WaitForScreen<HomeScreenViewModel>();
         await app.WaitUntil(() => ProjectsShown(page).Contains("52 menu renamed") && !ProjectsShown(page).Contains("52 menu"), "the project renamed");
@@ -98,7 +98,7 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
         await ChooseFromMenu(page, "52 menu renamed", StringResources.Export);
         await app.WaitForScreen<ExportOptionsViewModel>();
         var options = await app.TopPage();
-        await app.Tap(Issue18ScreensTests.Descendants(options).OfType<Button>().Single(b => b.Text == "52 menu renamed"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(options).OfType<Button>().Single(b => b.Text == "52 menu renamed"));
         await app.WaitForScreen<HomeScreenViewModel>();
         await app.WaitUntil(() => File.Exists(backup), "the backup written");
 
@@ -125,16 +125,16 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
 
         // Search, "gam"; then Search again closes and clears it.
         await app.Tap(ButtonShown(page, "Search"));
-        await app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(page).OfType<SearchBar>().Single().Text = "gam"));
+        await app.OnMainThread(() => Task.FromResult(MenuSheetsAndScreensTests.Descendants(page).OfType<SearchBar>().Single().Text = "gam"));
         await app.WaitUntil(() => ProjectsShown(page) is var shown && shown.All(p => p.ToLowerInvariant().Contains("gam")) && shown.Contains("52 Gamma") && shown.Contains("52 Game"), "only the matching projects");
         await app.Tap(ButtonShown(page, "Search"));
-        await app.WaitUntil(() => ProjectsShown(page).Contains("52 Other") && !Issue18ScreensTests.Descendants(page).OfType<SearchBar>().Single().IsVisible, "every project again");
+        await app.WaitUntil(() => ProjectsShown(page).Contains("52 Other") && !MenuSheetsAndScreensTests.Descendants(page).OfType<SearchBar>().Single().IsVisible, "every project again");
 
         // Edit: the two check boxes, then the selection's Delete, confirmed; Edit again leaves the mode.
         await app.Tap(ButtonShown(page, "Edit"));
         await app.OnMainThread(() =>
         {
-            foreach (var box in Issue18ScreensTests.Descendants(page).OfType<CheckBox>().Where(b => b.BindingContext is DatabaseMenuItem { Text: "52 Gamma" or "52 Game" }))
+            foreach (var box in MenuSheetsAndScreensTests.Descendants(page).OfType<CheckBox>().Where(b => b.BindingContext is DatabaseMenuItem { Text: "52 Gamma" or "52 Game" }))
             {
                 box.IsChecked = true;
             }
@@ -151,7 +151,7 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
             app.Hosted.Services.AnswerPrompt = () => null;
             await app.Tap(ButtonShown(page, "Edit"));
         }
-        Assert.DoesNotContain(Issue18ScreensTests.Descendants(page).OfType<CheckBox>(), b => IsShown(b));
+        Assert.DoesNotContain(MenuSheetsAndScreensTests.Descendants(page).OfType<CheckBox>(), b => IsShown(b));
     }
 
     private async Task<Page> HomePage()
@@ -169,17 +169,17 @@ public sealed class Issue52HomeScreenTests(HostedAppFixture app)
     }
 
     private static Button ButtonShown(Page page, string text) =>
-        Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == text && IsShown(b));
+        MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == text && IsShown(b));
 
     /// <summary>The label shown with the text, on a row (a folder's or a project's), a breadcrumb or the open project's name.</summary>
     internal static Label? Shown<TContext>(Page page, string text) =>
-        Issue18ScreensTests.Descendants(page).OfType<Label>().FirstOrDefault(l => l.Text == text && l.BindingContext is TContext && IsShown(l));
+        MenuSheetsAndScreensTests.Descendants(page).OfType<Label>().FirstOrDefault(l => l.Text == text && l.BindingContext is TContext && IsShown(l));
 
     private static Label? Row(Page page, string text) => Shown<Galsanex.ViewModel.MenuItem>(page, text);
 
     /// <summary>The names of the project rows the page shows.</summary>
     private static string[] ProjectsShown(Page page) =>
-        Issue18ScreensTests.Descendants(page).OfType<Label>().Where(l => l.BindingContext is DatabaseMenuItem d && l.Text == d.Text && IsShown(l)).Select(l => l.Text).ToArray();
+        MenuSheetsAndScreensTests.Descendants(page).OfType<Label>().Where(l => l.BindingContext is DatabaseMenuItem d && l.Text == d.Text && IsShown(l)).Select(l => l.Text).ToArray();
 
     private static bool IsShown(Element element) =>
         element is Page || (element is not VisualElement { IsVisible: false } && element.Parent != null && IsShown(element.Parent));

@@ -20,7 +20,7 @@ public sealed class Issue52MapTests(HostedAppFixture app)
     [Fact]
     public async Task A_point_a_line_and_an_area_are_in_the_map_s_items_a_tapped_line_opens_in_the_record_sheet_and_a_cluster_tap_selects_its_shapes()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("52 shapes");
         Point2D[] shape = [new(151.20, -33.85), new(151.21, -33.85), new(151.21, -33.86)];
         await forms.SaveAs(await forms.CaptureOnMap(host, "Line", shape), "Fence");
@@ -56,7 +56,7 @@ public sealed class Issue52MapTests(HostedAppFixture app)
         var sheet = await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
         Assert.Same(Shape("Fence"), sheet.ScreenGeometryData);
         var page = await app.TopPage();
-        await app.WaitUntil(() => Issue18ScreensTests.Descendants(page).OfType<Label>().Any(l => l.Text == "Fence"), "Fence on the record sheet");
+        await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(page).OfType<Label>().Any(l => l.Text == "Fence"), "Fence on the record sheet");
         await app.Back();
         await app.WaitForScreen<WorkspaceHostViewModel>();
 
@@ -73,7 +73,7 @@ public sealed class Issue52MapTests(HostedAppFixture app)
     [Fact]
     public async Task A_rectangle_drawn_in_multi_select_selects_the_two_points_it_covers()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("52 select");
         foreach (var (x, name) in new[] { (151.20, "Well A"), (151.21, "Well B"), (151.30, "Well C") })
         {
@@ -99,7 +99,7 @@ public sealed class Issue52MapTests(HostedAppFixture app)
     public async Task Search_here_keeps_the_records_in_view_and_my_position_centres_the_map_on_the_receiver()
     {
         await using var receiver = app.ReceiverDisconnectedAtEnd();
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("52 here");
         foreach (var (x, name) in new[] { (151.20, "Post A"), (151.21, "Post B"), (151.30, "Post C") })
         {
@@ -136,10 +136,10 @@ public sealed class Issue52MapTests(HostedAppFixture app)
     [Fact]
     public async Task A_distance_is_shown_in_feet_after_the_unit_change_and_a_path_traced_by_touches_gives_its_length()
     {
-        await new Issue21RecordFormTests(app).OpenNewBasicProject("52 measure");
+        await new RecordFormTests(app).OpenNewBasicProject("52 measure");
         var (view, map) = await MapView();
-        var measure = Issue18ScreensTests.Descendants(view).OfType<MeasureView>().Single();
-        var headline = Issue18ScreensTests.Descendants(measure).OfType<Label>().First();
+        var measure = MenuSheetsAndScreensTests.Descendants(view).OfType<MeasureView>().Single();
+        var headline = MenuSheetsAndScreensTests.Descendants(measure).OfType<Label>().First();
 
         await Tap(view, "Measure");
         await Tap(measure, "Distance");
@@ -152,7 +152,7 @@ public sealed class Issue52MapTests(HostedAppFixture app)
         await app.WaitUntil(() => headline.Text == "1.44 km", "1.44 km");
 
         // The units button (its text the units' summary), Length, Feet.
-        await app.Tap(Issue18ScreensTests.Descendants(measure).OfType<Button>().Single(b => b.Text.Contains(" · ")));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(measure).OfType<Button>().Single(b => b.Text.Contains(" · ")));
         await Tap(measure, "Length");
         await Tap(measure, "Feet");
         await app.WaitUntil(() => headline.Text.EndsWith(" ft"), "the distance in feet");
@@ -164,7 +164,7 @@ public sealed class Issue52MapTests(HostedAppFixture app)
         await Tap(view, "Measure");
         await Tap(measure, "Path");
         await Touch(map, (TouchMotionType.Start, -33.85, 151.20), (TouchMotionType.Move, -33.85, 151.21), (TouchMotionType.End, -33.86, 151.21));
-        await app.WaitUntil(() => Issue18ScreensTests.Descendants(measure).OfType<Label>().Any(l => l.FormattedText?.ToString() == "Points: 3")
+        await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(measure).OfType<Label>().Any(l => l.FormattedText?.ToString() == "Points: 3")
             && headline.Text.EndsWith(" ft"), "the traced path's length");
         // About 925 m east, then 1,110 m south: about 6,680 ft.
         Assert.InRange(Feet(headline), 6600, 6750);
@@ -176,19 +176,19 @@ public sealed class Issue52MapTests(HostedAppFixture app)
     public async Task Layers_import_layer_adds_an_mbtiles_map_to_the_layer_sheet()
     {
         var file = Issue30MapTests.WriteMbTiles("52-harbour.mbtiles");
-        await new Issue21RecordFormTests(app).OpenNewBasicProject("52 import");
+        await new RecordFormTests(app).OpenNewBasicProject("52 import");
         var (view, _) = await MapView();
 
         await Tap(view, "Layers");
         var sheet = await app.WaitForScreen<MapLayerSelectorViewModel>();
-        await app.Tap(Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Import layer"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Import layer"));
         await app.WaitForScreen<ImportLayerViewModel>();
         var import = (await app.TopPage()).FindByName<Galsanex.Controls.ImportLayerList>("ImportReferenceLayerList");
         var picker = (Galsanex.Host.HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
         picker.PickPath = file;
         try
         {
-            await app.Tap(Issue18ScreensTests.Descendants(import).OfType<Button>().Single());
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(import).OfType<Button>().Single());
             await app.WaitUntil(() => sheet.OfflineLayers?.Children?.OfType<OfflineLayerOption>().Any(o => o.Text == "52-harbour.mbtiles") == true, "52-harbour listed");
         }
         finally
@@ -207,14 +207,14 @@ public sealed class Issue52MapTests(HostedAppFixture app)
         var tab = (await app.TopPage()).FindByName<Galsanex.Views.Controls.DataTemplateView>("TabContent");
         await app.WaitUntil(() => tab.Content is WorkspaceMapView, "the map tab's view");
         var view = (WorkspaceMapView)tab.Content;
-        return (view, Issue18ScreensTests.Descendants(view).OfType<SmartMap>().Single());
+        return (view, MenuSheetsAndScreensTests.Descendants(view).OfType<SmartMap>().Single());
     }
 
     /// <summary>The view's button with this text, tapped.</summary>
     private async Task Tap(Element view, string text)
     {
         Button? button = null;
-        await app.WaitUntil(() => (button = Issue18ScreensTests.Descendants(view).OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisible)) != null, $"the {text} button");
+        await app.WaitUntil(() => (button = MenuSheetsAndScreensTests.Descendants(view).OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisible)) != null, $"the {text} button");
         await app.Tap(button!);
     }
 

@@ -125,7 +125,7 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
     [Fact]
     public async Task The_map_record_sheet_s_Label_toggles_the_record_s_label_and_Style_opens_its_style()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("52 sheet");
         await forms.SaveAs(await forms.CaptureOnMap(host, "Point", new Point2D(151.20, -33.85)), "Gate");
         await app.Back();
@@ -190,5 +190,5 @@ public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
 
     private object? Top() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().LastOrDefault()?.BindingContext;
 
-    private static IEnumerable<Element> Descendants(Element element) => Issue18ScreensTests.Descendants(element);
+    private static IEnumerable<Element> Descendants(Element element) => MenuSheetsAndScreensTests.Descendants(element);
 }

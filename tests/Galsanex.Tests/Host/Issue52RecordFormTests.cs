@@ -25,7 +25,7 @@ public sealed class Issue52RecordFormTests(HostedAppFixture app)
     {
         await using (await app.SignedInWithoutLicence())
         {
-            var form = new Issue21RecordFormTests(app);
+            var form = new RecordFormTests(app);
             var (host, database) = await form.OpenNewBasicProject("52 form");
 
             // + > Point: a name typed, Cancel.
@@ -79,12 +79,12 @@ public sealed class Issue52RecordFormTests(HostedAppFixture app)
         // Decimal and a Yes/No field.
         await using (await app.SignedInWithoutLicence())
         {
-            var (host, database) = await new Issue21RecordFormTests(app).OpenNewBasicProject("52 designed");
-            var designer = await Issue20DesignerTests.OpenDesigner(app, host, "Point");
-            var fields = await Issue20DesignerTests.AddRecordType(app, designer, "52 Survey");
-            await Issue20DesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.SelectList, "Soil", "Clay", "Sand");
-            await Issue20DesignerTests.AddField(app, fields, TraitValueTypes.DecimalValueTypes.Default, "Depth");
-            await Issue20DesignerTests.AddField(app, fields, TraitValueTypes.BoolValueTypes.Default, "Dry");
+            var (host, database) = await new RecordFormTests(app).OpenNewBasicProject("52 designed");
+            var designer = await TemplateDesignerTests.OpenDesigner(app, host, "Point");
+            var fields = await TemplateDesignerTests.AddRecordType(app, designer, "52 Survey");
+            await TemplateDesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.SelectList, "Soil", "Clay", "Sand");
+            await TemplateDesignerTests.AddField(app, fields, TraitValueTypes.DecimalValueTypes.Default, "Depth");
+            await TemplateDesignerTests.AddField(app, fields, TraitValueTypes.BoolValueTypes.Default, "Dry");
             while (await app.OnMainThread(() => Task.FromResult(Top() != host)))
             {
                 await app.Back();
@@ -125,11 +125,11 @@ public sealed class Issue52RecordFormTests(HostedAppFixture app)
         await app.CreateProject("52 designed signed out");
     }
 
-    private static IEnumerable<Button> Buttons(Page page) => Issue18ScreensTests.Descendants(page).OfType<Button>();
+    private static IEnumerable<Button> Buttons(Page page) => MenuSheetsAndScreensTests.Descendants(page).OfType<Button>();
 
     /// <summary>The controls of the field shown under this name.</summary>
     private static IEnumerable<Element> Field(Page page, string name) =>
-        Issue18ScreensTests.Descendants(Issue18ScreensTests.Descendants(page).OfType<TraitDataInputContentControl>().Single(c => c.ViewModel?.Text == name));
+        MenuSheetsAndScreensTests.Descendants(MenuSheetsAndScreensTests.Descendants(page).OfType<TraitDataInputContentControl>().Single(c => c.ViewModel?.Text == name));
 
     private static Task Set(Action set)
     {

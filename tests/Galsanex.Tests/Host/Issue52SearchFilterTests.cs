@@ -35,14 +35,14 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
         await app.WaitForScreen<SearchDialogViewModel>();
         var picker = await app.TopPage();
         await app.WaitUntil(() => Rows(picker).Select(r => r.Text).Order().SequenceEqual(["Job North", "Job South"]), "the jobs listed");
-        await app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(picker).OfType<EntryView>().Single().Text = "north"));
+        await app.OnMainThread(() => Task.FromResult(MenuSheetsAndScreensTests.Descendants(picker).OfType<EntryView>().Single().Text = "north"));
         await app.WaitUntil(() => Rows(picker).Select(r => r.Text).SequenceEqual(["Job North"]), "the list narrowed to Job North");
 
         // A tap on Job North picks it; Save stores the Point linked to it.
         await app.Tap(Rows(picker).Single());
         await app.WaitForScreen<EditRecordViewModel>();
         Assert.Equal("Job North", field.SelectedRecord?.RecordName);
-        await new Issue21RecordFormTests(app).SaveAs(edit, "52 Well");
+        await new RecordFormTests(app).SaveAs(edit, "52 Well");
         var database = ((HomeScreenViewModel)app.Home.BindingContext).Databases!.Single(d => d.Text == "52 pick").DbFilePath;
         await app.WaitUntil(() => Linked(database, "52 Well").SequenceEqual(["Job North"]), "52 Well stored linked to Job North");
 
@@ -67,7 +67,7 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
         await app.WaitUntil(() => Removes(picker).Length == 2, "both in the picked list");
         await app.Tap(Removes(picker).Single(b => ((Galsanex.Model.RecordViewModel)b.BindingContext).RecordName == "52 Post A"));
         await app.WaitUntil(() => Removes(picker).Length == 1, "52 Post A removed from the picked list");
-        await app.Tap(Issue18ScreensTests.Descendants(picker).OfType<Button>().Single(b => b.Text == "OK"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(picker).OfType<Button>().Single(b => b.Text == "OK"));
         await app.WaitUntil(() => Linked(database, "52 Post B").SequenceEqual(["Job South"]), "52 Post B linked to Job South");
         Assert.Empty(Linked(database, "52 Post A"));
         await app.BackToHome();
@@ -77,7 +77,7 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
     public async Task Description_contains_gate_lists_the_matching_Points_a_second_filter_matches_any_then_all_and_a_deleted_filter_no_longer_applies()
     {
         await using var user = await app.SignedInWithoutLicence();
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("52 filter");
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("52 filter");
         var point = (await host.Storage.GetRecordTypes()).Single(t => t.Name == "Point");
         var fields = await host.Storage.GetRecordTypeTraits(point.Id);
         var (nameField, description) = (fields.Single(t => t.Trait.Name == "Name"), fields.Single(t => t.Trait.Name == "Description"));
@@ -118,7 +118,7 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
         // The gate filter's delete, Apply: the name filter alone applies.
         page = await OpenFilters(host);
         await app.WaitUntil(() => Filters(page).Length == 2, "both filters");
-        await app.Tap(Issue18ScreensTests.Descendants(Filters(page).Single(f => Value(f)!.Text == "gate")).OfType<IconButton>().Single());
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(Filters(page).Single(f => Value(f)!.Text == "gate")).OfType<IconButton>().Single());
         await app.WaitUntil(() => Filters(page).Length == 1, "the gate filter deleted");
         await app.Tap(Button(page, "Apply"));
         await app.WaitUntil(() => Listed(list).SequenceEqual(["Fence B", "Post B"]), "the Points whose name holds B");
@@ -163,15 +163,15 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
         });
     }
 
-    private static CreateFilterView[] Filters(Page page) => Issue18ScreensTests.Descendants(page).OfType<CreateFilterView>().ToArray();
+    private static CreateFilterView[] Filters(Page page) => MenuSheetsAndScreensTests.Descendants(page).OfType<CreateFilterView>().ToArray();
 
     private static PickListSelector Selector(CreateFilterView row, string header) =>
-        Issue18ScreensTests.Descendants(row).OfType<PickListSelector>().SingleOrDefault(p => p.Header == header)!;
+        MenuSheetsAndScreensTests.Descendants(row).OfType<PickListSelector>().SingleOrDefault(p => p.Header == header)!;
 
     private static EntryView? Value(CreateFilterView row) =>
-        Issue18ScreensTests.Descendants(row).OfType<EntryView>().SingleOrDefault(e => e.Placeholder == "Value");
+        MenuSheetsAndScreensTests.Descendants(row).OfType<EntryView>().SingleOrDefault(e => e.Placeholder == "Value");
 
-    private static Button Button(Page page, string text) => Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == text);
+    private static Button Button(Page page, string text) => MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == text);
 
     private static string[] Listed(WorkspaceListViewModel list) => list.FeedItemsSource.Items.Select(i => i.Result.RecordName!).Order().ToArray();
 
@@ -185,9 +185,9 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
 
     /// <summary>The Remove buttons of the picker's picked list.</summary>
     private static Button[] Removes(Page picker) =>
-        Issue18ScreensTests.Descendants(picker).OfType<Button>().Where(b => b.Text == "Remove").ToArray();
+        MenuSheetsAndScreensTests.Descendants(picker).OfType<Button>().Where(b => b.Text == "Remove").ToArray();
 
     /// <summary>The picker's result rows: the labels a tap picks.</summary>
     private static Label[] Rows(Page picker) =>
-        Issue18ScreensTests.Descendants(picker).OfType<Label>().Where(l => l.GestureRecognizers.OfType<TapGestureRecognizer>().Any()).ToArray();
+        MenuSheetsAndScreensTests.Descendants(picker).OfType<Label>().Where(l => l.GestureRecognizers.OfType<TapGestureRecognizer>().Any()).ToArray();
 }

@@ -21,7 +21,7 @@ namespace Galsanex.Tests.Host;
 public sealed class Issue53AccountTests(HostedAppFixture app)
 {
     private static T Control<T>(Page page, Func<T, bool> which) where T : Element =>
-        Issue18ScreensTests.Descendants(page).OfType<T>().Single(which);
+        MenuSheetsAndScreensTests.Descendants(page).OfType<T>().Single(which);
 
     [Fact]
     public async Task The_account_menu_lists_the_licences_refreshes_starts_a_trial_once_the_terms_are_ticked_and_deletes_the_account()
@@ -86,18 +86,18 @@ public sealed class Issue53AccountTests(HostedAppFixture app)
         await app.WaitForScreen<UserAccountMenuViewModel>();
         var page = await app.TopPage();
         var licences = page.FindByName<StackLayout>("AppLicenses");
-        await app.WaitUntil(() => licences.IsVisible && Issue18ScreensTests.Descendants(licences).OfType<Label>().Any(l => l.Text == "Issue53 licence"), "the licence listed");
+        await app.WaitUntil(() => licences.IsVisible && MenuSheetsAndScreensTests.Descendants(licences).OfType<Label>().Any(l => l.Text == "Issue53 licence"), "the licence listed");
 
         // A tap on the licence selects it: refused, as it has no token.
         var before = app.Hosted.Services.Shown.Count;
-        await app.Tap(Issue18ScreensTests.Descendants(licences).OfType<Grid>().First(g => g.GestureRecognizers.Count > 0));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(licences).OfType<Grid>().First(g => g.GestureRecognizers.Count > 0));
         await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(before).Any(s => s.Contains(StringResources.UserAccount_RefreshLicensesFailed)), "the selection refused");
 
         // Details, then Activate: the token is refused, the details close back to the menu.
-        await app.Tap(Issue18ScreensTests.Descendants(licences).OfType<Button>().Single(b => b.Text == "Details"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(licences).OfType<Button>().Single(b => b.Text == "Details"));
         await app.WaitForScreen<LicenseAssignmentDetailsViewModel>();
         var details = await app.TopPage();
-        Assert.Contains(Issue18ScreensTests.Descendants(details).OfType<Label>(), l => l.Text == "Issue53 plan");
+        Assert.Contains(MenuSheetsAndScreensTests.Descendants(details).OfType<Label>(), l => l.Text == "Issue53 plan");
         before = app.Hosted.Services.Shown.Count;
         await app.Tap(Control<Button>(details, b => b.Text == "Activate license"));
         await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(before).Any(s => s.Contains(StringResources.LicenseAssignment_FailedToActivateLicense)), "the activation refused");
@@ -112,7 +112,7 @@ public sealed class Issue53AccountTests(HostedAppFixture app)
         await using var receiver = app.ReceiverDisconnectedAtEnd();
         var gnss = await app.ConnectReceiver();
         // What the profile editor saves.
-        await new Issue23NtripTests(app).SaveProfile(new NtripProfile { ProfileName = "Issue53 caster", CasterAddress = "127.0.0.1", Port = "2101", MountPoint = "LOCAL01" });
+        await new NtripProfileTests(app).SaveProfile(new NtripProfile { ProfileName = "Issue53 caster", CasterAddress = "127.0.0.1", Port = "2101", MountPoint = "LOCAL01" });
         var page = await app.TopPage();
         var picker = Control<Picker>(page, p => p.Title == "RTK provider");
         await app.WaitUntil(() => picker.IsEnabled && picker.Items.Contains("Issue53 caster"), "the profile in the RTK list");

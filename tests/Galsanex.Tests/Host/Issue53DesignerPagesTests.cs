@@ -25,7 +25,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
     [Fact]
     public async Task Styles_set_on_the_style_page_are_drawn_on_the_map_and_kept_in_a_template_a_project_is_made_from()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("53 style");
         Point2D[] shape = [new(151.20, -33.85), new(151.21, -33.85), new(151.21, -33.86)];
 
@@ -33,10 +33,10 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         string? color = null;
         var line = await Styled(forms, host, "Line", "53 fence", shape, page =>
         {
-            var swatch = Issue18ScreensTests.Descendants(page).OfType<Grid>().Where(g => g.BindingContext is MenuItem { Color: not null } && g.GestureRecognizers.Count > 0).ElementAt(2);
+            var swatch = MenuSheetsAndScreensTests.Descendants(page).OfType<Grid>().Where(g => g.BindingContext is MenuItem { Color: not null } && g.GestureRecognizers.Count > 0).ElementAt(2);
             color = ((MenuItem)swatch.BindingContext).Color;
             Pick<StrokeStyle>(page, "Line style", StrokeStyle.Dashed);
-            Issue18ScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Line width").Text = "6";
+            MenuSheetsAndScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Line width").Text = "6";
             return swatch;
         });
         Assert.Equal((color, StrokeStyle.Dashed, 6d), (line.StyleData!.Color, line.LineStyle, line.StrokeThickness));
@@ -44,7 +44,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         // An area: 50% opacity.
         var area = await Styled(forms, host, "Area", "53 paddock", shape, page =>
         {
-            Issue18ScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Opacity (%)").Text = "50";
+            MenuSheetsAndScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Opacity (%)").Text = "50";
             return null;
         });
         Assert.Equal(0.5, area.StyleData!.Opacity!.Value);
@@ -74,10 +74,10 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         var details = await app.TopPage();
         await app.OnMainThread(() =>
         {
-            Issue18ScreensTests.Descendants(details).OfType<Entry>().Single().Text = "53 styled";
+            MenuSheetsAndScreensTests.Descendants(details).OfType<Entry>().Single().Text = "53 styled";
             return Task.CompletedTask;
         });
-        await app.Tap(Issue18ScreensTests.Descendants(details).OfType<Button>().Single(b => b.Text == "OK"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(details).OfType<Button>().Single(b => b.Text == "OK"));
         var file = Path.Combine(app.Hosted.Services.Locations.TemplatesDirectory, "53 styled" + ProjectTemplate.Extension);
         await app.WaitUntil(() => File.Exists(file), "the template file");
         await app.CreateProject("53 from styled", Saved(file));
@@ -100,12 +100,12 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
             _ = app.OnMainThread(() => ((IAsyncRelayCommand)page.ToolbarItems.Single(t => t.Text == Properties.StringResources.TemplateDesigner_EditTemplateDetails).Command).ExecuteAsync(null));
             await app.WaitForScreen<EditTemplateDetailsViewModel>();
             var details = await app.TopPage();
-            await app.WaitUntil(() => Issue18ScreensTests.Descendants(details).OfType<Button>().Any(b => b.BindingContext is ProjectHierarchyItem), "the workflow step");
-            var swatch = Issue18ScreensTests.Descendants(details).OfType<Grid>().Where(g => g.BindingContext is MenuItem && g.GestureRecognizers.Count > 0).ElementAt(3);
+            await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(details).OfType<Button>().Any(b => b.BindingContext is ProjectHierarchyItem), "the workflow step");
+            var swatch = MenuSheetsAndScreensTests.Descendants(details).OfType<Grid>().Where(g => g.BindingContext is MenuItem && g.GestureRecognizers.Count > 0).ElementAt(3);
             await app.Tap(swatch);
-            await app.Tap(Issue18ScreensTests.Descendants(details).OfType<Button>().Single(b => b.BindingContext is ProjectHierarchyItem));
-            await app.WaitUntil(() => !Issue18ScreensTests.Descendants(details).OfType<Button>().Any(b => b.BindingContext is ProjectHierarchyItem), "the step removed");
-            await app.Tap(Issue18ScreensTests.Descendants(details).OfType<Button>().Single(b => b.Text == "OK"));
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(details).OfType<Button>().Single(b => b.BindingContext is ProjectHierarchyItem));
+            await app.WaitUntil(() => !MenuSheetsAndScreensTests.Descendants(details).OfType<Button>().Any(b => b.BindingContext is ProjectHierarchyItem), "the step removed");
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(details).OfType<Button>().Single(b => b.Text == "OK"));
             await app.WaitForScreen<TemplateDesignerViewModel>();
             await Save(page);
 
@@ -127,11 +127,11 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         {
             // A type "53 Site"; on its page the Relationships tab, Add; One to many, Two-way, the other type: Line (in the
             // picker), OK.
-            var site = await Issue20DesignerTests.AddRecordType(app, designer, "53 Site");
+            var site = await TemplateDesignerTests.AddRecordType(app, designer, "53 Site");
             var page = await app.TopPage();
             await app.OnMainThread(() =>
             {
-                Issue18ScreensTests.Descendants(page).OfType<Xamarin.CommunityToolkit.UI.Views.TabView>().Single().SelectedIndex =
+                MenuSheetsAndScreensTests.Descendants(page).OfType<Xamarin.CommunityToolkit.UI.Views.TabView>().Single().SelectedIndex =
                     site.SelectableTabs.IndexOf(site.SelectableTabs.Single(t => t.Key == EditRecordTypeViewModel.Tabs.Relationships));
                 return Task.CompletedTask;
             });
@@ -141,18 +141,18 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
             await app.Tap(add);
             await app.WaitForScreen<NewRelationshipViewModel>();
             var relationship = await app.TopPage();
-            await app.Tap(Issue18ScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == Properties.StringResources.Relationship_CardinalityOneToMany));
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == Properties.StringResources.Relationship_CardinalityOneToMany));
             await app.OnMainThread(() =>
             {
-                Issue18ScreensTests.Descendants(relationship).OfType<CheckBox>().Single().IsChecked = true;
+                MenuSheetsAndScreensTests.Descendants(relationship).OfType<CheckBox>().Single().IsChecked = true;
                 return Task.CompletedTask;
             });
-            await app.Tap(Issue18ScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == Properties.StringResources.Relationship_SelectARelatedType));
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == Properties.StringResources.Relationship_SelectARelatedType));
             var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
             await app.WaitUntil(() => selector.SelectableForms?.Any(f => f.Text == "Line") == true, "Line offered");
             await app.Tap(await PickerItem("Line"));
             await app.WaitForScreen<NewRelationshipViewModel>();
-            await app.Tap(Issue18ScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == "OK"));
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(relationship).OfType<Button>().Single(b => b.Text == "OK"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
             await app.Back();
             await app.WaitForScreen<TemplateDesignerViewModel>();
@@ -180,9 +180,9 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         try
         {
             // A type "53 Site"; on its page New child form; the wizard: "53 Site visit", OK.
-            var site = await Issue20DesignerTests.AddRecordType(app, designer, "53 Site");
+            var site = await TemplateDesignerTests.AddRecordType(app, designer, "53 Site");
             var page = await app.TopPage();
-            await app.Tap(Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "New child form"));
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "New child form"));
             await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
             var wizard = await app.TopPage();
             await Issue57DesignerTests.Fill(app, wizard, "53 Site visit");
@@ -191,7 +191,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
 
             // The page lists it; tapped, its page; Delete, answered Delete (its fields' data prompts Delete all).
             Label? child = null;
-            await app.WaitUntil(() => (child = Issue18ScreensTests.Descendants(page).OfType<Label>().SingleOrDefault(l => l.Text == "53 Site visit" && l.Parent is View { IsVisible: true })) != null, "the child form listed");
+            await app.WaitUntil(() => (child = MenuSheetsAndScreensTests.Descendants(page).OfType<Label>().SingleOrDefault(l => l.Text == "53 Site visit" && l.Parent is View { IsVisible: true })) != null, "the child form listed");
             await app.Tap(child!);
             await app.WaitUntil(() => Top().BindingContext is EditRecordTypeViewModel { Name: "53 Site visit", RecordType.GroupParentId: not null }, "the child's page");
             var childPage = await app.TopPage();
@@ -200,7 +200,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
             try
             {
                 // The page's own Delete (each field's row menu holds one too, for the field).
-                await app.Tap(Issue18ScreensTests.Descendants(childPage).OfType<Button>().Single(b => b.Text == "Delete" && b.BindingContext is EditRecordTypeViewModel));
+                await app.Tap(MenuSheetsAndScreensTests.Descendants(childPage).OfType<Button>().Single(b => b.Text == "Delete" && b.BindingContext is EditRecordTypeViewModel));
                 await app.WaitUntil(() => Top() == page, "back on 53 Site's page");
             }
             finally
@@ -231,7 +231,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         // The picker's footer (its pencil, its Save) is the popup's, outside its element tree: its commands, as Issue 20's tests run them.
         await ToggleEdit(picker);
         Button? hide = null;
-        await app.WaitUntil(() => (hide = Issue18ScreensTests.Descendants(picker).OfType<Button>().FirstOrDefault(b => b.Text == "Hide" && b.IsVisible)) != null, "a type's Hide");
+        await app.WaitUntil(() => (hide = MenuSheetsAndScreensTests.Descendants(picker).OfType<Button>().FirstOrDefault(b => b.Text == "Hide" && b.IsVisible)) != null, "a type's Hide");
         var hidden = ((RecordTypeItem)hide!.BindingContext).Text;
         await app.Tap(hide);
         await ToggleEdit(picker);
@@ -244,7 +244,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
 
         // A Basic project whose Area holds a type, a receiver listening; on the map +: Area shows its count; the
         // quick-capture filter narrows the list to Point.
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("53 quick");
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("53 quick");
         var storage = host.MapViewModel!.Map.Storage;
         var area = (await storage.GetRootRecordTypes()).Single(t => t.Name == "Area");
         await storage.Insert(new RecordType("53 Pond", area.Icon, area.Color) with { GroupParent = area });
@@ -255,9 +255,9 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         {
             Assert.True(await manager.StartListeningAsync(TimeSpan.Zero, 0));
             picker = await OpenPicker(host);
-            await app.WaitUntil(() => Issue18ScreensTests.Descendants(picker).OfType<Label>().Any(l => l.BindingContext is RecordTypeItem { Text: "Area" } && l.IsVisible && l.Text == "1"), "Area's count");
+            await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(picker).OfType<Label>().Any(l => l.BindingContext is RecordTypeItem { Text: "Area" } && l.IsVisible && l.Text == "1"), "Area's count");
             var all = Offered(picker);
-            await app.Tap(Issue18ScreensTests.Descendants(picker).OfType<Button>().Single(b => b.Command == ((RecordTypeSelectorViewModel)picker.BindingContext).ToggleQuickCaptureFilterCommand));
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(picker).OfType<Button>().Single(b => b.Command == ((RecordTypeSelectorViewModel)picker.BindingContext).ToggleQuickCaptureFilterCommand));
             await app.WaitUntil(() => Offered(picker).Count < all.Count && Offered(picker).Contains("Point"), "the list narrowed");
         }
         finally
@@ -285,7 +285,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
 
     /// <summary>The types the picker's grid shows.</summary>
     private static List<string> Offered(Page picker) =>
-        Issue18ScreensTests.Descendants(picker).OfType<StackLayout>().Where(s => s.BindingContext is RecordTypeItem && s.GestureRecognizers.Count > 0 && s.IsVisible)
+        MenuSheetsAndScreensTests.Descendants(picker).OfType<StackLayout>().Where(s => s.BindingContext is RecordTypeItem && s.GestureRecognizers.Count > 0 && s.IsVisible)
             .Select(s => ((RecordTypeItem)s.BindingContext).Text).ToList();
 
     /// <summary>A template's file (the Basic relationship template, its workflow: Job); Menu: Templates, the template tapped.</summary>
@@ -320,15 +320,15 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
     private async Task<View> PickerItem(string type)
     {
         var page = await app.TopPage();
-        var sl = Issue18ScreensTests.Descendants(page).OfType<StackLayout>().Last();
-        return Issue18ScreensTests.Descendants(page).OfType<StackLayout>().Single(s => s.BindingContext is RecordTypeItem i && i.Text == type && s.GestureRecognizers.Count > 0);
+        var sl = MenuSheetsAndScreensTests.Descendants(page).OfType<StackLayout>().Last();
+        return MenuSheetsAndScreensTests.Descendants(page).OfType<StackLayout>().Single(s => s.BindingContext is RecordTypeItem i && i.Text == type && s.GestureRecognizers.Count > 0);
     }
 
     /// <summary>
     /// A shape captured on the map; on its form the style button; on the style page what <paramref name="set"/> sets
     /// (it may return a colour swatch to tap), Apply to all ticked, OK; the record saved: its geometry on the map.
     /// </summary>
-    private async Task<RecordScreenGeometry> Styled(Issue21RecordFormTests forms, WorkspaceHostViewModel host, string type, string name, Point2D[] shape, Func<Page, View?> set)
+    private async Task<RecordScreenGeometry> Styled(RecordFormTests forms, WorkspaceHostViewModel host, string type, string name, Point2D[] shape, Func<Page, View?> set)
     {
         var edit = await forms.CaptureOnMap(host, type, shape);
         await app.OnMainThread(() => edit.ShowStyleSelectorCommand!.ExecuteAsync(null));
@@ -341,11 +341,11 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
         }
         await app.OnMainThread(() =>
         {
-            Issue18ScreensTests.Descendants(page).OfType<CheckBox>().First().IsChecked = true;
+            MenuSheetsAndScreensTests.Descendants(page).OfType<CheckBox>().First().IsChecked = true;
             return Task.CompletedTask;
         });
         await app.WaitUntil(() => ((EditStyleViewModel)page.BindingContext).ApplyAllSelected, "Apply to all ticked");
-        await app.Tap(Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "OK"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "OK"));
         await app.WaitForScreen<EditRecordViewModel>();
         await forms.SaveAs(edit, name);
         await app.Back();
@@ -358,7 +358,7 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
     /// <summary>A picker's choice, as a user's pick sets it.</summary>
     internal static void Pick<T>(Page page, string title, T key)
     {
-        var picker = Issue18ScreensTests.Descendants(page).OfType<Picker>().Single(p => p.Title == title);
+        var picker = MenuSheetsAndScreensTests.Descendants(page).OfType<Picker>().Single(p => p.Title == title);
         picker.SelectedItem = picker.ItemsSource.Cast<MenuItem<T>>().Single(i => Equals(i.Key, key));
     }
 }

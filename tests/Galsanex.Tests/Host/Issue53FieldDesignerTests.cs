@@ -33,11 +33,11 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "53 fields");
 
             // "53 Wall": + field, Select List "Material" (Wood, Steel, Concrete); + field, Decimal "Height", Min 0, Max 30.
-            var wall = await Issue20DesignerTests.AddRecordType(app, designer, "53 Wall");
-            await Issue20DesignerTests.AddField(app, wall, TraitValueTypes.StringValueTypes.SelectList, "Material", "Wood", "Steel", "Concrete");
-            await Issue20DesignerTests.AddField(app, wall, TraitValueTypes.DecimalValueTypes.Default, "Height", page => app.OnMainThread(() =>
+            var wall = await TemplateDesignerTests.AddRecordType(app, designer, "53 Wall");
+            await TemplateDesignerTests.AddField(app, wall, TraitValueTypes.StringValueTypes.SelectList, "Material", "Wood", "Steel", "Concrete");
+            await TemplateDesignerTests.AddField(app, wall, TraitValueTypes.DecimalValueTypes.Default, "Height", page => app.OnMainThread(() =>
             {
-                var limits = Issue18ScreensTests.Descendants(page).OfType<EntryView>().Where(e => e.BindingContext is DecimalMetaDataControl).ToArray();
+                var limits = MenuSheetsAndScreensTests.Descendants(page).OfType<EntryView>().Where(e => e.BindingContext is DecimalMetaDataControl).ToArray();
                 limits[0].Text = "0";
                 limits[1].Text = "30";
                 return Task.CompletedTask;
@@ -50,12 +50,12 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.OnMainThread(() => wall.AddTraitCommand.ExecuteAsync(null));
             var field = await app.WaitForScreen<NewTraitViewModel>();
             var newPage = await app.TopPage();
-            await app.Tap((await Issue20DesignerTests.Views<StackLayout>(app, newPage)).Single(k =>
+            await app.Tap((await TemplateDesignerTests.Views<StackLayout>(app, newPage)).Single(k =>
                 k.GestureRecognizers.Count > 0 && k.BindingContext is NewTraitSetupViewModel { TraitTemplate: null, DataType: DataType.String, ValueType: 0 }));
             await app.WaitUntil(() => field.IsNamingStepVisible, "the naming step");
-            Assert.False((await Issue20DesignerTests.PageButton(app, newPage, "Next")).IsEnabled);
-            Assert.False((await Issue20DesignerTests.PageButton(app, newPage, "OK")).IsEnabled);
-            await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "✕"));
+            Assert.False((await TemplateDesignerTests.PageButton(app, newPage, "Next")).IsEnabled);
+            Assert.False((await TemplateDesignerTests.PageButton(app, newPage, "OK")).IsEnabled);
+            await app.Tap(await TemplateDesignerTests.PageButton(app, newPage, "✕"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
 
             // Material's row tapped: its Edit page shows its name and choices; Stone added; no name keeps Save off;
@@ -65,17 +65,17 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             var edit = await app.WaitForScreen<EditTraitScreenViewModel>();
             var editPage = await app.TopPage();
             await app.WaitUntil(() => edit.HasEditControls, "the field's options");
-            var name = await Issue20DesignerTests.PageEntry(app, editPage, "Name");
+            var name = await TemplateDesignerTests.PageEntry(app, editPage, "Name");
             Assert.Equal("Material", name.Text);
-            await app.Tap(await Issue20DesignerTests.PageButton(app, editPage, "Select List options"));
-            await app.WaitUntil(() => Issue18ScreensTests.Descendants(editPage).OfType<Label>().Select(l => l.Text).Intersect(["Wood", "Steel", "Concrete"]).Count() == 3, "the three choices listed");
-            await Issue20DesignerTests.AddChoices(app, editPage, "Stone");
+            await app.Tap(await TemplateDesignerTests.PageButton(app, editPage, "Select List options"));
+            await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(editPage).OfType<Label>().Select(l => l.Text).Intersect(["Wood", "Steel", "Concrete"]).Count() == 3, "the three choices listed");
+            await TemplateDesignerTests.AddChoices(app, editPage, "Stone");
             await app.OnMainThread(() => Task.FromResult(name.Text = ""));
-            Assert.False((await Issue20DesignerTests.PageButton(app, editPage, "Save")).IsEnabled);
+            Assert.False((await TemplateDesignerTests.PageButton(app, editPage, "Save")).IsEnabled);
             await app.OnMainThread(() => Task.FromResult(name.Text = "Material used"));
-            var required = (await Issue20DesignerTests.Views<CheckBox>(app, editPage)).First();
+            var required = (await TemplateDesignerTests.Views<CheckBox>(app, editPage)).First();
             await app.OnMainThread(() => Task.FromResult(required.IsChecked = true));
-            await app.Tap(await Issue20DesignerTests.PageButton(app, editPage, "Save"));
+            await app.Tap(await TemplateDesignerTests.PageButton(app, editPage, "Save"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
             await app.WaitUntil(() => Labels(wallPage)?.Contains("Material used") == true, "Material used in the tab");
             Assert.True((await wall.Storage.GetRecordTypeTraits(wallType)).Single(t => t.Trait.Name == "Material used").Required);
@@ -85,19 +85,19 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.Back();
             await app.WaitForScreen<TemplateDesignerViewModel>();
             await app.OnMainThread(() => Task.FromResult(designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == "Point")));
-            var floor = await Issue20DesignerTests.AddRecordType(app, designer, "53 Floor");
+            var floor = await TemplateDesignerTests.AddRecordType(app, designer, "53 Floor");
             await app.OnMainThread(() => floor.AddTraitCommand.ExecuteAsync(null));
             field = await app.WaitForScreen<NewTraitViewModel>();
             newPage = await app.TopPage();
-            await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "Use an existing field"));
-            await app.WaitUntil(() => Issue18ScreensTests.Descendants(newPage).OfType<Button>().Any(b => b.Text == "53 Wall"), "53 Wall among the record types");
-            await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "53 Wall"));
+            await app.Tap(await TemplateDesignerTests.PageButton(app, newPage, "Use an existing field"));
+            await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(newPage).OfType<Button>().Any(b => b.Text == "53 Wall"), "53 Wall among the record types");
+            await app.Tap(await TemplateDesignerTests.PageButton(app, newPage, "53 Wall"));
             StackLayout? shared = null;
-            await app.WaitUntil(() => (shared = Issue18ScreensTests.Descendants(newPage).OfType<StackLayout>().FirstOrDefault(k =>
+            await app.WaitUntil(() => (shared = MenuSheetsAndScreensTests.Descendants(newPage).OfType<StackLayout>().FirstOrDefault(k =>
                 k.GestureRecognizers.Count > 0 && k.BindingContext is NewTraitSetupViewModel { TraitTemplate.Name: "Height" })) != null, "53 Wall's Height");
             await app.Tap(shared!);
-            await app.WaitUntil(() => Issue18ScreensTests.Descendants(newPage).OfType<Entry>().Single(e => e.Placeholder == "Name").Text == "Height", "the shared field's name");
-            await app.Tap(await Issue20DesignerTests.PageButton(app, newPage, "OK"));
+            await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(newPage).OfType<Entry>().Single(e => e.Placeholder == "Name").Text == "Height", "the shared field's name");
+            await app.Tap(await TemplateDesignerTests.PageButton(app, newPage, "OK"));
             await app.WaitForScreen<EditRecordTypeViewModel>();
             var floorPage = await app.TopPage();
             await app.WaitUntil(() => Labels(floorPage)?.Contains("Height") == true, "Height in 53 Floor's tab");
@@ -135,7 +135,7 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
 
         // A project made from the template, a 53 Wall record in it (stored, as a licensed user adds one): its form
         // lists Material used with its choices.
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("53 from fields", saved);
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("53 from fields", saved);
         var wallRecords = (await host.Storage.GetRecordTypes()).Single(r => r.Name == "53 Wall");
         await host.Storage.Insert(new Galsanex.Storage.Model.Record("53 wall", wallRecords, new Dictionary<RecordTypeTrait, TraitDataBase>()));
         var list = host.SelectableWorkspaces.OfType<WorkspaceListViewModel>().Single();
@@ -159,7 +159,7 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
     {
         try
         {
-            return Issue18ScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(Issue18ScreensTests.Descendants).OfType<Label>().Select(l => l.Text).ToArray();
+            return MenuSheetsAndScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(MenuSheetsAndScreensTests.Descendants).OfType<Label>().Select(l => l.Text).ToArray();
         }
         catch (System.InvalidOperationException)
         {
@@ -169,10 +169,10 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
 
     /// <summary>The tappable part of a field's row in the page's Fields tab.</summary>
     private static Task<StackLayout> Row(HostedAppFixture app, Page page, string name) => app.OnMainThread(() => Task.FromResult(
-        Issue18ScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(Issue18ScreensTests.Descendants).OfType<StackLayout>()
+        MenuSheetsAndScreensTests.Descendants(page).OfType<EditFormListView>().SelectMany(MenuSheetsAndScreensTests.Descendants).OfType<StackLayout>()
             .First(s => s.GestureRecognizers.Count > 0 && s.Children.OfType<Label>().FirstOrDefault()?.Text == name)));
 
     /// <summary>A field row's button: its ⋯, or one of the menu's that the ⋯ shows.</summary>
     private static async Task<Button> MenuButton(HostedAppFixture app, Page page, string name, string text) =>
-        (await Issue20DesignerTests.Views<Button>(app, (Element)(await Row(app, page, name)).Parent.Parent)).Single(b => b.Text == text);
+        (await TemplateDesignerTests.Views<Button>(app, (Element)(await Row(app, page, name)).Parent.Parent)).Single(b => b.Text == text);
 }

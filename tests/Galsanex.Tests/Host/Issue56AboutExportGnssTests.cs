@@ -20,7 +20,7 @@ namespace Galsanex.Tests.Host;
 public sealed class Issue56AboutExportGnssTests(HostedAppFixture app)
 {
     private static T Control<T>(Element page, Func<T, bool> which) where T : Element =>
-        Issue18ScreensTests.Descendants(page).OfType<T>().Single(which);
+        MenuSheetsAndScreensTests.Descendants(page).OfType<T>().Single(which);
 
     [Fact]
     public async Task About_extracts_a_zip_of_the_logs_shows_the_log_files_and_its_advanced_mode_tap_stores_experimental_mode()
@@ -34,7 +34,7 @@ public sealed class Issue56AboutExportGnssTests(HostedAppFixture app)
         var folder = Path.Combine(Path.GetTempPath(), "galsanex-logs");
         var started = DateTime.Now.AddSeconds(-1);
         await app.Tap(Control<Label>(page, l => l.Text == "Extract Logs"));
-        await app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.zip").Any(f => File.GetLastWriteTime(f) >= started && Issue19DeviceJobsTests.HoldsLog(f)), "the logs zip with Log.txt");
+        await app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.zip").Any(f => File.GetLastWriteTime(f) >= started && DeviceJobsTests.HoldsLog(f)), "the logs zip with Log.txt");
 
         // Show log files: the launcher opens the log folder, which lists Log.txt.
         var output = new StringWriter();
@@ -72,10 +72,10 @@ public sealed class Issue56AboutExportGnssTests(HostedAppFixture app)
     public async Task Export_profiles_are_saved_under_the_names_typed_on_the_overview_and_an_empty_name_is_refused()
     {
         await app.CreateProject("56 profiles");
-        var report = await new Issue24ExportTests(app).OpenReportScreen("56 profiles");
+        var report = await new ExportByAccessLevelTests(app).OpenReportScreen("56 profiles");
         var page = await app.TopPage();
         await app.Tap(Control<Button>(page, b => b.Text == "Custom report"));
-        await app.WaitUntil(() => Issue18ScreensTests.Descendants(page).OfType<ReportOverviewStepView>().Any(), "the overview step");
+        await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(page).OfType<ReportOverviewStepView>().Any(), "the overview step");
         var overview = Control<ReportOverviewStepView>(page, _ => true);
         var name = Control<Entry>(overview, _ => true);
         var save = Control<Button>(overview, b => b.Command == report.SaveExportProfileCommand);
@@ -100,7 +100,7 @@ public sealed class Issue56AboutExportGnssTests(HostedAppFixture app)
         await app.Tap(Control<Button>(page, b => b.Command == report.GoBackCommand));
         await app.WaitUntil(() => report.CurrentWizardStep is StartReportWizardStep, "the first step");
         await app.Tap(Control<Button>(page, b => b.Text == "Saved reports"));
-        await app.WaitUntil(() => Issue18ScreensTests.Descendants(page).OfType<SavedReportsStepView>().Any(), "the saved reports");
+        await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(page).OfType<SavedReportsStepView>().Any(), "the saved reports");
         var list = Control<CollectionView>(Control<SavedReportsStepView>(page, _ => true), _ => true);
         await app.WaitUntil(() => list.ItemsSource?.Cast<ReportTemplateViewModel>().Count() == 2, "two profiles listed");
         Assert.Equal(new[] { "Gates CSV", "Wells CSV" }, list.ItemsSource.Cast<ReportTemplateViewModel>().Select(t => t.Text).Order());

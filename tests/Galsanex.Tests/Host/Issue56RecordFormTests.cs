@@ -26,7 +26,7 @@ public sealed class Issue56RecordFormTests(HostedAppFixture app)
     public async Task A_point_s_form_shows_its_location_and_its_Move_moves_it()
     {
         await using var user = await app.SignedInWithoutLicence();
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, database) = await forms.OpenNewBasicProject("56 location");
         await forms.CaptureOnMap(host, "Point", new Point2D(151.20, -33.85));
         var page = (EditRecordPage)await app.TopPage();
@@ -42,7 +42,7 @@ public sealed class Issue56RecordFormTests(HostedAppFixture app)
         var map = moving!.MapViewModel!.Map;
         var tab = (await app.TopPage()).FindByName<DataTemplateView>("TabContent");
         Button? manual = null;
-        await app.WaitUntil(() => (manual = tab.Content == null ? null : Issue18ScreensTests.Descendants(tab.Content).OfType<Button>().FirstOrDefault(b => b.Text == "Manual")) != null, "the map's Manual button");
+        await app.WaitUntil(() => (manual = tab.Content == null ? null : MenuSheetsAndScreensTests.Descendants(tab.Content).OfType<Button>().FirstOrDefault(b => b.Text == "Manual")) != null, "the map's Manual button");
         await app.Tap(manual!);
         var buttons = map.ActiveMapFeature!.MappingButtons!;
         await app.OnMainThread(() =>
@@ -98,9 +98,9 @@ public sealed class Issue56RecordFormTests(HostedAppFixture app)
         await app.WaitUntil(() => host.SelectableWorkspaces?.Any(w => w is WorkspaceTodoViewModel) == true, "the To-do tab");
         var todo = host.SelectableWorkspaces!.OfType<WorkspaceTodoViewModel>().Single();
         var hostPage = await app.TopPage();
-        await app.TapTouch(Issue18ScreensTests.Descendants(hostPage.FindByName<Frame>("TabStrip")).OfType<Grid>().Single(g => g.BindingContext == todo));
+        await app.TapTouch(MenuSheetsAndScreensTests.Descendants(hostPage.FindByName<Frame>("TabStrip")).OfType<Grid>().Single(g => g.BindingContext == todo));
         WorkspaceListView? list = null;
-        await app.WaitUntil(() => (list = Issue18ScreensTests.Descendants(hostPage.FindByName<DataTemplateView>("TabContent")).OfType<WorkspaceListView>().SingleOrDefault()) != null, "the To-do tab's list");
+        await app.WaitUntil(() => (list = MenuSheetsAndScreensTests.Descendants(hostPage.FindByName<DataTemplateView>("TabContent")).OfType<WorkspaceListView>().SingleOrDefault()) != null, "the To-do tab's list");
 
         // Add, Point; on the form: the name, the date and time, Repeat: Weekly, − down to 1 time, + up to 4, Save.
         await app.OnMainThread(() => host.AddNewDataCommand.ExecuteAsync(null));
@@ -149,7 +149,7 @@ public sealed class Issue56RecordFormTests(HostedAppFixture app)
 
     /// <summary>The controls of the field shown under this name.</summary>
     private static IEnumerable<Element> Field(Page page, string name) =>
-        Issue18ScreensTests.Descendants(page).OfType<TraitDataInputContentControl>().Where(c => c.ViewModel?.Text == name).SelectMany(Issue18ScreensTests.Descendants);
+        MenuSheetsAndScreensTests.Descendants(page).OfType<TraitDataInputContentControl>().Where(c => c.ViewModel?.Text == name).SelectMany(MenuSheetsAndScreensTests.Descendants);
 
     /// <summary>The Location field's texts (its name, its value, its elevation).</summary>
     private static string Location(Page page) =>

@@ -47,7 +47,7 @@ public sealed class Issue56SettingsTests(HostedAppFixture app)
             Assert.Equal(zoom, restarted.MapCustomizationOptions.ShowZoomButton);
 
             // A new project's map: Measure > Distance over two taps shows yards.
-            await new Issue21RecordFormTests(app).OpenNewBasicProject("56 yards");
+            await new RecordFormTests(app).OpenNewBasicProject("56 yards");
             var tab = (await app.TopPage()).FindByName<DataTemplateView>("TabContent");
             await app.WaitUntil(() => tab.Content is WorkspaceMapView, "the map tab's view");
             var measure = Elements(tab.Content).OfType<MeasureView>().Single();
@@ -166,6 +166,6 @@ public sealed class Issue56SettingsTests(HostedAppFixture app)
 
     /// <summary>The elements under <paramref name="element"/>, with what each DataTemplateView shows (a logical child only once its theme gives it a template).</summary>
     internal static IEnumerable<Element> Elements(Element element) =>
-        Issue18ScreensTests.Descendants(element).Prepend(element)
+        MenuSheetsAndScreensTests.Descendants(element).Prepend(element)
             .SelectMany(e => e is DataTemplateView { Content: { } content } ? Elements(content).Prepend(e) : [e]).Distinct();
 }

@@ -27,7 +27,7 @@ public sealed class Issue56ThemesTests(HostedAppFixture app)
             var page = await app.TopPage();
             await app.OnMainThread(() =>
             {
-                missing.AddRange(Issue18ScreensTests.Descendants(page).OfType<TemplatedView>()
+                missing.AddRange(MenuSheetsAndScreensTests.Descendants(page).OfType<TemplatedView>()
                     .Where(v => v.ControlTemplate == null && (v is not ContentView || v is CheckBoxView or PopupView))
                     .Select(v => $"{screen}: {v.GetType().Name}"));
                 return Task.CompletedTask;
@@ -45,8 +45,8 @@ public sealed class Issue56ThemesTests(HostedAppFixture app)
             await Walked("home");
             await app.OnMainThread(() => new UserAccountMenuMessage().Show());
             await app.WaitForScreen<UserAccountMenuViewModel>();
-            var logout = Issue18ScreensTests.Descendants(await Walked("account menu")).OfType<LabelButton>().Single(b => b.LabelText == "Logout");
-            Assert.Contains(Issue18ScreensTests.Descendants(logout).OfType<Label>(), l => l.Text == "Logout");
+            var logout = MenuSheetsAndScreensTests.Descendants(await Walked("account menu")).OfType<LabelButton>().Single(b => b.LabelText == "Logout");
+            Assert.Contains(MenuSheetsAndScreensTests.Descendants(logout).OfType<Label>(), l => l.Text == "Logout");
             await app.ShowHomeFromMenu();
             await app.OnMainThread(() => new AboutMessage().Show());
             await app.WaitForScreen<AboutViewModel>();
@@ -59,7 +59,7 @@ public sealed class Issue56ThemesTests(HostedAppFixture app)
             await app.OnMainThread(() => gnss.NavigateToAdditionalSettingsCommand.ExecuteAsync(null));
             await app.WaitForScreen<LocationSourceSettingsViewModel>();
             var save = (await Walked("location settings")).FindByName<IconButton>("SaveBtn");
-            Assert.NotEmpty(Issue18ScreensTests.Descendants(save));
+            Assert.NotEmpty(MenuSheetsAndScreensTests.Descendants(save));
             await app.BackToHome();
 
             await app.OnMainThread(() => new SettingsMenuMessage().Show());
@@ -97,7 +97,7 @@ public sealed class Issue56ThemesTests(HostedAppFixture app)
             await Walked("record details");
             await app.BackToHome();
 
-            var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("56 filters");
+            var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("56 filters");
             await new Issue52SearchFilterTests(app).OpenFilters(host);
             await Walked("field filters");
             await app.BackToHome();

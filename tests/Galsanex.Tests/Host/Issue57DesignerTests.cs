@@ -61,11 +61,11 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
         {
             // A type "57 Site"; on its page: New child form, a name, OK; three times.
             var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "57 child forms");
-            var site = await Issue20DesignerTests.AddRecordType(app, designer, "57 Site");
+            var site = await TemplateDesignerTests.AddRecordType(app, designer, "57 Site");
             var page = await app.TopPage();
             foreach (var (child, _) in deletes)
             {
-                await app.Tap(await Issue20DesignerTests.PageButton(app, page, "New child form"));
+                await app.Tap(await TemplateDesignerTests.PageButton(app, page, "New child form"));
                 await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
                 var wizard = await app.TopPage();
                 await Fill(app, wizard, child);
@@ -86,7 +86,7 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
                 try
                 {
                     var item = designer.AllRecordTypes!.Single(r => r.Text == child);
-                    await app.Tap((await Issue20DesignerTests.Views<IconButton>(app, designerPage)).Single(b => b.BindingContext == item && b.Command == item.DeleteCommand));
+                    await app.Tap((await TemplateDesignerTests.Views<IconButton>(app, designerPage)).Single(b => b.BindingContext == item && b.Command == item.DeleteCommand));
                     await app.WaitUntil(() => app.Hosted.Services.Shown.Count > shown + 1 && !designer.IsBusy, child + "'s delete answered");
                 }
                 finally
@@ -148,7 +148,7 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
     internal static async Task<Page> OpenWizard(HostedAppFixture app, TemplateDesignerViewModel designer)
     {
         var page = await app.TopPage();
-        await app.Tap((await Issue20DesignerTests.Views<IconButton>(app, page)).Single(b => b.Command == designer.AddCommand));
+        await app.Tap((await TemplateDesignerTests.Views<IconButton>(app, page)).Single(b => b.Command == designer.AddCommand));
         await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
         return await app.TopPage();
     }
@@ -160,12 +160,12 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
     /// </summary>
     internal static async Task Fill(HostedAppFixture app, Page wizard, string name, string? basedOn = null)
     {
-        var lists = await Issue20DesignerTests.Views<PickListSelector>(app, wizard);
+        var lists = await TemplateDesignerTests.Views<PickListSelector>(app, wizard);
         var list = lists.Single(p => p.Header == "Based On");
         await app.WaitUntil(() => list.ItemsSource != null && lists.Single(p => p.Header == "Icon").SelectedItem != null, "the Based On choices and the icon");
         await app.OnMainThread(() =>
         {
-            Issue18ScreensTests.Descendants(wizard).OfType<EntryView>().Single(e => e.AutomationId == "RecordTypeNameEntry").Text = name;
+            MenuSheetsAndScreensTests.Descendants(wizard).OfType<EntryView>().Single(e => e.AutomationId == "RecordTypeNameEntry").Text = name;
             var choices = ((IEnumerable)list.ItemsSource).Cast<MenuItem>();
             list.SelectedItem = basedOn == null ? list.SelectedItem ?? choices.First() : choices.First(m => m.Text == basedOn);
             return Task.CompletedTask;
@@ -174,7 +174,7 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
 
     /// <summary>The wizard's OK: its popup's OK command, whose button shows only while it can run.</summary>
     internal static System.Windows.Input.ICommand Ok(Page wizard) =>
-        Issue18ScreensTests.Descendants(wizard).OfType<PopupView>().Single().OkCommand;
+        MenuSheetsAndScreensTests.Descendants(wizard).OfType<PopupView>().Single().OkCommand;
 
     /// <summary>The workspace's +: the type picker, its types listed.</summary>
     private async Task<Page> OpenPicker(WorkspaceHostViewModel workspace)
@@ -194,13 +194,13 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
         var selector = (RecordTypeSelectorViewModel)picker.BindingContext;
         await app.OnMainThread(() => { selector.ToggleFormEditCommand.Execute(null); return Task.CompletedTask; });
         Button? button = null;
-        await app.WaitUntil(() => (button = Issue18ScreensTests.Descendants(picker).OfType<Button>().SingleOrDefault(b => b.BindingContext is RecordTypeItem { Text: var t } && t == type && b.IsVisible)) != null, type + "'s Hide");
+        await app.WaitUntil(() => (button = MenuSheetsAndScreensTests.Descendants(picker).OfType<Button>().SingleOrDefault(b => b.BindingContext is RecordTypeItem { Text: var t } && t == type && b.IsVisible)) != null, type + "'s Hide");
         await app.Tap(button!);
         await app.OnMainThread(() => { selector.ToggleFormEditCommand.Execute(null); return Task.CompletedTask; });
     }
 
     /// <summary>The types the picker's grid shows.</summary>
     private static string[] Offered(Page picker) =>
-        Issue18ScreensTests.Descendants(picker).OfType<StackLayout>().Where(s => s.BindingContext is RecordTypeItem && s.GestureRecognizers.Count > 0 && s.IsVisible)
+        MenuSheetsAndScreensTests.Descendants(picker).OfType<StackLayout>().Where(s => s.BindingContext is RecordTypeItem && s.GestureRecognizers.Count > 0 && s.IsVisible)
             .Select(s => ((RecordTypeItem)s.BindingContext).Text).ToArray();
 }

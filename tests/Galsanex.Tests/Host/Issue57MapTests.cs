@@ -21,7 +21,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
     [Fact]
     public async Task A_line_style_applied_to_all_from_the_record_sheet_is_carried_by_every_line_and_a_single_record_s_only_by_it()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("57 style");
         Point2D[] shape = [new(151.20, -33.85), new(151.21, -33.85), new(151.21, -33.86)];
         foreach (var name in new[] { "Fence", "Wall", "Hedge" })
@@ -37,11 +37,11 @@ public sealed class Issue57MapTests(HostedAppFixture app)
         string? color = null;
         await Style(Shape("Fence"), page =>
         {
-            var swatch = Issue18ScreensTests.Descendants(page).OfType<Grid>().Where(g => g.BindingContext is MenuItem { Color: not null } && g.GestureRecognizers.Count > 0).ElementAt(2);
+            var swatch = MenuSheetsAndScreensTests.Descendants(page).OfType<Grid>().Where(g => g.BindingContext is MenuItem { Color: not null } && g.GestureRecognizers.Count > 0).ElementAt(2);
             color = ((MenuItem)swatch.BindingContext).Color;
             Issue53DesignerPagesTests.Pick(page, "Line style", StrokeStyle.Dashed);
-            Issue18ScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Line width").Text = "6";
-            Issue18ScreensTests.Descendants(page).OfType<CheckBox>().First().IsChecked = true;
+            MenuSheetsAndScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Line width").Text = "6";
+            MenuSheetsAndScreensTests.Descendants(page).OfType<CheckBox>().First().IsChecked = true;
             return swatch;
         });
         await app.WaitUntil(() => new[] { "Fence", "Wall", "Hedge" }.All(n => (Shape(n).StyleData.Color, Shape(n).LineStyle, Shape(n).StrokeThickness) == (color, StrokeStyle.Dashed, 6d)), "every line restyled");
@@ -49,7 +49,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
         // Wall's own style: width 2 alone: only Wall carries it.
         await Style(Shape("Wall"), page =>
         {
-            Issue18ScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Line width").Text = "2";
+            MenuSheetsAndScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Line width").Text = "2";
             return null;
         });
         await app.WaitUntil(() => Shape("Wall").StrokeThickness == 2, "Wall at width 2");
@@ -61,18 +61,18 @@ public sealed class Issue57MapTests(HostedAppFixture app)
     public async Task An_offline_map_ticked_before_a_restart_is_drawn_once_and_untick_and_tick_hide_and_show_it_once_each()
     {
         var file = Issue30MapTests.WriteMbTiles("57-harbour.mbtiles");
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("57 offline");
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("57 offline");
 
         // Layers, Import layer (the picker handed the file), its box ticked.
         var sheet = await Layers();
-        await app.Tap(Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Import layer"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Import layer"));
         await app.WaitForScreen<ImportLayerViewModel>();
         var import = (await app.TopPage()).FindByName<Galsanex.Controls.ImportLayerList>("ImportReferenceLayerList");
         var picker = (Galsanex.Host.HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
         picker.PickPath = file;
         try
         {
-            await app.Tap(Issue18ScreensTests.Descendants(import).OfType<Button>().Single());
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(import).OfType<Button>().Single());
         }
         finally
         {
@@ -102,7 +102,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
     private async Task<MapLayerSelectorViewModel> Layers()
     {
         var (view, _) = await new Issue52MapTests(app).MapView();
-        await app.Tap(Issue18ScreensTests.Descendants(view).OfType<Button>().First(b => b.Text == "Layers" && b.IsVisible));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(view).OfType<Button>().First(b => b.Text == "Layers" && b.IsVisible));
         return await app.WaitForScreen<MapLayerSelectorViewModel>();
     }
 
@@ -113,9 +113,9 @@ public sealed class Issue57MapTests(HostedAppFixture app)
         await app.WaitForScreen<MapLayerSelectorViewModel>();
         var page = await app.TopPage();
         CheckBoxView? box = null;
-        await app.WaitUntil(() => (box = Issue18ScreensTests.Descendants(page).OfType<DataTemplateView>()
+        await app.WaitUntil(() => (box = MenuSheetsAndScreensTests.Descendants(page).OfType<DataTemplateView>()
             .Where(v => v.BindingContext is OfflineLayerOption { Text: "57-harbour.mbtiles" } && v.Content != null)
-            .SelectMany(v => Issue18ScreensTests.Descendants(v.Content)).OfType<CheckBoxView>().FirstOrDefault()) != null, "57-harbour's box");
+            .SelectMany(v => MenuSheetsAndScreensTests.Descendants(v.Content)).OfType<CheckBoxView>().FirstOrDefault()) != null, "57-harbour's box");
         await app.OnMainThread(() =>
         {
             box!.IsChecked = on;
@@ -133,7 +133,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
             return Task.CompletedTask;
         });
         await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
-        await app.Tap(Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Style"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Style"));
         var style = await app.WaitForScreen<EditStyleViewModel>();
         await app.WaitUntil(() => style.SelectedLineStyle != null, "the style page loaded");
         var page = await app.TopPage();
@@ -142,7 +142,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
         {
             await app.Tap(swatch);
         }
-        await app.Tap(Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "OK"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "OK"));
         await app.WaitForScreen<WorkspaceHostViewModel>();
     }
 }

@@ -28,16 +28,16 @@ public sealed class Issue58ImportExportTests(HostedAppFixture app)
     [Fact]
     public async Task A_geojson_feature_collection_imports_its_points_and_line_with_their_properties()
     {
-        var file = Issue24ImportTests.Write("58-trees.json", """
+        var file = DataImportTests.Write("58-trees.json", """
             {"type": "FeatureCollection", "features": [
             {"type": "Feature", "properties": {"name": "Oak 1", "species": "Oak", "height": 12.5}, "geometry": {"type": "Point", "coordinates": [-73.60, 45.50]}},
             {"type": "Feature", "properties": {"name": "Ash 3", "species": "Ash", "height": 10}, "geometry": {"type": "Point", "coordinates": [-73.62, 45.52]}},
             {"type": "Feature", "properties": {"name": "Trail", "surface": "gravel"}, "geometry": {"type": "LineString", "coordinates": [[-73.60, 45.50], [-73.62, 45.52]]}}]}
             """);
         await app.CreateProject("58 geojson");
-        var workspace = await Issue24ImportTests.OpenWorkspace(app, "58 geojson");
+        var workspace = await DataImportTests.OpenWorkspace(app, "58 geojson");
 
-        await Issue24ImportTests.Import(app, workspace, file, ImportMode.Create, "Point");
+        await DataImportTests.Import(app, workspace, file, ImportMode.Create, "Point");
 
         var storage = app.Hosted.Services.Ioc.Get<IProjectManager>().ActiveStorage!;
         var imported = (await new RecordQuery().ExecuteAsync(storage)).OrderBy(r => r.Name).ToList();
@@ -63,9 +63,9 @@ public sealed class Issue58ImportExportTests(HostedAppFixture app)
         try
         {
             await app.CreateProject("58 save file");
-            var workspace = await Issue24ImportTests.OpenWorkspace(app, "58 save file");
-            await Issue24ImportTests.Import(app, workspace, Issue24ImportTests.Write("58-trees.csv", Issue24ImportTests.TreesCsv), ImportMode.Create);
-            var export = new Issue24ExportTests(app);
+            var workspace = await DataImportTests.OpenWorkspace(app, "58 save file");
+            await DataImportTests.Import(app, workspace, DataImportTests.Write("58-trees.csv", DataImportTests.TreesCsv), ImportMode.Create);
+            var export = new ExportByAccessLevelTests(app);
             var report = await export.OpenReportScreen("58 save file");
             await export.Choose(report, FileFormats.Excel);
             var shown = app.Hosted.Services.Shown.Count;
@@ -96,7 +96,7 @@ public sealed class Issue58ImportExportTests(HostedAppFixture app)
     public async Task An_attached_png_offers_Preview_which_shows_the_image_and_a_txt_offers_none()
     {
         await using var user = await app.SignedInWithoutLicence();
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("58 preview");
         var edit = await forms.AddFromWorkspace(host, "Point");
         var picker = (HostPlatformServices.HostFilePicker)app.Hosted.Services.FilePicker;
@@ -106,7 +106,7 @@ public sealed class Issue58ImportExportTests(HostedAppFixture app)
             bitmap.Erase(SkiaSharp.SKColors.Red);
             bitmap.Encode(png, SkiaSharp.SKEncodedImageFormat.Png, 100);
         }
-        var text = Issue24ImportTests.Write("58-notes.txt", "notes");
+        var text = DataImportTests.Write("58-notes.txt", "notes");
         try
         {
             foreach (var file in new[] { picker.PickPath, text })
@@ -129,7 +129,7 @@ public sealed class Issue58ImportExportTests(HostedAppFixture app)
         // The .png's tile: Preview, which opens the image's preview.
         Assert.Contains(StringResources.Preview, await SheetOf("58-sketch.png"));
         var page = await app.TopPage();
-        await app.Tap(Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == StringResources.Preview));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == StringResources.Preview));
         await app.WaitForScreen<ImagePreviewViewModel>();
     }
 
@@ -138,12 +138,12 @@ public sealed class Issue58ImportExportTests(HostedAppFixture app)
     {
         var form = await app.TopPage();
         Galsanex.Views.Controls.ContentButton? tile = null;
-        await app.WaitUntil(() => (tile = Issue18ScreensTests.Descendants(form).OfType<Galsanex.Views.Controls.ContentButton>()
+        await app.WaitUntil(() => (tile = MenuSheetsAndScreensTests.Descendants(form).OfType<Galsanex.Views.Controls.ContentButton>()
             .FirstOrDefault(b => (b.BindingContext as AttachmentItemEditor)?.FileName == fileName)) != null, fileName + "'s tile");
         await app.Tap(tile!);
         await app.WaitForScreen<ActionSheetViewModel>();
         var sheet = await app.TopPage();
-        return Issue18ScreensTests.Descendants(sheet).OfType<Button>().Select(b => b.Text).ToArray();
+        return MenuSheetsAndScreensTests.Descendants(sheet).OfType<Button>().Select(b => b.Text).ToArray();
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
     [Fact]
     public async Task An_imported_line_and_area_each_get_a_vertex_moved_on_the_map_and_are_drawn_so_after_a_restart()
     {
-        var file = Issue24ImportTests.Write("58-shapes.kml", """
+        var file = DataImportTests.Write("58-shapes.kml", """
             <?xml version="1.0" encoding="UTF-8"?>
             <kml xmlns="http://www.opengis.net/kml/2.2"><Document id="d58"><description>Farm</description>
             <Placemark id="f58"><name>Fence 58</name><description>Wire</description><LineString><coordinates>151.20,-33.85 151.21,-33.85 151.21,-33.86</coordinates></LineString></Placemark>
@@ -28,9 +28,9 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
             </Document></kml>
             """);
         await app.CreateProject("58 kml");
-        var host = await Issue24ImportTests.OpenWorkspace(app, "58 kml");
+        var host = await DataImportTests.OpenWorkspace(app, "58 kml");
         // + > Import, Create (the quick import): a record type for the line, one for the area.
-        await Issue24ImportTests.Import(app, host, file, ImportMode.Create);
+        await DataImportTests.Import(app, host, file, ImportMode.Create);
         await app.WaitForScreen<WorkspaceHostViewModel>();
         await app.OnMainThread(() => host.SetCurrentWorkspace(host.SelectableWorkspaces.OfType<WorkspaceMapViewModel>().Single()));
         var map = host.MapViewModel!.Map;
@@ -47,7 +47,7 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
                 return Task.CompletedTask;
             });
             await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
-            await app.Tap(Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Move"));
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Move"));
             await app.WaitUntil(() => map.ActiveMapFeature?.MappingButtons != null, name + "'s edit buttons");
             var buttons = map.ActiveMapFeature!.MappingButtons!;
             await app.OnMainThread(() =>
@@ -63,7 +63,7 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
 
         // Another project, then this one again from its files: both drawn through the moved vertex.
         await app.CreateProject("58 other");
-        map = (await Issue24ImportTests.OpenWorkspace(app, "58 kml")).MapViewModel!.Map;
+        map = (await DataImportTests.OpenWorkspace(app, "58 kml")).MapViewModel!.Map;
         await app.WaitUntil(() => Shape("Fence 58") != null && Shape("Paddock 58") != null && !map.IsLoading, "the line and the area on the map again");
         foreach (var name in new[] { "Fence 58", "Paddock 58" })
         {
@@ -79,15 +79,15 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
             return Task.CompletedTask;
         });
         await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
-        await app.Tap(Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "View"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "View"));
         var navigator = app.Hosted.Services.Ioc.Get<GalsanexNavigator>();
         await app.WaitUntil(() => navigator.GetNavigationStack().Last().BindingContext is WorkspaceHostViewModel { RecordDetails.Record.Name: "Paddock 58" }, "the area's workspace");
         var details = (WorkspaceHostViewModel)navigator.GetNavigationStack().Last().BindingContext;
         await app.OnMainThread(() => details.RecordDetails!.EditCommand.ExecuteAsync(null));
         await app.WaitForScreen<EditRecordViewModel>();
         var form = await app.TopPage();
-        await app.WaitUntil(() => Issue18ScreensTests.Descendants(form).OfType<Editor>().Any(e => e.Text == "Paddock 58"), "the area's name on its form");
-        await app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(form).OfType<Editor>().First(e => e.Text == "Paddock 58").Text = "Paddock 58b"));
+        await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(form).OfType<Editor>().Any(e => e.Text == "Paddock 58"), "the area's name on its form");
+        await app.OnMainThread(() => Task.FromResult(MenuSheetsAndScreensTests.Descendants(form).OfType<Editor>().First(e => e.Text == "Paddock 58").Text = "Paddock 58b"));
         await app.Tap(form.FindByName<Galsanex.Views.Controls.IconButton>("SaveBtn"));
         var database = ((HomeScreenViewModel)app.Home.BindingContext).Databases!.Single(d => d.Text == "58 kml").DbFilePath;
         await app.WaitUntil(() => Extent(database, "Paddock 58b") != null, "the renamed area saved");

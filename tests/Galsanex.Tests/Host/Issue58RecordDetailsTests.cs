@@ -29,7 +29,7 @@ public sealed class Issue58RecordDetailsTests(HostedAppFixture app)
         var page = await app.TopPage();
         View? row = null;
         await app.WaitUntil(() => (row = Issue52RecordDetailsTests.Row(page, "Points")) is Grid, "the Points link card");
-        await app.Tap(Issue18ScreensTests.Descendants(row!).OfType<Button>().Single(b => b.Text == "+"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(row!).OfType<Button>().Single(b => b.Text == "+"));
         var search = await app.WaitForScreen<SearchDialogViewModel>();
         await app.WaitUntil(() => search.Search?.SearchResults?.Count == 2, "the two points to pick");
         foreach (var point in search.Search!.SearchResults.ToArray())
@@ -63,7 +63,7 @@ public sealed class Issue58RecordDetailsTests(HostedAppFixture app)
         // The job's info; its Edit: the name, Save, back: the open screen shows the new name; ✕.
         var closed = await EditFromDetails("Job West 2");
         var message = closed.Message!;
-        await app.Tap(Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "✕"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "✕"));
         await app.WaitUntil(() => closed.IsCleaned, "the closed screen cleaned");
         // What the navigator runs on the thread pool when the form closes (the uncovered screen reshown), here landing
         // after the ✕, as on a loaded machine.
@@ -97,7 +97,7 @@ public sealed class Issue58RecordDetailsTests(HostedAppFixture app)
         var details = await app.WaitForScreen<RecordDetailsScreenViewModel>();
         await app.WaitUntil(() => details.Loaded, "the details");
         var page = await app.TopPage();
-        await app.Tap(Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "Edit"));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "Edit"));
         var edit = await app.WaitForScreen<EditRecordViewModel>();
         await app.WaitUntil(() => edit.Loaded && edit.RecordTraits?.FirstOrDefault(e => e.Text == "Name")?.TraitData != null, "the form");
         await app.OnMainThread(() =>

@@ -22,7 +22,7 @@ public sealed class Issue62MapEditTests(HostedAppFixture app)
     [Fact]
     public async Task A_point_s_a_line_s_and_an_area_s_map_sheet_show_Move()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, _) = await forms.OpenNewBasicProject("62 move");
         await forms.SaveAs(await forms.CaptureOnMap(host, "Point", Triangle[0]), "Gate");
         await app.Back();
@@ -44,17 +44,17 @@ public sealed class Issue62MapEditTests(HostedAppFixture app)
     [Fact]
     public async Task A_captured_and_an_imported_triangle_with_a_corner_moved_are_saved_as_triangles_through_the_moved_corner()
     {
-        var forms = new Issue21RecordFormTests(app);
+        var forms = new RecordFormTests(app);
         var (host, database) = await forms.OpenNewBasicProject("62 corner");
         await forms.SaveAs(await forms.CaptureOnMap(host, "Area", Triangle), "Paddock 62");
         await app.Back();
-        var file = Issue24ImportTests.Write("62-area.kml", """
+        var file = DataImportTests.Write("62-area.kml", """
             <?xml version="1.0" encoding="UTF-8"?>
             <kml xmlns="http://www.opengis.net/kml/2.2"><Document id="d62">
             <Placemark id="p62"><name>Field 62</name><Polygon><outerBoundaryIs><LinearRing><coordinates>151.20,-33.85 151.21,-33.85 151.21,-33.86 151.20,-33.85</coordinates></LinearRing></outerBoundaryIs></Polygon></Placemark>
             </Document></kml>
             """);
-        await Issue24ImportTests.Import(app, host, file, ImportMode.Create);
+        await DataImportTests.Import(app, host, file, ImportMode.Create);
         await app.WaitForScreen<WorkspaceHostViewModel>();
         await app.OnMainThread(() => host.SetCurrentWorkspace(host.SelectableWorkspaces.OfType<WorkspaceMapViewModel>().Single()));
         var map = host.MapViewModel!.Map;
@@ -82,7 +82,7 @@ public sealed class Issue62MapEditTests(HostedAppFixture app)
 
         // Another project, then this one again from its files: both drawn as triangles through the moved corner.
         await app.CreateProject("62 other");
-        map = (await Issue24ImportTests.OpenWorkspace(app, "62 corner")).MapViewModel!.Map;
+        map = (await DataImportTests.OpenWorkspace(app, "62 corner")).MapViewModel!.Map;
         await app.WaitUntil(() => map.AllCurrentSearchGeometry.Count() == 2 && !map.IsLoading, "the two areas on the map again");
         Assert.All(map.AllCurrentSearchGeometry.OfType<RecordScreenGeometry>(), shape => AssertTriangle(
             (shape.Geometry is Polygon3D p3 ? p3.Rings[0].Cast<Point2D>() : ((Polygon2D)shape.Geometry!).Rings[0]).Select(p => $"{Math.Round(p.X, 2)} {Math.Round(p.Y, 2)}").ToArray()));
@@ -99,7 +99,7 @@ public sealed class Issue62MapEditTests(HostedAppFixture app)
             return Task.CompletedTask;
         });
         await app.WaitForScreen<Galsanex.RecordDetailsSheetViewModel>();
-        return Issue18ScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Move");
+        return MenuSheetsAndScreensTests.Descendants(await app.TopPage()).OfType<Button>().Single(b => b.Text == "Move");
     }
 
     /// <summary>A closed ring of three corners, one of them the moved corner, the others the triangle's.</summary>

@@ -24,9 +24,9 @@ public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
         try
         {
             await app.CreateProject("63 csv save");
-            var workspace = await Issue24ImportTests.OpenWorkspace(app, "63 csv save");
-            await Issue24ImportTests.Import(app, workspace, Issue24ImportTests.Write("63-trees.csv", Issue24ImportTests.TreesCsv), ImportMode.Create);
-            var export = new Issue24ExportTests(app);
+            var workspace = await DataImportTests.OpenWorkspace(app, "63 csv save");
+            await DataImportTests.Import(app, workspace, DataImportTests.Write("63-trees.csv", DataImportTests.TreesCsv), ImportMode.Create);
+            var export = new ExportByAccessLevelTests(app);
             var report = await export.OpenReportScreen("63 csv save");
             await export.Choose(report, FileFormats.Csv);
             await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));
@@ -69,16 +69,16 @@ public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
         {
             // A type "63 Site"; on its page New child form "63 Visit", OK; the child form tapped: its own page.
             var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "63 child delete");
-            await Issue20DesignerTests.AddRecordType(app, designer, "63 Site");
+            await TemplateDesignerTests.AddRecordType(app, designer, "63 Site");
             var sitePage = await app.TopPage();
-            await app.Tap(await Issue20DesignerTests.PageButton(app, sitePage, "New child form"));
+            await app.Tap(await TemplateDesignerTests.PageButton(app, sitePage, "New child form"));
             await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
             var wizard = await app.TopPage();
             await Issue57DesignerTests.Fill(app, wizard, "63 Visit");
             await app.OnMainThread(() => ((IAsyncRelayCommand)Issue57DesignerTests.Ok(wizard)).ExecuteAsync(null));
             await app.WaitForScreen<EditRecordTypeViewModel>();
             Label? listed = null;
-            await app.WaitUntil(() => (listed = Issue18ScreensTests.Descendants(sitePage).OfType<Label>().SingleOrDefault(l => l.Text == "63 Visit" && l.Parent is View { IsVisible: true })) != null, "63 Visit listed");
+            await app.WaitUntil(() => (listed = MenuSheetsAndScreensTests.Descendants(sitePage).OfType<Label>().SingleOrDefault(l => l.Text == "63 Visit" && l.Parent is View { IsVisible: true })) != null, "63 Visit listed");
             await app.Tap(listed!);
             await app.WaitUntil(() => Top().BindingContext is EditRecordTypeViewModel { Name: "63 Visit", AllRecordTypeTraits.Count: > 0 }, "63 Visit's page and its fields");
             var childPage = await app.TopPage();
@@ -119,7 +119,7 @@ public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
         var shown = app.Hosted.Services.Shown.Count;
         app.Hosted.Services.AnswerPrompt = () =>
             app.Hosted.Services.Shown[^1].Contains(Properties.StringResources.RecordTypeTrait_DeleteAll) ? answer : Properties.StringResources.Delete;
-        await app.Tap(Issue18ScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "Delete" && b.BindingContext is EditRecordTypeViewModel));
+        await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "Delete" && b.BindingContext is EditRecordTypeViewModel));
         await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(shown).Any(s => s.Contains(Properties.StringResources.RecordTypeTrait_DeleteAll)), "the fields' data prompt");
     }
 

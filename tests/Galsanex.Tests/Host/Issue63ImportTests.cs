@@ -32,9 +32,9 @@ public sealed class Issue63ImportTests(HostedAppFixture app)
     public async Task A_geojson_file_imports_its_points_and_line_with_their_typed_properties_and_a_plain_json_is_refused()
     {
         await app.CreateProject("63 geojson");
-        var workspace = await Issue24ImportTests.OpenWorkspace(app, "63 geojson");
+        var workspace = await DataImportTests.OpenWorkspace(app, "63 geojson");
         var shown = app.Hosted.Services.Shown.Count;
-        await app.QuickImport(workspace, Issue24ImportTests.Write("63-notes.json", """{"notes": ["not", "geojson"]}"""));
+        await app.QuickImport(workspace, DataImportTests.Write("63-notes.json", """{"notes": ["not", "geojson"]}"""));
         Assert.Contains(StringResources.Import_FileNotSupported, string.Join(" / ", app.Hosted.Services.Shown.Skip(shown)));
         var flow = await app.WaitForScreen<ImportFlowViewModel>();
         await app.OnMainThread(() => flow.CloseCommand.ExecuteAsync(null));
@@ -42,7 +42,7 @@ public sealed class Issue63ImportTests(HostedAppFixture app)
         await app.OnMainThread(() => selector.CloseCommand.ExecuteAsync(null));
         await app.WaitForScreen<WorkspaceHostViewModel>();
 
-        await Issue24ImportTests.Import(app, workspace, Issue24ImportTests.Write("63-wells.geojson", Wells), ImportMode.Create, "Point");
+        await DataImportTests.Import(app, workspace, DataImportTests.Write("63-wells.geojson", Wells), ImportMode.Create, "Point");
 
         Assert.Equal([
             "Trail Line LineString [[-73.6,45.5],[-73.62,45.52]] surface:String=gravel",
@@ -53,10 +53,10 @@ public sealed class Issue63ImportTests(HostedAppFixture app)
     [Fact]
     public async Task Each_source_shows_as_its_card_a_tap_opens_its_configuration_and_Import_stores_the_chosen_sources()
     {
-        var file = Issue24ImportTests.Write("63-wells.geojson", Wells);
+        var file = DataImportTests.Write("63-wells.geojson", Wells);
         // Advanced import: the cards' taps open each source's fields; Import stores both sources.
         await app.CreateProject("63 advanced");
-        var import = await OpenSources(await Issue24ImportTests.OpenWorkspace(app, "63 advanced"), file, ImportMode.Create);
+        var import = await OpenSources(await DataImportTests.OpenWorkspace(app, "63 advanced"), file, ImportMode.Create);
         foreach (var name in new[] { "Point", "Line" })
         {
             await TapCard(import, name);
@@ -73,7 +73,7 @@ public sealed class Issue63ImportTests(HostedAppFixture app)
         // location takes no line: the trail comes in without it).
         await using var user = await app.SignedInWithoutLicence();
         await app.CreateProject("63 append");
-        import = await OpenSources(await Issue24ImportTests.OpenWorkspace(app, "63 append"), file, ImportMode.Mapped);
+        import = await OpenSources(await DataImportTests.OpenWorkspace(app, "63 append"), file, ImportMode.Mapped);
         var page = await app.TopPage();
         Assert.False(page.FindByName<IconButton>("ActionButton").IsVisible);
         foreach (var name in new[] { "Point", "Line" })
@@ -127,15 +127,15 @@ public sealed class Issue63ImportTests(HostedAppFixture app)
         var card = await app.OnMainThread(() => Task.FromResult((View)list.ItemTemplate.CreateContent()));
         var source = import.Sources.Single(s => s.Name.EndsWith(name));
         await app.OnMainThread(() => Task.FromResult(card.BindingContext = source));
-        Assert.Contains(source.Name, Issue18ScreensTests.Descendants(card).OfType<Label>().Select(l => l.Text));
-        await app.TapTouch(Issue18ScreensTests.Descendants(card).OfType<Frame>().Single());
+        Assert.Contains(source.Name, MenuSheetsAndScreensTests.Descendants(card).OfType<Label>().Select(l => l.Text));
+        await app.TapTouch(MenuSheetsAndScreensTests.Descendants(card).OfType<Frame>().Single());
         await app.WaitUntil(() => import.SelectedSource == source, name + " selected");
     }
 
     /// <summary>The import screen's back arrow (its action bar's left item): the sources list again.</summary>
     private async Task Back(ImportViewModel import)
     {
-        var bar = Issue18ScreensTests.Descendants(await app.TopPage()).OfType<ActionBarView>().Single();
+        var bar = MenuSheetsAndScreensTests.Descendants(await app.TopPage()).OfType<ActionBarView>().Single();
         await app.OnMainThread(() =>
         {
             ((IMenuItemController)bar.LeftActionItem).Activate();

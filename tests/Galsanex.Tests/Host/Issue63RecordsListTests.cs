@@ -21,7 +21,7 @@ public sealed class Issue63RecordsListTests(HostedAppFixture app)
     public async Task Two_rows_ticked_on_the_List_stay_selected_and_its_Delete_deletes_the_two_while_a_tap_with_nothing_ticked_opens_the_record()
     {
         var (database, list, _, items, row) = await OpenListOfFourWells(app, "63 list");
-        var box = (string well) => Issue18ScreensTests.Descendants(row[well]).OfType<CheckBox>().Single();
+        var box = (string well) => MenuSheetsAndScreensTests.Descendants(row[well]).OfType<CheckBox>().Single();
         var tick = (string well, bool on) => app.OnMainThread(() => Task.FromResult(box(well).IsChecked = on));
         var selection = list.ViewModel.SearchViewModel.SelectionViewModel;
 
@@ -39,7 +39,7 @@ public sealed class Issue63RecordsListTests(HostedAppFixture app)
         var shown = app.Hosted.Services.Shown.Count;
         try
         {
-            await app.Tap(Issue18ScreensTests.Descendants(list).OfType<IconButton>().Single(b => b.LabelText == StringResources.MultiSelect_Delete));
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(list).OfType<IconButton>().Single(b => b.LabelText == StringResources.MultiSelect_Delete));
             await app.WaitUntil(() => items().Select(i => i.Result.RecordName).OrderBy(n => n).SequenceEqual(["Well 2", "Well 4"]), "Well 2 and Well 4 left");
         }
         finally
@@ -54,7 +54,7 @@ public sealed class Issue63RecordsListTests(HostedAppFixture app)
         await app.WaitUntil(() => navigator.GetNavigationStack().Last().BindingContext is WorkspaceHostViewModel { RecordDetails.Record.Name: "Well 2" }, "Well 2's workspace");
 
         await app.CreateProject("63 other");
-        await Issue24ImportTests.OpenWorkspace(app, "63 list");
+        await DataImportTests.OpenWorkspace(app, "63 list");
         using var db = new SQLite.SQLiteConnection(database);
         Assert.Equal(["Well 2", "Well 4"], db.QueryScalars<string>("SELECT name FROM galsanex_record ORDER BY name"));
         await app.BackToHome();
@@ -63,7 +63,7 @@ public sealed class Issue63RecordsListTests(HostedAppFixture app)
     /// <summary>A new Basic project with Well 1 to 4, its tab strip's List: the list view, its rows' items and a row for each record, as the list's item template makes it.</summary>
     internal static async Task<(string Database, WorkspaceListView List, CollectionView Rows, Func<List<RecordListItemViewModel>> Items, Dictionary<string, View> Row)> OpenListOfFourWells(HostedAppFixture app, string project)
     {
-        var (host, database) = await new Issue21RecordFormTests(app).OpenNewBasicProject(project);
+        var (host, database) = await new RecordFormTests(app).OpenNewBasicProject(project);
         var point = (await host.Storage.GetRecordTypes()).Single(t => t.Name == "Point");
         var name = (await host.Storage.GetRecordTypeTraits(point.Id)).Single(t => t.Trait.Name == "Name");
         foreach (var well in new[] { "Well 1", "Well 2", "Well 3", "Well 4" })
@@ -73,9 +73,9 @@ public sealed class Issue63RecordsListTests(HostedAppFixture app)
 
         // The tab strip's List; a row for each record, as the list's item template makes it.
         var page = await app.TopPage();
-        await app.TapTouch(Issue18ScreensTests.Descendants(page.FindByName<Frame>("TabStrip")).OfType<Grid>().Single(g => g.BindingContext is WorkspaceListViewModel));
+        await app.TapTouch(MenuSheetsAndScreensTests.Descendants(page.FindByName<Frame>("TabStrip")).OfType<Grid>().Single(g => g.BindingContext is WorkspaceListViewModel));
         WorkspaceListView? list = null;
-        await app.WaitUntil(() => (list = Issue18ScreensTests.Descendants(page.FindByName<DataTemplateView>("TabContent")).OfType<WorkspaceListView>().SingleOrDefault()) != null, "the List tab's list view");
+        await app.WaitUntil(() => (list = MenuSheetsAndScreensTests.Descendants(page.FindByName<DataTemplateView>("TabContent")).OfType<WorkspaceListView>().SingleOrDefault()) != null, "the List tab's list view");
         var rows = list!.FindByName<CollectionView>("ListView");
         var items = () => ((IEnumerable<RecordListItemViewModel>)rows.ItemsSource).ToList();
         await app.WaitUntil(() => items().Count == 4, "the four wells listed");

@@ -30,9 +30,9 @@ public sealed class Issue66ExportShareTests(HostedAppFixture app)
         try
         {
             await app.CreateProject("66 csv share");
-            var workspace = await Issue24ImportTests.OpenWorkspace(app, "66 csv share");
-            await Issue24ImportTests.Import(app, workspace, Issue24ImportTests.Write("66-trees.csv", Issue24ImportTests.TreesCsv), ImportMode.Create);
-            var export = new Issue24ExportTests(app);
+            var workspace = await DataImportTests.OpenWorkspace(app, "66 csv share");
+            await DataImportTests.Import(app, workspace, DataImportTests.Write("66-trees.csv", DataImportTests.TreesCsv), ImportMode.Create);
+            var export = new ExportByAccessLevelTests(app);
             var report = await export.OpenReportScreen("66 csv share");
             await export.Choose(report, FileFormats.Csv);
             await app.OnMainThread(() => report.ExportCommand.ExecuteAsync(null));

@@ -26,10 +26,10 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
         {
             // A new template's type "66 Tank": + field A1, B2, C3 (after the fields the type starts with).
             var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "66 order");
-            var tank = await Issue20DesignerTests.AddRecordType(app, designer, "66 Tank");
+            var tank = await TemplateDesignerTests.AddRecordType(app, designer, "66 Tank");
             foreach (var name in new[] { "A1", "B2", "C3" })
             {
-                await Issue20DesignerTests.AddField(app, tank, TraitValueTypes.StringValueTypes.Default, name);
+                await TemplateDesignerTests.AddField(app, tank, TraitValueTypes.StringValueTypes.Default, name);
             }
             var page = await app.TopPage();
             await app.WaitUntil(() => Rows(page).Contains("C3"), "C3 among the rows"); // the rows follow the fields a moment later
@@ -59,7 +59,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
         Assert.Equal([.. head, "C3", "B2", "A1"], saved.FormTraits!.Where(t => t.RecordTypeId == tankId).OrderBy(t => t.SortOrder).Select(t => traits[t.TraitId]));
 
         // A project made from it, its designer's 66 Tank: A1 ticked, Move Up twice; C3 ticked, Move Down.
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("66 order project", saved);
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("66 order project", saved);
         var fields = await OpenFields(host);
         shown = await Shown(fields);
         Assert.Equal([.. head, "C3", "B2", "A1"], shown);
@@ -68,7 +68,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
 
         // Another project made, this one opened again: its designer's 66 Tank keeps the order.
         await app.CreateProject("66 other");
-        var reopened = await Issue24ImportTests.OpenWorkspace(app, "66 order project");
+        var reopened = await DataImportTests.OpenWorkspace(app, "66 order project");
         try
         {
             shown = await Shown(await OpenFields(reopened));
@@ -83,7 +83,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
     /// <summary>The workspace's designer (through its + picker's pencil), 66 Tank selected, its fields' page.</summary>
     private async Task<Page> OpenFields(Galsanex.ViewModel.Workspaces.WorkspaceHostViewModel host)
     {
-        var designer = await Issue20DesignerTests.OpenDesigner(app, host, "66 Tank");
+        var designer = await TemplateDesignerTests.OpenDesigner(app, host, "66 Tank");
         await app.OnMainThread(() =>
         {
             designer.Selected = designer.AllRecordTypes!.Single(r => r.Text == "66 Tank");
@@ -103,7 +103,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
         await Check(page, field, true);
         foreach (var order in orders)
         {
-            var action = (await Issue20DesignerTests.Views<Button>(app, FieldsTab(page))).Single(b => b.Text == button && b.IsVisible);
+            var action = (await TemplateDesignerTests.Views<Button>(app, FieldsTab(page))).Single(b => b.Text == button && b.IsVisible);
             await app.Tap(action);
             await app.WaitUntil(() => !((IAsyncRelayCommand)action.Command).IsRunning, button + " done");
             Assert.Equal(order, await Shown(page));
@@ -114,7 +114,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
     /// <summary>A tap on the field row's check box.</summary>
     private Task Check(Page page, string field, bool isChecked) => app.OnMainThread(() =>
     {
-        var box = Issue18ScreensTests.Descendants(FieldsTab(page)).OfType<CheckBox>().Single(c => ((RecordTypeTraitItemViewModel)c.BindingContext).Name == field);
+        var box = MenuSheetsAndScreensTests.Descendants(FieldsTab(page)).OfType<CheckBox>().Single(c => ((RecordTypeTraitItemViewModel)c.BindingContext).Name == field);
         box.IsChecked = isChecked;
         return Task.CompletedTask;
     });
@@ -123,10 +123,10 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
     private Task<string[]> Shown(Page page) => app.OnMainThread(() => Task.FromResult(Rows(page)));
 
     private static string[] Rows(Page page) =>
-        Issue18ScreensTests.Descendants(FieldsTab(page)).OfType<StackLayout>().Where(s => s.GestureRecognizers.Count > 0 && s.BindingContext is RecordTypeTraitItemViewModel)
+        MenuSheetsAndScreensTests.Descendants(FieldsTab(page)).OfType<StackLayout>().Where(s => s.GestureRecognizers.Count > 0 && s.BindingContext is RecordTypeTraitItemViewModel)
             .Select(s => s.Children.OfType<Label>().First().Text).ToArray();
 
     /// <summary>The page's Fields tab.</summary>
     private static EditFormListView FieldsTab(Page page) =>
-        Issue18ScreensTests.Descendants(page).OfType<EditFormListView>().Single(v => v.BindingContext is EditRecordTypeTab { Key: EditRecordTypeViewModel.Tabs.Fields });
+        MenuSheetsAndScreensTests.Descendants(page).OfType<EditFormListView>().Single(v => v.BindingContext is EditRecordTypeTab { Key: EditRecordTypeViewModel.Tabs.Fields });
 }

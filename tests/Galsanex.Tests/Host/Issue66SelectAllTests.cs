@@ -18,13 +18,13 @@ public sealed class Issue66SelectAllTests(HostedAppFixture app)
     public async Task Select_all_ticks_every_row_and_Deselect_all_unticks_them_hides_the_menu_and_a_row_tap_opens_the_record()
     {
         var (_, list, rows, _, row) = await Issue63RecordsListTests.OpenListOfFourWells(app, "66 select all");
-        var ticked = () => row.Keys.Where(w => Issue18ScreensTests.Descendants(row[w]).OfType<CheckBox>().Single().IsChecked).OrderBy(w => w).ToList();
-        var menu = Issue18ScreensTests.Descendants(list).OfType<RecordSelectionMenuView>().Single();
-        var selectAll = () => Issue18ScreensTests.Descendants(menu).OfType<IconButton>().Single(b => b.BindingContext is MenuItem<RecordMultiSelectViewModel.MenuItems> { Key: RecordMultiSelectViewModel.MenuItems.SelectAll });
+        var ticked = () => row.Keys.Where(w => MenuSheetsAndScreensTests.Descendants(row[w]).OfType<CheckBox>().Single().IsChecked).OrderBy(w => w).ToList();
+        var menu = MenuSheetsAndScreensTests.Descendants(list).OfType<RecordSelectionMenuView>().Single();
+        var selectAll = () => MenuSheetsAndScreensTests.Descendants(menu).OfType<IconButton>().Single(b => b.BindingContext is MenuItem<RecordMultiSelectViewModel.MenuItems> { Key: RecordMultiSelectViewModel.MenuItems.SelectAll });
         var selection = list.ViewModel.SearchViewModel.SelectionViewModel;
 
         // Well 1's box ticked shows the menu; its Select all ticks all four, and the menu stays with Deselect all.
-        await app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(row["Well 1"]).OfType<CheckBox>().Single().IsChecked = true));
+        await app.OnMainThread(() => Task.FromResult(MenuSheetsAndScreensTests.Descendants(row["Well 1"]).OfType<CheckBox>().Single().IsChecked = true));
         await app.WaitUntil(() => menu.IsVisible, "the selection menu");
         await app.Tap(selectAll());
         await app.WaitUntil(() => selection.SelectedItems.Count == 4, "four selected");

@@ -19,7 +19,7 @@ public sealed class WorkspaceTabsTests(HostedAppFixture app)
     [Fact]
     public async Task The_List_tab_lists_the_project_s_records_and_a_row_s_tap_opens_the_record_s_Details_tab_with_its_values()
     {
-        var (host, _) = await new Issue21RecordFormTests(app).OpenNewBasicProject("tabs list");
+        var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("tabs list");
         var point = (await host.Storage.GetRecordTypes()).Single(t => t.Name == "Point");
         var fields = await host.Storage.GetRecordTypeTraits(point.Id);
         var (name, description) = (fields.Single(t => t.Trait.Name == "Name"), fields.Single(t => t.Trait.Name == "Description"));
@@ -31,11 +31,11 @@ public sealed class WorkspaceTabsTests(HostedAppFixture app)
 
         // The tab strip's List.
         var page = await app.TopPage();
-        var tabs = Issue18ScreensTests.Descendants(page.FindByName<Frame>("TabStrip")).OfType<Grid>();
+        var tabs = MenuSheetsAndScreensTests.Descendants(page.FindByName<Frame>("TabStrip")).OfType<Grid>();
         await app.TapTouch(tabs.Single(g => g.BindingContext is WorkspaceListViewModel));
         var tab = page.FindByName<DataTemplateView>("TabContent");
         WorkspaceListView? list = null;
-        await app.WaitUntil(() => (list = Issue18ScreensTests.Descendants(tab).OfType<WorkspaceListView>().SingleOrDefault()) != null, "the List tab's list view");
+        await app.WaitUntil(() => (list = MenuSheetsAndScreensTests.Descendants(tab).OfType<WorkspaceListView>().SingleOrDefault()) != null, "the List tab's list view");
         var rows = list!.FindByName<CollectionView>("ListView");
         await app.WaitUntil(() => ((IEnumerable<RecordListItemViewModel>)rows.ItemsSource).Any(r => r.Result.RecordName == "Gate A"), "Gate A listed");
 
@@ -46,9 +46,9 @@ public sealed class WorkspaceTabsTests(HostedAppFixture app)
         var navigator = app.Hosted.Services.Ioc.Get<GalsanexNavigator>();
         await app.WaitUntil(() => navigator.GetNavigationStack().Last().BindingContext is WorkspaceHostViewModel { RecordDetails.Record.Name: "Gate A" }, "Gate A's workspace");
         var details = (await app.TopPage()).FindByName<DataTemplateView>("TabContent");
-        await app.WaitUntil(() => Issue18ScreensTests.Descendants(details).OfType<RecordDetailsView>().Any(), "the Details tab's record view");
-        var view = Issue18ScreensTests.Descendants(details).OfType<RecordDetailsView>().Single();
-        await app.WaitUntil(() => new[] { "Gate A", "main gate" }.All(Issue18ScreensTests.Descendants(view).OfType<Label>().Select(l => l.Text).Contains), "Gate A's values shown");
+        await app.WaitUntil(() => MenuSheetsAndScreensTests.Descendants(details).OfType<RecordDetailsView>().Any(), "the Details tab's record view");
+        var view = MenuSheetsAndScreensTests.Descendants(details).OfType<RecordDetailsView>().Single();
+        await app.WaitUntil(() => new[] { "Gate A", "main gate" }.All(MenuSheetsAndScreensTests.Descendants(view).OfType<Label>().Select(l => l.Text).Contains), "Gate A's values shown");
         await app.BackToHome();
     }
 }

@@ -11,7 +11,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 23: an NTRIP profile toggled on the GNSS screen, with a caster on 127.0.0.1 and the receiver on the pseudo-terminal.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue23NtripTests(HostedAppFixture app)
+public sealed class NtripProfileTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Toggling_a_saved_profile_connects_sends_GGA_and_passes_RTCM_to_the_receiver_a_wrong_password_shows_the_refusal()

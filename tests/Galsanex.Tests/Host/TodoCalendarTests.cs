@@ -13,7 +13,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>To-dos and the calendar on a project whose record type is a task (issue 25, item 4).</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue25TodoTests(HostedAppFixture app)
+public sealed class TodoCalendarTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_weekly_task_saved_with_an_end_date_keeps_its_repeat_and_shows_on_the_To_do_and_Calendar_tabs()

@@ -69,7 +69,7 @@ public sealed partial class HostedAppFixture
 
 /// <summary>Issue 19: what a device gives the app, done on the host through the screens.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue19DeviceJobsTests(HostedAppFixture app)
+public sealed class DeviceJobsTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_receiver_on_a_serial_port_is_listed_connects_shows_its_position_and_its_settings_open()

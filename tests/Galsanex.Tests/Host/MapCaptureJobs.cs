@@ -9,7 +9,7 @@ using Galsanex.ViewModel.Workspaces;
 namespace Galsanex.Tests.Host;
 
 /// <summary>The steps the issue 25 jobs share.</summary>
-internal static class Issue25Jobs
+internal static class MapCaptureJobs
 {
     /// <summary>
     /// Home: a tap on a project without levels opens its workspace; its map tab asks to connect a

@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 20: the mobile template designer, from the Templates screen.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue20DesignerTests(HostedAppFixture app)
+public sealed class TemplateDesignerTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_template_s_designer_shows_its_tabs_adds_a_record_type_and_saves_a_template_a_project_is_created_from()
@@ -218,7 +218,7 @@ public sealed class Issue20DesignerTests(HostedAppFixture app)
 
     /// <summary>The views of type <typeparamref name="T"/> under <paramref name="root"/>, read on the main thread.</summary>
     internal static Task<T[]> Views<T>(HostedAppFixture app, Element root) =>
-        app.OnMainThread(() => Task.FromResult(Issue18ScreensTests.Descendants(root).OfType<T>().ToArray()));
+        app.OnMainThread(() => Task.FromResult(MenuSheetsAndScreensTests.Descendants(root).OfType<T>().ToArray()));
 
     /// <summary>The page's entry with this placeholder.</summary>
     internal static async Task<Entry> PageEntry(HostedAppFixture app, Page page, string placeholder) =>

@@ -13,7 +13,7 @@ namespace Galsanex.Tests.Host;
 /// HeaderText, FilterName, SaveCommand and CloseCommand.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue22SaveFilterTests(HostedAppFixture app)
+public sealed class SaveFilterTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_typed_filter_name_is_saved_by_Save_and_not_by_Close()

@@ -75,7 +75,7 @@ public sealed partial class HostedAppFixture
 /// coordinate display system it stores is the one the measurements read.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue29PlatformTests(HostedAppFixture app)
+public sealed class MobilePlatformTests(HostedAppFixture app)
 {
     [Fact]
     public async Task The_mobile_workspace_of_a_record_shows_the_mobile_toolbar_without_the_project_editor()
@@ -95,7 +95,7 @@ public sealed class Issue29PlatformTests(HostedAppFixture app)
     [Fact]
     public async Task Importing_more_than_a_thousand_records_on_the_mobile_app_first_recommends_a_reference_layer()
     {
-        var file = Issue24ImportTests.Write("29-names.csv", "name\n" + string.Join("\n", Enumerable.Range(1, 1001).Select(i => $"Tree {i}")) + "\n");
+        var file = DataImportTests.Write("29-names.csv", "name\n" + string.Join("\n", Enumerable.Range(1, 1001).Select(i => $"Tree {i}")) + "\n");
         await app.CreateProject("29 import");
         var workspace = await app.OpenWorkspace("29 import");
         var shown = app.Hosted.Services.Shown.Count;

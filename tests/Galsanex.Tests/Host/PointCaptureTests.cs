@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Point capture on the map: averaging, typed coordinates (issue 25, items 2 and 3).</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue25CaptureTests(HostedAppFixture app)
+public sealed class PointCaptureTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Averaging_stops_from_its_button_with_the_mean_position()

@@ -16,7 +16,7 @@ namespace Galsanex.Tests.Host;
 /// licensing stand-in refuses every call (so the app is offline to the licensing service).
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue23SettingsAccountTests(HostedAppFixture app)
+public sealed class PreferencesAndAccountTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Preferences_open_and_a_change_of_units_zoom_buttons_and_geometry_limit_is_read_back_after_a_restart()

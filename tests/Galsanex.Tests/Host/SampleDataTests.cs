@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>The jobs that read the app's bundled data: sample projects, sample templates, the spatial-reference cache.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue17SampleDataTests(HostedAppFixture app)
+public sealed class SampleDataTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 18: the side menu, the sheet pages and the screens the container could not build, reached through the screens.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue18ScreensTests(HostedAppFixture app)
+public sealed class MenuSheetsAndScreensTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

@@ -19,7 +19,7 @@ namespace Galsanex.Tests.Host;
 /// button or from a shape captured on the map, existing records from the list's details.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue21RecordFormTests(HostedAppFixture app)
+public sealed class RecordFormTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_record_with_two_attachments_is_saved_with_both()

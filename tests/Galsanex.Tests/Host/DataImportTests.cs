@@ -22,7 +22,7 @@ namespace Galsanex.Tests.Host;
 /// mapping onto the project's Point form, then Import.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue24ImportTests(HostedAppFixture app)
+public sealed class DataImportTests(HostedAppFixture app)
 {
     /// <summary>Three trees, the second without a species.</summary>
     internal const string TreesCsv = "name,species,height,lat,lon\nOak 1,Oak,12.5,45.50,-73.60\nElm 2,,8.25,45.51,-73.61\nAsh 3,Ash,10,45.52,-73.62\n";

@@ -19,7 +19,7 @@ namespace Galsanex.Tests.Host;
 /// access level of a user signed in without a licence (Lite) and of a signed-out user (Free).
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue24ExportTests(HostedAppFixture app)
+public sealed class ExportByAccessLevelTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_lite_user_exports_csv_and_excel_with_the_records_saves_a_profile_and_is_refused_premium_formats()
@@ -38,8 +38,8 @@ public sealed class Issue24ExportTests(HostedAppFixture app)
         try
         {
             await app.CreateProject("24 export");
-            var workspace = await Issue24ImportTests.OpenWorkspace(app, "24 export");
-            await Issue24ImportTests.Import(app, workspace, Issue24ImportTests.Write("24-trees.csv", Issue24ImportTests.TreesCsv), ImportMode.Create);
+            var workspace = await DataImportTests.OpenWorkspace(app, "24 export");
+            await DataImportTests.Import(app, workspace, DataImportTests.Write("24-trees.csv", DataImportTests.TreesCsv), ImportMode.Create);
             var report = await OpenReportScreen("24 export");
             Assert.True(report.HasGeospatialData);
 

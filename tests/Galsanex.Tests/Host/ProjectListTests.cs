@@ -13,7 +13,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 20: the home list's sort, the licence gate of a push to the cloud, template copies, drilling into the hierarchy.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue20ProjectsTests(HostedAppFixture app)
+public sealed class ProjectListTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 
