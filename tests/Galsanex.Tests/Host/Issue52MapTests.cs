@@ -175,7 +175,7 @@ public sealed class Issue52MapTests(HostedAppFixture app)
     [Fact]
     public async Task Layers_import_layer_adds_an_mbtiles_map_to_the_layer_sheet()
     {
-        var file = Issue30MapTests.WriteMbTiles("52-harbour.mbtiles");
+        var file = MapLayerSheetTests.WriteMbTiles("52-harbour.mbtiles");
         await new RecordFormTests(app).OpenNewBasicProject("52 import");
         var (view, _) = await MapView();
 

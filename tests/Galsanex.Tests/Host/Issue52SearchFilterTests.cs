@@ -24,7 +24,7 @@ public sealed class Issue52SearchFilterTests(HostedAppFixture app)
     public async Task A_child_Point_s_Job_field_picks_Job_North_from_the_picker_searched_for_north_and_is_saved_linked_to_it()
     {
         await using var user = await app.SignedInWithoutLicence();
-        var records = new Issue36RecordsTests(app);
+        var records = new StartScreenPlusAndChildFormTests(app);
         var job = await records.OpenJob("52 pick");
         await job.Storage.Insert(new Galsanex.Storage.Model.Record("Job North", (await job.Storage.GetRecordTypes()).Single(t => t.Name == "Job"), new Dictionary<RecordTypeTrait, TraitDataBase>()));
         var edit = await records.ChildForm(job);

@@ -30,7 +30,7 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
         var manager = await app.WaitForScreen<TemplateManagerViewModel>();
         try
         {
-            var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "53 fields");
+            var designer = await DesignerFieldEditTests.NewBasicTemplate(app, manager, "53 fields");
 
             // "53 Wall": + field, Select List "Material" (Wood, Steel, Concrete); + field, Decimal "Height", Min 0, Max 30.
             var wall = await TemplateDesignerTests.AddRecordType(app, designer, "53 Wall");
@@ -121,7 +121,7 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.Back();
             await app.WaitForScreen<TemplateDesignerViewModel>();
 
-            await Issue48FieldEditTests.SaveDesigner(app);
+            await DesignerFieldEditTests.SaveDesigner(app);
         }
         finally
         {
@@ -129,7 +129,7 @@ public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
             await app.BackToHome();
         }
 
-        var saved = await Issue48FieldEditTests.SavedTemplate(app, "53 fields");
+        var saved = await DesignerFieldEditTests.SavedTemplate(app, "53 fields");
         var material = saved.Traits!.Single(t => t.Name == "Material used");
         Assert.Equal(["Concrete", "Steel", "Stone", "Wood"], saved.TemplateData!.Where(d => d.TraitId == material.Id).Select(d => d.ToSelectListData().Value.Text).Order());
 

@@ -26,7 +26,7 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
         try
         {
             // +; on the wizard: Line picked, no name: no OK; "57 Fence": OK; OK, Save.
-            var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "57 wizard");
+            var designer = await DesignerFieldEditTests.NewBasicTemplate(app, manager, "57 wizard");
             var wizard = await OpenWizard(app, designer);
             await Fill(app, wizard, "", "Line");
             Assert.False(Ok(wizard).CanExecute(null));
@@ -34,14 +34,14 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
             Assert.True(Ok(wizard).CanExecute(null));
             await app.OnMainThread(() => ((IAsyncRelayCommand)Ok(wizard)).ExecuteAsync(null));
             await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "57 Fence") == true, "57 Fence in the designer");
-            await Issue48FieldEditTests.SaveDesigner(app);
+            await DesignerFieldEditTests.SaveDesigner(app);
         }
         finally
         {
             await app.OnMainThread(() => navigation.NavigateHome());
             await app.BackToHome();
         }
-        Assert.Contains((await Issue48FieldEditTests.SavedTemplate(app, "57 wizard")).Forms!, f => f.Name == "57 Fence");
+        Assert.Contains((await DesignerFieldEditTests.SavedTemplate(app, "57 wizard")).Forms!, f => f.Name == "57 Fence");
     }
 
     [Fact]
@@ -60,7 +60,7 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
         try
         {
             // A type "57 Site"; on its page: New child form, a name, OK; three times.
-            var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "57 child forms");
+            var designer = await DesignerFieldEditTests.NewBasicTemplate(app, manager, "57 child forms");
             var site = await TemplateDesignerTests.AddRecordType(app, designer, "57 Site");
             var page = await app.TopPage();
             foreach (var (child, _) in deletes)
@@ -94,7 +94,7 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
                     app.Hosted.Services.AnswerPrompt = () => null;
                 }
             }
-            await Issue48FieldEditTests.SaveDesigner(app);
+            await DesignerFieldEditTests.SaveDesigner(app);
         }
         finally
         {
@@ -104,7 +104,7 @@ public sealed class Issue57DesignerTests(HostedAppFixture app)
 
         // The saved template: no field of a missing type; Cancel kept the child form and its fields, Delete all removed it;
         // a project made from it.
-        var saved = await Issue48FieldEditTests.SavedTemplate(app, "57 child forms");
+        var saved = await DesignerFieldEditTests.SavedTemplate(app, "57 child forms");
         var forms = saved.Forms!.ToDictionary(f => f.Id);
         Assert.All(saved.FormTraits!, t => Assert.Contains(t.RecordTypeId, forms.Keys));
         Assert.Contains(saved.FormTraits!, t => forms[t.RecordTypeId].Name == "57 Cancel");

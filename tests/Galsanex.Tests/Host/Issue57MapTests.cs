@@ -60,7 +60,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
     [Fact]
     public async Task An_offline_map_ticked_before_a_restart_is_drawn_once_and_untick_and_tick_hide_and_show_it_once_each()
     {
-        var file = Issue30MapTests.WriteMbTiles("57-harbour.mbtiles");
+        var file = MapLayerSheetTests.WriteMbTiles("57-harbour.mbtiles");
         var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("57 offline");
 
         // Layers, Import layer (the picker handed the file), its box ticked.

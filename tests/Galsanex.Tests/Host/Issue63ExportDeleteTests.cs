@@ -68,7 +68,7 @@ public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
         try
         {
             // A type "63 Site"; on its page New child form "63 Visit", OK; the child form tapped: its own page.
-            var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "63 child delete");
+            var designer = await DesignerFieldEditTests.NewBasicTemplate(app, manager, "63 child delete");
             await TemplateDesignerTests.AddRecordType(app, designer, "63 Site");
             var sitePage = await app.TopPage();
             await app.Tap(await TemplateDesignerTests.PageButton(app, sitePage, "New child form"));
@@ -100,7 +100,7 @@ public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
             await app.WaitUntil(() => Top() == sitePage, "back on 63 Site's page");
             await app.Back();
             await app.WaitForScreen<TemplateDesignerViewModel>();
-            await Issue48FieldEditTests.SaveDesigner(app);
+            await DesignerFieldEditTests.SaveDesigner(app);
         }
         finally
         {
@@ -108,7 +108,7 @@ public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
             await app.OnMainThread(() => navigation.NavigateHome());
             await app.BackToHome();
         }
-        var saved = await Issue48FieldEditTests.SavedTemplate(app, "63 child delete");
+        var saved = await DesignerFieldEditTests.SavedTemplate(app, "63 child delete");
         Assert.Contains(saved.Forms!, f => f.Name == "63 Site");
         Assert.DoesNotContain(saved.Forms!, f => f.Name == "63 Visit");
     }

@@ -25,7 +25,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
         try
         {
             // A new template's type "66 Tank": + field A1, B2, C3 (after the fields the type starts with).
-            var designer = await Issue48FieldEditTests.NewBasicTemplate(app, manager, "66 order");
+            var designer = await DesignerFieldEditTests.NewBasicTemplate(app, manager, "66 order");
             var tank = await TemplateDesignerTests.AddRecordType(app, designer, "66 Tank");
             foreach (var name in new[] { "A1", "B2", "C3" })
             {
@@ -44,7 +44,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
             await Move(page, shown[0], Properties.StringResources.MultiSelect_MoveUp, shown);
             await app.Back();
             await app.WaitForScreen<TemplateDesignerViewModel>();
-            await Issue48FieldEditTests.SaveDesigner(app);
+            await DesignerFieldEditTests.SaveDesigner(app);
         }
         finally
         {
@@ -53,7 +53,7 @@ public sealed class Issue66FieldOrderTests(HostedAppFixture app)
         }
 
         // The saved template's 66 Tank fields in their sort order.
-        var saved = await Issue48FieldEditTests.SavedTemplate(app, "66 order");
+        var saved = await DesignerFieldEditTests.SavedTemplate(app, "66 order");
         var tankId = saved.Forms!.Single(f => f.Name == "66 Tank").Id;
         var traits = saved.Traits!.ToDictionary(t => t.Id, t => t.Name);
         Assert.Equal([.. head, "C3", "B2", "A1"], saved.FormTraits!.Where(t => t.RecordTypeId == tankId).OrderBy(t => t.SortOrder).Select(t => traits[t.TraitId]));

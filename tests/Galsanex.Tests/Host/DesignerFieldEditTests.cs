@@ -14,7 +14,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 48, item 3: a designer field's row menu > Edit.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue48FieldEditTests(HostedAppFixture app)
+public sealed class DesignerFieldEditTests(HostedAppFixture app)
 {
     /// <summary>On Templates: +; Create new; Basic; the details: a name, OK. The designer of the new template.</summary>
     internal static async Task<TemplateDesignerViewModel> NewBasicTemplate(HostedAppFixture app, TemplateManagerViewModel manager, string name)

@@ -17,7 +17,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 48, item 4: the sample templates' and the sample project's choice fields list their choices on the record form.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue48TemplateChoicesTests(HostedAppFixture app)
+public sealed class SampleChoiceFieldsTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

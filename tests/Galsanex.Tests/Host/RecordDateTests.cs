@@ -19,7 +19,7 @@ namespace Galsanex.Tests.Host;
 /// page (the List's Export) writes each record's date in its one Date/Time column.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue45RecordDateTests(HostedAppFixture app)
+public sealed class RecordDateTests(HostedAppFixture app)
 {
     [Fact]
     public async Task The_date_time_set_on_the_form_or_mapped_on_import_is_the_record_s_date_in_the_list_and_the_export()

@@ -11,7 +11,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>A saved record's geometry edited on the map, as a user edits it (a follow-up of issue 31).</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue31MapEditTests(HostedAppFixture app)
+public sealed class PointMoveOnMapTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_point_moved_on_the_map_is_at_its_new_position_when_the_project_is_opened_again()

@@ -13,7 +13,7 @@ namespace Galsanex.Tests.Host;
 /// by the import it opened as it is shown again) goes without error.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue41NavigationTests(HostedAppFixture app)
+public sealed class RecordTypeSelectorCloseTests(HostedAppFixture app)
 {
     [Fact]
     public async Task The_record_type_selector_closed_while_it_lists_many_record_types_goes_without_error()

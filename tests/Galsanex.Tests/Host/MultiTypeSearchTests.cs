@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 36: searches over several record types (the record types ORed) return their records.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue36SearchTests(HostedAppFixture app)
+public sealed class MultiTypeSearchTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_list_filtered_to_two_record_types_lists_the_records_of_both_and_a_site_s_workspace_opens_without_a_failed_type_filter()

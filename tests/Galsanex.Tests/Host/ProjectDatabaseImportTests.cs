@@ -13,7 +13,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 45, item 3: + > Import > Create of a project database, the sample project's backup.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue45ImportDbTests(HostedAppFixture app)
+public sealed class ProjectDatabaseImportTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 37: record types ticked on and off on the map's layer sheet.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue37LayerSheetTests(HostedAppFixture app)
+public sealed class LayerSheetRecordTypesTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Record_types_ticked_on_and_off_in_the_layer_sheet_show_and_hide_their_records_and_the_columns_follow()

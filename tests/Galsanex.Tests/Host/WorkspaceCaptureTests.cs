@@ -22,7 +22,7 @@ namespace Galsanex.Tests.Host;
 /// the filter sheet, the record types a user without a licence may save.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue31RecordsTests(HostedAppFixture app)
+public sealed class WorkspaceCaptureTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Without_a_licence_the_map_plus_refuses_a_line_and_captures_a_point_and_the_List_shows_it_with_a_GPS_point()

@@ -9,7 +9,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 41: a project that is not the open one, picked as template, gives its coordinate system.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue41TemplateSridTests(HostedAppFixture app)
+public sealed class ClosedProjectTemplateSystemTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

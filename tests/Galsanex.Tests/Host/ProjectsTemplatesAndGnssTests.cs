@@ -15,7 +15,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 32: projects, templates, GNSS and settings on the host, through the screens.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue32Tests(HostedAppFixture app)
+public sealed class ProjectsTemplatesAndGnssTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

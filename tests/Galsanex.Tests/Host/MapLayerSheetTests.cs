@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 /// base maps, record types) and the records captured on it.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue30MapTests(HostedAppFixture app)
+public sealed class MapLayerSheetTests(HostedAppFixture app)
 {
     [Fact]
     public async Task An_mbtiles_map_imported_from_the_layer_sheet_is_listed_when_the_project_is_left_and_opened_again()

@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 /// the page's own Export button, then Open on the sheet it shows.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue30ExportTests(HostedAppFixture app)
+public sealed class CapturedWellsExportTests(HostedAppFixture app)
 {
     private static readonly (string Name, Point2D Point)[] Wells =
         [("Wells A", new(151.2051, -33.8512)), ("Wells B", new(151.2152, -33.8613)), ("Wells C", new(151.2253, -33.8714))];

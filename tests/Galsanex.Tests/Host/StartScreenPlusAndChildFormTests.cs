@@ -19,7 +19,7 @@ namespace Galsanex.Tests.Host;
 /// access rule; a child form opened from a job stores nothing until it is saved.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue36RecordsTests(HostedAppFixture app)
+public sealed class StartScreenPlusAndChildFormTests(HostedAppFixture app)
 {
     [Fact]
     public async Task The_start_screen_plus_on_a_single_type_refuses_a_signed_out_user_and_opens_the_form_for_one_without_a_licence()

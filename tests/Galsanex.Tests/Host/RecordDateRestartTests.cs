@@ -14,7 +14,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 48, item 1: the dates an edit or a mapped import writes are read back when the project is opened again from its files.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue48RecordDateRestartTests(HostedAppFixture app)
+public sealed class RecordDateRestartTests(HostedAppFixture app)
 {
     [Fact]
     public async Task An_edited_point_and_imported_records_list_with_their_dates_once_the_project_is_opened_again()

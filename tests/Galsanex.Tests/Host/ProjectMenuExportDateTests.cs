@@ -10,7 +10,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 48, item 2: the project menu's Export > Export data writes each record's date in its Date/Time column.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue48ProjectExportTests(HostedAppFixture app)
+public sealed class ProjectMenuExportDateTests(HostedAppFixture app)
 {
     [Fact]
     public async Task The_project_menu_s_export_writes_the_date_time_set_on_the_form_in_csv_and_excel()
@@ -33,7 +33,7 @@ public sealed class Issue48ProjectExportTests(HostedAppFixture app)
 
             // Home: the project's menu, Export, Export data; CSV, then Excel.
             var report = await new ExportByAccessLevelTests(app).OpenReportScreen("48 project export");
-            var (csv, sheets) = await new Issue45RecordDateTests(app).ExportCsvAndExcel(report);
+            var (csv, sheets) = await new RecordDateTests(app).ExportCsvAndExcel(report);
             Assert.Equal("Date/Time,Name,Description,Location,Attachments", csv[0]);
             Assert.StartsWith(date.ToString("g") + ",", csv.Single(l => l.Contains("Well 48")));
             Assert.Contains(date.ToString("g"), sheets);

@@ -14,7 +14,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 37: a template's coordinate system comes into the projects made from it.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue37TemplateSridTests(HostedAppFixture app)
+public sealed class TemplateCoordinateSystemTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

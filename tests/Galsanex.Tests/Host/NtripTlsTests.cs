@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 38: the NTRIP profile's "Use TLS/SSL", toggled on the GNSS screen with a caster on 127.0.0.1.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue38NtripTlsTests(HostedAppFixture app)
+public sealed class NtripTlsTests(HostedAppFixture app)
 {
     [Fact]
     public async Task With_TLS_off_the_caster_receives_a_plain_GET_for_the_mount_point()

@@ -11,7 +11,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 45: the sample project's export page, whose Feature types (Tree, ...) relate to its Sites.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue45SampleExportTests(HostedAppFixture app)
+public sealed class SampleProjectExportTests(HostedAppFixture app)
 {
     [Fact]
     public async Task The_sample_project_s_export_page_opens_with_its_record_types_and_fields_and_writes_csv_and_excel_with_its_sites()
@@ -30,7 +30,7 @@ public sealed class Issue45SampleExportTests(HostedAppFixture app)
             Assert.Equal(["Site", "Date/Time", "Location", "Name", "Attachments"], types["Feature"]);
 
             // CSV: its setup step, then Export; back, Excel, Export.
-            var (csv, sheets) = await new Issue45RecordDateTests(app).ExportCsvAndExcel(report);
+            var (csv, sheets) = await new RecordDateTests(app).ExportCsvAndExcel(report);
 
             // The sample's three Sites (it has no Features; a Lite user is refused adding one).
             Assert.Equal("Date/Time,Name,Attachments", csv[0]);
