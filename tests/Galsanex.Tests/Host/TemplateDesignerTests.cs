@@ -163,9 +163,9 @@ public sealed class TemplateDesignerTests(HostedAppFixture app)
     /// <summary>The designer's add button; in the wizard: the name, Based On a blank type, OK; the new type selected, its fields edited.</summary>
     internal static async Task<EditRecordTypeViewModel> AddRecordType(HostedAppFixture app, TemplateDesignerViewModel designer, string name)
     {
-        var wizard = await Issue57DesignerTests.OpenWizard(app, designer);
-        await Issue57DesignerTests.Fill(app, wizard, name);
-        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)Issue57DesignerTests.Ok(wizard)).ExecuteAsync(null));
+        var wizard = await TypeWizardAndPickerTests.OpenWizard(app, designer);
+        await TypeWizardAndPickerTests.Fill(app, wizard, name);
+        await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
         await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == name) == true, $"{name} in the designer");
         await app.OnMainThread(() =>
         {

@@ -9,7 +9,7 @@ using Galsanex.ViewModel.Configuration.Parameters;
 using Galsanex.Views.Controls;
 using Xamarin.Forms;
 using Xunit;
-using static Galsanex.Tests.Host.Issue56SettingsTests;
+using static Galsanex.Tests.Host.SettingsChoicesTests;
 
 namespace Galsanex.Tests.Host;
 
@@ -18,9 +18,9 @@ namespace Galsanex.Tests.Host;
 /// antenna height, Preferences' map geometry limit); the coordinate-system choice's Other opens the search on every tap.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue62SettingsEntryTests(HostedAppFixture app)
+public sealed class SettingsNumericEntryTests(HostedAppFixture app)
 {
-    private readonly Issue56SettingsTests _settings = new(app);
+    private readonly SettingsChoicesTests _settings = new(app);
 
     [Fact]
     public async Task Antenna_height_typed_is_saved_and_kept_after_a_restart_and_letters_go_back_to_the_last_number()

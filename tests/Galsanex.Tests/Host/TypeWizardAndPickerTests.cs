@@ -14,7 +14,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 57, items 1, 2 and 4: the designer's type wizard, a child form's delete, a type hidden in the + picker.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue57DesignerTests(HostedAppFixture app)
+public sealed class TypeWizardAndPickerTests(HostedAppFixture app)
 {
     [Fact]
     public async Task The_type_wizard_s_OK_comes_on_with_a_name_and_a_Based_On_pick_and_the_type_it_adds_is_saved()

@@ -16,7 +16,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 57, items 3 and 5: the map's shapes after a style change, its offline layer after a restart.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue57MapTests(HostedAppFixture app)
+public sealed class MapStyleAndOfflineLayerTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_line_style_applied_to_all_from_the_record_sheet_is_carried_by_every_line_and_a_single_record_s_only_by_it()
@@ -39,7 +39,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
         {
             var swatch = MenuSheetsAndScreensTests.Descendants(page).OfType<Grid>().Where(g => g.BindingContext is MenuItem { Color: not null } && g.GestureRecognizers.Count > 0).ElementAt(2);
             color = ((MenuItem)swatch.BindingContext).Color;
-            Issue53DesignerPagesTests.Pick(page, "Line style", StrokeStyle.Dashed);
+            DesignerPagesTests.Pick(page, "Line style", StrokeStyle.Dashed);
             MenuSheetsAndScreensTests.Descendants(page).OfType<Entry>().Single(e => e.Placeholder == "Line width").Text = "6";
             MenuSheetsAndScreensTests.Descendants(page).OfType<CheckBox>().First().IsChecked = true;
             return swatch;
@@ -101,7 +101,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
     /// <summary>The map view's Layers: the layer sheet, its offline maps listed.</summary>
     private async Task<MapLayerSelectorViewModel> Layers()
     {
-        var (view, _) = await new Issue52MapTests(app).MapView();
+        var (view, _) = await new MapShapesAndToolsTests(app).MapView();
         await app.Tap(MenuSheetsAndScreensTests.Descendants(view).OfType<Button>().First(b => b.Text == "Layers" && b.IsVisible));
         return await app.WaitForScreen<MapLayerSelectorViewModel>();
     }
@@ -126,7 +126,7 @@ public sealed class Issue57MapTests(HostedAppFixture app)
     /// <summary>The shape tapped, as the renderer reports it: the record sheet's Style; on the style page what <paramref name="set"/> sets (it may return a swatch to tap), OK; back on the map.</summary>
     private async Task Style(RecordScreenGeometry shape, Func<Page, View?> set)
     {
-        var (_, smartMap) = await new Issue52MapTests(app).MapView();
+        var (_, smartMap) = await new MapShapesAndToolsTests(app).MapView();
         await app.OnMainThread(() =>
         {
             ((Galsanex.Views.Map.ISmartMapController)smartMap).SendGeometryTapped(shape);

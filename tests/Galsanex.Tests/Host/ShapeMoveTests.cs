@@ -15,7 +15,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 62, items 5 and 6: Move on an area's map sheet; an area's corner moved keeps its corners.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue62MapEditTests(HostedAppFixture app)
+public sealed class ShapeMoveTests(HostedAppFixture app)
 {
     private static readonly Point2D[] Triangle = [new(151.20, -33.85), new(151.21, -33.85), new(151.21, -33.86)];
 
@@ -92,7 +92,7 @@ public sealed class Issue62MapEditTests(HostedAppFixture app)
     /// <summary>The shape with this label tapped, as the renderer reports it: the record sheet's Move button.</summary>
     private async Task<Button> Sheet(EditableWorkspaceMap map, string name)
     {
-        var (_, smartMap) = await new Issue52MapTests(app).MapView();
+        var (_, smartMap) = await new MapShapesAndToolsTests(app).MapView();
         await app.OnMainThread(() =>
         {
             ((Galsanex.Views.Map.ISmartMapController)smartMap).SendGeometryTapped(map.AllCurrentSearchGeometry.OfType<RecordScreenGeometry>().Single(g => g.Label == name));

@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 66, item 3: Open and Share of an all-columns CSV export hand on one zip, of a workbook the workbook.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue66ExportShareTests(HostedAppFixture app)
+public sealed class ExportShareTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Share_and_Open_of_an_all_columns_csv_export_hand_on_one_zip_of_its_csvs_and_of_an_excel_export_the_workbook()

@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 /// provider, on the pages' own controls, signed in without a licence (the licensing stand-in refuses every call).
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue53AccountTests(HostedAppFixture app)
+public sealed class AccountMenuTests(HostedAppFixture app)
 {
     private static T Control<T>(Page page, Func<T, bool> which) where T : Element =>
         MenuSheetsAndScreensTests.Descendants(page).OfType<T>().Single(which);

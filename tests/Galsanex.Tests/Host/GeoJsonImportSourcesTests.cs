@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 63: a .geojson file imported; an import's sources shown as cards, picked by a tap.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue63ImportTests(HostedAppFixture app)
+public sealed class GeoJsonImportSourcesTests(HostedAppFixture app)
 {
     /// <summary>Two wells and a trail.</summary>
     private const string Wells = """

@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 52, item 5: the home screen's folders, breadcrumbs, folder and project menus, edit mode and search, on its own controls.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue52HomeScreenTests(HostedAppFixture app)
+public sealed class HomeScreenTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

@@ -15,7 +15,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 63, item 1: records ticked on the List tab through their rows' check boxes.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue63RecordsListTests(HostedAppFixture app)
+public sealed class RecordsListSelectionTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Two_rows_ticked_on_the_List_stay_selected_and_its_Delete_deletes_the_two_while_a_tap_with_nothing_ticked_opens_the_record()

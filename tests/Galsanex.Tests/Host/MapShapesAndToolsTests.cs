@@ -15,7 +15,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 52, item 6: the map tab's shapes, taps and tools, through the map view's own controls and its map's renderer events.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue52MapTests(HostedAppFixture app)
+public sealed class MapShapesAndToolsTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_point_a_line_and_an_area_are_in_the_map_s_items_a_tapped_line_opens_in_the_record_sheet_and_a_cluster_tap_selects_its_shapes()

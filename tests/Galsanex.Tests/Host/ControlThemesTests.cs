@@ -14,7 +14,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 56, item 1: the controls' theme dictionaries merged into App's resources give them their templates.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue56ThemesTests(HostedAppFixture app)
+public sealed class ControlThemesTests(HostedAppFixture app)
 {
     [Fact]
     public async Task The_templated_controls_of_the_pages_the_jobs_reach_have_their_templates_and_Logout_and_Save_their_children()
@@ -78,7 +78,7 @@ public sealed class Issue56ThemesTests(HostedAppFixture app)
             await app.BackToHome();
 
             // Issue 52's jobs project: its start screen; a job, + (a Point's form), back; the job's details.
-            await app.CreateProject("56 jobs", Issue52RecordDetailsTests.Template());
+            await app.CreateProject("56 jobs", RecordDetailsPageTests.Template());
             var start = await app.OpenProject("56 jobs");
             var job = (await start.Storage.GetRecordTypes()).Single(t => t.Name == "Job");
             await start.Storage.Insert(new Galsanex.Storage.Model.Record("56 job", job, new Dictionary<Galsanex.Storage.Model.RecordTypeTrait, Galsanex.Storage.Model.TraitData.TraitDataBase>()));
@@ -98,7 +98,7 @@ public sealed class Issue56ThemesTests(HostedAppFixture app)
             await app.BackToHome();
 
             var (host, _) = await new RecordFormTests(app).OpenNewBasicProject("56 filters");
-            await new Issue52SearchFilterTests(app).OpenFilters(host);
+            await new RecordPickerAndFieldFilterTests(app).OpenFilters(host);
             await Walked("field filters");
             await app.BackToHome();
         }

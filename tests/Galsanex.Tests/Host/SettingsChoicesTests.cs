@@ -23,7 +23,7 @@ namespace Galsanex.Tests.Host;
 /// check boxes): Preferences, the location settings, the coordinate-system choice and a receiver setting.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue56SettingsTests(HostedAppFixture app)
+public sealed class SettingsChoicesTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Preferences_units_and_a_map_button_are_saved_kept_after_a_restart_and_Measure_shows_the_unit()

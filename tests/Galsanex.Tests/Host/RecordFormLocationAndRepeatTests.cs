@@ -20,7 +20,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 56, item 3: the record form's Location and a date's repeat, through the form's controls.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue56RecordFormTests(HostedAppFixture app)
+public sealed class RecordFormLocationAndRepeatTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_point_s_form_shows_its_location_and_its_Move_moves_it()

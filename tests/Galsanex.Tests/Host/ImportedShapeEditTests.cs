@@ -15,7 +15,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 58, item 1: an imported line's and area's geometry edited on the map.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue58ImportedEditTests(HostedAppFixture app)
+public sealed class ImportedShapeEditTests(HostedAppFixture app)
 {
     [Fact]
     public async Task An_imported_line_and_area_each_get_a_vertex_moved_on_the_map_and_are_drawn_so_after_a_restart()
@@ -40,7 +40,7 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
         // Each tapped (the record sheet), its Move; the map panned, the feature buttons' Move (the last vertex), Finish.
         foreach (var name in new[] { "Fence 58", "Paddock 58" })
         {
-            var (_, smartMap) = await new Issue52MapTests(app).MapView();
+            var (_, smartMap) = await new MapShapesAndToolsTests(app).MapView();
             await app.OnMainThread(() =>
             {
                 ((Galsanex.Views.Map.ISmartMapController)smartMap).SendGeometryTapped(Shape(name)!);
@@ -72,7 +72,7 @@ public sealed class Issue58ImportedEditTests(HostedAppFixture app)
         }
 
         // The area's form (the sheet's View, Edit), renamed and saved: its stored extent stays where it was drawn.
-        var (_, mapView) = await new Issue52MapTests(app).MapView();
+        var (_, mapView) = await new MapShapesAndToolsTests(app).MapView();
         await app.OnMainThread(() =>
         {
             ((Galsanex.Views.Map.ISmartMapController)mapView).SendGeometryTapped(Shape("Paddock 58")!);

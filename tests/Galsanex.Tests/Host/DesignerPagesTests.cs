@@ -20,7 +20,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 53, item 2: the style, template details, relationship, record-type picker and record-type pages' own controls.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
+public sealed class DesignerPagesTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Styles_set_on_the_style_page_are_drawn_on_the_map_and_kept_in_a_template_a_project_is_made_from()
@@ -185,8 +185,8 @@ public sealed class Issue53DesignerPagesTests(HostedAppFixture app)
             await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "New child form"));
             await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
             var wizard = await app.TopPage();
-            await Issue57DesignerTests.Fill(app, wizard, "53 Site visit");
-            await app.OnMainThread(() => ((IAsyncRelayCommand)Issue57DesignerTests.Ok(wizard)).ExecuteAsync(null));
+            await TypeWizardAndPickerTests.Fill(app, wizard, "53 Site visit");
+            await app.OnMainThread(() => ((IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
             await app.WaitForScreen<EditRecordTypeViewModel>();
 
             // The page lists it; tapped, its page; Delete, answered Delete (its fields' data prompts Delete all).

@@ -13,7 +13,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 58, items 4 and 6: a job's details after its points are linked; a closed details screen's record changed.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue58RecordDetailsTests(HostedAppFixture app)
+public sealed class RecordDetailsReloadTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_job_s_details_show_its_points_in_the_session_where_they_were_linked()
@@ -28,7 +28,7 @@ public sealed class Issue58RecordDetailsTests(HostedAppFixture app)
         await app.WaitForScreen<RecordDetailsScreenViewModel>();
         var page = await app.TopPage();
         View? row = null;
-        await app.WaitUntil(() => (row = Issue52RecordDetailsTests.Row(page, "Points")) is Grid, "the Points link card");
+        await app.WaitUntil(() => (row = RecordDetailsPageTests.Row(page, "Points")) is Grid, "the Points link card");
         await app.Tap(MenuSheetsAndScreensTests.Descendants(row!).OfType<Button>().Single(b => b.Text == "+"));
         var search = await app.WaitForScreen<SearchDialogViewModel>();
         await app.WaitUntil(() => search.Search?.SearchResults?.Count == 2, "the two points to pick");
@@ -46,11 +46,11 @@ public sealed class Issue58RecordDetailsTests(HostedAppFixture app)
         await app.OnMainThread(() => start.ShowMoreInfoCommand!.ExecuteAsync(null));
         var job = await app.WaitForScreen<RecordDetailsScreenViewModel>();
         page = await app.TopPage();
-        await app.WaitUntil(() => Issue52RecordDetailsTests.Fields(page).GetValueOrDefault("Points") == "Post C" && (row = Issue52RecordDetailsTests.Row(page, "Points")) != null, "the job's Points row");
+        await app.WaitUntil(() => RecordDetailsPageTests.Fields(page).GetValueOrDefault("Points") == "Post C" && (row = RecordDetailsPageTests.Row(page, "Points")) != null, "the job's Points row");
         await app.Tap(row!);
         await app.WaitUntil(() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last().BindingContext is RecordDetailsScreenViewModel { HasRelatedData: true } listed && listed != job, "the job's points");
         page = await app.TopPage();
-        await app.WaitUntil(() => Issue52RecordDetailsTests.Row(page, "Post C") is Grid && Issue52RecordDetailsTests.Row(page, "Post D") is Grid, "Post C and Post D listed");
+        await app.WaitUntil(() => RecordDetailsPageTests.Row(page, "Post C") is Grid && RecordDetailsPageTests.Row(page, "Post D") is Grid, "Post C and Post D listed");
         await app.BackToHome();
     }
 
@@ -107,7 +107,7 @@ public sealed class Issue58RecordDetailsTests(HostedAppFixture app)
         });
         await app.Back();
         Assert.Same(details, await app.WaitForScreen<RecordDetailsScreenViewModel>());
-        await app.WaitUntil(() => Issue52RecordDetailsTests.Fields(page).GetValueOrDefault("Name") == name, "the open screen reloaded");
+        await app.WaitUntil(() => RecordDetailsPageTests.Fields(page).GetValueOrDefault("Name") == name, "the open screen reloaded");
         return details;
     }
 
@@ -117,7 +117,7 @@ public sealed class Issue58RecordDetailsTests(HostedAppFixture app)
     /// </summary>
     private async Task<StartScreenViewModel> JobWestSelected(string project)
     {
-        await app.CreateProject(project, Issue52RecordDetailsTests.Template());
+        await app.CreateProject(project, RecordDetailsPageTests.Template());
         var start = await app.OpenProject(project);
         var jobType = (await start.Storage.GetRecordTypes()).Single(t => t.Name == "Job");
         await start.Storage.Insert(new Galsanex.Storage.Model.Record("Job West", jobType, new Dictionary<Galsanex.Storage.Model.RecordTypeTrait, TraitDataBase>()));

@@ -12,12 +12,12 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 66, item 2: Select all and Deselect all of the List tab's selection menu.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue66SelectAllTests(HostedAppFixture app)
+public sealed class RecordsListSelectAllTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Select_all_ticks_every_row_and_Deselect_all_unticks_them_hides_the_menu_and_a_row_tap_opens_the_record()
     {
-        var (_, list, rows, _, row) = await Issue63RecordsListTests.OpenListOfFourWells(app, "66 select all");
+        var (_, list, rows, _, row) = await RecordsListSelectionTests.OpenListOfFourWells(app, "66 select all");
         var ticked = () => row.Keys.Where(w => MenuSheetsAndScreensTests.Descendants(row[w]).OfType<CheckBox>().Single().IsChecked).OrderBy(w => w).ToList();
         var menu = MenuSheetsAndScreensTests.Descendants(list).OfType<RecordSelectionMenuView>().Single();
         var selectAll = () => MenuSheetsAndScreensTests.Descendants(menu).OfType<IconButton>().Single(b => b.BindingContext is MenuItem<RecordMultiSelectViewModel.MenuItems> { Key: RecordMultiSelectViewModel.MenuItems.SelectAll });

@@ -11,7 +11,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 51: each project's start screen lists its own records, not those of the project opened before it.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue51StartScreenTests(HostedAppFixture app)
+public sealed class StartScreenRecordsTests(HostedAppFixture app)
 {
     private HomeScreenViewModel Home => (HomeScreenViewModel)app.Home.BindingContext;
 

@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 52, items 3 and 4: the record picker lists and picks records; the field-value filter page shows its filters.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue52SearchFilterTests(HostedAppFixture app)
+public sealed class RecordPickerAndFieldFilterTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_child_Point_s_Job_field_picks_Job_North_from_the_picker_searched_for_north_and_is_saved_linked_to_it()

@@ -24,7 +24,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 52, item 2: the record details page shows a record's fields, attachments, related and linkable records; the map's record sheet.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue52RecordDetailsTests(HostedAppFixture app)
+public sealed class RecordDetailsPageTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_job_s_details_link_its_points_list_them_and_a_point_s_details_show_its_fields_and_attachments()

@@ -19,7 +19,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 53, item 1: the field designer's pages (the Fields tab, + field, a field's Edit) on their own controls.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue53FieldDesignerTests(HostedAppFixture app)
+public sealed class FieldDesignerTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Fields_are_added_opened_edited_made_required_and_deleted_on_the_designer_s_pages()

@@ -17,7 +17,7 @@ namespace Galsanex.Tests.Host;
 /// overview's profile name, and the GNSS page's status text while the receiver stand-in moves.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue56AboutExportGnssTests(HostedAppFixture app)
+public sealed class AboutExportProfileAndGnssStatusTests(HostedAppFixture app)
 {
     private static T Control<T>(Element page, Func<T, bool> which) where T : Element =>
         MenuSheetsAndScreensTests.Descendants(page).OfType<T>().Single(which);

@@ -12,7 +12,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 66, item 1: ticked fields moved up and down in the template's and in a project's designer.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue66FieldOrderTests(HostedAppFixture app)
+public sealed class FieldOrderTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Ticked_fields_moved_up_and_down_show_their_new_order_at_once_and_keep_it_in_the_saved_template_and_the_reopened_project()

@@ -18,7 +18,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 52, item 1: the record form's page shows the fields' editors, moves between them, saves and cancels.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue52RecordFormTests(HostedAppFixture app)
+public sealed class RecordFormControlsTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_point_typed_and_picked_on_the_form_s_controls_is_saved_and_listed_with_its_values_a_cancelled_one_is_not_saved()

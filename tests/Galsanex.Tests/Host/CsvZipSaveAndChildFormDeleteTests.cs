@@ -15,7 +15,7 @@ namespace Galsanex.Tests.Host;
 
 /// <summary>Issue 63, items 3 and 5: Save File of an all-columns CSV export, a child form's delete from its own page.</summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
+public sealed class CsvZipSaveAndChildFormDeleteTests(HostedAppFixture app)
 {
     [Fact]
     public async Task Save_File_of_an_all_columns_csv_export_saves_one_zip_of_its_csvs_and_a_cancel_writes_nothing()
@@ -35,7 +35,7 @@ public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
 
             // Save File: the CSVs written into the folder picked, the save's picker handed another: one zip of them there.
             var (exported, saved) = (Directory.CreateTempSubdirectory("galsanex-i63-csv-").FullName, Directory.CreateTempSubdirectory("galsanex-i63-saved-").FullName);
-            var save = new Issue58ImportExportTests(app);
+            var save = new GeoJsonSaveFileAndPreviewTests(app);
             await save.SaveFile(report, exported, saved);
             await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(shown).Any(s => s.Contains("File Saved")), "the saved message");
             using (var zip = ZipFile.OpenRead(Directory.GetFiles(saved).Single()))
@@ -74,8 +74,8 @@ public sealed class Issue63ExportDeleteTests(HostedAppFixture app)
             await app.Tap(await TemplateDesignerTests.PageButton(app, sitePage, "New child form"));
             await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
             var wizard = await app.TopPage();
-            await Issue57DesignerTests.Fill(app, wizard, "63 Visit");
-            await app.OnMainThread(() => ((IAsyncRelayCommand)Issue57DesignerTests.Ok(wizard)).ExecuteAsync(null));
+            await TypeWizardAndPickerTests.Fill(app, wizard, "63 Visit");
+            await app.OnMainThread(() => ((IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
             await app.WaitForScreen<EditRecordTypeViewModel>();
             Label? listed = null;
             await app.WaitUntil(() => (listed = MenuSheetsAndScreensTests.Descendants(sitePage).OfType<Label>().SingleOrDefault(l => l.Text == "63 Visit" && l.Parent is View { IsVisible: true })) != null, "63 Visit listed");
