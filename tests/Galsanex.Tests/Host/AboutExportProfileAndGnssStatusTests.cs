@@ -13,7 +13,7 @@ using Xunit;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Issue 56, items 4, 5 and 6, on the pages' own controls: the About page's logs and advanced-mode tap, the export
+/// On the pages' own controls: the About page's logs and advanced-mode tap, the export
 /// overview's profile name, and the GNSS page's status text while the receiver stand-in moves.
 /// </summary>
 [Collection(HostedAppCollection.Name)]

@@ -14,7 +14,7 @@ using Xunit;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Issue 53, item 3: the account menu's licences, Refresh, trial and Delete account, and the GNSS screen's RTK
+/// The account menu's licences, Refresh, trial and Delete account, and the GNSS screen's RTK
 /// provider, on the pages' own controls, signed in without a licence (the licensing stand-in refuses every call).
 /// </summary>
 [Collection(HostedAppCollection.Name)]

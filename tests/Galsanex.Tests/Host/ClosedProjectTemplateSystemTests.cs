@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 41: a project that is not the open one, picked as template, gives its coordinate system.</summary>
+/// <summary>A project that is not the open one, picked as template, gives its coordinate system.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ClosedProjectTemplateSystemTests(HostedAppFixture app)
 {

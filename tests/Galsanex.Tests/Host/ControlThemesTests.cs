@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 56, item 1: the controls' theme dictionaries merged into App's resources give them their templates.</summary>
+/// <summary>The controls' theme dictionaries merged into App's resources give them their templates.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ControlThemesTests(HostedAppFixture app)
 {
@@ -77,7 +77,7 @@ public sealed class ControlThemesTests(HostedAppFixture app)
             await app.WaitForScreen<SettingsMenuViewModel>();
             await app.BackToHome();
 
-            // Issue 52's jobs project: its start screen; a job, + (a Point's form), back; the job's details.
+            // The jobs project of RecordDetailsPageTests: its start screen; a job, + (a Point's form), back; the job's details.
             await app.CreateProject("56 jobs", RecordDetailsPageTests.Template());
             var start = await app.OpenProject("56 jobs");
             var job = (await start.Storage.GetRecordTypes()).Single(t => t.Name == "Job");

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 63, items 3 and 5: Save File of an all-columns CSV export, a child form's delete from its own page.</summary>
+/// <summary>Save File of an all-columns CSV export, a child form's delete from its own page.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class CsvZipSaveAndChildFormDeleteTests(HostedAppFixture app)
 {

@@ -12,7 +12,7 @@ using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 48, item 3: a designer field's row menu > Edit.</summary>
+/// <summary>A designer field's row menu > Edit.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class DesignerFieldEditTests(HostedAppFixture app)
 {

@@ -18,7 +18,7 @@ using MenuItem = Galsanex.ViewModel.MenuItem;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 53, item 2: the style, template details, relationship, record-type picker and record-type pages' own controls.</summary>
+/// <summary>The style, template details, relationship, record-type picker and record-type pages' own controls.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class DesignerPagesTests(HostedAppFixture app)
 {
@@ -228,7 +228,7 @@ public sealed class DesignerPagesTests(HostedAppFixture app)
         var job = await app.WaitForScreen<WorkspaceHostViewModel>();
         await app.WaitUntil(() => job.CurrentWorkspace != null, "the job's workspace");
         var picker = await OpenPicker(job);
-        // The picker's footer (its pencil, its Save) is the popup's, outside its element tree: its commands, as Issue 20's tests run them.
+        // The picker's footer (its pencil, its Save) is the popup's, outside its element tree: its commands, as TemplateDesignerTests runs them.
         await ToggleEdit(picker);
         Button? hide = null;
         await app.WaitUntil(() => (hide = MenuSheetsAndScreensTests.Descendants(picker).OfType<Button>().FirstOrDefault(b => b.Text == "Hide" && b.IsVisible)) != null, "a type's Hide");

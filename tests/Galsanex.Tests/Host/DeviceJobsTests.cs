@@ -67,7 +67,7 @@ public sealed partial class HostedAppFixture
     }
 }
 
-/// <summary>Issue 19: what a device gives the app, done on the host through the screens.</summary>
+/// <summary>What a device gives the app, done on the host through the screens.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class DeviceJobsTests(HostedAppFixture app)
 {

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 66, item 3: Open and Share of an all-columns CSV export hand on one zip, of a workbook the workbook.</summary>
+/// <summary>Open and Share of an all-columns CSV export hand on one zip, of a workbook the workbook.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ExportShareTests(HostedAppFixture app)
 {

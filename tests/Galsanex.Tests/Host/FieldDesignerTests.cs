@@ -17,7 +17,7 @@ using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 53, item 1: the field designer's pages (the Fields tab, + field, a field's Edit) on their own controls.</summary>
+/// <summary>The field designer's pages (the Fields tab, + field, a field's Edit) on their own controls.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class FieldDesignerTests(HostedAppFixture app)
 {

@@ -10,7 +10,7 @@ using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 66, item 1: ticked fields moved up and down in the template's and in a project's designer.</summary>
+/// <summary>Ticked fields moved up and down in the template's and in a project's designer.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class FieldOrderTests(HostedAppFixture app)
 {

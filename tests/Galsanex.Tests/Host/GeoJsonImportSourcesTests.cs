@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 63: a .geojson file imported; an import's sources shown as cards, picked by a tap.</summary>
+/// <summary>A .geojson file imported; an import's sources shown as cards, picked by a tap.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class GeoJsonImportSourcesTests(HostedAppFixture app)
 {

@@ -20,7 +20,7 @@ using Xunit;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Issue 58: a GeoJSON file imported as a KML is, an export saved through Save File, an attached image's Preview.
+/// A GeoJSON file imported as a KML is, an export saved through Save File, an attached image's Preview.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class GeoJsonSaveFileAndPreviewTests(HostedAppFixture app)

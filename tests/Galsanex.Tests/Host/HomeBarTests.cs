@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 57, item 6: the home screen's bar of the open project after that project is deleted.</summary>
+/// <summary>The home screen's bar of the open project after that project is deleted.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class HomeBarTests(HostedAppFixture app)
 {

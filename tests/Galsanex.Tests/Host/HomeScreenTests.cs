@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 52, item 5: the home screen's folders, breadcrumbs, folder and project menus, edit mode and search, on its own controls.</summary>
+/// <summary>The home screen's folders, breadcrumbs, folder and project menus, edit mode and search, on its own controls.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class HomeScreenTests(HostedAppFixture app)
 {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 58, item 1: an imported line's and area's geometry edited on the map.</summary>
+/// <summary>An imported line's and area's geometry edited on the map.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ImportedShapeEditTests(HostedAppFixture app)
 {

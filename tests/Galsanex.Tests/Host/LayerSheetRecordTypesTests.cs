@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 37: record types ticked on and off on the map's layer sheet.</summary>
+/// <summary>Record types ticked on and off on the map's layer sheet.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class LayerSheetRecordTypesTests(HostedAppFixture app)
 {

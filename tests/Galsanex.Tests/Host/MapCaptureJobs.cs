@@ -8,7 +8,7 @@ using Galsanex.ViewModel.Workspaces;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>The steps the issue 25 jobs share.</summary>
+/// <summary>The steps the map capture jobs share.</summary>
 internal static class MapCaptureJobs
 {
     /// <summary>

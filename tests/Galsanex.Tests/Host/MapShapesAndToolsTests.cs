@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 52, item 6: the map tab's shapes, taps and tools, through the map view's own controls and its map's renderer events.</summary>
+/// <summary>The map tab's shapes, taps and tools, through the map view's own controls and its map's renderer events.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class MapShapesAndToolsTests(HostedAppFixture app)
 {

@@ -14,7 +14,7 @@ using MenuItem = Galsanex.ViewModel.MenuItem;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 57, items 3 and 5: the map's shapes after a style change, its offline layer after a restart.</summary>
+/// <summary>The map's shapes after a style change, its offline layer after a restart.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class MapStyleAndOfflineLayerTests(HostedAppFixture app)
 {

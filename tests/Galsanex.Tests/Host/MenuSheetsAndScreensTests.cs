@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 18: the side menu, the sheet pages and the screens the container could not build, reached through the screens.</summary>
+/// <summary>The side menu, the sheet pages and the screens the container could not build, reached through the screens.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class MenuSheetsAndScreensTests(HostedAppFixture app)
 {

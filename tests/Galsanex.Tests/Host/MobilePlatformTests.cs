@@ -71,7 +71,7 @@ public sealed partial class HostedAppFixture
 }
 
 /// <summary>
-/// Issue 29: the mobile app reports Android, so the branches that test for the mobile app run on it; the
+/// The mobile app reports Android, so the branches that test for the mobile app run on it; the
 /// coordinate display system it stores is the one the measurements read.
 /// </summary>
 [Collection(HostedAppCollection.Name)]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 36: searches over several record types (the record types ORed) return their records.</summary>
+/// <summary>Searches over several record types (the record types ORed) return their records.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class MultiTypeSearchTests(HostedAppFixture app)
 {

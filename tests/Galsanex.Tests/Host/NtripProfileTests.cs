@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 23: an NTRIP profile toggled on the GNSS screen, with a caster on 127.0.0.1 and the receiver on the pseudo-terminal.</summary>
+/// <summary>An NTRIP profile toggled on the GNSS screen, with a caster on 127.0.0.1 and the receiver on the pseudo-terminal.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class NtripProfileTests(HostedAppFixture app)
 {

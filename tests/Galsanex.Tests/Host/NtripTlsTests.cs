@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 38: the NTRIP profile's "Use TLS/SSL", toggled on the GNSS screen with a caster on 127.0.0.1.</summary>
+/// <summary>The NTRIP profile's "Use TLS/SSL", toggled on the GNSS screen with a caster on 127.0.0.1.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class NtripTlsTests(HostedAppFixture app)
 {

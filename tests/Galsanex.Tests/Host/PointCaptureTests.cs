@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Point capture on the map: averaging, typed coordinates (issue 25, items 2 and 3).</summary>
+/// <summary>Point capture on the map: averaging, typed coordinates.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class PointCaptureTests(HostedAppFixture app)
 {

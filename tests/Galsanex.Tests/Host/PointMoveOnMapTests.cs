@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>A saved record's geometry edited on the map, as a user edits it (a follow-up of issue 31).</summary>
+/// <summary>A saved record's geometry edited on the map, as a user edits it.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class PointMoveOnMapTests(HostedAppFixture app)
 {

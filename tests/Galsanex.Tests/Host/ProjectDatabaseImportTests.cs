@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 45, item 3: + > Import > Create of a project database, the sample project's backup.</summary>
+/// <summary>+ > Import > Create of a project database, the sample project's backup.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ProjectDatabaseImportTests(HostedAppFixture app)
 {

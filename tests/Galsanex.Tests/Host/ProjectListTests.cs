@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 20: the home list's sort, the licence gate of a push to the cloud, template copies, drilling into the hierarchy.</summary>
+/// <summary>The home list's sort, the licence gate of a push to the cloud, template copies, drilling into the hierarchy.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ProjectListTests(HostedAppFixture app)
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 48, item 2: the project menu's Export > Export data writes each record's date in its Date/Time column.</summary>
+/// <summary>The project menu's Export > Export data writes each record's date in its Date/Time column.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ProjectMenuExportDateTests(HostedAppFixture app)
 {

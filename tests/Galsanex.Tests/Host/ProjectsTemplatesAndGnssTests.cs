@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 32: projects, templates, GNSS and settings on the host, through the screens.</summary>
+/// <summary>Projects, templates, GNSS and settings on the host, through the screens.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ProjectsTemplatesAndGnssTests(HostedAppFixture app)
 {

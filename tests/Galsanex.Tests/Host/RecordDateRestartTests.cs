@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 48, item 1: the dates an edit or a mapped import writes are read back when the project is opened again from its files.</summary>
+/// <summary>The dates an edit or a mapped import writes are read back when the project is opened again from its files.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class RecordDateRestartTests(HostedAppFixture app)
 {

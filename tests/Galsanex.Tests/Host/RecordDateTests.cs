@@ -15,7 +15,7 @@ using Xunit;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Issue 45, item 1: a record's date is the value typed or imported into its Date/Time field. Issue 41: the export
+/// A record's date is the value typed or imported into its Date/Time field. The export
 /// page (the List's Export) writes each record's date in its one Date/Time column.
 /// </summary>
 [Collection(HostedAppCollection.Name)]

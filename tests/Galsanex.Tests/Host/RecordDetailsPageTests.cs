@@ -22,7 +22,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 52, item 2: the record details page shows a record's fields, attachments, related and linkable records; the map's record sheet.</summary>
+/// <summary>The record details page shows a record's fields, attachments, related and linkable records; the map's record sheet.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class RecordDetailsPageTests(HostedAppFixture app)
 {

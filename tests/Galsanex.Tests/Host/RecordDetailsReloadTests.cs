@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 58, items 4 and 6: a job's details after its points are linked; a closed details screen's record changed.</summary>
+/// <summary>A job's details after its points are linked; a closed details screen's record changed.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class RecordDetailsReloadTests(HostedAppFixture app)
 {
@@ -112,7 +112,7 @@ public sealed class RecordDetailsReloadTests(HostedAppFixture app)
     }
 
     /// <summary>
-    /// A sub-projects project of jobs and points (Issue 52's), Job West
+    /// A sub-projects project of jobs and points (RecordDetailsPageTests' template), Job West
     /// stored as a licensed user's project holds it, selected on the start screen.
     /// </summary>
     private async Task<StartScreenViewModel> JobWestSelected(string project)

@@ -16,7 +16,7 @@ using TraitValueTypes = Galsanex.Storage.Model.TraitValueTypes;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 52, item 1: the record form's page shows the fields' editors, moves between them, saves and cancels.</summary>
+/// <summary>The record form's page shows the fields' editors, moves between them, saves and cancels.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class RecordFormControlsTests(HostedAppFixture app)
 {

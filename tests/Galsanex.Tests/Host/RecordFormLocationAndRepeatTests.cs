@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 56, item 3: the record form's Location and a date's repeat, through the form's controls.</summary>
+/// <summary>The record form's Location and a date's repeat, through the form's controls.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class RecordFormLocationAndRepeatTests(HostedAppFixture app)
 {

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 52, items 3 and 4: the record picker lists and picks records; the field-value filter page shows its filters.</summary>
+/// <summary>The record picker lists and picks records; the field-value filter page shows its filters.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class RecordPickerAndFieldFilterTests(HostedAppFixture app)
 {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Issue 41: a record type selector hidden while its list is still being built (closed at once, or hidden
+/// A record type selector hidden while its list is still being built (closed at once, or hidden
 /// by the import it opened as it is shown again) goes without error.
 /// </summary>
 [Collection(HostedAppCollection.Name)]

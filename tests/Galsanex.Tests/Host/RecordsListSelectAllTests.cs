@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 66, item 2: Select all and Deselect all of the List tab's selection menu.</summary>
+/// <summary>Select all and Deselect all of the List tab's selection menu.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class RecordsListSelectAllTests(HostedAppFixture app)
 {

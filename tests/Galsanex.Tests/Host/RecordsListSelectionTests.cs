@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 63, item 1: records ticked on the List tab through their rows' check boxes.</summary>
+/// <summary>Records ticked on the List tab through their rows' check boxes.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class RecordsListSelectionTests(HostedAppFixture app)
 {

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 48, item 4: the sample templates' and the sample project's choice fields list their choices on the record form.</summary>
+/// <summary>The sample templates' and the sample project's choice fields list their choices on the record form.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class SampleChoiceFieldsTests(HostedAppFixture app)
 {

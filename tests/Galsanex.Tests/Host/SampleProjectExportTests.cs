@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 45: the sample project's export page, whose Feature types (Tree, ...) relate to its Sites.</summary>
+/// <summary>The sample project's export page, whose Feature types (Tree, ...) relate to its Sites.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class SampleProjectExportTests(HostedAppFixture app)
 {

@@ -19,7 +19,7 @@ using UnitSystem = DorneBex.Core.Units.UnitSystem;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Issue 56, item 2: the settings' choices and check boxes on the pages' own controls (the parameters' pick lists and
+/// The settings' choices and check boxes on the pages' own controls (the parameters' pick lists and
 /// check boxes): Preferences, the location settings, the coordinate-system choice and a receiver setting.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
@@ -127,7 +127,7 @@ public sealed class SettingsChoicesTests(HostedAppFixture app)
         }
     }
 
-    /// <summary>The settings menu's entry (as Issue 23 opens it); its page.</summary>
+    /// <summary>The settings menu's entry (as PreferencesAndAccountTests opens it); its page.</summary>
     internal async Task<Page> OpenSettings<TViewModel>(string entry) where TViewModel : class
     {
         await app.BackToHome();

@@ -14,7 +14,7 @@ using static Galsanex.Tests.Host.SettingsChoicesTests;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Issue 62, items 3 and 4: a number typed into a setting's numeric entry reaches the setting (location settings'
+/// A number typed into a setting's numeric entry reaches the setting (location settings'
 /// antenna height, Preferences' map geometry limit); the coordinate-system choice's Other opens the search on every tap.
 /// </summary>
 [Collection(HostedAppCollection.Name)]

@@ -13,7 +13,7 @@ using PickListItem = GARRINIX.Devices.Configurations.PickListItem;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 62, items 1 and 2: the settings rows' pick lists show the choices' names; the receiver page shows its current rate; a receiver's Reset shows its title and resets.</summary>
+/// <summary>The settings rows' pick lists show the choices' names; the receiver page shows its current rate; a receiver's Reset shows its title and resets.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class SettingsPickListTests(HostedAppFixture app)
 {

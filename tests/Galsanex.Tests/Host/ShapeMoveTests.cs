@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 62, items 5 and 6: Move on an area's map sheet; an area's corner moved keeps its corners.</summary>
+/// <summary>Move on an area's map sheet; an area's corner moved keeps its corners.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class ShapeMoveTests(HostedAppFixture app)
 {

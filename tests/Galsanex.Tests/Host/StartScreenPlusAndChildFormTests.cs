@@ -15,7 +15,7 @@ using Xunit;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Issue 36: the start screen's + on a level with a single record type holds the record-type selector's
+/// The start screen's + on a level with a single record type holds the record-type selector's
 /// access rule; a child form opened from a job stores nothing until it is saved.
 /// </summary>
 [Collection(HostedAppCollection.Name)]

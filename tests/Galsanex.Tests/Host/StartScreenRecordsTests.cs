@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 51: each project's start screen lists its own records, not those of the project opened before it.</summary>
+/// <summary>Each project's start screen lists its own records, not those of the project opened before it.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class StartScreenRecordsTests(HostedAppFixture app)
 {

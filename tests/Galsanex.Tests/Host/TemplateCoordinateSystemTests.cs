@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 37: a template's coordinate system comes into the projects made from it.</summary>
+/// <summary>A template's coordinate system comes into the projects made from it.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class TemplateCoordinateSystemTests(HostedAppFixture app)
 {

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 20: the mobile template designer, from the Templates screen.</summary>
+/// <summary>The mobile template designer, from the Templates screen.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class TemplateDesignerTests(HostedAppFixture app)
 {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>To-dos and the calendar on a project whose record type is a task (issue 25, item 4).</summary>
+/// <summary>To-dos and the calendar on a project whose record type is a task.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class TodoCalendarTests(HostedAppFixture app)
 {

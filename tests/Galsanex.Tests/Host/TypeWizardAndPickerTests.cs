@@ -12,7 +12,7 @@ using MenuItem = Galsanex.ViewModel.MenuItem;
 
 namespace Galsanex.Tests.Host;
 
-/// <summary>Issue 57, items 1, 2 and 4: the designer's type wizard, a child form's delete, a type hidden in the + picker.</summary>
+/// <summary>The designer's type wizard, a child form's delete, a type hidden in the + picker.</summary>
 [Collection(HostedAppCollection.Name)]
 public sealed class TypeWizardAndPickerTests(HostedAppFixture app)
 {

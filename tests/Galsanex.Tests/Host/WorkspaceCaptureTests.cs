@@ -17,7 +17,7 @@ using Xunit;
 namespace Galsanex.Tests.Host;
 
 /// <summary>
-/// Records and capture on the workspace as a user works them (issue 31): the map's + starts capture, a
+/// Records and capture on the workspace as a user works them: the map's + starts capture, a
 /// child record keeps its parent, the List after a point on the map, typed coordinates from the map view,
 /// the filter sheet, the record types a user without a licence may save.
 /// </summary>
