@@ -19,7 +19,7 @@ using Xunit;
 namespace Galsanex.Tests.Desktop;
 
 /// <summary>
-/// The desktop program's start (008/src/Wpf: Program.Main, App.Start), on its built assembly. WPF does not run
+/// The desktop program's start (Galsanex/src/Wpf: Program.Main, App.Start), on its built assembly. WPF does not run
 /// here, so the program is loaded beside the tests and driven through its own classes up to where WPF begins.
 /// </summary>
 public class DesktopStartTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace Galsanex.Tests.SyncService;
 
 /// <summary>
-/// The sync service's ApplicationMutex (002, compiled into the tests from its source) keeps out of the way of a
+/// The sync service's ApplicationMutex (Galsanex.SyncService, compiled into the tests from its source) keeps out of the way of a
 /// running desktop program by looking for its process.
 /// </summary>
 public class ApplicationMutexTests
