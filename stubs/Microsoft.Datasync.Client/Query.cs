@@ -86,8 +86,8 @@ namespace Microsoft.Datasync.Client
 
         public ITableQuery<U> Select<U>(Expression<Func<T, U>> selector)
         {
-            var s = Bind(selector);
-            return new TableQuery<U>(async token => (await EvaluateAsync(token).ConfigureAwait(false)).Select(s).ToList());
+            var bound = Bind(selector);
+            return new TableQuery<U>(async token => (await EvaluateAsync(token).ConfigureAwait(false)).Select(bound).ToList());
         }
 
         private async Task<IEnumerable<T>> EvaluateAsync(CancellationToken token)
@@ -95,8 +95,7 @@ namespace Microsoft.Datasync.Client
             IEnumerable<T> items = await _source(token).ConfigureAwait(false);
             foreach (var filter in _filters)
             {
-                var f = filter;
-                items = items.Where(i => Evaluate(f, i));
+                items = items.Where(i => Evaluate(filter, i));
             }
 
             IOrderedEnumerable<T> ordered = null;
