@@ -35,7 +35,7 @@ public sealed class CsvZipSaveAndChildFormDeleteTests(HostedAppFixture app)
 
             // Save File: the CSVs written into the folder picked, the save's picker handed another: one zip of them there.
             var (exported, saved) = (Directory.CreateTempSubdirectory("galsanex-i63-csv-").FullName, Directory.CreateTempSubdirectory("galsanex-i63-saved-").FullName);
-            var save = new GeoJsonSaveFileAndPreviewTests(app);
+            var save = new GeoJsonImportSaveFileAndPreviewTests(app);
             await save.SaveFile(report, exported, saved);
             await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(shown).Any(s => s.Contains("File Saved")), "the saved message");
             using (var zip = ZipFile.OpenRead(Directory.GetFiles(saved).Single()))

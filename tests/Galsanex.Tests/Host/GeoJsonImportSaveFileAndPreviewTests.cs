@@ -23,7 +23,7 @@ namespace Galsanex.Tests.Host;
 /// A GeoJSON file imported as a KML is, an export saved through Save File, an attached image's Preview.
 /// </summary>
 [Collection(HostedAppCollection.Name)]
-public sealed class GeoJsonSaveFileAndPreviewTests(HostedAppFixture app)
+public sealed class GeoJsonImportSaveFileAndPreviewTests(HostedAppFixture app)
 {
     [Fact]
     public async Task A_geojson_feature_collection_imports_its_points_and_line_with_their_properties()
