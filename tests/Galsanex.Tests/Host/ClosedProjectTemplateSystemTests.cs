@@ -30,8 +30,11 @@ public sealed class ClosedProjectTemplateSystemTests(HostedAppFixture app)
         await CreateFrom("41 from wgs84", ("41 nad83 template", 4269), ("41 wgs84", 4326));
         await CreateFrom("41 from nad83", ("41 nad83", 4269));
 
-        // The project open before, or none, is open again, the home screen shown.
-        await app.OnMainThread(() => Home.ProjectManager.SetActiveProject(open!));
+        // The project open before, or none, is open again where the account signed in is its own, the home screen shown.
+        if (open == null || open.UserId == Home.ProjectManager.ActiveStorage?.StorageInfo.UserId)
+        {
+            await app.OnMainThread(() => Home.ProjectManager.SetActiveProject(open!));
+        }
     }
 
     /// <summary>

@@ -96,10 +96,11 @@ public sealed class SampleDataTests(HostedAppFixture app)
         var navigation = app.Hosted.Services.Ioc.Get<global::Mvvm.Core.IViewNavigation>();
         await app.OnMainThread(() => navigation.GoToTemplatesRoot());
         var templates = await app.WaitForScreen<TemplateManagerViewModel>();
+        AddTemplateViewModel? addTemplate = null;
         try
         {
             await app.OnMainThread(() => templates.NewTemplateCommand.ExecuteAsync(null));
-            var addTemplate = await app.WaitForScreen<AddTemplateViewModel>();
+            addTemplate = await app.WaitForScreen<AddTemplateViewModel>();
             await app.OnMainThread(() =>
             {
                 addTemplate.CreateNewCommand.Execute(null);
@@ -111,7 +112,12 @@ public sealed class SampleDataTests(HostedAppFixture app)
         }
         finally
         {
-            // The templates screen is a root: the menu's Home leaves it.
+            // The add-template screen's close, then the templates screen, a root: the menu's Home leaves it.
+            if (addTemplate != null)
+            {
+                await app.OnMainThread(() => addTemplate.CloseCommand.ExecuteAsync(null));
+                await app.WaitForScreen<TemplateManagerViewModel>();
+            }
             await app.OnMainThread(() => navigation.NavigateHome());
             await app.BackToHome();
         }
