@@ -299,7 +299,19 @@ namespace Galsanex.Storage
             }
             else
             {
-                await Insert(data);
+                try
+                {
+                    await Insert(data);
+                }
+                catch (Exception)
+                {
+                    // Another save inserted it since the check: it is updated.
+                    if (!await Exists(data.EntityType, data.Id))
+                    {
+                        throw;
+                    }
+                    await Update(data);
+                }
             }
         }
 
