@@ -19,7 +19,7 @@ using Xunit;
 namespace Galsanex.Tests.Desktop;
 
 /// <summary>
-/// The desktop program's start (Galsanex/src/Wpf: Program.Main, App.Start), on its built assembly. WPF does not run
+/// The desktop program's start (008_Galsanex/src/Wpf: Program.Main, App.Start), on its built assembly. WPF does not run
 /// here, so the program is loaded beside the tests and driven through its own classes up to where WPF begins.
 /// </summary>
 public class DesktopStartTests
@@ -157,8 +157,8 @@ public class DesktopStartTests
             {
                 root = root.Parent!;
             }
-            var project = XDocument.Load(Path.Combine(root.FullName, "Galsanex", "Galsanex.Wpf.csproj"));
-            var folder = Path.Combine(root.FullName, "Galsanex", "bin", "Galsanex.Wpf", configuration,
+            var project = XDocument.Load(Path.Combine(root.FullName, "008_Galsanex", "Galsanex.Wpf.csproj"));
+            var folder = Path.Combine(root.FullName, "008_Galsanex", "bin", "Galsanex.Wpf", configuration,
                 project.Descendants("TargetFramework").Single().Value);
             Assert.True(File.Exists(Path.Combine(folder, "Galsanex.dll")), $"the desktop program is built into {folder}");
             return folder;

@@ -24,7 +24,7 @@ public class ApplicationMutexTests
         {
             root = root.Parent!;
         }
-        var executable = XDocument.Load(Path.Combine(root.FullName, "Galsanex", "Galsanex.Wpf.csproj"))
+        var executable = XDocument.Load(Path.Combine(root.FullName, "008_Galsanex", "Galsanex.Wpf.csproj"))
             .Descendants("AssemblyName").Single().Value;
         // A process of the desktop program's name: /bin/sleep copied under that name.
         var folder = Directory.CreateTempSubdirectory("galsanex-app-");

@@ -88,7 +88,7 @@ public class MonoStartTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Galsanex.sln")))
             root = root.Parent!;
-        var exe = Path.Combine(root.FullName, "Galsanex.SyncService", "bin", "Galsanex.SyncService", configuration, "netstandard2.1", "Galsanex.SyncService.exe");
+        var exe = Path.Combine(root.FullName, "002_SyncService", "bin", "Galsanex.SyncService", configuration, "netstandard2.1", "Galsanex.SyncService.exe");
         Assert.True(File.Exists(exe), $"{exe} is not built (build the solution)");
         return exe;
     }
