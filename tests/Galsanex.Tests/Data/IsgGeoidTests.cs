@@ -119,6 +119,29 @@ public class IsgGeoidTests
     }
 
     [Fact]
+    public async Task A_split_tile_holds_the_rows_its_header_declares()
+    {
+        global::System.Mvvm.ForceApplicationUpdate(new TestApplication());
+        var path = WriteGrid("1.0");
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        try
+        {
+            var geoid = await IsgGeoid.ParseAsync(path, null!, null!);
+            // Four tiles: two rows of two; the northern tile ends above the last grid row.
+            var tiles = await geoid.SplitAsync(new FileInfo(path).Length / 4 + 1, folder, false);
+
+            var tile = await IsgGeoid.ParseAsync(tiles[0], null!, null!);
+            var dataRows = File.ReadAllLines(tiles[0]).SkipWhile(l => !l.StartsWith("end_of_head")).Skip(1).Count(l => l.Trim().Length > 0);
+            Assert.Equal((2, 2), (tile.NumberOfRows, dataRows));
+        }
+        finally
+        {
+            File.Delete(path);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public async Task An_unknown_format_version_is_refused()
     {
         global::System.Mvvm.ForceApplicationUpdate(new TestApplication());

@@ -248,7 +248,7 @@ internal abstract class IsgParserBase : IIsgParser
             }
 
             // Stop once past the desired row range.
-            if (currentRow > rowEnd)
+            if (currentRow >= rowEnd)
             {
                 break;
             }
