@@ -160,7 +160,9 @@ public class ProjectFolderManager : IProjectFolderManager
 					throw new FailedToValidateAccessException(StringResources.ProjectFolder_CannotAccessCloudMessage);
 				}
 
-				if (role.Value.HasPermission(Permissions.ViewProject))
+				// Deleting needs what a cloud project's deletion needs; moving and renaming update the
+				// project, which only its admins may do (as in the folder picker).
+				if (role.Value.HasPermission(modifyAction == FolderOperation.Delete ? Permissions.Delete : Permissions.UpdateProject))
 				{
 					allowedProjects.Add(project);
 				}

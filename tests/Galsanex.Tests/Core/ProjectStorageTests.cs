@@ -11,13 +11,14 @@ using Galsanex.Storage.Template;
 using Galsanex.Tests.Storage;
 using Microsoft.Extensions.Logging.Abstractions;
 using Mvvm.Core;
+using Mvvm.Core.Notification;
 using Xunit;
 
 namespace Galsanex.Tests.Core;
 
 /// <summary>
-/// The project storage's own settings (vertical datum, geoid model) and the wrapper that follows the
-/// project manager's active storage.
+/// The project storage's own settings (vertical datum, geoid model), the wrapper that follows the
+/// project manager's active storage, and the project folders' cloud changes.
 /// </summary>
 public class ProjectStorageTests
 {
@@ -71,6 +72,37 @@ public class ProjectStorageTests
         wrapper.Dispose();
         first.Close();
         second.Close();
+    }
+
+    [Fact]
+    public async Task A_folder_move_sends_no_project_the_user_may_only_view_to_the_cloud()
+    {
+        var viewed = new CloudStorageInfo("Survey", "sub-1", "p-1", "/Work/", Role.Viewer);
+        var registry = UserAccessServiceTests.Fake<IProjectRegistry>.Create(new()
+        {
+            [nameof(IProjectRegistry.GetAvailableProjectsStorageInfo)] = Task.FromResult(new List<LocalStorageInfo> { viewed }),
+        });
+        var cloud = new RecordingCloudFolders();
+        // The refusal is acknowledged with a tap on its only button.
+        EventHandler<NotificationEventArgs<UserNotification>> tap = (_, e) => e.Notification.Actions[0].Command.Execute(null);
+        NotificationHub.UserNotificationRequest += tap;
+        try
+        {
+            await new ProjectFolderManager(cloud, registry, UserAccessServiceTests.Fake<IProjectManager>.Create(), NullLogger.Instance).MoveFolder("/Work/", "/Archive/");
+        }
+        finally
+        {
+            NotificationHub.UserNotificationRequest -= tap;
+        }
+
+        Assert.Empty(cloud.Sent);
+    }
+
+    private sealed class RecordingCloudFolders : ICloudProjectFolderManager
+    {
+        public List<string> Sent { get; } = [];
+        public Task UpdateFolder(string oldPath, string newPath, IReadOnlyList<string> projectIds, bool isRename) { Sent.AddRange(projectIds); return Task.CompletedTask; }
+        public Task DeleteFolder(string folderPath, IReadOnlyList<string> projectIds) { Sent.AddRange(projectIds); return Task.CompletedTask; }
     }
 
     /// <summary>
