@@ -25,7 +25,7 @@ public class AddTemplateViewModel : ScreenViewModel<AddTemplateMessage>
 {
     private readonly IApplication _app;
     private readonly IFilePickerService _filePickerService;
-    private readonly List<TemplateOption> _sampleTemplateOptions;
+    private List<TemplateOption> _sampleTemplateOptions;
 
     private RelayCommand? _backCommand;
 
@@ -311,7 +311,8 @@ public class AddTemplateViewModel : ScreenViewModel<AddTemplateMessage>
                 return;
             }
 
-            var sampleTemplates = _sampleTemplateOptions;
+            // A copy is changed here, off the UI thread, as the shown list may be the samples.
+            var sampleTemplates = _sampleTemplateOptions.ToList();
             foreach (var option in templates)
             {
                 // An online template whose Text matches a sample replaces it, and the old option's
@@ -336,6 +337,17 @@ public class AddTemplateViewModel : ScreenViewModel<AddTemplateMessage>
             // Natural sort keeps numbered names in numeric order, e.g. "Sample 2" before "Sample
             // 10".
             sampleTemplates.Sort((t1, t2) => NaturalSort.Compare(t1.Text, t2.Text));
+
+            // On the UI thread the copy takes the samples' place, and the selector, if it shows
+            // the samples, shows it.
+            await _app.InvokeOnUIAsync(() =>
+            {
+                if (SelectableTemplateOptions == _sampleTemplateOptions)
+                {
+                    SelectableTemplateOptions = sampleTemplates;
+                }
+                _sampleTemplateOptions = sampleTemplates;
+            }).ConfigureAwait(false);
 
             Logger.LogInformation($"Found {templates.Count} template options for a total of {_sampleTemplateOptions.Count} sample templates");
         }

@@ -124,6 +124,30 @@ public sealed class SampleDataTests(HostedAppFixture app)
     }
 
     [Fact]
+    public async Task Online_templates_fetched_while_the_samples_are_listed_are_listed_too()
+    {
+        var ioc = app.Hosted.Services.Ioc;
+        var addTemplate = new AddTemplateViewModel(ioc.Get<IFilePickerService>(), ioc.Get<Galsanex.Model.ILocations>(), ioc.Get<global::System.IApplication>(),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, ioc.Get<ITemplateLoader>(), ioc.Get<Galsanex.Model.IAppSettings>());
+        var gallery = OnlineTemplateOption.TemplateGallery;
+        // The backend's gallery, as a fetch that ends once the samples are listed reads it.
+        OnlineTemplateOption.TemplateGallery = new TemplateGallery { Templates = [new OnlineTemplate { Name = "Orchard Survey", Url = "http://127.0.0.1:1/orchard.json" }] };
+        try
+        {
+            await app.OnMainThread(() =>
+            {
+                addTemplate.CreateNewCommand.Execute(null);
+                return addTemplate.OnAppearing(new AddTemplateMessage());
+            });
+            await app.WaitUntil(() => addTemplate.VisibleTemplateOptions.Any(t => t.Text == "Orchard Survey"), "the online template listed");
+        }
+        finally
+        {
+            OnlineTemplateOption.TemplateGallery = gallery;
+        }
+    }
+
+    [Fact]
     public async Task The_coordinate_system_search_finds_systems_and_one_found_becomes_a_project_s_and_is_shown_when_editing()
     {
         await app.BackToHome();
