@@ -44,17 +44,17 @@ public class InviteUsersToProjectMessage
   /// <summary>
   /// Gets the project ID.
   /// </summary>
-  public string? ProjectId => StorageInfo.ProjectId;
+  public string? ProjectId => StorageInfo?.ProjectId;
 
   /// <summary>
   /// Gets the project name.
   /// </summary>
-  public string? ProjectName => StorageInfo.Name;
+  public string? ProjectName => StorageInfo?.Name;
 
   /// <summary>
   /// Gets the subscription ID.
   /// </summary>
-  public string SubscriptionId => StorageInfo.SubscriptionId;
+  public string? SubscriptionId => StorageInfo?.SubscriptionId;
 
   /// <summary>
   /// Gets or sets the selected users.
@@ -63,7 +63,7 @@ public class InviteUsersToProjectMessage
 
   /// <summary>
   /// Route-based construction; StorageInfo is not assigned on this path, so the project properties
-  /// depend on it being set some other way.
+  /// are null.
   /// </summary>
   private InviteUsersToProjectMessage(Uri uri) : base(uri)
   { }

@@ -42,6 +42,16 @@ public sealed class RouteTableTests
     }
 
     [Fact]
+    public void InviteUsersMessage_BuiltFromItsRoute_HasNoProject()
+    {
+        var address = new Uri("inviteuserstoproject", UriKind.Relative);
+        var message = (Galsanex.ViewModel.InviteUsersToProjectMessage)PageRoutes.FindRouteForUri(address).MessageBuilder(address);
+
+        // What the screen reads as it appears.
+        Assert.Null(message.ProjectName);
+    }
+
+    [Fact]
     public void AbsoluteAddressEndingInASlash_IsFoundByItsLastSegment()
     {
         Assert.Equal(typeof(AboutPage), PageRoutes.FindRouteForUri(new Uri("galsanex://home/about/")).PageType);
