@@ -520,6 +520,15 @@ namespace Galsanex.Properties {
         }
 
         /// <summary>
+        ///   Looks up a localized string similar to Precision.
+        /// </summary>
+        public static string NumericMetaData_Precision {
+            get {
+                return ResourceManager.GetString("NumericMetaData_Precision", resourceCulture);
+            }
+        }
+
+        /// <summary>
         ///   Looks up a localized string similar to is greater than the max value of {0:N3}..
         /// </summary>
         public static string NumericMetaData_ValueTooLarge {

@@ -255,10 +255,6 @@ public abstract class NumericMetaDataBase : EditControlViewModel {
         }
     }
 
-    /// <summary>
-    /// Precision has no display name here, so constructing a Precision field throws in the base
-    /// constructor call.
-    /// </summary>
     static string ToDisplayName(MetaType type) {
         switch (type) {
             case MetaType.Min:
@@ -272,6 +268,9 @@ public abstract class NumericMetaDataBase : EditControlViewModel {
 
             case MetaType.Default:
                 return StringResources.NumericMetaData_DefaultValue;
+
+            case MetaType.Precision:
+                return StringResources.NumericMetaData_Precision;
 
             default:
                 throw new ArgumentOutOfRangeException(nameof(type), type, null);

@@ -61,6 +61,22 @@ namespace Galsanex.Tests.ViewModel
             Assert.Null(max.ErrorMessage);
         }
 
+        [Fact]
+        public void A_decimal_field_s_saved_precision_opens_in_its_entry()
+        {
+            var trait = new MutableTrait("Depth", DataType.Decimal)
+            {
+                MetaData = new TraitMetaData { DecimalMetaData = new DecimalTraitMetaData { Precision = 2 } },
+            };
+            var form = new RecordType("Tree", 3, "#00FF00");
+            var field = new Field(trait, new MutableRecordTypeTrait(form, trait.ToImmutableObject()), form, _storage);
+
+            var precision = new DecimalMetaDataControl(NumericMetaDataBase.MetaType.Precision, field);
+
+            Assert.Equal(2, precision.Value);
+            Assert.Equal("Precision", precision.Header);
+        }
+
         private NumericMetaDataControl MaxControl(long saved)
         {
             var trait = new MutableTrait("Count", DataType.Number)
