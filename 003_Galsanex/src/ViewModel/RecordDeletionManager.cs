@@ -659,7 +659,7 @@ public static partial class RecordDeletionManager
                 return false;
             }
             // Any lookup failure counts as not deleted, so the original exception is rethrown.
-            return !await db.Exists(GalsanexDataType.Record, recordType.Id).ConfigureAwait(false);
+            return !await db.Exists(GalsanexDataType.RecordType, recordType.Id).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
