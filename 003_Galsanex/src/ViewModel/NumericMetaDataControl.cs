@@ -115,6 +115,7 @@ public class DecimalMetaDataControl : NumericMetaDataBase
                 MetaType.Max => !Equals(_originalData.MaxValue, Value),
                 MetaType.Increment => !Equals(_originalData.Increment, Value),
                 MetaType.Default => !Equals(_originalData.DefaultValue, Value),
+                MetaType.Precision => !Equals((double?)_originalData.Precision, Value),
                 _ => true
             }
         };
@@ -130,6 +131,7 @@ public class DecimalMetaDataControl : NumericMetaDataBase
             MetaType.Max => meta with { MaxValue = Value },
             MetaType.Increment => meta with { Increment = Value },
             MetaType.Default => meta with { DefaultValue = Value },
+            MetaType.Precision => meta with { Precision = Value == null ? null : Convert.ToInt32(Value) },
             _ => throw new ArgumentOutOfRangeException()
         };
 

@@ -75,6 +75,7 @@ namespace Galsanex.Tests.ViewModel
 
             Assert.Equal(2, precision.Value);
             Assert.Equal("Precision", precision.Header);
+            Assert.False(precision.HasChanges);
         }
 
         private NumericMetaDataControl MaxControl(long saved)
