@@ -745,7 +745,7 @@ public class EditRecordTypeViewModel : ScreenViewModel<EditRecordTypeMessage>, I
             var exists = (await Storage.GetRecordTypeTraits(childForm)).Any(t => t.TraitId == newRecordTypeTrait.TraitId);
             if (!exists)
             {
-                await Storage.Update(childForm);
+                await Storage.Insert(newRecordTypeTrait.CopyToForm(childForm));
             }
         }
     }

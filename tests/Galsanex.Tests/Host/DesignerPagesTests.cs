@@ -220,6 +220,32 @@ public sealed class DesignerPagesTests(HostedAppFixture app)
     }
 
     [Fact]
+    public async Task A_field_added_to_a_record_type_with_a_child_form_is_added_to_the_child_form_too()
+    {
+        var (designer, _) = await OpenTemplateDesigner("77 child field", ReservedTemplates.GetBasicTemplate());
+        try
+        {
+            // A type "77 Site"; New child form "77 Site visit"; back on 77 Site's page, + field "Notes".
+            var site = await TemplateDesignerTests.AddRecordType(app, designer, "77 Site");
+            var page = await app.TopPage();
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "New child form"));
+            await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
+            var wizard = await app.TopPage();
+            await TypeWizardAndPickerTests.Fill(app, wizard, "77 Site visit");
+            await app.OnMainThread(() => ((IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await TemplateDesignerTests.AddField(app, site, Galsanex.Storage.Model.TraitValueTypes.StringValueTypes.Default, "Notes");
+
+            var visit = (await site.Storage.GetChildRecordTypes(site.RecordType!)).Single(r => r.Name == "77 Site visit");
+            Assert.Contains(await site.Storage.GetRecordTypeTraits(visit), t => t.Trait.Name == "Notes");
+        }
+        finally
+        {
+            await app.BackToHome();
+        }
+    }
+
+    [Fact]
     public async Task In_the_type_picker_a_hidden_related_type_is_no_longer_offered_the_quick_capture_filter_narrows_the_list_and_a_group_shows_its_count()
     {
         // A job's workspace, +: the picker lists the types related to the job; the pencil, a type's Hide, Save; + again.
