@@ -486,8 +486,7 @@ namespace Galsanex.ViewModel.FormDesign
             {
                 bool hasDefaultSelected = ListItems?.Any(t => t.Default) == true;
                 UpdateErrorState(hasDefaultSelected);
-                // In this mode the other defaults are not cleared; only validity is updated.
-                return;
+                // The other defaults are still cleared below, so a single default remains.
             }
 
             if (ListItems == null)
