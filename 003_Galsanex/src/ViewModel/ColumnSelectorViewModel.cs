@@ -385,12 +385,9 @@ public class ColumnSelectorViewModel : ScreenViewModel<ColumnSelectorMessage>
 
         _selectionInProgress = false;
 
-        // Row data is rebuilt here only when the host reports no selected columns; otherwise no
-        // rebuild is triggered after the columns change.
-        if (!Host.HasSelectedColumns)
-        {
-            await InvalidateRowColumnData();
-        }
+        // The per-column rebuilds were suppressed above, so the host's columns and row data are
+        // rebuilt once here.
+        await InvalidateRowColumnData();
     }
 
     public static async Task LoadSelectedColumns((Model.RecordColumnHeaderType Type, string Path)[] columns, IList<TraitColumnViewModel> availableColumns, ILogger logger)

@@ -71,4 +71,33 @@ public sealed class LayerSheetRecordTypesTests(HostedAppFixture app)
         Assert.DoesNotContain("Unhandled", errors.ToString());
         await app.BackToHome();
     }
+
+    [Fact]
+    public async Task Select_all_columns_after_one_was_chosen_gives_the_search_every_column()
+    {
+        var forms = new RecordFormTests(app);
+        var (host, _) = await forms.OpenNewBasicProject("77 columns");
+        await forms.SaveAs(await forms.CaptureOnMap(host, "Point", new Point2D(151.20, -33.85)), "Gate");
+        await app.Back();
+        var map = host.MapViewModel!.Map;
+        var search = map.SearchViewModel;
+        var columns = search.ColumnsSelector;
+        // Columns shown, as a related table's search shows them.
+        search.CanShowColumnSelector = true;
+        await app.WaitUntil(() => map.AllCurrentSearchGeometry.Count() == 1, "Gate on the map");
+        await Task.Delay(SearchViewModel.DataChangedThrottleTime * 2);
+        await app.WaitUntil(() => !search.IsSearching && !map.IsLoading, "the map's search done");
+
+        // Point ticked on in the layer sheet, its Name column chosen; then select all.
+        await app.OnMainThread(() => host.SelectableWorkspaces.OfType<WorkspaceMapViewModel>().Single().ShowMapLayersCommand.ExecuteAsync(null));
+        var group = (await app.WaitForScreen<MapLayerSelectorViewModel>()).RecordTypeLayerOptions.OfType<AllRecordTypesLayerOption>().Single();
+        await app.WaitUntil(() => group.IsLoaded, "the record type layers loaded");
+        await app.OnMainThread(() => Task.FromResult(group.Children!.OfType<RecordTypeLayerOption>().Single(o => o.Text == "Point").IsSelected = true));
+        await app.WaitUntil(() => columns.AvailableColumns?.Any(c => c.Name == "Name") == true, "Point's columns");
+        await app.OnMainThread(() => Task.FromResult(columns.AvailableColumns!.Single(c => c.Name == "Name").IsSelected = true));
+        await app.WaitUntil(() => search.SelectedColumns?.Length == 1, "the Name column");
+        await app.OnMainThread(() => columns.SelectAll());
+        Assert.Contains("Description", search.SelectedColumns!.Select(h => h.Trait?.Name));
+        await app.BackToHome();
+    }
 }
