@@ -225,6 +225,7 @@ public class ContextualRecordTypesViewModel : ViewModelBase
                     // If this recordType has a relationship to itself (so sub sections) let the user
                     // choose which one to show
                     forms = childForms;
+                    form = childForms.ToList();
                 }
                 else if (!allowTemplateEditing)
                 {

@@ -93,6 +93,22 @@ public sealed class StartScreenPlusAndChildFormTests(HostedAppFixture app)
         await app.WaitUntil(() => list.FeedItemsSource.Items.Select(i => i.Result.RecordName).SequenceEqual(["Post S1"]), "Post S1 in the job's list");
     }
 
+    [Fact]
+    public async Task A_job_s_new_Feature_offers_the_feature_types_that_link_to_a_job()
+    {
+        await using var user = await app.SignedInWithoutLicence();
+        var job = await OpenJob("77 feature types");
+        var features = (await job.ContextualRecordTypes!.FetchRelatedFormViewModels()).Single(r => r.RecordType.Name == "Feature");
+        await features.LoadAsync();
+
+        // The Features' add: the selector is handed the Feature types that link to a job, not Feature.
+        var adding = app.OnMainThread(() => features.AddRelationshipCommand.ExecuteAsync(null));
+        var selector = await app.WaitForScreen<RecordTypeSelectorViewModel>();
+        Assert.Equal(["Area", "Line", "Point"], selector.Message.StartForms!.Select(t => t.Name).Order());
+        await app.Back();
+        await adding;
+    }
+
     /// <summary>A sub-projects project holding Job South; on its start screen, a tap on the job.</summary>
     internal async Task<WorkspaceHostViewModel> OpenJob(string project)
     {
