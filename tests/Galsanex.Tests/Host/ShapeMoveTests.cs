@@ -89,6 +89,33 @@ public sealed class ShapeMoveTests(HostedAppFixture app)
         await app.BackToHome();
     }
 
+    [Fact]
+    public async Task An_area_s_first_corner_dragged_onto_its_third_moves_the_first_and_keeps_the_ring_closed()
+    {
+        await app.CreateProject("77 drag");
+        var host = await app.OpenWorkspace("77 drag");
+        var feature = await app.StartMapping(host, "Area");
+        var map = host.MapViewModel!.Map;
+        foreach (var corner in Triangle)
+        {
+            await app.OnMainThread(() =>
+            {
+                map.CenterPoint = corner;
+                return ((IAsyncRelayCommand)feature.MappingButtons!.OfType<AddPointButton>().Single().SelectCommand).ExecuteAsync(null);
+            });
+        }
+        await app.WaitUntil(() => feature.CapturedPointGeometries.Count == 3, "the three corners");
+
+        // The first corner dragged as the map's touch drag drags it, onto the third corner.
+        await app.OnMainThread(() =>
+        {
+            feature.CapturedPointGeometries[0].DragVertexToPoint(new Point2D(151.21, -33.86));
+            return Task.CompletedTask;
+        });
+        Assert.Equal(["151.21 -33.86", "151.21 -33.85", "151.21 -33.86", "151.21 -33.86"],
+            ((Polygon2D)feature.ActiveGeometry!.Geometry!).Rings[0].Select(p => $"{p.X} {p.Y}"));
+    }
+
     /// <summary>The shape with this label tapped, as the renderer reports it: the record sheet's Move button.</summary>
     private async Task<Button> Sheet(EditableWorkspaceMap map, string name)
     {

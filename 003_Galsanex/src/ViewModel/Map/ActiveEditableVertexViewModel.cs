@@ -74,10 +74,11 @@ public class ActiveEditableVertexViewModel : ScreenGeometryViewModel
 
 	public void DragVertexToPoint(Point2D dragPoint, int? originalIndex = null)
 	{
-		Geometry = dragPoint;
-		// Callers pass originalIndex when the live Index may have shifted, e.g. ring closing
-		// vertex 0.
+		// The ring is updated while Geometry still holds the vertex's old point, which the update
+		// looks up. Callers pass originalIndex when the live Index may have shifted, e.g. ring
+		// closing vertex 0.
 		UpdateActiveGeometryToDragPoint(this, dragPoint, originalIndex ?? Index);
+		Geometry = dragPoint;
 	}
 
 	public static void UpdateActiveGeometryToDragPoint(ActiveEditableVertexViewModel selectedVertex, Point2D dragPoint, int originalIndex)
