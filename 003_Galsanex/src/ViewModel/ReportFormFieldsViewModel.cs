@@ -55,7 +55,7 @@ namespace Galsanex.ViewModel
 
         public IList<TraitColumnViewModel>? Fields => _fields;
 
-        private bool _fetching;
+        private TaskCompletionSource<List<TraitColumnViewModel>>? _fetching;
 
         private List<TraitColumnViewModel>? _fields;
 
@@ -109,44 +109,55 @@ namespace Galsanex.ViewModel
 
         public async Task<List<TraitColumnViewModel>> FetchRecordTypeFields()
         {
-            // Returns the existing list, or null while a fetch is still running, so a concurrent
-            // caller must not assume the result is populated.
-            if (Fields is not null || _fetching)
+            // Returns the existing list, or, while a fetch is still running, its list once it is
+            // published, so a concurrent caller gets the populated list.
+            if (Fields is not null || _fetching is not null)
             {
-                return _fields;
+                return _fields ?? await _fetching!.Task;
             }
 
-            // This flag guards against a second fetch starting while the awaits below are pending;
-            // it is reset only after the fields are published, so an exception before that leaves
-            // it set and later calls return null.
-            _fetching = true;
-
-            var fields = new List<TraitColumnViewModel>();
-            var fetched = await Host.Storage.GetRecordTypeTraits(RecordType!);
-            var list = fetched.ToList();
-
-            (list).SortFormTraits();
-
-            foreach(var rt in list)
+            // This source guards against a second fetch starting while the awaits below are pending;
+            // it is cleared when the fetch ends, so after an exception, which the waiting callers
+            // get as well, the next call fetches again.
+            var fetching = _fetching = new TaskCompletionSource<List<TraitColumnViewModel>>();
+            try
             {
-                // Subsection traits that point to a record type become related forms, not columns;
-                // form condition traits are skipped entirely.
-                if (rt.Trait.IsSubsection(false, LinkValueTypes.RecordType))
-                {
-                    await HandleRelatedTableField(rt);
-                }
-                else if (!rt.IsFormCondition())
-                {
-                    fields.Add(await CreateAndLoadFieldSelector(rt));
-                }
-            }
+                var fields = new List<TraitColumnViewModel>();
+                var fetched = await Host.Storage.GetRecordTypeTraits(RecordType!);
+                var list = fetched.ToList();
 
-            _fields = fields;
-            RaisePropertyChanged(nameof(Fields));
-            RaisePropertyChanged(nameof(HasSelectedFields));
-            RaisePropertyChanged(nameof(IsAllSelected));
-            RaisePropertyChanged(nameof(SelectedFieldCount));
-            _fetching = false;
+                (list).SortFormTraits();
+
+                foreach(var rt in list)
+                {
+                    // Subsection traits that point to a record type become related forms, not columns;
+                    // form condition traits are skipped entirely.
+                    if (rt.Trait.IsSubsection(false, LinkValueTypes.RecordType))
+                    {
+                        await HandleRelatedTableField(rt);
+                    }
+                    else if (!rt.IsFormCondition())
+                    {
+                        fields.Add(await CreateAndLoadFieldSelector(rt));
+                    }
+                }
+
+                _fields = fields;
+                RaisePropertyChanged(nameof(Fields));
+                RaisePropertyChanged(nameof(HasSelectedFields));
+                RaisePropertyChanged(nameof(IsAllSelected));
+                RaisePropertyChanged(nameof(SelectedFieldCount));
+            }
+            catch (Exception e)
+            {
+                fetching.SetException(e);
+                throw;
+            }
+            finally
+            {
+                _fetching = null;
+            }
+            fetching.SetResult(_fields);
 
             // Related forms are fetched after the fields are published, so the user can work with
             // this form's fields while the related forms are still loading.
