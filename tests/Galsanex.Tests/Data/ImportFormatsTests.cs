@@ -10,6 +10,7 @@ using Galsanex.Data.Import;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.TraitValueTypes;
 using Microsoft.Extensions.Logging.Abstractions;
+using Mvvm.Core.Notification;
 using NetTopologySuite.Features;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
@@ -113,6 +114,37 @@ public class ImportFormatsTests : IDisposable
         var point = (Point)GeoJson.FromGeoJson(geometry.GeoJson)!;
         Assert.Equal(12.5, point.X, 3);
         Assert.Equal(41.25, point.Y, 3);
+    }
+
+    [Fact]
+    public async Task A_shapefile_without_a_prj_asks_again_for_its_coordinate_system_after_the_first_ask_was_aborted()
+    {
+        var basePath = Path.Combine(_folder, "plots");
+        var attributes = new AttributesTable();
+        attributes.Add("Name", "Plot 1");
+        var feature = new Feature(new Point(12.5, 41.25), attributes);
+        new ShapefileDataWriter(basePath, GeometryFactory.Default) { Header = ShapefileDataWriter.GetHeader(feature, 1) }.Write(new[] { feature });
+        var source = await ShapeFileImportableSource.Create(new FilePath(basePath + ".shp"), Logger);
+
+        // The user aborts the first ask, then assumes WGS84 when the import is tried again.
+        var answers = new Queue<string>(new[] { "Abort", "Assume WGS84" });
+        EventHandler<NotificationEventArgs<UserNotification>> answer = (_, e) =>
+        {
+            if (e.Notification.Caption == "Unspecified Coordinate System" && answers.TryDequeue(out var caption))
+                e.Notification.Actions.Single(a => a.Caption == caption).Command.Execute(null);
+        };
+        NotificationHub.UserNotificationRequest += answer;
+        try
+        {
+            await Assert.ThrowsAsync<IOException>(() => source.GetFields());
+            await source.GetFields();
+        }
+        finally
+        {
+            NotificationHub.UserNotificationRequest -= answer;
+        }
+
+        Assert.Empty(answers);
     }
 
     private static async Task<IParsedFieldImportableRecord> SinglePlacemark(IImportableSourceProvider provider)

@@ -182,16 +182,15 @@ namespace Galsanex.Data.Import
 
                     _ordinals = reader.Value.DbaseHeader.Fields.ToDictionary(d => d.Name, d => reader.Value.GetOrdinal(d.Name));
 
-                    // This is set before the user prompt. If the prompt is aborted, OpenForRead
-                    // throws, but a later call will not ask again and will read with whatever
-                    // transform is set at that point.
-                    _verified = true;
-
                     // This awaits the user's choice while the reader is open. Choosing Abort or
                     // closing the selector with no SRID surfaces as an IOException, and the catch
                     // block below then disposes the reader.
                     if (@default || failedToVerifyCoordinateSystem)
                         await RequestUserDefinedCoordinateSystem(failedToVerifyCoordinateSystem);
+
+                    // This is set after the user prompt, so an aborted prompt is asked again on the
+                    // next call.
+                    _verified = true;
                 }
 
                 return reader.Value;
