@@ -214,13 +214,15 @@ public partial class ImportFlowViewModel : ScreenViewModel<ImportFlowMessage>, I
 			var user = projectManager?.ActiveStorage?.CurrentUser;
 			if (user != null)
 			{
-				// This call's result is not checked, so the flow moves on to QuickSelect even when
-				// the user is not an admin.
-				await PermissionsAccessNotification.CheckPermissionsAndNotifyIfNecessary(
+				// A user who is not an admin is notified and stays on the Mode view.
+				if (await PermissionsAccessNotification.CheckPermissionsAndNotifyIfNecessary(
 					user,
 					DorneBex.DataSync.Permissions.AdminRole,
 					StringResources.Import_AdminRequired,
-					NotificationType.UserAction);
+					NotificationType.UserAction) != null)
+				{
+					return;
+				}
 			}
 
 			PresentedView = ImportFlowSelectionView.QuickSelect;

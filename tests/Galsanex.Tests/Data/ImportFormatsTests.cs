@@ -7,14 +7,18 @@ using System.Threading.Tasks;
 using DorneBex.Core.IO;
 using Galsanex.Data;
 using Galsanex.Data.Import;
+using Galsanex.Model;
+using Galsanex.Services;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.TraitValueTypes;
+using Galsanex.ViewModel;
 using Microsoft.Extensions.Logging.Abstractions;
 using Mvvm.Core.Notification;
 using NetTopologySuite.Features;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
 using Xunit;
+using static Galsanex.Tests.Core.UserAccessServiceTests;
 
 namespace Galsanex.Tests.Data;
 
@@ -145,6 +149,19 @@ public class ImportFormatsTests : IDisposable
         }
 
         Assert.Empty(answers);
+    }
+
+    [Fact]
+    public async Task The_import_flow_stays_on_its_mode_choice_when_a_user_without_the_admin_role_picks_overwrite()
+    {
+        var user = Fake<Galsanex.Storage.IProjectUser>.Create(new() { ["Role"] = Galsanex.Storage.Role.Editor });
+        var projects = Fake<IProjectManager>.Create(new() { ["ActiveStorage"] = Fake<IProjectStorage>.Create(new() { ["CurrentUser"] = user }) });
+        var app = Fake<global::System.IApplication>.Create(new() { ["Ioc"] = Fake<global::Mvvm.Core.IAppServiceContainer>.Create(new() { ["Get"] = projects }) });
+        var flow = new ImportFlowViewModel(Fake<IFilePickerService>.Create(), app);
+
+        await flow.SelectModeCommand.ExecuteAsync(ImportMode.Create);
+
+        Assert.Equal(ImportFlowSelectionView.Mode, flow.PresentedView);
     }
 
     private static async Task<IParsedFieldImportableRecord> SinglePlacemark(IImportableSourceProvider provider)
