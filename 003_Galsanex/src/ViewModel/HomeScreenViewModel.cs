@@ -1746,6 +1746,8 @@ public partial class HomeScreenViewModel
         // This is an inconsistent path since android will close the app while using the camera, typically due to low RAM. 
         if (msg.ContinuationResult == null && !msg.Result.HasValue)
         {
+            // Closed without a choice: an import waiting on this dialog ends with no project.
+            _newProjectCompletion?.TrySetResult(null);
             return;
         }
 

@@ -116,6 +116,25 @@ public sealed class HomeScreenTests(HostedAppFixture app)
     }
 
     [Fact]
+    public async Task A_shared_data_file_s_add_project_dialog_closed_without_a_choice_ends_the_import()
+    {
+        var file = DataImportTests.Write("17-trees.csv", DataImportTests.TreesCsv);
+        Task<Galsanex.Storage.LocalStorageInfo> import = null!;
+        await app.OnMainThread(() =>
+        {
+            import = app.Hosted.Services.Ioc.Get<IProjectImportService>().ImportProjectFromFile(new DorneBex.Core.IO.FilePath(file));
+            return Task.CompletedTask;
+        });
+        var add = await app.WaitForScreen<AddDatabaseViewModel>();
+
+        await app.OnMainThread(() => add.CloseCommand.ExecuteAsync(null));
+
+        Assert.Same(import, await Task.WhenAny(import, Task.Delay(System.TimeSpan.FromSeconds(10))));
+        Assert.Null(await import);
+        await app.WaitForScreen<HomeScreenViewModel>();
+    }
+
+    [Fact]
     public async Task The_search_shows_only_matching_projects_and_two_projects_selected_in_edit_mode_are_deleted_together()
     {
         await app.CreateProject("52 Gamma");
