@@ -7,13 +7,18 @@ using System.Threading.Tasks;
 using DorneBex.Core.IO;
 using Galsanex.Data;
 using Galsanex.Data.Import;
+using Galsanex.Model;
+using Galsanex.Services;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.TraitValueTypes;
+using Galsanex.ViewModel;
 using Microsoft.Extensions.Logging.Abstractions;
+using Mvvm.Core.Notification;
 using NetTopologySuite.Features;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
 using Xunit;
+using static Galsanex.Tests.Core.UserAccessServiceTests;
 
 namespace Galsanex.Tests.Data;
 
@@ -113,6 +118,50 @@ public class ImportFormatsTests : IDisposable
         var point = (Point)GeoJson.FromGeoJson(geometry.GeoJson)!;
         Assert.Equal(12.5, point.X, 3);
         Assert.Equal(41.25, point.Y, 3);
+    }
+
+    [Fact]
+    public async Task A_shapefile_without_a_prj_asks_again_for_its_coordinate_system_after_the_first_ask_was_aborted()
+    {
+        var basePath = Path.Combine(_folder, "plots");
+        var attributes = new AttributesTable();
+        attributes.Add("Name", "Plot 1");
+        var feature = new Feature(new Point(12.5, 41.25), attributes);
+        new ShapefileDataWriter(basePath, GeometryFactory.Default) { Header = ShapefileDataWriter.GetHeader(feature, 1) }.Write(new[] { feature });
+        var source = await ShapeFileImportableSource.Create(new FilePath(basePath + ".shp"), Logger);
+
+        // The user aborts the first ask, then assumes WGS84 when the import is tried again.
+        var answers = new Queue<string>(new[] { "Abort", "Assume WGS84" });
+        EventHandler<NotificationEventArgs<UserNotification>> answer = (_, e) =>
+        {
+            if (e.Notification.Caption == "Unspecified Coordinate System" && answers.TryDequeue(out var caption))
+                e.Notification.Actions.Single(a => a.Caption == caption).Command.Execute(null);
+        };
+        NotificationHub.UserNotificationRequest += answer;
+        try
+        {
+            await Assert.ThrowsAsync<IOException>(() => source.GetFields());
+            await source.GetFields();
+        }
+        finally
+        {
+            NotificationHub.UserNotificationRequest -= answer;
+        }
+
+        Assert.Empty(answers);
+    }
+
+    [Fact]
+    public async Task The_import_flow_stays_on_its_mode_choice_when_a_user_without_the_admin_role_picks_overwrite()
+    {
+        var user = Fake<Galsanex.Storage.IProjectUser>.Create(new() { ["Role"] = Galsanex.Storage.Role.Editor });
+        var projects = Fake<IProjectManager>.Create(new() { ["ActiveStorage"] = Fake<IProjectStorage>.Create(new() { ["CurrentUser"] = user }) });
+        var app = Fake<global::System.IApplication>.Create(new() { ["Ioc"] = Fake<global::Mvvm.Core.IAppServiceContainer>.Create(new() { ["Get"] = projects }) });
+        var flow = new ImportFlowViewModel(Fake<IFilePickerService>.Create(), app);
+
+        await flow.SelectModeCommand.ExecuteAsync(ImportMode.Create);
+
+        Assert.Equal(ImportFlowSelectionView.Mode, flow.PresentedView);
     }
 
     private static async Task<IParsedFieldImportableRecord> SinglePlacemark(IImportableSourceProvider provider)
