@@ -98,6 +98,7 @@ public sealed class LayerSheetRecordTypesTests(HostedAppFixture app)
         await app.WaitUntil(() => search.SelectedColumns?.Length == 1, "the Name column");
         await app.OnMainThread(() => columns.SelectAll());
         Assert.Contains("Description", search.SelectedColumns!.Select(h => h.Trait?.Name));
+        search.CanShowColumnSelector = false;
         await app.BackToHome();
     }
 }
