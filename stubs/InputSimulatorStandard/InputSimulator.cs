@@ -6,6 +6,7 @@ namespace InputSimulatorStandard.Native
     {
         BACK = 0x08,
         RETURN = 0x0D,
+        PRIOR = 0x21,
         NEXT = 0x22,
         DELETE = 0x2E,
         VK_N = 0x4E,

@@ -609,7 +609,7 @@ public partial class NumPadView : UserControl
             case NumPadKey.Num9:
                 return VirtualKeyCode.NUMPAD9;
             case NumPadKey.Prev:
-                return VirtualKeyCode.MEDIA_PREV_TRACK;
+                return VirtualKeyCode.PRIOR;
             case NumPadKey.PageDown:
                 return VirtualKeyCode.NEXT;
             case NumPadKey.Add:
