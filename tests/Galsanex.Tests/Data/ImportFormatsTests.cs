@@ -152,6 +152,34 @@ public class ImportFormatsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_shapefile_without_a_prj_ends_its_import_when_the_coordinate_system_ask_is_closed_without_a_choice()
+    {
+        var basePath = Path.Combine(_folder, "plots");
+        var attributes = new AttributesTable();
+        attributes.Add("Name", "Plot 1");
+        var feature = new Feature(new Point(12.5, 41.25), attributes);
+        new ShapefileDataWriter(basePath, GeometryFactory.Default) { Header = ShapefileDataWriter.GetHeader(feature, 1) }.Write(new[] { feature });
+        var source = await ShapeFileImportableSource.Create(new FilePath(basePath + ".shp"), Logger);
+
+        EventHandler<NotificationEventArgs<UserNotification>> close = (_, e) =>
+        {
+            if (e.Notification.Caption == "Unspecified Coordinate System")
+                e.Notification.Dismiss();
+        };
+        NotificationHub.UserNotificationRequest += close;
+        try
+        {
+            var fields = source.GetFields();
+            Assert.Same(fields, await Task.WhenAny(fields, Task.Delay(TimeSpan.FromSeconds(10))));
+            await Assert.ThrowsAsync<IOException>(() => fields);
+        }
+        finally
+        {
+            NotificationHub.UserNotificationRequest -= close;
+        }
+    }
+
+    [Fact]
     public async Task The_import_flow_stays_on_its_mode_choice_when_a_user_without_the_admin_role_picks_overwrite()
     {
         var user = Fake<Galsanex.Storage.IProjectUser>.Create(new() { ["Role"] = Galsanex.Storage.Role.Editor });

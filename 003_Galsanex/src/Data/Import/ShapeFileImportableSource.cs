@@ -182,9 +182,9 @@ namespace Galsanex.Data.Import
 
                     _ordinals = reader.Value.DbaseHeader.Fields.ToDictionary(d => d.Name, d => reader.Value.GetOrdinal(d.Name));
 
-                    // This awaits the user's choice while the reader is open. Choosing Abort or
-                    // closing the selector with no SRID surfaces as an IOException, and the catch
-                    // block below then disposes the reader.
+                    // This awaits the user's choice while the reader is open. Choosing Abort,
+                    // closing the dialog without a choice or closing the selector with no SRID
+                    // surfaces as an IOException, and the catch block below then disposes the reader.
                     if (@default || failedToVerifyCoordinateSystem)
                         await RequestUserDefinedCoordinateSystem(failedToVerifyCoordinateSystem);
 
@@ -209,6 +209,7 @@ namespace Galsanex.Data.Import
         private async Task RequestUserDefinedCoordinateSystem(bool failedToVerifyCoordinateSystem)
         {
             var taskCompletion = new TaskCompletionSource<bool>();
+            var specifying = false;
             string header = !failedToVerifyCoordinateSystem ? "ShapeFile did not specify a coordinate system (.prj file)" : "Specified coordinate system (.prj file) is not currently supported by Galsanex or is corrupt";
 
             BlockingUserNotification notification = await BlockingUserNotification.ShowWarning($"{header}. How would you like to proceed?\n" +
@@ -225,12 +226,17 @@ namespace Galsanex.Data.Import
                                                            _transformToWgs84 = null;
                                                            taskCompletion.SetResult(true);
                                                        }, "Assume WGS84"),
-                                                       NotificationAction.ForAction(() => SelectSpatialReference(taskCompletion), "Specify CRS"),
+                                                       NotificationAction.ForAction(() =>
+                                                       {
+                                                           specifying = true;
+                                                           return SelectSpatialReference(taskCompletion);
+                                                       }, "Specify CRS"),
                                                        NotificationAction.ForAction(() => taskCompletion.SetException(new IOException("ShapeFile import was aborted")), "Abort"));
             // Awaiting the notification only shows it. The import continues when one of the three
-            // actions completes taskCompletion, so a dialog dismissed without an action leaves
-            // this waiting.
-            await notification;
+            // actions completes taskCompletion. A dialog dismissed without an action completes the
+            // notification with false and aborts the import, unless the CRS selector is still open.
+            if (!await notification && !specifying)
+                taskCompletion.TrySetException(new IOException("ShapeFile import was aborted"));
 
             _logger.Debug("Awaiting external task completion to define coordinate system");
             await taskCompletion.Task;
