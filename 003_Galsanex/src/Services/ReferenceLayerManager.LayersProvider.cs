@@ -159,18 +159,22 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 					catch (TaskCanceledException)
 					{
 						UpdateMenuItemState(menuItem, AppIcon.ProgressCancel);
-						// it's fine, the UI wants to cancel.  Let it finish.
+						// The UI cancelled: stop here, so the incomplete layer is not applied.
+						throw;
 					}
 				}
 				catch (Exception ex) when (ex is AggregateException or TaskCanceledException)
 				{
-					// it's fine, the UI wants to cancel.  Let it finish.
+					// The UI cancelled: the outer handler ends the download without applying it.
+					throw;
 				}
 				catch (Exception ex)
 				{
 					_logger.LogError(ex,
 						"DownloadLayersFromLayersProviderAsync failed for the Reference Layer Syncstate file {SyncStateFileName}",
 						currentFileName);
+					UpdateMenuItemState(menuItem, AppIcon.Error);
+					return false;
 				}
 			}
 
