@@ -142,6 +142,27 @@ public class IsgGeoidTests
     }
 
     [Fact]
+    public async Task A_grid_within_the_size_limit_is_copied_and_its_copy_in_the_output_folder_returned()
+    {
+        global::System.Mvvm.ForceApplicationUpdate(new TestApplication());
+        var path = WriteGrid("1.0");
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        try
+        {
+            var geoid = await IsgGeoid.ParseAsync(path, null!, null!);
+            var tiles = await geoid.SplitAsync(new FileInfo(path).Length, folder, false);
+
+            Assert.Equal([Path.Combine(folder, Path.GetFileName(path))], tiles);
+            Assert.True(File.Exists(tiles[0]));
+        }
+        finally
+        {
+            File.Delete(path);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public async Task An_unknown_format_version_is_refused()
     {
         global::System.Mvvm.ForceApplicationUpdate(new TestApplication());

@@ -26,7 +26,7 @@ internal interface IIsgParser
     /// <returns>
     /// A task that returns the list of file paths of the
     /// generated (split) .isg files. If no splitting was needed,
-    /// the returned list will contain only the original file path.
+    /// the returned list will contain only the path of the file in the output directory.
     /// </returns>
     Task<List<string>> SplitGeoidAsync(long maxFileSizeBytes, string outputDirectory, bool deleteOriginalGeoid);
 }

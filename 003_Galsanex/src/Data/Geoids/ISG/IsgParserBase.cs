@@ -101,25 +101,28 @@ internal abstract class IsgParserBase : IIsgParser
     {
         var geoidFileInfo = new FileInfo(GeoidFilePath);
 
-        // Files already within the limit are moved or copied unchanged. The returned path is still
-        // the original location even when the file was moved elsewhere.
+        // Files already within the limit are moved or copied unchanged. The returned path is the
+        // file in the output directory.
         if (geoidFileInfo.Length <= maxFileSizeBytes)
         {
+            var outputFilePath = GeoidFilePath;
+
             // File.Copy without overwrite throws if a file of that name already exists in the
             // output directory.
             if (Path.GetDirectoryName(GeoidFilePath) != outputDirectory)
             {
+                outputFilePath = Path.Combine(outputDirectory, Path.GetFileName(GeoidFilePath));
                 if (deleteOriginalGeoid)
                 {
-                    File.Move(GeoidFilePath, Path.Combine(outputDirectory, Path.GetFileName(GeoidFilePath)));
+                    File.Move(GeoidFilePath, outputFilePath);
                 }
                 else
                 {
-                    File.Copy(GeoidFilePath, Path.Combine(outputDirectory, Path.GetFileName(GeoidFilePath)));
+                    File.Copy(GeoidFilePath, outputFilePath);
                 }
             }
 
-            return [GeoidFilePath];
+            return [outputFilePath];
         }
 
         // Tile count is the file size divided by the limit, rounded up, so each tile holds roughly
