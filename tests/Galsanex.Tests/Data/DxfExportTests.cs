@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Galsanex.Data;
 using Galsanex.Data.Export.Dxf;
@@ -45,6 +46,33 @@ public class DxfExportTests
             Assert.Contains("Well 7", text);
             Assert.Contains("Depth", text);
             Assert.Contains("Survey", text);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task The_geographic_data_places_the_drawing_at_a_written_point_and_its_longitude_and_latitude()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".dxf");
+        try
+        {
+            var wells = new RecordType("Wells", 3, "#00FF00");
+            var well = new Record("Well 7", wells, new Dictionary<RecordTypeTrait, TraitDataBase>());
+            var input = new List<DxfEntityCreationInput> { new(well, [new Point2D(12.5, 41.25)], "Well 7", []) };
+
+            await new DxfFileWriter(NullLogger.Instance).Write(path, input,
+                p => Task.FromResult(new Coordinate(p.X * 1000, p.Y * 1000)),
+                new CoordinateSystemInfo(3857, "WGS 84 / Pseudo-Mercator", "EPSG", null, ProjNet.CoordinateSystems.ProjectedCoordinateSystem.WebMercator.WKT),
+                false, new TitleBlockInfo("Survey", "WGS 84 / Pseudo-Mercator", 3857, false, new DateTime(2026, 1, 2)));
+
+            var lines = File.ReadAllLines(path).Select(l => l.Trim()).ToList();
+            var geoData = lines.IndexOf("GEODATA");
+            double Value(string code) => double.Parse(lines[lines.IndexOf(code, geoData) + 1], System.Globalization.CultureInfo.InvariantCulture);
+            // Design point (10, 20) in drawing coordinates, reference point (11, 21) as longitude and latitude.
+            Assert.Equal((12500, 41250, 12.5, 41.25), (Value("10"), Value("20"), Value("11"), Value("21")));
         }
         finally
         {

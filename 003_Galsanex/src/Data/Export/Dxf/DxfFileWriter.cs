@@ -33,12 +33,21 @@ public class DxfFileWriter(ILogger logger)
 
         // Create DXF entities from recordEntries
         var viewportInformation = new ViewportInformation();
+        // The first transformed point georeferences the drawing: its drawing coordinate and its
+        // longitude and latitude.
+        Coordinate designPoint = null;
+        Coordinate referencePoint = null;
         // Every transformed point widens the viewport bounds as a side effect, so the extent is
         // known only after all entities are created and must be read after this await.
         await CreateAndIncludeEntities(dxfFile, formattedRecords, async point =>
         {
             var projectedPoint = await coordinateTransform(point);
             viewportInformation.UpdateForCoordinate(projectedPoint);
+            if (designPoint is null)
+            {
+                designPoint = projectedPoint;
+                referencePoint = new Coordinate(point.X, point.Y);
+            }
             return projectedPoint;
         });
 
@@ -46,7 +55,7 @@ public class DxfFileWriter(ILogger logger)
         SetupFilePath(filePath);
 
         // Add geographic location metadata
-        DxfGeoDataHandler.UpdateCRSInformation(dxfFile, wkt);
+        DxfGeoDataHandler.UpdateCRSInformation(dxfFile, wkt, designPoint, referencePoint);
 
         // Set drawing units based on coordinate system
         dxfFile.Header.DrawingUnits = isProjectedInImperialUnits ? DxfDrawingUnits.English : DxfDrawingUnits.Metric;

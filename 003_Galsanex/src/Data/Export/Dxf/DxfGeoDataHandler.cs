@@ -1,6 +1,8 @@
 using IxMilia.Dxf;
 using IxMilia.Dxf.Objects;
 
+using NetTopologySuite.Geometries;
+
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,8 +23,10 @@ namespace Galsanex.Data.Export.Dxf
         /// <summary>
         /// Adds geographic data to the drawing. Call once per file: every call reuses the same
         /// starting handle and would add duplicate application IDs and dictionaries.
+        /// The design point is a drawing coordinate and the reference point its longitude and
+        /// latitude (X and Y); without them a fixed point in UTM zone 16N is written.
         /// </summary>
-        public static void UpdateCRSInformation(DxfFile dxfFile, string wkt)
+        public static void UpdateCRSInformation(DxfFile dxfFile, string wkt, Coordinate designPoint = null, Coordinate referencePoint = null)
         {
             // Object handles are counted up from here as hex strings; 100000 is written as 186A0.
             ulong initialHandle = 100000;
@@ -52,7 +56,8 @@ namespace Galsanex.Data.Export.Dxf
             }
 
             // Add dictionary/XRecord with WKT
-            dxfFile.Objects.Add(new DxfCustomGeoData(wkt, initialHandle));
+            dxfFile.Objects.Add(new DxfCustomGeoData(wkt, initialHandle,
+                designPoint ?? new Coordinate(500000.0, 4516555.550949695), referencePoint ?? new Coordinate(-87.0, 40.8)));
         }
 
         /// <summary>
@@ -73,10 +78,14 @@ namespace Galsanex.Data.Export.Dxf
             ulong _initialHandle;
             ulong _currentHandle;
             string _geoDataHandle;
+            Coordinate _designPoint;
+            Coordinate _referencePoint;
 
-            public DxfCustomGeoData(string wkt, ulong handle)
+            public DxfCustomGeoData(string wkt, ulong handle, Coordinate designPoint, Coordinate referencePoint)
             {
                 this._wkt = wkt;
+                this._designPoint = designPoint;
+                this._referencePoint = referencePoint;
                 this._initialHandle = handle;
                 this._currentHandle = handle;
                 // Called during construction, so the GEODATA handle is always the starting handle
@@ -167,11 +176,11 @@ namespace Galsanex.Data.Export.Dxf
                 pairs.Add(new DxfCodePair(90, 3));
                 pairs.Add(new DxfCodePair(330, "17"));
                 pairs.Add(new DxfCodePair(70, (short)2));
-                pairs.Add(new DxfCodePair(10, 500000.0));
-                pairs.Add(new DxfCodePair(20, 4516555.550949695));
+                pairs.Add(new DxfCodePair(10, _designPoint.X));
+                pairs.Add(new DxfCodePair(20, _designPoint.Y));
                 pairs.Add(new DxfCodePair(30, 0.0));
-                pairs.Add(new DxfCodePair(11, -87.0));
-                pairs.Add(new DxfCodePair(21, 40.8));
+                pairs.Add(new DxfCodePair(11, _referencePoint.X));
+                pairs.Add(new DxfCodePair(21, _referencePoint.Y));
                 pairs.Add(new DxfCodePair(31, 0.0));
                 pairs.Add(new DxfCodePair(40, 1.0));
                 pairs.Add(new DxfCodePair(91, 6));
