@@ -456,9 +456,13 @@ namespace Galsanex.ViewModel
 			{
 				case ImportDisplay.Sources:
 					// A grandparent means the selection is below the first level, so step up one
-					// level. Otherwise return to the root list.
+					// level: the parent is not in the shown list, so it is shown directly rather
+					// than through SelectSource. Otherwise return to the root list.
 					if (SelectedSource?.Parent?.Parent is not null)
-						await SelectSource(SelectedSource.Parent);
+					{
+						SelectedSource = SelectedSource.Parent;
+						ShowSources(SelectedSource.SubSources);
+					}
 					else if (CanNavigateBack())
 						ShowSources();
 					break;
