@@ -60,7 +60,7 @@ namespace Galsanex
             timer.Elapsed += (_, _) =>
                 {
                     // Whichever of the timer callback and disposal takes the timer first owns it;
-                    // the other one returns without doing anything.
+                    // the other one leaves the timer alone.
                     var t = Interlocked.Exchange(ref timer, null);
                     if (t is null) { return; }
                     try
@@ -76,12 +76,12 @@ namespace Galsanex
             timer.Enabled = true;
             d.Disposable = Disposable.Create(() =>
                 {
+                    // Swapping in a no-op action first keeps work from running if the timer had
+                    // already elapsed and queued it on the main thread.
+                    action = (_, _) => Disposable.Empty;
                     var t = Interlocked.Exchange(ref timer, null);
                     if (t is null) { return; }
                     t.Stop();
-                    // Swapping in a no-op action keeps work from running if the timer had already
-                    // elapsed.
-                    action = (_, _) => Disposable.Empty;
                 });
             return d;
         }

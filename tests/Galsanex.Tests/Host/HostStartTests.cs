@@ -186,6 +186,28 @@ public sealed class HostStartTests(HostedAppFixture app)
         Assert.Same(manager, hosted.Services.Ioc.Get<IGeolocationManager>());
     }
 
+    /// <summary>
+    /// Work scheduled on the main thread after a delay, whose delay has passed while the main thread was busy, does not
+    /// run once its subscription is disposed before the main thread comes to it.
+    /// </summary>
+    [Fact]
+    public async Task Delayed_main_thread_work_disposed_before_the_main_thread_runs_it_does_not_run()
+    {
+        var ran = false;
+        using var busy = new System.Threading.ManualResetEventSlim();
+        var held = new TaskCompletionSource();
+        _ = app.Hosted.MainThread.InvokeAsync(() => { held.SetResult(); busy.Wait(); });
+        await held.Task;
+
+        var work = System.Reactive.Concurrency.Scheduler.Schedule(MainThreadScheduler.Default, TimeSpan.FromMilliseconds(10), () => ran = true);
+        await Task.Delay(500);
+        work.Dispose();
+        busy.Set();
+        await app.Hosted.MainThread.InvokeAsync(() => { });
+
+        Assert.False(ran);
+    }
+
     /// <summary>Each decorator keeps the manager it wraps in a field; followed from the outermost inwards.</summary>
     private static IGeolocationManager[] Chain(IGeolocationManager manager)
     {
