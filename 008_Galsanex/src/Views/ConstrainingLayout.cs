@@ -93,8 +93,8 @@ public static class ConstrainingLayoutExtensions
         // See if the width request is set
         if (layout.WidthRequest >= 0)
         {
-            // An explicit width replaces both minimum and requested width, and the minimum bounds
-            // are then skipped.
+            // An explicit width replaces both minimum and requested width, and the minimum width
+            // is then skipped.
             minimum.Width = layout.WidthRequest;
             request.Width = layout.WidthRequest;
         }
@@ -102,19 +102,20 @@ public static class ConstrainingLayoutExtensions
         {
             // Width not set, see if Minimum width is set
             var min = layout.GetMinWidth();
-            // Minimum height is applied only when no explicit width is set.
-            var minheight = layout.GetMinHeight();
             if (min != null)
             {
                 minimum.Width = Math.Max(min.Value, minimum.Width);
                 request.Width = Math.Max(min.Value, request.Width);
             }
+        }
 
-            if (minheight != null)
-            {
-                minimum.Height = Math.Max(minheight.Value, minimum.Height);
-                request.Height = Math.Max(minheight.Value, request.Height);
-            }
+        // Minimum height applies whether or not a width is set; an explicit height below still
+        // replaces it.
+        var minheight = layout.GetMinHeight();
+        if (minheight != null)
+        {
+            minimum.Height = Math.Max(minheight.Value, minimum.Height);
+            request.Height = Math.Max(minheight.Value, request.Height);
         }
 
         // See if the height request is set

@@ -110,4 +110,25 @@ public sealed class ControlThemesTests(HostedAppFixture app)
         Assert.Empty(missing);
         Assert.DoesNotContain("Unhandled on the main thread", errors.ToString());
     }
+
+    /// <summary>
+    /// A constraining layout given a width and the banner's minimum height (54) is measured at least that tall
+    /// around shorter content.
+    /// </summary>
+    [Fact]
+    public async Task A_constraining_layout_with_a_width_keeps_its_minimum_height()
+    {
+        var height = await app.OnMainThread(() =>
+        {
+            var layout = new Galsanex.Views.ConstrainingLayout
+            {
+                WidthRequest = 300,
+                MinimumHeightRequest = 54,
+                Content = new BoxView { HeightRequest = 20 }
+            };
+            return Task.FromResult(layout.Measure(400, double.PositiveInfinity).Request.Height);
+        });
+
+        Assert.Equal(54, height);
+    }
 }
