@@ -73,6 +73,34 @@ public sealed class SettingsNumericEntryTests(HostedAppFixture app)
         }
     }
 
+    /// <summary>
+    /// The integer geometry limit entry's maximum (2000), lowered to a fraction, is rounded down, and raised back it
+    /// is 2000 again.
+    /// </summary>
+    [Fact]
+    public async Task The_integer_entry_s_maximum_lowered_is_rounded_down_and_raised_again_is_raised()
+    {
+        var page = await _settings.OpenSettings<ApplicationPreferencesViewModel>(StringResources.SettingsMenu_Preferences);
+        try
+        {
+            var entry = await _settings.Find<EntryView>(page, e => e.Entry != null && e.BindingContext is NumericParameterViewModel { DisplayName: var name } && name == StringResources.MapPreferences_GeometryLimitTitle, "the geometry limit");
+            var (lowered, raised) = await app.OnMainThread(() =>
+            {
+                NumericEntry.SetMaximumValue(entry, 1500.5);
+                var lowered = NumericEntry.GetMaximumValue(entry);
+                NumericEntry.SetMaximumValue(entry, 2000);
+                return Task.FromResult((lowered, NumericEntry.GetMaximumValue(entry)));
+            });
+
+            Assert.Equal(1500, lowered);
+            Assert.Equal(2000, raised);
+        }
+        finally
+        {
+            await app.BackToHome();
+        }
+    }
+
     [Fact]
     public async Task The_coordinate_system_s_Other_opens_the_search_on_each_of_ten_taps_and_a_search_closed_unpicked_keeps_the_choice()
     {

@@ -33,7 +33,7 @@ namespace Galsanex.Views.Controls
                                                                                                       double.MaxValue,
                                                                                                       BindingMode.OneWay,
                                                                                                       propertyChanged: WhenMaximumChanges,
-                                                                                                      coerceValue:     CoerceMinimum );
+                                                                                                      coerceValue:     CoerceMaximum );
 
       /// <summary>
       /// Default double.MinValue leaves the lower end open. Integer entries cap it to int.MinValue.
@@ -44,7 +44,7 @@ namespace Galsanex.Views.Controls
                                                                                                       double.MinValue,
                                                                                                       BindingMode.OneWay,
                                                                                                       propertyChanged: WhenMinimumChanges,
-                                                                                                      coerceValue:     CoerceMaximum );
+                                                                                                      coerceValue:     CoerceMinimum );
 
       /// <summary>
       /// Two-way, and null means no number. Typed text only writes null back when AllowNullValue is
