@@ -1079,10 +1079,8 @@ namespace Galsanex.Views.Pages
 
                 if (_content is not null)
                 {
-                    // Re-reads the resting translation at close time, so a close during a partial
-                    // pan leaves from the resting point rather than the panned one.
-                    UpdateDefaultTranslations(_content);
-
+                    // The resting translation recorded in Preparing is kept: a close during a
+                    // partial pan must not take the panned offset as the resting one.
                     int topOffset = GetTopOffset(_content, page);
                     int leftOffset = GetLeftOffset(_content, page);
 
