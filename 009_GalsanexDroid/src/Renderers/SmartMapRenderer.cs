@@ -79,10 +79,15 @@ namespace Galsanex.Droid.Renderers
             MessagingCenter.Subscribe<Xamarin.Forms.Maps.Map, MapSpan>(this, "MapMoveToRegion", OnMoveToRegionMessage, Map);
             MessagingCenter.Subscribe<Xamarin.Forms.Maps.Map, MapControlHelper.MapMoveWithBearing>(this, "MoveMapWithBearing", OnMoveToRegionWithBearingMessage, Map);
 
+            // The replaced element stops driving this renderer; SyncMapProperties removes the
+            // handler before adding it again, so it is attached once.
+            if (e.OldElement is SmartMap oldSmartMap)
+            {
+                oldSmartMap.RegionRequested -= WhenRegionIsRequested;
+            }
+
             if (SmartMap != null)
             {
-                // SyncMapProperties also adds this handler once the map is ready, so the same
-                // handler can be attached more than once.
                 SmartMap.RegionRequested += WhenRegionIsRequested;
             }
 
@@ -407,6 +412,7 @@ namespace Galsanex.Droid.Renderers
             _elementManager.SetCoordinateDisplayFormat(smartMap.CoordinateDisplayFormat);
             _elementManager.SetUnitSystem(smartMap.UnitSystem);
 
+            smartMap.RegionRequested -= WhenRegionIsRequested;
             smartMap.RegionRequested += WhenRegionIsRequested;
 
             LatLngBounds bounds = _pendingBounds;
