@@ -129,12 +129,12 @@ namespace GARRINIX.Desktop.Services
                     throw new IOException("Failed to open port.");
                 }
 
+                // IsOpen is set before the thread starts, so its first loop check sees the port
+                // open.
+                IsOpen = true;
                 _thread = new Thread(ReadThread);
                 _thread.Start();
 
-                // The thread starts before IsOpen is set, so its first loop check may see false
-                // and exit at once.
-                IsOpen = true;
                 PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.Enabled, false));
             }
 
