@@ -29,7 +29,7 @@ namespace GARRINIX.Devices
         public NmeaGnssDevice(IGnssDataProvider dataProvider, ILogger? logger) : base(logger)
         {
             DataProvider = dataProvider ?? throw new ArgumentNullException(nameof(dataProvider));
-            // Handlers are attached only here; InternalDisable detaches them.
+            // Handlers are attached here and again by InternalEnable; InternalDisable detaches them.
             DataProvider.DataReceived += WhenDataIsReceived;
             DataProvider.Error += WhenErrorIsReceived;
             DataProvider.PulseReceived += WhenPulseReceieved;
@@ -169,6 +169,12 @@ namespace GARRINIX.Devices
 
         protected virtual async Task InternalEnable(CancellationToken? cancellationToken = default)
         {
+            // InternalDisable detached the handlers, so they are attached again; detaching first
+            // keeps them from being attached twice.
+            UnsubscribeDataProvider(DataProvider);
+            DataProvider.DataReceived += WhenDataIsReceived;
+            DataProvider.Error += WhenErrorIsReceived;
+            DataProvider.PulseReceived += WhenPulseReceieved;
             // Started before the provider is enabled so that the earliest data already has a
             // channel to go to.
             StartParseThread();

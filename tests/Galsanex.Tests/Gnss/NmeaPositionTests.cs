@@ -53,6 +53,23 @@ public class NmeaPositionTests
     }
 
     [Fact]
+    public async Task A_device_disabled_and_enabled_again_goes_on_giving_positions()
+    {
+        var receiver = new NmeaReceiverStandIn();
+        await using var device = new NmeaGnssDevice(receiver, new TestLogger());
+        await device.Enable();
+        await device.Disable();
+
+        var received = new TaskCompletionSource<GnssPosition>(TaskCreationOptions.RunContinuationsAsynchronously);
+        device.GnssPositionReceived += (_, e) => received.TrySetResult(e.Position);
+        await device.Enable();
+        var position = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await device.Disable();
+
+        Assert.Equal(45.5, position.Latitude, 6);
+    }
+
+    [Fact]
     public void A_GGA_whose_time_has_four_fraction_digits_is_read()
     {
         var gga = NmeaReceiverStandIn.WithChecksum("$GPGGA,100001.1234,4530.0000000,N,12215.0000000,W,4,08,0.9,100.000,M,-19.6,M,1.0,0000").TrimEnd();
