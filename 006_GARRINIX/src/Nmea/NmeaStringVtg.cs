@@ -56,6 +56,23 @@ namespace GARRINIX.Nmea
                         MetricSpeed = item.Data.ParseNmeaDouble();
 
                         break;
+
+                    case 8:
+                        // The mode indicator maps to a fix quality as the GNS mode does; an empty
+                        // field or 'N' (not valid) gives Invalid.
+                        FixQuality = item.Data.IsEmpty ? FixQuality.Invalid : item.Data[0] switch
+                        {
+                            'A' => FixQuality.GPS,
+                            'D' => FixQuality.DGPS,
+                            'R' => FixQuality.RTK,
+                            'F' => FixQuality.RTKFloat,
+                            'E' => FixQuality.DeadReckoning,
+                            'M' => FixQuality.Manual,
+                            'S' => FixQuality.Simulation,
+                            'P' => FixQuality.PPS,
+                            _ => FixQuality.Invalid,
+                        };
+                        break;
                 }
             }
         }

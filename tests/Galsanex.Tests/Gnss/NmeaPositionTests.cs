@@ -79,6 +79,16 @@ public class NmeaPositionTests
     }
 
     [Fact]
+    public void A_VTG_gives_the_fix_quality_of_its_mode_indicator()
+    {
+        var vtg = NmeaReceiverStandIn.WithChecksum("$GPVTG,90.0,T,,M,1.944,N,3.600,K,D").TrimEnd();
+
+        Assert.True(NmeaString.TryParseString(new RawNmeaString(vtg), out NmeaStringVtg parsed));
+        Assert.Equal(3.6, parsed.MetricSpeed);
+        Assert.Equal(FixQuality.DGPS, parsed.FixQuality);
+    }
+
+    [Fact]
     public void Checksums_are_checked_and_fields_split_at_every_comma()
     {
         var good = NmeaReceiverStandIn.WithChecksum("$GPGGA,100001.00,4530.0000000,N,12215.0000000,W,4,08,0.9,100.000,M,-19.6,M,1.0,0000").TrimEnd();
