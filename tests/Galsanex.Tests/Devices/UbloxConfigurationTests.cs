@@ -5,6 +5,7 @@ using GARRINIX.Devices;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Devices.Ublox;
+using GARRINIX.Ntrip;
 using GARRINIX.Positioning;
 using Xunit;
 
@@ -93,5 +94,19 @@ public class UbloxConfigurationTests
         await Assert.ThrowsAsync<ReceiverCommandFailedException>(() => receiver.SendCommand(poll));
         Assert.False(poll.Acknowledged);
         Assert.Null(poll.Enabled);
+    }
+
+    [Fact]
+    public async Task A_save_whose_command_the_receiver_refuses_fails()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Ublox);
+        await using var receiver = new UbloxReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+        device.Ubx.Remove((0x06, 0x16));
+
+        // The TLS/SSL configuration keeps the base Save, which sends the configuration's commands.
+        var configuration = new NtripUseTlsConfiguration();
+        configuration.Commands.Add(new PollSbasCommand());
+        await Assert.ThrowsAnyAsync<Exception>(() => configuration.Save(receiver));
     }
 }

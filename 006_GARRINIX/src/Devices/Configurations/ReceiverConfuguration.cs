@@ -102,8 +102,8 @@ namespace GARRINIX.Devices.Configurations
         public event EventHandler TriggerRefresh;
 
         /// <summary>
-        /// Sends the commands in list order, one at a time, awaiting each one. Any exception is
-        /// swallowed, so a failing command does not stop the rest from being sent.
+        /// Sends the commands in list order, one at a time, awaiting each one. A failing command
+        /// does not stop the rest from being sent; the failures are thrown together at the end.
         /// </summary>
         public virtual async Task Save(IGnssReceiver receiver)
         {
@@ -112,16 +112,22 @@ namespace GARRINIX.Devices.Configurations
                 return;
             }
 
+            var exceptions = new List<Exception>();
             foreach (ReceiverCommand command in Commands)
             {
                 try
                 {
                     DeviceCommandResult result = await receiver.SendCommand(command).ConfigureAwait(false);
                 }
-                catch
+                catch (Exception e)
                 {
-                    // Just eat this
+                    exceptions.Add(e);
                 }
+            }
+
+            if (exceptions.Count > 0)
+            {
+                throw new AggregateException("One or more commands failed to save", exceptions);
             }
         }
 
