@@ -366,8 +366,13 @@ namespace GARRINIX.Ntrip
                 {
                     Disconnect();
                 }
-                // Disconnect above unhooks the GGA handler and InitializeConnection does not hook
-                // it again, so with position reporting on _lastGga keeps its old value.
+                // Disconnect, above or at the end of the read loop, unhooked the GGA handler; it is
+                // hooked again so that _lastGga, and the GGA sent to the caster, follow the fix.
+                if (SendGga)
+                {
+                    GgaProvider.GgaReceived -= OnGgaStringReceived;
+                    HookGga();
+                }
                 await InitializeConnection(_socketProvider);
                 return true;
             }

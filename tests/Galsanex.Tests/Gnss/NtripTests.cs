@@ -53,6 +53,29 @@ public class NtripTests
     }
 
     [Fact]
+    public async Task After_the_caster_drops_the_connection_the_GGA_sent_to_it_follows_the_receivers_position()
+    {
+        await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+        var receiver = new NmeaReceiverStandIn();
+        await using var device = new NmeaGnssDevice(receiver, new TestLogger());
+        await device.Enable();
+        var log = new TestLogger();
+        var controller = new NtripController(device, receiver, new NtripSocketProvider(), log);
+        await controller.Connect(caster.Address, caster.Port, "LOCAL01", NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "secret"), sendGga: true, hostName: "127.0.0.1");
+        await caster.WaitForStreamConnections(1);
+
+        caster.DropClients();
+        await caster.WaitForStreamConnections(2);
+        await WaitUntil(() => log.Entries.Any(e => e.Contains("NTRIP connection restored")));
+        // The user moves on: GGA goes to the caster every 10 s, and it must carry the new latitude.
+        receiver.Latitude = 45.75;
+        await WaitUntil(() => caster.GgaSentences.Any(g => g.Contains(",4545.")));
+
+        controller.Disconnect();
+        await device.Disable();
+    }
+
+    [Fact]
     public async Task Wrong_credentials_are_refused_and_leave_the_controller_disconnected()
     {
         await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
