@@ -166,4 +166,26 @@ public class GenericSqliteExportTests
         var again = (await storage.GetRecords(tree).ToListAsync()).Single(r => r.Id == oak.Id);
         Assert.Equal("Oak", (await again.FetchTraitData()).Values.OfType<StringTraitData>().Single().Value);
     }
+
+    [Fact]
+    public async Task An_attachment_field_exported_to_plain_sqlite_reads_back_as_an_attachment_field()
+    {
+        using var temp = new TempProject();
+        var path = Path.Combine(temp.Folder, "photos.sqlite");
+        using (var source = await CreateSurvey(temp))
+        {
+            var photo = new Trait("Photo", DataType.Attachment);
+            await source.Insert(photo);
+            await source.Insert(new RecordTypeTrait(Assert.Single(await source.GetForms()), photo));
+            using var target = new GenericSqliteDataStorage(temp.Logger, null);
+            await target.Create(temp.Info("export") with { Filepath = path }, temp.User);
+            await new DataStorageExporter(source, target).ExportAll();
+            await target.CloseAsync();
+        }
+
+        using var reopened = new GenericSqliteDataStorage(temp.Logger, null);
+        await reopened.Open(temp.Info("export") with { Filepath = path }, temp.User);
+        var traits = await reopened.GetTraits(Assert.Single(await reopened.GetForms()));
+        Assert.Equal(DataType.Attachment, Assert.Single(traits, t => t.Name == "Photo").DataType);
+    }
 }

@@ -149,6 +149,11 @@ namespace Galsanex.Model
 
                 case "link":
                     return (DataType.Link, default);
+
+                // Logic and Attachment traits are both declared JSON. Only attachments hold record
+                // values, so a column read back without its stored trait is taken as one.
+                case "json":
+                    return (DataType.Attachment, default);
                 
                 default:
                     // The suffix check is done on the upper-cased name, so "text_jarray" and
