@@ -71,12 +71,12 @@ public class DefaultValueMetaDataOptions : EditControlViewModel
         if (current == null)
             return;
 
-        // An auto-sequenced default selects the User entry, so that entry must be present in the
-        // strategies passed in; First throws otherwise.
+        // An auto-sequenced default selects the User entry when the strategies passed in offer it;
+        // otherwise the entry chosen above stays (the "on new" one when nothing matched).
         if (current.AutoSequence == true)
         {
             UseSequenceNumber = true;
-            SelectedStrategy = list.First(x => x.Strategy is DefaultValueStrategy.User);
+            SelectedStrategy = list.FirstOrDefault(x => x.Strategy is DefaultValueStrategy.User) ?? SelectedStrategy;
         }
         else if (current.Strategy is { } s and not DefaultValueStrategy.User)
         {

@@ -15,7 +15,8 @@ using Xunit;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// A number field's optional limit, as typed into its entry on the field designer.
+    /// A field's options on the field designer: a number field's optional limit, as typed into its entry, and a text
+    /// field's saved default.
     /// </summary>
     public sealed class NumericLimitTests : System.IDisposable
     {
@@ -76,6 +77,23 @@ namespace Galsanex.Tests.ViewModel
             Assert.Equal(2, precision.Value);
             Assert.Equal("Precision", precision.Header);
             Assert.False(precision.HasChanges);
+        }
+
+        [Fact]
+        public void A_text_field_whose_saved_default_is_auto_sequenced_opens_its_default_options_with_the_sequence_on()
+        {
+            var trait = new MutableTrait("Tag", DataType.String)
+            {
+                MetaData = new TraitMetaData { DefaultValue = new DefaultValueMetaData { AutoSequence = true, DefaultValue = "T-" } },
+            };
+            var form = new RecordType("Tree", 3, "#00FF00");
+            var field = new Field(trait, new MutableRecordTypeTrait(form, trait.ToImmutableObject()), form, _storage);
+
+            var options = Assert.IsType<DefaultValueMetaDataOptions>(Assert.Single(EditControlViewModel.Load(field)!));
+
+            Assert.True(options.UseSequenceNumber);
+            Assert.Equal("T-", options.DefaultValue);
+            Assert.False(options.HasChanges);
         }
 
         private NumericMetaDataControl MaxControl(long saved)
