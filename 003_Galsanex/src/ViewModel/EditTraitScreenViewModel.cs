@@ -258,13 +258,14 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 	public override Task OnNavigateBack(BackNavigationArgs args)
 	{
 		// Back navigation while the screen is showing, with unsaved changes, turns into a save and
-		// is marked handled. After the user cancels the shared-field prompt, _saveAborted makes
-		// the next back press fall through to normal navigation, so the user is not trapped on
-		// this screen.
+		// is marked handled; while Save is off (no name or an invalid option) nothing is saved and
+		// the screen stays, so the input can be corrected or cancelled. After the user cancels the
+		// shared-field prompt, _saveAborted makes the next back press fall through to normal
+		// navigation, so the user is not trapped on this screen.
 		if (HasChanges && Message.IsShowing && !_saveAborted)
 		{
 			args.Handled = true;
-			return Save();
+			return CanSave() ? Save() : Task.CompletedTask;
 		}
 
 		return base.OnNavigateBack(args);
@@ -350,7 +351,7 @@ public partial class EditTraitScreenViewModel : ScreenViewModel<EditTraitScreenM
 	{
 		get
 		{
-			// An invalid edit control counts as a change, so back navigation routes into Save
+			// An invalid edit control counts as a change, so back navigation keeps the screen
 			// instead of silently discarding input that cannot be saved.
 			if (HasTraitAttributeChanges())
 			{

@@ -93,6 +93,44 @@ public sealed class DesignerFieldEditTests(HostedAppFixture app)
         Assert.Equal(["Concrete", "Steel", "Stone", "Wood"], saved.TemplateData!.Where(d => d.TraitId == material.Id).Select(d => d.ToSelectListData().Value.Text).Order());
     }
 
+    [Fact]
+    public async Task Back_on_a_field_whose_name_was_emptied_saves_nothing_and_keeps_the_field_s_screen()
+    {
+        await app.BackToHome();
+        var navigation = app.Hosted.Services.Ioc.Get<global::Mvvm.Core.IViewNavigation>();
+        await app.OnMainThread(() => navigation.GoToTemplatesRoot());
+        var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+        try
+        {
+            var designer = await NewBasicTemplate(app, manager, "49 back");
+
+            // +: a type "49 Wall"; its fields: + Text "Notes"; its row menu: Edit; the name emptied; the device's back.
+            var fields = await TemplateDesignerTests.AddRecordType(app, designer, "49 Wall");
+            await TemplateDesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.Default, "Notes");
+            var row = fields.AllRecordTypeTraits!.Single(t => t.Trait?.Name == "Notes");
+            _ = app.OnMainThread(() => ((IAsyncRelayCommand)row.MenuItems.First(m => m.Text == Properties.StringResources.Edit).SelectCommand).ExecuteAsync(null));
+            var edit = await app.WaitForScreen<EditTraitScreenViewModel>();
+            await app.WaitUntil(() => edit.Name == "Notes", "the field's name");
+            await app.OnMainThread(() => Task.FromResult(edit.Name = ""));
+            await app.OnMainThread(() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().HandleBackButton());
+
+            // The stored field keeps its name, and its screen stays for the name to be typed again or the edit cancelled.
+            Assert.Equal("Notes", (await fields.Storage.GetRecordTypeTraits(fields.RecordType!)).Single(t => t.TraitId == row.Trait!.Id).Trait.Name);
+            Assert.True(ReferenceEquals(edit, (await app.TopPage()).BindingContext), "the field's screen on top");
+            await app.OnMainThread(() => edit.CancelCommand.ExecuteAsync(null));
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await app.Back();
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+
+            await SaveDesigner(app);
+        }
+        finally
+        {
+            await app.OnMainThread(() => navigation.NavigateHome());
+            await app.BackToHome();
+        }
+    }
+
     /// <summary>The designer's toolbar Save, back on the template list.</summary>
     internal static async Task SaveDesigner(HostedAppFixture app)
     {
