@@ -13,9 +13,9 @@ public class UserPermissions : ViewModelBase
         Email = projectUser.Email;
 
         var role = projectUser.Role;
-        // Editors count as admins here alongside super admins; any other role leaves IsAdmin
-        // false.
-        IsAdmin = role == Role.SuperAdmin || role == Role.Editor;
+        // Owners and admins count as admins here, as the roles screen compares them; any other
+        // role leaves IsAdmin false.
+        IsAdmin = role == Role.Owner || role == Role.Admin;
     }
 
     public string Email { get; set; }
