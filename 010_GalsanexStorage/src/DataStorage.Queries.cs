@@ -275,7 +275,7 @@ namespace Galsanex.Storage
                 case GalsanexDataType.LinkData:
                     // The second query runs only when the first finds nothing, because ||
                     // short-circuits across the awaits.
-                    return await RecordTypeTraitTable.Where(f => f.Id == recordTypeTrait.Id).HasAny() ||
+                    return await LinkTable.Where(f => f.RecordTypeTraitId == recordTypeTrait.Id).HasAny() ||
                            await RecordTypeTable.Where(f => f.SubsectionParentId == recordTypeTrait.RecordTypeId).HasAny();
             }
 
