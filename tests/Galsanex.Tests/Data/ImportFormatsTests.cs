@@ -120,15 +120,21 @@ public class ImportFormatsTests : IDisposable
         Assert.Equal(41.25, point.Y, 3);
     }
 
-    [Fact]
-    public async Task A_shapefile_without_a_prj_asks_again_for_its_coordinate_system_after_the_first_ask_was_aborted()
+    /// <summary>A shapefile of one point (12.5, 41.25) with no .prj, opened as an import source.</summary>
+    private async Task<ShapeFileImportableSource> PlotsWithoutPrj()
     {
         var basePath = Path.Combine(_folder, "plots");
         var attributes = new AttributesTable();
         attributes.Add("Name", "Plot 1");
         var feature = new Feature(new Point(12.5, 41.25), attributes);
         new ShapefileDataWriter(basePath, GeometryFactory.Default) { Header = ShapefileDataWriter.GetHeader(feature, 1) }.Write(new[] { feature });
-        var source = await ShapeFileImportableSource.Create(new FilePath(basePath + ".shp"), Logger);
+        return await ShapeFileImportableSource.Create(new FilePath(basePath + ".shp"), Logger);
+    }
+
+    [Fact]
+    public async Task A_shapefile_without_a_prj_asks_again_for_its_coordinate_system_after_the_first_ask_was_aborted()
+    {
+        var source = await PlotsWithoutPrj();
 
         // The user aborts the first ask, then assumes WGS84 when the import is tried again.
         var answers = new Queue<string>(new[] { "Abort", "Assume WGS84" });
@@ -154,12 +160,7 @@ public class ImportFormatsTests : IDisposable
     [Fact]
     public async Task A_shapefile_without_a_prj_ends_its_import_when_the_coordinate_system_ask_is_closed_without_a_choice()
     {
-        var basePath = Path.Combine(_folder, "plots");
-        var attributes = new AttributesTable();
-        attributes.Add("Name", "Plot 1");
-        var feature = new Feature(new Point(12.5, 41.25), attributes);
-        new ShapefileDataWriter(basePath, GeometryFactory.Default) { Header = ShapefileDataWriter.GetHeader(feature, 1) }.Write(new[] { feature });
-        var source = await ShapeFileImportableSource.Create(new FilePath(basePath + ".shp"), Logger);
+        var source = await PlotsWithoutPrj();
 
         EventHandler<NotificationEventArgs<UserNotification>> close = (_, e) =>
         {
