@@ -229,10 +229,14 @@ namespace DevExpress.Xpf.ExpressionEditor {
 		private void OnPreviewRichEditTextInput(TextCompositionEventArgs e) {
 			// Empty composition text, for example from dead keys, is ignored.
 			if (string.IsNullOrEmpty(e.Text)) return;
-			var eventArgs = new System.Windows.Forms.KeyPressEventArgs(e.Text.ToCharArray().Single());
-			if (controller != null)
-				controller.OnKeyPress(eventArgs);
-			e.Handled = eventArgs.Handled;
+			// Text of more than one character, such as an input-method commit or a surrogate
+			// pair, reaches the controller one character at a time.
+			foreach (char c in e.Text) {
+				var eventArgs = new System.Windows.Forms.KeyPressEventArgs(c);
+				if (controller != null)
+					controller.OnKeyPress(eventArgs);
+				e.Handled |= eventArgs.Handled;
+			}
 		}
 
 		protected void OnDocumentationControlElementSelected(object sender, IntelliElementSelectedEventArgs e) {
