@@ -191,7 +191,7 @@ namespace Galsanex.Wpf.Services.GDAL
                     "Warping GeoTIFF from {SourceLabel} to WGS84. Input: {InputPath}",
                     sourceLabel, inputPath);
 
-                string warpedPath = await Task.Run(() =>
+                string warpedPath = await Task.Run(() => RunWithErrorHandler(errorHandler, () =>
                 {
                     using (var src = Gdal.Open(inputPath, Access.GA_ReadOnly))
                     {
@@ -269,7 +269,7 @@ namespace Galsanex.Wpf.Services.GDAL
                             return outputPath;
                         }
                     }
-                });
+                }));
 
                 // Fail when GDAL reported errors during the warp.
                 var fatalErrors = errorHandler.Errors
@@ -360,7 +360,7 @@ namespace Galsanex.Wpf.Services.GDAL
                 _logger.LogInformation(
                     "Converting 16-bit GeoTIFF to 8-bit. Input: {InputPath}", inputPath);
 
-                string result = await Task.Run(() =>
+                string result = await Task.Run(() => RunWithErrorHandler(errorHandler, () =>
                 {
                     using (var src = Gdal.Open(inputPath, Access.GA_ReadOnly))
                     {
@@ -402,7 +402,7 @@ namespace Galsanex.Wpf.Services.GDAL
                             return outputPath;
                         }
                     }
-                });
+                }));
 
                 var fatalErrors = errorHandler.Errors
                     .Where(x => x.Level >= CPLErr.CE_Failure)
@@ -432,6 +432,26 @@ namespace Galsanex.Wpf.Services.GDAL
             finally
             {
                 CleanUpErrorHandler();
+            }
+        }
+
+        /// <summary>
+        /// Runs GDAL work on the current worker thread with the handler pushed there too, because
+        /// GDAL keeps its error handlers per thread.
+        /// </summary>
+        private static T RunWithErrorHandler<T>(GDalErrorHandler errorHandler, Func<T> work)
+        {
+            Gdal.GDALErrorHandlerDelegate handler = errorHandler.HandleError;
+            Gdal.PushErrorHandler(handler);
+            try
+            {
+                return work();
+            }
+            finally
+            {
+                Gdal.PopErrorHandler();
+                // Keeps the delegate referenced while native GDAL holds it.
+                GC.KeepAlive(handler);
             }
         }
 
