@@ -35,6 +35,7 @@ namespace InputSimulatorStandard
     public interface IKeyboardSimulator
     {
         IKeyboardSimulator KeyDown(VirtualKeyCode keyCode);
+        IKeyboardSimulator KeyPress(VirtualKeyCode keyCode);
         IKeyboardSimulator TextEntry(string text);
     }
 
@@ -43,6 +44,7 @@ namespace InputSimulatorStandard
     {
         public List<string> Sent { get; } = new();
         public IKeyboardSimulator KeyDown(VirtualKeyCode keyCode) { Sent.Add(keyCode.ToString()); return this; }
+        public IKeyboardSimulator KeyPress(VirtualKeyCode keyCode) { Sent.Add(keyCode.ToString()); return this; }
         public IKeyboardSimulator TextEntry(string text) { Sent.Add(text); return this; }
     }
 

@@ -544,7 +544,7 @@ public partial class NumPadView : UserControl
 
             if (vkey != null)
             {
-                _simulator.Keyboard.KeyDown(vkey.Value);
+                _simulator.Keyboard.KeyPress(vkey.Value);
             }
             else
             {
