@@ -422,12 +422,12 @@ public partial class NumPadView : UserControl
 
         if (!CustomKeysVisible)
         {
-            // Reverse mapping when the custom keys are hidden: Negate+1 .. Negate+10 go back to
-            // the digit with the same offset. Negate itself is excluded so the first custom key
-            // keeps its value.
+            // Reverse mapping when the custom keys are hidden: Negate+1 .. Negate+9 go back to
+            // the digit with the same offset and Negate+10 to Key0. Negate itself is excluded so
+            // the first custom key keeps its value.
             if (k > (int)NumPadKey.Custom1 && k < (int)NumPadKey.Custom1 + 11)
             {
-                return (NumPadKey)((int)current - (int)NumPadKey.Custom1);
+                return (NumPadKey)(((int)current - (int)NumPadKey.Custom1) % 10);
             }
 
             return current;
@@ -439,9 +439,10 @@ public partial class NumPadView : UserControl
         {
             if (current == NumPadKey.Num0)
             {
-                if (CustomNumericKeys.Count > 9)
+                // Key0 follows Key9, as custom index 10.
+                if (CustomNumericKeys.Count > 10)
                 {
-                    return (NumPadKey)((int)NumPadKey.Num9 + (int)NumPadKey.Custom1);
+                    return (NumPadKey)(10 + (int)NumPadKey.Custom1);
                 }
             }
             else
