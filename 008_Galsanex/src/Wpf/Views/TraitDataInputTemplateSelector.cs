@@ -130,7 +130,7 @@ public class TraitDataInputTemplateSelector : DataTemplateSelector
 				break;
 
 			case AttachmentItemEditor:
-				viewDefinition = typeof(DateTraitDataView);
+				viewDefinition = typeof(AttachmentTraitDataView);
 				break;
 
 			case PickListTraitDataEditor:
