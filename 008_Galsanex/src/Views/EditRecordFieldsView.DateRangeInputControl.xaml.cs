@@ -17,13 +17,13 @@ namespace Galsanex.Views
             startDatePicker.SetValue(MaterialEntryEffect.IsEnabledProperty, true);
             // This is a relative path, so the inherited context must expose StartDate and EndDate,
             // each with a DateValue.
-            startDatePicker.SetBinding(DatePicker.DateProperty, "StartDate.DateValue");
+            startDatePicker.SetBinding(NullableDatePicker.NullableDateProperty, "StartDate.DateValue");
             startDatePicker.HorizontalOptions = LayoutOptions.Start;
             startDatePicker.WidthRequest = 150d;
 
             var endDatePicker = new NullableDatePicker();
             endDatePicker.SetValue(MaterialEntryEffect.IsEnabledProperty, true);
-            endDatePicker.SetBinding(DatePicker.DateProperty, "EndDate.DateValue");
+            endDatePicker.SetBinding(NullableDatePicker.NullableDateProperty, "EndDate.DateValue");
             // EndAndExpand gives the end picker the leftover row width, placing it at the far
             // edge.
             endDatePicker.HorizontalOptions = LayoutOptions.EndAndExpand;

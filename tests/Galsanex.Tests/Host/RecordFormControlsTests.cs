@@ -7,6 +7,7 @@ using Galsanex.Properties;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.TraitData;
 using Galsanex.ViewModel;
+using Galsanex.ViewModel.TraitDataValues.Editors;
 using Galsanex.ViewModel.Workspaces;
 using Galsanex.Views.Controls;
 using Galsanex.Views.Pages;
@@ -70,6 +71,34 @@ public sealed class RecordFormControlsTests(HostedAppFixture app)
         }
         // Signed out, a project of the signed-out user open (the next job may open again the project it finds open).
         await app.CreateProject("52 form signed out");
+    }
+
+    /// <summary>A Point's date range field: its two dates picked, then the range cleared (the number pad's Delete) empties the end picker.</summary>
+    [Fact]
+    public async Task A_date_range_picked_then_cleared_empties_its_end_picker()
+    {
+        var template = ReservedTemplates.GetBasicTemplate(out var traits);
+        var span = new Trait("Span 61", DataType.Date, (int)TraitValueTypes.DateTimeValueTypes.DateRange);
+        template.Traits!.Add(span);
+        template.FormTraits!.Add(new RecordTypeTrait(traits.Forms.Point, span) { SortOrder = 50 });
+        await using (await app.SignedInWithoutLicence())
+        {
+            var form = new RecordFormTests(app);
+            var (host, _) = await form.OpenNewBasicProject("61 range", template);
+            var edit = await form.AddFromWorkspace(host, "Point");
+            var page = (EditRecordPage)await app.TopPage();
+            var range = (DateRangeTraitDataEditor)edit.RecordTraits!.Single(t => t.Text == "Span 61").TraitData;
+            var pickers = Field(page, "Span 61").OfType<NullableDatePicker>().ToArray();
+            await app.OnMainThread(() => Set(() => (pickers[0].Date, pickers[1].Date) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 11))));
+            Assert.Equal("10d", range.DisplayValue);
+
+            await app.OnMainThread(() => range.HandleNumPadKey(NumPadKey.Delete));
+            Assert.Null(range.EndDate.Value);
+            Assert.Null(pickers[1].NullableDate);
+            await app.BackToHome();
+        }
+        // Signed out, a project of the signed-out user open (the next job may open again the project it finds open).
+        await app.CreateProject("61 range signed out");
     }
 
     [Fact]
