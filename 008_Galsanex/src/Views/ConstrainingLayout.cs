@@ -121,28 +121,29 @@ public static class ConstrainingLayoutExtensions
         // See if the height request is set
         if (layout.HeightRequest >= 0)
         {
-            // An explicit height fixes both heights, and the maximum bounds are then skipped.
+            // An explicit height fixes both heights, and the maximum height is then skipped.
             minimum.Height = layout.HeightRequest;
             request.Height = layout.HeightRequest;
         }
         else
         {
-            // Height not set, see if Maximum width is set
-            var max = layout.GetMaxWidth();
+            // Height not set, see if Maximum height is set
             // Maximums run after minimums, so when both apply a lower maximum wins: min 300 and
             // max 200 give 200.
             var maxHeight = layout.GetMaxHeight();
-            if (max != null)
-            {
-                minimum.Width = Math.Min(max.Value, minimum.Width);
-                request.Width = Math.Min(max.Value, request.Width);
-            }
-
             if (maxHeight != null)
             {
                 minimum.Height = Math.Min(maxHeight.Value, minimum.Height);
                 request.Height = Math.Min(maxHeight.Value, request.Height);
             }
+        }
+
+        // Maximum width applies whether or not a height is set.
+        var max = layout.GetMaxWidth();
+        if (max != null)
+        {
+            minimum.Width = Math.Min(max.Value, minimum.Width);
+            request.Width = Math.Min(max.Value, request.Width);
         }
 
         // SizeRequest and Size are structs, so the edited copies must be written back.

@@ -131,4 +131,22 @@ public sealed class ControlThemesTests(HostedAppFixture app)
 
         Assert.Equal(54, height);
     }
+
+    /// <summary>A constraining layout given a height and the banner's maximum width (720) is measured no wider around wider content.</summary>
+    [Fact]
+    public async Task A_constraining_layout_with_a_height_keeps_its_maximum_width()
+    {
+        var width = await app.OnMainThread(() =>
+        {
+            var layout = new Galsanex.Views.ConstrainingLayout
+            {
+                HeightRequest = 54,
+                MaximumWidthRequest = 720,
+                Content = new BoxView { WidthRequest = 900 }
+            };
+            return Task.FromResult(layout.Measure(1000, double.PositiveInfinity).Request.Width);
+        });
+
+        Assert.Equal(720, width);
+    }
 }
