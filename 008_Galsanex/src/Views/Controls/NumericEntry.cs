@@ -132,9 +132,9 @@ namespace Galsanex.Views.Controls
          return ( double? )element.GetValue( ValueProperty );
       }
 
-      public static void SetAllowNullValue( EntryView element, double value )
+      public static void SetAllowNullValue( EntryView element, bool value )
       {
-         element.SetValue( ValueProperty, value );
+         element.SetValue( AllowNullValueProperty, value );
       }
 
       public static void SetDecimalPlaces( EntryView entry, int decimals )
