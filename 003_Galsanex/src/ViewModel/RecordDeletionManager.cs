@@ -87,9 +87,9 @@ public static partial class RecordDeletionManager
     
     /// <summary>
     /// Unlinks every related record from this record, then deletes it with forced link removal.
-    /// Being async void, exceptions here are not observed by the notification that triggers it.
+    /// Its exceptions go to the notification action that runs it, not to the synchronization context.
     /// </summary>
-    private static async void ForceDelete(this RecordViewModel recordViewModel, IEnumerable<Record>? related)
+    private static async Task ForceDelete(this RecordViewModel recordViewModel, IEnumerable<Record>? related)
     {
         var record = recordViewModel.Record;
         var storage = recordViewModel.Storage;
@@ -193,10 +193,9 @@ public static partial class RecordDeletionManager
         foreach (var l in data.OfType<RecordData<LinkTraitData>>())
         {
             var linkData = l.TraitData;
-            // Links without a loaded target are skipped here; CheckForRelatedData would otherwise
-            // try to fetch the target itself.
-            if (linkData.TargetRecord == null ||
-                linkData.Trait.ValueType != (int)TraitValueTypes.LinkValueTypes.Subsection)
+            // Only subsection links are checked; CheckForRelatedData fetches a target that is not
+            // loaded yet.
+            if (linkData.Trait.ValueType != (int)TraitValueTypes.LinkValueTypes.Subsection)
             {
                 continue;
             }
