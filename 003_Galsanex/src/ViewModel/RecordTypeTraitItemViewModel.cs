@@ -37,7 +37,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
     public static string MoreHeader => Galsanex.Properties.StringResources.More;
 
-    private readonly RecordTypeTrait _recordTypeTrait;
+    private RecordTypeTrait _recordTypeTrait;
     private readonly MenuItem _toggleHideItem;
     private readonly MenuItem _toggleLabelItem;
     private readonly MenuItem _toggleRequiredItem;
@@ -234,7 +234,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     /// <summary>
     /// Gets the record type for this column.
     /// </summary>
-    public RecordTypeTrait RecordTypeTrait => RowKey;
+    public RecordTypeTrait RecordTypeTrait => _recordTypeTrait;
 
     /// <summary>
     /// Gets the menu items associated with this column.
@@ -362,7 +362,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
         details = details with { Required = required };
 
-        await Storage.Update(field with { MetaData = details }).ConfigureAwait(false);
+        await Storage.Update(_recordTypeTrait = field with { MetaData = details }).ConfigureAwait(false);
 
         // Runs after the save so the menu text and Required column reflect the value just stored.
         InvalidateRequiredState();
@@ -392,7 +392,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
     {
         // Missing metadata is replaced by a fresh default before Label is set, so a field with no
         // metadata can still be toggled.
-        await Storage.Update(field with { MetaData = (field.MetaData ?? new RecordTypeTraitMetaData()) with { Label = label } }
+        await Storage.Update(_recordTypeTrait = field with { MetaData = (field.MetaData ?? new RecordTypeTraitMetaData()) with { Label = label } }
         ).ConfigureAwait(false);
 
         InvalidateLabelState();
@@ -422,6 +422,7 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
         };
 
         await this.Storage.Update(update).ConfigureAwait(false);
+        _recordTypeTrait = update;
 
         InvalidateHideState();
     }

@@ -107,6 +107,11 @@ public sealed class FieldDesignerTests(HostedAppFixture app)
             await app.Tap(await MenuButton(app, floorPage, "Height", Properties.StringResources.RecordTypeTrait_MakeRequired));
             var floorType = floor.RecordType!;
             await app.WaitUntil(() => floor.Storage.GetRecordTypeTraits(floorType).Result.Single(t => t.Trait.Name == "Height").Required, "Height required");
+            // Its Hide, then the row's Unhide: stored hidden, then shown again.
+            await app.Tap(await MenuButton(app, floorPage, "Height", Properties.StringResources.Hide));
+            await app.WaitUntil(() => floor.Storage.GetRecordTypeTraits(floorType).Result.Single(t => t.Trait.Name == "Height").Hidden, "Height hidden");
+            await app.Tap(await MenuButton(app, floorPage, "Height", Properties.StringResources.RecordTypeTrait_Unhide));
+            await app.WaitUntil(() => !floor.Storage.GetRecordTypeTraits(floorType).Result.Single(t => t.Trait.Name == "Height").Hidden, "Height shown again");
             app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.RecordTypeTrait_DeleteAll;
             try
             {
