@@ -231,5 +231,13 @@ public class StatusItemsViewModel : ViewModelBase
             _statusText = null;
             OnPropertyChanged(nameof(HasStatus));
         }
+
+        // As in a batch, the text is rebuilt even when the list is unchanged: the item's value is
+        // changed in place.
+        if (list is not null)
+        {
+            _statusText = null;
+            OnPropertyChanged(nameof(StatusText));
+        }
     }
 }

@@ -137,4 +137,14 @@ public sealed class AboutExportProfileAndGnssStatusTests(HostedAppFixture app)
             (device.Interval, device.Latitude, device.Longitude, device.Error) = (TimeSpan.FromMilliseconds(100), 45.5, -122.25, (0.45, 0.40));
         }
     }
+
+    [Fact]
+    public void A_reading_changed_outside_a_batch_shows_its_new_value_in_the_status_text()
+    {
+        var status = new StatusItemsViewModel(null!, null!);
+        status.UpdateStatusItem(StringResources.Accuracy, "0.5 m");
+        Assert.Contains($"{StringResources.Accuracy}: 0.5 m", status.StatusText);
+        status.UpdateStatusItem(StringResources.Accuracy, "0.2 m");
+        Assert.Contains($"{StringResources.Accuracy}: 0.2 m", status.StatusText);
+    }
 }
