@@ -25,6 +25,8 @@ namespace Galsanex.ViewModel
             // The base OnAppearing is called from inside OnAppearing.
             await base.OnAppearing(message).ConfigureAwait(false);
             SelectableFieldViewModel = Message.SelectedField;
+            // A popup opened through its route carries no field, so there is nothing to select.
+            if (SelectableFieldViewModel is null) return;
             // This subscription is removed in Dispose.
             SelectableFieldViewModel.PreviewGoNext += OnGoNext;
 

@@ -52,6 +52,18 @@ public sealed class RouteTableTests
     }
 
     [Fact]
+    public async System.Threading.Tasks.Task SelectListPopup_BuiltFromItsRoute_AppearsWithNoField()
+    {
+        var address = new Uri("selectlistpopup", UriKind.Relative);
+        var message = (Galsanex.ViewModel.SelectListPopupMessage)PageRoutes.FindRouteForUri(address).MessageBuilder(address);
+        var viewModel = new Galsanex.ViewModel.SelectListPopupViewModel();
+
+        await viewModel.OnAppearing(message);
+
+        Assert.Null(viewModel.SelectableFieldViewModel);
+    }
+
+    [Fact]
     public void AbsoluteAddressEndingInASlash_IsFoundByItsLastSegment()
     {
         Assert.Equal(typeof(AboutPage), PageRoutes.FindRouteForUri(new Uri("galsanex://home/about/")).PageType);
