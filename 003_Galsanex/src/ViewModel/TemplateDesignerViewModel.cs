@@ -600,7 +600,7 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
     async Task SaveAndClose()
     {
         await Save();
-        await Message.Hide();
+        if (!HasUnsavedChanges) await Message.Hide();
     }
 
     Task AbortChanges()
@@ -632,11 +632,11 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         else if (Message.TemplateToEdit is not null)
         {
             // The template is written to the templates folder under its name (SaveTemplateChanges
-            // reports a failed write itself), and the screen closes after the save.
+            // reports a failed write itself), and the screen closes after a save that succeeded.
             await SaveTemplateChanges();
             SubHeaderText = $"Template: {Template?.TemplateInfo.Name}";
 
-            await Message.Hide();
+            if (!HasUnsavedChanges) await Message.Hide();
             App.TrackEvent("Save Template", new Dictionary<string, string> { { "Template Name", Template?.TemplateInfo.Name ?? "" } });
         }
         else

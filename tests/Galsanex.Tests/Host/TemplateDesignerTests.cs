@@ -78,6 +78,54 @@ public sealed class TemplateDesignerTests(HostedAppFixture app)
         Assert.Contains(await created.Storage.GetRecordTypes(), r => r.Name == "Job");
     }
 
+    [Fact]
+    public async Task Back_with_unsaved_changes_answered_Save_keeps_the_designer_when_the_template_file_cannot_be_written()
+    {
+        await app.BackToHome();
+        var templates = app.Hosted.Services.Locations.TemplatesDirectory;
+        Directory.CreateDirectory(templates);
+        var file = Path.Combine(templates, "81 unsaved.json");
+        var template = ReservedTemplates.GetBasicRelationshipTemplate();
+        template.TemplateInfo = template.TemplateInfo with { Name = "81 unsaved" };
+        await template.SaveFile(file);
+        await app.OnMainThread(() => new TemplateManagerMessage().Show());
+        try
+        {
+            var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+            await app.OnMainThread(() => manager.Refresh(false));
+            await app.WaitUntil(() => manager.Templates?.Any(t => t.Text == "81 unsaved") == true, "81 unsaved listed");
+            await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)manager.Templates!.Single(t => t.Text == "81 unsaved").SelectCommand).ExecuteAsync(null));
+            var designer = await app.WaitForScreen<TemplateDesignerViewModel>();
+            await app.WaitUntil(() => designer.AllRecordTypes?.Any(r => r.Text == "Job") == true, "the designer loaded");
+            await AddRecordType(app, designer, "81 Tree");
+            await app.Back();
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+
+            // The file cannot be written (a folder stands in its place); the device's back, the prompt answered Save.
+            File.Delete(file);
+            Directory.CreateDirectory(file);
+            var shown = app.Hosted.Services.Shown.Count;
+            app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.Save;
+            await app.OnMainThread(() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().HandleBackButton());
+            await app.WaitUntil(() => app.Hosted.Services.Shown.Skip(shown).Any(s => s.Contains(Properties.StringResources.TemplateDesigner_SaveFailed)), "the failed save shown");
+            await Task.Delay(1000);
+
+            // The designer stays with its edits; once the file can be written, back and Save write them.
+            Assert.True(ReferenceEquals(designer, (await app.TopPage()).BindingContext), "the designer on top");
+            Directory.Delete(file);
+            await app.OnMainThread(() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().HandleBackButton());
+            await app.WaitForScreen<TemplateManagerViewModel>();
+            Assert.Contains(ProjectTemplate.Deserialize(await File.ReadAllTextAsync(file))!.Forms!, f => f.Name == "81 Tree");
+        }
+        finally
+        {
+            app.Hosted.Services.AnswerPrompt = () => null;
+            await app.OnMainThread(() => new HomeScreenMessage().Show());
+            await app.WaitForScreen<HomeScreenViewModel>();
+            if (Directory.Exists(file)) Directory.Delete(file);
+        }
+    }
+
     /// <summary>
     /// A Basic relationship project with a job; the job's workspace, its + button; in the record type selector:
     /// the edit (pencil) button, then the template editor button.
