@@ -271,13 +271,13 @@ public partial class ImportableSourceViewModel : ViewModelBase
                             && map.SpatialReferenceConfigurability != SpatialReferenceConfigurability.None)
                         {
                             Logger.LogInformation("Mapped Geospatial traits detected, but spatial reference is not confirmed");
-                            if (await RequestUserDefinedCoordinateSystem(map) != ImportContinuationResult.ContinueImport)
+                            if (await RequestUserDefinedCoordinateSystem(map) == ImportContinuationResult.AbortAll)
                             {
                                 Logger.LogWarning("User aborted import due to unconfirmed spatial reference");
                                 return false;
                             }
 
-                            // Confirmation of CRS translation has occurred, all good
+                            // Confirmation of CRS translation has occurred, or the user chose to go on without it
                             shouldAutoImport = true;
                         }
                     }

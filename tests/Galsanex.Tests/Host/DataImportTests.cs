@@ -147,6 +147,20 @@ public sealed class DataImportTests(HostedAppFixture app)
         await AssertTrees(await Import(app, kml, Write("21-trees.kml", TreesKml), ImportMode.Mapped));
     }
 
+    [Fact]
+    public async Task Mapped_onto_the_point_form_a_csv_whose_coordinate_system_is_skipped_imports_its_rows_when_the_user_continues()
+    {
+        await using var user = await app.SignedInWithoutLicence();
+        await app.CreateProject("81 mapped skip");
+        var workspace = await OpenWorkspace(app, "81 mapped skip");
+
+        // The coordinate system prompt answered Skip import, the next one Continue import (without location).
+        var records = await Import(app, workspace, Write("81-trees.csv", TreesCsv), ImportMode.Mapped, map: _ => app.Hosted.Services.AnswerPrompt = () =>
+            app.Hosted.Services.Shown[^1].Contains(Galsanex.Properties.StringResources.Import_SkipImport) ? Galsanex.Properties.StringResources.Import_SkipImport : Galsanex.Properties.StringResources.Import_ContinueImport);
+
+        Assert.Equal(["Ash 3", "Elm 2", "Oak 1"], records.Select(r => r.Name).Order());
+    }
+
     /// <summary>Home: a tap on the (Basic) project; the GNSS setup it may open first is closed with back.</summary>
     internal static async Task<WorkspaceHostViewModel> OpenWorkspace(HostedAppFixture app, string name)
     {
