@@ -123,15 +123,15 @@ public class CustomKeysConfigurationControl : EditControlViewModel
     }
 
     /// <summary>
-    /// Saves a null key array when the list is empty rather than an empty array, and UpdateKey
-    /// copies each pending KeyValue into its key first.
+    /// Saves a null key array when the list is empty rather than an empty array; each key is saved
+    /// as its dialog's OK last set it, so text left in a dialog closed without OK is not saved.
     /// </summary>
     public override async Task CommitChanges()
     {
         await DetermineEditMode();
         Trait.MetaData = (Trait.MetaData ?? new()) with
         {
-            CustomKeys = CustomKeys.Count == 0 ? null : CustomKeys.Select(k => k.UpdateKey()).ToArray(),
+            CustomKeys = CustomKeys.Count == 0 ? null : CustomKeys.Select(k => k.Key).ToArray(),
             IsMultiValue = IsMultiValue,
         };
     }

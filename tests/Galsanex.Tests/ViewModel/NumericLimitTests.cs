@@ -15,8 +15,8 @@ using Xunit;
 namespace Galsanex.Tests.ViewModel
 {
     /// <summary>
-    /// A field's options on the field designer: a number field's optional limit, as typed into its entry, and a text
-    /// field's saved default.
+    /// A field's options on the field designer: a number field's optional limit, as typed into its entry, and its
+    /// custom keys, and a text field's saved default.
     /// </summary>
     public sealed class NumericLimitTests : System.IDisposable
     {
@@ -94,6 +94,19 @@ namespace Galsanex.Tests.ViewModel
             Assert.True(options.UseSequenceNumber);
             Assert.Equal("T-", options.DefaultValue);
             Assert.False(options.HasChanges);
+        }
+
+        [Fact]
+        public async Task A_custom_key_s_text_edited_in_its_dialog_closed_without_OK_is_not_saved()
+        {
+            var trait = new MutableTrait("Count", DataType.Number) { MetaData = new TraitMetaData { CustomKeys = [new CustomKey("A")] } };
+            var form = new RecordType("Tree", 3, "#00FF00");
+            var keys = new CustomKeysConfigurationControl(new Field(trait, new MutableRecordTypeTrait(form, trait.ToImmutableObject()), form, _storage));
+
+            keys.CustomKeys[0].KeyValue = "";
+            await keys.CommitChanges();
+
+            Assert.Equal("A", Assert.Single(trait.MetaData!.CustomKeys!).DisplayKey);
         }
 
         private NumericMetaDataControl MaxControl(long saved)
