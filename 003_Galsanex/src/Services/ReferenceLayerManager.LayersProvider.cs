@@ -294,7 +294,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 
 		var tokenSource = new CancellationTokenSource();
 		progressMsg.CancelCommand = new RelayCommand<ProgressMessage>(
-			_ => tokenSource.Cancel());
+			_ => { try { tokenSource.Cancel(); } catch (ObjectDisposedException) { } });
 
 		SKBitmap? preview = null;
 		var previewTask = _renderService.TryRenderToSkBitmap(
@@ -306,7 +306,7 @@ public partial class ReferenceLayerManager : IReferenceLayerManager, IDisposable
 		preview = await previewTask;
 		progressMsg.Progress = 1f;
 		// The token source is disposed once rendering has returned. A cancel pressed after that
-		// would hit a disposed source.
+		// has nothing left to cancel and is ignored.
 		tokenSource.Dispose();
 
 		if (preview == null)
