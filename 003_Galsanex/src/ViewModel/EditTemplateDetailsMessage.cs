@@ -58,8 +58,8 @@ namespace Galsanex.ViewModel
         #region IRoutableScreenRequest
 
         /// <summary>
-        /// Used for routed navigation; Template stays null on this path, so the view model must not
-        /// be shown from a URI without a template being supplied some other way.
+        /// Used for routed navigation; Template stays null on this path, and the view model closes
+        /// the screen as cancelled.
         /// </summary>
         private EditTemplateDetailsMessage(Uri uri) : base(uri) { }
 

@@ -350,6 +350,8 @@ namespace Galsanex.ViewModel
             Message.Cancelled = false;
 
             Template = message.Template;
+            // A screen opened through its route carries no template, so there is nothing to edit.
+            if (Template is null) { await Close(); return; }
             Name = Template.TemplateInfo.Name;
             Description = Template.TemplateInfo.Description;
 

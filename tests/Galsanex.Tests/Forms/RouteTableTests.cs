@@ -64,6 +64,17 @@ public sealed class RouteTableTests
     }
 
     [Fact]
+    public async System.Threading.Tasks.Task EditTemplateDetails_BuiltFromItsRoute_ClosesAsCancelled()
+    {
+        var address = new Uri("edittemplatedetails", UriKind.Relative);
+        var message = (Galsanex.ViewModel.EditTemplateDetailsMessage)PageRoutes.FindRouteForUri(address).MessageBuilder(address);
+
+        await new Galsanex.ViewModel.EditTemplateDetailsViewModel(null, null, null, null, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance).OnAppeared(message);
+
+        Assert.True(message.Cancelled);
+    }
+
+    [Fact]
     public void AbsoluteAddressEndingInASlash_IsFoundByItsLastSegment()
     {
         Assert.Equal(typeof(AboutPage), PageRoutes.FindRouteForUri(new Uri("galsanex://home/about/")).PageType);
