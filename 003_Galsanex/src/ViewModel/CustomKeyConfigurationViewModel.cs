@@ -59,6 +59,8 @@ public class CustomKeyConfigurationViewModel : ScreenViewModel<CustomKeyConfigur
 
     private Task Close()
     {
+        // Closed without OK, the list shows the key's text again instead of the discarded edit.
+        KeyValue = Key.DisplayKey;
         return Message.Hide();
     }
 
