@@ -149,12 +149,12 @@ namespace GARRINIX.Ntrip
 
         private void InitializeReadTask()
         {
-            // ReadProc is async void, so _readTask completes at its first await, not when reading
-            // ends. Exceptions thrown inside it are not observed through the task.
+            // _readTask completes when reading ends, and holds any exception thrown inside
+            // ReadProc.
             _readTask = Task.Run(ReadProc);
         }
 
-        private async void ReadProc()
+        private async Task ReadProc()
         {
             _logger.Debug("Starting NTRIP socket read thread");
             _socket.ReceiveTimeout = 4500;
@@ -203,10 +203,10 @@ namespace GARRINIX.Ntrip
             }
             finally
             {
-                // Still connected means the loop ended on its own (device disabled or error).
-                // Disconnect sets the flag to true, and resetting it to false makes this end count
-                // as unexpected.
-                if (_socket.Connected)
+                // Still connected, with no shutdown asked for, means the loop ended on its own
+                // (device disabled or error). Disconnect sets the flag to true, and resetting it to
+                // false makes this end count as unexpected.
+                if (_socket.Connected && !_shutdownFlag)
                 {
                     Disconnect();
                     _shutdownFlag = false;
@@ -366,6 +366,10 @@ namespace GARRINIX.Ntrip
                 {
                     Disconnect();
                 }
+                // The old read loop ends before the socket is replaced, so it never reads from or
+                // shuts down the new one. Its own failure is not this reconnect's.
+                if (_readTask != null)
+                    await Task.WhenAny(_readTask);
                 // Disconnect, above or at the end of the read loop, unhooked the GGA handler; it is
                 // hooked again so that _lastGga, and the GGA sent to the caster, follow the fix.
                 if (SendGga)

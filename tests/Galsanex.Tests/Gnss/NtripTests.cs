@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using System.Net;
@@ -73,6 +74,44 @@ public class NtripTests
 
         controller.Disconnect();
         await device.Disable();
+    }
+
+    [Fact]
+    public async Task Disposing_a_streaming_connection_returns_once_its_reading_has_ended()
+    {
+        await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+        var stream = new NtripStream(caster.Address, caster.Port, "LOCAL01", new NtripSocketProvider(), NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "secret"), new TestLogger());
+        var ended = new ConcurrentQueue<bool>();
+        stream.Disconnected += (_, e) => ended.Enqueue(e.Unexpected);
+        await stream.ConnectAsync();
+        await caster.WaitForStreamConnections(1);
+
+        stream.Dispose();
+
+        Assert.Equal(new[] { false }, ended);
+    }
+
+    [Fact]
+    public async Task A_reconnect_while_streaming_leaves_the_new_connection_streaming()
+    {
+        await using var caster = new NtripCasterStandIn("LOCAL01", "surveyor", "secret");
+        var stream = new NtripStream(caster.Address, caster.Port, "LOCAL01", new NtripSocketProvider(), NTripAuthenticationType.Basic, new NetworkCredential("surveyor", "secret"), new TestLogger());
+        var ended = new ConcurrentQueue<bool>();
+        var received = new ConcurrentQueue<byte[]>();
+        stream.Disconnected += (_, e) => ended.Enqueue(e.Unexpected);
+        stream.RtcmDataAvailable += (_, e) => received.Enqueue(e.Data);
+        await stream.ConnectAsync();
+        await caster.WaitForStreamConnections(1);
+
+        Assert.True(await stream.TryReconnect());
+        await caster.WaitForStreamConnections(2);
+        await caster.Send(new byte[] { 0xD3, 0x00, 0x01 });
+        await WaitUntil(() => !received.IsEmpty);
+
+        // Only the old connection ended, and as asked.
+        Assert.Equal(new[] { false }, ended);
+        Assert.True(stream.IsConnected);
+        stream.Dispose();
     }
 
     [Fact]
