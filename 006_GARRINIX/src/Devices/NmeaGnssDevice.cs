@@ -245,6 +245,10 @@ namespace GARRINIX.Devices
                     }
                 }
             }
+            catch (OperationCanceledException)
+            {
+                Logger.Debug("NMEA string parsing cancelled.");
+            }
             catch (Exception ex)
             {
                 Logger.Error("An unknown occurred while parsing NMEA strings.", ex);

@@ -551,9 +551,9 @@ public class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IAsyncDispo
 
         var position = ProcessStringSet(stringSet);
 
-        // Returns early only when there is neither a new position nor an earlier one. Otherwise
+        // Returns early when the set gives no position, so an earlier one is kept. Otherwise
         // status becomes Ready.
-        if (position is null && Position is null)
+        if (position is null)
             return null;
 
         Position = position!;

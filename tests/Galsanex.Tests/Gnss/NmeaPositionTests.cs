@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using GARRINIX.Devices;
 using GARRINIX.Nmea;
@@ -67,6 +68,47 @@ public class NmeaPositionTests
         await device.Disable();
 
         Assert.Equal(45.5, position.Latitude, 6);
+    }
+
+    [Fact]
+    public async Task Disabling_a_device_raises_no_error()
+    {
+        await using var device = new NmeaGnssDevice(new NmeaReceiverStandIn(), new TestLogger());
+        var errors = new ConcurrentQueue<GnssDeviceErrorEventArgs>();
+        device.Error += (_, e) => errors.Enqueue(e);
+
+        await device.Enable();
+        await device.Disable();
+
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public async Task An_epoch_without_a_position_sentence_keeps_the_last_position()
+    {
+        var receiver = new NmeaReceiverStandIn { EpochInterval = TimeSpan.FromHours(1) };
+        await using var device = new NmeaGnssDevice(receiver, new TestLogger());
+        var positions = new ConcurrentQueue<GnssPosition>();
+        var firstEpoch = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var moved = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        device.GgaReceived += (_, _) => firstEpoch.TrySetResult();
+        device.GnssPositionReceived += (_, e) =>
+        {
+            positions.Enqueue(e.Position);
+            if (e.Position?.Latitude > 45.9) moved.TrySetResult();
+        };
+        await device.Enable();
+        await firstEpoch.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        // The epoch of 10:00:02 brings only its GST (its GGA and RMC are lost); 10:00:04 has a fix again.
+        receiver.Emit(NmeaReceiverStandIn.WithChecksum("$GPGST,100002.00,0.5,0.02,0.01,45.0,0.012,0.016,0.030"));
+        receiver.Emit(NmeaReceiverStandIn.WithChecksum("$GPGGA,100004.00,4600.0000000,N,12215.0000000,W,4,08,0.9,100.000,M,-19.6,M,1.0,0000"));
+        receiver.Emit(NmeaReceiverStandIn.WithChecksum("$GPGST,100005.00,0.5,0.02,0.01,45.0,0.012,0.016,0.030"));
+        await moved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await device.Disable();
+
+        Assert.DoesNotContain(null, positions);
+        Assert.Equal(2, positions.Count);
     }
 
     [Fact]
