@@ -76,9 +76,9 @@ namespace GARRINIX.Desktop.Services
                     return;
                 }
 
-                // Abort ends the read loop even while the thread is blocked in Sleep; clearing
+                // Interrupt ends the read loop even while the thread is blocked in Sleep; clearing
                 // IsOpen below also makes it leave at its next check.
-                _thread!.Abort();
+                _thread!.Interrupt();
                 var joined = false;
 
                 try
@@ -197,8 +197,8 @@ namespace GARRINIX.Desktop.Services
                     }
                     else
                     {
-                        // Any read error throws, and the catch below then ends the thread
-                        // silently; the port still reports open until Disable runs.
+                        // Any read error throws, and the catch below then closes the port and
+                        // reports the close as an error.
                         ThrowWin32Error();
                     }
 
@@ -211,8 +211,23 @@ namespace GARRINIX.Desktop.Services
                     }
                 }
             }
+            catch (ThreadInterruptedException)
+            {
+            }
             catch (Exception)
             {
+                // A read failure, e.g. the device unplugged, closes the port as Disable would,
+                // unless Disable already did.
+                lock (_stateLock)
+                {
+                    if (!IsOpen)
+                        return;
+
+                    IsOpen = false;
+                    CloseHandle(_handle);
+                }
+
+                PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.Disabled, true));
             }
             finally
             {
