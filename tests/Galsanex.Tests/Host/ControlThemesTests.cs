@@ -113,40 +113,28 @@ public sealed class ControlThemesTests(HostedAppFixture app)
 
     /// <summary>
     /// A constraining layout given a width and the banner's minimum height (54) is measured at least that tall
-    /// around shorter content.
+    /// around shorter content; given a height and the banner's maximum width (720), no wider around wider content.
     /// </summary>
     [Fact]
-    public async Task A_constraining_layout_with_a_width_keeps_its_minimum_height()
+    public async Task A_constraining_layout_keeps_its_minimum_height_with_a_width_and_its_maximum_width_with_a_height()
     {
-        var height = await app.OnMainThread(() =>
+        Task<Size> Measure(Func<Galsanex.Views.ConstrainingLayout> layout, double width) =>
+            app.OnMainThread(() => Task.FromResult(layout().Measure(width, double.PositiveInfinity).Request));
+
+        var tall = await Measure(() => new Galsanex.Views.ConstrainingLayout
         {
-            var layout = new Galsanex.Views.ConstrainingLayout
-            {
-                WidthRequest = 300,
-                MinimumHeightRequest = 54,
-                Content = new BoxView { HeightRequest = 20 }
-            };
-            return Task.FromResult(layout.Measure(400, double.PositiveInfinity).Request.Height);
-        });
-
-        Assert.Equal(54, height);
-    }
-
-    /// <summary>A constraining layout given a height and the banner's maximum width (720) is measured no wider around wider content.</summary>
-    [Fact]
-    public async Task A_constraining_layout_with_a_height_keeps_its_maximum_width()
-    {
-        var width = await app.OnMainThread(() =>
+            WidthRequest = 300,
+            MinimumHeightRequest = 54,
+            Content = new BoxView { HeightRequest = 20 }
+        }, 400);
+        var narrow = await Measure(() => new Galsanex.Views.ConstrainingLayout
         {
-            var layout = new Galsanex.Views.ConstrainingLayout
-            {
-                HeightRequest = 54,
-                MaximumWidthRequest = 720,
-                Content = new BoxView { WidthRequest = 900 }
-            };
-            return Task.FromResult(layout.Measure(1000, double.PositiveInfinity).Request.Width);
-        });
+            HeightRequest = 54,
+            MaximumWidthRequest = 720,
+            Content = new BoxView { WidthRequest = 900 }
+        }, 1000);
 
-        Assert.Equal(720, width);
+        Assert.Equal(54, tall.Height);
+        Assert.Equal(720, narrow.Width);
     }
 }
