@@ -110,6 +110,12 @@ public sealed class FieldDesignerTests(HostedAppFixture app)
             // Its Hide, then the row's Unhide: stored hidden, then shown again.
             await app.Tap(await MenuButton(app, floorPage, "Height", Properties.StringResources.Hide));
             await app.WaitUntil(() => floor.Storage.GetRecordTypeTraits(floorType).Result.Single(t => t.Trait.Name == "Height").Hidden, "Height hidden");
+            // The row's menu follows the stored field a moment later.
+            await app.WaitUntil(() =>
+            {
+                try { return MenuSheetsAndScreensTests.Descendants(floorPage).OfType<Button>().Any(b => b.Text == Properties.StringResources.RecordTypeTrait_Unhide); }
+                catch (System.InvalidOperationException) { return false; }
+            }, "the row's Unhide");
             await app.Tap(await MenuButton(app, floorPage, "Height", Properties.StringResources.RecordTypeTrait_Unhide));
             await app.WaitUntil(() => !floor.Storage.GetRecordTypeTraits(floorType).Result.Single(t => t.Trait.Name == "Height").Hidden, "Height shown again");
             app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.RecordTypeTrait_DeleteAll;
