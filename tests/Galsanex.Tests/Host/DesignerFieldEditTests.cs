@@ -48,16 +48,9 @@ public sealed class DesignerFieldEditTests(HostedAppFixture app)
         var manager = await app.WaitForScreen<TemplateManagerViewModel>();
         try
         {
-            var designer = await NewBasicTemplate(app, manager, "48 fields");
-
-            // +: a type "48 Wall"; its fields: + Select List "Material" (Wood, Steel, Concrete).
-            var fields = await TemplateDesignerTests.AddRecordType(app, designer, "48 Wall");
-            await TemplateDesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.SelectList, "Material", "Wood", "Steel", "Concrete");
-
-            // Material's row menu: Edit. The screen shows its name, kind and choices.
-            var row = fields.AllRecordTypeTraits!.Single(t => t.Trait?.Name == "Material");
-            _ = app.OnMainThread(() => ((IAsyncRelayCommand)row.MenuItems.First(m => m.Text == Properties.StringResources.Edit).SelectCommand).ExecuteAsync(null));
-            var edit = await app.WaitForScreen<EditTraitScreenViewModel>();
+            // +: a type "48 Wall"; its fields: + Select List "Material" (Wood, Steel, Concrete); its row menu: Edit. The
+            // screen shows its name, kind and choices.
+            var (fields, _, edit) = await EditNewField(manager, "48 fields", "48 Wall", TraitValueTypes.StringValueTypes.SelectList, "Material", "Wood", "Steel", "Concrete");
             await app.WaitUntil(() => edit.HasEditControls, "the field's options");
             Assert.Equal("Material", edit.Name);
             var screen = await app.OnMainThread(() => Task.FromResult((Xamarin.Forms.ContentPage)app.Hosted.Services.Ioc.Get<GalsanexNavigator>().GetNavigationStack().Last()));
@@ -102,14 +95,8 @@ public sealed class DesignerFieldEditTests(HostedAppFixture app)
         var manager = await app.WaitForScreen<TemplateManagerViewModel>();
         try
         {
-            var designer = await NewBasicTemplate(app, manager, "49 back");
-
             // +: a type "49 Wall"; its fields: + Text "Notes"; its row menu: Edit; the name emptied; the device's back.
-            var fields = await TemplateDesignerTests.AddRecordType(app, designer, "49 Wall");
-            await TemplateDesignerTests.AddField(app, fields, TraitValueTypes.StringValueTypes.Default, "Notes");
-            var row = fields.AllRecordTypeTraits!.Single(t => t.Trait?.Name == "Notes");
-            _ = app.OnMainThread(() => ((IAsyncRelayCommand)row.MenuItems.First(m => m.Text == Properties.StringResources.Edit).SelectCommand).ExecuteAsync(null));
-            var edit = await app.WaitForScreen<EditTraitScreenViewModel>();
+            var (fields, row, edit) = await EditNewField(manager, "49 back", "49 Wall", TraitValueTypes.StringValueTypes.Default, "Notes");
             await app.WaitUntil(() => edit.Name == "Notes", "the field's name");
             await app.OnMainThread(() => Task.FromResult(edit.Name = ""));
             await app.OnMainThread(() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().HandleBackButton());
@@ -129,6 +116,18 @@ public sealed class DesignerFieldEditTests(HostedAppFixture app)
             await app.OnMainThread(() => navigation.NavigateHome());
             await app.BackToHome();
         }
+    }
+
+    /// <summary>A new Basic template with a type and one field (its choices typed), the field's row menu: Edit.</summary>
+    private async Task<(EditRecordTypeViewModel Fields, RecordTypeTraitItemViewModel Row, EditTraitScreenViewModel Edit)> EditNewField(
+        TemplateManagerViewModel manager, string template, string type, System.Enum kind, string name, params string[] choices)
+    {
+        var designer = await NewBasicTemplate(app, manager, template);
+        var fields = await TemplateDesignerTests.AddRecordType(app, designer, type);
+        await TemplateDesignerTests.AddField(app, fields, kind, name, choices);
+        var row = fields.AllRecordTypeTraits!.Single(t => t.Trait?.Name == name);
+        _ = app.OnMainThread(() => ((IAsyncRelayCommand)row.MenuItems.First(m => m.Text == Properties.StringResources.Edit).SelectCommand).ExecuteAsync(null));
+        return (fields, row, await app.WaitForScreen<EditTraitScreenViewModel>());
     }
 
     /// <summary>The designer's toolbar Save, back on the template list.</summary>
