@@ -42,6 +42,16 @@ public class GeodeFirmwareUpdateHost : IDisposable
 
     public void Dispose()
     {
+        // A receiver disconnected since then holds no provider; the one it held was disposed.
+        if (_receiver.DataProvider != null)
+        {
+            _receiver.DataProvider.DataReceived -= DataProviderOnDataReceived;
+        }
+
+        if (_client != null)
+        {
+            _client.SerialConnection.DataReceived -= _client.OnDataReceived;
+        }
     }
 
     public event EventHandler<ProgressEventArgs> ProgressChanged;
@@ -282,7 +292,7 @@ public class GeodeFirmwareUpdateHost : IDisposable
             return (ushort)crc;
         }
 
-        private void OnDataReceived(object sender, GnssDataReceivedEventArgs e)
+        internal void OnDataReceived(object sender, GnssDataReceivedEventArgs e)
         {
             var span = e.Data.Span;
             for (var i = 0; i < span.Length; i++)

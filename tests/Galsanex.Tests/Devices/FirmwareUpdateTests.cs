@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using GARRINIX;
 using GARRINIX.Devices;
@@ -29,5 +33,36 @@ public class FirmwareUpdateTests
         Assert.Equal(image, device.Firmware);
         Assert.Equal(image.Length, progress);
         Assert.Contains("$JCONN,X", device.Commands);
+    }
+
+    [Fact]
+    public async Task Once_disposed_the_updater_gathers_no_more_of_the_receivers_output()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Hemisphere);
+        await using var receiver = new HemisphereReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+        var updater = new GeodeFirmwareUpdateHost(receiver);
+        await updater.Update(new MemoryStream(new byte[100]), "geode.bin");
+        updater.Dispose();
+        var gathered = Gathered(updater);
+
+        // The receiver talks on: its next output reaches the provider's handlers, but not the updater's.
+        var received = new TaskCompletionSource();
+        receiver.DataProvider.DataReceived += (_, _) => received.TrySetResult();
+        device.EmitNmea = true;
+        await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(gathered, Gathered(updater));
+    }
+
+    /// <summary>The text the updater gathered and the bytes its YModem client queued, by length.</summary>
+    private static (int Text, int Queued) Gathered(GeodeFirmwareUpdateHost updater)
+    {
+        object Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner);
+        var text = (StringBuilder)Field(updater, "_receivedData");
+        lock (text)
+        {
+            return (text.Length, ((ConcurrentQueue<byte>)Field(Field(updater, "_client"), "_inData")).Count);
+        }
     }
 }

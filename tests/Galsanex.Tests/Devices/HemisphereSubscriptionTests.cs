@@ -48,4 +48,22 @@ public class HemisphereSubscriptionTests
         Assert.True(receiver.ActiveSubscription.IsAtlasSubscriptionActive);
 
     }
+
+    [Fact]
+    public async Task An_activation_request_names_the_Atlas_H10_activation_the_user_checked()
+    {
+        var device = new GnssReceiverStandIn(StandInKind.Hemisphere);
+        await using var receiver = new HemisphereReceiver(new TestLogger(), null);
+        Assert.Equal(DetectionResult.Success, await receiver.Detect(new SerialPortGnssDataProvider(device, false)));
+        // The page is built as the library builds it; the receiver does not offer it yet.
+        var page = (ReceiverConfiguration)Activator.CreateInstance(typeof(HemisphereReceiver).Assembly
+            .GetType("GARRINIX.Devices.Hemisphere.HemisphereAvailableSubscriptionConfiguration")!)!;
+        string body = null;
+        receiver.GenerateActivationRequestClicked += (_, e) => body = e.EmailBody;
+
+        page.Parameters.OfType<CheckboxConfigurationParameter>().First().IsChecked = true;
+        await page.Parameters.OfType<ButtonConfigurationParameter>().Single().Actions[0].Action(receiver);
+
+        Assert.Contains("on my Geode:\r\n\r\nAtlas H10 Activation\r\n", body);
+    }
 }

@@ -46,11 +46,13 @@ internal class HemisphereAvailableSubscriptionConfiguration : ReceiverConfigurat
                                       DisplayText = "Description of Atlas H10 features"
                                   };
 
-        // These four checkboxes have no display name and are never hidden by Refresh.
-        var atlasH10Button    = new CheckboxConfigurationParameter(null, false, "ON", "OFF", false);
-        var atlasH10SbButton  = new CheckboxConfigurationParameter(null, false, "ON", "OFF", false);
-        var atlasH10LbButton  = new CheckboxConfigurationParameter(null, false, "ON", "OFF", false);
-        var atlasH10SuperHButton = new CheckboxConfigurationParameter(null, false, "ON", "OFF", false);
+        var atlasH10Name = SubscriptionFeatures.AtlasH10.ToFriendlyString();
+
+        // These four checkboxes are never hidden by Refresh.
+        var atlasH10Button    = new CheckboxConfigurationParameter(atlasH10Name + " Activation", false, "ON", "OFF", false);
+        var atlasH10SbButton  = new CheckboxConfigurationParameter(atlasH10Name + " SB Activation", false, "ON", "OFF", false);
+        var atlasH10LbButton  = new CheckboxConfigurationParameter(atlasH10Name + " LB Activation", false, "ON", "OFF", false);
+        var atlasH10SuperHButton = new CheckboxConfigurationParameter(atlasH10Name + " Super H Activation", false, "ON", "OFF", false);
         Parameters.Add(atlasH10DisplayText);
         Parameters.Add(atlasH10Button);
         Parameters.Add(atlasH10SbButton);
