@@ -304,12 +304,14 @@ namespace Galsanex.Storage
             // sync that gets here overwrites the field, and Close then cancels only the newest
             // one.
             var tokenSource = _syncTokenSource = token.HasValue ? CancellationTokenSource.CreateLinkedTokenSource(token.Value) : new CancellationTokenSource();
+            var lockTaken = false;
             try
             {
                 SyncInProgress = true;
                 // SyncInProgress is set before the lock is held. Other callers therefore wait in
                 // WaitToSync instead of queueing silently on the semaphore.
                 await _syncLock.WaitAsync(tokenSource.Token).ConfigureAwait(false);
+                lockTaken = true;
 
                 if (push)
                 {
@@ -362,10 +364,9 @@ namespace Galsanex.Storage
                 // Close can therefore see a disposed source during that window.
                 tokenSource.Dispose();
                 _syncTokenSource = null;
-                // The release is unconditional. If the WaitAsync above threw because of
-                // cancellation, this releases a lock the caller never took, and the count can rise
-                // above one.
-                _syncLock.Release();
+                // Released only when taken: a sync cancelled while still waiting for the lock
+                // never held it.
+                if (lockTaken) _syncLock.Release();
 
                 var changedTables = new Dictionary<string, int>();
                 if (pull)

@@ -79,4 +79,35 @@ public class DxfExportTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public async Task Each_owner_and_reactor_handle_names_an_object_of_the_file_and_the_geographic_data_sits_on_model_space()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".dxf");
+        try
+        {
+            var wells = new RecordType("Wells", 3, "#00FF00");
+            var well = new Record("Well 7", wells, new Dictionary<RecordTypeTrait, TraitDataBase>());
+            var input = new List<DxfEntityCreationInput> { new(well, [new Point2D(12.5, 41.25)], "Well 7", []) };
+
+            await new DxfFileWriter(NullLogger.Instance).Write(path, input,
+                p => Task.FromResult(new Coordinate(p.X * 1000, p.Y * 1000)),
+                new CoordinateSystemInfo(3857, "WGS 84 / Pseudo-Mercator", "EPSG", null, ProjNet.CoordinateSystems.ProjectedCoordinateSystem.WebMercator.WKT),
+                false, new TitleBlockInfo("Survey", "WGS 84 / Pseudo-Mercator", 3857, false, new DateTime(2026, 1, 2)));
+
+            var lines = File.ReadAllLines(path);
+            var pairs = Enumerable.Range(0, lines.Length / 2).Select(i => (Code: lines[2 * i].Trim(), Value: lines[2 * i + 1])).ToList();
+            var handles = pairs.Where(p => p.Code is "5" or "105").Select(p => p.Value).ToHashSet();
+            Assert.All(pairs.Where(p => p.Code is "330" or "360" && p.Value != "0"), p => Assert.Contains(p.Value, handles));
+            // The model space block record is the first object named *MODEL_SPACE; it is GEODATA's host block
+            // (after its version) and the block the sort table sorts.
+            var modelSpace = pairs.Take(pairs.IndexOf(("2", "*MODEL_SPACE"))).Last(p => p.Code == "5").Value;
+            Assert.Equal(new[] { modelSpace, modelSpace },
+                new[] { pairs[pairs.IndexOf(("100", "AcDbGeoData")) + 2].Value, pairs[pairs.IndexOf(("100", "AcDbSortentsTable")) + 1].Value });
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }

@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using Galsanex.Backend.Contracts;
 using Galsanex.Storage;
 using Galsanex.Storage.Model;
 using Galsanex.Storage.Model.TraitData;
@@ -46,5 +50,25 @@ public class BatchUpsertTests
         Assert.Equal(new[] { sapling.Id }, children.Select(c => c.Id));
         var species = await reopened.GetTraitDatas(nameField);
         Assert.Equal(new[] { "Elm", "Oak" }, species.Select(t => ((StringTraitData)t).Value).OrderBy(v => v));
+    }
+
+    [Fact]
+    public async Task A_sync_cancelled_before_it_holds_the_lock_leaves_the_one_lock_that_syncs_and_batch_upserts_share()
+    {
+        using var temp = new TempProject();
+        using var storage = new SynchronizableDataStorage(temp.Logger);
+        await storage.Create(temp.Info() with { IsLocal = false, ServiceUri = new Uri("http://localhost/") }, temp.User, null, new NoToken());
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => storage.SynchronizeAsync(cancelled.Token));
+
+        var syncLock = (SemaphoreSlim)typeof(SynchronizableDataStorage).GetField("_syncLock", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(storage)!;
+        Assert.Equal(1, syncLock.CurrentCount);
+    }
+
+    private sealed class NoToken : IGalsanexAuthorizationTokenProvider
+    {
+        public Task<string> GetLicensedToken() => Task.FromResult("");
     }
 }

@@ -130,10 +130,12 @@ namespace Galsanex.Data.Export.Dxf
                 // New handle
                 pairs.Add(new DxfCodePair(5, IncreaseAndRetrieveHandle()));
                 
+                // This object and the two dictionaries below are owned by the dictionary at the
+                // starting handle, the one this handler writes them with.
                 pairs.Add(new DxfCodePair(102, "{ACAD_REACTORS"));
-                pairs.Add(new DxfCodePair(330, "21"));
+                pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
                 pairs.Add(new DxfCodePair(102, "}"));
-                pairs.Add(new DxfCodePair(330, "21"));
+                pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
                 pairs.Add(new DxfCodePair(100, "AcDbXrecord"));
                 pairs.Add(new DxfCodePair(280, (short)1));
                 pairs.Add(new DxfCodePair(300, "CIV3D"));
@@ -145,9 +147,9 @@ namespace Galsanex.Data.Export.Dxf
                 pairs.Add(new DxfCodePair(5, IncreaseAndRetrieveHandle()));
 
                 pairs.Add(new DxfCodePair(102, "{ACAD_REACTORS"));
-                pairs.Add(new DxfCodePair(330, "D5F"));
+                pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
                 pairs.Add(new DxfCodePair(102, "}"));
-                pairs.Add(new DxfCodePair(330, "D5F"));
+                pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
 
                 pairs.Add(new DxfCodePair(100, "AcDbDictionary"));
                 pairs.Add(new DxfCodePair(281, (short)1));
@@ -158,9 +160,9 @@ namespace Galsanex.Data.Export.Dxf
                 pairs.Add(new DxfCodePair(0, "DICTIONARY"));
                 pairs.Add(new DxfCodePair(5, IncreaseAndRetrieveHandle()));
                 pairs.Add(new DxfCodePair(102, "{ACAD_REACTORS"));
-                pairs.Add(new DxfCodePair(330, "D7F"));
+                pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
                 pairs.Add(new DxfCodePair(102, "}"));
-                pairs.Add(new DxfCodePair(330, "D7F"));
+                pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
                 pairs.Add(new DxfCodePair(100, "AcDbDictionary"));
                 pairs.Add(new DxfCodePair(281, (short)1));
 
@@ -174,7 +176,8 @@ namespace Galsanex.Data.Export.Dxf
                 pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
                 pairs.Add(new DxfCodePair(100, "AcDbGeoData"));
                 pairs.Add(new DxfCodePair(90, 3));
-                pairs.Add(new DxfCodePair(330, "17"));
+                // The host block is the model space block record.
+                pairs.Add(new DxfCodePair(330, ModelSpaceBlockRecordHandlePlaceholder));
                 pairs.Add(new DxfCodePair(70, (short)2));
                 pairs.Add(new DxfCodePair(10, _designPoint.X));
                 pairs.Add(new DxfCodePair(20, _designPoint.Y));
@@ -208,14 +211,15 @@ namespace Galsanex.Data.Export.Dxf
                 pairs.Add(new DxfCodePair(96, 0));
 
                 pairs.Add(new DxfCodePair(0, "SORTENTSTABLE"));
-                // Same handle as the ACAD_SORTENTS entry in the first dictionary.
+                // Same handle as the ACAD_SORTENTS entry in the first dictionary, which owns it;
+                // the block it sorts is the model space block record.
                 pairs.Add(new DxfCodePair(5, dict2x));
                 pairs.Add(new DxfCodePair(102, "{ACAD_REACTORS"));
-                pairs.Add(new DxfCodePair(330, _geoDataHandle));
-                pairs.Add(new DxfCodePair(102, "}"));
-                pairs.Add(new DxfCodePair(330, _geoDataHandle));
-                pairs.Add(new DxfCodePair(100, "AcDbSortentsTable"));
                 pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
+                pairs.Add(new DxfCodePair(102, "}"));
+                pairs.Add(new DxfCodePair(330, RetrieveInitialHandle()));
+                pairs.Add(new DxfCodePair(100, "AcDbSortentsTable"));
+                pairs.Add(new DxfCodePair(330, ModelSpaceBlockRecordHandlePlaceholder));
 
             }
 
