@@ -392,7 +392,7 @@ namespace Galsanex.ViewModel
                     if (header.Item1 == RecordColumnHeaderType.RelatedTrait)
                     {
                         var recordColumnHeader = await RecordDataColumnHeader.CreateFromString(header, Storage, _storageProxy.SettingsProxy.UnitSystem, _storageProxy.SettingsProxy.UnitPreference);
-                        if (recordColumnHeader.Key?.Id == recordTypeTrait.Id)
+                        if (recordColumnHeader.Key?.Id == recordTypeTrait.TraitId)
                         {
                             return true;
                         }

@@ -826,44 +826,40 @@ public class RecordTypeTraitItemViewModel : RowDataViewModel<RecordTypeTrait>
 
         if (deleteConditionalActions.Count > 0)
         {
-            // When a decision was passed in, the method returns true here without asking and
-            // without removing these filters, and it also skips the conditional action pass below.
-            if (deleteConditionalFilters is not null)
+            // When a decision was passed in, these filters are removed without asking, as the
+            // actions are in the pass below.
+            if (deleteConditionalFilters is null)
             {
-                return true;
-            }
+                var notification = await BlockingUserNotification.ShowWarning(
+                    string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterFormat, name),
+                    string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterTitleFormat, deleteConditionalActions.Count),
+                    NotificationPriority.Critical,
+                    NotificationAction.ForAction(() => { deleteConditionalFilters = false; }, Galsanex.Properties.StringResources.Cancel),
+                    NotificationAction.ForAction(() => { deleteConditionalFilters = true; }, Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterAction)).ConfigureAwait(true);
 
-            var notification = await BlockingUserNotification.ShowWarning(
-                string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterFormat, name),
-                string.Format(Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterTitleFormat, deleteConditionalActions.Count),
-                NotificationPriority.Critical,
-                NotificationAction.ForAction(() => { deleteConditionalFilters = false; }, Galsanex.Properties.StringResources.Cancel),
-                NotificationAction.ForAction(() => { deleteConditionalFilters = true; }, Galsanex.Properties.StringResources.ConditionalLogic_DeleteTraitFilterAction)).ConfigureAwait(true);
+                await notification;
 
-            await notification;
-
-            // Cancel maps to null so callers can tell a cancel from a decision.
-            if (deleteConditionalFilters is false)
-            {
-                return null;
-            }
-            else
-            {
-                foreach (var trait in deleteConditionalActions)
+                // Cancel maps to null so callers can tell a cancel from a decision.
+                if (deleteConditionalFilters is false)
                 {
-                    var result = trait with
-                    {
-                        MetaData = trait.MetaData! with
-                        {
-                            ConditionalLogic = trait.MetaData.ConditionalLogic! with
-                            {
-                                ConditionFilters = trait.MetaData.ConditionalLogic.ConditionFilters.Where(x => x.TraitId != recordTypeTrait.TraitId).ToArray()
-                            }
-                        }
-                    };
-
-                    await storage.Update(result).ConfigureAwait(false);
+                    return null;
                 }
+            }
+
+            foreach (var trait in deleteConditionalActions)
+            {
+                var result = trait with
+                {
+                    MetaData = trait.MetaData! with
+                    {
+                        ConditionalLogic = trait.MetaData.ConditionalLogic! with
+                        {
+                            ConditionFilters = trait.MetaData.ConditionalLogic.ConditionFilters.Where(x => x.TraitId != recordTypeTrait.TraitId).ToArray()
+                        }
+                    }
+                };
+
+                await storage.Update(result).ConfigureAwait(false);
             }
         }
 

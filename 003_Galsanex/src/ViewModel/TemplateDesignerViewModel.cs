@@ -353,11 +353,13 @@ public partial class TemplateDesignerViewModel : ScreenViewModel<TemplateDesigne
         OnPropertyChanged(nameof(ShowTemplateOverflowMenu));
         await App.InvokeOnUIAsync(BuildOverflowMenu).ConfigureAwait(false);
 
-        // When the screen is shown again with a template already loaded, the load, data change
-        // subscription and analytics are skipped.
+        // When the screen is shown again with a template already loaded, the load and analytics
+        // are skipped; the data change subscription that OnDisappeared removed is made again, once.
         if (message.IsReshow && Template is not null)
         {
             Logger.LogDebug("Template was already loaded previously");
+            TemplateManager.DataChanged -= OnTemplateDataChanged;
+            TemplateManager.DataChanged += OnTemplateDataChanged;
             IsBusy = false;
             return;
         }

@@ -84,6 +84,46 @@ public sealed class CapturedWellsExportTests(HostedAppFixture app)
         await app.BackToHome();
     }
 
+    [Fact]
+    public async Task A_saved_profile_of_a_record_whose_details_hold_a_related_column_of_one_of_its_fields_opens_with_that_field_selected()
+    {
+        var export = new ExportByAccessLevelTests(app);
+        await app.SignInWithoutLicence();
+        try
+        {
+            // A Point of a Sub-projects sample project, and a saved profile for it whose details hold its Job's
+            // Attachments, a field the Point has too.
+            var start = await app.OpenProjectWithJobs("87 profile", "Job 1");
+            var point = (await start.Storage.GetRecordTypes()).Single(t => t.Name == "Point");
+            var fields = await start.Storage.GetRecordTypeTraits(point.Id);
+            var well = new Galsanex.Storage.Model.Record("87 Well", point, new System.Collections.Generic.Dictionary<Galsanex.Storage.Model.RecordTypeTrait, Galsanex.Storage.Model.TraitData.TraitDataBase>());
+            await start.Storage.Insert(well);
+            await start.Storage.SaveSettingAsync("report_template", "87 Job attachments", new Galsanex.Data.Export.ReportTemplate
+            {
+                Path = ReportGenerationPath.CreateDefaultReport(point),
+                FilterRecordTypeId = point.Id,
+                ReportItemIds = [well.Id],
+                IncludedRecordDetails = [(Galsanex.Model.RecordColumnHeaderType.RelatedTrait,
+                    RecordColumnPath.ToTraitPathString(fields.Single(t => t.Trait.Name == "Job").Trait, fields.Single(t => t.Trait.Name == "Attachments").Trait))],
+            });
+
+            // The report screen, Saved reports, the profile: the Point's Attachments are selected, its Name is not.
+            var report = await export.OpenReportScreen("87 profile");
+            await app.OnMainThread(() => ((StartReportWizardStep)report.CurrentWizardStep).SavedReportsCommand.ExecuteAsync(null));
+            var saved = (SavedReportsStep)report.CurrentWizardStep;
+            await app.WaitUntil(() => saved.ExistingReportTemplates?.Any(t => t.Text == "87 Job attachments") == true, "the profile listed");
+            await app.OnMainThread(() => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)saved.ExistingReportTemplates!.Single(t => t.Text == "87 Job attachments").SelectCommand).ExecuteAsync(null));
+            await app.WaitUntil(() => report.RecordFields?.Any(f => f.RecordTypeTrait.Trait.Name == "Attachments") == true, "the Point's fields");
+            Assert.True(report.RecordFields!.Single(f => f.RecordTypeTrait.Trait.Name == "Attachments").IsSelected);
+            Assert.False(report.RecordFields!.Single(f => f.RecordTypeTrait.Trait.Name == "Name").IsSelected);
+        }
+        finally
+        {
+            await app.SignOut();
+        }
+        await app.BackToHome();
+    }
+
     /// <summary>A Basic project with the three wells captured on its map as points.</summary>
     private async Task AddWells(string project)
     {

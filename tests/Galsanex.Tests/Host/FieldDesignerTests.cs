@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using Galsanex.Storage.Model;
+using Galsanex.Storage.Model.MetaData;
+using Galsanex.Storage.Model.Query;
 using Galsanex.Storage.Template;
 using Galsanex.Storage.Model.TraitData;
 using Galsanex.ViewModel;
@@ -160,6 +162,57 @@ public sealed class FieldDesignerTests(HostedAppFixture app)
         await app.WaitUntil(() => form.RecordTraits?.FirstOrDefault(e => e.Text == "Material used")?.TraitData is SelectableListArrayEditor choices
             && choices.SelectableItems.Select(i => i.DisplayText).Order().SequenceEqual(["Concrete", "Steel", "Stone", "Wood"]), "Material used with its choices in the form");
         await app.BackToHome();
+    }
+
+    [Fact]
+    public async Task Deleting_a_field_of_a_record_type_with_a_child_form_drops_the_condition_filters_that_test_it()
+    {
+        await app.BackToHome();
+        var navigation = app.Hosted.Services.Ioc.Get<global::Mvvm.Core.IViewNavigation>();
+        await app.OnMainThread(() => navigation.GoToTemplatesRoot());
+        var manager = await app.WaitForScreen<TemplateManagerViewModel>();
+        try
+        {
+            // "85 Site" with a child form "85 Visit"; + field "Notes"; a condition on 85 Site that tests Notes.
+            var designer = await DesignerFieldEditTests.NewBasicTemplate(app, manager, "85 fields");
+            var site = await TemplateDesignerTests.AddRecordType(app, designer, "85 Site");
+            var sitePage = await app.TopPage();
+            await app.Tap(MenuSheetsAndScreensTests.Descendants(sitePage).OfType<Button>().Single(b => b.Text == "New child form"));
+            await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
+            var wizard = await app.TopPage();
+            await TypeWizardAndPickerTests.Fill(app, wizard, "85 Visit");
+            await app.OnMainThread(() => ((IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
+            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await TemplateDesignerTests.AddField(app, site, TraitValueTypes.StringValueTypes.Default, "Notes");
+            var siteType = site.RecordType!;
+            var notes = (await site.Storage.GetRecordTypeTraits(siteType)).Single(t => t.Trait.Name == "Notes");
+            var logic = new Trait("85 When noted", DataType.Logic);
+            await site.Storage.Insert(logic);
+            await site.Storage.Insert(new RecordTypeTrait(siteType, logic) { MetaData = new RecordTypeTraitMetaData { ConditionalLogic = new ConditionalActionMetaData
+            {
+                ConditionFilters = [new TraitFilter(notes.TraitId, "done") { Comparison = Comparison.Equal }],
+            } } });
+
+            // Notes' row: its ⋯, Delete; its data prompt Delete all.
+            await app.WaitUntil(() => Labels(sitePage)?.Contains("Notes") == true, "Notes in the tab");
+            await app.Tap(await MenuButton(app, sitePage, "Notes", "⋯"));
+            app.Hosted.Services.AnswerPrompt = () => Properties.StringResources.RecordTypeTrait_DeleteAll;
+            await app.Tap(await MenuButton(app, sitePage, "Notes", Properties.StringResources.Delete));
+            await app.WaitUntil(() => Labels(sitePage) is { } shown && !shown.Contains("Notes"), "Notes deleted from 85 Site");
+            var condition = (await site.Storage.GetRecordTypeTraits(siteType)).Single(t => t.TraitId == logic.Id);
+            // The delete goes on to the child form; once done, back and Save.
+            await app.WaitUntil(() => site.HasFormRemovals, "the delete done");
+            await app.Back();
+            await app.WaitForScreen<TemplateDesignerViewModel>();
+            await DesignerFieldEditTests.SaveDesigner(app);
+            Assert.DoesNotContain(condition.MetaData!.ConditionalLogic!.ConditionFilters, f => f.TraitId == notes.TraitId);
+        }
+        finally
+        {
+            app.Hosted.Services.AnswerPrompt = () => null;
+            await app.OnMainThread(() => navigation.NavigateHome());
+            await app.BackToHome();
+        }
     }
 
     /// <summary>

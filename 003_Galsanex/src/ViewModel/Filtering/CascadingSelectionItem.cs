@@ -653,6 +653,8 @@ public class CascadingSelectionItem : ViewModelBase, ICascadingSelectionItem
 			{
 				Logger.LogDebug("Passing ignored selection change to children");
 				_isSelected = null;
+				OnPropertyChanged(nameof(IsSelected));
+				OnPropertyChanged(nameof(SelectionLabel));
 				await SetChildrenSelectedState(value.Value, SelectionChangeSource.Parent, originator);
 			}
 		}
