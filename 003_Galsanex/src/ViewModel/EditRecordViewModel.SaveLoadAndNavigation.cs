@@ -102,14 +102,20 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         if (IsSoftSaved)
         {
             // The full save and the base navigation run at the same time. The screen hides only if
-            // the save task finished without fault and the record still validates.
+            // the save succeeded and the record still validates; it then closes itself, so the
+            // navigation is marked handled. A failed save keeps the screen open.
             await Task.WhenAll(Save().ContinueWith(async t =>
             {
-                if (t.IsCompletedSuccessfully && IsValidToSave())
+                if (t.IsCompletedSuccessfully && t.Result && IsValidToSave())
                 {
+                    args.Handled = true;
                     await Hide();
                 }
-            }), base.OnNavigateBack(args));
+                else if (t.IsCompletedSuccessfully && !t.Result)
+                {
+                    args.Handled = true;
+                }
+            }).Unwrap(), base.OnNavigateBack(args));
         }
         else if (_savingTask != null)
         {
@@ -475,7 +481,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
 
     private async Task GoPrevious()
     {
-        int index = RecordTraits.ToList().FindIndex(a => a.IsFocused);
+        int index = RecordTraits.ToList().FindIndex(a => a.IsFocused) - 1;
         while (index >= 1 && (!RecordTraits[index].TraitData.IsEditable ||
                               (!RecordTraits[index].IsVisible || !RecordTraits[index].IsShowing ||
                                IsSubsection(RecordTraits[index]))))

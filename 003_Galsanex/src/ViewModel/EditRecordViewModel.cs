@@ -663,7 +663,7 @@ public partial class EditRecordViewModel : ScreenViewModel<EditRecordMessage>, I
         App = app;
         Storage = storage;
         AppSettings = appSettings;
-        // GoBack, GoNext's counterpart, steps back from the selected field; GoPrevious starts from a focused field and stays on it.
+        // GoBack, GoNext's counterpart, steps back from the selected field; GoPrevious steps back from a focused field.
         PreviousCommand = new AsyncRelayCommand(GoBack);
         NextCommand = new AsyncRelayCommand(GoNext);
         SaveCommand = new AsyncRelayCommand(SaveOnBackgroundTask, CanSave);

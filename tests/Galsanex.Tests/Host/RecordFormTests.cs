@@ -123,6 +123,29 @@ public sealed class RecordFormTests(HostedAppFixture app)
             "SELECT name || ' ' || round(minX, 2) || ' ' || round(minY, 2) FROM galsanex_record ORDER BY name"));
     }
 
+    /// <summary>A point auto-saved when its style is opened, then left with the device's back: saved, and only its form closes.</summary>
+    [Fact]
+    public async Task An_auto_saved_point_left_with_the_device_s_back_is_saved_and_only_its_form_closes()
+    {
+        var (host, database) = await OpenNewBasicProject("86 back");
+        var edit = await CaptureOnMap(host, "Point", new Point2D(151.20, -33.85));
+        await app.OnMainThread(() =>
+        {
+            ((StringTraitDataEditor)edit.RecordTraits!.First(e => e.Text == "Name").TraitData).Value = "Styled well";
+            return edit.ShowStyleSelectorCommand!.ExecuteAsync(null);
+        });
+        await app.WaitForScreen<EditStyleViewModel>();
+        await app.Back();
+        await app.WaitForScreen<EditRecordViewModel>();
+
+        await app.OnMainThread(() => app.Hosted.Services.Ioc.Get<GalsanexNavigator>().HandleBackButton());
+
+        await app.WaitUntil(() => Top() is not EditRecordViewModel, "the form closed");
+        Assert.IsType<WorkspaceHostViewModel>(await app.OnMainThread(() => Task.FromResult(Top())));
+        using var db = new SQLite.SQLiteConnection(database);
+        Assert.Equal(["Styled well"], db.QueryScalars<string>("SELECT name FROM galsanex_record"));
+    }
+
     [Fact]
     public async Task A_quick_capture_saves_a_point_at_the_receiver_s_position()
     {

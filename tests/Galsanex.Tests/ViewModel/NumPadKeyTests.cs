@@ -34,5 +34,15 @@ namespace Galsanex.Tests.ViewModel
 
             Assert.Equal(5_000_000_001, editor.Value);
         }
+
+        [Fact]
+        public void A_number_below_the_32_bit_range_in_a_field_with_an_append_key_is_shown()
+        {
+            var editor = Editor(new CustomKey("F", 0));
+
+            editor.Value = -3_000_000_000;
+
+            Assert.Equal("-3000000000", editor.DisplayValue);
+        }
     }
 }

@@ -222,9 +222,9 @@ namespace Galsanex.ViewModel.TraitDataValues.Editors
             if (withheldkey == null && HasAppendKeys)
             {
                 byte[] bytes;
-                // Positive values above int.MaxValue use the 8-byte form. The flag byte is still
+                // Values outside the int range use the 8-byte form. The flag byte is still
                 // cleared with ToInt32 below, which reads only the first 4 bytes.
-                if (value <= int.MaxValue)
+                if (value is >= int.MinValue and <= int.MaxValue)
                 {
                     bytes = EndianAwareBitConverter.GetBytes(Convert.ToInt32(value));
                 }
