@@ -54,7 +54,7 @@ public class DxfExportTests
     }
 
     [Fact]
-    public async Task The_geographic_data_places_the_drawing_at_a_written_point_and_its_longitude_and_latitude()
+    public async Task The_geographic_data_places_the_drawing_at_a_written_point_and_its_longitude_and_latitude_on_model_space_with_owners_of_the_file()
     {
         var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".dxf");
         try
@@ -73,30 +73,8 @@ public class DxfExportTests
             double Value(string code) => double.Parse(lines[lines.IndexOf(code, geoData) + 1], System.Globalization.CultureInfo.InvariantCulture);
             // Design point (10, 20) in drawing coordinates, reference point (11, 21) as longitude and latitude.
             Assert.Equal((12500, 41250, 12.5, 41.25), (Value("10"), Value("20"), Value("11"), Value("21")));
-        }
-        finally
-        {
-            File.Delete(path);
-        }
-    }
 
-    [Fact]
-    public async Task Each_owner_and_reactor_handle_names_an_object_of_the_file_and_the_geographic_data_sits_on_model_space()
-    {
-        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".dxf");
-        try
-        {
-            var wells = new RecordType("Wells", 3, "#00FF00");
-            var well = new Record("Well 7", wells, new Dictionary<RecordTypeTrait, TraitDataBase>());
-            var input = new List<DxfEntityCreationInput> { new(well, [new Point2D(12.5, 41.25)], "Well 7", []) };
-
-            await new DxfFileWriter(NullLogger.Instance).Write(path, input,
-                p => Task.FromResult(new Coordinate(p.X * 1000, p.Y * 1000)),
-                new CoordinateSystemInfo(3857, "WGS 84 / Pseudo-Mercator", "EPSG", null, ProjNet.CoordinateSystems.ProjectedCoordinateSystem.WebMercator.WKT),
-                false, new TitleBlockInfo("Survey", "WGS 84 / Pseudo-Mercator", 3857, false, new DateTime(2026, 1, 2)));
-
-            var lines = File.ReadAllLines(path);
-            var pairs = Enumerable.Range(0, lines.Length / 2).Select(i => (Code: lines[2 * i].Trim(), Value: lines[2 * i + 1])).ToList();
+            var pairs = Enumerable.Range(0, lines.Count / 2).Select(i => (Code: lines[2 * i], Value: lines[2 * i + 1])).ToList();
             var handles = pairs.Where(p => p.Code is "5" or "105").Select(p => p.Value).ToHashSet();
             Assert.All(pairs.Where(p => p.Code is "330" or "360" && p.Value != "0"), p => Assert.Contains(p.Value, handles));
             // The model space block record is the first object named *MODEL_SPACE; it is GEODATA's host block
