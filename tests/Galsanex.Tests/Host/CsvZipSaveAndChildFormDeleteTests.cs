@@ -71,12 +71,7 @@ public sealed class CsvZipSaveAndChildFormDeleteTests(HostedAppFixture app)
             var designer = await DesignerFieldEditTests.NewBasicTemplate(app, manager, "63 child delete");
             await TemplateDesignerTests.AddRecordType(app, designer, "63 Site");
             var sitePage = await app.TopPage();
-            await app.Tap(await TemplateDesignerTests.PageButton(app, sitePage, "New child form"));
-            await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
-            var wizard = await app.TopPage();
-            await TypeWizardAndPickerTests.Fill(app, wizard, "63 Visit");
-            await app.OnMainThread(() => ((IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
-            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await TypeWizardAndPickerTests.AddChildForm(app, sitePage, "63 Visit");
             Label? listed = null;
             await app.WaitUntil(() => (listed = MenuSheetsAndScreensTests.Descendants(sitePage).OfType<Label>().SingleOrDefault(l => l.Text == "63 Visit" && l.Parent is View { IsVisible: true })) != null, "63 Visit listed");
             await app.Tap(listed!);

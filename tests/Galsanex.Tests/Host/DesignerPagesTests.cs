@@ -182,12 +182,7 @@ public sealed class DesignerPagesTests(HostedAppFixture app)
             // A type "53 Site"; on its page New child form; the wizard: "53 Site visit", OK.
             var site = await TemplateDesignerTests.AddRecordType(app, designer, "53 Site");
             var page = await app.TopPage();
-            await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "New child form"));
-            await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
-            var wizard = await app.TopPage();
-            await TypeWizardAndPickerTests.Fill(app, wizard, "53 Site visit");
-            await app.OnMainThread(() => ((IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
-            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await TypeWizardAndPickerTests.AddChildForm(app, page, "53 Site visit");
 
             // The page lists it; tapped, its page; Delete, answered Delete (its fields' data prompts Delete all).
             Label? child = null;
@@ -228,12 +223,7 @@ public sealed class DesignerPagesTests(HostedAppFixture app)
             // A type "77 Site"; New child form "77 Site visit"; back on 77 Site's page, + field "Notes".
             var site = await TemplateDesignerTests.AddRecordType(app, designer, "77 Site");
             var page = await app.TopPage();
-            await app.Tap(MenuSheetsAndScreensTests.Descendants(page).OfType<Button>().Single(b => b.Text == "New child form"));
-            await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
-            var wizard = await app.TopPage();
-            await TypeWizardAndPickerTests.Fill(app, wizard, "77 Site visit");
-            await app.OnMainThread(() => ((IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
-            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await TypeWizardAndPickerTests.AddChildForm(app, page, "77 Site visit");
             await TemplateDesignerTests.AddField(app, site, Galsanex.Storage.Model.TraitValueTypes.StringValueTypes.Default, "Notes");
 
             var visit = (await site.Storage.GetChildRecordTypes(site.RecordType!)).Single(r => r.Name == "77 Site visit");

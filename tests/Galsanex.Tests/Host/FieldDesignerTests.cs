@@ -177,12 +177,7 @@ public sealed class FieldDesignerTests(HostedAppFixture app)
             var designer = await DesignerFieldEditTests.NewBasicTemplate(app, manager, "85 fields");
             var site = await TemplateDesignerTests.AddRecordType(app, designer, "85 Site");
             var sitePage = await app.TopPage();
-            await app.Tap(MenuSheetsAndScreensTests.Descendants(sitePage).OfType<Button>().Single(b => b.Text == "New child form"));
-            await app.WaitForScreen<Galsanex.ViewModel.RecordTypeDesign.RecordTypeCreationWizardViewModel>();
-            var wizard = await app.TopPage();
-            await TypeWizardAndPickerTests.Fill(app, wizard, "85 Visit");
-            await app.OnMainThread(() => ((IAsyncRelayCommand)TypeWizardAndPickerTests.Ok(wizard)).ExecuteAsync(null));
-            await app.WaitForScreen<EditRecordTypeViewModel>();
+            await TypeWizardAndPickerTests.AddChildForm(app, sitePage, "85 Visit");
             await TemplateDesignerTests.AddField(app, site, TraitValueTypes.StringValueTypes.Default, "Notes");
             var siteType = site.RecordType!;
             var notes = (await site.Storage.GetRecordTypeTraits(siteType)).Single(t => t.Trait.Name == "Notes");

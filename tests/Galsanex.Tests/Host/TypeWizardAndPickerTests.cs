@@ -176,6 +176,17 @@ public sealed class TypeWizardAndPickerTests(HostedAppFixture app)
     internal static System.Windows.Input.ICommand Ok(Page wizard) =>
         MenuSheetsAndScreensTests.Descendants(wizard).OfType<PopupView>().Single().OkCommand;
 
+    /// <summary>On a record type's page: New child form, the wizard filled with <paramref name="name"/>, OK; back on the type's page.</summary>
+    internal static async Task AddChildForm(HostedAppFixture app, Page page, string name)
+    {
+        await app.Tap(await TemplateDesignerTests.PageButton(app, page, "New child form"));
+        await app.WaitForScreen<RecordTypeCreationWizardViewModel>();
+        var wizard = await app.TopPage();
+        await Fill(app, wizard, name);
+        await app.OnMainThread(() => ((IAsyncRelayCommand)Ok(wizard)).ExecuteAsync(null));
+        await app.WaitForScreen<EditRecordTypeViewModel>();
+    }
+
     /// <summary>The workspace's +: the type picker, its types listed.</summary>
     private async Task<Page> OpenPicker(WorkspaceHostViewModel workspace)
     {
